@@ -1,0 +1,25 @@
+using System;
+
+namespace App
+{
+    internal static class CashCrossCheckHelper
+    {
+        /// <summary>
+        /// Returns null when there is no database, the account id is not positive, or the lookup
+        /// throws; a throw is logged as a warning.
+        /// </summary>
+        public static decimal? GetLedgerCashSafe(RalveDor.Classes.DatabaseAccess db, int accountId, DateTime asOfDate, int mode)
+        {
+            if (db == null || accountId <= 0) return null;
+            try
+            {
+                return new RalveDor.AppReports.Accounts.FinancialStatementsCrossCheckService(db).GetLedgerCashAsPrinted(accountId, asOfDate, mode);
+            }
+            catch (Exception ex)
+            {
+                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Reporting, "ClsAccReports.cs.ShowAccountStatementBalance", null, "maa.quh.bvN", null, null, null, null, severity: RalveDor.Models.MelroliaErrorSeverity.Warning);
+                return null;
+            }
+        }
+    }
+}

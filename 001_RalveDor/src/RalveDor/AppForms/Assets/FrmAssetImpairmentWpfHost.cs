@@ -1,0 +1,37 @@
+using System.Windows;
+using RalveDor.AppForms.Settings;
+using RalveDor.AppForms.UserAndLogin;
+using App;
+using Localization2;
+
+namespace RalveDor.AppForms.Assets
+{
+    // Fixed asset impairment — WPF surface hosted inside the native WinForms
+    // settings shell. Supervisor-PIN gating goes through FrmSupervisorPin.
+    public class FrmAssetImpairmentWpfHost : SettingsSectionHostBase
+    {
+        protected override string PermissionKey => UiStrings.aFR();
+        protected override string TitleText => UiStrings.akI();
+
+        private AssetImpairmentWpfSurface _surface;
+
+        protected override UIElement BuildSurface(bool canEdit)
+        {
+            // With PR null, both access flags are false. Confirm returns true only on Yes; f
+            // becomes the dialog caption and m its text.
+            _surface = new AssetImpairmentWpfSurface(AppSettings2.Default.CurrentUserID,
+                PR != null && PR.CanAdd,
+                PR != null && PR.CanVoid,
+                supervisor: f => FrmSupervisorPin.Require(f, this),
+                confirm: (f, m) => MessageBox.Show(this, m, f,
+                    System.Windows.Forms.MessageBoxButtons.YesNo,
+                    System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes);
+            return _surface;
+        }
+
+        /// <summary>
+        /// _surface is assigned only in BuildSurface, so that must run before this call.
+        /// </summary>
+        protected override void InitializeSurfaceContent() { _surface.InitializeSurface(); }
+    }
+}

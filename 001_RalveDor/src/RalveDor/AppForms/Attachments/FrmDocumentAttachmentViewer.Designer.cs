@@ -1,0 +1,45 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+using RalveDor.AppForms.WpfNative;
+using RalveDor.Models;
+
+namespace RalveDor.AppForms.Attachments
+{
+    partial class FrmDocumentAttachmentViewer
+    {
+        private IContainer components = null;
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && components != null)
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        #region Windows Form Designer generated code
+
+        /// <summary>
+        /// Designer bootstrap only. The viewer surface is hosted by OnLoad through ElementHost.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            this.SuspendLayout();
+            this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 14F);
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.ClientSize = new System.Drawing.Size(1060, 568);
+            this.KeyPreview = true;
+            this.MinimumSize = new System.Drawing.Size(760, 460);
+            this.Name = "FrmDocumentAttachmentViewer";
+            this.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
+            this.RightToLeftLayout = true;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
+            this.Text = "عارض مستند مرفق";
+            this.ResumeLayout(false);
+        }
+
+        #endregion
+    }
+}

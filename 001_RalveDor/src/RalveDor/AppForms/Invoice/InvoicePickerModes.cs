@@ -1,0 +1,24 @@
+namespace RalveDor.AppForms.Invoice
+{
+    public enum InvoiceBatchPickerMode
+    {
+        SaleAllocate = 0,
+        PurchaseReceive = 1
+    }
+
+    public enum InvoicePickerSelectionMode
+    {
+        Normal = 0,
+        Bundle = 1,
+        Recipe = 2
+    }
+
+    public enum InvoiceSerialPickerMode
+    {
+        /// <summary>
+        /// There is no zero member here, unlike the other two picker enums.
+        /// </summary>
+        Receive = 1,
+        Issue = 2
+    }
+}

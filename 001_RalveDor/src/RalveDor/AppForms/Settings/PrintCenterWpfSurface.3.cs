@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using ItemEditor;
+using App;
+using RalveDor.AppForms.Invoice;
+using RalveDor.AppForms.WpfNative;
+using RalveDor.Classes;
+using RalveDor.Models;
+using PrintConfig = RalveDor.Models.SettingsService.Printing.PrintConfig;
+using PrintProfiles = RalveDor.Models.SettingsService.Printing.PrintProfiles;
+using TextBlock = System.Windows.Controls.TextBlock;
+using TextBox = System.Windows.Controls.TextBox;
+
+namespace RalveDor.AppForms.Settings
+{
+    public sealed partial class PrintCenterWpfSurface : UserControl
+    {
+        /// <summary>
+        /// This returns without work until the diagnostics text box exists. Calling it again
+        /// rebuilds the whole text from stored settings.
+        /// </summary>
+        private void BuildDiagnosticsText()
+        {
+            if (_txtDiagnostics == null) return;
+            bool showFinancial = IsPosEnabled();
+            bool showRestaurant = HasSectorGroup();
+            bool showPos = HasPosOrSectorGroup();
+            var lines = new List<string>
+            {
+                "مسار ملف الإعداد: " + UserDocumentPrintPreferenceStore.CurrentFilePath,
+                "وضع قاعدة البيانات بدون ملف داخل قاعدة الملف.",
+                "الطباعة المباشرة: " + (PrintProfiles.GetMasterShowPreviewDefault(false) ? "معطلة من الإعداد" : "مفعلة من الإعداد")
+            };
+            if (showPos) lines.Add("قالب الفاتورة = " + DaqiqPrintTemplateCatalog.GetDisplayName(DaqiqPrintCenterService.GetPosGeneralTemplateCode()));
+            if (showRestaurant)
+            {
+                lines.Add("قالب الفاتورة الافتراضي = " + DaqiqPrintTemplateCatalog.GetDisplayName(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()));
+                lines.Add("طباعة فاتورة العميل = " + DaqiqPrintCenterService.GetCustomerSplitMode() + " / " + DaqiqPrintCenterService.GetCustomerSplitGrouping() + " / أسعار=" + (DaqiqPrintCenterService.GetCustomerSplitShowPrices() ? "نعم" : "لا") + " / رقم الطلب=" + (DaqiqPrintCenterService.GetFastFoodAutoOrderNoInNormalMode() ? "نعم" : "لا"));
+                lines.Add("سلوك المطعم في الوضع العادي = " + DaqiqPrintCenterService.GetRestaurantNormalModeBehavior());
+                lines.Add("نسخ ذكية عند الحفظ والطباعة = " + DaqiqPrintCenterService.GetRestaurantAutoCopyMode());
+            }
+            // The font and storage part appears only when POS is enabled. The test-print flag is
+            // always appended.
+            lines.Add("الفاتورة/المعالجة = " + (showFinancial ? (SettingsStore.IsPrimaryFlagEnabled() ? "الخط العربي الجديد" : "حسب التخزين") + global::Localization2.UiStrings.ArabicWordsSeparator() : string.Empty)
+                + (AppSettings2.Default.InvPrintChecked ? "تجريبي=تفعيل" : "تجريبي=إيقاف"));
+            lines.Add("");
+            lines.Add("توجيه الطباعة حسب نوع المستند:");
+            GetActiveDocuments();
+            foreach (DaqiqDocumentPrintBinding binding in DaqiqPrintCenterService.LoadBindings())
+            {
+                // Invoice bindings are listed only when POS is enabled, and restaurant bindings
+                // only when a POS or sector group exists. This matches what the screen itself
+                // shows.
+                if (!showFinancial && IsSameText(binding.DocumentKey, "invoice")) continue;
+                if (!showPos && IsSameText(binding.DocumentKey, "restaurant")) continue;
+                lines.Add("• " + binding.DisplayName + " => " + DaqiqPrintTemplateCatalog.GetDisplayName(binding.TemplateCode) + " => " + binding.ProfileKey);
+            }
+            lines.Add("");
+            lines.Add("تطابق قالب → بروفايل الطباعة:");
+            foreach (PrintProfile row in BuildProfiles())
+            {
+                // A null saved profile means nothing is stored yet. The effective values come from
+                // BuildPrintConfig, so they appear with the "default until saved" tag.
+                PrintConfig saved = PrintProfiles.TryGetProfile(row.Key);
+                PrintConfig effective = BuildPrintConfig(row.Key);
+                // A blank printer name means the Windows default printer is used.
+                string printer = string.IsNullOrWhiteSpace(effective.PrinterName) ? "افتراضية Windows" : effective.PrinterName;
+                lines.Add("• " + row.Caption + " => " + printer + " | نسخ=" + effective.Copies + " | معاينة=" + (effective.ShowPreview ? "نعم" : "لا") + global::Localization2.UiStrings.ArabicWordsSeparator() + ResolveDocumentKey(effective.ReportSize) + (saved == null ? " | افتراضي حتى الحفظ" : " | محفوظ"));
+            }
+            _txtDiagnostics.Text = string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>
+        /// The previous _loading value is restored instead of being reset to false, so a nested
+        /// call does not end an outer suppression early. The finally block restores it even when
+        /// the action throws. Handlers that check _loading skip selections set here in code.
+        /// </summary>
+        private void RunWithoutEvents(Action action)
+        {
+            bool old = _loading;
+            _loading = true;
+            try { action(); }
+            finally { _loading = old; }
+        }
+
+        private static void AddToGridCell(Grid grid, UIElement element, int row, int column)
+        {
+            Grid.SetRow(element, row);
+            Grid.SetColumn(element, column);
+            grid.Children.Add(element);
+        }
+
+        /// <summary>
+        /// Null or whitespace parts are dropped and the rest are trimmed. If every part is blank,
+        /// the result is an empty string.
+        /// </summary>
+        private static string JoinNonEmpty(string separator, params string[] parts) => string.Join(separator, parts.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p.Trim()));
+
+        /// <summary>
+        /// InitializeSurface runs only after _openScreen returns without error. A failure is
+        /// reported as a UI error and is not rethrown.
+        /// </summary>
+        private void ShowScreen(string screenKey)
+        {
+            try
+            {
+                _openScreen(screenKey);
+                InitializeSurface();
+            }
+            catch (Exception ex)
+            {
+                DaqiqUiGuard.Report(ex, nameof(PrintCenterWpfSurface), nameof(ShowScreen), "فتح الشاشة القديمة من مركز الطباعة الموحد.", DaqiqErrorCategory.Ui, DaqiqErrorSeverity.Error);
+            }
+        }
+
+        private void OnCloseRequested(object sender, RoutedEventArgs e) => CloseRequested?.Invoke();
+        /// <summary>
+        /// Rows are rebuilt only when no save or programmatic load is in progress, so a save does
+        /// not trigger a rebuild of the rows it is writing.
+        /// </summary>
+        private void SaveIfIdle()
+        {
+            if (_saving || _loading) return;
+            InitializeRows();
+        }
+        private void ApplyPreviewOption(bool on) => SaveWithToast(on ? "تم تفعيل المعاينة قبل الطباعة." : "تم إيقاف المعاينة قبل الطباعة.", () => { AppSettings2.Default.MasterShowPreview = on; PrintCenterSafeRunner.TrySaveSettings(nameof(PrintCenterWpfSurface), nameof(ApplyPreviewOption), "إعداد المعاينة العامة"); _tglMasterPreview.IsChecked = on; });
+        /// <summary>
+        /// The target state is read before saving, so the toast, the stored setting and the
+        /// re-applied toggle all use the same value.
+        /// </summary>
+        private void OnMasterPreviewToggled(object sender, RoutedEventArgs e) { bool targetPreview = _tglMasterPreview.IsChecked.GetValueOrDefault(); SaveWithToast(targetPreview ? "تم تفعيل المعاينة العامة." : "تم إيقاف المعاينة العامة.", () => { AppSettings2.Default.MasterShowPreview = targetPreview; PrintCenterSafeRunner.TrySaveSettings(nameof(PrintCenterWpfSurface), nameof(OnMasterPreviewToggled), "إعداد المعاينة العامة"); _tglMasterPreview.IsChecked = targetPreview; }); InitializeRows(); }
+        private void OnEnableEditing(object sender, RoutedEventArgs e) => LoadInstalledPrinters(true);
+        private void OnOpenPrintScreen(object sender, RoutedEventArgs e) => ShowScreen("CFInvoice");
+        private void OnOpenSecondScreen(object sender, RoutedEventArgs e) => ShowScreen("CFInvoiceProcessing");
+        private void OnFinancialTabClicked(object sender, RoutedEventArgs e) => SelectFinancialTemplateTab();
+        private void OnRestaurantTabClicked(object sender, RoutedEventArgs e) => SelectRestaurantTab();
+        private void LoadArabicInvoiceTemplate() => PrintTemplate(InvoiceTemplateSettingsService.ReadArabic(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadArabic()), false);
+        private void LoadForeignInvoiceTemplate() => PrintTemplate(InvoiceTemplateSettingsService.ReadForeign(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadForeign()), false);
+        /// <summary>
+        /// The code is written both to the print-center setting and to the invoice template
+        /// settings. The tab combo is then synced with events suppressed, so the sync does not
+        /// trigger a second save.
+        /// </summary>
+        private void SetPosTemplate(string code) { DaqiqPrintCenterService.SetPosGeneralTemplateCode(code); InvoiceTemplateSettingsService.SavePosReceipt(code); if (_cboPosGeneralTab2 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboPosGeneralTab2, code)); }
+        private void ReloadPosTemplate() => PrintTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), false);
+        private void SetRestaurantTemplate(string code) { DaqiqPrintCenterService.SetDefaultRestaurantTemplateCode(code); if (_cboRestaurantTab3 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboRestaurantTab3, code)); }
+        private void ReloadRestaurantTemplate() => PrintTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), true);
+        private void ReloadDeliveryTemplate() => PrintInvoicePreview(false, InvoiceSaleMode.Delivery, null);
+        private void ApplyDeliveryPreset() => PrintTestPage("Delivery");
+        private void ApplyDineInPreset() => PrintTestPage("DineIn");
+        private void ApplyTakeawayPreset() => PrintTestPage("Takeaway");
+        private void ApplyBillPreset() => PrintTestPage("Bill");
+        private void ApplyStubPreset() => PrintTestPage("Stub");
+        /// <summary>
+        /// Matrix rows are refreshed before the profile editors reload. The master preview toggle
+        /// is then reset from the stored default.
+        /// </summary>
+        private void LoadPrinterRows()
+        {
+            foreach (MatrixRow row in _matrixRows) RefreshRow(row);
+            ReloadProfileEditors();
+            if (_tglMasterPreview != null) _tglMasterPreview.IsChecked = PrintProfiles.GetMasterShowPreviewDefault(false);
+            if (_cboMainKitchenPrinter != null)
+            {
+                // The main kitchen printer is read from the KitchenTicket profile, falling back to
+                // its defaults when that profile is not saved.
+                PrintConfig kitchenCfg = BuildPrintConfig("KitchenTicket");
+                PopulatePrinterList(_cboMainKitchenPrinter, kitchenCfg.PrinterName);
+                ApplyPrinterStatus(_mainKitchenConnPill, _mainKitchenConnLabel, kitchenCfg.PrinterName);
+            }
+            foreach (ComboBox combo in _restaurantPrinterCombos)
+            {
+                // The current selection is read before the list is refilled, so the same printer
+                // can be re-selected.
+                string catName = ControlFactory.GetComboBoxValue(combo);
+                PopulateCleanPrinterList(combo, catName);
+            }
+        }
+        private void OnMatrixSelectionChanged(object sender, SelectionChangedEventArgs e) => ReloadProfileEditors();
+        private void OnPrinterSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // PopulatePrinterList and RunWithoutEvents set the selection while _loading is true,
+            // so this guard keeps a programmatic fill from being saved as a user choice.
+            if (_loading) return;
+            string printer = ControlFactory.GetComboBoxValue(_cboPrinter);
+            MutateActiveProfile("حفظ الطابعة للبروفايل " + GetSelectedProfileCaption(), cfg => cfg.PrinterName = printer, false);
+            UpdatePrinterNote();
+            InitializeRows();
+        }
+        /// <summary>
+        /// Copies are limited to the range 1 to 20.
+        /// </summary>
+        private void OnCopiesChanged(object sender, RoutedEventArgs e) { ValidateNumberInput(_txtCopies, 1, 20, "عدد النسخ", (cfg, value) => cfg.Copies = value, cfg => cfg.Copies); InitializeRows(); }
+        private void SetCustomerStubEnabled(bool on) { MutateActiveProfile("حفظ معاينة البروفايل", cfg => cfg.ShowPreview = on, true); InitializeRows(); }
+        private void SetKitchenTicketEnabled(bool on) => MutateActiveProfile("حفظ اتجاه البروفايل", cfg => cfg.Landscape = on, false);
+        private void OnPrintTestClicked(object sender, RoutedEventArgs e) => PrintTestPage(GetActiveProfileKey());
+        private void OnRefreshClicked(object sender, RoutedEventArgs e) => ResetActiveProfile();
+        /// <summary>
+        /// Paper size falls back to the profile's DefaultSize when the saved ReportSize is blank.
+        /// Orientation can only be edited for A4 or A5. The toggle shows checked only when the size
+        /// allows landscape and the config asks for it, so a stored landscape flag on a receipt
+        /// size displays as off. BarcodeLabel and DineIn lock copies, margins, preview and
+        /// orientation, but the printer combo still follows _canEdit alone.
+        /// </summary>
+        private void LoadSelectedProfile()
+        {
+            PrintProfile profile = GetOrCreateProfile();
+            PrintConfig cfg = BuildPrintConfig(profile.Key);
+            string size = string.IsNullOrWhiteSpace(cfg.ReportSize) ? profile.DefaultSize : cfg.ReportSize;
+            bool landscapeForced = IsSameText(size, "A4") || IsSameText(size, "A5");
+            bool readOnly = IsSameText(profile.Key, "BarcodeLabel") || IsSameText(profile.Key, "DineIn");
+            _lblPaper.Text = "الورق المحدد لهذا البروفايل: " + ResolveDocumentKey(size) + ". هذا الورق يُطبق عند تشغيل البروفايل داخل نفس الجهاز.";
+            PopulatePrinterList(_cboPrinter, cfg.PrinterName);
+            _txtCopies.Text = cfg.Copies.ToString(CultureInfo.InvariantCulture);
+            if (_tglProfilePreview != null) { _tglProfilePreview.IsChecked = cfg.ShowPreview; _tglProfilePreview.IsEnabled = _canEdit && !readOnly; }
+            if (_tglProfileLandscape != null) { _tglProfileLandscape.IsChecked = landscapeForced && cfg.Landscape; _tglProfileLandscape.IsEnabled = _canEdit && landscapeForced && !readOnly; }
+            _txtMarginRight.Text = cfg.MarginRightMm.ToString(CultureInfo.InvariantCulture);
+            _txtMarginLeft.Text = cfg.MarginLeftMm.ToString(CultureInfo.InvariantCulture);
+            _txtMarginTop.Text = cfg.MarginTopMm.ToString(CultureInfo.InvariantCulture);
+            _txtMarginBottom.Text = cfg.MarginBottomMm.ToString(CultureInfo.InvariantCulture);
+            _cboPrinter.IsEnabled = _canEdit;
+            _txtCopies.IsEnabled = _canEdit && !readOnly;
+            foreach (TextBox box in new[] { _txtMarginRight, _txtMarginLeft, _txtMarginTop, _txtMarginBottom }) box.IsEnabled = _canEdit && !readOnly;
+            UpdatePrinterNote();
+        }
+        /// <summary>
+        /// The badge has four states built from two toggles. A null IsChecked counts as off.
+        /// </summary>
+        private static void ApplyBehaviorBadge(EditorRow row)
+        {
+            bool cust = row.CustomerStubToggle.IsChecked.GetValueOrDefault();
+            bool kit = row.KitchenTicketToggle.IsChecked.GetValueOrDefault();
+            if (cust && kit)
+            {
+                row.BehaviorBadge.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(236, 253, 245));
+                row.BehaviorBadge.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(167, 243, 208));
+                row.BehaviorLabel.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(4, 120, 87));
+                row.BehaviorLabel.Text = "فاتورة + مطبخ";
+            }
+            else if (cust)
+            {
+                row.BehaviorBadge.Background = FormKit.SoftInfoBrush();
+                row.BehaviorBadge.BorderBrush = FormKit.SoftInfoBorderBrush();
+                row.BehaviorLabel.Foreground = FormKit.PrimaryBrush();
+                row.BehaviorLabel.Text = "فاتورة للعميل";
+            }
+            else if (kit)
+            {
+                row.BehaviorBadge.Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 251, 235));
+                row.BehaviorBadge.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(253, 230, 138));
+                row.BehaviorLabel.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 83, 9));
+                row.BehaviorLabel.Text = "مطبخ فقط";
+            }
+            else
+            {
+                row.BehaviorBadge.Background = FormKit.ReadOnlyFieldBrush();
+                row.BehaviorBadge.BorderBrush = FormKit.LineBrush();
+                row.BehaviorLabel.Foreground = FormKit.MutedBrush();
+                row.BehaviorLabel.Text = "دور يدوي";
+            }
+        }
+
+        /// <summary>
+        /// The three fixed columns take 405 px, and the three star columns share the rest in the
+        /// ratio 1.1 : 1.25 : 1.35. For example, at 1100 px the 695 px left over splits into about
+        /// 207, 235 and 254 px, each kept above its MinWidth.
+        /// </summary>
+        internal static Grid BuildMatrixHeaderGrid()
+        {
+            return new Grid
+            {
+                MinWidth = 860,
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition { Width = new GridLength(1.1, GridUnitType.Star), MinWidth = 145 },
+                    new ColumnDefinition { Width = new GridLength(1.25, GridUnitType.Star), MinWidth = 175 },
+                    new ColumnDefinition { Width = new GridLength(1.35, GridUnitType.Star), MinWidth = 185 },
+                    new ColumnDefinition { Width = new GridLength(105) },
+                    new ColumnDefinition { Width = new GridLength(105) },
+                    new ColumnDefinition { Width = new GridLength(195) }
+                }
+            };
+        }
+        private void OnRunDiagnosticsClicked(object sender, RoutedEventArgs e) { BuildDiagnosticsText(); _toast.Show("تم تحديث تشخيص مركز الطباعة الموحد.", true); }
+
+        /// <summary>
+        /// The template code and profile key are delegates, so each refresh reads the current
+        /// setting instead of a value captured when the row was built.
+        /// </summary>
+        private sealed class MatrixRow
+        {
+            public string Title;
+            public Func<string> GetTemplateCode;
+            public Func<string> GetProfileKey;
+            public Grid RowGrid;
+            public TextBlock PaperLabel;
+            public ComboBox TemplateCombo;
+            public ComboBox PrinterCombo;
+            public Border ConnectionBadge;
+            public TextBlock ConnectionText;
+            public TextBox CopiesBox;
+            public ToggleButton PreviewToggle;
+        }
+
+        private sealed class EditorRow
+        {
+            public int CategoryId;
+            public string CategoryName;
+            public int SortOrder;
+            public TextBox WindowNameBox;
+            public ComboBox PrinterCombo;
+            public ToggleButton CustomerStubToggle;
+            public ToggleButton KitchenTicketToggle;
+            public Border BehaviorBadge;
+            public TextBlock BehaviorLabel;
+        }
+
+        private sealed class PrintProfile
+        {
+            public string Key;
+            public string Caption;
+            public string DefaultSize;
+            public bool DefaultLandscape;
+            /// <summary>
+            /// A profile with no saved settings previews by default.
+            /// </summary>
+            public bool DefaultPreview = true;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using RalveDor.AppReports.Builders;
+
+namespace RalveDor.AppForms.WpfNative.Reports
+{
+    public static class ReportTemplates
+    {
+        public static StatementPrintTemplate ToStatement(MelroliaPrintTemplate template)
+        {
+            // Every template other than Official maps to Analytical, so any newly added template
+            // value prints as Analytical.
+            return template == MelroliaPrintTemplate.Official ? StatementPrintTemplate.Official : StatementPrintTemplate.Analytical;
+        }
+    }
+
+    public static class ReportOptions
+    {
+        /// <summary>
+        /// Shorthand for a key/caption pair, such as an entry in an option list.
+        /// </summary>
+        public static System.Collections.Generic.KeyValuePair<string, string> Item(string key, string caption)
+        {
+            return new System.Collections.Generic.KeyValuePair<string, string>(key, caption);
+        }
+    }
+}

@@ -1,0 +1,36 @@
+using System.Collections.Generic;
+using RalveDor.AppForms.WpfNative.Reports;
+using RalveDor.AppForms.WpfNative.Reports.Screens;
+using RalveDor.AppReports.Accounts;
+using RalveDor.AppReports.Assets;
+using ItemCatalog.Views;
+
+namespace RalveDor.AppForms.WpfNative.Reports.Screens
+{
+    /// <summary>تسوية الأصول الثابتة WPF.</summary>
+    public sealed class FrmAssetReconciliationWpfHost : MelroliaReportHost
+    {
+        protected override string LegacyPermissionKey { get { return frmAssetReconciliation.PermissionKey; } }
+        protected override string TitleText { get { return frmAssetReconciliation.ReportTitleKey; } }
+
+        protected override IReportSurface CreateReportSurface(ReportPermissions permissions)
+        {
+            return new AssetReconciliationSurface(this, permissions);
+        }
+    }
+}
+
+namespace ItemCatalog.Views
+{
+    /// <summary>
+    /// Rows and Totals are created with the payload and are readonly, so they are never null. Data
+    /// and Report stay null until filled.
+    /// </summary>
+    internal sealed class AssetReconciliationPayload
+    {
+        public AssetReconciliationResult Data;
+        public ReconciliationReport Report;
+        public readonly List<StatementRow> Rows = new List<StatementRow>();
+        public readonly List<StatementRow> Totals = new List<StatementRow>();
+    }
+}

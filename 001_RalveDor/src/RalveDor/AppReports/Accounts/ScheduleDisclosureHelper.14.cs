@@ -1,0 +1,133 @@
+using System;
+using System.Collections.Generic;
+using RalveDor.Classes;
+
+namespace RalveDor.AppReports.Accounts
+{
+    public sealed partial class ScheduleDisclosureHelper
+    {
+        private sealed partial class ContractNettingState
+        {
+            internal decimal ResolveBalance(int lineId)
+            {
+                string accountCode;
+                AccountBalance balance;
+                // Any gap in the lookup chain yields zero: no code mapped to the line, a null
+                // code, or no balance held for that code. The null check must come after
+                // TryGetValue, because the out value exists only once it succeeds.
+                if (!netting.AccountCodes.TryGetValue(lineId, out accountCode) || accountCode == null || !balances.TryGetValue(accountCode, out balance))
+                {
+                    return decimal.Zero;
+                }
+                // The sign is derived from the account type together with the raw amount, not from
+                // the raw amount alone.
+                return SignForDebitAccountType(balance.AccountType, balance.Raw);
+            }
+        }
+
+        private sealed class PeriodAmountReader
+        {
+            public ScheduleDisclosureHelper Owner;
+            public int currentFiscalYearId;
+            public DateTime currentAsOfDate;
+            public int costCenterId;
+            public int? previousFiscalYearId;
+            public DateTime? previousAsOfDate;
+            public bool useManualPrevious;
+            public Func<string, decimal> CurrentAmountSelector;
+            public Func<string, decimal> PreviousAmountSelector;
+
+            internal decimal GetCurrentAmount(string code)
+            {
+                // The current period always passes false for the manual flag, so manual
+                // previous-year figures never leak into current amounts.
+                return Owner.GetBalanceSheetAmount(code, currentFiscalYearId, currentAsOfDate, costCenterId, true, false);
+            }
+
+            internal decimal GetPreviousAmount(string code)
+            {
+                // The previous year and date are nullable and passed as they stand. Only this path
+                // honours useManualPrevious.
+                return Owner.GetBalanceSheetAmount(code, previousFiscalYearId, previousAsOfDate, costCenterId, true, useManualPrevious);
+            }
+        }
+
+        private sealed class ComparativeAmountReader
+        {
+            public ScheduleDisclosureHelper Owner;
+            public int currentFiscalYearId;
+            public DateTime currentAsOfDate;
+            public int costCenterId;
+            public int? previousFiscalYearId;
+            public DateTime? previousAsOfDate;
+            public bool useManualPrevious;
+            public Func<string, decimal> CurrentAmountSelector;
+            public Func<string, decimal> PreviousAmountSelector;
+
+            internal decimal GetCurrentComparativeAmount(string code)
+            {
+                // Same call as the current amount in PeriodAmountReader. The manual flag is fixed
+                // to false here too.
+                return Owner.GetBalanceSheetAmount(code, currentFiscalYearId, currentAsOfDate, costCenterId, true, false);
+            }
+
+            internal decimal GetPreviousComparativeAmount(string code)
+            {
+                // Only the comparative previous amount can take manually entered figures.
+                return Owner.GetBalanceSheetAmount(code, previousFiscalYearId, previousAsOfDate, costCenterId, true, useManualPrevious);
+            }
+        }
+
+        private enum ActivityCategory
+        {
+            None = 0,
+            ActivityRevenue = 1,
+            ActivityCost = 2,
+            OtherRevenue = 3,
+            OtherExpense = 4
+        }
+
+        private enum BalanceBasis
+        {
+            BalanceSheet = 0,
+            CreditNatural = 1,
+            ProfitLoss = 2
+        }
+
+        private struct BucketAccumulationContext
+        {
+            public string lineCode;
+            public int targetLevel;
+            public BalancePair ledger;
+            public Dictionary<string, (decimal, decimal)> buckets;
+        }
+
+        private struct MatrixBuildState
+        {
+            public List<MatrixDisclosureRow> rows;
+            public int sort;
+            public decimal[] total;
+        }
+
+        private struct FamilyContext
+        {
+            public string[] rootPrefixes;
+            public string[] covered;
+            public BalancePair ledger;
+        }
+
+        private struct LedgerSnapshot
+        {
+            public Dictionary<int, ProjectLedgerFigures> open;
+            public List<ProjectLedgerFigures> close;
+
+            public int sort;
+        }
+
+        private struct DisclosureRowState
+        {
+            public List<MatrixDisclosureRow> Rows2;
+            public int SortCounter;
+        }
+    }
+}

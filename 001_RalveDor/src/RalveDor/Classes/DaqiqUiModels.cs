@@ -1,0 +1,23 @@
+namespace RalveDor.Classes
+{
+    public enum DaqiqMathEvaluationKind
+    {
+        /// <summary>
+        /// Empty is zero, so an unset result reads as Empty, not Error.
+        /// </summary>
+        Empty = 0,
+        PlainNumber = 1,
+        EvaluatedFormula = 2,
+        TrailingOperatorTrimmed = 3,
+        Error = 4,
+    }
+
+    public enum DaqiqThemeLabelTone
+    {
+        Normal = 0,
+        Muted = 1,
+        Accent = 2,
+        Value = 3,
+        Title = 4,
+    }
+}
