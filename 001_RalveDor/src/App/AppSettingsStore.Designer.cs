@@ -18,10 +18,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string ServerName {
             get {
-                return ((string)(this[global::Localization2.UiStrings.VI()]));
+                return ((string)(this[nameof(ServerName)]));
             }
             set {
-                this[global::Localization2.UiStrings.VI()] = value;
+                this[nameof(ServerName)] = value;
             }
         }
         
@@ -30,10 +30,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string DbName {
             get {
-                return ((string)(this[global::Localization2.UiStrings.Vi()]));
+                return ((string)(this[nameof(DbName)]));
             }
             set {
-                this[global::Localization2.UiStrings.Vi()] = value;
+                this[nameof(DbName)] = value;
             }
         }
         
@@ -42,10 +42,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string UserName {
             get {
-                return ((string)(this[global::Localization2.UiStrings.tr()]));
+                return ((string)(this[nameof(UserName)]));
             }
             set {
-                this[global::Localization2.UiStrings.tr()] = value;
+                this[nameof(UserName)] = value;
             }
         }
         
@@ -54,10 +54,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string UserPass {
             get {
-                return ((string)(this[global::Localization2.UiStrings.VJ()]));
+                return ((string)(this[nameof(UserPass)]));
             }
             set {
-                this[global::Localization2.UiStrings.VJ()] = value;
+                this[nameof(UserPass)] = value;
             }
         }
         
@@ -66,10 +66,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("3306")]
         public string ThePort {
             get {
-                return ((string)(this[global::Localization2.UiStrings.Vj()]));
+                return ((string)(this[nameof(ThePort)]));
             }
             set {
-                this[global::Localization2.UiStrings.Vj()] = value;
+                this[nameof(ThePort)] = value;
             }
         }
         
@@ -77,10 +77,10 @@ namespace App {
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         public global::MySql.Data.MySqlClient.MySqlConnection DbConn {
             get {
-                return ((global::MySql.Data.MySqlClient.MySqlConnection)(this[global::Localization2.UiStrings.VK()]));
+                return ((global::MySql.Data.MySqlClient.MySqlConnection)(this[nameof(DbConn)]));
             }
             set {
-                this[global::Localization2.UiStrings.VK()] = value;
+                this[nameof(DbConn)] = value;
             }
         }
         
@@ -89,10 +89,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool ConnResult {
             get {
-                return ((bool)(this[global::Localization2.UiStrings.Vk()]));
+                return ((bool)(this[nameof(ConnResult)]));
             }
             set {
-                this[global::Localization2.UiStrings.Vk()] = value;
+                this[nameof(ConnResult)] = value;
             }
         }
         
@@ -101,10 +101,10 @@ namespace App {
         [global::System.Configuration.DefaultSettingValueAttribute("")]
         public string DbPath {
             get {
-                return ((string)(this[global::Localization2.UiStrings.VL()]));
+                return ((string)(this[nameof(DbPath)]));
             }
             set {
-                this[global::Localization2.UiStrings.VL()] = value;
+                this[nameof(DbPath)] = value;
             }
         }
     }

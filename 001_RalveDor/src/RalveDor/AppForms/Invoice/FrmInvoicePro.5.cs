@@ -30,7 +30,7 @@ namespace RalveDor.AppForms.Invoice
         {
             if (repo == null) return;
 
-            repo.NullText = UI.EmptyValueText;
+            repo.NullText = UI.EmptyValueText();
 
             // Drop-down فقط — بدون text edit
             repo.TextEditStyle = TextEditStyles.HideTextEditor;
@@ -42,9 +42,9 @@ namespace RalveDor.AppForms.Invoice
             // With this false, the user cannot clear the cell to null from the editor.
             repo.AllowNullInput = DefaultBoolean.False;
 
-            repo.DisplayMember = UI.ItemNameField;
+            repo.DisplayMember = UI.ItemNameField();
             // The cell stores the unit id while the drop-down shows the item name.
-            repo.ValueMember = UI.UnitIdField;
+            repo.ValueMember = UI.UnitIdField();
             repo.DataSource = items;
 
             // Popup به اندازه نام کالاها
@@ -65,27 +65,27 @@ namespace RalveDor.AppForms.Invoice
                 view.OptionsSelection.EnableAppearanceFocusedCell = false;
                 view.FocusRectStyle = DrawFocusRectStyle.CellFocus;
 
-                view.Appearance.Row.Font = new Font(UI.DefaultFontFamily, 9f, FontStyle.Regular);
-                view.Appearance.HeaderPanel.Font = new Font(UI.DefaultFontFamily, 9f, FontStyle.Bold);
+                view.Appearance.Row.Font = new Font(UI.DefaultFontFamily(), 9f, FontStyle.Regular);
+                view.Appearance.HeaderPanel.Font = new Font(UI.DefaultFontFamily(), 9f, FontStyle.Bold);
                 view.Appearance.Row.Options.UseFont = true;
                 view.Appearance.HeaderPanel.Options.UseFont = true;
 
                 // Columns are rebuilt from scratch. The null checks below make any absent column a
                 // no-op.
                 view.Columns.Clear();
-                view.Columns.AddVisible(UI.ItemNameField, UI.ItemName).Width = 120;
-                view.Columns.AddVisible(UI.BarcodeField, UI.Barcode).Width = 130;
-                view.Columns.AddVisible(UI.SalePriceField, UI.SaleFactorPrice).Width = 90;
+                view.Columns.AddVisible(UI.ItemNameField(), UI.ItemName()).Width = 120;
+                view.Columns.AddVisible(UI.BarcodeField(), UI.Barcode).Width = 130;
+                view.Columns.AddVisible(UI.SalePriceField(), UI.SaleFactorPrice).Width = 90;
                 view.Columns.AddVisible(UI.QtyInHandField, UI.Unit).Width = 90;
 
                 // مخفی کردن ستون‌های فنی
-                if (view.Columns[UI.UnitIdField] != null) view.Columns[UI.UnitIdField].Visible = false;
+                if (view.Columns[UI.UnitIdField()] != null) view.Columns[UI.UnitIdField()].Visible = false;
                 if (view.Columns[UI.Col_ItemSort] != null) view.Columns[UI.Col_ItemSort].Visible = false;
                 if (view.Columns[UI.Col_ItemExpirationId] != null) view.Columns[UI.Col_ItemExpirationId].Visible = false;
                 if (view.Columns["PartitionCode"] != null) view.Columns["PartitionCode"].Visible = false;
-                if (view.Columns[UI.PurchasePriceField] != null) view.Columns[UI.PurchasePriceField].Visible = false;
-                if (view.Columns[UI.UnitCostField] != null) view.Columns[UI.UnitCostField].Visible = false;
-                if (view.Columns[UI.AverageCostField] != null) view.Columns[UI.AverageCostField].Visible = false;
+                if (view.Columns[UI.PurchasePriceField()] != null) view.Columns[UI.PurchasePriceField()].Visible = false;
+                if (view.Columns[UI.UnitCostField()] != null) view.Columns[UI.UnitCostField()].Visible = false;
+                if (view.Columns[UI.AverageCostField()] != null) view.Columns[UI.AverageCostField()].Visible = false;
                 if (view.Columns[UI.GroupIdField] != null) view.Columns[UI.GroupIdField].Visible = false;
                 if (view.Columns[UI.GroupNameField] != null) view.Columns[UI.GroupNameField].Visible = false;
                 if (view.Columns[UI.OpeningQtyField] != null) view.Columns[UI.OpeningQtyField].Visible = false;
@@ -94,8 +94,8 @@ namespace RalveDor.AppForms.Invoice
                 foreach (GridColumn col in view.VisibleColumns.Cast<GridColumn>().ToArray())
                 {
                     col.AppearanceHeader.TextOptions.HAlignment = HorzAlignment.Center;
-                    col.AppearanceCell.TextOptions.HAlignment = col.FieldName == UI.ItemNameField ? HorzAlignment.Near : HorzAlignment.Center;
-                    if (col.FieldName == UI.SalePriceField || col.FieldName == UI.QtyInHandField)
+                    col.AppearanceCell.TextOptions.HAlignment = col.FieldName == UI.ItemNameField() ? HorzAlignment.Near : HorzAlignment.Center;
+                    if (col.FieldName == UI.SalePriceField() || col.FieldName == UI.QtyInHandField)
                     {
                         MelroliaGridDecimalFormatHelper.ApplyToColumn(col);
                         // Overrides the centre alignment set just above, for the price and stock
@@ -218,8 +218,8 @@ namespace RalveDor.AppForms.Invoice
 
         private void MakeTotalsReadOnly()
         {
-            ConfigureSpinEdit(spTotalInvoice, UI.MoneyFormat);
-            ConfigureSpinEdit(spPrevBalance, UI.MoneyFormat);
+            ConfigureSpinEdit(spTotalInvoice, UI.MoneyFormat());
+            ConfigureSpinEdit(spPrevBalance, UI.MoneyFormat());
             spTotalInvoice.Properties.ReadOnly = true;
             spPrevBalance.Properties.ReadOnly = true;
         }
@@ -279,10 +279,10 @@ namespace RalveDor.AppForms.Invoice
             gridView.OptionsView.ShowVerticalLines = DefaultBoolean.True;
 
             // فونت همیشه کوچک
-            Font fontGrid = new Font(UI.DefaultFontFamily, 9f, FontStyle.Regular);
+            Font fontGrid = new Font(UI.DefaultFontFamily(), 9f, FontStyle.Regular);
             gridView.Appearance.Row.Font = fontGrid;
             gridView.Appearance.Row.Options.UseFont = true;
-            gridView.Appearance.HeaderPanel.Font = new Font(UI.DefaultFontFamily, 9f, FontStyle.Bold);
+            gridView.Appearance.HeaderPanel.Font = new Font(UI.DefaultFontFamily(), 9f, FontStyle.Bold);
             gridView.Appearance.HeaderPanel.Options.UseFont = true;
 
             if (gridControl != null)
@@ -308,14 +308,14 @@ namespace RalveDor.AppForms.Invoice
             EnsureDataColumn(UI.Col_Row, typeof(int));
             EnsureDataColumn(UI.Col_UnitRef, typeof(int));
             EnsureDataColumn(UI.Col_ItemSort, typeof(int));
-            EnsureDataColumn(UI.UnitIdField, typeof(int));
+            EnsureDataColumn(UI.UnitIdField(), typeof(int));
             EnsureDataColumn(UI.Col_ItemExpirationId, typeof(int));
-            EnsureDataColumn(UI.QuantityField, typeof(decimal));
-            EnsureDataColumn(UI.PriceField, typeof(decimal));
-            EnsureDataColumn(UI.DiscountField, typeof(decimal));
+            EnsureDataColumn(UI.QuantityField(), typeof(decimal));
+            EnsureDataColumn(UI.PriceField(), typeof(decimal));
+            EnsureDataColumn(UI.DiscountField(), typeof(decimal));
             EnsureDataColumn(MessageTexts.DiscountPercentField, typeof(decimal));
             EnsureDataColumn(MessageTexts.DiscountSourceAmountField, typeof(bool));
-            EnsureDataColumn(UI.TotalField, typeof(decimal));
+            EnsureDataColumn(UI.TotalField(), typeof(decimal));
             EnsureDataColumn(UI.QtyInHandField, typeof(decimal));
             EnsureDataColumn(UI.VatAmountField, typeof(decimal));
             EnsureDataColumn(UI.IsInvalid, typeof(bool));
@@ -331,15 +331,15 @@ namespace RalveDor.AppForms.Invoice
             EnsureDataColumn(UI.Col_CompanyProductionExpiryAlertDays, typeof(int));
             EnsureDataColumn(UI.Col_ItemBarCode, typeof(string));
             EnsureDataColumn(UI.Col_SerialNumber, typeof(string));
-            EnsureDataColumn(UI.ItemCodeField, typeof(string));
-            EnsureDataColumn(UI.BarcodeField, typeof(string));
-            EnsureDataColumn(UI.ItemNameField, typeof(string));
+            EnsureDataColumn(UI.ItemCodeField(), typeof(string));
+            EnsureDataColumn(UI.BarcodeField(), typeof(string));
+            EnsureDataColumn(UI.ItemNameField(), typeof(string));
             EnsureDataColumn(UI.Col_UnitName, typeof(string));
             EnsureDataColumn(MessageTexts.ChangeItemField, typeof(string));
-            EnsureDataColumn(UI.SalePriceField, typeof(decimal));
-            EnsureDataColumn(UI.PurchasePriceField, typeof(decimal));
-            EnsureDataColumn(UI.UnitCostField, typeof(decimal));
-            EnsureDataColumn(UI.AverageCostField, typeof(decimal));
+            EnsureDataColumn(UI.SalePriceField(), typeof(decimal));
+            EnsureDataColumn(UI.PurchasePriceField(), typeof(decimal));
+            EnsureDataColumn(UI.UnitCostField(), typeof(decimal));
+            EnsureDataColumn(UI.AverageCostField(), typeof(decimal));
             EnsureDataColumn(UI.Col_DgvOption, typeof(string));
             EnsureDataColumn(UI.Col_CommissionAmount, typeof(decimal));
 
@@ -363,14 +363,14 @@ namespace RalveDor.AppForms.Invoice
             AddHiddenGridColumn(UI.Col_UnitRef, UI.Col_UnitRefCaption);
             AddHiddenGridColumn(UI.Col_ItemSort, MessageTexts.ItemSortCaption);
             AddHiddenGridColumn(UI.Col_ItemExpirationId, MessageTexts.ExpirationIdCaption);
-            AddHiddenGridColumn(UI.ItemNameField, UI.ItemNameCaption);
-            AddHiddenGridColumn(UI.SalePriceField, MessageTexts.SalePriceCaption);
-            AddHiddenGridColumn(UI.PurchasePriceField, MessageTexts.PurchasePriceCaption);
-            AddHiddenGridColumn(UI.UnitCostField, MessageTexts.UnitCostCaption);
-            AddHiddenGridColumn(UI.AverageCostField, MessageTexts.AverageCostCaption);
+            AddHiddenGridColumn(UI.ItemNameField(), UI.ItemNameCaption());
+            AddHiddenGridColumn(UI.SalePriceField(), MessageTexts.SalePriceCaption);
+            AddHiddenGridColumn(UI.PurchasePriceField(), MessageTexts.PurchasePriceCaption);
+            AddHiddenGridColumn(UI.UnitCostField(), MessageTexts.UnitCostCaption);
+            AddHiddenGridColumn(UI.AverageCostField(), MessageTexts.AverageCostCaption);
 
             var colSeq = gridView.Columns.AddField(MessageTexts.SequenceField);
-            colSeq.Caption = UI.NoHeader;
+            colSeq.Caption = UI.NoHeader();
             colSeq.Visible = true;
             colSeq.VisibleIndex = 0;
             colSeq.Width = 40;
@@ -388,20 +388,20 @@ namespace RalveDor.AppForms.Invoice
             gridView.CustomUnboundColumnData -= FillRowNumberColumn;
             gridView.CustomUnboundColumnData += FillRowNumberColumn;
 
-            AddVisibleGridColumn(UI.BarcodeField, UI.Barcode, 110, HorzAlignment.Center, _repBatchText);
-            AddVisibleGridColumn(UI.ItemCodeField, UI.ItemColumnCaption, 280, HorzAlignment.Near, _repBatchText);
+            AddVisibleGridColumn(UI.BarcodeField(), UI.Barcode, 110, HorzAlignment.Center, _repBatchText);
+            AddVisibleGridColumn(UI.ItemCodeField(), UI.ItemColumnCaption(), 280, HorzAlignment.Near, _repBatchText);
             AddVisibleGridColumn(MessageTexts.ChangeItemField, UI.ChangeItem, 56, HorzAlignment.Center, _repChangeItem);
-            AddVisibleGridColumn(UI.UnitIdField, UI.ItemName, 115, HorzAlignment.Center, _repUnit);
-            AddVisibleGridColumn(UI.QuantityField, UI.colQty, 85, HorzAlignment.Far, _repQty);
+            AddVisibleGridColumn(UI.UnitIdField(), UI.ItemName(), 115, HorzAlignment.Center, _repUnit);
+            AddVisibleGridColumn(UI.QuantityField(), UI.colQty, 85, HorzAlignment.Far, _repQty);
             SetupMeasureColumns();
 
-            AddVisibleGridColumn(UI.PriceField, UI.Col_WholeSalePrice, 110, HorzAlignment.Far, _repMoney);
-            AddVisibleGridColumn(UI.DiscountField, UI.Tbl_FP, 85, HorzAlignment.Far, _repMoney);
+            AddVisibleGridColumn(UI.PriceField(), UI.Col_WholeSalePrice, 110, HorzAlignment.Far, _repMoney);
+            AddVisibleGridColumn(UI.DiscountField(), UI.Tbl_FP, 85, HorzAlignment.Far, _repMoney);
             AddVisibleGridColumn(MessageTexts.DiscountPercentField, MessageTexts.DiscountPercentCaption, 64, HorzAlignment.Far, _repDiscountPercent);
-            AddVisibleGridColumn(UI.TaxField, MessageTexts.TaxCaption, 85, HorzAlignment.Far, null);
+            AddVisibleGridColumn(UI.TaxField(), MessageTexts.TaxCaption, 85, HorzAlignment.Far, null);
             AddVisibleGridColumn(UI.TaxPercentField, UI.TaxPercentCaption, 95, HorzAlignment.Center, null);
 
-            AddVisibleGridColumn(UI.TotalField, UI.ItemCodeHeader, 125, HorzAlignment.Far, _repMoney);
+            AddVisibleGridColumn(UI.TotalField(), UI.ItemCodeHeader(), 125, HorzAlignment.Far, _repMoney);
             AddVisibleGridColumn(UI.QtyInHandField, UI.Unit, 95, HorzAlignment.Far, _repMoney);
             AddVisibleGridColumn(UI.VatAmountField, UI.colF1, 110, HorzAlignment.Far, _repMoney);
 
@@ -490,7 +490,7 @@ namespace RalveDor.AppForms.Invoice
         {
             try
             {
-                string savedValue = UserDocumentPrintPreferenceStore.Get(BuildPreferenceKey(documentKey), UI.EmptyValueText);
+                string savedValue = UserDocumentPrintPreferenceStore.Get(BuildPreferenceKey(documentKey), UI.EmptyValueText());
                 if (savedValue == "OpenPreview") return true;
                 if (savedValue == "PrintDirect") return false;
             }
@@ -559,7 +559,7 @@ namespace RalveDor.AppForms.Invoice
             // Falls back to the invoice detail table when Lines is null.
             var workingLines = Lines ?? xInvoice?.Dt_Details;
             var lines = workingLines;
-            if (lines == null || !lines.Columns.Contains(UI.TaxField))
+            if (lines == null || !lines.Columns.Contains(UI.TaxField()))
                 return false;
 
             foreach (DataRow row in lines.Rows)
@@ -570,7 +570,7 @@ namespace RalveDor.AppForms.Invoice
                     continue;
 
                 // DBNull is checked first. Zero and negative values do not count.
-                if (row[UI.TaxField] != DBNull.Value && SafeConvert.ToDecimal(row[UI.TaxField]) > 0m)
+                if (row[UI.TaxField()] != DBNull.Value && SafeConvert.ToDecimal(row[UI.TaxField()]) > 0m)
                     return true;
             }
 
@@ -653,7 +653,7 @@ namespace RalveDor.AppForms.Invoice
                 ApplyColumnVisibility(UI.Col_ClassificationCode, includeDecimalAmounts, false, includeDecimalAmounts || MelroliaBusinessTypeService.IsSelected(MelroliaBusinessType.Comprehensive));
                 ApplyColumnVisibility(MessageTexts.WarrantyLockField, _warrantyColumnEnabled, false, _warrantyColumnEnabled);
 
-                ApplyColumnVisibility(UI.TaxField, taxNeeded, discountNeeded, true);
+                ApplyColumnVisibility(UI.TaxField(), taxNeeded, discountNeeded, true);
                 ApplyColumnVisibility(UI.TaxPercentField, taxNeeded, discountNeeded, true);
                 ApplyColumnVisibility(UI.QtyInHandField, false, false, true);
                 ApplyColumnVisibility(UI.VatAmountField, false, false, true);
@@ -681,7 +681,7 @@ namespace RalveDor.AppForms.Invoice
             // and never hides them.
             if (!HasLinesWithQuantity()) return;
 
-            string[] mustShow = { UI.TaxField, UI.TaxPercentField };
+            string[] mustShow = { UI.TaxField(), UI.TaxPercentField };
             _applyingSmartColumnDefaults = true;
             try
             {

@@ -1558,7 +1558,7 @@ namespace RalveDor.AppForms.UserAndLogin
       // TxtUserPass
       // 
       TxtUserPass.Dock = DockStyle.Fill;
-      TxtUserPass.EditValue = UiStrings.EmptyValueText;
+      TxtUserPass.EditValue = UiStrings.EmptyValueText();
       TxtUserPass.Location = new Point(214, 3);
       TxtUserPass.Margin = new Padding(4, 3, 4, 3);
       TxtUserPass.Name = "TxtUserPass";
@@ -1759,7 +1759,7 @@ namespace RalveDor.AppForms.UserAndLogin
       // 
       // FrmLogin
       // 
-      AccessibleName = UiStrings.EmptyValueText;
+      AccessibleName = UiStrings.EmptyValueText();
       Appearance.BackColor = Color.White;
       Appearance.ForeColor = Color.FromArgb(31, 41, 55);
       Appearance.Options.UseBackColor = true;

@@ -125,7 +125,7 @@ namespace RalveDor.AppReports.Accounts
                 gridView.GroupRowHeight = 30;
 
                 GridColumn colRowNo = gridView.Columns.AddField(MSG.RowNumberFieldName);
-                colRowNo.Caption = MSG.NoHeader;
+                colRowNo.Caption = MSG.NoHeader();
                 colRowNo.UnboundType = DevExpress.Data.UnboundColumnType.Integer;
                 colRowNo.Visible = true;
                 colRowNo.VisibleIndex = 0;
@@ -377,7 +377,7 @@ namespace RalveDor.AppReports.Accounts
                     // instead of a percentage. The print columns declare PercentageValueIsFraction
                     // for the same reason.
                     e.DisplayText = value == 0m
-                        ? MSG.EmptyMarker
+                        ? MSG.EmptyMarker()
                         : string.Format(MSG.PercentageValueScaledFormat, value * 100m);
                 }
 
@@ -397,7 +397,7 @@ namespace RalveDor.AppReports.Accounts
                 return string.Empty;
 
             if (amount == 0m)
-                return MSG.EmptyMarker;
+                return MSG.EmptyMarker();
 
             return amount < 0m
                 ? MSG.NegativeMoneyPrefix + Math.Abs(amount).ToString(numericFormat) + MSG.NegativeMoneySuffix
@@ -718,7 +718,7 @@ namespace RalveDor.AppReports.Accounts
         {
             return new System.Collections.Generic.List<StandardGridPrintExportService.GridColumnDefinition>
             {
-                new StandardGridPrintExportService.GridColumnDefinition { FieldName = MSG.RowNumberFieldName, Caption = MSG.NoHeader, DataType = StandardGridPrintExportService.ColumnDataType.Integer, WidthWeight = 0.55f, Alignment = HorzAlignment.Center },
+                new StandardGridPrintExportService.GridColumnDefinition { FieldName = MSG.RowNumberFieldName, Caption = MSG.NoHeader(), DataType = StandardGridPrintExportService.ColumnDataType.Integer, WidthWeight = 0.55f, Alignment = HorzAlignment.Center },
                 new StandardGridPrintExportService.GridColumnDefinition { FieldName = MSG.CostDetailGroupFieldName, Caption = MSG.CostDetailGroupCaption, DataType = StandardGridPrintExportService.ColumnDataType.Text, WidthWeight = 1.45f, Alignment = HorzAlignment.Near },
                 new StandardGridPrintExportService.GridColumnDefinition { FieldName = MSG.costfiledhesaebNO, Caption = MSG.costheaderhesaebNO, DataType = StandardGridPrintExportService.ColumnDataType.Text, WidthWeight = 0.95f, Alignment = HorzAlignment.Center },
                 new StandardGridPrintExportService.GridColumnDefinition { FieldName = MSG.costcolum1, Caption = MSG.costheaderhesaebName, DataType = StandardGridPrintExportService.ColumnDataType.Text, WidthWeight = 2.35f, Alignment = HorzAlignment.Near },
@@ -868,31 +868,31 @@ namespace RalveDor.AppReports.Accounts
             this.layoutControl1.Controls.Add(this.BtnExportPdf);
             this.layoutControl1.Dock = System.Windows.Forms.DockStyle.Fill;
             this.layoutControl1.Location = new System.Drawing.Point(0, 0);
-            this.layoutControl1.Name = MSG.LayoutControl1Name;
+            this.layoutControl1.Name = MSG.LayoutControl1Name();
             this.layoutControl1.OptionsCustomizationForm.DesignTimeCustomizationFormPositionAndSize = new System.Drawing.Rectangle(544, 394, 650, 400);
             this.layoutControl1.OptionsView.RightToLeftMirroringApplied = true;
             this.layoutControl1.Root = this.Root;
             this.layoutControl1.Size = new System.Drawing.Size(1003, 753);
             this.layoutControl1.TabIndex = 0;
-            this.layoutControl1.Text = MSG.LayoutControl1Name;
+            this.layoutControl1.Text = MSG.LayoutControl1Name();
             // 
             // BtnPrint
             // 
-            this.BtnPrint.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.BtnPrint.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.BtnPrint.Appearance.Options.UseFont = true;
             this.BtnPrint.Location = new System.Drawing.Point(473, 88);
-            this.BtnPrint.Name = MSG.BtnPrintName;
+            this.BtnPrint.Name = MSG.BtnPrintName();
             this.BtnPrint.Size = new System.Drawing.Size(232, 30);
             this.BtnPrint.StyleController = this.layoutControl1;
             this.BtnPrint.TabIndex = 7;
-            this.BtnPrint.Text = MSG.BtnPrintText;
+            this.BtnPrint.Text = MSG.BtnPrintText();
             this.BtnPrint.Click += new System.EventHandler(this.BtnPrint_Click);
             // 
             // Gc
             // 
             this.Gc.Location = new System.Drawing.Point(18, 152);
             this.Gc.MainView = this.Gv;
-            this.Gc.Name = MSG.GcName;
+            this.Gc.Name = MSG.GcName();
             this.Gc.Size = new System.Drawing.Size(967, 583);
             this.Gc.TabIndex = 8;
             this.Gc.ViewCollection.AddRange(new DevExpress.XtraGrid.Views.Base.BaseView[] {
@@ -900,20 +900,20 @@ namespace RalveDor.AppReports.Accounts
             // 
             // Gv
             // 
-            this.Gv.Appearance.HeaderPanel.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.Gv.Appearance.HeaderPanel.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.Gv.Appearance.HeaderPanel.Options.UseFont = true;
-            this.Gv.Appearance.Row.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.Gv.Appearance.Row.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.Gv.Appearance.Row.Options.UseFont = true;
             this.Gv.GridControl = this.Gc;
-            this.Gv.Name = MSG.GvName;
+            this.Gv.Name = MSG.GvName();
             this.Gv.OptionsView.ShowGroupPanel = false;
             // 
             // TxtAsOf
             // 
             this.TxtAsOf.EditValue = null;
             this.TxtAsOf.Location = new System.Drawing.Point(711, 44);
-            this.TxtAsOf.Name = MSG.TxtAsOfName;
-            this.TxtAsOf.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.TxtAsOf.Name = MSG.TxtAsOfName();
+            this.TxtAsOf.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.TxtAsOf.Properties.Appearance.Options.UseFont = true;
             this.TxtAsOf.Properties.Buttons.AddRange(new DevExpress.XtraEditors.Controls.EditorButton[] {
             new DevExpress.XtraEditors.Controls.EditorButton(DevExpress.XtraEditors.Controls.ButtonPredefines.Combo)});
@@ -925,21 +925,21 @@ namespace RalveDor.AppReports.Accounts
             // 
             // BtnLoad
             // 
-            this.BtnLoad.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.BtnLoad.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.BtnLoad.Appearance.Options.UseFont = true;
             this.BtnLoad.Location = new System.Drawing.Point(711, 88);
-            this.BtnLoad.Name = MSG.BtnLoadName;
+            this.BtnLoad.Name = MSG.BtnLoadName();
             this.BtnLoad.Size = new System.Drawing.Size(270, 30);
             this.BtnLoad.StyleController = this.layoutControl1;
             this.BtnLoad.TabIndex = 6;
-            this.BtnLoad.Text = MSG.BtnLoadText;
+            this.BtnLoad.Text = MSG.BtnLoadText();
             this.BtnLoad.Click += new System.EventHandler(this.BtnLoad_Click);
             // 
             // ChkIncludeLiab
             // 
             this.ChkIncludeLiab.Location = new System.Drawing.Point(145, 44);
             this.ChkIncludeLiab.Name = MSG.ChkIncludeLiabName;
-            this.ChkIncludeLiab.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.ChkIncludeLiab.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.ChkIncludeLiab.Properties.Appearance.Options.UseFont = true;
             this.ChkIncludeLiab.Properties.AutoHeight = false;
             this.ChkIncludeLiab.Properties.Caption = MSG.IncludeLiabCaption;
@@ -951,7 +951,7 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.ChkIncludeEquity.Location = new System.Drawing.Point(275, 44);
             this.ChkIncludeEquity.Name = MSG.ChkIncludeEquityName;
-            this.ChkIncludeEquity.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.ChkIncludeEquity.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.ChkIncludeEquity.Properties.Appearance.Options.UseFont = true;
             this.ChkIncludeEquity.Properties.AutoHeight = false;
             this.ChkIncludeEquity.Properties.Caption = MSG.IncludeEquityCaption;
@@ -963,7 +963,7 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.ChkShowNetInvestment.Location = new System.Drawing.Point(22, 44);
             this.ChkShowNetInvestment.Name = MSG.ChkShowNetInvestmentName;
-            this.ChkShowNetInvestment.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.ChkShowNetInvestment.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.ChkShowNetInvestment.Properties.Appearance.Options.UseFont = true;
             this.ChkShowNetInvestment.Properties.AutoHeight = false;
             this.ChkShowNetInvestment.Properties.Caption = MSG.ShowNetInvestmentCaption;
@@ -973,25 +973,25 @@ namespace RalveDor.AppReports.Accounts
             // 
             // BtnExport
             // 
-            this.BtnExport.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.BtnExport.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.BtnExport.Appearance.Options.UseFont = true;
             this.BtnExport.Location = new System.Drawing.Point(275, 88);
-            this.BtnExport.Name = MSG.BtnExportName;
+            this.BtnExport.Name = MSG.BtnExportName();
             this.BtnExport.Size = new System.Drawing.Size(192, 30);
             this.BtnExport.StyleController = this.layoutControl1;
             this.BtnExport.TabIndex = 12;
-            this.BtnExport.Text = MSG.BtnExportText;
+            this.BtnExport.Text = MSG.BtnExportText();
             this.BtnExport.Click += new System.EventHandler(this.BtnExport_Click);
             // 
             // LkpCostCenters
             // 
             this.LkpCostCenters.Location = new System.Drawing.Point(436, 44);
-            this.LkpCostCenters.Name = MSG.LkpCostCentersName;
-            this.LkpCostCenters.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.LkpCostCenters.Name = MSG.LkpCostCentersName();
+            this.LkpCostCenters.Properties.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.LkpCostCenters.Properties.Appearance.Options.UseFont = true;
             this.LkpCostCenters.Properties.Buttons.AddRange(new DevExpress.XtraEditors.Controls.EditorButton[] {
             new DevExpress.XtraEditors.Controls.EditorButton(DevExpress.XtraEditors.Controls.ButtonPredefines.Combo)});
-            this.LkpCostCenters.Properties.NullText = MSG.EmptyValueText;
+            this.LkpCostCenters.Properties.NullText = MSG.EmptyValueText();
             this.LkpCostCenters.Properties.PopupSizeable = false;
             this.LkpCostCenters.Properties.PopupView = this.gridView11;
             this.LkpCostCenters.Size = new System.Drawing.Size(160, 38);
@@ -1007,10 +1007,10 @@ namespace RalveDor.AppReports.Accounts
             // 
             // BtnExportPdf
             // 
-            this.BtnExportPdf.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.BtnExportPdf.Appearance.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.BtnExportPdf.Appearance.Options.UseFont = true;
             this.BtnExportPdf.Location = new System.Drawing.Point(22, 88);
-            this.BtnExportPdf.Name = MSG.BtnExportPdfName;
+            this.BtnExportPdf.Name = MSG.BtnExportPdfName();
             this.BtnExportPdf.Size = new System.Drawing.Size(247, 30);
             this.BtnExportPdf.StyleController = this.layoutControl1;
             this.BtnExportPdf.TabIndex = 7;
@@ -1024,15 +1024,15 @@ namespace RalveDor.AppReports.Accounts
             this.Root.Items.AddRange(new DevExpress.XtraLayout.BaseLayoutItem[] {
             this.layoutControlGroup1,
             this.layoutControlItem7});
-            this.Root.Name = MSG.RootName;
+            this.Root.Name = MSG.RootName();
             this.Root.Padding = new DevExpress.XtraLayout.Utils.Padding(3, 3, 3, 3);
             this.Root.Size = new System.Drawing.Size(1003, 753);
             // 
             // layoutControlGroup1
             // 
-            this.layoutControlGroup1.AppearanceGroup.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.layoutControlGroup1.AppearanceGroup.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.layoutControlGroup1.AppearanceGroup.Options.UseFont = true;
-            this.layoutControlGroup1.AppearanceItemCaption.Font = new System.Drawing.Font(MSG.DefaultFontFamily, 9F);
+            this.layoutControlGroup1.AppearanceItemCaption.Font = new System.Drawing.Font(MSG.DefaultFontFamily(), 9F);
             this.layoutControlGroup1.AppearanceItemCaption.Options.UseFont = true;
             this.layoutControlGroup1.GroupStyle = DevExpress.Utils.GroupStyle.Light;
             this.layoutControlGroup1.Items.AddRange(new DevExpress.XtraLayout.BaseLayoutItem[] {
@@ -1046,24 +1046,24 @@ namespace RalveDor.AppReports.Accounts
             this.layoutControlItem6,
             this.layoutControlItem11});
             this.layoutControlGroup1.Location = new System.Drawing.Point(0, 0);
-            this.layoutControlGroup1.Name = MSG.LayoutControlGroup1Name;
+            this.layoutControlGroup1.Name = MSG.LayoutControlGroup1Name();
             this.layoutControlGroup1.Size = new System.Drawing.Size(997, 134);
-            this.layoutControlGroup1.Text = MSG.FilterGroupCaption;
+            this.layoutControlGroup1.Text = MSG.FilterGroupCaption();
             // 
             // layoutControlItem1
             // 
             this.layoutControlItem1.Control = this.TxtAsOf;
             this.layoutControlItem1.Location = new System.Drawing.Point(689, 0);
-            this.layoutControlItem1.Name = MSG.LayoutControlItem1Name;
+            this.layoutControlItem1.Name = MSG.LayoutControlItem1Name();
             this.layoutControlItem1.Padding = new DevExpress.XtraLayout.Utils.Padding(3, 10, 3, 3);
             this.layoutControlItem1.Size = new System.Drawing.Size(276, 44);
-            this.layoutControlItem1.Text = MSG.AsOfCaption;
+            this.layoutControlItem1.Text = MSG.AsOfCaption();
             // 
             // layoutControlItem2
             // 
             this.layoutControlItem2.Control = this.ChkShowNetInvestment;
             this.layoutControlItem2.Location = new System.Drawing.Point(0, 0);
-            this.layoutControlItem2.Name = MSG.LayoutControlItem2Name;
+            this.layoutControlItem2.Name = MSG.LayoutControlItem2Name();
             this.layoutControlItem2.Size = new System.Drawing.Size(123, 44);
             this.layoutControlItem2.TextVisible = false;
             // 
@@ -1071,7 +1071,7 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.layoutControlItem8.Control = this.BtnPrint;
             this.layoutControlItem8.Location = new System.Drawing.Point(451, 44);
-            this.layoutControlItem8.Name = MSG.LayoutControlItem8Name;
+            this.layoutControlItem8.Name = MSG.LayoutControlItem8Name();
             this.layoutControlItem8.Size = new System.Drawing.Size(238, 36);
             this.layoutControlItem8.TextVisible = false;
             // 
@@ -1079,17 +1079,17 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.layoutControlItem5.Control = this.LkpCostCenters;
             this.layoutControlItem5.ControlAlignment = System.Drawing.ContentAlignment.TopRight;
-            this.layoutControlItem5.CustomizationFormText = MSG.CostCenterCaption;
+            this.layoutControlItem5.CustomizationFormText = MSG.CostCenterCaption();
             this.layoutControlItem5.Location = new System.Drawing.Point(414, 0);
-            this.layoutControlItem5.Name = MSG.LayoutControlItem5Name;
+            this.layoutControlItem5.Name = MSG.LayoutControlItem5Name();
             this.layoutControlItem5.Size = new System.Drawing.Size(275, 44);
-            this.layoutControlItem5.Text = MSG.CostCenterCaption;
+            this.layoutControlItem5.Text = MSG.CostCenterCaption();
             // 
             // layoutControlItem9
             // 
             this.layoutControlItem9.Control = this.ChkIncludeLiab;
             this.layoutControlItem9.Location = new System.Drawing.Point(123, 0);
-            this.layoutControlItem9.Name = MSG.LayoutControlItem9Name;
+            this.layoutControlItem9.Name = MSG.LayoutControlItem9Name();
             this.layoutControlItem9.Size = new System.Drawing.Size(130, 44);
             this.layoutControlItem9.TextVisible = false;
             // 
@@ -1105,7 +1105,7 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.layoutControlItem3.Control = this.BtnExport;
             this.layoutControlItem3.Location = new System.Drawing.Point(253, 44);
-            this.layoutControlItem3.Name = MSG.LayoutControlItem3Name;
+            this.layoutControlItem3.Name = MSG.LayoutControlItem3Name();
             this.layoutControlItem3.Size = new System.Drawing.Size(198, 36);
             this.layoutControlItem3.TextVisible = false;
             // 
@@ -1113,7 +1113,7 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.layoutControlItem6.Control = this.BtnLoad;
             this.layoutControlItem6.Location = new System.Drawing.Point(689, 44);
-            this.layoutControlItem6.Name = MSG.LayoutControlItem6Name;
+            this.layoutControlItem6.Name = MSG.LayoutControlItem6Name();
             this.layoutControlItem6.Size = new System.Drawing.Size(276, 36);
             this.layoutControlItem6.TextVisible = false;
             // 
@@ -1131,7 +1131,7 @@ namespace RalveDor.AppReports.Accounts
             // 
             this.layoutControlItem7.Control = this.Gc;
             this.layoutControlItem7.Location = new System.Drawing.Point(0, 134);
-            this.layoutControlItem7.Name = MSG.LayoutControlItem7Name;
+            this.layoutControlItem7.Name = MSG.LayoutControlItem7Name();
             this.layoutControlItem7.Padding = new DevExpress.XtraLayout.Utils.Padding(15, 15, 15, 15);
             this.layoutControlItem7.Size = new System.Drawing.Size(997, 613);
             this.layoutControlItem7.TextVisible = false;

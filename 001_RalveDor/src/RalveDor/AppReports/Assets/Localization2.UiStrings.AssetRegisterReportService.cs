@@ -72,7 +72,7 @@ namespace RalveDor.AppReports.Assets
             // Spaces and hyphens are trimmed from both ends of the key, so a missing code or name
             // leaves no stray separator characters.
             GroupInto(result.ByAccount, result.Rows, r =>
-                (r.AssetAccountCode + UiStrings.PayTypeSeparator + r.AssetAccountName).Trim(' ', '-'));
+                (r.AssetAccountCode + UiStrings.PayTypeSeparator() + r.AssetAccountName).Trim(' ', '-'));
 
             return result;
         }

@@ -116,7 +116,7 @@ namespace ProjectReports
             _grid = new StatementGrid
             {
                 AllowSorting = false,
-                CodeHeader = Localization2.UiStrings.NoHeader,
+                CodeHeader = Localization2.UiStrings.NoHeader(),
                 CodeWidth = 54,
                 CaptionHeader = UiLabels.StatementGrid_Column_Title,
                 CaptionMinWidth = 280,
@@ -171,7 +171,7 @@ namespace ProjectReports
                 // Opening is tested first in the chain below, so a prefix matching more than one
                 // marker is classed as opening.
                 bool opening = string.Equals(prefix, OpeningPrefix, StringComparison.OrdinalIgnoreCase);
-                bool totals = string.Equals(prefix, Localization2.UiStrings.TotalField, StringComparison.OrdinalIgnoreCase);
+                bool totals = string.Equals(prefix, Localization2.UiStrings.TotalField(), StringComparison.OrdinalIgnoreCase);
                 bool grandTotal = string.Equals(prefix, TotalPrefix, StringComparison.OrdinalIgnoreCase);
 
                 var kind = opening ? StatementRowKind.TotalsBalance
@@ -182,7 +182,7 @@ namespace ProjectReports
                 // Opening and total rows join the type and note, e.g. type plus separator plus
                 // note; movement rows show the note alone and fall back to the type.
                 string caption = (opening || totals || grandTotal)
-                    ? (string.IsNullOrWhiteSpace(note) ? documentType : documentType + Localization2.UiStrings.ArabicWordsSeparator + note)
+                    ? (string.IsNullOrWhiteSpace(note) ? documentType : documentType + Localization2.UiStrings.ArabicWordsSeparator() + note)
                     : (string.IsNullOrWhiteSpace(note) ? documentType : note);
 
                 var line = new StatementRow(kind, caption) { Tag = row };
@@ -252,7 +252,7 @@ namespace ProjectReports
             var chips = new List<ReportChip>();
             if (query.FiscalYear != null)
                 chips.Add(new ReportChip(UiLabels.AccReportFilter_FiscalPeriod_Label, UiLabels.DateFilter_FiscalYear_Label,
-                    query.FiscalYear.Name + Localization2.UiStrings.ArabicWordsSeparator + query.FiscalYear.StatusText));
+                    query.FiscalYear.Name + Localization2.UiStrings.ArabicWordsSeparator() + query.FiscalYear.StatusText));
             chips.Add(new ReportChip(UiLabels.FilterBar_Chip_Period, UiLabels.DateFilter_DateRange_Label,
                 UiLabels.BalanceStatement_Chip_Range + MelroliaFormats.FormatDate(query.DateFrom) + UiLabels.BalanceSheet_Range_To + MelroliaFormats.FormatDate(query.DateTo)));
             chips.Add(new ReportChip(UiLabels.FilterBar_Chip_FundAccount, UiLabels.AccReportFilter_Account_Label,

@@ -157,7 +157,7 @@ namespace ProjectReports
                     .Set(KeyMaterials, center.Materials)
                     .Set(KeySubs, center.Subcontractors)
                     .Set(KeyOther, center.Other)
-                    .Set(UiStrings.TotalField, center.Total)
+                    .Set(UiStrings.TotalField(), center.Total)
                     .Set(KeyBudget, center.Budget)
                     .Set(KeyVariance, center.Variance)
                     .Set(KeyConsumed, center.ConsumedPercent);
@@ -199,7 +199,7 @@ namespace ProjectReports
                 // Same sign as budget minus cost. With a budget of 100000 and costs of 80000 the
                 // variance is 20000; costs above budget give a negative value.
                 decimal grandVariance = totalBudget - grandTotal;
-                StatementRow totalRow = new StatementRow(StatementRowKind.Grand, UiStrings.ItemCodeHeader, 0)
+                StatementRow totalRow = new StatementRow(StatementRowKind.Grand, UiStrings.ItemCodeHeader(), 0)
                 {
                     Key = UiStrings.RowKeyGrand
                 };
@@ -210,16 +210,16 @@ namespace ProjectReports
                     .Set(KeyMaterials, totalMaterials)
                     .Set(KeySubs, totalSubs)
                     .Set(KeyOther, totalOther)
-                    .Set(UiStrings.TotalField, grandTotal)
+                    .Set(UiStrings.TotalField(), grandTotal)
                     .Set(KeyBudget, totalBudget)
                     .Set(KeyVariance, grandVariance);
                 payload.Summaries.Add(totalRow);
 
                 table.Rows.Add(
-                    string.Empty, UiStrings.ItemCodeHeader, string.Empty,
+                    string.Empty, UiStrings.ItemCodeHeader(), string.Empty,
                     totalWages, totalMaterials, totalSubs,
                     totalOther, grandTotal, totalBudget, grandVariance,
-                    DBNull.Value, UiStrings.TotalField);
+                    DBNull.Value, UiStrings.TotalField());
             }
 
             payload.PrintTable = table;
@@ -241,7 +241,7 @@ namespace ProjectReports
             table.Columns.Add(UiStrings.مواد, typeof(decimal));
             table.Columns.Add(UiStrings.مقاولو_باطن, typeof(decimal));
             table.Columns.Add(UiStrings.أخرى, typeof(decimal));
-            table.Columns.Add(UiStrings.TotalField, typeof(decimal));
+            table.Columns.Add(UiStrings.TotalField(), typeof(decimal));
             table.Columns.Add(UiStrings.الموازنة, typeof(decimal));
             table.Columns.Add(UiStrings.الانحراف, typeof(decimal));
             table.Columns.Add(UiStrings.المستهلك, typeof(decimal));
@@ -319,7 +319,7 @@ namespace ProjectReports
             yield return ReportColumnDefinition.Amount(KeyMaterials, UiStrings.مواد, "تقرير مركز الكلفة حسب نوع البند", 128);
             yield return ReportColumnDefinition.Amount(KeySubs, UiStrings.مقاولو_باطن, "تقرير مركز الكلفة حسب نوع البند", 128);
             yield return ReportColumnDefinition.Amount(KeyOther, UiStrings.أخرى, "تقرير مركز الكلفة حسب نوع البند", 128);
-            yield return ReportColumnDefinition.Amount(UiStrings.TotalField, UiStrings.الإجمالي, null, 136);
+            yield return ReportColumnDefinition.Amount(UiStrings.TotalField(), UiStrings.الإجمالي, null, 136);
             yield return ReportColumnDefinition.Amount(KeyBudget, UiStrings.الموازنة, null, 136);
             yield return ReportColumnDefinition.Amount(KeyVariance, UiStrings.الانحراف, null, 128);
             yield return ReportColumnDefinition.Percent(KeyConsumed, UiStrings.المستهلك, null, 96);
@@ -340,7 +340,7 @@ namespace ProjectReports
                 ProjectReportFactory.CreateColumn(UiStrings.مواد, UiStrings.مواد, 0.10f, true),
                 ProjectReportFactory.CreateColumn(UiStrings.مقاولو_باطن, UiStrings.مقاولو_باطن, 0.10f, true),
                 ProjectReportFactory.CreateColumn(UiStrings.أخرى, UiStrings.أخرى, 0.10f, true),
-                ProjectReportFactory.CreateColumn(UiStrings.TotalField, UiStrings.الإجمالي, 0.10f, true),
+                ProjectReportFactory.CreateColumn(UiStrings.TotalField(), UiStrings.الإجمالي, 0.10f, true),
                 ProjectReportFactory.CreateColumn(UiStrings.الموازنة, UiStrings.الموازنة, 0.10f, true),
                 ProjectReportFactory.CreateColumn(UiStrings.الانحراف, UiStrings.الانحراف, 0.09f, true)
             };
