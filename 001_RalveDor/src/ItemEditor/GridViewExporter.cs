@@ -1,5 +1,6 @@
 using System.Windows.Forms;
 using RalveDor.Models;
+using Localization2;
 using DevExpress.XtraGrid.Views.Grid;
 
 namespace ItemEditor

@@ -567,8 +567,10 @@ namespace Messages
         public static string DbMigrationsSurfaceOperation() => "DbMigrationsSurfaceOperation";
         public static string DebitColumn() => "DebitColumn";
         public static string DebitLabel() => "DebitLabel";
+        public static string DebugDetailsHeading => "DebugDetailsHeading";
         public static string DecimalPlacesCaption() => "DecimalPlacesCaption";
         public static string DecimalPlacesItemName() => "DecimalPlacesItemName";
+        public static string DefaultDialogTitle => "DefaultDialogTitle";
         public static string DefaultExactCondition() => "DefaultExactCondition";
         public static string DefaultUnitParam() => "DefaultUnitParam";
         public static string DelayedLoadKey() => "DelayedLoadKey";
