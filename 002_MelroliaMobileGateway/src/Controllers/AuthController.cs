@@ -79,16 +79,16 @@ public sealed class AuthController : MelroliaControllerBase
             });
         }
 
-        var result = await repository.AuthenticateAsync(request.UserName, request.Password, deviceId, deviceName, ct);
+        var result = await repository.LoginAsync(request.UserName, request.Password, deviceId, deviceName, ct);
         if (result is null)
         {
             var throttle = sessions.RegisterFailedLogin(request.UserName, clientKey);
             // The audit record has no user id because authentication failed. Its title and code
             // switch to the lock variant when this attempt triggered the lock.
             await repository.LogSystemRecordAsync(null,
-                throttle.Locked ? "قفل مؤقت لمحاولات دخول الموبايل" : "فشل تسجيل دخول الموبايل",
-                $"فشل دخول المستخدم ({request.UserName}) من الجهاز ({deviceName} / {deviceId}) - المحاولة رقم {throttle.FailedCount}.",
-                throttle.Locked ? "LOGIN_LOCKED" : "LOGIN_FAILED",
+                throttle.LockedNow ? "قفل مؤقت لمحاولات دخول الموبايل" : "فشل تسجيل دخول الموبايل",
+                $"فشل دخول المستخدم ({request.UserName}) من الجهاز ({deviceName} / {deviceId}) - المحاولة رقم {throttle.FailedAttempts}.",
+                throttle.LockedNow ? "LOGIN_LOCKED" : "LOGIN_FAILED",
                 "users",
                 request.UserName,
                 "Warning",
@@ -120,8 +120,8 @@ public sealed class AuthController : MelroliaControllerBase
             $"تسجيل دخول ناجح للمستخدم ({result.Value.user.UserName}) عبر الجهاز ({deviceName}) [{SessionStore.ClassifyConnectionType(clientIp, null)} / {clientIp ?? "-"}].", "MOBILE_LOGIN", "users", result.Value.user.Id.ToString(), "Info", deviceName, CorrelationId, ct);
 
         return new LoginResponse(
-            pair.Token,
-            pair.ExpiresAt,
+            pair.AccessToken,
+            pair.AccessExpiresAt,
             new MobileUser(result.Value.user.Id, result.Value.user.UserName, result.Value.user.FullName, result.Value.user.RoleId, result.Value.role, result.Value.user.DefaultCashBoxId, result.Value.user.DefaultCostCenterId),
             result.Value.company,
             pair.RefreshToken,
@@ -176,8 +176,8 @@ public sealed class AuthController : MelroliaControllerBase
         var defaults = await repository.GetUserDefaultsAsync(refreshed.User.Id, ct);
         // Stored user defaults override the cash box and cost center on the user record. Each one
         // falls back separately when null.
-        return new LoginResponse(refreshed.Token, refreshed.ExpiresAt,
-            new MobileUser(refreshed.User.Id, refreshed.User.UserName, refreshed.User.FullName, refreshed.User.RoleId, "", defaults.CashBoxId ?? refreshed.User.DefaultCashBoxId, defaults.CostCenterId ?? refreshed.User.DefaultCostCenterId),
+        return new LoginResponse(refreshed.AccessToken, refreshed.AccessExpiresAt,
+            new MobileUser(refreshed.User.Id, refreshed.User.UserName, refreshed.User.FullName, refreshed.User.RoleId, "", defaults.WarehouseId ?? refreshed.User.DefaultCashBoxId, defaults.CashboxAccountId ?? refreshed.User.DefaultCostCenterId),
             company, refreshed.RefreshToken, refreshed.RefreshExpiresAt, repository.ServerFingerprint, perms);
     }
 
@@ -206,7 +206,7 @@ public sealed class AuthController : MelroliaControllerBase
         if (authResult is { }) return authResult;
         try
         {
-            var profile = await repository.UpdateUserMobilePermissionsAsync(user!, targetUserId, request, ct);
+            var profile = await repository.UpdateUserMobilePermissionsAsync(targetUserId, request, user!, ct);
             return Ok(profile);
         }
         catch (UnauthorizedAccessException ex)

@@ -66,7 +66,7 @@ public sealed class InventoryController : MelroliaControllerBase
             pageSize,
             barcode,
             ct,
-            includeCostTotals: perms.CanViewCostPrice,
+            canViewCost: perms.CanViewCostPrice,
             categoryId: categoryId,
             status: status);
         return Ok(stock);
@@ -89,7 +89,7 @@ public sealed class InventoryController : MelroliaControllerBase
         }
 
         // A null result means no such item unit and becomes 404.
-        var details = await _repository.ItemDetailsAsync(itemUnitId, ct, includeCostPrice: perms.CanViewCostPrice);
+        var details = await _repository.ItemDetailsAsync(itemUnitId, ct, canViewCost: perms.CanViewCostPrice);
         return details is null
             ? NotFound(new { message = "الصنف المطلوب غير موجود." })
             : Ok(details);
@@ -129,7 +129,7 @@ public sealed class InventoryController : MelroliaControllerBase
                 dateFrom,
                 dateTo,
                 includeAllUnits,
-                includeCostPrice: perms.CanViewCostPrice,
+                canViewCost: perms.CanViewCostPrice,
                 ct);
             return report is null
                 ? NotFound(new { message = "الصنف المطلوب غير موجود." })
@@ -247,7 +247,7 @@ public sealed class InventoryController : MelroliaControllerBase
             query,
             storeId,
             ct,
-            includeCostPrice: permissions.CanViewCostPrice);
+            canViewCost: permissions.CanViewCostPrice);
         return result is null
             ? NotFound(new { message = $"لم يتم العثور على صنف مطابق للباركود أو الكود ({query})." })
             : Ok(result);
@@ -278,7 +278,7 @@ public sealed class InventoryController : MelroliaControllerBase
 
         try
         {
-            var result = await _repository.SaveQuickItemsBatchAsync(user, request, ct);
+            var result = await _repository.SaveQuickItemsAsync(user, request, ct);
             return Ok(result);
         }
         catch (UnauthorizedAccessException ex)
@@ -310,10 +310,10 @@ public sealed class InventoryController : MelroliaControllerBase
 
         // Cost figures are requested only with CanViewCostPrice.
         var report = await _repository.GetInventoryValuationReportAsync(
-            storeId,
-            onlyShortages,
-            search,
-            includeCostPrice: perms.CanViewCostPrice,
+            storeId: storeId,
+            onlyShortages: onlyShortages,
+            search: search,
+            canViewCost: perms.CanViewCostPrice,
             ct: ct);
         return Ok(report);
     }

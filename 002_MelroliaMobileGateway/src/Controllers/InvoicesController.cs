@@ -100,8 +100,7 @@ public sealed class InvoicesController : MelroliaControllerBase
         var invoice = await _repository.GetInvoiceDetailAsync(
             id,
             ct,
-            includeCostPrice: false,
-            includeCostPriceInLines: perms.CanViewCostPrice);
+            canViewCost: perms.CanViewCostPrice);
         if (invoice is null)
         {
             return NotFound(new { message = "الفاتورة المطلوبة غير موجودة." });
@@ -138,7 +137,7 @@ public sealed class InvoicesController : MelroliaControllerBase
                 : Request.Headers["Idempotency-Key"].FirstOrDefault() ?? string.Empty;
             // Only the first header value is used, and an empty string is sent when neither the
             // body nor the header supplies a key.
-            var invoice = await _repository.CreateSalesInvoiceAsync(user, request with { ClientOperationKey = clientOperationKey }, ct);
+            var invoice = await _repository.SaveSalesInvoiceAsync(request with { ClientOperationKey = clientOperationKey }, user, ct);
             return Ok(invoice);
         }
         catch (UnauthorizedAccessException ex)
@@ -188,7 +187,7 @@ public sealed class InvoicesController : MelroliaControllerBase
         // actions.
         try
         {
-            var invoice = await _repository.UpdateInvoiceAsync(user, id, request, ct);
+            var invoice = await _repository.EditSalesInvoiceAsync(id, request, user, ct);
             return Ok(invoice);
         }
         catch (UnauthorizedAccessException ex)

@@ -103,7 +103,7 @@ public sealed class JournalsController : MelroliaControllerBase
         {
             // Validation failures arrive as InvalidOperationException and become 400 with the
             // exception message.
-            var entry = await _repository.CreateJournalEntryAsync(user!, request, ct);
+            var entry = await _repository.CreateManualJournalEntryAsync(user!, request, ct);
             return Ok(entry);
         }
         catch (UnauthorizedAccessException exception)

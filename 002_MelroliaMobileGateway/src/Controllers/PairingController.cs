@@ -164,18 +164,18 @@ public sealed class PairingController : MelroliaControllerBase
 
         return new DesktopGatewayStateResponse(
             Status: "running",
-            Version: "1.0.0",
-            MachineName: Environment.MachineName,
+            GatewayVersion: "1.0.0",
+            HostName: Environment.MachineName,
             Port: port,
             CompanyName: company.Name,
             DatabaseName: _repository.DatabaseName,
-            ActiveFiscalYear: company.ActiveFiscalYearName,
+            ActiveFiscalYearName: company.ActiveFiscalYearName,
             ServerFingerprint: _repository.ServerFingerprint,
-            PreferredGatewayUrl: gatewayUrl,
-            DetectedUrls: detected,
+            PrimaryGatewayUrl: gatewayUrl,
+            LanUrls: detected,
             PairingToken: tokenInfo.PairingToken,
             PairingCode: tokenInfo.PairingCode,
-            ExpiresAtUtc: tokenInfo.ExpiresAtUtc,
+            PairingExpiresAtUtc: tokenInfo.ExpiresAtUtc,
             QrPayloadJson: tokenInfo.QrPayloadJson,
             Devices: _sessions.GetDevices()
         );
@@ -250,14 +250,10 @@ public sealed class PairingController : MelroliaControllerBase
                 deviceId: request.DeviceId,
                 deviceName: request.DeviceName,
                 platform: request.Platform,
-                lastUserId: null,
-                lastUserName: null,
-                online: true,
-                port: null,
-                token: null,
-                ip: clientIp,
-                tabletToken: null,
-                activate: true
+                userId: null,
+                userName: null,
+                clientIp: clientIp,
+                resetRevocation: true
             );
 
             await _repository.LogSystemRecordAsync(null,

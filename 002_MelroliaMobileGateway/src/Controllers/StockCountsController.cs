@@ -59,7 +59,7 @@ public sealed class StockCountsController : MelroliaControllerBase
 
         try
         {
-            var session = await _repository.OpenStockCountSessionAsync(user, request.StoreId, request.Notes, ct);
+            var session = await _repository.OpenStockCountSessionAsync(request.StoreId, user, request.Notes, ct);
             return Ok(session);
         }
         catch (InvalidOperationException ex)
@@ -127,7 +127,7 @@ public sealed class StockCountsController : MelroliaControllerBase
                 request.StoreId,
                 request.Lines,
                 ct,
-                includeCostPrice: perms.CanViewCostPrice);
+                canViewCost: perms.CanViewCostPrice);
             return Ok(preview);
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException)
@@ -156,7 +156,7 @@ public sealed class StockCountsController : MelroliaControllerBase
             var clientOperationKey = !string.IsNullOrWhiteSpace(request.ClientOperationKey)
                 ? request.ClientOperationKey!
                 : Request.Headers["Idempotency-Key"].FirstOrDefault() ?? string.Empty;
-            var result = await _repository.PostStockCountAsync(user, request with { ClientOperationKey = clientOperationKey }, ct);
+            var result = await _repository.PostStockCountAsync(request with { ClientOperationKey = clientOperationKey }, user, ct);
             return Ok(result);
         }
         catch (InvalidOperationException ex)

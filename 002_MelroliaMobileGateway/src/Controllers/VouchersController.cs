@@ -123,7 +123,7 @@ public sealed class VouchersController : MelroliaControllerBase
         // carrying its message to the client. Any other exception propagates.
         try
         {
-            var response = await _repository.CreateVoucherAsync(user!, request, ct);
+            var response = await _repository.SaveVoucherAsync(request, user!, ct);
             return Ok(response);
         }
         catch (UnauthorizedAccessException exception)

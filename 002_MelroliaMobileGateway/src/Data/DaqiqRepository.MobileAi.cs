@@ -3,7 +3,7 @@ using Melrolia.MobileGateway.Models;
 
 namespace Melrolia.MobileGateway.Data;
 
-public sealed partial class DaqiqRepository
+public sealed partial class MelroliaRepository
 {
     public async Task<MobileAiBootstrapResponse> GetAiBootstrapAsync(SessionUser user, CancellationToken ct)
     {

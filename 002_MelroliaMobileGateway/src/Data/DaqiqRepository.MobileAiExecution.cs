@@ -2,7 +2,7 @@ using Melrolia.MobileGateway.Models;
 
 namespace Melrolia.MobileGateway.Data;
 
-public sealed partial class DaqiqRepository
+public sealed partial class MelroliaRepository
 {
     private sealed record ConversationalParseResult(
         string EntityType,

@@ -220,10 +220,10 @@ LIMIT 1", c, tx);
             (offsetAccountId, isDebit ? 0m : openingAmount, isDebit ? openingAmount : 0m, "مقابل رصيد سابق - " + cleanName)
         };
 
-        await PostBalancedJournalInTransactionAsync(
-            c, tx, 20, "OP", DateTime.Today, fy.FiscalYearId, fy.BaseCurrencyId, userId,
-            "QuickOpeningBalance", accountId, accountId.ToString(CultureInfo.InvariantCulture),
-            narration, lines, ct);
+        await PostJournalEntryAsync(
+            c: c, tx: tx, regHeadType: 20, prefix: "OP", entryDate: DateTime.Today, fiscalYearId: fy.FiscalYearId, baseCurrencyId: fy.BaseCurrencyId, userId: userId,
+            sourceDocType: "QuickOpeningBalance", sourceDocId: accountId, noPaper: accountId.ToString(CultureInfo.InvariantCulture),
+            headerNotes: narration, lines: lines, ct: ct, costCenterId: 0);
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Text;
 using MySqlConnector;
-using Melrolia.MobileGateway.Compat;
 using Melrolia.MobileGateway.Models;
 
 namespace Melrolia.MobileGateway.Data;
@@ -22,7 +21,7 @@ public sealed partial class MelroliaRepository
         await c.OpenAsync(ct);
 
         var userDefaults = await ReadUserDefaultsInternalAsync(c, null, user.Id, ct);
-        var costCenters = await LoadCostCentersInternalAsync(c, userDefaults.DefaultCostCenterId, ct);
+        var costCenters = await LoadCostCentersInternalAsync(c, userDefaults.Item2, ct);
 
         var currencies = new List<CurrencyLookupDto>();
         try
@@ -64,7 +63,7 @@ public sealed partial class MelroliaRepository
             costCenters,
             currencies,
             perms,
-            userDefaults.DefaultCostCenterId);
+            userDefaults.Item2);
     }
 
     /// <summary>

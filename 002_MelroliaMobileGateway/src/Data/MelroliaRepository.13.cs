@@ -438,10 +438,10 @@ LIMIT 1";
         }
     }
 
-    private static Task<(string Code, long Seq)> ReserveNextSalesInvoiceCodeAsync(
+    private Task<(string InvoiceCode, long InvoiceSeqNo)> ReserveNextSalesInvoiceCodeAsync(
         MySqlConnector.MySqlConnection c, MySqlConnector.MySqlTransaction tx,
         int fiscalYearId, DateTime invoiceDate, CancellationToken ct)
     {
-        return ReserveNextInvoiceCodeAsync(c, tx, fiscalYearId, 1, "SAL", invoiceDate, ct);
+        return AllocateInvoiceNumberAsync(c, tx, "SAL", 1, invoiceDate, fiscalYearId, ct);
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class MelroliaRepository
         var totalCash = cashBoxStmt.CashBoxes.Sum(cb => cb.Balance);
 
         var debts = await GetDebtsReportAsync("all", null, 200, ct);
-        var valReport = await GetInventoryValuationReportAsync(null, false, null, true, ct);
+        var valReport = await GetInventoryValuationReportAsync(null, null, ct, false, true);
 
         // When cost valuation is null, the sale valuation stands in. Inventory, total assets and
         // working capital are then stated at selling price rather than cost.

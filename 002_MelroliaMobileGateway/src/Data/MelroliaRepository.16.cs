@@ -25,7 +25,7 @@ public sealed partial class MelroliaRepository
     /// are unique only within one list: rent, transport, maintenance and other also appear in
     /// RevenuePresets. A code can serve two presets, e.g. 3316 under hospitality and advertising.
     /// </summary>
-    private static readonly (string, string, string, string, string, string[])[] ExpensePresets =
+    private static readonly (string Code, string Name, string Icon, string Color, string AccountType, string[] Codes)[] ExpensePresets =
     {
         ("electricity", "كهرباء", "⚡", "#FEF3C7", "الكهرباء", new[] { "3272", "327" }),
         ("water", "ماء", "💧", "#E0F2FE", "مياه شرب", new[] { "32711", "3271" }),
@@ -47,7 +47,7 @@ public sealed partial class MelroliaRepository
         ("other", "مصروفات أخرى", "📦", "#F1F5F9", "مصروفات اخرى", new[] { "3399", "339" }),
     };
 
-    private static readonly (string, string, string, string, string, string[])[] RevenuePresets =
+    private static readonly (string Code, string Name, string Icon, string Color, string AccountType, string[] Codes)[] RevenuePresets =
     {
         ("services", "خدمات مقدمة", "🛠", "#E0F2FE", "ايراد خدمات مقدمة", new[] { "43121", "4312", "431" }),
         ("rent", "إيرادات إيجار", "🏢", "#ECFDF5", "إيجار مباني تجارية", new[] { "434122", "4342", "43411", "434" }),
@@ -66,6 +66,8 @@ public sealed partial class MelroliaRepository
     /// Static, so sessions are shared by every repository instance and every concurrent request.
     /// </summary>
     private static readonly ConcurrentDictionary<int, AiSessionMemory> _aiSessions = new();
+
+    private sealed record AiSessionMemory(int? AccountId, string? AccountName, int? ItemUnitId, string? ItemName, string IntentKind, DateTimeOffset UpdatedAtUtc);
 
     /// <summary>
     /// Ordinal lookup with entries spelled with ه for ة and ي for ى, so words only hit if input is

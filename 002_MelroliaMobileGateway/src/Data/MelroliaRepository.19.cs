@@ -16,7 +16,7 @@ public sealed partial class MelroliaRepository
     /// context comes first, then named entities, then static guides and keyword reports, then a
     /// last entity lookup, and finally the sales summary, which answers anything left over.
     /// </summary>
-    public async Task<MobileAiChatResponse> BuildOperationalAiResponseAsync(MobileAiChatRequest request, MobileUserContext user, CancellationToken ct)
+    public async Task<MobileAiChatResponse> BuildOperationalAiResponseAsync(MobileAiChatRequest request, SessionUser user, CancellationToken ct)
     {
         // Message is preferred over Prompt. When both are blank, the default daily summary
         // question is used.

@@ -81,12 +81,12 @@ public sealed partial class MelroliaRepository
                 new MobileAiQuickActionDto("إنشاء فاتورة بيع", "invoices", null, null, "route")
             },
             new[] { "وبالجملة بيش؟ وشكد كلفته؟", "وين موجود وبأي مخزن؟", "ما هي المواد الناقصة أو النافذة في المخزن؟" },
-            itemUnitId: item.ItemUnitId,
-            itemName: item.Name
+            ResolvedItemUnitId: item.ItemUnitId,
+            ResolvedItemName: item.Name
         );
     }
 
-    public async Task<(SessionUser User, string RoleName, CompanySummary Company, EffectivePermissionsDto Permissions)?> LoginAsync(
+    public async Task<(SessionUser user, string role, CompanySummary company, EffectivePermissionsDto perms)?> LoginAsync(
         string userName, string password, string deviceId, string? deviceName, CancellationToken ct)
     {
         await using var connection = Connection();

@@ -7,8 +7,8 @@ namespace Melrolia.MobileGateway.Data;
 public sealed partial class MelroliaRepository
 {
     public async Task<JournalEntryDetailDto?> CreateManualJournalEntryAsync(
-        AuthenticatedUser user,
-        CreateManualJournalEntryRequest request,
+        SessionUser user,
+        SaveJournalEntryRequest request,
         CancellationToken ct)
     {
         var perm = await GetEffectivePermissionsAsync(user, ct);
@@ -67,11 +67,11 @@ SELECT RegHeadID FROM regs_h WHERE SyncGuid = @guid LIMIT 1 FOR UPDATE",
         // تحقق الواصفة قبل أي INSERT (حساب وجد + غير تحليلي + ليس قيد مخزون).
         var lines = ValidateAndPrepareManualJournalLines(request, costCenterId, fy.BaseCurrencyId);
         // Distinct means each account is checked once, however many lines use it.
-        foreach (int accId in lines.Select(x => x.accountId).Distinct())
+        foreach (int accId in lines.Select(x => x.AccountId).Distinct())
         {
             await EnsureLeafAccountExistsAsync(conn, tx, accId, "حساب القيد", ct);
         }
-        await EnsureNoManualInventoryAccountAsync(conn, tx, lines.Select(x => x.accountId), ct);
+        await EnsureNoManualInventoryAccountAsync(conn, tx, lines.Select(x => x.AccountId), ct);
 
         string ym = entryDate.ToString("yyMM", System.Globalization.CultureInfo.InvariantCulture);
         string code12 = $"DJ-{ym}-";
@@ -186,8 +186,8 @@ SELECT LAST_INSERT_ID();",
         int detailNo = 1;
         foreach (var ln in lines)
         {
-            string lineNote = string.IsNullOrWhiteSpace(ln.lineNotes) ? noteText : ln.lineNotes!;
-            string paper = string.IsNullOrWhiteSpace(ln.paperNo) ? regHeadCode : ln.paperNo!;
+            string lineNote = string.IsNullOrWhiteSpace(ln.Notes) ? noteText : ln.Notes!;
+            string paper = string.IsNullOrWhiteSpace(ln.NoPaper) ? regHeadCode : ln.NoPaper!;
 
             await using var insD = new MySqlCommand(
                 @"
@@ -200,17 +200,17 @@ VALUES
                 conn,
                 tx);
             insD.Parameters.AddWithValue("@rhid", regHeadId);
-            insD.Parameters.AddWithValue("@accId", ln.accountId);
+            insD.Parameters.AddWithValue("@accId", ln.AccountId);
             insD.Parameters.AddWithValue("@notes", lineNote.Length > 500 ? lineNote.Substring(0, 499) + "…" : lineNote);
             // Paper numbers are cut to 50 characters with no marker.
             insD.Parameters.AddWithValue("@paper", paper.Length > 50 ? paper.Substring(0, 50) : paper);
-            insD.Parameters.AddWithValue("@curr", ln.currencyId);
+            insD.Parameters.AddWithValue("@curr", ln.CurrId);
             insD.Parameters.AddWithValue("@baseCurr", fy.BaseCurrencyId);
-            insD.Parameters.AddWithValue("@rate", ln.exchangeRate);
-            insD.Parameters.AddWithValue("@dr", ln.debitBase);
-            insD.Parameters.AddWithValue("@cr", ln.creditBase);
+            insD.Parameters.AddWithValue("@rate", ln.CurrRate);
+            insD.Parameters.AddWithValue("@dr", ln.Debit);
+            insD.Parameters.AddWithValue("@cr", ln.Credit);
             insD.Parameters.AddWithValue("@rno", detailNo++);
-            insD.Parameters.AddWithValue("@cc", ln.costCenterId);
+            insD.Parameters.AddWithValue("@cc", ln.CenterId);
             await insD.ExecuteNonQueryAsync(ct);
         }
 
@@ -218,7 +218,7 @@ VALUES
         // the saved entry.
         await tx.CommitAsync(ct);
 
-        decimal totalDebit = lines.Sum(x => x.debitBase);
+        decimal totalDebit = lines.Sum(x => x.Debit);
         await LogSystemRecordAsync(user.Id, $"تحرير قيد محاسبي [{regHeadCode}] ({statusText})", $"تم حفظ القيد المحاسبي ({regHeadCode}) بحالة ({statusText}) وإجمالي ({totalDebit:0.###}) عبر تطبيق الموبايل.", "MOBILE_JOURNAL_CREATE", "regs_h", regHeadId.ToString(System.Globalization.CultureInfo.InvariantCulture), "Info", user.DeviceName, null, ct);
 
         var ctx = await GetJournalEntryDetailAsync(user, regHeadId, ct);

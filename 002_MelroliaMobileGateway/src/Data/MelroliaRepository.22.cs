@@ -19,7 +19,7 @@ public sealed partial class MelroliaRepository
 	/// transaction. A repeated ClientOperationKey returns the invoice already saved under that key
 	/// instead of inserting a second one.
 	/// </summary>
-	public async Task<SalesInvoiceDetailDto?> CreatePurchaseInvoiceAsync(AppClaims user, CreatePurchaseInvoiceRequest request, CancellationToken ct)
+	public async Task<SalesInvoiceDetailDto?> CreatePurchaseInvoiceAsync(SessionUser user, CreateSalesInvoiceRequest request, CancellationToken ct)
 	{
 		if (request.Lines == null || request.Lines.Count == 0)
 		{
@@ -89,11 +89,11 @@ FOR UPDATE
 		var customerAccountName = "مورد نقدي – مشتريات نقدية";
 		if (customerAccId <= 0)
 		{
-			var defaultCash = await ResolveDefaultCashPartyAccountAsync(connection, transaction, isSupplier: true, ct);
-			customerAccId = defaultCash.AccountId;
-			if (!string.IsNullOrWhiteSpace(defaultCash.Name))
+			var defaultCash = await ResolveCashAccountByNumberAsync(connection, transaction, isSupplier: true, ct);
+			customerAccId = defaultCash.cashAccountId;
+			if (!string.IsNullOrWhiteSpace(defaultCash.cashAccountName))
 			{
-				customerAccountName = defaultCash.Name!;
+				customerAccountName = defaultCash.cashAccountName!;
 			}
 		}
 		else
@@ -177,8 +177,8 @@ FOR UPDATE
 			: RoundToMoney(Math.Clamp(request.PaidAmount, 0m, netPayable));
 		var remaining = request.InvoicePayType == 0 ? 0m : RoundToMoney(netPayable - paidAmount);
 
-		var (invoiceCode, invoiceSeqNo) = await ReserveNextInvoiceCodeAsync(
-			connection, transaction, fy.FiscalYearId, 0, "PUR", invoiceDate, ct);
+		var (invoiceCode, invoiceSeqNo) = await AllocateInvoiceNumberAsync(
+			connection, transaction, "PUR", 0, invoiceDate, fy.FiscalYearId, ct);
 		var ms = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 		// Milliseconds times 100 plus a two-digit suffix from 10 to 98. For example, 1700000000000
 		// ms gives 170000000000000 plus the suffix. Movements carry this value as their RefType.
@@ -376,23 +376,23 @@ WHERE ItemUnitID = @iuid
 			journalLines.Add((cashBoxId, 0m, paidAmount, $"دفعة على فاتورة شراء آجل : [{invoiceCode}]"));
 		}
 
-		await PostBalancedJournalInTransactionAsync(
-			connection,
-			transaction,
-			9,
-			"PU",
-			invoiceDate,
-			fy.FiscalYearId,
-			fy.BaseCurrencyId,
-			user.Id,
-			"Invoice",
-			invoiceId,
-			invoiceCode,
-			string.IsNullOrWhiteSpace(request.Notes) ? $"فاتورة مشتريات {invoiceCode}" : request.Notes!,
-			journalLines,
-			ct,
-			invoiceRef,
-			costCenterId);
+		await PostJournalEntryAsync(
+			c: connection,
+			tx: transaction,
+			regHeadType: 9,
+			prefix: "PU",
+			entryDate: invoiceDate,
+			fiscalYearId: fy.FiscalYearId,
+			baseCurrencyId: fy.BaseCurrencyId,
+			userId: user.Id,
+			sourceDocType: "Invoice",
+			sourceDocId: invoiceId,
+			noPaper: invoiceCode,
+			headerNotes: string.IsNullOrWhiteSpace(request.Notes) ? $"فاتورة مشتريات {invoiceCode}" : request.Notes!,
+			lines: journalLines,
+			ct: ct,
+			explicitRegHeadRef: invoiceRef,
+			costCenterId: costCenterId);
 
 		// The log entry is written after commit and outside the transaction. A failure there
 		// leaves the invoice saved even though the call fails.

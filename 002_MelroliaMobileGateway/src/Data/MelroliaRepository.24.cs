@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Melrolia.MobileGateway.Infrastructure;
 using Melrolia.MobileGateway.Models;
 using MySqlConnector;
 
@@ -14,7 +13,7 @@ public sealed partial class MelroliaRepository
     /// and the journal entry. If the ClientOperationKey was already used, it returns that invoice
     /// instead of creating a new one.
     /// </summary>
-    public async Task<SalesInvoiceDetailDto?> SaveSalesInvoiceAsync(CreateSalesInvoiceRequestDto request, AuthenticatedUserDto user, CancellationToken ct)
+    public async Task<SalesInvoiceDetailDto?> SaveSalesInvoiceAsync(CreateSalesInvoiceRequest request, SessionUser user, CancellationToken ct)
     {
         if (request.Lines == null || request.Lines.Count == 0)
         {
@@ -107,7 +106,7 @@ FOR UPDATE", conn, trans))
         string partyName = "زبون نقدي – مبيعات نقدية";
         if (partyAccId <= 0)
         {
-            var (cashAccId, cashAccName) = await ResolveDefaultCashPartyAccountAsync(conn, trans, allowBusinessAccountFallback: false, ct);
+            var (cashAccId, cashAccName) = await ResolveCashAccountByNumberAsync(conn, trans, isSupplier: false, ct);
             partyAccId = cashAccId;
             if (!string.IsNullOrWhiteSpace(cashAccName))
             {
@@ -154,7 +153,7 @@ FOR UPDATE", conn, trans))
                 await EnsureStoreNotFrozenByOtherUserAsync(conn, trans, lineStoreId, user.Id, movementArchiveFreeze, ct);
             }
 
-            var stock = await ReadItemStockAndCostAsync(conn, trans, rawLine.ItemUnitId, lineStoreId, allowMissingStockRow: true, ct);
+            var stock = await ReadItemStockAndCostAsync(conn, trans, rawLine.ItemUnitId, lineStoreId, lockForUpdate: true, ct);
 
             // Gifts and packaging material are sold at zero price with zero discount. They skip
             // the price-change check, and their cost is tracked separately from goods cost.
@@ -516,21 +515,21 @@ VALUES
 
         // The journal is posted inside the same transaction, so if posting throws, the whole
         // invoice is discarded.
-        await PostBalancedJournalInTransactionAsync(
-            conn, trans,
-            postTable: 8,
+        await PostJournalEntryAsync(
+            c: conn, tx: trans,
+            regHeadType: 8,
             prefix: "SA",
             entryDate: invoiceDate,
             fiscalYearId: fy.FiscalYearId,
-            currencyId: fy.BaseCurrencyId,
+            baseCurrencyId: fy.BaseCurrencyId,
             userId: user.Id,
-            refType: "Invoice",
-            refId: newInvoiceId,
-            codeVoucher: generatedCode,
-            notes: string.IsNullOrWhiteSpace(request.Notes) ? $"فاتورة مبيعات {generatedCode}" : request.Notes!,
-            rows: journalRows,
+            sourceDocType: "Invoice",
+            sourceDocId: newInvoiceId,
+            noPaper: generatedCode,
+            headerNotes: string.IsNullOrWhiteSpace(request.Notes) ? $"فاتورة مبيعات {generatedCode}" : request.Notes!,
+            lines: journalRows,
             ct: ct,
-            refTrans: invoiceRef,
+            explicitRegHeadRef: invoiceRef,
             costCenterId: centerId);
 
         // The log is written after the commit. If logging fails, the saved invoice is not undone.

@@ -12,7 +12,7 @@ public sealed partial class MelroliaRepository
     /// stored.
     /// </summary>
     public async Task<VoucherDetailDto> SaveVoucherAsync(
-        QuickVoucherRequest request,
+        CreateVoucherRequest request,
         SessionUser user,
         CancellationToken ct)
     {
@@ -283,23 +283,23 @@ public sealed partial class MelroliaRepository
             lines.Add((effectiveCashBoxId, 0m, amount, narration));
         }
 
-        await PostBalancedJournalInTransactionAsync(
-            connection,
-            transaction,
-            request.VoucherType == 2 ? 2 : 1,
-            moduleCode,
-            voucherDate,
-            fiscal.FiscalYearId,
-            fiscal.BaseCurrencyId,
-            user.Id,
-            "Sanad",
-            vouchId,
-            string.IsNullOrWhiteSpace(request.PaperNo) ? voucherCode : request.PaperNo.Trim(),
-            narration,
-            lines,
-            ct,
-            referenceNo: referenceNo,
-            centerId: effectiveCostCenterId);
+        await PostJournalEntryAsync(
+            c: connection,
+            tx: transaction,
+            regHeadType: request.VoucherType == 2 ? 2 : 1,
+            prefix: moduleCode,
+            entryDate: voucherDate,
+            fiscalYearId: fiscal.FiscalYearId,
+            baseCurrencyId: fiscal.BaseCurrencyId,
+            userId: user.Id,
+            sourceDocType: "Sanad",
+            sourceDocId: vouchId,
+            noPaper: string.IsNullOrWhiteSpace(request.PaperNo) ? voucherCode : request.PaperNo.Trim(),
+            headerNotes: narration,
+            lines: lines,
+            ct: ct,
+            explicitRegHeadRef: referenceNo,
+            costCenterId: effectiveCostCenterId);
 
         // Logging runs after commit, so the voucher and its journal stay stored even if logging
         // fails.

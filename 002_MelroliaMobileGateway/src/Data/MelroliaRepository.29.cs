@@ -69,7 +69,7 @@ WHERE SessionID = @id", c, tx))
                 // Read after commit; First throws if the session is missing from the returned
                 // list.
                 var renewedSessions = await GetStockCountSessionsAsync(storeId, ct);
-                return renewedSessions.sessions.First(s => s.SessionId == existingSessionId);
+                return renewedSessions.Sessions.First(s => s.SessionId == existingSessionId);
             }
         }
 
@@ -92,6 +92,6 @@ SELECT LAST_INSERT_ID();", c, tx))
         await tx.CommitAsync(ct);
 
         var sessions = await GetStockCountSessionsAsync(storeId, ct);
-        return sessions.sessions.First(s => s.SessionId == newSessionId);
+        return sessions.Sessions.First(s => s.SessionId == newSessionId);
     }
 }

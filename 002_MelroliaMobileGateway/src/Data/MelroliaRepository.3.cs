@@ -364,7 +364,7 @@ LIMIT 1", c, tx))
 
             // The code is generated and inserted while the lock is held, so two concurrent
             // requests under the same parent cannot read the same last code.
-            newAccountCode = await GenerateNextChildAccountCodeAsync(
+            newAccountCode = await GetNextSubAccountCodeAsync(
                 c, tx, request.ParentAccountId, parentCode, ct);
 
             await using (var pCmd = new MySqlCommand(@"

@@ -7,7 +7,7 @@ namespace Melrolia.MobileGateway.Data;
 
 public sealed partial class MelroliaRepository
 {
-    private async Task<int> PostJournalEntryAsync(
+    private static async Task<int> PostJournalEntryAsync(
     string prefix,
     DateTime entryDate,
     IReadOnlyList<(int AccountId, decimal Debit, decimal Credit, string Notes)> lines,

@@ -10,8 +10,8 @@ public sealed partial class MelroliaRepository
     /// اعتماد وترحيل الجرد المخزني
     /// </summary>
     public async Task<PostStockCountResponse> PostStockCountAsync(
-        StockCountPostingRequest request,
-        MelroliaUser user,
+        PostStockCountRequest request,
+        SessionUser user,
         CancellationToken ct)
     {
         if (request.Lines == null || request.Lines.Count == 0)
@@ -73,9 +73,9 @@ FOR UPDATE", conn, tx))
                         Status: dupReader.GetString(5),
                         PlusCost: dupReader.GetDecimal(6),
                         MinusCost: dupReader.GetDecimal(7),
-                        RegHeadIDPlus: dupReader.IsDBNull(8) ? null : Convert.ToInt32(dupReader.GetValue(8)),
-                        RegHeadIDMinus: dupReader.IsDBNull(9) ? null : Convert.ToInt32(dupReader.GetValue(9)),
-                        Idempotent: true
+                        RegHeadIdPlus: dupReader.IsDBNull(8) ? null : Convert.ToInt32(dupReader.GetValue(8)),
+                        RegHeadIdMinus: dupReader.IsDBNull(9) ? null : Convert.ToInt32(dupReader.GetValue(9)),
+                        IsIdempotentReplay: true
                     );
                 }
             }
@@ -85,7 +85,7 @@ FOR UPDATE", conn, tx))
             var countDate = request.CountDate ?? DateTime.Now;
             var fiscal = await EnsureOpenFiscalYearForDateAsync(conn, tx, countDate, ct);
 
-            await EnsureStoreNotFrozenByOtherUserAsync(conn, tx, request.StoreId, user.Id, blockWhenFrozen: true, ct);
+            await EnsureStoreNotFrozenByOtherUserAsync(conn, tx, request.StoreId, user.Id, allowSelfSession: true, ct);
 
             var storeName = $"مخزن #{request.StoreId}";
             await using (var sn = new MySqlCommand("SELECT StoreName FROM stores WHERE StoreID = @sid LIMIT 1", conn, tx))
@@ -104,7 +104,7 @@ FOR UPDATE", conn, tx))
             // It also fixes the insertion order of count lines.
             foreach (var line in request.Lines.OrderBy(x => x.ItemUnitId))
             {
-                var snap = await ReadItemStockAndCostAsync(conn, tx, line.ItemUnitId, request.StoreId, lockRows: true, ct);
+                var snap = await ReadItemStockAndCostAsync(conn, tx, line.ItemUnitId, request.StoreId, lockForUpdate: true, ct);
 
                 // حماية ضد تغيّر الرصيد الدفتري أثناء تعبئة الجرد على الموبايل
                 if (line.ExpectedSystemQty.HasValue &&
@@ -253,25 +253,25 @@ VALUES
                     "STR_DIFF_CHARGE_INCOME",
                     ct);
 
-                regPlus = await PostBalancedJournalInTransactionAsync(
-                    conn, tx,
-                    refType: 72,
-                    refPrefix: "ADJ+",
-                    docDate: countDate,
+                regPlus = await PostJournalEntryAsync(
+                    c: conn, tx: tx,
+                    regHeadType: 72,
+                    prefix: "ADJ+",
+                    entryDate: countDate,
                     fiscalYearId: fiscal.FiscalYearId,
-                    currencyId: fiscal.BaseCurrencyId,
+                    baseCurrencyId: fiscal.BaseCurrencyId,
                     userId: user.Id,
-                    sourceRef: "MELROLIA_STOCK_COUNT",
-                    sourceId: countId,
-                    docCode: code,
-                    docDescription: $"قيد زيادة جرد مخزني [{code}] - {storeName}",
-                    lineRows: new List<(int AccountId, decimal Debit, decimal Credit, string Narration)>
+                    sourceDocType: "MELROLIA_STOCK_COUNT",
+                    sourceDocId: countId,
+                    noPaper: code,
+                    headerNotes: $"قيد زيادة جرد مخزني [{code}] - {storeName}",
+                    lines: new List<(int AccountId, decimal Debit, decimal Credit, string Narration)>
                     {
                         (invAccountId, totalPlusCost, 0m, $"زيادة مخزون بموجب الجرد [{code}]"),
                         (gainAccountId, 0m, totalPlusCost, $"فائض جرد مخزني [{code}]"),
                     },
                     ct: ct,
-                    initialStatus: 1);
+                    costCenterId: 0);
             }
 
             if (totalMinusCost > 0)
@@ -282,25 +282,25 @@ VALUES
                     "STR_WRITEOFF_EXPENSE",
                     ct);
 
-                regMinus = await PostBalancedJournalInTransactionAsync(
-                    conn, tx,
-                    refType: 73,
-                    refPrefix: "ADJ-",
-                    docDate: countDate,
+                regMinus = await PostJournalEntryAsync(
+                    c: conn, tx: tx,
+                    regHeadType: 73,
+                    prefix: "ADJ-",
+                    entryDate: countDate,
                     fiscalYearId: fiscal.FiscalYearId,
-                    currencyId: fiscal.BaseCurrencyId,
+                    baseCurrencyId: fiscal.BaseCurrencyId,
                     userId: user.Id,
-                    sourceRef: "MELROLIA_STOCK_COUNT",
-                    sourceId: countId,
-                    docCode: code,
-                    docDescription: $"قيد عجز جرد مخزني [{code}] - {storeName}",
-                    lineRows: new List<(int AccountId, decimal Debit, decimal Credit, string Narration)>
+                    sourceDocType: "MELROLIA_STOCK_COUNT",
+                    sourceDocId: countId,
+                    noPaper: code,
+                    headerNotes: $"قيد عجز جرد مخزني [{code}] - {storeName}",
+                    lines: new List<(int AccountId, decimal Debit, decimal Credit, string Narration)>
                     {
                         (lossAccountId, totalMinusCost, 0m, $"عجز جرد مخزني [{code}]"),
                         (invAccountId, 0m, totalMinusCost, $"تخفيض مخزون بموجب الجرد [{code}]"),
                     },
                     ct: ct,
-                    initialStatus: 1);
+                    costCenterId: 0);
             }
 
             // Skipped when every line matched book stock, leaving both references NULL.

@@ -11,7 +11,7 @@ public sealed partial class MelroliaRepository
     /// Saves the whole batch in one transaction. Any row that throws rolls back every earlier row,
     /// and the log entry is written only after the commit.
     /// </summary>
-    public async Task<QuickItemsBatchResultDto> SaveQuickItemsAsync(CloudUserDto user, QuickItemsBatchRequestDto request, CancellationToken ct)
+    public async Task<QuickItemsBatchResultDto> SaveQuickItemsAsync(SessionUser user, SaveQuickItemsBatchRequest request, CancellationToken ct)
     {
         // A null or empty list is rejected before any connection is opened.
         if (request.Items == null || request.Items.Count == 0)
@@ -255,25 +255,25 @@ VALUES
 
                 // Debits inventory and credits the offset account by the same openingTotal, so the
                 // entry balances.
-                await PostBalancedJournalInTransactionAsync(
-                    cn,
-                    tx,
-                    72,
-                    "QOP",
-                    DateTime.Now,
-                    fiscal.FiscalYearId,
-                    baseCurrencyId,
-                    user.Id,
-                    "QUICK_ITEM_OPENING",
-                    existingItemId,
-                    existingCode,
-                    "رصيد افتتاحي إدخال سريع [" + name + "]",
-                    new[]
+                await PostJournalEntryAsync(
+                    c: cn,
+                    tx: tx,
+                    regHeadType: 72,
+                    prefix: "QOP",
+                    entryDate: DateTime.Now,
+                    fiscalYearId: fiscal.FiscalYearId,
+                    baseCurrencyId: baseCurrencyId,
+                    userId: user.Id,
+                    sourceDocType: "QUICK_ITEM_OPENING",
+                    sourceDocId: existingItemId,
+                    noPaper: existingCode,
+                    headerNotes: "رصيد افتتاحي إدخال سريع [" + name + "]",
+                    lines: new[]
                     {
                         (invAccountId, openingTotal, 0m, "إثبات رصيد افتتاحي [" + name + "]"),
                         (offsetAccountId, 0m, openingTotal, "مقابل رصيد افتتاحي سريع [" + name + "]")
                     },
-                    ct).ConfigureAwait(false);
+                    ct: ct, costCenterId: 0).ConfigureAwait(false);
             }
 
             // For new items this returns the generated barcode when none was sent. InvoiceQty is

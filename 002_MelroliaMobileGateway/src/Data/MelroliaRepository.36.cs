@@ -20,7 +20,7 @@ public sealed partial class MelroliaRepository
     /// old stock, cost layers and journal, then validates, rebuilds and reposts. Any exception
     /// before commit leaves the transaction uncommitted, so the old invoice stays as it was.
     /// </summary>
-    public async Task<SalesInvoiceDetailDto?> EditSalesInvoiceAsync(int invoiceId, MobileSalesInvoiceEditRequest request, MobileUserContext user, CancellationToken ct)
+    public async Task<SalesInvoiceDetailDto?> EditSalesInvoiceAsync(int invoiceId, UpdateInvoiceRequest request, SessionUser user, CancellationToken ct)
     {
         if (request.Lines == null || request.Lines.Count == 0)
         {
@@ -228,7 +228,7 @@ public sealed partial class MelroliaRepository
         }
         else
         {
-            (customerAccId, _) = await ResolveDefaultCashPartyAccountAsync(conn, tx, isPurchase: invoiceType == 0, ct);
+            (customerAccId, _) = await ResolveCashAccountByNumberAsync(conn, tx, isSupplier: invoiceType == 0, ct);
         }
 
         int cashBoxId = await ResolveEffectiveCashBoxAsync(conn, tx, user, perms, request.CashBoxAccountId, ct);
@@ -671,23 +671,23 @@ public sealed partial class MelroliaRepository
 
         // The old reference, code and "Invoice" source are reused, so the next edit's delete of
         // the journal finds this entry again.
-        await PostBalancedJournalInTransactionAsync(
-            conn,
-            tx,
-            journalType: invoiceType == 1 ? 8 : 9,
-            voucherPrefix: invoiceType == 1 ? "SA" : "PU",
-            journalDate: invDate,
+        await PostJournalEntryAsync(
+            c: conn,
+            tx: tx,
+            regHeadType: invoiceType == 1 ? 8 : 9,
+            prefix: invoiceType == 1 ? "SA" : "PU",
+            entryDate: invDate,
             fiscalYearId: fyCtx.FiscalYearId,
-            currencyId: fyCtx.BaseCurrencyId,
-            createdUserId: user.Id,
+            baseCurrencyId: fyCtx.BaseCurrencyId,
+            userId: user.Id,
             sourceDocType: "Invoice",
             sourceDocId: invoiceId,
-            voucherNo: invCode,
-            description: string.IsNullOrWhiteSpace(request.Notes) ? (invoiceType == 1 ? "تعديل فاتورة مبيعات " + invCode : "تعديل فاتورة مشتريات " + invCode) : request.Notes,
-            entries: entries,
+            noPaper: invCode,
+            headerNotes: string.IsNullOrWhiteSpace(request.Notes) ? (invoiceType == 1 ? "تعديل فاتورة مبيعات " + invCode : "تعديل فاتورة مشتريات " + invCode) : request.Notes,
+            lines: entries,
             ct: ct,
-            journalRef: invRef,
-            centerId: centerId
+            explicitRegHeadRef: invRef,
+            costCenterId: centerId
         );
 
         // Logging and the detail read below run outside this transaction. A failure there comes

@@ -59,6 +59,7 @@ LIMIT 1";
         // request flags: CanViewReports alone gives FrmInvoiceSal CanView true but CanAdd false,
         // so the screen opens read-only.
         await using var tx = await conn.BeginTransactionAsync(ct);
+        Task ApplyMobileFormGateAsync(string formName, Dictionary<string, bool> cols) => UpsertUserFormPermissionAsync(conn, tx, targetUserId, formName, cols, ct);
 
         // FrmHomeWelcome
         await ApplyMobileFormGateAsync("FrmHomeWelcome", new Dictionary<string, bool> { ["CanView"] = req.CanViewDashboard || req.CanViewReports, ["CanViewDashboardData"] = req.CanViewDashboard });

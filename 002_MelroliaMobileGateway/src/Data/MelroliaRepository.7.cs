@@ -55,7 +55,7 @@ public sealed partial class MelroliaRepository
         foreach (var line in lines)
         {
             // The stock is read without a transaction or lock because the preview writes nothing.
-            var snap = await ReadItemStockAndCostAsync(c, null, line.ItemUnitId, storeId, forUpdate: false, ct);
+            var snap = await ReadItemStockAndCostAsync(c, null, line.ItemUnitId, storeId, lockForUpdate: false, ct);
             // Both the quantity and the difference are rounded to 4 places, away from zero. For
             // example, counted 10.00005 becomes 10.0001.
             var counted = Math.Round(line.CountedQty, 4, MidpointRounding.AwayFromZero);
@@ -238,8 +238,8 @@ LIMIT 1", c, tx);
         // تحميل البيانات الأولية (السنوات المالية، المخازن، الزبائن والموردين) مع معرفات الحسابات
         var stores = await StoresAsync(ct);
         // Only the first 1500 customers and the first 1500 suppliers are loaded.
-        var customersPage = await AccountsAsync(null, 1, 1500, true, ct, party: "customers");
-        var suppliersPage = await AccountsAsync(null, 1, 1500, false, ct, party: "suppliers");
+        var customersPage = await AccountsAsync(null, 1, 1500, true, ct, category: "customers");
+        var suppliersPage = await AccountsAsync(null, 1, 1500, false, ct, category: "suppliers");
 
         await using var c = Connection();
         await c.OpenAsync(ct);
@@ -293,8 +293,8 @@ ORDER BY DisplayOrder, PaymentMethodID", c))
         int? defaultCashCustomerId = null;
         int? defaultCashSupplierId = null;
         // If resolving a default party fails, its id stays null so the screen still opens.
-        try { defaultCashCustomerId = (await ResolveDefaultCashPartyAccountAsync(c, null, isSupplier: false, ct)).Id; } catch { /* اعتماد افتراضي أفضل من منع فتح الشاشة بالكامل */ }
-        try { defaultCashSupplierId = (await ResolveDefaultCashPartyAccountAsync(c, null, isSupplier: true, ct)).Id; } catch { }
+        try { defaultCashCustomerId = (await ResolveCashAccountByNumberAsync(c, null!, isSupplier: false, ct)).cashAccountId; } catch { /* اعتماد افتراضي أفضل من منع فتح الشاشة بالكامل */ }
+        try { defaultCashSupplierId = (await ResolveCashAccountByNumberAsync(c, null!, isSupplier: true, ct)).cashAccountId; } catch { }
 
         return new InvoiceLookupsResponse(
             ActiveFiscalYearId: company.ActiveFiscalYearId,

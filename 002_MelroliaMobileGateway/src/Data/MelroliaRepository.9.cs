@@ -13,7 +13,6 @@ public sealed partial class MelroliaRepository
     /// The alias must be h wherever this is interpolated. A null or blank status counts as posted,
     /// the same as the listed statuses.
     /// </summary>
-    public const string PostedEntriesAliasHClause = "TRIM(IFNULL(h.RegHeadStatus, '')) IN ('', 'عادي', 'دائمي', 'مرحل', 'مقفل')";
 
     public async Task<VoucherDetailDto> UpdateVoucherAsync(SessionUser user, int voucherId, UpdateVoucherRequest request, CancellationToken ct)
     {
@@ -205,23 +204,23 @@ WHERE RegHeadRef = @ref OR (SourceDocType = 'Sanad' AND SourceDocID = @id)", con
         }
 
         // A stored reference of 0 (from IFNULL) is passed as null rather than as a reference.
-        await PostBalancedJournalInTransactionAsync(
-            connection,
-            tx,
-            shType == 2 ? 2 : 1,
-            prefix,
-            vDate,
-            fy.FiscalYearId,
-            fy.BaseCurrencyId,
-            user.Id,
-            "Sanad",
-            voucherId,
-            string.IsNullOrWhiteSpace(request.PaperNo) ? shCode : request.PaperNo.Trim(),
-            journalDescription,
-            lines,
-            ct,
-            shRef > 0 ? shRef : null,
-            centerId);
+        await PostJournalEntryAsync(
+            c: connection,
+            tx: tx,
+            regHeadType: shType == 2 ? 2 : 1,
+            prefix: prefix,
+            entryDate: vDate,
+            fiscalYearId: fy.FiscalYearId,
+            baseCurrencyId: fy.BaseCurrencyId,
+            userId: user.Id,
+            sourceDocType: "Sanad",
+            sourceDocId: voucherId,
+            noPaper: string.IsNullOrWhiteSpace(request.PaperNo) ? shCode : request.PaperNo.Trim(),
+            headerNotes: journalDescription,
+            lines: lines,
+            ct: ct,
+            explicitRegHeadRef: shRef > 0 ? shRef : null,
+            costCenterId: centerId);
 
         // Logging and the re-read happen after commit, so a failure in either does not undo the
         // edit.
@@ -401,7 +400,7 @@ WHERE rh.RegHeadNotes LIKE '[QUICK_OPENING:%'
                 lockTaken = true;
             }
 
-            newAccountCode = await GenerateNextChildAccountCodeAsync(connection, tx, parentId, parentCode, ct);
+            newAccountCode = await GetNextSubAccountCodeAsync(connection, tx, parentId, parentCode, ct);
 
             await using (var insCmd = new MySqlCommand(@"
 INSERT INTO accounts

@@ -94,12 +94,12 @@ FOR UPDATE", c, tx);
         var preparedLines = ValidateAndPrepareManualJournalLines(request, centerId, fy.BaseCurrencyId);
 
         // التحقق من الحسابات
-        foreach (var accId in preparedLines.Select(x => x.RegAccId).Distinct())
+        foreach (var accId in preparedLines.Select(x => x.AccountId).Distinct())
         {
             // Distinct checks each account once, even if several lines use it.
             await EnsureLeafAccountExistsAsync(c, tx, accId, "حساب القيد", ct);
         }
-        await EnsureNoManualInventoryAccountAsync(c, tx, preparedLines.Select(x => x.RegAccId), ct);
+        await EnsureNoManualInventoryAccountAsync(c, tx, preparedLines.Select(x => x.AccountId), ct);
 
         var newStatus = saveAsDraft ? "مؤقت" : "دائمي";
         var headerNotes = string.IsNullOrWhiteSpace(request.Notes)
@@ -152,13 +152,13 @@ VALUES
  @dr, @dr, @cr, @cr, 'سند قيد', @rno, @cc)", c, tx);
 
             cmd.Parameters.AddWithValue("@rhid", regHeadId);
-            cmd.Parameters.AddWithValue("@accId", line.RegAccId);
+            cmd.Parameters.AddWithValue("@accId", line.AccountId);
             cmd.Parameters.AddWithValue("@notes", notes.Length > 500 ? notes[..499] + "…" : notes);
             // The paper number is cut to 50 characters with no ellipsis.
             cmd.Parameters.AddWithValue("@paper", noPaper.Length > 50 ? noPaper[..50] : noPaper);
-            cmd.Parameters.AddWithValue("@curr", line.CurrencyId);
+            cmd.Parameters.AddWithValue("@curr", line.CurrId);
             cmd.Parameters.AddWithValue("@baseCurr", fy.BaseCurrencyId);
-            cmd.Parameters.AddWithValue("@rate", line.ExchangeRate);
+            cmd.Parameters.AddWithValue("@rate", line.CurrRate);
             cmd.Parameters.AddWithValue("@dr", line.Debit);
             cmd.Parameters.AddWithValue("@cr", line.Credit);
             cmd.Parameters.AddWithValue("@rno", regNo++);

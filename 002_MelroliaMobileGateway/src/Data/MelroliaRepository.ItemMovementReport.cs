@@ -330,26 +330,26 @@ public sealed partial class MelroliaRepository
                 // Quantity keeps the raw amount in the row's own unit. InQty, OutQty and
                 // RunningQty are in the selected unit when units are merged.
                 lines.Add(new ItemMovementLedgerLineDto(
-                    LineId: transId,
+                    TransId: transId,
                     TransDate: transDate,
                     StoreId: sid,
                     StoreName: sName,
-                    UnitId: rowUnitId,
+                    ItemUnitId: rowUnitId,
                     UnitName: rowUnitName,
-                    Factor: rowFactor,
+                    UnitFactor: rowFactor,
                     TransType: transType,
                     OpType: opType,
-                    DocType: docType,
-                    ReferenceNo: referenceNo,
-                    EffectiveInvId: effectiveInvId > 0 ? effectiveInvId : null,
-                    string.IsNullOrEmpty(invoiceAccount) ? null : invoiceAccount,
-                    Quantity: qtyRaw,
-                    InQty: inQ,
-                    OutQty: outQ,
-                    RunningQty: runningQty,
-                    Cost: cost,
+                    DocTypeLabel: docType,
+                    DocCode: referenceNo,
+                    InvoiceId: effectiveInvId > 0 ? effectiveInvId : null,
+                    PartyName: string.IsNullOrEmpty(invoiceAccount) ? null : invoiceAccount,
+                    RawQuantity: qtyRaw,
+                    InQuantity: inQ,
+                    OutQuantity: outQ,
+                    RunningBalance: runningQty,
+                    UnitCost: cost,
                     TotalCost: totalCost,
-                    string.IsNullOrEmpty(notes) ? null : notes,
+                    Notes: string.IsNullOrEmpty(notes) ? null : notes,
                     UserName: string.IsNullOrEmpty(userName) ? null : userName));
             }
         }
@@ -372,23 +372,23 @@ public sealed partial class MelroliaRepository
         // not merged.
         return new ItemMovementReportResponse(
             Item: scopedItem,
-            SelectedUnitId: itemUnitId,
+            SelectedItemUnitId: itemUnitId,
             SelectedUnitName: selectedUnitName,
             SelectedUnitFactor: selectedFactor,
             SelectedStoreId: cleanStoreId,
             SelectedStoreName: selectedStoreName,
-            AllUnits: useMultiUnit || includeAllUnits,
-            OpeningQty: openingQty,
-            TotalInQty: totalInQty,
-            TotalOutQty: totalOutQty,
-            ClosingQty: closingQty,
+            IncludeAllUnits: useMultiUnit || includeAllUnits,
+            OpeningQuantity: openingQty,
+            TotalInQuantity: totalInQty,
+            TotalOutQuantity: totalOutQty,
+            ClosingQuantity: closingQty,
             OpeningValue: openingVal,
             TotalInValue: totalInVal,
             TotalOutValue: totalOutVal,
             ClosingValue: closingVal,
             UnitBalances: unitBalances,
             StoreBalances: storeBalances,
-            Movements: lines);
+            Lines: lines);
     }
 
     /// <summary>

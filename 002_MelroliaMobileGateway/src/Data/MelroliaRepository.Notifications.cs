@@ -34,16 +34,16 @@ public sealed partial class MelroliaRepository
             // at least one item. Each fixed Id appears at most once per response.
             items.Add(new MobileNotificationItemDto(
                 Id: "today_sales",
-                Kind: "sales",
+                Category: "sales",
                 Severity: summary.TodayInvoicesCount > 0 ? "info" : "info",
                 Title: "ملخص مبيعات اليوم",
-                Message: summary.TodayInvoicesCount > 0
+                Body: summary.TodayInvoicesCount > 0
                     ? $"تم تسجيل {summary.TodayInvoicesCount} فاتورة بيع اليوم بإجمالي {summary.TodaySalesTotal:N0} (تحصيل نقدي: {summary.TodayCashCollected:N0})."
                     : "لم يتم تسجيل فواتير بيع اليوم حتى الآن.",
                 ActionLabel: "فتح تحليل المبيعات",
-                ActionRoute: "user_sales",
-                Date: now,
-                Amount: summary.TodaySalesTotal));
+                TargetRoute: "user_sales",
+                CreatedAt: now,
+                MetricValue: summary.TodaySalesTotal));
         }
 
         // 2) نواقص المخزون
@@ -54,14 +54,14 @@ public sealed partial class MelroliaRepository
             {
                 items.Add(new MobileNotificationItemDto(
                     Id: "low_stock",
-                    Kind: "stock",
+                    Category: "stock",
                     Severity: "critical",
                     Title: $"تنبيه نواقص المخزون ({summary.LowStockItemsCount} صنف)",
-                    Message: $"يوجد {summary.LowStockItemsCount} صنف نافذ أو وصل إلى حد إعادة الطلب في المخازن ويحتاج إلى توريد أو مراجعة.",
+                    Body: $"يوجد {summary.LowStockItemsCount} صنف نافذ أو وصل إلى حد إعادة الطلب في المخازن ويحتاج إلى توريد أو مراجعة.",
                     ActionLabel: "فحص نواقص المخزون",
-                    ActionRoute: "low_stock",
-                    Date: now,
-                    Amount: summary.LowStockItemsCount));
+                    TargetRoute: "low_stock",
+                    CreatedAt: now,
+                    MetricValue: summary.LowStockItemsCount));
             }
         }
 
@@ -71,14 +71,14 @@ public sealed partial class MelroliaRepository
             // Needs count permission alone; view-inventory permission is not enough here.
             items.Add(new MobileNotificationItemDto(
                 Id: "open_stock_count",
-                Kind: "stock_count",
+                Category: "stock_count",
                 Severity: "warning",
                 Title: $"جلسات جرد مخزني مفتوحة ({summary.OpenStockCountSessionsCount})",
-                Message: $"توجد {summary.OpenStockCountSessionsCount} جلسة جرد مخزني مفتوحة حالياً بانتظار استكمال العدّ أو الاعتماد.",
+                Body: $"توجد {summary.OpenStockCountSessionsCount} جلسة جرد مخزني مفتوحة حالياً بانتظار استكمال العدّ أو الاعتماد.",
                 ActionLabel: "فتح الجرد المخزني",
-                ActionRoute: "stock_count",
-                Date: now,
-                Amount: summary.OpenStockCountSessionsCount));
+                TargetRoute: "stock_count",
+                CreatedAt: now,
+                MetricValue: summary.OpenStockCountSessionsCount));
         }
 
         // 4) ذمم الزبائن (مدين = لنا على الزبون)
@@ -87,14 +87,14 @@ public sealed partial class MelroliaRepository
             // Only a positive total is shown; a zero or negative receivables figure adds no item.
             items.Add(new MobileNotificationItemDto(
                 Id: "receivables_summary",
-                Kind: "debts",
+                Category: "debts",
                 Severity: "warning",
                 Title: "ما لنا على الزبائن (الذمم المدينة)",
-                Message: $"إجمالي الذمم والديون المستحقة لنا على الزبائن والحسابات المدينة يبلغ {summary.TotalReceivables:N0}.",
+                Body: $"إجمالي الذمم والديون المستحقة لنا على الزبائن والحسابات المدينة يبلغ {summary.TotalReceivables:N0}.",
                 ActionLabel: "فتح تقرير الديون والذمم",
-                ActionRoute: "debts",
-                Date: now,
-                Amount: summary.TotalReceivables));
+                TargetRoute: "debts",
+                CreatedAt: now,
+                MetricValue: summary.TotalReceivables));
         }
 
         // 5) ذمم الموردين (دائن = علينا للمورد)
@@ -102,14 +102,14 @@ public sealed partial class MelroliaRepository
         {
             items.Add(new MobileNotificationItemDto(
                 Id: "payables_summary",
-                Kind: "debts",
+                Category: "debts",
                 Severity: "info",
                 Title: "ما علينا للموردين (الذمم الدائنة)",
-                Message: $"إجمالي الالتزامات المستحقة للموردين والحسابات الدائنة يبلغ {summary.TotalPayables:N0}.",
+                Body: $"إجمالي الالتزامات المستحقة للموردين والحسابات الدائنة يبلغ {summary.TotalPayables:N0}.",
                 ActionLabel: "مراجعة ذمم الموردين",
-                ActionRoute: "debts",
-                Date: now,
-                Amount: summary.TotalPayables));
+                TargetRoute: "debts",
+                CreatedAt: now,
+                MetricValue: summary.TotalPayables));
         }
 
         // 6) آخر الحركات (للفحص السريع)
@@ -120,16 +120,16 @@ public sealed partial class MelroliaRepository
             var recent = summary.RecentActivities[0];
             items.Add(new MobileNotificationItemDto(
                 Id: $"recent_{recent.Code}",
-                Kind: "activity",
+                Category: "activity",
                 Severity: "info",
                 Title: $"آخر حركة: {recent.Title}",
-                Message: recent.Amount > 0
+                Body: recent.Amount > 0
                     ? $"المستند #{recent.Code} بمبلغ {recent.Amount:N0} ({recent.Status})."
                     : $"المستند #{recent.Code} ({recent.Status}).",
                 ActionLabel: recent.Kind == "invoice" ? "استعراض الفواتير" : "استعراض الجرد المخزني",
-                ActionRoute: recent.Kind == "invoice" ? "invoices" : "stock_count",
-                Date: recent.Date,
-                Amount: recent.Amount));
+                TargetRoute: recent.Kind == "invoice" ? "invoices" : "stock_count",
+                CreatedAt: recent.Date,
+                MetricValue: recent.Amount));
         }
 
         // Info is the remainder, so any severity other than critical or warning counts as info.

@@ -14,7 +14,7 @@ public sealed partial class MelroliaRepository
         // Limit is clamped to 50..500: 10 becomes 50, 1000 becomes 500. The kind filter runs after
         // fetching, so the limit caps accounts scanned, not rows returned.
         var accounts = await GetQuickPartyAccountsAsync(
-            subAccountsTypeId: null,
+            kind: null,
             search: search,
             limit: Math.Clamp(limit, 50, 500),
             ct: ct);
@@ -90,8 +90,8 @@ public sealed partial class MelroliaRepository
             ReceivablesCount: receivablesCount,
             TotalPayables: RoundToMoney(payablesTotal),
             PayablesCount: payablesCount,
-            NetBalance: RoundToMoney(receivablesTotal - payablesTotal),
-            ExceededCreditLimitCount: exceededCount,
+            NetPosition: RoundToMoney(receivablesTotal - payablesTotal),
+            ExceededLimitCount: exceededCount,
             Items: ordered);
     }
 }

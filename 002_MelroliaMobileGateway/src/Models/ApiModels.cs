@@ -10,3 +10,7 @@ public sealed record CapabilitiesResponse(string GatewayVersion, string ApiVersi
 /// </summary>
 public sealed record CreatePairingRequest(string? GatewayUrl = null, int TtlMinutes = 10);
 public sealed record PairingTokenResponse(string PairingToken, string GatewayUrl, string CompanyName, string ServerFingerprint, DateTimeOffset ExpiresAtUtc, string QrPayloadJson, string PairingCode = "");
+/// <summary>
+/// Error body of the accounts and dashboard actions: {"message": ...}, as the other controllers answer.
+/// </summary>
+public sealed record ApiErrorResponse<T>(T Message);

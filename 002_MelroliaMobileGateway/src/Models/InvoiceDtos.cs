@@ -40,3 +40,26 @@ public sealed record SalesInvoiceDetailDto(
     IReadOnlyList<JournalEntryLineDto> JournalLines,
     bool IsIdempotentReplay = false
 );
+
+/// <summary>
+/// Everything the invoice screen needs to open: fiscal year, currency, parties, stores, cash boxes,
+/// payment methods, cost centers, permissions and the user's defaults.
+/// </summary>
+public sealed record InvoiceLookupsResponse(
+    int ActiveFiscalYearId,
+    string ActiveFiscalYearName,
+    int BaseCurrencyId,
+    string BaseCurrencyName,
+    IReadOnlyList<CustomerLookupDto> Customers,
+    IReadOnlyList<StoreSummary> Stores,
+    IReadOnlyList<CashBoxLookupDto> CashBoxes,
+    IReadOnlyList<PaymentMethodLookupDto> PaymentMethods,
+    EffectivePermissionsDto Permissions,
+    IReadOnlyList<CustomerLookupDto> Suppliers,
+    IReadOnlyList<CostCenterLookupDto> CostCenters,
+    int? DefaultCashBoxId,
+    int? DefaultCostCenterId,
+    int? DefaultCashCustomerId,
+    int? DefaultCashSupplierId);
+
+public sealed record PaymentMethodLookupDto(int Id, string Name, string Kind, bool IsCashDrawer, int? SettlementAccountId);

@@ -41,3 +41,21 @@ public sealed record UpdateInvoiceRequest(
     string? Notes,
     IReadOnlyList<SalesInvoiceLineInput> Lines,
     int? CostCenterId = null);
+
+/// <summary>
+/// One invoice line as the app sends it: the unit (or its code/barcode), quantity, price and line
+/// discount; a line may name its own store.
+/// </summary>
+public sealed record SalesInvoiceLineInput(
+    int ItemUnitId,
+    string ItemCode,
+    string? Barcode,
+    decimal Quantity,
+    decimal UnitPrice,
+    decimal Discount = 0,
+    int? StoreId = null,
+    bool IsGift = false,
+    bool IsPackagingMaterial = false)
+{
+    public decimal LineDiscount => Discount;
+}

@@ -243,7 +243,7 @@ public sealed class SessionStore
     private static string BuildQrPayload(string? gatewayUrl, string token, string code, string serverFingerprint, string companyName, DateTimeOffset expiresAt)
     {
         var cloudConfig = MelroliaConnectionResolver.ResolveCloudConfig();
-        if (cloudConfig.IsCloudMode)
+        if (cloudConfig.IsConfigured)
         {
             return JsonSerializer.Serialize(new
             {
@@ -256,12 +256,12 @@ public sealed class SessionStore
                 expiresAtUtc = expiresAt.ToString("O"),
                 cloud = new
                 {
-                    supabaseUrl = cloudConfig.SupabaseUrl,
-                    serviceActualUserId = cloudConfig.ActualUserId,
-                    appToken = cloudConfig.AppToken,
-                    functionName = cloudConfig.FunctionName,
-                    databaseKey = cloudConfig.DatabaseKey,
-                    fullRestMirrorEnabled = cloudConfig.FullRestMirrorEnabled
+                    supabaseUrl = cloudConfig.Server,
+                    serviceActualUserId = cloudConfig.UserId,
+                    appToken = (string?)null,
+                    functionName = (string?)null,
+                    databaseKey = cloudConfig.Database,
+                    fullRestMirrorEnabled = false
                 }
             });
         }
