@@ -1,0 +1,525 @@
+-- Schema shared by the desktop program (001_RalveDor) and the mobile gateway (002_MelroliaMobileGateway).
+-- Load as MariaDB root through the local socket: mysql < db/schema.sql
+-- It creates the database `melrolia` and the user melrolia/melrolia that both programs use on 127.0.0.1.
+CREATE DATABASE IF NOT EXISTS melrolia CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
+CREATE USER IF NOT EXISTS 'melrolia'@'127.0.0.1' IDENTIFIED BY 'melrolia';
+CREATE USER IF NOT EXISTS 'melrolia'@'localhost' IDENTIFIED BY 'melrolia';
+GRANT ALL PRIVILEGES ON *.* TO 'melrolia'@'127.0.0.1' WITH GRANT OPTION;
+GRANT ALL PRIVILEGES ON *.* TO 'melrolia'@'localhost' WITH GRANT OPTION;
+USE melrolia;
+
+-- =====================================================================================
+-- Mobile gateway (002_MelroliaMobileGateway): the tables and views its SQL reads and writes.
+-- Re-runnable: CREATE TABLE IF NOT EXISTS, CREATE OR REPLACE VIEW, INSERT IGNORE.
+-- =====================================================================================
+
+-- Sign-in, roles and permissions
+CREATE TABLE IF NOT EXISTS roles (
+  RoleID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  RoleName VARCHAR(100) NULL
+);
+CREATE TABLE IF NOT EXISTS users (
+  UserID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  UserName VARCHAR(100) NOT NULL,
+  FullName VARCHAR(200) NULL,
+  PasswordHash VARCHAR(255) NULL,
+  RoleID INT NULL,
+  IsActive TINYINT NOT NULL DEFAULT 1,
+  UNIQUE KEY uq_users_name (UserName)
+);
+-- Per-user defaults (store and cash drawer), read by the user id.
+CREATE TABLE IF NOT EXISTS systemusers (
+  SystemAccountID INT NOT NULL PRIMARY KEY,
+  DefaltStoreID INT NULL,
+  DefaltCashDrawrID INT NULL
+);
+CREATE TABLE IF NOT EXISTS role_policy (
+  RoleID INT NOT NULL PRIMARY KEY,
+  MaxDiscountPctLine DECIMAL(9,3) NULL,
+  MaxDiscountPctInvoice DECIMAL(9,3) NULL,
+  MaxPriceChangePct DECIMAL(9,3) NULL,
+  BackdateMaxDays INT NULL
+);
+CREATE TABLE IF NOT EXISTS role_permissions (
+  RoleID INT NOT NULL,
+  FormName VARCHAR(100) NOT NULL,
+  CanView TINYINT NULL, CanAdd TINYINT NULL, CanEdit TINYINT NULL, CanDelete TINYINT NULL,
+  CanPrint TINYINT NULL, CanExport TINYINT NULL, CanApprove TINYINT NULL, CanPost TINYINT NULL,
+  CanViewCost TINYINT NULL, CanViewDashboardData TINYINT NULL, CanSellCash TINYINT NULL, CanSellCredit TINYINT NULL,
+  CanChangePrice TINYINT NULL, CanDiscountHeader TINYINT NULL, CanDiscountLine TINYINT NULL,
+  CanSellNegativeStock TINYINT NULL, CanChangeStore TINYINT NULL, CanChangeCashAccount TINYINT NULL,
+  CanChangeCostCenter TINYINT NULL,
+  PRIMARY KEY (RoleID, FormName)
+);
+CREATE TABLE IF NOT EXISTS user_permissions (
+  UserID INT NOT NULL,
+  FormName VARCHAR(100) NOT NULL,
+  CanView TINYINT NULL, CanAdd TINYINT NULL, CanEdit TINYINT NULL, CanDelete TINYINT NULL,
+  CanPrint TINYINT NULL, CanExport TINYINT NULL, CanApprove TINYINT NULL, CanPost TINYINT NULL,
+  CanViewCost TINYINT NULL, CanViewDashboardData TINYINT NULL, CanSellCash TINYINT NULL, CanSellCredit TINYINT NULL,
+  CanChangePrice TINYINT NULL, CanDiscountHeader TINYINT NULL, CanDiscountLine TINYINT NULL,
+  CanSellNegativeStock TINYINT NULL, CanChangeStore TINYINT NULL, CanChangeCashAccount TINYINT NULL,
+  CanChangeCostCenter TINYINT NULL,
+  PRIMARY KEY (UserID, FormName)
+);
+CREATE TABLE IF NOT EXISTS systemrecords (
+  SysRecordID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  SysRecordRef BIGINT NULL,
+  SysRecordUserID INT NULL,
+  SysRecordDate DATETIME NULL,
+  SysRecordSN VARCHAR(100) NULL,
+  SysRecordTitel VARCHAR(500) NULL,
+  SysRecordDetails TEXT NULL,
+  SysRecordMacAdd VARCHAR(100) NULL,
+  SysDeviceName VARCHAR(200) NULL,
+  SysRecordLevel INT NULL,
+  Operation VARCHAR(100) NULL,
+  EntityName VARCHAR(100) NULL,
+  EntityRef VARCHAR(100) NULL,
+  AppVersion VARCHAR(50) NULL,
+  CorrelationId VARCHAR(100) NULL,
+  SourceService VARCHAR(100) NULL
+);
+
+-- Company, fiscal years, currencies, cost centers, stores
+CREATE TABLE IF NOT EXISTS companyinfo (
+  CompanyID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CompanyName VARCHAR(200) NULL,
+  CurrName VARCHAR(50) NULL,
+  Phone VARCHAR(50) NULL,
+  Address VARCHAR(300) NULL,
+  BaseCurrencyID INT NULL,
+  DefaltStoreID INT NULL,
+  DefaltCashDrawrID INT NULL
+);
+CREATE TABLE IF NOT EXISTS fiscal_years (
+  FiscalYearID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Name VARCHAR(100) NULL,
+  StartDate DATETIME NULL,
+  EndDate DATETIME NULL,
+  IsClosed TINYINT NULL DEFAULT 0,
+  BaseCurrencyID INT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS currencies (
+  CurrencyID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CurrencyName VARCHAR(100) NULL,
+  CurrencyCode VARCHAR(10) NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  IsBase TINYINT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS costcenters (
+  CenterID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CenterName VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS stores (
+  StoreID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  StoreName VARCHAR(200) NULL,
+  IsDefault TINYINT NULL DEFAULT 0
+);
+
+-- Chart of accounts and journal entries (regs_h header, regs_b lines)
+CREATE TABLE IF NOT EXISTS accounts (
+  AccountID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  AccountCode VARCHAR(50) NULL,
+  AccLevel INT NULL,
+  AccountName VARCHAR(300) NULL,
+  ParentAccountID INT NULL,
+  AccountType VARCHAR(50) NULL,
+  DMType INT NULL,
+  AccountCatID INT NULL,
+  Notes VARCHAR(500) NULL,
+  IsMainAccount BIT(1) NULL DEFAULT b'0',
+  Phone VARCHAR(50) NULL,
+  Address VARCHAR(300) NULL,
+  CurrencyPolicy INT NULL,
+  IsMonetary TINYINT NULL,
+  AllowRevaluation TINYINT NULL,
+  CreditLimit DECIMAL(18,3) NULL DEFAULT 0,
+  DefaultPriceTier INT NULL,
+  IsSystem TINYINT NULL DEFAULT 0,
+  UasFamily VARCHAR(20) NULL,
+  KEY ix_accounts_code (AccountCode),
+  KEY ix_accounts_parent (ParentAccountID)
+);
+CREATE TABLE IF NOT EXISTS regs_h (
+  RegHeadID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  RegHeadRef BIGINT NULL,
+  RegHeadCode VARCHAR(50) NULL,
+  RegHeadType INT NULL,
+  RegHeadNotes VARCHAR(1000) NULL,
+  RegHeadStatus VARCHAR(50) NULL,
+  CreatedDate DATETIME NULL,
+  UpdatedDate DATETIME NULL,
+  UserID INT NULL,
+  FiscalYearID INT NULL,
+  CenterID INT NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  RateDate DATETIME NULL,
+  RateType VARCHAR(50) NULL,
+  IsClosed TINYINT NULL DEFAULT 0,
+  IsFxRevaluation TINYINT NULL DEFAULT 0,
+  SourceDocType VARCHAR(100) NULL,
+  SourceDocID BIGINT NULL,
+  SyncGuid VARCHAR(64) NULL,
+  SourceStationID VARCHAR(100) NULL,
+  KEY ix_regs_h_source (SourceDocType, SourceDocID)
+);
+CREATE TABLE IF NOT EXISTS regs_b (
+  RegID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  RegHeadID INT NOT NULL,
+  RegAccID INT NULL,
+  RegNotes VARCHAR(1000) NULL,
+  RegNoPaper VARCHAR(100) NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  RegM DECIMAL(18,3) NULL DEFAULT 0,
+  RegMFC DECIMAL(18,3) NULL DEFAULT 0,
+  RegD DECIMAL(18,3) NULL DEFAULT 0,
+  RegDFC DECIMAL(18,3) NULL DEFAULT 0,
+  RegType VARCHAR(50) NULL,
+  RegNo INT NULL,
+  CostCenterID INT NULL,
+  KEY ix_regs_b_head (RegHeadID),
+  KEY ix_regs_b_acc (RegAccID)
+);
+-- One row per journal line with its header and cost center, as the statements read it.
+CREATE OR REPLACE VIEW vw_accountsregs AS
+SELECT b.RegAccID AS AccountID, h.RegHeadID, h.RegHeadCode, h.RegHeadType, h.RegHeadStatus,
+       h.CreatedDate AS RegHeadCreated, b.RegType, b.RegNo, b.RegNotes, b.RegNoPaper, b.RegM, b.RegD,
+       cc.CenterName AS CostCenterName
+FROM regs_b b
+JOIN regs_h h ON h.RegHeadID = b.RegHeadID
+LEFT JOIN costcenters cc ON cc.CenterID = b.CostCenterID;
+CREATE TABLE IF NOT EXISTS posting_account_rules (
+  RuleKey VARCHAR(100) NOT NULL PRIMARY KEY,
+  DefaultAccountID INT NULL,
+  DefaultAccountCode VARCHAR(50) NULL,
+  OverrideAccountID INT NULL,
+  IsEnabled TINYINT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS cashflow_classification_rules (
+  RuleID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  SourceModule VARCHAR(100) NULL,
+  MatchMode VARCHAR(50) NULL,
+  MatchValue VARCHAR(200) NULL,
+  CashFlowBucket VARCHAR(100) NULL,
+  Priority INT NULL,
+  IsActive TINYINT NULL DEFAULT 1
+);
+
+-- Vouchers (sanad_h header, sanad_b lines)
+CREATE TABLE IF NOT EXISTS sanad_h (
+  ShID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ShRef BIGINT NULL,
+  ShCode VARCHAR(50) NULL,
+  ShType INT NULL,
+  ShDate DATETIME NULL,
+  ShNotes VARCHAR(1000) NULL,
+  ShNoPaper VARCHAR(100) NULL,
+  ShCashBoxID INT NULL,
+  ShCostCenterID INT NULL,
+  UserID INT NULL,
+  CreatedBy VARCHAR(200) NULL,
+  FiscalYearID INT NULL,
+  CenterID INT NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  CurrencyRate DECIMAL(18,6) NULL,
+  RateDate DATETIME NULL,
+  RateSource VARCHAR(50) NULL,
+  RateType VARCHAR(50) NULL,
+  EntrySource VARCHAR(100) NULL,
+  SyncGuid VARCHAR(64) NULL,
+  SourceStationID VARCHAR(100) NULL
+);
+CREATE TABLE IF NOT EXISTS sanad_b (
+  SbID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ShID INT NOT NULL,
+  SbAccID INT NULL,
+  SbAmount DECIMAL(18,3) NULL,
+  SbAmountBC DECIMAL(18,3) NULL,
+  SbAmountFC DECIMAL(18,3) NULL,
+  SbNotes VARCHAR(1000) NULL,
+  CenterID INT NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  KEY ix_sanad_b_sh (ShID)
+);
+
+-- Items, units, stock movements and cost layers
+CREATE TABLE IF NOT EXISTS itemcategories (
+  CategoryID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CategoryName VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS units (
+  UnitID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  UnitName VARCHAR(100) NULL
+);
+CREATE TABLE IF NOT EXISTS items (
+  ItemID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemCode VARCHAR(50) NULL,
+  ItemName VARCHAR(300) NULL,
+  CategoryID INT NULL,
+  ItemType VARCHAR(20) NULL,
+  IsActive TINYINT NULL DEFAULT 1,
+  ReorderQty DECIMAL(18,3) NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  BasePrice1 DECIMAL(18,3) NULL,
+  KEY ix_items_code (ItemCode)
+);
+CREATE TABLE IF NOT EXISTS itemsunit (
+  ItemUnitID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitRef BIGINT NULL,
+  ItemID INT NOT NULL,
+  UnitID INT NULL,
+  UnitFactory DECIMAL(18,6) NULL DEFAULT 1,
+  Barcode VARCHAR(100) NULL,
+  IsDefault TINYINT NULL DEFAULT 1,
+  IsDeleted TINYINT NULL DEFAULT 0,
+  PurPrice DECIMAL(18,3) NULL DEFAULT 0,
+  SalePrice1 DECIMAL(18,3) NULL DEFAULT 0,
+  SalePrice2 DECIMAL(18,3) NULL DEFAULT 0,
+  SalePrice3 DECIMAL(18,3) NULL DEFAULT 0,
+  SalePrice4 DECIMAL(18,3) NULL DEFAULT 0,
+  TrackExpiry TINYINT NULL DEFAULT 0,
+  TracksSerial TINYINT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  KEY ix_itemsunit_item (ItemID),
+  KEY ix_itemsunit_barcode (Barcode)
+);
+CREATE TABLE IF NOT EXISTS itemunit_barcodes (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  Barcode VARCHAR(100) NULL,
+  IsActive TINYINT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS itemstore_levels (
+  ItemUnitID INT NOT NULL,
+  StoreID INT NOT NULL,
+  ReorderQty DECIMAL(18,3) NULL,
+  MinQty DECIMAL(18,3) NULL,
+  PRIMARY KEY (ItemUnitID, StoreID)
+);
+CREATE TABLE IF NOT EXISTS itemtransactions (
+  TransID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  TransDate DATETIME NULL,
+  TransType INT NULL,
+  OpType VARCHAR(50) NULL,
+  ItemUnitID INT NULL,
+  StoreID INT NULL,
+  Quantity DECIMAL(18,4) NULL,
+  Cost DECIMAL(18,4) NULL,
+  CostFC DECIMAL(18,4) NULL,
+  TotalCostBC DECIMAL(18,4) NULL,
+  TotalCostFC DECIMAL(18,4) NULL,
+  CurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  InvoiceID INT NULL,
+  InvoiceDetailID INT NULL,
+  RefType VARCHAR(100) NULL,
+  RefID BIGINT NULL,
+  LineKind INT NULL,
+  Notes VARCHAR(500) NULL,
+  UserID INT NULL,
+  AffectsStock BIT(1) NULL DEFAULT b'1',
+  AffectsCost BIT(1) NULL DEFAULT b'1',
+  OperationalOnly BIT(1) NULL DEFAULT b'0',
+  KEY ix_it_unit_store (ItemUnitID, StoreID),
+  KEY ix_it_invoice (InvoiceID)
+);
+CREATE TABLE IF NOT EXISTS item_cost_layers (
+  LayerID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NULL,
+  StoreID INT NULL,
+  LayerDate DATETIME NULL,
+  OriginalQty DECIMAL(18,4) NULL,
+  RemainingQty DECIMAL(18,4) NULL,
+  UnitCost DECIMAL(18,4) NULL,
+  SourceDocType VARCHAR(100) NULL,
+  SourceDocID BIGINT NULL,
+  CreatedAt DATETIME NULL,
+  KEY ix_icl_unit_store (ItemUnitID, StoreID)
+);
+CREATE TABLE IF NOT EXISTS item_cost_consumptions (
+  ConsumptionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  LayerID BIGINT NULL,
+  ItemUnitID INT NULL,
+  StoreID INT NULL,
+  Qty DECIMAL(18,4) NULL,
+  UnitCost DECIMAL(18,4) NULL,
+  TotalCost DECIMAL(18,4) NULL,
+  SourceDocType VARCHAR(100) NULL,
+  SourceDocID BIGINT NULL,
+  InvoiceDetailID INT NULL,
+  ConsumedAt DATETIME NULL
+);
+-- One row per item unit and store, as the item card reads it.
+CREATE OR REPLACE VIEW view_items_detailed AS
+SELECT iu.ItemUnitID, i.ItemID, i.ItemCode, i.ItemName, u.UnitName, iu.Barcode, s.StoreID, s.StoreName,
+       iu.SalePrice1, iu.SalePrice2, iu.PurPrice, i.ReorderQty
+FROM itemsunit iu
+JOIN items i ON i.ItemID = iu.ItemID
+LEFT JOIN units u ON u.UnitID = iu.UnitID
+CROSS JOIN stores s;
+
+-- Invoices
+CREATE TABLE IF NOT EXISTS invoices (
+  InvoiceID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  InvoiceRef BIGINT NULL,
+  InvoiceCode VARCHAR(50) NULL,
+  InvoiceSeqNo BIGINT NULL,
+  InvoiceNumberScope VARCHAR(50) NULL,
+  InvoiceType INT NULL,
+  InvoicePayType INT NULL,
+  InvoiceDate DATETIME NULL,
+  AccID INT NULL,
+  AccName VARCHAR(300) NULL,
+  Phone VARCHAR(50) NULL,
+  Address VARCHAR(300) NULL,
+  StoreID INT NULL,
+  CashBoxID INT NULL,
+  CenterID INT NULL,
+  UserID INT NULL,
+  FiscalYearID INT NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  CurrencyRate DECIMAL(18,6) NULL,
+  RateDate DATETIME NULL,
+  RateType VARCHAR(50) NULL,
+  TotalAmount DECIMAL(18,3) NULL DEFAULT 0,
+  TotalAmountFC DECIMAL(18,3) NULL DEFAULT 0,
+  TotalDiscount DECIMAL(18,3) NULL DEFAULT 0,
+  TotalDiscountFC DECIMAL(18,3) NULL DEFAULT 0,
+  TaxAmount DECIMAL(18,3) NULL DEFAULT 0,
+  TaxAmountFC DECIMAL(18,3) NULL DEFAULT 0,
+  WithholdingTaxAmount DECIMAL(18,3) NULL DEFAULT 0,
+  WithholdingTaxAmountFC DECIMAL(18,3) NULL DEFAULT 0,
+  Additions DECIMAL(18,3) NULL DEFAULT 0,
+  AdditionsFC DECIMAL(18,3) NULL DEFAULT 0,
+  Expenses DECIMAL(18,3) NULL DEFAULT 0,
+  ExpensesFC DECIMAL(18,3) NULL DEFAULT 0,
+  ExpensesBearerId INT NULL,
+  InstallmentInterestBC DECIMAL(18,3) NULL DEFAULT 0,
+  PaidAmount DECIMAL(18,3) NULL DEFAULT 0,
+  PaidAmountFC DECIMAL(18,3) NULL DEFAULT 0,
+  Rimining DECIMAL(18,3) NULL DEFAULT 0,
+  RiminingFC DECIMAL(18,3) NULL DEFAULT 0,
+  PricesIncludeTax TINYINT NULL DEFAULT 0,
+  SaleMode INT NULL,
+  DocVersion INT NULL,
+  Notes VARCHAR(1000) NULL,
+  ClientOperationKey VARCHAR(64) NULL,
+  SyncGuid VARCHAR(64) NULL,
+  SourceStationID VARCHAR(100) NULL,
+  UNIQUE KEY uq_invoices_opkey (ClientOperationKey)
+);
+CREATE TABLE IF NOT EXISTS invoicedetails (
+  DetailID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  InvoiceID INT NOT NULL,
+  LineNo INT NULL,
+  LineKind INT NULL,
+  ItemUnitID INT NULL,
+  StoreID INT NULL,
+  Quantity DECIMAL(18,4) NULL,
+  UnitPrice DECIMAL(18,4) NULL,
+  UnitPriceBC DECIMAL(18,4) NULL,
+  UnitPriceFC DECIMAL(18,4) NULL,
+  Discount DECIMAL(18,3) NULL DEFAULT 0,
+  DiscountBC DECIMAL(18,3) NULL DEFAULT 0,
+  DiscountFC DECIMAL(18,3) NULL DEFAULT 0,
+  Total DECIMAL(18,3) NULL,
+  TotalBC DECIMAL(18,3) NULL,
+  TotalFC DECIMAL(18,3) NULL,
+  Cost DECIMAL(18,4) NULL,
+  CostBC DECIMAL(18,4) NULL,
+  CostFC DECIMAL(18,4) NULL,
+  TotalCost DECIMAL(18,4) NULL,
+  TotalCostBC DECIMAL(18,4) NULL,
+  TotalCostFC DECIMAL(18,4) NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  IsGift TINYINT NULL DEFAULT 0,
+  MovementDate DATETIME NULL,
+  DisplayItemCode VARCHAR(50) NULL,
+  DisplayItemName VARCHAR(300) NULL,
+  DisplayBarcode VARCHAR(100) NULL,
+  KEY ix_invoicedetails_inv (InvoiceID)
+);
+CREATE TABLE IF NOT EXISTS invoice_number_sequences (
+  ScopeKind VARCHAR(20) NOT NULL,
+  FiscalYearID INT NOT NULL,
+  InvoiceType INT NOT NULL,
+  YearCode VARCHAR(10) NOT NULL,
+  UserID INT NOT NULL DEFAULT 0,
+  PosID INT NOT NULL DEFAULT 0,
+  LastNo BIGINT NOT NULL DEFAULT 0,
+  CreatedAt DATETIME NULL,
+  UpdatedAt DATETIME NULL,
+  PRIMARY KEY (ScopeKind, FiscalYearID, InvoiceType, YearCode, UserID, PosID)
+);
+CREATE TABLE IF NOT EXISTS pos_payment_methods (
+  PaymentMethodID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  MethodName VARCHAR(100) NOT NULL,
+  MethodKind VARCHAR(50) NULL,
+  IsCashDrawer TINYINT NULL DEFAULT 1,
+  SettlementAccountID INT NULL,
+  DisplayOrder INT NULL DEFAULT 0,
+  IsActive TINYINT NULL DEFAULT 1
+);
+
+-- Stock counts from the mobile app
+CREATE TABLE IF NOT EXISTS melrolia_stock_count_sessions (
+  SessionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  StoreID INT NOT NULL,
+  StartedBy INT NULL,
+  StartedAt DATETIME NULL,
+  ExpiresAt DATETIME NULL,
+  Status VARCHAR(50) NULL,
+  Notes VARCHAR(1000) NULL,
+  ClosedAt DATETIME NULL,
+  ClosedBy INT NULL,
+  CountID INT NULL
+);
+CREATE TABLE IF NOT EXISTS melrolia_stock_counts (
+  CountID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CountCode VARCHAR(50) NULL,
+  StoreID INT NULL,
+  CountDate DATETIME NULL,
+  Status VARCHAR(50) NULL,
+  PlusCost DECIMAL(18,3) NULL DEFAULT 0,
+  MinusCost DECIMAL(18,3) NULL DEFAULT 0,
+  RegHeadIDPlus INT NULL,
+  RegHeadIDMinus INT NULL,
+  FiscalYearID INT NULL,
+  UserID INT NULL,
+  Notes VARCHAR(1000) NULL,
+  CreatedAt DATETIME NULL
+);
+CREATE TABLE IF NOT EXISTS melrolia_stock_count_lines (
+  LineID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CountID INT NOT NULL,
+  ItemUnitID INT NULL,
+  SystemQty DECIMAL(18,4) NULL,
+  CountedQty DECIMAL(18,4) NULL,
+  DiffQty DECIMAL(18,4) NULL,
+  UnitCost DECIMAL(18,4) NULL,
+  DiffCost DECIMAL(18,4) NULL
+);
+
+-- Rows the gateway needs to start: the administrator (user admin, password admin123, BCrypt
+-- hash as LoginAsync verifies it), role 1, the company, the open fiscal year of the current
+-- calendar year, base currency, cost center 1 and store 1.
+INSERT IGNORE INTO roles (RoleID, RoleName) VALUES (1, 'مدير النظام');
+INSERT IGNORE INTO users (UserID, UserName, FullName, PasswordHash, RoleID, IsActive)
+VALUES (1, 'admin', 'مدير النظام', '$2a$10$Q2w8qS5b5cKvflWZyg/K6.A9q7zIBp2kfksazzJHflgFjg.GlbWAa', 1, 1);
+INSERT IGNORE INTO companyinfo (CompanyID, CompanyName, CurrName, BaseCurrencyID) VALUES (1, 'Melrolia', 'IQD', 1);
+INSERT IGNORE INTO currencies (CurrencyID, CurrencyName, CurrencyCode, ExchangeRate, IsBase) VALUES (1, 'دينار عراقي', 'IQD', 1, 1);
+INSERT IGNORE INTO fiscal_years (FiscalYearID, Name, StartDate, EndDate, IsClosed, BaseCurrencyID)
+VALUES (1, CAST(YEAR(CURDATE()) AS CHAR), MAKEDATE(YEAR(CURDATE()), 1), TIMESTAMP(MAKEDATE(YEAR(CURDATE()) + 1, 1)) - INTERVAL 1 SECOND, 0, 1);
+INSERT IGNORE INTO costcenters (CenterID, CenterName) VALUES (1, 'المركز الرئيسي');
+INSERT IGNORE INTO stores (StoreID, StoreName, IsDefault) VALUES (1, 'المخزن الرئيسي', 1);
