@@ -308,7 +308,7 @@ CREATE TABLE IF NOT EXISTS itemtransactions (
   TransID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   TransDate DATETIME NULL,
   TransType INT NULL,
-  OpType VARCHAR(50) NULL,
+  OpType INT NULL,
   ItemUnitID INT NULL,
   StoreID INT NULL,
   Quantity DECIMAL(18,4) NULL,
@@ -320,7 +320,7 @@ CREATE TABLE IF NOT EXISTS itemtransactions (
   ExchangeRate DECIMAL(18,6) NULL,
   InvoiceID INT NULL,
   InvoiceDetailID INT NULL,
-  RefType VARCHAR(100) NULL,
+  RefType BIGINT NULL,
   RefID BIGINT NULL,
   LineKind INT NULL,
   Notes VARCHAR(500) NULL,
@@ -523,3 +523,49 @@ INSERT IGNORE INTO fiscal_years (FiscalYearID, Name, StartDate, EndDate, IsClose
 VALUES (1, CAST(YEAR(CURDATE()) AS CHAR), MAKEDATE(YEAR(CURDATE()), 1), TIMESTAMP(MAKEDATE(YEAR(CURDATE()) + 1, 1)) - INTERVAL 1 SECOND, 0, 1);
 INSERT IGNORE INTO costcenters (CenterID, CenterName) VALUES (1, 'المركز الرئيسي');
 INSERT IGNORE INTO stores (StoreID, StoreName, IsDefault) VALUES (1, 'المخزن الرئيسي', 1);
+-- A minimal chart of accounts (main accounts carry IsMainAccount = 1) with the cash box, cash
+-- customer/supplier, inventory, revenue, cost and expense leaves the postings use, the posting
+-- rules that point at them, and one unit, category and cash payment method.
+INSERT IGNORE INTO accounts (AccountID, AccountCode, AccLevel, AccountName, ParentAccountID, AccountType, IsMainAccount, AccountCatID) VALUES
+ (1, '1', 1, 'الموجودات', NULL, 'Asset', b'1', NULL),
+ (2, '13', 2, 'الموجودات المتداولة', 1, 'Asset', b'1', NULL),
+ (3, '132', 3, 'المدينون', 2, 'Asset', b'1', NULL),
+ (4, '1321', 4, 'الزبائن', 3, 'CUSTOMERS', b'1', 156),
+ (5, '132140001', 5, 'زبون نقدي', 4, 'CUSTOMERS', b'0', 156),
+ (6, '134', 3, 'النقدية', 2, 'Asset', b'1', NULL),
+ (7, '1341', 4, 'الصناديق', 6, 'Asset', b'1', NULL),
+ (8, '134101', 5, 'الصندوق الرئيسي', 7, 'Asset', b'0', NULL),
+ (9, '136', 3, 'المخزون', 2, 'Asset', b'1', NULL),
+ (10, '13601', 4, 'مخزون البضاعة', 9, 'Asset', b'0', NULL),
+ (11, '2', 1, 'المطلوبات', NULL, 'Liability', b'1', NULL),
+ (12, '232', 2, 'الدائنون', 11, 'Liability', b'1', NULL),
+ (13, '2321', 3, 'الموردون', 12, 'SUPPLIERS', b'1', 172),
+ (14, '232140001', 4, 'مورد نقدي', 13, 'SUPPLIERS', b'0', 172),
+ (15, '26', 2, 'رأس المال', 11, 'Equity', b'1', NULL),
+ (16, '2601', 3, 'أرصدة افتتاحية', 15, 'Equity', b'0', NULL),
+ (17, '3', 1, 'المصروفات', NULL, 'Expense', b'1', NULL),
+ (18, '327', 2, 'المصروفات الخدمية', 17, 'Expense', b'1', NULL),
+ (19, '3272', 3, 'الكهرباء', 18, 'Expense', b'0', NULL),
+ (20, '381', 2, 'كلفة البضاعة المباعة', 17, 'Expense', b'0', NULL),
+ (21, '382', 2, 'خصم مسموح به', 17, 'Expense', b'0', NULL),
+ (22, '383', 2, 'عجز المخزون', 17, 'Expense', b'0', NULL),
+ (23, '384', 2, 'هدايا ومواد تغليف', 17, 'Expense', b'0', NULL),
+ (24, '4', 1, 'الإيرادات', NULL, 'Revenue', b'1', NULL),
+ (25, '411', 2, 'إيرادات المبيعات', 24, 'Revenue', b'0', NULL),
+ (26, '492', 2, 'إيرادات عرضية ومخلفات', 24, 'Revenue', b'0', NULL),
+ (27, '493', 2, 'فائض المخزون', 24, 'Revenue', b'0', NULL),
+ (28, '494', 2, 'خصم مكتسب', 24, 'Revenue', b'0', NULL),
+ (29, '2331', 2, 'ضريبة المبيعات', 11, 'Liability', b'0', NULL),
+ (30, '1391', 3, 'ضريبة المشتريات', 2, 'Asset', b'0', NULL);
+INSERT IGNORE INTO posting_account_rules (RuleKey, DefaultAccountID, DefaultAccountCode, IsEnabled) VALUES
+ ('POS_CASH_CUSTOMER', 5, '132140001', 1), ('POS_CASH_SUPPLIER', 14, '232140001', 1),
+ ('INV_INVENTORY_GOODS', 10, '13601', 1), ('STR_INVENTORY', 10, '13601', 1),
+ ('INV_SALES_REVENUE_GOODS', 25, '411', 1), ('INV_COGS_GOODS', 20, '381', 1),
+ ('INV_ALLOWED_DISCOUNT', 21, '382', 1), ('INV_EARNED_DISCOUNT', 28, '494', 1),
+ ('INV_SALES_TAX_PAYABLE', 29, '2331', 1), ('INV_PURCHASE_TAX_RECEIVABLE', 30, '1391', 1),
+ ('INV_GIFT_EXPENSE', 23, '384', 1), ('STR_ADJUSTMENT_GAIN', 27, '493', 1),
+ ('STR_SHORTAGE_NORMAL', 22, '383', 1), ('OPENING_BALANCE_OFFSET', 16, '2601', 1);
+INSERT IGNORE INTO systemusers (SystemAccountID) VALUES (1);
+INSERT IGNORE INTO units (UnitID, UnitName) VALUES (1, 'قطعة');
+INSERT IGNORE INTO itemcategories (CategoryID, CategoryName) VALUES (1, 'عام');
+INSERT IGNORE INTO pos_payment_methods (PaymentMethodID, MethodName, MethodKind, IsCashDrawer, SettlementAccountID, DisplayOrder, IsActive) VALUES (1, 'نقدي', 'Cash', 1, 8, 1, 1);

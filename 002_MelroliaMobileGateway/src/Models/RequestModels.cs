@@ -5,7 +5,7 @@ namespace Melrolia.MobileGateway.Models;
 /// defaults.
 /// </summary>
 public sealed record CreateSalesInvoiceRequest(
-    string ClientOperationKey,
+    string? ClientOperationKey,
     int InvoicePayType,
     int? CustomerAccountId,
     string? CustomerName,

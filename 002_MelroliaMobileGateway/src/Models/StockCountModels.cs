@@ -46,7 +46,7 @@ public sealed record StockCountPreviewResponse(
 /// <summary>طلب ترحيل الجرد.</summary>
 public sealed record PostStockCountRequest(
     int StoreId,
-    string ClientOperationKey,
+    string? ClientOperationKey,
     string? Notes,
     IReadOnlyList<StockCountLineInput> Lines,
     DateTime? CountDate = null);
