@@ -7,6 +7,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MelroliaMobileGateway.Tests;
 
 /// <summary>
@@ -64,5 +66,35 @@ public static class Gateway
 
     public static object? ValueOf(IActionResult result) => (result as ObjectResult)?.Value;
 
-    public static JsonElement Json(object? value) => JsonSerializer.SerializeToElement(value);
+    public static JsonElement Json(object? value) => JsonSerializer.SerializeToElement(value, new JsonSerializerOptions(JsonSerializerDefaults.Web));
+
+    /// <summary>The body of a 200 answer, as the client reads it.</summary>
+    public static JsonElement Ok(IActionResult result)
+    {
+        Assert.Equal(200, StatusOf(result));
+        return Json(ValueOf(result));
+    }
+
+    public static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N")[..10];
+
+    /// <summary>Debit and credit totals of one journal entry, read back from regs_b.</summary>
+    public static (decimal Debit, decimal Credit, int Lines) JournalTotals(long regHeadId)
+    {
+        using var c = new MySqlConnector.MySqlConnection(ConnectionString);
+        c.Open();
+        using var cmd = new MySqlConnector.MySqlCommand("SELECT IFNULL(SUM(RegM),0), IFNULL(SUM(RegD),0), COUNT(*) FROM regs_b WHERE RegHeadID = @id", c);
+        cmd.Parameters.AddWithValue("@id", regHeadId);
+        using var r = cmd.ExecuteReader();
+        r.Read();
+        return (r.GetDecimal(0), r.GetDecimal(1), r.GetInt32(2));
+    }
+
+    public static object? Scalar(string sql, params (string Name, object Value)[] args)
+    {
+        using var c = new MySqlConnector.MySqlConnection(ConnectionString);
+        c.Open();
+        using var cmd = new MySqlConnector.MySqlCommand(sql, c);
+        foreach (var a in args) cmd.Parameters.AddWithValue(a.Name, a.Value);
+        return cmd.ExecuteScalar();
+    }
 }
