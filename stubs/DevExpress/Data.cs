@@ -1,0 +1,71 @@
+// Stands in for DevExpress.Data (DevExpress WinForms suite; no package registry here serves it).
+using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Windows.Forms;
+
+namespace DevExpress.Data
+{
+    public enum SummaryItemType { Sum, Min, Max, Count, Average, Custom, None }
+    public enum UnboundColumnType { Bound, Integer, Decimal, DateTime, String, Boolean, Object }
+    public enum ColumnSortOrder { None, Ascending, Descending }
+    public enum CustomSummaryProcess { Start, Calculate, Finalize }
+
+    public class CustomSummaryEventArgs : EventArgs
+    {
+        public CustomSummaryProcess SummaryProcess { get; set; }
+        public object FieldValue { get; set; }
+        public object TotalValue { get; set; }
+        public bool TotalValueReady { get; set; }
+        public int RowHandle { get; set; }
+        public object Item { get; set; }
+        public bool IsTotalSummary { get; set; } = true;
+        public bool IsGroupSummary => !IsTotalSummary;
+        public int GroupRowHandle { get; set; }
+        public object GetValue(string fieldName) => null;
+    }
+    public delegate void CustomSummaryEventHandler(object sender, CustomSummaryEventArgs e);
+
+    // Reads rows and field values of any list-like data source (DataTable, DataView, IList, BindingSource).
+    internal static class ListData
+    {
+        public static IList GetList(object dataSource)
+        {
+            if (dataSource == null) return null;
+            return ListBindingHelper.GetList(dataSource) as IList;
+        }
+        public static object GetValue(object row, string field)
+        {
+            if (row == null || string.IsNullOrEmpty(field)) return null;
+            if (row is System.Data.DataRow dr) return dr.Table.Columns.Contains(field) ? dr[field] : null;
+            var p = TypeDescriptor.GetProperties(row).Find(field, true);
+            return p?.GetValue(row);
+        }
+        public static void SetValue(object row, string field, object value)
+        {
+            if (row == null || string.IsNullOrEmpty(field)) return;
+            if (row is System.Data.DataRow dr) { if (dr.Table.Columns.Contains(field)) dr[field] = value ?? DBNull.Value; return; }
+            var p = TypeDescriptor.GetProperties(row).Find(field, true);
+            if (p == null || p.IsReadOnly) return;
+            if (row is System.Data.DataRowView && value == null) value = DBNull.Value;
+            p.SetValue(row, value);
+        }
+        public static bool ValuesEqual(object a, object b)
+        {
+            if (a == null || a == DBNull.Value) return b == null || b == DBNull.Value;
+            if (b == null || b == DBNull.Value) return false;
+            if (Equals(a, b)) return true;
+            try { return Equals(a.ToString(), Convert.ChangeType(b, a.GetType()).ToString()); } catch { return a.ToString() == b.ToString(); }
+        }
+    }
+}
+
+namespace DevExpress.Data.Filtering
+{
+    public abstract class CriteriaOperator
+    {
+        public static CriteriaOperator Parse(string criteria, params object[] parameters) => new TextCriteria(criteria);
+        public static string ToString(CriteriaOperator op) => op?.ToString();
+        class TextCriteria : CriteriaOperator { readonly string text; public TextCriteria(string t) { text = t; } public override string ToString() => text; }
+    }
+}

@@ -1,0 +1,63 @@
+// Stands in for DevExpress.LookAndFeel, DevExpress.Skins and DevExpress.UserSkins (DevExpress WinForms suite; no package registry here serves it).
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+
+namespace DevExpress.LookAndFeel
+{
+    public enum LookAndFeelStyle { Flat, UltraFlat, Style3D, Office2003, Skin }
+
+    public class UserLookAndFeel
+    {
+        public static UserLookAndFeel Default { get; } = new UserLookAndFeel();
+        public string SkinName { get; set; } = "Basic";
+        public string ActiveSkinName => SkinName;
+        public bool UseDefaultLookAndFeel { get; set; } = true;
+        public bool UseWindowsXPTheme { get; set; }
+        public LookAndFeelStyle Style { get; set; } = LookAndFeelStyle.Skin;
+        public void SetSkinStyle(string skinName) => SkinName = skinName;
+        public event EventHandler StyleChanged;
+    }
+
+    public static class DXSkinColors
+    {
+        public static class FillColors
+        {
+            public static Color Primary => Color.FromArgb(0x1F, 0x6F, 0xD0);
+            public static Color Question => Color.FromArgb(0x3D, 0x9B, 0xE9);
+            public static Color Success => Color.FromArgb(0x2E, 0x9D, 0x4F);
+            public static Color Warning => Color.FromArgb(0xE8, 0xA2, 0x02);
+            public static Color Danger => Color.FromArgb(0xD6, 0x3B, 0x3B);
+        }
+        public static class ForeColors
+        {
+            public static Color WindowText => SystemColors.WindowText;
+            public static Color DisabledText => SystemColors.GrayText;
+        }
+    }
+}
+
+namespace DevExpress.Skins
+{
+    public class SkinContainer
+    {
+        public SkinContainer(string name) { SkinName = name; }
+        public string SkinName { get; }
+    }
+
+    public class SkinManager
+    {
+        public static SkinManager Default { get; } = new SkinManager();
+        public List<SkinContainer> Skins { get; } = new List<SkinContainer> { new SkinContainer("Basic") };
+        public static void EnableFormSkins() { }
+        public static void EnableMdiFormSkins() { }
+    }
+}
+
+namespace DevExpress.UserSkins
+{
+    public static class BonusSkins
+    {
+        public static void Register() { }
+    }
+}
