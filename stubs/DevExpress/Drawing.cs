@@ -1,0 +1,44 @@
+// Stands in for DevExpress drawing types (no package registry serves them); it keeps values and draws nothing.
+using System;
+using System.Drawing;
+
+namespace DevExpress.Drawing
+{
+    [Flags]
+    public enum DXFontStyle { Regular = 0, Bold = 1, Italic = 2, Underline = 4, Strikeout = 8 }
+
+    public enum DXDashStyle { Solid, Dash, Dot, DashDot, DashDotDot, Custom }
+
+    public enum DXStringTrimming { None, Character, Word, EllipsisCharacter, EllipsisWord, EllipsisPath }
+
+    public class DXFont
+    {
+        public DXFont(string name, float size) : this(name, size, DXFontStyle.Regular) { }
+        public DXFont(string name, float size, DXFontStyle style) { Name = name; Size = size; Style = style; }
+        public DXFont(DXFont prototype, DXFontStyle style) : this(prototype.Name, prototype.Size, style) { }
+        public string Name { get; }
+        public float Size { get; }
+        public DXFontStyle Style { get; }
+        public bool Bold => (Style & DXFontStyle.Bold) != 0;
+        public bool Italic => (Style & DXFontStyle.Italic) != 0;
+        public bool Underline => (Style & DXFontStyle.Underline) != 0;
+        public static implicit operator DXFont(Font font) => font == null ? null : new DXFont(font.Name, font.Size, (DXFontStyle)(int)font.Style);
+        public static implicit operator Font(DXFont font) => font == null ? null : new Font(font.Name, font.Size, (FontStyle)(int)font.Style);
+    }
+
+    public class DXMargins
+    {
+        public DXMargins() { }
+        public DXMargins(int left, int right, int top, int bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
+        public DXMargins(float left, float right, float top, float bottom) { Left = left; Right = right; Top = top; Bottom = bottom; }
+        public float Left { get; set; }
+        public float Right { get; set; }
+        public float Top { get; set; }
+        public float Bottom { get; set; }
+    }
+}
+
+namespace DevExpress.Drawing.Printing
+{
+    public enum DXPaperKind { Custom = 0, Letter = 1, Legal = 5, A3 = 8, A4 = 9, A5 = 11, B5 = 13 }
+}

@@ -1,0 +1,124 @@
+// Stands in for DevExpress charts (no package registry serves them): it keeps what the code sets and draws nothing.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Windows.Forms;
+using DevExpress.Utils;
+
+namespace DevExpress.XtraCharts
+{
+    public enum ViewType { Bar, Line, Pie, Doughnut, Area, Spline, StackedBar }
+    public enum LegendAlignmentHorizontal { Left, LeftOutside, Center, Right, RightOutside }
+    public enum LegendAlignmentVertical { Top, TopOutside, Center, Bottom, BottomOutside }
+    public enum LegendDirection { TopToBottom, BottomToTop, LeftToRight, RightToLeft }
+    public enum ScaleType { Qualitative, Numerical, DateTime, Auto }
+
+    public class SeriesPoint
+    {
+        public SeriesPoint() { }
+        public SeriesPoint(object argument, params double[] values) { Argument = argument?.ToString(); Values = values; }
+        public string Argument { get; set; }
+        public double[] Values { get; set; }
+        public Color Color { get; set; }
+        public object Tag { get; set; }
+    }
+
+    public class SeriesPointCollection : List<SeriesPoint> { }
+
+    public class SeriesViewBase
+    {
+        public Color Color { get; set; }
+    }
+
+    public class BarSeriesView : SeriesViewBase { public double BarWidth { get; set; } }
+    public class SideBySideBarSeriesView : BarSeriesView { }
+    public class LineSeriesView : SeriesViewBase { }
+    public class PieSeriesView : SeriesViewBase { }
+    public class DoughnutSeriesView : PieSeriesView
+    {
+        public int HoleRadiusPercent { get; set; }
+        public int Rotation { get; set; }
+    }
+
+    public class Series
+    {
+        public Series() { }
+        public Series(string name, ViewType viewType) { Name = name; View = CreateView(viewType); }
+        public string Name { get; set; }
+        public SeriesPointCollection Points { get; } = new SeriesPointCollection();
+        public SeriesViewBase View { get; set; }
+        public string LegendTextPattern { get; set; }
+        public object DataSource { get; set; }
+        public string ArgumentDataMember { get; set; }
+        public ScaleType ArgumentScaleType { get; set; }
+        public DefaultBoolean LabelsVisibility { get; set; }
+
+        private static SeriesViewBase CreateView(ViewType viewType)
+        {
+            switch (viewType)
+            {
+                case ViewType.Line: case ViewType.Spline: return new LineSeriesView();
+                case ViewType.Pie: return new PieSeriesView();
+                case ViewType.Doughnut: return new DoughnutSeriesView();
+                default: return new SideBySideBarSeriesView();
+            }
+        }
+    }
+
+    public class SeriesCollection : List<Series> { }
+
+    public class AxisLabel
+    {
+        public Color TextColor { get; set; }
+        public string TextPattern { get; set; }
+        public Font Font { get; set; }
+    }
+
+    public class GridLines
+    {
+        public bool Visible { get; set; }
+        public Color Color { get; set; }
+    }
+
+    public class Axis
+    {
+        public Color Color { get; set; }
+        public DefaultBoolean Visibility { get; set; }
+        public AxisLabel Label { get; } = new AxisLabel();
+        public GridLines GridLines { get; } = new GridLines();
+    }
+
+    public class Diagram { }
+
+    public class XYDiagram : Diagram
+    {
+        public Axis AxisX { get; } = new Axis();
+        public Axis AxisY { get; } = new Axis();
+    }
+
+    public class BorderOptions
+    {
+        public DefaultBoolean Visibility { get; set; }
+        public Color Color { get; set; }
+    }
+
+    public class Legend
+    {
+        public string Name { get; set; }
+        public DefaultBoolean Visibility { get; set; }
+        public LegendAlignmentHorizontal AlignmentHorizontal { get; set; }
+        public LegendAlignmentVertical AlignmentVertical { get; set; }
+        public LegendDirection Direction { get; set; }
+        public Font Font { get; set; }
+        public BorderOptions Border { get; } = new BorderOptions();
+    }
+
+    public class ChartControl : Control
+    {
+        public SeriesCollection Series { get; } = new SeriesCollection();
+        public Series[] SeriesSerializable { get => Series.ToArray(); set { Series.Clear(); Series.AddRange(value); } }
+        public Diagram Diagram { get; set; } = new XYDiagram();
+        public Legend Legend { get; } = new Legend();
+        public BorderOptions BorderOptions { get; } = new BorderOptions();
+    }
+}

@@ -1,0 +1,447 @@
+// Stands in for DevExpress reports (no package registry serves them): it keeps what the code sets and draws nothing.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Drawing;
+using DevExpress.Drawing;
+using DevExpress.Drawing.Printing;
+using DevExpress.Utils;
+using DevExpress.XtraPrinting;
+using DevExpress.XtraPrinting.BarCode;
+
+namespace DevExpress.XtraReports.UI
+{
+    public enum RightToLeft { Inherit, No, Yes }
+    public enum RightToLeftLayout { No, Yes }
+    public enum ReportUnit { HundredthsOfAnInch, TenthsOfAMillimeter, Pixels }
+    [Flags]
+    public enum HorizontalAnchorStyles { None = 0, Left = 1, Right = 2, Both = 3 }
+    [Flags]
+    public enum VerticalAnchorStyles { None = 0, Top = 1, Bottom = 2, Both = 3 }
+    public enum SummaryRunning { None, Group, Page, Report }
+    public enum SummaryFunc { Avg, Count, Sum, RecordNumber, Percentage, Max, Min, Median, Var, VarP, StdDev, StdDevP, DAvg, DCount, DSum, DVar, DVarP, DStdDev, DStdDevP, RunningSum, Custom }
+    public enum LineDirection { Horizontal, Vertical, Slant, BackSlant }
+    public enum GroupFooterUnion { None, WithLastDetail }
+    public enum GroupUnion { None, WholePage, WithFirstDetail }
+    public enum PageBreak { None, BeforeBand, AfterBand, BeforeBandExceptFirstEntry, AfterBandExceptLastEntry }
+
+    public delegate void BeforePrintEventHandler(object sender, CancelEventArgs e);
+
+    public class PrintOnPageEventArgs : EventArgs
+    {
+        public PrintOnPageEventArgs(int pageIndex, int pageCount) { PageIndex = pageIndex; PageCount = pageCount; }
+        public int PageIndex { get; }
+        public int PageCount { get; }
+        public bool Cancel { get; set; }
+    }
+
+    public delegate void PrintOnPageEventHandler(object sender, PrintOnPageEventArgs e);
+
+    public class StylePriority
+    {
+        public bool UseBackColor { get; set; } = true;
+        public bool UseBorderColor { get; set; } = true;
+        public bool UseBorderDashStyle { get; set; } = true;
+        public bool UseBorderWidth { get; set; } = true;
+        public bool UseBorders { get; set; } = true;
+        public bool UseFont { get; set; } = true;
+        public bool UseForeColor { get; set; } = true;
+        public bool UsePadding { get; set; } = true;
+        public bool UseTextAlignment { get; set; } = true;
+    }
+
+    public class ExpressionBinding
+    {
+        public ExpressionBinding() { }
+        public ExpressionBinding(string propertyName, string expression) : this("BeforePrint", propertyName, expression) { }
+        public ExpressionBinding(string eventName, string propertyName, string expression) { EventName = eventName; PropertyName = propertyName; Expression = expression; }
+        public string EventName { get; set; }
+        public string PropertyName { get; set; }
+        public string Expression { get; set; }
+    }
+
+    public class ExpressionBindingCollection : List<ExpressionBinding> { }
+
+    public class XRSummary
+    {
+        public SummaryFunc Func { get; set; }
+        public SummaryRunning Running { get; set; }
+        public string FormatString { get; set; }
+        public bool IgnoreNullValues { get; set; }
+    }
+
+    public class FormattingRule
+    {
+        public string Name { get; set; }
+        public string Condition { get; set; }
+        public object DataSource { get; set; }
+        public string DataMember { get; set; }
+        public XRControlStyle Formatting { get; } = new XRControlStyle();
+    }
+
+    public class FormattingRuleCollection : List<FormattingRule> { }
+
+    public class XRControlStyle
+    {
+        public string Name { get; set; }
+        public Color BackColor { get; set; }
+        public Color ForeColor { get; set; }
+        public Color BorderColor { get; set; }
+        public float BorderWidth { get; set; }
+        public BorderSide Borders { get; set; }
+        public DXFont Font { get; set; }
+        public PaddingInfo Padding { get; set; }
+        public TextAlignment TextAlignment { get; set; }
+        public bool? Visible { get; set; }
+    }
+
+    public class XRControlStyleSheet : List<XRControlStyle> { }
+
+    public class XRControlCollection : List<XRControl>
+    {
+        private readonly XRControl owner;
+        public XRControlCollection(XRControl owner) { this.owner = owner; }
+        public new void Add(XRControl control) { base.Add(control); if (control != null) control.Parent = owner; }
+        public new void AddRange(IEnumerable<XRControl> controls) { foreach (XRControl c in controls) Add(c); }
+        public XRControl this[string name] => Find(c => c.Name == name);
+    }
+
+    public class XRControl : Component, ISupportInitialize
+    {
+        private XRControlCollection controls;
+
+        public XRControl() { }
+
+        public string Name { get; set; }
+        public virtual string Text { get; set; }
+        public object Tag { get; set; }
+        public virtual DXFont Font { get; set; }
+        public Color ForeColor { get; set; }
+        public Color BackColor { get; set; }
+        public Color BorderColor { get; set; }
+        public float BorderWidth { get; set; }
+        public BorderSide Borders { get; set; }
+        public BorderDashStyle BorderDashStyle { get; set; }
+        public PaddingInfo Padding { get; set; }
+        public TextAlignment TextAlignment { get; set; }
+        public RightToLeft RightToLeft { get; set; }
+        public StylePriority StylePriority { get; } = new StylePriority();
+        public string StyleName { get; set; }
+        public string TextFormatString { get; set; }
+        public bool Multiline { get; set; }
+        public bool WordWrap { get; set; } = true;
+        public bool CanGrow { get; set; } = true;
+        public bool CanShrink { get; set; }
+        public bool AutoWidth { get; set; }
+        public bool Visible { get; set; } = true;
+        public bool KeepTogether { get; set; }
+        public float Dpi { get; set; } = 100f;
+        public HorizontalAnchorStyles AnchorHorizontal { get; set; }
+        public VerticalAnchorStyles AnchorVertical { get; set; }
+        public PointFloat LocationFloat { get; set; }
+        public PointFloat LocationF { get => LocationFloat; set => LocationFloat = value; }
+        public virtual SizeF SizeF { get; set; }
+        public virtual float WidthF { get => SizeF.Width; set => SizeF = new SizeF(value, SizeF.Height); }
+        public virtual float HeightF { get => SizeF.Height; set => SizeF = new SizeF(SizeF.Width, value); }
+        public float LeftF { get => LocationFloat.X; set => LocationFloat = new PointFloat(value, LocationFloat.Y); }
+        public float TopF { get => LocationFloat.Y; set => LocationFloat = new PointFloat(LocationFloat.X, value); }
+        public RectangleF BoundsF { get => new RectangleF(LocationFloat.X, LocationFloat.Y, WidthF, HeightF); set { LocationFloat = new PointFloat(value.X, value.Y); SizeF = value.Size; } }
+        public XRControl Parent { get; internal set; }
+        public XRControlCollection Controls => controls ?? (controls = new XRControlCollection(this));
+        public ExpressionBindingCollection ExpressionBindings { get; } = new ExpressionBindingCollection();
+        public FormattingRuleCollection FormattingRules { get; } = new FormattingRuleCollection();
+        public XRSummary Summary { get; set; } = new XRSummary();
+
+        public XtraReport RootReport
+        {
+            get { XRControl c = this; while (c != null && !(c is XtraReport)) c = c.Parent; return (XtraReport)c; }
+        }
+
+        public Band Band
+        {
+            get { XRControl c = Parent; while (c != null && !(c is Band)) c = c.Parent; return (Band)c; }
+        }
+
+        public XRControl FindControl(string name, bool ignoreCase)
+        {
+            foreach (XRControl c in Controls)
+            {
+                if (string.Equals(c.Name, name, ignoreCase ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) return c;
+                XRControl found = c.FindControl(name, ignoreCase);
+                if (found != null) return found;
+            }
+            return null;
+        }
+
+        public event BeforePrintEventHandler BeforePrint;
+        public event PrintOnPageEventHandler PrintOnPage;
+
+        public void BeginInit() { }
+        public void EndInit() { }
+    }
+
+    public class XRLabel : XRControl { }
+
+    public class XRTableCell : XRLabel
+    {
+        public double Weight { get; set; } = 1d;
+        public int RowSpan { get; set; } = 1;
+        public XRTableRow Row => Parent as XRTableRow;
+    }
+
+    public class XRTableCellCollection : List<XRTableCell>
+    {
+        private readonly XRTableRow owner;
+        public XRTableCellCollection(XRTableRow owner) { this.owner = owner; }
+        public new void Add(XRTableCell cell) { base.Add(cell); owner.Controls.Add(cell); }
+        public new void AddRange(IEnumerable<XRTableCell> cells) { foreach (XRTableCell c in cells) Add(c); }
+    }
+
+    public class XRTableRow : XRControl
+    {
+        public XRTableRow() { Cells = new XRTableCellCollection(this); }
+        public double Weight { get; set; } = 1d;
+        public XRTableCellCollection Cells { get; }
+        public XRTable Table => Parent as XRTable;
+    }
+
+    public class XRTableRowCollection : List<XRTableRow>
+    {
+        private readonly XRTable owner;
+        public XRTableRowCollection(XRTable owner) { this.owner = owner; }
+        public new void Add(XRTableRow row) { base.Add(row); owner.Controls.Add(row); }
+        public new void AddRange(IEnumerable<XRTableRow> rows) { foreach (XRTableRow r in rows) Add(r); }
+    }
+
+    public class XRTable : XRControl
+    {
+        public XRTable() { Rows = new XRTableRowCollection(this); }
+        public XRTableRowCollection Rows { get; }
+        public void BeginInit(bool adjustColumnWidths) { }
+        public void AdjustTableWidth() { }
+    }
+
+    public class XRPictureBox : XRControl
+    {
+        public Image Image { get; set; }
+        public string ImageUrl { get; set; }
+        public ImageSizeMode Sizing { get; set; }
+        public ImageAlignment ImageAlignment { get; set; }
+    }
+
+    public enum ImageAlignment { Default, TopLeft, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
+
+    public class XRLine : XRControl
+    {
+        public int LineWidth { get; set; } = 1;
+        public LineDirection LineDirection { get; set; }
+        public DXDashStyle LineStyle { get; set; }
+    }
+
+    public class XRPanel : XRControl { }
+
+    public class XRShape : XRControl
+    {
+        public DevExpress.XtraPrinting.Shape.ShapeBase Shape { get; set; }
+        public Color FillColor { get; set; }
+        public int LineWidth { get; set; } = 1;
+        public bool Stretch { get; set; }
+    }
+
+    public class XRPageInfo : XRControl
+    {
+        public PageInfo PageInfo { get; set; }
+    }
+
+    public class XRPageBreak : XRControl { }
+
+    public class XRBarCode : XRControl
+    {
+        public BarCodeGeneratorBase Symbology { get; set; }
+        public float Module { get; set; }
+        public bool ShowText { get; set; } = true;
+        public bool AutoModule { get; set; }
+        public TextAlignment Alignment { get; set; }
+    }
+
+    public class XRSubreport : XRControl
+    {
+        public XtraReport ReportSource { get; set; }
+    }
+
+    public class XRRichText : XRControl
+    {
+        public string Rtf { get; set; }
+        public string Html { get; set; }
+    }
+
+    public class PrintableComponentContainer : XRControl
+    {
+        public object PrintableComponent { get; set; }
+    }
+
+    public class XRWatermark : DevExpress.XtraPrinting.Drawing.Watermark
+    {
+        public string Id { get; set; }
+    }
+
+    public class XRWatermarkCollection : List<XRWatermark> { }
+
+    public class HierarchyPrintOptions
+    {
+        public float Indent { get; set; }
+        public string KeyFieldName { get; set; }
+        public string ParentFieldName { get; set; }
+    }
+
+    public class Band : XRControl
+    {
+        public PageBreak PageBreak { get; set; }
+        public SubBandCollection SubBands { get; } = new SubBandCollection();
+    }
+
+    public class SubBand : Band { }
+
+    public class SubBandCollection : List<SubBand> { }
+
+    public class DetailBand : Band
+    {
+        public HierarchyPrintOptions HierarchyPrintOptions { get; } = new HierarchyPrintOptions();
+        public bool KeepTogetherWithDetailReports { get; set; }
+    }
+
+    public class ReportHeaderBand : Band { }
+    public class ReportFooterBand : Band { public bool PrintAtBottom { get; set; } }
+    public class PageHeaderBand : Band { }
+    public class PageFooterBand : Band { }
+    public class TopMarginBand : Band { }
+    public class BottomMarginBand : Band { }
+
+    public class GroupField
+    {
+        public GroupField() { }
+        public GroupField(string fieldName) { FieldName = fieldName; }
+        public string FieldName { get; set; }
+    }
+
+    public class GroupHeaderBand : Band
+    {
+        public List<GroupField> GroupFields { get; } = new List<GroupField>();
+        public GroupUnion GroupUnion { get; set; }
+        public bool RepeatEveryPage { get; set; }
+    }
+
+    public class GroupFooterBand : Band
+    {
+        public GroupFooterUnion GroupUnion { get; set; }
+    }
+
+    public class BandCollection : List<Band>
+    {
+        private readonly XtraReportBase owner;
+        public BandCollection(XtraReportBase owner) { this.owner = owner; }
+        public new void Add(Band band) { base.Add(band); owner.Controls.Add(band); }
+        public new void AddRange(IEnumerable<Band> bands) { foreach (Band b in bands) Add(b); }
+        public Band this[string name] => Find(b => b.Name == name);
+        public Band GetBandByType(Type bandType) => Find(b => bandType.IsInstanceOfType(b));
+    }
+
+    public class XtraReportBase : Band
+    {
+        public XtraReportBase() { Bands = new BandCollection(this); }
+        public BandCollection Bands { get; }
+        public object DataSource { get; set; }
+        public string DataMember { get; set; }
+        public string FilterString { get; set; }
+    }
+
+    public class DetailReportBand : XtraReportBase
+    {
+        public int Level { get; set; }
+    }
+
+    public class XtraReport : XtraReportBase
+    {
+        private PrintingSystemBase printingSystem;
+
+        public string DisplayName { get; set; }
+        public DXMargins Margins { get; set; } = new DXMargins(100, 100, 100, 100);
+        public DXPaperKind PaperKind { get; set; } = DXPaperKind.Letter;
+        public int PageWidth { get; set; } = 850;
+        public int PageHeight { get; set; } = 1100;
+        public bool Landscape { get; set; }
+        public ReportUnit ReportUnit { get; set; }
+        public RightToLeftLayout RightToLeftLayout { get; set; }
+        public string Version { get; set; }
+        public string PrinterName { get; set; }
+        public bool ShowPrintMarginsWarning { get; set; }
+        public bool ShowPrintStatusDialog { get; set; }
+        public bool ShowPreviewMarginLines { get; set; }
+        public XRWatermark Watermark { get; } = new XRWatermark();
+        public XRWatermarkCollection Watermarks { get; } = new XRWatermarkCollection();
+        public string DrawWatermarkId { get; set; }
+        public XRControlStyleSheet StyleSheet { get; } = new XRControlStyleSheet();
+        public FormattingRuleCollection FormattingRuleSheet { get; } = new FormattingRuleCollection();
+        public Parameters.ParameterCollection Parameters { get; } = new Parameters.ParameterCollection();
+        public bool RequestParameters { get; set; }
+        public PrintingSystemBase PrintingSystem => printingSystem ?? (printingSystem = new PrintingSystem());
+        public PageList Pages => PrintingSystem.Pages;
+
+        public void CreateDocument() { }
+        public void CreateDocument(bool buildPagesInBackground) { }
+        public void ExportToPdf(string path) { }
+        public void ExportToPdf(string path, PdfExportOptions options) { }
+        public void ExportToPdf(System.IO.Stream stream) { }
+        public void ExportToPdf(System.IO.Stream stream, PdfExportOptions options) { }
+        public void ExportToXlsx(string path) { }
+        public void ExportToXlsx(string path, XlsxExportOptions options) { }
+        public void ExportToDocx(string path) { }
+        public void ExportToDocx(string path, DocxExportOptions options) { }
+    }
+
+    public class ReportPrintTool : IDisposable
+    {
+        public ReportPrintTool(XtraReport report) { Report = report; }
+        public XtraReport Report { get; }
+        public PrintingSystemBase PrintingSystem => Report.PrintingSystem;
+        public void ShowPreview() { }
+        public void ShowPreviewDialog() { }
+        public void ShowRibbonPreview() { }
+        public void ShowRibbonPreviewDialog() { }
+        public void Print() { }
+        public void Print(string printerName) { }
+        public bool? PrintDialog() => false;
+        public void Dispose() { }
+    }
+
+    public static class XtraReportExtensions
+    {
+        public static void ShowPreview(this XtraReport report) { }
+        public static void ShowPreviewDialog(this XtraReport report) { }
+        public static void ShowRibbonPreview(this XtraReport report) { }
+        public static void ShowRibbonPreviewDialog(this XtraReport report) { }
+        public static void Print(this XtraReport report) { }
+        public static void Print(this XtraReport report, string printerName) { }
+        public static bool? PrintDialog(this XtraReport report) => false;
+    }
+}
+
+namespace DevExpress.XtraReports.Parameters
+{
+    public class Parameter
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public Type Type { get; set; }
+        public object Value { get; set; }
+        public bool Visible { get; set; } = true;
+    }
+
+    public class ParameterCollection : List<Parameter>
+    {
+        public Parameter this[string name] => Find(p => p.Name == name);
+    }
+}
+
+namespace DevExpress.XtraReports.Expressions { internal static class NamespaceAnchor { } }
