@@ -15,6 +15,7 @@ namespace DevExpress.Drawing
     {
         public DXFont(string name, float size) : this(name, size, DXFontStyle.Regular) { }
         public DXFont(string name, float size, DXFontStyle style) { Name = name; Size = size; Style = style; }
+        public DXFont(string name, float size, FontStyle style) : this(name, size, (DXFontStyle)(int)style) { }
         public DXFont(DXFont prototype, DXFontStyle style) : this(prototype.Name, prototype.Size, style) { }
         public string Name { get; }
         public float Size { get; }
@@ -35,6 +36,8 @@ namespace DevExpress.Drawing
         public float Right { get; set; }
         public float Top { get; set; }
         public float Bottom { get; set; }
+        public static implicit operator DXMargins(System.Drawing.Printing.Margins margins) => margins == null ? null : new DXMargins(margins.Left, margins.Right, margins.Top, margins.Bottom);
+        public static implicit operator System.Drawing.Printing.Margins(DXMargins margins) => margins == null ? null : new System.Drawing.Printing.Margins((int)margins.Left, (int)margins.Right, (int)margins.Top, (int)margins.Bottom);
     }
 }
 

@@ -32,7 +32,7 @@ namespace DevExpress.XtraCharts
 
     public class BarSeriesView : SeriesViewBase { public double BarWidth { get; set; } }
     public class SideBySideBarSeriesView : BarSeriesView { }
-    public class LineSeriesView : SeriesViewBase { }
+    public class LineSeriesView : SeriesViewBase { public DefaultBoolean MarkerVisibility { get; set; } }
     public class PieSeriesView : SeriesViewBase { }
     public class DoughnutSeriesView : PieSeriesView
     {
@@ -90,8 +90,15 @@ namespace DevExpress.XtraCharts
 
     public class Diagram { }
 
+    public class XYDiagramPane
+    {
+        public Color BackColor { get; set; }
+        public bool BorderVisible { get; set; }
+    }
+
     public class XYDiagram : Diagram
     {
+        public XYDiagramPane DefaultPane { get; } = new XYDiagramPane();
         public Axis AxisX { get; } = new Axis();
         public Axis AxisY { get; } = new Axis();
     }
@@ -110,11 +117,23 @@ namespace DevExpress.XtraCharts
         public LegendAlignmentVertical AlignmentVertical { get; set; }
         public LegendDirection Direction { get; set; }
         public Font Font { get; set; }
+        public Color BackColor { get; set; }
+        public Color TextColor { get; set; }
         public BorderOptions Border { get; } = new BorderOptions();
+    }
+
+    public class ChartTitle
+    {
+        public string Text { get; set; }
+        public Font Font { get; set; }
+        public Color TextColor { get; set; }
     }
 
     public class ChartControl : Control
     {
+        public object DataSource { get; set; }
+        public DefaultBoolean CrosshairEnabled { get; set; }
+        public List<ChartTitle> Titles { get; } = new List<ChartTitle>();
         public SeriesCollection Series { get; } = new SeriesCollection();
         public Series[] SeriesSerializable { get => Series.ToArray(); set { Series.Clear(); Series.AddRange(value); } }
         public Diagram Diagram { get; set; } = new XYDiagram();

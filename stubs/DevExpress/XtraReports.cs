@@ -25,6 +25,12 @@ namespace DevExpress.XtraReports.UI
     public enum GroupFooterUnion { None, WithLastDetail }
     public enum GroupUnion { None, WholePage, WithFirstDetail }
     public enum PageBreak { None, BeforeBand, AfterBand, BeforeBandExceptFirstEntry, AfterBandExceptLastEntry }
+    public enum TextFitMode { None, GrowOnly, ShrinkOnly, ShrinkAndGrow }
+    [Flags]
+    public enum PrintOnPages { AllPages = 0, NotWithReportHeader = 1, NotWithReportFooter = 2, NotWithReportHeaderAndFooter = 3 }
+    public enum ColumnLayout { DownThenAcross, AcrossThenDown }
+    public enum MultiColumnMode { None, UseColumnCount, UseColumnWidth }
+    public enum XRColumnSortOrder { None, Ascending, Descending }
 
     public delegate void BeforePrintEventHandler(object sender, CancelEventArgs e);
 
@@ -62,6 +68,26 @@ namespace DevExpress.XtraReports.UI
     }
 
     public class ExpressionBindingCollection : List<ExpressionBinding> { }
+
+    public class XRBinding
+    {
+        public XRBinding(string propertyName, object dataSource, string dataMember, string formatString) { PropertyName = propertyName; DataSource = dataSource; DataMember = dataMember; FormatString = formatString; }
+        public string PropertyName { get; }
+        public object DataSource { get; }
+        public string DataMember { get; }
+        public string FormatString { get; }
+    }
+
+    public class XRBindingCollection : List<XRBinding>
+    {
+        public XRBinding Add(string propertyName, object dataSource, string dataMember) => Add(propertyName, dataSource, dataMember, null);
+        public XRBinding Add(string propertyName, object dataSource, string dataMember, string formatString)
+        {
+            XRBinding binding = new XRBinding(propertyName, dataSource, dataMember, formatString);
+            Add(binding);
+            return binding;
+        }
+    }
 
     public class XRSummary
     {
@@ -140,18 +166,26 @@ namespace DevExpress.XtraReports.UI
         public HorizontalAnchorStyles AnchorHorizontal { get; set; }
         public VerticalAnchorStyles AnchorVertical { get; set; }
         public PointFloat LocationFloat { get; set; }
-        public PointFloat LocationF { get => LocationFloat; set => LocationFloat = value; }
+        public PointF LocationF { get => new PointF(LocationFloat.X, LocationFloat.Y); set => LocationFloat = new PointFloat(value.X, value.Y); }
         public virtual SizeF SizeF { get; set; }
         public virtual float WidthF { get => SizeF.Width; set => SizeF = new SizeF(value, SizeF.Height); }
         public virtual float HeightF { get => SizeF.Height; set => SizeF = new SizeF(SizeF.Width, value); }
         public float LeftF { get => LocationFloat.X; set => LocationFloat = new PointFloat(value, LocationFloat.Y); }
         public float TopF { get => LocationFloat.Y; set => LocationFloat = new PointFloat(LocationFloat.X, value); }
+        public float RightF => LocationFloat.X + WidthF;
+        public float BottomF => LocationFloat.Y + HeightF;
         public RectangleF BoundsF { get => new RectangleF(LocationFloat.X, LocationFloat.Y, WidthF, HeightF); set { LocationFloat = new PointFloat(value.X, value.Y); SizeF = value.Size; } }
         public XRControl Parent { get; internal set; }
         public XRControlCollection Controls => controls ?? (controls = new XRControlCollection(this));
         public ExpressionBindingCollection ExpressionBindings { get; } = new ExpressionBindingCollection();
+        public XRBindingCollection DataBindings { get; } = new XRBindingCollection();
         public FormattingRuleCollection FormattingRules { get; } = new FormattingRuleCollection();
         public XRSummary Summary { get; set; } = new XRSummary();
+
+        public XtraReportBase Report
+        {
+            get { XRControl c = Parent; while (c != null && !(c is XtraReportBase)) c = c.Parent; return (XtraReportBase)c; }
+        }
 
         public XtraReport RootReport
         {
@@ -185,6 +219,8 @@ namespace DevExpress.XtraReports.UI
 
     public class XRTableCell : XRLabel
     {
+        public TextFitMode TextFitMode { get; set; }
+        public DXStringTrimming TextTrimming { get; set; }
         public double Weight { get; set; } = 1d;
         public int RowSpan { get; set; } = 1;
         public XRTableRow Row => Parent as XRTableRow;
@@ -220,6 +256,7 @@ namespace DevExpress.XtraReports.UI
         public XRTableRowCollection Rows { get; }
         public void BeginInit(bool adjustColumnWidths) { }
         public void AdjustTableWidth() { }
+        public void AdjustSize() { }
     }
 
     public class XRPictureBox : XRControl
@@ -234,7 +271,7 @@ namespace DevExpress.XtraReports.UI
 
     public class XRLine : XRControl
     {
-        public int LineWidth { get; set; } = 1;
+        public float LineWidth { get; set; } = 1f;
         public LineDirection LineDirection { get; set; }
         public DXDashStyle LineStyle { get; set; }
     }
@@ -245,13 +282,14 @@ namespace DevExpress.XtraReports.UI
     {
         public DevExpress.XtraPrinting.Shape.ShapeBase Shape { get; set; }
         public Color FillColor { get; set; }
-        public int LineWidth { get; set; } = 1;
+        public float LineWidth { get; set; } = 1f;
         public bool Stretch { get; set; }
     }
 
     public class XRPageInfo : XRControl
     {
         public PageInfo PageInfo { get; set; }
+        public string Format { get; set; }
     }
 
     public class XRPageBreak : XRControl { }
@@ -268,6 +306,7 @@ namespace DevExpress.XtraReports.UI
     public class XRSubreport : XRControl
     {
         public XtraReport ReportSource { get; set; }
+        public bool GenerateOwnPages { get; set; }
     }
 
     public class XRRichText : XRControl
@@ -286,7 +325,7 @@ namespace DevExpress.XtraReports.UI
         public string Id { get; set; }
     }
 
-    public class XRWatermarkCollection : List<XRWatermark> { }
+    public class XRWatermarkCollection : List<DevExpress.XtraPrinting.Drawing.Watermark> { }
 
     public class HierarchyPrintOptions
     {
@@ -305,16 +344,28 @@ namespace DevExpress.XtraReports.UI
 
     public class SubBandCollection : List<SubBand> { }
 
+    public class MultiColumn
+    {
+        public MultiColumnMode Mode { get; set; }
+        public int ColumnCount { get; set; }
+        public float ColumnSpacing { get; set; }
+        public float ColumnWidth { get; set; }
+        public ColumnLayout Layout { get; set; }
+    }
+
     public class DetailBand : Band
     {
+        public MultiColumn MultiColumn { get; } = new MultiColumn();
+        public string OddStyleName { get; set; }
+        public string EvenStyleName { get; set; }
         public HierarchyPrintOptions HierarchyPrintOptions { get; } = new HierarchyPrintOptions();
         public bool KeepTogetherWithDetailReports { get; set; }
     }
 
     public class ReportHeaderBand : Band { }
     public class ReportFooterBand : Band { public bool PrintAtBottom { get; set; } }
-    public class PageHeaderBand : Band { }
-    public class PageFooterBand : Band { }
+    public class PageHeaderBand : Band { public PrintOnPages PrintOn { get; set; } }
+    public class PageFooterBand : Band { public PrintOnPages PrintOn { get; set; } }
     public class TopMarginBand : Band { }
     public class BottomMarginBand : Band { }
 
@@ -322,7 +373,9 @@ namespace DevExpress.XtraReports.UI
     {
         public GroupField() { }
         public GroupField(string fieldName) { FieldName = fieldName; }
+        public GroupField(string fieldName, XRColumnSortOrder sortOrder) { FieldName = fieldName; SortOrder = sortOrder; }
         public string FieldName { get; set; }
+        public XRColumnSortOrder SortOrder { get; set; }
     }
 
     public class GroupHeaderBand : Band
@@ -330,11 +383,14 @@ namespace DevExpress.XtraReports.UI
         public List<GroupField> GroupFields { get; } = new List<GroupField>();
         public GroupUnion GroupUnion { get; set; }
         public bool RepeatEveryPage { get; set; }
+        public int Level { get; set; }
     }
 
     public class GroupFooterBand : Band
     {
         public GroupFooterUnion GroupUnion { get; set; }
+        public int Level { get; set; }
+        public bool PrintAtBottom { get; set; }
     }
 
     public class BandCollection : List<Band>
@@ -354,6 +410,9 @@ namespace DevExpress.XtraReports.UI
         public object DataSource { get; set; }
         public string DataMember { get; set; }
         public string FilterString { get; set; }
+        // Nothing is printed, so there is no current row.
+        public object GetCurrentRow() => null;
+        public object GetCurrentColumnValue(string columnName) => null;
     }
 
     public class DetailReportBand : XtraReportBase
@@ -380,7 +439,8 @@ namespace DevExpress.XtraReports.UI
         public bool ShowPreviewMarginLines { get; set; }
         public XRWatermark Watermark { get; } = new XRWatermark();
         public XRWatermarkCollection Watermarks { get; } = new XRWatermarkCollection();
-        public string DrawWatermarkId { get; set; }
+        public bool DrawWatermark { get; set; }
+        public bool RollPaper { get; set; }
         public XRControlStyleSheet StyleSheet { get; } = new XRControlStyleSheet();
         public FormattingRuleCollection FormattingRuleSheet { get; } = new FormattingRuleCollection();
         public Parameters.ParameterCollection Parameters { get; } = new Parameters.ParameterCollection();
@@ -388,6 +448,7 @@ namespace DevExpress.XtraReports.UI
         public PrintingSystemBase PrintingSystem => printingSystem ?? (printingSystem = new PrintingSystem());
         public PageList Pages => PrintingSystem.Pages;
 
+        public void ModifyDocument(Action<IDocumentModifier> callback) => callback?.Invoke(new DocumentModifier(Pages));
         public void CreateDocument() { }
         public void CreateDocument(bool buildPagesInBackground) { }
         public void ExportToPdf(string path) { }
@@ -400,9 +461,22 @@ namespace DevExpress.XtraReports.UI
         public void ExportToDocx(string path, DocxExportOptions options) { }
     }
 
+    public interface IDocumentModifier
+    {
+        void AddPages(IEnumerable<Page> pages);
+    }
+
+    internal class DocumentModifier : IDocumentModifier
+    {
+        private readonly PageList pages;
+        public DocumentModifier(PageList pages) { this.pages = pages; }
+        public void AddPages(IEnumerable<Page> pages) => this.pages.AddRange(pages);
+    }
+
     public class ReportPrintTool : IDisposable
     {
         public ReportPrintTool(XtraReport report) { Report = report; }
+        public ReportPrintTool(XtraReport report, bool applyUserSettings) { Report = report; }
         public XtraReport Report { get; }
         public PrintingSystemBase PrintingSystem => Report.PrintingSystem;
         public void ShowPreview() { }
