@@ -2,6 +2,8 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
 using System.ComponentModel;
 using System.Drawing;
 using DevExpress.Drawing;
@@ -124,13 +126,36 @@ namespace DevExpress.XtraReports.UI
 
     public class XRControlStyleSheet : List<XRControlStyle> { }
 
-    public class XRControlCollection : List<XRControl>
+    // A list that tells its owner of each item put in or taken out, so typed views (cells, rows, bands) stay in step with Controls.
+    public class OwnedCollection<T> : Collection<T> where T : XRControl
     {
-        private readonly XRControl owner;
-        public XRControlCollection(XRControl owner) { this.owner = owner; }
-        public new void Add(XRControl control) { base.Add(control); if (control != null) control.Parent = owner; }
-        public new void AddRange(IEnumerable<XRControl> controls) { foreach (XRControl c in controls) Add(c); }
-        public XRControl this[string name] => Find(c => c.Name == name);
+        internal Action<T> Added;
+        internal Action<T> Removed;
+        public void AddRange(IEnumerable<T> items) { foreach (T item in items) Add(item); }
+        public T this[string name] => this.FirstOrDefault(c => c.Name == name);
+        protected override void InsertItem(int index, T item) { base.InsertItem(index, item); Added?.Invoke(item); }
+        protected override void SetItem(int index, T item) { Removed?.Invoke(this[index]); base.SetItem(index, item); Added?.Invoke(item); }
+        protected override void RemoveItem(int index) { T item = this[index]; base.RemoveItem(index); Removed?.Invoke(item); }
+        protected override void ClearItems() { List<T> items = this.ToList(); base.ClearItems(); foreach (T item in items) Removed?.Invoke(item); }
+    }
+
+    public class XRControlCollection : OwnedCollection<XRControl>
+    {
+        public XRControlCollection(XRControl owner)
+        {
+            Added = c => { if (c != null) c.Parent = owner; };
+            Removed = c => { if (c != null && c.Parent == owner) c.Parent = null; };
+        }
+    }
+
+    // A typed view over the owner's Controls.
+    public class OwnedView<T> : OwnedCollection<T> where T : XRControl
+    {
+        public OwnedView(XRControl owner)
+        {
+            Added = c => { if (!owner.Controls.Contains(c)) owner.Controls.Add(c); };
+            Removed = c => owner.Controls.Remove(c);
+        }
     }
 
     public class XRControl : Component, ISupportInitialize
@@ -226,12 +251,9 @@ namespace DevExpress.XtraReports.UI
         public XRTableRow Row => Parent as XRTableRow;
     }
 
-    public class XRTableCellCollection : List<XRTableCell>
+    public class XRTableCellCollection : OwnedView<XRTableCell>
     {
-        private readonly XRTableRow owner;
-        public XRTableCellCollection(XRTableRow owner) { this.owner = owner; }
-        public new void Add(XRTableCell cell) { base.Add(cell); owner.Controls.Add(cell); }
-        public new void AddRange(IEnumerable<XRTableCell> cells) { foreach (XRTableCell c in cells) Add(c); }
+        public XRTableCellCollection(XRTableRow owner) : base(owner) { }
     }
 
     public class XRTableRow : XRControl
@@ -242,12 +264,9 @@ namespace DevExpress.XtraReports.UI
         public XRTable Table => Parent as XRTable;
     }
 
-    public class XRTableRowCollection : List<XRTableRow>
+    public class XRTableRowCollection : OwnedView<XRTableRow>
     {
-        private readonly XRTable owner;
-        public XRTableRowCollection(XRTable owner) { this.owner = owner; }
-        public new void Add(XRTableRow row) { base.Add(row); owner.Controls.Add(row); }
-        public new void AddRange(IEnumerable<XRTableRow> rows) { foreach (XRTableRow r in rows) Add(r); }
+        public XRTableRowCollection(XRTable owner) : base(owner) { }
     }
 
     public class XRTable : XRControl
@@ -337,12 +356,16 @@ namespace DevExpress.XtraReports.UI
     public class Band : XRControl
     {
         public PageBreak PageBreak { get; set; }
-        public SubBandCollection SubBands { get; } = new SubBandCollection();
+        public Band() { SubBands = new SubBandCollection(this); }
+        public SubBandCollection SubBands { get; }
     }
 
     public class SubBand : Band { }
 
-    public class SubBandCollection : List<SubBand> { }
+    public class SubBandCollection : OwnedView<SubBand>
+    {
+        public SubBandCollection(Band owner) : base(owner) { }
+    }
 
     public class MultiColumn
     {
@@ -393,14 +416,10 @@ namespace DevExpress.XtraReports.UI
         public bool PrintAtBottom { get; set; }
     }
 
-    public class BandCollection : List<Band>
+    public class BandCollection : OwnedView<Band>
     {
-        private readonly XtraReportBase owner;
-        public BandCollection(XtraReportBase owner) { this.owner = owner; }
-        public new void Add(Band band) { base.Add(band); owner.Controls.Add(band); }
-        public new void AddRange(IEnumerable<Band> bands) { foreach (Band b in bands) Add(b); }
-        public Band this[string name] => Find(b => b.Name == name);
-        public Band GetBandByType(Type bandType) => Find(b => bandType.IsInstanceOfType(b));
+        public BandCollection(XtraReportBase owner) : base(owner) { }
+        public Band GetBandByType(Type bandType) => this.FirstOrDefault(b => bandType.IsInstanceOfType(b));
     }
 
     public class XtraReportBase : Band
