@@ -5,11 +5,11 @@ using System.Drawing;
 namespace DevExpress.Drawing
 {
     [Flags]
-    public enum DXFontStyle { Regular = 0, Bold = 1, Italic = 2, Underline = 4, Strikeout = 8 }
+    public enum DXFontStyle { Regular = 0, Bold = 1, Italic = 2, Underline = 4 }
 
-    public enum DXDashStyle { Solid, Dash, Dot, DashDot, DashDotDot, Custom }
+    public enum DXDashStyle { Solid, Dash, Dot, Custom }
 
-    public enum DXStringTrimming { None, Character, Word, EllipsisCharacter, EllipsisWord, EllipsisPath }
+    public enum DXStringTrimming { None, Character, Word, EllipsisCharacter, EllipsisWord }
 
     public class DXFont
     {
@@ -43,5 +43,5 @@ namespace DevExpress.Drawing
 
 namespace DevExpress.Drawing.Printing
 {
-    public enum DXPaperKind { Custom = 0, Letter = 1, Legal = 5, A3 = 8, A4 = 9, A5 = 11, B5 = 13 }
+    public enum DXPaperKind { Custom = 0, Letter = 1, A3 = 8, A4 = 9, A5 = 11 }
 }

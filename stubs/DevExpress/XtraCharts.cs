@@ -7,11 +7,10 @@ using DevExpress.Utils;
 
 namespace DevExpress.XtraCharts
 {
-    public enum ViewType { Bar, Line, Pie, Doughnut, Area, Spline, StackedBar }
-    public enum LegendAlignmentHorizontal { Left, LeftOutside, Center, Right, RightOutside }
-    public enum LegendAlignmentVertical { Top, TopOutside, Center, Bottom, BottomOutside }
-    public enum LegendDirection { TopToBottom, BottomToTop, LeftToRight, RightToLeft }
-    public enum ScaleType { Qualitative, Numerical, DateTime, Auto }
+    public enum ViewType { Bar, Line, Pie, Doughnut, Area }
+    public enum LegendAlignmentHorizontal { Left, Center, Right }
+    public enum LegendAlignmentVertical { Top, Center, Bottom }
+    public enum LegendDirection { LeftToRight, RightToLeft }
 
     public class SeriesPoint
     {
@@ -30,8 +29,7 @@ namespace DevExpress.XtraCharts
         public Color Color { get; set; }
     }
 
-    public class BarSeriesView : SeriesViewBase { public double BarWidth { get; set; } }
-    public class SideBySideBarSeriesView : BarSeriesView { }
+    public class SideBySideBarSeriesView : SeriesViewBase { }
     public class LineSeriesView : SeriesViewBase { public DefaultBoolean MarkerVisibility { get; set; } }
     public class PieSeriesView : SeriesViewBase { }
     public class DoughnutSeriesView : PieSeriesView
@@ -49,15 +47,13 @@ namespace DevExpress.XtraCharts
         public SeriesViewBase View { get; set; }
         public string LegendTextPattern { get; set; }
         public object DataSource { get; set; }
-        public string ArgumentDataMember { get; set; }
-        public ScaleType ArgumentScaleType { get; set; }
         public DefaultBoolean LabelsVisibility { get; set; }
 
         private static SeriesViewBase CreateView(ViewType viewType)
         {
             switch (viewType)
             {
-                case ViewType.Line: case ViewType.Spline: return new LineSeriesView();
+                case ViewType.Line: return new LineSeriesView();
                 case ViewType.Pie: return new PieSeriesView();
                 case ViewType.Doughnut: return new DoughnutSeriesView();
                 default: return new SideBySideBarSeriesView();

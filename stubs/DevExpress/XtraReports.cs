@@ -14,24 +14,20 @@ using DevExpress.XtraPrinting.BarCode;
 
 namespace DevExpress.XtraReports.UI
 {
-    public enum RightToLeft { Inherit, No, Yes }
+    public enum RightToLeft { No, Yes }
     public enum RightToLeftLayout { No, Yes }
     public enum ReportUnit { HundredthsOfAnInch, TenthsOfAMillimeter, Pixels }
     [Flags]
     public enum HorizontalAnchorStyles { None = 0, Left = 1, Right = 2, Both = 3 }
-    [Flags]
-    public enum VerticalAnchorStyles { None = 0, Top = 1, Bottom = 2, Both = 3 }
     public enum SummaryRunning { None, Group, Page, Report }
-    public enum SummaryFunc { Avg, Count, Sum, RecordNumber, Percentage, Max, Min, Median, Var, VarP, StdDev, StdDevP, DAvg, DCount, DSum, DVar, DVarP, DStdDev, DStdDevP, RunningSum, Custom }
-    public enum LineDirection { Horizontal, Vertical, Slant, BackSlant }
-    public enum GroupFooterUnion { None, WithLastDetail }
-    public enum GroupUnion { None, WholePage, WithFirstDetail }
-    public enum PageBreak { None, BeforeBand, AfterBand, BeforeBandExceptFirstEntry, AfterBandExceptLastEntry }
-    public enum TextFitMode { None, GrowOnly, ShrinkOnly, ShrinkAndGrow }
+    public enum SummaryFunc { Avg, Count, Sum, RecordNumber, Percentage, Max, Min, StdDev, Custom }
+    public enum GroupUnion { None, WithFirstDetail }
+    public enum PageBreak { None, BeforeBand, AfterBand, AfterBandExceptLastEntry }
+    public enum TextFitMode { None, ShrinkOnly }
     [Flags]
-    public enum PrintOnPages { AllPages = 0, NotWithReportHeader = 1, NotWithReportFooter = 2, NotWithReportHeaderAndFooter = 3 }
-    public enum ColumnLayout { DownThenAcross, AcrossThenDown }
-    public enum MultiColumnMode { None, UseColumnCount, UseColumnWidth }
+    public enum PrintOnPages { NotWithReportHeader = 1 }
+    public enum ColumnLayout { AcrossThenDown }
+    public enum MultiColumnMode { None, UseColumnCount }
     public enum XRColumnSortOrder { None, Ascending, Descending }
 
     public delegate void BeforePrintEventHandler(object sender, CancelEventArgs e);
@@ -96,7 +92,6 @@ namespace DevExpress.XtraReports.UI
         public SummaryFunc Func { get; set; }
         public SummaryRunning Running { get; set; }
         public string FormatString { get; set; }
-        public bool IgnoreNullValues { get; set; }
     }
 
     public class FormattingRule
@@ -189,7 +184,6 @@ namespace DevExpress.XtraReports.UI
         public bool KeepTogether { get; set; }
         public float Dpi { get; set; } = 100f;
         public HorizontalAnchorStyles AnchorHorizontal { get; set; }
-        public VerticalAnchorStyles AnchorVertical { get; set; }
         public PointFloat LocationFloat { get; set; }
         public PointF LocationF { get => new PointF(LocationFloat.X, LocationFloat.Y); set => LocationFloat = new PointFloat(value.X, value.Y); }
         public virtual SizeF SizeF { get; set; }
@@ -212,10 +206,6 @@ namespace DevExpress.XtraReports.UI
             get { XRControl c = Parent; while (c != null && !(c is XtraReportBase)) c = c.Parent; return (XtraReportBase)c; }
         }
 
-        public XtraReport RootReport
-        {
-            get { XRControl c = this; while (c != null && !(c is XtraReport)) c = c.Parent; return (XtraReport)c; }
-        }
 
         public Band Band
         {
@@ -247,7 +237,6 @@ namespace DevExpress.XtraReports.UI
         public TextFitMode TextFitMode { get; set; }
         public DXStringTrimming TextTrimming { get; set; }
         public double Weight { get; set; } = 1d;
-        public int RowSpan { get; set; } = 1;
         public XRTableRow Row => Parent as XRTableRow;
     }
 
@@ -274,24 +263,19 @@ namespace DevExpress.XtraReports.UI
         public XRTable() { Rows = new XRTableRowCollection(this); }
         public XRTableRowCollection Rows { get; }
         public void BeginInit(bool adjustColumnWidths) { }
-        public void AdjustTableWidth() { }
         public void AdjustSize() { }
     }
 
     public class XRPictureBox : XRControl
     {
         public Image Image { get; set; }
-        public string ImageUrl { get; set; }
         public ImageSizeMode Sizing { get; set; }
         public ImageAlignment ImageAlignment { get; set; }
     }
 
-    public enum ImageAlignment { Default, TopLeft, TopCenter, TopRight, MiddleLeft, MiddleCenter, MiddleRight, BottomLeft, BottomCenter, BottomRight }
-
     public class XRLine : XRControl
     {
         public float LineWidth { get; set; } = 1f;
-        public LineDirection LineDirection { get; set; }
         public DXDashStyle LineStyle { get; set; }
     }
 
@@ -331,7 +315,6 @@ namespace DevExpress.XtraReports.UI
     public class XRRichText : XRControl
     {
         public string Rtf { get; set; }
-        public string Html { get; set; }
     }
 
     public class PrintableComponentContainer : XRControl
@@ -382,7 +365,6 @@ namespace DevExpress.XtraReports.UI
         public string OddStyleName { get; set; }
         public string EvenStyleName { get; set; }
         public HierarchyPrintOptions HierarchyPrintOptions { get; } = new HierarchyPrintOptions();
-        public bool KeepTogetherWithDetailReports { get; set; }
     }
 
     public class ReportHeaderBand : Band { }
@@ -411,7 +393,6 @@ namespace DevExpress.XtraReports.UI
 
     public class GroupFooterBand : Band
     {
-        public GroupFooterUnion GroupUnion { get; set; }
         public int Level { get; set; }
         public bool PrintAtBottom { get; set; }
     }
@@ -428,7 +409,6 @@ namespace DevExpress.XtraReports.UI
         public BandCollection Bands { get; }
         public object DataSource { get; set; }
         public string DataMember { get; set; }
-        public string FilterString { get; set; }
         // Nothing is printed, so there is no current row.
         public object GetCurrentRow() => null;
         public object GetCurrentColumnValue(string columnName) => null;
@@ -454,8 +434,6 @@ namespace DevExpress.XtraReports.UI
         public string Version { get; set; }
         public string PrinterName { get; set; }
         public bool ShowPrintMarginsWarning { get; set; }
-        public bool ShowPrintStatusDialog { get; set; }
-        public bool ShowPreviewMarginLines { get; set; }
         public XRWatermark Watermark { get; } = new XRWatermark();
         public XRWatermarkCollection Watermarks { get; } = new XRWatermarkCollection();
         public bool DrawWatermark { get; set; }
@@ -463,7 +441,6 @@ namespace DevExpress.XtraReports.UI
         public XRControlStyleSheet StyleSheet { get; } = new XRControlStyleSheet();
         public FormattingRuleCollection FormattingRuleSheet { get; } = new FormattingRuleCollection();
         public Parameters.ParameterCollection Parameters { get; } = new Parameters.ParameterCollection();
-        public bool RequestParameters { get; set; }
         public PrintingSystemBase PrintingSystem => printingSystem ?? (printingSystem = new PrintingSystem());
         public PageList Pages => PrintingSystem.Pages;
 
@@ -498,26 +475,12 @@ namespace DevExpress.XtraReports.UI
         public ReportPrintTool(XtraReport report, bool applyUserSettings) { Report = report; }
         public XtraReport Report { get; }
         public PrintingSystemBase PrintingSystem => Report.PrintingSystem;
-        public void ShowPreview() { }
-        public void ShowPreviewDialog() { }
-        public void ShowRibbonPreview() { }
         public void ShowRibbonPreviewDialog() { }
         public void Print() { }
-        public void Print(string printerName) { }
         public bool? PrintDialog() => false;
         public void Dispose() { }
     }
 
-    public static class XtraReportExtensions
-    {
-        public static void ShowPreview(this XtraReport report) { }
-        public static void ShowPreviewDialog(this XtraReport report) { }
-        public static void ShowRibbonPreview(this XtraReport report) { }
-        public static void ShowRibbonPreviewDialog(this XtraReport report) { }
-        public static void Print(this XtraReport report) { }
-        public static void Print(this XtraReport report, string printerName) { }
-        public static bool? PrintDialog(this XtraReport report) => false;
-    }
 }
 
 namespace DevExpress.XtraReports.Parameters

@@ -10,7 +10,7 @@ using DevExpress.XtraRichEdit.API.Native;
 
 namespace DevExpress.Office
 {
-    public enum DocumentUnit { Document, Inch, Millimeter, Centimeter, Point }
+    public enum DocumentUnit { Document, Inch, Millimeter, Point }
 }
 
 namespace DevExpress.XtraRichEdit
@@ -86,9 +86,9 @@ namespace DevExpress.XtraRichEdit.API.Native
 {
     public enum ParagraphAlignment { Left, Right, Center, Justify }
     [Flags]
-    public enum SearchOptions { None = 0, CaseSensitive = 1, WholeWord = 2 }
-    public enum AutoFitBehaviorType { FixedColumnWidth, AutoFitToContents, AutoFitToWindow }
-    public enum BorderLineStyle { None, Single, Double, Dotted, Dashed }
+    public enum SearchOptions { None = 0, CaseSensitive = 1 }
+    public enum AutoFitBehaviorType { AutoFitToWindow }
+    public enum BorderLineStyle { None, Single, Double }
 
     public class DocumentPosition
     {
