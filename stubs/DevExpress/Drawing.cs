@@ -20,9 +20,6 @@ namespace DevExpress.Drawing
         public string Name { get; }
         public float Size { get; }
         public DXFontStyle Style { get; }
-        public bool Bold => (Style & DXFontStyle.Bold) != 0;
-        public bool Italic => (Style & DXFontStyle.Italic) != 0;
-        public bool Underline => (Style & DXFontStyle.Underline) != 0;
         public static implicit operator DXFont(Font font) => font == null ? null : new DXFont(font.Name, font.Size, (DXFontStyle)(int)font.Style);
         public static implicit operator Font(DXFont font) => font == null ? null : new Font(font.Name, font.Size, (FontStyle)(int)font.Style);
     }

@@ -14,12 +14,10 @@ namespace DevExpress.XtraCharts
 
     public class SeriesPoint
     {
-        public SeriesPoint() { }
         public SeriesPoint(object argument, params double[] values) { Argument = argument?.ToString(); Values = values; }
         public string Argument { get; set; }
         public double[] Values { get; set; }
         public Color Color { get; set; }
-        public object Tag { get; set; }
     }
 
     public class SeriesPointCollection : List<SeriesPoint> { }
@@ -40,13 +38,11 @@ namespace DevExpress.XtraCharts
 
     public class Series
     {
-        public Series() { }
         public Series(string name, ViewType viewType) { Name = name; View = CreateView(viewType); }
         public string Name { get; set; }
         public SeriesPointCollection Points { get; } = new SeriesPointCollection();
         public SeriesViewBase View { get; set; }
         public string LegendTextPattern { get; set; }
-        public object DataSource { get; set; }
         public DefaultBoolean LabelsVisibility { get; set; }
 
         private static SeriesViewBase CreateView(ViewType viewType)
@@ -67,7 +63,6 @@ namespace DevExpress.XtraCharts
     {
         public Color TextColor { get; set; }
         public string TextPattern { get; set; }
-        public Font Font { get; set; }
     }
 
     public class GridLines
@@ -102,7 +97,6 @@ namespace DevExpress.XtraCharts
     public class BorderOptions
     {
         public DefaultBoolean Visibility { get; set; }
-        public Color Color { get; set; }
     }
 
     public class Legend
@@ -118,12 +112,7 @@ namespace DevExpress.XtraCharts
         public BorderOptions Border { get; } = new BorderOptions();
     }
 
-    public class ChartTitle
-    {
-        public string Text { get; set; }
-        public Font Font { get; set; }
-        public Color TextColor { get; set; }
-    }
+    public class ChartTitle { }
 
     public class ChartControl : Control
     {

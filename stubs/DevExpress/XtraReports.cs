@@ -34,10 +34,10 @@ namespace DevExpress.XtraReports.UI
 
     public class PrintOnPageEventArgs : EventArgs
     {
-        public PrintOnPageEventArgs(int pageIndex, int pageCount) { PageIndex = pageIndex; PageCount = pageCount; }
+        // Nothing is printed, so no page raises the event.
+        private PrintOnPageEventArgs() { }
         public int PageIndex { get; }
         public int PageCount { get; }
-        public bool Cancel { get; set; }
     }
 
     public delegate void PrintOnPageEventHandler(object sender, PrintOnPageEventArgs e);
@@ -98,8 +98,6 @@ namespace DevExpress.XtraReports.UI
     {
         public string Name { get; set; }
         public string Condition { get; set; }
-        public object DataSource { get; set; }
-        public string DataMember { get; set; }
         public XRControlStyle Formatting { get; } = new XRControlStyle();
     }
 
@@ -110,13 +108,8 @@ namespace DevExpress.XtraReports.UI
         public string Name { get; set; }
         public Color BackColor { get; set; }
         public Color ForeColor { get; set; }
-        public Color BorderColor { get; set; }
-        public float BorderWidth { get; set; }
-        public BorderSide Borders { get; set; }
         public DXFont Font { get; set; }
         public PaddingInfo Padding { get; set; }
-        public TextAlignment TextAlignment { get; set; }
-        public bool? Visible { get; set; }
     }
 
     public class XRControlStyleSheet : List<XRControlStyle> { }
@@ -262,7 +255,6 @@ namespace DevExpress.XtraReports.UI
     {
         public XRTable() { Rows = new XRTableRowCollection(this); }
         public XRTableRowCollection Rows { get; }
-        public void BeginInit(bool adjustColumnWidths) { }
         public void AdjustSize() { }
     }
 
@@ -332,8 +324,6 @@ namespace DevExpress.XtraReports.UI
     public class HierarchyPrintOptions
     {
         public float Indent { get; set; }
-        public string KeyFieldName { get; set; }
-        public string ParentFieldName { get; set; }
     }
 
     public class Band : XRControl
@@ -440,21 +430,15 @@ namespace DevExpress.XtraReports.UI
         public bool RollPaper { get; set; }
         public XRControlStyleSheet StyleSheet { get; } = new XRControlStyleSheet();
         public FormattingRuleCollection FormattingRuleSheet { get; } = new FormattingRuleCollection();
-        public Parameters.ParameterCollection Parameters { get; } = new Parameters.ParameterCollection();
         public PrintingSystemBase PrintingSystem => printingSystem ?? (printingSystem = new PrintingSystem());
         public PageList Pages => PrintingSystem.Pages;
 
         public void ModifyDocument(Action<IDocumentModifier> callback) => callback?.Invoke(new DocumentModifier(Pages));
         public void CreateDocument() { }
-        public void CreateDocument(bool buildPagesInBackground) { }
         public void ExportToPdf(string path) { }
         public void ExportToPdf(string path, PdfExportOptions options) { }
-        public void ExportToPdf(System.IO.Stream stream) { }
-        public void ExportToPdf(System.IO.Stream stream, PdfExportOptions options) { }
         public void ExportToXlsx(string path) { }
-        public void ExportToXlsx(string path, XlsxExportOptions options) { }
         public void ExportToDocx(string path) { }
-        public void ExportToDocx(string path, DocxExportOptions options) { }
     }
 
     public interface IDocumentModifier
@@ -471,10 +455,10 @@ namespace DevExpress.XtraReports.UI
 
     public class ReportPrintTool : IDisposable
     {
-        public ReportPrintTool(XtraReport report) { Report = report; }
-        public ReportPrintTool(XtraReport report, bool applyUserSettings) { Report = report; }
-        public XtraReport Report { get; }
-        public PrintingSystemBase PrintingSystem => Report.PrintingSystem;
+        private readonly XtraReport report;
+        public ReportPrintTool(XtraReport report) { this.report = report; }
+        public ReportPrintTool(XtraReport report, bool applyUserSettings) { this.report = report; }
+        public PrintingSystemBase PrintingSystem => report.PrintingSystem;
         public void ShowRibbonPreviewDialog() { }
         public void Print() { }
         public bool? PrintDialog() => false;
@@ -483,21 +467,7 @@ namespace DevExpress.XtraReports.UI
 
 }
 
-namespace DevExpress.XtraReports.Parameters
-{
-    public class Parameter
-    {
-        public string Name { get; set; }
-        public string Description { get; set; }
-        public Type Type { get; set; }
-        public object Value { get; set; }
-        public bool Visible { get; set; } = true;
-    }
 
-    public class ParameterCollection : List<Parameter>
-    {
-        public Parameter this[string name] => Find(p => p.Name == name);
-    }
-}
-
+// Callers only name these namespaces in their usings.
+namespace DevExpress.XtraReports.Parameters { internal static class NamespaceAnchor { } }
 namespace DevExpress.XtraReports.Expressions { internal static class NamespaceAnchor { } }

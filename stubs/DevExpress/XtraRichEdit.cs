@@ -61,8 +61,7 @@ namespace DevExpress.XtraRichEdit.Commands
 {
     public abstract class RichEditCommand
     {
-        protected RichEditCommand(RichEditControl control) { Control = control; }
-        public RichEditControl Control { get; }
+        protected RichEditCommand(RichEditControl control) { }
         // Formatting is not kept by the stand-in, so a command changes nothing.
         public virtual void Execute() { }
     }
