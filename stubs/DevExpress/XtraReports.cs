@@ -1,6 +1,5 @@
 // Stands in for DevExpress reports (no package registry serves them): it keeps what the code sets and draws nothing.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -150,8 +149,6 @@ namespace DevExpress.XtraReports.UI
     {
         private XRControlCollection controls;
 
-        public XRControl() { }
-
         public string Name { get; set; }
         public virtual string Text { get; set; }
         public object Tag { get; set; }
@@ -198,7 +195,6 @@ namespace DevExpress.XtraReports.UI
         {
             get { XRControl c = Parent; while (c != null && !(c is XtraReportBase)) c = c.Parent; return (XtraReportBase)c; }
         }
-
 
         public Band Band
         {
