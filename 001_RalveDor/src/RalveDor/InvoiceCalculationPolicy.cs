@@ -48,7 +48,7 @@ namespace RalveDor
         public static string GetTypeName(int v)
         {
             // Out-of-range values return an Unknown label with the number instead of throwing.
-            if (v < 0 || v > 7) return Resources.Unknown + v.ToString() + Resources.NoForNumbering;
+            if (v < 0 || v > 7) return Properties.Resources.Unknown + v.ToString() + Properties.Resources.NoForNumbering;
             return InvoiceAccountNaturePolicy.InvoiceTypeName(v);
         }
 
@@ -61,12 +61,12 @@ namespace RalveDor
         public static string BuildTypeSqlCase(string column)
         {
             var sb = new StringBuilder();
-            sb.Append(Resources.InvoiceStTypeCaseStart).Append(column).Append(Resources.InvoiceStTypeCaseWhen);
+            sb.Append(Properties.Resources.InvoiceStTypeCaseStart).Append(column).Append(Properties.Resources.InvoiceStTypeCaseWhen);
             for (int i = 0; i <= 7; i++)
-                sb.Append(Environment.NewLine).Append(Resources.InvoiceStTypeCaseThen).Append(i.ToString(CultureInfo.InvariantCulture)).Append(Resources.InvoiceStTypeCaseResult)
-                  .Append(InvoiceAccountNaturePolicy.InvoiceTypeName(i).Replace(Resources.SingleQuote, Resources.SqlLiteralEscapedQuote)).Append('\'');
-            sb.Append(Environment.NewLine).Append(Resources.InvoiceStTypeCaseElse).Append(column).Append(Resources.InvoiceStTypeCaseEnd)
-              .Append(Environment.NewLine).Append(Resources.InvoiceStTypeCaseLabelEnd);
+                sb.Append(Environment.NewLine).Append(Properties.Resources.InvoiceStTypeCaseThen).Append(i.ToString(CultureInfo.InvariantCulture)).Append(Properties.Resources.InvoiceStTypeCaseResult)
+                  .Append(InvoiceAccountNaturePolicy.InvoiceTypeName(i).Replace(Properties.Resources.SingleQuote, Properties.Resources.SqlLiteralEscapedQuote)).Append('\'');
+            sb.Append(Environment.NewLine).Append(Properties.Resources.InvoiceStTypeCaseElse).Append(column).Append(Properties.Resources.InvoiceStTypeCaseEnd)
+              .Append(Environment.NewLine).Append(Properties.Resources.InvoiceStTypeCaseLabelEnd);
             return sb.ToString();
         }
 
@@ -74,13 +74,13 @@ namespace RalveDor
         {
             switch (v)
             {
-                case 0: return Resources.CashSale;
-                case 1: return Resources.CreditSale;
-                case 2: return Resources.CashPurchase;
-                case 3: return Resources.CreditPurchase;
-                case 4: return Resources.PromotionInvoiceType;
-                case 5: return Resources.DamageInvoiceType;
-                default: return Resources.Unknown + v.ToString() + Resources.NoForNumbering;
+                case 0: return Properties.Resources.CashSale;
+                case 1: return Properties.Resources.CreditSale;
+                case 2: return Properties.Resources.CashPurchase;
+                case 3: return Properties.Resources.CreditPurchase;
+                case 4: return Properties.Resources.PromotionInvoiceType;
+                case 5: return Properties.Resources.DamageInvoiceType;
+                default: return Properties.Resources.Unknown + v.ToString() + Properties.Resources.NoForNumbering;
             }
         }
 
@@ -89,9 +89,9 @@ namespace RalveDor
             switch (v)
             {
                 case 0: return UiStrings.DefaultCustomerName();
-                case 1: return Resources.Credit;
-                case 2: return Resources.Transfer;
-                default: return Resources.Unknown + v.ToString() + Resources.NoForNumbering;
+                case 1: return Properties.Resources.Credit;
+                case 2: return Properties.Resources.Transfer;
+                default: return Properties.Resources.Unknown + v.ToString() + Properties.Resources.NoForNumbering;
             }
         }
 
@@ -99,11 +99,11 @@ namespace RalveDor
         {
             switch (v)
             {
-                case 0: return Resources.Unpaid;
-                case 1: return Resources.Paid;
-                case 2: return Resources.Credit;
-                case 4: return Resources.PaidInForeignCurrency;
-                default: return Resources.Unknown + v.ToString() + Resources.NoForNumbering;
+                case 0: return Properties.Resources.Unpaid;
+                case 1: return Properties.Resources.Paid;
+                case 2: return Properties.Resources.Credit;
+                case 4: return Properties.Resources.PaidInForeignCurrency;
+                default: return Properties.Resources.Unknown + v.ToString() + Properties.Resources.NoForNumbering;
             }
         }
     }
@@ -212,7 +212,7 @@ namespace RalveDor
             var showAlert = req.ShowAlert ?? (_ => { });
             // Without a supervisor callback, every supervisor step is refused.
             var requireSupervisor = req.RequireSupervisor ?? ((_, __) => false);
-            string formName = string.IsNullOrWhiteSpace(req.FormName) ? Resources.InvoiceFormDisplayNameDefault : req.FormName.Trim();
+            string formName = string.IsNullOrWhiteSpace(req.FormName) ? Properties.Resources.InvoiceFormDisplayNameDefault : req.FormName.Trim();
             // The tuple order is line discount %, header discount %, price deviation %, expenses
             // %, gift %, then allowed days back.
             var policy = PermissionService.CurrentPolicy;
@@ -245,7 +245,7 @@ namespace RalveDor
                     {
                         if (!PermissionService.Has(formName, PermAction.Gift))
                         {
-                            showAlert(Resources.InvoiceUnauthorizedGift);
+                            showAlert(Properties.Resources.InvoiceUnauthorizedGift);
                             return false;
                         }
                         giftAmount += lineBase;
@@ -255,7 +255,7 @@ namespace RalveDor
                     {
                         if (!PermissionService.Has(formName, PermAction.DiscountLine))
                         {
-                            showAlert(Resources.InvoiceUnauthorizedLineDiscount);
+                            showAlert(Properties.Resources.InvoiceUnauthorizedLineDiscount);
                             return false;
                         }
 
@@ -271,8 +271,8 @@ namespace RalveDor
                                         formName,
                                         requireSupervisor,
                                         showAlert,
-                                        string.Format(Resources.InvoiceLineDiscountSupervisorPromptFormat, PctSuffix(itemName), pct, maxDiscountPct.ToString("0.##", CultureInfo.InvariantCulture)),
-                                        string.Format(Resources.InvoiceLineDiscountBlockedFormat, PctSuffix(itemName), pct, maxDiscountPct.ToString("0.##", CultureInfo.InvariantCulture)),
+                                        string.Format(Properties.Resources.InvoiceLineDiscountSupervisorPromptFormat, PctSuffix(itemName), pct, maxDiscountPct.ToString("0.##", CultureInfo.InvariantCulture)),
+                                        string.Format(Properties.Resources.InvoiceLineDiscountBlockedFormat, PctSuffix(itemName), pct, maxDiscountPct.ToString("0.##", CultureInfo.InvariantCulture)),
                                         UiStrings.DiscountField()))
                                     return false;
                             }
@@ -290,8 +290,8 @@ namespace RalveDor
                                     formName,
                                     requireSupervisor,
                                     showAlert,
-                                    Resources.InvoicePriceCheckUnavailableSupervisor + PctSuffix(itemName) + Resources.CannotVerifyPriceContinueAsk,
-                                    Resources.InvoicePriceCheckUnavailableSupervisor + PctSuffix(itemName) + Resources.CannotVerifyPriceBlocked,
+                                    Properties.Resources.InvoicePriceCheckUnavailableSupervisor + PctSuffix(itemName) + Properties.Resources.CannotVerifyPriceContinueAsk,
+                                    Properties.Resources.InvoicePriceCheckUnavailableSupervisor + PctSuffix(itemName) + Properties.Resources.CannotVerifyPriceBlocked,
                                     Sc.Auditor.UnitPrice))
                                 continue;
                             return false;
@@ -311,8 +311,8 @@ namespace RalveDor
                                         formName,
                                         requireSupervisor,
                                         showAlert,
-                                        string.Format(Resources.InvoicePriceDeviationFromBaseSupervisorFormat, PctSuffix(itemName), deviation, maxPriceDeviationPct.ToString("0.##", CultureInfo.InvariantCulture)),
-                                        string.Format(Resources.InvoicePriceDeviationFromBaseBlockedFormat, PctSuffix(itemName), deviation, maxPriceDeviationPct.ToString("0.##", CultureInfo.InvariantCulture)),
+                                        string.Format(Properties.Resources.InvoicePriceDeviationFromBaseSupervisorFormat, PctSuffix(itemName), deviation, maxPriceDeviationPct.ToString("0.##", CultureInfo.InvariantCulture)),
+                                        string.Format(Properties.Resources.InvoicePriceDeviationFromBaseBlockedFormat, PctSuffix(itemName), deviation, maxPriceDeviationPct.ToString("0.##", CultureInfo.InvariantCulture)),
                                         Sc.Auditor.UnitPrice))
                                     return false;
                             }
@@ -328,7 +328,7 @@ namespace RalveDor
                 decimal giftPct = giftAmount / req.LinesTotal * 100m;
                 if (giftPct > maxGiftPct)
                 {
-                    showAlert(string.Format(Resources.InvoiceGiftsPercentBlockedFormat, giftPct, maxGiftPct.ToString("0.##", CultureInfo.InvariantCulture)));
+                    showAlert(string.Format(Properties.Resources.InvoiceGiftsPercentBlockedFormat, giftPct, maxGiftPct.ToString("0.##", CultureInfo.InvariantCulture)));
                     return false;
                 }
             }
@@ -340,7 +340,7 @@ namespace RalveDor
             {
                 if (!PermissionService.Has(formName, PermAction.DiscountHeader))
                 {
-                    showAlert(Resources.InvoiceUnauthorizedHeaderDiscount);
+                    showAlert(Properties.Resources.InvoiceUnauthorizedHeaderDiscount);
                     return false;
                 }
 
@@ -353,8 +353,8 @@ namespace RalveDor
                                 formName,
                                 requireSupervisor,
                                 showAlert,
-                                string.Format(Resources.InvoiceHeaderDiscountSupervisorPromptFormat, discPct, maxHeaderDiscPct.ToString("0.##", CultureInfo.InvariantCulture)),
-                                string.Format(Resources.InvoiceHeaderDiscountBlockedFormat, discPct, maxHeaderDiscPct.ToString("0.##", CultureInfo.InvariantCulture)),
+                                string.Format(Properties.Resources.InvoiceHeaderDiscountSupervisorPromptFormat, discPct, maxHeaderDiscPct.ToString("0.##", CultureInfo.InvariantCulture)),
+                                string.Format(Properties.Resources.InvoiceHeaderDiscountBlockedFormat, discPct, maxHeaderDiscPct.ToString("0.##", CultureInfo.InvariantCulture)),
                                 UiStrings.DiscountField()))
                             return false;
                     }
@@ -365,7 +365,7 @@ namespace RalveDor
             {
                 if (!PermissionService.Has(formName, PermAction.SetExpenses))
                 {
-                    showAlert(Resources.InvoiceUnauthorizedExpenses);
+                    showAlert(Properties.Resources.InvoiceUnauthorizedExpenses);
                     return false;
                 }
             }
@@ -374,7 +374,7 @@ namespace RalveDor
             {
                 if (!PermissionService.Has(formName, PermAction.SetAdditions))
                 {
-                    showAlert(Resources.InvoiceUnauthorizedAdditions);
+                    showAlert(Properties.Resources.InvoiceUnauthorizedAdditions);
                     return false;
                 }
             }
@@ -386,7 +386,7 @@ namespace RalveDor
                 decimal expensePct = req.HeaderExpenses / req.LinesTotal * 100m;
                 if (expensePct > maxExpensesPct)
                 {
-                    showAlert(string.Format(Resources.InvoiceExpensesPercentBlockedFormat, expensePct, maxExpensesPct.ToString("0.##", CultureInfo.InvariantCulture)));
+                    showAlert(string.Format(Properties.Resources.InvoiceExpensesPercentBlockedFormat, expensePct, maxExpensesPct.ToString("0.##", CultureInfo.InvariantCulture)));
                     return false;
                 }
             }
@@ -399,7 +399,7 @@ namespace RalveDor
                 int daysBefore = (today - req.InvoiceDate.Date).Days;
                 if (daysBefore > maxDaysBack)
                 {
-                    showAlert(string.Format(Resources.InvoiceDocumentDateTooOldFormat, daysBefore, maxDaysBack));
+                    showAlert(string.Format(Properties.Resources.InvoiceDocumentDateTooOldFormat, daysBefore, maxDaysBack));
                     return false;
                 }
             }
@@ -432,7 +432,7 @@ namespace RalveDor
         private static string PctSuffix(string itemName)
         {
             if (!string.IsNullOrWhiteSpace(itemName))
-                return Resources.InvoicePolicyPercentSuffixForItemName + itemName.Trim() + Resources.SingleQuote;
+                return Properties.Resources.InvoicePolicyPercentSuffixForItemName + itemName.Trim() + Properties.Resources.SingleQuote;
             return string.Empty;
         }
 
@@ -451,10 +451,10 @@ namespace RalveDor
                 DaqiqErrorHandling.TryLogException(
                     ex,
                     DaqiqErrorCategory.Business,
-                    Resources.InvoicePriceGateLogSource,
+                    Properties.Resources.InvoicePriceGateLogSource,
                     formName,
                     null,
-                    Resources.InvoicePriceExpectedResolveFailed,
+                    Properties.Resources.InvoicePriceExpectedResolveFailed,
                     null,
                     null,
                     null,

@@ -141,3 +141,5 @@ global using MelroliaTraditionalCostService = RalveDor.DaqiqTraditionalCostServi
 global using MelroliaUiGuard = RalveDor.Classes.DaqiqUiGuard;
 global using MelroliaUiPerformanceHelper = RalveDor.Classes.DaqiqUiPerformanceHelper;
 global using MelroliaWpfMathInputBehavior = RalveDor.AppForms.WpfNative.DaqiqWpfMathInputBehavior;
+// ClsDb is the earlier name of DatabaseAccess (which still logs its failures as "ClsDb.*").
+global using ClsDb = RalveDor.Classes.DatabaseAccess;

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using MySql.Data.MySqlClient;
 using RalveDor.AppForms.Projects;
-using RalveDor.Resources.Strings;
 
 namespace RalveDor.Classes
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using RalveDor.Resources.Strings;
 
 namespace RalveDor.Classes
 {

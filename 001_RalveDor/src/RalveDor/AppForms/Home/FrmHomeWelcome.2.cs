@@ -851,7 +851,7 @@ namespace RalveDor.AppForms.Home
 
             this._wpfHeroTitleText = new TextBlock
             {
-                Text = Resources.AppStrings.SystemTitle,
+                Text = AppStrings.SystemTitle,
                 Foreground = System.Windows.Media.Brushes.White,
                 FontFamily = GetFontFamily(),
                 FontSize = 16,

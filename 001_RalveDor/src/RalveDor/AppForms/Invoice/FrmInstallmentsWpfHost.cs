@@ -7,7 +7,6 @@ using RalveDor.AppForms.WpfNative;
 using RalveDor.Models;
 using RalveDor.Permission;
 using RalveDor.AppForms.Settings;
-using MelroliaAppIcon = RalveDor.Models.MelroliaAppIcon;
 using MelroliaDb = RalveDor.Models.MelroliaDb;
 using ItcService = RalveDor.Models.ItcService;
 using DevExpress.XtraGrid;

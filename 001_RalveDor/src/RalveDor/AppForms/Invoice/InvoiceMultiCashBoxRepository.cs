@@ -9,7 +9,6 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 
-using MelroliaSchemaContract = RalveDor.AppClasses.SystemTools.MelroliaSchemaContract;
 
 namespace RalveDor.AppForms.Invoice
 {

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using RalveDor.AppClasses.SystemTools;
 using RalveDor.AppForms.WpfNative;
-using RalveDor.Resources.Strings.Arabic;
 using RalveDor.Models;
 using Localization2;
 using Button = System.Windows.Controls.Button;

@@ -24,7 +24,6 @@ using RalveDor.AppForms.WpfNative;
 using RalveDor.AppReports.Common;
 using RalveDor.Classes;
 using RalveDor.Models;
-using MelroliaPrintTemplate = RalveDor.AppForms.WpfNative.MelroliaPrintTemplate;
 using UiStrings = Localization2.UiStrings;
 
 namespace RalveDor.AppReports.Accounts

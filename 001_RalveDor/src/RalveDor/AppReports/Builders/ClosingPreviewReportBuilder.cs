@@ -12,7 +12,6 @@ using DevExpress.XtraReports.UI;
 using RalveDor.AppReports.Common;
 
 
-using MelroliaReportFooter = RalveDor.AppReports.Common.MelroliaReportFooter;
 
 namespace RalveDor.AppReports.Builders
 {

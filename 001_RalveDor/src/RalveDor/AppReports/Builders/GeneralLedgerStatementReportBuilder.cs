@@ -8,7 +8,6 @@ using DevExpress.Drawing;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
 using RalveDor.AppReports.Common;
-using MelroliaFormats = RalveDor.AppForms.WpfNative.MelroliaFormats;
 
 namespace RalveDor.AppReports.Builders
 {
