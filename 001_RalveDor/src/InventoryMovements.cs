@@ -153,7 +153,7 @@ public enum MovementKind
         {
             // The label only decorates an error that is already being thrown. A lookup failure is
             // logged and swallowed so it cannot replace that error.
-            RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, Localization2.UiStrings.kVn(), MelroliaErrorCategory.Inventory, null, Localization2.UiStrings.kVO(), MelroliaErrorSeverity.Info);
+            RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, Localization2.UiStrings.kVn(), MelroliaErrorCategory.Inventory, null, Localization2.UiStrings.kVO(), MelroliaErrorSeverity.Info);
             return Localization2.UiStrings.fTK();
         }
     }

@@ -34,7 +34,7 @@ namespace AiTopicModels
         public long SizeBytes { get { return Attachment.FileSizeBytes; } }
         public string SizeText { get { return UiKit.FormatByteSize(Attachment.FileSizeBytes); } }
         public DateTime CreatedAt { get { return Attachment.CreatedAt; } }
-        public string CreatedText { get { return RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDateTime(Attachment.CreatedAt); } }
+        public string CreatedText { get { return RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDateTime(Attachment.CreatedAt); } }
         public string StatusKey { get { return _statusOverride ?? Attachment.AttachmentStatus ?? string.Empty; } }
         public string Status { get { return UiKit.GetStatusLabel(StatusKey); } }
         public bool IsMissing { get { return string.Equals(StatusKey, "Missing", StringComparison.OrdinalIgnoreCase); } }

@@ -272,7 +272,7 @@ namespace AiTopicModels
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.General, Localization2.UiStrings.FzL(), null, Localization2.UiStrings.Flo(), Localization2.UiStrings.Fzl(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.General, Localization2.UiStrings.FzL(), null, Localization2.UiStrings.Flo(), Localization2.UiStrings.Fzl(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 // Keeps the out value null whenever the method returns false.
                 snapshot = null;
                 return false;

@@ -251,7 +251,7 @@ namespace AiTopicModels
         {
             // When the modern main window is current and not disposed, it opens the screen itself.
             // Otherwise the router builds a form, and the host policy places it.
-            var shell = RalveDor.AppForms.Home.DaqiqMainWindow.Current as RalveDor.AppForms.Home.Modern.FrmDaqiqModernMain;
+            var shell = RalveDor.AppForms.Home.MelroliaMainWindow.Current as RalveDor.AppForms.Home.Modern.FrmDaqiqModernMain;
             if (shell != null && !shell.IsDisposed)
             {
                 shell.OpenNav(navKey);

@@ -17,7 +17,7 @@ namespace App
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Reporting, "ClsAccReports.cs.ShowAccountStatementBalance", null, "maa.quh.bvN", null, null, null, null, severity: RalveDor.Models.MelroliaErrorSeverity.Warning);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Reporting, "ClsAccReports.cs.ShowAccountStatementBalance", null, "maa.quh.bvN", null, null, null, null, severity: RalveDor.Models.DaqiqErrorSeverity.Warning);
                 return null;
             }
         }

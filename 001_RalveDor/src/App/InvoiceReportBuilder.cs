@@ -113,10 +113,10 @@ namespace App
             // A number is passed to the display name only when exactly one invoice is printed; a
             // batch gets null.
             displayNumber = invoicesTable.Rows.Count == 1 ? System.Convert.ToString(invoicesTable.Rows[0][Localization2.UiStrings.mJ()]) : null;
-            report.DisplayName = RalveDor.Classes.DaqiqReportDisplayNames.Build(Localization2.UiStrings.NG(), displayNumber, new System.DateTime?(System.DateTime.Now));
+            report.DisplayName = RalveDor.Classes.MelroliaReportDisplayNames.Build(Localization2.UiStrings.NG(), displayNumber, new System.DateTime?(System.DateTime.Now));
             // The document has to be generated before it is handed over to print or preview.
             report.CreateDocument();
-            RalveDor.Models.DaqiqPrintCenterService.PrintOrPreview(report, Localization2.UiStrings.Ng());
+            RalveDor.Models.MelroliaPrintCenterService.PrintOrPreview(report, Localization2.UiStrings.Ng());
             // Counts invoices found, which can be fewer than the ids requested.
             return headers.Rows.Count;
         }

@@ -20,7 +20,7 @@ namespace App
         {
             // A null report returns quietly without resolving a profile key.
             if (report == null) return;
-            global::RalveDor.Models.DaqiqPrintCenterService.ApplyOutputGuards(report, GetPrinterProfileKey(paperSize));
+            global::RalveDor.Models.MelroliaPrintCenterService.ApplyOutputGuards(report, GetPrinterProfileKey(paperSize));
         }
     }
 }

@@ -91,7 +91,7 @@ namespace ItemEditor
 
             RalveDor.AppForms.WpfNative.FormKit.AddColumn(_unitsGrid, Localization2.UiStrings.Hpp(), Localization2.UiStrings.IZf(), 150, null, false, true, false);
 
-            _colUnitFactor = RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_unitsGrid, Localization2.UiStrings.IyI(), Localization2.UiStrings.IZG(), RalveDor.AppForms.WpfNative.MelroliaColumnRole.Number, 80, Localization2.UiStrings.lJ(), true);
+            _colUnitFactor = RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_unitsGrid, Localization2.UiStrings.IyI(), Localization2.UiStrings.IZG(), RalveDor.AppForms.WpfNative.DaqiqColumnRole.Number, 80, Localization2.UiStrings.lJ(), true);
             _colPurPrice = RalveDor.AppForms.WpfNative.FormKit.AddColumn(_unitsGrid, Localization2.UiStrings.aXZ(), Localization2.UiStrings.bwf(), 110, Localization2.UiStrings.hm(), true, true, false);
             RalveDor.AppForms.WpfNative.FormKit.AddColumn(_unitsGrid, Localization2.UiStrings.aXz(), Localization2.UiStrings.Imb(), 100, Localization2.UiStrings.hm(), true, true, false);
             RalveDor.AppForms.WpfNative.FormKit.AddColumn(_unitsGrid, Localization2.UiStrings.axA(), Localization2.UiStrings.ImC(), 100, Localization2.UiStrings.hm(), true, true, false);
@@ -179,7 +179,7 @@ namespace ItemEditor
             // Both settings are read once, when the section is built. A change takes effect only
             // when the section is built again. The columns are always created and only collapsed,
             // so the column order and bindings stay the same in every mode.
-            bool serialEnabled = RalveDor.Models.MelroliaSettingsService.GetBool(Localization2.UiStrings.amY(), false);
+            bool serialEnabled = RalveDor.Models.DaqiqSettingsService.GetBool(Localization2.UiStrings.amY(), false);
             bool warrantyEnabled = WarrantyPolicyService.IsEnabled();
             if (!serialEnabled)
             {
@@ -196,7 +196,7 @@ namespace ItemEditor
                 warrantyCol.Visibility = System.Windows.Visibility.Collapsed;
             }
             RalveDor.AppForms.WpfNative.FormKit.AddColumn(_unitsGrid, Localization2.UiStrings.Iyj(), Localization2.UiStrings.IZi(), 70, null, false, false, false);
-            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_unitsGrid, Localization2.UiStrings.HA(), Localization2.UiStrings.Ha(), RalveDor.AppForms.WpfNative.MelroliaColumnRole.Description, 140, null, true);
+            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_unitsGrid, Localization2.UiStrings.HA(), Localization2.UiStrings.Ha(), RalveDor.AppForms.WpfNative.DaqiqColumnRole.Description, 140, null, true);
 
             _unitsGrid.CellEditEnding += OnUnitsCellEditEnding;
             _unitsGrid.PreparingCellForEdit += OnUnitsPreparingCellForEdit;
@@ -394,9 +394,9 @@ namespace ItemEditor
             RalveDor.AppForms.WpfNative.FormKit.AddColumn(_storesGrid, Localization2.UiStrings.IZo(), Localization2.UiStrings.DFE(), 120, Localization2.UiStrings.baM(), true, true, false);
             RalveDor.AppForms.WpfNative.FormKit.AddColumn(_storesGrid, Localization2.UiStrings.kw(), Localization2.UiStrings.dxl(), 120, Localization2.UiStrings.baM(), true, false, false);
 
-            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_storesGrid, Localization2.UiStrings.cJq(), Localization2.UiStrings.cUy(), RalveDor.AppForms.WpfNative.MelroliaColumnRole.Number, 100, Localization2.UiStrings.lJ(), true);
-            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_storesGrid, Localization2.UiStrings.cJR(), Localization2.UiStrings.IZP(), RalveDor.AppForms.WpfNative.MelroliaColumnRole.Number, 100, Localization2.UiStrings.lJ(), true);
-            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_storesGrid, Localization2.UiStrings.cJr(), Localization2.UiStrings.IZp(), RalveDor.AppForms.WpfNative.MelroliaColumnRole.Number, 100, Localization2.UiStrings.lJ(), true);
+            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_storesGrid, Localization2.UiStrings.cJq(), Localization2.UiStrings.cUy(), RalveDor.AppForms.WpfNative.DaqiqColumnRole.Number, 100, Localization2.UiStrings.lJ(), true);
+            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_storesGrid, Localization2.UiStrings.cJR(), Localization2.UiStrings.IZP(), RalveDor.AppForms.WpfNative.DaqiqColumnRole.Number, 100, Localization2.UiStrings.lJ(), true);
+            RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_storesGrid, Localization2.UiStrings.cJr(), Localization2.UiStrings.IZp(), RalveDor.AppForms.WpfNative.DaqiqColumnRole.Number, 100, Localization2.UiStrings.lJ(), true);
 
             _storesGrid.CellEditEnding += OnStoresCellEditEnding;
             _storesGrid.PreparingCellForEdit += OnStoresPreparingCellForEdit;

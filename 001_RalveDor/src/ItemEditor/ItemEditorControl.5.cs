@@ -287,9 +287,9 @@ namespace ItemEditor
             }
             catch (System.Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, Localization2.UiStrings.iBt(),
-                    RalveDor.Models.MelroliaErrorCategory.Ui,
-                    Localization2.UiStrings.aGN(), null, RalveDor.Models.MelroliaErrorSeverity.Info);
+                RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, Localization2.UiStrings.iBt(),
+                    RalveDor.Models.DaqiqErrorCategory.Ui,
+                    Localization2.UiStrings.aGN(), null, RalveDor.Models.DaqiqErrorSeverity.Info);
             }
             if (!hub)
             {

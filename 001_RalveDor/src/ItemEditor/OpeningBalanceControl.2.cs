@@ -223,7 +223,7 @@ namespace ItemEditor
                 BorderBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(203, 213, 225)),
                 BorderThickness = new Thickness(1)
             };
-            RalveDor.AppForms.WpfNative.DaqiqDirtyTracker.SetIgnore(_txtQuickSearch, true); // خانة بحث سريع — لا تُحسب تعديلاً غير محفوظ
+            RalveDor.AppForms.WpfNative.MelroliaDirtyTracker.SetIgnore(_txtQuickSearch, true); // خانة بحث سريع — لا تُحسب تعديلاً غير محفوظ
             FormKit.Tooltip(_txtQuickSearch, L.T("بحث فوري"));
             // عنصر Placeholder مرسوم يدوياً بجانب التحرير ليحترم اتجاه RTL تلقائياً
             var searchPlaceholder = new System.Windows.Controls.TextBlock

@@ -224,10 +224,10 @@ namespace PermissionPersistence
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Security,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Security,
                     "PermissionChecker.LogSecurityAudit", null, "PermissionChecker.cs",
                     "Security audit log write failed (eventType=" + eventType + ")",
-                    null, tableName, recordId, RalveDor.Models.MelroliaErrorSeverity.Error);
+                    null, tableName, recordId, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
 
@@ -529,10 +529,10 @@ namespace PermissionPersistence
                 {
                     try
                     {
-                        RalveDor.Models.MelroliaErrorHandling.LogException(ex, RalveDor.Models.MelroliaErrorCategory.Security,
+                        RalveDor.Models.DaqiqErrorHandling.LogException(ex, RalveDor.Models.DaqiqErrorCategory.Security,
                             LogSourceSaveUserOverride, null, "PermissionChecker.cs",
                             LogSaveUserOverrideFailedPrefix + roleId.ToString() + LogSaveUserOverrideFailedSuffix,
-                            null, TableRolePolicy, roleId.ToString(), RalveDor.Models.MelroliaErrorSeverity.Error);
+                            null, TableRolePolicy, roleId.ToString(), RalveDor.Models.DaqiqErrorSeverity.Error);
                     }
                     catch (Exception)
                     {
@@ -588,10 +588,10 @@ namespace PermissionPersistence
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Security,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Security,
                     "PermissionChecker.GetRoleName", null, "PermissionChecker.cs",
                     "Resolve role name failed (roleId=" + roleId.ToString() + ")",
-                    null, TableRoles, roleId.ToString(), RalveDor.Models.MelroliaErrorSeverity.Error);
+                    null, TableRoles, roleId.ToString(), RalveDor.Models.DaqiqErrorSeverity.Error);
                 return string.Empty;
             }
         }
@@ -842,10 +842,10 @@ namespace PermissionPersistence
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Security,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Security,
                     LogSourceGetRolePolicy, null, "PermissionChecker.cs",
                     LogGetRolePolicyFailedPrefix + roleId.ToString() + LogGetRolePolicyFailedSuffix,
-                    null, TableRolePolicy, roleId.ToString(), RalveDor.Models.MelroliaErrorSeverity.Error);
+                    null, TableRolePolicy, roleId.ToString(), RalveDor.Models.DaqiqErrorSeverity.Error);
                 throw new InvalidOperationException(ErrorLoadRolePolicyPrefix + roleId.ToString() + ErrorLoadRolePolicySuffix, ex);
             }
         }

@@ -31,7 +31,7 @@ namespace ProjectReports
 
         private RalveDor.AppForms.WpfNative.Reports.StatementGrid _grid;
 
-        public CostCenterStatementReport(RalveDor.AppForms.WpfNative.Reports.MelroliaReportHost host,
+        public CostCenterStatementReport(RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost host,
             RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
             : base(host, permissions, UiStrings.aHN(), UiStrings.aHn())
         {
@@ -293,7 +293,7 @@ namespace ProjectReports
                 var service = new RalveDor.AppReports.Accounts.CostCenterStatementPrintExportService();
                 // Only Official maps to Official. Every other template, including the Analytical
                 // default set below, renders as Executive.
-                var template = settings.Template == RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Official
+                var template = settings.Template == RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Official
                     ? RalveDor.AppReports.Accounts.CostCenterStatementPrintExportService.CostCenterPdfTemplate.Official
                     : RalveDor.AppReports.Accounts.CostCenterStatementPrintExportService.CostCenterPdfTemplate.Executive;
                 // Time parts are dropped to match the dates used by the load.
@@ -316,7 +316,7 @@ namespace ProjectReports
             {
                 // Analytical landscape is the default for this report.
                 request.DefaultTemplate =
-                    RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical;
+                    RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical;
                 request.PreferLandscape = true;
             }
 

@@ -36,7 +36,7 @@ namespace ProjectReports
                 Localization2.UiStrings.aXq(),
                 Localization2.UiStrings.Eue());
 
-        public ProjectBudgetVsActualSurface(RalveDor.AppForms.WpfNative.Reports.MelroliaReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
+        public ProjectBudgetVsActualSurface(RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
             : base(host, permissions,
                 Localization2.UiStrings.afM(),
                 Localization2.UiStrings.aoi()) { }
@@ -296,7 +296,7 @@ namespace ProjectReports
             // produced a request.
             if (request != null)
             {
-                request.DefaultTemplate = RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical;
+                request.DefaultTemplate = RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical;
                 request.PreferLandscape = true;
             }
             return request;

@@ -148,7 +148,7 @@ namespace ProjectReports
             }
             catch (Exception exception)
             {
-                global::RalveDor.Classes.MelroliaUiGuard.Report(exception, MessageTexts.amX(), UiStrings.afQ(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);
+                global::RalveDor.Classes.DaqiqUiGuard.Report(exception, MessageTexts.amX(), UiStrings.afQ(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);
             }
         }
 

@@ -32,7 +32,7 @@ namespace ProjectReports
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
         private StatementGrid _grid;
         private readonly ProjectLookupFilter _project = new ProjectLookupFilter(Localization2.UiStrings.aXq(), Localization2.UiStrings.Eue());
-        public CostCenterBalancesSurface(RalveDor.AppForms.WpfNative.Reports.MelroliaReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions) : base(host, permissions, Localization2.UiStrings.afI(), Localization2.UiStrings.aOM()) { }
+        public CostCenterBalancesSurface(RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions) : base(host, permissions, Localization2.UiStrings.afI(), Localization2.UiStrings.aOM()) { }
         protected override string IdleTitle { get { return Localization2.UiStrings.Jcc(); } }
         protected override string NoDataTitle { get { return Localization2.UiStrings.JcV(); } }
         protected override string NoDataHint { get { return Localization2.UiStrings.Jcv(); } }
@@ -157,7 +157,7 @@ namespace ProjectReports
             RalveDor.AppForms.WpfNative.Reports.ReportOutputRequest request = base.BuildOutputRequest(action);
             // A null request from the base is returned unchanged. Otherwise the analytical
             // template and landscape layout are preset so that all the columns fit.
-            if (request != null) { request.DefaultTemplate = RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical; request.PreferLandscape = true; }
+            if (request != null) { request.DefaultTemplate = RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical; request.PreferLandscape = true; }
             return request;
         }
         private static IEnumerable<ReportColumnDefinition> BuildColumns()

@@ -37,7 +37,7 @@ namespace ProjectReports
             MinimumSize = new Size(700, 640);
             // Lets the form see Escape and Ctrl+Enter before child controls.
             KeyPreview = true;
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
 
             _surface = new WhatsAppSharePanel(accountName, phone, message, fileName, templateName, ensurePdf);
             _surface.Confirmed += OnConfirmed;

@@ -375,7 +375,7 @@ namespace RalveDor
         {
             CriticalSettingsService.InvalidateSummaryCache();
             Account.InvalidateCashBoxLookupCache();
-            RalveDor.Classes.DaqiqCacheInvalidationService.MarkDirty(UiStrings.boE(), UiStrings.LdQ());
+            RalveDor.Classes.MelroliaCacheInvalidationService.MarkDirty(UiStrings.boE(), UiStrings.LdQ());
         }
 
         private void EnsureRuleSchemaReady(MySqlTransaction transaction)

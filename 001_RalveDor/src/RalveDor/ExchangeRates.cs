@@ -242,7 +242,7 @@ namespace RalveDor
             // rule.
             if (fiscalYearId > 0 && fiscalYear.IsClosedById(fiscalYearId))
             {
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(
                     new InvalidOperationException(string.Format(
                         Localization2.UiStrings.kwp(),
                         postingDate)));
@@ -282,7 +282,7 @@ namespace RalveDor
 
             if (voucherUsages > 0 || invoiceUsages > 0 || cashUsages > 0)
             {
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(
                     new InvalidOperationException(string.Format(
                         Localization2.UiStrings.kwr(),
                         operation,

@@ -62,10 +62,10 @@ namespace RalveDor
                 // Access rule: the voucher is readable if the header centre is allowed. Otherwise
                 // every non-deleted line's own centre, or the header centre when the line has
                 // none, must be allowed. With no detail rows, the header decision stands alone.
-                if (RalveDor.Classes.MelroliaCostCenterScope.IsLockedForForm("multi_voucher"))
+                if (RalveDor.Classes.DaqiqCostCenterScope.IsLockedForForm("multi_voucher"))
                 {
                     int? headerCentre = sanad.CenterID > 0 ? (int?)sanad.CenterID : null;
-                    bool allowed = RalveDor.Classes.MelroliaCostCenterScope.CanAccessCenter(headerCentre, "multi_voucher", allowGlobal: true);
+                    bool allowed = RalveDor.Classes.DaqiqCostCenterScope.CanAccessCenter(headerCentre, "multi_voucher", allowGlobal: true);
                     if (!allowed && sanad.Dt_Details != null && sanad.Dt_Details.Rows.Count > 0)
                     {
                         allowed = true;
@@ -73,7 +73,7 @@ namespace RalveDor
                         {
                             if (row.RowState == DataRowState.Deleted) continue;
                             var effective = GetNullableInt(row, "LineCostCenterId") ?? headerCentre;
-                            if (!RalveDor.Classes.MelroliaCostCenterScope.CanAccessCenter(effective, "multi_voucher", allowGlobal: true))
+                            if (!RalveDor.Classes.DaqiqCostCenterScope.CanAccessCenter(effective, "multi_voucher", allowGlobal: true))
                             {
                                 allowed = false;
                                 break;
@@ -296,17 +296,17 @@ namespace RalveDor
         {
             if (sanadId <= 0) throw new ArgumentOutOfRangeException(nameof(sanadId));
             // The deletion guard runs before the task starts, so it throws on the caller's thread.
-            RalveDor.Classes.MelroliaDeletionGuard.Ensure("multi_voucher", "delete_sanad_document");
+            RalveDor.Classes.DaqiqDeletionGuard.Ensure("multi_voucher", "delete_sanad_document");
             return Task.Run(() =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 var sanad = new Sanad { ShID = sanadId };
                 sanad.Data_Get_WithID();
                 // Unlike LoadAsync, delete checks only the header centre, not the line centres.
-                if (RalveDor.Classes.MelroliaCostCenterScope.IsLockedForForm("multi_voucher"))
+                if (RalveDor.Classes.DaqiqCostCenterScope.IsLockedForForm("multi_voucher"))
                 {
                     int? headerCentre = sanad.CenterID > 0 ? (int?)sanad.CenterID : null;
-                    if (!RalveDor.Classes.MelroliaCostCenterScope.CanAccessCenter(headerCentre, "multi_voucher", allowGlobal: true))
+                    if (!RalveDor.Classes.DaqiqCostCenterScope.CanAccessCenter(headerCentre, "multi_voucher", allowGlobal: true))
                     {
                         throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("حذف این سند چندتایی در محدوده مرکز هزینه شما مجاز نیست."));
                     }
@@ -367,7 +367,7 @@ namespace RalveDor
                 {
                     try
                     {
-                        RalveDor.Models.MelroliaPostingLockService.EnsureExistingEntryNotLocked(
+                        RalveDor.Models.DaqiqPostingLockService.EnsureExistingEntryNotLocked(
                             Convert.ToDateTime(row["BDate"]), null);
                     }
                     catch (RalveDor.Models.PostingPeriodLockedException ex)
@@ -385,7 +385,7 @@ namespace RalveDor
             // sanad.ExchangeRate.
             var resolvedRate = ResolveDraftRate(draft);
             // A missing header centre is passed to Enforce as 0.
-            int headerCenterId = RalveDor.Classes.MelroliaCostCenterScope.Enforce(draft.HeaderCostCenterId.GetValueOrDefault(), "multi_voucher");
+            int headerCenterId = RalveDor.Classes.DaqiqCostCenterScope.Enforce(draft.HeaderCostCenterId.GetValueOrDefault(), "multi_voucher");
             var sanad = new Sanad
             {
                 ShID = draft.SanadId,
@@ -437,7 +437,7 @@ namespace RalveDor
                 row["CurrencyID"] = draft.CurrencyId;
                 row["BaseCurrencyID"] = draft.BaseCurrencyId;
                 row["ExchangeRate"] = sanad.ExchangeRate;
-                int? lineCenterId = RalveDor.Classes.MelroliaCostCenterScope.EnforceNullable(
+                int? lineCenterId = RalveDor.Classes.DaqiqCostCenterScope.EnforceNullable(
                     line.CostCenterId, "multi_voucher");
                 // A centre of 0 or less is stored as DBNull, so BuildPostingLines and LoadAsync
                 // fall back to the header centre for that line.
@@ -650,7 +650,7 @@ namespace RalveDor
             foreach (string column in columns)
             {
                 if (row.Table.Columns.Contains(column) && row[column] != DBNull.Value)
-                    return RalveDor.Classes.MelroliaDecimalPrecision.ToDecimalOrZero(row[column]);
+                    return RalveDor.Classes.DaqiqDecimalPrecision.ToDecimalOrZero(row[column]);
             }
             return 0m;
         }

@@ -143,3 +143,6 @@ global using MelroliaUiPerformanceHelper = RalveDor.Classes.DaqiqUiPerformanceHe
 global using MelroliaWpfMathInputBehavior = RalveDor.AppForms.WpfNative.DaqiqWpfMathInputBehavior;
 // ClsDb is the earlier name of DatabaseAccess (which still logs its failures as "ClsDb.*").
 global using ClsDb = RalveDor.Classes.DatabaseAccess;
+global using IMelroliaMainWindow = RalveDor.AppForms.Home.IDaqiqMainWindow;
+global using IMelroliaShellHostedForm = RalveDor.AppForms.Home.IDaqiqShellHostedForm;
+global using IMelroliaGridLayoutOwner = RalveDor.Classes.IDaqiqGridLayoutOwner;

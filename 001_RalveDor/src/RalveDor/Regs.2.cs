@@ -517,7 +517,7 @@ namespace RalveDor
             if ((regHeadNotes ?? string.Empty).IndexOf(UiStrings.bIG(), StringComparison.Ordinal) >= 0)
                 return;
 
-            bool isOpening = RalveDor.Classes.MelroliaRegHeadKinds.IsOpening(regHeadType);
+            bool isOpening = RalveDor.Classes.DaqiqRegHeadKinds.IsOpening(regHeadType);
             List<(int AccountId, decimal Debit, decimal Credit)> candidates = new List<(int AccountId, decimal Debit, decimal Credit)>();
             if (lines != null)
             {
@@ -692,7 +692,7 @@ namespace RalveDor
 
             RalveDor.Classes.DatabaseAccess db = new RalveDor.Classes.DatabaseAccess();
             // The query depends on whether the schema has the approver columns.
-            string sql = RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.HasJournalApproverColumns(db)
+            string sql = RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.HasJournalApproverColumns(db)
                 ? UiStrings.LAY()
                 : UiStrings.LAx();
             DataTable dt = new DataTable();
@@ -727,7 +727,7 @@ namespace RalveDor
             if (approval.regHeadId <= 0)
                 throw new InvalidOperationException(UiStrings.LAZ());
 
-            approval.writeApprover = RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.HasJournalApproverColumns(xClsDb);
+            approval.writeApprover = RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.HasJournalApproverColumns(xClsDb);
             xClsDb.InTransaction(approval.PostRegistration);
 
             // The approval is logged only after InTransaction has returned.

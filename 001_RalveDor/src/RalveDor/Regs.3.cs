@@ -391,7 +391,7 @@ namespace RalveDor
             };
             // The approver columns are updated only when the schema has them, so older databases
             // still accept the update.
-            if (RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.HasJournalApproverColumns(xClsDb))
+            if (RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.HasJournalApproverColumns(xClsDb))
             {
                 columns.Add(Localization2.UiStrings.LaR());
                 columns.Add(Localization2.UiStrings.Lar());

@@ -501,7 +501,7 @@ namespace RalveDor
                 return;
             }
 
-            var guard = RalveDor.AppClasses.Sharing.DaqiqShareAccountGuard.RequireSingleAccount(
+            var guard = RalveDor.AppClasses.Sharing.MelroliaShareAccountGuard.RequireSingleAccount(
                 BuildSanadShareRelations(valid.Select(r => r.ShId).ToList()));
             // The accountId argument is always replaced. When the guard allows, its account is
             // used. A single voucher the guard rejects is shared with account 0. Several vouchers
@@ -529,7 +529,7 @@ namespace RalveDor
             if (selection == null || selection.IsCancelled)
                 return;
 
-            var req = new RalveDor.AppClasses.Sharing.DaqiqDocumentShareRequest
+            var req = new RalveDor.AppClasses.Sharing.MelroliaDocumentShareRequest
             {
                 Title = valid.Count == 1 ? "اشتراک‌گذاری سند " + (valid[0].ShCode ?? string.Empty) : "اشتراک‌گذاری " + valid.Count.ToString() + " سند",
                 AccountId = accountId,
@@ -542,7 +542,7 @@ namespace RalveDor
 
             try
             {
-                var result = RalveDor.AppClasses.Sharing.DaqiqDocumentShareService.Share(_owner, req);
+                var result = RalveDor.AppClasses.Sharing.MelroliaDocumentShareService.Share(_owner, req);
                 if (result.Cancelled) return;
                 ClsMain.Instance.ShowAlert(result.Summarize());
             }
@@ -654,7 +654,7 @@ SELECT DISTINCT j.Inv_refH FROM tbl_Acc_AccHead_Joint j WHERE j.Inv_refH IN (" +
                 }
 
                 if (perSanadPdfs.Count == 0) return false;
-                RalveDor.AppClasses.Sharing.DaqiqPdfMerge.Merge(perSanadPdfs, pdfPath);
+                RalveDor.AppClasses.Sharing.MelroliaPdfMerge.Merge(perSanadPdfs, pdfPath);
                 return File.Exists(pdfPath);
             }
             finally

@@ -6,7 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using RalveDor.Classes;
 using MySql.Data.MySqlClient;
-using static RalveDor.Classes.MelroliaCostCenterScope;
+using static RalveDor.Classes.DaqiqCostCenterScope;
 using UiStrings = Localization2.UiStrings;
 
 namespace RalveDor

@@ -388,11 +388,11 @@ namespace RalveDor
             }
 
             // فلترة قائمة الحركات حسب مركز التكلفة النشط عند تفعيل القفل
-            int lockedCenterId = RalveDor.Classes.MelroliaCostCenterScope.GetLockedCenterId();
+            int lockedCenterId = RalveDor.Classes.DaqiqCostCenterScope.GetLockedCenterId();
             // Cost-center filtering applies only when a center is locked (id > 0) and the column
             // exists. Otherwise movements of all centers are returned.
             if (lockedCenterId > 0
-                && RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ColumnExistsSafe(DatabaseAccess, "StoreTransfer", "CostCenterID"))
+                && RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ColumnExistsSafe(DatabaseAccess, "StoreTransfer", "CostCenterID"))
             {
                 sql += " AND st.CostCenterID = @__cc";
                 parameters.Add(new MySqlParameter("@__cc", lockedCenterId));
@@ -641,9 +641,9 @@ namespace RalveDor
             }
 
             // فلترة قائمة الحركات حسب مركز التكلفة النشط عند تفعيل القفل
-            int lockedCenterId = RalveDor.Classes.MelroliaCostCenterScope.GetLockedCenterId();
+            int lockedCenterId = RalveDor.Classes.DaqiqCostCenterScope.GetLockedCenterId();
             if (lockedCenterId > 0
-                && RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ColumnExistsSafe(DatabaseAccess, "StoreTransfer", "CostCenterID"))
+                && RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ColumnExistsSafe(DatabaseAccess, "StoreTransfer", "CostCenterID"))
             {
                 sql += " AND st.CostCenterID = @__cc";
                 parameters.Add(new MySqlParameter("@__cc", lockedCenterId));
@@ -863,7 +863,7 @@ namespace RalveDor
                     }
                 }
                 // مانع موحّد
-                RalveDor.Models.MelroliaPostingLockService.EnsureExistingEntryNotLocked(txDate, tx);
+                RalveDor.Models.DaqiqPostingLockService.EnsureExistingEntryNotLocked(txDate, tx);
 
                 // 1. التحقق من الرصيد المتاح في المخزن لكل صنف (قبل الإعادة)
                 var itemsToCheck = new List<Tuple<int, int>>(); // ItemID, WarehouseID
@@ -1041,9 +1041,9 @@ namespace RalveDor
                     }
                     catch (Exception reservationEx)
                     {
-                        RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                        RalveDor.Models.DaqiqErrorHandling.TryLogException(
                             reservationEx,
-                            RalveDor.Models.MelroliaErrorCategory.Concurrency,
+                            RalveDor.Models.DaqiqErrorCategory.Concurrency,
                             MelroliaSql.ERR_rt3cq,
                             null,
                             "RalveDor.StoreTransfer.SaveTransferInTransaction",
@@ -1051,7 +1051,7 @@ namespace RalveDor
                             null,
                             null,
                             null,
-                            RalveDor.Models.MelroliaErrorSeverity.Error);
+                            RalveDor.Models.DaqiqErrorSeverity.Error);
                     }
                 }
             }

@@ -18,7 +18,7 @@ namespace ItemCatalog.Views
         public InvoiceReviewRowDto Dto => _d;
         public int RowNumber { get; }
         public string InvoiceCode     => _d.InvoiceCode;
-        public string InvoiceDateText => RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(_d.InvoiceDate, "");
+        public string InvoiceDateText => RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(_d.InvoiceDate, "");
         public string InvoiceTypeName  => _d.InvoiceTypeName;
         public string PayTypeName      => _d.PayTypeName;
         /// <summary>

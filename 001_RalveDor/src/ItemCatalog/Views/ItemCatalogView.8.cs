@@ -69,7 +69,7 @@ namespace ItemCatalog.Views {
                     // server actually removed.
                     await ReloadCatalogAsync();
                 } catch (Exception deleteException) {
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(deleteException, RalveDor.Models.MelroliaErrorCategory.Inventory, Messages.MessageTexts.akk(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.akL(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(deleteException, RalveDor.Models.DaqiqErrorCategory.Inventory, Messages.MessageTexts.akk(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.akL(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                     _toast.Show(Messages.MessageTexts.akl(), false);
                 }
                 return;
@@ -85,7 +85,7 @@ namespace ItemCatalog.Views {
                 } else _toast.Show(result.UserMessage, false);
                 await ReloadCatalogAsync();
             } catch (Exception deleteException) {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(deleteException, RalveDor.Models.MelroliaErrorCategory.Inventory, Messages.MessageTexts.akN(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.akn(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(deleteException, RalveDor.Models.DaqiqErrorCategory.Inventory, Messages.MessageTexts.akN(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.akn(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 _toast.Show(Messages.MessageTexts.aJt(), false);
             }
         }
@@ -134,7 +134,7 @@ namespace ItemCatalog.Views {
                 _toast.Show(Messages.MessageTexts.aif() + index.ToString(Localization2.UiStrings.FX()) + Messages.MessageTexts.akQ() + suffix + Messages.MessageTexts.aig() + Path.GetFileName(path), true);
             } catch (Exception exportException) {
                 _statusText.Text = Localization2.UiStrings.EmptyValueText();
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(exportException, RalveDor.Models.MelroliaErrorCategory.Inventory, Messages.MessageTexts.akq(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.akR(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(exportException, RalveDor.Models.DaqiqErrorCategory.Inventory, Messages.MessageTexts.akq(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.akR(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 _toast.Show(Messages.MessageTexts.aiI(), false);
             }
         }
@@ -183,7 +183,7 @@ namespace ItemCatalog.Views {
                 new StandardGridPrintExportService().ExportToPdfWithDialog(printOwner, ctx, printTable, columns, null);
             } catch (Exception printException) {
                 _statusText.Text = Localization2.UiStrings.EmptyValueText();
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(printException, RalveDor.Models.MelroliaErrorCategory.Printing, Messages.MessageTexts.akU(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.aku(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(printException, RalveDor.Models.DaqiqErrorCategory.Printing, Messages.MessageTexts.akU(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.aku(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 _toast.Show(Messages.MessageTexts.akV(), false);
             }
         }

@@ -53,7 +53,7 @@ namespace RalveDor.Classes
 
         public void EnsureTables()
         {
-            RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateApplicationSchema(this._db, false);
+            RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateApplicationSchema(this._db, false);
         }
 
         public System.Data.DataTable GetReconcilableAccounts()

@@ -230,7 +230,7 @@ namespace RalveDor.Classes
             if (fy.IsClosed) { p.BlockReason = "السنة المالية «" + fy.Name + "» مقفلة — لا يُرحَّل قيد التخريج فيها."; return p; }
             p.FiscalYearID = fy.FiscalYearID;
             p.FiscalYearName = fy.Name;
-            DateTime? lockDate = RalveDor.Models.MelroliaPostingLockService.GetLockDate(null);
+            DateTime? lockDate = RalveDor.Models.DaqiqPostingLockService.GetLockDate(null);
             // The lock date is inclusive: an entry dated on the lock date itself is blocked.
             if (lockDate.HasValue && request.DisposalDate.Date <= lockDate.Value.Date)
             {
@@ -777,7 +777,7 @@ namespace RalveDor.Classes
                     // gets posted. Any block found now aborts the transaction before anything is
                     // written.
                     AssetDisposalPreview p = BuildPreview(request);
-                    if (!p.CanPost) throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(p.BlockReason));
+                    if (!p.CanPost) throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(p.BlockReason));
                     if (p.NetProceeds > 0m && p.ProceedsAccountID <= 0)
                         throw new InvalidOperationException("اختر حساب الاستلام/التسديد ثم أعد المطابقة — لا يُرحَّل فرق على حساب ناقل بلا صف تفصيلي");
                     // Every posted line must have an account. AddLine lets the proceeds lines
@@ -1137,7 +1137,7 @@ namespace RalveDor.Classes
                             result.Message = "القيد " + regCode + " بتاريخ " + entryDate.ToString("yyyy-MM-dd") + " لا يقع في سنة مالية مفتوحة: " + fyError + Environment.NewLine + "افتح السنة المالية أولاً ثم أعد المحاولة.";
                             return;
                         }
-                        DateTime? lockDate = RalveDor.Models.MelroliaPostingLockService.GetLockDate(null);
+                        DateTime? lockDate = RalveDor.Models.DaqiqPostingLockService.GetLockDate(null);
                         if (lockDate.HasValue && entryDate <= lockDate.Value.Date)
                         {
                             result.Message = "القيد " + regCode + " بتاريخ " + entryDate.ToString("yyyy-MM-dd") + " يقع ضمن فترة مغلقة (" + lockDate.Value.ToString("yyyy-MM-dd") + ")." + Environment.NewLine + "ألغِ إغلاق الفترة من الإعدادات قبل إلغاء التخريج.";
@@ -1169,21 +1169,21 @@ namespace RalveDor.Classes
                         regDb.InTransaction((conn, tx) =>
                         {
                             if (LoadCard(conn, tx, assetId) == null)
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("لم يُعثر على الأصل"));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("لم يُعثر على الأصل"));
                             // The marker row is fetched again inside the transaction. If another
                             // session reversed or replaced the disposal entry after the checks
                             // above, the transaction aborts instead of reversing the wrong entry.
                             DataRow current = FetchDisposalMarkerRow(regDb, assetId, true);
                             if (current == null || Convert.ToInt32(current["regHeadId"]) != regHeadId)
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("تغيّر قيد التخريج أثناء الإلغاء — أعد فتح الشاشة."));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("تغيّر قيد التخريج أثناء الإلغاء — أعد فتح الشاشة."));
                             // The later-run and later-event checks are repeated inside the
                             // transaction because the earlier ones ran before it started.
                             string runsCheck = CheckLaterRuns(regDb, assetId, regHeadId);
                             if (runsCheck != null)
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(runsCheck));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(runsCheck));
                             string eventsCheck = CheckLaterEvents(regDb, assetId, card.DisposalDate.GetValueOrDefault(entryDate), regHeadId);
                             if (eventsCheck != null)
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(eventsCheck));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(eventsCheck));
 
                             // The open fiscal year found for the entry date is preferred. The year
                             // stored on the entry is used only when that lookup yields no id.
@@ -1232,7 +1232,7 @@ namespace RalveDor.Classes
                                 {
                                     string deleteError = _assets.DeleteCard(marker.NewAssetID, userId, conn, tx);
                                     if (deleteError != null)
-                                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("تعذر حذف بطاقة الأصل المستلم في المبادلة «" + exchangeCard.AssetCode + "»: " + deleteError + Environment.NewLine + "عالج حركات تلك البطاقة أولاً ثم أعد الإلغاء."));
+                                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("تعذر حذف بطاقة الأصل المستلم في المبادلة «" + exchangeCard.AssetCode + "»: " + deleteError + Environment.NewLine + "عالج حركات تلك البطاقة أولاً ثم أعد الإلغاء."));
                                     deletedExchangeCode = exchangeCard.AssetCode;
                                 }
                             }
@@ -1275,19 +1275,19 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (OperationCanceledException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (OperationCanceledException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
-            catch (InvalidOperationException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                string reference = RalveDor.Models.MelroliaErrorHandling.LogException(ex, RalveDor.Models.MelroliaErrorCategory.Accounting, "AssetDisposalService", null, "ReverseDisposal", "إلغاء تخريج الأصل", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                string reference = RalveDor.Models.DaqiqErrorHandling.LogException(ex, RalveDor.Models.DaqiqErrorCategory.Accounting, "AssetDisposalService", null, "ReverseDisposal", "إلغاء تخريج الأصل", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = "تعذر إلغاء تخريج الأصل." + (string.IsNullOrWhiteSpace(reference) ? string.Empty : Environment.NewLine + "رقم المرجع: " + reference + ".");
                 return result;
             }

@@ -353,7 +353,7 @@ namespace RalveDor.Classes
             p.FiscalYearID = fy.FiscalYearID;
             p.FiscalYearName = fy.Name;
 
-            var lockDate = RalveDor.Models.MelroliaPostingLockService.GetLockDate(null);
+            var lockDate = RalveDor.Models.DaqiqPostingLockService.GetLockDate(null);
             if (lockDate.HasValue && date.Date <= lockDate.Value.Date)
                 return UiStrings.EventPostingLockedPrefix() + date.ToString("yyyy-MM-dd") + UiStrings.EventPostingLockedMiddle() + lockDate.Value.ToString("yyyy-MM-dd") + UiStrings.EventPostingLockedSuffix();
             return null;
@@ -893,7 +893,7 @@ namespace RalveDor.Classes
                     // plan surfaces as a user-facing message rather than a logged failure.
                     var plan = BuildPreview(req);
                     if (!plan.CanPost)
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(plan.BlockReason));
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(plan.BlockReason));
 
                     // The posting period is checked again inside the transaction, against the
                     // fiscal year BuildPreview resolved.
@@ -1011,21 +1011,21 @@ namespace RalveDor.Classes
                 }));
                 return result;
             }
-            catch (OperationCanceledException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (OperationCanceledException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
-            catch (InvalidOperationException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                var logRef = RalveDor.Models.MelroliaErrorHandling.LogException(
+                var logRef = RalveDor.Models.DaqiqErrorHandling.LogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Accounting,
+                    RalveDor.Models.DaqiqErrorCategory.Accounting,
                     UiStrings.EventPostFailedAction(),
                     null,
                     UiStrings.EventErrorSource(),
@@ -1033,7 +1033,7 @@ namespace RalveDor.Classes
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = UiStrings.EventPostFailedPrefix() + (string.IsNullOrWhiteSpace(logRef) ? string.Empty : Environment.NewLine + UiStrings.ReferencePrefix() + logRef + UiStrings.EventReferenceSuffix());
                 return result;
             }
@@ -1327,7 +1327,7 @@ namespace RalveDor.Classes
                             result.Message = UiStrings.EventRegHeadPrefix() + result.RegHeadCode + UiStrings.EventOriginalDatePrefix() + entryDate.ToString("yyyy-MM-dd") + UiStrings.EventDateOutsideOpenFYSuffix() + reverseFyName + Environment.NewLine + UiStrings.EventCancelReversalNoOpenFYNote();
                             return;
                         }
-                        var regLockDate = RalveDor.Models.MelroliaPostingLockService.GetLockDate(null);
+                        var regLockDate = RalveDor.Models.DaqiqPostingLockService.GetLockDate(null);
                         if (regLockDate.HasValue && entryDate <= regLockDate.Value.Date)
                         {
                             result.Message = UiStrings.EventRegHeadPrefix() + result.RegHeadCode + UiStrings.EventOriginalDateLockedPrefix() + entryDate.ToString("yyyy-MM-dd") + UiStrings.EventDateInLockedPeriodSuffix() + regLockDate.Value.ToString("yyyy-MM-dd") + UiStrings.EventLockDateSuffix() + Environment.NewLine + UiStrings.EventCancelReversalLockedNote();
@@ -1441,21 +1441,21 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (OperationCanceledException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (OperationCanceledException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
-            catch (InvalidOperationException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                var logRef = RalveDor.Models.MelroliaErrorHandling.LogException(
+                var logRef = RalveDor.Models.DaqiqErrorHandling.LogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Accounting,
+                    RalveDor.Models.DaqiqErrorCategory.Accounting,
                     UiStrings.EventCancelFailedAction(),
                     null,
                     UiStrings.EventErrorSource(),
@@ -1463,7 +1463,7 @@ namespace RalveDor.Classes
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = UiStrings.EventCancelFailedBody() + (string.IsNullOrWhiteSpace(logRef) ? string.Empty : Environment.NewLine + UiStrings.ReferencePrefix() + logRef + UiStrings.EventReferenceSuffix());
                 return result;
             }

@@ -440,7 +440,7 @@ namespace RalveDor.Classes
                     AssetImpairmentPreview p = BuildPreview(req);
                     // The exception is marked user-facing so the filtered catch returns
                     // BlockReason as written instead of logging it.
-                    if (!p.CanPost) throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(p.BlockReason));
+                    if (!p.CanPost) throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(p.BlockReason));
 
                     // The open-period check comes before any insert.
                     reg.EnsurePostingPeriodOpen(p.FiscalYearID, req.EffectiveDate.Date, tr);
@@ -540,20 +540,20 @@ namespace RalveDor.Classes
                 }));
                 return result;
             }
-            catch (OperationCanceledException exception) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(exception))
+            catch (OperationCanceledException exception) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(exception))
             {
                 result.Message = exception.Message;
                 return result;
             }
-            catch (InvalidOperationException exception) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(exception))
+            catch (InvalidOperationException exception) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(exception))
             {
                 result.Message = exception.Message;
                 return result;
             }
             catch (Exception exception)
             {
-                string errorId = RalveDor.Models.MelroliaErrorHandling.LogException(exception, RalveDor.Models.MelroliaErrorCategory.Accounting,
-                    "AssetImpairmentService.Post", null, "فشل عملية انخفاض الأصل", "Asset impairment publication failed", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                string errorId = RalveDor.Models.DaqiqErrorHandling.LogException(exception, RalveDor.Models.DaqiqErrorCategory.Accounting,
+                    "AssetImpairmentService.Post", null, "فشل عملية انخفاض الأصل", "Asset impairment publication failed", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = "فشل ترحيل عملية الانخفاض." + (string.IsNullOrWhiteSpace(errorId) ? string.Empty : Environment.NewLine + "الخطأ: " + errorId + ".");
                 return result;
             }
@@ -659,20 +659,20 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (OperationCanceledException exception) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(exception))
+            catch (OperationCanceledException exception) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(exception))
             {
                 result.Message = exception.Message;
                 return result;
             }
-            catch (InvalidOperationException exception) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(exception))
+            catch (InvalidOperationException exception) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(exception))
             {
                 result.Message = exception.Message;
                 return result;
             }
             catch (Exception exception)
             {
-                string errorId = RalveDor.Models.MelroliaErrorHandling.LogException(exception, RalveDor.Models.MelroliaErrorCategory.Accounting,
-                    "AssetImpairmentService.Undo", null, "فشل عملية انخفاض الأصل", "Asset impairment cancellation failed", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                string errorId = RalveDor.Models.DaqiqErrorHandling.LogException(exception, RalveDor.Models.DaqiqErrorCategory.Accounting,
+                    "AssetImpairmentService.Undo", null, "فشل عملية انخفاض الأصل", "Asset impairment cancellation failed", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = "تعذر إلغاء الحدث." + (string.IsNullOrWhiteSpace(errorId) ? string.Empty : Environment.NewLine + "الخطأ: " + errorId + ".");
                 return result;
             }

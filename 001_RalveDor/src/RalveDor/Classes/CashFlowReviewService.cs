@@ -301,7 +301,7 @@ namespace RalveDor.Classes
                 var missing = slice.Where(id => !found.Contains(id)).ToList();
                 if (missing.Count > 0)
                 {
-                    throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(
+                    throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(
                         new InvalidOperationException(Localization2.UiStrings.Lyk() + missing.Count.ToString(CultureInfo.InvariantCulture) + Localization2.UiStrings.LyL() + string.Join(Localization2.UiStrings.Lh(), missing.Take(10)) + Localization2.UiStrings.eP() + Environment.NewLine + Localization2.UiStrings.Lyl()));
                 }
             }
@@ -355,13 +355,13 @@ namespace RalveDor.Classes
                     // against the posting lock by date.
                     if (h.Item3)
                     {
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(
                             new InvalidOperationException(string.Format(Localization2.UiStrings.Lym(), h.Item1, h.Item4)));
                     }
 
                     if (h.Item2 > DateTime.MinValue)
                     {
-                        RalveDor.Models.MelroliaPostingLockService.EnsureDateNotLocked(h.Item2, trans);
+                        RalveDor.Models.DaqiqPostingLockService.EnsureDateNotLocked(h.Item2, trans);
                     }
                 }
             }

@@ -595,7 +595,7 @@ namespace RalveDor.Classes
             string permissionKey = null)
         {
             // This is the first gate. When it fails, nothing further is shown from this method.
-            if (!RalveDor.Models.DaqiqPrintCenterService.EnsureCanExport(xFrm, permissionKey))
+            if (!RalveDor.Models.MelroliaPrintCenterService.EnsureCanExport(xFrm, permissionKey))
             {
                 return;
             }
@@ -694,7 +694,7 @@ namespace RalveDor.Classes
                 {
                     if (!pdfRequested)
                     {
-                        RalveDor.Models.DaqiqPrintCenterService.ExportGridControl(Gc, savePath);
+                        RalveDor.Models.MelroliaPrintCenterService.ExportGridControl(Gc, savePath);
                     }
                     else
                     {
@@ -830,7 +830,7 @@ namespace RalveDor.Classes
         {
             try
             {
-                RalveDor.Models.DaqiqPrintCenterService.PrintOrPreview(rpt, profileKey);
+                RalveDor.Models.MelroliaPrintCenterService.PrintOrPreview(rpt, profileKey);
             }
             catch (Exception ex) when (DaqiqErrorHandling.IsUserFacingValidation(ex))
             {

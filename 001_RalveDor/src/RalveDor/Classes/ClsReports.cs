@@ -228,13 +228,13 @@ namespace RalveDor.Classes
                     return;
                 }
 
-                RalveDor.Models.MelroliaErrorHandling.LogNonCritical(
+                RalveDor.Models.DaqiqErrorHandling.LogNonCritical(
                     ex,
                     string.IsNullOrWhiteSpace(operationName) ? "maa.quh.bvR" : operationName.Trim(),
-                    RalveDor.Models.MelroliaErrorCategory.General,
+                    RalveDor.Models.DaqiqErrorCategory.General,
                     op: null,
                     context: "maa.quh.bvr",
-                    severity: RalveDor.Models.MelroliaErrorSeverity.Info);
+                    severity: RalveDor.Models.DaqiqErrorSeverity.Info);
             }
             catch (Exception)
             {

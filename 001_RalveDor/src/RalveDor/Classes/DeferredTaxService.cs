@@ -63,7 +63,7 @@ namespace RalveDor.Classes
         /// </summary>
         public void EnsureSchema()
         {
-            RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateApplicationSchema(_db, false);
+            RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateApplicationSchema(_db, false);
             EnsureItemKindSchema();
         }
 
@@ -85,7 +85,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Accounting, "DeferredTaxService.EnsureItemKindSchema", null, "DeferredTax", "ensure_item_kind", "deferred_tax_items.ItemKind", null, null, RalveDor.Models.MelroliaErrorSeverity.Critical);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Accounting, "DeferredTaxService.EnsureItemKindSchema", null, "DeferredTax", "ensure_item_kind", "deferred_tax_items.ItemKind", null, null, RalveDor.Models.DaqiqErrorSeverity.Critical);
                 // The exception is rethrown after logging as Critical, so callers stop instead of
                 // reading items without ItemKind.
                 throw;
@@ -247,7 +247,7 @@ FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1;",
             {
                 // Only a locked-period exception becomes a message. Any other exception from the
                 // lock service reaches the caller.
-                RalveDor.Models.MelroliaPostingLockService.EnsureDateNotLocked(d, tx);
+                RalveDor.Models.DaqiqPostingLockService.EnsureDateNotLocked(d, tx);
             }
             catch (RalveDor.Models.PostingPeriodLockedException ex)
             {
@@ -299,16 +299,16 @@ FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1;",
                 prev.DtlCaption = LookupAccountCaption(prev.DtlAccountID);
                 prev.ExpenseCaption = LookupAccountCaption(prev.ExpenseAccountID);
             }
-            catch (Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 prev.BlockReason = ex.Message + " اضبط حسابات DTA/DTL وضريبة الدخل من شاشة إعداد حسابات الترحيل.";
                 return prev;
             }
             catch (Exception ex)
             {
-                string ogId = RalveDor.Models.MelroliaErrorHandling.LogException(
+                string ogId = RalveDor.Models.DaqiqErrorHandling.LogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Posting,
+                    RalveDor.Models.DaqiqErrorCategory.Posting,
                     "DeferredTaxService.BuildPreview",
                     null,
                     "DeferredTax",
@@ -316,7 +316,7 @@ FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1;",
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
                 prev.BlockReason = "تعذر قراءة حسابات الضرائب المؤجلة." + Environment.NewLine +
                     "الرجاء التحقق من حسابات DTA وDTL في شاشة الإعدادات ثم المحاولة مرة أخرى." +
                     (string.IsNullOrWhiteSpace(ogId) ? string.Empty : Environment.NewLine + "رقم الملاحظة: " + ogId + ".");
@@ -508,7 +508,7 @@ LIMIT 1;",
                         {
                             // The lock is checked again inside the same transaction as the save,
                             // so a period locked after validation still stops the write.
-                            RalveDor.Models.MelroliaPostingLockService.EnsureDateNotLocked(asOf.Date, DB.CurrentAmbientTransaction);
+                            RalveDor.Models.DaqiqPostingLockService.EnsureDateNotLocked(asOf.Date, DB.CurrentAmbientTransaction);
                             Reg.SaveManualReg(false);
                             DB.RunSql(
                                 @"INSERT INTO deferred_tax_runs
@@ -562,21 +562,21 @@ VALUES (@k, @fy, @asOf, @head, @req, @before, @delta, @uid, @notes)",
                 });
                 return result;
             }
-            catch (OperationCanceledException ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (OperationCanceledException ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
-            catch (Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                string ogId = RalveDor.Models.MelroliaErrorHandling.LogException(
+                string ogId = RalveDor.Models.DaqiqErrorHandling.LogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Accounting,
+                    RalveDor.Models.DaqiqErrorCategory.Accounting,
                     "DeferredTaxService.Post",
                     null,
                     "DeferredTax",
@@ -584,7 +584,7 @@ VALUES (@k, @fy, @asOf, @head, @req, @before, @delta, @uid, @notes)",
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = "تعذر ترحيل الضرائب المؤجلة بسبب خطأ تقني. تم حفظ التفاصيل في سجل الأخطاء للمراجعة." +
                     (string.IsNullOrWhiteSpace(ogId) ? string.Empty : Environment.NewLine + "رقم الملاحظة: " + ogId + ".");
                 return result;

@@ -567,7 +567,7 @@ namespace RalveDor.Classes
         {
             // Any failure to read the lock counts as no lock, so the preview is not blocked by a
             // read error.
-            try { return RalveDor.Models.MelroliaPostingLockService.GetLockDate(null); }
+            try { return RalveDor.Models.DaqiqPostingLockService.GetLockDate(null); }
             catch (Exception) { return null; }
         }
 

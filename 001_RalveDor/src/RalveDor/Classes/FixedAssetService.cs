@@ -37,7 +37,7 @@ namespace RalveDor.Classes
 
         /// <summary>هل مرّت قاعدة البيانات بترقية البطاقة المُفصَّلة (كل الأعمدة الموسّعة).</summary>
         public bool HasExtendedColumns =>
-            _hasExtendedColumns ?? (_hasExtendedColumns = AllColumnsExist(Localization2.UiStrings.bKX(), RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.AssetCardExtendedColumns)).Value;
+            _hasExtendedColumns ?? (_hasExtendedColumns = AllColumnsExist(Localization2.UiStrings.bKX(), RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.AssetCardExtendedColumns)).Value;
 
         /// <summary>صحّة هيكل الأحداث: جداول الأحداث بالإضافة إلى الأعمدة الموسّعة وأعمدة إلغاء الإهلاك.</summary>
         public bool HasEventsSchema =>
@@ -46,7 +46,7 @@ namespace RalveDor.Classes
 
         /// <summary>هل يدعم هيكل النشر الحالي إلغاء سجل الإهلاك.</summary>
         public bool HasRunCancelColumns =>
-            _hasRunCancelColumns ?? (_hasRunCancelColumns = AllColumnsExist(Localization2.UiStrings.bYS(), RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.DepreciationRunCancelColumns)).Value;
+            _hasRunCancelColumns ?? (_hasRunCancelColumns = AllColumnsExist(Localization2.UiStrings.bYS(), RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.DepreciationRunCancelColumns)).Value;
 
         internal bool HasColumn(string column) => MelroliaSchemaProbeCache.ColumnExists(_db, Localization2.UiStrings.bKX(), column);
 

@@ -763,9 +763,9 @@ namespace RalveDor.Classes
                 _lastFailureSignature = signature;
             }
 
-            string traceCode = RalveDor.Models.MelroliaErrorHandling.LogError(
+            string traceCode = RalveDor.Models.DaqiqErrorHandling.LogError(
                 "HOME_DASHBOARD " + signature,
-                RalveDor.Models.MelroliaErrorCategory.Database,
+                RalveDor.Models.DaqiqErrorCategory.Database,
                 UiText.Text("home_trace_title"),
                 null,
                 UiText.Text("home_trace_message"),

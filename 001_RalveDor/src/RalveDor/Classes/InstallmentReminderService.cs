@@ -134,7 +134,7 @@ namespace RalveDor.Classes
         /// </summary>
         public static bool AutoEnabled()
         {
-            try { return RalveDor.Models.MelroliaSettingsService.GetBool(RalveDor.Models.MelroliaSettingsKeys.CustomerReminderAutoEnabled, false); }
+            try { return RalveDor.Models.DaqiqSettingsService.GetBool(RalveDor.Models.MelroliaSettingsKeys.CustomerReminderAutoEnabled, false); }
             catch { return false; }
         }
 
@@ -143,14 +143,14 @@ namespace RalveDor.Classes
         /// </summary>
         public static bool RunOnStartup()
         {
-            try { return RalveDor.Models.MelroliaSettingsService.GetBool(RalveDor.Models.MelroliaSettingsKeys.CustomerReminderRunOnStartup, true); }
+            try { return RalveDor.Models.DaqiqSettingsService.GetBool(RalveDor.Models.MelroliaSettingsKeys.CustomerReminderRunOnStartup, true); }
             catch { return true; }
         }
 
         public static TimeSpan DailyRunTime()
         {
             string raw;
-            try { raw = RalveDor.Models.MelroliaSettingsService.GetString(RalveDor.Models.MelroliaSettingsKeys.CustomerReminderDailyTime, "10:00"); }
+            try { raw = RalveDor.Models.DaqiqSettingsService.GetString(RalveDor.Models.MelroliaSettingsKeys.CustomerReminderDailyTime, "10:00"); }
             catch { raw = "10:00"; }
             return InstallmentReminderRules.ParseDailyTime(raw);
         }
@@ -636,7 +636,7 @@ namespace RalveDor.Classes
 
         private static int ReadInt(string key, int fallback)
         {
-            try { return RalveDor.Models.MelroliaSettingsService.GetInt(key, fallback); }
+            try { return RalveDor.Models.DaqiqSettingsService.GetInt(key, fallback); }
             catch { return fallback; }
         }
 

@@ -1807,7 +1807,7 @@ namespace RalveDor.Classes
                     DataRow sectionRow = cost.NewRow();
                     // The first value given to TotalPair is read back as Amount and the second as
                     // Sum.
-                    sectionRow[UiStrings.aXo()] = UiStrings.lCH() + RalveDor.AppReports.Common.DaqiqCompanyCostService.SectionName(section.Amount);
+                    sectionRow[UiStrings.aXo()] = UiStrings.lCH() + RalveDor.AppReports.Common.MelroliaCompanyCostService.SectionName(section.Amount);
                     sectionRow[UiStrings.aa()] = UiStrings.EmptyValueText();
                     sectionRow[UiStrings.z()] = UiStrings.EmptyValueText();
                     sectionRow[UiStrings.eZ()] = section.Amount;

@@ -64,7 +64,7 @@ namespace RalveDor.Classes
         /// </summary>
         public static string ReturnPolicyText(bool foreign)
         {
-            return (RalveDor.Models.MelroliaSettingsService.GetString(
+            return (RalveDor.Models.DaqiqSettingsService.GetString(
                 foreign ? "Melrolia.ReturnPolicyEn" : "Melrolia.ReturnPolicyAr", null) ?? string.Empty).Trim();
         }
     }

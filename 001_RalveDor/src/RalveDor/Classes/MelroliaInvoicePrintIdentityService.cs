@@ -40,7 +40,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Printing, "ResolvePrintCount", null, "MelroliaInvoicePrintIdentityService", "Invoice print count could not be read.", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Printing, "ResolvePrintCount", null, "MelroliaInvoicePrintIdentityService", "Invoice print count could not be read.", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 // A read failure still lets printing proceed, as print 1.
                 return 1;
             }
@@ -91,10 +91,10 @@ namespace RalveDor.Classes
             string bindingKey = string.IsNullOrWhiteSpace(context.DocumentBindingKey)
                 ? (compactInvoiceFormat ? "InvoiceCompact" : "InvoiceStandard")
                 : context.DocumentBindingKey;
-            RalveDor.Models.MelroliaDocumentPrintBinding binding = RalveDor.Models.MelroliaPrintCenterService.GetBinding(bindingKey);
+            RalveDor.Models.DaqiqDocumentPrintBinding binding = RalveDor.Models.MelroliaPrintCenterService.GetBinding(bindingKey);
             MelroliaReportBrandingGuard.BindProfileKey(report, bindingKey);
             if (context.IsReprint)
-                RalveDor.AppReports.Common.MelroliaDraftWatermark.ApplyReprint(report, context.PrintCount);
+                RalveDor.AppReports.Common.DaqiqDraftWatermark.ApplyReprint(report, context.PrintCount);
 
             // Hide template barcodes; the identity barcode is added to the media tail.
             foreach (Band band in report.Bands)
@@ -409,14 +409,14 @@ namespace RalveDor.Classes
                 if (image != null) owned.Add(image);
                 return image;
             }
-            catch (Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex) || ex is System.ArgumentException || ex is OutOfMemoryException)
+            catch (Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex) || ex is System.ArgumentException || ex is OutOfMemoryException)
             {
                 bool firstFailure;
                 // The set is static, so the lock is needed. Each slot key is logged at most once
                 // per process, however many invoices are printed.
                 lock (_brokenMediaGate) { firstFailure = _brokenMediaLogged.Add(slotKey ?? string.Empty); }
                 if (firstFailure)
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(new InvalidOperationException("Stored print image '" + slotKey + "' is missing or unreadable; It is omitted from printed output. " + ex.Message, ex), RalveDor.Models.MelroliaErrorCategory.Printing, "MelroliaInvoicePrintIdentityService.Apply", null, "MelroliaInvoicePrintIdentityService", "Stored print image '" + slotKey + "' is missing or unreadable.", "Stored print media issue with '" + slotKey + "'; Printed invoice omitted that optional image.", null, null, RalveDor.Models.MelroliaErrorSeverity.Warning);
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(new InvalidOperationException("Stored print image '" + slotKey + "' is missing or unreadable; It is omitted from printed output. " + ex.Message, ex), RalveDor.Models.DaqiqErrorCategory.Printing, "MelroliaInvoicePrintIdentityService.Apply", null, "MelroliaInvoicePrintIdentityService", "Stored print image '" + slotKey + "' is missing or unreadable.", "Stored print media issue with '" + slotKey + "'; Printed invoice omitted that optional image.", null, null, RalveDor.Models.DaqiqErrorSeverity.Warning);
                 return null;
             }
         }

@@ -68,7 +68,7 @@ namespace RalveDor.Classes
         /// </summary>
         private static string FormatDateArabic(DateTime date)
         {
-            return Lrm + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(date);
+            return Lrm + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date);
         }
 
         // ==================================================================
@@ -283,7 +283,7 @@ namespace RalveDor.Classes
             }
             catch (Exception auditEx)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(auditEx, RalveDor.Models.MelroliaErrorCategory.Accounting, "ReversalEntryService.PostReversalMirrored.Audit", null, "ReversalEntryService", "PostReversalMirrored.Audit", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(auditEx, RalveDor.Models.DaqiqErrorCategory.Accounting, "ReversalEntryService.PostReversalMirrored.Audit", null, "ReversalEntryService", "PostReversalMirrored.Audit", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
             return reversalHeadId;
         }
@@ -708,7 +708,7 @@ namespace RalveDor.Classes
                 fallbackReason = "تاريخ العكس «" + FormatDateArabic(reversal) + "» يقع خارج نطاق السنة المالية «" + fyTitle + "».";
                 return false;
             }
-            var lockDate = RalveDor.Models.MelroliaPostingLockService.GetLockDate();
+            var lockDate = RalveDor.Models.DaqiqPostingLockService.GetLockDate();
             // A date on the lock date itself also falls back, because the comparison is
             // on-or-before.
             if (lockDate.HasValue && reversal <= lockDate.Value.Date)

@@ -593,7 +593,7 @@ namespace RalveDor.Classes
         public int DeleteOlderThan(DateTime cutoffDate, int batchSize = 1000)
         {
             // This overload always throws before any SQL runs, so batchSize is never used.
-            throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new System.InvalidOperationException(
+            throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.InvalidOperationException(
                 "تنظيف سجل النظام غير مفعّل في عميل العرض لأن الحذف الفيزيائي يغيّر السجل المحاسبي. استخدم Helper/API مغلف وموثّق ولا تمنح عميل العرض صلاحية DELETE مباشرة."));
         }
 
@@ -601,18 +601,18 @@ namespace RalveDor.Classes
         public int DeleteOlderThan(DateTime cutoffDate, string reason, int batchSize = 1000)
         {
             if (!CanCleanSystemLog)
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new System.UnauthorizedAccessException(
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.UnauthorizedAccessException(
                     "عميل العرض لا يمتلك صلاحية حذف فعلي من سجل النظام."));
             // The lower bound applies to the trimmed reason and the upper bound to the raw one.
             // The 1000-character cap leaves room for the count, date and machine name added in the
             // 1500-character audit column.
             if (string.IsNullOrWhiteSpace(reason) || reason.Trim().Length < 10 || reason.Length > 1000)
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new System.InvalidOperationException(
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.InvalidOperationException(
                     "مبرر تنظيف السجل يجب أن يكون من 10 إلى 1000 حرف."));
             // The cutoff must be at least five days before today. For example, today minus 4 days
             // is refused.
             if (cutoffDate > System.DateTime.Today.AddDays(-5))
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new System.InvalidOperationException("لا يُسمح بحذف سجل أحدث من خمسة أيام."));
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.InvalidOperationException("لا يُسمح بحذف سجل أحدث من خمسة أيام."));
             // batchSize is clamped to 100..5000. For example, 50 becomes 100 and 9000 becomes
             // 5000.
             batchSize = System.Math.Max(100, System.Math.Min(5000, batchSize));
@@ -621,7 +621,7 @@ namespace RalveDor.Classes
                 null);
             // Cleanup goes on only when this count is exactly 2.
             if (System.Convert.ToInt32(mirror, System.Globalization.CultureInfo.InvariantCulture) != 2)
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new System.InvalidOperationException(
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.InvalidOperationException(
                     "يجب التأكد من وجود نسخة آمنة من سجل النظام قبل أي تنظيف."));
 
             int totalDeleted = 0;
@@ -637,7 +637,7 @@ namespace RalveDor.Classes
                     cmd.Parameters.AddWithValue("@UserID", Auth.CurrentUser.UserID);
                     if (System.Convert.ToInt32(cmd.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture) != 1
                         || !SystemRecord.CanCleanSystemLog)
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new System.UnauthorizedAccessException(
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.UnauthorizedAccessException(
                             "تمت إعادة التحقق من الصلاحية فشلت قبل التنفيذ."));
                 }
                 using (var cmd = new MySqlCommand(

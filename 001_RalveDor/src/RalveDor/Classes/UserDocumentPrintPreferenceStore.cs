@@ -464,7 +464,7 @@ namespace RalveDor.Classes
                     // An AbandonedMutexException still transfers ownership, so Dispose must
                     // release the mutex.
                     _held = true; // we now own it even though the previous owner died
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, "UserDocumentPrintPreferenceStore.AcquireOperationLock");
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, "UserDocumentPrintPreferenceStore.AcquireOperationLock");
                 }
 
                 if (!_held)

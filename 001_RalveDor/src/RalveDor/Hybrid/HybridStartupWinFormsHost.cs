@@ -122,7 +122,7 @@ namespace RalveDor.Hybrid
                 login?.EndHandoff();
                 global::ItemEditor.StartupSplash.Dismiss();
                 _logger.Error("Failed to start hybrid UI", ex);
-                global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Ui,
                     "Hybrid/HybridStartupWinFormsHost.cs",
@@ -244,7 +244,7 @@ namespace RalveDor.Hybrid
             catch (Exception ex)
             {
                 _logger.Error("Failed to transfer control to the replacement ribbon window", ex);
-                global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Ui,
                     "Hybrid/HybridStartupWinFormsHost.cs",
@@ -327,7 +327,7 @@ namespace RalveDor.Hybrid
             catch (Exception ex)
             {
                 _logger.Error("Failed to display the reserve login", ex);
-                global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Ui,
                     "Hybrid/HybridStartupWinFormsHost.cs",

@@ -662,7 +662,7 @@ namespace RalveDor.Models
         public bool Delete()
         {
             // Ensure is called before any dependency check or write.
-            global::RalveDor.Classes.MelroliaDeletionGuard.Ensure("RalveDor.Models.CostCenter.HardDeleteCostCenter", "legacy_tx_atomic_precheck");
+            global::RalveDor.Classes.DaqiqDeletionGuard.Ensure("RalveDor.Models.CostCenter.HardDeleteCostCenter", "legacy_tx_atomic_precheck");
             // Any non-blank reason aborts with false and no text. Call CanDeleteCenterReason to
             // get the reason to show.
             if (!string.IsNullOrWhiteSpace(CanDeleteCenterReason(CenterID)))

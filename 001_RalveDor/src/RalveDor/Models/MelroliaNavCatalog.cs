@@ -787,7 +787,7 @@ namespace RalveDor.Models
             List<NavSearchHit> hits = new List<NavSearchHit>();
             if (string.IsNullOrWhiteSpace(query) || query.Trim().Length < 3) return hits;
             List<NavGroup> groups = source ?? GetVisibleGroups();
-            List<RalveDor.AppClasses.AI.MelroliaScreenKnowledge> screens;
+            List<RalveDor.AppClasses.AI.DaqiqScreenKnowledge> screens;
             try
             {
                 // A max of zero or less means 6. The cap applies to screens returned, and each
@@ -799,7 +799,7 @@ namespace RalveDor.Models
                 return hits;
             }
             if (screens == null || screens.Count == 0) return hits;
-            foreach (RalveDor.AppClasses.AI.MelroliaScreenKnowledge screen in screens)
+            foreach (RalveDor.AppClasses.AI.DaqiqScreenKnowledge screen in screens)
             {
                 string formKey = screen == null ? null : screen.InternalKey;
                 if (string.IsNullOrWhiteSpace(formKey)) continue;
@@ -896,7 +896,7 @@ namespace RalveDor.Models
             try
             {
                 kept = group.Children.Where(item => item != null
-                    && RalveDor.AppClasses.SystemTools.MelroliaSectorArchive.IsArchiveCandidate(groupKey, item.Name)).ToList();
+                    && RalveDor.AppClasses.SystemTools.DaqiqSectorArchive.IsArchiveCandidate(groupKey, item.Name)).ToList();
             }
             catch (Exception)
             {

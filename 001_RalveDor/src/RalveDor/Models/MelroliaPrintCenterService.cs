@@ -1359,7 +1359,7 @@ namespace RalveDor.Models
 
         private static bool ConfirmReplaceUnreadableBindingsDefault()
         {
-            return RalveDor.AppForms.WpfNative.MelroliaDialogs.Confirm(
+            return RalveDor.AppForms.WpfNative.DaqiqDialogs.Confirm(
                 null,
                 UiStrings.Blg(),
                 UiStrings.BlH() + Environment.NewLine + Environment.NewLine + UiStrings.Blh(),

@@ -144,9 +144,9 @@ namespace App.Transfers.Views
         {
             public int fiscalYearId;
 
-            internal global::RalveDor.AppReports.Common.MelroliaReportDateGuard.FiscalDateRange BuildRange()
+            internal global::RalveDor.AppReports.Common.DaqiqReportDateGuard.FiscalDateRange BuildRange()
             {
-                return global::RalveDor.AppReports.Common.MelroliaReportDateGuard.GetDefaultRange(this.fiscalYearId, null);
+                return global::RalveDor.AppReports.Common.DaqiqReportDateGuard.GetDefaultRange(this.fiscalYearId, null);
             }
         }
 
@@ -310,7 +310,7 @@ namespace App.Transfers.Views
                 }
                 catch (global::System.Exception exception)
                 {
-                    global::RalveDor.Models.MelroliaErrorHandling.TryLogException(exception, global::RalveDor.Models.MelroliaErrorCategory.Inventory, Messages.MessageTexts.Cq(), Localization2.UiStrings.afV(), null, Messages.MessageTexts.CR() + this.transferNo + Messages.MessageTexts.Cr(), null, Localization2.UiStrings.aVJ(), this.transferId.ToString(global::System.Globalization.CultureInfo.InvariantCulture), global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorHandling.TryLogException(exception, global::RalveDor.Models.DaqiqErrorCategory.Inventory, Messages.MessageTexts.Cq(), Localization2.UiStrings.afV(), null, Messages.MessageTexts.CR() + this.transferNo + Messages.MessageTexts.Cr(), null, Localization2.UiStrings.aVJ(), this.transferId.ToString(global::System.Globalization.CultureInfo.InvariantCulture), global::RalveDor.Models.DaqiqErrorSeverity.Error);
                 }
             }
         }

@@ -30,13 +30,13 @@ namespace App.Transfers.Views
             }
             catch (System.Exception ex)
             {
-                global::RalveDor.Classes.MelroliaUiGuard.Report(
+                global::RalveDor.Classes.DaqiqUiGuard.Report(
                     ex,
                     Messages.MessageTexts.cj(),
                     Localization2.UiStrings.afV(),
                     null,
-                    global::RalveDor.Models.MelroliaErrorCategory.Ui,
-                    global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorCategory.Ui,
+                    global::RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
         private async void OnFilterChangedAsync(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
@@ -54,13 +54,13 @@ namespace App.Transfers.Views
             }
             catch (System.Exception ex)
             {
-                global::RalveDor.Classes.MelroliaUiGuard.Report(
+                global::RalveDor.Classes.DaqiqUiGuard.Report(
                     ex,
                     Messages.MessageTexts.cK(),
                     Localization2.UiStrings.afV(),
                     null,
-                    global::RalveDor.Models.MelroliaErrorCategory.Ui,
-                    global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorCategory.Ui,
+                    global::RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
         private async void OnGridKeyDownAsync(object sender, System.Windows.Input.KeyEventArgs e)
@@ -89,13 +89,13 @@ namespace App.Transfers.Views
             }
             catch (System.Exception ex)
             {
-                global::RalveDor.Classes.MelroliaUiGuard.Report(
+                global::RalveDor.Classes.DaqiqUiGuard.Report(
                     ex,
                     Messages.MessageTexts.ck(),
                     Localization2.UiStrings.afV(),
                     null,
-                    global::RalveDor.Models.MelroliaErrorCategory.Ui,
-                    global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorCategory.Ui,
+                    global::RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
         private async void OnKeyDownAsync(object sender, System.Windows.Input.KeyEventArgs e)
@@ -138,13 +138,13 @@ namespace App.Transfers.Views
             }
             catch (System.Exception ex)
             {
-                global::RalveDor.Classes.MelroliaUiGuard.Report(
+                global::RalveDor.Classes.DaqiqUiGuard.Report(
                     ex,
                     Messages.MessageTexts.cL(),
                     Localization2.UiStrings.afV(),
                     null,
-                    global::RalveDor.Models.MelroliaErrorCategory.Ui,
-                    global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorCategory.Ui,
+                    global::RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
         private async Task CreateNewTransfer()
@@ -309,7 +309,7 @@ namespace App.Transfers.Views
                 if (version != _loadVersion || _shutdown)
                     return;
 
-                global::App.Transfers.Views.TransferListView.LogError(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, Messages.MessageTexts.cM(), Messages.MessageTexts.cm(), null);
+                global::App.Transfers.Views.TransferListView.LogError(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, Messages.MessageTexts.cM(), Messages.MessageTexts.cm(), null);
                 ShowError(Messages.MessageTexts.ce());
             }
             finally
@@ -332,13 +332,13 @@ namespace App.Transfers.Views
             }
             catch (System.Exception ex)
             {
-                global::RalveDor.Classes.MelroliaUiGuard.Report(
+                global::RalveDor.Classes.DaqiqUiGuard.Report(
                     ex,
                     Messages.MessageTexts.cN(),
                     Localization2.UiStrings.afV(),
                     null,
-                    global::RalveDor.Models.MelroliaErrorCategory.Ui,
-                    global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorCategory.Ui,
+                    global::RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
         private async System.Threading.Tasks.Task ResetFiltersAsync()

@@ -691,7 +691,7 @@ namespace RalveDor.AppClasses.Accounts
                 string putative = parentCode + UiStrings.RP() + d.ToString(CultureInfo.InvariantCulture);
                 if (!CodeExists(con, tx, putative, exclusionInList) && !HasChainConflict(con, tx, putative, parentCode, exclusionInList)) return putative;
             }
-            throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("Tidak dapat menjanakan kod subakaun baru bawah \"" + parentCode + " · " + parent.AccountName + "\". " +
+            throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("Tidak dapat menjanakan kod subakaun baru bawah \"" + parentCode + " · " + parent.AccountName + "\". " +
                 "Kesemua nombor baki bagi awalan \"" + parentCode + "\" sudah digunakan. Kosongkan satu nombor baki di bawah \"" + parentCode + "\" dahulu " +
                 "(contohnya tukar laluan akaun sedia ada ke subakaun lain), lalu cuba lagi."));
         }

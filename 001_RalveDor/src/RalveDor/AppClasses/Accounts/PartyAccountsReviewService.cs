@@ -479,8 +479,8 @@ namespace RalveDor.AppClasses.Accounts
             {
                 // Failures are logged and swallowed, so rows keep zero installment counts and
                 // HasInstallments stays false.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Database,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Database,
                     "Party Accounts Review",
                     null,
                     "Calculate posting flags",
@@ -488,7 +488,7 @@ namespace RalveDor.AppClasses.Accounts
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
 

@@ -373,7 +373,7 @@ namespace RalveDor.AppClasses.Notifications
                 "WHERE COALESCE(IsActive,1)=1 " +
                 "AND COALESCE(IsDeleted,0)=0 " +
                 "AND RegHeadFlag=2 " +
-                "AND RegHeadType IN (" + RalveDor.Classes.MelroliaInvoiceKinds.In("t", RalveDor.Classes.MelroliaInvoiceKinds.SaleKinds) + ") " +
+                "AND RegHeadType IN (" + RalveDor.Classes.DaqiqInvoiceKinds.In("t", RalveDor.Classes.DaqiqInvoiceKinds.SaleKinds) + ") " +
                 "AND FiscalYearID=@FiscalYearID";
             int count = AsInt(db.ExecuteScalar(
                 sql, new[] { new MySqlParameter("@FiscalYearID", fiscalYearId) }));

@@ -228,11 +228,11 @@ namespace RalveDor.AppClasses.Sharing
                         exported = request.ExportPdf(path);
                         alreadyExported = exported;
                     }
-                    catch (Exception ex) when (!RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+                    catch (Exception ex) when (!RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
                     {
-                        RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                        RalveDor.Models.DaqiqErrorHandling.TryLogException(
                             ex,
-                            RalveDor.Models.MelroliaErrorCategory.Reporting,
+                            RalveDor.Models.DaqiqErrorCategory.Reporting,
                             Localization2.UiStrings.JpX(),
                             null,
                             Localization2.UiStrings.Jpx(),
@@ -304,10 +304,10 @@ namespace RalveDor.AppClasses.Sharing
                         item.Sent = false;
                         item.Failed = true;
                         autoAvailable = false;
-                        item.Message = RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(ex, Localization2.UiStrings.JQB(), RalveDor.Models.MelroliaErrorCategory.Ui);
-                        RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                        item.Message = RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex, Localization2.UiStrings.JQB(), RalveDor.Models.DaqiqErrorCategory.Ui);
+                        RalveDor.Models.DaqiqErrorHandling.TryLogException(
                             ex,
-                            RalveDor.Models.MelroliaErrorCategory.Ui,
+                            RalveDor.Models.DaqiqErrorCategory.Ui,
                             Localization2.UiStrings.JQb(),
                             null,
                             Localization2.UiStrings.Jpx(),
@@ -477,9 +477,9 @@ namespace RalveDor.AppClasses.Sharing
                 }
                 if (skipped.Count > 0)
                 {
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(
                         lastError,
-                        RalveDor.Models.MelroliaErrorCategory.Reporting,
+                        RalveDor.Models.DaqiqErrorCategory.Reporting,
                         Localization2.UiStrings.JQf(),
                         null,
                         Localization2.UiStrings.JQG(),

@@ -114,7 +114,7 @@ namespace RalveDor.AppClasses.Sharing
         public static string GetEffectiveProviderMode()
         {
             var saved = Localization2.UiStrings.WhatsAppProviderModeAuto();
-            try { saved = RalveDor.Models.MelroliaSettingsService.GetString(Localization2.UiStrings.WhatsAppProviderModeKey(), Localization2.UiStrings.WhatsAppProviderModeAuto()) ?? Localization2.UiStrings.WhatsAppProviderModeAuto(); }
+            try { saved = RalveDor.Models.DaqiqSettingsService.GetString(Localization2.UiStrings.WhatsAppProviderModeKey(), Localization2.UiStrings.WhatsAppProviderModeAuto()) ?? Localization2.UiStrings.WhatsAppProviderModeAuto(); }
             catch { saved = Localization2.UiStrings.WhatsAppProviderModeAuto(); }
             // Without trimming, a stored value with stray whitespace would match no mode and be
             // treated as Auto.
@@ -169,7 +169,7 @@ namespace RalveDor.AppClasses.Sharing
         {
             try
             {
-                var v = RalveDor.Models.MelroliaSettingsService.GetString(Localization2.UiStrings.AgentCountryCodeKey(), Localization2.UiStrings.AgentCountryCodeDefault());
+                var v = RalveDor.Models.DaqiqSettingsService.GetString(Localization2.UiStrings.AgentCountryCodeKey(), Localization2.UiStrings.AgentCountryCodeDefault());
                 return string.IsNullOrWhiteSpace(v) ? Localization2.UiStrings.AgentCountryCodeDefault() : v.Trim();
             }
             catch (Exception)
@@ -214,7 +214,7 @@ namespace RalveDor.AppClasses.Sharing
                     // Without fallback, the original exception is rethrown. With fallback, it is
                     // logged and execution continues to the local path below.
                     if (!allowLocalFallback) throw;
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.WamLogHttpGatewayShare(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeHttpGatewayShare());
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.WamLogHttpGatewayShare(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeHttpGatewayShare());
                     // fall through to local
                 }
             }
@@ -256,7 +256,7 @@ namespace RalveDor.AppClasses.Sharing
                 catch (Exception ex)
                 {
                     if (!allowLocalFallback) throw;
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.WamLogCloudApiShare(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeCloudApiShare());
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.WamLogCloudApiShare(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeCloudApiShare());
                     // fall through to local
                 }
             }
@@ -288,7 +288,7 @@ namespace RalveDor.AppClasses.Sharing
                 catch (Exception ex)
                 {
                     if (!allowLocalFallback) throw;
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.WamLogHttpGatewayText(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeHttpGatewayText());
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.WamLogHttpGatewayText(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeHttpGatewayText());
                     // fall through to local
                 }
             }
@@ -327,7 +327,7 @@ namespace RalveDor.AppClasses.Sharing
                 catch (Exception ex)
                 {
                     if (!allowLocalFallback) throw;
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.WamLogCloudApiText(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeCloudApiText());
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.WamLogCloudApiText(), null, Localization2.UiStrings.WamLogSource(), Localization2.UiStrings.WamErrCodeCloudApiText());
                     // fall through to local
                 }
             }

@@ -65,7 +65,7 @@ namespace RalveDor.AppClasses.SystemTools
         public static ReconciliationAuditReport RunFullAudit(string connectionString = null)
         {
             string raw = string.IsNullOrWhiteSpace(connectionString) ? (AppSettingsStore.Default.DbPath ?? string.Empty) : connectionString;
-            string conn = RalveDor.Classes.DaqiqDbConnectionTuner.Normalize(raw);
+            string conn = RalveDor.Classes.MelroliaDbConnectionTuner.Normalize(raw);
             var report = new ReconciliationAuditReport();
             using (var mysql = new MySqlConnection(conn))
             {

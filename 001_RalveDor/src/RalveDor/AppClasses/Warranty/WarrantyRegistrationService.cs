@@ -1519,9 +1519,9 @@ namespace RalveDor.AppClasses.Warranty
             catch (Exception ex)
             {
                 LogTxError(ex, "WarrantyRegistrationService.Activate");
-                message = RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(
+                message = RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(
                     ex, "تعذر تفعيل الشهادة. راجع سجل الأخطاء.",
-                    RalveDor.Models.MelroliaErrorCategory.Database);
+                    RalveDor.Models.DaqiqErrorCategory.Database);
                 return false;
             }
         }
@@ -1561,7 +1561,7 @@ namespace RalveDor.AppClasses.Warranty
             {
                 return MsgTransientLockRetry;
             }
-            if (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            if (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 return ex.Message.Trim();
             }
@@ -1579,10 +1579,10 @@ namespace RalveDor.AppClasses.Warranty
             }
             try
             {
-                return RalveDor.Models.MelroliaErrorHandling.LogException(
-                    ex, RalveDor.Models.MelroliaErrorCategory.Database, source, null,
+                return RalveDor.Models.DaqiqErrorHandling.LogException(
+                    ex, RalveDor.Models.DaqiqErrorCategory.Database, source, null,
                     WarrantyReportModuleName, "شهادة ضمان",
-                    null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error) ?? string.Empty;
+                    null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error) ?? string.Empty;
             }
             catch (Exception)
             {

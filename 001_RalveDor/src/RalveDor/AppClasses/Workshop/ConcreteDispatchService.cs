@@ -89,7 +89,7 @@ ORDER BY d.`dispatch_time` DESC;", pars.ToArray(), dt);
                             lc.Parameters.Add(new MySqlParameter("@id", MySqlDbType.Int64) { Value = dispatchId });
                             var o = lc.ExecuteScalar();
                             if (o == null || o == DBNull.Value)
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
                             // The stored dispatch time is checked as well as the new one. This way
                             // an edit can neither move a dispatch out of a closed day nor touch
                             // one whose original day is closed. The FOR UPDATE lock holds the row
@@ -118,7 +118,7 @@ ORDER BY d.`dispatch_time` DESC;", pars.ToArray(), dt);
                     // The check is skipped when the vehicle row is missing or its capacity is NULL
                     // or zero. Otherwise a 9 m3 load on an 8 m3 truck is rejected.
                     if (vehicleCapacity > 0m && loadedQtyM3 > vehicleCapacity)
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                             string.Format(ConcreteMelroliaTerms.ErrDispatchLoadExceedsVehicleCapacity, loadedQtyM3, vehicleCapacity)));
 
                     if (dispatchId <= 0)
@@ -258,7 +258,7 @@ ORDER BY d.`dispatch_time` DESC;", pars.ToArray(), dt);
                         cmd.Parameters.Add(new MySqlParameter("@id", MySqlDbType.Int64) { Value = dispatchId });
                         using (var rdr = cmd.ExecuteReader())
                         {
-                            if (!rdr.Read()) throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
+                            if (!rdr.Read()) throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
                             orderId = Convert.ToInt64(rdr["order_id"]);
                             loadedQty = Convert.ToDecimal(rdr["loaded_qty_m3"]);
                             Convert.ToString(rdr["status"]);
@@ -280,7 +280,7 @@ ORDER BY d.`dispatch_time` DESC;", pars.ToArray(), dt);
                     // 8 loaded, 8 is accepted and 8.5 is rejected. "0.##" prints 7.5 as "7.5" and
                     // 8 as "8".
                     if (returnQtyM3 < 0m || returnQtyM3 > loadedQty)
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                             ConcreteMelroliaTerms.ErrDispatchReturnExceedsLoaded + loadedQty.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ConcreteMelroliaTerms.ErrDispatchNegativeOrAboveLoadedSuffix));
 
                     using (var cmd = new MySqlCommand(@"
@@ -415,11 +415,11 @@ ORDER BY o.`order_date` DESC, o.`order_id` DESC;", null, dt);
                         using (var rdr = cmd.ExecuteReader())
                         {
                             if (!rdr.Read())
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
                             // A voided dispatch gets the same not-found message as a missing one,
                             // so it cannot be reassigned.
                             if (!rdr.IsDBNull(rdr.GetOrdinal("voided_at_utc")))
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNotFound));
                             curVehicle = Convert.ToInt32(rdr["vehicle_id"]);
                             loaded = Convert.ToDecimal(rdr["loaded_qty_m3"]);
                             curStatus = Convert.ToString(rdr["status"]);
@@ -430,7 +430,7 @@ ORDER BY o.`order_date` DESC, o.`order_id` DESC;", null, dt);
                     // Choosing the current vehicle again is rejected before the closed-day check
                     // runs.
                     if (curVehicle == newVehicleId)
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                             ConcreteMelroliaTerms.ErrDispatchVehicleReassignMustDiffer));
 
                     PlantDailyClosingService.EnsureDayOpen(conn, tx, dispatchLocalDay);
@@ -448,7 +448,7 @@ ORDER BY o.`order_date` DESC, o.`order_id` DESC;", null, dt);
                             // Unlike SaveDispatch, a missing vehicle row is an error here and not
                             // just a skipped capacity check.
                             if (!rdr.Read())
-                                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNewVehicleMissing));
+                                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(ConcreteMelroliaTerms.ErrDispatchNewVehicleMissing));
                             if (!rdr.IsDBNull(0))
                                 newCap = Convert.ToDecimal(rdr[0], System.Globalization.CultureInfo.InvariantCulture);
                             if (!rdr.IsDBNull(1))
@@ -460,7 +460,7 @@ ORDER BY o.`order_date` DESC, o.`order_id` DESC;", null, dt);
                     // passes load first and then capacity, so the two message texts must match
                     // their own order.
                     if (newCap > 0m && loaded > newCap)
-                        throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                        throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                             string.Format(ConcreteMelroliaTerms.ErrDispatchLoadedExceedsNewVehicleCapacityM3, newCap, loaded)));
 
                     // An explicit positive driver wins. Otherwise the new vehicle's default driver

@@ -115,7 +115,7 @@ namespace RalveDor.AppForms.AI
             // produces only the totals.
             if (!string.IsNullOrWhiteSpace(counts.LatestInvoiceCode))
             {
-                sb.AppendLine(Localization2.UiStrings.FnA() + counts.LatestInvoiceCode + Localization2.UiStrings.BBJ() + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDateTime(counts.LatestInvoiceDate));
+                sb.AppendLine(Localization2.UiStrings.FnA() + counts.LatestInvoiceCode + Localization2.UiStrings.BBJ() + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDateTime(counts.LatestInvoiceDate));
             }
 
             return new AiChatReply
@@ -174,7 +174,7 @@ namespace RalveDor.AppForms.AI
             // full date and time.
             if (!string.IsNullOrWhiteSpace(today.LastInvoiceCode))
             {
-                sb.AppendLine(Localization2.UiStrings.FnG() + today.LastInvoiceCode + Localization2.UiStrings.Fng() + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatTime(today.LastInvoiceDate));
+                sb.AppendLine(Localization2.UiStrings.FnG() + today.LastInvoiceCode + Localization2.UiStrings.Fng() + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatTime(today.LastInvoiceDate));
             }
 
             return new AiChatReply

@@ -269,7 +269,7 @@ namespace RalveDor.AppForms.Accounts
             {
                 // Any failure above is logged and alerted once; steps after it are skipped, so the
                 // grid may already be bound while the tree and lookups keep older data.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Accounting, Messages.MessageTexts.aBT(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.aBt(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Accounting, Messages.MessageTexts.aBT(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.aBt(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 xClsMain.ShowErrorAlert(Messages.MessageTexts.aBU());
             }
         }
@@ -357,7 +357,7 @@ namespace RalveDor.AppForms.Accounts
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Accounting, Messages.MessageTexts.aBv(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.aBW(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Accounting, Messages.MessageTexts.aBv(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.aBW(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 xClsMain.ShowErrorAlert(Messages.MessageTexts.aBw());
             }
         }
@@ -395,7 +395,7 @@ namespace RalveDor.AppForms.Accounts
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Accounting, Messages.MessageTexts.aBX(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.aBx(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Accounting, Messages.MessageTexts.aBX(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.aBx(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 xClsMain.ShowErrorAlert(Messages.MessageTexts.aBY());
             }
         }
@@ -621,7 +621,7 @@ namespace RalveDor.AppForms.Accounts
             {
                 // An exception is logged and counts as failure, so a save never goes ahead on an
                 // unchecked account.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(excp, RalveDor.Models.MelroliaErrorCategory.Accounting, Messages.MessageTexts.abm(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.abN(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(excp, RalveDor.Models.DaqiqErrorCategory.Accounting, Messages.MessageTexts.abm(), Localization2.UiStrings.ael(), null, Messages.MessageTexts.abN(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 if (x)
                     xClsMain.ShowErrorAlert(Messages.MessageTexts.abn());
                 return false;

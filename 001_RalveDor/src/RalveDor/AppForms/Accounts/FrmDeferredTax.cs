@@ -60,7 +60,7 @@ namespace RalveDor.AppForms.Accounts
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.ShowErrorAlert(ex, RalveDor.Permission.MelroliaResx.DeferredTaxContext("TITLE.LOAD_FAILED"), this, RalveDor.Models.MelroliaErrorCategory.Ui, RalveDor.Permission.MelroliaResx.DeferredTaxContext("ERR.FORM_LOAD"));
+                RalveDor.Models.DaqiqErrorHandling.ShowErrorAlert(ex, RalveDor.Permission.MelroliaResx.DeferredTaxContext("TITLE.LOAD_FAILED"), this, RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Permission.MelroliaResx.DeferredTaxContext("ERR.FORM_LOAD"));
                 Close();
             }
         }

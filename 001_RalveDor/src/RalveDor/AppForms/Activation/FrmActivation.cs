@@ -83,7 +83,7 @@ namespace RalveDor.AppForms.Activation
             _surface?.SetOpenFolderVisible(false);
         }
 
-        private void ShowValidationMessage(string message, string caption, RalveDor.Models.MelroliaErrorCategory category = RalveDor.Models.MelroliaErrorCategory.Validation)
+        private void ShowValidationMessage(string message, string caption, RalveDor.Models.DaqiqErrorCategory category = RalveDor.Models.DaqiqErrorCategory.Validation)
         {
             MessageBox.Show(
                 message,
@@ -92,10 +92,10 @@ namespace RalveDor.AppForms.Activation
                 MessageBoxIcon.Warning);
         }
 
-        private void LogAndShowException(Exception exception, string caption, string friendly, RalveDor.Models.MelroliaErrorCategory category = RalveDor.Models.MelroliaErrorCategory.Security)
+        private void LogAndShowException(Exception exception, string caption, string friendly, RalveDor.Models.DaqiqErrorCategory category = RalveDor.Models.DaqiqErrorCategory.Security)
         {
-            var correlationId = RalveDor.Models.MelroliaErrorHandling.LogException(exception, category, caption, nameof(FrmActivation), null, friendly, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
-            RalveDor.Models.MelroliaErrorHandling.PresentToUser(RalveDor.Classes.ClsMain.Instance, friendly, correlationId, RalveDor.Models.MelroliaErrorSeverity.Error, showExpandableDetails: false);
+            var correlationId = RalveDor.Models.DaqiqErrorHandling.LogException(exception, category, caption, nameof(FrmActivation), null, friendly, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
+            RalveDor.Models.DaqiqErrorHandling.PresentToUser(RalveDor.Classes.ClsMain.Instance, friendly, correlationId, RalveDor.Models.DaqiqErrorSeverity.Error, showExpandableDetails: false);
         }
 
         private void BtnCopyId_Click(object sender, EventArgs e)
@@ -109,7 +109,7 @@ namespace RalveDor.AppForms.Activation
             }
             catch (Exception ex)
             {
-                this.LogAndShowException(ex, "کپی کد دستگاه", "کپی کد دستگاه با خطا مواجه شد.", RalveDor.Models.MelroliaErrorCategory.Ui);
+                this.LogAndShowException(ex, "کپی کد دستگاه", "کپی کد دستگاه با خطا مواجه شد.", RalveDor.Models.DaqiqErrorCategory.Ui);
             }
         }
 
@@ -165,11 +165,11 @@ namespace RalveDor.AppForms.Activation
                 }
                 catch (IOException ioEx)
                 {
-                    this.LogAndShowException(ioEx, "خواندن فایل لایسنس", "فایل لایسنس انتخاب شده قابل خواندن نیست. مسیر فایل یا دسترسی را بررسی کنید.", RalveDor.Models.MelroliaErrorCategory.Ui);
+                    this.LogAndShowException(ioEx, "خواندن فایل لایسنس", "فایل لایسنس انتخاب شده قابل خواندن نیست. مسیر فایل یا دسترسی را بررسی کنید.", RalveDor.Models.DaqiqErrorCategory.Ui);
                 }
                 catch (UnauthorizedAccessException unauthorizedEx) when (!(unauthorizedEx is AccessDeniedException))
                 {
-                    this.LogAndShowException(unauthorizedEx, "خواندن فایل لایسنس", "دسترسی به فایل لایسنس امکان‌پذیر نیست.", RalveDor.Models.MelroliaErrorCategory.Ui);
+                    this.LogAndShowException(unauthorizedEx, "خواندن فایل لایسنس", "دسترسی به فایل لایسنس امکان‌پذیر نیست.", RalveDor.Models.DaqiqErrorCategory.Ui);
                 }
                 catch (Exception ex)
                 {
@@ -277,7 +277,7 @@ namespace RalveDor.AppForms.Activation
             }
             catch (Exception ex)
             {
-                this.ShowValidationMessage(RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(ex, "بررسی لایسنس ذخیره شده با خطا مواجه شد.", RalveDor.Models.MelroliaErrorCategory.Security), "فعال‌سازی", RalveDor.Models.MelroliaErrorCategory.Security);
+                this.ShowValidationMessage(RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex, "بررسی لایسنس ذخیره شده با خطا مواجه شد.", RalveDor.Models.DaqiqErrorCategory.Security), "فعال‌سازی", RalveDor.Models.DaqiqErrorCategory.Security);
             }
 
             this.RefreshStatusAndPaths();
@@ -361,7 +361,7 @@ namespace RalveDor.AppForms.Activation
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Security, "بارگذاری وضعیت لایسنس", nameof(FrmActivation), null, "خواندن وضعیت لایسنس با خطا مواجه شد.", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Security, "بارگذاری وضعیت لایسنس", nameof(FrmActivation), null, "خواندن وضعیت لایسنس با خطا مواجه شد.", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 // Failures here are logged without a dialog, because this runs on Load and after
                 // every activation attempt. The status falls back to unknown.
                 _surface?.SetStatus("نامشخص", "—", "—", false, "—");

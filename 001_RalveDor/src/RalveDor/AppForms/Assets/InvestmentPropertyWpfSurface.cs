@@ -358,7 +358,7 @@ namespace RalveDor.AppForms.Assets
                 int fyId = global::App.AppSettings2.Default.ActiveFiscalYearID;
                 // The disclosure runs up to the end of the default report range for the active
                 // fiscal year.
-                DateTime toDate = RalveDor.AppReports.Common.MelroliaReportDateGuard.GetDefaultRange(fyId).DefaultTo;
+                DateTime toDate = RalveDor.AppReports.Common.DaqiqReportDateGuard.GetDefaultRange(fyId).DefaultTo;
                 var report = _service.GenerateDisclosureReport(fyId, toDate);
 
                 var win = new InvestmentPropertyDisclosureDialog(_service, report);
@@ -374,7 +374,7 @@ namespace RalveDor.AppForms.Assets
         private void BtnExportCsv_Click(object sender, RoutedEventArgs e)
         {
             int fyId = global::App.AppSettings2.Default.ActiveFiscalYearID;
-            DateTime toDate = RalveDor.AppReports.Common.MelroliaReportDateGuard.GetDefaultRange(fyId).DefaultTo;
+            DateTime toDate = RalveDor.AppReports.Common.DaqiqReportDateGuard.GetDefaultRange(fyId).DefaultTo;
 
             var sfd = new Microsoft.Win32.SaveFileDialog
             {

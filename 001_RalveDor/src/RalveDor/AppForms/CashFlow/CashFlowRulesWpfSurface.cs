@@ -145,7 +145,7 @@ namespace RalveDor.AppForms.CashFlow
         {
             // Failures are logged and not rethrown, so the surface can stay on screen with only
             // the parts that were built before the exception.
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, UiStrings.FormLoadError(), UiStrings.CashFlowRulesFormName(), null, UiStrings.FormLoadFailedMessage(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, UiStrings.FormLoadError(), UiStrings.CashFlowRulesFormName(), null, UiStrings.FormLoadFailedMessage(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
         }
     }
 
@@ -1816,8 +1816,8 @@ namespace RalveDor.AppForms.CashFlow
         catch (Exception ex)
         {
             string fallback = UiStrings.CashFlowRulesWpfFormFailedPrefix() + operationCaption + UiStrings.CashFlowRulesWpfFormFailedSuffix();
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Accounting, stage, UiStrings.CashFlowRulesFormName(), null, fallback, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
-            MessageBox.Show(RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(ex, fallback, RalveDor.Models.MelroliaErrorCategory.Accounting), UiStrings.InfoTitle(), MessageBoxButton.OK, MessageBoxImage.Warning);
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Accounting, stage, UiStrings.CashFlowRulesFormName(), null, fallback, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
+            MessageBox.Show(RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex, fallback, RalveDor.Models.DaqiqErrorCategory.Accounting), UiStrings.InfoTitle(), MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 

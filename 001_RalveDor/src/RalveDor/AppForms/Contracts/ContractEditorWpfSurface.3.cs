@@ -413,7 +413,7 @@ namespace RalveDor.AppForms.Contracts
             try { return global::App.AppSettings2.Default.CurrentUserID; }
             catch (System.Configuration.ConfigurationErrorsException error)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(error,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(error,
                     MelroliaErrorCategory.Security, "ContractEditorWpfSurface.CurrentUserID",
                     "read disabled Windows authentication session", null,
                     Localization2.UiStrings.EVe(), null, null, null,

@@ -1774,7 +1774,7 @@ namespace RalveDor.AppForms.Expenses
                 if (selection == null || selection.IsCancelled) return;
                 code = code ?? string.Empty;
 
-                var request = new RalveDor.AppClasses.Sharing.DaqiqDocumentShareRequest
+                var request = new RalveDor.AppClasses.Sharing.MelroliaDocumentShareRequest
                 {
                     Title = "سند صرف مصروف " + code,
                     AccountId = accountId,
@@ -1796,7 +1796,7 @@ namespace RalveDor.AppForms.Expenses
                     }
                 };
 
-                var result = RalveDor.AppClasses.Sharing.DaqiqDocumentShareService.Share(_owner, request);
+                var result = RalveDor.AppClasses.Sharing.MelroliaDocumentShareService.Share(_owner, request);
                 if (result.Cancelled) return;
                 if (result.FailedCount == 0)
                     DaqiqDialogs.Info(this, "ارسال سند", result.Summarize());

@@ -248,7 +248,7 @@ namespace RalveDor.AppForms.Home
                 // invariant-culture Date format. With no comparison year, only the not-available
                 // text is shown, with no as-of part. When the comparison year exists but has no
                 // end date, its as-of part comes out empty.
-                LblInfo.Text = RalveDor.AppForms.WpfNative.MelroliaTerms.CurrentFiscalYear + currentFiscalYearText + RalveDor.AppForms.WpfNative.MelroliaTerms.AsOf + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(_currentAsOfDate)
+                LblInfo.Text = RalveDor.AppForms.WpfNative.MelroliaTerms.CurrentFiscalYear + currentFiscalYearText + RalveDor.AppForms.WpfNative.MelroliaTerms.AsOf + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(_currentAsOfDate)
                                + RalveDor.AppForms.WpfNative.MelroliaTerms.ComparisonFiscalYear + (previousFiscalYearText == RalveDor.AppForms.WpfNative.MelroliaTerms.NotAvailable
                                     ? RalveDor.AppForms.WpfNative.MelroliaTerms.NotAvailable : previousFiscalYearText + RalveDor.AppForms.WpfNative.MelroliaTerms.AsOf + (_previousAsOfDate?.ToString(MelroliaFormats.Date, CultureInfo.InvariantCulture)));
             }

@@ -261,8 +261,8 @@ public partial class FrmHomeWelcome : XtraForm
         }
         catch (Exception ex)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, "FrmHomeWelcome.PromptQuickAccessPicker", "dlg.ShowDialog");
-            RalveDor.AppForms.WpfNative.MelroliaDialogs.ErrorFromException(this,
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, "FrmHomeWelcome.PromptQuickAccessPicker", "dlg.ShowDialog");
+            RalveDor.AppForms.WpfNative.DaqiqDialogs.ErrorFromException(this,
                 PublicWorkerArabicCommon.ArCurrentCompany,
                 PublicWorkerArabicCommon.ArCouldNotOpenQuickSettings,
                 PublicWorkerArabicCommon.ArErrorDetails, ex);
@@ -284,7 +284,7 @@ public partial class FrmHomeWelcome : XtraForm
         }
         catch (Exception exSave)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(exSave, RalveDor.Models.MelroliaErrorCategory.Ui, "FrmHomeWelcome.PromptQuickAccessPicker", "SaveQuickActions");
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(exSave, RalveDor.Models.DaqiqErrorCategory.Ui, "FrmHomeWelcome.PromptQuickAccessPicker", "SaveQuickActions");
             RalveDor.Classes.ClsMain.Instance.ShowErrorAlert(PublicWorkerArabicCommon.ArCouldNotSaveQuickAccessSettings);
         }
 
@@ -295,8 +295,8 @@ public partial class FrmHomeWelcome : XtraForm
         }
         catch (Exception exUi)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(exUi, RalveDor.Models.MelroliaErrorCategory.Ui, "FrmHomeWelcome.PromptQuickAccessPicker", "RebuildQuickCardsFromCurrentSelection");
-            RalveDor.AppForms.WpfNative.MelroliaDialogs.ErrorFromException(
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(exUi, RalveDor.Models.DaqiqErrorCategory.Ui, "FrmHomeWelcome.PromptQuickAccessPicker", "RebuildQuickCardsFromCurrentSelection");
+            RalveDor.AppForms.WpfNative.DaqiqDialogs.ErrorFromException(
                 this,
                 PublicWorkerArabicCommon.ArCurrentCompany,
                 PublicWorkerArabicCommon.ArCouldNotRebuildQuickAccessCards,
@@ -327,7 +327,7 @@ public partial class FrmHomeWelcome : XtraForm
         }
         catch (Exception ex)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Security, "FrmHomeWelcome.FilterAllowedQuickActions", "MelroliaShellCommands.TryCreateSecurityLayoutControl");
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Security, "FrmHomeWelcome.FilterAllowedQuickActions", "MelroliaShellCommands.TryCreateSecurityLayoutControl");
             RalveDor.Classes.ClsMain.Instance.ShowErrorAlert("حدث خطأ أثناء فحص قائمة الشاشات.");
             return usable;
         }
@@ -662,7 +662,7 @@ public partial class FrmHomeWelcome : XtraForm
         {
             // On failure, the entries collected so far are returned. Missing ones fall back to the
             // heuristics in ResolveGlyph.
-            RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, "FrmHomeWelcome.BuildMenuGlyphMap", RalveDor.Models.MelroliaErrorCategory.Ui);
+            RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, "FrmHomeWelcome.BuildMenuGlyphMap", RalveDor.Models.DaqiqErrorCategory.Ui);
         }
         return map;
     }

@@ -163,7 +163,7 @@ namespace RalveDor.AppForms.Home
                 return;
             }
             // تعداد فروش امروز فقط مفهوم بازرگانی دارد.
-            if (RalveDor.Classes.HomeSectorKpiService.ResolveMode(RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.Current)
+            if (RalveDor.Classes.HomeSectorKpiService.ResolveMode(RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.Current)
                 != RalveDor.Classes.BusinessNumberGridMode.Trade)
             {
                 _startInvoicesTodayText.Visibility = System.Windows.Visibility.Collapsed;

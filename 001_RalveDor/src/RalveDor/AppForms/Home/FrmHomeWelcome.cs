@@ -194,9 +194,9 @@ namespace RalveDor.AppForms.Home
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Security,
+                    RalveDor.Models.DaqiqErrorCategory.Security,
                     RalveDor.AppClasses.MelroliaBilingualMessages.WelcomePermissionCheck,
                     RalveDor.AppClasses.MelroliaContractRouteNames.FrmHomeWelcome,
                     null,
@@ -204,7 +204,7 @@ namespace RalveDor.AppForms.Home
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
                 // Any failure in the permission lookup is logged and counts as a denial.
                 return false;
             }
@@ -278,9 +278,9 @@ namespace RalveDor.AppForms.Home
                 }
                 catch (Exception ex)
                 {
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(
                         ex,
-                        RalveDor.Models.MelroliaErrorCategory.Ui,
+                        RalveDor.Models.DaqiqErrorCategory.Ui,
                         RalveDor.AppClasses.MelroliaBilingualMessages.WelcomeCompanyInfoDatabaseFetch,
                         RalveDor.AppClasses.MelroliaContractRouteNames.FrmHomeWelcome,
                         null,
@@ -288,7 +288,7 @@ namespace RalveDor.AppForms.Home
                         null,
                         null,
                         null,
-                        RalveDor.Models.MelroliaErrorSeverity.Error);
+                        RalveDor.Models.DaqiqErrorSeverity.Error);
                     // The labels below are still filled from whatever _companyInfo held before the
                     // failure.
                     RalveDor.Classes.ClsMain.Instance.ShowErrorAlert(RalveDor.AppClasses.MelroliaBilingualMessages.WelcomeCompanyInfoLoadFailed);

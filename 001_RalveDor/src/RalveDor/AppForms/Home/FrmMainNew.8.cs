@@ -237,7 +237,7 @@ namespace RalveDor.AppForms.Home
         {
             RefreshHeaderLabels();
 
-            string staleWarning = RalveDor.Classes.DaqiqDatabaseContext.DescribeStaleMemoryWarning();
+            string staleWarning = RalveDor.Classes.MelroliaDatabaseContext.DescribeStaleMemoryWarning();
             if (!string.IsNullOrEmpty(staleWarning))
             {
                 MessageBox.Show(

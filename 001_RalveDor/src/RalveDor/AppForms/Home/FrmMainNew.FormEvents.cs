@@ -26,7 +26,7 @@ namespace RalveDor.AppForms.Home
                 // the sector-group check below could use values from before the latest settings
                 // change.
                 RalveDor.Models.DaqiqSettingsService.Invalidate();
-                RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.InvalidateCache();
+                RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.InvalidateCache();
                 bool serialsEnabled = RalveDor.Models.DaqiqSettingsService.GetBool(
                     RalveDor.Permission.AppPermissionRegistry.ModuleSerials, false);
 
@@ -74,7 +74,7 @@ namespace RalveDor.AppForms.Home
             AccordionControlElement workspace = accordionControl1.Elements
                 .OfType<AccordionControlElement>()
                 .FirstOrDefault(e => e.Text == "منصة تشغيل الأنشطة والعقار");
-            bool contractsVisible = RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService
+            bool contractsVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService
                 .IsSectorGroupVisible(GeneratedUiTextCatalog.ContractsActivitiesSectorGroup);
 
             if (contractsVisible)
@@ -111,11 +111,11 @@ namespace RalveDor.AppForms.Home
         /// </summary>
         private void OnFormClosed(object? sender, FormClosedEventArgs e)
         {
-            RalveDor.AppClasses.Sync.DaqiqSyncSettings.StopRuntime();
+            RalveDor.AppClasses.Sync.MelroliaSyncSettings.StopRuntime();
             RalveDor.AppSettings.AppEvents.ConnectionChanged -= OnConnectionChanged;
             RalveDor.AppSettings.AppEvents.ContextChanged -= OnContextChanged;
             FrmComInFo.CompanyInfoSaved -= OnCompanyInfoSaved;
-            RalveDor.AppClasses.Sync.DaqiqSyncSettings.SyncStatusUpdated -= OnDeferredLoad;
+            RalveDor.AppClasses.Sync.MelroliaSyncSettings.SyncStatusUpdated -= OnDeferredLoad;
             lookUpFiscalYear.EditValueChanged -= OnFiscalYearChanged;
             xtraTabbedMdiManager.PageAdded -= ConfigureMdiTabPage;
             accordionControl1.ElementClick -= OnElementClick;

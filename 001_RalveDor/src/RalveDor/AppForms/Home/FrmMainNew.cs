@@ -334,7 +334,7 @@ namespace RalveDor.AppForms.Home
             }
             catch (Exception ex)
             {
-                HandleException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, "FrmMainNew.OpenForm." + typeof(TForm).Name, "OpenForm", true, RalveDor.Models.MelroliaErrorSeverity.Error, null);
+                HandleException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, "FrmMainNew.OpenForm." + typeof(TForm).Name, "OpenForm", true, RalveDor.Models.DaqiqErrorSeverity.Error, null);
             }
             finally
             {
@@ -455,8 +455,8 @@ namespace RalveDor.AppForms.Home
                 }
                 catch (Exception refreshEx)
                 {
-                    var userMessage = MelroliaErrorHandling.ToUserFriendlyMessage(refreshEx, "WindowsFramework.Component.Leaseslicense", RalveDor.Models.MelroliaErrorCategory.Activation);
-                    HandleException(refreshEx, RalveDor.Models.MelroliaErrorCategory.Activation, "FrmMainNew.RefreshLicense", userMessage, false, RalveDor.Models.MelroliaErrorSeverity.Error, null);
+                    var userMessage = MelroliaErrorHandling.ToUserFriendlyMessage(refreshEx, "WindowsFramework.Component.Leaseslicense", RalveDor.Models.DaqiqErrorCategory.Activation);
+                    HandleException(refreshEx, RalveDor.Models.DaqiqErrorCategory.Activation, "FrmMainNew.RefreshLicense", userMessage, false, RalveDor.Models.DaqiqErrorSeverity.Error, null);
                 }
             }
             finally

@@ -41,7 +41,7 @@ namespace RalveDor.AppForms.Home
         {
             try
             {
-                return new FrmMelroliaModernMain();
+                return new FrmDaqiqModernMain();
             }
             catch (Exception ex)
             {

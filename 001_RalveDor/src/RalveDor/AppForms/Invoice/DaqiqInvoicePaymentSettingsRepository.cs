@@ -37,7 +37,7 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         static DaqiqInvoicePaymentSettingsRepository()
         {
-            RalveDor.Classes.DaqiqDatabaseContext.Register(
+            RalveDor.Classes.MelroliaDatabaseContext.Register(
                 nameof(DaqiqInvoicePaymentSettingsRepository),
                 ResetCache);
         }

@@ -254,7 +254,7 @@ namespace RalveDor.AppForms.Invoice
 
             // Best-fit runs first. Wid below only raises a column to its minimum width and never
             // shrinks a wider best-fit result.
-            RalveDor.Classes.MelroliaUiPerformanceHelper.SafeBestFitColumns(_gv, UiStrings.AllocateExpensesBestFitKey(), 100);
+            RalveDor.Classes.DaqiqUiPerformanceHelper.SafeBestFitColumns(_gv, UiStrings.AllocateExpensesBestFitKey(), 100);
 
             Wid(UiStrings.ItemCodeField(), 220);
             Wid(UiStrings.ItemNumberField(), 120);

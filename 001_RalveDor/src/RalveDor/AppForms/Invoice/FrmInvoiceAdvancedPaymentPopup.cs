@@ -490,7 +490,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 // Cleared here too so a partial load does not leave footer updates disabled.
                 _loading = false;
-                RalveDor.Models.MelroliaErrorHandling.ShowErrorAlert(ex, Localization2.UiStrings.LoadFormErrorMessage(), this, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.LoadFormErrorContext());
+                RalveDor.Models.DaqiqErrorHandling.ShowErrorAlert(ex, Localization2.UiStrings.LoadFormErrorMessage(), this, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.LoadFormErrorContext());
                 DialogResult = DialogResult.Cancel;
                 BeginInvoke(new MethodInvoker(Close));
             }
@@ -766,7 +766,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Business, Localization2.UiStrings.DeleteRowSource(), Localization2.UiStrings.AdvancedPaymentFormKey(), null, Localization2.UiStrings.DeleteRowOperation(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Business, Localization2.UiStrings.DeleteRowSource(), Localization2.UiStrings.AdvancedPaymentFormKey(), null, Localization2.UiStrings.DeleteRowOperation(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 ShowErrorAlert(Localization2.UiStrings.DeleteRowFailedMessage());
             }
             finally
@@ -879,7 +879,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Business, Localization2.UiStrings.ApplyMethodSource(), Localization2.UiStrings.AdvancedPaymentFormKey(), null, Localization2.UiStrings.ApplyMethodOperation(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Business, Localization2.UiStrings.ApplyMethodSource(), Localization2.UiStrings.AdvancedPaymentFormKey(), null, Localization2.UiStrings.ApplyMethodOperation(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 ShowErrorAlert(Localization2.UiStrings.ApplyMethodFailedMessage());
             }
         }
@@ -911,7 +911,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.ShowErrorAlert(ex, Localization2.UiStrings.OpenCardsManagerErrorMessage(), this, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.OpenCardsManagerContext());
+                RalveDor.Models.DaqiqErrorHandling.ShowErrorAlert(ex, Localization2.UiStrings.OpenCardsManagerErrorMessage(), this, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.OpenCardsManagerContext());
             }
         }
 
@@ -1144,7 +1144,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Business, Localization2.UiStrings.SavePaymentSource(), Localization2.UiStrings.AdvancedPaymentFormKey(), null, Localization2.UiStrings.SavePaymentOperation(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Business, Localization2.UiStrings.SavePaymentSource(), Localization2.UiStrings.AdvancedPaymentFormKey(), null, Localization2.UiStrings.SavePaymentOperation(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 ShowErrorAlert(Localization2.UiStrings.SavePaymentFailedMessage());
             }
         }
@@ -1291,7 +1291,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception x)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(x, RalveDor.Models.MelroliaErrorCategory.Reporting, "GetSelectedAdvanceTemplateCode", Localization2.UiStrings.AdvancedPaymentFormKey(), null, "اختيار تعديل الترجمة", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(x, RalveDor.Models.DaqiqErrorCategory.Reporting, "GetSelectedAdvanceTemplateCode", Localization2.UiStrings.AdvancedPaymentFormKey(), null, "اختيار تعديل الترجمة", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 ShowErrorAlert("تعذر تجهيز تعديل الترجمة حالياً.");
                 return code;
             }

@@ -199,7 +199,7 @@ namespace RalveDor.AppForms.Invoice
         {
             // The form counts as touched only when the sentinel stamp has moved past the stamp
             // taken at the last MarkClean.
-            return RalveDor.AppForms.WpfNative.DaqiqUserInputSentinel.StampFor(this) > _cleanInputStamp;
+            return RalveDor.AppForms.WpfNative.MelroliaUserInputSentinel.StampFor(this) > _cleanInputStamp;
         }
 
         private void MarkDirty()
@@ -232,7 +232,7 @@ namespace RalveDor.AppForms.Invoice
             _state.IsDirty = false;
             // Capturing the input stamp here means input that happened before this point no longer
             // makes the form dirty.
-            _cleanInputStamp = RalveDor.AppForms.WpfNative.DaqiqUserInputSentinel.StampFor(this);
+            _cleanInputStamp = RalveDor.AppForms.WpfNative.MelroliaUserInputSentinel.StampFor(this);
             RefreshDirtyIndicator();
             InvokeOnUi(ApplyPermissions);
             // Matching the saved version to the current version marks the draft as having no

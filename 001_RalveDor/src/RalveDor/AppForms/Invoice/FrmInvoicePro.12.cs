@@ -15,7 +15,7 @@ using DevExpress.XtraGrid.Views.Grid;
 
 namespace RalveDor.AppForms.Invoice
 {
-    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, System.IDisposable, RalveDor.Classes.IMelroliaGridLayoutOwner
+    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, System.IDisposable, RalveDor.Classes.IDaqiqGridLayoutOwner
     {
         private void InitAccountLookup()
         {

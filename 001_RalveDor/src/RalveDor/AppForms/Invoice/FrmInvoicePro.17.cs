@@ -606,8 +606,8 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         private string BuildMedicalProfileText(DataRow item, int storeId)
         {
-            if (!RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.MelroliaBusinessType.Pharmacy)
-                && !RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.MelroliaBusinessType.Comprehensive))
+            if (!RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.DaqiqBusinessType.Pharmacy)
+                && !RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.DaqiqBusinessType.Comprehensive))
                 return string.Empty;
 
             int itemId = GetIntCell(item, Localization2.UiStrings.bot(), 0);
@@ -680,8 +680,8 @@ namespace RalveDor.AppForms.Invoice
         private void AddPharmacyAlternatives(List<string> lines, int itemId, DataRow item)
         {
             if (lines == null || itemId <= 0) return;
-            if (!RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.MelroliaBusinessType.Pharmacy)
-                && !RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.MelroliaBusinessType.Comprehensive))
+            if (!RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.DaqiqBusinessType.Pharmacy)
+                && !RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.DaqiqBusinessType.Comprehensive))
                 return;
 
             try

@@ -14,7 +14,7 @@ using RalveDor;
 
 namespace RalveDor.AppForms.Invoice
 {
-    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, RalveDor.Classes.IMelroliaGridLayoutOwner
+    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, RalveDor.Classes.IDaqiqGridLayoutOwner
     {
         /// <summary>
         /// Commands are matched by exact string. A null command or one that is not recognised does

@@ -20,7 +20,7 @@ using System.Windows.Forms;
 
 namespace RalveDor.AppForms.Invoice
 {
-	public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, System.IDisposable, RalveDor.Classes.IMelroliaGridLayoutOwner
+	public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, System.IDisposable, RalveDor.Classes.IDaqiqGridLayoutOwner
 	{
 		public void SyncAllToHybridWpf()
 		{

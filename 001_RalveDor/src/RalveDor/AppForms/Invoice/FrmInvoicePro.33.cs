@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace RalveDor.AppForms.Invoice
 {
-    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, System.IDisposable, RalveDor.Classes.IMelroliaGridLayoutOwner
+    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, System.IDisposable, RalveDor.Classes.IDaqiqGridLayoutOwner
     {
         private sealed partial class FlyoutPanel : DevExpress.XtraEditors.XtraForm, System.Windows.Forms.IMessageFilter
         {

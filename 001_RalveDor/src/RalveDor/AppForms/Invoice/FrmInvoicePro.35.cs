@@ -17,7 +17,7 @@ using System.Windows.Forms;
 
 namespace RalveDor.AppForms.Invoice
 {
-    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, RalveDor.Classes.IMelroliaGridLayoutOwner
+    public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, RalveDor.Classes.IDaqiqGridLayoutOwner
     {
         private sealed partial class HeaderEventRelay
         {

@@ -9,7 +9,7 @@ using RalveDor.Models;
 
 namespace RalveDor.AppForms.Invoice
 {
-    public partial class FrmInvoicePro : global::DevExpress.XtraEditors.XtraForm, global::System.IDisposable, global::RalveDor.Classes.IMelroliaGridLayoutOwner
+    public partial class FrmInvoicePro : global::DevExpress.XtraEditors.XtraForm, global::System.IDisposable, global::RalveDor.Classes.IDaqiqGridLayoutOwner
     {
         private sealed class StartupState
         {
@@ -33,7 +33,7 @@ namespace RalveDor.AppForms.Invoice
                 }
                 catch (global::System.Exception ex)
                 {
-                    global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Business, global::Messages.MessageTexts.BJa() + stepName, global::Localization2.UiStrings.aDr(), null, global::Messages.MessageTexts.BJB() + stepName + global::Localization2.UiStrings.El(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Business, global::Messages.MessageTexts.BJa() + stepName, global::Localization2.UiStrings.aDr(), null, global::Messages.MessageTexts.BJB() + stepName + global::Localization2.UiStrings.El(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
                     // Every failure is logged. Only critical steps also show an alert to the user,
                     // so a non-critical failure leaves startup running silently.
                     if (isCritical)
@@ -63,7 +63,7 @@ namespace RalveDor.AppForms.Invoice
                 }
                 catch (global::System.Exception ex)
                 {
-                    global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Ui, global::Messages.MessageTexts.BJc(), global::Localization2.UiStrings.aDr(), null, global::Messages.MessageTexts.BJD(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Ui, global::Messages.MessageTexts.BJc(), global::Localization2.UiStrings.aDr(), null, global::Messages.MessageTexts.BJD(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
                 }
 
                 // Kept in a separate try so the theme is still applied when building the details
@@ -186,7 +186,7 @@ namespace RalveDor.AppForms.Invoice
                 }
                 catch (global::System.Exception ex)
                 {
-                    global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Business, global::Messages.MessageTexts.BJd(), global::Localization2.UiStrings.aDr(), null, global::Messages.MessageTexts.BJE(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                    global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Business, global::Messages.MessageTexts.BJd(), global::Localization2.UiStrings.aDr(), null, global::Messages.MessageTexts.BJE(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
                     Form.ShowInfoMessage(global::Messages.MessageTexts.BJe());
                 }
 

@@ -18,7 +18,7 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using RalveDor.AppForms.Items;
-using static RalveDor.Models.MelroliaErrorHandling;
+using static RalveDor.Models.DaqiqErrorHandling;
 namespace RalveDor.AppForms.Invoice
 {
     public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, IDisposable, IMelroliaGridLayoutOwner

@@ -347,9 +347,9 @@ namespace RalveDor.AppForms.Invoice
                 {
                     _autoNoPreviewFailed = true;
 
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(
                         ex,
-                        RalveDor.Models.MelroliaErrorCategory.Business,
+                        RalveDor.Models.DaqiqErrorCategory.Business,
                         "FrmInvoiceSaleModePopup.ResetAutoNoPreview",
                         UiStrings.ake(),
                         null,
@@ -357,7 +357,7 @@ namespace RalveDor.AppForms.Invoice
                         null,
                         null,
                         null,
-                        RalveDor.Models.MelroliaErrorSeverity.Error);
+                        RalveDor.Models.DaqiqErrorSeverity.Error);
                 }
 
                 // After a failure, a number already stored in the context is still shown.
@@ -518,7 +518,7 @@ namespace RalveDor.AppForms.Invoice
                 var table = Convert.ToInt32(spTableNo.EditValue ?? 0);
                 if (table <= 0)
                 {
-                    RalveDor.AppForms.WpfNative.MelroliaDialogs.Warn(this, "برای فاکتور سالن باید شماره میز مشخص باشد.", "داکیک", null);
+                    RalveDor.AppForms.WpfNative.DaqiqDialogs.Warn(this, "برای فاکتور سالن باید شماره میز مشخص باشد.", "داکیک", null);
                     spTableNo.Focus();
                     return;
                 }

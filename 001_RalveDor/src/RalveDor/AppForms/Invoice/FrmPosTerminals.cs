@@ -325,7 +325,7 @@ namespace RalveDor.AppForms.Invoice
             AddColumn("ChangedBy", "کاربر", 80);
             AddColumn("ChangedDT", "زمان تغییر", 80);
             AddColumn("Notes", "توضیحات", 220);
-            RalveDor.Classes.MelroliaUiPerformanceHelper.SafeBestFitColumns(gvTerminals, "ConfigureTerminalColumns", 100);
+            RalveDor.Classes.DaqiqUiPerformanceHelper.SafeBestFitColumns(gvTerminals, "ConfigureTerminalColumns", 100);
         }
 
         private void AddColumn(string fieldName, string caption, int width, string format = null)

@@ -180,7 +180,7 @@ namespace RalveDor.AppForms.Invoice {
             catch (Exception ex) {
                 // Any failure is logged and the partly filled result is still returned. Fields set
                 // before the failing step keep their values, and later ones keep their defaults.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Database, "جلب خلاصة حساب الفواتير المالية", "حدث خطأ أثناء جلب أرصدة وحركات حساب.", null, null, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Database, "جلب خلاصة حساب الفواتير المالية", "حدث خطأ أثناء جلب أرصدة وحركات حساب.", null, null, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
             return result;
         }

@@ -561,7 +561,7 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex) when (!MelroliaErrorHandling.IsUserFacingValidation(ex))
             {
                 throw global::AccountModels.ExceptionWrapper.Wrap(ex, UiStrings.HIb(), UiStrings.HHt(),
-                    UiStrings.HIC() + itemName + UiStrings.HIc(), UiStrings.aZE(), RalveDor.Models.MelroliaErrorCategory.Inventory, UiStrings.ff(),
+                    UiStrings.HIC() + itemName + UiStrings.HIc(), UiStrings.aZE(), RalveDor.Models.DaqiqErrorCategory.Inventory, UiStrings.ff(),
                     invoice != null ? invoice.InvoiceID.ToString() : null);
             }
             _warnings.Add(UiStrings.HID() + itemName + UiStrings.HId());

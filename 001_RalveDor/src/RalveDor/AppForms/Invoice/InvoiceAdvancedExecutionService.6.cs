@@ -285,7 +285,7 @@ namespace RalveDor.AppForms.Invoice
         {
             if (inv == null) return 0m;
 
-            decimal amount = RalveDor.Classes.MelroliaDecimalPrecision.RoundToMoney(inv.GetNormalizedWithholdingAmount());
+            decimal amount = RalveDor.Classes.DaqiqDecimalPrecision.RoundToMoney(inv.GetNormalizedWithholdingAmount());
 
             // The percent range is checked before the zero-amount return, so an out-of-range
             // percent fails even when no withholding amount is set.

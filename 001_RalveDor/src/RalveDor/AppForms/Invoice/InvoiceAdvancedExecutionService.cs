@@ -192,10 +192,10 @@ namespace RalveDor.AppForms.Invoice
                 }
                 catch (Exception vatEx)
                 {
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(vatEx, RalveDor.Models.MelroliaErrorCategory.Accounting,
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(vatEx, RalveDor.Models.DaqiqErrorCategory.Accounting,
                         UiStrings.VatPolicyLogContext(),
                         null, UiStrings.VatPolicyLogSource(), UiStrings.VatPolicyLogStep(), null, null, null,
-                        RalveDor.Models.MelroliaErrorSeverity.Error);
+                        RalveDor.Models.DaqiqErrorSeverity.Error);
                     throw CreateInvoiceError(inv,
                         "تعذر تطبيق سياسة ضريبة القيمة المضافة على سطور الفاتورة.",
                         "VatPolicy",
@@ -278,7 +278,7 @@ namespace RalveDor.AppForms.Invoice
                 // computed cost is zero or less. Lines with zero quantity, service lines and
                 // consumable lines pass. The message names the gift revenue account for refused
                 // gifts, the revenue account for type 5 and the service revenue account otherwise.
-                if ((RalveDor.Classes.MelroliaInvoiceKinds.IsSale(inv.InvoiceType) || inv.InvoiceType == 5)
+                if ((RalveDor.Classes.DaqiqInvoiceKinds.IsSale(inv.InvoiceType) || inv.InvoiceType == 5)
                     && quantity > 0 && affectsInventory && totalCost <= 0)
                 {
                     string giftName = GetStringColumn(line, ColumnNames.CurrentItemName);

@@ -404,8 +404,8 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Business,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Business,
                     nameof(InvoiceSaleModeWindow),
                     MelroliaNativaStore.CurrentUserIdForAudit(),
                     null,
@@ -413,7 +413,7 @@ namespace RalveDor.AppForms.Invoice
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Warning);
+                    RalveDor.Models.DaqiqErrorSeverity.Warning);
                 return;
             }
 
@@ -654,8 +654,8 @@ namespace RalveDor.AppForms.Invoice
                 if (!_autoNoPreviewFailed)
                 {
                     _autoNoPreviewFailed = true;
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                        RalveDor.Models.MelroliaErrorCategory.Business,
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                        RalveDor.Models.DaqiqErrorCategory.Business,
                         nameof(InvoiceSaleModeWindow),
                         MelroliaNativaStore.CurrentUserIdForAudit(),
                         null,
@@ -663,7 +663,7 @@ namespace RalveDor.AppForms.Invoice
                         null,
                         null,
                         null,
-                        RalveDor.Models.MelroliaErrorSeverity.Error);
+                        RalveDor.Models.DaqiqErrorSeverity.Error);
                 }
                 _autoNo.Text = _result != null && _result.Context != null && _result.Context.DailyOrderNo.HasValue && _result.Context.DailyOrderNo.Value > 0
                     ? "رقم الطلب: " + _result.Context.DailyOrderNo.Value

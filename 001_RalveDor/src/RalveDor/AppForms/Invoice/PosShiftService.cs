@@ -48,10 +48,10 @@ namespace RalveDor.AppForms.Invoice
 
             using (var db = new DatabaseAccess())
             {
-                RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateApplicationSchema(db, false);
+                RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateApplicationSchema(db, false);
                 // These calls only check the schema; nothing here creates tables or columns.
                 // Columns used by the statements in this class belong in these lists.
-                RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateRequiredColumns(db, "pos_shifts", new[]
+                RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateRequiredColumns(db, "pos_shifts", new[]
                 {
                     "ShiftID",
                     "UserID",
@@ -70,7 +70,7 @@ namespace RalveDor.AppForms.Invoice
                     "CreatedAt",
                     "LinkedPaymentTransactionID"
                 });
-                RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateRequiredColumns(db, "pos_shift_payments", new[]
+                RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateRequiredColumns(db, "pos_shift_payments", new[]
                 {
                     "PaymentID",
                     "ShiftID",
@@ -82,7 +82,7 @@ namespace RalveDor.AppForms.Invoice
                     "Notes",
                     "CreatedAt"
                 });
-                RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateRequiredIndexes(db, "pos_shifts", new[]
+                RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateRequiredIndexes(db, "pos_shifts", new[]
                 {
                     "IX_pos_shifts_UserStatus",
                     "IX_pos_shifts_MainCashBox",
@@ -90,13 +90,13 @@ namespace RalveDor.AppForms.Invoice
                     "IX_pos_shifts_CreatedAt",
                     "IX_pos_shifts_Users"
                 });
-                RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateRequiredIndexes(db, "pos_shift_payments", new[]
+                RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateRequiredIndexes(db, "pos_shift_payments", new[]
                 {
                     "IX_pos_shift_payments_ShiftMethod",
                     "IX_pos_shift_payments_RecordType",
                     "IX_pos_shift_payments_AccountID"
                 });
-                RalveDor.AppClasses.SystemTools.MelroliaSchemaContract.ValidateRequiredForeignKeys(db, new[]
+                RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateRequiredForeignKeys(db, new[]
                 {
                     "FK_pos_shifts_Users",
                     "FK_pos_shifts_MainCashBoxID",
@@ -488,7 +488,7 @@ namespace RalveDor.AppForms.Invoice
                         }
                         catch (Exception systemRecordEx)
                         {
-                            RalveDor.Models.MelroliaErrorHandling.TryLogException(systemRecordEx, RalveDor.Models.MelroliaErrorCategory.Business, "PosShiftService.CloseShiftWithCountRows.ReconcileRecord", null, "PosShift", "Reconcile", null, "PosShifts", shiftId.ToString(), RalveDor.Models.MelroliaErrorSeverity.Error);
+                            RalveDor.Models.DaqiqErrorHandling.TryLogException(systemRecordEx, RalveDor.Models.DaqiqErrorCategory.Business, "PosShiftService.CloseShiftWithCountRows.ReconcileRecord", null, "PosShift", "Reconcile", null, "PosShifts", shiftId.ToString(), RalveDor.Models.DaqiqErrorSeverity.Error);
                         }
                         // From here on the corrected figure is used by the shift row, the payment
                         // rows and the adjustment posting.
@@ -510,7 +510,7 @@ namespace RalveDor.AppForms.Invoice
                     }
                     catch (Exception systemRecordEx)
                     {
-                        RalveDor.Models.MelroliaErrorHandling.TryLogException(systemRecordEx, RalveDor.Models.MelroliaErrorCategory.Business, "PosShiftService.CloseShiftWithCountRows.CloseRecord", null, "PosShift", "Close", null, "PosShifts", shiftId.ToString(), RalveDor.Models.MelroliaErrorSeverity.Error);
+                        RalveDor.Models.DaqiqErrorHandling.TryLogException(systemRecordEx, RalveDor.Models.DaqiqErrorCategory.Business, "PosShiftService.CloseShiftWithCountRows.CloseRecord", null, "PosShift", "Close", null, "PosShifts", shiftId.ToString(), RalveDor.Models.DaqiqErrorSeverity.Error);
                     }
                     SavePaymentDistribution(db, shiftId, paymentSummary, drawerCounts, expectedCash, countedCash, notes);
                     // Throws when the shift has no cash box or there is no operation for today. It

@@ -288,8 +288,8 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Business, "BulkPriceUpdateWpfSurface",
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Business, "BulkPriceUpdateWpfSurface",
                     ThisForm, null, "LoadFilters");
                 _toast?.Show("فهرست گروه‌ها فعلاً خوانده نشد.", false);
             }
@@ -377,10 +377,10 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Business, "BulkPriceUpdateWpfSurface",
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Business, "BulkPriceUpdateWpfSurface",
                     ThisForm, null, "LoadPage");
-                _toast.Show(RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(ex, "بارگذاری بعدی انجام نشد."), false);
+                _toast.Show(RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex, "بارگذاری بعدی انجام نشد."), false);
             }
             finally { _busy = false; }
         }
@@ -619,8 +619,8 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Business, "BulkPriceUpdateWpfSurface",
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Business, "BulkPriceUpdateWpfSurface",
                     ThisForm, null, "ShowRuns");
                 _toast.Show("تاریخچهٔ عملیات در دسترس نیست.", false);
             }

@@ -17,7 +17,7 @@ namespace RalveDor.AppForms.Items
             RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             RightToLeftLayout = true;
             ClientSize = new System.Drawing.Size(1250, 720);
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
             BuildUi();
             FormClosed += OnClosed;
         }
@@ -48,16 +48,16 @@ namespace RalveDor.AppForms.Items
                 // form as its owner.
                 _surface?.InitializeSurface();
             }
-            catch (System.Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (System.Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.Warn(this, DEnums.MelroliaWindowTitle.VldSch, ex.Message, null);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.Warn(this, DEnums.MelroliaWindowTitle.VldSch, ex.Message, null);
             }
             catch (System.Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui,
                     this.Name + ":initialize", this.Name, null, "تحميل", null, null, null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.ErrorFromException(this, DEnums.MelroliaWindowTitle.VldSch,
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.ErrorFromException(this, DEnums.MelroliaWindowTitle.VldSch,
                     "تحميل", "ModNamForm", ex);
             }
         }

@@ -23,7 +23,7 @@ namespace RalveDor.AppForms.Items
             RightToLeft = RightToLeft.Yes;
             RightToLeftLayout = true;
             ClientSize = new Size(1200, 680);
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
             InitializeSurface();
             FormClosed += OnFormClosed;
         }
@@ -62,11 +62,11 @@ namespace RalveDor.AppForms.Items
             {
                 _surface?.InitializeSurface();
             }
-            catch (Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 // Validation errors are shown as a warning with their own message and are not
                 // logged.
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.Warn(
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.Warn(
                     this,
                     "طلبيات الخرسانة",
                     ex.Message);
@@ -75,9 +75,9 @@ namespace RalveDor.AppForms.Items
             {
                 // Any other failure is logged, then shown with a fixed hint about permissions and
                 // the database connection.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Ui,
+                    RalveDor.Models.DaqiqErrorCategory.Ui,
                     Name + "_OnShown",
                     Name,
                     null,
@@ -85,8 +85,8 @@ namespace RalveDor.AppForms.Items
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.ErrorFromException(
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.ErrorFromException(
                     this,
                     "طلبيات الخرسانة",
                     "فتح طلبيات الخرسانة",

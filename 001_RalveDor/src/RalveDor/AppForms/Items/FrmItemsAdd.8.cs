@@ -79,7 +79,7 @@ namespace RalveDor.AppForms.Items
                 case RalveDor.Classes.clsItems._Conversion_Factor:
                     // A null value and any value that is zero or below are both rejected. The
                     // factor must be strictly positive.
-                    decimal? conversionFactor = e.Value == null ? (decimal?)null : RalveDor.Classes.MelroliaDecimalPrecision.ToDecimalOrZero(e.Value);
+                    decimal? conversionFactor = e.Value == null ? (decimal?)null : RalveDor.Classes.DaqiqDecimalPrecision.ToDecimalOrZero(e.Value);
 
                     if (conversionFactor == null || conversionFactor <= 0)
                     {
@@ -96,7 +96,7 @@ namespace RalveDor.AppForms.Items
                 case RalveDor.Classes.clsItems._Price_Sale4:
                     // A null price gives a null decimal?, and null < 0 is false, so a blank price
                     // passes. Only negative prices are rejected.
-                    decimal? priceSale = e.Value == null ? (decimal?)null : RalveDor.Classes.MelroliaDecimalPrecision.ToDecimalOrZero(e.Value);
+                    decimal? priceSale = e.Value == null ? (decimal?)null : RalveDor.Classes.DaqiqDecimalPrecision.ToDecimalOrZero(e.Value);
                     if (priceSale < 0)
                     {
                         e.Valid = false;

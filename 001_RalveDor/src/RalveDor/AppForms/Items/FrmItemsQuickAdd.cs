@@ -196,7 +196,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, "FrmItemsQuickAdd.LoadExcel", nameof(FrmItemsQuickAdd), null, UiStrings.LoadExcelErrorDetail(), null, null, filePath, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, "FrmItemsQuickAdd.LoadExcel", nameof(FrmItemsQuickAdd), null, UiStrings.LoadExcelErrorDetail(), null, null, filePath, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show("تعذر قراءة ملف Excel.");
                 return null;
             }
@@ -239,7 +239,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             if (value == null || value == DBNull.Value)
                 return def;
 
-            var d = RalveDor.Classes.MelroliaDecimalPrecision.ToDecimalOrDefault(value, def);
+            var d = RalveDor.Classes.DaqiqDecimalPrecision.ToDecimalOrDefault(value, def);
             if (d > int.MaxValue) return int.MaxValue;
             if (d < int.MinValue) return int.MinValue;
             return (int)decimal.Truncate(d);
@@ -250,7 +250,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             if (value == null || value == DBNull.Value)
                 return def;
 
-            return RalveDor.Classes.MelroliaDecimalPrecision.ToDecimalOrDefault(value, def);
+            return RalveDor.Classes.DaqiqDecimalPrecision.ToDecimalOrDefault(value, def);
         }
 
         /// <summary>
@@ -374,12 +374,12 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (MySql.Data.MySqlClient.MySqlException ex1)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex1, RalveDor.Models.MelroliaErrorCategory.Inventory, "FrmItemsQuickAdd.BgwSave", nameof(FrmItemsQuickAdd), null, UiStrings.SaveDbErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex1, RalveDor.Models.DaqiqErrorCategory.Inventory, "FrmItemsQuickAdd.BgwSave", nameof(FrmItemsQuickAdd), null, UiStrings.SaveDbErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 e.Result = "خطأ_قاعدة";
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, "FrmItemsQuickAdd.BgwSave", nameof(FrmItemsQuickAdd), null, UiStrings.SaveErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, "FrmItemsQuickAdd.BgwSave", nameof(FrmItemsQuickAdd), null, UiStrings.SaveErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 e.Result = "خطأ";
             }
         }
@@ -746,7 +746,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (Exception ex)
             {
-                RalveDor.Classes.MelroliaUiGuard.Report(ex, MessageTexts.ImportErrorContext(), MessageTexts.ImportErrorMessage(), null, RalveDor.Models.MelroliaErrorCategory.Ui, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Classes.DaqiqUiGuard.Report(ex, MessageTexts.ImportErrorContext(), MessageTexts.ImportErrorMessage(), null, RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
 
@@ -802,7 +802,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
                 }
                 catch (Exception ex)
                 {
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, MessageTexts.ImportErrorSource(), nameof(FrmItemsQuickAdd), null, MessageTexts.ImportErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, MessageTexts.ImportErrorSource(), nameof(FrmItemsQuickAdd), null, MessageTexts.ImportErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                     MessageBox.Show(MessageTexts.ImportFailedMessage(), UiStrings.ErrorDialogTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
@@ -899,7 +899,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, UiStrings.BarcodeSeedErrorSource(), nameof(FrmItemsQuickAdd), null, UiStrings.BarcodeSeedErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, UiStrings.BarcodeSeedErrorSource(), nameof(FrmItemsQuickAdd), null, UiStrings.BarcodeSeedErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 // This method runs on the BgwLoad worker as well as on the UI thread. Off the UI
                 // thread no alert can be shown, so the flag defers it to
                 // BgwLoad_RunWorkerCompleted.
@@ -967,9 +967,9 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
                     return;
                 }
 
-                xItem.Dt_Categories = RalveDor.Classes.MelroliaLookupCacheService.GetItemCategories(forceRefresh: false);
-                xStores.Dt_Get_Lkp = RalveDor.Classes.MelroliaLookupCacheService.GetStores(forceRefresh: false);
-                xUnits.Dt_Get_Lkp = RalveDor.Classes.MelroliaLookupCacheService.GetUnits(forceRefresh: false);
+                xItem.Dt_Categories = RalveDor.Classes.DaqiqLookupCacheService.GetItemCategories(forceRefresh: false);
+                xStores.Dt_Get_Lkp = RalveDor.Classes.DaqiqLookupCacheService.GetStores(forceRefresh: false);
+                xUnits.Dt_Get_Lkp = RalveDor.Classes.DaqiqLookupCacheService.GetUnits(forceRefresh: false);
 
                 // Fetched on the worker, so a failure sets _barcodeSeedFellBack instead of showing
                 // an alert.
@@ -978,7 +978,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, "FrmItemsQuickAdd.BgwLoad", nameof(FrmItemsQuickAdd), null, UiStrings.LoadLookupsErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, "FrmItemsQuickAdd.BgwLoad", nameof(FrmItemsQuickAdd), null, UiStrings.LoadLookupsErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 e.Result = "خطأ";
             }
         }
@@ -1129,7 +1129,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, UiStrings.UnitQuickAddErrorSource(), nameof(FrmItemsQuickAdd), null, UiStrings.UnitQuickAddErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, UiStrings.UnitQuickAddErrorSource(), nameof(FrmItemsQuickAdd), null, UiStrings.UnitQuickAddErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show(UiStrings.UnitQuickAddErrorMessage(), UiStrings.UnitQuickAddErrorTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return null;
             }
@@ -1308,7 +1308,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Inventory, UiStrings.CategoryQuickAddErrorSource(), nameof(FrmItemsQuickAdd), null, UiStrings.CategoryQuickAddErrorDetail(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Inventory, UiStrings.CategoryQuickAddErrorSource(), nameof(FrmItemsQuickAdd), null, UiStrings.CategoryQuickAddErrorDetail(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show(UiStrings.CategoryQuickAddErrorMessage(), UiStrings.CategoryQuickAddErrorTitle(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             return null;
@@ -1471,7 +1471,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
                 if (view.Columns[field] != null)
                 {
                     view.Columns[field].DisplayFormat.FormatType = DevExpress.Utils.FormatType.Numeric;
-                    view.Columns[field].DisplayFormat.FormatString = RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+                    view.Columns[field].DisplayFormat.FormatString = RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
                 }
             }
             if (view.Columns[UiStrings.QuantityField()] != null)

@@ -31,7 +31,7 @@ namespace RalveDor.AppForms.Items
             StartPosition = FormStartPosition.Manual;
             ClientSize = new Size(1360, 780);
             WindowState = FormWindowState.Normal;
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
 
             // A failure here is logged and reported, but the form is still created with _surface
             // and _host left null. OnShown's null-conditional calls then do nothing.
@@ -50,7 +50,7 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, "FrmItemsWpfHost_Init", nameof(FrmItemsWpfHost), null, "فتح شاشة الأصناف", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, "FrmItemsWpfHost_Init", nameof(FrmItemsWpfHost), null, "فتح شاشة الأصناف", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 ClsMain.Instance.ShowErrorAlert("خطأ في فتح شاشة الأصناف.");
             }
 
@@ -74,14 +74,14 @@ namespace RalveDor.AppForms.Items
                 _surface?.ApplyVisibility();
                 _surface?.ReloadData();
             }
-            catch (Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.Warn(this, "تنبيه", ex.Message);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.Warn(this, "تنبيه", ex.Message);
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, "FrmItemsWpfHost_OnShown", nameof(FrmItemsWpfHost), null, "فتح شاشة الأصناف", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.ErrorFromException(this, "خطأ", "فتح شاشة الأصناف", "تعذّر فتح شاشة الأصناف. تحقق من الاتصال والصلاحيات.", ex);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, "FrmItemsWpfHost_OnShown", nameof(FrmItemsWpfHost), null, "فتح شاشة الأصناف", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.ErrorFromException(this, "خطأ", "فتح شاشة الأصناف", "تعذّر فتح شاشة الأصناف. تحقق من الاتصال والصلاحيات.", ex);
             }
         }
 

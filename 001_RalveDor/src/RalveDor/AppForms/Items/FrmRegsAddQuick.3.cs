@@ -509,7 +509,7 @@ namespace RalveDor.AppForms.Items
             var quickSectorEdit = CreateCostCenterLookup();
             DetailsGrid.RepositoryItems.Add(quickSectorEdit);
 
-            var quickSectorColumn = view.Columns.AddVisible(Localization2.UiStrings.adK(), RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? Localization2.UiStrings.EMY() : Localization2.UiStrings.Bgn());
+            var quickSectorColumn = view.Columns.AddVisible(Localization2.UiStrings.adK(), RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? Localization2.UiStrings.EMY() : Localization2.UiStrings.Bgn());
             quickSectorColumn.ColumnEdit = quickSectorEdit;
             quickSectorColumn.Width = 180;
 

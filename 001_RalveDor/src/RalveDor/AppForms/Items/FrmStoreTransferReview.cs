@@ -26,7 +26,7 @@ namespace RalveDor.AppForms.Items
             StartPosition = FormStartPosition.Manual;
             ClientSize = new Size(1269, 796);
             WindowState = FormWindowState.Normal;
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
             // If the view cannot be created, the form still opens empty. _surface stays null, and
             // every later use checks for that.
             try
@@ -41,9 +41,9 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui,
                     "فشل إنشاء واجهة مراجعة التحويل WPF.", PermissionKey, null,
-                    "تعذر إنشاء واجهة مراجعة التحويل.", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                    "تعذر إنشاء واجهة مراجعة التحويل.", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 RalveDor.Classes.ClsMain.Instance.ShowErrorAlert("تعذر إنشاء واجهة مراجعة التحويل.");
             }
             // This is attached outside the try, so cleanup is wired even when creation failed.
@@ -88,9 +88,9 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui,
                     "فشل إعداد واجهة مراجعة التحويل بعد العرض.", PermissionKey, null,
-                    "تعذر إعداد واجهة مراجعة التحويل.", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                    "تعذر إعداد واجهة مراجعة التحويل.", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, "خطأ", "فشل تهيئة الواجهة", "حسناً", ex);
             }
         }

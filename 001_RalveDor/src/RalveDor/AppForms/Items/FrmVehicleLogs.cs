@@ -19,7 +19,7 @@ namespace RalveDor.AppForms.Items
             RightToLeft = RightToLeft.Yes;
             RightToLeftLayout = true;
             ClientSize = new System.Drawing.Size(1250, 720);
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
             // BuildWpf must run after Name is assigned, because the permission lookup is keyed by
             // the form's Name.
             BuildWpf();
@@ -49,10 +49,10 @@ namespace RalveDor.AppForms.Items
                 // owner. Validation errors only warn; any other failure is logged first and then
                 // reported.
                 _surface?.InitializeSurface();
-            } catch (Exception ex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(ex)) {
+            } catch (Exception ex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex)) {
                 MelroliaDialogs.Warn(this, Localization2.UiStrings.GEk(), ex.Message, null);
             } catch (Exception ex) {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, Name + Localization2.UiStrings.Fco(), Name, null, Localization2.UiStrings.GEL(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, Name + Localization2.UiStrings.Fco(), Name, null, Localization2.UiStrings.GEL(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, Localization2.UiStrings.GEk(), Localization2.UiStrings.GEL(), Localization2.UiStrings.fZi(), ex);
             }
         }

@@ -99,9 +99,9 @@ namespace RalveDor.AppForms.Items
             }
             catch (System.Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Inventory,
+                    RalveDor.Models.DaqiqErrorCategory.Inventory,
                     source,
                     RalveDor.Tr.S("زیادکردنی خێرای کاڵا", "Quick item add"),
                     null,
@@ -109,8 +109,8 @@ namespace RalveDor.AppForms.Items
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.ErrorFromException(this,
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.ErrorFromException(this,
                     RalveDor.Tr.S("هەڵە", "Error"),
                     RalveDor.Tr.S("کردارەکە سەرکەوتوو نەبوو", "The action failed"),
                     RalveDor.Tr.S("تکایە دووبارە هەوڵ بدەرەوە.", "Please try again."),

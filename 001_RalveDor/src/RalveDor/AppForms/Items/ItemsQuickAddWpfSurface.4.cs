@@ -655,9 +655,9 @@ namespace RalveDor.AppForms.Items
             {
                 // Any failure, including one while building drafts, is logged and shown. The
                 // status line records the failure in place of a count.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    RalveDor.Models.MelroliaErrorCategory.Inventory,
+                    RalveDor.Models.DaqiqErrorCategory.Inventory,
                     UiStrings.RecipeImportLogSource(),
                     UiStrings.ItemsModuleName(),
                     null,
@@ -665,7 +665,7 @@ namespace RalveDor.AppForms.Items
                     null,
                     null,
                     null,
-                    RalveDor.Models.MelroliaErrorSeverity.Error);
+                    RalveDor.Models.DaqiqErrorSeverity.Error);
                 _lblStatus.Text = UiStrings.RecipeImportFailedStatus();
                 MelroliaDialogs.ErrorFromException(
                     this,

@@ -17,7 +17,7 @@ namespace RalveDor.AppForms.Items
             var itemCodeField = RalveDor.AppForms.WpfNative.FormKit.Field(Localization2.UiStrings.fIq(), out _txtItemCode);
             ApplyTextBoxDefaults(_txtItemCode);
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, itemCodeField, 0, 3, 1);
-            var inventoryVisible = RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.IsInventoryAndWarehousesVisible();
+            var inventoryVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
             var qtyField = RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIR(), out _txtQty);
             ApplyTextBoxDefaults(_txtQty);
             // The quantity box is always created and placed, and only collapsed when inventory is
@@ -180,14 +180,14 @@ namespace RalveDor.AppForms.Items
             _btnTemplate.Click += OnBundleTemplateClick;
             actionsPanel.Children.Add(_btnTemplate);
 
-            var recipesVisible = RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.IsRecipesOrManufacturingVisible();
+            var recipesVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsRecipesOrManufacturingVisible();
             _btnRecipeTemplate = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.fIz(), 150, false);
             RalveDor.AppForms.WpfNative.FormKit.Tooltip(_btnRecipeTemplate, Localization2.UiStrings.fiA());
             _btnRecipeTemplate.Visibility = recipesVisible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
             _btnRecipeTemplate.Click += OnAddRowClick;
             actionsPanel.Children.Add(_btnRecipeTemplate);
 
-            var inventoryVisible = RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.IsInventoryAndWarehousesVisible();
+            var inventoryVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
             _btnBundleTemplate = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.fia(), 158, false);
             RalveDor.AppForms.WpfNative.FormKit.Tooltip(_btnBundleTemplate, Localization2.UiStrings.fiB());
             _btnBundleTemplate.Visibility = inventoryVisible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
@@ -254,7 +254,7 @@ namespace RalveDor.AppForms.Items
             System.Windows.Controls.VirtualizingPanel.SetVirtualizationMode(_grid, System.Windows.Controls.VirtualizationMode.Recycling);
             System.Windows.Controls.VirtualizingPanel.SetIsVirtualizing(_grid, true);
             _grid.RowStyle = BuildRowStyle();
-            var inventoryVisible = RalveDor.AppClasses.SystemTools.DaqiqBusinessTypeService.IsInventoryAndWarehousesVisible();
+            var inventoryVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
             // Only the first column gets the status-coloured, semibold text style. It is
             // read-only.
             AddTextColumn(Localization2.UiStrings.CCe(), Localization2.UiStrings.bUC(), 110, false, false).ElementStyle = BuildCellStyle();

@@ -600,7 +600,7 @@ namespace RalveDor.AppForms.Items
                 }
 
                 if (format == Localization2.UiStrings.ftt())
-                    format = RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+                    format = RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
 
                 return number.ToString(string.IsNullOrWhiteSpace(format) ? Localization2.UiStrings.adw() : format,
                     CultureInfo.InvariantCulture);
@@ -655,7 +655,7 @@ namespace RalveDor.AppForms.Items
             private static string BuildPreferenceKey(string prefix)
             {
                 int userId = 0;
-                try { userId = global::App.AppSettings2.Default.CurrentUserID; } catch (System.Exception ex) { RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, global::Messages.MessageTexts.bb(), RalveDor.Models.MelroliaErrorCategory.Ui, null, null, RalveDor.Models.MelroliaErrorSeverity.Info); }
+                try { userId = global::App.AppSettings2.Default.CurrentUserID; } catch (System.Exception ex) { RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, global::Messages.MessageTexts.bb(), RalveDor.Models.DaqiqErrorCategory.Ui, null, null, RalveDor.Models.DaqiqErrorSeverity.Info); }
                 return userId <= 0 ? null : global::Messages.MessageTexts.bC() + prefix + Localization2.UiStrings.cpY() + userId.ToString(CultureInfo.InvariantCulture);
             }
 
@@ -672,7 +672,7 @@ namespace RalveDor.AppForms.Items
                     // preference".
                     return int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out value) && value > 0 ? value : 0;
                 }
-                catch (System.Exception ex) { RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, global::Messages.MessageTexts.bc(), RalveDor.Models.MelroliaErrorCategory.Ui, null, null, RalveDor.Models.MelroliaErrorSeverity.Info); return 0; }
+                catch (System.Exception ex) { RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, global::Messages.MessageTexts.bc(), RalveDor.Models.DaqiqErrorCategory.Ui, null, null, RalveDor.Models.DaqiqErrorSeverity.Info); return 0; }
             }
 
             private static void WritePreferenceCopies(string prefix, int value)
@@ -682,7 +682,7 @@ namespace RalveDor.AppForms.Items
                 if (value <= 0 || key == null)
                     return;
                 try { RalveDor.Classes.UserDocumentPrintPreferenceStore.Set(key, value.ToString(CultureInfo.InvariantCulture)); }
-                catch (System.Exception ex) { RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, global::Messages.MessageTexts.bD(), RalveDor.Models.MelroliaErrorCategory.Ui, null, null, RalveDor.Models.MelroliaErrorSeverity.Info); }
+                catch (System.Exception ex) { RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, global::Messages.MessageTexts.bD(), RalveDor.Models.DaqiqErrorCategory.Ui, null, null, RalveDor.Models.DaqiqErrorSeverity.Info); }
             }
 
             public static int GetUserCopies() { return ReadPreferenceCopies(Localization2.UiStrings.CRb()); }

@@ -220,8 +220,8 @@ namespace RalveDor.AppForms.Items
             _grid.IsReadOnly = true;
             _grid.SelectionMode = DataGridSelectionMode.Single;
             global::RalveDor.AppForms.WpfNative.FormKit.AddColumn(_grid, "Code", "كود الأصل", 95);
-            global::RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_grid, "LicensePlate", "رقم اللوحة", global::RalveDor.AppForms.WpfNative.MelroliaColumnRole.PrimaryText, 120);
-            global::RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_grid, "Name", "الاسم", global::RalveDor.AppForms.WpfNative.MelroliaColumnRole.PrimaryText, 170);
+            global::RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_grid, "LicensePlate", "رقم اللوحة", global::RalveDor.AppForms.WpfNative.DaqiqColumnRole.PrimaryText, 120);
+            global::RalveDor.AppForms.WpfNative.FormKit.AddRoleColumn(_grid, "Name", "الاسم", global::RalveDor.AppForms.WpfNative.DaqiqColumnRole.PrimaryText, 170);
             global::RalveDor.AppForms.WpfNative.FormKit.AddColumn(_grid, "TypeLabel", "النوع", 120);
             global::RalveDor.AppForms.WpfNative.FormKit.AddColumn(_grid, "CapacityFmt", "السعة (م³)", 90, null, true);
             global::RalveDor.AppForms.WpfNative.FormKit.AddColumn(_grid, "CostCenterName", "ظرف التكلفة", 140);

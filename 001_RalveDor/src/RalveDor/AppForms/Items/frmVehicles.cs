@@ -27,7 +27,7 @@ namespace RalveDor.AppForms.Items
             RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             RightToLeftLayout = true;
             ClientSize = new System.Drawing.Size(1100, 620);
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
             // Must run after Name is set, because BuildSurface looks up permissions by Name.
             BuildSurface();
             FormClosed += OnFormClosed;

@@ -85,7 +85,7 @@ namespace RalveDor.AppForms.Partner
             // Without view rights the form warns and closes. No button states are set.
             if (!PR.CanView)
             {
-                RalveDor.AppForms.WpfNative.MelroliaDialogs.Warn(this, UiStrings.GW(), MessageTexts.hi(), null);
+                RalveDor.AppForms.WpfNative.DaqiqDialogs.Warn(this, UiStrings.GW(), MessageTexts.hi(), null);
                 Close();
                 return;
             }
@@ -479,7 +479,7 @@ namespace RalveDor.AppForms.Partner
                 string CategoryName = r[UiStrings.mf()].ToString();
                 // Deletion runs only if the user confirms. The ID is copied to the model first
                 // because the worker reads it from there.
-                if (RalveDor.AppForms.WpfNative.MelroliaDialogs.Confirm(this, MessageTexts.hS(), $"Category: [{CategoryName}] will be delete, are you sure?", UiStrings.HY(), UiStrings.EnA(), false, true))
+                if (RalveDor.AppForms.WpfNative.DaqiqDialogs.Confirm(this, MessageTexts.hS(), $"Category: [{CategoryName}] will be delete, are you sure?", UiStrings.HY(), UiStrings.EnA(), false, true))
                 {
                     xCategory.CategoryID = CategoryID;
                     BgwDelete.RunWorkerAsync();

@@ -31,7 +31,7 @@ namespace RalveDor.AppForms.Payroll
             // Mirroring the layout only takes effect because RightToLeft is set to Yes above.
             this.RightToLeftLayout  = true;
             this.ClientSize         = new Size(1260, 720);
-            RalveDor.Models.MelroliaAppIcon.Apply(this);
+            RalveDor.Models.DaqiqAppIcon.Apply(this);
 
             // ── ElementHost: WinForms ↔ WPF bridge ─────────────────
             CreateSurface();

@@ -185,7 +185,7 @@ namespace RalveDor.AppForms.RegsSurface
             if (lines == null || lines.Count == 0) return;
 
             var host = new RalveDor.AppForms._Regs.FrmTreeSheetJournalWpfHost();
-            var parentForm = RalveDor.AppForms.Home.DaqiqMainWindow.CurrentMdiParent ?? ((owner as System.Windows.Forms.Form)?.MdiParent);
+            var parentForm = RalveDor.AppForms.Home.MelroliaMainWindow.CurrentMdiParent ?? ((owner as System.Windows.Forms.Form)?.MdiParent);
             if (parentForm != null)
             {
                 RalveDor.AppForms.Home.DaqiqScreenHostPolicy.HostAsMdiChild(host, parentForm, "tsJournalPeriodSummary");

@@ -262,8 +262,8 @@ namespace RalveDor.AppForms.Replenishment
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, "ItemReplenishmentProfile", "fn_QuickAddSupplier", null, "WPF quick-add supplier");
-                if (_info != null) _info.Text = RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(ex, "هەڵە لە زیادکردنی دابینکەر");
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, "ItemReplenishmentProfile", "fn_QuickAddSupplier", null, "WPF quick-add supplier");
+                if (_info != null) _info.Text = RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex, "هەڵە لە زیادکردنی دابینکەر");
             }
         }
 
@@ -493,14 +493,14 @@ namespace RalveDor.AppForms.Replenishment
             // All other errors are logged under the operation name and replaced by a friendly
             // message, so the calling event handler never throws.
             try { action(); }
-            catch (InvalidOperationException vex) when (RalveDor.Models.MelroliaErrorHandling.IsUserFacingValidation(vex))
+            catch (InvalidOperationException vex) when (RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(vex))
             {   // هەڵەی پێوەری — نیشاندانی تێکستی خاوێن بەبێ تۆمارکردن وەک هەڵەی سیستەم
                 if (_info != null) _info.Text = vex.Message;
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, operation, "FrmItemReplenishmentProfile", null, "Unhandled error in ItemReplenishmentProfile: " + operation);
-                if (_info != null) _info.Text = RalveDor.Models.MelroliaErrorHandling.ToUserFriendlyMessage(ex, "کێشەیەک ڕوویدا.");
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, operation, "FrmItemReplenishmentProfile", null, "Unhandled error in ItemReplenishmentProfile: " + operation);
+                if (_info != null) _info.Text = RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex, "کێشەیەک ڕوویدا.");
             }
         }
     }

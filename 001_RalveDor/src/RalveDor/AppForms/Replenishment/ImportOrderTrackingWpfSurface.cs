@@ -261,7 +261,7 @@ namespace RalveDor.AppForms.Replenishment
             // Counts the rows loaded, which follow the open-only filter.
             _statOpen.Text = _ordersTable.Rows.Count.ToString();
             _statLate.Text = late.ToString();
-            _statRemaining.Text = RalveDor.Classes.MelroliaDecimalPrecision.FormatSmart(remaining);
+            _statRemaining.Text = RalveDor.Classes.DaqiqDecimalPrecision.FormatSmart(remaining);
             _info.Text = _ordersTable.Rows.Count == 0 ? UiStrings.Gor() : UiStrings.GoR();
         }
 

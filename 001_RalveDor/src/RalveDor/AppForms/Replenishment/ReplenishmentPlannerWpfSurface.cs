@@ -259,7 +259,7 @@ namespace RalveDor.AppForms.Replenishment
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, Localization2.UiStrings.GOm(), Localization2.UiStrings.aGi(), null, Localization2.UiStrings.GON(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, Localization2.UiStrings.GOm(), Localization2.UiStrings.aGi(), null, Localization2.UiStrings.GON(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 if (_statRunInfo != null) _statRunInfo.Text = _statRunInfo.Text + Localization2.UiStrings.GOn();
             }
         }
@@ -367,7 +367,7 @@ namespace RalveDor.AppForms.Replenishment
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, area, Localization2.UiStrings.aGi(), null, Localization2.UiStrings.GOw() + plainMessage + Localization2.UiStrings.GOX(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, area, Localization2.UiStrings.aGi(), null, Localization2.UiStrings.GOw() + plainMessage + Localization2.UiStrings.GOX(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 if (_statRunInfo != null)
                     _statRunInfo.Text = Localization2.UiStrings.GOw() + plainMessage + Localization2.UiStrings.GOx();
             }

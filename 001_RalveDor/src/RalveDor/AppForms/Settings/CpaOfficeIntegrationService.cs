@@ -375,7 +375,7 @@ namespace RalveDor.AppForms.Settings
                  null,
                  null,
                  null,
-                 RalveDor.Models.MelroliaErrorSeverity.Warning);
+                 RalveDor.Models.DaqiqErrorSeverity.Warning);
                 result.WarningMessage = @"تم حفظ ملف الزبون في السجل المحلي، لكن ترحيل حسابه أو أتعابه في مكتب المحاسب لم يكتمل. " +
                                         MelroliaErrorHandling.ToUserFriendlyMessage(ex, @"الرجاء مراجعة حسابات الفرع في مكتب المحاسب.", MelroliaErrorCategory.Accounting) + @".";
             }

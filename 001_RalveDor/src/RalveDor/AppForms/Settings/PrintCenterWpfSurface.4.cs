@@ -40,7 +40,7 @@ namespace RalveDor.AppForms.Settings
 
             internal void SetTemplateCode(string templateCode)
             {
-                RalveDor.Models.DaqiqPrintCenterService.SetTemplateCode(UiStrings.BMQ(), templateCode);
+                RalveDor.Models.MelroliaPrintCenterService.SetTemplateCode(UiStrings.BMQ(), templateCode);
             }
 
             internal string GetTemplateLabel()
@@ -168,7 +168,7 @@ namespace RalveDor.AppForms.Settings
             /// </summary>
             internal void SaveReceiptTemplates()
             {
-                RalveDor.Models.DaqiqPrintCenterService.SetPosGeneralTemplateCode(UiStrings.adC());
+                RalveDor.Models.MelroliaPrintCenterService.SetPosGeneralTemplateCode(UiStrings.adC());
                 RalveDor.Models.InvoiceTemplateSettingsService.SavePosReceipt(UiStrings.adC());
                 global::ItemEditor.SettingsStore.SetPrimaryFlagEnabled(false);
                 RalveDor.Classes.InvoiceUserPreferenceService.RunWithBaseline(ApplySettingsAction ?? (ApplySettingsAction = new Action<global::App.AppSettings2>(ProfileCallbacks.ResetInvPrintChecked)));
@@ -543,7 +543,7 @@ namespace RalveDor.AppForms.Settings
                 loader.Owner = this;
                 loader.DefaultOptions = DaqiqInvoicePrintAppearanceOptions.Defaults();
                 Owner.SaveWithToast(MessageTexts.aAP(), new Action(loader.ApplyDefaults));
-                loader.now = RalveDor.Classes.DaqiqInvoicePrintAppearanceStore.Load() ?? loader.DefaultOptions;
+                loader.now = RalveDor.Classes.MelroliaInvoicePrintAppearanceStore.Load() ?? loader.DefaultOptions;
                 Owner.RunWithoutEvents(new Action(loader.RefreshToggles));
             }
         }

@@ -21,7 +21,7 @@ namespace RalveDor.AppForms.SystemTools
             // unlocked this session. The exception is marked user-facing so its message reaches
             // the user.
             if (MelroliaFirstRunService.IsInitialSetupLocked && !MelroliaDeveloperGate.IsSessionUnlocked)
-                throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(Messages.MessageTexts.BCl()));
+                throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(Messages.MessageTexts.BCl()));
 
             var user = (global::App.AppSettings2.Default.CurrUserName ?? string.Empty).Trim();
             // Only an admin with no recovery configured gets the email-recovery step. Non-admins

@@ -749,9 +749,9 @@ namespace RalveDor.AppForms.WpfNative
         /// </summary>
         private void Bootstrap_Error(Exception ex, string title, string message)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(
                 ex,
-                RalveDor.Models.MelroliaErrorCategory.Accounting,
+                RalveDor.Models.DaqiqErrorCategory.Accounting,
                 title,
                 "InstallmentInterestAmortizationWpfSurface internal action failed.",
                 null,
@@ -759,7 +759,7 @@ namespace RalveDor.AppForms.WpfNative
                 null,
                 null,
                 null,
-                RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorSeverity.Error);
 
             if (_toast != null) _toast.Show(message, false);
         }

@@ -418,10 +418,10 @@ namespace RalveDor.AppForms.WpfNative
             } catch (Exception ex) {
                 // Any failure is logged as a warning and swallowed. The caller then sees the
                 // account as missing.
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Ui, "MelroliaAccountLookup.EnsureRowsById", null,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Ui, "MelroliaAccountLookup.EnsureRowsById", null,
                     "إعادة فتح النافذة أو إعادة التحديث لجلب بيانات الحساب",
-                    null, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Warning);
+                    null, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Warning);
             } finally { _ensuringRows = false; }
         }
 
@@ -587,7 +587,7 @@ namespace RalveDor.AppForms.WpfNative
             {
                 string fmt;
                 // If the money format cannot be read, a fixed two-decimal grouped format is used.
-                try { fmt = RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat; }
+                try { fmt = RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat; }
                 catch { fmt = "#,0.00"; }
                 FormKit.AddColumn(_grid, "BalanceTotal",  MelroliaLanguage.T("الرصيد", "Balance"), 110, fmt, isRight: true, isBold: false, isFill: false);
                 totalW += 110;

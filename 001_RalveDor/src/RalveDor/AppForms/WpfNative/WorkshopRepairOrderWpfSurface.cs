@@ -544,7 +544,7 @@ namespace RalveDor.AppForms.WpfNative
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.General, "RefreshOrdersGrid", "WorkshopRepairOrderWpfSurface", null, "فشل تحميل قائمة أوامر التصليح النشطة", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Warning);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.General, "RefreshOrdersGrid", "WorkshopRepairOrderWpfSurface", null, "فشل تحميل قائمة أوامر التصليح النشطة", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Warning);
             }
         }
 
@@ -588,7 +588,7 @@ namespace RalveDor.AppForms.WpfNative
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.General, "RefreshPartsAndLaborGrids", "WorkshopRepairOrderWpfSurface", null, "فشل تحديث شبكات القطع والمناوبات", null, null, null, RalveDor.Models.MelroliaErrorSeverity.Warning);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.General, "RefreshPartsAndLaborGrids", "WorkshopRepairOrderWpfSurface", null, "فشل تحديث شبكات القطع والمناوبات", null, null, null, RalveDor.Models.DaqiqErrorSeverity.Warning);
             }
         }
 

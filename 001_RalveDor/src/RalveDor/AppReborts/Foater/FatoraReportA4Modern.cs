@@ -170,7 +170,7 @@ namespace RalveDor.AppReborts.Foater
 
             // MinValue is treated as no date and replaced by the current time.
             DateTime date = _context.InvoiceDate == DateTime.MinValue ? DateTime.Now : _context.InvoiceDate;
-            _dateValue = RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(date)
+            _dateValue = RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date)
                          + " "
                          + date.ToString("t", CultureInfo.InvariantCulture);
         }

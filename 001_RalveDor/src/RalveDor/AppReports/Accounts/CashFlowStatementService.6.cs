@@ -213,7 +213,7 @@ namespace RalveDor.AppReports.Accounts
             decimal difference = closingCash - openingCash - fxEffect - netChange;
             // With zero or fewer statement decimals the amounts are whole units, so up to 5 may be
             // absorbed. Otherwise the limit is 0.05.
-            decimal tolerance = RalveDor.Classes.MelroliaDecimalPrecision.StatementDecimals <= 0
+            decimal tolerance = RalveDor.Classes.DaqiqDecimalPrecision.StatementDecimals <= 0
                 ? 5m
                 : 0.05m;
             if (canAbsorb && difference != 0m && Math.Abs(difference) <= tolerance)
@@ -302,7 +302,7 @@ namespace RalveDor.AppReports.Accounts
                 // That means entries offset each other inside the net shown.
                 if (Math.Abs(g.UnclassifiedGross - Math.Abs(unclassifiedNet)) > EffectiveTolerance)
                     unclassifiedText = unclassifiedText + Localization2.UiStrings.dMv() +
-                             RalveDor.Classes.MelroliaMoneyPrint.FormatBase(g.UnclassifiedGross);
+                             RalveDor.Classes.DaqiqMoneyPrint.FormatBase(g.UnclassifiedGross);
                 rows.Add(CreateAmountRow(Localization2.UiStrings.dlj(), unclassifiedText, Localization2.UiStrings.EmptyValueText(), 452, unclassifiedNet, false));
             }
 

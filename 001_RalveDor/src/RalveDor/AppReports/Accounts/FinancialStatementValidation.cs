@@ -114,7 +114,7 @@ namespace RalveDor.AppReports.Accounts
             if(fiscalYearId <= 0)
                 return facts;
 
-            string manualOpeningTypes = string.Join(",", RalveDor.Classes.MelroliaRegHeadKinds.OpeningKinds.Select(f => f.ToString(CultureInfo.InvariantCulture)));
+            string manualOpeningTypes = string.Join(",", RalveDor.Classes.DaqiqRegHeadKinds.OpeningKinds.Select(f => f.ToString(CultureInfo.InvariantCulture)));
             string openingHead = "RegHeadType IN (" + manualOpeningTypes + ")";
 
             string batchKinds = 75.ToString(CultureInfo.InvariantCulture) + "," + 76.ToString(CultureInfo.InvariantCulture);
@@ -215,7 +215,7 @@ namespace RalveDor.AppReports.Accounts
                 db.GetData("SELECT RegAccountCode FROM registry WHERE FinYearID = @FiscalYearId AND RegDate < @AsOf"
                            + mispostCostCond
                            + RalveDor.Classes.PostedEntriesSqlFilter.Clause("RegHeadType")
-                           + " AND " + RalveDor.Classes.MelroliaRegHeadKinds.OpeningClause("RegHeadType", "RegHeadID")
+                           + " AND " + RalveDor.Classes.DaqiqRegHeadKinds.OpeningClause("RegHeadType", "RegHeadID")
                            + " AND RegHeadDate >= @AsOf"
                            + " GROUP BY RegAccountCode", mispostParams.ToArray(), mispostings);
                 foreach(DataRow posting in mispostings.Rows)

@@ -142,12 +142,12 @@ namespace RalveDor.AppReports.Accounts {
 
                return maxLevelCount;
             } catch (global::System.Exception ex) {
-               global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+               global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
                   new global::System.AggregateException(
                      global::Localization2.UiStrings.dpD(),
                      exReportInfo,
                      ex),
-                  global::RalveDor.Models.MelroliaErrorCategory.Accounting,
+                  global::RalveDor.Models.DaqiqErrorCategory.Accounting,
                   global::Localization2.UiStrings.dpd(),
                   global::Localization2.UiStrings.ahg(),
                   null,
@@ -155,7 +155,7 @@ namespace RalveDor.AppReports.Accounts {
                   null,
                   null,
                   null,
-                  global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                  global::RalveDor.Models.DaqiqErrorSeverity.Error);
 
                global::RalveDor.MessageBox.Show(
                   global::Localization2.UiStrings.dpe(),
@@ -204,12 +204,12 @@ namespace RalveDor.AppReports.Accounts {
 
                return maxLevelCount;
             } catch (global::System.Exception ex) {
-               global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+               global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
                   new global::System.AggregateException(
                      global::Localization2.UiStrings.dpH() + rootIdentifier + global::Localization2.UiStrings.dph(),
                      exReportInfo,
                      ex),
-                  global::RalveDor.Models.MelroliaErrorCategory.Accounting,
+                  global::RalveDor.Models.DaqiqErrorCategory.Accounting,
                   global::Localization2.UiStrings.dpI(),
                   global::Localization2.UiStrings.ahg(),
                   null,
@@ -217,7 +217,7 @@ namespace RalveDor.AppReports.Accounts {
                   null,
                   global::Localization2.UiStrings.BAc(),
                   rootIdentifier,
-                  global::RalveDor.Models.MelroliaErrorSeverity.Error);
+                  global::RalveDor.Models.DaqiqErrorSeverity.Error);
 
                global::RalveDor.MessageBox.Show(
                   global::Localization2.UiStrings.dpj(),
@@ -525,9 +525,9 @@ namespace RalveDor.AppReports.Accounts {
 
          if (failedRootCodes.Count > 0) {
             string failedCodes = string.Join(global::Localization2.UiStrings.Lh(), failedRootCodes);
-            global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+            global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
                firstFailure ?? new global::System.InvalidOperationException(global::Localization2.UiStrings.dpO() + failedCodes),
-               global::RalveDor.Models.MelroliaErrorCategory.Accounting,
+               global::RalveDor.Models.DaqiqErrorCategory.Accounting,
                global::Localization2.UiStrings.dpo(),
                global::Localization2.UiStrings.ahg(),
                null,
@@ -535,7 +535,7 @@ namespace RalveDor.AppReports.Accounts {
                null,
                global::Localization2.UiStrings.BAc(),
                failedCodes,
-               global::RalveDor.Models.MelroliaErrorSeverity.Error);
+               global::RalveDor.Models.DaqiqErrorSeverity.Error);
             global::RalveDor.MessageBox.Show(
                global::Localization2.UiStrings.dpQ() + failedCodes + global::Localization2.UiStrings.dpq(),
                global::Localization2.UiStrings.dpF(),
@@ -777,7 +777,7 @@ namespace RalveDor.AppReports.Accounts {
             UpdateAsOfDateFromCurrentYearFromDatabase();
             UpdatePreviousAsOfDateFromPreviousYear();
          } catch (global::System.Exception ex) {
-            global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Accounting, global::Localization2.UiStrings.dpr(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dpS(), null, global::Localization2.UiStrings.bDj(), null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+            global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Accounting, global::Localization2.UiStrings.dpr(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dpS(), null, global::Localization2.UiStrings.bDj(), null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
 
             global::RalveDor.MessageBox.Show(
                global::Localization2.UiStrings.dCV(),
@@ -896,9 +896,9 @@ namespace RalveDor.AppReports.Accounts {
             deferredEx = new global::System.InvalidOperationException(global::Localization2.UiStrings.dps() + yearLabel + global::Localization2.UiStrings.El());
          }
 
-         global::RalveDor.Models.MelroliaErrorHandling.TryLogException(
+         global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
             deferredEx,
-            global::RalveDor.Models.MelroliaErrorCategory.Accounting,
+            global::RalveDor.Models.DaqiqErrorCategory.Accounting,
             global::Localization2.UiStrings.dpT(),
             global::Localization2.UiStrings.ahg(),
             null,
@@ -906,7 +906,7 @@ namespace RalveDor.AppReports.Accounts {
             null,
             global::Localization2.UiStrings.bDj(),
             yearRef,
-            global::RalveDor.Models.MelroliaErrorSeverity.Error);
+            global::RalveDor.Models.DaqiqErrorSeverity.Error);
 
          global::RalveDor.MessageBox.Show(
             global::Localization2.UiStrings.dps() + yearLabel + global::Localization2.UiStrings.dpU(),
@@ -1277,19 +1277,19 @@ namespace RalveDor.AppReports.Accounts {
          global::DevExpress.XtraGrid.Columns.GridColumn currentYearColumn = view.Columns.AddVisible(global::Localization2.UiStrings.bpV(), global::Localization2.UiStrings.DHk());
          currentYearColumn.Width = 150;
          currentYearColumn.DisplayFormat.FormatType = global::DevExpress.Utils.FormatType.Numeric;
-         currentYearColumn.DisplayFormat.FormatString = global::RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+         currentYearColumn.DisplayFormat.FormatString = global::RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
          currentYearColumn.AppearanceCell.TextOptions.HAlignment = global::DevExpress.Utils.HorzAlignment.Near;
 
          global::DevExpress.XtraGrid.Columns.GridColumn prevYearColumn = view.Columns.AddVisible(global::Localization2.UiStrings.DGm(), global::Localization2.UiStrings.DHc());
          prevYearColumn.Width = 150;
          prevYearColumn.DisplayFormat.FormatType = global::DevExpress.Utils.FormatType.Numeric;
-         prevYearColumn.DisplayFormat.FormatString = global::RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+         prevYearColumn.DisplayFormat.FormatString = global::RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
          prevYearColumn.AppearanceCell.TextOptions.HAlignment = global::DevExpress.Utils.HorzAlignment.Near;
 
          global::DevExpress.XtraGrid.Columns.GridColumn varianceColumn = view.Columns.AddVisible(global::Localization2.UiStrings.DGk(), global::Localization2.UiStrings.cLY());
          varianceColumn.Width = 130;
          varianceColumn.DisplayFormat.FormatType = global::DevExpress.Utils.FormatType.Numeric;
-         varianceColumn.DisplayFormat.FormatString = global::RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+         varianceColumn.DisplayFormat.FormatString = global::RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
          varianceColumn.AppearanceCell.TextOptions.HAlignment = global::DevExpress.Utils.HorzAlignment.Near;
 
          global::DevExpress.XtraGrid.Columns.GridColumn percentColumn = view.Columns.AddVisible(global::Localization2.UiStrings.DGL(), global::Localization2.UiStrings.DeF());
@@ -1567,14 +1567,14 @@ namespace RalveDor.AppReports.Accounts {
 
          string fromCaption;
          if (_currentAsOfDate != global::System.DateTime.MinValue) {
-            fromCaption = global::RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(_currentAsOfDate);
+            fromCaption = global::RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(_currentAsOfDate);
          } else {
             fromCaption = columnFromText;
          }
 
          string toCaption;
          if (_previousAsOfDate.HasValue) {
-            toCaption = global::RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(_previousAsOfDate.Value);
+            toCaption = global::RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(_previousAsOfDate.Value);
          } else if (!string.IsNullOrWhiteSpace(columnToText)) {
             toCaption = columnToText;
          } else {
@@ -1662,7 +1662,7 @@ namespace RalveDor.AppReports.Accounts {
             this.UpdateReportInfo();
             this.UpdateReportTitle();
          } catch (global::System.Exception ex) {
-            global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Accounting, global::Localization2.UiStrings.dqE(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqe(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+            global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Accounting, global::Localization2.UiStrings.dqE(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqe(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
             global::RalveDor.MessageBox.Show(
                global::Localization2.UiStrings.dqF(),
                global::Localization2.UiStrings.dpF(),
@@ -1704,7 +1704,7 @@ namespace RalveDor.AppReports.Accounts {
                pStrCode: "FrmRootDisclosuresComparison",
                owner: this);
          } catch (global::System.Exception ex) {
-            global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Printing, global::Localization2.UiStrings.dqf(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqG(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+            global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Printing, global::Localization2.UiStrings.dqf(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqG(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
             global::RalveDor.MessageBox.Show(
                global::Localization2.UiStrings.dqg(),
                global::Localization2.UiStrings.ajY(),
@@ -1731,15 +1731,15 @@ namespace RalveDor.AppReports.Accounts {
             global::RalveDor.AppForms.WpfNative.MelroliaPrintChoiceResult pdfChoice =
                global::RalveDor.AppForms.WpfNative.MelroliaPrintChoiceDialog.AskExport(
                   this,
-                  global::RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical,
+                  global::RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical,
                   "FrmRootDisclosuresComparison",
                   this.Text,
-                  new global::RalveDor.AppForms.WpfNative.MelroliaExportOptions { Formats = global::RalveDor.AppForms.WpfNative.MelroliaExportFormats.Grid });
+                  new global::RalveDor.AppForms.WpfNative.MelroliaExportOptions { Formats = global::RalveDor.AppForms.WpfNative.DaqiqExportFormats.Grid });
             if (pdfChoice.IsCancelled) {
                return;
             }
 
-            if (pdfChoice.Format == global::RalveDor.AppForms.WpfNative.MelroliaExportFormat.Pdf) {
+            if (pdfChoice.Format == global::RalveDor.AppForms.WpfNative.DaqiqExportFormat.Pdf) {
                ExportReportToPdfInternal((global::RalveDor.AppReports.Common.StandardGridPrintExportService.ReportTemplate)pdfChoice.Template);
             } else {
                global::RalveDor.Classes.ClsMain.Instance.ExportToExel(
@@ -1757,13 +1757,13 @@ namespace RalveDor.AppReports.Accounts {
                   default(global::System.Nullable<bool>),
                   pdfChoice.Format,
                   null,
-                  default(global::System.Nullable<global::RalveDor.AppForms.WpfNative.MelroliaPrintTemplate>),
-                  global::RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical,
-                  global::RalveDor.AppForms.WpfNative.MelroliaExportFormats.Grid,
+                  default(global::System.Nullable<global::RalveDor.AppForms.WpfNative.DaqiqPrintTemplate>),
+                  global::RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical,
+                  global::RalveDor.AppForms.WpfNative.DaqiqExportFormats.Grid,
                   null);
             }
          } catch (global::System.Exception ex) {
-            global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Printing, global::Localization2.UiStrings.dqH(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqh(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+            global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Printing, global::Localization2.UiStrings.dqH(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqh(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
             global::RalveDor.MessageBox.Show(
                global::Localization2.UiStrings.dqI(),
                global::Localization2.UiStrings.aLy(),
@@ -1787,7 +1787,7 @@ namespace RalveDor.AppReports.Accounts {
          try {
             ExportReportToPdfInternal(default(global::RalveDor.AppReports.Common.StandardGridPrintExportService.ReportTemplate?));
          } catch (global::System.Exception ex) {
-            global::RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, global::RalveDor.Models.MelroliaErrorCategory.Printing, global::Localization2.UiStrings.dqi(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqJ(), null, null, null, global::RalveDor.Models.MelroliaErrorSeverity.Error);
+            global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Printing, global::Localization2.UiStrings.dqi(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqJ(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
             global::RalveDor.MessageBox.Show(global::Localization2.UiStrings.dqj(), global::Localization2.UiStrings.cZG(), global::System.Windows.Forms.MessageBoxButtons.OK, global::System.Windows.Forms.MessageBoxIcon.Error);
          } finally {
             if (_overlay != null) {

@@ -183,11 +183,11 @@ namespace RalveDor.AppReports.Accounts
                 return;
             try
             {
-                var current = RalveDor.AppClasses.FiscalYears.MelroliaFiscalYearPolicyService.ReadMetadata(_db, currentFiscalYearId);
+                var current = RalveDor.AppClasses.FiscalYears.DaqiqFiscalYearPolicyService.ReadMetadata(_db, currentFiscalYearId);
                 var previous = previousFiscalYearId.HasValue && previousFiscalYearId.Value > 0
-                    ? RalveDor.AppClasses.FiscalYears.MelroliaFiscalYearPolicyService.ReadMetadata(_db, previousFiscalYearId.Value)
+                    ? RalveDor.AppClasses.FiscalYears.DaqiqFiscalYearPolicyService.ReadMetadata(_db, previousFiscalYearId.Value)
                     : null;
-                string ias136 = RalveDor.AppClasses.FiscalYears.MelroliaFiscalYearPolicyService.BuildIas136PeriodComparisonDisclosure(current, previous);
+                string ias136 = RalveDor.AppClasses.FiscalYears.DaqiqFiscalYearPolicyService.BuildIas136PeriodComparisonDisclosure(current, previous);
                 if (string.IsNullOrWhiteSpace(ias136))
                     return;
                 report.ExtendedProperties["FinancialDisclosureIas136"] = ias136;
@@ -201,7 +201,7 @@ namespace RalveDor.AppReports.Accounts
                     }
                 });
             }
-            catch (Exception ex) { RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, "IncomeStatement.ApplyCrossStatementChecks", RalveDor.Models.MelroliaErrorCategory.Reporting, null, "قائمة الدخل المقارنة", RalveDor.Models.MelroliaErrorSeverity.Info); }
+            catch (Exception ex) { RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, "IncomeStatement.ApplyCrossStatementChecks", RalveDor.Models.DaqiqErrorCategory.Reporting, null, "قائمة الدخل المقارنة", RalveDor.Models.DaqiqErrorSeverity.Info); }
         }
 
         /// <summary>
@@ -251,7 +251,7 @@ namespace RalveDor.AppReports.Accounts
             {
                 // Failures are logged at Info severity and not rethrown, so the statement is still
                 // returned.
-                RalveDor.Models.MelroliaErrorHandling.LogNonCritical(ex, "IncomeStatementComparisonService.ApplyAccounting24Warning", RalveDor.Models.MelroliaErrorCategory.Reporting, null, "قائمة الدخل المقارنة", RalveDor.Models.MelroliaErrorSeverity.Info);
+                RalveDor.Models.DaqiqErrorHandling.LogNonCritical(ex, "IncomeStatementComparisonService.ApplyAccounting24Warning", RalveDor.Models.DaqiqErrorCategory.Reporting, null, "قائمة الدخل المقارنة", RalveDor.Models.DaqiqErrorSeverity.Info);
             }
         }
 

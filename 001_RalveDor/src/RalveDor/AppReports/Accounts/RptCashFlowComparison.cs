@@ -159,7 +159,7 @@ namespace RalveDor.AppReports.Accounts
                 : "";
             if (string.IsNullOrWhiteSpace(backendMessage))
             {
-                backendMessage = $"فرق النقدي بين بداية {RalveDor.Classes.MelroliaMoneyPrint.FormatBase(Math.Abs(opening))} ونهاية {RalveDor.Classes.MelroliaMoneyPrint.FormatBase(closing)}";
+                backendMessage = $"فرق النقدي بين بداية {RalveDor.Classes.DaqiqMoneyPrint.FormatBase(Math.Abs(opening))} ونهاية {RalveDor.Classes.DaqiqMoneyPrint.FormatBase(closing)}";
             }
             MessageBox.Show(
                 backendMessage + Environment.NewLine + Environment.NewLine +
@@ -929,8 +929,8 @@ namespace RalveDor.AppReports.Accounts
                 decimal closing = _dataSource.ExtendedProperties.Contains(FinancialStatementReconciliation.ClosingCashExtendedPropertyKey)
                     ? Convert.ToDecimal(_dataSource.ExtendedProperties[FinancialStatementReconciliation.ClosingCashExtendedPropertyKey])
                     : 0m;
-                LblReportNote.Text = "فرق النقدي بين بداية " + RalveDor.Classes.MelroliaMoneyPrint.FormatBase(Math.Abs(opening))
-                    + " ونهاية " + RalveDor.Classes.MelroliaMoneyPrint.FormatBase(closing);
+                LblReportNote.Text = "فرق النقدي بين بداية " + RalveDor.Classes.DaqiqMoneyPrint.FormatBase(Math.Abs(opening))
+                    + " ونهاية " + RalveDor.Classes.DaqiqMoneyPrint.FormatBase(closing);
             }
             else
             {

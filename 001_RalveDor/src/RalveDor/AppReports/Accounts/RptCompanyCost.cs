@@ -474,7 +474,7 @@ namespace RalveDor.AppReports.Accounts
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, MSG.CompanyCostLoadFailureTitle, GetType().Name, null, MSG.CompanyCostLoadFailureMessage, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, MSG.CompanyCostLoadFailureTitle, GetType().Name, null, MSG.CompanyCostLoadFailureMessage, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show(MSG.CompanyCostLoadFailureMessage, MSG.SystemName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -611,7 +611,7 @@ namespace RalveDor.AppReports.Accounts
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, MSG.CompanyCostPrintFailureTitle, GetType().Name, null, MSG.CompanyCostPrintFailureMessage, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, MSG.CompanyCostPrintFailureTitle, GetType().Name, null, MSG.CompanyCostPrintFailureMessage, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show(MSG.CompanyCostPrintFailureMessage, MSG.SystemName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -638,7 +638,7 @@ namespace RalveDor.AppReports.Accounts
             }
             catch (Exception ex)
             {
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Ui, MSG.CompanyCostPdfFailureTitle, GetType().Name, null, MSG.CompanyCostPdfFailureMessage, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Ui, MSG.CompanyCostPdfFailureTitle, GetType().Name, null, MSG.CompanyCostPdfFailureMessage, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show(MSG.CompanyCostPdfFailureMessage, MSG.SystemName, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

@@ -1064,21 +1064,21 @@ namespace RalveDor.AppReports.Accounts
             colCurrent.Width = 140;
             colCurrent.VisibleIndex = 4;
             colCurrent.DisplayFormat.FormatType = DevExpress.Utils.FormatType.Numeric;
-            colCurrent.DisplayFormat.FormatString = RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+            colCurrent.DisplayFormat.FormatString = RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
             colCurrent.AppearanceCell.TextOptions.HAlignment = HorzAlignment.Near;
 
             GridColumn colPrevious = view.Columns.AddVisible(Cols.PreviousAmount, Columns.PreviousPeriod);
             colPrevious.Width = 140;
             colPrevious.VisibleIndex = 5;
             colPrevious.DisplayFormat.FormatType = DevExpress.Utils.FormatType.Numeric;
-            colPrevious.DisplayFormat.FormatString = RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+            colPrevious.DisplayFormat.FormatString = RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
             colPrevious.AppearanceCell.TextOptions.HAlignment = HorzAlignment.Near;
 
             GridColumn colAmount = view.Columns.AddVisible(Cols.AmountValue, Columns.Difference);
             colAmount.Width = 130;
             colAmount.VisibleIndex = 6;
             colAmount.DisplayFormat.FormatType = DevExpress.Utils.FormatType.Numeric;
-            colAmount.DisplayFormat.FormatString = RalveDor.Classes.MelroliaMoneyPrint.BaseColumnFormat;
+            colAmount.DisplayFormat.FormatString = RalveDor.Classes.DaqiqMoneyPrint.BaseColumnFormat;
             colAmount.AppearanceCell.TextOptions.HAlignment = HorzAlignment.Near;
 
             GridColumn colPercentage = view.Columns.AddVisible(Cols.AmountPercentage, Columns.ChangePercent);

@@ -474,11 +474,11 @@ namespace RalveDor.AppReports.Accounts
 
                 var choice = RalveDor.AppForms.WpfNative.MelroliaPrintChoiceDialog.AskExport(
                     this,
-                    RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical,
+                    RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical,
                     null,
                     this.Text,
                     new RalveDor.AppForms.WpfNative.MelroliaExportOptions {
-                        Formats = RalveDor.AppForms.WpfNative.MelroliaExportFormats.Grid
+                        Formats = RalveDor.AppForms.WpfNative.DaqiqExportFormats.Grid
                     });
                 if (choice.IsCancelled)
                     return;
@@ -486,7 +486,7 @@ namespace RalveDor.AppReports.Accounts
                 // The grid export dialog can also return PDF. That choice goes to the same path as
                 // the PDF button, using the template picked in the dialog. All other formats
                 // export the grid control Gc.
-                if (choice.Format == RalveDor.AppForms.WpfNative.MelroliaExportFormat.Pdf)
+                if (choice.Format == RalveDor.AppForms.WpfNative.DaqiqExportFormat.Pdf)
                 {
                     var pdfTemplate = choice.TemplateAs<CostCenterStatementPrintExportService.CostCenterPdfTemplate>();
                     await ExportToPdfAsync(pdfTemplate);
@@ -494,8 +494,8 @@ namespace RalveDor.AppReports.Accounts
                 }
 
                 ClsMain.Instance.ExportToExel(this.Text, Gc, this, null, null, null, null, null, null, null, null, null,
-                    choice.Format, null, null, RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical,
-                    RalveDor.AppForms.WpfNative.MelroliaExportFormats.Grid);
+                    choice.Format, null, null, RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical,
+                    RalveDor.AppForms.WpfNative.DaqiqExportFormats.Grid);
             }
             catch (Exception ex)
             {

@@ -266,7 +266,7 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         private void BtnExport_Click(object sender, EventArgs e)
         {
-            if (!RalveDor.Models.DaqiqPrintCenterService.EnsureCanExport(this, null))
+            if (!RalveDor.Models.MelroliaPrintCenterService.EnsureCanExport(this, null))
                 return;
 
             DaqiqPrintChoiceResult choice = DaqiqPrintChoiceDialog.AskExport(

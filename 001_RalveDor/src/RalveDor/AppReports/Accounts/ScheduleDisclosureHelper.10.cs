@@ -259,8 +259,8 @@ namespace RalveDor.AppReports.Accounts
             // The opening label uses the fiscal year start and the closing label uses the as-of
             // date. Both drop the time of day.
             return (
-                "من " + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(GetFiscalYearStart(currentFiscalYearId).Date),
-                "من " + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(currentAsOfDate.Date));
+                "من " + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(GetFiscalYearStart(currentFiscalYearId).Date),
+                "من " + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(currentAsOfDate.Date));
         }
 
         private DataTable BuildProvisionsSchedule(

@@ -757,7 +757,7 @@ namespace RalveDor.AppReports.Builders
 
             // Sub-cent residue is absorbed only at statement precision 0, when the
             // source delta is negligible and the displayed gap is at most 15.
-            if (RalveDor.Classes.MelroliaDecimalPrecision.StatementDecimals <= 0)
+            if (RalveDor.Classes.DaqiqDecimalPrecision.StatementDecimals <= 0)
             {
                 // At statement precision 0, per-row rounding can leave the displayed columns
                 // unequal even though the source balances. For example, two debit rows of 10.4 and
@@ -983,7 +983,7 @@ namespace RalveDor.AppReports.Builders
             return t;
         }
 
-        private static decimal Round(decimal value) { return RalveDor.Classes.MelroliaDecimalPrecision.RoundStatement(value); }
+        private static decimal Round(decimal value) { return RalveDor.Classes.DaqiqDecimalPrecision.RoundStatement(value); }
 
         // Adds the residual gap to the largest amount on the smaller side so that the
         // two columns balance; the total row and rounding rows are skipped.

@@ -49,10 +49,10 @@ namespace RalveDor.AppReports.Common
             model.CompanyName = (company.CompanyName ?? string.Empty).Trim();
             model.Activity = (company.Activity ?? string.Empty).Trim();
 
-            model.TaxNumber = RalveDor.Models.MelroliaSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_COMPANY_TAX_NUMBER, string.Empty)?.Trim() ?? string.Empty;
-            model.CommercialRegNo = RalveDor.Models.MelroliaSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_COMPANY_COMMERCIAL_REGISTER, string.Empty)?.Trim() ?? string.Empty;
-            model.AuditorFirmName = RalveDor.Models.MelroliaSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_AUDITOR_FIRM_NAME, string.Empty)?.Trim() ?? string.Empty;
-            model.ClientFileCode = RalveDor.Models.MelroliaSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_CLIENT_FILE_NO, string.Empty)?.Trim() ?? string.Empty;
+            model.TaxNumber = RalveDor.Models.DaqiqSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_COMPANY_TAX_NUMBER, string.Empty)?.Trim() ?? string.Empty;
+            model.CommercialRegNo = RalveDor.Models.DaqiqSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_COMPANY_COMMERCIAL_REGISTER, string.Empty)?.Trim() ?? string.Empty;
+            model.AuditorFirmName = RalveDor.Models.DaqiqSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_AUDITOR_FIRM_NAME, string.Empty)?.Trim() ?? string.Empty;
+            model.ClientFileCode = RalveDor.Models.DaqiqSettingsService.GetString(MelroliaSettingsCatalog.Keys.CPA_CLIENT_FILE_NO, string.Empty)?.Trim() ?? string.Empty;
 
             model.BaseCurrencyDisplay = global::App.CurrencyFormatter.ResolveDefaultCurrencyName(null);
             model.CurrencyDecimals = MelroliaDecimalPrecision.BaseCurrencyDecimals;
@@ -548,7 +548,7 @@ namespace RalveDor.AppReports.Common
             }
             catch (System.Exception readinessEx)
             {
-                RalveDor.Models.MelroliaErrorHandling.LogNonCritical(readinessEx, "CpaAudit.ClosingReadiness", RalveDor.Models.MelroliaErrorCategory.Accounting, null, null, RalveDor.Models.MelroliaErrorSeverity.Info);
+                RalveDor.Models.DaqiqErrorHandling.LogNonCritical(readinessEx, "CpaAudit.ClosingReadiness", RalveDor.Models.DaqiqErrorCategory.Accounting, null, null, RalveDor.Models.DaqiqErrorSeverity.Info);
             }
         }
 
@@ -608,7 +608,7 @@ namespace RalveDor.AppReports.Common
             }
             catch (System.Exception cex)
             {
-                RalveDor.Models.MelroliaErrorHandling.LogNonCritical(cex, "CpaAudit.CrossFinancialChecks", RalveDor.Models.MelroliaErrorCategory.Reporting, null, null, RalveDor.Models.MelroliaErrorSeverity.Info);
+                RalveDor.Models.DaqiqErrorHandling.LogNonCritical(cex, "CpaAudit.CrossFinancialChecks", RalveDor.Models.DaqiqErrorCategory.Reporting, null, null, RalveDor.Models.DaqiqErrorSeverity.Info);
             }
         }
 

@@ -137,7 +137,7 @@ namespace RalveDor.AppReports.Common
                         decimal number = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
                         // AwayFromZero sends midpoints outward, so 12.345 becomes 12.35 and
                         // -12.345 becomes -12.35.
-                        decimal rounded = isLedgerNumeric ? Math.Round(number, 2, MidpointRounding.AwayFromZero) : RalveDor.Classes.MelroliaDecimalPrecision.RoundToBaseCurrency(number);
+                        decimal rounded = isLedgerNumeric ? Math.Round(number, 2, MidpointRounding.AwayFromZero) : RalveDor.Classes.DaqiqDecimalPrecision.RoundToBaseCurrency(number);
                         cell.Value = Convert.ToDouble(rounded);
                         cell.Style.NumberFormat.Format = isLedgerNumeric ? "#,##0.00" : numberFormat;
                     }
@@ -266,7 +266,7 @@ namespace RalveDor.AppReports.Common
                         }
                         else if (source.Amounts[c].HasValue)
                         {
-                            target.Value = Convert.ToDouble(RalveDor.Classes.MelroliaDecimalPrecision.RoundToBaseCurrency(source.Amounts[c].Value));
+                            target.Value = Convert.ToDouble(RalveDor.Classes.DaqiqDecimalPrecision.RoundToBaseCurrency(source.Amounts[c].Value));
                             target.Style.NumberFormat.Format = BuildAmountNumberFormat();
                         }
                     }
@@ -454,22 +454,22 @@ namespace RalveDor.AppReports.Common
             if (column.ColumnName.Equals("UndConstructionStart", StringComparison.OrdinalIgnoreCase) && column.Table.ExtendedProperties.ContainsKey("DateStartUndConstruction"))
             {
                 value = column.Table.ExtendedProperties["DateStartUndConstruction"];
-                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(date.Date); }
+                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
             }
             if (column.ColumnName.Equals("UndConstructionEnd", StringComparison.OrdinalIgnoreCase) && column.Table.ExtendedProperties.ContainsKey("DateEndUndConstruction"))
             {
                 value = column.Table.ExtendedProperties["DateEndUndConstruction"];
-                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(date.Date); }
+                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
             }
             if (column.ColumnName.Equals("UndConstructionChanges", StringComparison.OrdinalIgnoreCase) && column.Table.ExtendedProperties.ContainsKey("DateEndUndConstruction"))
             {
                 value = column.Table.ExtendedProperties["DateEndUndConstruction"];
-                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(date.Date); }
+                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
             }
             string key = column.ColumnName.Equals("amount", StringComparison.OrdinalIgnoreCase) ? "DateEnd"
                 : (column.ColumnName.Equals("AmountBC", StringComparison.OrdinalIgnoreCase) ? "DateEndBC" : null);
             if (key == null || !column.Table.ExtendedProperties.ContainsKey(key) || !(column.Table.ExtendedProperties[key] is DateTime)) return null;
-            return "مبلغ در تاریخ (" + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(((DateTime)column.Table.ExtendedProperties[key]).Date);
+            return "مبلغ در تاریخ (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(((DateTime)column.Table.ExtendedProperties[key]).Date);
         }
         /// <summary>
         /// This checks the Arabic block U+0600–U+06FF and the Arabic Supplement block
@@ -568,7 +568,7 @@ namespace RalveDor.AppReports.Common
         }
         private static void LogPrintingError(Exception ex, string scope, string detail)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Printing, scope, null, RalveDor.MelroliaI18n.U("tcf0d9360", "گزارش‌گیری و چاپ"), detail, null, null, null, RalveDor.Models.MelroliaErrorSeverity.Error);
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Printing, scope, null, RalveDor.MelroliaI18n.U("tcf0d9360", "گزارش‌گیری و چاپ"), detail, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
         }
 
     }

@@ -39,9 +39,9 @@ namespace RalveDor.AppReports.Common
         {
             if (loggedOnce) return;
             loggedOnce = true;
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(
                 ex,
-                RalveDor.Models.MelroliaErrorCategory.Printing,
+                RalveDor.Models.DaqiqErrorCategory.Printing,
                 route,
                 null,
                 Common.ErrorMessageService.Instance.GetMessage("InternalOperationFailedSimple"),
@@ -49,7 +49,7 @@ namespace RalveDor.AppReports.Common
                 null,
                 null,
                 null,
-                RalveDor.Models.MelroliaErrorSeverity.Error);
+                RalveDor.Models.DaqiqErrorSeverity.Error);
         }
 
         /// <summary>
@@ -489,7 +489,7 @@ namespace RalveDor.AppReports.Common
                 ex,
                 Common.ErrorMessageService.Instance.GetMessage("GridCellReadRoute"),
                 Common.ErrorMessageService.Instance.GetMessage("GridCellReadTechnicalContext"));
-            return RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(
+            return RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(
                 new InvalidOperationException(
                     Common.ErrorMessageService.Instance.GetMessage("GridCellReadUserPrefix") + fieldName + Common.ErrorMessageService.Instance.GetMessage("GridCellReadUserSuffix") + Environment.NewLine +
                     Common.ErrorMessageService.Instance.GetMessage("GridCellReadUserCauseHint"),
@@ -1222,13 +1222,13 @@ namespace RalveDor.AppReports.Common
                 return string.Empty;
 
             if (f.DateFrom.HasValue && f.DateTo.HasValue)
-                return Common.ErrorMessageService.Instance.GetMessage("PeriodStart") + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(f.DateFrom.Value) + Common.ErrorMessageService.Instance.GetMessage("PeriodToken") + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(f.DateTo.Value);
+                return Common.ErrorMessageService.Instance.GetMessage("PeriodStart") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateFrom.Value) + Common.ErrorMessageService.Instance.GetMessage("PeriodToken") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateTo.Value);
 
             if (f.DateTo.HasValue)
-                return Common.ErrorMessageService.Instance.GetMessage("PeriodToOnly") + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(f.DateTo.Value);
+                return Common.ErrorMessageService.Instance.GetMessage("PeriodToOnly") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateTo.Value);
 
             if (f.DateFrom.HasValue)
-                return Common.ErrorMessageService.Instance.GetMessage("PeriodFromOnly") + RalveDor.AppForms.WpfNative.MelroliaFormats.FormatDate(f.DateFrom.Value);
+                return Common.ErrorMessageService.Instance.GetMessage("PeriodFromOnly") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateFrom.Value);
 
             return string.Empty;
         }

@@ -162,11 +162,11 @@ namespace RalveDor.AppReports.Contracts
                 }
                 catch (Exception rtfError)
                 {
-                    RalveDor.Models.MelroliaErrorHandling.TryLogException(
-                        rtfError, RalveDor.Models.MelroliaErrorCategory.Printing,
+                    RalveDor.Models.DaqiqErrorHandling.TryLogException(
+                        rtfError, RalveDor.Models.DaqiqErrorCategory.Printing,
                         UiStrings.AmendmentReportErrorSource(), null, UiStrings.AmendmentRtfErrorOperation(),
                         UiStrings.AmendmentRtfErrorMessage(), null, null, null,
-                        RalveDor.Models.MelroliaErrorSeverity.Warning);
+                        RalveDor.Models.DaqiqErrorSeverity.Warning);
                     body.Text = ContractDocumentReport.TrimOrFallback(amendment.Reason, UiStrings.EmptyValuePlaceholder());
                 }
             }

@@ -143,7 +143,7 @@ namespace RalveDor.AppReports.Projects
             AddWrappedKeyValuePanel(footer, contentWidth, ref footerHeight, footerItems, 3);
             footer.HeightF = footerHeight + 10;
             report.Bands.Add(footer);
-            report.Bands.Add(RalveDor.AppReports.Common.MelroliaReportFooter.Build(contentWidth, new RalveDor.AppReports.Common.MelroliaReportFooter.FooterOptions
+            report.Bands.Add(RalveDor.AppReports.Common.DaqiqReportFooter.Build(contentWidth, new RalveDor.AppReports.Common.DaqiqReportFooter.FooterOptions
             {
                 IsOfficial = template == ProjectReportTemplate.Official,
                 SignatureCaptions = new[] { AppText.GetString("sig_accountant_0018"), AppText.GetString("ui_administration_manager_0034"), AppText.GetString("ui_owner_0007") },
@@ -525,7 +525,7 @@ namespace RalveDor.AppReports.Projects
 
         private PageFooterBand BuildFooter(float width, ProjectReportTemplate template)
         {
-            return RalveDor.AppReports.Common.MelroliaReportFooter.Build(width, new RalveDor.AppReports.Common.MelroliaReportFooter.FooterOptions { IsOfficial = template == ProjectReportTemplate.Official });
+            return RalveDor.AppReports.Common.DaqiqReportFooter.Build(width, new RalveDor.AppReports.Common.DaqiqReportFooter.FooterOptions { IsOfficial = template == ProjectReportTemplate.Official });
         }
 
         /// <summary>

@@ -503,7 +503,7 @@ namespace RalveDor.AppReports.Projects
                     template))
                 {
                     // Guards are applied to the report before the file is written.
-                    RalveDor.Models.DaqiqPrintCenterService.ApplyOutputGuards(report, Text);
+                    RalveDor.Models.MelroliaPrintCenterService.ApplyOutputGuards(report, Text);
                     report.ExportToPdf(sfd.FileName);
                 }
 

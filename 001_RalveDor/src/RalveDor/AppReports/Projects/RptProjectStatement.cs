@@ -286,7 +286,7 @@ namespace RalveDor.AppReports.Projects
                 _dataSource = result;
                 Gc.DataSource = _dataSource;
                 // Column widths are fitted after binding, so they follow the rows just loaded.
-                RalveDor.Classes.MelroliaUiPerformanceHelper.SafeBestFitColumns(Gc.MainView as DevExpress.XtraGrid.Views.Grid.GridView, "RptProjectStatement::MelroliaUiPerformanceHelper.SafeBestFitColumns", 150);
+                RalveDor.Classes.DaqiqUiPerformanceHelper.SafeBestFitColumns(Gc.MainView as DevExpress.XtraGrid.Views.Grid.GridView, "RptProjectStatement::MelroliaUiPerformanceHelper.SafeBestFitColumns", 150);
                 UpdateReportInfo();
 
                 // An empty result is still bound, so the grid clears before the notice appears.

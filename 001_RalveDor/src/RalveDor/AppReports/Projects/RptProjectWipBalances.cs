@@ -388,7 +388,7 @@ namespace RalveDor.AppReports.Projects
                 CreatePrintColumns(),
                 printTemplate))
             {
-                RalveDor.Classes.DaqiqReportLaunch.Preview(report, "أعمال تحت التنفيذ");
+                RalveDor.Classes.MelroliaReportLaunch.Preview(report, "أعمال تحت التنفيذ");
             }
         }
 

@@ -66,7 +66,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                 }
                 catch (MySqlException sqlEx) when (sqlEx.Number == 1062)
                 {
-                    throw RalveDor.Models.MelroliaErrorHandling.MarkUserFacing(
+                    throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(
                         new InvalidOperationException(FormatConflictMessage(ctx.ItemName, barcode), sqlEx));
                 }
                 // A barcode is recorded only after its insert succeeds.

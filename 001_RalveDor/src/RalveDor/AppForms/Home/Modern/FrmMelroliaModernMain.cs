@@ -16,7 +16,7 @@ using WinForms = System.Windows.Forms;
 
 namespace RalveDor.AppForms.Home.Modern
 {
-    public sealed partial class FrmMelroliaModernMain : WinForms.Form, IMelroliaMainWindow, IModernHomeHost, IMainNavigationHost
+    public sealed partial class FrmDaqiqModernMain : WinForms.Form, IMelroliaMainWindow, IModernHomeHost, IMainNavigationHost
     {
         /// <summary>
         /// async void, so every failure has to be caught inside; the flag stops a second dialog
@@ -283,7 +283,7 @@ namespace RalveDor.AppForms.Home.Modern
         private sealed class FiscalYearMenuItemState
         {
             public FiscalYearRow captured;
-            public FrmMelroliaModernMain Owner;
+            public FrmDaqiqModernMain Owner;
 
             internal void SelectAndClosePopup(object sender, RoutedEventArgs e)
             {
@@ -296,7 +296,7 @@ namespace RalveDor.AppForms.Home.Modern
 
         private sealed class BellPopupNavHandler
         {
-            public FrmMelroliaModernMain Owner;
+            public FrmDaqiqModernMain Owner;
             public string nav;
 
             internal void NavigateFromPopup(object sender, RoutedEventArgs e)
@@ -319,7 +319,7 @@ namespace RalveDor.AppForms.Home.Modern
         private sealed class NavigateAction
         {
             public string navName;
-            public FrmMelroliaModernMain Owner;
+            public FrmDaqiqModernMain Owner;
 
             internal void NavigateTo()
             {
@@ -329,7 +329,7 @@ namespace RalveDor.AppForms.Home.Modern
 
         private sealed class WindowChromeHandlers
         {
-            public FrmMelroliaModernMain Owner;
+            public FrmDaqiqModernMain Owner;
             public Grid root;
 
             internal void ToggleNavCollapsed(object sender, RoutedEventArgs e)
@@ -408,7 +408,7 @@ namespace RalveDor.AppForms.Home.Modern
 
         private sealed class UserPopupActionHandler
         {
-            public FrmMelroliaModernMain Owner;
+            public FrmDaqiqModernMain Owner;
             public Action action;
             public string text;
 

@@ -269,7 +269,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             // When the request has no company name, it is read from CompanyInfo. On failure the
             // error is logged as a warning, and the empty result makes Write skip the company row.
             try { CompanyInfo ci = new CompanyInfo(); ci.Data_Get(); return (ci.CompanyName ?? string.Empty).Trim(); }
-            catch (Exception ex) { RalveDor.Models.MelroliaErrorHandling.TryLogException(ex, RalveDor.Models.MelroliaErrorCategory.Reporting, Messages.MessageTexts.aLt(), null, Messages.MessageTexts.aLU(), Messages.MessageTexts.aLu(), null, null, null, RalveDor.Models.MelroliaErrorSeverity.Warning); return string.Empty; }
+            catch (Exception ex) { RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, RalveDor.Models.DaqiqErrorCategory.Reporting, Messages.MessageTexts.aLt(), null, Messages.MessageTexts.aLU(), Messages.MessageTexts.aLu(), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Warning); return string.Empty; }
         }
 
         /// <summary>لماذا: حد أسماء أوراق إكسل 31 حرفًا ولا يقبل الشارطات المائلة والنقطتين في الاسم.</summary>

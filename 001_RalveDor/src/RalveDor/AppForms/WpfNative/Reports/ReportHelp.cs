@@ -211,9 +211,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// </summary>
         private static void TryLogReportHelpLookup(Exception ex, string operation)
         {
-            RalveDor.Models.MelroliaErrorHandling.TryLogException(
+            RalveDor.Models.DaqiqErrorHandling.TryLogException(
                 ex,
-                RalveDor.Models.MelroliaErrorCategory.Ui,
+                RalveDor.Models.DaqiqErrorCategory.Ui,
                 "ReportHelpContent: " + operation + " failed.",
                 null,
                 "AppForms/WpfNative/Reports/ReportHelp.cs",
@@ -221,7 +221,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 null,
                 null,
                 null,
-                RalveDor.Models.MelroliaErrorSeverity.Warning);
+                RalveDor.Models.DaqiqErrorSeverity.Warning);
         }
 
         /// <summary>

@@ -31,11 +31,11 @@ namespace SalesStatements
     internal static class ReportHelpers3
     {
         internal static RalveDor.AppReports.Common.StandardGridPrintExportService.ReportTemplate ToReportTemplate(
-            RalveDor.AppForms.WpfNative.MelroliaPrintTemplate template)
+            RalveDor.AppForms.WpfNative.DaqiqPrintTemplate template)
         {
             // Every template except Official maps to Analytical, including any value added to the
             // enum later.
-            if (template != RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Official)
+            if (template != RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Official)
                 return RalveDor.AppReports.Common.StandardGridPrintExportService.ReportTemplate.Analytical;
 
             return RalveDor.AppReports.Common.StandardGridPrintExportService.ReportTemplate.Official;
@@ -305,7 +305,7 @@ namespace SalesStatements
 
         #region Constructors
         public CashAccountStatementSurface(
-            RalveDor.AppForms.WpfNative.Reports.MelroliaReportHost host,
+            RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost host,
             RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
             : base(host, permissions, Localization2.UiStrings.ReportsCashAccountStatement(),
                 Localization2.UiStrings.ReportsKashfHisabCashBoxTitle())
@@ -577,7 +577,7 @@ namespace SalesStatements
                 base.BuildOutputRequest(action);
             if (request != null)
             {
-                request.DefaultTemplate = RalveDor.AppForms.WpfNative.MelroliaPrintTemplate.Analytical;
+                request.DefaultTemplate = RalveDor.AppForms.WpfNative.DaqiqPrintTemplate.Analytical;
                 request.PreferLandscape = true;
             }
 

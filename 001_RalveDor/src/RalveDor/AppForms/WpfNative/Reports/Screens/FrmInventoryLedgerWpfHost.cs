@@ -388,7 +388,7 @@ namespace ProjectReports
             }
             catch (Exception ex)
             {
-                RalveDor.Classes.MelroliaUiGuard.Report(ex, LegacyIdentifiers.ErrorUiGuard_UiAction, ScreenNames.FrmInventoryLedger, null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);
+                RalveDor.Classes.DaqiqUiGuard.Report(ex, LegacyIdentifiers.ErrorUiGuard_UiAction, ScreenNames.FrmInventoryLedger, null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);
             }
         }
 

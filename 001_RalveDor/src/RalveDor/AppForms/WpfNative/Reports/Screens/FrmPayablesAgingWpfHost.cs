@@ -53,7 +53,7 @@ namespace App.AgingReports
             DiwanPaperTitle = "مركز بيانات الشركات - أعمار الذمم الدائنة",
             NotAgedCaption = "غير مستحق أو مقبول"
         };
-        public PayablesAgingSurface(RalveDor.AppForms.WpfNative.Reports.MelroliaReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
+        public PayablesAgingSurface(RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
             : base(host, permissions, PayablesProfile, "أعمار الذمم الدائنة") { }
         protected override string IdleTitle { get { return "تقرير أعمار الذمم الدائنة"; } }
         protected override string NoDataTitle { get { return "لا توجد قيود للذمم الدائنة ضمن الفلاتر المحددة"; } }

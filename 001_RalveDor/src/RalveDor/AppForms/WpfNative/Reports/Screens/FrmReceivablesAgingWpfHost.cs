@@ -90,7 +90,7 @@ namespace App.AgingReports
         { new CategoryItem { Id = 0, Code = string.Empty, Name = "كل الفئات" } };
         private bool _restoringEditors;
 
-        public ReceivablesAgingSurface(RalveDor.AppForms.WpfNative.Reports.MelroliaReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
+        public ReceivablesAgingSurface(RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost host, RalveDor.AppForms.WpfNative.Reports.ReportPermissions permissions)
             : base(host, permissions, ReceivablesProfile, "أعمار الذمم المدينة") { }
 
         protected override string IdleTitle { get { return "تقرير أعمار الذمم المدينة"; } }
@@ -171,10 +171,10 @@ namespace App.AgingReports
             catch (Exception ex)
             {
                 if (IsClosed) return;
-                RalveDor.Models.MelroliaErrorHandling.TryLogException(ex,
-                    RalveDor.Models.MelroliaErrorCategory.Reporting,
+                RalveDor.Models.DaqiqErrorHandling.TryLogException(ex,
+                    RalveDor.Models.DaqiqErrorCategory.Reporting,
                     "تعذر تحميل فئات الحساب", "accountagings", null, "Data: تعذر تحميل الفئات",
-                    null, null, null, RalveDor.Models.MelroliaErrorSeverity.Warning);
+                    null, null, null, RalveDor.Models.DaqiqErrorSeverity.Warning);
             }
         }
 
