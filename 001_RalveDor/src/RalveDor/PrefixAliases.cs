@@ -146,3 +146,4 @@ global using ClsDb = RalveDor.Classes.DatabaseAccess;
 global using IMelroliaMainWindow = RalveDor.AppForms.Home.IDaqiqMainWindow;
 global using IMelroliaShellHostedForm = RalveDor.AppForms.Home.IDaqiqShellHostedForm;
 global using IMelroliaGridLayoutOwner = RalveDor.Classes.IDaqiqGridLayoutOwner;
+global using DaqiqCompanyIdentity = RalveDor.Classes.MelroliaCompanyIdentity;
