@@ -5,18 +5,6 @@ using System.Linq;
 
 namespace RalveDor.Classes
 {
-    /// <summary>
-    /// IFRS classification of a disposed (de-recognised) asset.
-    /// </summary>
-    public enum AssetDisposalCategory
-    {
-        PropertyPlantEquipment = 0,
-        InvestmentProperty = 1,
-        RightOfUse = 2,
-        Intangible = 3,
-        HeldForSale = 4
-    }
-
     /// <summary>Maps an asset's ASSET account to the IFRS classification (and so to its gain/loss accounts).</summary>
     public static class AssetDisposalCategories
     {

@@ -747,39 +747,5 @@ namespace RalveDor.AppForms.Invoice
             e.Handled = true;
         }
 
-        public sealed partial class PriceRepriceState
-        {
-            public FrmInvoicePro owner;
-            public int tier;
-        }
-        public sealed partial class FocusAfterSaveState
-        {
-            public FrmInvoicePro owner;
-            public int target;
-        }
-        public sealed partial class ItemPickerHost
-        {
-            public FrmInvoicePro owner;
-            public bool addRowAfterSelect;
-        }
-        public sealed partial class ItemPickerHost2
-        {
-            public FrmInvoicePro.ItemPickerHost host;
-            public FrmItemPicker frm;
-        }
-        public sealed partial class StartupState
-        {
-            public FrmInvoicePro Form;
-            public bool anyStepCompleted;
-        }
-        public sealed partial class FlyoutInitScope
-        {
-            /// <summary>
-            /// This holds the StartupState whose steps run, and the action that runs once flyouts
-            /// have been initialised.
-            /// </summary>
-            public FrmInvoicePro.StartupState StepRunner;
-            public System.Action initFlyoutsThenTheme;
-        }
     }
 }

@@ -18,14 +18,8 @@ namespace RalveDor.AppForms.Items
 {
     public partial class FrmItemsAdd : FrmTmp
     {
-        private sealed class AddClickHandlers
+        private sealed partial class AddClickHandlers
         {
-            public FrmItemsAdd Owner;
-
-            public bool isBundle;
-
-            public CheckEdit chkClear;
-
             internal void StartAdd(object ba, EventArgs bb)
             {
                 // Mode code passed on: 1 for a bundle, 2 for a recipe. The same mapping is used

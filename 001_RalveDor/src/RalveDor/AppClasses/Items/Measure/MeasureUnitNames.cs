@@ -3,19 +3,6 @@ using UiStrings = Localization2.UiStrings;
 
 namespace RalveDor.AppClasses.Items.Measure
 {
-    /// <summary>Classification of a unit name for the measure UI.</summary>
-    public enum MeasureUnitNameKind
-    {
-        /// <summary>Plain unit — ignore.</summary>
-        None,
-        /// <summary>Area measure.</summary>
-        Area,
-        /// <summary>Length measure.</summary>
-        Length,
-        /// <summary>A bare metre name: it does not say which measure is meant.</summary>
-        AmbiguousMetre
-    }
-
     /// <summary>
     /// Recognises area vs length intent in unit names. The name is lower-cased, letter
     /// variants and Arabic-Indic/Persian digits are normalised and separators dropped;
