@@ -261,3 +261,22 @@ public class JobTests
         Assert.Contains("set \"APP_URL=http://127.0.0.1:5078/\"", System.Text.Encoding.UTF8.GetString(file.FileContents));
     }
 }
+
+public class AssistantTests
+{
+    [Fact]
+    public async Task Ai_bootstrap_and_chat_answer_from_the_database()
+    {
+        var (_, _, user) = await Gateway.SignInAsync();
+        var ai = Gateway.With(new AiAssistantController(Gateway.Repository()), user);
+        Assert.Equal("Melrolia", Gateway.Ok(await ai.Bootstrap(CancellationToken.None)).GetProperty("companyName").GetString());
+
+        var question = "ما هي ديون الزبائن المستحقة لنا (الذمم المدينة)؟";
+        var answer = Gateway.Ok(await ai.Chat(new MobileAiChatRequest(Message: question, Prompt: question), CancellationToken.None));
+        Assert.Equal("debts_report", answer.GetProperty("intentKind").GetString());
+
+        var account = Gateway.Ok(await ai.Chat(new MobileAiChatRequest(Message: "شكد رصيد زبون نقدي", Prompt: "شكد رصيد زبون نقدي"), CancellationToken.None));
+        Assert.Equal("account_lookup", account.GetProperty("intentKind").GetString());
+        Assert.Equal("زبون نقدي", account.GetProperty("resolvedAccountName").GetString());
+    }
+}

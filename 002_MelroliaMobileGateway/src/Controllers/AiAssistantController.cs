@@ -44,7 +44,7 @@ public sealed class AiAssistantController : MelroliaControllerBase
         try
         {
             // Refusals map to 403, and InvalidOperationException maps to 400 with its message.
-            var response = await _repository.AskSmartAssistantAsync(user!, request, ct);
+            var response = await _repository.BuildOperationalAiResponseAsync(request, user!, ct);
             return Ok(response);
         }
         catch (UnauthorizedAccessException exception)

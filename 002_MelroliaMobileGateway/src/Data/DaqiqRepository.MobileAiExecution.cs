@@ -105,7 +105,7 @@ public sealed partial class MelroliaRepository
         // 2. البحث عن الحسابات بأولوية الـ Prefixes الأطول لضمان دقة استخراج الأسماء العراقية
         foreach (var pref in accountPrefixes)
         {
-            if (StartsWithNormalized(q, pref, 14, out var startIndex))
+            if (TryMatchPrefixAtWordBoundary(q, pref, 14, out var startIndex))
             {
                 var rawCandidate = ExtractTailAfterNormalizedPrefix(rawQuery, q, startIndex);
                 var (cleanName, roleTag) = CleanPartyNameAndRole(rawCandidate);
@@ -121,7 +121,7 @@ public sealed partial class MelroliaRepository
         // 3. البحث عن الأصناف والمواد
         foreach (var pref in itemPrefixes)
         {
-            if (StartsWithNormalized(q, pref, 12, out var startIndex))
+            if (TryMatchPrefixAtWordBoundary(q, pref, 12, out var startIndex))
             {
                 var rawCandidate = ExtractTailAfterNormalizedPrefix(rawQuery, q, startIndex);
                 var cleanItem = CleanEntityNameCandidate(rawCandidate);
@@ -137,7 +137,7 @@ public sealed partial class MelroliaRepository
         var markers = new[] { "رصيد", "حساب" };
         foreach (var m in markers)
         {
-            if (StartsWithNormalized(q, m, 0, out var startIndex))
+            if (TryMatchPrefixAtWordBoundary(q, m, 0, out var startIndex))
             {
                 var rawCandidate = ExtractTailAfterNormalizedPrefix(rawQuery, q, startIndex);
                 var (cleanName, roleTag) = CleanPartyNameAndRole(rawCandidate);

@@ -171,20 +171,20 @@ LIMIT 6", invConn))
             {
                 var noInvTxt = $"لا توجد فواتير بيع أو شراء مسجلة باسم **{acc.Name}** في السجل المباشر حالياً.\n• **رصيده الحالي:** {signedText}.";
                 return new MobileAiChatResponse(
-                    Intent: "account_last_invoice",
+                    IntentKind: "account_last_invoice",
                     Title: "فواتير الحساب: " + acc.Name,
-                    Answer: noInvTxt,
-                    GeneratedAt: now,
-                    Kpis: new[] { new MobileAiKpiCardDto("الرصيد الحالي", $"{Math.Abs(balance):N0} {curr}", signedTextPlain, balance >= 0 ? "primary" : "warning") },
+                    ReplyText: noInvTxt,
+                    GeneratedAtUtc: now,
+                    KpiCards: new[] { new MobileAiKpiCardDto("الرصيد الحالي", $"{Math.Abs(balance):N0} {curr}", signedTextPlain, balance >= 0 ? "primary" : "warning") },
                     Rows: Array.Empty<MobileAiTableRowDto>(),
-                    QuickActions: new[]
+                    Actions: new[]
                     {
                         new MobileAiQuickActionDto("فتح كشف حساب " + acc.Name, "accounts", acc.Id, acc.Name),
                         new MobileAiQuickActionDto("إنشاء فاتورة جديدة", "invoices")
                     },
-                    InsightChips: new[] { "متى آخر تسديد وشكد المبلغ؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
-                    ActiveAccountId: acc.Id,
-                    ActiveAccountName: acc.Name);
+                    FollowUpSuggestions: new[] { "متى آخر تسديد وشكد المبلغ؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
+                    ResolvedAccountId: acc.Id,
+                    ResolvedAccountName: acc.Name);
             }
 
             // Type 1 is a sale, 0 a purchase, 2 a sale return and 3 a purchase return. The query
@@ -192,7 +192,7 @@ LIMIT 6", invConn))
             // shown as deferred.
             var typeTxt = h.InvoiceType == 1 ? "فاتورة بيع" : h.InvoiceType == 0 ? "فاتورة شراء" : h.InvoiceType == 2 ? "مرتجع بيع" : h.InvoiceType == 3 ? "مرتجع شراء" : "فاتورة";
             var payTypeTxt = h.PayType == 0 ? "نقدي" : "آجل";
-            var timeStr = FormatTimeAgo(h.InvoiceDate);
+            var timeStr = FormatRelativeDays(h.InvoiceDate);
 
             // The answer uses a 12-hour clock with an AM/PM designator, while the rows below use a
             // 24-hour clock.
@@ -214,29 +214,29 @@ LIMIT 6", invConn))
             // the purchase label. Each row opens its own invoice.
             var invRows = recentInvoices.Select(inv => new MobileAiTableRowDto(
                 $"{(inv.InvoiceType == 1 ? "بيع" : "شراء")} #{inv.InvoiceCode} ({(inv.PayType == 0 ? "نقدي" : "آجل")})",
-                $"{inv.InvoiceDate:yyyy-MM-dd HH:mm} • {FormatTimeAgo(inv.InvoiceDate)}",
+                $"{inv.InvoiceDate:yyyy-MM-dd HH:mm} • {FormatRelativeDays(inv.InvoiceDate)}",
                 $"{inv.NetAmount:N0} {curr}",
                 inv.RemainingAmount > 0 ? $"متبقي: {inv.RemainingAmount:N0}" : "مسددة",
                 inv.RemainingAmount > 0 ? "warning" : "success",
-                SourceType: "invoices",
-                SourceId: inv.InvoiceId
+                TargetRoute: "invoices",
+                TargetId: inv.InvoiceId
             )).ToList();
 
             return new MobileAiChatResponse(
-                Intent: "account_last_invoice",
+                IntentKind: "account_last_invoice",
                 Title: "آخر فاتورة للحساب: " + acc.Name,
-                Answer: lastInvTxt,
-                GeneratedAt: now,
-                Kpis: invKpis,
+                ReplyText: lastInvTxt,
+                GeneratedAtUtc: now,
+                KpiCards: invKpis,
                 Rows: invRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح كشف حساب " + acc.Name, "accounts", acc.Id, acc.Name),
                     new MobileAiQuickActionDto("إنشاء فاتورة جديدة", "invoices")
                 },
-                InsightChips: new[] { "متى آخر تسديد وشكد المبلغ؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
-                ActiveAccountId: acc.Id,
-                ActiveAccountName: acc.Name);
+                FollowUpSuggestions: new[] { "متى آخر تسديد وشكد المبلغ؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
+                ResolvedAccountId: acc.Id,
+                ResolvedAccountName: acc.Name);
         }
 
         if (subIntent == "last_payment")
@@ -245,27 +245,27 @@ LIMIT 6", invConn))
             {
                 var noPayTxt = $"لا توجد سندات تسديد أو قبض/دفع مسجلة للحساب **{acc.Name}** خلال الفترة المفحوصة.\n• **رصيده الحالي:** {signedText}.";
                 return new MobileAiChatResponse(
-                    Intent: "account_last_payment",
+                    IntentKind: "account_last_payment",
                     Title: "سجل تسديدات ودفعات: " + acc.Name,
-                    Answer: noPayTxt,
-                    GeneratedAt: now,
-                    Kpis: new[] { new MobileAiKpiCardDto("الرصيد الحالي", $"{Math.Abs(balance):N0} {curr}", signedTextPlain, balance >= 0 ? "primary" : "warning") },
+                    ReplyText: noPayTxt,
+                    GeneratedAtUtc: now,
+                    KpiCards: new[] { new MobileAiKpiCardDto("الرصيد الحالي", $"{Math.Abs(balance):N0} {curr}", signedTextPlain, balance >= 0 ? "primary" : "warning") },
                     Rows: Array.Empty<MobileAiTableRowDto>(),
-                    QuickActions: new[]
+                    Actions: new[]
                     {
                         new MobileAiQuickActionDto("تسجيل سند قبض / دفع الآن", "vouchers"),
                         new MobileAiQuickActionDto("فتح كشف حساب " + acc.Name, "accounts", acc.Id, acc.Name)
                     },
-                    InsightChips: new[] { "متى آخر فاتورة وشنو تفاصيلها؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
-                    ActiveAccountId: acc.Id,
-                    ActiveAccountName: acc.Name);
+                    FollowUpSuggestions: new[] { "متى آخر فاتورة وشنو تفاصيلها؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
+                    ResolvedAccountId: acc.Id,
+                    ResolvedAccountName: acc.Name);
             }
 
             // Credit wins when it is positive, otherwise debit is shown. For example, credit 0 and
             // debit 50,000 shows 50,000 under the payment-to-them label.
             var amount = pLatest.Credit > 0 ? pLatest.Credit : pLatest.Debit;
             var amountLabel = pLatest.Credit > 0 ? "تسديد / قبض منه (دائن)" : "دفعة / صرف له (مدين)";
-            var timeStr = FormatTimeAgo(pLatest.CreatedDate);
+            var timeStr = FormatRelativeDays(pLatest.CreatedDate);
 
             var lastPayTxt = $"💵 **آخر عملية تسديد / سند لـ {acc.Name}** كانت بتاريخ **{pLatest.CreatedDate:yyyy-MM-dd}** ({timeStr}):\n" +
                             $"• **نوع ورقم السند:** **{pLatest.RegType} #{pLatest.RegHeadCode}** ({amountLabel})\n" +
@@ -286,33 +286,33 @@ LIMIT 6", invConn))
                 // account rather than the voucher.
                 var amt = p.Credit > 0 ? p.Credit : p.Debit;
                 var title = p.RegType + " #" + p.RegHeadCode;
-                var subTitle = $"{p.CreatedDate:yyyy-MM-dd} ({FormatTimeAgo(p.CreatedDate)}) • {(string.IsNullOrWhiteSpace(p.Notes) ? "بدون ملاحظات" : p.Notes)}";
+                var subTitle = $"{p.CreatedDate:yyyy-MM-dd} ({FormatRelativeDays(p.CreatedDate)}) • {(string.IsNullOrWhiteSpace(p.Notes) ? "بدون ملاحظات" : p.Notes)}";
                 return new MobileAiTableRowDto(
                     title,
                     subTitle,
                     $"{amt:N0} {curr}",
                     p.Credit > 0 ? "تسديد / دائن" : "دفعة / مدين",
                     p.Credit > 0 ? "success" : "primary",
-                    SourceType: "accounts",
-                    SourceId: acc.Id
+                    TargetRoute: "accounts",
+                    TargetId: acc.Id
                 );
             }).ToList();
 
             return new MobileAiChatResponse(
-                Intent: "account_last_payment",
+                IntentKind: "account_last_payment",
                 Title: "آخر تسديد وحركة مالية: " + acc.Name,
-                Answer: lastPayTxt,
-                GeneratedAt: now,
-                Kpis: payKpis,
+                ReplyText: lastPayTxt,
+                GeneratedAtUtc: now,
+                KpiCards: payKpis,
                 Rows: payRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("تسجيل سند قبض / دفع جديد", "vouchers"),
                     new MobileAiQuickActionDto("فتح كشف حساب " + acc.Name, "accounts", acc.Id, acc.Name)
                 },
-                InsightChips: new[] { "متى آخر فاتورة وشنو تفاصيلها؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
-                ActiveAccountId: acc.Id,
-                ActiveAccountName: acc.Name);
+                FollowUpSuggestions: new[] { "متى آخر فاتورة وشنو تفاصيلها؟", "اعرض كشف حسابه الكامل", "شكد رقم تليفونه وسقف دينه؟" },
+                ResolvedAccountId: acc.Id,
+                ResolvedAccountName: acc.Name);
         }
 
         if (subIntent == "contact_info")
@@ -336,19 +336,19 @@ LIMIT 6", invConn))
             };
 
             return new MobileAiChatResponse(
-                Intent: "account_contact_info",
+                IntentKind: "account_contact_info",
                 Title: "بطاقة ومعلومات الحساب: " + acc.Name,
-                Answer: conInfoTxt,
-                GeneratedAt: now,
-                Kpis: conKpis,
+                ReplyText: conInfoTxt,
+                GeneratedAtUtc: now,
+                KpiCards: conKpis,
                 Rows: Array.Empty<MobileAiTableRowDto>(),
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح بطاقة وكشف " + acc.Name, "accounts", acc.Id, acc.Name)
                 },
-                InsightChips: new[] { "متى آخر فاتورة وشنو تفاصيلها؟", "متى آخر تسديد وشكد المبلغ؟", "اعرض كشف حسابه الكامل" },
-                ActiveAccountId: acc.Id,
-                ActiveAccountName: acc.Name);
+                FollowUpSuggestions: new[] { "متى آخر فاتورة وشنو تفاصيلها؟", "متى آخر تسديد وشكد المبلغ؟", "اعرض كشف حسابه الكامل" },
+                ResolvedAccountId: acc.Id,
+                ResolvedAccountName: acc.Name);
         }
 
         // The shortened currency label is used only in the lookup and statement texts below. The
@@ -379,18 +379,18 @@ LIMIT 6", invConn))
                 amt,
                 l.RunningBalance.HasValue ? $"الرصيد: {l.RunningBalance.Value:N0}" : "",
                 l.Debit > 0 ? "primary" : "success",
-                SourceType: "accounts",
-                SourceId: acc.Id
+                TargetRoute: "accounts",
+                TargetId: acc.Id
             );
         }).ToList();
 
         var lastInvTxtSnippet = h is null
             ? "• **آخر فاتورة:** لا توجد فواتير مسجلة مباشرة على هذا الحساب.\n"
-            : $"• **آخر فاتورة:** `#{h.InvoiceCode}` بتاريخ **{h.InvoiceDate:yyyy-MM-dd}** ({FormatTimeAgo(h.InvoiceDate)}) بمبلغ **{h.NetAmount:N0} {shortCurr}** ({(h.PayType == 0 ? "نقدي" : "آجل")}).\n";
+            : $"• **آخر فاتورة:** `#{h.InvoiceCode}` بتاريخ **{h.InvoiceDate:yyyy-MM-dd}** ({FormatRelativeDays(h.InvoiceDate)}) بمبلغ **{h.NetAmount:N0} {shortCurr}** ({(h.PayType == 0 ? "نقدي" : "آجل")}).\n";
         
         var lastPayTxtSnippet = pLatest is null
             ? "• **آخر تسديد:** لا توجد سندات تسديد مسجلة."
-            : $"• **آخر تسديد / سند:** `#{pLatest.RegHeadCode}` بتاريخ **{pLatest.CreatedDate:yyyy-MM-dd}** ({FormatTimeAgo(pLatest.CreatedDate)}) بمبلغ **{(pLatest.Credit > 0 ? pLatest.Credit : pLatest.Debit):N0} {shortCurr}**.";
+            : $"• **آخر تسديد / سند:** `#{pLatest.RegHeadCode}` بتاريخ **{pLatest.CreatedDate:yyyy-MM-dd}** ({FormatRelativeDays(pLatest.CreatedDate)}) بمبلغ **{(pLatest.Credit > 0 ? pLatest.Credit : pLatest.Debit):N0} {shortCurr}**.";
 
         var phoneContext = $"• **الهاتف:** `{(string.IsNullOrWhiteSpace(acc.Phone) ? "غير مسجل" : acc.Phone)}` | **سقف الدين:** {(acc.CreditLimit > 0 ? $"{acc.CreditLimit:N0} {shortCurr}" : "مفتوح")}\n";
 
@@ -439,16 +439,16 @@ LIMIT 6", invConn))
         var myActiveAccName = acc.Name;
 
         return new MobileAiChatResponse(
-            Intent: myIntent,
+            IntentKind: myIntent,
             Title: myTitle,
-            Answer: myPayload,
-            GeneratedAt: myNow,
-            Kpis: myKpis,
+            ReplyText: myPayload,
+            GeneratedAtUtc: myNow,
+            KpiCards: myKpis,
             Rows: myRows,
-            QuickActions: myActions,
-            InsightChips: myInsights,
-            ActiveAccountId: myActiveAccId,
-            ActiveAccountName: myActiveAccName
+            Actions: myActions,
+            FollowUpSuggestions: myInsights,
+            ResolvedAccountId: myActiveAccId,
+            ResolvedAccountName: myActiveAccName
         );
     }
 }

@@ -14,6 +14,17 @@ public sealed partial class MelroliaRepository
         decimal Credit,
         string? Notes);
 
+    private sealed record AiInvoiceHistoryItem(
+        int InvoiceId,
+        string InvoiceCode,
+        int InvoiceType,
+        int PayType,
+        DateTime InvoiceDate,
+        decimal NetAmount,
+        decimal PaidAmount,
+        decimal RemainingAmount,
+        IReadOnlyList<string> LineSummaries);
+
     // Reads one bit from the user's permission row, falling back to the role's row.
     private static async Task<bool> GetBitAsync(MySqlConnection c, SessionUser user, string formName, string column, CancellationToken ct)
     {

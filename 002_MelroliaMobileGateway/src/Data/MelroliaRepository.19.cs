@@ -53,7 +53,7 @@ public sealed partial class MelroliaRepository
 
         // تحليل النموذج المتقدم والمحادثة الذكية (هل هو سؤال متابعة أم طلب مستقل؟)
         var ctxParse = ParseConversationalAiQuery(prompt, normalized);
-        if (activeAccountId.HasValue && activeAccountId.Value > 0 && ctxParse.IsAccountFollowUp)
+        if (activeAccountId.HasValue && activeAccountId.Value > 0 && ctxParse.Strict)
         {
             // الإبقاء على تتبع الحركات داخل نفس الحساب إلا إذا ذكر المستخدم اسم حساب آخر بوضوح تام
             bool isSwitchingToNewEntity = false;
@@ -61,9 +61,9 @@ public sealed partial class MelroliaRepository
 
             // Candidates shorter than two characters are ignored, and the follow-up stays on the
             // active account.
-            if (!string.IsNullOrWhiteSpace(ctxParse.EntityCandidate) && ctxParse.EntityCandidate.Length >= 2)
+            if (!string.IsNullOrWhiteSpace(ctxParse.EntityName) && ctxParse.EntityName.Length >= 2)
             {
-                var candidateNorm = NormalizeArabicForSearch(ctxParse.EntityCandidate);
+                var candidateNorm = NormalizeArabicForSearch(ctxParse.EntityName);
                 var activeNorm = NormalizeArabicForSearch(activeAccountName ?? "");
 
                 // Containment in either direction counts as the same entity. A partial name, such
@@ -77,7 +77,7 @@ public sealed partial class MelroliaRepository
                 {
                     // Switching needs a match with a different id. No match, or a match on the
                     // same account, keeps the follow-up on the active account.
-                    switchCandidate = await FindBestMatchingAccountAsync(ctxParse.EntityCandidate, ctxParse.PartyRoleHint, ct);
+                    switchCandidate = await FindBestMatchingAccountAsync(ctxParse.EntityName, ctxParse.RoleHint, ct);
                     if (switchCandidate != null && switchCandidate.Id != activeAccountId.Value)
                         isSwitchingToNewEntity = true;
                 }
@@ -90,7 +90,7 @@ public sealed partial class MelroliaRepository
                 if (!perms.CanViewAccounts && !perms.CanViewDashboard && !perms.CanViewSalesInvoices)
                     return BuildPermissionDeniedAiResponse("عرض كشف وحركات الحساب", now);
 
-                var smartResp = await BuildSmartAccountConversationalResponseAsync(activeAccountId.Value, ctxParse.SubIntent, curr, now, ct, null);
+                var smartResp = await BuildSmartAccountConversationalResponseAsync(activeAccountId.Value, ctxParse.Intent, curr, now, ct, null);
                 // A null answer falls through to the item check and the later blocks instead of
                 // returning.
                 if (smartResp is not null)
@@ -105,7 +105,7 @@ public sealed partial class MelroliaRepository
                 if (!perms.CanViewAccounts && !perms.CanViewDashboard && !perms.CanViewSalesInvoices)
                     return BuildPermissionDeniedAiResponse("عرض كشف وحركات الحساب", now);
 
-                var smartResp = await BuildSmartAccountConversationalResponseAsync(switchCandidate.Id, ctxParse.SubIntent, curr, now, ct, switchCandidate);
+                var smartResp = await BuildSmartAccountConversationalResponseAsync(switchCandidate.Id, ctxParse.Intent, curr, now, ct, switchCandidate);
                 if (smartResp is not null)
                 {
                     // Storing an account memory clears the item fields, so the memory holds either
@@ -118,14 +118,14 @@ public sealed partial class MelroliaRepository
 
         // Runs even when the account block above fell through, so a question can reach the item
         // follow-up after an account follow-up produced nothing.
-        if (activeItemUnitId.HasValue && activeItemUnitId.Value > 0 && ctxParse.IsItemFollowUp)
+        if (activeItemUnitId.HasValue && activeItemUnitId.Value > 0 && ctxParse.IsItemQuestion)
         {
             bool isSwitchingToNewEntity = false;
             StockItem? switchCandidate = null;
 
-            if (!string.IsNullOrWhiteSpace(ctxParse.EntityCandidate) && ctxParse.EntityCandidate.Length >= 2)
+            if (!string.IsNullOrWhiteSpace(ctxParse.EntityName) && ctxParse.EntityName.Length >= 2)
             {
-                var candidateNorm = NormalizeArabicForSearch(ctxParse.EntityCandidate);
+                var candidateNorm = NormalizeArabicForSearch(ctxParse.EntityName);
                 var activeNorm = NormalizeArabicForSearch(activeItemName ?? "");
 
                 if (!string.IsNullOrWhiteSpace(activeNorm) && (activeNorm.Contains(candidateNorm) || candidateNorm.Contains(activeNorm)))
@@ -136,7 +136,7 @@ public sealed partial class MelroliaRepository
                 {
                     // Cost visibility is passed to the item lookup as well as to the answer
                     // builder.
-                    switchCandidate = await FindBestMatchingItemAsync(ctxParse.EntityCandidate, perms.CanViewCostPrice, ct);
+                    switchCandidate = await FindBestMatchingItemAsync(ctxParse.EntityName, perms.CanViewCostPrice, ct);
                     if (switchCandidate != null && switchCandidate.ItemUnitId != activeItemUnitId.Value)
                         isSwitchingToNewEntity = true;
                 }
@@ -147,7 +147,7 @@ public sealed partial class MelroliaRepository
                 if (!perms.CanViewInventory && !perms.CanCreateSalesInvoice)
                     return BuildPermissionDeniedAiResponse("عرض تفاصيل وأسعار الصنف", now);
 
-                var smartResp = await BuildSmartItemConversationalResponseAsync(activeItemUnitId.Value, ctxParse.SubIntent, curr, perms.CanViewCostPrice, now, ct, null);
+                var smartResp = await AiItemLookupAsync(activeItemUnitId.Value, ct, perms.CanViewCostPrice, null, curr, now);
                 if (smartResp is not null)
                 {
                     return ApplyRoleAwareAiAdvisor(smartResp);
@@ -158,7 +158,7 @@ public sealed partial class MelroliaRepository
                 if (!perms.CanViewInventory && !perms.CanCreateSalesInvoice)
                     return BuildPermissionDeniedAiResponse("عرض تفاصيل وأسعار الصنف", now);
 
-                var smartResp = await BuildSmartItemConversationalResponseAsync(switchCandidate.ItemUnitId, ctxParse.SubIntent, curr, perms.CanViewCostPrice, now, ct, switchCandidate);
+                var smartResp = await AiItemLookupAsync(switchCandidate.ItemUnitId, ct, perms.CanViewCostPrice, switchCandidate, curr, now);
                 if (smartResp is not null)
                 {
                     _aiSessions[user.Id] = new AiSessionMemory(null, null, switchCandidate.ItemUnitId, switchCandidate.Name, smartResp.IntentKind, now);
@@ -168,19 +168,19 @@ public sealed partial class MelroliaRepository
         }
 
         // 3. تفاعل محاكاة مباشر لأسماء الحسابات بدون كلمات مفتاحية مثل "كشف" أو "حساب"
-        if (!string.IsNullOrWhiteSpace(ctxParse.EntityCandidate) && ctxParse.EntityCandidate.Length >= 2)
+        if (!string.IsNullOrWhiteSpace(ctxParse.EntityName) && ctxParse.EntityName.Length >= 2)
         {
-            var targetKind = ctxParse.TargetKind;
+            var targetKind = ctxParse.EntityType;
             // For "auto" the account lookup runs first, so a name matching both an account and an
             // item is answered as the account.
             if (targetKind == "account" || targetKind == "auto")
             {
                 if (perms.CanViewAccounts || perms.CanViewDashboard || perms.CanViewSalesInvoices)
                 {
-                    var matchedAcc = await FindBestMatchingAccountAsync(ctxParse.EntityCandidate, ctxParse.PartyRoleHint, ct);
+                    var matchedAcc = await FindBestMatchingAccountAsync(ctxParse.EntityName, ctxParse.RoleHint, ct);
                     if (matchedAcc != null)
                     {
-                        var smartResp = await BuildSmartAccountConversationalResponseAsync(matchedAcc.Id, ctxParse.SubIntent, curr, now, ct, matchedAcc);
+                        var smartResp = await BuildSmartAccountConversationalResponseAsync(matchedAcc.Id, ctxParse.Intent, curr, now, ct, matchedAcc);
                         if (smartResp is not null)
                         {
                             _aiSessions[user.Id] = new AiSessionMemory(matchedAcc.Id, matchedAcc.Name, null, null, smartResp.IntentKind, now);
@@ -194,10 +194,10 @@ public sealed partial class MelroliaRepository
             {
                 if (perms.CanViewInventory || perms.CanCreateSalesInvoice)
                 {
-                    var matchedItem = await FindBestMatchingItemAsync(ctxParse.EntityCandidate, perms.CanViewCostPrice, ct);
+                    var matchedItem = await FindBestMatchingItemAsync(ctxParse.EntityName, perms.CanViewCostPrice, ct);
                     if (matchedItem != null)
                     {
-                        var smartResp = await BuildSmartItemConversationalResponseAsync(matchedItem.ItemUnitId, ctxParse.SubIntent, curr, perms.CanViewCostPrice, now, ct, matchedItem);
+                        var smartResp = await AiItemLookupAsync(matchedItem.ItemUnitId, ct, perms.CanViewCostPrice, matchedItem, curr, now);
                         if (smartResp is not null)
                         {
                             _aiSessions[user.Id] = new AiSessionMemory(null, null, matchedItem.ItemUnitId, matchedItem.Name, smartResp.IntentKind, now);
@@ -208,12 +208,12 @@ public sealed partial class MelroliaRepository
             }
 
             // استجابات المتابعة والمحادثة المباشرة للحساب النشط (Follow-up)
-            if (activeAccountId.HasValue && activeAccountId.Value > 0 && (targetKind == "account" || ctxParse.IsAccountFollowUp))
+            if (activeAccountId.HasValue && activeAccountId.Value > 0 && (targetKind == "account" || ctxParse.Strict))
             {
                 // Reached when the named candidate matched nothing or its answer was null. An
                 // explicit account question then answers for the remembered account instead of
                 // reporting the name as missing.
-                var smartResp = await BuildSmartAccountConversationalResponseAsync(activeAccountId.Value, ctxParse.SubIntent, curr, now, ct, null);
+                var smartResp = await BuildSmartAccountConversationalResponseAsync(activeAccountId.Value, ctxParse.Intent, curr, now, ct, null);
                 if (smartResp is not null)
                 {
                     return ApplyRoleAwareAiAdvisor(smartResp);
@@ -228,17 +228,17 @@ public sealed partial class MelroliaRepository
                 // subtitle.
                 return ApplyRoleAwareAiAdvisor(new MobileAiChatResponse(
                     IntentKind: "account_not_found",
-                    Title: "لم يتم العثور على حساب باسم «" + ctxParse.EntityCandidate + "»",
-                    Subtitle: "بحثت في دليل الحسابات والزبائن والموردين عن **«" + ctxParse.EntityCandidate + "»** ولم أعثر على حساب مطابق لهذا الاسم.\n💡 **تأكد من كتابة جزء من الاسم الصحيح** (مثلاً الاسم الأول فقط) أو رقم الهاتف أو كود الحساب، أو افتح شاشة الحسابات للبحث السريع.",
+                    Title: "لم يتم العثور على حساب باسم «" + ctxParse.EntityName + "»",
+                    ReplyText: "بحثت في دليل الحسابات والزبائن والموردين عن **«" + ctxParse.EntityName + "»** ولم أعثر على حساب مطابق لهذا الاسم.\n💡 **تأكد من كتابة جزء من الاسم الصحيح** (مثلاً الاسم الأول فقط) أو رقم الهاتف أو كود الحساب، أو افتح شاشة الحسابات للبحث السريع.",
                     GeneratedAtUtc: now,
-                    Cards: Array.Empty<MobileAiKpiCardDto>(),
+                    KpiCards: Array.Empty<MobileAiKpiCardDto>(),
                     Rows: Array.Empty<MobileAiTableRowDto>(),
-                    QuickActions: new[]
+                    Actions: new[]
                     {
                         new MobileAiQuickActionDto("استعراض دليل الحسابات والزبائن", "accounts"),
                         new MobileAiQuickActionDto("تقرير الديون والذمم", "debts")
                     },
-                    SuggestedQuestions: new[]
+                    FollowUpSuggestions: new[]
                     {
                         "ما هي ديون الزبائن المستحقة لنا (الذمم المدينة)؟",
                         "ما هي التزاماتنا للموردين (الذمم الدائنة)؟",
@@ -259,19 +259,19 @@ public sealed partial class MelroliaRepository
             return new MobileAiChatResponse(
                 IntentKind: "guide_install",
                 Title: "دليل ربط وتشغيل وتثبيت تطبيق «دقيق موبايل» بالنظام الرئيسي",
-                Subtitle: "📱 **خطوات ربط وتشغيل تطبيق «دقيق موبايل» بالنظام المحاسبي الرئيسي:**\n1. **من الحاسوب الرئيسي (النظام المكتبي):** افتح شاشة **«ربط وإدارة تطبيق دقيق موبايل»** من الشريط العلوي، وتأكد أن حالة البوابة **«متصل ويعمل (Running)»** وأن الهاتف والحاسوب على نفس شبكة الـ Wi-Fi.\n2. **الربط عبر تطبيق الموبايل (QR Code):** من شاشة تسجيل الدخول في تطبيق الهاتف اضغط **«مسح رمز QR للربط السريع»** ووجّه الكاميرا نحو الباركود الظاهر في شاشة الحاسوب ليتم جلب عنوان الـ IP والمنفذ (`5078`) تلقائياً، ثم سجّل الدخول باسم المستخدم وكلمة المرور.\n3. **على الآيفون والآيباد (iOS / iPadOS):** افتح رابط البوابة في متصفح **Safari** ثم اضغط زر **مشاركة (⬆\uFE0F)** واختر **«إضافة إلى الشاشة الرئيسية (Add to Home Screen)»** ليظهر كأيقونة تطبيق مستقلة بملء الشاشة.\n4. **على الحاسوب واللابتوب (Desktop):** اضغط زر **«تثبيت التطبيق / اختصار سطح المكتب»** أعلى الشاشة لإنشاء أيقونة تطبيق مستقلة على سطح المكتب.",
+                ReplyText: "📱 **خطوات ربط وتشغيل تطبيق «دقيق موبايل» بالنظام المحاسبي الرئيسي:**\n1. **من الحاسوب الرئيسي (النظام المكتبي):** افتح شاشة **«ربط وإدارة تطبيق دقيق موبايل»** من الشريط العلوي، وتأكد أن حالة البوابة **«متصل ويعمل (Running)»** وأن الهاتف والحاسوب على نفس شبكة الـ Wi-Fi.\n2. **الربط عبر تطبيق الموبايل (QR Code):** من شاشة تسجيل الدخول في تطبيق الهاتف اضغط **«مسح رمز QR للربط السريع»** ووجّه الكاميرا نحو الباركود الظاهر في شاشة الحاسوب ليتم جلب عنوان الـ IP والمنفذ (`5078`) تلقائياً، ثم سجّل الدخول باسم المستخدم وكلمة المرور.\n3. **على الآيفون والآيباد (iOS / iPadOS):** افتح رابط البوابة في متصفح **Safari** ثم اضغط زر **مشاركة (⬆\uFE0F)** واختر **«إضافة إلى الشاشة الرئيسية (Add to Home Screen)»** ليظهر كأيقونة تطبيق مستقلة بملء الشاشة.\n4. **على الحاسوب واللابتوب (Desktop):** اضغط زر **«تثبيت التطبيق / اختصار سطح المكتب»** أعلى الشاشة لإنشاء أيقونة تطبيق مستقلة على سطح المكتب.",
                 GeneratedAtUtc: now,
-                Cards: new[]
+                KpiCards: new[]
                 {
                     new MobileAiKpiCardDto("الربط السريع (QR)", "شاشة ربط الموبايل ⬅ مسح QR", "ضبط تلقائي لعنوان الخادم والمنفذ 5078", "primary"),
                     new MobileAiKpiCardDto("آيفون وآيباد وسطـح المكتب", "تثبيت كتطبيق مستقل (PWA)", "يعمل بملء الشاشة على جميع المقاسات", "success")
                 },
                 Rows: Array.Empty<MobileAiTableRowDto>(),
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح نافذة التثبيت والاختصار", "install_app")
                 },
-                SuggestedQuestions: new[]
+                FollowUpSuggestions: new[]
                 {
                     "كيف أضيف مادة جديدة أو خدمة مباشرة داخل الفاتورة؟",
                     "كيف تعمل ميزة مواد التعبئة والتغليف المرافقة للبيع؟",
@@ -290,20 +290,20 @@ public sealed partial class MelroliaRepository
                 return new MobileAiChatResponse(
                     IntentKind: "guide_packaging",
                     Title: "ميزة مواد التعبئة والتغليف والمستهلكات المرافقة للبيع",
-                    Subtitle: "صُممت ميزة **مواد التعبئة والتغليف** في نظام «دقيق» لمعالجة المواد التي تُصرف مع المبيعات مجاناً للزبون ولكن لها كلفة شراء ومخزون حقيقي (مثل: علاكة فاخرة مطبوعة بكلفة 1,000 د.ع، كارتون تعبئة، علب تغليف):\n1. **عند تعريف الصنف أو الإدخال السريع:** فعّل خيار **«☐ مادة تعبئة وتغليف مرافقة للبيع (سعر بيع 0)»** ليقوم النظام تلقائياً بتصنيفها ضمن مجموعة `مواد التعبئة والتغليف` وتصفير سعر بيعها مع حفظ كلفة شرائها.\n2. **أثناء البيع (الفاتورة المتقدمة / الكاشير / الموبايل):** بمجرد إضافة المادة للفاتورة تنزل بسعر بيع `0` وتُعلّم آلياً كمنصرف تعبئة/هدية، فتخصم الكمية من المخزن وتُحمّل كلفتها الفعلية (FIFO/المتوسط) على حساب **مصاريف الهدايا والتغليف (3643)** بدلاً من تضخيم كلفة البضاعة المباعة.\n3. **في الطباعة:** يمكنك إظهارها أو إخفاؤها من وصل الزبون عبر إعداد `إخفاء مواد التعبئة والتغليف والهدايا المجانية في طباعة الفاتورة`.",
+                    ReplyText: "صُممت ميزة **مواد التعبئة والتغليف** في نظام «دقيق» لمعالجة المواد التي تُصرف مع المبيعات مجاناً للزبون ولكن لها كلفة شراء ومخزون حقيقي (مثل: علاكة فاخرة مطبوعة بكلفة 1,000 د.ع، كارتون تعبئة، علب تغليف):\n1. **عند تعريف الصنف أو الإدخال السريع:** فعّل خيار **«☐ مادة تعبئة وتغليف مرافقة للبيع (سعر بيع 0)»** ليقوم النظام تلقائياً بتصنيفها ضمن مجموعة `مواد التعبئة والتغليف` وتصفير سعر بيعها مع حفظ كلفة شرائها.\n2. **أثناء البيع (الفاتورة المتقدمة / الكاشير / الموبايل):** بمجرد إضافة المادة للفاتورة تنزل بسعر بيع `0` وتُعلّم آلياً كمنصرف تعبئة/هدية، فتخصم الكمية من المخزن وتُحمّل كلفتها الفعلية (FIFO/المتوسط) على حساب **مصاريف الهدايا والتغليف (3643)** بدلاً من تضخيم كلفة البضاعة المباعة.\n3. **في الطباعة:** يمكنك إظهارها أو إخفاؤها من وصل الزبون عبر إعداد `إخفاء مواد التعبئة والتغليف والهدايا المجانية في طباعة الفاتورة`.",
                     GeneratedAtUtc: now,
-                    Cards: new[]
+                    KpiCards: new[]
                     {
                         new MobileAiKpiCardDto("سعر البيع للزبون", "0 د.ع (مجاني)", "لا يزيد إجمالي الفاتورة على الزبون", "primary"),
                         new MobileAiKpiCardDto("الأثر المخزني والمحاسبي", "خصم مخزني + إثبات كلفة", "يُرحّل لحساب مصاريف التغليف والهدايا 3643", "success")
                     },
                     Rows: Array.Empty<MobileAiTableRowDto>(),
-                    QuickActions: new[]
+                    Actions: new[]
                     {
                         new MobileAiQuickActionDto("فتح الإدخال السريع للأصناف", "quick_items"),
                         new MobileAiQuickActionDto("إنشاء فاتورة مبيعات", "invoices")
                     },
-                    SuggestedQuestions: new[]
+                    FollowUpSuggestions: new[]
                     {
                         "ما هي أرصدة وكلف مواد التعبئة والتغليف؟",
                         "كيف أضيف مادة جديدة أو خدمة مباشرة داخل الفاتورة؟",
@@ -320,20 +320,20 @@ public sealed partial class MelroliaRepository
                 return new MobileAiChatResponse(
                     IntentKind: "guide_inline_item",
                     Title: "إضافة مادة جديدة أو بند خدمي مباشرة داخل الفاتورة",
-                    Subtitle: "يوفر نظام «دقيق» **4 أساليب متكاملة ومحكمة** لإضافة مادة غير مسجلة أو بند خدمي (مثل أجور نقل/تحميل) أثناء تحرير الفاتورة دون ضياع الوقت:\n1. **الزر المباشر `[+ صنف جديد / سطر فوري]` بجانب بحث الأصناف:** يفتح بطاقة سريعة مملوءة مسبقاً بالباركود أو الاسم الذي كتبته، مع تحديد النوع (`مادة مخزنية` / `مادة تغليف بسعر 0` / `بند خدمي مثل أجور نقل`) والكمية لتنزل فوراً في الفاتورة.\n2. **التحرير المباشر داخل سطر الفاتورة (`Insert` أو زر `⚡ سطر حر` في الحاسوب):** يدرج سطراً قابلاً للكتابة المباشرة داخل جدول الفاتورة ويحفظ الصنف ووحدته ورصيده الافتتاحي تلقائياً داخل نفس معاملة الفاتورة (Transaction) عند الحفظ.\n3. **الاكتشاف الذكي عند مسح باركود جديد:** يعرض خيار تعريف المادة فوراً وإدراجها في السطر بدون الخروج من الفاتورة.",
+                    ReplyText: "يوفر نظام «دقيق» **4 أساليب متكاملة ومحكمة** لإضافة مادة غير مسجلة أو بند خدمي (مثل أجور نقل/تحميل) أثناء تحرير الفاتورة دون ضياع الوقت:\n1. **الزر المباشر `[+ صنف جديد / سطر فوري]` بجانب بحث الأصناف:** يفتح بطاقة سريعة مملوءة مسبقاً بالباركود أو الاسم الذي كتبته، مع تحديد النوع (`مادة مخزنية` / `مادة تغليف بسعر 0` / `بند خدمي مثل أجور نقل`) والكمية لتنزل فوراً في الفاتورة.\n2. **التحرير المباشر داخل سطر الفاتورة (`Insert` أو زر `⚡ سطر حر` في الحاسوب):** يدرج سطراً قابلاً للكتابة المباشرة داخل جدول الفاتورة ويحفظ الصنف ووحدته ورصيده الافتتاحي تلقائياً داخل نفس معاملة الفاتورة (Transaction) عند الحفظ.\n3. **الاكتشاف الذكي عند مسح باركود جديد:** يعرض خيار تعريف المادة فوراً وإدراجها في السطر بدون الخروج من الفاتورة.",
                     GeneratedAtUtc: now,
-                    Cards: new[]
+                    KpiCards: new[]
                     {
                         new MobileAiKpiCardDto("مادة مخزنية جديدة", "بطاقة + وحدة + رصيد", "تُحفظ في دليل الأصناف وتدخل المخزن فوراً", "primary"),
                         new MobileAiKpiCardDto("بند خدمي (أجور نقل/تحميل)", "إيراد/مصروف بدون مخزن", "AffectsStock = 0 مع ترحيل مالي كامل", "info")
                     },
                     Rows: Array.Empty<MobileAiTableRowDto>(),
-                    QuickActions: new[]
+                    Actions: new[]
                     {
                         new MobileAiQuickActionDto("فتح شاشة الفواتير", "invoices"),
                         new MobileAiQuickActionDto("فتح الإدخال السريع للأصناف", "quick_items")
                     },
-                    SuggestedQuestions: new[]
+                    FollowUpSuggestions: new[]
                     {
                         "كيف تعمل ميزة مواد التعبئة والتغليف المرافقة للبيع؟",
                         "ما هو ملخص مبيعات وتحصيلات اليوم؟",
@@ -359,7 +359,7 @@ public sealed partial class MelroliaRepository
             var totalQty = packagingItems.Sum(x => Math.Max(0m, x.Quantity));
             var totalValue = packagingItems.Sum(x => Math.Max(0m, x.Quantity) * x.PurchasePrice);
 
-            var packagingRows = packagingItems.Take(10).Select(BuildStockRow).ToList();
+            var packagingRows = packagingItems.Take(10).Select(x => StockRow(x, perms, curr)).ToList();
 
             var pkSub = packagingItems.Count == 0
                 ? "لا توجد حالياً أصناف مسجلة تحت تصنيف «مواد التعبئة والتغليف». يمكنك إضافة علاكة مطبوعة أو كارتون تعبئة من شاشة الإدخال السريع للأصناف بتفعيل خيار (مادة تعبئة وتغليف مرافقة للبيع)."
@@ -368,20 +368,20 @@ public sealed partial class MelroliaRepository
             return new MobileAiChatResponse(
                 IntentKind: "packaging_inventory",
                 Title: "أرصدة وكلف مواد التعبئة والتغليف",
-                Subtitle: pkSub,
+                ReplyText: pkSub,
                 GeneratedAtUtc: now,
-                Cards: new[]
+                KpiCards: new[]
                 {
                     new MobileAiKpiCardDto("عدد مواد التغليف", $"{packagingItems.Count} صنف", "مصنفة كمواد تعبئة وتغليف", "primary"),
                     new MobileAiKpiCardDto("إجمالي الكميات المتاحة", $"{totalQty:0.###}", "جاهزة للصرف مع الفواتير", "success")
                 }.Concat(perms.CanViewCostPrice ? new[] { new MobileAiKpiCardDto("إجمالي كلفة التغليف بالمخزن", $"{totalValue:N0} {curr}", "تُحمّل على حساب 3643 عند الصرف", "info") } : Array.Empty<MobileAiKpiCardDto>()).ToArray(),
                 Rows: packagingRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("إضافة مادة تعبئة وتغليف جديدة", "quick_items"),
                     new MobileAiQuickActionDto("استعراض المخزون", "inventory")
                 },
-                SuggestedQuestions: new[]
+                FollowUpSuggestions: new[]
                 {
                     "ما هي المواد الناقصة أو النافذة في المخزن؟",
                     "كيف تعمل ميزة مواد التعبئة والتغليف المرافقة للبيع؟",
@@ -399,14 +399,14 @@ public sealed partial class MelroliaRepository
             bool isDraftFilter = normalized.Contains("مؤقت") || normalized.Contains("غير مرحل") || normalized.Contains("مسوده");
             // Only the latest 50 entries are read, and the draft words narrow them to status
             // "مؤقت". Every figure and the balance verdict below cover those entries only.
-            var entries = await GetJournalEntriesAsync(user, status: isDraftFilter ? "مؤقت" : null, pageSize: 50, ct: ct);
+            var entries = await GetJournalEntriesAsync(user, null, null, null, status: isDraftFilter ? "مؤقت" : null, onlyManual: false, limit: 50, ct: ct);
             
             var unbalanced = entries.Count(e => e.IsUnbalanced);
             var pending = entries.Count(e => string.Equals(e.Status, "مؤقت", StringComparison.OrdinalIgnoreCase));
             var totalDr = entries.Sum(e => e.TotalDebit);
             var totalCr = entries.Sum(e => e.TotalCredit);
 
-            var auditRows = entries.Take(8).Select(BuildJournalRow).ToList();
+            var auditRows = entries.Take(8).Select(x => JournalRow(x, curr)).ToList();
 
             // The balanced text rests on no entry being flagged unbalanced, and it prints the
             // debit total for both sides.
@@ -417,20 +417,20 @@ public sealed partial class MelroliaRepository
             return new MobileAiChatResponse(
                 IntentKind: "journals_audit",
                 Title: isDraftFilter ? "القيود المؤقتة (غير المرحلة)" : "الرقابة المحاسبية وفحص توازن القيود",
-                Subtitle: auditSub,
+                ReplyText: auditSub,
                 GeneratedAtUtc: now,
-                Cards: new[]
+                KpiCards: new[]
                 {
                     new MobileAiKpiCardDto("حالة التوازن المحاسبي", unbalanced == 0 ? "متوازن 100% ✓" : $"{unbalanced} غير متوازن", $"فحص آخر {entries.Count} قيد", unbalanced == 0 ? "success" : "danger"),
                     new MobileAiKpiCardDto("إجمالي حركة القيود المفحوصة", $"{totalDr:N0} {curr}", $"مطابق للدائن ({totalCr:N0})", "primary"),
                     new MobileAiKpiCardDto("القيود المؤقتة (مسودة)", $"{pending} قيد", "قابلة للمراجعة والترحيل", pending > 0 ? "warning" : "info")
                 },
                 Rows: auditRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح شاشة القيود المحاسبية", "journals")
                 },
-                SuggestedQuestions: new[]
+                FollowUpSuggestions: new[]
                 {
                     "ما هي القيود المؤقتة غير المرحلة؟",
                     "كم رصيد الصناديق والسيولة النقدية الآن؟",
@@ -451,7 +451,7 @@ public sealed partial class MelroliaRepository
             // The period is month to date: on the 17th it covers the 1st through the 17th.
             var cashMonthStart = new DateOnly(cashToday.Year, cashToday.Month, 1);
 
-            var cashboxSt = await CashBoxStatementAsync(cashBoxId: null, fromDate: cashMonthStart, toDate: cashToday, ct: ct);
+            var cashboxSt = await CashBoxStatementAsync(cashBoxAccountId: null, from: cashMonthStart, to: cashToday, search: null, ct: ct);
             var expenses = await GetExpensesRevenuesReportAsync(cashMonthStart, cashToday, ct);
             // The balance is summed over every box returned, but only the first five get rows.
             var totalCashBalance = cashboxSt.CashBoxes.Sum(cb => cb.Balance);
@@ -465,8 +465,8 @@ public sealed partial class MelroliaRepository
                     Value: $"{cb.Balance:N0} {curr}",
                     Badge: cb.Balance >= 0 ? "رصيد متاح" : "مكشوف",
                     Tone: cb.Balance >= 0 ? "success" : "danger",
-                    RoutePath: "cashbox_report",
-                    RecordId: cb.Id));
+                    TargetRoute: "cashbox_report",
+                    TargetId: cb.Id));
             }
 
             // Up to four expense accounts follow the cash box rows, so at most nine rows are
@@ -479,8 +479,8 @@ public sealed partial class MelroliaRepository
                     Value: $"{exp.TotalAmount:N0} {curr}",
                     Badge: "مصروفات",
                     Tone: "warning",
-                    RoutePath: "expenses_report",
-                    RecordId: exp.AccountId));
+                    TargetRoute: "expenses_report",
+                    TargetId: exp.AccountId));
             }
 
             // Receipts include revenues: 500,000 in receipts plus 200,000 in revenues show as
@@ -495,9 +495,9 @@ public sealed partial class MelroliaRepository
             return new MobileAiChatResponse(
                 IntentKind: "cash_and_expenses",
                 Title: "السيولة النقدية وحركة الصناديق والمصروفات",
-                Subtitle: finSub,
+                ReplyText: finSub,
                 GeneratedAtUtc: now,
-                Cards: new[]
+                KpiCards: new[]
                 {
                     new MobileAiKpiCardDto("إجمالي أرصدة الصناديق الآن", $"{totalCashBalance:N0} {curr}", $"موزعة على {cashboxSt.CashBoxes.Count} صندوق", "success"),
                     new MobileAiKpiCardDto("مصروفات الشهر الحالي", $"{expenses.TotalExpenses:N0} {curr}", $"{expenses.ExpensesCount} حركة مصروف", "warning"),
@@ -505,13 +505,13 @@ public sealed partial class MelroliaRepository
                     new MobileAiKpiCardDto("صافي التدفق النقدي", $"{expenses.NetCashFlow:N0} {curr}", "المقبوضات مطروحاً منها المدفوعات والمصاريف", expenses.NetCashFlow >= 0 ? "info" : "danger")
                 },
                 Rows: cashRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح كشف حساب الصندوق", "cashbox_report"),
                     new MobileAiQuickActionDto("فتح السندات والمصروفات", "vouchers"),
                     new MobileAiQuickActionDto("تقرير المصروفات والإيرادات", "expenses_report")
                 },
-                SuggestedQuestions: new[]
+                FollowUpSuggestions: new[]
                 {
                     "ما هو ملخص مبيعات وتحصيلات اليوم؟",
                     "ما هي ديون الزبائن المستحقة لنا (الذمم المدينة)؟",
@@ -532,11 +532,11 @@ public sealed partial class MelroliaRepository
 
             // Totals and counts come from the report. The rows are the first ten of at most 200
             // fetched accounts after filtering.
-            var debts = await GetDebtsReportAsync(filter: isPayableFocus ? "payables" : "all", pageSize: 200, ct: ct);
+            var debts = await GetDebtsReportAsync(kind: isPayableFocus ? "payables" : "all", search: null, limit: 200, ct: ct);
             var debtRows = debts.Items
                 .Where(x => isCreditLimitFocus ? x.ExceededCreditLimit : (isPayableFocus ? !x.IsDebit : x.IsDebit))
                 .Take(10)
-                .Select(BuildDebtRow)
+                .Select(x => DebtRow(x, curr))
                 .ToList();
 
             var debtSub = $"ملخص مركز الذمم والديون في **{summary.Name}**:\n" +
@@ -548,9 +548,9 @@ public sealed partial class MelroliaRepository
             return new MobileAiChatResponse(
                 IntentKind: "debts_report",
                 Title: isPayableFocus ? "التزامات الموردين (الذمم الدائنة)" : "تقرير ديون الزبائن والذمم المالية",
-                Subtitle: debtSub,
+                ReplyText: debtSub,
                 GeneratedAtUtc: now,
-                Cards: new[]
+                KpiCards: new[]
                 {
                     new MobileAiKpiCardDto("إجمالي ما لنا (مدينون)", $"{debts.TotalReceivables:N0} {curr}", $"{debts.ReceivablesCount} حساب مدين", "primary"),
                     new MobileAiKpiCardDto("إجمالي ما علينا (دائنون)", $"{debts.TotalPayables:N0} {curr}", $"{debts.PayablesCount} حساب دائن", "warning"),
@@ -558,13 +558,13 @@ public sealed partial class MelroliaRepository
                     new MobileAiKpiCardDto("تجاوز سقف الائتمان", $"{debts.ExceededLimitCount} حساب", "تنبيهات الرقابة الائتمانية", debts.ExceededLimitCount > 0 ? "danger" : "info")
                 },
                 Rows: debtRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح تقرير الديون والذمم", "debts"),
                     new MobileAiQuickActionDto("تسجيل سند قبض / دفع", "vouchers"),
                     new MobileAiQuickActionDto("استعراض الحسابات", "accounts")
                 },
-                SuggestedQuestions: new[]
+                FollowUpSuggestions: new[]
                 {
                     "من هم الزبائن المتجاوزون لسقف الائتمان؟",
                     "ما هي التزاماتنا للموردين (الذمم الدائنة)؟",
@@ -615,8 +615,8 @@ public sealed partial class MelroliaRepository
             // The shortage focus switches the report query as well as the intent and the title.
             bool isShortageFocus = normalized.Contains("نواقص") || normalized.Contains("ناقص") || normalized.Contains("نافذ") || normalized.Contains("اعاده طلب");
 
-            var valuation = await GetInventoryValuationReportAsync(null, onlyShortage: isShortageFocus, searchTerm: null, canViewCostPrice: perms.CanViewCostPrice, ct: ct);
-            var itemRows = valuation.Items.Take(10).Select(BuildStockRow).ToList();
+            var valuation = await GetInventoryValuationReportAsync(storeId: null, onlyShortages: isShortageFocus, search: null, canViewCost: perms.CanViewCostPrice, ct: ct);
+            var itemRows = valuation.Items.Take(10).Select(x => StockRow(x, perms, curr)).ToList();
 
             var invSub = $"📦 **ملخص حالة المخازن والأصناف ({valuation.TotalItemsCount} صنف):**\n" +
                          $"• **المتوفر بالمخزن:** **{valuation.AvailableItemsCount} صنف** | **المنخفض:** **{valuation.LowStockCount} صنف** | **النافذ (0):** **{valuation.OutOfStockCount} صنف**\n" +
@@ -628,22 +628,22 @@ public sealed partial class MelroliaRepository
             return new MobileAiChatResponse(
                 IntentKind: isShortageFocus ? "inventory_shortages" : "inventory_valuation",
                 Title: isShortageFocus ? "تقرير نواقص المخزون والمواد النافذة" : "تقييم المخزون وحالة الأصناف",
-                Subtitle: invSub,
+                ReplyText: invSub,
                 GeneratedAtUtc: now,
-                Cards: new List<MobileAiKpiCardDto>
+                KpiCards: new List<MobileAiKpiCardDto>
                 {
                     new MobileAiKpiCardDto("إجمالي الأصناف", $"{valuation.TotalItemsCount} صنف", $"متوفر {valuation.AvailableItemsCount} صنف", "primary"),
                     new MobileAiKpiCardDto("نواقص ونافذ", $"{valuation.LowStockCount + valuation.OutOfStockCount} صنف", $"{valuation.OutOfStockCount} نافذ • {valuation.LowStockCount} منخفض", valuation.LowStockCount + valuation.OutOfStockCount > 0 ? "danger" : "success"),
                     new MobileAiKpiCardDto("القيمة البيعية", $"{valuation.TotalSaleValuation:N0} {curShort}", "بسعر البيع المفرد", "info")
                 }.Concat(perms.CanViewCostPrice && valuation.TotalCostValuation != null ? new[] { new MobileAiKpiCardDto("القيمة بالكلفة", $"{valuation.TotalCostValuation.Value:N0} {curShort}", $"هامش متوقع: {valuation.ExpectedMargin ?? 0:N0}", "success") } : Array.Empty<MobileAiKpiCardDto>()).ToList(),
                 Rows: itemRows,
-                QuickActions: new[]
+                Actions: new[]
                 {
                     new MobileAiQuickActionDto("فتح تقرير النواقص والتقييم", "valuation_report"),
                     new MobileAiQuickActionDto("استعراض المخزون والأصناف", "inventory"),
                     new MobileAiQuickActionDto("إدخال أصناف سريع", "quick_items")
                 },
-                SuggestedQuestions: new[]
+                FollowUpSuggestions: new[]
                 {
                     "ما هو الوضع المالي للشركة من القوائم المالية؟",
                     "ما هي أرباح هذا الشهر وصافي الربح بعد المصروفات؟",
@@ -679,7 +679,7 @@ public sealed partial class MelroliaRepository
                 var matchedItem = await FindBestMatchingItemAsync(cleanCandidate, perms.CanViewCostPrice, ct);
                 if (matchedItem != null)
                 {
-                    var itemResp = await BuildSmartItemConversationalResponseAsync(matchedItem.ItemUnitId, "overview", curr, perms.CanViewCostPrice, now, ct, matchedItem);
+                    var itemResp = await AiItemLookupAsync(matchedItem.ItemUnitId, ct, perms.CanViewCostPrice, matchedItem, curr, now);
                     if (itemResp is not null)
                     {
                         _aiSessions[user.Id] = new AiSessionMemory(null, null, matchedItem.ItemUnitId, matchedItem.Name, itemResp.IntentKind, now);
@@ -701,12 +701,12 @@ public sealed partial class MelroliaRepository
         bool isMonthQuery = normalized.Contains("شهر") || normalized.Contains("هذا الشهر");
         var fromDate = isMonthQuery ? monthStart : today;
 
-        var report = await UserSalesReportAsync(userId: null, fromDate: fromDate, toDate: today, canViewCostPrice: perms.CanViewCostPrice, ct: ct);
+        var report = await UserSalesReportAsync(userId: null, from: fromDate, to: today, canViewCost: perms.CanViewCostPrice, ct: ct);
         // Receivables and payables come from the dashboard, not from the chosen period.
         var dashboard = await DashboardAsync(perms, ct);
         // Only the first eight invoices are listed, while the counts and totals cover the whole
         // period.
-        var invoiceRows = report.Invoices.Take(8).Select(BuildSalesInvoiceRow).ToList();
+        var invoiceRows = report.Invoices.Take(8).Select(x => InvoiceRow(x, curr)).ToList();
 
         var periodLabel = isMonthQuery ? $"الشهر الحالي ({monthStart:yyyy-MM-dd} إلى {today:yyyy-MM-dd})" : $"اليوم ({today:yyyy-MM-dd})";
         // The cost and gross profit line appears only with cost permission and a non-null profit.
@@ -721,22 +721,22 @@ public sealed partial class MelroliaRepository
         return new MobileAiChatResponse(
             IntentKind: isMonthQuery ? "monthly_sales_summary" : "daily_executive_summary",
             Title: isMonthQuery ? "ملخص مبيعات وتحصيلات الشهر الحالي" : "الملخص التنفيذي لمبيعات ومؤشرات اليوم",
-            Subtitle: subtitle,
+            ReplyText: subtitle,
             GeneratedAtUtc: now,
-            Cards: new List<MobileAiKpiCardDto>
+            KpiCards: new List<MobileAiKpiCardDto>
             {
                 new MobileAiKpiCardDto(isMonthQuery ? "مبيعات الشهر" : "مبيعات اليوم", $"{report.TotalSalesAmount:N0} {curShort}", $"{report.TotalInvoicesCount} فاتورة بيع", "primary"),
                 new MobileAiKpiCardDto("المبيعات النقدية", $"{report.CashSalesAmount:N0} {curShort}", $"{report.CashInvoicesCount} فاتورة نقدية", "success"),
                 new MobileAiKpiCardDto("المبيعات الآجلة", $"{report.CreditSalesAmount:N0} {curShort}", $"{report.CreditInvoicesCount} فاتورة آجلة", "warning")
             }.Concat(perms.CanViewCostPrice && report.GrossProfitAmount != null ? new[] { new MobileAiKpiCardDto("مجمل الربح المحقق", $"{report.GrossProfitAmount.Value:N0} {curShort}", $"الكلفة: {report.TotalCostAmount ?? 0:N0} {curShort}", "info") } : Array.Empty<MobileAiKpiCardDto>()).ToList(),
             Rows: invoiceRows,
-            QuickActions: new[]
+            Actions: new[]
             {
                 new MobileAiQuickActionDto("إنشاء فاتورة مبيعات جديدة", "invoices"),
                 new MobileAiQuickActionDto("تقرير مبيعات المستخدمين", "sales_report"),
                 new MobileAiQuickActionDto("فتح كشف الصندوق", "cashbox_report")
             },
-            SuggestedQuestions: new[]
+            FollowUpSuggestions: new[]
             {
                 "ما هو الوضع المالي للشركة من القوائم المالية؟",
                 "ما هي أرباح هذا الشهر وصافي الربح بعد المصروفات؟",

@@ -1,3 +1,4 @@
+using Melrolia.MobileGateway.Models;
 using MySqlConnector;
 
 namespace Melrolia.MobileGateway.Data;
@@ -46,4 +47,10 @@ LIMIT 1", c, tx);
             throw new InvalidOperationException(isSupplier ? "لم يتم العثور على الحساب الأب للموردين (2321)." : "لم يتم العثور على الحساب الأب للزبائن (1321).");
         return (r.GetInt32(0), r.GetString(1), r.GetInt32(2), r.GetInt32(3));
     }
+
+    /// <summary>
+    /// The assistant's answers pass through here before they are returned; the callers hand it
+    /// only the answer, so it returns the answer as built.
+    /// </summary>
+    private static MobileAiChatResponse ApplyRoleAwareAiAdvisor(MobileAiChatResponse response) => response;
 }
