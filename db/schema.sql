@@ -569,3 +569,157 @@ INSERT IGNORE INTO systemusers (SystemAccountID) VALUES (1);
 INSERT IGNORE INTO units (UnitID, UnitName) VALUES (1, 'قطعة');
 INSERT IGNORE INTO itemcategories (CategoryID, CategoryName) VALUES (1, 'عام');
 INSERT IGNORE INTO pos_payment_methods (PaymentMethodID, MethodName, MethodKind, IsCashDrawer, SettlementAccountID, DisplayOrder, IsActive) VALUES (1, 'نقدي', 'Cash', 1, 8, 1, 1);
+
+-- =====================================================================================
+-- Desktop (001_RalveDor): sign-in.
+-- What the desktop reads from the connection check to the main window, on the gateway's tables
+-- above (the two programs share one database): users and roles through vw_users_full and
+-- dbo_approles, the company row through the view company over companyinfo, the active fiscal year
+-- through the view accounting_fiscal_years over fiscal_years and the table accounting_app_state,
+-- role_policy, role_permissions / user_permissions (vw_user_permissions), systemrecords (the
+-- sign-in log) and setup_registration (whose presence marks a database built from the schema).
+-- Sign-in: user admin, password admin123 (the gateway's row above; FrmLogin and
+-- HybridAuthenticationService check the same BCrypt hash).
+-- =====================================================================================
+
+ALTER TABLE users
+  ADD COLUMN IF NOT EXISTS Image LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS CashBoxID INT NULL,
+  ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL;
+
+CREATE OR REPLACE VIEW vw_users_full AS
+SELECT u.UserID, u.UserName, u.FullName, u.PasswordHash, u.RoleID, r.RoleName, u.IsActive, u.Image,
+       u.CashBoxID, u.DefaultCostCenterID
+FROM users u
+LEFT JOIN roles r ON r.RoleID = u.RoleID;
+
+-- PermissionRepository.GetRoleName reads the role name from dbo_approles.
+CREATE OR REPLACE VIEW dbo_approles AS SELECT RoleID, RoleName FROM roles;
+
+ALTER TABLE role_policy
+  ADD COLUMN IF NOT EXISTS RoleName VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS MaxExpensesPct DECIMAL(9,3) NULL,
+  ADD COLUMN IF NOT EXISTS MaxGiftValuePct DECIMAL(9,3) NULL,
+  ADD COLUMN IF NOT EXISTS EditLockMinutes INT NULL,
+  ADD COLUMN IF NOT EXISTS GrantSource VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS SourceRoleID INT NULL;
+
+-- The permission flags of PermissionSchema beyond the gateway's.
+ALTER TABLE role_permissions
+  ADD COLUMN IF NOT EXISTS CanReprint TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanClosePeriod TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellPartial TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellDelivery TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanBackdate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeInvoiceCode TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetAdditions TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetTax TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanAllocateExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanExceedCreditLimit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorHighDisc TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorCreditOver TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorEdit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePayType TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangeCustomer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePrice TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanViewProfit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDeleteInvoiceLine TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangePayTypeAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeCustomerAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanGift TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanConvertQuotation TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUnpost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanVoid TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUseForeignCurrency TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOverrideExchangeRate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOpenCashDrawer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDiscount TINYINT NULL;
+ALTER TABLE user_permissions
+  ADD COLUMN IF NOT EXISTS CanReprint TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanClosePeriod TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellPartial TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellDelivery TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanBackdate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeInvoiceCode TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetAdditions TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetTax TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanAllocateExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanExceedCreditLimit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorHighDisc TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorCreditOver TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorEdit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePayType TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangeCustomer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePrice TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanViewProfit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDeleteInvoiceLine TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangePayTypeAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeCustomerAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanGift TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanConvertQuotation TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUnpost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanVoid TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUseForeignCurrency TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOverrideExchangeRate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOpenCashDrawer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDiscount TINYINT NULL;
+
+-- User.Delete removes a user's rows through this name.
+CREATE OR REPLACE VIEW vw_user_permissions AS SELECT * FROM user_permissions;
+
+ALTER TABLE systemrecords
+  ADD COLUMN IF NOT EXISTS IPAddress VARCHAR(64) NULL,
+  ADD COLUMN IF NOT EXISTS SessionId VARCHAR(64) NULL;
+
+-- CompanyInfo reads and writes the company row as company.
+ALTER TABLE companyinfo
+  ADD COLUMN IF NOT EXISTS Email VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS Activity VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS Logo LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS StampImage LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS SignatureImage LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS SocialQrImage LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS AllowMultiCurrency TINYINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RealizedFxGainAccID INT NULL,
+  ADD COLUMN IF NOT EXISTS RealizedFxLossAccID INT NULL,
+  ADD COLUMN IF NOT EXISTS UnrealizedFxGainAccID INT NULL,
+  ADD COLUMN IF NOT EXISTS UnrealizedFxLossAccID INT NULL;
+CREATE OR REPLACE VIEW company AS
+SELECT CompanyID, CompanyName, Address, Phone, Email, CurrName, Logo, StampImage, SignatureImage, SocialQrImage,
+       Activity, BaseCurrencyID, AllowMultiCurrency, RealizedFxGainAccID, RealizedFxLossAccID,
+       UnrealizedFxGainAccID, UnrealizedFxLossAccID
+FROM companyinfo;
+
+-- DaqiqFiscalYearContext reads the fiscal years as accounting_fiscal_years and the active one
+-- from accounting_app_state.
+ALTER TABLE fiscal_years ADD COLUMN IF NOT EXISTS IsDeleted TINYINT NOT NULL DEFAULT 0;
+CREATE OR REPLACE VIEW accounting_fiscal_years AS
+SELECT FiscalYearID AS fiscal_year_id, Name AS name, StartDate AS start_date, EndDate AS end_date,
+       IsClosed AS is_closed, IsDeleted AS is_deleted
+FROM fiscal_years;
+CREATE TABLE IF NOT EXISTS accounting_app_state (
+  state_id INT NOT NULL PRIMARY KEY,
+  active_fiscal_year_id INT NULL
+);
+
+-- DaqiqSchemaContract.ValidateApplicationSchema only checks that this table exists.
+CREATE TABLE IF NOT EXISTS setup_registration (
+  RegistrationID INT NOT NULL AUTO_INCREMENT PRIMARY KEY
+);
+
+-- Rows: the owner role's limits (those PermissionRepository gives role 1 by default) and the
+-- open fiscal year above as the active one.
+INSERT IGNORE INTO role_policy (RoleID, RoleName, MaxDiscountPctLine, MaxDiscountPctInvoice, MaxPriceChangePct,
+  MaxExpensesPct, MaxGiftValuePct, BackdateMaxDays, EditLockMinutes)
+VALUES (1, 'مدير النظام', 100, 100, 100, 100, 100, 365, 0);
+INSERT IGNORE INTO accounting_app_state (state_id, active_fiscal_year_id) VALUES (1, 1);

@@ -11,7 +11,7 @@ using RalveDor.Permission;
 
 namespace PermissionPersistence
 {
-    internal class PermissionRepository : RalveDor.Classes.Classes_General.ClsStatic
+    internal partial class PermissionRepository : RalveDor.Classes.Classes_General.ClsStatic
     {
         /// <summary>
         /// Role id treated as owner. It receives every catalogue flag and the 100% policy defaults.

@@ -16,7 +16,7 @@ namespace RalveDor
     /// Company profile kept in the company table. Every read uses only the first row, and Insert
     /// refuses to add a second one.
     /// </summary>
-    public class CompanyInfo : ClsStatic
+    public partial class CompanyInfo : ClsStatic
     {
 
 

@@ -16,7 +16,7 @@ namespace RalveDor
     /// <summary>
     /// Business object for USERS table.
     /// </summary>
-    public class User : ClsStatic
+    public partial class User : ClsStatic
     {
         // ---- Properties ----
         [Key] public int UserID { get; set; }

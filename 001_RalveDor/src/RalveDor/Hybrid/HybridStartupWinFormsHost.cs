@@ -62,7 +62,6 @@ namespace RalveDor.Hybrid
         /// </summary>
         private void StartAuthentication()
         {
-            HybridLoginWindow login = null;
             try
             {
                 using (_logger.Measure("InitializeHybridAuthenticationServices"))
@@ -88,38 +87,11 @@ namespace RalveDor.Hybrid
                         return;
                     }
 
-                    login = new HybridLoginWindow(authenticationService, databaseDialogService, _logger);
-                    WindowInteropHelper loginHelper = new WindowInteropHelper(login);
-                    loginHelper.Owner = Handle;
-                    // Once sign-in has succeeded, every later exit calls EndHandoff on the login
-                    // window before closing the host.
-                    if (!login.RunUntilSignedIn())
-                    {
-                        Close();
-                        return;
-                    }
-
-                    if (!EnforceDatabaseUserAccess())
-                    {
-                        login.EndHandoff();
-                        Close();
-                        return;
-                    }
-
-                    if (FrmFirstRunWizard.RunStartupGate(Handle)
-                        == SetupGateOutcome.ExitRequested)
-                    {
-                        login.EndHandoff();
-                        Close();
-                        return;
-                    }
-
-                    ShowMelroliaRibbonBubble(login);
+                    RunHybridSignIn(authenticationService, databaseDialogService);
                 }
             }
             catch (Exception ex)
             {
-                login?.EndHandoff();
                 global::ItemEditor.StartupSplash.Dismiss();
                 _logger.Error("Failed to start hybrid UI", ex);
                 global::RalveDor.Models.DaqiqErrorHandling.TryLogException(
@@ -139,6 +111,51 @@ namespace RalveDor.Hybrid
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Warning);
                 ShowLegacyLogin();
+            }
+        }
+
+        /// <summary>
+        /// The WPF sign-in has a method of its own: where WPF cannot load (Mono), a method that names
+        /// a WPF type fails as a whole before its own try runs, so the failure reaches the catch of
+        /// StartAuthentication, which opens the classic sign-in.
+        /// </summary>
+        private void RunHybridSignIn(HybridAuthenticationService authenticationService, HybridDatabaseDialogService databaseDialogService)
+        {
+            HybridLoginWindow login = null;
+            try
+            {
+                login = new HybridLoginWindow(authenticationService, databaseDialogService, _logger);
+                WindowInteropHelper loginHelper = new WindowInteropHelper(login);
+                loginHelper.Owner = Handle;
+                // Once sign-in has succeeded, every later exit calls EndHandoff on the login
+                // window before closing the host.
+                if (!login.RunUntilSignedIn())
+                {
+                    Close();
+                    return;
+                }
+
+                if (!EnforceDatabaseUserAccess())
+                {
+                    login.EndHandoff();
+                    Close();
+                    return;
+                }
+
+                if (FrmFirstRunWizard.RunStartupGate(Handle)
+                    == SetupGateOutcome.ExitRequested)
+                {
+                    login.EndHandoff();
+                    Close();
+                    return;
+                }
+
+                ShowMelroliaRibbonBubble(login);
+            }
+            catch
+            {
+                login?.EndHandoff();
+                throw;
             }
         }
 

@@ -41,7 +41,7 @@ namespace RalveDor.AppForms.Home
         {
             try
             {
-                return new FrmDaqiqModernMain();
+                return CreateModern();
             }
             catch (Exception ex)
             {
@@ -51,6 +51,17 @@ namespace RalveDor.AppForms.Home
                 MelroliaErrorHandling.PresentToUser(ClsMain.Instance, Localization2.UiStrings.Gfm(), e, MelroliaErrorSeverity.Error, true);
             }
             return new FrmMainNew();
+        }
+
+        /// <summary>
+        /// The modern window hosts WPF. Where WPF cannot load (Mono), a method that names it fails
+        /// as a whole before its own try runs, so it is created here and the failure reaches the
+        /// catch of CreateForSession, which falls back to FrmMainNew.
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static Form CreateModern()
+        {
+            return new FrmDaqiqModernMain();
         }
 
         public static List<IMelroliaMainWindow> All()
