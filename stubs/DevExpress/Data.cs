@@ -69,3 +69,5 @@ namespace DevExpress.Data.Filtering
         class TextCriteria : CriteriaOperator { readonly string text; public TextCriteria(string t) { text = t; } public override string ToString() => text; }
     }
 }
+namespace DevExpress.Data.NetCompatibility.Extensions { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Data.Filtering.Helpers { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

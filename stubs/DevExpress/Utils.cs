@@ -207,3 +207,8 @@ namespace DevExpress.Utils.Drawing
         public void DrawString(string s, Font font, Brush brush, Rectangle rect) => Graphics.DrawString(s, font, brush, rect);
     }
 }
+namespace DevExpress.Utils.Serializing { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Paint { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Gesture { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Extensions { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Controls { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

@@ -1108,3 +1108,7 @@ namespace DevExpress.XtraEditors.DXErrorProvider
         public void SetIconAlignment(Control control, ErrorIconAlignment alignment) => provider.SetIconAlignment(control, alignment);
     }
 }
+namespace DevExpress.XtraEditors.Registrator { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Filtering { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Drawing { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Basic { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

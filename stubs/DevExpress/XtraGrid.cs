@@ -260,3 +260,6 @@ namespace DevExpress.XtraGrid.Columns
         public void EndUpdate() => view.EndUpdate();
     }
 }
+namespace DevExpress.XtraGrid.Repository { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraGrid.Locking { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraGrid.Drawing { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
