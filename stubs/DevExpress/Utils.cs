@@ -25,6 +25,8 @@ namespace DevExpress.Utils
         public PointFloat(float x, float y) { X = x; Y = y; }
         public float X { get; set; }
         public float Y { get; set; }
+        public static implicit operator PointF(PointFloat p) => new PointF(p.X, p.Y);
+        public static implicit operator PointFloat(PointF p) => new PointFloat(p.X, p.Y);
     }
 
     public class FormatInfo
@@ -102,6 +104,7 @@ namespace DevExpress.Utils
     {
         public string Text { get; set; }
         public ToolTipIconType Icon { get; set; }
+        public AppearanceObject Appearance { get; } = new AppearanceObject();
     }
     public class ToolTipTitleItem : ToolTipItem { }
 

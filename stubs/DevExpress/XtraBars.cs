@@ -200,6 +200,7 @@ namespace DevExpress.XtraBars
         public bool AllowQuickCustomization { get; set; }
         public bool AllowShowToolbarsPopup { get; set; }
         public bool ShowFullMenus { get; set; }
+        public BarMdiMenuMergeStyle MdiMenuMergeStyle { get; set; }
         public object Controller { get; set; }
         public event ItemClickEventHandler ItemClick;
         public void BeginInit() { }
@@ -273,9 +274,15 @@ namespace DevExpress.XtraBars.Helpers
 
 namespace DevExpress.XtraBars.Ribbon
 {
-    public class RibbonControl : Control { }
+    public class RibbonControl : Control
+    {
+        public List<BarItem> Items { get; } = new List<BarItem>();
+    }
     public class RibbonForm : XtraEditors.XtraForm { }
-    public class GalleryDropDown : Component { }
+    public class GalleryDropDown : Component
+    {
+        public void ShowPopup(Point p) { }
+    }
 }
 
 namespace DevExpress.XtraBars.Ribbon.ViewInfo

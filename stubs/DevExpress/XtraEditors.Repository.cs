@@ -211,6 +211,9 @@ namespace DevExpress.XtraEditors.Repository
         public bool CaseSensitiveSearch { get; set; }
         public bool AutoComplete { get; set; }
         public bool ThrowExceptionOnInvalidLookUpEditValueType { get; set; }
+        public DefaultBoolean AcceptEditorTextAsNewValue { get; set; }
+        public bool ShowHeader { get; set; } = true;
+        public bool ShowFooter { get; set; } = true;
         public event ProcessNewValueEventHandler ProcessNewValue;
         public object GetDataSourceRowByKeyValue(object keyValue)
         {
@@ -241,8 +244,6 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemLookUpEdit : RepositoryItemLookUpEditBase
     {
         public LookUpColumnInfoCollection Columns { get; } = new LookUpColumnInfoCollection();
-        public bool ShowHeader { get; set; } = true;
-        public bool ShowFooter { get; set; } = true;
         public bool ShowLines { get; set; } = true;
         public int AutoSearchColumnIndex { get; set; }
         public HorzAlignment HeaderClickMode { get; set; }

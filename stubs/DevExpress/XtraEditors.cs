@@ -183,6 +183,9 @@ namespace DevExpress.XtraEditors
     {
         bool pressed;
         public DialogResult DialogResult { get; set; }
+        public BorderStyles ButtonStyle { get; set; }
+        public AppearanceObject AppearanceHovered { get; } = new AppearanceObject();
+        public AppearanceObject AppearancePressed { get; } = new AppearanceObject();
         public bool AllowFocus { get; set; } = true;
         public void NotifyDefault(bool value) { }
         public void PerformClick() => OnClick(EventArgs.Empty);
@@ -211,6 +214,7 @@ namespace DevExpress.XtraEditors
         public SimpleButton() { Appearance.TextOptions.HAlignment = HorzAlignment.Center; }
         public SimpleButtonImageOptions ImageOptions { get; } = new SimpleButtonImageOptions();
         public Image Image { get => ImageOptions.Image; set => ImageOptions.Image = value; }
+        public SimpleButtonImageOptions GlyphOptions => ImageOptions;
         public PaintStyles PaintStyle { get; set; }
         public bool AllowGlyphSkinning { get; set; }
         public bool AutoWidthInLayoutControl { get; set; }
@@ -577,6 +581,7 @@ namespace DevExpress.XtraEditors
 
     public class GridLookUpEditBase : LookUpEditBase
     {
+        public void RefreshEditValue() => EditValue = EditValue;
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemGridLookUpEdit();
         public new RepositoryItemGridLookUpEdit Properties => (RepositoryItemGridLookUpEdit)base.Properties;
     }
@@ -813,8 +818,8 @@ namespace DevExpress.XtraEditors
     {
         public string Text { get; set; }
         public TileItemContentAlignment TextAlignment { get; set; }
-        public AppearanceObject Appearance => Normal;
-        public AppearanceObject Normal { get; } = new AppearanceObject();
+        public StateAppearances Appearance { get; } = new StateAppearances();
+        public ImageCollectionImageOptions ImageOptions { get; } = new ImageCollectionImageOptions();
         public Image Image { get; set; }
         public TileItemContentAlignment ImageAlignment { get; set; }
         public Point TextLocation { get; set; }
@@ -850,6 +855,9 @@ namespace DevExpress.XtraEditors
         public List<TileGroup> Groups { get; } = new List<TileGroup>();
         public StateAppearances AppearanceItem { get; } = new StateAppearances();
         public int ItemSize { get; set; }
+        public int IndentBetweenGroups { get; set; }
+        public int IndentBetweenItems { get; set; }
+        public TileItemBorderVisibility ItemBorderVisibility { get; set; }
         public bool AllowDrag { get; set; }
         public int MaxId { get; set; }
         public Orientation Orientation { get; set; }

@@ -49,6 +49,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public AppearanceObject Separator { get; } = new AppearanceObject();
         public AppearanceObject ViewCaption { get; } = new AppearanceObject();
         public AppearanceObject Lines { get; } = new AppearanceObject();
+        public AppearanceObject Caption { get; } = new AppearanceObject();
     }
 
     public class ColumnViewOptionsBehavior
@@ -313,6 +314,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public IEnumerable<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex);
         public GridColumn GetVisibleColumn(int index) => VisibleColumns.ElementAtOrDefault(index);
         public XtraEditors.BaseEdit ActiveEditor => null;
+        public bool Editable => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly;
         public object EditingValue { get => GetFocusedValue(); set => SetFocusedValue(value); }
 
         internal IList Rows => DevExpress.Data.ListData.GetList(DataSource);

@@ -22,6 +22,7 @@ namespace DevExpress.XtraGrid
     {
         public EmbeddedNavigatorButtons Buttons { get; } = new EmbeddedNavigatorButtons();
         public bool Visible { get; set; }
+        public System.Windows.Forms.Padding Margin { get; set; }
         public object TextStringFormat { get; set; }
     }
     public class NavigatorButton { public bool Visible { get; set; } = true; public bool Enabled { get; set; } = true; }
@@ -242,20 +243,25 @@ namespace DevExpress.XtraGrid.Columns
         public string GetTextCaption() => Caption;
     }
 
-    public class GridColumnCollection : List<GridColumn>
+    public class GridColumnCollection : CollectionBase, IEnumerable<GridColumn>
     {
         readonly ColumnView view;
         public GridColumnCollection(ColumnView view) { this.view = view; }
+        public GridColumn this[int index] => (GridColumn)InnerList[index];
         public GridColumn this[string fieldName] => ColumnByFieldName(fieldName) ?? ColumnByName(fieldName);
         public GridColumn ColumnByFieldName(string fieldName) => this.FirstOrDefault(c => string.Equals(c.FieldName, fieldName, StringComparison.OrdinalIgnoreCase));
         public GridColumn ColumnByName(string name) => this.FirstOrDefault(c => c.Name == name);
-        public new void Add(GridColumn column) { column.View = view; base.Add(column); view.SyncColumns(); }
-        public void AddRange(GridColumn[] columns) { foreach (var c in columns) { c.View = view; base.Add(c); } view.SyncColumns(); }
+        public new IEnumerator<GridColumn> GetEnumerator() => InnerList.Cast<GridColumn>().GetEnumerator();
+        IEnumerator<GridColumn> IEnumerable<GridColumn>.GetEnumerator() => GetEnumerator();
+        public void Add(GridColumn column) { column.View = view; InnerList.Add(column); view.SyncColumns(); }
+        public void AddRange(GridColumn[] columns) { foreach (var c in columns) { c.View = view; InnerList.Add(c); } view.SyncColumns(); }
         public GridColumn AddField(string fieldName) { var c = new GridColumn { FieldName = fieldName }; Add(c); return c; }
         public GridColumn AddVisible(string fieldName) { var c = new GridColumn { FieldName = fieldName }; Add(c); c.Visible = true; return c; }
         public GridColumn AddVisible(string fieldName, string caption) { var c = AddVisible(fieldName); c.Caption = caption; return c; }
-        public new void Clear() { base.Clear(); view.SyncColumns(); }
-        public new bool Remove(GridColumn column) { var r = base.Remove(column); view.SyncColumns(); return r; }
+        public void Remove(GridColumn column) { InnerList.Remove(column); view.SyncColumns(); }
+        public bool Contains(GridColumn column) => InnerList.Contains(column);
+        public int IndexOf(GridColumn column) => InnerList.IndexOf(column);
+        protected override void OnClearComplete() => view.SyncColumns();
         public void BeginUpdate() => view.BeginUpdate();
         public void EndUpdate() => view.EndUpdate();
     }

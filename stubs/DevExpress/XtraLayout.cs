@@ -92,6 +92,7 @@ namespace DevExpress.XtraLayout
         public bool Expanded { get; set; } = true;
         public LayoutType LayoutMode { get; set; }
         public AppearanceObject AppearanceGroup { get; } = new AppearanceObject();
+        public OptionsPrintControl OptionsPrint { get; } = new OptionsPrintControl();
         public TextAlignModeGroup TextAlignModeGroup { get; set; }
         public LayoutControlItem AddItem(string text, Control control) { var i = new LayoutControlItem { Text = text, Control = control }; Items.Add(i); return i; }
         public LayoutControlItem AddItem() { var i = new LayoutControlItem(); Items.Add(i); return i; }
