@@ -100,7 +100,9 @@ namespace DevExpress.Utils
         public object Location { get; set; }
     }
 
-    public class ToolTipItem
+    public class BaseToolTipItem { }
+
+    public class ToolTipItem : BaseToolTipItem
     {
         public string Text { get; set; }
         public ToolTipIconType Icon { get; set; }
@@ -110,7 +112,7 @@ namespace DevExpress.Utils
 
     public class SuperToolTip
     {
-        public List<object> Items { get; } = new List<object>();
+        public List<BaseToolTipItem> Items { get; } = new List<BaseToolTipItem>();
         public void Setup(object args) { }
     }
 
@@ -121,13 +123,25 @@ namespace DevExpress.Utils
         public ToolTipType ToolTipType { get; set; }
         public ToolTipIconType IconType { get; set; }
         public bool AllowHtmlText { get; set; }
+        public bool ShowBeak { get; set; }
         public int InitialDelay { get; set; }
         public int AutoPopDelay { get; set; }
         public void ShowHint(string text, ToolTipLocation location) { }
         public void ShowHint(string text) { }
+        public ToolTipControllerShowEventArgs CreateShowArgs() => new ToolTipControllerShowEventArgs();
+        public void ShowHint(ToolTipControllerShowEventArgs args, Point location) { }
         public void HideHint() { }
         public void SetToolTip(Control control, string text) { tip.SetToolTip(control, text); }
         public void SetSuperTip(Control control, SuperToolTip tip) { }
+    }
+
+    public class ToolTipControllerShowEventArgs : EventArgs
+    {
+        public string ToolTip { get; set; }
+        public string Title { get; set; }
+        public ToolTipIconType IconType { get; set; }
+        public ToolTipType ToolTipType { get; set; }
+        public bool AutoHide { get; set; } = true;
     }
 
     public class HyperlinkClickEventArgs : EventArgs

@@ -18,7 +18,6 @@ namespace DevExpress.XtraBars
     [Flags] public enum BarCanDockStyle { None = 0, Floating = 1, Left = 2, Top = 4, Right = 8, Bottom = 16, Standalone = 32, All = 63 }
     public enum BarMdiMenuMergeStyle { Always, WhenChildActivated, OnlyWhenChildMaximized, Never }
     public enum BarButtonStyle { Default, DropDown, Check, CheckDropDown }
-    public enum BarItemCaptionAlignment { Default, Left, Right, Top, Bottom }
 
     public class ItemClickEventArgs : EventArgs
     {
@@ -49,7 +48,7 @@ namespace DevExpress.XtraBars
         public BarItemVisibility Visibility { get => visibility; set { visibility = value; if (Shown != null) Shown.Visible = value != BarItemVisibility.Never; } }
         public BarItemLinkAlignment Alignment { get; set; }
         public BarItemPaintStyle PaintStyle { get; set; }
-        public BarItemCaptionAlignment CaptionAlignment { get; set; }
+        public HorzAlignment CaptionAlignment { get; set; }
         public string Hint { get; set; }
         public object Tag { get; set; }
         public int Width { get; set; }
@@ -269,6 +268,7 @@ namespace DevExpress.XtraBars.Helpers
     {
         public static void InitSkinGallery(object gallery) { }
         public static void InitSkinPopupMenu(object menu) { }
+        public static void InitSkinGalleryDropDown(object dropDown) { }
     }
 }
 

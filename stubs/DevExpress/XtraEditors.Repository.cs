@@ -81,7 +81,7 @@ namespace DevExpress.XtraEditors.Repository
         public char PasswordChar { get; set; }
         public CharacterCasing CharacterCasing { get; set; }
         public bool ValidateOnEnterKey { get; set; }
-        public bool AllowNullInput { get; set; } = true;
+        public DefaultBoolean AllowNullInput { get; set; }
         public DefaultBoolean AllowNullInputEx { get; set; }
         public HorzAlignment HorizontalAlignment { get; set; }
         public bool AutoSelectAllOnFocus { get; set; }

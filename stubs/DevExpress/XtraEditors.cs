@@ -1120,3 +1120,11 @@ namespace DevExpress.XtraEditors.Registrator { /* imported by the code; none of 
 namespace DevExpress.XtraEditors.Filtering { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 namespace DevExpress.XtraEditors.Drawing { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 namespace DevExpress.XtraEditors.Basic { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Container
+{
+    // Base of controls that hold repository items (the grid).
+    public class EditorContainer : System.Windows.Forms.Control
+    {
+        public DevExpress.XtraEditors.Repository.RepositoryItemCollection RepositoryItems { get; } = new DevExpress.XtraEditors.Repository.RepositoryItemCollection();
+    }
+}

@@ -102,7 +102,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public DefaultBoolean ShowVerticalLines { get; set; }
         public DefaultBoolean ShowHorizontalLines { get; set; }
         public bool ShowGroupedColumns { get; set; }
-        public bool ColumnHeaderAutoHeight { get; set; }
+        public DefaultBoolean ColumnHeaderAutoHeight { get; set; }
         public bool ShowDetailButtons { get; set; } = true;
         public bool ShowViewCaption { get; set; }
         public bool AllowHtmlDrawHeaders { get; set; }

@@ -41,7 +41,7 @@ namespace DevExpress.XtraGrid
     }
 
     // Grid control: hosts a WinForms DataGridView in virtual mode; the main view supplies rows and columns.
-    public class GridControl : Control, ISupportInitialize
+    public class GridControl : XtraEditors.Container.EditorContainer, ISupportInitialize
     {
         public const int InvalidRowHandle = -2147483648;
         public const int NewItemRowHandle = -2147483647;
@@ -75,7 +75,6 @@ namespace DevExpress.XtraGrid
         public BaseView FocusedView { get => mainView; set { } }
         public ViewCollection ViewCollection { get; } = new ViewCollection();
         public ViewCollection Views => ViewCollection;
-        public RepositoryItemCollection RepositoryItems { get; } = new RepositoryItemCollection();
         public EmbeddedNavigator EmbeddedNavigator { get; } = new EmbeddedNavigator();
         public bool UseEmbeddedNavigator { get; set; }
         public object MenuManager { get; set; }
