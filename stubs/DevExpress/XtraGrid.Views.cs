@@ -552,7 +552,7 @@ namespace DevExpress.XtraGrid.Views.Base
                 if (g != null && IsValidRowHandle(value) && g.Columns.Count > 0 && value < g.RowCount)
                 {
                     syncing = true;
-                    try { var ci = g.CurrentCell?.ColumnIndex ?? 0; g.CurrentCell = g.Rows[value].Cells[Math.Max(0, ci)]; } catch (InvalidOperationException) { } finally { syncing = false; }
+                    try { var ci = g.CurrentCell?.ColumnIndex ?? 0; g.CurrentCell = g.Rows[value].Cells[Math.Max(0, ci)]; } catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { g.ClearSelection(); g.Rows[value].Selected = true; } finally { syncing = false; }
                 }
             }
         }

@@ -56,6 +56,7 @@ namespace DevExpress.XtraGrid
         };
         public GridControl()
         {
+            Size = new Size(400, 200);
             Controls.Add(Grid);
             Grid.DoubleClick += (s, e) => OnDoubleClick(e);
             Grid.Click += (s, e) => OnClick(e);
