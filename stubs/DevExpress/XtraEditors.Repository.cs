@@ -259,6 +259,7 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemGridLookUpEditBase : RepositoryItemLookUpEditBase
     {
         XtraGrid.Views.Grid.GridView view;
+        public new GridLookUpSearchMode SearchMode { get; set; }
         public XtraGrid.Views.Grid.GridView View { get => view ?? (view = new XtraGrid.Views.Grid.GridView()); set => view = value; }
         public XtraGrid.Views.Base.ColumnView PopupView { get => View; set => view = (XtraGrid.Views.Grid.GridView)value; }
         public void PopulateViewColumns()
@@ -269,10 +270,7 @@ namespace DevExpress.XtraEditors.Repository
         }
     }
 
-    public class RepositoryItemGridLookUpEdit : RepositoryItemGridLookUpEditBase
-    {
-        public GridLookUpSearchMode GridLookUpSearchMode { get; set; }
-    }
+    public class RepositoryItemGridLookUpEdit : RepositoryItemGridLookUpEditBase { }
 
     public class RepositoryItemSearchLookUpEdit : RepositoryItemGridLookUpEditBase { }
 

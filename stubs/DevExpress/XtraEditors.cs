@@ -919,8 +919,8 @@ namespace DevExpress.XtraEditors.Controls
         public LookUpColumnInfo(string fieldName, string caption) { FieldName = fieldName; Caption = caption; }
         public LookUpColumnInfo(string fieldName, int width) { FieldName = fieldName; Width = width; }
         public LookUpColumnInfo(string fieldName, string caption, int width) { FieldName = fieldName; Caption = caption; Width = width; }
-        public LookUpColumnInfo(string fieldName, string caption, int width, FormatType formatType, string formatString, bool visible, HorzAlignment alignment)
-        { FieldName = fieldName; Caption = caption; Width = width; FormatType = formatType; FormatString = formatString; Visible = visible; Alignment = alignment; }
+        public LookUpColumnInfo(string fieldName, string caption, int width, FormatType formatType, string formatString, bool visible, HorzAlignment alignment, ColumnSortOrder sortOrder, DefaultBoolean allowSort)
+        { FieldName = fieldName; Caption = caption; Width = width; FormatType = formatType; FormatString = formatString; Visible = visible; Alignment = alignment; SortOrder = sortOrder; AllowSort = allowSort; }
         public string FieldName { get; set; }
         public string Caption { get; set; }
         public int Width { get; set; }
@@ -929,6 +929,7 @@ namespace DevExpress.XtraEditors.Controls
         public string FormatString { get; set; }
         public HorzAlignment Alignment { get; set; }
         public ColumnSortOrder SortOrder { get; set; }
+        public DefaultBoolean AllowSort { get; set; }
     }
 
     public class LookUpColumnInfoCollection : List<LookUpColumnInfo>

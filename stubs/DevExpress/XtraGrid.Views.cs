@@ -215,6 +215,7 @@ namespace DevExpress.XtraGrid.Views.Base
     }
     public class GridColumnSortInfoCollection : List<ColumnSortInfo>
     {
+        public ColumnSortInfo Add(GridColumn column, ColumnSortOrder order) { var i = new ColumnSortInfo(column, order); Add(i); return i; }
         public void ClearAndAddRange(ColumnSortInfo[] items) { Clear(); AddRange(items); }
         public void ClearAndAddRange(ColumnSortInfo[] items, int groupCount) { Clear(); AddRange(items); }
     }
