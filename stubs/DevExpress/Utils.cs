@@ -25,6 +25,8 @@ namespace DevExpress.Utils
         public PointFloat(float x, float y) { X = x; Y = y; }
         public float X { get; set; }
         public float Y { get; set; }
+        public static implicit operator PointF(PointFloat p) => new PointF(p.X, p.Y);
+        public static implicit operator PointFloat(PointF p) => new PointFloat(p.X, p.Y);
     }
 
     public class FormatInfo
@@ -98,16 +100,19 @@ namespace DevExpress.Utils
         public object Location { get; set; }
     }
 
-    public class ToolTipItem
+    public class BaseToolTipItem { }
+
+    public class ToolTipItem : BaseToolTipItem
     {
         public string Text { get; set; }
         public ToolTipIconType Icon { get; set; }
+        public AppearanceObject Appearance { get; } = new AppearanceObject();
     }
     public class ToolTipTitleItem : ToolTipItem { }
 
     public class SuperToolTip
     {
-        public List<object> Items { get; } = new List<object>();
+        public List<BaseToolTipItem> Items { get; } = new List<BaseToolTipItem>();
         public void Setup(object args) { }
     }
 
@@ -118,13 +123,25 @@ namespace DevExpress.Utils
         public ToolTipType ToolTipType { get; set; }
         public ToolTipIconType IconType { get; set; }
         public bool AllowHtmlText { get; set; }
+        public bool ShowBeak { get; set; }
         public int InitialDelay { get; set; }
         public int AutoPopDelay { get; set; }
         public void ShowHint(string text, ToolTipLocation location) { }
         public void ShowHint(string text) { }
+        public ToolTipControllerShowEventArgs CreateShowArgs() => new ToolTipControllerShowEventArgs();
+        public void ShowHint(ToolTipControllerShowEventArgs args, Point location) { }
         public void HideHint() { }
         public void SetToolTip(Control control, string text) { tip.SetToolTip(control, text); }
         public void SetSuperTip(Control control, SuperToolTip tip) { }
+    }
+
+    public class ToolTipControllerShowEventArgs : EventArgs
+    {
+        public string ToolTip { get; set; }
+        public string Title { get; set; }
+        public ToolTipIconType IconType { get; set; }
+        public ToolTipType ToolTipType { get; set; }
+        public bool AutoHide { get; set; } = true;
     }
 
     public class HyperlinkClickEventArgs : EventArgs
@@ -207,3 +224,8 @@ namespace DevExpress.Utils.Drawing
         public void DrawString(string s, Font font, Brush brush, Rectangle rect) => Graphics.DrawString(s, font, brush, rect);
     }
 }
+namespace DevExpress.Utils.Serializing { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Paint { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Gesture { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Extensions { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.Utils.Controls { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

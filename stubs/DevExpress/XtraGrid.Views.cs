@@ -49,6 +49,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public AppearanceObject Separator { get; } = new AppearanceObject();
         public AppearanceObject ViewCaption { get; } = new AppearanceObject();
         public AppearanceObject Lines { get; } = new AppearanceObject();
+        public AppearanceObject Caption { get; } = new AppearanceObject();
     }
 
     public class ColumnViewOptionsBehavior
@@ -101,7 +102,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public DefaultBoolean ShowVerticalLines { get; set; }
         public DefaultBoolean ShowHorizontalLines { get; set; }
         public bool ShowGroupedColumns { get; set; }
-        public bool ColumnHeaderAutoHeight { get; set; }
+        public DefaultBoolean ColumnHeaderAutoHeight { get; set; }
         public bool ShowDetailButtons { get; set; } = true;
         public bool ShowViewCaption { get; set; }
         public bool AllowHtmlDrawHeaders { get; set; }
@@ -214,6 +215,7 @@ namespace DevExpress.XtraGrid.Views.Base
     }
     public class GridColumnSortInfoCollection : List<ColumnSortInfo>
     {
+        public ColumnSortInfo Add(GridColumn column, ColumnSortOrder order) { var i = new ColumnSortInfo(column, order); Add(i); return i; }
         public void ClearAndAddRange(ColumnSortInfo[] items) { Clear(); AddRange(items); }
         public void ClearAndAddRange(ColumnSortInfo[] items, int groupCount) { Clear(); AddRange(items); }
     }
@@ -313,6 +315,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public IEnumerable<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex);
         public GridColumn GetVisibleColumn(int index) => VisibleColumns.ElementAtOrDefault(index);
         public XtraEditors.BaseEdit ActiveEditor => null;
+        public bool Editable => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly;
         public object EditingValue { get => GetFocusedValue(); set => SetFocusedValue(value); }
 
         internal IList Rows => DevExpress.Data.ListData.GetList(DataSource);
@@ -550,7 +553,7 @@ namespace DevExpress.XtraGrid.Views.Base
                 if (g != null && IsValidRowHandle(value) && g.Columns.Count > 0 && value < g.RowCount)
                 {
                     syncing = true;
-                    try { var ci = g.CurrentCell?.ColumnIndex ?? 0; g.CurrentCell = g.Rows[value].Cells[Math.Max(0, ci)]; } catch (InvalidOperationException) { } finally { syncing = false; }
+                    try { var ci = g.CurrentCell?.ColumnIndex ?? 0; g.CurrentCell = g.Rows[value].Cells[Math.Max(0, ci)]; } catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { g.ClearSelection(); g.Rows[value].Selected = true; } finally { syncing = false; }
                 }
             }
         }
