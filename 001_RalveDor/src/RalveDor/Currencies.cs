@@ -60,7 +60,7 @@ namespace RalveDor
 
         public bool EnsureTableAvailable()
         {
-            AppClasses.SystemTools.MelroliaSchemaContract.ValidateApplicationSchema(xClsDb, false);
+            AppClasses.SystemTools.DaqiqSchemaContract.ValidateApplicationSchema(xClsDb, false);
             ValidateCurrencySchema();
             return true;
         }
@@ -326,7 +326,7 @@ namespace RalveDor
         public bool Delete()
         {
             // The deletion guard runs before anything else is checked.
-            Classes.MelroliaDeletionGuard.Ensure("حذف ارز", "حذف ارز فقط در مسیر مدیریت مستقیم انجام می‌شود.");
+            Classes.DaqiqDeletionGuard.Ensure("حذف ارز", "حذف ارز فقط در مسیر مدیریت مستقیم انجام می‌شود.");
             if (!EnsureTableAvailable()) return false;
 
             object baseFlag = xClsDb.ExecuteScalar("SELECT IsBase FROM currencies WHERE CurrencyID = @CurrencyID LIMIT 1",

@@ -51,8 +51,8 @@ namespace RalveDor
             catch (Exception ex)
             {
                 // A permission lookup failure is treated as "no draft rights".
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Accounting, "ManualJournalDraftPolicy.CurrentUserCanSaveDraft",
-                    null, "تعذر التحقق من صلاحية الحفظ كمسودة.", "PermissionService.For", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Accounting, "ManualJournalDraftPolicy.CurrentUserCanSaveDraft",
+                    null, "تعذر التحقق من صلاحية الحفظ كمسودة.", "PermissionService.For", null, null, null, Models.DaqiqErrorSeverity.Error);
                 return false;
             }
         }
@@ -127,7 +127,7 @@ namespace RalveDor
             // written.
             var reason = GetDraftSaveBlockReason(pr, isUpdate, currentStatus);
             if (reason != null)
-                throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(reason));
+                throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(reason));
         }
 
         public static bool IsMakerCheckerRequiredForNonPosters()
@@ -136,7 +136,7 @@ namespace RalveDor
             {
                 // Approval is off only for "0" or "false" (any case, after trimming). Blank, any
                 // other text, or a read failure keeps it required.
-                string configuredValue = Models.MelroliaSettingsService.GetString(RequireApprovalSettingKey,
+                string configuredValue = Models.DaqiqSettingsService.GetString(RequireApprovalSettingKey,
                     // Default is enabled: non-posters without Posting are drafts until
                     // a Posting-permitted approver completes approval.
                     PermissionService.RequireApprovalForNonPostersDefault);
@@ -170,7 +170,7 @@ namespace RalveDor
             if (saveAsDraft)
             {
                 if (isUpdate && !Regs.IsTemporaryStatus(status))
-                    throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                    throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                         "القيد مُرحّل أو مُعتمد (" + Regs.DescribeStatus(status) + "). لا يمكن حفظه "
                         + "كمسودة مؤقتة." + Environment.NewLine
                         + "تغيير حالة قيد مُعتمد يتطلب صلاحية الترحيل ثم يمر بدورة الموافقة الإلزامية المعتمدة."));

@@ -83,7 +83,7 @@ namespace RalveDor
 
                     if (!allowed)
                     {
-                        throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("این سند چندتایی در محدوده مرکز هزینه شما قرار نمی‌گیرد."));
+                        throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("این سند چندتایی در محدوده مرکز هزینه شما قرار نمی‌گیرد."));
                     }
                 }
                 int currencyId = sanad.CurrencyID ?? 0;
@@ -230,7 +230,7 @@ namespace RalveDor
                             if (!string.IsNullOrEmpty(draft.VersionStamp) &&
                                 !string.Equals(GetVersionStamp(sanad.ShID, conn, tx), draft.VersionStamp, StringComparison.Ordinal))
                             {
-                                throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                                throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                                     "این سند چندتایی توسط کاربر دیگری تغییر کرده است و ذخیره نشد." + Environment.NewLine +
                                     "صفحه را تازه سازی کنید و تغییرات جدید را مجدداً اعمال کنید."));
                             }
@@ -308,7 +308,7 @@ namespace RalveDor
                     int? headerCentre = sanad.CenterID > 0 ? (int?)sanad.CenterID : null;
                     if (!RalveDor.Classes.DaqiqCostCenterScope.CanAccessCenter(headerCentre, "multi_voucher", allowGlobal: true))
                     {
-                        throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("حذف این سند چندتایی در محدوده مرکز هزینه شما مجاز نیست."));
+                        throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("حذف این سند چندتایی در محدوده مرکز هزینه شما مجاز نیست."));
                     }
                 }
                 sanad.xClsDb.InTransaction((conn, tx) =>
@@ -511,7 +511,7 @@ namespace RalveDor
             // A currency id is required even for base-currency vouchers.
             if (draft.CurrencyId <= 0)
             {
-                throw Models.MelroliaErrorHandling.MarkUserFacing(
+                throw Models.DaqiqErrorHandling.MarkUserFacing(
                     new InvalidOperationException("واحد پول برگه مشخص نشده است."));
             }
             if (draft.BaseCurrencyId <= 0)

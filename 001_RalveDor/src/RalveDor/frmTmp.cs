@@ -51,7 +51,7 @@ namespace RalveDor
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(96F, 96F);
             StartPosition = FormStartPosition.CenterScreen;
-            Models.MelroliaAppIcon.Apply(this);
+            Models.DaqiqAppIcon.Apply(this);
 
             // تقليل الوميض
             SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);

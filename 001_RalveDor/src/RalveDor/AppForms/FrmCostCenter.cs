@@ -181,7 +181,7 @@ namespace RalveDor.AppForms
 
         private string _contractSourceHint = string.Empty;
         private bool _contractOwnedProject;
-        private Permission.PermissionRecord _pr;
+        private RalveDor.Permission.PermissionRecord _pr;
         private const string ThisForm = "FrmCostCenter";
         private bool _costCenterUxInjected;
 

@@ -117,7 +117,7 @@ namespace RalveDor.Classes
                 // drop the unlinked filter, and LinkAcquisitionEntry refuses to write.
                 try
                 {
-                    return AppClasses.SystemTools.MelroliaSchemaContract.HasAssetCardColumn(Db,
+                    return AppClasses.SystemTools.DaqiqSchemaContract.HasAssetCardColumn(Db,
                         "AcquisitionRegHeadID");
                 }
                 catch (Exception)

@@ -237,7 +237,7 @@ namespace RalveDor.Classes
         /// <summary>
         /// <c>ForcePreview</c> from <see cref="ResolveEffectiveForcePreview"/>; <c>PreserveReportPaper</c> always false; copies from the saved settings.
         /// </summary>
-        public static Models.MelroliaPrintOverrides BuildPrintExecutionOverrides(
+        public static Models.DaqiqPrintOverrides BuildPrintExecutionOverrides(
             MelroliaPrintScope scope,
             MelroliaDocumentPrintSettingsModel settings,
             string resolvedProfileKey,
@@ -248,7 +248,7 @@ namespace RalveDor.Classes
             // Copies are clamped to 1..20 again because the model can change after Load. Unset
             // settings give null, meaning no copies override.
             var hasUserPrintPref0 = settings != null && settings.IsSet;
-            return new Models.MelroliaPrintOverrides
+            return new Models.DaqiqPrintOverrides
             {
                 ForcePreview = ResolveEffectiveForcePreview(scope, settings, resolvedProfileKey, isAfterSaveAutoPrint, userExplicitlyAskedDialog),
                 PreserveReportPaper = false,

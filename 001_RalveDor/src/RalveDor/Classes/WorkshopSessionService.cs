@@ -61,7 +61,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Database, "EnsureSchemaReady", null, "WorkshopSessionService", "SCHEMA_PROBE_FAIL");
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Database, "EnsureSchemaReady", null, "WorkshopSessionService", "SCHEMA_PROBE_FAIL");
                 _schemaReady = null;
                 if (r != null) r.Message = "تعذر التحقق من قاعدة البيانات. حاول لاحقاً.";
                 return false;
@@ -96,7 +96,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Business, "GetOpenSession", null, "WorkshopSessionService", "OPEN_SESSION_FETCH_FAIL");
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Business, "GetOpenSession", null, "WorkshopSessionService", "OPEN_SESSION_FETCH_FAIL");
                 return null;
             }
         }
@@ -190,14 +190,14 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (InvalidOperationException ex) when (Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "StartWork", "WorkshopSessionService", "START_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "StartWork", "WorkshopSessionService", "START_TX_FAIL");
                 return result;
             }
         }
@@ -274,14 +274,14 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (InvalidOperationException ex) when (Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "FinishSession", "WorkshopSessionService", "FINISH_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "FinishSession", "WorkshopSessionService", "FINISH_TX_FAIL");
                 return result;
             }
         }
@@ -339,7 +339,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "RecordCompletedSession", "WorkshopSessionService", "RECORD_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "RecordCompletedSession", "WorkshopSessionService", "RECORD_TX_FAIL");
                 return result;
             }
         }
@@ -402,7 +402,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "ApproveSession", "WorkshopSessionService", "APPROVE_CALL_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "ApproveSession", "WorkshopSessionService", "APPROVE_CALL_FAIL");
                 return result;
             }
         }
@@ -466,14 +466,14 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (InvalidOperationException ex) when (Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "EditSession", "WorkshopSessionService", "EDIT_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "EditSession", "WorkshopSessionService", "EDIT_TX_FAIL");
                 return result;
             }
         }
@@ -521,14 +521,14 @@ namespace RalveDor.Classes
                 });
                 return result;
             }
-            catch (InvalidOperationException ex) when (Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "TransitionSession:" + eventType, "WorkshopSessionService", "TRANSITION_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "TransitionSession:" + eventType, "WorkshopSessionService", "TRANSITION_TX_FAIL");
                 return result;
             }
         }
@@ -568,7 +568,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Business, "CanMarkReady", null, "WorkshopSessionService", "CAN_READY_FAIL");
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Business, "CanMarkReady", null, "WorkshopSessionService", "CAN_READY_FAIL");
                 blockReason = "تعذر التحقق من جاهزية الأمر.";
                 return false;
             }
@@ -647,14 +647,14 @@ namespace RalveDor.Classes
                 }
                 return result;
             }
-            catch (InvalidOperationException ex) when (Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "MarkReady", "WorkshopSessionService", "READY_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "MarkReady", "WorkshopSessionService", "READY_TX_FAIL");
                 return result;
             }
         }
@@ -699,14 +699,14 @@ namespace RalveDor.Classes
                 }
                 return result;
             }
-            catch (InvalidOperationException ex) when (Models.MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (InvalidOperationException ex) when (Models.DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 result.Message = ex.Message;
                 return result;
             }
             catch (Exception ex)
             {
-                result.Message = Models.MelroliaErrorHandling.LogFaultForResult(ex, Models.MelroliaErrorCategory.Business, "ReopenOrder", "WorkshopSessionService", "REOPEN_TX_FAIL");
+                result.Message = Models.DaqiqErrorHandling.LogFaultForResult(ex, Models.DaqiqErrorCategory.Business, "ReopenOrder", "WorkshopSessionService", "REOPEN_TX_FAIL");
                 return result;
             }
         }

@@ -44,7 +44,7 @@ namespace RalveDor.Models
         {
             // Runs once, before the first use of this class. It registers the cache reset under
             // the name CostPolicyService.
-            Classes.DaqiqDatabaseContext.Register("CostPolicyService", InvalidateStateCache);
+            Classes.MelroliaDatabaseContext.Register("CostPolicyService", InvalidateStateCache);
         }
 
         public static void InvalidateStateCache()

@@ -19,7 +19,7 @@ namespace RalveDor.Models
         {
             // Registers InvalidateCache with the database context under this key, so the context
             // can drop the cached list.
-            Classes.DaqiqDatabaseContext.Register(Localization2.UiStrings.BFE(), () => InvalidateCache());
+            Classes.MelroliaDatabaseContext.Register(Localization2.UiStrings.BFE(), () => InvalidateCache());
         }
 
         /// <summary>

@@ -28,8 +28,8 @@ namespace RalveDor.AppClasses.AI
             // existing caches are kept.
             try
             {
-                long epoch = Classes.DaqiqDatabaseContext.Epoch;
-                string businessType = AppClasses.SystemTools.DaqiqBusinessTypeService.SelectedDefinition.Key;
+                long epoch = Classes.MelroliaDatabaseContext.Epoch;
+                string businessType = AppClasses.SystemTools.MelroliaBusinessTypeService.SelectedDefinition.Key;
                 // Both the epoch and the business key must match for the caches to be kept. A
                 // change in either drops both lists together, so screens and topics are rebuilt
                 // against the same state.
@@ -99,7 +99,7 @@ namespace RalveDor.AppClasses.AI
             {
                 if (entry == null || string.IsNullOrWhiteSpace(entry.Title)) continue;
                 // Screens hidden for the selected business type never enter the list.
-                if (!AppClasses.SystemTools.DaqiqBusinessTypeService.IsSectorKeyVisible(entry.FormName)) continue;
+                if (!AppClasses.SystemTools.MelroliaBusinessTypeService.IsSectorKeyVisible(entry.FormName)) continue;
                 if (string.Equals(entry.FormName, Permission.AppFormsCatalog.FormTemplatesEstimation, StringComparison.OrdinalIgnoreCase)
                     && !AppClasses.Items.Measure.MeasureModuleGate.IsEnabled()) continue;
                 // Entries whose title has no Arabic letters are skipped.

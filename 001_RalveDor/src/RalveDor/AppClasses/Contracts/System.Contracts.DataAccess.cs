@@ -82,7 +82,7 @@ namespace RalveDor.AppClasses.Contracts
         public DatabaseAccess Db => _db;
 
         /// <summary>جداول العقود موجودة في قاعدة البيانات.</summary>
-        public bool IsAvailable => SystemTools.MelroliaSchemaContract.HasContractsSchema(_db);
+        public bool IsAvailable => SystemTools.DaqiqSchemaContract.HasContractsSchema(_db);
 
         // ====================================================================
         // Guards

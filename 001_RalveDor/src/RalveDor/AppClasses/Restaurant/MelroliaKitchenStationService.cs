@@ -36,7 +36,7 @@ namespace RalveDor.AppClasses.Restaurant
             MelroliaRestaurantTableService.EnsureSchema();
 
             var db = new DatabaseAccess();
-            bool hasExt = AppClasses.SystemTools.MelroliaSchemaContract.HasKitchenStationMultiWindowColumns(db);
+            bool hasExt = AppClasses.SystemTools.DaqiqSchemaContract.HasKitchenStationMultiWindowColumns(db);
             var table = new DataTable();
             // The legacy query supplies constant '' and 1 so that both schemas yield the same
             // columns for the mapping below.
@@ -161,7 +161,7 @@ ORDER BY s.SortOrder ASC, s.CategoryID ASC";
                 .ToList();
 
             var db = new DatabaseAccess();
-            bool hasExt = AppClasses.SystemTools.MelroliaSchemaContract.HasKitchenStationMultiWindowColumns(db);
+            bool hasExt = AppClasses.SystemTools.DaqiqSchemaContract.HasKitchenStationMultiWindowColumns(db);
             db.InTransaction((conn, tx) =>
             {
                 // The whole table is deleted and rebuilt in one transaction, so any category

@@ -58,9 +58,9 @@ namespace RalveDor.AppClasses.Restaurant
             }
             catch (Exception exception)
             {
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     exception,
-                    Models.MelroliaErrorCategory.Database,
+                    Models.DaqiqErrorCategory.Database,
                     "AreTablesAvailable",
                     null,
                     "MelroliaRestaurantTableService",
@@ -68,7 +68,7 @@ namespace RalveDor.AppClasses.Restaurant
                     null,
                     null,
                     null,
-                    Models.MelroliaErrorSeverity.Error);
+                    Models.DaqiqErrorSeverity.Error);
                 return false;
             }
         }

@@ -115,9 +115,9 @@ namespace RalveDor.AppClasses.Sync
                         if (!_loopFaultLogged)
                         {
                             _loopFaultLogged = true;
-                            Models.MelroliaErrorHandling.TryLogException(
+                            Models.DaqiqErrorHandling.TryLogException(
                                 ex,
-                                Models.MelroliaErrorCategory.Integration,
+                                Models.DaqiqErrorCategory.Integration,
                                 Messages.MessageTexts.BKr(),
                                 null,
                                 Messages.MessageTexts.BKS(),
@@ -125,7 +125,7 @@ namespace RalveDor.AppClasses.Sync
                                 null,
                                 null,
                                 null,
-                                Models.MelroliaErrorSeverity.Error);
+                                Models.DaqiqErrorSeverity.Error);
                         }
                     }
 

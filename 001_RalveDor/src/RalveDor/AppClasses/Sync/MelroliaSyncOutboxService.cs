@@ -32,9 +32,9 @@ namespace RalveDor.AppClasses.Sync
             }
 
             _outboxUnavailableReported = true;
-            Models.MelroliaErrorHandling.TryLogException(
+            Models.DaqiqErrorHandling.TryLogException(
                 ex,
-                Models.MelroliaErrorCategory.Database,
+                Models.DaqiqErrorCategory.Database,
                 operation,
                 null,
                 Localization2.UiStrings.Jno(),
@@ -42,7 +42,7 @@ namespace RalveDor.AppClasses.Sync
                 null,
                 null,
                 null,
-                Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorSeverity.Error);
         }
 
         private static void MarkOutboxReachable()
@@ -124,9 +124,9 @@ namespace RalveDor.AppClasses.Sync
                 {
                     // Insert failures are logged every time with the entity type and guid,
                     // independent of the once-only flag.
-                    Models.MelroliaErrorHandling.TryLogException(
+                    Models.DaqiqErrorHandling.TryLogException(
                         ex,
-                        Models.MelroliaErrorCategory.Database,
+                        Models.DaqiqErrorCategory.Database,
                         Localization2.UiStrings.Jns(),
                         null,
                         Localization2.UiStrings.Jno(),
@@ -134,7 +134,7 @@ namespace RalveDor.AppClasses.Sync
                         null,
                         entityType,
                         syncGuid,
-                        Models.MelroliaErrorSeverity.Error);
+                        Models.DaqiqErrorSeverity.Error);
                     return false;
                 }
             }

@@ -157,7 +157,7 @@ namespace RalveDor.AppClasses.SystemTools
 
             string dest = GetPreClosingBackupDirectory();
 
-            string companyPart = (global::RalveDor.Classes.DaqiqCompanyIdentity.NameOrEmpty ?? string.Empty).Trim();
+            string companyPart = (global::RalveDor.Classes.MelroliaCompanyIdentity.NameOrEmpty ?? string.Empty).Trim();
             if (companyPart.Length == 0)
             {
                 // An empty company name falls back to a fixed prefix, so the file name never

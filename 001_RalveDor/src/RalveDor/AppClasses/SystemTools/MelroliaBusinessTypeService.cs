@@ -1954,7 +1954,7 @@ namespace RalveDor.AppClasses.SystemTools
         public static bool IsAccountingOfficeMode()
         {
             return IsSelected(MelroliaBusinessType.AccountingOffice) ||
-                   FiscalYears.MelroliaFiscalYearPolicyService.IsAccountingOfficeMode(null);
+                   FiscalYears.DaqiqFiscalYearPolicyService.IsAccountingOfficeMode(null);
         }
 
         /// <summary>

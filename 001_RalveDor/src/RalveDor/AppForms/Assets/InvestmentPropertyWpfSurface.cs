@@ -348,7 +348,7 @@ namespace RalveDor.AppForms.Assets
             // Saving a valuation reloads the list and all totals. The subscription keeps this
             // surface referenced while the form lives.
             frm.ValuationSaved += (s, e) => Reload();
-            AppForms.Home.MelroliaScreenHostPolicy.OpenInShellOrShow(frm, null, "Assets/InvestmentProperty");
+            AppForms.Home.DaqiqScreenHostPolicy.OpenInShellOrShow(frm, null, "Assets/InvestmentProperty");
         }
 
         private void BtnDisclosure_Click(object sender, RoutedEventArgs e)

@@ -325,9 +325,9 @@ namespace RalveDor.AppForms.Home
                     panelMain.Visible = true;
                 }
 
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    Models.MelroliaErrorCategory.Ui,
+                    Models.DaqiqErrorCategory.Ui,
                     "FrmHomeWelcome.ShowWelcomeWpf",
                     "تعذر تجهيز الشاشة",
                     null,
@@ -335,7 +335,7 @@ namespace RalveDor.AppForms.Home
                     null,
                     null,
                     null,
-                    Models.MelroliaErrorSeverity.Error);
+                    Models.DaqiqErrorSeverity.Error);
             }
         }
 
@@ -485,13 +485,13 @@ namespace RalveDor.AppForms.Home
                 }
 
                 _wpfLayoutFailureLogged = true;
-                Models.MelroliaErrorHandling.LogNonCritical(
+                Models.DaqiqErrorHandling.LogNonCritical(
                     ex,
                     "FrmHomeWelcome.ApplyWelcomeScrollbarMetricsAndLayout",
-                    Models.MelroliaErrorCategory.Ui,
+                    Models.DaqiqErrorCategory.Ui,
                     "FrmHomeWelcome.ApplyWelcomeScrollbarMetricsAndLayout",
                     null,
-                    Models.MelroliaErrorSeverity.Info);
+                    Models.DaqiqErrorSeverity.Info);
             }
         }
 

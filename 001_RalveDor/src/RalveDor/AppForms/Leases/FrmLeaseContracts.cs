@@ -66,7 +66,7 @@ namespace RalveDor.AppForms.Leases
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex))
             {
-                Classes.MelroliaUiGuard.Report(
+                Classes.DaqiqUiGuard.Report(
                     ex,
                     "عقود الإيجار",
                     Name,

@@ -16,7 +16,7 @@ namespace RalveDor.AppForms.Settings
         private const string ThisForm = nameof(FrmCurrencyRevaluation);
 
         private readonly CurrencyRevaluationService _service;
-        private Permission.PermissionRecord _pr;
+        private RalveDor.Permission.PermissionRecord _pr;
         private DataTable _preview;
         private int _fiscalYearId;
 
@@ -96,7 +96,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch (Exception ex)
             {
-                HandleException(ex, Models.MelroliaErrorCategory.Currency, "Preview Currency Revaluation", "فشل تحضير إعادة التقييم.", null);
+                HandleException(ex, Models.DaqiqErrorCategory.Currency, "Preview Currency Revaluation", "فشل تحضير إعادة التقييم.", null);
             }
         }
 
@@ -142,7 +142,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch (Exception ex)
             {
-                HandleException(ex, Models.MelroliaErrorCategory.Currency, "Post Currency Revaluation", "فشل تثبيت إعادة التقييم.", null);
+                HandleException(ex, Models.DaqiqErrorCategory.Currency, "Post Currency Revaluation", "فشل تثبيت إعادة التقييم.", null);
             }
         }
 

@@ -263,7 +263,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch (Exception exception)
             {
-                Models.MelroliaErrorHandling.TryLogException(exception, Models.MelroliaErrorCategory.Ui, UiStrings.LoadEffectiveFamiliesContext(), UiStrings.SettingsLogSource(), null, UiStrings.LoadEffectiveFamiliesDetail(), null, null, null, Models.MelroliaErrorSeverity.Warning);
+                Models.DaqiqErrorHandling.TryLogException(exception, Models.DaqiqErrorCategory.Ui, UiStrings.LoadEffectiveFamiliesContext(), UiStrings.SettingsLogSource(), null, UiStrings.LoadEffectiveFamiliesDetail(), null, null, null, Models.DaqiqErrorSeverity.Warning);
                 return null;
             }
         }
@@ -352,7 +352,7 @@ namespace RalveDor.AppForms.Settings
             catch (Exception exception)
             {
                 ienabled = false;
-                Models.MelroliaErrorHandling.TryLogException(exception, Models.MelroliaErrorCategory.Ui, UiStrings.ReadFamiliesInUseContext(), UiStrings.SettingsLogSource(), null, UiStrings.ReadFamiliesInUseDetail(), null, null, null, Models.MelroliaErrorSeverity.Warning);
+                Models.DaqiqErrorHandling.TryLogException(exception, Models.DaqiqErrorCategory.Ui, UiStrings.ReadFamiliesInUseContext(), UiStrings.SettingsLogSource(), null, UiStrings.ReadFamiliesInUseDetail(), null, null, null, Models.DaqiqErrorSeverity.Warning);
             }
 
             var grid = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
@@ -604,7 +604,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch (Exception ex)
             {
-                LogAndShowError(ex, Models.MelroliaErrorCategory.Ui, UiStrings.SaveExtraFamiliesContext(), UiStrings.SaveExtraFamiliesFailed(), UiStrings.ExtraFamiliesCaption());
+                LogAndShowError(ex, Models.DaqiqErrorCategory.Ui, UiStrings.SaveExtraFamiliesContext(), UiStrings.SaveExtraFamiliesFailed(), UiStrings.ExtraFamiliesCaption());
             }
         }
     }

@@ -428,7 +428,7 @@ namespace RalveDor.AppForms.Workshop
             {
                 // Any exception from the print dialog or from printing is first logged under the
                 // UI category, then shown to the user. The window stays open either way.
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Ui, "ConcreteDeliveryTicketDialog-Print", "Printing concrete delivery ticket failed.", null, "طباعة البطاقة", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Ui, "ConcreteDeliveryTicketDialog-Print", "Printing concrete delivery ticket failed.", null, "طباعة البطاقة", null, null, null, Models.DaqiqErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, "Melrolia", "طباعة البطاقة", "حدث خطأ أثناء طباعة البطاقة.", ex);
             }
         }

@@ -464,7 +464,7 @@ namespace RalveDor.AppReports.Accounts
                 // error, print and export keep the previous subtitle. Including either liabilities
                 // or equity selects the closing suffix; otherwise the opening suffix is used.
                 this.subTitle = MSG.AsOfSubtitlePrefix
-                    + AppForms.WpfNative.MelroliaFormats.FormatDate(this.asOf)
+                    + AppForms.WpfNative.DaqiqFormats.FormatDate(this.asOf)
                     + (includeLiabs || includeEquity ? MSG.MergeClosingSuffix : MSG.OpeningSubtitleSuffix)
                     + (showNetInvestment ? MSG.NetInvestmentSuffix : string.Empty);
             }
@@ -578,23 +578,23 @@ namespace RalveDor.AppReports.Accounts
 
             var result = AppForms.WpfNative.MelroliaPrintChoiceDialog.AskExport(
                 this,
-                AppForms.WpfNative.MelroliaPrintTemplate.Analytical,
+                AppForms.WpfNative.DaqiqPrintTemplate.Analytical,
                 null,
                 this.Text,
                 exportOptions: new AppForms.WpfNative.MelroliaExportOptions
                 {
-                    Formats = AppForms.WpfNative.MelroliaExportFormats.Grid
+                    Formats = AppForms.WpfNative.DaqiqExportFormats.Grid
                 });
             if (result.IsCancelled)
                 return;
 
-            if (result.Format == AppForms.WpfNative.MelroliaExportFormat.Pdf)
+            if (result.Format == AppForms.WpfNative.DaqiqExportFormat.Pdf)
             {
                 this.ExportPdf(result.TemplateAs<StandardGridPrintExportService.ReportTemplate>());
                 return;
             }
 
-            ClsMain.Instance.ExportToExel(this.Text, this.Gc, this, null, null, null, null, null, null, null, null, null, result.Format, null, null, AppForms.WpfNative.MelroliaPrintTemplate.Analytical, AppForms.WpfNative.MelroliaExportFormats.Grid);
+            ClsMain.Instance.ExportToExel(this.Text, this.Gc, this, null, null, null, null, null, null, null, null, null, result.Format, null, null, AppForms.WpfNative.DaqiqPrintTemplate.Analytical, AppForms.WpfNative.DaqiqExportFormats.Grid);
         }
 
         private void BtnPrint_Click(object sender, EventArgs e)

@@ -454,7 +454,7 @@ namespace RalveDor.AppReports.Accounts
             }
             catch (Exception ex)
             {
-                Classes.MelroliaUiGuard.Report(ex, MelroliaUserMessages.Ui_LoadFailed, nameof(RptCostCenterStatement));
+                Classes.DaqiqUiGuard.Report(ex, MelroliaUserMessages.Ui_LoadFailed, nameof(RptCostCenterStatement));
             }
         }
 
@@ -631,7 +631,7 @@ namespace RalveDor.AppReports.Accounts
             }
             catch (Exception ex)
             {
-                Classes.MelroliaUiGuard.Report(ex, MelroliaUserMessages.Ui_LoadFailed, nameof(RptCostCenterStatement));
+                Classes.DaqiqUiGuard.Report(ex, MelroliaUserMessages.Ui_LoadFailed, nameof(RptCostCenterStatement));
             }
         }
 

@@ -38,7 +38,7 @@ namespace RalveDor.AppReports.Accounts
         private DevExpress.XtraReports.UI.XRLabel xrLabel5;
         private DevExpress.XtraReports.UI.XRLabel xrLabel4;
 
-        private readonly RalveDor.Classes.CompanyInfo _companyInfo = new RalveDor.Classes.CompanyInfo();
+        private readonly RalveDor.CompanyInfo _companyInfo = new RalveDor.CompanyInfo();
 
         public RptGaneral()
         {

@@ -31,7 +31,7 @@ namespace RalveDor.AppReports.Operations
         public RptOpsInvoicesByUser()
         {
             InitializeComponent();
-            AppReports.Common.MelroliaReportDateGuard.ApplyDefaultRange(TxtDateFrom, TxtDateTo);
+            AppReports.Common.DaqiqReportDateGuard.ApplyDefaultRange(TxtDateFrom, TxtDateTo);
 
             InitGrid();
             InitInvoiceTypeLkp();
@@ -248,13 +248,13 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    Models.MelroliaErrorCategory.Reporting,
+                    Models.DaqiqErrorCategory.Reporting,
                     moduleName: "RptOpsInvoicesByUser",
                     formName: "InitGrid",
                     operation: "ApplyCostProfitColumnVisibility",
-                    severity: Models.MelroliaErrorSeverity.Error);
+                    severity: Models.DaqiqErrorSeverity.Error);
             }
 
             SetColumnVisibility(view.Columns["TotalProfit"], canCost);
@@ -337,13 +337,13 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    Models.MelroliaErrorCategory.Database,
+                    Models.DaqiqErrorCategory.Database,
                     moduleName: "RptOpsInvoicesByUser",
                     formName: "LoadLookupsAsync",
                     operation: "EnsureLookupsLoaded",
-                    severity: Models.MelroliaErrorSeverity.Error);
+                    severity: Models.DaqiqErrorSeverity.Error);
 
                 if (showErrors)
                 {
@@ -427,13 +427,13 @@ namespace RalveDor.AppReports.Operations
             catch (OperationCanceledException) { }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    Models.MelroliaErrorCategory.Printing,
+                    Models.DaqiqErrorCategory.Printing,
                     moduleName: "RptOpsInvoicesByUser",
                     formName: "RptOpsInvoicesByUser",
                     operation: "BtnPrint_Click",
-                    severity: Models.MelroliaErrorSeverity.Error);
+                    severity: Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show("خطا در تهیه چاپ مدرن",
                     "گزارش فروش به تفکیک کاربر", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -569,8 +569,8 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                Classes.MelroliaUiGuard.Report(ex, "خطا در بارگذاری گزارش", nameof(RptOpsInvoicesByUser), null,
-                    Models.MelroliaErrorCategory.Ui, Models.MelroliaErrorSeverity.Error);
+                Classes.DaqiqUiGuard.Report(ex, "خطا در بارگذاری گزارش", nameof(RptOpsInvoicesByUser), null,
+                    Models.DaqiqErrorCategory.Ui, Models.DaqiqErrorSeverity.Error);
             }
         }
 

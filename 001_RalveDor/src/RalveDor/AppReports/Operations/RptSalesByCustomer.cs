@@ -152,7 +152,7 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                MelroliaUiGuard.Report(ex, Localization2.UiStrings.lHs(), Name, null, Models.MelroliaErrorCategory.Ui, Models.MelroliaErrorSeverity.Error);
+                MelroliaUiGuard.Report(ex, Localization2.UiStrings.lHs(), Name, null, Models.DaqiqErrorCategory.Ui, Models.DaqiqErrorSeverity.Error);
             }
         }
 
@@ -213,7 +213,7 @@ namespace RalveDor.AppReports.Operations
             catch (OperationCanceledException) { }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Reporting, "SalesByCustomer.Load", Name, null, Localization2.UiStrings.lhz(), null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Reporting, "SalesByCustomer.Load", Name, null, Localization2.UiStrings.lhz(), null, null, null, Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء تحميل التقرير", "خطأ", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -342,7 +342,7 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Reporting, "SalesByCustomer.ApplyProfitVisibility", "rptSalesKard", null, Localization2.UiStrings.DDj(), null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Reporting, "SalesByCustomer.ApplyProfitVisibility", "rptSalesKard", null, Localization2.UiStrings.DDj(), null, null, null, Models.DaqiqErrorSeverity.Error);
             }
             ApplyCol(view.Columns[Localization2.UiStrings.IF()], cost);
             ApplyCol(view.Columns[Localization2.UiStrings.BWN()], cost && profit);

@@ -35,9 +35,9 @@ namespace RalveDor.AppReports.Report
 
         // قیمت
         /// <summary>
-        /// فرمت پولی SAK - از Classes.MelroliaMoneyPrint.BaseColumnFormat استفاده می‌شود
+        /// فرمت پولی SAK - از Classes.DaqiqMoneyPrint.BaseColumnFormat استفاده می‌شود
         /// </summary>
-        public string PriceFormat = Classes.MelroliaMoneyPrint.BaseColumnFormat;
+        public string PriceFormat = Classes.DaqiqMoneyPrint.BaseColumnFormat;
         public string CurrencyPrefix = "﷼"; // پیشوند ریال سعودی
     }
 }

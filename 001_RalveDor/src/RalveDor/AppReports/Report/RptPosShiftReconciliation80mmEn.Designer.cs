@@ -248,7 +248,7 @@ namespace RalveDor.AppReports.Report
         {
             if (r == null || r.Table == null) return 0m;
             if (!r.Table.Columns.Contains(col))
-                throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                     UiStrings.dxh() + col + UiStrings.EAJ()));
             if (r[col] == DBNull.Value) return 0m;
             try { return Convert.ToDecimal(r[col], CultureInfo.InvariantCulture); }
