@@ -1,3 +1,4 @@
+global using MelroliaFormBase = RalveDor.DaqiqFormBase;
 using System;
 using System.ComponentModel;
 using System.Diagnostics;

@@ -1,3 +1,4 @@
+global using MelroliaTraditionalCostService = RalveDor.DaqiqTraditionalCostService;
 using System;
 using System.Collections.Generic;
 using System.Data;

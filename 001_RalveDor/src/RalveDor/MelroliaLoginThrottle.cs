@@ -1,3 +1,4 @@
+global using DaqiqLoginThrottle = RalveDor.MelroliaLoginThrottle;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

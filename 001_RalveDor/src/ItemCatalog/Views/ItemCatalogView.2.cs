@@ -3,7 +3,6 @@ using RalveDor.AppClasses;
 using RalveDor.AppClasses.Items;
 using RalveDor.AppClasses.Items.Measure;
 using RalveDor.AppClasses.SystemTools;
-using RalveDor.AppClasses.System.Log;
 using RalveDor.AppForms.Items;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.AppForms.ExcelNative;

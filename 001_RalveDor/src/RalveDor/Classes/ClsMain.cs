@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using RalveDor.AppForms.Inventory;
 using DevExpress.XtraReports.UI;
 
 using DevExpress.XtraBars.Alerter;

@@ -1,3 +1,4 @@
+global using DaqiqPerformanceScope = RalveDor.Classes.MelroliaPerformanceScope;
 using System;
 using System.Data;
 using System.Data.Common;

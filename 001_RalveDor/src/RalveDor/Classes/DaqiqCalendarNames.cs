@@ -1,3 +1,4 @@
+global using MelroliaCalendarNames = RalveDor.Classes.DaqiqCalendarNames;
 using System.Globalization;
 
 namespace RalveDor.Classes

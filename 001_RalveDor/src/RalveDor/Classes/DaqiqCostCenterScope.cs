@@ -1,3 +1,4 @@
+global using MelroliaCostCenterScope = RalveDor.Classes.DaqiqCostCenterScope;
 using App;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;

@@ -1,3 +1,5 @@
+global using MelroliaDecimalPrecision = RalveDor.Classes.DaqiqDecimalPrecision;
+global using MelroliaMoneyPrint = RalveDor.Classes.DaqiqMoneyPrint;
 using System;
 using System.Collections.Generic;
 using System.Data;

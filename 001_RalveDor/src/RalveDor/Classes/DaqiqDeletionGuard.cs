@@ -1,3 +1,4 @@
+global using MelroliaDeletionGuard = RalveDor.Classes.DaqiqDeletionGuard;
 using System;
 using RalveDor.Models;
 using RalveDor.Permission;

@@ -1,3 +1,4 @@
+global using MelroliaDocumentPrintOptions = RalveDor.Classes.DaqiqDocumentPrintOptions;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.Classes.Printing;
 

@@ -1,3 +1,4 @@
+global using MelroliaDocumentPrintSettingsModel = RalveDor.Classes.DaqiqDocumentPrintSettingsModel;
 using System;
 using RalveDor.Classes.AutoCompleteStyle;
 using RalveDor.Classes.Printing;

@@ -1,3 +1,4 @@
+global using MelroliaLookupCacheService = RalveDor.Classes.DaqiqLookupCacheService;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+global using MelroliaMathEvaluationResult = RalveDor.Classes.DaqiqMathEvaluationResult;
 namespace RalveDor.Classes
 {
     /// <summary>

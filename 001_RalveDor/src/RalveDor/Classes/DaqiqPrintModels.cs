@@ -1,3 +1,5 @@
+global using MelroliaPaperChoices = RalveDor.Classes.DaqiqPaperChoices;
+global using MelroliaPrintScope = RalveDor.Classes.DaqiqPrintScope;
 using System;
 
 namespace RalveDor.Classes

@@ -1,3 +1,4 @@
+global using MelroliaRegHeadKinds = RalveDor.Classes.DaqiqRegHeadKinds;
 using System;
 using System.Globalization;
 using System.Text;

@@ -1,3 +1,4 @@
+global using MelroliaUiGuard = RalveDor.Classes.DaqiqUiGuard;
 using System;
 using System.Threading.Tasks;
 using System.Windows.Forms;

@@ -1,3 +1,5 @@
+global using MelroliaMathEvaluationKind = RalveDor.Classes.DaqiqMathEvaluationKind;
+global using MelroliaThemeLabelTone = RalveDor.Classes.DaqiqThemeLabelTone;
 namespace RalveDor.Classes
 {
     public enum DaqiqMathEvaluationKind

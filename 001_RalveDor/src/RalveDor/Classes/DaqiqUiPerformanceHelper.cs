@@ -1,3 +1,4 @@
+global using MelroliaUiPerformanceHelper = RalveDor.Classes.DaqiqUiPerformanceHelper;
 using RalveDor.Models;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;

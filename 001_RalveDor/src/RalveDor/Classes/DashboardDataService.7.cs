@@ -1,3 +1,4 @@
+global using DaqiqCardFailureSet = RalveDor.Classes.MelroliaCardFailureSet;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+global using ClsDb = RalveDor.Classes.DatabaseAccess;
 using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Concurrent;

@@ -1,3 +1,6 @@
+global using MelroliaFiscalYearContext = RalveDor.Classes.DaqiqFiscalYearContext;
+global using MelroliaInvoiceKinds = RalveDor.Classes.DaqiqInvoiceKinds;
+global using MelroliaPrintScopes = RalveDor.Classes.DaqiqPrintScopes;
 using System;
 using System.Data;
 using System.Globalization;

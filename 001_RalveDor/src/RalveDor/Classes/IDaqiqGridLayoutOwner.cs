@@ -1,3 +1,4 @@
+global using IMelroliaGridLayoutOwner = RalveDor.Classes.IDaqiqGridLayoutOwner;
 using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Grid;
 

@@ -1,3 +1,4 @@
+global using DaqiqAccountCategories = RalveDor.Classes.MelroliaAccountCategories;
 using System;
 using System.Globalization;
 using System.Text;

@@ -1,3 +1,5 @@
+global using DaqiqCacheInvalidatedEventArgs = RalveDor.Classes.MelroliaCacheInvalidatedEventArgs;
+global using DaqiqCacheInvalidationService = RalveDor.Classes.MelroliaCacheInvalidationService;
 using System;
 using System.Collections.Generic;
 using RalveDor.AppForms.Invoice;

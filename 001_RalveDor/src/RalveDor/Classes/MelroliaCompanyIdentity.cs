@@ -1,3 +1,4 @@
+global using DaqiqCompanyIdentity = RalveDor.Classes.MelroliaCompanyIdentity;
 using System.Drawing;
 
 namespace RalveDor.Classes

@@ -1,3 +1,4 @@
+global using DaqiqDatabaseContext = RalveDor.Classes.MelroliaDatabaseContext;
 using RalveDor.AppSettings;
 using RalveDor.Models;
 using MySql.Data.MySqlClient;

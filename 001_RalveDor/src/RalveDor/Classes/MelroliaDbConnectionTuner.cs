@@ -1,3 +1,4 @@
+global using DaqiqDbConnectionTuner = RalveDor.Classes.MelroliaDbConnectionTuner;
 using System;
 using System.Collections.Generic;
 using System.Net;

@@ -1,3 +1,4 @@
+global using DaqiqDbTraceService = RalveDor.Classes.MelroliaDbTraceService;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+global using DaqiqDocumentPrintSettings = RalveDor.Classes.MelroliaDocumentPrintSettings;
 using System;
 using System.Configuration;
 using System.Globalization;

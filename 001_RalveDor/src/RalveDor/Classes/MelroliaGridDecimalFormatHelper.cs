@@ -1,3 +1,4 @@
+global using DaqiqGridDecimalFormatHelper = RalveDor.Classes.MelroliaGridDecimalFormatHelper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+global using DaqiqInlineMathEngine = RalveDor.Classes.MelroliaInlineMathEngine;
 using System;
 using System.Globalization;
 using System.Linq;

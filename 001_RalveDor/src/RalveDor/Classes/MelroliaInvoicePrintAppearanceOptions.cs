@@ -1,3 +1,4 @@
+global using DaqiqInvoicePrintAppearanceOptions = RalveDor.Classes.MelroliaInvoicePrintAppearanceOptions;
 using System;
 
 namespace RalveDor.Classes

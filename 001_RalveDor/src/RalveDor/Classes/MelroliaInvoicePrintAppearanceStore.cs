@@ -1,3 +1,4 @@
+global using DaqiqInvoicePrintAppearanceStore = RalveDor.Classes.MelroliaInvoicePrintAppearanceStore;
 using App;
 using RalveDor.AppSettings;
 using RalveDor.AppReborts.Foater;

@@ -1,3 +1,4 @@
+global using DaqiqInvoicePrintIdentityService = RalveDor.Classes.MelroliaInvoicePrintIdentityService;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,3 +1,4 @@
+global using DaqiqInvoicePrintTemplateService = RalveDor.Classes.MelroliaInvoicePrintTemplateService;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+global using DaqiqMultiRowInsert = RalveDor.Classes.MelroliaMultiRowInsert;
 using System;
 using System.Collections.Generic;
 using System.Text;

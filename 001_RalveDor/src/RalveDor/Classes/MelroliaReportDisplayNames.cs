@@ -1,3 +1,4 @@
+global using DaqiqReportDisplayNames = RalveDor.Classes.MelroliaReportDisplayNames;
 using System;
 using System.Globalization;
 using System.IO;

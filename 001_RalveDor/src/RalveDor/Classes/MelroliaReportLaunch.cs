@@ -1,3 +1,4 @@
+global using DaqiqReportLaunch = RalveDor.Classes.MelroliaReportLaunch;
 using System;
 using System.Windows.Forms;
 using DevExpress.XtraReports.UI;

@@ -1,3 +1,4 @@
+global using DaqiqReportTemplatePermission = RalveDor.Classes.MelroliaReportTemplatePermission;
 using System;
 using System.Windows.Forms;
 using DevExpress.XtraReports.UI;

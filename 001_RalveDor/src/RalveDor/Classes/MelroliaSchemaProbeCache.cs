@@ -1,3 +1,4 @@
+global using DaqiqSchemaProbeCache = RalveDor.Classes.MelroliaSchemaProbeCache;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+global using DaqiqSqlViewDefinerCleaner = RalveDor.Classes.MelroliaSqlViewDefinerCleaner;
 using System;
 using System.IO;
 using System.Text;

@@ -1,3 +1,4 @@
+global using DaqiqUiaProviderGuard = RalveDor.Classes.MelroliaUiaProviderGuard;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

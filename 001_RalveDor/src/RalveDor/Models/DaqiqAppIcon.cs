@@ -1,3 +1,4 @@
+global using MelroliaAppIcon = RalveDor.Models.DaqiqAppIcon;
 using System;
 using System.Drawing;
 

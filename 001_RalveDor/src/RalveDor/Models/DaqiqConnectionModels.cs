@@ -1,3 +1,5 @@
+global using MelroliaDatabaseConnectionState = RalveDor.Models.DaqiqDatabaseConnectionState;
+global using MelroliaServerReach = RalveDor.Models.DaqiqServerReach;
 namespace RalveDor.Models
 {
     public enum DaqiqDatabaseConnectionState

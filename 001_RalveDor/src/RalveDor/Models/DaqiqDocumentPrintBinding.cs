@@ -1,3 +1,4 @@
+global using MelroliaDocumentPrintBinding = RalveDor.Models.DaqiqDocumentPrintBinding;
 using DevExpress.XtraPrinting;
 using System;
 using System.Drawing.Printing;

@@ -1,3 +1,4 @@
+global using MelroliaErrorHandling = RalveDor.Models.DaqiqErrorHandling;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,5 @@
+global using MelroliaErrorCategory = RalveDor.Models.DaqiqErrorCategory;
+global using MelroliaErrorSeverity = RalveDor.Models.DaqiqErrorSeverity;
 namespace RalveDor.Models
 {
     public enum DaqiqErrorCategory

@@ -1,3 +1,4 @@
+global using MelroliaNetworkInfo = RalveDor.Models.DaqiqNetworkInfo;
 using System;
 using System.Collections.Generic;
 using System.Net;

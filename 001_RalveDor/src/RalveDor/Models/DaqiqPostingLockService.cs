@@ -1,3 +1,4 @@
+global using MelroliaPostingLockService = RalveDor.Models.DaqiqPostingLockService;
 using System;
 using System.Globalization;
 using RalveDor.Classes;

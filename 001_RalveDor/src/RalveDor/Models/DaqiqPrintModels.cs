@@ -1,3 +1,5 @@
+global using MelroliaPrintPaper = RalveDor.Models.DaqiqPrintPaper;
+global using MelroliaPrinterSource = RalveDor.Models.DaqiqPrinterSource;
 namespace RalveDor.Models
 {
     public enum DaqiqPrintPaper

@@ -1,3 +1,4 @@
+global using MelroliaPrintOverrides = RalveDor.Models.DaqiqPrintOverrides;
 using RalveDor.Models;
 using System;
 

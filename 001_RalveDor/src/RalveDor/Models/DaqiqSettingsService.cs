@@ -1,3 +1,4 @@
+global using MelroliaSettingsService = RalveDor.Models.DaqiqSettingsService;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

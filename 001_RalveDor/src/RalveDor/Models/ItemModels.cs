@@ -1,3 +1,4 @@
+global using MelroliaCostPolicyCode = RalveDor.Models.DaqiqCostPolicyCode;
 using RalveDor.AppClasses.Items.Identity;
 using System.ComponentModel.DataAnnotations;
 using RalveDor.AppClasses.Core;

@@ -1,3 +1,4 @@
+global using DaqiqNavCatalog = RalveDor.Models.MelroliaNavCatalog;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+global using DaqiqPrintCenterService = RalveDor.Models.MelroliaPrintCenterService;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

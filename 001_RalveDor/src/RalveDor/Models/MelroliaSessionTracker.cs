@@ -1,3 +1,4 @@
+global using DaqiqSessionTracker = RalveDor.Models.MelroliaSessionTracker;
 using System;
 using System.Threading;
 using App;

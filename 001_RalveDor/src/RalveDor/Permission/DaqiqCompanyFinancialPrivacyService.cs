@@ -1,3 +1,4 @@
+global using MelroliaCompanyFinancialPrivacyService = RalveDor.Permission.DaqiqCompanyFinancialPrivacyService;
 using System;
 using RalveDor.AppClasses.UserAndLogin;
 

@@ -1,3 +1,4 @@
+global using MelroliaPermissionRevision = RalveDor.Permission.DaqiqPermissionRevision;
 using System;
 using RalveDor.Classes;
 using RalveDor.Models;

@@ -1,3 +1,4 @@
+global using MelroliaInsightsPacket = RalveDor.AppClasses.AI.DaqiqInsightsPacket;
 using System;
 using System.Collections.Generic;
 

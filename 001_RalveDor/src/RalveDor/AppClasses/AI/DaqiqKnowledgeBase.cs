@@ -1,3 +1,4 @@
+global using MelroliaScreenKnowledge = RalveDor.AppClasses.AI.DaqiqScreenKnowledge;
 using RalveDor.Permission;
 
 namespace RalveDor.AppClasses.AI

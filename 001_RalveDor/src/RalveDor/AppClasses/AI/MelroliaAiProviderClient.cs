@@ -1,3 +1,5 @@
+global using DaqiqAiProvider = RalveDor.AppClasses.AI.MelroliaAiProvider;
+global using DaqiqAiProviderException = RalveDor.AppClasses.AI.MelroliaAiProviderException;
 using System;
 using System.Net.Http;
 using System.Web.Script.Serialization;

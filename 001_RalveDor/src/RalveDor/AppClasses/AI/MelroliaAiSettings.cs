@@ -1,3 +1,5 @@
+global using DaqiqAiSettings = RalveDor.AppClasses.AI.MelroliaAiSettings;
+global using DaqiqAiSettingsStore = RalveDor.AppClasses.AI.MelroliaAiSettingsStore;
 using System;
 using System.IO;
 using System.Text;

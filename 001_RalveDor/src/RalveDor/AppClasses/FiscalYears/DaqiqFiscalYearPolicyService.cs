@@ -1,3 +1,4 @@
+global using MelroliaFiscalYearPolicyService = RalveDor.AppClasses.FiscalYears.DaqiqFiscalYearPolicyService;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+global using DaqiqPricingService = RalveDor.AppClasses.Items.MelroliaPricingService;
 using System;
 using System.Globalization;
 using App;

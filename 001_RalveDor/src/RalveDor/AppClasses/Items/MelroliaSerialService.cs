@@ -1,3 +1,4 @@
+global using DaqiqSerialService = RalveDor.AppClasses.Items.MelroliaSerialService;
 using AccountModels;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+global using DaqiqPharmacyEnforcementService = RalveDor.AppClasses.Pharmacy.MelroliaPharmacyEnforcementService;
 using System;
 using System.Data;
 using RalveDor.AppForms.Invoice;

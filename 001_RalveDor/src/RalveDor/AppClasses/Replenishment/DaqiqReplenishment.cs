@@ -1,3 +1,4 @@
+global using MelroliaReplenishment = RalveDor.AppClasses.Replenishment.DaqiqReplenishment;
 using RalveDor.Classes;
 using Localization2;
 

@@ -1,3 +1,4 @@
+global using DaqiqCategoryReceiptSplitter = RalveDor.AppClasses.Restaurant.MelroliaCategoryReceiptSplitter;
 using System;
 using System.Collections.Generic;
 using System.Data;

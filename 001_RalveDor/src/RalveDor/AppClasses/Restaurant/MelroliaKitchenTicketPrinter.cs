@@ -1,3 +1,4 @@
+global using DaqiqKitchenTicketPrinter = RalveDor.AppClasses.Restaurant.MelroliaKitchenTicketPrinter;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,3 +1,4 @@
+global using DaqiqAccountContactService = RalveDor.AppClasses.Sharing.MelroliaAccountContactService;
 using App;
 using MySql.Data.MySqlClient;
 using System;

@@ -1,3 +1,8 @@
+global using DaqiqDocumentShareRequest = RalveDor.AppClasses.Sharing.MelroliaDocumentShareRequest;
+global using DaqiqDocumentShareResult = RalveDor.AppClasses.Sharing.MelroliaDocumentShareResult;
+global using DaqiqDocumentShareService = RalveDor.AppClasses.Sharing.MelroliaDocumentShareService;
+global using DaqiqPdfMerge = RalveDor.AppClasses.Sharing.MelroliaPdfMerge;
+global using DaqiqShareAccountGuard = RalveDor.AppClasses.Sharing.MelroliaShareAccountGuard;
 using RalveDor;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+global using DaqiqWhatsAppTemplateService = RalveDor.AppClasses.Sharing.MelroliaWhatsAppTemplateService;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -1,3 +1,4 @@
+global using DaqiqSyncSettings = RalveDor.AppClasses.Sync.MelroliaSyncSettings;
 using System;
 using RalveDor.AppSettings;
 

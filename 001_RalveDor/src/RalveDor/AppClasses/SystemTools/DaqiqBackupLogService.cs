@@ -1,3 +1,5 @@
+global using MelroliaBusinessType = RalveDor.AppClasses.SystemTools.DaqiqBusinessType;
+global using MelroliaDatabaseVersionState = RalveDor.AppClasses.SystemTools.DaqiqDatabaseVersionState;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using RalveDor.AppClasses.Audit;

@@ -1,3 +1,4 @@
+global using MelroliaDatabaseVersion = RalveDor.AppClasses.SystemTools.DaqiqDatabaseVersion;
 using System;
 using System.Data;
 using System.Globalization;

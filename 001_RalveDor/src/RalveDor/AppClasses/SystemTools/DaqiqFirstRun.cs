@@ -1,3 +1,5 @@
+global using MelroliaFirstRunModel = RalveDor.AppClasses.SystemTools.DaqiqFirstRunModel;
+global using MelroliaFirstRunStatus = RalveDor.AppClasses.SystemTools.DaqiqFirstRunStatus;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;

@@ -1,3 +1,4 @@
+global using MelroliaImportTemplateInfo = RalveDor.AppClasses.SystemTools.DaqiqImportTemplateInfo;
 using System;
 using System.Collections.Generic;
 using System.IO;

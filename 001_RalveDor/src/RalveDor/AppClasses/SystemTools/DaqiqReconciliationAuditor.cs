@@ -1,3 +1,4 @@
+global using MelroliaReconciliationAuditor = RalveDor.AppClasses.SystemTools.DaqiqReconciliationAuditor;
 using System;
 using System.Collections.Generic;
 using System.Data.Common;

@@ -1,3 +1,4 @@
+global using MelroliaSchemaContract = RalveDor.AppClasses.SystemTools.DaqiqSchemaContract;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -1,3 +1,4 @@
+global using MelroliaSchemaObjectsReport = RalveDor.AppClasses.SystemTools.DaqiqSchemaObjectsReport;
 using System.Globalization;
 
 namespace RalveDor.AppClasses.SystemTools

@@ -1,3 +1,4 @@
+global using MelroliaSectorArchive = RalveDor.AppClasses.SystemTools.DaqiqSectorArchive;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+global using DaqiqBusinessTypeService = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService;
 using RalveDor;
 using RalveDor.AppClasses.Accounts.Chart;
 using RalveDor.AppClasses.Items.Measure;

@@ -1,3 +1,4 @@
+global using DaqiqDemoCleanupService = RalveDor.AppClasses.SystemTools.MelroliaDemoCleanupService;
 using RalveDor.Classes;
 using RalveDor.Models;
 using System;

@@ -1,3 +1,4 @@
+global using DaqiqFirstRunService = RalveDor.AppClasses.SystemTools.MelroliaFirstRunService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+global using DaqiqModelDefaultsService = RalveDor.AppClasses.SystemTools.MelroliaModelDefaultsService;
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;

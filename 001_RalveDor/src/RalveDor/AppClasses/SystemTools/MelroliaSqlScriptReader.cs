@@ -1,3 +1,4 @@
+global using DaqiqSqlScriptReader = RalveDor.AppClasses.SystemTools.MelroliaSqlScriptReader;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,3 +1,4 @@
+global using DaqiqPasswordRecoveryService = RalveDor.AppClasses.UserAndLogin.MelroliaPasswordRecoveryService;
 using BCrypt.Net;
 
 using RalveDor.Classes;

@@ -1,3 +1,5 @@
+global using IMelroliaMainWindow = RalveDor.AppForms.Home.IDaqiqMainWindow;
+global using IMelroliaShellHostedForm = RalveDor.AppForms.Home.IDaqiqShellHostedForm;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Forms;

@@ -1,3 +1,4 @@
+global using MelroliaScreenHostPolicy = RalveDor.AppForms.Home.DaqiqScreenHostPolicy;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

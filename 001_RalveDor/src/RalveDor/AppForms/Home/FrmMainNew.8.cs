@@ -11,7 +11,6 @@ using RalveDor.Permission;
 using RalveDor.AppForms.SystemTools;
 using RalveDor.AppClasses.SystemTools;
 using RalveDor.AppMessages;
-using RalveDor.AppForms.Inventory;
 using RalveDor.AppClasses.Sync;
 using RalveDor.AppClasses.Integrations.LightweightCore;
 using RalveDor.Theme;

@@ -1,3 +1,4 @@
+global using DaqiqMainWindow = RalveDor.AppForms.Home.MelroliaMainWindow;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+global using MelroliaInvoicePaymentDialogRouter = RalveDor.AppForms.Invoice.DaqiqInvoicePaymentDialogRouter;
 using System;
 using RalveDor.Models;
 

@@ -1,3 +1,4 @@
+global using MelroliaInvoicePaymentSettingsRepository = RalveDor.AppForms.Invoice.DaqiqInvoicePaymentSettingsRepository;
 using System;
 using System.Globalization;
 using RalveDor.AppClasses.SystemTools;

@@ -1,3 +1,5 @@
+global using DaqiqInvoicePaymentDialogContext = RalveDor.AppForms.Invoice.MelroliaInvoicePaymentDialogContext;
+global using DaqiqInvoicePaymentDialogResult = RalveDor.AppForms.Invoice.MelroliaInvoicePaymentDialogResult;
 using System;
 using System.Collections.Generic;
 using System.Data;

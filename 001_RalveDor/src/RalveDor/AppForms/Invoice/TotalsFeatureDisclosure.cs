@@ -1,3 +1,5 @@
+global using MelroliaInvoicePaymentAction = RalveDor.AppForms.Invoice.DaqiqInvoicePaymentAction;
+global using MelroliaInvoiceTotalsLevel = RalveDor.AppForms.Invoice.DaqiqInvoiceTotalsLevel;
 using System.Windows.Forms;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.AppForms.WpfNative.Components;

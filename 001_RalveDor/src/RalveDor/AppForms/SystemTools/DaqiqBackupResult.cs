@@ -1,3 +1,4 @@
+global using MelroliaBackupResult = RalveDor.AppForms.SystemTools.DaqiqBackupResult;
 namespace RalveDor.AppForms.SystemTools
 {
     /// <summary>

@@ -1,3 +1,5 @@
+global using MelroliaHealthCheckResult = RalveDor.AppForms.SystemTools.DaqiqHealthCheckResult;
+global using MelroliaSystemHealthSummary = RalveDor.AppForms.SystemTools.DaqiqSystemHealthSummary;
 using System;
 using System.Collections.Generic;
 using RalveDor.AppClasses.SystemTools;

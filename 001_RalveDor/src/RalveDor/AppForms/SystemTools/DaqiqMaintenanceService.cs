@@ -1,3 +1,6 @@
+global using MelroliaBackupReason = RalveDor.AppForms.SystemTools.DaqiqBackupReason;
+global using MelroliaHealthStatus = RalveDor.AppForms.SystemTools.DaqiqHealthStatus;
+global using MelroliaInvoiceTestStatus = RalveDor.AppForms.SystemTools.DaqiqInvoiceTestStatus;
 using System.Data.Common;
 using System.IO.Compression;
 using System.Security.Cryptography;

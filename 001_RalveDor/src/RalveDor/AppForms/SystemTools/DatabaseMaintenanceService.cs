@@ -1,3 +1,4 @@
+global using MelroliaBackupPolicy = RalveDor.AppForms.SystemTools.DaqiqBackupPolicy;
 using RalveDor.AppClasses.SystemTools;
 using RalveDor.Classes;
 using System;

@@ -1,3 +1,4 @@
+global using MelroliaDatePicker = RalveDor.AppForms.WpfNative.DaqiqDatePicker;
 using System;
 using System.Globalization;
 using System.Windows;

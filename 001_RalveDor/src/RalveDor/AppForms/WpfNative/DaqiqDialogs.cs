@@ -1,3 +1,4 @@
+global using MelroliaDialogs = RalveDor.AppForms.WpfNative.DaqiqDialogs;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,3 +1,4 @@
+global using MelroliaFormats = RalveDor.AppForms.WpfNative.DaqiqFormats;
 using System;
 using System.Globalization;
 using System.Text;

@@ -1,3 +1,4 @@
+global using MelroliaWpfMathInputBehavior = RalveDor.AppForms.WpfNative.DaqiqWpfMathInputBehavior;
 using System;
 using System.Collections.Concurrent;
 using System.Windows;

@@ -1,3 +1,4 @@
+global using MelroliaRecentAccountsStore = RalveDor.AppForms.WpfNative.DaqiqRecentAccountsStore;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

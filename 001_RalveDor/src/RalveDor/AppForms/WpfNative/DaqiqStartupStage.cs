@@ -1,3 +1,4 @@
+global using MelroliaStartupStage = RalveDor.AppForms.WpfNative.DaqiqStartupStage;
 using System;
 using System.ComponentModel;
 using System.IO;

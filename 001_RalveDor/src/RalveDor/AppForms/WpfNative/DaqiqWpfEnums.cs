@@ -1,3 +1,10 @@
+global using MelroliaColumnRole = RalveDor.AppForms.WpfNative.DaqiqColumnRole;
+global using MelroliaDialogResult = RalveDor.AppForms.WpfNative.DaqiqDialogResult;
+global using MelroliaExportFormat = RalveDor.AppForms.WpfNative.DaqiqExportFormat;
+global using MelroliaExportFormats = RalveDor.AppForms.WpfNative.DaqiqExportFormats;
+global using MelroliaExportRange = RalveDor.AppForms.WpfNative.DaqiqExportRange;
+global using MelroliaGuideSectionTone = RalveDor.AppForms.WpfNative.DaqiqGuideSectionTone;
+global using MelroliaPrintTemplate = RalveDor.AppForms.WpfNative.DaqiqPrintTemplate;
 using System;
 
 namespace RalveDor.AppForms.WpfNative

@@ -1,3 +1,4 @@
+global using DaqiqAccountLookup = RalveDor.AppForms.WpfNative.MelroliaAccountLookup;
 using System;
 using System.Collections.Generic;
 using System.Data;

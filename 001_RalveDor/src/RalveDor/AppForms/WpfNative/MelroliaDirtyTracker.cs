@@ -1,3 +1,4 @@
+global using DaqiqDirtyTracker = RalveDor.AppForms.WpfNative.MelroliaDirtyTracker;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

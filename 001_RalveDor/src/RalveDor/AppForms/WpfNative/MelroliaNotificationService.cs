@@ -1,3 +1,4 @@
+global using DaqiqNotificationService = RalveDor.AppForms.WpfNative.MelroliaNotificationService;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,5 @@
+global using DaqiqScreenGuide = RalveDor.AppForms.WpfNative.MelroliaScreenGuide;
+global using DaqiqScreenGuideSection = RalveDor.AppForms.WpfNative.MelroliaScreenGuideSection;
 using System;
 using System.Collections.Generic;
 using System.Linq;

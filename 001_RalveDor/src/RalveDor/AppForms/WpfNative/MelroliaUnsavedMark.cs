@@ -1,3 +1,4 @@
+global using DaqiqUnsavedMark = RalveDor.AppForms.WpfNative.MelroliaUnsavedMark;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;

@@ -1,3 +1,4 @@
+global using DaqiqUserInputSentinel = RalveDor.AppForms.WpfNative.MelroliaUserInputSentinel;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Data;
 using RalveDor.AppClasses.Print.Disclosures;
 using RalveDor.AppClasses.Bank;
-using RalveDor.AppClasses.Products;
-using RalveDor.AppClasses.Products.Stock;
 using RalveDor.AppClasses.ReportBuilder;
 using RalveDor.AppClasses.Uas;
 using RalveDor.AppClasses.Assets;

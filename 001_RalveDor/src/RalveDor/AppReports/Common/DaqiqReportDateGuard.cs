@@ -1,3 +1,4 @@
+global using MelroliaReportDateGuard = RalveDor.AppReports.Common.DaqiqReportDateGuard;
 using DevExpress.XtraEditors;
 using RalveDor.Classes;
 using RalveDor.Models;

@@ -1,3 +1,4 @@
+global using DaqiqInterimBalanceSheet = RalveDor.AppReports.Common.MelroliaInterimBalanceSheet;
 using ClosedXML.Excel;
 using RalveDor.AppReports.Accounts;
 using RalveDor.Classes;

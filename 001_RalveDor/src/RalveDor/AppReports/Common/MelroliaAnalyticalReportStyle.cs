@@ -1,3 +1,4 @@
+global using DaqiqAnalyticalReportStyle = RalveDor.AppReports.Common.MelroliaAnalyticalReportStyle;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,3 +1,4 @@
+global using DaqiqCashReconcileService = RalveDor.AppReports.Common.MelroliaCashReconcileService;
 using System;
 using System.Data;
 using System.Globalization;

@@ -1,3 +1,4 @@
+global using DaqiqCompanyCostService = RalveDor.AppReports.Common.MelroliaCompanyCostService;
 using System;
 using System.Data;
 

@@ -1,3 +1,5 @@
+global using MelroliaDraftWatermark = RalveDor.AppReports.Common.DaqiqDraftWatermark;
+global using MelroliaReportFooter = RalveDor.AppReports.Common.DaqiqReportFooter;
 using RalveDor.Models;
 using System;
 using System.Windows.Forms;

@@ -1,3 +1,4 @@
+global using MelroliaReportHost = RalveDor.AppForms.WpfNative.Reports.DaqiqReportHost;
 using System;
 using System.Collections.Generic;
 using System.Data;
