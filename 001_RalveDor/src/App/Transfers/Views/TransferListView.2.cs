@@ -22,7 +22,7 @@ using RalveDor.Models;
 using RalveDor.Permission;
 using RalveDor.PrintDocuments;
 using RalveDor.Service.Export;
-using RalveDor.StoreTransfer;
+using static RalveDor.StoreTransfer;
 using DevExpress.XtraPrinting;
 using Microsoft.Win32;
 

@@ -7,8 +7,6 @@ using RalveDor.AppForms.WpfNative;
 using RalveDor.Models;
 using RalveDor.Permission;
 using RalveDor.AppForms.Settings;
-using MelroliaDb = RalveDor.Models.MelroliaDb;
-using ItcService = RalveDor.Models.ItcService;
 using DevExpress.XtraGrid;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Columns;

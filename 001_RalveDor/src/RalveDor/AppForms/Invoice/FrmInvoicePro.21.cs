@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using DevExpress.XtraGrid;
-using DevExpress.XtraGrid.Repository;
 using System.Linq;
 using DevExpress.XtraEditors.Repository;
 using DevExpress.XtraGrid.Columns;

@@ -11,7 +11,6 @@ using RalveDor.AppForms;
 using RalveDor.Classes;
 using RalveDor.Classes.DaqiqInvoice;
 using RalveDor.Classes.ExtensionMethods;
-using RalveDor.Classes.Invoice;
 using RalveDor.AppClasses.Invoice;
 using RalveDor.Controls;
 using RalveDor.Permission;

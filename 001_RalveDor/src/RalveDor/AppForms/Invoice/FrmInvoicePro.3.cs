@@ -5,7 +5,6 @@ using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using DevExpress.Utils;
-using DevExpress.Utils.Serializing;
 using DevExpress.XtraBars;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Repository;
@@ -26,8 +25,6 @@ using RalveDor.AppClasses.Taxa;
 using RalveDor.AppReports.Daqiq;
 using RalveDor.AppReports.InvoiceDesignReport;
 using RalveDor.Classes;
-using static AppLicense;
-using static FrmCustomMessageBox;
 
 namespace RalveDor.AppForms.Invoice
 {

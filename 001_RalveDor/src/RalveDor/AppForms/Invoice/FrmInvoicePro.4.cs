@@ -17,7 +17,6 @@ using DevExpress.XtraGrid.Views.Grid.ViewInfo;
 using DevExpress.XtraRichEdit;
 using App;
 using RalveDor.AppClasses.Invoice;
-using RalveDor.AppForms.Account;
 using RalveDor.AppForms.Custmer;
 using RalveDor.AppForms.Product;
 using RalveDor.Classes;

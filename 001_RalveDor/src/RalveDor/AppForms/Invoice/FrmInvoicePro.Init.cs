@@ -16,19 +16,10 @@ using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraEditors.Controls;
 using RalveDor.AppClasses.Invoice;
 using RalveDor.Classes;
-using RalveDor.Classes.Invoice;
-using RalveDor.Classes.Invoice.Wpf;
-using RalveDor.Classes.Invoice.FormCommands.Save;
-using RalveDor.Classes.Invoice.FormCommands.Load;
-using RalveDor.Classes.Invoice.FormCommands.Print;
-using RalveDor.Classes.Invoice.FormCommands.Cleanup;
-using RalveDor.Classes.Invoice.FormCommands.Accounts;
-using RalveDor.Classes.Invoice.FormCommands.Items;
 using RalveDor.ReportForms;
 using MySql.Data.MySqlClient;
 using RalveDor.Models;
 using RalveDor.ERP.Data;
-using ErpVoucherService = RalveDor.ERP.Services.VoucherService;
 
 namespace RalveDor.AppForms.Invoice
 {

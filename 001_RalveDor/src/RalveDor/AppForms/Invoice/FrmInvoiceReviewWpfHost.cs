@@ -14,8 +14,6 @@ using WinFormsFormWindowState = System.Windows.Forms.FormWindowState;
 using WinFormsFormStartPosition = System.Windows.Forms.FormStartPosition;
 using WinFormsDockStyle = System.Windows.Forms.DockStyle;
 using WinFormsElementHost = System.Windows.Forms.Integration.ElementHost;
-using MelroliaDb = RalveDor.Models.MelroliaDb;
-using ItcService = RalveDor.Models.ItcService;
 using SystemIOPath = System.IO.Path;
 
 namespace RalveDor.AppForms.Invoice

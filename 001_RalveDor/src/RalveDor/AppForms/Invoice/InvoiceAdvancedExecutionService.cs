@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using RalveDor.AppForms.Products;
 using RalveDor.AppForms.Projects;
 using RalveDor.Classes;
 using RalveDor.Models;

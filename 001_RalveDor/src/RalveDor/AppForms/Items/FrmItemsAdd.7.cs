@@ -16,8 +16,7 @@ using RalveDor.Classes;
 using RalveDor.Classes.Classes_Executes;
 using RalveDor.Classes.Classes_General;
 using RalveDor.Models;
-using static RalveDor.Classes.Classes_General.ClsMain;
-using static RalveDor.Classes.Classes_General.ClsShortcuts;
+using static RalveDor.Classes.ClsMain;
 using static System.Windows.Forms.AxHost;
 using RalveDor.LsApps;
 

@@ -6,7 +6,6 @@ using DevExpress.XtraGrid.Columns;
 using DevExpress.XtraGrid.Views.Base;
 using DevExpress.XtraGrid.Views.Grid;
 using DevExpress.XtraGrid.Views.Layout;
-using DevExpress.XtraGrid.Locking;
 using RalveDor.AppData;
 using RalveDor.AppReports.Common;
 using RalveDor.AppForms.WpfNative;

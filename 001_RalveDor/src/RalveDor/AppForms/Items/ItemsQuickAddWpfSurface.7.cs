@@ -7,7 +7,6 @@ using System.Windows.Input;
 using RalveDor.AppForms.Partner;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.Classes;
-using RalveDor.DataAccess;
 using RalveDor.Models;
 
 namespace RalveDor.AppForms.Items

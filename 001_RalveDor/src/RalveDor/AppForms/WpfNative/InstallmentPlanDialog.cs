@@ -13,7 +13,6 @@ using RalveDor.AppForms.UserAndLogin;
 using RalveDor.AppReports.Common;
 using RalveDor.Models;
 using RalveDor.UiText;
-using RalveDor.UiText.Keys;
 
 using WinForms = System.Windows.Forms;
 

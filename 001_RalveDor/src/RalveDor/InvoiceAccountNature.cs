@@ -1,0 +1,11 @@
+namespace RalveDor
+{
+    /// <summary>Kind of party account an invoice type expects (InvoiceAccountNaturePolicy).</summary>
+    public enum InvoiceAccountNature
+    {
+        Unknown,
+        Customer,
+        Supplier,
+        EmployeeAdvance
+    }
+}
