@@ -1168,7 +1168,7 @@ namespace RalveDor
                 // transfer or increase adjustment instead.
                 if (TransferTypeID == (int)TransferType.AssembleUnits)
                 {
-                    throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                    throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                         "السطر " + lineNumber + " - الصنف " + measure.ItemName + " يمثّل MEASURE يجب تجميع أرقامه التسلسلية إلى الوحدة الأساسية " + baseUnitName + ".\r\nاستخدم حركة Transfer أو تسوية زيادة لإدخال الوحدة الأكبر."));
                 }
 
@@ -1179,7 +1179,7 @@ namespace RalveDor
                     bool fromParentToBase = stockUnit != null && !measure.IsBaseUnit(stockUnit) && targetUnit != null && measure.IsBaseUnit(targetUnit);
                     if (!fromParentToBase)
                     {
-                        throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                        throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                             "السطر " + lineNumber + " - الصنف " + measure.ItemName + " يجب أن يكون تفكيكه من الوحدة الأكبر إلى الأساسية " + baseUnitName + "."));
                     }
                     continue;
@@ -1188,7 +1188,7 @@ namespace RalveDor
                 // For every other type, a measure item must move in its base unit.
                 if (stockUnit == null || !measure.IsBaseUnit(stockUnit))
                 {
-                    throw Models.MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(
+                    throw Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                         "السطر " + lineNumber + " - الصنف " + measure.ItemName + " يمثّل MEASURE ووحدته الأساسية " + baseUnitName + "، ولا يمكن تحريكه مباشرة بالوحدة " + (stockUnit != null ? stockUnit.UnitName : "غير محدد") + ".\r\nاستخدم الوحدة الأساسية أو استخدم تحويل/تجميع الوحدات."));
                 }
             }

@@ -26,10 +26,6 @@ namespace ItemCatalog.Views
                 await Owner.ExportRangeAsync(DaqiqExportRange.AllMatches);
             }
 
-            internal async void ExportCheckedClick(object sender, RoutedEventArgs e)
-            {
-                await Owner.ExportRangeAsync(DaqiqExportRange.Checked);
-            }
 
             internal async void ExportExcelCurrentPageClick(object sender, RoutedEventArgs e)
             {

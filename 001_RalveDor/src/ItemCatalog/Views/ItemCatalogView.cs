@@ -27,12 +27,6 @@ namespace ItemCatalog.Views
         private PermissionRecord CurrentPermission => _pr ??= PermissionService.For(WpfViewOpeners.CurrentUsername);
 
         // Product-level mode gates (not permissions—business-type visibility).
-        private static bool HasInventory => MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
-        /// <summary>
-        /// These are static and query the service on every read. The toolbar reads HasInventory
-        /// once and applies that value at build time only.
-        /// </summary>
-        private static bool HasExpiry => MelroliaBusinessTypeService.IsExpiryBatchesVisible();
 
         #endregion
 
@@ -47,7 +41,6 @@ namespace ItemCatalog.Views
         private bool _isCardViewMode = true;
 
         // ── Screen-local UI state ──────────────────────────────────────────────
-        private ItemCatalogRowVm? _selectedRow;
 
         // ── Control references ─────────────────────────────────────────────────
         private TextBox? _searchBox;

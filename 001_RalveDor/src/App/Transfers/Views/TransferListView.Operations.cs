@@ -279,22 +279,6 @@ namespace App.Transfers.Views
             }
         }
 
-        private async Task RunOperationAsync(Func<Task> action, string operation)
-        {
-            try
-            {
-                await action();
-            }
-            catch (Exception ex)
-            {
-                // The busy state is cleared only if the failed action left it on.
-                if (_working)
-                    SetWorking(false, null);
-
-                MelroliaUiGuard.Report(ex, operation, UiStrings.afV(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);
-                MelroliaDialogs.ErrorFromException(_owner, UiStrings.afv(), MessageTexts.cc(), MessageTexts.cD(), ex);
-            }
-        }
 
         private async Task InitializeAsync()
         {

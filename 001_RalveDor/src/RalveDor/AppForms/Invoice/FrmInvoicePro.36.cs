@@ -316,11 +316,11 @@ namespace RalveDor.AppForms.Invoice
         {
             public int detailId;
 
-            internal global::RalveDor.Models.InvoiceBatchAllocation MapBatchAllocation(global::System.Data.DataRow row)
+            internal global::RalveDor.AppForms.Invoice.InvoiceBatchAllocation MapBatchAllocation(global::System.Data.DataRow row)
             {
                 // The batch, unit and store columns are read without a Contains check, so a table
                 // missing any of them throws. Every other column is optional.
-                global::RalveDor.Models.InvoiceBatchAllocation invoiceBatchAllocation = new global::RalveDor.Models.InvoiceBatchAllocation
+                global::RalveDor.AppForms.Invoice.InvoiceBatchAllocation invoiceBatchAllocation = new global::RalveDor.AppForms.Invoice.InvoiceBatchAllocation
                 {
                     DetailID = detailId,
                     BatchID = global::RalveDor.AppForms.Invoice.FrmInvoicePro.ToIntOrZero(row[global::Localization2.UiStrings.cFD()]),

@@ -270,40 +270,6 @@ namespace RalveDor.AppForms.Items
         }
 
         // دالة مشتركة لتهيئة أي GridLookUpEdit أو LookUpEdit
-        private void BindLookUpWithColumns(GridLookUpEdit lkp, DataTable dt, string displayMember, string valueMember)
-        {
-            lkp.Properties.DataSource = dt;
-            lkp.Properties.DisplayMember = displayMember;
-            lkp.Properties.ValueMember = valueMember;
-
-            lkp.Properties.PopulateViewColumns();
-
-            DevExpress.XtraGrid.Views.Grid.GridView gridView = lkp.Properties.View;
-            if (gridView != null)
-            {
-                // The value column is hidden only when it differs from the display column.
-                // Otherwise the only shown field would be hidden.
-                if (displayMember != valueMember && gridView.Columns[valueMember] != null)
-                {
-                    gridView.Columns[valueMember].Visible = false;
-                }
-                gridView.OptionsView.ShowColumnHeaders = false;
-                gridView.OptionsView.ShowIndicator = false;
-                gridView.OptionsView.ShowFooter = false;
-            }
-
-            // Any earlier selection is cleared after rebinding.
-            lkp.EditValue = null;
-
-            // Only LkpCatItem accepts typed filtering and null input.
-            if (lkp == LkpCatItem)
-            {
-                lkp.Properties.TextEditStyle = TextEditStyles.Standard;
-                lkp.Properties.AllowNullInput = DefaultBoolean.True;
-                lkp.Properties.ImmediatePopup = true;
-                lkp.Properties.SearchMode = GridLookUpSearchMode.AutoFilter;
-            }
-        }
 
         private void DeleteFocusedRow(GridView view, GridControl grid, bool save)
         {

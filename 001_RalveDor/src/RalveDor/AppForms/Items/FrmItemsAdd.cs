@@ -43,46 +43,16 @@ namespace RalveDor.AppForms.Items
         private bool _isGridDeleteInProgress;
         private bool _modernUiReady;
         private FrmItemUnitBarcodes _embeddedUnitBarcodesFrm;
-        private AdvancedConfigData _advancedConfigData;
         private DataTable _advLookupCostCenters;
         private DataTable _advLookupAllItemUnits;
         private DataTable _advLookupCurrentUnits;
-        /// <summary>
-        /// Set while the advanced editors are being filled from data. CaptureAdvancedGridrows does
-        /// nothing while it is true.
-        /// </summary>
-        private bool _advancedUiBinding;
         private bool _designedAdvancedUiConfigured;
         private bool _designedAdvancedUiEventsWired;
-        private GridLookUpEdit _lkpDefaultRevenueAcc;
-        private GridLookUpEdit _lkpDefaultExpenseAcc;
-        private GridLookUpEdit _lkpDefaultCostCenter;
-        private MemoEdit _memAccountNotes;
-        private CheckEdit _chkAccountActive;
         private CheckEdit _chkClearAccountData;
-        private GridLookUpEdit _lkpBundleParentUnit;
-        private TextEdit _txtBundleName;
-        private SpinEdit _spnBundleOutputQty;
-        private CheckEdit _chkBundleActive;
-        private MemoEdit _memBundleNotes;
-        private GridControl _gcBundleLines;
-        private GridView _gvBundleLines;
-        private CheckEdit _chkClearBundleData;
-        private GridLookUpEdit _lkpRecipeParentUnit;
-        private TextEdit _txtRecipeName;
-        private SpinEdit _spnRecipeOutputQty;
-        private CheckEdit _chkRecipeActive;
-        private MemoEdit _memRecipeNotes;
-        private GridControl _gcRecipeLines;
-        private GridView _gvRecipeLines;
-        private CheckEdit _chkClearRecipeData;
         private RepositoryItemGridLookUpEdit _repComponentUnits;
         private DataTable _itemScaleSettings;
-        private DataTable _scaleProfilesLookup;
-        private XtraTabPage _pageScale;
         private LabelControl _lblScaleUnitHint;
         private GridLookUpEdit _lkpScaleProfile;
-        private TextEdit _txtScalePlu;
         private TextEdit _txtScaleLabelName;
         private CheckEdit _chkScaleAcceptLabel;
         private CheckEdit _chkScaleAllowManualSale;
@@ -90,7 +60,6 @@ namespace RalveDor.AppForms.Items
         private LookUpEdit _lkpScalePriceSource;
         private CheckEdit _chkScaleActive;
         private MemoEdit _memScaleNotes;
-        private int _currentScaleItemUnitIdBound;
         private bool _pendingDeleteItemImage;
         private IContainer components;
         private LayoutControl layoutControl1;
@@ -107,7 +76,6 @@ namespace RalveDor.AppForms.Items
         private SimpleButton BtnManageUnitBarcodes;
         private SimpleButton BtnPercentSet;
         private SimpleButton BtnMakeBarcode;
-        private XtraTabControl _mainTabs;
         private XtraTabPage _pageUnitPrices;
         private TableLayoutPanel unitPageTable;
         private PanelControl pnlUnitHint;

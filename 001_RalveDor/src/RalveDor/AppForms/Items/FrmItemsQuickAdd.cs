@@ -28,7 +28,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
         private System.Threading.CancellationTokenSource _importCts;
         private DevExpress.XtraSplashScreen.IOverlaySplashScreenHandle _importOverlay;
         private bool _barcodeSeedFellBack;
-        private Permission.PermissionRecord _pr;
+        private RalveDor.Permission.PermissionRecord _pr;
         private const string ThisForm = "FrmItemsQuickAdd";
         private ItemCategory xCategory = new ItemCategory();
         private string _lastQuickAddedUnit;
@@ -1162,7 +1162,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
         /// <summary>
         /// Until OnShown stores the record, every access does a fresh lookup.
         /// </summary>
-        private Permission.PermissionRecord PR => _pr ?? RalveDor.Permission.PermissionService.For(ThisForm);
+        private RalveDor.Permission.PermissionRecord PR => _pr ?? RalveDor.Permission.PermissionService.For(ThisForm);
 
         private bool HasPercentPricingQuick =>
             _percentSale1 != 0m || _percentSale2 != 0m || _percentSale3 != 0m || _percentSale4 != 0m;

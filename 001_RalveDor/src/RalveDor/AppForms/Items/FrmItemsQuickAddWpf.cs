@@ -51,7 +51,7 @@ namespace RalveDor.AppForms.Items
             };
 
             this.Controls.Add(this._host);
-            WpfNative.DaqiqUnsavedMark.Bind(this, this._surface.Tracker);
+            WpfNative.MelroliaUnsavedMark.Bind(this, this._surface.Tracker);
         }
 
         private void OnOpeningQuantitiesReady(System.Collections.Generic.List<ItemsQuickAddWpfSurface.OpeningQtyLine> lines)

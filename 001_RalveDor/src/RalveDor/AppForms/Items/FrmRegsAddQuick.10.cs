@@ -23,9 +23,9 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    Models.MelroliaErrorCategory.Business,
+                    Models.DaqiqErrorCategory.Business,
                     Messages.MessageTexts.Bak(),
                     Localization2.UiStrings.Rh(),
                     null,
@@ -33,7 +33,7 @@ namespace RalveDor.AppForms.Items
                     null,
                     null,
                     null,
-                    Models.MelroliaErrorSeverity.Error);
+                    Models.DaqiqErrorSeverity.Error);
                 xClsMain.ShowErrorAlert(Messages.MessageTexts.Bal());
             }
         }
@@ -183,9 +183,9 @@ namespace RalveDor.AppForms.Items
                 }
                 catch (Exception ex)
                 {
-                    Models.MelroliaErrorHandling.TryLogException(
+                    Models.DaqiqErrorHandling.TryLogException(
                         ex,
-                        Models.MelroliaErrorCategory.Database,
+                        Models.DaqiqErrorCategory.Database,
                         Messages.MessageTexts.Ban(),
                         Localization2.UiStrings.Rh(),
                         null,
@@ -193,7 +193,7 @@ namespace RalveDor.AppForms.Items
                         null,
                         Localization2.UiStrings.fg(),
                         regId.ToString(),
-                        Models.MelroliaErrorSeverity.Error);
+                        Models.DaqiqErrorSeverity.Error);
                     xClsMain.ShowErrorAlert(Messages.MessageTexts.BaP());
                     SetEditMode(false);
                 }
@@ -273,9 +273,9 @@ namespace RalveDor.AppForms.Items
                 }
                 catch (Exception ex)
                 {
-                    Models.MelroliaErrorHandling.TryLogException(
+                    Models.DaqiqErrorHandling.TryLogException(
                         ex,
-                        Models.MelroliaErrorCategory.Database,
+                        Models.DaqiqErrorCategory.Database,
                         Messages.MessageTexts.BaR(),
                         Localization2.UiStrings.Rh(),
                         null,
@@ -283,7 +283,7 @@ namespace RalveDor.AppForms.Items
                         null,
                         null,
                         null,
-                        Models.MelroliaErrorSeverity.Error);
+                        Models.DaqiqErrorSeverity.Error);
                     xClsMain.ShowErrorAlert(Messages.MessageTexts.Bas());
                 }
             }
@@ -310,9 +310,9 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(
+                Models.DaqiqErrorHandling.TryLogException(
                     ex,
-                    Models.MelroliaErrorCategory.Business,
+                    Models.DaqiqErrorCategory.Business,
                     Messages.MessageTexts.BaT(),
                     Localization2.UiStrings.Rh(),
                     null,
@@ -320,7 +320,7 @@ namespace RalveDor.AppForms.Items
                     null,
                     null,
                     null,
-                    Models.MelroliaErrorSeverity.Error);
+                    Models.DaqiqErrorSeverity.Error);
                 xClsMain.ShowErrorAlert(Messages.MessageTexts.BaU());
             }
         }

@@ -118,7 +118,7 @@ namespace RalveDor.AppForms.Items
         }
 
         #endregion
-        private Permission.PermissionRecord Permissions
+        private RalveDor.Permission.PermissionRecord Permissions
         {
             // Permissions are loaded on first use and kept in CurrentPermission for the life of
             // the form.

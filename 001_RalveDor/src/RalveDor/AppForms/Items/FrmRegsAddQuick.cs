@@ -223,8 +223,8 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(
-                    ex, Models.MelroliaErrorCategory.Ui,
+                Models.DaqiqErrorHandling.TryLogException(
+                    ex, Models.DaqiqErrorCategory.Ui,
                     Messages.MessageTexts.cn(),
                     Localization2.UiStrings.Rh(),
                     null,
@@ -232,7 +232,7 @@ namespace RalveDor.AppForms.Items
                     null,
                     null,
                     null,
-                    Models.MelroliaErrorSeverity.Error);
+                    Models.DaqiqErrorSeverity.Error);
                 // Errors during rollback are swallowed so the method still returns false. Clearing
                 // both fields sends later calls down the legacy path.
                 try
@@ -476,7 +476,7 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                ReportException(ex, Models.MelroliaErrorCategory.Printing, Messages.MessageTexts.cP(), Messages.MessageTexts.cp());
+                ReportException(ex, Models.DaqiqErrorCategory.Printing, Messages.MessageTexts.cP(), Messages.MessageTexts.cp());
             }
         }
 
@@ -495,7 +495,7 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                ReportException(ex, Models.MelroliaErrorCategory.Printing, Messages.MessageTexts.cP(), Messages.MessageTexts.cp());
+                ReportException(ex, Models.DaqiqErrorCategory.Printing, Messages.MessageTexts.cP(), Messages.MessageTexts.cp());
             }
         }
 
@@ -586,7 +586,7 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                ReportException(ex, Models.MelroliaErrorCategory.Printing, Messages.MessageTexts.cQ(), Messages.MessageTexts.cp());
+                ReportException(ex, Models.DaqiqErrorCategory.Printing, Messages.MessageTexts.cQ(), Messages.MessageTexts.cp());
             }
         }
 

@@ -46,7 +46,7 @@ namespace RalveDor.AppForms.Items
                 Child = this._surface
             };
             this.Controls.Add(this._host);
-            WpfNative.DaqiqUnsavedMark.Bind(this, this._surface.Tracker);
+            WpfNative.MelroliaUnsavedMark.Bind(this, this._surface.Tracker);
         }
 
         /// <summary>

@@ -380,7 +380,7 @@ namespace RalveDor.AppForms.Items
                             }
                             catch (Exception ex)
                             {
-                                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Inventory, Messages.MessageTexts.BAs() + operationName, Localization2.UiStrings.aGO(), null, Messages.MessageTexts.BAT() + operationName + Localization2.UiStrings.El(), null, null, null, Models.MelroliaErrorSeverity.Error);
+                                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Inventory, Messages.MessageTexts.BAs() + operationName, Localization2.UiStrings.aGO(), null, Messages.MessageTexts.BAT() + operationName + Localization2.UiStrings.El(), null, null, null, Models.DaqiqErrorSeverity.Error);
                                 MelroliaDialogs.ErrorFromException(owner, operationName, Messages.MessageTexts.BAt() + operationName + Localization2.UiStrings.El(), Messages.MessageTexts.BAU(), ex);
                             }
                         }
@@ -431,9 +431,9 @@ namespace RalveDor.AppForms.Items
             /// </summary>
             internal void LoadCatalog()
             {
-                dtCats = Classes.MelroliaLookupCacheService.GetItemCategories(false);
-                dtUnits = Classes.MelroliaLookupCacheService.GetUnits(false);
-                dtStores = Classes.MelroliaLookupCacheService.GetStores(false);
+                dtCats = Classes.DaqiqLookupCacheService.GetItemCategories(false);
+                dtUnits = Classes.DaqiqLookupCacheService.GetUnits(false);
+                dtStores = Classes.DaqiqLookupCacheService.GetStores(false);
                 snap = QuickItemCatalogSnapshot.Load(new Classes.DatabaseAccess());
                 snap.EnsureDetails(gridInputs.Select(candidateSelector ?? (candidateSelector = ResolveCandidateUnitId)).Where(ItemsQuickAddWpfSurface.CachedDelegates.PositiveIdFilter ?? (ItemsQuickAddWpfSurface.CachedDelegates.PositiveIdFilter = ItemsQuickAddWpfSurface.CachedDelegates.Instance2.IsPositive)));
             }
@@ -647,8 +647,8 @@ namespace RalveDor.AppForms.Items
                 {
                     Classes.MelroliaCacheInvalidationService.MarkItemCategoriesDirty(Localization2.UiStrings.lwA());
                     Classes.MelroliaCacheInvalidationService.MarkUnitsDirty(Localization2.UiStrings.lwA());
-                    DataTable itemCategories = Classes.MelroliaLookupCacheService.GetItemCategories(false);
-                    DataTable units2 = Classes.MelroliaLookupCacheService.GetUnits(false);
+                    DataTable itemCategories = Classes.DaqiqLookupCacheService.GetItemCategories(false);
+                    DataTable units2 = Classes.DaqiqLookupCacheService.GetUnits(false);
                     refreshedCats = ItemsQuickAddWpfSurface.BuildPickerOptions(itemCategories, Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
                     refreshedUnits = ItemsQuickAddWpfSurface.BuildPickerOptions(units2, Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
                     defaults.CategoryByNorm = ItemsQuickAddWpfSurface.AnalyzeBatchDuplicates(refreshedCats);

@@ -179,73 +179,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async void OnSourceSelected(object sender, SelectionChangedEventArgs e)
-        {
-            // Ignore selection changes made while the control sets values itself or before it is
-            // initialised.
-            if (_suppressUi > 0 || !_initialized)
-            {
-                return;
-            }
-            _currentStoreId = GetSelectedId(_cmbSource);
-            PrintPreferenceStore.SetUserCopies(_currentStoreId);
-            RefreshControls();
-            // Target units are recomputed for the existing lines only once a real store is chosen.
-            if (_currentStoreId > 0 && _lines.Count > 0)
-            {
-                await StartPendingWorkAsync();
-            }
-        }
 
-        /// <summary>
-        /// This is an async void handler, so every exception is caught here instead of escaping to
-        /// the dispatcher.
-        /// </summary>
-        private async void AddItemFromSearchAsync(string initialText = null, StoreTransferEntryLine replaceLine = null)
-        {
-            if (_busy)
-            {
-                return;
-            }
-            try
-            {
-                if (IsDocumentLocked)
-                {
-                    ShowWarning(GetSaveTooltipText());
-                    return;
-                }
-                if (_currentStoreId <= 0)
-                {
-                    ShowWarning(Messages.MessageTexts.bi());
-                    return;
-                }
-                string barcode = initialText ?? (_txtSearch.Text ?? string.Empty).Trim();
-                int storeId = _currentStoreId;
-                List<FrmItemPicker.PickedItem> picked;
-                try
-                {
-                    picked = FrmItemPicker.PickItems(_host, SearchItems, () => 0, storeId, GetSearchPopupLocation(), barcode, 50, null, null, ReadCanViewCost, null, null, null);
-                }
-                catch (Exception ex)
-                {
-                    ReportError(ex, Messages.MessageTexts.bJ(), Messages.MessageTexts.bj(), null);
-                    return;
-                }
-                // The search text is cleared whether or not anything was picked. It is cleared
-                // only if the picker did not throw.
-                _txtSearch.Text = string.Empty;
-                if (picked == null || picked.Count == 0)
-                {
-                    FocusSearch();
-                    return;
-                }
-                await ApplyPickedItemsAsync(picked, replaceLine);
-            }
-            catch (Exception ex)
-            {
-                ReportError(ex, Messages.MessageTexts.bK(), Messages.MessageTexts.bk(), Messages.MessageTexts.bL());
-            }
-        }
 
         private async void EditLineAsync(StoreTransferEntryLine line)
         {

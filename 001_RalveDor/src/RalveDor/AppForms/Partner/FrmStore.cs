@@ -91,7 +91,7 @@ namespace RalveDor.AppForms.Partner
             {
                 // If building the surface fails, the form stays open without it; _surface can then
                 // be null, which is why every call on it uses ?.
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Ui, "FrmStore.InitWpfSurface", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Ui, "FrmStore.InitWpfSurface", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.DaqiqErrorSeverity.Error);
                 xClsMain.ShowErrorAlert("RalveDor.AppForms.Partner.FrmStore.Business");
             }
         }
@@ -343,7 +343,7 @@ namespace RalveDor.AppForms.Partner
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Business, "FrmStore.BgwLoad_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Business, "FrmStore.BgwLoad_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.DaqiqErrorSeverity.Error);
                 global::App.AppSettings2.Default.ErrType = 2; // خطأ في قاعدة البيانات
             }
         }
@@ -413,7 +413,7 @@ namespace RalveDor.AppForms.Partner
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Business, "FrmStore.BgwSave_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Business, "FrmStore.BgwSave_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.DaqiqErrorSeverity.Error);
                 global::App.AppSettings2.Default.ErrType = 2; // خطأ عام
             }
         }
@@ -472,7 +472,7 @@ namespace RalveDor.AppForms.Partner
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Business, "FrmStore.BgwEdit_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Business, "FrmStore.BgwEdit_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.DaqiqErrorSeverity.Error);
                 global::App.AppSettings2.Default.ErrType = 2;
             }
         }
@@ -523,7 +523,7 @@ namespace RalveDor.AppForms.Partner
             }
             catch (Exception ex)
             {
-                Models.MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Business, "FrmStore.BgwDelete_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.MelroliaErrorSeverity.Error);
+                Models.DaqiqErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Business, "FrmStore.BgwDelete_DoWork", ThisForm, null, "RalveDor.AppForms.Partner.FrmStore.Business", null, null, null, Models.DaqiqErrorSeverity.Error);
                 global::App.AppSettings2.Default.ErrType = 3;
             }
         }

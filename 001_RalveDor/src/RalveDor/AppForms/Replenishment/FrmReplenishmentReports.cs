@@ -1,6 +1,6 @@
 namespace RalveDor.AppForms.Replenishment
 {
-    public class FrmReplenishmentReports : WpfNative.Reports.MelroliaReportHost
+    public class FrmReplenishmentReports : WpfNative.Reports.DaqiqReportHost
     {
         public const string PermissionKey = "FrmReplenishmentReports";
         public FrmReplenishmentReports()

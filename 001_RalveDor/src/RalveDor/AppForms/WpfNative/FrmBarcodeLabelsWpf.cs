@@ -51,7 +51,7 @@ namespace RalveDor.AppForms.WpfNative
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Ui, "FrmBarcodeLabelsWpf constructor", PermissionKey, null, "فشل تهيئة نافذة ملصقات الباركود", null, null, null, Models.MelroliaErrorSeverity.Error);
+                MelroliaErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Ui, "FrmBarcodeLabelsWpf constructor", PermissionKey, null, "فشل تهيئة نافذة ملصقات الباركود", null, null, null, Models.DaqiqErrorSeverity.Error);
                 ClsMain.Instance.ShowErrorAlert("فشل فتح شاشة ملصقات الباركود");
             }
         }
@@ -80,7 +80,7 @@ namespace RalveDor.AppForms.WpfNative
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, Models.MelroliaErrorCategory.Ui, "FrmBarcodeLabelsWpf OnShown", PermissionKey, null, "فشل تحميل شاشة ملصقات الباركود", null, null, null, Models.MelroliaErrorSeverity.Error);
+                MelroliaErrorHandling.TryLogException(ex, Models.DaqiqErrorCategory.Ui, "FrmBarcodeLabelsWpf OnShown", PermissionKey, null, "فشل تحميل شاشة ملصقات الباركود", null, null, null, Models.DaqiqErrorSeverity.Error);
                 Close();
             }
         }

@@ -11,7 +11,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
     /// The profile list is computed lazily and rebuilt whenever the database
     /// context or the business type changes. All reads/writes of the
     /// 'last profile' setting go through
-    /// <see cref="Models.MelroliaSettingsService"/>, so they respect user scope.
+    /// <see cref="Models.DaqiqSettingsService"/>, so they respect user scope.
     /// </summary>
     public static class QuickImportProfileService
     {
@@ -226,13 +226,13 @@ namespace RalveDor.AppClasses.Items.QuickImport
         /// is deliberately "everything" — returns the full list.
         /// </summary>
         public static IReadOnlyList<QuickImportProfile> ForBusinessType(
-            AppClasses.SystemTools.MelroliaBusinessType type)
+            AppClasses.SystemTools.DaqiqBusinessType type)
         {
             var all = All();
             // Returns the cached list itself, including Measures only if it was added at build
             // time.
             if (AppClasses.SystemTools.MelroliaDeveloperGate.IsSessionUnlocked
-                || type == AppClasses.SystemTools.MelroliaBusinessType.Comprehensive)
+                || type == AppClasses.SystemTools.DaqiqBusinessType.Comprehensive)
             {
                 return all;
             }
@@ -242,43 +242,43 @@ namespace RalveDor.AppClasses.Items.QuickImport
             ISet<string> allowedKeys;
             switch (type)
             {
-                case AppClasses.SystemTools.MelroliaBusinessType.Tiles:
+                case AppClasses.SystemTools.DaqiqBusinessType.Tiles:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         "Measures", GeneralKey, ServicesKey
                     };
                     break;
 
-                case AppClasses.SystemTools.MelroliaBusinessType.Pharmacy:
+                case AppClasses.SystemTools.DaqiqBusinessType.Pharmacy:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         PharmacyKey, GeneralKey, ServicesKey
                     };
                     break;
 
-                case AppClasses.SystemTools.MelroliaBusinessType.Restaurant:
+                case AppClasses.SystemTools.DaqiqBusinessType.Restaurant:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         RestaurantRecipesKey, GeneralKey, ServicesKey, MarketKey
                     };
                     break;
 
-                case AppClasses.SystemTools.MelroliaBusinessType.Retail:
+                case AppClasses.SystemTools.DaqiqBusinessType.Retail:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         GeneralKey, MarketKey, WeightedKey, DevicesKey, ServicesKey
                     };
                     break;
 
-                case AppClasses.SystemTools.MelroliaBusinessType.Manufacturing:
-                case AppClasses.SystemTools.MelroliaBusinessType.ReadyMixConcrete:
+                case AppClasses.SystemTools.DaqiqBusinessType.Manufacturing:
+                case AppClasses.SystemTools.DaqiqBusinessType.ReadyMixConcrete:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         RestaurantRecipesKey, GeneralKey, ServicesKey
                     };
                     break;
 
-                case AppClasses.SystemTools.MelroliaBusinessType.Contracting:
+                case AppClasses.SystemTools.DaqiqBusinessType.Contracting:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
                         GeneralKey, ServicesKey
@@ -287,7 +287,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
 
                 // With inventory and warehouses hidden, an accounting office is offered only
                 // service accounts.
-                case AppClasses.SystemTools.MelroliaBusinessType.AccountingOffice:
+                case AppClasses.SystemTools.DaqiqBusinessType.AccountingOffice:
                     if (!AppClasses.SystemTools.MelroliaBusinessTypeService
                             .IsInventoryAndWarehousesVisible())
                     {
@@ -305,7 +305,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                     }
                     break;
 
-                case AppClasses.SystemTools.MelroliaBusinessType.General:
+                case AppClasses.SystemTools.DaqiqBusinessType.General:
                 default:
                     allowedKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
                     {
@@ -421,7 +421,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             }
 
             // When the services setting is on, the default is Devices; otherwise it is General.
-            return Models.MelroliaSettingsService.GetBool(
+            return Models.DaqiqSettingsService.GetBool(
                        AppClasses.SystemTools.MelroliaBusinessTypeService.ServicesSettingKey, false)
                 ? DevicesKey : GeneralKey;
         }
@@ -433,7 +433,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             // Only profiles offered for the selected types are accepted, so a saved choice from
             // another business type is ignored.
             var valid = ForCurrentBusinessType();
-            var saved = Models.MelroliaSettingsService.GetString(LastProfileSettingKey, string.Empty);
+            var saved = Models.DaqiqSettingsService.GetString(LastProfileSettingKey, string.Empty);
             if (!string.IsNullOrWhiteSpace(saved) && valid.Any(p =>
                     string.Equals(p.Key, saved, System.StringComparison.OrdinalIgnoreCase)))
             {
@@ -463,10 +463,10 @@ namespace RalveDor.AppClasses.Items.QuickImport
             catch (System.Exception ex)
             {
                 // Settings binding unavailable (rare) - record as system-level.
-                Models.MelroliaErrorHandling.LogNonCritical(
+                Models.DaqiqErrorHandling.LogNonCritical(
                     ex, "Quick-import: settings access failed (recorded as system-level)",
-                    Models.MelroliaErrorCategory.General, null, null,
-                    Models.MelroliaErrorSeverity.Info);
+                    Models.DaqiqErrorCategory.General, null, null,
+                    Models.DaqiqErrorSeverity.Info);
                 userId = 0;
             }
 
@@ -474,7 +474,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             {
                 // A null key is stored as General, so ResolveInitialKey never reads back an empty
                 // value from this path.
-                Models.MelroliaSettingsService.Set(
+                Models.DaqiqSettingsService.Set(
                     LastProfileSettingKey, key ?? GeneralKey, userId,
                     "آخر ملف إدخال سريع مُستخدَم (واجهة الإدخال السريع)");
             }
@@ -482,17 +482,17 @@ namespace RalveDor.AppClasses.Items.QuickImport
             {
                 // Remembering the choice is cosmetic - degrade silently to the
                 // log instead of failing the import.
-                Models.MelroliaErrorHandling.LogNonCritical(
+                Models.DaqiqErrorHandling.LogNonCritical(
                     mex, "Quick-import: could not persist last profile",
-                    Models.MelroliaErrorCategory.Database, null, null,
-                    Models.MelroliaErrorSeverity.Info);
+                    Models.DaqiqErrorCategory.Database, null, null,
+                    Models.DaqiqErrorSeverity.Info);
             }
             catch (System.InvalidOperationException iex)
             {
-                Models.MelroliaErrorHandling.LogNonCritical(
+                Models.DaqiqErrorHandling.LogNonCritical(
                     iex, "Quick-import: could not persist last profile",
-                    Models.MelroliaErrorCategory.Database, null, null,
-                    Models.MelroliaErrorSeverity.Info);
+                    Models.DaqiqErrorCategory.Database, null, null,
+                    Models.DaqiqErrorSeverity.Info);
             }
         }
 
