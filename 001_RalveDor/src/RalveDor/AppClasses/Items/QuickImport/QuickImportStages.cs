@@ -4,29 +4,6 @@ using MySql.Data.MySqlClient;
 
 namespace RalveDor.AppClasses.Items.QuickImport
 {
-    /// <summary>
-    /// The descriptor/stage contract for the quick-import grid. Profiles declare extra
-    /// columns plus a pipeline of stages; a stage owns one concern of one row.
-    /// </summary>
-    public interface IQuickRowStage
-    {
-        string Name { get; }
-
-        /// <summary>Pre-check pass 1: copy this stage's column values onto the unit row.</summary>
-        void PrepareUnitRow(DataRow unitRow, DataRow sourceRow);
-
-        /// <summary>Pre-check pass 2: append human-readable errors/warnings to the context.</summary>
-        void Validate(QuickRowCheckContext ctx);
-
-        /// <summary>Runs inside the save transaction after the core item/unit/movement writes.</summary>
-        void AfterCorePosted(QuickRowSaveContext ctx);
-
-        /// <summary>Rollback of this stage's opening artifacts for this row (best-effort).</summary>
-        void ReverseOpeningArtifacts(MySqlTransaction transaction, int itemId, int itemUnitId, int storeId);
-
-        /// <summary>Rollback of this stage's rows tied to the item/unit (e.g. barcodes).</summary>
-        void ReverseIdentityArtifacts(MySqlTransaction transaction, int itemId, int itemUnitId);
-    }
 
     /// <summary>Typed cell reads + shared error assembly for stages.</summary>
     public abstract class QuickRowStageBase : IQuickRowStage
