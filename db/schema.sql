@@ -723,3 +723,116 @@ INSERT IGNORE INTO role_policy (RoleID, RoleName, MaxDiscountPctLine, MaxDiscoun
   MaxExpensesPct, MaxGiftValuePct, BackdateMaxDays, EditLockMinutes)
 VALUES (1, 'مدير النظام', 100, 100, 100, 100, 100, 365, 0);
 INSERT IGNORE INTO accounting_app_state (state_id, active_fiscal_year_id) VALUES (1, 1);
+
+-- =====================================================================================
+-- desktop: sales, purchases and invoices; inventory and items (issues 10 and 11).
+-- Typed from the plain SQL of MelroliaSerialService (serial numbers of invoice lines,
+-- transfers, write-offs and stock counts) and LetterOfCreditService (letters of credit), on the
+-- gateway's tables above (itemsunit, stores, invoices).
+-- =====================================================================================
+
+-- Serial settings of an item unit: MelroliaSerialService reads them from item_unit by its ID.
+ALTER TABLE itemsunit
+  ADD COLUMN IF NOT EXISTS serial_required_on_in TINYINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS serial_required_on_out TINYINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS warranty_months INT NOT NULL DEFAULT 0;
+CREATE OR REPLACE VIEW item_unit AS
+SELECT ItemUnitID AS ID, ItemID AS item_id, UnitID AS unit_id, TracksSerial AS tracks_serial,
+       serial_required_on_in, serial_required_on_out, warranty_months
+FROM itemsunit;
+
+-- One row per serial number; Status follows SerialStatus (0 in stock ... ).
+CREATE TABLE IF NOT EXISTS item_serials (
+  ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  item_id INT NULL,
+  item_unit_id INT NOT NULL,
+  serial_no VARCHAR(100) NOT NULL,
+  current_store_id INT NULL,
+  Status INT NOT NULL DEFAULT 0,
+  unit_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  layer_id BIGINT NULL,
+  in_invoice_id INT NULL,
+  received_date DATETIME NULL,
+  Inbound_invoice_id INT NULL,
+  Inbound_detail_id INT NULL,
+  Inbound_store_id INT NULL,
+  Inbound_account_id INT NULL,
+  Outbound_invoice_id INT NULL,
+  Outbound_detail_id INT NULL,
+  Outbound_account_id INT NULL,
+  Outbound_date DATETIME NULL,
+  customer_account_id INT NULL,
+  warranty_months INT NOT NULL DEFAULT 0,
+  warranty_start_date DATETIME NULL,
+  KEY ix_item_serials_unit_no (item_unit_id, serial_no),
+  KEY ix_item_serials_store (item_unit_id, current_store_id, Status)
+);
+
+-- Serials of invoice lines: ID is the invoice id, qty_sign +1 in / -1 out.
+CREATE TABLE IF NOT EXISTS invoice_serials (
+  RowID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ID INT NOT NULL,
+  invoice_detail_id INT NULL,
+  lineNo INT NULL,
+  item_unit_id INT NOT NULL,
+  Store_cs_id INT NULL,
+  serial_id BIGINT NOT NULL DEFAULT 0,
+  SerialNo VARCHAR(100) NULL,
+  unit_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  layer_id BIGINT NULL,
+  qty_sign INT NOT NULL DEFAULT 1,
+  KEY ix_invoice_serials_invoice (ID)
+);
+
+-- Serial movements: m_type is SerialMoveType, m_key the document (invoice, transfer, count).
+CREATE TABLE IF NOT EXISTS inventory_transactions_serials (
+  ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  serial_id BIGINT NOT NULL,
+  m_type INT NOT NULL,
+  Store_cs_id INT NULL,
+  Store_cs_id_to INT NULL,
+  Status_from INT NULL,
+  Status_to INT NULL,
+  m_key INT NOT NULL,
+  User_ID INT NULL,
+  center_id INT NULL,
+  m_cmnt VARCHAR(500) NULL,
+  m_Date DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  KEY ix_its_key (m_key, m_type)
+);
+
+-- Letters of credit (LC-yyyy-MM-nnn) and their goods.
+CREATE TABLE IF NOT EXISTS letters_of_credit (
+  lc_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  lc_code VARCHAR(30) NOT NULL,
+  title VARCHAR(300) NULL,
+  product_code VARCHAR(100) NULL,
+  supplier_account_id INT NULL,
+  cost_center_id INT NULL,
+  issue_date DATE NULL,
+  acceptance_date DATE NULL,
+  expiry_date DATE NULL,
+  currency_id INT NULL,
+  exchange_rate DECIMAL(18,6) NOT NULL DEFAULT 1,
+  total_fob_amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  total_landed_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  total_landed_cost_egp DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status INT NOT NULL DEFAULT 0,
+  notes VARCHAR(1000) NULL,
+  meta_json LONGTEXT NULL,
+  created_by INT NULL,
+  updated_by INT NULL,
+  KEY ix_letters_of_credit_code (lc_code)
+);
+CREATE TABLE IF NOT EXISTS letters_of_credit_items (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  lc_id INT NOT NULL,
+  line_no INT NOT NULL,
+  item_unit_id INT NULL,
+  item_name VARCHAR(300) NULL,
+  quantity DECIMAL(18,4) NOT NULL DEFAULT 0,
+  unit_price_fob DECIMAL(18,4) NOT NULL DEFAULT 0,
+  total_landed_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  notes VARCHAR(500) NULL,
+  KEY ix_lc_items_lc (lc_id)
+);
