@@ -6,7 +6,7 @@ using RalveDor.AppClasses.SystemTools;
 using RalveDor.AppForms.Items;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.AppForms.ExcelNative;
-using RalveDor.Item;
+using static RalveDor.Item;
 using RalveDor.Permission;
 using System;
 using System.Collections.Generic;
