@@ -7,6 +7,7 @@ using MySql.Data.MySqlClient;
 
 namespace RalveDor.AppClasses.Pharmacy
 {
+    using Invoice = global::RalveDor.Invoice;
     public static class MelroliaPharmacyEnforcementService
     {
         public static void ValidateInvoicePrescription(Invoice inv, MySqlTransaction transaction)

@@ -11,8 +11,8 @@ using RalveDor.AppClasses;
 using RalveDor.AppReports.Report;
 using RalveDor.Classes;
 using RalveDor.Models;
-using RalveDor.Models.SettingsService;
-using RalveDor.Models.SettingsService.Printing;
+using static RalveDor.Models.SettingsService;
+using static RalveDor.Models.SettingsService.Printing;
 
 namespace RalveDor.AppClasses.Restaurant
 {

@@ -15,6 +15,7 @@ using ProjectReports;
 
 namespace RalveDor.AppClasses.Workshop
 {
+    using Invoice = global::RalveDor.Invoice;
     /// <summary>
     /// Posts a settled concrete delivery ticket (and reverses it on request): the recipe
     /// materials of the dispatched composition version are consumed through ONE production

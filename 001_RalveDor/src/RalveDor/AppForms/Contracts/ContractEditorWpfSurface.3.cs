@@ -217,6 +217,13 @@ namespace RalveDor.AppForms.Contracts
         }
         #region طبقة العرض والبيانات
 
+        // The values read from the form in one pass, written from ReadFormValues and CopyFormToHeader.
+        private sealed class FormValues
+        {
+            public decimal ExchangeRate, OriginalValue;
+            public decimal? Advance, AdvanceRecovery, Retention, PenaltyPerDay, PenaltyCap, MaintProvision, WarrantyMonths;
+        }
+
         private bool ReadFormValues(out FormValues reads)
         {
             reads = new FormValues();

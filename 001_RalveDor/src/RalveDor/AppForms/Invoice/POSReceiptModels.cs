@@ -1,8 +1,5 @@
 using RalveDor.AppClasses;
 using System.Windows.Forms;
-using RalveDor.AppForms.Context;
-using RalveDor.AppReborts.Foater;
-using RalveDor.AppReborts.Foater.Models;
 using RalveDor.Models;
 
 namespace RalveDor.AppForms.Invoice

@@ -9,6 +9,7 @@ using RalveDor.Models;
 
 namespace RalveDor.AppForms.Projects
 {
+    using Invoice = global::RalveDor.Invoice;
     /// <summary>
     /// Guards against posting to inactive or closed project cost centers.
     /// Uses the project profile table when available; otherwise falls back to cost-center data only.
