@@ -60,5 +60,34 @@ namespace RalveDor.Tests
             Assert.Equal(ContractDisplay.MilestoneStatusName(ContractMilestoneStatus.Superseded),
                 ContractDisplay.MilestoneStatusName(ContractMilestoneStatus.SupersededByAmendment));
         }
+        [Fact]
+        public void LeaseScheduleRunsTheLiabilityDownToZero()
+        {
+            Assert.True(RalveDor.AppClasses.Leases.Ifrs16LeaseEngine.ValidateGoldenExample(out string report), report);
+            var p = new RalveDor.AppClasses.Leases.Ifrs16LeaseEngine.LeaseParameters { LeaseTermMonths = 12, PeriodicPayment = 1000m, AnnualDiscountRatePercent = 12m, PeriodicDiscountRatePercent = 1m, StartDate = new DateTime(2026, 1, 1) };
+            var schedule = RalveDor.AppClasses.Leases.Ifrs16LeaseEngine.ComputeSchedule(p);
+            Assert.Equal(12, schedule.Lines.Count);
+            Assert.Equal(12000m, schedule.TotalPayments, 0); // the last payment absorbs the rounding
+            // Interest is what the payments carry above the present value, and the last line
+            // closes the liability.
+            Assert.Equal(schedule.TotalPayments - schedule.InitialLiability, schedule.TotalInterest, 0);
+            Assert.Equal(0m, Math.Round(schedule.Lines[11].ClosingLiability, 0));
+        }
+
+        [Fact]
+        public void PayrollNetIsGrossLessDeductions()
+        {
+            Assert.True(RalveDor.AppClasses.Payroll.Ias19PayrollEngine.ValidateGoldenTest(out string details), details);
+            var parameters = new RalveDor.AppClasses.Payroll.Ias19PayrollEngine.PayrollParameters();
+            var a = RalveDor.AppClasses.Payroll.Ias19PayrollEngine.CalculateEmployeeSalary(
+                new RalveDor.AppClasses.Payroll.Ias19PayrollEngine.EmployeeSalaryInput { WorkerId = 1, BasicSalary = 1_000_000m, Allowances = 200_000m, AdvancesDeduction = 50_000m }, parameters);
+            var b = RalveDor.AppClasses.Payroll.Ias19PayrollEngine.CalculateEmployeeSalary(
+                new RalveDor.AppClasses.Payroll.Ias19PayrollEngine.EmployeeSalaryInput { WorkerId = 2, BasicSalary = 600_000m }, parameters);
+            Assert.Equal(1_200_000m, a.GrossSalary);
+            Assert.Equal(a.GrossSalary - a.TotalDeductions, a.NetPayable);
+            Assert.Equal(50_000m, a.EmployeeSocialSecurity); // 5% of the basic salary only
+            var run = RalveDor.AppClasses.Payroll.Ias19PayrollEngine.SummarizePayroll(new[] { a, b });
+            Assert.Equal(a.NetPayable + b.NetPayable, run.TotalNetPayable);
+        }
     }
 }
