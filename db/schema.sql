@@ -723,3 +723,630 @@ INSERT IGNORE INTO role_policy (RoleID, RoleName, MaxDiscountPctLine, MaxDiscoun
   MaxExpensesPct, MaxGiftValuePct, BackdateMaxDays, EditLockMinutes)
 VALUES (1, 'مدير النظام', 100, 100, 100, 100, 100, 365, 0);
 INSERT IGNORE INTO accounting_app_state (state_id, active_fiscal_year_id) VALUES (1, 1);
+
+-- =====================================================================================
+-- desktop: area C (fixed assets, contracts, leases, projects, payroll; restaurant and POS,
+-- production, concrete, workshop, warranty, pharmacy insurance claims).
+-- One table per name the services' plain SQL reads and writes, each typed from its use there
+-- (ids INT, dates DATETIME, amounts DECIMAL(18,4), flags TINYINT(1), status text). The
+-- pharmacy prescription/patient/doctor SQL is hidden behind UiStrings and has no table here.
+-- Re-runnable: CREATE TABLE IF NOT EXISTS.
+-- =====================================================================================
+CREATE TABLE IF NOT EXISTS `asset_classes` (
+  `asc_id` INT NOT NULL AUTO_INCREMENT,
+  `asc_accum_acc` INT NULL,
+  `asc_active` TINYINT(1) NOT NULL DEFAULT 0,
+  `asc_asset_acc` INT NULL,
+  `asc_code` VARCHAR(255) NULL,
+  `asc_depreciable` TINYINT(1) NOT NULL DEFAULT 0,
+  `asc_exp_acc` INT NULL,
+  `asc_group` VARCHAR(255) NULL,
+  `asc_life_months` INT NULL,
+  `asc_method` VARCHAR(255) NULL,
+  `asc_name` VARCHAR(255) NULL,
+  `asc_notes` TEXT NULL,
+  `asc_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `asc_residual_pct` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `asc_sort` INT NULL,
+  `asc_system` TINYINT(1) NOT NULL DEFAULT 0,
+  `asc_tax_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`asc_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `fixed_asset_events` (
+  `EventID` INT NOT NULL AUTO_INCREMENT,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AssetCode` VARCHAR(255) NULL,
+  `AssetID` INT NULL,
+  `AssetName` VARCHAR(255) NULL,
+  `CancellationReason` DATETIME NULL,
+  `CancelledBy` INT NULL,
+  `CancelledOn` DATETIME NULL,
+  `CreatedBy` INT NULL,
+  `EffectiveDate` DATETIME NULL,
+  `EventType` INT NULL,
+  `NewAccumDepAccountID` INT NULL,
+  `NewActivityName` VARCHAR(255) NULL,
+  `NewAssetAccountID` INT NULL,
+  `NewAssetClassID` INT NULL,
+  `NewCostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `NewDepExpenseAccountID` INT NULL,
+  `NewFunderName` VARCHAR(255) NULL,
+  `NewMethod` VARCHAR(255) NULL,
+  `NewRatePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `NewResidualValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `NewStatus` VARCHAR(32) NULL,
+  `Notes` TEXT NULL,
+  `OldAccumDepAccountID` INT NULL,
+  `OldAssetAccountID` INT NULL,
+  `OldAssetClassID` INT NULL,
+  `OldCostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `OldDepExpenseAccountID` INT NULL,
+  `OldStatus` VARCHAR(32) NULL,
+  `reg_head_id` INT NULL,
+  `reversal_reg_head_id` INT NULL,
+  `useful_life_months` INT NULL,
+  PRIMARY KEY (`EventID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `depreciationruns` (
+  `RunID` INT NOT NULL AUTO_INCREMENT,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AssetID` INT NULL,
+  `CancelReason` DATETIME NULL,
+  `CancelledBy` INT NULL,
+  `CancelledDate` DATETIME NULL,
+  `CreatedDate` DATETIME NULL,
+  `FiscalYearID` INT NULL,
+  `IsCancelled` TINYINT(1) NOT NULL DEFAULT 0,
+  `Month` INT NULL,
+  `RegHeadCode` VARCHAR(255) NULL,
+  `RegHeadID` INT NULL,
+  `ReversalRegHeadID` INT NULL,
+  `Year` INT NULL,
+  PRIMARY KEY (`RunID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contracts` (
+  `ContractID` INT NOT NULL AUTO_INCREMENT,
+  `ActivityCode` VARCHAR(255) NULL,
+  `AdvancePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AdvanceRecoveryPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ApprovedAt` DATETIME NULL,
+  `ApprovedBy` INT NULL,
+  `CenterID` INT NULL,
+  `ContractDate` DATETIME NULL,
+  `ContractNo` INT NULL,
+  `ContractSeq` INT NULL,
+  `CostPlusPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreatedBy` INT NULL,
+  `CurrencyID` INT NULL,
+  `CurrentValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CurrentValueBC` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CustomFieldsJson` DATETIME NULL,
+  `DerivedState` VARCHAR(255) NULL,
+  `Direction` DATETIME NULL,
+  `DraftCode` VARCHAR(255) NULL,
+  `EndDate` DATETIME NULL,
+  `ExchangeRate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ExternalRef` VARCHAR(255) NULL,
+  `FinalAcceptanceDate` DATETIME NULL,
+  `HandoverDate` DATETIME NULL,
+  `IsEnded` TINYINT(1) NOT NULL DEFAULT 0,
+  `MaintenanceProvisionPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `NumberScope` VARCHAR(255) NULL,
+  `OriginalValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `OurRepresentative` VARCHAR(255) NULL,
+  `OurTitle` VARCHAR(255) NULL,
+  `ParentContractID` INT NULL,
+  `PartyAccountID` INT NULL,
+  `PartyAddress` TEXT NULL,
+  `PartyEmail` VARCHAR(255) NULL,
+  `PartyName` VARCHAR(255) NULL,
+  `PartyPhone` VARCHAR(255) NULL,
+  `PartyRepresentative` VARCHAR(255) NULL,
+  `PartyTitle` VARCHAR(255) NULL,
+  `PenaltyCapPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `PenaltyPerDay` VARCHAR(255) NULL,
+  `PricingMode` VARCHAR(255) NULL,
+  `RecognitionMode` VARCHAR(255) NULL,
+  `RenewedFromContractID` INT NULL,
+  `RetentionPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RetentionRelease` VARCHAR(255) NULL,
+  `RowVer` VARCHAR(255) NULL,
+  `SignedDate` DATETIME NULL,
+  `SiteAddress` TEXT NULL,
+  `SiteName` VARCHAR(255) NULL,
+  `StartDate` DATETIME NULL,
+  `Status` VARCHAR(32) NULL,
+  `TemplateID` INT NULL,
+  `TerminatedAt` DATETIME NULL,
+  `TerminationReason` DATETIME NULL,
+  `Title` VARCHAR(255) NULL,
+  `UpdatedAt` DATETIME NULL,
+  `UpdatedBy` DATETIME NULL,
+  `ValueIncludesTax` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyMonths` INT NULL,
+  `WarrantyStartTrigger` VARCHAR(255) NULL,
+  PRIMARY KEY (`ContractID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contractlines` (
+  `LineID` INT NOT NULL AUTO_INCREMENT,
+  `AmendmentID` INT NULL,
+  `ChangeType` INT NULL,
+  `ContractID` INT NULL,
+  `Description` DATETIME NULL,
+  `ItemUnitID` INT NULL,
+  `LineKind` INT NULL,
+  `LineNo` INT NULL,
+  `LineTotal` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `Quantity` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UnitName` VARCHAR(255) NULL,
+  `UnitPrice` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyMonths` INT NULL,
+  PRIMARY KEY (`LineID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contractmilestones` (
+  `MilestoneID` INT NOT NULL AUTO_INCREMENT,
+  `AchievedDate` DATETIME NULL,
+  `AmendmentID` INT NULL,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AmountToBill` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `BilledAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CarriedIn` VARCHAR(255) NULL,
+  `ContractID` INT NULL,
+  `DueAfterDays` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `InvoiceID` INT NULL,
+  `IsAdvance` TINYINT(1) NOT NULL DEFAULT 0,
+  `Percent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `PlannedDate` DATETIME NULL,
+  `RegHeadID` INT NULL,
+  `SanadID` INT NULL,
+  `SeqNo` INT NULL,
+  `Status` VARCHAR(32) NULL,
+  `SupersededByAmendmentID` INT NULL,
+  `Title` VARCHAR(255) NULL,
+  `TriggerType` INT NULL,
+  PRIMARY KEY (`MilestoneID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contractamendments` (
+  `AmendmentID` INT NOT NULL AUTO_INCREMENT,
+  `AmendmentCode` VARCHAR(255) NULL,
+  `AmendmentDate` DATETIME NULL,
+  `AmendmentNo` INT NULL,
+  `ApprovedAt` DATETIME NULL,
+  `ApprovedBy` INT NULL,
+  `ContractID` INT NULL,
+  `CreatedBy` INT NULL,
+  `EffectiveDate` DATETIME NULL,
+  `EndDateAfter` DATETIME NULL,
+  `EndDateBefore` DATETIME NULL,
+  `EstimatedCostChange` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ExternalRef` VARCHAR(255) NULL,
+  `IfrsTreatment` VARCHAR(255) NULL,
+  `KindFlags` VARCHAR(255) NULL,
+  `PricePending` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Reason` DATETIME NULL,
+  `Status` VARCHAR(32) NULL,
+  `ValueAfter` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ValueBefore` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ValueChange` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`AmendmentID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contracttexts` (
+  `TextID` INT NOT NULL AUTO_INCREMENT,
+  `AmendmentID` INT NULL,
+  `Body` TEXT NULL,
+  `BodyHash` TEXT NULL,
+  `ContractID` INT NULL,
+  `CreatedBy` INT NULL,
+  `Format` DATETIME NULL,
+  `IsCurrent` TINYINT(1) NOT NULL DEFAULT 0,
+  `Note` VARCHAR(255) NULL,
+  `RenderedBody` TEXT NULL,
+  `TemplateID` INT NULL,
+  `VersionNo` INT NULL,
+  PRIMARY KEY (`TextID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `lease_contracts` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `approved_by` INT NULL,
+  `contract_no` INT NULL,
+  `cost_center_id` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `created_at` DATETIME NULL,
+  `created_by` INT NULL,
+  `end_date` DATETIME NULL,
+  `initial_liability` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `lease_parameters_json` DATETIME NULL,
+  `lease_type` INT NULL,
+  `lessor_account_id` INT NULL,
+  `notes` TEXT NULL,
+  `recognized_at` DATETIME NULL,
+  `start_date` DATETIME NULL,
+  `status` VARCHAR(32) NULL,
+  `terminated_at` DATETIME NULL,
+  `title` VARCHAR(255) NULL,
+  `total_payments` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `lease_schedule` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `lease_contract_id` INT NULL,
+  `payment_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `period_date` DATETIME NULL,
+  `period_label` VARCHAR(255) NULL,
+  `period_no` INT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pay_payroll` (
+  `PayrollID` INT NOT NULL AUTO_INCREMENT,
+  `AccountID` INT NULL,
+  `AmountSalaries` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreatedAt` DATETIME NULL,
+  `Notes` TEXT NULL,
+  `PayrollCode` VARCHAR(255) NULL,
+  `PayrollParameters` TEXT NULL,
+  `PeriodEnd` VARCHAR(255) NULL,
+  `PeriodStart` VARCHAR(255) NULL,
+  `RunDate` DATETIME NULL,
+  `StatusCode` VARCHAR(255) NULL,
+  `Title` VARCHAR(255) NULL,
+  `TotalGross` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UpdatedAt` DATETIME NULL,
+  `UserID` INT NULL,
+  PRIMARY KEY (`PayrollID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pay_payroll_lines` (
+  `LineID` INT NOT NULL AUTO_INCREMENT,
+  `AccountID` INT NULL,
+  `Credit` VARCHAR(255) NULL,
+  `Debit` VARCHAR(255) NULL,
+  `Description` DATETIME NULL,
+  `LineNo` INT NULL,
+  `Notes` TEXT NULL,
+  `PayrollID` INT NULL,
+  PRIMARY KEY (`LineID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pos_shifts` (
+  `ShiftID` INT NOT NULL AUTO_INCREMENT,
+  `CashDifference` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ClosedAt` DATETIME NULL,
+  `ClosedBy` INT NULL,
+  `CountedCash` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreatedBy` INT NULL,
+  `ExpectedCash` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `LinkedPaymentTransactionID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `MainCashBoxID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `OpenedAt` DATETIME NULL,
+  `OpeningCash` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `PosID` INT NULL,
+  `Status` VARCHAR(32) NULL,
+  `UserID` INT NULL,
+  PRIMARY KEY (`ShiftID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pos_shift_payments` (
+  `PaymentID` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`PaymentID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tblMelroliaRestaurantTables` (
+  `TableID` INT NOT NULL AUTO_INCREMENT,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `Seats` INT NULL,
+  `SortOrder` INT NULL,
+  `TableName` VARCHAR(255) NULL,
+  `Zone` VARCHAR(255) NULL,
+  PRIMARY KEY (`TableID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tblMelroliaRestaurantSessions` (
+  `SessionID` INT NOT NULL AUTO_INCREMENT,
+  `ClosedAt` DATETIME NULL,
+  `CreatedByUserID` INT NULL,
+  `GuestsCount` INT NULL,
+  `Notes` TEXT NULL,
+  `OpenedAt` DATETIME NULL,
+  `Status` VARCHAR(32) NULL,
+  `TableID` INT NULL,
+  PRIMARY KEY (`SessionID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tblMelroliaRestaurantOrders` (
+  `OrderID` INT NOT NULL AUTO_INCREMENT,
+  `ClosedAt` DATETIME NULL,
+  PRIMARY KEY (`OrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tb_KitchenStation` (
+  `StationID` INT NOT NULL AUTO_INCREMENT,
+  `CategoryID` INT NULL,
+  `CategoryName` VARCHAR(255) NULL,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 0,
+  `PrintCustomerStub` VARCHAR(255) NULL,
+  `PrinterName` VARCHAR(255) NULL,
+  `SortOrder` INT NULL,
+  `WindowName` VARCHAR(255) NULL,
+  PRIMARY KEY (`StationID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `finished_goods_production_order` (
+  `OrderID` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`OrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `finished_goods_production_order_line` (
+  `LineID` INT NOT NULL AUTO_INCREMENT,
+  `BaseRequiredQty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ComponentItemUnitID` INT NULL,
+  `IsRawMaterial` TINYINT(1) NOT NULL DEFAULT 0,
+  `ProducedQty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ProductionOrderID` INT NULL,
+  `RequiredQty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UnitCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`LineID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `concrete_order` (
+  `OrderID` INT NOT NULL AUTO_INCREMENT,
+  `assigned_pump_vehicle_id` INT NULL,
+  `concrete_order_id` INT NULL,
+  `contact_person` DATETIME NULL,
+  `contact_phone` VARCHAR(255) NULL,
+  `created_at` DATETIME NULL,
+  `created_by_user_id` INT NULL,
+  `customer_account_id` INT NULL,
+  `delivered_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `mix_design_id` INT NULL,
+  `mix_version_id` INT NULL,
+  `notes` TEXT NULL,
+  `order_code` VARCHAR(255) NULL,
+  `order_date` DATETIME NULL,
+  `price_per_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `project_id` INT NULL,
+  `pump_required` VARCHAR(255) NULL,
+  `site_location` DATETIME NULL,
+  `slump_required` VARCHAR(255) NULL,
+  `status` VARCHAR(32) NULL,
+  `total_requested_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`OrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `concrete_mix_design` (
+  `MixDesignID` INT NOT NULL AUTO_INCREMENT,
+  `mix_code` VARCHAR(255) NULL,
+  `mix_design_id` INT NULL,
+  `mix_name` VARCHAR(255) NULL,
+  PRIMARY KEY (`MixDesignID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `concrete_dispatches` (
+  `DispatchID` INT NOT NULL AUTO_INCREMENT,
+  `arrival_time` DATETIME NULL,
+  `created_by_user_id` INT NULL,
+  `dispatch_code` VARCHAR(255) NULL,
+  `dispatch_time` DATETIME NULL,
+  `driver_id` INT NULL,
+  `loaded_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `notes` TEXT NULL,
+  `order_id` INT NULL,
+  `pouring_end_time` DATETIME NULL,
+  `pouring_start_time` DATETIME NULL,
+  `return_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `return_reason` DATETIME NULL,
+  `slump_measured` VARCHAR(255) NULL,
+  `status` VARCHAR(32) NULL,
+  `ticket_number` INT NULL,
+  `vehicle_code` VARCHAR(255) NULL,
+  `vehicle_id` INT NULL,
+  `vehicle_plate` VARCHAR(255) NULL,
+  `vehicle_type` INT NULL,
+  `water_added_liters` VARCHAR(255) NULL,
+  PRIMARY KEY (`DispatchID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tbl_workshop_lab_tests` (
+  `TestID` INT NOT NULL AUTO_INCREMENT,
+  `age_days` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `break_force_kn` VARCHAR(255) NULL,
+  `client_name` VARCHAR(255) NULL,
+  `compressive_mpa` VARCHAR(255) NULL,
+  `created_at` DATETIME NULL,
+  `cube_number` INT NULL,
+  `dispatch_id` INT NULL,
+  `dispatch_number` INT NULL,
+  `is_passed` TINYINT(1) NOT NULL DEFAULT 0,
+  `notes` TEXT NULL,
+  `order_id` INT NULL,
+  `order_number` INT NULL,
+  `required_mpa` VARCHAR(255) NULL,
+  `sample_date` DATETIME NULL,
+  `sampled_by` INT NULL,
+  `slump_cm` VARCHAR(255) NULL,
+  `temp_c` VARCHAR(255) NULL,
+  `test_code` VARCHAR(255) NULL,
+  `test_id` INT NULL,
+  `tested_by_user_id` INT NULL,
+  PRIMARY KEY (`TestID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `daqiq_vehicles` (
+  `VehicleID` INT NOT NULL AUTO_INCREMENT,
+  `Active` TINYINT(1) NOT NULL DEFAULT 0,
+  `MeterReading` VARCHAR(255) NULL,
+  `PlateNo` INT NULL,
+  `VehicleCode` VARCHAR(255) NULL,
+  `VehicleName` VARCHAR(255) NULL,
+  PRIMARY KEY (`VehicleID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `daqiq_vehicle_logs` (
+  `LogID` INT NOT NULL AUTO_INCREMENT,
+  `Active` TINYINT(1) NOT NULL DEFAULT 0,
+  `CostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreateUserID` INT NULL,
+  `ExpenseAccID` INT NULL,
+  `LogDate` DATETIME NULL,
+  `LogType` INT NULL,
+  `Notes` TEXT NULL,
+  `OdometerReading` VARCHAR(255) NULL,
+  `PaidAccID` INT NULL,
+  `PlateNo` INT NULL,
+  `QtyLiters` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RegHeadId` INT NULL,
+  `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `VehicleCode` VARCHAR(255) NULL,
+  `VehicleID` INT NULL,
+  `VehicleLogID` INT NULL,
+  `VehicleName` VARCHAR(255) NULL,
+  PRIMARY KEY (`LogID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_workers` (
+  `WorkerID` INT NOT NULL AUTO_INCREMENT,
+  `WorkerName` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `daily_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `display_name` VARCHAR(255) NULL,
+  `is_active` TINYINT(1) NOT NULL DEFAULT 0,
+  `is_driver` TINYINT(1) NOT NULL DEFAULT 0,
+  `national_id` INT NULL,
+  `notes` TEXT NULL,
+  `phone` VARCHAR(255) NULL,
+  `pin_hash` VARCHAR(255) NULL,
+  `pin_salt` VARCHAR(255) NULL,
+  `role_title` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  `username` VARCHAR(255) NULL,
+  `wage_account_id` INT NULL,
+  `worker_code` VARCHAR(255) NULL,
+  `worker_id` INT NULL,
+  PRIMARY KEY (`WorkerID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_repair_orders` (
+  `RepairOrderID` INT NOT NULL AUTO_INCREMENT,
+  `AssignedWorkerID` INT NULL,
+  `CreatedByUserID` INT NULL,
+  `CustomerAccountID` INT NULL,
+  `CustomerDueAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `FinishedDate` DATETIME NULL,
+  `IsUnderWarranty` TINYINT(1) NOT NULL DEFAULT 0,
+  `ItemDescription` DATETIME NULL,
+  `Notes` TEXT NULL,
+  `OrderCode` VARCHAR(255) NULL,
+  `OrderDate` DATETIME NULL,
+  `RegHeadID` INT NULL,
+  `SerialNo` INT NULL,
+  `Status` VARCHAR(32) NULL,
+  `StoreID` INT NULL,
+  `TotalAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalLaborCharge` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalLaborHours` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalPartsCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalPartsSale` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyCoveredAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyPolicy` VARCHAR(255) NULL,
+  `WorkerName` VARCHAR(255) NULL,
+  PRIMARY KEY (`RepairOrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_repair_parts` (
+  `PartID` INT NOT NULL AUTO_INCREMENT,
+  `IsWarrantyCovered` TINYINT(1) NOT NULL DEFAULT 0,
+  `ItemUnitID` INT NULL,
+  `Notes` TEXT NULL,
+  `Qty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RepairOrderID` INT NULL,
+  `SalePrice` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `StockTransactionID` INT NULL,
+  `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalSale` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UnitCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`PartID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_repair_labor` (
+  `LaborID` INT NOT NULL AUTO_INCREMENT,
+  `CustomerCharge` VARCHAR(255) NULL,
+  `Description` DATETIME NULL,
+  `HourlyRate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Hours` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `IsWarrantyCovered` TINYINT(1) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `RepairOrderID` INT NULL,
+  `TotalInternalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WorkerID` INT NULL,
+  PRIMARY KEY (`LaborID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `warranty_policy` (
+  `PolicyID` INT NOT NULL AUTO_INCREMENT,
+  `DurationMonths` INT NULL,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 0,
+  `LaborMonths` INT NULL,
+  `Name` VARCHAR(255) NULL,
+  `Notes` TEXT NULL,
+  `PartsMonths` INT NULL,
+  `PolicyCode` VARCHAR(255) NULL,
+  `PrintCertificate` VARCHAR(255) NULL,
+  `PrintTermsOnInvoice` VARCHAR(255) NULL,
+  `Provider` VARCHAR(255) NULL,
+  `ProvisionRatePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RequireSerial` VARCHAR(255) NULL,
+  `StartTrigger` VARCHAR(255) NULL,
+  `TermsTemplateID` INT NULL,
+  `WarrantyType` INT NULL,
+  PRIMARY KEY (`PolicyID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `term_templates` (
+  `TemplateID` INT NOT NULL AUTO_INCREMENT,
+  `BodyHtml` TEXT NULL,
+  `Code` VARCHAR(255) NULL,
+  `Format` DATETIME NULL,
+  `Name` VARCHAR(255) NULL,
+  PRIMARY KEY (`TemplateID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pharmacy_insurance_claims` (
+  `ClaimID` INT NOT NULL AUTO_INCREMENT,
+  `approved_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `claim_date` DATETIME NULL,
+  `claim_ref` VARCHAR(255) NULL,
+  `claim_status` VARCHAR(32) NULL,
+  `contractual_discount_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `created_by_user_id` INT NULL,
+  `created_date` DATETIME NULL,
+  `insurance_company_id` INT NULL,
+  `notes` TEXT NULL,
+  `reg_head_id` INT NULL,
+  `rejected_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `settled_at` DATETIME NULL,
+  `total_claim_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`ClaimID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `projectprofile` (
+  `ProfileID` INT NOT NULL AUTO_INCREMENT,
+  `CenterID` INT NULL,
+  `ProjectCode` VARCHAR(255) NULL,
+  `StatusCode` VARCHAR(255) NULL,
+  PRIMARY KEY (`ProfileID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
