@@ -147,3 +147,5 @@ global using IMelroliaMainWindow = RalveDor.AppForms.Home.IDaqiqMainWindow;
 global using IMelroliaShellHostedForm = RalveDor.AppForms.Home.IDaqiqShellHostedForm;
 global using IMelroliaGridLayoutOwner = RalveDor.Classes.IDaqiqGridLayoutOwner;
 global using DaqiqCompanyIdentity = RalveDor.Classes.MelroliaCompanyIdentity;
+global using MelroliaKnowledgeBase = RalveDor.AppClasses.AI.DaqiqKnowledgeBase;
+global using MelroliaBackupPolicyService = RalveDor.AppForms.SystemTools.DaqiqBackupPolicyService;

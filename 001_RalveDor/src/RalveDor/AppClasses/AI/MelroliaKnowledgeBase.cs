@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace RalveDor.AppClasses.AI
 {
-    public static partial class MelroliaKnowledgeBase
+    public static partial class DaqiqKnowledgeBase
     {
         /// <summary>
         /// A private lock object can only be reached by code in this class, so no outside caller

@@ -16,7 +16,7 @@ namespace RalveDor.AppForms.Settings
         private const string ThisForm = nameof(FrmCurrencyRevaluation);
 
         private readonly CurrencyRevaluationService _service;
-        private Permission.PermissionRecord _pr;
+        private RalveDor.Permission.PermissionRecord _pr;
         private DataTable _preview;
         private int _fiscalYearId;
 

@@ -26,12 +26,12 @@ namespace RalveDor.AppForms.Settings
         #region Permissions
 
         private const string ThisForm = "FrmExchangeRates";
-        private Permission.PermissionRecord _pr;
+        private RalveDor.Permission.PermissionRecord _pr;
         /// <summary>
         /// Until OnShown assigns _pr, each read asks the permission service again. The result is
         /// not stored here.
         /// </summary>
-        private Permission.PermissionRecord PR =>
+        private RalveDor.Permission.PermissionRecord PR =>
             _pr ?? Permission.PermissionService.For(Name);
 
         #endregion

@@ -1,0 +1,61 @@
+namespace RalveDor
+{
+    /// <summary>
+    /// The actions PermissionService.Has checks on a screen's permission record; each maps to one
+    /// flag (or, for Discount, any of the three discount flags) of PermissionRecord.
+    /// </summary>
+    public enum PermAction
+    {
+        View,
+        Add,
+        Edit,
+        Delete,
+        Print,
+        Reprint,
+        Export,
+        Approve,
+        ClosePeriod,
+        ChangePrice,
+        Discount,
+        DiscountHeader,
+        DiscountLine,
+        SellCash,
+        SellPartial,
+        SellCredit,
+        SellDelivery,
+        Backdate,
+        ChangeInvoiceCode,
+        SetExpenses,
+        SetAdditions,
+        SetTax,
+        AllocateExpenses,
+        SellBelowCost,
+        ExceedCreditLimit,
+        RequireSupervisorHighDisc,
+        RequireSupervisorCreditOver,
+        RequireSupervisorEdit,
+        RequireSupervisorNavigate,
+        RequireSupervisorChangePayType,
+        RequireSupervisorChangeCustomer,
+        RequireSupervisorBelowCost,
+        RequireSupervisorChangePrice,
+        SellNegativeStock,
+        ViewCost,
+        ViewProfit,
+        DeleteInvoiceLine,
+        ChangePayTypeAfterSave,
+        ChangeCustomerAfterSave,
+        Gift,
+        ConvertQuotation,
+        Post,
+        Unpost,
+        Void,
+        Navigate,
+        ChangeCashAccount,
+        ViewDashboardData,
+        UseForeignCurrency,
+        OverrideExchangeRate,
+        OpenCashDrawer,
+        ChangeCostCenter
+    }
+}
