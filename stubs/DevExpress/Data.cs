@@ -60,14 +60,6 @@ namespace DevExpress.Data
     }
 }
 
-namespace DevExpress.Data.Filtering
-{
-    public abstract class CriteriaOperator
-    {
-        public static CriteriaOperator Parse(string criteria, params object[] parameters) => new TextCriteria(criteria);
-        public static string ToString(CriteriaOperator op) => op?.ToString();
-        class TextCriteria : CriteriaOperator { readonly string text; public TextCriteria(string t) { text = t; } public override string ToString() => text; }
-    }
-}
+namespace DevExpress.Data.Filtering { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 namespace DevExpress.Data.NetCompatibility.Extensions { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 namespace DevExpress.Data.Filtering.Helpers { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

@@ -5,7 +5,6 @@ using System.Drawing;
 
 namespace DevExpress.LookAndFeel
 {
-    public enum LookAndFeelStyle { Flat, UltraFlat, Style3D, Office2003, Skin }
 
     public class UserLookAndFeel
     {
@@ -14,7 +13,6 @@ namespace DevExpress.LookAndFeel
         public string ActiveSkinName => SkinName;
         public bool UseDefaultLookAndFeel { get; set; } = true;
         public bool UseWindowsXPTheme { get; set; }
-        public LookAndFeelStyle Style { get; set; } = LookAndFeelStyle.Skin;
         public void SetSkinStyle(string skinName) => SkinName = skinName;
         public event EventHandler StyleChanged;
     }
@@ -28,11 +26,6 @@ namespace DevExpress.LookAndFeel
             public static Color Success => Color.FromArgb(0x2E, 0x9D, 0x4F);
             public static Color Warning => Color.FromArgb(0xE8, 0xA2, 0x02);
             public static Color Danger => Color.FromArgb(0xD6, 0x3B, 0x3B);
-        }
-        public static class ForeColors
-        {
-            public static Color WindowText => SystemColors.WindowText;
-            public static Color DisabledText => SystemColors.GrayText;
         }
     }
 }
@@ -54,10 +47,4 @@ namespace DevExpress.Skins
     }
 }
 
-namespace DevExpress.UserSkins
-{
-    public static class BonusSkins
-    {
-        public static void Register() { }
-    }
-}
+namespace DevExpress.UserSkins { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

@@ -81,8 +81,6 @@ namespace DevExpress.Utils
         public void Reset() { Font = DefaultFont; ForeColor = Color.Empty; BackColor = Color.Empty; }
     }
 
-    public class AppearanceObjectEx : AppearanceObject { }
-
     public class StateAppearances
     {
         public AppearanceObject Normal { get; } = new AppearanceObject();
@@ -186,30 +184,14 @@ namespace DevExpress.Utils.Menu
         public event EventHandler Click;
         public void PerformClick() => Click?.Invoke(this, EventArgs.Empty);
     }
-    public class DXMenuCheckItem : DXMenuItem
+    public class DXPopupMenu : DXMenuItem
     {
-        public DXMenuCheckItem() { }
-        public DXMenuCheckItem(string caption) : base(caption) { }
-        public DXMenuCheckItem(string caption, bool check) : base(caption) { Checked = check; }
-        public bool Checked { get; set; }
-        public event EventHandler CheckedChanged;
-    }
-    public class DXMenuItemCollection : List<DXMenuItem> { }
-    public class DXSubMenuItem : DXMenuItem
-    {
-        public DXSubMenuItem() { }
-        public DXSubMenuItem(string caption) : base(caption) { }
-        public DXMenuItemCollection Items { get; } = new DXMenuItemCollection();
-    }
-    public class DXPopupMenu : DXSubMenuItem
-    {
-        public DXPopupMenu() { }
+        public List<DXMenuItem> Items { get; } = new List<DXMenuItem>();
     }
 }
 
 namespace DevExpress.Utils.Drawing
 {
-    public enum ObjectState { Normal = 0, Hot = 1, Pressed = 2, Disabled = 4, Selected = 8 }
     public class GraphicsCache
     {
         public GraphicsCache(Graphics g) { Graphics = g; }

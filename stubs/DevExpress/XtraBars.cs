@@ -82,30 +82,14 @@ namespace DevExpress.XtraBars
         public bool ActAsDropDown { get; set; }
     }
 
-    public class BarLargeButtonItem : BarButtonItem { }
     public class SkinDropDownButtonItem : BarButtonItem { }
-    public class SkinBarSubItem : BarButtonItem { }
+
+    public class BarToggleSwitchItem : BarItem { }
 
     public class BarStaticItem : BarItem
     {
         public string Text { get => Caption; set => Caption = value; }
         internal override ToolStripItem CreateToolStripItem() => Shown = new ToolStripLabel(Caption) { Visible = Visibility != BarItemVisibility.Never };
-    }
-
-    public class BarCheckItem : BarItem
-    {
-        public bool Checked { get; set; }
-        public bool BindableChecked { get => Checked; set => Checked = value; }
-        public event ItemClickEventHandler CheckedChanged;
-    }
-
-    public class BarToggleSwitchItem : BarCheckItem { }
-
-    public class BarSubItem : BarItem
-    {
-        public List<LinkPersistInfo> LinksPersistInfo { get; } = new List<LinkPersistInfo>();
-        public void AddItem(BarItem item) => LinksPersistInfo.Add(new LinkPersistInfo(item));
-        public void AddItems(BarItem[] items) { foreach (var i in items) AddItem(i); }
     }
 
     public class BarEditItem : BarItem
@@ -232,23 +216,6 @@ namespace DevExpress.XtraBars
         public BarDockControl() { Size = Size.Empty; }
     }
 
-    public class PopupMenu : Component
-    {
-        public PopupMenu() { }
-        public PopupMenu(IContainer container) { container?.Add(this); }
-        public BarManager Manager { get; set; }
-        public List<LinkPersistInfo> LinksPersistInfo { get; } = new List<LinkPersistInfo>();
-        public void AddItem(BarItem item) => LinksPersistInfo.Add(new LinkPersistInfo(item));
-        public void AddItems(BarItem[] items) { foreach (var i in items) AddItem(i); }
-        public void ShowPopup(Point p)
-        {
-            var strip = new ContextMenuStrip();
-            foreach (var l in LinksPersistInfo) strip.Items.Add(l.Item.CreateToolStripItem());
-            strip.Show(p);
-        }
-    }
-
-    public class ToastNotificationsManager : Component { }
 }
 
 namespace DevExpress.XtraBars.Localization
@@ -278,62 +245,22 @@ namespace DevExpress.XtraBars.Ribbon
     {
         public List<BarItem> Items { get; } = new List<BarItem>();
     }
-    public class RibbonForm : XtraEditors.XtraForm { }
     public class GalleryDropDown : Component
     {
         public void ShowPopup(Point p) { }
     }
 }
 
-namespace DevExpress.XtraBars.Ribbon.ViewInfo
-{
-    public class RibbonViewInfo { }
-}
+namespace DevExpress.XtraBars.Ribbon.ViewInfo { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraBars.ToolbarForm
-{
-    public class ToolbarForm : XtraEditors.XtraForm { }
-}
+namespace DevExpress.XtraBars.ToolbarForm { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraBars.Docking2010
-{
-    public class DocumentManager : Component { }
-}
+namespace DevExpress.XtraBars.Docking2010 { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraBars.Docking
-{
-    public enum DockingStyle { Float, Top, Bottom, Left, Right, Fill }
-    public class DockManager : Component
-    {
-        public DockManager() { }
-        public DockManager(IContainer container) { container?.Add(this); }
-        public ContainerControl Form { get; set; }
-        public List<DockPanel> Panels { get; } = new List<DockPanel>();
-        public DockPanel AddPanel(DockingStyle dock) { var p = new DockPanel { Dock = Map(dock) }; Panels.Add(p); Form?.Controls.Add(p); return p; }
-        internal static DockStyle Map(DockingStyle s) => s == DockingStyle.Top ? DockStyle.Top : s == DockingStyle.Bottom ? DockStyle.Bottom : s == DockingStyle.Left ? DockStyle.Left : s == DockingStyle.Right ? DockStyle.Right : DockStyle.Fill;
-    }
-    public class DockPanel : Panel
-    {
-        public ControlContainer ControlContainer { get; } = new ControlContainer();
-        public DockPanel() { ControlContainer.Dock = DockStyle.Fill; Controls.Add(ControlContainer); }
-        public DockingStyle DockingStyle { get; set; }
-        public DockVisibility Visibility { get => Visible ? DockVisibility.Visible : DockVisibility.Hidden; set => Visible = value != DockVisibility.Hidden; }
-        public Size OriginalSize { get; set; }
-        public void HideSliding() { }
-        public void ShowSliding() { }
-    }
-    public enum DockVisibility { Visible, Hidden, AutoHide }
-    public class ControlContainer : Panel { }
-}
+namespace DevExpress.XtraBars.Docking { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
 namespace DevExpress.XtraBars.Alerter
 {
-    public class AlertInfo
-    {
-        public AlertInfo(string caption, string text) { Caption = caption; Text = text; }
-        public string Caption { get; set; }
-        public string Text { get; set; }
-    }
 
     public class AlertForm : Form { }
 
@@ -343,9 +270,6 @@ namespace DevExpress.XtraBars.Alerter
         public AlertForm AlertForm { get; }
     }
     public delegate void AlertFormEventHandler(object sender, AlertFormEventArgs e);
-
-    public class AlertClickEventArgs : EventArgs { public AlertInfo Info { get; set; } }
-    public delegate void AlertClickEventHandler(object sender, AlertClickEventArgs e);
 
     public class AlertControl : Component
     {
@@ -361,13 +285,10 @@ namespace DevExpress.XtraBars.Alerter
         public AppearanceObject AppearanceText { get; } = new AppearanceObject();
         public event AlertFormEventHandler BeforeFormShow;
         public event EventHandler<HyperlinkClickEventArgs> HyperlinkClick;
-        public event AlertClickEventHandler AlertClick;
-        public void Show(Form owner, string caption, string text) => Show(owner, caption, text, null);
-        public void Show(Form owner, string caption, string text, Image image) => Show(owner, new AlertInfo(caption, text));
-        public void Show(Form owner, AlertInfo info)
+        public void Show(Form owner, string caption, string text)
         {
-            var f = new AlertForm { Text = info.Caption, Width = 320, Height = 110, ShowInTaskbar = false, TopMost = true, StartPosition = FormStartPosition.Manual };
-            f.Controls.Add(new Label { Text = info.Text, Dock = DockStyle.Fill });
+            var f = new AlertForm { Text = caption, Width = 320, Height = 110, ShowInTaskbar = false, TopMost = true, StartPosition = FormStartPosition.Manual };
+            f.Controls.Add(new Label { Text = text, Dock = DockStyle.Fill });
             var area = Screen.PrimaryScreen.WorkingArea;
             f.Location = new Point(area.Right - f.Width - 8, area.Bottom - f.Height - 8);
             BeforeFormShow?.Invoke(this, new AlertFormEventArgs(f));
@@ -514,13 +435,6 @@ namespace DevExpress.XtraBars.Navigation
         }
         public event ElementClickEventHandler ElementClick;
         public event ExpandStateChangedEventHandler ExpandStateChanged;
-        public event EventHandler SelectedElementChanged;
     }
 
-    public class NavigationPage : Panel { public string Caption { get; set; } }
-    public class NavigationFrame : Panel
-    {
-        public List<NavigationPage> Pages { get; } = new List<NavigationPage>();
-        public NavigationPage SelectedPage { get; set; }
-    }
 }

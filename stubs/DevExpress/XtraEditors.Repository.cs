@@ -143,11 +143,6 @@ namespace DevExpress.XtraEditors.Repository
         public event SpinEventHandler Spin;
     }
 
-    public class RepositoryItemCalcEdit : RepositoryItemPopupBase
-    {
-        public int Precision { get; set; }
-    }
-
     public class RepositoryItemMemoEdit : RepositoryItemTextEdit
     {
         public ScrollBars ScrollBars { get; set; }
@@ -192,8 +187,6 @@ namespace DevExpress.XtraEditors.Repository
         public event EventHandler SelectedIndexChanged;
         public event EventHandler SelectedValueChanged;
     }
-
-    public class RepositoryItemImageComboBox : RepositoryItemComboBox { }
 
     public class RepositoryItemLookUpEditBase : RepositoryItemPopupBase
     {
@@ -272,8 +265,6 @@ namespace DevExpress.XtraEditors.Repository
 
     public class RepositoryItemGridLookUpEdit : RepositoryItemGridLookUpEditBase { }
 
-    public class RepositoryItemSearchLookUpEdit : RepositoryItemGridLookUpEditBase { }
-
     public class RepositoryItemPictureEdit : RepositoryItem
     {
         public PictureSizeMode SizeMode { get; set; }
@@ -305,11 +296,4 @@ namespace DevExpress.XtraEditors.Repository
 
     public class RepositoryItemHypertextLabel : RepositoryItem { }
 
-    public class RepositoryItemHyperLinkEdit : RepositoryItemButtonEdit
-    {
-        public string Caption { get; set; }
-        public event OpenLinkEventHandler OpenLink;
-    }
-
-    public class RepositoryItemMarqueeProgressBar : RepositoryItem { }
 }

@@ -42,27 +42,10 @@ namespace DevExpress.XtraEditors
         public DefaultBoolean ShowMdiChildCaptionInParentTitle { get; set; }
     }
 
-    public class XtraUserControl : UserControl
-    {
-        public new AppearanceObject Appearance { get; } = new AppearanceObject();
-        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-    }
-
     public class XtraScrollableControl : ScrollableControl
     {
         public new AppearanceObject Appearance { get; } = new AppearanceObject();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-    }
-
-    public class XtraMessageBoxArgs
-    {
-        public IWin32Window Owner { get; set; }
-        public string Text { get; set; }
-        public string Caption { get; set; }
-        public DialogResult[] Buttons { get; set; }
-        public MessageBoxIcon Icon { get; set; }
-        public int DefaultButtonIndex { get; set; }
-        public DefaultBoolean AllowHtmlText { get; set; }
     }
 
     public static class XtraMessageBox
@@ -79,7 +62,6 @@ namespace DevExpress.XtraEditors
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(owner, text, caption, buttons);
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => MessageBox.Show(owner, text, caption, buttons, icon);
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
-        public static DialogResult Show(XtraMessageBoxArgs args) => MessageBox.Show(args.Owner, args.Text, args.Caption);
     }
 
     public class XtraInputBoxArgs
@@ -477,12 +459,6 @@ namespace DevExpress.XtraEditors
         public event SpinEventHandler Spin { add => Properties.Spin += value; remove => Properties.Spin -= value; }
     }
 
-    public class CalcEdit : PopupBaseEdit
-    {
-        protected override object ParseText(string text) => decimal.TryParse(text, out var d) ? d : 0m;
-        public decimal Value { get => EditValue == null ? 0m : Convert.ToDecimal(EditValue); set => EditValue = value; }
-    }
-
     public class MemoEdit : TextEdit
     {
         protected override Control CreateInner() => new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true };
@@ -520,14 +496,6 @@ namespace DevExpress.XtraEditors
         protected override string FormatValue(object value) => value?.ToString() ?? "";
         public event EventHandler SelectedIndexChanged;
         public event EventHandler SelectedValueChanged;
-    }
-
-    public class ImageComboBoxEdit : ComboBoxEdit { }
-
-    public class CheckedComboBoxEdit : PopupBaseEdit
-    {
-        public void SetEditValue(object value) => EditValue = value;
-        public void CheckAll() { }
     }
 
     public class LookUpEditBase : PopupBaseEdit
@@ -587,8 +555,6 @@ namespace DevExpress.XtraEditors
     }
 
     public class GridLookUpEdit : GridLookUpEditBase { }
-
-    public class SearchLookUpEdit : GridLookUpEditBase { }
 
     public class BaseCheckEdit : BaseEdit { }
 
@@ -726,23 +692,6 @@ namespace DevExpress.XtraEditors
         public void PerformStep() => Position += Properties.Step;
     }
 
-    public class MarqueeProgressBarControl : BaseEdit
-    {
-        public MarqueeProgressBarControl() { Controls.Add(new ProgressBar { Dock = DockStyle.Fill, Style = ProgressBarStyle.Marquee }); }
-    }
-
-    public class HyperLinkEdit : TextEdit
-    {
-        public event OpenLinkEventHandler OpenLink;
-    }
-    public class OpenLinkEventArgs : EventArgs { public object EditValue { get; set; } public bool Handled { get; set; } }
-    public delegate void OpenLinkEventHandler(object sender, OpenLinkEventArgs e);
-
-    public class TimeEdit : DateEdit
-    {
-        public DateTime Time { get => DateTime; set => DateTime = value; }
-    }
-
     public class BaseListBoxControl : BaseStyleControl
     {
         protected readonly ListBox List;
@@ -876,7 +825,6 @@ namespace DevExpress.XtraEditors.Controls
     public enum PictureSizeMode { Clip, Stretch, Zoom, Squeeze, StretchHorizontal, StretchVertical }
     public enum CameraMenuItemVisibility { Auto, Always, Never }
     public enum ExceptionMode { Default, DisplayError, ThrowException, NoAction, Ignore }
-    public enum PopupCloseMode { Normal, Immediate, Cancel, CloseUpKey, ButtonClick }
     public enum StringId { None, OK, Cancel, CaptionError, TextEditMenuCopy, TextEditMenuCut, TextEditMenuPaste, TextEditMenuSelectAll, TextEditMenuDelete, TextEditMenuUndo, LookUpEditValueIsNull, DateEditToday, DateEditClear, XtraMessageBoxOkButtonText, XtraMessageBoxCancelButtonText, XtraMessageBoxYesButtonText, XtraMessageBoxNoButtonText, XtraMessageBoxAbortButtonText, XtraMessageBoxRetryButtonText, XtraMessageBoxIgnoreButtonText, PictureEditMenuLoad, PictureEditMenuSave, PictureEditMenuCut, PictureEditMenuCopy, PictureEditMenuPaste, PictureEditMenuDelete, CheckChecked, CheckUnchecked, InvalidValueText, FilterShowAll }
 
     public class Localizer
@@ -1016,9 +964,10 @@ namespace DevExpress.XtraEditors.Controls
         public CloseUpEventArgs(object value, bool acceptValue) { Value = value; AcceptValue = acceptValue; }
         public object Value { get; set; }
         public bool AcceptValue { get; set; }
-        public PopupCloseMode CloseMode { get; set; }
     }
     public delegate void CloseUpEventHandler(object sender, CloseUpEventArgs e);
+
+    public enum PopupCloseMode { Normal, Immediate, Cancel, CloseUpKey, ButtonClick }
 
     public class ClosedEventArgs : EventArgs
     {

@@ -310,7 +310,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridColumnSortInfoCollection SortInfo { get; } = new GridColumnSortInfoCollection();
         public string ActiveFilterString { get; set; } = "";
         public bool ActiveFilterEnabled { get; set; } = true;
-        public DevExpress.Data.Filtering.CriteriaOperator ActiveFilterCriteria { get; set; }
         public string FindFilterText { get; private set; } = "";
         public IEnumerable<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex);
         public GridColumn GetVisibleColumn(int index) => VisibleColumns.ElementAtOrDefault(index);
@@ -563,7 +562,6 @@ namespace DevExpress.XtraGrid.Views.Base
             var prev = focusedRowHandle;
             focusedRowHandle = value;
             FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs(prev, value));
-            FocusedRowObjectChanged?.Invoke(this, new FocusedRowObjectChangedEventArgs(value, GetRow(value)));
         }
         public GridColumn FocusedColumn
         {
@@ -661,7 +659,6 @@ namespace DevExpress.XtraGrid.Views.Base
         protected virtual void OnRightClick(MouseEventArgs e) { }
 
         public event FocusedRowChangedEventHandler FocusedRowChanged;
-        public event FocusedRowObjectChangedEventHandler FocusedRowObjectChanged;
         public event FocusedColumnChangedEventHandler FocusedColumnChanged;
         public event CellValueChangedEventHandler CellValueChanged;
         public event CellValueChangedEventHandler CellValueChanging;
@@ -671,7 +668,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public event ValidateRowEventHandler ValidateRow;
         public event InvalidRowExceptionEventHandler InvalidRowException;
         public event XtraEditors.Controls.BaseContainerValidateEditorEventHandler ValidatingEditor;
-        public event InvalidValueExceptionEventHandler InvalidValueException;
         public event CancelEventHandler ShowingEditor;
         public event EventHandler ShownEditor;
         public event EventHandler HiddenEditor;
@@ -694,14 +690,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public int FocusedRowHandle { get; }
     }
     public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
-
-    public class FocusedRowObjectChangedEventArgs : EventArgs
-    {
-        public FocusedRowObjectChangedEventArgs(int rowHandle, object row) { FocusedRowHandle = rowHandle; Row = row; }
-        public int FocusedRowHandle { get; }
-        public object Row { get; }
-    }
-    public delegate void FocusedRowObjectChangedEventHandler(object sender, FocusedRowObjectChangedEventArgs e);
 
     public class FocusedColumnChangedEventArgs : EventArgs
     {
@@ -765,13 +753,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public Exception Exception { get; set; }
     }
     public delegate void InvalidRowExceptionEventHandler(object sender, InvalidRowExceptionEventArgs e);
-
-    public class InvalidValueExceptionEventArgs : XtraEditors.Controls.ExceptionEventArgs
-    {
-        public InvalidValueExceptionEventArgs(string errorText, Exception exception, object value) : base(errorText, exception) { Value = value; }
-        public object Value { get; }
-    }
-    public delegate void InvalidValueExceptionEventHandler(object sender, InvalidValueExceptionEventArgs e);
 
     public class RowObjectEventArgs : EventArgs
     {
@@ -843,10 +824,7 @@ namespace DevExpress.XtraGrid.Views.Base
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 }
 
-namespace DevExpress.XtraGrid.Views.Base.ViewInfo
-{
-    public class BaseViewInfo { }
-}
+namespace DevExpress.XtraGrid.Views.Base.ViewInfo { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
 namespace DevExpress.XtraGrid.Views.Grid
 {
@@ -881,7 +859,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public ViewNavigationOptions OptionsNavigation { get; } = new ViewNavigationOptions();
         public ViewDetailOptions OptionsDetail { get; } = new ViewDetailOptions();
         public ViewMenuOptions OptionsMenu { get; } = new ViewMenuOptions();
-        public List<GridFormatRule> FormatRules { get; } = new List<GridFormatRule>();
         public void BestFitColumns() { }
         public void BestFitColumns(bool useRowsLimit) { }
         public void ExpandAllGroups() { }
@@ -956,13 +933,11 @@ namespace DevExpress.XtraGrid.Views.Grid
         public event RowIndicatorCustomDrawEventHandler CustomDrawRowIndicator;
         public event RowObjectCustomDrawEventHandler CustomDrawGroupRow;
         public event RowObjectCustomDrawEventHandler CustomDrawFooter;
-        public event ColumnHeaderCustomDrawEventHandler CustomDrawColumnHeader;
         public event PopupMenuShowingEventHandler PopupMenuShowing;
         public event CustomRowCellEditEventHandler CustomRowCellEdit;
         public event CustomRowCellEditEventHandler CustomRowCellEditForEditing;
         public event CustomSummaryEventHandler CustomSummaryCalculate;
         public event EventHandler TopRowChanged;
-        public event CalcRowHeightEventHandler CalcRowHeight;
         public event RowObjectEventHandler MasterRowExpanded;
     }
 
@@ -1030,13 +1005,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     }
     public delegate void RowIndicatorCustomDrawEventHandler(object sender, RowIndicatorCustomDrawEventArgs e);
 
-    public class ColumnHeaderCustomDrawEventArgs : CustomDrawEventArgs
-    {
-        public ColumnHeaderCustomDrawEventArgs(GraphicsCache cache, GridColumn column, Rectangle bounds, AppearanceObject appearance) : base(cache, bounds, appearance) { Column = column; }
-        public GridColumn Column { get; }
-    }
-    public delegate void ColumnHeaderCustomDrawEventHandler(object sender, ColumnHeaderCustomDrawEventArgs e);
-
     public class PopupMenuShowingEventArgs : EventArgs
     {
         public PopupMenuShowingEventArgs(Menu.GridViewMenu menu, GridHitInfo hitInfo, Point point) { Menu = menu; HitInfo = hitInfo; Point = point; }
@@ -1057,12 +1025,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     }
     public delegate void CustomRowCellEditEventHandler(object sender, CustomRowCellEditEventArgs e);
 
-    public class RowHeightEventArgs : EventArgs
-    {
-        public int RowHandle { get; set; }
-        public int RowHeight { get; set; }
-    }
-    public delegate void CalcRowHeightEventHandler(object sender, RowHeightEventArgs e);
 }
 
 namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
@@ -1095,17 +1057,8 @@ namespace DevExpress.XtraGrid.Menu
     }
 }
 
-namespace DevExpress.XtraGrid.Views.Layout
-{
-    public class LayoutView : DevExpress.XtraGrid.Views.Base.ColumnView { }
-}
+namespace DevExpress.XtraGrid.Views.Layout { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraGrid.Views.Card
-{
-    public class CardView : DevExpress.XtraGrid.Views.Base.ColumnView { }
-}
+namespace DevExpress.XtraGrid.Views.Card { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraGrid.Views.BandedGrid
-{
-    public class BandedGridView : DevExpress.XtraGrid.Views.Grid.GridView { }
-}
+namespace DevExpress.XtraGrid.Views.BandedGrid { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

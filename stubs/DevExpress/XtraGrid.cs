@@ -144,14 +144,6 @@ namespace DevExpress.XtraGrid
         public void AddRange(GridColumnSummaryItem[] items) => base.AddRange(items);
     }
 
-    public class GridFormatRule
-    {
-        public GridColumn Column { get; set; }
-        public GridColumn ColumnApplyTo { get; set; }
-        public string Name { get; set; }
-        public bool ApplyToRow { get; set; }
-        public object Rule { get; set; }
-    }
 }
 
 namespace DevExpress.XtraGrid.Localization

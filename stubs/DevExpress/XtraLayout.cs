@@ -13,7 +13,6 @@ namespace DevExpress.XtraLayout
 {
     public enum SizeConstraintsType { Default, SupportHorzAlignment, Custom }
     public enum TextAlignModeItem { UseParentOptions, AutoSize, CustomSize, UseParentOptionsOrAutoSize }
-    public enum TextAlignModeGroup { AlignLocal, AlignWithChildren, AutoSize, CustomSize }
     public enum TextAlignMode { AlignInLayoutControl, AlignInGroups, AlignInGroupsRecursive, AutoSize, CustomSize }
 
     public class BaseLayoutItem : Component, ISupportInitialize
@@ -65,9 +64,6 @@ namespace DevExpress.XtraLayout
     }
 
     public class EmptySpaceItem : BaseLayoutItem { public EmptySpaceItem() { TextVisible = false; } }
-    public class SplitterItem : BaseLayoutItem { }
-    public class SimpleSeparator : BaseLayoutItem { }
-    public class SimpleLabelItem : BaseLayoutItem { }
 
     public class LayoutGroupItemCollection : List<BaseLayoutItem>
     {
@@ -90,10 +86,8 @@ namespace DevExpress.XtraLayout
         public GroupStyle GroupStyle { get; set; }
         public bool ExpandButtonVisible { get; set; }
         public bool Expanded { get; set; } = true;
-        public LayoutType LayoutMode { get; set; }
         public AppearanceObject AppearanceGroup { get; } = new AppearanceObject();
         public OptionsPrintControl OptionsPrint { get; } = new OptionsPrintControl();
-        public TextAlignModeGroup TextAlignModeGroup { get; set; }
         public LayoutControlItem AddItem(string text, Control control) { var i = new LayoutControlItem { Text = text, Control = control }; Items.Add(i); return i; }
         public LayoutControlItem AddItem() { var i = new LayoutControlItem(); Items.Add(i); return i; }
         public BaseLayoutItem AddItem(BaseLayoutItem item) { Items.Add(item); return item; }
@@ -102,13 +96,6 @@ namespace DevExpress.XtraLayout
         public void BeginUpdate() => Owner?.BeginUpdate();
         public void EndUpdate() => Owner?.EndUpdate();
         internal int CaptionHeight => TextVisible && GroupBordersVisible ? 22 : 0;
-    }
-
-    public class TabbedControlGroup : LayoutControlGroup
-    {
-        public List<LayoutControlGroup> TabPages { get; } = new List<LayoutControlGroup>();
-        public LayoutControlGroup SelectedTabPage { get; set; }
-        public int SelectedTabPageIndex { get; set; }
     }
 
     public class OptionsView
@@ -251,7 +238,6 @@ namespace DevExpress.XtraLayout
 namespace DevExpress.XtraLayout.Utils
 {
     public enum LayoutVisibility { Always, Never, OnlyInCustomization, OnlyInRuntime }
-    public enum LayoutType { Vertical, Horizontal }
 
     public struct Padding
     {
@@ -268,7 +254,4 @@ namespace DevExpress.XtraLayout.Utils
     }
 }
 
-namespace DevExpress.XtraLayout.Customization
-{
-    public class CustomizationForm : Form { }
-}
+namespace DevExpress.XtraLayout.Customization { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

@@ -41,20 +41,12 @@ namespace DevExpress.XtraTab
     }
     public delegate void TabPageChangedEventHandler(object sender, TabPageChangedEventArgs e);
 
-    public class TabPageCancelEventArgs : CancelEventArgs
-    {
-        public TabPageCancelEventArgs(XtraTabPage page) { Page = page; }
-        public XtraTabPage Page { get; }
-    }
-    public delegate void TabPageCancelEventHandler(object sender, TabPageCancelEventArgs e);
-
     public class XtraTabControl : TabControl, ISupportInitialize
     {
         XtraTabPage prev;
         public XtraTabControl()
         {
             SelectedIndexChanged += (s, e) => { var cur = SelectedTabPage; SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(prev, cur)); prev = cur; };
-            Selecting += (s, e) => { if (SelectedPageChanging != null) { var a = new TabPageCancelEventArgs(e.TabPage as XtraTabPage); SelectedPageChanging(this, a); e.Cancel = a.Cancel; } };
         }
         public XtraTabPage SelectedTabPage { get => SelectedTab as XtraTabPage; set => SelectedTab = value; }
         public int SelectedTabPageIndex { get => SelectedIndex; set => SelectedIndex = value; }
@@ -66,7 +58,6 @@ namespace DevExpress.XtraTab
         public DefaultBoolean ShowHeaderFocus { get; set; }
         public Size TabPageWidth { get; set; }
         public event TabPageChangedEventHandler SelectedPageChanged;
-        public event TabPageCancelEventHandler SelectedPageChanging;
         public event EventHandler CloseButtonClick;
         public void BeginInit() { }
         public void EndInit() { prev = SelectedTabPage; }

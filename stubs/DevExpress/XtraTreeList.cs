@@ -128,7 +128,4 @@ namespace DevExpress.XtraTreeList.Nodes
     }
 }
 
-namespace DevExpress.XtraTreeList.ViewInfo
-{
-    public class TreeListViewInfo { }
-}
+namespace DevExpress.XtraTreeList.ViewInfo { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
