@@ -11,6 +11,7 @@ namespace DevExpress.LookAndFeel
         public static UserLookAndFeel Default { get; } = new UserLookAndFeel();
         public string SkinName { get; set; } = "Basic";
         public string ActiveSkinName => SkinName;
+        public string ActiveSvgPaletteName { get; set; } = "";
         public bool UseDefaultLookAndFeel { get; set; } = true;
         public bool UseWindowsXPTheme { get; set; }
         public void SetSkinStyle(string skinName) => SkinName = skinName;

@@ -276,6 +276,7 @@ namespace DevExpress.XtraBars.Alerter
         public AlertControl() { }
         public AlertControl(IContainer container) { container?.Add(this); }
         public int AutoFormDelay { get; set; } = 7000;
+        public bool AutoHeight { get; set; }
         public bool ShowCloseButton { get; set; } = true;
         public bool ShowPinButton { get; set; } = true;
         public bool ShowToolTips { get; set; } = true;

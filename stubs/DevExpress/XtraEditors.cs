@@ -854,10 +854,13 @@ namespace DevExpress.XtraEditors.Controls
         public int Index { get; internal set; }
     }
 
-    public class EditorButtonCollection : List<EditorButton>
+    public class EditorButtonCollection : CollectionBase, IEnumerable<EditorButton>
     {
-        public new void Add(EditorButton b) { b.Index = Count; base.Add(b); }
-        public new void AddRange(IEnumerable<EditorButton> items) { foreach (var b in items) Add(b); }
+        public EditorButton this[int index] => (EditorButton)InnerList[index];
+        public new IEnumerator<EditorButton> GetEnumerator() => InnerList.Cast<EditorButton>().GetEnumerator();
+        IEnumerator<EditorButton> IEnumerable<EditorButton>.GetEnumerator() => GetEnumerator();
+        public void Add(EditorButton b) { b.Index = Count; InnerList.Add(b); }
+        public void AddRange(IEnumerable<EditorButton> items) { foreach (var b in items) Add(b); }
     }
 
     public class LookUpColumnInfo

@@ -941,7 +941,15 @@ namespace DevExpress.XtraGrid.Views.Grid
         public event RowObjectEventHandler MasterRowExpanded;
     }
 
-    public class GridViewInfo { }
+    public class GridViewInfo
+    {
+        public GridCellInfo GetGridCellInfo(int rowHandle, GridColumn column) => null;
+    }
+
+    public class GridCellInfo
+    {
+        public Rectangle Bounds { get; set; }
+    }
 
     public class InitNewRowEventArgs : EventArgs
     {
