@@ -86,7 +86,7 @@ namespace DevExpress.XtraTabbedMdi
     public delegate void MdiTabPageEventHandler(object sender, MdiTabPageEventArgs e);
 
     // Keeps one page per MDI child of its parent form; the children stay plain MDI windows.
-    public class XtraTabbedMdiManager : Component
+    public class XtraTabbedMdiManager : Component, ISupportInitialize
     {
         Form parent;
         public XtraTabbedMdiManager() { }
@@ -108,6 +108,8 @@ namespace DevExpress.XtraTabbedMdi
         public ClosePageButtonShowMode ClosePageButtonShowMode { get; set; }
         public TabHeaderLocation HeaderLocation { get; set; }
         public DefaultBoolean RightToLeftLayout { get; set; }
+        public void BeginInit() { }
+        public void EndInit() { }
         public event MdiTabPageEventHandler PageAdded;
         public event MdiTabPageEventHandler PageRemoved;
         public event EventHandler SelectedPageChanged;
