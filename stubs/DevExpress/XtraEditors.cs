@@ -390,6 +390,16 @@ namespace DevExpress.XtraEditors
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); if (!Inner.Focused) Inner.Focus(); }
         protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Inner.Enabled = Enabled; }
         protected override void OnRightToLeftChanged(EventArgs e) { base.OnRightToLeftChanged(e); Inner.RightToLeft = RightToLeft; }
+        protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); ApplyAppearance(); }
+        void ApplyAppearance()
+        {
+            var app = Properties.Appearance;
+            if (app.Font != AppearanceObject.DefaultFont && app.Font != null) Inner.Font = app.Font;
+            if (!app.BackColor.IsEmpty) Inner.BackColor = app.BackColor;
+            if (!app.ForeColor.IsEmpty) Inner.ForeColor = app.ForeColor;
+            if (Inner is TextBox t)
+                t.TextAlign = app.TextOptions.HAlignment == HorzAlignment.Far ? HorizontalAlignment.Right : app.TextOptions.HAlignment == HorzAlignment.Center ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        }
         internal void ApplyReadOnly(bool value) { if (Inner is TextBoxBase t) t.ReadOnly = value; else Inner.Enabled = !value; }
         public override void SelectAll() { if (Inner is TextBoxBase t) t.SelectAll(); else if (Inner is ComboBox c) c.SelectAll(); }
         public int SelectionStart { get => Inner is TextBoxBase t ? t.SelectionStart : ((ComboBox)Inner).SelectionStart; set { if (Inner is TextBoxBase t) t.SelectionStart = value; else ((ComboBox)Inner).SelectionStart = value; } }
