@@ -710,30 +710,14 @@ namespace DevExpress.XtraEditors
             List = CreateList();
             List.Dock = DockStyle.Fill;
             Controls.Add(List);
-            List.SelectedIndexChanged += (s, e) => { SelectedIndexChanged?.Invoke(this, e); SelectedValueChanged?.Invoke(this, e); };
+            List.SelectedIndexChanged += (s, e) => SelectedIndexChanged?.Invoke(this, e);
             List.DoubleClick += (s, e) => OnDoubleClick(e);
-            List.Click += (s, e) => OnClick(e);
-            List.MouseDoubleClick += (s, e) => OnMouseDoubleClick(e);
-            List.KeyDown += (s, e) => OnKeyDown(e);
         }
         protected virtual ListBox CreateList() => new ListBox();
-        public object DataSource { get => List.DataSource; set => List.DataSource = value; }
-        public string DisplayMember { get => List.DisplayMember; set => List.DisplayMember = value; }
-        public string ValueMember { get => List.ValueMember; set => List.ValueMember = value; }
         public int SelectedIndex { get => List.SelectedIndex; set => List.SelectedIndex = value; }
         public object SelectedItem { get => List.SelectedItem; set => List.SelectedItem = value; }
-        public object SelectedValue { get => List.SelectedValue; set => List.SelectedValue = value; }
         public int ItemCount => List.Items.Count;
-        public int ItemHeight { get => List.ItemHeight; set => List.ItemHeight = value; }
-        public SelectionMode SelectionMode { get => List.SelectionMode; set => List.SelectionMode = value; }
-        public int IndexFromPoint(Point p) => List.IndexFromPoint(p);
-        public object GetItem(int index) => List.Items[index];
-        public string GetItemText(int index) => List.GetItemText(List.Items[index]);
-        public object GetItemValue(int index) { var item = List.Items[index]; return string.IsNullOrEmpty(ValueMember) ? item : ListData.GetValue(item, ValueMember); }
-        public void BeginUpdate() => List.BeginUpdate();
-        public void EndUpdate() => List.EndUpdate();
         public event EventHandler SelectedIndexChanged;
-        public event EventHandler SelectedValueChanged;
     }
 
     public class ListBoxControl : BaseListBoxControl
@@ -741,25 +725,34 @@ namespace DevExpress.XtraEditors
         public ListBox.ObjectCollection Items => List.Items;
     }
 
+    public class CheckedListBoxItem
+    {
+        public CheckedListBoxItem(object value, bool isChecked) { Value = value; CheckState = isChecked ? CheckState.Checked : CheckState.Unchecked; }
+        public object Value { get; set; }
+        public CheckState CheckState { get; set; }
+        public override string ToString() => Value?.ToString() ?? "";
+    }
+
+    public class CheckedListBoxItemCollection
+    {
+        readonly CheckedListBox list;
+        internal CheckedListBoxItemCollection(CheckedListBox list) { this.list = list; }
+        public CheckedListBoxItem this[int index] => (CheckedListBoxItem)list.Items[index];
+        public int Count => list.Items.Count;
+        public int Add(object value, bool isChecked) => list.Items.Add(new CheckedListBoxItem(value, isChecked), isChecked);
+        public void Clear() => list.Items.Clear();
+    }
+
     public class CheckedListBoxControl : BaseListBoxControl
     {
         protected override ListBox CreateList()
         {
             var list = new CheckedListBox { CheckOnClick = true };
-            list.ItemCheck += (s, e) => ItemCheck?.Invoke(this, new Controls.ItemCheckEventArgs(e.Index, e.NewValue));
+            list.ItemCheck += (s, e) => { ((CheckedListBoxItem)list.Items[e.Index]).CheckState = e.NewValue; ItemCheck?.Invoke(this, new Controls.ItemCheckEventArgs(e.Index, e.NewValue)); };
             return list;
         }
-        CheckedListBox Checked => (CheckedListBox)List;
-        public CheckedListBox.ObjectCollection Items => Checked.Items;
-        public CheckedListBox.CheckedItemCollection CheckedItems => Checked.CheckedItems;
-        public CheckedListBox.CheckedIndexCollection CheckedIndices => Checked.CheckedIndices;
-        public bool GetItemChecked(int index) => Checked.GetItemChecked(index);
-        public void SetItemChecked(int index, bool value) => Checked.SetItemChecked(index, value);
-        public CheckState GetItemCheckState(int index) => Checked.GetItemCheckState(index);
-        public void SetItemCheckState(int index, CheckState value) => Checked.SetItemCheckState(index, value);
-        public void CheckAll() { for (int i = 0; i < Items.Count; i++) SetItemChecked(i, true); }
-        public void UnCheckAll() { for (int i = 0; i < Items.Count; i++) SetItemChecked(i, false); }
-        public bool CheckOnClick { get => Checked.CheckOnClick; set => Checked.CheckOnClick = value; }
+        public CheckedListBoxItemCollection Items => new CheckedListBoxItemCollection((CheckedListBox)List);
+        public void SetItemChecked(int index, bool value) => ((CheckedListBox)List).SetItemChecked(index, value);
         public event Controls.ItemCheckEventHandler ItemCheck;
     }
 
