@@ -42,27 +42,10 @@ namespace DevExpress.XtraEditors
         public DefaultBoolean ShowMdiChildCaptionInParentTitle { get; set; }
     }
 
-    public class XtraUserControl : UserControl
-    {
-        public new AppearanceObject Appearance { get; } = new AppearanceObject();
-        public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-    }
-
     public class XtraScrollableControl : ScrollableControl
     {
         public new AppearanceObject Appearance { get; } = new AppearanceObject();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-    }
-
-    public class XtraMessageBoxArgs
-    {
-        public IWin32Window Owner { get; set; }
-        public string Text { get; set; }
-        public string Caption { get; set; }
-        public DialogResult[] Buttons { get; set; }
-        public MessageBoxIcon Icon { get; set; }
-        public int DefaultButtonIndex { get; set; }
-        public DefaultBoolean AllowHtmlText { get; set; }
     }
 
     public static class XtraMessageBox
@@ -79,7 +62,6 @@ namespace DevExpress.XtraEditors
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(owner, text, caption, buttons);
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon) => MessageBox.Show(owner, text, caption, buttons, icon);
         public static DialogResult Show(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon, MessageBoxDefaultButton defaultButton) => MessageBox.Show(owner, text, caption, buttons, icon, defaultButton);
-        public static DialogResult Show(XtraMessageBoxArgs args) => MessageBox.Show(args.Owner, args.Text, args.Caption);
     }
 
     public class XtraInputBoxArgs
@@ -408,6 +390,16 @@ namespace DevExpress.XtraEditors
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); if (!Inner.Focused) Inner.Focus(); }
         protected override void OnEnabledChanged(EventArgs e) { base.OnEnabledChanged(e); Inner.Enabled = Enabled; }
         protected override void OnRightToLeftChanged(EventArgs e) { base.OnRightToLeftChanged(e); Inner.RightToLeft = RightToLeft; }
+        protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); ApplyAppearance(); }
+        void ApplyAppearance()
+        {
+            var app = Properties.Appearance;
+            if (app.Font != AppearanceObject.DefaultFont && app.Font != null) Inner.Font = app.Font;
+            if (!app.BackColor.IsEmpty) Inner.BackColor = app.BackColor;
+            if (!app.ForeColor.IsEmpty) Inner.ForeColor = app.ForeColor;
+            if (Inner is TextBox t)
+                t.TextAlign = app.TextOptions.HAlignment == HorzAlignment.Far ? HorizontalAlignment.Right : app.TextOptions.HAlignment == HorzAlignment.Center ? HorizontalAlignment.Center : HorizontalAlignment.Left;
+        }
         internal void ApplyReadOnly(bool value) { if (Inner is TextBoxBase t) t.ReadOnly = value; else Inner.Enabled = !value; }
         public override void SelectAll() { if (Inner is TextBoxBase t) t.SelectAll(); else if (Inner is ComboBox c) c.SelectAll(); }
         public int SelectionStart { get => Inner is TextBoxBase t ? t.SelectionStart : ((ComboBox)Inner).SelectionStart; set { if (Inner is TextBoxBase t) t.SelectionStart = value; else ((ComboBox)Inner).SelectionStart = value; } }
@@ -477,12 +469,6 @@ namespace DevExpress.XtraEditors
         public event SpinEventHandler Spin { add => Properties.Spin += value; remove => Properties.Spin -= value; }
     }
 
-    public class CalcEdit : PopupBaseEdit
-    {
-        protected override object ParseText(string text) => decimal.TryParse(text, out var d) ? d : 0m;
-        public decimal Value { get => EditValue == null ? 0m : Convert.ToDecimal(EditValue); set => EditValue = value; }
-    }
-
     public class MemoEdit : TextEdit
     {
         protected override Control CreateInner() => new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, AcceptsReturn = true };
@@ -520,14 +506,6 @@ namespace DevExpress.XtraEditors
         protected override string FormatValue(object value) => value?.ToString() ?? "";
         public event EventHandler SelectedIndexChanged;
         public event EventHandler SelectedValueChanged;
-    }
-
-    public class ImageComboBoxEdit : ComboBoxEdit { }
-
-    public class CheckedComboBoxEdit : PopupBaseEdit
-    {
-        public void SetEditValue(object value) => EditValue = value;
-        public void CheckAll() { }
     }
 
     public class LookUpEditBase : PopupBaseEdit
@@ -587,8 +565,6 @@ namespace DevExpress.XtraEditors
     }
 
     public class GridLookUpEdit : GridLookUpEditBase { }
-
-    public class SearchLookUpEdit : GridLookUpEditBase { }
 
     public class BaseCheckEdit : BaseEdit { }
 
@@ -726,23 +702,6 @@ namespace DevExpress.XtraEditors
         public void PerformStep() => Position += Properties.Step;
     }
 
-    public class MarqueeProgressBarControl : BaseEdit
-    {
-        public MarqueeProgressBarControl() { Controls.Add(new ProgressBar { Dock = DockStyle.Fill, Style = ProgressBarStyle.Marquee }); }
-    }
-
-    public class HyperLinkEdit : TextEdit
-    {
-        public event OpenLinkEventHandler OpenLink;
-    }
-    public class OpenLinkEventArgs : EventArgs { public object EditValue { get; set; } public bool Handled { get; set; } }
-    public delegate void OpenLinkEventHandler(object sender, OpenLinkEventArgs e);
-
-    public class TimeEdit : DateEdit
-    {
-        public DateTime Time { get => DateTime; set => DateTime = value; }
-    }
-
     public class BaseListBoxControl : BaseStyleControl
     {
         protected readonly ListBox List;
@@ -751,30 +710,14 @@ namespace DevExpress.XtraEditors
             List = CreateList();
             List.Dock = DockStyle.Fill;
             Controls.Add(List);
-            List.SelectedIndexChanged += (s, e) => { SelectedIndexChanged?.Invoke(this, e); SelectedValueChanged?.Invoke(this, e); };
+            List.SelectedIndexChanged += (s, e) => SelectedIndexChanged?.Invoke(this, e);
             List.DoubleClick += (s, e) => OnDoubleClick(e);
-            List.Click += (s, e) => OnClick(e);
-            List.MouseDoubleClick += (s, e) => OnMouseDoubleClick(e);
-            List.KeyDown += (s, e) => OnKeyDown(e);
         }
         protected virtual ListBox CreateList() => new ListBox();
-        public object DataSource { get => List.DataSource; set => List.DataSource = value; }
-        public string DisplayMember { get => List.DisplayMember; set => List.DisplayMember = value; }
-        public string ValueMember { get => List.ValueMember; set => List.ValueMember = value; }
         public int SelectedIndex { get => List.SelectedIndex; set => List.SelectedIndex = value; }
         public object SelectedItem { get => List.SelectedItem; set => List.SelectedItem = value; }
-        public object SelectedValue { get => List.SelectedValue; set => List.SelectedValue = value; }
         public int ItemCount => List.Items.Count;
-        public int ItemHeight { get => List.ItemHeight; set => List.ItemHeight = value; }
-        public SelectionMode SelectionMode { get => List.SelectionMode; set => List.SelectionMode = value; }
-        public int IndexFromPoint(Point p) => List.IndexFromPoint(p);
-        public object GetItem(int index) => List.Items[index];
-        public string GetItemText(int index) => List.GetItemText(List.Items[index]);
-        public object GetItemValue(int index) { var item = List.Items[index]; return string.IsNullOrEmpty(ValueMember) ? item : ListData.GetValue(item, ValueMember); }
-        public void BeginUpdate() => List.BeginUpdate();
-        public void EndUpdate() => List.EndUpdate();
         public event EventHandler SelectedIndexChanged;
-        public event EventHandler SelectedValueChanged;
     }
 
     public class ListBoxControl : BaseListBoxControl
@@ -782,25 +725,34 @@ namespace DevExpress.XtraEditors
         public ListBox.ObjectCollection Items => List.Items;
     }
 
+    public class CheckedListBoxItem
+    {
+        public CheckedListBoxItem(object value, bool isChecked) { Value = value; CheckState = isChecked ? CheckState.Checked : CheckState.Unchecked; }
+        public object Value { get; set; }
+        public CheckState CheckState { get; set; }
+        public override string ToString() => Value?.ToString() ?? "";
+    }
+
+    public class CheckedListBoxItemCollection
+    {
+        readonly CheckedListBox list;
+        internal CheckedListBoxItemCollection(CheckedListBox list) { this.list = list; }
+        public CheckedListBoxItem this[int index] => (CheckedListBoxItem)list.Items[index];
+        public int Count => list.Items.Count;
+        public int Add(object value, bool isChecked) => list.Items.Add(new CheckedListBoxItem(value, isChecked), isChecked);
+        public void Clear() => list.Items.Clear();
+    }
+
     public class CheckedListBoxControl : BaseListBoxControl
     {
         protected override ListBox CreateList()
         {
             var list = new CheckedListBox { CheckOnClick = true };
-            list.ItemCheck += (s, e) => ItemCheck?.Invoke(this, new Controls.ItemCheckEventArgs(e.Index, e.NewValue));
+            list.ItemCheck += (s, e) => { ((CheckedListBoxItem)list.Items[e.Index]).CheckState = e.NewValue; ItemCheck?.Invoke(this, new Controls.ItemCheckEventArgs(e.Index, e.NewValue)); };
             return list;
         }
-        CheckedListBox Checked => (CheckedListBox)List;
-        public CheckedListBox.ObjectCollection Items => Checked.Items;
-        public CheckedListBox.CheckedItemCollection CheckedItems => Checked.CheckedItems;
-        public CheckedListBox.CheckedIndexCollection CheckedIndices => Checked.CheckedIndices;
-        public bool GetItemChecked(int index) => Checked.GetItemChecked(index);
-        public void SetItemChecked(int index, bool value) => Checked.SetItemChecked(index, value);
-        public CheckState GetItemCheckState(int index) => Checked.GetItemCheckState(index);
-        public void SetItemCheckState(int index, CheckState value) => Checked.SetItemCheckState(index, value);
-        public void CheckAll() { for (int i = 0; i < Items.Count; i++) SetItemChecked(i, true); }
-        public void UnCheckAll() { for (int i = 0; i < Items.Count; i++) SetItemChecked(i, false); }
-        public bool CheckOnClick { get => Checked.CheckOnClick; set => Checked.CheckOnClick = value; }
+        public CheckedListBoxItemCollection Items => new CheckedListBoxItemCollection((CheckedListBox)List);
+        public void SetItemChecked(int index, bool value) => ((CheckedListBox)List).SetItemChecked(index, value);
         public event Controls.ItemCheckEventHandler ItemCheck;
     }
 
@@ -876,7 +828,6 @@ namespace DevExpress.XtraEditors.Controls
     public enum PictureSizeMode { Clip, Stretch, Zoom, Squeeze, StretchHorizontal, StretchVertical }
     public enum CameraMenuItemVisibility { Auto, Always, Never }
     public enum ExceptionMode { Default, DisplayError, ThrowException, NoAction, Ignore }
-    public enum PopupCloseMode { Normal, Immediate, Cancel, CloseUpKey, ButtonClick }
     public enum StringId { None, OK, Cancel, CaptionError, TextEditMenuCopy, TextEditMenuCut, TextEditMenuPaste, TextEditMenuSelectAll, TextEditMenuDelete, TextEditMenuUndo, LookUpEditValueIsNull, DateEditToday, DateEditClear, XtraMessageBoxOkButtonText, XtraMessageBoxCancelButtonText, XtraMessageBoxYesButtonText, XtraMessageBoxNoButtonText, XtraMessageBoxAbortButtonText, XtraMessageBoxRetryButtonText, XtraMessageBoxIgnoreButtonText, PictureEditMenuLoad, PictureEditMenuSave, PictureEditMenuCut, PictureEditMenuCopy, PictureEditMenuPaste, PictureEditMenuDelete, CheckChecked, CheckUnchecked, InvalidValueText, FilterShowAll }
 
     public class Localizer
@@ -906,10 +857,13 @@ namespace DevExpress.XtraEditors.Controls
         public int Index { get; internal set; }
     }
 
-    public class EditorButtonCollection : List<EditorButton>
+    public class EditorButtonCollection : CollectionBase, IEnumerable<EditorButton>
     {
-        public new void Add(EditorButton b) { b.Index = Count; base.Add(b); }
-        public new void AddRange(IEnumerable<EditorButton> items) { foreach (var b in items) Add(b); }
+        public EditorButton this[int index] => (EditorButton)InnerList[index];
+        public new IEnumerator<EditorButton> GetEnumerator() => InnerList.Cast<EditorButton>().GetEnumerator();
+        IEnumerator<EditorButton> IEnumerable<EditorButton>.GetEnumerator() => GetEnumerator();
+        public void Add(EditorButton b) { b.Index = Count; InnerList.Add(b); }
+        public void AddRange(IEnumerable<EditorButton> items) { foreach (var b in items) Add(b); }
     }
 
     public class LookUpColumnInfo
@@ -1016,9 +970,10 @@ namespace DevExpress.XtraEditors.Controls
         public CloseUpEventArgs(object value, bool acceptValue) { Value = value; AcceptValue = acceptValue; }
         public object Value { get; set; }
         public bool AcceptValue { get; set; }
-        public PopupCloseMode CloseMode { get; set; }
     }
     public delegate void CloseUpEventHandler(object sender, CloseUpEventArgs e);
+
+    public enum PopupCloseMode { Normal, Immediate, Cancel, CloseUpKey, ButtonClick }
 
     public class ClosedEventArgs : EventArgs
     {
