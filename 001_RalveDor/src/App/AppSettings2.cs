@@ -94,6 +94,28 @@ namespace App
         [UserScopedSetting, DefaultSettingValue("False")] public bool InvoicePosCustomerPanelOpen { get { return (bool)this[nameof(InvoicePosCustomerPanelOpen)]; } set { this[nameof(InvoicePosCustomerPanelOpen)] = value; } }
         [UserScopedSetting, DefaultSettingValue("")] public string InvoicePosCustomerName { get { return (string)this[nameof(InvoicePosCustomerName)]; } set { this[nameof(InvoicePosCustomerName)] = value; } }
 
+        [UserScopedSetting, DefaultSettingValue("")] public string C1 { get { return (string)this[nameof(C1)]; } set { this[nameof(C1)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C2 { get { return (string)this[nameof(C2)]; } set { this[nameof(C2)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C3 { get { return (string)this[nameof(C3)]; } set { this[nameof(C3)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C4 { get { return (string)this[nameof(C4)]; } set { this[nameof(C4)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C6 { get { return (string)this[nameof(C6)]; } set { this[nameof(C6)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C7 { get { return (string)this[nameof(C7)]; } set { this[nameof(C7)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C8 { get { return (string)this[nameof(C8)]; } set { this[nameof(C8)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C9_p { get { return (string)this[nameof(C9_p)]; } set { this[nameof(C9_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C10 { get { return (string)this[nameof(C10)]; } set { this[nameof(C10)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C10_p { get { return (string)this[nameof(C10_p)]; } set { this[nameof(C10_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C11_p { get { return (string)this[nameof(C11_p)]; } set { this[nameof(C11_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C12_p { get { return (string)this[nameof(C12_p)]; } set { this[nameof(C12_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C13_p { get { return (string)this[nameof(C13_p)]; } set { this[nameof(C13_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C14_p { get { return (string)this[nameof(C14_p)]; } set { this[nameof(C14_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C15_p { get { return (string)this[nameof(C15_p)]; } set { this[nameof(C15_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string C33_p { get { return (string)this[nameof(C33_p)]; } set { this[nameof(C33_p)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string PrintProfilesJson { get { return (string)this[nameof(PrintProfilesJson)]; } set { this[nameof(PrintProfilesJson)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string PrintConnectionJson { get { return (string)this[nameof(PrintConnectionJson)]; } set { this[nameof(PrintConnectionJson)] = value; } }
+
+        /// <summary>Form key of the costing-policy screen in the permission catalogue.</summary>
+        public const string FrmSystemCostingPolicy = "FrmSystemCostingPolicy";
+
         /// <summary>Names of the invoice print fields and of the extended properties of the invoice table.</summary>
         internal static class InvoiceFieldKeys
         {

@@ -8,6 +8,8 @@ namespace RalveDor
     {
         internal static readonly CurrentStrings Current = new CurrentStrings();
 
+        internal static string SystemTitle => nameof(SystemTitle);
+
         internal static string Button_ExportExcel => nameof(Button_ExportExcel);
         internal static string Button_ExportPdf => nameof(Button_ExportPdf);
         internal static string Button_Print => nameof(Button_Print);

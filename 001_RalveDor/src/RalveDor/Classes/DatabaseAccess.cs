@@ -17,7 +17,7 @@ namespace RalveDor.Classes
     /// <summary>
     /// Provides data access helpers for MySQL including parameterized execution, transactions, and returning results as DataTable.
     /// </summary>
-    public class DatabaseAccess : IDisposable
+    public partial class DatabaseAccess : IDisposable
     {
         private readonly bool _followsCurrentDatabase;
         // Immutable (connection string, effective command timeout, identity epoch).

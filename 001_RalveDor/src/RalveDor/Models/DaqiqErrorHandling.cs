@@ -20,7 +20,7 @@ using MySql.Data.MySqlClient;
 
 namespace RalveDor.Models
 {
-    public static class DaqiqErrorHandling
+    public static partial class DaqiqErrorHandling
     {
         /// <summary>
         /// MaskInternalDefect recognises these texts by exact equality, so every producer must
@@ -1026,7 +1026,7 @@ namespace RalveDor.Models
             return !string.IsNullOrWhiteSpace(token) ? visible + Environment.NewLine + "رمز متابعة الخطأ: " + token : visible;
         }
 
-        private static void TraceIfNonCritical(string operationName, Exception loggingException, string originalFailure = null)
+        internal static void TraceIfNonCritical(string operationName, Exception loggingException, string originalFailure = null)
         {
             Trace.WriteLine("[DaqiqErrorHandling." + operationName + "] " + RedactSecrets(Convert.ToString(loggingException)));
             if (!string.IsNullOrWhiteSpace(originalFailure))
@@ -1551,7 +1551,7 @@ namespace RalveDor.Models
         /// and return a fresh token that is stored nowhere. Other exceptions go through LogEntry,
         /// where metadata may still raise the severity.
         /// </summary>
-        public static string LogException(Exception ex, DaqiqErrorCategory category, string operationName, string sourceForm = null, string sourceService = null, string userMessage = null, string suggestedFix = null, string entityName = null, string entityRef = null, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error)
+        public static string LogException(Exception ex, DaqiqErrorCategory category, string operationName, string sourceForm = null, string sourceService = null, string userMessage = null, string suggestedFix = null, string entityName = null, string entityRef = null, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error, string did = null, string why = null, string handlingAction = null)
         {
             if (ex == null)
             {
@@ -1580,7 +1580,8 @@ namespace RalveDor.Models
             errorEntry.SourceForm = sourceForm;
             errorEntry.SourceService = sourceService;
             errorEntry.UserMessage = string.IsNullOrWhiteSpace(userMessage) ? "تعذر إكمال العملية." : userMessage;
-            errorEntry.SuggestedFix = suggestedFix;
+            // What was done, why, and how it was handled stand in for the fix when none is given.
+            errorEntry.SuggestedFix = suggestedFix ?? JoinHandlingNotes(did, why, handlingAction);
             errorEntry.EntityName = entityName;
             errorEntry.EntityRef = entityRef;
             errorEntry.Exception = ex;
@@ -1588,11 +1589,11 @@ namespace RalveDor.Models
             return LogEntry(errorEntry);
         }
 
-        public static void TryLogException(Exception ex, DaqiqErrorCategory category, string operationName, string sourceForm = null, string sourceService = null, string userMessage = null, string suggestedFix = null, string entityName = null, string entityRef = null, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error)
+        public static void TryLogException(Exception ex, DaqiqErrorCategory category, string operationName, string sourceForm = null, string sourceService = null, string userMessage = null, string suggestedFix = null, string entityName = null, string entityRef = null, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error, string handlingAction = null)
         {
             try
             {
-                LogException(ex, category, operationName, sourceForm, sourceService, userMessage, suggestedFix, entityName, entityRef, severity);
+                LogException(ex, category, operationName, sourceForm, sourceService, userMessage, suggestedFix, entityName, entityRef, severity, handlingAction: handlingAction);
             }
             catch (Exception tryLogException)
             {
@@ -2197,7 +2198,7 @@ namespace RalveDor.Models
         /// included, to ShowErrorAlert. Text longer than 1500 characters is cut and given an
         /// ellipsis.
         /// </summary>
-        public static void PresentToUser(ClsMain ui, string userMessage, string errorToken, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error, bool requiresUserAction = false)
+        public static void PresentToUser(ClsMain ui, string userMessage, string errorToken, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error, bool requiresUserAction = false, bool showDetails = false)
     {
             if (IsDesignTime())
             {
@@ -2205,7 +2206,7 @@ namespace RalveDor.Models
                 return;
             }
 
-            var mustPresent = severity >= DaqiqErrorSeverity.Error || requiresUserAction;
+            var mustPresent = severity >= DaqiqErrorSeverity.Error || requiresUserAction || showDetails;
             var visibleMessage = string.IsNullOrWhiteSpace(userMessage) ? "تعذر إكمال العملية." : userMessage;
             if (visibleMessage.Length > 1500)
             {

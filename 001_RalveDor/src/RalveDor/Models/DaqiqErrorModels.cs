@@ -22,7 +22,10 @@ namespace RalveDor.Models
         Reporting = 12,
         Startup = 13,
         Activation = 14,
-        Integration = 15
+        Integration = 15,
+        Audit = 16,
+        Data = 17,
+        UNKNOWN = 18
     }
 
     public enum DaqiqErrorSeverity

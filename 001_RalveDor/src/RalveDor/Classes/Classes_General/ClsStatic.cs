@@ -38,6 +38,7 @@ namespace RalveDor.Classes.Classes_General
         public string SqlStr_Insert_Family;
 
         public DatabaseAccess xClsDb = new DatabaseAccess();
+        public DatabaseAccess DatabaseAccess { get { return xClsDb; } set { xClsDb = value; } }
         private ClsMain xClsMain = ClsMain.Instance;
         private DataView xDv = new DataView();
         public string xMappingName;

@@ -1,0 +1,13 @@
+namespace RalveDor.Permission
+{
+    /// <summary>One screen of the permission catalogue: its form key, group, title and order.</summary>
+    public sealed class PermissionCatalogEntry
+    {
+        public string FormName { get; set; }
+        public string Group { get; set; }
+        public string Title { get; set; }
+        public PermissionArea Area { get; set; }
+        public int GroupOrder { get; set; }
+        public int ItemOrder { get; set; }
+    }
+}
