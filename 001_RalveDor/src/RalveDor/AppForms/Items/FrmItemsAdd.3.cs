@@ -16,35 +16,6 @@ namespace RalveDor.AppForms.Items
 {
     public partial class FrmItemsAdd : FrmTmp
     {
-        private AdvancedConfigData _advancedConfigData;
-        private bool _advancedUiBinding;
-        private GridLookUpEdit _lkpDefaultRevenueAcc;
-        private GridLookUpEdit _lkpDefaultExpenseAcc;
-        private GridLookUpEdit _lkpDefaultCostCenter;
-        private MemoEdit _memAccountNotes;
-        private CheckEdit _chkAccountActive;
-        private GridLookUpEdit _lkpBundleParentUnit;
-        private TextEdit _txtBundleName;
-        private SpinEdit _spnBundleOutputQty;
-        private CheckEdit _chkBundleActive;
-        private MemoEdit _memBundleNotes;
-        private GridControl _gcBundleLines;
-        private GridView _gvBundleLines;
-        private CheckEdit _chkClearBundleData;
-        private GridLookUpEdit _lkpRecipeParentUnit;
-        private TextEdit _txtRecipeName;
-        private SpinEdit _spnRecipeOutputQty;
-        private CheckEdit _chkRecipeActive;
-        private MemoEdit _memRecipeNotes;
-        private GridControl _gcRecipeLines;
-        private GridView _gvRecipeLines;
-        private CheckEdit _chkClearRecipeData;
-        private DataTable _scaleProfilesLookup;
-        private XtraTabPage _pageScale;
-        private TextEdit _txtScalePlu;
-        private int _currentScaleItemUnitIdBound;
-        private XtraTabControl _mainTabs;
-
         private void ResetAccountSettings()
         {
             // The flag stops OnAccountChanged from saving half-cleared editor values back into the

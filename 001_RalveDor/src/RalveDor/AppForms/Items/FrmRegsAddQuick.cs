@@ -88,55 +88,6 @@ namespace RalveDor.AppForms.Items
         private NavigationIntent _navIntent;
 
         private IContainer components;
-        private DevExpress.XtraLayout.LayoutControl layoutControl1;
-        private DevExpress.XtraGrid.GridControl DetailsGrid;
-        private GridView AccountGrid;
-        private DevExpress.XtraLayout.LayoutControlGroup Root;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem1;
-        private DevExpress.XtraLayout.EmptySpaceItem emptySpaceItem1;
-        private DevExpress.XtraLayout.LayoutControlItem LycName;
-        private TextEdit TxtRegHeadCode;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem3;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem9;
-        private BackgroundWorker BgwLoad;
-        private BackgroundWorker BgwSave;
-        private DevExpress.XtraLayout.LayoutControlGroup layoutControlGroup1;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem10;
-        private BackgroundWorker BgwEdit;
-        private BarButtonItem barButtonItem1;
-        private BarButtonItem barButtonItem2;
-        private BarButtonItem NewButton;
-        private BarButtonItem BtnFakeSave;
-        private BackgroundWorker BgwDelete;
-        private GridLookUpEdit LkpRegHeadType;
-        private GridView gridView1;
-        private DateEdit dtCreatedDate;
-        private GridLookUpEdit LkpCurrency;
-        private GridView viewCurrency;
-        private SpinEdit SpnExchangeRate;
-        private GridLookUpEdit LkpCostCenter;
-        private GridView viewCostCenter;
-        private MemoEdit TxtRegHeadNotes;
-        private LabelControl lblTotalDebit;
-        private LabelControl lblTotalCredit;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem2;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem4;
-        private LabelControl lblBalanceStatus;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem5;
-        private ToggleSwitch BtnToggleQuickMode;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem6;
-        private SimpleButton BtnSaveBult;
-        private SimpleButton BtnSaveAndPrint;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem7;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem8;
-        private SimpleButton BtnPrintOnly;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem11;
-        private SimpleButton BtnAttachments;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItem12;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItemCurrency;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItemExchangeRate;
-        private DevExpress.XtraLayout.LayoutControlItem layoutControlItemCostCenter;
-        private DevExpress.XtraLayout.EmptySpaceItem emptySpaceItem2;
 
         public bool HasUnsavedWork
         {
