@@ -54,25 +54,6 @@ namespace RalveDor.AppForms.Home
         /// <summary>
         /// Depth-first and lazy: each control is yielded before its descendants.
         /// </summary>
-        private static IEnumerable<Control> EnumerateControls(Control root)
-        {
-            foreach (Control control in root.Controls)
-            {
-                yield return control;
-                foreach (Control child in EnumerateControls(control))
-                {
-                    yield return child;
-                }
-            }
-        }
-
-        private IEnumerable<ChartControl> EnumerateCharts()
-        {
-            yield return chartIncome;
-            yield return chartTrend;
-            yield return chartBars;
-            yield return chartPosition;
-        }
 
         private IEnumerable<SimpleButton> EnumerateQuickButtons()
         {
