@@ -51,10 +51,6 @@ namespace RalveDor.AppForms.Home
             _clockTimer.Dispose();
         }
 
-        /// <summary>
-        /// Depth-first and lazy: each control is yielded before its descendants.
-        /// </summary>
-
         private IEnumerable<SimpleButton> EnumerateQuickButtons()
         {
             yield return btnQuickItems;
