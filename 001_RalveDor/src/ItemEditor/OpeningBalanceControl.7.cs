@@ -17,6 +17,7 @@ using UiStrings = Localization2.UiStrings;
 
 namespace ItemEditor
 {
+    using Messages = ItemEditor.OpeningBalanceMessages;
     internal sealed partial class OpeningBalanceControl : UserControl
     {
         private void ExportTemplate()
