@@ -104,6 +104,7 @@ namespace ItemCatalog.Views
             }
         }
 
+#if REGREVIEW_SELECTION_COPY // repeats OnGridSelectionChanged of RegReviewView.3.cs, which also refreshes the action buttons; one copy is built
         private async void OnGridSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             RegRowViewModel row = SelectedRow;
@@ -137,6 +138,7 @@ namespace ItemCatalog.Views
                 _detailsStatus.Text = "تعذّر تحميل الأسطر.";
             }
         }
+#endif
 
         private async void OnColumnSorting(object sender, DataGridSortingEventArgs e)
         {
