@@ -754,7 +754,7 @@ namespace RalveDor.Classes
         }
         // GetData: fills a new DataTable; inside a transaction or a scoped connection
         // the query runs on that shared connection.
-        public DataTable GetData(string sql, MySqlParameter[] parameters = null)
+        public DataTable GetData(string sql, params MySqlParameter[] parameters)
         {
             var dt = new DataTable();
             GetData(sql, parameters, dt);
@@ -806,7 +806,7 @@ namespace RalveDor.Classes
         }
 
         // ExecuteNonQuery: INSERT/UPDATE/DELETE workhorse, non-scoped and transactional paths.
-        public int ExecuteNonQuery(string sql, MySqlParameter[] parameters = null)
+        public int ExecuteNonQuery(string sql, params MySqlParameter[] parameters)
         {
             // A timestamp of 0 means tracing is off. The finally records failed statements too.
             long _t0 = DaqiqDbTraceService.Enabled ? Stopwatch.GetTimestamp() : 0L;
@@ -839,7 +839,7 @@ namespace RalveDor.Classes
         }
 
         /// <summary>Executes a statement and discards the affected row count.</summary>
-        public void RunSql(string sql, MySqlParameter[] parameters = null)
+        public void RunSql(string sql, params MySqlParameter[] parameters)
         {
             ExecuteNonQuery(sql, parameters);
         }
@@ -855,7 +855,7 @@ namespace RalveDor.Classes
         {
             RunSql(sql, parameters);
         }
-        public object ExecuteScalar(string sql, MySqlParameter[] parameters = null)
+        public object ExecuteScalar(string sql, params MySqlParameter[] parameters)
         {
             long _t0 = DaqiqDbTraceService.Enabled ? Stopwatch.GetTimestamp() : 0L;
             try
