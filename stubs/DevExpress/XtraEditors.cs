@@ -183,6 +183,9 @@ namespace DevExpress.XtraEditors
     {
         bool pressed;
         public DialogResult DialogResult { get; set; }
+        public BorderStyles ButtonStyle { get; set; }
+        public AppearanceObject AppearanceHovered { get; } = new AppearanceObject();
+        public AppearanceObject AppearancePressed { get; } = new AppearanceObject();
         public bool AllowFocus { get; set; } = true;
         public void NotifyDefault(bool value) { }
         public void PerformClick() => OnClick(EventArgs.Empty);
@@ -211,6 +214,7 @@ namespace DevExpress.XtraEditors
         public SimpleButton() { Appearance.TextOptions.HAlignment = HorzAlignment.Center; }
         public SimpleButtonImageOptions ImageOptions { get; } = new SimpleButtonImageOptions();
         public Image Image { get => ImageOptions.Image; set => ImageOptions.Image = value; }
+        public SimpleButtonImageOptions GlyphOptions => ImageOptions;
         public PaintStyles PaintStyle { get; set; }
         public bool AllowGlyphSkinning { get; set; }
         public bool AutoWidthInLayoutControl { get; set; }
@@ -577,6 +581,7 @@ namespace DevExpress.XtraEditors
 
     public class GridLookUpEditBase : LookUpEditBase
     {
+        public void RefreshEditValue() => EditValue = EditValue;
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemGridLookUpEdit();
         public new RepositoryItemGridLookUpEdit Properties => (RepositoryItemGridLookUpEdit)base.Properties;
     }
@@ -813,8 +818,8 @@ namespace DevExpress.XtraEditors
     {
         public string Text { get; set; }
         public TileItemContentAlignment TextAlignment { get; set; }
-        public AppearanceObject Appearance => Normal;
-        public AppearanceObject Normal { get; } = new AppearanceObject();
+        public StateAppearances Appearance { get; } = new StateAppearances();
+        public ImageCollectionImageOptions ImageOptions { get; } = new ImageCollectionImageOptions();
         public Image Image { get; set; }
         public TileItemContentAlignment ImageAlignment { get; set; }
         public Point TextLocation { get; set; }
@@ -850,6 +855,9 @@ namespace DevExpress.XtraEditors
         public List<TileGroup> Groups { get; } = new List<TileGroup>();
         public StateAppearances AppearanceItem { get; } = new StateAppearances();
         public int ItemSize { get; set; }
+        public int IndentBetweenGroups { get; set; }
+        public int IndentBetweenItems { get; set; }
+        public TileItemBorderVisibility ItemBorderVisibility { get; set; }
         public bool AllowDrag { get; set; }
         public int MaxId { get; set; }
         public Orientation Orientation { get; set; }
@@ -911,8 +919,8 @@ namespace DevExpress.XtraEditors.Controls
         public LookUpColumnInfo(string fieldName, string caption) { FieldName = fieldName; Caption = caption; }
         public LookUpColumnInfo(string fieldName, int width) { FieldName = fieldName; Width = width; }
         public LookUpColumnInfo(string fieldName, string caption, int width) { FieldName = fieldName; Caption = caption; Width = width; }
-        public LookUpColumnInfo(string fieldName, string caption, int width, FormatType formatType, string formatString, bool visible, HorzAlignment alignment)
-        { FieldName = fieldName; Caption = caption; Width = width; FormatType = formatType; FormatString = formatString; Visible = visible; Alignment = alignment; }
+        public LookUpColumnInfo(string fieldName, string caption, int width, FormatType formatType, string formatString, bool visible, HorzAlignment alignment, ColumnSortOrder sortOrder, DefaultBoolean allowSort)
+        { FieldName = fieldName; Caption = caption; Width = width; FormatType = formatType; FormatString = formatString; Visible = visible; Alignment = alignment; SortOrder = sortOrder; AllowSort = allowSort; }
         public string FieldName { get; set; }
         public string Caption { get; set; }
         public int Width { get; set; }
@@ -921,6 +929,7 @@ namespace DevExpress.XtraEditors.Controls
         public string FormatString { get; set; }
         public HorzAlignment Alignment { get; set; }
         public ColumnSortOrder SortOrder { get; set; }
+        public DefaultBoolean AllowSort { get; set; }
     }
 
     public class LookUpColumnInfoCollection : List<LookUpColumnInfo>
@@ -1106,5 +1115,17 @@ namespace DevExpress.XtraEditors.DXErrorProvider
         public void ClearErrors() { foreach (var c in errors.Keys.ToList()) provider.SetError(c, ""); errors.Clear(); }
         public bool HasErrors => errors.Count > 0;
         public void SetIconAlignment(Control control, ErrorIconAlignment alignment) => provider.SetIconAlignment(control, alignment);
+    }
+}
+namespace DevExpress.XtraEditors.Registrator { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Filtering { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Drawing { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Basic { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
+namespace DevExpress.XtraEditors.Container
+{
+    // Base of controls that hold repository items (the grid).
+    public class EditorContainer : System.Windows.Forms.Control
+    {
+        public DevExpress.XtraEditors.Repository.RepositoryItemCollection RepositoryItems { get; } = new DevExpress.XtraEditors.Repository.RepositoryItemCollection();
     }
 }

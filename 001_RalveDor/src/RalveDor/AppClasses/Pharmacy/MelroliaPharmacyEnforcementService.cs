@@ -1,3 +1,4 @@
+global using DaqiqPharmacyEnforcementService = RalveDor.AppClasses.Pharmacy.MelroliaPharmacyEnforcementService;
 using System;
 using System.Data;
 using RalveDor.AppForms.Invoice;
@@ -7,6 +8,7 @@ using MySql.Data.MySqlClient;
 
 namespace RalveDor.AppClasses.Pharmacy
 {
+    using Invoice = global::RalveDor.Invoice;
     public static class MelroliaPharmacyEnforcementService
     {
         public static void ValidateInvoicePrescription(Invoice inv, MySqlTransaction transaction)
