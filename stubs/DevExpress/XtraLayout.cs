@@ -79,12 +79,14 @@ namespace DevExpress.XtraLayout
         public IEnumerable<BaseLayoutItem> All => this.SelectMany(i => i is LayoutControlGroup g ? new[] { i }.Concat(g.Items.All) : new[] { i });
     }
 
-    public class LayoutControlGroup : BaseLayoutItem
+    public abstract class LayoutGroup : BaseLayoutItem { public abstract LayoutGroupItemCollection Items { get; } }
+
+    public class LayoutControlGroup : LayoutGroup
     {
         internal LayoutControl owner;
         public LayoutControlGroup() { Items = new LayoutGroupItemCollection(this); }
         public new LayoutControl Owner => owner ?? Parent?.Owner;
-        public LayoutGroupItemCollection Items { get; }
+        public override LayoutGroupItemCollection Items { get; }
         public bool GroupBordersVisible { get; set; } = true;
         public DefaultBoolean EnableIndentsWithoutBorders { get; set; }
         public GroupStyle GroupStyle { get; set; }
