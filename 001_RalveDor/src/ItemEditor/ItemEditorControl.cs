@@ -237,7 +237,7 @@ namespace ItemEditor
 
             // Runs before BuildLayout so _itemTypes is already filled when the editor layout is
             // built.
-            AddComposition(null);
+            AddComposition((int?)null);
             BuildLayout();
             FormKit.EnableEnterMovesNext(this);
             // The tracker is attached only after BuildLayout, so the controls it watches already

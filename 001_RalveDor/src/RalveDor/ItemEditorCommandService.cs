@@ -124,7 +124,7 @@ namespace RalveDor
                 ApplyUnitRows(aggregate, isUpdate);
                 ApplyStoreRows(aggregate, isUpdate);
 
-                Db.InTransaction(delegate
+                Db.InTransaction(delegate ()
                 {
                     bool checkFingerprint = isUpdate && aggregate.Header.ItemId > 0
                         && !string.IsNullOrEmpty(aggregate.LoadedFingerprint);

@@ -137,8 +137,8 @@ namespace ItemCatalog.Views
                 // Only the current load reports errors. Rows from the previous successful load
                 // stay in place.
                 if (version != _requestVersion) return;
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Inventory, RalveDor.Localization.T("تعذر تحميل الكتالوج", "Could not load catalog"), nameof(LoadRowsAsync), null, RalveDor.Localization.T("حدث خطأ أثناء تحميل الأصناف.", "An error occurred while loading items."), null, null, null, DaqiqErrorSeverity.Error);
-                LastError = RalveDor.Localization.T("تعذر تحميل الكتالوج.", "Could not load catalog.");
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Inventory, RalveDor.Localization.MelroliaLocalizationCatalog.T("تعذر تحميل الكتالوج", "Could not load catalog"), nameof(LoadRowsAsync), null, RalveDor.Localization.MelroliaLocalizationCatalog.T("حدث خطأ أثناء تحميل الأصناف.", "An error occurred while loading items."), null, null, null, DaqiqErrorSeverity.Error);
+                LastError = RalveDor.Localization.MelroliaLocalizationCatalog.T("تعذر تحميل الكتالوج.", "Could not load catalog.");
                 ResultsChanged?.Invoke();
             }
             finally { if (version == _requestVersion) IsBusy = false; }

@@ -798,7 +798,7 @@ namespace RalveDor.Classes
                     if (!isDeferred || remainder <= 0m)
                     {
                         // لا يوجد رصيد مؤجل: فقط وسم الخطة ملغاة.
-                        regDb.InTransaction(delegate { MarkPlanCancelled(regDb, planId, reason); });
+                        regDb.InTransaction(delegate () { MarkPlanCancelled(regDb, planId, reason); });
 
                         result.Success = true;
                         result.Message = "تم إلغاء الخطة.";
@@ -877,7 +877,7 @@ namespace RalveDor.Classes
                     creditRow["cos_id"] = 0;
                     reg.Dt_Details.Rows.Add(creditRow);
 
-                    regDb.InTransaction(delegate
+                    regDb.InTransaction(delegate ()
                     {
                         MelroliaPostingLockService.EnsureDateNotLocked(entryDate, regDb.CurrentAmbientTransaction);
                         reg.SaveManualReg(false);
@@ -1043,7 +1043,7 @@ namespace RalveDor.Classes
 
                         string generatedReversalCode = string.Empty;
                         int generatedReversalId = 0;
-                        regDb.InTransaction(delegate
+                        regDb.InTransaction(delegate ()
                         {
                             // The reversal and the slice reset must commit together. Running
                             // without the ambient transaction is refused rather than posting a

@@ -4,5 +4,8 @@ namespace RalveDor.Localization
     public static class MelroliaLocalizationCatalog
     {
         public static string Si(string key) => key;
+
+        /// <summary>An Arabic/English pair: the program's interface is Arabic.</summary>
+        public static string T(string arabic, string english) => arabic;
     }
 }

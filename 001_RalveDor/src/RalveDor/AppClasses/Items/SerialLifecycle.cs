@@ -26,5 +26,6 @@ namespace RalveDor.AppClasses.Items
         CountAdjust = 7,
         Repair = 8,
         StoreAdjust = 9,
+        Cancel = 10,
     }
 }

@@ -197,7 +197,7 @@ namespace RalveDor.AppClasses.Replenishment
 
             // The insert and the status update run in one transaction, so either both apply or
             // neither does. The quantity is not range-checked.
-            _db.InTransaction(delegate
+            _db.InTransaction(delegate ()
             {
                 _db.RunSql(
                     @"INSERT INTO `purchase_order_fulfillment`
@@ -337,7 +337,7 @@ namespace RalveDor.AppClasses.Replenishment
 
             // All fulfilments for the link share one transaction, so a failure on any line stops
             // the whole link.
-            _db.InTransaction(delegate
+            _db.InTransaction(delegate ()
             {
                 foreach (DataRow row in pairs.Rows)
                 {

@@ -169,7 +169,7 @@ namespace RalveDor.AppForms.Invoice
             NormalizeProfile(profile);
             ValidateProfile(profile);
 
-            _db.InTransaction(delegate
+            _db.InTransaction(delegate ()
             {
                 // Runs only for a default profile, before the profile row is written and in the
                 // same transaction, so both commit or roll back together.
@@ -246,7 +246,7 @@ namespace RalveDor.AppForms.Invoice
             // database untouched.
             ValidateScaleItems(scaleProfileId, table);
 
-            _db.InTransaction(delegate
+            _db.InTransaction(delegate ()
             {
                 // This profile-scoped statement runs before any row is written. Rows skipped below
                 // are not written again.
@@ -390,7 +390,7 @@ namespace RalveDor.AppForms.Invoice
             long jobId = 0;
             // The job row, its line rows and the link updates commit together. jobId keeps the
             // value assigned inside the delegate.
-            _db.InTransaction(delegate
+            _db.InTransaction(delegate ()
             {
                 jobId = _db.ExecuteInsertGetId(Messages.MessageTexts.WX(), new[]
                 {

@@ -917,7 +917,7 @@ namespace RalveDor.AppForms.WpfNative
                     // The old category links are deleted and the checked ones re-inserted within
                     // one InTransaction call. Switching a plan to All leaves it with no links,
                     // because SaveCategories writes nothing for All after the delete has run.
-                    db.InTransaction(delegate
+                    db.InTransaction(delegate ()
                     {
                         db.RunSql(MessageTexts.DeletePlanCategoriesQuery(), new[] { new MySqlParameter(UiStrings.IdParam(), _editingId) });
                         SaveCategories(db, _editingId, scope, selectedCats);

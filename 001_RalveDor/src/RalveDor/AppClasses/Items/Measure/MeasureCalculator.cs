@@ -149,7 +149,7 @@ namespace RalveDor.AppClasses.Items.Measure
         public static List<MeasureBreakdownPart> BreakdownForItem(MeasureItemInfo item, decimal baseQty)
         {
             // For count-based items the units already count pieces, so they are split as they are.
-            if (item.BaseKind == MeasureBaseKind.Count)
+            if (item.BaseKind == MeasureBaseKind.Piece)
                 return Breakdown(item.Units, baseQty);
             // For measure-based items the base unit is left out and each other unit's factor is
             // re-expressed in pieces. A synthetic one-piece unit is then added as the smallest

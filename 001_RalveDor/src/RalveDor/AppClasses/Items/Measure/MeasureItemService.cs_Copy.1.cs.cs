@@ -737,7 +737,7 @@ namespace RalveDor.AppClasses.Items.Measure
                         Localization2.UiStrings.Kqk());
                 }
 
-                db.InTransaction(delegate
+                db.InTransaction(delegate ()
                 {
                     db.ExecuteScalar(
                         Messages.MessageTexts.aSO(),
