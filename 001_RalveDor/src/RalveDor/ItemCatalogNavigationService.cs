@@ -26,6 +26,20 @@ namespace RalveDor
             OpenItemCardInternal(itemId);
         }
 
+        /// <summary>Prices are edited on the item card.</summary>
+        public void OpenItemPricing(int itemId)
+        {
+            OpenItemCardInternal(itemId);
+        }
+
+        /// <summary>Alternate barcodes of the units are kept in the unit barcodes screen.</summary>
+        public void OpenItemAliases(int itemId)
+        {
+            var frm = new FrmItemUnitBarcodes();
+            frm.FormClosed += (_, __) => frm.Dispose();
+            ShowChildForm(frm);
+        }
+
         private void OpenItemCardInternal(int itemId)
         {
             var frm = new FrmItemsAddWpf(itemId);

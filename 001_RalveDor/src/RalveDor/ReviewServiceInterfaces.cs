@@ -24,6 +24,8 @@ namespace RalveDor
         void OpenNewItem();
         void OpenItem(int itemId);
         void OpenItemMovement(int itemUnitId, int storeId = 0);
+        void OpenItemPricing(int itemId);
+        void OpenItemAliases(int itemId);
     }
 
     public interface IRegReviewReadService

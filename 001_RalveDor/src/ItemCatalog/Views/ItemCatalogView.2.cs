@@ -293,20 +293,6 @@ namespace ItemCatalog.Views
             }
         }
 
-        private async Task ApplyStockFilterAsync(ItemCatalogStockFilter stockFilter, bool? activeFilter)
-        {
-            // The highlight is drawn before the await so the card reacts at once. The KPI values
-            // are refreshed only after the page has loaded.
-            HighlightKpiCard(stockFilter, activeFilter);
-            // Keeps the current page, search text and store, category and type filters. Only the
-            // stock and active filters are replaced.
-            await viewModel.LoadPageAsync(viewModel.ActiveChainId, viewModel.CurrentPage,
-                viewModel.GlobalSearch, stockFilter,
-                ActiveFilter: activeFilter, SearchCatalog: viewModel.FilterSearchCatalog,
-                FilterStoreId: viewModel.FilterStoreId, FilterCategoryId: viewModel.FilterCategoryId,
-                FilterMarketItemTypeId: viewModel.FilterMarketItemTypeId);
-            UpdateKpiBar();
-        }
 
         private FrameworkElement BuildKpiCards()
         {
@@ -326,12 +312,12 @@ namespace ItemCatalog.Views
             // holds, so it re-runs the current query rather than clearing it.
             _kpiCardTotal = CreateKpiCard(AppStrings.Current.Q_109, _statMatching,
                 AppStrings.Current.Q_33, Color.FromRgb(239, 246, 255), Color.FromRgb(37, 99, 235), AppStrings.Current.Q_71,
-                () => ApplyStockFilterAsync(viewModel.FilterStockFilter, viewModel.FilterActive));
+                () => ApplyStockFilterAsync(viewModel.StockFilter, viewModel.IsActive));
 
             // Forces active-only and keeps the current stock filter.
             _kpiCardActive = CreateKpiCard(AppStrings.Current.Active, _statActive,
                 AppStrings.Current.Q_32, Color.FromRgb(236, 253, 245), Color.FromRgb(5, 150, 105), AppStrings.Current.Q_77,
-                () => ApplyStockFilterAsync(viewModel.FilterStockFilter, true));
+                () => ApplyStockFilterAsync(viewModel.StockFilter, true));
 
             bool hasInv = HasInventory;
             bool hasExp = HasExpiry;

@@ -570,18 +570,6 @@ namespace ItemCatalog.Views
             _toast.Show("التنقل للباركود غير متاح", false);
         }
 
-        private async Task<List<ItemCatalogRowDto>> GetExportRowsAsync(MelroliaExportRange range)
-        {
-            // The current page is served from rows already in memory. Any other range queries the
-            // full filtered set on a background thread.
-            if (range == MelroliaExportRange.CurrentPage)
-                return viewModel.Rows.Select(r => r.Dto).ToList();
-
-                if (range == MelroliaExportRange.AllFiltered)
-                    return await Task.Run(() => ItemCatalogRepository.LoadCatalogAllRows(viewModel.Filter.ToQuery())).ConfigureAwait(true);
-
-            return await Task.Run(() => ItemCatalogRepository.LoadCatalogAllRows(viewModel.Filter.ToQuery())).ConfigureAwait(true);
-        }
 
         private DataTable BuildExportTable(
             IReadOnlyList<ItemCatalogRowDto> rows,

@@ -13,6 +13,39 @@ using RalveDor.Classes;
 namespace ItemCatalog.Views {
 
     internal sealed partial class ItemCatalogView : UserControl {
+        private async Task ApplyStockFilterAsync(ItemCatalogStockFilter stockFilter, bool? activeFilter = null) {
+            // Set while the combos are changed in code, so their change handlers don't start a
+            // reload of their own; the finally block clears it even if a setter throws.
+            _suppressFilterEvents = true;
+            try {
+                if (_cmbStock != null) _cmbStock.SelectedValue = (int)stockFilter;
+                viewModel.StockFilter = stockFilter;
+                // Cleared so that StockFilter alone decides the stock condition of the query.
+                viewModel.HasStock = null;
+                // An explicit active filter always wins. With no active filter, the active combo
+                // is reset to "any" only for the All stock filter. Any other stock filter leaves
+                // the current active choice as it is.
+                if (activeFilter.HasValue && _cmbActive != null) {
+                    _cmbActive.SelectedValue = activeFilter.Value ? 1 : 0;
+                    viewModel.IsActive = activeFilter.Value;
+                } else if (stockFilter == ItemCatalogStockFilter.All && !activeFilter.HasValue && _cmbActive != null) {
+                    _cmbActive.SelectedValue = -1;
+                    viewModel.IsActive = null;
+                }
+            } finally {
+                _suppressFilterEvents = false;
+            }
+
+            HighlightKpiCard(stockFilter, activeFilter);
+            // Go back to the first page before reloading, since the new filter may match fewer
+            // pages than the current index.
+            viewModel.PageIndex = 0;
+            await ReloadCatalogAsync();
+            // For LowOrOutOfStock the title depends on HasExpiry. Any other stock filter with
+            // active == true uses the active title, and everything else uses the generic one.
+            string title = stockFilter == ItemCatalogStockFilter.LowStock ? Messages.MessageTexts.akh() : stockFilter == ItemCatalogStockFilter.OutOfStock ? Messages.MessageTexts.akH() : stockFilter == ItemCatalogStockFilter.LowOrOutOfStock ? HasExpiry ? Messages.MessageTexts.akg() : Messages.MessageTexts.akG() : activeFilter == true ? Messages.MessageTexts.akf() : Localization2.UiStrings.aXy();
+            _toast.Show(Messages.MessageTexts.akI() + title + Messages.MessageTexts.aki(), true);
+        }
 
         private async Task DeleteChecked() {
             if (viewModel.IsBusy || CurrentPermission == null || !CurrentPermission.CanDelete) return;
@@ -24,7 +57,7 @@ namespace ItemCatalog.Views {
             if (ids.Count > 0) {
                 if (!MelroliaDialogs.Confirm(this, Messages.MessageTexts.akJ(), string.Format(Messages.MessageTexts.akj(), ids.Count), Messages.MessageTexts.akK(), Localization2.UiStrings.aI(), false, true)) return;
                 try {
-                    BulkDeleteItemsResultDto result = await viewModel.A(ids);
+                    BulkDeleteItemsResultDto result = await viewModel.DeleteItems(ids);
                     if (result.DeletedCount > 0) {
                         // Checks are kept when nothing was deleted, so the same set can be
                         // retried.
@@ -44,7 +77,7 @@ namespace ItemCatalog.Views {
             ItemCatalogRowVm row = SelectedRow;
             if (row is null || !MelroliaDialogs.Confirm(this, Localization2.UiStrings.EEf(), Messages.MessageTexts.akM() + row.ItemName + Messages.MessageTexts.akm(), Localization2.UiStrings.HY(), Localization2.UiStrings.aI(), false, true)) return;
             try {
-                DeleteItemResultDto result = await viewModel.A(row.Dto.ItemId);
+                DeleteItemResultDto result = await viewModel.DeleteItem(row.Dto.ItemId);
                 if (result.Success) {
                     viewModel.CheckedUnitToItemId.Remove(row.Dto.ItemUnitId);
                     _toast.Show(result.UserMessage, true);

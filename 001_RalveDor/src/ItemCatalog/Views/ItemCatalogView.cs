@@ -396,7 +396,7 @@ namespace ItemCatalog.Views
             _btnExport.Click += (_, _) => ToggleExportMenu();
 
             _btnRefresh = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Refresh, 0, false), new Thickness(0, 0, 3, 0));
-            _btnRefresh.Click += async (_, _) => await viewModel.RefreshAsync();
+            _btnRefresh.Click += async (_, _) => await ReloadCatalogAsync();
 
             // This has a zero margin because it is the last button in its row.
             var btnHelp = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Help, 0, false), new Thickness(0));

@@ -103,26 +103,6 @@ namespace ItemCatalog.Views {
             viewModel.PageIndex = 0;
             await ReloadCatalogAsync();
         }
-        private async System.Threading.Tasks.Task ExportRangeAsync(MelroliaExportRange range) {
-            // Either print or view permission allows export.
-            if (viewModel.IsBusy || CurrentPermission is null || (!CurrentPermission.CanPrint && !CurrentPermission.CanView)) { return; }
-            if (viewModel.StoreId <= 0 && HasInventory) { _toast.Show(Messages.MessageTexts.akZ(), false); return; }
-            if (range == MelroliaExportRange.Checked && viewModel.CheckedUnitToItemId.Count == 0) { _toast.Show(Messages.MessageTexts.akz(), false); return; }
-            try {
-                _statusText.Text = Localization2.UiStrings.inI();
-                List<ItemCatalogRowDto> rows = await GetExportRowsAsync(range);
-                // Status is cleared before the empty check, so "loading" text never stays on
-                // screen.
-                _statusText.Text = Localization2.UiStrings.EmptyValueText();
-                if (rows.Count == 0) { _toast.Show(Messages.MessageTexts.aLA(), false); return; }
-                string scope = range == MelroliaExportRange.Checked ? Messages.MessageTexts.ako() : range == MelroliaExportRange.AllMatches ? Messages.MessageTexts.akt() : Localization2.UiStrings.Ivz();
-                // Cost columns are included only when the user may view cost.
-                DataTable table = BuildExportTable(rows, CurrentPermission.CanViewCost, out List<StandardGridPrintExportService.GridColumnDefinition> defs);
-                StandardGridPrintExportService.ReportContext context = BuildReportContext(scope);
-                new StandardGridPrintExportService().ShowPrintPreview(ExportDialogs.GetOwnerWindow(this), context, table, defs);
-            }
-            catch (Exception ex) { _statusText.Text = Localization2.UiStrings.EmptyValueText(); MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Printing, Messages.MessageTexts.aLa(), Localization2.UiStrings.aGM(), null, Messages.MessageTexts.aLB(), null, null, null, MelroliaErrorSeverity.Error); _toast.Show(Localization2.UiStrings.iPo(), false); }
-        }
         private async System.Threading.Tasks.Task<List<ItemCatalogRowDto>> GetExportRowsAsync(MelroliaExportRange range) {
             List<ItemCatalogRowDto> rows = [];
             // The current page reuses the rows already loaded, with no new query.
@@ -162,7 +142,7 @@ namespace ItemCatalog.Views {
         /// This async void wrapper reports its own exceptions, because none can propagate to a
         /// caller.
         /// </summary>
-        private async void ReloadCatalog() {
+        internal async void ReloadCatalog() {
             try {
                 await ReloadCatalogAsync();
             }
