@@ -40,6 +40,7 @@ namespace RalveDor.AppForms.WpfNative
         }
 
         protected DataGrid ListGrid { get; }
+        public object SelectedItem => ListGrid.SelectedItem;
         protected FormKit.Toast Toast { get; } = new FormKit.Toast();
 
         public virtual void InitializeSurface() => Reload();
