@@ -1,10 +1,11 @@
+global using MelroliaKnowledgeBase = RalveDor.AppClasses.AI.DaqiqKnowledgeBase;
 using System;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 namespace RalveDor.AppClasses.AI
 {
-    public static partial class MelroliaKnowledgeBase
+    public static partial class DaqiqKnowledgeBase
     {
         /// <summary>
         /// A private lock object can only be reached by code in this class, so no outside caller

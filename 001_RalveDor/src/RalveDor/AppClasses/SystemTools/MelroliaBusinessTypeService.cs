@@ -1,3 +1,4 @@
+global using DaqiqBusinessTypeService = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService;
 using RalveDor;
 using RalveDor.AppClasses.Accounts.Chart;
 using RalveDor.AppClasses.Items.Measure;
@@ -1954,7 +1955,7 @@ namespace RalveDor.AppClasses.SystemTools
         public static bool IsAccountingOfficeMode()
         {
             return IsSelected(MelroliaBusinessType.AccountingOffice) ||
-                   FiscalYears.MelroliaFiscalYearPolicyService.IsAccountingOfficeMode(null);
+                   FiscalYears.DaqiqFiscalYearPolicyService.IsAccountingOfficeMode(null);
         }
 
         /// <summary>

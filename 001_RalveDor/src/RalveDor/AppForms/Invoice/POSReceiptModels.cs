@@ -1,5 +1,7 @@
 using RalveDor.AppClasses;
 using System.Windows.Forms;
+using RalveDor.AppReborts.Foater;
+using RalveDor.AppReborts.Foater.Models;
 using RalveDor.Models;
 
 namespace RalveDor.AppForms.Invoice
