@@ -1461,3 +1461,39 @@ CREATE TABLE IF NOT EXISTS `projectprofile` (
   PRIMARY KEY (`ProfileID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+
+-- =====================================================================================
+-- desktop: settings and system tools; users and permissions, AI assistant, sync and the
+-- mobile link (issues 15 and 16). Users, roles, permissions and systemrecords are in the
+-- desktop sign-in section above; backups keep their policy and history as JSON beside the
+-- program's settings file, so they need no table.
+-- =====================================================================================
+
+-- System settings as DaqiqSettingsService reads and upserts them (one row per key).
+CREATE TABLE IF NOT EXISTS `ss_system_settings` (
+  `setting_key` VARCHAR(191) NOT NULL,
+  `setting_value` TEXT NULL,
+  `setting_type` VARCHAR(32) NULL,
+  `is_editable` TINYINT(1) NOT NULL DEFAULT 1,
+  `description` TEXT NULL,
+  `updated_at` DATETIME NULL,
+  PRIMARY KEY (`setting_key`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- One row per run of the installment reminder (InstallmentReminderService.LoadRecentRuns and the run update).
+CREATE TABLE IF NOT EXISTS `consignment_installment_reminder_runs` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `started_on` DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  `finished_on` DATETIME NULL,
+  `trigger_type` VARCHAR(32) NULL,
+  `status` VARCHAR(32) NULL,
+  `repeat_days` INT NULL,
+  `sent_count` INT NOT NULL DEFAULT 0,
+  `too_soon_count` INT NOT NULL DEFAULT 0,
+  `no_phone_count` INT NOT NULL DEFAULT 0,
+  `not_eligible_count` INT NOT NULL DEFAULT 0,
+  `failed_count` INT NOT NULL DEFAULT 0,
+  `first_error` TEXT NULL,
+  `notes` TEXT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

@@ -8,7 +8,7 @@ namespace ItemEditor
     /// </summary>
     internal sealed class ExportDialogSettings
     {
-        public w Mode { get; set; }
+        public Mode Mode { get; set; }
         public string WindowTitle { get; set; }
         public string Heading { get; set; }
         public string Subheading { get; set; }

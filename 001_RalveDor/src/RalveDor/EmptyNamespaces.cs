@@ -26,6 +26,7 @@ namespace RalveDor.AppClasses.Common { }
 namespace RalveDor.AppClasses.Core { }
 namespace RalveDor.AppClasses.Customers { }
 namespace RalveDor.AppClasses.Data { }
+namespace RalveDor.AppClasses.DataAccess { }
 namespace RalveDor.AppClasses.DataTools { }
 namespace RalveDor.AppClasses.DatabaseTools { }
 namespace RalveDor.AppClasses.Delivery { }
@@ -41,6 +42,7 @@ namespace RalveDor.AppClasses.Items.BarcodePrinting { }
 namespace RalveDor.AppClasses.Items.Identity { }
 namespace RalveDor.AppClasses.LicenseSecurity { }
 namespace RalveDor.AppClasses.Localization { }
+namespace RalveDor.AppClasses.Login { }
 namespace RalveDor.AppClasses.Master_Static { }
 namespace RalveDor.AppClasses.MelroliaConstants { }
 namespace RalveDor.AppClasses.NotificationCenter { }

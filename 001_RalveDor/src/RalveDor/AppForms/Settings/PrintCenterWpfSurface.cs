@@ -13,7 +13,7 @@ using ItemEditor;
 using RalveDor.AppClasses.SystemTools;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.Models;
-using RalveDor.Models.SettingsService.Printing;
+using static RalveDor.Models.SettingsService.Printing;
 using RalveDor.Permission;
 using static RalveDor.AppForms.WpfNative.FormKit;
 
