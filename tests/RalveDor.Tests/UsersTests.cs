@@ -1,0 +1,75 @@
+using System;
+using System.Data;
+using MySql.Data.MySqlClient;
+using RalveDor.Permission;
+using Xunit;
+
+namespace RalveDor.Tests
+{
+    /// <summary>
+    /// Users and permissions: the change summary a permission save writes to the audit
+    /// (PermissionDeltaDescriber, as PermissionRepository calls it), on role_permissions rows in MariaDB.
+    /// </summary>
+    public class UsersTests
+    {
+        private const string Conn = "Server=127.0.0.1;Port=3306;Database=melrolia;Uid=melrolia;Pwd=melrolia;CharSet=utf8mb4";
+        private static readonly string[] Flags = { "CanView", "CanAdd", "CanEdit", "CanDelete" };
+
+        private static DataTable Load(MySqlConnection con, int roleId)
+        {
+            var dt = new DataTable();
+            using (var da = new MySqlDataAdapter("SELECT FormName AS form_name, CanView, CanAdd, CanEdit, CanDelete FROM role_permissions WHERE RoleID = @r", con))
+            {
+                da.SelectCommand.Parameters.AddWithValue("@r", roleId);
+                da.Fill(dt);
+            }
+            return dt;
+        }
+
+        private static void Run(MySqlConnection con, string sql, int roleId)
+        {
+            using (var cmd = new MySqlCommand(sql, con))
+            {
+                cmd.Parameters.AddWithValue("@r", roleId);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        /// <summary>Granting Edit on one screen and revoking View on another counts one grant and one revocation on two screens.</summary>
+        [Fact]
+        public void SaveOfTwoScreensIsSummarizedAsGrantsAndRevocations()
+        {
+            int roleId = 900000 + new Random().Next(99999);
+            using (var con = new MySqlConnection(Conn))
+            {
+                con.Open();
+                try
+                {
+                    Run(con, "INSERT INTO role_permissions (RoleID, FormName, CanView, CanAdd, CanEdit, CanDelete) VALUES (@r, 'FrmUsers', 1, 0, 0, 0), (@r, 'FrmRoles', 1, 1, 0, 0)", roleId);
+                    DataTable before = Load(con, roleId);
+                    Assert.Equal(2, before.Rows.Count);
+                    Assert.Equal(PermissionDeltaDescriber.NoChange, PermissionDeltaDescriber.Describe(before, Load(con, roleId), Flags, k => k.Trim()));
+
+                    Run(con, "UPDATE role_permissions SET CanEdit = 1 WHERE RoleID = @r AND FormName = 'FrmUsers'", roleId);
+                    Run(con, "UPDATE role_permissions SET CanView = 0 WHERE RoleID = @r AND FormName = 'FrmRoles'", roleId);
+                    Assert.Equal("تم منح 1 وسحب 1 على 2", PermissionDeltaDescriber.Describe(before, Load(con, roleId), Flags, k => k.Trim()));
+
+                    Run(con, "DELETE FROM role_permissions WHERE RoleID = @r AND FormName = 'FrmRoles'", roleId);
+                    Assert.Equal("تم منح 1 وسحب 2 على 2", PermissionDeltaDescriber.Describe(before, Load(con, roleId), Flags, k => k.Trim()));
+                }
+                finally
+                {
+                    Run(con, "DELETE FROM role_permissions WHERE RoleID = @r", roleId);
+                }
+            }
+        }
+
+        /// <summary>Without flag columns to compare, the summary says the difference could not be worked out.</summary>
+        [Fact]
+        public void SummaryWithoutFlagColumnsIsUndetermined()
+        {
+            Assert.Equal(PermissionDeltaDescriber.Undetermined, PermissionDeltaDescriber.Describe(new DataTable(), new DataTable(), null, k => k));
+            Assert.Equal(PermissionDeltaDescriber.Undetermined, PermissionDeltaDescriber.Describe(new DataTable(), new DataTable(), new string[0], k => k));
+        }
+    }
+}
