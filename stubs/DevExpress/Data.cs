@@ -14,14 +14,9 @@ namespace DevExpress.Data
     public class CustomSummaryEventArgs : EventArgs
     {
         public CustomSummaryProcess SummaryProcess { get; set; }
-        public object FieldValue { get; set; }
         public object TotalValue { get; set; }
-        public bool TotalValueReady { get; set; }
         public int RowHandle { get; set; }
         public object Item { get; set; }
-        public bool IsTotalSummary { get; set; } = true;
-        public bool IsGroupSummary => !IsTotalSummary;
-        public int GroupRowHandle { get; set; }
         public object GetValue(string fieldName) => null;
     }
     public delegate void CustomSummaryEventHandler(object sender, CustomSummaryEventArgs e);

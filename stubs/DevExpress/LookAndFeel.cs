@@ -13,9 +13,7 @@ namespace DevExpress.LookAndFeel
         public string ActiveSkinName => SkinName;
         public string ActiveSvgPaletteName { get; set; } = "";
         public bool UseDefaultLookAndFeel { get; set; } = true;
-        public bool UseWindowsXPTheme { get; set; }
         public void SetSkinStyle(string skinName) => SkinName = skinName;
-        public event EventHandler StyleChanged;
     }
 
     public static class DXSkinColors
@@ -43,8 +41,6 @@ namespace DevExpress.Skins
     {
         public static SkinManager Default { get; } = new SkinManager();
         public List<SkinContainer> Skins { get; } = new List<SkinContainer> { new SkinContainer("Basic") };
-        public static void EnableFormSkins() { }
-        public static void EnableMdiFormSkins() { }
     }
 }
 

@@ -59,7 +59,6 @@ namespace DevExpress.Utils
         public bool UseBackColor { get; set; }
         public bool UseBorderColor { get; set; }
         public bool UseTextOptions { get; set; }
-        public bool UseImage { get; set; }
     }
 
     public class AppearanceObject
@@ -71,7 +70,6 @@ namespace DevExpress.Utils
         public Color BackColor2 { get; set; }
         public Color BorderColor { get; set; }
         public FontStyle FontStyleDelta { get; set; }
-        public float FontSizeDelta { get; set; }
         public AppearanceOptions Options { get; } = new AppearanceOptions();
         public TextOptions TextOptions { get; } = new TextOptions();
         public void Assign(AppearanceObject source)
@@ -130,7 +128,6 @@ namespace DevExpress.Utils
         public void ShowHint(ToolTipControllerShowEventArgs args, Point location) { }
         public void HideHint() { }
         public void SetToolTip(Control control, string text) { tip.SetToolTip(control, text); }
-        public void SetSuperTip(Control control, SuperToolTip tip) { }
     }
 
     public class ToolTipControllerShowEventArgs : EventArgs
@@ -198,10 +195,6 @@ namespace DevExpress.Utils.Drawing
         public Graphics Graphics { get; }
         public void FillRectangle(Brush brush, Rectangle rect) => Graphics.FillRectangle(brush, rect);
         public void FillRectangle(Color color, Rectangle rect) { using (var b = new SolidBrush(color)) Graphics.FillRectangle(b, rect); }
-        public void DrawRectangle(Pen pen, Rectangle rect) => Graphics.DrawRectangle(pen, rect);
-        public Brush GetSolidBrush(Color color) => new SolidBrush(color);
-        public Pen GetPen(Color color) => new Pen(color);
-        public Font GetFont(Font font, FontStyle style) => new Font(font, style);
         public void DrawString(string s, Font font, Brush brush, Rectangle rect, StringFormat format) => Graphics.DrawString(s, font, brush, rect, format);
         public void DrawString(string s, Font font, Brush brush, Rectangle rect) => Graphics.DrawString(s, font, brush, rect);
     }

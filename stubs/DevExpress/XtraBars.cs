@@ -59,7 +59,6 @@ namespace DevExpress.XtraBars
         public Image Glyph { get => ImageOptions.Image; set => ImageOptions.Image = value; }
         public BarItemAppearances ItemAppearance { get; } = new BarItemAppearances();
         public AppearanceObject Appearance => ItemAppearance.Normal;
-        public object ItemShortcut { get; set; }
         public event ItemClickEventHandler ItemClick;
         public void PerformClick() => ItemClick?.Invoke(this, new ItemClickEventArgs(this, null));
         internal virtual ToolStripItem CreateToolStripItem()
@@ -76,10 +75,7 @@ namespace DevExpress.XtraBars
         public BarButtonItem(BarManager manager, string caption) { Manager = manager; Caption = caption; }
         public BarButtonStyle ButtonStyle { get; set; }
         public bool Down { get; set; }
-        public bool AllowAllUp { get; set; }
         public int GroupIndex { get; set; }
-        public object DropDownControl { get; set; }
-        public bool ActAsDropDown { get; set; }
     }
 
     public class SkinDropDownButtonItem : BarButtonItem { }
@@ -96,12 +92,9 @@ namespace DevExpress.XtraBars
     {
         object editValue;
         public RepositoryItem Edit { get; set; }
-        public int EditWidth { get; set; }
-        public int EditHeight { get; set; }
         public object EditValue { get => editValue; set { if (Equals(editValue, value)) return; editValue = value; if (Shown is ToolStripTextBox t) t.Text = Convert.ToString(value); EditValueChanged?.Invoke(this, EventArgs.Empty); } }
         public event EventHandler EditValueChanged;
         public event EventHandler ShownEditor;
-        public event EventHandler HiddenEditor;
         internal override ToolStripItem CreateToolStripItem()
         {
             var t = new ToolStripTextBox { Text = Convert.ToString(EditValue), Visible = Visibility != BarItemVisibility.Never };
@@ -127,8 +120,6 @@ namespace DevExpress.XtraBars
         public bool DrawDragBorder { get; set; } = true;
         public bool AllowQuickCustomization { get; set; } = true;
         public bool MultiLine { get; set; }
-        public bool DrawBorder { get; set; } = true;
-        public bool AllowRename { get; set; }
     }
 
     public class BarAppearances
@@ -157,7 +148,6 @@ namespace DevExpress.XtraBars
         public bool Visible { get; set; } = true;
         public List<LinkPersistInfo> LinksPersistInfo { get; } = new List<LinkPersistInfo>();
         public void AddItem(BarItem item) => LinksPersistInfo.Add(new LinkPersistInfo(item));
-        public void AddItems(BarItem[] items) { foreach (var i in items) AddItem(i); }
         internal ToolStrip Strip;
     }
 
@@ -181,8 +171,6 @@ namespace DevExpress.XtraBars
         public int MaxItemId { get; set; }
         public bool AllowCustomization { get; set; }
         public bool AllowQuickCustomization { get; set; }
-        public bool AllowShowToolbarsPopup { get; set; }
-        public bool ShowFullMenus { get; set; }
         public BarMdiMenuMergeStyle MdiMenuMergeStyle { get; set; }
         public object Controller { get; set; }
         public event ItemClickEventHandler ItemClick;
@@ -233,8 +221,6 @@ namespace DevExpress.XtraBars.Helpers
 {
     public static class SkinHelper
     {
-        public static void InitSkinGallery(object gallery) { }
-        public static void InitSkinPopupMenu(object menu) { }
         public static void InitSkinGalleryDropDown(object dropDown) { }
     }
 }
@@ -281,9 +267,7 @@ namespace DevExpress.XtraBars.Alerter
         public bool ShowPinButton { get; set; } = true;
         public bool ShowToolTips { get; set; } = true;
         public bool AllowHtmlText { get; set; }
-        public int FormShowingEffect { get; set; }
         public AppearanceObject AppearanceCaption { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceText { get; } = new AppearanceObject();
         public event AlertFormEventHandler BeforeFormShow;
         public event EventHandler<HyperlinkClickEventArgs> HyperlinkClick;
         public void Show(Form owner, string caption, string text)
@@ -347,7 +331,6 @@ namespace DevExpress.XtraBars.Navigation
         public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
         public bool Expanded { get; set; }
-        public bool HeaderVisible { get; set; } = true;
         public ElementStyle Style { get; set; } = ElementStyle.Group;
         public AccordionElementAppearances Appearance { get; } = new AccordionElementAppearances();
         public ImageCollectionImageOptions ImageOptions { get; } = new ImageCollectionImageOptions();
@@ -406,7 +389,6 @@ namespace DevExpress.XtraBars.Navigation
         public AccordionControlElement SelectedElement { get; set; }
         public void MakeElementVisible(AccordionControlElement element) { }
         public void ExpandAll() => tree.ExpandAll();
-        public void CollapseAll() => tree.CollapseAll();
         public void BeginUpdate() => updateCount++;
         public void EndUpdate() { if (--updateCount <= 0) { updateCount = 0; Rebuild(); } }
         public void BeginInit() => BeginUpdate();

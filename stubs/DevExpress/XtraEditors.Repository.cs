@@ -23,22 +23,17 @@ namespace DevExpress.XtraEditors.Repository
         public string Name { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
         public AppearanceObject AppearanceFocused { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceDisabled { get; } = new AppearanceObject();
-        public AppearanceObject AppearanceReadOnly { get; } = new AppearanceObject();
         public bool ReadOnly { get => readOnly; set { readOnly = value; (OwnerEdit as TextEdit)?.ApplyReadOnly(value); } }
         public bool AutoHeight { get; set; } = true;
         public BorderStyles BorderStyle { get; set; }
         public bool AllowFocused { get; set; } = true;
         public EditValueChangedFiringMode EditValueChangedFiringMode { get; set; }
-        public int EditValueChangedDelay { get; set; }
         public string NullText { get; set; } = "";
         public FormatInfo DisplayFormat { get; } = new FormatInfo();
         public FormatInfo EditFormat { get; } = new FormatInfo();
-        public DefaultBoolean AllowHtmlDraw { get; set; }
         public UserLookAndFeelHolder LookAndFeel { get; } = new UserLookAndFeelHolder();
         public Padding Padding { get; set; }
         public object Tag { get; set; }
-        public string EditorTypeName => GetType().Name.Replace("RepositoryItem", "");
         public void BeginInit() { }
         public void EndInit() { }
         public void BeginUpdate() { }
@@ -49,7 +44,6 @@ namespace DevExpress.XtraEditors.Repository
         public event ChangingEventHandler EditValueChanging;
         public event CustomDisplayTextEventHandler CustomDisplayText;
         public event ConvertEditValueEventHandler ParseEditValue;
-        public event ConvertEditValueEventHandler FormatEditValue;
         public event KeyEventHandler KeyDown;
         public event KeyPressEventHandler KeyPress;
         public event EventHandler Leave;
@@ -78,13 +72,9 @@ namespace DevExpress.XtraEditors.Repository
         public bool NullValuePromptShowForEmptyValue { get; set; }
         public bool ShowNullValuePromptWhenFocused { get; set; }
         public bool UseSystemPasswordChar { get; set; }
-        public char PasswordChar { get; set; }
-        public CharacterCasing CharacterCasing { get; set; }
         public bool ValidateOnEnterKey { get; set; }
         public DefaultBoolean AllowNullInput { get; set; }
-        public DefaultBoolean AllowNullInputEx { get; set; }
         public HorzAlignment HorizontalAlignment { get; set; }
-        public bool AutoSelectAllOnFocus { get; set; }
     }
 
     public class RepositoryItemButtonEdit : RepositoryItemTextEdit
@@ -105,13 +95,8 @@ namespace DevExpress.XtraEditors.Repository
         public RepositoryItemPopupBase() { Buttons.Add(new EditorButton(ButtonPredefines.Combo)); }
         public bool PopupSizeable { get; set; }
         public Size PopupFormSize { get; set; }
-        public Size PopupFormMinSize { get; set; }
-        public bool ShowPopupShadow { get; set; }
-        public bool ShowDropDown { get; set; }
         public bool ImmediatePopup { get; set; }
-        public bool CloseOnOuterMouseClick { get; set; } = true;
         public event CancelEventHandler QueryPopUp;
-        public event CancelEventHandler QueryCloseUp;
         public event EventHandler Popup;
         public event CloseUpEventHandler CloseUp;
         public event ClosedEventHandler Closed;
@@ -124,7 +109,6 @@ namespace DevExpress.XtraEditors.Repository
         public RepositoryItemButtonEdit CalendarTimeProperties { get; } = new RepositoryItemButtonEdit();
         public CalendarView CalendarView { get; set; }
         public DefaultBoolean VistaDisplayMode { get; set; }
-        public DefaultBoolean VistaEditTime { get; set; }
         public bool ShowToday { get; set; } = true;
         public bool ShowClear { get; set; } = true;
         public DateTime MinValue { get; set; }
@@ -139,7 +123,6 @@ namespace DevExpress.XtraEditors.Repository
         public decimal MaxValue { get; set; }
         public decimal Increment { get; set; } = 1m;
         public bool IsFloatValue { get; set; } = true;
-        public bool AllowMouseWheel { get; set; } = true;
         public event SpinEventHandler Spin;
     }
 
@@ -158,12 +141,8 @@ namespace DevExpress.XtraEditors.Repository
         public string Caption { get => caption; set { caption = value; (OwnerEdit as CheckEdit)?.SetCaption(value); } }
         public object ValueChecked { get; set; }
         public object ValueUnchecked { get; set; }
-        public object ValueGrayed { get; set; }
         public bool AllowGrayed { get; set; }
-        public HorzAlignment GlyphAlignment { get; set; }
-        public CheckStyles CheckStyle { get; set; }
         public event EventHandler CheckedChanged;
-        public event EventHandler CheckStateChanged;
         internal void RaiseCheckedChanged(object sender) => CheckedChanged?.Invoke(sender, EventArgs.Empty);
     }
 
@@ -182,10 +161,8 @@ namespace DevExpress.XtraEditors.Repository
         public ComboBoxItemCollection Items { get; } = new ComboBoxItemCollection();
         public int DropDownRows { get; set; } = 7;
         public bool AutoComplete { get; set; } = true;
-        public bool CaseSensitiveSearch { get; set; }
         public bool Sorted { get; set; }
         public event EventHandler SelectedIndexChanged;
-        public event EventHandler SelectedValueChanged;
     }
 
     public class RepositoryItemLookUpEditBase : RepositoryItemPopupBase
@@ -201,9 +178,7 @@ namespace DevExpress.XtraEditors.Repository
         public BestFitMode BestFitMode { get; set; }
         public SearchMode SearchMode { get; set; }
         public PopupFilterMode PopupFilterMode { get; set; }
-        public bool CaseSensitiveSearch { get; set; }
         public bool AutoComplete { get; set; }
-        public bool ThrowExceptionOnInvalidLookUpEditValueType { get; set; }
         public DefaultBoolean AcceptEditorTextAsNewValue { get; set; }
         public bool ShowHeader { get; set; } = true;
         public bool ShowFooter { get; set; } = true;
@@ -237,9 +212,7 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemLookUpEdit : RepositoryItemLookUpEditBase
     {
         public LookUpColumnInfoCollection Columns { get; } = new LookUpColumnInfoCollection();
-        public bool ShowLines { get; set; } = true;
         public int AutoSearchColumnIndex { get; set; }
-        public HorzAlignment HeaderClickMode { get; set; }
         public void PopulateColumns()
         {
             Columns.Clear();
@@ -270,8 +243,6 @@ namespace DevExpress.XtraEditors.Repository
         public PictureSizeMode SizeMode { get; set; }
         public CameraMenuItemVisibility ShowCameraMenuItem { get; set; }
         public bool ShowMenu { get; set; } = true;
-        public ContentAlignment PictureAlignment { get; set; }
-        public int PictureStoreMode { get; set; }
     }
 
     public class RepositoryItemRadioGroup : RepositoryItem
@@ -279,7 +250,6 @@ namespace DevExpress.XtraEditors.Repository
         public RepositoryItemRadioGroup() { Items.Changed = () => (OwnerEdit as RadioGroup)?.SyncItems(); }
         public RadioGroupItemCollection Items { get; } = new RadioGroupItemCollection();
         public int Columns { get; set; }
-        public bool EnableFocusRect { get; set; }
         public event EventHandler SelectedIndexChanged;
     }
 
@@ -289,9 +259,6 @@ namespace DevExpress.XtraEditors.Repository
         public int Maximum { get; set; } = 100;
         public int Step { get; set; } = 10;
         public bool ShowTitle { get; set; }
-        public bool PercentView { get; set; } = true;
-        public Color StartColor { get; set; }
-        public Color EndColor { get; set; }
     }
 
     public class RepositoryItemHypertextLabel : RepositoryItem { }

@@ -39,7 +39,6 @@ namespace DevExpress.XtraEditors
         public new AppearanceObject Appearance { get; } = new AppearanceObject();
         public FormIconOptions IconOptions { get; } = new FormIconOptions();
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
-        public DefaultBoolean ShowMdiChildCaptionInParentTitle { get; set; }
     }
 
     public class XtraScrollableControl : ScrollableControl
@@ -51,7 +50,6 @@ namespace DevExpress.XtraEditors
     public static class XtraMessageBox
     {
         public static DefaultBoolean AllowHtmlText { get; set; }
-        public static bool SmartTextWrap { get; set; }
         public static DialogResult Show(string text) => MessageBox.Show(text);
         public static DialogResult Show(string text, string caption) => MessageBox.Show(text, caption);
         public static DialogResult Show(string text, string caption, MessageBoxButtons buttons) => MessageBox.Show(text, caption, buttons);
@@ -111,7 +109,6 @@ namespace DevExpress.XtraEditors
         public string ToolTipTitle { get; set; }
         public ToolTipIconType ToolTipIconType { get; set; }
         public ToolTipController ToolTipController { get; set; }
-        public DefaultBoolean AllowHtmlTextInToolTip { get; set; }
         public object StyleController { get; set; }
         public UserLookAndFeel LookAndFeel { get; } = new UserLookAndFeel();
         public virtual void BeginInit() { }
@@ -146,9 +143,6 @@ namespace DevExpress.XtraEditors
     {
         public LabelControl() { SetStyle(ControlStyles.Selectable, false); TabStop = false; }
         public LabelAutoSizeMode AutoSizeMode { get; set; }
-        public bool AllowHtmlString { get; set; }
-        public bool LineVisible { get; set; }
-        public LineOrientation LineOrientation { get; set; }
         public ImageCollectionImageOptions ImageOptions { get; } = new ImageCollectionImageOptions();
         public ImageAlignToText ImageAlignToText { get; set; }
         public event EventHandler<HyperlinkClickEventArgs> HyperlinkClick;
@@ -167,7 +161,6 @@ namespace DevExpress.XtraEditors
         public DialogResult DialogResult { get; set; }
         public BorderStyles ButtonStyle { get; set; }
         public AppearanceObject AppearanceHovered { get; } = new AppearanceObject();
-        public AppearanceObject AppearancePressed { get; } = new AppearanceObject();
         public bool AllowFocus { get; set; } = true;
         public void NotifyDefault(bool value) { }
         public void PerformClick() => OnClick(EventArgs.Empty);
@@ -198,7 +191,6 @@ namespace DevExpress.XtraEditors
         public Image Image { get => ImageOptions.Image; set => ImageOptions.Image = value; }
         public SimpleButtonImageOptions GlyphOptions => ImageOptions;
         public PaintStyles PaintStyle { get; set; }
-        public bool AllowGlyphSkinning { get; set; }
         public bool AutoWidthInLayoutControl { get; set; }
     }
 
@@ -231,7 +223,6 @@ namespace DevExpress.XtraEditors
     {
         public AppearanceObject AppearanceCaption { get; } = new AppearanceObject();
         public bool ShowCaption { get; set; } = true;
-        public Locations CaptionLocation { get; set; }
         public GroupStyle GroupStyle { get; set; }
         public override Rectangle DisplayRectangle { get { var r = base.DisplayRectangle; if (ShowCaption) { r.Y += 20; r.Height -= 20; } return r; } }
         protected override void OnPaint(PaintEventArgs e)
@@ -261,7 +252,6 @@ namespace DevExpress.XtraEditors
         public int SplitterPosition { get => split.SplitterDistance; set { if (value > 0) try { split.SplitterDistance = value; } catch (Exception) { } } }
         public SplitFixedPanel FixedPanel { get; set; }
         public SplitCollapsePanel CollapsePanel { get; set; }
-        public bool IsSplitterFixed { get => split.IsSplitterFixed; set => split.IsSplitterFixed = value; }
         public SplitPanelVisibility PanelVisibility
         {
             get => visibility;
@@ -271,9 +261,7 @@ namespace DevExpress.XtraEditors
 
     public class SeparatorControl : BaseControl
     {
-        public Padding LineThickness { get; set; }
         public Color LineColor { get; set; }
-        public Orientation LineOrientation { get; set; }
         public bool AutoSizeMode { get; set; }
     }
 
@@ -317,20 +305,15 @@ namespace DevExpress.XtraEditors
         public object OldEditValue { get; set; }
         public bool IsModified { get; set; }
         public bool EnterMoveNextControl { get; set; }
-        public bool InplaceType { get; set; }
         public string ErrorText { get; set; }
-        public object ErrorIcon { get; set; }
         public object MenuManager { get; set; }
         public bool ReadOnly { get => Properties.ReadOnly; set => Properties.ReadOnly = value; }
-        public virtual bool IsEditorActive => Focused || ContainsFocus;
-        public virtual bool DoValidate() => true;
         public virtual void Reset() => EditValue = null;
         public virtual void SelectAll() { }
         public event EventHandler EditValueChanged;
         public event ChangingEventHandler EditValueChanging;
         public event CustomDisplayTextEventHandler CustomDisplayText;
         public event ConvertEditValueEventHandler ParseEditValue;
-        public event ConvertEditValueEventHandler FormatEditValue;
         internal object RaiseParse(object value)
         {
             if (ParseEditValue == null) return value;
@@ -404,11 +387,7 @@ namespace DevExpress.XtraEditors
         public override void SelectAll() { if (Inner is TextBoxBase t) t.SelectAll(); else if (Inner is ComboBox c) c.SelectAll(); }
         public int SelectionStart { get => Inner is TextBoxBase t ? t.SelectionStart : ((ComboBox)Inner).SelectionStart; set { if (Inner is TextBoxBase t) t.SelectionStart = value; else ((ComboBox)Inner).SelectionStart = value; } }
         public int SelectionLength { get => Inner is TextBoxBase t ? t.SelectionLength : ((ComboBox)Inner).SelectionLength; set { if (Inner is TextBoxBase t) t.SelectionLength = value; else ((ComboBox)Inner).SelectionLength = value; } }
-        public string SelectedText { get => Inner is TextBoxBase t ? t.SelectedText : ((ComboBox)Inner).SelectedText; set { if (Inner is TextBoxBase t) t.SelectedText = value; else ((ComboBox)Inner).SelectedText = value; } }
-        public void DeselectAll() => SelectionLength = 0;
         public void Select(int start, int length) { SelectionStart = start; SelectionLength = length; }
-        public void ScrollToCaret() { if (Inner is TextBoxBase t) t.ScrollToCaret(); }
-        public Control MaskBox => Inner;
     }
 
     public class ButtonEdit : TextEdit
@@ -427,7 +406,6 @@ namespace DevExpress.XtraEditors
         public virtual bool IsPopupOpen => Inner is ComboBox c && c.DroppedDown;
         public virtual void ShowPopup() { if (Inner is ComboBox c) { var a = new CancelEventArgs(); Properties.RaiseQueryPopUp(this, a); if (!a.Cancel) c.DroppedDown = true; } }
         public virtual void ClosePopup() { if (Inner is ComboBox c) c.DroppedDown = false; }
-        public void CancelPopup() => ClosePopup();
         public event CancelEventHandler QueryPopUp { add => Properties.QueryPopUp += value; remove => Properties.QueryPopUp -= value; }
         public event EventHandler Popup { add => Properties.Popup += value; remove => Properties.Popup -= value; }
         public event CloseUpEventHandler CloseUp { add => Properties.CloseUp += value; remove => Properties.CloseUp -= value; }
@@ -505,7 +483,6 @@ namespace DevExpress.XtraEditors
         }
         protected override string FormatValue(object value) => value?.ToString() ?? "";
         public event EventHandler SelectedIndexChanged;
-        public event EventHandler SelectedValueChanged;
     }
 
     public class LookUpEditBase : PopupBaseEdit
@@ -547,7 +524,6 @@ namespace DevExpress.XtraEditors
         protected override object ParseText(string text) => base.EditValue;
         public object GetSelectedDataRow() { var i = IndexOf(EditValue); return i >= 0 ? Rows[i] : null; }
         public object GetColumnValue(string fieldName) => ListData.GetValue(GetSelectedDataRow(), fieldName);
-        public int ItemIndex { get => IndexOf(EditValue); set { var rows = Rows; EditValue = rows != null && value >= 0 && value < rows.Count ? ListData.GetValue(rows[value], Properties.ValueMember) : null; } }
         public event ProcessNewValueEventHandler ProcessNewValue { add => Properties.ProcessNewValue += value; remove => Properties.ProcessNewValue -= value; }
     }
 
@@ -601,7 +577,6 @@ namespace DevExpress.XtraEditors
         public override string Text { get => box.Text; set => box.Text = value; }
         internal void SetCaption(string caption) => box.Text = caption;
         public event EventHandler CheckedChanged;
-        public event EventHandler CheckStateChanged;
     }
 
     public class ToggleSwitch : BaseEdit
@@ -647,8 +622,6 @@ namespace DevExpress.XtraEditors
             }
         }
         public Image Image { get => box.Image; set => EditValue = value; }
-        public void LoadImage() { }
-        public void ShowImageEditorDialog() { }
     }
 
     public class RadioGroup : BaseEdit
@@ -699,7 +672,6 @@ namespace DevExpress.XtraEditors
             set { bar.Maximum = Properties.Maximum; bar.Minimum = Properties.Minimum; bar.Value = Math.Max(bar.Minimum, Math.Min(bar.Maximum, value)); EditValue = bar.Value; }
         }
         public void Increment(int value) => Position += value;
-        public void PerformStep() => Position += Properties.Step;
     }
 
     public class BaseListBoxControl : BaseStyleControl
@@ -786,7 +758,6 @@ namespace DevExpress.XtraEditors
         public bool Enabled { get; set; } = true;
         public bool Checked { get; set; }
         public TileItemSize ItemSize { get; set; }
-        public TileItemBorderVisibility BorderVisibility { get; set; }
         public List<TileItemElement> Elements { get; } = new List<TileItemElement>();
         public StateAppearances AppearanceItem { get; } = new StateAppearances();
         public event TileItemClickEventHandler ItemClick;
@@ -811,7 +782,6 @@ namespace DevExpress.XtraEditors
         public int IndentBetweenItems { get; set; }
         public TileItemBorderVisibility ItemBorderVisibility { get; set; }
         public bool AllowDrag { get; set; }
-        public int MaxId { get; set; }
         public Orientation Orientation { get; set; }
         public event TileItemClickEventHandler ItemClick;
     }
@@ -847,7 +817,6 @@ namespace DevExpress.XtraEditors.Controls
         public string ToolTip { get; set; }
         public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
-        public bool IsLeft { get; set; }
         public int Width { get; set; } = -1;
         public object Tag { get; set; }
         public AppearanceObject Appearance { get; } = new AppearanceObject();
@@ -889,7 +858,6 @@ namespace DevExpress.XtraEditors.Controls
     public class LookUpColumnInfoCollection : List<LookUpColumnInfo>
     {
         public LookUpColumnInfo this[string fieldName] => this.FirstOrDefault(c => c.FieldName == fieldName);
-        public int VisibleCount => this.Count(c => c.Visible);
     }
 
     public class ComboBoxItem
@@ -931,7 +899,6 @@ namespace DevExpress.XtraEditors.Controls
         public new void Add(RadioGroupItem item) { base.Add(item); Changed?.Invoke(); }
         public void AddRange(RadioGroupItem[] items) { base.AddRange(items); Changed?.Invoke(); }
         public new void Clear() { base.Clear(); Changed?.Invoke(); }
-        public int GetItemIndexByValue(object value) => FindIndex(i => ListData.ValuesEqual(i.Value, value));
     }
 
     public class ButtonPressedEventArgs : EventArgs
@@ -1013,7 +980,6 @@ namespace DevExpress.XtraEditors.Controls
         public string ErrorText { get; set; }
         public Exception Exception { get; }
         public ExceptionMode ExceptionMode { get; set; }
-        public string WindowCaption { get; set; }
     }
 }
 
@@ -1026,11 +992,6 @@ namespace DevExpress.XtraEditors.Mask
         public MaskType MaskType { get; set; }
         public string EditMask { get; set; }
         public bool UseMaskAsDisplayFormat { get; set; }
-        public bool ShowPlaceHolders { get; set; }
-        public bool BeepOnError { get; set; }
-        public bool SaveLiteral { get; set; }
-        public char PlaceHolder { get; set; }
-        public bool IgnoreMaskBlank { get; set; }
         public System.Globalization.CultureInfo Culture { get; set; }
     }
 
@@ -1039,7 +1000,6 @@ namespace DevExpress.XtraEditors.Mask
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
         public void Set(string name, object value) => values[name] = value;
         public T Get<T>(string name) => values.TryGetValue(name, out var v) && v is T t ? t : default(T);
-        public string MaskExpression { get => Get<string>("mask"); set => Set("mask", value); }
         public bool UseMaskAsDisplayFormat { get; set; }
     }
 
@@ -1066,10 +1026,6 @@ namespace DevExpress.XtraEditors.DXErrorProvider
             if (string.IsNullOrEmpty(text)) errors.Remove(control); else errors[control] = text;
             provider.SetError(control, text ?? "");
         }
-        public string GetError(Control control) => errors.TryGetValue(control, out var t) ? t : "";
-        public void ClearErrors() { foreach (var c in errors.Keys.ToList()) provider.SetError(c, ""); errors.Clear(); }
-        public bool HasErrors => errors.Count > 0;
-        public void SetIconAlignment(Control control, ErrorIconAlignment alignment) => provider.SetIconAlignment(control, alignment);
     }
 }
 namespace DevExpress.XtraEditors.Registrator { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

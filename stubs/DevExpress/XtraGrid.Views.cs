@@ -62,27 +62,14 @@ namespace DevExpress.XtraGrid.Views.Base
         public DefaultBoolean AllowDeleteRows { get; set; }
         public bool AutoExpandAllGroups { get; set; }
         public DefaultBoolean AllowPixelScrolling { get; set; }
-        public bool AllowIncrementalSearch { get; set; }
-        public bool ImmediateUpdateRowPosition { get; set; } = true;
-        public bool FocusLeaveOnTab { get; set; }
-        public bool KeepFocusedRowOnUpdate { get; set; } = true;
-        public bool CopyToClipboardWithColumnHeaders { get; set; } = true;
-        public bool AutoSelectAllInEditor { get; set; } = true;
-        public bool SmartVertScrollBar { get; set; } = true;
-        public bool AllowFixedGroups { get; set; }
     }
 
     public class ColumnViewOptionsSelection
     {
         public bool EnableAppearanceFocusedCell { get; set; } = true;
         public bool EnableAppearanceFocusedRow { get; set; } = true;
-        public bool EnableAppearanceHideSelection { get; set; } = true;
         public bool MultiSelect { get; set; }
         public GridMultiSelectMode MultiSelectMode { get; set; }
-        public bool InvertSelection { get; set; }
-        public bool UseIndicatorForSelection { get; set; } = true;
-        public DefaultBoolean ShowCheckBoxSelectorInColumnHeader { get; set; }
-        public int CheckBoxSelectorColumnWidth { get; set; }
     }
 
     public class ColumnViewOptionsView
@@ -103,17 +90,10 @@ namespace DevExpress.XtraGrid.Views.Base
         public DefaultBoolean ShowHorizontalLines { get; set; }
         public bool ShowGroupedColumns { get; set; }
         public DefaultBoolean ColumnHeaderAutoHeight { get; set; }
-        public bool ShowDetailButtons { get; set; } = true;
-        public bool ShowViewCaption { get; set; }
         public bool AllowHtmlDrawHeaders { get; set; }
         public bool ShowPreview { get; set; }
-        public bool ShowGroupExpandCollapseButtons { get; set; } = true;
-        public bool AllowCellMerge { get; set; }
-        public bool ShowErrorPanel { get; set; }
-        public int BestFitMaxRowCount { get; set; } = -1;
         public bool ShowColumns { get; set; } = true;
         public bool AutoWidth { get; set; }
-        public ShowFilterPanelMode ShowFilterPanelMode { get; set; }
     }
     public enum ShowFilterPanelMode { Default, ShowAlways, Never }
 
@@ -126,12 +106,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public bool ExpandAllDetails { get; set; }
         public bool AllowMultilineHeaders { get; set; }
         public bool AutoWidth { get; set; } = true;
-        public bool PrintHorzLines { get; set; } = true;
-        public bool PrintVertLines { get; set; } = true;
-        public bool PrintGroupFooter { get; set; } = true;
         public bool EnableAppearanceEvenRow { get; set; }
         public bool EnableAppearanceOddRow { get; set; }
-        public bool PrintSelectedRowsOnly { get; set; }
     }
 
     public class ViewClipboardOptions
@@ -139,7 +115,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public DefaultBoolean AllowCopy { get; set; }
         public DefaultBoolean CopyColumnHeaders { get; set; }
         public DevExpress.Export.PasteMode PasteMode { get; set; }
-        public DevExpress.Export.ClipboardMode ClipboardMode { get; set; }
     }
 
     public class ColumnViewOptionsFind
@@ -150,19 +125,12 @@ namespace DevExpress.XtraGrid.Views.Base
         public string FindNullPrompt { get; set; }
         public FindMode FindMode { get; set; }
         public bool ClearFindOnClose { get; set; } = true;
-        public bool ShowFindButton { get; set; } = true;
-        public bool ShowClearButton { get; set; } = true;
-        public int FindDelay { get; set; }
     }
     public enum FindMode { Default, Always, FindClick }
 
     public class ViewEditFormOptions
     {
         public int PopupEditFormWidth { get; set; }
-        public DefaultBoolean ShowOnEnterKey { get; set; }
-        public DefaultBoolean ShowOnDoubleClick { get; set; }
-        public DefaultBoolean ShowOnF2Key { get; set; }
-        public int EditFormColumnCount { get; set; }
     }
 
     public class ViewCustomizationOptions
@@ -170,41 +138,24 @@ namespace DevExpress.XtraGrid.Views.Base
         public bool AllowSort { get; set; } = true;
         public bool AllowGroup { get; set; } = true;
         public bool AllowFilter { get; set; } = true;
-        public bool AllowColumnMoving { get; set; } = true;
-        public bool AllowColumnResizing { get; set; } = true;
-        public bool AllowQuickHideColumns { get; set; } = true;
-        public bool AllowRowSizing { get; set; }
     }
 
     public class ViewNavigationOptions
     {
         public bool AutoFocusNewRow { get; set; }
-        public bool EnterMoveNextColumn { get; set; }
-        public bool AutoMoveRowFocus { get; set; }
-        public bool UseTabKey { get; set; } = true;
     }
 
     public class ViewDetailOptions
     {
         public bool EnableMasterViewMode { get; set; } = true;
-        public bool ShowDetailTabs { get; set; } = true;
-        public bool AllowExpandEmptyDetails { get; set; }
     }
 
     public class ViewMenuOptions
     {
-        public bool EnableColumnMenu { get; set; } = true;
-        public bool EnableFooterMenu { get; set; } = true;
-        public bool EnableGroupPanelMenu { get; set; } = true;
-        public bool ShowAutoFilterRowItem { get; set; } = true;
     }
 
     public class ViewFilterOptions
     {
-        public bool AllowFilterEditor { get; set; } = true;
-        public bool AllowColumnMRUFilterList { get; set; } = true;
-        public bool ShowAllTableValuesInFilterPopup { get; set; }
-        public DefaultBoolean AllowAutoFilterConditionChange { get; set; }
     }
 
     public class ColumnSortInfo
@@ -233,7 +184,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public ViewPrintOptions OptionsPrint { get; } = new ViewPrintOptions();
         public ViewClipboardOptions OptionsClipboard { get; } = new ViewClipboardOptions();
         public string ViewCaption { get; set; }
-        public string LevelName { get; set; }
         public bool IsDisposing { get; private set; }
         protected int updateCount;
         public virtual void BeginUpdate() => updateCount++;
@@ -243,13 +193,10 @@ namespace DevExpress.XtraGrid.Views.Base
         public void EndDataUpdate() => EndUpdate();
         public void BeginInit() => BeginUpdate();
         public void EndInit() => EndUpdate();
-        public void BeginSort() { }
-        public void EndSort() { }
         public virtual void RefreshData() { }
         public virtual void LayoutChanged() { }
         public void Invalidate() => grid?.Grid.Invalidate();
         public void Focus() => grid?.Grid.Focus();
-        public bool IsFocusedView => grid?.ContainsFocus ?? false;
         public virtual bool IsEditing => grid?.Grid.IsCurrentCellInEditMode ?? false;
         public virtual void CloseEditor() { if (grid?.Grid.IsCurrentCellInEditMode == true) grid.Grid.EndEdit(); }
         public virtual bool PostEditor() { CloseEditor(); return true; }
@@ -257,18 +204,12 @@ namespace DevExpress.XtraGrid.Views.Base
         public virtual void HideEditor() => grid?.Grid.CancelEdit();
         public virtual bool UpdateCurrentRow() { CloseEditor(); return true; }
         public virtual void ExportToXlsx(string path) => ExportToCsv(path);
-        public virtual void ExportToXls(string path) => ExportToCsv(path);
         public virtual void ExportToCsv(string path) { }
         public virtual void ExportToPdf(string path) { }
         public void ExportToXlsx(string path, object options) => ExportToXlsx(path);
         public void ExportToCsv(string path, object options) => ExportToCsv(path);
         public void ShowPrintPreview() { }
-        public void ShowRibbonPrintPreview() { }
         public void Print() { }
-        public void SaveLayoutToXml(string path) { }
-        public void RestoreLayoutFromXml(string path) { }
-        public void SaveLayoutToStream(System.IO.Stream stream) { }
-        public void RestoreLayoutFromStream(System.IO.Stream stream) { }
         public event EventHandler Click;
         public event EventHandler DoubleClick;
         public event KeyEventHandler KeyDown;
@@ -308,19 +249,14 @@ namespace DevExpress.XtraGrid.Views.Base
         public ColumnViewOptionsFind OptionsFind { get; } = new ColumnViewOptionsFind();
         public ViewFilterOptions OptionsFilter { get; } = new ViewFilterOptions();
         public GridColumnSortInfoCollection SortInfo { get; } = new GridColumnSortInfoCollection();
-        public string ActiveFilterString { get; set; } = "";
-        public bool ActiveFilterEnabled { get; set; } = true;
         public string FindFilterText { get; private set; } = "";
         public IEnumerable<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex);
-        public GridColumn GetVisibleColumn(int index) => VisibleColumns.ElementAtOrDefault(index);
         public XtraEditors.BaseEdit ActiveEditor => null;
         public bool Editable => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly;
-        public object EditingValue { get => GetFocusedValue(); set => SetFocusedValue(value); }
 
         internal IList Rows => DevExpress.Data.ListData.GetList(DataSource);
         public int DataRowCount => Rows?.Count ?? 0;
         public int RowCount => DataRowCount;
-        public int SelectedRowsCount => GetSelectedRows().Length;
 
         internal DataGridView Dgv => GridControl?.Grid;
 
@@ -435,7 +371,6 @@ namespace DevExpress.XtraGrid.Views.Base
             }
         }
         public void RefreshRow(int rowHandle) { if (Dgv != null && rowHandle >= 0 && rowHandle < Dgv.RowCount) Dgv.InvalidateRow(rowHandle); }
-        public void RefreshRowCell(int rowHandle, GridColumn column) => RefreshRow(rowHandle);
         public override void LayoutChanged() => SyncColumns();
 
         void PopulateColumnsCore()
@@ -452,9 +387,7 @@ namespace DevExpress.XtraGrid.Views.Base
         // ---- rows and values ----
         public bool IsValidRowHandle(int rowHandle) => rowHandle >= 0 && rowHandle < DataRowCount;
         public bool IsDataRow(int rowHandle) => IsValidRowHandle(rowHandle);
-        public bool IsGroupRow(int rowHandle) => false;
         public bool IsNewItemRow(int rowHandle) => rowHandle == GridControl.NewItemRowHandle;
-        public bool IsFilterRow(int rowHandle) => rowHandle == GridControl.AutoFilterRowHandle;
         public object GetRow(int rowHandle) => IsValidRowHandle(rowHandle) ? Rows[rowHandle] : null;
         public DataRow GetDataRow(int rowHandle) => (GetRow(rowHandle) as DataRowView)?.Row ?? GetRow(rowHandle) as DataRow;
         public object GetFocusedRow() => GetRow(FocusedRowHandle);
@@ -462,14 +395,9 @@ namespace DevExpress.XtraGrid.Views.Base
         public int GetRowHandle(int listSourceRowIndex) => listSourceRowIndex;
         public int GetDataSourceRowIndex(int rowHandle) => rowHandle;
         public int GetVisibleRowHandle(int visibleIndex) => visibleIndex;
-        public int GetVisibleIndex(int rowHandle) => rowHandle;
         public int GetDataRowHandleByGroupRowHandle(int groupRowHandle) => groupRowHandle;
-        public int GetParentRowHandle(int rowHandle) => GridControl.InvalidRowHandle;
-        public int GetChildRowCount(int rowHandle) => 0;
         public object GetGroupRowValue(int rowHandle) => null;
         public object GetGroupRowValue(int rowHandle, GridColumn column) => null;
-        public int LocateByValue(string fieldName, object value) { for (int i = 0; i < DataRowCount; i++) if (DevExpress.Data.ListData.ValuesEqual(GetRowCellValue(i, fieldName), value)) return i; return GridControl.InvalidRowHandle; }
-        public int LocateByValue(int startRowHandle, GridColumn column, object value) { for (int i = Math.Max(0, startRowHandle); i < DataRowCount; i++) if (DevExpress.Data.ListData.ValuesEqual(GetRowCellValue(i, column), value)) return i; return GridControl.InvalidRowHandle; }
         public int LocateByDisplayText(int startRowHandle, GridColumn column, string text) { for (int i = Math.Max(0, startRowHandle); i < DataRowCount; i++) if (GetRowCellDisplayText(i, column) == text) return i; return GridControl.InvalidRowHandle; }
 
         public object GetRowCellValue(int rowHandle, string fieldName) { var c = Columns.ColumnByFieldName(fieldName); return c != null ? GetRowCellValue(rowHandle, c) : DevExpress.Data.ListData.GetValue(GetRow(rowHandle), fieldName); }
@@ -495,11 +423,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public object GetListSourceRowCellValue(int listSourceRowIndex, GridColumn column) => GetRowCellValue(listSourceRowIndex, column);
         public object GetFocusedRowCellValue(string fieldName) => GetRowCellValue(FocusedRowHandle, fieldName);
         public object GetFocusedRowCellValue(GridColumn column) => GetRowCellValue(FocusedRowHandle, column);
-        public object GetFocusedValue() => FocusedColumn == null ? null : GetFocusedRowCellValue(FocusedColumn);
-        public string GetFocusedDisplayText() => FocusedColumn == null ? "" : GetRowCellDisplayText(FocusedRowHandle, FocusedColumn);
-        public string GetFocusedRowCellDisplayText(string fieldName) => GetRowCellDisplayText(FocusedRowHandle, fieldName);
-        public string GetFocusedRowCellDisplayText(GridColumn column) => GetRowCellDisplayText(FocusedRowHandle, column);
-        public string GetRowCellDisplayText(int rowHandle, string fieldName) { var c = Columns.ColumnByFieldName(fieldName); return c != null ? GetRowCellDisplayText(rowHandle, c) : Convert.ToString(GetRowCellValue(rowHandle, fieldName)); }
         public string GetRowCellDisplayText(int rowHandle, GridColumn column)
         {
             var value = GetRowCellValue(rowHandle, column);
@@ -540,7 +463,6 @@ namespace DevExpress.XtraGrid.Views.Base
         }
         public void SetFocusedRowCellValue(string fieldName, object value) => SetRowCellValue(FocusedRowHandle, fieldName, value);
         public void SetFocusedRowCellValue(GridColumn column, object value) => SetRowCellValue(FocusedRowHandle, column, value);
-        public void SetFocusedValue(object value) { if (FocusedColumn != null) SetFocusedRowCellValue(FocusedColumn, value); }
 
         public int FocusedRowHandle
         {
@@ -570,14 +492,9 @@ namespace DevExpress.XtraGrid.Views.Base
         }
         void OnFocusedColumnChanged(GridColumn prev, GridColumn col) => FocusedColumnChanged?.Invoke(this, new FocusedColumnChangedEventArgs(prev, col));
 
-        public void MoveFirst() => FocusedRowHandle = DataRowCount > 0 ? 0 : GridControl.InvalidRowHandle;
-        public void MoveLast() => FocusedRowHandle = DataRowCount - 1;
         public void MoveNext() { if (FocusedRowHandle + 1 < DataRowCount) FocusedRowHandle++; }
-        public void MovePrev() { if (FocusedRowHandle > 0) FocusedRowHandle--; }
-        public void MoveBy(int delta) => FocusedRowHandle = Math.Max(0, Math.Min(DataRowCount - 1, FocusedRowHandle + delta));
         public void MakeRowVisible(int rowHandle) { if (Dgv != null && IsValidRowHandle(rowHandle) && rowHandle < Dgv.RowCount) try { Dgv.FirstDisplayedScrollingRowIndex = rowHandle; } catch (InvalidOperationException) { } }
         public void MakeRowVisible(int rowHandle, bool invalidate) => MakeRowVisible(rowHandle);
-        public int TopRowIndex { get; set; }
 
         public void AddNewRow()
         {
@@ -605,7 +522,6 @@ namespace DevExpress.XtraGrid.Views.Base
             if (focusedRowHandle >= DataRowCount) FocusedRowHandle = DataRowCount - 1;
         }
         public void DeleteSelectedRows() { foreach (var h in GetSelectedRows().OrderByDescending(h => h)) DeleteRow(h); }
-        public void CancelUpdateCurrentRow() { }
 
         // ---- selection ----
         public int[] GetSelectedRows()
@@ -616,11 +532,8 @@ namespace DevExpress.XtraGrid.Views.Base
             return rows.Length > 0 || !IsValidRowHandle(focusedRowHandle) ? rows : new[] { focusedRowHandle };
         }
         public void SelectRow(int rowHandle) { if (Dgv != null && rowHandle >= 0 && rowHandle < Dgv.RowCount) Dgv.Rows[rowHandle].Selected = true; }
-        public void UnselectRow(int rowHandle) { if (Dgv != null && rowHandle >= 0 && rowHandle < Dgv.RowCount) Dgv.Rows[rowHandle].Selected = false; }
         public void SelectAll() => Dgv?.SelectAll();
         public void ClearSelection() => Dgv?.ClearSelection();
-        public void SelectRange(int start, int end) { for (int i = Math.Min(start, end); i <= Math.Max(start, end); i++) SelectRow(i); }
-        public bool IsRowSelected(int rowHandle) => GetSelectedRows().Contains(rowHandle);
 
         // ---- errors, find, sort ----
         public void SetColumnError(GridColumn column, string errorText) => SetColumnError(column, errorText, XtraEditors.DXErrorProvider.ErrorType.Default);
@@ -631,16 +544,9 @@ namespace DevExpress.XtraGrid.Views.Base
             var g = Dgv;
             if (g != null && IsValidRowHandle(focusedRowHandle) && focusedRowHandle < g.RowCount) g.Rows[focusedRowHandle].ErrorText = string.Join("; ", columnErrors.Values);
         }
-        public string GetColumnError(GridColumn column) => columnErrors.TryGetValue(column?.FieldName ?? "", out var t) ? t : "";
         public void ClearColumnErrors() => SetColumnError(null, null);
-        public bool HasColumnErrors => columnErrors.Count > 0;
         public void ApplyFindFilter(string text) => FindFilterText = text ?? "";
         public void ClearFindFilter() => FindFilterText = "";
-        public void ShowFindPanel() { }
-        public void HideFindPanel() { }
-        public void ClearSorting() => SortInfo.Clear();
-        public void ClearColumnsFilter() => ActiveFilterString = "";
-        public void ClearGrouping() { }
 
         public override void ExportToCsv(string path)
         {
@@ -670,11 +576,8 @@ namespace DevExpress.XtraGrid.Views.Base
         public event XtraEditors.Controls.BaseContainerValidateEditorEventHandler ValidatingEditor;
         public event CancelEventHandler ShowingEditor;
         public event EventHandler ShownEditor;
-        public event EventHandler HiddenEditor;
         public event RowObjectEventHandler RowUpdated;
-        public event RowObjectEventHandler BeforeLeaveRow;
         public event RowFilterEventHandler CustomRowFilter;
-        public event EventHandler ColumnFilterChanged;
         public event SelectionChangedEventHandler SelectionChanged;
         public event EventHandler RowCountChanged;
         public event CustomColumnSortEventHandler CustomColumnSort;
@@ -715,8 +618,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public object Value { get; }
         public string DisplayText { get; set; }
         public int ListSourceRowIndex { get; }
-        public int GroupRowHandle { get; }
-        public bool IsForGroupRow => false;
     }
     public delegate void CustomColumnDisplayTextEventHandler(object sender, CustomColumnDisplayTextEventArgs e);
 
@@ -727,7 +628,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public int ListSourceRowIndex { get; }
         public object Value { get; set; }
         public bool IsGetData { get; }
-        public bool IsSetData => !IsGetData;
         public object Row { get; }
     }
     public delegate void CustomColumnDataEventHandler(object sender, CustomColumnDataEventArgs e);
@@ -746,7 +646,6 @@ namespace DevExpress.XtraGrid.Views.Base
     {
         public InvalidRowExceptionEventArgs(string errorText, int rowHandle, object row) { ErrorText = errorText; RowHandle = rowHandle; Row = row; }
         public string ErrorText { get; set; }
-        public string WindowCaption { get; set; }
         public XtraEditors.Controls.ExceptionMode ExceptionMode { get; set; }
         public int RowHandle { get; }
         public object Row { get; }
@@ -792,7 +691,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public Rectangle Bounds { get; }
         public AppearanceObject Appearance { get; }
         public bool Handled { get; set; }
-        public void DefaultDraw() { }
     }
     public delegate void CustomDrawEventHandler(object sender, CustomDrawEventArgs e);
 
@@ -819,7 +717,6 @@ namespace DevExpress.XtraGrid.Views.Base
     public class SelectionChangedEventArgs : EventArgs
     {
         public CollectionChangeAction Action { get; set; } = CollectionChangeAction.Refresh;
-        public int ControllerRow { get; set; }
     }
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 }
@@ -846,31 +743,17 @@ namespace DevExpress.XtraGrid.Views.Grid
         public int ColumnPanelRowHeight { get; set; } = -1;
         public int GroupRowHeight { get; set; } = -1;
         public int DetailHeight { get; set; } = 350;
-        public int LevelIndent { get; set; } = -1;
-        public int FixedLineWidth { get; set; } = 2;
-        public int HorzScrollVisibility { get; set; }
-        public int VertScrollVisibility { get; set; }
         public string NewItemRowText { get; set; }
         public string GroupFormat { get; set; }
-        public string PreviewFieldName { get; set; }
         public GridGroupSummaryItemCollection GroupSummary { get; } = new GridGroupSummaryItemCollection();
         public ViewEditFormOptions OptionsEditForm { get; } = new ViewEditFormOptions();
         public ViewCustomizationOptions OptionsCustomization { get; } = new ViewCustomizationOptions();
         public ViewNavigationOptions OptionsNavigation { get; } = new ViewNavigationOptions();
         public ViewDetailOptions OptionsDetail { get; } = new ViewDetailOptions();
-        public ViewMenuOptions OptionsMenu { get; } = new ViewMenuOptions();
         public void BestFitColumns() { }
         public void BestFitColumns(bool useRowsLimit) { }
         public void ExpandAllGroups() { }
-        public void CollapseAllGroups() { }
-        public void ExpandGroupRow(int rowHandle) { }
-        public void ShowCustomization() { }
-        public void HideCustomization() { }
         public void SelectCell(int rowHandle, GridColumn column) { FocusedRowHandle = rowHandle; FocusedColumn = column; }
-        public void UnselectCell(int rowHandle, GridColumn column) { }
-        public void ShowFilterEditor(GridColumn column) { }
-        public void InvalidateRow(int rowHandle) => RefreshRow(rowHandle);
-        public void InvalidateRowCell(int rowHandle, GridColumn column) => RefreshRow(rowHandle);
         public GridViewInfo GetViewInfo() => new GridViewInfo();
         public GridHitInfo CalcHitInfo(Point pt)
         {
@@ -932,13 +815,10 @@ namespace DevExpress.XtraGrid.Views.Grid
         public event RowCellCustomDrawEventHandler CustomDrawCell;
         public event RowIndicatorCustomDrawEventHandler CustomDrawRowIndicator;
         public event RowObjectCustomDrawEventHandler CustomDrawGroupRow;
-        public event RowObjectCustomDrawEventHandler CustomDrawFooter;
         public event PopupMenuShowingEventHandler PopupMenuShowing;
         public event CustomRowCellEditEventHandler CustomRowCellEdit;
         public event CustomRowCellEditEventHandler CustomRowCellEditForEditing;
         public event CustomSummaryEventHandler CustomSummaryCalculate;
-        public event EventHandler TopRowChanged;
-        public event RowObjectEventHandler MasterRowExpanded;
     }
 
     public class GridViewInfo
@@ -1001,7 +881,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     public class IndicatorObjectInfoArgs
     {
         public string DisplayText { get; set; }
-        public int ImageIndex { get; set; } = -1;
         public bool IsRowIndicator { get; set; } = true;
         public Rectangle Bounds { get; set; }
     }
@@ -1020,7 +899,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public GridHitInfo HitInfo { get; }
         public Point Point { get; }
         public bool Allow { get; set; } = true;
-        public GridMenuType MenuType { get; set; } = GridMenuType.Row;
     }
     public delegate void PopupMenuShowingEventHandler(object sender, PopupMenuShowingEventArgs e);
 
@@ -1047,11 +925,6 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
         public Point HitPoint { get; set; }
         public bool InRow => HitTest == GridHitTest.RowCell || HitTest == GridHitTest.Row || HitTest == GridHitTest.RowIndicator;
         public bool InRowCell => HitTest == GridHitTest.RowCell;
-        public bool InColumn => HitTest == GridHitTest.Column;
-        public bool InColumnPanel => HitTest == GridHitTest.Column || HitTest == GridHitTest.ColumnPanel;
-        public bool InGroupRow => false;
-        public bool InFooter => HitTest == GridHitTest.Footer;
-        public bool InDataRow => InRow && RowHandle >= 0;
         public bool IsValid => HitTest != GridHitTest.None;
     }
 }

@@ -23,7 +23,6 @@ namespace DevExpress.XtraGrid
         public EmbeddedNavigatorButtons Buttons { get; } = new EmbeddedNavigatorButtons();
         public bool Visible { get; set; }
         public System.Windows.Forms.Padding Margin { get; set; }
-        public object TextStringFormat { get; set; }
     }
     public class NavigatorButton { public bool Visible { get; set; } = true; public bool Enabled { get; set; } = true; }
     public class EmbeddedNavigatorButtons
@@ -31,7 +30,6 @@ namespace DevExpress.XtraGrid
         public NavigatorButton Append { get; } = new NavigatorButton();
         public NavigatorButton Remove { get; } = new NavigatorButton();
         public NavigatorButton Edit { get; } = new NavigatorButton();
-        public NavigatorButton EndEdit { get; } = new NavigatorButton();
         public NavigatorButton CancelEdit { get; } = new NavigatorButton();
     }
 
@@ -79,27 +77,19 @@ namespace DevExpress.XtraGrid
         public EmbeddedNavigator EmbeddedNavigator { get; } = new EmbeddedNavigator();
         public bool UseEmbeddedNavigator { get; set; }
         public object MenuManager { get; set; }
-        public Dictionary<string, BaseView> LevelTree { get; } = new Dictionary<string, BaseView>();
         public UserLookAndFeelHolder LookAndFeel { get; } = new UserLookAndFeelHolder();
-        public bool ShowOnlyPredefinedDetails { get; set; }
-        public bool IsPrintingAvailable => false;
         public void RefreshDataSource() => (mainView as ColumnView)?.OnDataSourceChanged();
         public void BeginUpdate() { }
         public void EndUpdate() { }
         public void BeginInit() { }
         public void EndInit() { (mainView as ColumnView)?.SyncColumns(); }
-        public void ForceInitialize() { }
         public void ShowPrintPreview() { }
-        public void ShowRibbonPrintPreview() { }
         public void Print() { }
         public void ExportToXlsx(string path) => mainView?.ExportToXlsx(path);
         public void ExportToXlsx(string path, object options) => mainView?.ExportToXlsx(path);
-        public void ExportToXls(string path) => mainView?.ExportToXlsx(path);
         public void ExportToCsv(string path) => mainView?.ExportToCsv(path);
         public void ExportToCsv(string path, object options) => mainView?.ExportToCsv(path);
         public void ExportToPdf(string path) => mainView?.ExportToPdf(path);
-        public void ExportToHtml(string path) { }
-        public void ExportToText(string path) => mainView?.ExportToCsv(path);
     }
 
     public class GridSummaryItem
@@ -110,9 +100,7 @@ namespace DevExpress.XtraGrid
         public string FieldName { get; set; }
         public string DisplayFormat { get; set; }
         public object Tag { get; set; }
-        public object SummaryValue { get; internal set; }
         public GridColumn ShowInGroupColumnFooter { get; set; }
-        public void SetSummary(SummaryItemType type, string displayFormat) { SummaryType = type; DisplayFormat = displayFormat; }
     }
 
     public class GridColumnSummaryItem : GridSummaryItem
@@ -172,19 +160,13 @@ namespace DevExpress.XtraGrid.Columns
         public bool TabStop { get; set; } = true;
         public DefaultBoolean AllowSort { get; set; }
         public DefaultBoolean AllowGroup { get; set; }
-        public bool AllowMove { get; set; } = true;
-        public bool AllowSize { get; set; } = true;
         public bool ShowCaption { get; set; } = true;
-        public bool AllowShowHide { get; set; } = true;
-        public DefaultBoolean AllowMerge { get; set; }
     }
 
     public class OptionsColumnFilter
     {
         public AutoFilterCondition AutoFilterCondition { get; set; }
         public bool AllowFilter { get; set; } = true;
-        public bool AllowAutoFilter { get; set; } = true;
-        public DefaultBoolean ImmediateUpdateAutoFilter { get; set; }
     }
 
     public class GridColumn : Component
@@ -196,7 +178,6 @@ namespace DevExpress.XtraGrid.Columns
         void Changed() => View?.SyncColumns();
         public string FieldName { get => fieldName; set { fieldName = value ?? ""; Changed(); } }
         public string Caption { get => caption ?? fieldName; set { caption = value; Changed(); } }
-        public string CustomizationCaption { get; set; }
         public string Name { get; set; }
         public bool Visible { get => visible; set { if (visible == value) return; visible = value; if (value && visibleIndex < 0) visibleIndex = View?.Columns.Count(c => c.visible) ?? 0; if (!value) visibleIndex = -1; Changed(); } }
         public int VisibleIndex { get => visibleIndex; set { visibleIndex = value; visible = value >= 0; Changed(); } }
@@ -208,7 +189,6 @@ namespace DevExpress.XtraGrid.Columns
         public FormatInfo GroupFormat { get; } = new FormatInfo();
         RepositoryItem columnEdit;
         public RepositoryItem ColumnEdit { get => columnEdit; set { columnEdit = value; Changed(); } }
-        public RepositoryItem RealColumnEdit => columnEdit;
         public OptionsColumn OptionsColumn { get; } = new OptionsColumn();
         public OptionsColumnFilter OptionsFilter { get; } = new OptionsColumnFilter();
         public AppearanceObject AppearanceCell { get; } = new AppearanceObject();
@@ -216,23 +196,17 @@ namespace DevExpress.XtraGrid.Columns
         public GridColumnSummaryItemCollection Summary { get; } = new GridColumnSummaryItemCollection();
         public GridColumnSummaryItem SummaryItem { get { if (Summary.Count == 0) Summary.Add(new GridColumnSummaryItem { FieldName = fieldName }); return Summary[0]; } }
         public UnboundColumnType UnboundType { get; set; }
-        public Type UnboundDataType { get; set; }
-        public string UnboundExpression { get; set; }
         public ColumnSortOrder SortOrder { get; set; }
         public ColumnSortMode SortMode { get; set; }
-        public int SortIndex { get; set; } = -1;
         public int GroupIndex { get; set; } = -1;
         public FixedStyle Fixed { get; set; }
         public string ToolTip { get; set; }
         public object Tag { get; set; }
         public ShowButtonModeEnum ShowButtonMode { get; set; }
         public ImageCollectionImageOptions ImageOptions { get; } = new ImageCollectionImageOptions();
-        public int AbsoluteIndex => View?.Columns.IndexOf(this) ?? -1;
-        public int ColumnHandle => AbsoluteIndex;
         public Type ColumnType { get; internal set; } = typeof(object);
         public bool IsUnbound => UnboundType != UnboundColumnType.Bound;
         public void BestFit() { }
-        public string GetTextCaption() => Caption;
     }
 
     public class GridColumnCollection : CollectionBase, IEnumerable<GridColumn>

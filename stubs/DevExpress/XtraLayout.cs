@@ -36,7 +36,6 @@ namespace DevExpress.XtraLayout
         public Locations TextLocation { get; set; }
         public TextAlignModeItem TextAlignMode { get; set; }
         public bool AllowHtmlStringInCaption { get; set; }
-        public string OptionsToolTip { get; set; }
         public object Tag { get; set; }
         public AppearanceObject AppearanceItemCaption { get; } = new AppearanceObject();
         public AppearanceObject AppearanceItemCaptionDisabled { get; } = new AppearanceObject();
@@ -47,8 +46,6 @@ namespace DevExpress.XtraLayout
         public bool IsHidden => !Visible;
         public void BeginInit() { }
         public void EndInit() { }
-        public void RestoreFromCustomization() { Visibility = LayoutVisibility.Always; }
-        public void HideToCustomization() { Visibility = LayoutVisibility.Never; }
     }
 
     public class LayoutControlItem : BaseLayoutItem
@@ -58,7 +55,6 @@ namespace DevExpress.XtraLayout
         public LayoutControlItem(LayoutControl layout, Control control) { Control = control; layout?.Root.Items.Add(this); }
         public Control Control { get => control; set { control = value; Owner?.AttachControl(value); } }
         public ContentAlignment ControlAlignment { get; set; }
-        public bool ContentVisible { get; set; } = true;
         public ImageCollectionImageOptions ImageOptions { get; } = new ImageCollectionImageOptions();
         public LayoutControlItem Move(BaseLayoutItem target, object insertType) => this;
     }
@@ -84,15 +80,12 @@ namespace DevExpress.XtraLayout
         public bool GroupBordersVisible { get; set; } = true;
         public DefaultBoolean EnableIndentsWithoutBorders { get; set; }
         public GroupStyle GroupStyle { get; set; }
-        public bool ExpandButtonVisible { get; set; }
         public bool Expanded { get; set; } = true;
         public AppearanceObject AppearanceGroup { get; } = new AppearanceObject();
         public OptionsPrintControl OptionsPrint { get; } = new OptionsPrintControl();
         public LayoutControlItem AddItem(string text, Control control) { var i = new LayoutControlItem { Text = text, Control = control }; Items.Add(i); return i; }
         public LayoutControlItem AddItem() { var i = new LayoutControlItem(); Items.Add(i); return i; }
         public BaseLayoutItem AddItem(BaseLayoutItem item) { Items.Add(item); return item; }
-        public LayoutControlGroup AddGroup(string text) { var g = new LayoutControlGroup { Text = text }; Items.Add(g); return g; }
-        public LayoutControlGroup AddGroup() => AddGroup("");
         public void BeginUpdate() => Owner?.BeginUpdate();
         public void EndUpdate() => Owner?.EndUpdate();
         internal int CaptionHeight => TextVisible && GroupBordersVisible ? 22 : 0;
@@ -101,15 +94,11 @@ namespace DevExpress.XtraLayout
     public class OptionsView
     {
         public bool RightToLeftMirroringApplied { get; set; }
-        public bool UseDefaultDragAndDropRendering { get; set; } = true;
-        public bool DrawItemBorders { get; set; }
-        public bool AllowItemSkinning { get; set; } = true;
     }
 
     public class OptionsCustomizationForm
     {
         public Rectangle? DesignTimeCustomizationFormPositionAndSize { get; set; }
-        public bool ShowPropertyGrid { get; set; }
     }
 
     public class OptionsPrintControl
@@ -123,11 +112,6 @@ namespace DevExpress.XtraLayout
     public class LayoutAppearanceCollection
     {
         public AppearanceObject Control { get; } = new AppearanceObject();
-        public AppearanceObject ControlFocused { get; } = new AppearanceObject();
-        public AppearanceObject ControlDisabled { get; } = new AppearanceObject();
-        public AppearanceObject ControlReadOnly { get; } = new AppearanceObject();
-        public AppearanceObject DisabledLayoutItem { get; } = new AppearanceObject();
-        public AppearanceObject DisabledLayoutGroupCaption { get; } = new AppearanceObject();
     }
 
     // Places each item's control inside the rectangle its item describes, and draws the captions.
@@ -145,17 +129,12 @@ namespace DevExpress.XtraLayout
         public object MenuManager { get; set; }
         public IEnumerable<BaseLayoutItem> Items => root.Items.All;
         public LayoutControlItem GetItemByControl(Control control) => Items.OfType<LayoutControlItem>().FirstOrDefault(i => i.Control == control);
-        public LayoutControlGroup AddGroup(string text) => root.AddGroup(text);
         public LayoutControlItem AddItem(string text, Control control) => root.AddItem(text, control);
         public void BeginUpdate() => updateCount++;
         public void EndUpdate() { if (--updateCount <= 0) { updateCount = 0; PerformItemsLayout(); } }
         public void BeginInit() => BeginUpdate();
         public void EndInit() => EndUpdate();
         public void BestFit() { }
-        public void ShowCustomizationForm() { }
-        public void HideCustomizationForm() { }
-        public void SaveLayoutToXml(string path) { }
-        public void RestoreLayoutFromXml(string path) { }
         internal void AttachControl(Control c) { if (c != null && c.Parent != this) Controls.Add(c); }
         protected override void OnLayout(LayoutEventArgs e) { base.OnLayout(e); PerformItemsLayout(); }
 

@@ -31,7 +31,6 @@ namespace DevExpress.XtraWaitForm
         public string Caption { get; set; }
         public string Description { get; set; }
         public bool ShowCaption { get; set; } = true;
-        public bool ShowDescription { get; set; } = true;
         public DevExpress.Utils.AppearanceObject Appearance { get; } = new DevExpress.Utils.AppearanceObject();
         public DevExpress.Utils.AppearanceObject AppearanceCaption { get; } = new DevExpress.Utils.AppearanceObject();
         public DevExpress.Utils.AppearanceObject AppearanceDescription { get; } = new DevExpress.Utils.AppearanceObject();

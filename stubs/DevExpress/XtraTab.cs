@@ -16,8 +16,6 @@ namespace DevExpress.XtraTab
     {
         public AppearanceObject Header { get; } = new AppearanceObject();
         public AppearanceObject HeaderActive { get; } = new AppearanceObject();
-        public AppearanceObject HeaderHotTracked { get; } = new AppearanceObject();
-        public AppearanceObject HeaderDisabled { get; } = new AppearanceObject();
         public AppearanceObject PageClient { get; } = new AppearanceObject();
     }
 
@@ -26,7 +24,6 @@ namespace DevExpress.XtraTab
         public XtraTabPage() { }
         public XtraTabPage(string text) : base(text) { }
         public PageAppearance Appearance { get; } = new PageAppearance();
-        public bool PageVisible { get; set; } = true;
         public bool PageEnabled { get => Enabled; set => Enabled = value; }
         public DefaultBoolean ShowCloseButton { get; set; }
         public string Tooltip { get; set; }
@@ -49,16 +46,11 @@ namespace DevExpress.XtraTab
             SelectedIndexChanged += (s, e) => { var cur = SelectedTabPage; SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(prev, cur)); prev = cur; };
         }
         public XtraTabPage SelectedTabPage { get => SelectedTab as XtraTabPage; set => SelectedTab = value; }
-        public int SelectedTabPageIndex { get => SelectedIndex; set => SelectedIndex = value; }
         public PageAppearance AppearancePage { get; } = new PageAppearance();
         public new AppearanceObject Appearance { get; } = new AppearanceObject();
         public TabHeaderLocation HeaderLocation { get => (TabHeaderLocation)(int)Alignment; set => Alignment = (TabAlignment)(int)value; }
         public ClosePageButtonShowMode ClosePageButtonShowMode { get; set; }
-        public DefaultBoolean ShowTabHeader { get; set; }
-        public DefaultBoolean ShowHeaderFocus { get; set; }
-        public Size TabPageWidth { get; set; }
         public event TabPageChangedEventHandler SelectedPageChanged;
-        public event EventHandler CloseButtonClick;
         public void BeginInit() { }
         public void EndInit() { prev = SelectedTabPage; }
     }
@@ -102,7 +94,6 @@ namespace DevExpress.XtraTabbedMdi
                 if (parent != null) parent.MdiChildActivate += OnChildActivate;
             }
         }
-        public XtraMdiTabPage SelectedPage { get => Pages.FirstOrDefault(p => p.MdiChild == parent?.ActiveMdiChild); set { value?.MdiChild.Activate(); } }
         public PageAppearance AppearancePage { get; } = new PageAppearance();
         public AppearanceObject Appearance { get; } = new AppearanceObject();
         public ClosePageButtonShowMode ClosePageButtonShowMode { get; set; }

@@ -15,7 +15,6 @@ namespace DevExpress.XtraTreeList
     {
         public bool ReadOnly { get; set; }
         public bool Editable { get; set; } = true;
-        public bool PopulateServiceColumns { get; set; }
         public bool AutoPopulateColumns { get; set; } = true;
     }
 
@@ -24,9 +23,6 @@ namespace DevExpress.XtraTreeList
         public bool AutoWidth { get; set; } = true;
         public bool ShowColumns { get; set; } = true;
         public bool ShowIndicator { get; set; } = true;
-        public bool ShowHorzLines { get; set; } = true;
-        public bool ShowVertLines { get; set; } = true;
-        public bool ShowTreeLines { get; set; } = true;
     }
 
     // Shows the rows of its data source as a WinForms TreeView, nested by KeyFieldName/ParentFieldName.
@@ -50,11 +46,9 @@ namespace DevExpress.XtraTreeList
         public TreeListOptionsView OptionsView { get; } = new TreeListOptionsView();
         public XtraGrid.Views.Base.ViewAppearances Appearance { get; } = new XtraGrid.Views.Base.ViewAppearances();
         public int TreeLevelWidth { get; set; }
-        public TreeListNode FocusedNode { get => tree.SelectedNode?.Tag as TreeListNode; set => tree.SelectedNode = value?.View; }
         public void ExpandToLevel(int level) { foreach (TreeNode n in tree.Nodes) Expand(n, level, 0); }
         void Expand(TreeNode n, int level, int depth) { if (depth <= level) { n.Expand(); foreach (TreeNode c in n.Nodes) Expand(c, level, depth + 1); } }
         public void ExpandAll() => tree.ExpandAll();
-        public void CollapseAll() => tree.CollapseAll();
         public void BeginUpdate() => updateCount++;
         public void EndUpdate() { if (--updateCount <= 0) { updateCount = 0; Rebuild(); } }
         public void BeginInit() => BeginUpdate();
@@ -123,7 +117,6 @@ namespace DevExpress.XtraTreeList.Nodes
         public object Row { get; }
         public int Level => View?.Level ?? 0;
         public bool Expanded { get => View?.IsExpanded ?? false; set { if (value) View?.Expand(); else View?.Collapse(); } }
-        public TreeListNode ParentNode => View?.Parent?.Tag as TreeListNode;
         public object GetValue(string fieldName) => ListData.GetValue(Row, fieldName);
     }
 }
