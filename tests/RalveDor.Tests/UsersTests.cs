@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using MySql.Data.MySqlClient;
 using RalveDor.Permission;
 using Xunit;
@@ -70,6 +71,37 @@ namespace RalveDor.Tests
         {
             Assert.Equal(PermissionDeltaDescriber.Undetermined, PermissionDeltaDescriber.Describe(new DataTable(), new DataTable(), null, k => k));
             Assert.Equal(PermissionDeltaDescriber.Undetermined, PermissionDeltaDescriber.Describe(new DataTable(), new DataTable(), new string[0], k => k));
+        }
+        /// <summary>
+        /// The screen catalogue every permission row is keyed by (AppFormsCatalog, as the permission
+        /// matrices and PermissionService use it): two or more screens, no key twice, and a lookup
+        /// that ignores case and surrounding spaces.
+        /// </summary>
+        [Fact]
+        public void CatalogKeysAreUniqueAndFoundWhateverTheirCase()
+        {
+            var entries = AppFormsCatalog.AllEntries;
+            Assert.True(entries.Count >= 2);
+            Assert.Equal(entries.Count, entries.Select(e => e.FormName).Distinct(StringComparer.OrdinalIgnoreCase).Count());
+            PermissionCatalogEntry first = entries.First(e => !string.IsNullOrEmpty(e.FormName));
+            PermissionCatalogEntry found;
+            Assert.True(AppFormsCatalog.TryGet("  " + first.FormName.ToUpperInvariant() + " ", out found));
+            Assert.Same(first, found);
+        }
+
+        /// <summary>An unknown or blank key is not in the catalogue: it gets a fresh entry ranked last, never a stored one.</summary>
+        [Fact]
+        public void UnknownAndBlankKeysGetFreshEntriesRankedLast()
+        {
+            string key = "tests-" + Guid.NewGuid().ToString("N");
+            PermissionCatalogEntry entry;
+            Assert.False(AppFormsCatalog.TryGet(key, out entry));
+            PermissionCatalogEntry a = AppFormsCatalog.GetOrCreate(" " + key + " ");
+            Assert.Equal(key, a.FormName);
+            Assert.NotSame(a, AppFormsCatalog.GetOrCreate(key));
+            Assert.Equal(9999, a.ItemOrder);
+            Assert.Equal(string.Empty, AppFormsCatalog.NormalizeKey("   "));
+            Assert.Equal(string.Empty, AppFormsCatalog.GetOrCreate("").FormName);
         }
     }
 }

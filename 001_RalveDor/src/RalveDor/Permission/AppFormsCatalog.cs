@@ -966,7 +966,7 @@ namespace RalveDor.Permission
             // load. The exception escapes BuildEntries and then AllEntries. _entries stays null,
             // so the next access retries the whole build. This iterator runs lazily, inside the
             // catalogue lock.
-            foreach (Type type in Assembly.GetExecutingAssembly().GetTypes())
+            foreach (Type type in LoadableTypes())
             {
                 if (!IsCandidateFormType(type))
                 {
@@ -1082,6 +1082,22 @@ namespace RalveDor.Permission
         /// non-generic WinForms/XtraForm form or an XtraReport, named with the Frm or Xrp prefix
         /// (any case), and outside the excluded namespaces.
         /// </summary>
+        /// <summary>
+        /// The assembly's types. Where the WPF assemblies are missing (Mono), the types that name
+        /// them cannot load: the others are listed, as they are where WPF is present.
+        /// </summary>
+        private static IEnumerable<Type> LoadableTypes()
+        {
+            try { return Assembly.GetExecutingAssembly().GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { return ex.Types.Where(t => t != null && Loads(t)); }
+        }
+
+        private static bool Loads(Type type)
+        {
+            try { typeof(Form).IsAssignableFrom(type); return true; }
+            catch (TypeLoadException) { return false; }
+        }
+
         private static bool IsCandidateFormType(Type type)
         {
             if (type == null || type.IsAbstract || type.IsGenericTypeDefinition || string.IsNullOrWhiteSpace(type.Name))
