@@ -1,9 +1,10 @@
 namespace ItemEditor
 {
-    /// <summary>What PrintChoiceForm asks for: an export (format and range) or a document print (paper).</summary>
+    /// <summary>What PrintChoiceForm asks for: an export (format and range), a document print (paper), or the template only.</summary>
     internal enum Mode
     {
         Export,
-        Document
+        Document,
+        Template
     }
 }
