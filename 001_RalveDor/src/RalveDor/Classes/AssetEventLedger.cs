@@ -29,6 +29,19 @@ namespace RalveDor.Classes
         /// Note records a remark only, and MayPostEntry returns false for it.
         /// </summary>
         public const string Note               = "Note";               // ملاحظة على دورة الحياة (بلا قيد)
+        // Kinds the event services name beside the ones above; stored the same way, as their own name.
+        public const string IdleStart          = "IdleStart";
+        public const string IdleEnd            = "IdleEnd";
+        public const string CapitalEnhancement = "CapitalEnhancement";
+        public const string AccountingReclass  = "AccountingReclass";
+        public const string Restatement        = "Restatement";
+        public const string FairValueMeasurement = "FairValueMeasurement";
+        public const string Sale               = "Sale";
+        public const string Revaluation        = "Revaluation";
+        public const string ImpairmentDisposed = "ImpairmentDisposed";
+        public const string Disposed           = "Disposed";
+        public const string DisposalReversed   = "DisposalReversed";
+        public const string DisposalBasis      = "DisposalBasis";
 
         /// <summary>أنواع الأحداث المدعومة للتسجيل.</summary>
         public static readonly string[] SupportedKinds =
