@@ -1,3 +1,4 @@
+global using ContractDerivedState = RalveDor.AppClasses.Contracts.ContractDerivedStates;
 using MySql.Data.MySqlClient;
 using RalveDor.Classes;
 
@@ -25,6 +26,10 @@ namespace RalveDor.AppClasses.Contracts
         public const string Closed = "Closed";
         public const string Terminated = "Terminated";
         public const string Cancelled = "Cancelled";
+        // States the contract register names beside the ones above, stored as their own name.
+        public const string Extended = "Extended";
+        public const string Renewable = "Renewable";
+        public const string Archived = "Archived";
 
         /// <summary>ترتيب الشارات في لائحة المستخدم.</summary>
         public static readonly string[] BadgeOrder =
