@@ -13,7 +13,6 @@ namespace DevExpress.XtraLayout
 {
     public enum SizeConstraintsType { Default, SupportHorzAlignment, Custom }
     public enum TextAlignModeItem { UseParentOptions, AutoSize, CustomSize, UseParentOptionsOrAutoSize }
-    public enum TextAlignModeGroup { AlignLocal, AlignWithChildren, AutoSize, CustomSize }
     public enum TextAlignMode { AlignInLayoutControl, AlignInGroups, AlignInGroupsRecursive, AutoSize, CustomSize }
 
     public class BaseLayoutItem : Component, ISupportInitialize
@@ -65,9 +64,6 @@ namespace DevExpress.XtraLayout
     }
 
     public class EmptySpaceItem : BaseLayoutItem { public EmptySpaceItem() { TextVisible = false; } }
-    public class SplitterItem : BaseLayoutItem { }
-    public class SimpleSeparator : BaseLayoutItem { }
-    public class SimpleLabelItem : BaseLayoutItem { }
 
     public class LayoutGroupItemCollection : List<BaseLayoutItem>
     {
@@ -79,21 +75,21 @@ namespace DevExpress.XtraLayout
         public IEnumerable<BaseLayoutItem> All => this.SelectMany(i => i is LayoutControlGroup g ? new[] { i }.Concat(g.Items.All) : new[] { i });
     }
 
-    public class LayoutControlGroup : BaseLayoutItem
+    public abstract class LayoutGroup : BaseLayoutItem { public abstract LayoutGroupItemCollection Items { get; } }
+
+    public class LayoutControlGroup : LayoutGroup
     {
         internal LayoutControl owner;
         public LayoutControlGroup() { Items = new LayoutGroupItemCollection(this); }
         public new LayoutControl Owner => owner ?? Parent?.Owner;
-        public LayoutGroupItemCollection Items { get; }
+        public override LayoutGroupItemCollection Items { get; }
         public bool GroupBordersVisible { get; set; } = true;
         public DefaultBoolean EnableIndentsWithoutBorders { get; set; }
         public GroupStyle GroupStyle { get; set; }
         public bool ExpandButtonVisible { get; set; }
         public bool Expanded { get; set; } = true;
-        public LayoutType LayoutMode { get; set; }
         public AppearanceObject AppearanceGroup { get; } = new AppearanceObject();
         public OptionsPrintControl OptionsPrint { get; } = new OptionsPrintControl();
-        public TextAlignModeGroup TextAlignModeGroup { get; set; }
         public LayoutControlItem AddItem(string text, Control control) { var i = new LayoutControlItem { Text = text, Control = control }; Items.Add(i); return i; }
         public LayoutControlItem AddItem() { var i = new LayoutControlItem(); Items.Add(i); return i; }
         public BaseLayoutItem AddItem(BaseLayoutItem item) { Items.Add(item); return item; }
@@ -102,13 +98,6 @@ namespace DevExpress.XtraLayout
         public void BeginUpdate() => Owner?.BeginUpdate();
         public void EndUpdate() => Owner?.EndUpdate();
         internal int CaptionHeight => TextVisible && GroupBordersVisible ? 22 : 0;
-    }
-
-    public class TabbedControlGroup : LayoutControlGroup
-    {
-        public List<LayoutControlGroup> TabPages { get; } = new List<LayoutControlGroup>();
-        public LayoutControlGroup SelectedTabPage { get; set; }
-        public int SelectedTabPageIndex { get; set; }
     }
 
     public class OptionsView
@@ -251,7 +240,6 @@ namespace DevExpress.XtraLayout
 namespace DevExpress.XtraLayout.Utils
 {
     public enum LayoutVisibility { Always, Never, OnlyInCustomization, OnlyInRuntime }
-    public enum LayoutType { Vertical, Horizontal }
 
     public struct Padding
     {
@@ -268,7 +256,4 @@ namespace DevExpress.XtraLayout.Utils
     }
 }
 
-namespace DevExpress.XtraLayout.Customization
-{
-    public class CustomizationForm : Form { }
-}
+namespace DevExpress.XtraLayout.Customization { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

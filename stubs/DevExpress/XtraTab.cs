@@ -41,20 +41,12 @@ namespace DevExpress.XtraTab
     }
     public delegate void TabPageChangedEventHandler(object sender, TabPageChangedEventArgs e);
 
-    public class TabPageCancelEventArgs : CancelEventArgs
-    {
-        public TabPageCancelEventArgs(XtraTabPage page) { Page = page; }
-        public XtraTabPage Page { get; }
-    }
-    public delegate void TabPageCancelEventHandler(object sender, TabPageCancelEventArgs e);
-
     public class XtraTabControl : TabControl, ISupportInitialize
     {
         XtraTabPage prev;
         public XtraTabControl()
         {
             SelectedIndexChanged += (s, e) => { var cur = SelectedTabPage; SelectedPageChanged?.Invoke(this, new TabPageChangedEventArgs(prev, cur)); prev = cur; };
-            Selecting += (s, e) => { if (SelectedPageChanging != null) { var a = new TabPageCancelEventArgs(e.TabPage as XtraTabPage); SelectedPageChanging(this, a); e.Cancel = a.Cancel; } };
         }
         public XtraTabPage SelectedTabPage { get => SelectedTab as XtraTabPage; set => SelectedTab = value; }
         public int SelectedTabPageIndex { get => SelectedIndex; set => SelectedIndex = value; }
@@ -66,7 +58,6 @@ namespace DevExpress.XtraTab
         public DefaultBoolean ShowHeaderFocus { get; set; }
         public Size TabPageWidth { get; set; }
         public event TabPageChangedEventHandler SelectedPageChanged;
-        public event TabPageCancelEventHandler SelectedPageChanging;
         public event EventHandler CloseButtonClick;
         public void BeginInit() { }
         public void EndInit() { prev = SelectedTabPage; }
@@ -95,7 +86,7 @@ namespace DevExpress.XtraTabbedMdi
     public delegate void MdiTabPageEventHandler(object sender, MdiTabPageEventArgs e);
 
     // Keeps one page per MDI child of its parent form; the children stay plain MDI windows.
-    public class XtraTabbedMdiManager : Component
+    public class XtraTabbedMdiManager : Component, ISupportInitialize
     {
         Form parent;
         public XtraTabbedMdiManager() { }
@@ -117,6 +108,8 @@ namespace DevExpress.XtraTabbedMdi
         public ClosePageButtonShowMode ClosePageButtonShowMode { get; set; }
         public TabHeaderLocation HeaderLocation { get; set; }
         public DefaultBoolean RightToLeftLayout { get; set; }
+        public void BeginInit() { }
+        public void EndInit() { }
         public event MdiTabPageEventHandler PageAdded;
         public event MdiTabPageEventHandler PageRemoved;
         public event EventHandler SelectedPageChanged;

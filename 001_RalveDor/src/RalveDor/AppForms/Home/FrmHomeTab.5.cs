@@ -51,29 +51,6 @@ namespace RalveDor.AppForms.Home
             _clockTimer.Dispose();
         }
 
-        /// <summary>
-        /// Depth-first and lazy: each control is yielded before its descendants.
-        /// </summary>
-        private static IEnumerable<Control> EnumerateControls(Control root)
-        {
-            foreach (Control control in root.Controls)
-            {
-                yield return control;
-                foreach (Control child in EnumerateControls(control))
-                {
-                    yield return child;
-                }
-            }
-        }
-
-        private IEnumerable<ChartControl> EnumerateCharts()
-        {
-            yield return chartIncome;
-            yield return chartTrend;
-            yield return chartBars;
-            yield return chartPosition;
-        }
-
         private IEnumerable<SimpleButton> EnumerateQuickButtons()
         {
             yield return btnQuickItems;
