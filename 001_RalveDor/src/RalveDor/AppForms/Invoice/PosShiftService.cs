@@ -13,6 +13,10 @@ namespace RalveDor.AppForms.Invoice
     /// </summary>
     public static class PosShiftService
     {
+        // The shift status values its SQL writes and compares ('Open', 'Closed').
+        public const string StatusOpen = "Open";
+        public const string StatusClosed = "Closed";
+
         /// <summary>
         /// MySQL's error number for a duplicate key entry.
         /// </summary>

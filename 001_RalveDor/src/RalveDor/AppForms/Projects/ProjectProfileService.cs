@@ -29,6 +29,16 @@ namespace RalveDor.AppForms.Projects
         public const byte PricingUnitRate = 2;
         public const byte PricingCostPlus = 3;
 
+        // Status codes the project services name (written from their callers): the operating and
+        // reopened states are InProgress, as NormalizeProjectStatus reads them; suspension is
+        // stored as its own name.
+        public const string StatusInProgress = ProjectStatuses.InProgress;
+        public const string StatusOperating = ProjectStatuses.InProgress;
+        public const string ProjectStatusActive = ProjectStatuses.InProgress;
+        public const string StatusClosed = ProjectStatuses.Closed;
+        public const string ProjectStatusClosed = ProjectStatuses.Closed;
+        public const string StatusSuspended = "Suspended";
+
         public const string MethodCostToCost = "CostToCost";
         public const string MethodManual = "Manual";
         public const string MethodCertified = "Certified";
