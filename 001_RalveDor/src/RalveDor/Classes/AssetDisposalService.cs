@@ -14,6 +14,13 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class AssetDisposalService
     {
+        // Column names its callers name, each the name after the Col prefix (as FixedAssetService's columns are).
+        public const string ColDisposalMethod = "DisposalMethod";
+        public const string ColDisposalReason = "DisposalReason";
+        public const string ColGLRowCredit = "GLRowCredit";
+        public const string ColGLRowDebit = "GLRowDebit";
+        public const string ColGLRowTitle = "GLRowTitle";
+
         private readonly FixedAssetService _assets = new FixedAssetService(null);
         private readonly RalveDor.AppForms.Settings.PostingAccountSettingsService _posting = new RalveDor.AppForms.Settings.PostingAccountSettingsService();
 

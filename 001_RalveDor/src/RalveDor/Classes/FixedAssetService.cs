@@ -12,6 +12,23 @@ namespace RalveDor.Classes
     /// <summary>خدمة السجل التفصيلي للأصول: استعلامات بطاقات الأصول.</summary>
     public sealed class FixedAssetService
     {
+        // Column names its callers name: each is the column the card SQL selects under that name (AssetID, AssetCode, AssetName, AcquisitionDate, DisposalDate, Notes ...).
+        public const string ColAccumulatedDepreciation = "AccumulatedDepreciation";
+        public const string ColAcquisitionCost = "AcquisitionCost";
+        public const string ColAcquisitionDate = "AcquisitionDate";
+        public const string ColAssetCode = "AssetCode";
+        public const string ColAssetID = "AssetID";
+        public const string ColAssetName = "AssetName";
+        public const string ColAssetStatus = "AssetStatus";
+        public const string ColCardPending = "CardPending";
+        public const string ColCategoryName = "CategoryName";
+        public const string ColDisposalDate = "DisposalDate";
+        public const string ColLastDepreciationPeriod = "LastDepreciationPeriod";
+        public const string ColLastDepreciationPeriodOrder = "LastDepreciationPeriodOrder";
+        public const string ColLastDepreciationYear = "LastDepreciationYear";
+        public const string ColNetBookValue = "NetBookValue";
+        public const string ColNotes = "Notes";
+
         private readonly DatabaseAccess _db;
         // تُخزَّن نتيجة فحص الهيكل بعد التحقق الأول بدلاً من إعادة الاستعلام في كل مرة.
         private bool? _hasExtendedColumns;
