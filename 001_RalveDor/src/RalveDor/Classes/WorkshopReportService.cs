@@ -15,6 +15,26 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class WorkshopReportService
     {
+        // Row field keys its report surface names (its SQL is hidden): each is its own name.
+        public const string BreakField = "BreakField";
+        public const string EndField = "EndField";
+        public const string EstimatedCostField = "EstimatedCostField";
+        public const string FinishField = "FinishField";
+        public const string HoursField = "HoursField";
+        public const string OrderCodeField = "OrderCodeField";
+        public const string OrderProductField = "OrderProductField";
+        public const string OrderQtyField = "OrderQtyField";
+        public const string OrderWorkerKeyField = "OrderWorkerKeyField";
+        public const string OrdersField = "OrdersField";
+        public const string PauseField = "PauseField";
+        public const string ProductIdField = "ProductIdField";
+        public const string ProductNameField = "ProductNameField";
+        public const string QtyField = "QtyField";
+        public const string StartField = "StartField";
+        public const string WorkerCodeField = "WorkerCodeField";
+        public const string WorkerIdField = "WorkerIdField";
+        public const string WorkerNameField = "WorkerNameField";
+
         private readonly DatabaseAccess _db = new DatabaseAccess();
 
         /// <summary>نتيجة تحتوي جدولي العرض (العمال والطلبات) مع الإجماليات.</summary>
