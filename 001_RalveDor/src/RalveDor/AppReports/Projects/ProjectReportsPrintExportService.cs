@@ -15,6 +15,40 @@ namespace RalveDor.AppReports.Projects
 {
     public sealed class ProjectReportsPrintExportService
     {
+        // Column keys and texts its report callers name: each is its own name, nothing invented.
+        public const string CodeColumnHeader = "CodeColumnHeader";
+        public const string ColumnCode = "ColumnCode";
+        public const string ColumnCollections = "ColumnCollections";
+        public const string ColumnCompletionF = "ColumnCompletionF";
+        public const string ColumnContractDate = "ColumnContractDate";
+        public const string ColumnContractNo = "ColumnContractNo";
+        public const string ColumnCost = "ColumnCost";
+        public const string ColumnCostCenterCode = "ColumnCostCenterCode";
+        public const string ColumnCostRatioP = "ColumnCostRatioP";
+        public const string ColumnCustomer = "ColumnCustomer";
+        public const string ColumnCustomerName = "ColumnCustomerName";
+        public const string ColumnFunding = "ColumnFunding";
+        public const string ColumnProfit = "ColumnProfit";
+        public const string ColumnProjectContractValue = "ColumnProjectContractValue";
+        public const string ColumnProjectDes = "ColumnProjectDes";
+        public const string ColumnProjectId = "ColumnProjectId";
+        public const string ColumnRemaining = "ColumnRemaining";
+        public const string ColumnRevenueCal = "ColumnRevenueCal";
+        public const string ColumnState = "ColumnState";
+        public const string ColumnSumAdv = "ColumnSumAdv";
+        public const string ColumnWipProject = "ColumnWipProject";
+        public const string CustodyColumnHeader = "CustodyColumnHeader";
+        public const string FiscalYearLabel = "FiscalYearLabel";
+        public const string IdleTitle = "IdleTitle";
+        public const string LoadFailedMessage = "LoadFailedMessage";
+        public const string NoDataHint = "NoDataHint";
+        public const string NoDataTitle = "NoDataTitle";
+        public const string PrintCodeColumn = "PrintCodeColumn";
+        public const string PrintInvoiceDateColumn = "PrintInvoiceDateColumn";
+        public const string PrintPrimaryAmountColumn = "PrintPrimaryAmountColumn";
+        public const string PrintProjectColumn = "PrintProjectColumn";
+        public const string ProjectColumnHeader = "ProjectColumnHeader";
+
         private readonly CompanyInfo _companyInfo = new CompanyInfo();
 
         public XtraReport CreateReport(DataTable source, string title, string subTitle, DateTime from, DateTime to,
@@ -542,8 +576,11 @@ namespace RalveDor.AppReports.Projects
 
         public enum ProjectReportTemplate
         {
+            // Unknown and Cancel are named by the report callers (no template chosen / dialog cancelled).
+            Unknown = 0,
             Analytical = 1,
-            Official = 2
+            Official = 2,
+            Cancel = 3
         }
     }
 }
