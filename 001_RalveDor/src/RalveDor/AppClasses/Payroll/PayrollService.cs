@@ -16,6 +16,13 @@ namespace RalveDor.AppClasses.Payroll
     /// </summary>
     public sealed class PayrollService
     {
+        // Names its methods use and the first commit lacks: the active entry status "A" (as the
+        // project operations write it), the payroll access key whose G44.* actions its checks
+        // match, and the worker categories, stored as their own names.
+        private static class Status { public const string ACTIVE = "A"; }
+        private static class Activate { public const string PayrollKey = "G44"; }
+        private static class WorkerCategories { public const string Saudi = "Saudi"; public const string NonSaudi = "NonSaudi"; }
+
         /// <summary>
         /// Code compares these values with &lt; and &gt;=, so they must stay ascending in workflow
         /// order. Reversal moves a run from Posted or Disbursed back to Reviewed.
