@@ -259,7 +259,7 @@ namespace RalveDor.AppClasses.Contracts
             var result = new ContractOperationResult();
             try
             {
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     // The stored status, re-read with forUpdate, decides whether lines may change,
                     // not the status the screen sent.
@@ -606,7 +606,7 @@ namespace RalveDor.AppClasses.Contracts
             var result = new ContractOperationResult { ContractID = contractId };
             try
             {
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     ContractHeader h = _repo.GetHeader(contractId, forUpdate: true)
                                        ?? throw new ContractRuleException("العقد لم يعد موجوداً.");
@@ -835,7 +835,7 @@ namespace RalveDor.AppClasses.Contracts
             var result = new ContractOperationResult { ContractID = contractId, CenterID = centerId };
             try
             {
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     ContractHeader h = _repo.GetHeader(contractId, forUpdate: true)
                                        ?? throw new ContractRuleException("العقد لم يعد موجوداً.");
@@ -920,7 +920,7 @@ namespace RalveDor.AppClasses.Contracts
             var result = new ContractOperationResult { ContractID = contractId };
             try
             {
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     // Read without forUpdate. Only the project profile is written, not the
                     // contract row, and the contract's status is not checked.
@@ -1065,7 +1065,7 @@ namespace RalveDor.AppClasses.Contracts
             try
             {
                 var result = new ContractOperationResult { ContractID = contractId };
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     ContractHeader h = _repo.GetHeader(contractId, forUpdate: true)
                                        ?? throw new ContractRuleException("العقد غير موجود.");
@@ -1183,7 +1183,7 @@ namespace RalveDor.AppClasses.Contracts
             try
             {
                 var result = new ContractOperationResult { ContractID = contractId };
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     ContractHeader h = _repo.GetHeader(contractId, forUpdate: true)
                                        ?? throw new ContractRuleException("العقد لم يعد موجوداً.");
@@ -1229,7 +1229,7 @@ namespace RalveDor.AppClasses.Contracts
             try
             {
                 var result = new ContractOperationResult();
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     // The source is read without forUpdate and with no status check, so any
                     // existing contract can be renewed.
@@ -1351,7 +1351,7 @@ namespace RalveDor.AppClasses.Contracts
             var result = new ContractOperationResult { ContractID = contractId };
             try
             {
-                _db.InTransaction(delegate
+                _db.InTransaction(delegate ()
                 {
                     ContractHeader h = _repo.GetHeader(contractId, forUpdate: true)
                                        ?? throw new ContractRuleException("العقد لم يعد موجوداً.");

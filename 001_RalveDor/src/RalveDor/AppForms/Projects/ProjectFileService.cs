@@ -211,7 +211,7 @@ WHERE jld.CenterID = @CenterID
                     throw Fail(customerDup.BuildMessage() + Environment.NewLine + "اختر الحساب الموجود بدلًا من إضافة حساب جديد.");
             }
 
-            db.InTransaction(delegate
+            db.InTransaction(delegate ()
             {
                 // The customer is created inside the same transaction block as the center, and its
                 // id replaces any customer already chosen on the profile.
@@ -476,7 +476,7 @@ WHERE jld.CenterID = @CenterID
             string label = String.Empty;
             int wipAccountId = 0;
             bool wipDeleted = false;
-            db.InTransaction(delegate
+            db.InTransaction(delegate ()
             {
                 DataTable info = db.GetData(
                     "SELECT CenterCode, CenterName, ProjectWIPAccountID FROM dbo.CostCenter WHERE CenterID = @CenterID",
