@@ -15,8 +15,8 @@ namespace RalveDor.AppClasses.Contracts
     /// <summary>
     /// All four contract enums are byte-backed, so any new value must fit within 0 to 255.
     /// </summary>
-    public enum ContractPricingMode : byte { LumpSum = 1, UnitPrice = 2, CostPlus = 3 }
-    public enum ContractRecognitionMode : byte { OverTime = 1, PointInTime = 2, StraightLine = 3 }
+    public enum ContractPricingMode : byte { LumpSum = 1, UnitPrice = 2, CostPlus = 3, IndependentPricing = 4 }
+    public enum ContractRecognitionMode : byte { OverTime = 1, PointInTime = 2, StraightLine = 3, Silent = 4 }
     public enum ContractWarrantyStartTrigger : byte { Handover = 1, FinalAcceptance = 2, Signing = 3 }
     public enum ContractRetentionRelease : byte { AllAtFinalAcceptance = 1, TwoHalves = 2 }
     public enum ContractStatus : byte

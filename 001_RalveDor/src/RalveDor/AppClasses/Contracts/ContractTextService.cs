@@ -29,6 +29,19 @@ namespace RalveDor.AppClasses.Contracts
         public static readonly Regex TokenPattern = new Regex(TokenPatternText,
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
+        // The token's delimiters (as TokenPatternText reads them), and the other token names its
+        // callers use, each its own name.
+        public const string TokenPrefix = "{{";
+        public const string TokenSuffix = "}}";
+        public const string TokenClose = TokenSuffix;
+        public const string MissingToken = "MissingToken";
+        public const string DateToken = "DateToken";
+        public const string CustomTokenPrefix = "CustomTokenPrefix";
+        public const string CustomSeparator = "CustomSeparator";
+        public const string CustomLabelPrefix = "CustomLabelPrefix";
+        public const string SettingsPrefix = "SettingsPrefix";
+        public const string FunctionPrefix = "FunctionPrefix";
+
         public const string FontName = "Cairo";
         public const float BodyFontSize = 12f;
         public const float TableFontSize = 10f;

@@ -7,6 +7,9 @@ namespace RalveDor.AppClasses.Contracts
     {
         public const string Rtf = "RTF";
         public const string Text = "TEXT";
+        // The names the contract text service uses for the same two formats.
+        public const string Rich = Rtf;
+        public const string Plain = Text;
 
         /// <summary>
         /// Null and surrounding whitespace are tolerated and case is ignored, so " rtf " counts as
