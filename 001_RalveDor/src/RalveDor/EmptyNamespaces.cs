@@ -2,6 +2,7 @@
 // and that no declared namespace stands for under another name: declared empty so the using resolves.
 namespace BelroFen.Classes { }
 namespace Daqiq_Morphed.Helper { }
+namespace DevExpress.XtraGrid.Locking { }
 namespace RalveDor.Admin { }
 namespace RalveDor.AppClasses.Accounts.Accounting { }
 namespace RalveDor.AppClasses.Accounts.Codes { }

@@ -3,7 +3,7 @@ using RalveDor.AppClasses.Accounts;
 
 namespace RalveDor.AppForms.Accounts
 {
-    public sealed class FrmAccountBalancesWpfHost : WpfNative.Reports.DaqiqReportHost
+    public sealed class FrmAccountBalancesWpfHost : AppForms.WpfNative.Reports.DaqiqReportHost
     {
         private readonly string _initialParentAccountCode;
 
@@ -29,7 +29,7 @@ namespace RalveDor.AppForms.Accounts
             get { return global::Localization2.UiStrings.AccountBalancesTitle(); }
         }
 
-        protected override WpfNative.Reports.IReportSurface CreateReportSurface(WpfNative.Reports.ReportPermissions permissions)
+        protected override AppForms.WpfNative.Reports.IReportSurface CreateReportSurface(AppForms.WpfNative.Reports.ReportPermissions permissions)
         {
             // The starting parent account code, possibly null, is handed to each new report
             // surface.

@@ -869,6 +869,7 @@ namespace RalveDor.AppForms.Items
             AddNewRegister(false, false);
         }
 
+#if REGSADDQUICK_LOADREG_COPY // repeats LoadRegAsync of FrmRegsAddQuick.10.cs (same signature); this copy names grids and a voucher cache the form does not have; one copy is built
         private async Task LoadRegAsync(int regId, CancellationToken ct)
         {
             // The buttons stay disabled and the wait cursor stays on for the whole load. The
@@ -960,6 +961,7 @@ namespace RalveDor.AppForms.Items
                 }
             }
         }
+#endif
 
         /// <summary>
         /// DateTime.MinValue is treated as an unset date, so an editor holding no date yields the

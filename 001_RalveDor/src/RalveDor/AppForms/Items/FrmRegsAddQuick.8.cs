@@ -69,7 +69,7 @@ namespace RalveDor.AppForms.Items
 
         private async void RunDAsync(object sender, EventArgs e)
         {
-            await ExecuteAsync();
+            await SaveAndPrintAsync();
         }
 
         private void OnRefreshClick(object sender, EventArgs e)

@@ -369,7 +369,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async Task ExecuteAsync()
+        private async Task SaveAndPrintAsync()
         {
             // A second request while a save is running is rejected instead of starting another
             // save.

@@ -88,6 +88,7 @@ namespace RalveDor.AppForms.Items
         private NavigationIntent _navIntent;
 
         private IContainer components;
+#if REGSADDQUICK_FIELDS_COPY // repeats the control fields that FrmRegsAddQuick.7.cs (InitializeComponent) declares; one copy is built
         private DevExpress.XtraLayout.LayoutControl layoutControl1;
         private DevExpress.XtraGrid.GridControl DetailsGrid;
         private GridView AccountGrid;
@@ -137,6 +138,7 @@ namespace RalveDor.AppForms.Items
         private DevExpress.XtraLayout.LayoutControlItem layoutControlItemExchangeRate;
         private DevExpress.XtraLayout.LayoutControlItem layoutControlItemCostCenter;
         private DevExpress.XtraLayout.EmptySpaceItem emptySpaceItem2;
+#endif
 
         public bool HasUnsavedWork
         {

@@ -1,0 +1,25 @@
+using System.Data;
+using RalveDor.AppForms.WpfNative;
+
+namespace RalveDor.AppForms.Accounts
+{
+    /// <summary>Plainest surface of FrmFinancialPackage: the fiscal years (Fiscal_Year.GetAll) to build a package for.</summary>
+    public sealed class FinancialPackageWpfSurface : PlainListSurface
+    {
+        public void InitializeSurface()
+        {
+            ShowRows(() => new Fiscal_Year().GetAll().DefaultView);
+        }
+
+        public void SelectFiscalYear(int fiscalYearId)
+        {
+            if (!(Grid.ItemsSource is DataView view))
+                return;
+            foreach (DataRowView row in view)
+            {
+                if (System.Convert.ToInt32(row.Row[0]) == fiscalYearId)
+                    Grid.SelectedItem = row;
+            }
+        }
+    }
+}
