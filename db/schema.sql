@@ -569,3 +569,931 @@ INSERT IGNORE INTO systemusers (SystemAccountID) VALUES (1);
 INSERT IGNORE INTO units (UnitID, UnitName) VALUES (1, 'قطعة');
 INSERT IGNORE INTO itemcategories (CategoryID, CategoryName) VALUES (1, 'عام');
 INSERT IGNORE INTO pos_payment_methods (PaymentMethodID, MethodName, MethodKind, IsCashDrawer, SettlementAccountID, DisplayOrder, IsActive) VALUES (1, 'نقدي', 'Cash', 1, 8, 1, 1);
+
+-- =====================================================================================
+-- Desktop (001_RalveDor): sign-in.
+-- What the desktop reads from the connection check to the main window, on the gateway's tables
+-- above (the two programs share one database): users and roles through vw_users_full and
+-- dbo_approles, the company row through the view company over companyinfo, the active fiscal year
+-- through the view accounting_fiscal_years over fiscal_years and the table accounting_app_state,
+-- role_policy, role_permissions / user_permissions (vw_user_permissions), systemrecords (the
+-- sign-in log) and setup_registration (whose presence marks a database built from the schema).
+-- Sign-in: user admin, password admin123 (the gateway's row above; FrmLogin and
+-- HybridAuthenticationService check the same BCrypt hash).
+-- =====================================================================================
+
+ALTER TABLE users
+  ADD COLUMN IF NOT EXISTS Image LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS CashBoxID INT NULL,
+  ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL;
+
+CREATE OR REPLACE VIEW vw_users_full AS
+SELECT u.UserID, u.UserName, u.FullName, u.PasswordHash, u.RoleID, r.RoleName, u.IsActive, u.Image,
+       u.CashBoxID, u.DefaultCostCenterID
+FROM users u
+LEFT JOIN roles r ON r.RoleID = u.RoleID;
+
+-- PermissionRepository.GetRoleName reads the role name from dbo_approles.
+CREATE OR REPLACE VIEW dbo_approles AS SELECT RoleID, RoleName FROM roles;
+
+ALTER TABLE role_policy
+  ADD COLUMN IF NOT EXISTS RoleName VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS MaxExpensesPct DECIMAL(9,3) NULL,
+  ADD COLUMN IF NOT EXISTS MaxGiftValuePct DECIMAL(9,3) NULL,
+  ADD COLUMN IF NOT EXISTS EditLockMinutes INT NULL,
+  ADD COLUMN IF NOT EXISTS GrantSource VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS SourceRoleID INT NULL;
+
+-- The permission flags of PermissionSchema beyond the gateway's.
+ALTER TABLE role_permissions
+  ADD COLUMN IF NOT EXISTS CanReprint TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanClosePeriod TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellPartial TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellDelivery TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanBackdate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeInvoiceCode TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetAdditions TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetTax TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanAllocateExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanExceedCreditLimit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorHighDisc TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorCreditOver TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorEdit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePayType TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangeCustomer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePrice TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanViewProfit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDeleteInvoiceLine TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangePayTypeAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeCustomerAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanGift TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanConvertQuotation TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUnpost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanVoid TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUseForeignCurrency TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOverrideExchangeRate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOpenCashDrawer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDiscount TINYINT NULL;
+ALTER TABLE user_permissions
+  ADD COLUMN IF NOT EXISTS CanReprint TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanClosePeriod TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellPartial TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellDelivery TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanBackdate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeInvoiceCode TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetAdditions TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSetTax TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanAllocateExpenses TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanSellBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanExceedCreditLimit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorHighDisc TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorCreditOver TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorEdit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePayType TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangeCustomer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorBelowCost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS RequireSupervisorChangePrice TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanViewProfit TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDeleteInvoiceLine TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangePayTypeAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanChangeCustomerAfterSave TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanGift TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanConvertQuotation TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUnpost TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanVoid TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanNavigate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanUseForeignCurrency TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOverrideExchangeRate TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanOpenCashDrawer TINYINT NULL,
+  ADD COLUMN IF NOT EXISTS CanDiscount TINYINT NULL;
+
+-- User.Delete removes a user's rows through this name.
+CREATE OR REPLACE VIEW vw_user_permissions AS SELECT * FROM user_permissions;
+
+ALTER TABLE systemrecords
+  ADD COLUMN IF NOT EXISTS IPAddress VARCHAR(64) NULL,
+  ADD COLUMN IF NOT EXISTS SessionId VARCHAR(64) NULL;
+
+-- CompanyInfo reads and writes the company row as company.
+ALTER TABLE companyinfo
+  ADD COLUMN IF NOT EXISTS Email VARCHAR(150) NULL,
+  ADD COLUMN IF NOT EXISTS Activity VARCHAR(200) NULL,
+  ADD COLUMN IF NOT EXISTS Logo LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS StampImage LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS SignatureImage LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS SocialQrImage LONGBLOB NULL,
+  ADD COLUMN IF NOT EXISTS AllowMultiCurrency TINYINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS RealizedFxGainAccID INT NULL,
+  ADD COLUMN IF NOT EXISTS RealizedFxLossAccID INT NULL,
+  ADD COLUMN IF NOT EXISTS UnrealizedFxGainAccID INT NULL,
+  ADD COLUMN IF NOT EXISTS UnrealizedFxLossAccID INT NULL;
+CREATE OR REPLACE VIEW company AS
+SELECT CompanyID, CompanyName, Address, Phone, Email, CurrName, Logo, StampImage, SignatureImage, SocialQrImage,
+       Activity, BaseCurrencyID, AllowMultiCurrency, RealizedFxGainAccID, RealizedFxLossAccID,
+       UnrealizedFxGainAccID, UnrealizedFxLossAccID
+FROM companyinfo;
+
+-- DaqiqFiscalYearContext reads the fiscal years as accounting_fiscal_years and the active one
+-- from accounting_app_state.
+ALTER TABLE fiscal_years ADD COLUMN IF NOT EXISTS IsDeleted TINYINT NOT NULL DEFAULT 0;
+CREATE OR REPLACE VIEW accounting_fiscal_years AS
+SELECT FiscalYearID AS fiscal_year_id, Name AS name, StartDate AS start_date, EndDate AS end_date,
+       IsClosed AS is_closed, IsDeleted AS is_deleted
+FROM fiscal_years;
+CREATE TABLE IF NOT EXISTS accounting_app_state (
+  state_id INT NOT NULL PRIMARY KEY,
+  active_fiscal_year_id INT NULL
+);
+
+-- DaqiqSchemaContract.ValidateApplicationSchema only checks that this table exists.
+CREATE TABLE IF NOT EXISTS setup_registration (
+  RegistrationID INT NOT NULL AUTO_INCREMENT PRIMARY KEY
+);
+
+-- Rows: the owner role's limits (those PermissionRepository gives role 1 by default) and the
+-- open fiscal year above as the active one.
+INSERT IGNORE INTO role_policy (RoleID, RoleName, MaxDiscountPctLine, MaxDiscountPctInvoice, MaxPriceChangePct,
+  MaxExpensesPct, MaxGiftValuePct, BackdateMaxDays, EditLockMinutes)
+VALUES (1, 'مدير النظام', 100, 100, 100, 100, 100, 365, 0);
+INSERT IGNORE INTO accounting_app_state (state_id, active_fiscal_year_id) VALUES (1, 1);
+
+-- =====================================================================================
+-- desktop: sales, purchases and invoices; inventory and items (issues 10 and 11).
+-- Typed from the plain SQL of MelroliaSerialService (serial numbers of invoice lines,
+-- transfers, write-offs and stock counts) and LetterOfCreditService (letters of credit), on the
+-- gateway's tables above (itemsunit, stores, invoices).
+-- =====================================================================================
+
+-- Serial settings of an item unit: MelroliaSerialService reads them from item_unit by its ID.
+ALTER TABLE itemsunit
+  ADD COLUMN IF NOT EXISTS serial_required_on_in TINYINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS serial_required_on_out TINYINT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS warranty_months INT NOT NULL DEFAULT 0;
+CREATE OR REPLACE VIEW item_unit AS
+SELECT ItemUnitID AS ID, ItemID AS item_id, UnitID AS unit_id, TracksSerial AS tracks_serial,
+       serial_required_on_in, serial_required_on_out, warranty_months
+FROM itemsunit;
+
+-- One row per serial number; Status follows SerialStatus (0 in stock ... ).
+CREATE TABLE IF NOT EXISTS item_serials (
+  ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  item_id INT NULL,
+  item_unit_id INT NOT NULL,
+  serial_no VARCHAR(100) NOT NULL,
+  current_store_id INT NULL,
+  Status INT NOT NULL DEFAULT 0,
+  unit_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  layer_id BIGINT NULL,
+  in_invoice_id INT NULL,
+  received_date DATETIME NULL,
+  Inbound_invoice_id INT NULL,
+  Inbound_detail_id INT NULL,
+  Inbound_store_id INT NULL,
+  Inbound_account_id INT NULL,
+  Outbound_invoice_id INT NULL,
+  Outbound_detail_id INT NULL,
+  Outbound_account_id INT NULL,
+  Outbound_date DATETIME NULL,
+  customer_account_id INT NULL,
+  warranty_months INT NOT NULL DEFAULT 0,
+  warranty_start_date DATETIME NULL,
+  KEY ix_item_serials_unit_no (item_unit_id, serial_no),
+  KEY ix_item_serials_store (item_unit_id, current_store_id, Status)
+);
+
+-- Serials of invoice lines: ID is the invoice id, qty_sign +1 in / -1 out.
+CREATE TABLE IF NOT EXISTS invoice_serials (
+  RowID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ID INT NOT NULL,
+  invoice_detail_id INT NULL,
+  lineNo INT NULL,
+  item_unit_id INT NOT NULL,
+  Store_cs_id INT NULL,
+  serial_id BIGINT NOT NULL DEFAULT 0,
+  SerialNo VARCHAR(100) NULL,
+  unit_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  layer_id BIGINT NULL,
+  qty_sign INT NOT NULL DEFAULT 1,
+  KEY ix_invoice_serials_invoice (ID)
+);
+
+-- Serial movements: m_type is SerialMoveType, m_key the document (invoice, transfer, count).
+CREATE TABLE IF NOT EXISTS inventory_transactions_serials (
+  ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  serial_id BIGINT NOT NULL,
+  m_type INT NOT NULL,
+  Store_cs_id INT NULL,
+  Store_cs_id_to INT NULL,
+  Status_from INT NULL,
+  Status_to INT NULL,
+  m_key INT NOT NULL,
+  User_ID INT NULL,
+  center_id INT NULL,
+  m_cmnt VARCHAR(500) NULL,
+  m_Date DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  KEY ix_its_key (m_key, m_type)
+);
+
+-- Letters of credit (LC-yyyy-MM-nnn) and their goods.
+CREATE TABLE IF NOT EXISTS letters_of_credit (
+  lc_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  lc_code VARCHAR(30) NOT NULL,
+  title VARCHAR(300) NULL,
+  product_code VARCHAR(100) NULL,
+  supplier_account_id INT NULL,
+  cost_center_id INT NULL,
+  issue_date DATE NULL,
+  acceptance_date DATE NULL,
+  expiry_date DATE NULL,
+  currency_id INT NULL,
+  exchange_rate DECIMAL(18,6) NOT NULL DEFAULT 1,
+  total_fob_amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  total_landed_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  total_landed_cost_egp DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status INT NOT NULL DEFAULT 0,
+  notes VARCHAR(1000) NULL,
+  meta_json LONGTEXT NULL,
+  created_by INT NULL,
+  updated_by INT NULL,
+  KEY ix_letters_of_credit_code (lc_code)
+);
+CREATE TABLE IF NOT EXISTS letters_of_credit_items (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  lc_id INT NOT NULL,
+  line_no INT NOT NULL,
+  item_unit_id INT NULL,
+  item_name VARCHAR(300) NULL,
+  quantity DECIMAL(18,4) NOT NULL DEFAULT 0,
+  unit_price_fob DECIMAL(18,4) NOT NULL DEFAULT 0,
+  total_landed_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  notes VARCHAR(500) NULL,
+  KEY ix_lc_items_lc (lc_id)
+);
+-- desktop: area C (fixed assets, contracts, leases, projects, payroll; restaurant and POS,
+-- production, concrete, workshop, warranty, pharmacy insurance claims).
+-- One table per name the services' plain SQL reads and writes, each typed from its use there
+-- (ids INT, dates DATETIME, amounts DECIMAL(18,4), flags TINYINT(1), status text). The
+-- pharmacy prescription/patient/doctor SQL is hidden behind UiStrings and has no table here.
+-- Re-runnable: CREATE TABLE IF NOT EXISTS.
+-- =====================================================================================
+CREATE TABLE IF NOT EXISTS `asset_classes` (
+  `asc_id` INT NOT NULL AUTO_INCREMENT,
+  `asc_accum_acc` INT NULL,
+  `asc_active` TINYINT(1) NOT NULL DEFAULT 0,
+  `asc_asset_acc` INT NULL,
+  `asc_code` VARCHAR(255) NULL,
+  `asc_depreciable` TINYINT(1) NOT NULL DEFAULT 0,
+  `asc_exp_acc` INT NULL,
+  `asc_group` VARCHAR(255) NULL,
+  `asc_life_months` INT NULL,
+  `asc_method` VARCHAR(255) NULL,
+  `asc_name` VARCHAR(255) NULL,
+  `asc_notes` TEXT NULL,
+  `asc_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `asc_residual_pct` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `asc_sort` INT NULL,
+  `asc_system` TINYINT(1) NOT NULL DEFAULT 0,
+  `asc_tax_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`asc_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `fixed_asset_events` (
+  `EventID` INT NOT NULL AUTO_INCREMENT,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AssetCode` VARCHAR(255) NULL,
+  `AssetID` INT NULL,
+  `AssetName` VARCHAR(255) NULL,
+  `CancellationReason` DATETIME NULL,
+  `CancelledBy` INT NULL,
+  `CancelledOn` DATETIME NULL,
+  `CreatedBy` INT NULL,
+  `EffectiveDate` DATETIME NULL,
+  `EventType` INT NULL,
+  `NewAccumDepAccountID` INT NULL,
+  `NewActivityName` VARCHAR(255) NULL,
+  `NewAssetAccountID` INT NULL,
+  `NewAssetClassID` INT NULL,
+  `NewCostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `NewDepExpenseAccountID` INT NULL,
+  `NewFunderName` VARCHAR(255) NULL,
+  `NewMethod` VARCHAR(255) NULL,
+  `NewRatePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `NewResidualValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `NewStatus` VARCHAR(32) NULL,
+  `Notes` TEXT NULL,
+  `OldAccumDepAccountID` INT NULL,
+  `OldAssetAccountID` INT NULL,
+  `OldAssetClassID` INT NULL,
+  `OldCostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `OldDepExpenseAccountID` INT NULL,
+  `OldStatus` VARCHAR(32) NULL,
+  `reg_head_id` INT NULL,
+  `reversal_reg_head_id` INT NULL,
+  `useful_life_months` INT NULL,
+  PRIMARY KEY (`EventID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `depreciationruns` (
+  `RunID` INT NOT NULL AUTO_INCREMENT,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AssetID` INT NULL,
+  `CancelReason` DATETIME NULL,
+  `CancelledBy` INT NULL,
+  `CancelledDate` DATETIME NULL,
+  `CreatedDate` DATETIME NULL,
+  `FiscalYearID` INT NULL,
+  `IsCancelled` TINYINT(1) NOT NULL DEFAULT 0,
+  `Month` INT NULL,
+  `RegHeadCode` VARCHAR(255) NULL,
+  `RegHeadID` INT NULL,
+  `ReversalRegHeadID` INT NULL,
+  `Year` INT NULL,
+  PRIMARY KEY (`RunID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contracts` (
+  `ContractID` INT NOT NULL AUTO_INCREMENT,
+  `ActivityCode` VARCHAR(255) NULL,
+  `AdvancePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AdvanceRecoveryPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ApprovedAt` DATETIME NULL,
+  `ApprovedBy` INT NULL,
+  `CenterID` INT NULL,
+  `ContractDate` DATETIME NULL,
+  `ContractNo` INT NULL,
+  `ContractSeq` INT NULL,
+  `CostPlusPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreatedBy` INT NULL,
+  `CurrencyID` INT NULL,
+  `CurrentValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CurrentValueBC` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CustomFieldsJson` DATETIME NULL,
+  `DerivedState` VARCHAR(255) NULL,
+  `Direction` DATETIME NULL,
+  `DraftCode` VARCHAR(255) NULL,
+  `EndDate` DATETIME NULL,
+  `ExchangeRate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ExternalRef` VARCHAR(255) NULL,
+  `FinalAcceptanceDate` DATETIME NULL,
+  `HandoverDate` DATETIME NULL,
+  `IsEnded` TINYINT(1) NOT NULL DEFAULT 0,
+  `MaintenanceProvisionPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `NumberScope` VARCHAR(255) NULL,
+  `OriginalValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `OurRepresentative` VARCHAR(255) NULL,
+  `OurTitle` VARCHAR(255) NULL,
+  `ParentContractID` INT NULL,
+  `PartyAccountID` INT NULL,
+  `PartyAddress` TEXT NULL,
+  `PartyEmail` VARCHAR(255) NULL,
+  `PartyName` VARCHAR(255) NULL,
+  `PartyPhone` VARCHAR(255) NULL,
+  `PartyRepresentative` VARCHAR(255) NULL,
+  `PartyTitle` VARCHAR(255) NULL,
+  `PenaltyCapPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `PenaltyPerDay` VARCHAR(255) NULL,
+  `PricingMode` VARCHAR(255) NULL,
+  `RecognitionMode` VARCHAR(255) NULL,
+  `RenewedFromContractID` INT NULL,
+  `RetentionPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RetentionRelease` VARCHAR(255) NULL,
+  `RowVer` VARCHAR(255) NULL,
+  `SignedDate` DATETIME NULL,
+  `SiteAddress` TEXT NULL,
+  `SiteName` VARCHAR(255) NULL,
+  `StartDate` DATETIME NULL,
+  `Status` VARCHAR(32) NULL,
+  `TemplateID` INT NULL,
+  `TerminatedAt` DATETIME NULL,
+  `TerminationReason` DATETIME NULL,
+  `Title` VARCHAR(255) NULL,
+  `UpdatedAt` DATETIME NULL,
+  `UpdatedBy` DATETIME NULL,
+  `ValueIncludesTax` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyMonths` INT NULL,
+  `WarrantyStartTrigger` VARCHAR(255) NULL,
+  PRIMARY KEY (`ContractID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contractlines` (
+  `LineID` INT NOT NULL AUTO_INCREMENT,
+  `AmendmentID` INT NULL,
+  `ChangeType` INT NULL,
+  `ContractID` INT NULL,
+  `Description` DATETIME NULL,
+  `ItemUnitID` INT NULL,
+  `LineKind` INT NULL,
+  `LineNo` INT NULL,
+  `LineTotal` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `Quantity` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UnitName` VARCHAR(255) NULL,
+  `UnitPrice` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyMonths` INT NULL,
+  PRIMARY KEY (`LineID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contractmilestones` (
+  `MilestoneID` INT NOT NULL AUTO_INCREMENT,
+  `AchievedDate` DATETIME NULL,
+  `AmendmentID` INT NULL,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AmountToBill` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `BilledAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CarriedIn` VARCHAR(255) NULL,
+  `ContractID` INT NULL,
+  `DueAfterDays` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `InvoiceID` INT NULL,
+  `IsAdvance` TINYINT(1) NOT NULL DEFAULT 0,
+  `Percent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `PlannedDate` DATETIME NULL,
+  `RegHeadID` INT NULL,
+  `SanadID` INT NULL,
+  `SeqNo` INT NULL,
+  `Status` VARCHAR(32) NULL,
+  `SupersededByAmendmentID` INT NULL,
+  `Title` VARCHAR(255) NULL,
+  `TriggerType` INT NULL,
+  PRIMARY KEY (`MilestoneID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contractamendments` (
+  `AmendmentID` INT NOT NULL AUTO_INCREMENT,
+  `AmendmentCode` VARCHAR(255) NULL,
+  `AmendmentDate` DATETIME NULL,
+  `AmendmentNo` INT NULL,
+  `ApprovedAt` DATETIME NULL,
+  `ApprovedBy` INT NULL,
+  `ContractID` INT NULL,
+  `CreatedBy` INT NULL,
+  `EffectiveDate` DATETIME NULL,
+  `EndDateAfter` DATETIME NULL,
+  `EndDateBefore` DATETIME NULL,
+  `EstimatedCostChange` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ExternalRef` VARCHAR(255) NULL,
+  `IfrsTreatment` VARCHAR(255) NULL,
+  `KindFlags` VARCHAR(255) NULL,
+  `PricePending` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Reason` DATETIME NULL,
+  `Status` VARCHAR(32) NULL,
+  `ValueAfter` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ValueBefore` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ValueChange` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`AmendmentID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `ount_contracttexts` (
+  `TextID` INT NOT NULL AUTO_INCREMENT,
+  `AmendmentID` INT NULL,
+  `Body` TEXT NULL,
+  `BodyHash` TEXT NULL,
+  `ContractID` INT NULL,
+  `CreatedBy` INT NULL,
+  `Format` DATETIME NULL,
+  `IsCurrent` TINYINT(1) NOT NULL DEFAULT 0,
+  `Note` VARCHAR(255) NULL,
+  `RenderedBody` TEXT NULL,
+  `TemplateID` INT NULL,
+  `VersionNo` INT NULL,
+  PRIMARY KEY (`TextID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `lease_contracts` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `approved_by` INT NULL,
+  `contract_no` INT NULL,
+  `cost_center_id` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `created_at` DATETIME NULL,
+  `created_by` INT NULL,
+  `end_date` DATETIME NULL,
+  `initial_liability` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `lease_parameters_json` DATETIME NULL,
+  `lease_type` INT NULL,
+  `lessor_account_id` INT NULL,
+  `notes` TEXT NULL,
+  `recognized_at` DATETIME NULL,
+  `start_date` DATETIME NULL,
+  `status` VARCHAR(32) NULL,
+  `terminated_at` DATETIME NULL,
+  `title` VARCHAR(255) NULL,
+  `total_payments` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `lease_schedule` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `lease_contract_id` INT NULL,
+  `payment_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `period_date` DATETIME NULL,
+  `period_label` VARCHAR(255) NULL,
+  `period_no` INT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pay_payroll` (
+  `PayrollID` INT NOT NULL AUTO_INCREMENT,
+  `AccountID` INT NULL,
+  `AmountSalaries` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreatedAt` DATETIME NULL,
+  `Notes` TEXT NULL,
+  `PayrollCode` VARCHAR(255) NULL,
+  `PayrollParameters` TEXT NULL,
+  `PeriodEnd` VARCHAR(255) NULL,
+  `PeriodStart` VARCHAR(255) NULL,
+  `RunDate` DATETIME NULL,
+  `StatusCode` VARCHAR(255) NULL,
+  `Title` VARCHAR(255) NULL,
+  `TotalGross` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UpdatedAt` DATETIME NULL,
+  `UserID` INT NULL,
+  PRIMARY KEY (`PayrollID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pay_payroll_lines` (
+  `LineID` INT NOT NULL AUTO_INCREMENT,
+  `AccountID` INT NULL,
+  `Credit` VARCHAR(255) NULL,
+  `Debit` VARCHAR(255) NULL,
+  `Description` DATETIME NULL,
+  `LineNo` INT NULL,
+  `Notes` TEXT NULL,
+  `PayrollID` INT NULL,
+  PRIMARY KEY (`LineID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pos_shifts` (
+  `ShiftID` INT NOT NULL AUTO_INCREMENT,
+  `CashDifference` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ClosedAt` DATETIME NULL,
+  `ClosedBy` INT NULL,
+  `CountedCash` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreatedBy` INT NULL,
+  `ExpectedCash` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `LinkedPaymentTransactionID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `MainCashBoxID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `OpenedAt` DATETIME NULL,
+  `OpeningCash` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `PosID` INT NULL,
+  `Status` VARCHAR(32) NULL,
+  `UserID` INT NULL,
+  PRIMARY KEY (`ShiftID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pos_shift_payments` (
+  `PaymentID` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`PaymentID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tblMelroliaRestaurantTables` (
+  `TableID` INT NOT NULL AUTO_INCREMENT,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `Seats` INT NULL,
+  `SortOrder` INT NULL,
+  `TableName` VARCHAR(255) NULL,
+  `Zone` VARCHAR(255) NULL,
+  PRIMARY KEY (`TableID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tblMelroliaRestaurantSessions` (
+  `SessionID` INT NOT NULL AUTO_INCREMENT,
+  `ClosedAt` DATETIME NULL,
+  `CreatedByUserID` INT NULL,
+  `GuestsCount` INT NULL,
+  `Notes` TEXT NULL,
+  `OpenedAt` DATETIME NULL,
+  `Status` VARCHAR(32) NULL,
+  `TableID` INT NULL,
+  PRIMARY KEY (`SessionID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tblMelroliaRestaurantOrders` (
+  `OrderID` INT NOT NULL AUTO_INCREMENT,
+  `ClosedAt` DATETIME NULL,
+  PRIMARY KEY (`OrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tb_KitchenStation` (
+  `StationID` INT NOT NULL AUTO_INCREMENT,
+  `CategoryID` INT NULL,
+  `CategoryName` VARCHAR(255) NULL,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 0,
+  `PrintCustomerStub` VARCHAR(255) NULL,
+  `PrinterName` VARCHAR(255) NULL,
+  `SortOrder` INT NULL,
+  `WindowName` VARCHAR(255) NULL,
+  PRIMARY KEY (`StationID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `finished_goods_production_order` (
+  `OrderID` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`OrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `finished_goods_production_order_line` (
+  `LineID` INT NOT NULL AUTO_INCREMENT,
+  `BaseRequiredQty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ComponentItemUnitID` INT NULL,
+  `IsRawMaterial` TINYINT(1) NOT NULL DEFAULT 0,
+  `ProducedQty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `ProductionOrderID` INT NULL,
+  `RequiredQty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UnitCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`LineID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `concrete_order` (
+  `OrderID` INT NOT NULL AUTO_INCREMENT,
+  `assigned_pump_vehicle_id` INT NULL,
+  `concrete_order_id` INT NULL,
+  `contact_person` DATETIME NULL,
+  `contact_phone` VARCHAR(255) NULL,
+  `created_at` DATETIME NULL,
+  `created_by_user_id` INT NULL,
+  `customer_account_id` INT NULL,
+  `delivered_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `mix_design_id` INT NULL,
+  `mix_version_id` INT NULL,
+  `notes` TEXT NULL,
+  `order_code` VARCHAR(255) NULL,
+  `order_date` DATETIME NULL,
+  `price_per_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `project_id` INT NULL,
+  `pump_required` VARCHAR(255) NULL,
+  `site_location` DATETIME NULL,
+  `slump_required` VARCHAR(255) NULL,
+  `status` VARCHAR(32) NULL,
+  `total_requested_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`OrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `concrete_mix_design` (
+  `MixDesignID` INT NOT NULL AUTO_INCREMENT,
+  `mix_code` VARCHAR(255) NULL,
+  `mix_design_id` INT NULL,
+  `mix_name` VARCHAR(255) NULL,
+  PRIMARY KEY (`MixDesignID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `concrete_dispatches` (
+  `DispatchID` INT NOT NULL AUTO_INCREMENT,
+  `arrival_time` DATETIME NULL,
+  `created_by_user_id` INT NULL,
+  `dispatch_code` VARCHAR(255) NULL,
+  `dispatch_time` DATETIME NULL,
+  `driver_id` INT NULL,
+  `loaded_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `notes` TEXT NULL,
+  `order_id` INT NULL,
+  `pouring_end_time` DATETIME NULL,
+  `pouring_start_time` DATETIME NULL,
+  `return_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `return_reason` DATETIME NULL,
+  `slump_measured` VARCHAR(255) NULL,
+  `status` VARCHAR(32) NULL,
+  `ticket_number` INT NULL,
+  `vehicle_code` VARCHAR(255) NULL,
+  `vehicle_id` INT NULL,
+  `vehicle_plate` VARCHAR(255) NULL,
+  `vehicle_type` INT NULL,
+  `water_added_liters` VARCHAR(255) NULL,
+  PRIMARY KEY (`DispatchID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `tbl_workshop_lab_tests` (
+  `TestID` INT NOT NULL AUTO_INCREMENT,
+  `age_days` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `break_force_kn` VARCHAR(255) NULL,
+  `client_name` VARCHAR(255) NULL,
+  `compressive_mpa` VARCHAR(255) NULL,
+  `created_at` DATETIME NULL,
+  `cube_number` INT NULL,
+  `dispatch_id` INT NULL,
+  `dispatch_number` INT NULL,
+  `is_passed` TINYINT(1) NOT NULL DEFAULT 0,
+  `notes` TEXT NULL,
+  `order_id` INT NULL,
+  `order_number` INT NULL,
+  `required_mpa` VARCHAR(255) NULL,
+  `sample_date` DATETIME NULL,
+  `sampled_by` INT NULL,
+  `slump_cm` VARCHAR(255) NULL,
+  `temp_c` VARCHAR(255) NULL,
+  `test_code` VARCHAR(255) NULL,
+  `test_id` INT NULL,
+  `tested_by_user_id` INT NULL,
+  PRIMARY KEY (`TestID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `daqiq_vehicles` (
+  `VehicleID` INT NOT NULL AUTO_INCREMENT,
+  `Active` TINYINT(1) NOT NULL DEFAULT 0,
+  `MeterReading` VARCHAR(255) NULL,
+  `PlateNo` INT NULL,
+  `VehicleCode` VARCHAR(255) NULL,
+  `VehicleName` VARCHAR(255) NULL,
+  PRIMARY KEY (`VehicleID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `daqiq_vehicle_logs` (
+  `LogID` INT NOT NULL AUTO_INCREMENT,
+  `Active` TINYINT(1) NOT NULL DEFAULT 0,
+  `CostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CreateUserID` INT NULL,
+  `ExpenseAccID` INT NULL,
+  `LogDate` DATETIME NULL,
+  `LogType` INT NULL,
+  `Notes` TEXT NULL,
+  `OdometerReading` VARCHAR(255) NULL,
+  `PaidAccID` INT NULL,
+  `PlateNo` INT NULL,
+  `QtyLiters` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RegHeadId` INT NULL,
+  `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `VehicleCode` VARCHAR(255) NULL,
+  `VehicleID` INT NULL,
+  `VehicleLogID` INT NULL,
+  `VehicleName` VARCHAR(255) NULL,
+  PRIMARY KEY (`LogID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_workers` (
+  `WorkerID` INT NOT NULL AUTO_INCREMENT,
+  `WorkerName` VARCHAR(255) NULL,
+  `created_by` INT NULL,
+  `daily_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `display_name` VARCHAR(255) NULL,
+  `is_active` TINYINT(1) NOT NULL DEFAULT 0,
+  `is_driver` TINYINT(1) NOT NULL DEFAULT 0,
+  `national_id` INT NULL,
+  `notes` TEXT NULL,
+  `phone` VARCHAR(255) NULL,
+  `pin_hash` VARCHAR(255) NULL,
+  `pin_salt` VARCHAR(255) NULL,
+  `role_title` VARCHAR(255) NULL,
+  `user_id` INT NULL,
+  `username` VARCHAR(255) NULL,
+  `wage_account_id` INT NULL,
+  `worker_code` VARCHAR(255) NULL,
+  `worker_id` INT NULL,
+  PRIMARY KEY (`WorkerID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_repair_orders` (
+  `RepairOrderID` INT NOT NULL AUTO_INCREMENT,
+  `AssignedWorkerID` INT NULL,
+  `CreatedByUserID` INT NULL,
+  `CustomerAccountID` INT NULL,
+  `CustomerDueAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `FinishedDate` DATETIME NULL,
+  `IsUnderWarranty` TINYINT(1) NOT NULL DEFAULT 0,
+  `ItemDescription` DATETIME NULL,
+  `Notes` TEXT NULL,
+  `OrderCode` VARCHAR(255) NULL,
+  `OrderDate` DATETIME NULL,
+  `RegHeadID` INT NULL,
+  `SerialNo` INT NULL,
+  `Status` VARCHAR(32) NULL,
+  `StoreID` INT NULL,
+  `TotalAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalLaborCharge` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalLaborHours` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalPartsCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalPartsSale` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyCoveredAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WarrantyPolicy` VARCHAR(255) NULL,
+  `WorkerName` VARCHAR(255) NULL,
+  PRIMARY KEY (`RepairOrderID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_repair_parts` (
+  `PartID` INT NOT NULL AUTO_INCREMENT,
+  `IsWarrantyCovered` TINYINT(1) NOT NULL DEFAULT 0,
+  `ItemUnitID` INT NULL,
+  `Notes` TEXT NULL,
+  `Qty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RepairOrderID` INT NULL,
+  `SalePrice` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `StockTransactionID` INT NULL,
+  `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `TotalSale` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UnitCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`PartID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `workshop_repair_labor` (
+  `LaborID` INT NOT NULL AUTO_INCREMENT,
+  `CustomerCharge` VARCHAR(255) NULL,
+  `Description` DATETIME NULL,
+  `HourlyRate` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Hours` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `IsWarrantyCovered` TINYINT(1) NOT NULL DEFAULT 0,
+  `Notes` TEXT NULL,
+  `RepairOrderID` INT NULL,
+  `TotalInternalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `WorkerID` INT NULL,
+  PRIMARY KEY (`LaborID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `warranty_policy` (
+  `PolicyID` INT NOT NULL AUTO_INCREMENT,
+  `DurationMonths` INT NULL,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 0,
+  `LaborMonths` INT NULL,
+  `Name` VARCHAR(255) NULL,
+  `Notes` TEXT NULL,
+  `PartsMonths` INT NULL,
+  `PolicyCode` VARCHAR(255) NULL,
+  `PrintCertificate` VARCHAR(255) NULL,
+  `PrintTermsOnInvoice` VARCHAR(255) NULL,
+  `Provider` VARCHAR(255) NULL,
+  `ProvisionRatePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `RequireSerial` VARCHAR(255) NULL,
+  `StartTrigger` VARCHAR(255) NULL,
+  `TermsTemplateID` INT NULL,
+  `WarrantyType` INT NULL,
+  PRIMARY KEY (`PolicyID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `term_templates` (
+  `TemplateID` INT NOT NULL AUTO_INCREMENT,
+  `BodyHtml` TEXT NULL,
+  `Code` VARCHAR(255) NULL,
+  `Format` DATETIME NULL,
+  `Name` VARCHAR(255) NULL,
+  PRIMARY KEY (`TemplateID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pharmacy_insurance_claims` (
+  `ClaimID` INT NOT NULL AUTO_INCREMENT,
+  `approved_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `claim_date` DATETIME NULL,
+  `claim_ref` VARCHAR(255) NULL,
+  `claim_status` VARCHAR(32) NULL,
+  `contractual_discount_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `created_by_user_id` INT NULL,
+  `created_date` DATETIME NULL,
+  `insurance_company_id` INT NULL,
+  `notes` TEXT NULL,
+  `reg_head_id` INT NULL,
+  `rejected_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `settled_at` DATETIME NULL,
+  `total_claim_amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`ClaimID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `projectprofile` (
+  `ProfileID` INT NOT NULL AUTO_INCREMENT,
+  `CenterID` INT NULL,
+  `ProjectCode` VARCHAR(255) NULL,
+  `StatusCode` VARCHAR(255) NULL,
+  PRIMARY KEY (`ProfileID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+
+-- =====================================================================================
+-- desktop: settings and system tools; users and permissions, AI assistant, sync and the
+-- mobile link (issues 15 and 16). Users, roles, permissions and systemrecords are in the
+-- desktop sign-in section above; backups keep their policy and history as JSON beside the
+-- program's settings file, so they need no table.
+-- =====================================================================================
+
+-- System settings as DaqiqSettingsService reads and upserts them (one row per key).
+CREATE TABLE IF NOT EXISTS `ss_system_settings` (
+  `setting_key` VARCHAR(191) NOT NULL,
+  `setting_value` TEXT NULL,
+  `setting_type` VARCHAR(32) NULL,
+  `is_editable` TINYINT(1) NOT NULL DEFAULT 1,
+  `description` TEXT NULL,
+  `updated_at` DATETIME NULL,
+  PRIMARY KEY (`setting_key`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- One row per run of the installment reminder (InstallmentReminderService.LoadRecentRuns and the run update).
+CREATE TABLE IF NOT EXISTS `consignment_installment_reminder_runs` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `started_on` DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  `finished_on` DATETIME NULL,
+  `trigger_type` VARCHAR(32) NULL,
+  `status` VARCHAR(32) NULL,
+  `repeat_days` INT NULL,
+  `sent_count` INT NOT NULL DEFAULT 0,
+  `too_soon_count` INT NOT NULL DEFAULT 0,
+  `no_phone_count` INT NOT NULL DEFAULT 0,
+  `not_eligible_count` INT NOT NULL DEFAULT 0,
+  `failed_count` INT NOT NULL DEFAULT 0,
+  `first_error` TEXT NULL,
+  `notes` TEXT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

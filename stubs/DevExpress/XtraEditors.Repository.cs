@@ -81,7 +81,7 @@ namespace DevExpress.XtraEditors.Repository
         public char PasswordChar { get; set; }
         public CharacterCasing CharacterCasing { get; set; }
         public bool ValidateOnEnterKey { get; set; }
-        public bool AllowNullInput { get; set; } = true;
+        public DefaultBoolean AllowNullInput { get; set; }
         public DefaultBoolean AllowNullInputEx { get; set; }
         public HorzAlignment HorizontalAlignment { get; set; }
         public bool AutoSelectAllOnFocus { get; set; }
@@ -143,11 +143,6 @@ namespace DevExpress.XtraEditors.Repository
         public event SpinEventHandler Spin;
     }
 
-    public class RepositoryItemCalcEdit : RepositoryItemPopupBase
-    {
-        public int Precision { get; set; }
-    }
-
     public class RepositoryItemMemoEdit : RepositoryItemTextEdit
     {
         public ScrollBars ScrollBars { get; set; }
@@ -193,8 +188,6 @@ namespace DevExpress.XtraEditors.Repository
         public event EventHandler SelectedValueChanged;
     }
 
-    public class RepositoryItemImageComboBox : RepositoryItemComboBox { }
-
     public class RepositoryItemLookUpEditBase : RepositoryItemPopupBase
     {
         object dataSource;
@@ -211,6 +204,9 @@ namespace DevExpress.XtraEditors.Repository
         public bool CaseSensitiveSearch { get; set; }
         public bool AutoComplete { get; set; }
         public bool ThrowExceptionOnInvalidLookUpEditValueType { get; set; }
+        public DefaultBoolean AcceptEditorTextAsNewValue { get; set; }
+        public bool ShowHeader { get; set; } = true;
+        public bool ShowFooter { get; set; } = true;
         public event ProcessNewValueEventHandler ProcessNewValue;
         public object GetDataSourceRowByKeyValue(object keyValue)
         {
@@ -241,8 +237,6 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemLookUpEdit : RepositoryItemLookUpEditBase
     {
         public LookUpColumnInfoCollection Columns { get; } = new LookUpColumnInfoCollection();
-        public bool ShowHeader { get; set; } = true;
-        public bool ShowFooter { get; set; } = true;
         public bool ShowLines { get; set; } = true;
         public int AutoSearchColumnIndex { get; set; }
         public HorzAlignment HeaderClickMode { get; set; }
@@ -258,6 +252,7 @@ namespace DevExpress.XtraEditors.Repository
     public class RepositoryItemGridLookUpEditBase : RepositoryItemLookUpEditBase
     {
         XtraGrid.Views.Grid.GridView view;
+        public new GridLookUpSearchMode SearchMode { get; set; }
         public XtraGrid.Views.Grid.GridView View { get => view ?? (view = new XtraGrid.Views.Grid.GridView()); set => view = value; }
         public XtraGrid.Views.Base.ColumnView PopupView { get => View; set => view = (XtraGrid.Views.Grid.GridView)value; }
         public void PopulateViewColumns()
@@ -268,12 +263,7 @@ namespace DevExpress.XtraEditors.Repository
         }
     }
 
-    public class RepositoryItemGridLookUpEdit : RepositoryItemGridLookUpEditBase
-    {
-        public GridLookUpSearchMode GridLookUpSearchMode { get; set; }
-    }
-
-    public class RepositoryItemSearchLookUpEdit : RepositoryItemGridLookUpEditBase { }
+    public class RepositoryItemGridLookUpEdit : RepositoryItemGridLookUpEditBase { }
 
     public class RepositoryItemPictureEdit : RepositoryItem
     {
@@ -306,11 +296,4 @@ namespace DevExpress.XtraEditors.Repository
 
     public class RepositoryItemHypertextLabel : RepositoryItem { }
 
-    public class RepositoryItemHyperLinkEdit : RepositoryItemButtonEdit
-    {
-        public string Caption { get; set; }
-        public event OpenLinkEventHandler OpenLink;
-    }
-
-    public class RepositoryItemMarqueeProgressBar : RepositoryItem { }
 }

@@ -49,6 +49,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public AppearanceObject Separator { get; } = new AppearanceObject();
         public AppearanceObject ViewCaption { get; } = new AppearanceObject();
         public AppearanceObject Lines { get; } = new AppearanceObject();
+        public AppearanceObject Caption { get; } = new AppearanceObject();
     }
 
     public class ColumnViewOptionsBehavior
@@ -101,7 +102,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public DefaultBoolean ShowVerticalLines { get; set; }
         public DefaultBoolean ShowHorizontalLines { get; set; }
         public bool ShowGroupedColumns { get; set; }
-        public bool ColumnHeaderAutoHeight { get; set; }
+        public DefaultBoolean ColumnHeaderAutoHeight { get; set; }
         public bool ShowDetailButtons { get; set; } = true;
         public bool ShowViewCaption { get; set; }
         public bool AllowHtmlDrawHeaders { get; set; }
@@ -214,6 +215,7 @@ namespace DevExpress.XtraGrid.Views.Base
     }
     public class GridColumnSortInfoCollection : List<ColumnSortInfo>
     {
+        public ColumnSortInfo Add(GridColumn column, ColumnSortOrder order) { var i = new ColumnSortInfo(column, order); Add(i); return i; }
         public void ClearAndAddRange(ColumnSortInfo[] items) { Clear(); AddRange(items); }
         public void ClearAndAddRange(ColumnSortInfo[] items, int groupCount) { Clear(); AddRange(items); }
     }
@@ -308,11 +310,11 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridColumnSortInfoCollection SortInfo { get; } = new GridColumnSortInfoCollection();
         public string ActiveFilterString { get; set; } = "";
         public bool ActiveFilterEnabled { get; set; } = true;
-        public DevExpress.Data.Filtering.CriteriaOperator ActiveFilterCriteria { get; set; }
         public string FindFilterText { get; private set; } = "";
         public IEnumerable<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex);
         public GridColumn GetVisibleColumn(int index) => VisibleColumns.ElementAtOrDefault(index);
         public XtraEditors.BaseEdit ActiveEditor => null;
+        public bool Editable => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly;
         public object EditingValue { get => GetFocusedValue(); set => SetFocusedValue(value); }
 
         internal IList Rows => DevExpress.Data.ListData.GetList(DataSource);
@@ -550,7 +552,7 @@ namespace DevExpress.XtraGrid.Views.Base
                 if (g != null && IsValidRowHandle(value) && g.Columns.Count > 0 && value < g.RowCount)
                 {
                     syncing = true;
-                    try { var ci = g.CurrentCell?.ColumnIndex ?? 0; g.CurrentCell = g.Rows[value].Cells[Math.Max(0, ci)]; } catch (InvalidOperationException) { } finally { syncing = false; }
+                    try { var ci = g.CurrentCell?.ColumnIndex ?? 0; g.CurrentCell = g.Rows[value].Cells[Math.Max(0, ci)]; } catch (Exception ex) when (ex is InvalidOperationException || ex is ArgumentException) { g.ClearSelection(); g.Rows[value].Selected = true; } finally { syncing = false; }
                 }
             }
         }
@@ -560,7 +562,6 @@ namespace DevExpress.XtraGrid.Views.Base
             var prev = focusedRowHandle;
             focusedRowHandle = value;
             FocusedRowChanged?.Invoke(this, new FocusedRowChangedEventArgs(prev, value));
-            FocusedRowObjectChanged?.Invoke(this, new FocusedRowObjectChangedEventArgs(value, GetRow(value)));
         }
         public GridColumn FocusedColumn
         {
@@ -658,7 +659,6 @@ namespace DevExpress.XtraGrid.Views.Base
         protected virtual void OnRightClick(MouseEventArgs e) { }
 
         public event FocusedRowChangedEventHandler FocusedRowChanged;
-        public event FocusedRowObjectChangedEventHandler FocusedRowObjectChanged;
         public event FocusedColumnChangedEventHandler FocusedColumnChanged;
         public event CellValueChangedEventHandler CellValueChanged;
         public event CellValueChangedEventHandler CellValueChanging;
@@ -668,7 +668,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public event ValidateRowEventHandler ValidateRow;
         public event InvalidRowExceptionEventHandler InvalidRowException;
         public event XtraEditors.Controls.BaseContainerValidateEditorEventHandler ValidatingEditor;
-        public event InvalidValueExceptionEventHandler InvalidValueException;
         public event CancelEventHandler ShowingEditor;
         public event EventHandler ShownEditor;
         public event EventHandler HiddenEditor;
@@ -691,14 +690,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public int FocusedRowHandle { get; }
     }
     public delegate void FocusedRowChangedEventHandler(object sender, FocusedRowChangedEventArgs e);
-
-    public class FocusedRowObjectChangedEventArgs : EventArgs
-    {
-        public FocusedRowObjectChangedEventArgs(int rowHandle, object row) { FocusedRowHandle = rowHandle; Row = row; }
-        public int FocusedRowHandle { get; }
-        public object Row { get; }
-    }
-    public delegate void FocusedRowObjectChangedEventHandler(object sender, FocusedRowObjectChangedEventArgs e);
 
     public class FocusedColumnChangedEventArgs : EventArgs
     {
@@ -762,13 +753,6 @@ namespace DevExpress.XtraGrid.Views.Base
         public Exception Exception { get; set; }
     }
     public delegate void InvalidRowExceptionEventHandler(object sender, InvalidRowExceptionEventArgs e);
-
-    public class InvalidValueExceptionEventArgs : XtraEditors.Controls.ExceptionEventArgs
-    {
-        public InvalidValueExceptionEventArgs(string errorText, Exception exception, object value) : base(errorText, exception) { Value = value; }
-        public object Value { get; }
-    }
-    public delegate void InvalidValueExceptionEventHandler(object sender, InvalidValueExceptionEventArgs e);
 
     public class RowObjectEventArgs : EventArgs
     {
@@ -840,10 +824,7 @@ namespace DevExpress.XtraGrid.Views.Base
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
 }
 
-namespace DevExpress.XtraGrid.Views.Base.ViewInfo
-{
-    public class BaseViewInfo { }
-}
+namespace DevExpress.XtraGrid.Views.Base.ViewInfo { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
 namespace DevExpress.XtraGrid.Views.Grid
 {
@@ -878,7 +859,6 @@ namespace DevExpress.XtraGrid.Views.Grid
         public ViewNavigationOptions OptionsNavigation { get; } = new ViewNavigationOptions();
         public ViewDetailOptions OptionsDetail { get; } = new ViewDetailOptions();
         public ViewMenuOptions OptionsMenu { get; } = new ViewMenuOptions();
-        public List<GridFormatRule> FormatRules { get; } = new List<GridFormatRule>();
         public void BestFitColumns() { }
         public void BestFitColumns(bool useRowsLimit) { }
         public void ExpandAllGroups() { }
@@ -953,17 +933,23 @@ namespace DevExpress.XtraGrid.Views.Grid
         public event RowIndicatorCustomDrawEventHandler CustomDrawRowIndicator;
         public event RowObjectCustomDrawEventHandler CustomDrawGroupRow;
         public event RowObjectCustomDrawEventHandler CustomDrawFooter;
-        public event ColumnHeaderCustomDrawEventHandler CustomDrawColumnHeader;
         public event PopupMenuShowingEventHandler PopupMenuShowing;
         public event CustomRowCellEditEventHandler CustomRowCellEdit;
         public event CustomRowCellEditEventHandler CustomRowCellEditForEditing;
         public event CustomSummaryEventHandler CustomSummaryCalculate;
         public event EventHandler TopRowChanged;
-        public event CalcRowHeightEventHandler CalcRowHeight;
         public event RowObjectEventHandler MasterRowExpanded;
     }
 
-    public class GridViewInfo { }
+    public class GridViewInfo
+    {
+        public GridCellInfo GetGridCellInfo(int rowHandle, GridColumn column) => null;
+    }
+
+    public class GridCellInfo
+    {
+        public Rectangle Bounds { get; set; }
+    }
 
     public class InitNewRowEventArgs : EventArgs
     {
@@ -1027,13 +1013,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     }
     public delegate void RowIndicatorCustomDrawEventHandler(object sender, RowIndicatorCustomDrawEventArgs e);
 
-    public class ColumnHeaderCustomDrawEventArgs : CustomDrawEventArgs
-    {
-        public ColumnHeaderCustomDrawEventArgs(GraphicsCache cache, GridColumn column, Rectangle bounds, AppearanceObject appearance) : base(cache, bounds, appearance) { Column = column; }
-        public GridColumn Column { get; }
-    }
-    public delegate void ColumnHeaderCustomDrawEventHandler(object sender, ColumnHeaderCustomDrawEventArgs e);
-
     public class PopupMenuShowingEventArgs : EventArgs
     {
         public PopupMenuShowingEventArgs(Menu.GridViewMenu menu, GridHitInfo hitInfo, Point point) { Menu = menu; HitInfo = hitInfo; Point = point; }
@@ -1054,12 +1033,6 @@ namespace DevExpress.XtraGrid.Views.Grid
     }
     public delegate void CustomRowCellEditEventHandler(object sender, CustomRowCellEditEventArgs e);
 
-    public class RowHeightEventArgs : EventArgs
-    {
-        public int RowHandle { get; set; }
-        public int RowHeight { get; set; }
-    }
-    public delegate void CalcRowHeightEventHandler(object sender, RowHeightEventArgs e);
 }
 
 namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
@@ -1092,17 +1065,8 @@ namespace DevExpress.XtraGrid.Menu
     }
 }
 
-namespace DevExpress.XtraGrid.Views.Layout
-{
-    public class LayoutView : DevExpress.XtraGrid.Views.Base.ColumnView { }
-}
+namespace DevExpress.XtraGrid.Views.Layout { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraGrid.Views.Card
-{
-    public class CardView : DevExpress.XtraGrid.Views.Base.ColumnView { }
-}
+namespace DevExpress.XtraGrid.Views.Card { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }
 
-namespace DevExpress.XtraGrid.Views.BandedGrid
-{
-    public class BandedGridView : DevExpress.XtraGrid.Views.Grid.GridView { }
-}
+namespace DevExpress.XtraGrid.Views.BandedGrid { /* imported by the code; none of its types is called */ public static class ImportedNamespace { } }

@@ -57,7 +57,7 @@ namespace ItemCatalog.Views {
             if (ids.Count > 0) {
                 if (!MelroliaDialogs.Confirm(this, Messages.MessageTexts.akJ(), string.Format(Messages.MessageTexts.akj(), ids.Count), Messages.MessageTexts.akK(), Localization2.UiStrings.aI(), false, true)) return;
                 try {
-                    BulkDeleteItemsResultDto result = await viewModel.A(ids);
+                    BulkDeleteItemsResultDto result = await viewModel.DeleteItems(ids);
                     if (result.DeletedCount > 0) {
                         // Checks are kept when nothing was deleted, so the same set can be
                         // retried.
@@ -77,7 +77,7 @@ namespace ItemCatalog.Views {
             ItemCatalogRowVm row = SelectedRow;
             if (row is null || !MelroliaDialogs.Confirm(this, Localization2.UiStrings.EEf(), Messages.MessageTexts.akM() + row.ItemName + Messages.MessageTexts.akm(), Localization2.UiStrings.HY(), Localization2.UiStrings.aI(), false, true)) return;
             try {
-                DeleteItemResultDto result = await viewModel.A(row.Dto.ItemId);
+                DeleteItemResultDto result = await viewModel.DeleteItem(row.Dto.ItemId);
                 if (result.Success) {
                     viewModel.CheckedUnitToItemId.Remove(row.Dto.ItemUnitId);
                     _toast.Show(result.UserMessage, true);

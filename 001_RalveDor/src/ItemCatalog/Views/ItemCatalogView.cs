@@ -27,12 +27,6 @@ namespace ItemCatalog.Views
         private PermissionRecord CurrentPermission => _pr ??= PermissionService.For(WpfViewOpeners.CurrentUsername);
 
         // Product-level mode gates (not permissions—business-type visibility).
-        private static bool HasInventory => MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
-        /// <summary>
-        /// These are static and query the service on every read. The toolbar reads HasInventory
-        /// once and applies that value at build time only.
-        /// </summary>
-        private static bool HasExpiry => MelroliaBusinessTypeService.IsExpiryBatchesVisible();
 
         #endregion
 
@@ -47,7 +41,6 @@ namespace ItemCatalog.Views
         private bool _isCardViewMode = true;
 
         // ── Screen-local UI state ──────────────────────────────────────────────
-        private ItemCatalogRowVm? _selectedRow;
 
         // ── Control references ─────────────────────────────────────────────────
         private TextBox? _searchBox;
@@ -403,7 +396,7 @@ namespace ItemCatalog.Views
             _btnExport.Click += (_, _) => ToggleExportMenu();
 
             _btnRefresh = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Refresh, 0, false), new Thickness(0, 0, 3, 0));
-            _btnRefresh.Click += async (_, _) => await viewModel.RefreshAsync();
+            _btnRefresh.Click += async (_, _) => await ReloadCatalogAsync();
 
             // This has a zero margin because it is the last button in its row.
             var btnHelp = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Help, 0, false), new Thickness(0));

@@ -5,7 +5,7 @@ using RalveDor.Classes;
 namespace RalveDor.AppForms.Accounts
 {
     /// <summary>Plainest surface of FrmAccountReconciliation: the accounts AccountReconciliationService can reconcile.</summary>
-    public sealed class AccountReconciliationWpfSurface : PlainListSurface
+    public sealed class AccountReconciliationWpfSurface : PlainRowsSurface
     {
         private readonly int _userId;
         private readonly bool _canAdd;

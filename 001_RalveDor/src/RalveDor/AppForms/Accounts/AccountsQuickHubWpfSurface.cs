@@ -4,7 +4,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.Accounts
 {
     /// <summary>Plainest surface of FrmAccountsQuickHub: the accounts list of AccountsNativeRepository.</summary>
-    public sealed class AccountsQuickHubWpfSurface : PlainListSurface
+    public sealed class AccountsQuickHubWpfSurface : PlainRowsSurface
     {
         private readonly bool _allowAdd;
 

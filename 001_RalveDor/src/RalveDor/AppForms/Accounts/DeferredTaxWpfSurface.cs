@@ -5,7 +5,7 @@ using RalveDor.Classes;
 namespace RalveDor.AppForms.Accounts
 {
     /// <summary>Plainest surface of FrmDeferredTax: the deferred-tax items of the active fiscal year (DeferredTaxService).</summary>
-    public sealed class DeferredTaxWpfSurface : PlainListSurface
+    public sealed class DeferredTaxWpfSurface : PlainRowsSurface
     {
         private readonly int _userId;
         private readonly bool _canSave;

@@ -6,7 +6,7 @@ using RalveDor.Permission;
 namespace RalveDor.AppForms.Accounts
 {
     /// <summary>Plainest surface of FrmPartyAccountsReview: the party accounts of PartyAccountsReviewService.</summary>
-    public sealed class PartyAccountsReviewWpfSurface : PlainListSurface
+    public sealed class PartyAccountsReviewWpfSurface : PlainRowsSurface
     {
         public event Action HelpRequested;
         public event Action CloseRequested;

@@ -4,7 +4,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.Accounts
 {
     /// <summary>Plainest surface of FrmProvisionsWizard: holds the rights and prompts the form hands on.</summary>
-    public sealed class ProvisionsWpfSurface : PlainListSurface
+    public sealed class ProvisionsWpfSurface : PlainRowsSurface
     {
         private readonly int _userId;
         private readonly bool _canSave;

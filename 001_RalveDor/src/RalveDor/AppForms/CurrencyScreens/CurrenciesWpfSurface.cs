@@ -4,7 +4,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.CurrencyScreens
 {
     /// <summary>Plainest surface of FrmCurrenciesWpf: the currencies that Currencies.Data_Get reads.</summary>
-    public sealed class CurrenciesWpfSurface : PlainListSurface
+    public sealed class CurrenciesWpfSurface : PlainRowsSurface
     {
         private readonly bool _canAdd;
         private readonly bool _canEdit;

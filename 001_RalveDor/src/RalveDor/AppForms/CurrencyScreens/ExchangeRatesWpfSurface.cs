@@ -5,7 +5,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.CurrencyScreens
 {
     /// <summary>Plainest surface of FrmExchangeRatesWpf: the rates that ExchangeRates.Data_Get reads.</summary>
-    public sealed class ExchangeRatesWpfSurface : PlainListSurface
+    public sealed class ExchangeRatesWpfSurface : PlainRowsSurface
     {
         private readonly bool _canSave;
         private readonly bool _canEdit;

@@ -4,7 +4,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.FiscalYears
 {
     /// <summary>Plainest surface of FrmFiscalYearsWpf: the fiscal years that Fiscal_Year.GetAll reads.</summary>
-    public sealed class FiscalYearsWpfSurface : PlainListSurface
+    public sealed class FiscalYearsWpfSurface : PlainRowsSurface
     {
         private readonly int _userId;
         private readonly bool _canAdd;

@@ -9,7 +9,7 @@ namespace RalveDor.AppForms.RegsSurface
     /// Plainest form of the journal-entry surface of FrmRegsAddQuick: the lines of the open entry
     /// (Regs.Dt_Details) in a grid; saving, printing and export stay with the form's own code.
     /// </summary>
-    public sealed class RegsQuickWpfSurface : PlainListSurface
+    public sealed class RegsQuickWpfSurface : PlainRowsSurface
     {
         private System.Windows.Forms.Form _owner;
         private PermissionRecord _permissions;

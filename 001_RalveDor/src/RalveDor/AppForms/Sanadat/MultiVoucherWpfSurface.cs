@@ -6,7 +6,7 @@ using RalveDor.Permission;
 namespace RalveDor.AppForms.Sanadat
 {
     /// <summary>Plainest surface of FrmMultiVoucherWpfHost: the lines of the voucher that MultiVoucherApplicationService loads.</summary>
-    public sealed class MultiVoucherWpfSurface : PlainListSurface
+    public sealed class MultiVoucherWpfSurface : PlainRowsSurface
     {
         private readonly System.Windows.Forms.Form _owner;
         private readonly PermissionRecord _permissions;

@@ -5,7 +5,7 @@ using RalveDor.Permission;
 namespace RalveDor.AppForms.Sanadat
 {
     /// <summary>Plainest surface of FrmSanadQuickWpfHost: the vouchers that Sanad.Data_Get reads, opened by id through Sanad.Data_Get_WithID.</summary>
-    public sealed class SanadQuickWpfSurface : PlainListSurface
+    public sealed class SanadQuickWpfSurface : PlainRowsSurface
     {
         private readonly System.Windows.Forms.Form _owner;
         private readonly PermissionRecord _permissions;

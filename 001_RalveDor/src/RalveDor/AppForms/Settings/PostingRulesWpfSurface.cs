@@ -4,7 +4,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.Settings
 {
     /// <summary>Plainest surface of FrmPostingRulesWpfHost: the posting rules (default accounts) of PostingAccountSettingsService.</summary>
-    public sealed class PostingRulesWpfSurface : PlainListSurface
+    public sealed class PostingRulesWpfSurface : PlainRowsSurface
     {
         private readonly int _userId;
         private readonly bool _canEdit;

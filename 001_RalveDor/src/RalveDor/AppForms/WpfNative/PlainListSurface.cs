@@ -1,41 +1,70 @@
 using System;
 using System.Collections;
+using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 
 namespace RalveDor.AppForms.WpfNative
 {
     /// <summary>
-    /// Plainest form of the screens' WPF surfaces that the first commit lacks: a read-only grid of
-    /// what the service beside the screen returns, and a status line for its errors.
+    /// The plainest screen a host can embed when the first commit lacks its surface: a title, a
+    /// message strip, a button row and a read-only grid of what the screen's own service lists.
     /// </summary>
-    public class PlainListSurface : UserControl
+    public class PlainListSurface : Grid
     {
-        protected readonly DataGrid Grid = new DataGrid { IsReadOnly = true, AutoGenerateColumns = true };
-        protected readonly TextBlock Status = new TextBlock { Margin = new Thickness(6) };
+        private readonly Func<object> _load;
+        private readonly StackPanel _buttons;
 
-        public PlainListSurface()
+        protected PlainListSurface(string title, Func<object> load)
         {
+            _load = load;
             FlowDirection = FlowDirection.RightToLeft;
-            var panel = new DockPanel();
-            DockPanel.SetDock(Status, Dock.Bottom);
-            panel.Children.Add(Status);
-            panel.Children.Add(Grid);
-            Content = panel;
+            Margin = new Thickness(12);
+            RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            TextBlock header = FormKit.SectionTitle(title);
+            Children.Add(header);
+            SetRow(Toast.Root, 1);
+            Children.Add(Toast.Root);
+            _buttons = FormKit.ButtonRow();
+            SetRow(_buttons, 2);
+            Children.Add(_buttons);
+            ListGrid = FormKit.MakeGrid();
+            ListGrid.AutoGenerateColumns = true;
+            ListGrid.IsReadOnly = true;
+            SetRow(ListGrid, 3);
+            Children.Add(ListGrid);
+            AddButton(MyStr.s("تحديث", "Refresh"), Reload);
         }
 
-        protected void ShowRows(Func<IEnumerable> load)
+        protected DataGrid ListGrid { get; }
+        public object SelectedItem => ListGrid.SelectedItem;
+        protected FormKit.Toast Toast { get; } = new FormKit.Toast();
+
+        public virtual void InitializeSurface() => Reload();
+
+        public void Reload()
         {
             try
             {
-                IEnumerable rows = load();
-                Grid.ItemsSource = rows;
-                Status.Text = string.Empty;
+                object rows = _load();
+                ListGrid.ItemsSource = rows is DataTable table ? table.DefaultView : rows as IEnumerable;
             }
             catch (Exception ex)
             {
-                Status.Text = ex.Message;
+                Toast.Show(ex.Message, false);
             }
+        }
+
+        protected Button AddButton(string text, Action click)
+        {
+            Button button = FormKit.SecondaryButton(text, 110);
+            button.Margin = new Thickness(0, 0, 8, 8);
+            button.Click += (s, e) => click();
+            _buttons.Children.Add(button);
+            return button;
         }
     }
 }

@@ -9,7 +9,7 @@ namespace RalveDor.AppForms._Regs
     /// Plainest surface of FrmPendingJournalApproval: the journals still in the temporary (draft)
     /// status, read through RegReviewReadService; a double click asks the form to open one.
     /// </summary>
-    public sealed class ApprovalSurface : PlainListSurface
+    public sealed class ApprovalSurface : PlainRowsSurface
     {
         private PermissionRecord _permission;
 

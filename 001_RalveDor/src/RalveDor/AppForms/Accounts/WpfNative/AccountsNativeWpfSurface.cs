@@ -5,7 +5,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.Accounts.WpfNative
 {
     /// <summary>Plainest surface of FrmAccountsNativeWpfHost: the chart of accounts as AccountsNativeRepository lists it.</summary>
-    public sealed class AccountsNativeWpfSurface : PlainListSurface
+    public sealed class AccountsNativeWpfSurface : PlainRowsSurface
     {
         private readonly AccountsNativeRepository _repository = new AccountsNativeRepository();
 
