@@ -11,7 +11,7 @@ namespace ItemEditor
     /// Plainest report surface of FrmAccountBalancesWpfHost: the balances AccountBalancesApplicationService
     /// builds for the active year to date, under the parent account whose code the host hands on.
     /// </summary>
-    internal sealed class AccountBalancesReport : PlainListSurface, IReportSurface
+    internal sealed class AccountBalancesReport : PlainRowsSurface, IReportSurface
     {
         private readonly DaqiqReportHost _host;
         private readonly ReportPermissions _permissions;

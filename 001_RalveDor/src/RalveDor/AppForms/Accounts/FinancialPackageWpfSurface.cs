@@ -4,7 +4,7 @@ using RalveDor.AppForms.WpfNative;
 namespace RalveDor.AppForms.Accounts
 {
     /// <summary>Plainest surface of FrmFinancialPackage: the fiscal years (Fiscal_Year.GetAll) to build a package for.</summary>
-    public sealed class FinancialPackageWpfSurface : PlainListSurface
+    public sealed class FinancialPackageWpfSurface : PlainRowsSurface
     {
         public void InitializeSurface()
         {
