@@ -1,8 +1,8 @@
 // Namespaces that callers name in a using directive but that no file of the project declares,
 // and that no declared namespace stands for under another name: declared empty so the using resolves.
 namespace BelroFen.Classes { }
+namespace DataAccess { }
 namespace Daqiq_Morphed.Helper { }
-namespace DevExpress.XtraGrid.Locking { }
 namespace RalveDor.Admin { }
 namespace RalveDor.AppClasses.Accounts.Accounting { }
 namespace RalveDor.AppClasses.Accounts.Codes { }
