@@ -174,7 +174,7 @@ namespace RalveDor
                         "القيد مُرحّل أو مُعتمد (" + Regs.DescribeStatus(status) + "). لا يمكن حفظه "
                         + "كمسودة مؤقتة." + Environment.NewLine
                         + "تغيير حالة قيد مُعتمد يتطلب صلاحية الترحيل ثم يمر بدورة الموافقة الإلزامية المعتمدة."));
-                return Regs.TempStatusName;
+                return Regs.StatusTemporary;
             }
 
             // Example: canPost false with the setting "0" gives true, so a non-poster's save is
@@ -184,17 +184,17 @@ namespace RalveDor
             if (!isUpdate)
             {
                 if (!allowAsPosted)
-                    return Regs.TempStatusName;
+                    return Regs.StatusTemporary;
 
-                return Regs.PostedCode;
+                return Regs.StatusPosted;
             }
 
             if (Regs.IsTemporaryStatus(status))
             {
                 if (!allowAsPosted)
-                    return Regs.TempStatusName;
+                    return Regs.StatusTemporary;
 
-                return Regs.PostedCode;
+                return Regs.StatusPosted;
             }
 
             if (string.IsNullOrWhiteSpace(status))
@@ -202,18 +202,18 @@ namespace RalveDor
                 // Keep a blank-status record temporary for non-posters so they
                 // cannot accidentally promote it.
                 if (!allowAsPosted)
-                    return Regs.TempStatusName;
+                    return Regs.StatusTemporary;
 
-                return Regs.PostedCode;
+                return Regs.StatusPosted;
             }
 
             // For non-posters, the default status is kept as is rather than dropped to temporary.
             // Posters promote it to posted.
-            if (string.Equals(status, Regs.DefaultStatusCode, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(status, Regs.StatusLegacyNormal, StringComparison.OrdinalIgnoreCase))
             {
                 if (!allowAsPosted)
-                    return Regs.DefaultStatusCode;
-                return Regs.PostedCode;
+                    return Regs.StatusLegacyNormal;
+                return Regs.StatusPosted;
             }
 
             // Any other status, such as posted or approved, comes back unchanged, even for

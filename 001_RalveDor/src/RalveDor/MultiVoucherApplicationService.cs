@@ -495,8 +495,8 @@ namespace RalveDor
 
         private static void ValidateDraft(MultiVoucherDraft draft)
         {
-            if (draft.Type != Sanad.EnServiceOperationType.EnRasit &&
-                draft.Type != Sanad.EnServiceOperationType.EnPardakht)
+            if (draft.Type != SanadTypePolicy.Receipt &&
+                draft.Type != SanadTypePolicy.Payment)
             {
                 throw new InvalidOperationException("نوع سند باید دریافت یا پرداخت باشد.");
             }
@@ -732,7 +732,7 @@ namespace RalveDor
                 UiStrings.ErB() + SanadTypePolicy.GetTypeName(sanad.ShType) +
                 UiStrings.Erb() + sanad.ShDate.ToString(UiStrings.hy()) +
                 UiStrings.LNH() + total.ToString(UiStrings.hm()),
-                sanad.ShType == Sanad.EnServiceOperationType.EnRasit || action != UiStrings.cGQ()
+                sanad.ShType == SanadTypePolicy.Receipt || action != UiStrings.cGQ()
                     ? RalveDor.Classes.SystemRecord.RecordLevel.Warning
                     : RalveDor.Classes.SystemRecord.RecordLevel.Info,
                 action,

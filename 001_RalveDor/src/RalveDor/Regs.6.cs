@@ -441,7 +441,7 @@ public partial class Regs : ClsStatic
                 {
                     AccID = x.AccID,
                     Amount = x.Amount,
-                    CostCenterID = sanad.CostCenterID
+                    CostCenterID = sanad.CenterID
                 }).ToList();
             return PostSanadDocument(
                 sanad,

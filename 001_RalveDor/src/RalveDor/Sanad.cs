@@ -131,7 +131,7 @@ namespace RalveDor
 
             if (string.IsNullOrWhiteSpace(RateType))
             {
-                RateType = DocumentExchangeRateService.RateTypeManual;
+                RateType = DocumentExchangeRateService.RateTypeSpot;
             }
 
             if (string.IsNullOrWhiteSpace(RateSource))
@@ -139,8 +139,8 @@ namespace RalveDor
                 // The source is recorded as base when the document currency equals the base
                 // currency, and as document otherwise.
                 RateSource = currencyId == baseCurrencyId
-                    ? DocumentExchangeRateService.RateSourceBase
-                    : DocumentExchangeRateService.RateSourceDocument;
+                    ? DocumentExchangeRateService.RateSourceBaseCurrency
+                    : DocumentExchangeRateService.RateSourceManual;
             }
         }
 
@@ -803,7 +803,7 @@ ORDER BY ShDate DESC;";
             columns.Add("LastEditedOperation");
             columns.Add("LastEditedAt");
 
-            xSqlStr = this.CurrencyCompat.BuildInsertSql("accsanad", columns, includeVariableValues: true);
+            xSqlStr = this.CurrencyCompat.BuildInsertSql("accsanad", columns, includeCreatedDatetime: true);
 
             // A code is regenerated when it is blank, and also when IsManualSanadCode accepts it.
             // Any code typed in that shape is replaced with the next counter value for the day.

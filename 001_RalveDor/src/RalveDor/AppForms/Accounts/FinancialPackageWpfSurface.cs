@@ -3,12 +3,12 @@ using RalveDor.AppForms.WpfNative;
 
 namespace RalveDor.AppForms.Accounts
 {
-    /// <summary>Plainest surface of FrmFinancialPackage: the fiscal years (Fiscal_Year.GetAll) to build a package for.</summary>
+    /// <summary>Plainest surface of FrmFinancialPackage: the fiscal years (FiscalYear.GetAll) to build a package for.</summary>
     public sealed class FinancialPackageWpfSurface : PlainRowsSurface
     {
         public void InitializeSurface()
         {
-            ShowRows(() => new Fiscal_Year().GetAll().DefaultView);
+            ShowRows(() => new FiscalYear().GetAll().DefaultView);
         }
 
         public void SelectFiscalYear(int fiscalYearId)

@@ -3,7 +3,7 @@ using RalveDor.AppForms.WpfNative;
 
 namespace RalveDor.AppForms.FiscalYears
 {
-    /// <summary>Plainest surface of FrmFiscalYearsWpf: the fiscal years that Fiscal_Year.GetAll reads.</summary>
+    /// <summary>Plainest surface of FrmFiscalYearsWpf: the fiscal years that FiscalYear.GetAll reads.</summary>
     public sealed class FiscalYearsWpfSurface : PlainRowsSurface
     {
         private readonly int _userId;
@@ -32,7 +32,7 @@ namespace RalveDor.AppForms.FiscalYears
 
         public void InitializeSurface()
         {
-            ShowRows(() => new Fiscal_Year().GetAll().DefaultView);
+            ShowRows(() => new FiscalYear().GetAll().DefaultView);
         }
     }
 }
