@@ -7,6 +7,19 @@ namespace RalveDor
 {
     public partial class Regs
     {
+        /// <summary>
+        /// The iterator methods whose compiled state machines Regs.9.cs holds (DetailAmountsIterator,
+        /// DetailLineIterator, CostCenterLineIterator, DetailFullLinesIterator): each starts one at
+        /// the state a fresh iterator method returns (-2) over this entry's Dt_Details.
+        /// </summary>
+        private IEnumerable<(int, decimal, decimal)> GetDetailAmounts() => new DetailAmountsIterator(-2) { Owner = this };
+
+        private IEnumerable<(int, decimal, decimal, string)> GetDetailLines() => new DetailLineIterator(-2) { Owner = this };
+
+        private IEnumerable<(int, decimal, decimal, int?)> GetCostCenterLines() => new CostCenterLineIterator(-2) { Owner = this };
+
+        private IEnumerable<(int, decimal, decimal, int, decimal, decimal)> GetFxLines() => new DetailFullLinesIterator(-2) { Owner = this };
+
         /// <summary>The enumerable half of DetailLineIterator (Regs.9.cs), in the pattern of DetailFullLinesIterator there.</summary>
         private sealed partial class DetailLineIterator
         {
