@@ -46,6 +46,29 @@ namespace RalveDor
                 ((IEnumerable<ValueTuple<int, decimal, decimal, string>>)this).GetEnumerator();
         }
 
+        /// <summary>The field half of ApprovalContext (Regs.9.cs), as MakeManualRegPermanent (Regs.2.cs) fills it.</summary>
+        private sealed partial class ApprovalContext
+        {
+            public Regs Owner;
+            public int regHeadId;
+            public int approvingUserId;
+            public bool negativeCashOverrideApproved;
+            public bool writeApprover;
+        }
+
+        /// <summary>
+        /// The cached lambda of ApprovalContext.PostRegistration (Regs.9.cs): a posted amount line
+        /// carried on as an account line with an empty note.
+        /// </summary>
+        private sealed class DelegateCache
+        {
+            public static readonly DelegateCache Shared = new DelegateCache();
+            public static Func<ValueTuple<int, decimal, decimal, int, decimal, decimal>, ValueTuple<int, decimal, decimal, string>> LabeledTupleMapper;
+
+            internal ValueTuple<int, decimal, decimal, string> ExtendWithLabel(ValueTuple<int, decimal, decimal, int, decimal, decimal> line) =>
+                new ValueTuple<int, decimal, decimal, string>(line.Item1, line.Item2, line.Item3, string.Empty);
+        }
+
         /// <summary>Line shapes that Regs.AccountMatcher compares (account and credit; account, currency and amount).</summary>
         private sealed class AccountCredit<TAccId, TAmount>
         {
