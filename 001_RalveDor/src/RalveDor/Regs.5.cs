@@ -170,7 +170,7 @@ namespace RalveDor
             Exception cause = null;
             try
             {
-                var id = svc.ResolveAccount(key);
+                var id = svc.ResolveAccount(key, 0);
                 if (id > 0) return id;
             }
             catch (Exception ex) { cause = ex; }
