@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
+using System;
 using RalveDor.AppClasses.LettersOfCredit;
+using RalveDor.Classes;
 using Xunit;
 using static RalveDor.AppClasses.LettersOfCredit.LetterOfCreditEngine;
 
@@ -44,5 +46,22 @@ namespace RalveDor.Tests
             Assert.Equal(10m, result.TotalLandedCost);
             Assert.Equal(5m, result.Items[0].UnitLandedCost);
         }
-    }
+
+        [Fact]
+        public void InstallmentInterest_SpreadOverMonths_LastSliceTakesTheRemainder()
+        {
+            var slices = InstallmentInterestAmortizationRules.BuildSchedule(100m, 3, new DateTime(2026, 1, 31));
+
+            Assert.Equal(new[] { 33.333m, 33.333m, 33.334m }, slices.Select(x => x.AmountBC));
+            Assert.Equal(100m, InstallmentInterestAmortizationRules.SumOf(slices));
+            Assert.Equal(new[] { 1, 2, 3 }, slices.Select(x => x.Month));
+            Assert.Equal(0m, InstallmentInterestAmortizationRules.RemainingToRecognize(100m, 120m));
+        }
+
+        [Fact]
+        public void InstallmentInterest_ZeroMonths_IsRefused()
+        {
+            Assert.Throws<InvalidOperationException>(() => InstallmentInterestAmortizationRules.BuildSchedule(0m, 0, DateTime.Today));
+        }
+}
 }
