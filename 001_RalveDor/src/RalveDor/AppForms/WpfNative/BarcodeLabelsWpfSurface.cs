@@ -29,8 +29,9 @@ namespace RalveDor.AppForms.WpfNative
 
         public event Action CloseRequested;
 
-        public BarcodeLabelsWpfSurface()
+        public BarcodeLabelsWpfSurface(bool showPrice = false)
         {
+            _options.ShowPrice = showPrice;
             FlowDirection = FlowDirection.RightToLeft;
             var close = new Button { Content = "إغلاق", MinWidth = 100, Margin = new Thickness(4) };
             close.Click += (s, e) => CloseRequested?.Invoke();
