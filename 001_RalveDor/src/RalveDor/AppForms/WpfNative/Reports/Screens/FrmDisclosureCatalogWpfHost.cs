@@ -10,7 +10,7 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
 
         protected override string TitleText { get { return Localization2.UiStrings.GLH(); } }
 
-        protected override RalveDor.AppForms.WpfNative.IReportSurface CreateReportSurface(ReportPermissions permissions)
+        protected override RalveDor.AppForms.WpfNative.Reports.IReportSurface CreateReportSurface(ReportPermissions permissions)
         {
             return new App.Disclosures.DisclosureCatalogForm(this, permissions);
         }
