@@ -52,6 +52,7 @@ namespace RalveDor.AppClasses.Operations { }
 namespace RalveDor.AppClasses.Parties { }
 namespace RalveDor.AppClasses.PermissionSystem { }
 namespace RalveDor.AppClasses.Permissions { }
+namespace RalveDor.AppClasses.Print.Disclosures { }
 namespace RalveDor.AppClasses.Projects { }
 namespace RalveDor.AppClasses.Purchasing { }
 namespace RalveDor.AppClasses.Queries { }
