@@ -257,7 +257,7 @@ namespace RalveDor.Models
             return ResolveInvoiceAnchoredTemplate(templateCode) != null;
         }
 
-        private static readonly string[] StandardInvoiceTemplateCodes = new[]
+        internal static readonly string[] StandardInvoiceTemplateCodes = new[]
         {
             UiStrings.OQ(),
             UiStrings.ado(),
