@@ -8,18 +8,18 @@ namespace RalveDor.AppForms.WpfNative.Reports
     public static class ReportsStrings
     {
         public const string ActivityAll = "all";
-        public const string PeriodGroup = "الفترة";
-        public const string PeriodTip = "يطبّق الفترة على نطاق التاريخ";
-        public const string PeriodAllTip = "كل الفترات";
-        public const string PeriodSelectedNone = "اختر الفترة";
-        public const string FromDate = "من تاريخ";
-        public const string ToDate = "إلى تاريخ";
-        public const string AsOfDate = "حتى تاريخ";
-        public const string ComparisonAuto = "تلقائي";
-        public const string ComparisonFiscalYears = "سنة مالية محددة";
-        public const string ComparisonNone = "بدون مقارنة";
-        public const string ComparisonPeriodLabel = "فترة المقارنة";
-        public const string ComparisonYearLabel = "سنة المقارنة";
+        public const string PeriodGroup = nameof(PeriodGroup);
+        public const string PeriodTip = nameof(PeriodTip);
+        public const string PeriodAllTip = nameof(PeriodAllTip);
+        public const string PeriodSelectedNone = nameof(PeriodSelectedNone);
+        public const string FromDate = nameof(FromDate);
+        public const string ToDate = nameof(ToDate);
+        public const string AsOfDate = nameof(AsOfDate);
+        public const string ComparisonAuto = nameof(ComparisonAuto);
+        public const string ComparisonFiscalYears = nameof(ComparisonFiscalYears);
+        public const string ComparisonNone = nameof(ComparisonNone);
+        public const string ComparisonPeriodLabel = nameof(ComparisonPeriodLabel);
+        public const string ComparisonYearLabel = nameof(ComparisonYearLabel);
     }
 
     /// <summary>
@@ -37,12 +37,12 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
         public static readonly IReadOnlyList<KeyValuePair<string, string>> Chips = new[]
         {
-            new KeyValuePair<string, string>(Today, "اليوم"),
-            new KeyValuePair<string, string>(ThisMonth, "هذا الشهر"),
-            new KeyValuePair<string, string>(ThisQuarter, "هذا الربع"),
-            new KeyValuePair<string, string>(CurrentFiscalYear, "السنة المالية"),
-            new KeyValuePair<string, string>(PreviousFiscalYear, "السنة المالية السابقة"),
-            new KeyValuePair<string, string>(Custom, "مخصص")
+            new KeyValuePair<string, string>(Today, nameof(Today)),
+            new KeyValuePair<string, string>(ThisMonth, nameof(ThisMonth)),
+            new KeyValuePair<string, string>(ThisQuarter, nameof(ThisQuarter)),
+            new KeyValuePair<string, string>(CurrentFiscalYear, nameof(CurrentFiscalYear)),
+            new KeyValuePair<string, string>(PreviousFiscalYear, nameof(PreviousFiscalYear)),
+            new KeyValuePair<string, string>(Custom, nameof(Custom))
         };
 
         /// <summary>A known key in its listed form; anything else trimmed as given.</summary>
@@ -111,10 +111,10 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
         public static readonly IReadOnlyList<KeyValuePair<string, string>> Chips = new[]
         {
-            new KeyValuePair<string, string>(Today, "اليوم"),
-            new KeyValuePair<string, string>(LastMonthEnd, "نهاية الشهر السابق"),
+            new KeyValuePair<string, string>(Today, nameof(Today)),
+            new KeyValuePair<string, string>(LastMonthEnd, nameof(LastMonthEnd)),
             new KeyValuePair<string, string>(ReportPeriods.CurrentFiscalYear, "نهاية السنة المالية"),
-            new KeyValuePair<string, string>(PreviousFiscalYearEnd, "نهاية السنة المالية السابقة"),
+            new KeyValuePair<string, string>(PreviousFiscalYearEnd, nameof(PreviousFiscalYearEnd)),
             new KeyValuePair<string, string>(ReportPeriods.Custom, "مخصص")
         };
 
