@@ -66,7 +66,7 @@ namespace RalveDor.Classes
                 Rectangle workingArea = Screen.PrimaryScreen.WorkingArea;
 
                 // RTL
-                alertForm.RightToLeft = RightToLeft.Yes;
+                alertForm.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
                 // The text reads right to left while child layout is not mirrored.
                 alertForm.RightToLeftLayout = false;
 

@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using RalveDor.AppClasses.FiscalYears;
 using RalveDor.Classes.Audit;
 using RalveDor.Classes.AutoCompleteStyle;
-using RalveDor.Classes.DataAccess;
-using RalveDor.Classes.Printing;
 using RalveDor.Models;
 using MySql.Data.MySqlClient;
 

@@ -8,6 +8,7 @@ using System.Linq;
 using App;
 using RalveDor.AppReports.Common;
 using RalveDor.Classes;
+using DevExpress.Utils;
 using DevExpress.XtraPrinting;
 using DevExpress.XtraReports.UI;
 
