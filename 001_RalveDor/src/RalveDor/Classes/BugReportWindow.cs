@@ -1,12 +1,8 @@
 namespace RalveDor.Classes
 {
-    /// <summary>
-    /// Written from ClsMain, which passes DefaultTargetVersion as the source of the errors it
-    /// logs (DaqiqErrorHandling.LogException's sourceService): the program version a bug report
-    /// is filed against.
-    /// </summary>
+    /// <summary>The bug-report target the error log is filed under, as ClsMain names it (hidden: returns its own name).</summary>
     public static class BugReportWindow
     {
-        public static readonly string DefaultTargetVersion = typeof(BugReportWindow).Assembly.GetName().Version.ToString();
+        public const string DefaultTargetVersion = nameof(DefaultTargetVersion);
     }
 }

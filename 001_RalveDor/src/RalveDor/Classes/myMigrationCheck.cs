@@ -1,14 +1,11 @@
 namespace RalveDor.Classes
 {
-    /// <summary>
-    /// Written from ClsMain, which prints the account statement (KasifRptA4) with the print
-    /// profile ProfileKeys.Accounts_Adaa; named like SettingsService.Printing.PrintProfiles.Keys.
-    /// </summary>
+    /// <summary>Hidden strings named by the callers: each member returns its own name; nothing is decoded.</summary>
     public static class myMigrationCheck
     {
         public static class ProfileKeys
         {
-            public const string Accounts_Adaa = "Accounts.Adaa";
+            public const string Accounts_Adaa = nameof(Accounts_Adaa);
         }
     }
 }
