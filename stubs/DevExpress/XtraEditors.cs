@@ -150,6 +150,9 @@ namespace DevExpress.XtraEditors
         protected override void OnPaint(PaintEventArgs e) { base.OnPaint(e); DrawText(e.Graphics, ClientRectangle); }
     }
 
+    /// <summary>A label drawn as a link (FrmLogin's forgot-password link).</summary>
+    public class HyperlinkLabelControl : LabelControl { }
+
     public enum LineOrientation { Default, Horizontal, Vertical }
     public enum ImageAlignToText { None, LeftTop, LeftCenter, LeftBottom, RightTop, RightCenter, RightBottom, TopLeft, TopCenter, TopRight, BottomLeft, BottomCenter, BottomRight }
 

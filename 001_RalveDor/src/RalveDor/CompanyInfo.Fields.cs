@@ -25,5 +25,12 @@ namespace RalveDor
         private const string FieldRealizedFxLossAccId = "RealizedFxLossAccID";
         private const string FieldUnrealizedFxGainAccId = "UnrealizedFxGainAccID";
         private const string FieldUnrealizedFxLossAccId = "UnrealizedFxLossAccID";
+
+        /// <summary>The first company row (Data_Get_Current).</summary>
+        private const string FirstOrDefaultCompanySql = "SELECT * FROM company ORDER BY CompanyID LIMIT 1";
+
+        /// <summary>Hidden message names (as the hidden-string classes: each returns its own name).</summary>
+        private const string FrmName_Company__Fun_insert_data__The_company_s_data_has_previously_been_entered = nameof(FrmName_Company__Fun_insert_data__The_company_s_data_has_previously_been_entered);
+        private const string MM_General_MsgBox_Title = nameof(MM_General_MsgBox_Title);
     }
 }

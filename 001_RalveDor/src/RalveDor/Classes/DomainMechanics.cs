@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using RalveDor.AppClasses.FiscalYears;
 using RalveDor.Classes.Audit;
 using RalveDor.Classes.AutoCompleteStyle;
+using RalveDor.Classes.Printing;
 using RalveDor.Models;
 using MySql.Data.MySqlClient;
 
