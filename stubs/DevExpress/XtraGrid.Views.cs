@@ -250,7 +250,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public ViewFilterOptions OptionsFilter { get; } = new ViewFilterOptions();
         public GridColumnSortInfoCollection SortInfo { get; } = new GridColumnSortInfoCollection();
         public string FindFilterText { get; private set; } = "";
-        public IEnumerable<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex);
+        public List<GridColumn> VisibleColumns => Columns.Where(c => c.Visible).OrderBy(c => c.VisibleIndex).ToList();
         public XtraEditors.BaseEdit ActiveEditor => null;
         public bool Editable => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly;
 

@@ -629,7 +629,7 @@ namespace RalveDor.AppSettings
                     UserID = UserID,
                     Password = Password,
                     CharacterSet = string.IsNullOrWhiteSpace(CharacterSet) ? global::Localization2.UiStrings.EkB() : CharacterSet,
-                    SslMode = (UseSsl || isLan) ? MySqlSslMode.Preferred : MySqlSslMode.None,
+                    SslMode = (UseSsl || isLan) ? MySqlSslMode.Preferred : MySqlSslMode.Disabled,
                     Pooling = true,
                     MinimumPoolSize = (uint)(isRemote ? 0 : 2)
                 };

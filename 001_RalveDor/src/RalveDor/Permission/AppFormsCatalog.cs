@@ -16,6 +16,9 @@ namespace RalveDor.Permission
     /// </summary>
     public static class AppFormsCatalog
     {
+        /// <summary>Key of the cost-center apply screen (PermissionService names it; kept as its own name).</summary>
+        public const string Form_Finance_CostCenterApply = nameof(Form_Finance_CostCenterApply);
+
         /// <summary>
         /// Guards both cached collections, so the list and its key index are always built and
         /// cleared together.
