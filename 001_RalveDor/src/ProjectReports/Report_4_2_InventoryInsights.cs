@@ -9,7 +9,7 @@ using RalveDor.AppForms.WpfNative;
 using RalveDor.AppForms.WpfNative.Reports;
 using RalveDor.AppForms.WpfNative.Reports.Screens;
 using RalveDor.Classes;
-using RalveDor.Item;
+using static RalveDor.Item;
 using ProjectReports;
 
 namespace ProjectReports

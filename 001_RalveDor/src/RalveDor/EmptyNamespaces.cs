@@ -147,6 +147,7 @@ namespace RalveDor.AppForms.WpfNative.Components { }
 namespace RalveDor.AppForms.WpfNative.EntryScreens { }
 namespace RalveDor.AppForms.WpfNative.Reports.Print { }
 namespace RalveDor.AppForms.WpfNative.Reports.Tree { }
+namespace RalveDor.AppModules.Disclosures { }
 namespace RalveDor.AppFunctions { }
 namespace RalveDor.AppInterfaces { }
 namespace RalveDor.AppMessages { }
@@ -158,6 +159,7 @@ namespace RalveDor.AppReports.Models { }
 namespace RalveDor.AppReports.Reports { }
 namespace RalveDor.AppTools { }
 namespace RalveDor.AppVariables.InvoiceNet { }
+namespace RalveDor.Classes.DataAccess { }
 namespace RalveDor.BLL { }
 namespace RalveDor.ClassDataAccess { }
 namespace RalveDor.Classes.Audit { }

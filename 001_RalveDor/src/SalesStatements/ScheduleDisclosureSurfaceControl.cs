@@ -33,7 +33,7 @@ namespace SalesStatements
     {
         public DisclosureDefinition Definition;
         public DataTable Table;
-        public DisclosureTableLayout Layout;
+        public ScheduleDisclosureLayout Layout;
         public StatementRow Pinned;
         public readonly List<DisclosureSupplement> Supplements = new List<DisclosureSupplement>();
         public readonly List<StatementRow> Rows = new List<StatementRow>();

@@ -11,7 +11,7 @@ using RalveDor.AppClasses.Items.Measure;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.AppForms.WpfNative.Reports;
 using RalveDor.Classes;
-using RalveDor.Item;
+using static RalveDor.Item;
 using RalveDor.Models;
 using ItemCatalog.Views;
 using Localization2;
