@@ -15,7 +15,7 @@ using System.Linq;
 
 namespace RalveDor.AppClasses.SystemTools
 {
-    public static class MelroliaBusinessTypeService
+    public static partial class MelroliaBusinessTypeService
     {
         /// <summary>
         /// Guards _cached, the installments cache pair and TypeInvalidators. The invalidators

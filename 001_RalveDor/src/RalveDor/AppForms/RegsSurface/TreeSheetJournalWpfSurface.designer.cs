@@ -210,31 +210,31 @@ public sealed partial class TreeSheetJournalWpfSurface
             VerticalContentAlignment = VerticalAlignment.Center
         };
         this._cboRegType.SelectionChanged += this.OnRegTypeChanged;
-        this.AddFormField(fieldsGrid, 0, Localization2.UiStrings.DSj(), this._cboRegType, false);
+        AddFormField(fieldsGrid, 0, Localization2.UiStrings.DSj(), this._cboRegType, false);
         this._dtDate = new MelroliaDatePicker()
         {
             Height = 30.0,
             VerticalContentAlignment = VerticalAlignment.Center
         };
         this._dtDate.SelectedDateChanged += this.OnRegTypeChanged;
-        this.AddFormField(fieldsGrid, 1, Localization2.UiStrings.FFl(), this._dtDate, false);
-        this._txtRegCode = this.CreateNoticeTextBox(true);
+        AddFormField(fieldsGrid, 1, Localization2.UiStrings.FFl(), this._dtDate, false);
+        this._txtRegCode = CreateNoticeTextBox(true);
         this._txtRegCode.IsTabStop = false;
-        this.AddFormField(fieldsGrid, 2, Localization2.UiStrings.FFM(), this._txtRegCode, false);
-        this._txtNoPaper = this.CreateNoticeTextBox(false);
-        this.AddFormField(fieldsGrid, 3, Localization2.UiStrings.CuD(), this._txtNoPaper, false);
+        AddFormField(fieldsGrid, 2, Localization2.UiStrings.FFM(), this._txtRegCode, false);
+        this._txtNoPaper = CreateNoticeTextBox(false);
+        AddFormField(fieldsGrid, 3, Localization2.UiStrings.CuD(), this._txtNoPaper, false);
         this._cboCurrency = new ComboBox()
         {
             Height = 30.0,
             VerticalContentAlignment = VerticalAlignment.Center
         };
         this._cboCurrency.SelectionChanged += handlers.HandleInitSelectionChanged;
-        this.AddFormField(fieldsGrid, 4, Localization2.UiStrings.ih(), this._cboCurrency, false);
-        this._txtRate = this.CreateNoticeTextBox(false);
+        AddFormField(fieldsGrid, 4, Localization2.UiStrings.ih(), this._cboCurrency, false);
+        this._txtRate = CreateNoticeTextBox(false);
         this._txtRate.FlowDirection = FlowDirection.LeftToRight;
         this._txtRate.TextAlignment = TextAlignment.Center;
         MelroliaWpfMathInputBehavior.Attach(this._txtRate, false, 6, false, false, new Action<string>(handlers.ShowWarning), new Action<string>(handlers.ShowError));
-        this.AddFormField(fieldsGrid, 5, Localization2.UiStrings.awo(), this._txtRate, false);
+        AddFormField(fieldsGrid, 5, Localization2.UiStrings.awo(), this._txtRate, false);
         this._cboHeaderCostCenter = new ComboBox()
         {
             Height = 30.0,
@@ -242,7 +242,7 @@ public sealed partial class TreeSheetJournalWpfSurface
         };
         this._cboHeaderCostCenter.SelectionChanged += handlers.HandleCostCenterFilterChanged;
         bool sectorGroupVisible = MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr());
-        this.AddFormField(fieldsGrid, 6, sectorGroupVisible ? Localization2.UiStrings.FFN() : Localization2.UiStrings.FFm(), this._cboHeaderCostCenter, true);
+        AddFormField(fieldsGrid, 6, sectorGroupVisible ? Localization2.UiStrings.FFN() : Localization2.UiStrings.FFm(), this._cboHeaderCostCenter, true);
         headerStack.Children.Add(fieldsGrid);
         Grid notesGrid = new Grid()
         {
@@ -269,7 +269,7 @@ public sealed partial class TreeSheetJournalWpfSurface
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
         });
-        this._txtNotes = this.CreateNoticeTextBox(false);
+        this._txtNotes = CreateNoticeTextBox(false);
         this._txtNotes.Height = 28.0;
         FormKit.Tooltip(this._txtNotes, Localization2.UiStrings.FFO());
         Grid.SetColumn(this._txtNotes, 1);
@@ -309,7 +309,7 @@ public sealed partial class TreeSheetJournalWpfSurface
         {
             Margin = new Thickness(0.0, 0.0, 6.0, 0.0)
         };
-        this._txtSearch = this.CreateNoticeTextBox(false);
+        this._txtSearch = CreateNoticeTextBox(false);
         this._txtSearch.Height = 30.0;
         this._txtSearch.Padding = new Thickness(8.0, 2.0, 10.0, 2.0);
         FormKit.Tooltip(this._txtSearch, Localization2.UiStrings.FFp());
@@ -363,19 +363,19 @@ public sealed partial class TreeSheetJournalWpfSurface
             Orientation = Orientation.Horizontal,
             VerticalAlignment = VerticalAlignment.Center
         };
-        this._chkHideMain = this.CreateCheckBox(Localization2.UiStrings.FFV(), Localization2.UiStrings.FFv());
+        this._chkHideMain = CreateCheckBox(Localization2.UiStrings.FFV(), Localization2.UiStrings.FFv());
         this._chkHideMain.Checked += handlers.HandleRefreshFilter;
         this._chkHideMain.Unchecked += handlers.HandleRefreshView;
         togglesPanel.Children.Add(this._chkHideMain);
-        this._chkAffectedOnly = this.CreateCheckBox(Localization2.UiStrings.FFW(), Localization2.UiStrings.FFw());
+        this._chkAffectedOnly = CreateCheckBox(Localization2.UiStrings.FFW(), Localization2.UiStrings.FFw());
         this._chkAffectedOnly.Checked += handlers.HandleRefreshTotals;
         this._chkAffectedOnly.Unchecked += handlers.HandleRefreshTree;
         togglesPanel.Children.Add(this._chkAffectedOnly);
-        this._chkShowBalances = this.CreateCheckBox(Localization2.UiStrings.FFX(), Localization2.UiStrings.FFx());
+        this._chkShowBalances = CreateCheckBox(Localization2.UiStrings.FFX(), Localization2.UiStrings.FFx());
         this._chkShowBalances.Checked += handlers.HandleExpandAll;
         this._chkShowBalances.Unchecked += handlers.HandleCollapseAll;
         togglesPanel.Children.Add(this._chkShowBalances);
-        this._chkShowAllFamilies = this.CreateCheckBox(Localization2.UiStrings.FFY(), Localization2.UiStrings.FFy());
+        this._chkShowAllFamilies = CreateCheckBox(Localization2.UiStrings.FFY(), Localization2.UiStrings.FFy());
         this._chkShowAllFamilies.Margin = new Thickness(2.0, 0.0, 0.0, 0.0);
         this._chkShowAllFamilies.Visibility = ChartFamilyService.Effective().AllVisible ? Visibility.Collapsed : Visibility.Visible;
         this._chkShowAllFamilies.Checked += handlers.HandleLoadAllAccounts;
@@ -402,11 +402,11 @@ public sealed partial class TreeSheetJournalWpfSurface
         this._btnPlugBalance = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FfC(), new SolidColorBrush(Color.FromRgb(124, 58, 237)), Brushes.White, 0.0), 28.0);
         FormKit.Tooltip(this._btnPlugBalance, Localization2.UiStrings.Ffc());
         this._btnPlugBalance.Click += handlers.HandleCloseClick;
-        this._btnSplitCenter = this.CreateActionButton(Localization2.UiStrings.FfD(), MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? Localization2.UiStrings.FfE() : Localization2.UiStrings.Ffd(), new Action(this.SplitSelectedNode));
-        this._btnClearAmounts = this.CreateActionButton(Localization2.UiStrings.Ffe(), Localization2.UiStrings.FfF(), new Action(this.ClearNodes));
-        Button btnExpandAll = this.CreateActionButton(Localization2.UiStrings.Fff(), Localization2.UiStrings.FfG(), new Action(handlers.ExpandAllNodes));
-        Button btnCollapseAll = this.CreateActionButton(Localization2.UiStrings.Ffg(), Localization2.UiStrings.FfH(), new Action(handlers.CollapseAllNodes));
-        Button btnGuide = this.CreateActionButton(Localization2.UiStrings.Ffh(), Localization2.UiStrings.FfI(), new Action(this.ShowGuide));
+        this._btnSplitCenter = CreateActionButton(Localization2.UiStrings.FfD(), MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? Localization2.UiStrings.FfE() : Localization2.UiStrings.Ffd(), new Action(this.SplitSelectedNode));
+        this._btnClearAmounts = CreateActionButton(Localization2.UiStrings.Ffe(), Localization2.UiStrings.FfF(), new Action(this.ClearNodes));
+        Button btnExpandAll = CreateActionButton(Localization2.UiStrings.Fff(), Localization2.UiStrings.FfG(), new Action(handlers.ExpandAllNodes));
+        Button btnCollapseAll = CreateActionButton(Localization2.UiStrings.Ffg(), Localization2.UiStrings.FfH(), new Action(handlers.CollapseAllNodes));
+        Button btnGuide = CreateActionButton(Localization2.UiStrings.Ffh(), Localization2.UiStrings.FfI(), new Action(this.ShowGuide));
         btnGuide.Margin = new Thickness(0.0);
         btnGuide.Foreground = new SolidColorBrush(Color.FromRgb(30, 64, 175));
         btnGuide.BorderBrush = new SolidColorBrush(Color.FromRgb(147, 197, 253));
@@ -449,13 +449,13 @@ public sealed partial class TreeSheetJournalWpfSurface
             VerticalAlignment = VerticalAlignment.Center
         };
         Border pillBorder;
-        this._lblAffectedCount = this.CreateBadgeText(Localization2.UiStrings.Ffi(), Color.FromRgb(241, 245, 249), Color.FromRgb(51, 65, 85), out pillBorder);
+        this._lblAffectedCount = CreateBadgeText(Localization2.UiStrings.Ffi(), Color.FromRgb(241, 245, 249), Color.FromRgb(51, 65, 85), out pillBorder);
         summaryPanel.Children.Add((UIElement)this._lblAffectedCount.Parent);
-        this._lblTotalDebit = this.CreateBadgeText(Localization2.UiStrings.FfJ(), Color.FromRgb(239, 246, 255), Color.FromRgb(30, 64, 175), out pillBorder);
+        this._lblTotalDebit = CreateBadgeText(Localization2.UiStrings.FfJ(), Color.FromRgb(239, 246, 255), Color.FromRgb(30, 64, 175), out pillBorder);
         summaryPanel.Children.Add((UIElement)this._lblTotalDebit.Parent);
-        this._lblTotalCredit = this.CreateBadgeText(Localization2.UiStrings.Ffj(), Color.FromRgb(245, 243, 255), Color.FromRgb(109, 40, 217), out pillBorder);
+        this._lblTotalCredit = CreateBadgeText(Localization2.UiStrings.Ffj(), Color.FromRgb(245, 243, 255), Color.FromRgb(109, 40, 217), out pillBorder);
         summaryPanel.Children.Add((UIElement)this._lblTotalCredit.Parent);
-        this._lblBalanceState = this.CreateBadgeText(Localization2.UiStrings.FfK(), Color.FromRgb(241, 245, 249), Color.FromRgb(100, 116, 139), out this._pillBalanceState);
+        this._lblBalanceState = CreateBadgeText(Localization2.UiStrings.FfK(), Color.FromRgb(241, 245, 249), Color.FromRgb(100, 116, 139), out this._pillBalanceState);
         summaryPanel.Children.Add(this._pillBalanceState);
         footerGrid.Children.Add(summaryPanel);
         WrapPanel footerActions = new WrapPanel()
