@@ -38,6 +38,8 @@ namespace ItemEditor
         private TextBlock _lblTreeStatsBadge;
         private ComboBox _year;
         private DatePicker _asOf;
+        private DatePicker asOfPicker { get => _asOf; set => _asOf = value; }
+        private static readonly string NL = Environment.NewLine;
         private ComboBox _category;
         private TextBox _txtQuickSearch;
         private CheckBox _hideMain;

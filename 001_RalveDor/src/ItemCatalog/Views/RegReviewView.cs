@@ -26,6 +26,7 @@ namespace ItemCatalog.Views
         /// null, every later access queries again.
         /// </summary>
         private PermissionRecord Permission => _permission ?? (_permission = PermissionService.For(Localization2.UiStrings.PermissionKey()));
+        private PermissionRecord PR => Permission;
 
         /// <summary>
         /// Each of these is true when the user holds the right directly or when a supervisor is
