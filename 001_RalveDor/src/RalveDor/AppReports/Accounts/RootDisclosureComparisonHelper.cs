@@ -14,7 +14,7 @@ namespace RalveDor.AppReports.Accounts
     /// (MYACCATB), a main account (MYMACTB) or a plain account code. Previous figures come either
     /// from a prior fiscal year through the ledger queries or from a manual balance snapshot.
     /// </summary>
-    public class RootDisclosureComparisonHelper
+    public partial class RootDisclosureComparisonHelper
     {
         private readonly DatabaseAccess _db = new DatabaseAccess();
         private readonly int _closingRegHeadType = 7;

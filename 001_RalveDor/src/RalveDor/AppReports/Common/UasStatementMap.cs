@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace RalveDor.AppReports.Common
 {
-    public static class UasStatementMap
+    public static partial class UasStatementMap
     {
         /// <summary>
         /// Read afresh on every access and cached nowhere in this file. Every member that switches

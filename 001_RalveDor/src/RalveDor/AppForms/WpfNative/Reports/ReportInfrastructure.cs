@@ -329,7 +329,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 // A null report inside the using is not disposed. The exception is caught and
                 // reported by Run.
                 if (report == null)
-                    throw new InvalidOperationException(T("لم يُنشأ قالب التقرير.", "Report template was not created."));
+                    throw new InvalidOperationException(ReportOutputService.T("لم يُنشأ قالب التقرير.", "Report template was not created."));
                 // ✅ ختم النسخة التنفيذية (غير الرسمية) بشريط NOT APPROVED عندما يحتوي التقرير
                 // على مخاطر تمنع النسخة الرسمية.
                 if (template != DaqiqPrintTemplate.Official
@@ -457,7 +457,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             // The host can only show WPF content, so a surface that is not a UIElement is
             // rejected.
             if (element == null)
-                throw new InvalidOperationException(T("يجب أن يكون سطح التقرير عنصر WPF.", "Report surface must be a WPF element."));
+                throw new InvalidOperationException(ReportOutputService.T("يجب أن يكون سطح التقرير عنصر WPF.", "Report surface must be a WPF element."));
             return element;
         }
         protected sealed override void InitializeSurfaceContent()
