@@ -32,6 +32,19 @@ namespace RalveDor.AppSettings
         /// </summary>
         public const bool BUILD_ALLOW_MULTI_DB = false;
 
+        // Written from their callers. The profile names are the two GetProfile/GetDefaultProfile tell
+        // apart (qM() = Local, ql() = Remote); the charset/collation pair is DbProvisioner.CreateDatabase's
+        // own default; the server user is the root login FrmMainNew's new-database branch uses, with an
+        // empty password (MySQL's own default).
+        public static string LocalProfileName => global::Localization2.UiStrings.qM();
+        public static string CloudProfileName => global::Localization2.UiStrings.ql();
+        public static string DefaultProfileName => global::Localization2.UiStrings.ql();
+        public static readonly string EmptyDatabaseName = string.Empty;
+        public const string LegacyCharacterSet = "utf8mb4";
+        public const string LocalLaneFileAdminCsvMask = "utf8mb4_unicode_ci";
+        public const string DefaultServerUserId = "root";
+        public static readonly string DefaultServerPassword = string.Empty;
+
         /// <summary>
         /// Reset at the start of every LoadSafe and set only when it hits an exception.
         /// </summary>

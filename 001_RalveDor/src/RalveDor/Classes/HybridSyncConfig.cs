@@ -14,6 +14,13 @@ namespace RalveDor.Classes
         /// </summary>
         private static bool _loadFailureLogged;
 
+        // Written from CreateDatabaseWpfSurface: the default profile names and cloud admin login are
+        // AppConfigService's own.
+        public static string DefaultLocalProfileName => RalveDor.AppSettings.AppConfigService.LocalProfileName;
+        public static string DefaultCloudProfileName => RalveDor.AppSettings.AppConfigService.CloudProfileName;
+        public static string DefaultCloudUser => RalveDor.AppSettings.AppConfigService.DefaultServerUserId;
+        public static string DefaultCloudPassword => RalveDor.AppSettings.AppConfigService.DefaultServerPassword;
+
         public string StationID { get; set; } = Localization2.UiStrings.EmptyValueText();
         public string StationName { get; set; } = Localization2.UiStrings.EmptyValueText();
         public string StationPrefix { get; set; } = Localization2.UiStrings.EmptyValueText();
