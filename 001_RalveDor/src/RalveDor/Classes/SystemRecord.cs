@@ -702,6 +702,15 @@ namespace RalveDor.Classes
             Warning = 2,
             Error = 3,
             Dismissed = 4,
+            // Other names the callers use for the same stored levels (SysRecordLevel keeps only 1-4).
+            Low = Info, Good = Info, Normal = Info, Informational = Info, Audit = Info, CHANGE = Info,
+            Caution = Warning, Important = Warning, Risk = Warning,
+        }
+
+        /// <summary>Operation names written from the callers (BulkPriceUpdateService).</summary>
+        public static class OperationType
+        {
+            public const string BulkPriceUpdate = nameof(BulkPriceUpdate);
         }
 
         public enum SystemLogViewKind : short

@@ -6,7 +6,7 @@ namespace RalveDor.Models
     /// Keys of the settings that DaqiqSettingsService stores (written from the sign-in window,
     /// which reads whether the user list is hidden).
     /// </summary>
-    public static class MelroliaSettingsKeys
+    public static partial class MelroliaSettingsKeys
     {
         public const string LoginScreenHideUserSelectionList = "LoginScreen.HideUserSelectionList";
     }
