@@ -571,8 +571,8 @@ namespace ItemEditor
                 FrameworkElement seg = ControlFactory.CreateSegmentedControl((IList<KeyValuePair<string, string>>)new[]
                 {
                     new KeyValuePair<string,string>(CL.Si("InvoiceSettingsFieldModeAuto"), ((int)InvoiceFieldVisibilityMode.Auto).ToString(CultureInfo.InvariantCulture)),
-                    new KeyValuePair<string,string>(CL.Si("InvoiceSettingsFieldModeHidden"), ((int)InvoiceFieldVisibilityMode.Hidden).ToString(CultureInfo.InvariantCulture)),
-                    new KeyValuePair<string,string>(CL.Si("InvoiceSettingsFieldModeShown"), ((int)InvoiceFieldVisibilityMode.Visible).ToString(CultureInfo.InvariantCulture))
+                    new KeyValuePair<string,string>(CL.Si("InvoiceSettingsFieldModeHidden"), ((int)InvoiceFieldVisibilityMode.AlwaysHide).ToString(CultureInfo.InvariantCulture)),
+                    new KeyValuePair<string,string>(CL.Si("InvoiceSettingsFieldModeShown"), ((int)InvoiceFieldVisibilityMode.AlwaysShow).ToString(CultureInfo.InvariantCulture))
                 }, ((int)InvoiceFieldVisibilityService.GetMode(field.Key)).ToString(CultureInfo.InvariantCulture), delegate(string value) {
                     InvoiceFieldVisibilityMode mode = (InvoiceFieldVisibilityMode)int.Parse(value, CultureInfo.InvariantCulture);
                     Save(CL.Si("InvoiceSettingsSegFieldsPrefix") + title + CL.Si("InvoiceSettingsSuffixCloseParen"), delegate { InvoiceFieldVisibilityService.SetMode(key, mode); });

@@ -342,10 +342,10 @@ namespace RalveDor.Classes
                 {
                     var variables = BuildTemplateVariables(r);
                     string message = MelroliaWhatsAppTemplateService.Render(
-                        MelroliaWhatsAppTemplateService.InstallmentReminderTemplateId, variables, null);
+                        MelroliaWhatsAppTemplateService.KeyInstallmentDue, variables, null);
 
                     share.ShareText(normalized, message, false,
-                        MelroliaWhatsAppTemplateService.InstallmentReminderTemplateId, variables);
+                        MelroliaWhatsAppTemplateService.KeyInstallmentDue, variables);
                     outcome.Sent++;
                     // This updates only the in-memory row. The database stamp was already set by
                     // the reservation.
@@ -461,7 +461,7 @@ namespace RalveDor.Classes
         public static string BuildMessage(DataRow r)
         {
             return MelroliaWhatsAppTemplateService.Render(
-                MelroliaWhatsAppTemplateService.InstallmentReminderTemplateId, BuildTemplateVariables(r), null);
+                MelroliaWhatsAppTemplateService.KeyInstallmentDue, BuildTemplateVariables(r), null);
         }
 
         /// <summary>

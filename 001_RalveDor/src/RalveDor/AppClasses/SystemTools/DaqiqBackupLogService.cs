@@ -39,7 +39,9 @@ namespace RalveDor.AppClasses.SystemTools
         Unknown = 0,
         Current = 1,
         DatabaseOlder = 2,
-        DatabaseNewer = 3
+        DatabaseNewer = 3,
+        /// <summary>SystemHealthCheckService's name for the state Evaluate reports as Unknown (no stamp read, or none comparable).</summary>
+        NotInitialized = Unknown
     }
 
     public enum DaqiqModeClass

@@ -286,7 +286,7 @@ namespace RalveDor.AppForms.AI
                 AiChatNavAction action = ArabicDialectNormalizer.ResolveActionByFormKey(row.InternalKey);
                 // Skips unresolved keys and repeats of a form already offered, so two rows mapping
                 // to one form give a single shortcut. The list holds at most 3 shortcuts.
-                if (action == null || actions.Any(existing => string.Equals(existing.FormKey, action.FormKey, StringComparison.Ordinal)))
+                if (action == null || actions.Any(existing => string.Equals(existing.NavName, action.NavName, StringComparison.Ordinal)))
                     continue;
                 actions.Add(action);
                 if (actions.Count >= 3)
