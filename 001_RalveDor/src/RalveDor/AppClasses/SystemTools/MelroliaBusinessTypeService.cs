@@ -323,6 +323,9 @@ namespace RalveDor.AppClasses.SystemTools
         /// </summary>
         public static IReadOnlyList<BusinessTypeDefinition> Definitions => Defs;
 
+        /// <summary>Written from CreateDatabaseWpfSurface, which compares a definition's Key with this one's.</summary>
+        public static BusinessTypeDefinition AccountingOffice => GetDefinition(MelroliaBusinessType.AccountingOffice);
+
         public static BusinessTypeDefinition GetDefinition(MelroliaBusinessType t)
         {
             // Never returns null. An unknown type gets the General definition.
