@@ -18,6 +18,8 @@ namespace RalveDor.Permission
     {
         /// <summary>Key of the cost-center apply screen (PermissionService names it; kept as its own name).</summary>
         public const string Form_Finance_CostCenterApply = nameof(Form_Finance_CostCenterApply);
+        /// <summary>Key of the company performance quick view (DaqiqCompanyFinancialPrivacyService names it; kept as its own name).</summary>
+        public const string Form_DaqiqCompanyPerformanceQuickView = nameof(Form_DaqiqCompanyPerformanceQuickView);
 
         /// <summary>
         /// Guards both cached collections, so the list and its key index are always built and

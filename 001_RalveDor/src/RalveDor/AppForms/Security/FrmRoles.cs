@@ -42,6 +42,8 @@ namespace RalveDor.AppForms.Security
         private readonly Role xRole = new Role();
         private readonly ClsMain xClsMain = ClsMain.Instance;
         private bool isNew = true;
+        /// <summary>Set by the classic menu when it opens the roles manager (FrmMainNew.Menu).</summary>
+        public bool EditMode { get; set; }
         private sbyte errType;
         private readonly BackgroundWorker bgwLoad = new BackgroundWorker();
         private readonly BackgroundWorker bgwSave = new BackgroundWorker();
