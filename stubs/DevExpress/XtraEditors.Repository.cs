@@ -71,7 +71,9 @@ namespace DevExpress.XtraEditors.Repository
         public string NullValuePrompt { get; set; }
         public bool NullValuePromptShowForEmptyValue { get; set; }
         public bool ShowNullValuePromptWhenFocused { get; set; }
-        public bool UseSystemPasswordChar { get; set; }
+        private bool _useSystemPasswordChar;
+        internal event Action UseSystemPasswordCharChanged;
+        public bool UseSystemPasswordChar { get => _useSystemPasswordChar; set { _useSystemPasswordChar = value; UseSystemPasswordCharChanged?.Invoke(); } }
         public bool ValidateOnEnterKey { get; set; }
         public DefaultBoolean AllowNullInput { get; set; }
         public HorzAlignment HorizontalAlignment { get; set; }

@@ -353,6 +353,7 @@ namespace DevExpress.XtraEditors
             Inner.MouseUp += (s, e) => OnMouseUp(e);
             Inner.GotFocus += (s, e) => OnGotFocus(e);
             Inner.LostFocus += (s, e) => OnLostFocus(e);
+            Properties.UseSystemPasswordCharChanged += () => { if (Inner is TextBox box) box.UseSystemPasswordChar = Properties.UseSystemPasswordChar; };
         }
         protected virtual Control CreateInner() => new TextBox();
         protected override RepositoryItem CreateRepositoryItem() => new RepositoryItemTextEdit();
