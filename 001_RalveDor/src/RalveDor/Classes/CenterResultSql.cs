@@ -7,7 +7,7 @@ namespace RalveDor.Classes
 {
     /// <summary>طبقة مركزية لمحورة القيود بين المركز المالي ونتيجة النشاط.</summary>
 
-    public static class CenterResultSql
+    public static partial class CenterResultSql
     {
         public static string OpeningKindsList
         {

@@ -266,6 +266,8 @@ namespace RalveDor.Classes
     {
         /// <summary>عمود الحالة في رؤوس القيود المعرّضة للتصفية.</summary>
         public const string StatusColumn = "RegHeadStatus";
+        /// <summary>Named constant of the project ledger SQL whose value was not shipped: returns its own name.</summary>
+        public const string ConstPosteddocbook = "ConstPosteddocbook";
 
         /// <summary>
         /// شرط SQL لحالات القيود الفعّالة، مع بادئة الجدول (اختياري) ، للاستخدام في WHERE/AND.
