@@ -6,7 +6,7 @@ using System.Linq;
 namespace RalveDor.Classes
 {
     /// <summary>Maps an asset's ASSET account to the IFRS classification (and so to its gain/loss accounts).</summary>
-    public static class AssetDisposalCategories
+    public static partial class AssetDisposalCategories
     {
         /// <summary>
         /// Prefixes are tested in this order with ordinal comparison after trimming. Anything

@@ -10,7 +10,7 @@ using MySql.Data.MySqlClient;
 namespace RalveDor.Classes
 {
     /// <summary>خدمة السجل التفصيلي للأصول: استعلامات بطاقات الأصول.</summary>
-    public sealed class FixedAssetService
+    public sealed partial class FixedAssetService
     {
         // Column names its callers name: each is the column the card SQL selects under that name (AssetID, AssetCode, AssetName, AcquisitionDate, DisposalDate, Notes ...).
         public const string ColAccumulatedDepreciation = "AccumulatedDepreciation";

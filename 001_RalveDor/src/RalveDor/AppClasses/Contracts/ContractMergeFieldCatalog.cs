@@ -16,7 +16,7 @@ namespace RalveDor.AppClasses.Contracts
     ///    a native Word table
     ///  - Custom.* is reserved for fields created by the office at runtime
     /// </summary>
-    public static class ContractMergeFieldCatalog
+    public static partial class ContractMergeFieldCatalog
     {
         /// <summary>Magic token expanded per repeated table row.</summary>
         public const string NumberingToken = "{{#}}";

@@ -13,7 +13,7 @@ namespace RalveDor.AppReports.Report
     /// Builds a dataset-only reconciliation snapshot and recomputes totals/variance in memory.
     /// No database writes are performed by this service.
     /// </summary>
-    public sealed class PosShiftReconciliationService
+    public sealed partial class PosShiftReconciliationService
     {
         public PosShiftReconciliationResult BuildByShift(long shiftId, decimal countedCash, string notes)
         {

@@ -1,0 +1,15 @@
+namespace RalveDor.AppClasses.Contracts
+{
+    // Keys and markers the warranty terms renderer names. The representative is the catalogue's own
+    // "Party.Representative"; the rest were not shipped and each returns its own name.
+    public static partial class ContractMergeFieldCatalog
+    {
+        public const string PartyRepresentative = "Party.Representative";
+        public const string PartyManager = "PartyManager";
+        public const string PartyAgreement = "PartyAgreement";
+        public const string SettingsRepresentative = "SettingsRepresentative";
+        public const string SettingsRepresentativeTitle = "SettingsRepresentativeTitle";
+        public const string SerialNotAssigned = "SerialNotAssigned";
+        public const string MissingTokenMarker = "MissingTokenMarker";
+    }
+}
