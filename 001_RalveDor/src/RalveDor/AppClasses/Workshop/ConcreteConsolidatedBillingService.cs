@@ -11,6 +11,8 @@ using MySql.Data.MySqlClient;
 
 namespace RalveDor.AppClasses.Workshop
 {
+    using Invoice = global::RalveDor.Invoice;
+
     /// <summary>
     /// Consolidated concrete invoicing: one invoice for an order that consolidates
     /// the selected concrete shipments belonging to it.
