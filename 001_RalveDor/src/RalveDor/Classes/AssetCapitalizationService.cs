@@ -18,7 +18,7 @@ using MySql.Data.MySqlClient;
 namespace RalveDor.Classes
 {
     /// <summary>سرویس پیش‌نمایش و ثبت رسملهٔ یک دارایی.</summary>
-    public sealed class AssetCapitalizationService
+    public sealed partial class AssetCapitalizationService
     {
         public const string AuditActionCapitalized = "ASSET_CAPITALIZED";
         public const string WipMarker = "[WIP_CAP]";

@@ -22,7 +22,7 @@ namespace RalveDor.Classes
     ///     of the notional carrying amount and the recoverable amount.
     /// The measurement figures are captured from the user, exactly like impairment.
     /// </summary>
-    public sealed class AssetHeldForSaleService
+    public sealed partial class AssetHeldForSaleService
     {
         public const string AuditActionPosted = "ASSET_HELD_FOR_SALE_POSTED";
         public const string AuditActionCancelled = "ASSET_HELD_FOR_SALE_CANCELLED";

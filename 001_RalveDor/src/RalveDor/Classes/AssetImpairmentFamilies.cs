@@ -5,7 +5,7 @@ namespace RalveDor.Classes
     /// <summary>
     /// Classifies asset accounts into impairment families and supplies the caption for each family.
     /// </summary>
-    public static class AssetImpairmentFamilies
+    public static partial class AssetImpairmentFamilies
     {
         /// <summary>
         /// Maps an asset-card's asset account code to its impairment family.
@@ -100,7 +100,7 @@ namespace RalveDor.Classes
     /// <summary>
     /// Posting-role keys for impairment loss, provision and reversal, one set per family.
     /// </summary>
-    public static class AssetImpairmentRoles
+    public static partial class AssetImpairmentRoles
     {
         /// <summary>
         /// Each listed family maps to its own key, and unlisted values get the PP&amp;E key.

@@ -5,7 +5,7 @@ using RalveDor.Classes;
 namespace RalveDor.AppClasses.Contracts
 {
     /// <summary>أكواد أنشطة العقد المعتمدة.</summary>
-    public static class ContractActivityCodes
+    public static partial class ContractActivityCodes
     {
         public const string Construction = "CONSTRUCTION";
         public const string Installation = "INSTALLATION";

@@ -11,5 +11,6 @@ namespace RalveDor.AppClasses.Contracts
         public const string SettingsRepresentativeTitle = "SettingsRepresentativeTitle";
         public const string SerialNotAssigned = "SerialNotAssigned";
         public const string MissingTokenMarker = "MissingTokenMarker";
+        public const string AmendmentSectionFieldKey = "AmendmentSectionFieldKey";
     }
 }

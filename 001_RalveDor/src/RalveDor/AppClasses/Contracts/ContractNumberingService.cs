@@ -22,7 +22,7 @@ namespace RalveDor.AppClasses.Contracts
     ///     ContractNumberScope = النطاق
     ///     ContractNumberSeq = رقم التسلسل داخل النطاق
     /// </summary>
-    public sealed class ContractNumberingService
+    public sealed partial class ContractNumberingService
     {
         public const string DefaultPattern = "{CO}.{ACT}.{BR}.{YY}.{SEQ:3}";
         private const string LockPrefix = "DAQIQ_CNO_";   // تمييز أقفال هذا النظام

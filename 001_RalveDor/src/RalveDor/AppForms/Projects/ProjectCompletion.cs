@@ -50,7 +50,7 @@ namespace RalveDor.AppForms.Projects
     /// project_status_log - one row per status event of a project.
     /// The table is not created here: writes are refused when it is missing.
     /// </summary>
-    public sealed class ProjectStatusLogService
+    public sealed partial class ProjectStatusLogService
     {
         /// <summary>
         /// This name is the schema-probe key and also appears literally in the SQL below, so a

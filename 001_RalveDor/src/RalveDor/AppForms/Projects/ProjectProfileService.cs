@@ -18,7 +18,7 @@ namespace RalveDor.AppForms.Projects
     /// <summary>
     /// يدير ملف المشروع المرتبط بمركز التكلفة: حساب الأعمال تحت التنفيذ، بيانات العقد والتسعير، وشروط إغلاق المشروع.
     /// </summary>
-    public sealed class ProjectProfileService
+    public sealed partial class ProjectProfileService
     {
         /// <summary>
         /// Values stored in StuProject.PricingMode. On write, 0 becomes lump sum and any other byte
