@@ -1,0 +1,12 @@
+namespace RalveDor.AppForms.Projects
+{
+    /// <summary>
+    /// Revenue-method codes the project file compares with ProjectProfileService.NormalizeRevenueMethod's
+    /// result: the manual and cost-plus codes that method returns.
+    /// </summary>
+    public static class ProjectRevenueMethods
+    {
+        public const string ManualPercent = ProjectProfileService.MethodManual;
+        public const string CostPlusMarkup = ProjectProfileService.MethodCostPlus;
+    }
+}
