@@ -12,7 +12,7 @@ namespace RalveDor.Classes
     /// تخريج الأصول الثابتة: بيع / إتلاف / هبة / مبادلة / فقدان، تخريجاً كلياً أو جزئياً بنسبة مئوية،
     /// مع معاينة القيد والإهلاك المتأخر وترحيله، وإلغاء التخريج بقيد عكسي.
     /// </summary>
-    public sealed class AssetDisposalService
+    public sealed partial class AssetDisposalService
     {
         // Column names its callers name, each the name after the Col prefix (as FixedAssetService's columns are).
         public const string ColDisposalMethod = "DisposalMethod";

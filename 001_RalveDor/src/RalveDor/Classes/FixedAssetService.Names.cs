@@ -14,6 +14,9 @@ namespace RalveDor.Classes
         public const string CashOnHandAccountDescendant = "CashOnHandAccountDescendant";
         public const string OtherReceivablesAccountDescendant = "OtherReceivablesAccountDescendant";
         public const string FixedAssetRegType = "FixedAssetRegType";
+        public const string PreferPrefixAssetAccounts = "PreferPrefixAssetAccounts";
+        public const string PreferPrefixAccumDepAccounts = "PreferPrefixAccumDepAccounts";
+        public const string PreferPrefixDepExpenseAccounts = "PreferPrefixDepExpenseAccounts";
     }
 
     public static partial class AssetDisposalCategories

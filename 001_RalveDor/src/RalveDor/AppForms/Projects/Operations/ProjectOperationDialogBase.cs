@@ -85,6 +85,7 @@ namespace RalveDor.AppForms.Projects.Operations
         }
 
         protected ProjectOperationsService Service { get; } = new ProjectOperationsService();
+        protected RalveDor.Classes.DatabaseAccess Db { get; } = new RalveDor.Classes.DatabaseAccess();
         protected ProjectOperationsService.Context Context { get; private set; }
         protected int CenterId { get; private set; }
         protected int? EditOf { get; set; }
