@@ -135,7 +135,6 @@ namespace RalveDor.AppForms.StockAdjustment { }
 namespace RalveDor.AppForms.Stor { }
 namespace RalveDor.AppForms.SubItems { }
 namespace RalveDor.AppForms.SubItems.Payments { }
-namespace RalveDor.AppForms.Stores { }
 namespace RalveDor.AppForms.SuperForms { }
 namespace RalveDor.AppForms.Tools { }
 namespace RalveDor.AppForms.TreeList { }

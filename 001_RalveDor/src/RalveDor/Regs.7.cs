@@ -4,7 +4,6 @@ using RalveDor.AppForms.Accounting;
 using RalveDor.AppForms.Invoices;
 using RalveDor.AppForms.Projects;
 using RalveDor.AppForms.Settings;
-using RalveDor.AppForms.Stores;
 using RalveDor;
 using RalveDor.Classes;
 using RalveDor.Classes.Classes_General;

@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Windows.Forms.Integration;
@@ -140,6 +140,16 @@ namespace RalveDor.AppForms.Items
             public void OpenItemMovement(int itemUnitId, int storeId = 0)
             {
                 _inner.OpenItemMovement(itemUnitId, storeId);
+            }
+
+            public void OpenItemPricing(int itemId)
+            {
+                OpenItemEditor(itemId);
+            }
+
+            public void OpenItemAliases(int itemId)
+            {
+                _inner.OpenItemAliases(itemId);
             }
 
             private void OpenItemEditor(int itemId)
