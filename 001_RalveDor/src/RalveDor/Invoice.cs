@@ -25,7 +25,7 @@ using MySql.Data.MySqlClient;
 
 namespace RalveDor
 {
-    public class Invoice : ClsStatic
+    public partial class Invoice : ClsStatic
     {
         private int _versionStampInvoiceId;
         public const string VersionStampColumn = "DocVersionStamp";
