@@ -71,6 +71,24 @@ namespace RalveDor.AppReports.Inventory
 
     public sealed class ItemExpiryBatchRow
     {
+        /// <summary>Names of the row's shown fields, as the batches screen binds and exports them.</summary>
+        public const string FieldItemName = "ItemName";
+        public const string FieldBarcode = "Barcode";
+        public const string FieldCategory = "CategoryName";
+        public const string FieldUnit = "UnitName";
+        public const string FieldStore = "StoreName";
+        public const string FieldBatch = "BatchNo";
+        public const string FieldProduction = "ProductionDateText";
+        public const string FieldExpiry = "ExpiryDateText";
+        public const string FieldAlert = "ExpiryAlertDays";
+        public const string FieldRemaining = "DaysRemainingText";
+        public const string FieldBalance = "BalanceText";
+        public const string FieldUnitCost = "UnitCostText";
+        public const string FieldTotalValue = "TotalValueText";
+        public const string FieldStatus = "StatusText";
+        public const string FieldStatusCode = "StatusCode";
+        public const string FieldNotes = "Notes";
+
         public int ItemID { get; set; }
         public int ItemUnitID { get; set; }
         public int BatchID { get; set; }
@@ -129,6 +147,16 @@ namespace RalveDor.AppReports.Inventory
 
     public sealed class ItemExpiryBatchesService
     {
+        /// <summary>Status codes of the batch query; "ALL" filters nothing.</summary>
+        public const string StatusAll = "ALL";
+        public const string StatusExpired = "EXPIRED";
+        public const string StatusNearExpiry = "NEAR_EXPIRY";
+        public const string StatusHealthy = "ACTIVE";
+        public const string StatusMissingExpiry = "MISSING";
+        public const string StatusNoExpiry = "NO_EXPIRY";
+        public const int DefaultAlertDays = 30;
+        public const int DefaultPageSize = 200;
+
         /// <summary>
         /// Read on every access, so a changed DbPath applies to the next query.
         /// </summary>
