@@ -33,6 +33,9 @@ namespace RalveDor.Classes
         /// <summary>المقياس القياسي (Standard Scale) للمبالغ النقدية في RoundToMoney.</summary>
         public const int MoneyScale = 3;
 
+        /// <summary>Number format of a money amount in messages, at MoneyScale places.</summary>
+        public const string Money = "N3";
+
         /// <summary>القيمة صفر.</summary>
         public const decimal Zero = 0m;
 
@@ -42,7 +45,7 @@ namespace RalveDor.Classes
         /// <summary>
         /// تقريب مبلغ نقدي إلى MoneyScale منازل (round-half-away-from-zero).
         /// </summary>
-        public static decimal RoundToMoney(decimal value)
+        public static decimal RoundToMoney(this decimal value)
         {
             // The scale is fixed at 3 places regardless of currency, e.g. 2.0005 becomes 2.001 and
             // -2.0005 becomes -2.001.
