@@ -47,6 +47,40 @@ namespace RalveDor.AppClasses.Replenishment
         public const int PurchaseOrderSaleMode = 5;
         public const int QuoteSaleMode = 4;
 
+        /// <summary>Invoice alias the run's consumption scope is built on (none, as the classification passes it), and the alias of the sold lines the quantity is read from.</summary>
+        public const string ConsumptionScope = "";
+        public const string ConsumptionQtyKind = "SA";
+
+        /// <summary>Columns of the run's facts query.</summary>
+        public static class Columns
+        {
+            public const string LeadTimeSeaDays = "LeadTimeDays";
+            public const string LeadTimeAirDays = "LeadTimeAirDays";
+            public const string LeadTimeLandDays = "LeadTimeLandDays";
+            public const string AbcClass = "AbcClass";
+            public const string XyzClass = "XyzClass";
+        }
+
+        /// <summary>Columns the run adds to its result; each is its own name.</summary>
+        public static class Output
+        {
+            public const string AbcShort = "AbcShort";
+            public const string XyzShort = "XyzShort";
+        }
+
+        /// <summary>Setting keys of the run's defaults; each is its own name.</summary>
+        public static class SettingsKeys
+        {
+            public const string ConsumptionWindowDays = "ConsumptionWindowDays";
+            public const string DefaultSafetyStockDays = "DefaultSafetyStockDays";
+            public const string DefaultCoverageDays = "DefaultCoverageDays";
+            public const string DefaultLeadTimeSeaDays = "DefaultLeadTimeSeaDays";
+            public const string DefaultLeadTimeAirDays = "DefaultLeadTimeAirDays";
+            public const string DefaultLeadTimeLandDays = "DefaultLeadTimeLandDays";
+            public const string DeductReservedFromSuggestion = "DeductReservedFromSuggestion";
+            public const string ReservationValidityDays = "ReservationValidityDays";
+        }
+
         /// <summary>
         /// SQL fragment selecting the sale, stock-issue and sale-return documents
         /// that count towards consumption.
