@@ -1497,3 +1497,19 @@ CREATE TABLE IF NOT EXISTS `consignment_installment_reminder_runs` (
   `notes` TEXT NULL,
   PRIMARY KEY (`id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- =====================================================================================
+-- desktop: core data side (start chain): the audit rows AuditTrailService.Log writes.
+-- =====================================================================================
+CREATE TABLE IF NOT EXISTS `audit_trail` (
+  `AuditID` BIGINT NOT NULL AUTO_INCREMENT,
+  `ActionCode` VARCHAR(64) NOT NULL DEFAULT '',
+  `EntityName` VARCHAR(128) NULL,
+  `EntityRef` VARCHAR(128) NULL,
+  `FiscalYearID` INT NULL,
+  `CostCenterID` INT NULL,
+  `UserID` INT NULL,
+  `Details` TEXT NULL,
+  `CreatedAt` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`AuditID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

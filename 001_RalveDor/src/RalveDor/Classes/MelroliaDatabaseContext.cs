@@ -2,6 +2,7 @@ global using DaqiqDatabaseContext = RalveDor.Classes.MelroliaDatabaseContext;
 using RalveDor.AppSettings;
 using RalveDor.Models;
 using MySql.Data.MySqlClient;
+using App;
 using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;

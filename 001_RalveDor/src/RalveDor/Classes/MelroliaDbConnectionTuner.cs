@@ -179,7 +179,7 @@ namespace RalveDor.Classes
                         builder.DefaultCommandTimeout = cmdTimeoutFloor;
 
                     // Encryption is preferred on WAN hops when none was requested.
-                    if (!lan && builder.SslMode == MySqlSslMode.None)
+                    if (!lan && builder.SslMode == MySqlSslMode.Disabled)
                         builder.SslMode = MySqlSslMode.Preferred;
                 }
                 else
@@ -187,7 +187,7 @@ namespace RalveDor.Classes
                     // Example: 3 becomes 5, 20 stays 20, and 100 is capped at 30. SSL is switched
                     // off for local servers even when it was requested.
                     connectTimeoutSec = userConnTimeout > 5 ? (int)Math.Min((uint)userConnTimeout, 30) : 5;
-                    builder.SslMode = MySqlSslMode.None;
+                    builder.SslMode = MySqlSslMode.Disabled;
                 }
 
                 // This is set only after the timeouts above have read the user's value.
@@ -288,9 +288,9 @@ namespace RalveDor.Classes
                 isLoopback = IsLoopbackHost(server);
 
                 bool changed = false;
-                if (isLoopback && builder.SslMode != MySqlSslMode.None)
+                if (isLoopback && builder.SslMode != MySqlSslMode.Disabled)
                 {
-                    builder.SslMode = MySqlSslMode.None;
+                    builder.SslMode = MySqlSslMode.Disabled;
                     changed = true;
                 }
 

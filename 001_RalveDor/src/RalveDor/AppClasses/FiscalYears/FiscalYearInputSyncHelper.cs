@@ -1,3 +1,4 @@
+using RalveDor.AppClasses.Invoice;
 using System;
 using System.Globalization;
 using System.Text;
