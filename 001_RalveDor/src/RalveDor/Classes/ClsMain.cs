@@ -31,6 +31,9 @@ namespace RalveDor.Classes
 {
     public class ClsMain
     {
+        /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
+        public static string UserName => Auth.CurrentUser?.UserName;
+
         private readonly AlertControl alertControl;
 
         // الرسائل القصيرة (تأكيد حفظ، تم الاستيراد)
