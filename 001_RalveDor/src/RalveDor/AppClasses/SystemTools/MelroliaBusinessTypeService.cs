@@ -15,7 +15,7 @@ using System.Linq;
 
 namespace RalveDor.AppClasses.SystemTools
 {
-    public static class MelroliaBusinessTypeService
+    public static partial class MelroliaBusinessTypeService
     {
         /// <summary>
         /// Guards _cached, the installments cache pair and TypeInvalidators. The invalidators
@@ -322,6 +322,9 @@ namespace RalveDor.AppClasses.SystemTools
         /// the shared catalog.
         /// </summary>
         public static IReadOnlyList<BusinessTypeDefinition> Definitions => Defs;
+
+        /// <summary>Written from CreateDatabaseWpfSurface, which compares a definition's Key with this one's.</summary>
+        public static BusinessTypeDefinition AccountingOffice => GetDefinition(MelroliaBusinessType.AccountingOffice);
 
         public static BusinessTypeDefinition GetDefinition(MelroliaBusinessType t)
         {
