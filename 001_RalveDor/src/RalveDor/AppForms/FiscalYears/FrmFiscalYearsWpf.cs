@@ -13,6 +13,7 @@ namespace RalveDor.AppForms.FiscalYears
     {
         private System.Windows.Forms.Integration.ElementHost _host;
         private FiscalYearsWpfSurface _surface;
+        public int _intFormState;
         private PermissionRecord _pr;
         private const string PermissionKey = "FrmFiscalYears";
 
