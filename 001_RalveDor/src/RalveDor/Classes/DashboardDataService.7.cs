@@ -122,6 +122,8 @@ namespace RalveDor.Classes
         public DashboardTabCode TabCode { get; set; }
         public string LastFilterKey { get; set; }
         public DateTime? LoadedAt { get; set; }
+        public bool IsDirty { get; set; }
+        public DateTime? LastLoadedUtc { get; set; }
     }
     public sealed class DashboardSummaryDto
     {

@@ -36,6 +36,13 @@ namespace RalveDor.AppForms.DashBorad
         /// </summary>
         private readonly Dictionary<DashboardTabCode, DashboardTabLoadState> _tabStates = new Dictionary<DashboardTabCode, DashboardTabLoadState>();
         private readonly Dictionary<Panel, ChartBinding> _chartBindings = new Dictionary<Panel, ChartBinding>();
+        private ThemePalette _theme;
+        private RalveDor.Permission.PermissionRecord _permission;
+        private CancellationTokenSource _loadCts;
+        private bool _loadedOnce;
+        private bool _filterDirty;
+        private bool _changingFilterValues;
+        private bool _darkMode;
 
         public FrmDashboardPlus()
         {
@@ -811,6 +818,104 @@ namespace RalveDor.AppForms.DashBorad
 
         private void HandleChartPaint(object sender, PaintEventArgs e)
         {
+        }
+
+        private static string T(string arabic, string portuguese) => RalveDor.Localization.MelroliaLocalizationCatalog.T(arabic, portuguese);
+
+        private static string FormatMoney(decimal value) => MelroliaMoneyPrint.FormatBase(value);
+
+        private static bool IsProfitRateRow(DashboardFinancialRowDto row) => row != null && row.IsProfitFigure;
+
+        private static bool IsCostFinancialRow(DashboardFinancialRowDto row) => row != null && row.IsCostFigure;
+
+        /// <summary>A null list draws as empty; the panel repaints with the new points.</summary>
+        private void SetChartPoints(Panel panel, List<DashboardChartPointDto> points)
+        {
+            ChartBinding binding;
+            if (panel == null || !_chartBindings.TryGetValue(panel, out binding)) return;
+            binding.Points = points ?? new List<DashboardChartPointDto>();
+            panel.Invalidate();
+        }
+
+        private void ResetCharts()
+        {
+            foreach (ChartBinding binding in _chartBindings.Values)
+                binding.Points = new List<DashboardChartPointDto>();
+        }
+
+        private void InvalidateCharts()
+        {
+            foreach (Panel panel in _chartBindings.Keys)
+                panel.Invalidate();
+        }
+
+        private void OnChartPaint(object sender, PaintEventArgs e)
+        {
+            Panel panel = sender as Panel;
+            ChartBinding binding;
+            if (panel == null || _theme == null || !_chartBindings.TryGetValue(panel, out binding)) return;
+
+            e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+            Rectangle area = panel.ClientRectangle;
+            List<DashboardChartPointDto> points = binding.Points ?? new List<DashboardChartPointDto>();
+            if (binding.Kind == DashboardChartKind.Donut)
+            {
+                DrawDonutChart(e.Graphics, area, points);
+                return;
+            }
+
+            if (points.Count == 0)
+            {
+                using (SolidBrush brush = new SolidBrush(_theme.MutedText))
+                using (Font font = new Font(Localization2.UiStrings.DefaultFontFamily(), 8.5f, FontStyle.Bold))
+                {
+                    DrawCenteredText(e.Graphics, T("لا توجد بيانات", "Sem dados"), font, brush, area);
+                }
+                return;
+            }
+
+            if (binding.Kind == DashboardChartKind.Line || binding.Kind == DashboardChartKind.Area)
+                DrawTrendChart(e.Graphics, area, points, binding.Kind == DashboardChartKind.Area);
+            else
+                DrawVerticalBars(e.Graphics, area, points);
+        }
+
+        /// <summary>Bars stand on a zero baseline; a negative value hangs below it in the danger colour.</summary>
+        private void DrawVerticalBars(Graphics g, Rectangle area, List<DashboardChartPointDto> points)
+        {
+            Rectangle plot = new Rectangle(area.Left + 16, area.Top + 12, area.Width - 32, area.Height - 36);
+            decimal maxValue = Math.Max(0m, points.Max(delegate(DashboardChartPointDto point) { return point.Value; }));
+            decimal minValue = Math.Min(0m, points.Min(delegate(DashboardChartPointDto point) { return point.Value; }));
+            if (maxValue == minValue) maxValue = minValue + 1;
+
+            float zeroY = plot.Bottom - (float)((0m - minValue) / (maxValue - minValue)) * plot.Height;
+            float slot = (float)plot.Width / points.Count;
+            using (Font labelFont = new Font(Localization2.UiStrings.DefaultFontFamily(), 7.3f))
+            using (SolidBrush textBrush = new SolidBrush(_theme.MutedText))
+            {
+                for (int i = 0; i < points.Count; i++)
+                {
+                    float y = plot.Bottom - (float)((points[i].Value - minValue) / (maxValue - minValue)) * plot.Height;
+                    RectangleF bar = new RectangleF(plot.Left + i * slot + slot * 0.2f, Math.Min(y, zeroY), slot * 0.6f, Math.Abs(zeroY - y));
+                    using (SolidBrush barBrush = new SolidBrush(points[i].Value < 0 ? _theme.Danger : GetSeriesColor(i)))
+                    {
+                        g.FillRectangle(barBrush, bar);
+                    }
+
+                    string label = TrimLabel(points[i].Label, 8);
+                    SizeF size = g.MeasureString(label, labelFont);
+                    g.DrawString(label, labelFont, textBrush, bar.Left + bar.Width / 2 - size.Width / 2, plot.Bottom + 5);
+                }
+            }
+        }
+
+        private void ApplyGridTheme()
+        {
+            foreach (DevExpress.XtraGrid.GridControl grid in EnumerateControls<DevExpress.XtraGrid.GridControl>(this))
+            {
+                grid.BackColor = _theme.CardBack;
+                grid.ForeColor = _theme.Text;
+            }
         }
     }
 }
