@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using q = RalveDor.Classes.CashFlowSyncSql;
 
 namespace RalveDor.Classes
 {

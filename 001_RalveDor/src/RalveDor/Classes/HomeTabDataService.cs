@@ -23,6 +23,12 @@ namespace RalveDor.Classes
         private int _cacheVersion;
         private long _cacheEpoch;
 
+        /// <summary>Texts of the home page by key: nothing is decoded, a key returns itself.</summary>
+        private static class UiText
+        {
+            internal static string Text(string key) => key;
+        }
+
         public HomeTabDataService(DatabaseAccess db)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));

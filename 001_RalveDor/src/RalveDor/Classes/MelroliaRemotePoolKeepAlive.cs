@@ -58,7 +58,7 @@ namespace RalveDor.Classes
 
             try
             {
-                string raw = AppSettings2.Default?.DbPath;
+                string raw = global::App.AppSettings2.Default?.DbPath;
                 // Only WAN settings are pinged; local and LAN servers are left alone.
                 if (!MelroliaDbConnectionTuner.IsRemoteWanConnectionString(raw))
                     return;

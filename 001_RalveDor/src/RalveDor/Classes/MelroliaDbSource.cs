@@ -1,0 +1,9 @@
+namespace RalveDor.Classes
+{
+    /// <summary>Hidden names named by their callers: each member is its own name; the text is not in the repo.</summary>
+    public static class MelroliaDbSource
+    {
+        public const string ProductionTemplateFileName = nameof(ProductionTemplateFileName);
+        public const string TemplateFileName = nameof(TemplateFileName);
+    }
+}

@@ -1,0 +1,9 @@
+namespace RalveDor.Classes
+{
+    /// <summary>Hidden names named by their callers: each member is its own name; the text is not in the repo.</summary>
+    public static class MelroliaPrintDefaults
+    {
+        public const string AlwaysPreview = nameof(AlwaysPreview);
+        public const string AskPreview = nameof(AskPreview);
+    }
+}

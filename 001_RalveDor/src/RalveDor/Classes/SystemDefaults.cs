@@ -1,0 +1,9 @@
+namespace RalveDor.Classes
+{
+    /// <summary>Hidden names named by their callers: each member is its own name; the text is not in the repo.</summary>
+    public static class SystemDefaults
+    {
+        public const string FallbackCompanyName = nameof(FallbackCompanyName);
+        public const string FallbackCurrencyName = nameof(FallbackCurrencyName);
+    }
+}
