@@ -14,6 +14,10 @@ namespace RalveDor
 {
     public class FiscalYear : Classes.Classes_General.ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string tbl_FiscalYear_Col_AutoNum = nameof(tbl_FiscalYear_Col_AutoNum);
+        public const string tbl_FiscalYear_Col_mFrom = nameof(tbl_FiscalYear_Col_mFrom);
+        public const string tbl_FiscalYear_Col_mTo = nameof(tbl_FiscalYear_Col_mTo);
         [Key] public int FiscalYearID { get; set; }
         [Required, MaxLength(50)] public string Name { get; set; }
         [Required] public DateTime StartDate { get; set; }

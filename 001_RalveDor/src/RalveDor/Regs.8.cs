@@ -12,6 +12,19 @@ namespace RalveDor
 {
     public partial class Regs : RalveDor.Classes.Classes_General.ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string CSdAnalyzeIndex = nameof(CSdAnalyzeIndex);
+        public const string CSdCreditValue = nameof(CSdCreditValue);
+        public const string CSdDebitValue = nameof(CSdDebitValue);
+        public const string CSdDeferredTaxRun = nameof(CSdDeferredTaxRun);
+        public const string CSdDetailsNotesStr = nameof(CSdDetailsNotesStr);
+        public const string CSdHeadId = nameof(CSdHeadId);
+        public const string CSdStatus = nameof(CSdStatus);
+        public const string CSdcOrder = nameof(CSdcOrder);
+        public const string LegacyRegTypeDocumentManual = nameof(LegacyRegTypeDocumentManual);
+        public const string RegHeadFlagManual = nameof(RegHeadFlagManual);
+        public const string RegTypeManual = nameof(RegTypeManual);
+        public const string SistemNameValue = nameof(SistemNameValue);
         private sealed class NumberingScheme
         {
             public string Prefix { get; }

@@ -29,5 +29,6 @@ namespace RalveDor.Classes
         Intangible = 3,
         Biological = 4,
         HeldForSale = 5,
+        Other = 6,
     }
 }

@@ -3,6 +3,8 @@ namespace RalveDor.Classes
     // The named constants of the project ledger SQL (table names, fixed conditions), whose values were not shipped: each returns its own name.
     public static partial class CenterResultSql
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public static string BillingTableContractAssetCondition(params object[] args) => nameof(BillingTableContractAssetCondition);
         public const string ConstCostCentersTable = "ConstCostCentersTable";
         public const string ConstDetailCodeTable = "ConstDetailCodeTable";
         public const string ConstFalseSqlCondition = "ConstFalseSqlCondition";

@@ -34,6 +34,7 @@ namespace RalveDor.Classes
         PosReceipt = 6,
         PosShift = 7,
         StoreDocument = 8,
+        Restaurant = 9,
     }
 
     public enum SanadPaperSize

@@ -314,7 +314,7 @@ namespace RalveDor.Classes
             {
                 // Returns null unless the value is Actual and both figures exist with a nonzero
                 // previous value, so the card shows no percentage instead of dividing by zero.
-                if (State != DashboardValueState.Actual || !Value.HasValue || !Previous.HasValue || Previous.Value == 0)
+                if (State != DashboardValueState.Ok || !Value.HasValue || !Previous.HasValue || Previous.Value == 0)
                     return null;
                 // Dividing by the absolute previous value keeps the sign tied to the direction of
                 // change, even when the previous value is negative. For example, 110 after 100

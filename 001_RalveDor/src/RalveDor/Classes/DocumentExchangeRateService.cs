@@ -11,6 +11,9 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class DocumentExchangeRateService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string LookupModeAccounting = nameof(LookupModeAccounting);
+        public const string LookupModeSettlement = nameof(LookupModeSettlement);
         public const string RateTypeSpot = "SPOT";
         public const string RateTypeClosing = "CLOSING";
         public const string RateTypeRevaluation = "REVALUATION";

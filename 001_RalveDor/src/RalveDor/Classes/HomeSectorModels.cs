@@ -12,6 +12,7 @@ namespace RalveDor.Classes
         Violet = 3,
         Danger = 4,
         Neutral = 5,
+        Rose = 6,
     }
 
     public enum HomeSectorMode

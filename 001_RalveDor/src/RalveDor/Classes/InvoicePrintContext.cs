@@ -10,6 +10,27 @@ namespace RalveDor.Classes
     [Serializable]
     public sealed class InvoicePrintContext
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ORDER_FATORA_80MM_OfficialArabic_A = nameof(ORDER_FATORA_80MM_OfficialArabic_A);
+        public const string ORDER_FATORA_80MM_OfficialArabic_B = nameof(ORDER_FATORA_80MM_OfficialArabic_B);
+        public const string ORDER_FATORA_80MM_OfficialArabic_B_Barcode = nameof(ORDER_FATORA_80MM_OfficialArabic_B_Barcode);
+        public const string ORDER_FATORA_80MM_OfficialArabic_Barcode = nameof(ORDER_FATORA_80MM_OfficialArabic_Barcode);
+        public const string ORDER_FATORA_80MM_OfficialArabic_C = nameof(ORDER_FATORA_80MM_OfficialArabic_C);
+        public const string ORDER_FATORA_80MM_OfficialEnglish = nameof(ORDER_FATORA_80MM_OfficialEnglish);
+        public const string ORDER_FATORA_80MM_OfficialEnglish_Barcode = nameof(ORDER_FATORA_80MM_OfficialEnglish_Barcode);
+        public const string ORDER_FATORA_80MM_OfficialTurkish = nameof(ORDER_FATORA_80MM_OfficialTurkish);
+        public const string ORDER_FATORA_80MM_OfficialTurkish_Barcode = nameof(ORDER_FATORA_80MM_OfficialTurkish_Barcode);
+        public const string ORDER_FATORA_A4_Ganeral = nameof(ORDER_FATORA_A4_Ganeral);
+        public const string ORDER_FATORA_A4_GaneralEnglish = nameof(ORDER_FATORA_A4_GaneralEnglish);
+        public const string ORDER_FATORA_A4_Modern_Theme = nameof(ORDER_FATORA_A4_Modern_Theme);
+        public const string ORDER_FATORA_A4_Official = nameof(ORDER_FATORA_A4_Official);
+        public const string ORDER_FATORA_A5_Ganeral = nameof(ORDER_FATORA_A5_Ganeral);
+        public const string ORDER_FATORA_OfficialA4Arabic = nameof(ORDER_FATORA_OfficialA4Arabic);
+        public const string ORDER_FATORA_OfficialA4English = nameof(ORDER_FATORA_OfficialA4English);
+        public const string ORDER_FATORA_OfficialA4Turkish = nameof(ORDER_FATORA_OfficialA4Turkish);
+        public const string ORDER_FATORA_OfficialA5Arabic = nameof(ORDER_FATORA_OfficialA5Arabic);
+        public const string ORDER_FATORA_Tiles_A4 = nameof(ORDER_FATORA_Tiles_A4);
+        public const string ORDER_INVOICE_PREPARE_A4 = nameof(ORDER_INVOICE_PREPARE_A4);
         public long InvoiceID { get; set; }
         public int CostCenterID { get; set; }
         public string InvoiceCode { get; set; } = string.Empty;

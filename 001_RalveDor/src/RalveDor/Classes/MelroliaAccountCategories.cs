@@ -147,6 +147,8 @@ namespace RalveDor.Classes
     /// </summary>
     public static class AccountBalanceAnchorSql
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ParamDateFrom = nameof(ParamDateFrom);
         /// <summary>
         /// أنواع القيود الافتتاحية للدفتر.
         /// </summary>
@@ -264,6 +266,12 @@ namespace RalveDor.Classes
     /// </summary>
     public static class PostedEntriesSqlFilter
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public static string ParamRef(params object[] args) => nameof(ParamRef);
+        public const string PostedEnumValue = nameof(PostedEnumValue);
+        public const string PostedValue = nameof(PostedValue);
+        public const string StatusEnumParameterName = nameof(StatusEnumParameterName);
+        public const string StatusParameterName = nameof(StatusParameterName);
         /// <summary>عمود الحالة في رؤوس القيود المعرّضة للتصفية.</summary>
         public const string StatusColumn = "RegHeadStatus";
         /// <summary>Named constant of the project ledger SQL whose value was not shipped: returns its own name.</summary>

@@ -9,6 +9,17 @@ namespace RalveDor.Classes
     [Serializable]
     public sealed class MelroliaInvoicePrintAppearanceOptions
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string BarcodeSourceInvoiceId = nameof(BarcodeSourceInvoiceId);
+        public const string BarcodeSourceInvoiceReference = nameof(BarcodeSourceInvoiceReference);
+        public const string ForeignLanguageTurkish = nameof(ForeignLanguageTurkish);
+        public const string Template80mmAr = nameof(Template80mmAr);
+        public const string Template80mmEn = nameof(Template80mmEn);
+        public const string Template80mmTr = nameof(Template80mmTr);
+        public const string TemplateA4Ar = nameof(TemplateA4Ar);
+        public const string TemplateA4En = nameof(TemplateA4En);
+        public const string TemplateA4Tr = nameof(TemplateA4Tr);
+        public const string TemplateA5En = nameof(TemplateA5En);
         public bool ShowLineDiscount { get; set; }
         public bool ForceShowLineDiscountColumn { get; set; }
         public bool ShowTax { get; set; }

@@ -69,7 +69,7 @@ namespace RalveDor.Classes
                     return;
 
                 var docSettings = MelroliaDocumentPrintSettings.Load(
-                    restaurantReport ? MelroliaPrintScope.Restaurant : MelroliaPrintScope.Sales);
+                    restaurantReport ? MelroliaPrintScope.Restaurant : MelroliaPrintScope.InvoiceSale);
                 // Print settings block the section only when they are explicitly set and say not
                 // to attach terms.
                 if (docSettings != null && docSettings.IsSet && !docSettings.AttachTerms)

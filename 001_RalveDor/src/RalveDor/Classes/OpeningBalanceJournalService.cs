@@ -20,6 +20,12 @@ namespace RalveDor.Classes
     /// </summary>
     public class OpeningBalanceJournalService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string AccountTypeAsset = nameof(AccountTypeAsset);
+        public const string AccountTypeAssetUi = nameof(AccountTypeAssetUi);
+        public const string AccountTypeCapital = nameof(AccountTypeCapital);
+        public const string AccountTypeIncome = nameof(AccountTypeIncome);
+        public const string AccountTypeLiability = nameof(AccountTypeLiability);
         /// <summary>
         /// Shared by every instance method. The static methods either create their own
         /// DatabaseAccess or are given a connection.

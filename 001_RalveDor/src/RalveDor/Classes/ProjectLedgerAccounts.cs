@@ -15,6 +15,8 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class ProjectLedgerAccounts
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public static string RecognitionReleaseLegCondition(params object[] args) => nameof(RecognitionReleaseLegCondition);
         /// <summary>رمز حساب إيراد العقود الافتراضي.</summary>
         public const string DefaultRevenueAccountCode = "4131";
 

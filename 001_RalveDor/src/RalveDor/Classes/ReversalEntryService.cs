@@ -19,6 +19,8 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class ReversalEntryService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ReasonPrefix = nameof(ReasonPrefix);
         /// <summary>
         /// العلامة التي يضعها العكس في ملاحظة ترويسة قيد العكس لتثبت
         /// كود قيد الأصل. وجود هذه العلامة يدل على أن القيد قيد عكسي.

@@ -30,6 +30,10 @@ namespace RalveDor.Models
     /// </summary>
     public static class MelroliaPrintCenterService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ModuleMultiCurrencyVoucher = nameof(ModuleMultiCurrencyVoucher);
+        public const string ReportSizeA4 = nameof(ReportSizeA4);
+        public const string ReportSizeThermal = nameof(ReportSizeThermal);
         public static class DocumentKeys
         {
             public const string InvoicePro = "Invoice.Pro";

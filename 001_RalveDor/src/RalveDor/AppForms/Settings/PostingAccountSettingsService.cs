@@ -12,6 +12,34 @@ namespace RalveDor.AppForms.Settings
 {
     public sealed class PostingAccountSettingsService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string AccountKeyCuttedSpareParts = nameof(AccountKeyCuttedSpareParts);
+        public const string AccountKeyInventorySupplies = nameof(AccountKeyInventorySupplies);
+        public const string AccountKeySalesServiceRevenue = nameof(AccountKeySalesServiceRevenue);
+        public const string AccountKeyServiceRevenue = nameof(AccountKeyServiceRevenue);
+        public const string AccountKeyTechnicianSpareCost = nameof(AccountKeyTechnicianSpareCost);
+        public const string DeferredTaxAssetAccountCode = nameof(DeferredTaxAssetAccountCode);
+        public const string DeferredTaxAssetAccountName = nameof(DeferredTaxAssetAccountName);
+        public const string DeferredTaxLiabilityAccountCode = nameof(DeferredTaxLiabilityAccountCode);
+        public const string DeferredTaxLiabilityAccountName = nameof(DeferredTaxLiabilityAccountName);
+        public const string IncomeTaxExpenseAccountCode = nameof(IncomeTaxExpenseAccountCode);
+        public const string IncomeTaxExpenseAccountName = nameof(IncomeTaxExpenseAccountName);
+        public const string ItemDefaultInventory = nameof(ItemDefaultInventory);
+        public const string ItemDefaultInventoryLabel = nameof(ItemDefaultInventoryLabel);
+        public const string ItemManufacturedInventory = nameof(ItemManufacturedInventory);
+        public const string ItemManufacturedInventoryLabel = nameof(ItemManufacturedInventoryLabel);
+        public const string ItemOpeningBalance = nameof(ItemOpeningBalance);
+        public const string ItemOpeningBalanceLabel = nameof(ItemOpeningBalanceLabel);
+        public const string ItemRawMaterialInventory = nameof(ItemRawMaterialInventory);
+        public const string ItemRawMaterialInventoryLabel = nameof(ItemRawMaterialInventoryLabel);
+        public const string KeyClosing = nameof(KeyClosing);
+        public const string KeyIncomeTaxCurrentExpense = nameof(KeyIncomeTaxCurrentExpense);
+        public const string KeyIncomeTaxPriorYearExpense = nameof(KeyIncomeTaxPriorYearExpense);
+        public const string NameClosing = nameof(NameClosing);
+        public const string RuleDeferredTaxAsset = nameof(RuleDeferredTaxAsset);
+        public const string RuleDeferredTaxLiability = nameof(RuleDeferredTaxLiability);
+        public const string RuleOpeningEquity = nameof(RuleOpeningEquity);
+        public const string RulePriorYearAdjustment = nameof(RulePriorYearAdjustment);
         private readonly DatabaseAccess _db = new DatabaseAccess();
         private bool _schemaReady;
 

@@ -8,6 +8,28 @@ namespace RalveDor.AppReports.Accounts
 {
     public sealed partial class CashFlowStatementService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public static class CashFlowClassificationNoticeKeys
+        {
+            public const string IdsKey = nameof(IdsKey);
+            public const string PartsKey = nameof(PartsKey);
+            public const string Separator = nameof(Separator);
+            public const string TypeKey = nameof(TypeKey);
+            public const string TypeUnclassifiedWorkingCapital = nameof(TypeUnclassifiedWorkingCapital);
+            public const string TypeWorkingCapitalHeadsMixed = nameof(TypeWorkingCapitalHeadsMixed);
+        }
+        public static class CashFlowExtendedProperties
+        {
+            public const string LedgerCashClosing = nameof(LedgerCashClosing);
+        }
+        public static class CashFlowLineKeys
+        {
+            public const string CashBeginning = nameof(CashBeginning);
+            public const string CashEnding = nameof(CashEnding);
+            public const string NetFinancing = nameof(NetFinancing);
+            public const string NetInvesting = nameof(NetInvesting);
+            public const string NetOperating = nameof(NetOperating);
+        }
         /// <summary>
         /// The source must carry every column read below. The result always has the statement-table
         /// schema, whatever extra columns the source has.
