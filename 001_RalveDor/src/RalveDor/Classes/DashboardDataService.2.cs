@@ -209,16 +209,16 @@ namespace RalveDor.Classes
             output.Rows = rows.Cast<object>().ToList();
             output.TotalRevenue = rows.Sum(r => r.Revenue);
             output.TotalExpenses = rows.Sum(r => r.Expenses);
-            output.TotalWip = rows.Sum(r => r.WipCost);
-            output.TotalProfit = rows.Sum(r => r.Profit);
-            output.TopProfitable = rows.OrderByDescending(r => r.Profit).Take(8).Select(r => new DashboardChartPointDto { Label = r.Code, Secondary = r.Name, Value = r.Profit }).ToList();
+            output.TotalWip = rows.Sum(r => r.WipBalance);
+            output.TotalProfit = rows.Sum(r => r.NetProfit);
+            output.TopProfitable = rows.OrderByDescending(r => r.NetProfit).Take(8).Select(r => new DashboardChartPointDto { Label = r.ContractNo, Secondary = r.CenterName, Value = r.NetProfit }).ToList();
             // Sorted ascending, so the lowest margins come first. Negative margins lead the list.
-            output.LowProfitable = rows.OrderBy(r => r.MarginPercent).Take(8).Select(r => new DashboardChartPointDto { Label = r.Code, Secondary = r.Name, Value = r.MarginPercent }).ToList();
-            output.CostCenterExpenses = rows.OrderByDescending(r => r.Expenses).Take(8).Select(r => new DashboardChartPointDto { Label = r.Code, Secondary = r.CenterName, Value = r.Expenses }).ToList();
-            output.CompletionPercent = rows.OrderByDescending(r => r.CompletionPercent).Take(8).Select(r => new DashboardChartPointDto { Label = r.Code, Secondary = r.Name, Value = r.CompletionPercent }).ToList();
+            output.LowProfitable = rows.OrderBy(r => r.MarginPercent).Take(8).Select(r => new DashboardChartPointDto { Label = r.ContractNo, Secondary = r.CenterName, Value = r.MarginPercent }).ToList();
+            output.CostCenterExpenses = rows.OrderByDescending(r => r.Expenses).Take(8).Select(r => new DashboardChartPointDto { Label = r.ContractNo, Secondary = r.CenterName, Value = r.Expenses }).ToList();
+            output.CompletionPercent = rows.OrderByDescending(r => r.CompletionPercent).Take(8).Select(r => new DashboardChartPointDto { Label = r.ContractNo, Secondary = r.CenterName, Value = r.CompletionPercent }).ToList();
             // This replaces the list rather than adding to it. Each status appears once, with its
             // row count.
-            output.StatusDistribution = rows.GroupBy(r => r.Status).Select(g => new DashboardChartPointDto { Label = g.Key, Value = g.Count() }).ToList();
+            output.StatusDistribution = rows.GroupBy(r => r.ProjectStatus).Select(g => new DashboardChartPointDto { Label = g.Key, Value = g.Count() }).ToList();
             return output;
         }
 
@@ -268,8 +268,8 @@ namespace RalveDor.Classes
             if (values == null) return new List<DashboardChartPointDto>();
             return values.Where(x => x != null).Select(x => new DashboardChartPointDto
             {
-                Label = x.Label,
-                Secondary = x.Secondary,
+                Label = x.Argument,
+                Secondary = x.DisplayText,
                 Value = x.Value
             }).ToList();
         }

@@ -99,7 +99,7 @@ namespace RalveDor.Classes
             // first.
             return QueryChartPoints(sql, p)
                 .GroupBy(DelegateCache.Instance.GetPaymentMethodText, StringComparer.Ordinal)
-                .Select(DelegateCache.Instance.CountCentersPerStatus)
+                .Select(DelegateCache.Instance.BuildGroupSumPoint)
                 .OrderByDescending(DelegateCache.Instance.GetPointAmount)
                 .ToList();
         }

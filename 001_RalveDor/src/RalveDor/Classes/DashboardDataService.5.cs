@@ -351,29 +351,29 @@ namespace RalveDor.Classes
             {
                 tab.Notes.Add("المصروفات لا تخص مخزناً بعينه؛ فرسالة المخزن لا تقلل منها");
             }
-            tab.Metrics.Add(BuildDecimalMetric("عدد المراكز", "غماإ-2", list.Sum(DelegateCache.Instance.GetRevenue2), "إجمالي الإيرادات التي أدخلت في مراكز التكلفة " + period, false));
-            tab.Metrics.Add(BuildDecimalMetric("العقود", "غماء-2", list.Sum(DelegateCache.Instance.GetExpenses), "إجمالي المصروفات التي أدخلت في مراكز التكلفة " + period, false));
-            tab.Metrics.Add(BuildDecimalMetric("إجمالي المصروفات", "إإكةا", list.Sum(DelegateCache.Instance.GetWipBalance2), "مدفوع من الصندوق حتى " + state.filter.DateTo.ToString("dd/MM/yyyy", Inv), false));
-            tab.Metrics.Add(BuildDecimalMetric("صافي الربح", "إقلاع-2", list.Sum(DelegateCache.Instance.GetNetProfit), "الإيرادات ناقص المصروفات " + period, true));
+            tab.Metrics.Add(BuildDecimalMetric("عدد المراكز", "غماإ-2", list.Sum(DelegateCache.Instance.GetRevenue), "إجمالي الإيرادات التي أدخلت في مراكز التكلفة " + period, false));
+            tab.Metrics.Add(BuildDecimalMetric("العقود", "غماء-2", list.Sum(DelegateCache.Instance.GetExpenses2), "إجمالي المصروفات التي أدخلت في مراكز التكلفة " + period, false));
+            tab.Metrics.Add(BuildDecimalMetric("إجمالي المصروفات", "إإكةا", list.Sum(DelegateCache.Instance.GetWipBalance), "مدفوع من الصندوق حتى " + state.filter.DateTo.ToString("dd/MM/yyyy", Inv), false));
+            tab.Metrics.Add(BuildDecimalMetric("صافي الربح", "إقلاع-2", list.Sum(DelegateCache.Instance.GetNetProfit2), "الإيرادات ناقص المصروفات " + period, true));
             // The top and bottom eight are taken from the same list. With fewer than sixteen rows,
             // the same row can appear in both charts.
             tab.Charts.Add(CreateChartBlock("أفضل 8 بالربح", "رمز-ولk", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money,
-                list.OrderByDescending(DelegateCache.Instance.ReadNetProfit).Take(8).Select(DelegateCache.Instance.NetProfitPoint),
+                list.OrderByDescending(DelegateCache.Instance.GetNetProfitAmount).Take(8).Select(DelegateCache.Instance.BuildCenterProfitPoint),
                 true, "الإيرادات والمصاريف في الفترة المختارة.", "لا توجد عقود أو مراكز لعرضها."));
             tab.Charts.Add(CreateChartBlock("أضعف 8 بالربح", "رمز-ولو", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money,
-                list.OrderBy(DelegateCache.Instance.ReadNetProfitAmount).Take(8).Select(DelegateCache.Instance.NetProfitPointLabeled),
+                list.OrderBy(DelegateCache.Instance.GetNetProfitValue).Take(8).Select(DelegateCache.Instance.BuildCenterProfitChartPoint),
                 true, "الإيرادات والمصاريف في الفترة المختارة.", "لا توجد عقود أو مراكز لعرضها."));
             // Only rows that pass the expense test are charted, so a list with no expenses leaves
             // the donut empty and shows its EmptyText.
             tab.Charts.Add(CreateChartBlock("توزيع المصروفات حسب المركز", "رمز-ووا", DashboardChartShape.Donut, DashboardNumberKind.Money,
-                list.Where(DelegateCache.Instance.HasExpenses).OrderByDescending(DelegateCache.Instance.ExpenseAmount).Take(8).Select(DelegateCache.Instance.ExpensePoint),
+                list.Where(DelegateCache.Instance.HasExpenses).OrderByDescending(DelegateCache.Instance.GetExpenseAmount).Take(8).Select(DelegateCache.Instance.BuildCenterExpensePoint),
                 false, "القتل الحقيقي المرتبط بهذا المركز في الفترة المختارة.", "لا توجد مصروفات مرتبطة بمركز تكلفة في هذه الفترة."));
             tab.Charts.Add(CreateChartBlock("الرقم الاسترشادي", "رمز-ge", DashboardChartShape.HorizontalBars, DashboardNumberKind.Percent,
-                list.OrderByDescending(DelegateCache.Instance.CompletionAmount).Take(8).Select(DelegateCache.Instance.CompletionPoint),
+                list.OrderByDescending(DelegateCache.Instance.GetCompletionPercent).Take(8).Select(DelegateCache.Instance.BuildCompletionPoint),
                 false, "(صافي الربح ÷ قيمة العقد) — قيمة العقد الخاصة بالمركز إن حُدّدت وإلا إجمالي العقود إن وُجد", "لا توجد عقود أو مراكز لعرضها."));
             // Produces one point per distinct status value.
             tab.Charts.Add(CreateChartBlock("توزيع العقود حسب حالتها", "رمز-gص", DashboardChartShape.Donut, DashboardNumberKind.Count,
-                list.GroupBy(DelegateCache.Instance.GetProjectStatus2).Select(DelegateCache.Instance.CountPoint),
+                list.GroupBy(DelegateCache.Instance.GetProjectStatus).Select(DelegateCache.Instance.CountCentersPerStatus),
                 false, "عدد العقود في كل حالة في الفترة المختارة.", "لا توجد عقود أو مراكز لعرضها."));
             DataTable value = new DataTable();
             value.Columns.Add("المركز", typeof(string));

@@ -98,6 +98,11 @@ namespace RalveDor.Classes
             public decimal Revenue { get; set; }
             public decimal Expenses { get; set; }
             public decimal WipBalance { get; set; }
+            /// <summary>Net profit as a percent of revenue; 0 when there is no revenue.</summary>
+            public decimal MarginPercent
+            {
+                get { return Revenue == 0m ? 0m : NetProfit / Revenue * 100m; }
+            }
             public decimal NetProfit
             {
                 // NetProfit is worked out on each read and is not stored. For example, revenue 500
@@ -798,6 +803,50 @@ namespace RalveDor.Classes
             internal decimal GetPointValue(DashboardChartPointDto point)
             {
                 return point.Value;
+            }
+
+            internal bool StartsWithPrefix(DashboardPartFailure failure)
+            {
+                return failure != null && failure.Part != null && HasFiscalPrefix(failure.Part);
+            }
+
+            internal bool HasExpenses(ProjectRow row)
+            {
+                return row.Expenses > 0m;
+            }
+
+            // The column lists of these queries are hidden (UiStrings SQL), so rows are read in
+            // query order: a chart point is label then value, a project row follows ProjectRow's
+            // property order, and a grid row keeps its values as they come.
+            internal DashboardChartPointDto MapChartPoint(DataRow row)
+            {
+                return new DashboardChartPointDto { Label = Convert.ToString(row[0]), Value = ToDecimal(row[1]) };
+            }
+
+            internal ProjectRow MapProjectRow(DataRow row)
+            {
+                return new ProjectRow
+                {
+                    CenterId = ToInt32(row[0]),
+                    CenterName = Convert.ToString(row[1]),
+                    ContractNo = Convert.ToString(row[2]),
+                    ContractValue = ToDecimal(row[3]),
+                    ProjectStatus = Convert.ToString(row[4]),
+                    CompletionPercent = ToDecimal(row[5]),
+                    Revenue = ToDecimal(row[6]),
+                    Expenses = ToDecimal(row[7]),
+                    WipBalance = ToDecimal(row[8])
+                };
+            }
+
+            internal object MapSummaryRow(DataRow row)
+            {
+                return row.ItemArray;
+            }
+
+            internal object MapMetricRow(DataRow row)
+            {
+                return row.ItemArray;
             }
 
             internal decimal GetPointAmount(DashboardChartPointDto point)

@@ -150,6 +150,7 @@ namespace RalveDor.Classes
         public bool IsCostFigure { get; set; }
         public bool IsProfitFigure { get; set; }
         public string Label { get; set; }
+        public string Secondary { get; set; }
         public decimal Value { get; set; }
         public decimal Value2 { get; set; }
         public decimal Value3 { get; set; }

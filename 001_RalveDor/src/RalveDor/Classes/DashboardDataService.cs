@@ -444,7 +444,7 @@ namespace RalveDor.Classes
             {
                 Label = GetShortDateTimePersian(Convert.ToString(row[0])),
                 Value = ToRoundedDecimal(row[1]),
-                SecondaryValue = ToRoundedDecimal(row[2])
+                Value2 = ToRoundedDecimal(row[2])
             }).ToList();
         }
 

@@ -6,6 +6,10 @@ namespace RalveDor.Classes
     /// </summary>
     public partial class DatabaseAccess
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string f_Store_Id = nameof(f_Store_Id);
+        public const string f_Store_Title = nameof(f_Store_Title);
+        public const string qry_TheStores_View = nameof(qry_TheStores_View);
         public const string SETTING_CompanyName = "SETTING_CompanyName";
         public const string SETTING_CpaOfficeAccountId = "SETTING_CpaOfficeAccountId";
         public const string SETTING_CpaOfficeDb = "SETTING_CpaOfficeDb";
