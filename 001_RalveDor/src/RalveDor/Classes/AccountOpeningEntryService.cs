@@ -168,13 +168,13 @@ namespace RalveDor.Classes
                     {
                         var audit = new AuditTrailService(_db);
                         audit.Log(
-                            tableName: "REGHEAD",
-                            operationType: "POST",
-                            recordId: Convert.ToString(result.RegHeadID),
-                            description: "سند افتتاحیه مانده قبلی " + trimmedName + " به مبلغ " + amount.ToString("0.#####") + (isDebit ? " بدهکار" : " بستانکار") + Localization2.UiStrings.PayTypeSeparator() + reg.RegHeadCode,
+                            entityName: "REGHEAD",
+                            actionCode: "POST",
+                            entityRef: Convert.ToString(result.RegHeadID),
+                            details: "سند افتتاحیه مانده قبلی " + trimmedName + " به مبلغ " + amount.ToString("0.#####") + (isDebit ? " بدهکار" : " بستانکار") + Localization2.UiStrings.PayTypeSeparator() + reg.RegHeadCode,
                             userId: userId,
                             fiscalYearId: fiscalYearId,
-                            careCenterId: null);
+                            costCenterId: null);
                     }
                     catch (Exception ae)
                     {

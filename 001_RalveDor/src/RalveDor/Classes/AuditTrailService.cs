@@ -8,6 +8,11 @@ namespace RalveDor.Classes
 {
     public sealed partial class AuditTrailService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string CancelOp = nameof(CancelOp);
+        public const string CreateOp = nameof(CreateOp);
+        public const string EntityRegs6 = nameof(EntityRegs6);
+        public const string OpDepreciation = nameof(OpDepreciation);
         private readonly DatabaseAccess _db;
         private readonly MySqlConnection _txConnection;
         private readonly MySqlTransaction _transaction;

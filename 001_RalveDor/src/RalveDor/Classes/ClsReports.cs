@@ -233,8 +233,8 @@ namespace RalveDor.Classes
                     ex,
                     string.IsNullOrWhiteSpace(operationName) ? "maa.quh.bvR" : operationName.Trim(),
                     RalveDor.Models.DaqiqErrorCategory.General,
-                    op: null,
-                    context: "maa.quh.bvr",
+                    sourceForm: null,
+                    sourceService: "maa.quh.bvr",
                     severity: RalveDor.Models.DaqiqErrorSeverity.Info);
             }
             catch (Exception)

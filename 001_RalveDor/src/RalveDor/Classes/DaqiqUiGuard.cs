@@ -71,7 +71,7 @@ namespace RalveDor.Classes
                     category,
                     string.IsNullOrWhiteSpace(operationName) ? Localization2.UiStrings.cNG() : operationName,
                     sourceForm,
-                    aiSummary: safeUserMessage,
+                    userMessage: safeUserMessage,
                     severity: severity);
             }
             catch

@@ -41,7 +41,7 @@ namespace RalveDor.Classes
             // the import settings are applied.
             try
             {
-                var b = new MySqlConnectionStringBuilder(adminConnStr, throwOnFormatError: false);
+                var b = new MySqlConnectionStringBuilder(adminConnStr);
                 b["AllowUserVariables"] = true;
                 // 600 seconds applies both to each command and to opening the connection, for long
                 // template statements.
@@ -339,7 +339,7 @@ namespace RalveDor.Classes
 
             // Use the same connection settings as the import operation for compatibility on migrated systems.
             // The conversion views are user-variable views, so allow user variables while upgrading.
-            var upgradeCsb = new MySqlConnectionStringBuilder(targetConnectionString, throwOnFormatError: false)
+            var upgradeCsb = new MySqlConnectionStringBuilder(targetConnectionString)
             {
                 Database = dbName,
                 AllowUserVariables = true,

@@ -74,8 +74,8 @@ namespace RalveDor.Classes {
                     DaqiqErrorCategory.Ui,
                     nameof(FormHelpFlyoutService),
                     _owner?.Name,
-                    nativeMethod: "DaqiqScreenGuideWindow.ShowForForm");
-                DaqiqDialogs.ErrorFromException(_owner, "ارشاد صفحه", ex);
+                    sourceService: "DaqiqScreenGuideWindow.ShowForForm");
+                DaqiqDialogs.ErrorFromException(_owner, "ارشاد صفحه", null, null, ex);
             }
         }
 
@@ -307,7 +307,7 @@ namespace RalveDor.Classes {
                 // The header is docked on top and the scroller fills the rest, so only the topic
                 // list scrolls.
                 var panel = new DockPanel { LastChildFill = true };
-                DockPanel.SetDock(outer, Dock.Top);
+                DockPanel.SetDock(outer, System.Windows.Controls.Dock.Top);
                 panel.Children.Add(outer);
                 panel.Children.Add(scroller);
 

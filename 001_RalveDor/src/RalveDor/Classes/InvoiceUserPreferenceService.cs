@@ -75,7 +75,7 @@ namespace RalveDor.Classes
                 // half-applied restore never stays. Other exception types still propagate.
                 Restore(_legacyBaseline);
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "InvoiceUserPreferenceService",
-                    operation: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
+                    sourceService: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
             }
         }
 

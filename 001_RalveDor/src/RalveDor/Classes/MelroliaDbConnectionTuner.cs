@@ -340,8 +340,15 @@ namespace RalveDor.Classes
         /// <summary>
         /// يفتح الاتصال بمهلة محددة (Task.Wait) بدلاً من الاعتماد على مهلة السائق.
         /// </summary>
-        public static void OpenSafe(MySqlConnection connection, int? timeoutSecondsOverride = null)
+        public static void OpenSafe(MySqlConnection connection, int? timeoutSecondsOverride = null, int maxRetries = 1)
         {
+            // Every attempt but the last one that fails is tried again after half a second.
+            for (int attempt = 1; attempt < maxRetries; attempt++)
+            {
+                try { OpenSafe(connection, timeoutSecondsOverride); return; }
+                catch (Exception) { Thread.Sleep(500); }
+            }
+
             if (connection == null)
                 throw new ArgumentNullException(UiStrings.bYR());
 

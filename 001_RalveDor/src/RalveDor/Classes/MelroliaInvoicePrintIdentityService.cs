@@ -58,7 +58,8 @@ namespace RalveDor.Classes
                 "Invoice",
                 "DocumentPrint",
                 invoiceId.ToString(CultureInfo.InvariantCulture),
-                "Printed " + code + " count " + Math.Max(1, printNumber).ToString(CultureInfo.InvariantCulture));
+                "Printed " + code + " count " + Math.Max(1, printNumber).ToString(CultureInfo.InvariantCulture),
+                global::App.AppSettings2.Default.CurrentUserID);
         }
 
         /// <summary>Applies the fixed invoice metadata contract, serial and media.</summary>

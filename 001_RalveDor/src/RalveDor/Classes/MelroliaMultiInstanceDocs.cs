@@ -89,8 +89,8 @@ namespace RalveDor.Classes
                     _readFailureLogged = true;
                     MelroliaErrorHandling.TryLogException(
                         ex, MelroliaErrorCategory.Database,
-                        methodName: "IsEnabled",
-                        formId: SettingKey, actionName: "ReadSetting");
+                        operationName: "IsEnabled",
+                        sourceForm: SettingKey, handlingAction: "ReadSetting");
                 }
             }
 

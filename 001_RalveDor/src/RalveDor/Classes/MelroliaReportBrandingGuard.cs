@@ -101,7 +101,8 @@ namespace RalveDor.Classes
             {
                 MelroliaErrorHandling.TryLogException(
                     ex,
-                    MelroliaErrorCategory.Printing);
+                    MelroliaErrorCategory.Printing,
+                    nameof(MelroliaReportBrandingGuard));
             }
         }
 

@@ -59,7 +59,7 @@ namespace RalveDor.Classes
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Printing);
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Printing, nameof(MelroliaReportCostGuard));
             }
         }
 

@@ -127,7 +127,7 @@ namespace RalveDor.Classes
                     ex,
                     MelroliaErrorCategory.Currency,
                     UiStrings.FlagProbeSource(),
-                    operation: UiStrings.CurrencyProbeOperation(),
+                    sourceService: UiStrings.CurrencyProbeOperation(),
                     userMessage: hasCachedValue ? UiStrings.FlagVerifyFailedMessage() : UiStrings.FlagResolveFailedMessage());
             }
 
@@ -175,7 +175,7 @@ namespace RalveDor.Classes
                     ex,
                     MelroliaErrorCategory.Currency,
                     UiStrings.MovementProbeSource(),
-                    operation: UiStrings.CurrencyProbeOperation(),
+                    sourceService: UiStrings.CurrencyProbeOperation(),
                     userMessage: UiStrings.MovementProbeFailedMessage());
             }
             return false;

@@ -234,7 +234,8 @@ SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Co
                 MelroliaModuleNames.AccReports,
                 MelroliaAuditActions.Print,
                 sanadId.ToString(CultureInfo.InvariantCulture),
-                "کد سند " + code + " · نسخه پرینت " + Math.Max(1, printNumber).ToString(CultureInfo.InvariantCulture));
+                "کد سند " + code + " · نسخه پرینت " + Math.Max(1, printNumber).ToString(CultureInfo.InvariantCulture),
+                global::App.AppSettings2.Default.CurrentUserID);
         }
 
         public static MelroliaPrintOverrides BuildPrintOverrides(SanadPrintSelection selection)

@@ -639,11 +639,11 @@ namespace RalveDor.Classes
                 if (result.Success)
                 {
                     new Classes.AuditTrailService(_db).Log(
-                        entityType: "order",
-                        action: "status_transition",
-                        entityId: Convert.ToString(orderId),
-                        newValue: result.Message,
-                        actorUserId: userId);
+                        entityName: "order",
+                        actionCode: "status_transition",
+                        entityRef: Convert.ToString(orderId),
+                        details: result.Message,
+                        userId: userId);
                 }
                 return result;
             }
@@ -691,11 +691,11 @@ namespace RalveDor.Classes
                 if (result.Success)
                 {
                     new Classes.AuditTrailService(_db).Log(
-                        entityType: "order",
-                        action: "status_transition",
-                        entityId: Convert.ToString(orderId),
-                        newValue: "إعادة فتح الأمر " + orderCode + " — السبب: " + reason,
-                        actorUserId: userId);
+                        entityName: "order",
+                        actionCode: "status_transition",
+                        entityRef: Convert.ToString(orderId),
+                        details: "إعادة فتح الأمر " + orderCode + " — السبب: " + reason,
+                        userId: userId);
                 }
                 return result;
             }
