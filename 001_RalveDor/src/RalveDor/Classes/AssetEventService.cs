@@ -80,7 +80,7 @@ namespace RalveDor.Classes
             // Provision balances are looked up only for events that stored a residual and are not
             // fair-value measurements. Every other event gets a provision of 0 in
             // FormatEventCardChange.
-            var provisionByEvent = FixedAssetPostingHelpers.GetAssetCaptions(Db,
+            var provisionByEvent = FixedAssetPostingHelpers.GetImpairmentsBeforeEvents(Db,
                 dt.Rows.Cast<DataRow>()
                     .Where(r => r["NewResidualValue"] != DBNull.Value
                                 && !string.Equals(Convert.ToString(r["EventType"]), AssetEventKinds.FairValueMeasurement, StringComparison.OrdinalIgnoreCase))

@@ -31,6 +31,9 @@ namespace RalveDor.Classes
 {
     public class ClsMain
     {
+        // Formats the services print dates and amounts with (as DaqiqFormats.Date and its seven money decimals).
+        public const string DateFormat = "yyyy/MM/dd";
+        public const string DecimalFormat = "#,0.#######";
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 

@@ -23,6 +23,10 @@ namespace RalveDor
         {
             public const string PrimaryId = nameof(PrimaryId);
         }
+        public static class Keys
+        {
+            public const string PrimaryColumn = nameof(PrimaryColumn);
+        }
         public static class Units
         {
             public const string IDUnit = nameof(IDUnit);

@@ -1,4 +1,6 @@
 using System;
+using System.Drawing;
+using System.IO;
 
 namespace RalveDor.Classes
 {
@@ -6,8 +8,22 @@ namespace RalveDor.Classes
     /// The company images that prints use (stamp, signature, QR), written from CompanyInfo: it
     /// rejects an image before the save and drops what prints cached after the company row changes.
     /// </summary>
-    public static class CompanyPrintMedia
+    public sealed partial class CompanyPrintMedia
     {
+        public byte[] StampImage { get; private set; }
+        public byte[] SignatureImage { get; private set; }
+        public byte[] SocialQrImage { get; private set; }
+
+        /// <summary>Decodes stored image bytes into a picture of its own (the stream is closed);
+        /// slotKey names the image in the size check.</summary>
+        public static Image Decode(byte[] bytes, string slotKey)
+        {
+            ValidateImage(bytes, slotKey);
+            using (MemoryStream stream = new MemoryStream(bytes))
+            using (Image image = Image.FromStream(stream))
+                return new Bitmap(image);
+        }
+
         /// <summary>Largest image a company column takes (MySQL MEDIUMBLOB).</summary>
         private const int MaxImageBytes = 16 * 1024 * 1024 - 1;
 

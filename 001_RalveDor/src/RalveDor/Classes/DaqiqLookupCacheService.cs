@@ -340,7 +340,7 @@ namespace RalveDor.Classes
                     new TableDependency("items", Col.Items.PrimaryId),
                     new TableDependency("item_units", RalveDor.Col.Units.IDUnit),
                     new TableDependency("stores", Col.Stores.PrimaryId),
-                    new TableDependency("invoice_on_hand", Keys.PrimaryColumn)
+                    new TableDependency("invoice_on_hand", Col.Keys.PrimaryColumn)
                 },
                 delegate
                 {

@@ -142,7 +142,7 @@ ON DUPLICATE KEY UPDATE SettingValue = VALUES(SettingValue)",
 FROM deferred_tax_items
 WHERE FiscalYearID = @fy
 ORDER BY ItemKind DESC, DeferredTaxItemID DESC",
-                new MySqlParameter("@fy", MySqlDbType.Int32) { Value = fiscalYearId },
+                new[] { new MySqlParameter("@fy", MySqlDbType.Int32) { Value = fiscalYearId } },
                 dt);
             return dt;
         }
@@ -221,7 +221,7 @@ VALUES
             db.GetData(
                 @"SELECT FiscalYearID, StartDate, EndDate, Status, FiscalYear
 FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1;",
-                new MySqlParameter("@fy", MySqlDbType.Int32) { Value = fiscalYearId },
+                new[] { new MySqlParameter("@fy", MySqlDbType.Int32) { Value = fiscalYearId } },
                 fy);
             if (fy.Rows.Count == 0)
             {
@@ -614,7 +614,7 @@ VALUES (@k, @fy, @asOf, @head, @req, @before, @delta, @uid, @notes)",
             DataTable dt = new DataTable();
             _db.GetData(
                 "SELECT AccountCode, AccountName FROM accounting_tree WHERE AccountID = @id LIMIT 1",
-                new MySqlParameter("@id", MySqlDbType.Int32) { Value = accountId },
+                new[] { new MySqlParameter("@id", MySqlDbType.Int32) { Value = accountId } },
                 dt);
             if (dt.Rows.Count == 0)
             {

@@ -475,7 +475,7 @@ namespace RalveDor.Classes
                 PeriodCode = OperationPeriodCodes.Today
             };
 
-            var summary = new DashboardDataService().LoadSummary(filter);
+            var summary = new DashboardDataService().LoadSummary(filter, System.Threading.CancellationToken.None);
             if (summary == null)
             {
                 throw new InvalidOperationException("تعذّر تحميل لوحة الأعمال اليومية.");

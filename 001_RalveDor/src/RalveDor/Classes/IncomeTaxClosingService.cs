@@ -283,11 +283,11 @@ WHERE ld.regAcc_ID IN (" + string.Join(",", inClauses) + @")
                 int currentAccount = settingsService.ResolveRequiredAccount(
                     PostingAccountSettingsService.KeyIncomeTaxCurrentExpense,
                     "مصروف الضريبة الحالي",
-                    companyId: 0);
+                    fallbackAccountId: 0);
                 int adjustmentAccount = settingsService.ResolveRequiredAccount(
                     PostingAccountSettingsService.KeyIncomeTaxPriorYearExpense,
                     "مصروف ضريبة سنوات سابقة",
-                    companyId: 0);
+                    fallbackAccountId: 0);
 
                 var fy = new FiscalYear();
                 // The entry goes into the open year that contains the posting date, whatever year

@@ -144,7 +144,7 @@ namespace RalveDor.Classes
             bool allowNegative = edit.Properties.MinValue < 0m;
             int decimals = edit.Properties.IsFloatValue ? 6 : 0;
 
-            var result = MelroliaInlineMathEngine.Evaluate(edit.Text, allowNegative, decimals, trim: true, autoCorrect: true);
+            var result = MelroliaInlineMathEngine.Evaluate(edit.Text, allowNegative, decimals, trimTrailingOperators: true, allowStandalonePercent: true);
             if (!result.IsSuccess)
             {
                 ShowBalloon(edit, result.ErrorMessage ?? "نتیجه نامعتبر است", true);
@@ -241,7 +241,7 @@ namespace RalveDor.Classes
             // are used.
             int decimals = spin == null || spin.IsFloatValue ? 6 : 0;
 
-            var result = MelroliaInlineMathEngine.Evaluate(raw, allowNegative, decimals, trim: true, autoCorrect: true);
+            var result = MelroliaInlineMathEngine.Evaluate(raw, allowNegative, decimals, trimTrailingOperators: true, allowStandalonePercent: true);
             if (!result.IsSuccess)
             {
                 ShowBalloon(edit, result.ErrorMessage ?? "نتیجه نامعتبر است", true);
@@ -306,7 +306,7 @@ namespace RalveDor.Classes
 
                 bool allowNegative = spin.MinValue < 0m;
                 int decimals = spin.IsFloatValue ? 6 : 0;
-                var result = MelroliaInlineMathEngine.Evaluate(text, allowNegative, decimals, trim: true, autoCorrect: true);
+                var result = MelroliaInlineMathEngine.Evaluate(text, allowNegative, decimals, trimTrailingOperators: true, allowStandalonePercent: true);
 
                 if (!result.IsSuccess)
                 {
@@ -389,7 +389,7 @@ namespace RalveDor.Classes
             decimal current = 0m;
             if (!string.IsNullOrWhiteSpace(edit.Text))
             {
-                var parsed = MelroliaInlineMathEngine.Evaluate(edit.Text, allowNegative, decimals, trim: true, autoCorrect: true);
+                var parsed = MelroliaInlineMathEngine.Evaluate(edit.Text, allowNegative, decimals, trimTrailingOperators: true, allowStandalonePercent: true);
                 if (parsed.IsSuccess)
                 {
                     current = parsed.Value;
@@ -422,7 +422,7 @@ namespace RalveDor.Classes
         /// </summary>
         private static bool TextEdit_Validating(TextEdit edit, bool allowNegative, int maxDecimals)
         {
-            var result = MelroliaInlineMathEngine.Evaluate(edit.Text, allowNegative, maxDecimals, trim: true, autoCorrect: true);
+            var result = MelroliaInlineMathEngine.Evaluate(edit.Text, allowNegative, maxDecimals, trimTrailingOperators: true, allowStandalonePercent: true);
             if (!result.IsSuccess)
             {
                 edit.ErrorText = result.ErrorMessage ?? "نتیجه نامعتبر است";

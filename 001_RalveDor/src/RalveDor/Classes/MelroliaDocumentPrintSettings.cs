@@ -213,7 +213,7 @@ namespace RalveDor.Classes
                 return settings.UsePreview;
             }
 
-            Printing.PrintConfig profile = Printing.PrintProfiles.GetProfileOrGlobal(resolvedProfileKey);
+            RalveDor.Models.SettingsService.Printing.PrintConfig profile = RalveDor.Models.SettingsService.Printing.PrintProfiles.GetProfileOrGlobal(resolvedProfileKey);
             // A profile with preview off wins over a stored explicit "on". A missing profile falls
             // through to the user's choice.
             if (profile != null && !profile.ShowPreview)
@@ -297,7 +297,7 @@ namespace RalveDor.Classes
                         break;
                 }
                 // Any exception or null profile falls back to the scope's option default below.
-                Printing.PrintConfig cfg = Printing.PrintProfiles.GetProfileOrGlobal(profileKey);
+                RalveDor.Models.SettingsService.Printing.PrintConfig cfg = RalveDor.Models.SettingsService.Printing.PrintProfiles.GetProfileOrGlobal(profileKey);
                 if (cfg != null)
                 {
                     return cfg.ShowPreview;

@@ -481,4 +481,11 @@ LIMIT 1000;";
             return dt;
         }
     }
+
+    /// <summary>Currency names the forecasts show.</summary>
+    public static class MelroliaCurrency
+    {
+        /// <summary>The base currency as money prints show it.</summary>
+        public static string DefaultBaseDisplay() => MoneyPrintFormat.Base().CurrencyDisplay;
+    }
 }

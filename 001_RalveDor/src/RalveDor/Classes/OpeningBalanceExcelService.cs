@@ -776,7 +776,7 @@ namespace RalveDor.Classes
             {
                 try
                 {
-                    return (cell.GetFormattedString(null) ?? string.Empty).Trim();
+                    return (cell.GetFormattedString() ?? string.Empty).Trim();
                 }
                 catch
                 {

@@ -472,7 +472,7 @@ namespace RalveDor.Classes
             try
             {
                 FinancialComparisonSourceService sources = new FinancialComparisonSourceService(_db);
-                FinancialComparisonSourceResult source = sources.ResolvePreviousSource(fiscalYearId);
+                FinancialComparisonSourceResult source = sources.ResolvePreviousSource(fiscalYearId, null, null, 0);
                 // A null source, or any source other than FiscalYear or Manual, gives the "none"
                 // label.
                 if (source != null && source.Source == FinancialComparisonPreviousSource.FiscalYear)

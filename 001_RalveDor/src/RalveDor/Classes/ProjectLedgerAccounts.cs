@@ -17,6 +17,8 @@ namespace RalveDor.Classes
     {
         // Names the callers use: each is its own name (the hidden text is not in the repo).
         public static string RecognitionReleaseLegCondition(params object[] args) => nameof(RecognitionReleaseLegCondition);
+        public string ContractAssetColumn => nameof(ContractAssetColumn);
+        public string AdvancesColumn => nameof(AdvancesColumn);
         /// <summary>رمز حساب إيراد العقود الافتراضي.</summary>
         public const string DefaultRevenueAccountCode = "4131";
 

@@ -118,8 +118,8 @@ namespace RalveDor.Classes
                     // The labour and overhead accounts are resolved only when their amount is
                     // positive, and are left at 0 otherwise. The zero ids are never used, because
                     // their lines are added under the same conditions.
-                    int lab = totalLaborCost > 0m ? leniency.ResolveRequiredAccount("accounting.labor_absorption_account", "حساب المصروفات العماله", 356, "التكلفة العماله", auto: true) : 0;
-                    int ovh = overheadCost > 0m ? leniency.ResolveRequiredAccount("accounting.overhead_absorption_account", "حساب المصروفات الصناعية", 432, "التكلفة الصناعية", auto: true) : 0;
+                    int lab = totalLaborCost > 0m ? leniency.ResolveRequiredAccount("accounting.labor_absorption_account", "حساب المصروفات العماله", 356, "التكلفة العماله", allowEmergencyFallback: true) : 0;
+                    int ovh = overheadCost > 0m ? leniency.ResolveRequiredAccount("accounting.overhead_absorption_account", "حساب المصروفات الصناعية", 432, "التكلفة الصناعية", allowEmergencyFallback: true) : 0;
                     // This throw is caught below, logged, and turned into a false return.
                     if (wip <= 0)
                         throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("غير موجود حساب تحت العمل (" + WipAccountCode + ") — أنشئ الحساب قبل ترحيل العمالة."));

@@ -3,6 +3,8 @@ namespace RalveDor.Models
     /// <summary>Canonical keys into the global Settings table.</summary>
     public static class DaqiqSettingKeys
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string InventoryRecipeProductionOnly = nameof(InventoryRecipeProductionOnly);
         /// <summary>
         /// Each value is the literal row key in the Settings table. Changing the text leaves rows
         /// saved under the old text unread, while renaming only the constant keeps the key. Being

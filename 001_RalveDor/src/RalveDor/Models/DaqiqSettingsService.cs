@@ -19,6 +19,8 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string InterestAmortizationModeKey = nameof(InterestAmortizationModeKey);
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without
         /// requerying until the entry expires.

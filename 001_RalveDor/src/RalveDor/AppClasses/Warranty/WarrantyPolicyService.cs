@@ -21,6 +21,8 @@ namespace RalveDor.AppClasses.Warranty
     /// </summary>
     public static class WarrantyPolicyService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string FormatPlain = nameof(FormatPlain);
         /// <summary>
         /// Guards every static cache below. Database reads run outside the lock, so two threads can
         /// load the same data at once; the last one to finish overwrites the other's result.

@@ -4,6 +4,8 @@ namespace RalveDor.AppClasses.Warranty
     // not shipped: each returns its own name, so nothing is invented and the queries cannot run here.
     public static partial class WarrantyRegistrationService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string DisplayTitleCustomerConfirmation = nameof(DisplayTitleCustomerConfirmation);
         private const string DefaultCertSerialFormat = "DefaultCertSerialFormat";
         private const string HashMismatchDetail = "HashMismatchDetail";
         private const string InvoiceTypeParam = "InvoiceTypeParam";

@@ -20,6 +20,8 @@ namespace RalveDor.AppClasses.Warranty
     /// </summary>
     public static class WarrantyTermsRenderer
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ProductDisplayAreaPlaceholder = nameof(ProductDisplayAreaPlaceholder);
         /// <summary>
         /// Reference in the terms body, printed verbatim when no device table is built.
         /// </summary>

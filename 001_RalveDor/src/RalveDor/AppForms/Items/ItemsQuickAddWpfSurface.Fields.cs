@@ -2,6 +2,8 @@ namespace RalveDor.AppForms.Items
 {
     public sealed partial class ItemsQuickAddWpfSurface
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string OpeningInvoiceNote = nameof(OpeningInvoiceNote);
         /// <summary>Column names of the import grid, named by the callers: each member returns its own name.</summary>
         private static class F
         {

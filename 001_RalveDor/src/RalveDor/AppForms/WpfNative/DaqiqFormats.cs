@@ -16,6 +16,8 @@ namespace RalveDor.AppForms.WpfNative
         public const string DateTime = "yyyy/MM/dd HH:mm";
         public const string DateTimeSeconds = "yyyy/MM/dd HH:mm:ss";
         public const string Time = "HH:mm";
+        /// <summary>Date for codes and keys (run codes): year-month-day with dashes.</summary>
+        public const string IsoDate = "yyyy-MM-dd";
         public const int MaxMoneyDecimals = 7;
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;

@@ -967,6 +967,8 @@ namespace RalveDor.AppReports.Common
             public static string OpeningBalancesLeafKey
                 => IsUas2026 ? UiStrings.DhG() : UiStrings.DhH();
 
+            /// <summary>Key of the paid-in capital leaf, named by the closing services (hidden like the other leaf keys).</summary>
+            public const string LeafPaidInCapital = nameof(LeafPaidInCapital);
             public const string CapitalOther = "261R";
             public const string AdditionalCapitalOther = "262R";
             public const string RetainedEarningsOther = "263R";
