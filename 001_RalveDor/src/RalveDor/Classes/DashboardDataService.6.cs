@@ -130,6 +130,163 @@ namespace RalveDor.Classes
 
         #endregion
 
+        #region حالة الأقسام
+
+        // The loaders the analysis tabs hand to RunPart, each with the filter of its tab. A loader
+        // that reads a service query calls it; a loader whose query is not in the repo throws
+        // NotSupportedException, which RunPart records, so its block shows as unavailable with a
+        // trace code instead of made-up figures.
+
+        private sealed class ComparisonContext2
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            public DashboardFilterDto previous;
+            internal decimal CurrentTotal() { return Service.GetNetSalesTotal(filter); }
+            internal decimal PreviousTotal() { return Service.GetNetSalesTotal(previous); }
+            internal decimal CurrentMargin() { return Service.GetCostOfSalesTotal(filter); }
+            internal decimal PreviousMargin() { return Service.GetCostOfSalesTotal(previous); }
+            internal decimal CurrentExpenses() { throw new NotSupportedException(nameof(CurrentExpenses)); }
+            internal decimal PreviousExpenses() { throw new NotSupportedException(nameof(PreviousExpenses)); }
+            internal FiscalYearInfo BuildFiscalContext() { return Service.FindFiscalYear(filter); }
+        }
+
+        private sealed class BalanceContext
+        {
+            public DashboardDataService Service;
+            public FiscalYearInfo context;
+            public DashboardFilterDto filter;
+            public DateTime AsOf;
+            internal DataTable LoadTrialBalance() { return Service.QueryAccountBalances(context.FiscalYearId, AsOf); }
+            internal decimal ReceivablesTotal() { throw new NotSupportedException(nameof(ReceivablesTotal)); }
+            internal decimal PayablesTotal() { throw new NotSupportedException(nameof(PayablesTotal)); }
+            internal decimal InventoryTotal() { return Service.GetInventoryBalance(filter); }
+            // Used when the ledger inventory is zero: the stock valuation at the period end.
+            internal decimal NetProfitTotal() { return Service.GetInventoryTotal(filter); }
+        }
+
+        private sealed class InventoryLoadScope
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal decimal NetProfitValue() { return Service.GetInventoryTotal(filter); }
+        }
+
+        private sealed class ChartLoadScope
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> RevenueSeries() { throw new NotSupportedException(nameof(RevenueSeries)); }
+            internal List<DashboardChartPointDto> ExpenseSeries() { throw new NotSupportedException(nameof(ExpenseSeries)); }
+            internal List<DashboardChartPointDto> ProfitSeries() { throw new NotSupportedException(nameof(ProfitSeries)); }
+            internal List<DashboardChartPointDto> MonthlySeries() { throw new NotSupportedException(nameof(MonthlySeries)); }
+            internal List<DashboardChartPointDto> SparklineSeries() { throw new NotSupportedException(nameof(SparklineSeries)); }
+            internal List<DashboardChartPointDto> WeeklySeries() { throw new NotSupportedException(nameof(WeeklySeries)); }
+            internal List<DashboardChartPointDto> DailySeries() { throw new NotSupportedException(nameof(DailySeries)); }
+            internal List<DashboardChartPointDto> QuarterlySeries() { throw new NotSupportedException(nameof(QuarterlySeries)); }
+        }
+
+        /// <summary>
+        /// The financial tab fills one DTO step by step with the same steps as
+        /// LoadFinancialStatements: income, balance sheet, then breakdowns and rows. The trend is
+        /// read from the DTO when the breakdown step already built it.
+        /// </summary>
+        private sealed class FinancialContext
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            public FiscalYearInfo Context2;
+            public DashboardFinancialDto Financial;
+            public bool collections;
+            internal FiscalYearInfo CreateContext() { return Service.FindFiscalYear(filter); }
+            internal bool ApplyCashFlow() { Service.ApplyIncomeSnapshot(Financial, filter, Context2); return true; }
+            internal bool ApplyRatios() { Service.ApplyBalanceSheet(Financial, filter, Context2); return true; }
+            internal bool ApplyPositionAndIncome() { Service.ApplyChartsAndRows(Financial, filter, Context2); return true; }
+            internal List<DashboardChartPointDto> TrendOrCached()
+            {
+                if (collections && Financial.Trend != null && Financial.Trend.Count > 0) return Financial.Trend;
+                return Service.BuildTrendPoints(filter, Context2, 12);
+            }
+        }
+
+        private sealed class ProjectRowsContext
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<ProjectRow> LoadProfitRows() { return Service.GetCenterResultList(filter); }
+        }
+
+        private sealed class ExpenseReportState
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadMainChart() { throw new NotSupportedException(nameof(LoadMainChart)); }
+            internal List<DashboardChartPointDto> LoadSecondaryChart() { throw new NotSupportedException(nameof(LoadSecondaryChart)); }
+            internal DataTable LoadRows() { throw new NotSupportedException(nameof(LoadRows)); }
+        }
+
+        private sealed class ProjectChartContext
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadCostCenterChart() { throw new NotSupportedException(nameof(LoadCostCenterChart)); }
+            internal List<DashboardChartPointDto> LoadStatusChart() { throw new NotSupportedException(nameof(LoadStatusChart)); }
+            internal DataTable LoadProjectTable() { throw new NotSupportedException(nameof(LoadProjectTable)); }
+        }
+
+        private sealed class OutstandingState
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadRevenueChart() { throw new NotSupportedException(nameof(LoadRevenueChart)); }
+            internal List<DashboardChartPointDto> LoadExpenseChart() { throw new NotSupportedException(nameof(LoadExpenseChart)); }
+            internal DataTable LoadRevenueTable() { throw new NotSupportedException(nameof(LoadRevenueTable)); }
+        }
+
+        private sealed class AgingState
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadCashChart() { throw new NotSupportedException(nameof(LoadCashChart)); }
+            internal List<DashboardChartPointDto> LoadTrendChart() { throw new NotSupportedException(nameof(LoadTrendChart)); }
+            internal DataTable LoadStatementTable() { throw new NotSupportedException(nameof(LoadStatementTable)); }
+        }
+
+        private sealed class FirstTabState
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadInventoryChart() { throw new NotSupportedException(nameof(LoadInventoryChart)); }
+            internal List<DashboardChartPointDto> LoadStockChart() { throw new NotSupportedException(nameof(LoadStockChart)); }
+            internal DataTable LoadInventoryTable() { throw new NotSupportedException(nameof(LoadInventoryTable)); }
+        }
+
+        private sealed class SecondTabState
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadUsersChart() { throw new NotSupportedException(nameof(LoadUsersChart)); }
+            internal DataTable LoadUsersTable() { throw new NotSupportedException(nameof(LoadUsersTable)); }
+        }
+
+        private sealed class SlowItemsContext
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadSlowItemsChart() { throw new NotSupportedException(nameof(LoadSlowItemsChart)); }
+            internal DataTable LoadSlowItemsTable() { throw new NotSupportedException(nameof(LoadSlowItemsTable)); }
+        }
+
+        private sealed class FourthTabState
+        {
+            public DashboardDataService Service;
+            public DashboardFilterDto filter;
+            internal List<DashboardChartPointDto> LoadMixChart() { throw new NotSupportedException(nameof(LoadMixChart)); }
+            internal DataTable LoadMixTable() { throw new NotSupportedException(nameof(LoadMixTable)); }
+        }
+
+        #endregion
+
         #region پشتیبان حالت بلوک‌محور
 
         /// <summary>
