@@ -19,6 +19,8 @@ namespace RalveDor
 {
     public partial class Account : ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ModuleCode = nameof(ModuleCode);
 
         // CashBox lookup shared across form opens; cleared by the invalidators registered below.
         private static readonly object CashBoxLookupCacheLock = new object();
