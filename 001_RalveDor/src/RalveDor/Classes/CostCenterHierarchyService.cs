@@ -28,6 +28,10 @@ namespace RalveDor.Classes
 
             public int? CompanyID;
             public int? CenterFunction;
+
+            // The table holds one code per center; the disclosure paths read it under these names.
+            public string Code => CenterCode;
+            public string MainCode => CenterCode;
         }
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

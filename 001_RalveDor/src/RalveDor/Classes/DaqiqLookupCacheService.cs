@@ -383,6 +383,19 @@ namespace RalveDor.Classes
                 DefaultTtl,
                 "GetCostCenters");
         }
+        // Dependency groups by the names the screens use: the same table names the loaders above
+        // register.
+        public const string GroupAccounts = "tbl_accs";
+        public const string GroupStores = "stores";
+        public const string GroupUnits = "units";
+        public const string GroupItemCategories = "items_category";
+
+        // The option lists the invoice screen warms up are the cached lookups above.
+        public static DataTable GetAccountOptions() => GetInvoiceAccounts();
+        public static DataTable GetStoreOptions() => GetStores();
+        public static DataTable GetCostCenterOptions() => GetCostCenters();
+        public static DataTable GetCurrencyOptions() => GetCurrencies();
+
         public static bool HasDirtyGroups(params string[] groups)
         {
             return DaqiqCacheInvalidationService.IsAnyDirty(groups);

@@ -157,6 +157,8 @@ namespace RalveDor.Classes
             }
         }
 
+        public static Task RunSafeAsync(Func<Task> action, string operationName) => RunAsync(action, operationName, null);
+
         public static bool IsCancellation(Exception ex) => DaqiqErrorHandling.IsUserCancellation(ex);
     }
 }

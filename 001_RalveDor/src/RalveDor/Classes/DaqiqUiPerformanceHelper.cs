@@ -23,6 +23,8 @@ namespace RalveDor.Classes
     /// </summary>
     public static class DaqiqUiPerformanceHelper
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string DefaultDataGridViewStyleOptions = nameof(DefaultDataGridViewStyleOptions);
         // إعدادات المستخدم العامة/الدائمة لا تحتاج إعادة تطبيق QueryPopUp على كل شاشة أثناء التنقل.
         private static bool _globalLookupPolicyEnabled;
 

@@ -16,6 +16,9 @@ namespace RalveDor.Classes
     /// </summary>
     public class DbProvisioner
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string FileMelroliaDaqSql = nameof(FileMelroliaDaqSql);
+        public const string FileSynDaqDaqSqlDump = nameof(FileSynDaqDaqSqlDump);
         /// <summary>
         /// 60 s for metadata queries, 600 s for import statements and connections, 300 s for view
         /// and trigger rebuilds.

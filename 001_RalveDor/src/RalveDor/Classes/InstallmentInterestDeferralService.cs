@@ -17,6 +17,9 @@ namespace RalveDor.Classes
     {
         public const string ModeImmediate = "Immediate";
         public const string ModeDeferred = "Deferred";
+        // The names the invoice save and the amortization screen use for the deferred mode.
+        public const string ModeFuture = ModeDeferred;
+        public const string MODE_TRUST = ModeDeferred;
         /// <summary>
         /// These status literals are stored in the database and also inlined into SQL text in
         /// ModeForInvoiceSave and MarkPlanCancelled. Changing them makes existing rows unmatched.

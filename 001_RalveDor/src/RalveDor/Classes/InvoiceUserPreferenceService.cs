@@ -79,6 +79,8 @@ namespace RalveDor.Classes
             }
         }
 
+        public static void Mutate(Action<AppSettings2> mutation) => Save(mutation);
+
         internal static void Save(Action<AppSettings2> mutation)
         {
             // A null mutation is ignored, even when no one is signed in.

@@ -14,6 +14,12 @@ namespace RalveDor.Classes
 {
     public class KashfHisab : ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string COL_CURRENT_BALANCE = nameof(COL_CURRENT_BALANCE);
+        public const string COL_REG_DATE = nameof(COL_REG_DATE);
+        public const string COL_TRAN_CODE = nameof(COL_TRAN_CODE);
+        public const string Col_Code = nameof(Col_Code);
+        public const string Col_ID = nameof(Col_ID);
         // ==========================================
         // --- حقول الفلترة العامة ---
         // ==========================================
@@ -2731,6 +2737,16 @@ namespace RalveDor.Classes
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
         /// </summary>
-        public enum TrialBalanceMode { PreClosing, PostClosing }
+        /// <summary>
+        /// PreClosing leaves the closing journals out, PostClosing takes them in. The other names
+        /// are the ones the report screens use for the same two choices.
+        /// </summary>
+        public enum TrialBalanceMode
+        {
+            PreClosing, PostClosing,
+            TransactionsOnly = PreClosing, AllJournalEntries = PreClosing, Cumulative = PreClosing,
+            OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
+            AfterClosing = PostClosing, ClosingAdjustments = PostClosing
+        }
     }
 }

@@ -32,6 +32,10 @@ namespace RalveDor.Classes
         private readonly MultiCurrencyDbCompat _compat;
 
         // الوظيفة: هذا البناء يهيئ كائن MultiCurrencyUiService ويحفظ القيم التي يحتاجها لاحقاً.
+        public MultiCurrencyUiService() : this(new DatabaseAccess())
+        {
+        }
+
         public MultiCurrencyUiService(DatabaseAccess db)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));

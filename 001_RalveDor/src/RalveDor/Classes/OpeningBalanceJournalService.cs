@@ -26,6 +26,18 @@ namespace RalveDor.Classes
         public const string AccountTypeCapital = nameof(AccountTypeCapital);
         public const string AccountTypeIncome = nameof(AccountTypeIncome);
         public const string AccountTypeLiability = nameof(AccountTypeLiability);
+
+        /// <summary>Sort rank of an account type in the opening-balance tree: assets, liabilities,
+        /// capital, income, then every other type.</summary>
+        public static int OrderedRepresentativeRank(string accountType)
+        {
+            string type = (accountType ?? string.Empty).Trim();
+            if (string.Equals(type, AccountTypeAsset, StringComparison.OrdinalIgnoreCase) || string.Equals(type, AccountTypeAssetUi, StringComparison.OrdinalIgnoreCase)) return 0;
+            if (string.Equals(type, AccountTypeLiability, StringComparison.OrdinalIgnoreCase)) return 1;
+            if (string.Equals(type, AccountTypeCapital, StringComparison.OrdinalIgnoreCase)) return 2;
+            if (string.Equals(type, AccountTypeIncome, StringComparison.OrdinalIgnoreCase)) return 3;
+            return 4;
+        }
         /// <summary>
         /// Shared by every instance method. The static methods either create their own
         /// DatabaseAccess or are given a connection.

@@ -593,7 +593,11 @@ namespace RalveDor.Classes
             ErrorCorrection = 1,
 
             /// <summary>A change of accounting policy applied retrospectively — also through retained earnings.</summary>
-            PolicyChange = 2
+            PolicyChange = 2,
+
+            // The names the adjustment dialog uses for the same two kinds.
+            PriorPostingError = ErrorCorrection,
+            AccountingPolicyChange = PolicyChange
         }
 
         public sealed class AdjustmentRequest

@@ -212,6 +212,10 @@ namespace RalveDor.Classes
             return !closed.HasValue || closed.Value > d;
         }
 
+        // The names the disclosure schedules use for InProgressAt and the retention balance.
+        public bool IsInProgress(DateTime date) => InProgressAt(date);
+        public decimal RetentionReceivable => RetentionReceivableBalance;
+
         public string Caption => !string.IsNullOrWhiteSpace(CenterCode) ? CenterCode + " — " + CenterName : CenterName ?? string.Empty;
         /// <summary>
         /// Follows FirstActivityDate, which only WIP-scope lines before the as-of bound set.

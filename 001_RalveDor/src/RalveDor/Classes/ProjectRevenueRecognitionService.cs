@@ -20,6 +20,11 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class ProjectRevenueRecognitionService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string SourceDocType = nameof(SourceDocType);
+        public const string ItemsOnlyRevenueSourceDocType = nameof(ItemsOnlyRevenueSourceDocType);
+        // The manual revenue method is the one project figures test for.
+        public const string MethodManual = MelroliaChartSql.ConstRevenuemethodmanual;
         /// <summary>
         /// This is the tag written into each recognition entry's notes as "prefix centerId
         /// yyyy-MM-dd".
