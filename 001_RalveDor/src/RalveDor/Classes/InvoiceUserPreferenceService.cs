@@ -79,7 +79,7 @@ namespace RalveDor.Classes
             }
         }
 
-        public static void Mutate(Action<AppSettings2> mutation) => Save(mutation);
+        internal static void Mutate(Action<AppSettings2> mutation) => Save(mutation);
 
         internal static void Save(Action<AppSettings2> mutation)
         {
