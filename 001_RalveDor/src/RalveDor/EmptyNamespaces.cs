@@ -243,3 +243,4 @@ namespace RalveDor.ViewModel { }
 namespace RalveDor.ViewModels { }
 namespace RalveDor.Views.Components { }
 namespace Whatsapp.Helpers { }
+namespace wpf_note { }

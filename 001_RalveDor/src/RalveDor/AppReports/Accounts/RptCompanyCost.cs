@@ -35,7 +35,7 @@ namespace RalveDor.AppReports.Accounts
         private string subTitle;
         private int _selectedCenterId;
         private bool _rowNoHooked;
-        private readonly Models.CostCenter xCostCenter = new Models.CostCenter();
+        private readonly RalveDor.Models.CostCenter xCostCenter = new RalveDor.Models.CostCenter();
 
         private CancellationTokenSource _cts;
         private IOverlaySplashScreenHandle _overlay;

@@ -29,7 +29,7 @@ namespace RalveDor.AppReports.Accounts
     {
         private DateTime dFrom;
         private DateTime dTo;
-        private readonly Models.CostCenter xCostCenter = new Models.CostCenter();
+        private readonly RalveDor.Models.CostCenter xCostCenter = new RalveDor.Models.CostCenter();
         private int _selectedCenterId = 0;
         private string _selectedCenterName = "الكل";
         private CancellationTokenSource _cts;
