@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MySql.Data.MySqlClient;
 using RalveDor.AppClasses;
+using RalveDor.Classes;
 using DevExpress.XtraEditors;
 using Button = System.Windows.Controls.Button;
 using Color = System.Drawing.Color;
