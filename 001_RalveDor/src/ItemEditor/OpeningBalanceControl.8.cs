@@ -142,7 +142,7 @@ namespace ItemEditor
                     continue;
                 }
 
-                int accountId = MelroliaWpfKit.SafeInt(row, AccountIdColumnName(), 0);
+                int accountId = FormKit.SafeInt(row, AccountIdColumnName(), 0);
                 // Rows whose account id is missing or not positive are dropped without a warning.
                 // If every row is dropped this way, the empty-selection warning below still fires.
                 if (accountId > 0)

@@ -15,6 +15,26 @@ namespace RalveDor.Models
     /// </summary>
     public static class MelroliaNavCatalog
     {
+        /// <summary>Quick-action keys the home tabs name (FrmHomeWelcome, FrmHomeTab); hidden-style, each is its own name.</summary>
+        public const string WinAttendance = nameof(WinAttendance);
+        public const string WinBackup = nameof(WinBackup);
+        public const string WinBalance = nameof(WinBalance);
+        public const string WinCertificates = nameof(WinCertificates);
+        public const string WinClearDB = nameof(WinClearDB);
+        public const string WinCompInfo = nameof(WinCompInfo);
+        public const string WinDashboard = nameof(WinDashboard);
+        public const string WinDeposit = nameof(WinDeposit);
+        public const string WinEmployees = nameof(WinEmployees);
+        public const string WinLineCash = nameof(WinLineCash);
+        public const string WinLoans = nameof(WinLoans);
+        public const string WinMonthly = nameof(WinMonthly);
+        public const string WinPayroll = nameof(WinPayroll);
+        public const string WinReports = nameof(WinReports);
+        public const string WinRestore = nameof(WinRestore);
+        public const string WinSettings = nameof(WinSettings);
+        public const string WinTurning = nameof(WinTurning);
+        public const string WinUsers = nameof(WinUsers);
+        public const string WinWithdrawals = nameof(WinWithdrawals);
         /// <summary>
         /// Catalog rows pass every argument by position: name, title, permission key, kind,
         /// keywords, hidden, developer tool, short title, glyph, search-only. Reordering or

@@ -16,6 +16,15 @@ namespace RalveDor.Permission
     /// </summary>
     public static class AppFormsCatalog
     {
+        /// <summary>Keys the main windows name (NavigationRouter, FrmHomeTab); kept as their own names.</summary>
+        public const string HubCustomerAdd = nameof(HubCustomerAdd);
+        public const string HubDoctorAdd = nameof(HubDoctorAdd);
+        public const string HubSupplierAdd = nameof(HubSupplierAdd);
+        public const string ReportDisclosureCatalog = nameof(ReportDisclosureCatalog);
+        public const string SectorClientManagement = nameof(SectorClientManagement);
+        public const string SectorLeases = nameof(SectorLeases);
+        public const string SectorProjects = nameof(SectorProjects);
+        public const string SectorRestaurantKitchen = nameof(SectorRestaurantKitchen);
         /// <summary>Key of the cost-center apply screen (PermissionService names it; kept as its own name).</summary>
         public const string Form_Finance_CostCenterApply = nameof(Form_Finance_CostCenterApply);
         /// <summary>Key of the company performance quick view (DaqiqCompanyFinancialPrivacyService names it; kept as its own name).</summary>

@@ -11,6 +11,8 @@ namespace RalveDor.AppForms.Assets
     // Native asset-cards form hosting the native WPF AssetCardsWpfSurface.
     public class FrmAssetCards : DevExpress.XtraEditors.XtraForm
     {
+        /// <summary>Access key of the asset-disposal menu entry (hidden-style: returns its own name).</summary>
+        public const string FormKeyAssetDisposalAccess = nameof(FormKeyAssetDisposalAccess);
         private System.Windows.Forms.Integration.ElementHost _host;
         private AssetCardsWpfSurface _surface;
         private System.ComponentModel.IContainer components;

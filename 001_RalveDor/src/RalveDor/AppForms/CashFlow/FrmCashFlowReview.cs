@@ -35,6 +35,8 @@ namespace RalveDor.AppForms.CashFlow
     /// </summary>
     public class FrmCashFlowReview : FrmTmp
     {
+        /// <summary>Access key of the cash-flow rules tool (hidden-style: returns its own name).</summary>
+        public const string FormKeyOpenCashFlowRulesTool = nameof(FormKeyOpenCashFlowRulesTool);
         private static readonly Color NeedsAttentionBack = Color.FromArgb(255, 241, 241);
         private static readonly Color NeedsAttentionFore = Color.FromArgb(160, 30, 30);
         private static readonly Color ManualOverrideBack = Color.FromArgb(232, 245, 233);

@@ -126,7 +126,7 @@ namespace RalveDor.AppForms.Home
             AddSectorGroupMenu();
             AddAssetMenuGroup();
             BuildProjectNavigation();
-            navBarItemReplReports.Tag = FrmReplenishmentReports.FormKeyReplenishmentReportsAccess;
+            navBarItemReplReports.Tag = Replenishment.FrmReplenishmentReports.PermissionKey;
             // ═══════════ مجموعة المشاريع ═══════════
             navBarItemProjectRevenue.Tag = typeof(Projects.FrmProjectRevenue).Name;
             // ═══════════ مجموعة النظام المالي ═══════════
