@@ -19,6 +19,8 @@ namespace RalveDor.Classes
         /// <summary>
         /// DailyOperations is zero and so the default sector mode.
         /// </summary>
+        /// <summary>No sector snapshot yet; the home view keeps its notification-driven pills.</summary>
+        Unknown = -1,
         DailyOperations = 0,
         AccountingOffice = 1,
         Contracting = 2,

@@ -27,7 +27,7 @@ namespace RalveDor.AppForms.Home
 
             // Only permitted shortcuts are kept, so any current key outside this list is dropped
             // when loading below.
-            _all = FrmQuickAccessPopup.FilterByPermission(all);
+            _all = FrmQuickAccessPopup.NormalizeActions(all);
 
             // Unattach any auto wiring then attach explicit handlers
             checkedList.ItemCheck -= CheckedList_ItemCheck;

@@ -482,6 +482,11 @@ namespace RalveDor.AppForms.Home.Modern
         // ---------------------------------------------------------------
         //  Glyph catalogue (Segoe MDL2) - names keep call sites readable
         // ---------------------------------------------------------------
+        public const string IconCheck = Glyphs.CheckMark;
+        public const string IconChevronDown = Glyphs.ChevronDown;
+        public const string IconBell = Glyphs.Ringer;
+        public const string IconDatabase = Glyphs.Library;
+
         public static class Glyphs
         {
             public const string Menu = "\uE700";
