@@ -367,8 +367,8 @@ namespace App.Transfers.Views
             System.Collections.Generic.List<TransferListRow> rows = GetVisibleRows();
             int total = rows.Count;
             if (_statCount != null) _statCount.Text = total.ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
-            if (_statDrafts != null) _statDrafts.Text = rows.Count(delegate(TransferListRow r) { return r.Status == (int)StoreTransferStatus.DRAFT; }).ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
-            if (_statPosted != null) _statPosted.Text = rows.Count(delegate(TransferListRow r) { return r.Status == (int)StoreTransferStatus.POSTED; }).ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
+            if (_statDrafts != null) _statDrafts.Text = rows.Count(delegate(TransferListRow r) { return r.Status == (int)TransferStatus.Draft; }).ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
+            if (_statPosted != null) _statPosted.Text = rows.Count(delegate(TransferListRow r) { return r.Status == (int)TransferStatus.Posted; }).ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
             // TotalQty is summed as decimal and formatted with three decimals.
             if (_statQty != null) _statQty.Text = rows.Sum(delegate(TransferListRow r) { return (System.Decimal)r.TotalQty; }).ToString(AppFormatting.Qty3, CultureInfo.InvariantCulture);
             if (_statCost != null) _statCost.Text = MelroliaMoneyPrint.FormatBase(rows.Sum(delegate(TransferListRow r) { return (System.Decimal)r.TotalCost; }));
@@ -427,7 +427,7 @@ namespace App.Transfers.Views
             SetButtonState(_btnNew, notBusy && canNew, canNew ? LN.Get(LK.LN_STORE_TR_TT_NEW) : LN.Get(LK.LN_STORE_TR_NO_ADD_PERM));
             // The button reads "Edit" only for a draft in an open fiscal year when the user may
             // edit. In every other case it reads "View".
-            string openHeader = (hasRow && perms != null && perms.CanEdit && row.Status == (int)StoreTransferStatus.DRAFT && !row.IsFiscalYearClosed)
+            string openHeader = (hasRow && perms != null && perms.CanEdit && row.Status == (int)TransferStatus.Draft && !row.IsFiscalYearClosed)
                 ? LN.Get(LK.LN_STORE_TR_BTN_EDIT)
                 : LN.Get(LK.LN_STORE_TR_BTN_VIEW);
             string openTip = !canView ? LN.Get(LK.LN_STORE_TR_DENY_VIEW)
@@ -464,7 +464,7 @@ namespace App.Transfers.Views
             string delBlocker = !canDel ? LN.Get(LK.LN_STORE_TR_DENY_DELETE)
                 : !hasRow ? LN.Get(LK.LN_STORE_TR_SELECT_FIRST)
                 : row.IsFiscalYearClosed ? LN.Get(LK.LN_STORE_TR_DENY_DELETE_CLOSED_YEAR)
-                : (row.Status == (int)StoreTransferStatus.POSTED ? LN.Get(LK.LN_STORE_TR_DENY_DELETE_POSTED) : (string)null);
+                : (row.Status == (int)TransferStatus.Posted ? LN.Get(LK.LN_STORE_TR_DENY_DELETE_POSTED) : (string)null);
             SetButtonState(_btnDelete, notBusy && !_loading && delBlocker == null, delBlocker ?? LN.Get(LK.LN_STORE_TR_TT_DELETE));
 
             _btnSearch.IsEnabled = canView && notBusy;

@@ -138,7 +138,7 @@ namespace App.Transfers.Views
                 int active = global::App.Transfers.Views.TransferListView.GetActiveFiscalYearId();
                 // Falls back to 0 when the active fiscal year is not among the loaded items, or
                 // when the items are not StoreListItem.
-                global::App.Transfers.Views.TransferListView.SelectById(_cmbFiscal, lookup != null && lookup.Any(x => x.ID == active) ? active : 0);
+                global::App.Transfers.Views.TransferListView.SelectById(_cmbFiscal, lookup != null && lookup.Any(x => x.Id == active) ? active : 0);
             }
             finally
             {

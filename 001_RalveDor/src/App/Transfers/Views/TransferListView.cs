@@ -3,6 +3,16 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using RalveDor.AppForms.WpfNative;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Data;
+using System.Windows.Threading;
+using RalveDor.AppReports.Common;
+using RalveDor.Classes;
+using RalveDor.Models;
+using RalveDor.Permission;
+using Form = System.Windows.Forms.Form;
 
 namespace App.Transfers.Views
 {
@@ -475,6 +485,248 @@ namespace App.Transfers.Views
             // Starts collapsed, matching the zero-width details column it sits in.
             card.Visibility = Visibility.Collapsed;
             return card;
+        }
+
+        // ─── Fields, constructor, toolbar and filter rows, as the other pieces use them ───
+        private readonly Form _owner;
+        private readonly Func<string, string, bool> _confirm;
+        private readonly ClsMain _main = ClsMain.Instance;
+        private readonly TransferListService _service = new TransferListService();
+        private readonly StandardGridPrintExportService _printing = new StandardGridPrintExportService();
+        private readonly FormKit.Toast _toast = new FormKit.Toast();
+        private readonly HashSet<Form> _hookedEditors = new HashSet<Form>();
+        private readonly Dictionary<int, Button> _typeChips = new Dictionary<int, Button>();
+        private readonly Dictionary<int, Button> _statusChips = new Dictionary<int, Button>();
+        private readonly DispatcherTimer _filterDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+        private readonly DispatcherTimer _quickDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
+        private readonly DispatcherTimer _detailsDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
+
+        private List<TransferListRow> _rows = new List<TransferListRow>();
+        private ListCollectionView _view;
+        private MelroliaReportDateGuard.FiscalDateRange _fiscalRange;
+        private CancellationTokenSource _loadCts;
+        private CancellationTokenSource _detailsCts;
+        private string _quickTerm;
+        private int _typeFilter = -1;
+        private int _statusFilter = -1;
+        private int _detailsVersion;
+        private int _rangeVersion;
+        private int _pendingKeepId;
+        private double _detailsWidth = 480.0;
+        private bool? _statsShowCost;
+        private bool _initialized;
+        private bool _shutdown;
+        private bool _working;
+        private bool _loading;
+        private bool _loadedOnce;
+        private bool _suppressFilterEvents;
+        private bool _detailsVisible;
+
+        private DataGrid _grid;
+        private DataGrid _linesGrid;
+        private DataGrid _detailsGrid;
+        private DataGridTextColumn _costColumn;
+        private ColumnDefinition _detailsColumn;
+        private GridSplitter _splitter;
+        private Border _detailsCard;
+        private Border _emptyState;
+        private Border _errorBar;
+        private Grid _detailsInfo;
+        private Grid _statsHost;
+        private ProgressBar _progress;
+        private TextBox _txtNo;
+        private TextBox _txtQuick;
+        private ComboBox _cmbFiscal;
+        private ComboBox _cmbSource;
+        private ComboBox _cmbDest;
+        private ComboBox _cmbCreator;
+        private DatePicker _dpFrom;
+        private DatePicker _dpTo;
+        private TextBlock _quickPlaceholder, _countText, _footerText, _busyText, _errorText, _detailsStatus, _linesSummary;
+        private TextBlock _statCount, _statDrafts, _statPosted, _statQty, _statCost;
+        private Button _btnNew, _btnOpen, _btnDelete, _btnPrint, _btnPdf, _btnPrintSettings, _btnDetails, _btnSearch, _btnReset;
+        private Button _btnPrintList, _btnPdfList, _btnExcel;
+        private Button _dOpen, _dPrint, _dPdf;
+
+        public TransferListView(Form owner, Func<string, string, bool> confirm)
+        {
+            _owner = owner;
+            _confirm = confirm;
+            FlowDirection = FlowDirection.RightToLeft;
+            FontFamily = FormKit.UiFont();
+            Background = FormKit.SurfaceBrush();
+            _detailsGrid = FormKit.MakeGrid();
+
+            DockPanel root = new DockPanel { Margin = new Thickness(10) };
+            FrameworkElement toolbar = BuildToolbar();
+            DockPanel.SetDock(toolbar, Dock.Top);
+            root.Children.Add(toolbar);
+            FrameworkElement filters = BuildFilterBar();
+            DockPanel.SetDock(filters, Dock.Top);
+            root.Children.Add(filters);
+            _statsHost = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            DockPanel.SetDock(_statsHost, Dock.Top);
+            root.Children.Add(_statsHost);
+            _errorText = new TextBlock { Foreground = FormKit.DangerBrush(), TextWrapping = TextWrapping.Wrap };
+            _errorBar = FormKit.InfoBar(_errorText);
+            _errorBar.Visibility = Visibility.Collapsed;
+            DockPanel.SetDock(_errorBar, Dock.Top);
+            root.Children.Add(_errorBar);
+            DockPanel.SetDock(_toast.Root, Dock.Top);
+            root.Children.Add(_toast.Root);
+            FrameworkElement footer = BuildFooter();
+            DockPanel.SetDock(footer, Dock.Bottom);
+            root.Children.Add(footer);
+            root.Children.Add(BuildMainPanel());
+            Content = root;
+
+            _filterDebounce.Tick += OnFilterDebounceTick;
+            _quickDebounce.Tick += OnQuickDebounceTick;
+            _detailsDebounce.Tick += OnDetailsDebounceTick;
+            PreviewKeyDown += OnKeyDownAsync;
+            SizeChanged += (s, e) => UpdateDetailsWidth();
+            RenderStats(false);
+        }
+
+        private int SelectedTransferId
+        {
+            get { TransferListRow row = SelectedRow; return row == null ? 0 : row.TransferID; }
+        }
+
+        private FrameworkElement BuildToolbar()
+        {
+            StackPanel bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
+            _btnNew = FormKit.PrimaryButton(LN.Get(LK.LN_STORE_TR_TT_NEW));
+            _btnNew.Click += OnNewClicked;
+            _btnOpen = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_BTN_VIEW), 0);
+            _btnOpen.Click += OnEditClicked;
+            _btnDelete = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_DELETE), 0, false);
+            _btnDelete.Click += async (s, e) => await DeleteSelectedAsync();
+            _btnPrint = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_PRINT), 0);
+            _btnPrint.Click += OnLoadRequested;
+            _btnPdf = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_PDF), 0);
+            _btnPdf.Click += async (s, e) => await ExportStoreDocumentAsync();
+            _btnPrintSettings = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_PRINT_SETTINGS), 0, false);
+            _btnPrintSettings.Click += OnPrintSettingsClicked;
+            _btnDetails = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_SELECT_TO_VIEW_DETAILS), 0, false);
+            _btnDetails.Click += OnToggleDetailsClicked;
+            Button close = FormKit.GhostButton("✕", 34);
+            close.Click += OnCloseClicked;
+            foreach (Button b in new[] { _btnNew, _btnOpen, _btnDelete, _btnPrint, _btnPdf, _btnPrintSettings, _btnDetails, close })
+            {
+                ToolTipService.SetShowOnDisabled(b, true);
+                bar.Children.Add(b);
+            }
+            return bar;
+        }
+
+        private FrameworkElement BuildFilterBar()
+        {
+            StackPanel panel = new StackPanel { Margin = new Thickness(0, 0, 0, 8) };
+            WrapPanel fields = new WrapPanel();
+            fields.Children.Add(FormKit.Field(LN.Get(LK.LN_STORE_TR_F_NO), out _txtNo));
+            fields.Children.Add(FormKit.ComboField(LN.Get(LK.LN_STORE_TR_DET_FISCAL), out _cmbFiscal));
+            fields.Children.Add(FormKit.ComboField(LN.Get(LK.LN_STORE_TR_DET_FROM), out _cmbSource));
+            fields.Children.Add(FormKit.ComboField(LN.Get(LK.LN_STORE_TR_DET_TO), out _cmbDest));
+            fields.Children.Add(FormKit.ComboField(LN.Get(LK.LN_STORE_TR_DET_CREATOR), out _cmbCreator));
+            fields.Children.Add(FormKit.DateField(LN.Get(LK.LN_APP_DATE), out _dpFrom));
+            fields.Children.Add(FormKit.DateField(LN.Get(LK.LN_APP_DATE), out _dpTo));
+            _txtNo.TextChanged += OnQuickTextChanged;
+            _cmbFiscal.SelectionChanged += OnFilterChangedAsync;
+            foreach (ComboBox combo in new[] { _cmbSource, _cmbDest, _cmbCreator }) combo.SelectionChanged += OnFilterSelectionChanged;
+            foreach (ComboBox combo in new[] { _cmbFiscal, _cmbSource, _cmbDest, _cmbCreator }) combo.PreviewKeyDown += OnComboKeyDown;
+            foreach (DatePicker picker in new[] { _dpFrom, _dpTo }) picker.SelectedDateChanged += OnFilterSelectionChanged2;
+            _btnSearch = FormKit.PrimaryButton(LN.Get(LK.LN_APP_LOADING));
+            _btnSearch.Click += async (s, e) => await ReloadRowsAsync(true);
+            _btnReset = FormKit.SecondaryButton(LN.Get(LK.LN_STORE_TR_FILTER_ALL));
+            _btnReset.Click += async (s, e) => await ResetFiltersAsync();
+            fields.Children.Add(FormKit.ButtonRow(_btnSearch, _btnReset));
+            panel.Children.Add(fields);
+
+            StackPanel chips = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
+            AddChip(chips, _typeChips, true, -1, LN.Get(LK.LN_STORE_TR_FILTER_ALL));
+            for (int type = 0; type <= 5; type++) AddChip(chips, _typeChips, true, type, TransferReportBuilder.GetSubtitleLabel(type));
+            chips.Children.Add(new Separator { Width = 16 });
+            AddChip(chips, _statusChips, false, -1, LN.Get(LK.LN_STORE_TR_FILTER_ALL));
+            for (int status = 0; status <= 2; status++) AddChip(chips, _statusChips, false, status, TransferReportHelpers.StatusLabel(status));
+            UpdateChipStyles(_typeChips, _typeFilter);
+            UpdateChipStyles(_statusChips, _statusFilter);
+            panel.Children.Add(chips);
+            return panel;
+        }
+
+        private void AddChip(Panel host, Dictionary<int, Button> chips, bool isType, int key, string text)
+        {
+            Button chip = FormKit.OutlineActionButton(text, 0, false);
+            chip.ToolTip = text;
+            chip.Click += new FilterChipHandler { isType = isType, Owner = this, key = key }.OnChipClicked;
+            chips[key] = chip;
+            host.Children.Add(chip);
+        }
+
+        private static void UpdateChipStyles(Dictionary<int, Button> chips, int activeKey)
+        {
+            foreach (KeyValuePair<int, Button> pair in chips)
+            {
+                bool active = pair.Key == activeKey;
+                pair.Value.Background = active ? FormKit.SoftInfoBrush() : FormKit.SurfaceBrush();
+                pair.Value.BorderBrush = active ? FormKit.SoftInfoBorderBrush() : FormKit.LineBrush();
+                pair.Value.Foreground = active ? FormKit.PrimaryBrush() : FormKit.TextBrush();
+            }
+        }
+
+        private async void OnFilterDebounceTick(object sender, EventArgs e)
+        {
+            _filterDebounce.Stop();
+            await ReloadRowsAsync(false);
+        }
+
+        /// <summary>Reloads the fiscal date range of the chosen fiscal year into the date pickers.</summary>
+        private Task ReloadAsync()
+        {
+            return LoadFiscalRangeAsync();
+        }
+
+        /// <summary>Prints the selected transfer's document.</summary>
+        private async Task RunBackgroundWorkAsync()
+        {
+            PermissionRecord permission = GetCurrentPermission();
+            if (permission == null || !permission.CanPrint) { ShowToast(LN.Get(LK.LN_STORE_TR_DENY_PRINT)); return; }
+            RowDocumentBuilder builder = new RowDocumentBuilder { row = SelectedRow };
+            if (builder.row == null) { ShowToast(LN.Get(LK.LN_STORE_TR_SELECT_FIRST)); return; }
+            TransferPrintModel document = await Task.Run(() => builder.BuildDocument());
+            if (_shutdown) return;
+            if (document == null || document.Lines == null || document.Lines.Rows.Count == 0) { ShowToast(LN.Get(LK.LN_STORE_TR_NO_LINES)); return; }
+            using (DevExpress.XtraReports.UI.XtraReport report = TransferReportBuilder.BuildTransferReport(document.Header, document.Lines, permission.CanViewCost, true))
+                MelroliaPrintCenterService.PrintOrPreview(report, PermissionPage.StoreTransfer);
+        }
+
+        /// <summary>Exports the selected transfer's document to PDF; the export keeps its own busy state.</summary>
+        private async Task RefreshDataAsync()
+        {
+            SetWorking(false);
+            await ExportStoreDocumentAsync();
+        }
+
+        private async void OnExportClickedAsync(object sender, RoutedEventArgs e)
+        {
+            try { await ExportGridAsync(); }
+            catch (Exception ex) { LogError(ex, MelroliaErrorCategory.Printing, "TransferListView.export", "export"); }
+        }
+
+        /// <summary>Reads for the list through the shared transfer helpers.</summary>
+        private sealed class TransferListService
+        {
+            public LookupData LoadFilterMeta() => TransferReportHelpers.LoadLookups();
+
+            public List<TransferListRow> LoadList(RalveDor.StoreTransfer.TransferFilter filter) => TransferReportHelpers.LoadTransferRows(filter, CancellationToken.None);
+
+            public System.Data.DataTable LoadLineDetails(int transferId)
+            {
+                TransferListRow row = new TransferListRow { TransferID = transferId };
+                TransferPrintModel document = TransferReportHelpers.BuildTransferDocument(row);
+                return document == null || document.Lines == null ? new System.Data.DataTable() : document.Lines;
+            }
         }
     }
 }

@@ -23,7 +23,7 @@ namespace RalveDor.AppForms.Invoice
         {
             // Users who may not view the form get an automatic by-value allocation. Opacity 0
             // keeps the form invisible while it loads, shows and closes.
-            _autoApplyByValue = !Permission.PermissionService.For(this.Name).CanView;
+            _autoApplyByValue = !RalveDor.Permission.PermissionService.For(this.Name).CanView;
             if (_autoApplyByValue) Opacity = 0;
             base.OnLoad(e);
         }
@@ -122,7 +122,7 @@ namespace RalveDor.AppForms.Invoice
         {
             // Without the allocate permission the mode is locked to by-value and both radios are
             // disabled.
-            if (Permission.PermissionService.Has(UiStrings.AllocateExpensesPermissionName(), PermAction.AllocateExpenses)) return;
+            if (RalveDor.Permission.PermissionService.Has(UiStrings.AllocateExpensesPermissionName(), PermAction.AllocateExpenses)) return;
 
             _rbByValue.Checked = true;
             _rbByQty.Enabled = false;

@@ -339,7 +339,7 @@ namespace RalveDor.AppForms.Invoice
         {
             try
             {
-                _permissionRecord = Permission.PermissionService.For(ThisForm);
+                _permissionRecord = RalveDor.Permission.PermissionService.For(ThisForm);
                 ApplyPermissions();
             }
             catch (Exception ex)

@@ -122,7 +122,7 @@ namespace RalveDor.AppForms.Items
         {
             // Permissions are loaded on first use and kept in CurrentPermission for the life of
             // the form.
-            get { return CurrentPermission ?? (CurrentPermission = Permission.PermissionService.For(ThisForm)); }
+            get { return CurrentPermission ?? (CurrentPermission = RalveDor.Permission.PermissionService.For(ThisForm)); }
         }
         private bool CanEditWithSupervisor
         {

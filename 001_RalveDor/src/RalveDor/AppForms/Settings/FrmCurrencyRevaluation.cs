@@ -74,7 +74,7 @@ namespace RalveDor.AppForms.Settings
 
         private void FrmCurrencyRevaluation_Load(object sender, EventArgs e)
         {
-            _pr = Permission.PermissionService.For(this.Name);
+            _pr = RalveDor.Permission.PermissionService.For(this.Name);
             // A missing permission record leaves the screen open. Only a record that explicitly
             // lacks view rights closes it.
             if (_pr != null && !_pr.CanView)

@@ -17,6 +17,10 @@ namespace RalveDor.AppForms.WpfNative
         public const string DateTimeSeconds = "yyyy/MM/dd HH:mm:ss";
         public const string Time = "HH:mm";
         public const int MaxMoneyDecimals = 7;
+        // Grid number patterns: whole numbers, hours with two decimals, quantities with three.
+        public const string Number = "N0";
+        public const string Hours = "N2";
+        public const string Quantity = "N3";
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
