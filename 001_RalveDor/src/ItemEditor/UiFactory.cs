@@ -412,4 +412,98 @@ namespace ItemEditor
             }
         }
     }
+
+    /// <summary>
+    /// Themed WPF dialog windows: a header with title and subtitle, a content grid and a footer
+    /// row, shown modally over a WinForms owner.
+    /// </summary>
+    internal static class DialogFactory
+    {
+        public static Window CreateDialogWindow(string title, double width, double height, ThemePalette palette,
+            out TextBlock subtitle, out Grid content, out DockPanel footer)
+        {
+            Window window = new Window
+            {
+                Title = title ?? string.Empty,
+                Width = width,
+                Height = height,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                ResizeMode = ResizeMode.CanResize,
+                ShowInTaskbar = false,
+                FlowDirection = FlowDirection.RightToLeft,
+                Background = palette.Page
+            };
+            DockPanel root = new DockPanel { Margin = new Thickness(18) };
+            Grid header = UiFactory.CreateHeader(title, palette, () => window.DialogResult = false, () => window.DragMove(), out subtitle);
+            DockPanel.SetDock(header, Dock.Top);
+            root.Children.Add(header);
+            footer = new DockPanel { LastChildFill = false, Margin = new Thickness(0, 12, 0, 0) };
+            DockPanel.SetDock(footer, Dock.Bottom);
+            root.Children.Add(footer);
+            content = new Grid();
+            root.Children.Add(content);
+            window.Content = root;
+            return window;
+        }
+
+        /// <summary>Shows the window modally over the WinForms owner, when one is given.</summary>
+        public static bool? ShowOwnedDialog(Window window, System.Windows.Forms.IWin32Window owner)
+        {
+            if (window == null) return null;
+            if (owner != null && owner.Handle != System.IntPtr.Zero)
+                new System.Windows.Interop.WindowInteropHelper(window).Owner = owner.Handle;
+            return window.ShowDialog();
+        }
+
+        public static DataGrid CreateThemedDataGrid(ThemePalette palette)
+        {
+            return new DataGrid
+            {
+                AutoGenerateColumns = false,
+                IsReadOnly = true,
+                CanUserAddRows = false,
+                CanUserDeleteRows = false,
+                SelectionMode = DataGridSelectionMode.Single,
+                HeadersVisibility = DataGridHeadersVisibility.Column,
+                GridLinesVisibility = DataGridGridLinesVisibility.Horizontal,
+                Background = palette.Surface,
+                RowBackground = palette.Surface,
+                Foreground = palette.Text,
+                BorderBrush = palette.Line,
+                HorizontalGridLinesBrush = palette.Line,
+                RowHeight = 34
+            };
+        }
+
+        /// <summary>A star column takes its width as a share of the leftover space.</summary>
+        public static DataGridTextColumn CreateTextColumn(string path, string header, double width, bool star)
+        {
+            return new DataGridTextColumn
+            {
+                Header = header,
+                Binding = new System.Windows.Data.Binding(path),
+                Width = star ? new DataGridLength(width, DataGridLengthUnitType.Star) : new DataGridLength(width)
+            };
+        }
+
+        public static SolidColorBrush CreateFrozenBrush(byte r, byte g, byte b)
+        {
+            SolidColorBrush brush = new SolidColorBrush(Color.FromRgb(r, g, b));
+            brush.Freeze();
+            return brush;
+        }
+
+        public static TextBlock CreateMutedLabel(string text, ThemePalette palette)
+        {
+            return UiFactory.CreateMutedText(text, palette);
+        }
+
+        /// <summary>A themed field; the placeholder shows as its tooltip.</summary>
+        public static TextBox CreateThemedTextBox(ThemePalette palette, string placeholder)
+        {
+            TextBox box = UiFactory.CreateField(palette, false);
+            if (!string.IsNullOrEmpty(placeholder)) box.ToolTip = placeholder;
+            return box;
+        }
+    }
 }

@@ -160,7 +160,7 @@ namespace RalveDor.AppForms.Invoice
                 int cashBoxId = _cashBoxId > 0 ? _cashBoxId : GetAccountingCashBoxId() ?? global::App.AppSettings2.Default.AccCashBoxID;
                 if (cashBoxId <= 0)
                 {
-                    ShowWarningMessage(RalveDor.Classes.DaqiqUiTextService.Postings("خزينة الفاتورة غير محددة"));
+                    ShowWarningMessage(DaqiqUiTextService.Postings("خزينة الفاتورة غير محددة"));
                     return false;
                 }
 
@@ -290,7 +290,7 @@ namespace RalveDor.AppForms.Invoice
                 int cashBoxId = _cashBoxId > 0 ? _cashBoxId : GetAccountingCashBoxId() ?? global::App.AppSettings2.Default.AccCashBoxID;
                 if (cashBoxId <= 0)
                 {
-                    ShowWarningMessage(RalveDor.Classes.DaqiqUiTextService.Postings("خزينة الفاتورة غير محددة"));
+                    ShowWarningMessage(DaqiqUiTextService.Postings("خزينة الفاتورة غير محددة"));
                     return;
                 }
 
@@ -362,7 +362,7 @@ namespace RalveDor.AppForms.Invoice
                 // Both a positive user id and a positive cash box are required.
                 if (currentUserId <= 0 || cashBoxId <= 0)
                 {
-                    ShowWarningMessage(RalveDor.Classes.DaqiqUiTextService.Postings("خزينة الفاتورة غير محددة"));
+                    ShowWarningMessage(DaqiqUiTextService.Postings("خزينة الفاتورة غير محددة"));
                     return;
                 }
 
@@ -508,10 +508,10 @@ namespace RalveDor.AppForms.Invoice
                 DaqiqErrorHandling.TryLogException(
                     ex,
                     DaqiqErrorCategory.Ui,
-                    RalveDor.Classes.DaqiqUiTextService.Postings("حفظ خيار الكاش السريع"),
+                    DaqiqUiTextService.Postings("حفظ خيار الكاش السريع"),
                     RalveDorErrorHandler.Source(),
                     null,
-                    RalveDor.Classes.DaqiqUiTextService.Postings("تعذر حفظ خيار الكاش السريع."),
+                    DaqiqUiTextService.Postings("تعذر حفظ خيار الكاش السريع."),
                     null, null, null, DaqiqErrorSeverity.Error);
                 ShowInfoMessage(DaqiqUiTextService.Invoice("تعذر حفظ خيار الكاش السريع."));
             }
@@ -591,7 +591,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Accounting, RalveDor.Classes.DaqiqUiTextService.Postings("قراءة حساب القيد بوصفه"), RalveDorErrorHandler.Source(), null, DaqiqUiTextService.Invoice("تعذر قراءة حساب القيد ") + fallbackDescription + DaqiqUiTextService.Invoice(" بوصفه. سيستخدم النظام الحساب الافتراضي."), null, null, null, DaqiqErrorSeverity.Error);
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Accounting, DaqiqUiTextService.Postings("قراءة حساب القيد بوصفه"), RalveDorErrorHandler.Source(), null, DaqiqUiTextService.Invoice("تعذر قراءة حساب القيد ") + fallbackDescription + DaqiqUiTextService.Invoice(" بوصفه. سيستخدم النظام الحساب الافتراضي."), null, null, null, DaqiqErrorSeverity.Error);
             }
 
             cachedId = resolved;
@@ -1066,7 +1066,7 @@ namespace RalveDor.AppForms.Invoice
             // them.
             if (Lines != null && Lines.Rows.Cast<System.Data.DataRow>().Any(r => r.RowState != System.Data.DataRowState.Deleted))
             {
-                if (!DaqiqDialogs.Confirm(this, RalveDor.Classes.DaqiqUiTextService.Postings("تأكيد إعادة التحميل"), DaqiqUiTextService.Invoice("الفاتورة الحالية تحتوي على أصناف. إعادة التحميل ستحل محل أصناف التعديل الحالية."), DaqiqUiTextService.Invoice("إعادة تحميل الأصناف من الفاتورة الأصلية"), DaqiqUiTextService.Invoice("متابعة"), false, true))
+                if (!DaqiqDialogs.Confirm(this, DaqiqUiTextService.Postings("تأكيد إعادة التحميل"), DaqiqUiTextService.Invoice("الفاتورة الحالية تحتوي على أصناف. إعادة التحميل ستحل محل أصناف التعديل الحالية."), DaqiqUiTextService.Invoice("إعادة تحميل الأصناف من الفاتورة الأصلية"), DaqiqUiTextService.Invoice("متابعة"), false, true))
                 {
                     return;
                 }

@@ -610,9 +610,9 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception) { }
         }
 
-        private static string ResolveColumnAlias(string columnName, string prefix, ref ColumnAliasHolder holder)
+        private static string ResolveColumnAlias(string columnName, string prefix, ref HashSet<string> holder)
         {
-            if (!holder.columns.Contains(columnName))
+            if (!holder.Contains(columnName))
             {
                 // A column missing from the holder gets the prefix: prefix "S" and column "Qty"
                 // give "S_Qty". A column that is present is returned unchanged.

@@ -16,6 +16,10 @@ namespace RalveDor.AppForms.Invoice
     {
         private sealed partial class DelegateCache
         {
+            internal static readonly DelegateCache Instance = new DelegateCache();
+
+            internal static Action<AppSettings2> PendingActionCache1, PendingActionCache2, PendingActionCache3, PendingActionCache4;
+
             /// <summary>
             /// Fed only a non-null record; the flag is returned as stored, with no fallback to the
             /// user's other rights.

@@ -14,11 +14,11 @@ using RalveDor.AppClasses.SystemTools;
 using RalveDor.AppClasses.Warranty;
 using RalveDor.AppClasses.Items.Measure;
 using RalveDor.Models;
-using UI = Localization2.UiStrings;
 using MessageTexts = Messages.MessageTexts;
 
 namespace RalveDor.AppForms.Invoice
 {
+    using UI = Localization2.UiStrings;
     /// <summary>
     /// فاکتور فروش حرفه‌ای — زنده و مدولار.
     /// </summary>

@@ -262,6 +262,38 @@ namespace RalveDor.AppForms.Invoice
             InvokeOnUiWithResult(() => DateTime.Now);
         }
 
+        /// <summary>A header field changed: the change counts like any other edit for the draft.</summary>
+        private void AutoSave()
+        {
+            MarkDirty();
+        }
+
+        /// <summary>
+        /// Timer tick: a new, dirty invoice whose draft version moved since the last save is
+        /// written in the background; one save runs at a time and a newer tick cancels nothing.
+        /// </summary>
+        private void AutoSaveDraft()
+        {
+            if (_init || _loadingInvoice || !_state.IsDirty) return;
+            if (_isEditMode && _currentInvoiceId > 0) return;
+            if (Interlocked.Read(ref _draftVersion) == Interlocked.Read(ref _draftLastSavedVersion)) return;
+            if (Interlocked.CompareExchange(ref _draftSaving, 1, 0) != 0) return;
+            CancellationToken ct = _draftCts.Token;
+            System.Threading.Tasks.Task.Run(() =>
+            {
+                try { SaveDraft(ct); }
+                catch (Exception) { }
+                finally { Interlocked.Exchange(ref _draftSaving, 0); }
+            });
+        }
+
+        /// <summary>A restored or new document starts with no draft edits counted.</summary>
+        private void ResetDraftVersionState()
+        {
+            Interlocked.Exchange(ref _draftVersion, 0);
+            Interlocked.Exchange(ref _draftLastSavedVersion, 0);
+        }
+
         /* ---------------------- استعــادة المســودة ----------------------- */
         public void TryRestoreDraftOnStart()
         {

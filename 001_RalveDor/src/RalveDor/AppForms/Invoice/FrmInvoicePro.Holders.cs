@@ -10,7 +10,6 @@ namespace RalveDor.AppForms.Invoice
         private struct ColumnTableHolderWithFlag { public DataTable dt; }
         private struct ColumnSetup { public DataTable dt; }
         private struct DetailsDataBag { public DataTable dtDet; }
-        private struct ColumnAliasHolder { public DataColumnCollection columns; }
         private struct DetailsBuildState { public DataRow row; public List<string> parts; }
 
         private struct CurrencyConversion

@@ -90,8 +90,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftCenter.InitializeWpfSurface", Name, null,
-                    "Initialize native WPF POS shift surface", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Initialize native WPF POS shift surface", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 _surface = null;
             }
         }
@@ -164,8 +164,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftCenter.OnLoad", Name, null,
-                    "Initialize native WPF POS shift center", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Initialize native WPF POS shift center", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, "مركز الورديات",
                     "تعذر تحميل مركز الورديات.", null, ex);
             }
@@ -360,8 +360,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftCenter.RefreshShifts", Name, null,
-                    "Refresh POS shifts", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Refresh POS shifts", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 // On failure the table and grid are cleared and the summary reset, so no row from
                 // the previous result stays selected.
                 _shiftTable = null;
@@ -426,8 +426,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftCenter.UpdateActionState", Name, null,
-                    "Update POS shift action state", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Update POS shift action state", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 _surface?.ShowSummary(null, "تعذر عرض تفاصيل الوردية المحددة.");
             }
         }
@@ -480,8 +480,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftCenter.OpenNewShift", Name, null,
-                    "Open new POS shift", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Open new POS shift", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, "مركز الورديات",
                     "تعذر فتح الوردية.", null, ex);
             }
@@ -534,8 +534,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftCenter.OpenSelectedShift", Name, null,
-                    "Open selected POS shift", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Open selected POS shift", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, "مركز الورديات",
                     "تعذر فتح الوردية.", null, ex);
             }
@@ -618,8 +618,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting,
                     "Invoice.FrmPosShiftCenter.PrintCurrentReport", Name, null,
-                    "Print POS shift reconciliation", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Print POS shift reconciliation", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, "مركز الورديات",
                     "تعذر طباعة التقرير.", null, ex);
             }

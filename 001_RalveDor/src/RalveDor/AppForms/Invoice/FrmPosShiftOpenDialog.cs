@@ -114,8 +114,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftOpenDialog.InitializeWpfSurface", Tables.FrmPosShift, null,
-                    "Initialize WPF native POS shift-open surface", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Initialize WPF native POS shift-open surface", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, Msg.AppName, "تعذر تهيئة واجهة فتح الوردية الأصلية.", null, ex);
                 // Deferred because the form is still inside OnLoad. Returning false stops
                 // LoadDefaults from running on a null surface.
@@ -174,8 +174,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "Invoice.FrmPosShiftOpenDialog.LoadDefaults", Tables.FrmPosShift, null,
-                    "Load WPF shift-open dialog defaults", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Load WPF shift-open dialog defaults", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 _surface?.SetHint("تعذر تحميل البيانات الافتراضية.");
             }
         }
@@ -237,8 +237,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business,
                     "Invoice.FrmPosShiftOpenDialog.OpenShift", Tables.FrmPosShift, null,
-                    "Open POS shift", senderKey: null,
-                    referenceNumber: null, warehouseId: null, MelroliaErrorSeverity.Error);
+                    "Open POS shift", suggestedFix: null,
+                    entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this, Msg.AppName,
                     MelroliaErrorHandling.ToUserFriendlyMessage(ex, "تعذر فتح الوردية.", MelroliaErrorCategory.Business),
                     "إذا استمر القلق بشأن النظام حاول الاتصال بفريق الدعم الفني.", ex);

@@ -794,5 +794,21 @@ namespace RalveDor.AppForms.Invoice
             // sources.
             return units.Where(unit => unit.Available > 0).ToList();
         }
+
+        /// <summary>
+        /// The stored invoices.InvoiceType numbers under the names the posting code uses; they
+        /// match InvoiceTypePolicy (0 to 7).
+        /// </summary>
+        private enum InvoiceType
+        {
+            Purchase = InvoiceTypePolicy.Purchase,
+            Sales = InvoiceTypePolicy.Sale,
+            PurchaseReturn = InvoiceTypePolicy.PurchaseReturn,
+            Return = InvoiceTypePolicy.SaleReturn,
+            OpeningBalance = InvoiceTypePolicy.OpeningGoods,
+            DirectPurchaseReturn = InvoiceTypePolicy.StockIssue,
+            FreeSupplier = InvoiceTypePolicy.ConsumablePurchase,
+            DirectSales = InvoiceTypePolicy.ServiceSale
+        }
     }
 }

@@ -10,7 +10,14 @@ namespace RalveDor.AppForms.Invoice
     {
         Normal = 0,
         Bundle = 1,
-        Recipe = 2
+        Recipe = 2,
+        // Modes the posting code passes; ResolveLineKind treats each of them like Normal.
+        Direct = 3,
+        MainUnitConversion = 4,
+        Sales = 5,
+        Purchase = 6,
+        Service = 7,
+        Consumable = 8
     }
 
     public enum InvoiceSerialPickerMode

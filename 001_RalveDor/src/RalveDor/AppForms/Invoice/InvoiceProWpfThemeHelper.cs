@@ -135,6 +135,20 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
+        /// The header's form: a one-pixel border, the hover colour also while pressed, and the
+        /// highlight border while the pointer is over the button.
+        /// </summary>
+        public static void ApplyRoundedButtonStyle(Button btn, Brush background, Brush hover, Brush border, Brush fg,
+            double radius, Thickness padding, Brush borderHl)
+        {
+            ApplyRoundedButtonStyle(btn, background, hover, hover, fg, radius, padding, border, 1);
+            if (btn == null || borderHl == null) return;
+            var highlight = new Trigger { Property = Button.IsMouseOverProperty, Value = true };
+            highlight.Setters.Add(new Setter(Border.BorderBrushProperty, borderHl, Localization2.UiStrings.HFw()));
+            btn.Template.Triggers.Add(highlight);
+        }
+
+        /// <summary>
         /// مساعد لإنشاء قالب بيانات لعنصر في ListBox المنسدلة بشكل متعدد الأعمدة (Multi-column)
         /// </summary>
         public static DataTemplate CreateMultiColumnAccountItemTemplate()

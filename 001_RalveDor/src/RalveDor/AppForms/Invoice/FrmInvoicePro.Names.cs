@@ -1,0 +1,130 @@
+namespace RalveDor.AppForms.Invoice
+{
+    public partial class FrmInvoicePro
+    {
+        // Name holders the screen reads: template codes, schema and column names, labels and keys.
+        // Their texts are not part of the source: as with the hidden-string classes each member
+        // holds its own name, except where the screen's own code shows the value (the aliases of
+        // the settled-debit query, the cache groups that DaqiqLookupCacheService uses, empty and
+        // zero values).
+
+        private static class TemplatePaths
+        {
+            public const string InvoiceEnglish = nameof(InvoiceEnglish);
+            public const string InvoiceFarsi = nameof(InvoiceFarsi);
+            public const string Official = nameof(Official);
+            public const string StandardInvoiceA4Ganeral = nameof(StandardInvoiceA4Ganeral);
+            public const string StandardInvoiceA4Official = nameof(StandardInvoiceA4Official);
+            public const string StandardInvoiceA5Ganeral = nameof(StandardInvoiceA5Ganeral);
+            public const string StandardInvoicePos80mm = nameof(StandardInvoicePos80mm);
+            public const string StandardInvoicePos80mmBarcode = nameof(StandardInvoicePos80mmBarcode);
+        }
+
+        private static class DaqiqInvoiceSchema
+        {
+            public const string ColAccountName = nameof(ColAccountName);
+            public const string ColAvgPrice = nameof(ColAvgPrice);
+            public const string ColBillId = nameof(ColBillId);
+            public const string ColIdAccount = nameof(ColIdAccount);
+            public const string ColLineId = nameof(ColLineId);
+            public const string ColPric = nameof(ColPric);
+            public const string ColProduct = nameof(ColProduct);
+            public const string ColProductQty = nameof(ColProductQty);
+            public const string ParamJsCo = "@JsCo";
+            public const string S_IN = nameof(S_IN);
+            public const string S_PV = nameof(S_PV);
+            public const string S_RV = nameof(S_RV);
+            public const string SqlCompanyId = "CompanyID";
+            public const string SqlIdAccount = "IDAccount";
+            public const string SqlSettledDebit = "SettledDebit";
+            public const string T_ACC_JOURNAL_DETAILS = nameof(T_ACC_JOURNAL_DETAILS);
+            public const string T_ACC_JOURNAL_HEADER = nameof(T_ACC_JOURNAL_HEADER);
+        }
+
+        private static class OrderContextColumns
+        {
+            public const string AccAddress = nameof(AccAddress);
+            public const string AccName = nameof(AccName);
+            public const string AccPhone = nameof(AccPhone);
+            public const string Address = nameof(Address);
+            public const string BusinessDay = nameof(BusinessDay);
+            public const string CustomerName = nameof(CustomerName);
+            public const string DailyOrderNo = nameof(DailyOrderNo);
+            public const string OrderNotes = nameof(OrderNotes);
+            public const string Phone = nameof(Phone);
+            public const string SaleMode = nameof(SaleMode);
+            public const string TableNo = nameof(TableNo);
+        }
+
+        private static class AppConstantNames
+        {
+            public const string ColAccID = nameof(ColAccID);
+            public const string ColCcID = nameof(ColCcID);
+            public const string ColCcName = nameof(ColCcName);
+            public const string ColCurrID = nameof(ColCurrID);
+            public const string ColCurrName = nameof(ColCurrName);
+            public const string ColPayTypeID = nameof(ColPayTypeID);
+            public const string ColPayTypeName = nameof(ColPayTypeName);
+            public const string ColPriceTierID = nameof(ColPriceTierID);
+            public const string ColPriceTierName = nameof(ColPriceTierName);
+            public const string ColStoreName = nameof(ColStoreName);
+            public const string ModuleCode = nameof(ModuleCode);
+        }
+
+        private static class PosShiftNoSaleReceiptUi
+        {
+            public const string AdditionsLabel = nameof(AdditionsLabel);
+            public const string DefaultCurrencySuffix = nameof(DefaultCurrencySuffix);
+            public const string DiscountLabel = nameof(DiscountLabel);
+            public const string GrossLabel = nameof(GrossLabel);
+            public const string NetArrowSeparator = nameof(NetArrowSeparator);
+            public const string ShiftUnavailable = nameof(ShiftUnavailable);
+            public const string SummaryMetricSeparator = nameof(SummaryMetricSeparator);
+            public const string TaxLabel = nameof(TaxLabel);
+            public const string UnknownUser = nameof(UnknownUser);
+            public const string WithholdingLabel = nameof(WithholdingLabel);
+            public const string Zero = nameof(Zero);
+            public const string ZeroCashWithDash = nameof(ZeroCashWithDash);
+        }
+
+        private static class MelroliaCacheGroups
+        {
+            public const string AccountOptions = "tbl_accs";
+            public const string StoreOptions = "stores";
+            public const string CostCenterOptions = "cost_center";
+            public const string UnitOfMeasureOptions = "units";
+            public const string ItemTaxRelated = nameof(ItemTaxRelated);
+            public const string PriceTierOptions = nameof(PriceTierOptions);
+            public const string PriceListMaster = nameof(PriceListMaster);
+        }
+
+        private static class DbKeys
+        {
+            public const string EmptyString = "";
+            public const int ZeroInt = 0;
+            public const string Yes = nameof(Yes);
+            public const string No = nameof(No);
+        }
+
+        private static class DsKeys
+        {
+            public const string ExpensesBase = nameof(ExpensesBase);
+            public const string ExpensesBaseConverted = nameof(ExpensesBaseConverted);
+            public const string ExpensesBearerId = nameof(ExpensesBearerId);
+            public const string FhCustomerPrevBalance = nameof(FhCustomerPrevBalance);
+            public const string HasCustomerAccount = nameof(HasCustomerAccount);
+        }
+
+        private static class UIMessages
+        {
+            public const string InvalidData = nameof(InvalidData);
+            public const string ValidationError = nameof(ValidationError);
+        }
+
+        /// <summary>The error source the screen's log entries carry.</summary>
+        private static class RalveDorErrorHandler
+        {
+            public static string Source() => nameof(FrmInvoicePro);
+        }
+    }
+}
