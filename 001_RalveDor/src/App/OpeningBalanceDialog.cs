@@ -187,4 +187,17 @@ namespace App
             }
         }
     }
+
+    /// <summary>
+    /// Failure path of the adjustment dialogs: the error is logged with the dialog's file and
+    /// method, then shown over the dialog.
+    /// </summary>
+    internal static class AdjustmentErrorHandler
+    {
+        public static void HandleError(Window owner, string title, Exception ex, string operation, string sourceFile, string method)
+        {
+            DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Accounting, sourceFile + "." + method, sourceFile, null, operation);
+            DaqiqDialogs.ErrorFromException(owner, title, operation, null, ex);
+        }
+    }
 }

@@ -136,8 +136,8 @@ namespace App
             return new PriorPeriodAdjustmentService.AdjustmentRequest
             {
                 Kind = _rbPolicy.IsChecked == true
-                    ? PriorPeriodAdjustmentService.AdjustmentKind.AccountingPolicyChange
-                    : PriorPeriodAdjustmentService.AdjustmentKind.PriorPostingError,
+                    ? PriorPeriodAdjustmentService.AdjustmentKind.PolicyChange
+                    : PriorPeriodAdjustmentService.AdjustmentKind.ErrorCorrection,
                 AffectedPeriod = (_period.Text ?? string.Empty).Trim(),
                 CounterAccountID = _counter.SelectedAccountId,
                 CounterIsDebited = _rbCounterDebit.IsChecked == true,

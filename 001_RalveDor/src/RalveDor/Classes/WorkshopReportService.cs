@@ -29,6 +29,9 @@ namespace RalveDor.Classes
         public const string PauseField = "PauseField";
         public const string ProductIdField = "ProductIdField";
         public const string ProductNameField = "ProductNameField";
+        /// <summary>The id and name columns of GetProductsLookup.</summary>
+        public string ProdIdField => ProductIdField;
+        public string ProdNameField => ProductNameField;
         public const string QtyField = "QtyField";
         public const string StartField = "StartField";
         public const string WorkerCodeField = "WorkerCodeField";

@@ -14,6 +14,9 @@ namespace RalveDor.Classes
     {
         private readonly DatabaseAccess _db = new DatabaseAccess();
 
+        /// <summary>The worker-name column of GetWorkers.</summary>
+        public string NameField => "display_name";
+
         /// <summary>
         /// On a validation or conflict failure, Success stays false and Message holds the reason.
         /// WorkerId keeps the id passed in until an insert replaces it.

@@ -81,7 +81,7 @@ namespace App.Transfers.Views
             ToolTipService.SetShowOnDisabled(_reload, true);
             FormKit.Tooltip(_reload, Localization2.UiStrings.GMq());
             DockPanel.SetDock(_reload, Dock.Right);
-            _delete = FormKit.OutlineActionButton(Localization2.UiStrings.fpQ(), 0, dangerText: true);
+            _delete = FormKit.OutlineActionButton(Localization2.UiStrings.fpQ(), 0, false); _delete.Foreground = FormKit.DangerBrush();
             _delete.Margin = new Thickness(6, 0, 0, 0);
             _delete.Click += (_,__) => DeleteRequested?.Invoke();
             ToolTipService.SetShowOnDisabled(_delete, true);
@@ -518,6 +518,14 @@ namespace App.Transfers.Views
         /// Freezing makes the shared static brush immutable, so it can be reused by every instance
         /// and across threads.
         /// </summary>
+        /// <summary>One entry of the parent list: the parent id (null for no parent) and its shown text.</summary>
+        private sealed class r
+        {
+            public int? Id { get; set; }
+            public string Display { get; set; }
+            public override string ToString() { return Display ?? string.Empty; }
+        }
+
         private static SolidColorBrush Solid(byte r, byte g, byte b)
         { var brush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b)); brush.Freeze(); return brush; }
     }

@@ -681,7 +681,7 @@ namespace App.Transfers.Views
                     ? MelroliaPrintChoiceDialog.AskTemplate<ReportTemplate>(Owner, ReportTemplate.Official,
                         KindDocCode(result.Kind) + " — نسخة مزدوجة مالية", KindName(result.Kind) 
                         + " — الضغط مع المفتاح CTRL الأيسر يفعّل المزدوجة المالية والختم.")
-                    : ReportTemplate.Filter;
+                    : ReportTemplate.Analytical;
                 // None means the template dialog was dismissed, so nothing is written or sent.
                 if (template == ReportTemplate.None) { return; }
                 // The folder is created if it is missing. CreateDirectory does nothing when it

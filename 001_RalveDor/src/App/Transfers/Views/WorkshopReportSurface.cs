@@ -24,6 +24,14 @@ namespace App.Transfers.Views
         private const string ScreenTitle = "تقرير إنجاز الورشة";
         private const string ReportCode = "RptWorkshopReport";
 
+        // Columns and section markers of the export table; their texts are not part of the
+        // source, so each holds its own name.
+        private const string SectionField = nameof(SectionField);
+        private const string CodeField = nameof(CodeField);
+        private const string TextField = nameof(TextField);
+        private const string SummarySection = nameof(SummarySection);
+        private const string RegularSection = nameof(RegularSection);
+
         private const string KeyWorker = "worker";
         private const string KeyProduct = "wsproduct";
         private const string EstimateNote = "الكميات المقسمة على أكثر من عامل حصص تقديرية للمتابعة، ولا تُنشئ أجوراً أو كلفة محاسبية.";
@@ -120,7 +128,7 @@ namespace App.Transfers.Views
             // range.
             if (!Filters.HasSavedFilters && Filters.DateRange != null)
             {
-                Filters.SelectPeriod(ReportPeriodPreset.ThisMonth);
+                Filters.SelectPeriod(ReportPeriods.ThisMonth);
             }
         }
 
@@ -366,7 +374,7 @@ namespace App.Transfers.Views
                 // Set, with DBNull turned into null.
                 StatementRow line = new StatementRow(
                     string.Equals(ReportHelpers2.GetStringValue(row, SectionField), SummarySection, StringComparison.Ordinal)
-                        ? StatementRowKind.Summary : StatementRowKind.Regular,
+                        ? StatementRowKind.Section : StatementRowKind.Item,
                     ReportHelpers2.GetStringValue(row, TextField));
                 line.Code = ReportHelpers2.GetStringValue(row, CodeField);
                 foreach (ExportColumn spec in columns)
@@ -518,6 +526,12 @@ namespace App.Transfers.Views
             // Only DateTime values are formatted. DBNull or any other type exports as an empty
             // string.
             return value is DateTime ? ((DateTime)value).ToString(MelroliaFormats.DateTime, Inv) : string.Empty;
+        }
+
+        /// <summary>Caption of the fiscal-year filter; a hidden text, so it returns its own name.</summary>
+        private static class ScreenPolicy
+        {
+            public static string DefaultActiveFiscalYear() => nameof(DefaultActiveFiscalYear);
         }
     }
 }
