@@ -19,6 +19,10 @@ namespace RalveDor.Models
 
         public const string VatPricesIncludeTax = "Vat.PricesIncludeTax";
 
+        /// <summary>The two values a per-device yes/no preference is stored as.</summary>
+        public const string DevicePreferenceTrue = "true";
+        public const string DevicePreferenceFalse = "false";
+
         public const string CostLayerEngineEnabled = "Costing.LayerEngineEnabled";
 
         public const string CostLayerEngineDeactivatedAt = "Costing.LayerEngineDeactivatedAt";

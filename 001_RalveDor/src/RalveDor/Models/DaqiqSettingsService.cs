@@ -19,6 +19,10 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        // The VAT rows under the names the invoice services read them by.
+        public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
+
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without
         /// requerying until the entry expires.

@@ -8,6 +8,15 @@ namespace RalveDor.AppForms.Invoice
         // the settled-debit query, the cache groups that DaqiqLookupCacheService uses, empty and
         // zero values).
 
+        // Field names of the lines grid, as the grid's columns are added (FrmInvoicePro.5.cs).
+        private static string colQty => Localization2.UiStrings.QuantityField();
+        private static string colPrice => Localization2.UiStrings.PriceField();
+        private static string colDiscount => Localization2.UiStrings.DiscountField();
+        private static string colDiscountPercent => Messages.MessageTexts.DiscountPercentField;
+        private static string colItemName => Localization2.UiStrings.ItemNameField();
+        private static string colUnitName => Localization2.UiStrings.UnitNameField();
+        private static string colDiscountIsManual => Invoice_DB.colIsManualLineDisc;
+
         private static class TemplatePaths
         {
             public const string InvoiceEnglish = nameof(InvoiceEnglish);

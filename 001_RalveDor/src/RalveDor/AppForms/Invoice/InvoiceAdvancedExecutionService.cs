@@ -796,6 +796,23 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
+        /// Default revenue account codes named in the zero-cost refusal message, with their
+        /// "not linked" texts; hidden texts, so each holds its own name.
+        /// </summary>
+        private static class MelroliaInvoiceService
+        {
+            internal static class DefaultAccountCodes
+            {
+                public const string GiftRevenue = nameof(GiftRevenue);
+                public const string Revenue = nameof(Revenue);
+                public const string ServiceRevenue = nameof(ServiceRevenue);
+                public const string GiftRevenueNotLinkedMessage = nameof(GiftRevenueNotLinkedMessage);
+                public const string RevenueNotLinkedMessage = nameof(RevenueNotLinkedMessage);
+                public const string ServiceRevenueNotLinkedMessage = nameof(ServiceRevenueNotLinkedMessage);
+            }
+        }
+
+        /// <summary>
         /// The stored invoices.InvoiceType numbers under the names the posting code uses; they
         /// match InvoiceTypePolicy (0 to 7).
         /// </summary>

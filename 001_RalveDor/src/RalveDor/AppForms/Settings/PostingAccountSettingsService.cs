@@ -668,7 +668,7 @@ LIMIT 1";
         /// <summary>
         /// Always allows the emergency fallback. Returns 0 when nothing resolves.
         /// </summary>
-        public int ResolveAccount(string ruleKey, int fallbackAccountId, string fallbackAccountCode = null)
+        public int ResolveAccount(string ruleKey, int fallbackAccountId = 0, string fallbackAccountCode = null)
         {
             return GetRuleResolution(ruleKey, fallbackAccountId, fallbackAccountCode, allowEmergencyFallback: true).EffectiveAccountID;
         }
