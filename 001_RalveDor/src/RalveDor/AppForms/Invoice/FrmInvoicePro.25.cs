@@ -126,7 +126,7 @@ namespace RalveDor.AppForms.Invoice
                 // exception is reported rather than thrown.
                 if (!MeasureModuleGate.EnsureEnabled(this))
                     return;
-                if (!Permission.PermissionUI.EnsureCanView("DeliverNotebook", this))
+                if (!RalveDor.Permission.PermissionUI.EnsureCanView("DeliverNotebook", this))
                     return;
 
                 int storeId = ResolveDefaultStoreId();

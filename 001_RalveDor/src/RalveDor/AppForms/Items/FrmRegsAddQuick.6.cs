@@ -126,17 +126,17 @@ namespace RalveDor.AppForms.Items
         }
         private bool CanEditWithSupervisor
         {
-            get { return Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanEdit, record => record.CanUpdate); }
+            get { return RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanEdit, record => record.CanUpdate); }
         }
         private bool CanNavigateWithSupervisor
         {
-            get { return Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanShow, record => record.CanView); }
+            get { return RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanShow, record => record.CanView); }
         }
         private bool EnsureEditAllowed()
         {
             // Permission is checked before block reasons, so a user without edit rights never sees
             // lock details.
-            if (!Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanEdit, record => record.CanUpdate, Messages.MessageTexts.Ej(), Messages.MessageTexts.EK(), this, onBlocked: ShowValidationMessage))
+            if (!RalveDor.Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanEdit, record => record.CanUpdate, Messages.MessageTexts.Ej(), Messages.MessageTexts.EK(), this, onBlocked: ShowValidationMessage))
             {
                 return false;
             }
@@ -284,7 +284,7 @@ namespace RalveDor.AppForms.Items
         }
         private bool EnsureAuthorizedAction(string expectedOperation)
         {
-            return Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanShow, record => record.CanView, Messages.MessageTexts.Eo(), expectedOperation, this, onBlocked: ShowValidationWarning);
+            return RalveDor.Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanShow, record => record.CanView, Messages.MessageTexts.Eo(), expectedOperation, this, onBlocked: ShowValidationWarning);
         }
         private bool EnsurePrintAllowed()
         {

@@ -78,7 +78,7 @@ namespace RalveDor.AppForms.Items
             var (ok, newCat) = RalveDor.AppForms.Partner.FrmItemCatQuickAdd.OpenQuickAdd(null, text);
             if (!ok || string.IsNullOrWhiteSpace(newCat)) return;
             // A return of 0 means the category was not stored, so there is no reload or selection.
-            if (new RalveDor.AppForms.Items.ItemCategory().AddQuickCategoryToDb(newCat) == 0)
+            if (new RalveDor.ItemCategory().AddQuickCategoryToDb(newCat) == 0)
             {
                 MelroliaDialogs.Error(this, Localization2.UiStrings.fIO(), Localization2.UiStrings.lwg(), Localization2.UiStrings.lwH());
                 return;
@@ -95,7 +95,7 @@ namespace RalveDor.AppForms.Items
         {
             var (ok, newUnit) = RalveDor.AppForms.Partner.FrmUnitQuickAdd.OpenQuickAdd(null, text);
             if (!ok || string.IsNullOrWhiteSpace(newUnit)) return;
-            if (new RalveDor.AppForms.Items.Units().AddQuickUnitToDb(newUnit) == 0)
+            if (new RalveDor.Units().AddQuickUnitToDb(newUnit) == 0)
             {
                 MelroliaDialogs.Error(this, Localization2.UiStrings.app(), Localization2.UiStrings.lwI(), Localization2.UiStrings.lwi());
                 return;

@@ -173,7 +173,7 @@ namespace RalveDor.AppForms.SystemTools
                 var typeName = f.GetType().Name;
                 // Both the view permission and the internal tool guard must pass. If either fails,
                 // the form is disposed here because it was never shown and nothing else owns it.
-                if (!Permission.PermissionUI.EnsureCanView(typeName, this)
+                if (!RalveDor.Permission.PermissionUI.EnsureCanView(typeName, this)
                     || !InternalToolGuard.EnsureAllowed(this, xClsMain, typeName))
                 {
                     f.Dispose();
