@@ -189,7 +189,7 @@ namespace RalveDor.AppForms.Items
             // ShowDialog returns a nullable bool, so a cancel (false) and no result (null) both
             // stop here.
             if (dlg.ShowDialog() != true) return;
-            BeginImportFile(dlg.FileName);
+            ImportFileAsync(dlg.FileName);
         }
 
         /// <summary>

@@ -378,7 +378,7 @@ private string GetMatchingHeaderList(DataTable table)
             // picked and counted.
             if (_dirtyRows.Count > 0) EvaluateDirtyRows();
             List<DataRow> allRows = EnumerateRows().ToList();
-            List<DataRow> candidates = allRows.Where(IsCategoryOrDefault).ToList();
+            List<DataRow> candidates = allRows.Where(CachedDelegates.Instance2.IsCategoryOrDefault).ToList();
             if (candidates.Count == 0)
             {
                 _toast.Show(Localization2.UiStrings.fkH(), false);
@@ -386,16 +386,16 @@ private string GetMatchingHeaderList(DataTable table)
             }
             // Every candidate is counted either as new or as an update, so the two counts always
             // add up to candidates.Count.
-            int newCount = candidates.Count(IsUnchecked);
+            int newCount = candidates.Count(CachedDelegates.Instance2.IsUnchecked);
             int updateCount = candidates.Count - newCount;
-            int dawCount = candidates.Count(IsKindDaw);
+            int dawCount = candidates.Count(CachedDelegates.Instance2.IsKindDaw);
             // These two counts cover every row in the grid, not only the candidates going to be
             // saved.
-            int dpyCount = allRows.Count(IsKindDPy);
-            int fifCount = allRows.Count(IsKindFiF);
+            int dpyCount = allRows.Count(CachedDelegates.Instance2.IsKindDPy);
+            int fifCount = allRows.Count(CachedDelegates.Instance2.IsKindFiF);
             // Only whether this total is above zero matters. It decides whether the opening-stock
             // sentence is added to the message.
-            decimal openingTotal = candidates.Where(IsNotFlagged).Sum(GetDecimalValue);
+            decimal openingTotal = candidates.Where(CachedDelegates.Instance2.IsNotFlagged).Sum(CachedDelegates.Instance2.GetDecimalValue);
 
             StringBuilder message = new StringBuilder();
             message.Append(Localization2.UiStrings.fkh()).Append(newCount.ToString(Localization2.UiStrings.FX())).Append(Localization2.UiStrings.fkI());

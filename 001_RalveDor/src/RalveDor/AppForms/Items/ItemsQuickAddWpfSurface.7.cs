@@ -317,7 +317,7 @@ namespace RalveDor.AppForms.Items
                         using (new BulkQuickItemSaveService.TriggerValidationBypass())
                             result = new BulkQuickItemSaveService().SaveBatch(work, saveContext) as BatchSaveResult;
                     }
-                    catch (System.Data.Common.DbException dbEx) when (IsConnectionLost(dbEx)) { connectionLost = true; }
+                    catch (System.Data.Common.DbException dbEx) when (DaqiqConnectionSupervisor.IsConnectionFailure(dbEx)) { connectionLost = true; }
                 });
             }
             catch (Exception ex)
