@@ -16,6 +16,8 @@ namespace RalveDor
     /// </summary>
     public class StoreTransfer : ClsStatic
     {
+        // Line-table column names the store transfer entry rules write (the Dt_Lines columns below).
+        public const string COL_ItemID = "ItemID", COL_ItemUnitID = "UnitID", COL_Qty = "Qty", COL_Cost = "UnitCost", COL_Notes = "Notes";
         #region Transfer Types
         /// <summary>
         /// These numbers are stored in the TransferType column and matched by number in

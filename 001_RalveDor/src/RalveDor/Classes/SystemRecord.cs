@@ -14,6 +14,9 @@ namespace RalveDor.Classes
     public class SystemRecord : ClsStatic
     {
         public const int DefaultMaxRows = 10000;
+        // Audit operation codes named by the store transfer callers; each is its own name.
+        public const string ActionCreate = nameof(ActionCreate), ActionUpdate = nameof(ActionUpdate), ActionDelete = nameof(ActionDelete),
+            ActionPost = nameof(ActionPost), ActionUnpost = nameof(ActionUnpost);
 
         // ==============================================================
         // خصائص تعكس أعمدة الجدول الجديدة (للإدخال)

@@ -353,7 +353,7 @@ namespace RalveDor.AppForms.Items
             // Kind, cost centres and date are reset before the await. If the load fails or returns
             // null, the header stays at those defaults, and finally still clears _busy.
             if (transferId <= 0 || _busy) return; _busy = true; try { SelectKind(0); LoadCostCenters(); SetDateTime(DateTime.Now); RefreshControls();
-                StoreTransferEntryDocument document = await _service.LoadDocumentAsync(transferId);
+                StoreTransferEntryDocument document = await Task.Run(() => _service.LoadDocument(transferId));
                 if (document == null) return;
                 ApplyDocument(document); ShowToast("اسناد موجود همین‌جا باز شد.", MessageSeverity.Success); }
             catch (Exception ex) { ShowToast("ابتدا منطق پیشین بارگذاری استاد بازگردانده شود: " + StoreTransferEntryService.BuildStoredProcedureGuidance(ex), MessageSeverity.Error); }

@@ -26,7 +26,7 @@ namespace RalveDor.AppForms.Items
                 // finishes.
                 int storeId = _currentStoreId;
                 int session = _session;
-                string kind = _kind;
+                int kind = _kind;
                 bool needUnits = StoreTransferEntryRules.IsConvertKind(kind);
                 // Each item's units are fetched once, even when several of its units were picked.
                 List<int> itemIds = items.Select((FrmItemPicker.PickedItem x) => x.ItemID).Distinct().ToList();
@@ -145,7 +145,7 @@ namespace RalveDor.AppForms.Items
             Exception loadError = null;
             try
             {
-                loaded = await Task.Run(() => _service.LoadTransfer(transferId));
+                loaded = await Task.Run(() => _service.LoadDocument(transferId));
             }
             catch (Exception ex)
             {

@@ -97,7 +97,7 @@ namespace RalveDor.AppForms.Items
             {
                 // The lookup runs off the UI thread. Busy is cleared on both the failure and
                 // success paths.
-                headerFyId = await Task.Run(() => _loader.ResolveFiscalYearId(documentDate));
+                headerFyId = await Task.Run(() => _service.GetFiscalYearId(documentDate));
             }
             catch (Exception exception)
             {
@@ -164,7 +164,7 @@ namespace RalveDor.AppForms.Items
                 {
                     // The save runs on a worker thread. Any exception is reported as a save
                     // failure, and the document stays on screen.
-                    saveOutcome = await Task.Run(() => _save.Save(transfer));
+                    saveOutcome = await Task.Run(() => _service.SaveDraft(transfer, isUpdate));
                 }
                 catch (Exception exception)
                 {
@@ -184,7 +184,8 @@ namespace RalveDor.AppForms.Items
         {
             Info,
             Warning,
-            Success
+            Success,
+            Error
         }
     }
 
