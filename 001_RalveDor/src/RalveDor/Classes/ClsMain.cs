@@ -34,6 +34,16 @@ namespace RalveDor.Classes
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 
+        // Grid column names the item card's unit grid and type lookup use; hidden, each is its own name.
+        public const string cUnitQStart = nameof(cUnitQStart), cUnitCostPriceA = nameof(cUnitCostPriceA),
+            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC);
+
+        public static class cIDs
+        {
+            public static class ID { public const string cGetName = nameof(ID); }
+            public static class Name { public const string cGetName = nameof(Name); }
+        }
+
         private readonly AlertControl alertControl;
 
         // الرسائل القصيرة (تأكيد حفظ، تم الاستيراد)

@@ -228,6 +228,22 @@ namespace RalveDor.AppForms.Items
         private EmptySpaceItem emptySpaceItem2;
         private CheckEdit ChkDefultItemName;
         private LayoutControlItem layoutControlItem44;
+
+        // Advanced pages (accounts, bundles, recipes, scale) the other pieces share; their designer
+        // counterparts above are assigned to these when the pages are built.
+        private AdvancedConfigData _advancedConfigData;
+        private bool _advancedUiBinding;
+        private XtraTabControl _mainTabs;
+        private XtraTabPage _pageScale;
+        private GridLookUpEdit _lkpDefaultRevenueAcc, _lkpDefaultExpenseAcc, _lkpDefaultCostCenter, _lkpBundleParentUnit, _lkpRecipeParentUnit;
+        private TextEdit _txtBundleName, _txtRecipeName, _txtScalePlu;
+        private SpinEdit _spnBundleOutputQty, _spnRecipeOutputQty;
+        private CheckEdit _chkAccountActive, _chkBundleActive, _chkRecipeActive, _chkClearBundleData, _chkClearRecipeData;
+        private MemoEdit _memAccountNotes, _memBundleNotes, _memRecipeNotes;
+        private GridControl _gcBundleLines, _gcRecipeLines;
+        private GridView _gvBundleLines, _gvRecipeLines;
+        private DataTable _scaleProfilesLookup;
+        private int _currentScaleItemUnitIdBound;
         private EmptySpaceItem emptySpaceItem10;
         private LayoutControl layoutControl7;
         private LayoutControlGroup layoutControlGroup9;
