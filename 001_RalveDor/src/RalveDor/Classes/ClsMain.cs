@@ -38,6 +38,12 @@ namespace RalveDor.Classes
         public const string cUnitQStart = nameof(cUnitQStart), cUnitCostPriceA = nameof(cUnitCostPriceA),
             cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC);
 
+        /// <summary>The program's font family (item screens build their fonts from it).</summary>
+        public static string MainFontFamily => RalveDor.AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily;
+
+        /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
+        public const string LoggerName = nameof(LoggerName);
+
         public static class cIDs
         {
             public static class ID { public const string cGetName = nameof(ID); }

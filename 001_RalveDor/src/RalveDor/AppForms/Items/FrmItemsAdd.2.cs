@@ -43,8 +43,8 @@ namespace RalveDor.AppForms.Items
 
         private void InitAdvancedConfig()
         {
-            _advancedConfigData = LoadAdvancedConfiguration();
-            BindAdvancedConfiguration(_advancedConfigData);
+            _advancedConfigData = GetAdvancedConfigData();
+            BindAdvancedConfigData(_advancedConfigData);
         }
 
         private void LoadAdvancedData()
@@ -60,8 +60,8 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            _advancedConfigData = LoadAdvancedConfiguration();
-            BindAdvancedConfiguration(_advancedConfigData);
+            _advancedConfigData = GetAdvancedConfigData();
+            BindAdvancedConfigData(_advancedConfigData);
             LoadAccountSettings(xItem.ItemID, _advancedConfigData.AccountSettings);
             LoadCompositionData(xItem.ItemID, _advancedConfigData.Compositions, _advancedConfigData.CompositionLines);
         }

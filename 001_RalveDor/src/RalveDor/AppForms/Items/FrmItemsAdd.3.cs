@@ -36,7 +36,7 @@ namespace RalveDor.AppForms.Items
 
             // The stored row is reset directly, because the editors were cleared while saving was
             // suppressed.
-            EnsureAdvancedConfigTables();
+            EnsureAdvancedConfigData();
             DataRow accSettings = _advancedConfigData.AccountSettings.Rows
                 .Cast<DataRow>()
                 .FirstOrDefault(IsVisibleRow);
@@ -55,7 +55,7 @@ namespace RalveDor.AppForms.Items
 
         private void ResetBundleOrRecipe(int kind, bool clearSelection)
         {
-            EnsureAdvancedConfigTables();
+            EnsureAdvancedConfigData();
             // A kind of 1 selects the bundle editors and any other value selects the recipe
             // editors. The row filters still compare against the kind value itself.
             GridLookUpEdit lkpParent = kind == 1 ? _lkpBundleParentUnit : _lkpRecipeParentUnit;
@@ -302,7 +302,7 @@ namespace RalveDor.AppForms.Items
             // Saving first makes sure the stored row reflects the editors before it is checked.
             // With no live row there is nothing to reject.
             SaveAccountSettings();
-            EnsureAdvancedConfigTables();
+            EnsureAdvancedConfigData();
             DataRow accSettings = _advancedConfigData.AccountSettings.Rows
                 .Cast<DataRow>()
                 .FirstOrDefault(r => IsLiveRow(r));

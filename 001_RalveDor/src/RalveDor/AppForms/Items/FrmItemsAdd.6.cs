@@ -226,28 +226,28 @@ namespace RalveDor.AppForms.Items
             GvUnit.InitNewRow -= OnInitNewRow;
             GvUnit.InitNewRow += OnInitNewRow;
 
-            GvUnit.ValidatingEditor -= xUnits_Validate_Child;
-            GvUnit.ValidatingEditor += xUnits_Validate_Child;
+            GvUnit.ValidatingEditor -= GvUnit_ValidatingEditor;
+            GvUnit.ValidatingEditor += GvUnit_ValidatingEditor;
 
-            GvUnit.InvalidRowException -= GvUnit_InvalidRowException;
-            GvUnit.InvalidRowException += GvUnit_InvalidRowException;
+            GvUnit.InvalidRowException -= Unit_InvalidRowException;
+            GvUnit.InvalidRowException += Unit_InvalidRowException;
 
-            GvUnit.CellValueChanged -= xUnits_Give_Child;
-            GvUnit.CellValueChanged += xUnits_Give_Child;
+            GvUnit.CellValueChanged -= GvUnit_CellValueChanged;
+            GvUnit.CellValueChanged += GvUnit_CellValueChanged;
 
-            GvUnit.ShowingEditor -= xUnits_Show_Child;
-            GvUnit.ShowingEditor += xUnits_Show_Child;
+            GvUnit.ShowingEditor -= GvStore_ValidatingEditor;
+            GvUnit.ShowingEditor += GvStore_ValidatingEditor;
 
             GvStore.ValidatingEditor -= ValidateGridCell;
             GvStore.ValidatingEditor += ValidateGridCell;
 
             // The store grid shares the invalid-row and showing-editor handlers with the unit
             // grid.
-            GvStore.InvalidRowException -= GvUnit_InvalidRowException;
-            GvStore.InvalidRowException += GvUnit_InvalidRowException;
+            GvStore.InvalidRowException -= Unit_InvalidRowException;
+            GvStore.InvalidRowException += Unit_InvalidRowException;
 
-            GvStore.ShowingEditor -= xUnits_Show_Child;
-            GvStore.ShowingEditor += xUnits_Show_Child;
+            GvStore.ShowingEditor -= GvStore_ValidatingEditor;
+            GvStore.ShowingEditor += GvStore_ValidatingEditor;
 
             GvStore.CellValueChanged -= GvStore_CellValueChanged;
             GvStore.CellValueChanged += GvStore_CellValueChanged;

@@ -355,7 +355,7 @@ namespace RalveDor.AppForms.Items
             if (errType == 0)
             {
                 UseWaitCursor = false;
-                using (MelroliaPerformanceScope perfSvc = MelroliaPerformanceScope.Begin("ItemsAddLookupBind", 500)) BindLookUp(LkpCatItem, xItem.Dt_Categories, "CatItemID", "CatItemName");
+                using (MelroliaPerformanceScope perfSvc = MelroliaPerformanceScope.Begin("ItemsAddLookupBind", 500)) BindLookUpWithColumns(LkpCatItem, xItem.Dt_Categories, "CatItemID", "CatItemName");
                 LoadItemImageCombos();
                 // السماح للمستخدم بإدخال قيم جديدة
                 LkpCatItem.Properties.TextEditStyle = DevExpress.XtraEditors.Controls.TextEditStyles.Standard;
@@ -365,25 +365,25 @@ namespace RalveDor.AppForms.Items
                 // before it is added to avoid firing twice.
                 GvUnit.ValidatingEditor -= new BaseContainerValidateEditorEventHandler(GvUnit_ValidatingEditor);
                 GvUnit.ValidatingEditor += new BaseContainerValidateEditorEventHandler(GvUnit_ValidatingEditor);
-                GvUnit.InvalidRowException -= new InvalidRowExceptionEventHandler(GvUnit_InvalidRowException);
-                GvUnit.InvalidRowException += new InvalidRowExceptionEventHandler(GvUnit_InvalidRowException);
+                GvUnit.InvalidRowException -= new InvalidRowExceptionEventHandler(Unit_InvalidRowException);
+                GvUnit.InvalidRowException += new InvalidRowExceptionEventHandler(Unit_InvalidRowException);
 
                 GvUnit.CellValueChanged -= new CellValueChangedEventHandler(GvUnit_CellValueChanged);
                 GvUnit.CellValueChanged += new CellValueChangedEventHandler(GvUnit_CellValueChanged);
 
-                GvUnit.ShowingEditor -= new System.ComponentModel.CancelEventHandler(GvUnit_ShowingEditor);
-                GvUnit.ShowingEditor += new System.ComponentModel.CancelEventHandler(GvUnit_ShowingEditor);
+                GvUnit.ShowingEditor -= new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
+                GvUnit.ShowingEditor += new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
 
                 GvStore.ValidatingEditor -= new BaseContainerValidateEditorEventHandler(ValidateGridCell);
                 GvStore.ValidatingEditor += new BaseContainerValidateEditorEventHandler(ValidateGridCell);
 
                 // The store grid shares the unit grid's InvalidRowException and ShowingEditor
                 // handlers.
-                GvStore.InvalidRowException -= new InvalidRowExceptionEventHandler(GvUnit_InvalidRowException);
-                GvStore.InvalidRowException += new InvalidRowExceptionEventHandler(GvUnit_InvalidRowException);
+                GvStore.InvalidRowException -= new InvalidRowExceptionEventHandler(Unit_InvalidRowException);
+                GvStore.InvalidRowException += new InvalidRowExceptionEventHandler(Unit_InvalidRowException);
 
-                GvStore.ShowingEditor -= new System.ComponentModel.CancelEventHandler(GvUnit_ShowingEditor);
-                GvStore.ShowingEditor += new System.ComponentModel.CancelEventHandler(GvUnit_ShowingEditor);
+                GvStore.ShowingEditor -= new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
+                GvStore.ShowingEditor += new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
                 GvUnit.OptionsBehavior.EditorShowMode = EditorShowMode.Click; // كبسة واحدة مبدئياً
 
                 GvUnit.OptionsNavigation.AutoFocusNewRow = true;

@@ -731,8 +731,8 @@ namespace RalveDor.AppForms.Items
         private void CloseGridEditors()
         {
             CaptureScaleSettingsFromUi();
-            CommitCompositionLines(1);
-            CommitCompositionLines(2);
+            CaptureAdvancedGridrows(1);
+            CaptureAdvancedGridrows(2);
 
             if (_gvBundleLines != null)
             {

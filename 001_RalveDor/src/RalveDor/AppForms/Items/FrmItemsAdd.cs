@@ -303,7 +303,7 @@ namespace RalveDor.AppForms.Items
                     // when there is nothing to bind them to.
                     if (LkpCatItem != null)
                     {
-                        BindLookUp(LkpCatItem, xItem.Dt_Categories, "pName_One", "pId");
+                        BindLookUpWithColumns(LkpCatItem, xItem.Dt_Categories, "pName_One", "pId");
                     }
 
                     // This is called on every refresh, but it attaches the popup handler only once

@@ -189,7 +189,7 @@ namespace RalveDor.AppForms.Items
             WireLookupClearActions();
             BindUnitGridEvents();
             WireAdvancedUiEvents();
-            EnsureAdvancedConfigLoaded();
+            EnsureAdvancedConfigData();
             RefreshAdvancedUi();
             // Applied to the whole tree after the other steps, so controls moved or created by
             // them are included.
@@ -449,7 +449,7 @@ namespace RalveDor.AppForms.Items
 
         private void EnsureCompositionColumns()
         {
-            EnsureAdvancedConfigLoaded();
+            EnsureAdvancedConfigData();
             if (_advancedConfigData?.CompositionLines == null)
             {
                 return;
@@ -568,7 +568,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private bool AreCompositionsValid()
         {
-            EnsureAdvancedConfigLoaded();
+            EnsureAdvancedConfigData();
             EnsureCompositionColumns();
             return ValidateComposition(1) && ValidateComposition(2);
         }
@@ -623,7 +623,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private void InitializeForm()
         {
-            EnsureAdvancedConfigLoaded();
+            EnsureAdvancedConfigData();
             EnsureScaleSettings();
             SaveAccountSettings();
             CaptureScaleSettingsFromUi();
