@@ -34,6 +34,22 @@ namespace RalveDor.Classes
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 
+        // Grid column names the item card's unit grid and type lookup use; hidden, each is its own name.
+        public const string cUnitQStart = nameof(cUnitQStart), cUnitCostPriceA = nameof(cUnitCostPriceA),
+            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC);
+
+        /// <summary>The program's font family (item screens build their fonts from it).</summary>
+        public static string MainFontFamily => RalveDor.AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily;
+
+        /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
+        public const string LoggerName = nameof(LoggerName);
+
+        public static class cIDs
+        {
+            public static class ID { public const string cGetName = nameof(ID); }
+            public static class Name { public const string cGetName = nameof(Name); }
+        }
+
         private readonly AlertControl alertControl;
 
         // الرسائل القصيرة (تأكيد حفظ، تم الاستيراد)
