@@ -10,6 +10,9 @@ namespace RalveDor.AppReports.Accounts
 {
     public sealed partial class CashFlowStatementService
     {
+        /// <summary>The database under the name this piece uses.</summary>
+        private ClsDb database => _db;
+
         /// <summary>
         /// Compares this statement's opening cash with the previous year's closing cash. A mismatch
         /// adds a danger issue and a warning with the same text.

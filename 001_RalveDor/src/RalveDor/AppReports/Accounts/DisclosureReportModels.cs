@@ -21,6 +21,36 @@ namespace RalveDor.AppReports.Accounts
 
     public static class MatrixDisclosureDataTableFactory
     {
+        // The table's own column names (CreateTable) and the other hidden field names: each of the latter returns its own name.
+        public static string GuideNoFieldName => Localization2.UiStrings.DGF();
+        public static string OriginalDescriptionFieldName => Localization2.UiStrings.awV();
+        public static string DescriptionColumnName => Localization2.UiStrings.DOB();
+        public static string SortOrderFieldName => Localization2.UiStrings.bxt();
+        public static string RowTypeFieldName => Localization2.UiStrings.DFk();
+        public static string IsBoldFieldName => Localization2.UiStrings.DGN();
+        public static string IsTotalFieldName => Localization2.UiStrings.DGn();
+        public static string DetailRowType => Localization2.UiStrings.DSv();
+        public const string AccumulatedDepreciationFieldName = nameof(AccumulatedDepreciationFieldName);
+        public const string CarryingAmountFieldName = nameof(CarryingAmountFieldName);
+        public const string CreditSuffix = nameof(CreditSuffix);
+        public const string CurrentAmountFieldName = nameof(CurrentAmountFieldName);
+        public const string DebitSuffix = nameof(DebitSuffix);
+        public const string FairValueSurplusDeficitFieldName = nameof(FairValueSurplusDeficitFieldName);
+        public const string Guide10401FieldName = nameof(Guide10401FieldName);
+        public const string Guide10402FieldName = nameof(Guide10402FieldName);
+        public const string Guide10403FieldName = nameof(Guide10403FieldName);
+        public const string Guide10404FieldName = nameof(Guide10404FieldName);
+        public const string Guide10405FieldName = nameof(Guide10405FieldName);
+        public const string Guide104TotalFieldName = nameof(Guide104TotalFieldName);
+        public const string HeaderRowType = nameof(HeaderRowType);
+        public const string LastFairValueFieldName = nameof(LastFairValueFieldName);
+        public const string LastHierarchyLevelFieldName = nameof(LastHierarchyLevelFieldName);
+        public const string LastValuationApproachFieldName = nameof(LastValuationApproachFieldName);
+        public const string LastValuationDateFieldName = nameof(LastValuationDateFieldName);
+        public const string SubtotalRowType = nameof(SubtotalRowType);
+        public const string TotalRowType = nameof(TotalRowType);
+        public const string YearPrefix = nameof(YearPrefix);
+
         public static DataTable CreateTable(IEnumerable<string> valueFields, string tableName = "DisclosureMatrixData")
         {
             DataTable dt = new DataTable(tableName);

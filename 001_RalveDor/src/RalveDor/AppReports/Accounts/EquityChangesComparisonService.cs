@@ -19,6 +19,34 @@ namespace RalveDor.AppReports.Accounts
     /// </summary>
     public sealed class EquityChangesComparisonService
     {
+        /// <summary>Hidden column, property and text names read by EquityChangesComparisonReport.cs: each returns its own name.</summary>
+        public const string BalancedMapAnimatedChart = nameof(BalancedMapAnimatedChart);
+        public const string CurrentKey = nameof(CurrentKey);
+        public const string DividendsKey = nameof(DividendsKey);
+        public const string HideZeroRowsPropertyKey = nameof(HideZeroRowsPropertyKey);
+        public const string MetaAsOf = nameof(MetaAsOf);
+        public const string MetaBalancedMapStyle = nameof(MetaBalancedMapStyle);
+        public const string MetaChangeTypes = nameof(MetaChangeTypes);
+        public const string MetaFiscalStart = nameof(MetaFiscalStart);
+        public const string MetaHasNciMvmt = nameof(MetaHasNciMvmt);
+        public const string MetaOpeningAsOf = nameof(MetaOpeningAsOf);
+        public const string MetaOpeningSource = nameof(MetaOpeningSource);
+        public const string MetaPeriodEnd = nameof(MetaPeriodEnd);
+        public const string MetaPeriodStart = nameof(MetaPeriodStart);
+        public const string MetaValidationReason = nameof(MetaValidationReason);
+        public const string NciKey = nameof(NciKey);
+        public const string OpeningKey = nameof(OpeningKey);
+        public const string OpeningPreviousKey = nameof(OpeningPreviousKey);
+        public const string OpeningSourceManual = nameof(OpeningSourceManual);
+        public const string PreviousKey = nameof(PreviousKey);
+        public const string Reserve1Key = nameof(Reserve1Key);
+        public const string Reserve1PreviousKey = nameof(Reserve1PreviousKey);
+        public const string Reserve2Key = nameof(Reserve2Key);
+        public const string Reserve2PreviousKey = nameof(Reserve2PreviousKey);
+        public const string Reserve3Key = nameof(Reserve3Key);
+        public const string Reserve3PreviousKey = nameof(Reserve3PreviousKey);
+        public const string Reserve7Key = nameof(Reserve7Key);
+        public const string TotalKey = nameof(TotalKey);
         private readonly DatabaseAccess _db;
         private readonly int _closingRegHeadType;
         private readonly IncomeStatementComparisonService _incomeService;

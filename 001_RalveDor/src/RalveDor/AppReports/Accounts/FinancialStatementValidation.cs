@@ -7,6 +7,7 @@ using App;
 using RalveDor.AppClasses.Accounts;
 using RalveDor.AppReports.Common;
 using RalveDor.Classes;
+using BalanceSheetMap = RalveDor.AppReports.Common.UasStatementMap.BalanceSheet;
 
 namespace RalveDor.AppReports.Accounts
 {

@@ -44,6 +44,9 @@ namespace RalveDor.AppReports.Builders
     /// </summary>
     public sealed partial class TrialBalanceStatementReportBuilder
     {
+        /// <summary>The report face (the one the other builders here write out) and the mark printed for a zero amount.</summary>
+        private const string ReportFont = "Tajawal";
+        private const string AmountDash = "-";
         private readonly TrialBalancePrintRequest _request;
 
         private TrialBalanceStatementReportBuilder(TrialBalancePrintRequest request)

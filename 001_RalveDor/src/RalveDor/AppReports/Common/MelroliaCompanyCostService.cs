@@ -36,6 +36,53 @@ namespace RalveDor.AppReports.Common
         public const string GrandTotalRowKind = "GrandTotal";
         public const string NetInvestmentCategory = "ملخص";
         public const string NetInvestmentCaption = "صافي الاستثمار (الأصول − الالتزامات)";
+        // Column names under the names CompanyCostReportSurface.cs uses; the texts below are hidden: each returns its own name.
+        public const string ColumnBalance = BalanceColumn;
+        public const string ColumnAccountType = AccountTypeColumn;
+        public const string ColumnAccountTypeName = AccountTypeNameColumn;
+        public const string ColumnCode = AccountCodeColumn;
+        public const string ColumnName = AccountNameColumn;
+        public const string ColumnSection = CategoryColumn;
+        public const string ColumnPercentSection = PctSectionColumn;
+        public const string ColumnPercentBase = PctOfAssetsColumn;
+        public const string AccountHeader = nameof(AccountHeader);
+        public const string BalanceHeader = nameof(BalanceHeader);
+        public const string ChipComposition = nameof(ChipComposition);
+        public const string ChipNetOnly = nameof(ChipNetOnly);
+        public const string ChipNote = nameof(ChipNote);
+        public const string CodeHeader = nameof(CodeHeader);
+        public const string ColumnNumber = nameof(ColumnNumber);
+        public const string CompositionAssetsOnly = nameof(CompositionAssetsOnly);
+        public const string CompositionWithLiabilities = nameof(CompositionWithLiabilities);
+        public const string CostCenterLabel = nameof(CostCenterLabel);
+        public const string DateToLabel = nameof(DateToLabel);
+        public const string Format2 = nameof(Format2);
+        public const string GrandTotalLabel = nameof(GrandTotalLabel);
+        public const string IncludeEquityHint = nameof(IncludeEquityHint);
+        public const string IncludeEquityLabel = nameof(IncludeEquityLabel);
+        public const string IncludeLiabilitiesHint = nameof(IncludeLiabilitiesHint);
+        public const string IncludeLiabilitiesLabel = nameof(IncludeLiabilitiesLabel);
+        public const string NetOnlyHint = nameof(NetOnlyHint);
+        public const string NetOnlyLabel = nameof(NetOnlyLabel);
+        public const string PercentBaseHeader = nameof(PercentBaseHeader);
+        public const string PercentSectionHeader = nameof(PercentSectionHeader);
+        public const string ReportTitle = nameof(ReportTitle);
+        public const string SectionHeader = nameof(SectionHeader);
+        public const string SubTitleAssetsOnly = nameof(SubTitleAssetsOnly);
+        public const string SubTitleNetSuffix = nameof(SubTitleNetSuffix);
+        public const string SubTitlePrefix = nameof(SubTitlePrefix);
+        public const string SubTitleWithLiabilities = nameof(SubTitleWithLiabilities);
+        public const string TitlePrefix = nameof(TitlePrefix);
+        public const string ToleranceScopeAll = nameof(ToleranceScopeAll);
+        public const string ToleranceScopePrefix = nameof(ToleranceScopePrefix);
+        public const string TotalTypeEquity = nameof(TotalTypeEquity);
+        public const string TypeHeader = nameof(TypeHeader);
+        public const string ValidationAssetsOnlyDetail = nameof(ValidationAssetsOnlyDetail);
+        public const string ValidationAssetsOnlyTitle = nameof(ValidationAssetsOnlyTitle);
+        public const string ValidationNetOnlyClosing = nameof(ValidationNetOnlyClosing);
+        public const string ValidationNetOnlyDetail = nameof(ValidationNetOnlyDetail);
+        public const string ValidationNetOnlyIncludingEquity = nameof(ValidationNetOnlyIncludingEquity);
+        public const string ValidationNetOnlyTitle = nameof(ValidationNetOnlyTitle);
 
         /// <summary>
         /// Section sums of Balance by AccountType, filled by ComputeTotals. All values are 0 when

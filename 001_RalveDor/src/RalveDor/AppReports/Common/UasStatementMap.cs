@@ -22,7 +22,7 @@ namespace RalveDor.AppReports.Common
         // ============================================================
         // قائمة المركز المالي
         // ============================================================
-        public static class BalanceSheet
+        public static partial class BalanceSheet
         {
             public const int SecNonCurrentAssets = 11; // الأصول غير المتداولة
             public const int SecCapitalExpenditure = 12; // مصروفات رأسمالية
@@ -1334,7 +1334,7 @@ namespace RalveDor.AppReports.Common
         }
 
         // ملاحق تحليل بنود القوائم المالية
-        public static class Disclosures
+        public static partial class Disclosures
         {
             /// <summary>
             /// These helpers differ only in which of the two code-list arguments receives the codes

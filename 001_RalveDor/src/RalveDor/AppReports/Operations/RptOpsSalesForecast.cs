@@ -20,7 +20,7 @@ using static RalveDor.Classes.MelroliaSalesForecastService;
 
 namespace RalveDor.AppReports.Operations
 {
-    public class RptOpsSalesForecast : XtraForm
+    public partial class RptOpsSalesForecast : XtraForm
     {
         private CancellationTokenSource _cts;
         private IOverlaySplashScreenHandle _overlay;

@@ -28,6 +28,7 @@ namespace RalveDor.AppClasses.Accounts.Chart
             => new ChartFamily(title, prefixes, prefixes, optionalLegacy: true, optionalUas2026: true);
 
         public string Title { get; }
+        public string Slot { get; internal set; }
         public bool OptionalLegacy { get; }
         public bool OptionalUas2026 { get; }
 

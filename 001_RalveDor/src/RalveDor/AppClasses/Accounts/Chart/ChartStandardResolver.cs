@@ -102,5 +102,15 @@ namespace RalveDor.AppClasses.Accounts.Chart
             _processOverride = standard;
             Invalidate();
         }
+
+        /// <summary>Hidden disclosure note codes named by ScheduleDisclosureHelper.4.cs: each returns its own name.</summary>
+        public static class AssetNoteCodes
+        {
+            public const string BiologicalAssets = nameof(BiologicalAssets);
+            public const string FixedAssets = nameof(FixedAssets);
+            public const string IntangibleAssets = nameof(IntangibleAssets);
+            public const string InvestmentProperties = nameof(InvestmentProperties);
+            public const string RightOfUseAssets = nameof(RightOfUseAssets);
+        }
     }
 }

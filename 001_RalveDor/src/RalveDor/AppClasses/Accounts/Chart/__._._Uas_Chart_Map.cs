@@ -6,7 +6,7 @@ namespace RalveDor.AppClasses.Accounts.Chart;
 /// اجلب شجرة عائلات حسابات الشارت الموحد
 ///-----------------------------------------------------------------------</summary>
 
-public static class UasChartMap
+public static partial class UasChartMap
 {
     /// SQL condition matching a column against any of the given code prefixes.
     public static string SqlPrefixCondition(string column, string[] prefixes)
@@ -142,7 +142,7 @@ public static class UasChartMap
         public static readonly ChartFamily Revenues = ChartFamily.CreateRequired(Localization2.UiStrings.dpu(), new[] { Localization2.UiStrings.bdm() });
     }
 
-    public static class Position
+    public static partial class Position
     {
         public static readonly ChartFamily Cash = ChartFamily.CreateRequired(Localization2.UiStrings.dQf(), new[] { Localization2.UiStrings.DeN() });
         public static readonly ChartFamily PosCashAccounts = ChartFamily.CreateRequired(Messages.MessageTexts.avy(), new[] { Localization2.UiStrings.FcX(), Localization2.UiStrings.Did() });
@@ -212,7 +212,7 @@ public static class UasChartMap
             System.Array.Empty<string>(), new[] { Localization2.UiStrings.CAj() }, true, false);
     }
 
-    public static class CashFlow
+    public static partial class CashFlow
     {
         /// <summary>
         /// The second list holds the same five prefixes as the 2026-only cash statement roles (FcX,

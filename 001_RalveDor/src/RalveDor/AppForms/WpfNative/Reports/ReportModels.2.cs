@@ -43,5 +43,5 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportLookupKind { None, Store, ItemCategory, User, Item, CashBox }
 
-    public enum StatementRowKind { Section, Header, Item, Deduct, Net, Total, Grand, Leaf }
+    public enum StatementRowKind { Section, Header, Item, Deduct, Net, Total, Grand, Leaf, Detail, Subtotal, Row, Line, Level, Meta, Column, Diagnostic, Ledger, Aggregate, SubLedger, Entity, Parent, EntityGroup, GrandTotal = Grand }
 }
