@@ -154,7 +154,6 @@ namespace RalveDor.AppReborts.Foater.Models { }
 namespace RalveDor.AppReports.Daqiq { }
 namespace RalveDor.AppReports.InvoiceDesignReport { }
 namespace RalveDor.AppReports.Items { }
-namespace RalveDor.AppReports.Models { }
 namespace RalveDor.AppReports.Reports { }
 namespace RalveDor.AppTools { }
 namespace RalveDor.AppVariables.InvoiceNet { }

@@ -250,9 +250,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    moduleName: "RptComprehensiveIncomeComparison",
-                    formName: MelroliaFormNames.FrmMenu,
-                    actionType: "LoadFiscalYears");
+                    operationName: "RptComprehensiveIncomeComparison",
+                    sourceForm: MelroliaFormNames.FrmMenu,
+                    handlingAction: "LoadFiscalYears");
 
                 MessageBox.Show(Msg.FiscalYearLoadError, Msg.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -611,9 +611,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    moduleName: "RptComprehensiveIncomeComparison",
-                    formName: MelroliaFormNames.FrmMenu,
-                    actionType: "LoadReportAsync");
+                    operationName: "RptComprehensiveIncomeComparison",
+                    sourceForm: MelroliaFormNames.FrmMenu,
+                    handlingAction: "LoadReportAsync");
 
                 MessageBox.Show(Msg.LoadReportError, Msg.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -751,9 +751,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Printing,
-                    moduleName: "RptComprehensiveIncomeComparison",
-                    formName: MelroliaFormNames.FrmMenu,
-                    actionType: "BtnPrint_Click");
+                    operationName: "RptComprehensiveIncomeComparison",
+                    sourceForm: MelroliaFormNames.FrmMenu,
+                    handlingAction: "BtnPrint_Click");
 
                 MessageBox.Show(Msg.PrintError, Msg.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -805,9 +805,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    moduleName: "RptComprehensiveIncomeComparison",
-                    formName: MelroliaFormNames.FrmMenu,
-                    actionType: "BtnExport_Click");
+                    operationName: "RptComprehensiveIncomeComparison",
+                    sourceForm: MelroliaFormNames.FrmMenu,
+                    handlingAction: "BtnExport_Click");
 
                 MessageBox.Show(Msg.ExportReportError, Msg.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -870,9 +870,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Printing,
-                    moduleName: "RptComprehensiveIncomeComparison",
-                    formName: MelroliaFormNames.FrmMenu,
-                    actionType: "BtnExportPdf_Click");
+                    operationName: "RptComprehensiveIncomeComparison",
+                    sourceForm: MelroliaFormNames.FrmMenu,
+                    handlingAction: "BtnExportPdf_Click");
 
                 MessageBox.Show(Msg.PdfCreationError, Msg.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -1314,9 +1314,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    moduleName: "RptComprehensiveIncomeComparison",
-                    formName: MelroliaFormNames.FrmMenu,
-                    actionType: "OpenDetail");
+                    operationName: "RptComprehensiveIncomeComparison",
+                    sourceForm: MelroliaFormNames.FrmMenu,
+                    handlingAction: "OpenDetail");
 
                 MessageBox.Show(Msg.OpenDetailError, Msg.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

@@ -334,9 +334,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    context: "RptReceivablesDue.Load",
-                    codeOrName: Name,
-                    message: "فشل تحميل تقرير حركة الذمم المدينة حسب جدول السداد",
+                    operationName: "RptReceivablesDue.Load",
+                    entityRef: Name,
+                    userMessage: "فشل تحميل تقرير حركة الذمم المدينة حسب جدول السداد",
                     severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("فشل تحميل البيانات.", "خطأ", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -488,9 +488,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    context: "RptReceivablesDue.Print",
-                    codeOrName: Name,
-                    message: "فشل عرض معاينة الطباعة",
+                    operationName: "RptReceivablesDue.Print",
+                    entityRef: Name,
+                    userMessage: "فشل عرض معاينة الطباعة",
                     severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("تعذر عرض معاينة الطباعة.", "خطأ", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -543,9 +543,9 @@ namespace RalveDor.AppReports.Accounts
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    context: "RptReceivablesDue.Pdf",
-                    codeOrName: Name,
-                    message: "فشل التصدير إلى PDF",
+                    operationName: "RptReceivablesDue.Pdf",
+                    entityRef: Name,
+                    userMessage: "فشل التصدير إلى PDF",
                     severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("تعذر حفظ الملف بصيغة PDF.", Localization2.UiStrings.cZG(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

@@ -258,11 +258,11 @@ namespace RalveDor.AppReports.Common
                     ex,
                     DaqiqErrorCategory.Printing,
                     "ReportDraftWatermark",
-                    screenName: "تقارير",
-                    operation: "التحقق من الموارد اللازمة",
-                    moduleName: null,
-                    tableName: null,
-                    recordId: null,
+                    sourceForm: "تقارير",
+                    handlingAction: "التحقق من الموارد اللازمة",
+                    sourceService: null,
+                    entityName: null,
+                    entityRef: null,
                     severity: DaqiqErrorSeverity.Error);
 
                 MessageBox.Show(

@@ -14,7 +14,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraSplashScreen;
 using RalveDor.AppReports.Common;
 using RalveDor.AppForms.WpfNative;
-using RalveDor.AppReports.Models;
 using RalveDor.Classes;
 using RalveDor.Models;
 
@@ -642,7 +641,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Reporting,
                     MelroliaUiTexts.Text(0xD01C),
                     MelroliaUiTexts.ModuleCode,
-                    operation: MelroliaUiTexts.Text(0xD01D));
+                    handlingAction: MelroliaUiTexts.Text(0xD01D));
                 MessageBox.Show(MelroliaUiTexts.ReportLoadError,
                                 MelroliaUiTexts.ErrorTitle,
                                 MessageBoxButtons.OK,
@@ -908,7 +907,7 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD030), MelroliaUiTexts.ModuleCode, operation: MelroliaUiTexts.Text(0xD031));
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD030), MelroliaUiTexts.ModuleCode, handlingAction: MelroliaUiTexts.Text(0xD031));
                 MessageBox.Show(MelroliaUiTexts.Text(0xD032), MelroliaUiTexts.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -935,7 +934,7 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD033), MelroliaUiTexts.ModuleCode, operation: MelroliaUiTexts.Text(0xD034));
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD033), MelroliaUiTexts.ModuleCode, handlingAction: MelroliaUiTexts.Text(0xD034));
                 MessageBox.Show(MelroliaUiTexts.Text(0xD035), MelroliaUiTexts.Text(0xD036), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

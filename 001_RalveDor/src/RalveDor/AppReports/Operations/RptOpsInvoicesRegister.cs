@@ -354,7 +354,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Reporting,
                     "تعذر قراءة صلاحيات التكلفة والربح في تقرير تسجيل الفواتير",
                     nameof(RptOpsInvoicesRegister),
-                    operationCode: "invoices_register.cost_permission",
+                    handlingAction: "invoices_register.cost_permission",
                     severity: MelroliaErrorSeverity.Error);
             }
 
@@ -460,7 +460,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Database,
                     "تعذر تحميل قوائم تقرير تسجيل الفواتير",
                     Name,
-                    operationCode: "invoices_register.lookups",
+                    handlingAction: "invoices_register.lookups",
                     severity: MelroliaErrorSeverity.Error);
 
                 if (showErrors)
@@ -546,7 +546,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Printing,
                     "تعذر تحميل تقرير تسجيل الفواتير",
                     Name,
-                    operationCode: "invoices_register.load",
+                    handlingAction: "invoices_register.load",
                     severity: MelroliaErrorSeverity.Error);
 
                 MessageBox.Show("تعذر تحميل البيانات", "تقرير سجل الفواتير",

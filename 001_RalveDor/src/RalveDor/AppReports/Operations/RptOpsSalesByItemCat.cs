@@ -101,7 +101,7 @@ namespace RalveDor.AppReports.Operations
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, UiStrings.Error_Device_Cost(), UiStrings.RptOpsSalesByItemCat(),
-                    operation: UiStrings.Err_load_report_data(), severity: MelroliaErrorSeverity.Error);
+                    handlingAction: UiStrings.Err_load_report_data(), severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show(UiStrings.ErrLoadData(), UiStrings.Msg_msgErr(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally
@@ -257,7 +257,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Reporting,
                     UiStrings.PermissionErrorCode(),
                     UiStrings.RptOpsSalesByItemCat(),
-                    operation: UiStrings.Err_permission_check(),
+                    handlingAction: UiStrings.Err_permission_check(),
                     severity: MelroliaErrorSeverity.Error);
             }
 

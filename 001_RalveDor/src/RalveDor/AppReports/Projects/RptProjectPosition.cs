@@ -327,9 +327,9 @@ namespace RalveDor.AppReports.Projects
                 DaqiqErrorHandling.TryLogException(
                     ex,
                     category: DaqiqErrorCategory.Reporting,
-                    operation: "RptProject_Position – load",
-                    formName: nameof(RptProjectPosition),
-                    actionName: "btnLoad_Click");
+                    operationName: "RptProject_Position – load",
+                    sourceForm: nameof(RptProjectPosition),
+                    handlingAction: "btnLoad_Click");
                 MessageBox.Show("حدث خطأ أثناء تحميل التقرير", "خطأ",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);

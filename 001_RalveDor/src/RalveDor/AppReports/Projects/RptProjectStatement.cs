@@ -305,10 +305,10 @@ namespace RalveDor.AppReports.Projects
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    source: "RptProjectStatement::LoadDataAsync",
-                    formName: Name,
-                    actionName: "تحميل كشف مشروع",
-                    errorSeverity: MelroliaErrorSeverity.Error);
+                    operationName: "RptProjectStatement::LoadDataAsync",
+                    sourceForm: Name,
+                    handlingAction: "تحميل كشف مشروع",
+                    severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show(
                     "فشل تحميل بيانات كشف مشروع",
                     "خطأ",
