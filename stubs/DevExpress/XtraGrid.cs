@@ -169,6 +169,11 @@ namespace DevExpress.XtraGrid.Columns
         public bool AllowFilter { get; set; } = true;
     }
 
+    public class GridColumnSortInfo : DevExpress.XtraGrid.Views.Base.ColumnSortInfo
+    {
+        public GridColumnSortInfo(GridColumn column, DevExpress.Data.ColumnSortOrder order) : base(column, order) { }
+    }
+
     public class GridColumn : Component
     {
         string fieldName = "", caption;

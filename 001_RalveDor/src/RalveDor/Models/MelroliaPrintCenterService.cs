@@ -2089,7 +2089,7 @@ namespace RalveDor.Models
         /// <paramref name="permissionKey"/> is omitted the owner form's type name is used. Returns
         /// false (and warns) when the user lacks export privilege; otherwise returns true.
         /// </summary>
-        public static bool EnsureCanExport(IWin32Window owner, string permissionKey)
+        public static bool EnsureCanExport(IWin32Window owner, string permissionKey = null)
         {
             // Without an explicit key, the owner's form type name is the permission key. An owner
             // that is not a Control inside a Form gives no key and is denied.

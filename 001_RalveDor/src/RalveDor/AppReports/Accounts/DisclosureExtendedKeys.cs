@@ -78,7 +78,12 @@ namespace RalveDor.AppReports.Accounts
         internal const string RoleWriteOff = nameof(RoleWriteOff);
         internal const string RowKindColumn = nameof(RowKindColumn);
         internal const string RowLabelColumn = nameof(RowLabelColumn);
-        internal const string Rows = nameof(Rows);
+        internal static class Rows
+        {
+            internal const string Leaf = nameof(Leaf);
+            internal const string Section = nameof(Section);
+            internal const string Total = nameof(Total);
+        }
         internal const string ShareTotalAmount = nameof(ShareTotalAmount);
         internal const string SiblingTitles = nameof(SiblingTitles);
         internal const string SortColumn = nameof(SortColumn);

@@ -10,5 +10,14 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         public string Code { get; set; } = UiStrings.EmptyValueText();
         public string Message { get; set; } = UiStrings.EmptyValueText();
+        /// <summary>The reconciliation figures CashFlowStatementService.cs copies from one issue to the next.</summary>
+        public string Caption { get; set; }
+        public decimal ExpectedAmount { get; set; }
+        public decimal ActualAmount { get; set; }
+        public decimal DifferenceAmount { get; set; }
+        public decimal Tolerance { get; set; }
+        public bool IsReconciled { get; set; }
+        public string Details { get; set; }
+        public string RelatedPage { get; set; }
     }
 }

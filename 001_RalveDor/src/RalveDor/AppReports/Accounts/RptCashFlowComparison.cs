@@ -687,7 +687,7 @@ namespace RalveDor.AppReports.Accounts
             view.OptionsView.RowAutoHeight = true;
             view.OptionsView.ShowIndicator = false;
             view.OptionsSelection.EnableAppearanceFocusedCell = false;
-            GcMain.RightToLeft = RightToLeft.Yes;
+            GcMain.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
 
             GridColumn period = view.Columns.AddVisible("الفترة", "الفترة");
             period.Width = 120;

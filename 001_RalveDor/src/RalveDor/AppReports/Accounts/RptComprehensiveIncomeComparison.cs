@@ -1022,7 +1022,7 @@ namespace RalveDor.AppReports.Accounts
             view.OptionsView.RowAutoHeight = true;
             view.OptionsView.ShowIndicator = false;
             view.OptionsSelection.EnableAppearanceFocusedCell = false;
-            GcMain.RightToLeft = RightToLeft.Yes;
+            GcMain.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
 
             GridColumn colLink = view.Columns.AddVisible(Cols.DisclosureLink, string.Empty);
             colLink.Width = 45;
@@ -1858,7 +1858,7 @@ namespace RalveDor.AppReports.Accounts
             Controls.Add(layoutControl1);
             FormBorderStyle = FormBorderStyle.None;
             Name = MelroliaFormNames.FrmMenu;
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterScreen;
             Text = ReportDisplayTexts.IncomeComprehensive;
             ((System.ComponentModel.ISupportInitialize)(layoutControl1)).EndInit();

@@ -286,7 +286,7 @@ namespace RalveDor.AppReports.Accounts
             view.RowStyle -= GvMain_RowStyle;
             view.CustomColumnDisplayText -= GvMain_CustomColumnDisplayText;
 
-            GcMain.RightToLeft = RightToLeft.Yes;
+            GcMain.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
 
             view.Columns.AddVisible("item_name", "البند").Width = 270;
 
@@ -338,7 +338,7 @@ namespace RalveDor.AppReports.Accounts
             view.RowStyle -= GvMain_RowStyle;
             view.CustomColumnDisplayText -= GvMain_CustomColumnDisplayText;
 
-            GcMain.RightToLeft = RightToLeft.Yes;
+            GcMain.RightToLeft = System.Windows.Forms.RightToLeft.Yes;
 
             view.Columns.AddVisible("item_name", "البند").Width = 320;
             AddDetailedAmountColumn(view, "base_paid_in_capital", "رأس المال", 120);
@@ -1292,7 +1292,7 @@ namespace RalveDor.AppReports.Accounts
             Controls.Add(layoutControl1);
             FormBorderStyle = FormBorderStyle.None;
             Name = "RptEquityChangesComparison";
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterScreen;
             Text = "قائمة التغيرات في حقوق الملكية";
             ((ISupportInitialize)layoutControl1).EndInit();

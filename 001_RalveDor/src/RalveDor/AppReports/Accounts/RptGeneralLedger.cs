@@ -1298,7 +1298,7 @@ namespace RalveDor.AppReports.Accounts
             Controls.Add(layoutControl1);
             FormBorderStyle = FormBorderStyle.None;
             Name = UiStrings.aHK();
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterScreen;
             Text = UiStrings.DFo();
             Load += RptGeneralLedger_Load;

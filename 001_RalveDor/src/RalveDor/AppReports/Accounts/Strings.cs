@@ -14,6 +14,11 @@ namespace RalveDor.AppReports.Accounts
         internal const string Report = nameof(Report);
         internal const string ReportAsOf = nameof(ReportAsOf);
         internal const string Status = nameof(Status);
+        internal const string NA = nameof(NA);
+        internal const string credit = nameof(credit);
+        internal const string Debit = nameof(Debit);
+        internal const string BranchName = nameof(BranchName);
+        internal const string AccName = nameof(AccName);
         internal const string To = nameof(To);
     }
 }

@@ -24,6 +24,11 @@ namespace RalveDor.AppReports.Common
     /// </summary>
     public sealed class StandardGridPrintExportService
     {
+        /// <summary>Hidden row-number field names and caption named by the report grids: each returns its own name.</summary>
+        public const string ColumnRowNumber = nameof(ColumnRowNumber);
+        public const string ColumnRowNumberCaption = nameof(ColumnRowNumberCaption);
+        public const string FieldRowNumber = nameof(FieldRowNumber);
+
         /// <summary>
         /// Set by CreateReport and WriteCsv and read by Amount formatting; it stays set after the
         /// report is built.
@@ -60,7 +65,12 @@ namespace RalveDor.AppReports.Common
         {
             None = 0,
             Analytical = 1,
-            Official = 2
+            Official = 2,
+            Standard = 3,
+            Elegant = 4,
+            Executive = 5,
+            A4 = 6,
+            A5 = 7
         }
 
         public enum ColumnDataType

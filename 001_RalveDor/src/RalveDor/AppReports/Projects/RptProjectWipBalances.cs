@@ -831,7 +831,7 @@ namespace RalveDor.AppReports.Projects
             ClientSize = new Size(1240, 760);
             Controls.Add(layoutControl1);
             Name = "تفقد أعمال تحت التنفيذ";
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterScreen;
             Text = "تفقد أعمال تحت التنفيذ";
             Load += OnLoad;
