@@ -44,6 +44,7 @@ namespace App
         [UserScopedSetting, DefaultSettingValue("")] public string ComPhone { get { return (string)this[nameof(ComPhone)]; } set { this[nameof(ComPhone)] = value; } }
         [UserScopedSetting, DefaultSettingValue("")] public string ComPhone1 { get { return (string)this[nameof(ComPhone1)]; } set { this[nameof(ComPhone1)] = value; } }
         [UserScopedSetting, DefaultSettingValue("")] public string CurrName { get { return (string)this[nameof(CurrName)]; } set { this[nameof(CurrName)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string LoginLastUserName { get { return (string)this[nameof(LoginLastUserName)]; } set { this[nameof(LoginLastUserName)] = value; } }
         [UserScopedSetting, DefaultSettingValue("")] public string CurrUserName { get { return (string)this[nameof(CurrUserName)]; } set { this[nameof(CurrUserName)] = value; } }
         [UserScopedSetting, DefaultSettingValue("")] public string CurrUserFullName { get { return (string)this[nameof(CurrUserFullName)]; } set { this[nameof(CurrUserFullName)] = value; } }
         [UserScopedSetting, DefaultSettingValue("")] public string DeviceName { get { return (string)this[nameof(DeviceName)]; } set { this[nameof(DeviceName)] = value; } }

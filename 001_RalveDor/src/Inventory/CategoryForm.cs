@@ -155,7 +155,7 @@ namespace Inventory
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex)) { ShowError(ex); }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Messages.MessageTexts.BbV(), Localization2.UiStrings.aGT(), contextKey: Messages.MessageTexts.Bbv());
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Messages.MessageTexts.BbV(), Localization2.UiStrings.aGT(), entityRef: Messages.MessageTexts.Bbv());
                 Alerts.ShowErrorAlert(Messages.MessageTexts.BbW());
             }
             finally
@@ -218,7 +218,7 @@ namespace Inventory
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex)) { ShowError(ex); }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Messages.MessageTexts.BbY(), Localization2.UiStrings.aGT(), contextKey: Messages.MessageTexts.Bby());
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Messages.MessageTexts.BbY(), Localization2.UiStrings.aGT(), entityRef: Messages.MessageTexts.Bby());
                 Alerts.ShowErrorAlert(Localization2.UiStrings.Gms());
             }
             finally
@@ -301,7 +301,7 @@ namespace Inventory
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex)) { ShowError(ex); }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Messages.MessageTexts.Bbt(), Localization2.UiStrings.aGT(), contextKey: Messages.MessageTexts.BbU());
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Messages.MessageTexts.Bbt(), Localization2.UiStrings.aGT(), entityRef: Messages.MessageTexts.BbU());
                 Alerts.ShowErrorAlert(Messages.MessageTexts.Bbu());
             }
             finally

@@ -198,7 +198,7 @@ namespace ItemEditor
                 {
                     MelroliaErrorHandling.TryLogException(ex,
                         MelroliaErrorCategory.Inventory,
-                        MelroliaUiStrings.CpDropdownTextChanged, module: nameof(ItemEditorControl));
+                        MelroliaUiStrings.CpDropdownTextChanged, sourceService: nameof(ItemEditorControl));
                 }
                 finally
                 {
@@ -325,9 +325,9 @@ namespace ItemEditor
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
                     MelroliaUiStrings.CpEnsureChartSelect,
-                    contextJson: MelroliaUiStrings.AdminContextChartId + accountId + MelroliaUiStrings.AdminContextChartIdClose,
-                    helpLinkText: MelroliaSchemaConstants.Column_ChartAccountFamily,
-                    recordPrimaryKey: accountId.ToString(CultureInfo.InvariantCulture));
+                    handlingAction: MelroliaUiStrings.AdminContextChartId + accountId + MelroliaUiStrings.AdminContextChartIdClose,
+                    suggestedFix: MelroliaSchemaConstants.Column_ChartAccountFamily,
+                    entityRef: accountId.ToString(CultureInfo.InvariantCulture));
                 _toast.Show(MelroliaUiStrings.CpEnsureChartFail, false);
             }
 
@@ -387,7 +387,7 @@ namespace ItemEditor
                     MelroliaErrorHandling.TryLogException(ex,
                         MelroliaErrorCategory.Database,
                         MelroliaUiStrings.CpProbeTable, null, MelroliaDocUrls.InfoSchemaColumns,
-                        contextJson: MelroliaUiStrings.AdminContextTableName + tableName + MelroliaUiStrings.AdminContextTableNameClose);
+                        handlingAction: MelroliaUiStrings.AdminContextTableName + tableName + MelroliaUiStrings.AdminContextTableNameClose);
                 }
 
                 return false;
@@ -450,7 +450,7 @@ namespace ItemEditor
             MelroliaErrorHandling.TryLogException(_lookupLoadFirstException ?? new InvalidOperationException(MelroliaUiStrings.ItemEditorLookupLoadPrefix + failedSummary),
                 MelroliaErrorCategory.Inventory,
                 MelroliaUiStrings.CpLookupLoad,
-                contextJson: MelroliaUiStrings.ItemEditorLookupFailureContextRaw + failedSummary + MelroliaUiStrings.ContextRawJsonSuffixWarning);
+                handlingAction: MelroliaUiStrings.ItemEditorLookupFailureContextRaw + failedSummary + MelroliaUiStrings.ContextRawJsonSuffixWarning);
             ShowIssue(MelroliaUiStrings.ItemEditorLookupBannerPrefix + failedSummary + MelroliaUiStrings.ItemEditorLookupBannerSuffix);
             // Cleared after reporting, so a later call does not repeat the same failures.
             _lookupLoadFailures.Clear();
@@ -488,8 +488,8 @@ namespace ItemEditor
                         }
 
                         MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
-                            "دليل إدارة الأصناف", contextJson: MelroliaUiStrings.AdminContextSearch + term + "\"}",
-                            invoiceMigrationLabel: "قائمة الأصناف: البحث/التصفح", helpLinkText: MelroliaDocUrls.MySqlSelect);
+                            "دليل إدارة الأصناف", handlingAction: MelroliaUiStrings.AdminContextSearch + term + "\"}",
+                            userMessage: "قائمة الأصناف: البحث/التصفح", suggestedFix: MelroliaDocUrls.MySqlSelect);
                         _itemsGrid.ItemsSource = null;
                         _statusText.Text = MelroliaUiStrings.CpSearchErrStatus;
                         _pageStatusText.Text = "—";
@@ -609,7 +609,7 @@ namespace ItemEditor
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, MelroliaUiStrings.CpLoadItemInvoice,
-                    contextJson: MelroliaUiStrings.AdminContextItemId, recordPrimaryKey: itemId.ToString(CultureInfo.InvariantCulture));
+                    handlingAction: MelroliaUiStrings.AdminContextItemId, entityRef: itemId.ToString(CultureInfo.InvariantCulture));
                 ShowIssue(MelroliaUiStrings.CpLoadItemUserPrefix + MelroliaErrorHandling.ToUserFriendlyMessage(ex, MelroliaUiStrings.LoadItemFailed, MelroliaErrorCategory.Inventory));
             }
         }
@@ -970,7 +970,7 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, MelroliaUiStrings.CpRegenerateBarcode, contextJson: MelroliaUiStrings.AdminContextBarcodeSeed);
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, MelroliaUiStrings.CpRegenerateBarcode, handlingAction: MelroliaUiStrings.AdminContextBarcodeSeed);
                 ShowIssue(MelroliaUiStrings.ItemEditorBarcodeGenerateFail);
             }
         }

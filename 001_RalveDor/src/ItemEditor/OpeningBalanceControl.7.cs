@@ -102,7 +102,7 @@ namespace ItemEditor
             catch (Exception ex)
             {
                 // Any export failure is logged and shown. Nothing is written to the grid.
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, Messages.C1976, Messages.C244, details: Messages.C1977);
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, Messages.C1976, Messages.C244, suggestedFix: Messages.C1977);
                 DaqiqDialogs.ErrorFromException(this, Messages.C1978, Messages.C1979, Messages.C1980, ex);
             }
         }
@@ -148,7 +148,7 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, Messages.C1989, Messages.C244, details: Messages.C1990);
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, Messages.C1989, Messages.C244, suggestedFix: Messages.C1990);
                 DaqiqDialogs.ErrorFromException(this, Messages.C1991, Messages.C1992, Messages.C1993, ex);
             }
         }

@@ -417,8 +417,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.Accounting, nameof(BtnUndoClosing_Click),
-                    formName: ThisForm,
-                    operation: "UndoClosing", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "UndoClosing", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء فتح السنة المالية.", "خطأ",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -484,8 +484,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.Accounting, nameof(BtnFinalizeYear_Click),
-                    formName: ThisForm,
-                    operation: "FinalizeYear", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "FinalizeYear", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء الإقفال النهائي.", "خطأ",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -531,8 +531,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.General, nameof(LoadGridData),
-                    formName: ThisForm,
-                    operation: "Load", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "Load", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء تحميل السنوات المالية. حاول مرة أخرى بعد قليل.",
                     "السنوات المالية", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -748,8 +748,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.Ui, nameof(OpenVouchersForSelectedYear),
-                    formName: ThisForm,
-                    operation: "OpenVouchers", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "OpenVouchers", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("تعذر فتح شاشة القيود.", "السنوات المالية",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -873,8 +873,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.General, nameof(SaveOrUpdate),
-                    formName: ThisForm,
-                    operation: "SaveOrUpdate", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "SaveOrUpdate", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء حفظ السنة المالية. حاول مرة أخرى بعد قليل.",
                     "السنوات المالية", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -930,8 +930,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.General, nameof(DeleteYear),
-                    formName: ThisForm,
-                    operation: "Delete", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "Delete", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء حذف السنة. حاول مرة أخرى بعد قليل.",
                     "السنوات المالية", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -998,8 +998,8 @@ namespace RalveDor
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.Ui, nameof(OpenOrFocusClosingPreview),
-                    formName: ThisForm,
-                    operation: "Open", severity: MelroliaErrorSeverity.Error);
+                    sourceForm: ThisForm,
+                    handlingAction: "Open", severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show("حدث خطأ أثناء فتح شاشة الإقفال. حاول مرة أخرى بعد قليل.",
                     "خطأ", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }

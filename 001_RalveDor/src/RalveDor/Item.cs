@@ -20,6 +20,9 @@ namespace RalveDor
 {
     public class Item : ClsStatic
     {
+        /// <summary>Column names of the item movement queries, read by nameof.</summary>
+        public enum Col { CostValue, IC_Id, IC_Name, IUN_Id, Invoice_Date, Item_Barcode, Item_Id, Item_Name, Item_No, Item_Store_Id, NU_Name, NetRevenueValue, Qty, STORE_NAME, SalesValue, Sb_CurrentQty, Sb_Sum2 }
+
         // ✅ أنواع الأصناف
         public const int ITEM_TYPE_STOCK = 0;          // مخزني
         public const int ITEM_TYPE_SERVICE = 1;        // منفصل

@@ -99,7 +99,7 @@ namespace ItemCatalog.Views
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.quick_add_account", "mo_x8k2", relatedTable: "accounts");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.quick_add_account", "mo_x8k2", entityName: "accounts");
                 _toast.Show("تعذر إضافة الحساب.", false);
             }
         }
@@ -134,7 +134,7 @@ namespace ItemCatalog.Views
             {
                 // Errors from superseded loads are neither logged nor shown.
                 if (version != _detailsVersion) { return; }
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.load_reg_lines", "mo_x8k2", relatedTable: "reg_head,reg_line");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.load_reg_lines", "mo_x8k2", entityName: "reg_head,reg_line");
                 _detailsStatus.Text = "تعذّر تحميل الأسطر.";
             }
         }
@@ -214,7 +214,7 @@ namespace ItemCatalog.Views
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex,
-                    MelroliaErrorCategory.Accounting, "inv_verify_mm.h", "mo_x8k2", relatedTable: "reg_head");
+                    MelroliaErrorCategory.Accounting, "inv_verify_mm.h", "mo_x8k2", entityName: "reg_head");
                 _toast.Show("تعذر تثبيت القيد.", false);
             }
         }

@@ -462,7 +462,7 @@ namespace RalveDor.Models
             {
                 // Validation messages raised on purpose are shown without being logged as errors.
                 if (!MelroliaErrorHandling.IsUserFacingValidation(ex))
-                    MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, context: "BulkPriceUpdate");
+                    MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, operationName: "BulkPriceUpdate");
                 result.Success = false;
                 result.Message = MelroliaErrorHandling.ToUserFriendlyMessage(ex, "به‌روزرسانی قیمت ناموفق بود.", MelroliaErrorCategory.Business);
             }
@@ -544,7 +544,7 @@ namespace RalveDor.Models
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, context: "BulkPriceUpdate.LastRun");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, operationName: "BulkPriceUpdate.LastRun");
                 return null;
             }
         }
@@ -561,7 +561,7 @@ namespace RalveDor.Models
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, context: "BulkPriceUpdate.LoadRuns");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, operationName: "BulkPriceUpdate.LoadRuns");
             }
             return dt;
         }

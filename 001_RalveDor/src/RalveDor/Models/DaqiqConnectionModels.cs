@@ -20,6 +20,7 @@ namespace RalveDor.Models
         PortOpen = 1,
         HostUpPortClosed = 2,
         HostUnreachable = 3,
-        NameNotResolved = 4
+        NameNotResolved = 4,
+        Unresponsive = 5
     }
 }

@@ -69,8 +69,8 @@ namespace RalveDor.Models
                 ex,
                 DaqiqErrorCategory.Database,
                 errorCode,
-                moduleName: "SettingsData",
-                source: "ss_system_settings",
+                sourceService: "SettingsData",
+                entityName: "ss_system_settings",
                 severity: DaqiqErrorSeverity.Error);
         }
         private static void ResetSettingsUnavailable()

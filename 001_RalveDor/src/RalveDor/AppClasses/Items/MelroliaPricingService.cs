@@ -67,7 +67,7 @@ namespace RalveDor.AppClasses.Items
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, category: MelroliaErrorCategory.General);
+                MelroliaErrorHandling.TryLogException(ex, category: MelroliaErrorCategory.General, operationName: nameof(SavePercents));
             }
         }
 

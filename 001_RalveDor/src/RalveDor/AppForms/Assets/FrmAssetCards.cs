@@ -63,7 +63,7 @@ namespace RalveDor.AppForms.Assets
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, UiStrings.GXs(), Name,
-                    language: UiStrings.GXT());
+                    suggestedFix: UiStrings.GXT());
                 MelroliaDialogs.ErrorFromException(this, UiStrings.BVS(), UiStrings.GXt(), UiStrings.EUm(), ex);
             }
         }

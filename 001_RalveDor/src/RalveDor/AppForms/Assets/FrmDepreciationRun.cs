@@ -76,7 +76,7 @@ namespace RalveDor.AppForms.Assets
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, UiStrings.GXU(), Name,
-                    language: UiStrings.GXu());
+                    suggestedFix: UiStrings.GXu());
                 MelroliaDialogs.ErrorFromException(this, UiStrings.GXV(), UiStrings.GXv(), UiStrings.EUm(), ex);
             }
         }

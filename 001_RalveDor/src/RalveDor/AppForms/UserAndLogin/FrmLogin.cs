@@ -1183,7 +1183,7 @@ namespace RalveDor.AppForms.UserAndLogin
           }
         }
 
-        MelroliaUiPerformanceHelper.RunDelayed(this, nameof(FrmLogin), ApplyDeferredLoginUi, delayMs: 20, minVisibleMs: 60);
+        MelroliaUiPerformanceHelper.RunDelayed(this, nameof(FrmLogin), ApplyDeferredLoginUi, 20, 60);
       }
       catch (Exception ex)
       {

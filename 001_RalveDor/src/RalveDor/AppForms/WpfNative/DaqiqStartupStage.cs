@@ -57,6 +57,12 @@ namespace RalveDor.AppForms.WpfNative
 
         public static readonly FontFamily UiFont = new FontFamily(Localization2.UiStrings.JU());
         public static readonly FontFamily IconFont = new FontFamily(Localization2.UiStrings.Ju());
+        public static string UiFontFamily => Localization2.UiStrings.JU();
+
+        public static string ProductName()
+        {
+            return Localization2.UiStrings.Tr();
+        }
 
         /// <summary>
         /// This matches the backdrop's darkest gradient stop (0x08, 0x12, 0x30) for Windows Forms

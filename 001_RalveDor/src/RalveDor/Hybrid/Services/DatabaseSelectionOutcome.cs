@@ -22,6 +22,7 @@ namespace RalveDor.Hybrid.Services
         /// </summary>
         Applied = 0,
         CancelledByUser = 1,
-        Unavailable = 2
+        Unavailable = 2,
+        Selected = Applied
     }
 }

@@ -1,0 +1,87 @@
+namespace RalveDor
+{
+    /// <summary>Hidden-text holder named by the CashFlow* screens and services: each member returns its own name; nothing is decoded.</summary>
+    internal static class ClsMessages
+    {
+        internal const string bullet = nameof(bullet);
+        internal const string cfcBalancedMixed = nameof(cfcBalancedMixed);
+        internal const string cfcBucketFallback = nameof(cfcBucketFallback);
+        internal const string cfcCashOnlyHead = nameof(cfcCashOnlyHead);
+        internal const string cfcCountFormat = nameof(cfcCountFormat);
+        internal const string cfcDefFallback = nameof(cfcDefFallback);
+        internal const string cfcDocAdjustment = nameof(cfcDocAdjustment);
+        internal const string cfcDocAdvanceRelease = nameof(cfcDocAdvanceRelease);
+        internal const string cfcDocCashPayment = nameof(cfcDocCashPayment);
+        internal const string cfcDocCashReceipt = nameof(cfcDocCashReceipt);
+        internal const string cfcDocClosing = nameof(cfcDocClosing);
+        internal const string cfcDocComplexInvoice = nameof(cfcDocComplexInvoice);
+        internal const string cfcDocDirection = nameof(cfcDocDirection);
+        internal const string cfcDocExpenses = nameof(cfcDocExpenses);
+        internal const string cfcDocFinanceCharge = nameof(cfcDocFinanceCharge);
+        internal const string cfcDocJournal = nameof(cfcDocJournal);
+        internal const string cfcDocLiquidation = nameof(cfcDocLiquidation);
+        internal const string cfcDocOpening = nameof(cfcDocOpening);
+        internal const string cfcDocSupplierSettle = nameof(cfcDocSupplierSettle);
+        internal const string cfcDocUnknown = nameof(cfcDocUnknown);
+        internal const string cfcExactRecon = nameof(cfcExactRecon);
+        internal const string cfcExcluded = nameof(cfcExcluded);
+        internal const string cfcFallPrefix = nameof(cfcFallPrefix);
+        internal const string cfcFallbackFallback = nameof(cfcFallbackFallback);
+        internal const string cfcFiscalYearRequired = nameof(cfcFiscalYearRequired);
+        internal const string cfcFxFallback = nameof(cfcFxFallback);
+        internal const string cfcIntPaired = nameof(cfcIntPaired);
+        internal const string cfcIntTransfer = nameof(cfcIntTransfer);
+        internal const string cfcIntUnpaired = nameof(cfcIntUnpaired);
+        internal const string cfcInvNoSplit = nameof(cfcInvNoSplit);
+        internal const string cfcMan = nameof(cfcMan);
+        internal const string cfcManFallback = nameof(cfcManFallback);
+        internal const string cfcManlPrefix = nameof(cfcManlPrefix);
+        internal const string cfcMcls = nameof(cfcMcls);
+        internal const string cfcMixedDir = nameof(cfcMixedDir);
+        internal const string cfcModAdvances = nameof(cfcModAdvances);
+        internal const string cfcModInvoices = nameof(cfcModInvoices);
+        internal const string cfcModJournals = nameof(cfcModJournals);
+        internal const string cfcModMoves = nameof(cfcModMoves);
+        internal const string cfcModUnknown = nameof(cfcModUnknown);
+        internal const string cfcNetFallback = nameof(cfcNetFallback);
+        internal const string cfcNoMapping = nameof(cfcNoMapping);
+        internal const string cfcNoRule = nameof(cfcNoRule);
+        internal const string cfcNonCashAdj = nameof(cfcNonCashAdj);
+        internal const string cfcPolicy1 = nameof(cfcPolicy1);
+        internal const string cfcPolicy2 = nameof(cfcPolicy2);
+        internal const string cfcPolicy3 = nameof(cfcPolicy3);
+        internal const string cfcPolicy4 = nameof(cfcPolicy4);
+        internal const string cfcPolicy5 = nameof(cfcPolicy5);
+        internal const string cfcPolicyOpen = nameof(cfcPolicyOpen);
+        internal const string cfcPolicyPaid = nameof(cfcPolicyPaid);
+        internal const string cfcRebuildDateSep = nameof(cfcRebuildDateSep);
+        internal const string cfcRebuildDocsColon = nameof(cfcRebuildDocsColon);
+        internal const string cfcRebuildDocsPeriod = nameof(cfcRebuildDocsPeriod);
+        internal const string cfcRebuildDocsUnclassified = nameof(cfcRebuildDocsUnclassified);
+        internal const string cfcRebuildLinePrefix = nameof(cfcRebuildLinePrefix);
+        internal const string cfcRebuildMore = nameof(cfcRebuildMore);
+        internal const string cfcRebuildMoreDocs = nameof(cfcRebuildMoreDocs);
+        internal const string cfcRebuildMoreInfo = nameof(cfcRebuildMoreInfo);
+        internal const string cfcRebuildNoRule = nameof(cfcRebuildNoRule);
+        internal const string cfcRebuildPartialSplit = nameof(cfcRebuildPartialSplit);
+        internal const string cfcRebuildRebuilt = nameof(cfcRebuildRebuilt);
+        internal const string cfcRebuildRejected = nameof(cfcRebuildRejected);
+        internal const string cfcRebuildSuggest = nameof(cfcRebuildSuggest);
+        internal const string cfcReclass = nameof(cfcReclass);
+        internal const string cfcReclassFallback = nameof(cfcReclassFallback);
+        internal const string cfcScopeDirCredit = nameof(cfcScopeDirCredit);
+        internal const string cfcScopeDirDebit = nameof(cfcScopeDirDebit);
+        internal const string cfcScopeDocPrefix = nameof(cfcScopeDocPrefix);
+        internal const string cfcScopeGlobal = nameof(cfcScopeGlobal);
+        internal const string cfcScopeModulePrefix = nameof(cfcScopeModulePrefix);
+        internal const string cfcScopeSep = nameof(cfcScopeSep);
+        internal const string cfcScopeType = nameof(cfcScopeType);
+        internal const string cfcUnderClass = nameof(cfcUnderClass);
+        internal const string dash = nameof(dash);
+        internal const string dot = nameof(dot);
+        internal const string fullStop = nameof(fullStop);
+        internal const string hash = nameof(hash);
+        internal const string inlineTx = nameof(inlineTx);
+        internal const string pndrmRul = nameof(pndrmRul);
+    }
+}

@@ -1,0 +1,79 @@
+namespace RalveDor
+{
+    /// <summary>Hidden-string holder named by CashFlowClassifierService (codes, parameter names, SQL catalog keys): each member returns its own name; nothing is decoded.</summary>
+    internal static class Consts
+    {
+        internal const string BucketActivityRevenue = nameof(BucketActivityRevenue);
+        internal const string BucketCashTransferIn = nameof(BucketCashTransferIn);
+        internal const string BucketCashTransferOut = nameof(BucketCashTransferOut);
+        internal const string BucketDebtorsCollection = nameof(BucketDebtorsCollection);
+        internal const string BucketFinancingIn = nameof(BucketFinancingIn);
+        internal const string BucketFinancingOut = nameof(BucketFinancingOut);
+        internal const string BucketInventory = nameof(BucketInventory);
+        internal const string BucketInvestingIn = nameof(BucketInvestingIn);
+        internal const string BucketInvestingOut = nameof(BucketInvestingOut);
+        internal const string BucketOperatingCreditors = nameof(BucketOperatingCreditors);
+        internal const string BucketOperatingUses = nameof(BucketOperatingUses);
+        internal const string BucketTaxesPaid = nameof(BucketTaxesPaid);
+        internal const string BucketTransferExpenses = nameof(BucketTransferExpenses);
+        internal const string BucketTransferRevenue = nameof(BucketTransferRevenue);
+        internal const string BucketUnclassified = nameof(BucketUnclassified);
+        internal const string RateFxForward = nameof(RateFxForward);
+        internal const string RateFxMiddle = nameof(RateFxMiddle);
+        internal const string RateFxRevaluation = nameof(RateFxRevaluation);
+        internal const string RateFxSpot = nameof(RateFxSpot);
+        internal const string ReasonInternalAccount = nameof(ReasonInternalAccount);
+        internal const string ReasonInternalAccountNature = nameof(ReasonInternalAccountNature);
+        internal const string ReasonNoNatureMatch = nameof(ReasonNoNatureMatch);
+        internal const string RuleAccountingEntry = nameof(RuleAccountingEntry);
+        internal const string RuleCash = nameof(RuleCash);
+        internal const string RuleExcludedLine = nameof(RuleExcludedLine);
+        internal const string RuleInternalMove = nameof(RuleInternalMove);
+        internal const string RuleInventoryClosing = nameof(RuleInventoryClosing);
+        internal const string RuleNonCash = nameof(RuleNonCash);
+        internal const string RuleNoteAccountingEntry = nameof(RuleNoteAccountingEntry);
+        internal const string RuleNoteCash = nameof(RuleNoteCash);
+        internal const string RuleNoteDeepStructureFallback = nameof(RuleNoteDeepStructureFallback);
+        internal const string RuleNoteFx = nameof(RuleNoteFx);
+        internal const string RuleNoteNeutralLine = nameof(RuleNoteNeutralLine);
+        internal const string RuleNoteNoNatureMatch = nameof(RuleNoteNoNatureMatch);
+        internal const string RuleNoteNonCashHead = nameof(RuleNoteNonCashHead);
+        internal const string RuleNoteOpening = nameof(RuleNoteOpening);
+        internal const string RuleNoteOpeningBalance = nameof(RuleNoteOpeningBalance);
+        internal const string RuleNoteTransfer = nameof(RuleNoteTransfer);
+        internal const string RuleOffBalance = nameof(RuleOffBalance);
+        internal const string RuleOpening = nameof(RuleOpening);
+        internal const string RuleOpeningBalance = nameof(RuleOpeningBalance);
+        internal const string RuleTransfer = nameof(RuleTransfer);
+        internal const string SourceAccountingEntry = nameof(SourceAccountingEntry);
+        internal const string SourceAccountingEntryVoucher = nameof(SourceAccountingEntryVoucher);
+        internal const string SourceAccountingNewPayment = nameof(SourceAccountingNewPayment);
+        internal const string SourceAccountingNewVoucher = nameof(SourceAccountingNewVoucher);
+        internal const string SourceAccountingTransfer = nameof(SourceAccountingTransfer);
+        internal const string SourceCollection = nameof(SourceCollection);
+        internal const string SourceForwardFx = nameof(SourceForwardFx);
+        internal const string SourceFxRevaluation = nameof(SourceFxRevaluation);
+        internal const string SourceFxRevaluationVoucher = nameof(SourceFxRevaluationVoucher);
+        internal const string SourceJournal = nameof(SourceJournal);
+        internal const string SourceOpeningBalance = nameof(SourceOpeningBalance);
+        internal const string SourceOpeningBalanceVoucher = nameof(SourceOpeningBalanceVoucher);
+        internal const string SourceOpeningInventory = nameof(SourceOpeningInventory);
+        internal const string SourcePayment = nameof(SourcePayment);
+        internal const string SourcePurchases = nameof(SourcePurchases);
+        internal const string SourceSales = nameof(SourceSales);
+        internal const string SourceSpotFx = nameof(SourceSpotFx);
+        internal const string SqlDeleteCashFlowMetaForRegHead = nameof(SqlDeleteCashFlowMetaForRegHead);
+        internal const string SqlSelectRegHeadLineContext = nameof(SqlSelectRegHeadLineContext);
+        internal const string paramCashMetaBucket = nameof(paramCashMetaBucket);
+        internal const string paramCashMetaDocId = nameof(paramCashMetaDocId);
+        internal const string paramCashMetaDocType = nameof(paramCashMetaDocType);
+        internal const string paramCashMetaExclude = nameof(paramCashMetaExclude);
+        internal const string paramCashMetaModule = nameof(paramCashMetaModule);
+        internal const string paramCashMetaNonCash = nameof(paramCashMetaNonCash);
+        internal const string paramCashMetaNotes = nameof(paramCashMetaNotes);
+        internal const string paramCashMetaRuleCode = nameof(paramCashMetaRuleCode);
+        internal const string paramCashMetaSection = nameof(paramCashMetaSection);
+        internal const string paramRegHeadId1 = nameof(paramRegHeadId1);
+        internal const string paramRegId2 = nameof(paramRegId2);
+    }
+}
