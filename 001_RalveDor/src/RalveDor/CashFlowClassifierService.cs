@@ -192,7 +192,7 @@ namespace RalveDor
                 {
                     RegID = line.RegID,
                     RegHeadID = head.RegHeadID,
-                    AccountID = line.AccountID,
+                    AccountID = line.AccountID ?? 0,
                     AccountCode = line.AccountCode,
                     AccountName = line.AccountName,
                     Amount = amount,

@@ -12,6 +12,11 @@ namespace RalveDor
         /// </summary>
         public const int MaxMessageLength = 700;
 
+        /// <summary>Reason codes the classifier writes on pending lines; their text was not shipped.</summary>
+        public const string ReasonBalancedMixed = CashFlowAutoCodes.ReasonBalancedMixed;
+        public const string ReasonMixedUnbalanced = nameof(ReasonMixedUnbalanced);
+        public const string NoteMixedUnbalanced = nameof(NoteMixedUnbalanced);
+
         public static string Build(string documentLabel, IReadOnlyList<CashFlowUnclassifiedLine> lines)
         {
             string header = Localization2.UiStrings.Ek() + (string.IsNullOrWhiteSpace(documentLabel) ? string.Empty : Environment.NewLine + Localization2.UiStrings.EL() + documentLabel + Localization2.UiStrings.El());

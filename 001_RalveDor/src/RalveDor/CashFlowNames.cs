@@ -58,3 +58,35 @@ namespace RalveDor
         FinanceCharge
     }
 }
+namespace RalveDor
+{
+    // Names their callers use whose values were not shipped: each returns its own name.
+    public static partial class DbTables
+    {
+        public const string CashFlowLineMeta = "CashFlowLineMeta";
+    }
+
+    public static partial class colReceivedID
+    {
+        public const string colRegHeadCode = "colRegHeadCode";
+        public const string colRegHeadCreatedDate = "colRegHeadCreatedDate";
+        public const string colRegHeadID = "colRegHeadID";
+        public const string colRegHeadType = "colRegHeadType";
+        public const string colRegID = "colRegID";
+    }
+}
+namespace RalveDor
+{
+    // Names their callers use whose values were not shipped: each returns its own name.
+    public static partial class DaqiqDocumentRateSources
+    {
+        public const string Auto = "Auto";
+        public const string ManualEntry = "ManualEntry";
+        public const string SameCurrency = "SameCurrency";
+    }
+
+    public static partial class DaqiqDocumentRateBasis
+    {
+        public const string Operational = "Operational";
+    }
+}

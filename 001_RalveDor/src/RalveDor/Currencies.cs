@@ -253,10 +253,10 @@ namespace RalveDor
 
                 Classes.ClsMain.Instance.LogAction("Currencies",
                     (CurrencyCode ?? "") + ": قبل=" + (normalizedOldSnapshot ?? "جدید") + " | بعد=" + newSnapshot,
-                    logLevel: Classes.SystemRecord.RecordLevel.Warning,
-                    logCategory: "currencies",
-                    tableName: "currencies",
-                    recordId: CurrencyID.ToString());
+                    level: Classes.SystemRecord.RecordLevel.Warning,
+                    operation: "currencies",
+                    entityName: "currencies",
+                    entityRef: CurrencyID.ToString());
             }
             catch (Exception)
             {

@@ -2983,7 +2983,7 @@ namespace RalveDor
                 return;
             }
 
-            if (!string.Equals(status.Trim(), PosShiftStatuses.Open, StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(status.Trim(), global::ItemEditor.PosShiftCodec.Open, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException(
                     "امکان " + actionLabel + " فاکتور شماره " + (invoiceCode ?? string.Empty) + " نیست؛ این فاکتور متعلق به شیفتی است که دیگر باز نیست.");

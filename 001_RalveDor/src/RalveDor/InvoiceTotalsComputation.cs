@@ -189,7 +189,7 @@ namespace RalveDor
 
         private static string T(string arabic, string english)
         {
-            return RalveDor.Classes.ClsMain.X(arabic, english);
+            return RalveDor.Localization.MelroliaLocalizationCatalog.T(arabic, english);
         }
 
         public sealed class Input

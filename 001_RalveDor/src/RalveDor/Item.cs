@@ -2231,7 +2231,7 @@ WHERE ItemID=@ItemID";
         /// null when neither exists or an id is not positive. The fiscal year for that date must be
         /// open.
         /// </summary>
-        public DateTime? ResolveOpeningReplacementDate(int itemUnitId, int storeId, MySqlTransaction transaction)
+        public DateTime? ResolveOpeningReplacementDate(int itemUnitId, int storeId, MySqlTransaction transaction = null)
         {
             if (itemUnitId <= 0 || storeId <= 0)
                 return null;

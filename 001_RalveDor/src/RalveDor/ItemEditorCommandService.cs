@@ -788,7 +788,7 @@ namespace RalveDor
 
             foreach (ItemCompositionDto comp in aggregate.Compositions)
             {
-                if (comp == null || comp.Mode == CompositionMode.None || comp.ParentItemUnitId <= 0)
+                if (comp == null || comp.Mode == ItemCompositionMode.None || comp.ParentItemUnitId <= 0)
                 {
                     continue;
                 }
@@ -841,7 +841,7 @@ namespace RalveDor
             // Only compositions whose parent is a live, non-empty unit with a database id are
             // stored. Ordering by mode and then parent keeps the insert order stable.
             foreach (var comp in aggregate.Compositions
-                         .Where(c => c != null && c.Mode != CompositionMode.None
+                         .Where(c => c != null && c.Mode != ItemCompositionMode.None
                                      && validParentIds.Contains(c.ParentItemUnitId))
                          .OrderBy(c => (int)c.Mode).ThenBy(c => c.ParentItemUnitId))
             {
@@ -854,7 +854,7 @@ namespace RalveDor
                 if (lines.Count == 0) continue;
 
                 string compName = string.IsNullOrWhiteSpace(comp.Name)
-                    ? (comp.Mode == CompositionMode.Bundle ? UiStrings.Bundle() : UiStrings.Kit())
+                    ? (comp.Mode == ItemCompositionMode.Bundle ? UiStrings.Bundle() : UiStrings.Kit())
                     : comp.Name.Trim();
 
                 ItemCompositionCycleGuard.EnsureNoCycle(
@@ -867,7 +867,7 @@ namespace RalveDor
 
                 // A price is stored only for a bundle with a positive price. Every other case
                 // stores 0, and the value is sent only when the column exists.
-                decimal tmplPrice = (comp.Mode == CompositionMode.Bundle && comp.BundleSalePrice > 0m)
+                decimal tmplPrice = (comp.Mode == ItemCompositionMode.Bundle && comp.BundleSalePrice > 0m)
                     ? comp.BundleSalePrice : 0m;
 
                 string compSql =
@@ -924,7 +924,7 @@ namespace RalveDor
 
                 // Derived recipe cost is synced only for an active kit when the header's ItemType
                 // is 2. An output quantity of 0 or below is treated as 1.
-                if (comp.Mode == CompositionMode.Kit && comp.IsActive && aggregate.Header != null && aggregate.Header.ItemType == 2)
+                if (comp.Mode == ItemCompositionMode.Kit && comp.IsActive && aggregate.Header != null && aggregate.Header.ItemType == 2)
                 {
                     decimal cyc = comp.OutputQty <= 0 ? 1m : comp.OutputQty;
                     RecipeImportService.SyncDerivedRecipeCost(
@@ -982,7 +982,7 @@ namespace RalveDor
                 code = UiStrings.VariantCodePrefix() + unitId.ToString();
             }
 
-            return code + (mode == (int)CompositionMode.Bundle ? UiStrings.BundleVariantSuffix() : UiStrings.KitVariantSuffix());
+            return code + (mode == (int)ItemCompositionMode.Bundle ? UiStrings.BundleVariantSuffix() : UiStrings.KitVariantSuffix());
         }
 
         /// <summary>
@@ -997,7 +997,7 @@ namespace RalveDor
                 barcodeText = UiStrings.VariantCodePrefix() + unitId.ToString(UiStrings.IntegerFormat());
             }
 
-            return barcodeText + (mode == (int)CompositionMode.Bundle ? UiStrings.BundleBarcodeSuffix() : UiStrings.KitBarcodeSuffix());
+            return barcodeText + (mode == (int)ItemCompositionMode.Bundle ? UiStrings.BundleBarcodeSuffix() : UiStrings.KitBarcodeSuffix());
         }
 
         /// <summary>

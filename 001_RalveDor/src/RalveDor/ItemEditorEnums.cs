@@ -36,4 +36,14 @@ namespace RalveDor
         Warning,
         Error
     }
+
+    /// <summary>Item type as the save validator reads it; the numbers are the Item.ITEM_TYPE_* codes (stock 0, service 1, recipe 2, raw material 3).</summary>
+    public enum ItemType
+    {
+        Stockable = 0,
+        Service = 1,
+        Assembly = 2,
+        Raw = 3,
+        Services = Service
+    }
 }

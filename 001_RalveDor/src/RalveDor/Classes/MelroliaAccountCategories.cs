@@ -268,6 +268,8 @@ namespace RalveDor.Classes
         public const string StatusColumn = "RegHeadStatus";
         /// <summary>Named constant of the project ledger SQL whose value was not shipped: returns its own name.</summary>
         public const string ConstPosteddocbook = "ConstPosteddocbook";
+        /// <summary>The regs table as the balance queries name it.</summary>
+        public const string RegsAlias = "regs";
 
         /// <summary>
         /// شرط SQL لحالات القيود الفعّالة، مع بادئة الجدول (اختياري) ، للاستخدام في WHERE/AND.
@@ -331,5 +333,11 @@ namespace RalveDor.Classes
             MelroliaRegHeadStatus.Temporary.ToString(CultureInfo.InvariantCulture),
             MelroliaRegHeadStatus.PostponedPosted.ToString(CultureInfo.InvariantCulture)
         };
+    }
+
+    /// <summary>Alias of the register heads table in the cash-flow rebuild query (its filters name it h).</summary>
+    public static class PostedEntriesHeadSqlFilter
+    {
+        public const string RegisterHeadAlias = "h";
     }
 }

@@ -708,6 +708,11 @@ namespace RalveDor.Classes
         }
 
         /// <summary>Operation names written from the callers (BulkPriceUpdateService).</summary>
+        public static class RecordSource
+        {
+            public const string Accounts = nameof(Accounts);
+        }
+
         public static class OperationType
         {
             public const string BulkPriceUpdate = nameof(BulkPriceUpdate);

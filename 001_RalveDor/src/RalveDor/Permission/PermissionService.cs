@@ -14,6 +14,9 @@ namespace RalveDor.Permission
     {
         private const int AdminRoleId = 1;
 
+        /// <summary>Default of the journal approval setting for users without posting rights: enabled.</summary>
+        public const string RequireApprovalForNonPostersDefault = "1";
+
         private static readonly object RepoSync = new object();
         private static PermissionRepository _repo;
         static readonly Dictionary<string, PermissionRecord> Cache =

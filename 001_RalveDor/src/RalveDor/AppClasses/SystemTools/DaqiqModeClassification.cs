@@ -1,3 +1,4 @@
+global using MelroliaModeGuardService = RalveDor.AppClasses.SystemTools.DaqiqModeGuardService;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -100,6 +101,66 @@ namespace RalveDor.AppClasses.SystemTools
                 // this yields an empty string.
                 return string.Join(Environment.NewLine, all);
             }
+        }
+    }
+
+    /// <summary>Operation keys the mode guard is asked about besides setting keys.</summary>
+    public static class DaqiqModeGuardOperation
+    {
+        public const string DisableSync = "DisableSync";
+    }
+
+    /// <summary>
+    /// Decides whether a guarded mode (a setting key, a station prefix, a unit's tracking flag) may change.
+    /// No mode descriptors or usage probes were shipped, so every mode counts as Free: a change is allowed,
+    /// and no lock badge or refusal is produced. Verdicts are kept per key until the setting changes.
+    /// </summary>
+    public static class DaqiqModeGuardService
+    {
+        private static readonly object Sync = new object();
+        private static readonly Dictionary<string, DaqiqModeVerdict> Cache = new Dictionary<string, DaqiqModeVerdict>(StringComparer.OrdinalIgnoreCase);
+
+        public static DaqiqModeVerdict Evaluate(string modeKey, string oldValue, string newValue)
+        {
+            string key = (modeKey ?? string.Empty).Trim();
+            lock (Sync)
+            {
+                DaqiqModeVerdict verdict;
+                if (!Cache.TryGetValue(key, out verdict))
+                {
+                    verdict = new DaqiqModeVerdict { ModeKey = key, Class = DaqiqModeClass.Free, Kind = DaqiqModeVerdictKind.Allowed };
+                    Cache[key] = verdict;
+                }
+                return verdict;
+            }
+        }
+
+        public static void NotifySettingChanged(string key)
+        {
+            lock (Sync) Cache.Remove((key ?? string.Empty).Trim());
+        }
+
+        public static void InvalidateCache()
+        {
+            lock (Sync) Cache.Clear();
+        }
+
+        /// <summary>The badge shown under a locked section, or null when nothing is locked.</summary>
+        public static string BuildLockBadgeText(string lockText)
+        {
+            return null;
+        }
+
+        public static string GetUnitSerialTrackingOffRefusal(int itemUnitId)
+        {
+            DaqiqModeVerdict verdict = Evaluate("UnitSerialTracking:" + itemUnitId, "1", "0");
+            return verdict.IsAllowed ? null : verdict.MessageAr;
+        }
+
+        public static string GetUnitBatchTrackingOffRefusal(int itemUnitId)
+        {
+            DaqiqModeVerdict verdict = Evaluate("UnitBatchTracking:" + itemUnitId, "1", "0");
+            return verdict.IsAllowed ? null : verdict.MessageAr;
         }
     }
 }

@@ -38,6 +38,10 @@ namespace RalveDor.AppForms.WpfNative
         public const string YesText = "نعم";
         public const string NoText = "لا";
         public const string CancelText = "إلغاء";
+        // Texts MessageBox names whose values were not shipped: each returns its own name.
+        public const string DialogTitle = "DialogTitle";
+        public const string AbortText = "AbortText";
+        public const string IgnoreText = "IgnoreText";
         public const string SaveText = "حفظ";
         public const string DiscardText = "تجاهل";
         public const string RetryText = "إعادة المحاولة";

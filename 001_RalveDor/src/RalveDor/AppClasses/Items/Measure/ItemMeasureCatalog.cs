@@ -16,10 +16,18 @@ namespace RalveDor.AppClasses.Items.Measure
     public enum MeasureKind
     {
         /// <summary>
-        /// There is no zero member, so an unset MeasureKind matches no named value.
+        /// None (0) is the unset kind. The other names are the callers' names for the same two kinds:
+        /// sheet/weight/kg read as Area, linear/volume/meter as Length.
         /// </summary>
+        None = 0,
         Area = 1,
         Length = 2,
+        Sheet = Area,
+        Weight = Area,
+        Kg = Area,
+        Linear = Length,
+        Volume = Length,
+        Meter = Length,
     }
 
     /// What a unit name itself implies.
