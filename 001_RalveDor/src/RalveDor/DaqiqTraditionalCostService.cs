@@ -81,10 +81,10 @@ namespace RalveDor
                 // Only exceptions that are not user-facing validation reach here; those pass
                 // through the filter unwrapped.
                 throw ExceptionWrapper.Wrap(ex,
-                    RalveDor.Models.CanonicalText.Get("حل تكلفة الصنف (متوسط متحرك)", "Resolve item cost (Moving Average)"),
+                    RalveDor.Localization.MelroliaLocalizationCatalog.T("حل تكلفة الصنف (متوسط متحرك)", "Resolve item cost (Moving Average)"),
                     DaqiqErrorHandling.SRC_PRICE_COST_RESOLVERS,
                     "itemUnitId=" + itemUnitId,
-                    RalveDor.Models.CanonicalText.Get("تعذر تحديد تكلفة الصنف من حركات الوحدة الحالية. توقف العمل الآن لتجنب ترحيل حركة بـ 0 دينار أو حركة GIFT غير صالحة.", "Could not determine item cost from current unit transactions. Work is stopped now to avoid posting a 0-cost move or an invalid GIFT movement."),
+                    RalveDor.Localization.MelroliaLocalizationCatalog.T("تعذر تحديد تكلفة الصنف من حركات الوحدة الحالية. توقف العمل الآن لتجنب ترحيل حركة بـ 0 دينار أو حركة GIFT غير صالحة.", "Could not determine item cost from current unit transactions. Work is stopped now to avoid posting a 0-cost move or an invalid GIFT movement."),
                     DaqiqErrorCategory.Inventory,
                     DaqiqErrorHandling.Tr("إذا كان الصنف فعلاً موزعاً كهدية، افتح «📦 موزّع هدايا المتقدم» واستخدم «🔄 تحويل هدية إلى بيع» للسطر المناسب بدلاً من تحويل الطلب الحالي.", "If the item is truly a distributed gift, open 📦 Advanced Gift Distributor and use 🔄 Convert Gift to Sale on the appropriate line instead of converting the current order."),
                     itemUnitId.ToString());
@@ -131,10 +131,10 @@ namespace RalveDor
             catch (Exception ex) when (!DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 throw ExceptionWrapper.Wrap(ex,
-                    RalveDor.Models.CanonicalText.Get("تحميل رصيد التكلفة االلحظي", "Load carrying-cost balance"),
+                    RalveDor.Localization.MelroliaLocalizationCatalog.T("تحميل رصيد التكلفة االلحظي", "Load carrying-cost balance"),
                     DaqiqErrorHandling.SRC_PRICE_COST_RESOLVERS,
                     "asOf=" + asOf.ToString("yyyy-MM-dd"),
-                    RalveDor.Models.CanonicalText.Get("تعذر تحميل رصيد التكلفة اللحظي. قد تكون استعلامات التكلفة الحديثة ترجع جدول قرارات قديم مرتبط بمفتاح سلفي.", "Could not load the carrying-cost balance. Recent cost queries may return an old decisions table linked by a self-referencing key."),
+                    RalveDor.Localization.MelroliaLocalizationCatalog.T("تعذر تحميل رصيد التكلفة اللحظي. قد تكون استعلامات التكلفة الحديثة ترجع جدول قرارات قديم مرتبط بمفتاح سلفي.", "Could not load the carrying-cost balance. Recent cost queries may return an old decisions table linked by a self-referencing key."),
                     DaqiqErrorCategory.Inventory);
             }
         }
@@ -187,10 +187,10 @@ namespace RalveDor
             catch (Exception ex) when (!DaqiqErrorHandling.IsUserFacingValidation(ex))
             {
                 throw ExceptionWrapper.Wrap(ex,
-                    RalveDor.Models.CanonicalText.Get("حساب تكلفة خروج طبقات FIFO", "Compute FIFO layer outflow cost"),
+                    RalveDor.Localization.MelroliaLocalizationCatalog.T("حساب تكلفة خروج طبقات FIFO", "Compute FIFO layer outflow cost"),
                     DaqiqErrorHandling.SRC_PRICE_COST_RESOLVERS,
                     "itemUnitId=" + itemUnitId + ", storeId=" + storeId,
-                    RalveDor.Models.CanonicalText.Get("تعذر حساب تكلفة الخروج من طبقات المخزون. أعد التحقق من حركات الوحدة أو استخدم التحويل المحاسبي المراجع قبل ترحيل الكمية.", "Could not compute the outflow cost from inventory layers. Revalidate the unit transactions or use the reviewed accounting conversion before posting the quantity."),
+                    RalveDor.Localization.MelroliaLocalizationCatalog.T("تعذر حساب تكلفة الخروج من طبقات المخزون. أعد التحقق من حركات الوحدة أو استخدم التحويل المحاسبي المراجع قبل ترحيل الكمية.", "Could not compute the outflow cost from inventory layers. Revalidate the unit transactions or use the reviewed accounting conversion before posting the quantity."),
                     DaqiqErrorCategory.Inventory,
                     DaqiqErrorHandling.Tr(
                         "افتح تاريخ الحركات لهذه الوحدة وراجع الحركات السالبة أو غير المرتبطة بشراء سابق.",

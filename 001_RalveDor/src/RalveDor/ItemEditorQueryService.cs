@@ -84,7 +84,7 @@ namespace RalveDor
             DataTable headerTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.Liz(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 headerTable);
 
             if (headerTable.Rows.Count == 0)
@@ -129,7 +129,7 @@ namespace RalveDor
             DataTable unitsTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.LJa(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 unitsTable);
 
             foreach (DataRow row in unitsTable.Rows)
@@ -169,7 +169,7 @@ namespace RalveDor
             DataTable barcodesTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.LJB(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 barcodesTable);
 
             foreach (DataRow row in barcodesTable.Rows)
@@ -198,7 +198,7 @@ namespace RalveDor
             DataTable storeTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.LJb(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 storeTable);
 
             foreach (DataRow row in storeTable.Rows)
@@ -225,7 +225,7 @@ namespace RalveDor
             DataTable accountsTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.LJC(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 accountsTable);
 
             // With no row, OperationalAccounts is still set, to an inactive empty record, so it is
@@ -263,7 +263,7 @@ namespace RalveDor
             DataTable compositionsTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.LJd() + bundlePriceSelect + Localization2.UiStrings.LJE(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 compositionsTable);
 
             // With no compositions the lines query is skipped.
@@ -274,7 +274,7 @@ namespace RalveDor
             // each composition by id in the loop below, at a cost of compositions times lines.
             _db.GetData(
                 Localization2.UiStrings.LJe(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 linesTable);
 
             foreach (DataRow row in compositionsTable.Rows)
@@ -328,7 +328,7 @@ namespace RalveDor
             DataTable scaleTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.LJF(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 scaleTable);
 
             foreach (DataRow row in scaleTable.Rows)
@@ -354,7 +354,7 @@ namespace RalveDor
             DataTable pharmaTable = new DataTable();
             _db.GetData(
                 Localization2.UiStrings.GBQ(),
-                new MySqlParameter(Localization2.UiStrings.CvC(), itemId),
+                new[] { new MySqlParameter(Localization2.UiStrings.CvC(), itemId) },
                 pharmaTable);
 
             // With no row, aggregate.Pharmacy is left as it was.

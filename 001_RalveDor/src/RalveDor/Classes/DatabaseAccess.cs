@@ -761,10 +761,6 @@ namespace RalveDor.Classes
             GetData(sql, parameters, dt);
             return dt;
         }
-        public void GetData(string sql, MySqlParameter parameter, DataTable dataTable)
-        {
-            GetData(sql, new[] { parameter }, dataTable);
-        }
         public void GetData(string sql, MySqlParameter[] parameters, DataTable dataTable)
         {
             if (dataTable == null) throw new ArgumentNullException(nameof(dataTable));

@@ -72,7 +72,7 @@ namespace RalveDor.Models
         {
             // When the sector group is not visible, only rows whose stored type equals one of
             // these three literals are returned. Otherwise no type filter is appended.
-            string businessTypeFilter = global::RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSectorGroupVisible(true) ? string.Empty : " AND cc.CostCenterType IN ('عام', 'معاملات', 'مشروع') ";
+            string businessTypeFilter = global::RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSectorGroupVisible("nav.projects") ? string.Empty : " AND cc.CostCenterType IN ('عام', 'معاملات', 'مشروع') ";
             Dt_Get_Lkp = new DataTable();
 
             MySqlParameter[] Params_Get_Lkp = {

@@ -317,10 +317,10 @@ namespace RalveDor.Models
                 {
                     AuditTrailService audit = new((DatabaseAccess)null);
                     audit.Log(
-                        operationType: "SettingsChanged",
-                        objectType: "PostingAccountRuleRow",
-                        objectKey: ruleKey,
-                        summary: $"تمّ ربط قاعدة ترحيل « {ruleName} » تلقائيّاً بالحساب « {defaultCode} » بناء على القيمة المرجعيّة في الإعداد، " +
+                        actionCode: "SettingsChanged",
+                        entityName: "PostingAccountRuleRow",
+                        entityRef: ruleKey,
+                        details: $"تمّ ربط قاعدة ترحيل « {ruleName} » تلقائيّاً بالحساب « {defaultCode} » بناء على القيمة المرجعيّة في الإعداد، " +
                                  $"بعد التحقق من تطابق نوع الحساب.",
                         userId);
                 }

@@ -19,6 +19,10 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        /// <summary>Setting rows named by the posting lock and installment services.</summary>
+        public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
+        public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;
+
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without
         /// requerying until the entry expires.

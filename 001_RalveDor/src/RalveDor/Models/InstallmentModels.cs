@@ -9,6 +9,13 @@ namespace RalveDor.Models
     /// </summary>
     public sealed class InstallmentInterestProfile
     {
+        // Mode and bracket-rule codes named by InvoiceInstallmentService; their stored text was not shipped.
+        public const string MODE_NONE = "MODE_NONE";
+        public const string MODE_PERCENT = "MODE_PERCENT";
+        public const string MODE_FIXED = "MODE_FIXED";
+        public const string MODE_BRACKET = "MODE_BRACKET";
+        public const string RULE_PRORATA = "RULE_PRORATA";
+
         public int ProfileID;
         public string ProfileName = string.Empty;
         public string Mode = InstallmentPlanConstants.InterestModeGeometric;
@@ -28,6 +35,14 @@ namespace RalveDor.Models
     /// </summary>
     public sealed class InstallmentDraftLine
     {
+        // Status codes named by InvoiceInstallmentService; paid is the plan constant, the others were not shipped.
+        public const string STATUS_PAID = InstallmentPlanConstants.InstStatusPaid;
+        public const string STATUS_PARTIAL = "STATUS_PARTIAL";
+        public const string STATUS_PARTIAL_OVERDUE = "STATUS_PARTIAL_OVERDUE";
+        public const string STATUS_OVERDUE = "STATUS_OVERDUE";
+        public const string STATUS_DUE = "STATUS_DUE";
+        public const string STATUS_NOT_DUE = "STATUS_NOT_DUE";
+
         public int SeqNo;
         public DateTime DueDate;
         public decimal AmountBC;

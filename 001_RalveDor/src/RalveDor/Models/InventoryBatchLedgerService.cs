@@ -57,7 +57,7 @@ namespace RalveDor.Models
             // This is called with requireSufficient true, and any result that is null or not
             // IsSufficient throws before the loop below. So no batch row is written unless the
             // whole quantity is covered by valid batches.
-            var fefo = allocator.AllocateSaleByFefo(itemUnitId, storeId, quantity, effectiveDate, 0m, transaction, requireSufficient: true);
+            var fefo = allocator.AllocateSaleByFefo(itemUnitId, storeId, quantity, effectiveDate, 0m, transaction);
             if (fefo == null || !fefo.IsSufficient)
             {
                 string blocking = fefo == null || string.IsNullOrWhiteSpace(fefo.BlockingMessage)

@@ -67,7 +67,7 @@ namespace RalveDor.Models
                 throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("قالب نقطة البيع غير موجود."));
             DaqiqPrintCenterService.SetTemplateCode(DaqiqPrintCenterService.KeyPos, code);
             // The POS choice is also kept in the user's invoice preferences.
-            InvoiceUserPreferenceService.Mutate(pref => pref.PosSelectedPrintTemplate = code);
+            InvoiceUserPreferenceService.Save(pref => pref.PosSelectedPrintTemplate = code);
             var app = DaqiqInvoicePrintAppearanceStore.Load();
             // Turkish is tested first, so a code containing both "Turkish" and "Eng" counts as
             // Turkish. A code matching none of the three names still saves to the print center and

@@ -40,6 +40,8 @@ namespace RalveDor.Models
     public enum DaqiqCostPolicyCode
     {
         FIFO = 0,
-        WAVG = 1
+        WAVG = 1,
+        /// <summary>The policy PurchaseLandedCostService checks to restrict a landed cost to its own invoice's layers.</summary>
+        DAQIQ = 2
     }
 }

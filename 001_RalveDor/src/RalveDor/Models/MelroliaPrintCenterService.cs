@@ -30,6 +30,11 @@ namespace RalveDor.Models
     /// </summary>
     public static class MelroliaPrintCenterService
     {
+        /// <summary>Document keys of the invoice template choices (InvoiceTemplateSettingsService).</summary>
+        public const string KeyArabic = DocumentKeys.InvoiceArabic;
+        public const string KeyForeign = DocumentKeys.InvoiceForeign;
+        public const string KeyPos = DocumentKeys.InvoicePos;
+
         public static class DocumentKeys
         {
             public const string InvoicePro = "Invoice.Pro";
@@ -1990,7 +1995,7 @@ namespace RalveDor.Models
             MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(
                 printingSystem.PageSettings != null && printingSystem.PageSettings.PaperKind == DevExpress.Drawing.Printing.DXPaperKind.A5
                     ? MelroliaPrintPaper.A5
-                    : MelroliaPrintPaper.ReceiptRoll,
+                    : MelroliaPrintPaper.Roll,
                 profileKey);
 
             SettingsService.Printing.PrintConfig config = target.Config;
@@ -2296,7 +2301,7 @@ namespace RalveDor.Models
             // values become 1 copy.
             if (overrides != null && overrides.Copies.HasValue)
             {
-                settings.Copies = (short)Math.Max(1, overrides.Copies.Value);
+                settings.Copies = (short)Math.Max((short)1, overrides.Copies.Value);
             }
             else if (config != null)
             {

@@ -46,3 +46,31 @@ namespace RalveDor.Models
         public const string InterestModeGeometric = "InterestModeGeometric";
     }
 }
+namespace RalveDor.Models
+{
+    // Names their callers use whose values were not shipped: each returns its own name.
+    public static partial class ClsKeys
+    {
+        public const string IDisplay = "IDisplay";
+    }
+
+    public static partial class DaqiqAppErrorCodes
+    {
+        public const string AUDIT_WRITE_FAILED = "AUDIT_WRITE_FAILED";
+        public const string INSTALLMENT_PROFIT_REPORT_FAILED = "INSTALLMENT_PROFIT_REPORT_FAILED";
+    }
+
+    public static partial class MelroliaCanonicalStrings
+    {
+        public static class Catalog
+        {
+            public const string CostCenterReferenceColumn = "CostCenterReferenceColumn";
+            public const string TableName = "TableName";
+        }
+    }
+
+    public static partial class MelroliaCostCenterConstants
+    {
+        public const string ErrPointValidateCostCenterDeleteDependencies = "ErrPointValidateCostCenterDeleteDependencies";
+    }
+}

@@ -437,7 +437,7 @@ namespace RalveDor.Models
                         regHeadId = head.PostFromLines(ClsMain.Instance.GetRefCode(), RegHeadTypeAdjustment,
                             Truncate(memo, 500), UiStrings.Oa(), userId, fyId, v.CenterId > 0 ? (int?)v.CenterId : null,
                             date.Date, lines, false, tx, currencyId, currencyId, 1, date.Date, UiStrings.Bdn(),
-                            source_doc_type: UiStrings.LsC(), source_doc_id: invoiceId);
+                            sourceDocType: UiStrings.LsC(), sourceDocId: invoiceId);
                         // A non-positive id counts as a failed posting.
                         if (regHeadId <= 0)
                         {
@@ -473,7 +473,7 @@ namespace RalveDor.Models
 
                         new AuditTrailService(con, tx).Log(UiStrings.bMH(), UiStrings.aEa(), regHeadId.ToString(CultureInfo.InvariantCulture),
                             memo + UiStrings.CCk() + charge.ToString(UiStrings.baM(), CultureInfo.InvariantCulture) + UiStrings.HTL() + v.Groups.Sum(g => g.InventoryPart).ToString(UiStrings.baM(), CultureInfo.InvariantCulture) + UiStrings.HTl() + v.Groups.Sum(g => g.CogsPart).ToString(UiStrings.baM(), CultureInfo.InvariantCulture),
-                            userId, fyId: fyId);
+                            userId, fiscalYearId: fyId);
                     });
                 }
             }
@@ -655,7 +655,7 @@ namespace RalveDor.Models
                         int revId = head.PostFromLines(ClsMain.Instance.GetRefCode(), RegHeadTypeAdjustment,
                             Truncate(memo, 500), UiStrings.Oa(), userId, fyId, centerId > 0 ? (int?)centerId : null,
                             DateTime.Today, lines, false, tx, currencyId, currencyId, 1, DateTime.Today, UiStrings.Bdn(),
-                            source_doc_type: UiStrings.LsC(), source_doc_id: invoiceId);
+                            sourceDocType: UiStrings.LsC(), sourceDocId: invoiceId);
                         if (revId <= 0)
                         {
                             throw UserFacing(UiStrings.LsL());
@@ -669,7 +669,7 @@ namespace RalveDor.Models
 
                         new AuditTrailService(con, tx).Log(UiStrings.bMP(), UiStrings.aEa(), regHeadId.ToString(CultureInfo.InvariantCulture),
                             memo + UiStrings.CCk() + total.ToString(UiStrings.baM(), CultureInfo.InvariantCulture),
-                            userId, fyId: fyId);
+                            userId, fiscalYearId: fyId);
                     });
                 }
             }

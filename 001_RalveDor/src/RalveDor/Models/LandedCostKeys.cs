@@ -1,0 +1,28 @@
+namespace RalveDor.Models
+{
+    /// <summary>Grouping key (item unit, store) of the landed-cost lines; equal when both parts are equal.</summary>
+    public readonly struct ItemStoreKey<TUnit, TStore>
+    {
+        public ItemStoreKey(TUnit itemUnitId, TStore storeId)
+        {
+            ItemUnitId = itemUnitId;
+            StoreId = storeId;
+        }
+
+        public TUnit ItemUnitId { get; }
+        public TStore StoreId { get; }
+    }
+
+    /// <summary>Grouping key (unit U, store S) of the stock layers a landed cost is spread over.</summary>
+    public readonly struct StockLayerKey<TUnit, TStore>
+    {
+        public StockLayerKey(TUnit u, TStore s)
+        {
+            U = u;
+            S = s;
+        }
+
+        public TUnit U { get; }
+        public TStore S { get; }
+    }
+}
