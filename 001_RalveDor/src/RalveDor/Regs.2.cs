@@ -593,6 +593,23 @@ namespace RalveDor
                 + Environment.NewLine + UiStrings.LAT()));
         }
 
+        /// <summary>Account labels (code and name by account id) for the refused-accounts message.</summary>
+        private sealed class AccountLabelFormatter
+        {
+            public Dictionary<int, (string, string)> map;
+
+            public bool HasAccountLabel((int AccountId, decimal Debit, decimal Credit) candidate)
+            {
+                return map.ContainsKey(candidate.AccountId);
+            }
+
+            public string FormatAccountLabel(IGrouping<int, (int AccountId, decimal Debit, decimal Credit)> group)
+            {
+                (string code, string name) = map[group.Key];
+                return code + " - " + name;
+            }
+        }
+
         /// <summary>
         /// Checks cash and suspended projects, then writes every detail row of the entry.
         /// </summary>

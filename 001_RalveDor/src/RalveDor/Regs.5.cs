@@ -16,6 +16,9 @@ namespace RalveDor
     public partial class Regs : Classes.Classes_General.ClsStatic
     {
 
+        /// <summary>Extra condition of the cash-balance queries for complete documents; its text was not shipped, so none is added.</summary>
+        private const string documentCompleteSql = "";
+
         internal void CheckCashBalances(
             IEnumerable<(int accId, decimal debit, decimal credit, int currencyId, decimal fcyDebit, decimal fcyCredit)> amounts,
             int fiscalYearId, int regHeadType, MySqlTransaction transaction)

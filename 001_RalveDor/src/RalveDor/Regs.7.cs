@@ -17,6 +17,9 @@ namespace RalveDor
 {
     public partial class Regs : global::RalveDor.Classes.Classes_General.ClsStatic
     {
+        /// <summary>Quantity column of the transfer lines; its name was not shipped, so it is its own name.</summary>
+        private const string TifQuantityColumn = "TifQuantityColumn";
+
         /// <summary>
         /// دالة موحدة لترحيل السندات (قبض / صرف).
         /// </summary>
@@ -120,6 +123,27 @@ namespace RalveDor
             // A blank or whitespace paper number falls back to the voucher code.
             var noPaper = string.IsNullOrWhiteSpace(sanad.ShNoPaper) ? sanad.ShCode : sanad.ShNoPaper;
             int lineNo = 1;
+
+            // One voucher line of an account: the side it is posted on, its center, and its foreign
+            // amount on that same side.
+            RegPostingLine CreatePostingLine(SanadPostingAccountLine account, decimal debit, decimal credit, int? centerId)
+            {
+                return new RegPostingLine
+                {
+                    AccID = account.AccID,
+                    Debit = debit,
+                    Credit = credit,
+                    DebitFC = debit != 0 ? account.AmountFC : null,
+                    CreditFC = credit != 0 ? account.AmountFC : null,
+                    CurrencyID = account.CurrencyID,
+                    ExchangeRate = account.ExchangeRate,
+                    RegType = regTypeText,
+                    Notes = sanad.ShNotes,
+                    NoPaper = noPaper,
+                    LineNo = lineNo++,
+                    CostCenterID = centerId
+                };
+            }
             decimal total = accounts.Sum(a => a.Amount);
             int? partyAcc = accounts[0].AccID;
             decimal applied = total;
@@ -381,7 +405,7 @@ namespace RalveDor
                 int advanceAccountId = projectResolver.ResolveProjectAccount(
                     resolvedCenter,
                     ProjectAccountResolver.ProjectAccountRole.Advances,
-                    autoCreate: true);
+                    required: true);
 
                 foreach (SanadPostingAccountLine account in accounts)
                 {
@@ -402,7 +426,7 @@ namespace RalveDor
                 int wipAccountId = projectResolver.ResolveProjectAccount(
                     resolvedCenter,
                     ProjectAccountResolver.ProjectAccountRole.Wip,
-                    autoCreate: true);
+                    required: true);
 
                 foreach (SanadPostingAccountLine account in accounts)
                 {

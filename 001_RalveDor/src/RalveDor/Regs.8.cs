@@ -235,7 +235,7 @@ namespace RalveDor
                 throw new InvalidOperationException(RalveDor.Classes.AssetEntryOwnership.DescribeRefusal(
                     ownership, "این سند به‌خودی در ماژول ثبت شده و از واحد آن مصرف گردیده است."));
 
-            string accountingStatus = Convert.ToString(ds.Rows[0]["Status_"]) ?? DraftAccountingStatus;
+            string accountingStatus = Convert.ToString(ds.Rows[0]["Status_"]) ?? StatusTemporary;
             bool isCancelled = ds.Rows[0]["IsCancelled"] != DBNull.Value && Convert.ToBoolean(ds.Rows[0]["IsCancelled"]);
             bool isReversal = ds.Rows[0]["IsReversal"] != DBNull.Value && Convert.ToBoolean(ds.Rows[0]["IsReversal"]);
             if (IsLockedAccountingStatus(accountingStatus))

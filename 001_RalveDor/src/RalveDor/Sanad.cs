@@ -22,6 +22,11 @@ namespace RalveDor
         public const string ProjectAccountingModeAdvanceReceipt = "ProjectAdvanceReceipt";
         public const string ProjectAccountingModeCapitalizedPayment = "ProjectCapitalizedPayment";
         public const string ProjectAccountingModeProjectExpensePayment = "ProjectExpensePayment";
+        // Modes the posting code (Regs) also checks; their stored text was not shipped: each is its own name.
+        public const string ProjectAccountingModeProfitCenterOnly = "ProjectAccountingModeProfitCenterOnly";
+        public const string ProjectAccountingModeWipAccount = "ProjectAccountingModeWipAccount";
+        public const string ProjectAccountingModeRevenueRecognition = "ProjectAccountingModeRevenueRecognition";
+        public const string ProjectAccountingModePostCompletion = "ProjectAccountingModePostCompletion";
 
         public enum TasdedDiscountKind
         {

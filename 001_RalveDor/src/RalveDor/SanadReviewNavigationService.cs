@@ -456,7 +456,7 @@ namespace RalveDor
                     note,
                     currency,
                     selection.PaperSize,
-                    printCount: 1);
+                    vouchersPerPage: 1);
             }
             else
             {
@@ -467,15 +467,15 @@ namespace RalveDor
                     treasury,
                     note,
                     type,
-                    debitFC: amount,
-                    creditFC: 0,
-                    rate: 0,
-                    currencyCode: currency,
-                    scheme: scheme,
-                    accountDescription: treasury,
-                    narration: note,
+                    amount: amount,
+                    balance: 0,
+                    remaining: 0,
+                    currName: currency,
+                    externalDocNo: scheme,
+                    cashBoxName: treasury,
+                    sanadNotes: note,
                     paperSize: selection.PaperSize,
-                    printCount: 1);
+                    vouchersPerPage: 1);
             }
 
             SanadPrintService.ApplyPaperSize(report, selection.PaperSize);
@@ -610,7 +610,7 @@ SELECT DISTINCT j.Inv_refH FROM tbl_Acc_AccHead_Joint j WHERE j.Inv_refH IN (" +
                 var type = string.IsNullOrWhiteSpace(r.ShTypeName) ? SanadPrintConstants.DefaultType : r.ShTypeName;
                 // Invariant culture keeps the date digits and separators the same whatever the
                 // user's locale.
-                var date = (r.ShDate ?? DateTime.Now).ToString(ClsMain.en_dateTimeFormat, CultureInfo.InvariantCulture);
+                var date = (r.ShDate ?? DateTime.Now).ToString(RalveDor.AppForms.WpfNative.DaqiqFormats.DateTime, CultureInfo.InvariantCulture);
                 return type + " شماره " + (r.ShCode ?? string.Empty) + " با تاریخ " + date + " نمایش گذاشته شده است.";
             }
 

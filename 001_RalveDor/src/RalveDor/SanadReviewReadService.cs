@@ -363,7 +363,7 @@ namespace RalveDor
                 cls.GetData(linesSql, new[] { new MySqlParameter("@Id", shId) }, detTable);
                 cancellationToken.ThrowIfCancellationRequested();
 
-                var lines = dto.Lines;
+                var lines = (List<SanadLineDto>)dto.Lines;
                 foreach (DataRow r in detTable.Rows)
                 {
                     lines.Add(new SanadLineDto

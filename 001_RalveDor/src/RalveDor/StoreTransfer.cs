@@ -895,7 +895,7 @@ namespace RalveDor
                 RalveDor.AppClasses.Items.MelroliaSerialService.ReverseWriteOff(tx, transferID, global::App.AppSettings2.Default.CurrentUserID, global::App.AppSettings2.Default.CurrentCostCenterID > 0 ? (int?)global::App.AppSettings2.Default.CurrentCostCenterID : default(int?));
                 // Costing and batch-ledger effects are reversed by document type, TransferID and
                 // MovementRef. The header must still exist here, because later steps remove it.
-                ItemCostingEngine.ReverseDocEffects(tx, ItemCostingEngine.DOC_STORE_TRANSFER, transferID);
+                ItemCostingEngine.ReverseDocEffects(tx, ItemCostingEngine.DocTypeTransfer, transferID);
                 InventoryBatchLedgerService.ReverseByRef(tx, movementRef, transferID);
 
                 // حذف القيد من Journal

@@ -19,6 +19,9 @@ namespace RalveDor.Classes
         DepreciationRun = 1,
         Disposal = 2,
         Event = 3,
+        // Callers' names for an entry no asset process owns.
+        AdHoc = None,
+        Plain = None,
     }
 
     public enum AssetImpairmentFamily

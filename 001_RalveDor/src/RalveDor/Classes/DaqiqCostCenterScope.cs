@@ -77,12 +77,12 @@ namespace RalveDor.Classes
             return lock_id;
         }
 
-        public static bool CanAccessCenter(int? documentCenterId, string formName = null, bool allowSubtree = true)
+        public static bool CanAccessCenter(int? documentCenterId, string formName = null, bool allowSubtree = true, bool allowGlobal = false)
         {
             int lock_id = GetLockedCenterId(formName);
             if (lock_id <= 0) return true;
-            // When locked, a document without a center is denied.
-            if (!documentCenterId.HasValue || documentCenterId.Value <= 0) return false;
+            // When locked, a document without a center is denied unless the caller allows global documents.
+            if (!documentCenterId.HasValue || documentCenterId.Value <= 0) return allowGlobal;
             if (documentCenterId.Value == lock_id) return true;
             // With allowSubtree false, only an exact match passes.
             return allowSubtree && IsDescendantOf(lock_id, documentCenterId.Value);

@@ -806,6 +806,19 @@ namespace RalveDor.Classes
             GetData(sql, parArr, dataTable);
         }
 
+        // ExecuteNonQuery on the caller's transaction; without one it is the plain ExecuteNonQuery.
+        public int ExecuteNonQuery(string sql, MySqlTransaction transaction, params MySqlParameter[] parameters)
+        {
+            if (transaction == null)
+                return ExecuteNonQuery(sql, parameters);
+            using (var cmd = PrepareCommand(sql, transaction.Connection, transaction))
+            {
+                if (parameters != null && parameters.Length > 0)
+                    cmd.Parameters.AddRange(parameters);
+                return ExecuteGuarded(() => cmd.ExecuteNonQuery());
+            }
+        }
+
         // ExecuteNonQuery: INSERT/UPDATE/DELETE workhorse, non-scoped and transactional paths.
         public int ExecuteNonQuery(string sql, params MySqlParameter[] parameters)
         {

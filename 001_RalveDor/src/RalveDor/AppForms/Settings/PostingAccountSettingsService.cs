@@ -36,6 +36,14 @@ namespace RalveDor.AppForms.Settings
         /// </summary>
         public const string HiddenFamilyNote = "عائلة غير مفعّلة";
 
+        // Rule keys under the names the posting code (Regs) uses.
+        public const string SalesDiscountAllowedKey = PostingRuleKeys.SanadAllowedCollectionDiscount;
+        public const string PurchaseDiscountEarnedKey = PostingRuleKeys.SanadEarnedPaymentDiscount;
+        public const string HwdAbnormalLoss = PostingRuleKeys.StoreShortageAbnormal;
+        public const string RawMaterialDefaultInventory = PostingRuleKeys.InvoiceInventoryRawMaterial;
+        public const string CraftedDefaultInventory = PostingRuleKeys.InvoiceInventoryFinished;
+        public const string GeneralMerchandiseInventory = PostingRuleKeys.InvoiceInventoryGoods;
+
         static PostingAccountSettingsService()
         {
             // Runs once per AppDomain, before the type is first used. It registers

@@ -16,6 +16,10 @@ namespace RalveDor.AppForms.WpfNative
         public const string DateTime = "yyyy/MM/dd HH:mm";
         public const string DateTimeSeconds = "yyyy/MM/dd HH:mm:ss";
         public const string Time = "HH:mm";
+        /// <summary>Grouped whole numbers, the Money pattern with no decimals.</summary>
+        public const string Number = "n0";
+        /// <summary>Grid money columns: the Money pattern with two decimals.</summary>
+        public const string MoneyColumnFormat = "n2";
         public const int MaxMoneyDecimals = 7;
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
