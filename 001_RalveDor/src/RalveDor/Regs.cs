@@ -22,6 +22,10 @@ namespace RalveDor
         public const string StatusPermanent = "دائمي";
         public const string StatusPosted = "مرحل";
         public const string StatusClosed = "مقفل";
+        /// <summary>Status an approved manual entry gets (the permanent status).</summary>
+        public const string RegHeadStatus_Approved = StatusPermanent;
+        /// <summary>Entity name of journal rows in the audit trail; its text was not shipped.</summary>
+        public const string RegTablesForAudit = "RegTablesForAudit";
         public const string VersionStampColumn = "DocVersionStamp";
         private const int RegHeadNotesMaxLength = 500;
         private const int RegNotesMaxLength = 500;

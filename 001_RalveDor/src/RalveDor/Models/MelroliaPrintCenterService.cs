@@ -34,6 +34,14 @@ namespace RalveDor.Models
         public const string KeyArabic = DocumentKeys.InvoiceArabic;
         public const string KeyForeign = DocumentKeys.InvoiceForeign;
         public const string KeyPos = DocumentKeys.InvoicePos;
+        /// <summary>Setting row of the restaurant front (daily receipt) printer.</summary>
+        public const string DailyReceiptPrinterSettingKey = DaqiqSettingKeys.RestaurantReceiptPrinter;
+        // Front receipt modes and the mobile POS template code named by the kitchen printer; their
+        // stored text was not shipped: each is its own name.
+        public const string FrontReceiptModeHall = "FrontReceiptModeHall";
+        public const string FrontReceiptModeCategoryWindows = "FrontReceiptModeCategoryWindows";
+        public const string FrontReceiptModeCategoryBlocks = "FrontReceiptModeCategoryBlocks";
+        public const string TemplateMobilePos = "TemplateMobilePos";
 
         public static class DocumentKeys
         {

@@ -312,6 +312,9 @@ namespace RalveDor.Models
             {
                 /// <summary>Settings key of the master “show preview by default” flag.</summary>
                 public const string MasterShowPreviewDefaultKey = "PrintCenter.MasterShowPreviewDefault";
+                /// <summary>Profiles of the restaurant kitchen and front (receipt) stations.</summary>
+                public const string StationKitchen = Keys.Restaurant_Kitchen;
+                public const string StationFront = Keys.Restaurant_Receipt;
                 private const string RepositoryKey = "printing.profiles";
                 private static bool _storeFailureLogged;
 

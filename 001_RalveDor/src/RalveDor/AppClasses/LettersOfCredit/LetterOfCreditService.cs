@@ -2404,3 +2404,21 @@ namespace RalveDor.AppClasses.LettersOfCredit
         #endregion [DB Helpers]
     }
 }
+
+namespace RalveDor.AppClasses.LettersOfCredit
+{
+    /// <summary>Posting types of a letter of credit: the goods and the capital-assets rule keys.</summary>
+    public static class PostingTypes
+    {
+        public const string LetterOfCredit = RalveDor.AppForms.Settings.PostingRuleKeys.LetterOfCreditGoods;
+        public const string CapitalLetterOfCredit = RalveDor.AppForms.Settings.PostingRuleKeys.LetterOfCreditAssets;
+    }
+
+    // Names their callers use whose values were not shipped: each returns its own name.
+    public static class SettingsPostingTypes
+    {
+        public const string CapitalLetterOfCreditOpeningFee = "CapitalLetterOfCreditOpeningFee";
+        public const string InventoryFifo = "InventoryFifo";
+        public const string LetterOfCreditOpeningFee = "LetterOfCreditOpeningFee";
+    }
+}

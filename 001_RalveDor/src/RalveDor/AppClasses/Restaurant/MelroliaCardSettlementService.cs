@@ -265,4 +265,14 @@ ORDER BY iv.InvoiceDate, fis.SplitRecID";
             return result!;
         }
     }
+
+    /// <summary>Posting rules of card settlement: the rule keys, and the labels shown when a rule is unset.</summary>
+    public static class AccountPostingService
+    {
+        public const string CardPosClearingAccountCode = RalveDor.AppForms.Settings.PostingRuleKeys.PosCardClearing;
+        public const string BankCardCommissionExpenseAccountCode = RalveDor.AppForms.Settings.PostingRuleKeys.BankCardCommissionExp;
+        // Labels whose text was not shipped: each is its own name.
+        public const string CardPosClearingAccountId = "CardPosClearingAccountId";
+        public const string BankCardCommissionExpenseAccountId = "BankCardCommissionExpenseAccountId";
+    }
 }

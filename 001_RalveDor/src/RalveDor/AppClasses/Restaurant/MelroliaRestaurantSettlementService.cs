@@ -1049,3 +1049,14 @@ namespace RalveDor.AppClasses.Restaurant
         }
     }
 }
+
+namespace RalveDor.AppForms.Settings
+{
+    /// <summary>Posting rules the restaurant settlement resolves: sales revenue is the invoice rule; the others were not shipped and each is its own name.</summary>
+    public static class AccountCodes
+    {
+        public const string SalesRevenue = PostingRuleKeys.InvoiceSalesRevenue;
+        public const string RevenueStandardSales = "RevenueStandardSales";
+        public const string BankDefault = "BankDefault";
+    }
+}

@@ -117,6 +117,10 @@ public sealed class ResolvedInvoiceItemBehavior
 
 public sealed class InvoicePaymentSplit
 {
+    /// <summary>Method kinds the restaurant settlement tests: a cash-box payment is "Cash" as the invoice screen writes it; the account kind was not shipped.</summary>
+    public const string MethodKindCashBox = "Cash";
+    public const string MethodKindAccount = "MethodKindAccount";
+
     public int CashBoxID { get; set; }
     public string CashBoxName { get; set; }
     public decimal Amount { get; set; }

@@ -43,6 +43,14 @@ namespace RalveDor.AppForms.Settings
         public const string RawMaterialDefaultInventory = PostingRuleKeys.InvoiceInventoryRawMaterial;
         public const string CraftedDefaultInventory = PostingRuleKeys.InvoiceInventoryFinished;
         public const string GeneralMerchandiseInventory = PostingRuleKeys.InvoiceInventoryGoods;
+        public const string KeyLeasePayableShort = PostingRuleKeys.LeaseLiabilityShortTerm;
+        public const string KeyLeasePayableLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseLiabilityLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseInterestDebit = PostingRuleKeys.LeaseInterestExpense;
+        public const string KeyRetention = PostingRuleKeys.ProjectRetentionReceivable;
+        // Keys the callers name whose rows were not shipped: each is its own name.
+        public const string KeyLeaseFinanceCredit = "KeyLeaseFinanceCredit";
+        public const string SuffixSalesDiscountAccountID = "SuffixSalesDiscountAccountID";
 
         static PostingAccountSettingsService()
         {
