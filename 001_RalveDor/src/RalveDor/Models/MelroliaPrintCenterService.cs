@@ -34,6 +34,19 @@ namespace RalveDor.Models
         public const string ModuleMultiCurrencyVoucher = nameof(ModuleMultiCurrencyVoucher);
         public const string ReportSizeA4 = nameof(ReportSizeA4);
         public const string ReportSizeThermal = nameof(ReportSizeThermal);
+        /// <summary>Document keys of the invoice template choices (InvoiceTemplateSettingsService).</summary>
+        public const string KeyArabic = DocumentKeys.InvoiceArabic;
+        public const string KeyForeign = DocumentKeys.InvoiceForeign;
+        public const string KeyPos = DocumentKeys.InvoicePos;
+        /// <summary>Setting row of the restaurant front (daily receipt) printer.</summary>
+        public const string DailyReceiptPrinterSettingKey = DaqiqSettingKeys.RestaurantReceiptPrinter;
+        // Front receipt modes and the mobile POS template code named by the kitchen printer; their
+        // stored text was not shipped: each is its own name.
+        public const string FrontReceiptModeHall = "FrontReceiptModeHall";
+        public const string FrontReceiptModeCategoryWindows = "FrontReceiptModeCategoryWindows";
+        public const string FrontReceiptModeCategoryBlocks = "FrontReceiptModeCategoryBlocks";
+        public const string TemplateMobilePos = "TemplateMobilePos";
+
         public static class DocumentKeys
         {
             public const string InvoicePro = "Invoice.Pro";
@@ -1994,7 +2007,7 @@ namespace RalveDor.Models
             MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(
                 printingSystem.PageSettings != null && printingSystem.PageSettings.PaperKind == DevExpress.Drawing.Printing.DXPaperKind.A5
                     ? MelroliaPrintPaper.A5
-                    : MelroliaPrintPaper.ReceiptRoll,
+                    : MelroliaPrintPaper.Roll,
                 profileKey);
 
             SettingsService.Printing.PrintConfig config = target.Config;
@@ -2300,7 +2313,7 @@ namespace RalveDor.Models
             // values become 1 copy.
             if (overrides != null && overrides.Copies.HasValue)
             {
-                settings.Copies = (short)Math.Max(1, overrides.Copies.Value);
+                settings.Copies = (short)Math.Max((short)1, overrides.Copies.Value);
             }
             else if (config != null)
             {

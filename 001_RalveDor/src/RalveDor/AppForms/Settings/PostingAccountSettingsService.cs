@@ -64,6 +64,22 @@ namespace RalveDor.AppForms.Settings
         /// </summary>
         public const string HiddenFamilyNote = "عائلة غير مفعّلة";
 
+        // Rule keys under the names the posting code (Regs) uses.
+        public const string SalesDiscountAllowedKey = PostingRuleKeys.SanadAllowedCollectionDiscount;
+        public const string PurchaseDiscountEarnedKey = PostingRuleKeys.SanadEarnedPaymentDiscount;
+        public const string HwdAbnormalLoss = PostingRuleKeys.StoreShortageAbnormal;
+        public const string RawMaterialDefaultInventory = PostingRuleKeys.InvoiceInventoryRawMaterial;
+        public const string CraftedDefaultInventory = PostingRuleKeys.InvoiceInventoryFinished;
+        public const string GeneralMerchandiseInventory = PostingRuleKeys.InvoiceInventoryGoods;
+        public const string KeyLeasePayableShort = PostingRuleKeys.LeaseLiabilityShortTerm;
+        public const string KeyLeasePayableLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseLiabilityLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseInterestDebit = PostingRuleKeys.LeaseInterestExpense;
+        public const string KeyRetention = PostingRuleKeys.ProjectRetentionReceivable;
+        // Keys the callers name whose rows were not shipped: each is its own name.
+        public const string KeyLeaseFinanceCredit = "KeyLeaseFinanceCredit";
+        public const string SuffixSalesDiscountAccountID = "SuffixSalesDiscountAccountID";
+
         static PostingAccountSettingsService()
         {
             // Runs once per AppDomain, before the type is first used. It registers
