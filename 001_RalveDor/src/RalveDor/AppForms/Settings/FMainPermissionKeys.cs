@@ -1,0 +1,85 @@
+namespace RalveDor.AppForms.Settings
+{
+    /// <summary>Hidden permission-key holder named by its callers: each key is its own name; nothing is decoded.</summary>
+    internal static class FMainPermissionKeys
+    {
+        internal const string AdministrativeControlReport = nameof(AdministrativeControlReport);
+        internal const string AdministrativeCostRates = nameof(AdministrativeCostRates);
+        internal const string AdministrativeExpensesReport = nameof(AdministrativeExpensesReport);
+        internal const string AdvancedReports = nameof(AdvancedReports);
+        internal const string AllocationFromBank = nameof(AllocationFromBank);
+        internal const string AmanatCashReport = nameof(AmanatCashReport);
+        internal const string BalanceSheetReport = nameof(BalanceSheetReport);
+        internal const string BankFinanceReport = nameof(BankFinanceReport);
+        internal const string BankGuaranteeReport = nameof(BankGuaranteeReport);
+        internal const string BudgetAdjustment = nameof(BudgetAdjustment);
+        internal const string BudgetLedger = nameof(BudgetLedger);
+        internal const string BudgetPlan = nameof(BudgetPlan);
+        internal const string BudgetReconciliation = nameof(BudgetReconciliation);
+        internal const string BudgetSummaryReport = nameof(BudgetSummaryReport);
+        internal const string BudgetTracking = nameof(BudgetTracking);
+        internal const string BudgetTransition = nameof(BudgetTransition);
+        internal const string CashAllocationAmount = nameof(CashAllocationAmount);
+        internal const string CashDailyReport = nameof(CashDailyReport);
+        internal const string CashExpensesReport = nameof(CashExpensesReport);
+        internal const string CashIncomeReport = nameof(CashIncomeReport);
+        internal const string CashOpeningReport = nameof(CashOpeningReport);
+        internal const string CashPaymentVoucher = nameof(CashPaymentVoucher);
+        internal const string CashReceiptVoucher = nameof(CashReceiptVoucher);
+        internal const string CentralAccountingUnitReport = nameof(CentralAccountingUnitReport);
+        internal const string CostCenterRelations = nameof(CostCenterRelations);
+        internal const string CostCenterReport = nameof(CostCenterReport);
+        internal const string CostDetailsReport = nameof(CostDetailsReport);
+        internal const string CostPerUnitAnalysis = nameof(CostPerUnitAnalysis);
+        internal const string CostsReport = nameof(CostsReport);
+        internal const string DailyBalanceReport = nameof(DailyBalanceReport);
+        internal const string DailyCashFlowReport = nameof(DailyCashFlowReport);
+        internal const string DailyReportQMaftooh = nameof(DailyReportQMaftooh);
+        internal const string EmployeeActionReport = nameof(EmployeeActionReport);
+        internal const string ExpenseAllocationReport = nameof(ExpenseAllocationReport);
+        internal const string GoldPaymentReceipt = nameof(GoldPaymentReceipt);
+        internal const string GoldPurchaseReport = nameof(GoldPurchaseReport);
+        internal const string GoldSaleReport = nameof(GoldSaleReport);
+        internal const string GoldStockReport = nameof(GoldStockReport);
+        internal const string HRAndFactoryReport = nameof(HRAndFactoryReport);
+        internal const string HRCostReport = nameof(HRCostReport);
+        internal const string HRSettings = nameof(HRSettings);
+        internal const string IncomeDetailReport = nameof(IncomeDetailReport);
+        internal const string IncomeReport = nameof(IncomeReport);
+        internal const string IncomeStatementReport = nameof(IncomeStatementReport);
+        internal const string InventoryCountReport = nameof(InventoryCountReport);
+        internal const string InventoryReal = nameof(InventoryReal);
+        internal const string InventoryValuationReport = nameof(InventoryValuationReport);
+        internal const string JournalReport = nameof(JournalReport);
+        internal const string LedgerReport = nameof(LedgerReport);
+        internal const string ObjectCentricReport = nameof(ObjectCentricReport);
+        internal const string OfficialBalanceReport = nameof(OfficialBalanceReport);
+        internal const string PartnerLedger = nameof(PartnerLedger);
+        internal const string PendingDocumentsReport = nameof(PendingDocumentsReport);
+        internal const string PersonsSummary = nameof(PersonsSummary);
+        internal const string ProjectBudgetReport = nameof(ProjectBudgetReport);
+        internal const string ProjectWatchReport = nameof(ProjectWatchReport);
+        internal const string QualitySettings = nameof(QualitySettings);
+        internal const string RawCost = nameof(RawCost);
+        internal const string ReimbursementCashReport = nameof(ReimbursementCashReport);
+        internal const string ReturnedFundsClose = nameof(ReturnedFundsClose);
+        internal const string SalaryReport = nameof(SalaryReport);
+        internal const string SalarySpecification = nameof(SalarySpecification);
+        internal const string SaleInvoiceRegistration = nameof(SaleInvoiceRegistration);
+        internal const string SaleOldInvoice = nameof(SaleOldInvoice);
+        internal const string SaleOldPurchaseDetails = nameof(SaleOldPurchaseDetails);
+        internal const string SaleOldReceiveToMelrolia = nameof(SaleOldReceiveToMelrolia);
+        internal const string SaleOldReporting = nameof(SaleOldReporting);
+        internal const string SalesCommissionReport = nameof(SalesCommissionReport);
+        internal const string SalesPersonActivity = nameof(SalesPersonActivity);
+        internal const string StoreAccountBalancesReport = nameof(StoreAccountBalancesReport);
+        internal const string SubsidybySales = nameof(SubsidybySales);
+        internal const string SystemSafeReport = nameof(SystemSafeReport);
+        internal const string TotalIncomeAuditReport = nameof(TotalIncomeAuditReport);
+        internal const string TradersReport = nameof(TradersReport);
+        internal const string TransactionHistory = nameof(TransactionHistory);
+        internal const string TrialBalanceReport = nameof(TrialBalanceReport);
+        internal const string VariousFundraisingReport = nameof(VariousFundraisingReport);
+        internal const string WaitersCostCenters = nameof(WaitersCostCenters);
+    }
+}
