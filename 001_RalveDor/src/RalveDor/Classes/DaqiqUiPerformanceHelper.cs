@@ -374,7 +374,7 @@ namespace RalveDor.Classes
         }
 
         /// <summary>
-        /// خط موحّد عبر <see cref="AppClasses.SystemTools.DaqiqFontProvider.ResolvedFamily"/> لكل رؤوس وخلايا GridView.
+        /// خط موحّد عبر <see cref="AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily"/> لكل رؤوس وخلايا GridView.
         /// </summary>
         public static void ApplyUnifiedGridFont(GridView view)
         {
@@ -383,7 +383,7 @@ namespace RalveDor.Classes
 
             try
             {
-                string font = AppClasses.SystemTools.DaqiqFontProvider.ResolvedFamily;
+                string font = AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily;
                 if (string.IsNullOrWhiteSpace(font))
                     return;
 

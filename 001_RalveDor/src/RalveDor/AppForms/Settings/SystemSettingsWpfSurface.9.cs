@@ -185,24 +185,24 @@ namespace RalveDor.AppForms.Settings
         private FrameworkElement BuildSuspenseSection()
         {
             var stack = new StackPanel();
-            _suspenseBalanceText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold, FontFamily = DaqiqWpfKit.UiFont(), Margin = new Thickness(0, 0, 0, 8) };
+            _suspenseBalanceText = new TextBlock { TextWrapping = TextWrapping.Wrap, FontWeight = FontWeights.SemiBold, FontFamily = FormKit.UiFont(), Margin = new Thickness(0, 0, 0, 8) };
             stack.Children.Add(_suspenseBalanceText);
 
             _cboSuspenseDest = new DaqiqAccountLookup(false);
             _cboSuspenseDest.QuickAddRequested += QuickAddSuspenseAccount;
 
-            var destField = DaqiqWpfKit.FieldBase("الجهة الجارية التسوية");
+            var destField = FormKit.FieldBase("الجهة الجارية التسوية");
             destField.Children.Add(_cboSuspenseDest);
             stack.Children.Add(destField);
 
-            stack.Children.Add(DaqiqWpfKit.MultiField("سبب التسوية (اختياري)", out _txtSuspenseReason, 50));
+            stack.Children.Add(FormKit.MultiField("سبب التسوية (اختياري)", out _txtSuspenseReason, 50));
 
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 10, 0, 0) };
-            var btnRefresh = DaqiqWpfKit.ActionButton("تحديث الرصيد", DaqiqWpfKit.PrimaryBrush(), Brushes.White, 130);
+            var btnRefresh = FormKit.ActionButton("تحديث الرصيد", FormKit.PrimaryBrush(), Brushes.White, 130);
             btnRefresh.Click += OnSuspenseRefreshClicked;
             actions.Children.Add(btnRefresh);
 
-            var btnPost = DaqiqWpfKit.ActionButton("تصفية الرصيد وترحيل القيد", DaqiqWpfKit.DangerBrush(), Brushes.White, 190);
+            var btnPost = FormKit.ActionButton("تصفية الرصيد وترحيل القيد", FormKit.DangerBrush(), Brushes.White, 190);
             btnPost.Click += OnSuspenseClearClicked;
             actions.Children.Add(btnPost);
             stack.Children.Add(actions);
@@ -210,10 +210,10 @@ namespace RalveDor.AppForms.Settings
             stack.Children.Add(new TextBlock
             {
                 Text = "التصفية تنيّب مبلغ الحساب الرصيدي كقيمة نقلة قاصيق داخل قيد أمين في الفترة المحددة. لا تمرّ به الجرد والأنشطة اللاحقة",
-                TextWrapping = TextWrapping.Wrap, Foreground = DaqiqWpfKit.MutedBrush(), FontFamily = DaqiqWpfKit.UiFont(), Margin = new Thickness(0, 10, 0, 0)
+                TextWrapping = TextWrapping.Wrap, Foreground = FormKit.MutedBrush(), FontFamily = FormKit.UiFont(), Margin = new Thickness(0, 10, 0, 0)
             });
 
-            var card = DaqiqWpfKit.Card(new Thickness(14), 12, stack);
+            var card = FormKit.Card(new Thickness(14), 12, stack);
             card.Margin = new Thickness(0, 0, 0, 14);
 
             // Called last because it writes to the balance text and destination lookup assigned
@@ -231,7 +231,7 @@ namespace RalveDor.AppForms.Settings
                 if (!info.IsApplicable)
                 {
                     _suspenseBalanceText.Text = "خدمة تصفية الأصول الرأسمالية معطلة من سياسة المحل.";
-                    _suspenseBalanceText.Foreground = DaqiqWpfKit.MutedBrush();
+                    _suspenseBalanceText.Foreground = FormKit.MutedBrush();
                     return;
                 }
 
@@ -239,7 +239,7 @@ namespace RalveDor.AppForms.Settings
                 if (info.AccountID <= 0)
                 {
                     _suspenseBalanceText.Text = "لم يتم تحديد حساب معلق العملية. حدده من إعدادات الحسابات → معلق العملية مصروفات رأسمالية ثم حمّل الرصيد.";
-                    _suspenseBalanceText.Foreground = DaqiqWpfKit.MutedBrush();
+                    _suspenseBalanceText.Foreground = FormKit.MutedBrush();
                     return;
                 }
 
@@ -249,7 +249,7 @@ namespace RalveDor.AppForms.Settings
                 var balanced = Math.Abs(info.Balance) < 0.01m;
                 _suspenseBalanceText.Text = "الحساب: " + info.AccountDisplay + Environment.NewLine +
                                             "الرصيد الحالي: " + info.Balance.ToString("N2") + (balanced ? " (متصفر)" : info.Balance > 0 ? " رصيد مدين" : " رصيد دائن");
-                _suspenseBalanceText.Foreground = balanced ? DaqiqWpfKit.SuccessBrush() : DaqiqWpfKit.DangerBrush();
+                _suspenseBalanceText.Foreground = balanced ? FormKit.SuccessBrush() : FormKit.DangerBrush();
 
                 // The destination list is loaded once, on the first refresh that finds an
                 // applicable service and a configured account; later refreshes keep the existing
@@ -266,7 +266,7 @@ namespace RalveDor.AppForms.Settings
             {
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Accounting, "SystemSettingsWpfSurface.RefreshSuspenseClearingWpf", AppSession.CurrentUserId, null, "تحميل رصيد حساب التسوية", null, null, null, DaqiqErrorSeverity.Error);
                 _suspenseBalanceText.Text = "تعذر تحميل رصيد حساب التسوية. " + DaqiqErrorHandling.ToUserFriendlyMessage(ex, "راجع Daqiq_Log.txt.", DaqiqErrorCategory.Accounting);
-                _suspenseBalanceText.Foreground = DaqiqWpfKit.DangerBrush();
+                _suspenseBalanceText.Foreground = FormKit.DangerBrush();
             }
         }
 
@@ -349,8 +349,8 @@ namespace RalveDor.AppForms.Settings
             {
                 Text = noteText,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = DaqiqWpfKit.MutedBrush(),
-                FontFamily = DaqiqWpfKit.UiFont(),
+                Foreground = FormKit.MutedBrush(),
+                FontFamily = FormKit.UiFont(),
                 Margin = new Thickness(0, 0, 0, 10)
             };
             panel.Children.Add(note);
@@ -377,26 +377,26 @@ namespace RalveDor.AppForms.Settings
                 Text = title,
                 FontWeight = FontWeights.Bold,
                 FontSize = 14,
-                Foreground = DaqiqWpfKit.TextBrush(),
-                FontFamily = DaqiqWpfKit.UiFont()
+                Foreground = FormKit.TextBrush(),
+                FontFamily = FormKit.UiFont()
             });
             textStack.Children.Add(new TextBlock
             {
                 Text = description,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = DaqiqWpfKit.MutedBrush(),
-                FontFamily = DaqiqWpfKit.UiFont(),
+                Foreground = FormKit.MutedBrush(),
+                FontFamily = FormKit.UiFont(),
                 Margin = new Thickness(0, 4, 0, 0)
             });
             Grid.SetColumn(textStack, 0);
             grid.Children.Add(textStack);
-            var button = DaqiqWpfKit.ActionButton("فتح", DaqiqWpfKit.PrimaryBrush(), Brushes.White, 110);
+            var button = FormKit.ActionButton("فتح", FormKit.PrimaryBrush(), Brushes.White, 110);
             button.VerticalAlignment = VerticalAlignment.Center;
             // The lambda captures this call's screenKey, so each card opens its own screen.
             button.Click += (s, e) => { _openScreen.Invoke(screenKey); };
             Grid.SetColumn(button, 1);
             grid.Children.Add(button);
-            var border = DaqiqWpfKit.Card(new Thickness(14), 12, grid);
+            var border = FormKit.Card(new Thickness(14), 12, grid);
             border.Margin = new Thickness(0, 0, 0, 10);
             // Tag format is "SETSCR:" then key, title and description joined by "|", e.g.
             // "SETSCR:PRIN|<title>|<description>".
@@ -557,7 +557,7 @@ namespace RalveDor.AppForms.Settings
 
         internal static FrameworkElement CreateNumberField(string label, out TextBox box)
         {
-            FrameworkElement field = DaqiqWpfKit.NumberField(label, out box);
+            FrameworkElement field = FormKit.NumberField(label, out box);
             field.Margin = new Thickness(4, 0, 4, 0);
             return field;
         }
