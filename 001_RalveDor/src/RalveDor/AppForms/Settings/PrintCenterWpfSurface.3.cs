@@ -333,4 +333,140 @@ namespace RalveDor.AppForms.Settings
             public bool DefaultPreview = true;
         }
     }
+
+    /// <summary>
+    /// The print center's shell: its state, its tabs and the save-with-toast step the panels of the
+    /// other pieces share. Each change is saved at once, so nothing waits for a final save.
+    /// </summary>
+    public sealed partial class PrintCenterWpfSurface : UserControl
+    {
+        private readonly bool _canEdit;
+        private readonly Action<string> _openScreen;
+        private readonly bool _embedded;
+        private readonly FormKit.Toast _toast = new FormKit.Toast();
+        private readonly StackPanel _columns = new StackPanel();
+        private readonly List<MatrixRow> _matrixRows = new List<MatrixRow>();
+        private readonly List<ComboBox> _restaurantPrinterCombos = new List<ComboBox>();
+        private TabControl _tabs = new TabControl();
+        private TabItem _restaurantTab;
+        private TabItem _financialTemplateTab;
+        private bool _loading;
+        private bool _saving;
+        private string[] _installedPrinters;
+
+        private ComboBox _cboProfile;
+        private ComboBox _cboPrinter;
+        private ComboBox _cboPosGeneralTab2;
+        private ComboBox _cboRestaurantTab3;
+        private ComboBox _cboMainKitchenPrinter;
+        private StackPanel _profileEditors;
+        private TextBlock _lblPaper;
+        private TextBlock _lblPrinterNote;
+        private TextBlock _mainKitchenConnLabel;
+        private Border _mainKitchenConnPill;
+        private TextBox _txtCopies;
+        private TextBox _txtMarginRight;
+        private TextBox _txtMarginLeft;
+        private TextBox _txtMarginTop;
+        private TextBox _txtMarginBottom;
+        private TextBox _txtDiagnostics;
+        private ToggleButton _tglProfilePreview;
+        private ToggleButton _tglProfileLandscape;
+        private ToggleButton _tglMasterPreview;
+
+        public PrintCenterWpfSurface(bool canEdit, Action<string> openScreen, bool embedded)
+        {
+            _canEdit = canEdit;
+            _openScreen = openScreen ?? (key => { });
+            _embedded = embedded;
+            FlowDirection = FlowDirection.RightToLeft;
+        }
+
+        public event Action CloseRequested;
+
+        /// <summary>Every edit is written when it is made; only a save still running is unsaved.</summary>
+        public bool HasUnsavedChanges => _saving;
+
+        /// <summary>Builds (or rebuilds) every tab; the selected tab is kept.</summary>
+        public void InitializeSurface()
+        {
+            int selected = _tabs.SelectedIndex;
+            _tabs = new TabControl();
+            _restaurantPrinterCombos.Clear();
+            _matrixRows.Clear();
+            _txtDiagnostics = new TextBox { IsReadOnly = true, TextWrapping = TextWrapping.Wrap, AcceptsReturn = true, MinHeight = 160 };
+
+            RunWithoutEvents(() =>
+            {
+                var first = new StackPanel();
+                first.Children.Add(BuildSettingsPanel());
+                first.Children.Add(_txtDiagnostics);
+                AddTab(PrintCenterWpfMessages.ReceiptPrintersCardTitle, ControlFactory.WrapInScrollViewer(first));
+                _financialTemplateTab = AddTab(PrintCenterWpfMessages.ReceiptSettingsCardTitle, BuildColumns());
+                AddTab(PrintCenterWpfMessages.PrinterLabel, ControlFactory.WrapInScrollViewer(BuildPrintSettingsPanel()));
+                if (HasSectorGroup())
+                    _restaurantTab = AddTab(Localization2.UiStrings.Ibe(), ControlFactory.WrapInScrollViewer(BuildRestaurantPrintPanel()));
+                InitializeRows();
+                BuildDiagnosticsText();
+            });
+
+            var root = new DockPanel();
+            DockPanel.SetDock(_toast.Root, Dock.Top);
+            root.Children.Add(_toast.Root);
+            root.Children.Add(_tabs);
+            Content = root;
+            if (selected >= 0 && selected < _tabs.Items.Count)
+                _tabs.SelectedIndex = selected;
+        }
+
+        private TabItem AddTab(string header, UIElement content)
+        {
+            var tab = new TabItem { Header = header, Content = content };
+            _tabs.Items.Add(tab);
+            return tab;
+        }
+
+        public void SelectRestaurantTab()
+        {
+            if (_restaurantTab != null) _tabs.SelectedItem = _restaurantTab;
+        }
+
+        public void SelectFinancialTemplateTab()
+        {
+            if (_financialTemplateTab != null) _tabs.SelectedItem = _financialTemplateTab;
+        }
+
+        /// <summary>Runs one save; the toast shows the given text on success, the error otherwise.</summary>
+        private void SaveWithToast(string successMessage, Action save)
+        {
+            if (!_canEdit || save == null) return;
+            _saving = true;
+            try
+            {
+                save();
+                _toast.Show(successMessage, true);
+            }
+            catch (Exception ex)
+            {
+                _toast.Show(ex.Message, false);
+                DaqiqUiGuard.Report(ex, nameof(PrintCenterWpfSurface), nameof(SaveWithToast), successMessage, DaqiqErrorCategory.Printing, DaqiqErrorSeverity.Error);
+            }
+            finally
+            {
+                _saving = false;
+            }
+        }
+
+        /// <summary>Trimmed, case-insensitive comparison; null reads as empty.</summary>
+        private static bool IsSameText(string a, string b) =>
+            string.Equals((a ?? string.Empty).Trim(), (b ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
+
+        private static bool IsPosEnabled() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsPosVisible();
+
+        private static bool HasSectorGroup() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsRestaurantSaleModesVisible();
+
+        private static bool HasPosOrSectorGroup() => IsPosEnabled() || HasSectorGroup();
+
+        private static bool IsBarcodeLabelsEnabled() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsBarcodeLabelsVisible();
+    }
 }
