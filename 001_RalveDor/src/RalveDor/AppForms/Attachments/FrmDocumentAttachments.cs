@@ -983,3 +983,165 @@ namespace RalveDor.AppForms.Attachments
         }
     }
 }
+
+namespace RalveDor.AppForms.Attachments
+{
+    using System;
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Windows;
+    using System.Windows.Controls;
+    using System.Windows.Media;
+    using System.Windows.Media.Imaging;
+    using System.Windows.Threading;
+    using AiTopicModels;
+
+    /// <summary>
+    /// The WPF panel FrmDocumentAttachments hosts: toolbar, document header, attachment list,
+    /// preview and footer. It raises requests and shows what the form gives it; the form does the
+    /// work. Toolbar captions are the request names, as no caption text ships with the repo.
+    /// </summary>
+    internal sealed class DocumentPanel : UserControl
+    {
+        private readonly ListView _list = new ListView { SelectionMode = SelectionMode.Single };
+        private readonly ImagePreviewPane _preview = new ImagePreviewPane { Width = 360 };
+        private readonly TextBlock _docInfo = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 8) };
+        private readonly TextBlock _count = new TextBlock { Margin = new Thickness(0, 0, 12, 0) };
+        private readonly TextBlock _archiveRoot = new TextBlock { Margin = new Thickness(0, 0, 12, 0) };
+        private readonly TextBlock _footer = new TextBlock();
+        private readonly TextBlock _permission = new TextBlock { Foreground = Brushes.Gray, Margin = new Thickness(12, 0, 0, 0) };
+        private readonly TextBlock _busy = new TextBlock { Foreground = Brushes.Gray, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 0, 0, 6) };
+        private readonly List<Button> _addButtons = new List<Button>();
+        private Button _delete;
+
+        public DocumentPanel()
+        {
+            FlowDirection = FlowDirection.RightToLeft;
+            var toolbar = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
+            _addButtons.Add(ToolButton(toolbar, nameof(AddFileRequested), () => AddFileRequested?.Invoke()));
+            _addButtons.Add(ToolButton(toolbar, nameof(AddPdfRequested), () => AddPdfRequested?.Invoke()));
+            _addButtons.Add(ToolButton(toolbar, nameof(AddImageRequested), () => AddImageRequested?.Invoke()));
+            _addButtons.Add(ToolButton(toolbar, nameof(ScanRequested), () => ScanRequested?.Invoke()));
+            ToolButton(toolbar, nameof(ViewRequested), () => ViewRequested?.Invoke());
+            ToolButton(toolbar, nameof(OpenRequested), () => OpenRequested?.Invoke());
+            ToolButton(toolbar, nameof(OpenFolderRequested), () => OpenFolderRequested?.Invoke());
+            ToolButton(toolbar, nameof(SaveAsRequested), () => SaveAsRequested?.Invoke());
+            _delete = ToolButton(toolbar, nameof(DeleteRequested), () => DeleteRequested?.Invoke());
+            ToolButton(toolbar, nameof(RefreshRequested), () => RefreshRequested?.Invoke());
+            ToolButton(toolbar, nameof(ArchiveRootRequested), () => ArchiveRootRequested?.Invoke());
+            ToolButton(toolbar, nameof(CloseRequested), () => CloseRequested?.Invoke());
+
+            var grid = new GridView();
+            grid.Columns.Add(new GridViewColumn { Header = nameof(AttachmentRow.Name), DisplayMemberBinding = new System.Windows.Data.Binding(nameof(AttachmentRow.Name)), Width = 220 });
+            grid.Columns.Add(new GridViewColumn { Header = nameof(AttachmentRow.Category), DisplayMemberBinding = new System.Windows.Data.Binding(nameof(AttachmentRow.Category)) });
+            grid.Columns.Add(new GridViewColumn { Header = nameof(AttachmentRow.Extension), DisplayMemberBinding = new System.Windows.Data.Binding(nameof(AttachmentRow.Extension)) });
+            grid.Columns.Add(new GridViewColumn { Header = nameof(AttachmentRow.SizeText), DisplayMemberBinding = new System.Windows.Data.Binding(nameof(AttachmentRow.SizeText)) });
+            grid.Columns.Add(new GridViewColumn { Header = nameof(AttachmentRow.CreatedText), DisplayMemberBinding = new System.Windows.Data.Binding(nameof(AttachmentRow.CreatedText)) });
+            grid.Columns.Add(new GridViewColumn { Header = nameof(AttachmentRow.Status), DisplayMemberBinding = new System.Windows.Data.Binding(nameof(AttachmentRow.Status)) });
+            _list.View = grid;
+            _list.SelectionChanged += (s, e) => SelectionChanged?.Invoke();
+            _list.MouseDoubleClick += (s, e) => { if (SelectedRow != null) ViewRequested?.Invoke(); };
+            _preview.OpenExternalRequested += () => OpenRequested?.Invoke();
+            _preview.OpenFolderRequested += () => OpenFolderRequested?.Invoke();
+            _preview.SaveAsRequested += () => SaveAsRequested?.Invoke();
+
+            var footer = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 0) };
+            footer.Children.Add(_count);
+            footer.Children.Add(_archiveRoot);
+            footer.Children.Add(_footer);
+            footer.Children.Add(_permission);
+
+            var root = new DockPanel { Margin = new Thickness(12) };
+            foreach (UIElement top in new UIElement[] { toolbar, _docInfo, _busy })
+            {
+                DockPanel.SetDock(top, Dock.Top);
+                root.Children.Add(top);
+            }
+            DockPanel.SetDock(footer, Dock.Bottom);
+            root.Children.Add(footer);
+            DockPanel.SetDock(_preview, Dock.Left);
+            root.Children.Add(_preview);
+            root.Children.Add(_list);
+            Content = root;
+        }
+
+        public event Action AddFileRequested;
+        public event Action AddPdfRequested;
+        public event Action AddImageRequested;
+        public event Action ScanRequested;
+        public event Action ViewRequested;
+        public event Action DeleteRequested;
+        public event Action OpenRequested;
+        public event Action OpenFolderRequested;
+        public event Action SaveAsRequested;
+        public event Action RefreshRequested;
+        public event Action ArchiveRootRequested;
+        public event Action CloseRequested;
+        public event Action SelectionChanged;
+
+        public AttachmentRow SelectedRow => _list.SelectedItem as AttachmentRow;
+
+        public void SetDocumentInfo(string title, string code, string date, string type, string notes) =>
+            _docInfo.Text = string.Join("  |  ", new[] { title, code, date, type, notes });
+
+        /// <summary>Shows the rows and selects the given attachment, else the first row.</summary>
+        public void LoadRows(List<AttachmentRow> rows, int selectAttachmentId)
+        {
+            _list.ItemsSource = rows ?? new List<AttachmentRow>();
+            AttachmentRow target = rows?.FirstOrDefault(r => r.AttachmentID == selectAttachmentId) ?? rows?.FirstOrDefault();
+            _list.SelectedItem = target;
+            if (target != null) _list.ScrollIntoView(target);
+        }
+
+        public void ShowCount(int? count) =>
+            _count.Text = count.HasValue ? count.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : "—";
+
+        public void SetFooterState(string text, bool isError)
+        {
+            _footer.Text = text ?? string.Empty;
+            _footer.Foreground = isError ? Brushes.Firebrick : Brushes.Gray;
+        }
+
+        public void SetBusy(bool busy, string message)
+        {
+            _busy.Text = message ?? string.Empty;
+            _busy.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
+            _list.IsEnabled = !busy;
+        }
+
+        public void SetArchiveRoot(string root, bool missing)
+        {
+            _archiveRoot.Text = missing ? "—" : root ?? string.Empty;
+            _archiveRoot.Foreground = missing ? Brushes.Firebrick : Brushes.Gray;
+        }
+
+        public void ShowLoadError(string title, string detail)
+        {
+            _list.ItemsSource = null;
+            SetFooterState(title + Environment.NewLine + detail, true);
+        }
+
+        public void ShowPreviewImage(string title, BitmapSource image) => _preview.ShowPreview(title, image);
+
+        public void ShowPreviewState(string title, StatusKind kind, string detail, string reason) =>
+            _preview.ShowState(title, kind, detail, reason);
+
+        public void ApplyPermissions(bool canAdd, bool canDelete, string reason, string protect)
+        {
+            foreach (Button add in _addButtons) add.IsEnabled = canAdd;
+            _delete.IsEnabled = canDelete;
+            _permission.Text = string.IsNullOrWhiteSpace(reason) ? protect ?? string.Empty : reason + " — " + protect;
+        }
+
+        public void DeferFocusGrid() =>
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(() => _list.Focus()));
+
+        private static Button ToolButton(Panel toolbar, string caption, Action click)
+        {
+            var button = new Button { Content = caption, Margin = new Thickness(0, 0, 6, 6), Padding = new Thickness(10, 4, 10, 4) };
+            button.Click += (s, e) => click();
+            toolbar.Children.Add(button);
+            return button;
+        }
+    }
+}
