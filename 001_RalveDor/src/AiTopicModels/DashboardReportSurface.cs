@@ -112,8 +112,7 @@ namespace AiTopicModels
                     ReportOptions.Item(DashboardPeriodClassifier.CodeYear, UiStrings.DashboardPeriodYear)
                 },
                 DashboardPeriodClassifier.CodeQuarter,
-                UiStrings.DashboardPeriodHint,
-                required: true);
+                UiStrings.DashboardPeriodHint);
         }
 
         protected override UIElement BuildContent()
@@ -202,9 +201,9 @@ namespace AiTopicModels
                 CaptionMinWidth = 180
             };
             _kpiGrid.SetColumns(
-                ReportColumnDefinition.Amount("current", UiStrings.DashboardColCurrent, captionWidth: 128),
-                ReportColumnDefinition.Amount("previous", UiStrings.DashboardColPrevious, captionWidth: 128),
-                ReportColumnDefinition.Percent("change", UiStrings.DashboardColChange, captionWidth: 92),
+                ReportColumnDefinition.Amount("current", UiStrings.DashboardColCurrent, width: 128),
+                ReportColumnDefinition.Amount("previous", UiStrings.DashboardColPrevious, width: 128),
+                ReportColumnDefinition.Percent("change", UiStrings.DashboardColChange, width: 92),
                 ReportColumnDefinition.Text("basis", UiStrings.DashboardColBasis, 3.0));
             PrimaryGrid = _kpiGrid;
 
@@ -937,9 +936,9 @@ namespace AiTopicModels
         {
             switch (column.Kind)
             {
-                case DashboardColumnKind.Money: return ReportColumnDefinition.Amount(column.Key, column.Caption, captionWidth: 128);
+                case DashboardColumnKind.Money: return ReportColumnDefinition.Amount(column.Key, column.Caption, width: 128);
                 case DashboardColumnKind.Count: return ReportColumnDefinition.Integer(column.Key, column.Caption, 96);
-                case DashboardColumnKind.Percent: return ReportColumnDefinition.Percent(column.Key, column.Caption, captionWidth: 92);
+                case DashboardColumnKind.Percent: return ReportColumnDefinition.Percent(column.Key, column.Caption, width: 92);
                 case DashboardColumnKind.Date: return ReportColumnDefinition.Date(column.Key, column.Caption, 100);
                 // Quantities reach this column already formatted as text, so they use the code
                 // column rather than the amount format.

@@ -145,7 +145,7 @@ namespace RalveDor.AppForms.Attachments
             {
                 MelroliaErrorHandling.TryLogException(ex,
                     MelroliaErrorCategory.Ui, "Attachment.ViewerSurfaceCreate",
-                    ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                    ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                     severity: MelroliaErrorSeverity.Error);
 
                 MelroliaDialogs.ErrorFromException(this,
@@ -279,7 +279,7 @@ namespace RalveDor.AppForms.Attachments
             {
                 MelroliaErrorHandling.TryLogException(ex,
                     MelroliaErrorCategory.Ui, "Attachment.LoadPreview",
-                    ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                    ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                     severity: MelroliaErrorSeverity.Error);
                 _surface?.ShowState(displayName,
                     global::AiTopicModels.StatusKind.Error,
@@ -370,7 +370,7 @@ namespace RalveDor.AppForms.Attachments
             {
                 MelroliaErrorHandling.TryLogException(ex,
                     MelroliaErrorCategory.Ui, "Attachment.OpenExternal",
-                    ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                    ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                     severity: MelroliaErrorSeverity.Error);
                 ShowOperationError("تعذر فتح المرفق.",
                     "فشل فتح الملف بالبرنامج الافتراضي.", ex);
@@ -389,7 +389,7 @@ namespace RalveDor.AppForms.Attachments
             {
                 MelroliaErrorHandling.TryLogException(ex,
                     MelroliaErrorCategory.Ui, "Attachment.OpenFolder",
-                    ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                    ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                     severity: MelroliaErrorSeverity.Error);
                 ShowOperationError("تعذر فتح مجلد المرفقات.",
                     "فشل فتح مجلد التخزين.", ex);
@@ -425,7 +425,7 @@ namespace RalveDor.AppForms.Attachments
             {
                 MelroliaErrorHandling.TryLogException(ex,
                     MelroliaErrorCategory.Ui, "Attachment.SaveAs",
-                    ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                    ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                     severity: MelroliaErrorSeverity.Error);
                 ShowOperationError("تعذر حفظ نسخة من المرفق.",
                     "فشل حفظ الملف بالاسم الجديد.", ex);

@@ -303,7 +303,7 @@ namespace RalveDor.AppForms.Attachments
                 // check may show UI, so it runs before the busy overlay. Anything it throws is
                 // reported as a scan failure.
                 if (options.StoreInSystem)
-                    DocumentAttachmentPathHelper.EnsureConfiguredAttachmentRoot(this, silent: false);
+                    DocumentAttachmentPathHelper.EnsureConfiguredAttachmentRoot(this);
 
                 BeginDocumentBusy("جاري المسح...");
                 busy = true;
@@ -365,7 +365,7 @@ namespace RalveDor.AppForms.Attachments
 
                 // Runs before the extra-copy prompt, so an unconfigured archive root is dealt with
                 // first.
-                DocumentAttachmentPathHelper.EnsureConfiguredAttachmentRoot(this, silent: false);
+                DocumentAttachmentPathHelper.EnsureConfiguredAttachmentRoot(this);
 
                 // Null or blank means there is no extra copy. The Image and Pdf paths pass it
                 // through as is, and the generic path uses it to choose the storage mode.
@@ -376,8 +376,7 @@ namespace RalveDor.AppForms.Attachments
                         "هل تريد حفظ نسخة إضافية من المرفق في مسار مختار بالإضافة إلى المسار الداخلي للنظام؟",
                         "نعم",
                         "لا",
-                        defaultYes: false,
-                        showCancel: false))
+                        defaultYes: false))
                 {
                     userCopy = DocumentAttachmentDialogs.AskForExtraCopyPath(this, Path.GetFileName(filePath));
                 }
@@ -663,8 +662,7 @@ namespace RalveDor.AppForms.Attachments
                             DocumentAttachmentFileHelper.BuildOpenBlockedMessage(pathToOpen),
                             "رفع الملف من جديد",
                             "إلغاء",
-                            defaultYes: false,
-                            showCancel: false))
+                            defaultYes: false))
                     {
                         // Confirming runs the save-a-copy flow for the current selection. Either
                         // way the file is not opened here.

@@ -117,7 +117,7 @@ namespace RalveDor.AppForms.Attachments
             {
                 MelroliaErrorHandling.TryLogException(ex,
                     MelroliaErrorCategory.Ui, "Attachment.ScanSurfaceCreate",
-                    ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                    ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                     severity: MelroliaErrorSeverity.Error);
                 MelroliaDialogs.ErrorFromException(this,
                     RalveDor.Classes.VisualStyle.QuickErrorTitle,
@@ -295,7 +295,7 @@ namespace RalveDor.AppForms.Attachments
                 {
                     MelroliaErrorHandling.TryLogException(ex,
                         MelroliaErrorCategory.General, "Attachment.ScanRootEnsure",
-                        ScreenKey, moduleCode: CorePermissionCatalog.DocumentsModule,
+                        ScreenKey, sourceService: CorePermissionCatalog.DocumentsModule,
                         severity: MelroliaErrorSeverity.Error);
                     MelroliaDialogs.ErrorFromException(this,
                         RalveDor.Classes.VisualStyle.ActionSaveTitle,

@@ -61,7 +61,7 @@ namespace RalveDor.AppForms.Settings
                 // a pool.
                 using (var con = new MySqlConnection(fastBuilder.ConnectionString))
                 {
-                    MelroliaDbConnectionTuner.OpenSafe(con, connectTimeoutSeconds: 5);
+                    MelroliaDbConnectionTuner.OpenSafe(con, timeoutSecondsOverride: 5);
 
                     // قائمة القواعد المرشّحة لتكون قاعدة مكتب المحاسب.
                     var candidates = new List<string>();
@@ -398,7 +398,7 @@ namespace RalveDor.AppForms.Settings
                 };
                 using (var con = new MySqlConnection(b.ConnectionString))
                 {
-                    MelroliaDbConnectionTuner.OpenSafe(con, connectTimeoutSeconds: 4);
+                    MelroliaDbConnectionTuner.OpenSafe(con, timeoutSecondsOverride: 4);
                     return CpaOfficeIntegrationService.IsRecognizedMelroliaIdentityDb(con, dbName);
                 }
             }
@@ -532,7 +532,7 @@ namespace RalveDor.AppForms.Settings
 
             using (var con = new MySqlConnection(builder.ConnectionString))
             {
-                MelroliaDbConnectionTuner.OpenSafe(con, connectTimeoutSeconds: 8);
+                MelroliaDbConnectionTuner.OpenSafe(con, timeoutSecondsOverride: 8);
 
                 // The account lookup, insert or cost center update and the fee entry all share
                 // this transaction and commit together at tx.Commit. Any exception leaves the
@@ -994,7 +994,7 @@ namespace RalveDor.AppForms.Settings
                 };
                 using (var con = new MySqlConnection(builder.ConnectionString))
                 {
-                    MelroliaDbConnectionTuner.OpenSafe(con, connectTimeoutSeconds: 5);
+                    MelroliaDbConnectionTuner.OpenSafe(con, timeoutSecondsOverride: 5);
                     using (var tx = con.BeginTransaction())
                     {
                         CompanyPortfolioService.UpsertSetting(con, tx, DatabaseAccess.SETTING_CpaOfficeDb, officeDbName, @"CpaOfficeIntegrationService.PersistClientEngagementSettings");
@@ -1237,7 +1237,7 @@ namespace RalveDor.AppForms.Settings
                 };
                 using (var con = new MySqlConnection(builder.ConnectionString))
                 {
-                    MelroliaDbConnectionTuner.OpenSafe(con, connectTimeoutSeconds: 5);
+                    MelroliaDbConnectionTuner.OpenSafe(con, timeoutSecondsOverride: 5);
 
                     using (var tx = con.BeginTransaction())
                     {

@@ -68,8 +68,8 @@ namespace RalveDor.AppForms.Settings
                 this,
                 "Currencies.Enter",
                 Data_Get,
-                minIntervalMs: 500,
-                timeoutMs: 700);
+                delayMs: 500,
+                slowThresholdMs: 700);
         }
 
         private void FrmCurrencies_KeyDown(object sender, KeyEventArgs e)

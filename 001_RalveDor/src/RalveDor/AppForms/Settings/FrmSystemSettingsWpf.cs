@@ -110,7 +110,7 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Ui,
                     q.hmS(),
                     Name,
-                    details: q.hms());
+                    userMessage: q.hms());
             }
         }
 
@@ -133,7 +133,7 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Ui,
                     q.hmT(),
                     Name,
-                    details: q.hms());
+                    userMessage: q.hms());
             }
         }
 
@@ -159,7 +159,7 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Ui,
                     q.hmt(),
                     Name,
-                    details: q.hmU());
+                    userMessage: q.hmU());
             }
 
             base.OnFormClosing(e);
@@ -246,7 +246,7 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Ui,
                     q.hmu(),
                     Name,
-                    details: q.hmV() + screenKey);
+                    userMessage: q.hmV() + screenKey);
                 DaqiqDialogs.ErrorFromException(
                     this,
                     q.aiJ(),
@@ -311,7 +311,7 @@ namespace RalveDor.AppForms.Settings
                 DaqiqErrorCategory.Ui,
                 q.hmX(),
                 Name,
-                details: q.hmx());
+                userMessage: q.hmx());
 
             // The message shows the log path when LogError returned one, and fallback text
             // otherwise.
@@ -358,7 +358,7 @@ namespace RalveDor.AppForms.Settings
                         DaqiqErrorCategory.Security,
                         q.hNb(),
                         q.hNC(),
-                        details: q.hNc());
+                        userMessage: q.hNc());
 
                     DaqiqDialogs.ErrorFromException(
                         this,
@@ -392,7 +392,7 @@ namespace RalveDor.AppForms.Settings
                         DaqiqErrorCategory.Database,
                         q.hNe(),
                         Name,
-                        details: q.BcQ());
+                        userMessage: q.BcQ());
                     return false;
                 }
                 return true;
@@ -404,7 +404,7 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Database,
                     q.hNe(),
                     Name,
-                    details: q.BcQ());
+                    userMessage: q.BcQ());
                 return false;
             }
             finally { UseWaitCursor = false; }

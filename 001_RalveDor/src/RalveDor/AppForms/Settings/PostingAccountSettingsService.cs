@@ -113,7 +113,7 @@ namespace RalveDor.AppForms.Settings
             if (_schemaReady)
                 return;
 
-            MelroliaSchemaContract.ValidateApplicationSchema(_db, throwOnError: false);
+            try { MelroliaSchemaContract.ValidateApplicationSchema(_db); } catch (InvalidOperationException) { }
             EnsureRequiredContractColumns();
 
             _schemaReady = true;
