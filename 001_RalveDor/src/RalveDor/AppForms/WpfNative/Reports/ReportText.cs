@@ -1,0 +1,79 @@
+namespace RalveDor.AppForms.WpfNative.Reports
+{
+    /// <summary>Hidden strings of the report screens named by the callers: each member returns its own name; nothing is decoded.</summary>
+    public static class ReportText
+    {
+        public const string Cost = nameof(Cost);
+        public const string Digits = nameof(Digits);
+        public const string Discount = nameof(Discount);
+        public const string ExportDeniedMessage = nameof(ExportDeniedMessage);
+        public const string ExportFailedMessage = nameof(ExportFailedMessage);
+        public const string InitialTrue = nameof(InitialTrue);
+        public const string InitialTrue2 = nameof(InitialTrue2);
+        public const string InvoiceValueSummary = nameof(InvoiceValueSummary);
+        public const string IsGift = nameof(IsGift);
+        public const string ItemCode = nameof(ItemCode);
+        public const string Quantity = nameof(Quantity);
+        public const string QuantityFormat = nameof(QuantityFormat);
+        public const string ReportUnitPrice = nameof(ReportUnitPrice);
+        public const string RowNumber = nameof(RowNumber);
+        public const string TotalPayment = nameof(TotalPayment);
+        public const string TotalProfit = nameof(TotalProfit);
+        public const string UnitRowNumber = nameof(UnitRowNumber);
+        public const string Yes = nameof(Yes);
+    }
+
+    /// <summary>Column names of the report tables named by the callers: each member returns its own name.</summary>
+    public static class ReportSchema
+    {
+        public const string Cost = nameof(Cost);
+        public const string Discount = nameof(Discount);
+        public const string IsGift = nameof(IsGift);
+        public const string ItemCode = nameof(ItemCode);
+        public const string ItemName = nameof(ItemName);
+        public const string PrintRow = nameof(PrintRow);
+        public const string Quantity = nameof(Quantity);
+        public const string Total = nameof(Total);
+        public const string TotalCost = nameof(TotalCost);
+        public const string TotalProfit = nameof(TotalProfit);
+        public const string UnitPrice = nameof(UnitPrice);
+    }
+
+    /// <summary>Permission keys of the report screens named by the callers: each member returns its own name.</summary>
+    public static class ReportPermissionCatalog
+    {
+        public const string ItemsProfit = nameof(ItemsProfit);
+    }
+
+    /// <summary>Permission keys of the report hosts named by the callers: each member returns its own name.</summary>
+    public static class ReportPermissionKeys
+    {
+        public const string LegacyInvoicesRegister = nameof(LegacyInvoicesRegister);
+    }
+
+    /// <summary>Keys of the report catalogue named by the callers: each member returns its own name.</summary>
+    public static class ReportCatalogKeys
+    {
+        public const string InvoicesRegister = nameof(InvoicesRegister);
+    }
+
+    /// <summary>Report titles and permission keys named by the callers: each member returns its own name.</summary>
+    public static class ReportCatalog
+    {
+        public const string DepreciationForecastLegacyReportTitle = nameof(DepreciationForecastLegacyReportTitle);
+        public const string DepreciationForecastReportPermissionKey = nameof(DepreciationForecastReportPermissionKey);
+        public const string ReconciliationReportPermissionKey = nameof(ReconciliationReportPermissionKey);
+        public const string ReconciliationReportTitle = nameof(ReconciliationReportTitle);
+
+        /// <summary>The catalogue entry of a report key; its display name is the key itself.</summary>
+        public static ReportCatalogEntry GetDefinition(string key)
+        {
+            return new ReportCatalogEntry { DisplayName = key };
+        }
+    }
+
+    public sealed class ReportCatalogEntry
+    {
+        public string DisplayName { get; set; }
+    }
+}
