@@ -17,6 +17,15 @@ namespace RalveDor
 {
     public partial class Account
     {
+        /// <summary>Column names of the account lookup table (Data_Get_LkpAcc*), as its SQL names them.</summary>
+        public static class I
+        {
+            public const string ID = "AccountID";
+            public const string Code = "AccountCode";
+            public const string Name = "AccountName";
+            public const string Phone = "Phone";
+        }
+
         // Party/role account families — resolved per the active chart via UasChartMap.
         public static string[] CustomerAccountPrefixes
         {

@@ -34,6 +34,12 @@ namespace RalveDor.Classes
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 
+        /// <summary>The stored type of a project cost center, as the cost-center form normalizes it.</summary>
+        public const string COST_CENTER_PROJECT = "Project";
+
+        /// <summary>Hidden message named by the store form: returns its own name.</summary>
+        public const string ServerdisconnectMessage = nameof(ServerdisconnectMessage);
+
         private readonly AlertControl alertControl;
 
         // الرسائل القصيرة (تأكيد حفظ، تم الاستيراد)

@@ -1,3 +1,4 @@
+global using MelroliaLanguage = RalveDor.Localization.MelroliaLocalizationCatalog;
 namespace RalveDor.Localization
 {
     /// <summary>Hidden-string catalog by key: nothing is decoded, a key returns itself.</summary>

@@ -12,6 +12,14 @@ namespace RalveDor.Models
     // نموذج مركز التكلفة مع دعم الهيكل الشجري
     public class CostCenter : RalveDor.Classes.Classes_General.ClsStatic
     {
+        /// <summary>Column names of the lookup table (Data_Get_Lkp), as its SQL names them.</summary>
+        public static class I
+        {
+            public const string ID = "CostCenterID";
+            public const string Code = "Center_Code";
+            public const string Name = "CenterName";
+        }
+
         // حقول النموذج
         public int CenterID { get; set; }
         public string CenterCode { get; set; }

@@ -1589,6 +1589,12 @@ namespace RalveDor.Models
             return LogEntry(errorEntry);
         }
 
+        /// <summary>TryLogException under the parameter names the unit screen gives them, in the same order.</summary>
+        public static void TryLogException(Exception ex, DaqiqErrorCategory category, string sourceContext, string formName, string activeRecordId, string recommendedAction, string tableName, string operationCode, string customerId, DaqiqErrorSeverity severity)
+        {
+            TryLogException(ex, category, sourceContext, formName, activeRecordId, recommendedAction, tableName, operationCode, customerId, severity, handlingAction: null);
+        }
+
         public static void TryLogException(Exception ex, DaqiqErrorCategory category, string operationName, string sourceForm = null, string sourceService = null, string userMessage = null, string suggestedFix = null, string entityName = null, string entityRef = null, DaqiqErrorSeverity severity = DaqiqErrorSeverity.Error, string handlingAction = null)
         {
             try

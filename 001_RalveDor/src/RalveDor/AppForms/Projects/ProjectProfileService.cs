@@ -38,6 +38,8 @@ namespace RalveDor.AppForms.Projects
         public const string StatusClosed = ProjectStatuses.Closed;
         public const string ProjectStatusClosed = ProjectStatuses.Closed;
         public const string StatusSuspended = "Suspended";
+        public const string ProjectStatusOnHold = StatusSuspended;
+        public const string ProjectStatusCompleted = ProjectStatuses.Finished;
 
         public const string MethodCostToCost = "CostToCost";
         public const string MethodManual = "Manual";

@@ -10,7 +10,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// <summary>
         /// FilePath defaults to null. A null message becomes an empty string.
         /// </summary>
-        public ReportOutputResult(ReportOutputStatus status, string message, string filePath = null)
+        public ReportOutputResult(ReportOutputStatus status, string message = null, string filePath = null)
         {
             Status = status;
             Message = message ?? string.Empty;

@@ -58,6 +58,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
             else text = Convert.ToString(value, Inv);
             return new KeyValuePair<string, string>(key, text);
         }
+
+        /// <summary>The schedule drills' name for <see cref="P"/>.</summary>
+        protected static KeyValuePair<string, string> BuildParameter(string key, object value) => P(key, value);
     }
 
     /// <summary>

@@ -227,12 +227,12 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
         public DateTime To => (_to.SelectedDate ?? DateTime.Today).Date;
 
-        public void SetFiscalYear(ReportFiscalYear fiscalYear, DateTime today, bool resetToDefault)
+        public void SetFiscalYear(ReportFiscalYear fiscalYear, DateTime today, bool applyQuickRange)
         {
             _fiscalYear = fiscalYear;
-            // With resetToDefault the user's current dates are discarded. Otherwise they are kept,
+            // With applyQuickRange the user's current dates are discarded. Otherwise they are kept,
             // normalized against the new year.
-            var range = resetToDefault
+            var range = applyQuickRange
                 ? ReportDateGuard.DefaultRange(fiscalYear, today)
                 : ReportDateGuard.NormalizeRange(_from.SelectedDate, _to.SelectedDate, fiscalYear, today);
             ApplyRange(range.From, range.To);
@@ -444,8 +444,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
             Select(ReportsStrings.ActivityAll);
         }
 
-        /// <summary>Lets a report disable/annotate a period entry.</summary>
-        public void SetChipState(string key, bool enabled, string tooltip, bool visible = true)
+        /// <summary>Lets a report disable/annotate a period entry. requiresActiveFiscalYear is the as-of
+        /// bar's note on the entry; the picker shows the entry the same either way.</summary>
+        public void SetChipState(string key, bool enabled, string tooltip, bool visible = true, bool requiresActiveFiscalYear = false)
         {
             // Keys are matched ignoring case. If two keys differ only by case, the first one wins.
             var entry = _entries.FirstOrDefault(e => string.Equals(e.Key, key, StringComparison.OrdinalIgnoreCase));

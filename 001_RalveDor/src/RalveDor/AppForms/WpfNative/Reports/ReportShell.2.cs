@@ -477,7 +477,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             return false;
         }
 
-        public void SetStale(bool stale, string message)
+        public void SetStale(bool stale, string message = null)
         {
             if (_staleBanner == null) return;
             // The banner shows only over existing results. With no data there is nothing to call

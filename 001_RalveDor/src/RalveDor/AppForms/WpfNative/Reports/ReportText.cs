@@ -76,4 +76,30 @@ namespace RalveDor.AppForms.WpfNative.Reports
     {
         public string DisplayName { get; set; }
     }
+
+    /// <summary>Keys of the report tables' extended properties named by the callers: each member returns its own name.</summary>
+    public static class ReportDataProperties
+    {
+        public const string ValidationCodes = nameof(ValidationCodes);
+        public const string ValidationMessages = nameof(ValidationMessages);
+        public const string ValidationSourceCaption = nameof(ValidationSourceCaption);
+        public const string ValidationStatus = nameof(ValidationStatus);
+    }
+
+    /// <summary>Column names of the account lookup table named by the inventory ledger: each member returns its own name.</summary>
+    public static class AccountFields
+    {
+        public const string Aid = nameof(Aid);
+        public const string ClosingIKey = nameof(ClosingIKey);
+        public const string Name = nameof(Name);
+    }
+
+    /// <summary>Log identifiers and labels named by the inventory ledger: each member returns its own name.</summary>
+    public static class LegacyIdentifiers
+    {
+        public const string ErrorReportClass_LoadAccountLookup = nameof(ErrorReportClass_LoadAccountLookup);
+        public const string ErrorScreen_WpfNativeLookup = nameof(ErrorScreen_WpfNativeLookup);
+        public const string ErrorUiGuard_UiAction = nameof(ErrorUiGuard_UiAction);
+        public const string ReportLabel_RecordId = nameof(ReportLabel_RecordId);
+    }
 }
