@@ -22,7 +22,6 @@ namespace RalveDor.AppForms.WpfNative
         public const string MoneyColumnFormat = "n2";
         public const int MaxMoneyDecimals = 7;
         // Grid number patterns: whole numbers, hours with two decimals, quantities with three.
-        public const string Number = "N0";
         public const string Hours = "N2";
         public const string Quantity = "N3";
 
