@@ -154,7 +154,6 @@ namespace RalveDor.AppReborts.Foater.Models { }
 namespace RalveDor.AppReports.Daqiq { }
 namespace RalveDor.AppReports.InvoiceDesignReport { }
 namespace RalveDor.AppReports.Items { }
-namespace RalveDor.AppReports.Models { }
 namespace RalveDor.AppReports.Reports { }
 namespace RalveDor.AppTools { }
 namespace RalveDor.AppVariables.InvoiceNet { }
@@ -243,3 +242,4 @@ namespace RalveDor.ViewModel { }
 namespace RalveDor.ViewModels { }
 namespace RalveDor.Views.Components { }
 namespace Whatsapp.Helpers { }
+namespace wpf_note { }

@@ -31,6 +31,19 @@ namespace RalveDor.Classes
 
         public static void Invalidate() => Invalidated?.Invoke(null, EventArgs.Empty);
 
+        public byte[] StampImage { get; private set; }
+        public byte[] SignatureImage { get; private set; }
+        public byte[] SocialQrImage { get; private set; }
+
+        /// <summary>A new Bitmap of the stored bytes (the caller disposes it); bytes that are no image throw ArgumentException.</summary>
+        public static Image Decode(byte[] bytes, string slotKey)
+        {
+            if (bytes == null || bytes.Length == 0) return null;
+            using (var ms = new MemoryStream(bytes))
+            using (var original = Image.FromStream(ms))
+                return new Bitmap(original);
+        }
+
         public static void ValidateImage(byte[] image, string fieldName)
         {
             if (image != null && image.Length > MaxImageBytes)

@@ -11,6 +11,8 @@ namespace RalveDor.AppForms.Assets
     // Native asset-cards form hosting the native WPF AssetCardsWpfSurface.
     public class FrmAssetCards : DevExpress.XtraEditors.XtraForm
     {
+        /// <summary>Access key of the asset-disposal menu entry (hidden-style: returns its own name).</summary>
+        public const string FormKeyAssetDisposalAccess = nameof(FormKeyAssetDisposalAccess);
         private System.Windows.Forms.Integration.ElementHost _host;
         private AssetCardsWpfSurface _surface;
         private System.ComponentModel.IContainer components;
@@ -63,7 +65,7 @@ namespace RalveDor.AppForms.Assets
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, UiStrings.GXs(), Name,
-                    language: UiStrings.GXT());
+                    suggestedFix: UiStrings.GXT());
                 MelroliaDialogs.ErrorFromException(this, UiStrings.BVS(), UiStrings.GXt(), UiStrings.EUm(), ex);
             }
         }

@@ -64,6 +64,22 @@ namespace RalveDor.AppForms.Settings
         /// </summary>
         public const string HiddenFamilyNote = "عائلة غير مفعّلة";
 
+        // Rule keys under the names the posting code (Regs) uses.
+        public const string SalesDiscountAllowedKey = PostingRuleKeys.SanadAllowedCollectionDiscount;
+        public const string PurchaseDiscountEarnedKey = PostingRuleKeys.SanadEarnedPaymentDiscount;
+        public const string HwdAbnormalLoss = PostingRuleKeys.StoreShortageAbnormal;
+        public const string RawMaterialDefaultInventory = PostingRuleKeys.InvoiceInventoryRawMaterial;
+        public const string CraftedDefaultInventory = PostingRuleKeys.InvoiceInventoryFinished;
+        public const string GeneralMerchandiseInventory = PostingRuleKeys.InvoiceInventoryGoods;
+        public const string KeyLeasePayableShort = PostingRuleKeys.LeaseLiabilityShortTerm;
+        public const string KeyLeasePayableLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseLiabilityLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseInterestDebit = PostingRuleKeys.LeaseInterestExpense;
+        public const string KeyRetention = PostingRuleKeys.ProjectRetentionReceivable;
+        // Keys the callers name whose rows were not shipped: each is its own name.
+        public const string KeyLeaseFinanceCredit = "KeyLeaseFinanceCredit";
+        public const string SuffixSalesDiscountAccountID = "SuffixSalesDiscountAccountID";
+
         static PostingAccountSettingsService()
         {
             // Runs once per AppDomain, before the type is first used. It registers
@@ -141,7 +157,7 @@ namespace RalveDor.AppForms.Settings
             if (_schemaReady)
                 return;
 
-            MelroliaSchemaContract.ValidateApplicationSchema(_db, throwOnError: false);
+            try { MelroliaSchemaContract.ValidateApplicationSchema(_db); } catch (InvalidOperationException) { }
             EnsureRequiredContractColumns();
 
             _schemaReady = true;
@@ -696,7 +712,7 @@ LIMIT 1";
         /// <summary>
         /// Always allows the emergency fallback. Returns 0 when nothing resolves.
         /// </summary>
-        public int ResolveAccount(string ruleKey, int fallbackAccountId, string fallbackAccountCode = null)
+        public int ResolveAccount(string ruleKey, int fallbackAccountId = 0, string fallbackAccountCode = null)
         {
             return GetRuleResolution(ruleKey, fallbackAccountId, fallbackAccountCode, allowEmergencyFallback: true).EffectiveAccountID;
         }

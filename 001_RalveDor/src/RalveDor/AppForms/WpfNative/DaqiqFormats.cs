@@ -18,7 +18,14 @@ namespace RalveDor.AppForms.WpfNative
         public const string Time = "HH:mm";
         /// <summary>Date for codes and keys (run codes): year-month-day with dashes.</summary>
         public const string IsoDate = "yyyy-MM-dd";
+        /// <summary>Grouped whole numbers, the Money pattern with no decimals.</summary>
+        public const string Number = "n0";
+        /// <summary>Grid money columns: the Money pattern with two decimals.</summary>
+        public const string MoneyColumnFormat = "n2";
         public const int MaxMoneyDecimals = 7;
+        // Grid number patterns: whole numbers, hours with two decimals, quantities with three.
+        public const string Hours = "N2";
+        public const string Quantity = "N3";
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
