@@ -403,17 +403,3 @@ namespace RalveDor
         }
     }
 }
-
-namespace RalveDor.Classes
-{
-    public sealed partial class CompanyPrintMedia
-    {
-        /// <summary>The current company's print images, read through CompanyInfo.</summary>
-        public static CompanyPrintMedia Load()
-        {
-            CompanyInfo company = new CompanyInfo();
-            company.Data_Get_Current();
-            return new CompanyPrintMedia { StampImage = company.StampImage, SignatureImage = company.SignatureImage, SocialQrImage = company.SocialQrImage };
-        }
-    }
-}

@@ -10,20 +10,6 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed partial class CompanyPrintMedia
     {
-        public byte[] StampImage { get; private set; }
-        public byte[] SignatureImage { get; private set; }
-        public byte[] SocialQrImage { get; private set; }
-
-        /// <summary>Decodes stored image bytes into a picture of its own (the stream is closed);
-        /// slotKey names the image in the size check.</summary>
-        public static Image Decode(byte[] bytes, string slotKey)
-        {
-            ValidateImage(bytes, slotKey);
-            using (MemoryStream stream = new MemoryStream(bytes))
-            using (Image image = Image.FromStream(stream))
-                return new Bitmap(image);
-        }
-
         /// <summary>Largest image a company column takes (MySQL MEDIUMBLOB).</summary>
         private const int MaxImageBytes = 16 * 1024 * 1024 - 1;
 

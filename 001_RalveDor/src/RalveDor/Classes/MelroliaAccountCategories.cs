@@ -266,7 +266,6 @@ namespace RalveDor.Classes
     /// </summary>
     public static class PostedEntriesSqlFilter
     {
-        public const string RegsAlias = nameof(RegsAlias);
         // Names the callers use: each is its own name (the hidden text is not in the repo).
         public static string ParamRef(params object[] args) => nameof(ParamRef);
         public const string PostedEnumValue = nameof(PostedEnumValue);
