@@ -5,6 +5,8 @@ namespace RalveDor.AppForms.Items
 {
     public sealed class FrmItemMovementWpfHost : MelroliaReportHost
     {
+        private static string T(string arabic, string english) => RalveDor.Localization.MelroliaLocalizationCatalog.T(arabic, english);
+
         internal const string ScreenPermissionKey = "RptInventoryStockTransaction";
 
         public int InitialItemId { get; set; }
