@@ -326,10 +326,10 @@ WHERE ld.regAcc_ID IN (" + string.Join(",", inClauses) + @")
                     using (new CompanyLevelPostingScope())
                     {
                         regHeadId = reg.PostFromLines(
-                            cf: ClsMain.Instance.GetRefCode(), headType: 6, notes: notes,
-                            categoryName: Regs.SistemNameValue, userId: userId, fiscalYearId: currentFyId,
-                            date: postingDate.Date.AddHours(12),
-                            lines: lines, autoCommit: false, transaction: transaction);
+                            regHeadRef: ClsMain.Instance.GetRefCode(), regHeadType: 6, regHeadNotes: notes,
+                            regHeadStatus: Regs.SistemNameValue, userId: userId, fiscalYearId: currentFyId, costCenterId: null,
+                            createdDate: postingDate.Date.AddHours(12),
+                            lines: lines, transaction: transaction);
                     }
                     // Throwing here keeps a DaqiqTax row from being written without a head.
                     if (regHeadId <= 0)
