@@ -4,7 +4,7 @@ namespace RalveDor.Classes
     public static partial class CenterResultSql
     {
         // Names the callers use: each is its own name (the hidden text is not in the repo).
-        public static string BillingTableContractAssetCondition(params object[] args) => nameof(BillingTableContractAssetCondition);
+        public static string BillingTableContractAssetCondition(string detailsTable) => nameof(BillingTableContractAssetCondition);
         public const string ConstCostCentersTable = "ConstCostCentersTable";
         public const string ConstDetailCodeTable = "ConstDetailCodeTable";
         public const string ConstFalseSqlCondition = "ConstFalseSqlCondition";

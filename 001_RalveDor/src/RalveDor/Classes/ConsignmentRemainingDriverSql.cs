@@ -3,6 +3,6 @@ namespace RalveDor.Classes
     /// <summary>Hidden names named by their callers: each member is its own name; the text is not in the repo.</summary>
     public static class ConsignmentRemainingDriverSql
     {
-        public static string ClientOpenSql(params object[] args) => nameof(ClientOpenSql);
+        public static string ClientOpenSql() => nameof(ClientOpenSql);
     }
 }

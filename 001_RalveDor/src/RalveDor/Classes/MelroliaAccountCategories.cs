@@ -267,7 +267,7 @@ namespace RalveDor.Classes
     public static class PostedEntriesSqlFilter
     {
         // Names the callers use: each is its own name (the hidden text is not in the repo).
-        public static string ParamRef(params object[] args) => nameof(ParamRef);
+        public static string ParamRef(string suffix) => nameof(ParamRef);
         public const string PostedEnumValue = nameof(PostedEnumValue);
         public const string PostedValue = nameof(PostedValue);
         public const string StatusEnumParameterName = nameof(StatusEnumParameterName);

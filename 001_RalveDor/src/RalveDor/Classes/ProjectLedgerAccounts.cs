@@ -16,7 +16,7 @@ namespace RalveDor.Classes
     public sealed class ProjectLedgerAccounts
     {
         // Names the callers use: each is its own name (the hidden text is not in the repo).
-        public static string RecognitionReleaseLegCondition(params object[] args) => nameof(RecognitionReleaseLegCondition);
+        public static string RecognitionReleaseLegCondition(string detailsTable, string wipScopeCodes, string detailsTable2, int recognizedCostAccountId) => nameof(RecognitionReleaseLegCondition);
         public string ContractAssetColumn => nameof(ContractAssetColumn);
         public string AdvancesColumn => nameof(AdvancesColumn);
         /// <summary>رمز حساب إيراد العقود الافتراضي.</summary>

@@ -3,6 +3,6 @@ namespace RalveDor.Classes
     /// <summary>Hidden names named by their callers: each member is its own name; the text is not in the repo.</summary>
     public static class RepeatSuppressionSql
     {
-        public static string CurrentShadowRepeatDaysExpression(params object[] args) => nameof(CurrentShadowRepeatDaysExpression);
+        public static string CurrentShadowRepeatDaysExpression() => nameof(CurrentShadowRepeatDaysExpression);
     }
 }
