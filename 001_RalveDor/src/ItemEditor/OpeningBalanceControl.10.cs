@@ -247,7 +247,7 @@ namespace ItemEditor
             _loadedAsOf = asOf;
             ScheduleRefresh();
             if (reloadAfter) await LoadYearAsync(_loadedYear);
-            if (result.EntryAction != default(OpeningBalanceJournalService.OpeningBalancesEntryAction))
+            if (result.EntryAction != default(OpeningBalanceJournalService.OpeningEntryAction))
                 MelroliaDialogs.Info(this, Localization2.UiStrings.Kbp(), result.Message, null);
             else
                 MelroliaDialogs.Success(this, result.Message);

@@ -2364,6 +2364,9 @@ namespace RalveDor.Classes
         /// The returned state always carries the resolution. A blocked resolution makes it
         /// read-only with the short reason.
         /// </summary>
+        /// <summary>The name the opening-balance editor loads its state by.</summary>
+        public OpeningBalancesEditState LoadEditState(int balancesFiscalYearId, int costCenterId, bool canEdit) => DescribeEditState(balancesFiscalYearId, costCenterId, canEdit);
+
         public OpeningBalancesEditState DescribeEditState(int balancesFiscalYearId, int costCenterId, bool canEdit)
         {
             var state = new OpeningBalancesEditState();
