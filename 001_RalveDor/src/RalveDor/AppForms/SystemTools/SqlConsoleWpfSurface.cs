@@ -555,7 +555,7 @@ namespace RalveDor.AppForms.SystemTools
                 db = new DatabaseAccess();
                 db.BeginTransaction();
 
-                affected = db.ExecuteNonQuery(sqlText, null);
+                affected = db.ExecuteNonQuery(sqlText, (MySqlParameter[])null);
 
                 sw.Stop();
 
