@@ -8,6 +8,9 @@ namespace RalveDor.AppSettings
 {
     public static class AppConfigService
     {
+        /// <summary>The notice shown when the workspace settings hide a screen (hidden-style: its own name).</summary>
+        public const string WorkspaceConfigurationUserMessage = nameof(WorkspaceConfigurationUserMessage);
+
         /// <summary>
         /// Filled lazily by GetWorkspaceMode, refreshed by SaveSafe and cleared by
         /// InvalidateRuntimeScopeCache.

@@ -7,6 +7,8 @@ namespace RalveDor.AppForms.Assets
     {
         private AssetClassesWpfSurface _surface;
 
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        public static string PermissionScreenName => ClsPermissions.FormAssetClasses;
         protected override string PermissionKey { get { return ClsPermissions.FormAssetClasses; } }
         protected override string TitleText { get { return ClsFormCaptions.FormAssetClasses; } }
 

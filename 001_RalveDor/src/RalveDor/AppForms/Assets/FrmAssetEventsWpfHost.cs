@@ -8,6 +8,8 @@ namespace RalveDor.AppForms.Assets
     {
         private AssetEventsWpfSurface _surface;
 
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        public static string PermissionScreenName => ClsPermissions.FormAssetEvents;
         protected override string PermissionKey { get { return ClsPermissions.FormAssetEvents; } }
         protected override string TitleText { get { return ClsFormCaptions.FormAssetEvents; } }
 

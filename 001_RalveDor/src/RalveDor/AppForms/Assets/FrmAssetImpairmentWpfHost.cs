@@ -10,6 +10,8 @@ namespace RalveDor.AppForms.Assets
     // settings shell. Supervisor-PIN gating goes through FrmSupervisorPin.
     public class FrmAssetImpairmentWpfHost : SettingsSectionHostBase
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        public static string PermissionScreenName => UiStrings.aFR();
         protected override string PermissionKey => UiStrings.aFR();
         protected override string TitleText => UiStrings.akI();
 

@@ -336,7 +336,7 @@ namespace RalveDor.AppForms.Home
         #region Quick actions
         private void RefreshQuickActions()
         {
-            foreach (var btn in EnumerateQuickActionButtons())
+            foreach (var btn in EnumerateQuickButtons())
             {
                 var actionName = Convert.ToString(btn.Tag);
                 // The button's Tag holds the action key. Lookup ignores case because the
@@ -498,7 +498,7 @@ namespace RalveDor.AppForms.Home
 
         private void WireEvents()
         {
-            foreach (var btn in EnumerateAllActionButtons())
+            foreach (var btn in EnumerateActionButtons())
             {
                 StyleButton(btn);
                 // Removing the handler before adding it keeps repeated WireEvents calls from

@@ -23,6 +23,16 @@ namespace RalveDor.AppForms.Home
             public SvgImage Icon { get; set; }
             public string PermissionKey { get; set; }
 
+            // Icons of the home tab's fixed quick buttons, from the application's image resources.
+            public static SvgImage ItemsSvg => global::App.ImageResources.bo_sale_item;
+            public static SvgImage SaleInvoiceSvg => global::App.ImageResources.bo_sale;
+            public static SvgImage PurchaseInvoiceSvg => global::App.ImageResources.bo_invoice;
+            public static SvgImage PaymentVoucherSvg => global::App.ImageResources.paymentrefund;
+            public static SvgImage ReceiptVoucherSvg => global::App.ImageResources.business_cash;
+            public static SvgImage TrialBalanceSvg => global::App.ImageResources.accounting;
+            public static SvgImage HubSvg => global::App.ImageResources.about;
+            public static SvgImage RestartSvg => global::App.ImageResources.Refresh;
+
             /// <summary>
             /// A blank or whitespace ShortCaption falls back to Caption.
             /// </summary>

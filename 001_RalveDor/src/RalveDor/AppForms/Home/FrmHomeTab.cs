@@ -282,7 +282,7 @@ namespace RalveDor.AppForms.Home
             SetLabelColor(lblRatio1Value, _palette.Accent);
             SetLabelColor(lblRatio2Value, _palette.Accent);
 
-            foreach (var button in EnumerateAllActionButtons())
+            foreach (var button in EnumerateActionButtons())
             {
                 StyleButton(button);
             }

@@ -545,7 +545,7 @@ namespace RalveDor.AppForms.Home
             string reason = hidden ? Localization2.UiStrings.GJx() : Localization2.UiStrings.GJX();
             // The save runs on a pool thread. A failure is sent back with BeginInvoke only while
             // the form still has a handle; otherwise it is dropped.
-            Task.Run(() => DaqiqSettingsService.SetString(key, value, reason))
+            Task.Run(() => DaqiqSettingsService.Set(key, value, Auth.CurrentUser?.UserID ?? 0, reason))
                 .ContinueWith(t =>
                 {
                     if (t.Exception != null)
@@ -580,8 +580,8 @@ namespace RalveDor.AppForms.Home
                 noLogReference
                     ? Localization2.UiStrings.GJz()
                     : Localization2.UiStrings.GJZ(),
-                caption: Localization2.UiStrings.GjA(),
-                ex: ex);
+                whatToDo: Localization2.UiStrings.GjA(),
+                exception: ex);
         }
 
         private static string GetEmptyStateMessage(WelcomeSnapshot snapshot)

@@ -164,7 +164,7 @@ namespace RalveDor.AppForms.Home
             }
             // تعداد فروش امروز فقط مفهوم بازرگانی دارد.
             if (RalveDor.Classes.HomeSectorKpiService.ResolveMode(RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.Current)
-                != RalveDor.Classes.BusinessNumberGridMode.Trade)
+                != RalveDor.Classes.HomeSectorMode.DailyOperations)
             {
                 _startInvoicesTodayText.Visibility = System.Windows.Visibility.Collapsed;
                 return;

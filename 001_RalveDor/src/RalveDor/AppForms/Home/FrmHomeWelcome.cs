@@ -190,7 +190,7 @@ namespace RalveDor.AppForms.Home
         {
             try
             {
-                var record = Permission.PermissionService.For(RalveDor.AppClasses.SystemTools.MelroliaFormKeys.Home);
+                var record = RalveDor.Permission.PermissionService.For(RalveDor.AppClasses.SystemTools.MelroliaFormKeys.Home);
                 return record != null && record.CanView;
             }
             catch (Exception ex)

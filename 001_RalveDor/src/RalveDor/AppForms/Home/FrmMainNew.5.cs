@@ -67,7 +67,7 @@ namespace RalveDor.AppForms.Home
             WireEvents();
 
             // Settings are loaded before ApplyRuntimeMode runs. The returned value is not used.
-            _ = RalveDor.AppClasses.Sync.MelroliaSyncSettings.Load();
+            RalveDor.AppClasses.Sync.MelroliaSyncSettings.Load();
             RalveDor.AppClasses.Sync.MelroliaSyncSettings.ApplyRuntimeMode();
 
             ApplyAccordionFonts();
@@ -168,7 +168,7 @@ namespace RalveDor.AppForms.Home
                     MelroliaErrorCategory.Ui,
                     MelroliaErrorHandling.MethodName(),
                     "FrmMainNew",
-                    moduleTag: MelroliaErrorHandling.DefaultModuleId);
+                    sourceService: MelroliaErrorHandling.DefaultModuleId);
             }
             catch (Exception)
             {
@@ -642,9 +642,9 @@ namespace RalveDor.AppForms.Home
                 MelroliaErrorHandling.PresentToUser(
                     xClsMain,
                     MelroliaErrorHandling.ToUserFriendlyMessage(ex, uiMessage, MelroliaErrorCategory.Validation),
-                    logReference: null,
+                    errorToken: null,
                     severity: MelroliaErrorSeverity.Warning,
-                    includeDetails: includeDetails);
+                    showDetails: includeDetails);
                 return;
             }
 
@@ -653,10 +653,9 @@ namespace RalveDor.AppForms.Home
                 category,
                 operation,
                 FormName,
-                moduleTag: null,
+                sourceService: null,
                 userMessage: uiMessage,
-                contextJson: contextJson,
-                screenName: null,
+                entityRef: contextJson,
                 severity: severity);
 
             MelroliaErrorHandling.PresentToUser(xClsMain, uiMessage, logReference, severity, includeDetails);
@@ -673,7 +672,7 @@ namespace RalveDor.AppForms.Home
             // This relies on enum order: only Warning and above are logged. Lower severities are
             // shown with an empty log reference.
             string logReference = severity >= MelroliaErrorSeverity.Warning
-                ? MelroliaErrorHandling.LogError(source, category, operation, FormName, moduleTag: null, uiMessage)
+                ? MelroliaErrorHandling.LogError(source, category, operation, FormName, sourceService: null, userMessage: uiMessage)
                 : string.Empty;
 
             MelroliaErrorHandling.PresentToUser(xClsMain, uiMessage, logReference, severity, includeDetails);

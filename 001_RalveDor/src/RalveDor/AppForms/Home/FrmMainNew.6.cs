@@ -119,12 +119,12 @@ namespace RalveDor.AppForms.Home
                 {
                     DaqiqErrorHandling.TryLogException(
                         new InvalidOperationException(string.Format(
-                            RalveDor.Localization.LanguageManager.T("AppForms.Home.FrmMainNew.Msg.T_35e6f9"), items.Length - validItems.Length, name)),
+                            RalveDor.LanguageManager.T("AppForms.Home.FrmMainNew.Msg.T_35e6f9"), items.Length - validItems.Length, name)),
                         DaqiqErrorCategory.Ui,
-                        RalveDor.Localization.LanguageManager.T("Common.Title.T_7d473b"),
-                        RalveDor.Localization.LanguageManager.T("AppForms.Home.FrmMainNew.Log.T_e51108"),
+                        RalveDor.LanguageManager.T("Common.Title.T_7d473b"),
+                        RalveDor.LanguageManager.T("AppForms.Home.FrmMainNew.Log.T_e51108"),
                         null,
-                        RalveDor.Localization.LanguageManager.T("AppForms.Home.FrmMainNew.Msg.T_51c9b7"),
+                        RalveDor.LanguageManager.T("AppForms.Home.FrmMainNew.Msg.T_51c9b7"),
                         null,
                         null,
                         null,
@@ -195,7 +195,7 @@ namespace RalveDor.AppForms.Home
             {
                 if (child is DevExpress.XtraEditors.SearchControl sc && sc.Properties != null)
                 {
-                    sc.Properties.NullValuePrompt = RalveDor.Localization.LanguageManager.T("Controls.SearchControl.T_4dbc77");
+                    sc.Properties.NullValuePrompt = RalveDor.LanguageManager.T("Controls.SearchControl.T_4dbc77");
                     sc.Properties.NullValuePromptShowForEmptyValue = true;
                 }
 

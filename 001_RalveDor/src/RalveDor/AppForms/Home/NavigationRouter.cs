@@ -644,7 +644,7 @@ namespace RalveDor.AppForms.Home
 
                     case ConstNavigationNames.ChartOfAccounts:
                         if (!PermissionUI.EnsureCanView(typeof(FrmAccountAddEdit).Name, owner)) return null;
-                        return new FrmAccountsNativeWpfHost(showToLevel4Only: false);
+                        return new FrmAccountsNativeWpfHost();
 
                     case ConstNavigationNames.AccountAdd:
                         if (!PermissionUI.EnsureCanView(typeof(FrmAccountAddEdit).Name, owner)) return null;
@@ -1728,7 +1728,7 @@ namespace RalveDor.AppForms.Home
                 DaqiqSectorArchive.GetAccess(
                     RalveDor.Permission.AppFormsCatalog.SectorClientManagement,
                     navName);
-            if (access == DaqiqSectorAccess.Active)
+            if (access == DaqiqSectorAccess.Normal)
                 return true;
             if (access == DaqiqSectorAccess.Archive)
             {
@@ -2253,7 +2253,7 @@ namespace RalveDor.AppForms.Home
                 DaqiqSectorArchive.GetAccess(
                     RalveDor.Permission.AppFormsCatalog.SectorRestaurantKitchen,
                     navName);
-            if (access == DaqiqSectorAccess.Active)
+            if (access == DaqiqSectorAccess.Normal)
                 return true;
             if (access == DaqiqSectorAccess.Archive)
             {

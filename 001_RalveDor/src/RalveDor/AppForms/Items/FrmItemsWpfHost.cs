@@ -11,6 +11,8 @@ namespace RalveDor.AppForms.Items
 {
     public class FrmItemsWpfHost : XtraForm
     {
+        /// <summary>Set by the main window when it opens this screen (the same field as the other list screens).</summary>
+        public int _intFormState;
         private ElementHost _host;
         private ItemCatalogView _surface;
         private PermissionRecord _pr;

@@ -115,6 +115,8 @@ namespace RalveDor.AppForms.Items
 
     public sealed class FrmStoreTransferReview : FrmStoreTransferReviewWpfHost
     {
+        /// <summary>Set by the main window when it opens this screen (the same field as the other list screens).</summary>
+        public int userMode;
         /// <summary>
         /// Adds nothing; the form name and permission key come from the base class.
         /// </summary>

@@ -22,6 +22,8 @@ namespace RalveDor.AppForms.Partner
 {
     public partial class FrmStore : FrmTmp
     {
+        /// <summary>Set by the main window when it opens this screen (the same field as the other list screens).</summary>
+        public int _intFormState;
         private PermissionRecord _pr;
         /// <summary>
         /// Until OnShown caches _pr, every read of PR does a fresh PermissionService lookup, so

@@ -21,6 +21,8 @@ namespace RalveDor.AppForms.Partner
 {
     public partial class FrmUnits : FrmTmp
     {
+        /// <summary>Set by the main window when it opens this screen (the same field as the other list screens).</summary>
+        public int _intFormState;
         private PermissionRecord _pr;
         private const string ThisForm = "FrmUnits";
         private GridColumn _colEdit;

@@ -10,6 +10,8 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>تسوية الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetReconciliationWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        public static string PermissionScreenName => frmAssetReconciliation.PermissionKey;
         protected override string LegacyPermissionKey { get { return frmAssetReconciliation.PermissionKey; } }
         protected override string TitleText { get { return frmAssetReconciliation.ReportTitleKey; } }
 

@@ -13,6 +13,8 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>سجل الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetRegisterWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        public static string PermissionScreenName => frmAssetRegister.PermissionKey;
         protected override string LegacyPermissionKey { get { return frmAssetRegister.PermissionKey; } }
         protected override string TitleText { get { return frmAssetRegister.ReportTitleKey; } }
 

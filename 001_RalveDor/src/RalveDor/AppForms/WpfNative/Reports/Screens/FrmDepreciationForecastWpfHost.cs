@@ -9,6 +9,8 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// </summary>
     public sealed class FrmDepreciationForecastWpfHost : DaqiqReportHost
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        public static string PermissionScreenName => ReportCatalog.DepreciationForecastReportPermissionKey;
         protected override string LegacyPermissionKey { get { return ReportCatalog.DepreciationForecastReportPermissionKey; } }
 
         protected override string TitleText { get { return ReportCatalog.DepreciationForecastLegacyReportTitle; } }
