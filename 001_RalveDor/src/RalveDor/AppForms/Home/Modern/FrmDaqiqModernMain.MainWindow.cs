@@ -13,6 +13,7 @@ namespace RalveDor.AppForms.Home.Modern
         public void ReapplyNavPermissionVisibility()
         {
             LoadVisibleGroups();
+            NavVisibilityChanged?.Invoke();
         }
 
         public void RestartApplication()

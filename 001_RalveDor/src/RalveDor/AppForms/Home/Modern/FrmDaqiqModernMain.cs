@@ -111,11 +111,6 @@ namespace RalveDor.AppForms.Home.Modern
         private readonly CentralHost _central;
         private readonly Dictionary<string, WinForms.Form> _tabs = new Dictionary<string, WinForms.Form>(StringComparer.OrdinalIgnoreCase);
 
-        public FrmDaqiqModernMain()
-        {
-            _central = new CentralHost(this);
-        }
-
         // ================================================================ IModernHomeHost
 
         public event Action<NotificationSnapshot> NotificationsChanged;
@@ -216,7 +211,6 @@ namespace RalveDor.AppForms.Home.Modern
             if (at >= 0) _favoriteNames.RemoveAt(at);
             else _favoriteNames.Add(navName);
             RebuildNavList();
-            NavVisibilityChanged?.Invoke();
         }
 
         private void ToggleGroup(NavGroup group)
