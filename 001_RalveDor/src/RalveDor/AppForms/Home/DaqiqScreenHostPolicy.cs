@@ -121,7 +121,7 @@ namespace RalveDor.AppForms.Home
         }
 
         /// <summary>Embed a non-Modern form as a real child of the shell document area (fallback when Modern shell is unavailable).</summary>
-        public static void HostAsMdiChild(Form form, Form mdiParent, string navName)
+        public static void HostAsMdiChild(Form form, Form mdiParent, string navName = null)
         {
             if (form == null || form.IsDisposed || form.Disposing)
                 return;
