@@ -19,6 +19,13 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        // The VAT rows under the names the invoice services read them by.
+        public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
+        /// <summary>Setting rows named by the posting lock and installment services.</summary>
+        public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
+        public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;
+
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without
         /// requerying until the entry expires.
@@ -69,8 +76,8 @@ namespace RalveDor.Models
                 ex,
                 DaqiqErrorCategory.Database,
                 errorCode,
-                moduleName: "SettingsData",
-                source: "ss_system_settings",
+                sourceService: "SettingsData",
+                entityName: "ss_system_settings",
                 severity: DaqiqErrorSeverity.Error);
         }
         private static void ResetSettingsUnavailable()
