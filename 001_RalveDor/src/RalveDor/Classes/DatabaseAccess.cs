@@ -861,7 +861,7 @@ namespace RalveDor.Classes
         /// <summary>Alternate name for the same path without parameters.</summary>
         public void RunQuery(string sql)
         {
-            ExecuteNonQuery(sql, null);
+            ExecuteNonQuery(sql, (MySqlParameter[])null);
         }
 
         /// <summary>Internal alias exposed as the public <see cref="RunSql"/> path.</summary>

@@ -977,7 +977,7 @@ namespace RalveDor.Classes
                     for (int batch = 0; batch < 200; batch++)
                     {
                         int rows = db.ExecuteNonQuery(
-                            Localization2.UiStrings.ccG() + table + Localization2.UiStrings.ccg(), null);
+                            Localization2.UiStrings.ccG() + table + Localization2.UiStrings.ccg(), (MySql.Data.MySqlClient.MySqlParameter[])null);
                         if (rows < 500)
                         {
                             break;

@@ -555,7 +555,7 @@ namespace RalveDor.AppForms.SystemTools
                 db = new DatabaseAccess();
                 db.BeginTransaction();
 
-                affected = db.ExecuteNonQuery(sqlText, null);
+                affected = db.ExecuteNonQuery(sqlText, (MySql.Data.MySqlClient.MySqlParameter[])null);
 
                 sw.Stop();
 
