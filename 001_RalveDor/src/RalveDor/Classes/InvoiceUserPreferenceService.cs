@@ -102,6 +102,12 @@ namespace RalveDor.Classes
             }
         }
 
+        /// <summary>The same, for a mutation written against the settings object.</summary>
+        internal static void RunWithBaseline(Action<global::App.AppSettings2> mutation)
+        {
+            RunWithBaseline(() => mutation(global::App.AppSettings2.Default));
+        }
+
         internal static void RunWithBaseline(Action mutation)
         {
             if (_legacyBaseline == null)

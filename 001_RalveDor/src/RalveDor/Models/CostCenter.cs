@@ -27,6 +27,13 @@ namespace RalveDor.Models
         public DataTable Dt_Get_WithID = new DataTable();
         public DataTable Dt_Get_CurrentCostCenterID = new DataTable();
         public DataTable Dt_Get_Lkp = new DataTable();
+
+        /// <summary>Column names of the lookup table Data_Get_Lkp fills.</summary>
+        public static class Cols
+        {
+            public const string CenterID = "CostCenterID";
+            public const string CenterName = "CenterName";
+        }
         
         // جلب جميع مراكز التكلفة
         public void Data_Get()

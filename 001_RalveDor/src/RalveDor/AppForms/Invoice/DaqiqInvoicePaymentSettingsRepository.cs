@@ -323,5 +323,22 @@ namespace RalveDor.AppForms.Invoice
             if (!int.TryParse(Convert.ToString(v, CultureInfo.InvariantCulture), NumberStyles.Integer, CultureInfo.InvariantCulture, out int n)) return fallback;
             return n;
         }
+
+        /// <summary>The settings table the repository checks, as DaqiqSettingsService reads it; its key is its id.</summary>
+        private static class DaqiqDatabaseSchema
+        {
+            public const string SettingsTable = "ss_system_settings";
+            public const string SettingIdColumn = "setting_key";
+            public const string SettingKeyColumn = "setting_key";
+            public const string SettingValueColumn = "setting_value";
+            public const string SettingUpdatedAtColumn = "updated_at";
+        }
+
+        /// <summary>Result codes of refused writes; hidden texts, so each holds its own name.</summary>
+        private static class DaqiqOperationResultCodes
+        {
+            public const string AuthenticationRequired = nameof(AuthenticationRequired);
+            public const string InvalidSettingValue = nameof(InvalidSettingValue);
+        }
     }
 }

@@ -61,7 +61,7 @@ LIMIT 1",
                 {
                     _invoiceCodeFiscalYearFailureLogged = true;
                     DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Database,
-                        "FrmInvoicePro.GenerateSmartInvoiceCode", AppInformation.AppName, null,
+                        "FrmInvoicePro.GenerateSmartInvoiceCode", ApplicationDefaults.AppName, null,
                         "Could not read the fiscal year code for the invoice.", null, null, null,
                         DaqiqErrorSeverity.Error);
                 }
@@ -672,7 +672,7 @@ LIMIT 1",
             {
                 // Any failure during the check denies access.
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Security,
-                    "FrmInvoicePro.CheckAccessPermission", AppInformation.AppName, null,
+                    "FrmInvoicePro.CheckAccessPermission", ApplicationDefaults.AppName, null,
                     "The permission check failed.", null, null, null,
                     DaqiqErrorSeverity.Error);
                 ShowWarningMessage("The permission check failed.");
@@ -710,7 +710,7 @@ LIMIT 1",
             catch (Exception ex)
             {
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui,
-                    "FrmInvoicePro.OpenPaymentSettings", AppInformation.AppName, null,
+                    "FrmInvoicePro.OpenPaymentSettings", ApplicationDefaults.AppName, null,
                     "Could not open the payment settings.", null, null, null,
                     DaqiqErrorSeverity.Error);
                 ShowWarningMessage("Could not open the payment settings.");

@@ -682,8 +682,8 @@ namespace RalveDor.AppForms.Invoice
             _bottomWpfSurface.HoldClicked += SuspendCurrentSale;
             // Switching installments re-applies invoice permissions, since allowed actions depend
             // on it.
-            _bottomWpfSurface.ChkInstallments.Checked += (_, __) => { chkInstallments.Checked = true; AutoSave(); ApplyInvoicePermissions(); };
-            _bottomWpfSurface.ChkInstallments.Unchecked += (_, __) => { chkInstallments.Checked = false; AutoSave(); ApplyInvoicePermissions(); };
+            _bottomWpfSurface.ChkInstallments.Checked += (_, __) => { chkInstallments.Checked = true; AutoSave(); ApplyPermissions(); };
+            _bottomWpfSurface.ChkInstallments.Unchecked += (_, __) => { chkInstallments.Checked = false; AutoSave(); ApplyPermissions(); };
             // The tax-included flag changes how totals are computed, so values are recalculated
             // right away.
             _bottomWpfSurface.ChkTaxIncluded.Checked += (_, __) => { chkPricesIncludeTax.Checked = true; AutoSave(); CalculateValues(); };
@@ -715,7 +715,7 @@ namespace RalveDor.AppForms.Invoice
                 SpnExchangeRate.EditValueChanged += (_, __) => AutoSave();
             // Changes to the legacy installments checkbox restart the installments monitor and
             // update the quick-cash state.
-            chkInstallments.CheckedChanged += (_, __) => { StartInstallmentsMonitor(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyInvoicePermissions(); };
+            chkInstallments.CheckedChanged += (_, __) => { StartInstallmentsMonitor(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyPermissions(); };
             chkPricesIncludeTax.CheckedChanged += (_, __) => AutoSave();
             chkPrint.CheckedChanged += (_, __) => AutoSave();
             chkQuickCash.CheckedChanged += (_, __) => { UpdateQuickCashState(chkQuickCash.Checked); AutoSave(); };

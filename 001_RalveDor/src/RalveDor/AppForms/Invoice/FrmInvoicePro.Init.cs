@@ -95,7 +95,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                DaqiqUiGuard.Report(ex, "InvoiceForm.ColumnSettings.Save", RalveDor.Classes.DaqiqAppEnvironment.GetCurrentUser(), "حدث خطأ أثناء حفظ إعداد أعمدة فاتورة الأصناف.", RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Models.DaqiqErrorSeverity.Error);
+                DaqiqUiGuard.Report(ex, "InvoiceForm.ColumnSettings.Save", ThisForm, "حدث خطأ أثناء حفظ إعداد أعمدة فاتورة الأصناف.", RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
 
@@ -423,7 +423,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Business, "تهيئة نوع السداد", RalveDor.Classes.DaqiqAppEnvironment.GetCurrentUser(), null, "خطأ أثناء تعبئة خيارات نوع السداد", null, null, null, DaqiqErrorSeverity.Error);
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Business, "تهيئة نوع السداد", ThisForm, null, "خطأ أثناء تعبئة خيارات نوع السداد", null, null, null, DaqiqErrorSeverity.Error);
                 ShowInfoMessage("تعذر تحميل خيارات نوع السداد.");
             }
         }
@@ -432,7 +432,7 @@ namespace RalveDor.AppForms.Invoice
         {
             object originalId = LkpCostCenter.EditValue;
             var dt = xCostCenter.Dt_Get_Lkp;
-            int projectUserCenter = DaqiqCostCenterScope.GetLockedCenterId(RalveDor.Classes.DaqiqAppEnvironment.GetCurrentUser());
+            int projectUserCenter = DaqiqCostCenterScope.GetLockedCenterId(ThisForm);
 
             // عرض المركز المقفل فقط
             if (projectUserCenter > 0 && dt != null && dt.Columns.Contains("Id"))
@@ -619,7 +619,7 @@ namespace RalveDor.AppForms.Invoice
                 Anchor = AnchorStyles.Top | AnchorStyles.Right,
                 Location = new Point(717, 34),
                 Size = new Size(129, 27),
-                RightToLeft = RightToLeft.Yes
+                RightToLeft = System.Windows.Forms.RightToLeft.Yes
             };
             _chkShareWhatsApp.Properties.Caption = "مشاركة عبر واتساب";
             _chkShareWhatsApp.Properties.Appearance.Font = new Font("Segoe UI", 9F);
@@ -729,7 +729,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                DaqiqUiGuard.Report(ex, "InvoiceForm.WhatsAppSettings.Save", RalveDor.Classes.DaqiqAppEnvironment.GetCurrentUser(), "تعذر حفظ حالة خيار مشاركة واتساب.", RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Models.DaqiqErrorSeverity.Error);
+                DaqiqUiGuard.Report(ex, "InvoiceForm.WhatsAppSettings.Save", ThisForm, "تعذر حفظ حالة خيار مشاركة واتساب.", RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
 

@@ -17,6 +17,93 @@ namespace RalveDor.AppForms.Invoice
         private static string colUnitName => Localization2.UiStrings.UnitNameField();
         private static string colDiscountIsManual => Invoice_DB.colIsManualLineDisc;
 
+        /// <summary>The form key the load path logs and scopes cost centers by.</summary>
+        private string FormID => nameof(FrmInvoicePro);
+
+        /// <summary>
+        /// Load outcome codes of RunLoadInvoiceWork: 0 loaded, 1 no connection, 2 exception, 3 no
+        /// header row, 4 no lines; the last two are the not-found cases.
+        /// </summary>
+        private static class LoadInvErrorType
+        {
+            public const int None = 0;
+            public const int InvoiceNotFoundByNumber = 3;
+            public const int InvoiceNotFoundBySearch = 4;
+            public const int NoPermission = 5;
+            public const int EmptyInvoiceNumber = 6;
+        }
+
+        // Column names of the currency, price-tier and purchase-line tables, each named as the
+        // member says (as in InvoiceLineColumnNames.cs).
+        private const string ColInvoiceItemID = "InvoiceItemID";
+
+        private static class CurrencyCols
+        {
+            public const string CurrID = "CurrID";
+            public const string CurrName = "CurrName";
+            public const string CurrDolarName = "CurrDolarName";
+            public const string Currency_English = "Currency_English";
+        }
+
+        private static class Constantres
+        {
+            public const string col_SP1 = "SP1";
+            public const string col_SP2 = "SP2";
+            public const string col_SP3 = "SP3";
+            public const string col_SP4 = "SP4";
+        }
+
+        private static class Acc_PurchaseInvoicesDetailsFields
+        {
+            public const string ItemId = "ItemId";
+            public const string LineQtyBase = "LineQtyBase";
+        }
+
+        // SQL catalog of the shift and origin-invoice reads, its parameters, and the shift link
+        // statements: the SQL text is not part of the source, so each holds its own name.
+        private static class Inv5
+        {
+            public const string S06 = nameof(S06);
+            public const string S07 = nameof(S07);
+            public const string S08 = nameof(S08);
+        }
+
+        private static class VamkoSalesPageContract
+        {
+            public const string ParamCash = "@" + nameof(ParamCash);
+            public const string ParamInvoiceId = "@" + nameof(ParamInvoiceId);
+        }
+
+        private static class MelroliaSalesSyncSql
+        {
+            public const string SyncShiftInvoiceLinksAfterSave = nameof(SyncShiftInvoiceLinksAfterSave);
+            public const string UpdateInvoiceShiftLink = nameof(UpdateInvoiceShiftLink);
+        }
+
+        /// <summary>Field names of the optional grid columns.</summary>
+        private static class C
+        {
+            public const string DiscountValue = nameof(DiscountValue);
+            public const string GiftQuantity = nameof(GiftQuantity);
+            public const string UnitSalePrice = nameof(UnitSalePrice);
+        }
+
+        private static class StandardInvoiceLanguages
+        {
+            internal static class Codes
+            {
+                public const string Arabic = nameof(Arabic);
+                public const string English = nameof(English);
+                public const string Farsi = nameof(Farsi);
+            }
+        }
+
+        private static class PosShiftInvoiceUi
+        {
+            public const string LabelClosed = nameof(LabelClosed);
+            public const string LabelOpenFormat = nameof(LabelOpenFormat);
+        }
+
         private static class TemplatePaths
         {
             public const string InvoiceEnglish = nameof(InvoiceEnglish);

@@ -873,5 +873,57 @@ namespace RalveDor.AppForms.Invoice
             return parts.Count > 0 ? string.Join(maa.quh.LB(), parts) : string.Empty;
         }
         #endregion
+
+        #region Header and footer sync
+        /// <summary>The WPF combo's selected item id goes into the matching editor, unless the form is writing to WPF.</summary>
+        private void WpfComboToDevEdit(System.Windows.Controls.ComboBox source, BaseEdit target)
+        {
+            if (source == null || target == null || _syncingToWpf) return;
+            if (source.SelectedItem is InvoiceGeneralLookupItem item && SafeConvert.ToInt(item.ID) > 0)
+                target.EditValue = SafeConvert.ToInt(item.ID);
+        }
+
+        /// <summary>The prices-include-tax switch changed: every line and the totals are worked out again.</summary>
+        private void CalculateValues()
+        {
+            RecalculateGridRows();
+            RecalculateInvoiceTotal();
+        }
+
+        /// <summary>Keeps the legacy quick-cash box in step with the state the footer reports.</summary>
+        private void UpdateQuickCashState(bool isChecked)
+        {
+            if (chkQuickCash != null && chkQuickCash.Checked != isChecked)
+                chkQuickCash.Checked = isChecked;
+            RefreshMoreFlyoutState();
+        }
+
+        /// <summary>
+        /// Account panel: loading texts at once, then the summary read in the background; no
+        /// account shows the empty-account state.
+        /// </summary>
+        private async System.Threading.Tasks.Task LoadAccountDetailsAsync(int accountId)
+        {
+            AccountInfoScope scope = new AccountInfoScope { Form = this, accountId = accountId };
+            if (accountId <= 0)
+            {
+                InvokeOnUi(scope.ApplyEmptyAccountLabels);
+                return;
+            }
+            InvokeOnUi(scope.ApplyAccountLabels);
+            AccountSummaryScope result = new AccountSummaryScope { Parent = scope };
+            try
+            {
+                result.summary = await System.Threading.Tasks.Task.Run(new Func<AccountInfo>(scope.LoadAccountSummary));
+            }
+            catch (Exception ex)
+            {
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database, nameof(LoadAccountDetailsAsync), ThisForm, null, null, null, null, accountId.ToString(CultureInfo.InvariantCulture), MelroliaErrorSeverity.Warning);
+                return;
+            }
+            if (IsDisposed || result.summary == null) return;
+            InvokeOnUi(result.ApplySummary);
+        }
+        #endregion
     }
 }

@@ -184,7 +184,7 @@ namespace RalveDor.AppForms.Invoice
                 DateTime.Today);
             // With the Day preset and no restored custom dates, the range is pinned to today
             // rather than left at a stale saved day.
-            if (string.Equals(filters.SelectedPeriodKey, ReportPeriodPreset.Day.KeyName(),
+            if (string.Equals(filters.SelectedPeriodKey, RalveDor.AppForms.WpfNative.Reports.ReportPeriods.Today,
                     StringComparison.OrdinalIgnoreCase) && !filters.RestoredSavedCustomDates)
             {
                 _surface.ApplyDateRange(DateTime.Today);
@@ -712,5 +712,18 @@ namespace RalveDor.AppForms.Invoice
         }
 
         #endregion
+
+        /// <summary>The filter keys of the shift surface under the names this form reads them by.</summary>
+        private static class ReportControlIds
+        {
+            public const string AccountGroup = ShiftReportView.CashBoxChoiceKey;
+            public const string CostCenter = ShiftReportView.UserChoiceKey;
+            public const string ReportPeriod = ShiftReportView.StatusChoiceKey;
+        }
+
+        private static class ReportChoices
+        {
+            public const string AllValue = ShiftReportView.StatusAll;
+        }
     }
 }

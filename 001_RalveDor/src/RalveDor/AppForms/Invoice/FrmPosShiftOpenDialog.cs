@@ -116,7 +116,7 @@ namespace RalveDor.AppForms.Invoice
                     "Invoice.FrmPosShiftOpenDialog.InitializeWpfSurface", Tables.FrmPosShift, null,
                     "Initialize WPF native POS shift-open surface", suggestedFix: null,
                     entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
-                MelroliaDialogs.ErrorFromException(this, Msg.AppName, "تعذر تهيئة واجهة فتح الوردية الأصلية.", null, ex);
+                MelroliaDialogs.ErrorFromException(this, ApplicationDefaults.AppName, "تعذر تهيئة واجهة فتح الوردية الأصلية.", null, ex);
                 // Deferred because the form is still inside OnLoad. Returning false stops
                 // LoadDefaults from running on a null surface.
                 BeginInvoke(new Action(Close));
@@ -205,7 +205,7 @@ namespace RalveDor.AppForms.Invoice
                 // Both ids must be positive even after the settings fallback.
                 if (userId <= 0 || cashBoxId <= 0)
                 {
-                    MelroliaDialogs.Warn(this, Msg.AppName, "المستخدم أو الصندوق غير محدد." + Environment.NewLine + "حدد قيم التشغيل الأساسية للنظام.");
+                    MelroliaDialogs.Warn(this, ApplicationDefaults.AppName, "المستخدم أو الصندوق غير محدد." + Environment.NewLine + "حدد قيم التشغيل الأساسية للنظام.");
                     return;
                 }
 
@@ -226,7 +226,7 @@ namespace RalveDor.AppForms.Invoice
                 // Any non-positive id means no shift was created, and the dialog stays open.
                 if (OpenedShiftId <= 0)
                 {
-                    MelroliaDialogs.Warn(this, Msg.AppName, "لم يتم فتح الوردية." + Environment.NewLine + "قد تكون الوردية موجودة بالفعل أو يوجد خطأ في الاتصال بالبيانات.");
+                    MelroliaDialogs.Warn(this, ApplicationDefaults.AppName, "لم يتم فتح الوردية." + Environment.NewLine + "قد تكون الوردية موجودة بالفعل أو يوجد خطأ في الاتصال بالبيانات.");
                     return;
                 }
 
@@ -239,7 +239,7 @@ namespace RalveDor.AppForms.Invoice
                     "Invoice.FrmPosShiftOpenDialog.OpenShift", Tables.FrmPosShift, null,
                     "Open POS shift", suggestedFix: null,
                     entityName: null, entityRef: null, MelroliaErrorSeverity.Error);
-                MelroliaDialogs.ErrorFromException(this, Msg.AppName,
+                MelroliaDialogs.ErrorFromException(this, ApplicationDefaults.AppName,
                     MelroliaErrorHandling.ToUserFriendlyMessage(ex, "تعذر فتح الوردية.", MelroliaErrorCategory.Business),
                     "إذا استمر القلق بشأن النظام حاول الاتصال بفريق الدعم الفني.", ex);
             }

@@ -48,7 +48,7 @@ namespace RalveDor.AppForms.Invoice
         public FrmPosShiftReconciliationOptions()
         {
             InitializeComponent();
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             RightToLeftLayout = true;
         }
 
@@ -1115,7 +1115,7 @@ namespace RalveDor.AppForms.Invoice
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "FrmPosShiftReconciliationOptions";
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterParent;
             Text = "تسوية وإقفال الوردية";
             ResumeLayout(false);

@@ -799,6 +799,14 @@ namespace RalveDor.AppForms.Invoice
         /// Default revenue account codes named in the zero-cost refusal message, with their
         /// "not linked" texts; hidden texts, so each holds its own name.
         /// </summary>
+        /// <summary>Journal kinds and the default rate type of the posting; hidden texts, each its own name.</summary>
+        private static class MelroliaFinanceConstants
+        {
+            public const string AdvanceRegType = nameof(AdvanceRegType);
+            public const string InvoiceJournalType = nameof(InvoiceJournalType);
+            public const string RateTypeSell = nameof(RateTypeSell);
+        }
+
         private static class MelroliaInvoiceService
         {
             internal static class DefaultAccountCodes

@@ -403,5 +403,16 @@ namespace RalveDor.AppForms.Invoice
             try { return row != null && row.Table.Columns.Contains(column) && row[column] != DBNull.Value ? Convert.ToString(row[column]) ?? string.Empty : string.Empty; }
             catch { return string.Empty; }
         }
+
+        // Audit module and document type of the payment splits; hidden texts, each its own name.
+        private static class EntityForms
+        {
+            public const string InvSalesInvoiceName = nameof(InvSalesInvoiceName);
+        }
+
+        private static class MelroliaDocumentTypeNames
+        {
+            public const string InvoicePaymentSplit = nameof(InvoicePaymentSplit);
+        }
     }
 }

@@ -1242,5 +1242,31 @@ namespace RalveDor.AppForms.Invoice
             // Always trimmed, never null.
             return value == null || value == DBNull.Value ? string.Empty : Convert.ToString(value)?.Trim() ?? string.Empty;
         }
+
+        // Tables of the scale-label feature (the settings table as its index names show) and the
+        // service's SQL catalog; the SQL text is not part of the source, so each query holds its
+        // own name and fails at run time.
+        private static class ItemScaleProfile
+        {
+            public const string TableName = "ItemScaleProfiles";
+        }
+
+        private static class ItemScaleItemSetting
+        {
+            public const string TableName = "ItemScaleSettings";
+        }
+
+        private static class ItemScaleItemSettingSchema
+        {
+            public const string SqlDeleteExistingSetting = nameof(SqlDeleteExistingSetting);
+            public const string SqlUpdateExistingSetting = nameof(SqlUpdateExistingSetting);
+        }
+
+        private static class ItemScaleProductMapSchema
+        {
+            public const string SqlRemoveImplicitPluPackageLinksForProfile = nameof(SqlRemoveImplicitPluPackageLinksForProfile);
+            public const string SqlSelectActiveProfiles = nameof(SqlSelectActiveProfiles);
+            public const string SqlSelectResolvedProductByPlu = nameof(SqlSelectResolvedProductByPlu);
+        }
     }
 }

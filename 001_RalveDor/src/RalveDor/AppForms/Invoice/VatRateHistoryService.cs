@@ -128,27 +128,27 @@ namespace RalveDor.AppForms.Invoice
         {
             // A null permission record or one without CanEdit fails the check.
             if (!(PermissionService.For("invoice_sale") is PermissionRecord access && access.CanEdit))
-                return VatPolicySaveResult.Fail("ليس لديك صلاحية تعديل سياسة الضريبة.");
+                return VatPolicySaveResult.Error("ليس لديك صلاحية تعديل سياسة الضريبة.");
             // Out-of-range input is rejected here instead of clamped. The bounds 0 and 100 are
             // both allowed.
             if (ratePercent < 0 || ratePercent > 100)
-                return VatPolicySaveResult.Fail("نسبة الضريبة يجب أن تكون بين 0 و 100.");
+                return VatPolicySaveResult.Error("نسبة الضريبة يجب أن تكون بين 0 و 100.");
 
             DateTime eff = effectiveFrom.Date;
             string effText = eff.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             DateTime? locked = DaqiqPostingLockService.GetLockDate(null);
             // Inclusive comparison: a change dated exactly on the lock date is refused as well.
             if (locked.HasValue && eff <= locked.Value.Date)
-                return VatPolicySaveResult.Fail("تاريخ السريان المقترح هو " + effText + ". تسوية الضريبة لا تنشئ قيوداً داخل الفترة المغلقة حتى " +
+                return VatPolicySaveResult.Error("تاريخ السريان المقترح هو " + effText + ". تسوية الضريبة لا تنشئ قيوداً داخل الفترة المغلقة حتى " +
                     locked.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " ولا بتاريخها.");
             string rollError = ValidateAfterPostingLock(eff);
             if (rollError != null)
-                return VatPolicySaveResult.Fail("تاريخ السريان المقترح هو " + effText + ". " + rollError);
+                return VatPolicySaveResult.Error("تاريخ السريان المقترح هو " + effText + ". " + rollError);
 
             using (DatabaseAccess db = new DatabaseAccess())
             {
                 if (!DaqiqSchemaProbeCache.TableExists(db, TableName))
-                    return VatPolicySaveResult.Fail("الجدول vat_rate_history غير موجود في قاعدة البيانات.");
+                    return VatPolicySaveResult.Error("الجدول vat_rate_history غير موجود في قاعدة البيانات.");
 
                 db.InTransaction((conn, tx) =>
                 {
