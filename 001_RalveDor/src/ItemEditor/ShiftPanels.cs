@@ -51,6 +51,10 @@ namespace ItemEditor
 
         public void SetHint(string text) => _hint.Text = text ?? string.Empty;
 
+        /// <summary>Puts the cursor in the opening-cash box once the panel is laid out.</summary>
+        public void QueueFocus() =>
+            Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input, new Action(() => { _cash.Focus(); _cash.SelectAll(); }));
+
         public void ShowCashError(string message)
         {
             _error.Text = message ?? string.Empty;
@@ -175,6 +179,17 @@ namespace ItemEditor
                 TextBox box = FormKit.FindVisualChild<TextBox>(field);
                 if (box != null && box.Tag is int id && id == accountId) box.Focus();
             }
+        }
+
+        /// <summary>Focuses the first editable count box that is still empty: a drawer box, else the counted cash.</summary>
+        public void FocusFirstEmptyBox()
+        {
+            foreach (UIElement field in _drawers.Children)
+            {
+                TextBox box = FormKit.FindVisualChild<TextBox>(field);
+                if (box != null && !box.IsReadOnly && string.IsNullOrWhiteSpace(box.Text)) { box.Focus(); return; }
+            }
+            if (!_counted.IsReadOnly) _counted.Focus();
         }
 
         public void ShowCountedError(string message, bool focus)

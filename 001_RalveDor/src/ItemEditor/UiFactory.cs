@@ -34,6 +34,13 @@ namespace ItemEditor
         private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         public static readonly FontFamily IconFont = new FontFamily(Localization2.UiStrings.ely());
+        // Glyphs of the sale-mode buttons in IconFont; hidden texts, so each holds its own name.
+        public static string IconBuy => nameof(IconBuy);
+        public static string IconCarDelivery => nameof(IconCarDelivery);
+        public static string IconTable => nameof(IconTable);
+        public static string IconBag => nameof(IconBag);
+        public static string IconService => nameof(IconService);
+        public static string IconVoucher => nameof(IconVoucher);
 
         /// <summary>
         /// Zero returns a fixed string rather than a formatted number. Other values use the

@@ -369,6 +369,11 @@ namespace RalveDor.Classes
         /// دقة عمود واحد مشترك لعدة قيم بحيث لا تختلف الدقة بين الصفوف
         /// (إذا كان في إحدى القيم 3 منازل، كل الصفوف تُعرض بـ 3 منازل).
         /// </summary>
+        public static MoneyPrintFormat ForValues(string currencyDisplay, params decimal[] values)
+        {
+            return ForValues(currencyDisplay, (IEnumerable<decimal>)values);
+        }
+
         public static MoneyPrintFormat ForValues(string currencyDisplay, IEnumerable<decimal> values)
         {
             var baseFormat = For(currencyDisplay);

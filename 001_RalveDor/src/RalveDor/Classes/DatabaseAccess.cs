@@ -886,7 +886,7 @@ namespace RalveDor.Classes
                     DaqiqDbTraceService.Record(sql, _t0, HasAmbientConnection);
             }
         }
-        public long ExecuteInsertGetId(string insertSql, MySqlParameter[] par = null)
+        public long ExecuteInsertGetId(string insertSql, params MySqlParameter[] par)
         {
             // A null par becomes an empty array so the Length checks below need no null test.
             if (par == null) par = Array.Empty<MySqlParameter>();

@@ -734,6 +734,21 @@ namespace RalveDor.Classes
             return InvoiceAccountNaturePolicy.InvoiceTypeName(invoiceType);
         }
 
+        /// <summary>The invoice pay type of a cash document (0 cash, 1 credit, 2 unpaid).</summary>
+        public const int PayCash = 0;
+
+        /// <summary>An invoice type with its display name.</summary>
+        public sealed class KindInfo
+        {
+            public int Type { get; set; }
+            public string Name { get; set; }
+        }
+
+        public static KindInfo ByType(int invoiceType)
+        {
+            return new KindInfo { Type = invoiceType, Name = Name(invoiceType) };
+        }
+
         public static bool IsReturn(int invoiceType)
         {
             return invoiceType == 2 || invoiceType == 3;

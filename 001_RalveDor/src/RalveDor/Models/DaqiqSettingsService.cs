@@ -22,6 +22,8 @@ namespace RalveDor.Models
         // The VAT rows under the names the invoice services read them by.
         public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
         public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
+        public const string KeyVatDefaultRatePercent = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyVatPricesIncludeTax = DaqiqSettingKeys.VatPricesIncludeTax;
 
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without

@@ -26,6 +26,9 @@ namespace RalveDor.AppClasses.Invoice
 
     public static class CustomerPhoneDirectoryService
     {
+        /// <summary>The Source of a match found in the call and WhatsApp directory (the first lookup below).</summary>
+        public static string SourceTelephonyWhatsApp => Localization2.UiStrings.KZz();
+
         public static string NormalizePhone(string raw)
         {
             if (string.IsNullOrWhiteSpace(raw))

@@ -58,7 +58,7 @@ namespace RalveDor.AppForms.Invoice
                     : "تعذر فتح مستوى المدفوعات المختار؛ سيُستخدم المستوى الحالي.";
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, nameof(DaqiqInvoicePaymentDialogRouter),
                     ctx.SourceForm, "invoice_totals_level_fallback", userMsg);
-                DaqiqErrorHandling.PresentToUser(Classes.ClsMain.Instance, userMsg);
+                DaqiqErrorHandling.PresentToUser(Classes.ClsMain.Instance, userMsg, null);
 
                 // An exception from this fallback is not caught here and reaches the caller.
                 return ShowCurrent(ctx);
@@ -136,7 +136,7 @@ namespace RalveDor.AppForms.Invoice
             if (raw.Action == default(DaqiqInvoicePaymentAction))
                 raw.Action = ctx.IsSaveAndPrintRequest
                     ? DaqiqInvoicePaymentAction.SaveAndPrint
-                    : DaqiqInvoicePaymentAction.Save;
+                    : DaqiqInvoicePaymentAction.SaveOnly;
 
             // A missing pay type id, or one outside 0..2, reverts to the id the invoice started
             // with.
@@ -369,7 +369,7 @@ namespace RalveDor.AppForms.Invoice
             // closes. Without an override, the action follows the request that opened the popup.
             printTemplate = FrmInvoiceTotalsPopup.LastRequestedPrintTemplateCode ?? string.Empty;
             var action = FrmInvoiceTotalsPopup.LastActionOverride
-                ?? (ctx.IsSaveAndPrintRequest ? DaqiqInvoicePaymentAction.SaveAndPrint : DaqiqInvoicePaymentAction.Save);
+                ?? (ctx.IsSaveAndPrintRequest ? DaqiqInvoicePaymentAction.SaveAndPrint : DaqiqInvoicePaymentAction.SaveOnly);
             bool printRequested = action == DaqiqInvoicePaymentAction.SaveAndPrint;
             if (printRequested && IsDirectRetailSale(ctx))
                 printTemplate = DaqiqPrintCenterService.ResolvePosReceiptRequestedTemplateCode(printTemplate);
@@ -446,6 +446,18 @@ namespace RalveDor.AppForms.Invoice
                 RequestedPrintTemplateCode = printRequested ? printTemplate : string.Empty,
                 PaymentSplits = splits
             };
+        }
+
+        /// <summary>The fallback print template code; a hidden code, so it holds its own name.</summary>
+        private static class DaqiqInvoicePrintTemplateCodes
+        {
+            public const string SaleA4Portrait = nameof(SaleA4Portrait);
+        }
+
+        /// <summary>The source form the sales invoice screen passes (FrmInvoicePro.19.cs).</summary>
+        private static class DaqiqNavigationRoutes
+        {
+            public const string SalesInvoice = "FrmInvoicePro";
         }
     }
 }

@@ -243,7 +243,7 @@ namespace RalveDor.AppForms.Invoice
                         // If the newly opened shift cannot be read back but an id was returned, a
                         // local placeholder with zero opening cash stands in for it, so the screen
                         // can still work.
-                        long openedShiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId);
+                        long openedShiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId, 0m);
                         _currentShift = PosShiftService.GetCurrentOpenShift(userId, cashBoxId);
                         if (_currentShift == null && openedShiftId > 0)
                         {

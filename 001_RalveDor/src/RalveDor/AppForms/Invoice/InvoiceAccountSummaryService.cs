@@ -97,7 +97,7 @@ namespace RalveDor.AppForms.Invoice {
                 }
 
                 // 2. جلب الرصيد الحالي
-                result.Balance = new RalveDor.Classes.Account().GetAccountBalanceOnDemand(accountId, null);
+                result.Balance = new RalveDor.Account().GetAccountBalanceOnDemand(accountId, null);
 
                 // 3. جلب آخر فاتورة مسجلة لهذا الحساب بأي حالة
                 string sqlLastInv = "SELECT InvoiceId, InvoiceCode, InvoiceDate, InvoiceType, TotalAmount, Paid, Remaining, PayType " +

@@ -524,11 +524,78 @@ namespace RalveDor.AppForms.Invoice
 
             // Cash flow is synced only after the journal exists, because it needs the new register
             // ID.
-            new CashFlowSyncService().SyncAfterSaveOrUpdate(newRegID, regHeadType, OwnerType.Manual, inv.InvoiceID, tx,
+            new CashFlowSyncService().SyncAfterSaveOrUpdate(newRegID, regHeadType, CashFlowSyncService.ResolveSourceModule(regHeadType), inv.InvoiceID, tx,
                 inv.TakeManualCashFlowOverride(newRegID));
             // Distinct positive account IDs from the posted lines. Lines posted to account 0 are
             // left out.
             _postedAccountIds = builder.lines.Where(l => l.AccID.HasValue && l.AccID.Value > 0).Select(l => l.AccID.Value).Distinct().ToList();
+        }
+
+        /// <summary>
+        /// The journal lines of one invoice posting: each line takes the next line number, the
+        /// paper number and, unless given, the invoice's cost center. Cash legs of a cash invoice
+        /// go through the payment splits.
+        /// </summary>
+        private sealed class InvoicePostingBuilder
+        {
+            public RalveDor.Invoice inv;
+            public InvoiceAdvancedExecutionService owner;
+            public List<Regs.RegPostingLine> lines;
+            public List<PaymentSettlementLine> paymentSplits;
+            public int lineNo;
+            public int? cc;
+            public string noPaper;
+
+            /// <summary>Lines with neither a debit nor a credit are not written.</summary>
+            internal void AddPostingLine(int accId, decimal debit, decimal credit, string notes, int? costCenterId)
+            {
+                if (debit == 0m && credit == 0m) return;
+                lines.Add(new Regs.RegPostingLine
+                {
+                    AccID = accId,
+                    Debit = debit,
+                    Credit = credit,
+                    Notes = notes,
+                    NoPaper = noPaper,
+                    LineNo = lineNo++,
+                    CostCenterID = costCenterId ?? cc
+                });
+            }
+
+            /// <summary>A cash invoice settles through its payment splits; a credit invoice posts to the party account.</summary>
+            internal void AddCashOrPostingLine(int accId, decimal debit, decimal credit, string notes, int? costCenterId)
+            {
+                if (inv.InvoicePayType == 0)
+                    owner.DispatchSettlementPostings(AddPostingLine, inv, paymentSplits, debit, credit, notes, costCenterId);
+                else
+                    AddPostingLine(accId, debit, credit, notes, costCenterId);
+            }
+
+            internal void AddPaymentSplitLines(decimal debit, decimal credit, string notes, int? costCenterId)
+            {
+                owner.DispatchSettlementPostings(AddPostingLine, inv, paymentSplits, debit, credit, notes, costCenterId);
+            }
+
+            /// <summary>Expenses paid from a set cash box post there; without one they go to the party account.</summary>
+            internal void AddPostingLineChecked(int cashBoxId, decimal debit, decimal credit, string notes, string cashNotes, int? costCenterId)
+            {
+                if (cashBoxId > 0)
+                    AddPostingLine(cashBoxId, debit, credit, cashNotes, costCenterId);
+                else
+                    AddPostingLine(inv.AccID ?? 0, debit, credit, notes, costCenterId);
+            }
+
+            /// <summary>A missing account is resolved through the named posting rule, which stops the posting when unset.</summary>
+            internal void AddPostingLineByCode(int accId, decimal debit, decimal credit, string notes, string ruleKey)
+            {
+                if (accId <= 0) accId = owner._postingSettings.ResolveRequiredAccount(ruleKey, notes);
+                AddPostingLine(accId, debit, credit, notes, null);
+            }
+
+            internal void AddPostingLineByNote(int accId, decimal debit, decimal credit, string notes, string ruleKey)
+            {
+                AddPostingLineByCode(accId, debit, credit, notes, ruleKey);
+            }
         }
     }
 }

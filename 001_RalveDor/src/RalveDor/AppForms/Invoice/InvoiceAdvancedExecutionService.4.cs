@@ -467,7 +467,7 @@ ORDER BY SortOrder, SplitID;", tx.Connection, tx))
             HashSet<int> paymentAccountIds = new HashSet<int>();
             if (inv != null)
             {
-                if (inv.AccID > 0) paymentAccountIds.Add(inv.AccID);
+                if (inv.AccID > 0) paymentAccountIds.Add(inv.AccID.Value);
                 if (inv.CashBoxID.GetValueOrDefault() > 0) paymentAccountIds.Add(inv.CashBoxID.GetValueOrDefault());
             }
             if (paymentPostings != null)
@@ -657,7 +657,7 @@ ORDER BY SortOrder, SplitID;", tx.Connection, tx))
                             composition.InventoryAccountID > 0
                                 ? composition.InventoryAccountID
                                 : ResolveVatAccount());
-                        decimal amount = (composition.Quantity * composition.UnitCost).ToDecimalOrZero();
+                        decimal amount = DaqiqDecimalPrecision.ToDecimalOrZero(composition.Quantity * composition.UnitCost);
                         group.InventoryByAccount.TryGetValue(stockAccountId, out var current);
                         group.InventoryByAccount[stockAccountId] = current + amount;
                         group.TotalCost += amount;

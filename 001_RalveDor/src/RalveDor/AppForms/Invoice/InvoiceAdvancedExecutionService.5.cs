@@ -792,5 +792,24 @@ namespace RalveDor.AppForms.Invoice
 
             return amount;
         }
+
+        /// <summary>Cost sums of the stock journal: debits by account, center and own-account flag; credits by account and center.</summary>
+        private struct AccountingPostingBuffer
+        {
+            public Dictionary<(int, int, bool), decimal> debits;
+            public Dictionary<(int, int), decimal> credits;
+        }
+
+        /// <summary>Adds one cost to the debit account and to the stock account it comes out of.</summary>
+        private static void AccumulatePaymentTotals(int stockAccId, decimal amount, int debitAccId, int centerId, bool ownAccountSource, ref AccountingPostingBuffer buffer)
+        {
+            if (amount == 0m) return;
+            var debitKey = (debitAccId, centerId, ownAccountSource);
+            buffer.debits.TryGetValue(debitKey, out decimal debit);
+            buffer.debits[debitKey] = debit + amount;
+            var creditKey = (stockAccId, centerId);
+            buffer.credits.TryGetValue(creditKey, out decimal credit);
+            buffer.credits[creditKey] = credit + amount;
+        }
     }
 }

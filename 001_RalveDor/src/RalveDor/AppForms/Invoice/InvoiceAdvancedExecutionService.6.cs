@@ -109,7 +109,7 @@ namespace RalveDor.AppForms.Invoice
 
         private void PostInstallmentInterest(MySqlTransaction tx, RalveDor.Invoice inv, Action<int, decimal, decimal, string, string> add, decimal rev)
         {
-            if (InstallmentInterestDeferralService.ModeForInvoiceSave(tx, inv.InvoiceID, inv.InstallmentPlanResolved) == InstallmentInterestDeferralService.ModeFuture)
+            if (InstallmentInterestDeferralService.ModeForInvoiceSave(tx, inv.InvoiceID, inv.InstallmentPlanResolved) == InstallmentInterestDeferralService.ModeDeferred)
             {
                 add(ResolveInterestIncomeAccount(), 0, rev, PostingAccountPurposes.InstallmentInterestSalesDeferredNote, PostingAccountPurposeFallbacks.InstallmentInterestSalesDeferred);
             }

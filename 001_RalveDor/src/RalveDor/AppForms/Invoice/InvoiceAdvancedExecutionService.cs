@@ -161,7 +161,7 @@ namespace RalveDor.AppForms.Invoice
             EnsureDetailColumns(inv.Dt_Details);
 
             // Behaviors for all live lines are preloaded before the per-line Resolve calls below.
-            _resolver.PreloadBehaviors(inv.Dt_Details.Cast<DataRow>()
+            _resolver.PreloadBehaviors(inv.Dt_Details.Rows.Cast<DataRow>()
                 .Where(r => r.RowState != DataRowState.Deleted)
                 .Select(r => GetIntColumn(r, ColumnNames.ItemUnitId)));
 

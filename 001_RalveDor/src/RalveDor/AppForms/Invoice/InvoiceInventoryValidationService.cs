@@ -438,7 +438,7 @@ WHERE `ItemUnitID` = @ItemUnitID
             // setting applies, defaulting to false.
             bool recipeProductionOnly = behavior != null
                 ? ProducedItemRecipePolicy.IsRecipeProductionOnly(behavior.ItemUnitID)
-                : MelroliaSettingsService.GetBool(ClsItem.KeyRecipeProductionOnly, false);
+                : MelroliaSettingsService.GetBool(RalveDor.Models.DaqiqSettingKeys.ManufacturingRecipeIsProductionOnly, false);
 
             int defaultType = 0;
             if (behavior != null)

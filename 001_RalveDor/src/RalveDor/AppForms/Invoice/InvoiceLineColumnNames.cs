@@ -219,6 +219,12 @@ namespace RalveDor.AppForms.Invoice
     }
 
     /// <summary>Column names of the invoice lines for measures, packages and item discounts. Each column is named as the member says.</summary>
+    /// <summary>The line column that keeps the picker's selection mode, as the invoice screen writes it.</summary>
+    internal static class InvoicePickerSelectionStorage
+    {
+        public const string PickerSelectionMode = ProjectDbNames.ModeItem;
+    }
+
     internal static class InvoiceLineColumns
     {
         public const string DiscountBasis = "DiscountBasis";

@@ -68,8 +68,8 @@ namespace RalveDor.AppForms.Invoice
                 catch (Exception ex)
                 {
                     MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database,
-                        module: EntityForms.InvSalesInvoiceName,
-                        documentType: MelroliaDocumentTypeNames.InvoicePaymentSplit, sourceForm: nameof(InvoiceMultiCashBoxRepository));
+                        operationName: EntityForms.InvSalesInvoiceName,
+                        entityName: MelroliaDocumentTypeNames.InvoicePaymentSplit, sourceForm: nameof(InvoiceMultiCashBoxRepository));
                     // Rethrows after logging, so callers see the failure.
                     throw;
                 }
@@ -121,8 +121,8 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database,
-                    module: EntityForms.InvSalesInvoiceName, recordId: invoiceId.ToString(), documentType: MelroliaDocumentTypeNames.InvoicePaymentSplit,
-                    relatedEntityName: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
+                    operationName: EntityForms.InvSalesInvoiceName, entityRef: invoiceId.ToString(), entityName: MelroliaDocumentTypeNames.InvoicePaymentSplit,
+                    sourceService: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
                 throw;
             }
         }
@@ -146,8 +146,8 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database,
-                    module: EntityForms.InvSalesInvoiceName, recordId: invoiceId.ToString(), documentType: MelroliaDocumentTypeNames.InvoicePaymentSplit,
-                    relatedEntityName: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
+                    operationName: EntityForms.InvSalesInvoiceName, entityRef: invoiceId.ToString(), entityName: MelroliaDocumentTypeNames.InvoicePaymentSplit,
+                    sourceService: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
                 // Errors are logged and swallowed here, so callers cannot tell a failed load from
                 // an invoice with no splits.
                 return dt;

@@ -120,6 +120,6 @@ namespace RalveDor.AppForms.Invoice
             || SaleMode == InvoiceSaleMode.Delivery
             || (SaleMode == InvoiceSaleMode.Normal
                 && RalveDor.Models.MelroliaPrintCenterService.IsEffectiveRestaurantSaleMode(
-                    InvoiceSaleMode.Normal));
+                    (int)InvoiceSaleMode.Normal));
     }
 }

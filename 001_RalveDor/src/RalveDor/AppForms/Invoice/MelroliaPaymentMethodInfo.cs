@@ -33,4 +33,11 @@ namespace RalveDor.AppForms.Invoice
             return MethodName;
         }
     }
+
+    /// <summary>Kinds a payment method is stored as ("Cash" as the invoice screen writes it).</summary>
+    public static class MelroliaPaymentMethodKind
+    {
+        public const string Cash = "Cash";
+        public const string Other = "Other";
+    }
 }

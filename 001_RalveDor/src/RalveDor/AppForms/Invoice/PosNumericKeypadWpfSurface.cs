@@ -22,10 +22,22 @@ namespace RalveDor.AppForms.Invoice
 
         public PosNumericKeypadWpfSurface(List<PosKeypadField> fields)
         {
-            _fields = fields;
             Margin = new Thickness(16);
             FlowDirection = FlowDirection.RightToLeft;
-            foreach (PosKeypadField field in fields)
+            _fields = new List<PosKeypadField>();
+            LoadFields(fields);
+            MouseLeftButtonDown += (s, e) => { if (e.OriginalSource == this) DragRequested?.Invoke(); };
+        }
+
+        /// <summary>Shows a new set of fields, dropping the boxes and any error of the last prompt.</summary>
+        public void LoadFields(List<PosKeypadField> fields)
+        {
+            _fields.Clear();
+            _fields.AddRange(fields ?? new List<PosKeypadField>());
+            _boxes.Clear();
+            _error.Text = string.Empty;
+            Children.Clear();
+            foreach (PosKeypadField field in _fields)
             {
                 Children.Add(FormKit.NumberField(field.Caption, out TextBox box));
                 box.Text = field.InitialValue.ToString("0.#######", System.Globalization.CultureInfo.InvariantCulture);
@@ -38,7 +50,6 @@ namespace RalveDor.AppForms.Invoice
             Button cancel = FormKit.SecondaryButton(MyStr.s("إلغاء", "Cancel"), 110);
             cancel.Click += (s, e) => CancelRequested?.Invoke();
             Children.Add(FormKit.ButtonRow(ok, cancel));
-            MouseLeftButtonDown += (s, e) => { if (e.OriginalSource == this) DragRequested?.Invoke(); };
         }
 
         public static string PurposeCaption(PosKeypadPurpose purpose)

@@ -13,6 +13,9 @@ namespace RalveDor.AppForms.Invoice
     /// </summary>
     public static class PosShiftService
     {
+        /// <summary>Name of the per-drawer count table handed to the close-shift save.</summary>
+        public const string TableDrawer = "ShiftDrawerCounts";
+
         // The shift status values its SQL writes and compares ('Open', 'Closed').
         public const string StatusOpen = "Open";
         public const string StatusClosed = "Closed";

@@ -361,7 +361,7 @@ namespace RalveDor.AppForms.Invoice
             using (var db = new DatabaseAccess())
             {
                 var table = new DataTable();
-                db.GetData(UiStrings.gWK(), new MySqlParameter(UiStrings.gVy(), posId), table);
+                db.GetData(UiStrings.gWK(), new[] { new MySqlParameter(UiStrings.gVy(), posId) }, table);
                 return table.Rows.Count == 0 ? null : MapRow(table.Rows[0]);
             }
         }
@@ -378,9 +378,9 @@ namespace RalveDor.AppForms.Invoice
             var table = new DataTable();
             using (var db = new DatabaseAccess())
             {
-                db.GetData(UiStrings.gWk(),
+                db.GetData(UiStrings.gWk(), new[] {
                     new MySqlParameter(UiStrings.gWL(), includeInactive ? 1 : 0),
-                    new MySqlParameter(UiStrings.gVY(), likeKeyword), table);
+                    new MySqlParameter(UiStrings.gVY(), likeKeyword) }, table);
             }
 
             return table;

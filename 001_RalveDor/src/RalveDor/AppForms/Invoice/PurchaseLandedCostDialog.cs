@@ -95,7 +95,7 @@ namespace RalveDor.AppForms.Invoice
             // The charge box accepts only non-negative plain numbers with up to 6 decimals. Info
             // and error messages from it go to the status line.
             MelroliaWpfMathInputBehavior.Attach(_txtCharge, allowNegative: false,
-                decimals: 6, allowExpression: false, alignLeft: true,
+                maxDecimals: 6, interceptEnterWhenFormula: false, allowStandalonePercent: true,
                 OnMathInputInfo, OnMathInputError);
             _dtDate = AddField(panel, MelroliaContent.BtnDate,
                 new DatePicker { Width = 140, Height = 32, SelectedDate = DateTime.Today });
@@ -106,9 +106,9 @@ namespace RalveDor.AppForms.Invoice
                 ItemsSource = new[] { MelroliaContent.PurLndBasisValue, MelroliaContent.PurLndBasisQty },
                 SelectedIndex = 0
             });
-            _lkCredit = new MelroliaAccountLookup(showUser: false) { Width = 280 };
+            _lkCredit = new MelroliaAccountLookup(showBalance: false) { Width = 280 };
             var settings = new PostingAccountSettingsService();
-            var accounts = settings.GetAccountsLookup(activeOnly: true);
+            var accounts = settings.GetAccountsLookup(onlyVisibleFamilies: true);
             var detailOnly = accounts.Clone();
             // Only rows with a group flag of 0 are offered as credit accounts. If the group column
             // is absent, no row qualifies and the lookup is empty.
