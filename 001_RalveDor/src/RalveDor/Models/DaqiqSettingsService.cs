@@ -24,6 +24,9 @@ namespace RalveDor.Models
         public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
         public const string KeyVatDefaultRatePercent = DaqiqSettingKeys.VatRatePercent;
         public const string KeyVatPricesIncludeTax = DaqiqSettingKeys.VatPricesIncludeTax;
+        /// <summary>Setting rows named by the posting lock and installment services.</summary>
+        public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
+        public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;
 
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without
@@ -75,8 +78,8 @@ namespace RalveDor.Models
                 ex,
                 DaqiqErrorCategory.Database,
                 errorCode,
-                moduleName: "SettingsData",
-                source: "ss_system_settings",
+                sourceService: "SettingsData",
+                entityName: "ss_system_settings",
                 severity: DaqiqErrorSeverity.Error);
         }
         private static void ResetSettingsUnavailable()
