@@ -423,7 +423,7 @@ namespace App
             if (!Permissions.CanExport)
             {
                 ReportMessages.Warning(Owner, ReportText.ExportDeniedMessage,
-                    MelroliaReportCatalog.ViewHistory);
+                    ReportCatalog.ViewHistory);
                 return;
             }
             MelroliaPrintChoiceResult choice = ExportDialogs.AskExportChoice(Owner,

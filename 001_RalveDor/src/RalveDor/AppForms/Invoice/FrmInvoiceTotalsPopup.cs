@@ -203,7 +203,7 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>مبلغ الضريبة عند قاعدة الحسم من المعاملة — يُعاد حسابه من نسبة الضريبة عند تغيير الحسم.</summary>
-        private void CaptureTaxAmountBaseline()
+        protected void CaptureTaxAmountBaseline()
         {
             _taxBaselineAmount = PositiveMoney(InitialTaxAmount);
             // A stored percentage takes priority over the stored amount, so the baseline discount
@@ -2954,5 +2954,94 @@ namespace RalveDor.AppForms.Invoice
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// The totals popup as the payment router opens it directly: filled from the dialog context,
+    /// and its confirmed values handed back as one result at the level it was opened for.
+    /// </summary>
+    public class FrmInvoiceTotalsUnified : FrmInvoiceTotalsPopup
+    {
+        private readonly MelroliaInvoiceTotalsLevel _level;
+
+        public FrmInvoiceTotalsUnified(MelroliaInvoicePaymentDialogContext ctx, MelroliaInvoiceTotalsLevel level)
+        {
+            _level = level;
+            if (ctx == null) return;
+            IsDarkMode = ctx.IsDarkMode;
+            IsSaveAndPrintRequest = ctx.IsSaveAndPrintRequest;
+            TotalAmount = ctx.TotalAmount;
+            CustomerName = ctx.CustomerName;
+            InvoiceCode = ctx.InvoiceCode;
+            InvoiceType = ctx.InvoiceType;
+            IsSaleInvoice = ctx.IsSaleInvoice;
+            IsEditModeContext = ctx.IsEditMode;
+            CurrentInvoiceIdContext = ctx.CurrentInvoiceId;
+            ApprovalInterceptor = ctx.ApprovalInterceptor;
+            InitialPayTypeId = ctx.InitialPayTypeId;
+            InitialPayTypeText = ctx.InitialPayTypeText;
+            CashBoxesSource = ctx.CashBoxesSource;
+            InitialCashBoxId = ctx.InitialCashBoxId;
+            InitialDiscount = ctx.InitialDiscount;
+            InitialDiscountPercent = ctx.InitialDiscountPercent;
+            InitialExpenses = ctx.InitialExpenses;
+            InitialExpensesBearerId = InvoiceNetCalculator.ToPopupIndex(ctx.InitialExpensesBearerId);
+            InitialAdditions = ctx.InitialAdditions;
+            InitialTaxAmount = ctx.InitialTaxAmount;
+            InitialPaid = ctx.InitialPaid;
+            CanChangeCashBox = ctx.CanChangeCashBox;
+            CanEditDiscount = ctx.CanEditDiscount;
+            CanEditExpenses = ctx.CanEditExpenses;
+            CanEditTax = ctx.CanEditTax;
+            CanEditAdditions = ctx.CanEditAdditions;
+            CanEditPaid = ctx.CanEditPaid;
+            CurrencyContext = ctx.Currency;
+        }
+
+        protected FrmInvoiceTotalsUnified(MelroliaInvoiceTotalsLevel level)
+        {
+            _level = level;
+        }
+
+        /// <summary>Applied before the form loads, as ShowConfirm does.</summary>
+        public MelroliaInvoicePaymentCurrencyContext CurrencyContext
+        {
+            set
+            {
+                if (value == null) return;
+                ApplyCurrencyContext(value.DocumentCurrencyId, value.BaseCurrencyId, value.ExchangeRate,
+                    value.DocumentCurrencyCode, value.BaseCurrencyCode, value.DocumentCurrencyName, value.BaseCurrencyName);
+                CaptureTaxAmountBaseline();
+            }
+        }
+
+        /// <summary>The confirmed values; the router's Normalize fills what is left open.</summary>
+        public MelroliaInvoicePaymentDialogResult Result => new MelroliaInvoicePaymentDialogResult
+        {
+            Accepted = DialogResult == DialogResult.OK,
+            Action = LastActionOverride ?? (IsSaveAndPrintRequest ? MelroliaInvoicePaymentAction.SaveAndPrint : MelroliaInvoicePaymentAction.SaveOnly),
+            RequestedPrintTemplateCode = RequestedPrintTemplateCode ?? string.Empty,
+            SelectedPayTypeId = SelectedPayTypeId,
+            SelectedCashBoxId = SelectedCashBoxId,
+            Discount = OutDiscount,
+            DiscountPercent = OutDiscountPercent,
+            Expenses = OutExpenses,
+            ExpensesBearerId = InvoiceNetCalculator.FromPopupIndex(SelectedExpensesBearerId),
+            Additions = OutAdditions,
+            TaxAmount = OutTaxAmount,
+            Paid = OutPaid,
+            Net = OutNet,
+            Remaining = OutRemaining,
+            LevelUsed = _level
+        };
+    }
+
+    /// <summary>The simple level: the same popup with the cash box kept as given.</summary>
+    public sealed class FrmInvoiceSimpleTotalsPopup : FrmInvoiceTotalsUnified
+    {
+        public FrmInvoiceSimpleTotalsPopup() : base(MelroliaInvoiceTotalsLevel.SimpleLockedCashBox)
+        {
+            CanChangeCashBox = false;
+        }
     }
 }

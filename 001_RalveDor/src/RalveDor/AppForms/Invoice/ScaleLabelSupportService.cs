@@ -1262,6 +1262,11 @@ namespace RalveDor.AppForms.Invoice
             public const string SqlUpdateExistingSetting = nameof(SqlUpdateExistingSetting);
         }
 
+        private static class ItemScaleSettingValidationSql
+        {
+            public const string SqlEnforceProfileCompatibilityTrigger = nameof(SqlEnforceProfileCompatibilityTrigger);
+        }
+
         private static class ItemScaleProductMapSchema
         {
             public const string SqlRemoveImplicitPluPackageLinksForProfile = nameof(SqlRemoveImplicitPluPackageLinksForProfile);

@@ -64,6 +64,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string DepreciationForecastReportPermissionKey = nameof(DepreciationForecastReportPermissionKey);
         public const string ReconciliationReportPermissionKey = nameof(ReconciliationReportPermissionKey);
         public const string ReconciliationReportTitle = nameof(ReconciliationReportTitle);
+        public const string ViewHistory = nameof(ViewHistory);
 
         /// <summary>The catalogue entry of a report key; its display name is the key itself.</summary>
         public static ReportCatalogEntry GetDefinition(string key)
