@@ -24,6 +24,8 @@ namespace RalveDor.Models
         // The VAT rows under the names the invoice services read them by.
         public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
         public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
+        public const string KeyVatDefaultRatePercent = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyVatPricesIncludeTax = DaqiqSettingKeys.VatPricesIncludeTax;
         /// <summary>Setting rows named by the posting lock and installment services.</summary>
         public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
         public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;

@@ -48,7 +48,7 @@ namespace RalveDor.AppForms.Invoice
         public FrmPosShiftReconciliationOptions()
         {
             InitializeComponent();
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             RightToLeftLayout = true;
         }
 
@@ -243,7 +243,7 @@ namespace RalveDor.AppForms.Invoice
                         // If the newly opened shift cannot be read back but an id was returned, a
                         // local placeholder with zero opening cash stands in for it, so the screen
                         // can still work.
-                        long openedShiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId);
+                        long openedShiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId, 0m);
                         _currentShift = PosShiftService.GetCurrentOpenShift(userId, cashBoxId);
                         if (_currentShift == null && openedShiftId > 0)
                         {
@@ -1115,7 +1115,7 @@ namespace RalveDor.AppForms.Invoice
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "FrmPosShiftReconciliationOptions";
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterParent;
             Text = "تسوية وإقفال الوردية";
             ResumeLayout(false);
