@@ -82,7 +82,7 @@ namespace RalveDor.AppForms.Items
             {
                 // Initialization failures are only logged here. No dialog is shown, and the form
                 // stays open.
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "Items.QuickAddWpf.FormShown.Failed", this.Name, extraJson: null, sourceFile: "RalveDor/AppForms/Items/FrmItemsQuickAddWpf.cs");
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "Items.QuickAddWpf.FormShown.Failed", this.Name, sourceService: "RalveDor/AppForms/Items/FrmItemsQuickAddWpf.cs");
             }
         }
 

@@ -75,8 +75,8 @@ namespace RalveDor.AppForms.Items
             catch (Exception ex)
             {
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui,
-                    "ProductionBoard.FullScreen.Failed", this.Name, extraJson: null,
-                    sourceFile: "RalveDor/AppForms/Items/FrmProductionBoard.cs");
+                    "ProductionBoard.FullScreen.Failed", this.Name,
+                    sourceService: "RalveDor/AppForms/Items/FrmProductionBoard.cs");
 
                 MessageBox.Show(this, "تعذّر تغيير وضع الشاشة الكاملة.", "لوحة الكرت الليفي",
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -147,8 +147,8 @@ namespace RalveDor.AppForms.Items
             catch (Exception ex)
             {
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui,
-                    "ProductionBoard.FormShown.Failed", this.Name, extraJson: null,
-                    sourceFile: "RalveDor/AppForms/Items/FrmProductionBoard.cs");
+                    "ProductionBoard.FormShown.Failed", this.Name,
+                    sourceService: "RalveDor/AppForms/Items/FrmProductionBoard.cs");
                 WpfNative.DaqiqDialogs.ErrorFromException(this,
                     "لوحة الكرت الليفي",
                     "تعذّر تحميل لوحة الكرت الليفي.",

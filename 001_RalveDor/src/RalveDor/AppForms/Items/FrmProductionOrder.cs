@@ -64,8 +64,8 @@ namespace RalveDor.AppForms.Items
             catch (Exception ex)
             {
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui,
-                    "ProductionOrder.FormShown.Failed", this.Name, extraJson: null,
-                    sourceFile: "RalveDor/AppForms/Items/FrmProductionOrder.cs");
+                    "ProductionOrder.FormShown.Failed", this.Name,
+                    sourceService: "RalveDor/AppForms/Items/FrmProductionOrder.cs");
                 // Unlike quick add, the failure is also shown to the user. The form stays open
                 // with whatever the surface managed to load.
                 WpfNative.DaqiqDialogs.ErrorFromException(this,

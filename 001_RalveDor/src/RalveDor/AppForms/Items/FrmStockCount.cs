@@ -80,8 +80,8 @@ namespace RalveDor.AppForms.Items
             catch (Exception ex)
             {
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui,
-                    "StockCount.FormShown.Failed", this.Name, extraJson: null,
-                    sourceFile: "RalveDor/AppForms/Items/FrmStockCount.cs");
+                    "StockCount.FormShown.Failed", this.Name,
+                    sourceService: "RalveDor/AppForms/Items/FrmStockCount.cs");
                 WpfNative.DaqiqDialogs.ErrorFromException(this,
                     "الجرد",
                     "تعذّر تحميل الجرد.",

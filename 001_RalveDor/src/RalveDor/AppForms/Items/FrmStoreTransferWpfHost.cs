@@ -161,7 +161,7 @@ namespace RalveDor.AppForms.Items
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui,
                     "TransferEntry.OnShown", PermissionKey,
-                    details: "حدث خطأ أثناء تحميل الصفحة. يرجى المحاولة مرة أخرى.");
+                    userMessage: "حدث خطأ أثناء تحميل الصفحة. يرجى المحاولة مرة أخرى.");
                 ClsMain.Instance.ShowErrorAlert(
                     "حدث خطأ أثناء تحميل الصفحة. يرجى المحاولة مرة أخرى.");
             }
@@ -262,7 +262,7 @@ namespace RalveDor.AppForms.Items
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
-                    "TransferEntry.Post", PermissionKey, details: "transferID=" + transferID);
+                    "TransferEntry.Post", PermissionKey, entityRef: "transferID=" + transferID);
                 ShowMessage("تعذر ترحيل السند. تحقق من رصيد المخزن المصدر والاتصال بقاعدة البيانات.");
                 return false;
             }
@@ -397,7 +397,7 @@ namespace RalveDor.AppForms.Items
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
                     "TransferEntry.OpenForEdit", "FrmStoreTransfer",
-                    details: "Transfer No: " + transferNo);
+                    entityRef: "Transfer No: " + transferNo);
                 MelroliaDialogs.ErrorFromException(null, "فتح الشاشة", "تعذر فتح سند الانتقال",
                     "يرجى المحاولة مرة أخرى أو التواصل مع الدعم الفني.", ex);
             }

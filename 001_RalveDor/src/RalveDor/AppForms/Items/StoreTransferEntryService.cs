@@ -440,8 +440,8 @@ namespace RalveDor.AppForms.Items
                 // 2.
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.Inventory,
-                    action: "حفظ تحويل مخزني — رقم مكرر",
-                    sourceForm: SourceForm, sourceMethod: "SaveDraft",
+                    operationName: "حفظ تحويل مخزني — رقم مكرر",
+                    sourceForm: SourceForm, sourceService: "SaveDraft",
                     severity: MelroliaErrorSeverity.Error);
                 return new StoreTransferSaveOutcome
                 {
@@ -471,8 +471,8 @@ namespace RalveDor.AppForms.Items
             {
                 MelroliaErrorHandling.TryLogException(
                     ex, MelroliaErrorCategory.Inventory,
-                    action: "حفظ تحويل مخزني",
-                    sourceForm: SourceForm, sourceMethod: "SaveDraft",
+                    operationName: "حفظ تحويل مخزني",
+                    sourceForm: SourceForm, sourceService: "SaveDraft",
                     severity: MelroliaErrorSeverity.Error);
                 return new StoreTransferSaveOutcome
                 {
@@ -634,8 +634,8 @@ namespace RalveDor.AppForms.Items
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
-                    action: "ترحيل تحويل مخزني", sourceForm: SourceForm, sourceMethod: "PostDraft",
-                    details: $"transferId={transferID}", severity: MelroliaErrorSeverity.Error);
+                    operationName: "ترحيل تحويل مخزني", sourceForm: SourceForm, sourceService: "PostDraft",
+                    entityRef: $"transferId={transferID}", severity: MelroliaErrorSeverity.Error);
                 return FailSystem();
             }
         }
@@ -730,7 +730,7 @@ namespace RalveDor.AppForms.Items
                 // Any exception is logged and turned into a refusal, so posting never proceeds on
                 // a failed check.
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
-                    action: "تحقق تاريخ ترحيل تحويل مخزني", sourceForm: SourceForm, sourceMethod: "EnsurePostable",
+                    operationName: "تحقق تاريخ ترحيل تحويل مخزني", sourceForm: SourceForm, sourceService: "EnsurePostable",
                     severity: MelroliaErrorSeverity.Error);
                 message = StoreTransferEntryMessages.PostCheckFailed;
                 return false;
@@ -810,8 +810,8 @@ namespace RalveDor.AppForms.Items
                     catch (Exception ex)
                     {
                         MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory,
-                            action: "تدقيق حفظ تحويل مخزني", sourceForm: SourceForm,
-                            sourceMethod: "QueueAudit", severity: MelroliaErrorSeverity.Error);
+                            operationName: "تدقيق حفظ تحويل مخزني", sourceForm: SourceForm,
+                            sourceService: "QueueAudit", severity: MelroliaErrorSeverity.Error);
                     }
                 }, TaskScheduler.Default);
         }

@@ -677,13 +677,13 @@ namespace RalveDor.AppForms.Items
               this.ShowWarning((string) Localization2.UiStrings.fUn());
               return;
             }
-            if (this.GetSelectedId(this._cmbSource) <= 0)
+            if (GetSelectedId(this._cmbSource) <= 0)
             {
               this.ShowWarning((string) Localization2.UiStrings.fUO());
               return;
             }
             // A destination store is required only for kind 0.
-            if (this._kind == 0 && this.GetSelectedId(this._cmbDest) <= 0)
+            if (this._kind == 0 && GetSelectedId(this._cmbDest) <= 0)
             {
               this.ShowWarning((string) Localization2.UiStrings.fUo());
               return;
@@ -743,8 +743,8 @@ namespace RalveDor.AppForms.Items
             printSnapshot.TransferNo = this._isEditMode ? this._transferNo : string.Empty;
             printSnapshot.DocumentDate = documentDate;
             printSnapshot.StatusName = statusName;
-            printSnapshot.SourceStoreName = this.GetSelectedName(this._cmbSource);
-            printSnapshot.DestStoreName = this._kind == 0 ? this.GetSelectedName(this._cmbDest) : string.Empty;
+            printSnapshot.SourceStoreName = GetSelectedName(this._cmbSource);
+            printSnapshot.DestStoreName = this._kind == 0 ? GetSelectedName(this._cmbDest) : string.Empty;
             printSnapshot.Notes = this._txtNotes.Text ?? string.Empty;
             printSnapshot.CanViewCost = this._canViewCost;
             printSnapshot.CompanyName = global::App.AppSettings2.Default.ComName ?? string.Empty;
@@ -809,8 +809,8 @@ namespace RalveDor.AppForms.Items
             int kind = this._kind;
             string no = this.GetTransferNoText();
             string transferId = this.GetTransferIdText();
-            string sourceStoreName = this.GetSelectedName(this._cmbSource);
-            string destStoreName = this.GetSelectedName(this._cmbDest);
+            string sourceStoreName = GetSelectedName(this._cmbSource);
+            string destStoreName = GetSelectedName(this._cmbDest);
             int count = this._lines.Count;
             // The total passed to the summary is the sum of GetLineCost over all lines.
             decimal qty = System.Linq.Enumerable.Sum<StoreTransferEntryLine>((IEnumerable<StoreTransferEntryLine>)this._lines, StoreTransferEntryWpfSurface.DelegateCache.LineCostSelector ?? (StoreTransferEntryWpfSurface.DelegateCache.LineCostSelector = new Func<StoreTransferEntryLine, decimal>(StoreTransferEntryWpfSurface.DelegateCache.Instance3.GetLineCost)));

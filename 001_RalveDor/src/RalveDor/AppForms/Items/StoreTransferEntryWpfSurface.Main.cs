@@ -125,6 +125,42 @@ namespace RalveDor.AppForms.Items
             KeyDown += HandleEscapeKey;
         }
 
+        /// <summary>Delegates the LINQ calls of the other pieces share, made once and reused.</summary>
+        private sealed class DelegateCache
+        {
+            public static readonly DelegateCache Instance3 = new DelegateCache();
+            public static Func<FrmItemPicker.PickedItem, int> PickedUnitIdSelector;
+            public static Func<StoreTransferEntryLine, bool> ZeroQtyPredicate;
+            public static Func<StoreTransferEntryLine, decimal> LineCostSelector;
+
+            internal int GetPickedUnitId(FrmItemPicker.PickedItem v) => v.ItemUnitID;
+            internal bool HasUnit(StoreTransferEntryLine v) => v.ItemUnitID > 0;
+            internal decimal GetLineCost(StoreTransferEntryLine v) => v.LineTotalCost;
+            internal void AttachMathInputTo(object sender, RoutedEventArgs e)
+            {
+                if (sender is TextBox box) DaqiqWpfMathInputBehavior.Attach(box);
+            }
+        }
+
+        /// <summary>Finds the line that already holds the picked item unit.</summary>
+        private sealed class UnitMatcher
+        {
+            public FrmItemPicker.PickedItem item;
+            internal bool MatchesItemUnit(StoreTransferEntryLine line) => line != null && line.ItemUnitID == item.ItemUnitID;
+        }
+
+        /// <summary>One SuspendUi scope: resuming undoes its count and its tracker suspension.</summary>
+        private sealed class SuspendContext
+        {
+            public StoreTransferEntryWpfSurface Owner;
+            public IDisposable suspended;
+            internal void ResumeUi()
+            {
+                Owner._suppressUi--;
+                suspended?.Dispose();
+            }
+        }
+
         private static Button AddToolbarButton(Panel toolbar, string text, RoutedEventHandler handler)
         {
             var button = FormKit.OutlineActionButton(text, 0, false);
