@@ -223,14 +223,14 @@ namespace RalveDor.AppForms.Items
             Key key = e.Key == Key.System ? e.SystemKey : e.Key;
             ModifierKeys mods = Keyboard.Modifiers;
             // Surface-wide conventions.
-            if (key == Key.Enter && mods == ModifierKeys.Control) { e.Handled = true; ReloadAsync(); return; }
+            if (key == Key.Enter && mods == ModifierKeys.Control) { e.Handled = true; PostTransfer(); return; }
             // F2 in the search box or the grid opens the item picker; anywhere else it starts a
             // new document after confirmation.
             if (key == Key.F2 && mods == ModifierKeys.None) { e.Handled = true; if (e.OriginalSource == _txtSearch || (_grid != null && _grid.IsKeyboardFocusWithin)) FocusSearchAndPick(); else ConfirmAndReset(); return; }
-            if (key == Key.F3 && mods == ModifierKeys.None) { e.Handled = true; RunPendingUpdateAsync(); return; }
-            if (key == Key.F5 && mods == ModifierKeys.None) { e.Handled = true; RunPendingRefreshAsync(); return; }
+            if (key == Key.F3 && mods == ModifierKeys.None) { e.Handled = true; SaveDocument(); return; }
+            if (key == Key.F5 && mods == ModifierKeys.None) { e.Handled = true; SaveAndPrint(); return; }
             // Ctrl+S and F3 run the same pending update.
-            if (key == Key.S && mods == ModifierKeys.Control) { e.Handled = true; RunPendingUpdateAsync(); return; }
+            if (key == Key.S && mods == ModifierKeys.Control) { e.Handled = true; SaveDocument(); return; }
             if (key == Key.Q && mods == ModifierKeys.Control) { e.Handled = true; if (_host != null) _host.ToggleHelp(); return; }
             if (key == Key.F8 && mods == ModifierKeys.None) { e.Handled = true; RemoveLine(_grid.SelectedItem as StoreTransferEntryLine); return; }
             // Every other key from the search box stops here, so Enter, Tab and Down there never
@@ -241,7 +241,7 @@ namespace RalveDor.AppForms.Items
                 // Tab is taken over only when there is search text; with an empty box Tab moves
                 // focus normally.
                 if ((key == Key.Enter && mods == ModifierKeys.None) || (key == Key.Tab && mods == ModifierKeys.None && hasSearch))
-                { e.Handled = true; RunSearchAsync(); return; }
+                { e.Handled = true; SearchBarcode(); return; }
                 // With no lines, FirstOrDefault yields null for the target line.
                 if (key == Key.Down && mods == ModifierKeys.None) { e.Handled = true; FocusLineField(_lines.FirstOrDefault(), Localization2.UiStrings.QuantityAltField()); }
                 return;
@@ -431,7 +431,7 @@ namespace RalveDor.AppForms.Items
             // Any kind other than 0 clears the destination store.
             if (kind != 0) using (SuspendUi()) _cmbDest.SelectedIndex = -1;
             if (!StoreTransferEntryRules.IsConvertKind(kind)) foreach (StoreTransferEntryLine line in _lines) StoreTransferEntryRules.ClearConvertFields(line);
-            UpdateConvertColumns(); NoteUserEdit(); RefreshTotals(); RefreshControls(); if (StoreTransferEntryRules.IsConvertKind(kind)) RunDeferredWorkAsync();
+            UpdateConvertColumns(); NoteUserEdit(); RefreshTotals(); RefreshControls(); if (StoreTransferEntryRules.IsConvertKind(kind)) StartPendingWorkAsync();
         }
 
         private void UpdateConvertColumns()

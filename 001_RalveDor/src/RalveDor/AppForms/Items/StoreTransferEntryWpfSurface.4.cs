@@ -447,12 +447,12 @@ namespace RalveDor.AppForms.Items
 
         private void OnSaveClicked(object sender, RoutedEventArgs e)
         {
-            RunPendingUpdateAsync();
+            SaveDocument();
         }
 
         private void OnPostClicked(object sender, RoutedEventArgs e)
         {
-            ReloadAsync();
+            PostTransfer();
         }
 
         private void OnPrintClicked(object sender, RoutedEventArgs e)
@@ -467,7 +467,7 @@ namespace RalveDor.AppForms.Items
 
         private void OnPdfClicked(object sender, RoutedEventArgs e)
         {
-            PrintPreviewAsync();
+            ExportStoreDocument();
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace RalveDor.AppForms.Items
 
         private void OnSourceSelected(object sender, SelectionChangedEventArgs e)
         {
-            RunAsyncOperation();
+            LoadAvailableQuantitiesAsync();
         }
 
         private void OnDestSelected(object sender, SelectionChangedEventArgs e)

@@ -39,7 +39,7 @@ namespace RalveDor.AppForms.Items
                 SetBusy(true, MessageTexts.bo());
                 try
                 {
-                    picked = await Task.Run(() => StoreTransferEntryRules.ResolveBarcode(storeId, text));
+                    picked = await Task.Run(() => _service.FindFirstByBarcode(text, storeId));
                 }
                 catch (Exception ex)
                 {
@@ -75,7 +75,7 @@ namespace RalveDor.AppForms.Items
             var itemUnitIds = _lines.Select(line => line.ItemUnitID).ToList();
             try
             {
-                var stock = await Task.Run(() => StoreTransferEntryRules.LoadAvailableStock(storeId, itemUnitIds));
+                var stock = await Task.Run(() => _service.GetAvailableQty(storeId, itemUnitIds));
                 // The result is discarded if the session or the store changed during the load.
                 // Quantities for another store must not be written onto these lines.
                 if (capturedSession != _session || storeId != _currentStoreId) return;
@@ -186,7 +186,7 @@ namespace RalveDor.AppForms.Items
                     string reason = _currentTransferId <= 0 ? MessageTexts.bw() : MessageTexts.bW();
                     if (!ConfirmPrompt(reason, MessageTexts.bX()))
                         return;
-                    if (!await ConfirmSaveAsync()) return;
+                    if (!await SaveDocumentAsync()) return;
                 }
                 // Still no id here means the save was skipped or failed.
                 if (_currentTransferId <= 0) { ShowWarning(UiStrings.fVT()); return; }
@@ -221,7 +221,7 @@ namespace RalveDor.AppForms.Items
 
         private async void SaveDocument()
         {
-            try { await ConfirmSaveAsync(); }
+            try { await SaveDocumentAsync(); }
             catch (Exception ex) { MelroliaUiGuard.Report(ex, MessageTexts.bZ(), UiStrings.afU(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error); }
         }
 
@@ -234,7 +234,7 @@ namespace RalveDor.AppForms.Items
                 // first, and printing is abandoned if the save fails or is declined.
                 if (!IsDocumentLocked && (_currentTransferId <= 0 || _tracker.IsDirty))
                 {
-                    if (!await ConfirmSaveAsync()) return;
+                    if (!await SaveDocumentAsync()) return;
                 }
                 PrintDocument();
             }

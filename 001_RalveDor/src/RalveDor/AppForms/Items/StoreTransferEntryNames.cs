@@ -1,0 +1,29 @@
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>Store transfer kinds by number: kind 0 moves stock to a destination store (the only
+    /// kind the entry screen asks a destination for).</summary>
+    internal static class StoreTransferKind
+    {
+        public const int Transfer = 0;
+    }
+
+    // Column names and codes of the store and cost-centre lookups the entry screen reads; hidden,
+    // each returns its own name.
+    internal static class StoreFvCol
+    {
+        public const string StoreID = nameof(StoreID);
+        public const string StoreName = nameof(StoreName);
+    }
+
+    internal static class CoccObjectCols
+    {
+        public const string CostCenterID = nameof(CostCenterID);
+        public const string CostCenterCode = nameof(CostCenterCode);
+        public const string CostCenterName = nameof(CostCenterName);
+    }
+
+    internal static class CostCenterResolver
+    {
+        public const string GeneralCode = nameof(GeneralCode);
+    }
+}
