@@ -20,6 +20,38 @@ namespace RalveDor
 {
     public class Item : ClsStatic
     {
+        // Column names the quick item import and the item card read (hidden: each is its own name).
+        public const string FilterCategoryID = nameof(FilterCategoryID);
+        public const string ItemDefineCodeName = nameof(ItemDefineCodeName);
+        public const string ItemDefineNameName = nameof(ItemDefineNameName);
+        public const string ItemDefineNotesName = nameof(ItemDefineNotesName);
+        public const string ItemTypeName = nameof(ItemTypeName);
+        public const string ItemUnitColorField = nameof(ItemUnitColorField);
+        public const string ItemUnitSizeField = nameof(ItemUnitSizeField);
+        public const string ItemUnitUnitIDField = nameof(ItemUnitUnitIDField);
+        public const string ItemUnitUnitName = nameof(ItemUnitUnitName);
+        public const string Qty = nameof(Qty);
+        public const string field_Expense_ACC_CODE = nameof(field_Expense_ACC_CODE);
+        public const string field_Revenue_ACC_CODE = nameof(field_Revenue_ACC_CODE);
+        public const string item_store_transactions_QtyIN = nameof(item_store_transactions_QtyIN);
+        public const string item_units_ItemID = nameof(item_units_ItemID);
+        public const string item_units_ItemUnitID = nameof(item_units_ItemUnitID);
+        public const string item_units_ItemUnitIsDefault = nameof(item_units_ItemUnitIsDefault);
+        public const string item_units_ItemUnitName = nameof(item_units_ItemUnitName);
+        public const string item_units_ItemUnitPrimaryBarcode = nameof(item_units_ItemUnitPrimaryBarcode);
+        public const string item_units_ItemUnitPurchasePrice = nameof(item_units_ItemUnitPurchasePrice);
+        public const string item_units_ItemUnitPurchasePriceInclVaT = nameof(item_units_ItemUnitPurchasePriceInclVaT);
+        public const string item_units_ItemUnitSalePrice = nameof(item_units_ItemUnitSalePrice);
+        public const string item_units_ItemUnitSalePrice1 = nameof(item_units_ItemUnitSalePrice1);
+        public const string item_units_ItemUnitSalePrice2 = nameof(item_units_ItemUnitSalePrice2);
+        public const string item_units_ItemUnitSalePrice3 = nameof(item_units_ItemUnitSalePrice3);
+        public const string item_units_ItemUnitSalePriceInclVaT = nameof(item_units_ItemUnitSalePriceInclVaT);
+        public const string item_units_ItemUnitSerialRequiredOnIn = nameof(item_units_ItemUnitSerialRequiredOnIn);
+        public const string item_units_ItemUnitSerialRequiredOnOut = nameof(item_units_ItemUnitSerialRequiredOnOut);
+        public const string item_units_ItemUnitTracksSerial = nameof(item_units_ItemUnitTracksSerial);
+        public const string item_units_ItemUnitWarrantyMonths = nameof(item_units_ItemUnitWarrantyMonths);
+        public const string item_units_UnitFactor = nameof(item_units_UnitFactor);
+
         // ✅ أنواع الأصناف
         public const int ITEM_TYPE_STOCK = 0;          // مخزني
         public const int ITEM_TYPE_SERVICE = 1;        // منفصل
