@@ -1078,6 +1078,15 @@ namespace RalveDor.AppForms.Items
         /// so the caller can pre-load catalog details without replaying the whole
         /// evaluation chain.
         /// </summary>
+        /// <summary>Loads the catalog snapshot with the unit details the given grid rows will match
+        /// (the same pass Save makes before it evaluates its rows).</summary>
+        public QuickItemCatalogSnapshot LoadSnapshot(List<RowInput> inputs)
+        {
+            QuickItemCatalogSnapshot snap = QuickItemCatalogSnapshot.Load(new DatabaseAccess());
+            snap.EnsureDetails(inputs.Select(i => CandidateUnitId(snap, i)).Where(id => id > 0));
+            return snap;
+        }
+
         public static int CandidateUnitId(QuickItemCatalogSnapshot snap, RowInput input)
         {
             if (snap == null || input == null) return 0;

@@ -527,7 +527,7 @@ namespace RalveDor.AppForms.Items
                 seenUnitAliases.Add(name);
             }
 
-            var unitIds = list.Select(r => ResolveCandidateUnitIdFromRow(snap, r)).ToList();
+            var unitIds = list.Select(new EvaluationState { snap = snap }.ResolveCandidateUnitIdFromRow).ToList();
 
             // Details for all resolved units are loaded in one batch before the per-row fill.
             snap.EnsureDetails(unitIds.Where(id => id > 0));

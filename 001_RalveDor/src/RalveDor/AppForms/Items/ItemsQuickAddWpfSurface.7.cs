@@ -32,9 +32,9 @@ namespace RalveDor.AppForms.Items
                 QuickItemCatalogSnapshot snap = null;
                 await System.Threading.Tasks.Task.Run(delegate
                 {
-                    dtCats = new InventoryDataAccess().LoadCategoriesFullForGrid();
-                    dtUnits = new InventoryDataAccess().LoadUnitsFullForGrid();
-                    dtStores = new Store().GetAllDataTableStoreName();
+                    dtCats = DaqiqLookupCacheService.GetItemCategories(false);
+                    dtUnits = DaqiqLookupCacheService.GetUnits(false);
+                    dtStores = DaqiqLookupCacheService.GetStores(false);
                     snap = new BulkQuickItemSaveService().LoadSnapshot(gridInputs);
                 });
                 // The selected ids are read before ItemsSource is replaced with new option
@@ -192,7 +192,7 @@ namespace RalveDor.AppForms.Items
                     // and the fill runs again.
                     if (FillScratch() > 0)
                     {
-                        var refreshed = new InventoryDataAccess().LoadCategoriesFullForGrid();
+                        var refreshed = DaqiqLookupCacheService.GetItemCategories(false);
                         BulkQuickItemSaveService.AutoCreateMissingLookups(
                             BulkQuickItemSaveService.EnsureColumn(refreshed, Localization2.UiStrings.daD()), BulkQuickItemSaveService.EnsureColumn(refreshed, Localization2.UiStrings.daM()), filePath,
                             out var newCats, out var newUnits, out var autoCreatedMainC, out var autoCreatedMainU);
@@ -200,7 +200,7 @@ namespace RalveDor.AppForms.Items
                         if (newCats.Count > 0 || newUnits.Count > 0)
                         {
                             refreshedCats = BuildPickerOptions(refreshed, Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
-                            refreshedUnits = BuildPickerOptions(new InventoryDataAccess().LoadUnitsFullForGrid(), Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
+                            refreshedUnits = BuildPickerOptions(DaqiqLookupCacheService.GetUnits(false), Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
                             refreshedSnap = BulkQuickItemSaveService.RefreshLookupNamesV3(opt.Snapshot, temp, newCats, newUnits);
                             // The old allocator's Accept is passed on so the second fill uses the
                             // same acceptance rule as the first.
@@ -305,7 +305,7 @@ namespace RalveDor.AppForms.Items
                 SourceLabel = affectedCategoryNorms.Count == 0 ? Localization2.UiStrings.fJr() : string.Join(Localization2.UiStrings.Lh(), affectedCategoryNorms.Take(3)) + (affectedCategoryNorms.Count > 3 ? Localization2.UiStrings.bhW() : string.Empty),
                 Stages = ActiveProfile.Stages
             };
-            BatchSaveResult result = null;
+            BulkQuickItemSaveService.BatchSaveResult result = null;
             bool connectionLost = false;
             try
             {
@@ -315,7 +315,7 @@ namespace RalveDor.AppForms.Items
                     {
                         // The bypass scope is disposed when SaveBatch returns or throws.
                         using (new BulkQuickItemSaveService.TriggerValidationBypass())
-                            result = new BulkQuickItemSaveService().SaveBatch(work, saveContext) as BatchSaveResult;
+                            result = new BulkQuickItemSaveService().Save(new Item(), work, saveContext);
                     }
                     catch (System.Data.Common.DbException dbEx) when (DaqiqConnectionSupervisor.IsConnectionFailure(dbEx)) { connectionLost = true; }
                 });
