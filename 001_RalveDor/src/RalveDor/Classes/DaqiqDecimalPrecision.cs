@@ -102,7 +102,7 @@ namespace RalveDor.Classes
         /// <summary>
         /// تحويل من (null/DBNull/أي قيمة) إلى decimal بدقة كاملة، مع 0 كقيمة افتراضية.
         /// </summary>
-        public static decimal ToDecimalOrZero(object value)
+        public static decimal ToDecimalOrZero(this object value)
             => ToDecimalOrDefault(value, Zero);
 
         /// <summary>

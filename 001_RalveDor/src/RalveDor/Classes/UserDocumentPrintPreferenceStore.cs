@@ -18,6 +18,9 @@ namespace RalveDor.Classes
     /// </summary>
     public static class UserDocumentPrintPreferenceStore
     {
+        /// <summary>The quick journal's print preference key (the same key FrmRegsAddQuick stores it under).</summary>
+        public const string RegsKey = "regs_print_template";
+
         private const string CompanyFolderName = "Melrolia Software Solution";
         private const string ProductFolderName = "Melrolia Accounting & Inventory";
         private const string PreferenceFileName = "user_print_prefs.ini";

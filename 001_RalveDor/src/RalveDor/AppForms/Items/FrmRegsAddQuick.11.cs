@@ -26,6 +26,7 @@ namespace RalveDor.AppForms.Items
     {
         private enum PrintMode
         {
+            Cancelled = 0,
             Analytical = 1,
             Official = 2
         }
