@@ -10,6 +10,8 @@ using DevExpress.Utils;
 namespace DevExpress.XtraTab
 {
     public enum TabHeaderLocation { Top, Bottom, Left, Right }
+    [Flags] public enum TabButtons { None = 0, Prev = 1, Next = 2, Close = 4, Default = 8 }
+    public enum TabButtonShowMode { Default, Always, Never, WhenNeeded }
     public enum ClosePageButtonShowMode { Default, InActiveTabPageHeader, InAllTabPageHeaders, InActiveTabPageAndTabControlHeader, InAllTabPagesAndTabControlHeader, InTabControlHeader, InActiveTabPageHeaderAndOnMouseHover }
 
     public class PageAppearance
@@ -50,6 +52,8 @@ namespace DevExpress.XtraTab
         public new AppearanceObject Appearance { get; } = new AppearanceObject();
         public TabHeaderLocation HeaderLocation { get => (TabHeaderLocation)(int)Alignment; set => Alignment = (TabAlignment)(int)value; }
         public ClosePageButtonShowMode ClosePageButtonShowMode { get; set; }
+        public TabButtons HeaderButtons { get; set; }
+        public TabButtonShowMode HeaderButtonsShowMode { get; set; }
         public event TabPageChangedEventHandler SelectedPageChanged;
         public void BeginInit() { }
         public void EndInit() { prev = SelectedTabPage; }

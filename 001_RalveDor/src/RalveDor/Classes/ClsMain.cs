@@ -36,7 +36,8 @@ namespace RalveDor.Classes
 
         // Grid column names the item card's unit grid and type lookup use; hidden, each is its own name.
         public const string cUnitQStart = nameof(cUnitQStart), cUnitCostPriceA = nameof(cUnitCostPriceA),
-            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC);
+            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC),
+            cUnitImage = nameof(cUnitImage), cUnitConv = nameof(cUnitConv);
 
         /// <summary>The program's font family (item screens build their fonts from it).</summary>
         public static string MainFontFamily => RalveDor.AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily;

@@ -383,6 +383,9 @@ namespace RalveDor.Classes
                 DefaultTtl,
                 "GetCostCenters");
         }
+        // The invalidation groups the loaders above register (their table names), for HasDirtyGroups callers.
+        public const string GroupItemCategories = "items_category", GroupStores = "stores", GroupUnits = "units", GroupAccounts = "tbl_accs";
+
         public static bool HasDirtyGroups(params string[] groups)
         {
             return DaqiqCacheInvalidationService.IsAnyDirty(groups);

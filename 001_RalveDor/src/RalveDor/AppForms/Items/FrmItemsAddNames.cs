@@ -21,6 +21,26 @@ namespace RalveDor.AppForms.Items
         public const string cUnitIDName = nameof(cUnitIDName);
     }
 
+    public static class cUnitDelete
+    {
+        public const string cUnitDeleteCaption = nameof(cUnitDeleteCaption);
+    }
+
+    public static class cUnitAutoAllocate
+    {
+        public const string cGetName = nameof(cGetName);
+    }
+
+    public static class cUnitShortcut
+    {
+        public const string cUnitShortcutLabel = nameof(cUnitShortcutLabel);
+    }
+
+    public static class cUnitModel
+    {
+        public const string cUnitModelLabel = nameof(cUnitModelLabel);
+    }
+
     public static class cStoreID
     {
         public const string MasterName = nameof(MasterName);

@@ -125,7 +125,7 @@ namespace RalveDor.AppForms.Items
                 Dock = DockStyle.Fill,
                 ColumnCount = 3,
                 RowCount = 6,
-                RightToLeft = RightToLeft.No,
+                RightToLeft = System.Windows.Forms.RightToLeft.No,
                 Padding = new Padding(10)
             };
 
