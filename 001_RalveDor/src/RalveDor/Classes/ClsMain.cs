@@ -45,6 +45,9 @@ namespace RalveDor.Classes
         /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
         public const string LoggerName = nameof(LoggerName);
 
+        // Message-box captions the item barcode screen uses; hidden, each is its own name.
+        public const string Str_Msg_Caption = nameof(Str_Msg_Caption), Str_Msg_Caption_Warning = nameof(Str_Msg_Caption_Warning);
+
         public static class cIDs
         {
             public static class ID { public const string cGetName = nameof(ID); }

@@ -218,7 +218,7 @@ namespace RalveDor.AppForms.Items
             _btnApplyPage.ToolTip = "فقط ردیف‌های همین صفحه با فیلدهای علامت‌زده به‌روزرسانی می‌شوند.";
             _btnApplyPage.Click += BtnApplyPage_Click;
             ops.Children.Add(_btnApplyPage);
-            _btnApplyAll = FormKit.OutlineActionButton("اعمال بر همهٔ فیلترشده ⚠", 165, success: true);
+            _btnApplyAll = FormKit.OutlineActionButton("اعمال بر همهٔ فیلترشده ⚠", 165, accent: true);
             _btnApplyAll.Margin = new Thickness(8, 18, 0, 6);
             _btnApplyAll.ToolTip = "تمام کالاهای فیلترشده (همهٔ صفحات) به‌روزرسانی می‌شوند — پس از تأیید.";
             _btnApplyAll.Click += BtnApplyAll_Click;

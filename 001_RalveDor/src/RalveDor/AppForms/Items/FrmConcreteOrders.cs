@@ -17,7 +17,7 @@ namespace RalveDor.AppForms.Items
             Text = "طلبيات الخرسانة";
             // Name must be set before InitializeSurface, which looks permissions up by Name; it is
             // also the source tag in error logs.
-            Name = nameof(RalveDor.Models.AppPermissions.FrmConcreteOrders);
+            Name = nameof(FrmConcreteOrders);
             StartPosition = FormStartPosition.Manual;
             WindowState = FormWindowState.Normal;
             RightToLeft = RightToLeft.Yes;

@@ -743,8 +743,8 @@ namespace RalveDor.AppForms.Items
                         var newId = xItem.AddItemUnitBarcode(
                             itemUnitId: ItemUnitID,
                             barcode: barcode,
-                            isMain: false,
-                            description: description);
+                            isPrimary: false,
+                            notes: description);
 
                         if (!isActive)
                         {

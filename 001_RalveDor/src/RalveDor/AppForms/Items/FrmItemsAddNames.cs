@@ -100,3 +100,13 @@ namespace RalveDor.AppForms.Items
         public static string LoadAdvancedCompositionsForUnit() => nameof(LoadAdvancedCompositionsForUnit);
     }
 }
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>SQL of the serial balancing dropdowns, by name (the text was not shipped).</summary>
+    public static class ItemsSmartV2MelroliaSql
+    {
+        public static string SelectBalancingItemsDropdown() => nameof(SelectBalancingItemsDropdown);
+        public static string SelectBalancingStoresDropdown() => nameof(SelectBalancingStoresDropdown);
+    }
+}

@@ -967,9 +967,9 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
                     return;
                 }
 
-                xItem.Dt_Categories = RalveDor.Classes.DaqiqLookupCacheService.GetItemCategories(forceRefresh: false);
-                xStores.Dt_Get_Lkp = RalveDor.Classes.DaqiqLookupCacheService.GetStores(forceRefresh: false);
-                xUnits.Dt_Get_Lkp = RalveDor.Classes.DaqiqLookupCacheService.GetUnits(forceRefresh: false);
+                xItem.Dt_Categories = RalveDor.Classes.DaqiqLookupCacheService.GetItemCategories(forceReload: false);
+                xStores.Dt_Get_Lkp = RalveDor.Classes.DaqiqLookupCacheService.GetStores(forceReload: false);
+                xUnits.Dt_Get_Lkp = RalveDor.Classes.DaqiqLookupCacheService.GetUnits(forceReload: false);
 
                 // Fetched on the worker, so a failure sets _barcodeSeedFellBack instead of showing
                 // an alert.

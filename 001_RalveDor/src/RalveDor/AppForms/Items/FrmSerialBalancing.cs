@@ -118,7 +118,7 @@ namespace RalveDor.AppForms.Items
                     ClsMain.LoggerName);
                 MelroliaDialogs.ErrorFromException(this,
                     "خطأ في الواجهة",
-                    "تعذر إنشاء شاشة الرصيد.", ex);
+                    "تعذر إنشاء شاشة الرصيد.", null, ex);
                 BeginInvoke(new Action(Close));
                 return false;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 using MySql.Data.MySqlClient;
 using RalveDor.AppClasses.SystemTools;
 using RalveDor.Classes;
@@ -378,6 +379,18 @@ namespace RalveDor.AppForms.Items
                 new MySqlParameter("@ColdStorage", MySqlDbType.Byte) { Value = profile.ColdStorage ? 1 : 0 },
                 new MySqlParameter("@DefaultExpiryAlertDays", MySqlDbType.Int32) { Value = profile.DefaultExpiryAlertDays <= 0 ? 30 : profile.DefaultExpiryAlertDays },
             };
+        }
+
+        /// <summary>
+        /// Inserts the item's profile row, or updates it when the item already has one, over the
+        /// columns BuildParameters sends (one row per ItemID).
+        /// </summary>
+        private static string BuildUpsertSql()
+        {
+            string[] cols = BuildParameters(new ItemPharmacyProfile()).Select(p => p.ParameterName.TrimStart('@')).ToArray();
+            return "INSERT INTO items_pharma_profile_items (" + string.Join(", ", cols) + ") VALUES ("
+                + string.Join(", ", cols.Select(c => "@" + c)) + ") ON DUPLICATE KEY UPDATE "
+                + string.Join(", ", cols.Where(c => c != "ItemID").Select(c => c + " = VALUES(" + c + ")"));
         }
 
         private static object NullIfEmpty(string value)

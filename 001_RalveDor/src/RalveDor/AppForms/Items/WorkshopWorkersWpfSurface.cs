@@ -504,18 +504,18 @@ namespace RalveDor.AppForms.Items
             // Text that does not parse is saved as a rate of 0. The grid then shows that as "—".
             decimal dailyRate = FormKit.ParseUserDecimal(_txtDailyRate.Text, 0m);
             var result = _service.SaveWorker(
-                idEdit: _editingWorkerId,
-                name: _txtName.Text,
-                isActive: _chkActive.IsChecked == true,
-                refUserIdOrZero: userRefId > 0 ? (int?)userRefId : null,
-                refAccountIdOrZero: accountRefId > 0 ? (int?)accountRefId : null,
-                phone: _txtPhone.Text,
-                roleTitle: _txtRoleTitle.Text,
-                isDriver: _chkIsDriver.IsChecked == true,
-                dailyRate: dailyRate,
-                nationalId: _txtNationalId.Text,
-                notes: _txtNotes.Text,
-                userId: _userId);
+                _editingWorkerId,
+                _txtName.Text,
+                _chkActive.IsChecked == true,
+                userRefId > 0 ? (int?)userRefId : null,
+                accountRefId > 0 ? (int?)accountRefId : null,
+                _txtPhone.Text,
+                _txtRoleTitle.Text,
+                _chkIsDriver.IsChecked == true,
+                dailyRate,
+                _txtNationalId.Text,
+                _txtNotes.Text,
+                _userId);
 
             _toast.Show(result.Message, result.Success);
             if (!result.Success) return;
