@@ -69,8 +69,8 @@ namespace RalveDor.AppForms.Items
             #region "Event Section Region"
  
             BtnNew.ItemClick += delegate { xItemStock = 0M; ResetToNewItem(); };
-            BtnSave.ItemClick += delegate { AE_Data(isUpdate: false); };
-            BtnUpdate.ItemClick += delegate { AE_Data(isUpdate: true); };
+            BtnSave.ItemClick += delegate { TrySaveItem(isUpdate: false); };
+            BtnUpdate.ItemClick += delegate { TrySaveItem(isUpdate: true); };
  
             // itemIds is only filled by the background load, so before it completes Prev and Next
             // just show the start or end alert.
@@ -94,7 +94,7 @@ namespace RalveDor.AppForms.Items
             BtnToggleTreeV.Visibility = BarItemVisibility.Never;
             LkpPrinterSizeType.Visibility = BarItemVisibility.Never; // إخفاء خيار الطابعة في شريط الأزرار - هذه النافذة فقط
             StatusStripBar.Visible = false; // إخفاء الشريط الفرعي (طباعة + عملة التقرير)
-            LkpCatItem.ProcessNewValue += LookUpEdit_CatItem_ProcessNewValue; // السماح بإضافة قيم جديدة
+            LkpCatItem.ProcessNewValue += LkpCatItem_ProcessNewValue; // السماح بإضافة قيم جديدة
             this.KeyDown += HandleFormKeyDown; // 🔧 إعداد مفاتيح الاختصار
             
             // The form needs KeyPreview to get KeyDown before the focused editor does; without it

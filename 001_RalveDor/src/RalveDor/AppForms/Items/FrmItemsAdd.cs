@@ -244,6 +244,9 @@ namespace RalveDor.AppForms.Items
         private GridView _gvBundleLines, _gvRecipeLines;
         private DataTable _scaleProfilesLookup;
         private int _currentScaleItemUnitIdBound;
+        private decimal xItemStock;
+        // Navigation alerts (hidden texts: each is its own name).
+        private const string msgStart = nameof(msgStart), msgEnd = nameof(msgEnd), msgNoItems = nameof(msgNoItems);
         private EmptySpaceItem emptySpaceItem10;
         private LayoutControl layoutControl7;
         private LayoutControlGroup layoutControlGroup9;
