@@ -52,6 +52,9 @@ namespace RalveDor
         public const string item_units_ItemUnitWarrantyMonths = nameof(item_units_ItemUnitWarrantyMonths);
         public const string item_units_UnitFactor = nameof(item_units_UnitFactor);
 
+        /// <summary>Column names of the item movement queries, read by nameof.</summary>
+        public enum Col { CostValue, IC_Id, IC_Name, IUN_Id, Invoice_Date, Item_Barcode, Item_Id, Item_Name, Item_No, Item_Store_Id, NU_Name, NetRevenueValue, Qty, STORE_NAME, SalesValue, Sb_CurrentQty, Sb_Sum2 }
+
         // ✅ أنواع الأصناف
         public const int ITEM_TYPE_STOCK = 0;          // مخزني
         public const int ITEM_TYPE_SERVICE = 1;        // منفصل
@@ -2260,7 +2263,7 @@ WHERE ItemID=@ItemID";
         /// null when neither exists or an id is not positive. The fiscal year for that date must be
         /// open.
         /// </summary>
-        public DateTime? ResolveOpeningReplacementDate(int itemUnitId, int storeId, MySqlTransaction transaction)
+        public DateTime? ResolveOpeningReplacementDate(int itemUnitId, int storeId, MySqlTransaction transaction = null)
         {
             if (itemUnitId <= 0 || storeId <= 0)
                 return null;

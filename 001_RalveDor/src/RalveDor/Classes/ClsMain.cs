@@ -53,6 +53,11 @@ namespace RalveDor.Classes
             public static class ID { public const string cGetName = nameof(ID); }
             public static class Name { public const string cGetName = nameof(Name); }
         }
+        /// <summary>The stored type of a project cost center, as the cost-center form normalizes it.</summary>
+        public const string COST_CENTER_PROJECT = "Project";
+
+        /// <summary>Hidden message named by the store form: returns its own name.</summary>
+        public const string ServerdisconnectMessage = nameof(ServerdisconnectMessage);
 
         private readonly AlertControl alertControl;
 

@@ -12,6 +12,7 @@ namespace RalveDor.Classes
         Violet = 3,
         Danger = 4,
         Neutral = 5,
+        Rose = 6,
     }
 
     public enum HomeSectorMode
@@ -19,6 +20,8 @@ namespace RalveDor.Classes
         /// <summary>
         /// DailyOperations is zero and so the default sector mode.
         /// </summary>
+        /// <summary>No sector snapshot yet; the home view keeps its notification-driven pills.</summary>
+        Unknown = -1,
         DailyOperations = 0,
         AccountingOffice = 1,
         Contracting = 2,

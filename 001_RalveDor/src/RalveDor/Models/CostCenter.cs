@@ -12,6 +12,14 @@ namespace RalveDor.Models
     // نموذج مركز التكلفة مع دعم الهيكل الشجري
     public class CostCenter : RalveDor.Classes.Classes_General.ClsStatic
     {
+        /// <summary>Column names of the lookup table (Data_Get_Lkp), as its SQL names them.</summary>
+        public static class I
+        {
+            public const string ID = "CostCenterID";
+            public const string Code = "Center_Code";
+            public const string Name = "CenterName";
+        }
+
         // حقول النموذج
         public int CenterID { get; set; }
         public string CenterCode { get; set; }
@@ -72,7 +80,7 @@ namespace RalveDor.Models
         {
             // When the sector group is not visible, only rows whose stored type equals one of
             // these three literals are returned. Otherwise no type filter is appended.
-            string businessTypeFilter = global::RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSectorGroupVisible(true) ? string.Empty : " AND cc.CostCenterType IN ('عام', 'معاملات', 'مشروع') ";
+            string businessTypeFilter = global::RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSectorGroupVisible("nav.projects") ? string.Empty : " AND cc.CostCenterType IN ('عام', 'معاملات', 'مشروع') ";
             Dt_Get_Lkp = new DataTable();
 
             MySqlParameter[] Params_Get_Lkp = {

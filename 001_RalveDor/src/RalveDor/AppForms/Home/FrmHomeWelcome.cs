@@ -15,6 +15,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using MySql.Data.MySqlClient;
 using RalveDor.AppClasses;
+using RalveDor.Classes;
 using DevExpress.XtraEditors;
 using Button = System.Windows.Controls.Button;
 using Color = System.Drawing.Color;
@@ -189,7 +190,7 @@ namespace RalveDor.AppForms.Home
         {
             try
             {
-                var record = Permission.PermissionService.For(RalveDor.AppClasses.SystemTools.MelroliaFormKeys.Home);
+                var record = RalveDor.Permission.PermissionService.For(RalveDor.AppClasses.SystemTools.MelroliaFormKeys.Home);
                 return record != null && record.CanView;
             }
             catch (Exception ex)
