@@ -39,13 +39,17 @@ namespace RalveDor.Classes
 
         // Grid column names the item card's unit grid and type lookup use; hidden, each is its own name.
         public const string cUnitQStart = nameof(cUnitQStart), cUnitCostPriceA = nameof(cUnitCostPriceA),
-            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC);
+            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC),
+            cUnitImage = nameof(cUnitImage), cUnitConv = nameof(cUnitConv);
 
         /// <summary>The program's font family (item screens build their fonts from it).</summary>
         public static string MainFontFamily => RalveDor.AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily;
 
         /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
         public const string LoggerName = nameof(LoggerName);
+
+        // Message-box captions the item barcode screen uses; hidden, each is its own name.
+        public const string Str_Msg_Caption = nameof(Str_Msg_Caption), Str_Msg_Caption_Warning = nameof(Str_Msg_Caption_Warning);
 
         public static class cIDs
         {
