@@ -7,6 +7,7 @@ using System.Windows.Controls;
 using RalveDor.AppForms.WpfNative.Reports;
 using RalveDor.AppReports.Common;
 using static RalveDor.AppReports.Common.StandardGridPrintExportService;
+using L = ItemEditor.L;
 using DevExpress.Utils;
 using ItemCatalog.Views;
 

@@ -2731,6 +2731,6 @@ namespace RalveDor.Classes
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
         /// </summary>
-        public enum TrialBalanceMode { PreClosing, PostClosing }
+        public enum TrialBalanceMode { PreClosing, PostClosing, Cumulative = PreClosing }
     }
 }

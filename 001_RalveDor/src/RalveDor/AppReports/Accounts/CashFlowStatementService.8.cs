@@ -12,8 +12,8 @@ namespace RalveDor.AppReports.Accounts
         /// <summary>
         /// Both enums start at 1, so a default(...) value of 0 matches no member.
         /// </summary>
-        public enum CashFlowLayoutMode { Official = 1, Analytical = 2 }
-        public enum CashFlowMethod { Direct = 1, Indirect = 2 }
+        public enum CashFlowLayoutMode { Official = 1, Analytical = 2, OfficialIfrs = Official, Detailed = Analytical, DetailedValidated = Analytical, Studio = Analytical }
+        public enum CashFlowMethod { Direct = 1, Indirect = 2, DirectApproxOperating = Direct, IndirectOperating = Indirect }
 
         private sealed partial class DelegateCache
         {

@@ -21,7 +21,9 @@ namespace RalveDor.AppReports.Accounts
             /// falls through to the analytical layout.
             /// </summary>
             Analytical = 1,
-            Official
+            Official,
+            Executive,
+            None = 0
         }
 
         private readonly CompanyInfo _companyInfo = new CompanyInfo();

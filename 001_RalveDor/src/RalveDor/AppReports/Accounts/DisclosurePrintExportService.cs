@@ -29,7 +29,8 @@ namespace RalveDor.AppReports.Accounts
         public enum DisclosurePdfTemplate
         {
             Analytical = 1,
-            Official = 2
+            Official = 2,
+            Default = Analytical
         }
 
         /// <summary>

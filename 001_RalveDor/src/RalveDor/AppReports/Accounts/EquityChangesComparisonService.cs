@@ -55,7 +55,8 @@ namespace RalveDor.AppReports.Accounts
         public enum EquityChangesLayoutMode
         {
             Detailed = 1,
-            Summary = 2
+            Summary = 2,
+            Condensed = Summary
         }
 
         public EquityChangesComparisonService(DatabaseAccess db, int closingRegHeadType = 7)

@@ -12,6 +12,9 @@ namespace RalveDor.AppReports.Accounts
         Auto,
         Show,
         Hide,
+        Budget,
+        None = Hide,
+        OpeningPrevious = Show,
     }
 
     public enum FinancialComparisonPreviousSource
@@ -19,6 +22,9 @@ namespace RalveDor.AppReports.Accounts
         None = 0,
         FiscalYear = 1,
         Manual = 2,
+        AnnualStatementSnapshot = 3,
+        LastClosedMonth = 4,
+        PreviousFiscalYear = FiscalYear,
     }
 
     public enum FinancialStatementKind

@@ -27,6 +27,7 @@ using RalveDor.AppReports.Common;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.Models;
 using Localization2;
+using ComparisonKeys = RalveDor.AppForms.WpfNative.Reports.ComparisonKeys;
 
 namespace RalveDor.AppReports.Accounts
 {

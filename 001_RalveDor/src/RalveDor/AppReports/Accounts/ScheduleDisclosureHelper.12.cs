@@ -472,6 +472,15 @@ namespace RalveDor.AppReports.Accounts
             public Dictionary<string, ChartNode> Tree { get; set; }
 
             public BalanceBasis Kind { get; set; }
+
+            /// <summary>Debit balances (Raw above zero) and credit balances (Raw below zero, as a positive amount) of each period.</summary>
+            public decimal CurrentDebitBalance => Sum(Current, true);
+            public decimal PreviousDebitBalance => Sum(Previous, true);
+            public decimal CurrentCreditBalance => Sum(Current, false);
+            public decimal PreviousCreditBalance => Sum(Previous, false);
+
+            private static decimal Sum(Dictionary<string, AccountBalance> balances, bool debit)
+                => balances == null ? 0m : balances.Values.Where(b => b != null && (debit ? b.Raw > 0m : b.Raw < 0m)).Sum(b => debit ? b.Raw : -b.Raw);
         }
 
         private sealed class LedgerAccount

@@ -12,6 +12,10 @@ namespace RalveDor.AppReports.Accounts
 {
     public sealed partial class ScheduleDisclosureHelper
     {
+        /// <summary>The balances of the given prefixes summed with the sign of their normal balance under the basis (SumBalances).</summary>
+        private static decimal SignedAmountForNormalBalance(Dictionary<string, AccountBalance> balances, IEnumerable<string> prefixes, BalanceBasis basis)
+            => SumBalances(balances, prefixes, basis);
+
         private List<DisclosureStandardRow> BuildPayablesRows(DisclosureDefinition definition, int companyId, int? branchId, DateTime invariantStartDate, DateTime? currentEndDate, int parentAccountId, bool isTamkin)
         {
             decimal supplierDebitCurrent = 0m;

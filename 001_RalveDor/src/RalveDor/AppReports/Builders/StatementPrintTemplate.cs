@@ -12,6 +12,7 @@ namespace RalveDor.AppReports.Builders
         /// share its numbers.
         /// </summary>
         Analytical = 1,
-        Official = 2
+        Official = 2,
+        Formal = Official
     }
 }

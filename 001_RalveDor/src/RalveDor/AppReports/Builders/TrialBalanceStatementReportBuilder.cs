@@ -47,6 +47,9 @@ namespace RalveDor.AppReports.Builders
         /// <summary>The report face (the one the other builders here write out) and the mark printed for a zero amount.</summary>
         private const string ReportFont = "Tajawal";
         private const string AmountDash = "-";
+        /// <summary>Hidden title and statement tag: each returns its own name.</summary>
+        private const string ReportTitle = nameof(ReportTitle);
+        private const string RecordType = nameof(RecordType);
         private readonly TrialBalancePrintRequest _request;
 
         private TrialBalanceStatementReportBuilder(TrialBalancePrintRequest request)

@@ -10,6 +10,9 @@ namespace RalveDor.AppReports.Common
 {
     public sealed partial class FinancialPackageExcelService
     {
+        /// <summary>The table property prefix of a column caption (the one ScheduleDisclosureSurface.cs reads captions under).</summary>
+        private static string HeaderPropertyPrefix => Localization2.UiStrings.DOE();
+
         private static bool WriteTableSheet(
             XLWorkbook wb, string sheet, string entityTitle, string subtitle, string metadata,
             DataTable table, Dictionary<string, string> captions,

@@ -12,12 +12,15 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string OpeningPrevious = "OpeningPrevious";
         public const string Change = "Change";
         public const string ChangePercent = "ChangePercent";
+        /// <summary>Hidden layout property key and value named by RptComprehensiveIncomeComparison.cs: each returns its own name.</summary>
+        public const string Layout = nameof(Layout);
+        public const string StackedLayout = nameof(StackedLayout);
     }
 
     /// <summary>
     /// None of these enums sets numbers, so each value is its position and reordering changes it.
     /// </summary>
-    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger }
+    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger, Clean = Ok, Ready = Ok, Valid = Ok, Verified = Ok }
 
     /// <summary>
     /// The first member is each enum's default, so an unset date mode is Range and an unset
@@ -33,7 +36,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportOfficialGate { None, ConfirmOnDanger, BlockOnDanger }
 
-    public enum ReportChipTone { Neutral, Info, Success, Warning, Danger }
+    public enum ReportChipTone { Neutral, Info, Success, Warning, Danger, Accent = Info, Active = Info }
 
     public enum ReportColumnKind { Text, Code, Amount, Percent, Date, Integer }
 

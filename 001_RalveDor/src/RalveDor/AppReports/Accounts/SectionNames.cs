@@ -1,0 +1,8 @@
+namespace RalveDor.AppReports.Accounts
+{
+    /// <summary>Hidden-string holder named by RptComprehensiveIncomeComparison.cs: each member returns its own name; nothing is decoded.</summary>
+    internal static class SectionNames
+    {
+        internal const string CompanyTotal = nameof(CompanyTotal);
+    }
+}
