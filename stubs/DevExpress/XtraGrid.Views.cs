@@ -917,6 +917,12 @@ namespace DevExpress.XtraGrid.Views.Grid.ViewInfo
 {
     public enum GridHitTest { None, EmptyRow, Row, RowCell, RowIndicator, Column, ColumnButton, GroupPanel, Footer, RowFooter, ColumnPanel, FilterPanel }
 
+    public class GridGroupRowInfo
+    {
+        public int RowHandle { get; set; }
+        public string GroupText { get; set; }
+    }
+
     public class GridHitInfo
     {
         public int RowHandle { get; set; } = GridControl.InvalidRowHandle;

@@ -31,6 +31,9 @@ namespace RalveDor.Classes
 {
     public class ClsMain
     {
+        /// <summary>The date mask and grid date format of the report screens (the program's yyyy/MM/dd date form).</summary>
+        public const string EditMask = "yyyy/MM/dd";
+        public const string GDateFormat = "yyyy/MM/dd";
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 

@@ -28,6 +28,9 @@ namespace RalveDor.Classes
 
             public int? CompanyID;
             public int? CenterFunction;
+            /// <summary>The code under the name the disclosure schedules read, and the main code they prefer when one is set.</summary>
+            public string Code => CenterCode;
+            public string MainCode;
         }
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

@@ -512,6 +512,10 @@ namespace RalveDor.Classes
         /// <summary>صيغة العرض الثابتة بدقة العملة الأساسية فقط.</summary>
         public static string BaseColumnFormat => MoneyPrintFormat.Base().DisplayFormatString;
 
+        /// <summary>The names the report grids use: the base column format and the footer sum line without a caption.</summary>
+        public static string AmountFormatStringLong => BaseColumnFormat;
+        public static string FooterSumDisplayFormat => SummaryFormat(string.Empty);
+
         /// <summary>
         /// صيغة العرض لأعمدة مالية حسب قيمها في جدول البيانات.
         /// </summary>

@@ -17,6 +17,9 @@ namespace RalveDor.Classes
         public const string PreferPrefixAssetAccounts = "PreferPrefixAssetAccounts";
         public const string PreferPrefixAccumDepAccounts = "PreferPrefixAccumDepAccounts";
         public const string PreferPrefixDepExpenseAccounts = "PreferPrefixDepExpenseAccounts";
+        // Table names named by DepreciationForecastService.cs, whose values were not shipped either.
+        public const string T_ASSET = "T_ASSET";
+        public const string T_RUN_LINES = "T_RUN_LINES";
     }
 
     public static partial class AssetDisposalCategories

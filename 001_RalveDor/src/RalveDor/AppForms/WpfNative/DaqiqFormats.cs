@@ -8,6 +8,9 @@ namespace RalveDor.AppForms.WpfNative
     // تنسيقات التاريخ والوقت والعملة.
     public static class DaqiqFormats
     {
+        /// <summary>Hidden not-available mark of the accounts table, named by BalanceSheetStatementReportBuilder.cs: returns its own name.</summary>
+        public const string AccountsTableStandardNa = nameof(AccountsTableStandardNa);
+
         /// <summary>
         /// Patterns are always applied with the invariant culture, so "/" and ":" come out
         /// literally. Under another culture, "/" would become that culture's date separator.

@@ -334,7 +334,7 @@ namespace RalveDor.AppReports.Accounts
             // included.
             var raw = this.BuildStatementContext(fiscalYearId, fromDate.Date, toDate.Date, costCenterId, /*includeClosing*/ false);
             var legs = this.BuildStatement(raw).Legs
-                .Where(l => l.Klass == "UNCLASSIFIED")
+                .Where(l => l.BucketKey == "UNCLASSIFIED")
                 .OrderBy(l => l.HeadDate).ThenBy(l => l.HeadId)
                 .ToList();
 
@@ -478,9 +478,9 @@ namespace RalveDor.AppReports.Accounts
             // allocation gap.
             decimal gross = totals.ClosingCash - deltaExplained;
 
-            if (indirect) this.AddOperatingRows(rows, totals); else this.BuildStatementLines(rows, totals);
-            this.AddInvestingFinancingRows(rows, totals, indirect);
-            this.AddReconciliationRows(rows, totals, ctx, indirect, /*gross*/ gross);
+            if (indirect) AddOperatingRows(rows, totals); else BuildStatementLines(rows, totals);
+            AddInvestingFinancingRows(rows, totals, indirect);
+            AddReconciliationRows(rows, totals, ctx, indirect, /*gross*/ gross);
 
             var reconcileReasons = new List<string>();
 
@@ -647,10 +647,10 @@ namespace RalveDor.AppReports.Accounts
                 CashRoots = CashFlowRuleRepository.GetBalanceSheetCashPrefixes()
             };
 
-            if (indirect) this.AddOperatingRows(rows, ctx); else this.BuildStatementLines(rows, ctx);
-            this.AddInvestingFinancingRows(rows, ctx, indirect);
+            if (indirect) AddOperatingRows(rows, ctx); else BuildStatementLines(rows, ctx);
+            AddInvestingFinancingRows(rows, ctx, indirect);
             // A residual of zero is passed, since opening equals closing by construction.
-            this.AddReconciliationRows(rows, ctx, input, indirect, /*gross*/ 0m);
+            AddReconciliationRows(rows, ctx, input, indirect, /*gross*/ 0m);
             var cfi = new List<FinancialStatementValidationIssue>
             {
                 CreateInfoIssue("CashFlowDirectResidualEstimateProvenance",

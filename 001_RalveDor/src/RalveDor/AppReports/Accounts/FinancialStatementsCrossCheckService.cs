@@ -22,6 +22,9 @@ namespace RalveDor.AppReports.Accounts
     /// </summary>
     public sealed class FinancialStatementsCrossCheckService
     {
+        /// <summary>Hidden extended-property key carried from one cash-flow table to the next: returns its own name.</summary>
+        public const string ExtSaib = nameof(ExtSaib);
+
         private readonly DatabaseAccess _db;
         /// <summary>
         /// Shared by every instance and by both ledger-cash readers. It is set on the first failure
@@ -1014,7 +1017,7 @@ namespace RalveDor.AppReports.Accounts
                         CashFlowStatementService service = new CashFlowStatementService(_db, ClosingRegHeadType);
                         // The cash flow companion resolves its own comparison year through its
                         // service, independently of AttachPriorContext.
-                        int priorYearId = service.ResolvePreviousFiscalYearId(year.Id);
+                        int? priorYearId = service.ResolvePreviousFiscalYearId(year.Id);
                         return service.GetCashFlowStatementComparison(year.Id, priorYearId, cashFlowFrom, scope.AsOf.Date, scope.CashFlowIndirect ? CashFlowStatementService.CashFlowMethod.Indirect : CashFlowStatementService.CashFlowMethod.Direct, scope.CostCenterId, false, CashFlowStatementService.CashFlowLayoutMode.Official);
                     });
             }

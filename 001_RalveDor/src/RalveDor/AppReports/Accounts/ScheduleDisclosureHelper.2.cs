@@ -57,7 +57,7 @@ namespace RalveDor.AppReports.Accounts
             rows.Add(CreateSummaryRow("أرصدة العملاء", row => row.CustomerBalance, MatrixDisclosureRowTypes.DataRow, ref snapshot));
             rows.Add(CreateSummaryRow("صافي أصول العقود", row => row.ContractAssetNet, MatrixDisclosureRowTypes.DataRow, ref snapshot));
             rows.Add(CreateSummaryRow("صافي التزامات العقود", row => row.ContractLiabilityNet, MatrixDisclosureRowTypes.DataRow, ref snapshot));
-            rows.Add(CreateSummaryRow("المحتجزات المدينة", row => row.RetentionReceivable, MatrixDisclosureRowTypes.DataRow, ref snapshot));
+            rows.Add(CreateSummaryRow("المحتجزات المدينة", row => row.RetentionReceivableBalance, MatrixDisclosureRowTypes.DataRow, ref snapshot));
             rows.Add(CreateHeaderRow(ref snapshot.sort, "الجدول 6: الإيرادات والفوترة"));
             rows.Add(CreateSummaryRow("الإيرادات المعترف بها", Revenue, MatrixDisclosureRowTypes.DataRow, ref snapshot));
             rows.Add(CreateSummaryRow("رصيد الفوترة", row => row.BillingBalance, MatrixDisclosureRowTypes.DataRow, ref snapshot));

@@ -559,7 +559,7 @@ namespace RalveDor.AppReports.Accounts
                 dataTable = AssetDisclosureDataTableFactory.ToDataTable(
                     uiRows,
                     Localization2.UiStrings.dea());
-                this.AppendAmountColumns(dataTable, uiRows);
+                AppendAmountColumns(dataTable, uiRows);
                 if (hideZeroRows)
                     PruneRedundantRows(dataTable);
                 AssetDisclosureDataTableFactory.ApplyIndent(dataTable);

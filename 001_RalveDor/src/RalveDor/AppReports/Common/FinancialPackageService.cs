@@ -263,6 +263,10 @@ namespace RalveDor.AppReports.Common
 
     public static class FinancialExportFileNameBuilder
     {
+        /// <summary>Hidden internal type tags of the standalone export names: each returns its own name.</summary>
+        public const string AnalyticalInternalTypeTag = nameof(AnalyticalInternalTypeTag);
+        public const string OfficialInternalTypeTag = nameof(OfficialInternalTypeTag);
+
         private static readonly System.Globalization.CultureInfo Inv =
             System.Globalization.CultureInfo.InvariantCulture;
 

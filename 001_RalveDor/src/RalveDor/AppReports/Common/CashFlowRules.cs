@@ -1,0 +1,11 @@
+namespace RalveDor.AppReports.Common
+{
+    /// <summary>Hidden document types and markers named by CashFlowStatementService.3.cs: each member returns its own name; nothing is decoded.</summary>
+    public static class CashFlowRules
+    {
+        public const string AutoMonthlyPrefix = nameof(AutoMonthlyPrefix);
+        public const string ClosingDocTypeA = nameof(ClosingDocTypeA);
+        public const string ClosingDocTypeB = nameof(ClosingDocTypeB);
+        public const string ClosingMarkerToken = nameof(ClosingMarkerToken);
+    }
+}
