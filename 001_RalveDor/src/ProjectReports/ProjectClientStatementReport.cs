@@ -559,11 +559,11 @@ namespace ProjectReports
         {
             return new List<ProjectReportsPrintExportService.PrintColumn>
             {
-                ProjectReportFactory.CreateColumn(UiStrings.CnC(), UiStrings.NoHeader(), 0.04f, right: false),
-                ProjectReportFactory.CreateColumn(UiStrings.aXA(), UiStrings.wf(), 0.08f, right: false),
-                ProjectReportFactory.CreateColumn(UiStrings.JdL(), UiStrings.eml(), 0.08f, right: false),
-                ProjectReportFactory.CreateColumn(UiStrings.dHb(), UiStrings.bLN(), 0.09f, right: false),
-                ProjectReportFactory.CreateColumn(UiStrings.HA(), UiStrings.wd(), 0.15f, right: false),
+                ProjectReportFactory.CreateColumn(UiStrings.CnC(), UiStrings.NoHeader(), 0.04f, numeric: false),
+                ProjectReportFactory.CreateColumn(UiStrings.aXA(), UiStrings.wf(), 0.08f, numeric: false),
+                ProjectReportFactory.CreateColumn(UiStrings.JdL(), UiStrings.eml(), 0.08f, numeric: false),
+                ProjectReportFactory.CreateColumn(UiStrings.dHb(), UiStrings.bLN(), 0.09f, numeric: false),
+                ProjectReportFactory.CreateColumn(UiStrings.HA(), UiStrings.wd(), 0.15f, numeric: false),
                 ProjectReportFactory.CreateColumn(UiStrings.JdQ(), UiStrings.Jdx(), 0.09f),
                 ProjectReportFactory.CreateColumn(UiStrings.BUF(), UiStrings.JdY(), 0.08f),
                 ProjectReportFactory.CreateColumn(UiStrings.JdR(), UiStrings.Jdy(), 0.08f),

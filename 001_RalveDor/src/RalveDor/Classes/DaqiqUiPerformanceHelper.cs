@@ -426,7 +426,8 @@ namespace RalveDor.Classes
             ap.Options.UseFont = true;
         }
 
-        public static void SafeBestFitColumns(GridView view, string operationName = null, int maxRows = 200)
+        /// <summary>A positive minWidth or maxWidth bounds every column's width after the natural widths are set.</summary>
+        public static void SafeBestFitColumns(GridView view, string operationName = null, int maxRows = 200, int minWidth = 0, int maxWidth = 0)
         {
             if (view == null)
                 return;
@@ -436,6 +437,12 @@ namespace RalveDor.Classes
             {
                 // ملاحظة: لا تستخدم GridView.BestFitColumns الذي يقيس عبر الصفوف العاملة معها.
                 ApplyNaturalColumnWidths(view);
+                if (minWidth > 0 || maxWidth > 0)
+                    foreach (DevExpress.XtraGrid.Columns.GridColumn column in view.Columns)
+                    {
+                        if (minWidth > 0 && column.Width < minWidth) column.Width = minWidth;
+                        if (maxWidth > 0 && column.Width > maxWidth) column.Width = maxWidth;
+                    }
             }
         }
 

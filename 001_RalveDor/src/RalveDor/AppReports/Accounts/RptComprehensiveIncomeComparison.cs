@@ -799,7 +799,7 @@ namespace RalveDor.AppReports.Accounts
                         Text,
                         GcMain,
                         this,
-                        exportFormat: choice.Format);
+                        format: choice.Format);
             }
             catch (Exception ex)
             {

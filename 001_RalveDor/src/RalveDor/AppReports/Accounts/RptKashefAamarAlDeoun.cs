@@ -439,8 +439,8 @@ namespace RalveDor.AppReports.Accounts
         {
             ClsMain.Instance.ExportToExel(
                 this.Text, Gc, this,
-                printTemplate: MelroliaPrintTemplate.Analytical,
-                exportFormat: MelroliaExportFormats.Grid
+                pdfTemplate: MelroliaPrintTemplate.Analytical,
+                formats: MelroliaExportFormats.Grid
                 );
         }
 

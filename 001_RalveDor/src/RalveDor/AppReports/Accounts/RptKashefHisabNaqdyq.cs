@@ -462,7 +462,7 @@ namespace RalveDor.AppReports.Accounts
                 ExportToPdfFile(choice.TemplateAs<StandardGridPrintExportService.ReportTemplate>());
                 return;
             }
-            ClsMain.Instance.ExportToExel(Text, Gc, this, exportFormat: choice.Format);
+            ClsMain.Instance.ExportToExel(Text, Gc, this, format: choice.Format);
         }
 
         /// <summary>

@@ -518,9 +518,9 @@ namespace RalveDor.AppReports.Accounts
 
             var xOffice = ClsMain.Instance;
             xOffice.ExportToExel(
-                FormText: Text,
-                dGridView: Gc,
-                owner: this,
+                Name: Text,
+                Gc: Gc,
+                xFrm: this,
                 format: choice.Format);
         }
 

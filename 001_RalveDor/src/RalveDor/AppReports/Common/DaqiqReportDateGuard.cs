@@ -79,7 +79,7 @@ namespace RalveDor.AppReports.Common
                         ex,
                         DaqiqErrorCategory.Reporting,
                         "ReportDefaultDateRangeStrict",
-                        operation: "DefaultDateRange",
+                        sourceService: "DefaultDateRange",
                         severity: DaqiqErrorSeverity.Error);
                 }
                 catch (Exception logEx)
@@ -88,7 +88,7 @@ namespace RalveDor.AppReports.Common
                         logEx,
                         "ReportDateGuard.StrictFiscalRange.Log",
                         DaqiqErrorCategory.Reporting,
-                        operation: "DefaultDateRange",
+                        sourceService: "DefaultDateRange",
                         severity: DaqiqErrorSeverity.Info);
                 }
 
@@ -182,7 +182,7 @@ namespace RalveDor.AppReports.Common
                         ex,
                         DaqiqErrorCategory.Reporting,
                         "ReportDateClampStrict",
-                        operation: "ClampToFiscalYear",
+                        sourceService: "ClampToFiscalYear",
                         severity: DaqiqErrorSeverity.Error);
                 }
                 catch (Exception logEx)
@@ -191,7 +191,7 @@ namespace RalveDor.AppReports.Common
                         logEx,
                         "ReportDateGuard.ClampToFiscalYear.Log",
                         DaqiqErrorCategory.Reporting,
-                        operation: "ClampToFiscalYear",
+                        sourceService: "ClampToFiscalYear",
                         severity: DaqiqErrorSeverity.Info);
                 }
 

@@ -130,7 +130,7 @@ namespace RalveDor.AppReports.Operations
             LkpCashBox.Properties.NullValuePrompt = "اختر صندوق";
             LkpCashBox.Properties.NullText = "اختر صندوق";
             LkpCashBox.Properties.DataSource = xAccount.Dt_Get_LkpCashBox;
-            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpCashBox, includeCanHaveChild: false);
+            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpCashBox);
             LkpCashBox.Properties.DisplayMember = "Account_Name";
             LkpCashBox.Properties.ValueMember = "Account_ID";
             LkpCashBox.Properties.ImmediatePopup = true;
@@ -761,10 +761,10 @@ namespace RalveDor.AppReports.Operations
                 // Non-PDF formats export the grid control itself, so they follow the on-screen
                 // layout. PDF goes through the printable table and the column list built below.
                 xClsMain.ExportToExel(
-                    documentTitle: this.Text,
+                    reportTitle: this.Text,
                     gridControl: Gc,
                     parentForm: this,
-                    exportFormat: choice.Format);
+                    format: choice.Format);
             }
         }
 

@@ -99,7 +99,7 @@ namespace RalveDor.AppReports.Operations
             LkpAcc.Properties.ImmediatePopup = true;
             LkpAcc.Properties.DataSource = xAccount.Dt_Get_LkpAcc;
 
-            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpAcc, showCaption: false);
+            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpAcc);
 
             LkpAcc.Properties.DisplayMember = "AccName";
             LkpAcc.Properties.ValueMember = "Acc_ID";
@@ -135,7 +135,7 @@ namespace RalveDor.AppReports.Operations
             LkpCashBox.Properties.ImmediatePopup = true;
             LkpCashBox.Properties.DataSource = xAccount.Dt_Get_LkpCashBox;
 
-            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpCashBox, showCaption: false);
+            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpCashBox);
 
             LkpCashBox.Properties.DisplayMember = "AccName";
             LkpCashBox.Properties.ValueMember = "Acc_ID";
@@ -245,8 +245,8 @@ namespace RalveDor.AppReports.Operations
             UnifiedGridReportHelper.PrintFromGrid(
                 owner: this,
                 grid: Gc,
-                pageTitleEn: nameof(RptOpsCashVouchers),
-                pageTitleAr: title,
+                code: nameof(RptOpsCashVouchers),
+                title: title,
                 subTitle: BuildSubTitle(),
                 dateFrom: TxtDateFrom.DateTime.Date,
                 dateTo: TxtDateTo.DateTime.Date
@@ -260,8 +260,8 @@ namespace RalveDor.AppReports.Operations
             UnifiedGridReportHelper.ExportPdfFromGrid(
                 owner: this,
                 grid: Gc,
-                pageTitleEn: nameof(RptOpsCashVouchers),
-                pageTitleAr: title,
+                code: nameof(RptOpsCashVouchers),
+                title: title,
                 subTitle: BuildSubTitle(),
                 dateFrom: TxtDateFrom.DateTime.Date,
                 dateTo: TxtDateTo.DateTime.Date

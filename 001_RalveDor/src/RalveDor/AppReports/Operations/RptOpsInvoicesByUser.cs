@@ -251,9 +251,9 @@ namespace RalveDor.AppReports.Operations
                 Models.DaqiqErrorHandling.TryLogException(
                     ex,
                     Models.DaqiqErrorCategory.Reporting,
-                    moduleName: "RptOpsInvoicesByUser",
-                    formName: "InitGrid",
-                    operation: "ApplyCostProfitColumnVisibility",
+                    operationName: "RptOpsInvoicesByUser",
+                    sourceForm: "InitGrid",
+                    handlingAction: "ApplyCostProfitColumnVisibility",
                     severity: Models.DaqiqErrorSeverity.Error);
             }
 
@@ -340,9 +340,9 @@ namespace RalveDor.AppReports.Operations
                 Models.DaqiqErrorHandling.TryLogException(
                     ex,
                     Models.DaqiqErrorCategory.Database,
-                    moduleName: "RptOpsInvoicesByUser",
-                    formName: "LoadLookupsAsync",
-                    operation: "EnsureLookupsLoaded",
+                    operationName: "RptOpsInvoicesByUser",
+                    sourceForm: "LoadLookupsAsync",
+                    handlingAction: "EnsureLookupsLoaded",
                     severity: Models.DaqiqErrorSeverity.Error);
 
                 if (showErrors)
@@ -430,9 +430,9 @@ namespace RalveDor.AppReports.Operations
                 Models.DaqiqErrorHandling.TryLogException(
                     ex,
                     Models.DaqiqErrorCategory.Printing,
-                    moduleName: "RptOpsInvoicesByUser",
-                    formName: "RptOpsInvoicesByUser",
-                    operation: "BtnPrint_Click",
+                    operationName: "RptOpsInvoicesByUser",
+                    sourceForm: "RptOpsInvoicesByUser",
+                    handlingAction: "BtnPrint_Click",
                     severity: Models.DaqiqErrorSeverity.Error);
                 MessageBox.Show("خطا در تهیه چاپ مدرن",
                     "گزارش فروش به تفکیک کاربر", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -493,12 +493,12 @@ namespace RalveDor.AppReports.Operations
         {
             AppReports.Common.UnifiedGridReportHelper.PrintFromGrid(
                 owner: this,
-                gridControl: Gc,
-                reportId: Name,
+                grid: Gc,
+                code: Name,
                 title: "گزارش فروش به تفکیک کاربر",
-                filters: BuildReportFilterSummary(),
-                reportDate: TxtDateFrom.DateTime.Date,
-                reportDateTo: TxtDateTo.DateTime.Date
+                subTitle: BuildReportFilterSummary(),
+                dateFrom: TxtDateFrom.DateTime.Date,
+                dateTo: TxtDateTo.DateTime.Date
                 
                );
         }
@@ -578,12 +578,12 @@ namespace RalveDor.AppReports.Operations
         {
             AppReports.Common.UnifiedGridReportHelper.ExportPdfFromGrid(
                 owner: this,
-                gridControl: Gc,
-                reportId: Name,
+                grid: Gc,
+                code: Name,
                 title: "گزارش فروش به تفکیک کاربر",
-                filters: BuildReportFilterSummary(),
-                reportDate: TxtDateFrom.DateTime.Date,
-                reportDateTo: TxtDateTo.DateTime.Date
+                subTitle: BuildReportFilterSummary(),
+                dateFrom: TxtDateFrom.DateTime.Date,
+                dateTo: TxtDateTo.DateTime.Date
                 );
         }
         #endregion

@@ -1892,9 +1892,8 @@ namespace RalveDor.AppReports.Operations
                 BuildReportFilterSummary(),
                 TxtDateFrom.DateTime.Date,
                 TxtDateTo.DateTime.Date,
-                applyFinanceFormatting: true,
                 footerNote: BuildFooterNote(),
-                currency: _meta.BaseCurrencyDisplay);
+                baseCurrencyName: _meta.BaseCurrencyDisplay);
         }
 
         private void BtnExport_Click(object sender, EventArgs e)
@@ -1907,9 +1906,8 @@ namespace RalveDor.AppReports.Operations
                 BuildReportFilterSummary(),
                 TxtDateFrom.DateTime.Date,
                 TxtDateTo.DateTime.Date,
-                applyFinanceFormatting: true,
                 footerNote: BuildFooterNote(),
-                currency: _meta.BaseCurrencyDisplay);
+                baseCurrencyName: _meta.BaseCurrencyDisplay);
         }
 
         /// <summary>

@@ -106,13 +106,13 @@ namespace RalveDor.AppReports.Operations
         {
             // The header dates are read from the editors at click time.
             UnifiedGridReportHelper.PrintFromGrid(this, Gc, Name, Text, GetSelectedAccountSubtitle(),
-                TxtDateFrom.DateTime.Date, TxtDateTo.DateTime.Date, safeAutoSave: false);
+                TxtDateFrom.DateTime.Date, TxtDateTo.DateTime.Date);
         }
 
         private void BtnExport_Click(object sender, EventArgs e)
         {
             UnifiedGridReportHelper.ExportPdfFromGrid(this, Gc, Name, Text, GetSelectedAccountSubtitle(),
-                TxtDateFrom.DateTime.Date, TxtDateTo.DateTime.Date, safeAutoSave: false);
+                TxtDateFrom.DateTime.Date, TxtDateTo.DateTime.Date);
         }
 
         private string GetSelectedAccountSubtitle()

@@ -80,7 +80,7 @@ namespace RalveDor.AppReports.Projects
 
         private void LoadProjectsLookup()
         {
-            var dt = _data.LoadProjectsLookup(includeAll: true);
+            var dt = _data.LoadProjectsLookup(includeAllRow: true);
             LkpProjects.Properties.DataSource = dt;
             LkpProjects.Properties.DisplayMember = ReportNames.ProjectName;
             LkpProjects.Properties.ValueMember = ReportNames.ProjectId;
@@ -414,7 +414,7 @@ namespace RalveDor.AppReports.Projects
             {
                 // This exports the grid as displayed, with all its columns. The PDF path uses only
                 // the subset from GetPrintColumns.
-                ClsMain.Instance.ExportToExel(this.Text, Gc, this, exportFormat: choice.Format);
+                ClsMain.Instance.ExportToExel(this.Text, Gc, this, format: choice.Format);
             }
         }
 

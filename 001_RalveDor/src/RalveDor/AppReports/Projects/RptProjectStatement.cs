@@ -85,7 +85,7 @@ namespace RalveDor.AppReports.Projects
 
         private void LoadProjectsLookup()
         {
-            var dt = _data.LoadProjectsLookup(includeAll: true);
+            var dt = _data.LoadProjectsLookup(includeAllRow: true);
             LkpProjects.Properties.DataSource = dt;
             LkpProjects.Properties.DisplayMember = "project_name";
             LkpProjects.Properties.ValueMember = "id";
@@ -381,8 +381,8 @@ namespace RalveDor.AppReports.Projects
             }
 
             ClsMain.Instance.ExportToExel(
-                Text, Gc, this, exportFormat: choice.Format,
-                printTemplate: MelroliaPrintTemplate.Analytical,
+                Text, Gc, this, format: choice.Format,
+                pdfTemplate: MelroliaPrintTemplate.Analytical,
                 enabledFormats: MelroliaExportFormats.Grid);
         }
 

@@ -272,7 +272,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// </summary>
         public static readonly ReportValidationState Empty = new ReportValidationState(ReportValidationStatus.None, null, null);
 
-        public ReportValidationState(ReportValidationStatus status, IEnumerable<ReportValidationMessage> messages, string sourceCaption)
+        public ReportValidationState(ReportValidationStatus status, IEnumerable<ReportValidationMessage> messages, string sourceCaption = null)
         {
             Status = status;
             // The messages are copied into a new list, so later changes to the caller's sequence
@@ -617,7 +617,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             return b;
         }
 
-        public IReadOnlyList<ReportChip> BuildChips(ReportComparisonResolution comparison, bool asOfOnly = false)
+        public IReadOnlyList<ReportChip> BuildChips(ReportComparisonResolution comparison = null, bool asOfOnly = false)
         {
             var chips = new List<ReportChip>();
             if (FiscalYear != null) chips.Add(new ReportChip("ecT", "السنة", FiscalYear.Name + UiStrings.ArabicWordsSeparator() + FiscalYear.StatusText, FiscalYear.IsClosed ? ReportChipTone.Neutral : ReportChipTone.Info, FiscalYear.RangeText));
