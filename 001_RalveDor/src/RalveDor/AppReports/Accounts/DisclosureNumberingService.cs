@@ -229,8 +229,7 @@ namespace RalveDor.AppReports.Accounts
                         asOfDate.Date,
                         previousAsOfDate,
                         costCenterId,
-                        hideZeroRows,
-                        loadComparative: false);
+                        hideZeroRows);
 
                     if (di != null && di.Rows.Count > 0 && FinancialPackageService.HasMeaningfulAmounts(di))
                     {

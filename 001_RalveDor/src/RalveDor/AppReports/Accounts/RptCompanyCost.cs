@@ -581,7 +581,7 @@ namespace RalveDor.AppReports.Accounts
                 AppForms.WpfNative.DaqiqPrintTemplate.Analytical,
                 null,
                 this.Text,
-                exportOptions: new AppForms.WpfNative.MelroliaExportOptions
+                options: new AppForms.WpfNative.MelroliaExportOptions
                 {
                     Formats = AppForms.WpfNative.DaqiqExportFormats.Grid
                 });

@@ -513,8 +513,7 @@ namespace RalveDor.AppReports.Builders
                 pageWidth,
                 _request.StatementTitle,
                 _request.SubTitle,
-                _request.CompanyName,
-                interim: true);
+                _request.CompanyName);
         }
 
         private DevExpress.XtraReports.UI.ReportHeaderBand BuildOfficialHeader(
@@ -525,9 +524,7 @@ namespace RalveDor.AppReports.Builders
                 _request.StatementTitle,
                 "كما في " + MelroliaFormats.FormatDate(_request.AsOfDate),
                 FinancialPackageService.BuildIas151RoundingSubtitle(null, "جميع أرصدة الميزانية"),
-                _request.CompanyName,
-                interim: true,
-                includeMinorUnitColumn: true);
+                _request.CompanyName);
         }
 
         private PageHeaderBand BuildColumnHeader(

@@ -407,8 +407,7 @@ namespace RalveDor.AppReports.Builders
                 width,
                 _request.Title,
                 _request.SubTitle,
-                _request.CompanyName,
-                includeAccountsLine: false);
+                _request.CompanyName);
         }
 
         private PageHeaderBand BuildAnalyticalColumnHeaderBand(float width, CashFlowColumn[] cols)

@@ -207,8 +207,7 @@ namespace RalveDor.AppReports.Common
                     periodCaption,
                     currencySubtitle,
                     model.CompanyName,
-                    drawClosedRule: true,
-                    drawRoundingBelowCompany: true));
+                    includeBottomRule: true));
             }
             else
             {
@@ -219,8 +218,7 @@ namespace RalveDor.AppReports.Common
                     pageContentWidth,
                     UiStrings.ReportTitle(),
                     periodCaption + UiStrings.HeaderSubtitleSeparator() + currencySubtitle,
-                    model.CompanyName,
-                    drawClosedRule: true));
+                    model.CompanyName));
             }
 
             // The identity label sits at y = 2 with height 44, within this 50-high band. CanGrow

@@ -170,10 +170,11 @@ namespace RalveDor.AppReports.Common
                                 DataTable disclosureDt = helper.GetScheduleData(
                                     def,
                                     options.FiscalYearID,
-                                    asOfDate: fyEnd,
+                                    previousFiscalYearId: null,
+                                    currentAsOfDate: fyEnd,
+                                    previousAsOfDate: null,
                                     costCenterId: options.CostCenterID,
-                                    includeZeroRows: options.HideZeroDisclosureRows,
-                                    useAsOfForOneRow: false);
+                                    hideZeroRows: options.HideZeroDisclosureRows);
                                 if (disclosureDt == null || disclosureDt.Rows.Count == 0 ||
                                     !FinancialPackageService.HasMeaningfulAmounts(disclosureDt))
                                 {

@@ -268,12 +268,11 @@ namespace RalveDor.AppReports.Common
                         DataTable dt = helper.GetScheduleData(
                             d,
                             o.FiscalYearID,
-                            fromDate: null,
-                            toDate: fyEnd,
-                            comparativeFromDate: null,
+                            previousFiscalYearId: null,
+                            currentAsOfDate: fyEnd,
+                            previousAsOfDate: null,
                             costCenterId: o.CostCenterID,
-                            hideZeroDisclosureRows: o.HideZeroDisclosureRows,
-                            useAccountingPolicy: false);
+                            hideZeroRows: o.HideZeroDisclosureRows);
 
                         // An empty schedule, or one whose amounts are all near zero, is recorded
                         // as not included. It never enters activeScheduleNumbers, so it takes no
@@ -367,7 +366,7 @@ namespace RalveDor.AppReports.Common
                 progress?.Invoke("إضافة " + tbTitle + " …");
                 // The attachment title is computed before the report is built. A report of null is
                 // still recorded as not included, and no file is written for it.
-                tbAttachmentTitle = FinancialExportFileNameBuilder.BuildCompanionAttachmentTitle(UiStrings.arI(), fyName, postClosing, o.CostCenterID, estimateCompletenessFlag: null, officialTemplateMode: o.OfficialTemplate);
+                tbAttachmentTitle = FinancialExportFileNameBuilder.BuildCompanionAttachmentTitle(UiStrings.arI(), fyName, postClosing, o.CostCenterID, officialTemplate: o.OfficialTemplate);
                 try
                 {
                     trialBalanceReport = FinancialStatementPackageReports.CreateTrialBalanceReport(
@@ -389,7 +388,7 @@ namespace RalveDor.AppReports.Common
             {
                 string glTitle = "دفتر الأستاذ العام";
                 progress?.Invoke("إضافة " + glTitle + " …");
-                glAttachmentTitle = FinancialExportFileNameBuilder.BuildCompanionAttachmentTitle(UiStrings.DFo(), fyName, postClosing, o.CostCenterID, estimateCompletenessFlag: null, officialTemplateMode: o.OfficialTemplate);
+                glAttachmentTitle = FinancialExportFileNameBuilder.BuildCompanionAttachmentTitle(UiStrings.DFo(), fyName, postClosing, o.CostCenterID, officialTemplate: o.OfficialTemplate);
                 try
                 {
                     generalLedgerReport = FinancialStatementPackageReports.CreateGeneralLedgerReport(
@@ -409,7 +408,7 @@ namespace RalveDor.AppReports.Common
             {
                 string joTitle = "دفتر اليومية العام";
                 progress?.Invoke("إضافة " + joTitle + " …");
-                gjAttachmentTitle = FinancialExportFileNameBuilder.BuildCompanionAttachmentTitle(UiStrings.Dfd(), fyName, postClosing, o.CostCenterID, estimateCompletenessFlag: null, officialTemplateMode: o.OfficialTemplate);
+                gjAttachmentTitle = FinancialExportFileNameBuilder.BuildCompanionAttachmentTitle(UiStrings.Dfd(), fyName, postClosing, o.CostCenterID, officialTemplate: o.OfficialTemplate);
                 try
                 {
                     generalJournalReport = FinancialStatementPackageReports.CreateJournalReport(

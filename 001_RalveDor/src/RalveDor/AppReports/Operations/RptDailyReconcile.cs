@@ -745,8 +745,8 @@ namespace RalveDor.AppReports.Operations
             var choice = MelroliaPrintChoiceDialog.AskExport(
                 this,
                 MelroliaPrintTemplate.Analytical,
-                templateLabel: null,
-                documentTitle: this.Text,
+                reportKey: null,
+                reportTitle: this.Text,
                 options: new MelroliaExportOptions { Formats = MelroliaExportFormats.Grid });
 
             if (choice.IsCancelled)
