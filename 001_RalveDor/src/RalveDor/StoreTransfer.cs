@@ -16,6 +16,8 @@ namespace RalveDor
     /// </summary>
     public class StoreTransfer : ClsStatic
     {
+        // Line-table column names the store transfer entry rules write (the Dt_Lines columns below).
+        public const string COL_ItemID = "ItemID", COL_ItemUnitID = "UnitID", COL_Qty = "Qty", COL_Cost = "UnitCost", COL_Notes = "Notes";
         #region Transfer Types
         /// <summary>
         /// These numbers are stored in the TransferType column and matched by number in
@@ -895,7 +897,7 @@ namespace RalveDor
                 RalveDor.AppClasses.Items.MelroliaSerialService.ReverseWriteOff(tx, transferID, global::App.AppSettings2.Default.CurrentUserID, global::App.AppSettings2.Default.CurrentCostCenterID > 0 ? (int?)global::App.AppSettings2.Default.CurrentCostCenterID : default(int?));
                 // Costing and batch-ledger effects are reversed by document type, TransferID and
                 // MovementRef. The header must still exist here, because later steps remove it.
-                ItemCostingEngine.ReverseDocEffects(tx, ItemCostingEngine.DOC_STORE_TRANSFER, transferID);
+                ItemCostingEngine.ReverseDocEffects(tx, ItemCostingEngine.DocTypeTransfer, transferID);
                 InventoryBatchLedgerService.ReverseByRef(tx, movementRef, transferID);
 
                 // حذف القيد من Journal

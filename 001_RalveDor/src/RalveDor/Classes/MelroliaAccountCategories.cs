@@ -147,6 +147,8 @@ namespace RalveDor.Classes
     /// </summary>
     public static class AccountBalanceAnchorSql
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ParamDateFrom = nameof(ParamDateFrom);
         /// <summary>
         /// أنواع القيود الافتتاحية للدفتر.
         /// </summary>
@@ -264,10 +266,18 @@ namespace RalveDor.Classes
     /// </summary>
     public static class PostedEntriesSqlFilter
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public static string ParamRef(params object[] args) => nameof(ParamRef);
+        public const string PostedEnumValue = nameof(PostedEnumValue);
+        public const string PostedValue = nameof(PostedValue);
+        public const string StatusEnumParameterName = nameof(StatusEnumParameterName);
+        public const string StatusParameterName = nameof(StatusParameterName);
         /// <summary>عمود الحالة في رؤوس القيود المعرّضة للتصفية.</summary>
         public const string StatusColumn = "RegHeadStatus";
         /// <summary>Named constant of the project ledger SQL whose value was not shipped: returns its own name.</summary>
         public const string ConstPosteddocbook = "ConstPosteddocbook";
+        /// <summary>The regs table as the balance queries name it.</summary>
+        public const string RegsAlias = "regs";
 
         /// <summary>
         /// شرط SQL لحالات القيود الفعّالة، مع بادئة الجدول (اختياري) ، للاستخدام في WHERE/AND.
@@ -331,5 +341,11 @@ namespace RalveDor.Classes
             MelroliaRegHeadStatus.Temporary.ToString(CultureInfo.InvariantCulture),
             MelroliaRegHeadStatus.PostponedPosted.ToString(CultureInfo.InvariantCulture)
         };
+    }
+
+    /// <summary>Alias of the register heads table in the cash-flow rebuild query (its filters name it h).</summary>
+    public static class PostedEntriesHeadSqlFilter
+    {
+        public const string RegisterHeadAlias = "h";
     }
 }
