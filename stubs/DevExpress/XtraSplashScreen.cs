@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace DevExpress.XtraSplashScreen
 {
-    public interface IOverlaySplashScreenHandle
+    public interface IOverlaySplashScreenHandle : IDisposable
     {
         void Close();
     }
@@ -18,6 +18,7 @@ namespace DevExpress.XtraSplashScreen
             readonly Cursor previous;
             public OverlayHandle(Control owner) { this.owner = owner; previous = owner?.Cursor; if (owner != null) owner.Cursor = Cursors.WaitCursor; }
             public void Close() { if (owner != null && !owner.IsDisposed) owner.Cursor = previous ?? Cursors.Default; }
+            public void Dispose() => Close();
         }
         public static IOverlaySplashScreenHandle ShowOverlayForm(Control owner) => new OverlayHandle(owner);
         public static void CloseOverlayForm(IOverlaySplashScreenHandle handle) => handle?.Close();

@@ -411,7 +411,7 @@ namespace ProjectReports
         /// </summary>
         private static string ProjectNameOrId(ReportQuery query)
         {
-            var cap = query != null ? query.Choice(ProjectLookupFilter.ChoiceProject, string.Empty) : string.Empty;
+            var cap = query != null ? query.Choice(ProjectLookupFilter.NameKey, string.Empty) : string.Empty;
             if (!string.IsNullOrWhiteSpace(cap))
             {
                 return cap;

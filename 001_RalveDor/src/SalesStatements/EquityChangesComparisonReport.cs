@@ -29,6 +29,13 @@ namespace SalesStatements
         private const string KeyHideZero = "hideZero";
         private const string LayoutDetailed = "detailed";
         private const string LayoutSummary = "summary";
+        // Hidden screen name, icon and filter captions: each returns its own name.
+        private const string ReportName = nameof(ReportName);
+        private const string ReportIcon = nameof(ReportIcon);
+        private const string QueryName = nameof(QueryName);
+        private const string QLabel = nameof(QLabel);
+        private const string QCostCenter = nameof(QCostCenter);
+        private const string QHideZero = nameof(QHideZero);
         private const int ClosingRegHeadType = 7;
 
         private const string NciFootnote =

@@ -225,7 +225,7 @@ namespace SalesStatements
             // visual tree because the event is raised once for the whole body.
             _grid.Body.ContextMenuOpening += (s, e) =>
             {
-                var row = ReportShell.A<DataGridRow>(e.OriginalSource as DependencyObject);
+                var row = ReportShell.FindAncestor<DataGridRow>(e.OriginalSource as DependencyObject);
                 var line = row != null ? row.Item as StatementRow : null;
                 _menuTarget = line != null ? line.Tag as RegisterHeadInfo : null;
                 // The grand total has no RegisterHeadInfo as Tag, and a head with id 0 is not a

@@ -106,6 +106,8 @@ namespace RalveDor.AppReports.Accounts {
         public decimal? Difference { get; set; }
         /// <summary>التسامح المعمول به في هذا الشرط لإظهار العتبة في التقرير دون إعادة قراءتها.</summary>
         public decimal Tolerance { get; set; }
+        /// <summary>The place of the check in the printed list (FinancialPackageExcelService orders by it).</summary>
+        public int SortOrder { get; set; }
         /// <summary>مُصنَّف النتيجة (فشل = خطر، نتيجة جزئية = تحذير، ناجح = طبيعي).</summary>
         public FinancialStatementValidationSeverity Severity { get; set; }
         /// <summary>صحيحة عندما لا ينطبق الشرط فيُتجاوز ولا يُعدّ فشلاً.</summary>

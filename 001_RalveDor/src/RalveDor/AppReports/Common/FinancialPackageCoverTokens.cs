@@ -12,6 +12,9 @@ namespace RalveDor.AppReports.Common
     public static class FinancialPackageCoverTokens
     {
         public const string PageBreakToken = "[صفحة_جديدة]";
+        /// <summary>Hidden year and period-end tokens named by FinancialPackageTemplateSettings.cs: each returns its own name.</summary>
+        public const string TokenYear = nameof(TokenYear);
+        public const string TokenFinancialPeriodEnd = nameof(TokenFinancialPeriodEnd);
 
         /// <summary>
         /// When two names normalize alike, BuildAliasMap keeps the token listed later.

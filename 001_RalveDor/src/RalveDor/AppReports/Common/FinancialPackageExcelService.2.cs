@@ -12,6 +12,9 @@ namespace RalveDor.AppReports.Common
     {
         /// <summary>The table property prefix of a column caption (the one ScheduleDisclosureSurface.cs reads captions under).</summary>
         private static string HeaderPropertyPrefix => Localization2.UiStrings.DOE();
+        /// <summary>The directional marks stripped from property captions.</summary>
+        private const string LrmMark = "\u200E";
+        private const string RlmMark = "\u200F";
 
         private static bool WriteTableSheet(
             XLWorkbook wb, string sheet, string entityTitle, string subtitle, string metadata,
@@ -524,10 +527,11 @@ namespace RalveDor.AppReports.Common
 
         private static bool IsBoldOrTotalRow(DataRowView row)
         {
-            if (GetBoolColumn("is_total", row)
-                || GetBoolColumn("is_bold", row)) return true;
-            if (string.Equals(GetStringColumn("op_code", row), "TOTAL", StringComparison.OrdinalIgnoreCase)) return true;
-            string levelType = GetStringColumn("LevelType", row);
+            var context = new RowFilterContext { table = row.DataView.Table, RowView = row };
+            if (GetBoolColumn("is_total", ref context)
+                || GetBoolColumn("is_bold", ref context)) return true;
+            if (string.Equals(GetStringColumn("op_code", ref context), "TOTAL", StringComparison.OrdinalIgnoreCase)) return true;
+            string levelType = GetStringColumn("LevelType", ref context);
             return string.Equals(levelType, "cffs_jam_daraei_va_vajh_naghd_payan_dore", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(levelType, "estatement_jam_kol", StringComparison.OrdinalIgnoreCase);
         }

@@ -157,7 +157,7 @@ namespace RalveDor.AppReports.Common
                         activeDisclosureTitles = new List<string>();
                         var helper = new ScheduleDisclosureHelper();
                         var allDefs = DisclosureCatalogHelper.GetAll();
-                        allDefs.Sort((a, b) => a.SortOrder.CompareTo(b.SortOrder));
+                        allDefs.Sort((a, b) => a.ScheduleNumber.CompareTo(b.ScheduleNumber));
                         foreach (var def in allDefs)
                         {
                             if (def == null || def.ScheduleNumber <= 0 || string.IsNullOrWhiteSpace(def.Name) ||

@@ -12,6 +12,11 @@ namespace RalveDor.AppReports.Common
     /// </summary>
     public static class MelroliaAnalyticalReportStyle
     {
+        /// <summary>Hidden deleted-row marker and formatting-rule conditions named by ProjectReportsPrintExportService.cs: each returns its own name.</summary>
+        public const string EmptyDeletedMarker = nameof(EmptyDeletedMarker);
+        public const string SubtotalRuleExpression = nameof(SubtotalRuleExpression);
+        public const string DeletedRuleExpression = nameof(DeletedRuleExpression);
+
         /// <summary>
         /// Runs once before first use. The delegate passed to Register clears the cached company
         /// under the same lock, so the next read of Company loads the settings again.

@@ -761,9 +761,9 @@ namespace RalveDor.AppReports.Operations
                 // Non-PDF formats export the grid control itself, so they follow the on-screen
                 // layout. PDF goes through the printable table and the column list built below.
                 xClsMain.ExportToExel(
-                    reportTitle: this.Text,
-                    gridControl: Gc,
-                    parentForm: this,
+                    Name: this.Text,
+                    Gc: Gc,
+                    xFrm: this,
                     format: choice.Format);
             }
         }

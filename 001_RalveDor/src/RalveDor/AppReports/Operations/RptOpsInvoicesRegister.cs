@@ -585,9 +585,9 @@ namespace RalveDor.AppReports.Operations
             {
                 MelroliaUiGuard.Report(
                     ex,
-                    "تعذر تنفيذ الأمر في تقرير تسجيل الفواتير",
+                    "invoices_register.button",
                     Name,
-                    operationCode: "invoices_register.button");
+                    "تعذر تنفيذ الأمر في تقرير تسجيل الفواتير");
             }
         }
 
@@ -637,7 +637,7 @@ namespace RalveDor.AppReports.Operations
                 // The startup load is silent and not awaited. Errors are logged inside the core
                 // method, which does not rethrow.
                 _ = LoadLookupsAsync(false);
-            }, delayMilliseconds: 500, minimumRetrySpacingMilliseconds: 700);
+            }, delayMs: 500);
         }
 
         private void LkpAcc_KeyDown(object sender, KeyEventArgs e)

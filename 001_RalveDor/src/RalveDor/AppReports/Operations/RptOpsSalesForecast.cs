@@ -1308,7 +1308,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Reporting,
                     "Forecast items lookup",
                     "RptOpsSalesForecast",
-                    operationName: "LoadItemsLookup",
+                    handlingAction: "LoadItemsLookup",
                     severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show(
                     "تعذر تحميل قائمة الأصناف. تحقق من الاتصال أو الصلاحيات ثم حدّث النافذة.",
@@ -1494,7 +1494,7 @@ namespace RalveDor.AppReports.Operations
                     ex,
                     MelroliaErrorCategory.Reporting,
                     MelroliaGeneral_Lib.MessageBoxErrorLoadingSales,
-                    this.Name, operationName: MelroliaGeneral_Lib.LblForecastDisplayDailyProjections,
+                    this.Name, handlingAction: MelroliaGeneral_Lib.LblForecastDisplayDailyProjections,
                     severity: MelroliaErrorSeverity.Error);
 
                 MessageBox.Show(

@@ -383,7 +383,7 @@ namespace RalveDor.AppReports.Projects
             ClsMain.Instance.ExportToExel(
                 Text, Gc, this, format: choice.Format,
                 pdfTemplate: MelroliaPrintTemplate.Analytical,
-                enabledFormats: MelroliaExportFormats.Grid);
+                formats: MelroliaExportFormats.Grid);
         }
 
         private void BtnPrint_Click(object? sender, EventArgs e)

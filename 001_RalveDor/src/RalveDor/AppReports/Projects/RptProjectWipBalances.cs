@@ -307,7 +307,7 @@ namespace RalveDor.AppReports.Projects
 
         async void BtnLoad_Click(object sender, EventArgs e)
         {
-            await DaqiqUiGuard.RunSafeAsync(LoadReportAsync, "RptProjectWipBalances.BtnLoad_Click").ConfigureAwait(true);
+            await DaqiqUiGuard.RunAsync(LoadReportAsync, "RptProjectWipBalances.BtnLoad_Click", Name).ConfigureAwait(true);
         }
 
         void BtnExport_Click(object sender, EventArgs e)

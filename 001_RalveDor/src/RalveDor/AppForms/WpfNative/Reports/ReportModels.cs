@@ -512,6 +512,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
     /// <summary>Immutable report data query.</summary>
     public sealed class ReportQuery
     {
+        /// <summary>Hidden suffix of the choice key that keeps a lookup's display name (ReportLookupBinding): returns its own name.</summary>
+        public const string NameSuffix = nameof(NameSuffix);
+
         /// <summary>
         /// A query can only come from a builder. Every collection is copied, so the instance stays
         /// immutable.

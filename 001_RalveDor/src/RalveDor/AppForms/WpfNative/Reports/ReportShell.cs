@@ -117,6 +117,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string ChevronLeft = "\uE76B";
         public const string OpenTarget = "\uE8A7";
         public const string Save = "\uE74E";
+        /// <summary>The danger and success marks of the equity-changes strip, under the names it uses.</summary>
+        public const string Exclamation = Error;
+        public const string Success = Check;
 
         public static TextBlock Glyph(string glyph, double size, Brush foreground)
         {

@@ -14,6 +14,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public static class ReportOptions
     {
+        /// <summary>Hidden "all projects" choice caption named by ProjectPositionReport.cs: returns its own name.</summary>
+        public const string AllProjects = nameof(AllProjects);
+
         /// <summary>
         /// Shorthand for a key/caption pair, such as an entry in an option list.
         /// </summary>
