@@ -32,6 +32,9 @@ namespace RalveDor.Classes
             // The table holds one code per center; the disclosure paths read it under these names.
             public string Code => CenterCode;
             public string MainCode => CenterCode;
+            /// <summary>The code under the name the disclosure schedules read, and the main code they prefer when one is set.</summary>
+            public string Code => CenterCode;
+            public string MainCode;
         }
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

@@ -2748,5 +2748,6 @@ namespace RalveDor.Classes
             OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
             AfterClosing = PostClosing, ClosingAdjustments = PostClosing
         }
+        public enum TrialBalanceMode { PreClosing, PostClosing, Cumulative = PreClosing }
     }
 }

@@ -85,7 +85,7 @@ namespace RalveDor.AppReports.Projects
 
         private void LoadProjectsLookup()
         {
-            var dt = _data.LoadProjectsLookup(includeAll: true);
+            var dt = _data.LoadProjectsLookup(includeAllRow: true);
             LkpProjects.Properties.DataSource = dt;
             LkpProjects.Properties.DisplayMember = "project_name";
             LkpProjects.Properties.ValueMember = "id";
@@ -381,9 +381,9 @@ namespace RalveDor.AppReports.Projects
             }
 
             ClsMain.Instance.ExportToExel(
-                Text, Gc, this, exportFormat: choice.Format,
-                printTemplate: MelroliaPrintTemplate.Analytical,
-                enabledFormats: MelroliaExportFormats.Grid);
+                Text, Gc, this, format: choice.Format,
+                pdfTemplate: MelroliaPrintTemplate.Analytical,
+                formats: MelroliaExportFormats.Grid);
         }
 
         private void BtnPrint_Click(object? sender, EventArgs e)
