@@ -31,7 +31,7 @@ namespace RalveDor
         /// positive purchase in any store, then item_units.purchase_price. The result is never
         /// negative.
         /// </summary>
-        public static decimal ResolveUnitCost(MySqlTransaction tx, int itemUnitId, int storeId, DateTime? asOfDate)
+        public static decimal ResolveUnitCost(MySqlTransaction tx, int itemUnitId, int storeId, DateTime? asOfDate = null)
         {
             if (itemUnitId <= 0) return 0m;
             try

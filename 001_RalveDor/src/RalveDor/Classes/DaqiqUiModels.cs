@@ -12,6 +12,8 @@ namespace RalveDor.Classes
         EvaluatedFormula = 2,
         TrailingOperatorTrimmed = 3,
         Error = 4,
+        /// <summary>The tree journal's name for input that is no expression: the Empty result.</summary>
+        NotMath = Empty,
     }
 
     public enum DaqiqThemeLabelTone

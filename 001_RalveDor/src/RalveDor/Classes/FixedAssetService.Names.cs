@@ -17,6 +17,12 @@ namespace RalveDor.Classes
         public const string PreferPrefixAssetAccounts = "PreferPrefixAssetAccounts";
         public const string PreferPrefixAccumDepAccounts = "PreferPrefixAccumDepAccounts";
         public const string PreferPrefixDepExpenseAccounts = "PreferPrefixDepExpenseAccounts";
+
+        /// <summary>Depreciation method codes, as the schedule calculator stores them.</summary>
+        public static class Methods
+        {
+            public const string StraightLine = "StraightLine"; // DepreciationScheduleCalculator.MethodStraightLine
+        }
     }
 
     public static partial class AssetDisposalCategories

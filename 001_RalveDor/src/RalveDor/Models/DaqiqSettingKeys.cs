@@ -60,6 +60,10 @@ namespace RalveDor.Models
         public const string RestaurantServiceChargeIsEntityRevenue = "Restaurant.ServiceCharge.IsEntityRevenue";
 
         public const string BusinessType = "Business.Type";
+        /// <summary>The primary business type the fiscal-year policy reads: the same row as BusinessType.</summary>
+        public const string ArchitectureBusinessType = BusinessType;
+        /// <summary>Accounting-office activity flag; its row text was not shipped, so it is its own name.</summary>
+        public const string ActivityAccountingOffice = "ActivityAccountingOffice";
 
         public const string ChartExtraFamilies = "Chart.ExtraFamilies";
 

@@ -356,6 +356,12 @@ namespace RalveDor.Models
             }
         }
 
+        /// <summary>Set without a stated reason.</summary>
+        public static void Set(string key, string value, int userId)
+        {
+            Set(key, value, userId, null);
+        }
+
         /// <summary>
         /// كتابة قيمة واحدة + سجل تدقيق (قديم/جديد/سبب/مستخدم) — لا يُحفظ إلا عند تغيّر فعلي.
         /// </summary>

@@ -253,9 +253,9 @@ namespace RalveDor.AppClasses.Contracts
                 case "Contract.Value": value = h == null ? string.Empty : ctx.Money(h.CurrentValue); return true;
                 case "Contract.ValueInWords": value = h == null ? string.Empty : ctx.Words(h.CurrentValue); return true;
                 case "Contract.Currency": value = ctx.CurrencyName; return true;
-                case "Contract.AdvancePercent": value = Percent(h == null ? null : new decimal?(h.AdvancePercent)); return true;
-                case "Contract.AdvanceRecoveryPercent": value = Percent(h == null ? null : new decimal?(h.AdvanceRecoveryPercent)); return true;
-                case "Contract.RetentionPercent": value = Percent(h == null ? null : new decimal?(h.RetentionPercent)); return true;
+                case "Contract.AdvancePercent": value = Percent(h == null ? null : h.AdvancePercent); return true;
+                case "Contract.AdvanceRecoveryPercent": value = Percent(h == null ? null : h.AdvanceRecoveryPercent); return true;
+                case "Contract.RetentionPercent": value = Percent(h == null ? null : h.RetentionPercent); return true;
                 // When no daily penalty is set, the result is empty text, not a zero amount.
                 case "Contract.PenaltyPerDay": value = (h == null || !h.PenaltyPerDay.HasValue) ? string.Empty : ctx.Money(h.PenaltyPerDay.Value); return true;
                 case "Contract.PenaltyPerDayInWords": value = (h == null || !h.PenaltyPerDay.HasValue) ? string.Empty : ctx.Words(h.PenaltyPerDay.Value); return true;

@@ -14,3 +14,37 @@ namespace RalveDor.AppClasses.Contracts
         }
     }
 }
+
+namespace RalveDor.AppClasses.Contracts
+{
+    /// <summary>Permission keys of the contract screens, as their hosts name them.</summary>
+    public static class PermObjects
+    {
+        public const string Contracts = "FrmContracts";
+    }
+
+    public static class PermForm
+    {
+        public const string Frm_ContractTemplates = "FrmContractTemplates";
+    }
+}
+
+namespace RalveDor.AppClasses.Contracts
+{
+    /// <summary>Setting rows of our representative on contracts.</summary>
+    public static class ContractSettings
+    {
+        public const string OurRepresentative = RalveDor.Models.DaqiqSettingKeys.ContractsOurRepresentative;
+        public const string OurRepresentativeTitle = RalveDor.Models.DaqiqSettingKeys.ContractsOurRepresentativeTitle;
+    }
+}
+
+namespace RalveDor.AppClasses.Contracts
+{
+    // Names their callers use whose values were not shipped: each returns its own name.
+    public static class BodyConverter
+    {
+        public const string ListTableMarker = "ListTableMarker";
+        public const string ListOverrideTableMarker = "ListOverrideTableMarker";
+    }
+}

@@ -957,7 +957,7 @@ namespace RalveDor.AppClasses.Contracts
                     Status = ContractStatus.Completed,
                     HandoverDate = new DateTime(2026, 1, 15),
                     WarrantyMonths = 12,
-                    WarrantyStartTrigger = ContractWarrantyStartTrigger.AfterHandover
+                    WarrantyStartTrigger = ContractWarrantyStartTrigger.Handover
                 };
                 DateTime? end = ContractStatusRules.WarrantyEnd(hD);
                 if (end != new DateTime(2027, 1, 15)) fails.Add("ContractStatusRules: پایان پایش تحویلی = ۲۰۲۷/۱/۱۵");

@@ -30,7 +30,7 @@ namespace RalveDor.AppClasses.FiscalYears
                 // through to the stored settings.
                 List<string> keys = explicitActivityKeys.Where(static item => !string.IsNullOrWhiteSpace(item)).ToList();
                 if (keys.Count > 0)
-                    return keys.Any(static key => string.Equals(key.Trim(), DaqiqBusinessType.AccountingOffice, StringComparison.OrdinalIgnoreCase));
+                    return keys.Any(static key => string.Equals(key.Trim(), DaqiqBusinessType.AccountingOffice.ToString(), StringComparison.OrdinalIgnoreCase));
             }
             // If no database is applied, the result is false. Any error while reading settings
             // also gives false.
@@ -45,7 +45,7 @@ namespace RalveDor.AppClasses.FiscalYears
                 if (DaqiqSettingsService.GetBool(DaqiqSettingKeys.ActivityAccountingOffice, defaultValue: false))
                     return true;
                 string primary = DaqiqSettingsService.GetString(DaqiqSettingKeys.ArchitectureBusinessType, string.Empty) ?? string.Empty;
-                return string.Equals(primary.Trim(), DaqiqBusinessType.AccountingOffice, StringComparison.OrdinalIgnoreCase);
+                return string.Equals(primary.Trim(), DaqiqBusinessType.AccountingOffice.ToString(), StringComparison.OrdinalIgnoreCase);
             }
             catch
             {

@@ -781,7 +781,7 @@ namespace RalveDor.AppClasses.MobileGateway
                         CharacterSet = UiStrings.EkB(),
                         ConnectionTimeout = 4u,
                         DefaultCommandTimeout = 5u,
-                        SslMode = profile.UseSsl ? MySqlSslMode.Preferred : MySqlSslMode.None,
+                        SslMode = profile.UseSsl ? MySqlSslMode.Preferred : MySqlSslMode.Disabled,
                     };
                     return csb.ConnectionString;
                 }

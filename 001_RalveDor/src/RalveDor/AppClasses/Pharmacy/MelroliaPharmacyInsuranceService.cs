@@ -418,11 +418,11 @@ namespace RalveDor.AppClasses.Pharmacy
                         int discAccId = cmd.DiscountAccountId;
                         if (discAccId <= 0)
                             discAccId = new PostingAccountSettingsService().ResolveRequiredAccount(
-                                paidByLiteral: Product.PaidByLiteralCost,
-                                keySuffix:     PostingAccountSettingsService.SuffixSalesDiscountAccountID,
-                                fallbackAccId: 0,
-                                disabledName:  "نوع احتساب الصرف",
-                                allowCashFallback: true);
+                                Product.PaidByLiteralCost,
+                                PostingAccountSettingsService.SuffixSalesDiscountAccountID,
+                                0,
+                                "نوع احتساب الصرف",
+                                true);
 
                         validateAcc(discAccId, "حساب الخصم");
                         lines.Add(new Regs.RegPostingLine
@@ -441,27 +441,27 @@ namespace RalveDor.AppClasses.Pharmacy
                 long refCode = ClsMain.Instance.GetRefCode();
                 var reg = new Regs();
                 regHeadId = reg.PostFromLines(
-                    refCode: refCode,
-                    regType: 6,
-                    notes: journalNote,
-                    checkNo: "InsuranceClaim",
-                    userId: userId,
-                    fiscalYearId: fiscalYearId,
-                    costCenterId: null,
-                    date_date: postDate,
-                    lines: lines,
-                    applyMotherBankRules: false,
-                    tx: tx,
-                    servID: null,
-                    dtoMainId: null,
-                    dtoTotal: null,
-                    payDate: null,
-                    nameRelease: null,
-                    custSuppID: null,
-                    driver: null,
-                    showPatientAccountInUi: false,
-                    regSubType: PharmacyRegistrationSubTypes.InsuranceClaim,
-                    serviceContextId: cmd.ClaimID);
+                    refCode,
+                    6,
+                    journalNote,
+                    "InsuranceClaim",
+                    userId,
+                    fiscalYearId,
+                    null,
+                    postDate,
+                    lines,
+                    false,
+                    tx,
+                    null,
+                    null,
+                    null,
+                    null,
+                    null,
+                    null,
+                    null,
+                    false,
+                    PharmacyRegistrationSubTypes.InsuranceClaim,
+                    cmd.ClaimID);
 
                 // Throwing here stops before the claim and its heads are marked settled, so a
                 // claim never records a journal that was not created.
@@ -505,12 +505,12 @@ namespace RalveDor.AppClasses.Pharmacy
                 // The audit row is written in the same transaction, so a rollback removes it
                 // together with the settlement.
                 new AuditTrailService(con, tx).Log(
-                    actionType: "SETTLE",
-                    moduleName: "Pharmacy.InsuranceClaim",
-                    recordId: cmd.ClaimID.ToString(),
-                    details: $"Insurance claim settled: Ref={claimRef}; Approved={cmd.ApprovedAmount}; Rejected={cmd.RejectedAmount}; RegHeadID={regHeadId}",
-                    userId: userId,
-                    fiscalYearId: fiscalYearId
+                    "SETTLE",
+                    "Pharmacy.InsuranceClaim",
+                    cmd.ClaimID.ToString(),
+                    $"Insurance claim settled: Ref={claimRef}; Approved={cmd.ApprovedAmount}; Rejected={cmd.RejectedAmount}; RegHeadID={regHeadId}",
+                    userId,
+                    fiscalYearId
                 );
             };
 

@@ -484,7 +484,7 @@ namespace RalveDor.AppClasses.Restaurant
                 // opened when none exists.
                 object openSession = db.ExecuteScalar("SELECT RestaurantTableSessionID FROM RestaurantTableSessions WHERE DiningTableID = @RestaurantTableID AND SessionStatus = 1;",
                     new MySqlParameter[] { new MySqlParameter("@RestaurantTableID", tableId) });
-                sessionId = openSession == null || openSession == DBNull.Value ? MelroliaRestaurantTableService.OpenSession(tableId, 0, userId) : Convert.ToInt64(openSession);
+                sessionId = openSession == null || openSession == DBNull.Value ? MelroliaRestaurantTableService.OpenSession(tableId, 0, userId, null) : Convert.ToInt64(openSession);
                 // Only one open order per table session is allowed; a second one must be merged
                 // rather than moved in.
                 object occupied = db.ExecuteScalar("SELECT RestaurantOrderID FROM RestaurantOrders WHERE SessionID = @BCS AND OrderStatus = 1 AND RestaurantOrderID <> @RestaurantOrderID ORDER BY RestaurantOrderID DESC LIMIT 1;",

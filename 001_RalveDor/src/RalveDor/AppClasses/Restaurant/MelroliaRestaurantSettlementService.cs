@@ -164,7 +164,7 @@ namespace RalveDor.AppClasses.Restaurant
 
             InvoiceVatService vatSvc = new InvoiceVatService();
             InvoiceVatService.VatComputation vat = vatSvc.ComputeExpected(
-                inv.Dt_Details, inv.InvoiceType, inv.TotalDiscount, forceEnable: true, invoiceDate: inv.InvoiceDate, forceExpectActiveTax: false);
+                inv.Dt_Details, inv.InvoiceType, inv.TotalDiscount, true, inv.InvoiceDate, false);
 
             // Tax is expected but came out as zero on a positive subtotal. This is rejected when a
             // taxable basis exists, or when any line carries a positive rate.
@@ -217,7 +217,7 @@ namespace RalveDor.AppClasses.Restaurant
 
             // The shift is opened or reused outside the transaction. Inside the transaction it is
             // only confirmed as open before posting.
-            long shiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId);
+            long shiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId, 0m);
             if (shiftId <= 0)
                 throw new System.InvalidOperationException("فشل فتح شيفت الصندوق. تحقق من اتصال قاعدة البيانات.");
 
@@ -338,7 +338,7 @@ namespace RalveDor.AppClasses.Restaurant
                     InvoicePaymentSplitPostingContext.SafeSetForInvoice(inv.InvoiceID, inv.InvoiceRef, splits, RalveDor.AppForms.Settings.AccountCodes.RevenueStandardSales);
 
                     PosShiftService.EnsureShiftOpenForPosting(shiftId, tx);
-                    if (!inv.SaveInvoiceInTransaction(tx, deferCashDrawerMovementUntilCommit: false))
+                    if (!inv.SaveInvoiceInTransaction(tx, false))
                         throw new System.InvalidOperationException("فشل إنشاء الفاتورة.");
 
                     PersistAdvancedKindFieldsRobust(inv, order, shiftId, resolvedAccName, conn, tx);
@@ -598,7 +598,7 @@ namespace RalveDor.AppClasses.Restaurant
 
             InvoiceVatService vatSvc = new InvoiceVatService();
             InvoiceVatService.VatComputation vat = vatSvc.ComputeExpected(
-                inv.Dt_Details, inv.InvoiceType, inv.TotalDiscount, forceEnable: true, invoiceDate: inv.InvoiceDate, forceExpectActiveTax: false);
+                inv.Dt_Details, inv.InvoiceType, inv.TotalDiscount, true, inv.InvoiceDate, false);
 
             inv.TaxAmount = vat.ExpectedTax;
 
@@ -608,7 +608,7 @@ namespace RalveDor.AppClasses.Restaurant
             inv.PaidAmount = net;
             inv.Rimining = 0m;
 
-            long shiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId);
+            long shiftId = PosShiftService.GetOrOpenCurrentShift(userId, cashBoxId, 0m);
             if (shiftId <= 0)
                 throw new System.InvalidOperationException("فشل فتح شيفت الصندوق. تحقق من اتصال قاعدة البيانات.");
 
@@ -728,7 +728,7 @@ namespace RalveDor.AppClasses.Restaurant
                     InvoicePaymentSplitPostingContext.SafeSetForInvoice(inv.InvoiceID, inv.InvoiceRef, splits, RalveDor.AppForms.Settings.AccountCodes.RevenueStandardSales);
 
                     PosShiftService.EnsureShiftOpenForPosting(shiftId, tx);
-                    if (!inv.SaveInvoiceInTransaction(tx, deferCashDrawerMovementUntilCommit: false))
+                    if (!inv.SaveInvoiceInTransaction(tx, false))
                         throw new System.InvalidOperationException("فشل إنشاء الفاتورة.");
 
                     PersistAdvancedKindFieldsRobust(inv, order, shiftId, splitAccName, conn, tx);
@@ -829,7 +829,7 @@ namespace RalveDor.AppClasses.Restaurant
             {
                 case RestaurantOrderKind.Takeaway: return InvoiceSaleMode.TakeAway;
                 case RestaurantOrderKind.Delivery: return InvoiceSaleMode.Delivery;
-                case RestaurantOrderKind.Drive:   return InvoiceSaleMode.Delivery;
+                case RestaurantOrderKind.AppDelivery: return InvoiceSaleMode.Delivery;
                 default:                           return InvoiceSaleMode.Hall;
             }
         }

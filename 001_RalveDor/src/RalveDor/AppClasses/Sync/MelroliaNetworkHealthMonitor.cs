@@ -200,7 +200,7 @@ namespace RalveDor.AppClasses.Sync
                 {
                     // With a 5-second connect timeout and a 4-second command timeout, one probe
                     // can take about 9 seconds before the interval delay.
-                    Classes.MelroliaDbConnectionTuner.OpenSafe(conn, connectTimeoutSeconds: 5);
+                    Classes.MelroliaDbConnectionTuner.OpenSafe(conn, timeoutSecondsOverride: 5);
 
                     using (var cmd = conn.CreateCommand())
                     {

@@ -72,7 +72,7 @@ namespace RalveDor.AppClasses.Sync
             {
                 using (var db = new Classes.DatabaseAccess())
                 {
-                    RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateApplicationSchema(db, throwOnFailure: false);
+                    RalveDor.AppClasses.SystemTools.DaqiqSchemaContract.ValidateApplicationSchema(db, false);
                 }
 
                 MarkOutboxReachable();

@@ -28,7 +28,9 @@ namespace RalveDor.AppClasses.SystemTools
         Comprehensive = 6,
         AccountingOffice = 7,
         Tiles = 8,
-        ReadyMixConcrete = 9
+        ReadyMixConcrete = 9,
+        /// <summary>Electronics sellers, named by the warranty policy (warranty on by default).</summary>
+        Electronics = 10
     }
 
     /// <summary>

@@ -1079,6 +1079,14 @@ namespace RalveDor.AppClasses.SystemTools
 
         public const string SelectionSettingKey = "Business.Types";
 
+        // Keys of the business type definitions above, as the quick-import profiles compare them.
+        public const string RestaurantKey = "Restaurant";
+        public const string ManufacturingKey = "Manufacturing";
+        public const string ReadyMixConcreteKey = "ReadyMixConcrete";
+        public const string ContractingKey = "Contracting";
+        /// <summary>Services activity flag; its row text was not shipped, so it is its own name.</summary>
+        public const string ServicesSettingKey = "ServicesSettingKey";
+
         public const string AccountingOfficeShowInventoryAndPosKey = "AccountingOffice.ShowInventoryAndPos";
 
         /// <summary>

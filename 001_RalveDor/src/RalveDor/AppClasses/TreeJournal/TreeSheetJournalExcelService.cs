@@ -90,7 +90,7 @@ namespace RalveDor.AppClasses.TreeJournal
 
                     // Column 9 is the cost centre column. The list source is column D of the cost
                     // centre sheet, which holds the combined display text.
-                    var validation = dataSheet.Range(firstDataRow, 9, lastDataRow, 9).CreateDataValidation();
+                    var validation = dataSheet.Range(firstDataRow, 9, lastDataRow, 9).SetDataValidation();
                     validation.List(costCenterSheet.Range(4, 4, lastCostCenterRow, 4), true);
                     validation.IgnoreBlanks = true;
                     // With the error message off, a value not in the list is still accepted, so
@@ -222,7 +222,7 @@ namespace RalveDor.AppClasses.TreeJournal
                 // cell never stops the import.
                 try
                 {
-                    return (cell.GetFormattedString(null) ?? string.Empty).Trim();
+                    return (cell.GetFormattedString() ?? string.Empty).Trim();
                 }
                 catch
                 {

@@ -253,7 +253,7 @@ public sealed class TreeSheetJournalService
 
 	public static bool MatchesNatureFilter(TreeJournalNode node, TreeNatureFilter filter)
 	{
-		if (node == null || filter == TreeNatureFilter.Any)
+		if (node == null || filter == TreeNatureFilter.All)
 		{
 			return true;
 		}

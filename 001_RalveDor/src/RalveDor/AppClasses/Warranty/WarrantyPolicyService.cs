@@ -513,9 +513,10 @@ namespace RalveDor.AppClasses.Warranty
             {
                 var id = db.ExecuteInsertGetId(
                     "INSERT INTO term_templates (Code, Name, BodyHtml) VALUES (@code, @name, @body)",
+                    new[] {
                     new MySqlParameter("@code", MySqlDbType.VarChar) { Value = "WAR_" + DateTime.Now.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) },
                     new MySqlParameter("@name", MySqlDbType.VarChar) { Value = trimmedName },
-                    new MySqlParameter("@body", MySqlDbType.Text) { Value = body ?? string.Empty });
+                    new MySqlParameter("@body", MySqlDbType.Text) { Value = body ?? string.Empty } });
 
                 // The inserted id is narrowed to int.
                 return (int)id;

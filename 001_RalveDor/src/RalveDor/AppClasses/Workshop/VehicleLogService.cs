@@ -128,7 +128,7 @@ namespace RalveDor.AppClasses.Workshop
 
             // A blank log type defaults to the fuel type.
             logType = string.IsNullOrWhiteSpace(logType)
-                ? RalveDor.Localization.WorkshopCodeNames.LogTypeFuel
+                ? WorkshopCodeNames.LogTypeFuel
                 : logType.Trim();
             // Notes are never null past this point, so the notes column receives an empty string
             // rather than NULL from this path.

@@ -31,6 +31,9 @@ namespace RalveDor.AppClasses.Workshop
 
 		public static readonly IValueConverter Converter = new CodeNameConverter();
 
+		/// <summary>Code of a fuel log, the default log type; its text was not shipped, so it is its own name.</summary>
+		public const string LogTypeFuel = "LogTypeFuel";
+
 		/// <summary>
 		/// The input is trimmed, then compared with ordinal, case-sensitive equality. The first
 		/// match wins.
@@ -71,5 +74,30 @@ namespace RalveDor.AppClasses.Workshop
 			// display.
 			return code ?? string.Empty;
 		}
+	}
+}
+
+namespace RalveDor.AppClasses.Workshop
+{
+	// Names the vehicle log uses whose values were not shipped: each returns its own name.
+	public static class WorkshopWorkOrderPostingService
+	{
+		public const string VehicleLogTotalSourceDocType = "VehicleLogTotalSourceDocType";
+	}
+}
+
+namespace RalveDor.Models
+{
+	public static partial class AuditEntityTypes
+	{
+		public const string VehicleLog = "VehicleLog";
+	}
+}
+
+namespace RalveDor.Security
+{
+	public static partial class MenuHostIds
+	{
+		public const string MenuAutoFleetGlobal = "MenuAutoFleetGlobal";
 	}
 }

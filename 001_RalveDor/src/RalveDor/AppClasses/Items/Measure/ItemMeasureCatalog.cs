@@ -38,5 +38,7 @@ namespace RalveDor.AppClasses.Items.Measure
         Length = 2,
         /// The Turkish "metre" is ambiguous; we cannot say square or cubic.
         AmbiguousMetre = 3,
+        /// A name that implies no measure (the quick import's name for None).
+        ArbitraryName = None,
     }
 }

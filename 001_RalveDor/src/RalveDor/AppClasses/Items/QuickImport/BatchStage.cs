@@ -85,8 +85,8 @@ namespace RalveDor.AppClasses.Items.QuickImport
             out string batchNo, out DateTime? expiry, out DateTime? production)
         {
             batchNo = QuickRowStageBase.ReadText(sourceRow, Localization2.UiStrings.awQ());
-            string expiryError = QuickRowStageBase.TryReadDateStrict(sourceRow, Localization2.UiStrings.cvL(), Localization2.UiStrings.fjT(), itemName, required: true, result: out expiry);
-            string productionError = QuickRowStageBase.TryReadDateStrict(sourceRow, Localization2.UiStrings.cvk(), Localization2.UiStrings.fHU(), itemName, required: false, result: out production);
+            string expiryError = QuickRowStageBase.TryReadDateStrict(sourceRow, Localization2.UiStrings.cvL(), Localization2.UiStrings.fjT(), itemName, monthOnlyMeansEndOfMonth: true, value: out expiry);
+            string productionError = QuickRowStageBase.TryReadDateStrict(sourceRow, Localization2.UiStrings.cvk(), Localization2.UiStrings.fHU(), itemName, monthOnlyMeansEndOfMonth: false, value: out production);
             if (expiryError != null) errors.Add(expiryError);
             if (productionError != null) errors.Add(productionError);
             // The checks below compare dates and need valid dates.
