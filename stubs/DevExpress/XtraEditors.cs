@@ -69,7 +69,7 @@ namespace DevExpress.XtraEditors
         public string Caption { get; set; }
         public object DefaultResponse { get; set; }
         public BaseEdit Editor { get; set; }
-        public DialogResult[] DefaultButtonIndex { get; set; }
+        public int DefaultButtonIndex { get; set; }
     }
 
     public static class XtraInputBox

@@ -18,6 +18,9 @@ namespace RalveDor.Classes
 {
     public static class HybridPushEngine
     {
+        /// <summary>Name of the default company database; its text was not shipped, so it is its own name.</summary>
+        public const string DefaultDatabaseName = "DefaultDatabaseName";
+
         private static readonly object SyncRoot = new object();
         private static Thread _worker;
         private static volatile bool _stopRequested;

@@ -50,6 +50,8 @@ namespace RalveDor.AppClasses.Assets
         public int AssetId { get; set; }
         public string AssetCode { get; set; } = string.Empty;
         public string AssetName { get; set; } = string.Empty;
+        /// <summary>Code and name, as the valuation screen lists the properties.</summary>
+        public string AssetDisplay => AssetCode + " - " + AssetName;
         public int AssetClassId { get; set; }
         public string ClassCode { get; set; } = string.Empty;
         public string ClassName { get; set; } = string.Empty;

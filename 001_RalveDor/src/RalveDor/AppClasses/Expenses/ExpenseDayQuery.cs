@@ -17,6 +17,8 @@ namespace RalveDor.AppClasses.Expenses
         public string CashBoxName { get; set; }
         public string Notes { get; set; }
         public string CategoryName { get; set; }
+        /// <summary>When the voucher was saved (the day list's time column).</summary>
+        public DateTime? SavedAt { get; set; }
     }
 
     public static class ExpenseDayQuery

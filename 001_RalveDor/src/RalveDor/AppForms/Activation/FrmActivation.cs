@@ -95,7 +95,7 @@ namespace RalveDor.AppForms.Activation
         private void LogAndShowException(Exception exception, string caption, string friendly, RalveDor.Models.DaqiqErrorCategory category = RalveDor.Models.DaqiqErrorCategory.Security)
         {
             var correlationId = RalveDor.Models.DaqiqErrorHandling.LogException(exception, category, caption, nameof(FrmActivation), null, friendly, null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
-            RalveDor.Models.DaqiqErrorHandling.PresentToUser(RalveDor.Classes.ClsMain.Instance, friendly, correlationId, RalveDor.Models.DaqiqErrorSeverity.Error, showExpandableDetails: false);
+            RalveDor.Models.DaqiqErrorHandling.PresentToUser(RalveDor.Classes.ClsMain.Instance, friendly, correlationId, RalveDor.Models.DaqiqErrorSeverity.Error, showDetails: false);
         }
 
         private void BtnCopyId_Click(object sender, EventArgs e)

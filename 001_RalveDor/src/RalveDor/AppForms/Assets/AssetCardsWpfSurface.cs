@@ -332,7 +332,7 @@ namespace RalveDor.AppForms.Assets
             var c1 = FormKit.StatCard("إجمالي البطاقات", _statTotal, "بطاقة مسجلة", new SolidColorBrush(Color.FromRgb(226, 235, 255)), null);
             var c2 = FormKit.StatCard("عمر مُكتمل الجزء", _statActive, "جزء مُكتمل وقابل لمزيد من المرور", new SolidColorBrush(Color.FromRgb(234, 248, 239)), null);
             var c3 = FormKit.StatCard("عمر مُكتمل", _statCompleted, "جزء مُكتمل بالكامل", new SolidColorBrush(Color.FromRgb(255, 237, 213)), null);
-            var c4 = FormKit.StatCard("صافي القيمة الدفترية", _statNetBook, "قيمة دفترية كلية مُجدولة", new SolidColorBrush(Color.FromRgb(232, 242, 255)), _statAccumHint);
+            var c4 = FormKit.StatCardWithHint("صافي القيمة الدفترية", _statNetBook, "قيمة دفترية كلية مُجدولة", new SolidColorBrush(Color.FromRgb(232, 242, 255)), _statAccumHint);
             Grid.SetColumn(c1, 0); grid.Children.Add(c1);
             Grid.SetColumn(c2, 1); grid.Children.Add(c2);
             Grid.SetColumn(c3, 2); grid.Children.Add(c3);

@@ -46,8 +46,8 @@ namespace RalveDor.AppForms.Assets
             // Falls back to the stored settings user when no one is signed in through Auth.
             var currentUserId = Auth.CurrentUser?.UserID ?? AppSettings2.Default.CurrentUserID;
             _surface = new InvestmentPropertyValuationWpfSurface(
-                connectionFactory: null,
-                presenter: null,
+                service: null,
+                properties: null,
                 currentUserId: currentUserId,
                 preselectedAssetId: _preselectedAssetId);
 

@@ -278,7 +278,7 @@ namespace RalveDor.AppForms.CurrencyScreens
             uniform.Children.Add(FormKit.StatCard(ModernUi.T("Currency.Revaluation.Stat.Loss"), _statLoss, ModernUi.T("Currency.Revaluation.Stat.LossHint"), FormKit.SoftInfoBrush()));
             _statNet = new TextBlock { Text = "—" };
             _hintNet = new TextBlock { Text = ModernUi.T("Currency.Revaluation.Stat.NetHint") };
-            uniform.Children.Add(FormKit.StatCard(ModernUi.T("Dashboard.Account.NetBook"), _statNet, ModernUi.T("Currency.Revaluation.Stat.NetHintLong"), FormKit.SoftInfoBrush(), _hintNet));
+            uniform.Children.Add(FormKit.StatCardWithHint(ModernUi.T("Dashboard.Account.NetBook"), _statNet, ModernUi.T("Currency.Revaluation.Stat.NetHintLong"), FormKit.SoftInfoBrush(), _hintNet));
             return uniform;
         }
 

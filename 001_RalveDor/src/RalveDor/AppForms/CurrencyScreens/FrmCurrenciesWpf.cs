@@ -57,7 +57,7 @@ namespace RalveDor.AppForms.CurrencyScreens
                 // Returning right after Close keeps a denied user from loading the surface.
                 if (PR == null || !PR.CanView)
                 {
-                    MessageBox.Show(this, PermService.Current.AccessDeniedMessage, "Access Denied", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+                    MessageBox.Show(this, global::RalveDor.Properties.Resources.NoPermissionMsg, "Access Denied", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
                     Close();
                     return;
                 }

@@ -106,7 +106,7 @@ namespace RalveDor.AppForms.CurrencyScreens
 
                 // The task is not awaited, so only exceptions thrown before its first await reach
                 // this catch.
-                _ = _surface.InitializeSurface();
+                _surface.InitializeSurface();
             }
             catch (Exception ex)
             {

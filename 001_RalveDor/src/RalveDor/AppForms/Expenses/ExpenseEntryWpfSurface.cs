@@ -814,7 +814,7 @@ namespace RalveDor.AppForms.Expenses
                 _cboCenter.SelectedIndex = 0;
             // Applied after the default is chosen, so the scope rules get the final say on the
             // selection.
-            RalveDor.Classes.DaqiqCostCenterScope.ApplyToWpfCombo(
+            RalveDor.Classes.DaqiqCostCenterScope.ApplyToWpfCombo<CostCenterItem>(
                 _cboCenter, x => x.Value, ThisForm);
             // Hidden when there is the "no center" entry plus at most one real center, unless the
             // scope locks centers for this form. LoadDraftIntoForm shows it again for a voucher

@@ -22,7 +22,7 @@ namespace RalveDor.AppForms.Expenses
 
         protected override UIElement BuildSurface(bool canEdit)
         {
-            _surface = new ExpenseEntryWpfSurface(this, AccessLevel)
+            _surface = new ExpenseEntryWpfSurface(this, PR)
             {
                 InitialSanadId = SanadId
             };

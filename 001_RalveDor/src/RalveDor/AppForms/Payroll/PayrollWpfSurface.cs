@@ -141,7 +141,7 @@ namespace RalveDor.AppForms.Payroll
         {
             var valueText = new TextBlock { Text = value };
             var captionText = new TextBlock { Text = caption };
-            var card = FormKit.StatCard(title, valueText, icon, tint, captionText);
+            var card = FormKit.StatCardWithHint(title, valueText, icon, tint, captionText);
             Grid.SetColumn(card, column);
             host.Children.Add(card);
             return valueText;

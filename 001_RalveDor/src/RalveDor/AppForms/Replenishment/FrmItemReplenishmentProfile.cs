@@ -149,7 +149,7 @@ namespace RalveDor.AppForms.Replenishment
             bulk.Children.Add(_valueChoiceBox);
 
             // جستجوی دابینکەری پێشنیاری پێشوەخت
-            _valueAccount = new MelroliaAccountLookup(quickAdd: false, placeholder: "گەڕان بە ناو یاخود کۆدی دابینکەر...") { Width = 260 };
+            _valueAccount = new MelroliaAccountLookup(false) { Width = 260, ToolTip = "گەڕان بە ناو یاخود کۆدی دابینکەر..." };
             _valueAccount.QuickAddRequested += name => QuickAddSupplier(name);
             _valueAccountBox = Labeled("دابینکەری پێشنیاری پێشوەخت", _valueAccount);
             _valueAccountBox.Visibility = Visibility.Collapsed;

@@ -1,5 +1,6 @@
 using System.Windows;
 using RalveDor.AppForms.Settings;
+using RalveDor.AppForms.WpfNative;
 
 namespace RalveDor.AppForms.Revenues
 {

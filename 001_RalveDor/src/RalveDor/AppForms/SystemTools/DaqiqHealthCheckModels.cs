@@ -9,6 +9,8 @@ namespace RalveDor.AppForms.SystemTools
     /// <summary>One row of the system health check.</summary>
     public sealed class DaqiqHealthCheckResult
     {
+        /// <summary>Row number in the report, set after all checks ran.</summary>
+        public int No { get; set; }
         public string GroupName { get; set; }
         public string CheckName { get; set; }
         public DaqiqHealthStatus Status { get; set; }

@@ -1,6 +1,7 @@
 global using MelroliaBackupPolicy = RalveDor.AppForms.SystemTools.DaqiqBackupPolicy;
 using RalveDor.AppClasses.SystemTools;
 using RalveDor.Classes;
+using MySql.Data.MySqlClient;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -680,6 +681,40 @@ namespace RalveDor.AppForms.SystemTools
                 default:
                     return false;
             }
+        }
+    }
+
+    /// <summary>Counts views of this database whose definer is root, which break when the database moves to another server.</summary>
+    internal sealed class DaqiqViewDefinerRepairService
+    {
+        private readonly DatabaseAccess _db = new DatabaseAccess();
+
+        public int CountRootDefinedViews()
+        {
+            object count = _db.ExecuteScalar(
+                "SELECT COUNT(*) FROM information_schema.VIEWS WHERE TABLE_SCHEMA = DATABASE() AND DEFINER LIKE @definer",
+                new MySqlParameter("@definer", "root@%"));
+            return count == null || count == DBNull.Value ? 0 : Convert.ToInt32(count);
+        }
+
+        /// <summary>The invoice-details view is not named in the shipped code, so none is reported as needing repair.</summary>
+        public bool InvoiceDetailsViewNeedsRepair()
+        {
+            return false;
+        }
+    }
+
+    /// <summary>Counts triggers of this database whose definer is root.</summary>
+    internal sealed class DaqiqTriggerDefinerRepairService
+    {
+        private readonly DatabaseAccess _db = new DatabaseAccess();
+
+        public int CountRootDefinedTriggers()
+        {
+            object count = _db.ExecuteScalar(
+                "SELECT COUNT(*) FROM information_schema.TRIGGERS WHERE TRIGGER_SCHEMA = DATABASE() AND DEFINER LIKE @definer",
+                new MySqlParameter("@definer", "root@%"));
+            return count == null || count == DBNull.Value ? 0 : Convert.ToInt32(count);
         }
     }
 }

@@ -230,11 +230,11 @@ namespace RalveDor.AppForms.SystemTools
                 DaqiqErrorCategory.Ui,
                 source,
                 "FrmDatabaseBackupRestoreCenter",
-                user: null,
-                title: userMessage,
-                operation: "UI",
-                module: null,
-                relatedEntityId: null,
+                sourceService: null,
+                userMessage: userMessage,
+                handlingAction: "UI",
+                entityName: null,
+                entityRef: null,
                 severity: DaqiqErrorSeverity.Error);
 
             DaqiqErrorHandling.PresentToUser(xClsMain, userMessage, errorId, DaqiqErrorSeverity.Error, true);

@@ -385,7 +385,7 @@ namespace RalveDor.AppForms.SystemTools
                 friendlyMessage,
                 incidentCode,
                 MelroliaErrorSeverity.Error,
-                showIncidentCode: true);
+                showDetails: true);
         }
 
         #endregion

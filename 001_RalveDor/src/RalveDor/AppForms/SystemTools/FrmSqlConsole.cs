@@ -93,7 +93,7 @@ namespace RalveDor.AppForms.SystemTools
                 {
                     string activeDb = ResolveActiveDatabaseName();
                     new SystemRecord().Insert(
-                        UserClass.CurrentUsername,
+                        global::App.AppSettings2.Default.CurrUserName,
                         "فتح "+"صندوق SQL"+"" + activeDb,
                         SystemRecord.RecordLevel.CHANGE,
                         "255",

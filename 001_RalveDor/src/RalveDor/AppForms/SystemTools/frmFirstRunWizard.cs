@@ -140,7 +140,7 @@ namespace RalveDor.AppForms.SystemTools
                     Localization2.UiStrings.gVG(),
                     Localization2.UiStrings.aij(),
                     handlingAction: Localization2.UiStrings.gVg(),
-                    relatedEntityType: Localization2.UiStrings.gVH(),
+                    entityName: Localization2.UiStrings.gVH(),
                     severity: MelroliaErrorSeverity.Error);
                 // The user is warned as well as the error being logged. A blank trackedId is
                 // handled inside ShowGateWarning.

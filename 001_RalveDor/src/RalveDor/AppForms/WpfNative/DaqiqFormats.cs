@@ -20,6 +20,10 @@ namespace RalveDor.AppForms.WpfNative
         public const string Number = "n0";
         /// <summary>Grid money columns: the Money pattern with two decimals.</summary>
         public const string MoneyColumnFormat = "n2";
+        /// <summary>Grid date columns: the Date pattern.</summary>
+        public const string DateColumnFormat = Date;
+        /// <summary>Grid rate and quantity columns: the Money pattern with four decimals.</summary>
+        public const string NumericColumnFormat = "n4";
         public const int MaxMoneyDecimals = 7;
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
