@@ -410,6 +410,7 @@ namespace DevExpress.XtraReports.UI
         private PrintingSystemBase printingSystem;
 
         public string DisplayName { get; set; }
+        public float SnapGridSize { get; set; }
         public DXMargins Margins { get; set; } = new DXMargins(100, 100, 100, 100);
         public DXPaperKind PaperKind { get; set; } = DXPaperKind.Letter;
         public int PageWidth { get; set; } = 850;

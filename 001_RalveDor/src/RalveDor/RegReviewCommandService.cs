@@ -50,7 +50,7 @@ namespace RalveDor
                 };
             }
 
-            PermissionRecord p = PermissionService.For(AppSettings2.Default.CurrentUserID);
+            PermissionRecord p = PermissionService.For(UiStrings.RegsTreeViewKey());
             // Deleting needs both CanDelete and CanPost. A missing permission record counts as no
             // permission.
             if (p == null || !p.CanDelete || !p.CanPost)
@@ -148,7 +148,7 @@ LIMIT 1";
                 catch (Exception ex)
                 {
                     MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, UiStrings.RegHeadDeleteErrorSource(),
-                        AppSettings2.Default.CurrentUserID, null, UiStrings.RegHeadDeleteLogContextPrefix() + label + UiStrings.TrailingPeriod(), null, null, null, MelroliaErrorSeverity.Error);
+                        AppSettings2.Default.CurrentUserID.ToString(), null, UiStrings.RegHeadDeleteLogContextPrefix() + label + UiStrings.TrailingPeriod(), null, null, null, MelroliaErrorSeverity.Error);
                     failed.Add(new KeyValuePair<string, string>(label, UiStrings.RegHeadDeleteActionFailed()));
                 }
             }
@@ -197,7 +197,7 @@ LIMIT 1";
 
         private static MakePermanentResultDto PerformMakePermanent(int regHeadId, bool negativeCashOverrideApproved)
         {
-            var perm = PermissionService.For(AppSettings2.Default.CurrentUserID);
+            var perm = PermissionService.For(UiStrings.RegsTreeViewKey());
             // Making an entry permanent needs only CanPost, unlike delete.
             if (perm == null || !perm.CanPost)
             {
@@ -233,7 +233,7 @@ LIMIT 1";
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, UiStrings.RegHeadMakePermanentErrorSource(),
-                    AppSettings2.Default.CurrentUserID, null, UiStrings.RegHeadMakePermanentErrorContext(), null, UiStrings.RegandBrnTablename(), regHeadId.ToString(), MelroliaErrorSeverity.Error);
+                    AppSettings2.Default.CurrentUserID.ToString(), null, UiStrings.RegHeadMakePermanentErrorContext(), null, UiStrings.RegandBrnTablename(), regHeadId.ToString(), MelroliaErrorSeverity.Error);
                 return new MakePermanentResultDto
                 {
                     Success = false,

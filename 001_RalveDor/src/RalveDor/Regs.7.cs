@@ -164,11 +164,11 @@ namespace RalveDor
                 int? discountAccountId = null;
                 if (discountKind == Sanad.TasdedDiscountKind.AllowedSale)
                 {
-                    discountAccountId = settings.ResolveAccount(PostingAccountSettingsService.SalesDiscountAllowedKey);
+                    discountAccountId = settings.ResolveAccount(PostingAccountSettingsService.SalesDiscountAllowedKey, 0);
                 }
                 else if (discountKind == Sanad.TasdedDiscountKind.EarnedPurchase)
                 {
-                    discountAccountId = settings.ResolveAccount(PostingAccountSettingsService.PurchaseDiscountEarnedKey);
+                    discountAccountId = settings.ResolveAccount(PostingAccountSettingsService.PurchaseDiscountEarnedKey, 0);
                 }
 
                 // A non-positive account ID from the settings counts as not configured.

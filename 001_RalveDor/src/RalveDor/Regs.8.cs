@@ -312,6 +312,17 @@ namespace RalveDor
 
         public sealed class SanadPostingAccountLine
         {
+            public SanadPostingAccountLine()
+            {
+            }
+
+            /// <summary>A plain line of one account and amount, without center or currency data.</summary>
+            public SanadPostingAccountLine(int accId, decimal amount)
+            {
+                AccID = accId;
+                Amount = amount;
+            }
+
             public int? AccID { get; set; }
             public decimal Amount { get; set; }
             public int? CostCenterID { get; set; }

@@ -58,7 +58,7 @@ namespace RalveDor.Classes
             catch (MySqlException) { return adminConnStr; }
         }
 
-        private static bool IsSystemSchemaName(string dbName)
+        internal static bool IsSystemSchemaName(string dbName)
         {
             // Blank names count as system schemas so they are never listed.
             if (string.IsNullOrWhiteSpace(dbName)) return true;

@@ -217,8 +217,8 @@ namespace RalveDor.Models
                     ex,
                     DaqiqErrorCategory.Business,
                     DaqiqAppErrorCodes.INSTALLMENT_PROFIT_REPORT_FAILED,
-                    moduleName: "Invoice.InstallmentProfitReport",
-                    source: nameof(Run),
+                    sourceService: "Invoice.InstallmentProfitReport",
+                    entityName: nameof(Run),
                     severity: DaqiqErrorSeverity.Error);
 
                 result.Ok = false;

@@ -203,7 +203,7 @@ namespace RalveDor.Models
             // Null and whitespace both count as no database.
             string database = (currentDatabase ?? string.Empty).Trim();
             if (database.Length == 0) return false;
-            return DbSettingsWpfSurface.IsSystemDatabaseName(database);
+            return RalveDor.Classes.DbProvisioner.IsSystemSchemaName(database);
         }
 
         /// <summary>True when the directory database on this server is available.</summary>

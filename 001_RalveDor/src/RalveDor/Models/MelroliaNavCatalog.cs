@@ -710,7 +710,7 @@ namespace RalveDor.Models
         {
             try
             {
-                return RalveDor.AppClasses.AI.MelroliaKnowledgeBase.Normalize(text);
+                return RalveDor.AppClasses.AI.DaqiqKnowledgeBase.Normalize(text);
             }
             catch (Exception)
             {
@@ -793,7 +793,7 @@ namespace RalveDor.Models
             {
                 // A max of zero or less means 6. The cap applies to screens returned, and each
                 // screen yields at most one hit.
-                screens = RalveDor.AppClasses.AI.MelroliaKnowledgeBase.SearchScreens(query, max <= 0 ? 6 : max);
+                screens = RalveDor.AppClasses.AI.DaqiqKnowledgeBase.SearchScreens(query, max <= 0 ? 6 : max);
             }
             catch (Exception)
             {

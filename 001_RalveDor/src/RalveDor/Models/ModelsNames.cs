@@ -74,3 +74,14 @@ namespace RalveDor.Models
         public const string ErrPointValidateCostCenterDeleteDependencies = "ErrPointValidateCostCenterDeleteDependencies";
     }
 }
+namespace RalveDor.Models
+{
+    // Names their callers use whose values were not shipped: each returns its own name.
+    public static partial class CDataAccess
+    {
+        public const string DISCOUNT_SCOPE_CATEGORIES = "DISCOUNT_SCOPE_CATEGORIES";
+        public const string DISCOUNT_SCOPE_EXCLUDE = "DISCOUNT_SCOPE_EXCLUDE";
+        public const string DISCOUNT_STATUS_ACTIVE = "DISCOUNT_STATUS_ACTIVE";
+        public const string DISCOUNT_TYPE_PERCENT = "DISCOUNT_TYPE_PERCENT";
+    }
+}

@@ -42,7 +42,7 @@ namespace RalveDor.AppClasses.FiscalYears
                 // architecture business type. Any one match is enough.
                 if (DaqiqBusinessTypeService.IsSelected(DaqiqBusinessType.AccountingOffice))
                     return true;
-                if (DaqiqSettingsService.GetBool(DaqiqSettingKeys.ActivityAccountingOffice, defaultValue: false))
+                if (DaqiqSettingsService.GetBool(DaqiqSettingKeys.ActivityAccountingOffice, fallback: false))
                     return true;
                 string primary = DaqiqSettingsService.GetString(DaqiqSettingKeys.ArchitectureBusinessType, string.Empty) ?? string.Empty;
                 return string.Equals(primary.Trim(), DaqiqBusinessType.AccountingOffice.ToString(), StringComparison.OrdinalIgnoreCase);

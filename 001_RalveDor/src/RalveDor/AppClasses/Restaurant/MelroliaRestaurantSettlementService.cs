@@ -48,7 +48,7 @@ namespace RalveDor.AppClasses.Restaurant
             if (fiscalYearId <= 0)
                 throw new System.InvalidOperationException("لا توجد سنة مالية مفتوحة لتاريخ اليوم.");
 
-            int accRevenueId = new RalveDor.AppForms.Settings.PostingAccountSettingsService().ResolveAccount(RalveDor.AppForms.Settings.AccountCodes.SalesRevenue);
+            int accRevenueId = new RalveDor.AppForms.Settings.PostingAccountSettingsService().ResolveAccount(RalveDor.AppForms.Settings.AccountCodes.SalesRevenue, 0);
             if (accRevenueId <= 0)
                 throw new System.InvalidOperationException("لم يتم تحديد حساب المبيعات في إعدادات الترحيل.\r\nاختر بطاقة «المبيعات» في شجرة الحسابات.");
 
@@ -440,7 +440,7 @@ namespace RalveDor.AppClasses.Restaurant
             if (fiscalYearId <= 0)
                 throw new System.InvalidOperationException("لا توجد سنة مالية مفتوحة لتاريخ اليوم.");
 
-            int accRevenueId = new RalveDor.AppForms.Settings.PostingAccountSettingsService().ResolveAccount(RalveDor.AppForms.Settings.AccountCodes.SalesRevenue);
+            int accRevenueId = new RalveDor.AppForms.Settings.PostingAccountSettingsService().ResolveAccount(RalveDor.AppForms.Settings.AccountCodes.SalesRevenue, 0);
             if (accRevenueId <= 0)
                 throw new System.InvalidOperationException("لم يتم تحديد حساب المبيعات في إعدادات الترحيل.\r\nاختر بطاقة «المبيعات» في شجرة الحسابات.");
 
