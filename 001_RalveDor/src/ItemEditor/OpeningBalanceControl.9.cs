@@ -19,6 +19,12 @@ namespace ItemEditor
 {
     internal sealed partial class OpeningBalanceControl : UserControl
     {
+        // The date warning's Yes: carry on into the next fiscal year (ContinueAsync).
+        private Task<bool> ValidateAsync()
+        {
+            return ContinueAsync();
+        }
+
         private async Task<bool> ContinueAsync()
         {
             if (_loadedYear == null)

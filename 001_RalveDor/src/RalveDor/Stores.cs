@@ -176,3 +176,28 @@ namespace RalveDor
         }
     }
 }
+
+namespace RalveDor.AppForms.Partner
+{
+    /// <summary>
+    /// Quick add of a store from a lookup: asks the store name (the store screen's own label) and saves it
+    /// through Stores. Returns whether a store was added, its id (0: Insert does not give it back) and its name.
+    /// </summary>
+    public static class FrmStoreQuickAdd
+    {
+        public static (bool, int, string) OpenQuickAdd(System.Windows.Forms.IWin32Window owner, string initialName)
+        {
+            string name = (DevExpress.XtraEditors.XtraInputBox.Show(owner, "إسم المخزن:", nameof(FrmStoreQuickAdd), initialName ?? string.Empty) ?? string.Empty).Trim();
+            if (name.Length == 0)
+                return (false, 0, null);
+
+            var store = new Stores { StoreName = name };
+            // A name that already exists is not added twice.
+            if (store.IsDuplicateForInsert())
+                return (false, 0, name);
+            store.Insert();
+            // Insert does not hand back the new id; callers select the new store by its name.
+            return (true, 0, name);
+        }
+    }
+}

@@ -54,6 +54,38 @@ namespace ItemCatalog.Views
             await _viewModel.RefreshAsync();
         }
 
+        // Paging buttons: first, previous and last page (next reloads through OnRefreshClick).
+        private async void OnWhatsAppClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                _viewModel.PageIndex = 0;
+                await ReloadCurrentPageAsync();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnWhatsAppClick", "inv_verify_mm"); }
+        }
+
+        private async void OnDeleteClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (_viewModel.PageIndex > 0)
+                    _viewModel.PageIndex--;
+                await ReloadCurrentPageAsync();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnDeleteClick", "inv_verify_mm"); }
+        }
+
+        private async void OnExportClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                _viewModel.PageIndex = Math.Max(0, _viewModel.PageCount - 1);
+                await ReloadCurrentPageAsync();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnExportClick", "inv_verify_mm"); }
+        }
+
         private async void OnRefreshClick(object sender, RoutedEventArgs e)
         {
             try

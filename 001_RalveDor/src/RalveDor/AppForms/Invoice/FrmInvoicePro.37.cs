@@ -177,6 +177,12 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
+        // The bottom bar's delete button.
+        private async void OnDeleteClick(object sender, EventArgs e)
+        {
+            await DeleteInvoiceAsync();
+        }
+
         private async Task DeleteInvoiceAsync()
         {
             var context = new DeleteInvoiceContext();

@@ -309,6 +309,12 @@ namespace RalveDor.AppForms.Items
             await LoadPageAsync(0, CancellationToken.None);
         }
 
+        // BtnNext (RunOAsync): the newer entry.
+        private Task ValidateAsync()
+        {
+            return NavigateNewerAsync();
+        }
+
         private async Task NavigateNewerAsync()
         {
             if (!EnsureAuthorizedAction(Messages.MessageTexts.Bag()))
