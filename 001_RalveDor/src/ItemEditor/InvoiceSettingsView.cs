@@ -213,7 +213,7 @@ namespace ItemEditor
 
         private static void UpdateUserSettings(Action<AppSettings2> update)
         {
-            InvoiceUserPreferenceService.RunWithBaseline(update);
+            InvoiceUserPreferenceService.Save(update);
         }
 
         /// <summary>

@@ -48,8 +48,7 @@ namespace ItemEditor
                         this,
                         "حذف واحد اندازه‌گیری",
                         "کالا نمی‌تواند بدون حداقل یک واحد محاسباتی بماند. با حذف این واحد، انبارهای مرتبط نیز حذف می‌شوند؛ در صورت وجود تراکنش در سند، بانک اطلاعاتی حذف را رد خواهد کرد.",
-                        failMessage: "عدم تایید حذف واحد",
-                        logFunction: "S"))
+                        noText: "عدم تایید حذف واحد"))
                 {
                     return;
                 }
@@ -93,8 +92,7 @@ namespace ItemEditor
                     this,
                     "حذف انبار",
                     "این رابطه کالا و انبار حذف خواهد شد. اگر تراکنشی در سند انبار فعال ثبت شده باشد، بانک اطلاعاتی حذف را رد خواهد کرد.",
-                    failMessage: "عدم تایید حذف انبار",
-                    logFunction: "S"))
+                    noText: "عدم تایید حذف انبار"))
             {
                 return;
             }
@@ -420,7 +418,7 @@ namespace ItemEditor
                         costs[id] = 0m;
                         continue;
                     }
-                    try { costs[id] = MelroliaTraditionalCostService.ResolveUnitCost(id); } catch { costs[id] = 0m; }
+                    try { costs[id] = MelroliaTraditionalCostService.ResolveUnitCost(id, 0); } catch { costs[id] = 0m; }
                 }
             }
             foreach (var vm in _compositionVms)
@@ -490,19 +488,19 @@ namespace ItemEditor
                 // refused as empty.
                 if (string.IsNullOrEmpty(code) || code.Length > ClsValidation.MaxBarcodeLength)
                 {
-                    MelroliaDialogs.Info("نامعتبر", "بارکد باید 1 تا " + ClsValidation.MaxBarcodeLength + " کاراکتر باشد.");
+                    MelroliaDialogs.Info(this, "نامعتبر", "بارکد باید 1 تا " + ClsValidation.MaxBarcodeLength + " کاراکتر باشد.");
                     return;
                 }
                 if (list.Count >= ClsValidation.MaxAlternateBarcodes)
                 {
-                    MelroliaDialogs.Info("حد مجاز", "حداکثر " + ClsValidation.MaxAlternateBarcodes + " بارکد جایگزین مجاز است.");
+                    MelroliaDialogs.Info(this, "حد مجاز", "حداکثر " + ClsValidation.MaxAlternateBarcodes + " بارکد جایگزین مجاز است.");
                     return;
                 }
                 // Duplicates are compared case-insensitively after trimming. A blank entry already
                 // in the list also blocks adding until it is filled in or deleted.
                 if (list.Any(x => string.IsNullOrWhiteSpace(x.BarcodeValue) || string.Equals(x.BarcodeValue.Trim(), code, StringComparison.OrdinalIgnoreCase)))
                 {
-                    MelroliaDialogs.Info("تکراری", "بارکد جایگزین بدون تکرار و متفاوت از بارکدهای قبلی باید ثبت شود.");
+                    MelroliaDialogs.Info(this, "تکراری", "بارکد جایگزین بدون تکرار و متفاوت از بارکدهای قبلی باید ثبت شود.");
                     return;
                 }
                 list.Add(new ItemUnitAltBarcodeDto { BarcodeValue = code, IsPrimary = false, Description = "" });
@@ -517,8 +515,7 @@ namespace ItemEditor
                         win,
                         "حذف بارکد جایگزین",
                         "این بارکد جایگزین حذف شود؟ تغییر با ذخیره کالا ثبت می‌گردد.",
-                        failMessage: "عدم تایید حذف بارکد جایگزین",
-                        logFunction: "TryOpenAltBarcodeEditor_KeyDown"))
+                        noText: "عدم تایید حذف بارکد جایگزین"))
                 {
                     list.Remove(selected);
                     // The Delete key is marked handled only when the user confirms, so a declined

@@ -195,7 +195,7 @@ namespace ItemEditor
             root.PreviewKeyDown += delegate (object sender, KeyEventArgs args)
             {
                 if (args.Key == Key.Escape) { args.Handled = true; Finish(_spec.CancelResult); return; }
-                if (args.Key == Key.Enter && Keyboard.Modifiers == ModifierKeys.None)
+                if (args.Key == Key.Enter && Keyboard.Modifiers == System.Windows.Input.ModifierKeys.None)
                 {
                     // Enter on a focused button is left to that button, so it does not trigger the
                     // default button instead.
@@ -206,7 +206,7 @@ namespace ItemEditor
                 }
                 // Ctrl+C copies the whole message only when no text box has focus, so copying a
                 // selection in the input or details box still works.
-                if (args.Key == Key.C && Keyboard.Modifiers == ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
+                if (args.Key == Key.C && Keyboard.Modifiers == System.Windows.Input.ModifierKeys.Control && !(Keyboard.FocusedElement is TextBox))
                 {
                     args.Handled = true;
                     CopyText();

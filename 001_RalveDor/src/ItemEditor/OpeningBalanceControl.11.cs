@@ -77,7 +77,7 @@ namespace ItemEditor
                                    preCtx.SuggestedOlderEndDate);
                     if (!DaqiqDialogs.Confirm(this, "السنة التاريخية السابقة غير موجودة", ask,
                             "نعم، أنشئ «" + preCtx.SuggestedOlderYearName + "» وأقفلها",
-                            Icons.ArrowDown, destructive: false, allowCurrentOwnerFallback: false))
+                            Icons.ArrowDown, destructive: false))
                     {
                         return false;
                     }
@@ -198,7 +198,7 @@ namespace ItemEditor
                     confirmText.ToString(),
                     "ترحيل ",
                     Icons.ArrowDown,
-                    destructive: false, allowCurrentOwnerFallback: false))
+                    destructive: false))
             {
                 return false;
             }
@@ -320,7 +320,7 @@ namespace ItemEditor
                 "إذا وُجدت جملة ترحيل سيتم إلغاؤها أولًا ثم تعطيل إدخالات الرصيد الافتتاحي المحددة.",
                 "حذف ",
                 Icons.ArrowDown,
-                destructive: false, allowCurrentOwnerFallback: false)) return;
+                destructive: false)) return;
 
             int yearId = _loadedYear.Id;
             int fromCc = _centerId;

@@ -261,7 +261,7 @@ namespace ItemEditor
 
             // Clearing cannot be undone from here, so the dialog defaults to cancel.
             if (!DaqiqDialogs.Confirm(this, Messages.C3578,
-                Messages.C2000 + NL + Messages.C2001, Messages.C2002, Messages.C2003, isCancelDefault: true))
+                Messages.C2000 + NL + Messages.C2001, Messages.C2002, Messages.C2003))
                 return;
 
             ClearBalances();
@@ -423,7 +423,7 @@ namespace ItemEditor
             // row edit is cancelled and the screen closes without the unsaved-changes check.
             if (!CommitPendingEdits())
             {
-                if (!DaqiqDialogs.Confirm(this, Messages.C2036, Messages.C2037 + NL + Messages.C2038, Messages.C2039, Messages.C2040, isCancelDefault: true))
+                if (!DaqiqDialogs.Confirm(this, Messages.C2036, Messages.C2037 + NL + Messages.C2038, Messages.C2039, Messages.C2040))
                     return false;
                 _grid.CancelEdit(DataGridEditingUnit.Row);
                 return true;

@@ -66,6 +66,10 @@ namespace RalveDor
         public string Barcode { get; set; }
         public string Notes { get; set; }
         public bool IsActive { get; set; } = true;
+        public bool IsPrimary { get; set; }
+        /// <summary>The alternate-barcode dialog's names (and grid bindings) for Barcode and Notes.</summary>
+        public string BarcodeValue { get { return Barcode; } set { Barcode = value; } }
+        public string Description { get { return Notes; } set { Notes = value; } }
     }
 
     public sealed class ItemStoreLevelDto

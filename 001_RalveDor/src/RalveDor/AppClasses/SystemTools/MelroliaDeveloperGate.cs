@@ -24,5 +24,15 @@ namespace RalveDor.AppClasses.SystemTools
                 SessionUnlockChanged?.Invoke(null, EventArgs.Empty);
             }
         }
+
+        /// <summary>
+        /// Checks a developer code. No developer code was shipped, so no code unlocks the session:
+        /// the check always fails (no failure text; callers show their own).
+        /// </summary>
+        public static bool Verify(string code, out string error, string purpose)
+        {
+            error = null;
+            return false;
+        }
     }
 }
