@@ -230,7 +230,7 @@ namespace ItemCatalog.Views
                     Tolerance = result.Tolerance,
                     Severity = differing.Count == 0
                         ? FinancialStatementValidationSeverity.Ok
-                        : FinancialStatementValidationSeverity.Error,
+                        : FinancialStatementValidationSeverity.Danger,
                     Note = differing.Count == 0
                         ? string.Empty
                         : "Accounts with difference: " + string.Join("، ", differing.Take(6).Select(l => l.AccountCode))
@@ -288,7 +288,7 @@ namespace ItemCatalog.Views
             List<ReportChip> chips = new List<ReportChip>
             {
                 new ReportChip("As of", "Comparison", query.DateTo.ToString("yyyy/MM/dd", Inv), ReportChipTone.Neutral, null),
-                new ReportChip(null, "Status", data != null && data.IsReconciled ? "Reconciled" : ("Differences: " + (data == null ? 0 : data.DifferenceCount).ToString(Inv) + " account(s)"), data != null && data.IsReconciled ? ReportChipTone.Good : ReportChipTone.Danger, null),
+                new ReportChip(null, "Status", data != null && data.IsReconciled ? "Reconciled" : ("Differences: " + (data == null ? 0 : data.DifferenceCount).ToString(Inv) + " account(s)"), data != null && data.IsReconciled ? ReportChipTone.Success : ReportChipTone.Danger, null),
                 new ReportChip(null, "Tolerance", (data == null ? 0m : data.Tolerance).ToString("0.###", Inv), ReportChipTone.Neutral, null)
             };
             // The cost-center chip appears only for a positive id.
@@ -314,7 +314,7 @@ namespace ItemCatalog.Views
             // The Empty status is used only when there is no result at all. An empty register with
             // a result still reports Ok or Danger.
             Shell.SetValidation(new ReportValidationState(
-                data == null ? ReportValidationStatus.Empty : (data.IsReconciled ? ReportValidationStatus.Ok : ReportValidationStatus.Danger),
+                data == null ? ReportValidationStatus.None : (data.IsReconciled ? ReportValidationStatus.Ok : ReportValidationStatus.Danger),
                 messages,
                 string.Empty));
 

@@ -58,7 +58,7 @@ namespace ItemCatalog.Views
             bar.UseFiscalYear(WpfNativeText.Get("السنة المالية", "Fiscal year"))
                .UseDateRange(ReportDateMode.Range, null)
                .UseAccount(WpfNativeText.Get("حساب الأستاذ", "Journal account"),
-                           WpfNativeText.Get("اختر الحساب الذي تريد كشف حركاته", "Pick the account to open."), includeAll: true);
+                           WpfNativeText.Get("اختر الحساب الذي تريد كشف حركاته", "Pick the account to open."), includeMainAccounts: true);
 
             _category = new ComboBox
             {

@@ -1,8 +1,11 @@
 namespace ItemCatalog.Views
 {
-    /// <summary>The signed-in user as SanadReviewControl reads it.</summary>
+    /// <summary>
+    /// The key SanadReviewControl passes wherever a form name is asked (permissions, cost-center scope,
+    /// error source). Its value was not shipped, so it is its own name.
+    /// </summary>
     internal static class LoginValues
     {
-        public static int UserId => App.AppSettings2.Default.CurrentUserID;
+        public const string UserId = "UserId";
     }
 }

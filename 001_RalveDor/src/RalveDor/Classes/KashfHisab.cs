@@ -2731,6 +2731,21 @@ namespace RalveDor.Classes
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
         /// </summary>
-        public enum TrialBalanceMode { PreClosing, PostClosing }
+        /// <summary>
+        /// The screens' other names: without closing entries (cumulative, transactions only, all journal
+        /// entries, only with transactions, both accounts) is PreClosing; after closing (closing
+        /// adjustments) is PostClosing.
+        /// </summary>
+        public enum TrialBalanceMode
+        {
+            PreClosing, PostClosing,
+            Cumulative = PreClosing, TransactionsOnly = PreClosing, AllJournalEntries = PreClosing,
+            OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
+            AfterClosing = PostClosing, ClosingAdjustments = PostClosing
+        }
+
+        // Column names the trial balance screen reads; their text was not shipped: each is its own name.
+        public const string Col_Code = "Col_Code";
+        public const string Col_ID = "Col_ID";
     }
 }

@@ -70,6 +70,18 @@ namespace RalveDor.AppReports.Builders
         /// <summary>Arabic header for the opening CREDIT column of the end-period variant.</summary>
         public const string ColumnOpeningCredit = "رصيد أول المدة دائن";
 
+        // Statement row keys and table property names the trial balance screen uses; their text was not shipped: each is its own name.
+        public const string ColDebit = "ColDebit";
+        public const string ColCredit = "ColCredit";
+        public const string ColDebitBalance = "ColDebitBalance";
+        public const string ColCreditBalance = "ColCreditBalance";
+        public const string ColNature = "ColNature";
+        public const string ColPrevious = "ColPrevious";
+        public const string ColChange = "ColChange";
+        public const string ColChangePercent = "ColChangePercent";
+        public const string PropDebitCreditDifference = "PropDebitCreditDifference";
+        public const string PropBalancesDifference = "PropBalancesDifference";
+
 
         /// <summary>
         /// Builds the trial balance as a package table (the source for both the package and

@@ -105,6 +105,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string Compare = "\uE8AB";
         public const string Folder = "\uE8B7";
         public const string Contact = "\uE77B";
+        /// <summary>The ledger screen's account mark: the contact glyph.</summary>
+        public const string Account = Contact;
         public const string Info = "\uE946";
         public const string Warning = "\uE7BA";
         public const string Error = "\uE783";
