@@ -19,6 +19,9 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        // The VAT rows under the names the invoice services read them by.
+        public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
         /// <summary>Setting rows named by the posting lock and installment services.</summary>
         public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
         public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;

@@ -30,6 +30,10 @@ namespace RalveDor.Models
     /// </summary>
     public static class MelroliaPrintCenterService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string ModuleMultiCurrencyVoucher = nameof(ModuleMultiCurrencyVoucher);
+        public const string ReportSizeA4 = nameof(ReportSizeA4);
+        public const string ReportSizeThermal = nameof(ReportSizeThermal);
         /// <summary>Document keys of the invoice template choices (InvoiceTemplateSettingsService).</summary>
         public const string KeyArabic = DocumentKeys.InvoiceArabic;
         public const string KeyForeign = DocumentKeys.InvoiceForeign;
@@ -2102,7 +2106,7 @@ namespace RalveDor.Models
         /// <paramref name="permissionKey"/> is omitted the owner form's type name is used. Returns
         /// false (and warns) when the user lacks export privilege; otherwise returns true.
         /// </summary>
-        public static bool EnsureCanExport(IWin32Window owner, string permissionKey)
+        public static bool EnsureCanExport(IWin32Window owner, string permissionKey = null)
         {
             // Without an explicit key, the owner's form type name is the permission key. An owner
             // that is not a Control inside a Form gives no key and is denied.

@@ -25,6 +25,9 @@ namespace RalveDor.AppForms.WpfNative
         /// <summary>Grid rate and quantity columns: the Money pattern with four decimals.</summary>
         public const string NumericColumnFormat = "n4";
         public const int MaxMoneyDecimals = 7;
+        // Grid number patterns: whole numbers, hours with two decimals, quantities with three.
+        public const string Hours = "N2";
+        public const string Quantity = "N3";
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
