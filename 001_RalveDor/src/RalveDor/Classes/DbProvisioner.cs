@@ -19,6 +19,10 @@ namespace RalveDor.Classes
         // Names the callers use: each is its own name (the hidden text is not in the repo).
         public const string FileMelroliaDaqSql = nameof(FileMelroliaDaqSql);
         public const string FileSynDaqDaqSqlDump = nameof(FileSynDaqDaqSqlDump);
+        // Official schema file names the hybrid station names; their text was not shipped: each is its own name.
+        public const string FileMelroliaDaqSql = "FileMelroliaDaqSql";
+        public const string FileSynDaqDaqSqlDump = "FileSynDaqDaqSqlDump";
+
         /// <summary>
         /// 60 s for metadata queries, 600 s for import statements and connections, 300 s for view
         /// and trigger rebuilds.
@@ -57,7 +61,7 @@ namespace RalveDor.Classes
             catch (MySqlException) { return adminConnStr; }
         }
 
-        private static bool IsSystemSchemaName(string dbName)
+        internal static bool IsSystemSchemaName(string dbName)
         {
             // Blank names count as system schemas so they are never listed.
             if (string.IsNullOrWhiteSpace(dbName)) return true;

@@ -2740,6 +2740,9 @@ namespace RalveDor.Classes
         /// <summary>
         /// PreClosing leaves the closing journals out, PostClosing takes them in. The other names
         /// are the ones the report screens use for the same two choices.
+        /// The screens' other names: without closing entries (cumulative, transactions only, all journal
+        /// entries, only with transactions, both accounts) is PreClosing; after closing (closing
+        /// adjustments) is PostClosing.
         /// </summary>
         public enum TrialBalanceMode
         {
@@ -2749,5 +2752,13 @@ namespace RalveDor.Classes
             AfterClosing = PostClosing, ClosingAdjustments = PostClosing
         }
         public enum TrialBalanceMode { PreClosing, PostClosing, Cumulative = PreClosing }
+            Cumulative = PreClosing, TransactionsOnly = PreClosing, AllJournalEntries = PreClosing,
+            OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
+            AfterClosing = PostClosing, ClosingAdjustments = PostClosing
+        }
+
+        // Column names the trial balance screen reads; their text was not shipped: each is its own name.
+        public const string Col_Code = "Col_Code";
+        public const string Col_ID = "Col_ID";
     }
 }
