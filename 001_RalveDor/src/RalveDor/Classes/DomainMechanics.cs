@@ -404,6 +404,33 @@ namespace RalveDor.Classes
         public const int ConsumablePurchase = 6;
         public const int ServiceSale = 7;
 
+        // Report column, formula and metric names read by the insights service; hidden, so each is its own name.
+        public const string AccCashNetChange = nameof(AccCashNetChange);
+        public const string AccCreditColumn = nameof(AccCreditColumn);
+        public const string AccCurrentRatio = nameof(AccCurrentRatio);
+        public const string AccDebitColumn = nameof(AccDebitColumn);
+        public const string AccReceivablesAgingMetric = nameof(AccReceivablesAgingMetric);
+        public const string AccReceivablesNetFormulaName = nameof(AccReceivablesNetFormulaName);
+        public const string AgingAccountIdColumn = nameof(AgingAccountIdColumn);
+        public const string AgingAccountNameColumn = nameof(AgingAccountNameColumn);
+        public const string AgingBalanceColumn = nameof(AgingBalanceColumn);
+        public const string AgingBucket0_30Column = nameof(AgingBucket0_30Column);
+        public const string AgingBucket31_60Column = nameof(AgingBucket31_60Column);
+        public const string AgingBucket61_90Column = nameof(AgingBucket61_90Column);
+        public const string AgingBucket90PlusColumn = nameof(AgingBucket90PlusColumn);
+        public const string BaseItemIdColumn = nameof(BaseItemIdColumn);
+        public const string BaseItemNameColumn = nameof(BaseItemNameColumn);
+        public const string ReportCostOfSalesFormulaName = nameof(ReportCostOfSalesFormulaName);
+        public const string ReportGrossProfitFormulaName = nameof(ReportGrossProfitFormulaName);
+        public const string ReportIncomeTaxFormulaName = nameof(ReportIncomeTaxFormulaName);
+        public const string ReportNetProfitFormulaName = nameof(ReportNetProfitFormulaName);
+        public const string ReportOperatingExpensesFormulaName = nameof(ReportOperatingExpensesFormulaName);
+        public const string ReportOtherExpensesFormulaName = nameof(ReportOtherExpensesFormulaName);
+        public const string ReportProfitBeforeTaxFormulaName = nameof(ReportProfitBeforeTaxFormulaName);
+        public const string ReportSalesFormulaName = nameof(ReportSalesFormulaName);
+        public const string StockQuantityColumn = nameof(StockQuantityColumn);
+        public const string StockValueColumn = nameof(StockValueColumn);
+
         /// <summary>
         /// Service sales (7) count as sales, so filter on this set rather than on invoice_type 1
         /// alone.

@@ -529,5 +529,92 @@ namespace RalveDor.AppForms.AI
         {
             return new List<string> { UiStrings.FLK(), UiStrings.FLo(), UiStrings.FRI(), UiStrings.FLA() };
         }
+        // =============================================================
+        // Session routing and the small predicates the replies share
+        // =============================================================
+
+        /// <summary>
+        /// A pending choice is answered first; then a message naming an account or an item goes to
+        /// its handler; then a calculation; then the help sources in ResolveReply; else the
+        /// unmatched fallback.
+        /// </summary>
+        private AiChatReply BuildSessionReply(string userText, AiChatSession session)
+        {
+            string raw = userText ?? string.Empty;
+            string lowerTrim = raw.Trim().ToLowerInvariant();
+            session.LastUserText = raw;
+
+            AiChatReply reply;
+            if (TryResolvePendingChoice(lowerTrim, session, out reply))
+                return reply;
+            if (System.Text.RegularExpressions.Regex.IsMatch(raw, AiChatKeywords.AccountPhrasesRegex, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                return HandleAccountMessage(raw, lowerTrim, session);
+            if (System.Text.RegularExpressions.Regex.IsMatch(raw, AiChatKeywords.ItemPhrasesRegex, System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+                return HandleItemMessage(raw, lowerTrim, session);
+            if (TryBuildSuggestedReply(raw, out reply))
+                return reply;
+            return ResolveReply(raw, NormalizeText(raw)) ?? BuildFallbackReply(session);
+        }
+
+        private AiChatReply BuildReportHelpReply() => BuildSectionReply(HelpArea.Reports);
+
+        /// <summary>Restricted operational roles see no account balances.</summary>
+        private static bool CanViewAccountBalances => !RalveDor.Permission.DaqiqCompanyFinancialPrivacyService.IsRestrictedOperationalRole();
+
+        /// <summary>A suggestion is shown unless it carries a technical identifier.</summary>
+        private static bool IsSuggestionVisible(string suggestion) => !DaqiqKnowledgeBase.ContainsTechnicalIdentifier(suggestion);
+
+        /// <summary>A suggestion is kept when an intent, a knowledge topic or a screen answers it.</summary>
+        private static bool CanAnswer(string suggestion)
+        {
+            string normalized = NormalizeText(suggestion);
+            if (normalized.Length == 0) return false;
+            return ResolveIntentKey(normalized) != null
+                || DaqiqKnowledgeBase.ResolveTopic(normalized) != null
+                || DaqiqKnowledgeBase.SearchScreens(normalized, 1).Count > 0;
+        }
+
+        private static bool IsLongEnoughNonStop(string word) => word != null && word.Length >= 3 && !KbStopWords.Contains(word);
+
+        private static bool IsMeaningfulWordAlt(string word) => word != null && word.Length >= 2 && !KbStopWords.Contains(word);
+
+        /// <summary>
+        /// DefaultSuggestionsCount entries drawn at random from all suggestion banks; a draw equal
+        /// to the previous set is drawn once more.
+        /// </summary>
+        private static List<string> GetDefaultSuggestions()
+        {
+            string[] pool = SuggestionBankAnalysis.Concat(SuggestionBankAccounting).Concat(SuggestionBankLocator)
+                .Concat(SuggestionBankOperational).Concat(SuggestionBankReports).Concat(SuggestionBankData)
+                .Where(s => !string.IsNullOrWhiteSpace(s)).Distinct(StringComparer.Ordinal).ToArray();
+            lock (SuggestionSync)
+            {
+                List<string> pick = null;
+                for (int attempt = 0; attempt < 2; attempt++)
+                {
+                    pick = pool.OrderBy(_ => SuggestionRandom.Next()).Take(DefaultSuggestionsCount).ToList();
+                    if (_lastSuggestionSet == null || !pick.SequenceEqual(_lastSuggestionSet, StringComparer.Ordinal))
+                        break;
+                }
+                _lastSuggestionSet = pick;
+                return new List<string>(pick);
+            }
+        }
+    }
+
+    /// <summary>Role checks of the chat engine, on the signed-in user's role name.</summary>
+    internal static class AppSecurityContext
+    {
+        internal static bool DoRole(params string[] roleNames)
+        {
+            string role = (Auth.CurrentUser?.RoleName ?? string.Empty).Trim();
+            return role.Length > 0 && roleNames.Any(r => string.Equals(r, role, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    /// <summary>The balance side labels the dashboard data service writes on a statement.</summary>
+    internal static class AiChatBalanceSideLabels
+    {
+        internal static string Debit => UiStrings.bfe();
     }
 }

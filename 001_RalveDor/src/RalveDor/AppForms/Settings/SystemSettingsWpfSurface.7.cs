@@ -282,7 +282,7 @@ namespace RalveDor.AppForms.Settings
         {
             // Distinct counts a repeated family once. Example: {a, a, b} with 10 and 5 accounts
             // gives 15. Null gives 0.
-            return (families ?? Enumerable.Empty<string>()).Distinct().Sum(ChartFamilyService.TargetAccounts).ToString(UiStrings.CountFormat(), System.Globalization.CultureInfo.InvariantCulture);
+            return (families ?? Enumerable.Empty<string>()).Distinct().Sum(ChartFamilyService.CatalogCount).ToString(UiStrings.CountFormat(), System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private static string DescribeTypeFamilies(MelroliaBusinessType type)

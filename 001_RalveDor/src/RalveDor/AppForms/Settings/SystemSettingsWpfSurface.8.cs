@@ -45,7 +45,7 @@ namespace RalveDor.AppForms.Settings
             List<string> lines = new List<string> { AppText.Tx("SSET_BTYPE_FAM_HEAD") };
             if (decision.AddedFamilies.Count > 0)
             {
-                lines.Add(AppText.Tx("SSET_BTYPE_FAM_ADDED") + FormatFamilyList(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ACCOUNTS") + SumDistinctFamilyCounts(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ADDED_END"));
+                lines.Add(AppText.Tx("SSET_BTYPE_FAM_ADDED") + FamilyTitlesText(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ACCOUNTS") + SumDistinctFamilyCounts(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ADDED_END"));
             }
             if (decision.KeptFamilies.Count > 0)
             {
@@ -81,21 +81,21 @@ namespace RalveDor.AppForms.Settings
                     List<string> unclaimed = decision.KeptFamilies.Where(filter.IsUnclaimed).ToList();
                     if (filter.inUse.Count > 0)
                     {
-                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_INUSE") + FormatFamilyList(filter.inUse) + AppText.Tx("SSET_BTYPE_FAM_END"));
+                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_INUSE") + FamilyTitlesText(filter.inUse) + AppText.Tx("SSET_BTYPE_FAM_END"));
                     }
                     if (filter.extra.Count > 0)
                     {
-                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_EXTRA") + FormatFamilyList(filter.extra) + AppText.Tx("SSET_BTYPE_FAM_END"));
+                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_EXTRA") + FamilyTitlesText(filter.extra) + AppText.Tx("SSET_BTYPE_FAM_END"));
                     }
                     if (unclaimed.Count > 0)
                     {
-                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_UNCLAIMED") + FormatFamilyList(unclaimed) + AppText.Tx("SSET_BTYPE_FAM_END"));
+                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_UNCLAIMED") + FamilyTitlesText(unclaimed) + AppText.Tx("SSET_BTYPE_FAM_END"));
                     }
                 }
             }
             if (decision.HiddenFamilies.Count > 0)
             {
-                lines.Add(AppText.Tx("SSET_BTYPE_FAM_HIDDEN") + FormatFamilyList(decision.HiddenFamilies) + AppText.Tx("SSET_BTYPE_FAM_HIDDEN_END"));
+                lines.Add(AppText.Tx("SSET_BTYPE_FAM_HIDDEN") + FamilyTitlesText(decision.HiddenFamilies) + AppText.Tx("SSET_BTYPE_FAM_HIDDEN_END"));
             }
             // The header line always comes first, and the lines are joined with the platform
             // newline.

@@ -41,6 +41,27 @@ namespace RalveDor.AppClasses.Accounts.Chart
         public const string GovPublic = "GOV_PUBLIC";
         public const string GuideAlt = "GUIDE_ALT";
 
+        // Sector families named by the business-type definitions; their stored codes are not in the repo, so each is its own name.
+        public const string Hr = nameof(Hr);
+        public const string Production = nameof(Production);
+        public const string Construction = nameof(Construction);
+        public const string Workshop = nameof(Workshop);
+        public const string Transport = nameof(Transport);
+        public const string InvestmentProperty = nameof(InvestmentProperty);
+        public const string Contributions = nameof(Contributions);
+        public const string Assets = nameof(Assets);
+        public const string Depreciation = nameof(Depreciation);
+        public const string Accruals = nameof(Accruals);
+        public const string Revaluation = nameof(Revaluation);
+        public const string Receivables = nameof(Receivables);
+        public const string Clients = nameof(Clients);
+        public const string Payables = nameof(Payables);
+        public const string Suppliers = nameof(Suppliers);
+        public const string Advances = nameof(Advances);
+        public const string Staff = nameof(Staff);
+        public const string Statutory = nameof(Statutory);
+        public const string Budget = nameof(Budget);
+
         public const string ColumnName = "UasFamily";
 
         /// <summary>
