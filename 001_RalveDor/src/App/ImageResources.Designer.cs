@@ -8,7 +8,7 @@ namespace App {
     // with the /str option, or rebuild your VS project.
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
-    internal class ImageResources {
+    internal partial class ImageResources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         

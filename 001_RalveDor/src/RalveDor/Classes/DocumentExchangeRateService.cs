@@ -14,6 +14,13 @@ namespace RalveDor.Classes
         public const string RateTypeSpot = "SPOT";
         public const string RateTypeClosing = "CLOSING";
         public const string RateTypeRevaluation = "REVALUATION";
+        /// <summary>The operational rate is the spot rate; the accounting rate is its own stored type.</summary>
+        public const string RateTypeOperational = RateTypeSpot;
+        public const string RateTypeAccounting = "ACCOUNTING";
+        // Display names of the rate types: hidden, so each is its own name.
+        public const string RateTypeOperationalArabic = nameof(RateTypeOperationalArabic);
+        public const string RateTypeAccountingArabic = nameof(RateTypeAccountingArabic);
+        public const string RateTypeClosingArabic = nameof(RateTypeClosingArabic);
 
         public const string RateSourceExchangeTable = "EXCHANGE_TABLE";
         public const string RateSourceExchangeTableReverse = "EXCHANGE_TABLE_REVERSE";

@@ -17,6 +17,103 @@ namespace RalveDor.AppForms.Settings
     public static class PostingRuleKeys
     {
         /// <summary>
+        /// Role names the posting-role guide describes that have no role key here. Their stored keys
+        /// are not in the repo, so each is its own name; being readonly fields, not consts, they stay
+        /// out of AllRoles.
+        /// </summary>
+        public static readonly string AdvanceReceived = nameof(AdvanceReceived);
+        public static readonly string AdvanceRecognition = nameof(AdvanceRecognition);
+        public static readonly string AllowanceLeaseRent = nameof(AllowanceLeaseRent);
+        public static readonly string AllowanceManufacturingRoyalty = nameof(AllowanceManufacturingRoyalty);
+        public static readonly string AllowanceRevenue = nameof(AllowanceRevenue);
+        public static readonly string AllowancesPersonal = nameof(AllowancesPersonal);
+        public static readonly string AssetMfgRoyaltyAllowance = nameof(AssetMfgRoyaltyAllowance);
+        public static readonly string BranchAffiliate = nameof(BranchAffiliate);
+        public static readonly string CashCustomer = nameof(CashCustomer);
+        public static readonly string CashLabor = nameof(CashLabor);
+        public static readonly string CashLaborPayroll = nameof(CashLaborPayroll);
+        public static readonly string CashSaleNet = nameof(CashSaleNet);
+        public static readonly string CashSupplier = nameof(CashSupplier);
+        public static readonly string CommercialActivityCashDiscount = nameof(CommercialActivityCashDiscount);
+        public static readonly string CommercialActivityCommission = nameof(CommercialActivityCommission);
+        public static readonly string CommissionRevenue = nameof(CommissionRevenue);
+        public static readonly string ContractsDeferred = nameof(ContractsDeferred);
+        public static readonly string ContractsUnbilled = nameof(ContractsUnbilled);
+        public static readonly string CostCenterCost = nameof(CostCenterCost);
+        public static readonly string CostCenterRevenue = nameof(CostCenterRevenue);
+        public static readonly string CourierCost = nameof(CourierCost);
+        public static readonly string CustomerReceivable = nameof(CustomerReceivable);
+        public static readonly string CustomerReturnSystem = nameof(CustomerReturnSystem);
+        public static readonly string DefaultPayable = nameof(DefaultPayable);
+        public static readonly string DefaultReceivable = nameof(DefaultReceivable);
+        public static readonly string Discount = nameof(Discount);
+        public static readonly string ExpenseExemption = nameof(ExpenseExemption);
+        public static readonly string FixedAssetImpairment = nameof(FixedAssetImpairment);
+        public static readonly string FixedAssetPurchase = nameof(FixedAssetPurchase);
+        public static readonly string FronReceivable = nameof(FronReceivable);
+        public static readonly string FrontRevenue = nameof(FrontRevenue);
+        public static readonly string FrynAssetTaxInput = nameof(FrynAssetTaxInput);
+        public static readonly string FxLoanUnrealized = nameof(FxLoanUnrealized);
+        public static readonly string InventoryPurchase = nameof(InventoryPurchase);
+        public static readonly string LaborMaintenance = nameof(LaborMaintenance);
+        public static readonly string LetterOfCreditCost = nameof(LetterOfCreditCost);
+        public static readonly string LetterOfCreditMargin = nameof(LetterOfCreditMargin);
+        public static readonly string LetterOfCreditSupplierSettle = nameof(LetterOfCreditSupplierSettle);
+        public static readonly string ManufacturingAllowances = nameof(ManufacturingAllowances);
+        public static readonly string ManufacturingByProductOutput = nameof(ManufacturingByProductOutput);
+        public static readonly string ManufacturingComponentInventory = nameof(ManufacturingComponentInventory);
+        public static readonly string ManufacturingFinishedGoods = nameof(ManufacturingFinishedGoods);
+        public static readonly string ManufacturingInKind = nameof(ManufacturingInKind);
+        public static readonly string ManufacturingInKindMfg = nameof(ManufacturingInKindMfg);
+        public static readonly string ManufacturingLabor = nameof(ManufacturingLabor);
+        public static readonly string ManufacturingRetainedAdjust = nameof(ManufacturingRetainedAdjust);
+        public static readonly string ManufacturingWasteLoss = nameof(ManufacturingWasteLoss);
+        public static readonly string PartyCustomer = nameof(PartyCustomer);
+        public static readonly string PartySupplier = nameof(PartySupplier);
+        public static readonly string PaymentFee = nameof(PaymentFee);
+        public static readonly string PersonalRefundC = nameof(PersonalRefundC);
+        public static readonly string PosInventoryMovement = nameof(PosInventoryMovement);
+        public static readonly string ProductCost = nameof(ProductCost);
+        public static readonly string ProductPurchase = nameof(ProductPurchase);
+        public static readonly string ProductRevenue = nameof(ProductRevenue);
+        public static readonly string ProgressBilling = nameof(ProgressBilling);
+        public static readonly string ProgressExecution = nameof(ProgressExecution);
+        public static readonly string ProgressExecutionRevenue = nameof(ProgressExecutionRevenue);
+        public static readonly string PurchasesToReceipt = nameof(PurchasesToReceipt);
+        public static readonly string ReceiptFee = nameof(ReceiptFee);
+        public static readonly string ReceiptFeeCost = nameof(ReceiptFeeCost);
+        public static readonly string ReceiptFinanceFee = nameof(ReceiptFinanceFee);
+        public static readonly string ReceiptInspectionRejected = nameof(ReceiptInspectionRejected);
+        public static readonly string RetainedEarnings = nameof(RetainedEarnings);
+        public static readonly string SalesAllowance = nameof(SalesAllowance);
+        public static readonly string SalesDeliveryRevenue = nameof(SalesDeliveryRevenue);
+        public static readonly string SalesExport = nameof(SalesExport);
+        public static readonly string SalesTax = nameof(SalesTax);
+        public static readonly string ServiceCost = nameof(ServiceCost);
+        public static readonly string ServiceCost2 = nameof(ServiceCost2);
+        public static readonly string ServiceEquipmentPurchase = nameof(ServiceEquipmentPurchase);
+        public static readonly string ServiceMaintenanceCost = nameof(ServiceMaintenanceCost);
+        public static readonly string ServiceRevenue = nameof(ServiceRevenue);
+        public static readonly string ServiceRevenueUnearned = nameof(ServiceRevenueUnearned);
+        public static readonly string ServicesRevenue = nameof(ServicesRevenue);
+        public static readonly string ShippingHandlingCost = nameof(ShippingHandlingCost);
+        public static readonly string ShippingHandlingExpense = nameof(ShippingHandlingExpense);
+        public static readonly string ShippingRevenue = nameof(ShippingRevenue);
+        public static readonly string ShortageSurplus = nameof(ShortageSurplus);
+        public static readonly string StockIn = nameof(StockIn);
+        public static readonly string StockOut = nameof(StockOut);
+        public static readonly string SupplierPayableOurs = nameof(SupplierPayableOurs);
+        public static readonly string TransferCost = nameof(TransferCost);
+        public static readonly string TransferLabor = nameof(TransferLabor);
+        public static readonly string TransferRevenue = nameof(TransferRevenue);
+        public static readonly string WarrantyRevenue = nameof(WarrantyRevenue);
+        public static readonly string WarrantyServiceCost = nameof(WarrantyServiceCost);
+        public static readonly string WithholdingTaxApplied = nameof(WithholdingTaxApplied);
+        public static readonly string WithholdingTaxAssigned = nameof(WithholdingTaxAssigned);
+        public static readonly string WithholdingTaxReceivable = nameof(WithholdingTaxReceivable);
+        public static readonly string WorkProgressNumbers = nameof(WorkProgressNumbers);
+
+        /// <summary>
         /// The string value, not the field name, is the role key, and lookups compare it ordinally.
         /// Renaming a field is harmless, but changing a value breaks any match against the old
         /// value. Const values are copied into referencing assemblies at compile time, so those
