@@ -17,6 +17,13 @@ namespace RalveDor
 {
     public partial class Account
     {
+        // Quick rule keys and the cost-center form key named by the CPA office integration; their
+        // stored values are not in the repo, so each is its own name (callers fall back to codes).
+        public const string QUICK_KEY_CLIENTS_DISTRIBUTORS = nameof(QUICK_KEY_CLIENTS_DISTRIBUTORS);
+        public const string QUICK_KEY_OTHER_OPERATING_REVENUE = nameof(QUICK_KEY_OTHER_OPERATING_REVENUE);
+        public const string QUICK_KEY_SALES_PURCHASES = nameof(QUICK_KEY_SALES_PURCHASES);
+        public const string KOSOT_TBL = nameof(KOSOT_TBL);
+
         // Party/role account families — resolved per the active chart via UasChartMap.
         public static string[] CustomerAccountPrefixes
         {

@@ -22,6 +22,8 @@ namespace RalveDor
         public const string StatusPermanent = "دائمي";
         public const string StatusPosted = "مرحل";
         public const string StatusClosed = "مقفل";
+        /// <summary>Journal movement type of sales entries; hidden, so its own name.</summary>
+        public const string REGS_UMODTY_Sales = nameof(REGS_UMODTY_Sales);
         public const string VersionStampColumn = "DocVersionStamp";
         private const int RegHeadNotesMaxLength = 500;
         private const int RegNotesMaxLength = 500;

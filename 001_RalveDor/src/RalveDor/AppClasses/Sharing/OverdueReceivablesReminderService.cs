@@ -316,7 +316,7 @@ namespace RalveDor.AppClasses.Sharing
         {
             if (c == null) return string.Empty;
             return MelroliaWhatsAppTemplateService.Render(
-                MelroliaWhatsAppTemplateService.OverdueReceivables,
+                MelroliaWhatsAppTemplateService.KeyOverdueDebtor,
                 BuildTemplateVariables(c),
                 customTemplateOverride);
         }
@@ -422,7 +422,7 @@ namespace RalveDor.AppClasses.Sharing
                         {
                             Dictionary<string, string> vars = BuildTemplateVariables(candidate);
                             string message = MelroliaWhatsAppTemplateService.Render(
-                                MelroliaWhatsAppTemplateService.OverdueReceivables,
+                                MelroliaWhatsAppTemplateService.KeyOverdueDebtor,
                                 vars,
                                 customTemplateOverride);
 
@@ -430,7 +430,7 @@ namespace RalveDor.AppClasses.Sharing
                                 normalized,
                                 message,
                                 false,
-                                MelroliaWhatsAppTemplateService.OverdueReceivables,
+                                MelroliaWhatsAppTemplateService.KeyOverdueDebtor,
                                 vars);
 
                             outcome.Sent++;

@@ -273,7 +273,7 @@ namespace RalveDor.AppClasses.Sharing
         {
             var variables = BuildOfferVariables(partyName, offerBodyText);
             return MelroliaWhatsAppTemplateService.Render(
-                MelroliaWhatsAppTemplateProfile.PromoOffer,
+                MelroliaWhatsAppTemplateService.KeyPromoOffer,
                 variables,
                 customFullTemplate);
         }
@@ -360,7 +360,7 @@ namespace RalveDor.AppClasses.Sharing
                         {
                             var variables = BuildOfferVariables(recipient.AccountName, offerBodyText);
                             string message = MelroliaWhatsAppTemplateService.Render(
-                                MelroliaWhatsAppTemplateProfile.PromoOffer,
+                                MelroliaWhatsAppTemplateService.KeyPromoOffer,
                                 variables,
                                 customFullTemplate);
 
@@ -371,7 +371,7 @@ namespace RalveDor.AppClasses.Sharing
                                     message,
                                     attachmentPath,
                                     false,
-                                    MelroliaWhatsAppTemplateProfile.PromoOffer,
+                                    MelroliaWhatsAppTemplateService.KeyPromoOffer,
                                     variables);
                             }
                             else
@@ -380,7 +380,7 @@ namespace RalveDor.AppClasses.Sharing
                                     phone,
                                     message,
                                     false,
-                                    MelroliaWhatsAppTemplateProfile.PromoOffer,
+                                    MelroliaWhatsAppTemplateService.KeyPromoOffer,
                                     variables);
                             }
 

@@ -23,6 +23,9 @@ namespace RalveDor.AppClasses.Sharing
         public const string ModeCloudApi = "CloudApi";
         public const string ModeHttpGateway = "HttpGateway";
         public const string ModeLocal = "Local";
+        /// <summary>Run-log statuses of the automated sends.</summary>
+        public const string SyncStatusSuccess = "Success";
+        public const string SyncStatusFailed = "Failed";
 
         /// <summary>
         /// CF_HDROP is the Windows file-list clipboard format. Clipboard memory must be allocated
