@@ -274,7 +274,7 @@ namespace RalveDor.AppForms.Settings
 
             // Close is deferred through BeginInvoke instead of being called while Shown is still
             // being handled.
-            if (!Permission.PermissionUI.EnsureCanView(Name, this))
+            if (!RalveDor.Permission.PermissionUI.EnsureCanView(Name, this))
             {
                 BeginInvoke(new Action(Close));
                 return;

@@ -117,7 +117,7 @@ namespace RalveDor.AppForms.Settings
             // access.
             if (!AppConfigService.CanCreateDatabases(cfg))
             {
-                if (!PermissionUI.EnsureCanView(Permission.PermissionNames.PortfolioAccess, this))
+                if (!PermissionUI.EnsureCanView(RalveDor.Permission.PermissionNames.PortfolioAccess, this))
                 {
                     return;
                 }
@@ -131,7 +131,7 @@ namespace RalveDor.AppForms.Settings
                 return;
             }
 
-            if (!PermissionUI.EnsureCanView(Permission.PermissionNames.PortfolioCreateDatabase, this))
+            if (!PermissionUI.EnsureCanView(RalveDor.Permission.PermissionNames.PortfolioCreateDatabase, this))
             {
                 return;
             }
@@ -196,7 +196,7 @@ namespace RalveDor.AppForms.Settings
                 return;
             }
 
-            if (!PermissionUI.EnsureCanView(Permission.PermissionNames.PortfolioAccess, this))
+            if (!PermissionUI.EnsureCanView(RalveDor.Permission.PermissionNames.PortfolioAccess, this))
             {
                 return;
             }

@@ -38,7 +38,7 @@ namespace RalveDor.AppForms.Settings
         /// Unlike the direct check above, this goes through the shared helper, which also consults
         /// RequireSupervisorEdit. The buttons and grid use this one.
         /// </summary>
-        private bool CanPostRevaluation => Permission.PermissionUI.HasDirectOrSupervisor(_pr, x => x.CanPost || x.CanApprove, x => x.RequireSupervisorEdit);
+        private bool CanPostRevaluation => RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(_pr, x => x.CanPost || x.CanApprove, x => x.RequireSupervisorEdit);
 
         private void RefreshPermissionState()
         {
@@ -59,7 +59,7 @@ namespace RalveDor.AppForms.Settings
         }
         private bool EnsurePostAllowed()
         {
-            return Permission.PermissionUI.EnsureAllowed(_pr, x => x.CanPost || x.CanApprove, x => x.RequireSupervisorEdit,
+            return RalveDor.Permission.PermissionUI.EnsureAllowed(_pr, x => x.CanPost || x.CanApprove, x => x.RequireSupervisorEdit,
                 nameof(FrmCurrencyRevaluation), "تثبيت", this, msg =>
                 {
                     MessageBox.Show(this, msg, "عرض", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -74,7 +74,7 @@ namespace RalveDor.AppForms.Settings
 
         private void FrmCurrencyRevaluation_Load(object sender, EventArgs e)
         {
-            _pr = Permission.PermissionService.For(this.Name);
+            _pr = RalveDor.Permission.PermissionService.For(this.Name);
             // A missing permission record leaves the screen open. Only a record that explicitly
             // lacks view rights closes it.
             if (_pr != null && !_pr.CanView)

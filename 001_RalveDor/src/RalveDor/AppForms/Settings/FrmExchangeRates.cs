@@ -32,7 +32,7 @@ namespace RalveDor.AppForms.Settings
         /// not stored here.
         /// </summary>
         private RalveDor.Permission.PermissionRecord PR =>
-            _pr ?? Permission.PermissionService.For(Name);
+            _pr ?? RalveDor.Permission.PermissionService.For(Name);
 
         #endregion
 
@@ -142,7 +142,7 @@ namespace RalveDor.AppForms.Settings
             base.OnShown(e);
 
             // صلاحيات العرض أولاً
-            _pr = Permission.PermissionService.For(Name);
+            _pr = RalveDor.Permission.PermissionService.For(Name);
             // Closes before ApplyScreenPermissions runs, so the buttons are never enabled for a
             // user without view rights.
             if (!PR.CanView)

@@ -43,6 +43,13 @@ namespace RalveDor.AppForms.Settings
             public FrameworkElement CachedShell;
             public string SearchCorpus;
             public string QuickCorpus;
+
+            /// <summary>A section is known by its title.</summary>
+            public string Id => Title;
+            /// <summary>The screen that opens this section on its own.</summary>
+            public string ScreenKey => StandaloneScreenKey;
+            /// <summary>True once the section's controls have been built.</summary>
+            public bool IsCreated => CachedContent != null;
         }
 
         private sealed class ComboItem

@@ -166,11 +166,10 @@ namespace RalveDor.AppForms.Settings
             var root = new StackPanel();
             root.Children.Add(FormKit.SectionTitle(UiStrings.hdv()));
             var body = new StackPanel();
-            var receivableHints = RalveDor.AppClasses.Accounts.Chart.UasProvisionFamilies.Receivables;
             // The default scope and the always-excluded list are joined with different separators
             // because they appear in separate parts of the label and hint.
-            var defaultScope = receivableHints.DefaultScope.Join(UiStrings.ld());
-            var defaultExcluded = receivableHints.AlwaysExcluded.Join(UiStrings.Lh());
+            var defaultScope = RalveDor.AppClasses.Accounts.Chart.UasProvisionFamilies.Receivables.DefaultScope.Join(UiStrings.ld());
+            var defaultExcluded = RalveDor.AppClasses.Accounts.Chart.UasProvisionFamilies.Receivables.AlwaysExcluded.Join(UiStrings.Lh());
             var field = FormKit.Field(UiStrings.hdW() + defaultScope + UiStrings.EU(), out var txt);
             txt.Text = MelroliaSettingsService.GetString(UiStrings.CmY(), string.Empty);
             body.Children.Add(field);

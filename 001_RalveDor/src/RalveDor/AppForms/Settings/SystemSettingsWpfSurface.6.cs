@@ -363,7 +363,7 @@ namespace RalveDor.AppForms.Settings
         /// them. It is redisplayed at once only when it is the selected section.
         /// </summary>
         private void RefreshSelectedSection() {
-            var secSetup = _sections.FirstOrDefault(x => x.Id == qut.eJm());
+            var secSetup = _sections.FirstOrDefault(x => x.Id == Localization2.UiStrings.eJm());
             if (secSetup != null) {
                 secSetup.CachedContent = null; 
                 secSetup.CachedShell = null; 

@@ -73,10 +73,10 @@ namespace RalveDor.AppForms.Settings
                 else
                 {
                     ExtraFamilyFilter filter = new ExtraFamilyFilter();
-                    filter.probe = probe;
+                    filter.Probe = probe;
                     // Kept families are sorted into three lists by the probe and filter
                     // predicates. A line is added only for a list that is not empty.
-                    filter.inUse = decision.KeptFamilies.Where(filter.probe.IsInUse).ToList();
+                    filter.inUse = decision.KeptFamilies.Where(filter.Probe.IsInUse).ToList();
                     filter.extra = decision.KeptFamilies.Where(filter.IsExtraOnly).ToList();
                     List<string> unclaimed = decision.KeptFamilies.Where(filter.IsUnclaimed).ToList();
                     if (filter.inUse.Count > 0)
