@@ -29,6 +29,14 @@ namespace RalveDor.AppClasses.Sharing
         public const string KeySalarySlip = "SalarySlip";
         public const string KeyPromoOffer = "PromoOffer";
 
+        /// <summary>Tokens the overdue reminder fills: the account, customer and amount tokens are the
+        /// templates' own placeholders; the unpaid days and last payment have none, so each is its own name.</summary>
+        public const string TokenAccountName = "{{اسم_الحساب}}";
+        public const string TokenCustomerName = "{{اسم_الزبون}}";
+        public const string TokenBalanceBC = "{{القيمة}}";
+        public const string TokenUnpaidDays = nameof(TokenUnpaidDays);
+        public const string TokenLastPaymentDate = nameof(TokenLastPaymentDate);
+
         /// <summary>
         /// Placeholders lists what a body may use, while MetaOrderedPlaceholders gives the order of
         /// the parameters sent with the Meta template. The two lists differ per type.

@@ -20,6 +20,10 @@ namespace RalveDor.AppClasses.Sharing
     {
         public const string RunKindOverdue = "OverdueDebtors";
 
+        /// <summary>Parameter names shared with the campaign service's promo-preference insert.</summary>
+        public const string UserParameterName = "@UserID";
+        public const string AccountIdParameterName = "@AccountId";
+
         public const string TriggerManual = "Manual";
         public const string TriggerDaily = "Daily";
         public const string TriggerStartup = "Startup";

@@ -403,8 +403,8 @@ namespace RalveDor.AppForms.Attachments
                             SourceType = sourceType,
                             FileCategory = DocumentFileCategory.Document,
                             StorageMode = string.IsNullOrWhiteSpace(userCopy)
-                                ? DocumentAttachmentStorageMode.SystemManaged
-                                : DocumentAttachmentStorageMode.Both
+                                ? DocumentAttachmentStorageMode.SystemOnly
+                                : DocumentAttachmentStorageMode.SystemAndUser
                         })).ConfigureAwait(true);
                         break;
                 }

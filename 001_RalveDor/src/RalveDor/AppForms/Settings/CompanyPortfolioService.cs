@@ -25,6 +25,12 @@ namespace RalveDor.AppForms.Settings
     {
         private const string DbPrefix = "daqiq_";
 
+        // Statements CreateDatabaseWpfSurface runs through this service; their text is not in the
+        // repo, so each is its own name and the query fails at run time.
+        internal const string UpdateSettingSql = nameof(UpdateSettingSql);
+        internal const string InsertSettingSql = nameof(InsertSettingSql);
+        internal const string ResetTransactionalDataSql = nameof(ResetTransactionalDataSql);
+
         /// <summary>خريطة نطق الأحرف العربية/الكردية والأرقام الشرقية إلى محارف لاتينية.</summary>
         private static readonly Dictionary<char, string> PhoneticMap = new Dictionary<char, string>
         {
@@ -1139,6 +1145,39 @@ namespace RalveDor.AppForms.Settings
                 "FinancialPackageSignatorySlotsV2",
                 managerSb.ToString(),
                 "امتداد قائمة المدققين والموقعين في القوالب المالية");
+        }
+    }
+
+    /// <summary>The program's identity as its files on disk name it.</summary>
+    internal static class ApplicationIdentityService
+    {
+        /// <summary>The folder under the user's application data, as the backup service names it.</summary>
+        internal const string CurrentProductName = "Melrolia";
+        internal const string PendingDatabaseSwitchFileName = nameof(PendingDatabaseSwitchFileName);
+    }
+
+    /// <summary>Database names made from a company name, unique on the server.</summary>
+    internal static class DaqiqDatabaseNaming
+    {
+        /// <summary>prefix + slug of the company name; "_2", "_3"... is added while the name is taken.</summary>
+        internal static string GenerateUniqueFromCompanyName(string adminConnStr, string companyName, string prefix)
+        {
+            string baseName = (prefix ?? string.Empty) + CompanyPortfolioService.TransliterateCompanyToSlug(companyName);
+            var taken = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            using (var con = new MySqlConnection(adminConnStr))
+            using (var cmd = new MySqlCommand("SELECT SCHEMA_NAME FROM information_schema.SCHEMATA WHERE SCHEMA_NAME LIKE @pattern", con))
+            {
+                cmd.Parameters.AddWithValue("@pattern", baseName.Replace("_", "\\_") + "%");
+                con.Open();
+                using (var reader = cmd.ExecuteReader())
+                {
+                    while (reader.Read()) taken.Add(reader.GetString(0));
+                }
+            }
+            string name = baseName;
+            for (int suffix = 2; taken.Contains(name); suffix++)
+                name = baseName + "_" + suffix.ToString(CultureInfo.InvariantCulture);
+            return name;
         }
     }
 }

@@ -119,6 +119,18 @@ namespace RalveDor.AppForms.Settings
             TrySelectDb(lastUsed);
         }
 
+        /// <summary>Shows a company name fetched for one database card.</summary>
+        public void UpdateCompanyName(string dbName, string companyName)
+        {
+            var card = (_cards.ItemsSource as IEnumerable<DbCardModel>)?.FirstOrDefault(c => string.Equals(c.DbName, dbName, StringComparison.OrdinalIgnoreCase));
+            if (card == null) return;
+            card.CompanyName = companyName;
+            _cards.Items.Refresh();
+        }
+
+        /// <summary>All names are fetched: the list is redrawn once more with them.</summary>
+        public void CompleteCompanyNames() => _cards.Items.Refresh();
+
         public bool TrySelectDb(string dbName)
         {
             var card = (_cards.ItemsSource as IEnumerable<DbCardModel>)?.FirstOrDefault(c => string.Equals(c.DbName, dbName, StringComparison.OrdinalIgnoreCase));

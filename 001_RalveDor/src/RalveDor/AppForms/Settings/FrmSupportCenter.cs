@@ -99,7 +99,6 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Ui,
                     "TAB_SupportCenter_SystemLogs",
                     Name,
-                    triggeredBy: DaqiqErrorTriggeredBy.User,
                     severity: DaqiqErrorSeverity.Error);
                 Classes.ClsMain.Instance.ShowErrorAlert(LanguageManager.GetString("ErrorOccurred"));
             }

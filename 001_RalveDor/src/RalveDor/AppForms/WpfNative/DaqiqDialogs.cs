@@ -38,6 +38,9 @@ namespace RalveDor.AppForms.WpfNative
         public const string YesText = "نعم";
         public const string NoText = "لا";
         public const string CancelText = "إلغاء";
+        // Choice labels of the attachment delete dialog; their text is not in the repo, so each is its own name.
+        public const string DeleteLinkOnlyLabel = nameof(DeleteLinkOnlyLabel);
+        public const string DeleteLinkAndFileLabel = nameof(DeleteLinkAndFileLabel);
         public const string SaveText = "حفظ";
         public const string DiscardText = "تجاهل";
         public const string RetryText = "إعادة المحاولة";
