@@ -352,6 +352,10 @@ namespace RalveDor.Models
             }
         }
 
+        /// <summary>Writes one value for the signed-in user, with no reason text.</summary>
+        public static void SetValue(string key, object value) =>
+            Set(key, value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), App.AppSettings2.Default.CurrentUserID, null);
+
         /// <summary>
         /// كتابة قيمة واحدة + سجل تدقيق (قديم/جديد/سبب/مستخدم) — لا يُحفظ إلا عند تغيّر فعلي.
         /// </summary>

@@ -528,6 +528,14 @@ namespace RalveDor.Models
                     }
                 }
 
+                /// <summary>Stores the profile; when asked, the per-document preview overrides of this profile are cleared too.</summary>
+                public static void SaveProfile(string key, PrintConfig cfg, bool clearScopePreviewOverride)
+                {
+                    SetProfile(key, cfg);
+                    if (clearScopePreviewOverride)
+                        DaqiqDocumentPrintSettings.ClearPreviewOverridesForProfile(key);
+                }
+
                 public static void SetProfile(string key, PrintConfig cfg)
                 {
                     if (string.IsNullOrWhiteSpace(key)) return;

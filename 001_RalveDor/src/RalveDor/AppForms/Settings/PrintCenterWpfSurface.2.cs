@@ -241,7 +241,7 @@ namespace RalveDor.AppForms.Settings
                     // Turning the master switch on always selects BLx, never BLX. Turning it off
                     // selects BLw.
                     string m = on ? UiStrings.BLx() : UiStrings.BLw();
-                    SaveWithToast(UiStrings.IBU(), () => MelroliaPrintCenterService.SetCustomerSplitMode(m));
+                    SaveWithToast(UiStrings.IBU(), () => MelroliaPrintCenterService.SaveCustomerSplitMode(m));
                     // The segment is refreshed from the service after saving, so it shows what the
                     // service now holds rather than the value just requested.
                     setSplitModeSegment?.Invoke(MelroliaPrintCenterService.GetCustomerSplitMode());
@@ -256,7 +256,7 @@ namespace RalveDor.AppForms.Settings
                     new KeyValuePair<string, string>(UiStrings.IBw(), UiStrings.BLw())
                 },
                 splitMode,
-                v => SaveWithToast(UiStrings.IBX(), () => MelroliaPrintCenterService.SetCustomerSplitMode(v)),
+                v => SaveWithToast(UiStrings.IBX(), () => MelroliaPrintCenterService.SaveCustomerSplitMode(v)),
                 out setSplitModeSegment, _canEdit);
             stack.Children.Add(ControlFactory.CreateSettingRow(UiStrings.IBX(), UiStrings.IBx(), splitModeCard,
                 AppearanceLayout.Company, true, null));
@@ -268,7 +268,7 @@ namespace RalveDor.AppForms.Settings
                     new KeyValuePair<string, string>(UiStrings.IBy(), UiStrings.BLz())
                 },
                 MelroliaPrintCenterService.GetCustomerSplitGrouping(),
-                v => SaveWithToast(UiStrings.IBZ(), () => MelroliaPrintCenterService.SetCustomerSplitMasterGrouping(v)),
+                v => SaveWithToast(UiStrings.IBZ(), () => MelroliaPrintCenterService.SaveCustomerSplitGrouping(v)),
                 out setGroupingSegment, _canEdit);
             stack.Children.Add(ControlFactory.CreateSettingRow(UiStrings.IBZ(), UiStrings.IBz(), groupingCard,
                 AppearanceLayout.Company, true, null));
@@ -276,13 +276,13 @@ namespace RalveDor.AppForms.Settings
             stack.Children.Add(ControlFactory.CreateSettingRowWithToggle(
                 UiStrings.IbA(), UiStrings.Iba(),
                 MelroliaPrintCenterService.GetCustomerSplitShowPrices(),
-                on => SaveWithToast(UiStrings.IbA(), () => MelroliaPrintCenterService.SetCustomerSplitShowPrices(on)),
+                on => SaveWithToast(UiStrings.IbA(), () => MelroliaPrintCenterService.SaveCustomerSplitShowPrices(on)),
                 out tglShowPrices, AppearanceLayout.Company, _canEdit, true, null));
 
             stack.Children.Add(ControlFactory.CreateSettingRowWithToggle(
                 UiStrings.IbB(), UiStrings.Ibb(),
                 MelroliaPrintCenterService.GetFastFoodAutoOrderNoInNormalMode(),
-                on => SaveWithToast(UiStrings.IbB(), () => MelroliaPrintCenterService.SetFastFoodAutoOrderNoInNormalMode(on)),
+                on => SaveWithToast(UiStrings.IbB(), () => MelroliaPrintCenterService.SaveFastFoodAutoOrderNoInNormalMode(on)),
                 out tglFastFoodAuto, AppearanceLayout.Company, _canEdit, false, null));
 
             var pbRow = new WrapPanel { Margin = new Thickness(0, 10, 0, 2) };
@@ -363,7 +363,7 @@ namespace RalveDor.AppForms.Settings
                     new KeyValuePair<string, string>(UiStrings.Ibf(), UiStrings.BLS())
                 },
                 MelroliaPrintCenterService.GetRestaurantNormalModeBehavior(),
-                v => SaveWithToast(UiStrings.IbG(), () => MelroliaPrintCenterService.SetRestaurantNormalModeBehavior(v)),
+                v => SaveWithToast(UiStrings.IbG(), () => MelroliaPrintCenterService.SaveRestaurantNormalModeBehavior(v)),
                 out setNormalBehaviorSeg, _canEdit);
             stack.Children.Add(ControlFactory.CreateSettingRow(UiStrings.IbG(), UiStrings.Ibg(), behaviorCard,
                 AppearanceLayout.Company, true, null));
@@ -384,7 +384,7 @@ namespace RalveDor.AppForms.Settings
                 // Same guard as the template combo: the reset's SelectComboBoxValue does not
                 // trigger a second save.
                 if (tp == null || IsSameText(tp, MelroliaPrintCenterService.GetRestaurantAutoCopyMode())) return;
-                SaveWithToast(UiStrings.IbH(), () => MelroliaPrintCenterService.SetRestaurantAutoCopyMode(tp));
+                SaveWithToast(UiStrings.IbH(), () => MelroliaPrintCenterService.SaveRestaurantAutoCopyMode(tp));
             };
 
             stack.Children.Add(ControlFactory.CreateSectionHeading(UiStrings.Ibj()));

@@ -403,9 +403,7 @@ namespace RalveDor.AppForms.Settings
                 first.Children.Add(_txtDiagnostics);
                 AddTab(PrintCenterWpfMessages.ReceiptPrintersCardTitle, ControlFactory.WrapInScrollViewer(first));
                 _financialTemplateTab = AddTab(PrintCenterWpfMessages.ReceiptSettingsCardTitle, BuildColumns());
-                AddTab(PrintCenterWpfMessages.PrinterLabel, ControlFactory.WrapInScrollViewer(BuildPrintSettingsPanel()));
-                if (HasSectorGroup())
-                    _restaurantTab = AddTab(Localization2.UiStrings.Ibe(), ControlFactory.WrapInScrollViewer(BuildRestaurantPrintPanel()));
+                _restaurantTab = AddTab(PrintCenterWpfMessages.PrinterLabel, BuildPrintSettingsPanel());
                 InitializeRows();
                 BuildDiagnosticsText();
             });
@@ -461,6 +459,91 @@ namespace RalveDor.AppForms.Settings
         private static bool IsSameText(string a, string b) =>
             string.Equals((a ?? string.Empty).Trim(), (b ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>One row per printed document: its template, printer, copies and preview.</summary>
+        private UIElement BuildDocumentLayoutSection()
+        {
+            var section = new StackPanel();
+            section.Children.Add(CreateHeaderRow());
+            section.Children.Add(CreateTemplateRow(PrintCenterWpfMessages.PosTemplateLabel, MelroliaPrintTemplateCatalog.PosReceiptTemplates,
+                DaqiqPrintCenterService.GetPosGeneralTemplateCode, SetPosTemplate,
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), ReloadPosTemplate));
+            section.Children.Add(CreateTemplateRow(Localization2.UiStrings.Ibe(), MelroliaPrintTemplateCatalog.RestaurantInvoiceTemplates,
+                DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode, SetRestaurantTemplate,
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), ReloadRestaurantTemplate));
+            section.Children.Add(CreateTemplateRow(nameof(InvoiceTemplateSettingsService.ReadArabic), MelroliaPrintTemplateCatalog.ArabicInvoiceTemplates,
+                InvoiceTemplateSettingsService.ReadArabic, InvoiceTemplateSettingsService.SaveArabic,
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadArabic()), LoadArabicInvoiceTemplate));
+            section.Children.Add(CreateTemplateRow(nameof(InvoiceTemplateSettingsService.ReadForeign), MelroliaPrintTemplateCatalog.ForeignInvoiceTemplates,
+                InvoiceTemplateSettingsService.ReadForeign, InvoiceTemplateSettingsService.SaveForeign,
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadForeign()), LoadForeignInvoiceTemplate));
+            return section;
+        }
+
+        /// <summary>The paper a profile prints on; a blank size is the profiles' A4 default.</summary>
+        private static string ResolveDocumentKey(string reportSize) =>
+            string.IsNullOrWhiteSpace(reportSize) ? "A4" : reportSize.Trim();
+
+        private static List<DaqiqDocumentPrintBinding> GetActiveDocuments() => DaqiqPrintCenterService.LoadBindings();
+
+        private string[] GetInstalledPrinters() => InstalledPrinterDiscovery.GetInstalledPrinterNames();
+
+        /// <summary>Only the templates that fit the current sale mode, plus the stored one so it stays selectable.</summary>
+        private static IEnumerable<MelroliaPrintTemplateOption> FilterTemplatesForMode(IEnumerable<MelroliaPrintTemplateOption> templates, string currentCode)
+        {
+            bool restaurant = HasSectorGroup();
+            return (templates ?? Enumerable.Empty<MelroliaPrintTemplateOption>())
+                .Where(t => restaurant || !MelroliaPrintCenterService.IsRestaurantTemplateCode(t.Value) || IsSameText(t.Value, currentCode));
+        }
+
+        private void SavePosGeneralTemplate()
+        {
+            if (_loading || _cboPosGeneralTab2 == null) return;
+            string code = ControlFactory.GetComboBoxValue(_cboPosGeneralTab2);
+            if (string.IsNullOrWhiteSpace(code)) return;
+            SaveWithToast(PrintCenterWpfMessages.PosTemplateLabel, () => SetPosTemplate(code));
+        }
+
+        private void SaveSelectedReceiptTemplateSetting()
+        {
+            string code = _cboPosGeneralTab2 == null ? null : ControlFactory.GetComboBoxValue(_cboPosGeneralTab2);
+            if (!string.IsNullOrWhiteSpace(code) && !IsSameText(code, DaqiqPrintCenterService.GetPosGeneralTemplateCode()))
+                SetPosTemplate(code);
+        }
+
+        /// <summary>The receipt profile's printer, copies and margins are applied to every roll profile.</summary>
+        private void ApplyCurrentReceiptSettings(object sender, RoutedEventArgs e)
+        {
+            PrintConfig receipt = BuildPrintConfig(ReceiptProfiles.ReceiptKey);
+            SaveWithToast(PrintCenterWpfMessages.ApplyCurrentReceiptButton, () =>
+            {
+                foreach (string key in PrintProfiles.AllStandardProfileKeys.Where(k => !IsSameText(k, ReceiptProfiles.ReceiptKey) && MelroliaPrintTargetResolver.IsRollProfileKey(k)))
+                {
+                    PrintConfig cfg = BuildPrintConfig(key);
+                    cfg.PrinterName = receipt.PrinterName;
+                    cfg.Copies = receipt.Copies;
+                    cfg.MarginLeftMm = receipt.MarginLeftMm;
+                    cfg.MarginRightMm = receipt.MarginRightMm;
+                    cfg.MarginTopMm = receipt.MarginTopMm;
+                    cfg.MarginBottomMm = receipt.MarginBottomMm;
+                    PrintProfiles.SaveProfile(key, cfg, false);
+                }
+            });
+            InitializeRows();
+        }
+
+        /// <summary>The POS receipt profile and the template it prints.</summary>
+        private static class ReceiptProfiles
+        {
+            internal const string ReceiptKey = PrintProfiles.Keys.Invoice_POS;
+            internal static string SelectedPosCode => DaqiqPrintCenterService.GetPosGeneralTemplateCode();
+        }
+
+        /// <summary>The default paper of a profile.</summary>
+        private static class ReportSize
+        {
+            internal static string For(string profileKey) => PrintProfiles.DefaultReportSizeForProfile(profileKey);
+        }
+
         private static bool IsPosEnabled() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsPosVisible();
 
         private static bool HasSectorGroup() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsRestaurantSaleModesVisible();
@@ -468,5 +551,61 @@ namespace RalveDor.AppForms.Settings
         private static bool HasPosOrSectorGroup() => IsPosEnabled() || HasSectorGroup();
 
         private static bool IsBarcodeLabelsEnabled() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsBarcodeLabelsVisible();
+    }
+
+    /// <summary>The printers installed on this machine, by name.</summary>
+    internal static class InstalledPrinterDiscovery
+    {
+        internal static string[] GetInstalledPrinterNames()
+        {
+            try
+            {
+                return System.Drawing.Printing.PrinterSettings.InstalledPrinters.Cast<string>().ToArray();
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                return new string[0];
+            }
+        }
+    }
+
+    /// <summary>Test prints of the print center.</summary>
+    internal static class PrintCenterWpfTester
+    {
+        /// <summary>Prints one page on the profile's printer showing the margin frame, so the paper alignment can be checked.</summary>
+        internal static void RunAlignmentTestPrint(System.Windows.Forms.IWin32Window owner, PrintConfig cfg)
+        {
+            using (var document = new System.Drawing.Printing.PrintDocument())
+            {
+                if (!string.IsNullOrWhiteSpace(cfg?.PrinterName)) document.PrinterSettings.PrinterName = cfg.PrinterName;
+                document.DefaultPageSettings.Landscape = cfg != null && cfg.Landscape;
+                document.PrinterSettings.Copies = (short)Math.Max(1, cfg?.Copies ?? 1);
+                // Margins are stored in millimetres; the page works in hundredths of an inch.
+                Func<int, int> toHundredths = mm => (int)Math.Round(mm * 100 / 25.4);
+                document.DefaultPageSettings.Margins = new System.Drawing.Printing.Margins(
+                    toHundredths(cfg?.MarginLeftMm ?? 0), toHundredths(cfg?.MarginRightMm ?? 0),
+                    toHundredths(cfg?.MarginTopMm ?? 0), toHundredths(cfg?.MarginBottomMm ?? 0));
+                document.PrintPage += (s, e) =>
+                {
+                    e.Graphics.DrawRectangle(System.Drawing.Pens.Black, e.MarginBounds);
+                    using (var font = new System.Drawing.Font(System.Drawing.FontFamily.GenericSansSerif, 9f))
+                        e.Graphics.DrawString(document.PrinterSettings.PrinterName + " " + (cfg?.ReportSize ?? string.Empty), font, System.Drawing.Brushes.Black, e.MarginBounds.Location);
+                    e.HasMorePages = false;
+                };
+                document.Print();
+            }
+        }
+
+        /// <summary>Prints the template when it is an invoice template; any other code gets the alignment page at the given paper.</summary>
+        internal static void Test(System.Windows.Forms.IWin32Window owner, string templateCode, string reportSize)
+        {
+            string code = MelroliaPrintTemplateCatalog.NormalizeTemplateCode(templateCode);
+            if (MelroliaInvoicePrintTemplateService.IsAllowedTemplate(code))
+            {
+                global::App.InvoiceReports.PrintInvoice(code);
+                return;
+            }
+            RunAlignmentTestPrint(owner, new PrintConfig { ReportSize = reportSize });
+        }
     }
 }
