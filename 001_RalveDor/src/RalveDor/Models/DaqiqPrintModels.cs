@@ -8,6 +8,8 @@ namespace RalveDor.Models
         /// A4 is 1 and A5 is 2 here, reversed from SanadPaperSize and DaqiqPaperChoices.
         /// </summary>
         Roll = 0,
+        /// <summary>The receipt roll, as the print center names the roll paper.</summary>
+        ReceiptRoll = Roll,
         A4 = 1,
         A5 = 2,
         Labels = 3

@@ -1076,6 +1076,28 @@ namespace RalveDor.Models
             RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
         }
 
+        /// <summary>The "move the mouse to the print center" flag, kept where SettingsStore.IsPrimaryFlagEnabled reads it.</summary>
+        public static void SaveCenterMousePos(bool enabled)
+        {
+            PersistPrintPreference(UiStrings.HPN(), enabled ? UiStrings.Ro() : UiStrings.RP(), nameof(SaveCenterMousePos));
+            RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
+        }
+
+        /// <summary>Prints the invoice together with its production order (the user's InvPrintChecked setting).</summary>
+        public static void SaveCheckBoxInvWithPro(bool enabled)
+        {
+            AppSettings2.Default.InvPrintChecked = enabled;
+            AppSettings2.Default.Save();
+            RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
+        }
+
+        /// <summary>Production orders print for all employees, not only the signed-in one.</summary>
+        public static void SavePrintAllEmployees(bool enabled)
+        {
+            DaqiqSettingsService.SetValue(RalveDor.Models.PrintSessionContext.PrintAllEmployeesSettingKey, enabled);
+            RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
+        }
+
         public static bool IsEffectiveRestaurantSaleMode(int saleModeId)
         {
             if (!MelroliaBusinessTypeService.IsRestaurantSaleModesVisible())

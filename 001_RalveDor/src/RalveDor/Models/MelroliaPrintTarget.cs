@@ -112,6 +112,8 @@ namespace RalveDor.Models
             return target;
         }
 
+        public static MelroliaPrintTarget Resolve(XtraReport rpt, string profileKey) => Resolve(rpt, profileKey, null);
+
         public static MelroliaPrintTarget Resolve(XtraReport rpt, string profileKey, MelroliaPrintOverrides overrides)
         {
             MelroliaPrintPaper paper = ResolveReportPaper(rpt, profileKey);

@@ -608,4 +608,22 @@ namespace RalveDor.AppForms.Settings
             RunAlignmentTestPrint(owner, new PrintConfig { ReportSize = reportSize });
         }
     }
+
+    /// <summary>Saves the user settings for the print center; a failure is logged and reported as false.</summary>
+    internal static class PrintCenterSafeRunner
+    {
+        internal static bool TrySaveSettings(string source, string operation, string description)
+        {
+            try
+            {
+                AppSettings2.Default.Save();
+                return true;
+            }
+            catch (Exception ex)
+            {
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Printing, operation, source, null, description);
+                return false;
+            }
+        }
+    }
 }
