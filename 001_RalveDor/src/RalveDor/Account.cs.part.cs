@@ -23,6 +23,8 @@ namespace RalveDor
         public const string QUICK_KEY_OTHER_OPERATING_REVENUE = nameof(QUICK_KEY_OTHER_OPERATING_REVENUE);
         public const string QUICK_KEY_SALES_PURCHASES = nameof(QUICK_KEY_SALES_PURCHASES);
         public const string KOSOT_TBL = nameof(KOSOT_TBL);
+        /// <summary>The accounts table, as the schema names it.</summary>
+        public const string TBL_Account = "accounts";
 
         // Party/role account families — resolved per the active chart via UasChartMap.
         public static string[] CustomerAccountPrefixes

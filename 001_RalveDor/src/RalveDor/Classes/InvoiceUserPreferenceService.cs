@@ -102,6 +102,9 @@ namespace RalveDor.Classes
             }
         }
 
+        /// <summary>The same, for a mutation written against the settings object.</summary>
+        internal static void RunWithBaseline(Action<AppSettings2> mutation) => RunWithBaseline(() => mutation(AppSettings2.Default));
+
         internal static void RunWithBaseline(Action mutation)
         {
             if (_legacyBaseline == null)

@@ -2236,4 +2236,12 @@ SELECT DISTINCT m.RoleID FROM menus m WHERE m.RoleID IS NOT NULL",
             }
         }
     }
+
+    /// <summary>Display helpers of a business type.</summary>
+    public static class DaqiqBusinessTypeExtensions
+    {
+        /// <summary>The type's title from its definition, else its enum name.</summary>
+        public static string DisplayName(this MelroliaBusinessType type) =>
+            MelroliaBusinessTypeService.GetDefinition(type)?.Title ?? type.ToString();
+    }
 }

@@ -1181,7 +1181,7 @@ namespace RalveDor.AppForms.Settings
                             null,
                             false,
                             global::Messages.MessageTexts.Xe(),
-                            sourceCustomerId: result.ClientAccountId);
+                            sourceDocId: result.ClientAccountId);
                     });
 
                     if (result.FeeJournalHeadId > 0)

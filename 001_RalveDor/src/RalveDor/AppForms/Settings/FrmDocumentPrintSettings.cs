@@ -26,7 +26,11 @@ namespace RalveDor.AppForms.Settings
         public static readonly string AllowanceLeaseRent = nameof(AllowanceLeaseRent);
         public static readonly string AllowanceManufacturingRoyalty = nameof(AllowanceManufacturingRoyalty);
         public static readonly string AllowanceRevenue = nameof(AllowanceRevenue);
-        public static readonly string AllowancesPersonal = nameof(AllowancesPersonal);
+        public static class AllowancesPersonal
+        {
+            public const string NetToUs = nameof(AllowancesPersonal) + "." + nameof(NetToUs);
+            public const string ToUs = nameof(AllowancesPersonal) + "." + nameof(ToUs);
+        }
         public static readonly string AssetMfgRoyaltyAllowance = nameof(AssetMfgRoyaltyAllowance);
         public static readonly string BranchAffiliate = nameof(BranchAffiliate);
         public static readonly string CashCustomer = nameof(CashCustomer);
@@ -55,7 +59,10 @@ namespace RalveDor.AppForms.Settings
         public static readonly string FrynAssetTaxInput = nameof(FrynAssetTaxInput);
         public static readonly string FxLoanUnrealized = nameof(FxLoanUnrealized);
         public static readonly string InventoryPurchase = nameof(InventoryPurchase);
-        public static readonly string LaborMaintenance = nameof(LaborMaintenance);
+        public static class LaborMaintenance
+        {
+            public const string ToUs = nameof(LaborMaintenance) + "." + nameof(ToUs);
+        }
         public static readonly string LetterOfCreditCost = nameof(LetterOfCreditCost);
         public static readonly string LetterOfCreditMargin = nameof(LetterOfCreditMargin);
         public static readonly string LetterOfCreditSupplierSettle = nameof(LetterOfCreditSupplierSettle);

@@ -626,4 +626,38 @@ namespace RalveDor.AppForms.Settings
             }
         }
     }
+
+    /// <summary>Printer connection helpers the print center shares with the system print settings.</summary>
+    internal static class SystemPrintSettingsWpfSurface
+    {
+        private const string LanPrefix = "LAN:";
+
+        /// <summary>"LAN" for a network printer given by address (LAN:host[:port] or an IP address), else "Windows".</summary>
+        internal static string ConnectionModeFor(string printerName) =>
+            string.IsNullOrWhiteSpace(ExtractHost(printerName)) ? "Windows" : Localization2.UiStrings.LAN();
+
+        /// <summary>The host of a network printer address, or empty for a Windows printer name.</summary>
+        internal static string ExtractHost(string printerName)
+        {
+            string name = (printerName ?? string.Empty).Trim();
+            bool lan = name.StartsWith(LanPrefix, StringComparison.OrdinalIgnoreCase);
+            if (lan) name = name.Substring(LanPrefix.Length).Trim();
+            int colon = name.LastIndexOf(':');
+            string host = colon > 0 ? name.Substring(0, colon) : name;
+            return lan || System.Net.IPAddress.TryParse(host, out _) ? host : string.Empty;
+        }
+
+        /// <summary>The alignment test page on the given printer with these copies and margins (millimetres).</summary>
+        internal static void PrintTestPage(string printerName, int copies, bool showPreview, int marginLeftMm, int marginRightMm, int marginTopMm, int marginBottomMm) =>
+            PrintCenterWpfTester.RunAlignmentTestPrint(null, new PrintConfig
+            {
+                PrinterName = printerName,
+                Copies = copies,
+                ShowPreview = showPreview,
+                MarginLeftMm = marginLeftMm,
+                MarginRightMm = marginRightMm,
+                MarginTopMm = marginTopMm,
+                MarginBottomMm = marginBottomMm
+            });
+    }
 }

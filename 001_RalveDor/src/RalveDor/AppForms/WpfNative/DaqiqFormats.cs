@@ -17,6 +17,12 @@ namespace RalveDor.AppForms.WpfNative
         public const string DateTimeSeconds = "yyyy/MM/dd HH:mm:ss";
         public const string Time = "HH:mm";
         public const int MaxMoneyDecimals = 7;
+        /// <summary>Brackets around a negative amount and the empty-value dash.</summary>
+        public const string OpenParen = "(";
+        public const string CloseParen = ")";
+        public const string Dash = "—";
+        /// <summary>The currency suffix after an amount; hidden, so its own name.</summary>
+        public const string RiyalSpaced = nameof(RiyalSpaced);
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
