@@ -452,7 +452,7 @@ namespace RalveDor.AppForms.Settings
             var btnTickets = FormKit.SecondaryButton(UiStrings.Ibo(), 190);
             btnTickets.Height = 34;
             btnTickets.Margin = new Thickness(0, 0, 8, 4);
-            btnTickets.Click += (s, e) => PrintInvoicePreview(true, InvoiceSaleMode.DineIn, null);
+            btnTickets.Click += (s, e) => PrintInvoicePreview(true, InvoiceSaleMode.Hall, null);
             pbRow.Children.Add(btnTickets);
             var btnOrderTest = FormKit.ActionButton(UiStrings.IbP(),
                 FormKit.PrimaryBrush(), Brushes.White, 200);

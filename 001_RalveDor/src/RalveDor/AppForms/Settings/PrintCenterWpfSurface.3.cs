@@ -544,6 +544,38 @@ namespace RalveDor.AppForms.Settings
             internal static string For(string profileKey) => PrintProfiles.DefaultReportSizeForProfile(profileKey);
         }
 
+        /// <summary>The stored print binding of one document; a document with none gets a new empty binding.</summary>
+        private static DaqiqDocumentPrintBinding LoadBinding(string documentKey) =>
+            DaqiqPrintCenterService.LoadBindings().FirstOrDefault(b => IsSameText(b.DocumentKey, documentKey))
+            ?? new DaqiqDocumentPrintBinding { DocumentKey = documentKey };
+
+        /// <summary>Changes one document's print binding and saves all bindings back.</summary>
+        private static void SaveWithToast(string documentKey, Action<DaqiqDocumentPrintBinding> change)
+        {
+            List<DaqiqDocumentPrintBinding> bindings = DaqiqPrintCenterService.LoadBindings();
+            DaqiqDocumentPrintBinding binding = bindings.FirstOrDefault(b => IsSameText(b.DocumentKey, documentKey));
+            if (binding == null)
+            {
+                binding = new DaqiqDocumentPrintBinding { DocumentKey = documentKey };
+                bindings.Add(binding);
+            }
+            change(binding);
+            DaqiqPrintCenterService.SaveBindings(bindings);
+        }
+
+        /// <summary>Changes the invoice appearance options (loaded fresh, then saved), as ApplyToAppearance does.</summary>
+        private static void RunWithoutEvents(Action<MelroliaInvoicePrintAppearanceOptions> apply) => ApplyToAppearance(apply);
+
+        /// <summary>The shared callback instance and the delegates cached from it.</summary>
+        private sealed partial class DelegateCache
+        {
+            internal static readonly DelegateCache ProfileCallbacks = new DelegateCache();
+            internal static Action<App.AppSettings2> ApplySettingsAction;
+            internal static Action<DaqiqDocumentPrintBinding> abrl;
+            internal static Action abrh;
+            internal static Action ReloadAction;
+        }
+
         private static bool IsPosEnabled() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsPosVisible();
 
         private static bool HasSectorGroup() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsRestaurantSaleModesVisible();

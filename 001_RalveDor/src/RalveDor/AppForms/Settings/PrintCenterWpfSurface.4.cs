@@ -473,7 +473,7 @@ namespace RalveDor.AppForms.Settings
                 binding.setter = setter;
                 binding.extraAction = extraAction;
                 ToggleButton toggle;
-                Border tglBefore = global::ItemEditor.ControlFactory.CreateSettingRowWithToggle(binding.caption, null, isChecked, new Action<bool>(binding.OnToggled), out toggle, default(global::ItemEditor.AppearanceLayout?), Owner._canEdit, true, null);
+                Border tglBefore = global::ItemEditor.ControlFactory.CreateSettingRowWithToggle(binding.caption, null, isChecked, new Action<bool>(binding.OnToggled), out toggle, default(RalveDor.Models.AppearanceLayout?), Owner._canEdit, true, null);
                 grid2Col.Children.Add(tglBefore);
                 toggles.Add(new KeyValuePair<ToggleButton, Func<DaqiqInvoicePrintAppearanceOptions, bool>>(toggle, getter));
                 return toggle;

@@ -29,7 +29,7 @@ namespace RalveDor.AppForms.Settings
                 editorRows.Clear();
                 // The shared printer-combo list is emptied with the rows, so after a rebuild it
                 // holds only the combos of the rows on screen.
-                absc._restaurantPrinterCombos.Clear();
+                Owner._restaurantPrinterCombos.Clear();
 
                 List<KitchenStationInfo> stations;
                 try
@@ -100,7 +100,7 @@ namespace RalveDor.AppForms.Settings
                         Margin = new Thickness(0, 0, 8, 0),
                         BorderBrush = FormKit.LineBrush(),
                         Background = Brushes.White,
-                        IsReadOnly = !absc._canEdit,
+                        IsReadOnly = !Owner._canEdit,
                         MaxLength = 120,
                         ToolTip = string.Concat(Messages.MessageTexts.aaa(), station.CategoryName, Messages.MessageTexts.aaB())
                     };
@@ -108,18 +108,18 @@ namespace RalveDor.AppForms.Settings
 
                     row.cmbPrinter = ControlFactory.CreateComboBox();
                     row.cmbPrinter.Margin = new Thickness(0, 0, 8, 0);
-                    row.cmbPrinter.IsEnabled = absc._canEdit;
-                    absc.PopulateCleanPrinterList(row.cmbPrinter, station.PrinterName);
-                    absc._restaurantPrinterCombos.Add(row.cmbPrinter);
+                    row.cmbPrinter.IsEnabled = Owner._canEdit;
+                    Owner.PopulateCleanPrinterList(row.cmbPrinter, station.PrinterName);
+                    Owner._restaurantPrinterCombos.Add(row.cmbPrinter);
                     PrintCenterWpfSurface.AddToGridCell(rowGrid, row.cmbPrinter, 0, 2);
 
                     // Stays null until the EditorRow is built below. The toggle callbacks check
                     // for null, so if one fires while its toggle is being created it skips the
                     // badge update. The badge is then applied once at the end.
                     row.editor = null;
-                    ToggleButton customerStubToggle = ControlFactory.CreateToggleSwitch(station.PrintCustomerStub, row.OnCustomerStubChanged, absc._canEdit, Messages.MessageTexts.aab());
+                    ToggleButton customerStubToggle = ControlFactory.CreateToggleSwitch(station.PrintCustomerStub, row.OnCustomerStubChanged, Owner._canEdit, Messages.MessageTexts.aab());
                     PrintCenterWpfSurface.AddToGridCell(rowGrid, customerStubToggle, 0, 3);
-                    ToggleButton kitchenTicketToggle = ControlFactory.CreateToggleSwitch(station.IsActive, row.OnKitchenTicketChanged, absc._canEdit, Messages.MessageTexts.aaC());
+                    ToggleButton kitchenTicketToggle = ControlFactory.CreateToggleSwitch(station.IsActive, row.OnKitchenTicketChanged, Owner._canEdit, Messages.MessageTexts.aaC());
                     PrintCenterWpfSurface.AddToGridCell(rowGrid, kitchenTicketToggle, 0, 4);
 
                     var behaviorLabel = new TextBlock
@@ -177,7 +177,7 @@ namespace RalveDor.AppForms.Settings
             internal void RefreshRowsClicked(object sender, RoutedEventArgs e)
             {
                 RebuildRows();
-                absc._toast.Show(Messages.MessageTexts.aaD(), true);
+                Owner._toast.Show(Messages.MessageTexts.aaD(), true);
             }
 
             /// <summary>
@@ -200,10 +200,10 @@ namespace RalveDor.AppForms.Settings
                 // tables as unavailable.
                 if (!MelroliaRestaurantTableService.AreTablesAvailable())
                 {
-                    absc._toast.Show(Messages.MessageTexts.aad(), false);
+                    Owner._toast.Show(Messages.MessageTexts.aad(), false);
                     return;
                 }
-                absc.SaveWithToast(Messages.MessageTexts.aaE(), new Action(SaveStations));
+                Owner.SaveWithToast(Messages.MessageTexts.aaE(), new Action(SaveStations));
             }
 
             internal void SaveStations()
@@ -264,10 +264,10 @@ namespace RalveDor.AppForms.Settings
                     // A station with no printer falls back to the main kitchen printer combo, if
                     // that combo exists. If neither has a value, the blank name is passed on as
                     // is.
-                    if (string.IsNullOrWhiteSpace(printerName) && section.absc._cboMainKitchenPrinter != null)
-                        printerName = ControlFactory.GetComboBoxValue(section.absc._cboMainKitchenPrinter);
+                    if (string.IsNullOrWhiteSpace(printerName) && section.Owner._cboMainKitchenPrinter != null)
+                        printerName = ControlFactory.GetComboBoxValue(section.Owner._cboMainKitchenPrinter);
                     MelroliaKitchenTicketPrinter.PreviewOrTestKitchenTicket(false, printerName, windowName);
-                    section.absc._toast.Show(Messages.MessageTexts.aae() + windowName + Localization2.UiStrings.Mu(), true);
+                    section.Owner._toast.Show(Messages.MessageTexts.aae() + windowName + Localization2.UiStrings.Mu(), true);
                 }
                 catch (Exception ex)
                 {
