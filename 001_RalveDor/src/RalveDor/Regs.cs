@@ -26,6 +26,8 @@ namespace RalveDor
         public const string RegHeadStatus_Approved = StatusPermanent;
         /// <summary>Entity name of journal rows in the audit trail; its text was not shipped.</summary>
         public const string RegTablesForAudit = "RegTablesForAudit";
+        /// <summary>Journal movement type of sales entries; hidden, so its own name.</summary>
+        public const string REGS_UMODTY_Sales = nameof(REGS_UMODTY_Sales);
         public const string VersionStampColumn = "DocVersionStamp";
         private const int RegHeadNotesMaxLength = 500;
         private const int RegNotesMaxLength = 500;

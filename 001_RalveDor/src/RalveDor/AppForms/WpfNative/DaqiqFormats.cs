@@ -33,6 +33,12 @@ namespace RalveDor.AppForms.WpfNative
         // Grid number patterns: whole numbers, hours with two decimals, quantities with three.
         public const string Hours = "N2";
         public const string Quantity = "N3";
+        /// <summary>Brackets around a negative amount and the empty-value dash.</summary>
+        public const string OpenParen = "(";
+        public const string CloseParen = ")";
+        public const string Dash = "—";
+        /// <summary>The currency suffix after an amount; hidden, so its own name.</summary>
+        public const string RiyalSpaced = nameof(RiyalSpaced);
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 
