@@ -1896,6 +1896,9 @@ namespace RalveDor
         {
             مدين = 0,
             دائن = 1,
+            // The English names the account editor gives the same two directions.
+            Debit = مدين,
+            Credit = دائن,
         }
     }
 }

@@ -24,3 +24,20 @@ namespace RalveDor.Classes
         public const string MoneyDigitString = nameof(MoneyDigitString);
     }
 }
+
+namespace RalveDor.Classes
+{
+    /// <summary>Hidden messages named by the store form: each returns its own name.</summary>
+    public static class MelroliaOperationMessages
+    {
+        public const string DataAdded = nameof(DataAdded);
+        public const string DataUpdated = nameof(DataUpdated);
+    }
+
+    /// <summary>Hidden tooltips named by the account lookup: each returns its own name.</summary>
+    public static class MelroliaAppMessages
+    {
+        public const string QuickAdd = nameof(QuickAdd);
+        public const string SearchResultsHint = nameof(SearchResultsHint);
+    }
+}

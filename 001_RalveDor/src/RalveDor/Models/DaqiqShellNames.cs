@@ -22,3 +22,20 @@ namespace RalveDor.Models
         public const string FrmKpiDashboard = nameof(FrmKpiDashboard);
     }
 }
+
+namespace RalveDor.Models
+{
+    /// <summary>Hidden texts named by the party accounts review: each returns its own name.</summary>
+    public static class DaqiqProductDisplay
+    {
+        public const string ResourcePermissionViewMessage = nameof(ResourcePermissionViewMessage);
+        public const string ResourcePermissionViewTitle = nameof(ResourcePermissionViewTitle);
+    }
+
+    /// <summary>Navigation item names named by the report catalog: each returns its own name.</summary>
+    public static class DaqiqNavItemNames
+    {
+        public const string PlusReports = nameof(PlusReports);
+        public const string ReportCenter = nameof(ReportCenter);
+    }
+}

@@ -480,7 +480,7 @@ namespace RalveDor.AppForms.Accounts
             var gridView = gridControl.MainView as GridView;
             if (gridView == null) return;
 
-            var contextMenu = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
+            var contextMenu = new ContextMenuStrip { RightToLeft = System.Windows.Forms.RightToLeft.Yes };
             var itemExportExcel = new ToolStripMenuItem(Localization2.UiStrings.kPe(), null, (s, e) => ExportAccountsToPdf());
             var itemPrint = new ToolStripMenuItem(Messages.MessageTexts.acP(), null, (s, e) => PrintAccounts());
             var itemExportPdf = new ToolStripMenuItem(Localization2.UiStrings.kPG(), null, (s, e) => ExportGridToFile());

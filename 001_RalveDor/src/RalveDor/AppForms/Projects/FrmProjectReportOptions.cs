@@ -146,7 +146,7 @@ namespace RalveDor.AppForms.Projects
             Appearance.Options.UseBackColor = true;
             BackColor = Color.White;
             Font = new Font("Cairo", 9F, FontStyle.Regular);
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             RightToLeftLayout = true;
             StartPosition = FormStartPosition.CenterParent;
             MaximizeBox = false;
@@ -983,7 +983,7 @@ namespace RalveDor.AppForms.Projects
             MaximizeBox = false;
             MinimizeBox = false;
             Name = "AppForms.Projects.FrmProjectReportOptions";
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             RightToLeftLayout = true;
             StartPosition = FormStartPosition.CenterParent;
             Text = "تقارير كشوفات المشاريع";

@@ -286,7 +286,7 @@ namespace RalveDor.AppForms.Projects
             // action log or audit entry.
             ClsMain.Instance.LogAction(AuditActionClosed, note + " — " + checks.Figures.Caption, SystemRecord.RecordLevel.Info,
                        "Projects", "ProjectFinancialClose", centerId.ToString(CultureInfo.InvariantCulture));
-            new AuditTrailService(_db).Log(AuditActionClosed, "ProjectFinancialClose", centerId.ToString(CultureInfo.InvariantCulture), note, userId: userId, centerId: centerId);
+            new AuditTrailService(_db).Log(AuditActionClosed, "ProjectFinancialClose", centerId.ToString(CultureInfo.InvariantCulture), note, userId: userId, costCenterId: centerId);
             result.Success = true;
             result.Message = "أُقفل المشروع «" + checks.Figures.Caption + "» ماليًا.";
             return result;
@@ -334,7 +334,7 @@ namespace RalveDor.AppForms.Projects
                             "Reopened", null, null, note, userId);
             });
             ClsMain.Instance.LogAction(AuditActionReopened, note + " — " + f.Caption, SystemRecord.RecordLevel.Info, "Projects", "ProjectFinancialClose", centerId.ToString(CultureInfo.InvariantCulture));
-            new AuditTrailService(_db).Log(AuditActionReopened, "ProjectFinancialClose", centerId.ToString(CultureInfo.InvariantCulture), note, userId: userId, centerId: centerId);
+            new AuditTrailService(_db).Log(AuditActionReopened, "ProjectFinancialClose", centerId.ToString(CultureInfo.InvariantCulture), note, userId: userId, costCenterId: centerId);
             result.Success = true;
             result.Message = "أُعيد فتح التسوية «" + f.Caption + "».";
             return result;
@@ -397,7 +397,7 @@ namespace RalveDor.AppForms.Projects
             var note = "تحويل محتجزات المشروع «" + f.Caption + "» إلى ذمة العميل: "
                 + DaqiqFormats.FormatMoney(balance, 0) + ". القيد: " + regs.RegHeadCode;
             ClsMain.Instance.LogAction("تحويل المحتجزات إلى العميل", note, SystemRecord.RecordLevel.Info, "Accounting", "Regs", regs.RegHeadID.ToString(CultureInfo.InvariantCulture));
-            new AuditTrailService(_db).Log(AuditActionRetentionTransferred, "Regs", regs.RegHeadID.ToString(CultureInfo.InvariantCulture), note, userId: userId, fiscalYearId: fiscalYearId, centerId: centerId);
+            new AuditTrailService(_db).Log(AuditActionRetentionTransferred, "Regs", regs.RegHeadID.ToString(CultureInfo.InvariantCulture), note, userId: userId, fiscalYearId: fiscalYearId, costCenterId: centerId);
             var result = new ProjectCloseResult();
             result.Success = true;
             result.RegHeadCode = regs.RegHeadCode;

@@ -13,6 +13,7 @@ namespace RalveDor.AppForms.WpfNative
         /// literally. Under another culture, "/" would become that culture's date separator.
         /// </summary>
         public const string Date = "yyyy/MM/dd";
+        public const string DateFormat = Date;
         public const string DateTime = "yyyy/MM/dd HH:mm";
         public const string DateTimeSeconds = "yyyy/MM/dd HH:mm:ss";
         public const string Time = "HH:mm";

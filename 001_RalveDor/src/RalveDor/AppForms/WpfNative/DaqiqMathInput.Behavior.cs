@@ -349,7 +349,6 @@ namespace RalveDor.AppForms.WpfNative
                 source,
                 allowNegative,
                 maxDecimals,
-                allowInlinePercent: true,
                 allowStandalonePercent: allowStandalonePercent);
 
             if (!r.IsSuccess)
@@ -559,7 +558,6 @@ namespace RalveDor.AppForms.WpfNative
                 pasteRaw,
                 allowNegative,
                 maxDecimals,
-                allowInlinePercent: true,
                 allowStandalonePercent: true);
             if (!evalPaste.IsSuccess)
             {

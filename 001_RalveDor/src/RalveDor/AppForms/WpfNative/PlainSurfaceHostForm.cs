@@ -27,7 +27,7 @@ namespace RalveDor.AppForms.WpfNative
         {
             get
             {
-                Permission.PermissionRecord record = Permission.PermissionService.For(Name);
+                RalveDor.Permission.PermissionRecord record = RalveDor.Permission.PermissionService.For(Name);
                 return record != null && (record.CanAdd || record.CanEdit);
             }
         }

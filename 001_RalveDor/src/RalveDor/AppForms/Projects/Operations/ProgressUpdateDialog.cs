@@ -179,7 +179,7 @@ namespace RalveDor.AppForms.Projects.Operations
                 Toast.Show(MyStr.s("اختر صفًا في المشاريع.", "Select a project row."), false);
                 return;
             }
-            if (!Permission.PermissionService.Has(MyStr.s("تحديث نسبة الإنجاز", "Update progress"), PermAction.Add))
+            if (!RalveDor.Permission.PermissionService.Has(MyStr.s("تحديث نسبة الإنجاز", "Update progress"), PermAction.Add))
             {
                 DaqiqDialogs.Warn(this, MyStr.s("أمر تثبيت الدخل", "Revenue Recognition Transaction"), MyStr.s("لا تملك صلاحية إثبات دخل المشروع.", "You don't have permission to recognize project revenue."));
                 return;

@@ -172,6 +172,18 @@ namespace RalveDor.AppForms.Projects.Operations
 
         protected static decimal Dec(TextBox box) => FormKit.ParseUserDecimal(box.Text);
 
+        /// <summary>Radio buttons side by side on one row.</summary>
+        protected static FrameworkElement RadioRow(params RadioButton[] radios)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 8) };
+            foreach (RadioButton radio in radios)
+            {
+                radio.Margin = new Thickness(0, 0, 16, 0);
+                row.Children.Add(radio);
+            }
+            return row;
+        }
+
         protected static string ExactNumber(decimal value) => value.ToString("0.############", CultureInfo.InvariantCulture);
 
         protected static string EditNumber(decimal value) => value.ToString("0.##", CultureInfo.InvariantCulture);

@@ -17,7 +17,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
     /// <summary>
     /// None of these enums sets numbers, so each value is its position and reordering changes it.
     /// </summary>
-    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger }
+    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger, Empty = None, Valid = Ok }
 
     /// <summary>
     /// The first member is each enum's default, so an unset date mode is Range and an unset
@@ -33,7 +33,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportOfficialGate { None, ConfirmOnDanger, BlockOnDanger }
 
-    public enum ReportChipTone { Neutral, Info, Success, Warning, Danger }
+    public enum ReportChipTone { Neutral, Info, Success, Warning, Danger, Active = Info, Accent = Info }
 
     public enum ReportColumnKind { Text, Code, Amount, Percent, Date, Integer }
 
@@ -43,5 +43,12 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportLookupKind { None, Store, ItemCategory, User, Item, CashBox }
 
-    public enum StatementRowKind { Section, Header, Item, Deduct, Net, Total, Grand, Leaf }
+    /// <summary>The later names the statement screens give the same kinds are kept as aliases of them.</summary>
+    public enum StatementRowKind
+    {
+        Section, Header, Item, Deduct, Net, Total, Grand, Leaf,
+        Detail = Item, Line = Item, Document = Item, Ledger = Item, Normal = Item, Regular = Item,
+        Summary = Total, Subtotal = Total, Totals = Total, TotalsBalance = Total, Opening = Total,
+        GrandTotal = Grand
+    }
 }

@@ -90,7 +90,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             };
         }
 
-        public string FileStem(string suffix)
+        public string FileStem(string suffix = null)
         {
             // The first choice key is tried first. The second key is used only when the first
             // gives a blank value and a query exists.

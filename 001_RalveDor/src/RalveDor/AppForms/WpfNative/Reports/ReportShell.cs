@@ -118,6 +118,18 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string OpenTarget = "\uE8A7";
         public const string Save = "\uE74E";
 
+        // Named by the shell and the controls; each takes the icon-font glyph of the same use
+        // (help and the list of the shell theme, the check as the positive mark, the error as danger).
+        public const string Help = "\uE897";
+        public const string Positive = Check;
+        public const string Danger = Error;
+        public const string Report = Document;
+        public const string Subject = Document;
+        public const string Excel = Document;
+        public const string Pdf = Document;
+        public const string ScheduleOutline = Calendar;
+        public const string Expand = ChevronDown;
+
         public static TextBlock Glyph(string glyph, double size, Brush foreground)
         {
             // Left-to-right so the glyph is not mirrored inside the right-to-left layout.

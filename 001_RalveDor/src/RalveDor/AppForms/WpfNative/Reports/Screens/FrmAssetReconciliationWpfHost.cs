@@ -10,6 +10,9 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>تسوية الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetReconciliationWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main menu checks before it opens this screen.</summary>
+        public const string PermissionScreenName = frmAssetReconciliation.PermissionKey;
+
         protected override string LegacyPermissionKey { get { return frmAssetReconciliation.PermissionKey; } }
         protected override string TitleText { get { return frmAssetReconciliation.ReportTitleKey; } }
 
@@ -32,5 +35,18 @@ namespace ItemCatalog.Views
         public ReconciliationReport Report;
         public readonly List<StatementRow> Rows = new List<StatementRow>();
         public readonly List<StatementRow> Totals = new List<StatementRow>();
+    }
+}
+
+namespace RalveDor.AppForms.WpfNative.Reports.Screens
+{
+    /// <summary>
+    /// Keys of the asset reconciliation screen, named by its host: the permission key is the screen's
+    /// own name (as the navigation checks it), the title key its own name.
+    /// </summary>
+    internal static class frmAssetReconciliation
+    {
+        public const string PermissionKey = nameof(FrmAssetReconciliationWpfHost);
+        public const string ReportTitleKey = nameof(ReportTitleKey);
     }
 }

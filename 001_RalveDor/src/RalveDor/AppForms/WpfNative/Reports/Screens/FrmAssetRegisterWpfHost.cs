@@ -13,6 +13,9 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>سجل الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetRegisterWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main menu checks before it opens this screen.</summary>
+        public const string PermissionScreenName = frmAssetRegister.PermissionKey;
+
         protected override string LegacyPermissionKey { get { return frmAssetRegister.PermissionKey; } }
         protected override string TitleText { get { return frmAssetRegister.ReportTitleKey; } }
 
@@ -51,6 +54,9 @@ namespace ItemCatalog.Views
         /// of the UI culture's date separator.
         /// </summary>
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+
+        /// <summary>The chips' amount format, whose value was not shipped: it names itself.</summary>
+        private const string CostDecimals = nameof(CostDecimals);
 
         private StatementGrid _grid;
 

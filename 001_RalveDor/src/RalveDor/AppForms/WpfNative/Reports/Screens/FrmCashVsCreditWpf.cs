@@ -151,7 +151,7 @@ namespace SalesStatements
 
                 var r = new StatementRow(StatementRowKind.Leaf,
                     ReportHelpers4.GetStringValue(row, MelroliaReportTextDefinitions.DocumentTypeNameAlias),
-                    depth: 0)
+                    level: 0)
                 {
                     Key = ReportHelpers4.GetStringValue(row, MelroliaReportTextDefinitions.DocumentTypeIdAlias),
                     Code = index.ToString(Inv)
@@ -176,7 +176,7 @@ namespace SalesStatements
             result.Format = ReportAmountFormat.ForValues(moneyValues);
             // Total is built only when at least one row exists.
             result.Total = new StatementRow(StatementRowKind.Grand,
-                UiStrings.ItemCodeHeader(), depth: 0)
+                UiStrings.ItemCodeHeader(), level: 0)
             {
                 Key = MelroliaReportTextDefinitions.GrandKey
             };

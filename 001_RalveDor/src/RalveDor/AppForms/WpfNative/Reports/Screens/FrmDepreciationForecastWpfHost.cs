@@ -9,6 +9,9 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// </summary>
     public sealed class FrmDepreciationForecastWpfHost : DaqiqReportHost
     {
+        /// <summary>The key the main menu checks before it opens this screen.</summary>
+        public const string PermissionScreenName = ReportCatalog.DepreciationForecastReportPermissionKey;
+
         protected override string LegacyPermissionKey { get { return ReportCatalog.DepreciationForecastReportPermissionKey; } }
 
         protected override string TitleText { get { return ReportCatalog.DepreciationForecastLegacyReportTitle; } }

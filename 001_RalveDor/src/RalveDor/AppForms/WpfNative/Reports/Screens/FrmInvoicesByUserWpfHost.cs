@@ -17,3 +17,16 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
         protected override IReportSurface CreateReportSurface(ReportPermissions permissions) { return new CashVsCreditSurface(this, permissions); }
     }
 }
+
+namespace RalveDor.AppForms.WpfNative.Reports.Screens
+{
+    /// <summary>
+    /// Keys of the invoices-by-user screen, named by its host: the permission key is the one the main
+    /// menu checks (the legacy report's name), the title its own name.
+    /// </summary>
+    internal static class frm_rpt_invoicesByUser
+    {
+        public const string LegacyPermissionKey = nameof(RalveDor.AppReports.Operations.RptOpsInvoicesByUser);
+        public const string ReportTitle = nameof(ReportTitle);
+    }
+}
