@@ -169,4 +169,21 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 severity: MelroliaErrorSeverity.Warning);
         }
     }
+
+    /// <summary>
+    /// The default report filter store: the program's per-user preference file. Keys arrive already
+    /// ending with the user id (ReportUserPreferences), so they are stored as given.
+    /// </summary>
+    public sealed class PreferenceReportFilterStore : IReportFilterStore
+    {
+        public string Read(string key)
+        {
+            return RalveDor.Classes.UserDocumentPrintPreferenceStore.Get(key, string.Empty);
+        }
+
+        public void Write(string key, string value)
+        {
+            RalveDor.Classes.UserDocumentPrintPreferenceStore.Set(key, value);
+        }
+    }
 }
