@@ -22,6 +22,8 @@ namespace RalveDor
         public const string StatusPermanent = "دائمي";
         public const string StatusPosted = "مرحل";
         public const string StatusClosed = "مقفل";
+        /// <summary>The project services' name for a new, not yet posted entry: the legacy normal status.</summary>
+        public const string RegStatusUnposted = StatusLegacyNormal;
         public const string VersionStampColumn = "DocVersionStamp";
         private const int RegHeadNotesMaxLength = 500;
         private const int RegNotesMaxLength = 500;
@@ -915,5 +917,11 @@ WHERE h.reg_deleted_date IS NULL
         }
 
         #endregion [ Write methods ]
+    }
+
+    /// <summary>Entry review states named by the project close: an entry not yet reviewed carries the legacy normal status.</summary>
+    public static class BondStatus
+    {
+        public const string Unreviewed = Regs.StatusLegacyNormal;
     }
 }

@@ -27,7 +27,10 @@ namespace RalveDor
         {
             None = 0,
             AllowedSale = 1,
-            EarnedPurchase = 2
+            EarnedPurchase = 2,
+            // The settlement screen's names: a collection gives an allowed discount, a payment an earned one.
+            SalesOrVoucher = AllowedSale,
+            PurchaseOrCash = EarnedPurchase
         }
 
         /// <summary>

@@ -18,5 +18,6 @@ namespace RalveDor.Classes
         Name,          // same account name already exists
         CodeAndName,   // both code and name are already used
         Phone,         // same phone already used
+        Unknown,       // a duplicate check that gave no kind (the account form's generic alert)
     }
 }

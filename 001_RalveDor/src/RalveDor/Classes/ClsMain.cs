@@ -37,8 +37,10 @@ namespace RalveDor.Classes
         /// <summary>The stored type of a project cost center, as the cost-center form normalizes it.</summary>
         public const string COST_CENTER_PROJECT = "Project";
 
-        /// <summary>Hidden message named by the store form: returns its own name.</summary>
+        /// <summary>Hidden messages named by the store form: each returns its own name.</summary>
         public const string ServerdisconnectMessage = nameof(ServerdisconnectMessage);
+        public const string DatabaseErrorMessage = nameof(DatabaseErrorMessage);
+        public const string OperationErrorMessage = nameof(OperationErrorMessage);
 
         private readonly AlertControl alertControl;
 

@@ -2731,6 +2731,7 @@ namespace RalveDor.Classes
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
         /// </summary>
-        public enum TrialBalanceMode { PreClosing, PostClosing }
+        /// <summary>OnlyWithTransactions is the balances screen's name for the default (pre-closing) run.</summary>
+        public enum TrialBalanceMode { PreClosing, PostClosing, OnlyWithTransactions = PreClosing }
     }
 }

@@ -9,6 +9,7 @@ namespace RalveDor.Classes
     public sealed class ProjectMeasurementsReader
     {
         public const string TableName        = "daqiq_project_measurements";
+        public const string SourceTable      = TableName;
         public const string ContractLineColumn = "ContractLineID";
         public const string CertificateColumn  = "CertificateRegHeadID";
 

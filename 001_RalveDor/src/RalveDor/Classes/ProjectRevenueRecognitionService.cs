@@ -25,6 +25,14 @@ namespace RalveDor.Classes
         /// yyyy-MM-dd".
         /// </summary>
         public const string RunMarkerPrefix = "[PRJ_REVENUE_RUN]";
+
+        /// <summary>The manual revenue method code (the project profile's).</summary>
+        public const string MethodManual = RalveDor.AppForms.Projects.ProjectProfileService.MethodManual;
+
+        // The source document types the project movements name for recognition entries; their
+        // values were not shipped, so each names itself.
+        public const string SourceDocType = nameof(SourceDocType);
+        public const string ItemsOnlyRevenueSourceDocType = nameof(ItemsOnlyRevenueSourceDocType);
         // أصغر مبلغ يُعتد به بعد التقريب إلى ثلاث خانات.
         private const decimal Dust = 0.005m;
 

@@ -13,6 +13,12 @@ namespace RalveDor.Classes
     /// <summary>سجل العمليات (SystemRecords).</summary>
     public class SystemRecord : ClsStatic
     {
+        /// <summary>Log categories named by the services, whose values were not shipped: each names itself.</summary>
+        public static class Categories
+        {
+            public const string Contracts = nameof(Contracts);
+        }
+
         public const int DefaultMaxRows = 10000;
 
         // ==============================================================

@@ -10,3 +10,16 @@ namespace RalveDor.AppClasses.Accounts
         public const string Revenue = nameof(Revenue);
     }
 }
+
+namespace RalveDor.AppClasses.Accounts
+{
+    /// <summary>The account types the chart allows, in the order the account editor offers them (assets first).</summary>
+    public static class AccountChartLaws
+    {
+        public static readonly string[] ActiveLawTypes =
+        {
+            AccountTypeCatalog.Asset, AccountTypeCatalog.Liability, AccountTypeCatalog.Equity,
+            AccountTypeCatalog.Revenue, AccountTypeCatalog.Expense
+        };
+    }
+}

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
+using ExcelDataReader;
 using MySql.Data.MySqlClient;
 using RalveDor.Classes;
 using RalveDor.Models;

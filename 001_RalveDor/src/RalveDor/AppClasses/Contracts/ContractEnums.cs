@@ -17,7 +17,7 @@ namespace RalveDor.AppClasses.Contracts
     /// </summary>
     public enum ContractPricingMode : byte { LumpSum = 1, UnitPrice = 2, CostPlus = 3, IndependentPricing = 4 }
     public enum ContractRecognitionMode : byte { OverTime = 1, PointInTime = 2, StraightLine = 3, Silent = 4 }
-    public enum ContractWarrantyStartTrigger : byte { Handover = 1, FinalAcceptance = 2, Signing = 3 }
+    public enum ContractWarrantyStartTrigger : byte { Handover = 1, FinalAcceptance = 2, Signing = 3, Date = Signing } // Date: the templates screen's name for the third (dated, at signing) start
     public enum ContractRetentionRelease : byte { AllAtFinalAcceptance = 1, TwoHalves = 2 }
     public enum ContractStatus : byte
     {

@@ -5,6 +5,8 @@ namespace RalveDor.AppClasses.Contracts
     public static partial class ContractMergeFieldCatalog
     {
         public const string PartyRepresentative = "Party.Representative";
+        /// <summary>The body editor's group of user-defined fields; its caption was not shipped, so it names itself.</summary>
+        public const string UserDefinedGroup = nameof(UserDefinedGroup);
         public const string PartyManager = "PartyManager";
         public const string PartyAgreement = "PartyAgreement";
         public const string SettingsRepresentative = "SettingsRepresentative";

@@ -9,6 +9,9 @@ namespace RalveDor.AppClasses.Contracts {
     /// Immutable once built; the internal constructor limits creation to this assembly.
     /// </summary>
     public sealed class ContractMergeField {
+        /// <summary>The key prefix of a user-defined field (the catalogue's custom prefix).</summary>
+        public const string CustomKeyPrefix = ContractMergeFieldCatalog.CustomPrefix;
+
         public string Key { 
             get; }
         public string Display { 

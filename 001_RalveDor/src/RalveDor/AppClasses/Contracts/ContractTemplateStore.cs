@@ -167,7 +167,7 @@ namespace RalveDor.AppClasses.Contracts
         /// <summary>
         /// استنساخ عقد/قالب إلى قالب جديد غير نظامي.
         /// </summary>
-        public ContractTextResult DuplicateTemplate(int templateId, string newCode, string newName)
+        public ContractTextResult DuplicateTemplate(int templateId, string newCode = null, string newName = null)
         {
             var src = _repo.GetTemplate(templateId);
             if (src == null) return ContractTextResult.Fail("القالب غير موجود.");
@@ -322,7 +322,7 @@ namespace RalveDor.AppClasses.Contracts
         }
 
         /// <summary>استنساخ بند إلى بند جديد غير نظامي.</summary>
-        public ContractTextResult DuplicateClause(int clauseId, string newCode, string newTitle)
+        public ContractTextResult DuplicateClause(int clauseId, string newCode = null, string newTitle = null)
         {
             ContractClause src = null;
             // Searches all clauses, inactive ones included, so disabled clauses can still be

@@ -29,6 +29,17 @@ namespace RalveDor.AppClasses.Sharing
         public const string KeySalarySlip = "SalarySlip";
         public const string KeyPromoOffer = "PromoOffer";
 
+        // Names the party review and the settlement voucher give the templates and placeholders above;
+        // the remaining-amount value has no placeholder in the shipped templates and names itself.
+        public const string BalanceTemplate = KeyBalanceMatch;
+        public const string StatementTemplate = KeyAccountStatement;
+        public const string ValAccountName = "{{اسم_الحساب}}";
+        public const string ValAmount = "{{القيمة}}";
+        public const string ValMainCurrency = "{{العملة}}";
+        public const string ValDate = "{{تاريخ_السند}}";
+        public const string ValDocumentNumber = "{{رقم_السند}}";
+        public const string ValVoucherRemainAmt = nameof(ValVoucherRemainAmt);
+
         /// <summary>
         /// Placeholders lists what a body may use, while MetaOrderedPlaceholders gives the order of
         /// the parameters sent with the Meta template. The two lists differ per type.

@@ -19,6 +19,12 @@ namespace RalveDor.AppClasses.SystemTools
         private const string UpgradeHint = "هذا خلل تنصيب - أعد إنشاء القاعدة من ملف القالب الرسمي للإصدار الحالي، أو أبلغ الدعم الفني.";
 
         public const string ChartFamilyTable = "accounts";
+
+        /// <summary>Table names the module gates probe, as their own SQL names them.</summary>
+        public static class Tables
+        {
+            public const string ContractProjects = "contract_projects";
+        }
         public const string ChartFamilyColumn = "UasFamily";
         public const string FiscalYearsTable = "fiscal_years";
         public const string FiscalYearOriginKindColumn = "OriginKind";

@@ -32,7 +32,7 @@ namespace RalveDor.AppForms.Accounts
         /// </summary>
         protected override IReportSurface CreateReportSurface(ReportPermissions permissions)
         {
-            return new AccountStatementReportSurface(this, permissions)
+            return new AccountStatementReport(this, permissions)
             {
                 InitialAccountId = this.InitialAccountId,
                 InitialAccountCode = this.InitialAccountCode,

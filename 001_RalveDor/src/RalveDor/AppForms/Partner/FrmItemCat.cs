@@ -834,8 +834,8 @@ namespace RalveDor.AppForms.Partner
                 this,
                 "ItemCategoryForm.Load",
                 LoadDataFast,
-                requestedDelayMs: 500,
-                pressureDelayMs: 700);
+                delayMs: 500,
+                slowThresholdMs: 700);
         }
 
         private void LoadDataFast()

@@ -321,7 +321,7 @@ namespace RalveDor.AppForms.Partner
         private void FrmMain_Load(object sender, System.EventArgs e)
         {
             // The first load is deferred by 500 ms after the form loads.
-            MelroliaUiPerformanceHelper.RunDelayed(this, "base-form-deferred-initial-load", BeginInitialDataLoadSafe, delayMs: 500, cacheWindowMs: 700);
+            MelroliaUiPerformanceHelper.RunDelayed(this, "base-form-deferred-initial-load", BeginInitialDataLoadSafe, delayMs: 500, slowThresholdMs: 700);
         }
 
         private void BgwLoad_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)

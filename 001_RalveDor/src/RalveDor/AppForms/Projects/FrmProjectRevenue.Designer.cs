@@ -57,7 +57,7 @@ namespace RalveDor.AppForms.Projects
             }
             catch (Exception ex)
             {
-                _ = DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "Projects/FrmProjectRevenue/OnShown", Name, null, "Failed to load the revenue surface.", null, null, null, DaqiqErrorSeverity.Error);
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "Projects/FrmProjectRevenue/OnShown", Name, null, "Failed to load the revenue surface.", null, null, null, DaqiqErrorSeverity.Error);
                 AppForms.WpfNative.DaqiqDialogs.ErrorFromException(this, "خطأ", "تعذر تحميل البيانات.", "تعذر تحميل البيانات.", ex);
             }
         }

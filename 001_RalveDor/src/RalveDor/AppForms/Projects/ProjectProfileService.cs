@@ -41,6 +41,16 @@ namespace RalveDor.AppForms.Projects
         public const string ProjectStatusOnHold = StatusSuspended;
         public const string ProjectStatusCompleted = ProjectStatuses.Finished;
 
+        /// <summary>The measurement service's names for the unit-rate pricing mode and the measured method.</summary>
+        public static class PricingModes
+        {
+            public const byte Measured = PricingUnitRate;
+        }
+        public static class RevenueMethods
+        {
+            public const string MeasuredContractRevenue = MethodMeasured;
+        }
+
         public const string MethodCostToCost = "CostToCost";
         public const string MethodManual = "Manual";
         public const string MethodCertified = "Certified";

@@ -100,6 +100,12 @@ namespace RalveDor.AppForms.WpfNative
             Error(owner, title, text, whatToDo, DescribeException(exception));
         }
 
+        /// <summary>ErrorFromException without a what-to-do line.</summary>
+        public static void ErrorFromException(object owner, string title, string text, Exception exception)
+        {
+            ErrorFromException(owner, title, text, null, exception);
+        }
+
         // ──────────────── Decisions ────────────────
 
         public static bool Confirm(object owner, string text)

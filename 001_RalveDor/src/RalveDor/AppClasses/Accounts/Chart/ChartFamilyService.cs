@@ -243,7 +243,7 @@ namespace RalveDor.AppClasses.Accounts.Chart
         {
             var definition = DaqiqBusinessTypeService.GetDefinition(type);
             // A type with no declared families falls back to CORE and TRADE.
-            var declared = definition != null && definition.ChartFamilies != null && definition.ChartFamilies.Count > 0
+            IEnumerable<string> declared = definition != null && definition.ChartFamilies != null && definition.ChartFamilies.Count > 0
                 ? definition.ChartFamilies
                 : new[] { Core, Trade };
             return Closure(declared);
@@ -632,6 +632,9 @@ namespace RalveDor.AppClasses.Accounts.Chart
                 return "*";
             }
         }
+
+        /// <summary>The clause SqlVisibilityClause gives when every family is visible.</summary>
+        public const string SqlVisibilityAll = "1=1";
 
         public static string SqlVisibilityClause(string @alias)
         {

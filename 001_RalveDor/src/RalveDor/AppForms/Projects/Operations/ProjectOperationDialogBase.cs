@@ -94,6 +94,8 @@ namespace RalveDor.AppForms.Projects.Operations
         protected TextBlock LblExplanation { get; }
         protected TextBlock LblWarnings { get; }
         protected Button BtnPost { get; }
+        /// <summary>The grid of draft entry lines under the explanation.</summary>
+        protected DataGrid GridLines => _lines;
         protected FormKit.Toast Toast { get; } = new FormKit.Toast();
 
         protected virtual string InputsHint => string.Empty;

@@ -238,7 +238,7 @@ namespace RalveDor.AppForms.Projects.Operations
                 var root = new DockPanel { Margin = new Thickness(12) };
                 picker.Content = root;
                 var buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
-                DockPanel.SetDock(buttons, Dock.Bottom);
+                DockPanel.SetDock(buttons, System.Windows.Controls.Dock.Bottom);
                 var btnSelect = FormKit.PrimaryButton(UiStrings.Fhz(), 110);
                 var btnCancel = FormKit.OutlineActionButton(UiStrings.aI(), 80, false);
                 btnCancel.Margin = new Thickness(8, 0, 0, 0);
