@@ -18,7 +18,9 @@ namespace RalveDor
         Recipe = 0,
         Kit = 1,
         Bundle = 1,
-        MenuComponent = 2
+        MenuComponent = 2,
+        /// <summary>The item editor's name for mode 2.</summary>
+        Variant = MenuComponent
     }
 
     /// <summary>Edit state of an item editor child row.</summary>

@@ -17,6 +17,8 @@ namespace RalveDor.Classes
     {
         public const string ModeImmediate = "Immediate";
         public const string ModeDeferred = "Deferred";
+        /// <summary>The amortization screen's name for the mode it serves (deferred interest), the one that needs no warning.</summary>
+        public const string MODE_TRUST = ModeDeferred;
         /// <summary>
         /// These status literals are stored in the database and also inlined into SQL text in
         /// ModeForInvoiceSave and MarkPlanCancelled. Changing them makes existing rows unmatched.

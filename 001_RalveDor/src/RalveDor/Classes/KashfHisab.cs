@@ -2731,6 +2731,12 @@ namespace RalveDor.Classes
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
         /// </summary>
+        // Ledger table column names the inventory ledger screen reads; the table's columns are hidden
+        // strings, so each names itself.
+        public const string COL_CURRENT_BALANCE = nameof(COL_CURRENT_BALANCE);
+        public const string COL_REG_DATE = nameof(COL_REG_DATE);
+        public const string COL_TRAN_CODE = nameof(COL_TRAN_CODE);
+
         /// <summary>OnlyWithTransactions is the balances screen's name for the default (pre-closing) run.</summary>
         public enum TrialBalanceMode { PreClosing, PostClosing, OnlyWithTransactions = PreClosing }
     }

@@ -100,6 +100,8 @@ namespace RalveDor.AppForms.WpfNative
     {
         None = 0,
         Analytical = 1,
-        Official = 2
+        Official = 2,
+        /// <summary>The export dialog's "no template chosen yet".</summary>
+        Standard = None
     }
 }

@@ -24,6 +24,9 @@ namespace RalveDor.AppReports.Common
     /// </summary>
     public sealed class StandardGridPrintExportService
     {
+        /// <summary>The print profile of the people (party) grids, whose key was not shipped: it names itself.</summary>
+        public const string PeoplesProfileKey = nameof(PeoplesProfileKey);
+
         /// <summary>
         /// Set by CreateReport and WriteCsv and read by Amount formatting; it stays set after the
         /// report is built.
@@ -60,7 +63,10 @@ namespace RalveDor.AppReports.Common
         {
             None = 0,
             Analytical = 1,
-            Official = 2
+            Official = 2,
+            // The grid reports' names for the non-official (analytical) layout.
+            Standard = Analytical,
+            Business = Analytical
         }
 
         public enum ColumnDataType

@@ -40,7 +40,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             // centered on screen.
             if (host != null)
             {
-                Home.DaqiqScreenHostPolicy.HostAsMdiChild(form, host);
+                Home.DaqiqScreenHostPolicy.HostAsMdiChild(form, host, null);
             }
             else
             {

@@ -286,7 +286,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
         public ReportFilterBar UseAccount(string caption = "الحساب", string allItemText = "كل الحسابات", bool includeMainAccounts = false)
         {
-            Account = new DaqiqAccountLookup(loadMainAccounts: false, allItemText: allItemText);
+            Account = new DaqiqAccountLookup(allItemText: allItemText);
             Account.SelectionChanged += OnValuesChanged;
             _includeMainAccounts = includeMainAccounts;
             _accountField = AddField(caption, Account, weight: 2.0, minWidth: 220);

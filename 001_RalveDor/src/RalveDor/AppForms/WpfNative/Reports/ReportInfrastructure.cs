@@ -207,7 +207,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 // as "list.csv".
                 string csvPath = Path.ChangeExtension(dlg.FileName, T(".csv", ".csv"));
                 // Only visible columns go into the table, matching the column list built next.
-                var table = ReportTableBuilder.ToDataTable(request, exportVisibleColumnsOnly: true);
+                var table = ReportTableBuilder.ToDataTable(request, indentCaptions: false);
                 var csvColumns = BuildCsvColumnsFromRequest(request);
                 var standard = new RalveDor.AppReports.Common.StandardGridPrintExportService.ReportContext
                 {
@@ -372,8 +372,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
                     }
                     // ✅ نفس نافذة معاينة الطباعة في كل شاشات التقارير (بدل printer.Print مباشر).
                     DaqiqPrintCenterService.PrintOrPreview(report, pageSettings.ProfileKey,
-                                      preview: action == ReportOutputAction.Preview ? (bool?)null : true,
-                                      useReportPipeline: true);
+                                      forcePreview: action == ReportOutputAction.Preview ? (bool?)null : true,
+                                      preserveReportPaper: true);
                     return new ReportOutputResult(ReportOutputStatus.Done);
                 }
         }

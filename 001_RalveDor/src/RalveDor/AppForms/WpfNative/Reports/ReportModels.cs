@@ -272,7 +272,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// </summary>
         public static readonly ReportValidationState Empty = new ReportValidationState(ReportValidationStatus.None, null, null);
 
-        public ReportValidationState(ReportValidationStatus status, IEnumerable<ReportValidationMessage> messages, string sourceCaption)
+        public ReportValidationState(ReportValidationStatus status, IEnumerable<ReportValidationMessage> messages, string sourceCaption = null)
         {
             Status = status;
             // The messages are copied into a new list, so later changes to the caller's sequence

@@ -367,7 +367,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             // The popup is never added to this control's tree, so it inherits neither font nor
             // flow direction from the shell. Both are therefore set explicitly. The context menu
             // does the same for the same reason.
-            TextElement.SetFontFamily(badgePopupBorder, ReportGlyphs.UiFont);
+            System.Windows.Documents.TextElement.SetFontFamily(badgePopupBorder, ReportGlyphs.UiFont);
             _badgePopup = new Popup
             {
                 PlacementTarget = _badge,

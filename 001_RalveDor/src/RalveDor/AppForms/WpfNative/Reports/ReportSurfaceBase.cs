@@ -603,7 +603,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 request.Payload = LoadedResult;
             }
             var result = Output.Run(Owner, action, request, Permissions.ToOutput());
-            if (result.Status == OutputResultStatus.Success
+            if (result.Status == ReportOutputStatus.Done
                 && !string.IsNullOrWhiteSpace(result.Message))
             {
                 Shell.ShowToast(result.Message, ReportChipTone.Success);

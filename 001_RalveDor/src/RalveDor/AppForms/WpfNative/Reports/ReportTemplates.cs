@@ -14,6 +14,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public static class ReportOptions
     {
+        /// <summary>The dash a chip shows when there is no value.</summary>
+        public const string Dash = "—";
+
         /// <summary>
         /// Shorthand for a key/caption pair, such as an entry in an option list.
         /// </summary>

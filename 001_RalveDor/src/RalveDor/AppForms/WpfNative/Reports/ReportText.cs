@@ -103,3 +103,36 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string ReportLabel_RecordId = nameof(ReportLabel_RecordId);
     }
 }
+
+namespace RalveDor.AppForms.WpfNative.Reports
+{
+    /// <summary>Permission keys of the schedule drills, whose values were not shipped: each names itself.</summary>
+    public static class RptSchedulesPermissionKeys
+    {
+        public const string Report = nameof(Report);
+    }
+
+    /// <summary>Layout permission keys of the statement hosts: each names itself.</summary>
+    public static class ReportLayoutOptions
+    {
+        public const string CashFlowLayoutPermission = nameof(CashFlowLayoutPermission);
+    }
+
+    /// <summary>Report ids named by the report hosts: each names itself.</summary>
+    public static class MelroliaReportIds
+    {
+        public const string ReportCashVsCredit = nameof(ReportCashVsCredit);
+    }
+
+    /// <summary>Named by the tree-report drill for its permission key (nameof of BaseTreeCode).</summary>
+    public static class ReportDefinition
+    {
+        public const string BaseTreeCode = nameof(BaseTreeCode);
+    }
+
+    /// <summary>Sector rule keys the report lookups ask the business type about: each names itself.</summary>
+    public static class CostCenterSectorRules
+    {
+        public const string EnterpriseGroup = nameof(EnterpriseGroup);
+    }
+}

@@ -62,6 +62,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
     {
         /// <summary>The load is running.</summary>
         Started,
+        /// <summary>The shell's name for a running load.</summary>
+        Loading = Started,
         /// <summary>The load finished and its result was applied.</summary>
         Completed,
         /// <summary>A newer load for the same slot was requested before this one finished, so the result was discarded.</summary>

@@ -163,9 +163,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
             MelroliaErrorHandling.TryLogException(
                 ex,
                 MelroliaErrorCategory.Ui,
-                source: "ReportUserPreferences",
-                operation: "Report.Preferences.Read",
-                notes: "تعذر قراءة أو حفظ تفضيلات التقارير؛ تستخدم الشاشة القيمة الافتراضية.",
+                sourceService: "ReportUserPreferences",
+                operationName: "Report.Preferences.Read",
+                userMessage: "تعذر قراءة أو حفظ تفضيلات التقارير؛ تستخدم الشاشة القيمة الافتراضية.",
                 severity: MelroliaErrorSeverity.Warning);
         }
     }

@@ -86,7 +86,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             BuildColumns();
         }
 
-        public void SetRows(IEnumerable<StatementRow> rows, IEnumerable<StatementRow> summaryRows)
+        public void SetRows(IEnumerable<StatementRow> rows, IEnumerable<StatementRow> summaryRows = null)
         {
             _rows.Clear();
             _summaryRows.Clear();

@@ -18,6 +18,9 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
         MovementOnly,
         WithBalance,
         ManualOnly,
+        // The usage service's names: a posted disclosure with a material balance, and one without.
+        Used = WithBalance,
+        ZeroImpact = MovementOnly,
     }
 
     /// <summary>Opens this screen restricted to one active project/cost center.</summary>

@@ -80,7 +80,7 @@ namespace ItemCatalog.Views
             bar.UseAccount(
                 frmAssetRegister.Lit("حساب الأصل الثابت", "Fixed-asset account"),
                 frmAssetRegister.Lit("اختياري — اتركه فارغاً لكل الأصول", "Optional — leave empty for all assets"),
-                allowGroups: false);
+                includeMainAccounts: false);
 
             bar.AddChoice(KeyGroup, frmAssetRegister.Lit("تجميع النتائج حسب", "Group results by"),
                 new[]
@@ -280,7 +280,7 @@ namespace ItemCatalog.Views
             _grid.ShowDrillColumn = false;
             // Grid amounts use two decimals and show zeros. The chips format with CostDecimals
             // instead.
-            _grid.AmountFormat = ReportAmountFormat.FromDecimals(2, showZero: true, respectAmountPattern: true);
+            _grid.AmountFormat = ReportAmountFormat.FromDecimals(2, blankZero: false);
             _grid.SetColumns(BuildColumns(query));
             _grid.SetRows(result.Rows, result.Totals.Count > 0 ? result.Totals : null);
 

@@ -48,6 +48,9 @@ namespace ProjectReports
         private const string KeyAccount = "invacc";
         private const string KeyAccountName = "invacc.name";
         private const int ClosingRegHeadType = 7;
+        // The ledger's row markers for the opening and grand-total rows; hidden strings, each names itself.
+        private const string OpeningPrefix = nameof(OpeningPrefix);
+        private const string TotalPrefix = nameof(TotalPrefix);
 
         /// <summary>
         /// Passed to the ledger query as the category filter for inventory accounts.

@@ -22,7 +22,7 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
 
         protected override IReportSurface CreateReportSurface(ReportPermissions permissions)
         {
-            return new ReceivablesDueSurface(this, permissions);
+            return new ReceivablesDueReport(this, permissions);
         }
     }
 }
