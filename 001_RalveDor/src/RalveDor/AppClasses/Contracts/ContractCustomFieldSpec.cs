@@ -19,6 +19,10 @@ namespace RalveDor.AppClasses.Contracts
         public const string TypeDecimal = "decimal";
         public const string TypeDate = "date";
         public const string TypeChoice = "choice";
+        // The contract editor's names for the same types.
+        public const string TypeList = TypeChoice;
+        public const string TypeNumber = TypeInt;
+        public const string TypeMoney = TypeDecimal;
 
         public string Key { get; set; }
         public string Label { get; set; }

@@ -6,6 +6,8 @@ namespace RalveDor.AppForms.Contracts
     /// </summary>
     internal static class ContractCatalog
     {
+        /// <summary>A caption by its key (the editor's tab bars and columns): the key itself.</summary>
+        public static string Text(string key) => key;
         public static string AmendCaption() => "AmendCaption";
         public static string ApproveCaption() => "ApproveCaption";
         public static string CancelCaption() => "CancelCaption";

@@ -474,7 +474,7 @@ namespace RalveDor.AppForms.Contracts
                         // No confirmation question is passed. The loaded RowVersion is sent with
                         // the id, and the reload after success refreshes it.
                         RunContractOperation(action, () => Service.StartExecution(
-                            _doc.Header.ContractID, GetCurrentUserId(), _doc.Header.RowVersion),
+                            _doc.Header.ContractID, GetCurrentUserId()),
                             null);
                         break;
                     case ContractAction.Suspend:
@@ -667,8 +667,8 @@ namespace RalveDor.AppForms.Contracts
         {
             // The linked project is marked as no longer suspended only after the service succeeds.
             RunContractOperation(ContractAction.Resume,
-                () => Service.ResumeAfterSuspension(_doc.Header.ContractID,
-                    GetCurrentUserId(), _doc.Header.RowVersion),
+                () => Service.Resume(_doc.Header.ContractID,
+                    GetCurrentUserId()),
                 null,
                 result => SetLinkedProjectSuspended(false));
         }
