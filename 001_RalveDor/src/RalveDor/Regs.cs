@@ -24,6 +24,10 @@ namespace RalveDor
         public const string StatusClosed = "مقفل";
         /// <summary>The project services' name for a new, not yet posted entry: the legacy normal status.</summary>
         public const string RegStatusUnposted = StatusLegacyNormal;
+        /// <summary>Status an approved manual entry gets (the permanent status).</summary>
+        public const string RegHeadStatus_Approved = StatusPermanent;
+        /// <summary>Entity name of journal rows in the audit trail; its text was not shipped.</summary>
+        public const string RegTablesForAudit = "RegTablesForAudit";
         public const string VersionStampColumn = "DocVersionStamp";
         private const int RegHeadNotesMaxLength = 500;
         private const int RegNotesMaxLength = 500;

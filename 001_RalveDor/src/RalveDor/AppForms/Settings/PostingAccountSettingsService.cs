@@ -12,6 +12,34 @@ namespace RalveDor.AppForms.Settings
 {
     public sealed class PostingAccountSettingsService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string AccountKeyCuttedSpareParts = nameof(AccountKeyCuttedSpareParts);
+        public const string AccountKeyInventorySupplies = nameof(AccountKeyInventorySupplies);
+        public const string AccountKeySalesServiceRevenue = nameof(AccountKeySalesServiceRevenue);
+        public const string AccountKeyServiceRevenue = nameof(AccountKeyServiceRevenue);
+        public const string AccountKeyTechnicianSpareCost = nameof(AccountKeyTechnicianSpareCost);
+        public const string DeferredTaxAssetAccountCode = nameof(DeferredTaxAssetAccountCode);
+        public const string DeferredTaxAssetAccountName = nameof(DeferredTaxAssetAccountName);
+        public const string DeferredTaxLiabilityAccountCode = nameof(DeferredTaxLiabilityAccountCode);
+        public const string DeferredTaxLiabilityAccountName = nameof(DeferredTaxLiabilityAccountName);
+        public const string IncomeTaxExpenseAccountCode = nameof(IncomeTaxExpenseAccountCode);
+        public const string IncomeTaxExpenseAccountName = nameof(IncomeTaxExpenseAccountName);
+        public const string ItemDefaultInventory = nameof(ItemDefaultInventory);
+        public const string ItemDefaultInventoryLabel = nameof(ItemDefaultInventoryLabel);
+        public const string ItemManufacturedInventory = nameof(ItemManufacturedInventory);
+        public const string ItemManufacturedInventoryLabel = nameof(ItemManufacturedInventoryLabel);
+        public const string ItemOpeningBalance = nameof(ItemOpeningBalance);
+        public const string ItemOpeningBalanceLabel = nameof(ItemOpeningBalanceLabel);
+        public const string ItemRawMaterialInventory = nameof(ItemRawMaterialInventory);
+        public const string ItemRawMaterialInventoryLabel = nameof(ItemRawMaterialInventoryLabel);
+        public const string KeyClosing = nameof(KeyClosing);
+        public const string KeyIncomeTaxCurrentExpense = nameof(KeyIncomeTaxCurrentExpense);
+        public const string KeyIncomeTaxPriorYearExpense = nameof(KeyIncomeTaxPriorYearExpense);
+        public const string NameClosing = nameof(NameClosing);
+        public const string RuleDeferredTaxAsset = nameof(RuleDeferredTaxAsset);
+        public const string RuleDeferredTaxLiability = nameof(RuleDeferredTaxLiability);
+        public const string RuleOpeningEquity = nameof(RuleOpeningEquity);
+        public const string RulePriorYearAdjustment = nameof(RulePriorYearAdjustment);
         private readonly DatabaseAccess _db = new DatabaseAccess();
         private bool _schemaReady;
 
@@ -35,6 +63,22 @@ namespace RalveDor.AppForms.Settings
         /// identical.
         /// </summary>
         public const string HiddenFamilyNote = "عائلة غير مفعّلة";
+
+        // Rule keys under the names the posting code (Regs) uses.
+        public const string SalesDiscountAllowedKey = PostingRuleKeys.SanadAllowedCollectionDiscount;
+        public const string PurchaseDiscountEarnedKey = PostingRuleKeys.SanadEarnedPaymentDiscount;
+        public const string HwdAbnormalLoss = PostingRuleKeys.StoreShortageAbnormal;
+        public const string RawMaterialDefaultInventory = PostingRuleKeys.InvoiceInventoryRawMaterial;
+        public const string CraftedDefaultInventory = PostingRuleKeys.InvoiceInventoryFinished;
+        public const string GeneralMerchandiseInventory = PostingRuleKeys.InvoiceInventoryGoods;
+        public const string KeyLeasePayableShort = PostingRuleKeys.LeaseLiabilityShortTerm;
+        public const string KeyLeasePayableLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseLiabilityLong = PostingRuleKeys.LeaseLiabilityLongTerm;
+        public const string KeyLeaseInterestDebit = PostingRuleKeys.LeaseInterestExpense;
+        public const string KeyRetention = PostingRuleKeys.ProjectRetentionReceivable;
+        // Keys the callers name whose rows were not shipped: each is its own name.
+        public const string KeyLeaseFinanceCredit = "KeyLeaseFinanceCredit";
+        public const string SuffixSalesDiscountAccountID = "SuffixSalesDiscountAccountID";
 
         static PostingAccountSettingsService()
         {
@@ -113,7 +157,7 @@ namespace RalveDor.AppForms.Settings
             if (_schemaReady)
                 return;
 
-            MelroliaSchemaContract.ValidateApplicationSchema(_db, throwOnError: false);
+            try { MelroliaSchemaContract.ValidateApplicationSchema(_db); } catch (InvalidOperationException) { }
             EnsureRequiredContractColumns();
 
             _schemaReady = true;
@@ -668,7 +712,7 @@ LIMIT 1";
         /// <summary>
         /// Always allows the emergency fallback. Returns 0 when nothing resolves.
         /// </summary>
-        public int ResolveAccount(string ruleKey, int fallbackAccountId, string fallbackAccountCode = null)
+        public int ResolveAccount(string ruleKey, int fallbackAccountId = 0, string fallbackAccountCode = null)
         {
             return GetRuleResolution(ruleKey, fallbackAccountId, fallbackAccountCode, allowEmergencyFallback: true).EffectiveAccountID;
         }

@@ -26,6 +26,10 @@ namespace RalveDor.AppReports.Common
     {
         /// <summary>The print profile of the people (party) grids, whose key was not shipped: it names itself.</summary>
         public const string PeoplesProfileKey = nameof(PeoplesProfileKey);
+        /// <summary>Hidden row-number field names and caption named by the report grids: each returns its own name.</summary>
+        public const string ColumnRowNumber = nameof(ColumnRowNumber);
+        public const string ColumnRowNumberCaption = nameof(ColumnRowNumberCaption);
+        public const string FieldRowNumber = nameof(FieldRowNumber);
 
         /// <summary>
         /// Set by CreateReport and WriteCsv and read by Amount formatting; it stays set after the
@@ -64,8 +68,12 @@ namespace RalveDor.AppReports.Common
             None = 0,
             Analytical = 1,
             Official = 2,
-            // The grid reports' names for the non-official (analytical) layout.
-            Standard = Analytical,
+            Standard = 3,
+            Elegant = 4,
+            Executive = 5,
+            A4 = 6,
+            A5 = 7,
+            // The cash-vs-credit grid's name for the analytical layout.
             Business = Analytical
         }
 

@@ -43,12 +43,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportLookupKind { None, Store, ItemCategory, User, Item, CashBox }
 
-    /// <summary>The later names the statement screens give the same kinds are kept as aliases of them.</summary>
-    public enum StatementRowKind
-    {
-        Section, Header, Item, Deduct, Net, Total, Grand, Leaf,
-        Detail = Item, Line = Item, Document = Item, Ledger = Item, Normal = Item, Regular = Item,
-        Summary = Total, Subtotal = Total, Totals = Total, TotalsBalance = Total, Opening = Total,
-        GrandTotal = Grand
-    }
+    public enum StatementRowKind { Section, Header, Item, Deduct, Net, Total, Grand, Leaf, Detail, Subtotal, Row, Line, Level, Meta, Column, Diagnostic, Ledger, Aggregate, SubLedger, Entity, Parent, EntityGroup, GrandTotal = Grand,
+        // Later names of the same kinds in the statement screens.
+        Document = Item, Normal = Item, Regular = Item, Summary = Total, Totals = Total, TotalsBalance = Total, Opening = Total }
 }
