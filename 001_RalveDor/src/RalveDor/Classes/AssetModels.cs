@@ -22,6 +22,7 @@ namespace RalveDor.Classes
         // Callers' names for an entry no asset process owns.
         AdHoc = None,
         Plain = None,
+        Native = None,
     }
 
     public enum AssetImpairmentFamily

@@ -421,6 +421,17 @@ namespace RalveDor.AppClasses.TreeJournal
         /// <summary>للتلوين: هل للعقدة أو فروعها مدين أو دائن غير صفر.</summary>
         public bool HasSubtreeActivity => _debit > 0m || _credit > 0m;
 
+        // The names the journal's save and period-import code gives the same facts: the account id,
+        // code and name, a main account (a folder no amount posts to), a line with no amount, a
+        // line the balancing step added, and the table a loaded line came from.
+        public int SngId => AccountId;
+        public string SngNo => AccountCode;
+        public string VchrTitle => AccountName;
+        public bool IsSupportFolder => IsMainAccount;
+        public bool IsEmpty => _debit == 0m && _credit == 0m;
+        public bool IsAutoBalance { get; set; }
+        public string tblSrc { get; set; } = string.Empty;
+
         /// <summary>
         /// تعيين المدين/الدائن والملاحظة ومركز التكلفة دون ترحيل للأصل.
         /// </summary>

@@ -29,5 +29,26 @@ namespace RalveDor.AppForms.Invoice
         }
 
         public Action<string> OnKeyStroke { get; set; }
+
+        private static FrmPosVirtualKeyboard _shown;
+
+        /// <summary>
+        /// Shows the keyboard for the target, or closes it when it is already shown (the journal and
+        /// the invoice's keyboard buttons); returns the keyboard shown, or null when it was closed.
+        /// </summary>
+        public static FrmPosVirtualKeyboard Toggle(IWin32Window owner, Control targetControl, bool topMost)
+        {
+            if (_shown != null && !_shown.IsDisposed)
+            {
+                _shown.Close();
+                _shown = null;
+                return null;
+            }
+            var keyboard = new FrmPosVirtualKeyboard(targetControl, topMost);
+            keyboard.FormClosed += (s, e) => { if (_shown == keyboard) _shown = null; };
+            _shown = keyboard;
+            keyboard.Show(owner);
+            return keyboard;
+        }
     }
 }

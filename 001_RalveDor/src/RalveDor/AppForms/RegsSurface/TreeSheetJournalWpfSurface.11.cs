@@ -275,7 +275,7 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
             {
                 // Each account is checked against the currency. The first failure aborts the save
                 // before any row is stored.
-                if (!_accountCurrencyPolicy.A(node.AccountId, targetCurrencyId, _baseCurrencyId, out string currencyError))
+                if (!_accountCurrencyPolicy.CheckCurrency(node.AccountId, targetCurrencyId, _baseCurrencyId, out string currencyError))
                 {
                     ShowError(currencyError);
                     return;

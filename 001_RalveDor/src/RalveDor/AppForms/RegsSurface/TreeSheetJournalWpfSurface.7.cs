@@ -246,7 +246,7 @@ namespace RalveDor.AppForms.RegsSurface
             ShowNotice($"✓ تم تجهيز {lines.Count} حركة إبراد من الموازنة الفترية. حدّد مركز التكلفة والعملة ثم احتسب الأرصدة المتقدمة.", MessageKind.Success);
         }
 
-        private static readonly (string marker, string label)[] PeriodicEngineMarkers = new[]
+        private static readonly (string Marker, string Reason)[] PeriodicEngineMarkers = new[]
         {
             ("TREE_SHEET_PERIODIC_ADJUSTMENT:", nameof(TreeJournalValues.PrdAdjustmentMarker)),
             ("TREE_SHEET_INVENTORY_ADJUSTMENT:", nameof(TreeJournalValues.PrdInventoryMarker)),

@@ -10,5 +10,12 @@ namespace RalveDor.AppForms.RegsSurface
         private static string GetMethodName([CallerMemberName] string memberName = "") => memberName;
 
         private static string GetCurrentLineNumber([CallerLineNumber] int lineNumber = 0) => lineNumber.ToString(CultureInfo.InvariantCulture);
+
+        /// <summary>Reloads the account tree with the entry's lines (the load button and its shortcut).</summary>
+        private System.Threading.Tasks.Task ReloadAsync()
+        {
+            ReloadAccountTree(true);
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
     }
 }

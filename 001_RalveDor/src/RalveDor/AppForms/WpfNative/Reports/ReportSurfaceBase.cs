@@ -261,7 +261,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                     return;
                 }
                 var autoLoad = ResolveDefaultAutoRun();
-                Shell.SetAutoRun(autoLoad, persist: true);
+                Shell.SetAutoRun(autoLoad, visible: true);
                 // OnFiltersReadyAsync may have already loaded or started a load. Auto-load is
                 // skipped then, so the same report is not loaded twice.
                 if (!autoLoad || LoadedQuery != null || Controller.IsLoading)
