@@ -2760,5 +2760,13 @@ namespace RalveDor.Classes
         // Column names the trial balance screen reads; their text was not shipped: each is its own name.
         public const string Col_Code = "Col_Code";
         public const string Col_ID = "Col_ID";
+        // Ledger table column names the inventory ledger screen reads; the table's columns are hidden
+        // strings, so each names itself.
+        public const string COL_CURRENT_BALANCE = nameof(COL_CURRENT_BALANCE);
+        public const string COL_REG_DATE = nameof(COL_REG_DATE);
+        public const string COL_TRAN_CODE = nameof(COL_TRAN_CODE);
+
+        /// <summary>OnlyWithTransactions is the balances screen's name for the default (pre-closing) run.</summary>
+        public enum TrialBalanceMode { PreClosing, PostClosing, OnlyWithTransactions = PreClosing }
     }
 }
