@@ -412,7 +412,6 @@ namespace DevExpress.XtraReports.UI
         public string DisplayName { get; set; }
         public float SnapGridSize { get; set; }
         public DXMargins Margins { get; set; } = new DXMargins(100, 100, 100, 100);
-        public float SnapGridSize { get; set; }
         public DXPaperKind PaperKind { get; set; } = DXPaperKind.Letter;
         public int PageWidth { get; set; } = 850;
         public int PageHeight { get; set; } = 1100;

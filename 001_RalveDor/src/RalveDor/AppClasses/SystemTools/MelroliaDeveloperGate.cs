@@ -25,15 +25,6 @@ namespace RalveDor.AppClasses.SystemTools
             }
         }
 
-        /// <summary>
-        /// Checks a developer code. No developer code was shipped, so no code unlocks the session:
-        /// the check always fails (no failure text; callers show their own).
-        /// </summary>
-        public static bool Verify(string code, out string error, string purpose)
-        {
-            error = null;
-            return false;
-        }
         /// <summary>The failure text when a code is refused (hidden text: names itself).</summary>
         public const string CodeRefused = nameof(CodeRefused);
 
