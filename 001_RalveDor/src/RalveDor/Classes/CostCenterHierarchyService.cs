@@ -29,9 +29,6 @@ namespace RalveDor.Classes
             public int? CompanyID;
             public int? CenterFunction;
 
-            // The table holds one code per center; the disclosure paths read it under these names.
-            public string Code => CenterCode;
-            public string MainCode => CenterCode;
             /// <summary>The code under the name the disclosure schedules read, and the main code they prefer when one is set.</summary>
             public string Code => CenterCode;
             public string MainCode;

@@ -395,8 +395,6 @@ namespace RalveDor.Classes
         public static DataTable GetStoreOptions() => GetStores();
         public static DataTable GetCostCenterOptions() => GetCostCenters();
         public static DataTable GetCurrencyOptions() => GetCurrencies();
-        // The invalidation groups the loaders above register (their table names), for HasDirtyGroups callers.
-        public const string GroupItemCategories = "items_category", GroupStores = "stores", GroupUnits = "units", GroupAccounts = "tbl_accs";
 
         public static bool HasDirtyGroups(params string[] groups)
         {

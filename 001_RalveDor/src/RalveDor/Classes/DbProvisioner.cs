@@ -20,8 +20,6 @@ namespace RalveDor.Classes
         public const string FileMelroliaDaqSql = nameof(FileMelroliaDaqSql);
         public const string FileSynDaqDaqSqlDump = nameof(FileSynDaqDaqSqlDump);
         // Official schema file names the hybrid station names; their text was not shipped: each is its own name.
-        public const string FileMelroliaDaqSql = "FileMelroliaDaqSql";
-        public const string FileSynDaqDaqSqlDump = "FileSynDaqDaqSqlDump";
 
         /// <summary>
         /// 60 s for metadata queries, 600 s for import statements and connections, 300 s for view

@@ -109,7 +109,6 @@ namespace RalveDor.Classes
         {
             RunWithBaseline(() => mutation(global::App.AppSettings2.Default));
         }
-        internal static void RunWithBaseline(Action<AppSettings2> mutation) => RunWithBaseline(() => mutation(AppSettings2.Default));
 
         internal static void RunWithBaseline(Action mutation)
         {

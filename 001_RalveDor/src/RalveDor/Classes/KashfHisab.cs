@@ -2736,10 +2736,6 @@ namespace RalveDor.Classes
         /// <summary>
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
-        /// </summary>
-        /// <summary>
-        /// PreClosing leaves the closing journals out, PostClosing takes them in. The other names
-        /// are the ones the report screens use for the same two choices.
         /// The screens' other names: without closing entries (cumulative, transactions only, all journal
         /// entries, only with transactions, both accounts) is PreClosing; after closing (closing
         /// adjustments) is PostClosing.
@@ -2751,22 +2747,6 @@ namespace RalveDor.Classes
             OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
             AfterClosing = PostClosing, ClosingAdjustments = PostClosing
         }
-        public enum TrialBalanceMode { PreClosing, PostClosing, Cumulative = PreClosing }
-            Cumulative = PreClosing, TransactionsOnly = PreClosing, AllJournalEntries = PreClosing,
-            OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
-            AfterClosing = PostClosing, ClosingAdjustments = PostClosing
-        }
 
-        // Column names the trial balance screen reads; their text was not shipped: each is its own name.
-        public const string Col_Code = "Col_Code";
-        public const string Col_ID = "Col_ID";
-        // Ledger table column names the inventory ledger screen reads; the table's columns are hidden
-        // strings, so each names itself.
-        public const string COL_CURRENT_BALANCE = nameof(COL_CURRENT_BALANCE);
-        public const string COL_REG_DATE = nameof(COL_REG_DATE);
-        public const string COL_TRAN_CODE = nameof(COL_TRAN_CODE);
-
-        /// <summary>OnlyWithTransactions is the balances screen's name for the default (pre-closing) run.</summary>
-        public enum TrialBalanceMode { PreClosing, PostClosing, OnlyWithTransactions = PreClosing }
     }
 }

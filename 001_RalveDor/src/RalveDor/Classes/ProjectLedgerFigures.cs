@@ -86,14 +86,6 @@ namespace RalveDor.Classes
         // Derived figures ---------------------------------------------------------------------------------
         public bool IsManualMethod => string.Equals(RevenueMethod, MelroliaChartSql.ConstRevenuemethodmanual, StringComparison.OrdinalIgnoreCase);
         public bool IsCostToCostMethod => RalveDor.AppForms.Projects.ProjectProfileService.NormalizeRevenueMethod(RevenueMethod) == MelroliaChartSql.ConstRevenuemethodcosttocost;
-        /// <summary>
-        /// In progress at the date: started by then (or no start date) and not closed by then. A closed
-        /// project without a logged closing date counts as closed at every date.
-        /// </summary>
-        public bool IsInProgress(DateTime asOf)
-            => (!StartDate.HasValue || StartDate.Value.Date <= asOf.Date)
-               && (LoggedClosedAt.HasValue ? LoggedClosedAt.Value.Date > asOf.Date : !IsClosed);
-
         public bool IsClosed => string.Equals(Status, MelroliaChartSql.ConstStatpro_closed, StringComparison.OrdinalIgnoreCase);
 
         public decimal GrossProfitToDate => ContractRevenue - CostIncurred;

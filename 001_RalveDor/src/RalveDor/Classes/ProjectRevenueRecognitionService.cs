@@ -20,11 +20,8 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class ProjectRevenueRecognitionService
     {
-        // Names the callers use: each is its own name (the hidden text is not in the repo).
         public const string SourceDocType = nameof(SourceDocType);
         public const string ItemsOnlyRevenueSourceDocType = nameof(ItemsOnlyRevenueSourceDocType);
-        // The manual revenue method is the one project figures test for.
-        public const string MethodManual = MelroliaChartSql.ConstRevenuemethodmanual;
         /// <summary>
         /// This is the tag written into each recognition entry's notes as "prefix centerId
         /// yyyy-MM-dd".
@@ -36,8 +33,6 @@ namespace RalveDor.Classes
 
         // The source document types the project movements name for recognition entries; their
         // values were not shipped, so each names itself.
-        public const string SourceDocType = nameof(SourceDocType);
-        public const string ItemsOnlyRevenueSourceDocType = nameof(ItemsOnlyRevenueSourceDocType);
         // أصغر مبلغ يُعتد به بعد التقريب إلى ثلاث خانات.
         private const decimal Dust = 0.005m;
 

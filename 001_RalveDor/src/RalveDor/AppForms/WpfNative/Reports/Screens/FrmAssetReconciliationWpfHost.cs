@@ -11,7 +11,6 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     public sealed class FrmAssetReconciliationWpfHost : MelroliaReportHost
     {
         /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
-        public static string PermissionScreenName => frmAssetReconciliation.PermissionKey;
         /// <summary>The key the main menu checks before it opens this screen.</summary>
         public const string PermissionScreenName = frmAssetReconciliation.PermissionKey;
 

@@ -14,7 +14,6 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     public sealed class FrmAssetRegisterWpfHost : MelroliaReportHost
     {
         /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
-        public static string PermissionScreenName => frmAssetRegister.PermissionKey;
         /// <summary>The key the main menu checks before it opens this screen.</summary>
         public const string PermissionScreenName = frmAssetRegister.PermissionKey;
 

@@ -10,7 +10,6 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     public sealed class FrmDepreciationForecastWpfHost : DaqiqReportHost
     {
         /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
-        public static string PermissionScreenName => ReportCatalog.DepreciationForecastReportPermissionKey;
         /// <summary>The key the main menu checks before it opens this screen.</summary>
         public const string PermissionScreenName = ReportCatalog.DepreciationForecastReportPermissionKey;
 
