@@ -34,18 +34,25 @@ namespace RalveDor.Classes
         // Formats the services print dates and amounts with (as DaqiqFormats.Date and its seven money decimals).
         public const string DateFormat = "yyyy/MM/dd";
         public const string DecimalFormat = "#,0.#######";
+        /// <summary>The date mask and grid date format of the report screens (the program's yyyy/MM/dd date form).</summary>
+        public const string EditMask = "yyyy/MM/dd";
+        public const string GDateFormat = "yyyy/MM/dd";
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 
         // Grid column names the item card's unit grid and type lookup use; hidden, each is its own name.
         public const string cUnitQStart = nameof(cUnitQStart), cUnitCostPriceA = nameof(cUnitCostPriceA),
-            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC);
+            cUnitCostPriceB = nameof(cUnitCostPriceB), cUnitCostPriceC = nameof(cUnitCostPriceC),
+            cUnitImage = nameof(cUnitImage), cUnitConv = nameof(cUnitConv);
 
         /// <summary>The program's font family (item screens build their fonts from it).</summary>
         public static string MainFontFamily => RalveDor.AppClasses.SystemTools.MelroliaFontProvider.ResolvedFamily;
 
         /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
         public const string LoggerName = nameof(LoggerName);
+
+        // Message-box captions the item barcode screen uses; hidden, each is its own name.
+        public const string Str_Msg_Caption = nameof(Str_Msg_Caption), Str_Msg_Caption_Warning = nameof(Str_Msg_Caption_Warning);
 
         public static class cIDs
         {
@@ -55,8 +62,10 @@ namespace RalveDor.Classes
         /// <summary>The stored type of a project cost center, as the cost-center form normalizes it.</summary>
         public const string COST_CENTER_PROJECT = "Project";
 
-        /// <summary>Hidden message named by the store form: returns its own name.</summary>
+        /// <summary>Hidden messages named by the store form: each returns its own name.</summary>
         public const string ServerdisconnectMessage = nameof(ServerdisconnectMessage);
+        public const string DatabaseErrorMessage = nameof(DatabaseErrorMessage);
+        public const string OperationErrorMessage = nameof(OperationErrorMessage);
 
         private readonly AlertControl alertControl;
 

@@ -29,9 +29,9 @@ namespace RalveDor.Classes
             public int? CompanyID;
             public int? CenterFunction;
 
-            // The table holds one code per center; the disclosure paths read it under these names.
+            /// <summary>The code under the name the disclosure schedules read, and the main code they prefer when one is set.</summary>
             public string Code => CenterCode;
-            public string MainCode => CenterCode;
+            public string MainCode;
         }
 
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;

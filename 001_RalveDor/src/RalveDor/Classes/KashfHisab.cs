@@ -2736,10 +2736,9 @@ namespace RalveDor.Classes
         /// <summary>
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
-        /// </summary>
-        /// <summary>
-        /// PreClosing leaves the closing journals out, PostClosing takes them in. The other names
-        /// are the ones the report screens use for the same two choices.
+        /// The screens' other names: without closing entries (cumulative, transactions only, all journal
+        /// entries, only with transactions, both accounts) is PreClosing; after closing (closing
+        /// adjustments) is PostClosing.
         /// </summary>
         public enum TrialBalanceMode
         {
@@ -2748,5 +2747,6 @@ namespace RalveDor.Classes
             OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
             AfterClosing = PostClosing, ClosingAdjustments = PostClosing
         }
+
     }
 }

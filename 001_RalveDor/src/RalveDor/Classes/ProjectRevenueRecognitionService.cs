@@ -20,16 +20,19 @@ namespace RalveDor.Classes
     /// </summary>
     public sealed class ProjectRevenueRecognitionService
     {
-        // Names the callers use: each is its own name (the hidden text is not in the repo).
         public const string SourceDocType = nameof(SourceDocType);
         public const string ItemsOnlyRevenueSourceDocType = nameof(ItemsOnlyRevenueSourceDocType);
-        // The manual revenue method is the one project figures test for.
-        public const string MethodManual = MelroliaChartSql.ConstRevenuemethodmanual;
         /// <summary>
         /// This is the tag written into each recognition entry's notes as "prefix centerId
         /// yyyy-MM-dd".
         /// </summary>
         public const string RunMarkerPrefix = "[PRJ_REVENUE_RUN]";
+
+        /// <summary>The manual revenue method code (the project profile's).</summary>
+        public const string MethodManual = RalveDor.AppForms.Projects.ProjectProfileService.MethodManual;
+
+        // The source document types the project movements name for recognition entries; their
+        // values were not shipped, so each names itself.
         // أصغر مبلغ يُعتد به بعد التقريب إلى ثلاث خانات.
         private const decimal Dust = 0.005m;
 

@@ -22,6 +22,8 @@ namespace RalveDor.AppForms.Partner
 {
     public partial class FrmStore : FrmTmp
     {
+        /// <summary>Set by the main window when it opens this screen (the same field as the other list screens).</summary>
+        public int _intFormState;
         private PermissionRecord _pr;
         /// <summary>
         /// Until OnShown caches _pr, every read of PR does a fresh PermissionService lookup, so
@@ -321,7 +323,7 @@ namespace RalveDor.AppForms.Partner
         private void FrmMain_Load(object sender, System.EventArgs e)
         {
             // The first load is deferred by 500 ms after the form loads.
-            MelroliaUiPerformanceHelper.RunDelayed(this, "base-form-deferred-initial-load", BeginInitialDataLoadSafe, delayMs: 500, cacheWindowMs: 700);
+            MelroliaUiPerformanceHelper.RunDelayed(this, "base-form-deferred-initial-load", BeginInitialDataLoadSafe, delayMs: 500, slowThresholdMs: 700);
         }
 
         private void BgwLoad_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)

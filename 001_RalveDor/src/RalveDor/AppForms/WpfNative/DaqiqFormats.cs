@@ -8,11 +8,15 @@ namespace RalveDor.AppForms.WpfNative
     // تنسيقات التاريخ والوقت والعملة.
     public static class DaqiqFormats
     {
+        /// <summary>Hidden not-available mark of the accounts table, named by BalanceSheetStatementReportBuilder.cs: returns its own name.</summary>
+        public const string AccountsTableStandardNa = nameof(AccountsTableStandardNa);
+
         /// <summary>
         /// Patterns are always applied with the invariant culture, so "/" and ":" come out
         /// literally. Under another culture, "/" would become that culture's date separator.
         /// </summary>
         public const string Date = "yyyy/MM/dd";
+        public const string DateFormat = Date;
         public const string DateTime = "yyyy/MM/dd HH:mm";
         public const string DateTimeSeconds = "yyyy/MM/dd HH:mm:ss";
         public const string Time = "HH:mm";
@@ -22,10 +26,20 @@ namespace RalveDor.AppForms.WpfNative
         public const string Number = "n0";
         /// <summary>Grid money columns: the Money pattern with two decimals.</summary>
         public const string MoneyColumnFormat = "n2";
+        /// <summary>Grid date columns: the Date pattern.</summary>
+        public const string DateColumnFormat = Date;
+        /// <summary>Grid rate and quantity columns: the Money pattern with four decimals.</summary>
+        public const string NumericColumnFormat = "n4";
         public const int MaxMoneyDecimals = 7;
         // Grid number patterns: whole numbers, hours with two decimals, quantities with three.
         public const string Hours = "N2";
         public const string Quantity = "N3";
+        /// <summary>Brackets around a negative amount and the empty-value dash.</summary>
+        public const string OpenParen = "(";
+        public const string CloseParen = ")";
+        public const string Dash = "—";
+        /// <summary>The currency suffix after an amount; hidden, so its own name.</summary>
+        public const string RiyalSpaced = nameof(RiyalSpaced);
 
         public static readonly CultureInfo Culture = CultureInfo.InvariantCulture;
 

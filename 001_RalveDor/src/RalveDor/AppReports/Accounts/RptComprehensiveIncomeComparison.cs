@@ -27,6 +27,7 @@ using RalveDor.AppReports.Common;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.Models;
 using Localization2;
+using ComparisonKeys = RalveDor.AppForms.WpfNative.Reports.ComparisonKeys;
 
 namespace RalveDor.AppReports.Accounts
 {
@@ -798,7 +799,7 @@ namespace RalveDor.AppReports.Accounts
                         Text,
                         GcMain,
                         this,
-                        exportFormat: choice.Format);
+                        format: choice.Format);
             }
             catch (Exception ex)
             {
