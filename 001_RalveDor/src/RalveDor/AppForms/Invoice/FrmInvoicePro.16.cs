@@ -1053,7 +1053,7 @@ namespace RalveDor.AppForms.Invoice
                         .ToList();
                     active = active
                         .Where(r => r.RowState != DataRowState.Deleted)
-                        .OrderByDescending(r => hasDefault && MelroliaValueFormatting.ToBoolean(r[Constantdb.cl_IsDefaultStore]))
+                        .OrderByDescending(r => hasDefault && SafeConvert.ToBoolean(r[Constantdb.cl_IsDefaultStore]))
                         .ThenBy(r => SafeConvert.ToInt(r[Constantdb.cl_StoreID]))
                         .ToList();
 

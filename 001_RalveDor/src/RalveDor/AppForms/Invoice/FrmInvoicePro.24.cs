@@ -379,7 +379,7 @@ namespace RalveDor.AppForms.Invoice
                     gridControl.RepositoryItems.Add(_repMeasure);
             }
 
-            AddVisibleGridColumn(Invoice_DB.colMeasureQty, Ln.TXT_SIZE, 76, DevExpress.Utils.HorzAlignment.Far, _repMeasure);
+            AddVisibleGridColumn(Invoice_DB.colMeasureQty, DaqiqLn.TXT_SIZE, 76, DevExpress.Utils.HorzAlignment.Far, _repMeasure);
             AddVisibleGridColumn(Invoice_DB.colMeasurePriceDisplay, Invoice_DB.colMeasurePriceDisplay, 236, DevExpress.Utils.HorzAlignment.Near, null);
             AddVisibleGridColumn(Invoice_DB.colMeasurePackFactor, Invoice_DB.colMeasurePackFactor, 88, DevExpress.Utils.HorzAlignment.Far, _repMoney);
             foreach (var readOnlyField in new[] { Invoice_DB.colMeasurePriceDisplay })

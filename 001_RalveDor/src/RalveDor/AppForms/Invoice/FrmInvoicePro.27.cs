@@ -692,8 +692,8 @@ namespace RalveDor.AppForms.Invoice
             _bottomWpfSurface.ChkPrint.Unchecked += (_, __) => { chkPrint.Checked = false; AutoSave(); };
             if (_bottomWpfSurface.ChkShareWhatsApp != null)
             {
-                _bottomWpfSurface.ChkShareWhatsApp.Checked += (_, __) => { _syncingToWpf = true; chkShareWhatsApp.Checked = true; _syncingToWpf = false; AutoSave(); };
-                _bottomWpfSurface.ChkShareWhatsApp.Unchecked += (_, __) => { _syncingToWpf = true; chkShareWhatsApp.Checked = false; _syncingToWpf = false; AutoSave(); };
+                _bottomWpfSurface.ChkShareWhatsApp.Checked += (_, __) => { _syncingToWpf = true; _chkShareWhatsApp.Checked = true; _syncingToWpf = false; AutoSave(); };
+                _bottomWpfSurface.ChkShareWhatsApp.Unchecked += (_, __) => { _syncingToWpf = true; _chkShareWhatsApp.Checked = false; _syncingToWpf = false; AutoSave(); };
             }
             _bottomWpfSurface.ChkQuickCash.Checked += (_, __) => { chkQuickCash.Checked = true; UpdateQuickCashState(true); AutoSave(); };
             _bottomWpfSurface.ChkQuickCash.Unchecked += (_, __) => { chkQuickCash.Checked = false; UpdateQuickCashState(false); AutoSave(); };

@@ -1,3 +1,5 @@
+using System.Data;
+
 namespace RalveDor.AppForms.Invoice
 {
     public partial class FrmInvoicePro
@@ -102,6 +104,98 @@ namespace RalveDor.AppForms.Invoice
         {
             public const string LabelClosed = nameof(LabelClosed);
             public const string LabelOpenFormat = nameof(LabelOpenFormat);
+        }
+
+        // Item tables the line editors pick from: the full lookups and the current item's rows.
+        private DataTable _allItemsTable, _allItemUnitsTable, _allItemBatchesTable, _allItemBarcodesTable;
+        private DataTable _itemUnitsTable, _itemBatchesTable, _itemBarcodesTable;
+
+        // Account panel buttons whose captions follow the chosen account.
+        private DevExpress.XtraEditors.SimpleButton btnOpenAccountStatement = new DevExpress.XtraEditors.SimpleButton();
+        private DevExpress.XtraEditors.SimpleButton btnNewRefundInvoice = new DevExpress.XtraEditors.SimpleButton();
+
+        // Line columns the return and composition checks read, joined to the line column holders
+        // where one names the same column.
+        private const string ColStoreID = ClsFactory.FNStoreID;
+        private const string ColCompositionType = PosColumns.CompositionType;
+        private const string ColLineKind = PosColumns.LineKind;
+        private const string ColBatchNumber = Invoice_DB.colBatchNo;
+        private const string ColIsBundlePack = "IsBundlePack";
+        private const string ColIsRecipePack = "IsRecipePack";
+        private const string ColTracksExpiry = "TracksExpiry";
+
+        // Number patterns and separators of the measure cells; the separators are hidden texts.
+        private const string F3Format = "F3";
+        private const string MeasureMulSep = nameof(MeasureMulSep);
+        private const string PercentSymbolWithSpace = nameof(PercentSymbolWithSpace);
+
+        private static class AppKeys
+        {
+            public const string frmInvoicePro = nameof(FrmInvoicePro);
+        }
+
+        /// <summary>Values of the single cash-drawer split (kind "Cash" as the screen writes it).</summary>
+        private static class DaqiqInvoicePaymentStatusDictionary
+        {
+            public const string Cash = "Cash";
+        }
+
+        private static class PosInvoiceSalePageContract
+        {
+            public const string MethodKindCash = "Cash";
+        }
+
+        private static class DaqiqInvoicePaymentSettlementStatus
+        {
+            public const string Paid = nameof(Paid);
+        }
+
+        // Setting key, grid columns, number format and message of the screen; the key, columns
+        // and message are hidden texts, so each holds its own name.
+        private static class KeysMelroliaErrors
+        {
+            public const string ReturnInvoiceRequiresOriginInvoice = nameof(ReturnInvoiceRequiresOriginInvoice);
+        }
+
+        private static class ReportGridCols
+        {
+            public const string IsSpecialPrice = nameof(IsSpecialPrice);
+            public const string UnitPrice = nameof(UnitPrice);
+        }
+
+        private static class ProjectStyling
+        {
+            public const string QtyFormat = RalveDor.AppForms.WpfNative.DaqiqFormats.Quantity;
+        }
+
+        private static class MessageUiHelper
+        {
+            public const string FriendlyDataLoadErrorText = nameof(FriendlyDataLoadErrorText);
+        }
+
+        /// <summary>Captions of the line grid; hidden texts, so each holds its own name.</summary>
+        private static class UiText
+        {
+            public const string Discount = nameof(Discount);
+            public const string Empty = nameof(Empty);
+            public const string Gift = nameof(Gift);
+            public const string LineTotal = nameof(LineTotal);
+            public const string LoadPermissionSkipped = nameof(LoadPermissionSkipped);
+            public const string Price = nameof(Price);
+            public const string PurchasePrice = nameof(PurchasePrice);
+            public const string Qty = nameof(Qty);
+            public const string WarrantyWithTerms = nameof(WarrantyWithTerms);
+        }
+
+        /// <summary>The account's saved sale screen (1 to 4); anything else is none.</summary>
+        private static class InvDataValueConstants
+        {
+            public const int ScreenNone = 0;
+
+            public static int NormalizeSavedScreenValue(int value)
+            {
+                return value >= 1 && value <= 4 ? value : ScreenNone;
+            }
         }
 
         private static class TemplatePaths

@@ -57,6 +57,7 @@ namespace RalveDor.AppForms.Invoice
     /// <summary>Question texts of the invoice screen; as the hidden-string classes, each returns its own name.</summary>
     internal static class DaqiqLn
     {
+        public const string TXT_SIZE = "TXT_SIZE";
         public static string QuAccount() => "QuAccount";
         public static string QuCancel() => "QuCancel";
         public static string QuChangingTheInvoiceTypeTo() => "QuChangingTheInvoiceTypeTo";

@@ -361,7 +361,7 @@ namespace RalveDor.AppForms.Invoice
                 return;
             }
 
-            _db.InTransaction(delegate
+            _db.InTransaction(delegate ()
             {
                 // Uses the original ScaleProfileID of rows marked deleted, because deleted rows
                 // only expose their original version. New rows deleted before saving have no
