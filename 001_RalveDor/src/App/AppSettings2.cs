@@ -76,6 +76,7 @@ namespace App
         [UserScopedSetting, DefaultSettingValue("False")] public bool InvRestoreDraftSilently { get { return (bool)this[nameof(InvRestoreDraftSilently)]; } set { this[nameof(InvRestoreDraftSilently)] = value; } }
         [UserScopedSetting, DefaultSettingValue("False")] public bool InvQuickCashChecked { get { return (bool)this[nameof(InvQuickCashChecked)]; } set { this[nameof(InvQuickCashChecked)] = value; } }
         [UserScopedSetting, DefaultSettingValue("False")] public bool InvPickerShowAllUnits { get { return (bool)this[nameof(InvPickerShowAllUnits)]; } set { this[nameof(InvPickerShowAllUnits)] = value; } }
+        [UserScopedSetting, DefaultSettingValue("")] public string ViewPOS { get { return (string)this[nameof(ViewPOS)]; } set { this[nameof(ViewPOS)] = value; } }
         [UserScopedSetting, DefaultSettingValue("False")] public bool InvFocusQtyAfterItem { get { return (bool)this[nameof(InvFocusQtyAfterItem)]; } set { this[nameof(InvFocusQtyAfterItem)] = value; } }
         [UserScopedSetting, DefaultSettingValue("0")] public int InvFocusAfterSaveTarget { get { return (int)this[nameof(InvFocusAfterSaveTarget)]; } set { this[nameof(InvFocusAfterSaveTarget)] = value; } }
         [UserScopedSetting, DefaultSettingValue("False")] public bool InvClearAccountAfterSave { get { return (bool)this[nameof(InvClearAccountAfterSave)]; } set { this[nameof(InvClearAccountAfterSave)] = value; } }

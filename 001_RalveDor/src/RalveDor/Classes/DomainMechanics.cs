@@ -734,6 +734,18 @@ namespace RalveDor.Classes
             return InvoiceAccountNaturePolicy.InvoiceTypeName(invoiceType);
         }
 
+        // Code prefixes of the invoice kinds the invoice screen recognises in an invoice code;
+        // hidden texts, so each holds its own name.
+        public const string AbbrServiceOut = nameof(AbbrServiceOut);
+        public const string AbbrDamagedGoodsOut = nameof(AbbrDamagedGoodsOut);
+        public const string AbbrGiftOut = nameof(AbbrGiftOut);
+        public const string AbbrDiscountPlusToCustomers = nameof(AbbrDiscountPlusToCustomers);
+        public const string AbbrSampleIn = nameof(AbbrSampleIn);
+        public const string AbbrDiscountMinesOut = nameof(AbbrDiscountMinesOut);
+        public const string AbbrDiscountPlusOut = nameof(AbbrDiscountPlusOut);
+        public const string AbbrSampleOut = nameof(AbbrSampleOut);
+        public const string AbbrSalesWithoutPayment = nameof(AbbrSalesWithoutPayment);
+
         /// <summary>The invoice pay type of a cash document (0 cash, 1 credit, 2 unpaid).</summary>
         public const int PayCash = 0;
 

@@ -708,6 +708,7 @@ namespace RalveDor.Classes
             // Other names the callers use for the same stored levels (SysRecordLevel keeps only 1-4).
             Low = Info, Good = Info, Normal = Info, Informational = Info, Audit = Info, CHANGE = Info,
             Caution = Warning, Important = Warning, Risk = Warning,
+            Level1_Critical = Error, Type1 = Info,
         }
 
         /// <summary>Operation names written from the callers (BulkPriceUpdateService).</summary>

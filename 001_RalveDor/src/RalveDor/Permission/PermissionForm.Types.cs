@@ -89,6 +89,9 @@ namespace RalveDor.Permission
         public bool RequireSupervisorChangeCustomer{ get => _requireSupervisorChangeCustomer;set { _requireSupervisorChangeCustomer= value; OnPropertyChanged(nameof(RequireSupervisorChangeCustomer));} }
         public bool RequireSupervisorBelowCost     { get => _requireSupervisorBelowCost;     set { _requireSupervisorBelowCost     = value; OnPropertyChanged(nameof(RequireSupervisorBelowCost));     } }
         public bool RequireSupervisorChangePrice   { get => _requireSupervisorChangePrice;   set { _requireSupervisorChangePrice   = value; OnPropertyChanged(nameof(RequireSupervisorChangePrice));   } }
+        /// <summary>Supervisor approval for deleting and printing invoices; not part of the stored matrix, so off unless set.</summary>
+        public bool RequireSupervisorDelete { get; set; }
+        public bool RequireSupervisorPrint { get; set; }
 
         public bool CanSellNegativeStock  { get => _canSellNegativeStock;  set { _canSellNegativeStock  = value; OnPropertyChanged(nameof(CanSellNegativeStock));  } }
         public bool CanViewCost           { get => _canViewCost;           set { _canViewCost           = value; OnPropertyChanged(nameof(CanViewCost));           } }

@@ -167,7 +167,7 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, "Invoice.SelectMultipleUnits", "SelectMultipleUnitsForInvoiceRow",
-                    exceptionDetails: "MultipleUnitSelectionFailed", severity: MelroliaErrorSeverity.Error);
+                    userMessage: "MultipleUnitSelectionFailed", severity: MelroliaErrorSeverity.Error);
                 ShowInfoMessage("فشل تحديد الوحدات المتعددة. راجع سجل الخطأ قبل المتابعة.");
             }
         }

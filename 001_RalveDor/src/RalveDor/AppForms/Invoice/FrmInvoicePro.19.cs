@@ -433,7 +433,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
         if (accountLookup.EditValue != null && Convert.ToInt32(accountLookup.EditValue) > 0)
         {
             int accountId = Convert.ToInt32(accountLookup.EditValue);
-            if (!_accountCurrencyPolicy.ValidateAccountCurrency(accountId, documentCurrencyId, baseCurrencyId, out string accountMessage))
+            if (!_accountCurrencyPolicy.CheckCurrency(accountId, documentCurrencyId, baseCurrencyId, out string accountMessage))
             {
                 ShowWarningMessage(accountMessage);
                 return false;
@@ -442,7 +442,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
         // The cash box falls back to the app setting. When both are zero, the cash-box currency
         // check is skipped.
         int cashBoxId = _cashBoxId > 0 ? _cashBoxId : AppSettings2.Default.AccCashBoxID;
-        if (cashBoxId > 0 && !_accountCurrencyPolicy.ValidateAccountCurrency(cashBoxId, documentCurrencyId, baseCurrencyId, out string cashBoxMessage))
+        if (cashBoxId > 0 && !_accountCurrencyPolicy.CheckCurrency(cashBoxId, documentCurrencyId, baseCurrencyId, out string cashBoxMessage))
         {
             ShowWarningMessage(cashBoxMessage);
             return false;
@@ -577,7 +577,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
                 string subject = string.IsNullOrWhiteSpace(itemCode)
                     ? "صنف بسعر أقل من التكلفة"
                     : "الصنف " + itemCode + " سعره أقل من التكلفة";
-                if (!CheckPermission(record => record.CanSellBelowCost, record => record.RequireSupervisorForBelowCost, "بيع بأقل من التكلفة", subject, "يتطلب موافقة المشرف"))
+                if (!CheckPermission(record => record.CanSellBelowCost, record => record.RequireSupervisorBelowCost, "بيع بأقل من التكلفة", subject, "يتطلب موافقة المشرف"))
                 {
                     return false;
                 }

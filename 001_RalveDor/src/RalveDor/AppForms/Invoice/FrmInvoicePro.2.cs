@@ -187,7 +187,7 @@ namespace RalveDor.AppForms.Invoice
 
             // The raw sale_type is used only while the mode is still New. Values 3, 4 and 5 map to
             // Delivery, Quotation and PurchaseOrder, and any other value leaves New.
-            if (_orderContext.SaleMode == InvoiceSaleMode.New && row.Table.Columns.Contains("sale_type"))
+            if (_orderContext.SaleMode == InvoiceSaleMode.Normal && row.Table.Columns.Contains("sale_type"))
             {
                 var rawSaleType = ToIntOrZero(row["sale_type"]);
                 if (rawSaleType == 3)

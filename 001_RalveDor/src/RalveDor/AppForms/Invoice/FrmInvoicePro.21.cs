@@ -663,7 +663,7 @@ LIMIT 1",
 
                 return CheckPermission(
                     p => p.CanApprove,
-                    p => p.NeedsSupervisorForEdit,
+                    p => p.RequireSupervisorEdit,
                     "Invoice payment settings",
                     "You do not have permission to open the payment settings.",
                     "A supervisor must approve opening the payment settings.");

@@ -638,7 +638,7 @@ namespace RalveDor.AppForms.Invoice
                 return true;
             }
 
-            partyContext.partyLabel = isSalesLike ? DaqiqUiTextService.SalesOrders("العميل").Str : DaqiqUiTextService.PurchasesOrder("المورد").Str;
+            partyContext.partyLabel = isSalesLike ? DaqiqUiTextService.SalesOrders("العميل") : DaqiqUiTextService.PurchasesOrder("المورد");
 
             int cashAccountId = GetCashAccountForType(invoiceType);
             if (cashAccountId <= 0)
@@ -1027,7 +1027,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 var dt = new DataTable();
                 new DatabaseAccess().GetData(Inv5.S08,
-                    new MySqlParameter(VamkoSalesPageContract.ParamInvoiceId, originInvoiceId), dt);
+                    new[] { new MySqlParameter(VamkoSalesPageContract.ParamInvoiceId, originInvoiceId) }, dt);
                 // Only the currency is taken, from the first row; a failure is logged and nothing
                 // is applied.
                 if (dt.Rows.Count > 0)

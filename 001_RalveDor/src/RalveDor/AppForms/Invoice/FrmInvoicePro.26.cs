@@ -52,7 +52,7 @@ namespace RalveDor.AppForms.Invoice
                     if (!_itemCategoriesLoadWarned)
                     {
                         _itemCategoriesLoadWarned = true;
-                        MelroliaErrorHandling.TryLogException(dk, MelroliaErrorCategory.Business, Messages.MessageTexts.Uj(), Localization2.UiStrings.aDr(), context: null, functionName: Messages.MessageTexts.UK(), rowId: null, formName: null, tableName: null, severity: MelroliaErrorSeverity.Error);
+                        MelroliaErrorHandling.TryLogException(dk, MelroliaErrorCategory.Business, Messages.MessageTexts.Uj(), Localization2.UiStrings.aDr(), sourceService: null, userMessage: Messages.MessageTexts.UK(), suggestedFix: null, entityName: null, entityRef: null, severity: MelroliaErrorSeverity.Error);
                         xClsMain.ShowErrorAlert(Messages.MessageTexts.Uk());
                     }
 

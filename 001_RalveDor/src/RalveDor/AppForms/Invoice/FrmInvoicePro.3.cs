@@ -250,8 +250,8 @@ namespace RalveDor.AppForms.Invoice
             // batches.
             bool isPurchase = invoiceType == 3;
             InvoiceBatchPickerMode mode = isPurchase
-                ? InvoiceBatchPickerMode.Purchases
-                : InvoiceBatchPickerMode.Sales;
+                ? InvoiceBatchPickerMode.PurchaseReceive
+                : InvoiceBatchPickerMode.SaleAllocate;
 
             DataTable workingBatches = isPurchase
                 ? _invoiceBehaviorResolver.CreatePurchaseBatchSeed(itemId, storeId, qty, currentCost, xInvoice.InvoiceRef, xInvoice.InvoiceID)
@@ -525,10 +525,10 @@ namespace RalveDor.AppForms.Invoice
             // Returns always pick from the serials sold on the original line. Other inbound kinds
             // assign new serials, and everything else sells from stock.
             InvoiceSerialPickerMode mode = isReturn
-                ? InvoiceSerialPickerMode.Sell
+                ? InvoiceSerialPickerMode.Issue
                 : DaqiqInvoiceKinds.IsInbound(invoiceType)
-                    ? InvoiceSerialPickerMode.Assign
-                    : InvoiceSerialPickerMode.Sell;
+                    ? InvoiceSerialPickerMode.Receive
+                    : InvoiceSerialPickerMode.Issue;
 
             List<InvoiceSerialSelection> current;
             if (!_pendingSerialsByLineNo.TryGetValue(lineNo, out current))

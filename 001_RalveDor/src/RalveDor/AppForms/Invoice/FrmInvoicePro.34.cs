@@ -282,7 +282,7 @@ namespace RalveDor.AppForms.Invoice
                         })
                         {
                             SaleModeMenuHandler handler = new SaleModeMenuHandler();
-                            handler.syncHandlers = this;
+                            handler.relay = this;
                             System.Windows.Controls.MenuItem item = new System.Windows.Controls.MenuItem
                             {
                                 Header = string.Concat(currentMode == option.Mode ? Localization2.UiStrings.hHc() : Localization2.UiStrings.gyj(), option.Label),

@@ -479,10 +479,10 @@ namespace RalveDor.AppForms.Invoice
 
         private void ApplyEditPermissions()
         {
-            accountLookup.Properties.ReadOnly = !CheckPermissions(p => p.CanChangeInvoiceCustomer, p => p.RequireSupervisorChangeInvoiceCustomer);
+            accountLookup.Properties.ReadOnly = !CheckPermissions(p => p.CanChangeCustomerAfterSave, p => p.RequireSupervisorChangeCustomer);
             txtInvoiceNo.Properties.ReadOnly = !(_permissionRecord?.CanChangeInvoiceCode ?? false);
             deDate.Properties.ReadOnly = !(_permissionRecord?.CanBackdate ?? false);
-            LkpPayType.Properties.ReadOnly = !CheckPermissions(p => p.CanChangePayMethod, p => p.RequireSupervisorChangePayMethod);
+            LkpPayType.Properties.ReadOnly = !CheckPermissions(p => p.CanChangePayTypeAfterSave, p => p.RequireSupervisorChangePayType);
             ResetAccountSection(IsAdjustmentInvoiceType(GetCurrentTypeId()));
         }
         private int GetLineCurrencyId(DataRow dr)

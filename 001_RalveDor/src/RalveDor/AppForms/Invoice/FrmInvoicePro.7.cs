@@ -79,7 +79,7 @@ namespace RalveDor.AppForms.Invoice
                     : MessageTexts.YouCanOnlyChangePriceForAdmin() + cname3 + MessageTexts.PriceAdmin();
                 // Each repriced line runs its own permission check, so several changed lines can
                 // prompt several times. The first refusal fails the whole validation.
-                if (!CheckPermission(k => k.CanChangePrice, r => r.ChangePriceSupervisor,
+                if (!CheckPermission(k => k.CanChangePrice, r => r.RequireSupervisorChangePrice,
                     MessageTexts.SuccessChangPriceCaption(), adminMsg,
                     ReportGridCols.UnitPrice))
                     return false;
@@ -224,7 +224,7 @@ namespace RalveDor.AppForms.Invoice
             // An explicit template code wins over the configured sale template.
             string code = !string.IsNullOrWhiteSpace(templateCode)
                 ? templateCode.Trim()
-                : MelroliaPrintCenterService.GetEffectiveStandardInvoiceTemplateCode(MelroliaInvoiceKinds.Sale, App.AppSettings2.Default.InvoicePrintTemplate ?? TemplatePaths.StandardInvoiceA4Ganeral).Trim();
+                : MelroliaPrintCenterService.GetEffectiveStandardInvoiceTemplateCode(MelroliaPrintCenterService.KeyArabic, App.AppSettings2.Default.InvoicePrintTemplate ?? TemplatePaths.StandardInvoiceA4Ganeral).Trim();
 
             // The switch matches exact, case-sensitive codes after trimming. Any unmatched code
             // prints as A4.

@@ -475,7 +475,7 @@ namespace RalveDor.AppForms.Invoice
                 RestaurantOrderKind kind;
                 switch (kitchenSaleMode)
                 {
-                    case InvoiceSaleMode.Takeaway:
+                    case InvoiceSaleMode.TakeAway:
                         kind = RestaurantOrderKind.Takeaway;
                         break;
                     case InvoiceSaleMode.Delivery:

@@ -295,7 +295,7 @@ namespace RalveDor.AppForms.Invoice
                 List<InvoicePaymentSplit> persistedSplits = InvoicePaymentSplitPostingContext.GetForInvoice(xInvoice.InvoiceID, xInvoice.InvoiceRef);
                 // Only the first split with a positive ShiftID is used. If no split has one, the
                 // value is 0 and no update runs.
-                long primaryShiftId = persistedSplits?.FirstOrDefault(s => s.ShiftID.GetValueOrDefault() > 0)?.ShiftID ?? 0;
+                long primaryShiftId = persistedSplits?.FirstOrDefault(s => s.ShiftID > 0)?.ShiftID ?? 0;
                 if (primaryShiftId > 0)
                 {
                     using (var cmd = Tr.Connection.CreateCommand())
@@ -651,11 +651,11 @@ namespace RalveDor.AppForms.Invoice
             {
                 try
                 {
-                    _ = MelroliaLookupCacheService.GetAccountOptions();
-                    _ = MelroliaLookupCacheService.GetStoreOptions();
-                    _ = MelroliaLookupCacheService.GetCostCenterOptions();
-                    _ = MelroliaLookupCacheService.GetCurrencyOptions();
-                    _ = MelroliaLookupCacheService.GetItemTaxOptions();
+                    _ = MelroliaLookupCacheService.GetInvoiceAccounts();
+                    _ = MelroliaLookupCacheService.GetStores();
+                    _ = MelroliaLookupCacheService.GetCostCenters();
+                    _ = MelroliaLookupCacheService.GetCurrencies();
+                    _ = MelroliaLookupCacheService.GetItemLookup();
                 }
                 finally
                 {

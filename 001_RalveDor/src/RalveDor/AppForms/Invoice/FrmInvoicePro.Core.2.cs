@@ -281,7 +281,7 @@ namespace RalveDor.AppForms.Invoice
                 // as null, not as a real date.
                 DateTime? date2 = (date != DateTime.MinValue) ? ((DateTime?)date) : null;
                 bool flag = IsPricesIncludeTaxApplicable(date2);
-                InvoiceVatService.VatComputation vatComputation = new InvoiceVatService().ComputeExpected(lines, num, _hdrDiscount, includeLivePosItems: true, date2, flag);
+                InvoiceVatService.VatComputation vatComputation = new InvoiceVatService().ComputeExpected(lines, num, _hdrDiscount, useDocumentAmounts: true, date2, flag);
                 if (vatComputation == null || !vatComputation.Applicable || vatComputation.ExpectedTax <= decimal.Zero)
                 {
                     return false;

@@ -13,6 +13,7 @@ namespace RalveDor.AppForms.Invoice
 
         public FrmPosVirtualKeyboard(Control targetControl, bool topMost)
         {
+            _target = targetControl;
             FormBorderStyle = FormBorderStyle.FixedToolWindow;
             ShowInTaskbar = false;
             TopMost = topMost;
@@ -22,12 +23,40 @@ namespace RalveDor.AppForms.Invoice
             foreach (char c in Keys)
             {
                 var key = new Button { Text = c.ToString(), Width = 48, Height = 36 };
-                key.Click += (s, e) => OnKeyStroke?.Invoke(((Button)s).Text);
+                key.Click += (s, e) => { string text = ((Button)s).Text; OnKeyStroke?.Invoke(text); Type(text); };
                 keys.Controls.Add(key);
             }
             Controls.Add(keys);
         }
 
         public Action<string> OnKeyStroke { get; set; }
+
+        private static FrmPosVirtualKeyboard _open;
+        private readonly Control _target;
+
+        /// <summary>A WPF box the keys go to instead of the WinForms target.</summary>
+        public System.Windows.Controls.TextBox WpfTargetControl { get; set; }
+
+        /// <summary>Closes the open keyboard, or opens one over the owner and returns it (null when it was closed).</summary>
+        public static FrmPosVirtualKeyboard Toggle(IWin32Window owner, Control targetControl, bool topMost)
+        {
+            if (_open != null && !_open.IsDisposed)
+            {
+                _open.Close();
+                _open = null;
+                return null;
+            }
+            _open = new FrmPosVirtualKeyboard(targetControl, topMost);
+            _open.FormClosed += (s, e) => _open = null;
+            _open.Show(owner);
+            return _open;
+        }
+
+        private void Type(string text)
+        {
+            if (WpfTargetControl != null) { WpfTargetControl.SelectedText = text; WpfTargetControl.CaretIndex += text.Length; return; }
+            if (_target is TextBoxBase box) box.SelectedText = text;
+            else if (_target != null) _target.Text += text;
+        }
     }
 }

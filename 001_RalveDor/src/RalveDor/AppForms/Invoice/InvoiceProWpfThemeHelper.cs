@@ -11,6 +11,9 @@ namespace RalveDor.AppForms.Invoice
     // ================================================================
     public class InvoiceAccountLookupItem
     {
+        /// <summary>The lookup table column that fills Nature.</summary>
+        public const string NatureColumnName = nameof(Nature);
+
         public int AccountID { get; set; }
         /// <summary>
         /// Defaults to the empty-value text instead of null, so the display text has something to

@@ -23,6 +23,9 @@ namespace RalveDor.AppClasses.Items.Measure
         /// <summary>Null when the item is not a size/pack item (no spec row at all).</summary>
         public MeasureSpec Spec { get; set; }
 
+        /// <summary>A size/pack item (one with a spec) shows the measure columns on its lines.</summary>
+        public bool ShowTargetQty => Spec != null;
+
         /// <summary>All of the item's units, largest factor first. Rows with Factor &lt;= 0 are excluded (malformed).</summary>
         public IReadOnlyList<MeasureUnit> Units => _units;
 
