@@ -154,12 +154,12 @@ namespace RalveDor.AppForms.Invoice
             string msg = string.Format(" تم استرجاع الفاتورة الأصلية (#{0}) مع {1} صنف.", _originInvoiceCodeDisplay, picked.Lines.Count);
             if (picked.HeaderDiscountShareBC > 0)
             {
-                int linesWithValue = picked.Lines.Count(l => l.HeaderDiscountShareBC > 0m);
+                int linesWithValue = picked.Lines.Count(l => l.LineDiscountShareBC > 0m);
                 msg += string.Format(" وتوزيع خصم الرأس بنسبة {0:N2} (على {1} سطر).", _hdrDiscount, linesWithValue);
             }
             if (picked.TaxShareBC > 0)
             {
-                int linesWithValue = picked.Lines.Count(l => l.TaxShareBC > 0m);
+                int linesWithValue = picked.Lines.Count(l => l.LineTaxShareBC > 0m);
                 msg += string.Format(" وتوزيع الضريبة بنسبة {0:N2} (على {1} سطر).", _hdrTaxAmount, linesWithValue);
             }
             return msg + " يمكن استبدال أي بند بعد العرض مع بقاء التخصيص مجموعاً لأسطر الأصل.";

@@ -182,7 +182,7 @@ namespace RalveDor.AppForms.Invoice
             if (rows.Count == 0 || expectedQty <= 0m)
                 return false;
 
-            decimal allocated = rows.Sum(x => x.AllocatedQty);
+            decimal allocated = rows.Sum(x => x.Quantity);
             if (Math.Abs(allocated - expectedQty) > 0.0001m)
                 return false;
 
@@ -405,7 +405,7 @@ namespace RalveDor.AppForms.Invoice
                         BatchNo = SafeConvert.ToString(r["BAI_BATCH_NO"]),
                         ProductionDate = r["BAI_PRODUCTION_DATE"] == System.DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["BAI_PRODUCTION_DATE"]),
                         ExpiryDate = r["BAI_EXPIRY_DATE"] == System.DBNull.Value ? (DateTime?)null : Convert.ToDateTime(r["BAI_EXPIRY_DATE"]),
-                        AllocatedQty = SafeConvert.ToDecimal(r["BAI_ALLOCATE_QTY"]),
+                        Quantity = SafeConvert.ToDecimal(r["BAI_ALLOCATE_QTY"]),
                         UnitCost = r["BAI_UNIT_COST"] == System.DBNull.Value ? 0m : Convert.ToDecimal(r["BAI_UNIT_COST"]),
                         AvailableQty = SafeConvert.ToDecimal(r["BAI_ALLOCATE_QTY"]),
                         ExpiryAlertDays = SafeConvert.ToInt(r[DaqiqInvoicePersistenceService.COL_ALERT_DAYS]),
@@ -566,7 +566,7 @@ namespace RalveDor.AppForms.Invoice
                 _pendingSerialsByLineNo[lineNo] = picker.Result ?? new List<InvoiceSerialSelection>();
                 row[DaqiqInvoicePersistenceService.COL_FOCUS_SERIAL] = true;
                 row[DaqiqInvoicePersistenceService.COL_SERIAL_STATUS] = _pendingSerialsByLineNo[lineNo].Count + "/" + Convert.ToInt32(qty);
-                row[DaqiqInvoicePersistenceService.COL_SERIAL_TEXT] = string.Join("، ", _pendingSerialsByLineNo[lineNo].Where(x => x != null && !string.IsNullOrWhiteSpace(x.Serial)).Select(x => x.Serial));
+                row[DaqiqInvoicePersistenceService.COL_SERIAL_TEXT] = string.Join("، ", _pendingSerialsByLineNo[lineNo].Where(x => x != null && !string.IsNullOrWhiteSpace(x.SerialNo)).Select(x => x.SerialNo));
                 MarkDirty();
             }
         }

@@ -757,7 +757,7 @@ namespace RalveDor.AppForms.Invoice
             // Row state is tested first because reading a field of a Deleted or Detached row
             // throws, and the && stops before any field is read. A table without the ItemClass2
             // column counts as 0.
-            return !(row.RowState == DataRowState.Deleted || row.RowState == DataRowState.Detached) && (GetDecimalValue(row, RalveDor.Models.Invoice.ColunmnInvQty) > 0m || SafeConvert.ToInt(row.Table.Columns.Contains(RalveDor.Models.Invoice.ColunmnInvItemClass2) ? row[RalveDor.Models.Invoice.ColunmnInvItemClass2] : ((object)0)) > 0);
+            return !(row.RowState == DataRowState.Deleted || row.RowState == DataRowState.Detached) && (GetDecimalValue(row, ColunmnInvQty) > 0m || SafeConvert.ToInt(row.Table.Columns.Contains(ColunmnInvItemClass2) ? row[ColunmnInvItemClass2] : ((object)0)) > 0);
         }
 
         private sealed class CurrencyInfo

@@ -123,6 +123,8 @@ namespace RalveDor.AppForms.Invoice
         private const string ColIsBundlePack = "IsBundlePack";
         private const string ColIsRecipePack = "IsRecipePack";
         private const string ColTracksExpiry = "TracksExpiry";
+        private const string ColunmnInvQty = Invoice_DB.colQty;
+        private const string ColunmnInvItemClass2 = "ItemClass2";
 
         // Number patterns and separators of the measure cells; the separators are hidden texts.
         private const string F3Format = "F3";

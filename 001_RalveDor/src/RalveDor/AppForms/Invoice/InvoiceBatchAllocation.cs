@@ -15,6 +15,8 @@ namespace RalveDor.AppForms.Invoice
         public DateTime? ProductionDate { get; set; }
         public DateTime? ExpiryDate { get; set; }
         public decimal Quantity { get; set; }
+        /// <summary>The quantity the batch still holds when it is offered for allocation.</summary>
+        public decimal AvailableQty { get; set; }
         public decimal UnitCost { get; set; }
         /// <summary>
         /// Defaults to 30 days unless a caller sets it.
