@@ -33,7 +33,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 try
                 {
-                    SelectAccountInTextBoxByAccountId(accountId);
+                    SelectAccountById(accountId);
                 }
                 catch (Exception ex)
                 {

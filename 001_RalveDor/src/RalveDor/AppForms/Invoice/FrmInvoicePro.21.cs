@@ -637,7 +637,7 @@ LIMIT 1",
 
             if (keyData == (Keys.Control | Keys.Delete))
             {
-                SaveInvoiceAsync();
+                DeleteInvoiceAsync();
                 return true;
             }
 

@@ -701,7 +701,7 @@ namespace RalveDor.AppForms.Invoice
 
             spTotalInvoice.EditValueChanged += (_, __) => CalculateValues();
             spPrevBalance.EditValueChanged += (_, __) => CalculateValues();
-            accountLookup.EditValueChanged += (_, __) => { RefreshSelectedAccount(); AutoSave(); };
+            accountLookup.EditValueChanged += (_, __) => { RefreshAccountOnSelection(); AutoSave(); };
             LkpStore.EditValueChanged += (_, __) => AutoSave();
             // The new pay type is applied first, then the host height is queued, and then the
             // invoice is autosaved.

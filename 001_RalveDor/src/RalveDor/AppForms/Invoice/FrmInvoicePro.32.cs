@@ -398,7 +398,7 @@ namespace RalveDor.AppForms.Invoice
 
         private void OnDetailsRefreshRequested(object sender, EventArgs e)
         {
-            SaveInvoiceAsync();
+            DeleteInvoiceAsync();
         }
 
         private void OnItemKeyDown(object sender, KeyEventArgs e)

@@ -971,7 +971,7 @@ namespace RalveDor.AppForms.Invoice
                     return;
                 }
 
-                owner.SaveInvoiceAsync();
+                owner.DeleteInvoiceAsync();
             }
 
             internal void RaiseInvoiceSaved()

@@ -875,6 +875,35 @@ namespace RalveDor.AppForms.Invoice
         #endregion
 
         #region Header and footer sync
+        /// <summary>
+        /// Save request: the open cell edit is committed, the invoice is checked, the payment
+        /// dialog confirms the totals when asked for, and the background save then runs; with
+        /// print set the saved invoice is printed afterwards.
+        /// </summary>
+        private void SaveAsync(bool print, bool showPaymentDialog)
+        {
+            if (bgwSave.IsBusy || _loadingInvoice) return;
+            gridView?.CloseEditor();
+            gridView?.UpdateCurrentRow();
+            bool isUpdate = _isEditMode && _currentInvoiceId > 0;
+            if (!ValidateInvoice() || !ValidateFiscalYear() || !ValidateAccountNature() || !ValidateLinePrices()
+                || !ValidatePolicyLimits() || !ValidateStockAvailability() || !ValidateInstallments(true)
+                || !CheckCreditLimit(isUpdate) || !CheckUnlinkedReturnOverride())
+                return;
+            bool saveAndPrint = print;
+            if (showPaymentDialog && !ShowPaymentDialog(ref saveAndPrint)) return;
+            FillInvoiceFromForm(true);
+            _printAfterSave = saveAndPrint;
+            bgwSave.RunWorkerAsync(isUpdate);
+        }
+
+        /// <summary>A key raised for the form (the header's shift buttons send F12 and F2) runs the form's shortcut handling.</summary>
+        private void FrmInvoicePro_KeyDown(object sender, KeyEventArgs e)
+        {
+            Message msg = Message.Create(Handle, 0x0100, (IntPtr)e.KeyCode, IntPtr.Zero);
+            if (ProcessCmdKey(ref msg, e.KeyData)) e.Handled = true;
+        }
+
         /// <summary>The WPF combo's selected item id goes into the matching editor, unless the form is writing to WPF.</summary>
         private void WpfComboToDevEdit(System.Windows.Controls.ComboBox source, BaseEdit target)
         {
