@@ -587,7 +587,7 @@ namespace RalveDor.AppForms.Invoice
             _headerWpfSurface.ItemBarcodeKeyDown += OnItemBarcodeKeyDownFromWpf;
             _headerWpfSurface.QuantityShortcutRequested += begin => BeginQuantityShortcutFromWpf(begin);
             _headerWpfSurface.ItemLiveSearchRequested += query => ApplyItemBarcodeLiveSearch(query);
-            _headerWpfSurface.MeasureCalculatorClicked += () => OpenMeasureCalculatorRatioDialog();
+            _headerWpfSurface.MeasureCalculatorClicked += () => OpenMeasureCalculator();
             _headerWpfSurface.CalculatorRequested += OpenPosCalculator;
             _headerWpfSurface.VirtualKeyboardRequested += () => OpenPosCalculator();
             _headerWpfSurface.AccountDetailsRequested += ToggleAccountFlyout;

@@ -897,6 +897,30 @@ namespace RalveDor.AppForms.Invoice
             bgwSave.RunWorkerAsync(isUpdate);
         }
 
+        // ─── Header surface events, carried out by the header relay ───
+        private HeaderEventRelay _headerRelay;
+
+        private HeaderEventRelay HeaderRelay =>
+            _headerRelay ?? (_headerRelay = new HeaderEventRelay { owner = this, more = _headerWpfSurface?.MoreFlyout });
+
+        private void OpenStandardInvoiceMode() => HeaderRelay.ShowSaleModeMenu();
+
+        private void CyclePriceTierFromWpf() => HeaderRelay.ShowPriceTierMenu();
+
+        private void OnAccountSelectedFromWpf() => HeaderRelay.SyncAccountFromWpf(_headerWpfSurface, EventArgs.Empty);
+
+        private void OnAccountNameTextChanged() => HeaderRelay.SyncAccountNameFromWpf(_headerWpfSurface, null);
+
+        private void QueueItemBarcodeLiveSearch() => HeaderRelay.SyncItemBarcodeFromWpf(_headerWpfSurface, null);
+
+        private void OnItemBarcodeKeyDownFromWpf(object sender, System.Windows.Input.KeyEventArgs e) => HeaderRelay.HandleItemBarcodeKey(sender, e);
+
+        private void ApplyItemBarcodeLiveSearch(string query) => HeaderRelay.SearchItemPicker(query);
+
+        private void OpenPickAccount() => HeaderRelay.PickAccount();
+
+        private void OpenSuspendedSalesFromWpf() => HeaderRelay.PickSuspendedSale();
+
         /// <summary>A key raised for the form (the header's shift buttons send F12 and F2) runs the form's shortcut handling.</summary>
         private void FrmInvoicePro_KeyDown(object sender, KeyEventArgs e)
         {
