@@ -921,6 +921,49 @@ namespace RalveDor.AppForms.Invoice
 
         private void OpenSuspendedSalesFromWpf() => HeaderRelay.PickSuspendedSale();
 
+        private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
+
+        /// <summary>The footer's delete: unsaved rows are removed, a saved invoice goes through the delete flow.</summary>
+        private void OnDeleteClick(object sender, EventArgs e) => HeaderRelay.ShowOrLoadInvoice();
+
+        private void OnInstallmentsClick(object sender, EventArgs e) => OnInstallmentScheduleClick(sender, e);
+
+        private void OpenProfitsOptions() => ShowProfitReport(this, EventArgs.Empty);
+
+        /// <summary>Closes the item picker and the account and details flyouts the header opened.</summary>
+        private void DismissHeaderPopups()
+        {
+            CloseItemPicker();
+            CloseAccountFlyout();
+            HideDetailsFlyout();
+        }
+
+        /// <summary>A typed amount in the user's number format; an invalid entry is reported and the fallback is used.</summary>
+        private decimal ParseDecimalValue(string text, string invalidMessage, string fieldKey, decimal fallback)
+        {
+            if (string.IsNullOrWhiteSpace(text)) return fallback;
+            if (RalveDor.AppForms.WpfNative.FormKit.TryParseUserDecimal(text, out decimal value)) return value;
+            ShowWarningMessage(invalidMessage);
+            return fallback;
+        }
+
+        /// <summary>Runs the work off the UI thread and hands its result to the callback on the UI thread.</summary>
+        private async void RunInBackground<T>(Func<T> work, Action<T> onDone)
+        {
+            T result;
+            try
+            {
+                result = await System.Threading.Tasks.Task.Run(work);
+            }
+            catch (Exception ex)
+            {
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, nameof(RunInBackground), ThisForm, null, null, null, null, null, MelroliaErrorSeverity.Warning);
+                return;
+            }
+            if (IsDisposed) return;
+            InvokeOnUi(() => onDone(result));
+        }
+
         /// <summary>A key raised for the form (the header's shift buttons send F12 and F2) runs the form's shortcut handling.</summary>
         private void FrmInvoicePro_KeyDown(object sender, KeyEventArgs e)
         {
