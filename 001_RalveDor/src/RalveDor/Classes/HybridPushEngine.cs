@@ -18,6 +18,9 @@ namespace RalveDor.Classes
 {
     public static class HybridPushEngine
     {
+        /// <summary>Name of the default company database; its text was not shipped, so it is its own name.</summary>
+        public const string DefaultDatabaseName = "DefaultDatabaseName";
+
         private static readonly object SyncRoot = new object();
         private static Thread _worker;
         private static volatile bool _stopRequested;
@@ -977,7 +980,7 @@ namespace RalveDor.Classes
                     for (int batch = 0; batch < 200; batch++)
                     {
                         int rows = db.ExecuteNonQuery(
-                            Localization2.UiStrings.ccG() + table + Localization2.UiStrings.ccg(), null);
+                            Localization2.UiStrings.ccG() + table + Localization2.UiStrings.ccg(), (MySql.Data.MySqlClient.MySqlParameter[])null);
                         if (rows < 500)
                         {
                             break;

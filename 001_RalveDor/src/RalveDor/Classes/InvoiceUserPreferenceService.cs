@@ -75,9 +75,11 @@ namespace RalveDor.Classes
                 // half-applied restore never stays. Other exception types still propagate.
                 Restore(_legacyBaseline);
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "InvoiceUserPreferenceService",
-                    operation: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
+                    sourceService: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
             }
         }
+
+        internal static void Mutate(Action<AppSettings2> mutation) => Save(mutation);
 
         internal static void Save(Action<AppSettings2> mutation)
         {

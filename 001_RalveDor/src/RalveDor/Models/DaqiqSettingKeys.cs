@@ -3,6 +3,8 @@ namespace RalveDor.Models
     /// <summary>Canonical keys into the global Settings table.</summary>
     public static class DaqiqSettingKeys
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string InventoryRecipeProductionOnly = nameof(InventoryRecipeProductionOnly);
         /// <summary>
         /// Each value is the literal row key in the Settings table. Changing the text leaves rows
         /// saved under the old text unread, while renaming only the constant keeps the key. Being
@@ -64,6 +66,10 @@ namespace RalveDor.Models
         public const string RestaurantServiceChargeIsEntityRevenue = "Restaurant.ServiceCharge.IsEntityRevenue";
 
         public const string BusinessType = "Business.Type";
+        /// <summary>The primary business type the fiscal-year policy reads: the same row as BusinessType.</summary>
+        public const string ArchitectureBusinessType = BusinessType;
+        /// <summary>Accounting-office activity flag; its row text was not shipped, so it is its own name.</summary>
+        public const string ActivityAccountingOffice = "ActivityAccountingOffice";
 
         public const string ChartExtraFamilies = "Chart.ExtraFamilies";
 

@@ -31,32 +31,37 @@ namespace RalveDor.AppForms.Invoice
 
         public Action<string> OnKeyStroke { get; set; }
 
-        private static FrmPosVirtualKeyboard _open;
         private readonly Control _target;
 
         /// <summary>A WPF box the keys go to instead of the WinForms target.</summary>
         public System.Windows.Controls.TextBox WpfTargetControl { get; set; }
-
-        /// <summary>Closes the open keyboard, or opens one over the owner and returns it (null when it was closed).</summary>
-        public static FrmPosVirtualKeyboard Toggle(IWin32Window owner, Control targetControl, bool topMost)
-        {
-            if (_open != null && !_open.IsDisposed)
-            {
-                _open.Close();
-                _open = null;
-                return null;
-            }
-            _open = new FrmPosVirtualKeyboard(targetControl, topMost);
-            _open.FormClosed += (s, e) => _open = null;
-            _open.Show(owner);
-            return _open;
-        }
 
         private void Type(string text)
         {
             if (WpfTargetControl != null) { WpfTargetControl.SelectedText = text; WpfTargetControl.CaretIndex += text.Length; return; }
             if (_target is TextBoxBase box) box.SelectedText = text;
             else if (_target != null) _target.Text += text;
+        }
+
+        private static FrmPosVirtualKeyboard _shown;
+
+        /// <summary>
+        /// Shows the keyboard for the target, or closes it when it is already shown (the journal and
+        /// the invoice's keyboard buttons); returns the keyboard shown, or null when it was closed.
+        /// </summary>
+        public static FrmPosVirtualKeyboard Toggle(IWin32Window owner, Control targetControl, bool topMost)
+        {
+            if (_shown != null && !_shown.IsDisposed)
+            {
+                _shown.Close();
+                _shown = null;
+                return null;
+            }
+            var keyboard = new FrmPosVirtualKeyboard(targetControl, topMost);
+            keyboard.FormClosed += (s, e) => { if (_shown == keyboard) _shown = null; };
+            _shown = keyboard;
+            keyboard.Show(owner);
+            return keyboard;
         }
     }
 }

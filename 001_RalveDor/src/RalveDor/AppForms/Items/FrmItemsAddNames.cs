@@ -21,6 +21,26 @@ namespace RalveDor.AppForms.Items
         public const string cUnitIDName = nameof(cUnitIDName);
     }
 
+    public static class cUnitDelete
+    {
+        public const string cUnitDeleteCaption = nameof(cUnitDeleteCaption);
+    }
+
+    public static class cUnitAutoAllocate
+    {
+        public const string cGetName = nameof(cGetName);
+    }
+
+    public static class cUnitShortcut
+    {
+        public const string cUnitShortcutLabel = nameof(cUnitShortcutLabel);
+    }
+
+    public static class cUnitModel
+    {
+        public const string cUnitModelLabel = nameof(cUnitModelLabel);
+    }
+
     public static class cStoreID
     {
         public const string MasterName = nameof(MasterName);
@@ -78,5 +98,15 @@ namespace RalveDor.AppForms.Items
         public static string LoadAdvancedAccountSettingsForUnit() => nameof(LoadAdvancedAccountSettingsForUnit);
         public static string LoadAdvancedCompositionLinesForUnit() => nameof(LoadAdvancedCompositionLinesForUnit);
         public static string LoadAdvancedCompositionsForUnit() => nameof(LoadAdvancedCompositionsForUnit);
+    }
+}
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>SQL of the serial balancing dropdowns, by name (the text was not shipped).</summary>
+    public static class ItemsSmartV2MelroliaSql
+    {
+        public static string SelectBalancingItemsDropdown() => nameof(SelectBalancingItemsDropdown);
+        public static string SelectBalancingStoresDropdown() => nameof(SelectBalancingStoresDropdown);
     }
 }

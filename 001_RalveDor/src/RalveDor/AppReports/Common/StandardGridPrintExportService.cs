@@ -24,6 +24,8 @@ namespace RalveDor.AppReports.Common
     /// </summary>
     public sealed class StandardGridPrintExportService
     {
+        /// <summary>The print profile of the people (party) grids, whose key was not shipped: it names itself.</summary>
+        public const string PeoplesProfileKey = nameof(PeoplesProfileKey);
         /// <summary>Hidden row-number field names and caption named by the report grids: each returns its own name.</summary>
         public const string ColumnRowNumber = nameof(ColumnRowNumber);
         public const string ColumnRowNumberCaption = nameof(ColumnRowNumberCaption);
@@ -70,7 +72,9 @@ namespace RalveDor.AppReports.Common
             Elegant = 4,
             Executive = 5,
             A4 = 6,
-            A5 = 7
+            A5 = 7,
+            // The cash-vs-credit grid's name for the analytical layout.
+            Business = Analytical
         }
 
         public enum ColumnDataType

@@ -94,6 +94,8 @@ namespace RalveDor.AppForms.Projects.Operations
         protected TextBlock LblExplanation { get; }
         protected TextBlock LblWarnings { get; }
         protected Button BtnPost { get; }
+        /// <summary>The grid of draft entry lines under the explanation.</summary>
+        protected DataGrid GridLines => _lines;
         protected FormKit.Toast Toast { get; } = new FormKit.Toast();
 
         protected virtual string InputsHint => string.Empty;
@@ -171,6 +173,18 @@ namespace RalveDor.AppForms.Projects.Operations
         protected void HookText(TextBox box) => box.TextChanged += (s, e) => ScheduleRefresh();
 
         protected static decimal Dec(TextBox box) => FormKit.ParseUserDecimal(box.Text);
+
+        /// <summary>Radio buttons side by side on one row.</summary>
+        protected static FrameworkElement RadioRow(params RadioButton[] radios)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 8) };
+            foreach (RadioButton radio in radios)
+            {
+                radio.Margin = new Thickness(0, 0, 16, 0);
+                row.Children.Add(radio);
+            }
+            return row;
+        }
 
         protected static string ExactNumber(decimal value) => value.ToString("0.############", CultureInfo.InvariantCulture);
 

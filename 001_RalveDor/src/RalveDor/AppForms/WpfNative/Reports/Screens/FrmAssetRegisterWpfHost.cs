@@ -13,6 +13,10 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>سجل الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetRegisterWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
+        /// <summary>The key the main menu checks before it opens this screen.</summary>
+        public const string PermissionScreenName = frmAssetRegister.PermissionKey;
+
         protected override string LegacyPermissionKey { get { return frmAssetRegister.PermissionKey; } }
         protected override string TitleText { get { return frmAssetRegister.ReportTitleKey; } }
 
@@ -52,6 +56,9 @@ namespace ItemCatalog.Views
         /// </summary>
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 
+        /// <summary>The chips' amount format, whose value was not shipped: it names itself.</summary>
+        private const string CostDecimals = nameof(CostDecimals);
+
         private StatementGrid _grid;
 
         public AssetRegisterSurface(MelroliaReportHost host, ReportPermissions permissions)
@@ -74,7 +81,7 @@ namespace ItemCatalog.Views
             bar.UseAccount(
                 frmAssetRegister.Lit("حساب الأصل الثابت", "Fixed-asset account"),
                 frmAssetRegister.Lit("اختياري — اتركه فارغاً لكل الأصول", "Optional — leave empty for all assets"),
-                allowGroups: false);
+                includeMainAccounts: false);
 
             bar.AddChoice(KeyGroup, frmAssetRegister.Lit("تجميع النتائج حسب", "Group results by"),
                 new[]
@@ -274,7 +281,7 @@ namespace ItemCatalog.Views
             _grid.ShowDrillColumn = false;
             // Grid amounts use two decimals and show zeros. The chips format with CostDecimals
             // instead.
-            _grid.AmountFormat = ReportAmountFormat.FromDecimals(2, showZero: true, respectAmountPattern: true);
+            _grid.AmountFormat = ReportAmountFormat.FromDecimals(2, blankZero: false);
             _grid.SetColumns(BuildColumns(query));
             _grid.SetRows(result.Rows, result.Totals.Count > 0 ? result.Totals : null);
 
