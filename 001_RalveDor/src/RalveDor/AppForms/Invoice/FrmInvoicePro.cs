@@ -923,9 +923,6 @@ namespace RalveDor.AppForms.Invoice
 
         private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
 
-        /// <summary>The footer's delete: unsaved rows are removed, a saved invoice goes through the delete flow.</summary>
-        private void OnDeleteClick(object sender, EventArgs e) => HeaderRelay.ShowOrLoadInvoice();
-
         private void OnInstallmentsClick(object sender, EventArgs e) => OnInstallmentScheduleClick(sender, e);
 
         private void OpenProfitsOptions() => ShowProfitReport(this, EventArgs.Empty);
