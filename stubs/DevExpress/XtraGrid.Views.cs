@@ -177,6 +177,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public GridControl GridControl { get => grid; set { grid = value; OnGridControlChanged(); } }
         protected virtual void OnGridControlChanged() { }
         public string Name { get; set; }
+        public int DetailHeight { get; set; } = 350;
         public virtual object DataSource => grid?.DataSource;
         public ViewAppearances Appearance { get; } = new ViewAppearances();
         public ViewAppearances AppearancePrint { get; } = new ViewAppearances();

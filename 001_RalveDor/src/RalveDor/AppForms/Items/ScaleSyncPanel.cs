@@ -27,6 +27,7 @@ namespace RalveDor.AppForms.Items
         private readonly DataGrid _jobs = new DataGrid { AutoGenerateColumns = true, IsReadOnly = true, Margin = new Thickness(4) };
         private readonly TextBlock _barcode = new TextBlock { Margin = new Thickness(6), TextWrapping = TextWrapping.Wrap };
         private readonly List<Button> _commands = new List<Button>();
+        private readonly TextBlock _status = new TextBlock { Margin = new Thickness(6), VerticalAlignment = VerticalAlignment.Center };
 
         public event Action ProfileChanged;
         public event Action BarcodeLayoutChanged;
@@ -62,6 +63,7 @@ namespace RalveDor.AppForms.Items
             var close = new Button { Content = "إغلاق", Margin = new Thickness(4), MinWidth = 80 };
             close.Click += (s, e) => CloseRequested?.Invoke();
             bar.Children.Add(close);
+            bar.Children.Add(_status);
             _profile.SelectionChanged += (s, e) => ProfileChanged?.Invoke();
 
             var form = new WrapPanel { Width = 360 };
@@ -133,6 +135,31 @@ namespace RalveDor.AppForms.Items
             for (int i = 0; i < _commands.Count && i < states.Length; i++) _commands[i].IsEnabled = states[i];
         }
 
+        public void FocusProfile() => _profile.Focus();
+
+        /// <summary>Locks or unlocks the profile fields (the center locks them without the save right).</summary>
+        public void SetEditable(bool locked)
+        {
+            foreach (TextBox box in _fields.Values) box.IsReadOnly = locked;
+            foreach (Control c in new Control[] { _connection, _primaryKind, _secondaryKind, _isDefault, _isActive }) c.IsEnabled = !locked;
+        }
+
+        public void SetBusy(bool busy) => Cursor = busy ? System.Windows.Input.Cursors.Wait : null;
+
+        public void SetCommandsEnabled(bool enabled)
+        {
+            foreach (Button b in _commands) b.IsEnabled = enabled;
+        }
+
+        public void SetStatus(string text) => _status.Text = text;
+
+        public void ShowFieldError(ScaleProfileField field, string message)
+        {
+            if (!_fields.TryGetValue(field, out TextBox box)) return;
+            FormKit.SetFieldError(box, message);
+            box.Focus();
+        }
+
         private static void Bind(ComboBox box, IEnumerable items)
         {
             box.ItemsSource = items;
@@ -142,5 +169,14 @@ namespace RalveDor.AppForms.Items
                 box.DisplayMemberPath = view.Table.Columns[1].ColumnName;
             }
         }
+    }
+}
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>Display text of a scale sync status; no text table was shipped, so a status shows as itself.</summary>
+    internal static class ScaleSyncTexts
+    {
+        public static string StatusText(string status) => status ?? string.Empty;
     }
 }
