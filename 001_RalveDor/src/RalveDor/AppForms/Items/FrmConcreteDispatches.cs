@@ -68,7 +68,7 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, Name + ".OnShown", moduleKey: Name, userMessageShown: "حدث خطأ غير متوقع أثناء التحميل.");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, Name + ".OnShown", sourceForm: Name, userMessage: "حدث خطأ غير متوقع أثناء التحميل.");
                 MelroliaDialogs.ErrorFromException(this, "خطأ", "حدث خطأ غير متوقع أثناء التحميل.", "عرض التفاصيل الفنية", ex);
             }
         }

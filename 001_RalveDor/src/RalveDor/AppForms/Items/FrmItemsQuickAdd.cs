@@ -1241,7 +1241,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
                     // applied to every row. Wherever cost is above 0 this replaces sale prices
                     // entered by hand.
                     global::App.AppSettings2.Default.Save();
-                    FrmItemsAdd.UpdatePercentSales(_percentSale1, _percentSale2, _percentSale3, _percentSale4);
+                    FrmItemsAdd.SaveSalePricePercentToMelroliaSettings(_percentSale1, _percentSale2, _percentSale3, _percentSale4);
                     ApplyPercentPricingToAll();
                     xClsMain.ShowAlert(UiStrings.PricesUpdatedMessage());
                 }

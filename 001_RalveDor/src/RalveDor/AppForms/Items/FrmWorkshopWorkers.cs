@@ -77,7 +77,7 @@ namespace RalveDor.AppForms.Items
             {
                 // A load failure is logged and reported, but the form stays open.
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, DaqiqErrorCodes.WorkshopWorkersShow, Name,
-                    operation: WorkshopWorkersFormAr.ErrorLoadOperation);
+                    handlingAction: WorkshopWorkersFormAr.ErrorLoadOperation);
                 DaqiqDialogs.ErrorFromException(this, Messages.MessageTexts.DefaultDialogTitle, WorkshopWorkersFormAr.ErrorLoad, Messages.MessageTexts.DebugDetailsHeading, ex);
             }
         }

@@ -421,7 +421,7 @@ namespace RalveDor.AppForms.Items
                 global::App.AppSettings2.Default.PercentSale3 = _percentSale3;
                 global::App.AppSettings2.Default.PercentSale4 = _percentSale4;
                 global::App.AppSettings2.Default.Save();
-                FrmItemsAdd.SaveData(_percentSale1, _percentSale2, _percentSale3, _percentSale4);
+                FrmItemsAdd.SaveSalePricePercentToMelroliaSettings(_percentSale1, _percentSale2, _percentSale3, _percentSale4);
 
                 CommitGridEdits();
                 var updated = 0;

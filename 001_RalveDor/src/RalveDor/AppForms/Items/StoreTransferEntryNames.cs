@@ -27,3 +27,25 @@ namespace RalveDor.AppForms.Items
         public const string GeneralCode = nameof(GeneralCode);
     }
 }
+
+namespace RalveDor.AppForms.Items
+{
+    // Keys and titles other item screens name (hidden: each is its own name).
+    internal static class DEnums
+    {
+        internal static class MelroliaWindowTitle
+        {
+            public const string VldSch = nameof(VldSch);
+        }
+    }
+
+    internal static class GuideImagePlaceholders
+    {
+        public const string BulkPriceUpdate = nameof(BulkPriceUpdate);
+    }
+
+    internal static class SectorGroupKeys
+    {
+        public const string Measure = nameof(Measure);
+    }
+}
