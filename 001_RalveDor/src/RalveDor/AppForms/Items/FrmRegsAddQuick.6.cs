@@ -34,7 +34,7 @@ namespace RalveDor.AppForms.Items
                 SourceModule    = Localization2.UiStrings.fg(),
                 SourceDocType   = Localization2.UiStrings.elH(),
                 SourceDocID     = docId,
-                PendingToken    = docId > 0 ? (Guid?)null : GetAttachmentOwnerToken(),
+                PendingToken    = docId > 0 ? null : GetAttachmentOwnerToken(),
                 DocumentTitle   = Localization2.UiStrings.FJd(),
                 DocumentCode    = string.IsNullOrWhiteSpace(TxtRegHeadCode.Text) ? Localization2.UiStrings.HZ() : TxtRegHeadCode.Text.Trim(),
                 DocumentDate    = dtCreatedDate.DateTime == DateTime.MinValue ? (DateTime?)null : dtCreatedDate.DateTime,
@@ -126,17 +126,17 @@ namespace RalveDor.AppForms.Items
         }
         private bool CanEditWithSupervisor
         {
-            get { return RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanEdit, record => record.CanUpdate); }
+            get { return RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanEdit, record => record.RequireSupervisorEdit); }
         }
         private bool CanNavigateWithSupervisor
         {
-            get { return RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanShow, record => record.CanView); }
+            get { return RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(Permissions, record => record.CanNavigate, record => record.RequireSupervisorNavigate); }
         }
         private bool EnsureEditAllowed()
         {
             // Permission is checked before block reasons, so a user without edit rights never sees
             // lock details.
-            if (!RalveDor.Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanEdit, record => record.CanUpdate, Messages.MessageTexts.Ej(), Messages.MessageTexts.EK(), this, onBlocked: ShowValidationMessage))
+            if (!RalveDor.Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanEdit, record => record.RequireSupervisorEdit, Messages.MessageTexts.Ej(), Messages.MessageTexts.EK(), this, denyAction: ShowValidationMessage))
             {
                 return false;
             }
@@ -284,7 +284,7 @@ namespace RalveDor.AppForms.Items
         }
         private bool EnsureAuthorizedAction(string expectedOperation)
         {
-            return RalveDor.Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanShow, record => record.CanView, Messages.MessageTexts.Eo(), expectedOperation, this, onBlocked: ShowValidationWarning);
+            return RalveDor.Permission.PermissionUI.EnsureAllowed(Permissions, record => record.CanNavigate, record => record.RequireSupervisorNavigate, Messages.MessageTexts.Eo(), expectedOperation, this, denyAction: ShowValidationWarning);
         }
         private bool EnsurePrintAllowed()
         {

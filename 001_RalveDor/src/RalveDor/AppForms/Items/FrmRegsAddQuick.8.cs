@@ -5,7 +5,7 @@ namespace RalveDor.AppForms.Items
 {
     public partial class FrmRegsAddQuick : FrmTmp
     {
-        private static readonly (string uid, string autoId)[] PeriodicEngineMarkers =
+        private static readonly (string Marker, string Description)[] PeriodicEngineMarkers =
         {
             (Localization2.UiStrings.FhJ(), Messages.MessageTexts.eF()),
             (Localization2.UiStrings.FhK(), Messages.MessageTexts.ef()),
