@@ -36,7 +36,7 @@ namespace RalveDor.AppForms.Items
                 row[Localization2.UiStrings.Wx()] = string.Empty;
                 if (row.Table.Columns.Contains(Localization2.UiStrings.adK()))
                 {
-                    int? dsDefault = GetQuickAddSectorDefaultForNewRow();
+                    int? dsDefault = GetResolvedCostCenterId();
                     row[Localization2.UiStrings.adK()] = (dsDefault.HasValue && dsDefault.Value > 0) ? (object)dsDefault.Value : DBNull.Value;
                 }
                 row[Localization2.UiStrings.bFt()] = Localization2.UiStrings.EW();
@@ -521,7 +521,7 @@ namespace RalveDor.AppForms.Items
             plusEdit.Buttons[0].Kind = DevExpress.XtraEditors.Controls.ButtonPredefines.Right;
             // The button column has no backing field in Dt_Quick. It exists only to raise
             // OnDeleteButtonPressed.
-            plusEdit.ButtonClick += OnDeleteButtonPressed;
+            plusEdit.ButtonClick += new DeleteRowHandler { Owner = this, view = view }.OnDeleteButtonPressed;
             DetailsGrid.RepositoryItems.Add(plusEdit);
             
             var plusColumn = view.Columns.AddVisible(Localization2.UiStrings.avE(), Localization2.UiStrings.HY());
@@ -564,7 +564,7 @@ void SetNewRowDefaults(object sender, InitNewRowEventArgs e)
         row[Messages.MessageTexts.Dl()] = DBNull.Value;
         row[Localization2.UiStrings.Yh()] = 0m;
         row[Localization2.UiStrings.Wx()] = Localization2.UiStrings.aG();
-        var machineIdDefault = GetQuickAddSectorDefaultForNewRow();
+        var machineIdDefault = GetResolvedCostCenterId();
         row[Localization2.UiStrings.adK()] = (machineIdDefault.HasValue && machineIdDefault.Value > 0) ? (object)machineIdDefault.Value : DBNull.Value;
         // The ordinal is RowCount + 1 at the time the row is created. It is not renumbered when
         // rows are deleted.

@@ -177,7 +177,7 @@ namespace RalveDor.AppForms.Items
             };
             // AcceptEditorTextAsNewValue is assigned after the helper call, so this value is the
             // one in effect whatever the helper applied.
-            AccountLookupUiHelper.ApplyCompactAccountRepository(repo, acceptNewValue: false);
+            AccountLookupUiHelper.ApplyCompactAccountRepository(repo);
             repo.ProcessNewValue += Repo_ProcessNewValue;
             repo.AcceptEditorTextAsNewValue = DefaultBoolean.True;
             return repo;
@@ -559,7 +559,7 @@ namespace RalveDor.AppForms.Items
                     view.OptionsView.ShowGroupPanel = false;
                     view.OptionsSelection.EnableAppearanceFocusedCell = false;
                     view.FocusRectStyle = DrawFocusRectStyle.CellFocus;
-                    string primaryColumnCaption = DaqiqBusinessTypeService.IsSectorGroupVisible(GlobalSettings.CurrentBusinessTypeID) ? DaqiqGridLookupEditConst.CostCenters.PrimaryColSectorGroup : DaqiqGridLookupEditConst.CostCenters.PrimaryColSector;
+                    string primaryColumnCaption = DaqiqBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? DaqiqGridLookupEditConst.CostCenters.PrimaryColSectorGroup : DaqiqGridLookupEditConst.CostCenters.PrimaryColSector;
                     if (view.Columns[DaqiqGridLookupEditConst.CostCenters.Id] != null) view.Columns[DaqiqGridLookupEditConst.CostCenters.Id].Visible = false;
                     if (view.Columns[DaqiqGridLookupEditConst.CostCenters.DisplayName] != null) view.Columns[DaqiqGridLookupEditConst.CostCenters.DisplayName].Visible = false;
                     if (view.Columns[DaqiqGridLookupEditConst.CostCenters.Code] != null) view.Columns[DaqiqGridLookupEditConst.CostCenters.Code].Caption = DaqiqGridLookupEditConst.CostCenters.PrimaryColCode;

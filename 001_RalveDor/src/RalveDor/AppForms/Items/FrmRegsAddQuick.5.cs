@@ -85,7 +85,7 @@ namespace RalveDor.AppForms.Items
                 }
             }
 
-            int? selectedCostCenter = GetSelectedCostCenterId();
+            int? selectedCostCenter = GetResolvedCostCenterId();
             return selectedCostCenter.HasValue && selectedCostCenter.Value > 0
                 ? selectedCostCenter.Value
                 : 0;
@@ -102,7 +102,7 @@ namespace RalveDor.AppForms.Items
             if (!dt.Columns.Contains(DecompiledRuntimeTerms.GetActiveString("CostCenterID")))
                 dt.Columns.Add(DecompiledRuntimeTerms.GetActiveString("CostCenterID"), typeof(int));
 
-            int? costCenterId = GetSelectedCostCenterId();
+            int? costCenterId = GetResolvedCostCenterId();
             // With no positive selection, the empty rows stay DBNull or 0.
             if (!costCenterId.HasValue || costCenterId.Value <= 0) return;
 
@@ -123,7 +123,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private DevExpress.XtraEditors.Repository.RepositoryItemGridLookUpEdit CreateCostCenterLookup()
         {
-            EnsureCostCentersLoaded();
+            LoadCostCenters();
             var rep = new DevExpress.XtraEditors.Repository.RepositoryItemGridLookUpEdit();
             rep.DataSource = _dtCostCenters;
             rep.ValueMember = DecompiledRuntimeTerms.GetActiveString("CostCenterID");

@@ -18,6 +18,9 @@ namespace RalveDor.AppForms.Items
     {
         private sealed partial class DeleteRowHandler
         {
+            public FrmRegsAddQuick Owner;
+            public DevExpress.XtraGrid.Views.Grid.GridView view;
+
             internal void OnDeleteButtonPressed(object sender, ButtonPressedEventArgs e)
             {
                 if (!Owner.Permissions.CanDelete)
