@@ -51,12 +51,12 @@ namespace RalveDor.AppForms.Items
         private string? _accountsFamilySignature;
         private bool _costCentersLoadReported;
         private const string RegPrintPrefKey = "regs_print_template";
-        private readonly MultiCurrencyUiService _currencyUi = new();
+        private readonly MultiCurrencyUiService _currencyUi = new(new DatabaseAccess());
         private DataTable? _dtCurrencies;
         private int _baseCurrencyId;
         private bool _loadingCurrencyUi;
         private long? _currentExchangeRateID;
-        private readonly DocumentCurrencyPermissionService _currencyPerms = new();
+        private readonly DocumentCurrencyPermissionService _currencyPerms = new(new DatabaseAccess());
         private readonly AccountCurrencyService _accountCurrencyPolicy = new AccountCurrencyService();
         private DataTable? _dtCostCenters;
         private bool _currentRegHeaderClosed;
