@@ -163,7 +163,7 @@ namespace RalveDor.AppReports.Accounts
         }
         private Dictionary<int, string> BuildLabelConfig()
         {
-            return Labels.ToDictionary(m => m.Key, m => m.Value);
+            return UasStatementMap.BalanceSheet.Labels.ToDictionary(m => m.Key, m => m.Value);
         }
         private DataTable GetChartNodes()
         {

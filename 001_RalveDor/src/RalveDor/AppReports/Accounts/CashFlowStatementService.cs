@@ -60,6 +60,10 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         private static readonly HashSet<string> DirectBucketKeys = BuildDirectBucketKeys();
 
+        /// <summary>The investing, financing and cash-tail keys above, compared without regard to case.</summary>
+        private static HashSet<string> BuildDirectBucketKeys()
+            => new HashSet<string>(InvestingInKeys.Concat(InvestingOutKeys).Concat(FinancingInKeys).Concat(FinancingOutKeys).Concat(CashTailKeys), StringComparer.OrdinalIgnoreCase);
+
         public CashFlowStatementService(ClsDb db, int closingRegHeadType = 7)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));

@@ -10,6 +10,9 @@ namespace RalveDor.AppReports.Common
     /// </summary>
     public static class MelroliaCashReconcileService
     {
+        /// <summary>Hidden column caption named by RptDailyReconcile.cs: returns its own name.</summary>
+        public const string HeaderAction = nameof(HeaderAction);
+
         /// <summary>
         /// RowKind marks footer rows so IsTotalRow can tell them from data rows; IsBold lets the
         /// grid and printout render them in bold.
