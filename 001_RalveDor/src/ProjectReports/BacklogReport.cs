@@ -74,8 +74,7 @@ namespace ProjectReports
                     ReportOptions.Item(SeverityDanger, Reports.Projects.ProjectAttention.OnlyDanger)
                 },
                 defaultKey: SeverityAll,
-                groupTitle: Reports.Projects.ProjectAttention.OnlyGroup,
-                exportRelevant: true);
+                tooltip: Reports.Projects.ProjectAttention.OnlyGroup);
         }
 
         protected override async Task OnFiltersReadyAsync()
@@ -257,7 +256,7 @@ namespace ProjectReports
             _grid.SetColumns(BuildColumns());
             _grid.SetRows(result.Rows);
 
-            SetChips(query.BuildChips(includeExportChips: true).ToList());
+            SetChips(query.BuildChips().ToList());
             Shell.SetValidation(ReportValidationState.Empty);
 
             // Projects are counted by distinct Code, so two projects sharing a code count once.

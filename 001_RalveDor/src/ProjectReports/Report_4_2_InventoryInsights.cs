@@ -211,12 +211,12 @@ namespace ProjectReports
         private IEnumerable<ReportColumnDefinition> Columns()
         {
             yield return ReportColumnDefinition.Amount(MelroliaReportBrand.Text.ListReceivedUnitsColumn,
-                Texts.InventoryReceivedQtyCaption, minWidth: 140);
+                Texts.InventoryReceivedQtyCaption, width: 140);
             if (_canViewCost)
                 yield return ReportColumnDefinition.Amount(MelroliaReportBrand.Text.ListLineValueColumn,
-                    Texts.InventoryUnitCostCaption, minWidth: 148);
+                    Texts.InventoryUnitCostCaption, width: 148);
             yield return ReportColumnDefinition.Amount(MelroliaReportBrand.Text.ListBalanceQtyColumn,
-                Texts.InventoryBalanceQtyCaption, minWidth: 148);
+                Texts.InventoryBalanceQtyCaption, width: 148);
             yield return new ReportColumnDefinition(MelroliaReportBrand.Text.ListCategoryColumn,
                 Texts.ItemsCategoryFilterCaption, ReportColumnKind.Text)
             { Width = 108, MinWidth = 82, PrintWeight = 0.7f };
@@ -251,7 +251,7 @@ namespace ProjectReports
         public bool Detailed;
         public bool ShowCode;
         public readonly List<StatementRow> Rows = new List<StatementRow>();
-        public ReportAmountFormat Format = ReportAmountFormat.FromDecimals(2, valueColumn: true, countColumn: true);
+        public ReportAmountFormat Format = ReportAmountFormat.FromDecimals(2, parentheses: true, blankZero: true);
         public string ModeKey = string.Empty;
         public string ModeCaption = string.Empty;
         public List<ReportColumnDefinition> Columns = new List<ReportColumnDefinition>();

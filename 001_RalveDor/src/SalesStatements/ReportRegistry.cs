@@ -73,14 +73,14 @@ namespace SalesStatements
                 .UseFiscalYear(UiStrings.MsgReportFiscalYear())
                 .UseDateRange(ReportDateMode.Range, null)
                 .UseCashBox(
-                    allText: UiStrings.MsgReportCashBox(),
+                    allItemText: UiStrings.MsgReportCashBox(),
                     specificText: UiStrings.MsgReportSpecificCashBox())
                 .UseAccount(
-                    allText: UiStrings.MsgReportAccount(),
+                    allItemText: UiStrings.MsgReportAccount(),
                     specificText: UiStrings.MsgReportSpecificCounterAccount(),
                     leafOnly: false)
                 .UseUser(
-                    allText: UiStrings.MsgReportUser(),
+                    allItemText: UiStrings.MsgReportUser(),
                     specificText: UiStrings.MsgReportSpecificUser())
                 .AddChoice(
                     UiStrings.VoucherTypeKey(),

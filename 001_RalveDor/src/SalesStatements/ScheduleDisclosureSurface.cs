@@ -713,7 +713,7 @@ namespace SalesStatements
             {
                 // When the service returns no key for the definition, the report key falls back to
                 // UiStrings.ahh().
-                request.ReportKey = DisclosurePrintExportService.CreateReportKey(result.Definition) ?? UiStrings.ahh();
+                request.ReportKey = DisclosurePrintExportService.GetDefinitionReportCode(result.Definition) ?? UiStrings.ahh();
                 request.DefaultTemplate = MelroliaPrintTemplate.Official;
                 // Landscape is preferred once there are more than 4 output columns.
                 request.PreferLandscape = request.Columns.Count > 4;

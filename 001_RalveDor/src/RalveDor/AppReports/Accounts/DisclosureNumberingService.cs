@@ -181,7 +181,7 @@ namespace RalveDor.AppReports.Accounts
                         prev,
                         asOfDate.Date,
                         previousAsOfDate,
-                        includePhaseTwo: false,
+                        forceRefresh: false,
                         cancellationToken: cancellationToken);
                 }
                 catch (OperationCanceledException) { throw; }

@@ -51,7 +51,7 @@ namespace RalveDor.AppReports.Accounts
                         // The extra layout is applied only when a screen came back and the
                         // definition code matches one of the two values.
                         if (wpfRec != null && TryApplyDiwanLayout(definition))
-                            wpfRec.ApplyDiwanLayout(force: true);
+                            wpfRec.ApplyDiwanLayout(enabled: true);
                         break;
                     }
                 case DisclosureReportKind.AgingPayables:
@@ -60,7 +60,7 @@ namespace RalveDor.AppReports.Accounts
                     {
                         FrmPayablesAgingWpfHost wpfPay = ActivateWpfAgingMdiChild<FrmPayablesAgingWpfHost>(ownerForm, owner);
                         if (wpfPay != null && TryApplyDiwanLayout(definition))
-                            wpfPay.ApplyDiwanLayout(force: true);
+                            wpfPay.ApplyDiwanLayout(enabled: true);
                         break;
                     }
                 case DisclosureReportKind.FixedAssetSchedule:
@@ -124,8 +124,7 @@ namespace RalveDor.AppReports.Accounts
                 previousFiscalYearId,
                 currentAsOfDate,
                 previousAsOfDate,
-                useManualPrevious,
-                contaLevelOverride: 0);
+                useManualPrevious);
             // The Tag holds this key. An open host of the same type with an ordinal-equal Tag is
             // reused instead of opening a duplicate.
             var dedupKey = Localization2.UiStrings.dpB() + ctx.DedupKey;
@@ -146,7 +145,7 @@ namespace RalveDor.AppReports.Accounts
 
                 // Tag is set before hosting so a later call can find this screen.
                 var create = new FrmScheduleDisclosureWpfHost { InitialContext = ctx, Tag = dedupKey };
-                DaqiqScreenHostPolicy.HostAsMdiChild(create, ownerForm);
+                DaqiqScreenHostPolicy.HostAsMdiChild(create, ownerForm, dedupKey);
                 create.BringToFront();
                 create.Activate();
                 return;
@@ -185,7 +184,7 @@ namespace RalveDor.AppReports.Accounts
                 previousFiscalYearId,
                 currentAsOfDate,
                 previousAsOfDate,
-                contaLevelOverride: 0,
+                costCenterId: 0,
                 useManualPrevious: useManualPrevious);
             var dedupKey = Localization2.UiStrings.dpb() + ctx.DedupKey;
 
@@ -203,7 +202,7 @@ namespace RalveDor.AppReports.Accounts
                 }
 
                 var create = new FrmRootDisclosuresWpfHost { InitialContext = ctx, Tag = dedupKey };
-                DaqiqScreenHostPolicy.HostAsMdiChild(create, ownerForm);
+                DaqiqScreenHostPolicy.HostAsMdiChild(create, ownerForm, dedupKey);
                 create.BringToFront();
                 create.Activate();
                 return;

@@ -1691,17 +1691,13 @@ namespace RalveDor.AppReports.Accounts {
             string period = this.LblReportInfo.Text;
 
             global::RalveDor.Classes.ClsMain.Instance.ShowGeneralReport(
-               reportTitle: reportTitle,
-               pStrPeriod: period,
-               pStrDateFrom: _currentAsOfDate,
-               pStrDateTo: _currentAsOfDate,
-               pGrid: this.GcMain,
-               pStrCenterName: null,
-               pStrBranchName: null,
-               pStrUserName: null,
-               pDecPageSize: null,
-               pBlnIslandscape: null,
-               pStrCode: "FrmRootDisclosuresComparison",
+               title: reportTitle,
+               subTitle: period,
+               from: _currentAsOfDate,
+               to: _currentAsOfDate,
+               gc: this.GcMain,
+               preferLandscape: null,
+               code: "FrmRootDisclosuresComparison",
                owner: this);
          } catch (global::System.Exception ex) {
             global::RalveDor.Models.DaqiqErrorHandling.TryLogException(ex, global::RalveDor.Models.DaqiqErrorCategory.Printing, global::Localization2.UiStrings.dqf(), global::Localization2.UiStrings.ahg(), null, global::Localization2.UiStrings.dqG(), null, null, null, global::RalveDor.Models.DaqiqErrorSeverity.Error);
@@ -1810,7 +1806,7 @@ namespace RalveDor.AppReports.Accounts {
                isIncomeStatement: CmbStatementType.SelectedIndex == 0,
                currentAsOfDate: _currentAsOfDate,
                previousAsOfDate: _previousAsOfDate,
-               reportInfo: LblReportInfo.Text));
+               subTitle: LblReportInfo.Text));
       }
 
       protected override void Dispose(bool disposing) {

@@ -16,6 +16,9 @@ namespace RalveDor.AppReports.Accounts
     /// </summary>
     public partial class RootDisclosureComparisonHelper
     {
+        /// <summary>The name of the table GetRootDisclosureComparison returns.</summary>
+        public const string SourceTableName = "RootDisclosureComparison";
+
         private readonly DatabaseAccess _db = new DatabaseAccess();
         private readonly int _closingRegHeadType = 7;
 

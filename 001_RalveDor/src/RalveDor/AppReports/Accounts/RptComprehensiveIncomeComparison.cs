@@ -66,7 +66,7 @@ namespace RalveDor.AppReports.Accounts
                 asOfDate,
                 costCenterId,
                 official: official,
-                isComprehensiveMode: _isComprehensiveMode);
+                comprehensiveMode: _isComprehensiveMode);
         }
 
         public enum IncomeStatementViewMode

@@ -139,7 +139,7 @@ namespace RalveDor.AppReports.Accounts
                     .Run(() =>
                     {
                         ct.ThrowIfCancellationRequested();
-                        return ks.GetInventoryLedger(dFrom, dTo, accId, true, 12);
+                        return ks.GetInventoryLedger(dFrom, dTo, accId, true, new[] { 12 });
                     }, ct)
                     .ConfigureAwait(true);
                 // A null or empty result clears the grid instead of leaving the previous rows.

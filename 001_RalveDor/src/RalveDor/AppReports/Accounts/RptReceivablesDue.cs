@@ -56,8 +56,7 @@ namespace RalveDor.AppReports.Accounts
             MelroliaReportDateGuard.ApplyDefaultRange(
                    TxtDateFrom,
                    TxtDateTo,
-                   defaultDays: 0,
-                   asOf: null);
+                   referenceDate: null);
 
             // Days default
             if (SpnDays != null)
@@ -306,8 +305,7 @@ namespace RalveDor.AppReports.Accounts
                         accId: accId,
                         onlyOverdue: onlyOverdue,
                         overdueDays: lateDays,
-                        defaultCreditDays: DefaultCreditDays,
-                        createBy: Localization2.UiStrings.adj());
+                        defaultCreditDays: DefaultCreditDays);
 
                     return an.Dt_ARDue;
                 }, ct).ConfigureAwait(true);

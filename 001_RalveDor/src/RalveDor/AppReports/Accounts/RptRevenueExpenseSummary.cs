@@ -243,9 +243,9 @@ namespace RalveDor.AppReports.Accounts
                 _printExport.ShowPrintPreview(
                     owner: this,
                     context: BuildContext(),
-                    data: dt,
+                    source: dt,
                     columns: BuildColumns(),
-                    template: null);
+                    forcedTemplate: null);
             }
             catch (Exception ex)
             {
@@ -452,9 +452,9 @@ namespace RalveDor.AppReports.Accounts
                 _printExport.ExportToPdfWithDialog(
                     owner: this,
                     context: BuildContext(),
-                    data: dt,
+                    source: dt,
                     columns: BuildColumns(),
-                    template: template);
+                    forcedTemplate: template);
             }
             catch (Exception ex)
             {

@@ -110,7 +110,7 @@ namespace RalveDor.AppReports.Builders
 
             // Runs after all bands are added, so the signatures are applied to the finished
             // report.
-            FinancialPackageService.ApplyAnalyticalStandaloneSignaturesIfEnabled(report);
+            FinancialPackageService.ApplyAnalyticalStandaloneSignaturesIfEnabled(report, _request.Title);
 
             return report;
         }
@@ -663,7 +663,7 @@ namespace RalveDor.AppReports.Builders
             report.Bands.Add(BuildOfficialDetailBand(report, contentWidth, cols));
             report.Bands.Add(BuildOfficialFooterBand(contentWidth));
 
-            FinancialPackageService.ApplyOfficialStatementChrome(report);
+            FinancialPackageService.ApplyOfficialStatementChrome(report, _request.Title);
 
             return report;
         }
@@ -676,9 +676,7 @@ namespace RalveDor.AppReports.Builders
                 FinancialPackageService.BuildCashFlowTitle(),
                 _request.OfficialPeriodCaption,
                 FinancialPackageService.BuildIas151RoundingSubtitle(),
-                _request.CompanyName,
-                includeCurrencyLines: true,
-                includeAccountsLine: false);
+                _request.CompanyName);
         }
 
         private PageHeaderBand BuildOfficialColumnHeaderBand(

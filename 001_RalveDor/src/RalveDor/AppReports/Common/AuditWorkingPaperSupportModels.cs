@@ -74,6 +74,9 @@ namespace RalveDor.AppReports.Common
     /// </summary>
     public sealed class CpaAuditWorkingPaperModel
     {
+        /// <summary>Hidden status value of an extended incorporation year, named by CpaAuditWorkingPaperService.cs: returns its own name.</summary>
+        public const string IncorporationStatusExtended = nameof(IncorporationStatusExtended);
+
         // ── Header identification ──
         public int FiscalYearId { get; set; }
         public string CompanyName { get; set; } = string.Empty;

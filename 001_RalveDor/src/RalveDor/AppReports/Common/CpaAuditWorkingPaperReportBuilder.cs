@@ -135,8 +135,8 @@ namespace RalveDor.AppReports.Common
             var stem = FinancialExportFileNameBuilder.BuildStandaloneReportStem(
                 "مساعد الطباعة",
                 UiStrings.AuditMemoStemTitle(),
-                fiscalYearLabel: null,
-                fiscalYearId: 0,
+                layoutChoice: null,
+                costCenterId: 0,
                 null,
                 false,
                 label,

@@ -227,9 +227,7 @@ namespace RalveDor.AppReports.Common
                         null,
                         asOfDate.Date,
                         null,
-                        costCenterId,
-                        excludeClosingEntriesBeforeLabel: false,
-                        applyProfitLabelCorrection: true);
+                        costCenterId);
                 return ProfitFromIncomeStatement(dtIs);
             }
             catch (Exception ex)

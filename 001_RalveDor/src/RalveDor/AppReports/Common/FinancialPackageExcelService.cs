@@ -216,10 +216,11 @@ namespace RalveDor.AppReports.Common
                     {
                         numberingMap = DisclosureNumberingService.ResolveForContext(
                             options.FiscalYearID,
-                            periodStart: null,
+                            previousFiscalYearId: null,
                             asOfDate: fyEnd,
+                            previousAsOfDate: null,
                             costCenterId: options.CostCenterID,
-                            includeZeroRows: options.HideZeroDisclosureRows);
+                            hideZeroRows: options.HideZeroDisclosureRows);
                     }
 
                     if (template == null || template.CoverEnabled)

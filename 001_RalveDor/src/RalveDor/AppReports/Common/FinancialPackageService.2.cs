@@ -113,6 +113,9 @@ namespace RalveDor.AppReports.Common
             return FinancialReportHelper.BuildReportTitle(currencyOverride, scopePrefix);
         }
 
+        /// <summary>Hidden title of the official cash-flow statement, named by CashFlowStatementReportBuilder.cs: returns its own name.</summary>
+        public static string BuildCashFlowTitle() => nameof(BuildCashFlowTitle);
+
         public static void ApplyOfficialStatementChrome(XtraReport report, string statementTag, FinancialPackageTemplateSettings template = null)
         {
             FinancialReportHelper.ApplyPackageTemplate(report, statementTag, template, _inPackageBuildScope);

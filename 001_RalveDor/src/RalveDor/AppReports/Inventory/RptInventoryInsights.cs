@@ -96,11 +96,11 @@ namespace RalveDor.AppReports.Inventory
         private void RptInventoryInsights_Load(object sender, EventArgs e)
         {
             MelroliaReportDateGuard.ApplyDefaultRange(DtFrom, DtTo);
-            xItem.Dt_Categories = MelroliaLookupCacheService.GetItemCategories(forceRefresh: false);
+            xItem.Dt_Categories = MelroliaLookupCacheService.GetItemCategories(forceReload: false);
             xItem.Data_Get_LkpItems();
             InitializeLkp(LkpItem, xItem.Dt_Get_LkpItem, Localization2.UiStrings.ItemCodeField(), Localization2.UiStrings.UnitIdField());
 
-            xStores.Dt_Get_Lkp = MelroliaLookupCacheService.GetStores(forceRefresh: false);
+            xStores.Dt_Get_Lkp = MelroliaLookupCacheService.GetStores(forceReload: false);
             // Only the store lookup gets a default column, so it may open with a store already
             // chosen; the item and category lookups start empty.
             InitializeLkp(LkpStore, xStores.Dt_Get_Lkp, Localization2.UiStrings.Xo(), Localization2.UiStrings.hW(), Localization2.UiStrings.ByJ());
@@ -208,9 +208,9 @@ namespace RalveDor.AppReports.Inventory
                     }
                     if (mode == Localization2.UiStrings.cUJ())
                     {
-                        return repo.GetItemThresholds(storeId, categoryId, itemUnitId, forecastDays: null);
+                        return repo.GetItemThresholds(storeId, categoryId, itemUnitId);
                     }
-                    return repo.GetItemThresholdsSummaryAcrossStores(categoryId, itemUnitId, forecastDays: null);
+                    return repo.GetItemThresholdsSummaryAcrossStores(categoryId, itemUnitId);
                 }, ct);
 
                 var view = (GridView)Gc.MainView;

@@ -152,6 +152,10 @@ namespace RalveDor.AppReports.Report
             return builder.ToString().TrimEnd();
         }
 
+        /// <summary>A summary table is read from its first row; an empty or missing table gives empty text.</summary>
+        private static string FormatPaymentSummary(DataTable table, string currencyCaption)
+            => FormatPaymentSummary(table != null && table.Rows.Count > 0 ? table.Rows[0] : null, currencyCaption);
+
         private static string FormatDifferenceSummary(DataTable differenceSummary, string currencyCaption)
         {
             if (differenceSummary == null || differenceSummary.Rows.Count == 0)
