@@ -74,14 +74,14 @@ namespace SalesStatements
                 .UseDateRange(ReportDateMode.Range, null)
                 .UseCashBox(
                     allItemText: UiStrings.MsgReportCashBox(),
-                    specificText: UiStrings.MsgReportSpecificCashBox())
+                    caption: UiStrings.MsgReportSpecificCashBox())
                 .UseAccount(
                     allItemText: UiStrings.MsgReportAccount(),
-                    specificText: UiStrings.MsgReportSpecificCounterAccount(),
-                    leafOnly: false)
+                    caption: UiStrings.MsgReportSpecificCounterAccount(),
+                    includeMainAccounts: true)
                 .UseUser(
                     allItemText: UiStrings.MsgReportUser(),
-                    specificText: UiStrings.MsgReportSpecificUser())
+                    caption: UiStrings.MsgReportSpecificUser())
                 .AddChoice(
                     UiStrings.VoucherTypeKey(),
                     UiStrings.MsgReportVoucherTypeShort(),
