@@ -334,12 +334,31 @@ namespace RalveDor.AppReports.Accounts
 
         private static void AddHeadingRow(string description, ref DisclosureRowState state)
         {
-            List<MatrixDisclosureRow> rows = state.rows;
+            List<MatrixDisclosureRow> rows = state.Rows2;
             // The sort order is advanced before use and written back to the state, so the next row
             // added through the same state follows this heading.
-            int sortOrder = state.sort + 1;
-            state.sort = sortOrder;
+            int sortOrder = state.SortCounter + 1;
+            state.SortCounter = sortOrder;
             rows.Add(new MatrixDisclosureRow { GuideNo = string.Empty, Description = description, SortOrder = sortOrder, RowType = Localization2.UiStrings.Dff(), IsBold = true });
+        }
+
+        /// <summary>
+        /// The rows of the going-concern disclosure and their running sort order. Each non-blank line
+        /// of a text becomes one plain description row.
+        /// </summary>
+        private sealed class DescriptionRowBuilder
+        {
+            public List<MatrixDisclosureRow> rows;
+            public int sort;
+
+            public void AddDescriptionRows(string text)
+            {
+                foreach (string line in (text ?? string.Empty).Split(new[] { "\r\n", "\n" }, StringSplitOptions.None))
+                {
+                    if (string.IsNullOrWhiteSpace(line)) continue;
+                    rows.Add(CreateMatrixRow(ref sort, string.Empty, line.Trim(), MatrixDisclosureDataTableFactory.DetailRowType));
+                }
+            }
         }
 
         private sealed class AccountLine

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
 using RalveDor.Classes;
 
 namespace RalveDor.AppReports.Accounts
@@ -8,6 +11,10 @@ namespace RalveDor.AppReports.Accounts
     {
         private sealed partial class ContractNettingState
         {
+            /// <summary>The contracts' netting and the ledger balances of their mapped accounts.</summary>
+            internal ProjectLedgerFigures.ContractNetting netting;
+            internal Dictionary<string, AccountBalance> balances;
+
             internal decimal ResolveBalance(int lineId)
             {
                 string accountCode;
@@ -122,6 +129,24 @@ namespace RalveDor.AppReports.Accounts
             public List<ProjectLedgerFigures> close;
 
             public int sort;
+        }
+
+        /// <summary>A row counts as empty when every amount column holds DBNull or zero (and there is at least one).</summary>
+        private sealed class ColumnFilter
+        {
+            public List<string> amountColumns;
+
+            public bool IsEmptyRow(DataRow row)
+                => amountColumns != null && amountColumns.Count > 0
+                   && amountColumns.All(c => row[c] == DBNull.Value || Convert.ToDecimal(row[c], CultureInfo.InvariantCulture) == 0m);
+        }
+
+        /// <summary>Holds the table AppendAmountColumns adds to; a key is missing when the table has no such column.</summary>
+        private sealed class AmountColumnWriter
+        {
+            public DataTable dataTable;
+
+            public bool IsMissingColumn(string columnName) => !dataTable.Columns.Contains(columnName);
         }
 
         private struct DisclosureRowState

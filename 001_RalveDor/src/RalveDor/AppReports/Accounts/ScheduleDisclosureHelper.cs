@@ -90,7 +90,7 @@ namespace RalveDor.AppReports.Accounts
       // balance.
       decimal ResolveBalance(int projectId)
         => netting.AccountCodes.TryGetValue(projectId, out var code) && balances.TryGetValue(code, out var amount)
-          ? amount
+          ? SignForDebitAccountType(amount.AccountType, amount.Raw)
           : 0m;
       // Only the Offset of the result from CapBy is returned.
       return netting.CapBy(ResolveBalance).Offset;
