@@ -23,6 +23,8 @@ namespace RalveDor.Classes
     /// </summary>
     public static class DaqiqUiPerformanceHelper
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string DefaultDataGridViewStyleOptions = nameof(DefaultDataGridViewStyleOptions);
         // إعدادات المستخدم العامة/الدائمة لا تحتاج إعادة تطبيق QueryPopUp على كل شاشة أثناء التنقل.
         private static bool _globalLookupPolicyEnabled;
 
@@ -427,7 +429,6 @@ namespace RalveDor.Classes
         }
 
         /// <summary>Hidden scope label named by RptOpsSalesForecast.cs: returns its own name.</summary>
-        public const string DefaultDataGridViewStyleOptions = nameof(DefaultDataGridViewStyleOptions);
 
         /// <summary>A positive minWidth or maxWidth bounds every column's width after the natural widths are set.</summary>
         public static void SafeBestFitColumns(GridView view, string operationName = null, int maxRows = 200, int minWidth = 0, int maxWidth = 0)

@@ -14,6 +14,12 @@ namespace RalveDor.Classes
 {
     public class KashfHisab : ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string COL_CURRENT_BALANCE = nameof(COL_CURRENT_BALANCE);
+        public const string COL_REG_DATE = nameof(COL_REG_DATE);
+        public const string COL_TRAN_CODE = nameof(COL_TRAN_CODE);
+        public const string Col_Code = nameof(Col_Code);
+        public const string Col_ID = nameof(Col_ID);
         // ==========================================
         // --- حقول الفلترة العامة ---
         // ==========================================
@@ -2730,7 +2736,17 @@ namespace RalveDor.Classes
         /// <summary>
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
+        /// The screens' other names: without closing entries (cumulative, transactions only, all journal
+        /// entries, only with transactions, both accounts) is PreClosing; after closing (closing
+        /// adjustments) is PostClosing.
         /// </summary>
-        public enum TrialBalanceMode { PreClosing, PostClosing, Cumulative = PreClosing }
+        public enum TrialBalanceMode
+        {
+            PreClosing, PostClosing,
+            TransactionsOnly = PreClosing, AllJournalEntries = PreClosing, Cumulative = PreClosing,
+            OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
+            AfterClosing = PostClosing, ClosingAdjustments = PostClosing
+        }
+
     }
 }

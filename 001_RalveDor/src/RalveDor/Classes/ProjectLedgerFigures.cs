@@ -86,14 +86,6 @@ namespace RalveDor.Classes
         // Derived figures ---------------------------------------------------------------------------------
         public bool IsManualMethod => string.Equals(RevenueMethod, MelroliaChartSql.ConstRevenuemethodmanual, StringComparison.OrdinalIgnoreCase);
         public bool IsCostToCostMethod => RalveDor.AppForms.Projects.ProjectProfileService.NormalizeRevenueMethod(RevenueMethod) == MelroliaChartSql.ConstRevenuemethodcosttocost;
-        /// <summary>
-        /// In progress at the date: started by then (or no start date) and not closed by then. A closed
-        /// project without a logged closing date counts as closed at every date.
-        /// </summary>
-        public bool IsInProgress(DateTime asOf)
-            => (!StartDate.HasValue || StartDate.Value.Date <= asOf.Date)
-               && (LoggedClosedAt.HasValue ? LoggedClosedAt.Value.Date > asOf.Date : !IsClosed);
-
         public bool IsClosed => string.Equals(Status, MelroliaChartSql.ConstStatpro_closed, StringComparison.OrdinalIgnoreCase);
 
         public decimal GrossProfitToDate => ContractRevenue - CostIncurred;
@@ -219,6 +211,10 @@ namespace RalveDor.Classes
             // means in progress on 29 June but not on 30 June.
             return !closed.HasValue || closed.Value > d;
         }
+
+        // The names the disclosure schedules use for InProgressAt and the retention balance.
+        public bool IsInProgress(DateTime date) => InProgressAt(date);
+        public decimal RetentionReceivable => RetentionReceivableBalance;
 
         public string Caption => !string.IsNullOrWhiteSpace(CenterCode) ? CenterCode + " — " + CenterName : CenterName ?? string.Empty;
         /// <summary>

@@ -19,9 +19,13 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string InterestAmortizationModeKey = nameof(InterestAmortizationModeKey);
         // The VAT rows under the names the invoice services read them by.
         public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
         public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
+        public const string KeyVatDefaultRatePercent = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyVatPricesIncludeTax = DaqiqSettingKeys.VatPricesIncludeTax;
         /// <summary>Setting rows named by the posting lock and installment services.</summary>
         public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
         public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;
@@ -358,6 +362,15 @@ namespace RalveDor.Models
                 AppEvents.RaiseSettingsChanged(kv.Key);
             }
         }
+
+        /// <summary>Set without a stated reason.</summary>
+        public static void Set(string key, string value, int userId)
+        {
+            Set(key, value, userId, null);
+        }
+        /// <summary>Writes one value for the signed-in user, with no reason text.</summary>
+        public static void SetValue(string key, object value) =>
+            Set(key, value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), App.AppSettings2.Default.CurrentUserID, null);
 
         /// <summary>
         /// كتابة قيمة واحدة + سجل تدقيق (قديم/جديد/سبب/مستخدم) — لا يُحفظ إلا عند تغيّر فعلي.

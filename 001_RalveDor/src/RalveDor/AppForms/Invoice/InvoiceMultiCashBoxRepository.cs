@@ -68,8 +68,8 @@ namespace RalveDor.AppForms.Invoice
                 catch (Exception ex)
                 {
                     MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database,
-                        module: EntityForms.InvSalesInvoiceName,
-                        documentType: MelroliaDocumentTypeNames.InvoicePaymentSplit, sourceForm: nameof(InvoiceMultiCashBoxRepository));
+                        operationName: EntityForms.InvSalesInvoiceName,
+                        entityName: MelroliaDocumentTypeNames.InvoicePaymentSplit, sourceForm: nameof(InvoiceMultiCashBoxRepository));
                     // Rethrows after logging, so callers see the failure.
                     throw;
                 }
@@ -121,8 +121,8 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database,
-                    module: EntityForms.InvSalesInvoiceName, recordId: invoiceId.ToString(), documentType: MelroliaDocumentTypeNames.InvoicePaymentSplit,
-                    relatedEntityName: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
+                    operationName: EntityForms.InvSalesInvoiceName, entityRef: invoiceId.ToString(), entityName: MelroliaDocumentTypeNames.InvoicePaymentSplit,
+                    sourceService: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
                 throw;
             }
         }
@@ -146,8 +146,8 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database,
-                    module: EntityForms.InvSalesInvoiceName, recordId: invoiceId.ToString(), documentType: MelroliaDocumentTypeNames.InvoicePaymentSplit,
-                    relatedEntityName: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
+                    operationName: EntityForms.InvSalesInvoiceName, entityRef: invoiceId.ToString(), entityName: MelroliaDocumentTypeNames.InvoicePaymentSplit,
+                    sourceService: MelroliaTableNames.InvPayCurrency, sourceForm: nameof(InvoiceMultiCashBoxRepository));
                 // Errors are logged and swallowed here, so callers cannot tell a failed load from
                 // an invoice with no splits.
                 return dt;
@@ -402,6 +402,17 @@ namespace RalveDor.AppForms.Invoice
         {
             try { return row != null && row.Table.Columns.Contains(column) && row[column] != DBNull.Value ? Convert.ToString(row[column]) ?? string.Empty : string.Empty; }
             catch { return string.Empty; }
+        }
+
+        // Audit module and document type of the payment splits; hidden texts, each its own name.
+        private static class EntityForms
+        {
+            public const string InvSalesInvoiceName = nameof(InvSalesInvoiceName);
+        }
+
+        private static class MelroliaDocumentTypeNames
+        {
+            public const string InvoicePaymentSplit = nameof(InvoicePaymentSplit);
         }
     }
 }

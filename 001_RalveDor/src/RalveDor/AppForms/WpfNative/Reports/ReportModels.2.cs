@@ -20,7 +20,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
     /// <summary>
     /// None of these enums sets numbers, so each value is its position and reordering changes it.
     /// </summary>
-    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger, Clean = Ok, Ready = Ok, Valid = Ok, Verified = Ok }
+    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger, Clean = Ok, Ready = Ok, Valid = Ok, Verified = Ok, Empty = None }
 
     /// <summary>
     /// The first member is each enum's default, so an unset date mode is Range and an unset
@@ -46,5 +46,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportLookupKind { None, Store, ItemCategory, User, Item, CashBox }
 
-    public enum StatementRowKind { Section, Header, Item, Deduct, Net, Total, Grand, Leaf, Detail, Subtotal, Row, Line, Level, Meta, Column, Diagnostic, Ledger, Aggregate, SubLedger, Entity, Parent, EntityGroup, GrandTotal = Grand }
+    public enum StatementRowKind { Section, Header, Item, Deduct, Net, Total, Grand, Leaf, Detail, Subtotal, Row, Line, Level, Meta, Column, Diagnostic, Ledger, Aggregate, SubLedger, Entity, Parent, EntityGroup, GrandTotal = Grand,
+        // Later names of the same kinds in the statement screens.
+        Document = Item, Normal = Item, Regular = Item, Summary = Total, Totals = Total, TotalsBalance = Total, Opening = Total }
 }

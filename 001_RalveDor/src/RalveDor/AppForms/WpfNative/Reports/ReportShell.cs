@@ -105,6 +105,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string Compare = "\uE8AB";
         public const string Folder = "\uE8B7";
         public const string Contact = "\uE77B";
+        /// <summary>The ledger screen's account mark: the contact glyph.</summary>
+        public const string Account = Contact;
         public const string Info = "\uE946";
         public const string Warning = "\uE7BA";
         public const string Error = "\uE783";
@@ -120,6 +122,18 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// <summary>The danger and success marks of the equity-changes strip, under the names it uses.</summary>
         public const string Exclamation = Error;
         public const string Success = Check;
+
+        // Named by the shell and the controls; each takes the icon-font glyph of the same use
+        // (help and the list of the shell theme, the check as the positive mark, the error as danger).
+        public const string Help = "\uE897";
+        public const string Positive = Check;
+        public const string Danger = Error;
+        public const string Report = Document;
+        public const string Subject = Document;
+        public const string Excel = Document;
+        public const string Pdf = Document;
+        public const string ScheduleOutline = Calendar;
+        public const string Expand = ChevronDown;
 
         public static TextBlock Glyph(string glyph, double size, Brush foreground)
         {
