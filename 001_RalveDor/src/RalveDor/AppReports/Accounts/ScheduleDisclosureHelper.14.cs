@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using RalveDor.AppClasses.Accounts.Chart;
 using RalveDor.Classes;
 
 namespace RalveDor.AppReports.Accounts
@@ -147,6 +148,41 @@ namespace RalveDor.AppReports.Accounts
             public DataTable dataTable;
 
             public bool IsMissingColumn(string columnName) => !dataTable.Columns.Contains(columnName);
+        }
+
+        /// <summary>Pairs each prefix of the captured family with the family's title.</summary>
+        private sealed class FamilyTitleSelector
+        {
+            public ChartFamily family;
+
+            public KeyTitle<string, string> MakeGroupKey(string prefix) => new KeyTitle<string, string>(prefix, family.Title);
+        }
+
+        /// <summary>
+        /// The opening, period-depreciation and closing accumulated amounts of an asset schedule, keyed
+        /// by field name (a missing field reads as zero), and the two as-of captions a row label may
+        /// place as {0} (opening) and {1} (closing).
+        /// </summary>
+        private sealed class AccountPeriodBalances
+        {
+            public string openAsOf;
+            public string closeAsOf;
+            public Dictionary<string, decimal> openAcc;
+            public Dictionary<string, decimal> depPeriod;
+            public Dictionary<string, decimal> closeAcc;
+
+            public decimal OpeningOf(AllocationField field) => ValueOf(openAcc, field);
+            public decimal DepreciationOf(AllocationField field) => ValueOf(depPeriod, field);
+            public decimal ClosingOf(AllocationField field) => ValueOf(closeAcc, field);
+
+            public string FormatPeriod(string label)
+                => string.Format(CultureInfo.InvariantCulture, label ?? string.Empty, openAsOf, closeAsOf);
+
+            private static decimal ValueOf(Dictionary<string, decimal> values, AllocationField field)
+            {
+                decimal value;
+                return values != null && field != null && values.TryGetValue(field.FieldName, out value) ? value : 0m;
+            }
         }
 
         private struct DisclosureRowState

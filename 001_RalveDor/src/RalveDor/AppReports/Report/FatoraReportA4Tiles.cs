@@ -673,7 +673,7 @@ namespace RalveDor.AppReports.Report
                         // Parts are placed by slot. Slot 1 takes unit id 0, or the base unit when
                         // the base kind is Piece. Slot 2 takes the first sub-unit in the ordering
                         // above. Any other unit goes to slot 3.
-                        if (part.Unit.ItemUnitID == 0 || (info.BaseKind == MeasureKind.Piece && part.Unit.ItemUnitID == info.BaseUnit.ItemUnitID))
+                        if (part.Unit.ItemUnitID == 0 || (info.BaseKind == MeasureBaseKind.Piece && part.Unit.ItemUnitID == info.BaseUnit.ItemUnitID))
                             partSlot = 1;
                         else if (subunitUnits.Count > 0 && part.Unit.ItemUnitID == subunitUnits[0].ItemUnitID)
                             partSlot = 2;
