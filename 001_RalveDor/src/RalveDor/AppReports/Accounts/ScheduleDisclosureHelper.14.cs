@@ -185,6 +185,15 @@ namespace RalveDor.AppReports.Accounts
             }
         }
 
+        /// <summary>A line belongs to the transfer section when one of its prefixes falls under a transfer prefix.</summary>
+        private sealed class TransferPrefixFilter
+        {
+            public string[] transferPrefixes;
+
+            public bool HasTransferPrefix(ChartFamily line)
+                => line != null && line.Prefixes.Any(p => ChartFamily.MatchesAny(p, transferPrefixes));
+        }
+
         private struct DisclosureRowState
         {
             public List<MatrixDisclosureRow> Rows2;

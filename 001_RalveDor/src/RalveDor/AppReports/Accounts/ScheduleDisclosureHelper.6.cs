@@ -218,7 +218,7 @@ namespace RalveDor.AppReports.Accounts
         {
             return CashFlowRuleRepository.ResolveCashAndEquivalentsRoots(
                 UasStatementMap.Disclosures.CashCurrentAssetsRoot,
-                UasStatementMap.Disclosures.CashRoot);
+                UasStatementMap.Disclosures.CashRoot.Title);
         }
 
         private static ChartFamily[] GetRejectedChequeFamilies()
