@@ -73,15 +73,15 @@ namespace SalesStatements
                 .UseFiscalYear(UiStrings.MsgReportFiscalYear())
                 .UseDateRange(ReportDateMode.Range, null)
                 .UseCashBox(
-                    allText: UiStrings.MsgReportCashBox(),
-                    specificText: UiStrings.MsgReportSpecificCashBox())
+                    allItemText: UiStrings.MsgReportCashBox(),
+                    caption: UiStrings.MsgReportSpecificCashBox())
                 .UseAccount(
-                    allText: UiStrings.MsgReportAccount(),
-                    specificText: UiStrings.MsgReportSpecificCounterAccount(),
-                    leafOnly: false)
+                    allItemText: UiStrings.MsgReportAccount(),
+                    caption: UiStrings.MsgReportSpecificCounterAccount(),
+                    includeMainAccounts: true)
                 .UseUser(
-                    allText: UiStrings.MsgReportUser(),
-                    specificText: UiStrings.MsgReportSpecificUser())
+                    allItemText: UiStrings.MsgReportUser(),
+                    caption: UiStrings.MsgReportSpecificUser())
                 .AddChoice(
                     UiStrings.VoucherTypeKey(),
                     UiStrings.MsgReportVoucherTypeShort(),
