@@ -31,19 +31,19 @@ namespace ItemEditor
             System.Windows.Controls.Button btnAdd = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZB(), 110);
             btnAdd.Click += (s, e) => AddUnitRow();
             System.Windows.Controls.Button btnRemove = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZb(), 110);
-            btnRemove.Click += (s, e) => RemoveUnitRow();
+            btnRemove.Click += (s, e) => RemoveSelectedUnit();
             System.Windows.Controls.Button btnSetDefault = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZC(), 150, true);
             btnSetDefault.Click += (s, e) => SetDefaultRow();
             System.Windows.Controls.Button btnApplyPercent = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZc(), 150);
             btnApplyPercent.Click += (s, e) => ApplyPercentToAllSales();
             System.Windows.Controls.Button btnGenerate = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZD(), 110);
             btnGenerate.ToolTip = Localization2.UiStrings.IZd();
-            btnGenerate.Click += (s, e) => GenerateInstancesClicked();
+            btnGenerate.Click += (s, e) => GenerateUnitBarcode();
             // The percent button and the hint text are kept in fields, unlike the other toolbar
             // buttons, so they can be updated after the section is built.
             _btnPercent = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZE(), 120);
             _btnPercent.ToolTip = Localization2.UiStrings.IZe();
-            _btnPercent.Click += (s, e) => BtnPercentClicked();
+            _btnPercent.Click += (s, e) => ChangePricingPercents();
 
             toolbar.Children.Add(btnAdd);
             toolbar.Children.Add(CreateSpacer(8));
@@ -344,7 +344,7 @@ namespace ItemEditor
             System.Windows.Controls.Button btnAdd = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZM(), 130);
             btnAdd.Click += (s, e) => AddStoreRow();
             System.Windows.Controls.Button btnRemove = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZm(), 110);
-            btnRemove.Click += (s, e) => RemoveStoreRow();
+            btnRemove.Click += (s, e) => RemoveSelectedStore();
             System.Windows.Controls.Button btnFillReorder = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZN(), 140, true);
             btnFillReorder.Click += (s, e) => FillReorderFromSale();
             toolbar.Children.Add(btnAdd);

@@ -654,7 +654,7 @@ namespace ItemEditor
                     _chkShowInPos.IsChecked = h.ShowInPos;
                 }
                 _chkVatExempt.IsChecked = h.VatExempt;
-                _txtVatRate.Text = h.VatRatePercent.HasValue ? h.VatRatePercent.Value.FormatSmart() : MelroliaUiStrings.CpEmpty;
+                _txtVatRate.Text = h.VatRatePercent.HasValue ? DaqiqDecimalPrecision.FormatSmart(h.VatRatePercent.Value) : MelroliaUiStrings.CpEmpty;
 
                 _unitRows.Clear();
                 _deletedUnitRows.Clear();

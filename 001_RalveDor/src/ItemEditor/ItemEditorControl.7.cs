@@ -22,9 +22,29 @@ namespace ItemEditor
 {
     internal sealed partial class ItemEditorControl : UserControl
     {
+        /// <summary>Shared delegates of the grid handlers: no search parameters, and a copy of an alternate barcode.</summary>
+        private sealed class PredicateCache
+        {
+            public static readonly PredicateCache Instance = new PredicateCache();
+
+            public MySqlParameter[] NoSearchParameters()
+            {
+                return new MySqlParameter[0];
+            }
+
+            public ItemUnitAltBarcodeDto CopyAlternateBarcode(ItemUnitAltBarcodeDto x)
+            {
+                return new ItemUnitAltBarcodeDto { BarcodeId = x.BarcodeId, Barcode = x.Barcode, Notes = x.Notes, IsActive = x.IsActive, IsPrimary = x.IsPrimary };
+            }
+        }
+
         #region UnitsGrid
         private sealed partial class UnitColumnHandlers
         {
+            public ItemEditorControl acum;
+            public DataGridComboBoxColumn unitCol;
+            public DataGridCheckBoxColumn defCol;
+
             internal void OnWriteClick(object sender, RoutedEventArgs e)
             {
                 acum.EditAlternateBarcodes();
@@ -837,5 +857,46 @@ namespace ItemEditor
             }
         }
         #endregion
+    }
+
+    internal sealed partial class ItemEditorControl
+    {
+        // The unit and store grid columns the editor sections build, and the grid events routed to
+        // the column handlers above (made on first use, once the columns exist).
+        private DataGridComboBoxColumn unitCol;
+        private DataGridCheckBoxColumn defCol;
+        private DataGridComboBoxColumn storeCol;
+        private UnitColumnHandlers _unitColumnHandlers;
+        private StoreGridHandlers _storeGridHandlers;
+
+        private UnitColumnHandlers UnitHandlers =>
+            _unitColumnHandlers ?? (_unitColumnHandlers = new UnitColumnHandlers { acum = this, unitCol = unitCol, defCol = defCol });
+
+        private StoreGridHandlers StoreHandlers =>
+            _storeGridHandlers ?? (_storeGridHandlers = new StoreGridHandlers { Owner = this, storeCol = storeCol });
+
+        private void OnUnitsCellEditEnding(object sender, DataGridCellEditEndingEventArgs e) => UnitHandlers.OnUnitCellEditEnding(sender, e);
+        private void OnUnitsPreparingCellForEdit(object sender, DataGridPreparingCellForEditEventArgs e) => UnitHandlers.OnUnitPreparingCellForEdit(sender, e);
+        private void OnUnitsGridLoaded(object sender, RoutedEventArgs e) => UnitHandlers.OnUnitColumnLoaded(sender, e);
+        private void OnStoresCellEditEnding(object sender, DataGridCellEditEndingEventArgs e) => StoreHandlers.OnStoreCellEditEnding(sender, e);
+        private void OnStoresPreparingCellForEdit(object sender, DataGridPreparingCellForEditEventArgs e) => StoreHandlers.OnStorePreparingCellForEdit(sender, e);
+        private void OnStoresGridLoaded(object sender, RoutedEventArgs e) => StoreHandlers.OnStoreColumnLoaded(sender, e);
+
+        /// <summary>Applies the pricing percents to the sale prices of every unit row.</summary>
+        private void ApplyPercentToAllSales()
+        {
+            foreach (var row in _unitRows)
+                ApplyPercentPricing(row);
+        }
+
+        /// <summary>Makes the selected unit the default one; the others lose the flag.</summary>
+        private void SetDefaultRow()
+        {
+            var row = _unitsGrid.SelectedItem as ItemEditorUnitRow;
+            if (row == null) return;
+            row.IsDefault = true;
+            row.MarkTouched();
+            ClearOtherDefaultUnits(row);
+        }
     }
 }

@@ -40,5 +40,8 @@ namespace RalveDor.AppClasses.Items.Measure
         AmbiguousMetre = 3,
         /// A name that implies no measure (the quick import's name for None).
         ArbitraryName = None,
+        /// The item editor's names for the area and length names.
+        SquareMetre = Area,
+        LinearMetre = Length,
     }
 }
