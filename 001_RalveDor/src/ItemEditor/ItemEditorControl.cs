@@ -141,7 +141,7 @@ namespace ItemEditor
         private FrameworkElement _posCheckSpacer;
         private FrameworkElement _packagingCheckHost;
         private FrameworkElement _rawMatInvFieldHost;
-        private FrameworkElement _rawMatInvHintHost;
+        private System.Windows.Controls.Border _rawMatInvHintHost;
         private bool _schemaProbeFailureLogged;
         private Exception _lookupLoadFirstException;
         private Border _measureCard;

@@ -33,7 +33,7 @@ namespace RalveDor
             };
 
         public Task<PagedResult<ItemCatalogRowDto>> SearchAsync(
-            ItemCatalogQuery query, ItemCatalogFieldAccess access, CancellationToken cancellationToken)
+            ItemCatalogQuery query, ItemCatalogFieldAccess access, CancellationToken cancellationToken = default)
         {
             // A missing query is rejected, and a missing access object is replaced by a fresh
             // default one.

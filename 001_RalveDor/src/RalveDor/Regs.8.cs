@@ -330,7 +330,7 @@ namespace RalveDor
             }
 
             /// <summary>A plain line of one account and amount, without center or currency data.</summary>
-            public SanadPostingAccountLine(int accId, decimal amount)
+            public SanadPostingAccountLine(int? accId, decimal amount)
             {
                 AccID = accId;
                 Amount = amount;

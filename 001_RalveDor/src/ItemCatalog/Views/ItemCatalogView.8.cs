@@ -124,7 +124,7 @@ namespace ItemCatalog.Views {
                     await writer.WriteRowAsync(headers, true);
                     foreach (ItemCatalogRowDto row in exportRows) {
                         index++;
-                        await writer.WriteRowAsync(BuildExportRow(row, index, ref visibility), true);
+                        await writer.WriteRowAsync(BuildExportRow(row, index, ref visibility.hasInv, ref visibility.showCost), true);
                     }
                     // Flushed before the using block disposes the writer, so buffered rows reach
                     // the file before the success toast.

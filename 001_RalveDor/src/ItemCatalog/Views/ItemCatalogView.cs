@@ -171,7 +171,7 @@ namespace ItemCatalog.Views
                 TextWrapping       = TextWrapping.Wrap,
                 VerticalAlignment  = VerticalAlignment.Center,
             };
-            var dismissBtn = FormKit.OutlineActionButton(UiText.Dismiss, 110, isDanger: false);
+            var dismissBtn = FormKit.OutlineActionButton(UiText.Dismiss, 110, danger: false);
             dismissBtn.Click += OnLoaded;
             var errorInner = new DockPanel();
             DockPanel.SetDock(dismissBtn, Dock.Left);
@@ -500,7 +500,7 @@ namespace ItemCatalog.Views
             _btnMovement.Visibility = hasInv ? Visibility.Visible : Visibility.Collapsed;
             _btnMovement.Click += (_, _) => TryNavigateStockMovement();
 
-            _btnDelete = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Delete, 0, isDanger: true), new Thickness(0, 0, 3, 0));
+            _btnDelete = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Delete, 0, danger: true), new Thickness(0, 0, 3, 0));
             _btnDelete.ToolTip = UiText.DeleteTooltip;
             _btnDelete.Click += (_, _) => DeleteSelectedProducts();
 

@@ -30,6 +30,10 @@ namespace ItemCatalog.Views
 
         public string ShCode => _d.ShCode;
         public string ShNoPaper => _d.ShNoPaper;
+        public long ShRef => _d.ShRef;
+        public System.DateTime? ShDate => _d.ShDate;
+        /// <summary>The review query carries no invoice number, so the column stays empty.</summary>
+        public string InvoiceNumber2 => null;
         /// <summary>
         /// A missing date shows the shared empty-value text rather than a blank or a default date.
         /// </summary>

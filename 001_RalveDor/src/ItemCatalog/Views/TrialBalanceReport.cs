@@ -606,7 +606,7 @@ namespace ItemCatalog.Views
                     ? ReportValidationStatus.Danger
                     : (messages.Any(message => message.Severity == ReportValidationStatus.Warning)
                         ? ReportValidationStatus.Warning
-                        : ReportValidationStatus.Success),
+                        : ReportValidationStatus.Ok),
                 messages,
                 result.HasComparison ? result.Comparison.SourceCaption : null);
         }

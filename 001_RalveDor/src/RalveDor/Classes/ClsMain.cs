@@ -43,6 +43,8 @@ namespace RalveDor.Classes
 
         /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
         public const string LoggerName = nameof(LoggerName);
+        // Lookup column/path names the sanad review names; their text was not shipped: each is its own name.
+        public const string Language = nameof(Language), Const_Text_Field_ID = nameof(Const_Text_Field_ID), Const_Text_Field_Title = nameof(Const_Text_Field_Title);
 
         public static class cIDs
         {

@@ -2091,7 +2091,7 @@ namespace RalveDor.Models
 
             // The profile key is resolved for the report first, so the export is shaped like the
             // printed report would be.
-            MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(rpt, profileKey);
+            MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(rpt, profileKey, null);
             ApplyReportPipeline(rpt, target.ProfileKey, preserveReportPaper);
             if (!preserveReportPaper)
             {

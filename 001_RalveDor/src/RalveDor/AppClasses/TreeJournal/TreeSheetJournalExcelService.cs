@@ -90,7 +90,7 @@ namespace RalveDor.AppClasses.TreeJournal
 
                     // Column 9 is the cost centre column. The list source is column D of the cost
                     // centre sheet, which holds the combined display text.
-                    var validation = dataSheet.Range(firstDataRow, 9, lastDataRow, 9).SetDataValidation();
+                    var validation = dataSheet.Range(firstDataRow, 9, lastDataRow, 9).CreateDataValidation();
                     validation.List(costCenterSheet.Range(4, 4, lastCostCenterRow, 4), true);
                     validation.IgnoreBlanks = true;
                     // With the error message off, a value not in the list is still accepted, so
@@ -200,13 +200,13 @@ namespace RalveDor.AppClasses.TreeJournal
                     // For formula cells the last calculated value is used, so the result does not
                     // depend on recalculating here.
                     var cachedValue = cell.CachedValue;
-                    if (cachedValue is double cachedDouble)
+                    if (cachedValue.IsNumber && cachedValue.GetNumber() is double cachedDouble)
                     {
                         if (!double.IsNaN(cachedDouble) && !double.IsInfinity(cachedDouble))
                             return ((decimal)cachedDouble).ToString("0.############", CultureInfo.InvariantCulture);
                     }
 
-                    if (cachedValue != null)
+                    if (!cachedValue.IsBlank)
                     {
                         var cachedText = Convert.ToString(cachedValue, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty;
                         if (!string.IsNullOrWhiteSpace(cachedText))
@@ -222,7 +222,7 @@ namespace RalveDor.AppClasses.TreeJournal
                 // cell never stops the import.
                 try
                 {
-                    return (cell.GetFormattedString() ?? string.Empty).Trim();
+                    return (cell.GetFormattedString(null) ?? string.Empty).Trim();
                 }
                 catch
                 {

@@ -1955,4 +1955,16 @@ WHERE b.RegID IS NULL
             return SettingsCountResult(CriticalSettingsService.CountUncoveredCashAccounts(), UiStrings.CashAccountsOk(), UiStrings.CashAccountsFound(), UiStrings.CashAccountsFix(), false);
         }
     }
+
+    /// <summary>
+    /// The item-editor checks the test suite runs between its control and contract checks. No item-editor
+    /// characterization checks were shipped, so the list is empty.
+    /// </summary>
+    internal sealed class ItemEditorCharacterizationSuite
+    {
+        public List<(string GroupName, string TestName, Func<MelroliaInvoiceAccountingTestResult> Check)> BuildChecks()
+        {
+            return new List<(string GroupName, string TestName, Func<MelroliaInvoiceAccountingTestResult> Check)>();
+        }
+    }
 }

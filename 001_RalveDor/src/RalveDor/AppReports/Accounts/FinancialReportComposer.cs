@@ -19,6 +19,10 @@ namespace RalveDor.AppReports.Accounts
         None = 0,
         FiscalYear = 1,
         Manual = 2,
+        /// <summary>The trial balance's comparison with the last closed month.</summary>
+        LastClosedMonth = 3,
+        /// <summary>The screens' name for FiscalYear.</summary>
+        PreviousFiscalYear = FiscalYear,
     }
 
     public enum FinancialStatementKind
