@@ -201,7 +201,7 @@ namespace ItemEditor
             _category.SelectedIndex = 0;
             _category.SelectionChanged += delegate
             {
-                ApplyRowFilter(true);
+                ApplyRowFilter();
             };
             _load = FormKit.OutlineActionButton(L.T("تحميل"), 0, dangerFrame: false);
             _load.MinWidth = 96;
@@ -247,7 +247,7 @@ namespace ItemEditor
                 {
                     searchPlaceholder.Visibility = Visibility.Visible;
                 }
-                ApplyRowFilter(false);
+                ApplyRowFilter();
             };
 
             _txtQuickSearch.KeyDown += delegate (object rtxtSearch, System.Windows.Input.KeyEventArgs r2)
@@ -293,22 +293,22 @@ namespace ItemEditor
             _hideMain.IsChecked = true;
             _hideMain.Checked += delegate
             {
-                ApplyRowFilter(true);
+                ApplyRowFilter();
             };
             _hideMain.Unchecked += delegate
             {
-                ApplyRowFilter(true);
+                ApplyRowFilter();
             };
 
             // Both checked and unchecked refilter with true, the same as the category combo.
             _chkAffectedOnly = BuildCheckBox(L.T("عرض الحسابات المتأثرة فقط"), L.T("إخفاء الحسابات التي لم يُدخل لها رصيداً ولم تُثقل مجاميع تفريعاتها."));
             _chkAffectedOnly.Checked += delegate
             {
-                ApplyRowFilter(true);
+                ApplyRowFilter();
             };
             _chkAffectedOnly.Unchecked += delegate
             {
-                ApplyRowFilter(true);
+                ApplyRowFilter();
             };
 
             // كلاهما في سطر واحد مستقل عن شريط الأزرار الرئيسي

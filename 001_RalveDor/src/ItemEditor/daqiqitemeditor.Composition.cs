@@ -71,7 +71,7 @@ namespace ItemEditor
             DataGridComboBoxColumn colBundleUnit = new DataGridComboBoxColumn
             {
                 Header = "وحدة الباقة",
-                SelectedValueBinding = new Binding(nameof(ItemEditorCompositionVm.BundleUnitId))
+                SelectedValueBinding = new Binding(nameof(ItemEditorCompositionVm.ParentItemUnitId))
                 {
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 },
@@ -83,7 +83,7 @@ namespace ItemEditor
             _bundlesGrid.Columns.Add(colBundleUnit);
 
             FormKit.AddRoleColumn(_bundlesGrid, "Name", "اسم الباقة", DaqiqColumnRole.PrimaryText, 195);
-            FormKit.AddColumn(_bundlesGrid, nameof(ItemEditorCompositionVm.BundleBarcode), "باركود الباقة", 140, locked: false, allowZero: true, allowNegative: false);
+            FormKit.AddColumn(_bundlesGrid, nameof(ItemEditorCompositionVm.SaleVariantBarcode), "باركود الباقة", 140, locked: false, allowZero: true, allowNegative: false);
             FormKit.AddRoleColumn(_bundlesGrid, nameof(ItemEditorCompositionVm.BundleSalePrice), "سعر بيع الباقة", DaqiqColumnRole.Number, 130, "n2");
             FormKit.AddRoleColumn(_bundlesGrid, nameof(ItemEditorCompositionVm.BundleNote), "ملاحظة", DaqiqColumnRole.Description, 145);
 
@@ -134,7 +134,7 @@ namespace ItemEditor
             _bundleLinesGrid.MinHeight = 105;
             _bundleLinesGrid.MaxHeight = 210;
 
-            FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.ComponentItemName), "المكون", DaqiqColumnRole.PrimaryText, 220, null, false);
+            FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.ComponentDisplay), "المكون", DaqiqColumnRole.PrimaryText, 220, null, false);
             FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.Qty), "كمية المكون", DaqiqColumnRole.Number, 90, "n2");
             _bundleLinesGrid.Columns.Add(new DataGridCheckBoxColumn
             {
@@ -146,13 +146,13 @@ namespace ItemEditor
                 Width = 105
             });
 
-            // Cost columns exist only when PR is non-null and CanViewCost is true, so the column
+            // Cost columns exist only when CurrentPermission is non-null and CanViewCost is true, so the column
             // set and positions differ by permission. Code that indexes columns by position must
             // not assume they are present.
-            if (PR != null && PR.CanViewCost)
+            if (CurrentPermission != null && CurrentPermission.CanViewCost)
             {
                 FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.UnitCost), "تكلفة المكون", DaqiqColumnRole.Number, 100, "n2", locked: false);
-                FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.LineCost), "إجمالي التكلفة", DaqiqColumnRole.Number, 115, "n2", locked: false);
+                FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.LineTotalCost), "إجمالي التكلفة", DaqiqColumnRole.Number, 115, "n2", locked: false);
             }
 
             FormKit.AddRoleColumn(_bundleLinesGrid, nameof(ItemEditorCompositionLineVm.Notes), "ملاحظات", DaqiqColumnRole.Description, 150);
@@ -161,7 +161,7 @@ namespace ItemEditor
 
             // Without the permission _bundleCostSummaryText stays null, and
             // RefreshBundleCostSummary returns early on that.
-            if (PR != null && PR.CanViewCost)
+            if (CurrentPermission != null && CurrentPermission.CanViewCost)
             {
                 _bundleCostSummaryText = new TextBlock
                 {
@@ -251,7 +251,7 @@ namespace ItemEditor
             DataGridComboBoxColumn colOuterUnit = new DataGridComboBoxColumn
             {
                 Header = "وحدة الخارجية",
-                SelectedValueBinding = new Binding(nameof(ItemEditorCompositionVm.BundleUnitId))
+                SelectedValueBinding = new Binding(nameof(ItemEditorCompositionVm.ParentItemUnitId))
                 {
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 },
@@ -263,7 +263,7 @@ namespace ItemEditor
             _compositionsGrid.Columns.Add(colOuterUnit);
 
             FormKit.AddRoleColumn(_compositionsGrid, "Name", isRestaurant ? "اسم الطبق / الوصفة" : "اسم الوصفة", DaqiqColumnRole.PrimaryText, 220);
-            FormKit.AddRoleColumn(_compositionsGrid, nameof(ItemEditorCompositionVm.BundleBarcode), "باركود الوصفة", DaqiqColumnRole.Number, 110, "n2");
+            FormKit.AddRoleColumn(_compositionsGrid, nameof(ItemEditorCompositionVm.SaleVariantBarcode), "باركود الوصفة", DaqiqColumnRole.Number, 110, "n2");
 
             var colActive = new DataGridCheckBoxColumn
             {
@@ -311,14 +311,14 @@ namespace ItemEditor
             _compositionLinesGrid.MinHeight = 105;
             _compositionLinesGrid.MaxHeight = 210;
 
-            FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.ComponentItemName), "المكوّن / الخامة", DaqiqColumnRole.PrimaryText, 200, null, false);
+            FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.ComponentDisplay), "المكوّن / الخامة", DaqiqColumnRole.PrimaryText, 200, null, false);
             FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.Qty), "كمية المكون", DaqiqColumnRole.Number, 105, "n2");
-            FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.WastagePercent), "الهدر %", DaqiqColumnRole.Number, 85, "n2");
+            FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.WastePct), "الهدر %", DaqiqColumnRole.Number, 85, "n2");
 
-            if (PR != null && PR.CanViewCost)
+            if (CurrentPermission != null && CurrentPermission.CanViewCost)
             {
                 FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.UnitCost), "تكلفة المكون", DaqiqColumnRole.Number, 95, "n2", locked: false);
-                FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.LineCost), "إجمالي التكلفة", DaqiqColumnRole.Number, 125, "n2", locked: false);
+                FormKit.AddRoleColumn(_compositionLinesGrid, nameof(ItemEditorCompositionLineVm.LineTotalCost), "إجمالي التكلفة", DaqiqColumnRole.Number, 125, "n2", locked: false);
             }
 
             _compositionLinesGrid.Columns.Add(new DataGridCheckBoxColumn
@@ -335,7 +335,7 @@ namespace ItemEditor
 
             stack.Children.Add(_compositionLinesGrid);
 
-            if (PR != null && PR.CanViewCost)
+            if (CurrentPermission != null && CurrentPermission.CanViewCost)
             {
                 // LastChildFill lets the summary text take the space left after the left-docked
                 // button, which must be added first.
@@ -394,8 +394,8 @@ namespace ItemEditor
         {
             // Anything not flagged IsRecipe counts as a bundle, so the two counts always add up to
             // the whole collection.
-            int bundleCount = _compositionVms.Count(x => !x.IsRecipe);
-            int recipeCount = _compositionVms.Count(x => x.IsRecipe);
+            int bundleCount = _compositionVms.Count(x => x.Mode != ItemCompositionMode.Recipe);
+            int recipeCount = _compositionVms.Count(x => x.Mode == ItemCompositionMode.Recipe);
             bool restaurant = DaqiqBusinessTypeService.IsRestaurantSaleModesVisible();
 
             // Header text blocks may not exist yet; each is updated only when present.
@@ -446,13 +446,13 @@ namespace ItemEditor
         }
 
         /// <summary>
-        /// Every path that cannot produce a cost returns 0: a non-positive id, PR null or without
+        /// Every path that cannot produce a cost returns 0: a non-positive id, CurrentPermission null or without
         /// CanViewCost, a service item type, or any exception from the query or cost service.
         /// Callers cannot tell an unknown cost from a true zero.
         /// </summary>
         private decimal GetUnitCost(int comp)
         {
-            if (comp <= 0 || PR == null || !PR.CanViewCost)
+            if (comp <= 0 || CurrentPermission == null || !CurrentPermission.CanViewCost)
             {
                 return 0m;
             }
@@ -489,7 +489,7 @@ namespace ItemEditor
             // With no selected row, the summary falls back to the first non-recipe composition, so
             // it can show a bundle the user did not pick. Recipes are never summarised here.
             ItemEditorCompositionVm? bundle = _bundlesGrid?.SelectedItem as ItemEditorCompositionVm
-                ?? _compositionVms.FirstOrDefault(x => !x.IsRecipe);
+                ?? _compositionVms.FirstOrDefault(x => x.Mode != ItemCompositionMode.Recipe);
             if (bundle == null)
             {
                 _bundleCostSummaryText.Text = "التكلفة: 0.00  |  إجمالي المكونات: 0.00  |  إجمالي تكلفة الباقة: 0.00";
@@ -499,7 +499,7 @@ namespace ItemEditor
             // Looks up the unit row matching the bundle's unit. Failing that, it uses the base
             // unit only when exactly one row is marked IsBase; with zero or several base rows
             // packUnit is null and both pack cost and fallback price become 0.
-            ItemEditorUnitRow? packUnit = _unitRows.FirstOrDefault(x => x.ItemUnitId == bundle.BundleUnitId)
+            ItemEditorUnitRow? packUnit = _unitRows.FirstOrDefault(x => x.ItemUnitId == bundle.ParentItemUnitId)
                 ?? (_unitRows.Count(x => x.IsBase) == 1
                     ? _unitRows.First(x => x.IsBase)
                     : null);
