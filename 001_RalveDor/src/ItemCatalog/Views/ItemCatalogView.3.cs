@@ -13,6 +13,18 @@ namespace ItemCatalog.Views
 {
     internal sealed partial class ItemCatalogView : UserControl
     {
+        /// <summary>Quantities without trailing zeros (12, 2.5).</summary>
+        internal static string FormatQuantity(decimal value)
+        {
+            return RalveDor.Classes.DaqiqDecimalPrecision.FormatSmart(value);
+        }
+
+        /// <summary>Prices with the grouped two-decimal money pattern.</summary>
+        internal static string FormatPrice(decimal value)
+        {
+            return DaqiqFormats.FormatMoney(value, 2);
+        }
+
         private ItemCatalogRowVm _selectedRow;
 
         /// <summary>
@@ -112,7 +124,7 @@ namespace ItemCatalog.Views
             if (unitsCount > 1)
             {
                 string tooltipUnits = $"إجمالي الوحدات المعرفة لهذا الصنف: {unitsCount} وحدات : " + string.Join(" ، ", vm.Dto.AllItemUnits.Select(u =>
-                    $"[{u.UnitTypeName} = {FormatQuantity(u.Quantity)} الأساسية] (باركود: {(string.IsNullOrWhiteSpace(u.Barcode) ? "بدون" : u.Barcode)})"));
+                    $"[{u.UnitName} = {FormatQuantity(u.UnitFactor)} الأساسية] (باركود: {(string.IsNullOrWhiteSpace(u.PrimaryBarcode) ? "بدون" : u.PrimaryBarcode)})"));
                 var multiBadge = new Border
                 {
                     Background = new SolidColorBrush(Color.FromRgb(243, 232, 255)), BorderBrush = new SolidColorBrush(Color.FromRgb(216, 180, 254)),
