@@ -1933,4 +1933,46 @@ namespace RalveDor.AppForms.CashFlow
 
     private void OnRuleBucketChanged() { UpdateBucketHelp(); }
 }
+
+/// <summary>
+/// The cash-flow completeness check as a list: runs CashFlowCompletenessService, shows its findings, and hands a
+/// double-clicked finding to the caller (the rules screen opens the rule or prepares one for the account).
+/// </summary>
+internal static class CashFlowCompletenessWindow
+{
+    public static void ShowFor(Action<CashFlowCheckFinding> onPick)
+    {
+        CashFlowCheckReport report = CashFlowCompletenessService.Run();
+        DataGrid grid = FormKit.MakeGrid();
+        grid.IsReadOnly = true;
+        grid.AutoGenerateColumns = false;
+        FormKit.AddColumn(grid, nameof(CashFlowCheckFinding.GroupTitle), nameof(CashFlowCheckFinding.GroupTitle), 160);
+        FormKit.AddColumn(grid, nameof(CashFlowCheckFinding.AccountCode), nameof(CashFlowCheckFinding.AccountCode), 100);
+        FormKit.AddColumn(grid, nameof(CashFlowCheckFinding.AccountName), nameof(CashFlowCheckFinding.AccountName), 180);
+        FormKit.AddColumn(grid, nameof(CashFlowCheckFinding.Amount), nameof(CashFlowCheckFinding.Amount), 110, DaqiqFormats.MoneyColumnFormat, isNumeric: true);
+        FormKit.AddColumn(grid, nameof(CashFlowCheckFinding.Detail), nameof(CashFlowCheckFinding.Detail), 260, isFill: true);
+        FormKit.AddColumn(grid, nameof(CashFlowCheckFinding.FixHint), nameof(CashFlowCheckFinding.FixHint), 220);
+        grid.ItemsSource = report?.Findings ?? new List<CashFlowCheckFinding>();
+
+        var window = new Window
+        {
+            Title = nameof(CashFlowCompletenessWindow),
+            Width = 1000,
+            Height = 560,
+            WindowStartupLocation = WindowStartupLocation.CenterScreen,
+            FlowDirection = FlowDirection.RightToLeft,
+            Content = grid
+        };
+        // A double-clicked finding goes back to the caller and the list closes.
+        grid.MouseDoubleClick += (s, e) =>
+        {
+            if (grid.SelectedItem is CashFlowCheckFinding finding)
+            {
+                window.Close();
+                onPick?.Invoke(finding);
+            }
+        };
+        window.ShowDialog();
+    }
+}
 }
