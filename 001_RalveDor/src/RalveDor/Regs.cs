@@ -22,10 +22,14 @@ namespace RalveDor
         public const string StatusPermanent = "دائمي";
         public const string StatusPosted = "مرحل";
         public const string StatusClosed = "مقفل";
+        /// <summary>The project services' name for a new, not yet posted entry: the legacy normal status.</summary>
+        public const string RegStatusUnposted = StatusLegacyNormal;
         /// <summary>Status an approved manual entry gets (the permanent status).</summary>
         public const string RegHeadStatus_Approved = StatusPermanent;
         /// <summary>Entity name of journal rows in the audit trail; its text was not shipped.</summary>
         public const string RegTablesForAudit = "RegTablesForAudit";
+        /// <summary>Journal movement type of sales entries; hidden, so its own name.</summary>
+        public const string REGS_UMODTY_Sales = nameof(REGS_UMODTY_Sales);
         public const string VersionStampColumn = "DocVersionStamp";
         private const int RegHeadNotesMaxLength = 500;
         private const int RegNotesMaxLength = 500;
@@ -919,5 +923,11 @@ WHERE h.reg_deleted_date IS NULL
         }
 
         #endregion [ Write methods ]
+    }
+
+    /// <summary>Entry review states named by the project close: an entry not yet reviewed carries the legacy normal status.</summary>
+    public static class BondStatus
+    {
+        public const string Unreviewed = Regs.StatusLegacyNormal;
     }
 }

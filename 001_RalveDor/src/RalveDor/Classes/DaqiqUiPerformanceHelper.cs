@@ -23,6 +23,8 @@ namespace RalveDor.Classes
     /// </summary>
     public static class DaqiqUiPerformanceHelper
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string DefaultDataGridViewStyleOptions = nameof(DefaultDataGridViewStyleOptions);
         // إعدادات المستخدم العامة/الدائمة لا تحتاج إعادة تطبيق QueryPopUp على كل شاشة أثناء التنقل.
         private static bool _globalLookupPolicyEnabled;
 
@@ -426,7 +428,10 @@ namespace RalveDor.Classes
             ap.Options.UseFont = true;
         }
 
-        public static void SafeBestFitColumns(GridView view, string operationName = null, int maxRows = 200)
+        /// <summary>Hidden scope label named by RptOpsSalesForecast.cs: returns its own name.</summary>
+
+        /// <summary>A positive minWidth or maxWidth bounds every column's width after the natural widths are set.</summary>
+        public static void SafeBestFitColumns(GridView view, string operationName = null, int maxRows = 200, int minWidth = 0, int maxWidth = 0)
         {
             if (view == null)
                 return;
@@ -436,6 +441,12 @@ namespace RalveDor.Classes
             {
                 // ملاحظة: لا تستخدم GridView.BestFitColumns الذي يقيس عبر الصفوف العاملة معها.
                 ApplyNaturalColumnWidths(view);
+                if (minWidth > 0 || maxWidth > 0)
+                    foreach (DevExpress.XtraGrid.Columns.GridColumn column in view.Columns)
+                    {
+                        if (minWidth > 0 && column.Width < minWidth) column.Width = minWidth;
+                        if (maxWidth > 0 && column.Width > maxWidth) column.Width = maxWidth;
+                    }
             }
         }
 

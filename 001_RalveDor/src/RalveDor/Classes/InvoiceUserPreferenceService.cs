@@ -75,9 +75,11 @@ namespace RalveDor.Classes
                 // half-applied restore never stays. Other exception types still propagate.
                 Restore(_legacyBaseline);
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "InvoiceUserPreferenceService",
-                    operation: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
+                    sourceService: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
             }
         }
+
+        internal static void Mutate(Action<AppSettings2> mutation) => Save(mutation);
 
         internal static void Save(Action<AppSettings2> mutation)
         {
@@ -100,6 +102,12 @@ namespace RalveDor.Classes
                 Restore(before);
                 throw;
             }
+        }
+
+        /// <summary>The same, for a mutation written against the settings object.</summary>
+        internal static void RunWithBaseline(Action<global::App.AppSettings2> mutation)
+        {
+            RunWithBaseline(() => mutation(global::App.AppSettings2.Default));
         }
 
         internal static void RunWithBaseline(Action mutation)

@@ -14,6 +14,12 @@ namespace RalveDor.Classes
 {
     public class KashfHisab : ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string COL_CURRENT_BALANCE = nameof(COL_CURRENT_BALANCE);
+        public const string COL_REG_DATE = nameof(COL_REG_DATE);
+        public const string COL_TRAN_CODE = nameof(COL_TRAN_CODE);
+        public const string Col_Code = nameof(Col_Code);
+        public const string Col_ID = nameof(Col_ID);
         // ==========================================
         // --- حقول الفلترة العامة ---
         // ==========================================
@@ -2730,8 +2736,6 @@ namespace RalveDor.Classes
         /// <summary>
         /// PreClosing = pre-closing view: closing journals are excluded.
         /// PostClosing = final trial balance: closing journals are included.
-        /// </summary>
-        /// <summary>
         /// The screens' other names: without closing entries (cumulative, transactions only, all journal
         /// entries, only with transactions, both accounts) is PreClosing; after closing (closing
         /// adjustments) is PostClosing.
@@ -2739,13 +2743,10 @@ namespace RalveDor.Classes
         public enum TrialBalanceMode
         {
             PreClosing, PostClosing,
-            Cumulative = PreClosing, TransactionsOnly = PreClosing, AllJournalEntries = PreClosing,
+            TransactionsOnly = PreClosing, AllJournalEntries = PreClosing, Cumulative = PreClosing,
             OnlyWithTransactions = PreClosing, BothAccounts = PreClosing,
             AfterClosing = PostClosing, ClosingAdjustments = PostClosing
         }
 
-        // Column names the trial balance screen reads; their text was not shipped: each is its own name.
-        public const string Col_Code = "Col_Code";
-        public const string Col_ID = "Col_ID";
     }
 }

@@ -32,6 +32,10 @@ namespace RalveDor.Classes
         private readonly MultiCurrencyDbCompat _compat;
 
         // الوظيفة: هذا البناء يهيئ كائن MultiCurrencyUiService ويحفظ القيم التي يحتاجها لاحقاً.
+        public MultiCurrencyUiService() : this(new DatabaseAccess())
+        {
+        }
+
         public MultiCurrencyUiService(DatabaseAccess db)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
@@ -127,7 +131,7 @@ namespace RalveDor.Classes
                     ex,
                     MelroliaErrorCategory.Currency,
                     UiStrings.FlagProbeSource(),
-                    operation: UiStrings.CurrencyProbeOperation(),
+                    sourceService: UiStrings.CurrencyProbeOperation(),
                     userMessage: hasCachedValue ? UiStrings.FlagVerifyFailedMessage() : UiStrings.FlagResolveFailedMessage());
             }
 
@@ -175,7 +179,7 @@ namespace RalveDor.Classes
                     ex,
                     MelroliaErrorCategory.Currency,
                     UiStrings.MovementProbeSource(),
-                    operation: UiStrings.CurrencyProbeOperation(),
+                    sourceService: UiStrings.CurrencyProbeOperation(),
                     userMessage: UiStrings.MovementProbeFailedMessage());
             }
             return false;

@@ -12,6 +12,9 @@ namespace RalveDor.AppReports.Accounts
         Auto,
         Show,
         Hide,
+        Budget,
+        None = Hide,
+        OpeningPrevious = Show,
     }
 
     public enum FinancialComparisonPreviousSource
@@ -19,9 +22,8 @@ namespace RalveDor.AppReports.Accounts
         None = 0,
         FiscalYear = 1,
         Manual = 2,
-        /// <summary>The trial balance's comparison with the last closed month.</summary>
-        LastClosedMonth = 3,
-        /// <summary>The screens' name for FiscalYear.</summary>
+        AnnualStatementSnapshot = 3,
+        LastClosedMonth = 4,
         PreviousFiscalYear = FiscalYear,
     }
 

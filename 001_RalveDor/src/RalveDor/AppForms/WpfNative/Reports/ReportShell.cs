@@ -119,6 +119,21 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string ChevronLeft = "\uE76B";
         public const string OpenTarget = "\uE8A7";
         public const string Save = "\uE74E";
+        /// <summary>The danger and success marks of the equity-changes strip, under the names it uses.</summary>
+        public const string Exclamation = Error;
+        public const string Success = Check;
+
+        // Named by the shell and the controls; each takes the icon-font glyph of the same use
+        // (help and the list of the shell theme, the check as the positive mark, the error as danger).
+        public const string Help = "\uE897";
+        public const string Positive = Check;
+        public const string Danger = Error;
+        public const string Report = Document;
+        public const string Subject = Document;
+        public const string Excel = Document;
+        public const string Pdf = Document;
+        public const string ScheduleOutline = Calendar;
+        public const string Expand = ChevronDown;
 
         public static TextBlock Glyph(string glyph, double size, Brush foreground)
         {

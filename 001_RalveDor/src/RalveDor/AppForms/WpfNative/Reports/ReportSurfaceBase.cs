@@ -261,7 +261,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                     return;
                 }
                 var autoLoad = ResolveDefaultAutoRun();
-                Shell.SetAutoRun(autoLoad, persist: true);
+                Shell.SetAutoRun(autoLoad, visible: true);
                 // OnFiltersReadyAsync may have already loaded or started a load. Auto-load is
                 // skipped then, so the same report is not loaded twice.
                 if (!autoLoad || LoadedQuery != null || Controller.IsLoading)
@@ -603,7 +603,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 request.Payload = LoadedResult;
             }
             var result = Output.Run(Owner, action, request, Permissions.ToOutput());
-            if (result.Status == OutputResultStatus.Success
+            if (result.Status == ReportOutputStatus.Done
                 && !string.IsNullOrWhiteSpace(result.Message))
             {
                 Shell.ShowToast(result.Message, ReportChipTone.Success);
