@@ -24,3 +24,11 @@ namespace ItemEditor
         public const string ProductCat = "ProductCat";
     }
 }
+namespace ItemEditor
+{
+    /// <summary>The item editor's item list: 50 rows a page.</summary>
+    internal static class MelroliaItemBrowserSpec
+    {
+        public const int PageSize = 50;
+    }
+}

@@ -492,9 +492,9 @@ namespace ItemEditor
                             userMessage: "قائمة الأصناف: البحث/التصفح", suggestedFix: MelroliaDocUrls.MySqlSelect);
                         _itemsGrid.ItemsSource = null;
                         _statusText.Text = MelroliaUiStrings.CpSearchErrStatus;
-                        _pageStatusText.Text = "—";
-                        _prevPageButton.IsEnabled = false;
-                        _nextPageButton.IsEnabled = false;
+                        _pageInfoText.Text = "—";
+                        _btnPagePrev.IsEnabled = false;
+                        _btnPageNext.IsEnabled = false;
                         ShowIssue(MelroliaErrorHandling.ToUserFriendlyMessage(ex, MelroliaStandardMessages.CannotLoadItems, MelroliaErrorCategory.Inventory));
                     }));
                     return;
@@ -519,9 +519,9 @@ namespace ItemEditor
                     _itemsHasMoreRows = page.HasMoreRows;
                     // Page numbers are zero-based internally and shown one-based: PageIndex 0 is
                     // displayed as page 1.
-                    _pageStatusText.Text = string.Format(MelroliaUiStrings.ItemBrowserPageFormat, page.PageIndex + 1);
-                    _prevPageButton.IsEnabled = page.PageIndex > 0;
-                    _nextPageButton.IsEnabled = page.HasMoreRows;
+                    _pageInfoText.Text = string.Format(MelroliaUiStrings.ItemBrowserPageFormat, page.PageIndex + 1);
+                    _btnPagePrev.IsEnabled = page.PageIndex > 0;
+                    _btnPageNext.IsEnabled = page.HasMoreRows;
                     var label = string.IsNullOrEmpty(term) ? MelroliaUiStrings.CpTermEmpty : term;
                     _statusText.Text = string.Format(page.Rows.Count == 0 ? MelroliaUiStrings.ItemBrowserSearchEmptyFormat : MelroliaUiStrings.ItemBrowserSearchDoneFormat,
                         label, page.PageIndex + 1, page.Rows.Count);

@@ -866,6 +866,9 @@ namespace ItemEditor
         private DataGridComboBoxColumn unitCol;
         private DataGridCheckBoxColumn defCol;
         private DataGridComboBoxColumn storeCol;
+        // Page size of the item list (50 rows, as the paging comments count) and whether the last query had more rows.
+        private const int ItemsPageSize = MelroliaItemBrowserSpec.PageSize;
+        private bool _itemsHasMoreRows;
         private UnitColumnHandlers _unitColumnHandlers;
         private StoreGridHandlers _storeGridHandlers;
 

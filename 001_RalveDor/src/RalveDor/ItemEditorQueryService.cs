@@ -10,6 +10,44 @@ namespace RalveDor
     {
         private readonly RalveDor.Classes.DatabaseAccess _db;
 
+        /// <summary>
+        /// One page of the item editor's item list: the items matching the term (name, code or, when the
+        /// table exists, an alternate barcode), with the page clamped to the last one that exists.
+        /// </summary>
+        public DatabaseModule.ItemEditorListPage ListMasterPage(string term, int pageIndex, int pageSize, bool includeAltBarcodes)
+        {
+            term = (term ?? string.Empty).Trim();
+            string filter = string.Empty;
+            Func<MySqlParameter[]> parameters = () => new MySqlParameter[0];
+            if (term.Length > 0)
+            {
+                string escapedTerm = RalveDor.AppForms.WpfNative.FormKit.EscapeLike(term);
+                filter = string.Concat(Messages.MessageTexts.ItemsSearchFilter(),
+                    includeAltBarcodes ? Messages.MessageTexts.ItemsAltBarcodeFilter() : string.Empty);
+                parameters = () => new[]
+                {
+                    new MySqlParameter(Localization2.UiStrings.ItemsContainsParam(),
+                        Localization2.UiStrings.LikeWildcard() + escapedTerm + Localization2.UiStrings.LikeWildcard()),
+                    new MySqlParameter(Localization2.UiStrings.ItemsPrefixParam(), escapedTerm + Localization2.UiStrings.LikeWildcard())
+                };
+            }
+
+            object count = _db.ExecuteScalar(string.Concat(Messages.MessageTexts.ItemsCountQueryHead(), filter, Localization2.UiStrings.CountQuerySuffix()), parameters());
+            int total = Convert.ToInt32(count ?? 0);
+            int size = Math.Max(1, pageSize);
+            int page = Math.Max(0, Math.Min(pageIndex, Math.Max(0, (total - 1) / size)));
+            var table = new DataTable();
+            _db.GetData(string.Format(Messages.MessageTexts.ItemsPageQueryFormat(),
+                Item.EffectiveItemNameSql(Localization2.UiStrings.ItemTableAlias()), filter, size, page * size),
+                parameters(), table);
+            return new DatabaseModule.ItemEditorListPage
+            {
+                Rows = table.DefaultView,
+                PageIndex = page,
+                HasMoreRows = (page + 1) * size < total
+            };
+        }
+
         public ItemEditorQueryService(RalveDor.Classes.DatabaseAccess db = null)
         {
             // Without an injected DatabaseAccess the service creates its own.
@@ -429,6 +467,17 @@ namespace RalveDor
             return decimal.TryParse(Convert.ToString(val), out decimal numericValue)
                 ? numericValue != decimal.Zero
                 : string.Equals(Convert.ToString(val), Localization2.UiStrings.BIx(), StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    /// <summary>Result types of the item editor's list queries.</summary>
+    public static class DatabaseModule
+    {
+        public sealed class ItemEditorListPage
+        {
+            public DataView Rows { get; set; }
+            public int PageIndex { get; set; }
+            public bool HasMoreRows { get; set; }
         }
     }
 }
