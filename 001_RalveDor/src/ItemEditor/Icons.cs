@@ -24,11 +24,3 @@ namespace ItemEditor
         public const string ProductCat = "ProductCat";
     }
 }
-namespace ItemEditor
-{
-    /// <summary>The item editor's item list: 50 rows a page.</summary>
-    internal static class MelroliaItemBrowserSpec
-    {
-        public const int PageSize = 50;
-    }
-}

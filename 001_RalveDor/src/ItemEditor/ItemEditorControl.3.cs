@@ -476,7 +476,7 @@ namespace ItemEditor
                 DatabaseModule.ItemEditorListPage page;
                 try
                 {
-                    page = _query.ListMasterPage(term, pageIndex, MelroliaItemBrowserSpec.PageSize, includeAltBarcodes);
+                    page = _query.ListMasterPage(term, pageIndex, ItemsPageSize, includeAltBarcodes);
                 }
                 catch (Exception ex)
                 {

@@ -866,8 +866,7 @@ namespace ItemEditor
         private DataGridComboBoxColumn unitCol;
         private DataGridCheckBoxColumn defCol;
         private DataGridComboBoxColumn storeCol;
-        // Page size of the item list (50 rows, as the paging comments count) and whether the last query had more rows.
-        private const int ItemsPageSize = MelroliaItemBrowserSpec.PageSize;
+        // Whether the last item-list query had more rows.
         private bool _itemsHasMoreRows;
         private UnitColumnHandlers _unitColumnHandlers;
         private StoreGridHandlers _storeGridHandlers;

@@ -93,8 +93,8 @@ namespace ItemEditor {
                     Danger = System.Drawing.Color.FromArgb(210, 73, 73),
                     BadgeBack = System.Drawing.Color.FromArgb(84, 191, 42),
                     BadgeText = System.Drawing.Color.White,
-                    ButtonPrimary = ToDrawingColor(FormKit.PrimaryBrush()),
-                    ButtonDanger = ToDrawingColor(FormKit.DangerBrush())
+                    ButtonPrimary = ToDrawingColor((System.Windows.Media.SolidColorBrush)FormKit.PrimaryBrush()),
+                    ButtonDanger = ToDrawingColor((System.Windows.Media.SolidColorBrush)FormKit.DangerBrush())
                 };
             }
 
@@ -112,8 +112,8 @@ namespace ItemEditor {
                 Danger = System.Drawing.Color.FromArgb(211, 72, 72),
                 BadgeBack = System.Drawing.Color.FromArgb(61, 166, 49),
                 BadgeText = System.Drawing.Color.White,
-                ButtonPrimary = ToDrawingColor(FormKit.PrimaryBrush()),
-                ButtonDanger = ToDrawingColor(FormKit.DangerBrush())
+                ButtonPrimary = ToDrawingColor((System.Windows.Media.SolidColorBrush)FormKit.PrimaryBrush()),
+                ButtonDanger = ToDrawingColor((System.Windows.Media.SolidColorBrush)FormKit.DangerBrush())
             };
         }
     }

@@ -578,9 +578,9 @@ namespace ItemEditor
             Add(PosShiftCodec.CashBoxName, ApplicationCaptions.CashBoxTitle, 160);
             Add(PosShiftCodec.OpeningAmount, ApplicationCaptions.ShiftColumnOpeningAmount, 130);
             Add(PosShiftCodec.OpenedAt, ApplicationCaptions.ShiftColumnOpenedAt, 140,
-                PosShiftCodec.ViewDateTimePattern());
+                PosShiftCodec.ViewDateTimePattern);
             Add(PosShiftCodec.ClosedAt, ApplicationCaptions.ShiftColumnClosedAt, 140,
-                PosShiftCodec.ViewDateTimePattern());
+                PosShiftCodec.ViewDateTimePattern);
             Add(PosShiftCodec.SystemTotal, ApplicationCaptions.ShiftColumnSystemTotal, 110, numberFormat);
             Add(PosShiftCodec.ActualTotal, ApplicationCaptions.ShiftColumnActualTotal, 115, numberFormat);
             Add(PosShiftCodec.Difference, ApplicationCaptions.ShiftColumnDifference, 110, numberFormat);

@@ -12,6 +12,8 @@ namespace ItemCatalog.Views
     {
         private sealed partial class ExportActions
         {
+            public ItemCatalogView Owner;
+
             /// <summary>
             /// These are async void because event handlers must return void. Exceptions surface on
             /// the UI dispatcher.

@@ -34,6 +34,10 @@ namespace ItemCatalog.Views
         /// </summary>
         private bool CanOpenForEdit => PermissionUI.HasDirectOrSupervisor(Permission, CanEdit, RequiresSupervisorEdit);
         private bool CanNavigateReg => PermissionUI.HasDirectOrSupervisor(Permission, CanNavigate, RequiresSupervisorNavigate);
+        private static bool CanEdit(PermissionRecord p) => p.CanEdit;
+        private static bool RequiresSupervisorEdit(PermissionRecord p) => p.RequireSupervisorEdit;
+        private static bool CanNavigate(PermissionRecord p) => p.CanNavigate;
+        private static bool RequiresSupervisorNavigate(PermissionRecord p) => p.RequireSupervisorNavigate;
 
         private readonly RegReviewViewModel _viewModel;
         private readonly DatabaseAccess database = new DatabaseAccess();
