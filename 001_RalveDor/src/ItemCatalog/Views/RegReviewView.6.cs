@@ -19,6 +19,34 @@ namespace ItemCatalog.Views
         /// </summary>
         private enum DatePreset { Today = 0, ThisMonth = 1, ThisYear = 2 }
 
+        // Filter events: the date pickers, the filter combos and the account lookup all reload through
+        // RefreshDataAsync; the refresh and retry buttons do too, and the clear button resets the filters.
+        private async void OnSortSelectionChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnSortSelectionChanged)); }
+        private async void OnRowSelectionChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnRowSelectionChanged)); }
+        private async void OnFilterChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnFilterChanged)); }
+        private async void ApplyFilterAsync() { await RunFilterActionAsync(RefreshDataAsync, nameof(ApplyFilterAsync)); }
+        private async void OnPrintClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnPrintClick)); }
+        private async void OnShareClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnShareClick)); }
+        private async void OnAttachmentsClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(ResetFiltersAsync, nameof(OnAttachmentsClick)); }
+
+        private async void OnSearchKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        {
+            // Enter applies the code filter at once instead of waiting for the debounce.
+            if (e.Key != System.Windows.Input.Key.Enter) return;
+            e.Handled = true;
+            _textDebounce.Stop();
+            await RunFilterActionAsync(RefreshDataAsync, nameof(OnSearchKeyDown));
+        }
+
+        private static async System.Threading.Tasks.Task RunFilterActionAsync(Func<System.Threading.Tasks.Task> action, string name)
+        {
+            try
+            {
+                await action();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, name, "inv_verify_mm"); }
+        }
+
         private async System.Threading.Tasks.Task RefreshDataAsync()
         {
             // This skips reloads while filter controls are being set in code, so one batch of
