@@ -139,6 +139,14 @@ namespace DevExpress.XtraEditors
         }
     }
 
+    // Barcode control: a renderer stand-in that keeps the symbology and text it is given and draws nothing.
+    public class BarCodeControl : BaseStyleControl
+    {
+        public bool AutoModule { get; set; }
+        public bool ShowText { get; set; }
+        public DevExpress.XtraPrinting.BarCode.BarCodeGeneratorBase Symbology { get; set; }
+    }
+
     public class LabelControl : BaseStyleControl
     {
         public LabelControl() { SetStyle(ControlStyles.Selectable, false); TabStop = false; }

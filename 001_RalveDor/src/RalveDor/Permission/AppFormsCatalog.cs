@@ -18,6 +18,7 @@ namespace RalveDor.Permission
     {
         /// <summary>Key of the cost-center apply screen (PermissionService names it; kept as its own name).</summary>
         public const string Form_Finance_CostCenterApply = nameof(Form_Finance_CostCenterApply);
+        public const string FormTemplatesEstimation = nameof(FormTemplatesEstimation);
         /// <summary>Key of the company performance quick view (DaqiqCompanyFinancialPrivacyService names it; kept as its own name).</summary>
         public const string Form_DaqiqCompanyPerformanceQuickView = nameof(Form_DaqiqCompanyPerformanceQuickView);
 

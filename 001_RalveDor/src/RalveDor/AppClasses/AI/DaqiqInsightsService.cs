@@ -1025,7 +1025,7 @@ namespace RalveDor.AppClasses.AI
                     DateFrom = periodFrom,
                     DateTo = periodTo
                 };
-                kashfTrial.Build_TrialBalance(null, KashfHisab.TrialBalanceMode.BothAccounts, null, false, null);
+                kashfTrial.Build_TrialBalance(null, KashfHisab.TrialBalanceMode.PreClosing, null, false, null);
                 decimal debit = RequireDataTableSum(kashfTrial.Dt_Trial, DaqiqInvoiceKinds.AccDebitColumn);
                 decimal credit = RequireDataTableSum(kashfTrial.Dt_Trial, DaqiqInvoiceKinds.AccCreditColumn);
                 decimal diff = Round(debit - credit);

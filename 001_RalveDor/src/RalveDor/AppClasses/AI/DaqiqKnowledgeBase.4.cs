@@ -392,6 +392,15 @@ namespace RalveDor.AppClasses.AI
             return false;
         }
 
+        /// <summary>Each word of the title once more without the Arabic article "ال", so "الفواتير" is also found as "فواتير".</summary>
+        private static IEnumerable<string> EnumerateAliases(string title)
+        {
+            foreach (string word in EnumerateWords(title))
+            {
+                if (word.Length > 3 && word.StartsWith("ال", StringComparison.Ordinal)) yield return word.Substring(2);
+            }
+        }
+
         private static IEnumerable<string> EnumerateWords(string normalized)
         {
             if (string.IsNullOrWhiteSpace(normalized)) yield break;

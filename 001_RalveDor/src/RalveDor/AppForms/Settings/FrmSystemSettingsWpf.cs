@@ -210,7 +210,7 @@ namespace RalveDor.AppForms.Settings
                         || string.Equals(screenKey, q.aig(), StringComparison.OrdinalIgnoreCase)
                         || string.Equals(screenKey, q.air(), StringComparison.OrdinalIgnoreCase))
                     {
-                        if (!RalveDor.AppClasses.SystemTools.DaqiqDeveloperGate.IsSessionUnlocked)
+                        if (!RalveDor.AppClasses.SystemTools.MelroliaDeveloperGate.IsSessionUnlocked)
                             return;
                     }
 
@@ -334,7 +334,7 @@ namespace RalveDor.AppForms.Settings
             {
                 try
                 {
-                    if (RalveDor.AppClasses.SystemTools.DaqiqDeveloperGate.IsSessionUnlocked)
+                    if (RalveDor.AppClasses.SystemTools.MelroliaDeveloperGate.IsSessionUnlocked)
                     {
                         DaqiqDialogs.Info(
                             this,

@@ -611,5 +611,29 @@ namespace RalveDor.AppForms.Settings
                 LogAndShowError(ex, MelroliaErrorCategory.Ui, "SystemSettings.SaveSilentPrint", "Unable to save silent printing setting.", "Printing");
             }
         }
+
+        /// <summary>
+        /// Saves the table service charge: the two flags as on/off strings, the three rates as the
+        /// trimmed text typed (no range check), as the section's other save does.
+        /// </summary>
+        private void SaveTableSalesServiceChargeSettings(bool enabled, string dineIn, string takeaway, string delivery, bool taxable, bool entityRevenue)
+        {
+            if (!_canEditPolicies) return;
+            try
+            {
+                string on = Localization2.UiStrings.Ro(), off = Localization2.UiStrings.RP();
+                MelroliaSettingsService.Set(MelroliaSettingsKeys.TableSalesServiceChargeEnabled, enabled ? on : off, _userId, nameof(SaveTableSalesServiceChargeSettings));
+                MelroliaSettingsService.Set(MelroliaSettingsKeys.TableSalesServiceChargeDineInPercent, (dineIn ?? off).Trim(), _userId, nameof(SaveTableSalesServiceChargeSettings));
+                MelroliaSettingsService.Set(MelroliaSettingsKeys.TableSalesServiceChargeTakeawayPercent, (takeaway ?? off).Trim(), _userId, nameof(SaveTableSalesServiceChargeSettings));
+                MelroliaSettingsService.Set(MelroliaSettingsKeys.TableSalesServiceChargeDeliveryPercent, (delivery ?? off).Trim(), _userId, nameof(SaveTableSalesServiceChargeSettings));
+                MelroliaSettingsService.Set(MelroliaSettingsKeys.TableSalesServiceChargeTaxable, taxable ? on : off, _userId, nameof(SaveTableSalesServiceChargeSettings));
+                MelroliaSettingsService.Set(MelroliaSettingsKeys.TableSalesServiceChargeEntityRevenue, entityRevenue ? on : off, _userId, nameof(SaveTableSalesServiceChargeSettings));
+                MarkSaveSucceeded();
+            }
+            catch (Exception ex)
+            {
+                LogAndShowError(ex, MelroliaErrorCategory.Database, "SystemSettings.SaveTableSalesServiceCharge", ex.Message, "Restaurant");
+            }
+        }
     }
 }

@@ -476,7 +476,7 @@ namespace RalveDor.AppForms.Settings
                 var hwnd = new System.Windows.Interop.WindowInteropHelper(hostWindow);
                 if (hwnd.Handle != IntPtr.Zero)
                 {
-                    owner = new Win32WindowHandle(hwnd.Handle);
+                    owner = new global::App.Win32WindowHandle(hwnd.Handle);
                 }
             }
 
