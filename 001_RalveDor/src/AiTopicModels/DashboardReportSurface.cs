@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -200,11 +201,11 @@ namespace AiTopicModels
                 CaptionHeader = UiStrings.DashboardCardHeader,
                 CaptionMinWidth = 180
             };
-            _kpiGrid.SetColumns(
+            _kpiGrid.SetColumns(new[] {
                 ReportColumnDefinition.Amount("current", UiStrings.DashboardColCurrent, width: 128),
                 ReportColumnDefinition.Amount("previous", UiStrings.DashboardColPrevious, width: 128),
                 ReportColumnDefinition.Percent("change", UiStrings.DashboardColChange, width: 92),
-                ReportColumnDefinition.Text("basis", UiStrings.DashboardColBasis, 3.0));
+                ReportColumnDefinition.Text("basis", UiStrings.DashboardColBasis, 3.0) });
             PrimaryGrid = _kpiGrid;
 
             _scroll = new ScrollViewer
@@ -561,7 +562,7 @@ namespace AiTopicModels
             // Export and print use the active tab's table only when it was built for the loaded
             // fingerprint and has rows. Otherwise they fall back to the headline KPI grid, which
             // gets the flat-suffix title.
-            var grid = _slots.TryGetValue(_activeTab, out slot) && slot.Grid != null && slot.Fingerprint == _loadedFingerprint && slot.Grid.Rows.Count > 0
+            var grid = _slots.TryGetValue(_activeTab, out slot) && slot.Grid != null && slot.Fingerprint == _loadedFingerprint && slot.Grid.Rows.Any()
                 ? slot.Grid : _kpiGrid;
 
             var title = ReferenceEquals(grid, _kpiGrid) ? ReportTitle + UiStrings.DashboardFlatSuffix : OutputTitle;

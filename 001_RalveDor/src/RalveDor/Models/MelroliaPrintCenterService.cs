@@ -94,6 +94,10 @@ namespace RalveDor.Models
             public const string ByCategory = "ByCategory";
         }
 
+        // Split-mode names the POS settings summary compares against; their stored values are not in the repo, so each is its own name.
+        public const string CustomerSplitModeAlways = nameof(CustomerSplitModeAlways);
+        public const string CustomerSplitModeFiscalOnly = nameof(CustomerSplitModeFiscalOnly);
+
         public static class CustomerSplitModes
         {
             public const string None = "None";

@@ -247,7 +247,7 @@ namespace RalveDor.AppClasses.SystemTools
                 using (var con = new global::MySql.Data.MySqlClient.MySqlConnection(cs))
                 {
                     con.Open();
-                    var audit = new AuditTrailService(con);
+                    var audit = new AuditTrailService(con, null);
                     audit.Log(
                         UiStrings.kKY(),
                         UiStrings.Uj(),
@@ -541,7 +541,7 @@ namespace RalveDor.AppClasses.SystemTools
             using (var con = new global::MySql.Data.MySqlClient.MySqlConnection(cs))
             {
                 con.Open();
-                var audit = new AuditTrailService(con);
+                var audit = new AuditTrailService(con, null);
                 audit.Log(
                     UiStrings.kkG(),
                     UiStrings.chd(),
@@ -1034,9 +1034,9 @@ namespace RalveDor.AppClasses.SystemTools
                         }
                         else if (snapshot.Table == UiStrings.BbI())
                         {
-                            new Invoice { DatabaseAccess = db }.DeleteInvoicesInTransaction(new[]
+                            new global::RalveDor.Invoice { DatabaseAccess = db }.DeleteInvoicesInTransaction(new[]
                             {
-                                new Invoice.InvoiceDeleteTarget
+                                new global::RalveDor.Invoice.InvoiceDeleteTarget
                                 {
                                     InvoiceID = snapshot.ID,
                                     InvoiceRef = Convert.ToInt64(snapshot.Header.Rows[0][UiStrings.mg()]),
