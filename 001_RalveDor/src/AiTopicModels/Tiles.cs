@@ -469,4 +469,47 @@ namespace AiTopicModels
             return Math.Max(0, y - Gap);
         }
     }
+
+    /// <summary>
+    /// Draws a dashboard chart as labelled bars, one row per point and one bar per series, with
+    /// lengths in proportion to the largest absolute value. Every shape is drawn this way; a
+    /// sign-coloured series shows negative values in the danger colour.
+    /// </summary>
+    internal static class DashboardChartBuilder
+    {
+        public static UIElement BuildChart(RalveDor.Classes.DashboardChartBlock spec, IList<RalveDor.Classes.DashboardChartPointDto> points, int decimals)
+        {
+            if (spec == null || points == null || points.Count == 0) return null;
+            IList<RalveDor.Classes.DashboardSeries> series = spec.Series != null && spec.Series.Count > 0
+                ? (IList<RalveDor.Classes.DashboardSeries>)spec.Series
+                : new List<RalveDor.Classes.DashboardSeries> { new RalveDor.Classes.DashboardSeries(spec.Title, RalveDor.Classes.DashboardSeriesField.Value, false) };
+
+            decimal max = 0m;
+            foreach (var point in points)
+                foreach (var item in series)
+                    max = Math.Max(max, Math.Abs(item.Read(point)));
+            string format = "N" + Math.Max(0, decimals).ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+            var rows = new StackPanel();
+            foreach (var point in points)
+            {
+                rows.Children.Add(new TextBlock { Text = point.Label ?? string.Empty, Foreground = ReportBrushes.TextSoft, Margin = new Thickness(0, 4, 0, 1) });
+                foreach (var item in series)
+                {
+                    decimal value = item.Read(point);
+                    var bar = new Grid();
+                    bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(max == 0m ? 0 : (double)(Math.Abs(value) / max), GridUnitType.Star) });
+                    bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(max == 0m ? 1 : (double)(1m - Math.Abs(value) / max), GridUnitType.Star) });
+                    var fill = new Border { Height = 10, Background = item.SignColored && value < 0m ? ReportBrushes.Danger : ReportBrushes.Primary };
+                    bar.Children.Add(fill);
+                    var caption = new TextBlock { Text = value.ToString(format, System.Globalization.CultureInfo.InvariantCulture), Foreground = ReportBrushes.Muted, Margin = new Thickness(6, 0, 0, 0) };
+                    Grid.SetColumn(caption, 1);
+                    bar.Children.Add(caption);
+                    bar.ToolTip = item.Name;
+                    rows.Children.Add(bar);
+                }
+            }
+            return new ScrollViewer { Content = rows, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        }
+    }
 }
