@@ -913,6 +913,70 @@ SELECT LAST_INSERT_ID();"))
             }
         }
 
+        // WIA (Windows Image Acquisition): scanner device type, the JPEG transfer format and the
+        // item properties for colour intent (6146), horizontal (6147) and vertical (6148) resolution.
+        private const string WiaDeviceManagerProgId = "WIA.DeviceManager";
+        private const int WiaScannerDeviceType = 1;
+        private const string WiaJpegFormat = "{B96B3CAE-0728-11D3-9D7B-0000F81EF32E}";
+
+        /// <summary>The scanners WIA lists on this machine, by name; none where WIA is not present.</summary>
+        public List<string> GetScanDevices()
+        {
+            var names = new List<string>();
+            Type managerType = Type.GetTypeFromProgID(WiaDeviceManagerProgId);
+            if (managerType == null) return names;
+            dynamic manager = Activator.CreateInstance(managerType);
+            foreach (dynamic info in manager.DeviceInfos)
+            {
+                if ((int)info.Type == WiaScannerDeviceType)
+                    names.Add(Convert.ToString(info.Properties["Name"].Value, CultureInfo.InvariantCulture));
+            }
+            return names;
+        }
+
+        /// <summary>
+        /// Scans one page from the chosen scanner at the chosen resolution and colour into the temp
+        /// folder, and makes a PDF of it when PDF output is asked for. Returns the file to archive.
+        /// </summary>
+        private static string ScanAndArchive(DocumentScanOptionsModel options)
+        {
+            Type managerType = Type.GetTypeFromProgID(WiaDeviceManagerProgId)
+                ?? throw new InvalidOperationException(WiaDeviceManagerProgId);
+            dynamic manager = Activator.CreateInstance(managerType);
+            dynamic device = null;
+            foreach (dynamic info in manager.DeviceInfos)
+            {
+                if ((int)info.Type == WiaScannerDeviceType
+                    && string.Equals(Convert.ToString(info.Properties["Name"].Value, CultureInfo.InvariantCulture), options.DeviceName, StringComparison.OrdinalIgnoreCase))
+                {
+                    device = info.Connect();
+                    break;
+                }
+            }
+            if (device == null) throw new InvalidOperationException(options.DeviceName);
+
+            dynamic item = device.Items[1];
+            int intent = string.Equals(options.ColorMode, "Grayscale", StringComparison.OrdinalIgnoreCase) ? 2
+                : string.Equals(options.ColorMode, "BlackWhite", StringComparison.OrdinalIgnoreCase) ? 4 : 1;
+            item.Properties["6146"].Value = intent;
+            item.Properties["6147"].Value = options.ResolutionDpi;
+            item.Properties["6148"].Value = options.ResolutionDpi;
+            dynamic image = item.Transfer(WiaJpegFormat);
+
+            string baseName = string.IsNullOrWhiteSpace(options.OutputFileName)
+                ? "Scan_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture)
+                : options.OutputFileName.Trim();
+            string jpgPath = Path.Combine(Path.GetTempPath(), baseName + ".jpg");
+            TryDeleteLocalFileSafely(jpgPath);
+            image.SaveFile(jpgPath);
+            if (!string.Equals(options.OutputType, "PDF", StringComparison.OrdinalIgnoreCase)) return jpgPath;
+
+            string pdfPath = Path.ChangeExtension(jpgPath, ".pdf");
+            CreatePdfFromImage(jpgPath, pdfPath);
+            TryDeleteLocalFileSafely(jpgPath);
+            return pdfPath;
+        }
+
         /// <summary>
         /// Page size follows the image's pixel size and resolution at 72 points per inch, so the
         /// image fills the page at its true size. Example: a 2480-pixel width at 300 dpi gives
