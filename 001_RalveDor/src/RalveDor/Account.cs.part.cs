@@ -17,6 +17,14 @@ namespace RalveDor
 {
     public partial class Account
     {
+        /// <summary>Column names of the account lookup table (Data_Get_LkpAcc*), as its SQL names them.</summary>
+        public static class I
+        {
+            public const string ID = "AccountID";
+            public const string Code = "AccountCode";
+            public const string Name = "AccountName";
+            public const string Phone = "Phone";
+        }
         // Quick rule keys and the cost-center form key named by the CPA office integration; their
         // stored values are not in the repo, so each is its own name (callers fall back to codes).
         public const string QUICK_KEY_CLIENTS_DISTRIBUTORS = nameof(QUICK_KEY_CLIENTS_DISTRIBUTORS);

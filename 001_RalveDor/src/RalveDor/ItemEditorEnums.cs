@@ -18,7 +18,9 @@ namespace RalveDor
         Recipe = 0,
         Kit = 1,
         Bundle = 1,
-        MenuComponent = 2
+        MenuComponent = 2,
+        /// <summary>The item editor's name for mode 2.</summary>
+        Variant = MenuComponent
     }
 
     /// <summary>Edit state of an item editor child row.</summary>
@@ -35,5 +37,15 @@ namespace RalveDor
     {
         Warning,
         Error
+    }
+
+    /// <summary>Item type as the save validator reads it; the numbers are the Item.ITEM_TYPE_* codes (stock 0, service 1, recipe 2, raw material 3).</summary>
+    public enum ItemType
+    {
+        Stockable = 0,
+        Service = 1,
+        Assembly = 2,
+        Raw = 3,
+        Services = Service
     }
 }

@@ -12,6 +12,19 @@ namespace RalveDor
 {
     public partial class Regs : RalveDor.Classes.Classes_General.ClsStatic
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string CSdAnalyzeIndex = nameof(CSdAnalyzeIndex);
+        public const string CSdCreditValue = nameof(CSdCreditValue);
+        public const string CSdDebitValue = nameof(CSdDebitValue);
+        public const string CSdDeferredTaxRun = nameof(CSdDeferredTaxRun);
+        public const string CSdDetailsNotesStr = nameof(CSdDetailsNotesStr);
+        public const string CSdHeadId = nameof(CSdHeadId);
+        public const string CSdStatus = nameof(CSdStatus);
+        public const string CSdcOrder = nameof(CSdcOrder);
+        public const string LegacyRegTypeDocumentManual = nameof(LegacyRegTypeDocumentManual);
+        public const string RegHeadFlagManual = nameof(RegHeadFlagManual);
+        public const string RegTypeManual = nameof(RegTypeManual);
+        public const string SistemNameValue = nameof(SistemNameValue);
         private sealed class NumberingScheme
         {
             public string Prefix { get; }
@@ -235,7 +248,7 @@ namespace RalveDor
                 throw new InvalidOperationException(RalveDor.Classes.AssetEntryOwnership.DescribeRefusal(
                     ownership, "این سند به‌خودی در ماژول ثبت شده و از واحد آن مصرف گردیده است."));
 
-            string accountingStatus = Convert.ToString(ds.Rows[0]["Status_"]) ?? DraftAccountingStatus;
+            string accountingStatus = Convert.ToString(ds.Rows[0]["Status_"]) ?? StatusTemporary;
             bool isCancelled = ds.Rows[0]["IsCancelled"] != DBNull.Value && Convert.ToBoolean(ds.Rows[0]["IsCancelled"]);
             bool isReversal = ds.Rows[0]["IsReversal"] != DBNull.Value && Convert.ToBoolean(ds.Rows[0]["IsReversal"]);
             if (IsLockedAccountingStatus(accountingStatus))
@@ -312,6 +325,17 @@ namespace RalveDor
 
         public sealed class SanadPostingAccountLine
         {
+            public SanadPostingAccountLine()
+            {
+            }
+
+            /// <summary>A plain line of one account and amount, without center or currency data.</summary>
+            public SanadPostingAccountLine(int accId, decimal amount)
+            {
+                AccID = accId;
+                Amount = amount;
+            }
+
             public int? AccID { get; set; }
             public decimal Amount { get; set; }
             public int? CostCenterID { get; set; }

@@ -22,12 +22,20 @@ namespace RalveDor
         public const string ProjectAccountingModeAdvanceReceipt = "ProjectAdvanceReceipt";
         public const string ProjectAccountingModeCapitalizedPayment = "ProjectCapitalizedPayment";
         public const string ProjectAccountingModeProjectExpensePayment = "ProjectExpensePayment";
+        // Modes the posting code (Regs) also checks; their stored text was not shipped: each is its own name.
+        public const string ProjectAccountingModeProfitCenterOnly = "ProjectAccountingModeProfitCenterOnly";
+        public const string ProjectAccountingModeWipAccount = "ProjectAccountingModeWipAccount";
+        public const string ProjectAccountingModeRevenueRecognition = "ProjectAccountingModeRevenueRecognition";
+        public const string ProjectAccountingModePostCompletion = "ProjectAccountingModePostCompletion";
 
         public enum TasdedDiscountKind
         {
             None = 0,
             AllowedSale = 1,
-            EarnedPurchase = 2
+            EarnedPurchase = 2,
+            // The settlement screen's names: a collection gives an allowed discount, a payment an earned one.
+            SalesOrVoucher = AllowedSale,
+            PurchaseOrCash = EarnedPurchase
         }
 
         /// <summary>

@@ -54,6 +54,38 @@ namespace ItemCatalog.Views
             await _viewModel.RefreshAsync();
         }
 
+        // Paging buttons: first, previous and last page (next reloads through OnRefreshClick).
+        private async void OnWhatsAppClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                _viewModel.PageIndex = 0;
+                await ReloadCurrentPageAsync();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnWhatsAppClick", "inv_verify_mm"); }
+        }
+
+        private async void OnDeleteClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (_viewModel.PageIndex > 0)
+                    _viewModel.PageIndex--;
+                await ReloadCurrentPageAsync();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnDeleteClick", "inv_verify_mm"); }
+        }
+
+        private async void OnExportClick(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                _viewModel.PageIndex = Math.Max(0, _viewModel.PageCount - 1);
+                await ReloadCurrentPageAsync();
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnExportClick", "inv_verify_mm"); }
+        }
+
         private async void OnRefreshClick(object sender, RoutedEventArgs e)
         {
             try
@@ -99,7 +131,7 @@ namespace ItemCatalog.Views
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.quick_add_account", "mo_x8k2", relatedTable: "accounts");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.quick_add_account", "mo_x8k2", entityName: "accounts");
                 _toast.Show("تعذر إضافة الحساب.", false);
             }
         }
@@ -134,7 +166,7 @@ namespace ItemCatalog.Views
             {
                 // Errors from superseded loads are neither logged nor shown.
                 if (version != _detailsVersion) { return; }
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.load_reg_lines", "mo_x8k2", relatedTable: "reg_head,reg_line");
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Accounting, "inv_verify_mm.load_reg_lines", "mo_x8k2", entityName: "reg_head,reg_line");
                 _detailsStatus.Text = "تعذّر تحميل الأسطر.";
             }
         }
@@ -214,7 +246,7 @@ namespace ItemCatalog.Views
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex,
-                    MelroliaErrorCategory.Accounting, "inv_verify_mm.h", "mo_x8k2", relatedTable: "reg_head");
+                    MelroliaErrorCategory.Accounting, "inv_verify_mm.h", "mo_x8k2", entityName: "reg_head");
                 _toast.Show("تعذر تثبيت القيد.", false);
             }
         }

@@ -122,6 +122,8 @@ namespace RalveDor.Classes
         public DashboardTabCode TabCode { get; set; }
         public string LastFilterKey { get; set; }
         public DateTime? LoadedAt { get; set; }
+        public bool IsDirty { get; set; }
+        public DateTime? LastLoadedUtc { get; set; }
     }
     public sealed class DashboardSummaryDto
     {
@@ -148,6 +150,7 @@ namespace RalveDor.Classes
         public bool IsCostFigure { get; set; }
         public bool IsProfitFigure { get; set; }
         public string Label { get; set; }
+        public string Secondary { get; set; }
         public decimal Value { get; set; }
         public decimal Value2 { get; set; }
         public decimal Value3 { get; set; }
@@ -312,7 +315,7 @@ namespace RalveDor.Classes
             {
                 // Returns null unless the value is Actual and both figures exist with a nonzero
                 // previous value, so the card shows no percentage instead of dividing by zero.
-                if (State != DashboardValueState.Actual || !Value.HasValue || !Previous.HasValue || Previous.Value == 0)
+                if (State != DashboardValueState.Ok || !Value.HasValue || !Previous.HasValue || Previous.Value == 0)
                     return null;
                 // Dividing by the absolute previous value keeps the sign tied to the direction of
                 // change, even when the previous value is negative. For example, 110 after 100

@@ -806,6 +806,19 @@ namespace RalveDor.Classes
             GetData(sql, parArr, dataTable);
         }
 
+        // ExecuteNonQuery on the caller's transaction; without one it is the plain ExecuteNonQuery.
+        public int ExecuteNonQuery(string sql, MySqlTransaction transaction, params MySqlParameter[] parameters)
+        {
+            if (transaction == null)
+                return ExecuteNonQuery(sql, parameters);
+            using (var cmd = PrepareCommand(sql, transaction.Connection, transaction))
+            {
+                if (parameters != null && parameters.Length > 0)
+                    cmd.Parameters.AddRange(parameters);
+                return ExecuteGuarded(() => cmd.ExecuteNonQuery());
+            }
+        }
+
         // ExecuteNonQuery: INSERT/UPDATE/DELETE workhorse, non-scoped and transactional paths.
         public int ExecuteNonQuery(string sql, params MySqlParameter[] parameters)
         {
@@ -848,7 +861,7 @@ namespace RalveDor.Classes
         /// <summary>Alternate name for the same path without parameters.</summary>
         public void RunQuery(string sql)
         {
-            ExecuteNonQuery(sql, null);
+            ExecuteNonQuery(sql, (MySqlParameter[])null);
         }
 
         /// <summary>Internal alias exposed as the public <see cref="RunSql"/> path.</summary>
@@ -886,7 +899,7 @@ namespace RalveDor.Classes
                     DaqiqDbTraceService.Record(sql, _t0, HasAmbientConnection);
             }
         }
-        public long ExecuteInsertGetId(string insertSql, MySqlParameter[] par = null)
+        public long ExecuteInsertGetId(string insertSql, params MySqlParameter[] par)
         {
             // A null par becomes an empty array so the Length checks below need no null test.
             if (par == null) par = Array.Empty<MySqlParameter>();

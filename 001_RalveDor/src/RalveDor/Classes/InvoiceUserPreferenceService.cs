@@ -75,9 +75,11 @@ namespace RalveDor.Classes
                 // half-applied restore never stays. Other exception types still propagate.
                 Restore(_legacyBaseline);
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, "InvoiceUserPreferenceService",
-                    operation: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
+                    sourceService: "RestoreSecureBackup", severity: DaqiqErrorSeverity.Warning);
             }
         }
+
+        internal static void Mutate(Action<AppSettings2> mutation) => Save(mutation);
 
         internal static void Save(Action<AppSettings2> mutation)
         {
@@ -103,7 +105,10 @@ namespace RalveDor.Classes
         }
 
         /// <summary>The same, for a mutation written against the settings object.</summary>
-        internal static void RunWithBaseline(Action<AppSettings2> mutation) => RunWithBaseline(() => mutation(AppSettings2.Default));
+        internal static void RunWithBaseline(Action<global::App.AppSettings2> mutation)
+        {
+            RunWithBaseline(() => mutation(global::App.AppSettings2.Default));
+        }
 
         internal static void RunWithBaseline(Action mutation)
         {

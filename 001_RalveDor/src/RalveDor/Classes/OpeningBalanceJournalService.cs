@@ -20,6 +20,24 @@ namespace RalveDor.Classes
     /// </summary>
     public class OpeningBalanceJournalService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string AccountTypeAsset = nameof(AccountTypeAsset);
+        public const string AccountTypeAssetUi = nameof(AccountTypeAssetUi);
+        public const string AccountTypeCapital = nameof(AccountTypeCapital);
+        public const string AccountTypeIncome = nameof(AccountTypeIncome);
+        public const string AccountTypeLiability = nameof(AccountTypeLiability);
+
+        /// <summary>Sort rank of an account type in the opening-balance tree: assets, liabilities,
+        /// capital, income, then every other type.</summary>
+        public static int OrderedRepresentativeRank(string accountType)
+        {
+            string type = (accountType ?? string.Empty).Trim();
+            if (string.Equals(type, AccountTypeAsset, StringComparison.OrdinalIgnoreCase) || string.Equals(type, AccountTypeAssetUi, StringComparison.OrdinalIgnoreCase)) return 0;
+            if (string.Equals(type, AccountTypeLiability, StringComparison.OrdinalIgnoreCase)) return 1;
+            if (string.Equals(type, AccountTypeCapital, StringComparison.OrdinalIgnoreCase)) return 2;
+            if (string.Equals(type, AccountTypeIncome, StringComparison.OrdinalIgnoreCase)) return 3;
+            return 4;
+        }
         /// <summary>
         /// Shared by every instance method. The static methods either create their own
         /// DatabaseAccess or are given a connection.
@@ -2346,6 +2364,9 @@ namespace RalveDor.Classes
         /// The returned state always carries the resolution. A blocked resolution makes it
         /// read-only with the short reason.
         /// </summary>
+        /// <summary>The name the opening-balance editor loads its state by.</summary>
+        public OpeningBalancesEditState LoadEditState(int balancesFiscalYearId, int costCenterId, bool canEdit) => DescribeEditState(balancesFiscalYearId, costCenterId, canEdit);
+
         public OpeningBalancesEditState DescribeEditState(int balancesFiscalYearId, int costCenterId, bool canEdit)
         {
             var state = new OpeningBalancesEditState();

@@ -13,7 +13,16 @@ namespace RalveDor.Classes
     /// <summary>سجل العمليات (SystemRecords).</summary>
     public class SystemRecord : ClsStatic
     {
+        /// <summary>Log categories named by the services, whose values were not shipped: each names itself.</summary>
+        public static class Categories
+        {
+            public const string Contracts = nameof(Contracts);
+        }
+
         public const int DefaultMaxRows = 10000;
+        // Audit operation codes named by the store transfer callers; each is its own name.
+        public const string ActionCreate = nameof(ActionCreate), ActionUpdate = nameof(ActionUpdate), ActionDelete = nameof(ActionDelete),
+            ActionPost = nameof(ActionPost), ActionUnpost = nameof(ActionUnpost);
 
         // ==============================================================
         // خصائص تعكس أعمدة الجدول الجديدة (للإدخال)
@@ -708,6 +717,11 @@ namespace RalveDor.Classes
         }
 
         /// <summary>Operation names written from the callers (BulkPriceUpdateService).</summary>
+        public static class RecordSource
+        {
+            public const string Accounts = nameof(Accounts);
+        }
+
         public static class OperationType
         {
             public const string BulkPriceUpdate = nameof(BulkPriceUpdate);

@@ -19,6 +19,17 @@ namespace RalveDor.Models
     /// </summary>
     public static class DaqiqSettingsService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string InterestAmortizationModeKey = nameof(InterestAmortizationModeKey);
+        // The VAT rows under the names the invoice services read them by.
+        public const string KeyVatRate = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyPricesIncludeVat = DaqiqSettingKeys.VatPricesIncludeTax;
+        public const string KeyVatDefaultRatePercent = DaqiqSettingKeys.VatRatePercent;
+        public const string KeyVatPricesIncludeTax = DaqiqSettingKeys.VatPricesIncludeTax;
+        /// <summary>Setting rows named by the posting lock and installment services.</summary>
+        public const string KeyPostingLockDate = DaqiqSettingKeys.PostingLockDate;
+        public const string KEY_MIN_INSTALLMENT = DaqiqSettingKeys.InstallmentsMinInstallmentBC;
+
         /// <summary>
         /// Exists = false records a key confirmed absent, so the fallback is returned without
         /// requerying until the entry expires.
@@ -69,8 +80,8 @@ namespace RalveDor.Models
                 ex,
                 DaqiqErrorCategory.Database,
                 errorCode,
-                moduleName: "SettingsData",
-                source: "ss_system_settings",
+                sourceService: "SettingsData",
+                entityName: "ss_system_settings",
                 severity: DaqiqErrorSeverity.Error);
         }
         private static void ResetSettingsUnavailable()
@@ -352,6 +363,11 @@ namespace RalveDor.Models
             }
         }
 
+        /// <summary>Set without a stated reason.</summary>
+        public static void Set(string key, string value, int userId)
+        {
+            Set(key, value, userId, null);
+        }
         /// <summary>Writes one value for the signed-in user, with no reason text.</summary>
         public static void SetValue(string key, object value) =>
             Set(key, value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture), App.AppSettings2.Default.CurrentUserID, null);

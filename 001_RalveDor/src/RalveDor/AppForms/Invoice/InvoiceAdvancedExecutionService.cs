@@ -161,7 +161,7 @@ namespace RalveDor.AppForms.Invoice
             EnsureDetailColumns(inv.Dt_Details);
 
             // Behaviors for all live lines are preloaded before the per-line Resolve calls below.
-            _resolver.PreloadBehaviors(inv.Dt_Details.Cast<DataRow>()
+            _resolver.PreloadBehaviors(inv.Dt_Details.Rows.Cast<DataRow>()
                 .Where(r => r.RowState != DataRowState.Deleted)
                 .Select(r => GetIntColumn(r, ColumnNames.ItemUnitId)));
 
@@ -793,6 +793,47 @@ namespace RalveDor.AppForms.Invoice
             // Only units that have a positive balance in this store are offered as conversion
             // sources.
             return units.Where(unit => unit.Available > 0).ToList();
+        }
+
+        /// <summary>
+        /// Default revenue account codes named in the zero-cost refusal message, with their
+        /// "not linked" texts; hidden texts, so each holds its own name.
+        /// </summary>
+        /// <summary>Journal kinds and the default rate type of the posting; hidden texts, each its own name.</summary>
+        private static class MelroliaFinanceConstants
+        {
+            public const string AdvanceRegType = nameof(AdvanceRegType);
+            public const string InvoiceJournalType = nameof(InvoiceJournalType);
+            public const string RateTypeSell = nameof(RateTypeSell);
+        }
+
+        private static class MelroliaInvoiceService
+        {
+            internal static class DefaultAccountCodes
+            {
+                public const string GiftRevenue = nameof(GiftRevenue);
+                public const string Revenue = nameof(Revenue);
+                public const string ServiceRevenue = nameof(ServiceRevenue);
+                public const string GiftRevenueNotLinkedMessage = nameof(GiftRevenueNotLinkedMessage);
+                public const string RevenueNotLinkedMessage = nameof(RevenueNotLinkedMessage);
+                public const string ServiceRevenueNotLinkedMessage = nameof(ServiceRevenueNotLinkedMessage);
+            }
+        }
+
+        /// <summary>
+        /// The stored invoices.InvoiceType numbers under the names the posting code uses; they
+        /// match InvoiceTypePolicy (0 to 7).
+        /// </summary>
+        private enum InvoiceType
+        {
+            Purchase = InvoiceTypePolicy.Purchase,
+            Sales = InvoiceTypePolicy.Sale,
+            PurchaseReturn = InvoiceTypePolicy.PurchaseReturn,
+            Return = InvoiceTypePolicy.SaleReturn,
+            OpeningBalance = InvoiceTypePolicy.OpeningGoods,
+            DirectPurchaseReturn = InvoiceTypePolicy.StockIssue,
+            FreeSupplier = InvoiceTypePolicy.ConsumablePurchase,
+            DirectSales = InvoiceTypePolicy.ServiceSale
         }
     }
 }

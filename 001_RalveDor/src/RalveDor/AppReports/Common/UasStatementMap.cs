@@ -22,7 +22,7 @@ namespace RalveDor.AppReports.Common
         // ============================================================
         // قائمة المركز المالي
         // ============================================================
-        public static class BalanceSheet
+        public static partial class BalanceSheet
         {
             public const int SecNonCurrentAssets = 11; // الأصول غير المتداولة
             public const int SecCapitalExpenditure = 12; // مصروفات رأسمالية
@@ -967,6 +967,8 @@ namespace RalveDor.AppReports.Common
             public static string OpeningBalancesLeafKey
                 => IsUas2026 ? UiStrings.DhG() : UiStrings.DhH();
 
+            /// <summary>Key of the paid-in capital leaf, named by the closing services (hidden like the other leaf keys).</summary>
+            public const string LeafPaidInCapital = nameof(LeafPaidInCapital);
             public const string CapitalOther = "261R";
             public const string AdditionalCapitalOther = "262R";
             public const string RetainedEarningsOther = "263R";
@@ -1334,7 +1336,7 @@ namespace RalveDor.AppReports.Common
         }
 
         // ملاحق تحليل بنود القوائم المالية
-        public static class Disclosures
+        public static partial class Disclosures
         {
             /// <summary>
             /// These helpers differ only in which of the two code-list arguments receives the codes

@@ -14,7 +14,6 @@ using DevExpress.XtraEditors;
 using DevExpress.XtraSplashScreen;
 using RalveDor.AppReports.Common;
 using RalveDor.AppForms.WpfNative;
-using RalveDor.AppReports.Models;
 using RalveDor.Classes;
 using RalveDor.Models;
 
@@ -131,7 +130,7 @@ namespace RalveDor.AppReports.Operations
             LkpCashBox.Properties.NullValuePrompt = "اختر صندوق";
             LkpCashBox.Properties.NullText = "اختر صندوق";
             LkpCashBox.Properties.DataSource = xAccount.Dt_Get_LkpCashBox;
-            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpCashBox, includeCanHaveChild: false);
+            AccountLookupUiHelper.ApplyCompactAccountLookup(LkpCashBox);
             LkpCashBox.Properties.DisplayMember = "Account_Name";
             LkpCashBox.Properties.ValueMember = "Account_ID";
             LkpCashBox.Properties.ImmediatePopup = true;
@@ -642,7 +641,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Reporting,
                     MelroliaUiTexts.Text(0xD01C),
                     MelroliaUiTexts.ModuleCode,
-                    operation: MelroliaUiTexts.Text(0xD01D));
+                    handlingAction: MelroliaUiTexts.Text(0xD01D));
                 MessageBox.Show(MelroliaUiTexts.ReportLoadError,
                                 MelroliaUiTexts.ErrorTitle,
                                 MessageBoxButtons.OK,
@@ -746,8 +745,8 @@ namespace RalveDor.AppReports.Operations
             var choice = MelroliaPrintChoiceDialog.AskExport(
                 this,
                 MelroliaPrintTemplate.Analytical,
-                templateLabel: null,
-                documentTitle: this.Text,
+                reportKey: null,
+                reportTitle: this.Text,
                 options: new MelroliaExportOptions { Formats = MelroliaExportFormats.Grid });
 
             if (choice.IsCancelled)
@@ -762,10 +761,10 @@ namespace RalveDor.AppReports.Operations
                 // Non-PDF formats export the grid control itself, so they follow the on-screen
                 // layout. PDF goes through the printable table and the column list built below.
                 xClsMain.ExportToExel(
-                    documentTitle: this.Text,
-                    gridControl: Gc,
-                    parentForm: this,
-                    exportFormat: choice.Format);
+                    Name: this.Text,
+                    Gc: Gc,
+                    xFrm: this,
+                    format: choice.Format);
             }
         }
 
@@ -908,7 +907,7 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD030), MelroliaUiTexts.ModuleCode, operation: MelroliaUiTexts.Text(0xD031));
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD030), MelroliaUiTexts.ModuleCode, handlingAction: MelroliaUiTexts.Text(0xD031));
                 MessageBox.Show(MelroliaUiTexts.Text(0xD032), MelroliaUiTexts.ErrorTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
@@ -935,7 +934,7 @@ namespace RalveDor.AppReports.Operations
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD033), MelroliaUiTexts.ModuleCode, operation: MelroliaUiTexts.Text(0xD034));
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Reporting, MelroliaUiTexts.Text(0xD033), MelroliaUiTexts.ModuleCode, handlingAction: MelroliaUiTexts.Text(0xD034));
                 MessageBox.Show(MelroliaUiTexts.Text(0xD035), MelroliaUiTexts.Text(0xD036), MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }

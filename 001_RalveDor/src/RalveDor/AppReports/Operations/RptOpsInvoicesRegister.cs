@@ -354,7 +354,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Reporting,
                     "تعذر قراءة صلاحيات التكلفة والربح في تقرير تسجيل الفواتير",
                     nameof(RptOpsInvoicesRegister),
-                    operationCode: "invoices_register.cost_permission",
+                    handlingAction: "invoices_register.cost_permission",
                     severity: MelroliaErrorSeverity.Error);
             }
 
@@ -460,7 +460,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Database,
                     "تعذر تحميل قوائم تقرير تسجيل الفواتير",
                     Name,
-                    operationCode: "invoices_register.lookups",
+                    handlingAction: "invoices_register.lookups",
                     severity: MelroliaErrorSeverity.Error);
 
                 if (showErrors)
@@ -546,7 +546,7 @@ namespace RalveDor.AppReports.Operations
                     MelroliaErrorCategory.Printing,
                     "تعذر تحميل تقرير تسجيل الفواتير",
                     Name,
-                    operationCode: "invoices_register.load",
+                    handlingAction: "invoices_register.load",
                     severity: MelroliaErrorSeverity.Error);
 
                 MessageBox.Show("تعذر تحميل البيانات", "تقرير سجل الفواتير",
@@ -585,9 +585,9 @@ namespace RalveDor.AppReports.Operations
             {
                 MelroliaUiGuard.Report(
                     ex,
-                    "تعذر تنفيذ الأمر في تقرير تسجيل الفواتير",
+                    "invoices_register.button",
                     Name,
-                    operationCode: "invoices_register.button");
+                    "تعذر تنفيذ الأمر في تقرير تسجيل الفواتير");
             }
         }
 
@@ -637,7 +637,7 @@ namespace RalveDor.AppReports.Operations
                 // The startup load is silent and not awaited. Errors are logged inside the core
                 // method, which does not rethrow.
                 _ = LoadLookupsAsync(false);
-            }, delayMilliseconds: 500, minimumRetrySpacingMilliseconds: 700);
+            }, delayMs: 500);
         }
 
         private void LkpAcc_KeyDown(object sender, KeyEventArgs e)

@@ -80,7 +80,7 @@ namespace RalveDor.AppReports.Projects
 
         private void LoadProjectsLookup()
         {
-            var dt = _data.LoadProjectsLookup(includeAll: true);
+            var dt = _data.LoadProjectsLookup(includeAllRow: true);
             LkpProjects.Properties.DataSource = dt;
             LkpProjects.Properties.DisplayMember = ReportNames.ProjectName;
             LkpProjects.Properties.ValueMember = ReportNames.ProjectId;
@@ -327,9 +327,9 @@ namespace RalveDor.AppReports.Projects
                 DaqiqErrorHandling.TryLogException(
                     ex,
                     category: DaqiqErrorCategory.Reporting,
-                    operation: "RptProject_Position – load",
-                    formName: nameof(RptProjectPosition),
-                    actionName: "btnLoad_Click");
+                    operationName: "RptProject_Position – load",
+                    sourceForm: nameof(RptProjectPosition),
+                    handlingAction: "btnLoad_Click");
                 MessageBox.Show("حدث خطأ أثناء تحميل التقرير", "خطأ",
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
@@ -414,7 +414,7 @@ namespace RalveDor.AppReports.Projects
             {
                 // This exports the grid as displayed, with all its columns. The PDF path uses only
                 // the subset from GetPrintColumns.
-                ClsMain.Instance.ExportToExel(this.Text, Gc, this, exportFormat: choice.Format);
+                ClsMain.Instance.ExportToExel(this.Text, Gc, this, format: choice.Format);
             }
         }
 

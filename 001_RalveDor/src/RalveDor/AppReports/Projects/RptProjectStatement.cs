@@ -85,7 +85,7 @@ namespace RalveDor.AppReports.Projects
 
         private void LoadProjectsLookup()
         {
-            var dt = _data.LoadProjectsLookup(includeAll: true);
+            var dt = _data.LoadProjectsLookup(includeAllRow: true);
             LkpProjects.Properties.DataSource = dt;
             LkpProjects.Properties.DisplayMember = "project_name";
             LkpProjects.Properties.ValueMember = "id";
@@ -305,10 +305,10 @@ namespace RalveDor.AppReports.Projects
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.Reporting,
-                    source: "RptProjectStatement::LoadDataAsync",
-                    formName: Name,
-                    actionName: "تحميل كشف مشروع",
-                    errorSeverity: MelroliaErrorSeverity.Error);
+                    operationName: "RptProjectStatement::LoadDataAsync",
+                    sourceForm: Name,
+                    handlingAction: "تحميل كشف مشروع",
+                    severity: MelroliaErrorSeverity.Error);
                 MessageBox.Show(
                     "فشل تحميل بيانات كشف مشروع",
                     "خطأ",
@@ -381,9 +381,9 @@ namespace RalveDor.AppReports.Projects
             }
 
             ClsMain.Instance.ExportToExel(
-                Text, Gc, this, exportFormat: choice.Format,
-                printTemplate: MelroliaPrintTemplate.Analytical,
-                enabledFormats: MelroliaExportFormats.Grid);
+                Text, Gc, this, format: choice.Format,
+                pdfTemplate: MelroliaPrintTemplate.Analytical,
+                formats: MelroliaExportFormats.Grid);
         }
 
         private void BtnPrint_Click(object? sender, EventArgs e)

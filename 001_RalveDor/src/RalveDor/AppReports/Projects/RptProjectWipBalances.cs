@@ -307,7 +307,7 @@ namespace RalveDor.AppReports.Projects
 
         async void BtnLoad_Click(object sender, EventArgs e)
         {
-            await DaqiqUiGuard.RunSafeAsync(LoadReportAsync, "RptProjectWipBalances.BtnLoad_Click").ConfigureAwait(true);
+            await DaqiqUiGuard.RunAsync(LoadReportAsync, "RptProjectWipBalances.BtnLoad_Click", Name).ConfigureAwait(true);
         }
 
         void BtnExport_Click(object sender, EventArgs e)
@@ -831,7 +831,7 @@ namespace RalveDor.AppReports.Projects
             ClientSize = new Size(1240, 760);
             Controls.Add(layoutControl1);
             Name = "تفقد أعمال تحت التنفيذ";
-            RightToLeft = RightToLeft.Yes;
+            RightToLeft = System.Windows.Forms.RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterScreen;
             Text = "تفقد أعمال تحت التنفيذ";
             Load += OnLoad;

@@ -16,10 +16,18 @@ namespace RalveDor.AppClasses.Items.Measure
     public enum MeasureKind
     {
         /// <summary>
-        /// There is no zero member, so an unset MeasureKind matches no named value.
+        /// None (0) is the unset kind. The other names are the callers' names for the same two kinds:
+        /// sheet/weight/kg read as Area, linear/volume/meter as Length.
         /// </summary>
+        None = 0,
         Area = 1,
         Length = 2,
+        Sheet = Area,
+        Weight = Area,
+        Kg = Area,
+        Linear = Length,
+        Volume = Length,
+        Meter = Length,
     }
 
     /// What a unit name itself implies.
@@ -30,5 +38,7 @@ namespace RalveDor.AppClasses.Items.Measure
         Length = 2,
         /// The Turkish "metre" is ambiguous; we cannot say square or cubic.
         AmbiguousMetre = 3,
+        /// A name that implies no measure (the quick import's name for None).
+        ArbitraryName = None,
     }
 }

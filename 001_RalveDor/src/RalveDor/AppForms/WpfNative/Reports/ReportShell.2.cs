@@ -367,7 +367,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             // The popup is never added to this control's tree, so it inherits neither font nor
             // flow direction from the shell. Both are therefore set explicitly. The context menu
             // does the same for the same reason.
-            TextElement.SetFontFamily(badgePopupBorder, ReportGlyphs.UiFont);
+            System.Windows.Documents.TextElement.SetFontFamily(badgePopupBorder, ReportGlyphs.UiFont);
             _badgePopup = new Popup
             {
                 PlacementTarget = _badge,
@@ -477,7 +477,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             return false;
         }
 
-        public void SetStale(bool stale, string message)
+        public void SetStale(bool stale, string message = null)
         {
             if (_staleBanner == null) return;
             // The banner shows only over existing results. With no data there is nothing to call

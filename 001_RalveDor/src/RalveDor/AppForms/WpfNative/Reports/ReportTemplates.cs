@@ -14,6 +14,11 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public static class ReportOptions
     {
+        /// <summary>Hidden "all projects" choice caption named by ProjectPositionReport.cs: returns its own name.</summary>
+        public const string AllProjects = nameof(AllProjects);
+        /// <summary>The dash a chip shows when there is no value.</summary>
+        public const string Dash = "—";
+
         /// <summary>
         /// Shorthand for a key/caption pair, such as an entry in an option list.
         /// </summary>
