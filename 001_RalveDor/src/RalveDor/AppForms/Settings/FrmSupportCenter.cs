@@ -75,7 +75,7 @@ namespace RalveDor.AppForms.Settings
 
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(980, 660);
-            Name = FrmMain.SupportCenterWindowName;
+            Name = EmbeddedSupportCenter.Key;
             Text = LanguageManager.GetString("SupportCenter_Title");
             StartPosition = FormStartPosition.CenterScreen;
 

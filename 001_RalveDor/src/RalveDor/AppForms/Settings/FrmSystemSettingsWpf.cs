@@ -447,7 +447,7 @@ namespace RalveDor.AppForms.Settings
             [q.agi()] = () => new FrmPosTerminalsWpfHost(),
             [q.agq()] = () => new FrmPaymentCardsWpfHost(),
             [q.aip()] = () => new FrmSystemPrintAppearanceSettings(),
-            [q.aIn()] = () => new RalveDor.AppForms.Permission.FrmRolePolicies(),
+            [q.aIn()] = () => new RalveDor.AppForms.Permission.FrmRolePermissionsWpfHost(),
             [q.aid()] = () => new RalveDor.AppForms.SystemTools.FrmDatabaseBackupRestoreCenter(),
             [q.aie()] = () => new RalveDor.AppForms.SystemTools.FrmDbMigrations(),
             [q.aFi()] = () => new RalveDor.AppForms.Accounts.FrmDeferredTax(),

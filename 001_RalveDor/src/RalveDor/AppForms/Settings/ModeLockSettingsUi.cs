@@ -38,7 +38,7 @@ namespace RalveDor.AppForms.Settings
             bool canLock;
             // If the permission lookup throws, both lock buttons stay disabled rather than letting
             // the error escape while the card is built.
-            try { canLock = PermissionService.For(userId).CanEdit; }
+            try { canLock = PermissionService.For(PermissionKeys.SystemSettings).CanEdit; }
             catch (Exception) { canLock = false; }
 
             var actionRow = new WrapPanel();

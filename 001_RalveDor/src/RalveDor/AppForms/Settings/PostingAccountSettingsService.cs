@@ -1116,7 +1116,7 @@ LIMIT 1",
 UPDATE sys_posting_rules
 SET OVERRIDE_ACCOUNT_ID = NULL,
     updTime = NOW()
-WHERE OVERRIDE_ACCOUNT_ID IS NOT NULL;", null);
+WHERE OVERRIDE_ACCOUNT_ID IS NOT NULL;", (MySqlParameter[])null);
         }
 
         private int TryResolveEffectiveAccountIdInternal(int accountID, string fallbackAccountCode = null)

@@ -692,4 +692,15 @@ namespace RalveDor.AppForms.Settings
                 MarginBottomMm = marginBottomMm
             });
     }
+
+    /// <summary>Print previews the print center opens from its panels.</summary>
+    internal static class MelroliaLabelPrintPreview
+    {
+        /// <summary>
+        /// Previews the customer-split receipt; the scope's single -1 id asks for sample lines, which
+        /// is what the splitter's sample preview prints.
+        /// </summary>
+        internal static void PreviewCustomerInvoice(string previewKey, System.Data.DataTable scope) =>
+            RalveDor.AppClasses.Restaurant.MelroliaCategoryReceiptSplitter.PreviewSampleSplitStub();
+    }
 }

@@ -406,8 +406,8 @@ namespace RalveDor.AppForms.Settings
             vatBody.Children.Add(FormKit.NumberField(AppText.Tx("VAT_RATE_1"), out _txtVatRate));
             // The stored rate is shown with invariant formatting, for example 16.5, and 0 when
             // unset.
-            _txtVatRate.Text = MelroliaSettingsService.GetDecimal(SettingsKeys.VatRatePercent, 0m).ToString(CultureInfo.InvariantCulture);
-            vatBody.Children.Add(ControlFactory.CreateSettingRowWithToggle(AppText.Tx("VAT_INC_LABEL"), AppText.Tx("VAT_SET_INC"), MelroliaSettingsService.GetBool(SettingsKeys.VatInclusive, false), null, out _chkVatInclusive, AppearanceLayout.Company, _canEditPolicies, false, null));
+            _txtVatRate.Text = MelroliaSettingsService.GetDecimal(DaqiqSettingKeys.VatRatePercent, 0m).ToString(CultureInfo.InvariantCulture);
+            vatBody.Children.Add(ControlFactory.CreateSettingRowWithToggle(AppText.Tx("VAT_INC_LABEL"), AppText.Tx("VAT_SET_INC"), MelroliaSettingsService.GetBool(DaqiqSettingKeys.VatPricesIncludeTax, false), null, out _chkVatInclusive, AppearanceLayout.Company, _canEditPolicies, false, null));
             Button vatSaveButton = FormKit.ActionButton(AppText.Tx("VAT_SAVE_BTN"), FormKit.SuccessBrush(), Brushes.White, 180);
             vatSaveButton.Margin = new Thickness(0, 10, 0, 0);
             vatSaveButton.HorizontalAlignment = HorizontalAlignment.Left;
