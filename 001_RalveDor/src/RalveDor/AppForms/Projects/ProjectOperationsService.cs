@@ -1685,6 +1685,9 @@ namespace RalveDor.AppForms.Projects
         /// <summary>
         /// Requires both an open fiscal year and an unlocked posting date.
         /// </summary>
+        /// <summary>The billing date guard an undo runs on each entry date: the entry's fiscal year must still take postings.</summary>
+        internal static void GuardProgressBillingDateForEntry(DateTime date) => EnsureFiscalYearCanPost(date);
+
         internal static void EnsureFiscalYearCanPost(DateTime date)
         {
             new FiscalYear().EnsureOpenYearForDate(date.Date);

@@ -53,7 +53,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
         {
             // When no permission record is passed, the one for the current user is used, so the
             // field is never null after construction.
-            _pr = pr ?? PermissionService.For(AppSettings2.Default.CurrentUserID);
+            _pr = pr ?? PermissionService.For(AppSettings2.Default.CurrentUserID.ToString(System.Globalization.CultureInfo.InvariantCulture));
             // The screen is laid out right to left for its Arabic labels. The grid and KPI values
             // inherit this direction.
             FlowDirection = FlowDirection.RightToLeft;
