@@ -20,6 +20,10 @@ namespace RalveDor.AppClasses.Sharing
     {
         public const string RunKindOverdue = "OverdueDebtors";
 
+        /// <summary>Parameter names shared with the campaign service's promo-preference insert.</summary>
+        public const string UserParameterName = "@UserID";
+        public const string AccountIdParameterName = "@AccountId";
+
         public const string TriggerManual = "Manual";
         public const string TriggerDaily = "Daily";
         public const string TriggerStartup = "Startup";
@@ -316,7 +320,7 @@ namespace RalveDor.AppClasses.Sharing
         {
             if (c == null) return string.Empty;
             return MelroliaWhatsAppTemplateService.Render(
-                MelroliaWhatsAppTemplateService.OverdueReceivables,
+                MelroliaWhatsAppTemplateService.KeyOverdueDebtor,
                 BuildTemplateVariables(c),
                 customTemplateOverride);
         }
@@ -422,7 +426,7 @@ namespace RalveDor.AppClasses.Sharing
                         {
                             Dictionary<string, string> vars = BuildTemplateVariables(candidate);
                             string message = MelroliaWhatsAppTemplateService.Render(
-                                MelroliaWhatsAppTemplateService.OverdueReceivables,
+                                MelroliaWhatsAppTemplateService.KeyOverdueDebtor,
                                 vars,
                                 customTemplateOverride);
 
@@ -430,7 +434,7 @@ namespace RalveDor.AppClasses.Sharing
                                 normalized,
                                 message,
                                 false,
-                                MelroliaWhatsAppTemplateService.OverdueReceivables,
+                                MelroliaWhatsAppTemplateService.KeyOverdueDebtor,
                                 vars);
 
                             outcome.Sent++;

@@ -21,6 +21,8 @@ namespace RalveDor.AppClasses.Warranty
     /// </summary>
     public static class WarrantyPolicyService
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string FormatPlain = nameof(FormatPlain);
         /// <summary>
         /// Guards every static cache below. Database reads run outside the lock, so two threads can
         /// load the same data at once; the last one to finish overwrites the other's result.
@@ -513,9 +515,10 @@ namespace RalveDor.AppClasses.Warranty
             {
                 var id = db.ExecuteInsertGetId(
                     "INSERT INTO term_templates (Code, Name, BodyHtml) VALUES (@code, @name, @body)",
+                    new[] {
                     new MySqlParameter("@code", MySqlDbType.VarChar) { Value = "WAR_" + DateTime.Now.ToString("yyyyMMddHHmmssfff", CultureInfo.InvariantCulture) },
                     new MySqlParameter("@name", MySqlDbType.VarChar) { Value = trimmedName },
-                    new MySqlParameter("@body", MySqlDbType.Text) { Value = body ?? string.Empty });
+                    new MySqlParameter("@body", MySqlDbType.Text) { Value = body ?? string.Empty } });
 
                 // The inserted id is narrowed to int.
                 return (int)id;

@@ -42,6 +42,9 @@ namespace RalveDor.AppForms.WpfNative
         public const string DialogTitle = "DialogTitle";
         public const string AbortText = "AbortText";
         public const string IgnoreText = "IgnoreText";
+        // Choice labels of the attachment delete dialog; their text is not in the repo, so each is its own name.
+        public const string DeleteLinkOnlyLabel = nameof(DeleteLinkOnlyLabel);
+        public const string DeleteLinkAndFileLabel = nameof(DeleteLinkAndFileLabel);
         public const string SaveText = "حفظ";
         public const string DiscardText = "تجاهل";
         public const string RetryText = "إعادة المحاولة";

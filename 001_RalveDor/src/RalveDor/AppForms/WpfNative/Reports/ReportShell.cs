@@ -105,6 +105,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string Compare = "\uE8AB";
         public const string Folder = "\uE8B7";
         public const string Contact = "\uE77B";
+        /// <summary>The ledger screen's account mark: the contact glyph.</summary>
+        public const string Account = Contact;
         public const string Info = "\uE946";
         public const string Warning = "\uE7BA";
         public const string Error = "\uE783";
@@ -117,6 +119,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
         public const string ChevronLeft = "\uE76B";
         public const string OpenTarget = "\uE8A7";
         public const string Save = "\uE74E";
+        /// <summary>The danger and success marks of the equity-changes strip, under the names it uses.</summary>
+        public const string Exclamation = Error;
+        public const string Success = Check;
 
         // Named by the shell and the controls; each takes the icon-font glyph of the same use
         // (help and the list of the shell theme, the check as the positive mark, the error as danger).

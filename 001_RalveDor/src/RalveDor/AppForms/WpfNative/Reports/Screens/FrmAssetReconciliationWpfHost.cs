@@ -10,6 +10,7 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>تسوية الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetReconciliationWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
         /// <summary>The key the main menu checks before it opens this screen.</summary>
         public const string PermissionScreenName = frmAssetReconciliation.PermissionKey;
 

@@ -13,6 +13,7 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
     /// <summary>سجل الأصول الثابتة WPF.</summary>
     public sealed class FrmAssetRegisterWpfHost : MelroliaReportHost
     {
+        /// <summary>The key the main window checks before opening this screen; the same as its permission key.</summary>
         /// <summary>The key the main menu checks before it opens this screen.</summary>
         public const string PermissionScreenName = frmAssetRegister.PermissionKey;
 
