@@ -20,7 +20,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
     /// <summary>
     /// None of these enums sets numbers, so each value is its position and reordering changes it.
     /// </summary>
-    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger, Clean = Ok, Ready = Ok, Valid = Ok, Verified = Ok, Empty = None }
+    public enum ReportValidationStatus { None, Ok, Info, Warning, Danger, Clean = Ok, Ready = Ok, Valid = Ok, Verified = Ok, Success = Ok, Empty = None }
 
     /// <summary>
     /// The first member is each enum's default, so an unset date mode is Range and an unset
@@ -36,7 +36,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
 
     public enum ReportOfficialGate { None, ConfirmOnDanger, BlockOnDanger }
 
-    public enum ReportChipTone { Neutral, Info, Success, Warning, Danger, Accent = Info, Active = Info }
+    public enum ReportChipTone { Neutral, Info, Success, Warning, Danger, Accent = Info, Active = Info, Caution = Warning }
 
     public enum ReportColumnKind { Text, Code, Amount, Percent, Date, Integer }
 
