@@ -72,8 +72,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
         }
 
         public IEnumerable<ReportColumnDefinition> ValueColumns => _columns;
-        public IEnumerable<StatementRow> Rows => _rows;
-        public IEnumerable<StatementRow> SummaryRows => _summaryRows;
+        public IReadOnlyList<StatementRow> Rows => _rows;
+        public IReadOnlyList<StatementRow> SummaryRows => _summaryRows;
         public StatementRow SelectedRow => _body.SelectedItem as StatementRow;
 
         public void SetColumns(IEnumerable<ReportColumnDefinition> columns)
@@ -84,6 +84,12 @@ namespace RalveDor.AppForms.WpfNative.Reports
                 _columns.AddRange(columns.Where(c => c != null));
             }
             BuildColumns();
+        }
+
+        /// <summary>SetColumns with the columns listed one by one.</summary>
+        public void SetColumns(params ReportColumnDefinition[] columns)
+        {
+            SetColumns((IEnumerable<ReportColumnDefinition>)columns);
         }
 
         public void SetRows(IEnumerable<StatementRow> rows, IEnumerable<StatementRow> summaryRows = null)
