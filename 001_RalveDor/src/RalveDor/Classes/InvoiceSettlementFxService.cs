@@ -841,28 +841,20 @@ namespace RalveDor.Classes
                 RateDate = sanad.ShDate,
                 RateType = MultiCurrencyDbCompat.BaseFxRateType
             };
+            // Mended to the Regs.PostFromLines signature; the options this call left at null/false
+            // (average mode, account overrides, document fields, netting exception, movement id)
+            // are not parameters of it.
             int entryId = regs.PostFromLines(
-                refCode: ClsMain.Instance.GetRefCode(),
-                refType: FxRealizedRefType,
-                docNoDisplay: MultiCurrencyDbCompat.NotePrefixFxSettlement + (sanad.ShCode ?? sanad.ShRef.ToString()),
-                Disc: SourceModules.AccountingVouchers,
-                UserId: sanad.UserID > 0 ? sanad.UserID : global::App.AppSettings2.Default.CurrentUserID,
-                FiscalYearId: sanad.FiscalYearID,
+                regHeadRef: ClsMain.Instance.GetRefCode(),
+                regHeadType: FxRealizedRefType,
+                regHeadNotes: MultiCurrencyDbCompat.NotePrefixFxSettlement + (sanad.ShCode ?? sanad.ShRef.ToString()),
+                regHeadStatus: SourceModules.AccountingVouchers,
+                userId: sanad.UserID > 0 ? sanad.UserID : global::App.AppSettings2.Default.CurrentUserID,
+                fiscalYearId: sanad.FiscalYearID,
                 costCenterId: sanad.CenterID,
-                date: sanad.ShDate,
+                createdDate: sanad.ShDate,
                 lines: posting,
-                regsAvgMode: false,
-                transaction: transaction,
-                overrideDebitAccId: null,
-                overrideCreditAccId: null,
-                docTotal: null,
-                docDateTime: null,
-                docRef: null,
-                relatedRegsRef: null,
-                docParty: null,
-                allowCrossCostCenterNettingException: false,
-                exceptionReason: null,
-                inventoryMovementId: null);
+                transaction: transaction);
             // Stamping the head with the settlement source type and voucher id lets
             // DeleteSettlementRealizedFx find it on the next run.
             StampRegHeadSource(entryId, DocumentSourceTypes.SanadFxSettlement, sanad.ShID, transaction);
