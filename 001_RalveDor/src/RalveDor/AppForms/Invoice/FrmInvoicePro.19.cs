@@ -120,7 +120,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
                 ((Control)lblAccStatus).Text = "الحالة: جاري التحميل...";
                 // Labels show a loading text until the background fetch completes and fills them
                 // on the UI thread.
-                RunInBackground(() => FetchAccountFlyoutData(accountId), delegate (AccountInfo dto)
+                RunInBackground(() => LoadAccountSummary(accountId), delegate (AccountInfo dto)
                 {
                     RefreshAccountInfo(dto);
                 });

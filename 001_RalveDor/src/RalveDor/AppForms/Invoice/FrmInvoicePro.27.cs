@@ -542,7 +542,7 @@ namespace RalveDor.AppForms.Invoice
                 _headerWpfSurface.BtnMore.Content = "▲";
                 // The extra fields are refreshed from the legacy editors each time before the
                 // popup shows.
-                SyncMoreFieldsFromLegacyControls();
+                SyncHeaderFieldsToWpf();
             };
             _headerWpfSurface.MorePopupClosed += () => _headerWpfSurface.BtnMore.Content = "▼";
             _headerWpfSurface.PrintInvoiceClicked += () => PrintInvoice();
@@ -715,7 +715,7 @@ namespace RalveDor.AppForms.Invoice
                 SpnExchangeRate.EditValueChanged += (_, __) => AutoSave();
             // Changes to the legacy installments checkbox restart the installments monitor and
             // update the quick-cash state.
-            chkInstallments.CheckedChanged += (_, __) => { StartInstallmentsMonitor(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyPermissions(); };
+            chkInstallments.CheckedChanged += (_, __) => { RefreshInstallmentsState(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyPermissions(); };
             chkPricesIncludeTax.CheckedChanged += (_, __) => AutoSave();
             chkPrint.CheckedChanged += (_, __) => AutoSave();
             chkQuickCash.CheckedChanged += (_, __) => { UpdateQuickCashState(chkQuickCash.Checked); AutoSave(); };

@@ -923,6 +923,9 @@ namespace RalveDor.AppForms.Invoice
 
         private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
 
+        /// <summary>The header's picker button opens the item picker for several items.</summary>
+        private void OpenPickItemsFromWpf() => OpenItemPicker(true);
+
         private void OnInstallmentsClick(object sender, EventArgs e) => OnInstallmentScheduleClick(sender, e);
 
         private void OpenProfitsOptions() => ShowProfitReport(this, EventArgs.Empty);
