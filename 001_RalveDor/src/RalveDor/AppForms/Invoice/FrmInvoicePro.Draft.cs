@@ -287,6 +287,40 @@ namespace RalveDor.AppForms.Invoice
             });
         }
 
+        /// <summary>Header lookups reloaded for a restored document, with its cost center selected again.</summary>
+        private void RefreshDocumentContextLookups(int? costCenterId, int? accountId)
+        {
+            RefreshHeaderLookups();
+            if (costCenterId.HasValue && costCenterId.Value > 0) LkpCostCenter.EditValue = costCenterId.Value;
+            if (accountId.HasValue && accountId.Value > 0) accountLookup.EditValue = accountId.Value;
+        }
+
+        /// <summary>Every live line of the table has its amounts worked out again.</summary>
+        private void RecalculateAllLinAmounts(DataTable table)
+        {
+            if (table == null) return;
+            foreach (DataRow row in table.Rows)
+                if (row.RowState != DataRowState.Deleted) RecalculateLine(row);
+        }
+
+        private void ConfigureInvoiceBinding() => ConfigureInvoiceGridView();
+
+        /// <summary>The grid shows the bound lines and the totals follow them.</summary>
+        private void LoadLinesToGrid()
+        {
+            gridView?.RefreshData();
+            RecalculateInvoiceTotal();
+        }
+
+        /// <summary>Sets the paid amount; net and remaining are taken as given, else remaining follows net less paid.</summary>
+        private void SetHdr(decimal paid, decimal? net, decimal? remaining)
+        {
+            _hdrPaid = paid;
+            if (net.HasValue) _hdrNet = net.Value;
+            _hdrRemaining = remaining ?? (_hdrNet - paid);
+            RefreshTotalsSummary();
+        }
+
         /// <summary>A restored or new document starts with no draft edits counted.</summary>
         private void ResetDraftVersionState()
         {
@@ -425,7 +459,7 @@ namespace RalveDor.AppForms.Invoice
                         SetHdr(draft.Paid, null, null);
 
                         RefreshAttachmentCount();
-                        UpdateHeaderButtonCaption();
+                        UpdateTypeButton();
                         // This is taken last, after every field is set, so the restored state
                         // counts as the saved baseline.
                         _draftLastSavedVersion = Interlocked.Read(ref _draftVersion);
