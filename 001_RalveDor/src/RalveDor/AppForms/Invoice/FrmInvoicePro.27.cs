@@ -614,7 +614,7 @@ namespace RalveDor.AppForms.Invoice
                     WpfComboToDevEdit(more.CboPriceTier, LkpDefaultPriceType);
                     UpdatePriceTierButton();
                     AutoSave();
-                    OpenMorePopup();
+                    RefreshMoreFlyoutState();
                 };
                 more.CboCurrency.SelectionChanged += (_, __) =>
                 {
@@ -623,7 +623,7 @@ namespace RalveDor.AppForms.Invoice
                     // entry is selected.
                     more.TxtExchangeRate.IsEnabled = more.CboCurrency.SelectedIndex > 0;
                     AutoSave();
-                    OpenMorePopup();
+                    RefreshMoreFlyoutState();
                 };
                 if (more.TxtExchangeRate != null)
                 {

@@ -923,6 +923,14 @@ namespace RalveDor.AppForms.Invoice
 
         private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
 
+        /// <summary>The pay type chosen in the legacy lookup becomes the invoice's pay type and is shown on the header.</summary>
+        private void ApplyPayTypeSelection(int payTypeId)
+        {
+            _payTypeId = payTypeId;
+            if (!_syncingFromWpf) SyncPayTypeLookupToWpf();
+            RefreshMoreFlyoutState();
+        }
+
         /// <summary>The header's picker button opens the item picker for several items.</summary>
         private void OpenPickItemsFromWpf() => OpenItemPicker(true);
 
