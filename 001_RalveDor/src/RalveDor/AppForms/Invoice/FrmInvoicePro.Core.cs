@@ -840,5 +840,31 @@ namespace RalveDor.AppForms.Invoice
             }
         }
         #endregion
+
+        /// <summary>Picker rows that stand for a composition (a bundle or recipe of the item).</summary>
+        private static class RowContractSupport
+        {
+            internal static bool IsCompositionRow(DataRow row)
+            {
+                return row.Table.Columns.Contains(Localization2.UiStrings.cet())
+                    && SafeConvert.ToInt(row[Localization2.UiStrings.cet()]) > 0;
+            }
+        }
+
+        /// <summary>
+        /// Order of the rows one item offers in the picker: plain rows before mode rows before
+        /// composition rows, and within them the smaller unit factor first.
+        /// </summary>
+        private static class PickerList
+        {
+            internal static decimal BundlePriorityDecimal(DataRow row, bool hasComposition, bool hasMode, bool hasFactor)
+            {
+                decimal priority = 0m;
+                if (hasComposition && SafeConvert.ToInt(row[Localization2.UiStrings.cet()]) > 0) priority += 1000000m;
+                if (hasMode && SafeConvert.ToInt(row[Localization2.UiStrings.fMQ()]) > 0) priority += 100000m;
+                if (hasFactor) priority += SafeConvert.ToDecimal(row[Localization2.UiStrings.BYo()]);
+                return priority;
+            }
+        }
     }
 }

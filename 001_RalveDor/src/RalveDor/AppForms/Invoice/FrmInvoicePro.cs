@@ -931,6 +931,8 @@ namespace RalveDor.AppForms.Invoice
             RefreshMoreFlyoutState();
         }
 
+        private void OpenInlineCreateFromToolbarFromWpf() => HeaderRelay.InsertInvoiceRow();
+
         /// <summary>The header's picker button opens the item picker for several items.</summary>
         private void OpenPickItemsFromWpf() => OpenItemPicker(true);
 
