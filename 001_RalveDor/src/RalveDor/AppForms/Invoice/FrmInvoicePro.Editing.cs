@@ -257,6 +257,26 @@ namespace RalveDor.AppForms.Invoice
             _btnAttachments.Location = new System.Drawing.Point(Math.Max(10, ClientSize.Width - _btnAttachments.Width - 20), 8);
         }
 
+        /// <summary>The attachments button: the invoice's attachments window, then the count on the button.</summary>
+        private void RunStartupAsync(object sender, EventArgs e)
+        {
+            try
+            {
+                using (var viewer = new RalveDor.AppForms.Attachments.FrmDocumentAttachments(BuildAttachmentContext()))
+                    viewer.ShowDialog(this);
+                RefreshAttachmentCount();
+            }
+            catch (Exception ex)
+            {
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, nameof(RunStartupAsync), ThisForm, null, null, null, null, null, MelroliaErrorSeverity.Warning);
+            }
+        }
+
+        private void OpenInvoiceAttachment() => RunStartupAsync(this, EventArgs.Empty);
+
+        /// <summary>The save button saves without printing, through the payment dialog.</summary>
+        private void RunAccountAsync(object sender, EventArgs e) => SaveAsync(false, true);
+
         private void RefreshAttachmentCount()
         {
             try
