@@ -111,6 +111,10 @@ namespace RalveDor.Models
             public const string ByCategory = "ByCategory";
         }
 
+        // Split-mode names the POS settings summary compares against; their stored values are not in the repo, so each is its own name.
+        public const string CustomerSplitModeAlways = nameof(CustomerSplitModeAlways);
+        public const string CustomerSplitModeFiscalOnly = nameof(CustomerSplitModeFiscalOnly);
+
         public static class CustomerSplitModes
         {
             public const string None = "None";
@@ -2113,7 +2117,7 @@ namespace RalveDor.Models
 
             // The profile key is resolved for the report first, so the export is shaped like the
             // printed report would be.
-            MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(rpt, profileKey);
+            MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(rpt, profileKey, null);
             ApplyReportPipeline(rpt, target.ProfileKey, preserveReportPaper);
             if (!preserveReportPaper)
             {

@@ -1,5 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using RalveDor.AppClasses.Accounts.Chart;
 using RalveDor.Classes;
 
 namespace RalveDor.AppReports.Accounts
@@ -8,6 +12,10 @@ namespace RalveDor.AppReports.Accounts
     {
         private sealed partial class ContractNettingState
         {
+            /// <summary>The contracts' netting and the ledger balances of their mapped accounts.</summary>
+            internal ProjectLedgerFigures.ContractNetting netting;
+            internal Dictionary<string, AccountBalance> balances;
+
             internal decimal ResolveBalance(int lineId)
             {
                 string accountCode;
@@ -122,6 +130,68 @@ namespace RalveDor.AppReports.Accounts
             public List<ProjectLedgerFigures> close;
 
             public int sort;
+        }
+
+        /// <summary>A row counts as empty when every amount column holds DBNull or zero (and there is at least one).</summary>
+        private sealed class ColumnFilter
+        {
+            public List<string> amountColumns;
+
+            public bool IsEmptyRow(DataRow row)
+                => amountColumns != null && amountColumns.Count > 0
+                   && amountColumns.All(c => row[c] == DBNull.Value || Convert.ToDecimal(row[c], CultureInfo.InvariantCulture) == 0m);
+        }
+
+        /// <summary>Holds the table AppendAmountColumns adds to; a key is missing when the table has no such column.</summary>
+        private sealed class AmountColumnWriter
+        {
+            public DataTable dataTable;
+
+            public bool IsMissingColumn(string columnName) => !dataTable.Columns.Contains(columnName);
+        }
+
+        /// <summary>Pairs each prefix of the captured family with the family's title.</summary>
+        private sealed class FamilyTitleSelector
+        {
+            public ChartFamily family;
+
+            public KeyTitle<string, string> MakeGroupKey(string prefix) => new KeyTitle<string, string>(prefix, family.Title);
+        }
+
+        /// <summary>
+        /// The opening, period-depreciation and closing accumulated amounts of an asset schedule, keyed
+        /// by field name (a missing field reads as zero), and the two as-of captions a row label may
+        /// place as {0} (opening) and {1} (closing).
+        /// </summary>
+        private sealed class AccountPeriodBalances
+        {
+            public string openAsOf;
+            public string closeAsOf;
+            public Dictionary<string, decimal> openAcc;
+            public Dictionary<string, decimal> depPeriod;
+            public Dictionary<string, decimal> closeAcc;
+
+            public decimal OpeningOf(AllocationField field) => ValueOf(openAcc, field);
+            public decimal DepreciationOf(AllocationField field) => ValueOf(depPeriod, field);
+            public decimal ClosingOf(AllocationField field) => ValueOf(closeAcc, field);
+
+            public string FormatPeriod(string label)
+                => string.Format(CultureInfo.InvariantCulture, label ?? string.Empty, openAsOf, closeAsOf);
+
+            private static decimal ValueOf(Dictionary<string, decimal> values, AllocationField field)
+            {
+                decimal value;
+                return values != null && field != null && values.TryGetValue(field.FieldName, out value) ? value : 0m;
+            }
+        }
+
+        /// <summary>A line belongs to the transfer section when one of its prefixes falls under a transfer prefix.</summary>
+        private sealed class TransferPrefixFilter
+        {
+            public string[] transferPrefixes;
+
+            public bool HasTransferPrefix(ChartFamily line)
+                => line != null && line.Prefixes.Any(p => ChartFamily.MatchesAny(p, transferPrefixes));
         }
 
         private struct DisclosureRowState
