@@ -448,8 +448,8 @@ namespace RalveDor.AppForms.Items
             chkClear.CheckedChanged += ClearCompositionCheck_CheckedChanged;
             // Handlers are attached after the output quantity gets its initial value of 1, so
             // building the tab does not mark anything changed.
-            view.InitNewRow += delegate(object sender2, InitNewRowEventArgs e2) { CompositionLines_InitNewRow(isBundle, e2); };
-            view.CellValueChanged += delegate(object sender2, CellValueChangedEventArgs e2) { CompositionLines_CellValueChanged(e2); };
+            view.InitNewRow += delegate(object sender2, InitNewRowEventArgs e2) { HandleNewCompositionRow(sender2, e2, isBundle ? 1 : 2); };
+            view.CellValueChanged += delegate(object sender2, CellValueChangedEventArgs e2) { HandleCompositionCellChanged(sender2, e2, isBundle ? 1 : 2); };
         }
 
         private void AddLabeledRow2(TableLayoutPanel root, int row, Control control, string labelText)

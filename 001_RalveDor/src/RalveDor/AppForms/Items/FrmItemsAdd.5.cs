@@ -236,15 +236,15 @@ namespace RalveDor.AppForms.Items
                             : ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.Name])),
                     new MySqlParameter(clsFld.FrmItemsAddAdvancedConfigFields.ArabicName,
                         string.IsNullOrWhiteSpace(ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.ArabicName]))
-                            ? CompositionArabicFallback(parentId, type, ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.Name]))
+                            ? ResolveAdvancedCompositionDisplayName(parentId, type, ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.Name]))
                             : ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.ArabicName]).Trim()),
                     new MySqlParameter(clsFld.FrmItemsAddAdvancedConfigFields.EnglishName,
                         string.IsNullOrWhiteSpace(ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.EnglishName]))
-                            ? CompositionEnglishFallback(parentId, type)
+                            ? BuildAdvancedCompositionDisplayName(parentId, type)
                             : ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.EnglishName]).Trim()),
                     new MySqlParameter(clsFld.FrmItemsAddAdvancedConfigFields.AlternateName,
                         string.IsNullOrWhiteSpace(ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.AlternateName]))
-                            ? CompositionAlternateFallback(parentId, type)
+                            ? ResolveAdvancedCompositionCategoryName(parentId, type)
                             : ToStringOrEmpty(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.AlternateName]).Trim()),
                     new MySqlParameter(clsFld.FrmItemsAddAdvancedConfigFields.Quantity,
                         ParseDecimalOrDefault(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.Quantity], 1M) <= 0 ? 1M : ParseDecimalOrDefault(compositionRow[clsFld.FrmItemsAddAdvancedConfigFields.Quantity], 1M)),
