@@ -166,7 +166,7 @@ namespace RalveDor.AppForms.Items
                 try
                 {
                     SetBusy(true, MessageTexts.bv());
-                    await Task.Run(() => StoreTransferEntryRules.EnsurePostingOpen(postDate));
+                    await Task.Run(() => DaqiqPostingLockService.EnsureDateNotLocked(postDate));
                 }
                 catch (PostingPeriodLockedException ex)
                 {
