@@ -496,7 +496,7 @@ namespace RalveDor.AppForms.Items
             view.OptionsView.ShowGroupPanel = false;
 
             // عمود الحساب
-            var accountLookup = CreateAccountLookUp();
+            var accountLookup = CreateAccountLookupRepository();
             view.Columns.AddVisible(Messages.MessageTexts.DL(), Messages.MessageTexts.dD()).ColumnEdit = accountLookup;
             
             // Both columns share the same account lookup repository item.

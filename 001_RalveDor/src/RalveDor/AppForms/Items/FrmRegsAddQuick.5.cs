@@ -364,8 +364,8 @@ namespace RalveDor.AppForms.Items
             LkpRegHeadType.EditValueChanged += OnRegHeadTypeChanged;
             dtCreatedDate.Properties.AllowNullInput = DevExpress.Utils.DefaultBoolean.True;
             AccountGrid.RowUpdated += OnRowObjectChanged;
-            AccountGrid.ShownEditor += Gv_ShownEditor;
-            AccountGrid.CustomColumnDisplayText += Gv_CustomColumnDisplayText;
+            AccountGrid.ShownEditor += Gv_ShowingEditor;
+            AccountGrid.CustomColumnDisplayText += View_CustomColumnDisplayText;
         }
 
         private void OnFormKeyDown(object sender, KeyEventArgs e)
