@@ -376,7 +376,7 @@ namespace RalveDor.AppForms.Items
 
         private static BulkQuickItemSaveService.RowInput ToRowInput(System.Data.DataRow row)
         {
-            return BulkQuickItemSaveService.ReadRowInput(row);
+            return BulkQuickItemSaveService.ReadRowInput(row, row.Table.Rows.IndexOf(row), null);
         }
 
         /// <summary>

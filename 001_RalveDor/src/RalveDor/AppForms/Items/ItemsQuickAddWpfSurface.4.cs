@@ -573,7 +573,7 @@ namespace RalveDor.AppForms.Items
             }
 
             // Duplicate analysis and the summary run once, over the full loaded batch.
-            AnalyzeBatchDuplicates(null);
+            AnalyzeBatchDuplicates();
             UpdateSummary();
         }
 

@@ -20,5 +20,11 @@ namespace RalveDor.AppForms.Items
             var cache = new QuickAddCache { rowByKey = rowByKey, dbCostCache = dbCostCache, db = db, storeId = storeId };
             return ResolveUnitCostForName(name, ref cache);
         }
+
+        private static DataRow FindRowByName(string name, Dictionary<string, DataRow> rowByKey)
+        {
+            var cache = new QuickAddCache { rowByKey = rowByKey };
+            return FindRowByName(name, ref cache);
+        }
     }
 }
