@@ -69,7 +69,7 @@ namespace DevExpress.XtraEditors
         public string Caption { get; set; }
         public object DefaultResponse { get; set; }
         public BaseEdit Editor { get; set; }
-        public DialogResult[] DefaultButtonIndex { get; set; }
+        public int DefaultButtonIndex { get; set; }
     }
 
     public static class XtraInputBox
@@ -137,6 +137,14 @@ namespace DevExpress.XtraEditors
             if (RightToLeft == RightToLeft.Yes) flags |= TextFormatFlags.RightToLeft;
             TextRenderer.DrawText(g, Text, PaintFont, rect, Enabled ? PaintForeColor : SystemColors.GrayText, flags);
         }
+    }
+
+    // Barcode control: a renderer stand-in that keeps the symbology and text it is given and draws nothing.
+    public class BarCodeControl : BaseStyleControl
+    {
+        public bool AutoModule { get; set; }
+        public bool ShowText { get; set; }
+        public DevExpress.XtraPrinting.BarCode.BarCodeGeneratorBase Symbology { get; set; }
     }
 
     public class LabelControl : BaseStyleControl

@@ -31,6 +31,12 @@ namespace RalveDor.Classes
 {
     public class ClsMain
     {
+        // Formats the services print dates and amounts with (as DaqiqFormats.Date and its seven money decimals).
+        public const string DateFormat = "yyyy/MM/dd";
+        public const string DecimalFormat = "#,0.#######";
+        /// <summary>The date mask and grid date format of the report screens (the program's yyyy/MM/dd date form).</summary>
+        public const string EditMask = "yyyy/MM/dd";
+        public const string GDateFormat = "yyyy/MM/dd";
         /// <summary>The signed-in user's name (named by Account's delete guard).</summary>
         public static string UserName => Auth.CurrentUser?.UserName;
 
@@ -44,6 +50,8 @@ namespace RalveDor.Classes
 
         /// <summary>Source name the item screens log their failures under; hidden, it is its own name.</summary>
         public const string LoggerName = nameof(LoggerName);
+        // Lookup column/path names the sanad review names; their text was not shipped: each is its own name.
+        public const string Language = nameof(Language), Const_Text_Field_ID = nameof(Const_Text_Field_ID), Const_Text_Field_Title = nameof(Const_Text_Field_Title);
 
         // Message-box captions the item barcode screen uses; hidden, each is its own name.
         public const string Str_Msg_Caption = nameof(Str_Msg_Caption), Str_Msg_Caption_Warning = nameof(Str_Msg_Caption_Warning);
@@ -56,8 +64,10 @@ namespace RalveDor.Classes
         /// <summary>The stored type of a project cost center, as the cost-center form normalizes it.</summary>
         public const string COST_CENTER_PROJECT = "Project";
 
-        /// <summary>Hidden message named by the store form: returns its own name.</summary>
+        /// <summary>Hidden messages named by the store form: each returns its own name.</summary>
         public const string ServerdisconnectMessage = nameof(ServerdisconnectMessage);
+        public const string DatabaseErrorMessage = nameof(DatabaseErrorMessage);
+        public const string OperationErrorMessage = nameof(OperationErrorMessage);
 
         private readonly AlertControl alertControl;
 

@@ -369,6 +369,11 @@ namespace RalveDor.Classes
         /// دقة عمود واحد مشترك لعدة قيم بحيث لا تختلف الدقة بين الصفوف
         /// (إذا كان في إحدى القيم 3 منازل، كل الصفوف تُعرض بـ 3 منازل).
         /// </summary>
+        public static MoneyPrintFormat ForValues(string currencyDisplay, params decimal[] values)
+        {
+            return ForValues(currencyDisplay, (IEnumerable<decimal>)values);
+        }
+
         public static MoneyPrintFormat ForValues(string currencyDisplay, IEnumerable<decimal> values)
         {
             var baseFormat = For(currencyDisplay);
@@ -511,6 +516,10 @@ namespace RalveDor.Classes
 
         /// <summary>صيغة العرض الثابتة بدقة العملة الأساسية فقط.</summary>
         public static string BaseColumnFormat => MoneyPrintFormat.Base().DisplayFormatString;
+
+        /// <summary>The names the report grids use: the base column format and the footer sum line without a caption.</summary>
+        public static string AmountFormatStringLong => BaseColumnFormat;
+        public static string FooterSumDisplayFormat => SummaryFormat(string.Empty);
 
         /// <summary>
         /// صيغة العرض لأعمدة مالية حسب قيمها في جدول البيانات.

@@ -71,7 +71,7 @@ namespace RalveDor.Classes
                     category,
                     string.IsNullOrWhiteSpace(operationName) ? Localization2.UiStrings.cNG() : operationName,
                     sourceForm,
-                    aiSummary: safeUserMessage,
+                    userMessage: safeUserMessage,
                     severity: severity);
             }
             catch
@@ -156,6 +156,8 @@ namespace RalveDor.Classes
                 Report(ex, operationName, sourceForm, userMessage);
             }
         }
+
+        public static Task RunSafeAsync(Func<Task> action, string operationName) => RunAsync(action, operationName, null);
 
         public static bool IsCancellation(Exception ex) => DaqiqErrorHandling.IsUserCancellation(ex);
     }

@@ -16,6 +16,11 @@ namespace RalveDor.Classes
     /// </summary>
     public class DbProvisioner
     {
+        // Names the callers use: each is its own name (the hidden text is not in the repo).
+        public const string FileMelroliaDaqSql = nameof(FileMelroliaDaqSql);
+        public const string FileSynDaqDaqSqlDump = nameof(FileSynDaqDaqSqlDump);
+        // Official schema file names the hybrid station names; their text was not shipped: each is its own name.
+
         /// <summary>
         /// 60 s for metadata queries, 600 s for import statements and connections, 300 s for view
         /// and trigger rebuilds.
@@ -41,7 +46,7 @@ namespace RalveDor.Classes
             // the import settings are applied.
             try
             {
-                var b = new MySqlConnectionStringBuilder(adminConnStr, throwOnFormatError: false);
+                var b = new MySqlConnectionStringBuilder(adminConnStr);
                 b["AllowUserVariables"] = true;
                 // 600 seconds applies both to each command and to opening the connection, for long
                 // template statements.
@@ -54,7 +59,7 @@ namespace RalveDor.Classes
             catch (MySqlException) { return adminConnStr; }
         }
 
-        private static bool IsSystemSchemaName(string dbName)
+        internal static bool IsSystemSchemaName(string dbName)
         {
             // Blank names count as system schemas so they are never listed.
             if (string.IsNullOrWhiteSpace(dbName)) return true;
@@ -339,7 +344,7 @@ namespace RalveDor.Classes
 
             // Use the same connection settings as the import operation for compatibility on migrated systems.
             // The conversion views are user-variable views, so allow user variables while upgrading.
-            var upgradeCsb = new MySqlConnectionStringBuilder(targetConnectionString, throwOnFormatError: false)
+            var upgradeCsb = new MySqlConnectionStringBuilder(targetConnectionString)
             {
                 Database = dbName,
                 AllowUserVariables = true,

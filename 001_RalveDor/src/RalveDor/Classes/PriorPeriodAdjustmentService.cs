@@ -472,7 +472,7 @@ namespace RalveDor.Classes
             try
             {
                 FinancialComparisonSourceService sources = new FinancialComparisonSourceService(_db);
-                FinancialComparisonSourceResult source = sources.ResolvePreviousSource(fiscalYearId);
+                FinancialComparisonSourceResult source = sources.ResolvePreviousSource(fiscalYearId, null, null, 0);
                 // A null source, or any source other than FiscalYear or Manual, gives the "none"
                 // label.
                 if (source != null && source.Source == FinancialComparisonPreviousSource.FiscalYear)
@@ -593,7 +593,11 @@ namespace RalveDor.Classes
             ErrorCorrection = 1,
 
             /// <summary>A change of accounting policy applied retrospectively — also through retained earnings.</summary>
-            PolicyChange = 2
+            PolicyChange = 2,
+
+            // The names the adjustment dialog uses for the same two kinds.
+            PriorPostingError = ErrorCorrection,
+            AccountingPolicyChange = PolicyChange
         }
 
         public sealed class AdjustmentRequest

@@ -13,6 +13,12 @@ namespace RalveDor.Classes
     /// <summary>سجل العمليات (SystemRecords).</summary>
     public class SystemRecord : ClsStatic
     {
+        /// <summary>Log categories named by the services, whose values were not shipped: each names itself.</summary>
+        public static class Categories
+        {
+            public const string Contracts = nameof(Contracts);
+        }
+
         public const int DefaultMaxRows = 10000;
         // Audit operation codes named by the store transfer callers; each is its own name.
         public const string ActionCreate = nameof(ActionCreate), ActionUpdate = nameof(ActionUpdate), ActionDelete = nameof(ActionDelete),
@@ -708,6 +714,7 @@ namespace RalveDor.Classes
             // Other names the callers use for the same stored levels (SysRecordLevel keeps only 1-4).
             Low = Info, Good = Info, Normal = Info, Informational = Info, Audit = Info, CHANGE = Info,
             Caution = Warning, Important = Warning, Risk = Warning,
+            Level1_Critical = Error, Type1 = Info,
         }
 
         /// <summary>Operation names written from the callers (BulkPriceUpdateService).</summary>

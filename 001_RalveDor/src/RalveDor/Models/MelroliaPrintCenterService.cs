@@ -111,6 +111,10 @@ namespace RalveDor.Models
             public const string ByCategory = "ByCategory";
         }
 
+        // Split-mode names the POS settings summary compares against; their stored values are not in the repo, so each is its own name.
+        public const string CustomerSplitModeAlways = nameof(CustomerSplitModeAlways);
+        public const string CustomerSplitModeFiscalOnly = nameof(CustomerSplitModeFiscalOnly);
+
         public static class CustomerSplitModes
         {
             public const string None = "None";
@@ -1090,6 +1094,28 @@ namespace RalveDor.Models
         public static void SaveFastFoodAutoOrderNoInNormalMode(bool enabled)
         {
             PersistPrintPreference(UiStrings.Blb(), enabled ? UiStrings.Ro() : UiStrings.RP(), UiStrings.BlC());
+            RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
+        }
+
+        /// <summary>The "move the mouse to the print center" flag, kept where SettingsStore.IsPrimaryFlagEnabled reads it.</summary>
+        public static void SaveCenterMousePos(bool enabled)
+        {
+            PersistPrintPreference(UiStrings.HPN(), enabled ? UiStrings.Ro() : UiStrings.RP(), nameof(SaveCenterMousePos));
+            RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
+        }
+
+        /// <summary>Prints the invoice together with its production order (the user's InvPrintChecked setting).</summary>
+        public static void SaveCheckBoxInvWithPro(bool enabled)
+        {
+            AppSettings2.Default.InvPrintChecked = enabled;
+            AppSettings2.Default.Save();
+            RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
+        }
+
+        /// <summary>Production orders print for all employees, not only the signed-in one.</summary>
+        public static void SavePrintAllEmployees(bool enabled)
+        {
+            DaqiqSettingsService.SetValue(RalveDor.Models.PrintSessionContext.PrintAllEmployeesSettingKey, enabled);
             RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
         }
 
@@ -2091,7 +2117,7 @@ namespace RalveDor.Models
 
             // The profile key is resolved for the report first, so the export is shaped like the
             // printed report would be.
-            MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(rpt, profileKey);
+            MelroliaPrintTarget target = MelroliaPrintTargetResolver.Resolve(rpt, profileKey, null);
             ApplyReportPipeline(rpt, target.ProfileKey, preserveReportPaper);
             if (!preserveReportPaper)
             {

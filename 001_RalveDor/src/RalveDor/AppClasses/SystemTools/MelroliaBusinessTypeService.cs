@@ -1079,6 +1079,14 @@ namespace RalveDor.AppClasses.SystemTools
 
         public const string SelectionSettingKey = "Business.Types";
 
+        // Keys of the business type definitions above, as the quick-import profiles compare them.
+        public const string RestaurantKey = "Restaurant";
+        public const string ManufacturingKey = "Manufacturing";
+        public const string ReadyMixConcreteKey = "ReadyMixConcrete";
+        public const string ContractingKey = "Contracting";
+        /// <summary>Services activity flag; its row text was not shipped, so it is its own name.</summary>
+        public const string ServicesSettingKey = "ServicesSettingKey";
+
         public const string AccountingOfficeShowInventoryAndPosKey = "AccountingOffice.ShowInventoryAndPos";
 
         /// <summary>
@@ -1349,6 +1357,9 @@ namespace RalveDor.AppClasses.SystemTools
         /// and warranty have rules of their own. A group that no definition declares is always
         /// visible. Any other group is visible only when the merged selection contains it.
         /// </summary>
+        /// <summary>The group key of the measure (size/pack) features, as IsSectorGroupVisible tests it.</summary>
+        public const string GroupKeyMeasures = "measure.units";
+
         public static bool IsSectorGroupVisible(string navGroupKey)
         {
             if (string.IsNullOrWhiteSpace(navGroupKey))
@@ -2235,5 +2246,13 @@ SELECT DISTINCT m.RoleID FROM menus m WHERE m.RoleID IS NOT NULL",
             {
             }
         }
+    }
+
+    /// <summary>Display helpers of a business type.</summary>
+    public static class DaqiqBusinessTypeExtensions
+    {
+        /// <summary>The type's title from its definition, else its enum name.</summary>
+        public static string DisplayName(this MelroliaBusinessType type) =>
+            MelroliaBusinessTypeService.GetDefinition(type)?.Title ?? type.ToString();
     }
 }

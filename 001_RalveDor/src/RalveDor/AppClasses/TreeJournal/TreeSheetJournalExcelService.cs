@@ -200,13 +200,13 @@ namespace RalveDor.AppClasses.TreeJournal
                     // For formula cells the last calculated value is used, so the result does not
                     // depend on recalculating here.
                     var cachedValue = cell.CachedValue;
-                    if (cachedValue is double cachedDouble)
+                    if (cachedValue.IsNumber && cachedValue.GetNumber() is double cachedDouble)
                     {
                         if (!double.IsNaN(cachedDouble) && !double.IsInfinity(cachedDouble))
                             return ((decimal)cachedDouble).ToString("0.############", CultureInfo.InvariantCulture);
                     }
 
-                    if (cachedValue != null)
+                    if (!cachedValue.IsBlank)
                     {
                         var cachedText = Convert.ToString(cachedValue, CultureInfo.InvariantCulture)?.Trim() ?? string.Empty;
                         if (!string.IsNullOrWhiteSpace(cachedText))

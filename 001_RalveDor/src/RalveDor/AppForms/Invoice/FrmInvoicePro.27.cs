@@ -587,7 +587,7 @@ namespace RalveDor.AppForms.Invoice
             _headerWpfSurface.ItemBarcodeKeyDown += OnItemBarcodeKeyDownFromWpf;
             _headerWpfSurface.QuantityShortcutRequested += begin => BeginQuantityShortcutFromWpf(begin);
             _headerWpfSurface.ItemLiveSearchRequested += query => ApplyItemBarcodeLiveSearch(query);
-            _headerWpfSurface.MeasureCalculatorClicked += () => OpenMeasureCalculatorRatioDialog();
+            _headerWpfSurface.MeasureCalculatorClicked += () => OpenMeasureCalculator();
             _headerWpfSurface.CalculatorRequested += OpenPosCalculator;
             _headerWpfSurface.VirtualKeyboardRequested += () => OpenPosCalculator();
             _headerWpfSurface.AccountDetailsRequested += ToggleAccountFlyout;
@@ -682,8 +682,8 @@ namespace RalveDor.AppForms.Invoice
             _bottomWpfSurface.HoldClicked += SuspendCurrentSale;
             // Switching installments re-applies invoice permissions, since allowed actions depend
             // on it.
-            _bottomWpfSurface.ChkInstallments.Checked += (_, __) => { chkInstallments.Checked = true; AutoSave(); ApplyInvoicePermissions(); };
-            _bottomWpfSurface.ChkInstallments.Unchecked += (_, __) => { chkInstallments.Checked = false; AutoSave(); ApplyInvoicePermissions(); };
+            _bottomWpfSurface.ChkInstallments.Checked += (_, __) => { chkInstallments.Checked = true; AutoSave(); ApplyPermissions(); };
+            _bottomWpfSurface.ChkInstallments.Unchecked += (_, __) => { chkInstallments.Checked = false; AutoSave(); ApplyPermissions(); };
             // The tax-included flag changes how totals are computed, so values are recalculated
             // right away.
             _bottomWpfSurface.ChkTaxIncluded.Checked += (_, __) => { chkPricesIncludeTax.Checked = true; AutoSave(); CalculateValues(); };
@@ -692,8 +692,8 @@ namespace RalveDor.AppForms.Invoice
             _bottomWpfSurface.ChkPrint.Unchecked += (_, __) => { chkPrint.Checked = false; AutoSave(); };
             if (_bottomWpfSurface.ChkShareWhatsApp != null)
             {
-                _bottomWpfSurface.ChkShareWhatsApp.Checked += (_, __) => { _syncingToWpf = true; chkShareWhatsApp.Checked = true; _syncingToWpf = false; AutoSave(); };
-                _bottomWpfSurface.ChkShareWhatsApp.Unchecked += (_, __) => { _syncingToWpf = true; chkShareWhatsApp.Checked = false; _syncingToWpf = false; AutoSave(); };
+                _bottomWpfSurface.ChkShareWhatsApp.Checked += (_, __) => { _syncingToWpf = true; _chkShareWhatsApp.Checked = true; _syncingToWpf = false; AutoSave(); };
+                _bottomWpfSurface.ChkShareWhatsApp.Unchecked += (_, __) => { _syncingToWpf = true; _chkShareWhatsApp.Checked = false; _syncingToWpf = false; AutoSave(); };
             }
             _bottomWpfSurface.ChkQuickCash.Checked += (_, __) => { chkQuickCash.Checked = true; UpdateQuickCashState(true); AutoSave(); };
             _bottomWpfSurface.ChkQuickCash.Unchecked += (_, __) => { chkQuickCash.Checked = false; UpdateQuickCashState(false); AutoSave(); };
@@ -701,7 +701,7 @@ namespace RalveDor.AppForms.Invoice
 
             spTotalInvoice.EditValueChanged += (_, __) => CalculateValues();
             spPrevBalance.EditValueChanged += (_, __) => CalculateValues();
-            accountLookup.EditValueChanged += (_, __) => { RefreshSelectedAccount(); AutoSave(); };
+            accountLookup.EditValueChanged += (_, __) => { RefreshAccountOnSelection(); AutoSave(); };
             LkpStore.EditValueChanged += (_, __) => AutoSave();
             // The new pay type is applied first, then the host height is queued, and then the
             // invoice is autosaved.
@@ -715,7 +715,7 @@ namespace RalveDor.AppForms.Invoice
                 SpnExchangeRate.EditValueChanged += (_, __) => AutoSave();
             // Changes to the legacy installments checkbox restart the installments monitor and
             // update the quick-cash state.
-            chkInstallments.CheckedChanged += (_, __) => { StartInstallmentsMonitor(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyInvoicePermissions(); };
+            chkInstallments.CheckedChanged += (_, __) => { StartInstallmentsMonitor(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyPermissions(); };
             chkPricesIncludeTax.CheckedChanged += (_, __) => AutoSave();
             chkPrint.CheckedChanged += (_, __) => AutoSave();
             chkQuickCash.CheckedChanged += (_, __) => { UpdateQuickCashState(chkQuickCash.Checked); AutoSave(); };

@@ -873,5 +873,150 @@ namespace RalveDor.AppForms.Invoice
             return parts.Count > 0 ? string.Join(maa.quh.LB(), parts) : string.Empty;
         }
         #endregion
+
+        #region Header and footer sync
+        /// <summary>
+        /// Save request: the open cell edit is committed, the invoice is checked, the payment
+        /// dialog confirms the totals when asked for, and the background save then runs; with
+        /// print set the saved invoice is printed afterwards.
+        /// </summary>
+        private void SaveAsync(bool print, bool showPaymentDialog)
+        {
+            if (bgwSave.IsBusy || _loadingInvoice) return;
+            gridView?.CloseEditor();
+            gridView?.UpdateCurrentRow();
+            bool isUpdate = _isEditMode && _currentInvoiceId > 0;
+            if (!ValidateInvoice() || !ValidateFiscalYear() || !ValidateAccountNature() || !ValidateLinePrices()
+                || !ValidatePolicyLimits() || !ValidateStockAvailability() || !ValidateInstallments(true)
+                || !CheckCreditLimit(isUpdate) || !CheckUnlinkedReturnOverride())
+                return;
+            bool saveAndPrint = print;
+            if (showPaymentDialog && !ShowPaymentDialog(ref saveAndPrint)) return;
+            FillInvoiceFromForm(true);
+            _printAfterSave = saveAndPrint;
+            bgwSave.RunWorkerAsync(isUpdate);
+        }
+
+        // ─── Header surface events, carried out by the header relay ───
+        private HeaderEventRelay _headerRelay;
+
+        private HeaderEventRelay HeaderRelay =>
+            _headerRelay ?? (_headerRelay = new HeaderEventRelay { owner = this, more = _headerWpfSurface?.MoreFlyout });
+
+        private void OpenStandardInvoiceMode() => HeaderRelay.ShowSaleModeMenu();
+
+        private void CyclePriceTierFromWpf() => HeaderRelay.ShowPriceTierMenu();
+
+        private void OnAccountSelectedFromWpf() => HeaderRelay.SyncAccountFromWpf(_headerWpfSurface, EventArgs.Empty);
+
+        private void OnAccountNameTextChanged() => HeaderRelay.SyncAccountNameFromWpf(_headerWpfSurface, null);
+
+        private void QueueItemBarcodeLiveSearch() => HeaderRelay.SyncItemBarcodeFromWpf(_headerWpfSurface, null);
+
+        private void OnItemBarcodeKeyDownFromWpf(object sender, System.Windows.Input.KeyEventArgs e) => HeaderRelay.HandleItemBarcodeKey(sender, e);
+
+        private void ApplyItemBarcodeLiveSearch(string query) => HeaderRelay.SearchItemPicker(query);
+
+        private void OpenPickAccount() => HeaderRelay.PickAccount();
+
+        private void OpenSuspendedSalesFromWpf() => HeaderRelay.PickSuspendedSale();
+
+        private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
+
+        private void OnInstallmentsClick(object sender, EventArgs e) => OnInstallmentScheduleClick(sender, e);
+
+        private void OpenProfitsOptions() => ShowProfitReport(this, EventArgs.Empty);
+
+        /// <summary>Closes the item picker and the account and details flyouts the header opened.</summary>
+        private void DismissHeaderPopups()
+        {
+            CloseItemPicker();
+            CloseAccountFlyout();
+            HideDetailsFlyout();
+        }
+
+        /// <summary>A typed amount in the user's number format; an invalid entry is reported and the fallback is used.</summary>
+        private decimal ParseDecimalValue(string text, string invalidMessage, string fieldKey, decimal fallback)
+        {
+            if (string.IsNullOrWhiteSpace(text)) return fallback;
+            if (RalveDor.AppForms.WpfNative.FormKit.TryParseUserDecimal(text, out decimal value)) return value;
+            ShowWarningMessage(invalidMessage);
+            return fallback;
+        }
+
+        /// <summary>Runs the work off the UI thread and hands its result to the callback on the UI thread.</summary>
+        private async void RunInBackground<T>(Func<T> work, Action<T> onDone)
+        {
+            T result;
+            try
+            {
+                result = await System.Threading.Tasks.Task.Run(work);
+            }
+            catch (Exception ex)
+            {
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, nameof(RunInBackground), ThisForm, null, null, null, null, null, MelroliaErrorSeverity.Warning);
+                return;
+            }
+            if (IsDisposed) return;
+            InvokeOnUi(() => onDone(result));
+        }
+
+        /// <summary>A key raised for the form (the header's shift buttons send F12 and F2) runs the form's shortcut handling.</summary>
+        private void FrmInvoicePro_KeyDown(object sender, KeyEventArgs e)
+        {
+            Message msg = Message.Create(Handle, 0x0100, (IntPtr)e.KeyCode, IntPtr.Zero);
+            if (ProcessCmdKey(ref msg, e.KeyData)) e.Handled = true;
+        }
+
+        /// <summary>The WPF combo's selected item id goes into the matching editor, unless the form is writing to WPF.</summary>
+        private void WpfComboToDevEdit(System.Windows.Controls.ComboBox source, BaseEdit target)
+        {
+            if (source == null || target == null || _syncingToWpf) return;
+            if (source.SelectedItem is InvoiceGeneralLookupItem item && SafeConvert.ToInt(item.ID) > 0)
+                target.EditValue = SafeConvert.ToInt(item.ID);
+        }
+
+        /// <summary>The prices-include-tax switch changed: every line and the totals are worked out again.</summary>
+        private void CalculateValues()
+        {
+            RecalculateGridRows();
+            RecalculateInvoiceTotal();
+        }
+
+        /// <summary>Keeps the legacy quick-cash box in step with the state the footer reports.</summary>
+        private void UpdateQuickCashState(bool isChecked)
+        {
+            if (chkQuickCash != null && chkQuickCash.Checked != isChecked)
+                chkQuickCash.Checked = isChecked;
+            RefreshMoreFlyoutState();
+        }
+
+        /// <summary>
+        /// Account panel: loading texts at once, then the summary read in the background; no
+        /// account shows the empty-account state.
+        /// </summary>
+        private async System.Threading.Tasks.Task LoadAccountDetailsAsync(int accountId)
+        {
+            AccountInfoScope scope = new AccountInfoScope { Form = this, accountId = accountId };
+            if (accountId <= 0)
+            {
+                InvokeOnUi(scope.ApplyEmptyAccountLabels);
+                return;
+            }
+            InvokeOnUi(scope.ApplyAccountLabels);
+            AccountSummaryScope result = new AccountSummaryScope { Parent = scope };
+            try
+            {
+                result.summary = await System.Threading.Tasks.Task.Run(new Func<AccountInfo>(scope.LoadAccountSummary));
+            }
+            catch (Exception ex)
+            {
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database, nameof(LoadAccountDetailsAsync), ThisForm, null, null, null, null, accountId.ToString(CultureInfo.InvariantCulture), MelroliaErrorSeverity.Warning);
+                return;
+            }
+            if (IsDisposed || result.summary == null) return;
+            InvokeOnUi(result.ApplySummary);
+        }
+        #endregion
     }
 }

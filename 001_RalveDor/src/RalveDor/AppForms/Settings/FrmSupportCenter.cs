@@ -75,7 +75,7 @@ namespace RalveDor.AppForms.Settings
 
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(980, 660);
-            Name = FrmMain.SupportCenterWindowName;
+            Name = EmbeddedSupportCenter.Key;
             Text = LanguageManager.GetString("SupportCenter_Title");
             StartPosition = FormStartPosition.CenterScreen;
 
@@ -99,7 +99,6 @@ namespace RalveDor.AppForms.Settings
                     DaqiqErrorCategory.Ui,
                     "TAB_SupportCenter_SystemLogs",
                     Name,
-                    triggeredBy: DaqiqErrorTriggeredBy.User,
                     severity: DaqiqErrorSeverity.Error);
                 Classes.ClsMain.Instance.ShowErrorAlert(LanguageManager.GetString("ErrorOccurred"));
             }

@@ -45,7 +45,7 @@ namespace RalveDor.AppForms.Settings
             List<string> lines = new List<string> { AppText.Tx("SSET_BTYPE_FAM_HEAD") };
             if (decision.AddedFamilies.Count > 0)
             {
-                lines.Add(AppText.Tx("SSET_BTYPE_FAM_ADDED") + FormatFamilyList(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ACCOUNTS") + SumDistinctFamilyCounts(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ADDED_END"));
+                lines.Add(AppText.Tx("SSET_BTYPE_FAM_ADDED") + FamilyTitlesText(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ACCOUNTS") + SumDistinctFamilyCounts(decision.AddedFamilies) + AppText.Tx("SSET_BTYPE_FAM_ADDED_END"));
             }
             if (decision.KeptFamilies.Count > 0)
             {
@@ -73,29 +73,29 @@ namespace RalveDor.AppForms.Settings
                 else
                 {
                     ExtraFamilyFilter filter = new ExtraFamilyFilter();
-                    filter.probe = probe;
+                    filter.Probe = probe;
                     // Kept families are sorted into three lists by the probe and filter
                     // predicates. A line is added only for a list that is not empty.
-                    filter.inUse = decision.KeptFamilies.Where(filter.probe.IsInUse).ToList();
+                    filter.inUse = decision.KeptFamilies.Where(filter.Probe.IsInUse).ToList();
                     filter.extra = decision.KeptFamilies.Where(filter.IsExtraOnly).ToList();
                     List<string> unclaimed = decision.KeptFamilies.Where(filter.IsUnclaimed).ToList();
                     if (filter.inUse.Count > 0)
                     {
-                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_INUSE") + FormatFamilyList(filter.inUse) + AppText.Tx("SSET_BTYPE_FAM_END"));
+                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_INUSE") + FamilyTitlesText(filter.inUse) + AppText.Tx("SSET_BTYPE_FAM_END"));
                     }
                     if (filter.extra.Count > 0)
                     {
-                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_EXTRA") + FormatFamilyList(filter.extra) + AppText.Tx("SSET_BTYPE_FAM_END"));
+                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_EXTRA") + FamilyTitlesText(filter.extra) + AppText.Tx("SSET_BTYPE_FAM_END"));
                     }
                     if (unclaimed.Count > 0)
                     {
-                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_UNCLAIMED") + FormatFamilyList(unclaimed) + AppText.Tx("SSET_BTYPE_FAM_END"));
+                        lines.Add(AppText.Tx("SSET_BTYPE_FAM_UNCLAIMED") + FamilyTitlesText(unclaimed) + AppText.Tx("SSET_BTYPE_FAM_END"));
                     }
                 }
             }
             if (decision.HiddenFamilies.Count > 0)
             {
-                lines.Add(AppText.Tx("SSET_BTYPE_FAM_HIDDEN") + FormatFamilyList(decision.HiddenFamilies) + AppText.Tx("SSET_BTYPE_FAM_HIDDEN_END"));
+                lines.Add(AppText.Tx("SSET_BTYPE_FAM_HIDDEN") + FamilyTitlesText(decision.HiddenFamilies) + AppText.Tx("SSET_BTYPE_FAM_HIDDEN_END"));
             }
             // The header line always comes first, and the lines are joined with the platform
             // newline.
@@ -406,8 +406,8 @@ namespace RalveDor.AppForms.Settings
             vatBody.Children.Add(FormKit.NumberField(AppText.Tx("VAT_RATE_1"), out _txtVatRate));
             // The stored rate is shown with invariant formatting, for example 16.5, and 0 when
             // unset.
-            _txtVatRate.Text = MelroliaSettingsService.GetDecimal(SettingsKeys.VatRatePercent, 0m).ToString(CultureInfo.InvariantCulture);
-            vatBody.Children.Add(ControlFactory.CreateSettingRowWithToggle(AppText.Tx("VAT_INC_LABEL"), AppText.Tx("VAT_SET_INC"), MelroliaSettingsService.GetBool(SettingsKeys.VatInclusive, false), null, out _chkVatInclusive, AppearanceLayout.Company, _canEditPolicies, false, null));
+            _txtVatRate.Text = MelroliaSettingsService.GetDecimal(DaqiqSettingKeys.VatRatePercent, 0m).ToString(CultureInfo.InvariantCulture);
+            vatBody.Children.Add(ControlFactory.CreateSettingRowWithToggle(AppText.Tx("VAT_INC_LABEL"), AppText.Tx("VAT_SET_INC"), MelroliaSettingsService.GetBool(DaqiqSettingKeys.VatPricesIncludeTax, false), null, out _chkVatInclusive, AppearanceLayout.Company, _canEditPolicies, false, null));
             Button vatSaveButton = FormKit.ActionButton(AppText.Tx("VAT_SAVE_BTN"), FormKit.SuccessBrush(), Brushes.White, 180);
             vatSaveButton.Margin = new Thickness(0, 10, 0, 0);
             vatSaveButton.HorizontalAlignment = HorizontalAlignment.Left;

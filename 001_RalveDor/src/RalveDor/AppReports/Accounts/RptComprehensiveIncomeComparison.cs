@@ -27,6 +27,7 @@ using RalveDor.AppReports.Common;
 using RalveDor.AppForms.WpfNative;
 using RalveDor.Models;
 using Localization2;
+using ComparisonKeys = RalveDor.AppForms.WpfNative.Reports.ComparisonKeys;
 
 namespace RalveDor.AppReports.Accounts
 {
@@ -65,7 +66,7 @@ namespace RalveDor.AppReports.Accounts
                 asOfDate,
                 costCenterId,
                 official: official,
-                isComprehensiveMode: _isComprehensiveMode);
+                comprehensiveMode: _isComprehensiveMode);
         }
 
         public enum IncomeStatementViewMode
@@ -798,7 +799,7 @@ namespace RalveDor.AppReports.Accounts
                         Text,
                         GcMain,
                         this,
-                        exportFormat: choice.Format);
+                        format: choice.Format);
             }
             catch (Exception ex)
             {

@@ -135,8 +135,8 @@ namespace RalveDor.AppReports.Common
             var stem = FinancialExportFileNameBuilder.BuildStandaloneReportStem(
                 "مساعد الطباعة",
                 UiStrings.AuditMemoStemTitle(),
-                fiscalYearLabel: null,
-                fiscalYearId: 0,
+                layoutChoice: null,
+                costCenterId: 0,
                 null,
                 false,
                 label,
@@ -207,8 +207,7 @@ namespace RalveDor.AppReports.Common
                     periodCaption,
                     currencySubtitle,
                     model.CompanyName,
-                    drawClosedRule: true,
-                    drawRoundingBelowCompany: true));
+                    includeBottomRule: true));
             }
             else
             {
@@ -219,8 +218,7 @@ namespace RalveDor.AppReports.Common
                     pageContentWidth,
                     UiStrings.ReportTitle(),
                     periodCaption + UiStrings.HeaderSubtitleSeparator() + currencySubtitle,
-                    model.CompanyName,
-                    drawClosedRule: true));
+                    model.CompanyName));
             }
 
             // The identity label sits at y = 2 with height 44, within this 50-high band. CanGrow

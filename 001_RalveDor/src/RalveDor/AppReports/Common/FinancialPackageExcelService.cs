@@ -157,7 +157,7 @@ namespace RalveDor.AppReports.Common
                         activeDisclosureTitles = new List<string>();
                         var helper = new ScheduleDisclosureHelper();
                         var allDefs = DisclosureCatalogHelper.GetAll();
-                        allDefs.Sort((a, b) => a.SortOrder.CompareTo(b.SortOrder));
+                        allDefs.Sort((a, b) => a.ScheduleNumber.CompareTo(b.ScheduleNumber));
                         foreach (var def in allDefs)
                         {
                             if (def == null || def.ScheduleNumber <= 0 || string.IsNullOrWhiteSpace(def.Name) ||
@@ -170,10 +170,11 @@ namespace RalveDor.AppReports.Common
                                 DataTable disclosureDt = helper.GetScheduleData(
                                     def,
                                     options.FiscalYearID,
-                                    asOfDate: fyEnd,
+                                    previousFiscalYearId: null,
+                                    currentAsOfDate: fyEnd,
+                                    previousAsOfDate: null,
                                     costCenterId: options.CostCenterID,
-                                    includeZeroRows: options.HideZeroDisclosureRows,
-                                    useAsOfForOneRow: false);
+                                    hideZeroRows: options.HideZeroDisclosureRows);
                                 if (disclosureDt == null || disclosureDt.Rows.Count == 0 ||
                                     !FinancialPackageService.HasMeaningfulAmounts(disclosureDt))
                                 {
@@ -215,10 +216,11 @@ namespace RalveDor.AppReports.Common
                     {
                         numberingMap = DisclosureNumberingService.ResolveForContext(
                             options.FiscalYearID,
-                            periodStart: null,
+                            previousFiscalYearId: null,
                             asOfDate: fyEnd,
+                            previousAsOfDate: null,
                             costCenterId: options.CostCenterID,
-                            includeZeroRows: options.HideZeroDisclosureRows);
+                            hideZeroRows: options.HideZeroDisclosureRows);
                     }
 
                     if (template == null || template.CoverEnabled)

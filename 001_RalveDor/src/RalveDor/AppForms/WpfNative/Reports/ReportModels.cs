@@ -272,7 +272,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// </summary>
         public static readonly ReportValidationState Empty = new ReportValidationState(ReportValidationStatus.None, null, null);
 
-        public ReportValidationState(ReportValidationStatus status, IEnumerable<ReportValidationMessage> messages, string sourceCaption)
+        public ReportValidationState(ReportValidationStatus status, IEnumerable<ReportValidationMessage> messages, string sourceCaption = null)
         {
             Status = status;
             // The messages are copied into a new list, so later changes to the caller's sequence
@@ -512,6 +512,9 @@ namespace RalveDor.AppForms.WpfNative.Reports
     /// <summary>Immutable report data query.</summary>
     public sealed class ReportQuery
     {
+        /// <summary>Hidden suffix of the choice key that keeps a lookup's display name (ReportLookupBinding): returns its own name.</summary>
+        public const string NameSuffix = nameof(NameSuffix);
+
         /// <summary>
         /// A query can only come from a builder. Every collection is copied, so the instance stays
         /// immutable.

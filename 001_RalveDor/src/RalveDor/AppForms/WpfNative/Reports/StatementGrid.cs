@@ -72,8 +72,8 @@ namespace RalveDor.AppForms.WpfNative.Reports
         }
 
         public IEnumerable<ReportColumnDefinition> ValueColumns => _columns;
-        public IEnumerable<StatementRow> Rows => _rows;
-        public IEnumerable<StatementRow> SummaryRows => _summaryRows;
+        public IReadOnlyList<StatementRow> Rows => _rows;
+        public IReadOnlyList<StatementRow> SummaryRows => _summaryRows;
         public StatementRow SelectedRow => _body.SelectedItem as StatementRow;
 
         public void SetColumns(IEnumerable<ReportColumnDefinition> columns)
@@ -86,7 +86,13 @@ namespace RalveDor.AppForms.WpfNative.Reports
             BuildColumns();
         }
 
-        public void SetRows(IEnumerable<StatementRow> rows, IEnumerable<StatementRow> summaryRows)
+        /// <summary>SetColumns with the columns listed one by one.</summary>
+        public void SetColumns(params ReportColumnDefinition[] columns)
+        {
+            SetColumns((IEnumerable<ReportColumnDefinition>)columns);
+        }
+
+        public void SetRows(IEnumerable<StatementRow> rows, IEnumerable<StatementRow> summaryRows = null)
         {
             _rows.Clear();
             _summaryRows.Clear();
