@@ -202,4 +202,28 @@ namespace ItemCatalog.Views
             }
         }
     }
+
+    internal sealed partial class ItemCatalogView
+    {
+        // Toolbar menu actions: print and export of the visible page, of all matches or of the checked
+        // items, through the view's own print/export paths; delete goes to DeleteChecked.
+        private async void PrintGrid(bool all) { await PrintRangeAsync(all ? DaqiqExportRange.AllMatches : DaqiqExportRange.CurrentPage); }
+        private async void PrintCheckedItems() { await PrintRangeAsync(DaqiqExportRange.Checked); }
+        private async void ExportToExcel(bool exportAll) { await SaveExportAsync(DaqiqExportFormat.Excel, exportAll ? DaqiqExportRange.AllMatches : DaqiqExportRange.CurrentPage); }
+        private async void ExportCheckedItems() { await SaveExportAsync(DaqiqExportFormat.Excel, DaqiqExportRange.Checked); }
+        private async void ExportToPdf(bool exportAll) { await SaveExportAsync(DaqiqExportFormat.Pdf, exportAll ? DaqiqExportRange.AllMatches : DaqiqExportRange.CurrentPage); }
+        private async void ExportCheckedPdf() { await SaveExportAsync(DaqiqExportFormat.Pdf, DaqiqExportRange.Checked); }
+        private async void DeleteSelectedProducts() { await DeleteChecked(); }
+
+        // A left click opens the button's context menu at the button.
+        private void TogglePrintMenu() { OpenContextMenuAt(_btnPrint); }
+        private void ToggleExportMenu() { OpenContextMenuAt(_btnExport); }
+
+        private static void OpenContextMenuAt(Button button)
+        {
+            if (button?.ContextMenu == null) return;
+            button.ContextMenu.PlacementTarget = button;
+            button.ContextMenu.IsOpen = true;
+        }
+    }
 }

@@ -123,6 +123,18 @@ namespace ItemCatalog.Views
             catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnRefreshClick", "inv_verify_mm"); }
         }
 
+        /// <summary>Host start: loads the lookups and the first page (as on load).</summary>
+        public void InitializeAsync()
+        {
+            OnLoaded(this, EventArgs.Empty);
+        }
+
+        /// <summary>Reloads the current page, e.g. after a journal opened from here is closed.</summary>
+        public async void ReloadAsync()
+        {
+            await RunFilterActionAsync(ReloadCurrentPageAsync, nameof(ReloadAsync));
+        }
+
         private async void OnLoaded(object sender, EventArgs e)
         {
             try

@@ -285,7 +285,7 @@ namespace ItemCatalog.Views
                 cmb.SelectionChanged += OnFilterChanged;
             }
             _cmbAccount.SelectionChanged += ApplyFilterAsync;
-            _cmbAccount.QuickAddRequested += SearchAccountsAsync;
+            _cmbAccount.QuickAddRequested += QuickAddAccount;
             // DispatcherTimer ticks on the UI thread, so the tick handler can touch controls
             // directly. The 300 ms interval is counted from each Start.
             _textDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
