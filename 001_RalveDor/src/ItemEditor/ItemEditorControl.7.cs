@@ -891,6 +891,66 @@ namespace ItemEditor
                 ApplyPercentPricing(row);
         }
 
+        // Save mapping of the editor rows to the aggregate's DTOs (units through UnitDtoMapper,
+        // composition lines through CompositionLineMapper).
+        private ItemUnitDto ToUnitDto(ItemEditorUnitRow r)
+        {
+            return new UnitDtoMapper { Owner = this }.ToUnitDto(r);
+        }
+
+        private static ItemStoreLevelDto ToStoreDto(ItemEditorStoreRow r)
+        {
+            return new ItemStoreLevelDto
+            {
+                StoreId = r.StoreId,
+                ItemUnitId = r.ItemUnitId,
+                OpeningQty = r.OpeningQty,
+                OriginalOpeningQty = r.OriginalOpeningQty,
+                CurrentQty = r.CurrentQty,
+                MinQty = r.MinQty,
+                MaxQty = r.MaxQty,
+                ReorderQty = r.ReorderQty,
+                RowState = r.RowState
+            };
+        }
+
+        private static ItemCompositionDto ToCompositionDto(ItemEditorCompositionVm c)
+        {
+            var lineMapper = new CompositionLineMapper { ViewModel = c };
+            return new ItemCompositionDto
+            {
+                Mode = c.Mode,
+                CompositionId = c.CompositionId,
+                ParentItemUnitId = c.ParentItemUnitId,
+                Name = c.Name,
+                OutputQty = c.OutputQty,
+                SaleVariantCode = c.SaleVariantCode,
+                SaleVariantBarcode = c.SaleVariantBarcode,
+                BundleSalePrice = c.BundleSalePrice,
+                PickerCaption = c.PickerCaption,
+                IsActive = c.IsActive,
+                Notes = c.HeaderNotes,
+                Lines = c.Lines.Select((line, index) => lineMapper.ToCompositionLineDto(line, index)).ToList()
+            };
+        }
+
+        private static ItemScaleSettingDto ToScaleDto(ItemEditorScaleRow r)
+        {
+            return new ItemScaleSettingDto
+            {
+                ItemUnitId = r.ItemUnitId,
+                ScaleProfileId = r.ScaleProfileId,
+                ScalePlu = r.ScalePlu,
+                LabelPrintName = r.LabelPrintName,
+                AcceptScaleLabel = r.AcceptScaleLabel,
+                AllowManualSale = r.AllowManualSale,
+                PreventMergeLines = r.PreventMergeLines,
+                PriceSource = r.PriceSource,
+                IsActive = r.IsActive,
+                Notes = r.Notes
+            };
+        }
+
         /// <summary>Makes the selected unit the default one; the others lose the flag.</summary>
         private void SetDefaultRow()
         {

@@ -270,8 +270,8 @@ namespace ItemEditor
 
             // Deleted rows go into the list along with the live ones, so removals travel with the
             // same save.
-            _aggregate.Units = _unitRows.Concat(_deletedUnitRows).Select(r => r.ToDto()).ToList();
-            _aggregate.StoreLevels = _storeRows.Concat(_deletedStoreRows).Select(r => r.ToDto()).ToList();
+            _aggregate.Units = _unitRows.Concat(_deletedUnitRows).Select(ToUnitDto).ToList();
+            _aggregate.StoreLevels = _storeRows.Concat(_deletedStoreRows).Select(ToStoreDto).ToList();
             _aggregate.OperationalAccounts = new ItemOperationalAccountsDto
             {
                 RevenueAccountId = _cmbRevenueAcc.SelectedValue is int r1 ? r1 : 0,
@@ -293,8 +293,8 @@ namespace ItemEditor
             _compositionLinesGrid.CommitEdit(DataGridEditingUnit.Row, true);
             _scaleGrid.CommitEdit(DataGridEditingUnit.Row, true);
 
-            _aggregate.Compositions = _compositionVms.Select(c => c.ToDto()).ToList();
-            var currentScaleRows = _scaleRows.Select(r => r.ToDto()).ToList();
+            _aggregate.Compositions = _compositionVms.Select(ToCompositionDto).ToList();
+            var currentScaleRows = _scaleRows.Select(ToScaleDto).ToList();
             // Keys take the form "unitId|profileId", for example unit 12 and profile 3 give
             // "12|3". Matching is an exact ordinal string comparison, so _originalScaleKeys must
             // use the same format.
