@@ -600,8 +600,8 @@ namespace ItemEditor
             System.Windows.Controls.Grid.SetColumnSpan(rawHost, 2);
             Place(rawHost, 2, 1);
 
-            _cmbRevenueAcc.SelectionChanged += (s, e) => refreshHints();
-            _cmbExpenseAcc.SelectionChanged += (s, e) => refreshHints();
+            _cmbRevenueAcc.SelectionChanged += (s, e) => UpdateDirectExpenseCheck();
+            _cmbExpenseAcc.SelectionChanged += (s, e) => UpdateDirectExpenseCheck();
             // All four account combos share the same display and value paths, so their
             // SelectedValue is the lookup id.
             foreach (System.Windows.Controls.ComboBox cb in new System.Windows.Controls.ComboBox[] { _cmbRevenueAcc, _cmbExpenseAcc, _cmbCostCenter, _cmbRawMatInvAcc })

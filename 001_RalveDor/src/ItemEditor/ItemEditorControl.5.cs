@@ -372,12 +372,12 @@ namespace ItemEditor
             return (_msEnabled != null && _msEnabled.IsChecked == true
                         ? GetVisibleUnitRows().FirstOrDefault(u => MeasureCalculator.IsMeasureUnitName(u.UnitName))
                         : null)
-                   ?? GetVisibleUnitRows().FirstOrDefault(u => u.IsBase);
+                   ?? GetVisibleUnitRows().FirstOrDefault(u => u.UnitFactor == 1m);
         }
 
         /// <summary>
         /// Deleted rows are left out of every ladder, price and rounding lookup.
         /// </summary>
-        private IEnumerable<ItemEditorUnitRow> GetVisibleUnitRows() => _unitRows.Where(u => !u.IsDeleted);
+        private IEnumerable<ItemEditorUnitRow> GetVisibleUnitRows() => _unitRows.Where(u => u.RowState != ItemEditRowState.Deleted);
     }
 }

@@ -951,6 +951,10 @@ namespace ItemEditor
             };
         }
 
+        // Filters of the bundles and recipes views: a recipe is the Recipe mode, everything else a bundle.
+        private static bool IsBundleComposition(object o) => o is ItemEditorCompositionVm c && c.Mode != ItemCompositionMode.Recipe;
+        private static bool IsRecipeComposition(object o) => o is ItemEditorCompositionVm c && c.Mode == ItemCompositionMode.Recipe;
+
         /// <summary>Makes the selected unit the default one; the others lose the flag.</summary>
         private void SetDefaultRow()
         {

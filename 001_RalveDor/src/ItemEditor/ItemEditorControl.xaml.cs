@@ -94,8 +94,8 @@ namespace ItemEditor
 
                 // Existing composition data keeps its tab visible even when the business or the
                 // type alone would hide it.
-                var bundleFlow = (_compositionVms?.Any(c => c.IsAppearUnit && c.ItemUnitId > 0)) == true;
-                var hasCompositionRows = (_compositionVms?.Any(c => c.IsComposite)) == true;
+                var bundleFlow = (_compositionVms?.Any(c => c.Mode != ItemCompositionMode.Recipe && c.ParentItemUnitId > 0)) == true;
+                var hasCompositionRows = (_compositionVms?.Any(c => c.Lines.Count > 0)) == true;
                 var recipeProductType = ItemTypePolicy.IsRecipeProduct(itemType);
 
                 bool showBundles = bundleFlow || (allowSaleBusiness && itemType != 3);

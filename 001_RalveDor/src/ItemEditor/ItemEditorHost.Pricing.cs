@@ -23,7 +23,7 @@ namespace ItemEditor
             // The selected recipe wins. With no selection it falls back to the first active
             // recipe, so the summary still shows something.
             ItemEditorCompositionVm aw = _compositionsGrid?.SelectedItem as ItemEditorCompositionVm ??
-                _compositionVms.FirstOrDefault(X => X.IsActive && X.Mode == ItemCompositionMode.Recipe);
+                _compositionVms.FirstOrDefault(X => X.RowState != ItemEditRowState.Deleted && X.Mode == ItemCompositionMode.Recipe);
 
             // An empty or missing recipe clears the summary and hides the sync button before
             // returning. Nothing is written to any unit row.
@@ -74,8 +74,8 @@ namespace ItemEditor
             // unit is used. With several active units and no match, nothing is synced.
             ItemEditorUnitRow ar =
                 _unitRows.FirstOrDefault(X => X.ItemUnitId == aw.ParentItemUnitId) ??
-                (_unitRows.Count(X => X.IsActive) == 1
-                    ? _unitRows.First(X => X.IsActive)
+                (_unitRows.Count(X => X.RowState != ItemEditRowState.Deleted) == 1
+                    ? _unitRows.First(X => X.RowState != ItemEditRowState.Deleted)
                     : null);
 
             if (_btnSyncRecipeCostNow != null)
@@ -114,8 +114,8 @@ namespace ItemEditor
 
             // The parent unit is the only active unit if there is exactly one, otherwise the
             // default unit. With neither it stays 0, meaning no parent unit.
-            int an = _unitRows.Count(X => X.IsActive) == 1
-                ? _unitRows.First(X => X.IsActive).ItemUnitId
+            int an = _unitRows.Count(X => X.RowState != ItemEditRowState.Deleted) == 1
+                ? _unitRows.First(X => X.RowState != ItemEditRowState.Deleted).ItemUnitId
                 : (_unitRows.FirstOrDefault(X => X.IsDefault)?.ItemUnitId ?? 0);
 
             string ao = (_txtName?.Text ?? string.Empty).Trim();

@@ -365,7 +365,7 @@ namespace ItemEditor
                     UiStrings.AfterReconciliationChipCaption(),
                     string.Empty,
                     adjusted ? UiStrings.StartsOnPrefix() + MelroliaFormats.FormatDate(load.Result.EffectiveDateFrom) : UiStrings.FromLastClosingText(),
-                    adjusted ? ReportChipTone.Caution : ReportChipTone.Success));
+                    adjusted ? ReportChipTone.Warning : ReportChipTone.Success));
             }
             // The row count is formatted in the current culture.
             chips.Add(new ReportChip(null, string.Empty, load.RowCount.ToString(UiStrings.CountFormat(), System.Globalization.CultureInfo.CurrentCulture) + UiStrings.RowsSuffix(), ReportChipTone.Neutral));
@@ -574,7 +574,7 @@ namespace ItemEditor
                 }
                 StandardGridPrintExportService.ReportTemplate template = ChooseShareTemplate(controlHeld);
                 // Cancel in the template dialog aborts before any file is written.
-                if (template == StandardGridPrintExportService.ReportTemplate.Cancel) return;
+                if (template == StandardGridPrintExportService.ReportTemplate.None) return;
                 // CreateDirectory does nothing if the folder already exists.
                 string tempFolder = Path.Combine(Path.GetTempPath(), UiStrings.TempFolderName(), UiStrings.AccountStatementTempFolderName());
                 Directory.CreateDirectory(tempFolder);

@@ -500,8 +500,8 @@ namespace ItemEditor
             // unit only when exactly one row is marked IsBase; with zero or several base rows
             // packUnit is null and both pack cost and fallback price become 0.
             ItemEditorUnitRow? packUnit = _unitRows.FirstOrDefault(x => x.ItemUnitId == bundle.ParentItemUnitId)
-                ?? (_unitRows.Count(x => x.IsBase) == 1
-                    ? _unitRows.First(x => x.IsBase)
+                ?? (_unitRows.Count(x => x.UnitFactor == 1m) == 1
+                    ? _unitRows.First(x => x.UnitFactor == 1m)
                     : null);
 
             // Negative purchase prices are clamped to 0. A zero result then falls back to
