@@ -23,7 +23,7 @@ namespace ItemEditor
             // The selected recipe wins. With no selection it falls back to the first active
             // recipe, so the summary still shows something.
             ItemEditorCompositionVm aw = _compositionsGrid?.SelectedItem as ItemEditorCompositionVm ??
-                _compositionVms.FirstOrDefault(X => X.RowState != ItemEditRowState.Deleted && X.Mode == ItemCompositionMode.Recipe);
+                _compositionVms.FirstOrDefault(X => X.IsActive && X.Mode == ItemCompositionMode.Recipe);
 
             // An empty or missing recipe clears the summary and hides the sync button before
             // returning. Nothing is written to any unit row.
