@@ -215,6 +215,12 @@ namespace ItemCatalog.Views
         private async void ExportCheckedPdf() { await SaveExportAsync(DaqiqExportFormat.Pdf, DaqiqExportRange.Checked); }
         private async void DeleteSelectedProducts() { await DeleteChecked(); }
 
+        /// <summary>Reloads the current page of the catalog.</summary>
+        internal System.Threading.Tasks.Task ReloadAsync() { return ReloadCatalogAsync(); }
+
+        /// <summary>A new store starts the catalog at its first page.</summary>
+        private System.Threading.Tasks.Task LoadCatalogAsync() { return LoadPageAsync(0); }
+
         // A left click opens the button's context menu at the button.
         private void TogglePrintMenu() { OpenContextMenuAt(_btnPrint); }
         private void ToggleExportMenu() { OpenContextMenuAt(_btnExport); }
