@@ -1143,3 +1143,33 @@ namespace RalveDor.AppForms.Attachments
         }
     }
 }
+
+namespace RalveDor.Classes
+{
+    using System.Threading.Tasks;
+    using RalveDor.Models;
+
+    /// <summary>Opens the attachments window for a document and tells the caller what to do next.</summary>
+    public static class DocumentAttachmentDialogHelper
+    {
+        public const string ResultCancel = "Cancel";
+        public const string ResultNeedSave = "NeedSave";
+        public const string ResultDone = "Done";
+
+        /// <summary>
+        /// A document with neither an id nor a pending token cannot hold attachments yet, so the
+        /// caller must save it first (NeedSave). Otherwise the window is shown modally and Done
+        /// comes back once it is closed; no context gives Cancel.
+        /// </summary>
+        public static Task<string> ShowAndGetResultAsync(DocumentAttachmentContext context, DocumentAttachmentService service)
+        {
+            if (context == null) return Task.FromResult(ResultCancel);
+            if (context.SourceDocID <= 0 && string.IsNullOrWhiteSpace(context.PendingToken)) return Task.FromResult(ResultNeedSave);
+            using (var window = new RalveDor.AppForms.Attachments.FrmDocumentAttachments(context))
+            {
+                window.ShowDialog();
+            }
+            return Task.FromResult(ResultDone);
+        }
+    }
+}
