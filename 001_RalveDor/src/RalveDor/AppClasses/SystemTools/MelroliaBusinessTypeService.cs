@@ -17,6 +17,9 @@ namespace RalveDor.AppClasses.SystemTools
 {
     public static partial class MelroliaBusinessTypeService
     {
+        /// <summary>The sector group of the measure units.</summary>
+        public const string GroupKeyMeasures = "measure.units";
+
         /// <summary>
         /// Guards _cached, the installments cache pair and TypeInvalidators. The invalidators
         /// themselves run outside it.
