@@ -391,6 +391,9 @@ namespace RalveDor.AppForms.Settings
         public void InitializeSurface()
         {
             int selected = _tabs.SelectedIndex;
+            // The shared columns panel is let go by the previous build before it is placed again.
+            if (_columns.Parent is ContentControl previousHost) previousHost.Content = null;
+            else (_columns.Parent as Panel)?.Children.Remove(_columns);
             _tabs = new TabControl();
             _restaurantPrinterCombos.Clear();
             _matrixRows.Clear();
@@ -409,6 +412,8 @@ namespace RalveDor.AppForms.Settings
             });
 
             var root = new DockPanel();
+            // A rebuild moves the toast from the previous root to the new one.
+            (_toast.Root.Parent as Panel)?.Children.Remove(_toast.Root);
             DockPanel.SetDock(_toast.Root, Dock.Top);
             root.Children.Add(_toast.Root);
             root.Children.Add(_tabs);
