@@ -97,7 +97,7 @@ namespace RalveDor.AppReports.Accounts
                     r.NonOperatingAdjustment -= fxCashNet;
 
                     r.NonOperatingAdjustment -= group
-                        .Where(l => CashFlowClassifierService.IsFxGainLoss(l.AccountName))
+                        .Where(l => ctx.FxAccountIds.Contains(l.AccountId))
                         .Sum(l => l.Debit - l.Credit);
                     continue;
                 }
@@ -107,7 +107,7 @@ namespace RalveDor.AppReports.Accounts
                 if (!hasCash)
                 {
                     r.NonOperatingAdjustment -= group
-                        .Where(l => CashFlowClassifierService.IsFxGainLoss(l.AccountName))
+                        .Where(l => ctx.FxAccountIds.Contains(l.AccountId))
                         .Sum(l => l.Debit - l.Credit);
                     continue;
                 }

@@ -47,7 +47,7 @@ namespace RalveDor.AppReports.Accounts
             if (snapshot.close.Count == 0 && snapshot.open.Count == 0)
             {
                 rows.Add(new MatrixDisclosureRow { Description = "لا توجد بيانات.", SortOrder = ++snapshot.sort, RowType = MatrixDisclosureRowTypes.DataRow });
-                return MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+                return MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             }
 
             decimal Revenue(ProjectLedgerFigures row) => row.ContractRevenue;
@@ -85,7 +85,7 @@ namespace RalveDor.AppReports.Accounts
             rows.Add(CreateAmountRow("تمرير الربح المضاف كإيراد", currentMargin, MatrixDisclosureRowTypes.DataRow, ref snapshot));
             rows.Add(CreateAmountRow("تكاليف العقود المتكبدة", currentCost, MatrixDisclosureRowTypes.DataRow, ref snapshot));
 
-            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             result.ExtendedProperties["accounts.round.opening.date"] = FormatAsOfLabel(openDate);
             result.ExtendedProperties["accounts.round.closing.date"] = FormatAsOfLabel(closeDate);
             result.ExtendedProperties["accounts.visual.profile"] = "الإيرادات";
@@ -130,7 +130,7 @@ namespace RalveDor.AppReports.Accounts
             if (currentFigures.Count == 0 && previousFigures.Count == 0 && currentRevenue == 0m && previousRevenue == 0m)
             {
                 rows.Add(new MatrixDisclosureRow { Description = "لا توجد عقود.", SortOrder = ++sort, RowType = MatrixDisclosureRowTypes.DataRow });
-                return MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+                return MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             }
 
             rows.Add(CreateHeaderRow(ref sort, "جدول النتائج — بيان الدخل"));
@@ -178,7 +178,7 @@ namespace RalveDor.AppReports.Accounts
                 new[] { MakeValueEntry("الفترة الحالية", currentResults),
                         MakeValueEntry("الفترة المقارنة", previousResults) }));
 
-            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             result.ExtendedProperties["accounts.round.current.date"] = "تاريخ الفترة الحالية: " + MelroliaFormats.FormatDate(currentAsOfDate.Date);
             if (hasComparison)
             {
@@ -250,7 +250,7 @@ namespace RalveDor.AppReports.Accounts
             if (projects.Count == 0)
             {
                 rows.Add(new MatrixDisclosureRow { Description = "لا توجد التزامات أداء متبقية.", SortOrder = ++sort, RowType = MatrixDisclosureRowTypes.DataRow });
-                return MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+                return MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             }
 
             decimal totalRemaining = 0m, lt1 = 0m, s1to2 = 0m, gt2 = 0m, undated = 0m;
@@ -295,7 +295,7 @@ namespace RalveDor.AppReports.Accounts
                         MakeValueEntry("سنة إلى سنتين", s1to2), MakeValueEntry("أكثر من سنتين", gt2),
                         MakeValueEntry("غير محدد المدة", undated) }));
 
-            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             result.ExtendedProperties["accounts.visual.profile"] = "الإيرادات المطابقة";
             return result;
         }
@@ -377,7 +377,7 @@ namespace RalveDor.AppReports.Accounts
                         MakeValueEntry("المستخدم", totalUtilized), MakeValueEntry("الرصيد الختامي", totalClosing),
                         MakeValueEntry("الإجمالي", totalReleased) }));
 
-            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, 1);
+            var result = MatrixDisclosureDataTableFactory.ToDataTable(rows, headers, Localization2.UiStrings.ddB());
             result.ExtendedProperties["accounts.round.opening.date"] = "كما في " + FormatAsOfLabel(yearStart.AddDays(-1));
             result.ExtendedProperties["accounts.round.closing.date"] = "كما في " + FormatAsOfLabel(asOfDate);
             result.ExtendedProperties["accounts.visual.profile"] = "المخصصات";

@@ -366,7 +366,7 @@ namespace RalveDor.AppReports.Common
                             var dt = ds.Dt;
                             string title = definition.DisplayName;
                             progress?.Invoke(UiStrings.Dkk() + title + UiStrings.CuO());
-                            RunPackagePart(res, issues, title, () => AddDisclosureSheet(wb, definition, dt, fyStart, fyEnd, template));
+                            RunPackagePart(res, issues, title, () => AddDisclosureSheet(wb, definition, dt, fyStart, fyEnd, template, options, companyName));
                         }
                     }
 
