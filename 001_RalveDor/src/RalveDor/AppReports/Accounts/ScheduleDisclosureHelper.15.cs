@@ -9,18 +9,16 @@ namespace RalveDor.AppReports.Accounts
     public sealed partial class ScheduleDisclosureHelper
     {
         /// <summary>
-        /// Splits the movement of a credit-natural schedule line. Opening and closing come from the
-        /// ledger; the bucketed debits less bucketed credits are the reversal; the rest of the
-        /// movement is an addition when it raises the balance and a use when it lowers it, so
-        /// opening + additions - uses - reversals = closing always holds.
+        /// Splits the movement of a credit-natural schedule line the way the asset impairment block
+        /// reads the tuple: credits (Item3 + Item5) are additions, ordinary debits (Item2) are uses,
+        /// and debits under the bucket condition (Item4, the reversal family) are reversals. So
+        /// opening + additions - uses - reversals = closing.
         /// </summary>
         private static (decimal opening, decimal added, decimal used, decimal reversed, decimal closing) SplitCreditMovement(
             Dictionary<string, AccountBalance2> moves, IEnumerable<string> prefixes)
         {
             var sums = SumBalances(moves, prefixes, BalanceBasis.CreditNatural);
-            decimal reversed = sums.debit + sums.counterDebit - sums.credit - sums.counterCredit;
-            decimal other = sums.closeRaw - sums.openRaw + reversed;
-            return (sums.openRaw, other > 0m ? other : 0m, other < 0m ? -other : 0m, reversed, sums.closeRaw);
+            return (sums.openRaw, sums.credit + sums.counterCredit, sums.debit, sums.counterDebit, sums.closeRaw);
         }
 
         private static bool IsUncovered(string code, string[] covered)
