@@ -46,7 +46,7 @@ namespace RalveDor.AppForms.CashFlow
         /// new derived bucket here too. Lookups ignore case, and callers also upper-case their
         /// input first.
         /// </summary>
-        private static readonly HashSet<string> KnownStatementBuckets = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly HashSet<string> KnownStatementBuckets = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             UiStrings.BI(), UiStrings.Bh(), UiStrings.bj(), UiStrings.BJ(), UiStrings.Bi(),
             UiStrings.BD(), UiStrings.Bc(), UiStrings.Bg(), UiStrings.BV(), UiStrings.aQ(),
@@ -1389,7 +1389,7 @@ namespace RalveDor.AppForms.CashFlow
         /// <summary>
         /// Statement-line bucket for a row, chosen by section, account-code prefix and entry direction.
         /// </summary>
-        private static string CanonicalStatementLineBucket(int section, string accountCode, bool isDebitDirection)
+        internal static string CanonicalStatementLineBucket(int section, string accountCode, bool isDebitDirection)
         {
             string code = (accountCode ?? string.Empty).Trim();
             // Only 2 and 3 get their own branches; 1 and any other section value fall to the

@@ -1,6 +1,7 @@
 using System.Windows;
 using AiTopicModels;
 using RalveDor.AppForms.Settings;
+using RalveDor.Classes;
 using Localization2;
 
 namespace RalveDor.AppForms.CashFlow
@@ -8,6 +9,8 @@ namespace RalveDor.AppForms.CashFlow
     public sealed class FrmCashFlowReviewWpfHost : SettingsSectionHostBase
     {
         private CashFlowReviewView _surface;
+        /// <summary>The application's alert service, which the review view shows its messages through.</summary>
+        private readonly ClsMain _dialogService = ClsMain.Instance;
 
         protected override string PermissionKey => UiStrings.CashFlowPermissionKey();
         protected override string TitleText => UiStrings.CashFlowTitle();
