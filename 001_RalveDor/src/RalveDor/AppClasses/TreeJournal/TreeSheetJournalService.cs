@@ -4,10 +4,12 @@ using System.Data;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using App;
 using RalveDor.AppClasses.Accounts.Chart;
 using RalveDor.Classes;
 using RalveDor.Models;
+using RalveDor.Permission;
 using MySql.Data.MySqlClient;
 
 namespace RalveDor.AppClasses.TreeJournal;
@@ -875,5 +877,82 @@ public sealed class TreeSheetJournalService
 			return true;
 		}
 		return TryEvaluateAmount(s.Replace(Localization2.UiStrings.xu(), string.Empty).Replace(Localization2.UiStrings.TR(), string.Empty).Trim(), out var _, out var _);
+	}
+
+	/// <summary>
+	/// A line note as it is stored: trimmed, and never null (the tree nodes keep blank notes as
+	/// empty text, and the save writes the trimmed note).
+	/// </summary>
+	public static string NormalizeNoteForPersistence(string note)
+	{
+		return (note ?? string.Empty).Trim();
+	}
+
+	/// <summary>
+	/// Posts the tree-sheet rows (Id = account id, Debit, Credit, Notes, CostCenterId) as one
+	/// journal entry through Regs.PostFromLines
+	/// in one transaction, as the surface posts its other entries. Returns the new head id.
+	/// The caller passes no head id, so an edit is posted as a new entry; the edit flag only
+	/// feeds the status rule.
+	/// </summary>
+	public static Task<int> SaveRegAsync(int fiscalYearId, DateTime regDate, string notes, IEnumerable<object> rows, int currencyId, decimal exchangeRate, bool isEditMode, bool saveAsDraft)
+	{
+		List<Regs.RegPostingLine> lines = BuildPostingLines(rows, notes, currencyId, exchangeRate, out bool foreignEntry, out int baseCurrencyId);
+		return Task.Run(() => PostLines(fiscalYearId, regDate, notes, lines, foreignEntry ? currencyId : baseCurrencyId, baseCurrencyId, foreignEntry ? exchangeRate : 1m, isEditMode, saveAsDraft));
+	}
+
+	/// <summary>
+	/// The rows as posting lines. Amounts of a foreign entry are converted at the rate (rounded
+	/// to 6 places, as the surface rounds them) and kept as foreign amounts; a row's blank note
+	/// takes the header notes.
+	/// </summary>
+	internal static List<Regs.RegPostingLine> BuildPostingLines(IEnumerable<object> rows, string notes, int currencyId, decimal exchangeRate, out bool foreignEntry, out int baseCurrencyId)
+	{
+		baseCurrencyId = new MultiCurrencyUiService(new DatabaseAccess()).GetBaseCurrencyId();
+		// The surface's rule: foreign only when both ids are positive and they differ.
+		foreignEntry = currencyId > 0 && baseCurrencyId > 0 && currencyId != baseCurrencyId;
+		decimal rate = foreignEntry ? exchangeRate : 1m;
+		var lines = new List<Regs.RegPostingLine>();
+		int lineNo = 1;
+		foreach (object row in rows ?? Enumerable.Empty<object>())
+		{
+			decimal debit = Convert.ToDecimal(RowValue(row, "Debit") ?? 0m);
+			decimal credit = Convert.ToDecimal(RowValue(row, "Credit") ?? 0m);
+			string note = NormalizeNoteForPersistence(Convert.ToString(RowValue(row, "Notes")));
+			lines.Add(new Regs.RegPostingLine
+			{
+				AccID = Convert.ToInt32(RowValue(row, "Id")),
+				Debit = foreignEntry ? Math.Round(debit * rate, 6, MidpointRounding.AwayFromZero) : debit,
+				Credit = foreignEntry ? Math.Round(credit * rate, 6, MidpointRounding.AwayFromZero) : credit,
+				DebitFC = foreignEntry ? debit : (decimal?)null,
+				CreditFC = foreignEntry ? credit : (decimal?)null,
+				CurrencyID = foreignEntry ? currencyId : (int?)null,
+				BaseCurrencyID = baseCurrencyId,
+				ExchangeRate = rate,
+				Notes = note.Length > 0 ? note : notes,
+				LineNo = lineNo++,
+				CostCenterID = RowValue(row, "CostCenterId") as int?
+			});
+		}
+		return lines;
+	}
+
+	/// <summary>One entry of type 1 (the manual journal type whose save reaches these calls) from the lines, in one transaction.</summary>
+	internal static int PostLines(int fiscalYearId, DateTime regDate, string notes, List<Regs.RegPostingLine> lines, int currencyId, int baseCurrencyId, decimal exchangeRate, bool isEditMode, bool saveAsDraft)
+	{
+		PermissionRecord pr = PermissionService.For(Localization2.UiStrings.RI());
+		string status = ManualJournalDraftPolicy.ResolveStatusForSave(null, isEditMode, pr != null && pr.CanPost, saveAsDraft);
+		int headId = 0;
+		new DatabaseAccess().InTransaction((connection, transaction) =>
+		{
+			headId = new Regs().PostFromLines(ClsMain.Instance.GetRefCode(), 1, notes, status, AppSettings2.Default.CurrentUserID, fiscalYearId, null, regDate, lines, false, transaction,
+				currencyId, baseCurrencyId, exchangeRate, regDate, Localization2.UiStrings.bPY(), null, null, false, Localization2.UiStrings.nV(), null);
+		});
+		return headId;
+	}
+
+	private static object RowValue(object row, string name)
+	{
+		return row?.GetType().GetProperty(name)?.GetValue(row, null);
 	}
 }
