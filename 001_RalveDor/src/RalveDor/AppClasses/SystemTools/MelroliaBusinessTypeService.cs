@@ -1361,7 +1361,6 @@ namespace RalveDor.AppClasses.SystemTools
         /// visible. Any other group is visible only when the merged selection contains it.
         /// </summary>
         /// <summary>The group key of the measure (size/pack) features, as IsSectorGroupVisible tests it.</summary>
-        public const string GroupKeyMeasures = "measure.units";
 
         public static bool IsSectorGroupVisible(string navGroupKey)
         {
