@@ -200,6 +200,9 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
+        /// <summary>Head of the item-unit conversion query; the SQL text is not part of the source, so it holds its own name.</summary>
+        private static string SelectConversion(bool includeInactive) => nameof(SelectConversion);
+
         private static class TemplatePaths
         {
             public const string InvoiceEnglish = nameof(InvoiceEnglish);

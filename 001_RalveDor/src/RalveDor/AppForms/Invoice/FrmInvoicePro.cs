@@ -933,6 +933,9 @@ namespace RalveDor.AppForms.Invoice
 
         private void OpenInlineCreateFromToolbarFromWpf() => HeaderRelay.InsertInvoiceRow();
 
+        /// <summary>The open account flyout follows a newly chosen account.</summary>
+        private System.Threading.Tasks.Task OpenFlyoutAsync() => LoadAccountDetailsAsync(SafeConvert.ToInt(accountLookup.EditValue));
+
         /// <summary>The header's picker button opens the item picker for several items.</summary>
         private void OpenPickItemsFromWpf() => OpenItemPicker(true);
 
