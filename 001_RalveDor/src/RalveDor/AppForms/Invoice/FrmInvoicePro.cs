@@ -936,6 +936,9 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>The open account flyout follows a newly chosen account.</summary>
         private System.Threading.Tasks.Task OpenFlyoutAsync() => LoadAccountDetailsAsync(SafeConvert.ToInt(accountLookup.EditValue));
 
+        /// <summary>A shortcut badge of the footer shows the screen's help panel.</summary>
+        private void ShowShortcutHelp(string key) => _helpFlyout.Show(BuildHelpContent());
+
         /// <summary>The header's picker button opens the item picker for several items.</summary>
         private void OpenPickItemsFromWpf() => OpenItemPicker(true);
 
