@@ -587,7 +587,7 @@ namespace RalveDor.AppForms.Invoice
             _headerWpfSurface.ItemBarcodeKeyDown += OnItemBarcodeKeyDownFromWpf;
             _headerWpfSurface.QuantityShortcutRequested += begin => BeginQuantityShortcutFromWpf(begin);
             _headerWpfSurface.ItemLiveSearchRequested += query => ApplyItemBarcodeLiveSearch(query);
-            _headerWpfSurface.MeasureCalculatorClicked += () => OpenMeasureCalculatorRatioDialog();
+            _headerWpfSurface.MeasureCalculatorClicked += () => OpenMeasureCalculator();
             _headerWpfSurface.CalculatorRequested += OpenPosCalculator;
             _headerWpfSurface.VirtualKeyboardRequested += () => OpenPosCalculator();
             _headerWpfSurface.AccountDetailsRequested += ToggleAccountFlyout;
@@ -692,8 +692,8 @@ namespace RalveDor.AppForms.Invoice
             _bottomWpfSurface.ChkPrint.Unchecked += (_, __) => { chkPrint.Checked = false; AutoSave(); };
             if (_bottomWpfSurface.ChkShareWhatsApp != null)
             {
-                _bottomWpfSurface.ChkShareWhatsApp.Checked += (_, __) => { _syncingToWpf = true; chkShareWhatsApp.Checked = true; _syncingToWpf = false; AutoSave(); };
-                _bottomWpfSurface.ChkShareWhatsApp.Unchecked += (_, __) => { _syncingToWpf = true; chkShareWhatsApp.Checked = false; _syncingToWpf = false; AutoSave(); };
+                _bottomWpfSurface.ChkShareWhatsApp.Checked += (_, __) => { _syncingToWpf = true; _chkShareWhatsApp.Checked = true; _syncingToWpf = false; AutoSave(); };
+                _bottomWpfSurface.ChkShareWhatsApp.Unchecked += (_, __) => { _syncingToWpf = true; _chkShareWhatsApp.Checked = false; _syncingToWpf = false; AutoSave(); };
             }
             _bottomWpfSurface.ChkQuickCash.Checked += (_, __) => { chkQuickCash.Checked = true; UpdateQuickCashState(true); AutoSave(); };
             _bottomWpfSurface.ChkQuickCash.Unchecked += (_, __) => { chkQuickCash.Checked = false; UpdateQuickCashState(false); AutoSave(); };
@@ -701,7 +701,7 @@ namespace RalveDor.AppForms.Invoice
 
             spTotalInvoice.EditValueChanged += (_, __) => CalculateValues();
             spPrevBalance.EditValueChanged += (_, __) => CalculateValues();
-            accountLookup.EditValueChanged += (_, __) => { RefreshSelectedAccount(); AutoSave(); };
+            accountLookup.EditValueChanged += (_, __) => { RefreshAccountOnSelection(); AutoSave(); };
             LkpStore.EditValueChanged += (_, __) => AutoSave();
             // The new pay type is applied first, then the host height is queued, and then the
             // invoice is autosaved.
