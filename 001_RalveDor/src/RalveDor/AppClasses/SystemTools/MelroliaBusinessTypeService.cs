@@ -1360,9 +1360,6 @@ namespace RalveDor.AppClasses.SystemTools
         /// and warranty have rules of their own. A group that no definition declares is always
         /// visible. Any other group is visible only when the merged selection contains it.
         /// </summary>
-        /// <summary>The group key of the measure (size/pack) features, as IsSectorGroupVisible tests it.</summary>
-        public const string GroupKeyMeasures = "measure.units";
-
         public static bool IsSectorGroupVisible(string navGroupKey)
         {
             if (string.IsNullOrWhiteSpace(navGroupKey))
