@@ -85,18 +85,6 @@ namespace RalveDor.AppForms.DashBorad
             }
         }
 
-        protected override async void OnShown(EventArgs e)
-        {
-            base.OnShown(e);
-
-            if (MelroliaErrorHandling.IsDesignTime(this)) return;
-
-            // _loadedOnce is set only after the first load finishes. Until then, OnFilterChanged
-            // ignores every change.
-            await InitializeAsync();
-            _loadedOnce = true;
-        }
-
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             // Cancels any running load so its result is not applied to controls that are closing.
@@ -253,96 +241,6 @@ namespace RalveDor.AppForms.DashBorad
             }
 
             await RefreshAsync(true);
-        }
-
-        private async Task RefreshAsync(bool forceRefresh)
-        {
-            // The tab is read before the await. If the user switches tabs mid-load, the result
-            // still goes to this tab.
-            DashboardTabCode tabCode = GetSelectedTabCode();
-            // Cancels and disposes the previous load's source. That load then fails the
-            // IsCurrentRequest or cancellation checks and discards its result.
-            CancelLoads();
-            CancellationTokenSource cts = new CancellationTokenSource();
-            _loadCts = cts;
-
-            DashboardTabLoadState state = _tabStates[tabCode];
-            XtraTabPage page = GetTabPage(tabCode);
-            // The returned version identifies this request. An older request that finishes later
-            // fails IsCurrentRequest and is dropped.
-            int requestVersion = state.BeginLoad();
-
-            if (page != null)
-            {
-                page.PageEnabled = true;
-                page.ShowCloseButton = DefaultBoolean.False;
-            }
-
-            try
-            {
-                DashboardDataService service = new DashboardDataService();
-                DashboardFilterDto filter = BuildFilter();
-                string cacheKey = BuildTabCacheKey(filter, tabCode);
-                object tabData;
-                bool fromCache;
-
-                // forceRefresh skips reading the cache, but a fresh result is still stored below.
-                if (!forceRefresh && _cache.TryGetValue(cacheKey, out tabData))
-                {
-                    fromCache = true;
-                }
-                else
-                {
-                    // Runs on the thread pool. If the token is cancelled before the task starts,
-                    // the await throws OperationCanceledException.
-                    tabData = await Task.Run(() => LoadTabData(service, tabCode, filter, cts.Token), cts.Token);
-                    fromCache = false;
-                }
-
-                if (cts.IsCancellationRequested) return;
-                if (!state.IsCurrentRequest(requestVersion)) return;
-                // Drops the result if the filters changed during the await. BuildFilter can throw
-                // here when the dates became inverted, which the general catch handles.
-                if (filter.CacheKey != BuildFilter().CacheKey) return;
-
-                // Results are cached only when freshly loaded, and only after all three staleness
-                // checks pass.
-                if (!fromCache)
-                {
-                    _cache[cacheKey] = tabData;
-                }
-
-                ApplyTabData(tabCode, tabData);
-                state.MarkLoaded(requestVersion, cacheKey);
-
-                // Debug.WriteLine is compiled only into DEBUG builds.
-                Debug.WriteLine("[Dashboard] " + tabCode + " fromCache=" + fromCache.ToString() + " elapsedMs=" + state.ElapsedMilliseconds.ToString());
-            }
-            catch (OperationCanceledException)
-            {
-            }
-            catch (Exception ex)
-            {
-                // A failure from a superseded or cancelled request is ignored so it cannot
-                // overwrite the newer request's state.
-                if (cts.IsCancellationRequested || !state.IsCurrentRequest(requestVersion)) return;
-
-                state.Fail(ex.Message);
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database, "FrmDashboardPlus.LoadTab", "تحميل قسم " + tabCode.ToString(), null, "LOAD_DASHBOARD_TAB_FAILED", null, null, null, MelroliaErrorSeverity.Error);
-
-                ShowTabError(tabCode, T("تعذر تحميل قسم ", "Não foi possível carregar a secção ") + GetTabDisplayName(tabCode), ex);
-            }
-            finally
-            {
-                // A newer RefreshAsync may already have put its own source in _loadCts. Only this
-                // call's source is cleared.
-                if (ReferenceEquals(_loadCts, cts))
-                {
-                    _loadCts = null;
-                }
-
-                cts.Dispose();
-            }
         }
 
         private object LoadTabData(DashboardDataService service, DashboardTabCode tabCode, DashboardFilterDto filter, CancellationToken cancellationToken)
