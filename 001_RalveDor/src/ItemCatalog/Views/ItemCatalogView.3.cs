@@ -31,8 +31,8 @@ namespace ItemCatalog.Views
         /// A missing permission service counts as no permission. Stock badges, balance, store and
         /// purchase price then stay hidden.
         /// </summary>
-        private static bool HasInventory => MainForm.ReadPermissionService?.HasPermission("Items", "Show_Item_Invintory") == true;
-        private static bool HasExpiry => MainForm.ReadPermissionService?.HasPermission("Items", "Item_expiry_date") == true;
+        private static bool HasInventory => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
+        private static bool HasExpiry => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsExpiryBatchesVisible();
 
         /// <summary>
         /// Builds one item card. Its border turns blue and thicker when the row is the current
@@ -45,6 +45,7 @@ namespace ItemCatalog.Views
             bool isCurrentSelected = _selectedRow != null && _selectedRow.Dto.ItemUnitId == vm.Dto.ItemUnitId;
             bool isChecked = vm.IsSelected;
 
+            var rowContext = new RowContext { row = vm, Owner = this };
             var card = new Border
             {
                 Background = Brushes.White,
@@ -132,7 +133,7 @@ namespace ItemCatalog.Views
                     Margin = new Thickness(0, 0, 4, 2), Cursor = Cursors.Hand, ToolTip = tooltipUnits,
                     Child = new TextBlock { Text = $"تعدد وحدات الصنف ({unitsCount})", FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(107, 33, 168)) }
                 };
-                multiBadge.MouseLeftButtonDown += BtnMultiUnits_Click;
+                multiBadge.MouseLeftButtonDown += rowContext.ToggleMoreDetails;
                 leftBadges.Children.Add(multiBadge);
             }
             // The alternate-barcode badge appears only for a positive count.
@@ -151,7 +152,7 @@ namespace ItemCatalog.Views
                     ToolTip = $"العدد الإجمالي للباركودات البديلة المعرفة لهذا الصنف: {altBarCount} باركودات للبحث السريع",
                     Child = new TextBlock { Text = $"أكواد بديلة ({altBarCount})", FontSize = 10.5, FontWeight = FontWeights.Bold, Foreground = new SolidColorBrush(Color.FromRgb(3, 105, 161)) }
                 };
-                altBarBadge.MouseLeftButtonDown += BtnAltBarcodes_Click;
+                altBarBadge.MouseLeftButtonDown += rowContext.ToggleMoreDetailsFromRow;
                 leftBadges.Children.Add(altBarBadge);
             }
 
@@ -191,7 +192,8 @@ namespace ItemCatalog.Views
                 Margin = new Thickness(0, 4, 0, 0),
                 ToolTip = "تحديد للطباعة أو الحذف"
             };
-            chkSelect.Click += ChkSelect_Click;
+            rowContext.chkSelect = chkSelect;
+            chkSelect.Click += rowContext.SelectRowOnChecked;
             rightPanel.Children.Add(moreDetailsBtn);
             rightPanel.Children.Add(chkSelect);
             Grid.SetColumn(rightPanel, 2);
@@ -228,7 +230,7 @@ namespace ItemCatalog.Views
             detailPanelFull.Visibility = vm.IsMoreExpanded ? Visibility.Visible : Visibility.Collapsed;
             root.Children.Add(detailPanelFull);
 
-            moreDetailsBtn.Click += BtnMoreDetails_Click;
+            moreDetailsBtn.Click += rowContext.ToggleMoreOnRouted;
             card.MouseLeftButtonDown += (s, e) =>
             {
                 // The full redraw runs only when the click moves the selection to a different item
@@ -236,7 +238,7 @@ namespace ItemCatalog.Views
                 if (_selectedRow == null || _selectedRow.Dto.ItemUnitId != vm.Dto.ItemUnitId)
                 {
                     _selectedRow = vm;
-                    RenderCards();
+                    RefreshCardView();
                 }
             };
 

@@ -142,13 +142,13 @@ namespace ItemCatalog.Views
 
             bool canAdd = !busy && (CurrentPermission != null && CurrentPermission.CanAdd);
 
-            PermissionRecord? quickAddPr = PermissionService.For(FrmItemsQuickAdd.FormName);
+            PermissionRecord? quickAddPr = PermissionService.For(nameof(FrmItemsQuickAdd));
             // Quick add is allowed by the catalog's own add permission or by the quick-add form's
             // separate permission record.
             bool quickAddVisible =
                 !busy && (canAdd || (quickAddPr != null && quickAddPr.CanAdd));
 
-            PermissionRecord? importPr = PermissionService.For(FrmItemsQuickImport.FormName);
+            PermissionRecord? importPr = PermissionService.For(FrmItemsQuickAddWpf.FormName);
             // Bulk import needs the catalog add permission, or view or add on the import form's
             // record.
             bool importBulkCellsOk =
@@ -196,7 +196,7 @@ namespace ItemCatalog.Views
             if (viewModel.IsBusy)
                 return;
 
-            PermissionRecord? importPr = PermissionService.For(FrmItemsQuickImport.FormName);
+            PermissionRecord? importPr = PermissionService.For(FrmItemsQuickAddWpf.FormName);
             bool canOpen =
                 importPr != null && (importPr.CanView || importPr.CanAdd) ||
                 CurrentPermission != null && CurrentPermission.CanAdd;
@@ -386,7 +386,7 @@ namespace ItemCatalog.Views
             _detailsPanel.Children.Clear();
             _detailsStatus.Text = "جارٍ تحميل تفاصيل الصنف…";
 
-            var dto = await CatalogDbLoader.LoadInspectorByUnitAsync(row.Dto.ItemUnitId).ConfigureAwait(false);
+            var dto = await new ItemCatalogReadService().GetInspectorAsync(row.Dto.ItemId, row.Dto.ItemUnitId, viewModel.StoreId, viewModel.BuildFieldAccess(CurrentPermission), System.Threading.CancellationToken.None).ConfigureAwait(false);
             
             // The check runs right after the await. It covers selections made while the load was
             // pending, as well as cases where ToggleDetails re-triggered the load.

@@ -49,7 +49,7 @@ namespace ItemCatalog.Views
         private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Button states follow only the busy flag. Other property changes are ignored.
-            if (e.PropertyName == nameof(ItemsCatalogViewModel.IsBusy))
+            if (e.PropertyName == nameof(ItemCatalogViewModel.IsBusy))
             {
                 UpdateButtonStates();
             }

@@ -230,7 +230,7 @@ namespace ItemCatalog.Views
 
             internal async void ExportAllExcelClick(object _, RoutedEventArgs __)
             {
-                await owner.ExportClickedRangeAsync(DaqiqExportRange.AllMatches);
+                await owner.ExportRangeAsync(DaqiqExportRange.AllMatches);
             }
 
             internal void OpenExportMenu(object _, RoutedEventArgs __)

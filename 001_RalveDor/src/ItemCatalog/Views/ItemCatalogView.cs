@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -24,7 +25,7 @@ namespace ItemCatalog.Views
         /// The first read stores the result in _pr, and later reads reuse it until _pr is cleared.
         /// The username is therefore captured at that first access.
         /// </summary>
-        private PermissionRecord CurrentPermission => _pr ??= PermissionService.For(WpfViewOpeners.CurrentUsername);
+        private PermissionRecord CurrentPermission => _pr ??= PermissionService.For(nameof(RalveDor.AppForms.Items.FrmItemsWpfHost));
 
         // Product-level mode gates (not permissions—business-type visibility).
 
@@ -172,7 +173,7 @@ namespace ItemCatalog.Views
                 VerticalAlignment  = VerticalAlignment.Center,
             };
             var dismissBtn = FormKit.OutlineActionButton(UiText.Dismiss, 110, danger: false);
-            dismissBtn.Click += OnLoaded;
+            dismissBtn.Click += async (_, _) => await InitializeAsync();
             var errorInner = new DockPanel();
             DockPanel.SetDock(dismissBtn, Dock.Left);
             errorInner.Children.Add(dismissBtn);
@@ -334,7 +335,7 @@ namespace ItemCatalog.Views
             };
             // Both view buttons call OnToggleViewMode with the target mode, true for cards and
             // false for table.
-            _btnViewCards.Click += (_, _) => OnToggleViewMode(true);
+            _btnViewCards.Click += async (_, _) => await ApplyViewModeAsync(true);
 
             _btnViewTable = new Button
             {
@@ -345,7 +346,7 @@ namespace ItemCatalog.Views
                 ToolTip = UiText.TableView,
                 Margin = new Thickness(0, 0, 1, 0),
             };
-            _btnViewTable.Click += (_, _) => OnToggleViewMode(false);
+            _btnViewTable.Click += async (_, _) => await ApplyViewModeAsync(false);
 
             _btnPrint = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Print, 0, false), new Thickness(0, 0, 3, 0));
             // The menu opens in its own popup rather than inside this control's tree, so
@@ -380,7 +381,7 @@ namespace ItemCatalog.Views
             var miPdfChecked = new MenuItem { Header = UiText.PdfChecked };
             miPdfChecked.Click += (_, _) => ExportCheckedPdf();
             var miSettings = new MenuItem { Header = UiText.ExportSettings };
-            miSettings.Click += (_, _) => OpenExportSettings();
+            miSettings.Click += async (_, _) => await ExportRangeAsync(MelroliaExportRange.CurrentPage);
             exportMenu.Items.Add(miExportVisible);
             exportMenu.Items.Add(miExportAll);
             exportMenu.Items.Add(miExcelChecked);
@@ -400,9 +401,9 @@ namespace ItemCatalog.Views
 
             // This has a zero margin because it is the last button in its row.
             var btnHelp = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Help, 0, false), new Thickness(0));
-            btnHelp.Click += (_, _) => ScreenHelpWindow.ShowForScreen(UiText.GuideTitle, UiText.GuideMessage);
+            btnHelp.Click += (_, _) => MelroliaScreenGuideWindow.ShowForKey(UiText.GuideTitle, this, UiText.GuideMessage);
             var btnScreenGuide = MelroliaScreenGuideWindow.CreateGuideButton(
-                MelroliaScreenGuideRegistry.ItemCatalog.Title,
+                DaqiqScreenGuideCatalog.Resolve(Localization2.UiStrings.aGM()).Title,
                 UiText.ScreenGuideButton,
                 MelroliaScreenGuideWindow.ShowForItemCatalog,
                 30);
@@ -447,7 +448,7 @@ namespace ItemCatalog.Views
                 new SolidColorBrush(Color.FromRgb(29, 78, 216)),
                 System.Windows.Media.Brushes.White,
                 7);
-            _btnNew.Click += (_, _) => OnCreateNewItem();
+            _btnNew.Click += (_, _) => AddNewItem();
 
             _btnQuickAddPopup = new Button
             {
@@ -464,7 +465,7 @@ namespace ItemCatalog.Views
                 new SolidColorBrush(Color.FromRgb(219, 234, 254)),
                 new SolidColorBrush(Color.FromRgb(29, 78, 216)),
                 7);
-            _btnQuickAddPopup.Click += (_, _) => OnQuickAddFromPopup();
+            _btnQuickAddPopup.Click += async (_, _) => await QuickAddItemAsync();
 
             _btnBulkQuickImport = new Button
             {
@@ -481,7 +482,7 @@ namespace ItemCatalog.Views
                 new SolidColorBrush(Color.FromRgb(209, 250, 229)),
                 new SolidColorBrush(Color.FromRgb(5, 150, 105)),
                 7);
-            _btnBulkQuickImport.Click += (_, _) => OnBulkQuickImportAction();
+            _btnBulkQuickImport.Click += (_, _) => OpenQuickAdd();
 
             // HasInventory is read once so that bulk import and movements always agree on
             // visibility. That visibility is fixed when the toolbar is built.
@@ -490,7 +491,7 @@ namespace ItemCatalog.Views
 
             _btnEdit = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Edit, 0, false), new Thickness(0, 0, 3, 0));
             // Edit does not open a separate editor. It goes through TryOpenInspector.
-            _btnEdit.Click += (_, _) => TryOpenInspector();
+            _btnEdit.Click += (_, _) => EditSelectedItem();
 
             _btnDetails = StyleToolbarButton(FormKit.OutlineActionButton(UiText.DetailsBtn, 0, false), new Thickness(0, 0, 3, 0));
             _btnDetails.ToolTip = UiText.DetailsTooltip;
@@ -498,7 +499,7 @@ namespace ItemCatalog.Views
 
             _btnMovement = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Movements, 0, false), new Thickness(0, 0, 1, 0));
             _btnMovement.Visibility = hasInv ? Visibility.Visible : Visibility.Collapsed;
-            _btnMovement.Click += (_, _) => TryNavigateStockMovement();
+            _btnMovement.Click += (_, _) => OpenSelectedMovement();
 
             _btnDelete = StyleToolbarButton(FormKit.OutlineActionButton(UiText.Delete, 0, danger: true), new Thickness(0, 0, 3, 0));
             _btnDelete.ToolTip = UiText.DeleteTooltip;
@@ -506,7 +507,7 @@ namespace ItemCatalog.Views
 
             _btnSelectAll = StyleToolbarButton(FormKit.OutlineActionButton(UiText.StockTakeSelectAllRows, 0, false), new Thickness(0));
             _btnSelectAll.ToolTip = UiText.SelectAllTooltip;
-            _btnSelectAll.Click += (_, _) => OnSelectAllPage();
+            _btnSelectAll.Click += (_, _) => SetAllRowsChecked(viewModel.Rows.Any(r => !r.IsSelected));
 
             leftPanel.Children.Add(_btnNew);
             leftPanel.Children.Add(_btnQuickAddPopup);

@@ -14,6 +14,8 @@ namespace RalveDor.AppForms.Items
         private ElementHost _host;
         private ItemsQuickAddWpfSurface _surface;
         public ItemsQuickAddWpfSurface Surface { get { return _surface; } }
+        /// <summary>The form Name its permissions are keyed by.</summary>
+        public const string FormName = "frmItemsQuickAddV02";
         public FrmItemsQuickAddWpf()
         {
             this.Text = "اضافة صنف سريعة 02";
