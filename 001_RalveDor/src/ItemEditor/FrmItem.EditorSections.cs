@@ -346,7 +346,7 @@ namespace ItemEditor
             System.Windows.Controls.Button btnRemove = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZm(), 110);
             btnRemove.Click += (s, e) => RemoveSelectedStore();
             System.Windows.Controls.Button btnFillReorder = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.IZN(), 140, true);
-            btnFillReorder.Click += (s, e) => FillReorderFromSale();
+            btnFillReorder.Click += StoreHandlers.OnAddStoreClick;
             toolbar.Children.Add(btnAdd);
             toolbar.Children.Add(CreateSpacer(8));
             toolbar.Children.Add(btnRemove);

@@ -90,7 +90,7 @@ namespace ItemEditor
             _msBody.Children.Add(baseField);
 
             _msFixBase = FormKit.PrimaryButton("تصحيح نسبة الطبقة للمقاس", 250);
-            _msFixBase.Click += (_, __) => FixPalletBase();
+            _msFixBase.Click += (_, __) => { _msInventoryBase.SelectedValue = 1; SaveUnitsAndPrices(true); };
             _msBody.Children.Add(_msFixBase);
 
             _msBody.Children.Add(grid);
@@ -115,7 +115,7 @@ namespace ItemEditor
             _msApply.ToolTip = "ضبط الوحدات من السعر";
             _msApply.Margin = new Thickness(4, 22, 4, 4);
             _msApply.VerticalAlignment = VerticalAlignment.Top;
-            _msApply.Click += (_, __) => ApplyFromPrices();
+            _msApply.Click += (_, __) => SaveUnitsAndPrices(true);
             Grid.SetColumn(_msApply, 2);
             bottom.Children.Add(_msApply);
             _msBody.Children.Add(bottom);
@@ -130,7 +130,7 @@ namespace ItemEditor
             _msConfirmPacks.Margin = new Thickness(4, 8, 4, 0);
             // Stays hidden until UpdateConfirmPacksButton decides otherwise.
             _msConfirmPacks.Visibility = Visibility.Collapsed;
-            _msConfirmPacks.Click += (_, __) => ConfirmPackMeasurements();
+            _msConfirmPacks.Click += (_, __) => ConfirmLegacyPacks();
             _msBody.Children.Add(_msConfirmPacks);
 
             _measureCard = CreateSectionCard("تعامل حجمي — البيع والشراء والجرد بالقياس لا بالقطعة", stack);

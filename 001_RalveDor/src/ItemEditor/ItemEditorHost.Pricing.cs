@@ -349,7 +349,7 @@ namespace ItemEditor
 
             void reload()
             {
-                var rows = Svc.SearchComponents(txt.Text ?? string.Empty);
+                var rows = SearchComponents(txt.Text ?? string.Empty);
 
                 countHint.Text = $"{rows.Rows.Count} نتيجة";
 
@@ -406,11 +406,12 @@ namespace ItemEditor
                 Margin = new Thickness(0, 4, 0, 6)
             };
 
+            ScaleGridHandlers scaleHandlers = new ScaleGridHandlers { Owner = this };
             Button btnAddScale = FormKit.OutlineActionButton("إضافة مستوى تسعير", 140);
-            btnAddScale.Click += delegate { AddScale(); };
+            btnAddScale.Click += scaleHandlers.OnAddScaleClick;
 
             Button btnDelScale = FormKit.OutlineActionButton("حذف المحدد", 140, danger: true);
-            btnDelScale.Click += delegate { DeleteScale(); };
+            btnDelScale.Click += scaleHandlers.OnRemoveScaleClick;
 
             bar.Children.Add(btnAddScale);
             bar.Children.Add(CreateSpacer(8));

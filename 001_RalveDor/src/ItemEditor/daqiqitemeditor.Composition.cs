@@ -139,7 +139,7 @@ namespace ItemEditor
             _bundleLinesGrid.Columns.Add(new DataGridCheckBoxColumn
             {
                 Header = "عنصر اختياري؟",
-                Binding = new Binding(nameof(ItemEditorCompositionLineVm.IsOptional))
+                Binding = new Binding(nameof(ItemEditorCompositionLineVm.IsFree))
                 {
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 },
@@ -324,7 +324,7 @@ namespace ItemEditor
             _compositionLinesGrid.Columns.Add(new DataGridCheckBoxColumn
             {
                 Header = "عنصر اختياري؟",
-                Binding = new Binding(nameof(ItemEditorCompositionLineVm.IsOptional))
+                Binding = new Binding(nameof(ItemEditorCompositionLineVm.IsFree))
                 {
                     UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged
                 },

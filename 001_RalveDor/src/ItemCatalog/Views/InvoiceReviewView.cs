@@ -1608,7 +1608,7 @@ namespace ItemCatalog.Views
             }
             try
             {
-                SettlementPrecheckDto precheck = await _vm.PlanBulkAllocateAsync(_vm.TasdedIds.ToList());
+                SettlementPrecheckDto precheck = await _vm.PrecheckSettlementAsync(_vm.TasdedIds.ToList());
                 if (!precheck.Ok) { _toast.Show(precheck.UserMessage, false); return; }
                 _navigation.OpenBatchSettlement(precheck.AccountId, precheck.AccountName, precheck.Invoices, null);
             }

@@ -300,10 +300,10 @@ namespace ItemCatalog.Views
         private async Task ExportRangeAsync(MelroliaExportRange clicked)
         {
             bool allResults;
-            WinDialog owner = this.OwnerWin32Window();
+            WinDialog owner = ExportDialogs.GetOwnerWindow(this);
             MelroliaExportFormat format;
             // A false result means the export was not resolved, so nothing is exported.
-            if (!MelroliaExportHelper.TryResolveExport(clicked, _viewModel.TotalCount, _viewModel.RowsPerPage, out allResults, owner, out format)) return;
+            if (!MelroliaExportHelper.TryResolveExport(clicked, _viewModel.TotalCount, RegReviewViewModel.PageSize, out allResults, owner, out format)) return;
             await ExportFormatAsync(allResults, owner, format);
         }
 

@@ -131,7 +131,7 @@ namespace ItemCatalog.Views
 
             internal async void ReloadAsync(object sender, RoutedEventArgs e)
             {
-                await Owner.SaveStateAsync();
+                await Owner.RefreshDataAsync();
             }
 
             internal void RaiseCloseRequested(object sender, RoutedEventArgs e)
@@ -194,7 +194,7 @@ namespace ItemCatalog.Views
 
             internal async void SaveAsync(object sender, RoutedEventArgs e)
             {
-                await Owner.LoadRowsAsync();
+                await Owner.MakePermanentAsync();
             }
 
             internal void OnTertiaryAction(object sender, RoutedEventArgs e)

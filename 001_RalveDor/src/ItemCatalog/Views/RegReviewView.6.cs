@@ -141,7 +141,7 @@ namespace ItemCatalog.Views
             {
                 // This runs on a worker thread so the UI stays responsive. Lookups are filled only
                 // after it finishes.
-                await System.Threading.Tasks.Task.Run<DataTable>(GetSubAccounts);
+                await System.Threading.Tasks.Task.Run<DataTable>(() => MelroliaLookupCacheService.GetAllSubAccountsUnfiltered(false));
                 ReloadLookups();
                 await ReloadCurrentPageAsync();
             }

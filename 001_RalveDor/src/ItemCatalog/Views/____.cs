@@ -200,6 +200,10 @@ namespace ItemCatalog.Views
         public System.Threading.Tasks.Task<DeleteRegsResultDto> DeleteRegsAsync(IReadOnlyList<RegDeleteTargetDto> targets) =>
             _commands.DeleteAsync(targets, CancellationToken.None);
 
+        /// <summary>The lines of one voucher, for the details card.</summary>
+        public System.Threading.Tasks.Task<RegLinesDto> LoadLinesAsync(int regHeadId) =>
+            _read.GetRegLinesAsync(regHeadId, CancellationToken.None);
+
         public System.Threading.Tasks.Task<MakePermanentResultDto> MakePermanentAsync(int regHeadId) =>
             _commands.MakePermanentAsync(regHeadId, CancellationToken.None);
 

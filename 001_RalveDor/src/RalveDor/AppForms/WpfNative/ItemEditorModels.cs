@@ -329,6 +329,21 @@ namespace RalveDor.AppForms.WpfNative
 
         public long CompositionId;
         public string HeaderNotes;
+
+        /// <summary>HeaderNotes as the bundles grid binds it (the note column).</summary>
+        public string BundleNote
+        {
+            get => HeaderNotes;
+            set
+            {
+                if (HeaderNotes != value)
+                {
+                    HeaderNotes = value;
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(BundleNote)));
+                    ChangedCallback?.Invoke();
+                }
+            }
+        }
         public Action ChangedCallback;
         public ObservableCollection<ItemEditorCompositionLineVm> Lines { get; } = new ObservableCollection<ItemEditorCompositionLineVm>();
 
