@@ -127,21 +127,21 @@ namespace RalveDor.AppForms.FiscalYears
                 {
                     foreach (Form ch in mdi.MdiChildren)
                     {
-                        if (ch is FrmClosingWpf c && !c.IsDisposed)
+                        if (ch is RptClosingPreview c && !c.IsDisposed)
                         {
                             c.BringToFront();
                             c.Activate();
-                            c.LoadFromFiscalYearPeriod(fyStart, fyEnd, openCloseAfterLoad: true);
+                            c.LoadFromFiscalYearPeriod(fyStart, fyEnd, isEmbedded: false);
                             return;
                         }
                     }
-                    var nf = new FrmClosingWpf();
+                    var nf = new RptClosingPreview();
                     // Loading is deferred to Shown so the period is applied once the window is
                     // displayed.
                     nf.Shown += (_, _) =>
                     {
                         if (nf.IsDisposed) return;
-                        nf.LoadFromFiscalYearPeriod(fyStart, fyEnd, openCloseAfterLoad: true);
+                        nf.LoadFromFiscalYearPeriod(fyStart, fyEnd, isEmbedded: false);
                     };
                     nf.MdiParent = mdi;
                     nf.Show();
@@ -150,11 +150,11 @@ namespace RalveDor.AppForms.FiscalYears
 
                 // Without an MDI parent the workbench runs modally. This method returns only after
                 // it closes, and `using` disposes it then.
-                using var modal = new FrmClosingWpf();
+                using var modal = new RptClosingPreview();
                 modal.Shown += (_, _) =>
                 {
                     if (modal.IsDisposed) return;
-                    modal.LoadFromFiscalYearPeriod(fyStart, fyEnd, openCloseAfterLoad: true);
+                    modal.LoadFromFiscalYearPeriod(fyStart, fyEnd, isEmbedded: false);
                 };
                 modal.ShowDialog(this);
             }
