@@ -16,6 +16,22 @@ namespace RalveDor.AppForms.Items
 {
     public partial class FrmRegsAddQuick : FrmTmp
     {
+        /// <summary>True when the exception was thrown inside the given type (or a type nested in it,
+        /// such as its async and lambda helpers).</summary>
+        private static bool IsThrownFrom(Exception ex, Type type)
+        {
+            for (Type t = ex?.TargetSite?.DeclaringType; t != null; t = t.DeclaringType)
+                if (t == type) return true;
+            return false;
+        }
+
+        /// <summary>Writes the voucher action (the given suffix after the screen title) to the system log.</summary>
+        private void LogRegAction(string action)
+        {
+            xClsMain.LogAction(Text + " " + action, xRegs.RegHeadCode, SystemRecord.RecordLevel.Info, action,
+                nameof(Regs), Convert.ToString(xRegs.RegHeadID));
+        }
+
         private sealed partial class DeleteRowHandler
         {
             public FrmRegsAddQuick Owner;

@@ -49,3 +49,12 @@ namespace RalveDor.AppForms.Items
         public const string Measure = nameof(Measure);
     }
 }
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>Setting values the quick journal's exchange-rate source starts from; hidden, each is its own name.</summary>
+    internal static class DashboardEnhancementTerms
+    {
+        public const string CfgRateManual = nameof(CfgRateManual);
+    }
+}
