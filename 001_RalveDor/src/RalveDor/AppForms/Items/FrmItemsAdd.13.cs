@@ -49,7 +49,7 @@ namespace RalveDor.AppForms.Items
                     chkClear.Checked = false;
                     return;
                 }
-                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, clearManual: true);
+                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, clearSelection: true);
             }
 
             internal void OnInitNewRow(object ba, InitNewRowEventArgs bb)
