@@ -58,3 +58,21 @@ namespace RalveDor.AppForms.Items
         public const string CfgRateManual = nameof(CfgRateManual);
     }
 }
+
+namespace RalveDor.AppForms.Items
+{
+    // Entity keys, a column name and voucher statuses the serial balancing and quick journal screens
+    // name; hidden, each is its own name.
+    internal static class FormEntityTypes
+    {
+        public const string RegsAdd = nameof(RegsAdd);
+        public const string StockSerialBalancing = nameof(StockSerialBalancing);
+    }
+
+    internal static class ProjectConstants
+    {
+        public const string ColumnKeyValue = nameof(ColumnKeyValue);
+        public const string StatusApproved = nameof(StatusApproved);
+        public const string StatusDraft = nameof(StatusDraft);
+    }
+}

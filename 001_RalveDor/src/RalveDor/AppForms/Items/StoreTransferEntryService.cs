@@ -756,6 +756,9 @@ namespace RalveDor.AppForms.Items
         /// character in U+0600–U+06FF. An English-only message therefore counts as a system error
         /// and is logged.
         /// </summary>
+        /// <summary>The guidance shown when loading a transfer fails: the failure's own message.</summary>
+        internal static string BuildStoredProcedureGuidance(Exception ex) => ex?.Message ?? string.Empty;
+
         internal static bool IsArabicValidationError(Exception ex)
         {
             if (ex == null || string.IsNullOrWhiteSpace(ex.Message)) return false;
