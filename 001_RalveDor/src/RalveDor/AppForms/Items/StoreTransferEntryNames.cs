@@ -65,7 +65,8 @@ namespace RalveDor.AppForms.Items
     // name; hidden, each is its own name.
     internal static class FormEntityTypes
     {
-        public const string RegsAdd = nameof(RegsAdd);
+        // The quick journal's attachment module (the same key its attachment context uses).
+        public static string RegsAdd => Localization2.UiStrings.fg();
         public const string StockSerialBalancing = nameof(StockSerialBalancing);
     }
 
@@ -74,5 +75,15 @@ namespace RalveDor.AppForms.Items
         public const string ColumnKeyValue = nameof(ColumnKeyValue);
         public const string StatusApproved = nameof(StatusApproved);
         public const string StatusDraft = nameof(StatusDraft);
+    }
+}
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>The document type a quick journal's pending attachments are kept under (the same key its
+    /// attachment context uses), so they link to the voucher once it is saved.</summary>
+    internal static class TemporaryAttachmentService
+    {
+        public static string QuickEntryTempEntityId => Localization2.UiStrings.elH();
     }
 }
