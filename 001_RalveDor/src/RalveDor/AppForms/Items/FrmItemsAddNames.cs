@@ -110,3 +110,12 @@ namespace RalveDor.AppForms.Items
         public static string SelectBalancingStoresDropdown() => nameof(SelectBalancingStoresDropdown);
     }
 }
+
+namespace RalveDor.AppForms.Items.DTO
+{
+    /// <summary>A row of the item-unit composition view; the item card reads its column names by nameof.</summary>
+    public sealed class ViewItemsUnitsComposition
+    {
+        public string UnitName { get; set; }
+    }
+}
