@@ -17,6 +17,9 @@ namespace RalveDor.AppClasses.SystemTools
 {
     public static partial class MelroliaBusinessTypeService
     {
+        /// <summary>The sector group of the measure units.</summary>
+        public const string GroupKeyMeasures = "measure.units";
+
         /// <summary>
         /// Guards _cached, the installments cache pair and TypeInvalidators. The invalidators
         /// themselves run outside it.
@@ -1358,7 +1361,6 @@ namespace RalveDor.AppClasses.SystemTools
         /// visible. Any other group is visible only when the merged selection contains it.
         /// </summary>
         /// <summary>The group key of the measure (size/pack) features, as IsSectorGroupVisible tests it.</summary>
-        public const string GroupKeyMeasures = "measure.units";
 
         public static bool IsSectorGroupVisible(string navGroupKey)
         {

@@ -542,7 +542,7 @@ namespace RalveDor.AppForms.Invoice
                 _headerWpfSurface.BtnMore.Content = "▲";
                 // The extra fields are refreshed from the legacy editors each time before the
                 // popup shows.
-                SyncMoreFieldsFromLegacyControls();
+                SyncHeaderFieldsToWpf();
             };
             _headerWpfSurface.MorePopupClosed += () => _headerWpfSurface.BtnMore.Content = "▼";
             _headerWpfSurface.PrintInvoiceClicked += () => PrintInvoice();
@@ -614,7 +614,7 @@ namespace RalveDor.AppForms.Invoice
                     WpfComboToDevEdit(more.CboPriceTier, LkpDefaultPriceType);
                     UpdatePriceTierButton();
                     AutoSave();
-                    OpenMorePopup();
+                    RefreshMoreFlyoutState();
                 };
                 more.CboCurrency.SelectionChanged += (_, __) =>
                 {
@@ -623,7 +623,7 @@ namespace RalveDor.AppForms.Invoice
                     // entry is selected.
                     more.TxtExchangeRate.IsEnabled = more.CboCurrency.SelectedIndex > 0;
                     AutoSave();
-                    OpenMorePopup();
+                    RefreshMoreFlyoutState();
                 };
                 if (more.TxtExchangeRate != null)
                 {
@@ -715,7 +715,7 @@ namespace RalveDor.AppForms.Invoice
                 SpnExchangeRate.EditValueChanged += (_, __) => AutoSave();
             // Changes to the legacy installments checkbox restart the installments monitor and
             // update the quick-cash state.
-            chkInstallments.CheckedChanged += (_, __) => { StartInstallmentsMonitor(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyPermissions(); };
+            chkInstallments.CheckedChanged += (_, __) => { RefreshInstallmentsState(); UpdateQuickCashState(chkInstallments.Checked); AutoSave(); ApplyPermissions(); };
             chkPricesIncludeTax.CheckedChanged += (_, __) => AutoSave();
             chkPrint.CheckedChanged += (_, __) => AutoSave();
             chkQuickCash.CheckedChanged += (_, __) => { UpdateQuickCashState(chkQuickCash.Checked); AutoSave(); };

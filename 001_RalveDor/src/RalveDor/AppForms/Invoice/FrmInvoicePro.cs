@@ -923,6 +923,25 @@ namespace RalveDor.AppForms.Invoice
 
         private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
 
+        /// <summary>The pay type chosen in the legacy lookup becomes the invoice's pay type and is shown on the header.</summary>
+        private void ApplyPayTypeSelection(int payTypeId)
+        {
+            _payTypeId = payTypeId;
+            if (!_syncingFromWpf) SyncPayTypeLookupToWpf();
+            RefreshMoreFlyoutState();
+        }
+
+        private void OpenInlineCreateFromToolbarFromWpf() => HeaderRelay.InsertInvoiceRow();
+
+        /// <summary>The open account flyout follows a newly chosen account.</summary>
+        private System.Threading.Tasks.Task OpenFlyoutAsync() => LoadAccountDetailsAsync(SafeConvert.ToInt(accountLookup.EditValue));
+
+        /// <summary>A shortcut badge of the footer shows the screen's help panel.</summary>
+        private void ShowShortcutHelp(string key) => _helpFlyout.Show(BuildHelpContent());
+
+        /// <summary>The header's picker button opens the item picker for several items.</summary>
+        private void OpenPickItemsFromWpf() => OpenItemPicker(true);
+
         private void OnInstallmentsClick(object sender, EventArgs e) => OnInstallmentScheduleClick(sender, e);
 
         private void OpenProfitsOptions() => ShowProfitReport(this, EventArgs.Empty);
