@@ -356,7 +356,7 @@ namespace RalveDor.AppForms.Items
             {
                 UseWaitCursor = false;
                 using (MelroliaPerformanceScope perfSvc = MelroliaPerformanceScope.Begin("ItemsAddLookupBind", 500)) BindLookUpWithColumns(LkpCatItem, xItem.Dt_Categories, "CatItemID", "CatItemName");
-                LoadItemImageCombos();
+                LoadTypeLookUp();
                 // السماح للمستخدم بإدخال قيم جديدة
                 LkpCatItem.Properties.TextEditStyle = DevExpress.XtraEditors.Controls.TextEditStyles.Standard;
 
