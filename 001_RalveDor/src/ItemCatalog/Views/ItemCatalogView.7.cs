@@ -215,6 +215,12 @@ namespace ItemCatalog.Views
         private async void ExportCheckedPdf() { await SaveExportAsync(DaqiqExportFormat.Pdf, DaqiqExportRange.Checked); }
         private async void DeleteSelectedProducts() { await DeleteChecked(); }
 
+        // Generation of the details load; a load that finishes after a newer one started is dropped.
+        private int _detailsLoadGeneration;
+
+        /// <summary>The select-all button ticks every row of the page.</summary>
+        private void OnSelectAllPage() { SetAllRowsChecked(true); }
+
         /// <summary>Reloads the current page of the catalog.</summary>
         internal System.Threading.Tasks.Task ReloadAsync() { return ReloadCatalogAsync(); }
 
