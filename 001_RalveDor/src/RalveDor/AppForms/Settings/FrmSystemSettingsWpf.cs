@@ -210,7 +210,7 @@ namespace RalveDor.AppForms.Settings
                         || string.Equals(screenKey, q.aig(), StringComparison.OrdinalIgnoreCase)
                         || string.Equals(screenKey, q.air(), StringComparison.OrdinalIgnoreCase))
                     {
-                        if (!RalveDor.AppClasses.SystemTools.DaqiqDeveloperGate.IsSessionUnlocked)
+                        if (!RalveDor.AppClasses.SystemTools.MelroliaDeveloperGate.IsSessionUnlocked)
                             return;
                     }
 
@@ -334,7 +334,7 @@ namespace RalveDor.AppForms.Settings
             {
                 try
                 {
-                    if (RalveDor.AppClasses.SystemTools.DaqiqDeveloperGate.IsSessionUnlocked)
+                    if (RalveDor.AppClasses.SystemTools.MelroliaDeveloperGate.IsSessionUnlocked)
                     {
                         DaqiqDialogs.Info(
                             this,
@@ -447,7 +447,7 @@ namespace RalveDor.AppForms.Settings
             [q.agi()] = () => new FrmPosTerminalsWpfHost(),
             [q.agq()] = () => new FrmPaymentCardsWpfHost(),
             [q.aip()] = () => new FrmSystemPrintAppearanceSettings(),
-            [q.aIn()] = () => new RalveDor.AppForms.Permission.FrmRolePolicies(),
+            [q.aIn()] = () => new RalveDor.AppForms.Permission.FrmRolePermissionsWpfHost(),
             [q.aid()] = () => new RalveDor.AppForms.SystemTools.FrmDatabaseBackupRestoreCenter(),
             [q.aie()] = () => new RalveDor.AppForms.SystemTools.FrmDbMigrations(),
             [q.aFi()] = () => new RalveDor.AppForms.Accounts.FrmDeferredTax(),
