@@ -232,19 +232,6 @@ WHERE SourceModule = @module
             });
         }
 
-        // The scanner driver layer (Windows image acquisition) is outside code this source does not
-        // carry: no scanner is listed (the options screen then shows its no-device state), and a
-        // scan request is refused with the device name.
-        public List<string> GetScanDevices()
-        {
-            return new List<string>();
-        }
-
-        private string ScanAndArchive(DocumentScanOptionsModel scanOptions)
-        {
-            throw new NotSupportedException(scanOptions.DeviceName);
-        }
-
         /// <summary>
         /// Builds the extra-copy path from ExtraCopyFolder and the scanned file's name. Throws when
         /// the options allow neither the system archive nor an extra copy.
