@@ -111,7 +111,7 @@ namespace ItemEditor
             // Pre-closing mode skips the rollover, date and summary checks and goes to the discard
             // confirmation.
             if (IsPreClosingMode)
-                return await ConfirmDiscardAsync(reloadAfter);
+                return await EnsurePreClosingForWithinYearBalances(reloadAfter);
 
             TotalsAccumulator preClosing = ComputeTotals();
             // This catches totals whose whole difference is the net of the temporary accounts,
@@ -141,7 +141,7 @@ namespace ItemEditor
                             RecalculateTotals();
                         }
                         finally { _suppressModeToggle = false; }
-                        return await ConfirmDiscardAsync(reloadAfter);
+                        return await EnsurePreClosingForWithinYearBalances(reloadAfter);
                     }
                     // "No" submits the period summary, but nothing is committed, so the save
                     // reports false.

@@ -344,14 +344,14 @@ namespace ItemEditor
             _btnExportTemplate.FontSize = 11.5;
             _btnExportTemplate.Margin = new Thickness(0, 0, 6, 2);
             FormKit.Tooltip(_btnExportTemplate, L.T("تصدير كشف/قالب Excel للأرصدة"));
-            _btnExportTemplate.Click += delegate { TransferTemplate(false); };
+            _btnExportTemplate.Click += delegate { ExportTemplate(); };
 
             _btnImportTemplate = FormKit.ActionButton(L.T("استيراد كشف"), new SolidColorBrush(Color.FromRgb(14, 116, 144)), Brushes.White, 148);
             _btnImportTemplate.Height = 29;
             _btnImportTemplate.FontSize = 11.5;
             _btnImportTemplate.Margin = new Thickness(0, 0, 6, 2);
             FormKit.Tooltip(_btnImportTemplate, L.T("استيراد كشف/قالب Excel للأرصدة"));
-            _btnImportTemplate.Click += delegate { TransferTemplate(true); };
+            _btnImportTemplate.Click += delegate { ImportTemplate(); };
 
             _btnPasteExcelTop = FormKit.ActionButton(L.T("لصق من Excel"), FormKit.PrimaryBrush(), Brushes.White, 162);
             _btnPasteExcelTop.Height = 29;
@@ -365,7 +365,7 @@ namespace ItemEditor
             _btnPlugBalance.FontSize = 11.5;
             _btnPlugBalance.Margin = new Thickness(0, 0, 6, 2);
             FormKit.Tooltip(_btnPlugBalance, L.T("ترحيل فرق الموازنة إلى حساب سد الفرق"));
-            _btnPlugBalance.Click += delegate { PlugBalanceDifference(true); };
+            _btnPlugBalance.Click += delegate { BalanceSelectedRow(); };
             // Unlike the Excel and plug buttons, this comes from BuildActionButton and keeps that
             // helper's default font size.
             _btnZeroInMemory = BuildActionButton(L.T("تصفير الحقول والإحصائيات"), L.T("تصفير كل الأرصدة في الجدول"), PostOpeningBalances);

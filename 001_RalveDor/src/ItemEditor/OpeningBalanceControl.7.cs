@@ -445,7 +445,7 @@ namespace ItemEditor
 
             // Returning false cancels this close attempt while the save runs. Any close that
             // follows the save is left to SaveAndCloseAsync.
-            SaveAndCloseAsync();
+            OnCloseClick(this, null);
             return false;
         }
 

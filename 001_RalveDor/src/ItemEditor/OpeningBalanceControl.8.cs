@@ -187,7 +187,7 @@ namespace ItemEditor
 
         private async void OnSaveClickAsync(object sender, RoutedEventArgs e)
         {
-            await LoadBalancesAsync();
+            await RepairOpeningAsync();
         }
 
         private void OnPreClosingEnabled(object sender, RoutedEventArgs e)

@@ -3176,5 +3176,39 @@ namespace RalveDor.Classes
             // A year without a name gets a formatted placeholder built from its id.
             return string.Format(UiStrings.bFw(), fiscalYearId);
         }
+
+        /// <summary>
+        /// Creates the older comparative year offered by ResolvePreClosingByAsOfDate. Item4 is its
+        /// end date, the posting date the pre-closing run then uses.
+        /// </summary>
+        public static (int, string, DateTime, DateTime) EnsureComparativeYearAndResolvePreClosing(int costCenterId, DateTime asOfDate, int userId)
+        {
+            var service = new OpeningBalanceJournalService();
+            PreClosingResolution resolution = service.ResolvePreClosingByAsOfDate(asOfDate);
+            if (!resolution.CanExplicitlyCreateOlderComparativeYear || resolution.EarliestFiscalYearID <= 0)
+                throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(resolution.BlockReason));
+            return service.CreateExplicitPriorComparativeYear(resolution.EarliestFiscalYearID, userId);
+        }
+
+        /// <summary>
+        /// Closes the source year at sourceEndDate and carries the balances into the next year
+        /// (CommitPreClosingTrialBalance, center 0).
+        /// </summary>
+        public static OpeningBalancesCommitResult EnsurePreClosingAndCarryForwardRetainedEarnings(int loadedFiscalYearId, IEnumerable<ManualBalanceInput> rows, DateTime targetStartDate, DateTime sourceEndDate, PreClosingTrialBalanceOptions options, int userId)
+        {
+            return new OpeningBalanceJournalService().CommitPreClosingTrialBalance(loadedFiscalYearId, 0, sourceEndDate, userId, rows, options);
+        }
+
+        /// <summary>
+        /// Removes the manual opening balances of the year and center (ClearManualBalances) and
+        /// returns how many were removed. A blocked clear throws with its message.
+        /// </summary>
+        public static int DeleteOpeningManualEntries(int fiscalYearId, int costCenterId, int userId)
+        {
+            OpeningBalancesCommitResult result = new OpeningBalanceJournalService().ClearManualBalances(fiscalYearId, costCenterId, userId);
+            if (result.Blocked || !result.Success)
+                throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(result.Message));
+            return result.RemovedCount;
+        }
     }
 }
