@@ -185,6 +185,13 @@ namespace ItemEditor
             catch (Exception ex) { MelroliaUiGuard.Report(ex, Messages.MessageTexts.aEs(), UiStrings.aew(), Messages.MessageTexts.aET(), MelroliaErrorCategory.Accounting, MelroliaErrorSeverity.Error); }
         }
 
+        // Top "edit fixed assets" button: opens the asset register screen.
+        private void OpenFixedAssetsMasterDataFromOpeningHost(object sender, RoutedEventArgs e)
+        {
+            try { RalveDor.AppForms.Home.DaqiqNavigationBridge.OpenKnownForm(_owner, RalveDor.AppForms.Home.ConstNavigationNames.AssetRegister); }
+            catch (Exception ex) { FormKit.ShowError(this, L.T("الرصيد الافتتاحي"), ex.Message); }
+        }
+
         // Ctrl+S saves, F5 reloads the selected year.
         private void OnKeyDownAsync(object sender, KeyEventArgs e)
         {

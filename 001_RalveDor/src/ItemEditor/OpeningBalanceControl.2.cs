@@ -100,22 +100,14 @@ namespace ItemEditor
                 {
                     // A false result or a non-positive id stops here with a hint, so the inventory
                     // screen is never opened without a year record.
-                    if (!Localization2.UiStrings.EHr(out var longId) || longId <= 0)
+                    if (!(_year.SelectedItem is FiscalYearItem picked) || picked.Id <= 0)
                     {
                         FormKit.Info(this, L.T("الفتح الافتتاحي"), L.T("اختر سنة لها سجل أولاً (أو اضغط «تحميل» بعد الاختيار)."));
                         return;
                     }
-                    int year;
-                    int asOf;
-                    // Only year is passed on below; the inventory screen gets both the record id
-                    // and the year it resolves to.
-                    AccountingApiClient.FiscalYearGet(longId, out year, out asOf);
-                    // With no host window the throw is caught below and shown as an error message,
-                    // so the click never crashes the screen.
-                    var host = DaqiqWpfWindowManager.HostOrDefault();
-                    if (host == null)
-                        throw new InvalidOperationException(L.T("لا توجد شاشة مضيفة داخل التطبيق."));
-                    host.HostInnerFormWithWpfUi<RalveDor.InventorySchedule>(Localization2.UiStrings.EGx(), "jard", () => new RalveDor.InventorySchedule(longId, year));
+                    // The inventory schedule is the disclosure of that kind, opened for the picked
+                    // year at its end date.
+                    RalveDor.AppReports.Accounts.DisclosureReportLauncher.OpenDisclosure(RalveDor.AppReports.Accounts.DisclosureCatalogHelper.GetAll().Find(d => d.Kind == RalveDor.AppReports.Accounts.DisclosureReportKind.InventorySchedule), picked.Id, null, picked.EndDate, null, false, _owner);
                 }
                 catch (Exception ex)
                 {
@@ -133,10 +125,7 @@ namespace ItemEditor
             {
                 try
                 {
-                    var host = DaqiqWpfWindowManager.HostOrDefault();
-                    if (host == null)
-                        throw new InvalidOperationException(L.T("لا توجد شاشة مضيفة داخل التطبيق."));
-                    host.HostInnerFormWithWpfUi<FixedAssetsReconciliationReportForm>(L.T("الرصيد الافتتاحي"), () => new FixedAssetsReconciliationReportForm());
+                    RalveDor.AppForms.Home.DaqiqNavigationBridge.OpenKnownForm(_owner, RalveDor.AppForms.Home.ConstNavigationNames.AssetReconciliation);
                 }
                 catch (Exception ex)
                 {
