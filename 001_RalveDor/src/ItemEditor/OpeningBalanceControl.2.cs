@@ -100,22 +100,14 @@ namespace ItemEditor
                 {
                     // A false result or a non-positive id stops here with a hint, so the inventory
                     // screen is never opened without a year record.
-                    if (!Localization2.UiStrings.EHr(out var longId) || longId <= 0)
+                    if (!(_year.SelectedItem is FiscalYearItem picked) || picked.Id <= 0)
                     {
                         FormKit.Info(this, L.T("الفتح الافتتاحي"), L.T("اختر سنة لها سجل أولاً (أو اضغط «تحميل» بعد الاختيار)."));
                         return;
                     }
-                    int year;
-                    int asOf;
-                    // Only year is passed on below; the inventory screen gets both the record id
-                    // and the year it resolves to.
-                    AccountingApiClient.FiscalYearGet(longId, out year, out asOf);
-                    // With no host window the throw is caught below and shown as an error message,
-                    // so the click never crashes the screen.
-                    var host = DaqiqWpfWindowManager.HostOrDefault();
-                    if (host == null)
-                        throw new InvalidOperationException(L.T("لا توجد شاشة مضيفة داخل التطبيق."));
-                    host.HostInnerFormWithWpfUi<RalveDor.InventorySchedule>(Localization2.UiStrings.EGx(), "jard", () => new RalveDor.InventorySchedule(longId, year));
+                    // The inventory schedule is the disclosure of that kind, opened for the picked
+                    // year at its end date.
+                    RalveDor.AppReports.Accounts.DisclosureReportLauncher.OpenDisclosure(RalveDor.AppReports.Accounts.DisclosureCatalogHelper.GetAll().Find(d => d.Kind == RalveDor.AppReports.Accounts.DisclosureReportKind.InventorySchedule), picked.Id, null, picked.EndDate, null, false, _owner);
                 }
                 catch (Exception ex)
                 {
@@ -133,10 +125,7 @@ namespace ItemEditor
             {
                 try
                 {
-                    var host = DaqiqWpfWindowManager.HostOrDefault();
-                    if (host == null)
-                        throw new InvalidOperationException(L.T("لا توجد شاشة مضيفة داخل التطبيق."));
-                    host.HostInnerFormWithWpfUi<FixedAssetsReconciliationReportForm>(L.T("الرصيد الافتتاحي"), () => new FixedAssetsReconciliationReportForm());
+                    RalveDor.AppForms.Home.DaqiqNavigationBridge.OpenKnownForm(_owner, RalveDor.AppForms.Home.ConstNavigationNames.AssetReconciliation);
                 }
                 catch (Exception ex)
                 {
@@ -344,14 +333,14 @@ namespace ItemEditor
             _btnExportTemplate.FontSize = 11.5;
             _btnExportTemplate.Margin = new Thickness(0, 0, 6, 2);
             FormKit.Tooltip(_btnExportTemplate, L.T("تصدير كشف/قالب Excel للأرصدة"));
-            _btnExportTemplate.Click += delegate { TransferTemplate(false); };
+            _btnExportTemplate.Click += delegate { ExportTemplate(); };
 
             _btnImportTemplate = FormKit.ActionButton(L.T("استيراد كشف"), new SolidColorBrush(Color.FromRgb(14, 116, 144)), Brushes.White, 148);
             _btnImportTemplate.Height = 29;
             _btnImportTemplate.FontSize = 11.5;
             _btnImportTemplate.Margin = new Thickness(0, 0, 6, 2);
             FormKit.Tooltip(_btnImportTemplate, L.T("استيراد كشف/قالب Excel للأرصدة"));
-            _btnImportTemplate.Click += delegate { TransferTemplate(true); };
+            _btnImportTemplate.Click += delegate { ImportTemplate(); };
 
             _btnPasteExcelTop = FormKit.ActionButton(L.T("لصق من Excel"), FormKit.PrimaryBrush(), Brushes.White, 162);
             _btnPasteExcelTop.Height = 29;
@@ -365,7 +354,7 @@ namespace ItemEditor
             _btnPlugBalance.FontSize = 11.5;
             _btnPlugBalance.Margin = new Thickness(0, 0, 6, 2);
             FormKit.Tooltip(_btnPlugBalance, L.T("ترحيل فرق الموازنة إلى حساب سد الفرق"));
-            _btnPlugBalance.Click += delegate { PlugBalanceDifference(true); };
+            _btnPlugBalance.Click += delegate { BalanceSelectedRow(); };
             // Unlike the Excel and plug buttons, this comes from BuildActionButton and keeps that
             // helper's default font size.
             _btnZeroInMemory = BuildActionButton(L.T("تصفير الحقول والإحصائيات"), L.T("تصفير كل الأرصدة في الجدول"), PostOpeningBalances);
