@@ -274,6 +274,13 @@ namespace RalveDor.AppForms.Invoice
 
         private void OpenInvoiceAttachment() => RunStartupAsync(this, EventArgs.Empty);
 
+        /// <summary>The attachments hotkey (Ctrl+Shift+A) and the changes menu: the attachments window.</summary>
+        private System.Threading.Tasks.Task InitializeAttachmentsAsync()
+        {
+            OpenInvoiceAttachment();
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+
         /// <summary>The save button saves without printing, through the payment dialog.</summary>
         private void RunAccountAsync(object sender, EventArgs e) => SaveAsync(false, true);
 

@@ -24,6 +24,14 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>Unsaved-changes flag of the open invoice.</summary>
         private sealed class InvoiceState { public bool IsDirty; }
 
+        /// <summary>Header and detail tables the load worker hands to LoadInvoiceCompleted (read there as Header/Details).</summary>
+        private sealed class InvoiceDetailsPair<THeader, TDetails>
+        {
+            public InvoiceDetailsPair(THeader header, TDetails details) { Header = header; Details = details; }
+            public THeader Header { get; }
+            public TDetails Details { get; }
+        }
+
         private enum InvoicePaperType { A4, A4Official, A5, Pos80, Pos80Barcode }
 
         private enum BarcodeSearchResult { AddedSuccessfully, NotFoundAndRefused, NotFoundAndCancelled, NotFoundNoPermission, Error }

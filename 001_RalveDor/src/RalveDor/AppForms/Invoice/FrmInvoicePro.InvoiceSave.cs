@@ -78,69 +78,10 @@ namespace RalveDor.AppForms.Invoice
                     // This flag records that the transaction lambda began, which decides whether
                     // an InvalidOperationException gets logged.
                     transactionEntered = true;
-                    // 1) حفظ الفاتورة
-                    xInvoice.SaveInvoice(conn, tran, isUpdate);
-
-                    var paymentSplitRows = ReadPaymentSplitRows();
-                    var paymentSplitEnabled = PaymentSplitDialog_2.IsEnabled(
-                        "FrmInvoicePro",
-                        Localization2.UiStrings.fgV(),
-                        Localization2.UiStrings.EmptyValueText(),
-                        Localization2.UiStrings.LO(),
-                        Localization2.UiStrings.BND());
-                    var isMainInvoiceCash = PaymentResolver.IsCashMethod(xInvoice.PaymentMethod);
-
-                    // The split path runs only when splitting is enabled, the main payment method
-                    // is not cash and at least one split row exists. Otherwise the shared split
-                    // context is cleared so a previous save's split data cannot leak into this
-                    // posting.
-                    if (paymentSplitEnabled &&
-                        !isMainInvoiceCash &&
-                        paymentSplitRows != null &&
-                        paymentSplitRows.Count > 0)
-                    {
-                        var expectedSplitTotal = InvoiceNetCalculator.SelectSplitTargetAmount(
-                            paymentSplitRows.Select(x => x.Amount));
-
-                        // The context is set before the payment fields are rewritten and before
-                        // posting, so everything posted in this transaction sees the split total
-                        // and row count. The finally block always clears it.
-                        InvoicePaymentSplitPostingContext.SetCurrent(new InvoicePaymentSplitPostingInfo(
-                            xInvoice.InvoiceID,
-                            xInvoice.InvoiceRef,
-                            expectedSplitTotal,
-                            paymentSplitRows.Count));
-
-                        // The method is switched and cash and electronic are zeroed before
-                        // UpdateTotal, so the total is computed from the rewritten fields.
-                        xInvoice.PaymentMethod = PaymentResolver.Code(Localization2.UiStrings.BNL());
-                        xInvoice.PaymentMethodName = Localization2.UiStrings.BNK();
-                        xInvoice.InvoiceCash = 0m;
-                        xInvoice.InvoiceElectronic = 0m;
-                        xInvoice.UpdateTotal(conn, tran);
-                        xInvoice.AddToStock(conn, tran);
-                        xInvoice.AddTreasury(conn, tran);
-                    }
-                    else
-                    {
-                        InvoicePaymentSplitPostingContext.ClearCurrent();
-                        InvoicePaymentSplitPostingContext.ClearForInvoice(xInvoice.InvoiceID, xInvoice.InvoiceRef);
-
-                        // 2) المخزون (قبل القيد حتى تكون تكلفة الأصناف مثبّتة)
-                        xInvoice.AddToStock(conn, tran);
-
-                        // 3) إجمالي + خزينة
-                        xInvoice.UpdateTotal(conn, tran);
-                        xInvoice.AddTreasury(conn, tran);
-                    }
-
-                    // 4) القيد المحاسبي — إذا فشل، يُرجع الاستثناء المعاملة كاملاً
-                    xInvoice.BalanceStockActionsForSave(conn, tran, b => b.AddToStock(conn, tran));
-                    _invoiceAdvancedPersistence.SaveAttachedPayments(conn, tran, xInvoice, isUpdate);
-                    _invoiceAdvancedPersistence.SaveWorkOrderLinks(conn, tran, xInvoice, isUpdate);
-                    _invoiceAdvancedPersistence.SaveAdvancedLines(conn, tran, Lines, xInvoice.InvoiceID);
-                    new PostingRuleResolver().ValidateSalesInvoiceCostAndProfit(xInvoice);
-                    new InvoicePostingService().Post(xInvoice, conn, tran);
+                    // 1) حفظ الفاتورة — the form's save closure (SaveRequestContext) runs the whole save in
+                    // this transaction: payment splits, SaveInvoiceAndArtifacts -> SaveInvoiceInTransaction
+                    // (header, lines, stock, totals, posting), then the shift link and the split rows.
+                    new SaveRequestContext { form = this, isUpdate = isUpdate }.SaveInTransaction(conn, tran);
                 });
                 // From here on the invoice is committed. A later exception caught by the generic
                 // catch therefore no longer turns errType into 6, and the invoice stays saved.
