@@ -554,15 +554,15 @@ namespace RalveDor.AppForms.Invoice
             _headerWpfSurface.AccountSelectionChanged += (_, __) => OnAccountSelectedFromWpf();
             _headerWpfSurface.AccountQuickAddRequested += (text) =>
             {
-                OpenAccountCreateFromWpf(text);
+                QuickAddAccount(text);
             };
             _headerWpfSurface.AddAccountClicked += () =>
             {
-                OpenAccountCreateFromWpf();
+                QuickAddAccount(null);
             };
             _headerWpfSurface.PickAccountClicked += () => OpenPickAccount();
             _headerWpfSurface.ItemPickerRequested += () => OpenPickItemsFromWpf();
-            _headerWpfSurface.QuickAddItemClicked += OpenQuickItemCreateFromWpf;
+            _headerWpfSurface.QuickAddItemClicked += QuickAddItemFromInput;
             _headerWpfSurface.AddInlineRowClicked += OpenInlineCreateFromToolbarFromWpf;
             if (gridView != null)
             {

@@ -284,6 +284,13 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>The save button saves without printing, through the payment dialog.</summary>
         private void RunAccountAsync(object sender, EventArgs e) => SaveAsync(false, true);
 
+        /// <summary>The WPF bottom bar's save (and its shortcut): saves through the payment dialog, printing when print-after-save is checked.</summary>
+        private System.Threading.Tasks.Task ExecuteWpfQuickAccountAsync()
+        {
+            SaveAsync(chkPrint != null && chkPrint.Checked, true);
+            return System.Threading.Tasks.Task.CompletedTask;
+        }
+
         private void RefreshAttachmentCount()
         {
             try

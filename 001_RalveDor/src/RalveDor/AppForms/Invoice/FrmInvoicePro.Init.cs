@@ -813,13 +813,13 @@ namespace RalveDor.AppForms.Invoice
 
                 // When the lookup fails, the barcode stays in the box for editing and the grid is
                 // not refreshed.
-                if (!TryLookupItemByBarcode(barcode))
+                if (SearchAndAddByBarcode(barcode) != BarcodeSearchResult.AddedSuccessfully)
                 {
                     FocusWpfItemInput();
                     return;
                 }
 
-                txtItemCodeToRefrshGrid_EditValueChanged(null, null);
+                RecalculateTotals();
                 FocusWpfItemInput();
             };
 
