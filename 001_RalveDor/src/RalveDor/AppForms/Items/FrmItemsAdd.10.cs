@@ -143,7 +143,7 @@ namespace RalveDor.AppForms.Items
                     // The id list is reloaded before the lookup so that it includes the item just
                     // saved.
                     LoadItemIds();
-                    ak();
+                    LoadAdvancedLookups();
                     // Outside edit mode the form is cleared for the next entry.
                     if (IsEditMode && itemIds.Contains(xItem.ItemID))
                     {
@@ -160,7 +160,7 @@ namespace RalveDor.AppForms.Items
                     xClsMain.ShowAlert(Localization2.UiStrings.lZV());
                     LogItemAction(Localization2.UiStrings.cGq());
                     LoadItemIds();
-                    ak();
+                    LoadAdvancedLookups();
                     if (itemIds.Contains(xItem.ItemID))
                     {
                         currentItemIndex = itemIds.IndexOf(xItem.ItemID);

@@ -23,7 +23,7 @@ namespace RalveDor.AppForms.Items
             {
                 // Mode code passed on: 1 for a bundle, 2 for a recipe. The same mapping is used
                 // below.
-                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2);
+                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, false);
             }
 
             /// <summary>

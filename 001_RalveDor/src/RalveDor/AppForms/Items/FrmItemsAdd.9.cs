@@ -41,7 +41,7 @@ namespace RalveDor.AppForms.Items
             finally { if (perfLoadS != null) perfLoadS.Dispose(); }
             InitPharmaSection();
             InitHideBarItem();
-            alertControl.BeforeFormShow += new AlertFormEventHandler(AlertControl_BeforeFormShow);
+            alertControl.BeforeFormShow += new AlertFormEventHandler(AlerterControl1_AlertFormLoaded);
 
             bgwLoad.DoWork += new DoWorkEventHandler(LoadItemsData);
             bgwLoad.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OnLoadItemsCompleted);

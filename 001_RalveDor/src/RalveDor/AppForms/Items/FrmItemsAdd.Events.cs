@@ -123,7 +123,7 @@ namespace RalveDor.AppForms.Items
                 if (e.KeyCode == Keys.Return && TxtSearch.Text.Trim().Length > 0)
                 {
                     e.Handled = true;
-                    HandleSearchButtonClick(TxtSearch.Text.Trim());
+                    PerformSearch(TxtSearch.Text.Trim());
 
                     if (_searchResults.Rows.Count > 0)
                     {

@@ -358,7 +358,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private void LoadAccountActiveState()
         {
-            AdvConfigureAccountEditorDefaultValues();
+            EnsureAdvancedConfigData();
 
             DataRow row = _advancedConfigData.AccountSettings.Rows
                 .Cast<DataRow>()
