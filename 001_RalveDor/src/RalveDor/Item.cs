@@ -73,6 +73,9 @@ namespace RalveDor
         public bool ShowInPos { get; set; } = true;
         public DataTable Dt_Get = new DataTable();
         public DataTable Dt_Units = new DataTable();
+        /// <summary>Grid row handle and Dt_Units row index of the unit row focused last (set by FrmItemsAdd).</summary>
+        public int UnitRowHandle, UnitRowIndex;
+        public void UnitTable_Index(int rowHandle, int rowIndex) { UnitRowHandle = rowHandle; UnitRowIndex = rowIndex; }
         public DataTable Dt_Stores = new DataTable();
         public DataTable Dt_Transactions = new DataTable();
         public DataTable Dt_Categories = new DataTable();

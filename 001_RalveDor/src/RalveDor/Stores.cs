@@ -38,6 +38,10 @@ namespace RalveDor
         public DataTable Dt_Get = new DataTable();
         public DataTable Dt_Get_WithID = new DataTable();
         public DataTable Dt_Get_Lkp = new DataTable();
+        /// <summary>Caption of the store column in the item unit grid (text not in the repo: returns its name).</summary>
+        public string FilterName => nameof(FilterName);
+        /// <summary>Display column of Dt_Get_Lkp (the store name).</summary>
+        public string GetPropertyValue() => nameof(StoreName);
 
 
         public void Data_Get()

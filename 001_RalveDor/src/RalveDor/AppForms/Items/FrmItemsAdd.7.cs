@@ -152,7 +152,7 @@ namespace RalveDor.AppForms.Items
             colCostPriceC.VisibleIndex = 5;
             colDelete.VisibleIndex = 6;
 
-            MelroliaUiPerformanceHelper.SafeBestFitColumns(view, 300, 100);
+            MelroliaUiPerformanceHelper.SafeBestFitColumns(view, null, 300, 100);
         }
 
         // إضافة الأعمدة النصية الناقصة إلى جدول المخازن
