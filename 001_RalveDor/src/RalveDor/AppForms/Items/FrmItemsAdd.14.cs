@@ -65,5 +65,22 @@ namespace RalveDor.AppForms.Items
         private void InitHideBarItem() => BtnUpdate.Visibility = BarItemVisibility.Never;
 
         private void InitializeItemControls() => SetupSearchPopup();
+
+        // Filled from the quick-add result (BtnQuickAddItem_Click); this card keeps prices in the
+        // unit grid, so these editors are not placed in its layout.
+        private TextEdit Txt_Old_Price, Txt_PricePur, Txt_PriceSale, Txt_PricePur1, Txt_PriceSale1, Txt_PriceSale2, Txt_PriceSale3, Txt_PriceSale4;
+        private GridLookUpEdit LkpManufacturer;
+        /// <summary>Set after a quick add so the code and barcode are checked when their editors lose focus.</summary>
+        private bool MelroliaCheckBarcodeOnItemCodeFocusLoss, MelroliaCheckBarcodeOnBarcodeFocusLoss;
+
+        /// <summary>Reloads the id list so navigation reaches the item just added.</summary>
+        private void FindItemsByData(FrmItemsQuickAddWpf.QuickAddedItemData data) => LoadItemIds();
+
+        /// <summary>Shows the first barcode of the quick-added item in the embedded barcode hint.</summary>
+        private void FillBarcodesPreviewFromBrkData(DataRow brkRow)
+        {
+            if (_lblEmbeddedBarcodeHint == null || brkRow == null || !brkRow.Table.Columns.Contains("barcode")) return;
+            _lblEmbeddedBarcodeHint.Text = Convert.ToString(brkRow["barcode"]);
+        }
     }
 }

@@ -424,9 +424,9 @@ namespace RalveDor.AppForms.Items
                     // and clears the text with TextChanged suppressed, so no search popup opens.
                     TxtSearch.Text = frm.AddedItemData.ItemName;
 
-                    Txt_Name.Text = frm.AddedItemData.ItemName;
-                    Txt_Name1.Text = frm.AddedItemData.ItemNameOriginal;
-                    Txt_ItemCode.Text = frm.AddedItemData.ItemCode;
+                    TxtItemName.Text = frm.AddedItemData.ItemName;
+                    TxtItemNameLateny.Text = frm.AddedItemData.ItemNameOriginal;
+                    TxtItemCode.Text = frm.AddedItemData.ItemCode;
 
                     LkpCatItem.EditValue = frm.AddedItemData.CategoryID;
                     LkpManufacturer.EditValue = frm.AddedItemData.ManufacturerID;
@@ -445,7 +445,7 @@ namespace RalveDor.AppForms.Items
                     Txt_PriceSale3.Text = frm.AddedItemData.PriceSale3.ToString();
                     Txt_PriceSale4.Text = frm.AddedItemData.PriceSale4.ToString();
 
-                    ChkisMActive.Checked = frm.AddedItemData.isMActive;
+                    ChkActive.Checked = frm.AddedItemData.isMActive;
 
                     MelroliaCheckBarcodeOnItemCodeFocusLoss = true;
                     MelroliaCheckBarcodeOnBarcodeFocusLoss = true;

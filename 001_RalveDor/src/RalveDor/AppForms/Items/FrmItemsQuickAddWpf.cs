@@ -14,6 +14,31 @@ namespace RalveDor.AppForms.Items
         private ElementHost _host;
         private ItemsQuickAddWpfSurface _surface;
         public ItemsQuickAddWpfSurface Surface { get { return _surface; } }
+        /// <summary>Results read by the item card when this form closes (FrmItemsAdd.BtnQuickAddItem_Click).</summary>
+        public bool CategoryAdded { get; set; }
+        public string AddedCategoryName { get; set; }
+        public bool ItemAdded { get; set; }
+        public QuickAddedItemData AddedItemData { get; set; }
+
+        /// <summary>The item the quick-add form reports back to the item card.</summary>
+        public sealed class QuickAddedItemData
+        {
+            public string ItemName { get; set; }
+            public string ItemNameOriginal { get; set; }
+            public string ItemCode { get; set; }
+            public int CategoryID { get; set; }
+            public int ManufacturerID { get; set; }
+            public System.Data.DataTable Brk { get; set; }
+            public decimal PriceOld { get; set; }
+            public decimal PricePurchase { get; set; }
+            public decimal PriceSale { get; set; }
+            public decimal PricePurchase1 { get; set; }
+            public decimal PriceSale1 { get; set; }
+            public decimal PriceSale2 { get; set; }
+            public decimal PriceSale3 { get; set; }
+            public decimal PriceSale4 { get; set; }
+            public bool isMActive { get; set; }
+        }
         public FrmItemsQuickAddWpf()
         {
             this.Text = "اضافة صنف سريعة 02";
