@@ -468,7 +468,7 @@ namespace RalveDor.AppForms.Items
                 {
                     var additionalUnitContextAtSave = MelroliaItemUnitService.NormalizeUnitContext(xItem.RadioItemUnitIsAdd.Checked);
                     string ItemID = xItem.SaveItem(isUpdate);
-                    string headerStoredItemCode = (xItem.TxtItemCode.Text ?? "").Trim();
+                    string headerStoredItemCode = (TxtItemCode.Text ?? "").Trim();
 
                     var (units, stores) = ItemUnitPersistenceService.CollectItemIds(unitsAddedOrModified, storesAddedOrModified, unitsDeleted, storesDeleted);
                     var unitIds = units.IDs;
@@ -493,7 +493,7 @@ namespace RalveDor.AppForms.Items
                             storeIds.Add(existingItemStoreID);
                     }
 
-                    string currentItemCodeForBarcode = ClsParam.IsTrue(5d) ? xItem.TxtItemCode.Text : null;
+                    string currentItemCodeForBarcode = ClsParam.IsTrue(5d) ? TxtItemCode.Text : null;
 
                     ItemUnitPersistenceService.CleanupDuplicateMinimalUnits(unitsAddedOrModified, unitIds, ItemID, xItem.Dt_Units, xItem.xClsDb, currentItemCodeForBarcode, headerStoredItemCode, headerStoredItemCode);
                 });
