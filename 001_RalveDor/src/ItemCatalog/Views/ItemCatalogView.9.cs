@@ -10,9 +10,6 @@ namespace ItemCatalog.Views
 {
     internal sealed partial class ItemCatalogView : UserControl
     {
-        /// <summary>Bumped by each details load; a load that finds another value was superseded.</summary>
-        private int _detailsLoadGeneration;
-
         /// <summary>One entry of a filter combo (DisplayMemberPath Text, SelectedValuePath Key).</summary>
         private sealed class FilterOption
         {

@@ -23,7 +23,7 @@ namespace RalveDor.AppForms.Items
             {
                 // Mode code passed on: 1 for a bundle, 2 for a recipe. The same mapping is used
                 // below.
-                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2);
+                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, false);
             }
 
             /// <summary>
@@ -49,7 +49,7 @@ namespace RalveDor.AppForms.Items
                     chkClear.Checked = false;
                     return;
                 }
-                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, clearManual: true);
+                Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, clearSelection: true);
             }
 
             internal void OnInitNewRow(object ba, InitNewRowEventArgs bb)

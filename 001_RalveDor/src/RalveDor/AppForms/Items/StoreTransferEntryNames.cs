@@ -49,3 +49,41 @@ namespace RalveDor.AppForms.Items
         public const string Measure = nameof(Measure);
     }
 }
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>Setting values the quick journal's exchange-rate source starts from; hidden, each is its own name.</summary>
+    internal static class DashboardEnhancementTerms
+    {
+        public const string CfgRateManual = nameof(CfgRateManual);
+    }
+}
+
+namespace RalveDor.AppForms.Items
+{
+    // Entity keys, a column name and voucher statuses the serial balancing and quick journal screens
+    // name; hidden, each is its own name.
+    internal static class FormEntityTypes
+    {
+        // The quick journal's attachment module (the same key its attachment context uses).
+        public static string RegsAdd => Localization2.UiStrings.fg();
+        public const string StockSerialBalancing = nameof(StockSerialBalancing);
+    }
+
+    internal static class ProjectConstants
+    {
+        public const string ColumnKeyValue = nameof(ColumnKeyValue);
+        public const string StatusApproved = nameof(StatusApproved);
+        public const string StatusDraft = nameof(StatusDraft);
+    }
+}
+
+namespace RalveDor.AppForms.Items
+{
+    /// <summary>The document type a quick journal's pending attachments are kept under (the same key its
+    /// attachment context uses), so they link to the voucher once it is saved.</summary>
+    internal static class TemporaryAttachmentService
+    {
+        public static string QuickEntryTempEntityId => Localization2.UiStrings.elH();
+    }
+}
