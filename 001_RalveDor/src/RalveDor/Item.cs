@@ -73,6 +73,8 @@ namespace RalveDor
         public bool ShowInPos { get; set; } = true;
         public DataTable Dt_Get = new DataTable();
         public DataTable Dt_Units = new DataTable();
+        /// <summary>The item card's additional-unit choice, read by its save worker.</summary>
+        public DevExpress.XtraEditors.CheckEdit RadioItemUnitIsAdd { get; } = new DevExpress.XtraEditors.CheckEdit();
         /// <summary>Grid row handle and Dt_Units row index of the unit row focused last (set by FrmItemsAdd).</summary>
         public int UnitRowHandle, UnitRowIndex;
         public void UnitTable_Index(int rowHandle, int rowIndex) { UnitRowHandle = rowHandle; UnitRowIndex = rowIndex; }

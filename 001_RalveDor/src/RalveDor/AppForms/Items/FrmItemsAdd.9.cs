@@ -467,7 +467,9 @@ namespace RalveDor.AppForms.Items
                 xItem.xClsDb.InTransaction(() =>
                 {
                     var additionalUnitContextAtSave = MelroliaItemUnitService.NormalizeUnitContext(xItem.RadioItemUnitIsAdd.Checked);
-                    string ItemID = xItem.SaveItem(isUpdate);
+                    ItemSaveWorker saveWorker = new ItemSaveWorker { unitsAddedOrModified = unitsAddedOrModified, unitsDeleted = unitsDeleted, storesAddedOrModified = storesAddedOrModified, storesDeleted = storesDeleted, Validator = new ValidationErrorThrower { Owner = this, isUpdate = isUpdate } };
+                    try { saveWorker.SaveItem(); } finally { abortedByValidation = saveWorker.Validator.abortedByValidation; }
+                    string ItemID = xItem.ItemID.ToString();
                     string headerStoredItemCode = (TxtItemCode.Text ?? "").Trim();
 
                     var (units, stores) = ItemUnitPersistenceService.CollectItemIds(unitsAddedOrModified, storesAddedOrModified, unitsDeleted, storesDeleted);

@@ -10,6 +10,9 @@ namespace RalveDor.AppForms.Items
 {
     public partial class FrmItemsAdd
     {
+        // Company and branch of the save worker's unit match; the card has no layout item for them.
+        private LookUpEdit CmbCompany, CmbBranch;
+
         /// <summary>
         /// Designer part: creates the control fields declared in FrmItemsAdd.cs (and the scale
         /// controls, whose code-built tab has no caller) and places them: the old header layout
@@ -21,6 +24,8 @@ namespace RalveDor.AppForms.Items
         private void InitializeComponent()
         {
             components = new Container();
+            CmbCompany = new LookUpEdit { Name = "CmbCompany", EditValue = global::App.AppSettings2.Default.CompanyID };
+            CmbBranch = new LookUpEdit { Name = "CmbBranch", EditValue = 0 };
             layoutControl1 = new LayoutControl { Name = "layoutControl1" };
             Root = new LayoutControlGroup { Name = "Root" };
             gridView2 = new GridView { Name = "gridView2" };
