@@ -138,7 +138,7 @@ namespace RalveDor.AppForms.Items
                     // QUICK ENTRY METHOD: Populate Dt_Details from Dt_Quick.
                     try
                     {
-                        xRegs.Dt_Details = BuildDetailsFromQuick(Dt_Quick);
+                        xRegs.Dt_Details = InitDtForSave(Dt_Quick);
                         AssignCostCenterIds(xRegs.Dt_Details);
                         // The header cost center is derived from the detail rows only when none is
                         // set, that is null or not positive.
@@ -162,7 +162,7 @@ namespace RalveDor.AppForms.Items
                         return;
                     }
                     if (!ValidateEntries()) { return; }
-                    if (!CheckDetailEntries()) { return; }
+                    if (!ValidateAccountNatures()) { return; }
                 }
 
                 // Checked again after the quick-mode branch, because the rows built from Dt_Quick
@@ -238,7 +238,7 @@ namespace RalveDor.AppForms.Items
                 {
                     // The save runs off the UI thread while the overlay blocks input.
                     await Task.Run(() =>
-                        xRegs.Save(xClsMain.IsSqlConnected(), SrcRqDt, false, false, false, "NT"));
+                        new SaveContext2 { Owner = this, isUpdate = isUpdate }.SaveManual());
                     // Set only after Save returns. The finally block uses it to decide whether to
                     // restore the previous status.
                     saved = true;

@@ -38,7 +38,7 @@ namespace RalveDor.AppForms.Items
             xRegs.InitializeDetailsTable();
             DataTable dtInput = xRegs.Dt_Details.Clone();
             int lineNo = 1;
-            foreach (DataRow row in dtSource.Rows.Cast<DataRow>().Where(r => !r.IsNewRow()))
+            foreach (DataRow row in dtSource.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted))
             {
                 int debAccountId = Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountDebid] ?? 0);
                 int creAccountId = Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountCredId] ?? 0);

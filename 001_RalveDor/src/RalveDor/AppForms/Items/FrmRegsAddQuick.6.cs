@@ -67,7 +67,7 @@ namespace RalveDor.AppForms.Items
                 Focus();
                 BringToFront();
 
-                await MoveFocus();
+                await RefreshNavigationAsync();
 
                 await Task.Delay(150);
 

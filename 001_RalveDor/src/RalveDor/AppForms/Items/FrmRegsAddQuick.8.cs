@@ -24,12 +24,12 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private async void RunMAsync(object sender, EventArgs e)
         {
-            await LoadRecordsAsync();
+            await SaveCurrentRegAsync();
         }
 
         private async void RunNAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await RecalculateAsync();
+            await LoadPendingRegAsync();
         }
 
         private async void RunOAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
@@ -39,7 +39,7 @@ namespace RalveDor.AppForms.Items
 
         private async void RunUpperNAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await ReloadDetailsAsync();
+            await NavigateOlderAsync();
         }
 
         private async void RunLowerOAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
@@ -79,7 +79,7 @@ namespace RalveDor.AppForms.Items
 
         private async void RunLAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await RefreshAfterSaveAsync();
+            await ConfirmAndPostAsync();
         }
 
         private void HandleEditRequest(object sender, EventArgs e)
@@ -90,7 +90,7 @@ namespace RalveDor.AppForms.Items
         private void InitializeForm()
         {
             UpdateCommandStates();
-            v();
+            LoadAccountsToGridView();
             // Only a positive RegHeadID in edit mode loads a voucher. Edit mode with no ID starts
             // a new one.
             if (RegHeadID > 0 && IsEditMode)

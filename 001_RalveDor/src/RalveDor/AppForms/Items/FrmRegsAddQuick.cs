@@ -370,7 +370,7 @@ namespace RalveDor.AppForms.Items
                 // loading records here.
                 if (_wpfSurface is not null)
                     return base.ProcessCmdKey(ref msg, keyData);
-                LoadRecordsAsync();
+                _ = SaveCurrentRegAsync();
                 return true;
             }
 
