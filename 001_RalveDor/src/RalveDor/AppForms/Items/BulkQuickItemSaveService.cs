@@ -22,6 +22,16 @@ namespace RalveDor.AppForms.Items
     public sealed class BulkQuickItemSaveService
     {
         public const string PermissionKey = "FrmItemsQuickAdd";
+
+        /// <summary>Marks, on the current thread, a batch save whose rows were already validated by the
+        /// screen; scopes nest and <see cref="IsActive"/> is true until all are disposed.</summary>
+        public sealed class TriggerValidationBypass : IDisposable
+        {
+            [ThreadStatic] private static int _depth;
+            public static bool IsActive => _depth > 0;
+            public TriggerValidationBypass() { _depth++; }
+            public void Dispose() { if (_depth > 0) _depth--; }
+        }
         public const string AuditActionItemsBulkSaved = "ITEMS_BULK_SAVED";
 
         public const string ColRowKey = "RowKey";

@@ -160,6 +160,7 @@ namespace RalveDor.AppForms.Items
                 QuickItemCatalogSnapshot refreshedSnap = null;
                 int autoCreatedCats = 0, autoCreatedUnits = 0, added = 0;
                 bool forceBarcode = _chkForceBarcode.IsChecked == true;
+#if QUICKADD_IMPORT_V3 // this form of the worker calls a BulkQuickItemSaveService API (ImportDefaultsGrid, FillEmptyBarcodesV3, AutoCreateMissingLookups, RefreshLookupNamesV3, ConvertToSaveInput) and import services that exist nowhere; the import runs through ImportContext2 (ItemsQuickAddWpfSurface.6.cs)
                 await System.Threading.Tasks.Task.Run(delegate
                 {
                     // A file that is only a recipe sheet, or only a bundle sheet, returns early
@@ -210,6 +211,15 @@ namespace RalveDor.AppForms.Items
                     }
                     added = BulkQuickItemSaveService.ConvertToSaveInput(temp, opt);
                 });
+#else
+                var ctx = new ImportContext2 { defaults = defaults, snap = snap, opt = opt, temp = temp, gridBarcodes = gridBarcodes, typedBarcodes = typedBarcodes,
+                    importedKeys = new HashSet<int>(), fileSource = new FileContext { filePath = filePath, surface = this } };
+                await System.Threading.Tasks.Task.Run(ctx.ImportWorkbook);
+                standaloneRecipeWorkbook = ctx.standaloneRecipeWorkbook; standaloneBundleWorkbook = ctx.standaloneBundleWorkbook;
+                companionRecipeWorkbook = ctx.companionRecipeWorkbook; companionBundleWorkbook = ctx.companionBundleWorkbook;
+                unhandledSectorCols = ctx.unhandledSectorCols; autoCreatedCats = ctx.autoCreatedCats; autoCreatedUnits = ctx.autoCreatedUnits;
+                refreshedCats = ctx.refreshedCats; refreshedUnits = ctx.refreshedUnits; refreshedSnap = ctx.refreshedSnap; added = ctx.added;
+#endif
                 // All three are assigned together inside the worker, so they are either all set or
                 // all null.
                 if (refreshedCats != null && refreshedUnits != null && refreshedSnap != null)
@@ -220,7 +230,7 @@ namespace RalveDor.AppForms.Items
                     if (kC > 0) SelectOptionById(_cboCategory, kC); else if (_categoryOptions.Count > 0) _cboCategory.SelectedIndex = 0;
                     if (kU > 0) SelectOptionById(_cboUnit, kU); else if (_unitOptions.Count > 0) _cboUnit.SelectedIndex = 0;
                     _snapshot = refreshedSnap;
-                    _allocator = new BarcodeAllocator(refreshedSnap, null, accept: _allocator.Accept);
+                    _allocator = new BarcodeAllocator(refreshedSnap, null, HasGridBarcode);
                 }
                 // Standalone workbooks are handled after any picker refresh and then return before
                 // the summary. The finally block still clears busy.
