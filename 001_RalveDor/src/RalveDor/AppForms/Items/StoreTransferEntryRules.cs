@@ -182,6 +182,35 @@ namespace RalveDor.AppForms.Items
         }
 
         /// <summary>(محو/إثبات) تحديث نص العمود من كمية السطر ووحدة الصنف.</summary>
+        [ThreadStatic] private static bool _excelA5;
+
+        /// <summary>While the returned scope lives, the Excel export on this thread lays the receipt out on A5.</summary>
+        public static IDisposable ExportExcelPaperScope(bool a5)
+        {
+            bool previous = _excelA5;
+            _excelA5 = a5;
+            return new PaperScope(() => _excelA5 = previous);
+        }
+
+        private sealed class PaperScope : IDisposable
+        {
+            private Action _restore;
+            public PaperScope(Action restore) { _restore = restore; }
+            public void Dispose() { var r = _restore; _restore = null; r?.Invoke(); }
+        }
+
+        /// <summary>Writes the receipt report built from the frozen snapshot to an Excel file.</summary>
+        public static void ExportReceiptExcel(StoreTransferPrintSnapshot snapshot, string path)
+        {
+            StoreTransferEntryPrintBuilder.Build(snapshot, _excelA5).ExportToXlsx(path);
+        }
+
+        /// <summary>A measure line with a quantity but no requested measure behind it cannot be saved.</summary>
+        public static bool IsMeasureIncomplete(StoreTransferEntryLine line)
+        {
+            return line != null && line.IsMeasure && line.Qty > 0 && !(line.RequestedMeasure > 0);
+        }
+
         public static void RefreshMeasure(StoreTransferEntryLine line)
         {
             if (line == null) return;

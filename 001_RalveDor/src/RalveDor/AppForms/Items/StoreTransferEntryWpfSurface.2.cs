@@ -510,16 +510,10 @@ namespace RalveDor.AppForms.Items
             int centerId = GetSelectedCostCenterId() ?? 0;
             try
             {
-                System.Collections.Generic.List<FrmItemPicker.PickedItem> selected;
-                using (FrmItemPicker picker = new FrmItemPicker(centerId, FrmItemPicker.SearchMode.All))
-                {
-                    if (!string.IsNullOrWhiteSpace(initialText)) picker.InitialQuery = initialText.Trim();
-                    picker.AllowMultiSelect = true;
-                    picker.AnchorPoint = GetSearchPopupLocation();
-                    // Any result other than OK leaves the document unchanged.
-                    if (picker.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
-                    selected = picker.SelectedItems;        // snapshot before the picker disposes
-                }
+                // Any result other than OK (null) leaves the document unchanged.
+                System.Collections.Generic.List<FrmItemPicker.PickedItem> selected = FrmItemPicker.PickItems(null, _service.SearchItems, () => 0, centerId,
+                    GetSearchPopupLocation(), string.IsNullOrWhiteSpace(initialText) ? null : initialText.Trim());
+                if (selected == null) return;
                 await ApplyPickedItemsAsync(selected, replaceLine);
             }
             catch (Exception ex) { ShowToast("خطا در جست‌وجوی کالا: " + ex.Message, MessageSeverity.Error); }

@@ -39,7 +39,7 @@ namespace RalveDor.AppForms.Items
                         // Units are fetched only for convert kinds. Otherwise data.Units stays
                         // null, which the check before setting TargetUnits relies on.
                         Dictionary<int, List<FrmStoreTransfer.ItemUnitComboItem>> units = (needUnits ? _service.GetUnitsByItem(itemIds) : null);
-                        return StoreTransferEntryService.PrepareItems(storeId, kind, items, units, _service.GetUnitBalance, _service.TracksSerial, _service.GetSerialSelections);
+                        return PrepareItems(storeId, kind, items, units, _service.GetAvailableQty, _service.GetUnitFactors);
                     });
                 }
                 catch (Exception ex3)

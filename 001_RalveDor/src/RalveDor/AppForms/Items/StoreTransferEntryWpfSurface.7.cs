@@ -117,7 +117,7 @@ namespace RalveDor.AppForms.Items
 
             // Incomplete measures are checked before the general line rules so the quantity field
             // of that line gets focus.
-            var line = _lines.FirstOrDefault(StoreTransferEntryInvariantCore.IsMeasureIncomplete);
+            var line = _lines.FirstOrDefault(StoreTransferEntryRules.IsMeasureIncomplete);
             if (line != null)
             {
                 ShowWarning(Localization2.UiStrings.MeasureSaveBlocked());
