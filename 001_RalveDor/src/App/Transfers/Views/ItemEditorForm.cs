@@ -54,25 +54,50 @@ namespace App.Transfers.Views
         private static decimal ReadMoney(TextBox box) =>
             decimal.TryParse(box.Text, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal v) ? v : 0m;
 
+        /// <summary>Prices handed over by the caller before the form shows.</summary>
+        public void SetPendingContext(decimal purPrice, decimal salePrice1, decimal openingQty, decimal invoiceQty, int storeId,
+            bool isPackaging, bool isService, bool isExpenseService)
+        {
+            _purPrice.Text = purPrice.ToString(CultureInfo.InvariantCulture);
+            _salePrice.Text = salePrice1.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Creates the item without showing the form; the error (if any) comes back in validationError.</summary>
+        public FrmQuickAddItem.QuickItemResult QuickAddItem(string itemName, string barcode, string unitName, decimal purPrice, decimal salePrice1,
+            decimal openingQty, decimal invoiceQty, int storeId, bool isPackagingMaterial, bool isServiceItem, out string validationError, bool isExpenseService = false)
+        {
+            return Create(itemName, string.Empty, barcode, unitName, purPrice, salePrice1, out validationError);
+        }
+
         private void Save()
         {
+            var added = Create(_name.Text, _code.Text, _barcode.Text, null, ReadMoney(_purPrice), ReadMoney(_salePrice), out string error);
+            if (!added.Added)
+            {
+                _status.Text = error;
+                return;
+            }
+            Succeeded?.Invoke(added);
+        }
+
+        private static FrmQuickAddItem.QuickItemResult Create(string name, string code, string barcode, string unitName, decimal purPrice, decimal salePrice1, out string error)
+        {
             var aggregate = new ItemEditorAggregate();
-            aggregate.Header.Code = _code.Text.Trim();
-            aggregate.Header.Name = _name.Text.Trim();
+            aggregate.Header.Code = (code ?? string.Empty).Trim();
+            aggregate.Header.Name = (name ?? string.Empty).Trim();
             aggregate.Units.Add(new ItemUnitDto
             {
-                PrimaryBarcode = _barcode.Text.Trim(),
-                PurPrice = ReadMoney(_purPrice),
-                SalePrice1 = ReadMoney(_salePrice),
+                UnitName = unitName,
+                PrimaryBarcode = (barcode ?? string.Empty).Trim(),
+                PurPrice = purPrice,
+                SalePrice1 = salePrice1,
                 IsDefault = true
             });
             ItemEditorSaveResult result = new ItemEditorCommandService().Create(aggregate);
+            error = result.Success ? null : result.Message;
             if (!result.Success)
-            {
-                _status.Text = result.Message;
-                return;
-            }
-            Succeeded?.Invoke(new FrmQuickAddItem.QuickItemResult
+                return new FrmQuickAddItem.QuickItemResult { Added = false };
+            return new FrmQuickAddItem.QuickItemResult
             {
                 Added = true,
                 ItemID = result.ItemId,
@@ -82,7 +107,7 @@ namespace App.Transfers.Views
                 Barcode = aggregate.Units[0].PrimaryBarcode,
                 PurPrice = aggregate.Units[0].PurPrice,
                 SalePrice1 = aggregate.Units[0].SalePrice1
-            });
+            };
         }
     }
 }

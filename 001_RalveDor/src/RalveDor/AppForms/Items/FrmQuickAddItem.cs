@@ -390,8 +390,8 @@ namespace RalveDor.AppForms.Items
 			((System.ComponentModel.ISupportInitialize)pnlFooter).BeginInit();
 			((System.Windows.Forms.Control)(object)pnlFooter).SuspendLayout();
 			base.SuspendLayout();
-			((DevExpress.XtraEditors.XtraScrollableControl)pnlHeader).Appearance.BackColor = System.Drawing.Color.FromArgb(248, 250, 252);
-			((DevExpress.XtraEditors.XtraScrollableControl)pnlHeader).Appearance.Options.UseBackColor = true;
+			pnlHeader.Appearance.BackColor = System.Drawing.Color.FromArgb(248, 250, 252);
+			pnlHeader.Appearance.Options.UseBackColor = true;
 			pnlHeader.BorderStyle = DevExpress.XtraEditors.Controls.BorderStyles.NoBorder;
 			((System.Windows.Forms.Control)(object)pnlHeader).Controls.Add((System.Windows.Forms.Control)(object)lblHint);
 			((System.Windows.Forms.Control)(object)pnlHeader).Controls.Add((System.Windows.Forms.Control)(object)lblInfo);
