@@ -150,7 +150,7 @@ namespace RalveDor.AppClasses.Items
                     MarginPercent = salesValue == 0 ? 0 : grossMargin / salesValue * 100m,
                     LastMovementDate = lastMovementDate,
                     DaysSinceLastMovement = lastMovementDate.HasValue ? (DateTime.Today - lastMovementDate.Value.Date).Days : (int?)null,
-                    ImagePath = RalveDor.Classes.DaqiqItemImageService.GetImagePath(request.ItemId),
+                    ImagePath = RalveDor.MelroliaItemImageService.GetImagePath(request.ItemId),
                     Expiry = expiryPage ?? new ItemExpiryBatchPage(),
                     CurrentMeasureShort = measureShort,
                     CurrentMeasureText = measureText
