@@ -16,10 +16,17 @@ namespace RalveDor.AppForms.Items
     /// </summary>
     public partial class FrmRegsAddQuick : FrmTmp
     {
-        /// <summary>Hidden-style texts of this form: each returns its own name.</summary>
+        /// <summary>Hidden-style text of the update prompt: returns its own name.</summary>
         private static class DraftModePolicy
         {
             internal const string ModFormText = nameof(ModFormText);
+        }
+
+        /// <summary>Hidden-style texts of the save checks: each returns its own name.</summary>
+        private static class QuickRegTexts
+        {
+            internal const string InventoryConfirmCancel = nameof(InventoryConfirmCancel);
+            internal const string InventoryConfirmProceed = nameof(InventoryConfirmProceed);
             internal const string HeaderTypeMissing = nameof(HeaderTypeMissing);
             internal const string HeaderCodeMissing = nameof(HeaderCodeMissing);
             internal const string NotBalanced = nameof(NotBalanced);
@@ -39,12 +46,12 @@ namespace RalveDor.AppForms.Items
         {
             if (LkpRegHeadType.EditValue == null)
             {
-                xClsMain.ShowValidationAlert(DraftModePolicy.HeaderTypeMissing);
+                xClsMain.ShowValidationAlert(QuickRegTexts.HeaderTypeMissing);
                 return false;
             }
             if (string.IsNullOrWhiteSpace(TxtRegHeadCode.Text))
             {
-                xClsMain.ShowValidationAlert(DraftModePolicy.HeaderCodeMissing);
+                xClsMain.ShowValidationAlert(QuickRegTexts.HeaderCodeMissing);
                 return false;
             }
             return true;
@@ -81,7 +88,7 @@ namespace RalveDor.AppForms.Items
         private bool ValidateBalance()
         {
             if (xRegs.ValidateBalance()) return true;
-            xClsMain.ShowValidationAlert(DraftModePolicy.NotBalanced);
+            xClsMain.ShowValidationAlert(QuickRegTexts.NotBalanced);
             return false;
         }
 
@@ -93,11 +100,11 @@ namespace RalveDor.AppForms.Items
             string joined = string.Join(", ", lines);
             if (!(Permissions.CanApprove || Permissions.CanClosePeriod))
             {
-                xClsMain.ShowValidationAlert(DraftModePolicy.InventoryLinesRefused + " " + joined);
+                xClsMain.ShowValidationAlert(QuickRegTexts.InventoryLinesRefused + " " + joined);
                 return false;
             }
-            return MelroliaDialogs.Confirm(this, DraftModePolicy.InventoryConfirmTitle, joined, Localization2.UiStrings.aI(), Localization2.UiStrings.lVA(), false, true)
-                && FrmSupervisorPin.Require(DraftModePolicy.InventoryConfirmTitle, this);
+            return MelroliaDialogs.Confirm(this, QuickRegTexts.InventoryConfirmTitle, joined, QuickRegTexts.InventoryConfirmCancel, QuickRegTexts.InventoryConfirmProceed, false, true)
+                && FrmSupervisorPin.Require(QuickRegTexts.InventoryConfirmTitle, this);
         }
 
         private long GetReservedRefCode()
@@ -117,7 +124,7 @@ namespace RalveDor.AppForms.Items
 
         private void ShowReservedRefAlert()
         {
-            xClsMain.ShowValidationAlert(DraftModePolicy.ReservedRefTaken);
+            xClsMain.ShowValidationAlert(QuickRegTexts.ReservedRefTaken);
         }
 
         /// <summary>Disables the save commands while a save runs and puts back their previous state after.</summary>
