@@ -2921,7 +2921,9 @@ namespace Localization2
         public static string TehranTimezone() => "TehranTimezone";
         public static string TempFolderName() => "TempFolderName";
         public static string TempKey() => "TempKey";
-        public static string TempNameGuidFormat() => "TempNameGuidFormat";
+        // A Guid format, not a text: the licence writer names its temp file with it, and Guid.ToString
+        // takes only its one-letter formats (N: 32 digits).
+        public static string TempNameGuidFormat() => "N";
         public static string TemperatureKey() => "TemperatureKey";
         public static string TemperatureLabel() => "TemperatureLabel";
         public static string TemplateCompactA4() => "TemplateCompactA4";
