@@ -1117,7 +1117,9 @@ namespace Localization2
         public static string PurchasesGroupName() => "PurchasesGroupName";
         public static string PurchasesModuleValue() => "PurchasesModuleValue";
         public static string PurposeHeader() => "PurposeHeader";
-        public static string Pv() => "Pv";
+        // A Guid/number format, not a text: every caller passes it to Guid.ToString (or adds digits
+        // for a number format), which takes only its one-letter formats (N).
+        public static string Pv() => "N";
         public static string Pw() => "Pw";
         public static string Px() => "Px";
         public static string Py() => "Py";

@@ -12,7 +12,9 @@ namespace RalveDor.Models
     {
         private static readonly object SyncRoot = new object();
         private static System.Drawing.Icon _icon;
-        private static System.Windows.Media.ImageSource _wpfIcon;
+        // Held as object: a WPF-typed static field stops the whole class loading where WPF is absent
+        // (Mono), and the WinForms sign-in takes its icon from GetIcon of this class.
+        private static object _wpfIcon;
 
         /// <summary>أيقونة التطبيق نفسها — null إن تعذّر استخراجها.</summary>
         public static System.Drawing.Icon GetIcon()
@@ -109,13 +111,13 @@ namespace RalveDor.Models
                             System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
                         // Freezing makes the single shared ImageSource read-only, so every window
                         // can reuse it, including windows on other dispatcher threads.
-                        _wpfIcon.Freeze();
+                        ((System.Windows.Media.ImageSource)_wpfIcon).Freeze();
                     }
                 }
 
                 // Assignment happens outside the lock. Any failure here is swallowed so that
                 // opening the window continues.
-                window.Icon = _wpfIcon;
+                window.Icon = (System.Windows.Media.ImageSource)_wpfIcon;
             }
             catch (Exception)
             {
