@@ -23,5 +23,20 @@ namespace RalveDor.Tests
             Assert.True(MelroliaLoginThrottle.IsLocked(key, out remaining));
             Assert.InRange(remaining, 1, (int)MelroliaLoginThrottle.LockDuration.TotalSeconds);
         }
+
+        [Fact]
+        public void SignInChecksThePasswordOfTheDatabaseUser()
+        {
+            RalveDor.Classes.MelroliaDatabaseContext.Apply(
+                System.Environment.GetEnvironmentVariable("MELROLIA_TEST_DB")
+                    ?? "Server=127.0.0.1;Port=3306;Database=melrolia;Uid=melrolia;Pwd=melrolia", "tests");
+            var auth = new RalveDor.Hybrid.Services.HybridAuthenticationService();
+
+            var wrong = auth.VerifyCredentialsOnly("admin", "not-the-password");
+            Assert.False(wrong.Succeeded);
+            Assert.False(string.IsNullOrEmpty(wrong.UserMessage));
+
+            Assert.True(auth.VerifyCredentialsOnly("admin", "admin123").Succeeded);
+        }
     }
 }
