@@ -297,23 +297,7 @@ namespace ItemEditor
             {
                 try
                 {
-                    string term = (txt.Text ?? UiStrings.EmptyValueText()).Trim();
-                    var parameters = new List<MySqlParameter>();
-                    string where = UiStrings.EmptyValueText();
-                    if (term.Length > 0)
-                    {
-                        where = MessageTexts.PickerSearchFilter();
-                        parameters.Add(new MySqlParameter(UiStrings.PickerContainsParam(),
-                            UiStrings.LikeWildcard() + FormKit.EscapeLike(term) + UiStrings.LikeWildcard()));
-                        parameters.Add(new MySqlParameter(UiStrings.PickerPrefixParam(),
-                            FormKit.EscapeLike(term) + UiStrings.LikeWildcard()));
-                    }
-
-                    var table = new DataTable();
-                    Owner._db.GetData(MessageTexts.PickerQueryHead()
-                        + RalveDor.Item.EffectiveItemNameSql(UiStrings.ItemTableAlias())
-                        + MessageTexts.PickerQueryFrom() + where + MessageTexts.PickerQueryTail(),
-                        parameters.ToArray(), table);
+                    DataTable table = Owner.SearchComponents(txt.Text);
                     grid.ItemsSource = table.DefaultView;
                     // A count of 200 or more shows the limit hint instead of the row count.
                     countHint.Text = table.Rows.Count >= 200
