@@ -218,17 +218,6 @@ namespace ItemCatalog.Views
         // Generation of the details load; a load that finishes after a newer one started is dropped.
         private int _detailsLoadGeneration;
 
-        /// <summary>The view buttons: cards (true) or table; the cards are rebuilt when they come back.</summary>
-        private void OnToggleViewMode(bool cards)
-        {
-            _isCardViewMode = cards;
-            ApplyViewModeStyles();
-            if (cards) RefreshCardView();
-        }
-
-        /// <summary>The select-all button ticks every row of the page.</summary>
-        private void OnSelectAllPage() { SetAllRowsChecked(true); }
-
         /// <summary>Reloads the current page of the catalog.</summary>
         internal System.Threading.Tasks.Task ReloadAsync() { return ReloadCatalogAsync(); }
 

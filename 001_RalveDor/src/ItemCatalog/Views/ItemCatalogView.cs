@@ -333,7 +333,7 @@ namespace ItemCatalog.Views
                 ToolTip = UiText.CardView,
                 Margin = new Thickness(0, 0, 3, 0),
             };
-            // Both view buttons call OnToggleViewMode with the target mode, true for cards and
+            // Both view buttons call ApplyViewModeAsync with the target mode, true for cards and
             // false for table.
             _btnViewCards.Click += async (_, _) => await ApplyViewModeAsync(true);
 
