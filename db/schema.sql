@@ -1513,3 +1513,31 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
   `CreatedAt` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
   PRIMARY KEY (`AuditID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- =====================================================================================
+-- desktop areas: each area's tables, columns and first rows, under its own heading.
+-- =====================================================================================
+
+-- == Accounts and general ledger (issue 9) ==
+
+
+-- == Sales, purchases and invoices (issue 10) ==
+
+
+-- == Inventory and items (issue 11) ==
+
+
+-- == Financial and operational reports (issue 12) ==
+
+
+-- == Fixed assets, contracts, leases, projects and payroll (issue 13) ==
+
+
+-- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy (issue 14) ==
+
+
+-- == Settings and system tools (issue 15) ==
+
+
+-- == Users and permissions, AI assistant, sync and the mobile link (issue 16) ==
+

@@ -27,9 +27,7 @@ namespace RalveDor.Tests
         [Fact]
         public void SignInChecksThePasswordOfTheDatabaseUser()
         {
-            RalveDor.Classes.MelroliaDatabaseContext.Apply(
-                System.Environment.GetEnvironmentVariable("MELROLIA_TEST_DB")
-                    ?? "Server=127.0.0.1;Port=3306;Database=melrolia;Uid=melrolia;Pwd=melrolia", "tests");
+            TestDb.Apply();
             var auth = new RalveDor.Hybrid.Services.HybridAuthenticationService();
 
             var wrong = auth.VerifyCredentialsOnly("admin", "not-the-password");

@@ -13,7 +13,7 @@ namespace RalveDor.Tests
     /// </summary>
     public class UsersTests
     {
-        private const string Conn = "Server=127.0.0.1;Port=3306;Database=melrolia;Uid=melrolia;Pwd=melrolia;CharSet=utf8mb4";
+        private static readonly string Conn = TestDb.ConnectionString;
         private static readonly string[] Flags = { "CanView", "CanAdd", "CanEdit", "CanDelete" };
 
         private static DataTable Load(MySqlConnection con, int roleId)

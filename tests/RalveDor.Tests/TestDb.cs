@@ -1,0 +1,18 @@
+using System;
+using RalveDor.Classes;
+
+namespace RalveDor.Tests
+{
+    /// <summary>
+    /// The local MariaDB that db/schema.sql builds (MELROLIA_TEST_DB points elsewhere), handed to the
+    /// program the way its start hands on the saved connection.
+    /// </summary>
+    internal static class TestDb
+    {
+        public static readonly string ConnectionString =
+            Environment.GetEnvironmentVariable("MELROLIA_TEST_DB")
+            ?? "Server=127.0.0.1;Port=3306;Database=melrolia;Uid=melrolia;Pwd=melrolia;CharSet=utf8mb4;AllowUserVariables=true";
+
+        public static void Apply() => MelroliaDatabaseContext.Apply(ConnectionString, "tests");
+    }
+}
