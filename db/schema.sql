@@ -1519,6 +1519,119 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 -- =====================================================================================
 
 -- == Accounts and general ledger (issue 9) ==
+-- Cost centers (Models/CostCenter.cs): the center row, its business entity (name, code) and company.
+CREATE TABLE IF NOT EXISTS businesscompany (
+  BusinessCompanyID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  BusinessCompanyNameAr VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS businessentity (
+  BusinessEntityID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  BusinessCompanyID INT NULL,
+  BusinessEntityNameAr VARCHAR(200) NULL,
+  BusinessEntityCodeAr VARCHAR(50) NULL,
+  KEY ix_businessentity_company (BusinessCompanyID)
+);
+CREATE TABLE IF NOT EXISTS costcenter (
+  CostCenterID INT NOT NULL PRIMARY KEY,
+  CostCenterCode VARCHAR(50) NULL,
+  CostCenterType VARCHAR(50) NULL,
+  ParentCostCenterID INT NULL,
+  IsActive BIT(1) NULL DEFAULT b'1',
+  CenterFunction SMALLINT NULL,
+  InsertDateTime DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  UpDateDateTime DATETIME NULL,
+  KEY ix_costcenter_parent (ParentCostCenterID)
+);
+-- Chart of accounts as Account.cs reads it (code generation, duplicate checks).
+CREATE TABLE IF NOT EXISTS tblaccounts (
+  AccountID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  AccountCode VARCHAR(50) NULL,
+  AccLevel INT NULL,
+  AccountName VARCHAR(300) NULL,
+  ParentAccountID INT NULL,
+  AccountType VARCHAR(50) NULL,
+  AccountCatID INT NULL,
+  IsMainAccount BIT(1) NULL DEFAULT b'0',
+  DMType INT NULL,
+  Notes VARCHAR(500) NULL,
+  Email VARCHAR(200) NULL,
+  Phone VARCHAR(50) NULL,
+  Address VARCHAR(300) NULL,
+  CreditLimit DECIMAL(18,3) NULL,
+  ContactPerson VARCHAR(200) NULL,
+  IsDefault BIT(1) NULL DEFAULT b'0',
+  IsInActive BIT(1) NULL DEFAULT b'0',
+  DefaultPriceTier TINYINT NULL DEFAULT 1,
+  CurrencyPolicy VARCHAR(50) NULL,
+  DefaultCurrencyID INT NULL,
+  IsMonetary BIT(1) NULL DEFAULT b'0',
+  AllowRevaluation BIT(1) NULL DEFAULT b'0',
+  InventoryAccountID INT NULL,
+  SystemLocked TINYINT NULL DEFAULT 0,
+  IsDeleted TINYINT NOT NULL DEFAULT 0,
+  KEY ix_tblaccounts_code (AccountCode),
+  KEY ix_tblaccounts_parent (ParentAccountID)
+);
+-- Journal entries as Regs.cs reads them (transaction_head, transaction_details, accounts in acc_tree).
+CREATE TABLE IF NOT EXISTS acc_tree (
+  acc_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  acc_code VARCHAR(50) NULL,
+  acc_name VARCHAR(300) NULL
+);
+CREATE TABLE IF NOT EXISTS transaction_head (
+  reg_head_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  reg_head_code VARCHAR(50) NULL,
+  reg_acc_id INT NULL,
+  user_id INT NULL,
+  approval_state VARCHAR(20) NULL,
+  created_date DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  updated_date DATETIME NULL,
+  reg_deleted_date DATETIME NULL,
+  KEY ix_transaction_head_code (reg_head_code)
+);
+CREATE TABLE IF NOT EXISTS transaction_details (
+  reg_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  reg_head_id INT NOT NULL,
+  reg_serial INT NULL,
+  reg_acc_id INT NULL,
+  reg_m DECIMAL(18,3) NULL DEFAULT 0,
+  reg_d DECIMAL(18,3) NULL DEFAULT 0,
+  reg_notes VARCHAR(1000) NULL,
+  reg_type VARCHAR(50) NULL,
+  reg_no INT NULL,
+  reg_date DATETIME NULL,
+  last_modified_date DATETIME NULL,
+  reg_deleted_date DATETIME NULL,
+  KEY ix_transaction_details_head (reg_head_id)
+);
+-- Receipt and payment vouchers as Sanad.cs reads and writes them.
+CREATE TABLE IF NOT EXISTS accsanad (
+  ShID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ShRef BIGINT NULL,
+  ShCode VARCHAR(50) NULL,
+  ShDate DATETIME NULL,
+  ShType INT NULL,
+  ShCashBoxID INT NULL,
+  ShNotes VARCHAR(1000) NULL,
+  ShNoPaper VARCHAR(100) NULL,
+  FiscalYearID INT NULL,
+  UserID INT NULL,
+  CenterID INT NULL,
+  CurrencyID INT NULL,
+  BaseCurrencyID INT NULL,
+  ExchangeRate DECIMAL(18,6) NULL,
+  RateDate DATETIME NULL,
+  RateType VARCHAR(50) NULL,
+  ExchangeRateID BIGINT NULL,
+  RateSource VARCHAR(50) NULL,
+  EntrySource VARCHAR(100) NULL,
+  ProjectAccountingMode VARCHAR(50) NULL,
+  LastEditedOperation VARCHAR(100) NULL,
+  LastEditedBy INT NULL,
+  LastEditedAt DATETIME NULL,
+  CreatedDatetime DATETIME NULL,
+  KEY ix_accsanad_code (ShCode)
+);
 
 
 -- == Sales, purchases and invoices (issue 10) ==
