@@ -84,9 +84,9 @@ namespace RalveDor.Tests
 
                     center.Data_Get();
                     Assert.Equal(2, center.Dt_Get.Rows.Count);
-                    DataRow first = center.Dt_Get.Rows[0];
-                    DataRow second = center.Dt_Get.Rows[1];
-                    Assert.Equal("root-" + tag, first["CenterName"]);
+                    DataRow first = center.Dt_Get.Select("CenterName = 'root-" + tag + "'").Single();
+                    DataRow second = center.Dt_Get.Select("CenterName = 'child-" + tag + "'").Single();
+                    Assert.Equal("8100001", first["CenterCode"]);
                     Assert.Equal("عام", first["CenterTypeAr"]);
                     Assert.Equal("معاملات", second["CenterTypeAr"]);
                     Assert.Equal(root, Convert.ToInt32(second["ParentID"]));
