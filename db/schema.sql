@@ -1531,6 +1531,93 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Fixed assets, contracts, leases, projects and payroll (issue 13) ==
+-- Leases (LeaseService): the lessor and cost centre names it joins, and the columns area C typed
+-- from another use (the number is LSC-yyyy-nnnn, the type FINANCE, the parameters JSON, no cost centre NULL).
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS `id` INT NULL, ADD COLUMN IF NOT EXISTS `code` VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS `name` VARCHAR(300) NULL, ADD COLUMN IF NOT EXISTS `type_id` INT NULL,
+  ADD COLUMN IF NOT EXISTS `account_type` INT NULL, ADD COLUMN IF NOT EXISTS `is_active` TINYINT(1) NOT NULL DEFAULT 1;
+CREATE TABLE IF NOT EXISTS `cost_centers` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `name` VARCHAR(200) NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `posting_accounts` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `account_id` INT NULL,
+  `account_type` INT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+ALTER TABLE lease_contracts MODIFY COLUMN `contract_no` VARCHAR(32) NULL, MODIFY COLUMN `lease_type` VARCHAR(20) NULL,
+  MODIFY COLUMN `lease_parameters_json` LONGTEXT NULL, MODIFY COLUMN `cost_center_id` INT NULL;
+
+-- Payroll (PayrollService, PayrollSettingsService): workers, the payable account, who may save and
+-- approve a run, its due payments; line text and amounts are text and money, not a date.
+CREATE TABLE IF NOT EXISTS `wp_worker` (
+  `WorkerID` INT NOT NULL AUTO_INCREMENT,
+  `WorkerCode` VARCHAR(50) NULL,
+  `FirstName` VARCHAR(200) NULL,
+  `LastName` VARCHAR(200) NULL,
+  `Nationality` INT NOT NULL DEFAULT 0,
+  `Basic` DECIMAL(18,4) NULL,
+  `TotalSal` DECIMAL(18,4) NULL,
+  `AccountID` INT NULL,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 1,
+  PRIMARY KEY (`WorkerID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `account` (
+  `AccountID` INT NOT NULL AUTO_INCREMENT,
+  `AddNum` VARCHAR(50) NULL,
+  `AccountName` VARCHAR(300) NULL,
+  `AccountNameEnglish` VARCHAR(300) NULL,
+  `FixLevel` INT NOT NULL DEFAULT 0,
+  `IsGroup` TINYINT(1) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`AccountID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `cost_center` (
+  `CenterID` INT NOT NULL AUTO_INCREMENT,
+  `CenterName` VARCHAR(200) NULL,
+  PRIMARY KEY (`CenterID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `user` (
+  `UserID` INT NOT NULL,
+  `RoleID` INT NULL,
+  PRIMARY KEY (`UserID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `user_access_delegation` (
+  `DelegationID` INT NOT NULL AUTO_INCREMENT,
+  `UserID` INT NULL,
+  `SupervisorUserID` VARCHAR(50) NULL,
+  `BasedRoleID` INT NULL,
+  `AccessKey` VARCHAR(100) NULL,
+  PRIMARY KEY (`DelegationID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `role_assignment` (
+  `AssigneeRoleID` INT NOT NULL,
+  `TargetRoleID` INT NOT NULL,
+  PRIMARY KEY (`AssigneeRoleID`, `TargetRoleID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `app_settings` (
+  `setting_key` VARCHAR(100) NOT NULL,
+  `setting_value` TEXT NULL,
+  `description` VARCHAR(255) NULL,
+  PRIMARY KEY (`setting_key`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `pay_payroll_matur` (
+  `MaturID` INT NOT NULL AUTO_INCREMENT,
+  `PayrollID` INT NULL,
+  `Seq` INT NULL,
+  `Title` VARCHAR(255) NULL,
+  `MaturityDate` DATE NULL,
+  `Amount` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `StatusCode` INT NOT NULL DEFAULT 0,
+  `RefDocID` INT NULL,
+  `PaidDate` DATE NULL,
+  PRIMARY KEY (`MaturID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+ALTER TABLE pay_payroll ADD COLUMN IF NOT EXISTS `ApprovedBy` INT NULL, ADD COLUMN IF NOT EXISTS `ApprovedAt` DATETIME NULL,
+  MODIFY COLUMN `CostCenterID` INT NULL;
+ALTER TABLE pay_payroll_lines MODIFY COLUMN `Description` VARCHAR(255) NULL, MODIFY COLUMN `Debit` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN `Credit` DECIMAL(18,4) NOT NULL DEFAULT 0;
 
 
 -- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy (issue 14) ==

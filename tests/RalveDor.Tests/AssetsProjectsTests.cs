@@ -1,15 +1,163 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using MySql.Data.MySqlClient;
 using RalveDor.AppClasses.Assets;
 using RalveDor.AppClasses.Contracts;
+using RalveDor.AppClasses.Leases;
+using RalveDor.AppClasses.Payroll;
 using Xunit;
 
 namespace RalveDor.Tests
 {
-    // Fixed assets, contracts, leases, projects and payroll: the rules the screens rest on, through
-    // the program's own classes. The services below the screens still wait on the shared data
-    // classes (DatabaseAccess, FormKit ...) to compile; their tests follow once they do.
+    // Fixed assets, contracts, leases, projects and payroll: the services the screens call, against
+    // MariaDB, and the rules they rest on. Records carry a Guid tag so the shared database can hold
+    // them side by side.
     public class AssetsProjectsTests
     {
+        private static string NewTag() => Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        private static object Sql(string sql, params (string, object)[] args)
+        {
+            using (var cn = new MySqlConnection(TestDb.ConnectionString))
+            using (var cmd = new MySqlCommand(sql, cn))
+            {
+                foreach (var (name, value) in args) cmd.Parameters.AddWithValue(name, value);
+                cn.Open();
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        private static int NewUser(int roleId)
+        {
+            int id = 100000 + new Random(Guid.NewGuid().GetHashCode()).Next(1, 1_000_000_000);
+            Sql("INSERT INTO `user` (UserID, RoleID) VALUES (@u, @r)", ("@u", id), ("@r", roleId));
+            return id;
+        }
+
+        // ---- 7. Lease contracts (FrmLeaseContracts → LeaseContractsWpfSurface → LeaseService) ----
+
+        [Fact]
+        public void LeaseContractsAreSavedListedAndAnExemptOneApprovedWithItsSchedule()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            Sql("INSERT INTO accounts (AccountName, name, code) VALUES (@n, @n, @c)", ("@n", "Lessor " + tag), ("@c", "LS" + tag));
+            int lessor = Convert.ToInt32(Sql("SELECT AccountID FROM accounts WHERE code = @c", ("@c", "LS" + tag)));
+            Sql("UPDATE accounts SET id = AccountID WHERE AccountID = @a", ("@a", lessor));
+            var svc = new LeaseService();
+
+            var building = new Ifrs16LeaseEngine.LeaseParameters { LeaseTermMonths = 36, PeriodicPayment = 1000m, AnnualDiscountRatePercent = 12m, PeriodicDiscountRatePercent = 1m, StartDate = new DateTime(2026, 1, 15) };
+            var store = new Ifrs16LeaseEngine.LeaseParameters { LeaseTermMonths = 6, PeriodicPayment = 500m, AnnualDiscountRatePercent = 12m, PeriodicDiscountRatePercent = 1m, StartDate = new DateTime(2026, 2, 1) };
+            var r1 = svc.SaveLeaseContract(0, "Building " + tag, lessor, 0, 0, building, null, 1);
+            var r2 = svc.SaveLeaseContract(0, "Store " + tag, lessor, 0, 0, store, "short", 1);
+            Assert.True(r1.Success, r1.Message);
+            Assert.True(r2.Success, r2.Message);
+            Assert.StartsWith("LSC-2026-", r1.ContractNo);
+
+            var rows = svc.GetLeaseContracts(null, tag).Rows.Cast<System.Data.DataRow>().ToList();
+            Assert.Equal(2, rows.Count);
+            var b = rows.Single(r => Convert.ToInt32(r["id"]) == r1.ContractId);
+            Assert.Equal("Lessor " + tag, b["lessor_name"]);
+            Assert.Equal(36, b["lease_term_months"]);
+            Assert.Equal(new DateTime(2029, 1, 14), Convert.ToDateTime(b["end_date"]));
+            Assert.Equal("IFRS 16", b["status_label"]);
+            Assert.True((decimal)b["initial_liability"] > 0m && (decimal)b["initial_liability"] < 36_000m);
+            // Six months is a short lease: exempt, so approval books no asset and no entry, only the schedule.
+            Assert.Equal("إعفاء", rows.Single(r => Convert.ToInt32(r["id"]) == r2.ContractId)["status_label"]);
+
+            var approved = svc.ApproveLeaseContract(r2.ContractId, 1);
+            Assert.True(approved.Success, approved.Message);
+            Assert.Equal(0, approved.AssetId);
+            Assert.Equal(6L, Convert.ToInt64(Sql("SELECT COUNT(*) FROM lease_schedule WHERE lease_contract_id = @c", ("@c", r2.ContractId))));
+            var schedule = svc.GetLeaseScheduleTable(r2.ContractId);
+            Assert.Equal(6, schedule.Rows.Count);
+            Assert.Equal(3000m, schedule.Rows.Cast<System.Data.DataRow>().Sum(r => (decimal)r["payment_amount"]), 0);
+            Assert.Single(svc.GetLeaseContracts("0", tag).Rows.Cast<System.Data.DataRow>());
+
+            // A contract is approved once.
+            var again = svc.ApproveLeaseContract(r2.ContractId, 1);
+            Assert.False(again.Success);
+            Assert.Contains("يمكن اعتماد العقود الجديدة فقط", again.Message);
+        }
+
+        [Fact]
+        public void LeaseContractIsCheckedBeforeSaving()
+        {
+            TestDb.Apply();
+            var svc = new LeaseService();
+            var p = new Ifrs16LeaseEngine.LeaseParameters { LeaseTermMonths = 24, PeriodicPayment = 100m, StartDate = new DateTime(2026, 1, 1) };
+            Assert.Equal("يرجى إدخال عنوان العقد.", svc.SaveLeaseContract(0, " ", 5, 0, 0, p, null, 1).Message);
+            Assert.Equal("يرجى اختيار جهة الإيجار.", svc.SaveLeaseContract(0, "x", 0, 0, 0, p, null, 1).Message);
+            Assert.Equal("يرجى إدخال مدة الإيجار بالأشهر.", svc.SaveLeaseContract(0, "x", 5, 0, 0, new Ifrs16LeaseEngine.LeaseParameters { LeaseTermMonths = 0 }, null, 1).Message);
+            p.LeaseIncentives = -1m;
+            Assert.Equal("لا يمكن أن تكون التكاليف أو الحوافز سالبة.", svc.SaveLeaseContract(0, "x", 5, 0, 0, p, null, 1).Message);
+            p.LeaseIncentives = 0m;
+            var missing = svc.SaveLeaseContract(int.MaxValue, "x", 5, 0, 0, p, null, 1);
+            Assert.False(missing.Success);
+            Assert.Contains("العقد غير موجود", missing.Message);
+            Assert.Contains("العقد غير موجود", svc.ApproveLeaseContract(int.MaxValue, 1).Message);
+        }
+
+        // ---- 12. Payroll (FrmPayroll → PayrollWpfSurface / NewPayrollRunDialog → PayrollService) ----
+
+        [Fact]
+        public void PayrollRunIsSavedFromTheActiveWorkersAndApprovedBySomeoneElse()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            int maker = NewUser(1), checker = NewUser(1);
+            Sql("INSERT INTO account (AddNum, AccountName, AccountNameEnglish, FixLevel, IsGroup) VALUES ('رواتب موظفين مستحقة الصرف', 'Salary Payable', 'Salary Payable', 3, 0)");
+            Sql("INSERT INTO wp_worker (WorkerCode, FirstName, Nationality, Basic, IsActive) VALUES (@a, 'A', 1, 100, 1), (@b, 'B', 2, 0, 1), (@c, 'C', 2, 0, 0)",
+                ("@a", tag + "-1"), ("@b", tag + "-2"), ("@c", tag + "-3"));
+            var svc = new PayrollService();
+
+            // The screen's draft: the active workers with their default figures (basic × 30, else 1,000,000).
+            List<Ias19PayrollEngine.EmployeeSalaryInput> inputs = svc.GetActiveEmployeesForPayroll().Where(e => e.WorkerCode.StartsWith(tag)).ToList();
+            Assert.Equal(2, inputs.Count);
+            var saved = svc.SavePayrollRun(0, "Payroll " + tag, 2026, 3, null, inputs, new Ias19PayrollEngine.PayrollParameters(), null, maker);
+            Assert.True(saved.Success, saved.Message);
+            Assert.Matches(@"^PAY-2026-03-\d{3}$", saved.PayrollCode);
+
+            var run = svc.GetPayrollRuns().Single(r => r.PayrollId == saved.PayrollId);
+            Assert.Equal(2, run.EmployeeCount);
+            Assert.Equal(3_000m + 200_000m + 1_000_000m + 150_000m, run.GrossTotal);
+            Assert.Equal(new DateTime(2026, 3, 31), run.EndDate);
+            Assert.Equal(PayrollService.StatusDraft, run.Status);
+            var lines = svc.GetPayrollLines(saved.PayrollId);
+            Assert.Equal(2, lines.Count);
+            Assert.Equal(run.NetTotal, lines.Sum(l => l.NetPayable));
+            Assert.Equal(run.NetTotal, Convert.ToDecimal(Sql("SELECT Amount FROM pay_payroll_matur WHERE PayrollID = @p AND Seq = 1 AND MaturityDate = '2026-03-31'", ("@p", saved.PayrollId))));
+
+            // Maker-checker: whoever saved the draft cannot approve it; another supervisor can, once.
+            var own = svc.ApprovePayroll(saved.PayrollId, maker);
+            Assert.False(own.Success);
+            Assert.Contains("مبدأ الرقابة الثنائية", own.Message);
+            Assert.True(svc.ApprovePayroll(saved.PayrollId, checker).Success);
+            Assert.Equal(PayrollService.StatusApproved, svc.GetPayrollRuns().Single(r => r.PayrollId == saved.PayrollId).Status);
+            Assert.Equal("بيان الرواتب معتمد من قبل وتم إقفاله مسبقاً.", svc.ApprovePayroll(saved.PayrollId, maker).Message);
+        }
+
+        [Fact]
+        public void PayrollRunIsRefusedWhenEmptyUnauthorisedOrPosted()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            int supervisor = NewUser(1), clerk = NewUser(7);
+            Sql("INSERT INTO account (AddNum, AccountName, AccountNameEnglish, FixLevel, IsGroup) VALUES ('رواتب موظفين مستحقة الصرف', 'Salary Payable', 'Salary Payable', 3, 0)");
+            var svc = new PayrollService();
+            var parameters = new Ias19PayrollEngine.PayrollParameters();
+            var one = new List<Ias19PayrollEngine.EmployeeSalaryInput> { new Ias19PayrollEngine.EmployeeSalaryInput { WorkerId = 1, WorkerCode = tag, DisplayName = "A", BasicSalary = 1000m } };
+
+            Assert.StartsWith("يجب إدراج سجلات رواتب الموظفين", svc.SavePayrollRun(0, tag, 2026, 4, null, new List<Ias19PayrollEngine.EmployeeSalaryInput>(), parameters, null, supervisor).Message);
+            // A user of another role with no delegated payroll key may not create a run.
+            Assert.StartsWith("لا توجد صلاحية إنشاء", svc.SavePayrollRun(0, tag, 2026, 4, null, one, parameters, null, clerk).Message);
+            // A posted run is no longer edited.
+            var saved = svc.SavePayrollRun(0, tag, 2026, 4, null, one, parameters, null, supervisor);
+            Assert.True(saved.Success, saved.Message);
+            Sql("UPDATE pay_payroll SET StatusCode = @s WHERE PayrollID = @p", ("@s", PayrollService.StatusPosted), ("@p", saved.PayrollId));
+            Assert.StartsWith("لا يمكن تعديل بيان رواتب أصبح مرحلاً", svc.SavePayrollRun(saved.PayrollId, tag, 2026, 4, null, one, parameters, null, supervisor).Message);
+        }
         [Fact]
         public void InvestmentPropertyCarryingAmountAndSurplus()
         {
