@@ -1550,6 +1550,44 @@ CREATE TABLE IF NOT EXISTS `posting_accounts` (
 ALTER TABLE lease_contracts MODIFY COLUMN `contract_no` VARCHAR(32) NULL, MODIFY COLUMN `lease_type` VARCHAR(20) NULL,
   MODIFY COLUMN `lease_parameters_json` LONGTEXT NULL, MODIFY COLUMN `cost_center_id` INT NULL;
 
+-- Contracts register (ContractRepository.QueryRegister, InsertHeader): the party/project accounts,
+-- currencies and status names it joins; the header's byte codes, optional percents, JSON and row
+-- version as the repository writes them.
+CREATE TABLE IF NOT EXISTS `acc_head` (
+  `ID` INT NOT NULL AUTO_INCREMENT,
+  `AccNo` VARCHAR(50) NULL,
+  `AccName` VARCHAR(300) NULL,
+  `aName` VARCHAR(300) NULL,
+  `NoAccounts` INT NOT NULL DEFAULT 0,
+  `TypeName` VARCHAR(100) NULL,
+  PRIMARY KEY (`ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `a_currency` (
+  `ID` INT NOT NULL AUTO_INCREMENT,
+  `CurKey` VARCHAR(10) NULL,
+  `Kurs2` DECIMAL(18,6) NULL,
+  `Points` INT NULL,
+  `CurrencyVal` INT NULL,
+  PRIMARY KEY (`ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `ous_statements_code` (
+  `ID` INT NOT NULL,
+  `Descr` VARCHAR(100) NULL,
+  PRIMARY KEY (`ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+ALTER TABLE ount_contracts ADD COLUMN IF NOT EXISTS `CreatedAt` DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  MODIFY COLUMN `ContractNo` VARCHAR(50) NULL, MODIFY COLUMN `Direction` TINYINT UNSIGNED NULL,
+  MODIFY COLUMN `RecognitionMode` TINYINT UNSIGNED NULL, MODIFY COLUMN `PricingMode` TINYINT UNSIGNED NULL,
+  MODIFY COLUMN `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0, MODIFY COLUMN `RetentionRelease` TINYINT UNSIGNED NULL,
+  MODIFY COLUMN `WarrantyStartTrigger` TINYINT UNSIGNED NULL, MODIFY COLUMN `ValueIncludesTax` TINYINT(1) NULL,
+  MODIFY COLUMN `CustomFieldsJson` LONGTEXT NULL, MODIFY COLUMN `TerminationReason` VARCHAR(500) NULL,
+  MODIFY COLUMN `UpdatedBy` INT NULL, MODIFY COLUMN `RowVer` INT NOT NULL DEFAULT 0,
+  MODIFY COLUMN `PenaltyPerDay` DECIMAL(18,4) NULL, MODIFY COLUMN `PenaltyCapPercent` DECIMAL(18,4) NULL,
+  MODIFY COLUMN `CostPlusPercent` DECIMAL(18,4) NULL, MODIFY COLUMN `AdvancePercent` DECIMAL(18,4) NULL,
+  MODIFY COLUMN `AdvanceRecoveryPercent` DECIMAL(18,4) NULL, MODIFY COLUMN `RetentionPercent` DECIMAL(18,4) NULL,
+  MODIFY COLUMN `MaintenanceProvisionPercent` DECIMAL(18,4) NULL;
+ALTER TABLE ount_contractmilestones MODIFY COLUMN `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0;
+
 -- Payroll (PayrollService, PayrollSettingsService): workers, the payable account, who may save and
 -- approve a run, its due payments; line text and amounts are text and money, not a date.
 CREATE TABLE IF NOT EXISTS `wp_worker` (

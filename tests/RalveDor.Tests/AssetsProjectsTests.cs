@@ -6,6 +6,7 @@ using RalveDor.AppClasses.Assets;
 using RalveDor.AppClasses.Contracts;
 using RalveDor.AppClasses.Leases;
 using RalveDor.AppClasses.Payroll;
+using RalveDor.Classes;
 using Xunit;
 
 namespace RalveDor.Tests
@@ -33,6 +34,62 @@ namespace RalveDor.Tests
             int id = 100000 + new Random(Guid.NewGuid().GetHashCode()).Next(1, 1_000_000_000);
             Sql("INSERT INTO `user` (UserID, RoleID) VALUES (@u, @r)", ("@u", id), ("@r", roleId));
             return id;
+        }
+
+        // ---- 6. Contracts register (FrmContractsWpfHost → ContractsRegisterWpfSurface → ContractService) ----
+
+        [Fact]
+        public void ContractRegisterShowsEachContractsStateAndTheBacklog()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            Sql("INSERT INTO acc_head (AccNo, aName, NoAccounts) VALUES (@n, @a, 1)", ("@n", "P" + tag), ("@a", "Party " + tag));
+            int party = Convert.ToInt32(Sql("SELECT ID FROM acc_head WHERE AccNo = @n", ("@n", "P" + tag)));
+            var db = new DatabaseAccess();
+            var svc = new ContractService(db);
+            // In progress, past its end with a milestone still open and 4,000 billed; approved but not yet started.
+            var late = new ContractHeader { Title = "Late " + tag, PartyAccountID = party, CurrencyID = 1, ContractDate = new DateTime(2025, 1, 1), StartDate = new DateTime(2025, 1, 1), EndDate = new DateTime(2025, 12, 31), CurrentValue = 10_000m, CurrentValueBC = 10_000m, Status = ContractStatus.InProgress };
+            var future = new ContractHeader { Title = "Future " + tag, PartyAccountID = party, CurrencyID = 1, ContractDate = new DateTime(2025, 2, 1), StartDate = DateTime.Today.AddDays(30), CurrentValue = 5_000m, CurrentValueBC = 5_000m, Status = ContractStatus.Approved };
+            db.InTransaction(delegate () { svc.Repository.InsertHeader(late, 1); svc.Repository.InsertHeader(future, 1); });
+            Sql("INSERT INTO ount_contractmilestones (ContractID, SeqNo, Title, Amount, BilledAmount, Status) VALUES (@c, 1, 'first', 10000, 4000, @s)",
+                ("@c", late.ContractID), ("@s", (byte)ContractMilestoneStatus.PartiallyBilled));
+
+            var filter = new ContractRegisterFilter { SearchText = tag };
+            var rows = svc.QueryRegister(filter);
+            Assert.Equal(2, rows.Count);
+            var l = rows.Single(r => r.ContractID == late.ContractID);
+            Assert.Equal("DRF-" + late.ContractID, l.DraftCode);
+            Assert.Equal("Party " + tag, l.PartyName);
+            Assert.Equal("متخلف", l.DerivedState);
+            Assert.Equal(4_000m, l.BilledToDate);
+            Assert.Equal(6_000m, l.RemainingToBill);
+            Assert.True(l.DaysOverdue > 0);
+            Assert.Equal("معتمد — لم يبدأ", rows.Single(r => r.ContractID == future.ContractID).DerivedState);
+
+            var stats = svc.GetRegisterStats(filter);
+            Assert.Equal(2, stats.ActiveCount);
+            Assert.Equal(6_000m + 5_000m, stats.Backlog);
+            filter.Statuses.Add(ContractStatus.Approved);
+            Assert.Equal(future.ContractID, svc.QueryRegister(filter).Single().ContractID);
+        }
+
+        [Fact]
+        public void ContractIsCheckedBeforeSaving()
+        {
+            TestDb.Apply();
+            var svc = new ContractService(new DatabaseAccess());
+            var doc = new ContractDocument
+            {
+                Header = new ContractHeader { Title = " ", CurrencyID = 1, StartDate = new DateTime(2026, 5, 1), EndDate = new DateTime(2026, 4, 1), CurrentValue = -1m },
+                Lines = new List<ContractLine> { new ContractLine { LineNo = 1, Description = "" } }
+            };
+            var errors = svc.ValidateForSave(doc);
+            Assert.Contains("عنوان العقد مطلوب.", errors);
+            Assert.Contains("اختر الطرف.", errors);
+            Assert.Contains("تاريخ النهاية قبل تاريخ البداية.", errors);
+            Assert.Contains("البند 1: الوصف مطلوب.", errors);
+            Assert.Contains(errors, e => e.StartsWith("قيمة العقد لا تكون سالبة"));
+            Assert.DoesNotContain("اختر العملة.", errors);
         }
 
         // ---- 7. Lease contracts (FrmLeaseContracts → LeaseContractsWpfSurface → LeaseService) ----
