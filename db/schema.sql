@@ -1588,6 +1588,13 @@ ALTER TABLE ount_contracts ADD COLUMN IF NOT EXISTS `CreatedAt` DATETIME NULL DE
   MODIFY COLUMN `MaintenanceProvisionPercent` DECIMAL(18,4) NULL;
 ALTER TABLE ount_contractmilestones MODIFY COLUMN `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0;
 
+-- Project operations (ProjectProfileService.IsProjectCenter, asked before each operation's preview).
+CREATE TABLE IF NOT EXISTS `costcenter` (
+  `costcenterid` INT NOT NULL AUTO_INCREMENT,
+  `centertype` VARCHAR(20) NULL,
+  PRIMARY KEY (`costcenterid`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
 -- Payroll (PayrollService, PayrollSettingsService): workers, the payable account, who may save and
 -- approve a run, its due payments; line text and amounts are text and money, not a date.
 CREATE TABLE IF NOT EXISTS `wp_worker` (

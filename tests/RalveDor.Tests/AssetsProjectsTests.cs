@@ -90,6 +90,32 @@ namespace RalveDor.Tests
             Assert.Contains("البند 1: الوصف مطلوب.", errors);
             Assert.Contains(errors, e => e.StartsWith("قيمة العقد لا تكون سالبة"));
             Assert.DoesNotContain("اختر العملة.", errors);
+
+            // The templates screen checks a template the same way before it is written.
+            var template = new ContractTemplate { TemplateCode = "T1", Name = "Sale", Body = "body", DocKind = 1 };
+            Assert.Null(ContractTemplateStore.ValidateTemplate(template));
+            template.DocKind = 6;
+            Assert.Equal("نوع المستند غير صالح.", ContractTemplateStore.ValidateTemplate(template));
+            template.Name = " ";
+            Assert.Equal("اسم القالب مطلوب.", ContractTemplateStore.ValidateTemplate(template));
+        }
+
+        // ---- 9. Project operations (ProjectExpenseDialog, AdvanceReceiptDialog ... → ProjectOperationsService.Post) ----
+
+        [Fact]
+        public void ProjectOperationIsRefusedWithoutAProjectCentre()
+        {
+            TestDb.Apply();
+            Sql("INSERT INTO costcenter (centertype) VALUES ('Branch')");
+            int branch = Convert.ToInt32(Sql("SELECT MAX(costcenterid) FROM costcenter WHERE centertype = 'Branch'"));
+            var svc = new RalveDor.AppForms.Projects.ProjectOperationsService();
+
+            var none = svc.Post(new RalveDor.AppForms.Projects.ProjectOperationsService.ExpenseDraft { CenterID = 0 }, 1);
+            Assert.False(none.Success);
+            Assert.Equal("اختر المشروع لعرض المعاينة.", none.Message);
+            var notProject = svc.Post(new RalveDor.AppForms.Projects.ProjectOperationsService.CollectionDraft { CenterID = branch }, 1);
+            Assert.False(notProject.Success);
+            Assert.Equal("مركز التكلفة المحدد ليس مشروعًا.", notProject.Message);
         }
 
         // ---- 7. Lease contracts (FrmLeaseContracts → LeaseContractsWpfSurface → LeaseService) ----
