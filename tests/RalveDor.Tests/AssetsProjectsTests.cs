@@ -162,6 +162,10 @@ namespace RalveDor.Tests
             var again = svc.ApproveLeaseContract(r2.ContractId, 1);
             Assert.False(again.Success);
             Assert.Contains("يمكن اعتماد العقود الجديدة فقط", again.Message);
+            // Interest is posted on an approved lease that IFRS 16 covers only.
+            Assert.Contains("يجب اعتماد العقد قبل ترحيل الفوائد.", svc.PostMonthlyInterest(r1.ContractId, 1, new DateTime(2026, 2, 15), 1).Message);
+            Assert.Contains("لا يمكن ترحيل الفوائد على عقد معفى من IFRS 16.", svc.PostMonthlyInterest(r2.ContractId, 1, new DateTime(2026, 3, 1), 1).Message);
+            Assert.Equal("يرجى تحديد العقد والفترة.", svc.PostMonthlyInterest(r1.ContractId, 0, new DateTime(2026, 2, 15), 1).Message);
         }
 
         [Fact]
