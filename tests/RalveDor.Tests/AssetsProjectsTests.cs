@@ -216,7 +216,9 @@ namespace RalveDor.Tests
             Assert.Equal(run.NetTotal, lines.Sum(l => l.NetPayable));
             Assert.Equal(run.NetTotal, Convert.ToDecimal(Sql("SELECT Amount FROM pay_payroll_matur WHERE PayrollID = @p AND Seq = 1 AND MaturityDate = '2026-03-31'", ("@p", saved.PayrollId))));
 
-            // Maker-checker: whoever saved the draft cannot approve it; another supervisor can, once.
+            // A draft is not posted to the ledger. Maker-checker: whoever saved the draft cannot
+            // approve it; another supervisor can, once.
+            Assert.Equal("لا يمكن ترحيل الرواتب إلا بعد اعتمادها من المشرف المخول.", svc.PostPayroll(saved.PayrollId, checker).Message);
             var own = svc.ApprovePayroll(saved.PayrollId, maker);
             Assert.False(own.Success);
             Assert.Contains("مبدأ الرقابة الثنائية", own.Message);
@@ -239,11 +241,12 @@ namespace RalveDor.Tests
             Assert.StartsWith("يجب إدراج سجلات رواتب الموظفين", svc.SavePayrollRun(0, tag, 2026, 4, null, new List<Ias19PayrollEngine.EmployeeSalaryInput>(), parameters, null, supervisor).Message);
             // A user of another role with no delegated payroll key may not create a run.
             Assert.StartsWith("لا توجد صلاحية إنشاء", svc.SavePayrollRun(0, tag, 2026, 4, null, one, parameters, null, clerk).Message);
-            // A posted run is no longer edited.
+            // A posted run is neither edited nor posted again.
             var saved = svc.SavePayrollRun(0, tag, 2026, 4, null, one, parameters, null, supervisor);
             Assert.True(saved.Success, saved.Message);
             Sql("UPDATE pay_payroll SET StatusCode = @s WHERE PayrollID = @p", ("@s", PayrollService.StatusPosted), ("@p", saved.PayrollId));
             Assert.StartsWith("لا يمكن تعديل بيان رواتب أصبح مرحلاً", svc.SavePayrollRun(saved.PayrollId, tag, 2026, 4, null, one, parameters, null, supervisor).Message);
+            Assert.Equal("تم ترحيل قيود بيان الرواتب هذا مسبقاً.", svc.PostPayroll(saved.PayrollId, supervisor).Message);
         }
         [Fact]
         public void InvestmentPropertyCarryingAmountAndSurplus()
