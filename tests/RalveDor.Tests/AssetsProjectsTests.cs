@@ -50,6 +50,8 @@ namespace RalveDor.Tests
             // In progress, past its end with a milestone still open and 4,000 billed; approved but not yet started.
             var late = new ContractHeader { Title = "Late " + tag, PartyAccountID = party, CurrencyID = 1, ContractDate = new DateTime(2025, 1, 1), StartDate = new DateTime(2025, 1, 1), EndDate = new DateTime(2025, 12, 31), CurrentValue = 10_000m, CurrentValueBC = 10_000m, Status = ContractStatus.InProgress };
             var future = new ContractHeader { Title = "Future " + tag, PartyAccountID = party, CurrencyID = 1, ContractDate = new DateTime(2025, 2, 1), StartDate = DateTime.Today.AddDays(30), CurrentValue = 5_000m, CurrentValueBC = 5_000m, Status = ContractStatus.Approved };
+            // SaveDraft asks the schema probe first (EnsureOperational), so the headers go in through the
+            // repository's InsertHeader that SaveDraft calls, in a transaction as there.
             db.InTransaction(delegate () { svc.Repository.InsertHeader(late, 1); svc.Repository.InsertHeader(future, 1); });
             Sql("INSERT INTO ount_contractmilestones (ContractID, SeqNo, Title, Amount, BilledAmount, Status) VALUES (@c, 1, 'first', 10000, 4000, @s)",
                 ("@c", late.ContractID), ("@s", (byte)ContractMilestoneStatus.PartiallyBilled));
