@@ -1532,7 +1532,7 @@ CREATE TABLE IF NOT EXISTS businessentity (
   KEY ix_businessentity_company (BusinessCompanyID)
 );
 CREATE TABLE IF NOT EXISTS costcenter (
-  CostCenterID INT NOT NULL PRIMARY KEY,
+  CostCenterID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   CostCenterCode VARCHAR(50) NULL,
   CostCenterType VARCHAR(50) NULL,
   ParentCostCenterID INT NULL,
@@ -1702,11 +1702,8 @@ ALTER TABLE ount_contracts ADD COLUMN IF NOT EXISTS `CreatedAt` DATETIME NULL DE
 ALTER TABLE ount_contractmilestones MODIFY COLUMN `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0;
 
 -- Project operations (ProjectProfileService.IsProjectCenter, asked before each operation's preview).
-CREATE TABLE IF NOT EXISTS `costcenter` (
-  `costcenterid` INT NOT NULL AUTO_INCREMENT,
-  `centertype` VARCHAR(20) NULL,
-  PRIMARY KEY (`costcenterid`)
-) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+-- costcenter is created under issue 9's heading; this reads its centertype too.
+ALTER TABLE costcenter ADD COLUMN IF NOT EXISTS `centertype` VARCHAR(20) NULL;
 
 -- Payroll (PayrollService, PayrollSettingsService): workers, the payable account, who may save and
 -- approve a run, its due payments; line text and amounts are text and money, not a date.
