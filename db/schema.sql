@@ -1540,4 +1540,60 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Users and permissions, AI assistant, sync and the mobile link (issue 16) ==
+-- Role (Classes/Role.cs, the roles screen's record) names the columns of roles, users and
+-- role_permissions role_id, role_name, is_system and inherits_role_id, while the rest of the
+-- program names them RoleID and RoleName: role_id follows RoleID, and role_name is kept equal to
+-- RoleName by the two triggers (whichever of the two a statement changes wins).
+ALTER TABLE roles
+  ADD COLUMN IF NOT EXISTS role_id INT AS (RoleID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS role_name VARCHAR(100) NULL,
+  ADD COLUMN IF NOT EXISTS is_system TINYINT(1) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS inherits_role_id INT NULL;
+ALTER TABLE users ADD COLUMN IF NOT EXISTS role_id INT AS (RoleID) VIRTUAL;
+ALTER TABLE role_permissions ADD COLUMN IF NOT EXISTS role_id INT AS (RoleID) VIRTUAL;
+UPDATE roles SET role_name = RoleName WHERE role_name IS NULL;
+CREATE OR REPLACE TRIGGER roles_names_bi BEFORE INSERT ON roles FOR EACH ROW
+  SET NEW.RoleName = COALESCE(NEW.RoleName, NEW.role_name), NEW.role_name = NEW.RoleName;
+CREATE OR REPLACE TRIGGER roles_names_bu BEFORE UPDATE ON roles FOR EACH ROW
+  SET NEW.RoleName = IF(NEW.role_name <=> OLD.role_name, NEW.RoleName, NEW.role_name), NEW.role_name = NEW.RoleName;
+-- User.Delete removes the user's row through vw_users_full: the role name is read by a subquery,
+-- so the view stays one over users alone, which a DELETE can go through (the same columns as the
+-- view of the sign-in section).
+CREATE OR REPLACE VIEW vw_users_full AS
+SELECT u.UserID, u.UserName, u.FullName, u.PasswordHash, u.RoleID,
+       (SELECT r.RoleName FROM roles r WHERE r.RoleID = u.RoleID) AS RoleName, u.IsActive, u.Image,
+       u.CashBoxID, u.DefaultCostCenterID
+FROM users u;
+-- The data scopes of a role, which Role.Delete removes with the role.
+CREATE TABLE IF NOT EXISTS `role_data_scopes` (
+  `role_id` INT NOT NULL,
+  KEY `ix_role_data_scopes_role` (`role_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- The sync outbox (MelroliaSyncOutboxService: enqueue, count of pending rows, mark as synced;
+-- a SyncStatus of 2 is synced, any other value pending).
+CREATE TABLE IF NOT EXISTS `sync_queue` (
+  `SyncQueueID` BIGINT NOT NULL AUTO_INCREMENT,
+  `SyncGuid` VARCHAR(64) NOT NULL,
+  `TargetDatabase` VARCHAR(128) NULL,
+  `EntityType` VARCHAR(64) NULL,
+  `PayloadJson` LONGTEXT NULL,
+  `SyncStatus` TINYINT NOT NULL DEFAULT 0,
+  `LastAttemptAt` DATETIME NULL,
+  `CreatedAt` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`SyncQueueID`),
+  UNIQUE KEY `ux_sync_queue_guid` (`SyncGuid`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+-- Journal headers as the notification center counts them (unposted journals of the active year).
+CREATE TABLE IF NOT EXISTS `journalentryheader` (
+  `JournalID` BIGINT NOT NULL AUTO_INCREMENT,
+  `FiscalYearID` INT NULL,
+  `JournalKindID` INT NULL,
+  `StatusCode` VARCHAR(32) NULL,
+  `IsActive` TINYINT(1) NULL DEFAULT 1,
+  `IsDeleted` TINYINT(1) NULL DEFAULT 0,
+  `DerivedFrom` VARCHAR(128) NULL,
+  `Notes` TEXT NULL,
+  PRIMARY KEY (`JournalID`),
+  KEY `ix_journalentryheader_year` (`FiscalYearID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

@@ -2,6 +2,9 @@ using System;
 using System.Data;
 using System.Linq;
 using MySql.Data.MySqlClient;
+using RalveDor.AppClasses.Notifications;
+using RalveDor.AppClasses.Sync;
+using RalveDor.Classes;
 using RalveDor.Permission;
 using Xunit;
 
@@ -102,6 +105,236 @@ namespace RalveDor.Tests
             Assert.Equal(9999, a.ItemOrder);
             Assert.Equal(string.Empty, AppFormsCatalog.NormalizeKey("   "));
             Assert.Equal(string.Empty, AppFormsCatalog.GetOrCreate("").FormName);
+        }
+
+        private static long Exec(string sql, params MySqlParameter[] ps)
+        {
+            using (var con = new MySqlConnection(Conn))
+            using (var cmd = new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", con))
+            {
+                con.Open();
+                cmd.Parameters.AddRange(ps);
+                return Convert.ToInt64(cmd.ExecuteScalar());
+            }
+        }
+
+        private static object Scalar(string sql, params MySqlParameter[] ps)
+        {
+            using (var con = new MySqlConnection(Conn))
+            using (var cmd = new MySqlCommand(sql, con))
+            {
+                con.Open();
+                cmd.Parameters.AddRange(ps);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        private static string Tag() => "tests-" + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        /// <summary>
+        /// The users screen (FrmUsers) on User: two users saved with a hashed password, both listed,
+        /// a name taken whatever its case and spaces, one loaded by id, and both deleted.
+        /// </summary>
+        [Fact]
+        public void UsersScreenSavesFindsAndDeletesUsers()
+        {
+            TestDb.Apply();
+            string a = Tag(), b = Tag();
+            var ua = new User { UserName = "  " + a + " ", FullName = "مستخدم أ", IsActive = true };
+            var ub = new User { UserName = b, FullName = "مستخدم ب", IsActive = false };
+            ua.SetPassword("pass-a1");
+            ub.SetPassword("pass-b2");
+            ua.Insert();
+            ub.Insert();
+            try
+            {
+                Assert.True(ua.UserID > 0 && ub.UserID > ua.UserID);
+                Assert.Equal(a, ua.UserName);
+
+                var list = new User();
+                list.Data_Get();
+                var names = list.Dt_Get.Rows.Cast<DataRow>().Select(r => r["user_name"].ToString()).ToList();
+                Assert.Contains(a, names);
+                Assert.Contains(b, names);
+
+                Assert.True(new User { UserName = " " + a.ToUpperInvariant() + " " }.IsDuplicateForInsert());
+                Assert.True(new User { UserID = ub.UserID, UserName = a }.IsDuplicateForUpdate());
+                Assert.False(new User { UserID = ua.UserID, UserName = a }.IsDuplicateForUpdate());
+
+                var loaded = new User { UserID = ub.UserID };
+                loaded.Data_Get_WithID();
+                Assert.Equal("مستخدم ب", loaded.FullName);
+                Assert.False(loaded.IsActive);
+                Assert.True(loaded.VerifyPassword("pass-b2"));
+                Assert.False(loaded.VerifyPassword("pass-a1"));
+            }
+            finally
+            {
+                ua.Delete();
+                ub.Delete();
+            }
+            Assert.False(new User { UserName = a }.IsDuplicateForInsert());
+            Assert.False(new User { UserName = b }.IsDuplicateForInsert());
+        }
+
+        /// <summary>A blank sign-in name, a blank password and deleting the administrator (user 1) are refused with their messages.</summary>
+        [Fact]
+        public void UserRefusesBlankNameBlankPasswordAndDeletingTheAdministrator()
+        {
+            TestDb.Apply();
+            var blank = Assert.Throws<ArgumentException>(() => new User { UserName = "   " }.Insert());
+            Assert.StartsWith("اسم المستخدم (الدخول) لا يمكن أن يترك فارغاً", blank.Message);
+            var noPassword = Assert.Throws<ArgumentException>(() => new User().SetPassword(" "));
+            Assert.StartsWith("كلمة المرور مطلوبة", noPassword.Message);
+            var admin = Assert.Throws<InvalidOperationException>(() => new User { UserID = 1 }.Delete());
+            Assert.StartsWith("حساب المطوّر (Admin)", admin.Message);
+            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM users WHERE UserID = 1")));
+        }
+
+        /// <summary>
+        /// The roles screen (FrmRoles) on Role: a role loaded, its name found as a duplicate, renamed
+        /// (the rest of the program reads the new RoleName), and deleted with its permission rows;
+        /// the owner role, a built-in role, a role still held by a user and a missing role are refused.
+        /// </summary>
+        [Fact]
+        public void RolesScreenRenamesAndDeletesRolesAndRefusesProtectedOnes()
+        {
+            TestDb.Apply();
+            string name = Tag();
+            int plain = (int)Exec("INSERT INTO roles (RoleName) VALUES (@n)", new MySqlParameter("@n", name));
+            int system = (int)Exec("INSERT INTO roles (RoleName, is_system) VALUES (@n, 1)", new MySqlParameter("@n", name + "-sys"));
+            int held = (int)Exec("INSERT INTO roles (RoleName) VALUES (@n)", new MySqlParameter("@n", name + "-held"));
+            long user = Exec("INSERT INTO users (UserName, RoleID) VALUES (@n, @r)", new MySqlParameter("@n", name), new MySqlParameter("@r", held));
+            Exec("INSERT INTO role_permissions (RoleID, FormName, CanView) VALUES (@r, 'FrmUsers', 1), (@r, 'FrmRoles', 1)", new MySqlParameter("@r", plain));
+            try
+            {
+                var role = new Role { RoleID = plain };
+                role.Data_Get_WithID();
+                Assert.Equal(name, role.RoleName);
+                Assert.False(role.IsSystem);
+                Assert.True(new Role { RoleName = name }.IsDuplicateForInsert());
+                Assert.True(new Role { RoleID = system, RoleName = name }.IsDuplicateForUpdate());
+                Assert.False(role.IsDuplicateForUpdate());
+
+                role.RoleName = name + "-b";
+                role.InheritsRoleID = system;
+                role.Update();
+                Assert.Equal(name + "-b", Scalar("SELECT RoleName FROM roles WHERE RoleID = @r", new MySqlParameter("@r", plain)));
+                var reread = new Role { RoleID = plain };
+                reread.Data_Get_WithID();
+                Assert.Equal(system, reread.InheritsRoleID);
+
+                Assert.Equal("Cannot delete Super Admin role.", Assert.Throws<InvalidOperationException>(() => new Role { RoleID = 1 }.Delete()).Message);
+                Assert.Equal("Cannot delete a built-in system role.", Assert.Throws<InvalidOperationException>(() => new Role { RoleID = system }.Delete()).Message);
+                Assert.StartsWith("Cannot delete this role because 1 user(s) are still assigned to it.", Assert.Throws<InvalidOperationException>(() => new Role { RoleID = held }.Delete()).Message);
+                Assert.Equal("Role was not found.", Assert.Throws<InvalidOperationException>(() => new Role { RoleID = int.MaxValue }.Delete()).Message);
+
+                Assert.True(role.Delete());
+                Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM role_permissions WHERE RoleID = @r", new MySqlParameter("@r", plain))));
+                Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM roles WHERE RoleID = @r", new MySqlParameter("@r", plain))));
+            }
+            finally
+            {
+                Exec("DELETE FROM users WHERE UserID = @u", new MySqlParameter("@u", user));
+                Exec("DELETE FROM role_permissions WHERE RoleID = @r", new MySqlParameter("@r", plain));
+                Exec("DELETE FROM roles WHERE RoleID IN (@a, @b, @c)", new MySqlParameter("@a", plain), new MySqlParameter("@b", system), new MySqlParameter("@c", held));
+            }
+        }
+
+        /// <summary>
+        /// The sync outbox the status bar and the sync worker read: two pending rows counted, one
+        /// marked synced, an unknown one not; with changes pending and no hybrid transport set up,
+        /// a pass sends nothing and says so.
+        /// </summary>
+        [Fact]
+        public void SyncOutboxCountsAndMarksPendingRowsAndNeedsATransportToSend()
+        {
+            TestDb.Apply();
+            string g1 = Guid.NewGuid().ToString("N"), g2 = Guid.NewGuid().ToString("N");
+            Assert.True(MelroliaSyncOutboxService.TryGetPendingCount(out int before));
+            Exec("INSERT INTO sync_queue (SyncGuid, EntityType, PayloadJson, SyncStatus) VALUES (@a, 'Invoice', '{}', 0), (@b, 'Voucher', '{}', 1)",
+                new MySqlParameter("@a", g1), new MySqlParameter("@b", g2));
+            try
+            {
+                Assert.True(MelroliaSyncOutboxService.TryGetPendingCount(out int pending));
+                Assert.Equal(before + 2, pending);
+                Assert.True(MelroliaSyncOutboxService.MarkAsSynced(g1));
+                Assert.False(MelroliaSyncOutboxService.MarkAsSynced(Guid.NewGuid().ToString("N")));
+                Assert.Equal(before + 1, MelroliaSyncOutboxService.GetPendingCount());
+
+                MelroliaSyncWorker.ProcessPendingOutbox();
+                Assert.Equal(before + 1, MelroliaSyncSettings.PendingOutboxCount);
+                Assert.Equal("انتقال ترکیبی فعال است، اما اطلاعات اتصال برای ارسال کامل نشده است.", MelroliaSyncSettings.LastSyncErrorMessage);
+                Assert.Equal(SyncNetworkState.Offline, MelroliaSyncSettings.CurrentNetworkState);
+                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM sync_queue WHERE SyncGuid = @g AND SyncStatus <> 2", new MySqlParameter("@g", g2))));
+            }
+            finally
+            {
+                Exec("DELETE FROM sync_queue WHERE SyncGuid IN (@a, @b)", new MySqlParameter("@a", g1), new MySqlParameter("@b", g2));
+            }
+        }
+
+        /// <summary>
+        /// The notification bell (NotificationCenterService, as the main window builds its snapshot):
+        /// the unposted journals of the active year are counted; posted ones, kind 4, deleted ones
+        /// and those of another year are not.
+        /// </summary>
+        [Fact]
+        public void NotificationsCountTheUnpostedJournalsOfTheActiveYear()
+        {
+            TestDb.Apply();
+            DaqiqFiscalYearContext.ApplyAtLogin();
+            int year = DaqiqFiscalYearContext.Resolve();
+            Assert.True(year > 0);
+            var options = new NotificationLoadOptions { CanViewPendingJournals = true };
+            int before = new NotificationCenterService().Load(options).Items.SingleOrDefault(i => i.Key == "journals-pending-posting")?.Count ?? 0;
+            string tag = Tag();
+            const string insert = "INSERT INTO journalentryheader (FiscalYearID, JournalKindID, StatusCode, IsDeleted, Notes) VALUES " +
+                "(@y, 1, 'Draft', 0, @t), (@y, NULL, 'Pending', 0, @t), (@y, 1, 'Posted', 0, @t), (@y, 4, 'Draft', 0, @t), (@y, 1, 'Draft', 1, @t), (@o, 1, 'Draft', 0, @t)";
+            Exec(insert, new MySqlParameter("@y", year), new MySqlParameter("@o", year + 100000), new MySqlParameter("@t", tag));
+            try
+            {
+                var snapshot = new NotificationCenterService().Load(options);
+                NotificationItem journals = snapshot.Items.Single(i => i.Key == "journals-pending-posting");
+                Assert.Equal(before + 2, journals.Count);
+                Assert.Equal(NotificationSeverity.Warning, journals.Severity);
+                Assert.Equal("mJournalEntriesPro", journals.ActionNavName);
+                Assert.DoesNotContain(snapshot.Items, i => i.Key == "notification-load-warning");
+                Assert.True(snapshot.ActionableCount >= 1);
+
+                var denied = new NotificationCenterService().Load(new NotificationLoadOptions());
+                Assert.DoesNotContain(denied.Items, i => i.Key == "journals-pending-posting");
+            }
+            finally
+            {
+                Exec("DELETE FROM journalentryheader WHERE Notes = @t", new MySqlParameter("@t", tag));
+            }
+        }
+
+        /// <summary>
+        /// Installment reminders: without an automatic sending provider a cycle is refused before
+        /// any run is recorded; the windows decide which installments are due a reminder.
+        /// </summary>
+        [Fact]
+        public void ReminderCycleNeedsAProviderAndFollowsTheReminderWindows()
+        {
+            TestDb.Apply();
+            int runs = InstallmentReminderService.LoadRuns(500).Rows.Count;
+            var outcome = InstallmentReminderService.RunCycle(InstallmentReminderService.TriggerManual, out string blocked);
+            Assert.Equal("مزود الإرسال المجدول غير مضبوط (شبكة واتساب بيزنس API)", blocked);
+            Assert.Equal(0, outcome.Considered);
+            Assert.Equal(runs, InstallmentReminderService.LoadRuns(500).Rows.Count);
+
+            var due = new DateTime(2026, 3, 1);
+            Assert.Equal(InstallmentReminderRules.Ineligibility.Settled, InstallmentReminderRules.Evaluate("مسدد", due, due, 0, 2, false));
+            Assert.Equal(InstallmentReminderRules.Ineligibility.None, InstallmentReminderRules.Evaluate("", due, due.AddDays(2), 0, 2, true));
+            Assert.Equal(InstallmentReminderRules.Ineligibility.OutsideWindow, InstallmentReminderRules.Evaluate("", due, due.AddDays(1), 0, 2, true));
+            Assert.Equal(InstallmentReminderRules.Ineligibility.OutsideWindow, InstallmentReminderRules.Evaluate("", due, due, 0, 2, true));
+            Assert.Equal(InstallmentReminderRules.Ineligibility.None, InstallmentReminderRules.Evaluate("", due, due.AddDays(-3), 3, 2, true));
+            Assert.Equal(new TimeSpan(10, 0, 0), InstallmentReminderRules.ParseDailyTime("25:00"));
+            Assert.False(InstallmentReminderRules.IsDailyDue(due.AddHours(11), new TimeSpan(10, 0, 0), due));
+            Assert.True(InstallmentReminderRules.IsDailyDue(due.AddDays(1).AddHours(11), new TimeSpan(10, 0, 0), due));
+            Assert.Equal("مُرسل: 2، 1 بلا هاتف، فشل: 1 (x)", InstallmentReminderRules.BuildSummary(2, 0, 1, 0, 1, "x"));
         }
     }
 }
