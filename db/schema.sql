@@ -1597,3 +1597,14 @@ CREATE TABLE IF NOT EXISTS `journalentryheader` (
   PRIMARY KEY (`JournalID`),
   KEY `ix_journalentryheader_year` (`FiscalYearID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+-- The roles a role list keeps even when the business type would hide them: those named by
+-- account definitions and menus (MelroliaBusinessTypeService.LoadRolesInUse, under the users
+-- screen's and the roles screen's role lists).
+CREATE TABLE IF NOT EXISTS `account_definition` (
+  `RoleID` INT NULL,
+  KEY `ix_account_definition_role` (`RoleID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS `menus` (
+  `RoleID` INT NULL,
+  KEY `ix_menus_role` (`RoleID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

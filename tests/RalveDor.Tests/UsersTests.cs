@@ -132,8 +132,9 @@ namespace RalveDor.Tests
         private static string Tag() => "tests-" + Guid.NewGuid().ToString("N").Substring(0, 10);
 
         /// <summary>
-        /// The users screen (FrmUsers) on User: two users saved with a hashed password, both listed,
-        /// a name taken whatever its case and spaces, one loaded by id, and both deleted.
+        /// The users screen (FrmUsers) on User: two users saved with a hashed password, both listed
+        /// beside the role list, a name taken whatever its case and spaces, one loaded by id, and
+        /// both deleted.
         /// </summary>
         [Fact]
         public void UsersScreenSavesFindsAndDeletesUsers()
@@ -156,6 +157,9 @@ namespace RalveDor.Tests
                 var names = list.Dt_Get.Rows.Cast<DataRow>().Select(r => r["user_name"].ToString()).ToList();
                 Assert.Contains(a, names);
                 Assert.Contains(b, names);
+                var roles = new User();
+                roles.Data_Get_Lkp_Rols();
+                Assert.Contains(roles.dtRoles.Rows.Cast<DataRow>(), r => Convert.ToInt32(r["RoleID"]) == 1);
 
                 Assert.True(new User { UserName = " " + a.ToUpperInvariant() + " " }.IsDuplicateForInsert());
                 Assert.True(new User { UserID = ub.UserID, UserName = a }.IsDuplicateForUpdate());
