@@ -196,6 +196,43 @@ namespace RalveDor.Tests
         }
 
         /// <summary>
+        /// The supervisor's approval (User.TryLoadSupervisorByPassword, as the invoice screens ask for
+        /// it): a wrong password is refused and counted, a blank one is refused uncounted, and the
+        /// supervisor's password loads the supervisor.
+        /// </summary>
+        [Fact]
+        public void SupervisorApprovalAcceptsOnlyTheSupervisorPassword()
+        {
+            TestDb.Apply();
+            string name = Tag();
+            var hash = new User();
+            hash.SetPassword("sup-" + name);
+            int role = (int)Exec("INSERT INTO roles (RoleName) VALUES ('Supervisor')");
+            long user = Exec("INSERT INTO users (UserName, FullName, PasswordHash, RoleID, IsActive) VALUES (@n, 'مشرف', @h, @r, 1)",
+                new MySqlParameter("@n", name), new MySqlParameter("@h", hash.PasswordHash), new MySqlParameter("@r", role));
+            try
+            {
+                var wrong = new User();
+                Assert.False(wrong.TryLoadSupervisorByPassword("not-" + name, out string refusal));
+                Assert.True(wrong.LastSupervisorFailedAttempt >= 1);
+                var blank = new User();
+                Assert.False(blank.TryLoadSupervisorByPassword("", out refusal));
+                Assert.Equal(0, blank.LastSupervisorFailedAttempt);
+
+                var supervisor = new User();
+                Assert.True(supervisor.TryLoadSupervisorByPassword("sup-" + name, out refusal));
+                Assert.Null(refusal);
+                Assert.Equal((int)user, supervisor.UserID);
+                Assert.Equal("Supervisor", supervisor.RoleName);
+            }
+            finally
+            {
+                Exec("DELETE FROM users WHERE UserID = @u", new MySqlParameter("@u", user));
+                Exec("DELETE FROM roles WHERE RoleID = @r", new MySqlParameter("@r", role));
+            }
+        }
+
+        /// <summary>
         /// The roles screen (FrmRoles) on Role: a role loaded, its name found as a duplicate, renamed
         /// (the rest of the program reads the new RoleName), and deleted with its permission rows;
         /// the owner role, a built-in role, a role still held by a user and a missing role are refused.
@@ -212,6 +249,9 @@ namespace RalveDor.Tests
             Exec("INSERT INTO role_permissions (RoleID, FormName, CanView) VALUES (@r, 'FrmUsers', 1), (@r, 'FrmRoles', 1)", new MySqlParameter("@r", plain));
             try
             {
+                var list = new Role();
+                list.Data_Get();
+                Assert.Contains(list.Dt_Get.Rows.Cast<DataRow>(), r => Convert.ToInt32(r["RoleID"]) == plain);
                 var role = new Role { RoleID = plain };
                 role.Data_Get_WithID();
                 Assert.Equal(name, role.RoleName);
