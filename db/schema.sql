@@ -25,7 +25,7 @@ CREATE TABLE IF NOT EXISTS users (
   PasswordHash VARCHAR(255) NULL,
   RoleID INT NULL,
   IsActive TINYINT NOT NULL DEFAULT 1,
-  UNIQUE KEY uq_users_name (UserName)
+  UNIQUE KEY UX_USERS_AUTHKEY (UserName)
 );
 -- Per-user defaults (store and cash drawer), read by the user id.
 CREATE TABLE IF NOT EXISTS systemusers (
