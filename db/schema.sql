@@ -1537,6 +1537,26 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Settings and system tools (issue 15) ==
+-- CompanyPortfolioService reads each company database's profile row as accompany (id 1): here the company row.
+CREATE OR REPLACE VIEW accompany AS
+SELECT CompanyID AS id, CompanyName, Activity, Address, Phone, Email, CurrName AS BaseCurrency, Logo
+FROM companyinfo;
+
+-- DaqiqDatabaseVersion (the structure inspection of the maintenance and migrations screens): the
+-- database's version stamps and the declared object counts.
+CREATE TABLE IF NOT EXISTS `version` (
+  `Type` VARCHAR(100) NOT NULL,
+  `Value` VARCHAR(100) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `_daqiq_schema_objects` (
+  `TypeName` VARCHAR(100) NOT NULL,
+  `Value` VARCHAR(50) NULL,
+  PRIMARY KEY (`TypeName`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- SystemRecord.RestoreDismissed recomputes a restored row's level from its ErrorSeverity.
+ALTER TABLE systemrecords ADD COLUMN IF NOT EXISTS ErrorSeverity VARCHAR(32) NULL;
 
 
 -- == Users and permissions, AI assistant, sync and the mobile link (issue 16) ==

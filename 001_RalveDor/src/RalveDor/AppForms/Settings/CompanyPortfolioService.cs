@@ -559,7 +559,7 @@ namespace RalveDor.AppForms.Settings
                     {
                         existsCmd.Parameters.AddWithValue("@db", dbName);
                         // Only runs when the server-wide database list could not be read.
-                        if (Convert.ToInt32(existsCmd.ExecuteScalar() ?? 0) < 2)
+                        if (Convert.ToInt32(existsCmd.ExecuteScalar() ?? 0) < 1)
                             return null;
                     }
                 }
