@@ -1525,6 +1525,54 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Inventory and items (issue 11) ==
+-- Serial numbers (MelroliaSerialService): available serials are listed oldest inbound first,
+-- a revived serial clears its warranty due date, one serial number per item unit (a repeat is
+-- refused with error 1062), and a count-balancing movement carries no document key.
+ALTER TABLE item_serials
+  ADD COLUMN IF NOT EXISTS Inbound_date DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
+  ADD COLUMN IF NOT EXISTS warranty_due_date DATETIME NULL;
+CREATE UNIQUE INDEX IF NOT EXISTS ux_item_serials_unit_no ON item_serials (item_unit_id, serial_no);
+ALTER TABLE inventory_transactions_serials MODIFY COLUMN m_key INT NULL;
+
+-- Bulk price update (BulkPriceUpdateService): items with their units' prices, categories, runs.
+ALTER TABLE items
+  ADD COLUMN IF NOT EXISTS Code VARCHAR(50) NULL,
+  ADD COLUMN IF NOT EXISTS Name VARCHAR(300) NULL,
+  ADD COLUMN IF NOT EXISTS Is_Active TINYINT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS Item_Type INT NULL;
+CREATE TABLE IF NOT EXISTS item_units (
+  Item_UnitID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemID INT NOT NULL,
+  Is_Default TINYINT NOT NULL DEFAULT 1,
+  Is_Used TINYINT NOT NULL DEFAULT 1,
+  Is_Measure TINYINT NOT NULL DEFAULT 0,
+  Pur_Price DECIMAL(18,4) NULL,
+  Sale_Price1 DECIMAL(18,4) NULL,
+  Sale_Price2 DECIMAL(18,4) NULL,
+  Sale_Price3 DECIMAL(18,4) NULL,
+  Sale_Price4 DECIMAL(18,4) NULL,
+  KEY ix_item_units_item (ItemID)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS categories (
+  CatID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Cat_Name VARCHAR(200) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS item_measure_specs (
+  ItemID INT NOT NULL PRIMARY KEY
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS price_update_runs (
+  Price_Update_RunID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  Adjust_UserID INT NULL,
+  Scope_Desc VARCHAR(100) NULL,
+  Scope_Category VARCHAR(150) NULL,
+  Change_Kind VARCHAR(20) NULL,
+  Change_Value DECIMAL(18,4) NULL,
+  Rounding_Step DECIMAL(18,4) NULL,
+  Fields_Csv VARCHAR(200) NULL,
+  Items_Count INT NULL,
+  Units_Count INT NULL,
+  Op_Date DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
 -- == Financial and operational reports (issue 12) ==

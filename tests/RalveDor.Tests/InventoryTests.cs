@@ -1,11 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using MySql.Data.MySqlClient;
+using RalveDor.AppClasses.Items;
 using RalveDor.AppClasses.Items.Measure;
+using RalveDor.AppForms.Items;
+using RalveDor.Classes;
+using RalveDor.Models;
 using Xunit;
 
 namespace RalveDor.Tests
 {
-    /// <summary>Inventory and items: units of measure (measurements typed as arithmetic).</summary>
+    /// <summary>Inventory and items (issue 11): the services under the area's screens, on MariaDB.</summary>
     public class InventoryTests
     {
+        private static readonly Random Rng = new Random();
+
+        /// <summary>An id no other run uses, so records of this run stay apart in a shared database.</summary>
+        private static int FreshId() { lock (Rng) return Rng.Next(100000000, int.MaxValue); }
+
+        private static void InTransaction(Action<MySqlTransaction> work)
+        {
+            using (var conn = new MySqlConnection(TestDb.ConnectionString))
+            {
+                conn.Open();
+                using (MySqlTransaction tx = conn.BeginTransaction())
+                {
+                    work(tx);
+                    tx.Commit();
+                }
+            }
+        }
+
+        private static long Insert(string sql, params MySqlParameter[] parameters)
+        {
+            using (var conn = new MySqlConnection(TestDb.ConnectionString))
+            using (var cmd = new MySqlCommand(sql, conn))
+            {
+                conn.Open();
+                cmd.Parameters.AddRange(parameters);
+                cmd.ExecuteNonQuery();
+                return cmd.LastInsertedId;
+            }
+        }
+
+        private static object Scalar(string sql, params MySqlParameter[] parameters)
+        {
+            using (var conn = new MySqlConnection(TestDb.ConnectionString))
+            using (var cmd = new MySqlCommand(sql, conn))
+            {
+                conn.Open();
+                cmd.Parameters.AddRange(parameters);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        // ---- 4. Units of measure: measurements typed as arithmetic (AppClasses/Items/Measure) ----
+
         [Fact]
         public void Measure_ArithmeticWithArabicDigitsAndSigns_IsEvaluated()
         {
@@ -24,6 +76,117 @@ namespace RalveDor.Tests
             Assert.False(string.IsNullOrEmpty(byZero));
             Assert.False(MeasureExpression.TryEvaluate("   ", out _, out string empty));
             Assert.False(string.IsNullOrEmpty(empty));
+        }
+
+        // ---- 10. Serial numbers (FrmItemSerialsWpfHost -> MelroliaSerialService) ----
+
+        [Fact]
+        public void Serials_OpeningSerialsAreListedInTheirStore_ARepeatedSerialIsRefused()
+        {
+            TestDb.Apply();
+            int unit = FreshId(), store = FreshId(), item = FreshId();
+            InTransaction(tx => Assert.Equal(2, MelroliaSerialService.ReceiveOpeningSerials(
+                tx, item, unit, store, new[] { " SN-0001 ", "SN-0002", "" }, 12.5m, null, DateTime.Today, 1, null)));
+
+            List<AvailableSerial> listed = MelroliaSerialService.GetAvailable(unit, store);
+            Assert.Equal(new[] { "SN-0001", "SN-0002" }, listed.Select(s => s.SerialNo).ToArray());
+            Assert.All(listed, s => Assert.Equal(12.5m, s.UnitCost));
+            Assert.Equal(2, MelroliaSerialService.CountAvailable(unit, store));
+            Assert.Equal(0, MelroliaSerialService.CountAvailable(unit, store + 1));
+            Assert.Equal(new[] { "SN-0002" }, MelroliaSerialService.GetAvailable(unit, store, "SN-0002").Select(s => s.SerialNo).ToArray());
+
+            // A serial already in stock for the unit, or typed twice in one list, is refused.
+            var again = Assert.Throws<InvalidOperationException>(() => InTransaction(tx =>
+                MelroliaSerialService.ReceiveOpeningSerials(tx, item, unit, store, new[] { "SN-0001" }, 1m, null, DateTime.Today, 1, null)));
+            Assert.Contains("SN-0001", again.Message);
+            var twice = Assert.Throws<InvalidOperationException>(() => MelroliaSerialService.NormalizeSerials(new[] { "ab-1", "AB-1" }));
+            Assert.Contains("AB-1", twice.Message);
+            Assert.Equal(2, MelroliaSerialService.CountAvailable(unit, store));
+        }
+
+        // ---- 8. Stock transfer (FrmStoreTransfer: serials move with the transfer; convert lines) ----
+
+        [Fact]
+        public void Transfer_SerialsMoveToTheDestinationStore_WrongStoresAreRefused()
+        {
+            TestDb.Apply();
+            int unit = FreshId(), from = FreshId(), to = FreshId(), transferId = FreshId();
+            InTransaction(tx => MelroliaSerialService.ReceiveOpeningSerials(
+                tx, 1, unit, from, new[] { "TR-1", "TR-2", "TR-3" }, 4m, null, DateTime.Today, 1, null));
+            List<long> moving = MelroliaSerialService.GetAvailable(unit, from).Take(2).Select(s => s.SerialID).ToList();
+
+            InTransaction(tx => MelroliaSerialService.TransferSerials(tx, transferId, unit, from, to, moving, DateTime.Today, 1, null));
+            Assert.Equal(1, MelroliaSerialService.CountAvailable(unit, from));
+            Assert.Equal(new[] { "TR-1", "TR-2" }, MelroliaSerialService.GetAvailable(unit, to).Select(s => s.SerialNo).ToArray());
+            Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inventory_transactions_serials WHERE m_key = @k AND m_type = 5 AND Store_cs_id_to = @to",
+                new MySqlParameter("@k", transferId), new MySqlParameter("@to", to))));
+
+            // The same store on both sides, or a serial that is no longer in the source store.
+            var same = Assert.Throws<InvalidOperationException>(() => InTransaction(tx =>
+                MelroliaSerialService.TransferSerials(tx, transferId, unit, to, to, moving, DateTime.Today, 1, null)));
+            Assert.False(string.IsNullOrWhiteSpace(same.Message));
+            var gone = Assert.Throws<InvalidOperationException>(() => InTransaction(tx =>
+                MelroliaSerialService.TransferSerials(tx, transferId, unit, from, to, moving, DateTime.Today, 1, null)));
+            Assert.Contains("TR-1", gone.Message);
+            Assert.Equal(2, MelroliaSerialService.CountAvailable(unit, to));
+        }
+
+        [Fact]
+        public void Transfer_ConvertLines_ResultQuantityAndItsChecks()
+        {
+            var line = new StoreTransferEntryLine { ItemUnitID = 10, ToItemUnitID = 11, Qty = 3m, FromUnitFactory = 12m, ToUnitFactory = 4m };
+            StoreTransferEntryRules.RecalculateResultQty(line, StoreTransferEntryRules.KindConvert);
+            Assert.Equal(9m, line.ResultQty);
+            Assert.True(StoreTransferEntryRules.ValidateLines(StoreTransferEntryRules.KindConvert, new[] { line }, out _, out _));
+
+            // A plain transfer has no result quantity.
+            StoreTransferEntryRules.RecalculateResultQty(line, StoreTransferEntryRules.KindTransfer);
+            Assert.Null(line.ResultQty);
+
+            var noTarget = new StoreTransferEntryLine { ItemUnitID = 10, Qty = 1m };
+            var sameUnit = new StoreTransferEntryLine { ItemUnitID = 10, ToItemUnitID = 10, Qty = 1m };
+            var zeroFactor = new StoreTransferEntryLine { ItemUnitID = 10, ToItemUnitID = 11, Qty = 1m, FromUnitFactory = 0m, ToUnitFactory = 4m };
+            StoreTransferEntryRules.RecalculateResultQty(zeroFactor, StoreTransferEntryRules.KindConvert);
+            foreach (var bad in new[] { noTarget, sameUnit, zeroFactor })
+            {
+                Assert.False(StoreTransferEntryRules.ValidateLines(StoreTransferEntryRules.KindConvert, new[] { bad }, out string message, out var invalid));
+                Assert.Same(bad, invalid);
+                Assert.False(string.IsNullOrWhiteSpace(message));
+            }
+        }
+
+        // ---- 6. Price catalog: bulk price update (FrmBulkPriceUpdate -> BulkPriceUpdateService) ----
+
+        [Fact]
+        public void BulkPrice_PageListsTheCategoryItems_EmptyOrUnpermittedRequestsAreRefused()
+        {
+            TestDb.Apply();
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            int category = FreshId();
+            foreach (var (name, sale) in new[] { ("b-" + tag, 250m), ("a-" + tag, 1000m) })
+            {
+                long itemId = Insert("INSERT INTO items (Code, Name, CategoryID, Is_Active) VALUES (@c, @n, @cat, 1)",
+                    new MySqlParameter("@c", name), new MySqlParameter("@n", name), new MySqlParameter("@cat", category));
+                Insert("INSERT INTO item_units (ItemID, Pur_Price, Sale_Price1) VALUES (@i, @p, @s)",
+                    new MySqlParameter("@i", itemId), new MySqlParameter("@p", sale / 2), new MySqlParameter("@s", sale));
+            }
+            var service = new BulkPriceUpdateService();
+            DataTable page = service.LoadPage(new BulkPriceScope { CategoryId = category }, 0, 50, out int total);
+            Assert.Equal(2, total);
+            Assert.Equal(new[] { "a-" + tag, "b-" + tag }, page.Rows.Cast<DataRow>().Select(r => (string)r["Name"]).ToArray());
+            Assert.Equal(new[] { 1000m, 250m }, page.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Sale_Price1"])).ToArray());
+
+            // No price chosen, or no right to change prices: refused before anything is written.
+            BulkPriceResult none = service.Execute(new BulkPriceRequest { ChangeValue = 10m, Scope = new BulkPriceScope { CategoryId = category } });
+            Assert.False(none.Success);
+            Assert.False(string.IsNullOrWhiteSpace(none.Message));
+            var request = new BulkPriceRequest { ChangeValue = 10m, Scope = new BulkPriceScope { CategoryId = category } };
+            request.Fields.Add(BulkPriceField.SalePrice1);
+            BulkPriceResult refused = service.Execute(request);
+            Assert.False(refused.Success);
+            Assert.NotEqual(none.Message, refused.Message);
+            service.LoadPage(new BulkPriceScope { CategoryId = category }, 0, 50, out _);
+            Assert.Equal(1000m, Convert.ToDecimal(Scalar("SELECT MAX(iu.Sale_Price1) FROM items i JOIN item_units iu ON iu.ItemID = i.ItemID WHERE i.CategoryID = @c", new MySqlParameter("@c", category))));
         }
     }
 }
