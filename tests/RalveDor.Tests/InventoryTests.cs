@@ -185,7 +185,6 @@ namespace RalveDor.Tests
             BulkPriceResult refused = service.Execute(request);
             Assert.False(refused.Success);
             Assert.NotEqual(none.Message, refused.Message);
-            service.LoadPage(new BulkPriceScope { CategoryId = category }, 0, 50, out _);
             Assert.Equal(1000m, Convert.ToDecimal(Scalar("SELECT MAX(iu.Sale_Price1) FROM items i JOIN item_units iu ON iu.ItemID = i.ItemID WHERE i.CategoryID = @c", new MySqlParameter("@c", category))));
         }
     }
