@@ -1575,6 +1575,30 @@ CREATE TABLE IF NOT EXISTS price_update_runs (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
+-- Stock transfer list and review (StoreTransfer.LoadTransfers / LoadTransferByID): transfer
+-- headers, named through the stores as Warehouse and the sign-in users as Users.
+CREATE TABLE IF NOT EXISTS StoreTransfer (
+  TransferID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  TransferNo VARCHAR(50) NULL,
+  TransferDate DATETIME NOT NULL,
+  TransferType INT NOT NULL DEFAULT 0,
+  SourceStoreID INT NOT NULL,
+  DestStoreID INT NULL,
+  Notes VARCHAR(1000) NULL,
+  TotalQty DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TotalCost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  CreatedBy INT NOT NULL DEFAULT 0,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Status INT NOT NULL DEFAULT 0,
+  FiscalYearID INT NOT NULL DEFAULT 0,
+  MovementRef BIGINT NOT NULL DEFAULT 0,
+  RegHeadID INT NULL,
+  CostCenterID INT NULL,
+  KEY ix_storetransfer_source (SourceStoreID, TransferDate)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE OR REPLACE VIEW Warehouse AS SELECT StoreID AS WarehouseID, StoreName AS WarehouseName FROM stores;
+CREATE OR REPLACE VIEW Users AS SELECT UserID, UserName, FullName FROM users;
+
 -- == Financial and operational reports (issue 12) ==
 
 

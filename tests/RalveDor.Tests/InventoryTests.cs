@@ -155,6 +155,46 @@ namespace RalveDor.Tests
             }
         }
 
+        // ---- 8. Stock transfer review (FrmStoreTransferReview -> TransferReportHelpers -> StoreTransfer) ----
+
+        [Fact]
+        public void TransferReview_ListsTheSourceStoreTransfersNewestFirstWithTheirTypeAndStatus()
+        {
+            TestDb.Apply();
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            int source = (int)Insert("INSERT INTO stores (StoreName) VALUES (@n)", new MySqlParameter("@n", "src " + tag));
+            int dest = (int)Insert("INSERT INTO stores (StoreName) VALUES (@n)", new MySqlParameter("@n", "dst " + tag));
+            DateTime today = DateTime.Today;
+            foreach (var (no, date, type, status, from) in new[]
+            {
+                (tag + "-1", today.AddDays(-1), 0, 0, source),
+                (tag + "-2", today.AddHours(18.5), 4, 1, source),
+                (tag + "-3", today, 0, 1, dest)
+            })
+                Insert("INSERT INTO StoreTransfer (TransferNo, TransferDate, TransferType, SourceStoreID, DestStoreID, TotalQty, TotalCost, Status) VALUES (@no, @d, @t, @s, @to, 3, 30, @st)",
+                    new MySqlParameter("@no", no), new MySqlParameter("@d", date), new MySqlParameter("@t", type),
+                    new MySqlParameter("@s", from), new MySqlParameter("@to", from == source ? dest : source), new MySqlParameter("@st", status));
+
+            var transfers = new StoreTransfer();
+            transfers.LoadTransfers(new StoreTransfer.TransferFilter { SourceStoreID = source, DateTo = today });
+            DataRow[] rows = transfers.Dt_Headers.Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { tag + "-2", tag + "-1" }, rows.Select(r => (string)r["TransferNo"]).ToArray());
+            Assert.Equal(new[] { "تحويل وحدات", "نقل بين المخازن" }, rows.Select(r => (string)r["TransferTypeName"]).ToArray());
+            Assert.Equal(new[] { "مرحل", "مسودة" }, rows.Select(r => (string)r["StatusName"]).ToArray());
+            Assert.All(rows, r => Assert.Equal("src " + tag, r["SourceStoreName"]));
+            Assert.All(rows, r => Assert.Equal("dst " + tag, r["DestStoreName"]));
+
+            transfers.LoadTransfers(new StoreTransfer.TransferFilter { SourceStoreID = source, Status = 0 });
+            Assert.Single(transfers.Dt_Headers.Rows);
+
+            var one = new StoreTransfer();
+            one.LoadTransferByID(Convert.ToInt32(rows[0]["TransferID"]));
+            Assert.Equal(tag + "-2", one.TransferNo);
+            Assert.Equal(4, one.TransferTypeID);
+            Assert.Equal(dest, one.DestStoreID);
+            Assert.Equal(30m, one.TotalCost);
+        }
+
         // ---- 6. Price catalog: bulk price update (FrmBulkPriceUpdate -> BulkPriceUpdateService) ----
 
         [Fact]
