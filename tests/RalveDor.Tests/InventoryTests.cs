@@ -94,6 +94,7 @@ namespace RalveDor.Tests
             Assert.Equal(2, MelroliaSerialService.CountAvailable(unit, store));
             Assert.Equal(0, MelroliaSerialService.CountAvailable(unit, store + 1));
             Assert.Equal(new[] { "SN-0002" }, MelroliaSerialService.GetAvailable(unit, store, "SN-0002").Select(s => s.SerialNo).ToArray());
+            Assert.Empty(MelroliaSerialService.GetAvailable(0, store)); // no unit typed on the screen
 
             // A serial already in stock for the unit, or typed twice in one list, is refused.
             var again = Assert.Throws<InvalidOperationException>(() => InTransaction(tx =>
@@ -107,7 +108,7 @@ namespace RalveDor.Tests
         // ---- 8. Stock transfer (FrmStoreTransfer: serials move with the transfer; convert lines) ----
 
         [Fact]
-        public void Transfer_SerialsMoveToTheDestinationStore_WrongStoresAreRefused()
+        public void Transfer_SerialsMoveToTheDestinationStoreAndBack_WrongStoresAreRefused()
         {
             TestDb.Apply();
             int unit = FreshId(), from = FreshId(), to = FreshId(), transferId = FreshId();
@@ -129,6 +130,11 @@ namespace RalveDor.Tests
                 MelroliaSerialService.TransferSerials(tx, transferId, unit, from, to, moving, DateTime.Today, 1, null)));
             Assert.Contains("TR-1", gone.Message);
             Assert.Equal(2, MelroliaSerialService.CountAvailable(unit, to));
+
+            // Cancelling the transfer brings its serials back to the source store.
+            InTransaction(tx => MelroliaSerialService.ReverseTransfer(tx, transferId, 1, null));
+            Assert.Equal(3, MelroliaSerialService.CountAvailable(unit, from));
+            Assert.Equal(0, MelroliaSerialService.CountAvailable(unit, to));
         }
 
         [Fact]

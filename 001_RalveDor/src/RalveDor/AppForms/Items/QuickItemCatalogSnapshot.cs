@@ -72,7 +72,7 @@ namespace RalveDor.AppForms.Items
         {
             foreach (DataRow row in _db.GetData(sql, null).Rows)
             {
-                int id = ToInt(row["Id"]);
+                int id = ToInt(row[0]);
                 if (id > 0) target.Add(id);
             }
         }
