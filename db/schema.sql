@@ -587,11 +587,12 @@ ALTER TABLE users
   ADD COLUMN IF NOT EXISTS CashBoxID INT NULL,
   ADD COLUMN IF NOT EXISTS DefaultCostCenterID INT NULL;
 
+-- The role name is a subquery, not a join, so the view stays updatable (User.Delete deletes through it).
 CREATE OR REPLACE VIEW vw_users_full AS
-SELECT u.UserID, u.UserName, u.FullName, u.PasswordHash, u.RoleID, r.RoleName, u.IsActive, u.Image,
+SELECT u.UserID, u.UserName, u.FullName, u.PasswordHash, u.RoleID,
+       (SELECT r.RoleName FROM roles r WHERE r.RoleID = u.RoleID) AS RoleName, u.IsActive, u.Image,
        u.CashBoxID, u.DefaultCostCenterID
-FROM users u
-LEFT JOIN roles r ON r.RoleID = u.RoleID;
+FROM users u;
 
 -- PermissionRepository.GetRoleName reads the role name from dbo_approles.
 CREATE OR REPLACE VIEW dbo_approles AS SELECT RoleID, RoleName FROM roles;
@@ -1890,14 +1891,6 @@ CREATE OR REPLACE TRIGGER roles_names_bi BEFORE INSERT ON roles FOR EACH ROW
   SET NEW.RoleName = COALESCE(NEW.RoleName, NEW.role_name), NEW.role_name = NEW.RoleName;
 CREATE OR REPLACE TRIGGER roles_names_bu BEFORE UPDATE ON roles FOR EACH ROW
   SET NEW.RoleName = IF(NEW.role_name <=> OLD.role_name, NEW.RoleName, NEW.role_name), NEW.role_name = NEW.RoleName;
--- User.Delete removes the user's row through vw_users_full: the role name is read by a subquery,
--- so the view stays one over users alone, which a DELETE can go through (the same columns as the
--- view of the sign-in section).
-CREATE OR REPLACE VIEW vw_users_full AS
-SELECT u.UserID, u.UserName, u.FullName, u.PasswordHash, u.RoleID,
-       (SELECT r.RoleName FROM roles r WHERE r.RoleID = u.RoleID) AS RoleName, u.IsActive, u.Image,
-       u.CashBoxID, u.DefaultCostCenterID
-FROM users u;
 -- The data scopes of a role, which Role.Delete removes with the role.
 CREATE TABLE IF NOT EXISTS `role_data_scopes` (
   `role_id` INT NOT NULL,
