@@ -1522,6 +1522,149 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Sales, purchases and invoices (issue 10) ==
+-- Installment plans written inside the invoice save (InvoiceInstallmentService), the interest
+-- profiles its plan dialog lists, and the deferred-interest schedule and mode setting it reads.
+CREATE TABLE IF NOT EXISTS `InstallmentInterestProfiles` (
+  `ProfileID` INT NOT NULL AUTO_INCREMENT,
+  `ProfileName` VARCHAR(200) NOT NULL,
+  `Mode` VARCHAR(32) NOT NULL DEFAULT 'None',
+  `RatePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `FixedAmountBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `BracketSizeBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `BracketFeeBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `BracketRule` VARCHAR(32) NULL,
+  `BaseScope` VARCHAR(32) NULL,
+  `IsActive` TINYINT(1) NOT NULL DEFAULT 1,
+  `IsDefault` TINYINT(1) NOT NULL DEFAULT 0,
+  `Notes` VARCHAR(500) NULL,
+  PRIMARY KEY (`ProfileID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `InstallmentPlans` (
+  `PlanID` BIGINT NOT NULL AUTO_INCREMENT,
+  `InvoiceID` INT NOT NULL,
+  `MonthsCount` INT NOT NULL,
+  `FirstDueDate` DATE NOT NULL,
+  `DayOfMonth` INT NOT NULL,
+  `DownPaymentBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `TotalScheduledBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `InterestProfileID` INT NULL,
+  `InterestModeSnapshot` VARCHAR(32) NULL,
+  `InterestBaseBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `InterestAmountBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `InterestOverridden` TINYINT(1) NOT NULL DEFAULT 0,
+  `InterestOverriddenBy` INT NULL,
+  `RoundingStepBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `Notes` VARCHAR(500) NULL,
+  `CreatedUserID` INT NULL,
+  `Status` VARCHAR(16) NOT NULL DEFAULT 'Active',
+  PRIMARY KEY (`PlanID`),
+  KEY `IX_InstallmentPlans_Invoice` (`InvoiceID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `InstallmentPlanLines` (
+  `LineID` BIGINT NOT NULL AUTO_INCREMENT,
+  `PlanID` BIGINT NOT NULL,
+  `SeqNo` INT NOT NULL,
+  `DueDate` DATE NOT NULL,
+  `AmountBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `PaidBC` DECIMAL(18,3) NULL,
+  `RemainingBC` DECIMAL(18,3) NULL,
+  `InstallmentStatus` VARCHAR(32) NULL,
+  `OverdueDays` INT NULL,
+  PRIMARY KEY (`LineID`),
+  KEY `IX_InstallmentPlanLines_Plan` (`PlanID`, `SeqNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `pending_invoice_installments` (
+  `InvoiceID` INT NOT NULL,
+  `Rimining` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  PRIMARY KEY (`InvoiceID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `installment_interest_amortization_schedule` (
+  `amort_id` BIGINT NOT NULL AUTO_INCREMENT,
+  `plan_id` INT NOT NULL,
+  `seq_no` INT NOT NULL,
+  `period_year` SMALLINT NOT NULL,
+  `period_month` TINYINT NOT NULL,
+  `amount_bc` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `status` VARCHAR(16) NOT NULL,
+  PRIMARY KEY (`amort_id`),
+  KEY `IX_iias_plan` (`plan_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `melrolia_settings` (
+  `setting_key` VARCHAR(191) NOT NULL,
+  `setting_value` TEXT NULL,
+  PRIMARY KEY (`setting_key`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- Letters of credit: the item units a line may name and the supplier names the list shows.
+CREATE TABLE IF NOT EXISTS `item_units` (
+  `item_unit_id` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`item_unit_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `sub_accounts` (
+  `sub_account_id` INT NOT NULL AUTO_INCREMENT,
+  `sub_account_name_ar` VARCHAR(300) NULL,
+  PRIMARY KEY (`sub_account_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- Import orders (PurchaseOrderTrackingService): order and receipt lines, the received quantities
+-- linked between them, and the tracking row of each order line.
+CREATE TABLE IF NOT EXISTS `purchase_invoices` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `InvoiceCode` VARCHAR(64) NULL,
+  `InvoiceDate` DATETIME NULL,
+  `InvoiceStatus` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `purchase_invoice_details` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `InvoiceID` INT NOT NULL,
+  `ItemUnitID` INT NOT NULL,
+  `Quantity` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `InvoiceDetailsOrder` INT NULL,
+  PRIMARY KEY (`id`),
+  KEY `IX_pid_invoice` (`InvoiceID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `purchase_order_fulfillment` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `order_detail_id` INT NOT NULL,
+  `receipt_invoice_detail_id` INT NOT NULL,
+  `fulfilled_qty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `notes` VARCHAR(500) NULL,
+  `created_by` INT NULL,
+  `created_at` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`id`),
+  KEY `IX_pof_order_detail` (`order_detail_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `purchase_order_tracking` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `order_invoice_id` INT NOT NULL,
+  `order_detail_id` INT NULL,
+  `ordered_qty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `received_qty` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `shipment_mode` INT NOT NULL DEFAULT 1,
+  `order_status` INT NOT NULL DEFAULT 0,
+  `supplier_acc_id` INT NULL,
+  `ordered_at` DATETIME NULL,
+  `expected_arrival_date` DATE NULL,
+  `shipped_at` DATETIME NULL,
+  `arrived_at` DATETIME NULL,
+  `tracking_ref` VARCHAR(100) NULL,
+  `container_no` VARCHAR(100) NULL,
+  `notes` VARCHAR(500) NULL,
+  `updated_at` DATETIME NULL,
+  `updated_by` INT NULL,
+  PRIMARY KEY (`id`),
+  KEY `IX_pot_order_detail` (`order_detail_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
 -- == Inventory and items (issue 11) ==

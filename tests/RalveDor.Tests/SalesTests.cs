@@ -1,16 +1,361 @@
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using System;
+using MySql.Data.MySqlClient;
 using RalveDor.AppClasses.LettersOfCredit;
+using RalveDor.AppClasses.Replenishment;
 using RalveDor.Classes;
+using RalveDor.Models;
 using Xunit;
 using static RalveDor.AppClasses.LettersOfCredit.LetterOfCreditEngine;
 
 namespace RalveDor.Tests
 {
-    /// <summary>Sales and purchases: letters of credit (landed cost spread over the goods).</summary>
+    /// <summary>
+    /// Sales and purchases: invoice totals, installments, discount plans, import orders, letters of
+    /// credit, through the classes their screens call.
+    /// </summary>
     public class SalesTests
     {
+        private static long Scalar(string sql, params MySqlParameter[] ps)
+        {
+            using (var cn = new MySqlConnection(TestDb.ConnectionString))
+            using (var cmd = new MySqlCommand(sql, cn))
+            {
+                cn.Open();
+                cmd.Parameters.AddRange(ps);
+                object v = cmd.ExecuteScalar();
+                return v == null || v == DBNull.Value ? 0L : Convert.ToInt64(v);
+            }
+        }
+
+        private static int Insert(string sql, params MySqlParameter[] ps)
+        {
+            return (int)Scalar(sql + "; SELECT LAST_INSERT_ID();", ps);
+        }
+
+        // ---- 1. Sales invoice: the totals the invoice screen and its print share ----
+
+        [Fact]
+        public void SalesInvoice_NetPaidRemainingAndChange_FollowDiscountExpensesTaxAndWithholding()
+        {
+            var input = new InvoiceTotalsComputation.Input
+            {
+                InvoiceType = 1, TotalAmount = 1000m, Discount = 100m, Additions = 50m, Expenses = 30m,
+                ExpensesBearerId = InvoiceNetCalculator.BearerCustomer, TaxAmount = 90m, WithholdingPercent = 10m, Paid = 1200m
+            };
+
+            var paidInFull = InvoiceTotalsComputation.Compute(input);
+            Assert.Equal(980m, paidInFull.TaxableBase);
+            Assert.Equal(1070m, paidInFull.Net);
+            Assert.Equal(98m, paidInFull.Withholding);
+            Assert.Equal(972m, paidInFull.NetPayable);
+            Assert.Equal(972m, paidInFull.PaidAccounting);
+            Assert.Equal(228m, paidInFull.ChangeDue);
+            Assert.Equal(0, InvoiceTotalsComputation.ResolvePayTypeId(paidInFull));
+
+            input.Paid = 500m;
+            var partial = InvoiceTotalsComputation.Compute(input);
+            Assert.Equal(472m, partial.Remaining);
+            Assert.Equal(1, InvoiceTotalsComputation.ResolvePayTypeId(partial));
+            Assert.Empty(InvoiceTotalsComputation.Validate(input, partial, true, false, 0));
+            // Partial payment where the screen does not allow it, and no cash box chosen.
+            Assert.Equal(2, InvoiceTotalsComputation.Validate(input, partial, false, true, 0).Count);
+
+            // The company bears the expenses: they leave the customer's amount.
+            input.ExpensesBearerId = InvoiceNetCalculator.BearerCompany;
+            input.Paid = 0m;
+            var credit = InvoiceTotalsComputation.Compute(input);
+            Assert.Equal(950m, credit.TaxableBase);
+            Assert.Equal(2, InvoiceTotalsComputation.ResolvePayTypeId(credit));
+        }
+
+        [Fact]
+        public void SalesInvoice_DiscountAboveTheGoods_IsRefusedAndCappedInTheTotals()
+        {
+            var input = new InvoiceTotalsComputation.Input { InvoiceType = 1, TotalAmount = 100m, Discount = 150m, TaxAmount = 5m };
+
+            var output = InvoiceTotalsComputation.Compute(input);
+
+            Assert.Equal(0m, output.TaxableBase);
+            Assert.Equal(5m, output.Net);
+            Assert.Single(InvoiceTotalsComputation.Validate(input, output, true, false, 0));
+            Assert.Single(InvoiceTotalsComputation.Validate(
+                new InvoiceTotalsComputation.Input { InvoiceType = 1, TotalAmount = 100m, DiscountPercent = 120m },
+                InvoiceTotalsComputation.Compute(new InvoiceTotalsComputation.Input { InvoiceType = 1, TotalAmount = 100m }),
+                true, false, 0));
+        }
+
+        // ---- 2. Purchase invoice and return ----
+
+        [Fact]
+        public void PurchaseInvoice_ExpensesStayOffTheSupplierAmount_AndAReturnTakesNoWithholding()
+        {
+            var purchase = new InvoiceTotalsComputation.Input
+            {
+                InvoiceType = 0, TotalAmount = 1000m, Discount = 100m, Additions = 50m, Expenses = 30m,
+                ExpensesBearerId = InvoiceNetCalculator.BearerCustomer, WithholdingAmount = 20m
+            };
+            var output = InvoiceTotalsComputation.Compute(purchase);
+            Assert.Equal(950m, output.TaxableBase);
+            Assert.Equal(930m, output.NetPayable);
+            Assert.Empty(InvoiceTotalsComputation.Validate(purchase, output, true, false, 0));
+            Assert.Equal(InvoiceAccountNature.Supplier, InvoiceAccountNaturePolicy.ExpectedFor(0));
+
+            purchase.InvoiceType = 2;
+            Assert.Single(InvoiceTotalsComputation.Validate(purchase, InvoiceTotalsComputation.Compute(purchase), true, false, 0));
+            Assert.Equal(InvoiceAccountNature.Supplier, InvoiceAccountNaturePolicy.ExpectedFor(2));
+            Assert.Equal(InvoiceAccountNature.Customer, InvoiceAccountNaturePolicy.ExpectedFor(3));
+        }
+
+        // ---- 3. Damaged-goods write-off (stock issue, type 5) ----
+
+        [Fact]
+        public void DamagedWriteOff_IsOutboundWithAnyAccount_AndTakesNoWithholding()
+        {
+            Assert.True(DaqiqInvoiceKinds.IsOutbound(5));
+            Assert.False(DaqiqInvoiceKinds.IsSale(5));
+            Assert.True(InvoiceAccountNaturePolicy.IsCompatible(5, "any-code"));
+
+            var input = new InvoiceTotalsComputation.Input
+            {
+                InvoiceType = 5, TotalAmount = 200m, Expenses = 10m, ExpensesBearerId = InvoiceNetCalculator.BearerCustomer, WithholdingAmount = 5m
+            };
+            var output = InvoiceTotalsComputation.Compute(input);
+            Assert.Equal(200m, output.TaxableBase);
+            Assert.Single(InvoiceTotalsComputation.Validate(input, output, true, false, 0));
+        }
+
+        // ---- 5. Installment sales ----
+
+        private static RalveDor.Invoice CreditSale(int invoiceId, decimal remaining)
+        {
+            return new RalveDor.Invoice
+            {
+                InvoiceID = invoiceId, InvoiceType = 1, InvoicePayType = 2, Rimining = remaining,
+                InstallmentPlanResolved = true, InvoiceDate = new DateTime(2026, 1, 31)
+            };
+        }
+
+        private static void SavePlan(RalveDor.Invoice inv, InstallmentPlanDraft draft)
+        {
+            using (var cn = new MySqlConnection(TestDb.ConnectionString))
+            {
+                cn.Open();
+                using (var tx = cn.BeginTransaction())
+                {
+                    new InvoiceInstallmentService().SavePlanForInvoice(inv, draft, tx);
+                    tx.Commit();
+                }
+            }
+        }
+
+        [Fact]
+        public void Installments_PlanSavedWithTheInvoice_SplitsTheRemainderOverTheMonths()
+        {
+            TestDb.Apply();
+            int invoiceId = 900000000 + new Random().Next(0, 90000000);
+            var draft = new InstallmentPlanDraft { MonthsCount = 3, FirstDueDate = new DateTime(2026, 1, 31) };
+            draft.Lines = InvoiceInstallmentService.GenerateSchedule(1000m, 3, draft.FirstDueDate, 0m);
+
+            SavePlan(CreditSale(invoiceId, 1000m), draft);
+
+            var id = new MySqlParameter("@id", invoiceId);
+            Assert.Equal(1000, Scalar("SELECT TotalScheduledBC FROM InstallmentPlans WHERE InvoiceID=@id AND Status='Active'", id));
+            Assert.Equal(3, Scalar("SELECT COUNT(*) FROM InstallmentPlanLines l JOIN InstallmentPlans p ON p.PlanID=l.PlanID WHERE p.InvoiceID=@id", new MySqlParameter("@id", invoiceId)));
+            Assert.Equal(new[] { 333.333m, 333.334m, 333.333m }, draft.Lines.Select(l => l.AmountBC));
+            Assert.Equal(new[] { 31, 28, 31 }, draft.Lines.Select(l => l.DueDate.Day));
+
+            // A second active plan for the same invoice is refused.
+            var again = Assert.Throws<InvalidOperationException>(() => SavePlan(CreditSale(invoiceId, 1000m), draft));
+            Assert.Contains("#1", again.Message);
+        }
+
+        [Fact]
+        public void Installments_CashInvoiceOrWrongTotal_IsRefusedWithoutWriting()
+        {
+            TestDb.Apply();
+            int invoiceId = 800000000 + new Random().Next(0, 90000000);
+            var draft = new InstallmentPlanDraft { MonthsCount = 2, FirstDueDate = new DateTime(2026, 3, 1) };
+            draft.Lines = InvoiceInstallmentService.GenerateSchedule(500m, 2, draft.FirstDueDate, 0m);
+
+            var cash = CreditSale(invoiceId, 500m);
+            cash.InvoicePayType = 0;
+            Assert.Throws<InvalidOperationException>(() => SavePlan(cash, draft));
+            var mismatch = Assert.Throws<InvalidOperationException>(() => SavePlan(CreditSale(invoiceId, 600m), draft));
+            Assert.Contains("600", mismatch.Message);
+            var purchase = CreditSale(invoiceId, 500m);
+            purchase.InvoiceType = 0;
+            Assert.Throws<InvalidOperationException>(() => SavePlan(purchase, draft));
+
+            Assert.Equal(0, Scalar("SELECT COUNT(*) FROM InstallmentPlans WHERE InvoiceID=@id", new MySqlParameter("@id", invoiceId)));
+        }
+
+        [Fact]
+        public void Installments_InterestProfilesOfThePlanDialog_PriceTheRemainder()
+        {
+            TestDb.Apply();
+            string tag = "t-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int pct = Insert("INSERT INTO InstallmentInterestProfiles (ProfileName, Mode, RatePercent, IsActive) VALUES (@n, @m, 2.5, 1)",
+                new MySqlParameter("@n", tag + "-pct"), new MySqlParameter("@m", InstallmentInterestProfile.MODE_PERCENT));
+            int bracket = Insert("INSERT INTO InstallmentInterestProfiles (ProfileName, Mode, BracketSizeBC, BracketFeeBC, BracketRule, IsActive) VALUES (@n, @m, 1000, 10, 'Ceil', 1)",
+                new MySqlParameter("@n", tag + "-bracket"), new MySqlParameter("@m", InstallmentInterestProfile.MODE_BRACKET));
+
+            var profiles = InvoiceInstallmentService.LoadActiveProfiles().Where(p => p.ProfileName.StartsWith(tag)).ToList();
+
+            Assert.Equal(2, profiles.Count);
+            Assert.Equal(25m, InvoiceInstallmentService.ComputeInterest(profiles.Single(p => p.ProfileID == pct), 1000m));
+            Assert.Equal(30m, InvoiceInstallmentService.ComputeInterest(InvoiceInstallmentService.LoadProfile(bracket), 2500m));
+            Assert.Equal(0m, InvoiceInstallmentService.ComputeInterest(InvoiceInstallmentService.LoadProfile(bracket), -1m));
+        }
+
+        [Fact]
+        public void Installments_EditedLine_RebalancesTheRest_AndAnOverrunIsRefused()
+        {
+            var lines = InvoiceInstallmentService.GenerateSchedule(300m, 3, new DateTime(2030, 1, 10), 0m);
+            lines[0].AmountBC = 120m;
+
+            InvoiceInstallmentService.RebalanceAfterEdit(lines, 0, 300m);
+
+            Assert.Equal(new[] { 120m, 90m, 90m }, lines.Select(l => l.AmountBC));
+            lines[0].AmountBC = 400m;
+            Assert.Throws<InvalidOperationException>(() => InvoiceInstallmentService.RebalanceAfterEdit(lines, 0, 300m));
+            lines[0].AmountBC = 120m;
+
+            InvoiceInstallmentService.RefreshDerivedStatuses(lines, 150m);
+            Assert.Equal(new[] { 120m, 30m, 0m }, lines.Select(l => l.PaidBC));
+        }
+
+        // ---- 6. Discount plans ----
+
+        [Fact]
+        public void DiscountPlan_CoversItsDatesStoresAndCategories()
+        {
+            var plan = new DiscountPlanDef
+            {
+                DateFrom = new DateTime(2026, 5, 1), DateTo = new DateTime(2026, 5, 10), StoreID = 3,
+                ScopeMode = CDataAccess.DISCOUNT_SCOPE_CATEGORIES, CategoryIds = new HashSet<int> { 7 }
+            };
+
+            Assert.True(plan.CoversDate(new DateTime(2026, 5, 10, 23, 0, 0)));
+            Assert.False(plan.CoversDate(new DateTime(2026, 5, 11)));
+            Assert.True(plan.CoversStore(3));
+            Assert.False(plan.CoversStore(4));
+            Assert.True(plan.CoversCategory(7));
+            Assert.False(plan.CoversCategory(8));
+            plan.ScopeMode = CDataAccess.DISCOUNT_SCOPE_EXCLUDE;
+            plan.StoreID = 0;
+            Assert.False(plan.CoversCategory(7));
+            Assert.True(plan.CoversCategory(8));
+            Assert.True(plan.CoversStore(4));
+        }
+
+        // ---- 8. Replenishment and import orders ----
+
+        [Fact]
+        public void ImportOrder_LinkedReceipt_FulfilsEachOrderLineUpToItsQuantity()
+        {
+            TestDb.Apply();
+            int order = 700000000 + new Random().Next(0, 90000000);
+            int receipt = order + 1;
+            int unitA = order, unitB = order + 2;
+            var o = new MySqlParameter("@o", order);
+            var r = new MySqlParameter("@r", receipt);
+            Insert("INSERT INTO purchase_invoice_details (InvoiceID, ItemUnitID, Quantity, InvoiceDetailsOrder) VALUES (@o, @a, 10, 1), (@o, @b, 4, 2)",
+                o, new MySqlParameter("@a", unitA), new MySqlParameter("@b", unitB));
+            Insert("INSERT INTO purchase_invoice_details (InvoiceID, ItemUnitID, Quantity) VALUES (@r, @a, 6), (@r, @b, 4)",
+                r, new MySqlParameter("@a", unitA), new MySqlParameter("@b", unitB));
+            var service = new PurchaseOrderTrackingService();
+
+            var first = service.LinkPurchaseInvoice(order, receipt, 1);
+
+            Assert.Equal(2, first.MatchedLines);
+            Assert.Equal(14m, first.MatchedQty);
+            Assert.Equal(14, Scalar("SELECT SUM(f.fulfilled_qty) FROM purchase_order_fulfillment f JOIN purchase_invoice_details d ON d.id = f.order_detail_id WHERE d.InvoiceID = @o", new MySqlParameter("@o", order)));
+            var again = service.LinkPurchaseInvoice(order, receipt, 1);
+            Assert.Equal(0, again.MatchedLines);
+            Assert.Equal(2, again.UnmatchedLines);
+            Assert.Equal("Order and receipt cannot be the same invoice.", service.LinkPurchaseInvoice(order, order, 1).Message);
+            Assert.Equal("No matching items between the selected order and receipt.", service.LinkPurchaseInvoice(order, order + 5, 1).Message);
+        }
+
+        [Fact]
+        public void Replenishment_SuggestsTheShortfallOnTheSupplierMultiple_UnlessAShipmentArrivesFirst()
+        {
+            var input = new ReplenishmentMath.Input
+            {
+                ConsumedQty = 360m, WindowDays = 180, ActiveDays = 180, OnHandQty = 100m, OnOrderQty = 50m,
+                LeadTimeDays = 30, SafetyDays = 10, CoverageDays = 60, OrderMultiple = 12m, Today = new DateTime(2026, 1, 1),
+                NextArrivalDate = new DateTime(2026, 3, 15)
+            };
+
+            var late = ReplenishmentMath.Compute(input);
+            Assert.Equal(2m, late.AvgDailyUsage);
+            Assert.Equal(80m, late.ReorderPointQty);
+            Assert.Equal(new DateTime(2026, 2, 20), late.ProjectedStockoutDate);
+            Assert.Equal(60m, late.SuggestedQty);
+            Assert.Equal(DaqiqReplenishment.UrgencyStockoutBeforeArrival, late.Urgency);
+
+            input.NextArrivalDate = new DateTime(2026, 1, 20);
+            var covered = ReplenishmentMath.Compute(input);
+            Assert.Equal(0m, covered.SuggestedQty);
+            Assert.Equal(DaqiqReplenishment.UrgencyCovered, covered.Urgency);
+            Assert.Equal(24m, ReplenishmentMath.ApplyOrderConstraints(7m, 12m, 20m));
+        }
+
+        // ---- 9. Letters of credit ----
+
+        private static LetterOfCreditService.LetterOfCreditHeader Lc(int supplierId, DateTime issue)
+        {
+            return new LetterOfCreditService.LetterOfCreditHeader
+            {
+                SupplierAccountId = supplierId, IssueDate = issue, ExpiryDate = issue.AddMonths(3),
+                AllocationMethod = CostAllocationMethod.ByValue, ExchangeRate = 50m,
+                Items = new List<LetterOfCreditItem>
+                {
+                    new LetterOfCreditItem { ItemName = "A", ItemCode = "A1", Quantity = 10m, UnitPriceFob = 30m },
+                    new LetterOfCreditItem { ItemName = "B", ItemCode = "B1", Quantity = 5m, UnitPriceFob = 40m }
+                },
+                Expenses = new List<LetterOfCreditExpense> { new LetterOfCreditExpense { Amount = 100m } }
+            };
+        }
+
+        [Fact]
+        public void LetterOfCredit_DraftsOfOneMonth_AreNumberedInTurnWithTheirLandedCost()
+        {
+            TestDb.Apply();
+            int supplier = Insert("INSERT INTO sub_accounts (sub_account_name_ar) VALUES ('مورد اختبار')");
+            var issue = new DateTime(2100 + new Random().Next(0, 800), new Random().Next(1, 13), 5);
+            var service = new LetterOfCreditService(new DatabaseAccess());
+
+            var first = service.SaveLetterOfCredit(Lc(supplier, issue), 1);
+            var second = service.SaveLetterOfCredit(Lc(supplier, issue), 1);
+
+            Assert.True(first.Success, first.Message);
+            Assert.True(second.Success, second.Message);
+            var saved = service.GetLettersOfCredit(LetterOfCreditService.StatusDraft)
+                .Where(h => h.SupplierAccountId == supplier).OrderBy(h => h.LcCode).ToList();
+            Assert.Equal(2, saved.Count);
+            Assert.All(saved, h => Assert.StartsWith($"LC-{issue:yyyy-MM}-", h.LcCode));
+            Assert.Equal(int.Parse(saved[0].LcCode.Substring(11)) + 1, int.Parse(saved[1].LcCode.Substring(11)));
+            Assert.Equal("مورد اختبار", saved[0].SupplierName);
+            Assert.Equal(500m, saved[0].TotalFobAmount);
+            Assert.Equal(600m, saved[0].TotalLandedCost);
+            Assert.Equal(new[] { 60m, 40m }, saved[0].Items.Select(i => i.AllocatedExpenses));
+            Assert.Equal(360m, Scalar("SELECT total_landed_cost FROM letters_of_credit_items WHERE lc_id = @id AND line_no = 1", new MySqlParameter("@id", saved[0].LcId)));
+            Assert.Equal(30000m, Scalar("SELECT total_landed_cost_egp FROM letters_of_credit WHERE lc_id = @id", new MySqlParameter("@id", saved[0].LcId)));
+        }
+
+        [Fact]
+        public void LetterOfCredit_WithoutSupplier_IsNotSaved()
+        {
+            var result = new LetterOfCreditService(new DatabaseAccess()).SaveLetterOfCredit(Lc(0, DateTime.Today), 1);
+
+            Assert.False(result.Success);
+            Assert.Equal("يرجى اختيار المورد قبل حفظ الأعتماد المستندي.", result.Message);
+        }
+
         [Fact]
         public void LetterOfCredit_ExpensesSpreadByQuantity_AddUpExactly()
         {
@@ -47,6 +392,8 @@ namespace RalveDor.Tests
             Assert.Equal(5m, result.Items[0].UnitLandedCost);
         }
 
+        // ---- 5. Installment interest amortization ----
+
         [Fact]
         public void InstallmentInterest_SpreadOverMonths_LastSliceTakesTheRemainder()
         {
@@ -63,5 +410,5 @@ namespace RalveDor.Tests
         {
             Assert.Throws<InvalidOperationException>(() => InstallmentInterestAmortizationRules.BuildSchedule(0m, 0, DateTime.Today));
         }
-}
+    }
 }
