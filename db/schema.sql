@@ -1594,6 +1594,37 @@ CREATE TABLE IF NOT EXISTS `installment_interest_amortization_schedule` (
   KEY `IX_iias_plan` (`plan_id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- The interest amortization screen (InstallmentInterestDeferralService.BuildPreview): deferred
+-- plans, the fiscal period transition guards and the manual posting locks it checks.
+CREATE TABLE IF NOT EXISTS `installment_interest_amortization_plans` (
+  `plan_id` INT NOT NULL AUTO_INCREMENT,
+  `inv_id` INT NOT NULL,
+  `inv_code` VARCHAR(64) NULL,
+  `cus_id` INT NULL,
+  `acc_name` VARCHAR(300) NULL,
+  `status` VARCHAR(16) NOT NULL,
+  `amortization_mode` VARCHAR(16) NOT NULL,
+  PRIMARY KEY (`plan_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `melrolia_fiscal_period_transition_guards` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `ran_on` DATETIME NOT NULL,
+  `period_start_date` DATE NOT NULL,
+  `was_carried_forward` TINYINT(1) NOT NULL DEFAULT 0,
+  `unlock_reason` VARCHAR(500) NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `melrolia_posting_locks` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `start_date` DATE NOT NULL,
+  `end_date` DATE NOT NULL,
+  `lock_type` VARCHAR(100) NULL,
+  `active` TINYINT(1) NOT NULL DEFAULT 1,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
 CREATE TABLE IF NOT EXISTS `melrolia_settings` (
   `setting_key` VARCHAR(191) NOT NULL,
   `setting_value` TEXT NULL,

@@ -406,6 +406,39 @@ namespace RalveDor.Tests
         }
 
         [Fact]
+        public void InstallmentInterest_PreviewOfAMonth_CatchesUpPendingSlices_ButAnUnopenedPeriodBlocksPosting()
+        {
+            TestDb.Apply();
+            int plan = Insert("INSERT INTO installment_interest_amortization_plans (inv_id, inv_code, acc_name, status, amortization_mode) VALUES (1, 'INV-T', 'عميل', @p, @m)",
+                new MySqlParameter("@p", InstallmentInterestDeferralService.StatusPending), new MySqlParameter("@m", InstallmentInterestDeferralService.ModeDeferred));
+            int guard = 0;
+            try
+            {
+                Insert("INSERT INTO installment_interest_amortization_schedule (plan_id, seq_no, period_year, period_month, amount_bc, status) VALUES (@id, 1, 1990, 1, 10.5, @p), (@id, 2, 1990, 2, 10.5, @p), (@id, 3, 1990, 3, 11, @p)",
+                    new MySqlParameter("@id", plan), new MySqlParameter("@p", InstallmentInterestDeferralService.StatusPending));
+
+                var preview = InstallmentInterestDeferralService.BuildPreview(1990, 2);
+
+                Assert.Equal(new[] { 1, 2 }, preview.Lines.Where(l => l.PlanID == plan).Select(l => l.PeriodMonth));
+                Assert.Equal(21m, preview.Total);
+                Assert.False(preview.CanPost);
+                Assert.Contains("1990/02/28", preview.BlockReason);
+
+                guard = Insert("INSERT INTO melrolia_fiscal_period_transition_guards (ran_on, period_start_date, was_carried_forward, unlock_reason) VALUES ('1990-02-10', '1990-02-10', 1, 'opening')");
+                var carried = InstallmentInterestDeferralService.BuildPreview(1990, 2);
+                Assert.Equal(new DateTime(1990, 2, 10), carried.CutoffMonthEnd);
+                Assert.False(carried.CanPost);
+                Assert.Contains("opening", carried.BlockReason);
+            }
+            finally
+            {
+                Scalar("DELETE FROM installment_interest_amortization_schedule WHERE plan_id = @id", new MySqlParameter("@id", plan));
+                Scalar("DELETE FROM installment_interest_amortization_plans WHERE plan_id = @id", new MySqlParameter("@id", plan));
+                Scalar("DELETE FROM melrolia_fiscal_period_transition_guards WHERE id = @id", new MySqlParameter("@id", guard));
+            }
+        }
+
+        [Fact]
         public void InstallmentInterest_ZeroMonths_IsRefused()
         {
             Assert.Throws<InvalidOperationException>(() => InstallmentInterestAmortizationRules.BuildSchedule(0m, 0, DateTime.Today));

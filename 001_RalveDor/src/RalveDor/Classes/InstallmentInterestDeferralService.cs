@@ -351,9 +351,8 @@ namespace RalveDor.Classes
                 }
 
                 // This picks every pending slice up to and including the requested month, not only
-                // that month, so skipped months are caught up in one run. The comparison relies on
-                // PeriodKey(year, month) producing the same year*12+month key as the SQL
-                // expression. For example, month 12 of year Y gives Y*12+12, which sorts below
+                // that month, so skipped months are caught up in one run. The parameter is the same
+                // year*12+month key as the SQL expression. For example, month 12 of year Y gives Y*12+12, which sorts below
                 // month 1 of year Y+1 at Y*12+13.
                 const string sql =
                     "SELECT s.amort_id, s.plan_id, s.seq_no, s.period_year, s.period_month, s.amount_bc, " +
@@ -367,7 +366,7 @@ namespace RalveDor.Classes
                 DataTable table = db.GetData(sql,
                     new MySqlParameter("@pending", MySqlDbType.VarChar) { Value = StatusPending },
                     new MySqlParameter("@mode", MySqlDbType.VarChar) { Value = ModeDeferred },
-                    new MySqlParameter("@periodKey", MySqlDbType.Int32) { Value = InstallmentInterestAmortizationRules.PeriodKey(year, month) });
+                    new MySqlParameter("@periodKey", MySqlDbType.Int32) { Value = year * 12 + month });
 
                 foreach (DataRow row in table.Rows)
                 {

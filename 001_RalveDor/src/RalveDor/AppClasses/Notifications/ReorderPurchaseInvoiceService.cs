@@ -45,7 +45,7 @@ namespace RalveDor.AppClasses.Notifications
                 // creates the form.
                 MelroliaScreenHostPolicy.OpenByPolicy("RalveDor.AppForms.Invoice.FrmInvoicePro", () =>
                 {
-                    FrmInvoicePro frmInvoice = new FrmInvoicePro("PBh", string.Empty);
+                    FrmInvoicePro frmInvoice = new FrmInvoicePro(DaqiqInvoiceTypes.Purchase, string.Empty);
                     frmInvoice.LoadPredefinedDetails(details, note);
                     return frmInvoice;
                 }, owner, null);
