@@ -1631,11 +1631,45 @@ CREATE TABLE IF NOT EXISTS `melrolia_settings` (
   PRIMARY KEY (`setting_key`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
--- Letters of credit: the item units a line may name and the supplier names the list shows.
+-- Item units as letters of credit name them (item_unit_id) and as the item replenishment profile
+-- reads and updates them (ID, its item header, unit and the replenishment fields), with the item
+-- header, unit and supplier name columns the profile grid joins.
 CREATE TABLE IF NOT EXISTS `item_units` (
   `item_unit_id` INT NOT NULL AUTO_INCREMENT,
-  PRIMARY KEY (`item_unit_id`)
+  `ID` INT NULL,
+  `ItemHeaderID` INT NULL,
+  `UnitOfMeasureID` INT NULL,
+  `UnitPositionNo` INT NULL,
+  `SupplierID` INT NULL,
+  `LeadTimeDaysSea` INT NULL,
+  `LeadTimeDaysAir` INT NULL,
+  `LeadTimeDaysLand` INT NULL,
+  `SafetyDays` INT NULL,
+  `CoverageDays` INT NULL,
+  `MinOrderQty` DECIMAL(18,4) NULL DEFAULT 0,
+  `OrderMultiple` DECIMAL(18,4) NULL DEFAULT 0,
+  `PreferredMode` INT NULL,
+  `IsExcluded` TINYINT(1) NULL DEFAULT 0,
+  `ReplenishmentNotes` VARCHAR(500) NULL,
+  `ReplenishmentLastUpdate` DATETIME NULL,
+  `ReplenishmentUpdatedBy` INT NULL,
+  PRIMARY KEY (`item_unit_id`),
+  KEY `IX_item_units_ID` (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `unit_of_measures` (
+  `ID` INT NOT NULL AUTO_INCREMENT,
+  `unit_name` VARCHAR(100) NULL,
+  PRIMARY KEY (`ID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+ALTER TABLE items ADD COLUMN IF NOT EXISTS ItemHeaderID INT NULL;
+ALTER TABLE items ADD COLUMN IF NOT EXISTS ItemHeaderName VARCHAR(300) NULL;
+ALTER TABLE items ADD COLUMN IF NOT EXISTS ItemHeaderCode VARCHAR(50) NULL;
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS ID INT NULL;
+ALTER TABLE accounts ADD COLUMN IF NOT EXISTS acc_name VARCHAR(300) NULL;
+
+-- Letters of credit: the supplier names the list shows.
 
 CREATE TABLE IF NOT EXISTS `sub_accounts` (
   `sub_account_id` INT NOT NULL AUTO_INCREMENT,

@@ -281,6 +281,31 @@ namespace RalveDor.Tests
         }
 
         [Fact]
+        public void ItemReplenishmentProfile_BulkSetAndReset_ShowInTheConfiguredGrid()
+        {
+            TestDb.Apply();
+            string tag = "rp-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int header = new Random().Next(100000000, 900000000);
+            Insert("INSERT INTO items (ItemName, ItemHeaderID, ItemHeaderName, ItemHeaderCode) VALUES (@n, @h, @n, @n)",
+                new MySqlParameter("@n", tag), new MySqlParameter("@h", header));
+            int u1 = header, u2 = header + 1;
+            Insert("INSERT INTO item_units (ID, ItemHeaderID, UnitPositionNo) VALUES (@a, @h, 1), (@b, @h, 2)",
+                new MySqlParameter("@a", u1), new MySqlParameter("@b", u2), new MySqlParameter("@h", header));
+            var service = new ItemReplenishmentProfileService();
+
+            var set = service.BulkUpdate(ItemReplenishmentProfileService.FieldSafety, 12, new[] { u1, u2, 0 }, 1);
+
+            Assert.Equal(2, set.Affected);
+            var configured = service.GetProfiles(tag, 0, true);
+            Assert.Equal(new[] { 12, 12 }, configured.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["SafetyDays"])));
+            Assert.Equal(1, service.ResetToDefaults(new[] { u1 }));
+            Assert.Equal(u2, Convert.ToInt32(service.GetProfiles(tag, 0, true).Rows.Cast<DataRow>().Single()["ItemUnitID"]));
+            Assert.Equal(2, service.GetProfiles(tag, 0, false).Rows.Count);
+            Assert.Equal("Unknown field.", service.BulkUpdate("ItemName", 1, new[] { u1 }, 1).Message);
+            Assert.Equal("0 valid rows selected.", service.BulkUpdate(ItemReplenishmentProfileService.FieldSafety, 1, new[] { -1 }, 1).Message);
+        }
+
+        [Fact]
         public void Replenishment_SuggestsTheShortfallOnTheSupplierMultiple_UnlessAShipmentArrivesFirst()
         {
             var input = new ReplenishmentMath.Input
