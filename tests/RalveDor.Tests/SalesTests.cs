@@ -278,6 +278,13 @@ namespace RalveDor.Tests
             Assert.Equal(2, again.UnmatchedLines);
             Assert.Equal("Order and receipt cannot be the same invoice.", service.LinkPurchaseInvoice(order, order, 1).Message);
             Assert.Equal("No matching items between the selected order and receipt.", service.LinkPurchaseInvoice(order, order + 5, 1).Message);
+
+            // The screen finds the receipt by its number; a cancelled (status 4) invoice is skipped.
+            string code = "PI-" + order;
+            int live = Insert("INSERT INTO purchase_invoices (InvoiceCode, InvoiceStatus) VALUES (@c, 0)", new MySqlParameter("@c", code));
+            Insert("INSERT INTO purchase_invoices (InvoiceCode, InvoiceStatus) VALUES (@c, 4)", new MySqlParameter("@c", code));
+            Assert.Equal(live, service.ResolvePurchaseInvoiceId(" " + code + " "));
+            Assert.Equal(0, service.ResolvePurchaseInvoiceId(""));
         }
 
         [Fact]
@@ -329,6 +336,19 @@ namespace RalveDor.Tests
             Assert.Equal(24m, ReplenishmentMath.ApplyOrderConstraints(7m, 12m, 20m));
         }
 
+        // ---- 10. WhatsApp campaigns: the offer message each recipient gets ----
+
+        [Fact]
+        public void WhatsAppCampaign_MessageNamesTheRecipient_UnderEitherPlaceholder()
+        {
+            TestDb.Apply();
+
+            string message = RalveDor.AppClasses.Sharing.WhatsAppCampaignService.RenderCampaignMessage(
+                "سالم", "خصم", "  {{اسم_الزبون}} / {{اسم_الحساب}} / {{مجهول}}  ");
+
+            Assert.Equal("سالم / سالم / {{مجهول}}", message);
+        }
+
         // ---- 9. Letters of credit ----
 
         private static LetterOfCreditService.LetterOfCreditHeader Lc(int supplierId, DateTime issue)
@@ -373,12 +393,18 @@ namespace RalveDor.Tests
         }
 
         [Fact]
-        public void LetterOfCredit_WithoutSupplier_IsNotSaved()
+        public void LetterOfCredit_WithoutSupplierOrUnknown_IsNeitherSavedNorIssued()
         {
-            var result = new LetterOfCreditService(new DatabaseAccess()).SaveLetterOfCredit(Lc(0, DateTime.Today), 1);
+            TestDb.Apply();
+            var service = new LetterOfCreditService(new DatabaseAccess());
+
+            var result = service.SaveLetterOfCredit(Lc(0, DateTime.Today), 1);
 
             Assert.False(result.Success);
             Assert.Equal("يرجى اختيار المورد قبل حفظ الأعتماد المستندي.", result.Message);
+            var issue = service.IssueLetterOfCredit(int.MaxValue, 10m, 1, 1);
+            Assert.False(issue.Success);
+            Assert.Equal("الأعتماد المستندي غير موجود.", issue.Message);
         }
 
         [Fact]
