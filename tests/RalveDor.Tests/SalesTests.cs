@@ -190,6 +190,14 @@ namespace RalveDor.Tests
             Assert.Throws<InvalidOperationException>(() => SavePlan(purchase, draft));
 
             Assert.Equal(0, Scalar("SELECT COUNT(*) FROM InstallmentPlans WHERE InvoiceID=@id", new MySqlParameter("@id", invoiceId)));
+
+            // Installments taken from the invoice later: the pending amount must still be the remainder.
+            Insert("INSERT INTO pending_invoice_installments (InvoiceID, Rimining) VALUES (@id, 700)", new MySqlParameter("@id", invoiceId));
+            var fromInvoice = CreditSale(invoiceId, 500m);
+            fromInvoice.InstallmentPlanResolved = false;
+            Assert.Contains("700", Assert.Throws<InvalidOperationException>(() => SavePlan(fromInvoice, null)).Message);
+            fromInvoice.Rimining = 700m;
+            SavePlan(fromInvoice, null);
         }
 
         [Fact]
