@@ -939,7 +939,7 @@ namespace RalveDor
                 "SELECT SUM(Debit) - SUM(Credit) AS Balance " +
                 // v1.6 پاسخ مرجع Finance.md بخش 16: تعادل حساب فقط از سند ثبت‌شده فیلتر می‌شود.
                 "FROM regs WHERE AccID = @AccID AND {0};",
-                PostedEntriesSqlFilter.Clause(PostedEntriesSqlFilter.RegsAlias));
+                PostedEntriesSqlFilter.Condition(PostedEntriesSqlFilter.RegsAlias));
 
             var Params = new List<MySqlParameter>
             {
@@ -2384,7 +2384,7 @@ namespace RalveDor
                 "SELECT r.AccID, r.Debit, r.Credit, COALESCE(r.CurrencyID, 0) AS CurrencyID, " +
                 "COALESCE(r.DebitFC, 0) AS DebitFC, COALESCE(r.CreditFC, 0) AS CreditFC " +
                 "FROM regs r WHERE r.RegHeadRef = @RefToUse AND " +
-                PostedEntriesSqlFilter.Clause("r") + ";";
+                PostedEntriesSqlFilter.Condition("r") + ";";
             var rows = new DataTable();
             var refParameter = new MySqlParameter("@RefToUse", MySqlDbType.Int64) { Value = refToUse };
             if (transaction != null)
@@ -2486,7 +2486,7 @@ namespace RalveDor
 
             var violations = new List<(int AccID, decimal Debit, decimal Credit, int CurrencyID, decimal DebitFC, decimal CreditFC)>();
             string anchorClause = AccountBalanceAnchorSql.LowerBoundClause("r", "RegDate");
-            string postedClause = PostedEntriesSqlFilter.Clause("r");
+            string postedClause = PostedEntriesSqlFilter.Condition("r");
 
             foreach (var entry in priorNet)
             {
