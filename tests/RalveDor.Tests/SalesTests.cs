@@ -398,6 +398,10 @@ namespace RalveDor.Tests
             Assert.Equal(new[] { 60m, 40m }, saved[0].Items.Select(i => i.AllocatedExpenses));
             Assert.Equal(360m, Scalar("SELECT total_landed_cost FROM letters_of_credit_items WHERE lc_id = @id AND line_no = 1", new MySqlParameter("@id", saved[0].LcId)));
             Assert.Equal(30000m, Scalar("SELECT total_landed_cost_egp FROM letters_of_credit WHERE lc_id = @id", new MySqlParameter("@id", saved[0].LcId)));
+            // A draft cannot be shipped before it is issued.
+            var ship = service.ShipLetterOfCredit(saved[0].LcId, 1);
+            Assert.False(ship.Success);
+            Assert.Equal("يمكن تحويل الأعتماد إلى بضاعة مشحونة في حالة صادر وقيد معتمد فقط.", ship.Message);
         }
 
         [Fact]
