@@ -1522,6 +1522,28 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Sales, purchases and invoices (issue 10) ==
+-- The origin invoice a sales or purchase return is linked to, as InvoiceReturnOriginService reads it
+-- inside the return's save.
+CREATE TABLE IF NOT EXISTS `invoice` (
+  `InvoiceID` INT NOT NULL AUTO_INCREMENT,
+  `InvoiceRef` BIGINT NULL,
+  `InvoiceCode` VARCHAR(64) NULL,
+  `InvoiceType` INT NOT NULL,
+  `InvoicePayType` INT NOT NULL DEFAULT 0,
+  `InvoiceDate` DATETIME NULL,
+  `AccID` INT NOT NULL DEFAULT 0,
+  `OriginInvoiceID` INT NULL,
+  `SaleMode` INT NOT NULL DEFAULT 0,
+  `PaidAmountBC` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `TotalAmount` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `TotalDiscount` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `TaxAmount` DECIMAL(18,3) NOT NULL DEFAULT 0,
+  `CurrencyID` INT NOT NULL DEFAULT 0,
+  `BaseCurrencyID` INT NOT NULL DEFAULT 0,
+  `CurrencyRate` DECIMAL(18,7) NOT NULL DEFAULT 1,
+  PRIMARY KEY (`InvoiceID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
 -- Installment plans written inside the invoice save (InvoiceInstallmentService), the interest
 -- profiles its plan dialog lists, and the deferred-interest schedule and mode setting it reads.
 CREATE TABLE IF NOT EXISTS `InstallmentInterestProfiles` (

@@ -109,6 +109,35 @@ namespace RalveDor.Tests
             Assert.Equal(InvoiceAccountNature.Customer, InvoiceAccountNaturePolicy.ExpectedFor(3));
         }
 
+        [Fact]
+        public void Returns_LinkedToTheWrongOrigin_AreRefusedInTheSave()
+        {
+            TestDb.Apply();
+            string insert = "INSERT INTO invoice (InvoiceCode, InvoiceType, InvoiceDate, AccID, OriginInvoiceID) VALUES (@c, @t, '2026-03-10', 5, @o)";
+            int sale = Insert(insert, new MySqlParameter("@c", "S-1"), new MySqlParameter("@t", 1), new MySqlParameter("@o", DBNull.Value));
+            int purchase = Insert(insert, new MySqlParameter("@c", "P-1"), new MySqlParameter("@t", (object)0), new MySqlParameter("@o", DBNull.Value));
+            int earlierReturn = Insert(insert, new MySqlParameter("@c", "R-1"), new MySqlParameter("@t", 3), new MySqlParameter("@o", sale));
+
+            string Refusal(int type, int originId, int accId, DateTime date)
+            {
+                var ret = new RalveDor.Invoice { InvoiceType = type, OriginInvoiceID = originId, AccID = accId, InvoiceDate = date };
+                using (var cn = new MySqlConnection(TestDb.ConnectionString))
+                {
+                    cn.Open();
+                    using (var tx = cn.BeginTransaction())
+                        return Assert.Throws<InvalidOperationException>(() => new InvoiceReturnOriginService().ValidateReturnAgainstOrigin(ret, tx)).Message;
+                }
+            }
+
+            var day = new DateTime(2026, 3, 12);
+            Assert.Contains("فاتورة مبيعات", Refusal(3, purchase, 5, day));
+            Assert.Contains("فاتورة مشتريات", Refusal(2, sale, 5, day));
+            Assert.Contains("يجب أن يطابق", Refusal(3, sale, 6, day));
+            Assert.Contains("لا يمكن أن يسبق", Refusal(3, sale, 5, new DateTime(2026, 3, 9)));
+            Assert.Contains("مرتجع من مرتجع", Refusal(3, earlierReturn, 5, day));
+            Assert.Contains("غير موجودة", Refusal(3, int.MaxValue, 5, day));
+        }
+
         // ---- 3. Damaged-goods write-off (stock issue, type 5) ----
 
         [Fact]
