@@ -108,8 +108,9 @@ namespace RalveDor.Tests
         public void ProjectOperationIsRefusedWithoutAProjectCentre()
         {
             TestDb.Apply();
-            Sql("INSERT INTO costcenter (centertype) VALUES ('Branch')");
-            int branch = Convert.ToInt32(Sql("SELECT MAX(costcenterid) FROM costcenter WHERE centertype = 'Branch'"));
+            // A center's id is its business entity's id (as the cost-center screen saves it).
+            int branch = Convert.ToInt32(Sql("INSERT INTO businessentity (BusinessEntityNameAr) VALUES ('Branch'); SELECT LAST_INSERT_ID()"));
+            Sql("INSERT INTO costcenter (costcenterid, centertype) VALUES (@i, 'Branch')", ("@i", branch));
             var svc = new RalveDor.AppForms.Projects.ProjectOperationsService();
 
             var none = svc.Post(new RalveDor.AppForms.Projects.ProjectOperationsService.ExpenseDraft { CenterID = 0 }, 1);

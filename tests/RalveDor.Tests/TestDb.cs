@@ -1,5 +1,10 @@
 using System;
 using RalveDor.Classes;
+using Xunit;
+
+// The tests share the program's process-wide session (AppSettings2, the database context), and Mono
+// can crash loading assemblies from several test threads at once: the classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace RalveDor.Tests
 {
