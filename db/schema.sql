@@ -1528,6 +1528,45 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Financial and operational reports (issue 12) ==
+-- Cash vouchers report (OpsCashReports.GetVouchersRegister / GetVouchersDetails): vouchers, their lines,
+-- the document type names and the accounts the report joins by ResponsibilityId.
+CREATE TABLE IF NOT EXISTS paymentvouchers (
+  DocumentTypeId INT NOT NULL,
+  DocumentNo INT NOT NULL,
+  FDate DATETIME NOT NULL,
+  TradeAccountId INT NULL,
+  CashBoxAccId INT NULL,
+  Amounti DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Amounty DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  UserName VARCHAR(100) NULL,
+  PRIMARY KEY (DocumentTypeId, DocumentNo, FDate),
+  KEY ix_paymentvouchers_date (FDate)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS paymentvouchersdetails (
+  DocumentTypeId INT NOT NULL,
+  DocumentNo INT NOT NULL,
+  FDate DATETIME NOT NULL,
+  fRow INT NOT NULL,
+  DocFromType INT NULL,
+  ClearingAccountId INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  CurrencyRate DECIMAL(18,6) NOT NULL DEFAULT 1,
+  CostCenterId INT NULL,
+  ItemNotes VARCHAR(500) NULL,
+  PRIMARY KEY (DocumentTypeId, DocumentNo, FDate, fRow)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS documenttypes (
+  DocumentTypeId INT NOT NULL PRIMARY KEY,
+  DocumentTypeName VARCHAR(100) NOT NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS tradeaccounts (
+  ResponsibilityId INT NOT NULL PRIMARY KEY,
+  ResponsibilityName VARCHAR(200) NOT NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
 -- == Fixed assets, contracts, leases, projects and payroll (issue 13) ==
