@@ -1568,6 +1568,37 @@ CREATE TABLE IF NOT EXISTS tradeaccounts (
   ResponsibilityName VARCHAR(200) NOT NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- The report filter bar's lists (ReportLookupService: fiscal years, cost centers, accounts), which
+-- every report screen loads before its first query.
+CREATE TABLE IF NOT EXISTS tblFiscalYear (
+  FiscalYearID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  FiscalYearName VARCHAR(100) NULL,
+  StartDate DATE NULL,
+  EndDate DATE NULL,
+  IsClosed TINYINT(1) NOT NULL DEFAULT 0,
+  IsDeleted TINYINT(1) NULL DEFAULT 0
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS tblCostCenter (
+  CostCenterID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CostCenterCode VARCHAR(50) NULL,
+  CostCenterName VARCHAR(200) NULL,
+  ParentCostCenterID INT NULL,
+  IsActive TINYINT(1) NULL DEFAULT 1,
+  CompanyID INT NULL,
+  CostCenterSectorGroup VARCHAR(50) NULL,
+  IsDeleted TINYINT(1) NULL DEFAULT 0,
+  KEY ix_tblCostCenter_company (CompanyID)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS tblAccount (
+  AccountID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  AccountCode VARCHAR(50) NULL,
+  AccountName VARCHAR(200) NULL,
+  ParentAccountID INT NULL,
+  IsDeleted TINYINT(1) NULL DEFAULT 0
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
 
 -- == Fixed assets, contracts, leases, projects and payroll (issue 13) ==
 

@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.Linq;
 using MySql.Data.MySqlClient;
+using RalveDor.AppForms.WpfNative.Reports;
 using RalveDor.Classes;
 using Xunit;
 
@@ -111,6 +112,111 @@ namespace RalveDor.Tests
                 Assert.Equal(-100m, Convert.ToDecimal(second["AmountIn_Bese"]));
                 Assert.Equal(v.No + 1, Convert.ToInt32(lines.Rows[2]["DocumentNo"]));
                 Assert.Equal(DBNull.Value, lines.Rows[2]["Amount"]);
+            }
+        }
+
+        /// <summary>The program's session settings (App.AppSettings2, internal), as the sign-in fills them.</summary>
+        private static System.Configuration.ApplicationSettingsBase Session()
+        {
+            return (System.Configuration.ApplicationSettingsBase)typeof(OpsCashReports).Assembly.GetType("App.AppSettings2")
+                .GetProperty("Default").GetValue(null);
+        }
+
+        private static int Insert(MySqlConnection con, string sql, params object[] values)
+        {
+            using (var cmd = new MySqlCommand(sql, con))
+            {
+                for (int i = 0; i < values.Length; i++) cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                cmd.ExecuteNonQuery();
+                return (int)cmd.LastInsertedId;
+            }
+        }
+
+        /// <summary>
+        /// Job 13 (and every report screen's filter bar, ReportFilterBar): the fiscal years come
+        /// newest first, deleted years and years without both dates left out, the session's year
+        /// marked active and a closed one closed; the account list keeps or drops main accounts.
+        /// </summary>
+        [Fact]
+        public void ReportFilterListsFiscalYearsAndAccounts()
+        {
+            TestDb.Apply();
+            string tag = "rep" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            object activeBefore = Session()["ActiveFiscalYearID"];
+            using (var con = new MySqlConnection(TestDb.ConnectionString))
+            {
+                con.Open();
+                try
+                {
+                    int older = Insert(con, "INSERT INTO tblFiscalYear (FiscalYearName, StartDate, EndDate, IsClosed) VALUES (@p0, '2031-01-01', '2031-12-31', 1)", tag + "-2031");
+                    int newer = Insert(con, "INSERT INTO tblFiscalYear (FiscalYearName, StartDate, EndDate, IsClosed) VALUES (@p0, '2032-01-01', '2032-12-31', 0)", tag + "-2032");
+                    Insert(con, "INSERT INTO tblFiscalYear (FiscalYearName, StartDate, EndDate, IsDeleted) VALUES (@p0, '2033-01-01', '2033-12-31', 1)", tag + "-deleted");
+                    Insert(con, "INSERT INTO tblFiscalYear (FiscalYearName, StartDate, EndDate) VALUES (@p0, '2034-01-01', NULL)", tag + "-open");
+                    int main = Insert(con, "INSERT INTO tblAccount (AccountCode, AccountName, ParentAccountID) VALUES (@p0, 'main', 0)", tag + "1");
+                    int sub = Insert(con, "INSERT INTO tblAccount (AccountCode, AccountName, ParentAccountID) VALUES (@p0, 'sub', @p1)", tag + "11", main);
+                    Insert(con, "INSERT INTO tblAccount (AccountCode, AccountName, ParentAccountID, IsDeleted) VALUES (@p0, 'gone', @p1, 1)", tag + "12", main);
+                    Session()["ActiveFiscalYearID"] = newer;
+
+                    var years = ReportLookupService.LoadFiscalYearsAsync(default).GetAwaiter().GetResult()
+                        .Where(y => y.Name.StartsWith(tag, StringComparison.Ordinal)).ToList();
+                    Assert.Equal(new[] { newer, older }, years.Select(y => y.Id));
+                    Assert.True(years[0].IsActive);
+                    Assert.False(years[0].IsClosed);
+                    Assert.True(years[1].IsClosed);
+                    Assert.Equal(new DateTime(2031, 12, 31), years[1].End);
+
+                    Func<bool, DataRow[]> accounts = includeMain => ReportLookupService.LoadAccountsAsync(includeMain, default).GetAwaiter().GetResult()
+                        .Rows.Cast<DataRow>().Where(r => Convert.ToString(r["AccountCode"]).StartsWith(tag, StringComparison.Ordinal)).ToArray();
+                    DataRow[] all = accounts(true);
+                    Assert.Equal(new[] { main, sub }, all.Select(r => Convert.ToInt32(r["AccountID"])));
+                    Assert.Equal(new[] { 1, 0 }, all.Select(r => Convert.ToInt32(r["IsMainAccount"])));
+                    Assert.Equal(sub, Convert.ToInt32(accounts(false).Single()["AccountID"]));
+                }
+                finally
+                {
+                    Session()["ActiveFiscalYearID"] = activeBefore;
+                    Insert(con, "DELETE FROM tblFiscalYear WHERE FiscalYearName LIKE CONCAT(@p0, '%')", tag);
+                    Insert(con, "DELETE FROM tblAccount WHERE AccountCode LIKE CONCAT(@p0, '%')", tag);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Job 13, the filter bar's cost centers: only the session company's centers that are not
+        /// deleted, parents before children, codes in natural order (2 before 10), each with its
+        /// depth; a center whose parent is not in the list stands as a root.
+        /// </summary>
+        [Fact]
+        public void ReportFilterOrdersTheCompanysCostCenterTree()
+        {
+            TestDb.Apply();
+            int company = 900000000 + new Random().Next(9999999);
+            object companyBefore = Session()["CompanyID"];
+            using (var con = new MySqlConnection(TestDb.ConnectionString))
+            {
+                con.Open();
+                try
+                {
+                    const string add = "INSERT INTO tblCostCenter (CostCenterCode, CostCenterName, ParentCostCenterID, CompanyID, IsDeleted) VALUES (@p0, @p0, @p1, @p2, @p3)";
+                    int root = Insert(con, add, "10", null, company, 0);
+                    int ten = Insert(con, add, "10-10", root, company, 0);
+                    int two = Insert(con, add, "10-2", root, company, 0);
+                    int orphan = Insert(con, add, "9", int.MaxValue, company, 0);
+                    Insert(con, add, "10-3", root, company, 1);
+                    Insert(con, add, "8", null, company + 1, 0);
+                    Session()["CompanyID"] = company;
+
+                    var centers = ReportLookupService.LoadCostCentersAsync(default).GetAwaiter().GetResult();
+                    Assert.Equal(new[] { orphan, root, two, ten }, centers.Select(c => c.Id));
+                    Assert.Equal(new[] { 0, 0, 1, 1 }, centers.Select(c => c.Depth));
+                    Assert.True(centers[1].HasChildren);
+                    Assert.False(centers[0].HasChildren);
+                }
+                finally
+                {
+                    Session()["CompanyID"] = companyBefore;
+                    Insert(con, "DELETE FROM tblCostCenter WHERE CompanyID IN (@p0, @p0 + 1)", company);
+                }
             }
         }
     }

@@ -67,7 +67,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
                         Convert.ToDateTime(row["EndDate"], Inv),
                         SafeFlag(row["IsClosed"]),
                         id == activeId,
-                        SafeFlag(row["IsDeleted"])));
+                        SafeFlag(SafeValue(row, "IsDeleted"))));
                 }
 
                 return (IReadOnlyList<ReportFiscalYear>)years;
