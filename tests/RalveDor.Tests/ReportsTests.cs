@@ -14,7 +14,10 @@ namespace RalveDor.Tests
     /// services, whose SQL is hidden, so they have no test here (see the issue).
     /// The cash vouchers screen (FrmCashVouchersWpfHost, CashVoucherReportSurface) loads through
     /// OpsCashReports, which these tests call as the surface does, on MariaDB.
+    /// The filter-bar tests set the program's session settings (App.AppSettings2), which are
+    /// process-wide: classes that set them share this collection so they do not run side by side.
     /// </summary>
+    [Collection("AppSettings2 session")]
     public class ReportsTests
     {
         private static readonly DateTime Day = new DateTime(2031, 3, 10);
