@@ -138,7 +138,8 @@ namespace RalveDor.Tests
         /// <summary>
         /// Job 13 (and every report screen's filter bar, ReportFilterBar): the fiscal years come
         /// newest first, deleted years and years without both dates left out, the session's year
-        /// marked active and a closed one closed; the account list keeps or drops main accounts.
+        /// marked active and a closed one closed, and the default year picked; the account list
+        /// keeps or drops main accounts.
         /// </summary>
         [Fact]
         public void ReportFilterListsFiscalYearsAndAccounts()
@@ -167,6 +168,11 @@ namespace RalveDor.Tests
                     Assert.False(years[0].IsClosed);
                     Assert.True(years[1].IsClosed);
                     Assert.Equal(new DateTime(2031, 12, 31), years[1].End);
+                    // The bar opens on the session's year, else a year holding today (an open one
+                    // first), else the newest.
+                    Assert.Equal(newer, ReportLookupService.PickDefault(years, newer, new DateTime(2031, 6, 1)).Id);
+                    Assert.Equal(older, ReportLookupService.PickDefault(years, 0, new DateTime(2031, 6, 1)).Id);
+                    Assert.Equal(newer, ReportLookupService.PickDefault(years, 0, new DateTime(2040, 1, 1)).Id);
 
                     Func<bool, DataRow[]> accounts = includeMain => ReportLookupService.LoadAccountsAsync(includeMain, default).GetAwaiter().GetResult()
                         .Rows.Cast<DataRow>().Where(r => Convert.ToString(r["AccountCode"]).StartsWith(tag, StringComparison.Ordinal)).ToArray();
@@ -187,7 +193,8 @@ namespace RalveDor.Tests
         /// <summary>
         /// Job 13, the filter bar's cost centers: only the session company's centers that are not
         /// deleted, parents before children, codes in natural order (2 before 10), each with its
-        /// depth; a center whose parent is not in the list stands as a root.
+        /// depth; a center whose parent is not in the list stands as a root; a chosen center
+        /// expands to its subtree only when children are included.
         /// </summary>
         [Fact]
         public void ReportFilterOrdersTheCompanysCostCenterTree()
@@ -214,6 +221,10 @@ namespace RalveDor.Tests
                     Assert.Equal(new[] { 0, 0, 1, 1 }, centers.Select(c => c.Depth));
                     Assert.True(centers[1].HasChildren);
                     Assert.False(centers[0].HasChildren);
+                    // A chosen center with its children, as the cost-center picker hands it on.
+                    Assert.Equal(new[] { root, two, ten }, ReportLookupService.DescendantCenterIds(centers, root, true));
+                    Assert.Equal(new[] { root }, ReportLookupService.DescendantCenterIds(centers, root, false));
+                    Assert.Empty(ReportLookupService.DescendantCenterIds(centers, 0, true));
                 }
                 finally
                 {
