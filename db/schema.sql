@@ -1534,6 +1534,94 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 
 
 -- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy (issue 14) ==
+-- Restaurant tables (MelroliaRestaurantTableService): the schema check wants all seven
+-- tblMelroliaRestaurant* tables and four or more of the discount/split columns on the orders.
+ALTER TABLE tblMelroliaRestaurantOrders
+  ADD COLUMN IF NOT EXISTS SessionID BIGINT NULL,
+  ADD COLUMN IF NOT EXISTS Status INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DiscountKind INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DiscountValue DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ServiceChargePercent DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ServiceChargeAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantOrderItems (
+  OrderItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantOrderModifiers (
+  ModifierID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderItemID BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantOrderEvents (
+  EventID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantPrintJobs (
+  PrintJobID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NULL
+);
+-- Restaurant orders and the kitchen board (MelroliaRestaurantOrderService).
+CREATE TABLE IF NOT EXISTS RestaurantOrders (
+  RestaurantOrderID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderKind INT NOT NULL DEFAULT 0,
+  SessionID BIGINT NULL,
+  OrderStatus INT NOT NULL DEFAULT 1,
+  CustomerName VARCHAR(200) NULL,
+  CustomerPhone VARCHAR(50) NULL,
+  DeliveryAddress VARCHAR(500) NULL,
+  Notes VARCHAR(1000) NULL,
+  CreatedByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SentToKitchenAt DATETIME NULL,
+  DeliveredAt DATETIME NULL,
+  ClosedAt DATETIME NULL,
+  InvoiceID BIGINT NULL,
+  DiscountKind INT NOT NULL DEFAULT 0,
+  DiscountValue DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ServiceChargePercent DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ServiceChargeAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  InvoicePartIndex INT NOT NULL DEFAULT 0,
+  SettledAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MergedIntoOrderID BIGINT NULL,
+  KEY ix_restaurantorders_status (OrderStatus)
+);
+CREATE TABLE IF NOT EXISTS RestaurantOrderLines (
+  RestaurantOrderItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  RestaurantOrderID BIGINT NOT NULL,
+  ItemUnitID INT NOT NULL,
+  Qty DECIMAL(18,4) NOT NULL DEFAULT 1,
+  UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  SeatNumber INT NOT NULL DEFAULT 1,
+  SentAt DATETIME NULL,
+  AllDayRef VARCHAR(64) NULL,
+  KEY ix_restaurantorderlines_order (RestaurantOrderID)
+);
+CREATE TABLE IF NOT EXISTS RestaurantTableSessions (
+  RestaurantTableSessionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  DiningTableID INT NULL
+);
+CREATE TABLE IF NOT EXISTS DiningTables (
+  DiningTableID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  TableName VARCHAR(100) NULL
+);
+CREATE TABLE IF NOT EXISTS ItemUnits (
+  ItemUnitID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemName VARCHAR(255) NULL,
+  UnitName VARCHAR(100) NULL,
+  Barcode VARCHAR(100) NULL,
+  SalePrice DECIMAL(18,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS RestaurantCategories (
+  RestaurantCategoryID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CatName VARCHAR(200) NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS RestaurantMenuItems (
+  RestaurantMenuItemID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  RestaurantCategoryID INT NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
 
 
 -- == Settings and system tools (issue 15) ==
