@@ -1624,6 +1624,68 @@ CREATE TABLE IF NOT EXISTS RestaurantMenuItems (
 );
 
 
+-- Concrete lab tests (ConcreteLabTestService): test_id is the key the service reads back
+-- with LAST_INSERT_ID, the day's count of created_at numbers the codes, and the columns take
+-- the types the service binds.
+ALTER TABLE tbl_workshop_lab_tests DROP COLUMN IF EXISTS TestID;
+ALTER TABLE tbl_workshop_lab_tests
+  MODIFY COLUMN test_id BIGINT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_lab_tests_id (test_id);
+ALTER TABLE tbl_workshop_lab_tests
+  MODIFY COLUMN test_code VARCHAR(30) NULL,
+  MODIFY COLUMN dispatch_id BIGINT NULL,
+  MODIFY COLUMN sample_date DATE NULL,
+  MODIFY COLUMN sampled_by VARCHAR(100) NULL,
+  MODIFY COLUMN cube_number VARCHAR(50) NULL,
+  MODIFY COLUMN slump_cm DECIMAL(18,4) NULL,
+  MODIFY COLUMN temp_c DECIMAL(18,4) NULL,
+  MODIFY COLUMN age_days INT NOT NULL DEFAULT 28,
+  MODIFY COLUMN break_force_kn DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN compressive_mpa DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN required_mpa DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN notes VARCHAR(500) NULL,
+  MODIFY COLUMN created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
+CREATE TABLE IF NOT EXISTS tbl_workshop_orders (
+  order_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  order_number VARCHAR(50) NULL,
+  client_name VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS tbl_workshop_dispatches (
+  dispatch_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  dispatch_number VARCHAR(50) NULL,
+  order_id BIGINT NULL,
+  dispatch_date DATE NULL,
+  truck_capacity_m3 DECIMAL(18,4) NULL
+);
+CREATE TABLE IF NOT EXISTS tbl_users (
+  user_id INT NOT NULL PRIMARY KEY,
+  user_name VARCHAR(100) NULL
+);
+-- Vehicles and their logs (VehicleLogService): VehicleLogID is the key read back with
+-- LAST_INSERT_ID; the vehicle holds the default expense account and cost centre.
+ALTER TABLE daqiq_vehicles
+  ADD COLUMN IF NOT EXISTS ExpenseAccID INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CostCenterID INT NOT NULL DEFAULT 0,
+  MODIFY COLUMN PlateNo VARCHAR(50) NULL,
+  MODIFY COLUMN MeterReading DECIMAL(18,4) NULL;
+ALTER TABLE daqiq_vehicle_logs DROP COLUMN IF EXISTS LogID;
+ALTER TABLE daqiq_vehicle_logs
+  MODIFY COLUMN VehicleLogID BIGINT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_daqiq_vehicle_logs_id (VehicleLogID);
+ALTER TABLE daqiq_vehicle_logs
+  MODIFY COLUMN LogType VARCHAR(30) NULL,
+  MODIFY COLUMN LogDate DATE NULL,
+  MODIFY COLUMN OdometerReading DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN CostCenterID INT NULL,
+  MODIFY COLUMN PaidAccID INT NULL,
+  MODIFY COLUMN RegHeadId INT NOT NULL DEFAULT 0,
+  MODIFY COLUMN Notes VARCHAR(500) NULL;
+CREATE TABLE IF NOT EXISTS sub_accs (
+  SubAccId INT NOT NULL PRIMARY KEY,
+  AccCode VARCHAR(50) NULL,
+  AccName VARCHAR(200) NULL
+);
+
 -- == Settings and system tools (issue 15) ==
 
 

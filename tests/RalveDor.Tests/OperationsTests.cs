@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using MySql.Data.MySqlClient;
 using RalveDor.AppClasses.Restaurant;
+using RalveDor.AppClasses.Workshop;
 using Xunit;
 
 namespace RalveDor.Tests
@@ -119,6 +120,79 @@ namespace RalveDor.Tests
 
             MelroliaRestaurantOrderService.MarkReady(first);
             Assert.Equal(new[] { second }, MelroliaRestaurantOrderService.GetKitchenBoard().Where(o => o.CustomerName.EndsWith(tag)).Select(o => o.OrderID).ToArray());
+        }
+
+        // 6. Concrete lab: cube tests saved against their dispatch, numbered per day, found by order.
+        [Fact]
+        public void ConcreteLabTestsSavedAgainstTheirDispatch()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            long order = Insert("INSERT INTO tbl_workshop_orders (order_number, client_name) VALUES (@n, @c);",
+                new MySqlParameter("@n", "CO-" + tag), new MySqlParameter("@c", "Client " + tag));
+            long dispatch = Insert("INSERT INTO tbl_workshop_dispatches (dispatch_number, order_id, dispatch_date) VALUES (@n, @o, CURDATE());",
+                new MySqlParameter("@n", "D-" + tag), new MySqlParameter("@o", order));
+            var service = new ConcreteLabTestService();
+
+            // 450 kN on a 150 mm cube is 20 MPa, on a cylinder 25.46 MPa; no force gives none.
+            Assert.Equal(20m, ConcreteLabTestService.CalculateMpa(450m));
+            Assert.Equal(25.46m, ConcreteLabTestService.CalculateMpa(450m, "Cylinder"));
+            Assert.Equal(0m, ConcreteLabTestService.CalculateMpa(-5m));
+
+            var day7 = service.SaveLabTest(0, dispatch, DateTime.Today, " lab tech ", " ", 10m, 25m, 7, 450m, 20m, 25m, false, null, 1);
+            var day28 = service.SaveLabTest(0, dispatch, DateTime.Today, "lab tech", "C-2", null, null, 0, 720m, 32m, 25m, true, "ok", 1);
+            Assert.True(day7.Success, day7.Message);
+            Assert.True(day28.Success, day28.Message);
+            Assert.StartsWith("LAB-", day7.TestCode);
+            Assert.Equal(int.Parse(day7.TestCode.Substring(4)) + 1, int.Parse(day28.TestCode.Substring(4)));
+
+            var rows = service.GetLabTests(orderId: order);
+            Assert.Equal(2, rows.Rows.Count);
+            Assert.Equal(day28.TestId, Convert.ToInt64(rows.Rows[0]["test_id"]));
+            Assert.Equal(28, Convert.ToInt32(rows.Rows[0]["age_days"]));
+            Assert.Equal("CUBE", rows.Rows[1]["cube_number"]);
+            Assert.Equal("lab tech", rows.Rows[1]["sampled_by"]);
+            Assert.Equal("Client " + tag, rows.Rows[0]["client_name"]);
+            Assert.Single(service.GetLabTests(orderId: order, ageDays: 7).Rows);
+
+            // An edit keeps the code given at insert.
+            Assert.Equal(day7.TestCode, service.SaveLabTest(day7.TestId, dispatch, DateTime.Today, "x", "C-1", null, null, 7, 500m, 22.22m, 25m, false, "retest", 1).TestCode);
+            var noDispatch = service.SaveLabTest(0, 0, DateTime.Today, "x", "C-3", null, null, 7, 1m, 1m, 1m, false, null, 1);
+            Assert.False(noDispatch.Success);
+            Assert.Equal("رقم التوصيلة مطلوب.", noDispatch.Message);
+        }
+
+        // 6. Vehicle logs: the list per vehicle and type, and the checks before a log is saved.
+        [Fact]
+        public void VehicleLogsListAndSaveChecks()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            int vehicle = (int)Insert("INSERT INTO daqiq_vehicles (VehicleCode, VehicleName, PlateNo, Active, ExpenseAccID) VALUES (@c, 'Mixer', @c, 1, 5101);",
+                new MySqlParameter("@c", "V-" + tag));
+            // A save that goes through builds its lambda over WorkshopCodeNames, whose WPF value
+            // converter cannot load under Mono, so the two logs are put in place as a save leaves them.
+            const string log = "INSERT INTO daqiq_vehicle_logs (VehicleID, LogType, LogDate, OdometerReading, QtyLiters, TotalCost, CreateUserID, Notes, Active) VALUES (@v, @t, @d, @o, 80, 0, 1, '', 1);";
+            long fuel = Insert(log, new MySqlParameter("@v", vehicle), new MySqlParameter("@t", WorkshopCodeNames.LogTypeFuel), new MySqlParameter("@d", DateTime.Today), new MySqlParameter("@o", 1500));
+            Insert(log, new MySqlParameter("@v", vehicle), new MySqlParameter("@t", "Service"), new MySqlParameter("@d", DateTime.Today.AddDays(-3)), new MySqlParameter("@o", 1200));
+            var service = new VehicleLogService();
+
+            var logs = service.GetVehicleLogs(vehicle);
+            Assert.Equal(2, logs.Rows.Count);
+            Assert.Equal(fuel, Convert.ToInt64(logs.Rows[0]["VehicleLogID"]));
+            Assert.Equal("V-" + tag, logs.Rows[0]["VehicleCode"]);
+            Assert.Single(service.GetVehicleLogs(vehicle, "Service").Rows);
+            Assert.Single(service.GetVehicleLogs(vehicle, null, DateTime.Today).Rows);
+
+            // A cost is posted, so it needs an account to pay from; a negative cost and an
+            // unknown vehicle are refused, and nothing is written.
+            Assert.Equal("للترحيل حدد حساب الدفع (المورد أو الصندوق).",
+                service.SaveVehicleLog(0, vehicle, null, DateTime.Today, 0m, 10m, 150m, null, null, null, 1).Message);
+            Assert.Equal("إجمالي التكلفة لا يمكن أن يكون سالباً.",
+                service.SaveVehicleLog(0, vehicle, null, DateTime.Today, 0m, 10m, -1m, null, null, null, 1).Message);
+            Assert.Equal("المركبة المحددة غير موجودة.",
+                service.SaveVehicleLog(0, int.MaxValue, null, DateTime.Today, 0m, 10m, 0m, null, null, null, 1).Message);
+            Assert.Equal(2, service.GetVehicleLogs(vehicle).Rows.Count);
         }
 
         [Fact]
