@@ -1685,6 +1685,23 @@ CREATE TABLE IF NOT EXISTS sub_accs (
   AccCode VARCHAR(50) NULL,
   AccName VARCHAR(200) NULL
 );
+-- Workshop workers (WorkshopWorkerService): worker_id is the key read back with
+-- LAST_INSERT_ID; the list joins users by user_id and accounts by id/name, which those
+-- tables carry as generated copies of UserID, AccountID and AccountName.
+ALTER TABLE workshop_workers DROP COLUMN IF EXISTS WorkerID;
+ALTER TABLE workshop_workers
+  MODIFY COLUMN worker_id INT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_id (worker_id);
+ALTER TABLE workshop_workers
+  MODIFY COLUMN worker_code VARCHAR(30) NULL,
+  MODIFY COLUMN display_name VARCHAR(150) NULL,
+  MODIFY COLUMN national_id VARCHAR(50) NULL,
+  MODIFY COLUMN is_active TINYINT(1) NOT NULL DEFAULT 1,
+  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_code (worker_code);
+ALTER TABLE users ADD COLUMN IF NOT EXISTS user_id INT AS (UserID) VIRTUAL;
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS id INT AS (AccountID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS name VARCHAR(300) AS (AccountName) VIRTUAL;
 
 -- == Settings and system tools (issue 15) ==
 

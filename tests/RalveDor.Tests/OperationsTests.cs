@@ -195,6 +195,42 @@ namespace RalveDor.Tests
             Assert.Equal(2, service.GetVehicleLogs(vehicle).Rows.Count);
         }
 
+        // 7. Workshop workers: registered with the next code, listed while active, PIN for the floor.
+        [Fact]
+        public void WorkshopWorkersGetCodesAndPins()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            var service = new RalveDor.Classes.WorkshopWorkerService();
+            int linkedUser = 700000 + new Random().Next(200000);
+
+            var fitter = service.SaveWorker(0, " Fitter " + tag + " ", true, linkedUser, null, "0790", "fitter", false, 150.5m, "N-1", null, 1);
+            var driver = service.SaveWorker(0, "Driver " + tag, true, null, null, null, "driver", true, 0m, null, null, 1);
+            Assert.True(fitter.Success, fitter.Message);
+            Assert.True(driver.Success, driver.Message);
+            Assert.Equal(string.Format("WRK-{0:000}", driver.WorkerId), driver.WorkerCode);
+            Assert.Equal("تم تسجيل العامل \"Driver " + tag + "\" برقم " + driver.WorkerCode + ".", driver.Message);
+
+            // Stopping a worker keeps its code and drops it from the active list.
+            var stopped = service.SaveWorker(driver.WorkerId, "Driver " + tag, false, null, null, 1);
+            Assert.Equal(driver.WorkerCode, stopped.WorkerCode);
+            var active = service.GetWorkers(false).Rows.Cast<System.Data.DataRow>().Where(r => Convert.ToString(r["display_name"]).EndsWith(tag)).ToList();
+            Assert.Single(active);
+            Assert.Equal("Fitter " + tag, active[0]["display_name"]);
+            Assert.Equal(150.5m, Convert.ToDecimal(active[0]["daily_rate"]));
+            Assert.Equal(2, service.GetWorkers(true).Rows.Cast<System.Data.DataRow>().Count(r => Convert.ToString(r["display_name"]).EndsWith(tag)));
+
+            Assert.Equal("ادخل اسم العامل أو السائق.", service.SaveWorker(0, "  ", true, null, null, 1).Message);
+            Assert.Equal("مستخدم النظام هذا مرتبط بالفعل بعامل آخر: Fitter " + tag + ".",
+                service.SaveWorker(driver.WorkerId, "Driver " + tag, true, linkedUser, null, 1).Message);
+
+            Assert.Equal("اختر PIN من 4 إلى 12 خانة.", service.SetPin(fitter.WorkerId, "12", 1).Message);
+            Assert.True(service.SetPin(fitter.WorkerId, " 4321 ", 1).Success);
+            Assert.True(service.VerifyPin(fitter.WorkerId, "4321"));
+            Assert.False(service.VerifyPin(fitter.WorkerId, "1234"));
+            Assert.False(service.VerifyPin(driver.WorkerId, "4321"));
+        }
+
         [Fact]
         public void RestaurantOrderDiscountAndServiceCharge()
         {
