@@ -1688,10 +1688,15 @@ CREATE TABLE IF NOT EXISTS sub_accs (
 -- Workshop workers (WorkshopWorkerService): worker_id is the key read back with
 -- LAST_INSERT_ID; the list joins users by user_id and accounts by id/name, which those
 -- tables carry as generated copies of UserID, AccountID and AccountName.
-ALTER TABLE workshop_workers DROP COLUMN IF EXISTS WorkerID;
+-- The repair orders join the same table by WorkerID/WorkerName: generated copies of
+-- worker_id and display_name.
+ALTER TABLE workshop_workers DROP COLUMN IF EXISTS WorkerID, DROP COLUMN IF EXISTS WorkerName;
 ALTER TABLE workshop_workers
   MODIFY COLUMN worker_id INT NOT NULL AUTO_INCREMENT,
   ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_id (worker_id);
+ALTER TABLE workshop_workers
+  ADD COLUMN IF NOT EXISTS WorkerID INT AS (worker_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS WorkerName VARCHAR(150) AS (display_name) VIRTUAL;
 ALTER TABLE workshop_workers
   MODIFY COLUMN worker_code VARCHAR(30) NULL,
   MODIFY COLUMN display_name VARCHAR(150) NULL,
@@ -1702,6 +1707,41 @@ ALTER TABLE users ADD COLUMN IF NOT EXISTS user_id INT AS (UserID) VIRTUAL;
 ALTER TABLE accounts
   ADD COLUMN IF NOT EXISTS id INT AS (AccountID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS name VARCHAR(300) AS (AccountName) VIRTUAL;
+-- Workshop repair orders (WorkshopRepairOrderService): a new order is 'Received'; parts
+-- take their last cost from item_stock_balances and leave a stock movement.
+-- WorkerName comes from the worker the order joins, not from a column of its own.
+ALTER TABLE workshop_repair_orders DROP COLUMN IF EXISTS WorkerName;
+ALTER TABLE workshop_repair_orders
+  MODIFY COLUMN ItemDescription VARCHAR(500) NULL,
+  MODIFY COLUMN SerialNo VARCHAR(200) NULL,
+  MODIFY COLUMN WarrantyPolicy VARCHAR(500) NULL,
+  MODIFY COLUMN Status VARCHAR(32) NOT NULL DEFAULT 'Received',
+  MODIFY COLUMN OrderCode VARCHAR(30) NULL,
+  MODIFY COLUMN StoreID INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS InvoiceID BIGINT NULL;
+ALTER TABLE workshop_repair_labor
+  MODIFY COLUMN Description VARCHAR(500) NULL,
+  MODIFY COLUMN CustomerCharge DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS item_stock_balances (
+  BalanceID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  StoreID INT NULL,
+  Qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+  UnitCost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  KEY ix_item_stock_balances_unit (ItemUnitID)
+);
+CREATE TABLE IF NOT EXISTS inventory_transactions (
+  TransactionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  StoreID INT NULL,
+  QtyChange DECIMAL(18,4) NOT NULL DEFAULT 0,
+  UnitCost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  StockMovementType INT NOT NULL DEFAULT 0,
+  ReferenceID BIGINT NULL,
+  ReferenceType VARCHAR(50) NULL,
+  CreatedByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
 
 -- == Settings and system tools (issue 15) ==
 

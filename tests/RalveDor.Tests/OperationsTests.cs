@@ -231,6 +231,52 @@ namespace RalveDor.Tests
             Assert.False(service.VerifyPin(driver.WorkerId, "4321"));
         }
 
+        // 8. Repair orders: received, parts and labour added, totals split between warranty and
+        // customer, then ready for pick-up.
+        [Fact]
+        public void RepairOrdersTotalPartsLabourAndWarranty()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            var service = new RalveDor.Classes.WorkshopRepairOrderService();
+            var worker = new RalveDor.Classes.WorkshopWorkerService().SaveWorker(0, "Mechanic " + tag, true, null, null, 1);
+
+            var paid = service.CreateRepairOrder(5, " Mould " + tag + " ", "SN-" + tag, DateTime.Today, false, assignedWorkerId: worker.WorkerId, userId: 1);
+            var covered = service.CreateRepairOrder(5, "Pump " + tag, null, DateTime.Today, true, "12 months", userId: 1);
+            Assert.True(paid.Success, paid.Message);
+            Assert.StartsWith(string.Format("WS-{0:yyyyMM}-", DateTime.Today), paid.OrderCode);
+            Assert.Equal(int.Parse(paid.OrderCode.Substring(10)) + 1, int.Parse(covered.OrderCode.Substring(10)));
+
+            // Two parts at 7.5 (one of them on warranty) and 2.5 hours of labour at 40 an hour.
+            string msg;
+            Assert.True(service.AddPart(paid.RepairOrderID, 9001, 2m, 7.5m, false, null, 1, out msg), msg);
+            Assert.True(service.AddPart(paid.RepairOrderID, 9002, 1m, 7.5m, true, null, 1, out msg), msg);
+            Assert.True(service.AddLaborLine(paid.RepairOrderID, worker.WorkerId, null, 2.5m, 40m, false, null, 1, 10m, out msg), msg);
+            Assert.True(service.AddLaborLine(covered.RepairOrderID, worker.WorkerId, "seal", 1m, 30m, false, null, 1, 10m, out msg), msg);
+
+            var order = service.GetRepairOrder(paid.RepairOrderID);
+            Assert.Equal("Mould " + tag, order.ItemDescription);
+            Assert.Equal("Mechanic " + tag, order.WorkerName);
+            Assert.Equal(22.5m, order.TotalPartsSale);
+            Assert.Equal(100m, order.TotalLaborCharge);
+            Assert.Equal(122.5m, order.TotalAmount);
+            Assert.Equal(7.5m, order.WarrantyCoveredAmount);
+            Assert.Equal(115m, order.CustomerDueAmount);
+            Assert.Equal(2, service.GetOrderParts(paid.RepairOrderID).Rows.Count);
+            Assert.Equal(25m, Convert.ToDecimal(service.GetOrderLabor(paid.RepairOrderID).Rows[0]["TotalInternalCost"]));
+            // With no line marked, an order under warranty is covered whole.
+            Assert.Equal(0m, service.GetRepairOrder(covered.RepairOrderID).CustomerDueAmount);
+            Assert.Equal(30m, service.GetRepairOrder(covered.RepairOrderID).WarrantyCoveredAmount);
+
+            Assert.True(service.MarkReady(paid.RepairOrderID, 1, out msg));
+            Assert.Equal("Ready", service.GetRepairOrder(paid.RepairOrderID).Status);
+            Assert.Equal(2, service.GetRepairOrders().Rows.Cast<System.Data.DataRow>().Count(r => Convert.ToString(r["ItemDescription"]).EndsWith(tag)));
+
+            Assert.Equal("يـجب تحديد حساب العميل", service.CreateRepairOrder(0, "x", null, DateTime.Today, false).Message);
+            Assert.False(service.AddLaborLine(paid.RepairOrderID, worker.WorkerId, null, 0m, 40m, false, null, 1, 10m, out msg));
+            Assert.Equal("بـيانات غير مكتملة", msg);
+        }
+
         [Fact]
         public void RestaurantOrderDiscountAndServiceCharge()
         {
