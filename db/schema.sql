@@ -1742,6 +1742,45 @@ CREATE TABLE IF NOT EXISTS inventory_transactions (
   CreatedByUserID INT NULL,
   CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
 );
+-- Workshop work in progress (WorkshopWipService): open production orders with their
+-- logged hours, against the WIP and overhead accounts of the ledger.
+CREATE TABLE IF NOT EXISTS pmp_ordermaster (
+  OrderID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderCode VARCHAR(50) NULL,
+  OrderDate DATETIME NULL,
+  Status VARCHAR(32) NULL,
+  ProductID INT NULL,
+  OrderQty DECIMAL(18,4) NULL,
+  OrderTotalCost DECIMAL(18,4) NULL,
+  LaborCost DECIMAL(18,4) NULL,
+  OverheadCost DECIMAL(18,4) NULL
+);
+CREATE TABLE IF NOT EXISTS prd_productsmaster (
+  ProductID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ProductName VARCHAR(255) NULL
+);
+CREATE TABLE IF NOT EXISTS pmp_orderworklog (
+  WorkLogID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NOT NULL,
+  OrderLogDate DATETIME NULL,
+  TotalHours DECIMAL(18,4) NULL,
+  LaborHours DECIMAL(18,4) NULL,
+  KEY ix_pmp_orderworklog_order (OrderID)
+);
+CREATE TABLE IF NOT EXISTS fah_accounts (
+  ChartAccountID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChartAccountCode VARCHAR(50) NULL,
+  ChartAccountName VARCHAR(300) NULL,
+  IfSys TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS fah_reglist (
+  RegListID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChartAccountID INT NULL,
+  FinalDebit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  FinalCredit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  RegHeadStatus INT NULL,
+  CreatedDate DATETIME NULL
+);
 
 -- == Settings and system tools (issue 15) ==
 

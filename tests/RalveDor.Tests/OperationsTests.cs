@@ -277,6 +277,43 @@ namespace RalveDor.Tests
             Assert.Equal("بـيانات غير مكتملة", msg);
         }
 
+        // 8. Work in progress: open and scheduled orders up to the day, and the overhead absorbed
+        // by the hours logged on completed orders.
+        [Fact]
+        public void WorkInProgressCountsOpenOrdersAndAbsorbedOverhead()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            long product = Insert("INSERT INTO prd_productsmaster (ProductName) VALUES (@n);", new MySqlParameter("@n", "Frame " + tag));
+            const string order = "INSERT INTO pmp_ordermaster (OrderCode, OrderDate, Status, ProductID, OrderQty, OrderTotalCost, LaborCost, OverheadCost) VALUES (@c, @d, @s, @p, 10, @t, @l, 5);";
+            Func<string, DateTime, string, decimal, decimal, long> add = (code, date, status, total, labour) => Insert(order,
+                new MySqlParameter("@c", code + tag), new MySqlParameter("@d", date), new MySqlParameter("@s", status),
+                new MySqlParameter("@p", product), new MySqlParameter("@t", total), new MySqlParameter("@l", labour));
+            long open = add("A-", DateTime.Today.AddDays(-2), "مفتوح", 100m, 20m);
+            add("B-", DateTime.Today.AddDays(-1), "مجدول", 50m, 0m);
+            add("C-", DateTime.Today.AddDays(1), "مفتوح", 70m, 0m);
+            DateTime day = new DateTime(1990, 1, 1).AddDays(new Random().Next(9000));
+            long done = add("D-", day, "مكتمل", 10m, 0m);
+            Insert("INSERT INTO pmp_orderworklog (OrderID, OrderLogDate, TotalHours, LaborHours) VALUES (@o, @d, 3, 0);", new MySqlParameter("@o", open), new MySqlParameter("@d", DateTime.Today));
+            Insert("INSERT INTO pmp_orderworklog (OrderID, OrderLogDate, TotalHours, LaborHours) VALUES (@o, @d, 4, 2.5);", new MySqlParameter("@o", done), new MySqlParameter("@d", day));
+
+            var service = new RalveDor.Classes.WorkshopWipService();
+            var mine = service.BuildWipReport(DateTime.Today).OpenOrders.Where(o => o.OrderCode.EndsWith(tag)).ToList();
+            Assert.Equal(new[] { "A-" + tag, "B-" + tag }, mine.Select(o => o.OrderCode).ToArray());
+            Assert.Equal(125m, mine[0].TotalWipCost);
+            Assert.Equal(3m, mine[0].LaborHours);
+            Assert.Equal("Frame " + tag, mine[0].ProductName);
+            Assert.Equal(55m, mine[1].TotalWipCost);
+            Assert.Equal(3, service.BuildWipReport(DateTime.Today.AddDays(1)).OpenOrders.Count(o => o.OrderCode.EndsWith(tag)));
+
+            // 4 hours at an absorption of 2.5 an hour, with nothing posted to overhead that day.
+            var variance = service.BuildOverheadAbsorptionVarianceReport(day, day);
+            Assert.Equal(4m, variance.TotalLaborHours);
+            Assert.Equal(10m, variance.AbsorbedOverhead);
+            Assert.Equal(-10m, variance.VarianceAmount);
+            Assert.False(variance.IsUnderAbsorbed);
+        }
+
         [Fact]
         public void RestaurantOrderDiscountAndServiceCharge()
         {
