@@ -1661,6 +1661,32 @@ CREATE TABLE IF NOT EXISTS tbl_users (
   user_id INT NOT NULL PRIMARY KEY,
   user_name VARCHAR(100) NULL
 );
+-- Concrete orders (ConcreteOrderService): concrete_order_id is the key read back with
+-- LAST_INSERT_ID; an order with deliveries keeps its customer, mix and price.
+ALTER TABLE concrete_order DROP COLUMN IF EXISTS OrderID;
+ALTER TABLE concrete_order
+  MODIFY COLUMN concrete_order_id BIGINT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_concrete_order_id (concrete_order_id);
+ALTER TABLE concrete_order
+  MODIFY COLUMN order_code VARCHAR(30) NULL,
+  MODIFY COLUMN order_date DATE NULL,
+  MODIFY COLUMN site_location VARCHAR(250) NULL,
+  MODIFY COLUMN contact_person VARCHAR(100) NULL,
+  MODIFY COLUMN contact_phone VARCHAR(50) NULL,
+  MODIFY COLUMN slump_required DECIMAL(18,4) NULL,
+  MODIFY COLUMN pump_required TINYINT(1) NOT NULL DEFAULT 0,
+  MODIFY COLUMN status VARCHAR(20) NULL,
+  MODIFY COLUMN notes VARCHAR(500) NULL;
+CREATE TABLE IF NOT EXISTS concrete_delivery (
+  concrete_delivery_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  concrete_order_id BIGINT NOT NULL,
+  customer_account_id INT NULL,
+  project_id INT NULL,
+  mix_design_id INT NULL,
+  mix_version_id INT NULL,
+  price_per_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+  KEY ix_concrete_delivery_order (concrete_order_id)
+);
 -- Vehicles and their logs (VehicleLogService): VehicleLogID is the key read back with
 -- LAST_INSERT_ID; the vehicle holds the default expense account and cost centre.
 ALTER TABLE daqiq_vehicles

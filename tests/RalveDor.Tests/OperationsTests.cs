@@ -162,6 +162,45 @@ namespace RalveDor.Tests
             Assert.Equal("رقم التوصيلة مطلوب.", noDispatch.Message);
         }
 
+        // 6. Concrete orders: numbered from the next id; once delivered, the quantity cannot drop
+        // below what went out and the customer, mix and price stay.
+        [Fact]
+        public void ConcreteOrdersNumberedAndLockedByDeliveries()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            var service = new ConcreteOrderService();
+            var first = service.SaveOrder(0, DateTime.Today, 5, null, " Site " + tag + " ", 3, null, 40m, 12m, true, null, "Eng. A", "0790", 55m, null, null, 1);
+            var second = service.SaveOrder(0, DateTime.Today, 5, null, "Yard " + tag, 3, null, 8m, null, false, null, null, null, 60m, "APPROVED", "rush", 1);
+            Assert.True(first.Success, first.Message);
+            Assert.Equal("CON-ORD-" + first.OrderId.ToString("D3"), first.OrderCode);
+            Assert.Equal("CON-ORD-" + second.OrderId.ToString("D3"), second.OrderCode);
+
+            var row = service.GetOrderById(first.OrderId);
+            Assert.Equal("Site " + tag, row["site_location"]);
+            Assert.Equal("OPEN", row["status"]);
+            Assert.Equal(40m, Convert.ToDecimal(row["total_requested_qty_m3"]));
+            Assert.Equal("APPROVED", service.GetOrderById(second.OrderId)["status"]);
+
+            // 30 m3 delivered at 55: the order may shrink to 30 but not below, and its price is fixed.
+            using (var conn = new MySqlConnection(TestDb.ConnectionString))
+            {
+                conn.Open();
+                new MySqlCommand("UPDATE concrete_order SET delivered_qty_m3 = 30 WHERE concrete_order_id = " + first.OrderId + ";", conn).ExecuteNonQuery();
+            }
+            Insert("INSERT INTO concrete_delivery (concrete_order_id, customer_account_id, mix_design_id, price_per_m3) VALUES (@o, 5, 3, 55);", new MySqlParameter("@o", first.OrderId));
+            Assert.True(service.SaveOrder(first.OrderId, DateTime.Today, 5, null, "Site " + tag, 3, null, 30m, 12m, true, null, "Eng. A", "0790", 55m, "OPEN", null, 1).Success);
+            Assert.Equal("Requested quantity cannot be lower than delivered quantity (25.000 < 30.000).",
+                service.SaveOrder(first.OrderId, DateTime.Today, 5, null, "Site " + tag, 3, null, 25m, 12m, true, null, "Eng. A", "0790", 55m, "OPEN", null, 1).Message);
+            Assert.StartsWith("This order already has 1 linked deliveries.",
+                service.SaveOrder(first.OrderId, DateTime.Today, 5, null, "Site " + tag, 3, null, 30m, 12m, true, null, "Eng. A", "0790", 60m, "OPEN", null, 1).Message);
+            Assert.Equal(30m, Convert.ToDecimal(service.GetOrderById(first.OrderId)["total_requested_qty_m3"]));
+
+            Assert.Equal("Select a customer.", service.SaveOrder(0, DateTime.Today, 0, null, "x", 3, null, 1m, null, false, null, null, null, 1m, null, null, 1).Message);
+            Assert.True(service.UpdateStatus(second.OrderId, " CLOSED "));
+            Assert.Equal("CLOSED", service.GetOrderById(second.OrderId)["status"]);
+        }
+
         // 6. Vehicle logs: the list per vehicle and type, and the checks before a log is saved.
         [Fact]
         public void VehicleLogsListAndSaveChecks()

@@ -200,7 +200,7 @@ LIMIT 1;", new[] { new MySqlParameter("@orderId", MySqlDbType.Int64) { Value = o
                             var nextIdObj = codeCmd.ExecuteScalar();
                             var nextId = 1;
                             if (nextIdObj != null && nextIdObj != DBNull.Value)
-                                nextId = Convert.ToInt32(nextIdObj) + 1;
+                                nextId = Convert.ToInt32(nextIdObj);
 
                             // D3 pads to at least three digits and never truncates, e.g. 7 gives
                             // "CON-ORD-007" and 1234 gives "CON-ORD-1234".
