@@ -1687,6 +1687,29 @@ CREATE TABLE IF NOT EXISTS concrete_delivery (
   price_per_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
   KEY ix_concrete_delivery_order (concrete_order_id)
 );
+-- The vehicle register (VehicleService).
+CREATE TABLE IF NOT EXISTS vehicles (
+  vehicle_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  vehicle_code VARCHAR(30) NULL,
+  plate_number VARCHAR(50) NULL,
+  vehicle_name VARCHAR(200) NULL,
+  vehicle_type VARCHAR(50) NULL,
+  capacity_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+  model_year VARCHAR(10) NULL,
+  driver_id INT NULL,
+  asset_id INT NULL,
+  asset_account_id INT NULL,
+  expense_account_id INT NULL,
+  cost_center_id INT NULL,
+  odometer_reading DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status VARCHAR(50) NULL,
+  is_active TINYINT(1) NOT NULL DEFAULT 1,
+  notes VARCHAR(500) NULL,
+  created_by INT NULL,
+  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  updated_at DATETIME NULL ON UPDATE CURRENT_TIMESTAMP,
+  UNIQUE KEY ux_vehicles_code (vehicle_code)
+);
 -- Vehicles and their logs (VehicleLogService): VehicleLogID is the key read back with
 -- LAST_INSERT_ID; the vehicle holds the default expense account and cost centre.
 ALTER TABLE daqiq_vehicles

@@ -201,6 +201,32 @@ namespace RalveDor.Tests
             Assert.Equal("CLOSED", service.GetOrderById(second.OrderId)["status"]);
         }
 
+        // 6. Vehicles: registered with the next code; an edit keeps it.
+        [Fact]
+        public void VehiclesRegisteredWithTheNextCode()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            var service = new RalveDor.Classes.VehicleService();
+            var mixer = service.SaveVehicle(0, " P-" + tag + " ", "Mixer " + tag, null, 9m, "2020", null, null, null, null, null, 1200m, null, true, null, 1);
+            var pump = service.SaveVehicle(0, "Q-" + tag, "Pump " + tag, "مضخة", 0m, null, null, null, null, null, null, 0m, null, true, "boom", 1);
+            Assert.True(mixer.Success, mixer.Message);
+            Assert.Equal("VEH-" + mixer.VehicleId.ToString("D4"), mixer.VehicleCode);
+            Assert.Equal("VEH-" + pump.VehicleId.ToString("D4"), pump.VehicleCode);
+
+            var row = service.GetVehicleById(mixer.VehicleId);
+            Assert.Equal("P-" + tag, row["plate_number"]);
+            Assert.Equal("شاحنة", row["vehicle_type"]);
+            Assert.Equal("نشطة", row["status"]);
+
+            var edited = service.SaveVehicle(pump.VehicleId, "Q-" + tag, "Pump " + tag, "مضخة", 0m, null, null, null, null, null, null, 10m, "متوقفة", false, null, 1);
+            Assert.Equal(pump.VehicleCode, edited.VehicleCode);
+            Assert.Equal(0, Convert.ToInt32(service.GetVehicleById(pump.VehicleId)["is_active"]));
+
+            Assert.Equal("اسم المركبة مطلوب", service.SaveVehicle(0, "R-" + tag, " ", null, 0m, null, null, null, null, null, null, 0m, null, true, null, 1).Message);
+            Assert.Equal("رقم اللوحة مطلوب", service.SaveVehicle(0, "", "Van", null, 0m, null, null, null, null, null, null, 0m, null, true, null, 1).Message);
+        }
+
         // 6. Vehicle logs: the list per vehicle and type, and the checks before a log is saved.
         [Fact]
         public void VehicleLogsListAndSaveChecks()

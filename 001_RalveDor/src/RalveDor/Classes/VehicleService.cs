@@ -157,7 +157,7 @@ namespace RalveDor.Classes
                                 // The next code is computed while the lock is held, so two
                                 // concurrent inserts cannot derive the same value.
                                 var max = _db.ExecuteScalar("SELECT COALESCE(MAX(vehicle_id),0)+1 FROM vehicles");
-                                var nextId = (max == null || max == DBNull.Value ? 0 : Convert.ToInt32(max)) + 1;
+                                var nextId = max == null || max == DBNull.Value ? 1 : Convert.ToInt32(max);
                                 // D4 pads to at least four digits: 9 becomes VEH-0009 and 12345
                                 // becomes VEH-12345.
                                 var code = string.Format("VEH-{0:D4}", nextId);
