@@ -40,6 +40,20 @@ namespace RalveDor.Tests
             }
         }
 
+        // 1. POS sale: the catalog loads behind hidden SQL; the screen searches the loaded rows with
+        // PosCatalogSearchText, which folds Arabic letter forms and digits.
+        [Fact]
+        public void PosSearchFoldsArabicLettersAndDigits()
+        {
+            Assert.True(PosCatalogSearchText.Contains("قهوة عربية ٢٥٠ غ", "قهوه"));
+            Assert.True(PosCatalogSearchText.Contains("أرز بسمتي", "ارز"));
+            Assert.True(PosCatalogSearchText.Contains("علبة 250", "٢٥٠"));
+            Assert.True(PosCatalogSearchText.Contains("مُعَلَّبات", "معلبات"));
+            Assert.True(PosCatalogSearchText.Contains("anything", " "));
+            Assert.False(PosCatalogSearchText.Contains("", "x"));
+            Assert.False(PosCatalogSearchText.Contains("شاي", "قهوه"));
+        }
+
         // 4. Restaurant tables: the table map saves tables, seats guests, moves and closes sessions.
         [Fact]
         public void RestaurantTablesOpenTransferAndCloseSessions()
