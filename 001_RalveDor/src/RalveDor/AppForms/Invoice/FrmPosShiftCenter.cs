@@ -716,8 +716,8 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>The filter keys of the shift surface under the names this form reads them by.</summary>
         private static class ReportControlIds
         {
-            public const string AccountGroup = ShiftReportView.CashBoxChoiceKey;
-            public const string CostCenter = ShiftReportView.UserChoiceKey;
+            public const string AccountGroup = ShiftReportView.UserChoiceKey;
+            public const string CostCenter = ShiftReportView.CashBoxChoiceKey;
             public const string ReportPeriod = ShiftReportView.StatusChoiceKey;
         }
 
