@@ -1687,6 +1687,49 @@ CREATE TABLE IF NOT EXISTS concrete_delivery (
   price_per_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
   KEY ix_concrete_delivery_order (concrete_order_id)
 );
+-- Concrete dispatches (ConcreteDispatchService): dispatch_id is the key the service reads;
+-- the vehicle's code, plate and type come from concrete_vehicles, not from the dispatch.
+ALTER TABLE concrete_dispatches
+  DROP COLUMN IF EXISTS DispatchID,
+  DROP COLUMN IF EXISTS vehicle_code,
+  DROP COLUMN IF EXISTS vehicle_plate,
+  DROP COLUMN IF EXISTS vehicle_type;
+ALTER TABLE concrete_dispatches
+  ADD COLUMN IF NOT EXISTS dispatch_id BIGINT NOT NULL AUTO_INCREMENT FIRST,
+  ADD UNIQUE KEY IF NOT EXISTS ux_concrete_dispatches_id (dispatch_id);
+ALTER TABLE concrete_dispatches
+  MODIFY COLUMN dispatch_code VARCHAR(30) NULL,
+  MODIFY COLUMN order_id BIGINT NULL,
+  MODIFY COLUMN ticket_number VARCHAR(50) NULL,
+  MODIFY COLUMN notes VARCHAR(1000) NULL,
+  MODIFY COLUMN slump_measured DECIMAL(18,4) NULL,
+  MODIFY COLUMN water_added_liters DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN return_reason VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS voided_at_utc DATETIME NULL;
+CREATE TABLE IF NOT EXISTS concrete_products (
+  product_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  product_name VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS concrete_orders (
+  order_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  order_number VARCHAR(50) NULL,
+  order_date DATE NULL,
+  client_name_text VARCHAR(200) NULL,
+  delivery_location VARCHAR(250) NULL,
+  product_id INT NULL,
+  quantity_ordered DECIMAL(18,4) NOT NULL DEFAULT 0,
+  quantity_delivered DECIMAL(18,4) NOT NULL DEFAULT 0,
+  delivered_qty_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status VARCHAR(32) NULL
+);
+CREATE TABLE IF NOT EXISTS concrete_vehicles (
+  vehicle_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  vehicle_code VARCHAR(30) NULL,
+  vehicle_plate VARCHAR(50) NULL,
+  vehicle_type VARCHAR(50) NULL,
+  load_capacity_m3 DECIMAL(18,4) NULL,
+  default_driver_id INT NULL
+);
 -- The vehicle register (VehicleService).
 CREATE TABLE IF NOT EXISTS vehicles (
   vehicle_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,

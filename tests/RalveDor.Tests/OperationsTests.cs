@@ -199,6 +199,58 @@ namespace RalveDor.Tests
             Assert.Equal("CLOSED", service.GetOrderById(second.OrderId)["status"]);
         }
 
+        // 6. Concrete dispatches: the list with its vehicle and product, the orders open for
+        // dispatch, and the delivered total of an order. Saving a dispatch checks the plant day
+        // behind hidden SQL (PlantDailyClosingService.EnsureDayOpen), so the dispatches are put in
+        // place as a save leaves them.
+        [Fact]
+        public void ConcreteDispatchesListAndDeliveredTotals()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            long product = Run("INSERT INTO concrete_products (product_name) VALUES (@n);", new MySqlParameter("@n", "C30 " + tag));
+            const string orderSql = "INSERT INTO concrete_orders (order_number, order_date, client_name_text, product_id, quantity_ordered, status) VALUES (@n, CURDATE(), 'Client', @p, 30, @s);";
+            long order = Run(orderSql, new MySqlParameter("@n", "O-" + tag), new MySqlParameter("@p", product), new MySqlParameter("@s", "scheduled"));
+            long draft = Run(orderSql, new MySqlParameter("@n", "P-" + tag), new MySqlParameter("@p", product), new MySqlParameter("@s", "draft"));
+            long truck = Run("INSERT INTO concrete_vehicles (vehicle_code, vehicle_plate, load_capacity_m3) VALUES (@c, 'TR-1', 8);", new MySqlParameter("@c", "M-" + tag));
+            const string dispatchSql = "INSERT INTO concrete_dispatches (dispatch_code, order_id, vehicle_id, loaded_qty_m3, dispatch_time, status) VALUES (@c, @o, @v, @q, @t, @s);";
+            Func<string, decimal, DateTime, string, long> dispatch = (code, qty, at, status) => Run(dispatchSql,
+                new MySqlParameter("@c", code + tag), new MySqlParameter("@o", order), new MySqlParameter("@v", truck),
+                new MySqlParameter("@q", qty), new MySqlParameter("@t", at), new MySqlParameter("@s", status));
+            long delivered = dispatch("D1-", 8m, DateTime.Today.AddHours(9), "delivered");
+            dispatch("D2-", 6m, DateTime.Today.AddDays(-1).AddHours(9), "closed");
+            dispatch("D3-", 7m, DateTime.Today.AddHours(11), null);
+            var service = new ConcreteDispatchService();
+
+            var all = service.GetDispatches(order, true);
+            Assert.Equal(3, all.Rows.Count);
+            Assert.Equal("D3-" + tag, all.Rows[0]["dispatch_code"]);
+            Assert.Equal("M-" + tag, all.Rows[0]["vehicle_code"]);
+            Assert.Equal("C30 " + tag, all.Rows[0]["concrete_name"]);
+            Assert.Single(service.GetDispatches(order).Rows);
+            Assert.Equal(2, service.GetDispatches(order, true, DateTime.Today, DateTime.Today).Rows.Count);
+
+            // Delivered and closed loads count in full (8 + 6); the load still on the road does not.
+            using (var conn = new MySqlConnection(TestDb.ConnectionString))
+            {
+                conn.Open();
+                using (var tx = conn.BeginTransaction())
+                {
+                    Assert.Equal(14m, ConcreteDispatchService.RecomputeOrderDelivered(conn, tx, order));
+                    tx.Commit();
+                }
+            }
+            var active = service.GetActiveOrdersForDispatch().Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt64(r["order_id"])).ToList();
+            Assert.Contains(order, active);
+            Assert.DoesNotContain(draft, active);
+
+            // A breakdown move needs a reason and another vehicle; both are checked before the day.
+            var sameTruck = service.ReassignVehicleOnBreakdown(delivered, (int)truck, null, "flat tyre", 1);
+            Assert.False(sameTruck.Success);
+            Assert.Equal("ErrDispatchVehicleReassignMustDiffer", sameTruck.Message);
+            Assert.Equal("ErrDispatchVehicleReassignReasonRequired", service.ReassignVehicleOnBreakdown(delivered, (int)truck + 1, null, " ", 1).Message);
+        }
+
         // 6. Vehicles: registered with the next code; an edit keeps it.
         [Fact]
         public void VehiclesRegisteredWithTheNextCode()
