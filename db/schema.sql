@@ -1596,6 +1596,42 @@ CREATE TABLE IF NOT EXISTS RestaurantOrderLines (
   AllDayRef VARCHAR(64) NULL,
   KEY ix_restaurantorderlines_order (RestaurantOrderID)
 );
+-- Bill splits of an order (MelroliaRestaurantSplitService); a split's items name their
+-- order item through RestaurantOrderItems.
+CREATE TABLE IF NOT EXISTS RestaurantOrderSplits (
+  SplitID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NOT NULL,
+  SplitIndex INT NOT NULL DEFAULT 1,
+  SplitMode VARCHAR(20) NULL,
+  SeatNumber INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ServiceChargeAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TaxAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  InvoiceID INT NULL,
+  PaymentMethodKind VARCHAR(50) NULL,
+  PaymentMethodID INT NULL,
+  Status VARCHAR(20) NOT NULL DEFAULT 'Pending',
+  SettledAt DATETIME NULL,
+  SettledByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Notes VARCHAR(500) NULL,
+  KEY ix_restaurantordersplits_order (OrderID)
+);
+CREATE TABLE IF NOT EXISTS RestaurantOrderSplitItems (
+  SplitItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  SplitID BIGINT NOT NULL,
+  OrderItemID BIGINT NOT NULL,
+  ItemUnitID INT NULL,
+  Qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+  UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+  LineTotal DECIMAL(18,4) NOT NULL DEFAULT 0,
+  KEY ix_restaurantordersplititems_split (SplitID)
+);
+CREATE TABLE IF NOT EXISTS RestaurantOrderItems (
+  OrderItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemName VARCHAR(255) NULL
+);
 CREATE TABLE IF NOT EXISTS RestaurantTableSessions (
   RestaurantTableSessionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   DiningTableID INT NULL

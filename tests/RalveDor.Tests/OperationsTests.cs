@@ -429,6 +429,39 @@ namespace RalveDor.Tests
             Assert.False(variance.IsUnderAbsorbed);
         }
 
+        // 4. Splitting a table's bill: equal shares with the remainder on the last, shares per
+        // seat with the service charge in proportion, hand-entered shares that must add up.
+        [Fact]
+        public void RestaurantBillSplitsAddUpToTheOrder()
+        {
+            TestDb.Apply();
+            long order = Run("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "S-" + Tag()));
+            MelroliaRestaurantOrderService.AddLine(order, 601, 2m, 20m, null, 1);
+            MelroliaRestaurantOrderService.AddLine(order, 602, 1m, 60m, null, 2);
+            MelroliaRestaurantOrderService.SetOrderServiceCharge(order, 10m, 0m);
+
+            var equal = MelroliaRestaurantSplitService.CreateSplits(order, RestaurantSplitMode.Equal, 3);
+            Assert.Equal(new[] { 33.33m, 33.33m, 33.34m }, equal.Select(x => x.Amount).ToArray());
+            Assert.Equal(new[] { 3.33m, 3.33m, 3.34m }, equal.Select(x => x.ServiceChargeAmount).ToArray());
+            Assert.Equal(110m, equal.Sum(x => x.TotalAmount));
+
+            // A new split replaces the old one: seat 1 ate 40 of the 100, so it carries 4 of the 10.
+            var seats = MelroliaRestaurantSplitService.CreateSplits(order, RestaurantSplitMode.BySeats);
+            Assert.Equal(2, seats.Count);
+            Assert.Equal(new int?[] { 1, 2 }, seats.Select(x => x.SeatNumber).ToArray());
+            Assert.Equal(new[] { 44m, 66m }, seats.Select(x => x.TotalAmount).ToArray());
+            Assert.Equal(2, MelroliaRestaurantSplitService.GetSplits(order).Count);
+
+            var wrongSum = new System.Collections.Generic.List<RestaurantSplitDraft> { new RestaurantSplitDraft { Amount = 50m }, new RestaurantSplitDraft { Amount = 40m } };
+            Assert.Equal("مجموع مبالغ الحصص (" + 90m.ToString("N2") + ") يجب أن يساوي إجمالي الفاتورة (" + 100m.ToString("N2") + ").",
+                Assert.Throws<InvalidOperationException>(() => MelroliaRestaurantSplitService.CreateSplits(order, RestaurantSplitMode.Custom, 2, wrongSum)).Message);
+            Assert.Equal("عدد الأجزاء أقل من 2 غير منطقي.",
+                Assert.Throws<InvalidOperationException>(() => MelroliaRestaurantSplitService.CreateSplits(order, RestaurantSplitMode.Equal, 1)).Message);
+
+            MelroliaRestaurantSplitService.CancelSplits(order);
+            Assert.Empty(MelroliaRestaurantSplitService.GetSplits(order));
+        }
+
         [Fact]
         public void RestaurantOrderDiscountAndServiceCharge()
         {
