@@ -2149,7 +2149,381 @@ ALTER TABLE pay_payroll_lines MODIFY COLUMN `Description` VARCHAR(255) NULL, MOD
 
 
 -- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy (issue 14) ==
+-- Restaurant tables (MelroliaRestaurantTableService): the schema check wants all seven
+-- tblMelroliaRestaurant* tables and four or more of the discount/split columns on the orders.
+ALTER TABLE tblMelroliaRestaurantOrders
+  ADD COLUMN IF NOT EXISTS SessionID BIGINT NULL,
+  ADD COLUMN IF NOT EXISTS Status INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DiscountKind INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS DiscountValue DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ServiceChargePercent DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS ServiceChargeAmount DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantOrderItems (
+  OrderItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantOrderModifiers (
+  ModifierID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderItemID BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantOrderEvents (
+  EventID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NULL
+);
+CREATE TABLE IF NOT EXISTS tblMelroliaRestaurantPrintJobs (
+  PrintJobID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NULL
+);
+-- Restaurant orders and the kitchen board (MelroliaRestaurantOrderService).
+CREATE TABLE IF NOT EXISTS RestaurantOrders (
+  RestaurantOrderID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderKind INT NOT NULL DEFAULT 0,
+  SessionID BIGINT NULL,
+  OrderStatus INT NOT NULL DEFAULT 1,
+  CustomerName VARCHAR(200) NULL,
+  CustomerPhone VARCHAR(50) NULL,
+  DeliveryAddress VARCHAR(500) NULL,
+  Notes VARCHAR(1000) NULL,
+  CreatedByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  SentToKitchenAt DATETIME NULL,
+  DeliveredAt DATETIME NULL,
+  ClosedAt DATETIME NULL,
+  InvoiceID BIGINT NULL,
+  DiscountKind INT NOT NULL DEFAULT 0,
+  DiscountValue DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ServiceChargePercent DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ServiceChargeAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  InvoicePartIndex INT NOT NULL DEFAULT 0,
+  SettledAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MergedIntoOrderID BIGINT NULL,
+  KEY ix_restaurantorders_status (OrderStatus)
+);
+CREATE TABLE IF NOT EXISTS RestaurantOrderLines (
+  RestaurantOrderItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  RestaurantOrderID BIGINT NOT NULL,
+  ItemUnitID INT NOT NULL,
+  Qty DECIMAL(18,4) NOT NULL DEFAULT 1,
+  UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Notes VARCHAR(500) NULL,
+  SeatNumber INT NOT NULL DEFAULT 1,
+  SentAt DATETIME NULL,
+  AllDayRef VARCHAR(64) NULL,
+  KEY ix_restaurantorderlines_order (RestaurantOrderID)
+);
+-- Bill splits of an order (MelroliaRestaurantSplitService); a split's items name their
+-- order item through RestaurantOrderItems.
+CREATE TABLE IF NOT EXISTS RestaurantOrderSplits (
+  SplitID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NOT NULL,
+  SplitIndex INT NOT NULL DEFAULT 1,
+  SplitMode VARCHAR(20) NULL,
+  SeatNumber INT NULL,
+  Amount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ServiceChargeAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TaxAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  TotalAmount DECIMAL(18,4) NOT NULL DEFAULT 0,
+  InvoiceID INT NULL,
+  PaymentMethodKind VARCHAR(50) NULL,
+  PaymentMethodID INT NULL,
+  Status VARCHAR(20) NOT NULL DEFAULT 'Pending',
+  SettledAt DATETIME NULL,
+  SettledByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  Notes VARCHAR(500) NULL,
+  KEY ix_restaurantordersplits_order (OrderID)
+);
+CREATE TABLE IF NOT EXISTS RestaurantOrderSplitItems (
+  SplitItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  SplitID BIGINT NOT NULL,
+  OrderItemID BIGINT NOT NULL,
+  ItemUnitID INT NULL,
+  Qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+  UnitPrice DECIMAL(18,4) NOT NULL DEFAULT 0,
+  LineTotal DECIMAL(18,4) NOT NULL DEFAULT 0,
+  KEY ix_restaurantordersplititems_split (SplitID)
+);
+CREATE TABLE IF NOT EXISTS RestaurantOrderItems (
+  OrderItemID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemName VARCHAR(255) NULL
+);
+CREATE TABLE IF NOT EXISTS RestaurantTableSessions (
+  RestaurantTableSessionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  DiningTableID INT NULL
+);
+CREATE TABLE IF NOT EXISTS DiningTables (
+  DiningTableID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  TableName VARCHAR(100) NULL
+);
+CREATE TABLE IF NOT EXISTS ItemUnits (
+  ItemUnitID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemName VARCHAR(255) NULL,
+  UnitName VARCHAR(100) NULL,
+  Barcode VARCHAR(100) NULL,
+  SalePrice DECIMAL(18,4) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS RestaurantCategories (
+  RestaurantCategoryID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  CatName VARCHAR(200) NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
+CREATE TABLE IF NOT EXISTS RestaurantMenuItems (
+  RestaurantMenuItemID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  RestaurantCategoryID INT NULL,
+  IsActive TINYINT(1) NOT NULL DEFAULT 1
+);
 
+
+-- Concrete lab tests (ConcreteLabTestService): test_id is the key the service reads back
+-- with LAST_INSERT_ID, the day's count of created_at numbers the codes, and the columns take
+-- the types the service binds.
+ALTER TABLE tbl_workshop_lab_tests DROP COLUMN IF EXISTS TestID;
+ALTER TABLE tbl_workshop_lab_tests
+  MODIFY COLUMN test_id BIGINT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_lab_tests_id (test_id);
+ALTER TABLE tbl_workshop_lab_tests
+  MODIFY COLUMN test_code VARCHAR(30) NULL,
+  MODIFY COLUMN dispatch_id BIGINT NULL,
+  MODIFY COLUMN sample_date DATE NULL,
+  MODIFY COLUMN sampled_by VARCHAR(100) NULL,
+  MODIFY COLUMN cube_number VARCHAR(50) NULL,
+  MODIFY COLUMN slump_cm DECIMAL(18,4) NULL,
+  MODIFY COLUMN temp_c DECIMAL(18,4) NULL,
+  MODIFY COLUMN age_days INT NOT NULL DEFAULT 28,
+  MODIFY COLUMN break_force_kn DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN compressive_mpa DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN required_mpa DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN notes VARCHAR(500) NULL,
+  MODIFY COLUMN created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
+CREATE TABLE IF NOT EXISTS tbl_workshop_orders (
+  order_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  order_number VARCHAR(50) NULL,
+  client_name VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS tbl_workshop_dispatches (
+  dispatch_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  dispatch_number VARCHAR(50) NULL,
+  order_id BIGINT NULL,
+  dispatch_date DATE NULL,
+  truck_capacity_m3 DECIMAL(18,4) NULL
+);
+CREATE TABLE IF NOT EXISTS tbl_users (
+  user_id INT NOT NULL PRIMARY KEY,
+  user_name VARCHAR(100) NULL
+);
+-- Concrete orders (ConcreteOrderService): concrete_order_id is the key read back with
+-- LAST_INSERT_ID; an order with deliveries keeps its customer, mix and price.
+ALTER TABLE concrete_order DROP COLUMN IF EXISTS OrderID;
+ALTER TABLE concrete_order
+  MODIFY COLUMN concrete_order_id BIGINT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_concrete_order_id (concrete_order_id);
+ALTER TABLE concrete_order
+  MODIFY COLUMN order_code VARCHAR(30) NULL,
+  MODIFY COLUMN order_date DATE NULL,
+  MODIFY COLUMN site_location VARCHAR(250) NULL,
+  MODIFY COLUMN contact_person VARCHAR(100) NULL,
+  MODIFY COLUMN contact_phone VARCHAR(50) NULL,
+  MODIFY COLUMN slump_required DECIMAL(18,4) NULL,
+  MODIFY COLUMN pump_required TINYINT(1) NOT NULL DEFAULT 0,
+  MODIFY COLUMN status VARCHAR(20) NULL,
+  MODIFY COLUMN notes VARCHAR(500) NULL;
+CREATE TABLE IF NOT EXISTS concrete_delivery (
+  concrete_delivery_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  concrete_order_id BIGINT NOT NULL,
+  customer_account_id INT NULL,
+  project_id INT NULL,
+  mix_design_id INT NULL,
+  mix_version_id INT NULL,
+  price_per_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+  KEY ix_concrete_delivery_order (concrete_order_id)
+);
+-- Concrete dispatches (ConcreteDispatchService): dispatch_id is the key the service reads;
+-- the vehicle's code, plate and type come from concrete_vehicles, not from the dispatch.
+ALTER TABLE concrete_dispatches
+  DROP COLUMN IF EXISTS DispatchID,
+  DROP COLUMN IF EXISTS vehicle_code,
+  DROP COLUMN IF EXISTS vehicle_plate,
+  DROP COLUMN IF EXISTS vehicle_type;
+ALTER TABLE concrete_dispatches
+  ADD COLUMN IF NOT EXISTS dispatch_id BIGINT NOT NULL AUTO_INCREMENT FIRST,
+  ADD UNIQUE KEY IF NOT EXISTS ux_concrete_dispatches_id (dispatch_id);
+ALTER TABLE concrete_dispatches
+  MODIFY COLUMN dispatch_code VARCHAR(30) NULL,
+  MODIFY COLUMN order_id BIGINT NULL,
+  MODIFY COLUMN ticket_number VARCHAR(50) NULL,
+  MODIFY COLUMN notes VARCHAR(1000) NULL,
+  MODIFY COLUMN slump_measured DECIMAL(18,4) NULL,
+  MODIFY COLUMN water_added_liters DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN return_reason VARCHAR(500) NULL,
+  ADD COLUMN IF NOT EXISTS voided_at_utc DATETIME NULL;
+CREATE TABLE IF NOT EXISTS concrete_products (
+  product_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  product_name VARCHAR(200) NULL
+);
+CREATE TABLE IF NOT EXISTS concrete_orders (
+  order_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  order_number VARCHAR(50) NULL,
+  order_date DATE NULL,
+  client_name_text VARCHAR(200) NULL,
+  delivery_location VARCHAR(250) NULL,
+  product_id INT NULL,
+  quantity_ordered DECIMAL(18,4) NOT NULL DEFAULT 0,
+  quantity_delivered DECIMAL(18,4) NOT NULL DEFAULT 0,
+  delivered_qty_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status VARCHAR(32) NULL
+);
+CREATE TABLE IF NOT EXISTS concrete_vehicles (
+  vehicle_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  vehicle_code VARCHAR(30) NULL,
+  vehicle_plate VARCHAR(50) NULL,
+  vehicle_type VARCHAR(50) NULL,
+  load_capacity_m3 DECIMAL(18,4) NULL,
+  default_driver_id INT NULL
+);
+-- The vehicle register (VehicleService).
+CREATE TABLE IF NOT EXISTS vehicles (
+  vehicle_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  vehicle_code VARCHAR(30) NULL,
+  plate_number VARCHAR(50) NULL,
+  vehicle_name VARCHAR(200) NULL,
+  vehicle_type VARCHAR(50) NULL,
+  capacity_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
+  model_year VARCHAR(10) NULL,
+  driver_id INT NULL,
+  asset_id INT NULL,
+  asset_account_id INT NULL,
+  expense_account_id INT NULL,
+  cost_center_id INT NULL,
+  odometer_reading DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status VARCHAR(50) NULL,
+  is_active TINYINT(1) NOT NULL DEFAULT 1,
+  notes VARCHAR(500) NULL,
+  created_by INT NULL,
+  created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  updated_at DATETIME NULL ON UPDATE CURRENT_TIMESTAMP,
+  UNIQUE KEY ux_vehicles_code (vehicle_code)
+);
+-- Vehicles and their logs (VehicleLogService): VehicleLogID is the key read back with
+-- LAST_INSERT_ID; the vehicle holds the default expense account and cost centre.
+ALTER TABLE daqiq_vehicles
+  ADD COLUMN IF NOT EXISTS ExpenseAccID INT NOT NULL DEFAULT 0,
+  ADD COLUMN IF NOT EXISTS CostCenterID INT NOT NULL DEFAULT 0,
+  MODIFY COLUMN PlateNo VARCHAR(50) NULL,
+  MODIFY COLUMN MeterReading DECIMAL(18,4) NULL;
+ALTER TABLE daqiq_vehicle_logs DROP COLUMN IF EXISTS LogID;
+ALTER TABLE daqiq_vehicle_logs
+  MODIFY COLUMN VehicleLogID BIGINT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_daqiq_vehicle_logs_id (VehicleLogID);
+ALTER TABLE daqiq_vehicle_logs
+  MODIFY COLUMN LogType VARCHAR(30) NULL,
+  MODIFY COLUMN LogDate DATE NULL,
+  MODIFY COLUMN OdometerReading DECIMAL(18,4) NOT NULL DEFAULT 0,
+  MODIFY COLUMN CostCenterID INT NULL,
+  MODIFY COLUMN PaidAccID INT NULL,
+  MODIFY COLUMN RegHeadId INT NOT NULL DEFAULT 0,
+  MODIFY COLUMN Notes VARCHAR(500) NULL;
+CREATE TABLE IF NOT EXISTS sub_accs (
+  SubAccId INT NOT NULL PRIMARY KEY,
+  AccCode VARCHAR(50) NULL,
+  AccName VARCHAR(200) NULL
+);
+-- Workshop workers (WorkshopWorkerService): worker_id is the key read back with
+-- LAST_INSERT_ID; the list joins users by user_id and accounts by id/name, which those
+-- tables carry as generated copies of UserID, AccountID and AccountName.
+-- The repair orders join the same table by WorkerID/WorkerName: generated copies of
+-- worker_id and display_name.
+ALTER TABLE workshop_workers DROP COLUMN IF EXISTS WorkerID, DROP COLUMN IF EXISTS WorkerName;
+ALTER TABLE workshop_workers
+  MODIFY COLUMN worker_id INT NOT NULL AUTO_INCREMENT,
+  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_id (worker_id);
+ALTER TABLE workshop_workers
+  ADD COLUMN IF NOT EXISTS WorkerID INT AS (worker_id) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS WorkerName VARCHAR(150) AS (display_name) VIRTUAL;
+ALTER TABLE workshop_workers
+  MODIFY COLUMN worker_code VARCHAR(30) NULL,
+  MODIFY COLUMN display_name VARCHAR(150) NULL,
+  MODIFY COLUMN national_id VARCHAR(50) NULL,
+  MODIFY COLUMN is_active TINYINT(1) NOT NULL DEFAULT 1,
+  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_code (worker_code);
+ALTER TABLE users ADD COLUMN IF NOT EXISTS user_id INT AS (UserID) VIRTUAL;
+ALTER TABLE accounts
+  ADD COLUMN IF NOT EXISTS id INT AS (AccountID) VIRTUAL,
+  ADD COLUMN IF NOT EXISTS name VARCHAR(300) AS (AccountName) VIRTUAL;
+-- Workshop repair orders (WorkshopRepairOrderService): a new order is 'Received'; parts
+-- take their last cost from item_stock_balances and leave a stock movement.
+-- WorkerName comes from the worker the order joins, not from a column of its own.
+ALTER TABLE workshop_repair_orders DROP COLUMN IF EXISTS WorkerName;
+ALTER TABLE workshop_repair_orders
+  MODIFY COLUMN ItemDescription VARCHAR(500) NULL,
+  MODIFY COLUMN SerialNo VARCHAR(200) NULL,
+  MODIFY COLUMN WarrantyPolicy VARCHAR(500) NULL,
+  MODIFY COLUMN Status VARCHAR(32) NOT NULL DEFAULT 'Received',
+  MODIFY COLUMN OrderCode VARCHAR(30) NULL,
+  MODIFY COLUMN StoreID INT NOT NULL DEFAULT 1,
+  ADD COLUMN IF NOT EXISTS InvoiceID BIGINT NULL;
+ALTER TABLE workshop_repair_labor
+  MODIFY COLUMN Description VARCHAR(500) NULL,
+  MODIFY COLUMN CustomerCharge DECIMAL(18,4) NOT NULL DEFAULT 0;
+CREATE TABLE IF NOT EXISTS item_stock_balances (
+  BalanceID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  StoreID INT NULL,
+  Qty DECIMAL(18,4) NOT NULL DEFAULT 0,
+  UnitCost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  KEY ix_item_stock_balances_unit (ItemUnitID)
+);
+CREATE TABLE IF NOT EXISTS inventory_transactions (
+  TransactionID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ItemUnitID INT NOT NULL,
+  StoreID INT NULL,
+  QtyChange DECIMAL(18,4) NOT NULL DEFAULT 0,
+  UnitCost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  StockMovementType INT NOT NULL DEFAULT 0,
+  ReferenceID BIGINT NULL,
+  ReferenceType VARCHAR(50) NULL,
+  CreatedByUserID INT NULL,
+  CreatedAt DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP
+);
+-- Workshop work in progress (WorkshopWipService): open production orders with their
+-- logged hours, against the WIP and overhead accounts of the ledger.
+CREATE TABLE IF NOT EXISTS pmp_ordermaster (
+  OrderID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderCode VARCHAR(50) NULL,
+  OrderDate DATETIME NULL,
+  Status VARCHAR(32) NULL,
+  ProductID INT NULL,
+  OrderQty DECIMAL(18,4) NULL,
+  OrderTotalCost DECIMAL(18,4) NULL,
+  LaborCost DECIMAL(18,4) NULL,
+  OverheadCost DECIMAL(18,4) NULL
+);
+CREATE TABLE IF NOT EXISTS prd_productsmaster (
+  ProductID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ProductName VARCHAR(255) NULL
+);
+CREATE TABLE IF NOT EXISTS pmp_orderworklog (
+  WorkLogID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  OrderID BIGINT NOT NULL,
+  OrderLogDate DATETIME NULL,
+  TotalHours DECIMAL(18,4) NULL,
+  LaborHours DECIMAL(18,4) NULL,
+  KEY ix_pmp_orderworklog_order (OrderID)
+);
+CREATE TABLE IF NOT EXISTS fah_accounts (
+  ChartAccountID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChartAccountCode VARCHAR(50) NULL,
+  ChartAccountName VARCHAR(300) NULL,
+  IfSys TINYINT(1) NOT NULL DEFAULT 0
+);
+CREATE TABLE IF NOT EXISTS fah_reglist (
+  RegListID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  ChartAccountID INT NULL,
+  FinalDebit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  FinalCredit DECIMAL(18,4) NOT NULL DEFAULT 0,
+  RegHeadStatus INT NULL,
+  CreatedDate DATETIME NULL
+);
 
 -- == Settings and system tools (issue 15) ==
 -- CompanyPortfolioService reads each company database's profile row as accompany (id 1): here the company row.
