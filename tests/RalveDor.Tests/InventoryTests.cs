@@ -33,29 +33,6 @@ namespace RalveDor.Tests
             }
         }
 
-        private static long Insert(string sql, params MySqlParameter[] parameters)
-        {
-            using (var conn = new MySqlConnection(TestDb.ConnectionString))
-            using (var cmd = new MySqlCommand(sql, conn))
-            {
-                conn.Open();
-                cmd.Parameters.AddRange(parameters);
-                cmd.ExecuteNonQuery();
-                return cmd.LastInsertedId;
-            }
-        }
-
-        private static object Scalar(string sql, params MySqlParameter[] parameters)
-        {
-            using (var conn = new MySqlConnection(TestDb.ConnectionString))
-            using (var cmd = new MySqlCommand(sql, conn))
-            {
-                conn.Open();
-                cmd.Parameters.AddRange(parameters);
-                return cmd.ExecuteScalar();
-            }
-        }
-
         // ---- 4. Units of measure: measurements typed as arithmetic (AppClasses/Items/Measure) ----
 
         [Fact]
@@ -119,7 +96,7 @@ namespace RalveDor.Tests
             InTransaction(tx => MelroliaSerialService.TransferSerials(tx, transferId, unit, from, to, moving, DateTime.Today, 1, null));
             Assert.Equal(1, MelroliaSerialService.CountAvailable(unit, from));
             Assert.Equal(new[] { "TR-1", "TR-2" }, MelroliaSerialService.GetAvailable(unit, to).Select(s => s.SerialNo).ToArray());
-            Assert.Equal(2L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM inventory_transactions_serials WHERE m_key = @k AND m_type = 5 AND Store_cs_id_to = @to",
+            Assert.Equal(2L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM inventory_transactions_serials WHERE m_key = @k AND m_type = 5 AND Store_cs_id_to = @to",
                 new MySqlParameter("@k", transferId), new MySqlParameter("@to", to))));
 
             // The same store on both sides, or a serial that is no longer in the source store.
@@ -168,8 +145,8 @@ namespace RalveDor.Tests
         {
             TestDb.Apply();
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
-            int source = (int)Insert("INSERT INTO stores (StoreName) VALUES (@n)", new MySqlParameter("@n", "src " + tag));
-            int dest = (int)Insert("INSERT INTO stores (StoreName) VALUES (@n)", new MySqlParameter("@n", "dst " + tag));
+            int source = (int)TestDb.Execute("INSERT INTO stores (StoreName) VALUES (@n)", new MySqlParameter("@n", "src " + tag));
+            int dest = (int)TestDb.Execute("INSERT INTO stores (StoreName) VALUES (@n)", new MySqlParameter("@n", "dst " + tag));
             DateTime today = DateTime.Today;
             foreach (var (no, date, type, status, from) in new[]
             {
@@ -177,7 +154,7 @@ namespace RalveDor.Tests
                 (tag + "-2", today.AddHours(18.5), 4, 1, source),
                 (tag + "-3", today, 0, 1, dest)
             })
-                Insert("INSERT INTO StoreTransfer (TransferNo, TransferDate, TransferType, SourceStoreID, DestStoreID, TotalQty, TotalCost, Status) VALUES (@no, @d, @t, @s, @to, 3, 30, @st)",
+                TestDb.Execute("INSERT INTO StoreTransfer (TransferNo, TransferDate, TransferType, SourceStoreID, DestStoreID, TotalQty, TotalCost, Status) VALUES (@no, @d, @t, @s, @to, 3, 30, @st)",
                     new MySqlParameter("@no", no), new MySqlParameter("@d", date), new MySqlParameter("@t", type),
                     new MySqlParameter("@s", from), new MySqlParameter("@to", from == source ? dest : source), new MySqlParameter("@st", status));
 
@@ -211,9 +188,9 @@ namespace RalveDor.Tests
             int category = FreshId();
             foreach (var (name, sale) in new[] { ("b-" + tag, 250m), ("a-" + tag, 1000m) })
             {
-                long itemId = Insert("INSERT INTO items (Code, Name, CategoryID, Is_Active) VALUES (@c, @n, @cat, 1)",
+                long itemId = TestDb.Execute("INSERT INTO items (Code, Name, CategoryID, Is_Active) VALUES (@c, @n, @cat, 1)",
                     new MySqlParameter("@c", name), new MySqlParameter("@n", name), new MySqlParameter("@cat", category));
-                Insert("INSERT INTO item_units (ItemID, Pur_Price, Sale_Price1) VALUES (@i, @p, @s)",
+                TestDb.Execute("INSERT INTO item_units (ItemID, Pur_Price, Sale_Price1) VALUES (@i, @p, @s)",
                     new MySqlParameter("@i", itemId), new MySqlParameter("@p", sale / 2), new MySqlParameter("@s", sale));
             }
             var service = new BulkPriceUpdateService();
@@ -231,7 +208,7 @@ namespace RalveDor.Tests
             BulkPriceResult refused = service.Execute(request);
             Assert.False(refused.Success);
             Assert.NotEqual(none.Message, refused.Message);
-            Assert.Equal(1000m, Convert.ToDecimal(Scalar("SELECT MAX(iu.Sale_Price1) FROM items i JOIN item_units iu ON iu.ItemID = i.ItemID WHERE i.CategoryID = @c", new MySqlParameter("@c", category))));
+            Assert.Equal(1000m, Convert.ToDecimal(TestDb.Scalar("SELECT MAX(iu.Sale_Price1) FROM items i JOIN item_units iu ON iu.ItemID = i.ItemID WHERE i.CategoryID = @c", new MySqlParameter("@c", category))));
         }
     }
 }

@@ -14,20 +14,6 @@ namespace RalveDor.Tests
         private static string Tag() => Guid.NewGuid().ToString("N").Substring(0, 10);
 
         // Runs one statement as the screens leave their records; returns the id an INSERT made.
-        private static long Run(string sql, params MySqlParameter[] parameters)
-        {
-            using (var conn = new MySqlConnection(TestDb.ConnectionString))
-            {
-                conn.Open();
-                using (var cmd = new MySqlCommand(sql, conn))
-                {
-                    cmd.Parameters.AddRange(parameters);
-                    cmd.ExecuteNonQuery();
-                    return cmd.LastInsertedId;
-                }
-            }
-        }
-
         // 1. POS sale: the catalog loads behind hidden SQL; the screen searches the loaded rows with
         // PosCatalogSearchText, which folds Arabic letter forms and digits.
         [Fact]
@@ -88,8 +74,8 @@ namespace RalveDor.Tests
             string tag = Tag();
             // Orders are opened behind a POS shift (PosShiftService, schema probe), so the two
             // takeaway orders are put in place as the order screen leaves them.
-            long first = Run("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "K1-" + tag));
-            long second = Run("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "K2-" + tag));
+            long first = TestDb.Execute("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "K1-" + tag));
+            long second = TestDb.Execute("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "K2-" + tag));
 
             // The same item without a note merges into one line; a note makes a line of its own.
             MelroliaRestaurantOrderService.AddLine(first, 501, 1m, 12.5m, null);
@@ -130,9 +116,9 @@ namespace RalveDor.Tests
         {
             TestDb.Apply();
             string tag = Tag();
-            long order = Run("INSERT INTO tbl_workshop_orders (order_number, client_name) VALUES (@n, @c);",
+            long order = TestDb.Execute("INSERT INTO tbl_workshop_orders (order_number, client_name) VALUES (@n, @c);",
                 new MySqlParameter("@n", "CO-" + tag), new MySqlParameter("@c", "Client " + tag));
-            long dispatch = Run("INSERT INTO tbl_workshop_dispatches (dispatch_number, order_id, dispatch_date) VALUES (@n, @o, CURDATE());",
+            long dispatch = TestDb.Execute("INSERT INTO tbl_workshop_dispatches (dispatch_number, order_id, dispatch_date) VALUES (@n, @o, CURDATE());",
                 new MySqlParameter("@n", "D-" + tag), new MySqlParameter("@o", order));
             var service = new ConcreteLabTestService();
 
@@ -185,8 +171,8 @@ namespace RalveDor.Tests
             Assert.Equal("APPROVED", service.GetOrderById(second.OrderId)["status"]);
 
             // 30 m3 delivered at 55: the order may shrink to 30 but not below, and its price is fixed.
-            Run("UPDATE concrete_order SET delivered_qty_m3 = 30 WHERE concrete_order_id = @o;", new MySqlParameter("@o", first.OrderId));
-            Run("INSERT INTO concrete_delivery (concrete_order_id, customer_account_id, mix_design_id, price_per_m3) VALUES (@o, 5, 3, 55);", new MySqlParameter("@o", first.OrderId));
+            TestDb.Execute("UPDATE concrete_order SET delivered_qty_m3 = 30 WHERE concrete_order_id = @o;", new MySqlParameter("@o", first.OrderId));
+            TestDb.Execute("INSERT INTO concrete_delivery (concrete_order_id, customer_account_id, mix_design_id, price_per_m3) VALUES (@o, 5, 3, 55);", new MySqlParameter("@o", first.OrderId));
             Assert.True(service.SaveOrder(first.OrderId, DateTime.Today, 5, null, "Site " + tag, 3, null, 30m, 12m, true, null, "Eng. A", "0790", 55m, "OPEN", null, 1).Success);
             Assert.Equal("Requested quantity cannot be lower than delivered quantity (25.000 < 30.000).",
                 service.SaveOrder(first.OrderId, DateTime.Today, 5, null, "Site " + tag, 3, null, 25m, 12m, true, null, "Eng. A", "0790", 55m, "OPEN", null, 1).Message);
@@ -208,13 +194,13 @@ namespace RalveDor.Tests
         {
             TestDb.Apply();
             string tag = Tag();
-            long product = Run("INSERT INTO concrete_products (product_name) VALUES (@n);", new MySqlParameter("@n", "C30 " + tag));
+            long product = TestDb.Execute("INSERT INTO concrete_products (product_name) VALUES (@n);", new MySqlParameter("@n", "C30 " + tag));
             const string orderSql = "INSERT INTO concrete_orders (order_number, order_date, client_name_text, product_id, quantity_ordered, status) VALUES (@n, CURDATE(), 'Client', @p, 30, @s);";
-            long order = Run(orderSql, new MySqlParameter("@n", "O-" + tag), new MySqlParameter("@p", product), new MySqlParameter("@s", "scheduled"));
-            long draft = Run(orderSql, new MySqlParameter("@n", "P-" + tag), new MySqlParameter("@p", product), new MySqlParameter("@s", "draft"));
-            long truck = Run("INSERT INTO concrete_vehicles (vehicle_code, vehicle_plate, load_capacity_m3) VALUES (@c, 'TR-1', 8);", new MySqlParameter("@c", "M-" + tag));
+            long order = TestDb.Execute(orderSql, new MySqlParameter("@n", "O-" + tag), new MySqlParameter("@p", product), new MySqlParameter("@s", "scheduled"));
+            long draft = TestDb.Execute(orderSql, new MySqlParameter("@n", "P-" + tag), new MySqlParameter("@p", product), new MySqlParameter("@s", "draft"));
+            long truck = TestDb.Execute("INSERT INTO concrete_vehicles (vehicle_code, vehicle_plate, load_capacity_m3) VALUES (@c, 'TR-1', 8);", new MySqlParameter("@c", "M-" + tag));
             const string dispatchSql = "INSERT INTO concrete_dispatches (dispatch_code, order_id, vehicle_id, loaded_qty_m3, dispatch_time, status) VALUES (@c, @o, @v, @q, @t, @s);";
-            Func<string, decimal, DateTime, string, long> dispatch = (code, qty, at, status) => Run(dispatchSql,
+            Func<string, decimal, DateTime, string, long> dispatch = (code, qty, at, status) => TestDb.Execute(dispatchSql,
                 new MySqlParameter("@c", code + tag), new MySqlParameter("@o", order), new MySqlParameter("@v", truck),
                 new MySqlParameter("@q", qty), new MySqlParameter("@t", at), new MySqlParameter("@s", status));
             long delivered = dispatch("D1-", 8m, DateTime.Today.AddHours(9), "delivered");
@@ -283,13 +269,13 @@ namespace RalveDor.Tests
         {
             TestDb.Apply();
             string tag = Tag();
-            int vehicle = (int)Run("INSERT INTO daqiq_vehicles (VehicleCode, VehicleName, PlateNo, Active, ExpenseAccID) VALUES (@c, 'Mixer', @c, 1, 5101);",
+            int vehicle = (int)TestDb.Execute("INSERT INTO daqiq_vehicles (VehicleCode, VehicleName, PlateNo, Active, ExpenseAccID) VALUES (@c, 'Mixer', @c, 1, 5101);",
                 new MySqlParameter("@c", "V-" + tag));
             // A save that goes through builds its lambda over WorkshopCodeNames, whose WPF value
             // converter cannot load under Mono, so the two logs are put in place as a save leaves them.
             const string log = "INSERT INTO daqiq_vehicle_logs (VehicleID, LogType, LogDate, OdometerReading, QtyLiters, TotalCost, CreateUserID, Notes, Active) VALUES (@v, @t, @d, @o, 80, 0, 1, '', 1);";
-            long fuel = Run(log, new MySqlParameter("@v", vehicle), new MySqlParameter("@t", WorkshopCodeNames.LogTypeFuel), new MySqlParameter("@d", DateTime.Today), new MySqlParameter("@o", 1500));
-            Run(log, new MySqlParameter("@v", vehicle), new MySqlParameter("@t", "Service"), new MySqlParameter("@d", DateTime.Today.AddDays(-3)), new MySqlParameter("@o", 1200));
+            long fuel = TestDb.Execute(log, new MySqlParameter("@v", vehicle), new MySqlParameter("@t", WorkshopCodeNames.LogTypeFuel), new MySqlParameter("@d", DateTime.Today), new MySqlParameter("@o", 1500));
+            TestDb.Execute(log, new MySqlParameter("@v", vehicle), new MySqlParameter("@t", "Service"), new MySqlParameter("@d", DateTime.Today.AddDays(-3)), new MySqlParameter("@o", 1200));
             var service = new VehicleLogService();
 
             var logs = service.GetVehicleLogs(vehicle);
@@ -399,9 +385,9 @@ namespace RalveDor.Tests
         {
             TestDb.Apply();
             string tag = Tag();
-            long product = Run("INSERT INTO prd_productsmaster (ProductName) VALUES (@n);", new MySqlParameter("@n", "Frame " + tag));
+            long product = TestDb.Execute("INSERT INTO prd_productsmaster (ProductName) VALUES (@n);", new MySqlParameter("@n", "Frame " + tag));
             const string order = "INSERT INTO pmp_ordermaster (OrderCode, OrderDate, Status, ProductID, OrderQty, OrderTotalCost, LaborCost, OverheadCost) VALUES (@c, @d, @s, @p, 10, @t, @l, 5);";
-            Func<string, DateTime, string, decimal, decimal, long> add = (code, date, status, total, labour) => Run(order,
+            Func<string, DateTime, string, decimal, decimal, long> add = (code, date, status, total, labour) => TestDb.Execute(order,
                 new MySqlParameter("@c", code + tag), new MySqlParameter("@d", date), new MySqlParameter("@s", status),
                 new MySqlParameter("@p", product), new MySqlParameter("@t", total), new MySqlParameter("@l", labour));
             long open = add("A-", DateTime.Today.AddDays(-2), "مفتوح", 100m, 20m);
@@ -409,8 +395,8 @@ namespace RalveDor.Tests
             add("C-", DateTime.Today.AddDays(1), "مفتوح", 70m, 0m);
             DateTime day = new DateTime(1990, 1, 1).AddDays(new Random().Next(9000));
             long done = add("D-", day, "مكتمل", 10m, 0m);
-            Run("INSERT INTO pmp_orderworklog (OrderID, OrderLogDate, TotalHours, LaborHours) VALUES (@o, @d, 3, 0);", new MySqlParameter("@o", open), new MySqlParameter("@d", DateTime.Today));
-            Run("INSERT INTO pmp_orderworklog (OrderID, OrderLogDate, TotalHours, LaborHours) VALUES (@o, @d, 4, 2.5);", new MySqlParameter("@o", done), new MySqlParameter("@d", day));
+            TestDb.Execute("INSERT INTO pmp_orderworklog (OrderID, OrderLogDate, TotalHours, LaborHours) VALUES (@o, @d, 3, 0);", new MySqlParameter("@o", open), new MySqlParameter("@d", DateTime.Today));
+            TestDb.Execute("INSERT INTO pmp_orderworklog (OrderID, OrderLogDate, TotalHours, LaborHours) VALUES (@o, @d, 4, 2.5);", new MySqlParameter("@o", done), new MySqlParameter("@d", day));
 
             var service = new RalveDor.Classes.WorkshopWipService();
             var mine = service.BuildWipReport(DateTime.Today).OpenOrders.Where(o => o.OrderCode.EndsWith(tag)).ToList();
@@ -435,7 +421,7 @@ namespace RalveDor.Tests
         public void RestaurantBillSplitsAddUpToTheOrder()
         {
             TestDb.Apply();
-            long order = Run("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "S-" + Tag()));
+            long order = TestDb.Execute("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "S-" + Tag()));
             MelroliaRestaurantOrderService.AddLine(order, 601, 2m, 20m, null, 1);
             MelroliaRestaurantOrderService.AddLine(order, 602, 1m, 60m, null, 2);
             MelroliaRestaurantOrderService.SetOrderServiceCharge(order, 10m, 0m);

@@ -1,4 +1,5 @@
 using System;
+using MySql.Data.MySqlClient;
 using RalveDor.Classes;
 using Xunit;
 
@@ -19,5 +20,30 @@ namespace RalveDor.Tests
             ?? "Server=127.0.0.1;Port=3306;Database=melrolia;Uid=melrolia;Pwd=melrolia;CharSet=utf8mb4;AllowUserVariables=true";
 
         public static void Apply() => MelroliaDatabaseContext.Apply(ConnectionString, "tests");
+
+        /// <summary>Runs one statement on a connection of its own and gives its first value.</summary>
+        public static object Scalar(string sql, params MySqlParameter[] parameters)
+        {
+            using (var con = new MySqlConnection(ConnectionString))
+            using (var cmd = new MySqlCommand(sql, con))
+            {
+                con.Open();
+                cmd.Parameters.AddRange(parameters);
+                return cmd.ExecuteScalar();
+            }
+        }
+
+        /// <summary>Runs one statement on a connection of its own and gives the id it inserted.</summary>
+        public static long Execute(string sql, params MySqlParameter[] parameters)
+        {
+            using (var con = new MySqlConnection(ConnectionString))
+            using (var cmd = new MySqlCommand(sql, con))
+            {
+                con.Open();
+                cmd.Parameters.AddRange(parameters);
+                cmd.ExecuteNonQuery();
+                return cmd.LastInsertedId;
+            }
+        }
     }
 }

@@ -107,28 +107,6 @@ namespace RalveDor.Tests
             Assert.Equal(string.Empty, AppFormsCatalog.GetOrCreate("").FormName);
         }
 
-        private static long Exec(string sql, params MySqlParameter[] ps)
-        {
-            using (var con = new MySqlConnection(Conn))
-            using (var cmd = new MySqlCommand(sql + "; SELECT LAST_INSERT_ID();", con))
-            {
-                con.Open();
-                cmd.Parameters.AddRange(ps);
-                return Convert.ToInt64(cmd.ExecuteScalar());
-            }
-        }
-
-        private static object Scalar(string sql, params MySqlParameter[] ps)
-        {
-            using (var con = new MySqlConnection(Conn))
-            using (var cmd = new MySqlCommand(sql, con))
-            {
-                con.Open();
-                cmd.Parameters.AddRange(ps);
-                return cmd.ExecuteScalar();
-            }
-        }
-
         private static string Tag() => "tests-" + Guid.NewGuid().ToString("N").Substring(0, 10);
 
         /// <summary>
@@ -192,7 +170,7 @@ namespace RalveDor.Tests
             Assert.StartsWith("كلمة المرور مطلوبة", noPassword.Message);
             var admin = Assert.Throws<InvalidOperationException>(() => new User { UserID = 1 }.Delete());
             Assert.StartsWith("حساب المطوّر (Admin)", admin.Message);
-            Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM users WHERE UserID = 1")));
+            Assert.Equal(1L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM users WHERE UserID = 1")));
         }
 
         /// <summary>
@@ -207,8 +185,8 @@ namespace RalveDor.Tests
             string name = Tag();
             var hash = new User();
             hash.SetPassword("sup-" + name);
-            int role = (int)Exec("INSERT INTO roles (RoleName) VALUES ('Supervisor')");
-            long user = Exec("INSERT INTO users (UserName, FullName, PasswordHash, RoleID, IsActive) VALUES (@n, 'مشرف', @h, @r, 1)",
+            int role = (int)TestDb.Execute("INSERT INTO roles (RoleName) VALUES ('Supervisor')");
+            long user = TestDb.Execute("INSERT INTO users (UserName, FullName, PasswordHash, RoleID, IsActive) VALUES (@n, 'مشرف', @h, @r, 1)",
                 new MySqlParameter("@n", name), new MySqlParameter("@h", hash.PasswordHash), new MySqlParameter("@r", role));
             try
             {
@@ -227,8 +205,8 @@ namespace RalveDor.Tests
             }
             finally
             {
-                Exec("DELETE FROM users WHERE UserID = @u", new MySqlParameter("@u", user));
-                Exec("DELETE FROM roles WHERE RoleID = @r", new MySqlParameter("@r", role));
+                TestDb.Execute("DELETE FROM users WHERE UserID = @u", new MySqlParameter("@u", user));
+                TestDb.Execute("DELETE FROM roles WHERE RoleID = @r", new MySqlParameter("@r", role));
             }
         }
 
@@ -242,11 +220,11 @@ namespace RalveDor.Tests
         {
             TestDb.Apply();
             string name = Tag();
-            int plain = (int)Exec("INSERT INTO roles (RoleName) VALUES (@n)", new MySqlParameter("@n", name));
-            int system = (int)Exec("INSERT INTO roles (RoleName, is_system) VALUES (@n, 1)", new MySqlParameter("@n", name + "-sys"));
-            int held = (int)Exec("INSERT INTO roles (RoleName) VALUES (@n)", new MySqlParameter("@n", name + "-held"));
-            long user = Exec("INSERT INTO users (UserName, RoleID) VALUES (@n, @r)", new MySqlParameter("@n", name), new MySqlParameter("@r", held));
-            Exec("INSERT INTO role_permissions (RoleID, FormName, CanView) VALUES (@r, 'FrmUsers', 1), (@r, 'FrmRoles', 1)", new MySqlParameter("@r", plain));
+            int plain = (int)TestDb.Execute("INSERT INTO roles (RoleName) VALUES (@n)", new MySqlParameter("@n", name));
+            int system = (int)TestDb.Execute("INSERT INTO roles (RoleName, is_system) VALUES (@n, 1)", new MySqlParameter("@n", name + "-sys"));
+            int held = (int)TestDb.Execute("INSERT INTO roles (RoleName) VALUES (@n)", new MySqlParameter("@n", name + "-held"));
+            long user = TestDb.Execute("INSERT INTO users (UserName, RoleID) VALUES (@n, @r)", new MySqlParameter("@n", name), new MySqlParameter("@r", held));
+            TestDb.Execute("INSERT INTO role_permissions (RoleID, FormName, CanView) VALUES (@r, 'FrmUsers', 1), (@r, 'FrmRoles', 1)", new MySqlParameter("@r", plain));
             try
             {
                 var list = new Role();
@@ -263,7 +241,7 @@ namespace RalveDor.Tests
                 role.RoleName = name + "-b";
                 role.InheritsRoleID = system;
                 role.Update();
-                Assert.Equal(name + "-b", Scalar("SELECT RoleName FROM roles WHERE RoleID = @r", new MySqlParameter("@r", plain)));
+                Assert.Equal(name + "-b", TestDb.Scalar("SELECT RoleName FROM roles WHERE RoleID = @r", new MySqlParameter("@r", plain)));
                 var reread = new Role { RoleID = plain };
                 reread.Data_Get_WithID();
                 Assert.Equal(system, reread.InheritsRoleID);
@@ -274,14 +252,14 @@ namespace RalveDor.Tests
                 Assert.Equal("Role was not found.", Assert.Throws<InvalidOperationException>(() => new Role { RoleID = int.MaxValue }.Delete()).Message);
 
                 Assert.True(role.Delete());
-                Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM role_permissions WHERE RoleID = @r", new MySqlParameter("@r", plain))));
-                Assert.Equal(0L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM roles WHERE RoleID = @r", new MySqlParameter("@r", plain))));
+                Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM role_permissions WHERE RoleID = @r", new MySqlParameter("@r", plain))));
+                Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM roles WHERE RoleID = @r", new MySqlParameter("@r", plain))));
             }
             finally
             {
-                Exec("DELETE FROM users WHERE UserID = @u", new MySqlParameter("@u", user));
-                Exec("DELETE FROM role_permissions WHERE RoleID = @r", new MySqlParameter("@r", plain));
-                Exec("DELETE FROM roles WHERE RoleID IN (@a, @b, @c)", new MySqlParameter("@a", plain), new MySqlParameter("@b", system), new MySqlParameter("@c", held));
+                TestDb.Execute("DELETE FROM users WHERE UserID = @u", new MySqlParameter("@u", user));
+                TestDb.Execute("DELETE FROM role_permissions WHERE RoleID = @r", new MySqlParameter("@r", plain));
+                TestDb.Execute("DELETE FROM roles WHERE RoleID IN (@a, @b, @c)", new MySqlParameter("@a", plain), new MySqlParameter("@b", system), new MySqlParameter("@c", held));
             }
         }
 
@@ -296,7 +274,7 @@ namespace RalveDor.Tests
             TestDb.Apply();
             string g1 = Guid.NewGuid().ToString("N"), g2 = Guid.NewGuid().ToString("N");
             Assert.True(MelroliaSyncOutboxService.TryGetPendingCount(out int before));
-            Exec("INSERT INTO sync_queue (SyncGuid, EntityType, PayloadJson, SyncStatus) VALUES (@a, 'Invoice', '{}', 0), (@b, 'Voucher', '{}', 1)",
+            TestDb.Execute("INSERT INTO sync_queue (SyncGuid, EntityType, PayloadJson, SyncStatus) VALUES (@a, 'Invoice', '{}', 0), (@b, 'Voucher', '{}', 1)",
                 new MySqlParameter("@a", g1), new MySqlParameter("@b", g2));
             try
             {
@@ -310,11 +288,11 @@ namespace RalveDor.Tests
                 Assert.Equal(before + 1, MelroliaSyncSettings.PendingOutboxCount);
                 Assert.Equal("انتقال ترکیبی فعال است، اما اطلاعات اتصال برای ارسال کامل نشده است.", MelroliaSyncSettings.LastSyncErrorMessage);
                 Assert.Equal(SyncNetworkState.Offline, MelroliaSyncSettings.CurrentNetworkState);
-                Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT COUNT(*) FROM sync_queue WHERE SyncGuid = @g AND SyncStatus <> 2", new MySqlParameter("@g", g2))));
+                Assert.Equal(1L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM sync_queue WHERE SyncGuid = @g AND SyncStatus <> 2", new MySqlParameter("@g", g2))));
             }
             finally
             {
-                Exec("DELETE FROM sync_queue WHERE SyncGuid IN (@a, @b)", new MySqlParameter("@a", g1), new MySqlParameter("@b", g2));
+                TestDb.Execute("DELETE FROM sync_queue WHERE SyncGuid IN (@a, @b)", new MySqlParameter("@a", g1), new MySqlParameter("@b", g2));
             }
         }
 
@@ -335,7 +313,7 @@ namespace RalveDor.Tests
             string tag = Tag();
             const string insert = "INSERT INTO journalentryheader (FiscalYearID, JournalKindID, StatusCode, IsDeleted, Notes) VALUES " +
                 "(@y, 1, 'Draft', 0, @t), (@y, NULL, 'Pending', 0, @t), (@y, 1, 'Posted', 0, @t), (@y, 4, 'Draft', 0, @t), (@y, 1, 'Draft', 1, @t), (@o, 1, 'Draft', 0, @t)";
-            Exec(insert, new MySqlParameter("@y", year), new MySqlParameter("@o", year + 100000), new MySqlParameter("@t", tag));
+            TestDb.Execute(insert, new MySqlParameter("@y", year), new MySqlParameter("@o", year + 100000), new MySqlParameter("@t", tag));
             try
             {
                 var snapshot = new NotificationCenterService().Load(options);
@@ -351,7 +329,7 @@ namespace RalveDor.Tests
             }
             finally
             {
-                Exec("DELETE FROM journalentryheader WHERE Notes = @t", new MySqlParameter("@t", tag));
+                TestDb.Execute("DELETE FROM journalentryheader WHERE Notes = @t", new MySqlParameter("@t", tag));
             }
         }
 
