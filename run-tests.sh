@@ -13,6 +13,12 @@ if [ ${#need[@]} -gt 0 ]; then
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
 fi
 
+# Table names and aliases ignore case, as on the Windows servers the program is written for.
+conf=/etc/mysql/mariadb.conf.d/99-melrolia.cnf
+if ! grep -qs '^lower_case_table_names=1' "$conf"; then
+  printf '[mysqld]\nlower_case_table_names=1\n' > "$conf"
+  service mariadb restart >/dev/null
+fi
 mysqladmin ping >/dev/null 2>&1 || service mariadb start >/dev/null
 mysql < db/schema.sql
 

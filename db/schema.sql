@@ -1,5 +1,7 @@
 -- Schema shared by the desktop program (001_RalveDor) and the mobile gateway (002_MelroliaMobileGateway).
 -- Load as MariaDB root through the local socket: mysql < db/schema.sql
+-- The server runs with lower_case_table_names=1 (run-tests.sh sets it), as on the Windows servers the
+-- program is written for: the given SQL names tables and aliases in mixed case.
 -- It creates the database `melrolia` and the user melrolia/melrolia that both programs use on 127.0.0.1.
 CREATE DATABASE IF NOT EXISTS melrolia CHARACTER SET utf8mb4 COLLATE utf8mb4_unicode_ci;
 CREATE USER IF NOT EXISTS 'melrolia'@'127.0.0.1' IDENTIFIED BY 'melrolia';
@@ -1920,7 +1922,7 @@ CREATE TABLE IF NOT EXISTS price_update_runs (
 
 
 -- Stock transfer list and review (StoreTransfer.LoadTransfers / LoadTransferByID): transfer
--- headers, named through the stores as Warehouse and the sign-in users as Users.
+-- headers, named through the stores as Warehouse (its `Users` is the users table: names ignore case).
 CREATE TABLE IF NOT EXISTS StoreTransfer (
   TransferID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   TransferNo VARCHAR(50) NULL,
@@ -1941,7 +1943,6 @@ CREATE TABLE IF NOT EXISTS StoreTransfer (
   KEY ix_storetransfer_source (SourceStoreID, TransferDate)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE OR REPLACE VIEW Warehouse AS SELECT StoreID AS WarehouseID, StoreName AS WarehouseName FROM stores;
-CREATE OR REPLACE VIEW Users AS SELECT UserID, UserName, FullName FROM users;
 
 -- == Financial and operational reports (issue 12) ==
 -- Cash vouchers report (OpsCashReports.GetVouchersRegister / GetVouchersDetails): vouchers, their lines,
