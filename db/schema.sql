@@ -2125,11 +2125,18 @@ CREATE TABLE IF NOT EXISTS `role_assignment` (
   `TargetRoleID` INT NOT NULL,
   PRIMARY KEY (`AssigneeRoleID`, `TargetRoleID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+-- Payroll and the VAT history name their settings setting_key/setting_value; the permission revision
+-- (DaqiqPermissionRevision) names its row SettingKey/SettingValue: each key is unique in its own column.
 CREATE TABLE IF NOT EXISTS `app_settings` (
-  `setting_key` VARCHAR(100) NOT NULL,
+  `AppSettingID` INT NOT NULL AUTO_INCREMENT,
+  `setting_key` VARCHAR(100) NULL,
   `setting_value` TEXT NULL,
   `description` VARCHAR(255) NULL,
-  PRIMARY KEY (`setting_key`)
+  `SettingKey` VARCHAR(100) NULL,
+  `SettingValue` TEXT NULL,
+  PRIMARY KEY (`AppSettingID`),
+  UNIQUE KEY `uq_app_settings_setting_key` (`setting_key`),
+  UNIQUE KEY `uq_app_settings_SettingKey` (`SettingKey`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE TABLE IF NOT EXISTS `pay_payroll_matur` (
   `MaturID` INT NOT NULL AUTO_INCREMENT,

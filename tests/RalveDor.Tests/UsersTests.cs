@@ -68,6 +68,18 @@ namespace RalveDor.Tests
             }
         }
 
+        /// <summary>A permission change raises the shared revision every station reads, one step each time.</summary>
+        [Fact]
+        public void PermissionChangeRaisesTheSharedRevision()
+        {
+            TestDb.Apply();
+            long before = DaqiqPermissionRevision.TryRead();
+            Assert.True(before >= 0);
+            PermissionService.InvalidateCache();
+            PermissionService.InvalidateCache();
+            Assert.Equal(before + 2, DaqiqPermissionRevision.TryRead());
+        }
+
         /// <summary>Without flag columns to compare, the summary says the difference could not be worked out.</summary>
         [Fact]
         public void SummaryWithoutFlagColumnsIsUndetermined()
