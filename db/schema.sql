@@ -787,22 +787,24 @@ CREATE TABLE IF NOT EXISTS invoice_serials (
   KEY ix_invoice_serials_invoice (ID)
 );
 
--- Serial movements: m_type is SerialMoveType, m_key the document (invoice, transfer, count).
-CREATE TABLE IF NOT EXISTS inventory_transactions_serials (
-  ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
-  serial_id BIGINT NOT NULL,
-  m_type INT NOT NULL,
-  Store_cs_id INT NULL,
-  Store_cs_id_to INT NULL,
-  Status_from INT NULL,
-  Status_to INT NULL,
-  m_key INT NOT NULL,
-  User_ID INT NULL,
-  center_id INT NULL,
-  m_cmnt VARCHAR(500) NULL,
-  m_Date DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
-  KEY ix_its_key (m_key, m_type)
-);
+-- Serial movements: m_type is SerialMoveType, m_key the document (invoice, transfer, count); a
+-- count-balancing movement carries no document key.
+CREATE TABLE IF NOT EXISTS `inventory_transactions_serials` (
+  `ID` BIGINT NOT NULL AUTO_INCREMENT,
+  `serial_id` BIGINT NOT NULL,
+  `m_type` INT NOT NULL,
+  `Store_cs_id` INT NULL,
+  `Store_cs_id_to` INT NULL,
+  `Status_from` INT NULL,
+  `Status_to` INT NULL,
+  `m_key` INT NULL,
+  `User_ID` INT NULL,
+  `center_id` INT NULL,
+  `m_cmnt` VARCHAR(500) NULL,
+  `m_Date` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  PRIMARY KEY (`ID`),
+  KEY `ix_its_key` (`m_key`,`m_type`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 -- Letters of credit (LC-yyyy-MM-nnn) and their goods.
 CREATE TABLE IF NOT EXISTS letters_of_credit (
@@ -924,22 +926,22 @@ CREATE TABLE IF NOT EXISTS `depreciationruns` (
 CREATE TABLE IF NOT EXISTS `ount_contracts` (
   `ContractID` INT NOT NULL AUTO_INCREMENT,
   `ActivityCode` VARCHAR(255) NULL,
-  `AdvancePercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `AdvanceRecoveryPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `AdvancePercent` DECIMAL(18,4) NULL,
+  `AdvanceRecoveryPercent` DECIMAL(18,4) NULL,
   `ApprovedAt` DATETIME NULL,
   `ApprovedBy` INT NULL,
   `CenterID` INT NULL,
   `ContractDate` DATETIME NULL,
-  `ContractNo` INT NULL,
+  `ContractNo` VARCHAR(50) NULL,
   `ContractSeq` INT NULL,
-  `CostPlusPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CostPlusPercent` DECIMAL(18,4) NULL,
   `CreatedBy` INT NULL,
   `CurrencyID` INT NULL,
   `CurrentValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `CurrentValueBC` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `CustomFieldsJson` DATETIME NULL,
+  `CustomFieldsJson` LONGTEXT NULL,
   `DerivedState` VARCHAR(255) NULL,
-  `Direction` DATETIME NULL,
+  `Direction` TINYINT UNSIGNED NULL,
   `DraftCode` VARCHAR(255) NULL,
   `EndDate` DATETIME NULL,
   `ExchangeRate` DECIMAL(18,4) NOT NULL DEFAULT 0,
@@ -947,7 +949,7 @@ CREATE TABLE IF NOT EXISTS `ount_contracts` (
   `FinalAcceptanceDate` DATETIME NULL,
   `HandoverDate` DATETIME NULL,
   `IsEnded` TINYINT(1) NOT NULL DEFAULT 0,
-  `MaintenanceProvisionPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `MaintenanceProvisionPercent` DECIMAL(18,4) NULL,
   `Notes` TEXT NULL,
   `NumberScope` VARCHAR(255) NULL,
   `OriginalValue` DECIMAL(18,4) NOT NULL DEFAULT 0,
@@ -961,28 +963,29 @@ CREATE TABLE IF NOT EXISTS `ount_contracts` (
   `PartyPhone` VARCHAR(255) NULL,
   `PartyRepresentative` VARCHAR(255) NULL,
   `PartyTitle` VARCHAR(255) NULL,
-  `PenaltyCapPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `PenaltyPerDay` VARCHAR(255) NULL,
-  `PricingMode` VARCHAR(255) NULL,
-  `RecognitionMode` VARCHAR(255) NULL,
+  `PenaltyCapPercent` DECIMAL(18,4) NULL,
+  `PenaltyPerDay` DECIMAL(18,4) NULL,
+  `PricingMode` TINYINT UNSIGNED NULL,
+  `RecognitionMode` TINYINT UNSIGNED NULL,
   `RenewedFromContractID` INT NULL,
-  `RetentionPercent` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `RetentionRelease` VARCHAR(255) NULL,
-  `RowVer` VARCHAR(255) NULL,
+  `RetentionPercent` DECIMAL(18,4) NULL,
+  `RetentionRelease` TINYINT UNSIGNED NULL,
+  `RowVer` INT NOT NULL DEFAULT 0,
   `SignedDate` DATETIME NULL,
   `SiteAddress` TEXT NULL,
   `SiteName` VARCHAR(255) NULL,
   `StartDate` DATETIME NULL,
-  `Status` VARCHAR(32) NULL,
+  `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0,
   `TemplateID` INT NULL,
   `TerminatedAt` DATETIME NULL,
-  `TerminationReason` DATETIME NULL,
+  `TerminationReason` VARCHAR(500) NULL,
   `Title` VARCHAR(255) NULL,
   `UpdatedAt` DATETIME NULL,
-  `UpdatedBy` DATETIME NULL,
-  `ValueIncludesTax` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `UpdatedBy` INT NULL,
+  `ValueIncludesTax` TINYINT(1) NULL,
   `WarrantyMonths` INT NULL,
-  `WarrantyStartTrigger` VARCHAR(255) NULL,
+  `WarrantyStartTrigger` TINYINT UNSIGNED NULL,
+  `CreatedAt` DATETIME DEFAULT CURRENT_TIMESTAMP,
   PRIMARY KEY (`ContractID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
@@ -1021,7 +1024,7 @@ CREATE TABLE IF NOT EXISTS `ount_contractmilestones` (
   `RegHeadID` INT NULL,
   `SanadID` INT NULL,
   `SeqNo` INT NULL,
-  `Status` VARCHAR(32) NULL,
+  `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0,
   `SupersededByAmendmentID` INT NULL,
   `Title` VARCHAR(255) NULL,
   `TriggerType` INT NULL,
@@ -1072,14 +1075,14 @@ CREATE TABLE IF NOT EXISTS `ount_contracttexts` (
 CREATE TABLE IF NOT EXISTS `lease_contracts` (
   `id` INT NOT NULL AUTO_INCREMENT,
   `approved_by` INT NULL,
-  `contract_no` INT NULL,
-  `cost_center_id` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `contract_no` VARCHAR(32) NULL,
+  `cost_center_id` INT NULL,
   `created_at` DATETIME NULL,
   `created_by` INT NULL,
   `end_date` DATETIME NULL,
   `initial_liability` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `lease_parameters_json` DATETIME NULL,
-  `lease_type` INT NULL,
+  `lease_parameters_json` LONGTEXT NULL,
+  `lease_type` VARCHAR(20) NULL,
   `lessor_account_id` INT NULL,
   `notes` TEXT NULL,
   `recognized_at` DATETIME NULL,
@@ -1105,7 +1108,7 @@ CREATE TABLE IF NOT EXISTS `pay_payroll` (
   `PayrollID` INT NOT NULL AUTO_INCREMENT,
   `AccountID` INT NULL,
   `AmountSalaries` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `CostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CostCenterID` INT NULL,
   `CreatedAt` DATETIME NULL,
   `Notes` TEXT NULL,
   `PayrollCode` VARCHAR(255) NULL,
@@ -1118,15 +1121,17 @@ CREATE TABLE IF NOT EXISTS `pay_payroll` (
   `TotalGross` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `UpdatedAt` DATETIME NULL,
   `UserID` INT NULL,
+  `ApprovedBy` INT NULL,
+  `ApprovedAt` DATETIME NULL,
   PRIMARY KEY (`PayrollID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 CREATE TABLE IF NOT EXISTS `pay_payroll_lines` (
   `LineID` INT NOT NULL AUTO_INCREMENT,
   `AccountID` INT NULL,
-  `Credit` VARCHAR(255) NULL,
-  `Debit` VARCHAR(255) NULL,
-  `Description` DATETIME NULL,
+  `Credit` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Debit` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Description` VARCHAR(255) NULL,
   `LineNo` INT NULL,
   `Notes` TEXT NULL,
   `PayrollID` INT NULL,
@@ -1216,29 +1221,29 @@ CREATE TABLE IF NOT EXISTS `finished_goods_production_order_line` (
   PRIMARY KEY (`LineID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- Concrete orders (ConcreteOrderService): concrete_order_id is the key read back with LAST_INSERT_ID.
 CREATE TABLE IF NOT EXISTS `concrete_order` (
-  `OrderID` INT NOT NULL AUTO_INCREMENT,
   `assigned_pump_vehicle_id` INT NULL,
-  `concrete_order_id` INT NULL,
-  `contact_person` DATETIME NULL,
-  `contact_phone` VARCHAR(255) NULL,
+  `concrete_order_id` BIGINT NOT NULL AUTO_INCREMENT,
+  `contact_person` VARCHAR(100) NULL,
+  `contact_phone` VARCHAR(50) NULL,
   `created_at` DATETIME NULL,
   `created_by_user_id` INT NULL,
   `customer_account_id` INT NULL,
   `delivered_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `mix_design_id` INT NULL,
   `mix_version_id` INT NULL,
-  `notes` TEXT NULL,
-  `order_code` VARCHAR(255) NULL,
-  `order_date` DATETIME NULL,
+  `notes` VARCHAR(500) NULL,
+  `order_code` VARCHAR(30) NULL,
+  `order_date` DATE NULL,
   `price_per_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `project_id` INT NULL,
-  `pump_required` VARCHAR(255) NULL,
-  `site_location` DATETIME NULL,
-  `slump_required` VARCHAR(255) NULL,
-  `status` VARCHAR(32) NULL,
+  `pump_required` TINYINT(1) NOT NULL DEFAULT 0,
+  `site_location` VARCHAR(250) NULL,
+  `slump_required` DECIMAL(18,4) NULL,
+  `status` VARCHAR(20) NULL,
   `total_requested_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  PRIMARY KEY (`OrderID`)
+  PRIMARY KEY (`concrete_order_id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 CREATE TABLE IF NOT EXISTS `concrete_mix_design` (
@@ -1249,97 +1254,101 @@ CREATE TABLE IF NOT EXISTS `concrete_mix_design` (
   PRIMARY KEY (`MixDesignID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- Concrete dispatches (ConcreteDispatchService): dispatch_id is the key the service reads.
 CREATE TABLE IF NOT EXISTS `concrete_dispatches` (
-  `DispatchID` INT NOT NULL AUTO_INCREMENT,
+  `dispatch_id` BIGINT NOT NULL AUTO_INCREMENT,
   `arrival_time` DATETIME NULL,
   `created_by_user_id` INT NULL,
-  `dispatch_code` VARCHAR(255) NULL,
+  `dispatch_code` VARCHAR(30) NULL,
   `dispatch_time` DATETIME NULL,
   `driver_id` INT NULL,
   `loaded_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `notes` TEXT NULL,
-  `order_id` INT NULL,
+  `notes` VARCHAR(1000) NULL,
+  `order_id` BIGINT NULL,
   `pouring_end_time` DATETIME NULL,
   `pouring_start_time` DATETIME NULL,
   `return_qty_m3` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `return_reason` DATETIME NULL,
-  `slump_measured` VARCHAR(255) NULL,
+  `return_reason` VARCHAR(500) NULL,
+  `slump_measured` DECIMAL(18,4) NULL,
   `status` VARCHAR(32) NULL,
-  `ticket_number` INT NULL,
-  `vehicle_code` VARCHAR(255) NULL,
+  `ticket_number` VARCHAR(50) NULL,
   `vehicle_id` INT NULL,
-  `vehicle_plate` VARCHAR(255) NULL,
-  `vehicle_type` INT NULL,
-  `water_added_liters` VARCHAR(255) NULL,
-  PRIMARY KEY (`DispatchID`)
+  `water_added_liters` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `voided_at_utc` DATETIME NULL,
+  PRIMARY KEY (`dispatch_id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- Concrete lab tests (ConcreteLabTestService): test_id is the key the service reads back with
+-- LAST_INSERT_ID, and the day's count of created_at numbers the codes.
 CREATE TABLE IF NOT EXISTS `tbl_workshop_lab_tests` (
-  `TestID` INT NOT NULL AUTO_INCREMENT,
-  `age_days` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `break_force_kn` VARCHAR(255) NULL,
+  `age_days` INT NOT NULL DEFAULT 28,
+  `break_force_kn` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `client_name` VARCHAR(255) NULL,
-  `compressive_mpa` VARCHAR(255) NULL,
-  `created_at` DATETIME NULL,
-  `cube_number` INT NULL,
-  `dispatch_id` INT NULL,
+  `compressive_mpa` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `created_at` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  `cube_number` VARCHAR(50) NULL,
+  `dispatch_id` BIGINT NULL,
   `dispatch_number` INT NULL,
   `is_passed` TINYINT(1) NOT NULL DEFAULT 0,
-  `notes` TEXT NULL,
+  `notes` VARCHAR(500) NULL,
   `order_id` INT NULL,
   `order_number` INT NULL,
-  `required_mpa` VARCHAR(255) NULL,
-  `sample_date` DATETIME NULL,
-  `sampled_by` INT NULL,
-  `slump_cm` VARCHAR(255) NULL,
-  `temp_c` VARCHAR(255) NULL,
-  `test_code` VARCHAR(255) NULL,
-  `test_id` INT NULL,
+  `required_mpa` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `sample_date` DATE NULL,
+  `sampled_by` VARCHAR(100) NULL,
+  `slump_cm` DECIMAL(18,4) NULL,
+  `temp_c` DECIMAL(18,4) NULL,
+  `test_code` VARCHAR(30) NULL,
+  `test_id` BIGINT NOT NULL AUTO_INCREMENT,
   `tested_by_user_id` INT NULL,
-  PRIMARY KEY (`TestID`)
+  PRIMARY KEY (`test_id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- The vehicle holds the default expense account and cost centre of its logs.
 CREATE TABLE IF NOT EXISTS `daqiq_vehicles` (
   `VehicleID` INT NOT NULL AUTO_INCREMENT,
   `Active` TINYINT(1) NOT NULL DEFAULT 0,
-  `MeterReading` VARCHAR(255) NULL,
-  `PlateNo` INT NULL,
+  `MeterReading` DECIMAL(18,4) NULL,
+  `PlateNo` VARCHAR(50) NULL,
   `VehicleCode` VARCHAR(255) NULL,
   `VehicleName` VARCHAR(255) NULL,
+  `ExpenseAccID` INT NOT NULL DEFAULT 0,
+  `CostCenterID` INT NOT NULL DEFAULT 0,
   PRIMARY KEY (`VehicleID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- Vehicle logs (VehicleLogService): VehicleLogID is the key read back with LAST_INSERT_ID.
 CREATE TABLE IF NOT EXISTS `daqiq_vehicle_logs` (
-  `LogID` INT NOT NULL AUTO_INCREMENT,
   `Active` TINYINT(1) NOT NULL DEFAULT 0,
-  `CostCenterID` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `CostCenterID` INT NULL,
   `CreateUserID` INT NULL,
   `ExpenseAccID` INT NULL,
-  `LogDate` DATETIME NULL,
-  `LogType` INT NULL,
-  `Notes` TEXT NULL,
-  `OdometerReading` VARCHAR(255) NULL,
+  `LogDate` DATE NULL,
+  `LogType` VARCHAR(30) NULL,
+  `Notes` VARCHAR(500) NULL,
+  `OdometerReading` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `PaidAccID` INT NULL,
   `PlateNo` INT NULL,
   `QtyLiters` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `RegHeadId` INT NULL,
+  `RegHeadId` INT NOT NULL DEFAULT 0,
   `TotalCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `VehicleCode` VARCHAR(255) NULL,
   `VehicleID` INT NULL,
-  `VehicleLogID` INT NULL,
+  `VehicleLogID` BIGINT NOT NULL AUTO_INCREMENT,
   `VehicleName` VARCHAR(255) NULL,
-  PRIMARY KEY (`LogID`)
+  PRIMARY KEY (`VehicleLogID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- Workshop workers (WorkshopWorkerService): worker_id is the key read back with LAST_INSERT_ID;
+-- the repair orders join the table by WorkerID/WorkerName, generated copies of worker_id and
+-- display_name.
 CREATE TABLE IF NOT EXISTS `workshop_workers` (
-  `WorkerID` INT NOT NULL AUTO_INCREMENT,
-  `WorkerName` VARCHAR(255) NULL,
   `created_by` INT NULL,
   `daily_rate` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `display_name` VARCHAR(255) NULL,
-  `is_active` TINYINT(1) NOT NULL DEFAULT 0,
+  `display_name` VARCHAR(150) NULL,
+  `is_active` TINYINT(1) NOT NULL DEFAULT 1,
   `is_driver` TINYINT(1) NOT NULL DEFAULT 0,
-  `national_id` INT NULL,
+  `national_id` VARCHAR(50) NULL,
   `notes` TEXT NULL,
   `phone` VARCHAR(255) NULL,
   `pin_hash` VARCHAR(255) NULL,
@@ -1348,11 +1357,15 @@ CREATE TABLE IF NOT EXISTS `workshop_workers` (
   `user_id` INT NULL,
   `username` VARCHAR(255) NULL,
   `wage_account_id` INT NULL,
-  `worker_code` VARCHAR(255) NULL,
-  `worker_id` INT NULL,
-  PRIMARY KEY (`WorkerID`)
+  `worker_code` VARCHAR(30) NULL,
+  `worker_id` INT NOT NULL AUTO_INCREMENT,
+  `WorkerID` INT AS (`worker_id`) VIRTUAL,
+  `WorkerName` VARCHAR(150) AS (`display_name`) VIRTUAL,
+  PRIMARY KEY (`worker_id`),
+  UNIQUE KEY `ux_workshop_workers_code` (`worker_code`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
+-- WorkerName comes from the worker a repair order joins, not from a column of its own.
 CREATE TABLE IF NOT EXISTS `workshop_repair_orders` (
   `RepairOrderID` INT NOT NULL AUTO_INCREMENT,
   `AssignedWorkerID` INT NULL,
@@ -1361,22 +1374,22 @@ CREATE TABLE IF NOT EXISTS `workshop_repair_orders` (
   `CustomerDueAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `FinishedDate` DATETIME NULL,
   `IsUnderWarranty` TINYINT(1) NOT NULL DEFAULT 0,
-  `ItemDescription` DATETIME NULL,
+  `ItemDescription` VARCHAR(500) NULL,
   `Notes` TEXT NULL,
-  `OrderCode` VARCHAR(255) NULL,
+  `OrderCode` VARCHAR(30) NULL,
   `OrderDate` DATETIME NULL,
   `RegHeadID` INT NULL,
-  `SerialNo` INT NULL,
-  `Status` VARCHAR(32) NULL,
-  `StoreID` INT NULL,
+  `SerialNo` VARCHAR(200) NULL,
+  `Status` VARCHAR(32) NOT NULL DEFAULT 'Received',
+  `StoreID` INT NOT NULL DEFAULT 1,
   `TotalAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `TotalLaborCharge` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `TotalLaborHours` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `TotalPartsCost` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `TotalPartsSale` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `WarrantyCoveredAmount` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  `WarrantyPolicy` VARCHAR(255) NULL,
-  `WorkerName` VARCHAR(255) NULL,
+  `WarrantyPolicy` VARCHAR(500) NULL,
+  `InvoiceID` BIGINT NULL,
   PRIMARY KEY (`RepairOrderID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
@@ -1397,8 +1410,8 @@ CREATE TABLE IF NOT EXISTS `workshop_repair_parts` (
 
 CREATE TABLE IF NOT EXISTS `workshop_repair_labor` (
   `LaborID` INT NOT NULL AUTO_INCREMENT,
-  `CustomerCharge` VARCHAR(255) NULL,
-  `Description` DATETIME NULL,
+  `CustomerCharge` DECIMAL(18,4) NOT NULL DEFAULT 0,
+  `Description` VARCHAR(500) NULL,
   `HourlyRate` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `Hours` DECIMAL(18,4) NOT NULL DEFAULT 0,
   `IsWarrantyCovered` TINYINT(1) NOT NULL DEFAULT 0,
@@ -1873,12 +1886,11 @@ CREATE TABLE IF NOT EXISTS `purchase_order_tracking` (
 -- == Inventory and items (issue 11) ==
 -- Serial numbers (MelroliaSerialService): available serials are listed oldest inbound first,
 -- a revived serial clears its warranty due date, one serial number per item unit (a repeat is
--- refused with error 1062), and a count-balancing movement carries no document key.
+-- refused with error 1062).
 ALTER TABLE item_serials
   ADD COLUMN IF NOT EXISTS Inbound_date DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
   ADD COLUMN IF NOT EXISTS warranty_due_date DATETIME NULL;
 CREATE UNIQUE INDEX IF NOT EXISTS ux_item_serials_unit_no ON item_serials (item_unit_id, serial_no);
-ALTER TABLE inventory_transactions_serials MODIFY COLUMN m_key INT NULL;
 
 -- Bulk price update (BulkPriceUpdateService): items with their units' prices, categories, runs.
 ALTER TABLE items
@@ -2018,8 +2030,7 @@ CREATE TABLE IF NOT EXISTS tblAccount (
 
 
 -- == Fixed assets, contracts, leases, projects and payroll (issue 13) ==
--- Leases (LeaseService): the lessor and cost centre names it joins, and the columns area C typed
--- from another use (the number is LSC-yyyy-nnnn, the type FINANCE, the parameters JSON, no cost centre NULL).
+-- Leases (LeaseService): the lessor and cost centre names it joins.
 ALTER TABLE accounts ADD COLUMN IF NOT EXISTS `id` INT NULL, ADD COLUMN IF NOT EXISTS `code` VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS `name` VARCHAR(300) NULL, ADD COLUMN IF NOT EXISTS `type_id` INT NULL,
   ADD COLUMN IF NOT EXISTS `account_type` INT NULL, ADD COLUMN IF NOT EXISTS `is_active` TINYINT(1) NOT NULL DEFAULT 1;
@@ -2034,12 +2045,9 @@ CREATE TABLE IF NOT EXISTS `posting_accounts` (
   `account_type` INT NULL,
   PRIMARY KEY (`id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
-ALTER TABLE lease_contracts MODIFY COLUMN `contract_no` VARCHAR(32) NULL, MODIFY COLUMN `lease_type` VARCHAR(20) NULL,
-  MODIFY COLUMN `lease_parameters_json` LONGTEXT NULL, MODIFY COLUMN `cost_center_id` INT NULL;
 
 -- Contracts register (ContractRepository.QueryRegister, InsertHeader): the party/project accounts,
--- currencies and status names it joins; the header's byte codes, optional percents, JSON and row
--- version as the repository writes them.
+-- currencies and status names it joins.
 CREATE TABLE IF NOT EXISTS `acc_head` (
   `ID` INT NOT NULL AUTO_INCREMENT,
   `AccNo` VARCHAR(50) NULL,
@@ -2062,25 +2070,13 @@ CREATE TABLE IF NOT EXISTS `ous_statements_code` (
   `Descr` VARCHAR(100) NULL,
   PRIMARY KEY (`ID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
-ALTER TABLE ount_contracts ADD COLUMN IF NOT EXISTS `CreatedAt` DATETIME NULL DEFAULT CURRENT_TIMESTAMP,
-  MODIFY COLUMN `ContractNo` VARCHAR(50) NULL, MODIFY COLUMN `Direction` TINYINT UNSIGNED NULL,
-  MODIFY COLUMN `RecognitionMode` TINYINT UNSIGNED NULL, MODIFY COLUMN `PricingMode` TINYINT UNSIGNED NULL,
-  MODIFY COLUMN `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0, MODIFY COLUMN `RetentionRelease` TINYINT UNSIGNED NULL,
-  MODIFY COLUMN `WarrantyStartTrigger` TINYINT UNSIGNED NULL, MODIFY COLUMN `ValueIncludesTax` TINYINT(1) NULL,
-  MODIFY COLUMN `CustomFieldsJson` LONGTEXT NULL, MODIFY COLUMN `TerminationReason` VARCHAR(500) NULL,
-  MODIFY COLUMN `UpdatedBy` INT NULL, MODIFY COLUMN `RowVer` INT NOT NULL DEFAULT 0,
-  MODIFY COLUMN `PenaltyPerDay` DECIMAL(18,4) NULL, MODIFY COLUMN `PenaltyCapPercent` DECIMAL(18,4) NULL,
-  MODIFY COLUMN `CostPlusPercent` DECIMAL(18,4) NULL, MODIFY COLUMN `AdvancePercent` DECIMAL(18,4) NULL,
-  MODIFY COLUMN `AdvanceRecoveryPercent` DECIMAL(18,4) NULL, MODIFY COLUMN `RetentionPercent` DECIMAL(18,4) NULL,
-  MODIFY COLUMN `MaintenanceProvisionPercent` DECIMAL(18,4) NULL;
-ALTER TABLE ount_contractmilestones MODIFY COLUMN `Status` TINYINT UNSIGNED NOT NULL DEFAULT 0;
 
 -- Project operations (ProjectProfileService.IsProjectCenter, asked before each operation's preview).
 -- costcenter is created under issue 9's heading; this reads its centertype too.
 ALTER TABLE costcenter ADD COLUMN IF NOT EXISTS `centertype` VARCHAR(20) NULL;
 
 -- Payroll (PayrollService, PayrollSettingsService): workers, the payable account, who may save and
--- approve a run, its due payments; line text and amounts are text and money, not a date.
+-- approve a run, its due payments.
 CREATE TABLE IF NOT EXISTS `wp_worker` (
   `WorkerID` INT NOT NULL AUTO_INCREMENT,
   `WorkerCode` VARCHAR(50) NULL,
@@ -2150,10 +2146,6 @@ CREATE TABLE IF NOT EXISTS `pay_payroll_matur` (
   `PaidDate` DATE NULL,
   PRIMARY KEY (`MaturID`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
-ALTER TABLE pay_payroll ADD COLUMN IF NOT EXISTS `ApprovedBy` INT NULL, ADD COLUMN IF NOT EXISTS `ApprovedAt` DATETIME NULL,
-  MODIFY COLUMN `CostCenterID` INT NULL;
-ALTER TABLE pay_payroll_lines MODIFY COLUMN `Description` VARCHAR(255) NULL, MODIFY COLUMN `Debit` DECIMAL(18,4) NOT NULL DEFAULT 0,
-  MODIFY COLUMN `Credit` DECIMAL(18,4) NOT NULL DEFAULT 0;
 
 
 -- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy (issue 14) ==
@@ -2283,27 +2275,7 @@ CREATE TABLE IF NOT EXISTS RestaurantMenuItems (
 );
 
 
--- Concrete lab tests (ConcreteLabTestService): test_id is the key the service reads back
--- with LAST_INSERT_ID, the day's count of created_at numbers the codes, and the columns take
--- the types the service binds.
-ALTER TABLE tbl_workshop_lab_tests DROP COLUMN IF EXISTS TestID;
-ALTER TABLE tbl_workshop_lab_tests
-  MODIFY COLUMN test_id BIGINT NOT NULL AUTO_INCREMENT,
-  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_lab_tests_id (test_id);
-ALTER TABLE tbl_workshop_lab_tests
-  MODIFY COLUMN test_code VARCHAR(30) NULL,
-  MODIFY COLUMN dispatch_id BIGINT NULL,
-  MODIFY COLUMN sample_date DATE NULL,
-  MODIFY COLUMN sampled_by VARCHAR(100) NULL,
-  MODIFY COLUMN cube_number VARCHAR(50) NULL,
-  MODIFY COLUMN slump_cm DECIMAL(18,4) NULL,
-  MODIFY COLUMN temp_c DECIMAL(18,4) NULL,
-  MODIFY COLUMN age_days INT NOT NULL DEFAULT 28,
-  MODIFY COLUMN break_force_kn DECIMAL(18,4) NOT NULL DEFAULT 0,
-  MODIFY COLUMN compressive_mpa DECIMAL(18,4) NOT NULL DEFAULT 0,
-  MODIFY COLUMN required_mpa DECIMAL(18,4) NOT NULL DEFAULT 0,
-  MODIFY COLUMN notes VARCHAR(500) NULL,
-  MODIFY COLUMN created_at DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP;
+-- Concrete lab tests (ConcreteLabTestService): the orders, dispatches and users its list joins.
 CREATE TABLE IF NOT EXISTS tbl_workshop_orders (
   order_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   order_number VARCHAR(50) NULL,
@@ -2320,22 +2292,7 @@ CREATE TABLE IF NOT EXISTS tbl_users (
   user_id INT NOT NULL PRIMARY KEY,
   user_name VARCHAR(100) NULL
 );
--- Concrete orders (ConcreteOrderService): concrete_order_id is the key read back with
--- LAST_INSERT_ID; an order with deliveries keeps its customer, mix and price.
-ALTER TABLE concrete_order DROP COLUMN IF EXISTS OrderID;
-ALTER TABLE concrete_order
-  MODIFY COLUMN concrete_order_id BIGINT NOT NULL AUTO_INCREMENT,
-  ADD UNIQUE KEY IF NOT EXISTS ux_concrete_order_id (concrete_order_id);
-ALTER TABLE concrete_order
-  MODIFY COLUMN order_code VARCHAR(30) NULL,
-  MODIFY COLUMN order_date DATE NULL,
-  MODIFY COLUMN site_location VARCHAR(250) NULL,
-  MODIFY COLUMN contact_person VARCHAR(100) NULL,
-  MODIFY COLUMN contact_phone VARCHAR(50) NULL,
-  MODIFY COLUMN slump_required DECIMAL(18,4) NULL,
-  MODIFY COLUMN pump_required TINYINT(1) NOT NULL DEFAULT 0,
-  MODIFY COLUMN status VARCHAR(20) NULL,
-  MODIFY COLUMN notes VARCHAR(500) NULL;
+-- Concrete orders (ConcreteOrderService): an order with deliveries keeps its customer, mix and price.
 CREATE TABLE IF NOT EXISTS concrete_delivery (
   concrete_delivery_id BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   concrete_order_id BIGINT NOT NULL,
@@ -2346,25 +2303,8 @@ CREATE TABLE IF NOT EXISTS concrete_delivery (
   price_per_m3 DECIMAL(18,4) NOT NULL DEFAULT 0,
   KEY ix_concrete_delivery_order (concrete_order_id)
 );
--- Concrete dispatches (ConcreteDispatchService): dispatch_id is the key the service reads;
--- the vehicle's code, plate and type come from concrete_vehicles, not from the dispatch.
-ALTER TABLE concrete_dispatches
-  DROP COLUMN IF EXISTS DispatchID,
-  DROP COLUMN IF EXISTS vehicle_code,
-  DROP COLUMN IF EXISTS vehicle_plate,
-  DROP COLUMN IF EXISTS vehicle_type;
-ALTER TABLE concrete_dispatches
-  ADD COLUMN IF NOT EXISTS dispatch_id BIGINT NOT NULL AUTO_INCREMENT FIRST,
-  ADD UNIQUE KEY IF NOT EXISTS ux_concrete_dispatches_id (dispatch_id);
-ALTER TABLE concrete_dispatches
-  MODIFY COLUMN dispatch_code VARCHAR(30) NULL,
-  MODIFY COLUMN order_id BIGINT NULL,
-  MODIFY COLUMN ticket_number VARCHAR(50) NULL,
-  MODIFY COLUMN notes VARCHAR(1000) NULL,
-  MODIFY COLUMN slump_measured DECIMAL(18,4) NULL,
-  MODIFY COLUMN water_added_liters DECIMAL(18,4) NOT NULL DEFAULT 0,
-  MODIFY COLUMN return_reason VARCHAR(500) NULL,
-  ADD COLUMN IF NOT EXISTS voided_at_utc DATETIME NULL;
+-- Concrete dispatches (ConcreteDispatchService): the vehicle's code, plate and type come from
+-- concrete_vehicles, not from the dispatch.
 CREATE TABLE IF NOT EXISTS concrete_products (
   product_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   product_name VARCHAR(200) NULL
@@ -2412,67 +2352,20 @@ CREATE TABLE IF NOT EXISTS vehicles (
   updated_at DATETIME NULL ON UPDATE CURRENT_TIMESTAMP,
   UNIQUE KEY ux_vehicles_code (vehicle_code)
 );
--- Vehicles and their logs (VehicleLogService): VehicleLogID is the key read back with
--- LAST_INSERT_ID; the vehicle holds the default expense account and cost centre.
-ALTER TABLE daqiq_vehicles
-  ADD COLUMN IF NOT EXISTS ExpenseAccID INT NOT NULL DEFAULT 0,
-  ADD COLUMN IF NOT EXISTS CostCenterID INT NOT NULL DEFAULT 0,
-  MODIFY COLUMN PlateNo VARCHAR(50) NULL,
-  MODIFY COLUMN MeterReading DECIMAL(18,4) NULL;
-ALTER TABLE daqiq_vehicle_logs DROP COLUMN IF EXISTS LogID;
-ALTER TABLE daqiq_vehicle_logs
-  MODIFY COLUMN VehicleLogID BIGINT NOT NULL AUTO_INCREMENT,
-  ADD UNIQUE KEY IF NOT EXISTS ux_daqiq_vehicle_logs_id (VehicleLogID);
-ALTER TABLE daqiq_vehicle_logs
-  MODIFY COLUMN LogType VARCHAR(30) NULL,
-  MODIFY COLUMN LogDate DATE NULL,
-  MODIFY COLUMN OdometerReading DECIMAL(18,4) NOT NULL DEFAULT 0,
-  MODIFY COLUMN CostCenterID INT NULL,
-  MODIFY COLUMN PaidAccID INT NULL,
-  MODIFY COLUMN RegHeadId INT NOT NULL DEFAULT 0,
-  MODIFY COLUMN Notes VARCHAR(500) NULL;
+-- Vehicle logs (VehicleLogService): the accounts a log is paid from.
 CREATE TABLE IF NOT EXISTS sub_accs (
   SubAccId INT NOT NULL PRIMARY KEY,
   AccCode VARCHAR(50) NULL,
   AccName VARCHAR(200) NULL
 );
--- Workshop workers (WorkshopWorkerService): worker_id is the key read back with
--- LAST_INSERT_ID; the list joins users by user_id and accounts by id/name, which those
--- tables carry as generated copies of UserID, AccountID and AccountName.
--- The repair orders join the same table by WorkerID/WorkerName: generated copies of
--- worker_id and display_name.
-ALTER TABLE workshop_workers DROP COLUMN IF EXISTS WorkerID, DROP COLUMN IF EXISTS WorkerName;
-ALTER TABLE workshop_workers
-  MODIFY COLUMN worker_id INT NOT NULL AUTO_INCREMENT,
-  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_id (worker_id);
-ALTER TABLE workshop_workers
-  ADD COLUMN IF NOT EXISTS WorkerID INT AS (worker_id) VIRTUAL,
-  ADD COLUMN IF NOT EXISTS WorkerName VARCHAR(150) AS (display_name) VIRTUAL;
-ALTER TABLE workshop_workers
-  MODIFY COLUMN worker_code VARCHAR(30) NULL,
-  MODIFY COLUMN display_name VARCHAR(150) NULL,
-  MODIFY COLUMN national_id VARCHAR(50) NULL,
-  MODIFY COLUMN is_active TINYINT(1) NOT NULL DEFAULT 1,
-  ADD UNIQUE KEY IF NOT EXISTS ux_workshop_workers_code (worker_code);
+-- Workshop workers (WorkshopWorkerService): the list joins users by user_id and accounts by
+-- id/name, which those tables carry as generated copies of UserID, AccountID and AccountName.
 ALTER TABLE users ADD COLUMN IF NOT EXISTS user_id INT AS (UserID) VIRTUAL;
 ALTER TABLE accounts
   ADD COLUMN IF NOT EXISTS id INT AS (AccountID) VIRTUAL,
   ADD COLUMN IF NOT EXISTS name VARCHAR(300) AS (AccountName) VIRTUAL;
 -- Workshop repair orders (WorkshopRepairOrderService): a new order is 'Received'; parts
 -- take their last cost from item_stock_balances and leave a stock movement.
--- WorkerName comes from the worker the order joins, not from a column of its own.
-ALTER TABLE workshop_repair_orders DROP COLUMN IF EXISTS WorkerName;
-ALTER TABLE workshop_repair_orders
-  MODIFY COLUMN ItemDescription VARCHAR(500) NULL,
-  MODIFY COLUMN SerialNo VARCHAR(200) NULL,
-  MODIFY COLUMN WarrantyPolicy VARCHAR(500) NULL,
-  MODIFY COLUMN Status VARCHAR(32) NOT NULL DEFAULT 'Received',
-  MODIFY COLUMN OrderCode VARCHAR(30) NULL,
-  MODIFY COLUMN StoreID INT NOT NULL DEFAULT 1,
-  ADD COLUMN IF NOT EXISTS InvoiceID BIGINT NULL;
-ALTER TABLE workshop_repair_labor
-  MODIFY COLUMN Description VARCHAR(500) NULL,
-  MODIFY COLUMN CustomerCharge DECIMAL(18,4) NOT NULL DEFAULT 0;
 CREATE TABLE IF NOT EXISTS item_stock_balances (
   BalanceID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   ItemUnitID INT NOT NULL,

@@ -352,8 +352,8 @@ namespace RalveDor.Classes
 
                 // This picks every pending slice up to and including the requested month, not only
                 // that month, so skipped months are caught up in one run. The parameter is the same
-                // year*12+month key as the SQL expression. For example, month 12 of year Y gives Y*12+12, which sorts below
-                // month 1 of year Y+1 at Y*12+13.
+                // year*12+month key as the SQL expression. For example, month 12 of year Y gives
+                // Y*12+12, which sorts below month 1 of year Y+1 at Y*12+13.
                 const string sql =
                     "SELECT s.amort_id, s.plan_id, s.seq_no, s.period_year, s.period_month, s.amount_bc, " +
                     "p.inv_id, p.inv_code, p.cus_id, p.acc_name " +
