@@ -66,7 +66,7 @@ namespace RalveDor.Classes
         public static bool IsCenterField(string fieldOrCaption)
         {
             string value = Normalize(fieldOrCaption);
-            return !string.IsNullOrWhiteSpace(value) && CenterTokens.Any(token => value.Contains(Normalize(token)));
+            return !string.IsNullOrWhiteSpace(value) && CenterTokens.Any(token => Normalize(token).Length > 0 && value.Contains(Normalize(token)));
         }
 
         public static HorzAlignment GetGridHorzAlignment(string fieldOrCaption)
