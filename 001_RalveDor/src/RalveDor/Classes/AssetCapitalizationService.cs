@@ -84,14 +84,14 @@ namespace RalveDor.Classes
 
         /// <summary>
         /// Returns the trimmed text after the first ordinal match of key, up to the next ASCII ';'
-        /// or the end of the text. An absent key gives an empty string.
+        /// or Arabic '؛', or the end of the text. An absent key gives an empty string.
         /// </summary>
         private static string Field(string text, string key)
         {
             int at = text.IndexOf(key, StringComparison.Ordinal);
             if (at < 0) return string.Empty;
             int start = at + key.Length;
-            int end = text.IndexOf(';', start);
+            int end = text.IndexOfAny(new[] { ';', '؛' }, start);
             if (end < 0) end = text.Length;
             return text.Substring(start, end - start).Trim();
         }
@@ -177,7 +177,7 @@ namespace RalveDor.Classes
             if (until.HasValue)
             {
                 // "< next day" includes every entry on the until date, whatever its time of day.
-                clauses.Add("rh.RegDate < @AssetToDate");
+                clauses.Add("rh.RegisterDate < @AssetToDate");
                 parameters.Add(new MySqlParameter("@AssetToDate",
                     MySqlDbType.DateTime)
                 { Value = until.Value.Date.AddDays(1) });
