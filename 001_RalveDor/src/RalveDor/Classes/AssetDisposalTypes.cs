@@ -217,7 +217,7 @@ namespace RalveDor.Classes
             if (at < 0) return null;
             int start = at + marker.Length;
             int end = start;
-            while (end < notes.Length && notes[end] != ';') end++;
+            while (end < notes.Length && notes[end] != ';' && notes[end] != '#') end++;
             return notes.Substring(start, end - start).Trim();
         }
 
