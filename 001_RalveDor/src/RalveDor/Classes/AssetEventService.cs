@@ -1373,7 +1373,7 @@ namespace RalveDor.Classes
 
                         using (var upd = new MySqlCommand(
                             "UPDATE fixed_asset_events SET CancelledOn=NOW(),CancelledBy=?UserID,"
-                            + " CancellationReason=?Reason,reversal_reg_head_id=?ReversalID WHERE EventID=?EventID;", con, tx))
+                            + " CancellationReason=?Reason,reversal_reg_head_id=?ReversalID WHERE EventID=?EventID AND CancelledOn IS NULL;", con, tx))
                         {
                             upd.Parameters.AddWithValue("?UserID", userId);
                             upd.Parameters.AddWithValue("?Reason", FixedAssetService.TrimToLength(reason, 500));
