@@ -591,7 +591,7 @@ namespace RalveDor.Classes
                     int assetId = Convert.ToInt32(row["AssetID"]);
                     DateTime effDate = Convert.ToDateTime(row["EffectiveDate"]).Date;
                     int regHeadId = row["ReverseRegHeadID"] == DBNull.Value ? 0 : Convert.ToInt32(row["ReverseRegHeadID"]);
-                    if (regHeadId > 0 && FixedAssetPostingHelpers.HasPostedJournal(regDb, regHeadId))
+                    if (regHeadId > 0 && !FixedAssetPostingHelpers.HasPostedJournal(regDb, regHeadId))
                     { result.Message = "هذا الحدث كان قيداً افتتاحياً أصلياً وصار مخزناً مؤقتاً لتصحيح قيمة الدفاتر فقط." + Environment.NewLine + "لا يُعكس كقيد انخفاض/عكس انخفاض."; return; }
                     // If another event now owns the asset's current schedule, cancelling this one
                     // would contradict it, so both branches below refuse.
