@@ -246,14 +246,14 @@ WHERE CAST(@EndDate AS DATE) < CAST(StartDate AS DATE)
         @EndDate BETWEEN StartDate AND EndDate
         OR NOT EXISTS (
             SELECT 1 FROM fiscal_year fy2
-            WHERE fy2.FiscalYearID <> fiscal_year.FiscalYearID
+            WHERE fy2.FiscalYearID <> fiscal_year.FiscalYearID AND fy2.FiscalYearID <> @FiscalYearID
               AND fy2.StartDate <= @EndDate
               AND fy2.EndDate >= @EndDate
         )
       )
 ORDER BY CAST(StartDate AS DATE), FiscalYearID
 LIMIT 1;",
-                new[] { new MySqlParameter("@EndDate", MySqlDbType.Date) { Value = preview.EndDate } }, dtNextYear);
+                new[] { new MySqlParameter("@EndDate", MySqlDbType.Date) { Value = preview.EndDate }, new MySqlParameter("@FiscalYearID", MySqlDbType.Int32) { Value = fiscalYearId } }, dtNextYear);
             var nextYearOpening = new List<EntryInfo>();
             if (dtNextYear.Rows.Count > 0)
             {
