@@ -632,7 +632,7 @@ namespace RalveDor.Classes
                  FROM " + JournalTables.LineCurrency + @" jl
                  INNER JOIN " + JournalTables.Head + @" j ON j.JEID = jl.JEID
                  LEFT JOIN accCurrency cur ON cur.CurrencyID = jl.CurrencyID
-                 WHERE " + PostedEntriesSqlFilter.Clause("j") + @"
+                 WHERE " + PostedEntriesSqlFilter.Condition("j") + @"
                    AND jl.CurrencyID IS NOT NULL
                    AND jl.CurrencyID <> @BaseCurrencyID
                    AND j.EntryDate < @AsOfDate
@@ -669,7 +669,8 @@ namespace RalveDor.Classes
                    ON fy_target.FYID = @FYID
                  INNER JOIN " + FinancialTables.FiscalYear + @" fy_prev
                    ON fy_prev.FYID < fy_target.FYID
-                 WHERE jl.CurrencyID IS NOT NULL
+                 WHERE " + PostedEntriesSqlFilter.Condition("j") + @"
+                   AND jl.CurrencyID IS NOT NULL
                    AND jl.CurrencyID <> @BaseCurrencyID
                    AND j.EntryDate >= fy_prev.StartDate
                    AND j.EntryDate <= LEAST(@Dt, fy_prev.EndDate)
@@ -750,15 +751,17 @@ namespace RalveDor.Classes
                     mr["CurrencyCode"] = Convert.ToString(r["CurrencyCode"] ?? "");
                     mr["BalanceFC"] = 0m;
                     mr["OldBaseBalance"] = 0m;
-                    // The flags are taken only from the source row that first creates the
+                    // The flags start from the source row that first creates the
                     // account/currency entry. The normal query runs first and has neither column,
-                    // so its rows start at 1 (monetary). A later legacy row does not overwrite the
-                    // flag.
+                    // so its rows start at 1 (monetary). A later legacy row can lower the
+                    // flag to 0.
                     mr["IsNonMonetaryBool"] = r.Table.Columns.Contains("IsNonMonetaryBool") ? ToInt(r["IsNonMonetaryBool"]) : 1;
                     mr["AccNonMonetary"] = r.Table.Columns.Contains("AccNonMonetary") ? ToInt(r["AccNonMonetary"]) : 1;
                     merged.Rows.Add(mr);
                     map[key] = mr;
                 }
+                if (r.Table.Columns.Contains("IsNonMonetaryBool"))
+                    mr["IsNonMonetaryBool"] = Math.Min(ToInt(mr["IsNonMonetaryBool"]), ToInt(r["IsNonMonetaryBool"]));
                 // The running sums are rounded to 7 places after each addition.
                 mr["BalanceFC"] = ToMoney(ToDecimal(mr["BalanceFC"]) + ToDecimal(r["BalanceFC"]));
                 mr["OldBaseBalance"] = ToMoney(ToDecimal(mr["OldBaseBalance"]) + ToDecimal(r["OldBaseBalance"]));
