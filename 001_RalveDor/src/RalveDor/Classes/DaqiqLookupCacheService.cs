@@ -650,7 +650,7 @@ namespace RalveDor.Classes
             }
 
             string fallbackQuery = string.Format(
-                "SELECT IFNULL(MAX(`{0}`),0) + (CHECKSUM(COUNT(1))%100000017) FROM `{1}`",
+                "SELECT CONCAT(IFNULL(MAX(`{0}`),0), ':', COUNT(1)) FROM `{1}`",
                 column, table);
             return Convert.ToString(db.ExecuteScalar(fallbackQuery)) ?? "0";
         }
