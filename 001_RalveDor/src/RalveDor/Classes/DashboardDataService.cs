@@ -432,7 +432,7 @@ namespace RalveDor.Classes
                 "SUM(CASE WHEN TITR.HeadType IN (3,5) THEN ITLR.Total ELSE 0 END) AS `Expenses` " +
                 "FROM `invoicehead` AS INV " +
                 "INNER JOIN `invoiceditems` AS ITLR ON ITLR.HId=INV.IHID " +
-                "INNER JOIN `titr` AS TITR ON TITR.HId=ITLR.HId " +
+                "INNER JOIN `titr` AS TITR ON TITR.HID=INV.Irt " +
                 "WHERE " + invoiceDateCast + " IS NOT NULL AND " + invoiceDateCast + " < @Param2 " +
                 "GROUP BY `TheDate` " +
                 "ORDER BY `TheDate` DESC " +
