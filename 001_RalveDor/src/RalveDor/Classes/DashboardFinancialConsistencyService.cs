@@ -691,11 +691,11 @@ namespace RalveDor.Classes
             }
 
             string lCond = AccountBalanceAnchorSql.LedgerOpeningCondition("T");
-            // Sums debit minus credit up to the end of toDate for the listed cost families,
+            // Sums debit minus credit from fromDate to the end of toDate for the listed cost families,
             // excluding finance costs, opening entries and vouchers of the closing head type.
             // @dateTo is the day after toDate, so all of toDate is included.
             string sql = "SELECT COALESCE(SUM(T.coltDebit - T.coltCredit),0) FROM trecords T LEFT JOIN ledgervouchers H ON H.CAdvice = T.CAdvice WHERE H.COrgFinYear=@FYear AND H.RegHeadType <> @ClosingRegHeadType AND NOT (" + lCond
-                + ") AND " + packageFamiliesCond + " AND NOT " + financeCond + filter + PostedEntriesSqlFilter.Clause("T") + " AND T.coltDate < @dateTo";
+                + ") AND " + packageFamiliesCond + " AND NOT " + financeCond + filter + PostedEntriesSqlFilter.Clause("T") + " AND T.coltDate >= @dateFrom AND T.coltDate < @dateTo";
             object result = _db.ExecuteScalar(sql, p.ToArray());
             if (result != null && result != DBNull.Value)
                 return Math.Round(Convert.ToDecimal(result, Inv), 2, MidpointRounding.AwayFromZero);
