@@ -344,7 +344,7 @@ namespace RalveDor.Classes
             {
                 try
                 {
-                    using (var cmd = new MySqlCommand(SessionCollationSql, connection))
+                    using (var cmd = new MySqlCommand(SessionCollationSql + " SET SESSION time_zone = '+03:00'; " + SessionIdentitySql, connection))
                     {
                         AddIdentityParameters(cmd, intendedUser, intendedDevice);
                         cmd.ExecuteNonQuery();
@@ -954,13 +954,21 @@ namespace RalveDor.Classes
                 return ExecuteGuarded(() => cmd.ExecuteReader());
             }
             var con = this.CreateConnection();
-            OpenAndPrepare(con);
-            var outCmd = PrepareCommand(sql, con, null);
-            if (parameters != null && parameters.Length > 0)
-                outCmd.Parameters.AddRange(parameters);
-            // CloseConnection ties the connection's lifetime to the reader: disposing the reader
-            // closes it.
-            return ExecuteGuarded(() => outCmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection));
+            try
+            {
+                OpenAndPrepare(con);
+                var outCmd = PrepareCommand(sql, con, null);
+                if (parameters != null && parameters.Length > 0)
+                    outCmd.Parameters.AddRange(parameters);
+                // CloseConnection ties the connection's lifetime to the reader: disposing the reader
+                // closes it.
+                return ExecuteGuarded(() => outCmd.ExecuteReader(System.Data.CommandBehavior.CloseConnection));
+            }
+            catch
+            {
+                try { con.Dispose(); } catch (Exception ex) { TryCatchTolerant("ClsDb.ExecuteReader", ex); }
+                throw;
+            }
         }
 
         private static readonly object TestConnectionSync = new object();
