@@ -1165,7 +1165,7 @@ SELECT TABLE_NAME, VIEW_DEFINITION
 
         private static int CountViewsWithDefiner(MySqlConnection conn)
         {
-            using (var cmd = new MySqlCommand("SELECT COUNT(*) FROM information_schema.VIEWS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_DEFINITION LIKE '/* DEFINER */%';", conn))
+            using (var cmd = new MySqlCommand("SELECT COUNT(*) FROM information_schema.VIEWS WHERE TABLE_SCHEMA = DATABASE() AND VIEW_DEFINITION LIKE '/* DEFINER */%';", conn))
             {
                 cmd.CommandTimeout = MetadataCommandTimeoutSeconds;
                 return Convert.ToInt32(cmd.ExecuteScalar());
