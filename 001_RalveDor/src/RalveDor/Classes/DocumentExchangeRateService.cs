@@ -194,6 +194,8 @@ namespace RalveDor.Classes
                                  FROM exchange_rate
                                  WHERE from_currency_id=@baseCurrency AND to_currency_id=@currencyId
                                    AND exchange_type=@rateType AND is_active=1
+                                   AND effective_date <= @date
+                                 ORDER BY effective_date DESC, exchange_rate_id DESC
                                  LIMIT 1;";
             var dt = new DataTable();
             _db.GetData(sql, new[]
