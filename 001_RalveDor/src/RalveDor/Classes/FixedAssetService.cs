@@ -113,7 +113,7 @@ namespace RalveDor.Classes
                 where.Add("c.DisposalDate IS NULL");
             bool ext = HasExtendedColumns;
             bool ev = HasEventsSchema;
-            string extCols = ext ? ",\n c.AssetClassID, c.IsDepreciable, c.OpeningAccumAsOf, c.`Status`, c.SerialNo, c.Location, c.Custodian, c.AnnualRate, c.TaxAnnualRate, ac.Class_Name AS AssetClassName" : "";
+            string extCols = ext ? ",\n c.AssetClassID, c.IsDepreciable, c.OpeningAccumAsOf, c.`Status`, c.SerialNo, c.Location, c.Custodian, c.AnnualRate, c.TaxAnnualRate" + (ev ? ", ac.Class_Name AS AssetClassName" : "") : "";
             // This is the residual from the latest 'revision' or 'disposal' event, ordered by
             // EffectiveMonth, then SetAt, then EventID. It is NULL for an asset with no such
             // event. Without the events schema the card's own ResidualValue is used.
