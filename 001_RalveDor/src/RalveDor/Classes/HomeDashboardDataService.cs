@@ -159,7 +159,7 @@ namespace RalveDor.Classes
                 }
             }
 
-            HomeDashboardSnapshot snapshot = BuildSnapshot(fiscalYearId, costCenterId, asOfDate, includeRawTables, failures);
+            HomeDashboardSnapshot snapshot = BuildSnapshot(fiscalYearId, costCenterId, asOfDate, true, failures);
             ReportDashboardFailureDiagnostic(failures, successful: true);
 
             // Stores a copy that keeps whatever raw tables this build attached. Later callers that
@@ -453,7 +453,7 @@ SELECT MAX(Src.VoucherDate) AS MaxVoucherDate FROM (
   SELECT ih.InvoiceDate AS VoucherDate
   FROM invoiceheader ih
   WHERE ih.FiscalYear_ID = @FiscalYearID AND ih.InvoiceType = 2
-)";
+) AS Src";
 
                 object result = _db.ExecuteScalar(sql, new[]
                 {
