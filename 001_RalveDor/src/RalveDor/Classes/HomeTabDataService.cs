@@ -357,7 +357,7 @@ namespace RalveDor.Classes
             List<MySqlParameter> parameters = BuildBaseParameters(fyId, asOf, costCenterId).ToList();
             string prefixesSql = BuildPrefixesInClause(Columns.AccNo, prefixes, parameters);
             string aggregateSql = SqlAggregates.BalanceExpr + " FROM " + TableNames.CareMerged + " WHERE "
-                + prefixesSql + SqlFragments.DateAndCenterAnd + LedgerBalanceSql.HeaderClause(TableNames.CareMerged, LedgerBalanceSql.LedgerScope.Position) + SqlFragments.NotDeletedHeader;
+                + "(" + prefixesSql + ")" + SqlFragments.DateAndCenterAnd + LedgerBalanceSql.HeaderClause(TableNames.CareMerged, LedgerBalanceSql.LedgerScope.Position) + SqlFragments.NotDeletedHeader;
             return ExecuteAmount(aggregateSql, parameters, failures, errorTitle, errorDetailLabel);
         }
 
