@@ -23,6 +23,7 @@ namespace RalveDor.Classes
 
         private static readonly object SyncRoot = new object();
         private static Thread _worker;
+        private static Thread _stoppingWorker;
         private static volatile bool _stopRequested;
         private static readonly AutoResetEvent WakeSignal = new AutoResetEvent(false);
         private static readonly string[] BackfillTables =
@@ -133,6 +134,16 @@ namespace RalveDor.Classes
 
         public static void Start()
         {
+            Thread previous;
+            lock (SyncRoot)
+            {
+                previous = _stoppingWorker;
+            }
+            if (previous != null && previous != Thread.CurrentThread)
+            {
+                // A stopped worker still finishing its cycle must exit before a new one starts.
+                previous.Join();
+            }
             lock (SyncRoot)
             {
                 // At most one live worker. A second Start is ignored.
@@ -154,6 +165,7 @@ namespace RalveDor.Classes
                 // IsRunning reports false at once, while the old thread may still be finishing its
                 // cycle. It exits at its next _stopRequested check.
                 _stopRequested = true;
+                _stoppingWorker = _worker ?? _stoppingWorker;
                 _worker = null;
             }
             try
@@ -1089,18 +1101,12 @@ namespace RalveDor.Classes
 
                 try
                 {
-                    // The outbox points at a local row that no longer exists. RunEntitySync gets
-                    // one try with its errors ignored, then the ccs() statement runs regardless.
+                    // The outbox points at a local row that no longer exists. RunEntitySync runs
+                    // first, and the ccs() statement runs only after it succeeds.
                     // The entry is not counted as Pushed.
                     if (recordId > 0 && !RowExists(localDb, table, recordId))
                     {
-                        try
-                        {
-                            syncer.RunEntitySync(table, syncGuid);
-                        }
-                        catch
-                        {
-                        }
+                        syncer.RunEntitySync(table, syncGuid);
                         localDb.RunSql(
                             Localization2.UiStrings.ccs(),
                             new[] { new MySqlParameter(Localization2.UiStrings.NL(), MySqlDbType.Int64) { Value = outboxId } });
