@@ -152,7 +152,7 @@ namespace RalveDor.Classes
         /// <summary>تسجيل تغيير إعدادات المحطة في مسار التدقيق.</summary>
         public static void Audit(DatabaseAccess db, string stationId, string details, int userId)
             => new AuditTrailService(db).Log(
-                AnalyticalAuditEntityType.Security, "BREAK",
+                AuditActionStationChanged, AnalyticalAuditEntityType.Security,
                 string.IsNullOrWhiteSpace(stationId) ? "-" : stationId.Trim(),
                 details, userId);
     }
