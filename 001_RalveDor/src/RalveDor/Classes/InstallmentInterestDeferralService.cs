@@ -1138,7 +1138,7 @@ namespace RalveDor.Classes
             object value = new DatabaseAccess().ExecuteScalar(
                 "SELECT COALESCE(SUM(s.amount_bc), 0) FROM installment_interest_amortization_plans p " +
                 "INNER JOIN installment_interest_amortization_schedule s ON s.plan_id = p.plan_id " +
-                "WHERE p.status = @pending AND p.amortization_mode = @mode",
+                "WHERE p.status = @pending AND p.amortization_mode = @mode AND s.status = @pending",
                 new MySqlParameter("@pending", MySqlDbType.VarChar) { Value = StatusPending },
                 new MySqlParameter("@mode", MySqlDbType.VarChar) { Value = ModeDeferred });
 
