@@ -193,6 +193,7 @@ namespace RalveDor.Classes
             string sql =
                 "SELECT ci.id AS installment_id, ci.header_id, ci.seq_no, ci.due_date, ci.amount, ci.status, " +
                 "       ci.reminder_sent_at, " +
+                "       (SELECT COUNT(*) FROM consignment_installments cx WHERE cx.header_id = ci.header_id) AS installment_count, " +
                 "       h.invoice_no, h.x_account, " +
                 "       COALESCE(remaining.remaining_amount, GREATEST(" +
                 "           ci.amount - COALESCE(payments.paid_amount, 0) - COALESCE(deductions.deducted_amount, 0), 0)) AS remaining_amount, " +
