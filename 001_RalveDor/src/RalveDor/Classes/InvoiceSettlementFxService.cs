@@ -1232,8 +1232,8 @@ namespace RalveDor.Classes
 
                 decimal avg = bcBefore / fcBefore;
                 bool debitSettlement = fcBefore > 0m;
-                decimal achievedFc = debitSettlement ? g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_DebitAmountFC], 0m)) : g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_CreditAmountFC], 0m));
-                decimal achievedBc = debitSettlement ? g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_DebitAmountBC], 0m)) : g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_CreditAmountBC], 0m));
+                decimal achievedFc = debitSettlement ? g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_CreditAmountFC], 0m)) : g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_DebitAmountFC], 0m));
+                decimal achievedBc = debitSettlement ? g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_CreditAmountBC], 0m)) : g.Sum(r => ToDecimal(r[MultiCurrencyDbCompat.Col_DebitAmountBC], 0m));
                 if (achievedFc <= 0.000001m || achievedBc <= 0.000001m) continue;
 
                 // Only the part that clears the existing balance is revalued, and planned scales
