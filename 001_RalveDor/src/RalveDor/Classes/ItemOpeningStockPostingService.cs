@@ -723,7 +723,8 @@ WHERE type = @Type
                     }
 
                     using (var reset = new MySqlCommand(
-                        "UPDATE items_prices SET last_opening_ref_id = 0 WHERE last_opening_ref_id = @Ref;",
+                        "UPDATE items_prices SET last_opening_ref_id = 0 WHERE last_opening_ref_id = @Ref;" +
+                        " UPDATE item_opening_batches SET is_deleted = 1 WHERE ref_no = @Ref AND is_deleted = 0;",
                         transaction.Connection,
                         transaction))
                     {
@@ -864,7 +865,7 @@ SELECT posted_at FROM opening_batch_imports WHERE batch_ref = @Ref LIMIT 1;";
                 return;
 
             string batchExclusion = SupportsOpeningBatches(transaction)
-                ? " AND ref_no NOT IN (SELECT DISTINCT ref_no FROM item_opening_batches WHERE is_deleted = 0 AND ref_no < 0)"
+                ? " AND ref_no NOT IN (SELECT DISTINCT ref_no FROM item_opening_batches WHERE is_deleted = 0 AND ref_no > 0)"
                 : string.Empty;
 
             if (RalveDor.Models.ItemCostingEngine.IsEnabled())
@@ -886,7 +887,7 @@ SELECT posted_at FROM opening_batch_imports WHERE batch_ref = @Ref LIMIT 1;";
     date_added = @Date,
     last_modified = @Date,
     last_opening_date = @Date
-WHERE ID = @ItemID" + batchExclusion + ";",
+WHERE item_id = @ItemID" + batchExclusion + ";",
                 transaction.Connection,
                 transaction))
             {
