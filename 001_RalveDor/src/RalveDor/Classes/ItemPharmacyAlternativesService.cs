@@ -58,14 +58,15 @@ namespace RalveDor.Classes
             string affectsStock = InventoryBalanceSql.AffectsStockClause("m.BaseQty");
 
             // Candidates share the target's PharmaGenericName but not its unit, and GROUP BY sums
-            // all movement rows per unit. SameForm requires a non-empty mother form, so two blank
-            // forms never match. A non-positive maxRows falls back to 25.
+            // all movement rows per unit. SameConcentration and SameForm require a non-empty target
+            // concentration and mother form, so two blanks never match. A non-positive maxRows
+            // falls back to 25.
             string sql =
                 "SELECT cand.ItemID, cand.ItemUnitID, it.Name AS ItemName, un.Name AS UnitName, " +
                 "  cand.ActiveIngredient, cand.Concentration, cand.PharmaForm, " +
                 "  COALESCE(mh.Name,'') AS Manufacturer, " +
                 "  COALESCE(SUM(" + balanceSum + "), 0) AS AvailableQty, cand.SalePrice, " +
-                "  (target.ItemUnitID = cand.ItemUnitID) AS SameConcentration, " +
+                "  (target.Concentration <> '' AND cand.Concentration = target.Concentration) AS SameConcentration, " +
                 "  (mother.PharmaForm <> '' AND cand.PharmaForm = mother.PharmaForm) AS SameForm " +
                 "FROM pharm_composition target " +
                 "INNER JOIN pharm_composition cand " +
