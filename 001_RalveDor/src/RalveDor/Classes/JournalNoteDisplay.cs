@@ -47,7 +47,7 @@ namespace RalveDor.Classes
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         private static readonly Regex SpaceBeforeCloser = new Regex(
-            @"[ ]+[\])]",
+            @"[ ]+(?=[\])])",
             RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
         /// <summary>
@@ -105,9 +105,9 @@ namespace RalveDor.Classes
                 }
 
                 stripped = true;
-                // Pairs are read from the whole match, code and brackets included. An unknown code
+                // Pairs are read from the part after the bar only. An unknown code
                 // yields no phrase, but its tag is still removed.
-                string phrase = Reason(first, optionalHalf.Success ? optionalHalf.Value.Trim() : string.Empty, CollectPairs(match.Groups[0].Value));
+                string phrase = Reason(first, optionalHalf.Success ? optionalHalf.Value.Trim() : string.Empty, CollectPairs(optionalHalf.Value));
                 if (!string.IsNullOrEmpty(phrase) && !phrases.Contains(phrase))
                 {
                     phrases.Add(phrase);
@@ -187,7 +187,7 @@ namespace RalveDor.Classes
 
             foreach (Match pair in TailPair.Matches(fullMatch))
             {
-                string key = pair.Groups["key"].Value;
+                string key = pair.Groups["key"].Value.Trim();
                 if (!pairs.ContainsKey(key))
                 {
                     pairs[key] = pair.Groups["val"].Value;
