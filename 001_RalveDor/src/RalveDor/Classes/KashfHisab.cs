@@ -1686,11 +1686,20 @@ namespace RalveDor.Classes
             }
             else
             {
-                // AccountIDFilter is set here and not restored, so later builds on this instance
-                // keep this account as their filter.
+                // AccountIDFilter is set only while the account condition is built, then restored,
+                // so later builds on this instance keep the caller's filter.
+                int prevAccount = AccountIDFilter;
                 AccountIDFilter = invAccountId.Value;
                 MySqlCommand cmdParams = new MySqlCommand();
-                string accFilter = AccountFilter(cmdParams.Parameters, UiStrings.lCC(), includeChildren);
+                string accFilter;
+                try
+                {
+                    accFilter = AccountFilter(cmdParams.Parameters, UiStrings.lCC(), includeChildren);
+                }
+                finally
+                {
+                    AccountIDFilter = prevAccount;
+                }
                 List<MySqlParameter> baseParams = new List<MySqlParameter>();
                 foreach (MySqlParameter p in cmdParams.Parameters) baseParams.Add(p);
 
