@@ -109,7 +109,7 @@ namespace RalveDor.Classes
         public static string SubtreeConditionFromIds(string @alias, int[] catIds)
         {
             return AliasPrefix(@alias)
-                + "AccountID IN " + SubtreeIdsSubqueryFromIds(catIds) + ")";
+                + "AccountID IN " + SubtreeIdsSubqueryFromIds(catIds);
         }
 
         /// <summary>
@@ -119,7 +119,7 @@ namespace RalveDor.Classes
         public static string SubtreeCondition(string @alias, params int[] catCodes)
         {
             return AliasPrefix(@alias)
-                + "AccountID IN " + SubtreeIdsSubquery(catCodes) + ")";
+                + "AccountID IN " + SubtreeIdsSubquery(catCodes);
         }
 
         public static string SubtreeClause(string @alias, params int[] catCodes)
@@ -239,7 +239,7 @@ namespace RalveDor.Classes
             // term reads "FALSE = FALSE", which is true, so every entry passes.
             string excludeClosed = string.IsNullOrWhiteSpace(excludeClosedParam) ? "FALSE" : excludeClosedParam.Trim();
             string closingIncluded = string.IsNullOrWhiteSpace(closingIncludedExpression) ? "FALSE" : closingIncludedExpression.Trim();
-            return "(" + excludeClosed + " = FALSE OR " + alias2 + "regHeadType <> " + closingIncluded + " OR "
+            return "(" + excludeClosed + " = FALSE OR " + alias2 + "regHeadType <> " + closingIncluded + " OR NOT "
                 + ClosingEntryCondition(@alias, closingTypeParam) + ")";
         }
 
