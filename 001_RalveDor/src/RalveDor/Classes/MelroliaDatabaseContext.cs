@@ -76,7 +76,7 @@ namespace RalveDor.Classes
             lock (SyncRoot)
             {
                 string key = name ?? (invalidate.Method.DeclaringType == null
-                    ? "<?>" : invalidate.Method.DeclaringType.Name);
+                    ? "<?>" : (invalidate.Method.DeclaringType.FullName ?? invalidate.Method.DeclaringType.Name));
                 for (int i = 0; i < Invalidators.Count; i++)
                     if (Invalidators[i].Key == key) return;
                 Invalidators.Add(new KeyValuePair<string, Action>(key, invalidate));
