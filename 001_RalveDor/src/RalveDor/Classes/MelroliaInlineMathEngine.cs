@@ -98,10 +98,11 @@ namespace RalveDor.Classes
 
                 if (raw == '.' || raw == '\u066B')
                 {
-                    // The point is rejected when the chunk already holds one or the number around
-                    // the cursor in the existing text does. A rejected point fails the whole
-                    // chunk, so no part of a paste is inserted.
-                    if (HasDecimalInCurrentNumber(before, safeIndex, sb.ToString()))
+                    // The point is rejected when the number it joins already holds one, counting
+                    // the chunk so far together with the existing text around the cursor. A
+                    // rejected point fails the whole chunk, so no part of a paste is inserted.
+                    string combined = before.Substring(0, safeIndex) + sb.ToString() + before.Substring(safeIndex);
+                    if (HasDecimalInCurrentNumber(combined, safeIndex + sb.Length, null))
                         return false;
 
                     sb.Append('.');
