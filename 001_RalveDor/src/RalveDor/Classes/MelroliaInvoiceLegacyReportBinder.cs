@@ -210,13 +210,9 @@ namespace RalveDor.Classes
             // zero.
             decimal discount = context.InvoiceDiscount + context.LineDiscountTotal
                 + Math.Max(decimal.Zero, context.PlanDiscountTotal);
-            // A nonzero RemainingAmount wins. Otherwise the grand total minus withholding and paid
-            // is used, falling back to raw NetAmount when the grand total is zero. Example:
+            // Uses the same remaining amount that ComputeTotals passes to the template. Example:
             // GrandTotal 0, NetAmount 100, withholding 5, paid 95 gives 0, so that row is hidden.
-            decimal remaining = context.RemainingAmount != decimal.Zero
-                ? context.RemainingAmount
-                : (context.GrandTotal != decimal.Zero ? context.GrandTotal : context.NetAmount)
-                  - context.WithholdingAmount - context.PaidAmount;
+            decimal remaining = ComputeTotals(context).Remaining;
             HidePosShiftAmountRow(report, UiStrings.wX(), discount);
             HidePosShiftAmountRow(report, UiStrings.wz(), context.ExpensesAmount);
             HidePosShiftAmountRow(report, UiStrings.XC(), context.TaxAmount);
