@@ -172,9 +172,9 @@ namespace RalveDor.Classes
             bool hasPolicyLines = certData != null && certData.Terms.Count > 0;
             bool showWhenEmpty = MelroliaSettingsService.GetBool("Warranty.ShowWhenEmpty", true);
 
-            // Without policy lines nothing prints while Warranty.ShowWhenEmpty is true, its
-            // default; only with it false can the confirmation block print alone.
-            if (!hasPolicyLines && showWhenEmpty)
+            // Without policy lines nothing prints while Warranty.ShowWhenEmpty is false; only
+            // with it true, its default, can the confirmation block print alone.
+            if (!hasPolicyLines && !showWhenEmpty)
                 return blocks;
 
             // The confirmation block always precedes the policy terms.
