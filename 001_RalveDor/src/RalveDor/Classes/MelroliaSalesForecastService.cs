@@ -358,7 +358,7 @@ namespace RalveDor.Classes
                 MaxDaily = "-",
                 MinDaily = "-",
                 DayCount = Math.Max(1, (forecastTo.Date - forecastFrom.Date).Days + 1).ToString(),
-                CriticalItems = ok.ToString(),
+                CriticalItems = low.ToString(),
                 ReorderItems = low.ToString(),
                 TotalOrderValue = FormatMoney(reorder, baseCurrencyDisplay)
             };
