@@ -114,7 +114,7 @@ namespace RalveDor.Classes
             {
                 string val = m.Value;
                 int idx = val.LastIndexOf("VIEW", StringComparison.OrdinalIgnoreCase);
-                if (idx >= 0) return val.Substring(0, idx) + "VIEW SECURITY INVOKER" + val.Substring(idx);
+                if (idx >= 0) return val.Substring(0, idx) + "SQL SECURITY INVOKER " + val.Substring(idx);
                 return val;
             });
             return output;
