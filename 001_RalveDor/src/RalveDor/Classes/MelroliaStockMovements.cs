@@ -41,11 +41,11 @@ namespace RalveDor.Classes
             return
                 "(" +
                 "COALESCE(" + a + "IsOpeningBalance,0) = 0" +
-                " AND (CostChange = 0" +
-                " OR COALESCE(CreditQuantity,0) <> 0" +
-                " OR COALESCE(DebitQuantity,0)  <> 0" +
-                " OR COALESCE(BulkCreditQuantity,0) <> 0" +
-                " OR COALESCE(BulkDebitQuantity,0)  <> 0)" +
+                " AND (" + a + "CostChange = 0" +
+                " OR COALESCE(" + a + "CreditQuantity,0) <> 0" +
+                " OR COALESCE(" + a + "DebitQuantity,0)  <> 0" +
+                " OR COALESCE(" + a + "BulkCreditQuantity,0) <> 0" +
+                " OR COALESCE(" + a + "BulkDebitQuantity,0)  <> 0)" +
                 ")";
         }
 
@@ -76,10 +76,12 @@ namespace RalveDor.Classes
         {
             // Needs an @itemID parameter; with no matching rows SUM yields NULL, which
             // OnHandExprZeroed turns into 0. Rounded to 3 decimals.
+            string a = NormalizeAlias(alias);
             return
                 "(SELECT ROUND(SUM(CASE WHEN " + AffectsStockClause(alias) +
                 " THEN " + SignedQtySql(alias, quantityColumn) +
-                " ELSE 0 END), 3) FROM StockLedger WHERE ItemID = @itemID)";
+                " ELSE 0 END), 3) FROM StockLedger" + (a.Length > 0 ? " " + a.TrimEnd('.') : string.Empty) +
+                " WHERE " + a + "ItemID = @itemID)";
         }
 
         /// <summary>
