@@ -709,7 +709,7 @@ namespace RalveDor.Classes
 
             return row.Table.Columns.Contains("IsLeaf")
                    && row["IsLeaf"] != DBNull.Value
-                   && Convert.ToInt64(row["IsLeaf"], CultureInfo.InvariantCulture) != 0;
+                   && Convert.ToInt64(row["IsLeaf"], CultureInfo.InvariantCulture) == 0;
         }
 
         /// <summary>
