@@ -262,7 +262,7 @@ namespace RalveDor.Classes
                     // skipped.
                     string p = "@eq" + i.ToString(CultureInfo.InvariantCulture);
                     keyConditions.Add("a.AccountNumber LIKE " + p + " ESCAPE '\\\\'");
-                    parameters.Add(new MySqlParameter(p, MySqlDbType.VarChar) { Value = prefixes[i] });
+                    parameters.Add(new MySqlParameter(p, MySqlDbType.VarChar) { Value = prefixes[i] + "%" });
                 }
 
                 if (keyConditions.Count > 0)
