@@ -332,6 +332,8 @@ namespace RalveDor.Classes
                                 if (serviceChargeTotal > 0m || weightedFinishedTotal > 0m)
                                 { preview.ExtraCost = Math.Round(serviceChargeTotal + weightedFinishedTotal, 3, MidpointRounding.AwayFromZero); }
                             }
+                            if (preview.ExtraCost > 0m && !absorbedByRole && extraCostAccountId <= 0)
+                            { throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("أدخِل حساب حساب مقابل الإضافة اليدوية أو اربط دوري «تصنيع بالتحويل/بالمعالجة» في شاشة الإعدادات (جدول الحسابات).")); }
 
                             // A stored planned output quantity overrides the requested preview
                             // quantity. For example, a request of 50 with a stored output of 48
@@ -342,7 +344,7 @@ namespace RalveDor.Classes
                             }
                             else if (plannedStatus == UiStrings.PlannedStatusProduced())
                             {
-                                decimal producedQty = ReadFinishedGoodsLayerConsumedCost(regDb, plannedOrderId, preview.Qty);
+                                decimal producedQty = ReadFinishedGoodsLayerProducedQty(regDb, plannedOrderId, preview.Qty);
                                 if (producedQty <= 0m)
                                 { throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(UiStrings.ProducedQtyMissing())); }
                                 outputQty = producedQty;
@@ -1198,11 +1200,11 @@ namespace RalveDor.Classes
             return cost < 0m ? 0m : cost;
         }
 
-        private static decimal ReadFinishedGoodsLayerConsumedCost(DatabaseAccess db, long commandId, decimal fallback)
+        private static decimal ReadFinishedGoodsLayerProducedQty(DatabaseAccess db, long commandId, decimal fallback)
         {
             // SUM over no rows returns NULL, and then the fallback is returned.
             object o = db.ExecuteScalar(
-                "SELECT SUM(Qty*CostPerUnit) FROM finished_goods_unit WHERE sourceclass=80 AND commandId=@pid;",
+                "SELECT SUM(Qty) FROM finished_goods_unit WHERE sourceclass=80 AND commandId=@pid;",
                 new MySqlParameter[] { new MySqlParameter("@pid", MySqlDbType.Int64) { Value = commandId } });
             if (o != null && o != DBNull.Value) return Convert.ToDecimal(o);
             return fallback;
