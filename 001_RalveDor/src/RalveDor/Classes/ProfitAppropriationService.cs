@@ -233,7 +233,7 @@ namespace RalveDor.Classes
                 // the SQL text.
                 string p = "@eq" + i.ToString(CultureInfo.InvariantCulture);
                 keyConditions.Add("a.AccountNumber LIKE " + p + " ESCAPE '\\\\'");
-                parameters.Add(new MySqlParameter(p, MySqlDbType.VarChar) { Value = cleanPrefixes[i] });
+                parameters.Add(new MySqlParameter(p, MySqlDbType.VarChar) { Value = cleanPrefixes[i] + "%" });
             }
 
             string sql = "SELECT COALESCE(SUM(b.Credit - b.Debit),0) FROM tbl_regs6_details b " +
