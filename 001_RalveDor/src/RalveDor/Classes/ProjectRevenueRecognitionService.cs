@@ -1133,7 +1133,7 @@ LIMIT 1",
                 object later = _db.ExecuteScalar(
                     @"SELECT MIN(AsOfDate) FROM project_revenue_runs
 WHERE ProjectID = @ProjectID AND IsCancelled = 0
-  AND AsOfDate >= @AsOf AND RunID <> @RunID",
+  AND (AsOfDate > @AsOf OR (AsOfDate = @AsOf AND RunID > @RunID))",
                     new[]
                     {
                         new MySqlParameter("@ProjectID", MySqlDbType.Int32) { Value = centerId },
