@@ -76,7 +76,7 @@ namespace RalveDor.Classes
                 CategoryName = "استبعاد وبيع الأصول الثابتة",
                 RuleName = "ارباح بيع الأصول الثابتة",
                 AccountType = "رئيسي",
-                DMType = Account.AccountDirection.مدين,
+                DMType = Account.AccountDirection.دائن,
                 IsMonetary = true,
                 AllowRevaluation = true,
                 SortOrder = 550,
