@@ -84,12 +84,12 @@ namespace RalveDor.Classes
         public string FindExistingReversalCode(int originalRegHeadId)
         {
             // Runs through _db outside any transaction. PostReversal therefore repeats this lookup
-            // under a row lock before posting. For id 42 the value matched is "[REVERSAL_OF:42]".
+            // under a row lock before posting. For id 42 the note must contain "[REVERSAL_OF:42]".
             object obj = _db.ExecuteScalar(
                 "SELECT RegHeadCode FROM regs_link WHERE IsDeleted = 0 AND RegNote LIKE @m LIMIT 1",
                 new MySql.Data.MySqlClient.MySqlParameter("@m", MySql.Data.MySqlClient.MySqlDbType.VarChar)
                 {
-                    Value = ReversalMarkerPrefix + originalRegHeadId + "]"
+                    Value = "%" + ReversalMarkerPrefix + originalRegHeadId + "]%"
                 });
             return obj != null && obj != DBNull.Value ? Convert.ToString(obj) : null;
         }
@@ -152,13 +152,13 @@ namespace RalveDor.Classes
             // 2) منع العكس المزدوج: قيد آخر يعكس القيد الأصلي
             object existing;
             // Runs on the caller's transaction and connection, so reversals written earlier in
-            // that same transaction are seen. The lookup value for id 42 is "[REVERSAL_OF:42]".
+            // that same transaction are seen. For id 42 the note must contain "[REVERSAL_OF:42]".
             using (var cmd = new MySql.Data.MySqlClient.MySqlCommand(
                 "SELECT RegHeadCode FROM regs_link WHERE IsDeleted = 0 AND RegNote LIKE @m LIMIT 1",
                 transaction.Connection, transaction))
             {
                 cmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@m", MySql.Data.MySqlClient.MySqlDbType.VarChar)
-                    { Value = ReversalMarkerPrefix + originalRegHeadId + "]" });
+                    { Value = "%" + ReversalMarkerPrefix + originalRegHeadId + "]%" });
                 existing = cmd.ExecuteScalar();
             }
             if (existing != null && existing != DBNull.Value && !string.IsNullOrWhiteSpace(Convert.ToString(existing)))
@@ -228,7 +228,7 @@ namespace RalveDor.Classes
 
             // 4) إنشاء قيد العكس — متوازن لأن كل سطر مقلوب بمقدار ثابت
             string headerNote = Truncate(
-                String.Format("{0} لـ: {1} ({2} {3}) | السبب: ", label, originalCode, ReversalMarkerPrefix, originalRegHeadId) + reason.Trim(),
+                String.Format("{0} لـ: {1} ({2}{3}]) | السبب: ", label, originalCode, ReversalMarkerPrefix, originalRegHeadId) + reason.Trim(),
                 RegHeadNotesMaxLength);
 
             // الحالة الفارغة أو العادية تُحوَّل إلى «في انتظار الاعتماد».
@@ -413,9 +413,9 @@ namespace RalveDor.Classes
 
                 string reversalReason = (reason ?? string.Empty).Trim();
                 string headerText = mirror
-                    ? String.Format("قيد مُرحَّل آليًا لـ: {0} ({1} {2}) | السبب: ",
+                    ? String.Format("قيد مُرحَّل آليًا لـ: {0} ({1}{2}]) | السبب: ",
                         originalCode, ReversalMarkerPrefix, originalRegHeadId)
-                    : String.Format("قيد تسوية عكسي لـ: {0} ({1} {2}) | السبب: ",
+                    : String.Format("قيد تسوية عكسي لـ: {0} ({1}{2}]) | السبب: ",
                         originalCode, ReversalMarkerPrefix, originalRegHeadId);
                 // Same ordering as the other path: the marker and id come before the free-text
                 // reason, so truncation cuts the reason first.
@@ -445,7 +445,7 @@ namespace RalveDor.Classes
                     // reversal.
                     using (var guardCmd = new MySql.Data.MySqlClient.MySqlCommand("SELECT RegHeadCode FROM regs_link WHERE IsDeleted = 0 AND RegNote LIKE @m LIMIT 1", conn, transaction))
                     {
-                        guardCmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@m", MySql.Data.MySqlClient.MySqlDbType.VarChar) { Value = ReversalMarkerPrefix + originalRegHeadId + "]" });
+                        guardCmd.Parameters.Add(new MySql.Data.MySqlClient.MySqlParameter("@m", MySql.Data.MySqlClient.MySqlDbType.VarChar) { Value = "%" + ReversalMarkerPrefix + originalRegHeadId + "]%" });
                         object raced = guardCmd.ExecuteScalar();
                         if (raced != null && raced != DBNull.Value)
                             throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("القيد " + originalCode + " معكوس مسبقاً بالقيد " + Convert.ToString(raced) + "."));
