@@ -165,7 +165,11 @@ namespace RalveDor.Classes
                 {
                     var scalar = db.ExecuteScalar(@"
 SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Code = ? LIMIT 1;",
-                        new[] { new MySqlParameter("SanadCode", MySqlDbType.VarString) { Value = sanadCode.Trim() } });
+                        new[]
+                        {
+                            new MySqlParameter("SanadCode", MySqlDbType.VarString) { Value = sanadCode.Trim() },
+                            new MySqlParameter("SanadCodeExact", MySqlDbType.VarString) { Value = sanadCode.Trim() }
+                        });
                     // Both null and DBNull map to 0, which callers treat as "no voucher".
                     return scalar == null || scalar == DBNull.Value ? 0 : Convert.ToInt32(scalar, CultureInfo.InvariantCulture);
                 }
