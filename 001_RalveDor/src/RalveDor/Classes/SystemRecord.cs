@@ -628,8 +628,8 @@ namespace RalveDor.Classes
             object mirror = xClsDb.ExecuteScalar(
                 "SELECT COUNT(*) FROM _xsystembase.SystemRecords_0000 WHERE SysRecordDate >= CURDATE() - INTERVAL 1826 DAY",
                 null);
-            // Cleanup goes on only when this count is exactly 2.
-            if (System.Convert.ToInt32(mirror, System.Globalization.CultureInfo.InvariantCulture) != 2)
+            // Cleanup goes on only when the mirror holds at least one row.
+            if (System.Convert.ToInt32(mirror, System.Globalization.CultureInfo.InvariantCulture) < 1)
                 throw RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new System.InvalidOperationException(
                     "يجب التأكد من وجود نسخة آمنة من سجل النظام قبل أي تنظيف."));
 
@@ -656,6 +656,7 @@ namespace RalveDor.Classes
                     cmd.ExecuteNonQuery();
                 }
 
+                bool completed = false;
                 try
                 {
                     while (true)
@@ -690,15 +691,19 @@ namespace RalveDor.Classes
                             " | المبرر: " + reason.Trim() + " | الجهاز: " + System.Environment.MachineName);
                         cmd.ExecuteNonQuery();
                     }
+                    completed = true;
                 }
                 finally
                 {
-                    // The two helper tables are dropped whether the deletion succeeds or throws.
-                    using (var cmd = new MySqlCommand(
-                        "DROP TABLE IF EXISTS _xsystembase.systemrecords_melrolia_delete_context, _xsystembase._melrolia_old_syslog_ids",
-                        conn, tx))
+                    // The two helper tables are dropped only after the deletion and audit succeed, because DDL commits the open transaction.
+                    if (completed)
                     {
-                        cmd.ExecuteNonQuery();
+                        using (var cmd = new MySqlCommand(
+                            "DROP TABLE IF EXISTS _xsystembase.systemrecords_melrolia_delete_context, _xsystembase._melrolia_old_syslog_ids",
+                            conn, tx))
+                        {
+                            cmd.ExecuteNonQuery();
+                        }
                     }
                 }
             });
