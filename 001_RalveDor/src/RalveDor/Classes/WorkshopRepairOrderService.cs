@@ -410,14 +410,14 @@ namespace RalveDor.Classes
                 decimal warrantyLaborCost = Convert.ToDecimal(_db.ExecuteScalar(@"
                     SELECT COALESCE(SUM(TotalInternalCost), 0) FROM workshop_repair_labor
                     WHERE RepairOrderID = @id AND IsWarrantyCovered = @w",
-                    new MySqlParameter("@w", MySqlDbType.Int32) { Value = isWarranty ? 1 : 0 },
+                    new MySqlParameter("@w", MySqlDbType.Int32) { Value = 1 },
                     new MySqlParameter("@id", MySqlDbType.Int64) { Value = repairOrderId }) ?? 0m);
 
                 // تكلفة القطع تحت الضمان
                 decimal warrantyPartsCost = Convert.ToDecimal(_db.ExecuteScalar(@"
                     SELECT COALESCE(SUM(Qty * UnitCost), 0) FROM workshop_repair_parts
                     WHERE RepairOrderID = @id AND IsWarrantyCovered = @w",
-                    new MySqlParameter("@w", MySqlDbType.Int32) { Value = isWarranty ? 1 : 0 },
+                    new MySqlParameter("@w", MySqlDbType.Int32) { Value = 1 },
                     new MySqlParameter("@id", MySqlDbType.Int64) { Value = repairOrderId }) ?? 0m);
 
                 // القطع غير المغطاة بالضمان
