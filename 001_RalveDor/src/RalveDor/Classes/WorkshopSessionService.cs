@@ -606,9 +606,10 @@ namespace RalveDor.Classes
                         new[] { new MySqlParameter("@oid", MySqlDbType.Int64) { Value = orderId } });
                     var changed = _db.ExecuteScalar("SELECT ROW_COUNT();", null);
                     if (changed == null || Convert.ToInt32(changed) == 0) throw new InvalidOperationException("فشل تحديث حالة الأمر — ربما تم تغيير حالته للتو من حساب آخر.");
-                    // Quantities are written to the order only when the view's overridden value is
-                    // 1. Otherwise finalQty appears only in the events and the message.
-                    if (overridden == 1)
+                    // Quantities are written to the order when the caller gives an override or a
+                    // rejected quantity, or when the view's overridden value is 1. Otherwise
+                    // finalQty appears only in the events and the message.
+                    if (overridden == 1 || goodQtyOverride.HasValue || rejectedQty > 0)
                     {
                         _db.RunSql(
                             "UPDATE orders SET manual_qty_override = @good, customer_rejected_qty = @rejected WHERE id = @oid",
