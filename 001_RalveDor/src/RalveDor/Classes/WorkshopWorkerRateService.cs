@@ -119,7 +119,7 @@ namespace RalveDor.Classes
                 }
 
                 var rawMonthly = _db.ExecuteScalar(
-                    @"SELECT COALESCE(CAST(BasicSalary AS DECIMAL(18,4)), 0) FROM hrp_fiscal_staff WHERE FiscalStaffNumber = @id LIMIT 1",
+                    @"SELECT COALESCE(CAST(BasicSalary AS DECIMAL(18,4)), 0) FROM hrp_fiscal_staff WHERE FiscalStaffNumber = @w LIMIT 1",
                     new MySqlParameter("@w", MySqlDbType.Int32) { Value = workerId });
                 if (rawMonthly != null && rawMonthly != DBNull.Value)
                 {
