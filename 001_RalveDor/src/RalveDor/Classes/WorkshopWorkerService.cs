@@ -56,8 +56,9 @@ namespace RalveDor.Classes
         {
             EnsureSchema();
             var dt = new DataTable();
-            // Only equipments rows whose type equals the literal in the query are returned.
-            _db.GetData(@"SELECT id, code, name FROM equipments WHERE type = 'سيارة' ORDER BY name;", null, dt);
+            // Only workers flagged as drivers are returned.
+            _db.GetData(@"SELECT worker_id AS id, worker_code AS code, display_name AS name
+                FROM workshop_workers WHERE is_driver = 1 ORDER BY display_name;", null, dt);
             return dt;
         }
 
