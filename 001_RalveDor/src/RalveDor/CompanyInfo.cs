@@ -66,6 +66,7 @@ namespace RalveDor
 
         public DataTable Dt_Get = new DataTable();
         public DataTable Dt_Get_Current = new DataTable();
+        private bool imagesNotLoaded;
         /*======================================
         *             GET DATA COMPANY
         ======================================*/
@@ -122,16 +123,18 @@ namespace RalveDor
             {
                 var r = Dt_Get.Rows[0];
                 PopulateRowIdentity(r);
-                // Update always writes the image columns, so calling Save after this light load
-                // stores DBNull over the saved images.
+                // Update skips image columns that are still null after this light load, so the
+                // saved images are kept.
                 Logo = null;
                 StampImage = SignatureImage = SocialQrImage = null;
                 ComLogoImage = null;
+                imagesNotLoaded = true;
             }
         }
 
         private void PopulateFromCompanyRow(DataRow r)
         {
+            imagesNotLoaded = false;
             PopulateRowIdentity(r);
             PopulateRowImages(r);
             PopulateRowStamps(r);
@@ -252,6 +255,15 @@ namespace RalveDor
         ======================================*/
         public bool Update()
         {
+            if (CompanyID <= 0)
+            {
+                var existingId = xClsDb.ExecuteScalar(MultiCurrencyHardening.FirstCompanyIdSql, null);
+                if (existingId != null && existingId != DBNull.Value)
+                {
+                    CompanyID = Convert.ToInt32(existingId);
+                    imagesNotLoaded = true;
+                }
+            }
             // BLOB values are always passed as parameters, never inlined.
             var compat = new MultiCurrencyDbCompat(xClsDb);
             var setColumns = new List<string>
@@ -260,13 +272,16 @@ namespace RalveDor
                 FieldStampImage, FieldSignatureImage, FieldSocialQr,
                 FieldActivity, FieldCurrencyName
             };
-            // Every column is written, and null properties become DBNull in the row.
+            // Null properties become DBNull in the row, except images this object never loaded.
             setColumns.Add(FieldBaseCurrencyId);
             setColumns.Add(FieldAllowMultiCurrency);
             setColumns.Add(FieldRealizedFxGainAccId);
             setColumns.Add(FieldRealizedFxLossAccId);
             setColumns.Add(FieldUnrealizedFxGainAccId);
             setColumns.Add(FieldUnrealizedFxLossAccId);
+            if (imagesNotLoaded)
+                setColumns.RemoveAll(c => (c == FieldLogo && Logo == null) || (c == FieldStampImage && StampImage == null)
+                    || (c == FieldSignatureImage && SignatureImage == null) || (c == FieldSocialQr && SocialQrImage == null));
             // The row is matched on CompanyID. The true argument below adds that parameter.
             xSqlStr = compat.BuildUpdateSql(FieldTableCompany, setColumns, FieldCompanyId);
             var xParams = BuildMultiCurrencyParameters(true);
