@@ -272,11 +272,11 @@ namespace RalveDor
             if (!EnsureTableAvailable()) return;
 
             // این ارز را فقط اگر تنها ارز باقی مانده نتوان غیرفعال کرد.
-            object activeCount = xClsDb.ExecuteScalar("SELECT COUNT(*) FROM currencies WHERE IsActive = 1",
+            object activeCount = xClsDb.ExecuteScalar("SELECT COUNT(*) FROM currencies WHERE IsActive = 1 AND CurrencyID <> @CurrencyID",
                 new[] { new MySqlParameter("CurrencyID", MySqlDbType.Int32) { Value = CurrencyID } });
-            // A count of 1 means only one active currency is left in the table, so deactivation is
+            // A count of 0 means no other active currency is left in the table, so deactivation is
             // refused.
-            if (Convert.ToInt32(activeCount ?? 0) == 1)
+            if (Convert.ToInt32(activeCount ?? 0) == 0)
                 throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("غیرفعال کردن این ارز باعث می‌شود تمام ارزهای فعال حذف شوند. حداقل یک ارز فعال باید باقی بماند."));
 
             // All blocking tables are counted first, so the user sees every remaining reference in
@@ -297,7 +297,7 @@ namespace RalveDor
         {
             // Only a positive count adds a line. The count is formatted with digit grouping for
             // the current culture, e.g. 1234 shows as "1,234" under en-US.
-            long count = CountCurrencyReferences(tableName, columnName, columnName, CurrencyID);
+            long count = CountCurrencyReferences(tableName, tableName == "invoice" ? columnName : "CurrencyID", columnName, CurrencyID);
             if (count <= 0) return;
             blockers.Add("• " + title + ": " + count.ToString("N0"));
         }
@@ -434,11 +434,12 @@ namespace RalveDor
         {
             string safeTableName = Classes.DatabaseAccess.EnsureSafeSqlIdentifier(tableName, "نام جدول یادآوری ارز");
             string safeIdColumn = Classes.DatabaseAccess.EnsureSafeSqlIdentifier(idColumn, "نام ستون کلید");
-            // The WHERE clause always filters on a column named CurrencyID, so every table passed
-            // here must have that column. The table and column names are spliced into the SQL
-            // text, which is why both go through EnsureSafeSqlIdentifier first.
+            string safeCurrencyColumn = Classes.DatabaseAccess.EnsureSafeSqlIdentifier(currencyColumn, "نام ستون ارز");
+            // The WHERE clause filters on the given currency column. The table and column names
+            // are spliced into the SQL text, which is why they go through EnsureSafeSqlIdentifier
+            // first.
             return Convert.ToInt64(xClsDb.ExecuteScalar(
-                "SELECT COUNT(*) FROM " + safeTableName + " WHERE CurrencyID = @CurrencyID AND " + safeIdColumn + " IS NOT NULL",
+                "SELECT COUNT(*) FROM " + safeTableName + " WHERE " + safeCurrencyColumn + " = @CurrencyID AND " + safeIdColumn + " IS NOT NULL",
                 new[] { new MySqlParameter("CurrencyID", MySqlDbType.Int32) { Value = currencyId } }) ?? 0L);
         }
     }
