@@ -238,7 +238,7 @@ namespace RalveDor
                                 StoreId = rdr.IsDBNull(0) ? 0 : Convert.ToInt32(rdr.GetValue(0)),
                                 TransType = rdr.IsDBNull(1) ? -1 : Convert.ToInt32(rdr.GetValue(1)),
                                 Qty = rdr.IsDBNull(2) ? 0m : Convert.ToDecimal(rdr.GetValue(2)),
-                                Cost = Convert.ToDecimal(rdr.GetValue(3))
+                                Cost = rdr.IsDBNull(3) ? 0m : Convert.ToDecimal(rdr.GetValue(3))
                             });
                         }
                     }
@@ -262,7 +262,7 @@ namespace RalveDor
                     StoreId = r["store_id"] == DBNull.Value ? 0 : Convert.ToInt32(r["store_id"]),
                     TransType = r["transaction_type"] == DBNull.Value ? -1 : Convert.ToInt32(r["transaction_type"]),
                     Qty = r["qty"] == DBNull.Value ? 0m : Convert.ToDecimal(r["qty"]),
-                    Cost = Convert.ToDecimal(r["cost"])
+                    Cost = r["cost"] == DBNull.Value ? 0m : Convert.ToDecimal(r["cost"])
                 });
             }
             return rows;
