@@ -1770,7 +1770,8 @@ namespace RalveDor.Hybrid.Windows
                     }
                     else
                     {
-                        matched = string.Equals(pass, hash, StringComparison.Ordinal);
+                        // القيمة المخزنة ليست تجزئة؛ يُترك التحقق للخادم عند الدخول.
+                        matched = false;
                     }
                 }
                 catch
