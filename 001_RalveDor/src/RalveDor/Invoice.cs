@@ -252,7 +252,7 @@ namespace RalveDor
             if (currencyId != baseCurrencyId && string.Equals(RateSource, DaqiqDocumentRateSources.ManualEntry, StringComparison.OrdinalIgnoreCase))
             {
                 CurrencyRateContract.EnsureUsableOrThrow(
-                    0m,
+                    ExchangeRate,
                     currencyId,
                     baseCurrencyId,
                     CurrencyRateContract.CurrencyLabel(xClsDb, currencyId),
@@ -1968,6 +1968,13 @@ namespace RalveDor
             parameters[47] = new MySqlParameter("@ExpensesBearerID", MySqlDbType.Int16) { Value = InvoiceNetCalculator.NormalizeBearer(ExpensesBearerId) };
             parameters[48] = new MySqlParameter("@InvoiceID", InvoiceID);
 
+            if (DaqiqSchemaProbeCache.ColumnExists(xClsDb, "invoices", "DocVersion"))
+            {
+                var list = new System.Collections.Generic.List<MySqlParameter>(parameters);
+                list.Add(new MySqlParameter("@DocVersion", MySqlDbType.Int32) { Value = DocVersion > 0 ? DocVersion + 1 : 1 });
+                return list.ToArray();
+            }
+
             return parameters;
         }
         /// <summary>
@@ -2016,9 +2023,9 @@ namespace RalveDor
             // Unit price and quantity are rounded separately and the product rounded again, so
             // Total can differ from the unrounded unit price times quantity.
             decimal totalBase = DaqiqDecimalPrecision.RoundMoney(DaqiqDecimalPrecision.RoundMoney(unitPriceBase) * DaqiqDecimalPrecision.RoundQty(qty));
-            decimal priceForeign = ReadForeignAmount(r, "PriceBC", "PriceFC", "Price");
-            decimal discountForeign = ReadForeignAmount(r, "DiscountBC", "DiscountFC", "Discount");
-            decimal additionsForeign = ReadForeignAmount(r, "AdditionsBC", "AdditionsFC", "Additions");
+            decimal priceForeign = ReadForeignAmount(r, "PriceFC", "PriceBC", "Price");
+            decimal discountForeign = ReadForeignAmount(r, "DiscountFC", "DiscountBC", "Discount");
+            decimal additionsForeign = ReadForeignAmount(r, "AdditionsFC", "AdditionsBC", "Additions");
             // Foreign unit price and total are derived from the base amounts at the document rate;
             // in base currency they are 0.
             decimal unitPriceForeign = UsesBaseCurrency() ? 0m : ConvertBaseToForeign(unitPriceBase);
@@ -2839,7 +2846,8 @@ namespace RalveDor
                 new MySqlParameter("@InvoiceID", MySqlDbType.Int32) { Value = invoiceId }
             };
 
-            RunNonQuery("DELETE FROM regs WHERE RegHeadRef = @RefToUse AND src LIKE '%اسقاط سطري%';", parameters, transaction);
+            RunNonQuery("DELETE FROM transactions WHERE (@RefToUse > 0 AND TransRef = @RefToUse) OR InvoiceID = @InvoiceID;", parameters, transaction);
+            RunNonQuery("DELETE FROM regs WHERE RegHeadRef = @RefToUse AND src LIKE '%اسقاط سطري%';", CloneParameters(parameters), transaction);
         }
 
         public void DeleteDetailsByInvoice(int invoiceId, MySqlTransaction transaction = null)
