@@ -151,12 +151,12 @@ namespace RalveDor {
             if (prefixes.Length == 0)
                 return string.Empty;
 
-            // This uses the lookup control's [contains] syntax, not DataView LIKE. The result is
+            // This uses a LIKE prefix match, as the row filter does. The result is
             // not wrapped in parentheses, so a caller combining it with other criteria must add
             // its own.
             var parts = prefixes
                 .Where(p => !string.IsNullOrWhiteSpace(p))
-                .Select(p => "AccountCode [contains] '" + EscapeLike(p) + "%'")
+                .Select(p => "[" + AccountCodeColumn + "] LIKE '" + EscapeLike(p) + "%'")
                 .ToList();
 
             if (parts.Count == 0)
