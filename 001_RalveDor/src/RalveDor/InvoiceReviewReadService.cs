@@ -105,14 +105,14 @@ namespace RalveDor
             return "1";
         }
 
-        /// <summary>Settlement aggregate subquery. Columns: TotalPaidBC, TotalDiscountBC,
-        /// TotalPaidInvoice, TotalDiscountInvoice, TotalFxDiffBC.</summary>
+        /// <summary>Settlement aggregate subquery. Columns: SettlementVoucherID, TotalPaidBC,
+        /// TotalDiscountBC, TotalPaidInvoice, TotalDiscountInvoice, TotalFxDiffBC.</summary>
         internal static string SettlementExpression(SchemaCapabilities c)
         {
             // When the base-currency columns are absent, the plain amount columns are used
             // instead. Invoice-currency sums prefer the invoice-currency column, then the
             // foreign-currency one, and fall back to the literal 0. This way the subquery always
-            // exposes the same five columns.
+            // exposes the same six columns.
             string pBC = c.HasSettPaidBC ? "PaidBaseCurrency" : "PaidAmount";
             string dBC = c.HasSettDiscountBC ? "discountBaseCurrency" : "discountAmount";
             string pFCinv = c.HasSettPaidInvoiceFC ? "PaidInvoiceCurrency" : (c.HasSettPaidFC ? "PaidForeignCurrency" : "0");
@@ -121,7 +121,7 @@ namespace RalveDor
             // One row per settlement voucher. The outer SQL must refer to this derived table by
             // the alias a.
             return
-                "(SELECT SUM(" + pBC + ") AS TotalPaidBC, SUM(" + dBC + ") AS TotalDiscountBC, " +
+                "(SELECT SettlementVoucherID, SUM(" + pBC + ") AS TotalPaidBC, SUM(" + dBC + ") AS TotalDiscountBC, " +
                 "SUM(" + pFCinv + ") AS TotalPaidInvoice, SUM(" + dFCinv + ") AS TotalDiscountInvoice, " +
                 "SUM(" + fxd + ") AS TotalFxDiffBC " +
                 "FROM tblsettlementdetails GROUP BY SettlementVoucherID) a";
@@ -480,6 +480,7 @@ namespace RalveDor
             result.CostFieldsIncluded = access.CanViewCost;
 
             var dt = new DataTable();
+            string costCol = LoadCompatFlags(db).HasDetailCostBC ? "m.CompanyCostValueBC" : "0";
             // Cost columns are always fetched. They are hidden while mapping by zeroing them when
             // CanViewCost is false.
             db.GetData(@"SELECT m.ItemID, " + Item.EffectiveItemNameSql("m") + @" ItemName,
@@ -489,8 +490,8 @@ namespace RalveDor
                 m.PurchasePrice,
                 m.Discount,
                 m.Total,
-                m.CompanyCostValueBC,
-                (m.Quantity*m.CompanyCostValueBC) TotalCost
+                " + costCol + @" CompanyCostValueBC,
+                (m.Quantity*" + costCol + @") TotalCost
                 FROM tblinvoicesdetails m
                 LEFT JOIN tblitems i ON i.ID = m.ItemID
                 LEFT JOIN tblunitsofitems uoi ON i.ID = uoi.ItemID AND m.UnitID = uoi.UnitID
