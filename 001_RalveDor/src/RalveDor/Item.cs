@@ -175,6 +175,8 @@ namespace RalveDor
             Dt_Units.Columns.Add("UnitForInvoices", typeof(bool));
             Dt_Units.Columns.Add("UnitForInternalTransfer", typeof(bool));
             Dt_Units.Columns.Add("UnitForPOS", typeof(string));
+            Dt_Units.Columns.Add("ItemUnitID", typeof(int));
+            Dt_Units.Columns.Add("PurPrice", typeof(decimal));
         }
 
         public void Data_Get_NewItemStores()
@@ -1116,7 +1118,7 @@ WHERE
         EXISTS (SELECT 1 FROM item_transactions_details d WHERE d.ItemUnitID = ul.ItemUnitID AND d.StoreID = @store AND d.AffectsStock = 1)
      OR EXISTS (SELECT 1 FROM item_unit_stores_levels l  WHERE l.ItemUnitID = ul.ItemUnitID  AND l.StoreID = @store)
    );";
-            object scalar = xClsDb.ExecuteScalar(sql, new MySqlParameter("@like", like));
+            object scalar = xClsDb.ExecuteScalar(sql, new MySqlParameter("@like", like), new MySqlParameter("@store", storeId));
             return Convert.ToInt32(scalar ?? 0);
         }
 
@@ -1176,9 +1178,10 @@ LIMIT @take OFFSET @skip;";
             var pLike = new MySqlParameter("@like", like);
             var pTake = new MySqlParameter("@take", MySqlDbType.Int32) { Value = take };
             var pSkip = new MySqlParameter("@skip", MySqlDbType.Int32) { Value = skip };
+            var pStore = new MySqlParameter("@store", MySqlDbType.Int32) { Value = storeId };
 
             var dt = new DataTable();
-            xClsDb.GetData(sql, new[] { pLike, pTake, pSkip }, dt);
+            xClsDb.GetData(sql, new[] { pLike, pTake, pSkip, pStore }, dt);
             return dt;
         }
 
@@ -1905,17 +1908,16 @@ WHERE ItemID=@ItemID";
                 return;
 
             object idsObj = ExecuteScalarTransactionSafeObject(
-                "SELECT COALESCE(GROUP_CONCAT(DISTINCT InvDocInvIn SEP '|'),'') FROM item_transactions_details WHERE ItemID=@ItemID AND COALESCE(IsReversal,0)=0",
+                "SELECT COALESCE(GROUP_CONCAT(DISTINCT InvDocInvIn SEPARATOR '|'),'') FROM item_transactions_details WHERE ItemID=@ItemID AND COALESCE(IsReversal,0)=0",
                 new[] { new MySqlParameter("@ItemID", ItemID) },
                 transaction);
 
             var parts = Convert.ToString(idsObj ?? "").Split('|');
             long invoiceId = 0, expenseId = 0;
-            if (parts.Length == 2)
-            {
+            if (parts.Length >= 1)
                 long.TryParse(parts[0], out invoiceId);
+            if (parts.Length >= 2)
                 long.TryParse(parts[1], out expenseId);
-            }
 
             if (invoiceId == 0 && expenseId == 0)
                 return;
@@ -2138,10 +2140,10 @@ WHERE ItemID=@ItemID";
         {
             var counts = new UnitReferenceCounts();
             // Single round-trip: movements + first movement date.
-            var summarySql = @"SELECT
-    (SELECT COUNT(*) FROM item_transactions_details WHERE ItemUnitID=@ItemUnitID) +
-    (SELECT COUNT(*) FROM production_outputs WHERE OutputItemUnitID=@ItemUnitID) AS Movements,
-    IFNULL(DATE_FORMAT((SELECT MIN(DateT) FROM item_transactions_details WHERE ItemUnitID=@ItemUnitID),'%Y-%m-%d'),'') AS FirstD";
+            var summarySql = @"SELECT CONCAT(
+    CAST((SELECT COUNT(*) FROM item_transactions_details WHERE ItemUnitID=@ItemUnitID) +
+    (SELECT COUNT(*) FROM production_outputs WHERE OutputItemUnitID=@ItemUnitID) AS CHAR), '|0|0|',
+    IFNULL(DATE_FORMAT((SELECT MIN(DateT) FROM item_transactions_details WHERE ItemUnitID=@ItemUnitID),'%Y-%m-%d'),'')) AS Summary";
             var row = Convert.ToString(ExecuteScalarTransactionSafeObject(
                 summarySql,
                 new[] { new MySqlParameter("@ItemUnitID", itemUnitId) },
