@@ -148,7 +148,7 @@ namespace RalveDor
                     where.Add("Cast(CurrentQuantity As Decimal(18,3)) > 0");
                     break;
                 case ItemCatalogStockFilter.OutOfStock:
-                    where.Add("Cast(CurrentQuantity As Decimal(18,3)) <= 0");
+                    where.Add("Cast(COALESCE(CurrentQuantity, 0) As Decimal(18,3)) <= 0");
                     break;
                 case ItemCatalogStockFilter.LowStock:
                     where.Add("(iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity)");
@@ -158,7 +158,7 @@ namespace RalveDor
                     where.Add("iu.Track_Expiry = 1 AND iu.Earliest_Expiry_Date IS NOT NULL AND iu.Earliest_Expiry_Date <= CURDATE()");
                     break;
                 case ItemCatalogStockFilter.LowOrOutOfStock:
-                    where.Add("((iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity) OR Cast(CurrentQuantity As Decimal(18,3)) <= 0)");
+                    where.Add("((iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity) OR Cast(COALESCE(CurrentQuantity, 0) As Decimal(18,3)) <= 0)");
                     break;
             }
 
@@ -200,7 +200,7 @@ LEFT JOIN (
                 clsDb.GetData(
                     "Select Count(*) AS TotalCount," +
                     " SUM(CASE WHEN iu.Is_Active = 1 THEN 1 ELSE 0 END) AS ActiveCount," +
-                    " SUM(CASE WHEN iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity THEN 1 ELSE 0 END) AS LowStockCount, SUM(CASE WHEN (iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity) OR Cast(CurrentQuantity As Decimal(18,3)) <= 0 THEN 1 ELSE 0 END) AS AttentionCount,"
+                    " SUM(CASE WHEN iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity THEN 1 ELSE 0 END) AS LowStockCount, SUM(CASE WHEN (iu.Min_Quantity > 0 AND CurrentQuantity <= iu.Min_Quantity) OR Cast(COALESCE(CurrentQuantity, 0) As Decimal(18,3)) <= 0 THEN 1 ELSE 0 END) AS AttentionCount,"
                     + " SUM(CASE WHEN CurrentQuantity > 0 THEN CurrentQuantity * COALESCE(iu.Purchase_Price, 0) ELSE 0 END) AS InventoryValue"
                     + "\nFrom im_itemcard i\nJOIN im_itemcard_ItemUnits iu ON iu.Item_ID = i.ItemID\nLEFT JOIN im_itemcategory ic ON ic.Group_ID = i.Category_ID\nLEFT JOIN im_unit u ON u.Unit_ID = iu.Unit_ID"
                     + stockMetricsJoin + whereClause + ";",
@@ -574,7 +574,7 @@ LEFT JOIN (
             clsDb.GetData(
                 "Select "
                 + "SUM(CASE WHEN iu.Min_Quantity > 0 AND qty.CurrentQuantity <= iu.Min_Quantity THEN 1 ELSE 0 END) AS LowStockCount, "
-                + "SUM(CASE WHEN (iu.Min_Quantity > 0 AND qty.CurrentQuantity <= iu.Min_Quantity) OR Cast(qty.CurrentQuantity As Decimal(18,3)) <= 0 THEN 1 ELSE 0 END) AS AttentionCount, "
+                + "SUM(CASE WHEN (iu.Min_Quantity > 0 AND qty.CurrentQuantity <= iu.Min_Quantity) OR Cast(COALESCE(qty.CurrentQuantity, 0) As Decimal(18,3)) <= 0 THEN 1 ELSE 0 END) AS AttentionCount, "
                 + "SUM(CASE WHEN qty.CurrentQuantity > 0 THEN qty.CurrentQuantity * COALESCE(iu.Purchase_Price, 0) ELSE 0 END) AS InventoryValue "
                 + "From im_itemcard i "
                 + "JOIN im_itemcard_ItemUnits iu ON iu.Item_ID = i.ItemID "
