@@ -138,8 +138,8 @@ namespace RalveDor
             {
                 new MySqlParameter(RalveDoreries.ItemCategory.ParamId, MySqlDbType.Int32) { Value = CategoryID }
             });
-            // Deletion is blocked by any non-null, non-DBNull result, whatever its value.
-            if (childObj != null && childObj != DBNull.Value)
+            // Deletion is blocked by a non-null, non-DBNull child count above zero.
+            if (childObj != null && childObj != DBNull.Value && Convert.ToInt32(childObj) > 0)
             {
                 MessageBox.Show(RalveDoreries.ItemCategory.DeleteBlockedByChildMessage + Environment.NewLine + RalveDoreries.ItemCategory.DeleteBlockedActionMessage, RalveDoreries.ItemCategory.InfoTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return false;
