@@ -215,7 +215,7 @@ namespace RalveDor.Models
                     Permission.PermissionIds.DailyInventoryCount);
                 // Exact corrections need this record's edit and price-change rights as well as a
                 // signed-in user, whose id is recorded below.
-                if (Auth.CurrentUser == null || !profit.CanEdit || !profit.CanChangePrice)
+                if (Auth.CurrentUser == null || profit == null || !profit.CanEdit || !profit.CanChangePrice)
                 {
                     result.Message = "دسترسی تصحیح قیمت فروش برای شما فعال نیست.";
                     return result;
