@@ -411,6 +411,7 @@ namespace RalveDor.Models
             // The trailing SELECT LAST_INSERT_ID() returns the new key from the same call.
             string sql = MelroliaCommandSql.CostCenterInsert
                 + (hasWriteFunction ? ",CenterFunction" : string.Empty)
+                + ") VALUES ("
                 + "?CostCenterType,?ParentID,?CompanyID,?Is_Active" + (hasWriteFunction ? ",?CenterFunction" : string.Empty)
                 + ");SELECT LAST_INSERT_ID();";
 
