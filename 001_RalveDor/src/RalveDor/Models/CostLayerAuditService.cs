@@ -51,7 +51,7 @@ namespace RalveDor.Models
             sb.AppendLine("رصيد كتاب الحركة / دفتر الأستاذ (حسابات المخازن): " + LedgerValue.ToString(f2));
             sb.AppendLine("الفرق قبل تقريب الترحيل: " + RoundedDifference.ToString(f2));
             if (RoundingResidual != 0m)
-                sb.AppendLine("بواقي التقريب الكسرية (عند ترحيل الخزينة ودفتر الأستاذ إلى الدينار): " + RoundingResidual.ToString("N2"));
+                sb.AppendLine("بواقي التقريب الكسرية (عند ترحيل الخزينة ودفتر الأستاذ إلى الدينار): " + RoundingResidual.ToString("0.############"));
             sb.AppendLine("عدد طبقات التكلفة: " + LayerCount + "، حسابات المخازن المسجلة: " + InventoryAccountsCount);
             if (ShortageCount > 0)
                 sb.AppendLine("طبقات ناقص من استهلاك تاريخي بدون طبقة واردة تغطيه: " + ShortageCount + " — شغّل «تغطية العجز التاريخي» لتكوين الطبقات المفقودة وإقفال العام.");
@@ -66,7 +66,7 @@ namespace RalveDor.Models
                 foreach (string sample in QtyMismatchSamples) sb.AppendLine("  • " + sample);
                 sb.AppendLine("الفرق يُصحَّح تلقائيًا عند الترحيل إلى أقرب جنيه أو قيمة أعلى داخل قيد واحد، ولا يوجد فرق مالي حقيقي.");
             }
-            else
+            else if (Difference == 0m)
             {
                 sb.AppendLine("لا توجد فروق مسجلة بين طبقات التكلفة والأرصدة المحاسبية.");
             }
