@@ -346,7 +346,7 @@ namespace RalveDor.Models
 
                         new AuditTrailService(db).Log(
                             DaqiqAppContracts.AuditModule.ApplicationSettings, DaqiqAppContracts.AuditAction.Update, kv.Key,
-                            DaqiqAppContracts.Setting.UpdateOldNewReasonPrefix + (previous ?? DaqiqAppContracts.Setting.NoPreviousValue) + DaqiqAppContracts.Setting.UpdateNewSeparator + kv.Value + DaqiqAppContracts.Setting.UpdateReasonSeparator + reason,
+                            DaqiqAppContracts.Setting.UpdateOldNewReasonPrefix + (IsSecretKey(kv.Key) ? Mask(previous) : (previous ?? DaqiqAppContracts.Setting.NoPreviousValue)) + DaqiqAppContracts.Setting.UpdateNewSeparator + (IsSecretKey(kv.Key) ? Mask(kv.Value) : kv.Value) + DaqiqAppContracts.Setting.UpdateReasonSeparator + reason,
                             userId);
                     }
                 });
