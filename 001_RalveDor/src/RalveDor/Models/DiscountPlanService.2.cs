@@ -335,11 +335,15 @@ namespace RalveDor.Models
         /// <summary>null = not yet probed (or invalidated).</summary>
         private static bool? _anyActivePlans;
 
+        /// <summary>Bumped on every invalidation; a probe stores its answer only
+        /// when no invalidation happened while it was running.</summary>
+        private static int _plansProbeGeneration;
+
         /// <summary>Drops the cached probe result so the next call queries
         /// the database again.</summary>
         public static void InvalidatePlansExistenceProbe()
         {
-            lock (PlansProbeSync) { _anyActivePlans = null; }
+            lock (PlansProbeSync) { _anyActivePlans = null; _plansProbeGeneration++; }
         }
 
         /// <summary>
@@ -352,9 +356,11 @@ namespace RalveDor.Models
             // The lock covers only reading and writing the cached answer, and the query runs
             // outside it. Callers that miss at the same moment may each query, and the last one
             // stores its answer.
+            int generation;
             lock (PlansProbeSync)
             {
                 if (_anyActivePlans.HasValue) return _anyActivePlans.Value;
+                generation = _plansProbeGeneration;
             }
 
             bool result = true;
@@ -384,7 +390,10 @@ namespace RalveDor.Models
                 result = true;
             }
 
-            lock (PlansProbeSync) { _anyActivePlans = result; }
+            lock (PlansProbeSync)
+            {
+                if (generation == _plansProbeGeneration) _anyActivePlans = result;
+            }
 
             return result;
         }
