@@ -44,8 +44,8 @@ namespace RalveDor.Models
                         subSql = "''";
                         break;
                     case InstallmentProfitDimension.Item:
-                        groupSql = "adj.adji_ItemCodeID";
-                        nameSql = "CONCAT(IFNULL(adj.adji_ItemNameAR, ''), '（', IFNULL(adj.adji_ItemCode, ''), '）')";
+                        groupSql = "m.ItemID";
+                        nameSql = "CONCAT(IFNULL(m.ItemName, ''), '（', IFNULL(m.ItemCode, ''), '）')";
                         subSql = "''";
                         break;
                     default:
@@ -94,7 +94,8 @@ namespace RalveDor.Models
                     "  SELECT l.ilnk_CommercialInvoiceID AS InvID, " +
                     "         SUM(l.ilnk_AmountBaseCurrency) AS NetSales, " +
                     "         0.0 AS CostBC, " +
-                    "         0 AS LinesNoCost " +
+                    "         0 AS LinesNoCost, " +
+                    "         NULL AS ItemID, NULL AS ItemName, NULL AS ItemCode " +
                     "  FROM dat_commercial_invoice_installment_link l " +
                     "  WHERE l.ilnk_LinkType = @lnk_reduce " +
                     "    AND l.ilnk_AmountBaseCurrency > 0 " +
@@ -107,7 +108,8 @@ namespace RalveDor.Models
                     "  SELECT l.ilnk_CommercialInvoiceID AS InvID, " +
                     "         SUM(l.ilnk_AmountBaseCurrency) AS NetSales, " +
                     "         SUM(l.ilnk_AmountBaseCurrency * COALESCE(NULLIF(adj.adji_UnitCost, 0), ic.Item_AverageCost)) AS CostBC, " +
-                    "         SUM(CASE WHEN COALESCE(adj.adji_UnitCost, 0) <= 0 AND (ic.Item_AverageCost IS NULL OR ic.Item_AverageCost <= 0) THEN 1 ELSE 0 END) AS LinesNoCost " +
+                    "         SUM(CASE WHEN COALESCE(adj.adji_UnitCost, 0) <= 0 AND (ic.Item_AverageCost IS NULL OR ic.Item_AverageCost <= 0) THEN 1 ELSE 0 END) AS LinesNoCost, " +
+                    "         adj.adji_ItemCodeID AS ItemID, MAX(adj.adji_ItemNameAR) AS ItemName, MAX(adj.adji_ItemCode) AS ItemCode " +
                     "  FROM dat_commercial_invoice_installment_link l " +
                     "  JOIN dat_installment_sales i ON i.inst_ID = l.ilnk_InstallmentID " +
                     "  JOIN dat_sales_invoice_details adj ON adj.adji_MasterID = l.ilnk_SourceDocID " +
