@@ -193,13 +193,13 @@ namespace RalveDor.Models
             EnsureTransaction(transaction);
             Execute(transaction,
                 "UPDATE inventory_batch_costs bc INNER JOIN inventory_batch_movements m ON m.id = bc.batch_movement_id " +
-                "SET bc.qty_remaining = bc.qty_remaining - (CASE WHEN m.qty < 0 THEN -m.qty ELSE 0 END) + (CASE WHEN m.qty > 0 THEN m.qty ELSE 0 END) " +
+                "SET bc.qty_remaining = bc.qty_remaining - (CASE WHEN m.direction = 1 THEN m.qty ELSE 0 END) + (CASE WHEN m.direction = 0 THEN m.qty ELSE 0 END) " +
                 "WHERE m.ref_type = @rt AND m.ref_id = @ri",
                 new MySqlParameter("@rt", refType), new MySqlParameter("@ri", refId));
             Execute(transaction,
-                "UPDATE batches b INNER JOIN inventory_batch_movements m ON m.batch_id = b.batch_id " +
-                "SET b.qty_on_hand = b.qty_on_hand - COALESCE(SUM(CASE WHEN m.qty > 0 THEN m.qty ELSE 0 END),0) + COALESCE(SUM(CASE WHEN m.qty < 0 THEN -m.qty ELSE 0 END),0) " +
-                "WHERE m.ref_type = @rt AND m.ref_id = @ri GROUP BY b.batch_id;",
+                "UPDATE batches b INNER JOIN (SELECT m.batch_id, COALESCE(SUM(CASE WHEN m.direction = 1 THEN m.qty ELSE 0 END),0) AS qin, COALESCE(SUM(CASE WHEN m.direction = 0 THEN m.qty ELSE 0 END),0) AS qout " +
+                "FROM inventory_batch_movements m WHERE m.ref_type = @rt AND m.ref_id = @ri GROUP BY m.batch_id) t ON t.batch_id = b.batch_id " +
+                "SET b.qty_on_hand = b.qty_on_hand - t.qin + t.qout;",
                 new MySqlParameter("@rt", refType), new MySqlParameter("@ri", refId));
         }
 
@@ -278,7 +278,7 @@ namespace RalveDor.Models
 
             if (direction == 0)
             {
-                object? onHand = ExecuteScalar(transaction, "SELECT qty_remaining FROM inventory_batch_costs WHERE batch_movement_id = @mid", new MySqlParameter("@mid", batchId));
+                object? onHand = ExecuteScalar(transaction, "SELECT qty_remaining FROM inventory_batch_costs WHERE batch_movement_id = LAST_INSERT_ID()");
                 decimal remaining = onHand == null || onHand == DBNull.Value ? 0m : Convert.ToDecimal(onHand);
                 if (remaining < -0.0000001m) throw new InvalidOperationException("تجاوز رصيد الدفعة " + batchId + ": الرصيد الحالي " + remaining.ToString("0.############") + ". توقّف بلا أثر.");
             }
