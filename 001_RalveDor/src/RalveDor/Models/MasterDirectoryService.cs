@@ -1582,9 +1582,9 @@ namespace RalveDor.Models
             using (var conn = new MySqlConnection(connStr))
             {
                 conn.Open();
-                // Includes the state row, so the list may hold an empty name. Failures throw.
+                // The empty-named state row is left out. Failures throw.
                 using (var cmd = new MySqlCommand(
-                    "SELECT `database_name` FROM `grants` WHERE `user_name`=@u", conn))
+                    "SELECT `database_name` FROM `grants` WHERE `user_name`=@u AND `database_name`<>''", conn))
                 {
                     cmd.Parameters.AddWithValue("@u", userName.Trim());
                     using (var rdr = cmd.ExecuteReader())
@@ -2230,7 +2230,9 @@ namespace RalveDor.Models
                         using (var rdr = cmd.ExecuteReader())
                         {
                             if (!rdr.Read()) return false;
-                            question = rdr.GetString(0); answerHash = rdr.GetString(1); codeHash = rdr.GetString(2);
+                            question = rdr.IsDBNull(0) ? null : rdr.GetString(0);
+                            answerHash = rdr.IsDBNull(1) ? null : rdr.GetString(1);
+                            codeHash = rdr.IsDBNull(2) ? null : rdr.GetString(2);
                             return true;
                         }
                     }
@@ -2317,9 +2319,9 @@ namespace RalveDor.Models
                 conn.Open();
                 using (var tx = conn.BeginTransaction())
                 {
-                    // Every row for the user is deleted, the empty-named state row included. The
+                    // Every row for the user is deleted except the empty-named state row. The
                     // rows written back all get rights 0.
-                    using (var cmd = new MySqlCommand("DELETE FROM `grants` WHERE `user_name`=@u", conn, tx))
+                    using (var cmd = new MySqlCommand("DELETE FROM `grants` WHERE `user_name`=@u AND `database_name`<>''", conn, tx))
                     {
                         cmd.Parameters.AddWithValue("@u", userName);
                         cmd.ExecuteNonQuery();
@@ -2328,6 +2330,7 @@ namespace RalveDor.Models
                     // REPLACE.
                     foreach (string db in dbNames ?? new List<string>())
                     {
+                        if (string.IsNullOrWhiteSpace(db)) continue;
                         using (var cmd = new MySqlCommand(
                             "REPLACE INTO `grants` (`user_name`, `database_name`, `rights`) VALUES (@u,@db,0)", conn, tx))
                         {
@@ -2558,7 +2561,7 @@ namespace RalveDor.Models
                 }
 
                 using (var cmd = new MySqlCommand(
-                    "SELECT `database_name` FROM `grants` WHERE `user_name`=@u", conn))
+                    "SELECT `database_name` FROM `grants` WHERE `user_name`=@u AND `database_name`<>''", conn))
                 {
                     cmd.Parameters.AddWithValue("@u", userName);
                     using (var rdr = cmd.ExecuteReader())
