@@ -695,7 +695,7 @@ namespace RalveDor.Models
                 AppSettings2.Default.InvoicePrintTemplate = normalized;
             }
 
-            SaveBindings(bindings);
+            SaveBindings(bindings, false);
         }
 
         public static string ResolveInvoiceProfileKeyFromTemplate(string templateCode)
