@@ -67,7 +67,21 @@ namespace RalveDor.Models
                     _sessionDb = db;
 
                     // The callback reads _sessionId on each tick rather than a copy.
-                    _timer = new Timer(_ => MasterDirectoryService.HeartbeatSession(_sessionId), null,
+                    _timer = new Timer(_ =>
+                    {
+                        try
+                        {
+                            lock (SyncRoot)
+                            {
+                                if (_sessionId > 0)
+                                    MasterDirectoryService.HeartbeatSession(_sessionId);
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            // best-effort
+                        }
+                    }, null,
                         TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(2));
 
                     // Hook the exit events once per process. Stop can run twice because the second
