@@ -205,7 +205,7 @@ namespace RalveDor
             {
                 new MySqlParameter("@RegHeadID", MySqlDbType.Int32) { Value = RegHeadID }
             };
-            RunCommand(regs.SqlInsertAdditionalCashFlow, p, trans);
+            RunCommand(regs.SqlDeleteCashFlowTotal, p, trans);
         }
 
         private void DeleteLinesById(int regHeadID, MySqlTransaction trans)
