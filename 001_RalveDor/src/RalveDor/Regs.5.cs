@@ -69,7 +69,7 @@ namespace RalveDor
             }
 
             var dt = new DataTable();
-            var accSql = "SELECT GL_AccountsGroup_Main_TBL_Id AS Id, GL_AccountsGroup_Main_Name AS Ag, GL_AccountsGroup_Main_TBL_Name AS An FROM gl_accountsgroup_main_tbl WHERE GL_AccountsGroup_Main_TBL_Id IN (" + string.Join(",", accNames) + ")";
+            var accSql = "SELECT GL_AccountsGroup_Main_TBL_Id AS Id, GL_AccountsGroup_Main_Name AS Ag, GL_AccountsGroup_Main_TBL_Name AS An, GL_Currencies_TBL_Id FROM gl_accountsgroup_main_tbl WHERE GL_AccountsGroup_Main_TBL_Id IN (" + string.Join(",", accNames) + ")";
             // Inside a transaction the query must share its connection, so rows written earlier in
             // the same posting are visible.
             if (transaction != null)
