@@ -119,7 +119,7 @@ namespace RalveDor
             // cash box.
             var regType = sanad.ShType == 1 ? 4 : 5;
             var list = new List<RegPostingLine>();
-            var regTypeText = sanad.ShType == 1 ? "وصل قبض" : "وصل صرف";
+            var regTypeText = sanad.ShType == 2 ? "وصل قبض" : "وصل صرف";
             // A blank or whitespace paper number falls back to the voucher code.
             var noPaper = string.IsNullOrWhiteSpace(sanad.ShNoPaper) ? sanad.ShCode : sanad.ShNoPaper;
             int lineNo = 1;
