@@ -209,15 +209,15 @@ namespace RalveDor
             LoadedVersionStamp = null;
 
             if (loadedHeaderRow == null ||
-                !loadedHeaderRow.Table.Columns.Contains("DocVersionStamp") ||
+                !loadedHeaderRow.Table.Columns.Contains("VersionStamp") ||
                 !loadedHeaderRow.Table.Columns.Contains("reg_head_id") ||
-                loadedHeaderRow["DocVersionStamp"] == DBNull.Value)
+                loadedHeaderRow["VersionStamp"] == DBNull.Value)
             {
                 return;
             }
 
             _versionStampRegHeadId = Convert.ToInt32(loadedHeaderRow["reg_head_id"]);
-            LoadedVersionStamp = Convert.ToString(loadedHeaderRow["DocVersionStamp"]);
+            LoadedVersionStamp = Convert.ToString(loadedHeaderRow["VersionStamp"]);
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace RalveDor
             // Only a stamp recorded by TrackLoadedVersion for this same header is checked. A new
             // instance, a different RegHeadID, or a header loaded without a stamp skips the check
             // and writes go ahead unchecked.
-            string currentSignature = ReadVersionStamp(regHeadId, forDocVersionStamp: true, transaction);
+            string currentSignature = ReadVersionStamp(regHeadId, forDocVersionStamp: false, transaction);
             if (!string.Equals(currentSignature, LoadedVersionStamp, StringComparison.Ordinal))
             {
                 throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
@@ -277,7 +277,7 @@ namespace RalveDor
             if (RegHeadID <= 0) return;
             _versionStampRegHeadId = RegHeadID;
             // This records a stamp read from kqbc_yearversionstamp. VerifyLoadedVersion compares
-            // against kqbc_docversionstamp, and Data_Get_WithID stores its DocVersionStamp column.
+            // against kqbc_yearversionstamp, and Data_Get_WithID stores its VersionStamp column.
             LoadedVersionStamp = ReadVersionStamp(RegHeadID, forDocVersionStamp: false, transaction);
         }
 
