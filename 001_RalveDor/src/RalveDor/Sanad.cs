@@ -255,7 +255,7 @@ namespace RalveDor
             string sqlSanadsRaw = @"
 SELECT
     s.ShID AS ShID,
-    ISNULL(s.ShRef, 0) AS ShRef,
+    IFNULL(s.ShRef, 0) AS ShRef,
     s.ShCode AS ShCode,
     s.ShDate AS ShDate,
     s.ShType AS ShType,
@@ -595,11 +595,11 @@ SELECT
     s.ShCode AS ShCode,
     s.ShDate AS ShDate,
     s.ShType AS ShType,
-    ISNULL(cb.CashBoxName, '') AS ShCashBoxName,
+    IFNULL(cb.CashBoxName, '') AS ShCashBoxName,
     s.ShCashBoxID AS ShCashBoxID,
-    ISNULL(s.ShNotes, '') AS ShNotes,
-    ISNULL(s.ShNoPaper, '') AS ShNoPaper,
-    ISNULL((
+    IFNULL(s.ShNotes, '') AS ShNotes,
+    IFNULL(s.ShNoPaper, '') AS ShNoPaper,
+    IFNULL((
         SELECT SUM(d.SbAmount)
         FROM " + MelroliaDatabase.SchemaQualified("accsanaddetail") + @" d
         WHERE d.ShID = s.ShID AND d.SbAmount > 0
@@ -1296,6 +1296,7 @@ ORDER BY ShDate DESC;";
         {
             if (Dt_Details == null) return 0;
             return Dt_Details.AsEnumerable()
+                .Where(r => r.RowState != DataRowState.Deleted)
                 .Sum(r => MelroliaDecimalPrecision.ToDecimalOrZero(r["SbAmount"]));
         }
         #endregion
