@@ -164,12 +164,14 @@ namespace RalveDor
         /// <summary>
         /// Fits the client area to 16:9 inside the screen's working area. Example: a 1920x1040 area
         /// gives 1920x1080, too tall, so 1848x1040; the clamp keeps 1848, height recomputes to
-        /// 1039, and the 4-pixel margin makes it 1848x1036. The frame is added outside this client
-        /// size.
+        /// 1039, and the 4-pixel margin makes it 1848x1036. The frame size is taken off the working
+        /// area first, so the area in the example is what remains for the client.
         /// </summary>
         private void FitToWorkingAreaWithAspect()
         {
             var wa = Screen.FromControl(this).WorkingArea;
+            wa.Width -= Width - ClientSize.Width;
+            wa.Height -= Height - ClientSize.Height;
             if (wa.Width <= 0 || wa.Height <= 0) return;
 
             // حسب العرض ثمّ تعديل الارتفاع وإن تجاوزت المساحة
