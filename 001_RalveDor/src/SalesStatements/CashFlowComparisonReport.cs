@@ -226,13 +226,13 @@ namespace SalesStatements
 
         protected override CashFlowReportSurface LoadData(ReportQuery query, CancellationToken cancellationToken)
         {
-            // A missing choice defaults to the option that maps to Indirect. Only the other option
-            // selects Direct.
+            // A missing choice defaults to the option that maps to Direct. Only the other option
+            // selects Indirect.
             CashFlowStatementService.CashFlowMethod method =
                 string.Equals(query.Choice(UiStrings.iVx(), UiStrings.DKX()),
                     UiStrings.DKY(), StringComparison.OrdinalIgnoreCase)
-                    ? CashFlowStatementService.CashFlowMethod.Direct
-                    : CashFlowStatementService.CashFlowMethod.Indirect;
+                    ? CashFlowStatementService.CashFlowMethod.Indirect
+                    : CashFlowStatementService.CashFlowMethod.Direct;
             // Zero rows are hidden by default when the toggle value is missing.
             bool hideZero = query.Toggle(UiStrings.iYD(), true);
 
