@@ -194,9 +194,9 @@ namespace SalesStatements
                 result.Rows.Add(invoice);
 
                 totalCost += invoiceTotalCost;
-                totalInstall += ReportHelpers4.GetDecimalValue(row, Localization2.UiStrings.DdI());
-                totalOpen += ReportHelpers4.GetDecimalValue(row, Localization2.UiStrings.DdJ());
-                totalShip += ReportHelpers4.GetDecimalValue(row, Localization2.UiStrings.DdK());
+                totalInstall += invoiceTotal;
+                totalOpen += invoiceAlloc;
+                totalShip += invoiceProfit;
 
                 // Only the values that will be shown feed the shared amount format. Hidden cost
                 // and profit figures are left out so they cannot affect it.
