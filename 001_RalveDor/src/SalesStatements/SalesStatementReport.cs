@@ -437,7 +437,7 @@ namespace SalesStatements
                 GridText(UiStrings.ItemNameField(), UiStrings.XJ(), StandardGridPrintExportService.ColumnDataType.Text, 0.55f, DevExpress.Utils.HorzAlignment.Center),
                 GridText(UiStrings.DCm(), UiStrings.Xj(), StandardGridPrintExportService.ColumnDataType.Number, 0.7f, DevExpress.Utils.HorzAlignment.Far, UiStrings.DAE()),
                 GridText(UiStrings.PriceField(), UiStrings.DCo(), StandardGridPrintExportService.ColumnDataType.Amount, 0.75f, DevExpress.Utils.HorzAlignment.Far, UiStrings.bEG()),
-                GridText(UiStrings.DCP(), UiStrings.ItemNameHeader(), StandardGridPrintExportService.ColumnDataType.Amount, 0.7f, DevExpress.Utils.HorzAlignment.Far, UiStrings.bEG()),
+                GridText(UiStrings.DCP(), UiStrings.alg(), StandardGridPrintExportService.ColumnDataType.Amount, 0.7f, DevExpress.Utils.HorzAlignment.Far, UiStrings.bEG()),
                 GridText(UiStrings.DCp(), UiStrings.DCQ(), StandardGridPrintExportService.ColumnDataType.Amount, 0.8f, DevExpress.Utils.HorzAlignment.Far, UiStrings.bEG())
             };
             if (payload.ShowCost)
