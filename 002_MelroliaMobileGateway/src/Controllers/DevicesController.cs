@@ -23,6 +23,11 @@ public sealed class DevicesController : MelroliaControllerBase
         var auth = RequireUser(out var user);
         if (auth != null) return auth;
 
+        if (user!.RoleId != 1)
+        {
+            return StatusCode(403, new { message = "عرض الأجهزة المقترنة متاح لمدير النظام فقط." });
+        }
+
         return Ok(_sessions.GetDevices());
     }
 
