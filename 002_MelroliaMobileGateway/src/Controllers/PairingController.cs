@@ -239,6 +239,11 @@ public sealed class PairingController : MelroliaControllerBase
 
         if (string.IsNullOrWhiteSpace(request.PairingToken) || string.Equals(request.PairingToken.Trim(), "LAN-DIRECT", StringComparison.OrdinalIgnoreCase))
         {
+            if (_sessions.IsDeviceRevoked(request.DeviceId) || _sessions.IsDeviceDeleted(request.DeviceId))
+            {
+                return Unauthorized(new { error = "PAIRING_INVALID", message = "هذا الجهاز ملغى أو محذوف من قبل مدير النظام. يرجى الاقتران برمز QR جديد." });
+            }
+
             // Check Seat Quota for devices
             if (!_sessions.CheckSeatQuotaForDevice(request.DeviceId, out var seatError))
             {
@@ -252,8 +257,7 @@ public sealed class PairingController : MelroliaControllerBase
                 platform: request.Platform,
                 userId: null,
                 userName: null,
-                clientIp: clientIp,
-                resetRevocation: true
+                clientIp: clientIp
             );
 
             await _repository.LogSystemRecordAsync(null,
