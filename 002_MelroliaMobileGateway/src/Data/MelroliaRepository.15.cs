@@ -127,6 +127,7 @@ public sealed partial class MelroliaRepository
 
     private async Task<MobileAiChatResponse> BuildProfitabilityAnalysisAiResponseAsync(bool isTodayOnly, bool canViewCost, string shortCurr, DateTimeOffset now, CancellationToken ct)
     {
+        if (!canViewCost) return BuildPermissionDeniedAiResponse("عرض الكلفة وتحليل الأرباح", now);
         var today = DateOnly.FromDateTime(DateTime.Today);
         // Daily mode covers only today. Monthly mode covers the 1st of the month through today,
         // and both feed the same report calls.
