@@ -227,7 +227,7 @@ VALUES
                 var costPerBaseUnit = stockCostSnapshot.CostPerBaseUnit > 0
                     ? stockCostSnapshot.CostPerBaseUnit
                     : itemPriceData.RealCost;
-                var transactionCost = factorTransaction > 0 ? costPerBaseUnit / factorTransaction : costPerBaseUnit;
+                var transactionCost = factorTransaction > 0 ? costPerBaseUnit * factorTransaction : costPerBaseUnit;
                 var priceSales = itemPriceData.UnitPrice + itemPriceData.UnitSalesExtraCost;
                 var grossProfit = priceSales > 0 ? (priceSales - transactionCost) / priceSales * 100m : 0m;
 
@@ -288,7 +288,7 @@ SET
     LastSalesDate = CURDATE()
 WHERE Id = @id;", conn, transaction))
                 {
-                    updateCmd.Parameters.AddWithValue("@qty", singleBaseQty);
+                    updateCmd.Parameters.AddWithValue("@qty", invoiceType == "SALE_RET" ? -singleBaseQty : singleBaseQty);
                     updateCmd.Parameters.AddWithValue("@userNo", user.Id);
                     updateCmd.Parameters.AddWithValue("@id", prepared.ItemId);
                     await updateCmd.ExecuteNonQueryAsync(ct);
