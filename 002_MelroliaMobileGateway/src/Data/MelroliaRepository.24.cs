@@ -128,6 +128,7 @@ FOR UPDATE", conn, trans))
         decimal totalCogsGoods = 0m;
         decimal totalCogsGiftsPackaging = 0m;
         int lineNoSeq = 1;
+        var requestedQtyByItemStore = new Dictionary<string, decimal>();
 
         foreach (var rawLine in request.Lines)
         {
@@ -209,10 +210,17 @@ FOR UPDATE", conn, trans))
             // Services have no stock check. Other items may go below zero only with
             // CanSellNegativeStock. The check uses the quantity before it is rounded to 4
             // decimals.
-            if (!stock.IsService && stock.SystemQty < rawLine.Quantity && !perms.CanSellNegativeStock)
+            var itemStoreKey = $"{rawLine.ItemUnitId}:{lineStoreId}";
+            requestedQtyByItemStore.TryGetValue(itemStoreKey, out var alreadyRequestedQty);
+            var availableQty = stock.SystemQty - alreadyRequestedQty;
+            if (!stock.IsService && availableQty < rawLine.Quantity && !perms.CanSellNegativeStock)
             {
                 throw new InvalidOperationException(
-                    $"الرصيد المتاح للصنف [{stock.ItemName}] في المخزن ({stock.SystemQty:0.###}) غير كافٍ لبيع الكمية المطلوبة ({rawLine.Quantity:0.###}).");
+                    $"الرصيد المتاح للصنف [{stock.ItemName}] في المخزن ({availableQty:0.###}) غير كافٍ لبيع الكمية المطلوبة ({rawLine.Quantity:0.###}).");
+            }
+            if (!stock.IsService)
+            {
+                requestedQtyByItemStore[itemStoreKey] = alreadyRequestedQty + rawLine.Quantity;
             }
 
             // This applies even when negative stock is allowed. A goods line must carry a positive

@@ -240,6 +240,7 @@ public sealed partial class MelroliaRepository
         decimal totalCost = 0m;
         decimal giftCost = 0m;
         int nextLineNo = 1;
+        var requestedQtyByItemStore = new Dictionary<string, decimal>();
 
         foreach (var line in request.Lines)
         {
@@ -311,9 +312,16 @@ public sealed partial class MelroliaRepository
                 }
 
                 // Services, and users allowed negative stock, skip the quantity check.
-                if (!snap.IsService && snap.SystemQty < line.Quantity && !perms.CanSellNegativeStock)
+                var itemStoreKey = $"{line.ItemUnitId}:{lineStoreId}";
+                requestedQtyByItemStore.TryGetValue(itemStoreKey, out var alreadyRequestedQty);
+                var availableQty = snap.SystemQty - alreadyRequestedQty;
+                if (!snap.IsService && availableQty < line.Quantity && !perms.CanSellNegativeStock)
                 {
-                    throw new InvalidOperationException($"الرصيد المتاح للصنف [{snap.ItemName}] في المخزن ({snap.SystemQty:0.###}) غير كافٍ للكمية المطلوبة ({line.Quantity:0.###}).");
+                    throw new InvalidOperationException($"الرصيد المتاح للصنف [{snap.ItemName}] في المخزن ({availableQty:0.###}) غير كافٍ للكمية المطلوبة ({line.Quantity:0.###}).");
+                }
+                if (!snap.IsService)
+                {
+                    requestedQtyByItemStore[itemStoreKey] = alreadyRequestedQty + line.Quantity;
                 }
 
                 // Goods without a positive book cost cannot be sold, gifts included.
