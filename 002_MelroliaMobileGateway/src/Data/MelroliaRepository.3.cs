@@ -395,6 +395,10 @@ SELECT LAST_INSERT_ID();", c, tx))
                 var q = await pCmd.ExecuteScalarAsync(ct);
                 newAccountId = Convert.ToInt32(q);
             }
+
+            // Any throw before this line leaves the transaction uncommitted when it is disposed.
+            // The commit happens while the lock is still held.
+            await tx.CommitAsync(ct);
         }
         finally
         {
@@ -405,7 +409,7 @@ SELECT LAST_INSERT_ID();", c, tx))
             {
                 try
                 {
-                    await using var rCmd = new MySqlCommand("SELECT RELEASE_LOCK(@lk)", c, tx);
+                    await using var rCmd = new MySqlCommand("SELECT RELEASE_LOCK(@lk)", c, tx.Connection is null ? null : tx);
                     rCmd.Parameters.AddWithValue("@lk", lockName);
                     await rCmd.ExecuteScalarAsync(CancellationToken.None);
                 }
@@ -413,9 +417,7 @@ SELECT LAST_INSERT_ID();", c, tx))
             }
         }
 
-        // Any throw before this line leaves the transaction uncommitted when it is disposed.
         // Logging comes after the commit, so the account already exists if logging fails.
-        await tx.CommitAsync(ct);
         await LogSystemRecordAsync(
             user.Id, $"إضافة حساب فرعي [{cleanName}]",
             $"تم إنشاء حساب فرعي ({newAccountCode} - {cleanName}) تحت الحساب الأب ({parentCode}) عبر تطبيق الموبايل.",

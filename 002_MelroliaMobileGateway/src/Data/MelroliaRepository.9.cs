@@ -389,6 +389,8 @@ WHERE rh.RegHeadNotes LIKE '[QUICK_OPENING:%'
         bool lockTaken = false;
         int newAccountId;
         string newAccountCode;
+        // A negative opening amount becomes zero, and then no opening entry is posted.
+        decimal openingAmt = RoundToMoney(Math.Max(0, request.OpeningAmount));
         try
         {
             await using (var lockCmd = new MySqlCommand("SELECT GET_LOCK(@lk, 10)", connection, tx))
@@ -426,6 +428,21 @@ SELECT LAST_INSERT_ID();", connection, tx))
                 var newIdObj = await insCmd.ExecuteScalarAsync(ct);
                 newAccountId = Convert.ToInt32(newIdObj);
             }
+
+            if (openingAmt > 0)
+            {
+                await UpsertQuickOpeningBalanceInTransactionAsync(
+                    connection,
+                    tx,
+                    newAccountId,
+                    cleanName,
+                    openingAmt,
+                    request.OpeningIsDebit,
+                    user.Id,
+                    ct);
+            }
+
+            await tx.CommitAsync(ct);
         }
         finally
         {
@@ -435,7 +452,7 @@ SELECT LAST_INSERT_ID();", connection, tx))
             {
                 try
                 {
-                    await using var unlockCmd = new MySqlCommand("SELECT RELEASE_LOCK(@lk)", connection, tx);
+                    await using var unlockCmd = new MySqlCommand("SELECT RELEASE_LOCK(@lk)", connection, tx.Connection is null ? null : tx);
                     unlockCmd.Parameters.AddWithValue("@lk", lockName);
                     await unlockCmd.ExecuteScalarAsync(CancellationToken.None);
                 }
@@ -444,23 +461,6 @@ SELECT LAST_INSERT_ID();", connection, tx))
                 }
             }
         }
-
-        // A negative opening amount becomes zero, and then no opening entry is posted.
-        decimal openingAmt = RoundToMoney(Math.Max(0, request.OpeningAmount));
-        if (openingAmt > 0)
-        {
-            await UpsertQuickOpeningBalanceInTransactionAsync(
-                connection,
-                tx,
-                newAccountId,
-                cleanName,
-                openingAmt,
-                request.OpeningIsDebit,
-                user.Id,
-                ct);
-        }
-
-        await tx.CommitAsync(ct);
 
         await LogSystemRecordAsync(
             user.Id,
