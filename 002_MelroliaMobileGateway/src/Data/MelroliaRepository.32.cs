@@ -65,6 +65,7 @@ LIMIT 1", conn);
         var fullName = rdr.IsDBNull(2) ? null : rdr.GetString(2);
         var enable = rdr.GetInt32(3);
         var storedPass = rdr.IsDBNull(4) ? "" : rdr.GetString(4);
+        await rdr.CloseAsync();
 
         // Simple password: direct comparison (codes_UF.Password stores plain text)
         if (storedPass != p) return null;
