@@ -41,7 +41,7 @@ public sealed partial class MelroliaRepository
             "out" => "AND NOT (CAST(IFNULL(i.ItemType, 0) AS CHAR) IN ('2', 'Service', 'خدمي')) AND IFNULL(q.Qty, 0) <= 0",
             "shortages" => "AND NOT (CAST(IFNULL(i.ItemType, 0) AS CHAR) IN ('2', 'Service', 'خدمي')) AND (IFNULL(q.Qty, 0) <= 0 OR (NOT (CAST(IFNULL(i.ItemType, 0) AS CHAR) IN ('2', 'Service', 'خدمي')) AND IFNULL(q.Qty, 0) > 0 AND IFNULL(lv.ReorderQty, 0) > 0 AND IFNULL(q.Qty, 0) <= lv.ReorderQty))",
             "service" => "AND (CAST(IFNULL(i.ItemType, 0) AS CHAR) IN ('2', 'Service', 'خدمي'))",
-            "packaging" => "AND (IFNULL(ic.CategoryName, '') LIKE '%تغليف%' OR IFNULL(i.Notes, '') LIKE '%[تغليف]%')",
+            "packaging" => "AND (IFNULL(ic.CategoryName, '') LIKE '%تغليف%' OR IFNULL(iu.Notes, '') LIKE '%[تغليف]%')",
             _ => ""
         };
 
