@@ -299,8 +299,14 @@ public sealed class SessionStore
 
         if (string.Equals(input, "LAN-DIRECT", StringComparison.OrdinalIgnoreCase) || string.Equals(input, "CLOUD-DIRECT", StringComparison.OrdinalIgnoreCase))
         {
+            if (IsDeviceRevoked(deviceId) || IsDeviceDeleted(deviceId))
+            {
+                errorMessage = "هذا الجهاز ملغى أو محذوف من قبل مدير النظام. يرجى الاقتران برمز QR جديد.";
+                return false;
+            }
+
             var connType = string.Equals(input, "CLOUD-DIRECT", StringComparison.OrdinalIgnoreCase) ? "CLOUD" : null;
-            RegisterOrTouchDevice(deviceId, deviceName, platform, null, null, resetRevocation: true, null, null, clientIp, connType);
+            RegisterOrTouchDevice(deviceId, deviceName, platform, null, null, resetRevocation: false, null, null, clientIp, connType);
             entry = new PairingEntry(input.ToUpperInvariant(), "000000", "", "شركة نجمة", "", DateTimeOffset.UtcNow.AddMinutes(30), true);
             return true;
         }
