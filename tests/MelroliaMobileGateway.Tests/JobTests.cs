@@ -54,6 +54,27 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Revoked_device_stays_revoked_when_it_pairs_over_the_lan()
+    {
+        var (_, sessions, user) = await Gateway.SignInAsync();
+        var repo = Gateway.Repository();
+        var deviceId = Gateway.Unique("dev");
+        var phone = Gateway.With(new PairingController(repo, sessions));
+        phone.HttpContext.Connection.RemoteIpAddress = System.Net.IPAddress.Parse("192.168.1.20");
+        var first = await phone.Complete(new CompletePairingRequest("LAN-DIRECT", deviceId, "هاتف اختبار"), None);
+        Assert.True(Assert.IsType<CompletePairingResponse>(((ObjectResult)first.Result!).Value).Paired);
+
+        Assert.Equal(200, Gateway.StatusOf(await Gateway.With(new DevicesController(repo, sessions), user).Revoke(deviceId, None)));
+        var again = await phone.Complete(new CompletePairingRequest("LAN-DIRECT", deviceId, "هاتف اختبار"), None);
+        Assert.IsType<UnauthorizedObjectResult>(again.Result);
+        Assert.True(sessions.IsDeviceRevoked(deviceId));
+
+        var login = await Gateway.With(new AuthController(repo, sessions)).Login(new LoginRequest(Gateway.AdminUser, Gateway.AdminPassword, deviceId, PairingToken: "LAN-DIRECT"), None);
+        Assert.IsType<UnauthorizedObjectResult>(login.Result);
+        Assert.True(sessions.IsDeviceRevoked(deviceId));
+    }
+
+    [Fact]
     public async Task Mobile_permissions_admin()
     {
         var (_, sessions, user) = await Gateway.SignInAsync();
@@ -206,6 +227,28 @@ public class JobTests
         var editedJournal = Convert.ToInt64(Gateway.Scalar("SELECT MAX(RegHeadID) FROM regs_h WHERE SourceDocType = 'Invoice' AND SourceDocID = @id", ("@id", invoiceId)));
         var edited = Gateway.JournalTotals(editedJournal);
         Assert.Equal(edited.Debit, edited.Credit);
+    }
+
+    [Fact]
+    public async Task Sale_without_negative_stock_permission_counts_repeated_lines_together()
+    {
+        var (_, sessions, user) = await Gateway.SignInAsync();
+        var (itemUnitId, code) = await CreateItemAsync(user, 3m);
+        var name = Gateway.Unique("clerk");
+        Gateway.Scalar("INSERT IGNORE INTO roles (RoleID, RoleName) VALUES (2, 'كاشير')");
+        Gateway.Scalar("INSERT INTO users (UserName, FullName, PasswordHash, RoleID, IsActive) VALUES (@n, @n, '', 2, 1)", ("@n", name));
+        var clerkId = Convert.ToInt32(Gateway.Scalar("SELECT UserID FROM users WHERE UserName = @n", ("@n", name)));
+        await Gateway.With(new AuthController(Gateway.Repository(), sessions), user).UpdateUserPermissions(clerkId, new UpdateUserMobilePermissionsRequest(), None);
+        var invoices = Gateway.With(new InvoicesController(Gateway.Repository()), new SessionUser(clerkId, name, name, 2));
+
+        CreateSalesInvoiceRequest Sale(decimal second) => new(Gateway.Unique("sale"), 0, null, null, null, null, 1, null, null, 0m, 0m, 0m, null,
+            new[] { new SalesInvoiceLineInput(itemUnitId, code, null, 2m, 1500m), new SalesInvoiceLineInput(itemUnitId, code, null, second, 1500m) });
+        Assert.NotEqual(200, Gateway.StatusOf(await invoices.CreateSales(Sale(2m), None)));
+        var inventory = Gateway.With(new InventoryController(Gateway.Repository()), user);
+        Assert.Equal(3m, Gateway.Ok(await inventory.ItemDetails(itemUnitId, None)).GetProperty("item").GetProperty("quantity").GetDecimal());
+
+        Gateway.Ok(await invoices.CreateSales(Sale(1m), None));
+        Assert.Equal(0m, Gateway.Ok(await inventory.ItemDetails(itemUnitId, None)).GetProperty("item").GetProperty("quantity").GetDecimal());
     }
 
     [Fact]
