@@ -531,6 +531,28 @@ namespace RalveDor.Tests
         }
 
         [Fact]
+        public void InstallmentInterest_ExpectedDeferredBalance_LeavesOutReleasedSlices()
+        {
+            TestDb.Apply();
+            decimal before = InstallmentInterestDeferralService.ExpectedDeferredBalance();
+            int plan = Insert("INSERT INTO installment_interest_amortization_plans (inv_id, inv_code, acc_name, status, amortization_mode) VALUES (1, 'INV-D', 'عميل', @p, @m)",
+                new MySqlParameter("@p", InstallmentInterestDeferralService.StatusPending), new MySqlParameter("@m", InstallmentInterestDeferralService.ModeDeferred));
+            try
+            {
+                Insert("INSERT INTO installment_interest_amortization_schedule (plan_id, seq_no, period_year, period_month, amount_bc, status) VALUES (@id, 1, 1991, 1, 40, @a), (@id, 2, 1991, 2, 30, @p), (@id, 3, 1991, 3, 30, @p)",
+                    new MySqlParameter("@id", plan), new MySqlParameter("@a", InstallmentInterestDeferralService.StatusAmortized),
+                    new MySqlParameter("@p", InstallmentInterestDeferralService.StatusPending));
+
+                Assert.Equal(before + 60m, InstallmentInterestDeferralService.ExpectedDeferredBalance());
+            }
+            finally
+            {
+                Scalar("DELETE FROM installment_interest_amortization_schedule WHERE plan_id = @id", new MySqlParameter("@id", plan));
+                Scalar("DELETE FROM installment_interest_amortization_plans WHERE plan_id = @id", new MySqlParameter("@id", plan));
+            }
+        }
+
+        [Fact]
         public void InstallmentInterest_ZeroMonths_IsRefused()
         {
             Assert.Throws<InvalidOperationException>(() => InstallmentInterestAmortizationRules.BuildSchedule(0m, 0, DateTime.Today));
