@@ -1956,6 +1956,61 @@ CREATE TABLE IF NOT EXISTS StoreTransfer (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 CREATE OR REPLACE VIEW Warehouse AS SELECT StoreID AS WarehouseID, StoreName AS WarehouseName FROM stores;
 
+-- Expiry batches (InventoryBatchLedgerService): the batches, their movements (direction 1 in,
+-- 0 out) and the remaining quantity of each movement, which a document's reversal restores.
+CREATE TABLE IF NOT EXISTS batches (
+  batch_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  itemunit_idfk INT NOT NULL,
+  store_idfk INT NOT NULL,
+  batch_no VARCHAR(100) NULL,
+  production_date DATE NULL,
+  expiry_date DATE NULL,
+  qty_received DECIMAL(18,4) NOT NULL DEFAULT 0,
+  qty_on_hand DECIMAL(18,4) NOT NULL DEFAULT 0,
+  unit_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  status_idfk INT NOT NULL DEFAULT 1,
+  expiry_alert_days INT NOT NULL DEFAULT 30,
+  origin_ref_type BIGINT NULL,
+  origin_ref_id INT NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS inventory_batch_movements (
+  id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  batch_id INT NOT NULL,
+  itemunit_idfk INT NOT NULL,
+  store_idfk INT NOT NULL,
+  direction TINYINT NOT NULL,
+  qty DECIMAL(18,4) NOT NULL,
+  unit_cost DECIMAL(18,4) NOT NULL DEFAULT 0,
+  ref_type BIGINT NOT NULL,
+  ref_id INT NOT NULL,
+  eff_date DATETIME NULL,
+  notes VARCHAR(500) NULL,
+  created_by INT NULL,
+  cost_center_idfk INT NULL,
+  KEY ix_inventory_batch_movements_ref (ref_type, ref_id)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS inventory_batch_costs (
+  batch_movement_id INT NOT NULL PRIMARY KEY,
+  qty_remaining DECIMAL(18,4) NOT NULL DEFAULT 0
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+-- Item cost resolution (DaqiqTraditionalCostService): the stock rows of a unit in date order
+-- (transaction_type 1 in, 0 out) and the costing policy (FIFO or WAVG) posting reads.
+CREATE TABLE IF NOT EXISTS store_transactions (
+  transaction_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  itemunit_id INT NOT NULL,
+  store_id INT NULL,
+  transaction_type INT NULL,
+  qty DECIMAL(18,4) NULL,
+  cost DECIMAL(18,4) NULL,
+  transaction_date DATETIME NOT NULL,
+  KEY ix_store_transactions_unit (itemunit_id, transaction_date)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+CREATE TABLE IF NOT EXISTS daqiq_system_settings (
+  Id INT NOT NULL PRIMARY KEY,
+  CostingPolicyCode VARCHAR(10) NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
 -- == Financial and operational reports (issue 12) ==
 -- Cash vouchers report (OpsCashReports.GetVouchersRegister / GetVouchersDetails): vouchers, their lines,
 -- the document type names and the accounts the report joins by ResponsibilityId.
