@@ -210,5 +210,66 @@ namespace RalveDor.Tests
             Assert.NotEqual(none.Message, refused.Message);
             Assert.Equal(1000m, Convert.ToDecimal(TestDb.Scalar("SELECT MAX(iu.Sale_Price1) FROM items i JOIN item_units iu ON iu.ItemID = i.ItemID WHERE i.CategoryID = @c", new MySqlParameter("@c", category))));
         }
+
+        // ---- Expiry batches: a deleted document's batch movements are reversed (InventoryBatchLedgerService) ----
+
+        [Fact]
+        public void Batches_ReversingAReceiptOrASale_RestoresTheBatchBalances()
+        {
+            TestDb.Apply();
+            int unit = FreshId(), store = FreshId(), receipt = FreshId(), sale = FreshId();
+            // Batch A got 10 from the receipt; batch B is at 6 after the sale took 4 from it.
+            long batchA = TestDb.Execute("INSERT INTO batches (itemunit_idfk, store_idfk, batch_no, qty_received, qty_on_hand, unit_cost) VALUES (@u, @s, 'A', 10, 10, 2)",
+                new MySqlParameter("@u", unit), new MySqlParameter("@s", store));
+            long batchB = TestDb.Execute("INSERT INTO batches (itemunit_idfk, store_idfk, batch_no, qty_received, qty_on_hand, unit_cost) VALUES (@u, @s, 'B', 10, 6, 2)",
+                new MySqlParameter("@u", unit), new MySqlParameter("@s", store));
+            long inMove = TestDb.Execute("INSERT INTO inventory_batch_movements (batch_id, itemunit_idfk, store_idfk, direction, qty, unit_cost, ref_type, ref_id) VALUES (@b, @u, @s, 1, 10, 2, 1, @r)",
+                new MySqlParameter("@b", batchA), new MySqlParameter("@u", unit), new MySqlParameter("@s", store), new MySqlParameter("@r", receipt));
+            long outMove = TestDb.Execute("INSERT INTO inventory_batch_movements (batch_id, itemunit_idfk, store_idfk, direction, qty, unit_cost, ref_type, ref_id) VALUES (@b, @u, @s, 0, 4, 2, 2, @r)",
+                new MySqlParameter("@b", batchB), new MySqlParameter("@u", unit), new MySqlParameter("@s", store), new MySqlParameter("@r", sale));
+            TestDb.Execute("INSERT INTO inventory_batch_costs (batch_movement_id, qty_remaining) VALUES (@in, 10), (@out, 6)",
+                new MySqlParameter("@in", inMove), new MySqlParameter("@out", outMove));
+
+            InTransaction(tx => InventoryBatchLedgerService.ReverseByRef(tx, 1, receipt));
+            InTransaction(tx => InventoryBatchLedgerService.ReverseByRef(tx, 2, sale));
+
+            Func<long, decimal> onHand = b => Convert.ToDecimal(TestDb.Scalar("SELECT qty_on_hand FROM batches WHERE batch_id = @b", new MySqlParameter("@b", b)));
+            Func<long, decimal> remaining = m => Convert.ToDecimal(TestDb.Scalar("SELECT qty_remaining FROM inventory_batch_costs WHERE batch_movement_id = @m", new MySqlParameter("@m", m)));
+            Assert.Equal(0m, onHand(batchA));
+            Assert.Equal(0m, remaining(inMove));
+            Assert.Equal(10m, onHand(batchB));
+            Assert.Equal(10m, remaining(outMove));
+        }
+
+        // ---- Item cost: FIFO outflow cost over the unit's stock rows (DaqiqTraditionalCostService) ----
+
+        [Fact]
+        public void Cost_AReceiptWithNoCostCountsAtZeroInTheOutflowCost()
+        {
+            TestDb.Apply();
+            int unit = FreshId(), store = FreshId();
+            TestDb.Execute("INSERT INTO daqiq_system_settings (Id, CostingPolicyCode) VALUES (1, 'FIFO') ON DUPLICATE KEY UPDATE CostingPolicyCode = 'FIFO'");
+            foreach (var (days, cost) in new[] { (-2, (decimal?)null), (-1, (decimal?)10m) })
+                TestDb.Execute("INSERT INTO store_transactions (itemunit_id, store_id, transaction_type, qty, cost, transaction_date) VALUES (@u, @s, 1, 5, @c, @d)",
+                    new MySqlParameter("@u", unit), new MySqlParameter("@s", store), new MySqlParameter("@c", (object)cost ?? DBNull.Value),
+                    new MySqlParameter("@d", DateTime.Today.AddDays(days)));
+
+            decimal outflow = -1m;
+            InTransaction(tx => outflow = DaqiqTraditionalCostService.ResolveOutflowUnitCost(tx, unit, store, 10m, null));
+            Assert.Equal(5m, outflow);
+        }
+
+        // ---- Cost layer audit report (CostLayerReconciliation.BuildReport) ----
+
+        [Fact]
+        public void CostLayerAudit_ADifferenceBelowACentIsShownAndNotReportedAsNoDifference()
+        {
+            const string noDifference = "لا توجد فروق مسجلة";
+            var off = new CostLayerReconciliation { LayersValue = 1000m, LedgerValue = 1000.004m };
+            string report = off.BuildReport();
+            Assert.Contains(0.004m.ToString("0.############"), report);
+            Assert.DoesNotContain(noDifference, report);
+            Assert.Contains(noDifference, new CostLayerReconciliation { LayersValue = 1000m, LedgerValue = 1000m }.BuildReport());
+        }
     }
 }
