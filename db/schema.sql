@@ -2481,6 +2481,22 @@ CREATE TABLE IF NOT EXISTS fah_reglist (
   CreatedDate DATETIME NULL
 );
 
+-- Worker rates (WorkshopWorkerRateService): the dated hourly rates, and the staff record whose
+-- monthly salary stands in when a worker has none.
+CREATE TABLE IF NOT EXISTS hre_workerrates (
+  RateID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  WorkerID INT NOT NULL,
+  EffectiveDate DATE NULL,
+  HourlyRate DECIMAL(18,4) NOT NULL DEFAULT 0,
+  OvertimeRate DECIMAL(18,4) NOT NULL DEFAULT 0,
+  Notes TEXT NULL,
+  CreatedByUserID INT NULL
+);
+CREATE TABLE IF NOT EXISTS hrp_fiscal_staff (
+  FiscalStaffNumber INT NOT NULL PRIMARY KEY,
+  BasicSalary DECIMAL(18,4) NULL
+);
+
 -- == Settings and system tools (issue 15) ==
 -- CompanyPortfolioService reads each company database's profile row as accompany (id 1): here the company row.
 CREATE OR REPLACE VIEW accompany AS
