@@ -467,5 +467,39 @@ namespace RalveDor.Tests
             Assert.Equal(0m, order.NetTotal);
             Assert.Equal(5m, order.TotalWithService);
         }
+
+        // 8. A labour line with no rate given takes the worker's rate: the stored hourly rate, or
+        // else the monthly salary of the staff record over eight.
+        [Fact]
+        public void RepairLabourFallsBackToTheWorkersSalaryRate()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            var service = new RalveDor.Classes.WorkshopRepairOrderService();
+            var worker = new RalveDor.Classes.WorkshopWorkerService().SaveWorker(0, "Welder " + tag, true, null, null, 1);
+            TestDb.Execute("INSERT INTO hrp_fiscal_staff (FiscalStaffNumber, BasicSalary) VALUES (@w, 1000);", new MySqlParameter("@w", worker.WorkerId));
+            var order = service.CreateRepairOrder(5, "Gate " + tag, null, DateTime.Today, false, userId: 1);
+
+            string msg;
+            Assert.True(service.AddLaborLine(order.RepairOrderID, worker.WorkerId, null, 2m, 40m, false, null, 1, null, out msg), msg);
+            var line = service.GetOrderLabor(order.RepairOrderID).Rows[0];
+            Assert.Equal(125m, Convert.ToDecimal(line["HourlyRate"]));
+            Assert.Equal(250m, Convert.ToDecimal(line["TotalInternalCost"]));
+        }
+
+        // 7. Vehicles take their driver from the workshop workers marked as drivers.
+        [Fact]
+        public void DriversAreTheWorkersMarkedAsDrivers()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            var service = new RalveDor.Classes.WorkshopWorkerService();
+            var driver = service.SaveWorker(0, "Driver " + tag, true, null, null, null, "driver", true, 0m, null, null, 1);
+            service.SaveWorker(0, "Fitter " + tag, true, null, null, null, "fitter", false, 0m, null, null, 1);
+
+            var mine = service.GetDrivers().Rows.Cast<System.Data.DataRow>().Where(r => Convert.ToString(r["Name"]).EndsWith(tag)).ToList();
+            Assert.Single(mine);
+            Assert.Equal(driver.WorkerId, Convert.ToInt32(mine[0]["Id"]));
+        }
     }
 }
