@@ -1914,8 +1914,7 @@ WHERE ItemID=@ItemID";
 
             var parts = Convert.ToString(idsObj ?? "").Split('|');
             long invoiceId = 0, expenseId = 0;
-            if (parts.Length >= 1)
-                long.TryParse(parts[0], out invoiceId);
+            long.TryParse(parts[0], out invoiceId);
             if (parts.Length >= 2)
                 long.TryParse(parts[1], out expenseId);
 

@@ -22,6 +22,7 @@ namespace RalveDor.Classes
         private readonly DatabaseAccess _db = new DatabaseAccess();
 
         public const string RunMarkerPrefix = "[PRODUCTION_ORDER]";
+        private const string ExtraCostAccountMissingMessage = "أدخِل حساب حساب مقابل الإضافة اليدوية أو اربط دوري «تصنيع بالتحويل/بالمعالجة» في شاشة الإعدادات (جدول الحسابات).";
 
         public const int ProductionRegHeadType = 74;
 
@@ -234,7 +235,7 @@ namespace RalveDor.Classes
                 // Extra cost needs a credit account. That is either the caller's account or the
                 // transfer role, which is used only when both production roles resolve.
                 if (preview.ExtraCost > 0m && !absorbedByRole && extraCostAccountId <= 0)
-                { result.Message = "أدخِل حساب حساب مقابل الإضافة اليدوية أو اربط دوري «تصنيع بالتحويل/بالمعالجة» في شاشة الإعدادات (جدول الحسابات)."; return result; }
+                { result.Message = ExtraCostAccountMissingMessage; return result; }
 
                 Regs reg = new Regs();
                 if (sharedDb != null)
@@ -333,7 +334,7 @@ namespace RalveDor.Classes
                                 { preview.ExtraCost = Math.Round(serviceChargeTotal + weightedFinishedTotal, 3, MidpointRounding.AwayFromZero); }
                             }
                             if (preview.ExtraCost > 0m && !absorbedByRole && extraCostAccountId <= 0)
-                            { throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("أدخِل حساب حساب مقابل الإضافة اليدوية أو اربط دوري «تصنيع بالتحويل/بالمعالجة» في شاشة الإعدادات (جدول الحسابات).")); }
+                            { throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(ExtraCostAccountMissingMessage)); }
 
                             // A stored planned output quantity overrides the requested preview
                             // quantity. For example, a request of 50 with a stored output of 48
