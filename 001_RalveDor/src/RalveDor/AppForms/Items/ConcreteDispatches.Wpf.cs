@@ -834,8 +834,8 @@ namespace RalveDor.AppForms.Items
                 // mixer's primary driver. The lines below then overwrite the driver with the
                 // dispatch's own value.
                 _cmbMixer.SelectedValue = Convert.ToInt32(row["RigId"]);
-                if (row["PrimaryDriverId"] != DBNull.Value)
-                    _cmbDriver.SelectedValue = Convert.ToInt32(row["PrimaryDriverId"]);
+                if (row["DriverId"] != DBNull.Value)
+                    _cmbDriver.SelectedValue = Convert.ToInt32(row["DriverId"]);
                 else
                     _cmbDriver.SelectedIndex = -1;
                 _txtLoadedQty.Text = Convert.ToDecimal(row["LoadedQty"]).ToString("F1", CultureInfo.InvariantCulture);
