@@ -564,8 +564,8 @@ namespace RalveDor.AppForms.Items
             _txtSiteLocation.Text      = string.Empty;
             _cmbMixDesign.SelectedIndex= -1;
             _txtRequestedQty.Text      = "٠.٠٠";
-            _txtSlump.Text             = "٠.٠٠";
-            _txtPricePerM3.Text        = "٠.٠٠";
+            _txtSlump.Text             = string.Empty;
+            _txtPricePerM3.Text        = "0.00";
             _lblTotalAmount.Text       = "٠.٠٠";
             _chkPumpRequired.IsChecked = false;
             _cmbPumpVehicle.SelectedIndex = -1;
@@ -608,7 +608,7 @@ namespace RalveDor.AppForms.Items
             // used on save and in UpdateTotalFromPricing reads these back.
             _txtRequestedQty.Text         = reqQty.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
             if (row["slump_cm"] != DBNull.Value) _txtSlump.Text = Convert.ToDecimal(row["slump_cm"]).ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
-            else _txtSlump.Text = "٠.٠٠";
+            else _txtSlump.Text = string.Empty;
             decimal price = Convert.ToDecimal(row["price_per_m3"]);
             _txtPricePerM3.Text           = price.ToString("N2", System.Globalization.CultureInfo.InvariantCulture);
             _lblTotalAmount.Text          = (reqQty * price).ToString("N2");
