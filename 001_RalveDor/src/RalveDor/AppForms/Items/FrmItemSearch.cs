@@ -25,6 +25,7 @@ namespace RalveDor.AppForms.Items
         private DataTable dtStoresAll;
         private DataTable dtMatches;
         private CancellationTokenSource _cts;
+        private bool _detailsLoaded;
 
         private readonly DatabaseAccess xClsDb = new DatabaseAccess();
 
@@ -192,7 +193,8 @@ namespace RalveDor.AppForms.Items
                 // Every matched item is loaded together. Double-clicking a match later narrows the
                 // details to that one item.
                 await LoadItemDetailsAsync(itemIds);
-                SetStatus(dtMatches.Rows.Count > 1 ? string.Format(MessageTexts.MatchCountFormat(), dtMatches.Rows.Count) : MessageTexts.ItemFound());
+                if (_detailsLoaded)
+                    SetStatus(dtMatches.Rows.Count > 1 ? string.Format(MessageTexts.MatchCountFormat(), dtMatches.Rows.Count) : MessageTexts.ItemFound());
             }
             catch (OperationCanceledException)
             {
@@ -335,6 +337,8 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private async Task LoadItemDetailsAsync(int[] itemIds)
         {
+            _detailsLoaded = false;
+
             // With no ids, only the status changes, and the current labels and grids remain as
             // they were.
             if (itemIds == null || itemIds.Length == 0)
@@ -391,6 +395,7 @@ namespace RalveDor.AppForms.Items
 
                 RefreshSelectedVariantStores();
                 SetStatus(string.Format(MessageTexts.ItemsLoadedFormat(), itemIds.Length));
+                _detailsLoaded = true;
             }
             catch (Exception ex)
             {
