@@ -697,7 +697,7 @@ namespace RalveDor.AppForms.Items
                 {
                     gridControl.DataSource = CreateCompositionLineTable().DefaultView;
 
-                    if (parentLookup != null)
+                    if (parentLookup != null && loadParentId <= 0)
                     {
                         parentLookup.EditValue = null;
                     }
