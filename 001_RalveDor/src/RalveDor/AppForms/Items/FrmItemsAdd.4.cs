@@ -326,7 +326,10 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            EmbedUnitBarcodes();
+            if (!EmbedUnitBarcodes())
+            {
+                ShowUnitPanel();
+            }
         }
 
         private void EnsureScaleTab()
