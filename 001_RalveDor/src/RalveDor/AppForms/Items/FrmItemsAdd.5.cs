@@ -26,7 +26,7 @@ namespace RalveDor.AppForms.Items
                 ? new int[0]
                 : xItem.Dt_Units.Rows.Cast<DataRow>()
                     .Where(r => IsLiveRow(r))
-                    .Select(r => Convert.ToInt32(r["Unit_ID"]))
+                    .Select(r => ToIntOrDefault(r[clsFld.FrmItemsAddAdvancedConfigFields.ItemUnitId], 0))
                     .Where(id => id > 0)
                     .Distinct()
                     .ToArray();
