@@ -58,7 +58,7 @@ namespace RalveDor.AppForms.Items
                         // ordinal ==, so case differences count as distinct barcodes.
                         var duplicateBarcodes = existingRows
                             .Where(r => r != view.GetFocusedDataRow())
-                            .Where(r => r.Field<string>(RalveDor.Classes.clsItems._Barcode).Trim() == newBarcode)
+                            .Where(r => r.Field<string>(RalveDor.Classes.clsItems._Barcode)?.Trim() == newBarcode)
                             .Count();
 
                         if (duplicateBarcodes > 0)
