@@ -555,7 +555,7 @@ namespace RalveDor.AppForms.Items
                 {
                     row[UiStrings.ParentItemUnitIdField()] = parentItemUnitId;
                 }
-                if (ToIntOrDefault(row[UiStrings.ComponentItemUnitIdField()], 0) > 0)
+                if (ToIntOrDefault(row[UiStrings.ParentItemUnitIdField()], 0) == parentItemUnitId && ToIntOrDefault(row[UiStrings.ComponentItemUnitIdField()], 0) > 0)
                 {
                     SyncCompositionRow(row, compositionType);
                 }
