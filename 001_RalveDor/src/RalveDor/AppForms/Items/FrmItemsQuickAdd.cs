@@ -501,6 +501,7 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
         {
             BtnSave.Enabled = enabled;
             BtnImportExcel.Enabled = enabled;
+            Gc.Enabled = enabled;
         }
 
         /// <summary>
