@@ -349,10 +349,10 @@ namespace RalveDor.AppForms.Items
 
         private float GetPrintableWidth(XtraReport report)
         {
-            // In landscape the page height is used as the horizontal extent before the margins
-            // come off. For example, a page height of 1100 with left and right margins of 50 each
+            // The page width already follows the orientation and is used before the margins
+            // come off. For example, a page width of 1100 with left and right margins of 50 each
             // leaves a printable width of 1000.
-            float pageW = report.Landscape ? report.PageHeight : report.PageWidth;
+            float pageW = report.PageWidth;
             return pageW - report.Margins.Left - report.Margins.Right;
         }
 
