@@ -40,8 +40,8 @@ namespace RalveDor.AppForms.Items
             int lineNo = 1;
             foreach (DataRow row in dtSource.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted))
             {
-                int debAccountId = Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountDebid] ?? 0);
-                int creAccountId = Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountCredId] ?? 0);
+                int debAccountId = row[DaqiqGridLookupEditConst.Regs.AccountDebid] == DBNull.Value ? 0 : Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountDebid] ?? 0);
+                int creAccountId = row[DaqiqGridLookupEditConst.Regs.AccountCredId] == DBNull.Value ? 0 : Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountCredId] ?? 0);
                 decimal amount = row[DaqiqGridLookupEditConst.Regs.Amount].ToDecimalOrZero();
                 string description = Convert.ToString(row[DaqiqGridLookupEditConst.Regs.RegNotes] ?? DaqiqGridLookupEditConst.NullText);
                 // اقرأ مركز التكلفة من الصف إن وُجد وإلا fallback للعام
@@ -470,7 +470,7 @@ namespace RalveDor.AppForms.Items
             {
                 if (gv.IsNewItemRow(i)) continue;
                 var row = gv.GetDataRow(i);
-                int accId = Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccId] ?? 0);
+                int accId = row[DaqiqGridLookupEditConst.Regs.AccId] == DBNull.Value ? 0 : Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccId] ?? 0);
                 decimal deb = row[DaqiqGridLookupEditConst.Regs.Debit].ToDecimalOrZero();
                 decimal cre = row[DaqiqGridLookupEditConst.Regs.Credit].ToDecimalOrZero();
                 if (accId <= 0) continue;
@@ -483,14 +483,19 @@ namespace RalveDor.AppForms.Items
             }
             if (invalidMessages.Count == 0) return true;
             // At most 10 failures are listed, followed by a count of the rest. For example, 13
-            // failures show 10 lines plus "3 more". In strict mode && short-circuits, so false is
-            // returned without any prompt. In warn mode only a Yes answer lets saving continue.
+            // failures show 10 lines plus "3 more". In strict mode the list is shown and false is
+            // returned. In warn mode only a Yes answer lets saving continue.
             var full = DaqiqGridLookupEditConst.MsgRegistration.NatureValidationHeader +
                 string.Join(DaqiqGridLookupEditConst.MsgCommon.BulletPrefix, invalidMessages.Take(10)) +
                 (invalidMessages.Count > 10 ? string.Format(DaqiqGridLookupEditConst.MsgRegistration.NatureValidationMore, invalidMessages.Count - 10) : DaqiqGridLookupEditConst.NullText) +
                 DaqiqGridLookupEditConst.MsgRegistration.NatureValidationFooterStrict;
             // صارم: يمنع الحفظ، ومتحفّظ: يسأل المستخدم
-            return _allowNatureMismatchButWarn && MessageBox.Show(full, DaqiqGridLookupEditConst.MsgView.WarningHeader, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
+            if (!_allowNatureMismatchButWarn)
+            {
+                MessageBox.Show(full, DaqiqGridLookupEditConst.MsgView.WarningHeader, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+                return false;
+            }
+            return MessageBox.Show(full, DaqiqGridLookupEditConst.MsgView.WarningHeader, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation) == DialogResult.Yes;
         }
 
         /// <summary>
