@@ -285,9 +285,9 @@ namespace RalveDor.AppForms.Items
                 decimal amount = ReadDecimalValue(row, "RegDAmount");
                 decimal creditAmount = ReadDecimalValue(row, "RegCAmount");
                 decimal account = ReadDecimalValue(row, "AccountID");
-                // A detail row counts when its debit is positive and its credit or its account is
+                // A detail row counts when its debit or its credit is positive and its account is
                 // positive.
-                if (amount > 0m && (creditAmount > 0m || account > 0m))
+                if ((amount > 0m || creditAmount > 0m) && account > 0m)
                     return true;
             }
 
