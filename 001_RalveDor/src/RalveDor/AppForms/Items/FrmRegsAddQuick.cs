@@ -434,6 +434,8 @@ namespace RalveDor.AppForms.Items
         private async Task ExecuteAsync()
         {
             await Task.Yield();
+            if (!EnsurePrintAllowed())
+                return;
             try
             {
                 if (xRegs == null || xRegs.Dt_Details == null || xRegs.Dt_Details.Rows.Count == 0)
