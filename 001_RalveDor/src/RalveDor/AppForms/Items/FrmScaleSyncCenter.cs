@@ -856,7 +856,7 @@ namespace RalveDor.AppForms.Items
             if (value.Equals("ملف TXT", StringComparison.OrdinalIgnoreCase) ||
                 value.Equals("TXT", StringComparison.OrdinalIgnoreCase) ||
                 value.Equals("File", StringComparison.OrdinalIgnoreCase))
-                return NetworkTcpMode;
+                return FileTxtMode;
             if (value.Equals(NetworkTcpMode, StringComparison.OrdinalIgnoreCase))
                 return NetworkTcpMode;
             if (value.Equals(FileTxtMode, StringComparison.OrdinalIgnoreCase) ||
