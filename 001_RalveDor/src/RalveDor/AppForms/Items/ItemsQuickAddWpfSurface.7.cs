@@ -200,7 +200,7 @@ namespace RalveDor.AppForms.Items
                         autoCreatedCats = autoCreatedMainC; autoCreatedUnits = autoCreatedMainU;
                         if (newCats.Count > 0 || newUnits.Count > 0)
                         {
-                            refreshedCats = BuildPickerOptions(refreshed, Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
+                            refreshedCats = BuildPickerOptions(DaqiqLookupCacheService.GetItemCategories(false), Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
                             refreshedUnits = BuildPickerOptions(DaqiqLookupCacheService.GetUnits(false), Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
                             refreshedSnap = BulkQuickItemSaveService.RefreshLookupNamesV3(opt.Snapshot, temp, newCats, newUnits);
                             // The old allocator's Accept is passed on so the second fill uses the
