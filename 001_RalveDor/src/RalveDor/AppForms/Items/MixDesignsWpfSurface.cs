@@ -881,7 +881,8 @@ namespace RalveDor.AppForms.Items
             int prodId = Convert.ToInt32(_cmbFinalProduct.SelectedValue);
             string strength = _txtStrength.Text.Trim();
             decimal slump = 10.0m;
-            decimal.TryParse(_txtSlump.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out slump);
+            if (!decimal.TryParse(_txtSlump.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out slump))
+                slump = 10.0m;
             decimal targetQty = 1.0m;
             decimal.TryParse(_txtTargetQty.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out targetQty);
 
@@ -909,6 +910,9 @@ namespace RalveDor.AppForms.Items
 
         private void AddMixLineLocal()
         {
+            if (!EnsureAllowed(_canEdit, "حفظ مكونات وتركيب الخلطة"))
+                return;
+
             if (_isCurrentVersionApproved)
             {
                 _toast.Show("لا يمكن إضافة مكونات لإصدار معتمد ومؤرشف. يرجى إنشاء إصدار جديد.", false);
@@ -979,6 +983,9 @@ namespace RalveDor.AppForms.Items
 
         private void RemoveMixLineLocal()
         {
+            if (!EnsureAllowed(_canEdit, "حفظ مكونات وتركيب الخلطة"))
+                return;
+
             if (_isCurrentVersionApproved)
             {
                 _toast.Show("لا يمكن تعديل مكونات الخلطة لإصدار معتمد ومؤرشف.", false);
