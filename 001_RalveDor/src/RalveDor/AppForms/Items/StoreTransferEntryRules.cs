@@ -443,7 +443,7 @@ namespace RalveDor.AppForms.Items
         {
             string dest = string.IsNullOrWhiteSpace(destStoreName) ? string.Empty : " → " + destStoreName;
             string note = string.IsNullOrWhiteSpace(notes) ? string.Empty : " | ملاحظات: " + notes.Trim();
-            string stat = status == 2 ? status.ToString(CultureInfo.InvariantCulture) : StatusName(status);
+            string stat = StatusName(status);
             // Numbers are formatted with the current culture.
             return KindName(kind) + " رقم " + transferNo + " | مرجع " + transferRef
                 + " | من " + (sourceStoreName ?? string.Empty) + dest
