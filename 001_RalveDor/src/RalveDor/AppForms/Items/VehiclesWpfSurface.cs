@@ -50,6 +50,10 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private int _editingVehicleId;
         /// <summary>
+        /// Cost center stored on the bound row. It is kept when the combo has no matching entry.
+        /// </summary>
+        private int _boundCostCenterId;
+        /// <summary>
         /// When set, grid SelectionChanged is ignored. This is set only around programmatic
         /// selection changes.
         /// </summary>
@@ -604,6 +608,7 @@ namespace RalveDor.AppForms.Items
             _chkActive.IsChecked = true;
             _accAsset.SetSelectedById(0);
             _cmbCostCenter.SelectedIndex = 0;
+            _boundCostCenterId = 0;
             _accExpense.SetSelectedById(0);
             _txtNotes.Text = string.Empty;
             _btnDriverStatement.IsEnabled = false;
@@ -655,7 +660,8 @@ namespace RalveDor.AppForms.Items
             SelectCombo(_cmbStatus, Convert.ToString(row["StatusCode"]));
             _chkActive.IsChecked = row["IsActive"] != DBNull.Value && Convert.ToInt32(row["IsActive"]) == 1;
             _accAsset.SetSelectedById(row["AccountId"] == DBNull.Value ? 0 : Convert.ToInt32(row["AccountId"]));
-            _cmbCostCenter.SelectedValue = row["CostCenterId"] == DBNull.Value ? 0 : Convert.ToInt32(row["CostCenterId"]);
+            _boundCostCenterId = row["CostCenterId"] == DBNull.Value ? 0 : Convert.ToInt32(row["CostCenterId"]);
+            _cmbCostCenter.SelectedValue = _boundCostCenterId;
             _accExpense.SetSelectedById(row["ExpenseAccountId"] == DBNull.Value ? 0 : Convert.ToInt32(row["ExpenseAccountId"]));
             _txtNotes.Text = Convert.ToString(row["Notes"]);
         }
@@ -697,7 +703,7 @@ namespace RalveDor.AppForms.Items
             var active = _chkActive.IsChecked == true;
             var driverId = _cmbDriver.SelectedValue != null ? Convert.ToInt32(_cmbDriver.SelectedValue) : 0;
             var accountId = _accAsset.SelectedAccountId;
-            var costCenterId = _cmbCostCenter.SelectedValue != null ? Convert.ToInt32(_cmbCostCenter.SelectedValue) : 0;
+            var costCenterId = _cmbCostCenter.SelectedValue != null ? Convert.ToInt32(_cmbCostCenter.SelectedValue) : _boundCostCenterId;
             var expenseAccountId = _accExpense.SelectedAccountId;
 
             // Any id of 0 or less becomes null, so the placeholder rows and an unselected account
