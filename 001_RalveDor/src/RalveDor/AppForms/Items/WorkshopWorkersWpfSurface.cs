@@ -525,8 +525,10 @@ namespace RalveDor.AppForms.Items
             // SelectionChanged, which reloads the form from the stored row, including the
             // generated code.
             int savedId = result.WorkerId;
+            if (savedId > 0) _editingWorkerId = savedId;
             Refresh();
             SelectWorkerById(savedId);
+            UpdateButtonStates();
         }
 
         /// <summary>
