@@ -508,7 +508,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private int GetItemUnitIdByUnitId(int unitId)
         {
-            DataRow existingRow = xItem.Dt_Units.AsEnumerable().FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == unitId
+            DataRow existingRow = xItem.Dt_Units.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == unitId
             );
 
             if (existingRow != null)
@@ -534,6 +534,7 @@ namespace RalveDor.AppForms.Items
             if (!string.IsNullOrWhiteSpace(barcode))
             {
                 DataRow barcodeMatch = xItem.Dt_Units.AsEnumerable()
+                    .Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached)
                     .FirstOrDefault(r => (r[Localization2.UiStrings.MZ()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() == barcode);
 
                 if (barcodeMatch != null)
@@ -550,7 +551,7 @@ namespace RalveDor.AppForms.Items
 
             if (parentUnitId > 0)
             {
-                DataRow unitMatch = xItem.Dt_Units.AsEnumerable().FirstOrDefault(
+                DataRow unitMatch = xItem.Dt_Units.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(
                     r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == parentUnitId
                 );
 
@@ -572,7 +573,7 @@ namespace RalveDor.AppForms.Items
 
             string trimmedBarcode = barcode.Trim();
 
-            return xItem.Dt_Units.AsEnumerable().FirstOrDefault(
+            return xItem.Dt_Units.AsEnumerable().Where(row => row.RowState != DataRowState.Deleted && row.RowState != DataRowState.Detached).FirstOrDefault(
                 row => (row[Localization2.UiStrings.MZ()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() == trimmedBarcode
             );
         }
@@ -604,6 +605,7 @@ namespace RalveDor.AppForms.Items
                     if (arrangeBy != 0)
                     {
                         DataRow existingRow = xItem.Dt_Units.AsEnumerable()
+                            .Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached)
                             .FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.UnitIdField()]) == arrangeBy);
 
                         if (existingRow != null)
@@ -617,6 +619,7 @@ namespace RalveDor.AppForms.Items
                     if (unitId > 0)
                     {
                         DataRow existingRow = xItem.Dt_Units.AsEnumerable()
+                            .Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached)
                             .FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == unitId);
 
                         if (existingRow != null)
@@ -643,7 +646,7 @@ namespace RalveDor.AppForms.Items
             if (!xItem.Dt_Units.Columns.Contains(Localization2.UiStrings.UnitIdField()))
                 return null;
 
-            return xItem.Dt_Units.AsEnumerable().FirstOrDefault(
+            return xItem.Dt_Units.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(
                 r => ToIntOrDefault(r[Localization2.UiStrings.UnitIdField()]) == arrangeBy
             );
         }
@@ -679,7 +682,7 @@ namespace RalveDor.AppForms.Items
 
             if (changedUnitId > 0 && dt.Columns.Contains(Localization2.UiStrings.boR()))
             {
-                DataRow byUnit = dt.AsEnumerable().FirstOrDefault(
+                DataRow byUnit = dt.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(
                     r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == changedUnitId);
 
                 if (byUnit != null)
