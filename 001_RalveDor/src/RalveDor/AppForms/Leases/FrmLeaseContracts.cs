@@ -40,10 +40,10 @@ namespace RalveDor.AppForms.Leases
         private void BuildUI()
         {
             var perm = PermissionService.For(Name);
-            bool canAdd = perm == null || perm.CanAdd;
-            bool canEdit = perm == null || perm.CanEdit;
-            bool canApprove = perm == null || perm.CanApprove;
-            bool canPrint = perm == null || perm.CanPrint;
+            bool canAdd = perm != null && perm.CanAdd;
+            bool canEdit = perm != null && perm.CanEdit;
+            bool canApprove = perm != null && perm.CanApprove;
+            bool canPrint = perm != null && perm.CanPrint;
 
             _surface = new LeaseContractsWpfSurface(AppSettings2.Default.CurrentUserID, canAdd, canEdit, canApprove, canPrint);
             _surface.CloseRequested += (s, e) => Close();
@@ -64,7 +64,7 @@ namespace RalveDor.AppForms.Leases
             {
                 _surface?.InitializeSurface();
             }
-            catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex))
+            catch (Exception ex)
             {
                 Classes.DaqiqUiGuard.Report(
                     ex,
