@@ -73,7 +73,7 @@ namespace RalveDor.AppForms.Leases
             // Buttons
             var buttonsStack = new StackPanel { Orientation = Orientation.Horizontal };
             var btnRefresh = FormKit.ActionButton("تحديث", Brushes.White, FormKit.PrimaryBrush(), 140);
-            btnRefresh.Click += (s, e) => PrintIfcReport();
+            btnRefresh.Click += (s, e) => RefreshData();
             buttonsStack.Children.Add(btnRefresh);
 
             var btnClose = FormKit.ActionButton("إغلاق", Brushes.White, FormKit.TextBrush(), 90);
@@ -172,7 +172,7 @@ namespace RalveDor.AppForms.Leases
 
             var btnPrint = FormKit.ActionButton("طباعة", Brushes.White, FormKit.TextBrush(), 90);
             btnPrint.Margin = new Thickness(8, 0, 0, 0);
-            btnPrint.Click += (s, e) => RefreshData();
+            btnPrint.Click += (s, e) => PrintIfcReport();
             actionsStack.Children.Add(btnPrint);
 
             flowPanel.Children.Add(actionsStack);
@@ -246,7 +246,7 @@ namespace RalveDor.AppForms.Leases
                     if (row["EndDate"] != DBNull.Value) row["EndDateStr"] = Convert.ToDateTime(row["EndDate"]).ToString("yyyy-MM-dd");
 
                     int st = Convert.ToInt32(row["Status"]);
-                    if (st == 1 || st == 2) activeCount++;
+                    if (st == 1) activeCount++;
                     totalRou += row["TotalRouAsset"] != DBNull.Value ? Convert.ToDecimal(row["TotalRouAsset"]) : 0;
                     totalLiab += row["TotalLeaseLiability"] != DBNull.Value ? Convert.ToDecimal(row["TotalLeaseLiability"]) : 0;
                 }
@@ -267,7 +267,7 @@ namespace RalveDor.AppForms.Leases
         private void ApplyFilter()
         {
             if (_dtContracts == null) return;
-            string search = _txtSearch.Text.Trim().Replace("'", "''");
+            string search = EscapeLikeValue(_txtSearch.Text.Trim());
             if (string.IsNullOrWhiteSpace(search))
             {
                 _dtContracts.DefaultView.RowFilter = string.Empty;
@@ -276,6 +276,18 @@ namespace RalveDor.AppForms.Leases
             {
                 _dtContracts.DefaultView.RowFilter = $"ContractNumber LIKE '%{search}%' OR AssetName LIKE '%{search}%' OR LessorName LIKE '%{search}%'";
             }
+        }
+
+        private static string EscapeLikeValue(string value)
+        {
+            var sb = new System.Text.StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (c == '*' || c == '%' || c == '[' || c == ']') sb.Append('[').Append(c).Append(']');
+                else if (c == '\'') sb.Append("''");
+                else sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         private void OpenNewContractWindow()
