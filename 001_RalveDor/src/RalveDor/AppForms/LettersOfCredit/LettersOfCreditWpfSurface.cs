@@ -268,8 +268,9 @@ namespace RalveDor.AppForms.LettersOfCredit
                 
                 ApplyFilters();
             }
-            catch
+            catch (Exception ex)
             {
+                MessageBox.Show("تعذر تحميل الاعتمادات: " + ex.Message, "خطأ", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
