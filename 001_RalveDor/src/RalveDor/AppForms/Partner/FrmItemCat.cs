@@ -395,6 +395,7 @@ namespace RalveDor.AppForms.Partner
             {
                 case 0:
                     xClsMain.ShowAlert(AppSettings2.Default.IsNew ? MessageTexts.ho() : MessageTexts.hO());
+                    AppSettings2.Default.IsNew = true;
                     //Show data on Categories table
                     MelroliaUiPerformanceHelper.SetGridDataSourceFast(Gc, Gv, xCategory.Dt_Get, MessageTexts.hm());
                     //Clear Category Name()
@@ -482,6 +483,8 @@ namespace RalveDor.AppForms.Partner
                 if (RalveDor.AppForms.WpfNative.DaqiqDialogs.Confirm(this, MessageTexts.hS(), $"Category: [{CategoryName}] will be delete, are you sure?", UiStrings.HY(), UiStrings.EnA(), false, true))
                 {
                     xCategory.CategoryID = CategoryID;
+                    AppSettings2.Default.IsNew = true;
+                    TxtCategoryName.Text = String.Empty;
                     BgwDelete.RunWorkerAsync();
                 }
                 return;

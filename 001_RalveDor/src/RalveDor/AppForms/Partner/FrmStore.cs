@@ -221,6 +221,8 @@ namespace RalveDor.AppForms.Partner
                 if (result == DialogResult.Yes)
                 {
                     xStore.StoreID = Store_ID;
+                    global::App.AppSettings2.Default.IsNew = true;
+                    TxtStoreName.Text = string.Empty;
                     BgwDelete.RunWorkerAsync();
                 }
             }
