@@ -160,23 +160,26 @@ namespace RalveDor.AppForms.Payroll
             decimal latestGross = 0;
             decimal postedAccruals = 0;
             decimal latestOverhead = 0;
+            PayrollService.PayrollRunHeader latestPosted = null;
             foreach (var r in runs)
             {
                 _runs.Add(r);
+                if (latestPosted == null && r.Status >= 3)
+                    latestPosted = r;
                 // Only runs whose Status lies in [3, 4) add to the accrued-payable figure. For
                 // example, two such runs with NetTotal 1,000 and 2,500 show as 3,500.00.
                 if (r.Status >= 3 && r.Status < 4)
                     postedAccruals += r.NetTotal;
             }
 
-            // The first run returned is treated as the latest, so these two figures depend on the
-            // order in which GetPayrollRuns returns runs. With no runs, both stay at 0.
-            if (runs.Count > 0)
+            // The first posted run returned is treated as the latest, so these two figures depend on the
+            // order in which GetPayrollRuns returns runs. With no posted runs, both stay at 0.
+            if (latestPosted != null)
             {
-                latestGross = runs[0].GrossTotal;
+                latestGross = latestPosted.GrossTotal;
                 // Employer overhead is the employer cost above gross. For example,
                 // EmployerCostTotal 11,200 minus GrossTotal 10,000 gives 1,200.
-                latestOverhead = runs[0].EmployerCostTotal - runs[0].GrossTotal;
+                latestOverhead = latestPosted.EmployerCostTotal - latestPosted.GrossTotal;
             }
 
             // N2 formats in the current culture. The currency suffix is fixed text and is not
@@ -360,12 +363,12 @@ namespace RalveDor.AppForms.Payroll
 
             stack.Children.Add(new TextBlock { Text = "اشتراك التأمينات الاجتماعية (الموظف %)", Foreground = FormKit.TextBrush(), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 4, 0, 2) });
             // Rates are stored as fractions and shown as percentages. For example, 0.07 displays
-            // as "7.00", in invariant format.
-            var txtEmpSS = new TextBox { Height = 36, FontFamily = FormKit.UiFont(), BorderBrush = FormKit.LineBrush(), Text = (cur.EmployeeContributionRate * 100m).ToString(System.Globalization.CultureInfo.InvariantCulture), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 8, 0) };
+            // as "7.00", in the current culture's format.
+            var txtEmpSS = new TextBox { Height = 36, FontFamily = FormKit.UiFont(), BorderBrush = FormKit.LineBrush(), Text = (cur.EmployeeContributionRate * 100m).ToString(System.Globalization.CultureInfo.CurrentCulture), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 8, 0) };
             stack.Children.Add(txtEmpSS);
 
             stack.Children.Add(new TextBlock { Text = "اشتراك التأمينات الاجتماعية (المنشأة %)", Foreground = FormKit.TextBrush(), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 2) });
-            var txtEmprSS = new TextBox { Height = 36, FontFamily = FormKit.UiFont(), BorderBrush = FormKit.LineBrush(), Text = (cur.EmployerContributionRate * 100m).ToString(System.Globalization.CultureInfo.InvariantCulture), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 8, 0) };
+            var txtEmprSS = new TextBox { Height = 36, FontFamily = FormKit.UiFont(), BorderBrush = FormKit.LineBrush(), Text = (cur.EmployerContributionRate * 100m).ToString(System.Globalization.CultureInfo.CurrentCulture), VerticalContentAlignment = VerticalAlignment.Center, Padding = new Thickness(8, 0, 8, 0) };
             stack.Children.Add(txtEmprSS);
 
             stack.Children.Add(new TextBlock { Text = "الاستثناء الضريبي الشهري السنوي", Foreground = FormKit.TextBrush(), FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 8, 0, 2) });
@@ -385,10 +388,10 @@ namespace RalveDor.AppForms.Payroll
             var btnSave = FormKit.PrimaryButton("حفظ الإعدادات", 150);
             btnSave.Click += (s, e) =>
             {
-                // All three fields must parse or nothing is saved. Commas are removed from the
-                // exemption so the N2 text shown in txtExempt parses back. For example, "3,000.00"
+                // All three fields must parse or nothing is saved. The exemption accepts the current
+                // culture's group separators so the N2 text shown in txtExempt parses back. For example, "3,000.00"
                 // becomes 3000.00.
-                if (!decimal.TryParse(txtEmpSS.Text, out decimal empSS) || !decimal.TryParse(txtEmprSS.Text, out decimal emprSS) || !decimal.TryParse(txtExempt.Text.Replace(",", ""), out decimal exemp))
+                if (!decimal.TryParse(txtEmpSS.Text, out decimal empSS) || !decimal.TryParse(txtEmprSS.Text, out decimal emprSS) || !decimal.TryParse(txtExempt.Text, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.CurrentCulture, out decimal exemp))
                 {
                     MessageBox.Show("يرجى إدخال النسب والرسوم بصيغة رقمية صحيحة.", "مسير الرواتب", MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
