@@ -378,7 +378,7 @@ namespace RalveDor.AppForms.Projects
 
         private ProjectReportsPrintExportService.ProjectReportTemplate GetTemplate()
         {
-            return CmbTemplate.SelectedIndex != 1
+            return CmbTemplate.SelectedIndex == 1
                 ? ProjectReportsPrintExportService.ProjectReportTemplate.Analytical
                 : ProjectReportsPrintExportService.ProjectReportTemplate.Official;
         }
