@@ -162,8 +162,6 @@ namespace RalveDor.AppForms.Projects
 
                     if (invoice.Dt_Details.Columns.Contains(GlConsts.CN_CenterID))
                         centerIds.Add(NormalizeCenterId(row[GlConsts.CN_CenterID]));
-                    if (invoice.Dt_Details.Columns.Contains(GlConsts.CN_ACCOUNT_REF))
-                        centerIds.Add(NormalizeCenterId(row[GlConsts.CN_ACCOUNT_REF]));
                 }
             }
 
