@@ -134,7 +134,7 @@ namespace RalveDor.AppForms.Projects
             string subcontractorsCondition = "(IFNULL(t.FamilyCode, '') = '" + FamilySubcontractors + "')";
             string recognitionLeg = ProjectLedgerAccounts.RecognitionTransferLegCondition(
                 "CONTRACT_ID", wipCondition, "@recRevProjectValue", accounts.RecognizedCost);
-            string revDetail = "h2.ESLamMk = @centerId" + recognitionLeg;
+            string revDetail = "NOT (" + recognitionLeg + ")";
 
             // The four kind subqueries share the same filters and differ only in the family test.
             // "Other" is the complement of the three families, so each posted line lands in
