@@ -484,7 +484,7 @@ WHERE jld.CenterID = @CenterID
                 if (info.Rows.Count > 0)
                 {
                     label = AsText(info.Rows[0]["CenterCode"]) + " - " + AsText(info.Rows[0]["CenterName"]);
-                    wipAccountId = Convert.ToInt32(info.Rows[0]["ProjectWIPAccountID"]);
+                    wipAccountId = info.Rows[0]["ProjectWIPAccountID"] == DBNull.Value ? 0 : Convert.ToInt32(info.Rows[0]["ProjectWIPAccountID"]);
                 }
 
                 // The profile row is removed before its center so that the center delete is not
