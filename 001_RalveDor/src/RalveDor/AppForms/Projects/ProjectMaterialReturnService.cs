@@ -308,7 +308,7 @@ namespace RalveDor.AppForms.Projects
             int fyId = new FiscalYear().EnsureOpenYearForDate(d.Date.Date);
             var transfer = new StoreTransfer
             {
-                TransferTypeID = 1,
+                TransferTypeID = 2,
                 SourceStoreID = d.StoreID, DestStoreID = null, TransferDate = d.Date.Date,
                 Notes = "إرجاع خامات وخدمات من مشروع «" + (p.CenterName ?? string.Empty) + "»" + (string.IsNullOrWhiteSpace(d.Notes) ? string.Empty : " — " + d.Notes.Trim()),
                 CreatedBy = userId, CreatedAt = DateTime.Now, Status = 1,
