@@ -410,13 +410,13 @@ namespace RalveDor.AppForms.Projects
             if (centerId <= 0 || !DaqiqSchemaProbeCache.TableExists(_db, "contract"))
                 return null;
             // Weighted by each line's current quantity (or its quantity when that is null) times
-            // unit price, over open subcontract lines of this supplier in this project. GREATEST
-            // keeps a zero contract value from dividing by zero. ROUND(…) / 10000 keeps at most
+            // unit price, over open subcontract lines of this supplier in this project. The CASE
+            // keeps a zero line total from dividing by zero. ROUND(…) / 10000 keeps at most
             // four decimal places. No matching lines make SUM null, and the result is null.
             object scalar = _db.ExecuteScalar(
                 "SELECT CASE WHEN SUM(COALESCE(l.CurrentQty, l.Qty) * l.UnitPrice) > 0 "
-                + "THEN ROUND(SUM(COALESCE(l.CurrentQty, l.Qty) * l.UnitPrice * l.RetentionPercent * 1000000 "
-                + "/ GREATEST(h.CurrentValue, 1))) / 10000 ELSE NULL END "
+                + "THEN ROUND(SUM(COALESCE(l.CurrentQty, l.Qty) * l.UnitPrice * l.RetentionPercent) * 1000000 "
+                + "/ SUM(COALESCE(l.CurrentQty, l.Qty) * l.UnitPrice)) / 10000 ELSE NULL END "
                 + "FROM `contractline` l JOIN `contract` h ON h.`ContractID` = l.`ContractID` "
                 + "WHERE h.`CenterID` = @c AND l.`SupplierID` = @sup AND l.`IsSubcontract` = 1 AND h.`IsOpen` = 1;",
                 new[]
@@ -1361,7 +1361,9 @@ namespace RalveDor.AppForms.Projects
             // ReversedBy is the code of any entry whose notes contain the reversal marker followed
             // by this head's code. A non-null value means the head was already reversed.
             const string Sql = "SELECT h.RegHeadID, h.RegHeadCode, h.RegHeadType, h.CreatedDate, h.CostCenterID, h.SourceDocType, h.Notes, "
-                + "(SELECT r.RegHeadCode FROM regs r WHERE r.Notes LIKE CONCAT('%', @marker, ' ', h.RegHeadCode, '%') LIMIT 1) AS ReversedBy "
+                + "(SELECT r.RegHeadCode FROM regs r WHERE r.Notes LIKE CONCAT('%', @marker, ' ', h.RegHeadCode, '%') "
+                + "AND SUBSTRING(r.Notes, LOCATE(CONCAT(@marker, ' ', h.RegHeadCode), r.Notes) + CHAR_LENGTH(CONCAT(@marker, ' ', h.RegHeadCode)), 1) NOT REGEXP '[0-9A-Za-z]' "
+                + "LIMIT 1) AS ReversedBy "
                 + "FROM regs h WHERE h.RegHeadID = @h;";
             DataTable head = _db.GetData(Sql, new[]
             {
@@ -2398,7 +2400,9 @@ namespace RalveDor.AppForms.Projects
             string idList = string.Join(",", regHeadIds.Select(id => id.ToString(inv)));
             DataTable headRows = _db.GetData(
                 "SELECT h.RegHeadID, h.SourceDocType, h.Notes, h.UserID, IFNULL(u.UserName, '') AS UserName, h.RevenueRunID, "
-                + "(SELECT r.RegHeadCode FROM regs r WHERE r.Notes LIKE CONCAT('%', @marker, ' ', h.RegHeadCode, '%') LIMIT 1) AS ReversedBy "
+                + "(SELECT r.RegHeadCode FROM regs r WHERE r.Notes LIKE CONCAT('%', @marker, ' ', h.RegHeadCode, '%') "
+                + "AND SUBSTRING(r.Notes, LOCATE(CONCAT(@marker, ' ', h.RegHeadCode), r.Notes) + CHAR_LENGTH(CONCAT(@marker, ' ', h.RegHeadCode)), 1) NOT REGEXP '[0-9A-Za-z]' "
+                + "LIMIT 1) AS ReversedBy "
                 + "FROM regs h LEFT JOIN users u ON u.UserID = h.UserID WHERE h.RegHeadID IN (" + idList + ");",
                 new[] { new MySqlParameter("@marker", MySqlDbType.VarChar) { Value = ReversalNoteMarker } });
 
