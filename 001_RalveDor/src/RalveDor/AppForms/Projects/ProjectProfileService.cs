@@ -326,7 +326,7 @@ namespace RalveDor.AppForms.Projects
         public System.Data.DataTable LoadProjectAccountLookup()
         {
             return LoadAccountLookupBySql(
-                "a.AccountCode, a.AccountName, a.level, a.AccountFamily, a.AccountCatID, a.AccountType");
+                "WHERE a.InActive = 0 AND a.IsActiveCode = 1 AND a.AccountType = 'فرعي' ORDER BY a.AccountCode");
         }
 
         public System.Data.DataTable LoadProjectCustomerAccountLookup()
@@ -585,6 +585,8 @@ namespace RalveDor.AppForms.Projects
 
                     string childCode = GenerateProjectChildCode(connection, transaction, parentId, parentCode);
                     id = CreateProjectAccountInTransaction(
+                        connection,
+                        transaction,
                         childCode,
                         parentLevel,
                         centerName,
@@ -612,6 +614,8 @@ namespace RalveDor.AppForms.Projects
         }
 
         private object CreateProjectAccountInTransaction(
+            MySqlConnection connection,
+            MySqlTransaction transaction,
             string childCode,
             int parentLevel,
             string centerName,
@@ -623,7 +627,6 @@ namespace RalveDor.AppForms.Projects
             string parentFamily,
             bool hasFamilyColumn)
         {
-            var command = _db;
             string sql =
                 "INSERT INTO accounts " +
                 "(AccountCode, level, AccountName, AccountParentID, AccountType, AccountCatID, " +
@@ -647,7 +650,11 @@ namespace RalveDor.AppForms.Projects
                 new MySqlParameter("@p14", MySqlDbType.Text) { Value = "مشروع مرتبط بمركز التكلفة" + (string.IsNullOrWhiteSpace(centerCode) ? string.Empty : " " + centerCode) }
             };
 
-            return command.ExecuteScalar(sql, parameters);
+            using (var command = new MySqlCommand(sql, connection, transaction))
+            {
+                command.Parameters.AddRange(parameters);
+                return command.ExecuteScalar();
+            }
         }
 
         /// <summary>
