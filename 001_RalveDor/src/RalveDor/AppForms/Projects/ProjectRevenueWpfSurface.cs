@@ -356,19 +356,19 @@ namespace RalveDor.AppForms.Projects
                 // This first column holds CenterID. GetSelectedLine reads it to map a grid row
                 // back to its preview line.
                 table.Columns.Add(Localization2.UiStrings.adj(), typeof(int));
-                table.Columns.Add("المركز");
-                table.Columns.Add("كود");
-                table.Columns.Add("الطريقة");
-                table.Columns.Add("قيمة العقد", typeof(decimal));
-                table.Columns.Add("التكلفة التقديرية", typeof(decimal));
-                table.Columns.Add("التكلفة الفعلية", typeof(decimal));
-                table.Columns.Add("الإنجاز %", typeof(decimal));
-                table.Columns.Add("الإيراد المستحق", typeof(decimal));
-                table.Columns.Add("المُرحّل قبل", typeof(decimal));
-                table.Columns.Add("الصافي التغيير", typeof(decimal));
-                table.Columns.Add("تحويل تكلفة", typeof(decimal));
-                table.Columns.Add("إنخفاض قيمة", typeof(decimal));
-                table.Columns.Add("الحالة");
+                table.Columns.Add("CenterCode");
+                table.Columns.Add("CenterName");
+                table.Columns.Add("RecognitionMethod");
+                table.Columns.Add("ContractValue", typeof(decimal));
+                table.Columns.Add("EstimatedTotalCost", typeof(decimal));
+                table.Columns.Add("CostIncurred", typeof(decimal));
+                table.Columns.Add("PercentUsed", typeof(decimal));
+                table.Columns.Add("CumulativeRevenueDue", typeof(decimal));
+                table.Columns.Add("RevenueRecognizedBefore", typeof(decimal));
+                table.Columns.Add("RevenueDelta", typeof(decimal));
+                table.Columns.Add("CostTransfer", typeof(decimal));
+                table.Columns.Add("LossProvisionDelta", typeof(decimal));
+                table.Columns.Add("Status");
 
                 foreach (Classes.ProjectRevenueRecognitionService.PreviewLine line in _preview.Lines)
                 {
@@ -549,7 +549,7 @@ namespace RalveDor.AppForms.Projects
             // The run ID comes from the column named by cfj(). The user name column is used only
             // as the label in the prompts.
             long runId = Convert.ToInt64(row[Localization2.UiStrings.cfj()]);
-            string runLabel = Convert.ToString(row["المستخدم"]);
+            string runLabel = row.Row.Table.Columns.Contains("UserName") ? Convert.ToString(row["UserName"]) : string.Empty;
 
             // Steps run in order: confirmation, then PIN, then reason. Declining any of them stops
             // with no change.
