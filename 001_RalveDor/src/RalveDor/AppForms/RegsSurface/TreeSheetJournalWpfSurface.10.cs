@@ -33,13 +33,12 @@ namespace RalveDor.AppForms.RegsSurface
             SaveResult2 result = new SaveResult2();
             result.SummaryDate = currentSelectedDate;
             state.fyStart = currentSelectedDate.Date;
-            // If the year row is missing or the lookup throws, fyStart and fyEnd both stay at the
+            // If the year row is missing, fyStart and fyEnd both stay at the
             // selected date, so the check further down accepts only that date.
             DateTime fyEnd = currentSelectedDate.Date;
             state.fyName = string.Empty;
             Dictionary<int, decimal> existingOpening = new Dictionary<int, decimal>();
-            // Any database failure here is swallowed. The defaults above remain, and
-            // existingOpening stays empty.
+            // Any database failure here shows an error and returns with Cancelled set.
             try
             {
                 DatabaseAccess db1 = new DatabaseAccess();
@@ -76,8 +75,11 @@ AND tblVouchers.posAccountBalanceLimit IS NOT NULL;", new MySqlParameter[1]
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                ShowError(ex.Message);
+                result.Cancelled = true;
+                return result;
             }
             // Once today reaches the year end, the default is the year end. Otherwise it is the
             // selected date when that date falls after fyStart and no later than fyEnd, and today
@@ -243,6 +245,7 @@ AND tblVouchers.posAccountBalanceLimit IS NOT NULL;", new MySqlParameter[1]
                 }
                 if (!DaqiqDialogs.Confirm(this, "تأكيد", "تأكيد الفصل بقيد منفصل", "سيتم احتساب رصيد الفصل كأرصدة أول مدة عبر نسخة الأرصدة الافتتاحية.\n\n(لن تتأثر الحركات السابقة في يومية الفصل السابقة وستظل كما هي، ولكن سيتم تثبيت أرصدة أول مدة للحسابات مع قيد لرصيد أول المدة في اليوم الواحد)", "✅ تنفيذ الفصل وتحديث رصيد أول المدة", false, false))
                 {
+                    result.Cancelled = true;
                     return result;
                 }
                 OpenFileDialog obDlg = new OpenFileDialog
