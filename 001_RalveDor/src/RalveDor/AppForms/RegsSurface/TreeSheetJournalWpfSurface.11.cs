@@ -526,7 +526,17 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
                     // runs again.
                     _xRegs.BypassNegativeCashGuard = true;
                     _isSaving = false;
-                    await SaveRegAsync(printAfterSave, saveAsDraft);
+                    _xRegs.RegHeadStatus = originalStatus;
+                    _regHeadId = reservedRegHeadId;
+                    journalCommitted = true;
+                    try
+                    {
+                        await SaveRegAsync(printAfterSave, saveAsDraft);
+                    }
+                    finally
+                    {
+                        _xRegs.BypassNegativeCashGuard = false;
+                    }
                 }
                 else
                     ShowError(Localization2.UiStrings.lVk());
