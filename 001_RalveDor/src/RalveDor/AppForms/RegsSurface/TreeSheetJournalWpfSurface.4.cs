@@ -126,7 +126,15 @@ namespace RalveDor.AppForms.RegsSurface
             // once layout reaches Loaded priority.
             this.Dispatcher.BeginInvoke(
                 DispatcherPriority.Loaded,
-                new Action(() => FocusCell(target, column)));
+                new Action(() =>
+                {
+                    DataGridCell retryCell = FindCellContainer(target, column);
+                    if (retryCell != null)
+                    {
+                        retryCell.Focus();
+                        Keyboard.Focus(retryCell);
+                    }
+                }));
         }
 
         private DataGridCell FindCellContainer(TreeJournalNode target, DataGridColumn column)
@@ -705,7 +713,7 @@ namespace RalveDor.AppForms.RegsSurface
 
                 // Clearing happens only if the user agrees. Otherwise the template's lines are
                 // applied on top of the existing amounts.
-                if (_allNodes.Any(n => n.IsAffected) && MelroliaDialogs.Confirm(this, "تحذير", "تحتوي الصفقة على نسخ مقسّمة (سطور زائدة). هل ترغب في حذفها قبل استيراد القالب؟", "حذف النسخ", "إبقاء", false, false))
+                if (_allNodes.Any(n => n.IsAffected) && MelroliaDialogs.Confirm(this, "تحذير", "تحتوي الصفقة على مبالغ مدخلة. هل ترغب في مسح جميع المبالغ والملاحظات ومراكز التكلفة وحذف النسخ المقسّمة قبل استيراد القالب؟", "مسح الكل", "إبقاء", false, false))
                 {
                     // ToList snapshots the clones so _allNodes can be modified inside the loop.
                     foreach (var node in _allNodes.Where(n => n.IsSplitClone).ToList())
