@@ -20,7 +20,7 @@ namespace RalveDor.AppForms.Replenishment
             WpfNative.Reports.ReportPermissions effective = permissions ?? new WpfNative.Reports.ReportPermissions(false, false, false);
             return new global::App.Transfers.Views.ReplenishmentReportScreen(
                 this,
-                new WpfNative.Reports.ReportPermissions(effective.CanView, effective.CanPrint, effective.CanPrint));
+                effective);
         }
 
         protected override bool ProcessCmdKey(ref System.Windows.Forms.Message msg, System.Windows.Forms.Keys keyData)
