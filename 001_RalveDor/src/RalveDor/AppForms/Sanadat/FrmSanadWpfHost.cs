@@ -59,9 +59,9 @@ namespace RalveDor.AppForms.Sanadat
                     DaqStrCatalog.SKF_Sanadat_Host_InitError, PermissionKey,
                     null, DaqStrCatalog.SKF_Sanadat_Host_InitError, null, null, null, DaqiqErrorSeverity.Error);
                 ClsMain.Instance.ShowErrorAlert(DaqStrCatalog.SKF_Sanadat_Host_InitError);
-                // Close is queued rather than called, because the form is still inside its
-                // constructor.
-                BeginInvoke(new Action(Close));
+                // Close is queued until the form loads rather than called, because the form is
+                // still inside its constructor and has no window handle yet.
+                Load += (s, e) => BeginInvoke(new Action(Close));
             }
 
             // Subscribed even when initialization failed, so any host already created is still
