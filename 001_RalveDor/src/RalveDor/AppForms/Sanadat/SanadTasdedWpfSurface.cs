@@ -52,6 +52,7 @@ namespace RalveDor.AppForms.Sanadat
         private string _editPeriodLockMessage = string.Empty;
         private int _editShId;
         private int _pendingEditShId;
+        private bool _lookupsLoaded;
         private long _editingShRef;
         private int _editingFxRegHeadId;
         private int _lastSettlementCurrencyId;
@@ -1013,7 +1014,7 @@ namespace RalveDor.AppForms.Sanadat
         {
             ResetSurfaceStateForNextEdit();
             if (shId <= 0) return;
-            if (_dtCurrencies == null) { _pendingEditShId = shId; return; }
+            if (!_lookupsLoaded) { _pendingEditShId = shId; return; }
             Dispatcher.BeginInvoke((Action)(() => RunUi(() => LoadExistingSanadForEdit(shId),
                 frmSanadTasded.csLoadEditTransferTitle, frmSanadTasded.csLoadEditFailedMessage)));
         }
@@ -1649,12 +1650,12 @@ namespace RalveDor.AppForms.Sanadat
                             List<int> oldRegHeadIds = ReadPostedAccountIdsWithinTransaction(sanad.ShID, conn, tx);
                             if (_editingFxRegHeadId > 0 && !oldRegHeadIds.Contains(_editingFxRegHeadId))
                                 oldRegHeadIds.Add(_editingFxRegHeadId);
+                            PurgeRegsLinesForHeads(oldRegHeadIds, conn, tx);
                             using (var conR = new MySqlCommand(frmSanadTasded.csSql_DeleteRegsHeadForSanad, conn, tx))
                             {
                                 conR.Parameters.Add(new MySqlParameter(frmSanadTasded.cs_Sh_Id_param, MySqlDbType.Int32) { Value = sanad.ShID });
                                 conR.ExecuteNonQuery();
                             }
-                            PurgeRegsLinesForHeads(oldRegHeadIds, conn, tx);
                         }
                         else
                         {
@@ -1816,7 +1817,7 @@ namespace RalveDor.AppForms.Sanadat
         /// </summary>
         private void OnLoadedBody()
         {
-            if (_dtCurrencies != null)
+            if (_lookupsLoaded)
                 return;
 
             // Permissions are re-read on each load instead of reusing the lazily cached record.
@@ -1829,6 +1830,7 @@ namespace RalveDor.AppForms.Sanadat
 
             FillLookups();
             LoadHeaderData();
+            _lookupsLoaded = true;
             PopulateGridFromScreenData();
             LoadDefaultHeader();
             LoadHeaderCurrencyDefaults();
