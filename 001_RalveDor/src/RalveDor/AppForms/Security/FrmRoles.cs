@@ -103,7 +103,7 @@ namespace RalveDor.AppForms.Security
             // Must be set before ApplyPermissions so later PR reads use this cached record.
             _pr = RalveDor.Permission.PermissionService.For(UiStrings.aIL());
             ApplyPermissions();
-            if (!bgwLoad.IsBusy)
+            if (PR.CanView && !bgwLoad.IsBusy)
                 bgwLoad.RunWorkerAsync();
         }
 
@@ -213,9 +213,10 @@ namespace RalveDor.AppForms.Security
                 return;
 
             // The delete worker reads the id from xRole, so it must be set before the run.
+            if (bgwDelete.IsBusy || bgwSave.IsBusy || bgwEdit.IsBusy)
+                return;
             xRole.RoleID = id;
-            if (!bgwDelete.IsBusy)
-                bgwDelete.RunWorkerAsync();
+            bgwDelete.RunWorkerAsync();
         }
 
         // ── Refresh ───────────────────────────────────────────────────────
@@ -429,6 +430,11 @@ namespace RalveDor.AppForms.Security
 
         private void bgwDelete_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // The role id on xRole now belongs to the delete target, so the form returns to insert mode.
+            isNew = true;
+            _surface.SetNameText(UiStrings.EmptyValueText());
+            _surface.SetSystemChecked(false);
+            _surface.SetInheritSelection(null);
             if (errType == 0)
             {
                 xClsMain.ShowAlert(UiStrings.EiI());
@@ -447,9 +453,10 @@ namespace RalveDor.AppForms.Security
         private void _onWpfRowDoubleClicked(object sender, int roleId)
         {
             // The edit worker loads the role whose id is on xRole.
+            if (bgwEdit.IsBusy || bgwSave.IsBusy || bgwDelete.IsBusy)
+                return;
             xRole.RoleID = roleId;
-            if (!bgwEdit.IsBusy)
-                bgwEdit.RunWorkerAsync();
+            bgwEdit.RunWorkerAsync();
         }
 
         private void bgwEdit_DoWork(object sender, DoWorkEventArgs e)
@@ -480,7 +487,7 @@ namespace RalveDor.AppForms.Security
                 // targets this role.
                 isNew = false;
                 _surface.SetNameText(row[UiStrings.tu()].ToString());
-                _surface.SetSystemChecked(Convert.ToBoolean(row[UiStrings.bxT()]));
+                _surface.SetSystemChecked(row[UiStrings.bxT()] != DBNull.Value && Convert.ToBoolean(row[UiStrings.bxT()]));
                 _surface.SetInheritSelection(row[UiStrings.Eia()] != DBNull.Value
                     ? Convert.ToInt32(row[UiStrings.Eia()])
                     : (int?)null);
