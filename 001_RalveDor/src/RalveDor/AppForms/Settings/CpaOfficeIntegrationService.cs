@@ -724,7 +724,7 @@ namespace RalveDor.AppForms.Settings
                                 if (rc.Read())
                                 {
                                     baseCurId = Convert.ToInt32(rc.GetValue(0));
-                                    decPlaces = Convert.ToInt32(rc.GetValue(1));
+                                    decPlaces = Convert.ToInt32(rc.GetValue(2));
                                 }
                             }
 
