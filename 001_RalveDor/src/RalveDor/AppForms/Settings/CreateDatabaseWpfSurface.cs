@@ -2166,7 +2166,7 @@ namespace RalveDor.AppForms.Settings
                                         cmdCheck.Parameters.AddWithValue(Labels.DbParam_EndDate, ye);
                                         existsObj = cmdCheck.ExecuteScalar();
                                     }
-                                    if (existsObj == null || existsObj == DBNull.Value)
+                                    if (existsObj == null || existsObj == DBNull.Value || Convert.ToInt64(existsObj) == 0L)
                                     {
                                         using (MySqlCommand insertFy = new MySqlCommand(
                                             "INSERT INTO `fiscal_years` (`FYName`, `StartDate`, `EndDate`, `IsActive`, `IsClosed`, `IncorporationType`) " +
