@@ -371,6 +371,7 @@ namespace RalveDor.AppForms.Settings
 
         private void Data_Get_WithID(int currencyId)
         {
+            var previousId = xCurrency.CurrencyID;
             try
             {
                 xCurrency.CurrencyID = currencyId;
@@ -379,6 +380,7 @@ namespace RalveDor.AppForms.Settings
                 // An empty result leaves the form unchanged and shows a not-found message.
                 if (xCurrency.Dt_Get_WithID.Rows.Count == 0)
                 {
+                    xCurrency.CurrencyID = previousId;
                     xClsMain.ShowValidationAlert(MessageCatalog.Currencies.RecordNotFound);
                     return;
                 }
@@ -390,6 +392,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch (Exception ex)
             {
+                xCurrency.CurrencyID = previousId;
                 MelroliaErrorHandling.TryLogException(
                     ex,
                     MelroliaErrorCategory.General,
@@ -435,6 +438,8 @@ namespace RalveDor.AppForms.Settings
 
             if (confirmResult != DialogResult.Yes) return;
 
+            var previousId = xCurrency.CurrencyID;
+            var deleted = false;
             try
             {
                 // CurrencyID now holds the deleted row's id. Reloading the grid after success
@@ -443,6 +448,7 @@ namespace RalveDor.AppForms.Settings
                 // When Delete returns false, no message is shown and the grid is not reloaded.
                 if (xCurrency.Delete())
                 {
+                    deleted = true;
                     xClsMain.ShowAlert(CommonCatalog.Ui.DeleteCompleted);
                     Data_Get();
                 }
@@ -473,6 +479,11 @@ namespace RalveDor.AppForms.Settings
                     CommonCatalog.Ui.ErrorDialogTitle,
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Error);
+            }
+            finally
+            {
+                if (!deleted)
+                    xCurrency.CurrencyID = previousId;
             }
         }
 
