@@ -173,8 +173,8 @@ namespace RalveDor.AppForms.Settings
 
         private void ApplyScreenPermissions()
         {
-            // Save is enabled for either right. Save_Rate itself does not check whether the user
-            // may insert or update.
+            // Save is enabled for either right. Save_Rate checks the matching right before it
+            // inserts or updates.
             BtnSave.Enabled = PR.CanAdd || PR.CanEdit;
             BtnUpdate.Enabled = PR.CanEdit;
             BtnDelete.Enabled = PR.CanDelete;
@@ -481,6 +481,12 @@ namespace RalveDor.AppForms.Settings
             {
                 if (AppSettings2.Default.IsNew)
                 {
+                    if (!PR.CanAdd)
+                    {
+                        xClsMain.ShowValidationAlert(ImageResources.NotAuthorized);
+                        return;
+                    }
+
                     // A duplicate shows the CheckDate alert and returns before the grid is
                     // reloaded, so the user's input stays in the editors.
                     if (xRate.IsDuplicateForInsert())
@@ -494,6 +500,12 @@ namespace RalveDor.AppForms.Settings
                 }
                 else
                 {
+                    if (!PR.CanEdit)
+                    {
+                        xClsMain.ShowValidationAlert(ImageResources.NotAuthorized);
+                        return;
+                    }
+
                     if (xRate.IsDuplicateForUpdate())
                     {
                         xClsMain.ShowValidationAlert(ImageResources.CheckDate);
@@ -518,6 +530,7 @@ namespace RalveDor.AppForms.Settings
 
         private void GetItemData(long RateID)
         {
+            var previousId = xRate.RateID;
             try
             {
                 xRate.RateID = RateID;
@@ -525,6 +538,7 @@ namespace RalveDor.AppForms.Settings
 
                 if (xRate.Dt_Get_WithID.Rows.Count == 0)
                 {
+                    xRate.RateID = previousId;
                     xClsMain.ShowValidationAlert(ImageResources.NoData);
                     return;
                 }
@@ -535,6 +549,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch (Exception ex)
             {
+                xRate.RateID = previousId;
                 HandleException(ex, MelroliaErrorCategory.Currency, nameof(GetItemData), nameof(GetItemData));
             }
         }
@@ -568,12 +583,15 @@ namespace RalveDor.AppForms.Settings
                 return;
             }
 
+            var previousId = xRate.RateID;
+            var deleted = false;
             try
             {
                 xRate.RateID = rateId;
                 // The grid reloads only when Delete returns true. A false result shows no message.
                 if (xRate.Delete())
                 {
+                    deleted = true;
                     xClsMain.ShowAlert(ImageResources.DeleteItem);
                     GetAllItems();
                 }
@@ -581,6 +599,11 @@ namespace RalveDor.AppForms.Settings
             catch (Exception ex)
             {
                 HandleException(ex, MelroliaErrorCategory.Currency, nameof(Delete_rate), ImageResources.NoSelectForm);
+            }
+            finally
+            {
+                if (!deleted)
+                    xRate.RateID = previousId;
             }
         }
 
