@@ -65,12 +65,12 @@ public sealed partial class PrintCenterWpfSurface : UserControl
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         var refresh = SecondaryButton(PrintCenterWpfMessages.RefreshPrintersButton, 165);
         refresh.Margin = new Thickness(0, 0, 10, 0);
-        refresh.Click += OnPrintTestClicked;
+        refresh.Click += OnEnableEditing;
         row.Children.Add(refresh);
         if (_canEdit)
         {
             var apply = SecondaryButton(PrintCenterWpfMessages.ApplyCurrentReceiptButton, 215);
-            apply.Click += OnRefreshClicked;
+            apply.Click += (s, e) => ApplyCurrentReceiptSettings(s, e);
             row.Children.Add(apply);
         }
         page.Children.Add(row);
