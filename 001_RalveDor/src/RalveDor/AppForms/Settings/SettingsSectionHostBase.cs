@@ -209,6 +209,7 @@ namespace RalveDor.AppForms.Settings
                 _surfaceHost.Dispose();
                 _surfaceHost = null;
             }
+            _contentInitialized = false;
         }
     }
 
