@@ -253,7 +253,7 @@ public class UserSessionsWpfSurface : UserControl
 
         FormKit.AddColumn(_grid, "کد", "ID", 130);
         FormKit.AddColumn(_grid, "کاربر", "UserName", 165);
-        FormKit.AddRoleColumn(_grid, "دفتر", "BookDetail", MelroliaColumnRole.PrimaryText, 190);
+        FormKit.AddRoleColumn(_grid, "دفتر", "دفتر", MelroliaColumnRole.PrimaryText, 190);
         FormKit.AddColumn(_grid, "نام سیستم", "PC", 145);
         FormKit.AddColumn(_grid, "ورود", "StartedAt", 140, "yyyy-MM-dd HH:mm");
         FormKit.AddColumn(_grid, "آخرین فعالیت", "LastSeenAt", 140, "yyyy-MM-dd HH:mm");
