@@ -619,7 +619,7 @@ namespace RalveDor.AppForms.Sync
                             conn.Open();
                             using (var cmd = conn.CreateCommand())
                             {
-                                cmd.CommandText = "SELECT COUNT(*) FROM `items_parer_type`";
+                                cmd.CommandText = "SELECT COUNT(*) FROM information_schema.SCHEMATA WHERE SCHEMA_NAME=@0";
                                 cmd.Parameters.AddWithValue("@0", db);
                                 dbExists = Convert.ToInt64(cmd.ExecuteScalar() ?? 0) > 0;
                             }
@@ -627,7 +627,7 @@ namespace RalveDor.AppForms.Sync
                             {
                                 using (var cmd = conn.CreateCommand())
                                 {
-                                    cmd.CommandText = "SELECT COUNT(*) FROM `items_kind`";
+                                    cmd.CommandText = "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA=@0";
                                     cmd.Parameters.AddWithValue("@0", db);
                                     emptyCloudDb = Convert.ToInt64(cmd.ExecuteScalar() ?? 0) == 0;
                                 }
@@ -647,7 +647,7 @@ namespace RalveDor.AppForms.Sync
                             dbExists = true;
                             using (var cmd = conn.CreateCommand())
                             {
-                                cmd.CommandText = "SELECT COUNT(*) FROM `items_parer_type_probe`";
+                                cmd.CommandText = "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA=DATABASE()";
                                 emptyCloudDb = Convert.ToInt64(cmd.ExecuteScalar() ?? 0) == 0;
                             }
                         }
@@ -1198,10 +1198,10 @@ namespace RalveDor.AppForms.Sync
                 return;
             }
             var dt = new DataTable();
-            db.GetData("SELECT ID, Description, Quantity, " + MelroliaStockMovements.OnHandExpr("0", "Quantity") + " AS AvailStock, DateOfRecord FROM `loss_report_items` ORDER BY AvailStock ASC", null, dt);
+            db.GetData("SELECT ID, Description, Quantity, " + MelroliaStockMovements.OnHandExpr("0", "Quantity") + " AS AvailStock, DateOfRecord FROM `loss_report_items` WHERE " + MelroliaStockMovements.OnHandExpr("0", "Quantity") + " < 0 ORDER BY AvailStock ASC", null, dt);
 
             _gridPending.Columns.Clear();
-            FormKit.AddRoleColumn(_gridPending, "الصنف", "ItemID", MelroliaColumnRole.PrimaryText, 220, null, false);
+            FormKit.AddRoleColumn(_gridPending, "الصنف", "Description", MelroliaColumnRole.PrimaryText, 220, null, false);
             FormKit.AddColumn(_gridPending, "الكمية المسجلة", "Quantity", 90, null, false, false, false);
             FormKit.AddColumn(_gridPending, "المخزون الحالي", "AvailStock", 150, null, false, false, false);
             FormKit.AddColumn(_gridPending, "تاريخ التسجيل", "DateOfRecord", 130, null, true, false, false).Binding.StringFormat = "yyyy-MM-dd";
