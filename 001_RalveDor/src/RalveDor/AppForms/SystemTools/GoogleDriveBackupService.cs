@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -648,7 +649,7 @@ namespace RalveDor.AppForms.SystemTools
         {
             DateTime cutoff = DateTime.UtcNow;
             cutoff = cutoff.AddDays(-retentionDays);
-            string cutoffText = cutoff.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string cutoffText = cutoff.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
             string parent = "'" + EscapeDriveName(parentFolderId) + "'";
             // Only non-folder items directly in this folder whose modifiedTime is older than now
             // minus retentionDays are matched. Subfolders are never deleted.
