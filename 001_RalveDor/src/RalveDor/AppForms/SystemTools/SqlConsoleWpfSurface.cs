@@ -472,7 +472,7 @@ namespace RalveDor.AppForms.SystemTools
             }
 
             // (3) استعلام قراءة — تنفيذ مباشر بلا تأكيد.
-            if (ReadKeywords.Contains(firstWord))
+            if (ReadKeywords.Contains(firstWord) && CountStatements(sqlText) <= 1)
             {
                 ExecuteRead(sqlText, firstWord);
                 return;
@@ -759,10 +759,19 @@ namespace RalveDor.AppForms.SystemTools
         private static string StripSqlComments(string sql)
         {
             if (string.IsNullOrEmpty(sql)) return string.Empty;
-            string noBlock = Regex.Replace(sql, @"/\*.*?\*/", " ", RegexOptions.Singleline);
-            string noLine = Regex.Replace(noBlock, @"(?<=^|\s)--[^\n]*", " ");
-            string noHash = Regex.Replace(noLine, @"(?<=^|\s)#[^\n]*", " ");
+            string noBlock = ReplaceOutsideLiterals(sql, @"/\*.*?\*/");
+            string noLine = ReplaceOutsideLiterals(noBlock, @"(?<=^|\s)--[^\n]*");
+            string noHash = ReplaceOutsideLiterals(noLine, @"(?<=^|\s)#[^\n]*");
             return noHash;
+        }
+
+        // يستبدل ما يطابق النمط بمسافة مع إبقاء النصوص الحرفية والمعرّفات المقتبسة كما هي.
+        private static string ReplaceOutsideLiterals(string input, string pattern)
+        {
+            return Regex.Replace(input,
+                @"'(?:[^'\\]|\\.|'')*'|""(?:[^""\\]|\\.|"""")*""|`[^`]*`|" + pattern,
+                m => m.Value.Length > 0 && (m.Value[0] == '\'' || m.Value[0] == '"' || m.Value[0] == '`') ? m.Value : " ",
+                RegexOptions.Singleline);
         }
 
         // كلمة المفتاح الأولى بعد إزالة التعليقات والمسافات.
@@ -787,11 +796,11 @@ namespace RalveDor.AppForms.SystemTools
             return n == 0 ? 1 : n;
         }
 
-        // اكتشاف جملة تخصّ قاعدة بيانات أخرى (اسم مخطط مسبوق بـ FROM/JOIN/USE/… ومتبوع بنقطة).
+        // اكتشاف جملة تخصّ قاعدة بيانات أخرى (اسم مخطط مسبوق بـ FROM/JOIN/USE/… ومتبوع بنقطة، أو اسم قاعدة بعد USE).
         private static string DetectCrossDatabase(string sql)
         {
             string active = GetActiveDatabase();
-            var rx = new Regex(@"\b(?:FROM|JOIN|INTO|UPDATE|TABLE|DESCRIBE|DESC|EXPLAIN|SHOW\s+COLUMNS\s+FROM|USE)\s+`?([A-Za-z0-9_$]+)`?\.", RegexOptions.IgnoreCase);
+            var rx = new Regex(@"\b(?:(?:FROM|JOIN|INTO|UPDATE|TABLE|DESCRIBE|DESC|EXPLAIN|SHOW\s+COLUMNS\s+FROM|USE)\s+`?(?<1>[A-Za-z0-9_$]+)`?\.|USE\s+(?!(?:INDEX|KEY)\b)`?(?<1>[A-Za-z0-9_$]+)`?)", RegexOptions.IgnoreCase);
             foreach (Match m in rx.Matches(sql))
             {
                 string owner = m.Groups[1].Value;
