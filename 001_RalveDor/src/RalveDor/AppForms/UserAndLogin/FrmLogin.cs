@@ -105,7 +105,6 @@ namespace RalveDor.AppForms.UserAndLogin
       ConfigurePasswordField();
       TxtUserPass.ButtonClick += new ButtonPressedEventHandler(this.TxtPassword_ButtonClick);
       TxtUserPass.KeyDown += new KeyEventHandler(this.TxtPassword_KeyDown);
-      TxtUserPass.EditValueChanged += new EventHandler(this.TxtUserPass_EditValueChanged);
       TxtUserPass.EnterMoveNextControl = false;
 
       LblTitle.Text = GetTimeGreeting();
