@@ -393,9 +393,10 @@ namespace RalveDor.AppForms.Workshop
             }
 
             decimal qty;
-            // Only '.' is read as the decimal point; with NumberStyles.Any a ',' counts as a
-            // thousands separator. Zero and negative results are rejected.
-            if (!decimal.TryParse(_txtLoadedQty.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out qty) || qty <= 0)
+            // '.' is read as the decimal point first; otherwise the local decimal mark is used.
+            // No thousands separators are accepted. Zero and negative results are rejected.
+            if ((!decimal.TryParse(_txtLoadedQty.Text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out qty)
+                && !decimal.TryParse(_txtLoadedQty.Text.Trim(), NumberStyles.Float, CultureInfo.CurrentCulture, out qty)) || qty <= 0)
             {
                 ShowError("كمية الصب والتحميل المدخلة غير صحيحة.");
                 return;
@@ -442,11 +443,18 @@ namespace RalveDor.AppForms.Workshop
                 // طباعة إذن الخلاطة والرمز الرقمي فور الحفظ إذا كانت مفعلة
                 if (_chkAutoPrint.IsChecked == true && result.DispatchId > 0)
                 {
-                    ConcreteDeliveryTicketDialog printDlg = new ConcreteDeliveryTicketDialog(result.DispatchId)
+                    try
                     {
-                        Owner = this
-                    };
-                    printDlg.ShowDialog();
+                        ConcreteDeliveryTicketDialog printDlg = new ConcreteDeliveryTicketDialog(result.DispatchId)
+                        {
+                            Owner = this
+                        };
+                        printDlg.ShowDialog();
+                    }
+                    catch (Exception printEx)
+                    {
+                        MessageBox.Show(this, "تعذر طباعة إذن الصب: " + printEx.Message);
+                    }
                 }
 
                 // Setting DialogResult works only when the window was opened with ShowDialog;
