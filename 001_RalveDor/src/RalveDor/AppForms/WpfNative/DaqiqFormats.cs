@@ -234,7 +234,7 @@ namespace RalveDor.AppForms.WpfNative
             }
             // Example: "11/5/2026" takes 2026 directly, and "11/5/26" takes 2026 from the
             // two-digit last piece.
-            if (pieces[2].Length == 4 || c > 31)
+            if (pieces[2].Length == 4 || (c > 31 && pieces[2].Length > 2))
             {
                 // Year last.
                 year = c;
