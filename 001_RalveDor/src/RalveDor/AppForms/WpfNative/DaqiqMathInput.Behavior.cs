@@ -542,12 +542,6 @@ namespace RalveDor.AppForms.WpfNative
                 ?? e.DataObject.GetData(DataFormats.Text) as string
                 ?? string.Empty;
 
-            /* النص متعدد الأعمدة أو الأسطر (TSV) لا نتدخّل فيه. */
-            if (pasteRaw.IndexOf('\t') >= 0 || pasteRaw.IndexOf('\n') >= 0)
-            {
-                return;
-            }
-
             MathBoxOptions opts = tb.GetValue(OptionsProperty) as MathBoxOptions;
             bool allowNegative = opts != null && opts.AllowNegative;
             int maxDecimals = opts != null ? opts.MaxDecimals : 6;
