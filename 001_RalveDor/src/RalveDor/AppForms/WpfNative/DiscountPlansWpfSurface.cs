@@ -1055,7 +1055,7 @@ namespace RalveDor.AppForms.WpfNative
             // zero. Any other status or any usage is refused before the confirmation dialog.
             if (status != UiStrings.PendingStatus() || Convert.ToInt32(r[UiStrings.UsageCountColumn()]) > 0)
             { _toast.Show(UiStrings.CannotDeleteMessage(), false); return; }
-            if (MessageBox.Show(_owner, UiStrings.DeleteConfirmPrefix() + name + UiStrings.DeleteConfirmSuffix(), UiStrings.DeleteConfirmTitle(),
+            if (System.Windows.Forms.MessageBox.Show(_owner, UiStrings.DeleteConfirmPrefix() + name + UiStrings.DeleteConfirmSuffix(), UiStrings.DeleteConfirmTitle(),
             MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) { return; }
             string id = Convert.ToString(r[UiStrings.IdColumn()]);
             try
