@@ -314,7 +314,7 @@ namespace RalveDor.AppForms.WpfNative
             AddColumn(_gridHistory, "الشهر", "Period", 85);
             AddColumn(_gridHistory, "عدد الشرائح", "SliceCount", 80, null, true);
             AddColumn(_gridHistory, "الاجمالي", "Total", 80, null, true);
-            AddColumn(_gridHistory, "تاريخ الاجراء", "PostDate", 130, "N2", true);
+            AddColumn(_gridHistory, "تاريخ الاجراء", "PostDate", 130, "yyyy-MM-dd", true);
             AddColumn(_gridHistory, "تاريخ القيد", "EntryDate", 105, "yyyy-MM-dd");
             AddColumn(_gridHistory, "التسلسل المحاسبي", "RegHeadCode", 140, MelroliaColumnMetadata.DescriptionText);
             AddRoleColumn(_gridHistory, "الحالة", "RunStatus", MelroliaColumnRole.Description, 160);
