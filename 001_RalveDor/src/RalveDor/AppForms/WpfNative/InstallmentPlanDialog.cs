@@ -51,6 +51,7 @@ namespace RalveDor.AppForms.WpfNative
         private List<InstallmentInterestProfile> _profiles = new List<InstallmentInterestProfile>();
         private DataTable _dtLines;
         private bool _interestManuallyEdited;
+        private decimal? _storedInterestBC;
         private bool _rebuilding;
 
         public InstallmentPlanDraft Result { get; private set; }
@@ -142,7 +143,7 @@ namespace RalveDor.AppForms.WpfNative
             fProfile.Width = 210; fProfile.Margin = new Thickness(0, 0, 10, 6);
             // Choosing a profile drops any manual override, so the interest is recalculated from
             // the new profile.
-            _cboProfile.SelectionChanged += delegate { _interestManuallyEdited = false; OnDistributionChanged(); };
+            _cboProfile.SelectionChanged += delegate { _interestManuallyEdited = false; _storedInterestBC = null; OnDistributionChanged(); };
             top.Children.Add(fProfile);
 
             _interestBaseField = FormKit.NumberField(UiText.Get(UiTextKeys.InstallmentsDlgInterestBase), out _txtInterestBase);
@@ -150,7 +151,7 @@ namespace RalveDor.AppForms.WpfNative
             _interestBaseField.Visibility = Visibility.Collapsed;
             // Changing the base also drops the manual override, since the interest now follows the
             // new base.
-            _txtInterestBase.LostFocus += delegate { _interestManuallyEdited = false; OnDistributionChanged(); };
+            _txtInterestBase.LostFocus += delegate { _interestManuallyEdited = false; _storedInterestBC = null; OnDistributionChanged(); };
             top.Children.Add(_interestBaseField);
 
             var fInterest = FormKit.NumberField(UiText.Get(UiTextKeys.InstallmentsDlgInterest), out _txtInterest);
@@ -349,6 +350,7 @@ namespace RalveDor.AppForms.WpfNative
                     // as 0.
                     _txtInterestBase.Text = existing.InterestBaseBC > 0m ? existing.InterestBaseBC.ToString(DaqiqConstants.AmountInputFormat) : string.Empty;
                     _txtInterest.Text = existing.InterestAmountBC.ToString(DaqiqConstants.AmountDisplayFormat);
+                    _storedInterestBC = existing.InterestAmountBC;
                     _interestManuallyEdited = existing.InterestOverridden; // بياناته ثابتة بعد الإقرار
                     _cboRounding.SelectedIndex = IndexOfRound(existing.RoundingStepBC);
                     LoadIntoGrid(existing.Lines);
@@ -465,6 +467,7 @@ namespace RalveDor.AppForms.WpfNative
                 decimal.TryParse((_txtInterest.Text ?? string.Empty).Replace(",", string.Empty).Trim(), out var manual);
                 return Math.Max(0m, Math.Round(manual, 3, MidpointRounding.AwayFromZero));
             }
+            if (_storedInterestBC.HasValue) return _storedInterestBC.Value;
             return InvoiceInstallmentService.ComputeInterest(CurrentProfile(), ComputeDefaultInterestBase());
         }
 
