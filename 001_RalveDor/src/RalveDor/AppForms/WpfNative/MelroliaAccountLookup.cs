@@ -440,7 +440,7 @@ namespace RalveDor.AppForms.WpfNative
             });
             // _allRows must stay parallel to _all, same order and length, because ApplyFilter
             // binds it when the filter is _all.
-            _allRows.Add(r);
+            _allRows = new List<DataRowView>(_allRows) { r };
         }
 
         public void Clear()
