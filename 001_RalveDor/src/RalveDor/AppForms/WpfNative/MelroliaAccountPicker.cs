@@ -58,6 +58,7 @@ namespace RalveDor.AppForms.WpfNative
                 Focusable = false
             };
             _list.ItemTemplate = BuildItemTemplate();
+            _list.ItemContainerStyle = new Style(typeof(ListBoxItem)) { Setters = { new Setter(FocusableProperty, false) } };
 
             var holder = new Border
             {
@@ -272,11 +273,20 @@ namespace RalveDor.AppForms.WpfNative
         private void OnListClick(object sender, MouseButtonEventArgs e)
         {
             // Maps the clicked visual to its row. A click on empty list space commits the current
-            // highlight.
+            // highlight; a click on the scrollbar does not.
+            if (IsInScrollBar(e.OriginalSource as DependencyObject))
+                return;
             var item = ItemsControl.ContainerFromElement(_list, e.OriginalSource as DependencyObject) as ListBoxItem;
             if (item != null)
                 _list.SelectedItem = item.DataContext;
             CommitHighlightedSelection();
+        }
+
+        private static bool IsInScrollBar(DependencyObject source)
+        {
+            while (source != null && !(source is ScrollBar))
+                source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
+            return source != null;
         }
     }
 }
