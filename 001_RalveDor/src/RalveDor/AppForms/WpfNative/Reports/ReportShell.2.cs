@@ -39,6 +39,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         private const string MoreGlyph = "\uE712";
         private readonly CheckBox _autoRun;
         private bool _syncAutoRun;
+        private bool _escClosedHelp;
         public event Action LoadRequested;
         public event Action PrintRequested, PdfRequested, ExcelRequested, TemplateSettingsRequested, CancelRequested, HelpRequested;
         public event Action<bool> AutoRunChanged;
@@ -734,9 +735,11 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// </summary>
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)
         {
+            _escClosedHelp = false;
             if (!_helpPanel.IsOpen) return;
             if (e.Key == Key.Escape || (e.Key == Key.Q && Keyboard.Modifiers == ModifierKeys.Control))
             {
+                _escClosedHelp = e.Key == Key.Escape;
                 _helpPanel.Close();
                 e.Handled = true;
                 return;
@@ -762,6 +765,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
             // then fold the validation popup.
             if (e.Key == Key.Escape)
             {
+                if (_escClosedHelp) { _escClosedHelp = false; e.Handled = true; return; }
                 if (_helpPanel.IsOpen) { _helpPanel.Close(); e.Handled = true; return; }
                 if (_busy.IsActive) { _busy.RaiseCancel(); e.Handled = true; return; }
                 if (_badgePopup.IsOpen) { _badgePopup.IsOpen = false; e.Handled = true; }
