@@ -37,7 +37,7 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
 
         protected override IReportSurface CreateReportSurface(ReportPermissions permissions)
         {
-            return new InventoryInsightsSurface(this, permissions);
+            return new StoreSummarySurface(this, permissions);
         }
     }
 }
