@@ -62,7 +62,7 @@ namespace ProjectReports
                     {
                         ReportOptions.Item("الأشهر", "شهريًا"),
                         ReportOptions.Item("أرباع السنة", "ربعيًا"),
-                        ReportOptions.Item("الأشهر", "سنويًا"),
+                        ReportOptions.Item("السنوات", "سنويًا"),
                         ReportOptions.Item("نصف السنة", "نصف سنوي")
                     },
                     "الأشهر", Localization2.UiStrings.JbR(), true)
