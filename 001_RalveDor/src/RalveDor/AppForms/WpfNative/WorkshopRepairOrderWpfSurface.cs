@@ -564,7 +564,7 @@ namespace RalveDor.AppForms.WpfNative
             _dpOrderDate.SelectedDate = dto.OrderDate;
             _chkIsUnderWarranty.IsChecked = dto.IsUnderWarranty;
             _txtWarrantyPolicy.Text = dto.WarrantyPolicy;
-            if (dto.AssignedWorkerID.HasValue) _cbAssignedWorker.SelectedValue = dto.AssignedWorkerID.Value;
+            if (dto.AssignedWorkerID.HasValue) _cbAssignedWorker.SelectedValue = dto.AssignedWorkerID.Value; else _cbAssignedWorker.SelectedIndex = -1;
             _cbStore.SelectedValue = dto.StoreID;
             _txtNotes.Text = dto.Notes;
 
