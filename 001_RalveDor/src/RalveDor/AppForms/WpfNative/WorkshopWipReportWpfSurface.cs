@@ -156,7 +156,7 @@ namespace RalveDor.AppForms.WpfNative
             _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "وضعیت", Binding = new System.Windows.Data.Binding("StatusText"), Width = 85 });
             _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "جمع مواد", Binding = new System.Windows.Data.Binding(Localization2.UiStrings.QuantityAltField()) { StringFormat = "N2" }, Width = 70 });
             _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "جمع دستمزد", Binding = new System.Windows.Data.Binding("TotalLaborCost") { StringFormat = "N0" }, Width = 100 });
-            _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "جمع ساعات کار", Binding = new System.Windows.Data.Binding("TotalOverheadCost") { StringFormat = "N2" }, Width = 80 });
+            _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "جمع سربار", Binding = new System.Windows.Data.Binding("TotalOverheadCost") { StringFormat = "N2" }, Width = 80 });
             _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "جمع بهای تمام‌شده", Binding = new System.Windows.Data.Binding("CostTotal") { StringFormat = "N0" }, Width = 95 });
             _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "خالص ستاده‌ساخته", Binding = new System.Windows.Data.Binding("FinishedGoodsUnitCostTotal") { StringFormat = "N0" }, Width = 95 });
             _gridWipOrders.Columns.Add(new DataGridTextColumn { Header = "خالص ضایعات", Binding = new System.Windows.Data.Binding("LossAmountTotal") { StringFormat = "N0" }, Width = 95 });
