@@ -322,7 +322,7 @@ namespace RalveDor.AppReborts.Foater
             // The invariant culture is tried first, so "1,234.5" reads as 1234.5. Only a value
             // that fails there falls back to the current culture, and one that fails both counts
             // as 0.
-            if (decimal.TryParse(Convert.ToString(value), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed))
+            if (decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out parsed))
             {
                 return parsed;
             }

@@ -299,7 +299,7 @@ namespace RalveDor.AppReborts.Foater
                     // "," is read as a group separator, whatever the machine's locale. For
                     // example, "1,234.50" becomes 1234.50. A value that fails to parse does not
                     // stop the search; the next column name is tried.
-                    if (decimal.TryParse(Convert.ToString(r[c]), NumberStyles.Number, CultureInfo.InvariantCulture, out v))
+                    if (decimal.TryParse(Convert.ToString(r[c], CultureInfo.InvariantCulture), NumberStyles.Number, CultureInfo.InvariantCulture, out v))
                         return v;
                 }
             }
