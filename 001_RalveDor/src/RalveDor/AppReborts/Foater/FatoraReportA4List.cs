@@ -174,7 +174,7 @@ namespace RalveDor.AppReborts.Foater
                 // The invariant parse is tried first and the current-culture parse second, so
                 // "1.5" and a local form like "1,5" are both accepted. The number is then written
                 // back in invariant form.
-                if (decimal.TryParse(Convert.ToString(value), NumberStyles.Any, CultureInfo.InvariantCulture, out n)
+                if (decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out n)
                     || decimal.TryParse(Convert.ToString(value), out n))
                     return string.Format(CultureInfo.InvariantCulture, Consts.Char.EqualFilter, columnName, n);
             }
@@ -208,22 +208,22 @@ namespace RalveDor.AppReborts.Foater
             _detailTable = detailTable;
 
             BindControl(FhDate, headerTable, Consts.Columns.FhDate, Consts.FormatStrings.Date2Lines);
-            BindControl(FhCode, headerTable, Consts.Columns.FhCode, Consts.Columns.FhFullCode);
-            BindControl(FhType, headerTable, Consts.Columns.FhTypeName, Consts.Columns.FhType);
+            BindControl(FhCode, headerTable, new[] { Consts.Columns.FhCode, Consts.Columns.FhFullCode });
+            BindControl(FhType, headerTable, new[] { Consts.Columns.FhTypeName, Consts.Columns.FhType });
             BindControl(FhNote, headerTable, Consts.Columns.FhNote, Consts.Columns.FhDetlNotes, Consts.Columns.FhDesc);
             BindControl(TxtPhone, headerTable, Consts.Columns.ThPhone, Consts.Columns.AthPhone, Consts.Columns.FhPhone);
             BindControl(TxtAddress, headerTable, Consts.Columns.ThAddress1, Consts.Columns.AthAddress1, Consts.Columns.FhAdd);
             BindControl(TxtName, headerTable, Consts.Columns.ThFullName, Consts.Columns.ThName, Consts.Columns.AthAccName, Consts.Columns.FhAccName);
             BindControl(FhTotal, headerTable, Consts.Columns.FhTotalAfterMotabaqa, Consts.Columns.FhTotal2, Consts.Columns.FhTotal);
-            BindControl(FhExpensec, headerTable, Consts.Columns.FhExp, Consts.Columns.FhExpensec);
+            BindControl(FhExpensec, headerTable, new[] { Consts.Columns.FhExp, Consts.Columns.FhExpensec });
             BindControl(FhDaf, headerTable, Consts.Columns.FhPaid, Consts.Columns.FhTotalAfterTax, Consts.Columns.FhDaf);
             BindControl(FhMotabaqy, headerTable, Consts.Columns.FhMotabaqa, Consts.Columns.FhMutabqa2, Consts.Columns.FhMotabah);
-            BindControl(FhDiscount, headerTable, Consts.Columns.FhDis1, Consts.Columns.FhDiscount);
-            BindControl(FhAddition, headerTable, Consts.Columns.FhExp2, Consts.Columns.FhExtraValue);
-            BindControl(FhTax, headerTable, Consts.Columns.FhTax1, Consts.Columns.FhTaxTotal);
-            BindControl(FbItemQtyTotal, headerTable, Consts.Columns.FhTotalQty, Consts.Columns.FhTotalQty2);
-            BindControl(TxtAmoutWord, headerTable, Consts.Columns.FhAmountWord, Consts.Columns.FhAmountWord2);
-            BindControl(TxtAmoutWordMotabaqy, headerTable, Consts.Columns.FhMotabaqaAmountWord, Consts.Columns.FhMutabqaAmountWords2);
+            BindControl(FhDiscount, headerTable, new[] { Consts.Columns.FhDis1, Consts.Columns.FhDiscount });
+            BindControl(FhAddition, headerTable, new[] { Consts.Columns.FhExp2, Consts.Columns.FhExtraValue });
+            BindControl(FhTax, headerTable, new[] { Consts.Columns.FhTax1, Consts.Columns.FhTaxTotal });
+            BindControl(FbItemQtyTotal, headerTable, new[] { Consts.Columns.FhTotalQty, Consts.Columns.FhTotalQty2 });
+            BindControl(TxtAmoutWord, headerTable, new[] { Consts.Columns.FhAmountWord, Consts.Columns.FhAmountWord2 });
+            BindControl(TxtAmoutWordMotabaqy, headerTable, new[] { Consts.Columns.FhMotabaqaAmountWord, Consts.Columns.FhMutabqaAmountWords2 });
             // Here FhInvId is tried before FhId, the reverse of the grouping order.
             BindControl(LblJournalEntryCode, headerTable, Consts.Columns.FhInvId, Consts.Columns.FhId, Consts.Columns.FhCode);
 
@@ -234,8 +234,8 @@ namespace RalveDor.AppReborts.Foater
                 // Each invoice forms its own group keyed on FhId, or on FhInvId when the header
                 // table lacks FhId.
                 groupHeader.GroupFields.Add(new GroupField(headerTable.Columns.Contains(Consts.Columns.FhId) ? Consts.Columns.FhId : Consts.Columns.FhInvId));
-                // Starts a new page after every group header.
-                groupHeader.PageBreak = PageBreak.AfterBand;
+                // Starts a new page before every group header.
+                groupHeader.PageBreak = PageBreak.BeforeBand;
             }
 
             // Removing before adding keeps exactly one subscription when LoadInvoices is called
@@ -244,14 +244,23 @@ namespace RalveDor.AppReborts.Foater
             DetailReport1.BeforePrint += DetailReport1_BeforePrint;
         }
 
+        private string FirstHeaderColumn(params string[] columnNames)
+        {
+            var table = DataSource as DataTable;
+            if (table != null)
+                foreach (string name in columnNames)
+                    if (table.Columns.Contains(name)) return name;
+            return columnNames[columnNames.Length - 1];
+        }
+
         private void DetailReport1_BeforePrint(object sender, CancelEventArgs e)
         {
             var amountBeforeTax = GetCurrentColumnDecimal(Consts.Columns.FhTotal);
             var taxAmount = GetCurrentColumnDecimal("FhTax");
             var additionAmount = GetCurrentColumnDecimal("FhAddition");
-            var daf = GetCurrentColumnDecimal(Consts.Columns.FhDaf);
-            var discount = GetCurrentColumnDecimal("FhDiscount");
-            var motabaqyAmount = GetCurrentColumnDecimal(Consts.Columns.FhMotabah);
+            var daf = GetCurrentColumnDecimal(FirstHeaderColumn(Consts.Columns.FhPaid, Consts.Columns.FhTotalAfterTax, Consts.Columns.FhDaf));
+            var discount = GetCurrentColumnDecimal(FirstHeaderColumn(Consts.Columns.FhDis1, Consts.Columns.FhDiscount));
+            var motabaqyAmount = GetCurrentColumnDecimal(FirstHeaderColumn(Consts.Columns.FhMotabaqa, Consts.Columns.FhMutabqa2, Consts.Columns.FhMotabah));
             // A null note is turned into an empty string before it is trimmed.
             var note = Convert.ToString(GetCurrentColumnValue(Consts.Columns.FhNote) ?? string.Empty).Trim();
 
@@ -301,7 +310,7 @@ namespace RalveDor.AppReborts.Foater
             if (value == null || value == DBNull.Value) return 0m;
 
             decimal number;
-            if (decimal.TryParse(Convert.ToString(value), NumberStyles.Any, CultureInfo.InvariantCulture, out number)
+            if (decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out number)
                 || decimal.TryParse(Convert.ToString(value), out number))
                 return number;
 
