@@ -307,9 +307,20 @@ namespace RalveDor.AppReborts.Foater
 
         private void BuildLayout()
         {
-            // Controls are created only once per instance. A later BindData updates the model
-            // fields and then re-runs the layout on the existing controls.
-            if (_headerBand != null) return;
+            // A later BindData drops the controls built by the previous call, keeps the footer
+            // band with any foreign controls, and builds its own controls again from the model.
+            if (_headerBand != null)
+            {
+                Bands.Remove(_headerBand);
+                Bands.Remove(_tableHeadBand);
+                Bands.Remove(_detailBand);
+                Bands.Remove(_footerBand);
+                Bands.Remove(_pageFooterBand);
+                foreach (XRControl control in _ownFooterControls) _footerBand.Controls.Remove(control);
+                _ownFooterControls.Clear();
+                _logoFrame = null; _logoBox = null; _lblActivity = null; _lblWords = null; _lblMeta = null; _noteFrame = null; _noteIcon = null; _lblNote = null;
+                _wavesWidth = -1f;
+            }
             Color primary = _palette.Primary;
 
             _headerBand = new ReportHeaderBand { Name = "rhHeader", HeightF = 400f };
@@ -432,7 +443,7 @@ namespace RalveDor.AppReborts.Foater
             _detailBand.Controls.Add(_rowTable);
             Bands.Add(_detailBand);
 
-            _footerBand = new ReportFooterBand { Name = "rfFooter", HeightF = TableRowHeight };
+            if (_footerBand == null) _footerBand = new ReportFooterBand { Name = "rfFooter", HeightF = TableRowHeight };
             for (int index = 0; index < _totalsLines.Count; index++)
             {
                 TotalsLine line = _totalsLines[index];
@@ -525,9 +536,9 @@ namespace RalveDor.AppReborts.Foater
                 Padding = wrap ? new PaddingInfo(6, 12, 4, 4) : new PaddingInfo(4, 4, 4, 4),
                 RightToLeft = wrap ? RightToLeft.Yes : RightToLeft.No
             };
-            // The text is taken from the transformed string columns when the cell prints on a
-            // page.
-            cell.ExpressionBindings.Add(new ExpressionBinding("PrintOnPage", "Text", field));
+            // The text is taken from the transformed string columns before the cell prints, so
+            // the row can grow to fit it.
+            cell.ExpressionBindings.Add(new ExpressionBinding("BeforePrint", "Text", field));
             return cell;
         }
 
