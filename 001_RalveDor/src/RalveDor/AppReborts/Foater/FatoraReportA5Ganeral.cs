@@ -354,7 +354,7 @@ namespace RalveDor.AppReborts.Foater
             if (!string.IsNullOrWhiteSpace(fromCache))
                 return UiStrings.AmountWordsPrefix() + fromCache;
 
-            return ReportHelpers.AppendCurrencyAmount(" يورو", amount, currencyDisplayName);
+            return ReportHelpers.AppendCurrencyAmount(UiStrings.AmountWordsPrefix(), amount, currencyDisplayName);
         }
 
         /// <summary>
