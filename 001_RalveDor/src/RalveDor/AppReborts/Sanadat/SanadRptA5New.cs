@@ -264,7 +264,7 @@ namespace RalveDor.AppReborts.Sanadat
             this.xrPageInfo1.StylePriority.UsePadding = false;
             this.xrPageInfo1.StylePriority.UseTextAlignment = false;
             this.xrPageInfo1.TextAlignment = DevExpress.XtraPrinting.TextAlignment.MiddleRight;
-            this.xrPageInfo1.TextFormatString = "صفحة {0} من {1}";
+            this.xrPageInfo1.TextFormatString = "{0:dd/MM/yyyy HH:mm}";
             // 
             // xrLabel1
             // 
