@@ -2034,6 +2034,7 @@ namespace RalveDor.AppReports.Accounts
                         if (!hideZeroLines || !IsZeroAmounts(grossCurr, grossPrev, grossOpen))
                             AddRow(UiStrings.EmptyValueText(), UiStrings.EmptyValueText(), UiStrings.IntangiblesGrossTitle(), grossCurr, grossPrev, 0, UiStrings.TotalLineType(), 15, true, grossOpen);
                         var amortization = AddContraLine(15, 226, 1, GetSectionLabel(226));
+                        if (amortization.Printed) printed = true;
                         secCurr = grossCurr - amortization.Current;
                         secPrev = grossPrev - amortization.Previous;
                         secOpen = grossOpen - amortization.OpenPrev;
@@ -2257,6 +2258,7 @@ namespace RalveDor.AppReports.Accounts
                     {
                         var retained = ComputeContraSectionTotals(equitySection, 263, UasStatementMap.BalanceSheet.RetainedEarningsSubLines);
                         decimal retainedCurr = retained.Current, retainedPrev = retained.Previous, retainedOpen = retained.OpenPrev;
+                        bool retainedEmitted = false;
                         // Retained-earnings sub-lines are folded into a running retained amount.
                         // Before the first other equity line, the retained row is emitted and the
                         // running amount reset, so retained earnings print ahead of that line.
@@ -2271,19 +2273,20 @@ namespace RalveDor.AppReports.Accounts
                             }
                             else
                             {
-                                if (!hideZeroLines || !IsZeroAmounts(retainedCurr, retainedPrev, retainedOpen))
+                                if ((!hideZeroLines && !retainedEmitted) || !IsZeroAmounts(retainedCurr, retainedPrev, retainedOpen))
                                 {
                                     AddRow(FindDisclosureCaption(new[] { 263 }.Concat(UasStatementMap.BalanceSheet.RetainedEarningsSubLines).ToArray()), 263.ToString(CultureInfo.InvariantCulture),
                                         UiStrings.RetainedEarningsTitle(), retainedCurr, retainedPrev, 1, UiStrings.AccountLineType(), 263, true, retainedOpen);
                                     secCurr += retainedCurr; secPrev += retainedPrev; secOpen += retainedOpen;
                                     printed = true;
+                                    retainedEmitted = true;
                                     retainedCurr = retainedPrev = retainedOpen = 0m;
                                 }
                                 var line = AddAccountLine(equitySection, equityLine, 1, GetSectionLabel(equityLine), Array.Empty<int>());
                                 if (line.Printed) { secCurr += line.Current; secPrev += line.Previous; secOpen += line.OpenPrev; printed = true; }
                             }
                         }
-                        if (!hideZeroLines || !IsZeroAmounts(retainedCurr, retainedPrev, retainedOpen))
+                        if ((!hideZeroLines && !retainedEmitted) || !IsZeroAmounts(retainedCurr, retainedPrev, retainedOpen))
                         {
                             AddRow(FindDisclosureCaption(new[] { 263 }.Concat(UasStatementMap.BalanceSheet.RetainedEarningsSubLines).ToArray()), 263.ToString(CultureInfo.InvariantCulture),
                                 UiStrings.RetainedEarningsTitle(), retainedCurr, retainedPrev, 1, UiStrings.AccountLineType(), 263, true, retainedOpen);
