@@ -64,8 +64,8 @@ namespace RalveDor.AppReports.Accounts
                             // unmapped. The tolerance ignores decimal dust.
                             if (roleKey == null && Math.Abs(netLine) > 0.0000001m)
                             {
-                                unmapped.TryGetValue(line.AccountCode, out var u0);
-                                unmapped[line.AccountCode] = u0 + netLine;
+                                unmapped.TryGetValue(line.AccountCode ?? string.Empty, out var u0);
+                                unmapped[line.AccountCode ?? string.Empty] = u0 + netLine;
                             }
                             break;
                     }
