@@ -307,6 +307,7 @@ namespace RalveDor.AppReports.Accounts
             var mapped = issues.Select(x => new FinancialStatementValidationIssue
             {
                 Code = x.Code,
+                Message = x.Message,
                 Caption = string.IsNullOrWhiteSpace(captionSuffix) ? x.Caption : (x.Caption + " - " + captionSuffix),
                 Severity = x.Severity,
                 ExpectedAmount = x.ExpectedAmount,
@@ -548,7 +549,7 @@ namespace RalveDor.AppReports.Accounts
                     + totals.UnmappedAccounts));
             }
 
-            dt.ExtendedProperties["OpeningCash"]    = RoundForStatement(deltaExplained);
+            dt.ExtendedProperties["OpeningCash"]    = RoundForStatement(totals.OpeningCash);
             dt.ExtendedProperties["ClosingCash"]    = RoundForStatement(totals.ClosingCash);
             // The unclassified line exists only under the direct method.
             decimal statedUnclassified = indirect ? 0m : totals.UnclassifiedNet;
@@ -560,7 +561,7 @@ namespace RalveDor.AppReports.Accounts
             // Example: residual 25 with UnclassifiedNet 25 leaves ReconcileDelta 0. Under the
             // indirect method nothing is stated and the whole residual remains.
             dt.ExtendedProperties["ReconcileDelta"] = RoundForStatement(gross - (hasUnallocatedCashMovement ? statedUnclassified : 0m));
-            dt.ExtendedProperties["UnclassifiedMovementCount"] = totals.Legs.Count;
+            dt.ExtendedProperties["UnclassifiedMovementCount"] = totals.Legs.Count(l => string.Equals(l.BucketKey, Localization2.UiStrings.Eg(), StringComparison.OrdinalIgnoreCase));
             dt.ExtendedProperties["Method"] = (method == CashFlowMethod.Direct) ? "Direct" : "Indirect";
 
             dt.ExtendedProperties["UnmappedAccounts"]  = totals.UnmappedAccounts ?? string.Empty;
