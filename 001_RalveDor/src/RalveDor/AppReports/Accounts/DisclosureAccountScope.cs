@@ -183,7 +183,7 @@ namespace RalveDor.AppReports.Accounts
         public sealed class VisibleAccountsProbe
         {
             /// <summary>
-            /// Holds whole account codes, not cut prefixes, compared case-sensitively.
+            /// Holds the first PrefixLength characters of each account code, compared case-sensitively.
             /// </summary>
             private readonly HashSet<string> _prefixes;
             private VisibleAccountsProbe(HashSet<string> prefixes) { _prefixes = prefixes; }
@@ -224,7 +224,7 @@ namespace RalveDor.AppReports.Accounts
                             var code = (Convert.ToString(row["Code"], CultureInfo.InvariantCulture) ?? string.Empty).Trim();
                             if (code.Length > 0)
                             {
-                                set.Add(code);
+                                set.Add(code.Length > PrefixLength ? code.Substring(0, PrefixLength) : code);
                             }
                         }
 
@@ -269,8 +269,8 @@ namespace RalveDor.AppReports.Accounts
                         continue;
                     }
 
-                    // For example, prefix 11010203 is looked up as 110102. It matches only an
-                    // account whose whole code is 110102, not longer codes that start with it.
+                    // For example, prefix 11010203 is looked up as 110102. It matches any
+                    // account whose code starts with 110102.
                     if (p.Length >= PrefixLength)
                     {
                         // Long prefixes: exact lookup of the first 6 characters.
