@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using App;
 using RalveDor.AppClasses.Accounts;
 using RalveDor.AppClasses.Accounts.Chart;
@@ -117,14 +118,11 @@ namespace RalveDor.AppReports.Accounts
                 // The key and timestamp come from this rebuild's inputs. The three dictionaries
                 // below are derived from the filtered list, so lookups only return definitions
                 // that passed the visibility test.
-                _cacheKey = key;
-                _cacheAtUtc = now;
-                _allCache = all;
                 // Codes compare case-insensitively. If two visible entries share a code, the one
                 // with the most columns wins, then the most column groups, then the most sections,
                 // then the highest schedule number. Null Columns, ColumnGroups or Sections count
                 // as zero.
-                _byCodeCache = _allCache
+                _byCodeCache = all
                     .Where(x => !string.IsNullOrWhiteSpace(x?.Code))
                     .GroupBy(x => x.Code, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.OrderByDescending(x => (x.Columns?.Count ?? 0))
@@ -136,16 +134,20 @@ namespace RalveDor.AppReports.Accounts
                 // the order from BuildAllDisclosures, because LINQ's OrderBy is stable. For
                 // schedule 7 that gives the receivables schedule, then the receivables total, then
                 // receivables aging.
-                _byScheduleCache = _allCache
+                _byScheduleCache = all
                     .GroupBy(x => x.ScheduleNumber)
                     .ToDictionary(g => g.Key, g => g.OrderBy(x => x.ScheduleNumber).ToList());
                 // Keyed by the parent's code, not by whether the parent is visible.
                 // Supplementaries of a hidden parent are still returned here as long as they pass
                 // the filter themselves.
-                _supplementaryByParentCache = _allCache
+                _supplementaryByParentCache = all
                     .Where(x => x.IsSupplementarySchedule && !string.IsNullOrWhiteSpace(x.ParentDisclosureCode))
                     .GroupBy(x => x.ParentDisclosureCode, StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.OrderBy(x => x.ScheduleNumber).ToList(), StringComparer.OrdinalIgnoreCase);
+                // The list, time and key are published only after the dictionaries are in place.
+                _cacheAtUtc = now;
+                Volatile.Write(ref _allCache, all);
+                Volatile.Write(ref _cacheKey, key);
             }
         }
 
