@@ -660,7 +660,7 @@ namespace RalveDor.AppReports.Accounts
                 "INNER JOIN gl_journal_entries j ON j.GLJournalEntryID=l.GLJournalEntryID " +
                 "INNER JOIN accounts_setting_gllimitedaccount a ON a.GLLimitedAccountID=l.GLLimitedAccountID " +
                 "WHERE (" + string.Join(" OR ", parts) + ") " +
-                "AND j.FiscalYearID=@FiscalYearId AND COALESCE(j.EntryDate,j.GLEntryDate)<=@AsOfDate " + costCenterFilter +
+                "AND j.FiscalYearID=@FiscalYearId AND COALESCE(j.EntryDate,j.GLEntryDate)<@AsOfDate " + costCenterFilter +
                 (isIncomeStatement ? "AND COALESCE(j.GLJournalEntryKindID,0) NOT IN (" + openingKindNames + ") " : string.Empty) +
                 PostedEntriesSqlFilter.Clause("j") +
                 "AND COALESCE(l.IsDeleted,0)=0 AND COALESCE(j.IsDeleted,0)=0 AND COALESCE(a.IsDeleted,0)=0";
