@@ -1957,7 +1957,6 @@ namespace RalveDor.AppReports.Accounts
             var soci = GetState(UiStrings.OciGroupKey(), states);
             var sother = GetState(UiStrings.OtherEquityGroupKey(), states);
             var sminor = GetState(UiStrings.MinorityInterestLeafKey(), states);
-            var scapitalLeaf = GetState(UiStrings.CapitalLeafKey(), states);
             var srevaluation = GetState(UiStrings.RevaluationSurplusLeafKey(), states);
 
             // Rows 12 and 14 appear only when some group has a prior-period adjustment. The
@@ -2010,7 +2009,7 @@ namespace RalveDor.AppReports.Accounts
                 0m, sreserves.ReserveChange, sretained.ReserveChange, 0m, 0m, 0m,
                 UiStrings.ReservesLineKey());
             AddRow(60, UiStrings.CapitalChangesCaption(), UiStrings.MovementRowType(),
-                scapital.CapitalChange, scapitalLeaf.CapitalChange, 0m, 0m, 0m, 0m,
+                scapital.CapitalChange, 0m, 0m, 0m, 0m, 0m,
                 UiStrings.CapitalLineKey());
             AddRow(65, UiStrings.EquityTransfersCaption(), UiStrings.MovementRowType(),
                 scapital.EquityTransfer, sreserves.EquityTransfer, sretained.EquityTransfer,
