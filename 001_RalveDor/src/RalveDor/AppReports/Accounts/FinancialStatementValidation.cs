@@ -207,7 +207,7 @@ namespace RalveDor.AppReports.Accounts
                 string mispostCostCond = string.Empty;
                 if(costCenterId > 0)
                 {
-                    mispostCostCond = " AND " + CostCenterHierarchyService.Condition("CostCenterId", costCenterId, "@CostCenterId");
+                    mispostCostCond = " AND " + CostCenterHierarchyService.Condition("RegCostCenterID", costCenterId, "@CostCenterId");
                     mispostParams.Add(new MySql.Data.MySqlClient.MySqlParameter("@CostCenterId", MySql.Data.MySqlClient.MySqlDbType.Int32) { Value = costCenterId });
                 }
                 DataTable mispostings = new DataTable();
@@ -235,7 +235,7 @@ namespace RalveDor.AppReports.Accounts
             string adjCostCond = string.Empty;
             if(costCenterId > 0)
             {
-                adjCostCond = " AND " + CostCenterHierarchyService.Condition("CostCenterId", costCenterId, "@CostCenterId");
+                adjCostCond = " AND " + CostCenterHierarchyService.Condition("RegCostCenterID", costCenterId, "@CostCenterId");
                 adjParams.Add(new MySql.Data.MySqlClient.MySqlParameter("@CostCenterId", MySql.Data.MySqlClient.MySqlDbType.Int32) { Value = costCenterId });
             }
             // This is credits minus debits, so it is positive when credits exceed debits. The
