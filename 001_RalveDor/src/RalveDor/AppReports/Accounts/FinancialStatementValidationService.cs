@@ -257,7 +257,7 @@ namespace RalveDor.AppReports.Accounts
                     decimal sumFlows = ToDecimal(row["CurrentBalance"]) + ToDecimal(row, "ContributionCurrent") +
                                        ToDecimal(row, "DrawingsCurrent") + ToDecimal(row, "DividendDistributionCurrent") +
                                        ToDecimal(row, "StatutoryReservesTransferCurrent") + ToDecimal(row, "VoluntaryReservesTransferCurrent") +
-                                       ToDecimal(row, "PersonalIncomeTaxCurrent") + ToDecimal(row, "CorrespondingAdjustments") + ToDecimal(row, "AdjustmentsCurrent");
+                                       ToDecimal(row, "PersonalIncomeTaxCurrent") + ToDecimal(row, "CorrespondingAdjustments");
                     // Row differences are netted before testing, so a row off by +5 and another
                     // off by -5 pass together.
                     derivedDifference += ToDecimal(row["OpeningBalance"]) - sumFlows;
