@@ -161,7 +161,7 @@ namespace RalveDor.AppReports.Accounts
                     " AND h.ACC___DailyRegHD___DRH__RegDate ___DATE < @AsOfDateDiarId " +
                     "AND h.ACC___DailyRegHD___DRH__FiscalYear__IND = @FiscalYearId" +
                     costCenterWhere + PostedEntriesSqlFilter.Clause("d") +
-                    " AND ISNULL(a.ACC___AccountsChart___a__IND_Postable, 0) = 1 " +
+                    " AND IFNULL(a.ACC___AccountsChart___a__IND_Postable, 0) = 1 " +
                     "AND a.ACC___AccountsChart___IsDeleted___IND = 0";
 
                 object res = _db.ExecuteScalar(query, parameters.ToArray());
@@ -242,7 +242,7 @@ namespace RalveDor.AppReports.Accounts
                     "WHERE (" + string.Join(" OR ", clauses) +
                     ") AND h.ACC___DailyRegHD___DRH__RegDate ___DATE < @AsOfDateDiarId " +
                     "AND h.ACC___DailyRegHD___DRH__FiscalYear__IND = @FiscalYearId " +
-                    "AND ISNULL(a.ACC___AccountsChart___a__IND_Postable, 0) = 1 AND a.ACC___AccountsChart___IsDeleted___IND = 0" +
+                    "AND IFNULL(a.ACC___AccountsChart___a__IND_Postable, 0) = 1 AND a.ACC___AccountsChart___IsDeleted___IND = 0" +
                     costCenterWhere + PostedEntriesSqlFilter.Clause("d") +
                     " GROUP BY a.ACC___AccountsChart___Code";
 
