@@ -273,11 +273,11 @@ namespace RalveDor.AppReports.Accounts
             if (result.Rows.Count > 0)
             {
                 var firstLevelRows = result.AsEnumerable().Where(r => !r.Field<bool?>("IsGrandTotal").GetValueOrDefault());
-                // This holds every ParentCode that some row points to. A row whose RootCode is in
-                // this set is a parent of another shown row, so the total below skips it. Example:
-                // rows 1 (100), 11 (30) and 12 (70), with 11 and 12 naming 1 as parent. The set is
-                // {1}, so only 11 and 12 are summed, giving 100 rather than 200.
-                var parentSet = new HashSet<string>(firstLevelRows.Select(r => Convert.ToString(r["ParentCode"]) ?? "").Where(p => !string.IsNullOrWhiteSpace(p)), StringComparer.Ordinal);
+                // This holds every code that is shown. A row whose ParentCode names a shown row is
+                // already counted in that parent, so the total below skips it. Example: rows 1
+                // (100), 11 (30) and 12 (70), with 11 and 12 naming 1 as parent. Only 1 is summed,
+                // giving 100 rather than 200.
+                var shownCodes = new HashSet<string>(firstLevelRows.Select(r => Convert.ToString(r["RootCode"]) ?? "").Where(p => !string.IsNullOrWhiteSpace(p)), StringComparer.Ordinal);
                 // These are lazy queries and run again for each Sum. Both sums finish before the
                 // total row is added, so the total never counts itself. Rows with a blank code are
                 // never summed.
@@ -286,7 +286,8 @@ namespace RalveDor.AppReports.Accounts
                     string code = Convert.ToString(r["RootCode"]) ?? "";
                     if (string.IsNullOrWhiteSpace(code))
                         return false;
-                    return !parentSet.Contains(code);
+                    string rowParent = Convert.ToString(r["ParentCode"]) ?? "";
+                    return string.IsNullOrWhiteSpace(rowParent) || !shownCodes.Contains(rowParent);
                 });
 
                 decimal curGrand = topLevelOnly.Sum(r => r.Field<decimal?>("Amount").GetValueOrDefault());
@@ -856,8 +857,10 @@ namespace RalveDor.AppReports.Accounts
                 return disclosure;
             }
 
-            // The anchor amounts are not rolled up. A parent anchor holds only the accounts that
-            // stopped at it, not those of its child anchors.
+            // The anchor amounts are rolled up. A parent anchor holds the accounts that stopped at
+            // it plus those of its child anchors.
+            decimal RollUpAnchor(int catId) => targetAmounts[catId] + targetAmounts.Keys.Where(k => catList[k].ParentCatID == catId).Sum(k => RollUpAnchor(k));
+
             foreach (var kvp in targetAmounts)
             {
                 var node = catList[kvp.Key];
@@ -882,7 +885,7 @@ namespace RalveDor.AppReports.Accounts
                     Level = calcLevel <= 0 ? 1 : calcLevel,
                     ParentCode = parentAnchorId.HasValue && catList.ContainsKey(parentAnchorId.Value) ? catList[parentAnchorId.Value].CatCode.ToString() : "",
                     SortPath = string.Join(".", ancestry.Skip(rootIdx + 1).Select(a => a.CatCode.ToString())),
-                    Amount = kvp.Value,
+                    Amount = RollUpAnchor(kvp.Key),
                     HasChildren = false,
                     IsLeaf = true,
                     RowType = "Detail",
