@@ -172,19 +172,19 @@ namespace RalveDor.AppReports.Accounts
             view.Columns.AddVisible("VendorCode", "کد المورد").Width = 110;
             view.Columns.AddVisible("VendorName", "اسم المورد").Width = 220;
 
-            // If all three limits are equal, bin2 and bin3 produce the same key and this
-            // initializer throws.
+            // If all three limits are equal, bin2 and bin3 produce the same key, so bin3 is set
+            // through the indexer below, which overwrites the identical entry instead of throwing.
             var headers = new System.Collections.Generic.Dictionary<string, string>
             {
                 { bin1, diwan ? "(≤ صفر) متأخر" : $"≤ {b1}" },
                 { bin2, diwan ? "غير مستحقة" : $"{b1 + 1} - {b2}" },
-                { bin3, diwan ? "غير مستحقة" : $"{b2 + 1} - {b3}" },
                 { bin4, diwan ? "غير مستحقة" : $"> {b3}" },
                 { UasStatementMap.AgingColDiwanCode, UasStatementMap.AgingHdrDiwanCode },
                 { UasStatementMap.AgingColDiwanSummary, diwan ? "العنوان بالتاريخ" : UasStatementMap.AgingHdrDiwanSummary },
                 { UasStatementMap.AgingColDiwanDays, UasStatementMap.AgingHdrDiwanDays },
                 { UasStatementMap.AgingColDiwanBankMemo, UasStatementMap.AgingHdrDiwanBankMemo },
             };
+            headers[bin3] = diwan ? "غير مستحقة" : $"{b2 + 1} - {b3}";
 
             // The audit-office layout puts the oldest period right after the code column.
             string[] columns = diwan
