@@ -110,6 +110,7 @@ namespace RalveDor.AppReports.Accounts
             RdoMethod.Properties.Items.Add(
                 new DevExpress.XtraEditors.Controls.RadioGroupItem(2, "الطريقة غير المباشرة"));
             RdoMethod.SelectedIndex = 1;
+            _method = CashFlowStatementService.CashFlowMethod.Indirect;
 
             LoadFiscalYears();
             ConfigurePrimaryFinancialGrid();
@@ -1141,15 +1142,12 @@ namespace RalveDor.AppReports.Accounts
 
                     // Exports the grid in WYSIWYG mode, so the file follows the grid's display
                     // text and layout.
-                    await Task.Run(() =>
+                    XlsxExportOptionsEx options = new XlsxExportOptionsEx
                     {
-                        XlsxExportOptionsEx options = new XlsxExportOptionsEx
-                        {
-                            ExportType = DevExpress.Export.ExportType.WYSIWYG,
-                            SheetName = "تحليل التدفقات النقدية"
-                        };
-                        GcMain.ExportToXlsx(saveDialog.FileName, options);
-                    });
+                        ExportType = DevExpress.Export.ExportType.WYSIWYG,
+                        SheetName = "تحليل التدفقات النقدية"
+                    };
+                    GcMain.ExportToXlsx(saveDialog.FileName, options);
 
                     MessageBox.Show("تم تصدير التقرير بنجاح.", "تم",
                         MessageBoxButtons.OK, MessageBoxIcon.Information);
