@@ -94,6 +94,7 @@ namespace RalveDor.AppReports.Accounts
             // fixes the mode from its argument.
             RdoReportType.Visible = true;
             RdoReportType.SelectedIndex = 0;
+            RdoReportType.SelectedIndexChanged += RdoReportType_SelectedIndexChanged;
         }
 
         public RptComprehensiveIncomeComparison(IncomeStatementViewMode viewMode)
@@ -598,6 +599,8 @@ namespace RalveDor.AppReports.Accounts
                     return;
                 }
 
+                if (GvMain.Columns.Count == 0)
+                    ConfigureGridStructure();
                 GcMain.DataSource = _dataSource;
                 UpdateColumnsInfo();
 
