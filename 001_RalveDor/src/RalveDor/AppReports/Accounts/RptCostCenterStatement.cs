@@ -32,6 +32,9 @@ namespace RalveDor.AppReports.Accounts
         private readonly RalveDor.Models.CostCenter xCostCenter = new RalveDor.Models.CostCenter();
         private int _selectedCenterId = 0;
         private string _selectedCenterName = "الكل";
+        private string _loadedCenterName = "الكل";
+        private DateTime _loadedFrom;
+        private DateTime _loadedTo;
         private CancellationTokenSource _cts;
         private IOverlaySplashScreenHandle _overlay;
         private DataTable _dataSource;
@@ -234,7 +237,7 @@ namespace RalveDor.AppReports.Accounts
             if (view.Columns["التاريخ"] != null)
             {
                 view.Columns["التاريخ"].DisplayFormat.FormatType = FormatType.DateTime;
-                view.Columns["التاريخ"].DisplayFormat.FormatString = "n0";
+                view.Columns["التاريخ"].DisplayFormat.FormatString = "d";
             }
 
             if (view.Columns["البيان"] != null)
@@ -381,6 +384,9 @@ namespace RalveDor.AppReports.Accounts
                 // Resuming on the UI thread is required because the code after the await touches
                 // Gc, the grid view and MessageBox.
                 _dataSource = await buildTask.ConfigureAwait(true);
+                _loadedFrom = dFrom;
+                _loadedTo = dTo;
+                _loadedCenterName = _selectedCenterName;
 
                 // The empty or null result is still stored in _dataSource, so print and export
                 // refuse to run until a load returns rows. If the build throws, _dataSource and
@@ -515,6 +521,7 @@ namespace RalveDor.AppReports.Accounts
 
         private async Task ExportToPdfAsync(CostCenterStatementPrintExportService.CostCenterPdfTemplate template)
         {
+            IOverlaySplashScreenHandle overlay = null;
             try
             {
                 using (var saveDialog = new SaveFileDialog())
@@ -535,16 +542,16 @@ namespace RalveDor.AppReports.Accounts
                     // only closes one that exists.
                     if (saveDialog.ShowDialog() != DialogResult.OK) return;
 
-                    _overlay = SplashScreenManager.ShowOverlayForm(Gc);
+                    overlay = SplashScreenManager.ShowOverlayForm(Gc);
                     // Building and writing the PDF run off the UI thread so the overlay keeps
                     // animating. The report is disposed once the file is written.
                     await Task.Run(() =>
                     {
                         using (var report = _printService.CreateReport(
                             _dataSource,
-                            string.IsNullOrWhiteSpace(_selectedCenterName) ? "الكل" : _selectedCenterName,
-                            TxtDateFrom.DateTime.Date,
-                            TxtDateTo.DateTime.Date,
+                            string.IsNullOrWhiteSpace(_loadedCenterName) ? "الكل" : _loadedCenterName,
+                            _loadedFrom,
+                            _loadedTo,
                             template))
                         {
                             MelroliaPrintCenterService.ApplyOutputGuards(report, AppStrings.Print_GeneratedBySystemBrand);
@@ -566,8 +573,8 @@ namespace RalveDor.AppReports.Accounts
             }
             finally
             {
-                if (_overlay != null) SplashScreenManager.CloseOverlayForm(_overlay);
-                _overlay = null;
+                if (overlay != null) SplashScreenManager.CloseOverlayForm(overlay);
+                overlay = null;
             }
         }
 
@@ -588,9 +595,9 @@ namespace RalveDor.AppReports.Accounts
 
                 using (var report = _printService.CreateReport(
                     _dataSource,
-                    string.IsNullOrWhiteSpace(_selectedCenterName) ? "الكل" : _selectedCenterName,
-                    TxtDateFrom.DateTime.Date,
-                    TxtDateTo.DateTime.Date,
+                    string.IsNullOrWhiteSpace(_loadedCenterName) ? "الكل" : _loadedCenterName,
+                    _loadedFrom,
+                    _loadedTo,
                     template))
                 {
                     // The report is disposed when this block exits, after Preview returns.
