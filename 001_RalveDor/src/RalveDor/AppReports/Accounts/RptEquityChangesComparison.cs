@@ -695,6 +695,7 @@ namespace RalveDor.AppReports.Accounts
             TxtAsOfDate.Enabled = isEnabled;
             ChkHideZeroRows.Enabled = isEnabled;
             RdoLayoutMode.Enabled = isEnabled;
+            LkpCostCenters.Enabled = isEnabled;
             BtnLoad.Enabled = isEnabled;
             BtnPrint.Enabled = isEnabled;
             BtnExport.Enabled = isEnabled;
