@@ -555,13 +555,15 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         private async Task LoadReportDataAsync()
         {
-            dFrom = TxtDateFrom.DateTime.Date;
-            dTo = TxtDateTo.DateTime.Date;
-            if (dTo < dFrom)
+            DateTime fromDate = TxtDateFrom.DateTime.Date;
+            DateTime toDate = TxtDateTo.DateTime.Date;
+            if (toDate < fromDate)
             {
                 MessageBox.Show(UiStrings.dtT(), UiStrings.aL(), MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return;
             }
+            dFrom = fromDate;
+            dTo = toDate;
 
             // A missing or non-integer selection means no account filter. The same holds for the
             // category below.
@@ -840,6 +842,7 @@ namespace RalveDor.AppReports.Accounts
                         {
                             return;
                         }
+                        SetControlsEnabled(false);
                         _overlay = SplashScreenManager.ShowOverlayForm(Gc);
                         // The await stays inside the using block, so the dialog has not been
                         // disposed when the worker reads its FileName.
@@ -860,6 +863,7 @@ namespace RalveDor.AppReports.Accounts
                     SplashScreenManager.CloseOverlayForm(_overlay);
                 }
                 _overlay = null;
+                SetControlsEnabled(true);
             }
         }
 
