@@ -380,7 +380,7 @@ namespace RalveDor.AppReports.Accounts
             // Controls are disabled before the overlay and the work start, so a second click
             // cannot start an overlapping load. The finally block always re-enables them.
             SetUiEnabled(false);
-            lblPeriodInfo.Text = "فترة اللوحة: 1950/09/21 إلى " + MelroliaFormats.FormatDate(d2);
+            lblPeriodInfo.Text = "فترة اللوحة: " + MelroliaFormats.FormatDate(d1) + " إلى " + MelroliaFormats.FormatDate(d2);
 
             try
             {
