@@ -310,6 +310,9 @@ namespace RalveDor.AppReports.Accounts
                     return an.Dt_ARDue;
                 }, ct).ConfigureAwait(true);
 
+                if (ct.IsCancellationRequested || IsDisposed || Gc.IsDisposed)
+                    return;
+
                 Gc.DataSource = dt;
                 // Must run after DataSource is set. ConfigureGrid clears and re-adds the columns,
                 // then best-fits them against the rows now bound.
