@@ -28,6 +28,8 @@ namespace RalveDor.AppReports.Accounts
         private DateTime dFrom;
         private DateTime dTo;
         private int _selectedCenterId;
+        private int _loadedCenterId;
+        private string _loadedCenterText;
         private IContainer components;
         private DevExpress.XtraLayout.LayoutControl layoutControl1;
         private DevExpress.XtraLayout.LayoutControlGroup Root;
@@ -187,6 +189,8 @@ namespace RalveDor.AppReports.Accounts
             // The combo is read here, before Task.Run, so the worker thread never touches the
             // control.
             string g = GetSelectedGroup();
+            int centerId = _selectedCenterId;
+            string centerText = LkpCostCenter.Text;
             try
             {
                 var rows = await Task.Run(() =>
@@ -195,7 +199,7 @@ namespace RalveDor.AppReports.Accounts
                     RalveDor.Classes.KashfHisab k = new RalveDor.Classes.KashfHisab();
                     k.DateFrom = dFrom;
                     k.DateTo = dTo;
-                    k.CurrentCostCenterID = _selectedCenterId;
+                    k.CurrentCostCenterID = centerId;
                     k.Build_RevenueExpenseSummary(g);
                     return k.Dt_RevExp;
                 }, ct);
@@ -204,6 +208,8 @@ namespace RalveDor.AppReports.Accounts
                 // Batches the rebind and best-fit into one update so the grid repaints once.
                 gv.BeginDataUpdate();
                 Gc.DataSource = rows;
+                _loadedCenterId = centerId;
+                _loadedCenterText = centerText;
                 RalveDor.Classes.DaqiqUiPerformanceHelper.SafeBestFitColumns(gv, "GridViewBestFit", 100);
                 gv.EndDataUpdate();
 
@@ -364,8 +370,8 @@ namespace RalveDor.AppReports.Accounts
         {
             // Names the cost center only for a real center (ID above 0) with visible text;
             // otherwise the subtitle covers all profit and loss accounts.
-            string hesabText = (_selectedCenterId > 0 && !string.IsNullOrWhiteSpace(LkpCostCenter.Text))
-                ? "مركز الكلفة: " + LkpCostCenter.Text
+            string hesabText = (_loadedCenterId > 0 && !string.IsNullOrWhiteSpace(_loadedCenterText))
+                ? "مركز الكلفة: " + _loadedCenterText
                 : "يشمل كافة حسابات الأرباح والخسائر";
 
             // If no load has run yet, the fields still hold default(DateTime), so the dates are
