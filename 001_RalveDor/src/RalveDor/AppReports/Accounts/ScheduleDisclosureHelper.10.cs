@@ -421,10 +421,9 @@ namespace RalveDor.AppReports.Accounts
                 state.AddWizardRow(family, familyName, new[] { family });
             }
 
-            // This check ignores hideZeroRows. When every total rounds to zero, the whole schedule
-            // is discarded and null is returned, even when the caller asked for all rows.
-            // GetMovementData passes that null on.
-            if (IsNearZero(state.tOpen) && IsNearZero(state.tCharge)
+            // When hideZeroRows is set and every total rounds to zero, the whole schedule is
+            // discarded and null is returned. GetMovementData passes that null on.
+            if (hideZeroRows && IsNearZero(state.tOpen) && IsNearZero(state.tCharge)
                 && IsNearZero(state.totalWriteOffs) && IsNearZero(state.totalReversals)
                 && IsNearZero(state.tClose))
                 return null;
