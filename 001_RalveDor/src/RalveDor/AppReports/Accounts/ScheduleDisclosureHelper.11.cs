@@ -94,6 +94,11 @@ namespace RalveDor.AppReports.Accounts
             foreach (DataRow dataRow in dataTable.Rows)
             {
                 int key = Convert.ToInt32(dataRow[UasStatementMap.Queries.EndAccId], InvCulture);
+                // Rows arrive newest first, so the first row seen per account is its latest balance.
+                if (dictionary.ContainsKey(key))
+                {
+                    continue;
+                }
                 // The stored amount takes its sign from the account type before it stands in for a
                 // previous-year balance.
                 dictionary[key] = ApplyManualBalanceSign(Convert.ToString(dataRow[UasStatementMap.Queries.AccountTypesParentName], InvCulture) ?? string.Empty, ToDecimalOrZero(dataRow[UasStatementMap.Queries.CalAmt]));
