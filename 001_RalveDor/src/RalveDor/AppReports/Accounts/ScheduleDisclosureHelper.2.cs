@@ -29,7 +29,7 @@ namespace RalveDor.AppReports.Accounts
 
             DateTime openDate;
             // Without a period start, the opening snapshot is the day before the fiscal year
-            // start. With one, the opening snapshot is the start date itself.
+            // start. With one, the opening snapshot is the day before the start date.
             if (!currentPeriodStartDate.HasValue)
             {
                 var yearStart = GetFiscalYearStart(fnYear).Date;
@@ -37,7 +37,7 @@ namespace RalveDor.AppReports.Accounts
             }
             else
             {
-                openDate = currentPeriodStartDate.Value.Date;
+                openDate = currentPeriodStartDate.Value.Date.AddDays(-1);
             }
 
             snapshot.close = LoadLedgerFigures(closeDate);
