@@ -119,7 +119,7 @@ namespace RalveDor.AppReports.Accounts
             // Cost-Center View scopes account tree and roll-ups to the selected node plus all descendants.
             if (costCenterId > 0)
             {
-                sql += @" WHERE AccHead_CostCenter IN (" + CostCenterHierarchyService.SubtreeCondition("AccHead_CostCenter", costCenterId);
+                sql += @" WHERE " + CostCenterHierarchyService.SubtreeCondition("AccHead_CostCenter", costCenterId);
             }
 
             sql += " ORDER BY AccHead_ID";
