@@ -37,7 +37,7 @@ namespace RalveDor.AppReports.Accounts
                 foreach (var section in definition.Sections)
                 {
                     decimal currentAmount = SumAccountAmounts(section.AccountCodes, code => GetBalance(code, currentFiscalYearId, currentAsOfDate, costCenterId));
-                    decimal previousAmount = SumAccountAmounts(section.AccountCodes, code => ResolveBalance(code, previousFiscalYearId, previousAsOfDate, costCenterId, useManualPrevious));
+                    decimal previousAmount = SumAccountAmounts(section.AccountCodes, code => GetBalanceSheetAmount(code, previousFiscalYearId, previousAsOfDate, costCenterId, true, useManualPrevious));
                     currentTotal += currentAmount;
                     previousTotal += previousAmount;
                     // Sections are numbered 1..n in list order and the total row takes n+1. A code
