@@ -308,7 +308,7 @@ namespace RalveDor.AppReports.Assets
             {
                 string parameterName = "@Prefix" + index.ToString(CultureInfo.InvariantCulture);
                 prefixClauses.Add("a.Code LIKE " + parameterName + " ESCAPE '\\\\'");
-                parameters.Add(new MySqlParameter(parameterName, MySqlDbType.VarChar) { Value = prefix });
+                parameters.Add(new MySqlParameter(parameterName, MySqlDbType.VarChar) { Value = prefix + "%" });
                 index++;
             }
 
