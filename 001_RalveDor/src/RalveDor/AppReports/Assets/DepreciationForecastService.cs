@@ -250,17 +250,18 @@ namespace RalveDor.AppReports.Assets
                 }
 
                 // ماه‌های معوقه پیش از ماه شروع پرسش
-                DateTime fromFirst = q.IncludeArrears && start < from ? start : from;
+                DateTime fromFirst = q.IncludeArrears || start > from ? start : from;
                 // This is counted whenever start is before `from`, whether or not IncludeArrears
                 // is set.
                 row.ArrearsMonths = start < from ? DepreciationScheduleCalculator.MonthsBetween(start, from) : 0;
 
                 decimal running = accum;
                 DateTime cursor = fromFirst;
-                // Arrears months are added to the bound, so the requested window still gets its
+                int span = pager + (q.IncludeArrears ? row.ArrearsMonths : 0);
+                // Included arrears months are added to the bound, so the requested window still gets its
                 // full `pager` months after the arrears cells. MaxMonths caps the walk in every
                 // mode.
-                for (int i = 0; i < pager + row.ArrearsMonths && i < MaxMonths; i++)
+                for (int i = 0; i < span && i < MaxMonths; i++)
                 {
                     decimal amount = DepreciationScheduleCalculator.MonthAmount(f, running, cursor);
                     if (amount <= 0m) break;
@@ -270,9 +271,9 @@ namespace RalveDor.AppReports.Assets
                     if (row.FirstForecastMonth == null) row.FirstForecastMonth = cursor;
                     row.LastForecastMonth = cursor;
                     cursor = cursor.AddMonths(1);
-                    // In bounded mode, stop after pager + ArrearsMonths cells. In end-of-life
+                    // In bounded mode, stop after pager cells plus any included arrears cells. In end-of-life
                     // mode, the loop runs until MonthAmount returns zero or MaxMonths is reached.
-                    if (!q.ToEndOfLife && i >= pager + row.ArrearsMonths - 1) break;
+                    if (!q.ToEndOfLife && i >= span - 1) break;
                 }
 
                 row.ForecastMonths = row.MonthlyAmounts.Count;
@@ -294,7 +295,9 @@ namespace RalveDor.AppReports.Assets
 
             // محور زمانی واحد برای همهٔ ردیف‌ها
             DateTime gridFrom = res.Rows.Where(f => f.FirstForecastMonth.HasValue).Select(f => f.FirstForecastMonth.Value).DefaultIfEmpty(from).Min();
-            // gridCols was measured before the padding, so it is the longest unpadded row.
+            // gridCols is widened so that it covers each row's leading offset plus its cells.
+            foreach (var row in res.Rows)
+                gridCols = Math.Max(gridCols, (row.FirstForecastMonth.HasValue ? DepreciationScheduleCalculator.MonthsBetween(gridFrom, row.FirstForecastMonth.Value) : 0) + row.MonthlyAmounts.Count);
             for (int i = 0; i < gridCols; i++)
                 res.Months.Add(gridFrom.AddMonths(i));
             foreach (var row in res.Rows)
