@@ -301,8 +301,8 @@ namespace RalveDor.AppReports.Assets
                 {
                     if (!string.Equals(ev.FromStatus, UiStrings.AssetCardStatusDisposed, StringComparison.OrdinalIgnoreCase))
                     {
-                        cost -= ev.Amount;
-                        accumulated -= ev.OpeningAccumRemoved;
+                        cost += ev.Amount;
+                        accumulated += ev.OpeningAccumRemoved;
                     }
                     status = AssetCardStatus.Normalize(ev.FromStatus);
                 }
@@ -348,7 +348,7 @@ namespace RalveDor.AppReports.Assets
             // The ledger key is year*100+month, so March 2024 gives 202403. Every ledger period in
             // the cut-off month is included, whatever day asOf falls on.
             int key = (asOf.Year * 100) + asOf.Month;
-            decimal movement = ledger.SumOpeningThrough(key) - ledger.SumClosingThrough(key);
+            decimal movement = ledger.SumClosingThrough(key) - ledger.SumOpeningThrough(key);
             snapshot.Cost = ToCents(cost);
             // Accumulated depreciation is floored at zero after the ledger movement is applied.
             snapshot.Accumulated = ToCents(Math.Max(0m, accumulated + movement));
@@ -511,7 +511,7 @@ namespace RalveDor.AppReports.Assets
                 }
             }
             r.TransferredToHeldForSale = ToCents(transferredOut);
-            r.DepreciationOfPeriod = ToCents(agg.SumOpeningRange(fromKey, toKey));
+            r.DepreciationOfPeriod = ToCents(agg.SumClosingRange(fromKey, toKey) - agg.SumOpeningRange(fromKey, toKey));
             // Carry-marked impairments are kept out of the loss, and release-marked reversals are
             // kept out of the reversal. Both feed ImpairmentReleased instead.
             r.ImpairmentLoss = ToCents(periodEvents.Where(e => e.Kind == UiStrings.FixedAssetEventKindImpairment && !e.IsProvisionCarry)
