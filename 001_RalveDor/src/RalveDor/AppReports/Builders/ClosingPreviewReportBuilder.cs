@@ -56,8 +56,8 @@ namespace RalveDor.AppReports.Builders
         {
             var builder = new ClosingPreviewReportBuilder(request);
             return builder._request.IsOfficial
-                ? builder.BuildAnalyticalPreview(preview)
-                : builder.BuildOfficialPreview(preview);
+                ? builder.BuildOfficialPreview(preview)
+                : builder.BuildAnalyticalPreview(preview);
         }
 
         private static void ReverseTable(XRTable table)
