@@ -269,9 +269,13 @@ namespace RalveDor.AppReports.Builders
                 string comparativeLabel = "";
                 if (t.ExtendedProperties.Contains(Localization2.UiStrings.DGu()))
                 {
-                    var compDate = Convert.ToDateTime(t.ExtendedProperties[Localization2.UiStrings.DGu()]).Date;
-                    var compYearName = ResolveFiscalYearEndName(compDate);
-                    comparativeLabel = Ar.Text.yO + DaqiqFormats.FormatDate(compDate) + (string.IsNullOrWhiteSpace(compYearName) ? "" : Ar.Text.momo + compYearName);
+                    DateTime? compDate = null;
+                    try { compDate = Convert.ToDateTime(t.ExtendedProperties[Localization2.UiStrings.DGu()]).Date; } catch (InvalidCastException) { } catch (FormatException) { }
+                    if (compDate.HasValue)
+                    {
+                        var compYearName = ResolveFiscalYearEndName(compDate.Value);
+                        comparativeLabel = Ar.Text.yO + DaqiqFormats.FormatDate(compDate.Value) + (string.IsNullOrWhiteSpace(compYearName) ? "" : Ar.Text.momo + compYearName);
+                    }
                 }
                 scope = Ar.Text.aTk + DaqiqFormats.FormatDate(fyStart) + Ar.Text.من + DaqiqFormats.FormatDate(date) + Ar.Text.momo + fyName + comparativeLabel + Ar.Text.YY + ResolveCostCenterName(costCenterId);
             }
