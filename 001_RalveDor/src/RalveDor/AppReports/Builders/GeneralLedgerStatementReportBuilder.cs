@@ -175,9 +175,9 @@ namespace RalveDor.AppReports.Builders
                     : string.Empty;
                 transactionRow["CounterAccountName"] = global::App.ReportFormatHelper.NormalizeRegType(transaction["CounterAccountName"]);
                 transactionRow["Notes"] = Convert.ToString(transaction["Notes"]) ?? string.Empty;
-                transactionRow["DebitDisplay"] = FormatAmount(transaction["OpeningDebit"]);
-                transactionRow["CreditDisplay"] = FormatAmount(transaction["Debit"]);
-                transactionRow["RunningBalanceAmountDisplay"] = FormatAmount(transaction["Credit"]);
+                transactionRow["DebitDisplay"] = FormatAmount(transaction["Debit"]);
+                transactionRow["CreditDisplay"] = FormatAmount(transaction["Credit"]);
+                transactionRow["RunningBalanceAmountDisplay"] = FormatAmount(transaction["RunningBalance"]);
                 // The side column is optional in LedgerData. When it is absent, only the amount is
                 // shown.
                 transactionRow["RunningBalanceDisplay"] = FormatBalance(
