@@ -74,7 +74,7 @@ namespace RalveDor.AppReports.Builders
             int sort = 0;
             // Heads print by date, with the registration head id breaking ties between entries on
             // the same date.
-            foreach (DataRow head in headers.AsEnumerable().OrderBy(r => Convert.ToDateTime(r[MelroliaDatabaseSchema.JeDate])).ThenBy(r => Convert.ToInt32(r[MelroliaDatabaseSchema.JeRegHeadId])))
+            foreach (DataRow head in headers.AsEnumerable().OrderBy(r => r[MelroliaDatabaseSchema.JeDate] == DBNull.Value ? DateTime.MinValue : Convert.ToDateTime(r[MelroliaDatabaseSchema.JeDate])).ThenBy(r => Convert.ToInt32(r[MelroliaDatabaseSchema.JeRegHeadId])))
             {
                 int regHeadId = Convert.ToInt32(head[MelroliaDatabaseSchema.JeRegHeadId]);
                 // A null total prints as a zero amount instead of failing the conversion.
