@@ -439,7 +439,7 @@ namespace RalveDor.AppReports.Builders
                 // previous-year source.
                 decimal value = debit - credit;
 
-                balances[codeKey] = Round(value);
+                balances[codeKey] = (balances.TryGetValue(codeKey, out var existingValue) ? existingValue : 0m) + Round(value);
                 names[codeKey] = Convert.ToString(row[DbSchema.Column.AccountName]) ?? "";
             }
 
