@@ -131,10 +131,12 @@ namespace RalveDor.AppReports.Builders
                 string movementDebit = FormatStatementAmount(sourceRow["MovementDebit"]);
                 string movementCredit = FormatStatementAmount(sourceRow["MovementCredit"]);
 
-                // Only period movement decides here, and opening amounts are never read. An
-                // account with an opening balance but no movement is dropped from this statement
-                // while the analytical report keeps it.
-                if (!isTotal && movementDebit == AmountDash && movementCredit == AmountDash)
+                string openingDebit = FormatStatementAmount(sourceRow.Table.Columns.Contains("OpeningDebit") ? sourceRow["OpeningDebit"] : null);
+                string openingCredit = FormatStatementAmount(sourceRow.Table.Columns.Contains("OpeningCredit") ? sourceRow["OpeningCredit"] : null);
+
+                // Opening and period amounts decide here, as in the analytical report. An
+                // account with an opening balance but no movement is kept in this statement.
+                if (!isTotal && openingDebit == AmountDash && openingCredit == AmountDash && movementDebit == AmountDash && movementCredit == AmountDash)
                 {
                     continue;
                 }
