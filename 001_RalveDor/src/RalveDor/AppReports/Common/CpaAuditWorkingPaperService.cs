@@ -112,7 +112,7 @@ namespace RalveDor.AppReports.Common
             model.FiscalEnd = Convert.ToDateTime(r["EndDate"]).Date;
             model.IsClosed = Convert.ToInt32(r["Status"]) != 0;
             var statusRaw = Convert.ToString(r["Status"]) ?? string.Empty;
-            model.IncorporationDocRef = (Convert.ToString(r["IncorporationDocRef"]) ?? string.Empty).Trim();
+            model.IncorporationDocRef = r.Table.Columns.Contains("IncorporationDocRef") ? (Convert.ToString(r["IncorporationDocRef"]) ?? string.Empty).Trim() : string.Empty;
             // A year counts as extended when its status matches the constant or it spans more than
             // 366 days. A 24-month period, for example, gives about 730 days.
             model.IsExtendedIncorporation = string.Equals(statusRaw, CpaAuditWorkingPaperModel.IncorporationStatusExtended, StringComparison.OrdinalIgnoreCase)
@@ -141,7 +141,7 @@ namespace RalveDor.AppReports.Common
                     AND COALESCE(acc.IsGroup,0)=0
                     AND COALESCE(acc.IsActive,1)=1
                     AND je.FiscalYearId=@F
-                    AND je.EntryDate=`AccountBalanceService`.`LatestPostedBalanceDateInFiscalYear`(@F, @AsOf)
+                    AND je.EntryDate < @AsOf
                   GROUP BY acc.AccountID, acc.AccountCode, acc.AccountName, acc.AccountType, acc.DetailMain
                   ORDER BY acc.AccountCode",
                 new[]
@@ -172,7 +172,7 @@ namespace RalveDor.AppReports.Common
                 string name = (Convert.ToString(r["AccountName"]) ?? string.Empty).Trim();
                 string accountType = (Convert.ToString(r["AccountType"]) ?? string.Empty).Trim();
                 byte dmType = Convert.ToByte(r["DetailMain"]);
-                decimal drCr = Convert.ToDecimal(r["TD"]);
+                decimal drCr = Convert.ToDecimal(r["TD"]) - Convert.ToDecimal(r["TC"]);
                 decimal crDr = Convert.ToDecimal(r["TC"]);
 
                 _leafBalances.Add(new LeafBalance
