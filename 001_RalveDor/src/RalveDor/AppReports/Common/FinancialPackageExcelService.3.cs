@@ -85,7 +85,7 @@ namespace RalveDor.AppReports.Common
             string officialHeaderLine = templateSettings != null && templateSettings.HeaderEnabled ? templateSettings.BuildHeaderText(companyInfo) : null;
 
             string periodLine = $"للسنة المالية المنتهية في {fiscalEnd.ToString("dd/MM/yyyy", invariant)}";
-            string pasDate = $"31.12.{fiscalEnd.ToString("dd/MM/yyyy", invariant)}";
+            string pasDate = $"31.12.{fiscalEnd.Year.ToString(invariant)}";
             string dateCurYear = $"بتاريخ 31/12/{fiscalEnd.Year.ToString(invariant)} (مُدقّق) القيمة بـ{currency}";
             string dateCmpYear = $"بتاريخ 31/12/{(fiscalEnd.Year - 1).ToString(invariant)} (مُدقّق) القيمة بـ{currency}";
 
@@ -126,8 +126,8 @@ namespace RalveDor.AppReports.Common
                     if (o.IncludeIncomeStatement)
                     {
                         progress?.Invoke("قائمة الدخل …");
-                        bool summary = !o.IncomeStatementSummaryLayout;
-                        string name = BuildIncomeComparisonSheet(wb, companyName, officialHeaderLine, periodLine, dateCurYear, dateCmpYear, summary);
+                        bool summary = o.IncomeStatementSummaryLayout;
+                        string name = BuildIncomeComparisonSheet(wb, companyName, officialHeaderLine, periodLine, dateCurYear, dateCmpYear, !summary);
                         string title = summary ? "قائمة الدخل (ملخّصة)" : "قائمة الدخل الشاملة (متعدّدة الخطوات)";
                         entries.Add(("↩  ارجع", "فهرس النماذج", title,
                             name));
