@@ -526,6 +526,11 @@ namespace RalveDor.AppReports.Common
                         if (rIdxPriorProfit >= 0)
                         {
                             dt.Rows.InsertAt(br, rIdxPriorProfit);
+                            if (rIdxTotalLiability >= rIdxPriorProfit)
+                            {
+                                rIdxTotalLiability++;
+                            }
+
                             rIdxPriorProfit++;
                         }
                         else
@@ -565,6 +570,11 @@ namespace RalveDor.AppReports.Common
                         {
                             rIdxProfit = rIdxPriorProfit;
                             dt.Rows.InsertAt(pr, rIdxPriorProfit);
+                            if (rIdxTotalLiability >= rIdxPriorProfit)
+                            {
+                                rIdxTotalLiability++;
+                            }
+
                             rIdxPriorProfit++;
                         }
                         else
