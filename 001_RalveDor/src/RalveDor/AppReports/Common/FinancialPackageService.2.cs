@@ -550,6 +550,8 @@ namespace RalveDor.AppReports.Common
                 }
             }
 
+            int markedReportCount = reports.Count;
+
             // الإيضاحات: الصغيرة منها تُجمّع في صفحات مشتركة.
             if (o.IncludeDisclosures)
             {
@@ -748,6 +750,16 @@ namespace RalveDor.AppReports.Common
             BuildPart(res, reports, disposables, failedParts, UiStrings.Dku(),
                 () => CreateSignaturePage(fyName, fyEnd, template, o.StatementApproval, fyClosed));
 
+            // Disclosure and signature pages added after the marking above carry the same mark.
+            if (!o.OfficialTemplate && (blockReason != null || (res.Reconciliation != null && res.Reconciliation.BlocksOfficial)))
+            {
+                for (int mi = markedReportCount; mi < reports.Count; mi++)
+                {
+                    if (reports[mi] != coverReport)
+                        FinancialStatementOfficialGate.MarkNotApproved(reports[mi]);
+                }
+            }
+
             // Any failed part aborts the whole export and no file is written. The user is not
             // given a package that silently lacks a statement or note.
             if (failedParts.Count > 0)
@@ -929,8 +941,8 @@ namespace RalveDor.AppReports.Common
             FinancialPackageMasterReport master, List<IDisposable> ownedSet)
         {
             // Reports already in `reports` are handled by the loop over that list. Only the master
-            // of a preview is kept; any other report is disposed.
-            if (report == null || retainedSources.Contains(report))
+            // of a preview and reports the preview already owns are kept; any other report is disposed.
+            if (report == null || retainedSources.Contains(report) || (ownedSet != null && ownedSet.Contains(report)))
                 return;
 
             DisposeResource(report, ownedSet != null && report == master.Master ? ownedSet : null);
