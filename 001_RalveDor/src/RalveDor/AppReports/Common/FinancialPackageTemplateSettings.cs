@@ -718,11 +718,11 @@ namespace RalveDor.AppReports.Common
 
             string first = (list[0].Role ?? string.Empty).Trim();
             string last = (list[4].Role ?? string.Empty).Trim();
-            bool legacyOrder = (first == SignatureRoleAccountant || first == SignatureRoleChiefAccountantLegacy)
-                               && (list[1].Role ?? string.Empty).Trim() == SignatureRoleAuditManager
+            bool legacyOrder = (last == SignatureRoleAccountant || last == SignatureRoleChiefAccountantLegacy)
+                               && (list[3].Role ?? string.Empty).Trim() == SignatureRoleAuditManager
                                && (list[2].Role ?? string.Empty).Trim() == SignatureRoleChiefGeneralAccounting
-                               && (list[3].Role ?? string.Empty).Trim() == SignatureRoleFinanceDirector
-                               && last == SignatureRoleExecutiveLegacy;
+                               && (list[1].Role ?? string.Empty).Trim() == SignatureRoleFinanceDirector
+                               && first == SignatureRoleExecutiveLegacy;
             if (!legacyOrder)
             {
                 return;
@@ -732,7 +732,7 @@ namespace RalveDor.AppReports.Common
             // An untouched list, with no names or dates and the current first role, is replaced by
             // the default signatories. Repeating this gives the same result, so calling it again
             // is harmless.
-            if (allNamesEmpty && first == SignatureRoleAccountant)
+            if (allNamesEmpty && last == SignatureRoleAccountant)
             {
                 settings.Signatures = CreateDefaultSignatories();
                 return;
