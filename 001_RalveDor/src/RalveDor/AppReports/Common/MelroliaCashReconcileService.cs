@@ -60,7 +60,7 @@ namespace RalveDor.AppReports.Common
                 // Sums are taken before the footer is added, so the footer never counts itself.
                 jr["Debit"] = SumColumn(dt, "Debit");
                 jr["Credit"] = SumColumn(dt, "Credit");
-                jr["RunningBalance"] = SumColumn(dt, "RunningBalance");
+                jr["RunningBalance"] = dt.Rows[dt.Rows.Count - 1]["RunningBalance"];
                 jr[RowKindColumn] = TotalRowKind;
                 jr[IsBoldColumn] = true;
                 dt.Rows.Add(jr);
