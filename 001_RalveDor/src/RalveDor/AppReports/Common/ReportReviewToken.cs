@@ -115,7 +115,7 @@ namespace RalveDor.AppReports.Common
                 TextAlignment = DevExpress.XtraPrinting.TextAlignment.MiddleCenter,
                 ForeColor = System.Drawing.Color.Black,
                 PageInfo = DevExpress.XtraPrinting.PageInfo.NumberOfTotal,
-                Format = "صفحة 1",
+                Format = "صفحة {0} / {1}",
             });
 
             // Covers the 15-high page line at y plus a margin.
