@@ -338,7 +338,7 @@ namespace RalveDor.AppReports.Common
             float contentWidth = report.PageWidth - report.Margins.Left - report.Margins.Right;
             float[] widths = BuildColumnWidths(displayColumns, contentWidth);
 
-            report.Bands.Add(official ? BuildHeaderBand(context, contentWidth) : BuildOfficialHeaderBand(context, contentWidth));
+            report.Bands.Add(official ? BuildOfficialHeaderBand(context, contentWidth) : BuildHeaderBand(context, contentWidth));
             report.Bands.Add(BuildPageHeader(context, displayColumns, widths, official));
             report.Bands.Add(BuildDetailBand(report, context, displayColumns, widths, official));
             report.Bands.Add(official ? BuildOfficialFooterBand(context, contentWidth) : BuildFooterBand(context, contentWidth));
