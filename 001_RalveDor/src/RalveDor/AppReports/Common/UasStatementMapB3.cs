@@ -32,7 +32,7 @@ namespace RalveDor.AppReports.Common
             public static readonly ChartFamily ProductionTransferredToStores = ChartFamily.CreateOptional("78", new[] { "7801" });
 
             //مبيعات السكراب	75	7501
-            public static readonly ChartFamily ScrapSales = ChartFamily.CreateOptional("75", new[] { "7502" });
+            public static readonly ChartFamily ScrapSales = ChartFamily.CreateOptional("75", new[] { "7501" });
 
             //مصروفات التشغيل : اجور تشغيل الانتاج	85	8501
             public static readonly ChartFamily ProductionFees = ChartFamily.CreateOptional("85", new[] { "8501" });
