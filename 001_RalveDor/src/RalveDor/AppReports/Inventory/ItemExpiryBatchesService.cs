@@ -184,7 +184,7 @@ ORDER BY StoreName;"));
                 result.Categories.AddRange(LoadLookupRows(conn, @"
 SELECT CategoryID AS OptionID, CategoryName AS OptionName
 FROM tblItemCategories
-WHERE ISNULL(IsDeleted,0) = 0
+WHERE IFNULL(IsDeleted,0) = 0
 ORDER BY CategoryName;"));
             }
 
@@ -217,8 +217,8 @@ SELECT
     SUM(CASE WHEN StatusCode = 'EXPIRED' THEN 1 ELSE 0 END) AS ExpiredBatches,
     SUM(CASE WHEN StatusCode = 'NEAR_EXPIRY' THEN 1 ELSE 0 END) AS NearExpiryBatches,
     SUM(CASE WHEN StatusCode = 'MISSING' THEN 1 ELSE 0 END) AS MissingExpiryBatches,
-    ISNULL(SUM(BalanceQty), 0) AS TotalBalance,
-    ISNULL(SUM(TotalValue), 0) AS TotalValue
+    IFNULL(SUM(BalanceQty), 0) AS TotalBalance,
+    IFNULL(SUM(TotalValue), 0) AS TotalValue
 FROM q;
 ", conn))
                 {
@@ -372,8 +372,11 @@ ORDER BY
             // EXPIRED. With AlertDays 30, 30 days out is NEAR_EXPIRY and 31 is ACTIVE. StatusText
             // must keep the same cases as StatusCode.
             return @"
+SELECT * FROM (
 SELECT
     b.ItemID,
+    b.StoreID,
+    i.CategoryID,
     b.ItemUnitID,
     b.BatchID,
     i.ItemCode,
@@ -408,7 +411,7 @@ SELECT
     END AS StatusText
 FROM tblItemBatches b
 INNER JOIN tblItems i ON i.ItemID = b.ItemID AND i.IsDeleted = 0
-INNER JOIN tblItemUnits u ON u.ItemUnitID = b.ItemUnitID AND u.ItemID = b.ItemID AND ISNULL(u.IsDeleted,0) = 0
+INNER JOIN tblItemUnits u ON u.ItemUnitID = b.ItemUnitID AND u.ItemID = b.ItemID AND IFNULL(u.IsDeleted,0) = 0
 LEFT JOIN tblItemCategories c ON c.CategoryID = i.CategoryID
 LEFT JOIN tblStores s ON s.StoreID = b.StoreID
 LEFT JOIN tblStockMovements m ON m.BatchID = b.BatchID AND m.IsDeleted = 0
@@ -416,7 +419,8 @@ WHERE b.IsDeleted = 0
 GROUP BY
     b.BatchID, b.ItemID, b.ItemUnitID, i.ItemCode, i.ItemName, c.CategoryName,
     u.Barcode, u.UnitName, s.StoreName, b.BatchNo, b.ProductionDate, b.ExpiryDate,
-    b.ExpiryAlertDays, b.UnitCost, b.Notes";
+    b.ExpiryAlertDays, b.UnitCost, b.Notes, b.StoreID, i.CategoryID
+) AS batches";
         }
 
         /// <summary>
