@@ -281,7 +281,7 @@ namespace RalveDor.AppReports.Inventory
             // data row shows 3 even after the user sorts or filters.
             gv.CustomUnboundColumnData += (s, e) =>
             {
-                if (e.Column == cIdx && e.IsGetData)
+                if (e.Column != null && e.Column.FieldName == Localization2.UiStrings.NW() && e.IsGetData)
                 {
                     e.Value = e.ListSourceRowIndex + 1;
                 }
@@ -295,6 +295,11 @@ namespace RalveDor.AppReports.Inventory
             // PopulateColumns recreates the columns from the new DataTable. Captions, formats,
             // footers and hidden columns must therefore be applied again after it on every load.
             gv.PopulateColumns();
+
+            var cIdx = gv.Columns.AddVisible(Localization2.UiStrings.NW(), Localization2.UiStrings.NoHeader());
+            cIdx.UnboundType = UnboundColumnType.Integer;
+            cIdx.VisibleIndex = 0;
+            cIdx.Width = 50;
 
             // 1. إضافة التراجم اليدوية كنقطة بداية (لتسريع النتائج الأولية)
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
