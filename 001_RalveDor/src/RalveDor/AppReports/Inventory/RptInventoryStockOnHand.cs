@@ -340,6 +340,7 @@ namespace RalveDor.AppReports.Inventory
                 _cts?.Cancel();
                 _cts = new CancellationTokenSource();
                 var ct = _cts.Token;
+                ToggleButtons(false);
                 // Lookups must be ready before the filter values are read, so that restored
                 // selections are the ones used.
                 await LoadLookupsAsync(true);
@@ -351,7 +352,6 @@ namespace RalveDor.AppReports.Inventory
                 int? itemId = LkpItem.EditValue as int?;
                 Item.CostMethod method = GetSelectedCostMethod();
 
-                ToggleButtons(false);
                 _overlay = SplashScreenManager.ShowOverlayForm(Gc);
                 try
                 {
@@ -381,7 +381,7 @@ namespace RalveDor.AppReports.Inventory
                     ToggleButtons(true);
                 }
             }
-            catch (Exception ex){MelroliaUiGuard.Report(ex, Localization2.UiStrings.lHs(), Localization2.UiStrings.aIA(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);}
+            catch (Exception ex){ToggleButtons(true); MelroliaUiGuard.Report(ex, Localization2.UiStrings.lHs(), Localization2.UiStrings.aIA(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);}
         }
 
         private void BtnPrint_Click(object sender, EventArgs e)
