@@ -38,6 +38,8 @@ namespace RalveDor.AppReports.Operations
         private IOverlaySplashScreenHandle _overlay;
         private int _selectedCenterId = 0;
         private bool _isAllCashboxesMode = false;
+        private string _loadedCenterName;
+        private string _loadedGranularityText;
 
         private System.ComponentModel.IContainer components = null;
         private DevExpress.XtraLayout.LayoutControl layoutControl1;
@@ -620,6 +622,8 @@ namespace RalveDor.AppReports.Operations
                 // DataSource must be set before populateGrid, because populateGrid reads
                 // Gc.DataSource to decide whether the code and cashbox-name columns exist.
                 Gc.DataSource = result;
+                _loadedCenterName = _selectedCenterId > 0 ? MelroliaUiTexts.Text(0xD02E) + LkpCostCenters.Text : string.Empty;
+                _loadedGranularityText = GetGranularityDisplayText();
                 populateGrid(_isAllCashboxesMode);
 
                 // An empty result is still bound, so the grid is cleared and the user is told
@@ -838,13 +842,13 @@ namespace RalveDor.AppReports.Operations
             string cashboxDisplay = _isAllCashboxesMode ? MelroliaUiTexts.Text(0xD02A) : MelroliaUiTexts.Text(0xD02B) + _selectedCashboxName + (string.IsNullOrWhiteSpace(_selectedCashboxCode) ? string.Empty : MelroliaUiTexts.Text(0xD02C) + _selectedCashboxCode + MelroliaUiTexts.Text(0xD02D));
             // Empty for id 0, so the subtitle carries no cost-center part when all centers are
             // selected.
-            string centerName = _selectedCenterId > 0 ? MelroliaUiTexts.Text(0xD02E) + LkpCostCenters.Text : string.Empty;
+            string centerName = _loadedCenterName ?? (_selectedCenterId > 0 ? MelroliaUiTexts.Text(0xD02E) + LkpCostCenters.Text : string.Empty);
 
             return new StandardGridPrintExportService.ReportContext
             {
                 Code = MelroliaUiTexts.ModuleCode,
                 Title = reportTitle,
-                SubTitle = cashboxDisplay + MelroliaUiTexts.Separator + GetGranularityDisplayText() + centerName,
+                SubTitle = cashboxDisplay + MelroliaUiTexts.Separator + (_loadedGranularityText ?? GetGranularityDisplayText()) + centerName,
                 DateFrom = rangeFrom,
                 DateTo = rangeTo,
                 PreferLandscape = true,
