@@ -257,7 +257,7 @@ namespace RalveDor.AppReports.Operations
                     severity: Models.DaqiqErrorSeverity.Error);
             }
 
-            SetColumnVisibility(view.Columns["TotalProfit"], canCost);
+            SetColumnVisibility(view.Columns["TotalProfit"], canCost && canProfit);
             SetColumnVisibility(view.Columns["TotalDiscount"], canCost && canProfit);
         }
 
