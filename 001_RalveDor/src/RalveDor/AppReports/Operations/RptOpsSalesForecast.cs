@@ -1672,7 +1672,7 @@ namespace RalveDor.AppReports.Operations
             {
                 if (fieldName.IndexOf(MyGeneral_Lib.ColPercentage, StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    column.DisplayFormat.FormatType = FormatType.DateTime;
+                    column.DisplayFormat.FormatType = FormatType.Numeric;
                     column.DisplayFormat.FormatString = format;
                     column.AppearanceCell.TextOptions.HAlignment = HorzAlignment.Center;
                 }
