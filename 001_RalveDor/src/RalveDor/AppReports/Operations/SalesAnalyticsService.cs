@@ -160,7 +160,7 @@ namespace RalveDor.AppReports.Operations
             var dt = new DataTable("UserPerformance");
             var sql =
                 "SELECT IF(COALESCE(NULLIF(H.UID, 0), 0) = 0, H.uname, COALESCE(NULLIF(U.Name, ''), '(Unknown)')) AS UserName, " +
-                "SUM(CASE WHEN " + SaleKindsIn + " THEN 1 ELSE 0 END) AS InvoiceCount, " +
+                "COUNT(DISTINCT IF(" + SaleKindsIn + ", H.Invid, NULL)) AS InvoiceCount, " +
                 "SUM(" + NetSaleQty + ") AS NetQty, " +
                 "SUM(" + NetSaleMoney + ") AS NetSales, " +
                 "SUM(CASE WHEN " + ReturnKindsIn + " THEN LC.NetAmount ELSE 0 END) AS Returns, " +
@@ -176,7 +176,7 @@ namespace RalveDor.AppReports.Operations
         private static DataTable LoadPayments(DatabaseAccess db, SalesAnalyticsFilter f)
         {
             var dt = new DataTable("PaymentMix");
-            var sql = "SELECT P.Pay AS PayType, COUNT(DISTINCT IF(" + SaleKindsIn + ", H.Invid, NULL)) AS InvoiceCount, SUM(" + NetSaleMoney + ") AS NetSales, SUM(CASE WHEN " + ReturnKindsIn + " THEN LC.NetAmount ELSE 0 END) AS Returns FROM qu_pay P INNER JOIN qu_h_inv H ON H.Invid = P.RefId LEFT JOIN qu_l_inv LC ON LC.Invid = H.Invid LEFT JOIN qu_iitems I ON I.ID = LC.Itemid" + FilterSql + " AND P.RefType = 1 AND P.Kind IN (3,4,5,6,7) GROUP BY P.Pay ORDER BY NetSales DESC";
+            var sql = "SELECT P.Pay AS PayType, COUNT(DISTINCT IF(" + SaleKindsIn + ", H.Invid, NULL)) AS InvoiceCount, SUM(" + NetSaleMoney + ") AS NetSales, SUM(CASE WHEN " + ReturnKindsIn + " THEN LC.NetAmount ELSE 0 END) AS Returns FROM (SELECT DISTINCT RefId, Pay FROM qu_pay WHERE RefType = 1 AND Kind IN (3,4,5,6,7)) P INNER JOIN qu_h_inv H ON H.Invid = P.RefId LEFT JOIN qu_l_inv LC ON LC.Invid = H.Invid LEFT JOIN qu_iitems I ON I.ID = LC.Itemid" + FilterSql + " GROUP BY P.Pay ORDER BY NetSales DESC";
             db.GetData(sql, Params(f), dt);
             ReportFormatHelper.FillInvoicePayTypeNames(dt, "PayType", "PayName");
             return dt;
