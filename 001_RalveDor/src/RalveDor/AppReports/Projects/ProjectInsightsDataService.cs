@@ -300,7 +300,8 @@ namespace RalveDor.AppReports.Projects
             if (row.IsWip) return KindMaterials;
             if (code.StartsWith("CN", StringComparison.Ordinal)) return KindWages;
             if (code.StartsWith("CO2", StringComparison.Ordinal)) return KindSubcontractors;
-            if (code.StartsWith("CO12", StringComparison.Ordinal) || wagesExpenseIds.Contains(row.AccountId)) return KindEquipment;
+            if (wagesExpenseIds.Contains(row.AccountId)) return KindWages;
+            if (code.StartsWith("CO12", StringComparison.Ordinal)) return KindEquipment;
             if (code.StartsWith("CR5", StringComparison.Ordinal)) return KindMaterials;
             return KindOther;
         }
@@ -410,7 +411,7 @@ namespace RalveDor.AppReports.Projects
             // Returns an empty list if either required table is missing.
             if (!DaqiqSchemaProbeCache.TableExists(handler, RalveDor.AppClasses.AccDB_Tables.Facility.FacilityDetails.TABLE_NAME) || !DaqiqSchemaProbeCache.TableExists(handler, RalveDor.AppClasses.AccDB_Tables.Inventory.ProjectItemLog.TABLE_NAME)) return result;
 
-            var ledgerJoin = "JOIN " + RalveDor.AppClasses.AccDB_Tables.Facility.FacilityDetails.TABLE_NAME + " ld ON ld.REG_HD_ID = r.REG_HD_ID";
+            var ledgerJoin = "JOIN " + RalveDor.AppClasses.AccDB_Tables.Facility.FacilityDetails.TABLE_NAME + " ld ON ld.REG_HD_ID = l.ITEM_UNIT_HEAD_ID";
             if (DaqiqSchemaProbeCache.TableExists(handler, RalveDor.AppClasses.AccDB_Tables.Inventory.UnitTransaction.TABLE_NAME))
                 ledgerJoin += " AND ld.ITEM_IN_CENTER_ID = ld.CENTER_ID";
             // Only lines tied to an item are read.
@@ -434,7 +435,7 @@ namespace RalveDor.AppReports.Projects
                 "AND r.REG_HD_TYPE IN (5, 7, 21) " +
                 "AND (@itemId = 0 OR i.ITEMS_ID = @itemId) AND (@catId = 0 OR i.CATEGORY_ID = @catId)";
             sql +=
-                " AND r.REG_HD_DDATE >= @fromDate AND (@sinceProject = 0 OR r.REG_HD_DDATE >= @fromDate) " +
+                " AND (@sinceProject = 0 OR r.REG_HD_DDATE >= @fromDate) " +
                 "ORDER BY r.REG_HD_DDATE, r.REG_HD_ID, l.ITEM_UNIT_ORDER";
 
             // A unit id is resolved to its item id. An unknown unit gives -1, so the item filter
