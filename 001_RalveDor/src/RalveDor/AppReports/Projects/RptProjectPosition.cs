@@ -553,7 +553,7 @@ namespace RalveDor.AppReports.Projects
                 new ProjectReportsPrintExportService.PrintColumn { FieldName = ReportNames.Shift, Caption = "تاريخ الوردية", Weight = 0.10f },
                 new ProjectReportsPrintExportService.PrintColumn { FieldName = DbNames.SD_Bank, Caption = DbNames.BankName, Weight = 0.10f, Numeric = true },
                 new ProjectReportsPrintExportService.PrintColumn { FieldName = DbNames.SD_Cash, Caption = "النقدية", Weight = 0.11f, Numeric = true },
-                new ProjectReportsPrintExportService.PrintColumn { FieldName = ReportNames.KhazenaSelfCash, Caption = "خدمة الصيانة", Weight = 0.10f, Numeric = true },
+                new ProjectReportsPrintExportService.PrintColumn { FieldName = ReportNames.KhazenaSelfCash, Caption = "كاش خزنة البائع", Weight = 0.10f, Numeric = true },
                 new ProjectReportsPrintExportService.PrintColumn { FieldName = ReportNames.KhazenaSelfBank, Caption = "بنك خزنة البائع", Weight = 0.10f, Numeric = true },
                 new ProjectReportsPrintExportService.PrintColumn { FieldName = ReportNames.KhazenaSelfAll, Caption = "الإجمالي خزنة البائع", Weight = 0.10f, Numeric = true },
                 new ProjectReportsPrintExportService.PrintColumn { FieldName = ReportNames.TotalSale, Caption = "الإجمالي", Weight = 0.09f, Numeric = true }
