@@ -601,6 +601,9 @@ namespace RalveDor.AppReports.Report
             dt.Columns.Add("A5", typeof(string));
             dt.Columns.Add("V", typeof(string));
             dt.Columns.Add("T", typeof(string));
+            dt.Columns.Add("Q1T", typeof(string));
+            dt.Columns.Add("Q2T", typeof(string));
+            dt.Columns.Add("Q3T", typeof(string));
 
             if (source == null || source.Rows.Count == 0)
                 return dt;
@@ -696,15 +699,15 @@ namespace RalveDor.AppReports.Report
                     row["IN"] = itemName;
                     row["IT"] = "—";
                     row["SQ"] = MeasureCalculator.FormatNumber(qty) + " " + (!string.IsNullOrWhiteSpace(unitName) ? unitName : "عدد");
-                    row["SP"] = "—";
+                    row["SP"] = Fmt(r, MelroliaGenericSchema.ItemPrice, price, currency);
                     row["D"] = "—";
-                    row["A5"] = Fmt(r, MelroliaGenericSchema.ItemPrice, price, currency);
+                    row["A5"] = "—";
                 }
 
                 // Column V shows a value only when the discount or tax is at least 0.005 in
                 // magnitude, which is below one cent at two decimals. Otherwise it shows a dash.
                 bool showA5 = Math.Abs(buyDisc) >= 0.005m || Math.Abs(tax) >= 0.005m;
-                row["V"] = showA5 ? Fmt(r, MelroliaGenericSchema.DiscountValue, buyDisc, currency) : "—";
+                row["V"] = showA5 ? ReportHelpers.FormatAmountWithCurrency(tax, currency) : "—";
                 row["T"] = Fmt(r, MelroliaGenericSchema.TotalAmount, percentSum, currency);
 
                 dt.Rows.Add(row);
