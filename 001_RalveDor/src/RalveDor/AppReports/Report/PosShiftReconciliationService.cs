@@ -410,8 +410,8 @@ namespace RalveDor.AppReports.Report
                 // is 0 or less, NetTotal is used unchanged, which avoids dividing by zero. The
                 // window is half-open: from <= Date < to. In shift mode only inv.ShiftId filters.
                 // In period mode a zero user or main cash box means "any" for the invoice filters.
-                // The last condition has no zero bypass, so the entry's cash box must equal
-                // @MainCashBoxId exactly.
+                // The last condition also treats a zero main cash box as "any"; otherwise the
+                // entry's cash box must equal @MainCashBoxId exactly.
                 db.GetData(
                     @"
 SELECT
@@ -472,7 +472,7 @@ WHERE me.Status = 'posted' AND me.IsDeleted = 0
   AND (@ShiftID = 0 OR inv.ShiftId = @ShiftID)
   AND (@ShiftID <> 0 OR @UserId = 0 OR inv.BranchUser_ID_FK = @UserId)
   AND (@ShiftID <> 0 OR @MainCashBoxId = 0 OR inv.MainCashBox_ID_FK = @MainCashBoxId)
-  AND (@ShiftID <> 0 OR me.CashBox_ID_FK = @MainCashBoxId)
+  AND (@ShiftID <> 0 OR @MainCashBoxId = 0 OR me.CashBox_ID_FK = @MainCashBoxId)
 ) x
 GROUP BY RecognizedPaymentMethod;
 ",
@@ -697,12 +697,12 @@ ORDER BY a.AccountArabicName;
                 }
             }
 
-            // Expected cash is the opening amount plus the drawer balance at the end of the
-            // window. BalanceAtTo already includes the balance from before the window, and the
-            // opening amount is added on top. Example: opening 200 and BalanceAtTo 620 give 820;
-            // counting 800 gives a difference of -20, so a negative difference means less cash was
-            // counted than expected.
-            decimal calculatedExpectedCash = openingCash + balanceAtTo;
+            // Expected cash is the opening amount plus the drawer movement within the window.
+            // The balance from before the window is not added, since the opening amount stands
+            // for it. Example: opening 200 and movement 120 give 320; counting 300 gives a
+            // difference of -20, so a negative difference means less cash was counted than
+            // expected.
+            decimal calculatedExpectedCash = openingCash + movementInPeriod;
 
             dt.Rows.Add("الرصيد الافتتاحي", openingCash, "");
             dt.Rows.Add("رصيد الصندوق قبل الفترة", balanceBeforeFrom, "");
