@@ -194,6 +194,7 @@ namespace RalveDor.AppReports.Report
             lblCompanyName.Text = FirstNonEmpty(context.CompanyName, global::App.AppSettings2.Default?.ComName, string.Empty);
             lblInvoiceTitle.Text = ResolvePrintInvoiceTitle(context, details);
             lblInvoiceNoValue.Text = ResolveInvoiceNumber(context);
+            lblPosNoValue.Text = FirstNonEmpty(context.PosNo, Invoice80Labels.PlaceholderEn);
             PaymentSummary.Text = ResolvePaymentDisplay(context, details);
             // DateTime.MinValue means no date was supplied, so the print time is used. The en-US
             // culture keeps month names in English.
@@ -572,7 +573,7 @@ namespace RalveDor.AppReports.Report
                     lineValue = qtyValue * priceValue;
                 }
 
-                string qty = GetText(row, InvoiceColumns.AvgPrice, "qty", "count");
+                string qty = GetText(row, "qty", "count");
                 if (string.IsNullOrWhiteSpace(qty))
                 {
                     qty = FormatSmartQty(qtyValue);
@@ -1248,6 +1249,7 @@ namespace RalveDor.AppReports.Report
             this.lblDateCaption = new DevExpress.XtraReports.UI.XRTableCell();
             this.lblDateValue = new DevExpress.XtraReports.UI.XRTableCell();
             this.rowMeta2 = new DevExpress.XtraReports.UI.XRTableRow();
+            DevExpress.XtraReports.UI.XRTableRow rowMeta3 = new DevExpress.XtraReports.UI.XRTableRow();
             this.lblInvoiceNoCaption = new DevExpress.XtraReports.UI.XRTableCell();
             this.PaymentSummary = new DevExpress.XtraReports.UI.XRTableCell();
             this.lblCashierCaption = new DevExpress.XtraReports.UI.XRTableCell();
@@ -1437,7 +1439,8 @@ namespace RalveDor.AppReports.Report
             this.tblMeta.Padding = new DevExpress.XtraPrinting.PaddingInfo(6, 6, 0, 0, 254F);
             this.tblMeta.Rows.AddRange(new DevExpress.XtraReports.UI.XRTableRow[] {
             this.rowMeta1,
-            this.rowMeta2});
+            this.rowMeta2,
+            rowMeta3});
             this.tblMeta.SizeF = new System.Drawing.SizeF(660F, 110F);
             this.tblMeta.StylePriority.UseBorderColor = false;
             this.tblMeta.StylePriority.UseBorders = false;
@@ -1447,7 +1450,7 @@ namespace RalveDor.AppReports.Report
             this.tblMeta.TextAlignment = DevExpress.XtraPrinting.TextAlignment.MiddleCenter;
             this.rowMeta1.Cells.AddRange(new DevExpress.XtraReports.UI.XRTableCell[] {
             this.lblPosNoCaption,
-            this.lblInvoiceNoValue,
+            this.lblPosNoValue,
             this.lblDateCaption,
             this.lblDateValue});
             this.rowMeta1.Dpi = 254F;
@@ -1479,12 +1482,16 @@ namespace RalveDor.AppReports.Report
             this.lblDateValue.Weight = 1.25D;
             this.rowMeta2.Cells.AddRange(new DevExpress.XtraReports.UI.XRTableCell[] {
             this.lblInvoiceNoCaption,
-            this.PaymentSummary,
+            this.lblInvoiceNoValue,
             this.lblCashierCaption,
             this.lblCashierValue});
             this.rowMeta2.Dpi = 254F;
             this.rowMeta2.Name = "rowMeta2";
             this.rowMeta2.Weight = 1D;
+            rowMeta3.Cells.Add(this.PaymentSummary);
+            rowMeta3.Dpi = 254F;
+            rowMeta3.Name = "rowMeta3";
+            rowMeta3.Weight = 1D;
             this.lblInvoiceNoCaption.Dpi = 254F;
             this.lblInvoiceNoCaption.Font = new DevExpress.Drawing.DXFont("Tahoma", 8.5F, DevExpress.Drawing.DXFontStyle.Bold);
             this.lblInvoiceNoCaption.Multiline = true;
