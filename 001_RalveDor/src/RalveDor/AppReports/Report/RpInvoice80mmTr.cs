@@ -198,6 +198,7 @@ namespace RalveDor.AppReports.Report
             lblCompanyName.Text = FirstNonEmpty(context.CompanyName, global::App.AppSettings2.Default?.ComName, "");
             lblInvoiceTitle.Text = ResolveInvoiceTitle(context, details);
             lblInvoiceNoValue.Text = ResolveInvoiceNumber(context);
+            lblPosNoValue.Text = FirstNonEmpty(context.PosNo, context.DailyOrderNo.HasValue && context.DailyOrderNo.Value > 0 ? context.DailyOrderNo.Value.ToString(CultureInfo.InvariantCulture) : string.Empty, UiStrings.EmptyMarker());
             PaymentSummary.Text = ResolvePaymentSummary(context, details);
             // DateTime.MinValue means unset and prints the current time. The fixed culture keeps a
             // Gregorian day/month/year and AM/PM whatever the machine's culture is.
@@ -1148,6 +1149,7 @@ namespace RalveDor.AppReports.Report
         {
             QRCodeGenerator qrCodeGenerator1 = new QRCodeGenerator();
             XRWatermark xrWatermark1 = new XRWatermark();
+            XRTableRow rowMeta3 = new XRTableRow();
             this.TopMargin = new TopMarginBand();
             this.BottomMargin = new BottomMarginBand();
             this.Detail = new DetailBand();
@@ -1354,7 +1356,7 @@ namespace RalveDor.AppReports.Report
             this.tblMeta.LocationFloat = new DevExpress.Utils.PointFloat(20F, 236F);
             this.tblMeta.Name = "tblMeta";
             this.tblMeta.Padding = new PaddingInfo(6, 6, 0, 0, 254F);
-            this.tblMeta.Rows.AddRange(new XRTableRow[] { this.rowMeta1, this.rowMeta2 });
+            this.tblMeta.Rows.AddRange(new XRTableRow[] { this.rowMeta1, this.rowMeta2, rowMeta3 });
             this.tblMeta.SizeF = new SizeF(660F, 110F);
             this.tblMeta.StylePriority.UseBorderColor = false;
             this.tblMeta.StylePriority.UseBorders = false;
@@ -1363,7 +1365,7 @@ namespace RalveDor.AppReports.Report
             this.tblMeta.StylePriority.UseTextAlignment = false;
             this.tblMeta.TextAlignment = TextAlignment.MiddleCenter;
 
-            this.rowMeta1.Cells.AddRange(new XRTableCell[] { this.lblPosNoCaption, this.lblInvoiceNoValue, this.lblDateCaption, this.lblDateValue });
+            this.rowMeta1.Cells.AddRange(new XRTableCell[] { this.lblPosNoCaption, this.lblPosNoValue, this.lblDateCaption, this.lblDateValue });
             this.rowMeta1.Dpi = 254F;
             this.rowMeta1.Name = "rowMeta1";
             this.rowMeta1.Weight = 1D;
@@ -1396,10 +1398,15 @@ namespace RalveDor.AppReports.Report
             this.lblDateValue.Text = UiStrings.DatePlaceholder();
             this.lblDateValue.Weight = 1.25D;
 
-            this.rowMeta2.Cells.AddRange(new XRTableCell[] { this.lblInvoiceNoCaption, this.PaymentSummary, this.lblCashierCaption, this.lblCashierValue });
+            this.rowMeta2.Cells.AddRange(new XRTableCell[] { this.lblInvoiceNoCaption, this.lblInvoiceNoValue, this.lblCashierCaption, this.lblCashierValue });
             this.rowMeta2.Dpi = 254F;
             this.rowMeta2.Name = "rowMeta2";
             this.rowMeta2.Weight = 1D;
+
+            rowMeta3.Cells.Add(this.PaymentSummary);
+            rowMeta3.Dpi = 254F;
+            rowMeta3.Name = "rowMeta3";
+            rowMeta3.Weight = 1D;
 
             this.lblInvoiceNoCaption.Dpi = 254F;
             this.lblInvoiceNoCaption.Font = new DevExpress.Drawing.DXFont("Arial", 8.5F, DevExpress.Drawing.DXFontStyle.Bold);
