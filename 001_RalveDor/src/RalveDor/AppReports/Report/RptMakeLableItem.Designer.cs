@@ -103,8 +103,8 @@ namespace RalveDor.AppReports.Report
                 lblPrice.ExpressionBindings.Add(
                     new ExpressionBinding("BeforePrint", "Text",
                         string.IsNullOrWhiteSpace(opt.CurrencyPrefix)
-                         ? "'" + opt.PriceFormat + "' + Format(unionAmount).ToString().ToSarF()"
-                         : "'" + opt.CurrencyPrefix + " ' + '" + opt.PriceFormat + "' + Format(unionAmount).ToString().ToSarF()"
+                         ? "FormatString('{0:" + opt.PriceFormat + "}', [unionAmount])"
+                         : "'" + opt.CurrencyPrefix + " ' + FormatString('{0:" + opt.PriceFormat + "}', [unionAmount])"
                     )
                 );
                 lblPrice.Font = new DevExpress.Drawing.DXFont("Tahoma", (float)opt.BaseFontSize, DevExpress.Drawing.DXFontStyle.Regular);
