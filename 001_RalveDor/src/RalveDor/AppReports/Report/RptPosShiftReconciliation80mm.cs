@@ -105,7 +105,7 @@ namespace RalveDor.AppReports.Report
                                 + "نقد مسجل: " + FormatMoney(GetDecimal(header, "expected_cash_cal"), currencyCaption) + Environment.NewLine
                                 + "نقد مؤكد: " + FormatMoney(GetDecimal(header, "counted_cash_cal"), currencyCaption);
                 lblPayments.Text = FormatPaymentSummary(result.PaymentSummary, currencyCaption);
-                lblDiff.Text = FormatPaymentSummary(header, currencyCaption);
+                lblDiff.Text = FormatDifferenceSummary(result.DifferenceSummary, currencyCaption);
                 // Ledger and diagnostics are hidden and emptied so no text from an earlier bind of
                 // this instance remains.
                 lblLedgerTitle.Visible = false;
