@@ -94,7 +94,7 @@ namespace RalveDor.AppReports.Report
                         "• تم إثبات الردم تلقائيًا في حساب الشبكة المنفصل: " + TextValue(headerRow, "BankLedgerAccountName") + "\r\n" +
                         "• تم إثبات تحصيل المصروفات الخاصة بالكاشير في حساب صندوقه النثري: " + TextValue(headerRow, "ShiftCashExpensesLedger") + "\r\n" +
                         "• تم إثبات عجز الكاشير في حساب: " + TextValue(headerRow, "CashierVarianceLedger") + "\r\n" +
-                        "• تم إثبات زيادة الكاشير في حساب: " + TextValue(headerRow, "OmittedReceiptNosCount") + "\r\n" +
+                        "• تم إثبات زيادة الكاشير في حساب: " + TextValue(headerRow, "CashierVarianceLedger") + "\r\n" +
                         "• في حالة البيع النقدي القديم يتم خصم المصروفات من نقدية الصندوق الفعلية مع تنبيه صريح للمشرف.";
                 }
                 else
