@@ -513,7 +513,7 @@ namespace RalveDor.AppReports.Report
                 return "بانتظار التحصيل — غير مخالصة";
 
             if (ShouldShowPartialPaymentSummary(m, paidForSummary, remainingForSummary))
-                return "مدفوع جزئيًا — المتبقي " + FormatMoney(paidForSummary);
+                return "مدفوع جزئيًا — المتبقي " + FormatMoney(remainingForSummary);
 
             if (m.PaymentSplits == null || m.PaymentSplits.Count == 0)
                 return "كاش";
