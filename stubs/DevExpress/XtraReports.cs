@@ -21,7 +21,7 @@ namespace DevExpress.XtraReports.UI
     public enum SummaryRunning { None, Group, Page, Report }
     public enum SummaryFunc { Avg, Count, Sum, RecordNumber, Percentage, Max, Min, StdDev, Custom }
     public enum GroupUnion { None, WithFirstDetail }
-    public enum PageBreak { None, BeforeBand, AfterBand, AfterBandExceptLastEntry }
+    public enum PageBreak { None, BeforeBand, BeforeBandExceptFirstEntry, AfterBand, AfterBandExceptLastEntry }
     public enum TextFitMode { None, ShrinkOnly }
     [Flags]
     public enum PrintOnPages { NotWithReportHeader = 1 }

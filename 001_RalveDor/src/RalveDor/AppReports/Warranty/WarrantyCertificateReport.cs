@@ -76,7 +76,7 @@ namespace RalveDor.AppReports.Warranty
                 // With sort order None, rows keep the order of data.Lines. Only adjacent rows with
                 // the same certificate number share a group.
                 groupHeader.GroupFields.Add(new GroupField(UiStrings.FieldCertNo(), XRColumnSortOrder.None));
-                groupHeader.PageBreak = PageBreak.AfterBand;
+                groupHeader.PageBreak = PageBreak.BeforeBandExceptFirstEntry;
                 header = groupHeader;
             }
             else
