@@ -428,7 +428,7 @@ namespace RalveDor.AppSettings
             try
             {
                 var cfg = LoadSafe();
-                if (cfg?.DatabaseProfiles == null) return;
+                if (cfg?.DatabaseProfiles == null || LastLoadFailed) return;
 
                 string normalized = (folderPath ?? string.Empty).Trim();
                 // Compared case-insensitively, so a change only in letter case is not saved.
