@@ -239,10 +239,10 @@ ORDER BY A.AccountCode, A.AccountName";
             bool truncated = names.Count > 5;
             if (truncated)
             {
-                names.RemoveAt(names.Count - 1);
+                names.RemoveRange(5, names.Count - 5);
             }
 
-            return (names.Count + (truncated ? 1 : 0), string.Join("، ", names) + (truncated ? " …" : Localization2.UiStrings.EmptyValueText()));
+            return (dt.Rows.Count, string.Join("، ", names) + (truncated ? " …" : Localization2.UiStrings.EmptyValueText()));
         }
     }
 }
