@@ -100,13 +100,13 @@ namespace RalveDor.Classes
             string normalizedPhone = NormalizePhone(phone);
             if (normalizedPhone.Length > 0)
             {
-                // The stored phone is stripped of '-', ' ' and '(' only, while the parameter is
+                // The stored phone is stripped of '-', ' ', '(', ')' and '+' only, while the parameter is
                 // already digits only. A stored "021-555" matches input "021555".
                 var dt = db.GetData(
                     "SELECT ID, AccountCode, AccountName FROM regaccounts " +
                     "WHERE COALESCE(IsDelete,0)=0 " +
                     "AND Phone IS NOT NULL AND TRIM(Phone) <> '' " +
-                    "AND REPLACE(REPLACE(REPLACE(TRIM(Phone), '-', ''), ' ', ''), '(', '') = " +
+                    "AND REPLACE(REPLACE(REPLACE(REPLACE(REPLACE(TRIM(Phone), '-', ''), ' ', ''), '(', ''), ')', ''), '+', '') = " +
                     "REPLACE(REPLACE(REPLACE(@Phone, '-', ''), ' ', ''), '(', '') " +
                     "AND ID <> @ExcludeID LIMIT 1",
                     new MySqlParameter("@Phone", MySqlDbType.VarChar) { Value = normalizedPhone },
