@@ -271,5 +271,14 @@ namespace RalveDor.Tests
             Assert.DoesNotContain(noDifference, report);
             Assert.Contains(noDifference, new CostLayerReconciliation { LayersValue = 1000m, LedgerValue = 1000m }.BuildReport());
         }
+
+        // ---- Stock transfer audit summary (StoreTransferEntryRules.BuildHeaderSummary) ----
+
+        [Fact]
+        public void TransferSummary_ACancelledDocumentShowsItsStatusName()
+        {
+            string summary = StoreTransferEntryRules.BuildHeaderSummary(StoreTransferEntryRules.KindTransfer, "7", "7", "A", "B", 1, 5m, 2, null);
+            Assert.EndsWith(" | الحالة " + StoreTransferEntryRules.StatusName(2), summary);
+        }
     }
 }
