@@ -233,5 +233,20 @@ namespace RalveDor.Tests
                 }
             }
         }
+
+        [Fact]
+        public void EquityChangesValidationCountsAdjustmentsOnce()
+        {
+            // Opening 1,500 is current 1,000 plus corresponding adjustments 300 plus tax 200;
+            // AdjustmentsCurrent is the total of those two, not a further movement.
+            var table = new DataTable();
+            foreach (var column in new[] { "OpeningBalance", "CurrentBalance", "CorrespondingAdjustments", "PersonalIncomeTaxCurrent", "AdjustmentsCurrent" })
+                table.Columns.Add(column, typeof(decimal));
+            table.Rows.Add(1500m, 1000m, 300m, 200m, 500m);
+
+            new RalveDor.AppReports.Accounts.FinancialStatementValidationService().ApplyEquityChangesValidation(table);
+
+            Assert.DoesNotContain("EQ_MOVEMENTS", (string)table.ExtendedProperties[RalveDor.AppReports.Accounts.AppCustomSettings.FinancialStatementValidationResultSetKey]);
+        }
     }
 }
