@@ -248,5 +248,36 @@ namespace RalveDor.Tests
 
             Assert.DoesNotContain("EQ_MOVEMENTS", (string)table.ExtendedProperties[RalveDor.AppReports.Accounts.AppCustomSettings.FinancialStatementValidationResultSetKey]);
         }
+
+        [Fact]
+        public void CashJournalFooterShowsTheLastRunningBalance()
+        {
+            var source = new DataTable();
+            source.Columns.Add("DocumentNumber", typeof(string));
+            source.Columns.Add("Debit", typeof(decimal));
+            source.Columns.Add("Credit", typeof(decimal));
+            source.Columns.Add("RunningBalance", typeof(decimal));
+            source.Rows.Add("1", 100m, 0m, 100m);
+            source.Rows.Add("2", 0m, 30m, 70m);
+
+            var printable = RalveDor.AppReports.Common.MelroliaCashReconcileService.BuildPrintableTable(source, false, null);
+            DataRow footer = printable.Rows[printable.Rows.Count - 1];
+            Assert.Equal(100m, footer["Debit"]);
+            Assert.Equal(30m, footer["Credit"]);
+            Assert.Equal(70m, footer["RunningBalance"]);
+        }
+
+        [Fact]
+        public void FilledSignatoriesKeepTheirOrderWhenThePackageSettingsAreRead()
+        {
+            var signatures = RalveDor.AppReports.Common.FinancialPackageTemplateSettings.CreateDefaultSignatories();
+            foreach (var slot in signatures) slot.Name = "Name " + slot.SortOrder;
+            var roles = signatures.Select(s => s.Role).ToArray();
+
+            var settings = RalveDor.AppReports.Common.FinancialPackageTemplateSettings.Normalize(
+                new RalveDor.AppReports.Common.FinancialPackageTemplateSettings { Signatures = signatures });
+            Assert.Equal(roles, settings.Signatures.OrderBy(s => s.SortOrder).Select(s => s.Role));
+            Assert.Equal("Name 1", settings.Signatures.OrderBy(s => s.SortOrder).First().Name);
+        }
     }
 }
