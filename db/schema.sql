@@ -1588,6 +1588,14 @@ CREATE TABLE IF NOT EXISTS tblaccounts (
   KEY ix_tblaccounts_code (AccountCode),
   KEY ix_tblaccounts_parent (ParentAccountID)
 );
+-- Accounts as AccountDuplicateGuard checks them for a taken name or phone.
+CREATE TABLE IF NOT EXISTS regaccounts (
+  ID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  AccountCode VARCHAR(50) NULL,
+  AccountName VARCHAR(300) NULL,
+  Phone VARCHAR(50) NULL,
+  IsDelete TINYINT NULL DEFAULT 0
+);
 -- Journal entries as Regs.cs reads them (transaction_head, transaction_details, accounts in acc_tree).
 CREATE TABLE IF NOT EXISTS acc_tree (
   acc_id INT NOT NULL AUTO_INCREMENT PRIMARY KEY,

@@ -192,6 +192,29 @@ namespace RalveDor.Tests
             }
         }
 
+        /// <summary>A new account's phone that an existing account holds as "(021) 555-12" is a duplicate of "02155512".</summary>
+        [Fact]
+        public void AccountPhoneWithClosingParenthesisIsADuplicate()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            using (var con = new MySqlConnection(Conn))
+            {
+                con.Open();
+                try
+                {
+                    int id = (int)Exec(con, "INSERT INTO regaccounts (AccountCode, AccountName, Phone) VALUES (@p0, @p1, '(021) 555-12')", "r" + tag, "shop " + tag);
+                    var hit = RalveDor.Classes.AccountDuplicateGuard.Find(null, "new " + tag, "021 55512");
+                    Assert.NotNull(hit);
+                    Assert.Equal(id, hit.ExistingAccountID);
+                }
+                finally
+                {
+                    Exec(con, "DELETE FROM regaccounts WHERE AccountCode = @p0", "r" + tag);
+                }
+            }
+        }
+
         /// <summary>Job 5: an entry's lines load in order without the deleted one, with their totals; an unbalanced entry fails the balance check, and a used code is a duplicate.</summary>
         [Fact]
         public void JournalEntryLinesLoadWithTheirTotalsAndBalance()
