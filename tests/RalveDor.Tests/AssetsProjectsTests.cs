@@ -102,6 +102,14 @@ namespace RalveDor.Tests
             Assert.Equal("اسم القالب مطلوب.", ContractTemplateStore.ValidateTemplate(template));
         }
 
+        // The contract dates are typed in day/month/year; a two-digit year above 31 falls in the
+        // 2000s too (DaqiqFormats, the date boxes' parser).
+        [Fact]
+        public void ContractDateTypedWithATwoDigitYearFallsInThe2000s()
+        {
+            Assert.Equal(new DateTime(2045, 5, 11), RalveDor.AppForms.WpfNative.DaqiqFormats.ParseDate("11/5/45"));
+        }
+
         // ---- 9. Project operations (ProjectExpenseDialog, AdvanceReceiptDialog ... → ProjectOperationsService.Post) ----
 
         [Fact]
