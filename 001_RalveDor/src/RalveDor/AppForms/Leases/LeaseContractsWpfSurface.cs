@@ -267,7 +267,7 @@ namespace RalveDor.AppForms.Leases
         private void ApplyFilter()
         {
             if (_dtContracts == null) return;
-            string search = EscapeLikeValue(_txtSearch.Text.Trim());
+            string search = FormKit.EscapeLike(_txtSearch.Text.Trim());
             if (string.IsNullOrWhiteSpace(search))
             {
                 _dtContracts.DefaultView.RowFilter = string.Empty;
@@ -276,18 +276,6 @@ namespace RalveDor.AppForms.Leases
             {
                 _dtContracts.DefaultView.RowFilter = $"ContractNumber LIKE '%{search}%' OR AssetName LIKE '%{search}%' OR LessorName LIKE '%{search}%'";
             }
-        }
-
-        private static string EscapeLikeValue(string value)
-        {
-            var sb = new System.Text.StringBuilder(value.Length);
-            foreach (char c in value)
-            {
-                if (c == '*' || c == '%' || c == '[' || c == ']') sb.Append('[').Append(c).Append(']');
-                else if (c == '\'') sb.Append("''");
-                else sb.Append(c);
-            }
-            return sb.ToString();
         }
 
         private void OpenNewContractWindow()

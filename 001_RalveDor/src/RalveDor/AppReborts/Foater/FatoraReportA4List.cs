@@ -234,8 +234,8 @@ namespace RalveDor.AppReborts.Foater
                 // Each invoice forms its own group keyed on FhId, or on FhInvId when the header
                 // table lacks FhId.
                 groupHeader.GroupFields.Add(new GroupField(headerTable.Columns.Contains(Consts.Columns.FhId) ? Consts.Columns.FhId : Consts.Columns.FhInvId));
-                // Starts a new page before every group header.
-                groupHeader.PageBreak = PageBreak.BeforeBand;
+                // Starts a new page before every group header except the first.
+                groupHeader.PageBreak = PageBreak.BeforeBandExceptFirstEntry;
             }
 
             // Removing before adding keeps exactly one subscription when LoadInvoices is called
