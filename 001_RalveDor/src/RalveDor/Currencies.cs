@@ -297,7 +297,7 @@ namespace RalveDor
         {
             // Only a positive count adds a line. The count is formatted with digit grouping for
             // the current culture, e.g. 1234 shows as "1,234" under en-US.
-            long count = CountCurrencyReferences(tableName, tableName == "invoice" ? columnName : "CurrencyID", columnName, CurrencyID);
+            long count = CountCurrencyReferences(tableName, "CurrencyID", columnName, CurrencyID);
             if (count <= 0) return;
             blockers.Add("• " + title + ": " + count.ToString("N0"));
         }

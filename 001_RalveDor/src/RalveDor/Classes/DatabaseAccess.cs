@@ -61,6 +61,7 @@ namespace RalveDor.Classes
         // @-prefixed user variables are not in MySQL's read-only variable list, so they
         // can be set via SET statement in a server that rejects the @@-prefixed variant.
         private const string SessionIdentitySql = "SET @'daqiq_user_id' = @u, @'daqiq_device' = @d;";
+        private const string SessionTimeZoneSql = "SET SESSION time_zone = '+03:00';";
 
         /// <summary>Marks this instance as a detached/bootstrap connector (used during first-run / restore
         /// where DaqiqDatabaseContext.Epoch is intentionally 0 and we must NOT fire the supervisor pager).</summary>
@@ -344,7 +345,7 @@ namespace RalveDor.Classes
             {
                 try
                 {
-                    using (var cmd = new MySqlCommand(SessionCollationSql + " SET SESSION time_zone = '+03:00'; " + SessionIdentitySql, connection))
+                    using (var cmd = new MySqlCommand(SessionCollationSql + " " + SessionTimeZoneSql + " " + SessionIdentitySql, connection))
                     {
                         AddIdentityParameters(cmd, intendedUser, intendedDevice);
                         cmd.ExecuteNonQuery();
@@ -525,7 +526,7 @@ namespace RalveDor.Classes
         {
             // A fixed offset with no daylight-saving changes: session time functions use +03:00
             // whatever the server's zone is.
-            using (var cmd = new MySqlCommand("SET SESSION time_zone = '+03:00';", connection))
+            using (var cmd = new MySqlCommand(SessionTimeZoneSql, connection))
                 cmd.ExecuteNonQuery();
         }
 

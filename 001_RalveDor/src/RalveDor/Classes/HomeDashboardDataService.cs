@@ -159,7 +159,7 @@ namespace RalveDor.Classes
                 }
             }
 
-            HomeDashboardSnapshot snapshot = BuildSnapshot(fiscalYearId, costCenterId, asOfDate, true, failures);
+            HomeDashboardSnapshot snapshot = BuildSnapshot(fiscalYearId, costCenterId, asOfDate, failures);
             ReportDashboardFailureDiagnostic(failures, successful: true);
 
             // Stores a copy that keeps whatever raw tables this build attached. Later callers that
@@ -205,7 +205,7 @@ namespace RalveDor.Classes
         /// Fills the snapshot part by part. Each failing part is recorded in failures and leaves
         /// its figures at 0, so one broken query does not blank the whole dashboard.
         /// </summary>
-        private HomeDashboardSnapshot BuildSnapshot(int fiscalYearId, int costCenterId, DateTime asOfDate, bool includeRawTables, ErrorCollector failures)
+        private HomeDashboardSnapshot BuildSnapshot(int fiscalYearId, int costCenterId, DateTime asOfDate, ErrorCollector failures)
         {
             var snapshot = new HomeDashboardSnapshot
             {
@@ -287,11 +287,8 @@ namespace RalveDor.Classes
                 }
             }
 
-            if (includeRawTables)
-            {
-                snapshot.IncomeTable = incomeTable;
-                snapshot.PositionTable = positionTable;
-            }
+            snapshot.IncomeTable = incomeTable;
+            snapshot.PositionTable = positionTable;
 
             try
             {

@@ -101,8 +101,8 @@ namespace RalveDor.Classes
                     // The point is rejected when the number it joins already holds one, counting
                     // the chunk so far together with the existing text around the cursor. A
                     // rejected point fails the whole chunk, so no part of a paste is inserted.
-                    string combined = before.Substring(0, safeIndex) + sb.ToString() + before.Substring(safeIndex);
-                    if (HasDecimalInCurrentNumber(combined, safeIndex + sb.Length, null))
+                    string combined = before.Insert(safeIndex, sb.ToString());
+                    if (HasDecimalInCurrentNumber(combined, safeIndex + sb.Length))
                         return false;
 
                     sb.Append('.');
@@ -374,12 +374,8 @@ namespace RalveDor.Classes
         /// Scans outward from the cursor in both directions and stops at an operator, a parenthesis
         /// or '='. Commas, spaces and '%' do not stop the scan.
         /// </summary>
-        private static bool HasDecimalInCurrentNumber(string before, int safeIndex, string currentTokenInserted)
+        private static bool HasDecimalInCurrentNumber(string before, int safeIndex)
         {
-            // If the current inserted chunk already has a decimal point, reject another one.
-            if (!string.IsNullOrEmpty(currentTokenInserted) && currentTokenInserted.IndexOf('.') >= 0)
-                return true;
-
             if (string.IsNullOrEmpty(before))
                 return false;
 

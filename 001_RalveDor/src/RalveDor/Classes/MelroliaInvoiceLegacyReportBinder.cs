@@ -206,20 +206,17 @@ namespace RalveDor.Classes
         private static void HideZeroAmountRows(XtraReport report, InvoicePrintContext context)
         {
             if (report == null || context == null) return;
-            // Uses the same discount rule as ComputeTotals: a negative plan discount counts as
-            // zero.
-            decimal discount = context.InvoiceDiscount + context.LineDiscountTotal
-                + Math.Max(decimal.Zero, context.PlanDiscountTotal);
-            // Uses the same remaining amount that ComputeTotals passes to the template. Example:
-            // GrandTotal 0, NetAmount 100, withholding 5, paid 95 gives 0, so that row is hidden.
-            decimal remaining = ComputeTotals(context).Remaining;
-            HidePosShiftAmountRow(report, UiStrings.wX(), discount);
+            // Uses the discount and remaining amount that ComputeTotals passes to the template.
+            // Example: GrandTotal 0, NetAmount 100, withholding 5, paid 95 gives a remaining 0, so
+            // that row is hidden.
+            var totals = ComputeTotals(context);
+            HidePosShiftAmountRow(report, UiStrings.wX(), totals.Discount);
             HidePosShiftAmountRow(report, UiStrings.wz(), context.ExpensesAmount);
             HidePosShiftAmountRow(report, UiStrings.XC(), context.TaxAmount);
             HidePosShiftAmountRow(report, UiStrings.Zx(), context.WithholdingAmount);
             HidePosShiftAmountRow(report, UiStrings.zy(), context.ExtraAmount);
             HidePosShiftAmountRow(report, UiStrings.Xe(), context.PaidAmount);
-            HidePosShiftAmountRow(report, UiStrings.Wv(), remaining);
+            HidePosShiftAmountRow(report, UiStrings.Wv(), totals.Remaining);
         }
 
         private static void HidePosShiftAmountRow(XtraReport report, string rowKey, decimal value)

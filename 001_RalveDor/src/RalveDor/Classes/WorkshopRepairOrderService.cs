@@ -397,15 +397,6 @@ namespace RalveDor.Classes
                 decimal laborCharge = Convert.ToDecimal(row["TotalLaborCharge"]);
                 decimal customerDue = Convert.ToDecimal(row["CustomerDueAmount"]);
 
-                // تحديد حالة الضمان
-                bool isWarranty = false;
-                object warObj = _db.ExecuteScalar(
-                    "SELECT IsUnderWarranty FROM workshop_repair_orders WHERE RepairOrderID = @id",
-                    new MySqlParameter("@id", MySqlDbType.Int64) { Value = repairOrderId });
-                // A NULL flag is treated as not under warranty.
-                if (warObj != null && warObj != DBNull.Value)
-                    isWarranty = Convert.ToInt32(warObj) == 1;
-
                 // تكلفة الشغل الداخلية تحت الضمان
                 decimal warrantyLaborCost = Convert.ToDecimal(_db.ExecuteScalar(@"
                     SELECT COALESCE(SUM(TotalInternalCost), 0) FROM workshop_repair_labor

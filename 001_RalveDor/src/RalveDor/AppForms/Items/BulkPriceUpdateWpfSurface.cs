@@ -446,8 +446,7 @@ namespace RalveDor.AppForms.Items
 
         private decimal ParseRoundingStep()
         {
-            string txt = new string((Convert.ToString(_cboRounding.SelectedItem) ?? string.Empty)
-                .Select(ch => char.IsDigit(ch) ? (char)('0' + (int)char.GetNumericValue(ch)) : ch).ToArray());
+            string txt = DaqiqFormats.NormalizeDigits(Convert.ToString(_cboRounding.SelectedItem));
             decimal step;
             // Any entry that does not parse gives 0, the same as the first "no rounding" entry. A
             // step of 0 keeps the rounding line out of the confirmation.

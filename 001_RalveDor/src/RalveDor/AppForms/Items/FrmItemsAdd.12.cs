@@ -213,7 +213,7 @@ namespace RalveDor.AppForms.Items
             internal bool HasBarcodeOrPrice(DataRow row)
             {
                 if (string.IsNullOrEmpty(row[UiStrings.BarcodeField()]?.ToString()))
-                    return Convert.ToDecimal(row.IsNull(UiStrings.PriceField()) ? (object)0 : row[UiStrings.PriceField()]) > decimal.Zero;
+                    return row[UiStrings.PriceField()].ToDecimalOrZero() > decimal.Zero;
                 return true;
             }
 
@@ -223,8 +223,8 @@ namespace RalveDor.AppForms.Items
             /// </summary>
             internal bool HasPositiveQuantity(DataRow row)
             {
-                if (!(Convert.ToDecimal(row.IsNull(UiStrings.QuantityAltField()) ? (object)0 : row[UiStrings.QuantityAltField()]) > decimal.Zero))
-                    return Convert.ToDecimal(row.IsNull(UiStrings.QuantityField()) ? (object)0 : row[UiStrings.QuantityField()]) > decimal.Zero;
+                if (!(row[UiStrings.QuantityAltField()].ToDecimalOrZero() > decimal.Zero))
+                    return row[UiStrings.QuantityField()].ToDecimalOrZero() > decimal.Zero;
                 return true;
             }
 

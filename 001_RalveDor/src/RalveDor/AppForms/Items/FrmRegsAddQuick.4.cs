@@ -40,8 +40,8 @@ namespace RalveDor.AppForms.Items
             int lineNo = 1;
             foreach (DataRow row in dtSource.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted))
             {
-                int debAccountId = row[DaqiqGridLookupEditConst.Regs.AccountDebid] == DBNull.Value ? 0 : Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountDebid] ?? 0);
-                int creAccountId = row[DaqiqGridLookupEditConst.Regs.AccountCredId] == DBNull.Value ? 0 : Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccountCredId] ?? 0);
+                int debAccountId = ToIntSafe(row[DaqiqGridLookupEditConst.Regs.AccountDebid]);
+                int creAccountId = ToIntSafe(row[DaqiqGridLookupEditConst.Regs.AccountCredId]);
                 decimal amount = row[DaqiqGridLookupEditConst.Regs.Amount].ToDecimalOrZero();
                 string description = Convert.ToString(row[DaqiqGridLookupEditConst.Regs.RegNotes] ?? DaqiqGridLookupEditConst.NullText);
                 // اقرأ مركز التكلفة من الصف إن وُجد وإلا fallback للعام
@@ -470,7 +470,7 @@ namespace RalveDor.AppForms.Items
             {
                 if (gv.IsNewItemRow(i)) continue;
                 var row = gv.GetDataRow(i);
-                int accId = row[DaqiqGridLookupEditConst.Regs.AccId] == DBNull.Value ? 0 : Convert.ToInt32(row[DaqiqGridLookupEditConst.Regs.AccId] ?? 0);
+                int accId = ToIntSafe(row[DaqiqGridLookupEditConst.Regs.AccId]);
                 decimal deb = row[DaqiqGridLookupEditConst.Regs.Debit].ToDecimalOrZero();
                 decimal cre = row[DaqiqGridLookupEditConst.Regs.Credit].ToDecimalOrZero();
                 if (accId <= 0) continue;

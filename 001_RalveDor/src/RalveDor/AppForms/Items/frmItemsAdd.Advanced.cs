@@ -508,7 +508,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private int GetItemUnitIdByUnitId(int unitId)
         {
-            DataRow existingRow = xItem.Dt_Units.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == unitId
+            DataRow existingRow = xItem.Dt_Units.AsEnumerable().Where(IsLiveRow).FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == unitId
             );
 
             if (existingRow != null)
@@ -534,7 +534,7 @@ namespace RalveDor.AppForms.Items
             if (!string.IsNullOrWhiteSpace(barcode))
             {
                 DataRow barcodeMatch = xItem.Dt_Units.AsEnumerable()
-                    .Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached)
+                    .Where(IsLiveRow)
                     .FirstOrDefault(r => (r[Localization2.UiStrings.MZ()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() == barcode);
 
                 if (barcodeMatch != null)
@@ -551,7 +551,7 @@ namespace RalveDor.AppForms.Items
 
             if (parentUnitId > 0)
             {
-                DataRow unitMatch = xItem.Dt_Units.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(
+                DataRow unitMatch = xItem.Dt_Units.AsEnumerable().Where(IsLiveRow).FirstOrDefault(
                     r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == parentUnitId
                 );
 
@@ -573,7 +573,7 @@ namespace RalveDor.AppForms.Items
 
             string trimmedBarcode = barcode.Trim();
 
-            return xItem.Dt_Units.AsEnumerable().Where(row => row.RowState != DataRowState.Deleted && row.RowState != DataRowState.Detached).FirstOrDefault(
+            return xItem.Dt_Units.AsEnumerable().Where(IsLiveRow).FirstOrDefault(
                 row => (row[Localization2.UiStrings.MZ()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() == trimmedBarcode
             );
         }
@@ -605,7 +605,7 @@ namespace RalveDor.AppForms.Items
                     if (arrangeBy != 0)
                     {
                         DataRow existingRow = xItem.Dt_Units.AsEnumerable()
-                            .Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached)
+                            .Where(IsLiveRow)
                             .FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.UnitIdField()]) == arrangeBy);
 
                         if (existingRow != null)
@@ -619,7 +619,7 @@ namespace RalveDor.AppForms.Items
                     if (unitId > 0)
                     {
                         DataRow existingRow = xItem.Dt_Units.AsEnumerable()
-                            .Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached)
+                            .Where(IsLiveRow)
                             .FirstOrDefault(r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == unitId);
 
                         if (existingRow != null)
@@ -646,7 +646,7 @@ namespace RalveDor.AppForms.Items
             if (!xItem.Dt_Units.Columns.Contains(Localization2.UiStrings.UnitIdField()))
                 return null;
 
-            return xItem.Dt_Units.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(
+            return xItem.Dt_Units.AsEnumerable().Where(IsLiveRow).FirstOrDefault(
                 r => ToIntOrDefault(r[Localization2.UiStrings.UnitIdField()]) == arrangeBy
             );
         }
@@ -682,7 +682,7 @@ namespace RalveDor.AppForms.Items
 
             if (changedUnitId > 0 && dt.Columns.Contains(Localization2.UiStrings.boR()))
             {
-                DataRow byUnit = dt.AsEnumerable().Where(r => r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).FirstOrDefault(
+                DataRow byUnit = dt.AsEnumerable().Where(IsLiveRow).FirstOrDefault(
                     r => ToIntOrDefault(r[Localization2.UiStrings.boR()]) == changedUnitId);
 
                 if (byUnit != null)

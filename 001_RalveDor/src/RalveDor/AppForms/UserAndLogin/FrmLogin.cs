@@ -51,9 +51,6 @@ namespace RalveDor.AppForms.UserAndLogin
     private const string ThisForm = "FrmLogin";
     private bool _uiStyled;
     private int _loginHintDots;
-    private volatile string? _cachedUserPasswordHash;
-    private volatile string? _cachedUserForHash;
-    private CancellationTokenSource? _autoLoginCts;
     private string? _lastLoginValidationMessage;
 
     private IContainer components;
@@ -552,7 +549,6 @@ namespace RalveDor.AppForms.UserAndLogin
           TxtUserPass.Text = string.Empty;
         HighlightSelectedAvatar(pic);
         RefocusPasswordField();
-        _ = WarmUpUserCacheAsync(xUser.UserName);
       }
     }
 
@@ -819,94 +815,6 @@ namespace RalveDor.AppForms.UserAndLogin
       }
       catch
       {
-      }
-    }
-
-    /// <summary>
-    /// Warm up the user password hash cache asynchronously so typed passwords can be pre-validated locally
-    /// without blocking the UI thread.
-    /// </summary>
-    private async Task WarmUpUserCacheAsync(string userName)
-    {
-      if (string.IsNullOrWhiteSpace(userName))
-        return;
-      if (string.Equals(_cachedUserForHash, userName, StringComparison.OrdinalIgnoreCase) && _cachedUserPasswordHash != null)
-        return;
-
-      try
-      {
-        await Task.Run(() =>
-        {
-          var userData = new User();
-          userData.GetUserData(userName);
-          _cachedUserForHash = userName;
-          _cachedUserPasswordHash = userData.PasswordHash;
-        }).ConfigureAwait(true);
-      }
-      catch
-      {
-        // Cache warm-up is best-effort; full validation will run if cached value missing.
-      }
-    }
-
-    /// <summary>
-    /// Quick local pre-validation using the cached password hash; on a match the full login starts.
-    /// </summary>
-    private async void TxtUserPass_EditValueChanged(object? sender, EventArgs e)
-    {
-      try
-      {
-        string typedPassword = TxtUserPass.Text;
-        string userName = xUser.UserName;
-        if (string.IsNullOrEmpty(typedPassword) || string.IsNullOrEmpty(userName))
-          return;
-        if (BgwLogin.IsBusy)
-          return;
-
-        _autoLoginCts?.Cancel();
-        _autoLoginCts = new CancellationTokenSource();
-        var token = _autoLoginCts.Token;
-
-        await WarmUpUserCacheAsync(userName).ConfigureAwait(true);
-        if (token.IsCancellationRequested)
-          return;
-
-        var hash = _cachedUserPasswordHash;
-        if (string.IsNullOrEmpty(hash))
-          return;
-
-        await Task.Delay(35, token).ConfigureAwait(true);
-        if (token.IsCancellationRequested)
-          return;
-
-        var matches = await Task.Run(() =>
-        {
-          try
-          {
-            if (string.Equals(typedPassword, hash, StringComparison.Ordinal))
-              return true;
-            if (hash.StartsWith("$2a$") || hash.StartsWith("$2b$") || hash.StartsWith("$2x$") || hash.StartsWith("$2y$"))
-              return BCrypt.Net.BCrypt.Verify(typedPassword, hash, false, hashType: HashType.SHA384);
-            return false;
-          }
-          catch
-          {
-            return false;
-          }
-        }, token).ConfigureAwait(true);
-
-        if (token.IsCancellationRequested)
-          return;
-
-        if (matches && string.Equals(TxtUserPass.Text, typedPassword, StringComparison.Ordinal) && !BgwLogin.IsBusy)
-          StartLogin();
-      }
-      catch (OperationCanceledException)
-      {
-      }
-      catch (Exception ex)
-      {
-        MelroliaUiGuard.Report(ex, nameof(TxtUserPass_EditValueChanged), "تسجيل الدخول", null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error);
       }
     }
 
@@ -1216,8 +1124,6 @@ namespace RalveDor.AppForms.UserAndLogin
     {
       _loginHintTimer.Stop();
       _loginHintTimer.Dispose();
-      _autoLoginCts?.Cancel();
-      _autoLoginCts?.Dispose();
     }
 
     private void LnkForgotPassword_Click(object? sender, EventArgs e)

@@ -561,7 +561,7 @@ namespace RalveDor.AppReports.Accounts
             // Example: residual 25 with UnclassifiedNet 25 leaves ReconcileDelta 0. Under the
             // indirect method nothing is stated and the whole residual remains.
             dt.ExtendedProperties["ReconcileDelta"] = RoundForStatement(gross - (hasUnallocatedCashMovement ? statedUnclassified : 0m));
-            dt.ExtendedProperties["UnclassifiedMovementCount"] = totals.Legs.Count(l => string.Equals(l.BucketKey, Localization2.UiStrings.Eg(), StringComparison.OrdinalIgnoreCase));
+            dt.ExtendedProperties["UnclassifiedMovementCount"] = totals.Legs.Count(DelegateCache.Instance.HasBucketKey);
             dt.ExtendedProperties["Method"] = (method == CashFlowMethod.Direct) ? "Direct" : "Indirect";
 
             dt.ExtendedProperties["UnmappedAccounts"]  = totals.UnmappedAccounts ?? string.Empty;

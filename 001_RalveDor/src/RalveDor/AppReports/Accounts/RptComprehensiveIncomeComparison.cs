@@ -130,10 +130,6 @@ namespace RalveDor.AppReports.Accounts
             BtnExport.Click += BtnExport_Click;
             BtnExportPdf.Click += BtnExportPdf_Click;
             ChkHideZeroRows.CheckedChanged += ChkHideZeroRows_CheckedChanged;
-            if (RdoReportType.Visible)
-            {
-                RdoReportType.SelectedIndexChanged += RdoReportType_SelectedIndexChanged;
-            }
 
             _isInitializing = false;
         }

@@ -574,7 +574,6 @@ namespace RalveDor.AppReports.Accounts
             finally
             {
                 if (overlay != null) SplashScreenManager.CloseOverlayForm(overlay);
-                overlay = null;
             }
         }
 

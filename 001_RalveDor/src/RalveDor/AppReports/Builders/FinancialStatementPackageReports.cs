@@ -267,15 +267,11 @@ namespace RalveDor.AppReports.Builders
                 var fyName = FiscalYearCache.Load().GetYearName(fiscalYearId);
                 var fyStart = comp.GetFiscalYearStartDate(fiscalYearId);
                 string comparativeLabel = "";
-                if (t.ExtendedProperties.Contains(Localization2.UiStrings.DGu()))
+                DateTime? compDate = global::App.DataValueReader.GetExtendedDate(t, Localization2.UiStrings.DGu());
+                if (compDate.HasValue)
                 {
-                    DateTime? compDate = null;
-                    try { compDate = Convert.ToDateTime(t.ExtendedProperties[Localization2.UiStrings.DGu()]).Date; } catch (InvalidCastException) { } catch (FormatException) { }
-                    if (compDate.HasValue)
-                    {
-                        var compYearName = ResolveFiscalYearEndName(compDate.Value);
-                        comparativeLabel = Ar.Text.yO + DaqiqFormats.FormatDate(compDate.Value) + (string.IsNullOrWhiteSpace(compYearName) ? "" : Ar.Text.momo + compYearName);
-                    }
+                    var compYearName = ResolveFiscalYearEndName(compDate.Value);
+                    comparativeLabel = Ar.Text.yO + DaqiqFormats.FormatDate(compDate.Value) + (string.IsNullOrWhiteSpace(compYearName) ? "" : Ar.Text.momo + compYearName);
                 }
                 scope = Ar.Text.aTk + DaqiqFormats.FormatDate(fyStart) + Ar.Text.من + DaqiqFormats.FormatDate(date) + Ar.Text.momo + fyName + comparativeLabel + Ar.Text.YY + ResolveCostCenterName(costCenterId);
             }

@@ -131,8 +131,8 @@ namespace RalveDor.AppReports.Builders
                 string movementDebit = FormatStatementAmount(sourceRow["MovementDebit"]);
                 string movementCredit = FormatStatementAmount(sourceRow["MovementCredit"]);
 
-                string openingDebit = FormatStatementAmount(sourceRow.Table.Columns.Contains("OpeningDebit") ? sourceRow["OpeningDebit"] : null);
-                string openingCredit = FormatStatementAmount(sourceRow.Table.Columns.Contains("OpeningCredit") ? sourceRow["OpeningCredit"] : null);
+                string openingDebit = FormatStatementAmount(sourceRow["OpeningDebit"]);
+                string openingCredit = FormatStatementAmount(sourceRow["OpeningCredit"]);
 
                 // Opening and period amounts decide here, as in the analytical report. An
                 // account with an opening balance but no movement is kept in this statement.
