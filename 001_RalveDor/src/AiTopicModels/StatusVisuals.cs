@@ -126,9 +126,14 @@ namespace AiTopicModels
             var stack = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
             var caption = new TextBlock { FontSize = 12, Foreground = RalveDor.AppForms.WpfNative.FormKit.MutedBrush(), TextAlignment = TextAlignment.Left };
             caption.Inlines.Add(new System.Windows.Documents.Run(label + " "));
-            // The caption goes through FormatDecimal, so it carries the same currency suffix as
-            // amounts.
-            caption.Inlines.Add(CreateAmountRun(pct, 12, FontWeights.Bold));
+            // The caption uses the same number format as amounts, followed by a percent sign
+            // instead of the currency suffix.
+            caption.Inlines.Add(new System.Windows.Documents.Run(pct.ToString("#,0.##", System.Globalization.CultureInfo.InvariantCulture) + "%")
+            {
+                FlowDirection = System.Windows.FlowDirection.LeftToRight,
+                FontSize = 12,
+                FontWeight = FontWeights.Bold
+            });
             stack.Children.Add(caption);
             var track = new Grid { Height = 8, Margin = new Thickness(0, 3, 0, 0) };
             track.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength((double)p, GridUnitType.Star) });
