@@ -550,7 +550,7 @@ namespace App
         private static string QuoteField(string value)
         {
             value = value ?? string.Empty;
-            return @"\" + value.Replace(@"\", @"\\") + @"\";
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>
