@@ -86,12 +86,12 @@ namespace App
             new KeyValuePair<string, string>("SHIFRE", "\u062A\u063A\u064A\u064A\u0631 \u0643\u0644\u0645\u0629 \u0627\u0644\u0645\u0631\u0648\u0631"),
             new KeyValuePair<string, string>("PASSWORD", "\u062A\u063A\u064A\u064A\u0631 \u0643\u0644\u0645\u0629 \u0627\u0644\u0645\u0631\u0648\u0631"),
             new KeyValuePair<string, string>("YETKI", "\u062D\u0630\u0641 \u0635\u0644\u0627\u062D\u064A\u0629 \u0637\u0631\u0641\u064A\u0629 \u0639\u0645\u0644\u064A\u0629"),
+            new KeyValuePair<string, string>("FAILED", "\u0645\u062D\u0627\u0648\u0644\u0629 \u062F\u062E\u0648\u0644 \u0641\u0627\u0634\u0644\u0629"),
+            new KeyValuePair<string, string>("BASARISIZ", "\u0645\u062D\u0627\u0648\u0644\u0629 \u062F\u062E\u0648\u0644 \u0641\u0627\u0634\u0644\u0629"),
             new KeyValuePair<string, string>("GIRIS", "\u062A\u0633\u062C\u064A\u0644 \u062F\u062E\u0648\u0644"),
             new KeyValuePair<string, string>("OTURUM", "\u062A\u0633\u062A\u062C\u064A\u0644 \u062E\u0631\u0648\u062C"),
             new KeyValuePair<string, string>("YAZILDI", "\u062A\u0633\u062C\u064A\u0644 \u062F\u062E\u0648\u0644"),
             new KeyValuePair<string, string>("KAPADI", "\u062A\u0633\u062A\u062C\u064A\u0644 \u062E\u0631\u0648\u062C"),
-            new KeyValuePair<string, string>("FAILED", "\u0645\u062D\u0627\u0648\u0644\u0629 \u062F\u062E\u0648\u0644 \u0641\u0627\u0634\u0644\u0629"),
-            new KeyValuePair<string, string>("BASARISIZ", "\u0645\u062D\u0627\u0648\u0644\u0629 \u062F\u062E\u0648\u0644 \u0641\u0627\u0634\u0644\u0629"),
             new KeyValuePair<string, string>("BASARILI", "\u062A\u0633\u062C\u064A\u0644 \u062F\u062E\u0648\u0644"),
             new KeyValuePair<string, string>("OLUSTURMA", "\u0625\u0646\u0634\u0627\u0621 \u0639\u0645\u0644\u064A\u0629"),
             new KeyValuePair<string, string>("GUNCELLEME", "\u062A\u0639\u062F\u064A\u0644 \u0639\u0645\u0644\u064A\u0629")
@@ -135,7 +135,7 @@ namespace App
         // Trailing labeled number inside free-text descriptions.
         private static readonly Regex[] DocumentNumberPatterns = new[]
         {
-            new Regex(@"(?:^|[^\p{L}])(?:Fatura|Ba\u015f\u0130\u015f\u0338 Belgei|Fatura Belge No|Bastaki[zm\u0131]? Belge(?: No|: No|No:)|(?<!Bas)Tabaki[zm\u0131]? Belge(?: No|: No|No:)|Belge Numaras|Belge No|Fecile No|Fi\u015f Numaras|Fi\u015f No|Invoice(?: No| Number)?)\s*[:\=\u00A0-\u2015][ \t]*([^,\u060C\n]+)", RegexOptions.CultureInvariant),
+            new Regex(@"(?:^|[^\p{L}])(?:Fatura|Ba\u015f\u0130\u015f\u0338 Belgei|Fatura Belge No|Bastaki[zm\u0131]? Belge(?: No|: No|No:)|(?<!Bas)Tabaki[zm\u0131]? Belge(?: No|: No|No:)|Belge Numaras|Belge No|Fecile No|Fi\u015f Numaras|Fi\u015f No|Invoice(?: No| Number)?)\s*[:\=\u00A0-\u2015-[\p{L}]][ \t]*([^,\u060C\n]+)", RegexOptions.CultureInvariant),
             new Regex(@"(?:^|[^\p{L}])(?:No|Referans|Ref)\s*[:\=][ \t]*([^,\u060C\n]+?)(?=\s*,|\s*$)", RegexOptions.CultureInvariant),
             new Regex(@"Price\s*#(\d+)(?:\s*[\-\u2013]\s*(?:GUID\s+)?([0-9a-f]{8}(?:-[0-9a-f]{4}){3}-[0-9a-f]{12}))?(?![0-9a-f])", RegexOptions.CultureInvariant)
         };
