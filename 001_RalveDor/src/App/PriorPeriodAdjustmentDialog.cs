@@ -91,9 +91,9 @@ namespace App
             Button cancel = FormKit.OutlineActionButton("إلغاء", 92d, false);
             cancel.Click += (s, e) => { DialogResult = false; Close(); };
             Button preview = FormKit.OutlineActionButton("معاينة الأثر", 130d, false);
-            preview.Margin = new Thickness(8, 0, 0, 0); preview.Click += (s, e) => CopyDisclosure();
+            preview.Margin = new Thickness(8, 0, 0, 0); preview.Click += (s, e) => BuildPreview();
             Button copy = FormKit.ActionButton("نسخ الإفصاح", Brushes.White, FormKit.TextBrush(), 96); copy.Margin = new Thickness(8, 0, 0, 0);
-            copy.Click += (s, e) => BuildPreview();
+            copy.Click += (s, e) => CopyDisclosure();
             Button save = FormKit.ActionButton("ترحيل التسوية", FormKit.SuccessBrush(), Brushes.White, 130); save.Margin = new Thickness(8, 0, 0, 0);
             save.Click += (s, e) => Save();
             bar.Children.Add(cancel); bar.Children.Add(preview); bar.Children.Add(copy); bar.Children.Add(save); root.Children.Add(bar);
