@@ -196,17 +196,29 @@ namespace App
             {
                 foreach (var column in grid.Columns)
                 {
-                    // Only a column whose SortMemberPath equals a bare field name in CostFields or
-                    // ProfitFields is hidden. A null path becomes empty and never matches, so that
-                    // column stays visible.
+                    // Only a column whose SortMemberPath equals a field name in CostFields or
+                    // ProfitFields, bare or wrapped in the binding prefix and suffix, is hidden.
+                    // A null path becomes empty and never matches, so that column stays visible.
                     var field = column.SortMemberPath ?? string.Empty;
-                    var hide = (!_showCost && Array.IndexOf(CostFields, field) >= 0)
-                        || (!_showProfit && Array.IndexOf(ProfitFields, field) >= 0);
+                    var hide = (!_showCost && MatchesField(field, CostFields))
+                        || (!_showProfit && MatchesField(field, ProfitFields));
                     // Visibility is set both ways, so running this again after the flags change
                     // shows columns that were hidden before.
                     column.Visibility = hide ? Visibility.Collapsed : Visibility.Visible;
                 }
             }
+        }
+
+        private static bool MatchesField(string path, string[] fields)
+        {
+            foreach (var f in fields)
+            {
+                if (path == f || path == UiStrings.BindingPrefix() + f + UiStrings.BindingSuffix())
+                {
+                    return true;
+                }
+            }
+            return false;
         }
 
         protected override ReportViewState LoadData(ReportQuery query, CancellationToken cancellationToken)
