@@ -186,7 +186,7 @@ namespace App
                 return false;
 
             var all = new DataTable();
-            master.GetData("SELECT * FROM " + QuoteIdentifier(table), null, all);
+            master.GetData("SELECT * FROM " + QuoteIdentifier(table) + StampFilter(table), null, all);
             if (!MirrorTable(slave, table, pk, all))
                 return false;
 
@@ -204,12 +204,12 @@ namespace App
         private static bool InsertNewRows(DatabaseAccess master, DatabaseAccess slave, string table, string[] pk)
         {
             var slaveRows = new DataTable();
-            slave.GetData("SELECT * FROM " + QuoteIdentifier(table), null, slaveRows);
+            slave.GetData("SELECT * FROM " + QuoteIdentifier(table) + StampFilter(table), null, slaveRows);
             if (slaveRows.Rows.Count == 0)
                 return false;
 
             var existing = new DataTable();
-            master.GetData("SELECT " + string.Join(",", pk.Select(QuoteIdentifier)) + " FROM " + QuoteIdentifier(table), null, existing);
+            master.GetData("SELECT " + string.Join(",", pk.Select(QuoteIdentifier)) + " FROM " + QuoteIdentifier(table) + StampFilter(table), null, existing);
             var existingKeys = new HashSet<string>(StringComparer.Ordinal);
             foreach (DataRow r in existing.Rows)
                 existingKeys.Add(RowKey(r, pk));
@@ -265,7 +265,7 @@ namespace App
                 return false;
 
             var all = new DataTable();
-            slave.GetData("SELECT * FROM " + QuoteIdentifier(table), null, all);
+            slave.GetData("SELECT * FROM " + QuoteIdentifier(table) + StampFilter(table), null, all);
             if (!MirrorTable(master, table, pk, all))
                 return false;
 
@@ -281,7 +281,7 @@ namespace App
         {
             if (sourceRows.Rows.Count == 0)
             {
-                var cnt = Convert.ToInt64(masterDb.ExecuteScalar("SELECT COUNT(*) FROM " + QuoteIdentifier(table), null) ?? 0L);
+                var cnt = Convert.ToInt64(masterDb.ExecuteScalar("SELECT COUNT(*) FROM " + QuoteIdentifier(table) + StampFilter(table), null) ?? 0L);
                 if (cnt > 0)
                 {
                     // An empty source must not wipe these tables. The refusal is logged once, and
@@ -302,7 +302,7 @@ namespace App
                             c.ExecuteNonQuery();
                         try
                         {
-                            using (var c = new MySqlCommand("DELETE FROM " + QuoteIdentifier(table), conn, tx))
+                            using (var c = new MySqlCommand("DELETE FROM " + QuoteIdentifier(table) + StampFilter(table), conn, tx))
                                 c.ExecuteNonQuery();
                         }
                         finally
@@ -341,7 +341,7 @@ namespace App
 
             masterDb.InTransaction((conn, tx) =>
             {
-                var sel = "SELECT " + string.Join(",", pk.Select(QuoteIdentifier)) + " FROM " + QuoteIdentifier(table);
+                var sel = "SELECT " + string.Join(",", pk.Select(QuoteIdentifier)) + " FROM " + QuoteIdentifier(table) + StampFilter(table);
                 var ex = new DataTable();
                 using (var c = new MySqlCommand(sel, conn, tx))
                 using (var adapter = new MySqlDataAdapter(c))
@@ -412,19 +412,19 @@ namespace App
         }
 
         /// <summary>
-        /// Fingerprint is "rowcount:crc32", for example "12:3735928559". The count keeps tables
-        /// with equal CRCs but different sizes apart.
+        /// Fingerprint is "rowcount:sum of row CRC32s", for example "12:3735928559". The count keeps
+        /// tables with equal sums but different sizes apart.
         /// </summary>
         private static string ComputeFingerprint(DatabaseAccess d, string table)
         {
             // Columns are sorted by name, so column order in the table does not change the
             // fingerprint.
             var ordered = DaqiqSchemaProbeCache.GetTableColumns(d, table).OrderBy(x => x, StringComparer.OrdinalIgnoreCase).ToList();
-            var selected = string.Join(",", ordered.Select(QuoteIdentifier));
+            var selected = string.Join(",", ordered.Select(c => "IFNULL(" + QuoteIdentifier(c) + ",'∅')"));
             var dt = new DataTable();
-            // CONCAT yields NULL when any column is NULL, and such a row contributes '∅'. An empty
-            // table gives a count of 0 and the CRC of '∅', not the bare "∅".
-            d.GetData("SELECT COUNT(*) AS c, CRC32(IFNULL(GROUP_CONCAT(IFNULL(CONCAT(" + selected + "),'∅') ORDER BY 1 SEPARATOR '≠'), '∅')) AS h FROM " + QuoteIdentifier(table), null, dt);
+            // Each NULL column is read as '∅', so CONCAT never yields NULL. Row CRCs are summed, so
+            // an empty table gives a count of 0 and a sum of 0, not the bare "∅".
+            d.GetData("SELECT COUNT(*) AS c, IFNULL(SUM(CRC32(CONCAT(" + selected + "))), 0) AS h FROM " + QuoteIdentifier(table) + StampFilter(table), null, dt);
             if (dt.Rows.Count == 0)
                 return "∅";
             return Convert.ToInt64(dt.Rows[0]["c"]).ToString(CultureInfo.InvariantCulture) + ":" + Convert.ToUInt64(dt.Rows[0]["h"]).ToString(CultureInfo.InvariantCulture);
@@ -459,6 +459,7 @@ namespace App
 
         private static string RowKey(DataRow r, string[] pk) => string.Join("\u001F", pk.Select(p => Convert.ToString(r[p], CultureInfo.InvariantCulture)));
         private static string QuoteIdentifier(string s) => "`" + s.Replace("`", "``") + "`";
+        private static string StampFilter(string table) => string.Equals(table, "settings", StringComparison.OrdinalIgnoreCase) ? " WHERE `id` NOT IN ('" + MasterStampStation + "','" + AppliedStampStation + "')" : "";
 
         /// <summary>
         /// A failure syncing any of these tables makes SyncTables return false.
