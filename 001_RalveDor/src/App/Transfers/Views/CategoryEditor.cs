@@ -460,15 +460,15 @@ namespace App.Transfers.Views
                 return;
             switch (e.Key)
             {
-                // These shortcuts raise the events without checking button state. Keys not listed
-                // here are left unhandled.
+                // Save and new raise their events only while their buttons are enabled. Keys not
+                // listed here are left unhandled.
                 case System.Windows.Input.Key.F3:
                     e.Handled = true;
-                    SaveRequested?.Invoke();
+                    if (_save.IsEnabled) SaveRequested?.Invoke();
                     break;
                 case System.Windows.Input.Key.F2:
                     e.Handled = true;
-                    NewRequested?.Invoke();
+                    if (_new.IsEnabled) NewRequested?.Invoke();
                     break;
                 case System.Windows.Input.Key.F5:
                     e.Handled = true;
