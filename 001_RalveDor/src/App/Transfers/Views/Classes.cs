@@ -138,11 +138,11 @@ namespace App.Transfers.Views
                 all.Add(new ReportColumn { Header = UiStrings.ItemCodeHeader(), Weight = 0.11F, Expression = UiStrings.TotalCostExpression(), Alignment = TextAlignment.MiddleRight, IsCost = true, Numeric = true });
             }
 
-            // The cost-free column set sums to 1.00. When cost columns are hidden, the remaining
-            // weights are scaled so they add back up to the full set's sum. Example: 0.78 visible
+            // The cost-free column set sums to 1.00. The visible weights are scaled so they add
+            // up to 1.00 of the usable width. Example: 0.78 visible
             // gives a ratio of 1.00 / 0.78 ≈ 1.282, so the item column goes from 0.30 to about
             // 0.385.
-            float sum = all.Sum(x => x.Weight);
+            float sum = 1f;
             var visible = all.Where(x => showCost || !x.IsCost).ToList();
             float selectedSum = visible.Sum(x => x.Weight);
             // The positive check prevents dividing by zero if every column were a cost column. The
