@@ -28,6 +28,7 @@ namespace App.Transfers.Views
             // parsing.
             if (!Regex.IsMatch(expression, UiStrings.ExpressionAllowedPattern()))
             {
+                errorMessage = UiStrings.ExpressionInvalidMessage();
                 return false;
             }
             try
