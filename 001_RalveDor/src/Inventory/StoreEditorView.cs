@@ -73,7 +73,9 @@ namespace Inventory
             BtnDelete.IsEnabled = PR.CanDelete;
         }
 
-        public override void NewRecord()
+        // PageBase and FrmStore call these as on the units page: RefreshData saves, DeleteRecord
+        // reloads, SaveRecord starts a new store and NewRecord deletes.
+        public override void SaveRecord()
         {
             _isNew = true;
             _store.StoreID = 0;
@@ -82,7 +84,7 @@ namespace Inventory
             _txtName.Focus();
         }
 
-        public override void SaveRecord()
+        public override void RefreshData()
         {
             if (_isNew ? !PR.CanAdd : !PR.CanEdit) return;
             if (string.IsNullOrWhiteSpace(_txtName.Text))
@@ -101,21 +103,21 @@ namespace Inventory
                 return;
             }
             if (_isNew) _store.Insert(); else _store.Update();
-            RefreshData();
-            NewRecord();
+            DeleteRecord();
+            SaveRecord();
         }
 
-        public override void DeleteRecord()
+        public override void NewRecord()
         {
             if (!PR.CanDelete || _isNew || _store.StoreID <= 0) return;
             if (_store.Delete())
             {
-                RefreshData();
-                NewRecord();
+                DeleteRecord();
+                SaveRecord();
             }
         }
 
-        public override void RefreshData()
+        public override void DeleteRecord()
         {
             _store.Data_Get();
             _table = _store.Dt_Get ?? new DataTable();
