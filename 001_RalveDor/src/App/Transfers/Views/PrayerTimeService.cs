@@ -735,7 +735,7 @@ namespace App.Transfers.Views
             Dictionary<string, object> payload = ParseJsonObject(json);
             // Only the first result is used. A missing, empty or non-object first entry counts as
             // no match, not as an error.
-            ArrayList results = payload != null && payload.ContainsKey(UiStrings.ResultsKey()) ? payload[UiStrings.ResultsKey()] as ArrayList : null;
+            IList results = payload != null && payload.ContainsKey(UiStrings.ResultsKey()) ? payload[UiStrings.ResultsKey()] as IList : null;
             if (results == null || results.Count == 0)
             {
                 return false;
@@ -1092,7 +1092,7 @@ namespace App.Transfers.Views
                 }
 
                 Dictionary<string, object> main = root.ContainsKey(UiStrings.MainKey()) ? root[UiStrings.MainKey()] as Dictionary<string, object> : null;
-                ArrayList weatherArray = root.ContainsKey(UiStrings.WeatherKey()) ? root[UiStrings.WeatherKey()] as ArrayList : null;
+                IList weatherArray = root.ContainsKey(UiStrings.WeatherKey()) ? root[UiStrings.WeatherKey()] as IList : null;
                 Dictionary<string, object> weatherDetails = weatherArray != null && weatherArray.Count > 0 ? weatherArray[0] as Dictionary<string, object> : null;
                 if (main == null || weatherDetails == null)
                 {
@@ -1413,7 +1413,7 @@ namespace App.Transfers.Views
         }
 
         /// <summary>
-        /// Returns null when the top-level value is not an ArrayList.
+        /// Returns null when the top-level value is not an array.
         /// </summary>
         private ArrayList ParseJsonArray(string json)
         {
@@ -1423,7 +1423,8 @@ namespace App.Transfers.Views
                 throw new InvalidOperationException(UiStrings.InvalidJsonMessage());
             }
 
-            return _json.DeserializeObject(cleaned) as ArrayList;
+            object parsed = _json.DeserializeObject(cleaned);
+            return parsed is object[] ? new ArrayList((object[])parsed) : parsed as ArrayList;
         }
 
         /// <summary>
