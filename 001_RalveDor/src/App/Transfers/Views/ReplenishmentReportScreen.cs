@@ -737,8 +737,8 @@ namespace App.Transfers.Views
                 columns.Add(Column("ExpectedArrivalUtc", "وصول متوقع", NumberType(), 1.0f, HorzAlignment.Far));
                 columns.Add(Column("ExpectedStockOnArrival", "مخزون متوقع عند الوصول", IntegerType(), 0.7f, HorzAlignment.Center));
                 columns.Add(Column("NetNeed", "الاحتياج بعد المخزون", NumberType(), 0.95f, HorzAlignment.Far));
-                columns.Add(Column("FinalQty", "الكمية النهائية", DateType(), 1.0f, HorzAlignment.Center));
-                columns.Add(Column("UnitPrice", "سعر الكرتون القاعدي", DateType(), 1.0f, HorzAlignment.Center));
+                columns.Add(Column("FinalQty", "الكمية النهائية", NumberType(), 1.0f, HorzAlignment.Center));
+                columns.Add(Column("UnitPrice", "سعر الكرتون القاعدي", NumberType(), 1.0f, HorzAlignment.Center));
                 columns.Add(Column("LineTotal", "إجمالي البند", NumberType(), 1.05f, HorzAlignment.Far));
                 columns.Add(Column("IsUrgent", "حرج", TextType(), 0.6f, HorzAlignment.Center));
                 columns.Add(Column("ShippingTypeName", "نوع الشحن", TextType(), 0.65f, HorzAlignment.Center));
@@ -753,7 +753,7 @@ namespace App.Transfers.Views
                 columns.Add(Column("SuggestedQty", "الكمية المقترحة", NumberType(), 1.1f, HorzAlignment.Far));
                 columns.Add(Column(UiStrings.GQL(), UiStrings.GQl(), NumberType(), 1.2f, HorzAlignment.Far));
                 columns.Add(Column(UiStrings.GQM(), UiStrings.GoK(), IntegerType(), 1f, HorzAlignment.Center));
-                columns.Add(Column("UnitPrice", "سعر الكرتون القاعدي", DateType(), 1.1f, HorzAlignment.Center));
+                columns.Add(Column("UnitPrice", "سعر الكرتون القاعدي", NumberType(), 1.1f, HorzAlignment.Center));
                 columns.Add(Column("DelayMinutes", "تأخر (دقيقة)", IntegerType(), 1f, HorzAlignment.Center));
             }
             else if (kind == ReportClassification)
