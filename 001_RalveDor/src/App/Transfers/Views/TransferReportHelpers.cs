@@ -135,7 +135,7 @@ namespace App.Transfers.Views
                 item.StatusText       = StatusLabel(item.Status);
                 // Checks the raw value, because SafeBool alone would turn a missing value into
                 // false and pick a fiscal label.
-                item.FiscalStatusText = GetValue(dr, DaqiqTexts.DaqiqSqlNames.IsFiscalYearClosed) == null ? DaqiqTexts.Text_NotKnown : (item.IsFiscalYearClosed ? DaqiqTexts.Text_FiscalYearOpened : DaqiqTexts.Text_FiscalYearClosing);
+                item.FiscalStatusText = GetValue(dr, DaqiqTexts.DaqiqSqlNames.IsFiscalYearClosed) == null ? DaqiqTexts.Text_NotKnown : (item.IsFiscalYearClosed ? DaqiqTexts.Text_FiscalYearClosing : DaqiqTexts.Text_FiscalYearOpened);
                 // "\r\n" is replaced first so each line break becomes one space, not two.
                 item.NotesOneLine     = (item.Notes ?? string.Empty).Replace("\r\n", " ").Replace('\n', ' ').Replace('\r', ' ');
                 // Uses the full Notes rather than NotesOneLine. The text is normalised so that
@@ -258,7 +258,7 @@ namespace App.Transfers.Views
                 header.TransferNo            = SafeString(GetValue(drH, DaqiqTexts.DaqiqSqlNames.StoreTransferNo));
                 DateTime? td                 = SafeDate(GetValue(drH, DaqiqTexts.DaqiqSqlNames.StoreTransferDate));
                 header.TransferDateText      = td.HasValue ? td.Value.ToString("yyyy-MM-dd HH:mm", DaqiqFormats.Culture) : string.Empty;
-                header.StatusName            = TransferTypeLabel(SafeInt(GetValue(drH, DaqiqTexts.DaqiqSqlNames.StoreTransferStatus)));
+                header.StatusName            = StatusLabel(SafeInt(GetValue(drH, DaqiqTexts.DaqiqSqlNames.StoreTransferStatus)));
                 header.SourceStoreName       = SafeString(GetValue(drH, DaqiqTexts.DaqiqSqlNames.SourceStoreName));
                 header.DestStoreName         = SafeString(GetValue(drH, DaqiqTexts.DaqiqSqlNames.DestStoreName));
                 header.CreatedByName         = SafeString(GetValue(drH, DaqiqTexts.DaqiqSqlNames.InsRef));
@@ -276,18 +276,6 @@ namespace App.Transfers.Views
             // Both ids are passed so the transfer and its movement-linked entries are removed
             // together.
             new RalveDor.StoreTransfer().DeleteTransferWithGL(transferId, movementRef);
-        }
-
-        internal static string TransferTypeLabel(int s)
-        {
-            switch (s)
-            {
-                case 0:  return DaqiqTexts.Text_TransferTypeOut;
-                case 1:  return DaqiqTexts.Text_TransferTypeIn;
-                case 2:  return DaqiqTexts.Text_TransferTypeDamaged;
-                // Codes outside 0 to 2 show Text_NotKnown.
-                default: return DaqiqTexts.Text_NotKnown;
-            }
         }
 
         internal static string StatusLabel(int s)
