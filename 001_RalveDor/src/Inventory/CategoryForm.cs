@@ -150,7 +150,7 @@ namespace Inventory
                 _table = dt ?? new DataTable();
                 Bind();
                 StatusText.Text = Localization2.UiStrings.GMy() + _table.Rows.Count.ToString(CultureInfo.InvariantCulture);
-                _isNew = true;
+                if (_cat.CategoryID == 0) _isNew = true;
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex)) { ShowError(ex); }
             catch (Exception ex)
@@ -281,8 +281,10 @@ namespace Inventory
                     usage = Convert.ToInt32(_cat.xClsDb.ExecuteScalar(sql, getParams));
                     if (usage > 0) return;
                     // The ID is assigned only after the usage check passes.
+                    int previousId = _cat.CategoryID;
                     _cat.CategoryID = id;
-                    deleted = _cat.Delete();
+                    try { deleted = _cat.Delete(); }
+                    finally { _cat.CategoryID = previousId; }
                     if (deleted) dt = LoadList();
                 });
                 if (usage > 0)
