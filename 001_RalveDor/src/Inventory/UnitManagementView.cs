@@ -261,8 +261,8 @@ namespace Inventory
                 _table = _unit.Dt_Get ?? new DataTable();
                 BindGrid();
                 StatusText.Text = "Status_Units" + _table.Rows.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                // Once the list has loaded, the next save inserts.
-                _isNew = true;
+                // A unit opened for editing stays in edit mode; otherwise the next save inserts.
+                if (_unit.UnitID == 0) _isNew = true;
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex))
             {
@@ -309,6 +309,7 @@ namespace Inventory
             {
                 SetBusy(true, "Btn_Delete");
                 var deleted = false;
+                var previousId = _unit.UnitID;
                 await Task.Run(() =>
                 {
                     if (!_unit.xClsDb.CheckConn())
@@ -316,7 +317,14 @@ namespace Inventory
                         throw PageBase.CreateUserError("Error_DbConnection");
                     }
                     _unit.UnitID = id;
-                    deleted = _unit.Delete();
+                    try
+                    {
+                        deleted = _unit.Delete();
+                    }
+                    finally
+                    {
+                        _unit.UnitID = previousId;
+                    }
                     if (deleted)
                     {
                         _unit.Data_Get();
@@ -396,7 +404,8 @@ namespace Inventory
                 _table,
                 string.IsNullOrWhiteSpace(search)
                     ? string.Empty
-                    : "DEL LIKE '%" + search + "%'");
+                    : "Convert(DEL, 'System.String') LIKE '%" + search + "%' OR ["
+                        + Localization2.UiStrings.ItemNameField() + "] LIKE '%" + search + "%'");
         }
 
         private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
