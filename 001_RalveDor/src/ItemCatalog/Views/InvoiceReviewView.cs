@@ -1402,6 +1402,7 @@ namespace ItemCatalog.Views
                                 CenterId = _vm.CenterId,
                                 InvoiceCode = _vm.InvoiceCode,
                                 ReceiptNo = _vm.ReceiptNo,
+                                CustomerName = _vm.CustomerName,
                                 SortField = _vm.SortField,
                                 SortDescending = _vm.SortDescending,
                                 PageIndex = pageIndex,
