@@ -838,7 +838,7 @@ namespace ItemEditor
             };
             checkedTrigger.Setters.Add(new Setter(Border.BackgroundProperty, FormKit.PrimaryBrush(), UiStrings.HeW()));
             checkedTrigger.Setters.Add(new Setter(Border.BorderBrushProperty, FormKit.PrimaryBrush(), UiStrings.HeW()));
-            checkedTrigger.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White));
+            checkedTrigger.Setters.Add(new Setter(Control.ForegroundProperty, Brushes.White, UiStrings.HeW()));
             template.Triggers.Add(checkedTrigger);
             MultiTrigger hoverTrigger = new MultiTrigger();
             hoverTrigger.Conditions.Add(new Condition(UIElement.IsMouseOverProperty, true));
