@@ -526,15 +526,16 @@ internal sealed partial class ItemEditorControl : UserControl
     }
 
     /// <summary>
-    /// Runs on the dispatcher after QuickAddCategory. An existing case-insensitive match is reused.
+    /// Runs on the dispatcher after QuickAddCategory with the typed name; without a name it uses the
+    /// fixed category name. An existing case-insensitive match is reused.
     /// A new row is selected only when the insert returns an id above zero. Any exception leaves
     /// the current selection as it was.
     /// </summary>
-    private void OnAddCategoryClicked()
+    private void OnAddCategoryClicked(string name = null)
     {
         try
         {
-            var targetName = UiStrings.FlN();
+            var targetName = name ?? UiStrings.FlN();
             var existing = _categories?.FirstOrDefault(c => string.Equals(c.Name, targetName, StringComparison.OrdinalIgnoreCase));
             if (existing != null)
             {
@@ -592,12 +593,12 @@ internal sealed partial class ItemEditorControl : UserControl
             return;
         }
 
-        // The flag is set before the add is queued, so a key press and a focus loss arriving
-        // together queue only one add. At Background priority the add runs after the key or focus
-        // event that triggered it has finished.
+        // The flag is set before the add is queued and cleared once it has run, so a key press and
+        // a focus loss arriving together queue only one add. At Background priority the add runs
+        // after the key or focus event that triggered it has finished.
         _catQuickAddBusy = true;
         _cmbCategory.IsDropDownOpen = false;
-        Dispatcher.BeginInvoke(new Action(OnAddCategoryClicked), System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(new Action(() => { OnAddCategoryClicked(normalized); _catQuickAddBusy = false; }), System.Windows.Threading.DispatcherPriority.Background);
     }
 }
 }
