@@ -29,7 +29,7 @@ namespace ProjectReports
         /// the same under any UI culture.
         /// </summary>
         private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        private static readonly Regex Digits = new Regex(@"^\d+$");
+        private static readonly Regex Digits = new Regex(@"^[0-9\u0660-\u0669\u06F0-\u06F9]+$");
 
         /// <summary>
         /// These keys name entries in the query choices and in the saved filter state. Renaming one
@@ -714,8 +714,9 @@ namespace ProjectReports
         private int GetMinDays()
         {
             int value;
-            // Empty, unreadable, zero or negative text yields the default of 60, not a clamped 1.
-            if (_minDays == null || !Int32.TryParse(_minDays.Text, NumberStyles.Integer, Inv, out value) || value <= 0)
+            // Arabic-Indic digits are read as ASCII ones. Empty, unreadable, zero or negative text
+            // yields the default of 60, not a clamped 1.
+            if (_minDays == null || !Int32.TryParse(DaqiqFormats.NormalizeDigits(_minDays.Text), NumberStyles.Integer, Inv, out value) || value <= 0)
             {
                 return DefaultMinDays;
             }
