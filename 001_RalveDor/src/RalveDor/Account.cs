@@ -117,7 +117,8 @@ namespace RalveDor
 
         /// <summary>
         /// Partner-account lookups must enforce the same cost-center barrier as documents and CoA.
-        /// Shared/global accounts remain visible.
+        /// Shared/global accounts remain visible, except that on an accounting-office database the
+        /// phone guard below hides some of them.
         /// </summary>
         public static string BuildPartnerPartyIsolationClause(DatabaseAccess db, string alias)
         {
@@ -153,15 +154,15 @@ namespace RalveDor
                                  "OR " + prefix + "DefaultCostCenterID IN (" + centerList + "))";
             if (!IsAccountingOfficeDatabase(db)) return primaryBarrier;
 
-            // On an accounting-office database a second arm is OR-ed onto the primary barrier. AND
-            // binds tighter than OR, so that arm reads: the account is shared (center NULL or <=
-            // 0) AND it has no active UASAccountingOffice flag whose related account carries an
+            // On an accounting-office database a second condition is AND-ed onto the primary
+            // barrier: the account is not shared (center NULL or <= 0) OR it has no active
+            // UASAccountingOffice flag whose related account carries an
             // active UASPhone flag. The exception is when this account also has an active UASPhone
             // flag pointing at a phone account whose own active UASPhone flag center is shared or
             // inside centerList. The same centerList drives both arms.
             return "(" + primaryBarrier +
-                   " OR (" + prefix + "DefaultCostCenterID IS NULL OR " + prefix + "DefaultCostCenterID <= 0) " +
-                   "AND NOT EXISTS ( " +
+                   " AND (NOT (" + prefix + "DefaultCostCenterID IS NULL OR " + prefix + "DefaultCostCenterID <= 0) " +
+                   "OR NOT EXISTS ( " +
                    "     SELECT 1 FROM tblcategories_related_parties_flags rpf_iso " +
                    "     WHERE rpf_iso.AccountID = " + prefix + "AccountID " +
                    "       AND rpf_iso.IsActive = 1 " +
@@ -185,7 +186,7 @@ namespace RalveDor
                    "                  OR rpf_visible_phone.CostCenterID <= 0 " +
                    "                  OR rpf_visible_phone.CostCenterID IN (" + centerList + ")) " +
                    "       ) " +
-                   "))";
+                   ")))";
         }
 
         /// <summary>
@@ -1566,14 +1567,14 @@ namespace RalveDor
             xSqlStr =
                 @" INSERT INTO tblaccounts ( " + (hasFamilyColumn ? "ChartFamily," : string.Empty) + (hasAccountCC ? "DefaultCostCenterID," : string.Empty) + @"
                     AccountCode,AccLevel,AccountName,ParentAccountID,AccountType,AccountCatID,
-                    IsMainAccount, Notes,
-                    Email,Phone,Address,CreditLimit,CurrencyPolicy,DefaultCurrencyID,
+                    IsMainAccount,DefaultPriceTier, Notes,
+                    Email,Phone,Address,CreditLimit,DMType,CurrencyPolicy,DefaultCurrencyID,
                     IsMonetary,AllowRevaluation)
                   VALUES
                    (" + (hasFamilyColumn ? "@ChartFamily," : string.Empty) + (hasAccountCC ? "@DefaultCostCenterID," : string.Empty) + @"
                     @AccountCode,@AccLevel,@AccountName,@ParentAccountID,@AccountType,@AccountCatID,
-                    @IsMainAccount,@Notes,
-                    @Email,@Phone,@Address,@CreditLimit,@CurrencyPolicy,@DefaultCurrencyID,
+                    @IsMainAccount,@DefaultPriceTier,@Notes,
+                    @Email,@Phone,@Address,@CreditLimit,@DMType,@CurrencyPolicy,@DefaultCurrencyID,
                     @IsMonetary,@AllowRevaluation);";
 
             xClsDb.InConnection(() =>
@@ -1665,9 +1666,9 @@ namespace RalveDor
             // family.
             bool parentNeedsUpdate = HasAccountFamilyColumn() && ParentAccountID.HasValue && ParentAccountID.Value > 0 &&
                 !RalveDor.AppClasses.Accounts.Chart.UasChart2026Catalog.Contains((AccountCode ?? string.Empty).Trim());
-            if (!IsMainAccount && AccountID > 0)
+            if (IsMainAccount && AccountID > 0)
             {
-                var usageExists = xClsDb.ExecuteScalar("SELECT COUNT(1) FROM tblaccountentriesd WHERE AccountID = @Id",
+                var usageExists = xClsDb.ExecuteScalar("SELECT COUNT(1) FROM tblaccountentriesd WHERE AccountID = @Id AND EXISTS (SELECT 1 FROM tblaccounts WHERE AccountID = @Id AND IsMainAccount = 0)",
                     new MySqlParameter("@Id", MySqlDbType.Int32) { Value = AccountID });
                 if (usageExists != null && usageExists != DBNull.Value && Convert.ToInt32(usageExists) > 0)
                     throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("هذا الحساب لديه قيود، لا يسمح بتحويله إلى حساب رئيسي."));
