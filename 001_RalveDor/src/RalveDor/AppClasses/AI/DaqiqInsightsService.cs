@@ -251,7 +251,7 @@ namespace RalveDor.AppClasses.AI
             p.CostOfSales = RequireIncomeValue(incomeData, DaqiqInvoiceKinds.ReportCostOfSalesFormulaName, ReportColumns.Current, DaqiqInsightsService.IncomeStatementName);
             p.GrossProfit = RequireIncomeValue(incomeData, DaqiqInvoiceKinds.ReportGrossProfitFormulaName, ReportColumns.Current, DaqiqInsightsService.IncomeStatementName);
             p.OperatingExpenses = RequireIncomeValue(incomeData, DaqiqInvoiceKinds.ReportOperatingExpensesFormulaName, ReportColumns.Current, DaqiqInsightsService.IncomeStatementName);
-            p.OperatingProfit = p.GrossProfit;
+            p.OperatingProfit = Round(p.GrossProfit - p.OperatingExpenses);
             p.OtherExpenses = RequireIncomeValue(incomeData, DaqiqInvoiceKinds.ReportOtherExpensesFormulaName, ReportColumns.Current, DaqiqInsightsService.IncomeStatementName);
             p.ProfitBeforeTax = RequireIncomeValue(incomeData, DaqiqInvoiceKinds.ReportProfitBeforeTaxFormulaName, ReportColumns.Current, DaqiqInsightsService.IncomeStatementName);
             p.IncomeTax = RequireIncomeValue(incomeData, DaqiqInvoiceKinds.ReportIncomeTaxFormulaName, ReportColumns.Current, DaqiqInsightsService.IncomeStatementName);
