@@ -159,7 +159,7 @@ namespace RalveDor.AppClasses.Accounts
                     {
                         code = Convert.ToString(reader[0], CultureInfo.InvariantCulture);
                         name = Convert.ToString(reader[1], CultureInfo.InvariantCulture);
-                        isHeader = Convert.ToInt32(reader[2], CultureInfo.InvariantCulture) == 1;
+                        isHeader = reader[2] != DBNull.Value && Convert.ToInt32(reader[2], CultureInfo.InvariantCulture) == 1;
                     }
                 }
             }
