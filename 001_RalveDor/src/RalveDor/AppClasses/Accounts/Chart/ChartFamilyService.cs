@@ -698,7 +698,7 @@ namespace RalveDor.AppClasses.Accounts.Chart
                     return;
                 using (var db = new DatabaseAccess())
                 {
-                    var rows = db.GetData("SELECT MIN(COALESCE(NULLIF(a.UasFamily, ''), NULLIF(p.UasFamily, ''), NULLIF(g.UasFamily, ''))) FROM accounts a LEFT JOIN accounts p ON p.AccountID = a.ParentAccountID LEFT JOIN accounts g ON g.AccountID = p.ParentAccountID WHERE a.AccountID IN (" + string.Join(",", ids.Select(id => id.ToString(CultureInfo.InvariantCulture))) + ")", null);
+                    var rows = db.GetData("SELECT DISTINCT COALESCE(NULLIF(a.UasFamily, ''), NULLIF(p.UasFamily, ''), NULLIF(g.UasFamily, '')) FROM accounts a LEFT JOIN accounts p ON p.AccountID = a.ParentAccountID LEFT JOIN accounts g ON g.AccountID = p.ParentAccountID WHERE a.AccountID IN (" + string.Join(",", ids.Select(id => id.ToString(CultureInfo.InvariantCulture))) + ")", null);
                     foreach (System.Data.DataRow row in rows.Rows)
                     {
                         var fam = Normalize(Convert.ToString(row[0], CultureInfo.InvariantCulture));
