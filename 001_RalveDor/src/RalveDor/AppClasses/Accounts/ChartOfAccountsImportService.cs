@@ -304,9 +304,18 @@ namespace RalveDor.AppClasses.Accounts
         private static List<ImportRow> ReadCsv(string path)
         {
             // التعامل مع تشفير CSV العربي
-            string[] lines = File.ReadAllLines(path, Encoding.UTF8);
-            // The file is re-read as code page 1256 only when the UTF-8 read gives at most one
-            // line.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            string[] lines;
+            try
+            {
+                lines = File.ReadAllLines(path, new UTF8Encoding(false, true));
+            }
+            catch (DecoderFallbackException)
+            {
+                lines = File.ReadAllLines(path, Encoding.GetEncoding(1256)); // ANSI العربي
+            }
+            // The file is re-read as code page 1256 when it is not valid UTF-8, or when the UTF-8
+            // read gives at most one line.
             if (lines.Length <= 1)
                 lines = File.ReadAllLines(path, Encoding.GetEncoding(1256)); // ANSI العربي
 
@@ -479,8 +488,16 @@ namespace RalveDor.AppClasses.Accounts
         {
             if (string.IsNullOrWhiteSpace(raw)) return AccountTypeCatalog.Asset;
             string t = raw.Trim().ToLowerInvariant();
-            // The first keyword that matches wins. Any value that matches none of them, including
-            // a bare digit, maps to Asset.
+            switch (t)
+            {
+                case "1": return AccountTypeCatalog.Asset;
+                case "2": return AccountTypeCatalog.Liability;
+                case "3": return AccountTypeCatalog.Equity;
+                case "4": return AccountTypeCatalog.Revenue;
+                case "5": return AccountTypeCatalog.Expense;
+            }
+            // The first keyword that matches wins. Any value that matches none of them maps to
+            // Asset.
             if (t.Contains("أصول") || t.Contains("asset") || t.Contains("أصل")) return AccountTypeCatalog.Asset;
             if (t.Contains("خصوم") || t.Contains("liab") || t.Contains("خصم")) return AccountTypeCatalog.Liability;
             if (t.Contains("ملكية") || t.Contains("equity") || t.Contains("رأس")) return AccountTypeCatalog.Equity;
@@ -509,7 +526,7 @@ namespace RalveDor.AppClasses.Accounts
             var existingByCode = new Dictionary<string, ExistingAccount>(StringComparer.OrdinalIgnoreCase);
             var existingById = new Dictionary<int, ExistingAccount>();
 
-            var accData = db.GetData("SELECT AccountID, AccountCode, AccountName, ParentAccountID, DMType, AccountType, AccountCatID, AccLevel, UasFamily, IsMain, IsSystem FROM qut_Acc", null);
+            var accData = db.GetData("SELECT AccountID, AccountCode, AccName AS AccountName, ParentAccountID, DMType, AccountType, AccountCatID, AccLevel, UasFamily, IsMain, IsSystem FROM qut_Acc", null);
             foreach (DataRow r in accData.Rows)
             {
                 var snap = new ExistingAccount
@@ -1021,6 +1038,7 @@ VALUES
                 {
                     // 1) جلب أرقام الحسابات والآباء للدفعة من الشجرة الفعلية
                     var itemsWithParent = new List<Tuple<int, string, int?>>(); // id, code, parentId
+                    bool anyMain = false;
                     
                     using (var cmd = new MySqlCommand("SELECT AccountID, AccountCode, ParentAccountID, IsMain FROM qut_Acc WHERE Note LIKE @m", conn, tran))
                     {
@@ -1029,10 +1047,10 @@ VALUES
                         {
                             while (dr.Read())
                             {
-                                // If any account of the batch is flagged main, the whole rollback
-                                // aborts before anything is deleted.
+                                // If any account of the batch is flagged main, it is checked below
+                                // for children outside the batch before anything is deleted.
                                 if (Convert.ToInt32(dr[3]) != 0) // لا يمكن الحذف إذا صار رئيسي
-                                    throw new InvalidOperationException($"لا يمكن التراجع عن الدفعة {cleanBatch} لأن الحساب {Convert.ToString(dr[1])} بدأ يحمل حسابات فرعية منفصلة.");
+                                    anyMain = true;
 
                                 itemsWithParent.Add(Tuple.Create(Convert.ToInt32(dr[0]), Convert.ToString(dr[1]), dr[2] == DBNull.Value ? (int?)null : Convert.ToInt32(dr[2])));
                             }
@@ -1046,6 +1064,17 @@ VALUES
 
                     var ids = itemsWithParent.Select(t => t.Item1).ToList();
                     string idsCsv = string.Join(",", ids);
+
+                    if (anyMain)
+                    {
+                        using (var cmd = new MySqlCommand("SELECT p.AccountCode FROM qut_Acc c JOIN qut_Acc p ON p.AccountID = c.ParentAccountID WHERE c.ParentAccountID IN (" + idsCsv + ") AND (c.Note IS NULL OR c.Note NOT LIKE @m) LIMIT 1", conn, tran))
+                        {
+                            cmd.Parameters.AddWithValue("@m", "%" + marker + "%");
+                            var foreignParent = cmd.ExecuteScalar();
+                            if (foreignParent != null && foreignParent != DBNull.Value)
+                                throw new InvalidOperationException($"لا يمكن التراجع عن الدفعة {cleanBatch} لأن الحساب {Convert.ToString(foreignParent)} بدأ يحمل حسابات فرعية منفصلة.");
+                        }
+                    }
 
                     // 2) جلب قيود الافتتاح المرتبطة بهذه الدفعة
                     var voidedDocMarkers = new HashSet<int>();
