@@ -408,7 +408,7 @@ namespace RalveDor.AppClasses.Assets
                             DefaultAccumDepAccountID = row["DefaultAccumDepAccountID"] == DBNull.Value ? 0 : Convert.ToInt32(row["DefaultAccumDepAccountID"]),
                             DefaultDepExpenseAccountID = row["DefaultDepExpenseAccountID"] == DBNull.Value ? 0 : Convert.ToInt32(row["DefaultDepExpenseAccountID"]),
                             DefaultUsefulLifeMonths = row["DefaultUsefulLifeMonths"] == DBNull.Value ? (int?)null : Convert.ToInt32(row["DefaultUsefulLifeMonths"]),
-                            DepreciationMethod = Convert.ToString(row["DepreciationMethod"]) ?? FixedAssetService.Methods.StraightLine
+                            DepreciationMethod = row["DepreciationMethod"] == DBNull.Value ? FixedAssetService.Methods.StraightLine : Convert.ToString(row["DepreciationMethod"])
                         };
                     }
                 }
