@@ -333,17 +333,17 @@ namespace RalveDor.AppClasses.Contracts
             if (oneBased <= 0) return string.Empty;
             // Numbers 1 to 10 come whole from OrdinalsOne, indexed from 0.
             if (oneBased <= 10) return OrdinalsOne[oneBased - 1];
-            // For 11 to 19, index oneBased - 11 covers 0..8, which matches the nine stems in
-            // OrdinalsTeenStem.
-            if (oneBased <= 19) return OrdinalsTeenStem[oneBased - 11] + "عشر";
+            // For 11 to 19, index oneBased - 11 covers 0..8; 11 uses the definite form of the
+            // first stem in OrdinalsTeenStem, the rest reuse OrdinalsOne.
+            if (oneBased <= 19) return (oneBased == 11 ? "ال" + OrdinalsTeenStem[0] : OrdinalsOne[oneBased - 11]) + " عشر";
             // Above 99 the number is written with invariant digits behind a "#", with no words.
             if (oneBased > 99) return "#" + oneBased.ToString(CultureInfo.InvariantCulture);
-            // For 46, tens is 4 and ones is 6, which selects OrdinalsTeenStem[5] and Tens[4].
+            // For 46, tens is 4 and ones is 6, which selects OrdinalsOne[5] and TensAlone[4].
             int tens = oneBased / 10, ones = oneBased % 10;
             // Exact multiples of ten use the definite form in TensAlone. All other numbers from 21
-            // to 99 join the units stem and the tens word with " و".
+            // to 99 join the definite units ordinal and the definite tens word with " و ".
             if (ones == 0) return TensAlone[tens];
-            return OrdinalsTeenStem[ones - 1] + " و" + Tens[tens];
+            return (ones == 1 ? "ال" + OrdinalsTeenStem[0] : OrdinalsOne[ones - 1]) + " و " + TensAlone[tens];
         }
 
         #region catalogue data
@@ -571,7 +571,6 @@ namespace RalveDor.AppClasses.Contracts
         /// <summary>
         /// Entries 0 and 1 are blank so that tens digits 2..9 can index the array directly.
         /// </summary>
-        private static readonly string[] Tens = { "", "", "عشرون", "ثلاثون", "أربعون", "خمسون", "ستون", "سبعون", "ثمانون", "تسعون" };
         private static readonly string[] TensAlone = { "", "", "العشرون", "الثلاثون", "الأربعون", "الخمسون", "الستون", "السبعون", "الثمانون", "التسعون" };
     }
 }
