@@ -188,7 +188,7 @@ namespace RalveDor.AppClasses.Contracts
             scope = m.Groups[1].Value;
             // Only the part after the last dot is the sequence, and it must be exactly three
             // digits. "A.B.007" gives scope "A.B"; "A.B.7" and "A.B.0007" are rejected.
-            return int.TryParse(m.Groups[3].Value, NumberStyles.Integer,
+            return int.TryParse(m.Groups[2].Value, NumberStyles.Integer,
                 CultureInfo.InvariantCulture, out seq) && seq >= 0;
         }
 
