@@ -98,8 +98,8 @@ public static class ContractPrintService
         if (contractId <= 0 || amendmentId <= 0) return "رقم العقد أو الملحق غير صالح.";
 
         var aPermission = PermissionService.For("MAPP_Contract_Amendments");
-        if (aPermission == null || !aPermission.CanPrint)
-            return "ليس لديك صلاحية طباعة الملاحق.";
+        if (aPermission == null || (export ? !aPermission.CanExport : !aPermission.CanPrint))
+            return export ? "ليس لديك صلاحية تصدير الملاحق." : "ليس لديك صلاحية طباعة الملاحق.";
 
         try
         {
