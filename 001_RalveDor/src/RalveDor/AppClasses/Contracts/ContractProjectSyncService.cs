@@ -177,9 +177,9 @@ namespace RalveDor.AppClasses.Contracts
 
             // Clears this contract from every other centre before any check, so a contract that no
             // longer feeds a project still loses its old links. The centre named on the header is
-            // kept. With no positive CenterID, @keep becomes NULL, so every centre holding the
-            // contract whose ID is not 0 is cleared.
-            this.DropAnyLink(h.ContractID, h.CenterID);
+            // kept only while the contract feeds a project. Otherwise, or with no positive CenterID,
+            // @keep becomes NULL, so every centre holding the contract whose ID is not 0 is cleared.
+            this.DropAnyLink(h.ContractID, FeedsProject(h) ? h.CenterID : null);
 
             if (!FeedsProject(h))
             {
