@@ -164,13 +164,17 @@ namespace RalveDor.AppClasses.Contracts
             if (activeRows == null || activeRows.Count == 0) return specs;
 
             decimal running = 0m;
+            decimal fixedBefore = 0m;
+            foreach (ContractMilestone f in activeRows) if (!f.Percent.HasValue) fixedBefore += f.Amount;
             for (int i = 0; i < activeRows.Count; i++)
             {
                 ContractMilestone r = activeRows[i];
                 decimal pct;
-                // A stored Percent is reused as is. A fixed-amount row becomes its share of
+                // A stored Percent is reused as is when the plan has no fixed rows; otherwise it is
+                // rescaled from the pool to a share of valueBefore. A fixed-amount row becomes its share of
                 // valueBefore rounded to 4 decimals, and 0 when valueBefore is 0 or less.
-                if (r.Percent.HasValue) pct = r.Percent.Value;
+                if (r.Percent.HasValue) pct = (fixedBefore == 0m || valueBefore <= 0m) ? r.Percent.Value
+                    : Math.Round(r.Percent.Value * (valueBefore - fixedBefore) / valueBefore, 4, MidpointRounding.AwayFromZero);
                 else if (valueBefore > 0m) pct = Math.Round(r.Amount / valueBefore * 100m, 4, MidpointRounding.AwayFromZero);
                 else pct = 0m;
 
