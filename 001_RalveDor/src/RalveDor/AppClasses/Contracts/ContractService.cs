@@ -618,7 +618,9 @@ namespace RalveDor.AppClasses.Contracts
                     {
                         Header = h,
                         Lines = _repo.GetLines(contractId, null, true),
-                        Milestones = _repo.GetMilestones(contractId, true, true)
+                        Milestones = _repo.GetMilestones(contractId, true, true),
+                        Template = h.TemplateID.HasValue ? _repo.GetTemplate(h.TemplateID.Value) : null,
+                        CustomFieldValues = ContractCustomFieldSpec.ParseValues(h.CustomFieldsJson)
                     };
                     // Validates the lines and milestones as stored, reloaded inside this
                     // transaction, not what the screen last held.
