@@ -1812,7 +1812,7 @@ namespace RalveDor.AppClasses.Contracts
             ctx.Custom["تاريخ مخصص"] = "توريد مواد";
             ctx.Custom["كود موظف"] = "٤٧١١";
 
-            ContractTextRender sec = MergeText("{{_جدول_البنود}}\n{{بند}}\n{{بند}}", "text", ctx, true,
+            ContractTextRender sec = MergeText("{{_جدول_البنود}}\n{{بند}} {{عقد.رقم}}\n{{بند}} {{خاص.تاريخ مخصص}}\n{{بند}}", "text", ctx, true,
                 new string[] { "تاريخ مخصص", "كود موظف" });
             if (sec.NumberedSections != 3) { notes.Add("ترقيم البنود المدمجة غير صحيح"); }
             if (!sec.Body.Contains("قيمة العقد")) { notes.Add("جدول البنود غير مدمج"); }
