@@ -295,13 +295,13 @@ WHERE ContractID = @id AND RowVer = @ver";
         {
             RequireAmbientTransaction(nameof(UpdateCurrentValue));
 
-            // Unlike UpdateHeader and UpdateStatus, this write neither checks nor increments
-            // RowVer. It also has no contract-id guard; an unknown id updates no row and raises
-            // nothing.
+            // Unlike UpdateHeader and UpdateStatus, this write does not check RowVer, but it
+            // increments it so a header read earlier fails its version check on save. It also has
+            // no contract-id guard; an unknown id updates no row and raises nothing.
             _db.RunSql(@"
 UPDATE ount_contracts SET
     CurrentValue = @cur, CurrentValueBC = @curbc, EndDate = @end,
-    UpdatedBy = @user, UpdatedAt = CURRENT_TIMESTAMP
+    UpdatedBy = @user, UpdatedAt = CURRENT_TIMESTAMP, RowVer = RowVer + 1
 WHERE ContractID = @id",
                 new MySqlParameter("@cur", MySqlDbType.Decimal)   { Value = currentValue },
                 new MySqlParameter("@curbc", MySqlDbType.Decimal) { Value = currentValueBC },
@@ -315,11 +315,11 @@ WHERE ContractID = @id",
             RequireAmbientTransaction(nameof(SetCenterId));
             if (contractId <= 0) throw new ArgumentException("معرّف العقد غير محدد.", nameof(contractId));
             if (centerId <= 0) throw new ArgumentException("معرّف مركز التكلفة.", nameof(centerId));
-            // Neither RowVer nor UpdatedAt is changed here. A header read before this call still
-            // passes the version check in UpdateHeader, and saving that header writes its own
-            // CenterID back.
+            // RowVer is incremented, as in UpdateCurrentValue, so a header read before this call
+            // fails its version check instead of writing its own CenterID back. UpdatedAt is not
+            // changed.
             _db.RunSql(@"UPDATE ount_contracts
-SET CenterID = @center, UpdatedBy = @user
+SET CenterID = @center, UpdatedBy = @user, RowVer = RowVer + 1
 WHERE ContractID = @id",
                 new MySqlParameter("@center", MySqlDbType.Int32) { Value = centerId },
                 new MySqlParameter("@user", MySqlDbType.Int32) { Value = userId > 0 ? (object)userId : DBNull.Value },
@@ -1193,10 +1193,10 @@ WHERE AmendmentID = @id",
             // At least one id is required. When both are given, the amendment decides the filter.
             if (!contractId.HasValue && !amendmentId.HasValue) return null;
 
-            // Under contract scope, every row with this ContractID matches, whether or not its
-            // AmendmentID is set. DESC with LIMIT 1 picks the highest version if several rows are
+            // Under contract scope, only rows with this ContractID and no AmendmentID match.
+            // DESC with LIMIT 1 picks the highest version if several rows are
             // flagged current.
-            string scopeFilter = amendmentId.HasValue ? "AmendmentID = @id" : "ContractID = @id";
+            string scopeFilter = amendmentId.HasValue ? "AmendmentID = @id" : "ContractID = @id AND AmendmentID IS NULL";
             DataTable dt = _db.GetData(@"
 SELECT" + TextColumns + @"
 FROM ount_contracttexts
@@ -1216,8 +1216,8 @@ ORDER BY VersionNo DESC LIMIT 1",
             if (!contractId.HasValue && !amendmentId.HasValue) return list;
 
             // The same scope rule as GetCurrentText: amendmentId wins, and contract scope matches
-            // all rows carrying the ContractID.
-            string filter = amendmentId.HasValue ? "AmendmentID = @id" : "ContractID = @id";
+            // only rows with this ContractID and no AmendmentID.
+            string filter = amendmentId.HasValue ? "AmendmentID = @id" : "ContractID = @id AND AmendmentID IS NULL";
             foreach (DataRow r in _db.GetData(@"
 SELECT" + TextColumns + @"
 FROM ount_contracttexts
@@ -1257,7 +1257,7 @@ ORDER BY VersionNo",
             // The scope is the amendment when AmendmentID is set, otherwise the contract. The same
             // filter drives both the version number and the IsCurrent reset, so both always apply
             // to one scope.
-            string scopeFilter = t.AmendmentID.HasValue ? "AmendmentID = @c" : "ContractID = @c";
+            string scopeFilter = t.AmendmentID.HasValue ? "AmendmentID = @c" : "ContractID = @c AND AmendmentID IS NULL";
             MySqlParameter scopeParam = new MySqlParameter("@c", MySqlDbType.Int32) { Value = t.AmendmentID ?? t.ContractID.Value };
 
             // Version numbers are MAX + 1 within the scope. Example: versions 1, 2, 3 → 4; an
@@ -1518,7 +1518,10 @@ SELECT
     GREATEST(DATEDIFF(CURRENT_DATE, c.EndDate), 0) AS DaysOverdue,
     CASE WHEN c.PenaltyPerDay IS NOT NULL AND c.PenaltyPerDay > 0
              AND GREATEST(DATEDIFF(CURRENT_DATE, c.EndDate), 0) > 0
-         THEN ROUND((c.CurrentValueBC / 100) * c.PenaltyPerDay * GREATEST(DATEDIFF(CURRENT_DATE, c.EndDate), 0), 2)
+         THEN ROUND(LEAST((c.CurrentValueBC / 100) * c.PenaltyPerDay * GREATEST(DATEDIFF(CURRENT_DATE, c.EndDate), 0),
+                    CASE WHEN c.PenaltyCapPercent IS NOT NULL
+                         THEN (c.CurrentValueBC / 100) * c.PenaltyCapPercent
+                         ELSE (c.CurrentValueBC / 100) * c.PenaltyPerDay * GREATEST(DATEDIFF(CURRENT_DATE, c.EndDate), 0) END), 2)
          ELSE 0 END AS PenaltyAccrued,
     CASE WHEN c.Status IN (" + (byte)ContractStatus.Completed + ", " + (byte)ContractStatus.Terminated + ", " + (byte)ContractStatus.Cancelled + @") THEN 1 ELSE 0 END AS IsEnded
 FROM ount_contracts c
