@@ -61,10 +61,9 @@ namespace RalveDor.AppClasses.Expenses
                 }
                 string centerInList = string.Join(",", centerParamNames);
                 // With a locked center, receipt vouchers that carry a cost-center marker are also
-                // included when any of their 04/05 journal lines sits in the subtree. AND binds
-                // tighter than the OR it follows, so this arm carries no date condition of its
-                // own.
-                subtreePaymentVoucherClause = " OR INSTR(s.Remark, '[Source=Receipt') > 0 AND INSTR(s.Remark, '[CC=') > 0 AND EXISTS(SELECT 1 FROM t_acc_journalentries je_cc_payx WHERE je_cc_payx.SanadId = s.IdT_Sanadmst AND je_cc_payx.IdM_CostCenter IN (" + centerInList + ") AND (je_cc_payx.AccountCode LIKE '05%' OR je_cc_payx.AccountCode LIKE '04%'))";
+                // included when any of their 04/05 journal lines sits in the subtree. This arm is
+                // parenthesised and carries its own date condition.
+                subtreePaymentVoucherClause = " OR (INSTR(s.Remark, '[Source=Receipt') > 0 AND INSTR(s.Remark, '[CC=') > 0 AND EXISTS(SELECT 1 FROM t_acc_journalentries je_cc_payx WHERE je_cc_payx.SanadId = s.IdT_Sanadmst AND je_cc_payx.IdM_CostCenter IN (" + centerInList + ") AND (je_cc_payx.AccountCode LIKE '05%' OR je_cc_payx.AccountCode LIKE '04%')) AND DATE(s.Date) = @day)";
 
             }
             string filter = subtreePaymentVoucherClause;
