@@ -227,9 +227,11 @@ namespace RalveDor.AppClasses.Items.Measure
                     if (MeasureCalculator.RequestedExplains(info, perPiece, p, requested)) price = p;
                 }
 
-                string breakdown = MeasureCalculator.BreakdownText(info, requested);
-                // The breakdown text is cut to 255 characters.
-                if (breakdown != null && breakdown.Length > 255) breakdown = breakdown.Substring(0, 255);
+                // Same derivation as in FillRowFromInfo.
+                decimal baseQty = (info.BaseKind == MeasureBaseKind.Measure ? 1m : perPiece) * factor;
+                decimal derivedPrice = baseQty > 0m
+                    ? Math.Round(ReadDecimal(r, Cols.Price) / baseQty, 7, MidpointRounding.AwayFromZero)
+                    : 0m;
 
                 valueSets.Add(new[]
                 {
@@ -238,7 +240,7 @@ namespace RalveDor.AppClasses.Items.Measure
                     new MySqlParameter("@k", kind),
                     new MySqlParameter("@pp", perPiece),
                     new MySqlParameter("@p", price),
-                    new MySqlParameter("@bk", (object)breakdown ?? DBNull.Value)
+                    new MySqlParameter("@mp", derivedPrice)
                 });
             }
 
