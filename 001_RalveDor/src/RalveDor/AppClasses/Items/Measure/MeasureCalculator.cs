@@ -15,8 +15,8 @@ namespace RalveDor.AppClasses.Items.Measure
         /// </summary>
         private const int QtyScale = 7;
 
-        /// <summary>Display symbol for the item's measured dimension ("م" / "سم²").</summary>
-        public static string Symbol(MeasureKind kind) { return kind == MeasureKind.Length ? "م" : "سم²"; }
+        /// <summary>Display symbol for the item's measured dimension ("م" / "م²").</summary>
+        public static string Symbol(MeasureKind kind) { return kind == MeasureKind.Length ? "م" : "م²"; }
 
         /// <summary>Human label for the dimension ("طول" / "مساحة") — used in mismatch errors.</summary>
         public static string KindTitle(MeasureKind kind) { return kind == MeasureKind.Length ? "طول" : "مساحة"; }
