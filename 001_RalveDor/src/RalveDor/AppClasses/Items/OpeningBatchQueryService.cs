@@ -88,8 +88,8 @@ namespace RalveDor.AppClasses.Items
                 ? (DateTime?)null
                 : Convert.ToDateTime(row[MoveConstants.Cols.SplitAt.ToString()]);
             result.ItemsCount = Convert.ToInt32(row[CountBuilder.Count()] ?? 0);
-            result.TotalAmount = Convert.ToDecimal(row[AccordConstants.Cols.AmountLc.ToString()] ?? 0);
-            result.TotalQuantity = Convert.ToDecimal(row[replenConsNeedItemBalance.Sum()] ?? 0);
+            result.TotalAmount = row[AccordConstants.Cols.AmountLc.ToString()] == DBNull.Value ? 0m : Convert.ToDecimal(row[AccordConstants.Cols.AmountLc.ToString()]);
+            result.TotalQuantity = row[replenConsNeedItemBalance.Sum()] == DBNull.Value ? 0m : Convert.ToDecimal(row[replenConsNeedItemBalance.Sum()]);
 
             return result;
         }
