@@ -192,8 +192,8 @@ namespace RalveDor.AppClasses.Items.QuickImport
                     continue;
                 }
 
-                // The code is checked against the symbol of every itemsunits row, not only
-                // bundles.
+                // The code is checked against the symbol of every itemsunits row that is not a
+                // bundle. An existing bundle with this code is matched again when saving.
                 if (!string.IsNullOrWhiteSpace(draft.BundleCode)
                     && BundleRowByCodeExists(db, draft.BundleCode))
                 {
@@ -442,7 +442,18 @@ namespace RalveDor.AppClasses.Items.QuickImport
             bundleParams.Add(new MySqlParameter("@act", draft.IsActive ? 1 : 0));
 
             // LAST_INSERT_ID runs in the same command, so it returns this insert's id.
-            long bundleId = Convert.ToInt64(db.ExecuteScalar(sqlBundle, bundleParams.ToArray()));
+            long bundleId;
+            if (existingId > 0)
+            {
+                bundleParams.Add(new MySqlParameter("@id", existingId));
+                db.RunSql(hasBundlePriceCol
+                    ? "UPDATE itemsunits SET item_id = @iid, indicator = @label, bundle_caption = @cap, symbol = @sym, code = @code, sale_price = @price, is_active = @act WHERE id = @id"
+                    : "UPDATE itemsunits SET item_id = @iid, indicator = @label, bundle_caption = @cap, symbol = @sym, code = @code, is_active = @act WHERE id = @id",
+                    bundleParams.ToArray());
+                bundleId = existingId;
+            }
+            else
+                bundleId = Convert.ToInt64(db.ExecuteScalar(sqlBundle, bundleParams.ToArray()));
 
             // sort_order follows sheet order starting at 1. is_gift and is_free both take IsFree.
             int sort = 1;
@@ -470,8 +481,9 @@ namespace RalveDor.AppClasses.Items.QuickImport
             if (value.Length == 0)
                 return false;
             object scalar = db.ExecuteScalar(
-                "SELECT id FROM itemsunits WHERE symbol = @symbol LIMIT 1",
-                new MySqlParameter("@symbol", value));
+                "SELECT id FROM itemsunits WHERE symbol = @symbol AND NOT (composition_type <=> @ct) LIMIT 1",
+                new MySqlParameter("@symbol", value),
+                new MySqlParameter("@ct", CompositionTypeBundle));
             return scalar != null && !Convert.IsDBNull(scalar);
         }
 
