@@ -549,7 +549,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             // replaced with UiStrings.EmptyValueText(). Parsing tries the invariant culture first
             // and then the current culture. Text that fails both gives 0.
             var t = s.Trim().Replace(@"٫", @".").Replace(@"٬", UiStrings.EmptyValueText());
-            return decimal.TryParse(t, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ||
+            return decimal.TryParse(t, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var d) ||
                    decimal.TryParse(t, out d)
                 ? d
                 : 0m;
