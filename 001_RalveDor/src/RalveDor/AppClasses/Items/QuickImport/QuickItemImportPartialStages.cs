@@ -79,7 +79,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             {
                 using (MySqlCommand cmd = new MySqlCommand(
                     "UPDATE itemunit SET ScalePLU=@plu " +
-                    "WHERE UnitId=@iu AND ScalePLU IS NULL AND BarCode IS NULL AND IUnitCostPrice IS NULL AND IUnitPrice IS NULL", ctx.Transaction.Connection, ctx.Transaction))
+                    "WHERE ID=@iu", ctx.Transaction.Connection, ctx.Transaction))
                 {
                     cmd.Parameters.Add(new MySqlParameter("@iu", MySqlDbType.Int32) { Value = ctx.ItemUnitId });
                     cmd.Parameters.Add(new MySqlParameter("@ikm", MySqlDbType.Int32) { Value = kindMasterId });
@@ -224,7 +224,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                 return;
             }
 
-            if (revCode.Length > 0 && expCode.Length > 0)
+            if (ctx.EffectiveItemType != (int)ItemType.Services)
                 throw new InvalidOperationException(
                     "العنصر " + ctx.ItemName + " غير مصنف كخدمه لذلك لا يمكن أن يكون له حساب ايراد الخدمه" + Environment.NewLine +
                     "عليك تغيير نوع العنصر الى خدمه أو حذف الحساب الخاص بالايراد والمصروف");
