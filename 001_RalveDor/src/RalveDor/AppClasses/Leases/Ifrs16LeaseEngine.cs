@@ -278,6 +278,7 @@ namespace RalveDor.AppClasses.Leases
 
 
 
+                decimal previousAccumulatedDepreciation = accumulatedDepreciation;
                 accumulatedDepreciation = Math.Min(
                     result.InitialRouCost,
                     Math.Round(accumulatedDepreciation + periodicDepreciation, 2,
@@ -296,7 +297,7 @@ namespace RalveDor.AppClasses.Leases
                     PaymentAmount = payment,
                     PrincipalReduction = principalReduction,
                     ClosingLiability = closingBalance,
-                    DepreciationExpense = periodicDepreciation,
+                    DepreciationExpense = accumulatedDepreciation - previousAccumulatedDepreciation,
                     AccumulatedDepreciation = accumulatedDepreciation,
                 };
 
