@@ -427,7 +427,7 @@ namespace RalveDor.AppClasses.Leases
                                 start_date=@sdt, recognized_at=@rdt,
                                 end_date=@etdt, total_payments=@tp, initial_liability=@il,
                                 lease_parameters_json=@lpj, notes=@lnt
-                            WHERE id = @cid";
+                            WHERE id = @cid AND status = 0";
                         using (MySqlCommand cmd = new MySqlCommand(sql, cn, txn))
                         {
                             cmd.Parameters.Add(new MySqlParameter("@ttl",  MySqlDbType.VarChar)  { Value = title.Trim() });
@@ -441,8 +441,8 @@ namespace RalveDor.AppClasses.Leases
                             cmd.Parameters.Add(new MySqlParameter("@lpj",  MySqlDbType.JSON)     { Value = jo.ToString(Formatting.None) });
                             cmd.Parameters.Add(new MySqlParameter("@lnt",  MySqlDbType.VarChar)  { Value = (Object)notes ?? DBNull.Value });
                             cmd.Parameters.Add(new MySqlParameter("@cid",  MySqlDbType.Int32)    { Value = contractId });
-                            // Zero affected rows means no contract has this id. Throwing leaves
-                            // the delegate before the audit entry is written.
+                            // Zero affected rows means no draft (status 0) contract has this id.
+                            // Throwing leaves the delegate before the audit entry is written.
                             if (cmd.ExecuteNonQuery() == 0)
                                 throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("العقد غير موجود أو لا يمكن تعديله."));
                         }
