@@ -93,40 +93,7 @@ namespace RalveDor.AppClasses.LettersOfCredit
                 // meta_json carries the fields that have no column of their own, and its keys are
                 // the ones MapLetterOfCreditHeader reads back. total_landed_cost is stored here
                 // too, but it is recomputed from FOB plus expenses whenever a header is built.
-                JObject jo = new JObject
-                {
-                    ["lc_type"] = (int)header.LcType,
-                    ["bank_account_id"] = header.BankAccountId,
-                    ["expiry_date"] =
-                        header.ExpiryDate.ToString("yyyy-MM-dd"),
-                    ["latest_shipping_date"] =
-                        header.LatestShippingDate.HasValue
-                            ? header.LatestShippingDate.Value
-                                .ToString("yyyy-MM-dd")
-                            : null,
-                    ["allocation_method"] =
-                        (int)header.AllocationMethod,
-                    ["total_fob_amount"] =
-                        header.TotalFobAmount,
-                    ["total_expenses"] =
-                        header.TotalExpenses,
-                    ["total_landed_cost"] =
-                        header.TotalLandedCost,
-                    ["contra_reg_head_id"] =
-                        header.ContraRegHeadId,
-                    ["expense_reg_head_id"] =
-                        header.ExpenseRegHeadId,
-                    ["receipt_reg_head_id"] =
-                        header.ReceiptRegHeadId,
-                    ["expenses"] =
-                        JArray.FromObject(
-                            header.Expenses ??
-                            new List<LetterOfCreditEngine.LetterOfCreditExpense>()),
-                    ["items"] =
-                        JArray.FromObject(
-                            header.Items ??
-                            new List<LetterOfCreditEngine.LetterOfCreditItem>())
-                };
+                JObject jo = BuildMetaJson(header);
 
                 _db.InTransaction((conn, tran) =>
                 {
@@ -960,10 +927,10 @@ namespace RalveDor.AppClasses.LettersOfCredit
                     header.TotalFobAmount = allocation.TotalFobAmount;
                     header.TotalExpenses = allocation.TotalExpenses;
 
-                    // This serialises the whole header, including items, expenses, the new status
-                    // and the entry ids. Keys follow the LetterOfCreditHeader property names.
+                    // This builds meta_json with items, expenses and the entry ids, using the keys
+                    // that MapLetterOfCreditHeader reads back.
                     JObject jo =
-                        JObject.FromObject(header);
+                        BuildMetaJson(header);
 
                     using (MySqlCommand cmd =
                         new MySqlCommand(
@@ -1238,7 +1205,7 @@ namespace RalveDor.AppClasses.LettersOfCredit
                     header.TotalExpenses = allocation.TotalExpenses;
 
                     JObject jo =
-                        JObject.FromObject(header);
+                        BuildMetaJson(header);
 
                     using (MySqlCommand cmd =
                         new MySqlCommand(
@@ -1429,7 +1396,7 @@ namespace RalveDor.AppClasses.LettersOfCredit
                     header.Status = StatusShipped;
 
                     JObject jo =
-                        JObject.FromObject(header);
+                        BuildMetaJson(header);
                     using (MySqlCommand cmd = new MySqlCommand(
                         "UPDATE letters_of_credit SET status=@status, meta_json=@meta WHERE lc_id=@id",
                         conn,
@@ -1938,7 +1905,7 @@ namespace RalveDor.AppClasses.LettersOfCredit
                         receiptRegHeadId;
 
                     JObject jo =
-                        JObject.FromObject(header);
+                        BuildMetaJson(header);
 
                     using (MySqlCommand cmd =
                         new MySqlCommand(
@@ -2344,6 +2311,33 @@ namespace RalveDor.AppClasses.LettersOfCredit
                 " داخل " +
                 secondaryName +
                 ".");
+        }
+
+        /// <summary>
+        /// Builds meta_json with the keys that MapLetterOfCreditHeader reads back.
+        /// </summary>
+        private static JObject BuildMetaJson(LetterOfCreditHeader header)
+        {
+            return new JObject
+            {
+                ["lc_type"] = (int)header.LcType,
+                ["bank_account_id"] = header.BankAccountId,
+                ["expiry_date"] = header.ExpiryDate.ToString("yyyy-MM-dd"),
+                ["latest_shipping_date"] = header.LatestShippingDate.HasValue
+                    ? header.LatestShippingDate.Value.ToString("yyyy-MM-dd")
+                    : null,
+                ["allocation_method"] = (int)header.AllocationMethod,
+                ["total_fob_amount"] = header.TotalFobAmount,
+                ["total_expenses"] = header.TotalExpenses,
+                ["total_landed_cost"] = header.TotalLandedCost,
+                ["contra_reg_head_id"] = header.ContraRegHeadId,
+                ["expense_reg_head_id"] = header.ExpenseRegHeadId,
+                ["receipt_reg_head_id"] = header.ReceiptRegHeadId,
+                ["expenses"] = JArray.FromObject(
+                    header.Expenses ?? new List<LetterOfCreditEngine.LetterOfCreditExpense>()),
+                ["items"] = JArray.FromObject(
+                    header.Items ?? new List<LetterOfCreditEngine.LetterOfCreditItem>())
+            };
         }
 
         /// <summary>
