@@ -141,8 +141,8 @@ namespace RalveDor.AppClasses.Notifications
                         "AND COALESCE(IsDeleted,0)=0 AND StatusCode<>'Posted' AND COALESCE(DerivedFrom,'')='Melrolia_Employee_DirectPayable_Legacy_20260506' " +
                         "AND LOWER(COALESCE(Notes,'')) LIKE '%cash-out%'")) > 0;
                 }
-                // The notice is added only when the count query returns zero.
-                if (remains) return;
+                // The notice is added only when the count query finds at least one document.
+                if (!remains) return;
 
                 // A null user name is treated as empty. Only admins get a navigation action; other
                 // users get text with no action.
@@ -184,12 +184,8 @@ namespace RalveDor.AppClasses.Notifications
                 // today.
                 if (!isLastDayOfMonth) dueYm0 = dueYm0.AddMonths(-1);   // الشهر الماضي فقط حتى يُنهى وآخر يوم.
                 DateTime cutoff = dueYm0.AddMonths(1).AddDays(-1);
-                // Year times 100 plus month, so month 3 of year Y gives Y*100+3, and keys sort in
-                // calendar order.
-                int dueKey = (dueYm0.Year * 100) + dueYm0.Month;
 
                 FixedAssetService probe = new FixedAssetService(null);
-                string extSelect = probe.HasExtendedColumns ? ", COALESCE(a.IdleSince,'') AS IdleSince, COALESCE(a.IsHeldForSale,0) AS IsHeldForSale" : string.Empty;
 
                 int candidates;
                 using (DatabaseAccess db = new DatabaseAccess())
@@ -201,9 +197,8 @@ namespace RalveDor.AppClasses.Notifications
                         "JOIN fixedassetdepreciation d ON d.FADepID = (SELECT MAX(FADepID) FROM fixedassetdepreciation dx WHERE dx.AssetID = a.AssetID AND COALESCE(dx.IsActive,1)=1) " +
                         probe.RunsActiveClause(null, true) +
                         " WHERE COALESCE(a.IsActive,1)=1 AND COALESCE(a.IsDeleted,0)=0 AND COALESCE(a.IsDisposed,0)=0 AND NOT a.Status IN('Completed','Disposed','NotDepreciable') " +
-                        extSelect + " " +
                         "AND (a.AcquisitionDate IS NULL OR a.AcquisitionDate <= @AssetDepCutoff)",
-                        new[] { new MySqlParameter("@AssetDepCutoff", (object)dueKey) }));
+                        new[] { new MySqlParameter("@AssetDepCutoff", (object)cutoff) }));
                 }
                 // A cheap prefilter: zero skips the depreciation engine entirely. A non-zero count
                 // is not final; the engine's per-asset filter decides what is due.
