@@ -235,7 +235,7 @@ namespace RalveDor.Tests
             Assert.Contains("مبدأ الرقابة الثنائية", own.Message);
             Assert.True(svc.ApprovePayroll(saved.PayrollId, checker).Success);
             Assert.Equal(PayrollService.StatusApproved, svc.GetPayrollRuns().Single(r => r.PayrollId == saved.PayrollId).Status);
-            Assert.Equal("بيان الرواتب معتمد من قبل وتم إقفاله مسبقاً.", svc.ApprovePayroll(saved.PayrollId, maker).Message);
+            Assert.Equal("بيان الرواتب معتمد من قبل وتم إقفاله مسبقاً.", svc.ApprovePayroll(saved.PayrollId, checker).Message);
         }
 
         [Fact]

@@ -116,8 +116,8 @@ namespace RalveDor.AppClasses.Payroll
                       AND UserID = @u AND SupervisorUserID = @s",
                     new MySqlParameter("@u", MySqlDbType.Int32) { Value = effectiveUserId },
                     new MySqlParameter("@s", MySqlDbType.VarChar) { Value = expectedAccessKey });
-                if (sup != null && sup != DBNull.Value)
-                    return Convert.ToInt32(sup) != 0;
+                if (sup != null && sup != DBNull.Value && Convert.ToInt32(sup) != 0)
+                    return true;
 
                 // دور المستخدم + أدواره المسنودة (RoleAssignment) + BasedRoleID لهذه الأدوار
                 object grp = _db.ExecuteScalar(
@@ -162,9 +162,8 @@ namespace RalveDor.AppClasses.Payroll
 
                 decimal basic = row["Basic"] != DBNull.Value ? Convert.ToDecimal(row["Basic"]) : 0m;
                 int? accId = row["AccountID"] != DBNull.Value ? (int?)Convert.ToInt32(row["AccountID"]) : null;
-                // Nationality 1 is Saudi and anything else is non-Saudi. A NULL Nationality throws
-                // InvalidCastException and aborts the whole list.
-                bool isSaudi = Convert.ToInt32(row["Nationality"]) == 1;
+                // Nationality 1 is Saudi and anything else, including NULL, is non-Saudi.
+                bool isSaudi = row["Nationality"] != DBNull.Value && Convert.ToInt32(row["Nationality"]) == 1;
 
                 // بناء قيمة افتراضية أولية للراتب والبدلات بناءً على الراتب الأساسي
                 decimal defaultAllowances = basic > 0 ? basic * 30m : 1000000m;
@@ -270,7 +269,7 @@ namespace RalveDor.AppClasses.Payroll
                 {
                     int st = Convert.ToInt32(statusObj);
                     // Posted (3) and disbursed (4) runs are refused. Draft, reviewed and approved
-                    // runs can still be edited, and the UPDATE below leaves StatusCode as it is.
+                    // runs can still be edited, and the UPDATE below moves an approved run back to Reviewed.
                     if (st >= StatusPosted)
                     {
                         res.Message = "لا يمكن تعديل بيان رواتب أصبح مرحلاً أو تم صرفه. يرجى استخدام إجراء العكس (Reversal).";
@@ -409,7 +408,8 @@ namespace RalveDor.AppClasses.Payroll
                         string updateSql = @"
                             UPDATE pay_payroll SET 
                                 Title = @title, CostCenterID = @center, TotalGross = @gross, 
-                                PayrollParameters = @params, Notes = @notes, UserID = @user, UpdatedAt = NOW()
+                                PayrollParameters = @params, Notes = @notes, UserID = @user, UpdatedAt = NOW(),
+                                StatusCode = LEAST(StatusCode, @reviewed)
                             WHERE PayrollID = @pId";
                         using (var cmd = new MySqlCommand(updateSql, conn, tran))
                         {
@@ -422,6 +422,7 @@ namespace RalveDor.AppClasses.Payroll
                             cmd.Parameters.Add(new MySqlParameter("@notes", MySqlDbType.VarChar)
                             { Value = (object)notes ?? DBNull.Value });
                             cmd.Parameters.Add(new MySqlParameter("@user", MySqlDbType.Int32) { Value = currentUserId });
+                            cmd.Parameters.Add(new MySqlParameter("@reviewed", MySqlDbType.Int32) { Value = StatusReviewed });
                             cmd.Parameters.Add(new MySqlParameter("@pId", MySqlDbType.Int32) { Value = payrollId });
                             cmd.ExecuteNonQuery();
                         }
@@ -600,9 +601,9 @@ namespace RalveDor.AppClasses.Payroll
                         return;
                     }
 
-                    // Approval overwrites UserID with the approver. The status moves straight to
+                    // Approval records the approver in ApprovedBy and ApprovedAt. The status moves straight to
                     // Approved from either Draft or Reviewed.
-                    string updSql = "UPDATE pay_payroll SET StatusCode = @status, UpdatedAt = NOW(), UserID = @user WHERE PayrollID = @pId";
+                    string updSql = "UPDATE pay_payroll SET StatusCode = @status, UpdatedAt = NOW(), ApprovedBy = @user, ApprovedAt = NOW() WHERE PayrollID = @pId";
                     using (var cmd = new MySqlCommand(updSql, conn, tran))
                     {
                         cmd.Parameters.Add(new MySqlParameter("@status", MySqlDbType.Int32) { Value = StatusApproved });
@@ -724,11 +725,11 @@ namespace RalveDor.AppClasses.Payroll
                     // التحقق الاستباقي من وجود الحسابات المحاسبية المخصصة في شجرة الحسابات (COA mapping)
                     var prv = new PostingAccountSettingsService();
                     int acctGross        = ResolveAccount(conn, tran, prv, "pos2.payroll.expense", 347,  "5211", "مصروف الرواتب والأجور",    "Salary and Wages Expense");
-                    int acctEmployerSS   = employerSS > 0m ? ResolveAccount(conn, tran, prv, "pos2.payroll.empdeduct", 1155, "2311", "خصومات مستحقة على الموظفين", "Employee Deductions Payable") : 0;
+                    int acctEmployerSS   = employerSS > 0m ? acctGross : 0;
                     int acctNet          = ResolveAccount(conn, tran, prv, "pos2.payroll.net", 1733, "2311", "رواتب موظفين مستحقة الصرف", "Salary Payable");
                     int acctEmpSS        = empSS + employerSS > 0m ? ResolveAccount(conn, tran, prv, "pos2.payroll.ss", 728, "2321", "تأمينات اجتماعية (حصة العامل والمنشأة) مستحقة", "Social Insurance Payable (GOSI)") : 0;
                     int acctTax          = totalTax > 0m ? ResolveAccount(conn, tran, prv, "pos2.payroll.tax", 730, "2322", "ضريبة الدخل المستقطعة - غير سعودي", "Income Tax Payable") : 0;
-                    int acctAdvances     = totalAdvances > 0m ? ResolveAccount(conn, tran, prv, "pos2.payroll.vacprov", 1734, "2521", "حساب مخصص إجازات الموظفين", "Employee Vacation Provision") : 0;
+                    int acctAdvances     = totalAdvances > 0m ? ResolveAccount(conn, tran, prv, "pos2.payroll.absence", 291, "1321", "أمانات عهد شخصية موظفين", "Employee Personal Advances/Custody") : 0;
                     int acctOtherDed     = totalOtherDeductions > 0m ? ResolveAccount(conn, tran, prv, "pos2.payroll.absence", 291, "1321", "أمانات عهد شخصية موظفين", "Employee Personal Advances/Custody") : 0;
                     // The entry is dated at the period end, so that date's fiscal year must be
                     // open.
@@ -1021,6 +1022,7 @@ namespace RalveDor.AppClasses.Payroll
             string payrollCode = string.Empty;
             bool alreadyRemitted = false;
             bool noSS = false;
+            bool notPostedRemit = false;
             int remitRegHeadId = 0;
             string remitRegCode = string.Empty;
 
@@ -1040,6 +1042,12 @@ namespace RalveDor.AppClasses.Payroll
 
                     payrollCode = Convert.ToString(dt.Rows[0]["PayrollCode"]);
                     string paramJson = Convert.ToString(dt.Rows[0]["PayrollParameters"]);
+
+                    if (Convert.ToInt32(dt.Rows[0]["StatusCode"]) < StatusPosted)
+                    {
+                        notPostedRemit = true;
+                        return;
+                    }
 
                     JObject jData = string.IsNullOrWhiteSpace(paramJson) ? new JObject() : JObject.Parse(paramJson);
                     // Repeat protection for remittance rests on RemittanceRegHeadID in the
@@ -1108,6 +1116,12 @@ namespace RalveDor.AppClasses.Payroll
                 });
 
                 res.PayrollCode = payrollCode;
+                if (notPostedRemit)
+                {
+                    res.Success = false;
+                    res.Message = "يجب ترحيل المسيَّرة محاسبياً قبل توريد التأمينات.";
+                    return res;
+                }
                 if (alreadyRemitted)
                 {
                     res.Success = false;
