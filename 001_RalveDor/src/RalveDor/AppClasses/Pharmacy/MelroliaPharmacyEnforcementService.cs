@@ -1,5 +1,6 @@
 global using DaqiqPharmacyEnforcementService = RalveDor.AppClasses.Pharmacy.MelroliaPharmacyEnforcementService;
 using System;
+using System.Collections.Generic;
 using System.Data;
 using RalveDor.AppForms.Invoice;
 using RalveDor.Classes;
@@ -133,8 +134,15 @@ namespace RalveDor.AppClasses.Pharmacy
             prescriptionId = Convert.ToInt64(prescriptionTable.Rows[0]["prescription_id"]);
             prescriptionNo = prescriptionTable.Rows[0]["prescription_no"]?.ToString() ?? prescriptionNo;
 
+            string rxStatus = (prescriptionTable.Rows[0]["rx_status"]?.ToString() ?? string.Empty).Trim();
+            if (string.Equals(rxStatus, "cancelled", StringComparison.OrdinalIgnoreCase) || string.Equals(rxStatus, "expired", StringComparison.OrdinalIgnoreCase))
+            {
+                throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException("The linked prescription " + prescriptionNo + " is " + rxStatus + " and cannot be dispensed."));
+            }
+
             inv.PharmacyPrescriptionID = prescriptionId;
             inv.PharmacyPrescriptionNo = prescriptionNo;
+            var requestedQtyByItem = new Dictionary<int, decimal>();
 
             foreach (DataRow row in inv.Dt_Details.Rows)
             {
@@ -143,7 +151,12 @@ namespace RalveDor.AppClasses.Pharmacy
                     continue;
                 }
 
-                int itemId = Convert.ToInt32(row["ItemID"]);
+                int itemId = row.Table.Columns.Contains("ItemID") && row["ItemID"] != DBNull.Value ? Convert.ToInt32(row["ItemID"]) : 0;
+                if (itemId <= 0)
+                {
+                    continue;
+                }
+
                 ResolvedInvoiceItemBehavior behavior = resolver.Resolve(itemId);
                 if (behavior == null || !behavior.PrescriptionRequired)
                 {
@@ -151,6 +164,10 @@ namespace RalveDor.AppClasses.Pharmacy
                 }
 
                 decimal quantity = Convert.ToDecimal(row["Quantity"]);
+                decimal requestedQty;
+                requestedQtyByItem.TryGetValue(itemId, out requestedQty);
+                requestedQty += quantity;
+                requestedQtyByItem[itemId] = requestedQty;
                 DataTable prescriptionItemTable = new DataTable();
                 using (MySqlCommand command = new MySqlCommand(@"
                     SELECT prescribed_qty, dispensed_qty
@@ -177,9 +194,9 @@ namespace RalveDor.AppClasses.Pharmacy
                 decimal dispensedQty = Convert.ToDecimal(prescriptionItemTable.Rows[0]["dispensed_qty"]);
                 decimal remainingQty = Math.Max(0m, prescribedQty - dispensedQty);
 
-                if (quantity > remainingQty)
+                if (requestedQty > remainingQty)
                 {
-                    throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(string.Format("Item '{0}' exceeds the remaining prescribed quantity. Entered: {1}, Remaining: {2}.", behavior.ItemName, quantity, remainingQty)));
+                    throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(string.Format("Item '{0}' exceeds the remaining prescribed quantity. Entered: {1}, Remaining: {2}.", behavior.ItemName, requestedQty, remainingQty)));
                 }
             }
         }
@@ -215,7 +232,7 @@ namespace RalveDor.AppClasses.Pharmacy
                     }
 
                     ResolvedInvoiceItemBehavior behavior = resolver.Resolve(itemId);
-                    if (behavior.PrescriptionRequired)
+                    if (behavior != null && behavior.PrescriptionRequired)
                     {
                         hasPharmacyContext = true;
                         break;
@@ -238,7 +255,12 @@ namespace RalveDor.AppClasses.Pharmacy
                         continue;
                     }
 
-                    int itemId = Convert.ToInt32(row["ItemID"]);
+                    int itemId = row.Table.Columns.Contains("ItemID") && row["ItemID"] != DBNull.Value ? Convert.ToInt32(row["ItemID"]) : 0;
+                    if (itemId <= 0)
+                    {
+                        continue;
+                    }
+
                     ResolvedInvoiceItemBehavior behavior = resolver.Resolve(itemId);
                     if (behavior == null || !behavior.PrescriptionRequired)
                     {
