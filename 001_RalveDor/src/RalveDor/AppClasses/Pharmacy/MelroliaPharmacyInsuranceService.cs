@@ -49,14 +49,14 @@ namespace RalveDor.AppClasses.Pharmacy
             {
                 // 1) Collect all ready-for-finance heads for this company in the date range
                 var headsDt = new DataTable();
-                // Only heads in 'ready_for_finance' or 'finance_paid' are picked up, and only with
+                // Only heads in 'ready_for_finance' are picked up, and only with
                 // update_flag 0 and no reg_head_id. A NULL resolution_status reads as 'none' and
                 // is excluded. Both date bounds compare on the date part only, so each end day
                 // counts in full.
                 string headsSql = @"
                     SELECT [ID], dNet, dto_main_id
                     FROM   pharmacy_dispense_heads
-                    WHERE  ISNULL(resolution_status,'none') IN (N'ready_for_finance', N'finance_paid')
+                    WHERE  ISNULL(resolution_status,'none') IN (N'ready_for_finance')
                       AND  [update_flag] = 0
                       AND  ISNULL(reg_head_id, 0) = 0
                       AND  insurance_company_id = @insuranceCompanyId
