@@ -315,11 +315,12 @@ namespace RalveDor.AppClasses.Replenishment
             // Rows already holding the value are skipped, so their update stamp and user stay as
             // they were. The IS NULL comparison is needed because <> against NULL is never true;
             // it catches both NULL to value and value to NULL changes.
+            var column = field == FieldSupplier ? "SupplierID" : field;
             _db.RunSql(
                 "UPDATE item_units iu " +
-                "SET iu." + field + "=@val, iu.ReplenishmentLastUpdate=NOW(), iu.ReplenishmentUpdatedBy=@user " +
+                "SET iu." + column + "=@val, iu.ReplenishmentLastUpdate=NOW(), iu.ReplenishmentUpdatedBy=@user " +
                 "WHERE iu.ID IN (" + idsCsv + ") " +
-                "  AND (iu." + field + " <> @val OR (iu." + field + " IS NULL) <> (@val IS NULL))",
+                "  AND (iu." + column + " <> @val OR (iu." + column + " IS NULL) <> (@val IS NULL))",
                 new[] { new MySqlParameter("@val", sqlValue), new MySqlParameter("@user", userId) });
 
             // Counts the positive ids sent, including rows the unchanged-value test skipped,
