@@ -263,7 +263,7 @@ namespace RalveDor.AppClasses.Replenishment
                               ELSE COALESCE(SUM(pod.`Quantity`), 0) END AS OutstandingQty
                   FROM `purchase_order_tracking` pot
                   INNER JOIN `purchase_invoices` pi ON pi.`id` = pot.`order_invoice_id`
-                  INNER JOIN `account` a ON a.`cID` = pot.`supplier_acc_id`
+                  LEFT JOIN `account` a ON a.`cID` = pot.`supplier_acc_id`
                   LEFT JOIN `purchase_invoice_details` pod ON pod.`InvoiceID` = pi.`id`
                   LEFT JOIN `lkp_tb` sm ON sm.`Lkey` = pot.`shipment_mode` AND sm.`Category` = 'SUPP_SHIP_MODE'
                   LEFT JOIN `lkp_tb` st ON st.`Lkey` = pot.`order_status` AND st.`Category` = 'SUPP_ORDER_STATUS'
@@ -323,15 +323,15 @@ namespace RalveDor.AppClasses.Replenishment
                 return result;
             }
 
-            // Each order line starts from its full ordered quantity, taken from its first pair
-            // row, and is then reduced as pairs are allocated.
+            // Each order line starts from its ordered quantity minus what is already fulfilled,
+            // taken from its first pair row, and is then reduced as pairs are allocated.
             Dictionary<int, decimal> remaining = new Dictionary<int, decimal>();
             foreach (DataRow row in pairs.Rows)
             {
                 int odId = Convert.ToInt32(row["orderDetailId"]);
                 if (!remaining.ContainsKey(odId))
                 {
-                    remaining[odId] = Convert.ToDecimal(row["orderedQty"]);
+                    remaining[odId] = Convert.ToDecimal(row["orderedQty"]) - Convert.ToDecimal(row["fulfilledQty"]);
                 }
             }
 
@@ -346,7 +346,7 @@ namespace RalveDor.AppClasses.Replenishment
                     decimal ordered = Convert.ToDecimal(row["orderedQty"]);
                     decimal already = Convert.ToDecimal(row["fulfilledQty"]);
                     // Each order line is capped at its ordered quantity: with 10 ordered and 4
-                    // already fulfilled, alloc = min(10 + 4, 10) = 10 and add = 6. The receipt
+                    // already fulfilled, alloc = min(6 + 4, 10) = 10 and add = 6. The receipt
                     // line's own quantity is not read; the amount comes only from the order line's
                     // balance.
                     decimal alloc = Math.Min(remaining[odId] + already, ordered);
