@@ -142,12 +142,12 @@ namespace RalveDor.AppClasses.Replenishment
                 : int.MaxValue;
 
             // With an arrival date, only arrival versus depletion decides, and the lead-time and
-            // reorder-point checks are skipped. Because daysToDepletion is never negative, an
-            // arrival date of today or earlier always ends as covered.
+            // reorder-point checks are skipped. An arrival date of today or earlier ends as
+            // covered unless the shipment is overdue and stock is already exhausted.
             if (input.NextArrivalDate.HasValue)
             {
                 int daysToArrival = (int)Math.Floor((input.NextArrivalDate.Value.Date - input.Today.Date).TotalDays);
-                if (daysToDepletion < daysToArrival)
+                if (daysToDepletion < daysToArrival || (daysToArrival < 0 && daysToDepletion <= 0))
                 {
                     output.Urgency = DaqiqReplenishment.UrgencyStockoutBeforeArrival;
                     output.ReasonText = "خطر کسری پیش از رسیدن: موجودی فعلی طی "
@@ -176,7 +176,7 @@ namespace RalveDor.AppClasses.Replenishment
                     + " روز است؛ فاصله " + (input.LeadTimeDays - daysToDepletion) + " روز است.";
                 return output;
             }
-            if (output.AvailableQty <= output.ReorderPointQty)
+            if ((input.OnOrderQty > 0m ? effectiveOnHand : output.AvailableQty) <= output.ReorderPointQty)
             {
                 output.Urgency = DaqiqReplenishment.UrgencyEdge;
                 output.ReasonText = "به سطح نقطه سفارش می‌رسد: موجودی فعلی طی " + daysToDepletion
