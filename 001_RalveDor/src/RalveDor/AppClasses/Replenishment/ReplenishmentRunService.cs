@@ -41,13 +41,13 @@ SELECT
     P.fld_ProductID                               AS ProductID,
     SUM(" + qtySql + @")                              AS ConsumedQty,
     (SELECT SUM(IT.fld_UnitQuantity) FROM tbl_InventoryTransactions IT
-        WHERE IT.fld_ItemID = P.fld_ProductID AND IT.fld_TransactionDate >= p_asofDate - INTERVAL 3 DAY) AS StockQty,
+        WHERE IT.fld_ItemID = P.fld_ProductID) AS StockQty,
     (SELECT SUM(PO.fld_Quantity - PO.fld_ReceivedQty) FROM tbl_ProcurementOrders PO
         WHERE PO.fld_ProductID = P.fld_ProductID AND PO.fld_Status NOT IN (3,5)
           AND PO.fld_ReceivedQty < PO.fld_Quantity AND PO.fld_OrderDeletd = 0)                      AS OnOrderQty,
     (SELECT SUM(QS.fld_Qyt) FROM tbl_QuotationProducts QS JOIN tbl_Quotations Q ON Q.fld_QuotationID = QS.fld_QuotationID
         WHERE QS.fld_ProductID = P.fld_ProductID AND Q.fld_QuotationStatus = 25
-          AND Q.fld_QuotationDate >= p_reservationWindowStart)                                      AS ReservedQty,
+          AND Q.fld_QuotationDate >= @p_reservationWindowStart)                                     AS ReservedQty,
     GD.fld_SuggestedLeadTimeDays                  AS LeadTimeDays,
     GD.fld_SuggestedLeadTimeAirDays               AS LeadTimeAirDays,
     GD.fld_SuggestedLeadTimeLandDays              AS LeadTimeLandDays,
@@ -75,12 +75,9 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
         {
             var watch = Stopwatch.StartNew();
             var p = RunParameters.FromSettings();
-            // Only the date part is kept, so the window and reservation boundaries fall at
-            // midnight whatever the time of the call.
+            // Only the date part is kept, so the reservation boundary falls at midnight whatever
+            // the time of the call.
             var today = (asOf ?? DateTime.Now).Date;
-
-            // Start of the consumption window.
-            var windowStart = today.AddDays(-p.ConsumptionWindowDays);
 
             // Reservations are ignored on quotations older than this date.
             var reservationWindowStart = today.AddDays(-p.ReservationValidityDays);
@@ -88,8 +85,7 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
             // 1) Read eligible items only.
             var facts = new DataTable();
             _db.GetData(BuildFactsSql(),
-                new[] { new MySqlParameter("p_asofDate", MySqlDbType.DateTime) { Value = windowStart },
-                        new MySqlParameter("p_reservationWindowStart", MySqlDbType.DateTime) { Value = reservationWindowStart } },
+                new[] { new MySqlParameter("p_reservationWindowStart", MySqlDbType.DateTime) { Value = reservationWindowStart } },
                 facts);
 
             // 2) Classification and arrival-month seasonality; failures are logged and the run goes on.
