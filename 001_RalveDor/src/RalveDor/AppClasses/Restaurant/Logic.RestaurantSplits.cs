@@ -415,11 +415,12 @@ namespace RalveDor.AppClasses.Restaurant
                     {
                         foreach (RestaurantSplitDraftItem item in draft.Items)
                         {
-                            using (MySqlCommand cmd = new MySqlCommand(@"INSERT INTO RestaurantOrderSplitItems (SplitID, OrderItemID, Qty, UnitPrice, LineTotal)
-                                                  VALUES (@p_SplitID, @p_OrderItemID, @p_Qty, @p_UnitPrice, @p_LineTotal);", con, tx))
+                            using (MySqlCommand cmd = new MySqlCommand(@"INSERT INTO RestaurantOrderSplitItems (SplitID, OrderItemID, ItemUnitID, Qty, UnitPrice, LineTotal)
+                                                  VALUES (@p_SplitID, @p_OrderItemID, @p_ItemUnitID, @p_Qty, @p_UnitPrice, @p_LineTotal);", con, tx))
                             {
                                 cmd.Parameters.AddWithValue("@p_SplitID", newSplitId);
                                 cmd.Parameters.AddWithValue("@p_OrderItemID", item.OrderItemID);
+                                cmd.Parameters.AddWithValue("@p_ItemUnitID", item.ItemUnitID);
                                 cmd.Parameters.AddWithValue("@p_Qty", item.Qty);
                                 cmd.Parameters.AddWithValue("@p_UnitPrice", item.UnitPrice);
                                 cmd.Parameters.AddWithValue("@p_LineTotal", item.LineTotal);
