@@ -126,7 +126,7 @@ ORDER BY iv.InvoiceDate, fis.SplitRecID";
                 // The same transaction re-reads the splits, so the amounts and stamps are checked
                 // as they stand now, not as the list showed them.
                 using (var chk = new MySqlCommand(
-                    $"SELECT SplitRecID, Amount, MethodKind, IFNULL(TransferSlipNo,'') AS tsn FROM finacial_invoice_splits WHERE SplitRecID IN ({idList})",
+                    $"SELECT SplitRecID, Amount, MethodKind, IFNULL(TransferSlipNo,'') AS tsn FROM finacial_invoice_splits WHERE SplitRecID IN ({idList}) FOR UPDATE",
                     conn, trans))
                 using (var da = new MySqlDataAdapter(chk)) { da.Fill(chkDt); }
 
