@@ -45,11 +45,11 @@ namespace RalveDor.AppClasses.Restaurant
             if (lines.Count == 0)
                 throw new InvalidOperationException("هیچ قلمی برای چاپ وجود ندارد.");
 
-            // PrinterSettingKey is read here as a flag that turns on per-station splitting.
-            // EnsureProfilePrinter and HasConfiguredKitchenPrinting read the same key as a printer
+            // The kitchen stations setting is read here as a flag that turns on per-station splitting.
+            // EnsureProfilePrinter and HasConfiguredKitchenPrinting read PrinterSettingKey as a printer
             // name. When the flag is off, the whole selection goes out as one ticket with no
             // title.
-            if (!MelroliaSettingsService.GetBool(PrinterSettingKey, false))
+            if (!MelroliaSettingsService.GetBool("Restaurant.KitchenStationsEnabled", false))
             {
                 Print(order, lines, null, null, hasSentLines);
                 return;
@@ -315,7 +315,7 @@ namespace RalveDor.AppClasses.Restaurant
                 CreatedAt = DateTime.Now
             };
 
-            if (!MelroliaSettingsService.GetBool(PrinterSettingKey, false))
+            if (!MelroliaSettingsService.GetBool("Restaurant.KitchenStationsEnabled", false))
             {
                 Print(order, lines, null, null, false);
                 return;
