@@ -320,6 +320,7 @@ namespace RalveDor.AppClasses.Restaurant
             DatabaseAccess db = Db();
             int safeSeat = seatNumber <= 0 ? 1 : seatNumber;
             string safeNotes = (notes ?? "").Trim();
+            AssertOrderOpen(orderId);
             // Quantities merge only when the new line has no note, into an unsent, note-less line
             // of the same item and seat. The existing line keeps its UnitPrice and the unitPrice
             // argument is ignored: adding 2 to an unsent line of 1 gives one line of 3.
@@ -368,23 +369,25 @@ namespace RalveDor.AppClasses.Restaurant
                 RemoveLine(orderItemId);
                 return;
             }
+            AssertLineEditable(orderItemId);
             int rows = Db().ExecuteNonQuery(
                 "UPDATE RestaurantOrderLines SET Qty = @qty WHERE RestaurantOrderItemID = @RestaurantOrderItemID;",
                 new MySqlParameter[] {
                     new MySqlParameter("@qty", qty),
                     new MySqlParameter("@RestaurantOrderItemID", orderItemId)
                 });
-            // The status check runs only when no row matched, to report a missing line, a sent
-            // line or a closed order.
+            // The status check runs before the update and again when no row matched, to report a
+            // missing line, a sent line or a closed order.
             if (rows == 0)
                 AssertLineEditable(orderItemId);
         }
 
         public static void RemoveLine(long orderItemId) {
+            AssertLineEditable(orderItemId);
             int rows = Db().ExecuteNonQuery(
                 "DELETE FROM RestaurantOrderLines WHERE RestaurantOrderItemID = @RestaurantOrderItemID;",
                 new MySqlParameter[] { new MySqlParameter("@RestaurantOrderItemID", orderItemId) });
-            // Same as UpdateLineQty: the check runs only when nothing was deleted.
+            // Same as UpdateLineQty: the check runs before the delete and again when nothing was deleted.
             if (rows == 0)
                 AssertLineEditable(orderItemId);
         }
@@ -699,7 +702,7 @@ namespace RalveDor.AppClasses.Restaurant
                         if (!r.Read())
                             throw new InvalidOperationException("الطلب غير موجود.");
                         status = r.IsDBNull(0) ? 0 : Convert.ToInt32(r.GetValue(0));
-                        invoiceId = Convert.ToInt64(r.GetValue(1));
+                        invoiceId = r.IsDBNull(1) ? 0 : Convert.ToInt64(r.GetValue(1));
                         unpaid = Convert.ToInt32(r.GetValue(2));
                     }
                 }
