@@ -23,6 +23,11 @@ namespace RalveDor.AppClasses.Restaurant
 (SELECT u.InvoiceID,
         MAX(u.OrderID) AS OrderID,
         MAX(u.OrderKind) AS OrderKind,
+        MAX(u.OrderCode) AS OrderCode,
+        MAX(u.DailyOrderNo) AS DailyOrderNo,
+        MAX(u.CustomerAccountID) AS CustomerAccountID,
+        MAX(u.PaidByBankAccountID) AS PaidByBankAccountID,
+        MAX(u.PaidByAccountID) AS PaidByAccountID,
         MAX(NULLIF(TRIM(u.CustomerName), '')) AS CustomerName,
         MAX(NULLIF(TRIM(u.CustomerPhone), '')) AS CustomerPhone,
         MAX(NULLIF(TRIM(u.DeliveryAddress), '')) AS DeliveryAddress,
@@ -33,6 +38,11 @@ namespace RalveDor.AppClasses.Restaurant
      SELECT ro.InvoiceID AS InvoiceID,
             ro.OrderID AS OrderID,
             ro.OrderKind AS OrderKind,
+            ro.OrderCode AS OrderCode,
+            ro.DailyOrderNo AS DailyOrderNo,
+            ro.CustomerAccountID AS CustomerAccountID,
+            ro.PaidByBankAccountID AS PaidByBankAccountID,
+            ro.PaidByAccountID AS PaidByAccountID,
             ro.CustomerName AS CustomerName,
             ro.CustomerPhone AS CustomerPhone,
             ro.DeliveryAddress AS DeliveryAddress,
@@ -47,6 +57,11 @@ namespace RalveDor.AppClasses.Restaurant
      SELECT ros.InvoiceID AS InvoiceID,
             ro.OrderID AS OrderID,
             ro.OrderKind AS OrderKind,
+            ro.OrderCode AS OrderCode,
+            ro.DailyOrderNo AS DailyOrderNo,
+            ro.CustomerAccountID AS CustomerAccountID,
+            ro.PaidByBankAccountID AS PaidByBankAccountID,
+            ro.PaidByAccountID AS PaidByAccountID,
             ro.CustomerName AS CustomerName,
             ro.CustomerPhone AS CustomerPhone,
             ro.DeliveryAddress AS DeliveryAddress,
@@ -125,7 +140,7 @@ namespace RalveDor.AppClasses.Restaurant
             string c = WithOptionalCenterFilter(Localization2.UiStrings.CancelledOrderInvoiceColumn(), centerIds);
             object o = Db().ExecuteScalar(
                 @"SELECT COUNT(*) FROM restaurant_orders ro
-                  WHERE ro.InvoiceID > 0 AND DATE(ro.OrderDate) BETWEEN DATE(@D1) AND DATE(@D2) AND ro.Status = 4" + c + Localization2.UiStrings.CancelledOrdersSqlTail(),
+                  WHERE ro.InvoiceID > 0 AND DATE(ro.OrderDate) >= DATE(@D1) AND DATE(ro.OrderDate) < DATE(@D2) AND ro.Status = 4" + c + Localization2.UiStrings.CancelledOrdersSqlTail(),
                 Dr(from, to));
             if (o != null && o != DBNull.Value)
                 return Convert.ToInt32(o);
@@ -183,7 +198,7 @@ namespace RalveDor.AppClasses.Restaurant
                 "SELECT it.ItemName AS ItemName, " + SignedLineQtyExpr + " AS Qty, " + SignedLineSalesExpr + @" AS Total
                  FROM inv_invoiceitemstransaction it
                  INNER JOIN inv_invoices i ON i.ID = it.InvoiceID " + PostedSalesWherePrefix + @"
-                 WHERE DATE(i.InvoiceDate) BETWEEN DATE(@D1) AND DATE(@D2)
+                 AND DATE(i.InvoiceDate) >= DATE(@D1) AND DATE(i.InvoiceDate) < DATE(@D2)
                    AND " + MelroliaInvoiceKinds.NonGiftLine("it.ItemKind") + f + @"
                  GROUP BY it.ItemName ORDER BY " + SignedLineQtyExpr + Localization2.UiStrings.ItemReportOrderSeparator() + SignedLineSalesExpr + @" DESC",
                 Dr(from, to),
@@ -202,7 +217,7 @@ namespace RalveDor.AppClasses.Restaurant
                 "SELECT it.SourceRecipeID, it.ItemName AS ItemName, " + SignedLineQtyExpr + " AS Qty, " + SignedLineSalesExpr + @" AS Total
                  FROM inv_invoiceitemstransaction it
                  INNER JOIN inv_invoices i ON i.ID = it.InvoiceID " + PostedSalesWherePrefix + @"
-                 WHERE DATE(i.InvoiceDate) BETWEEN DATE(@D1) AND DATE(@D2)
+                 AND DATE(i.InvoiceDate) >= DATE(@D1) AND DATE(i.InvoiceDate) < DATE(@D2)
                    AND " + MelroliaInvoiceKinds.NonGiftLine("it.ItemKind") + f + @"
                  GROUP BY it.SourceRecipeID, it.ItemName ORDER BY " + SignedLineQtyExpr + Localization2.UiStrings.ItemReportOrderSeparator() + SignedLineSalesExpr + @" DESC",
                 Dr(from, to),
@@ -500,7 +515,7 @@ namespace RalveDor.AppClasses.Restaurant
             {
                 var dt = new DataTable();
                 db.GetData(
-                    @"SELECT d.Phone, d.LinkedAccountID, a.AccountName AS DirectoryName
+                    @"SELECT d.Phone, d.LinkedAccountID, d.LastAddress, a.AccountName AS DirectoryName
                       FROM melrolia_customer_phone_directory d
                       LEFT JOIN acc_accounts a ON a.AccountID = d.LinkedAccountID",
                     null,
@@ -592,7 +607,7 @@ namespace RalveDor.AppClasses.Restaurant
                          pb.AccountName AS PaidBankName, ipb.PaymentMethod AS PaidBankPaymentMethod,
                          pm.AccountName AS PaidTreasuryName
                   FROM inv_invoices i
-                  " + RoMapSubquery + @" ro ON ro.InvoiceID = i.ID
+                  LEFT JOIN " + RoMapSubquery + @" ro ON ro.InvoiceID = i.ID
                   LEFT JOIN acc_accounts ra ON ra.AccountID = i.RecipientAccount
                   LEFT JOIN acc_accounts ro_cust ON ro_cust.AccountID = ro.CustomerAccountID
                   LEFT JOIN acc_accounts pb ON pb.AccountID = NULLIF(i.PaidFromBank, 0)
@@ -600,7 +615,7 @@ namespace RalveDor.AppClasses.Restaurant
                     ON ipb.InvoiceID = i.ID AND ipb.AccountID = i.PaidFromBank
                    AND ipb.PaymentMethod <> 0
                   LEFT JOIN acc_accounts pm ON pm.AccountID = NULLIF(i.PaidFromTreasury, 0)
-                  WHERE DATE(i.InvoiceDate) BETWEEN DATE(@D1) AND DATE(@D2)
+                  WHERE DATE(i.InvoiceDate) >= DATE(@D1) AND DATE(i.InvoiceDate) < DATE(@D2)
                   " + centerFilter + @"
                   ORDER BY i.InvoiceDate, i.ID",
                 Dr(from, to),
@@ -616,7 +631,7 @@ namespace RalveDor.AppClasses.Restaurant
             var missingLinkedAccounts = new HashSet<int>();
             foreach (DataRow dr in invoices.Rows)
             {
-                int aid = Convert.ToInt32(dr["InvRecId"]);
+                int aid = dr["InvRecId"] == DBNull.Value ? 0 : Convert.ToInt32(dr["InvRecId"]);
                 if (aid > 0 && !meta.ContainsKey(aid))
                 {
                     meta[aid] = new AccountRecord
@@ -629,7 +644,7 @@ namespace RalveDor.AppClasses.Restaurant
                     };
                 }
 
-                int rca = Convert.ToInt32(dr["RoCustId"]);
+                int rca = dr["RoCustId"] == DBNull.Value ? 0 : Convert.ToInt32(dr["RoCustId"]);
                 if (rca > 0 && !meta.ContainsKey(rca))
                 {
                     meta[rca] = new AccountRecord
@@ -741,7 +756,7 @@ namespace RalveDor.AppClasses.Restaurant
                 // returns only, the order's customer account is tried next. Last comes the account
                 // linked in the phone directory, but only if its record is in meta. All three must
                 // pass the same IdentityAccepted check.
-                int recipientId = Convert.ToInt32(dr["InvRecId"]);
+                int recipientId = dr["InvRecId"] == DBNull.Value ? 0 : Convert.ToInt32(dr["InvRecId"]);
                 string recipientName = Convert.ToString(dr["InvRecName"]) ?? string.Empty;
                 int accountId = 0;
                 if (IdentityAccepted(recipientId, recipientName, postingAccountId))
@@ -750,7 +765,7 @@ namespace RalveDor.AppClasses.Restaurant
                 }
                 else if (isReturn)
                 {
-                    int sourceId = Convert.ToInt32(dr["RoCustId"]);
+                    int sourceId = dr["RoCustId"] == DBNull.Value ? 0 : Convert.ToInt32(dr["RoCustId"]);
                     string sourceName = Convert.ToString(dr["RoCustName"]) ?? string.Empty;
                     if (IdentityAccepted(sourceId, sourceName, postingAccountId))
                         accountId = sourceId;
