@@ -302,7 +302,7 @@ namespace RalveDor.AppClasses.Restaurant
                     // a second settlement of the same order waits here and then sees the values
                     // the first one committed.
                     using (MySqlCommand chkSql = new MySqlCommand(
-                        "SELECT TableID, SessionID, LinesCount, TotalQty, IsSplit, InvoiceID FROM tbl_RestaurantOrder WHERE OrderID=@oid FOR UPDATE", conn, tx))
+                        "SELECT StatusID, InvoiceID, LinesCount, TotalQty, IsSplit, InvoiceID FROM tbl_RestaurantOrder WHERE OrderID=@oid FOR UPDATE", conn, tx))
                     {
                         chkSql.Parameters.AddWithValue("@oid", orderId);
                         using (MySqlDataReader dr = chkSql.ExecuteReader())
