@@ -534,7 +534,7 @@ namespace RalveDor.AppClasses.Sharing
                                WHERE account_id = @AccountID",
                             new[]
                             {
-                                new MySqlParameter("@RunID", MySqlDbType.Int32) { Value = CurrentUserIdOrNull() },
+                                new MySqlParameter("@RunID", MySqlDbType.Int32) { Value = runId > 0 ? (object)runId : DBNull.Value },
                                 new MySqlParameter("@AccountID", MySqlDbType.Int32) { Value = id }
                             });
                     }
