@@ -20,8 +20,7 @@ namespace RalveDor.AppClasses.Sharing
     {
         public const string RunKindOverdue = "OverdueDebtors";
 
-        /// <summary>Parameter names shared with the campaign service's promo-preference insert.</summary>
-        public const string UserParameterName = "@UserID";
+        /// <summary>Parameter name shared with the campaign service's promo-preference insert.</summary>
         public const string AccountIdParameterName = "@AccountId";
 
         public const string TriggerManual = "Manual";

@@ -500,17 +500,22 @@ namespace RalveDor.AppClasses.Sharing
             try
             {
                 OverdueReceivablesReminderService.MarkPartyAttempt(db, accountId);
+                DateTime now = DateTime.Now;
                 db.ExecuteNonQuery(
                     @"INSERT INTO whatsapp_promo_preferences_tbl (AccountId, OptInPromos, LastCampaignAt)
                       VALUES (@AccountId, 1, @At)
                       ON DUPLICATE KEY UPDATE LastCampaignAt = @At2",
-                    new MySqlParameter(OverdueReceivablesReminderService.UserParameterName, MySqlDbType.Int32)
-                    {
-                        Value = OverdueReceivablesReminderService.CurrentUserIdOrNull()
-                    },
                     new MySqlParameter(OverdueReceivablesReminderService.AccountIdParameterName, MySqlDbType.Int32)
                     {
                         Value = accountId
+                    },
+                    new MySqlParameter("@At", MySqlDbType.DateTime)
+                    {
+                        Value = now
+                    },
+                    new MySqlParameter("@At2", MySqlDbType.DateTime)
+                    {
+                        Value = now
                     });
             }
             catch
