@@ -212,7 +212,6 @@ namespace RalveDor.AppClasses.Sync
                 }
                 catch (TimeoutException)
                 {
-                    conn = null;
                     return false;
                 }
                 finally
