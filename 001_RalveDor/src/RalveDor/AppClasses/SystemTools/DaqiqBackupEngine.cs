@@ -327,6 +327,11 @@ namespace RalveDor.AppClasses.SystemTools
                         catch (ObjectDisposedException) { }
                         catch (InvalidOperationException) { }
                     }
+
+                    try { cmd.CommandText = "SET SESSION FOREIGN_KEY_CHECKS = 1"; cmd.ExecuteNonQuery(); }
+                    catch (MySqlException) { }
+                    catch (ObjectDisposedException) { }
+                    catch (InvalidOperationException) { }
                 }
             }
         }
