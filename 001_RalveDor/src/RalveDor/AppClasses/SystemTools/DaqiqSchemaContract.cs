@@ -78,7 +78,7 @@ namespace RalveDor.AppClasses.SystemTools
         /// </summary>
         private static readonly Regex SchemaMutationRegex = new Regex(
             @"(^|;)\s*(?:ALTER\s+TABLE|DROP\s+TABLE|CREATE\s+TABLE|RENAME\s+TABLE|TRUNCATE\s+TABLE)\b",
-            RegexOptions.Compiled | RegexOptions.CultureInvariant);
+            RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase);
 
         public static readonly string[] AssetCardExtendedColumns =
         {
