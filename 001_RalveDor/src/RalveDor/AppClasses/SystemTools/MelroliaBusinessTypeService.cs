@@ -2157,7 +2157,7 @@ namespace RalveDor.AppClasses.SystemTools
         }
 
         /// <summary>
-        /// Collects the role IDs referenced by roles, account_definition and menus. UNION drops
+        /// Collects the role IDs referenced by account_definition and menus. UNION drops
         /// duplicates, and null IDs are skipped.
         /// </summary>
         public static HashSet<int> LoadRolesInUse()
@@ -2168,9 +2168,7 @@ namespace RalveDor.AppClasses.SystemTools
                 var dt = new DataTable();
 
                 db.GetData(
-                    @"SELECT DISTINCT RoleID FROM roles
-UNION
-SELECT DISTINCT ad.RoleID FROM account_definition ad
+                    @"SELECT DISTINCT ad.RoleID FROM account_definition ad
 WHERE ad.RoleID IS NOT NULL
 UNION
 SELECT DISTINCT m.RoleID FROM menus m WHERE m.RoleID IS NOT NULL",
