@@ -199,14 +199,24 @@ namespace RalveDor.AppClasses.SystemTools
             if (string.IsNullOrWhiteSpace(model.CompanyName))
                 throw new InvalidOperationException(Localization2.UiStrings.kuK());
 
+            string ownerLogin = null;
             using (DatabaseAccess db = new DatabaseAccess())
             {
                 // Activity is read before the transaction opens and on a separate connection, then
                 // passed in, so the currency step sees the state from before this run.
                 bool hasOperationalActivity = new CurrencySystemGuardService(db).HasAnyOperationalActivity();
 
-                db.InTransaction((f, g) => ApplyCore(f, g, model, hasOperationalActivity));
+                db.InTransaction((f, g) =>
+                {
+                    ApplyCore(f, g, model, hasOperationalActivity);
+                    if (!string.IsNullOrWhiteSpace(model.NewOwnerPassword))
+                        ownerLogin = ReadOwnerLogin(f, g);
+                });
             }
+
+            // The central directory is synced only once the local password change has committed.
+            if (ownerLogin != null)
+                SyncOwnerPasswordToMaster(ownerLogin, model.NewOwnerPassword.Trim());
 
             // Runs only after the main transaction has committed, and throws when any flag fails,
             // so the completion flag below is never written for a failed run while the company,
@@ -279,7 +289,7 @@ namespace RalveDor.AppClasses.SystemTools
         }
 
         /// <summary>
-        /// إن أُدخلت كلمة مرور جديدة للمالك تُحدَّث في قاعدة العميل ثم في الإدارة المركزية إن كانت متاحة.
+        /// إن أُدخلت كلمة مرور جديدة للمالك تُحدَّث في قاعدة العميل؛ وتُزامَن الإدارة المركزية بعد اعتماد المعاملة.
         /// </summary>
         private static void ApplyOwnerPasswordChange(MySqlConnection db, MySqlTransaction trans, MelroliaFirstRunModel model)
         {
@@ -294,6 +304,20 @@ namespace RalveDor.AppClasses.SystemTools
             // Work factor 11 means 2^11 = 2048 key-expansion rounds per hash.
             string newHash = BCrypt.Net.BCrypt.HashPassword(newPlain, 11);
 
+            string ownerLogin = ReadOwnerLogin(db, trans);
+
+            using (MySqlCommand cmd = new MySqlCommand(
+                Localization2.UiStrings.kum(), db, trans))
+            {
+                cmd.Parameters.AddWithValue(Localization2.UiStrings.dkA(), newHash);
+                cmd.Parameters.AddWithValue(Localization2.UiStrings.ID(), ownerLogin);
+
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        private static string ReadOwnerLogin(MySqlConnection db, MySqlTransaction trans)
+        {
             string ownerLogin = Localization2.UiStrings.aaJ();
             try
             {
@@ -309,16 +333,11 @@ namespace RalveDor.AppClasses.SystemTools
                 }
             }
             catch { }
+            return ownerLogin;
+        }
 
-            using (MySqlCommand cmd = new MySqlCommand(
-                Localization2.UiStrings.kum(), db, trans))
-            {
-                cmd.Parameters.AddWithValue(Localization2.UiStrings.dkA(), newHash);
-                cmd.Parameters.AddWithValue(Localization2.UiStrings.ID(), ownerLogin);
-
-                cmd.ExecuteNonQuery();
-            }
-
+        private static void SyncOwnerPasswordToMaster(string ownerLogin, string newPlain)
+        {
             // The central directory is updated through its own service, not through db or trans;
             // its failures are swallowed.
             try
@@ -348,8 +367,14 @@ namespace RalveDor.AppClasses.SystemTools
             // setup lock.
             if (string.IsNullOrWhiteSpace(newPassword))
                 throw new ArgumentException(Localization2.UiStrings.JgZ(), Localization2.UiStrings.kuN());
+            string ownerLogin = null;
             using (DatabaseAccess db = new DatabaseAccess())
-                db.InTransaction((f, g) => ApplyOwnerPasswordChange(f, g, new MelroliaFirstRunModel { NewOwnerPassword = newPassword }));
+                db.InTransaction((f, g) =>
+                {
+                    ApplyOwnerPasswordChange(f, g, new MelroliaFirstRunModel { NewOwnerPassword = newPassword });
+                    ownerLogin = ReadOwnerLogin(f, g);
+                });
+            SyncOwnerPasswordToMaster(ownerLogin, newPassword.Trim());
         }
 
         /// <summary>
