@@ -37,7 +37,7 @@ namespace RalveDor.AppClasses.SystemTools
         /// ending at whitespace, a backtick or "(", so in "CREATE TABLE t(" the name is t.
         /// </summary>
         private static readonly Regex CreateRx = new Regex(
-            @"^\s*CREATE\s+(?:(?:DEFINER\s*=\s*[^\s]+\s+)?(?:ALGORITHM\s*=\s*[^\s]+\s+)?(?:SQL\s+SECURITY\s+(?:DEFINER|INVOKER)\s+)*)?(TABLE|VIEW|TRIGGER|PROCEDURE|FUNCTION|EVENT)\s+(?:IF\s+NOT\s+EXISTS\s+)?(`(?:``|[^`])+`|[^\s`(]+)",
+            @"^\s*CREATE\s+(?:(?:DEFINER|ALGORITHM)\s*=\s*[^\s]+\s+|SQL\s+SECURITY\s+(?:DEFINER|INVOKER)\s+)*(TABLE|VIEW|TRIGGER|PROCEDURE|FUNCTION|EVENT)\s+(?:IF\s+NOT\s+EXISTS\s+)?(`(?:``|[^`])+`|[^\s`(]+)",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace RalveDor.AppClasses.SystemTools
             // As with ReadFile, this check runs only when enumeration starts.
             if (reader == null) throw new ArgumentNullException(nameof(reader));
 
-            var delim = "\n";
+            var delim = ";";
             var sb = new StringBuilder();
             var hasToken = false;
             var state = ScanState.Normal;
