@@ -295,16 +295,16 @@ namespace RalveDor.AppClasses.TreeJournal
 
             // Col C: Total Debit
             worksheet.Cell(3, 3).Value = "إجمالي المدين";
-            worksheet.Cell(4, 3).FormulaA1 = $"SUM(C{firstDataRow}:C{lastDataRow})";
+            worksheet.Cell(4, 3).FormulaA1 = $"SUM(F{firstDataRow}:F{lastDataRow})";
             worksheet.Cell(4, 3).Style.NumberFormat.Format = "#,##0.###";
 
             worksheet.Cell(3, 4).Value = "";
-            worksheet.Cell(4, 4).FormulaA1 = $"IF(SUM(C{firstDataRow}:C{lastDataRow})=SUM(F{firstDataRow}:F{lastDataRow}),\"متوازن\",\"غير متوازن\")";
+            worksheet.Cell(4, 4).FormulaA1 = $"IF(SUM(F{firstDataRow}:F{lastDataRow})=SUM(G{firstDataRow}:G{lastDataRow}),\"متوازن\",\"غير متوازن\")";
             worksheet.Cell(4, 4).Style.NumberFormat.Format = "@";
 
             // Col F: Total Credit
             worksheet.Cell(3, 6).Value = "إجمالي الدائن";
-            worksheet.Cell(4, 6).FormulaA1 = $"SUM(F{firstDataRow}:F{lastDataRow})";
+            worksheet.Cell(4, 6).FormulaA1 = $"SUM(G{firstDataRow}:G{lastDataRow})";
             worksheet.Cell(4, 6).Style.NumberFormat.Format = "#,##0.###";
             worksheet.Cell(4, 6).Style.Font.FontColor = XLColor.FromHtml("#1D4ED8");
 
@@ -315,12 +315,12 @@ namespace RalveDor.AppClasses.TreeJournal
 
             // Col H: Net Diff
             worksheet.Cell(3, 8).Value = "صافي الفارق";
-            worksheet.Cell(4, 8).FormulaA1 = $"F{firstDataRow}+G{firstDataRow}";
+            worksheet.Cell(4, 8).FormulaA1 = $"SUM(F{firstDataRow}:F{lastDataRow})-SUM(G{firstDataRow}:G{lastDataRow})";
             worksheet.Cell(4, 8).Style.NumberFormat.Format = "#,##0.###";
             worksheet.Cell(4, 8).Style.Font.FontColor = XLColor.FromHtml("#6D28D9");
 
             worksheet.Cell(3, 9).Value = "الحالة";
-            worksheet.Cell(4, 9).FormulaA1 = $"SUM(C{firstDataRow}:C{lastDataRow})-SUM(F{firstDataRow}:F{lastDataRow})";
+            worksheet.Cell(4, 9).FormulaA1 = $"IF(SUM(F{firstDataRow}:F{lastDataRow})=SUM(G{firstDataRow}:G{lastDataRow}),\"متوازن\",\"غير متوازن\")";
             worksheet.Cell(4, 9).Style.Font.FontColor = XLColor.FromHtml("#1E40AF");
 
             var summaryLabelRange = worksheet.Range(3, 3, 3, 9);
