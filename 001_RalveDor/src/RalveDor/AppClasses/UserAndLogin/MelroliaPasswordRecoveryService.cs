@@ -434,7 +434,7 @@ namespace RalveDor.AppClasses.UserAndLogin
                 {
                     using (var db = new DatabaseAccess())
                     {
-                        db.ExecuteNonQuery("UPDATE users_manger SET `RecoveryQuestion`=@q,`RecoveryAnswerHash`=@a,`RecoveryCodeHash`=@c WHERE `UserName`=@n",
+                        db.ExecuteNonQuery("UPDATE users_manger SET `RecoveryQuestion`=COALESCE(@q,`RecoveryQuestion`),`RecoveryAnswerHash`=COALESCE(@a,`RecoveryAnswerHash`),`RecoveryCodeHash`=COALESCE(@c,`RecoveryCodeHash`) WHERE `UserName`=@n",
                             new[] {
                                 new MySqlParameter("@q", (object)q ?? DBNull.Value),
                                 new MySqlParameter("@a", (object)hashedAnswer ?? DBNull.Value),

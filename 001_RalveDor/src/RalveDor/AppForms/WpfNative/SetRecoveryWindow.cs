@@ -204,8 +204,8 @@ namespace RalveDor.AppForms.WpfNative
                 Status(Localization2.UiStrings.Iwj(), true);
                 return;
             }
-            // A question is needed only alongside an answer. A code on its own is saved with a
-            // null question.
+            // A question is needed only alongside an answer. A code on its own passes a null
+            // question, and both stores then keep the question already saved.
             if (hasAnswer && string.IsNullOrWhiteSpace(question))
             {
                 Status(Localization2.UiStrings.IwK(), true);
