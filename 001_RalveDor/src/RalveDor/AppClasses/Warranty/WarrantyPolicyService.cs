@@ -100,9 +100,9 @@ namespace RalveDor.AppClasses.Warranty
             }
             catch (Exception)
             {
-                // Any probe failure, a lost connection included, is cached as "no schema" until
-                // the next invalidation.
-                found = false;
+                // Any probe failure, a lost connection included, reports "no schema" without
+                // caching it, so the next call probes again.
+                return false;
             }
 
             lock (Sync) { _hasSchema = found; }
