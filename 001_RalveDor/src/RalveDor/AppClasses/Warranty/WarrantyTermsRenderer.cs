@@ -630,21 +630,21 @@ namespace RalveDor.AppClasses.Warranty
             // number, and all other counts another.
             if (months == 1)
             {
-                return "سنة";
+                return "شهر";
             }
 
             if (months == 2)
             {
-                return "سنتين";
+                return "شهرين";
             }
 
             string n = months.ToString(CultureInfo.InvariantCulture);
             if (months >= 3 && months <= 10)
             {
-                return n + " سنوات";
+                return n + " أشهر";
             }
 
-            return n + " سنة";
+            return n + " شهرًا";
         }
 
         private static WarrantyTermsDevice BuildDevice(WarrantyRegistrationRow row)
