@@ -395,6 +395,11 @@ namespace RalveDor.AppClasses.Workshop
                         }
                     }
 
+                    if (releasedIds.Count == 0)
+                    {
+                        throw MarkUserError(ConcreteBillingSql.ErrCancelInvalidInvoice);
+                    }
+
                     // Dispatches are released before the invoice is deleted, so they return to
                     // unbilled in the same transaction.
                     using (MySqlCommand cmd = new MySqlCommand(ConcreteBillingSql.ReleaseDispatchesInvoiced, conn, tx))
