@@ -423,8 +423,8 @@ namespace RalveDor.AppClasses.Workshop
                                 throw Block("تيكت " + s.DispatchCode + ": تكلفة المواد الاسترجاعية صفر أو سالبة بعد ترحيل أمر: " +
                                     "تحقق من تكوين التركيبة، ثمن المواد الخام، وتكلفة الترحيل.");
 
-                            ApplyUniformPostedCost(sale, postedCost);
-                            ApplyUniformPostedCost(waste, postedCost);
+                            ApplyUniformPostedCost(sale, postedCost / s.LoadedQty);
+                            ApplyUniformPostedCost(waste, postedCost / s.LoadedQty);
 
                             if (sale != null)
                             {
