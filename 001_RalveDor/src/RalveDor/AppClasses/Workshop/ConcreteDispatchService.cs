@@ -339,7 +339,7 @@ ORDER BY d.`dispatch_time` DESC;", pars.ToArray(), dt);
             }
             // The stored value is overwritten rather than incremented, so calling this again gives
             // the same result.
-            using (var cmd = new MySqlCommand(@"UPDATE `concrete_orders` SET `delivered_qty_m3` = @d WHERE `order_id` = @id;", conn, tx))
+            using (var cmd = new MySqlCommand(@"UPDATE `concrete_orders` SET `quantity_delivered` = @d WHERE `order_id` = @id;", conn, tx))
             {
                 cmd.Parameters.Add(new MySqlParameter("@d", MySqlDbType.Decimal) { Value = sum });
                 cmd.Parameters.Add(new MySqlParameter("@id", MySqlDbType.Int64) { Value = orderId });
@@ -369,7 +369,7 @@ ORDER BY o.`order_date` DESC, o.`order_id` DESC;", null, dt);
             var dt = new DataTable();
             // When the table does not exist, an empty table is returned instead of an error.
             if (!RalveDor.Classes.MelroliaSchemaProbeCache.TableExists(_db, "concrete_mixers")) return dt;
-            _db.GetData(@"SELECT `mixer_id`, `mixer_name` FROM `concrete_mixers` WHERE `status` IN ('available','consumed') ORDER BY `mixer_name`;", null, dt);
+            _db.GetData(@"SELECT `mixer_id`, `mixer_name` FROM `concrete_mixers` WHERE `status` = 'available' ORDER BY `mixer_name`;", null, dt);
             return dt;
         }
 
