@@ -166,15 +166,15 @@ namespace RalveDor.AppClasses.Workshop
                 {
                     if (testId <= 0)
                     {
-                        // The code is today's row count plus one, so the first test of a day gets
+                        // The code is today's highest number plus one, so the first test of a day gets
                         // LAB-0001 and the number restarts every day. The code carries no date, so
                         // the same code recurs on different days. Past 9999 the format prints five
                         // digits.
                         string testCode = "LAB-";
-                        // The count runs on the insert's connection and transaction, and it uses
-                        // the database server's date, not the client's.
+                        // The lookup runs on the insert's connection and transaction, locks the rows
+                        // it reads, and uses the database server's date, not the client's.
                         using (var seqCmd = new MySqlCommand(
-                            "SELECT COUNT(*) FROM `tbl_workshop_lab_tests` WHERE DATE(`created_at`) = CURDATE();",
+                            "SELECT COALESCE(MAX(CAST(SUBSTRING(`test_code`, 5) AS UNSIGNED)), 0) FROM `tbl_workshop_lab_tests` WHERE DATE(`created_at`) = CURDATE() FOR UPDATE;",
                             conn, tx))
                         {
                             var o = seqCmd.ExecuteScalar();
