@@ -478,7 +478,7 @@ FROM accounts AS a
 " + customerFilterClause + @"
   AND IFNULL(a.is_deleted,0)=0
 ORDER BY a.account_code;", customerParent.Length > 0
-                ? new[] { new MySqlParameter("@parentAccountCode", MySqlDbType.VarChar) { Value = customerParent + "%" } }
+                ? new[] { new MySqlParameter("@parentAccountCode", MySqlDbType.VarChar) { Value = customerParent } }
                 : null, dt);
             return dt;
         }
