@@ -104,7 +104,7 @@ namespace RalveDor.AppClasses.Workshop
                 "LEFT JOIN daqiq_vehicles v ON v.VehicleID = vl.VehicleID " +
                 "LEFT JOIN sub_accs skd ON skd.SubAccId = vl.ExpenseAccID " +
                 "LEFT JOIN sub_accs skp ON skp.SubAccId = vl.PaidAccID " +
-                "LEFT JOIN reg_head rh ON rh.RefCode = vl.VehicleLogID AND rh.RegType = 3 " +
+                "LEFT JOIN reg_head rh ON rh.RegHeadId = vl.RegHeadId AND rh.RegType = 3 " +
                 "WHERE vl.VehicleLogID = @id LIMIT 1",
                 new[] { new MySqlParameter("@id", MySqlDbType.Int64) { Value = logId } }, t);
             return t.Rows.Count > 0 ? t.Rows[0] : null;
@@ -207,15 +207,15 @@ namespace RalveDor.AppClasses.Workshop
                         {
                             cmdOld.Parameters.Add(new MySqlParameter("@id", MySqlDbType.Int64) { Value = logId });
                             object o = cmdOld.ExecuteScalar();
-                            // On edit, a missing row or a NULL RegHeadId aborts the whole save. A
+                            // On edit, a missing row aborts the whole save. A NULL RegHeadId or a
                             // value of 0 means the log has no posted entry, and the reversal below
                             // is skipped.
-                            if (o == null || o == DBNull.Value)
+                            if (o == null)
                             {
                                 throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                                     "تعذّر قراءة القيد المرحّل — أعد تحميل السجل قبل الحفظ (تعديل بدون حفظ تلقائي للمحاسبة)."));
                             }
-                            oldRegHeadId = Convert.ToInt32(o);
+                            oldRegHeadId = o == DBNull.Value ? 0 : Convert.ToInt32(o);
                         }
                     }
 
@@ -379,14 +379,14 @@ namespace RalveDor.AppClasses.Workshop
                     {
                         cmdOld.Parameters.Add(new MySqlParameter("@id", MySqlDbType.Int64) { Value = logId });
                         object o = cmdOld.ExecuteScalar();
-                        // This uses the same rule as an edit: a NULL RegHeadId aborts the delete
+                        // This uses the same rule as an edit: a missing row aborts the delete
                         // before anything changes.
-                        if (o == null || o == DBNull.Value)
+                        if (o == null)
                         {
                             throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
                                 "تعذّر قراءة القيد المرحّل — أعد تحميل السجل قبل الحفظ (تعديل بدون حفظ تلقائي للمحاسبة)."));
                         }
-                        oldRegHeadId = Convert.ToInt32(o);
+                        oldRegHeadId = o == DBNull.Value ? 0 : Convert.ToInt32(o);
                     }
                     if (oldRegHeadId > 0)
                     {
