@@ -689,7 +689,8 @@ namespace RalveDor.AppForms.AI
                 var r = rows[i];
                 sb.AppendLine((i + 1).ToString(CultureInfo.InvariantCulture) + UiStrings.ListDotSeparator() + PreferFirst(r.ItemName, UiStrings.InvBelowItem()));
                 sb.AppendLine(UiStrings.InvBelowQty() + FormatDecimal(r.CurrentQty));
-                sb.AppendLine(UiStrings.InvCostValue() + FormatDecimalWithUnit(r.InventoryValue, cur));
+                if (CanViewItemCost)
+                    sb.AppendLine(UiStrings.InvCostValue() + FormatDecimalWithUnit(r.InventoryValue, cur));
                 // An item with no recorded sale shows the empty text instead of a date.
                 sb.AppendLine(UiStrings.InvBelowLast() + (r.LastSaleDate.HasValue ? r.LastSaleDate.Value.ToString(UiStrings.FormatDate(), CultureInfo.InvariantCulture) : UiStrings.InvBelowEmpty()));
             }
