@@ -432,7 +432,7 @@ namespace RalveDor.AppForms.Accounts
 
                             TxtAccountCode.Text = row[UiStrings.AccountCodeColumn()].ToString();
                             TxtAccountName.Text = row[UiStrings.AccountNameColumn()].ToString();
-                            bool isMain = Convert.ToBoolean(row[UiStrings.IsMainColumn()]);
+                            bool isMain = row[UiStrings.IsMainColumn()] != DBNull.Value && Convert.ToBoolean(row[UiStrings.IsMainColumn()]);
                             RdMain.Checked = isMain;
                             RdSub.Checked = !isMain;
                             LookUpParent.EditValue = row[UiStrings.ParentIdColumn()] != DBNull.Value ? row[UiStrings.ParentIdColumn()] : null;
