@@ -83,7 +83,7 @@ namespace RalveDor.AppForms.Accounts
                 xAccount.IsMainAccount = RdMain != null && RdMain.Checked;
                 xAccount.AccountType = parentTypeKey;
                 xAccount.AccountCatID = parentCategoryId;
-                xAccount.DMType = parentDirection == 1 ? Account.AccountDirection.Debit : Account.AccountDirection.Credit;
+                xAccount.DMType = parentDirection == 1 ? Account.AccountDirection.Credit : Account.AccountDirection.Debit;
             }
             finally
             {
