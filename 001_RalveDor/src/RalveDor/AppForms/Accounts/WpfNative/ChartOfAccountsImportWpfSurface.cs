@@ -463,7 +463,10 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             SetBusy(true, "جاري فحص البيانات...");
             try
             {
-                _currentPreview = await _service.ValidateAndPreviewAsync(_parsedRows, _currentMode);
+                var mode = _currentMode;
+                var preview = await _service.ValidateAndPreviewAsync(_parsedRows, mode);
+                if (mode != _currentMode) return;
+                _currentPreview = preview;
                 DisplayPreview(_currentPreview);
                 // The new rows are shown through the current filter choice, not always as All.
                 HandleFilterChanged();
