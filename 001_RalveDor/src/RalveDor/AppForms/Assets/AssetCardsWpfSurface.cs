@@ -356,7 +356,11 @@ namespace RalveDor.AppForms.Assets
             btnNew.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
             btnNew.Margin = new Thickness(0, 0, 0, 8);
             btnNew.IsEnabled = _canWrite;
-            btnNew.Click += (sender, e) => SaveCurrent();
+            btnNew.Click += (sender, e) =>
+            {
+                if (_tracker.ConfirmDiscard(this))
+                    NewCard();
+            };
             bottom.Children.Add(btnNew);
             DockPanel.SetDock(bottom, Dock.Bottom);
             root.Children.Add(bottom);
@@ -1131,7 +1135,7 @@ namespace RalveDor.AppForms.Assets
             // The default life and rate are written under _syncingLife, so neither re-derives the
             // other.
             _syncingLife = true;
-            _txtLife.Text = "2";
+            _txtLife.Text = DepreciationScheduleCalculator.UsefulLifeMonthsFromRate(50m).ToString(CultureInfo.InvariantCulture);
             _txtRate.Text = "50";
             _decliningRateTouched = false;
             _syncingLife = false;
