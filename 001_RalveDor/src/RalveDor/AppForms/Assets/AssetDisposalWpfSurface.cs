@@ -358,7 +358,7 @@ namespace RalveDor.AppForms.Assets
 
             // نسبة الحصة
             _fieldPortion = FormKit.NumberField("نسبة الحصة %", out _txtPortion);
-            _txtPortion.Text = "50";
+            _txtPortion.Text = "100";
             _txtPortion.ToolTip = "نسبة الحصة من كل قيمة الأصل (100 = بيع كامل).";
             _txtPortion.TextChanged += (s, e) => InvalidatePreview();
             AddCell(form, 1, 1, _fieldPortion);
