@@ -29,6 +29,7 @@ namespace RalveDor.AppForms.Assets
 
         // تقييم
         private TextBox _txtFairValue;
+        private string _autoFilledFairValue;
         private TextBox _txtValuerName;
         private CheckBox _chkIndependent;
         private ComboBox _cboApproach;
@@ -619,11 +620,17 @@ namespace RalveDor.AppForms.Assets
 
                 // تعبئة تلقائية للقيمة العادلة من آخر تقييم إن وجدت
                 decimal inputFv;
+                if (_autoFilledFairValue != null && _txtFairValue.Text == _autoFilledFairValue)
+                    _txtFairValue.Text = Localization2.UiStrings.InvZeroRiyal;
+                _autoFilledFairValue = null;
                 // The last recorded fair value is filled in only when the property has one above
                 // zero and the box currently reads as zero. A figure the user already typed is
                 // kept when switching property.
                 if (selected.LastFairValue > 0 && decimal.TryParse(_txtFairValue.Text, out inputFv) && inputFv == 0)
+                {
                     _txtFairValue.Text = selected.LastFairValue.ToString("F2", CultureInfo.InvariantCulture);
+                    _autoFilledFairValue = _txtFairValue.Text;
+                }
             }
             UpdateSurplus();
         }
