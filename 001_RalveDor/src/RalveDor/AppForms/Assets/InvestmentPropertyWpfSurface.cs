@@ -84,7 +84,7 @@ namespace RalveDor.AppForms.Assets
             
             var actions = new StackPanel { Orientation = Orientation.Horizontal };
             var btnAdd = FormKit.ActionButton("\uE109  " + "إضافة أرض / عقار جديد", FormKit.PrimaryBrush(), Brushes.White, 195);
-            btnAdd.Click += BtnEditAsset_Click;
+            btnAdd.Click += (s, e) => OpenValuationForm(null);
             actions.Children.Add(btnAdd);
 
             var btnDisclosure = FormKit.OutlineActionButton("\uE9D5  " + "إفصاح معيار 40 التفصيلي", 165, false);
@@ -316,18 +316,6 @@ namespace RalveDor.AppForms.Assets
             // A new list is assigned each time, so the grid loses its current selection after
             // every keystroke or filter change.
             _grid.ItemsSource = filtered;
-        }
-
-        private void BtnEditAsset_Click(object sender, RoutedEventArgs e)
-        {
-            int? selectedId = null;
-            // With no row selected, null is passed. Otherwise this button opens the selected asset
-            // rather than an empty one.
-            if (_grid.SelectedItem is InvestmentPropertyItem item)
-            {
-                selectedId = item.AssetId;
-            }
-            OpenValuationForm(selectedId);
         }
 
         private void Grid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
