@@ -1526,6 +1526,17 @@ namespace RalveDor.AppForms.CashFlow
         // simple view and the two change notifications then run in that order, so each of them
         // sees the saved state.
         LoadRules();
+        // The editor now refers to the saved rule, so a later save updates it.
+        foreach (DataRow savedRow in _dtRules.Rows)
+        {
+            if (string.Equals((Convert.ToString(savedRow[UiStrings.RuleCodeColumn()]) ?? string.Empty).Trim(), ruleCode, StringComparison.OrdinalIgnoreCase)
+                && savedRow[UiStrings.RuleIdColumn()] != DBNull.Value)
+            {
+                _editingRuleId = Convert.ToInt64(savedRow[UiStrings.RuleIdColumn()]);
+                _editingRuleCode = ruleCode;
+                break;
+            }
+        }
         _tracker.Reset();
         RefreshStats();
         RenderSimpleView();
