@@ -537,7 +537,7 @@ namespace RalveDor.AppForms.CashFlow
             string section = Convert.ToString(lkpSection.EditValue ?? lkpSection.Text) ?? UiStrings.EmptyValueText();
             // The term is spliced into the filter expression text, and the string replaced here is
             // the same one StateFilter uses to close its clause.
-            string term = (txtSearch.Text ?? UiStrings.EmptyValueText()).Trim().Replace(UiStrings.lp(), UiStrings.lQ());
+            string term = EscapeLikeValue((txtSearch.Text ?? UiStrings.EmptyValueText()).Trim()).Replace(UiStrings.lp(), UiStrings.lQ());
 
             // The module combo holds the same display strings that CustomColumnDisplayText
             // produces for the module column, so the two lists must stay in step.
@@ -638,6 +638,24 @@ namespace RalveDor.AppForms.CashFlow
                 // debit 250 adds 250; credit 100, debit 40 adds 60; the total is 310.
                 _attentionAmount += Math.Abs(ReviewDecimal(drv[UiStrings.WX()]) - ReviewDecimal(drv[UiStrings.Ww()]));
             }
+        }
+
+        private static string EscapeLikeValue(string value)
+        {
+            var sb = new System.Text.StringBuilder(value.Length);
+            foreach (char c in value)
+            {
+                if (c == '*' || c == '%' || c == '[' || c == ']')
+                {
+                    sb.Append('[').Append(c).Append(']');
+                }
+                else
+                {
+                    sb.Append(c);
+                }
+            }
+
+            return sb.ToString();
         }
 
         private static string StateFilter(string state)
