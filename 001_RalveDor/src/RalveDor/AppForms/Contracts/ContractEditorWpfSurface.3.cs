@@ -349,11 +349,19 @@ namespace RalveDor.AppForms.Contracts
                 ? (ContractWarrantyStartTrigger?)(byte)_cboWarrantyStart.SelectedIndex : null;
             header.Notes = NormalizeOptionalText(_txtNotes.Text);
 
-            Dictionary<string, string> customValues = ReadCustomFieldValues();
-            _doc.CustomFieldValues = customValues;
-            // An empty dictionary is stored as null JSON rather than an empty object.
-            header.CustomFieldsJson = customValues.Count == 0
-                ? null : ContractCustomFieldSpec.SerializeValues(customValues);
+            string schemaError;
+            ContractCustomFieldSpec.ParseSchema(_doc.Template != null
+                ? _doc.Template.FieldsSchemaJson : null, out schemaError);
+            // When the template schema cannot be read, the stored custom values are kept as they
+            // are.
+            if (string.IsNullOrEmpty(schemaError))
+            {
+                Dictionary<string, string> customValues = ReadCustomFieldValues();
+                _doc.CustomFieldValues = customValues;
+                // An empty dictionary is stored as null JSON rather than an empty object.
+                header.CustomFieldsJson = customValues.Count == 0
+                    ? null : ContractCustomFieldSpec.SerializeValues(customValues);
+            }
 
             _doc.Lines = CollectContractLines();
             _doc.Milestones = CollectMilestones();
@@ -551,6 +559,7 @@ namespace RalveDor.AppForms.Contracts
             // fields are rebuilt against the new document's template.
             _customSpecs = ContractCustomFieldSpec.ParseSchema(_doc.Template != null
                 ? _doc.Template.FieldsSchemaJson : null, out schemaError);
+            if (!string.IsNullOrEmpty(schemaError)) _toast.Show(schemaError, false);
             PopulateFields();
         }
 
