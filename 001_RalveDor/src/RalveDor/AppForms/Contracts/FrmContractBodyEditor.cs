@@ -573,6 +573,7 @@ namespace RalveDor.AppForms.Contracts
             // and _editBody would no longer match.
             _previewMode = false;
             ApplyVersion(choice.Version);
+            ApplyPermissions(PermissionService.For(PermissionKey));
         }
 
         /// <summary>يفتح نافذة اختيار حقل دمج ويدرج رمزه نصاً عند المؤشر.</summary>
