@@ -217,6 +217,11 @@ namespace RalveDor.AppForms.Home
                     _loadCts = null;
                 }
 
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    _forceReloadRequested = _forceReloadRequested || forceRefresh;
+                }
+
                 cancellationSource.Dispose();
                 _isReloadingDashboard = false;
                 if (_formClosed)
