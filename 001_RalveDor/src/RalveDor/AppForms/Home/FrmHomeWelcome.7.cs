@@ -412,18 +412,16 @@ namespace RalveDor.AppForms.Home
 
             // خطوات غير مقاسة لا تدخل العدّ.
             var measured = snapshot.Steps.Where(step => step.Measured).ToList();
-            // True whenever the snapshot holds the step carrying this dismiss key, whatever its
-            // Measured, Done or hidden state. BuildSnapshot adds that step to every snapshot built
-            // after the database check. So once the database is applied this flag holds, and the
-            // second branch below takes precedence over the hidden-steps branch.
-            bool pendingDismissable = snapshot.Steps.Any(step => string.Equals(step.DismissKey, Localization2.UiStrings.GJP(), StringComparison.Ordinal));
+            // True when a step could not be measured, as ModernHomeSurface's `unmeasured`: it adds
+            // the subtitle note and, with nothing pending, shows the could-not-measure title.
+            bool pendingDismissable = snapshot.Steps.Any(step => !step.Measured);
             // A step is pending only if it is measured, not done and not dismissed.
             // IsStepDismissed reads the session overrides here, so a click re-renders without a
             // new snapshot.
             var pending = measured.Where(step => !step.Done && !IsStepDismissed(step)).ToList();
-            // Counts the measured steps that are not listed, whether done or dismissed. For
-            // example, four measured steps with one still pending give 3.
-            int hiddenSteps = measured.Count - pending.Count;
+            // Counts the measured steps that are dismissed and not done, so a finished setup
+            // leaves none and the card can collapse.
+            int hiddenSteps = measured.Count(IsStepMeasuredIncomplete);
 
             if (pending.Count > 0)
             {
