@@ -60,7 +60,7 @@ namespace RalveDor.AppForms.Home
                     DaqiqCodeLabels.Label("FunctionNameRefreshTiles"), null, null, null, RalveDor.Models.DaqiqErrorSeverity.Error);
                 RalveDor.Classes.ClsMain.Instance.ShowErrorAlert(
                     RalveDor.Localization.DaqiqCodeLabels.Label("MsgFilterQuickActionsFailed") + RalveDor.Localization.DaqiqCodeLabels.Label("MsgModifyingQuickAccessContent"));
-                return normalizedActions;
+                return normalizedActions.Where(action => action != null && string.IsNullOrWhiteSpace(action.PermissionKey)).ToList();
             }
         }
 
