@@ -3356,7 +3356,14 @@ namespace RalveDor.AppForms.Home.Modern
         {
             string key = CompleteSummaryKey(userId);
             string value = hidden ? UiStrings.GJw() : UiStrings.Eiz();
-            Task.Run(() => MelroliaSettingsService.Set(key, value, userId, MessageTexts.HP()));
+            Task.Run(() => MelroliaSettingsService.Set(key, value, userId, MessageTexts.HP()))
+                .ContinueWith(task => PostWork(() =>
+                {
+                    if (_lastStartSnapshot != null)
+                    {
+                        RenderStartChecklist(_lastStartSnapshot);
+                    }
+                }), TaskScheduler.Default);
         }
 
         private static bool IsStepHiddenSetting(string? dismissKey, int userId)
