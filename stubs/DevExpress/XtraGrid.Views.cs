@@ -579,6 +579,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public event EventHandler ShownEditor;
         public event RowObjectEventHandler RowUpdated;
         public event RowFilterEventHandler CustomRowFilter;
+        public event EventHandler ColumnFilterChanged;
         public event SelectionChangedEventHandler SelectionChanged;
         public event EventHandler RowCountChanged;
         public event CustomColumnSortEventHandler CustomColumnSort;

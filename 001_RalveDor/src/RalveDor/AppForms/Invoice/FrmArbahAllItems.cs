@@ -119,9 +119,15 @@ namespace RalveDor.AppForms.Invoice
         private void FrmArbahAllItems_Load(object sender, EventArgs e)
         {
             MelroliaUiPerformanceHelper.SafeBestFitColumns(Gc.MainView as GridView, MessageTexts.Wb(), 100);
-            // Totals are computed once, here, after the columns are best-fitted. Later filtering
-            // or cell edits do not update the labels.
+            // Totals are computed here, after the columns are best-fitted, and again whenever
+            // filtering or a cell edit changes the rows.
             UpdateSummary();
+            var gridView = Gc.MainView as GridView;
+            if (gridView != null)
+            {
+                gridView.ColumnFilterChanged += (s, a) => UpdateSummary();
+                gridView.CellValueChanged += (s, a) => UpdateSummary();
+            }
         }
        
     }
