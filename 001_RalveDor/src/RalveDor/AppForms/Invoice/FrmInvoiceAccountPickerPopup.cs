@@ -349,7 +349,7 @@ namespace RalveDor.AppForms.Invoice
                 Phone = _source.Columns.Contains("Phone") ? Convert.ToString(row["Phone"] ?? string.Empty) : string.Empty,
                 Address = _source.Columns.Contains("Address") ? Convert.ToString(row["Address"] ?? string.Empty) : string.Empty,
                 DefaultPriceTier = _source.Columns.Contains("PriceTier")
-                    ? Math.Max(1, Convert.ToInt32(row["PriceTier"] ?? 1))
+                    ? Math.Max(1, row["PriceTier"] is DBNull ? 1 : Convert.ToInt32(row["PriceTier"] ?? 1))
                     : 1
             };
 
