@@ -677,7 +677,7 @@ namespace RalveDor.AppForms.Invoice
             int[] selectedRows = gridView.GetSelectedRows();
             if (selectedRows != null && selectedRows.Length != 0)
             {
-                foreach (int rowHandle in selectedRows)
+                foreach (int rowHandle in selectedRows.OrderByDescending(h => h))
                 {
                     ApplyAmountToRow(rowHandle, step);
                 }
