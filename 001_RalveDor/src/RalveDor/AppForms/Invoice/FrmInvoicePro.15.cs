@@ -620,7 +620,7 @@ namespace RalveDor.AppForms.Invoice
                 if (e.Column.FieldName == "NetUnitPrice")
                 {
                     if (e.ListSourceRowIndex < 0) return;
-                    DataRow priceRow = gridView?.GetDataRow(e.ListSourceRowIndex);
+                    DataRow priceRow = gridView?.GetDataRow(gridView.GetRowHandle(e.ListSourceRowIndex));
                     if (priceRow == null) return;
                     decimal unitPrice = ComputeLineUnitPrice(priceRow);
                     // A unit price of zero or less shows as blank.
@@ -629,7 +629,7 @@ namespace RalveDor.AppForms.Invoice
                 }
                 if (e.Column.FieldName != "ItemUnitID") return;
                 if (e.ListSourceRowIndex < 0) return;
-                DataRow row = gridView?.GetDataRow(e.ListSourceRowIndex);
+                DataRow row = gridView?.GetDataRow(gridView.GetRowHandle(e.ListSourceRowIndex));
                 if (row == null) return;
                 string unitName = row.Table.Columns.Contains(colUnitName)
                     ? Convert.ToString(row[colUnitName]) ?? ""
