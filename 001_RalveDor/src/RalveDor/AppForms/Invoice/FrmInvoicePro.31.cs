@@ -523,8 +523,8 @@ namespace RalveDor.AppForms.Invoice
                 string separator = MessageTexts.PageSeparator();
                 int pageCount = navigator.pages.Count;
                 counterOwner.count = CreateTextBlock(separator + pageCount.ToString(), 11.0, false);
-                nextButton.Click += new System.Windows.RoutedEventHandler(navigator.ShowPreviousPage);
-                previousButton.Click += new System.Windows.RoutedEventHandler(navigator.ShowNextPage);
+                nextButton.Click += new System.Windows.RoutedEventHandler(navigator.ShowNextPage);
+                previousButton.Click += new System.Windows.RoutedEventHandler(navigator.ShowPreviousPage);
                 pager.Children.Add(nextButton);
                 pager.Children.Add(navigator.count);
                 pager.Children.Add(previousButton);
