@@ -45,8 +45,9 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
-        /// Locking sets ReadOnly and disables the editor. Unlocking touches Enabled alone, and only
-        /// while the fiscal year is open, so ReadOnly is left as it was.
+        /// Locking sets ReadOnly and disables the editor. Unlocking clears ReadOnly and enables the
+        /// editor, only while the fiscal year is open. The account lookup's ReadOnly is left to
+        /// ApplyEditPermissions, which sets it from the change-customer permission.
         /// </summary>
         private void SetEditableState(BaseEdit edit, bool locked)
         {
@@ -61,7 +62,11 @@ namespace RalveDor.AppForms.Invoice
             }
 
             if (!_isFiscalYearClosed)
+            {
+                if (edit != accountLookup)
+                    edit.Properties.ReadOnly = false;
                 edit.Enabled = true;
+            }
         }
 
         /// <summary>
