@@ -188,14 +188,9 @@ namespace RalveDor.AppForms.Invoice
             if (dtSnapshot == null) return;
 
             // لا نحفظ أثناء وجود محرر خلية نشط في الشبكة.
-            bool editorBusy = false;
-            // Grid state is read on the UI thread. The tick is skipped while a cell editor is
-            // open, because its value may not be in the table yet.
-            InvokeOnUi(() =>
-            {
-                if (gridControl != null && gridControl.FocusedView != null && gridControl.FocusedView.IsEditing)
-                    editorBusy = true;
-            });
+            // Grid state is read on the UI thread, and the call waits for it. The tick is skipped
+            // while a cell editor is open, because its value may not be in the table yet.
+            bool editorBusy = InvokeOnUiWithResult(() => gridControl != null && gridControl.FocusedView != null && gridControl.FocusedView.IsEditing);
             if (editorBusy) return;
 
             if (ct.IsCancellationRequested) return;
@@ -215,7 +210,8 @@ namespace RalveDor.AppForms.Invoice
 
             // These fields must stay in line with IsDraftValid and ComputeFingerprint. Version 2
             // is the only schema accepted on restore.
-            DraftSnapshot draft = new DraftSnapshot
+            // The header controls are read on the UI thread; the call waits for the snapshot.
+            DraftSnapshot draft = InvokeOnUiWithResult(() => new DraftSnapshot
             {
                 DraftSchemaVersion = 2,
                 DatabaseSignature = ComputeDatabaseSignature(),
@@ -245,7 +241,8 @@ namespace RalveDor.AppForms.Invoice
                 Net = _hdrNet,
                 Remaining = _hdrRemaining,
                 LinesJson = JsonConvert.SerializeObject(dtCopy)
-            };
+            });
+            if (draft == null) return;
 
             // The fingerprint uses the same fields as on restore, so content the user declined is
             // not written again while it stays unchanged.
