@@ -107,8 +107,9 @@ namespace RalveDor.AppForms.Invoice
                 LoadInvoiceData();
                 ResetInvoiceForNew();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DaqiqUiGuard.Report(ex, "InvoiceForm.Initialize", ThisForm, "حدث خطأ أثناء تهيئة شاشة الفاتورة.", RalveDor.Models.DaqiqErrorCategory.Ui, RalveDor.Models.DaqiqErrorSeverity.Error);
             }
         }
 
