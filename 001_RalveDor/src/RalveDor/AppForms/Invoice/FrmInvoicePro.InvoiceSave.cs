@@ -146,7 +146,7 @@ namespace RalveDor.AppForms.Invoice
                 {
                     LogSaveException(ex, Messages.MessageTexts.rY(), Messages.MessageTexts.ry());
                 }
-                errType = 9;
+                errType = saveSucceeded ? successErrType : 9;
                 errorMessage = MelroliaErrorHandling.ToUserFriendlyMessage(
                     ex,
                     Messages.MessageTexts.rZ(),
