@@ -153,8 +153,8 @@ namespace RalveDor.AppForms.Invoice
                 return;
             }
 
-            // From here this form holds a reserved call. It leaves only through MarkConsumed in
-            // OnApprove or ReleaseReservation in FormClosed.
+            // From here this form holds a reserved call. It leaves only through MarkConsumed or
+            // ReleaseReservation in OnApprove, or ReleaseReservation in FormClosed.
             _pendingTelephonyCall = call;
 
             _selectedMode = InvoiceSaleMode.Delivery;
@@ -216,8 +216,8 @@ namespace RalveDor.AppForms.Invoice
 
         private void FrmInvoiceSaleModePopup_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // After an approve, the call has already been consumed, so there is nothing to
-            // release.
+            // After an approve, the call has already been consumed or released, so there is
+            // nothing to release.
             if (DialogResult == DialogResult.OK)
             {
                 return;
@@ -578,6 +578,12 @@ namespace RalveDor.AppForms.Invoice
             {
                 Result.Context.TelephonyCallID = null;
                 Result.Context.TelephonyCallerNumber = string.Empty;
+
+                if (_pendingTelephonyCall != null && _pendingTelephonyCall.CallID > 0)
+                {
+                    TelephonyIncomingCallService.ReleaseReservation(_pendingTelephonyCall.CallID, UiStrings.HBN());
+                    _pendingTelephonyCall = null;
+                }
             }
             else if (_pendingTelephonyCall != null && _pendingTelephonyCall.CallID > 0)
             {
