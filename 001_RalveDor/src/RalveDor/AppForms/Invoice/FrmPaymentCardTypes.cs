@@ -559,7 +559,17 @@ WHERE PaymentMethodId=@id;",
                 return;
             }
 
-            var preview = MelroliaPaymentCardImageService.LoadPreviewFromFile(path, new Size(220, 140));
+            Image preview;
+            try
+            {
+                preview = MelroliaPaymentCardImageService.LoadPreviewFromFile(path, new Size(220, 140));
+            }
+            catch (Exception ex)
+            {
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, "PaymentCardImagePreviewFailed", nameof(FrmPaymentCardTypes), null, "Load card image preview", null, null, null, MelroliaErrorSeverity.Error);
+                MessageBox.Show(global::RalveDor.Properties.Resources.ImageNotFoundMsg, global::RalveDor.Properties.Resources.ValidationTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             // Only the source path is kept; the file is copied on save, so it must still exist
             // then. The path and flag change only after the preview loads without throwing.
             _pendingImageSourcePath = path;
