@@ -276,7 +276,15 @@ namespace RalveDor.AppForms.Invoice
             // The display value and the operator are appended to the pending expression. The
             // display itself is not cleared; the new-entry flag makes the next digit replace it
             // instead.
-            _expression += " " + current + " " + op;
+            if (_isNewEntry && _expression.Length > 0)
+            {
+                // No operand was entered since the last operator, so that operator is replaced.
+                _expression = _expression.Substring(0, _expression.Length - 1) + op;
+            }
+            else
+            {
+                _expression += " " + current + " " + op;
+            }
             _lblFormula.Text = _expression;
             _isNewEntry = true;
         }
