@@ -512,7 +512,7 @@ namespace RalveDor.AppForms.Invoice
                 using (var dlg = new FrmPosShiftReconciliationOptions())
                 {
                     dlg.TargetShiftId = shiftId;
-                    dlg.ReadOnlyMode = isOpen;
+                    dlg.ReadOnlyMode = !isOpen;
                     dlg.AutoOpenShiftIfMissing = false;
                     // The dialog works with the selected shift's own cashier and cash box, not the
                     // current user's.
