@@ -38,6 +38,7 @@ namespace RalveDor.AppForms.Invoice
         private string _lastNotes = string.Empty;
         private PosShiftReconciliationSnapshot _snapshot;
         private bool _previewFailureLogged;
+        private Action _pendingSuspendedClear;
         private IContainer components;
         private List<DrawerRow> _drawerRows =
             new List<DrawerRow>();
@@ -746,6 +747,14 @@ namespace RalveDor.AppForms.Invoice
                 // DialogResult is still set to OK.
                 PosShiftService.CloseShiftWithCountRows(shiftId, expected, counted, notes, result.PaymentSummary, drawerCounts);
                 _currentShift.Status = PosShiftService.StatusClosed;
+                try
+                {
+                    _pendingSuspendedClear?.Invoke();
+                }
+                catch (Exception clearEx)
+                {
+                    MelroliaErrorHandling.TryLogException(clearEx, MelroliaErrorCategory.Business, "FrmPosShiftReconciliationOptions.ClearSuspendedSales", null, null, null, null, null, null, MelroliaErrorSeverity.Error);
+                }
                 ShowPrint(result, false, null);
                 DialogResult = DialogResult.OK;
             }
@@ -803,6 +812,7 @@ namespace RalveDor.AppForms.Invoice
 
         private bool ValidateBeforeClosing()
         {
+            _pendingSuspendedClear = null;
             if (_currentShift != null)
             {
                 // Closed and read-only shifts are refused before any suspended sale is touched.
@@ -822,7 +832,7 @@ namespace RalveDor.AppForms.Invoice
                 string machineName = Environment.MachineName;
                 List<PosSuspendedSale> suspendedSales = PosSuspendedSalesService.ListSuspendedSales(scopeKey, userId, machineName, false);
                 // Suspended sales for this scope, user and machine are deleted only after the user
-                // confirms.
+                // confirms and the shift is closed.
                 if (suspendedSales != null && suspendedSales.Count > 0)
                 {
                     string message = string.Format("توجد {0} فاتورة معلقة لهذه الوردية.", suspendedSales.Count) + Environment.NewLine +
@@ -830,12 +840,12 @@ namespace RalveDor.AppForms.Invoice
                         "هل تريد المتابعة؟";
                     if (!MelroliaDialogs.Confirm(this, "فواتير معلقة", message, "متابعة الإقفال", "رجوع", false, true))
                         return false;
-                    PosSuspendedSalesService.ClearSuspendedSalesForShift(scopeKey, userId, machineName);
+                    _pendingSuspendedClear = () => PosSuspendedSalesService.ClearSuspendedSalesForShift(scopeKey, userId, machineName);
                 }
             }
             catch (Exception ex)
             {
-                // A failure to list or clear suspended sales is logged and does not stop the
+                // A failure to list suspended sales is logged and does not stop the
                 // close. The permission check below still runs.
                 MelroliaErrorHandling.TryLogException(
                     ex,
