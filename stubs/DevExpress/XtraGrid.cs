@@ -83,6 +83,7 @@ namespace DevExpress.XtraGrid
         public void EndUpdate() { }
         public void BeginInit() { }
         public void EndInit() { (mainView as ColumnView)?.SyncColumns(); }
+        public void ForceInitialize() => (mainView as ColumnView)?.SyncColumns();
         public void ShowPrintPreview() { }
         public void Print() { }
         public void ExportToXlsx(string path) => mainView?.ExportToXlsx(path);

@@ -135,6 +135,7 @@ namespace RalveDor.AppForms.Invoice
             }
 
             _grid.DataSource = rows;
+            _grid.ForceInitialize();
 
             // Columns are generated from SuspendedSaleRow's public property names. Renaming a
             // property makes its setup below silently skip, because every lookup is null-checked.
