@@ -82,6 +82,7 @@ namespace RalveDor.AppForms.Invoice {
                     result.AccountCatName = Convert.ToString(row["CatName"] ?? "");
                     // A missing credit limit is read as 0.
                     result.CreditLimit = Convert.ToDecimal(row["coaCreditDebitLimit"] == DBNull.Value ? 0m : row["coaCreditDebitLimit"]);
+                    result.RatingText = Convert.ToString(row["coaRaiting1"] ?? "");
                     string cat = result.AccountCatName.Trim();
                     // The supplier word is checked first, so a category naming both supplier and
                     // customer counts as a supplier.
