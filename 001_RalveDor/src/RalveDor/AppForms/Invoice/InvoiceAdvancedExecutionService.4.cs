@@ -84,9 +84,9 @@ ORDER BY SortOrder, SplitID;", tx.Connection, tx))
                         while (rd.Read())
                         {
                             var cashBoxId = rd["CashBoxID"] == DBNull.Value ? 0 : Convert.ToInt32(rd["CashBoxID"]);
-                            // A null settlement account falls back to the cash box id, which
+                            // A null or non-positive settlement account falls back to the cash box id, which
                             // matches the in-memory rule.
-                            var settlementAccountId = rd["SettlementAccountID"] == DBNull.Value ? cashBoxId : Convert.ToInt32(rd["SettlementAccountID"]);
+                            var settlementAccountId = rd["SettlementAccountID"] == DBNull.Value || Convert.ToInt32(rd["SettlementAccountID"]) <= 0 ? cashBoxId : Convert.ToInt32(rd["SettlementAccountID"]);
                             var amount = rd["Amount"] == DBNull.Value ? 0m : Convert.ToDecimal(rd["Amount"]);
                             var cashBoxName = rd["CashBoxName"] == DBNull.Value ? string.Empty : Convert.ToString(rd["CashBoxName"]);
                             var payMethod = rd["PayMethod"] == DBNull.Value ? string.Empty : Convert.ToString(rd["PayMethod"]);
@@ -366,7 +366,7 @@ ORDER BY SortOrder, SplitID;", tx.Connection, tx))
                         var dt = db.GetData(
                             "SELECT InstantFeeRate, FeeAccountID, IsInstant FROM sls_customer_payment_methods WHERE CustomerMethodID = @id",
                             new[] { new MySqlParameter("@id", MySqlDbType.Int32) { Value = p.PaymentMethodID } });
-                        if (dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0]["IsInstant"]) == 0)
+                        if (dt.Rows.Count > 0 && Convert.ToInt32(dt.Rows[0]["IsInstant"]) != 0)
                         {
                             settings = (Convert.ToDecimal(dt.Rows[0]["InstantFeeRate"]), Convert.ToInt32(dt.Rows[0]["FeeAccountID"]));
                         }
