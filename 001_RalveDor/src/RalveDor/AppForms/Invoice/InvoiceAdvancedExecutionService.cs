@@ -167,6 +167,7 @@ namespace RalveDor.AppForms.Invoice
 
             // The first pass writes values before the VAT policy runs. The second loop recomputes
             // them after the policy may have changed the line VAT.
+            var firstPassCurrencyFilled = new HashSet<DataRow>();
             foreach (DataRow line in inv.Dt_Details.Rows)
             {
                 if (line.RowState == DataRowState.Deleted) continue;
@@ -176,7 +177,11 @@ namespace RalveDor.AppForms.Invoice
 
                 decimal gross = ComputeReturnLineValue(line);
                 line[ColumnNames.PurPriceWithVat] = gross;
+                bool lineCurrencyEmpty = line.Table.Columns.Contains(ColumnNames.PurPriceInLineCurrency)
+                    && line[ColumnNames.PurPriceInLineCurrency] == DBNull.Value;
                 AssignLineCurrencyAmount(inv, line, gross);
+                if (lineCurrencyEmpty)
+                    firstPassCurrencyFilled.Add(line);
             }
             if (!IsSaleOrPayModeAdvanced(inv))
             {
@@ -235,6 +240,8 @@ namespace RalveDor.AppForms.Invoice
                 if (quantity < 0) quantity = 0;
                 decimal linePriceWithVat = ComputeReturnLineValue(line);
                 line[ColumnNames.PurPriceWithVat] = linePriceWithVat;
+                if (firstPassCurrencyFilled.Contains(line))
+                    line[ColumnNames.PurPriceInLineCurrency] = DBNull.Value;
                 AssignLineCurrencyAmount(inv, line, linePriceWithVat);
 
                 decimal unitCost;
@@ -629,7 +636,7 @@ namespace RalveDor.AppForms.Invoice
                 // With a target factor of 1 and a source factor of 12, a shortage of 30 needs
                 // ceil(30/12) = 3 source units. Three units credit 36, so the remainder goes
                 // negative and the loop stops.
-                decimal neededSource = Math.Ceiling(remainingShortage / convertedMax);
+                decimal neededSource = Math.Ceiling(Math.Round(remainingShortage / convertedMax, 7, MidpointRounding.AwayFromZero));
                 decimal sourceTransferQty = Math.Min(availableWhole, neededSource);
                 if (sourceTransferQty <= 0)
                     continue;
