@@ -102,10 +102,10 @@ namespace RalveDor.AppForms.Invoice
             {
                 decimal cur = current.TryGetValue(kv.Key, out var c) ? c : 0m;
                 decimal existingInInvoice = existingInvoiceQty.TryGetValue(kv.Key, out var e) ? e : 0m;
-                // Net balance is the current movement balance minus what the saved invoice already
-                // holds for this unit and store. For example, a balance of 10 with 3 on the saved
-                // invoice leaves 7.
-                decimal netNeed = cur - existingInInvoice;
+                // Net balance is the current movement balance plus what the saved invoice already
+                // deducted for this unit and store. For example, a balance of 10 with 3 on the saved
+                // invoice gives 13.
+                decimal netNeed = cur + existingInInvoice;
                 decimal need = kv.Value;
 
                 // The 0.0001 tolerance absorbs rounding left by recipe and output divisions. For
@@ -645,7 +645,7 @@ WHERE iu.`ItemUnitID` IN (" + string.Join(",", names) + ");", parms.ToArray(), d
             decimal needBase = requiredBase.TryGetValue(baseKey, out var rb) ? rb : 0m;
             decimal balanceBase = currentBase.TryGetValue(baseKey, out var cb) ? cb : 0m;
             decimal restoreBase = existingInvoiceBase.TryGetValue(baseKey, out var eb) ? eb : 0m;
-            decimal netBase = balanceBase - restoreBase;
+            decimal netBase = balanceBase + restoreBase;
             return needBase <= netBase + 0.0001m;
         }
 
@@ -766,7 +766,7 @@ WHERE b.`ItemID` = @ItemID
             decimal restoreBase = existingInvoiceBase.TryGetValue(baseKey, out var eb) ? eb : 0m;
             // Converts back into the requested unit for the message. For example, 29 base units /
             // 12 ≈ 2.4167 boxes.
-            return (balanceBase - restoreBase) / info.UnitFactory;
+            return (balanceBase + restoreBase) / info.UnitFactory;
         }
 
         private static string Format(decimal value)
