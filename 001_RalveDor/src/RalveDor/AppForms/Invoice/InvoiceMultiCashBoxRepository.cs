@@ -325,7 +325,7 @@ namespace RalveDor.AppForms.Invoice
                 // are blank.
                 existing.Amount += s.Amount;
                 existing.FeeAmount += s.FeeAmount;
-                existing.NetSettlementAmount = Math.Max(0M, existing.NetSettlementAmount + s.NetSettlementAmount);
+                existing.NetSettlementAmount = Math.Max(0M, existing.NetSettlementAmount + s.EffectiveNetSettlementAmount);
                 if (string.IsNullOrWhiteSpace(existing.CashBoxName)) existing.CashBoxName = s.CashBoxName ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(existing.Notes)) existing.Notes = s.Notes ?? string.Empty;
             }
