@@ -1111,6 +1111,9 @@ namespace RalveDor.AppForms.Invoice
             _clockTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             _clockTimer.Tick += (s, e) => UpdateLiveTime();
             _clockTimer.Start();
+            // The clock runs only while the header is loaded, and resumes when it is loaded again.
+            Unloaded += (s, e) => _clockTimer.Stop();
+            Loaded += (s, e) => { UpdateLiveTime(); _clockTimer.Start(); };
         }
 
         /// <summary>
