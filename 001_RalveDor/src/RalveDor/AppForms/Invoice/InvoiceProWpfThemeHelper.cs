@@ -165,21 +165,7 @@ namespace RalveDor.AppForms.Invoice
             gridFactory.SetValue(UIElement.SnapsToDevicePixelsProperty, true);
 
             // الأعمدة
-            var col1Factory = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col1Factory.SetValue(ColumnDefinition.WidthProperty, new GridLength(95)); // الرقم
-            gridFactory.AppendChild(col1Factory);
-
-            var col2Factory = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col2Factory.SetValue(ColumnDefinition.WidthProperty, new GridLength(220)); // الاسم
-            gridFactory.AppendChild(col2Factory);
-
-            var col3Factory = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col3Factory.SetValue(ColumnDefinition.WidthProperty, new GridLength(85)); // الطبيعة
-            gridFactory.AppendChild(col3Factory);
-
-            var col4Factory = new FrameworkElementFactory(typeof(ColumnDefinition));
-            col4Factory.SetValue(ColumnDefinition.WidthProperty, new GridLength(105)); // الهاتف
-            gridFactory.AppendChild(col4Factory);
+            gridFactory.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(OnAccountItemGridLoaded));
 
             // العمود 1: الرقم
             var codeTextFactory = new FrameworkElementFactory(typeof(TextBlock));
@@ -234,6 +220,17 @@ namespace RalveDor.AppForms.Invoice
 
             template.VisualTree = gridFactory;
             return template;
+        }
+
+        private static void OnAccountItemGridLoaded(object sender, RoutedEventArgs e)
+        {
+            if (sender is Grid grid && grid.ColumnDefinitions.Count == 0)
+            {
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(95) });  // الرقم
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(220) }); // الاسم
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(85) });  // الطبيعة
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(105) }); // الهاتف
+            }
         }
 
         /// <summary>

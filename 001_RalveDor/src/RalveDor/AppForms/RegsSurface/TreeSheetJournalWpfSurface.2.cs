@@ -50,6 +50,18 @@ namespace RalveDor.AppForms.RegsSurface
             return col;
         }
 
+        // Column 0 takes the remaining width for the label. Columns 1 and 2 size to the percent
+        // text and the remove button.
+        private static void OnCostCenterCellGridLoaded(object sender, RoutedEventArgs e)
+        {
+            if (sender is Grid grid && grid.ColumnDefinitions.Count == 0)
+            {
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            }
+        }
+
         private void CommitGridEdit(object sender, EventArgs e)
         {
             // The cell is committed first so its value reaches the item before the row-level
@@ -69,17 +81,9 @@ namespace RalveDor.AppForms.RegsSurface
             grid.SetValue(Panel.BackgroundProperty, Brushes.Transparent);
             grid.SetValue(FrameworkElement.CursorProperty, Cursors.Hand);
             grid.AddHandler(UIElement.PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler(HandleRowPreviewMouseDown));
-            // Column 0 takes the remaining width for the label. Columns 1 and 2 size to the
-            // percent text and the remove button.
-            FrameworkElementFactory d0 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            d0.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-            FrameworkElementFactory d1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            d1.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-            FrameworkElementFactory d2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-            d2.SetValue(ColumnDefinition.WidthProperty, GridLength.Auto);
-            grid.AppendChild(d0);
-            grid.AppendChild(d1);
-            grid.AppendChild(d2);
+            // Column definitions are not visual children, so they are added when each cell grid
+            // loads.
+            grid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(OnCostCenterCellGridLoaded));
 
             FrameworkElementFactory tb0 = new FrameworkElementFactory(typeof(TextBlock));
             tb0.SetBinding(TextBlock.TextProperty, new Binding(Localization2.UiStrings.Ffu()));
