@@ -740,9 +740,14 @@ namespace RalveDor.AppForms.Invoice
                 _result.Context.BusinessDay = null;
             }
             // A reserved call is marked consumed only when the final mode is Delivery. For any
-            // other mode the call fields are cleared from the result.
+            // other mode the reservation is released and the call fields are cleared from the result.
             if (_selectedMode != InvoiceSaleMode.Delivery)
             {
+                if (_pendingTelephonyCall != null && _pendingTelephonyCall.CallID > 0)
+                {
+                    TelephonyIncomingCallService.ReleaseReservation(_pendingTelephonyCall.CallID, MelroliaNativaStore.CurrentUserIdForAudit());
+                    _pendingTelephonyCall = null;
+                }
                 _result.Context.TelephonyCallID = null;
                 _result.Context.TelephonyCallerNumber = string.Empty;
             }
