@@ -558,6 +558,7 @@ namespace RalveDor.AppForms.Invoice
             _onCriticalChanged();
             AppEvents.RaiseOperationalStateChanged();
             MessageBox.Show(RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_43, global::RalveDor.Resources.Strings.Brand, MessageBoxButton.OK, MessageBoxImage.Information);
+            _tracker.Reset();
         }
 
         private MySqlParameter[] BuildSqlParams(string code, string nameAr, string methodKind, int accId, int feeAccId, decimal fee, int order)
@@ -640,7 +641,7 @@ namespace RalveDor.AppForms.Invoice
         }
 
         private void Ev_btnNew_Click(object sender, RoutedEventArgs e) => SafeUi(NewRecord, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_47);
-        private void Ev_btnSave_Click(object sender, RoutedEventArgs e) => SafeUi(() => { SaveRecord(); _tracker.Reset(); }, RalveDor.Resources.Strings.MelroliaFormBase018);
+        private void Ev_btnSave_Click(object sender, RoutedEventArgs e) => SafeUi(SaveRecord, RalveDor.Resources.Strings.MelroliaFormBase018);
         private void Ev_btnDelete_Click(object sender, RoutedEventArgs e) => SafeUi(DeleteRecord, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_48);
         private void Ev_btnRefresh_Click(object sender, RoutedEventArgs e) => SafeUi(LoCatData, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_49);
         private void Ev_btnBrowseImage_Click(object sender, RoutedEventArgs e) => SafeUi(BrowseImage, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_50);
