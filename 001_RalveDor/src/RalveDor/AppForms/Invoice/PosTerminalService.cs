@@ -530,7 +530,7 @@ namespace RalveDor.AppForms.Invoice
             // A non-positive ID returns 0 without querying.
             if (posId <= 0) return 0;
             using (DatabaseAccess db = new DatabaseAccess())
-                return Convert.ToInt32(db.ExecuteScalar(UiStrings.gWW(), new MySqlParameter(UiStrings.gVy(), MySqlDbType.Int32) { Value = posId }) ?? 0);
+                return SafeInt(db.ExecuteScalar(UiStrings.gWW(), new MySqlParameter(UiStrings.gVy(), MySqlDbType.Int32) { Value = posId }));
         }
 
         public static void UpdateTerminalCostCenter(int posId, int costCenterId)
