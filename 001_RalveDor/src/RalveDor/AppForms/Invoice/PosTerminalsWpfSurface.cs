@@ -209,8 +209,8 @@ namespace RalveDor.AppForms.Invoice
 
             _btnSave = FormKit.ActionButton(UiStrings.SavePosData(), FormKit.SuccessBrush(), Brushes.White, 165);
             _btnSave.Margin = new Thickness(12, 0, 4, 8);
-            // The tracker is reset after SaveTerminal returns.
-            _btnSave.Click += delegate { SafeUiInvoke(() => { SaveTerminal(); _tracker.Reset(); }, UiStrings.SaveMethod()); };
+            // SaveTerminal resets the tracker once a save goes through.
+            _btnSave.Click += delegate { SafeUiInvoke(SaveTerminal, UiStrings.SaveMethod()); };
             activePanel.Children.Add(_btnSave);
             AddField(editorGrid, 2, 2, activePanel);
 
@@ -678,6 +678,7 @@ namespace RalveDor.AppForms.Invoice
                 AppEvents.RaiseOperationalStateChanged();
                 MessageBox.Show(UiStrings.NewPosSaved1() + newId.ToString() + UiStrings.NewPosSaved2(),
                     UiStrings.AppTitle(), MessageBoxButton.OK, MessageBoxImage.Information);
+                _tracker.Reset();
                 return;
             }
 
@@ -703,6 +704,7 @@ namespace RalveDor.AppForms.Invoice
             AppEvents.RaiseOperationalStateChanged();
             MessageBox.Show(UiStrings.PosRecordEditedLocal(), UiStrings.AppTitle(),
                 MessageBoxButton.OK, MessageBoxImage.Information);
+            _tracker.Reset();
         }
     }
 }
