@@ -254,7 +254,7 @@ public class PrepOrdersWpfSurface : UserControl
                 // Range code 0 means today. Codes 1 and 2 count back 7 and 90 days from the
                 // current time, so the start point includes the time of day. Code 3 and any other
                 // value apply no date limit.
-                case 0: dateFilter = "AND userInvoiceDate = CURDATE()"; break;
+                case 0: dateFilter = "AND DATE(userInvoiceDate) = CURDATE()"; break;
                 case 1: dateFilter = "AND userInvoiceDate >= DATE_SUB(NOW(), INTERVAL 7 DAY)"; break;
                 case 2: dateFilter = "AND userInvoiceDate >= DATE_SUB(NOW(), INTERVAL 90 DAY)"; break;
                 default: dateFilter = string.Empty; break;
