@@ -37,7 +37,7 @@ namespace RalveDor.AppForms.Invoice
         private Button _btnPost;
         /// <summary>
         /// Non-null only when the most recent preview allowed posting. It is cleared on every new
-        /// preview and after a successful post.
+        /// preview, when the amount or basis changes, and after a successful post.
         /// </summary>
         private LandedCostPreview _preview;
 
@@ -141,6 +141,8 @@ namespace RalveDor.AppForms.Invoice
             _btnPost = FormKit.ActionButton(MelroliaContent.PurLndBtnPost, FormKit.SuccessBrush(), System.Windows.Media.Brushes.White, 130);
             _btnPost.IsEnabled = false;
             _btnPost.Click += (s, e) => DoPost();
+            _txtCharge.TextChanged += (s, e) => { _btnPost.IsEnabled = false; _preview = null; };
+            _cmbBasis.SelectionChanged += (s, e) => { _btnPost.IsEnabled = false; _preview = null; };
             Button btnClose = FormKit.ActionButton(MelroliaContent.BtnClose, System.Windows.Media.Brushes.White, FormKit.TextBrush(), 90);
             btnClose.Click += (s, e) => Close();
             _lblStatus = new TextBlock
