@@ -378,6 +378,10 @@ namespace RalveDor.AppForms.Invoice
                     {
                         new MySqlParameter("@ScaleProfileID", MySqlDbType.Int32) { Value = profileId }
                     });
+                    _db.RunSql("DELETE FROM `ItemScaleProfiles` WHERE ScaleProfileID = @ScaleProfileID", new[]
+                    {
+                        new MySqlParameter("@ScaleProfileID", MySqlDbType.Int32) { Value = profileId }
+                    });
                 }
 
                 var rows = source.Rows.Cast<DataRow>()
