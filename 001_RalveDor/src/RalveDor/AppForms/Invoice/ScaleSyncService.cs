@@ -903,7 +903,7 @@ namespace RalveDor.AppForms.Invoice
         {
             if (value == null || value == DBNull.Value) return 0;
             decimal result;
-            if (!decimal.TryParse(Convert.ToString(value), NumberStyles.Any, CultureInfo.InvariantCulture, out result))
+            if (!decimal.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out result))
                 return decimal.TryParse(Convert.ToString(value), out result) ? result : 0;
             return result;
         }
