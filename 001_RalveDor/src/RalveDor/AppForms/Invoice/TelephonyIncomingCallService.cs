@@ -168,17 +168,17 @@ namespace RalveDor.AppForms.Invoice
             }
 
             string digits = digitsOnly.ToString();
-            if (digits.StartsWith("0098", StringComparison.Ordinal))
-            {
-                digits = "0" + digits.Substring(4);
-            }
-            else if (digits.StartsWith("00980", StringComparison.Ordinal))
+            if (digits.StartsWith("00980", StringComparison.Ordinal))
             {
                 digits = "0" + digits.Substring(5);
             }
+            else if (digits.StartsWith("0098", StringComparison.Ordinal))
+            {
+                digits = "0" + digits.Substring(4);
+            }
             else if (digits.StartsWith("98", StringComparison.Ordinal) && digits.Length >= 12)
             {
-                digits = "0" + digits.Substring(3);
+                digits = "0" + digits.Substring(2);
             }
             else if (digits.StartsWith("9", StringComparison.Ordinal) && digits.Length >= 10)
             {
