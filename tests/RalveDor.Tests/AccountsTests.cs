@@ -265,6 +265,35 @@ namespace RalveDor.Tests
             }
         }
 
+        /// <summary>Job 5: the tree journal template's summary row totals the debit and credit columns over all rows.</summary>
+        [Fact]
+        public void TreeJournalTemplateTotalsTheDebitAndCreditColumns()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tree-" + Tag() + ".xlsx");
+            var nodes = new System.Collections.Generic.List<RalveDor.AppClasses.TreeJournal.TreeJournalNode>
+            {
+                new RalveDor.AppClasses.TreeJournal.TreeJournalNode { AccountId = 1, AccountCode = "101", AccountName = "cash", Debit = 100m },
+                new RalveDor.AppClasses.TreeJournal.TreeJournalNode { AccountId = 2, AccountCode = "401", AccountName = "sales", Credit = 60m }
+            };
+            try
+            {
+                RalveDor.AppClasses.TreeJournal.TreeSheetJournalExcelService.ExportTemplate(
+                    new RalveDor.AppClasses.TreeJournal.TreeJournalTemplateOptions { OutputPath = path }, nodes, null);
+                using (var book = new ClosedXML.Excel.XLWorkbook(path))
+                {
+                    book.RecalculateAllFormulas();
+                    var sheet = book.Worksheet(RalveDor.AppClasses.TreeJournal.TreeSheetJournalExcelService.DataSheetName);
+                    Assert.Equal(100d, sheet.Cell(4, 3).Value.GetNumber());
+                    Assert.Equal(60d, sheet.Cell(4, 6).Value.GetNumber());
+                    Assert.Equal(40d, sheet.Cell(4, 8).Value.GetNumber());
+                }
+            }
+            finally
+            {
+                System.IO.File.Delete(path);
+            }
+        }
+
         /// <summary>Job 8: the quick voucher screen lists the vouchers newest first and opens one by id; a code in use is refused; the lines add up.</summary>
         [Fact]
         public void VouchersAreListedOpenedByIdAndCheckedForTakenCodes()

@@ -75,6 +75,58 @@ namespace RalveDor.Tests
             Assert.Equal(future.ContractID, svc.QueryRegister(filter).Single().ContractID);
         }
 
+        // A late contract's penalty stops at its cap: 1% of 10,000 a day for months, capped at 10%.
+        [Fact]
+        public void ContractRegisterCapsTheAccruedPenalty()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            var db = new DatabaseAccess();
+            var svc = new ContractService(db);
+            var late = new ContractHeader { Title = "Penalty " + tag, CurrencyID = 1, ContractDate = new DateTime(2025, 1, 1), StartDate = new DateTime(2025, 1, 1), EndDate = new DateTime(2025, 6, 30), CurrentValue = 10_000m, CurrentValueBC = 10_000m, PenaltyPerDay = 1m, PenaltyCapPercent = 10m, Status = ContractStatus.InProgress };
+            db.InTransaction(delegate () { svc.Repository.InsertHeader(late, 1); });
+
+            var filter = new ContractRegisterFilter { SearchText = tag };
+            Assert.Equal(1_000m, svc.QueryRegister(filter).Single().PenaltyAccrued);
+            Assert.Equal(1_000m, svc.GetRegisterStats(filter).PenaltyAccrued);
+        }
+
+        // An amendment's approval moves the contract's value (UpdateCurrentValue); a header read before it
+        // may not be saved over it.
+        [Fact]
+        public void ContractValueMovedByAnAmendmentIsNotUndoneByAnEarlierRead()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            var db = new DatabaseAccess();
+            var svc = new ContractService(db);
+            var h = new ContractHeader { Title = "Value " + tag, CurrencyID = 1, ContractDate = new DateTime(2026, 1, 1), StartDate = new DateTime(2026, 1, 1), EndDate = new DateTime(2026, 12, 31), CurrentValue = 10_000m, CurrentValueBC = 10_000m, Status = ContractStatus.Approved };
+            db.InTransaction(delegate () { svc.Repository.InsertHeader(h, 1); });
+            var earlier = svc.Repository.GetHeader(h.ContractID, false);
+
+            db.InTransaction(delegate () { svc.Repository.UpdateCurrentValue(h.ContractID, 12_000m, 12_000m, new DateTime(2027, 3, 31), 1); });
+
+            Assert.Throws<ContractRuleException>(() => db.InTransaction(delegate () { svc.Repository.UpdateHeader(earlier, 1); }));
+            var now = svc.Repository.GetHeader(h.ContractID, false);
+            Assert.Equal(12_000m, now.CurrentValue);
+            Assert.Equal(new DateTime(2027, 3, 31), now.EndDate);
+        }
+
+        // Rescheduling starts from the active plan's shares: a fixed 200 and two 50% rows of the
+        // remaining 800 on 1,000 stay 200/400/400 when the plan is laid out again on the same value.
+        [Fact]
+        public void ContractPlanWithAFixedRowKeepsItsSharesWhenRescheduled()
+        {
+            var plan = ContractScheduleService.AllocateByPercent(1_000m, new List<ContractMilestoneSpec>
+            {
+                new ContractMilestoneSpec { Title = "advance", Amount = 200m },
+                new ContractMilestoneSpec { Title = "first", Percent = 50m },
+                new ContractMilestoneSpec { Title = "handover", Percent = 50m }
+            }, 2);
+            var again = ContractScheduleService.AllocateByPercent(1_000m, ContractScheduleService.SpecsFromExisting(plan, 1_000m), 2);
+            Assert.Equal(new[] { 200m, 400m, 400m }, again.Select(r => r.Amount).ToArray());
+        }
+
         [Fact]
         public void ContractIsCheckedBeforeSaving()
         {
@@ -236,6 +288,29 @@ namespace RalveDor.Tests
             Assert.True(svc.ApprovePayroll(saved.PayrollId, checker).Success);
             Assert.Equal(PayrollService.StatusApproved, svc.GetPayrollRuns().Single(r => r.PayrollId == saved.PayrollId).Status);
             Assert.Equal("بيان الرواتب معتمد من قبل وتم إقفاله مسبقاً.", svc.ApprovePayroll(saved.PayrollId, checker).Message);
+        }
+
+        [Fact]
+        public void PayrollRunEditedAfterApprovalGoesBackForReview()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            int maker = NewUser(1), checker = NewUser(1);
+            Sql("INSERT INTO account (AddNum, AccountName, AccountNameEnglish, FixLevel, IsGroup) VALUES ('رواتب موظفين مستحقة الصرف', 'Salary Payable', 'Salary Payable', 3, 0)");
+            var svc = new PayrollService();
+            var parameters = new Ias19PayrollEngine.PayrollParameters();
+            var one = new List<Ias19PayrollEngine.EmployeeSalaryInput> { new Ias19PayrollEngine.EmployeeSalaryInput { WorkerId = 1, WorkerCode = tag, DisplayName = "A", BasicSalary = 1000m } };
+            var saved = svc.SavePayrollRun(0, tag, 2026, 5, null, one, parameters, null, maker);
+            Assert.True(saved.Success, saved.Message);
+            Assert.True(svc.ApprovePayroll(saved.PayrollId, checker).Success);
+            Assert.Equal((int?)checker, svc.GetPayrollRuns().Single(r => r.PayrollId == saved.PayrollId).ApprovedBy);
+
+            // New figures on an approved run need a new approval before they can be posted.
+            one[0].BasicSalary = 2000m;
+            var edited = svc.SavePayrollRun(saved.PayrollId, tag, 2026, 5, null, one, parameters, null, maker);
+            Assert.True(edited.Success, edited.Message);
+            Assert.Equal(PayrollService.StatusReviewed, svc.GetPayrollRuns().Single(r => r.PayrollId == saved.PayrollId).Status);
+            Assert.Equal("لا يمكن ترحيل الرواتب إلا بعد اعتمادها من المشرف المخول.", svc.PostPayroll(saved.PayrollId, checker).Message);
         }
 
         [Fact]

@@ -110,6 +110,23 @@ namespace RalveDor.Tests
             Assert.Equal(new[] { second }, MelroliaRestaurantOrderService.GetKitchenBoard().Where(o => o.CustomerName.EndsWith(tag)).Select(o => o.OrderID).ToArray());
         }
 
+        // 4. Order lines: a delivered order gets no new line, and its lines are neither changed nor removed.
+        [Fact]
+        public void DeliveredOrderLinesCannotBeAddedChangedOrRemoved()
+        {
+            TestDb.Apply();
+            string tag = Tag();
+            long order = TestDb.Execute("INSERT INTO RestaurantOrders (OrderKind, OrderStatus, CustomerName) VALUES (2, 1, @n);", new MySqlParameter("@n", "D-" + tag));
+            MelroliaRestaurantOrderService.AddLine(order, 501, 1m, 12.5m, null);
+            TestDb.Execute("UPDATE RestaurantOrders SET OrderStatus = 4 WHERE RestaurantOrderID = @o;", new MySqlParameter("@o", order));
+            long line = MelroliaRestaurantOrderService.GetLines(order).Single().OrderItemID;
+
+            Assert.Throws<InvalidOperationException>(() => MelroliaRestaurantOrderService.AddLine(order, 501, 1m, 12.5m, null));
+            Assert.Throws<InvalidOperationException>(() => MelroliaRestaurantOrderService.UpdateLineQty(line, 5m));
+            Assert.Throws<InvalidOperationException>(() => MelroliaRestaurantOrderService.RemoveLine(line));
+            Assert.Equal(1m, MelroliaRestaurantOrderService.GetLines(order).Single().Qty);
+        }
+
         // 6. Concrete lab: cube tests saved against their dispatch, numbered per day, found by order.
         [Fact]
         public void ConcreteLabTestsSavedAgainstTheirDispatch()
@@ -142,6 +159,15 @@ namespace RalveDor.Tests
             Assert.Equal("lab tech", rows.Rows[1]["sampled_by"]);
             Assert.Equal("Client " + tag, rows.Rows[0]["client_name"]);
             Assert.Single(service.GetLabTests(orderId: order, ageDays: 7).Rows);
+
+            // A test deleted from the day leaves a gap; the next one still gets a code of its own.
+            var gone = service.SaveLabTest(0, dispatch, DateTime.Today, "lab tech", "C-3", null, null, 7, 450m, 20m, 25m, false, null, 1);
+            var kept = service.SaveLabTest(0, dispatch, DateTime.Today, "lab tech", "C-4", null, null, 7, 450m, 20m, 25m, false, null, 1);
+            TestDb.Execute("DELETE FROM tbl_workshop_lab_tests WHERE test_id = @id;", new MySqlParameter("@id", gone.TestId));
+            var next = service.SaveLabTest(0, dispatch, DateTime.Today, "lab tech", "C-5", null, null, 7, 450m, 20m, 25m, false, null, 1);
+            Assert.True(next.Success, next.Message);
+            Assert.NotEqual(kept.TestCode, next.TestCode);
+            TestDb.Execute("DELETE FROM tbl_workshop_lab_tests WHERE test_id IN (@a, @b);", new MySqlParameter("@a", kept.TestId), new MySqlParameter("@b", next.TestId));
 
             // An edit keeps the code given at insert.
             Assert.Equal(day7.TestCode, service.SaveLabTest(day7.TestId, dispatch, DateTime.Today, "x", "C-1", null, null, 7, 500m, 22.22m, 25m, false, "retest", 1).TestCode);
@@ -226,9 +252,12 @@ namespace RalveDor.Tests
                     tx.Commit();
                 }
             }
-            var active = service.GetActiveOrdersForDispatch().Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt64(r["order_id"])).ToList();
+            var activeRows = service.GetActiveOrdersForDispatch().Rows.Cast<System.Data.DataRow>().ToList();
+            var active = activeRows.Select(r => Convert.ToInt64(r["order_id"])).ToList();
             Assert.Contains(order, active);
             Assert.DoesNotContain(draft, active);
+            // The recomputed total is the delivered quantity the order list shows.
+            Assert.Equal(14m, Convert.ToDecimal(activeRows.Single(r => Convert.ToInt64(r["order_id"]) == order)["quantity_delivered"]));
 
             // A breakdown move needs a reason and another vehicle; both are checked before the day.
             var sameTruck = service.ReassignVehicleOnBreakdown(delivered, (int)truck, null, "flat tyre", 1);

@@ -2,9 +2,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System;
+using System.Reflection;
 using MySql.Data.MySqlClient;
 using RalveDor.AppClasses.LettersOfCredit;
 using RalveDor.AppClasses.Replenishment;
+using RalveDor.AppForms.Invoice;
 using RalveDor.Classes;
 using RalveDor.Models;
 using Xunit;
@@ -325,6 +327,26 @@ namespace RalveDor.Tests
         }
 
         [Fact]
+        public void ImportOrder_PartlyReceivedLine_IsFulfilledOnlyUpToItsRemainder()
+        {
+            TestDb.Apply();
+            int order = 800000000 + new Random().Next(0, 90000000);
+            int receipt = order + 1;
+            int line = Insert("INSERT INTO purchase_invoice_details (InvoiceID, ItemUnitID, Quantity) VALUES (@o, @a, 10)",
+                new MySqlParameter("@o", order), new MySqlParameter("@a", order));
+            Insert("INSERT INTO purchase_invoice_details (InvoiceID, ItemUnitID, Quantity) VALUES (@r, @a, 6), (@r, @a, 6)",
+                new MySqlParameter("@r", receipt), new MySqlParameter("@a", order));
+            // 4 of the 10 ordered came with an earlier receipt.
+            Insert("INSERT INTO purchase_order_fulfillment (order_detail_id, receipt_invoice_detail_id, fulfilled_qty) VALUES (@d, 0, 4)",
+                new MySqlParameter("@d", line));
+
+            var result = new PurchaseOrderTrackingService().LinkPurchaseInvoice(order, receipt, 1);
+
+            Assert.Equal(6m, result.MatchedQty);
+            Assert.Equal(10, Scalar("SELECT SUM(fulfilled_qty) FROM purchase_order_fulfillment WHERE order_detail_id = @d", new MySqlParameter("@d", line)));
+        }
+
+        [Fact]
         public void ItemReplenishmentProfile_BulkSetAndReset_ShowInTheConfiguredGrid()
         {
             TestDb.Apply();
@@ -556,6 +578,44 @@ namespace RalveDor.Tests
         public void InstallmentInterest_ZeroMonths_IsRefused()
         {
             Assert.Throws<InvalidOperationException>(() => InstallmentInterestAmortizationRules.BuildSchedule(0m, 0, DateTime.Today));
+        }
+
+        // ---- 11. POS payments: split payments, the calculator, delivery calls ----
+
+        [Fact]
+        public void SplitPayments_OfOneMethodOnOneCashBox_AreSavedAsOneSplitWithTheWholeNet()
+        {
+            var splits = new List<InvoicePaymentSplit>
+            {
+                new InvoicePaymentSplit { CashBoxID = 4, Amount = 500m, PaymentMethodID = 2 },
+                new InvoicePaymentSplit { CashBoxID = 4, Amount = 300m, PaymentMethodID = 2 }
+            };
+            MethodInfo normalize = typeof(InvoiceMultiCashBoxRepository).GetMethod("NormalizeSplitsForPersistence", BindingFlags.NonPublic | BindingFlags.Static);
+
+            var saved = Assert.Single((List<InvoicePaymentSplit>)normalize.Invoke(null, new object[] { splits }));
+            Assert.Equal(800m, saved.Amount);
+            Assert.Equal(800m, saved.NetSettlementAmount);
+        }
+
+        [Fact]
+        public void PosCalculator_SecondOperatorInARow_ReplacesTheFirst()
+        {
+            using (var calculator = new FrmPosCalculator())
+            {
+                MethodInfo press = typeof(FrmPosCalculator).GetMethod("BtnNum_Click", BindingFlags.NonPublic | BindingFlags.Instance);
+                foreach (string key in new[] { "5", "+", "×", "3", "=" })
+                    press.Invoke(calculator, new object[] { key });
+
+                Assert.Equal(15m, calculator.ResultValue);
+            }
+        }
+
+        [Fact]
+        public void DeliveryCall_NumberWithTheCountryCode_IsStoredAsTheLocalPhone()
+        {
+            Assert.Equal("09121234567", TelephonyIncomingCallService.NormalizePhone("989121234567"));
+            Assert.Equal("09121234567", TelephonyIncomingCallService.NormalizePhone("0098 0912 123 4567"));
+            Assert.Equal("09121234567", TelephonyIncomingCallService.NormalizePhone("0098 912 123 4567"));
         }
     }
 }
