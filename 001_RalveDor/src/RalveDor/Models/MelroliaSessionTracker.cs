@@ -67,21 +67,7 @@ namespace RalveDor.Models
                     _sessionDb = db;
 
                     // The callback reads _sessionId on each tick rather than a copy.
-                    _timer = new Timer(_ =>
-                    {
-                        try
-                        {
-                            lock (SyncRoot)
-                            {
-                                if (_sessionId > 0)
-                                    MasterDirectoryService.HeartbeatSession(_sessionId);
-                            }
-                        }
-                        catch (Exception)
-                        {
-                            // best-effort
-                        }
-                    }, null,
+                    _timer = new Timer(_ => { lock (SyncRoot) MasterDirectoryService.HeartbeatSession(_sessionId); }, null,
                         TimeSpan.FromMinutes(2), TimeSpan.FromMinutes(2));
 
                     // Hook the exit events once per process. Stop can run twice because the second

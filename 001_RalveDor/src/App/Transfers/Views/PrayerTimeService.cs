@@ -778,7 +778,7 @@ namespace App.Transfers.Views
                 return false;
             }
 
-            ArrayList results = ParseJsonArray(json);
+            IList results = ParseJsonArray(json);
             if (results == null || results.Count == 0)
             {
                 return false;
@@ -1415,7 +1415,7 @@ namespace App.Transfers.Views
         /// <summary>
         /// Returns null when the top-level value is not an array.
         /// </summary>
-        private ArrayList ParseJsonArray(string json)
+        private IList ParseJsonArray(string json)
         {
             string cleaned = StripJsonProtection(json);
             if (!LooksLikeJson(cleaned))
@@ -1423,8 +1423,7 @@ namespace App.Transfers.Views
                 throw new InvalidOperationException(UiStrings.InvalidJsonMessage());
             }
 
-            object parsed = _json.DeserializeObject(cleaned);
-            return parsed is object[] ? new ArrayList((object[])parsed) : parsed as ArrayList;
+            return _json.DeserializeObject(cleaned) as IList;
         }
 
         /// <summary>

@@ -343,14 +343,10 @@ namespace RalveDor.AppClasses.Replenishment
                 {
                     int odId = Convert.ToInt32(row["orderDetailId"]);
                     int rdId = Convert.ToInt32(row["receiptDetailId"]);
-                    decimal ordered = Convert.ToDecimal(row["orderedQty"]);
-                    decimal already = Convert.ToDecimal(row["fulfilledQty"]);
                     // Each order line is capped at its ordered quantity: with 10 ordered and 4
-                    // already fulfilled, alloc = min(6 + 4, 10) = 10 and add = 6. The receipt
-                    // line's own quantity is not read; the amount comes only from the order line's
-                    // balance.
-                    decimal alloc = Math.Min(remaining[odId] + already, ordered);
-                    decimal add = alloc - already;
+                    // already fulfilled, add = 6. The receipt line's own quantity is not read; the
+                    // amount comes only from the order line's balance.
+                    decimal add = remaining[odId];
                     // A line with nothing left to fulfil is counted as unmatched rather than
                     // written as a zero or negative row.
                     if (add <= 0)

@@ -206,12 +206,7 @@ namespace RalveDor.AppClasses.SystemTools
                 // passed in, so the currency step sees the state from before this run.
                 bool hasOperationalActivity = new CurrencySystemGuardService(db).HasAnyOperationalActivity();
 
-                db.InTransaction((f, g) =>
-                {
-                    ApplyCore(f, g, model, hasOperationalActivity);
-                    if (!string.IsNullOrWhiteSpace(model.NewOwnerPassword))
-                        ownerLogin = ReadOwnerLogin(f, g);
-                });
+                db.InTransaction((f, g) => ownerLogin = ApplyCore(f, g, model, hasOperationalActivity));
             }
 
             // The central directory is synced only once the local password change has committed.
@@ -251,17 +246,18 @@ namespace RalveDor.AppClasses.SystemTools
         /// <summary>
         /// داخل معاملة الغلاف: الشركة + كلمة مرور المالك + العملة الأساسية + السنة المالية + مركز الكلفة والمخزن.
         /// </summary>
-        private static void ApplyCore(MySqlConnection db, MySqlTransaction trans, MelroliaFirstRunModel model, bool hasOperationalActivity)
+        private static string ApplyCore(MySqlConnection db, MySqlTransaction trans, MelroliaFirstRunModel model, bool hasOperationalActivity)
         {
             // Cleared first so the notices describe only this run; every later step in this run
             // appends to the same list.
             model.AppliedNotices.Clear();
             ApplyCompanyIdentity(db, trans, model);
-            ApplyOwnerPasswordChange(db, trans, model);
+            string ownerLogin = ApplyOwnerPasswordChange(db, trans, model);
             ApplyBaseCurrencyIdentity(db, trans, model, hasOperationalActivity);
             HandleFiscalYear(db, trans, model);
             if (!model.OperationalSkipped)
                 ApplyOperationalIdentity(db, trans, model);
+            return ownerLogin;
         }
 
         /// <summary>هوية الشركة.</summary>
@@ -291,12 +287,12 @@ namespace RalveDor.AppClasses.SystemTools
         /// <summary>
         /// إن أُدخلت كلمة مرور جديدة للمالك تُحدَّث في قاعدة العميل؛ وتُزامَن الإدارة المركزية بعد اعتماد المعاملة.
         /// </summary>
-        private static void ApplyOwnerPasswordChange(MySqlConnection db, MySqlTransaction trans, MelroliaFirstRunModel model)
+        private static string ApplyOwnerPasswordChange(MySqlConnection db, MySqlTransaction trans, MelroliaFirstRunModel model)
         {
-            // A blank password is skipped silently here, while ApplyOwnerPasswordOnly throws on
-            // blank.
+            // A blank password is skipped silently here, returning null, while
+            // ApplyOwnerPasswordOnly throws on blank.
             if (string.IsNullOrWhiteSpace(model.NewOwnerPassword))
-                return;
+                return null;
 
             // The password is trimmed before hashing, and the same trimmed text is sent to the
             // central directory, so both sides agree on surrounding spaces.
@@ -314,6 +310,7 @@ namespace RalveDor.AppClasses.SystemTools
 
                 cmd.ExecuteNonQuery();
             }
+            return ownerLogin;
         }
 
         private static string ReadOwnerLogin(MySqlConnection db, MySqlTransaction trans)
@@ -369,11 +366,7 @@ namespace RalveDor.AppClasses.SystemTools
                 throw new ArgumentException(Localization2.UiStrings.JgZ(), Localization2.UiStrings.kuN());
             string ownerLogin = null;
             using (DatabaseAccess db = new DatabaseAccess())
-                db.InTransaction((f, g) =>
-                {
-                    ApplyOwnerPasswordChange(f, g, new MelroliaFirstRunModel { NewOwnerPassword = newPassword });
-                    ownerLogin = ReadOwnerLogin(f, g);
-                });
+                db.InTransaction((f, g) => ownerLogin = ApplyOwnerPasswordChange(f, g, new MelroliaFirstRunModel { NewOwnerPassword = newPassword }));
             SyncOwnerPasswordToMaster(ownerLogin, newPassword.Trim());
         }
 

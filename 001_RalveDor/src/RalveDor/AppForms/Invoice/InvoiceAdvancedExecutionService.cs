@@ -166,8 +166,8 @@ namespace RalveDor.AppForms.Invoice
                 .Select(r => GetIntColumn(r, ColumnNames.ItemUnitId)));
 
             // The first pass writes values before the VAT policy runs. The second loop recomputes
-            // them after the policy may have changed the line VAT.
-            var firstPassCurrencyFilled = new HashSet<DataRow>();
+            // them after the policy may have changed the line VAT, and only it fills the
+            // line-currency amount, which is kept once set.
             foreach (DataRow line in inv.Dt_Details.Rows)
             {
                 if (line.RowState == DataRowState.Deleted) continue;
@@ -177,11 +177,6 @@ namespace RalveDor.AppForms.Invoice
 
                 decimal gross = ComputeReturnLineValue(line);
                 line[ColumnNames.PurPriceWithVat] = gross;
-                bool lineCurrencyEmpty = line.Table.Columns.Contains(ColumnNames.PurPriceInLineCurrency)
-                    && line[ColumnNames.PurPriceInLineCurrency] == DBNull.Value;
-                AssignLineCurrencyAmount(inv, line, gross);
-                if (lineCurrencyEmpty)
-                    firstPassCurrencyFilled.Add(line);
             }
             if (!IsSaleOrPayModeAdvanced(inv))
             {
@@ -240,8 +235,6 @@ namespace RalveDor.AppForms.Invoice
                 if (quantity < 0) quantity = 0;
                 decimal linePriceWithVat = ComputeReturnLineValue(line);
                 line[ColumnNames.PurPriceWithVat] = linePriceWithVat;
-                if (firstPassCurrencyFilled.Contains(line))
-                    line[ColumnNames.PurPriceInLineCurrency] = DBNull.Value;
                 AssignLineCurrencyAmount(inv, line, linePriceWithVat);
 
                 decimal unitCost;

@@ -25,7 +25,6 @@ namespace RalveDor.AppForms.Items
         private DataTable dtStoresAll;
         private DataTable dtMatches;
         private CancellationTokenSource _cts;
-        private bool _detailsLoaded;
 
         private readonly DatabaseAccess xClsDb = new DatabaseAccess();
 
@@ -192,8 +191,7 @@ namespace RalveDor.AppForms.Items
 
                 // Every matched item is loaded together. Double-clicking a match later narrows the
                 // details to that one item.
-                await LoadItemDetailsAsync(itemIds);
-                if (_detailsLoaded)
+                if (await LoadItemDetailsAsync(itemIds))
                     SetStatus(dtMatches.Rows.Count > 1 ? string.Format(MessageTexts.MatchCountFormat(), dtMatches.Rows.Count) : MessageTexts.ItemFound());
             }
             catch (OperationCanceledException)
@@ -335,16 +333,14 @@ namespace RalveDor.AppForms.Items
         /// Loads the header, variants and stock for the given item ids, in that order. Each query
         /// runs off the UI thread, and the grids are bound back on it.
         /// </summary>
-        private async Task LoadItemDetailsAsync(int[] itemIds)
+        private async Task<bool> LoadItemDetailsAsync(int[] itemIds)
         {
-            _detailsLoaded = false;
-
             // With no ids, only the status changes, and the current labels and grids remain as
             // they were.
             if (itemIds == null || itemIds.Length == 0)
             {
                 SetStatus(MessageTexts.NoValidItemIds(), false);
-                return;
+                return false;
             }
 
             SetBusy(true);
@@ -395,12 +391,13 @@ namespace RalveDor.AppForms.Items
 
                 RefreshSelectedVariantStores();
                 SetStatus(string.Format(MessageTexts.ItemsLoadedFormat(), itemIds.Length));
-                _detailsLoaded = true;
+                return true;
             }
             catch (Exception ex)
             {
                 MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Database, MessageTexts.LoadErrorMessage(), UiStrings.ItemSearchFormName(), null, MessageTexts.LoadErrorContext(), null, null, null, MelroliaErrorSeverity.Error);
                 SetStatus(MessageTexts.LoadFailed(), false);
+                return false;
             }
             finally
             {

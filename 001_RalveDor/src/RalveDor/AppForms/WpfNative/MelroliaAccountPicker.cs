@@ -274,19 +274,12 @@ namespace RalveDor.AppForms.WpfNative
         {
             // Maps the clicked visual to its row. A click on empty list space commits the current
             // highlight; a click on the scrollbar does not.
-            if (IsInScrollBar(e.OriginalSource as DependencyObject))
+            if (Reports.ReportShell.FindAncestor<ScrollBar>(e.OriginalSource as DependencyObject) != null)
                 return;
             var item = ItemsControl.ContainerFromElement(_list, e.OriginalSource as DependencyObject) as ListBoxItem;
             if (item != null)
                 _list.SelectedItem = item.DataContext;
             CommitHighlightedSelection();
-        }
-
-        private static bool IsInScrollBar(DependencyObject source)
-        {
-            while (source != null && !(source is ScrollBar))
-                source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
-            return source != null;
         }
     }
 }

@@ -198,7 +198,7 @@ namespace RalveDor.AppReports.Report
             lblCompanyName.Text = FirstNonEmpty(context.CompanyName, global::App.AppSettings2.Default?.ComName, "");
             lblInvoiceTitle.Text = ResolveInvoiceTitle(context, details);
             lblInvoiceNoValue.Text = ResolveInvoiceNumber(context);
-            lblPosNoValue.Text = FirstNonEmpty(context.PosNo, context.DailyOrderNo.HasValue && context.DailyOrderNo.Value > 0 ? context.DailyOrderNo.Value.ToString(CultureInfo.InvariantCulture) : string.Empty, UiStrings.EmptyMarker());
+            lblPosNoValue.Text = FirstNonEmpty(context.PosNo, UiStrings.EmptyMarker());
             PaymentSummary.Text = ResolvePaymentSummary(context, details);
             // DateTime.MinValue means unset and prints the current time. The fixed culture keeps a
             // Gregorian day/month/year and AM/PM whatever the machine's culture is.

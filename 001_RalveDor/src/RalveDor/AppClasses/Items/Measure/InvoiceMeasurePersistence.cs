@@ -227,11 +227,7 @@ namespace RalveDor.AppClasses.Items.Measure
                     if (MeasureCalculator.RequestedExplains(info, perPiece, p, requested)) price = p;
                 }
 
-                // Same derivation as in FillRowFromInfo.
-                decimal baseQty = (info.BaseKind == MeasureBaseKind.Measure ? 1m : perPiece) * factor;
-                decimal derivedPrice = baseQty > 0m
-                    ? Math.Round(ReadDecimal(r, Cols.Price) / baseQty, 7, MidpointRounding.AwayFromZero)
-                    : 0m;
+                decimal derivedPrice = DerivedPrice(r, info, perPiece, factor);
 
                 valueSets.Add(new[]
                 {
@@ -291,16 +287,23 @@ namespace RalveDor.AppClasses.Items.Measure
                 info.BaseKind == MeasureBaseKind.Measure ? 1m : pp));
             Set(row, ColBreakdown, MeasureCalculator.BreakdownText(info, measure));
 
-            // For example, a per-piece base with pp 2.5 and factor 2 gives baseQty 5, so a price
-            // of 100 gives 20 per measure unit. A measure base uses 1 instead of pp, giving 2 and
-            // 50. The result is rounded to 7 decimals, midpoint away from zero.
-            decimal baseQty = (info.BaseKind == MeasureBaseKind.Measure ? 1m : pp) * factor;
-            decimal derivedPrice = baseQty > 0m
-                ? Math.Round(ReadDecimal(row, Cols.Price) / baseQty, 7, MidpointRounding.AwayFromZero)
-                : 0m;
-            Set(row, ColPrice, derivedPrice);
+            Set(row, ColPrice, DerivedPrice(row, info, pp, factor));
 
             return true;
+        }
+
+        /// <summary>
+        /// Line price per measure unit, shared by SaveLines and FillRowFromInfo. For example, a
+        /// per-piece base with pp 2.5 and factor 2 gives baseQty 5, so a price of 100 gives 20 per
+        /// measure unit. A measure base uses 1 instead of pp, giving 2 and 50. The result is rounded
+        /// to 7 decimals, midpoint away from zero.
+        /// </summary>
+        private static decimal DerivedPrice(DataRow row, MeasureItemInfo info, decimal pp, decimal factor)
+        {
+            decimal baseQty = (info.BaseKind == MeasureBaseKind.Measure ? 1m : pp) * factor;
+            return baseQty > 0m
+                ? Math.Round(ReadDecimal(row, Cols.Price) / baseQty, 7, MidpointRounding.AwayFromZero)
+                : 0m;
         }
 
         /// <summary>True when the line is (still) flagged as a measurement line.</summary>

@@ -4563,11 +4563,8 @@ namespace RalveDor.AppForms.Home.Modern
 
         private void OnHideCompleteSummaryClicked(object sender, RoutedEventArgs e)
         {
+            // SaveCompleteSummaryHidden re-renders once the setting is written.
             SaveCompleteSummaryHidden(CurrentUserId(), true);
-            if (_lastStartSnapshot != null)
-            {
-                RenderStartChecklist(_lastStartSnapshot);
-            }
         }
 
         private void OnConfirmOpeningBalancesClicked(object sender, RoutedEventArgs e)
