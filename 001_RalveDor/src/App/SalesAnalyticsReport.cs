@@ -211,14 +211,7 @@ namespace App
 
         private static bool MatchesField(string path, string[] fields)
         {
-            foreach (var f in fields)
-            {
-                if (path == f || path == UiStrings.BindingPrefix() + f + UiStrings.BindingSuffix())
-                {
-                    return true;
-                }
-            }
-            return false;
+            return fields.Any(f => path == f || path == UiStrings.BindingPrefix() + f + UiStrings.BindingSuffix());
         }
 
         protected override ReportViewState LoadData(ReportQuery query, CancellationToken cancellationToken)

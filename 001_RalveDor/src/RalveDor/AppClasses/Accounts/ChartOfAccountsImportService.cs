@@ -304,7 +304,6 @@ namespace RalveDor.AppClasses.Accounts
         private static List<ImportRow> ReadCsv(string path)
         {
             // التعامل مع تشفير CSV العربي
-            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             string[] lines;
             try
             {

@@ -286,8 +286,7 @@ namespace RalveDor.AppReports.Accounts
                     string code = Convert.ToString(r["RootCode"]) ?? "";
                     if (string.IsNullOrWhiteSpace(code))
                         return false;
-                    string rowParent = Convert.ToString(r["ParentCode"]) ?? "";
-                    return string.IsNullOrWhiteSpace(rowParent) || !shownCodes.Contains(rowParent);
+                    return !shownCodes.Contains(Convert.ToString(r["ParentCode"]) ?? "");
                 });
 
                 decimal curGrand = topLevelOnly.Sum(r => r.Field<decimal?>("Amount").GetValueOrDefault());

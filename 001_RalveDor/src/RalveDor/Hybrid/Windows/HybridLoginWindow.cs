@@ -1764,14 +1764,10 @@ namespace RalveDor.Hybrid.Windows
                 bool matched = false;
                 try
                 {
+                    // القيمة المخزنة إن لم تكن تجزئة يُترك التحقق منها للخادم عند الدخول.
                     if (hash.StartsWith("$2b$") || hash.Length >= 50)
                     {
                         matched = BCrypt.Net.BCrypt.Verify(pass, hash, false, HashType.SHA384);
-                    }
-                    else
-                    {
-                        // القيمة المخزنة ليست تجزئة؛ يُترك التحقق للخادم عند الدخول.
-                        matched = false;
                     }
                 }
                 catch
