@@ -1,6 +1,6 @@
 namespace ItemEditor
 {
-    /// <summary>Hidden-string holder named `Messages` in OpeningBalanceControl.7.cs: each member returns its own name, nothing decoded.</summary>
+    /// <summary>Hidden-string holder named `Messages` in OpeningBalanceControl.ImportAndReview.cs: each member returns its own name, nothing decoded.</summary>
     internal static class OpeningBalanceMessages
     {
         internal static string C1190 => "C1190";

@@ -8,7 +8,7 @@ namespace RalveDor
     public partial class Regs
     {
         /// <summary>
-        /// The iterator methods whose compiled state machines Regs.9.cs holds (DetailAmountsIterator,
+        /// The iterator methods whose compiled state machines Regs.LineIterators.cs holds (DetailAmountsIterator,
         /// DetailLineIterator, CostCenterLineIterator, DetailFullLinesIterator): each starts one at
         /// the state a fresh iterator method returns (-2) over this entry's Dt_Details.
         /// </summary>
@@ -20,7 +20,7 @@ namespace RalveDor
 
         private IEnumerable<(int, decimal, decimal, int, decimal, decimal)> GetFxLines() => new DetailFullLinesIterator(-2) { Owner = this };
 
-        /// <summary>The enumerable half of DetailLineIterator (Regs.9.cs), in the pattern of DetailFullLinesIterator there.</summary>
+        /// <summary>The enumerable half of DetailLineIterator (Regs.LineIterators.cs), in the pattern of DetailFullLinesIterator there.</summary>
         private sealed partial class DetailLineIterator
         {
             [DebuggerHidden]
@@ -46,7 +46,7 @@ namespace RalveDor
                 ((IEnumerable<ValueTuple<int, decimal, decimal, string>>)this).GetEnumerator();
         }
 
-        /// <summary>The field half of ApprovalContext (Regs.9.cs), as MakeManualRegPermanent (Regs.2.cs) fills it.</summary>
+        /// <summary>The field half of ApprovalContext (Regs.LineIterators.cs), as MakeManualRegPermanent (Regs.ManualEntry.cs) fills it.</summary>
         private sealed partial class ApprovalContext
         {
             public Regs Owner;
@@ -57,7 +57,7 @@ namespace RalveDor
         }
 
         /// <summary>
-        /// The cached lambda of ApprovalContext.PostRegistration (Regs.9.cs): a posted amount line
+        /// The cached lambda of ApprovalContext.PostRegistration (Regs.LineIterators.cs): a posted amount line
         /// carried on as an account line with an empty note.
         /// </summary>
         private sealed class DelegateCache

@@ -1,6 +1,6 @@
 namespace RalveDor
 {
-    /// <summary>Column, SQL and code holders that Regs.4.cs names (regs, clsStatic, clsStaticRegTypes, CashFlowDocumentTypes): hidden strings, each member its own name, nothing decoded; the SQL among them cannot run here.</summary>
+    /// <summary>Column, SQL and code holders that Regs.CashFlowSync.cs names (regs, clsStatic, clsStaticRegTypes, CashFlowDocumentTypes): hidden strings, each member its own name, nothing decoded; the SQL among them cannot run here.</summary>
     internal static class regs
     {
         internal const string AutoRuleCode = "AutoRuleCode";

@@ -1,6 +1,6 @@
 namespace ItemCatalog.Views
 {
-    /// <summary>Hidden-string holder named by RegReviewView.3.cs: each member returns its own name; nothing is decoded.</summary>
+    /// <summary>Hidden-string holder named by RegReviewView.DetailsAndActions.cs: each member returns its own name; nothing is decoded.</summary>
     internal static class UiFormats
     {
         internal const string Decimal2 = nameof(Decimal2);

@@ -454,7 +454,7 @@ namespace RalveDor.AppForms.Invoice
             public const string SaleA4Portrait = nameof(SaleA4Portrait);
         }
 
-        /// <summary>The source form the sales invoice screen passes (FrmInvoicePro.19.cs).</summary>
+        /// <summary>The source form the sales invoice screen passes (FrmInvoicePro.SaveValidation.cs).</summary>
         private static class DaqiqNavigationRoutes
         {
             public const string SalesInvoice = "FrmInvoicePro";

@@ -10,7 +10,7 @@ namespace RalveDor.AppForms.Invoice
         // the settled-debit query, the cache groups that DaqiqLookupCacheService uses, empty and
         // zero values).
 
-        // Field names of the lines grid, as the grid's columns are added (FrmInvoicePro.5.cs).
+        // Field names of the lines grid, as the grid's columns are added (FrmInvoicePro.GridSetup.cs).
         private static string colQty => Localization2.UiStrings.QuantityField();
         private static string colPrice => Localization2.UiStrings.PriceField();
         private static string colDiscount => Localization2.UiStrings.DiscountField();

@@ -1,6 +1,6 @@
 namespace RalveDor.AppForms.Invoice
 {
-    /// <summary>Invoice table column names named by FrmInvoicePro.25.cs and RpInvoice80mmEn.cs; each is the column's own name.</summary>
+    /// <summary>Invoice table column names named by FrmInvoicePro.Installments.cs and RpInvoice80mmEn.cs; each is the column's own name.</summary>
     internal static class InvoiceColumns
     {
         internal const string AvgPrice = nameof(AvgPrice);

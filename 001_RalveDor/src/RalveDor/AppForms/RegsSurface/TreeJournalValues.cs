@@ -1,6 +1,6 @@
 namespace RalveDor.AppForms.RegsSurface
 {
-    /// <summary>Marker names of the tree-sheet's periodic-adjustment engines, named (through nameof) by TreeSheetJournalWpfSurface.7.cs.</summary>
+    /// <summary>Marker names of the tree-sheet's periodic-adjustment engines, named (through nameof) by TreeSheetJournalWpfSurface.Notices.cs.</summary>
     internal static class TreeJournalValues
     {
         internal const string PrdAdjustmentMarker = nameof(PrdAdjustmentMarker);

@@ -1,6 +1,6 @@
 namespace RalveDor.AppReports.Accounts
 {
-    /// <summary>Hidden-string holder named by CashFlowStatementService.3.cs: each member returns its own name; nothing is decoded.</summary>
+    /// <summary>Hidden-string holder named by CashFlowStatementService.VoucherWalk.cs: each member returns its own name; nothing is decoded.</summary>
     internal static class CashFlowBucketKeys
     {
         internal const string AccruedExpenseRoots = nameof(AccruedExpenseRoots);

@@ -71,7 +71,7 @@ namespace RalveDor.AppReports.Accounts
 
         public string Code { get; set; }
         public string Name { get; set; }
-        /// <summary>The label a schedule's total row carries (ScheduleDisclosureHelper.6.cs): the display name.</summary>
+        /// <summary>The label a schedule's total row carries (ScheduleDisclosureHelper.SectionRows.cs): the display name.</summary>
         public string IfrsLabel => DisplayName;
         /// <summary>Optional display label for the picker / catalog. Falls back to the schedule number plus name when unset.</summary>
         public string DisplayName

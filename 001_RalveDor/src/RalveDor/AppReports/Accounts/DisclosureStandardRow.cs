@@ -20,7 +20,7 @@ namespace RalveDor.AppReports.Accounts
         public decimal PreviousAmount { get; set; }
         public decimal ChangeAmount { get; set; }
         public decimal ChangePercent { get; set; }
-        /// <summary>Read by ScheduleDisclosureHelper.6.cs to find the last coded row and the highest note number.</summary>
+        /// <summary>Read by ScheduleDisclosureHelper.SectionRows.cs to find the last coded row and the highest note number.</summary>
         public string Code { get; set; }
         public int NoteNo { get; set; }
     }

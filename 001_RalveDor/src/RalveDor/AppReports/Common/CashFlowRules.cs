@@ -1,6 +1,6 @@
 namespace RalveDor.AppReports.Common
 {
-    /// <summary>Hidden document types and markers named by CashFlowStatementService.3.cs: each member returns its own name; nothing is decoded.</summary>
+    /// <summary>Hidden document types and markers named by CashFlowStatementService.VoucherWalk.cs: each member returns its own name; nothing is decoded.</summary>
     public static class CashFlowRules
     {
         public const string AutoMonthlyPrefix = nameof(AutoMonthlyPrefix);

@@ -91,7 +91,7 @@ namespace RalveDor.AppReports.Common
             internal const string StaffAdvancesNetted = nameof(StaffAdvancesNetted);
             internal const string UsPfsExportCaller = nameof(UsPfsExportCaller);
         }
-        /// <summary>Hidden-string holders named by ScheduleDisclosureHelper.11.cs (its SQL and texts): each member returns its own name; nothing is decoded.</summary>
+        /// <summary>Hidden-string holders named by ScheduleDisclosureHelper.RelatedParties.cs (its SQL and texts): each member returns its own name; nothing is decoded.</summary>
         internal static class Queries
         {
             internal const string AccountTypesParentName = nameof(AccountTypesParentName);

@@ -103,7 +103,7 @@ namespace RalveDor.AppClasses.Accounts.Chart
             Invalidate();
         }
 
-        /// <summary>Hidden disclosure note codes named by ScheduleDisclosureHelper.4.cs: each returns its own name.</summary>
+        /// <summary>Hidden disclosure note codes named by ScheduleDisclosureHelper.AssetSchedules.cs: each returns its own name.</summary>
         public static class AssetNoteCodes
         {
             public const string BiologicalAssets = nameof(BiologicalAssets);

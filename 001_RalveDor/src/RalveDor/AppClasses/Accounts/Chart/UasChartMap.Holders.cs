@@ -1,6 +1,6 @@
 namespace RalveDor.AppClasses.Accounts.Chart;
 
-/// <summary>Hidden code prefixes and categories named by CashFlowStatementService.3.cs and
+/// <summary>Hidden code prefixes and categories named by CashFlowStatementService.VoucherWalk.cs and
 /// ProjectInsightsDataService.cs: each returns its own name; nothing is decoded.</summary>
 public static partial class UasChartMap
 {

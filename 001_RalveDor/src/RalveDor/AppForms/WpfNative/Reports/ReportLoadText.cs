@@ -1,6 +1,6 @@
 namespace RalveDor.AppForms.WpfNative.Reports
 {
-    /// <summary>Hidden-string holder named by ReportShell.2.cs: each member returns its own name; nothing is decoded.</summary>
+    /// <summary>Hidden-string holder named by ReportShell.Control.cs: each member returns its own name; nothing is decoded.</summary>
     internal static class ReportLoadText
     {
         internal const string AutoRun = nameof(AutoRun);

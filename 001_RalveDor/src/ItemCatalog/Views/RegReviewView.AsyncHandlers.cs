@@ -176,7 +176,7 @@ namespace ItemCatalog.Views
             }
         }
 
-#if REGREVIEW_SELECTION_COPY // repeats OnGridSelectionChanged of RegReviewView.3.cs, which also refreshes the action buttons; one copy is built
+#if REGREVIEW_SELECTION_COPY // repeats OnGridSelectionChanged of RegReviewView.DetailsAndActions.cs, which also refreshes the action buttons; one copy is built
         private async void OnGridSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             RegRowViewModel row = SelectedRow;

@@ -868,7 +868,7 @@ namespace RalveDor.AppForms.Items
             AddNewRegister(false, false);
         }
 
-#if REGSADDQUICK_LOADREG_COPY // repeats LoadRegAsync of FrmRegsAddQuick.10.cs (same signature); this copy names grids and a voucher cache the form does not have; one copy is built
+#if REGSADDQUICK_LOADREG_COPY // repeats LoadRegAsync of FrmRegsAddQuick.LoadAndSave.cs (same signature); this copy names grids and a voucher cache the form does not have; one copy is built
         private async Task LoadRegAsync(int regId, CancellationToken ct)
         {
             // The buttons stay disabled and the wait cursor stays on for the whole load. The

@@ -160,7 +160,7 @@ namespace RalveDor.AppForms.Items
                 QuickItemCatalogSnapshot refreshedSnap = null;
                 int autoCreatedCats = 0, autoCreatedUnits = 0, added = 0;
                 bool forceBarcode = _chkForceBarcode.IsChecked == true;
-#if QUICKADD_IMPORT_V3 // this form of the worker calls a BulkQuickItemSaveService API (ImportDefaultsGrid, FillEmptyBarcodesV3, AutoCreateMissingLookups, RefreshLookupNamesV3, ConvertToSaveInput) and import services that exist nowhere; the import runs through ImportContext2 (ItemsQuickAddWpfSurface.6.cs)
+#if QUICKADD_IMPORT_V3 // this form of the worker calls a BulkQuickItemSaveService API (ImportDefaultsGrid, FillEmptyBarcodesV3, AutoCreateMissingLookups, RefreshLookupNamesV3, ConvertToSaveInput) and import services that exist nowhere; the import runs through ImportContext2 (ItemsQuickAddWpfSurface.NestedTypes.cs)
                 await System.Threading.Tasks.Task.Run(delegate
                 {
                     // A file that is only a recipe sheet, or only a bundle sheet, returns early
