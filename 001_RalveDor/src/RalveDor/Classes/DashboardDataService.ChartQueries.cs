@@ -513,8 +513,8 @@ namespace RalveDor.Classes
             var p = new List<MySqlParameter>();
             // Here DateTo is used as given, with no fallback to today, and the upper bound is
             // exclusive at midnight after DateTo.
-            p.Add(new MySqlParameter(Localization2.UiStrings.brw(), (object)filter.DateFrom.Date));
-            p.Add(new MySqlParameter(Localization2.UiStrings.brX(), (object)filter.DateTo.Date.AddDays(1)));
+            p.Add(new MySqlParameter(Localization2.UiStrings.brw(), filter.DateFrom.Date));
+            p.Add(new MySqlParameter(Localization2.UiStrings.brX(), filter.DateTo.Date.AddDays(1)));
             // The resolved code is bound as a VarChar parameter, and the WIP condition above
             // refers to it by the same name.
             p.Add(new MySqlParameter(Localization2.UiStrings.brU(), MySqlDbType.VarChar) { Value = wipParentCode });
@@ -548,7 +548,7 @@ namespace RalveDor.Classes
         private string BuildDateFilter(DashboardFilterDto filter, List<MySqlParameter> p, string alias, bool storeFilter)
         {
             var dateTo = filter.DateTo != default(DateTime) ? filter.DateTo.Date : DateTime.Today;
-            p.Add(new MySqlParameter(Localization2.UiStrings.brX(), (object)dateTo.AddDays(1)));
+            p.Add(new MySqlParameter(Localization2.UiStrings.brX(), dateTo.AddDays(1)));
 
             var where = alias + Localization2.UiStrings.bSb() + WrapWithCostCenter(alias);
             // The store parameter is bound whenever a store is chosen, but the condition is added
@@ -556,7 +556,7 @@ namespace RalveDor.Classes
             // the same parameter.
             if (filter.StoreId.HasValue)
             {
-                p.Add(new MySqlParameter(Localization2.UiStrings.bRL(), (object)filter.StoreId.Value));
+                p.Add(new MySqlParameter(Localization2.UiStrings.bRL(), filter.StoreId.Value));
                 if (storeFilter)
                     where = where + Localization2.UiStrings.bSC() + alias + Localization2.UiStrings.bSc();
             }
@@ -569,13 +569,13 @@ namespace RalveDor.Classes
         /// </summary>
         private string BuildPeriodFilter(DashboardFilterDto filter, List<MySqlParameter> p, string alias, bool storeFilter)
         {
-            p.Add(new MySqlParameter(Localization2.UiStrings.brw(), (object)filter.DateFrom.Date));
-            p.Add(new MySqlParameter(Localization2.UiStrings.brX(), (object)filter.DateTo.Date.AddDays(1)));
+            p.Add(new MySqlParameter(Localization2.UiStrings.brw(), filter.DateFrom.Date));
+            p.Add(new MySqlParameter(Localization2.UiStrings.brX(), filter.DateTo.Date.AddDays(1)));
 
             var where = alias + Localization2.UiStrings.bSD() + alias + Localization2.UiStrings.bSb() + WrapWithCostCenter(alias);
             if (filter.StoreId.HasValue)
             {
-                p.Add(new MySqlParameter(Localization2.UiStrings.bRL(), (object)filter.StoreId.Value));
+                p.Add(new MySqlParameter(Localization2.UiStrings.bRL(), filter.StoreId.Value));
                 if (storeFilter)
                     where = where + Localization2.UiStrings.bSC() + alias + Localization2.UiStrings.bSc();
             }

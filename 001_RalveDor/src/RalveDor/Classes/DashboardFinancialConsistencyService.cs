@@ -933,8 +933,8 @@ namespace RalveDor.Classes
                 new MySqlParameter("@FYear", MySqlDbType.Int32){ Value = fiscalYearId },
                 new MySqlParameter("@dateTo", MySqlDbType.DateTime){ Value = asOfDate.Date.AddDays(1) },
                 new MySqlParameter("@CostCenter", MySqlDbType.Int32){ Value = costCenterId > 0 ? (object)costCenterId : DBNull.Value },
-                new MySqlParameter("@created", MySqlDbType.Int32){ Value = (object)pair.RevenueAccountId },
-                new MySqlParameter("@cost", MySqlDbType.Int32){ Value = (object)pair.ExpenseAccountId }
+                new MySqlParameter("@created", MySqlDbType.Int32){ Value = pair.RevenueAccountId },
+                new MySqlParameter("@cost", MySqlDbType.Int32){ Value = pair.ExpenseAccountId }
             };
             // @dateFrom is added only when the SQL above contains the matching clause.
             if (fromDate.HasValue)

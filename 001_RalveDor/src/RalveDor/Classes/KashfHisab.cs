@@ -1342,7 +1342,7 @@ namespace RalveDor.Classes
                 {
                     using (MySqlCommand cmd = new MySqlCommand(UiStrings.lbh(), transaction.Connection, transaction))
                     {
-                        cmd.Parameters.Add(new MySqlParameter(UiStrings.NL(), (object)retainedEarningsAccId));
+                        cmd.Parameters.Add(new MySqlParameter(UiStrings.NL(), retainedEarningsAccId));
                         using (MySqlDataAdapter adapter = new MySqlDataAdapter(cmd))
                         {
                             adapter.Fill(retained);
@@ -1351,7 +1351,7 @@ namespace RalveDor.Classes
                 }
                 else
                 {
-                    xClsDb.GetData(UiStrings.lbh(), new MySqlParameter[] { new MySqlParameter(UiStrings.NL(), (object)retainedEarningsAccId) }, retained);
+                    xClsDb.GetData(UiStrings.lbh(), new MySqlParameter[] { new MySqlParameter(UiStrings.NL(), retainedEarningsAccId) }, retained);
                 }
 
                 // If the account is not found, the line keeps an empty code and the default name

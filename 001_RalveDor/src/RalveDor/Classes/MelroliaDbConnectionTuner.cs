@@ -158,7 +158,7 @@ namespace RalveDor.Classes
                     // remote value of 90 is capped at 60.
                     connectTimeoutSec = userConnTimeout > keepAliveBudgetSec
                         ? (int)Math.Min((uint)userConnTimeout, 60)
-                        : (int)keepAliveBudgetSec;
+                        : keepAliveBudgetSec;
 
                     // At least 2 warm connections on LAN pools.
                     uint minPoolFloor = lan ? 2u : 0u;

@@ -201,8 +201,8 @@ namespace RalveDor.Classes
                 new MySqlParameter("@dToValue", MySqlDbType.DateTime){ Value = (object)query.To ?? DBNull.Value },
                 new MySqlParameter("@dTo", MySqlDbType.DateTime){ Value = (object)(query.To.HasValue ? query.To.Value.Date.AddDays(1) : (DateTime?)null) ?? DBNull.Value },
                 new MySqlParameter("@level", MySqlDbType.Int16){ Value = (object)query.Level ?? DBNull.Value },
-                new MySqlParameter("@excludeDismissed", MySqlDbType.Int32){ Value = (object)(query.ExcludeDismissed ? 1 : 0) },
-                new MySqlParameter("@viewKind", MySqlDbType.Int16){ Value = (object)(short)query.ViewKind },
+                new MySqlParameter("@excludeDismissed", MySqlDbType.Int32){ Value = query.ExcludeDismissed ? 1 : 0 },
+                new MySqlParameter("@viewKind", MySqlDbType.Int16){ Value = (short)query.ViewKind },
                 new MySqlParameter("@nText", MySqlDbType.VarChar){ Value = string.IsNullOrWhiteSpace(query.Text) ? (object)DBNull.Value : query.Text.Trim() },
                 new MySqlParameter("@nLikeText", MySqlDbType.VarChar){ Value = string.IsNullOrWhiteSpace(query.Text) ? (object)DBNull.Value : "%" + query.Text.Trim() + "%" },
                 new MySqlParameter("@nUser", MySqlDbType.Int32){ Value = query.UserId.HasValue && query.UserId.Value > 0 ? (object)query.UserId.Value : DBNull.Value },
@@ -232,7 +232,7 @@ namespace RalveDor.Classes
             // A bare token also matches EntityRef by prefix. LikeEscape keeps %, _ and backslash
             // in the token literal, and this matches the ESCAPE backslash clause in the SQL.
             parameters.Add(new MySqlParameter("@traceCorrelationLike", MySqlDbType.VarChar) { Value = correlation != null ? LikeEscape(correlation) + "%" : (object)DBNull.Value });
-            parameters.Add(new MySqlParameter("@traceTokenEnabled", MySqlDbType.Int32) { Value = (object)(bareToken ? 1 : 0) });
+            parameters.Add(new MySqlParameter("@traceTokenEnabled", MySqlDbType.Int32) { Value = bareToken ? 1 : 0 });
 
             xClsDb.GetData(mySql, parameters.ToArray(), dt);
             return dt;

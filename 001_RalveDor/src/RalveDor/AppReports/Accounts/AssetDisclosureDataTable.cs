@@ -74,15 +74,15 @@ namespace RalveDor.AppReports.Accounts
             {
                 var dr = dt.NewRow();
                 // The first column always gets the empty-value text, whatever the row holds.
-                dr[Localization2.UiStrings.Dfh()] = (object)Localization2.UiStrings.EmptyValueText();
-                dr[Localization2.UiStrings.DGF()] = (object)(row.GuideNo ?? Localization2.UiStrings.EmptyValueText());
-                dr[Localization2.UiStrings.awV()] = (object)(row.Description ?? Localization2.UiStrings.EmptyValueText());
+                dr[Localization2.UiStrings.Dfh()] = Localization2.UiStrings.EmptyValueText();
+                dr[Localization2.UiStrings.DGF()] = row.GuideNo ?? Localization2.UiStrings.EmptyValueText();
+                dr[Localization2.UiStrings.awV()] = row.Description ?? Localization2.UiStrings.EmptyValueText();
                 // The fallback order is DisplayDescription, then Description, then the empty-value
                 // text.
-                dr[Localization2.UiStrings.DOB()] = (object)(row.DisplayDescription ?? row.Description ?? Localization2.UiStrings.EmptyValueText());
+                dr[Localization2.UiStrings.DOB()] = row.DisplayDescription ?? row.Description ?? Localization2.UiStrings.EmptyValueText();
                 dr[Localization2.UiStrings.Dfi()] = row.Level;
                 dr[Localization2.UiStrings.bxt()] = row.SortOrder;
-                dr[Localization2.UiStrings.DFk()] = (object)(row.RowType ?? Localization2.UiStrings.DSv());
+                dr[Localization2.UiStrings.DFk()] = row.RowType ?? Localization2.UiStrings.DSv();
                 dr[Localization2.UiStrings.DGN()] = row.IsBold;
                 dr[Localization2.UiStrings.DGn()] = row.IsTotal;
 

@@ -291,7 +291,7 @@ namespace RalveDor.AppReports.Accounts
                 ? UiStrings.dAp()
                     + ReconciliationCheck.FormatAmount(ociInResultAccounts)
                     + UiStrings.dAE()
-                : (string)null;
+                : null;
             return Compare(
                 UiStrings.Dld(),
                 UiStrings.DZB(),

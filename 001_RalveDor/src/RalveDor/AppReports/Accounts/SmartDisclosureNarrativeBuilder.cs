@@ -934,7 +934,7 @@ namespace RalveDor.AppReports.Accounts
             {
                 // Any failure or blank name falls back to the default name below, so text
                 // generation never stops on currency lookup.
-                string name = CurrencyFormatter.ResolveDefaultCurrencyName((string)null);
+                string name = CurrencyFormatter.ResolveDefaultCurrencyName(null);
                 return string.IsNullOrWhiteSpace(name) ? UiStrings.ctX() : name.Trim();
             }
             catch (Exception)

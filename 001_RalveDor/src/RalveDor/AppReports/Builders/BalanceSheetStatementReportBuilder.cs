@@ -1070,7 +1070,7 @@ namespace RalveDor.AppReports.Builders
 
                 row["DisplayLine"] = line;
                 row["CurrentFY"] = FormatAmount(source.Columns.Contains("CurrentBalance") ? sourceRow["CurrentBalance"] : null);
-                row["CurrentPercent"] = summaryPercent.HasValue ? FormatPercent((object)summaryPercent.Value) : global::Localization2.UiStrings.EmptyMarker();
+                row["CurrentPercent"] = summaryPercent.HasValue ? FormatPercent(summaryPercent.Value) : global::Localization2.UiStrings.EmptyMarker();
                 row["PriorFY"] = FormatAmount(source.Columns.Contains("PriorBalance") ? sourceRow["PriorBalance"] : null);
                 row["SummaryCliffBalance"] = FormatAmount(source.Columns.Contains("SummaryCliffBalanceBase") ? sourceRow["SummaryCliffBalanceBase"] : null);
                 row["SummaryChange"] = FormatAmount(source.Columns.Contains("SummaryChangeBase") ? sourceRow["SummaryChangeBase"] : null);
