@@ -356,7 +356,7 @@ namespace RalveDor.Classes
             IEnumerable<DashboardChartPointDto> points, bool isProfitFigure,
             string basis, string emptyText)
         {
-            var block = new DashboardChartBlock
+            return new DashboardChartBlock
             {
                 Key = key,
                 Title = title,
@@ -368,7 +368,6 @@ namespace RalveDor.Classes
                 Basis = basis,
                 EmptyText = emptyText
             };
-            return block;
         }
 
         private DashboardTableBlock AddTableBlock(DashboardTabView view, string key,

@@ -139,8 +139,7 @@ namespace RalveDor.Classes
             // transaction, both get the same snapshot, so entry building and schedule generation
             // never see different modes. The entry lives only as long as the transaction object
             // does.
-            string snapshot = PolicyReadInTransaction.GetValue(transaction, _ => resolved);
-            return snapshot;
+            return PolicyReadInTransaction.GetValue(transaction, _ => resolved);
         }
 
         /// <summary>

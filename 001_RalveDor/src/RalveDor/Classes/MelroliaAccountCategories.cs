@@ -315,8 +315,7 @@ namespace RalveDor.Classes
                 sbCond.Append('\'').Append(EffectiveStatuses[i].Replace("'", "''")).Append('\'');
             }
 
-            string cond = colName + " IN (" + sbCond + ")";
-            return cond;
+            return colName + " IN (" + sbCond + ")";
         }
 
         /// <summary>

@@ -59,7 +59,7 @@ namespace RalveDor.Classes
 
             // Preview follows the explicit stored choice when there is one. Otherwise it follows
             // the Print Center profile for this scope and paper. A missing terms key reads as on.
-            var model = new MelroliaDocumentPrintSettingsModel
+            return new MelroliaDocumentPrintSettingsModel
             {
                 Template = NormalizeTemplate(template),
                 PaperSize = paper,
@@ -69,7 +69,6 @@ namespace RalveDor.Classes
                 AttachTerms = UserDocumentPrintPreferenceStore.Get(ScopeKey(scope, "terms"), ShareMelroliaPaperChoices.PreviewOn) == ShareMelroliaPaperChoices.PreviewOn,
                 IsSet = true
             };
-            return model;
         }
 
         /// <summary>

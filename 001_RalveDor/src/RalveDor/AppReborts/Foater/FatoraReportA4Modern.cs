@@ -574,7 +574,7 @@ namespace RalveDor.AppReborts.Foater
 
         private static XRShape CreateShape(string name, Color color, int width)
         {
-            XRShape shape = new XRShape
+            return new XRShape
             {
                 Name = name,
                 Shape = new ShapeRectangle { Fillet = 10 },
@@ -585,7 +585,6 @@ namespace RalveDor.AppReborts.Foater
                 Stretch = true,
                 Borders = BorderSide.None
             };
-            return shape;
         }
 
         private XRPictureBox CreateIcon(string name, IconKind icon, Color color)

@@ -602,7 +602,7 @@ WHERE l.fisc_year_id = @fiscalYearId AND l.account_no LIKE '23.%' AND l.regdate 
             if (taxLevels.Count == 0) return 0m;
 
             var tax = new IncomeTaxClosingService(_db);
-            var split = tax.LoadTaxExpenseSplit(
+            return tax.LoadTaxExpenseSplit(
                 taxLevels,
                 fiscalYearId,
                 startDate,
@@ -610,7 +610,6 @@ WHERE l.fisc_year_id = @fiscalYearId AND l.account_no LIKE '23.%' AND l.regdate 
                 !includeProvisionalOpening,
                 costCenterId <= 0 ? (int?)null : costCenterId,
                 null).Deferred;
-            return split;
         }
 
         private void AddToProfile(IncomeStatementTotals profile, string accountNo, string accountLevel, string priceType, decimal amount)

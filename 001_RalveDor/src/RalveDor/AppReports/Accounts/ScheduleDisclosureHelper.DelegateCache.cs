@@ -999,8 +999,7 @@ namespace RalveDor.AppReports.Accounts
                 decimal value = selector.Invoke(current[centerId]);
                 // The selected amount is wrapped so that a present zero stays distinct from the
                 // null returned for a missing centre.
-                decimal? nullable = new decimal?(value);
-                return nullable;
+                return new decimal?(value);
             }
 
             internal decimal? PreviousValueOf(int centerId, Func<ProjectLedgerFigures, decimal> selector)
@@ -1012,8 +1011,7 @@ namespace RalveDor.AppReports.Accounts
                     return default(decimal?);
                 }
                 decimal value = selector.Invoke(previous[centerId]);
-                decimal? nullable = new decimal?(value);
-                return nullable;
+                return new decimal?(value);
             }
 
             internal string CaptionWithContract(int centerId)

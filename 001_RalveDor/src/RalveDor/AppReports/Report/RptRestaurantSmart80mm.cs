@@ -1483,7 +1483,7 @@ namespace RalveDor.AppReports.Report
             // A GrandTotal of zero falls back to NetAmount.
             var resolvedNet = context.GrandTotal != 0 ? context.GrandTotal : context.NetAmount;
 
-            var c = new AppForms.Invoice.RestInvoicePrintContext
+            return new AppForms.Invoice.RestInvoicePrintContext
             {
                 InvoiceID = (int)context.InvoiceID,
                 InvoiceRef = context.InvoiceID,
@@ -1521,7 +1521,6 @@ namespace RalveDor.AppReports.Report
                 PreviousBalance = FirstNonZero(GetDetailAmount(table, @"PreviousBalance", @"CustomerPreviousBalance")),
                 HasPreviousBalance = HasExtendedFlag(table, @"ShowPreviousBalance")
             };
-            return c;
         }
 
         /// <summary>
