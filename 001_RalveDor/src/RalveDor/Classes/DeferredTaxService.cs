@@ -306,7 +306,7 @@ FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1;",
             }
             catch (Exception ex)
             {
-                string ogId = RalveDor.Models.DaqiqErrorHandling.LogException(
+                string logId = RalveDor.Models.DaqiqErrorHandling.LogException(
                     ex,
                     RalveDor.Models.DaqiqErrorCategory.Posting,
                     "DeferredTaxService.BuildPreview",
@@ -319,7 +319,7 @@ FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1;",
                     RalveDor.Models.DaqiqErrorSeverity.Error);
                 prev.BlockReason = "تعذر قراءة حسابات الضرائب المؤجلة." + Environment.NewLine +
                     "الرجاء التحقق من حسابات DTA وDTL في شاشة الإعدادات ثم المحاولة مرة أخرى." +
-                    (string.IsNullOrWhiteSpace(ogId) ? string.Empty : Environment.NewLine + "رقم الملاحظة: " + ogId + ".");
+                    (string.IsNullOrWhiteSpace(logId) ? string.Empty : Environment.NewLine + "رقم الملاحظة: " + logId + ".");
                 return prev;
             }
 
@@ -574,7 +574,7 @@ VALUES (@k, @fy, @asOf, @head, @req, @before, @delta, @uid, @notes)",
             }
             catch (Exception ex)
             {
-                string ogId = RalveDor.Models.DaqiqErrorHandling.LogException(
+                string logId = RalveDor.Models.DaqiqErrorHandling.LogException(
                     ex,
                     RalveDor.Models.DaqiqErrorCategory.Accounting,
                     "DeferredTaxService.Post",
@@ -586,7 +586,7 @@ VALUES (@k, @fy, @asOf, @head, @req, @before, @delta, @uid, @notes)",
                     null,
                     RalveDor.Models.DaqiqErrorSeverity.Error);
                 result.Message = "تعذر ترحيل الضرائب المؤجلة بسبب خطأ تقني. تم حفظ التفاصيل في سجل الأخطاء للمراجعة." +
-                    (string.IsNullOrWhiteSpace(ogId) ? string.Empty : Environment.NewLine + "رقم الملاحظة: " + ogId + ".");
+                    (string.IsNullOrWhiteSpace(logId) ? string.Empty : Environment.NewLine + "رقم الملاحظة: " + logId + ".");
                 return result;
             }
         }

@@ -117,10 +117,10 @@ namespace RalveDor.AppReborts.Foater
 
             // An explicit fhExpenses wins. Otherwise the first of the four keys present on the
             // table is used, and 0 is used if none is present.
-            decimal safeExpenses = fhExpenses ?? FiG(invoiceItems, UiStrings.ExpensesKey(), UiStrings.Expenses(), UiStrings.ExpensesAltKey(), UiStrings.TotalExpensesKey());
+            decimal safeExpenses = fhExpenses ?? GetExtendedDecimal(invoiceItems, UiStrings.ExpensesKey(), UiStrings.Expenses(), UiStrings.ExpensesAltKey(), UiStrings.TotalExpensesKey());
             // A missing bearer id becomes 0, which RetardebyLbl shows as the general expenses
             // caption.
-            int safeBearerId = expensesBearerId ?? FiG(invoiceItems, UiStrings.ExpensesBearerKey(), 0);
+            int safeBearerId = expensesBearerId ?? GetExtendedInt(invoiceItems, UiStrings.ExpensesBearerKey(), 0);
             string amountNetWords = AmountWords(NumberWord, fhNet, moneyCurr);
             string amountMotabaqyWords = AmountWords(fhMotabaqy, moneyCurr);
 
@@ -506,7 +506,7 @@ namespace RalveDor.AppReborts.Foater
         /// The first non-blank key present on the table decides the result, even when its value
         /// converts to 0. Later keys are not consulted.
         /// </summary>
-        private static decimal FiG(DataTable dtt, params string[] keys)
+        private static decimal GetExtendedDecimal(DataTable dtt, params string[] keys)
         {
             if(dtt == null || keys == null)
             {
@@ -529,7 +529,7 @@ namespace RalveDor.AppReborts.Foater
             return 0m;
         }
 
-        private static int FiG(DataTable dtt, string fkey, int defaultValue)
+        private static int GetExtendedInt(DataTable dtt, string fkey, int defaultValue)
         {
             if(dtt == null || string.IsNullOrWhiteSpace(fkey) || !dtt.ExtendedProperties.ContainsKey(fkey))
             {

@@ -296,10 +296,10 @@ namespace RalveDor.AppReports.Accounts
             JournalLine t = lines[0];
             var leg = lines.Select(DelegateCache.Instance.CreateLineContext).ToList();
             var hctx = CashFlowClassifierService.BuildHeadContext((int)t.HeadId, t.HeadType, null, leg, isCash);
-            var klz = r.ClassifyHead(hctx, ctx.AllRules);
+            var liveMetas = r.ClassifyHead(hctx, ctx.AllRules);
             foreach (var ln in lines) {
                 if (isCash(ln.AccountCode)) continue;
-                klz.TryGetValue((int)ln.RegId, out CashFlowMetaResult pres);
+                liveMetas.TryGetValue((int)ln.RegId, out CashFlowMetaResult pres);
                 var tt = new BucketAssignment { Bucket = pres?.Bucket, Excluded = pres != null && (pres.IsNonCash || pres.ExcludeFromCashFlow), Origin = MetaOrigin.LiveRule };
                 decimal net = Math.Abs(ln.Debit - ln.Credit);
                 // With no stored classification the live rule result is used, even when no rule

@@ -652,9 +652,9 @@ namespace RalveDor.AppReports.Accounts
             int costCenterId = 0,
             bool hideZeroRows = false)
         {
-            var fatsstart = GetFiscalYearStartDate(currentFiscalYearId);
+            var fiscalYearStart = GetFiscalYearStartDate(currentFiscalYearId);
 
-            var currentStart = fatsstart.Date;
+            var currentStart = fiscalYearStart.Date;
             var isClosed = IsFiscalYearClosed(currentFiscalYearId);
             DateTime? manualOpeningAsOfDate;
             // The date set by this call is overwritten by GetCurrentPeriodLedger below.

@@ -304,7 +304,7 @@ namespace RalveDor.AppReports.Accounts
             // One ledger serves every section below. The write-down allowance and fair-value
             // families are loaded with the root so their deduction sums read from the same
             // balances.
-            var oo = BuildLedger(
+            var ledger = BuildLedger(
                 CollectChartPrefixes(System.Linq.Enumerable.Concat(
             new[] {
         RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryRoot,
@@ -324,13 +324,13 @@ namespace RalveDor.AppReports.Accounts
 
             var owned = AddFamilyRows(
                 rows, ref s,
-                RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryPossessionLines, oo);
+                RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryPossessionLines, ledger);
             // The root row shows only the balance not already shown under a possession line, so
             // adding it to owned does not double count.
             var b4 = AddFamilyWithTotal(
                 rows, ref s,
                 RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryRoot,
-                possessionFamilies, oo);
+                possessionFamilies, ledger);
             decimal ownedCurrent = owned.current + b4.current;
             decimal ownedPrevious = owned.previous + b4.previous;
             rows.Add(CreateTotalRow(Localization2.UiStrings.dFt(), ++s, ownedCurrent, ownedPrevious));
@@ -342,7 +342,7 @@ namespace RalveDor.AppReports.Accounts
                 var g = AddSectionRows(
                     rows, ref s,
                     RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryConsignment.Title,
-                    RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryConsignment.Prefixes, oo, true);
+                    RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryConsignment.Prefixes, ledger, true);
                 consigned = g.current;
                 consignedPrevious = g.previous;
             }
@@ -358,7 +358,7 @@ namespace RalveDor.AppReports.Accounts
                 var lc = AddSectionRows(
                     rows, ref s,
                     RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryLettersOfCredit.Title,
-                    RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryLettersOfCredit.Prefixes, oo, true);
+                    RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryLettersOfCredit.Prefixes, ledger, true);
                 finalCurrent += lc.current;
                 finalPrevious += lc.previous;
             }
@@ -370,10 +370,10 @@ namespace RalveDor.AppReports.Accounts
             if (RalveDor.AppReports.Common.UasStatementMap.Disclosures.IsActive(
             RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryWriteDownAllowance))
             {
-                decimal currentAllowance = SumBalances(oo.Current,
+                decimal currentAllowance = SumBalances(ledger.Current,
                     RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryWriteDownAllowance.Prefixes,
                     BalanceBasis.CreditNatural);
-                decimal previousAllowance = SumBalances(oo.Previous,
+                decimal previousAllowance = SumBalances(ledger.Previous,
                     RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryWriteDownAllowance.Prefixes,
                     BalanceBasis.CreditNatural);
                 if (currentAllowance != 0 || previousAllowance != 0)
@@ -391,8 +391,8 @@ namespace RalveDor.AppReports.Accounts
             foreach (var fa in RalveDor.AppReports.Common.UasStatementMap.Disclosures.Active(
             RalveDor.AppReports.Common.UasStatementMap.Disclosures.InventoryFairValueAdjustments))
             {
-                decimal current = SumBalances(oo.Current, fa.Prefixes, BalanceBasis.CreditNatural);
-                decimal previous = SumBalances(oo.Previous, fa.Prefixes, BalanceBasis.CreditNatural);
+                decimal current = SumBalances(ledger.Current, fa.Prefixes, BalanceBasis.CreditNatural);
+                decimal previous = SumBalances(ledger.Previous, fa.Prefixes, BalanceBasis.CreditNatural);
                 if (current != 0 || previous != 0)
                 {
                     rows.Add(CreateSectionRow(fa.Join(Localization2.UiStrings.Lu()), fa.Title, ++s, current, previous));
@@ -424,21 +424,21 @@ namespace RalveDor.AppReports.Accounts
         RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivablesAllowance };
             // One ledger serves every sum below, so it is loaded for the receivables root, the
             // allowance and the rejected-cheque families together.
-            var oo = BuildLedger(
+            var ledger = BuildLedger(
                 CollectChartPrefixes(recRoots.Concat(rejectedCheques)),
                 BalanceBasis.BalanceSheet,
                 yearId, previousYearId, asOf, previousAsOf, branchId, previousFromOpening);
-            decimal arc = SweepBalancesToTotal(oo.Current, true);
-            decimal arp = SweepBalancesToTotal(oo.Previous, true);
+            decimal arc = SweepBalancesToTotal(ledger.Current, true);
+            decimal arp = SweepBalancesToTotal(ledger.Previous, true);
 
             var lines = AddFamilyRows(
                 rows, ref s,
-                RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivableLines, oo);
+                RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivableLines, ledger);
             var remainder = AddFamilyWithTotal(
                 rows, ref s,
                 RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivablesRoot,
-                RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivableLines, oo);
-            var rejected = AddFamilyRows(rows, ref s, rejectedCheques, oo);
+                RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivableLines, ledger);
+            var rejected = AddFamilyRows(rows, ref s, rejectedCheques, ledger);
             decimal cur = lines.current + remainder.current + rejected.current;
             decimal prev = lines.previous + remainder.previous + rejected.previous;
             rows.Add(CreateTotalRow(Localization2.UiStrings.dFV(), ++s, cur, prev));
@@ -448,11 +448,11 @@ namespace RalveDor.AppReports.Accounts
             RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivablesAllowance))
             {
                 remCur = SumBalances(
-                    oo.Current,
+                    ledger.Current,
                     RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivablesAllowance.Prefixes,
                     BalanceBasis.CreditNatural);
                 remPrev = SumBalances(
-                    oo.Previous,
+                    ledger.Previous,
                     RalveDor.AppReports.Common.UasStatementMap.Disclosures.ReceivablesAllowance.Prefixes,
                     BalanceBasis.CreditNatural);
                 if (remCur != 0 || remPrev != 0)

@@ -1513,7 +1513,7 @@ namespace RalveDor.AppReports.Operations
         }
 
         /// <summary>
-        /// Metadata must be applied before the columns are built, because ToG captions and the
+        /// Metadata must be applied before the columns are built, because AppendCurrency captions and the
         /// summary currency read _meta.
         /// </summary>
         private void DisplayForecast(DataTable dtForecast, string mode)
@@ -1586,11 +1586,11 @@ namespace RalveDor.AppReports.Operations
                 AddSummaryColumn(view, MyGeneral_Lib.ColStoreA, MyGeneral_Lib.ColStoreNameArabic, 130);
                 AddSummaryColumn(view, ColTotalForecast, "إجمالي التوقع", 100, NumberFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColAverageDaily, "متوسط اليومي", 120, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColPeakDay, ToG("أعظم يوم"), 145, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColPeakDay, AppendCurrency("أعظم يوم"), 145, DecimalFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColGrowthRate, "معدل التغيير", 100, PercentFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColAvgConfidence, "درجة الثقة", 105, DefaultFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColMinDaily, "أقل يوم", 120, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColAvgDailyOrder, ToG("متوسط الطلب اليومي"), 145, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColAvgDailyOrder, AppendCurrency("متوسط الطلب اليومي"), 145, DecimalFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, MyGeneral_Lib.ColAvailableBalanceA, MyGeneral_Lib.ColAvailableBalanceA, 90, PercentFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, MyGeneral_Lib.ColAvgSalesQuantityDaily, MyGeneral_Lib.ColAvgSalesQuantityDaily, 190);
                 AddSummaryColumn(view, MyGeneral_Lib.ColReorderPoint, MyGeneral_Lib.ColReorderPoint, 110);
@@ -1602,16 +1602,16 @@ namespace RalveDor.AppReports.Operations
                 AddSummaryColumn(view, MyGeneral_Lib.ColItemUnitA, ColItemNameArabic, 210);
                 AddSummaryColumn(view, MyGeneral_Lib.ColStoreA, MyGeneral_Lib.ColStoreNameArabic, 120);
                 AddSummaryColumn(view, MyGeneral_Lib.ColStoreItem, MyGeneral_Lib.ColStoreOrderPlaced, 110, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColOrderStatus, ToG("حالة الطلبية"), 140, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColOrderStatus, AppendCurrency("حالة الطلبية"), 140, DecimalFormat, SummaryItemType.Sum);
 
                 AddSummaryColumn(view, ColDaysRemaining, "المتبقي (أيام)", 95, DefaultFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColDaysDepleted, "أيام النفاد", 95, DefaultFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColCoverageDays, CaptionCoverageDays, 95, DefaultFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColNormalExpectedOrderQuantity, "الكمية المتوقعة (بالطلبية العادية)", 120, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColOfferExpectedOrderQuantity, ToG("الكمية المتوقعة (بالطلبية البزلة)"), 140, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColOfferExpectedOrderQuantity, AppendCurrency("الكمية المتوقعة (بالطلبية البزلة)"), 140, DecimalFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColReorderStatus, CaptionReorderStatus, 95);
                 AddSummaryColumn(view, ColOrderNotes, CaptionOrderNotes, 190);
-                AddSummaryColumn(view, ColAdjustedNormalOrder, ToG("الطلبية العادية"), 135, DecimalFormat, SummaryItemType.Max);
+                AddSummaryColumn(view, ColAdjustedNormalOrder, AppendCurrency("الطلبية العادية"), 135, DecimalFormat, SummaryItemType.Max);
             }
             else if (mode == ItemSelectionOption)
             {
@@ -1625,7 +1625,7 @@ namespace RalveDor.AppReports.Operations
                 AddSummaryColumn(view, ColSafetyStock, CaptionSafetyStock, 120, DecimalFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColServiceLevel, CaptionServiceLevel, 110, PercentFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColSuggestedQuantity, CaptionSuggestedQuantity, 115, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColSuggestedAmount, ToG(CaptionSuggestedAmount), 140, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColSuggestedAmount, AppendCurrency(CaptionSuggestedAmount), 140, DecimalFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColStatusIcon, "حالة المخزون", 120);
                 AddSummaryColumn(view, ColRowStatus, "رتبة الحالة", 90, NumberFormat);
             }
@@ -1637,12 +1637,12 @@ namespace RalveDor.AppReports.Operations
                 AddSummaryColumn(view, MyGeneral_Lib.ColCategoryA, MyGeneral_Lib.ColCategoryNameArabic, 120);
                 AddSummaryColumn(view, MyGeneral_Lib.ColStoreA, MyGeneral_Lib.ColStoreNameArabic, 120);
                 AddSummaryColumn(view, ColForecastAmount, "مبلغ التوقع", 115, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColForecastAmountA, ToG("المبلغ المتوقع"), 140, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColRiskAmount, ToG("مبلغ الخطر"), 140, DecimalFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColRiskAmountA, ToG("المبلغ المعرّض للخطر"), 140, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColForecastAmountA, AppendCurrency("المبلغ المتوقع"), 140, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColRiskAmount, AppendCurrency("مبلغ الخطر"), 140, DecimalFormat, SummaryItemType.Sum);
+                AddSummaryColumn(view, ColRiskAmountA, AppendCurrency("المبلغ المعرّض للخطر"), 140, DecimalFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColOrderCount, CaptionOrderCount, 100, NumberFormat, SummaryItemType.Sum);
                 AddSummaryColumn(view, ColStockoutDays, CaptionStockoutDays, 100, NumberFormat, SummaryItemType.Sum);
-                AddSummaryColumn(view, ColAverageCost, ToG(CaptionAverageCost), 130, DecimalFormat, SummaryItemType.Average);
+                AddSummaryColumn(view, ColAverageCost, AppendCurrency(CaptionAverageCost), 130, DecimalFormat, SummaryItemType.Average);
                 AddSummaryColumn(view, ColRecommendation, CaptionRecommendation, 140);
             }
             // This is added after the mode columns so VisibleIndex 0 can put it first.
@@ -1652,7 +1652,7 @@ namespace RalveDor.AppReports.Operations
             view.RowStyle += View_RowStyle;
         }
 
-        private string ToG(string text)
+        private string AppendCurrency(string text)
         {
             return _meta.AppendCurrency(text);
         }
