@@ -841,9 +841,6 @@ namespace RalveDor.Classes
                 RateDate = sanad.ShDate,
                 RateType = MultiCurrencyDbCompat.BaseFxRateType
             };
-            // Mended to the Regs.PostFromLines signature; the options this call left at null/false
-            // (average mode, account overrides, document fields, netting exception, movement id)
-            // are not parameters of it.
             int entryId = regs.PostFromLines(
                 regHeadRef: ClsMain.Instance.GetRefCode(),
                 regHeadType: FxRealizedRefType,
