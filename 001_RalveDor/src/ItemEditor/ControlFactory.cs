@@ -480,7 +480,7 @@ namespace ItemEditor
                 AddBar(canvas, width - 14, 2.5, 11, 1.6, Brushes.White);
                 for (int line = 0; line < 6; line++)
                 {
-                    AddBar(canvas, 3, 12 + line * 4.6, width - 6, 1.6, line == 0 ? (Brush)FormKit.PrimaryBrush() : ThumbLine);
+                    AddBar(canvas, 3, 12 + line * 4.6, width - 6, 1.6, line == 0 ? FormKit.PrimaryBrush() : ThumbLine);
                 }
                 AddBar(canvas, 3, height - 9, 14, 5, FrozenBrush(147, 197, 253));
                 AddBar(canvas, 0, height - 3, width, 3, FormKit.PrimaryBrush());
@@ -990,7 +990,7 @@ namespace ItemEditor
             Border rowBorder = new Border()
             {
                 Background = Brushes.Transparent,
-                BorderBrush = showDivider ? (Brush)FormKit.LineBrush() : Brushes.Transparent,
+                BorderBrush = showDivider ? FormKit.LineBrush() : Brushes.Transparent,
                 BorderThickness = new Thickness(0, 0, 0, showDivider ? 1 : 0),
                 Padding = new Thickness(6, 8, 6, 8),
                 CornerRadius = showDivider ? new CornerRadius(0) : new CornerRadius(6),
@@ -1031,8 +1031,8 @@ namespace ItemEditor
                 {
                     bool isSelected = string.Equals(Convert.ToString(segment.Tag), current, StringComparison.OrdinalIgnoreCase);
                     segment.Background = isSelected ? Brushes.White : Brushes.Transparent;
-                    segment.Foreground = isSelected ? (Brush)FormKit.PrimaryBrush() : FormKit.TextBrush();
-                    segment.BorderBrush = isSelected ? (Brush)FormKit.SoftInfoBorderBrush() : Brushes.Transparent;
+                    segment.Foreground = isSelected ? FormKit.PrimaryBrush() : FormKit.TextBrush();
+                    segment.BorderBrush = isSelected ? FormKit.SoftInfoBorderBrush() : Brushes.Transparent;
                     segment.FontWeight = isSelected ? FontWeights.Bold : FontWeights.Medium;
                 }
             }

@@ -1025,7 +1025,7 @@ namespace ItemEditor
                 // Column tops are 69 minus their height, so all columns share a baseline at 69.
                 // The last column uses the primary brush.
                 Bar(page, 8 + i * 7, 69 - columns[i], 4, columns[i],
-                    i == 5 ? (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.PrimaryBrush() : Brush(147, 197, 253));
+                    i == 5 ? RalveDor.AppForms.WpfNative.FormKit.PrimaryBrush() : Brush(147, 197, 253));
             }
             return FinishPage(page);
         }

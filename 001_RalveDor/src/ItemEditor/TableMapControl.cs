@@ -47,7 +47,7 @@ namespace ItemEditor
             // WPF mirrors layout under RightToLeft. Left and Right in the alignments, docks and
             // margins of this file are logical sides, not screen sides.
             FlowDirection = FlowDirection.RightToLeft;
-            Background = (Brush)FormKit.SoftBackgroundBrush();
+            Background = FormKit.SoftBackgroundBrush();
             TextElement.SetFontFamily(this, FormKit.UiFont());
 
             BuildUi();
@@ -153,7 +153,7 @@ namespace ItemEditor
             _emptyHint = new TextBlock
             {
                 Text = "هنوز میزی تعریف نشده. با دکمهٔ «افزودن میز» اضافه کنید.",
-                Foreground = (Brush)FormKit.MutedBrush(),
+                Foreground = FormKit.MutedBrush(),
                 FontSize = 14,
                 Margin = new Thickness(4, 24, 4, 0),
                 Visibility = Visibility.Collapsed
@@ -242,7 +242,7 @@ namespace ItemEditor
                 Text = t.TableName,
                 FontSize = 16,
                 FontWeight = FontWeights.Bold,
-                Foreground = (Brush)FormKit.TextBrush(),
+                Foreground = FormKit.TextBrush(),
                 TextTrimming = TextTrimming.CharacterEllipsis
             };
             DockPanel.SetDock(name, Dock.Right);
@@ -254,7 +254,7 @@ namespace ItemEditor
                 {
                     Text = "✎",
                     FontSize = 14,
-                    Foreground = (Brush)FormKit.MutedBrush(),
+                    Foreground = FormKit.MutedBrush(),
                     Cursor = Cursors.Hand,
                     HorizontalAlignment = HorizontalAlignment.Left,
                     ToolTip = "ویرایش میز"
@@ -268,7 +268,7 @@ namespace ItemEditor
             {
                 Text = (string.IsNullOrWhiteSpace(t.Zone) ? UiStrings.EmptyValueText() : t.Zone + " — ") + t.Seats + " صندلی",
                 FontSize = 11.5,
-                Foreground = (Brush)FormKit.MutedBrush(),
+                Foreground = FormKit.MutedBrush(),
                 Margin = new Thickness(0, 2, 0, 0)
             });
 

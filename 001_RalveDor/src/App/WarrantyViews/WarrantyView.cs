@@ -200,11 +200,11 @@ namespace App.WarrantyViews
                 bool isSelected = string.Equals(kv.Key, this._filter, StringComparison.Ordinal);
 
                 kv.Value.Background = isSelected
-                    ? (Brush)FormKit.PrimaryBrush()
+                    ? FormKit.PrimaryBrush()
                     : Brushes.White;
                 kv.Value.Foreground = isSelected
                     ? Brushes.White
-                    : (Brush)FormKit.TextBrush();
+                    : FormKit.TextBrush();
                 kv.Value.FontWeight = isSelected ? FontWeights.Bold : FontWeights.Normal;
             }
         }

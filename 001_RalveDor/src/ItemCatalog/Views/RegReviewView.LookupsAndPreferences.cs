@@ -409,15 +409,15 @@ namespace ItemCatalog.Views
                 // selection in place. Items.Cast throws InvalidCastException on a foreign item,
                 // and that is caught below.
                 if (int.TryParse(RalveDor.Classes.UserDocumentPrintPreferenceStore.Get(BuildPrefKey(UiStrings.TypePrefKey()), UiStrings.EmptyValueText()), System.Globalization.NumberStyles.Integer, invariant, out int savedType)
-                    && ((IEnumerable<ItemEditorLookupItem>)_cmbType.Items.Cast<ItemEditorLookupItem>()).Any(x => x.Id == savedType))
+                    && _cmbType.Items.Cast<ItemEditorLookupItem>().Any(x => x.Id == savedType))
                     _cmbType.SelectedValue = savedType;
 
                 if (int.TryParse(RalveDor.Classes.UserDocumentPrintPreferenceStore.Get(BuildPrefKey(UiStrings.StatusPrefKey()), UiStrings.EmptyValueText()), System.Globalization.NumberStyles.Integer, invariant, out int savedStatus)
-                    && ((IEnumerable<ItemEditorLookupItem>)_cmbStatus.Items.Cast<ItemEditorLookupItem>()).Any(x => x.Id == savedStatus))
+                    && _cmbStatus.Items.Cast<ItemEditorLookupItem>().Any(x => x.Id == savedStatus))
                     _cmbStatus.SelectedValue = savedStatus;
 
                 if (int.TryParse(RalveDor.Classes.UserDocumentPrintPreferenceStore.Get(BuildPrefKey(UiStrings.UserPrefKey()), UiStrings.EmptyValueText()), System.Globalization.NumberStyles.Integer, invariant, out int savedUser)
-                    && ((IEnumerable<ItemEditorLookupItem>)_cmbUser.Items.Cast<ItemEditorLookupItem>()).Any(x => x.Id == savedUser))
+                    && _cmbUser.Items.Cast<ItemEditorLookupItem>().Any(x => x.Id == savedUser))
                     _cmbUser.SelectedValue = savedUser;
 
                 // تطبيق مدى التواريخ — القيم محفوظة كـ«عدد الأيام» فقط.

@@ -78,7 +78,7 @@ namespace ItemCatalog.Views
                             Text = restaurantTableInfo.IsOccupied ? Localization2.UiStrings.iIi() : Localization2.UiStrings.hsA(),
                             FontSize = 11.5,
                             FontWeight = System.Windows.FontWeights.SemiBold,
-                            Foreground = restaurantTableInfo.IsOccupied ? (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 83, 9)) : (System.Windows.Media.Brush)FormKit.SuccessBrush(),
+                            Foreground = restaurantTableInfo.IsOccupied ? (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 83, 9)) : FormKit.SuccessBrush(),
                             Margin = new System.Windows.Thickness(0.0, 3.0, 0.0, 0.0)
                         });
                         System.Windows.Controls.Border border = new System.Windows.Controls.Border

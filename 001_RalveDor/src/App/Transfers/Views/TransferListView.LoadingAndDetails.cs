@@ -370,8 +370,8 @@ namespace App.Transfers.Views
             if (_statDrafts != null) _statDrafts.Text = rows.Count(delegate(TransferListRow r) { return r.Status == (int)TransferStatus.Draft; }).ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
             if (_statPosted != null) _statPosted.Text = rows.Count(delegate(TransferListRow r) { return r.Status == (int)TransferStatus.Posted; }).ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
             // TotalQty is summed as decimal and formatted with three decimals.
-            if (_statQty != null) _statQty.Text = rows.Sum(delegate(TransferListRow r) { return (System.Decimal)r.TotalQty; }).ToString(AppFormatting.Qty3, CultureInfo.InvariantCulture);
-            if (_statCost != null) _statCost.Text = MelroliaMoneyPrint.FormatBase(rows.Sum(delegate(TransferListRow r) { return (System.Decimal)r.TotalCost; }));
+            if (_statQty != null) _statQty.Text = rows.Sum(delegate(TransferListRow r) { return r.TotalQty; }).ToString(AppFormatting.Qty3, CultureInfo.InvariantCulture);
+            if (_statCost != null) _statCost.Text = MelroliaMoneyPrint.FormatBase(rows.Sum(delegate(TransferListRow r) { return r.TotalCost; }));
             _footerText.Text = LN.Get(LK.LN_STORE_TR_GRID_COUNT_PREFIX) + total.ToString(AppFormatting.Int32Format, CultureInfo.InvariantCulture);
             // The "x of y" text appears only while a quick-search term is set. For example, 3
             // visible rows out of 40 loaded reads as 3 of 40.
