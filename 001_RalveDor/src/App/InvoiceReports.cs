@@ -42,7 +42,7 @@ namespace App
             // second one.
             var quickPrintParameters = new[]
             {
-                new MySqlParameter(UiStrings.UserIdParam(), (object)Auth.CurrentUser.UserID)
+                new MySqlParameter(UiStrings.UserIdParam(), Auth.CurrentUser.UserID)
             };
 
             string text;
@@ -67,7 +67,7 @@ namespace App
             int invoiceID;
             // The typed text is passed as a parameter. A null result becomes 0.
             using (var db = new DatabaseAccess())
-                invoiceID = Convert.ToInt32(db.ExecuteScalar(UiStrings.QuickPrintFindSql() + scopeClause + UiStrings.QuickPrintSqlTail(), new[] { quickPrintParameters[0], new MySqlParameter(UiStrings.QuickPrintInvoiceParam(), (object)raw) }) ?? 0);
+                invoiceID = Convert.ToInt32(db.ExecuteScalar(UiStrings.QuickPrintFindSql() + scopeClause + UiStrings.QuickPrintSqlTail(), new[] { quickPrintParameters[0], new MySqlParameter(UiStrings.QuickPrintInvoiceParam(), raw) }) ?? 0);
             // A result of 0 covers both "no such number" and "outside this user's scope", which is
             // why one message covers both.
             if (invoiceID <= 0)
@@ -369,7 +369,7 @@ namespace App
 
             var dtProd = new DataTable();
             using (var db = new DatabaseAccess())
-                db.GetData(selectColsSql, new[] { new MySqlParameter(UiStrings.InvoiceIdParam(), (object)invoiceID) }, dtProd);
+                db.GetData(selectColsSql, new[] { new MySqlParameter(UiStrings.InvoiceIdParam(), invoiceID) }, dtProd);
 
             // If the query returns the same item id twice, the later row wins. Detail rows that
             // share an item id all read the same database row.

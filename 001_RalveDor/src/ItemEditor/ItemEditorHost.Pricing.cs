@@ -621,7 +621,7 @@ namespace ItemEditor
             // A null permission disables everything: no new item, no cost column, no price or edit
             // rights.
             _btnNew.IsEnabled = CurrentPermission != null && CurrentPermission.CanAdd;
-            if ((object)_colPurPrice != null) { _colPurPrice.Visibility = ((CurrentPermission != null && CurrentPermission.CanViewCost) ? Visibility.Visible : Visibility.Collapsed); }
+            if (_colPurPrice != null) { _colPurPrice.Visibility = ((CurrentPermission != null && CurrentPermission.CanViewCost) ? Visibility.Visible : Visibility.Collapsed); }
             bool aj = CurrentPermission != null && CurrentPermission.CanChangePrice;
             foreach (DataGridTextColumn am in _unitsGrid.Columns.OfType<DataGridTextColumn>())
             {
@@ -633,12 +633,12 @@ namespace ItemEditor
             }
             bool ak = CurrentPermission != null && (CurrentPermission.CanAdd || CurrentPermission.CanEdit);
             _unitsGrid.IsReadOnly = !ak; _storesGrid.IsReadOnly = !ak;
-            if ((object)_bundlesGrid != null) { _bundlesGrid.IsReadOnly = !ak; }
-            if ((object)_bundleLinesGrid != null) { _bundleLinesGrid.IsReadOnly = !ak; }
-            if ((object)_compositionsGrid != null) { _compositionsGrid.IsReadOnly = !ak; }
-            if ((object)_compositionLinesGrid != null) { _compositionLinesGrid.IsReadOnly = !ak; }
-            if ((object)_scaleGrid != null) { _scaleGrid.IsReadOnly = !ak; }
-            if ((object)_bundlesGrid != null)
+            if (_bundlesGrid != null) { _bundlesGrid.IsReadOnly = !ak; }
+            if (_bundleLinesGrid != null) { _bundleLinesGrid.IsReadOnly = !ak; }
+            if (_compositionsGrid != null) { _compositionsGrid.IsReadOnly = !ak; }
+            if (_compositionLinesGrid != null) { _compositionLinesGrid.IsReadOnly = !ak; }
+            if (_scaleGrid != null) { _scaleGrid.IsReadOnly = !ak; }
+            if (_bundlesGrid != null)
             {
                 foreach (DataGridTextColumn aq in _bundlesGrid.Columns.OfType<DataGridTextColumn>())
                 {
@@ -647,7 +647,7 @@ namespace ItemEditor
                     if (string.Equals((aq.Binding as Binding)?.Path?.Path ?? string.Empty, "OutputQty", StringComparison.Ordinal)) { aq.IsReadOnly = (!aj || !ak); }
                 }
             }
-            if ((object)_btnPercent != null) { _btnPercent.IsEnabled = (aj && ak); }
+            if (_btnPercent != null) { _btnPercent.IsEnabled = (aj && ak); }
             SetInputsEditable(aj, CurrentPermission != null && CurrentPermission.CanViewCost, ak);
             UpdateSaveEnabled();
         }

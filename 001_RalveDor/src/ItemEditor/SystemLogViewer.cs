@@ -1679,7 +1679,7 @@ namespace ItemEditor
             if (RalveDor.MessageBox.Show(_owner, question, MessageTexts.Zx(), System.Windows.Forms.MessageBoxButtons.YesNo,
                                          System.Windows.Forms.MessageBoxIcon.Exclamation)
                 != System.Windows.Forms.DialogResult.Yes) return;
-            string reason = MelroliaDialogs.Ask((object) _owner, MessageTexts.ZY(), MessageTexts.zM(), null, UiStrings.al());
+            string reason = MelroliaDialogs.Ask(_owner, MessageTexts.ZY(), MessageTexts.zM(), null, UiStrings.al());
             // A blank or cancelled reason aborts the purge after the user has already confirmed.
             if (string.IsNullOrWhiteSpace(reason)) return;
             long? reselect = null;

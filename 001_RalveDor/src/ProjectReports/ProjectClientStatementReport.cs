@@ -249,7 +249,7 @@ namespace ProjectReports
                 // Values are positional and must follow the column order in CreatePrintTable. Seq
                 // 0 prints as blank (DBNull), and null amounts become DBNull so the typed decimal
                 // columns accept them.
-                dataTable.Rows.Add(row.Seq > 0 ? ((object)row.Seq) : ((object)DBNull.Value), row.Date, row.RegHeadCode, row.Kind, (object)statementRow.Caption, ToDbValue(row.Gross), ToDbValue(row.CumulativeGross), ToDbValue(row.RetentionHeld), ToDbValue(row.AdvanceRecovered), ToDbValue(row.NetBilled), ToDbValue(row.Collected), ToDbValue(row.AdvanceReceived), ToDbValue(row.RetentionReleased), row.Balance.HasValue ? ((object)row.Balance.Value) : ((object)DBNull.Value), UiStrings.WU());
+                dataTable.Rows.Add(row.Seq > 0 ? ((object)row.Seq) : ((object)DBNull.Value), row.Date, row.RegHeadCode, row.Kind, statementRow.Caption, ToDbValue(row.Gross), ToDbValue(row.CumulativeGross), ToDbValue(row.RetentionHeld), ToDbValue(row.AdvanceRecovered), ToDbValue(row.NetBilled), ToDbValue(row.Collected), ToDbValue(row.AdvanceReceived), ToDbValue(row.RetentionReleased), row.Balance.HasValue ? ((object)row.Balance.Value) : ((object)DBNull.Value), UiStrings.WU());
             }
             // Grand and net summaries exist only when there are detail rows, so an empty statement
             // prints nothing.
@@ -287,7 +287,7 @@ namespace ProjectReports
                 // Totals row for the print table. Seq, date and cumulative are DBNull, code and
                 // kind are empty, and the last column carries a different marker than detail rows
                 // so the two can be told apart.
-                dataTable.Rows.Add(DBNull.Value, DBNull.Value, string.Empty, string.Empty, (object)UiStrings.ItemCodeHeader(), projectClientStatement.CertificatesGross + projectClientStatement.InvoicesNet, DBNull.Value, projectClientStatement.RetentionHeld, projectClientStatement.AdvancesRecovered, projectClientStatement.NetBilled, projectClientStatement.Collected, projectClientStatement.AdvancesReceived, projectClientStatement.RetentionReleased, projectClientStatement.BalanceDue.HasValue ? ((object)projectClientStatement.BalanceDue.Value) : ((object)DBNull.Value), UiStrings.TotalField());
+                dataTable.Rows.Add(DBNull.Value, DBNull.Value, string.Empty, string.Empty, UiStrings.ItemCodeHeader(), projectClientStatement.CertificatesGross + projectClientStatement.InvoicesNet, DBNull.Value, projectClientStatement.RetentionHeld, projectClientStatement.AdvancesRecovered, projectClientStatement.NetBilled, projectClientStatement.Collected, projectClientStatement.AdvancesReceived, projectClientStatement.RetentionReleased, projectClientStatement.BalanceDue.HasValue ? ((object)projectClientStatement.BalanceDue.Value) : ((object)DBNull.Value), UiStrings.TotalField());
                 // Some totals are added too, since they can be wider than any single row.
                 AddValues(list, projectClientStatement.CertificatesGross, projectClientStatement.NetBilled, projectClientStatement.Collected, projectClientStatement.AdvancesReceived, projectClientStatement.BalanceDue);
             }

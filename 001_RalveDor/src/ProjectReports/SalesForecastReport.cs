@@ -222,13 +222,13 @@ namespace ProjectReports
                     switch (column.Kind)
                     {
                         case ReportColumnKind.Date:
-                            statementRow.Set(column.Key, (object)ReportHelpers4.GetDateValue(row, column.Key));
+                            statementRow.Set(column.Key, ReportHelpers4.GetDateValue(row, column.Key));
                             break;
                         case ReportColumnKind.Amount:
                         case ReportColumnKind.Integer:
                         {
                             decimal value = ReportHelpers4.GetDecimalValue(row, column.Key);
-                            statementRow.Set(column.Key, (object)value);
+                            statementRow.Set(column.Key, value);
                             // Only Amount columns feed the number format. Integer columns are
                             // stored but do not affect the chosen precision.
                             if (column.Kind == ReportColumnKind.Amount)

@@ -172,9 +172,9 @@ namespace SalesStatements
                 // The source holds percentages as fractions and the grid shows them scaled, so
                 // 0.25 becomes 25. A missing value stays null rather than becoming 0.
                 row.Set(KeyType, TypeDisplayName(Cell(dataRow, KeyType)))
-                    .Set(KeyBalance, (object)balance)
-                    .Set(KeyPctSection, (object)(NullablePercent(dataRow, DaqiqCompanyCostService.ColumnPercentSection) * 100m))
-                    .Set(KeyPctOfAssets, (object)(NullablePercent(dataRow, DaqiqCompanyCostService.ColumnPercentBase) * 100m));
+                    .Set(KeyBalance, balance)
+                    .Set(KeyPctSection, NullablePercent(dataRow, DaqiqCompanyCostService.ColumnPercentSection) * 100m)
+                    .Set(KeyPctOfAssets, NullablePercent(dataRow, DaqiqCompanyCostService.ColumnPercentBase) * 100m);
 
                 // Only detail rows count as accounts; subtotal and total rows are excluded.
                 if (!isTotal)
@@ -192,7 +192,7 @@ namespace SalesStatements
             };
             // The grand total comes from the prepared table itself, not from adding up the grid
             // rows.
-            result.Total.Set(KeyBalance, (object)DaqiqCompanyCostService.GrandTotal(prepared));
+            result.Total.Set(KeyBalance, DaqiqCompanyCostService.GrandTotal(prepared));
 
             result.Validation = BuildValidation(result);
             return result;

@@ -66,19 +66,19 @@ namespace ItemCatalog.Views
                     {
                         RestaurantTableInfo restaurantTableInfo = tableInfo;
                         System.Windows.Controls.StackPanel stackPanel = new System.Windows.Controls.StackPanel();
-                        stackPanel.Children.Add((UIElement)new System.Windows.Controls.TextBlock
+                        stackPanel.Children.Add(new System.Windows.Controls.TextBlock
                         {
                             Text = restaurantTableInfo.TableName,
                             FontSize = 14.0,
                             FontWeight = System.Windows.FontWeights.Bold,
                             Foreground = FormKit.TextBrush()
                         });
-                        stackPanel.Children.Add((UIElement)new System.Windows.Controls.TextBlock
+                        stackPanel.Children.Add(new System.Windows.Controls.TextBlock
                         {
                             Text = restaurantTableInfo.IsOccupied ? Localization2.UiStrings.iIi() : Localization2.UiStrings.hsA(),
                             FontSize = 11.5,
                             FontWeight = System.Windows.FontWeights.SemiBold,
-                            Foreground = restaurantTableInfo.IsOccupied ? (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 83, 9)) : FormKit.SuccessBrush(),
+                            Foreground = restaurantTableInfo.IsOccupied ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(180, 83, 9)) : FormKit.SuccessBrush(),
                             Margin = new System.Windows.Thickness(0.0, 3.0, 0.0, 0.0)
                         });
                         System.Windows.Controls.Border border = new System.Windows.Controls.Border
@@ -91,7 +91,7 @@ namespace ItemCatalog.Views
                             Padding = new System.Windows.Thickness(10.0, 8.0, 10.0, 8.0),
                             Margin = new System.Windows.Thickness(0.0, 0.0, 8.0, 8.0),
                             Cursor = System.Windows.Input.Cursors.Hand,
-                            Child = (UIElement)stackPanel
+                            Child = stackPanel
                         };
                         // Each handler captures its own table, so a click returns that tile's ID
                         // and session. OpenSessionID is copied even for free tables, whatever
@@ -106,7 +106,7 @@ namespace ItemCatalog.Views
                             DialogResult = true;
                             Close();
                         };
-                        wrap.Children.Add((UIElement)border);
+                        wrap.Children.Add(border);
                     }
                 }
             }
@@ -117,7 +117,7 @@ namespace ItemCatalog.Views
                 // DialogResult false.
                 string str = MelroliaErrorHandling.LogException(ex, MelroliaErrorCategory.Ui, Localization2.UiStrings.iIJ(), Localization2.UiStrings.iHw(), null, Localization2.UiStrings.iIj());
                 string newValue = MelroliaErrorHandling.ToUserFriendlyMessage(ex, Localization2.UiStrings.iIK(), MelroliaErrorCategory.Ui);
-                wrap.Children.Add((UIElement)new System.Windows.Controls.TextBlock
+                wrap.Children.Add(new System.Windows.Controls.TextBlock
                 {
                     // The log result is appended on a new line only when it is non-blank.
                     // Otherwise only the friendly message is shown.
@@ -199,12 +199,12 @@ namespace ItemCatalog.Views
             {
                 Margin = new System.Windows.Thickness(20.0)
             };
-            stackPanel.Children.Add((UIElement)CreateLabel(kind == RestaurantOrderKind.AppDelivery ? Localization2.UiStrings.iIM() : Localization2.UiStrings.iIl()));
-            stackPanel.Children.Add((UIElement)_name);
-            stackPanel.Children.Add((UIElement)CreateLabel(kind == RestaurantOrderKind.AppDelivery ? Localization2.UiStrings.iIN() : Localization2.UiStrings.iIm(), 12.0));
-            stackPanel.Children.Add((UIElement)_phone);
-            stackPanel.Children.Add((UIElement)CreateLabel(kind == RestaurantOrderKind.AppDelivery ? Localization2.UiStrings.iIO() : Localization2.UiStrings.iIn(), 12.0));
-            stackPanel.Children.Add((UIElement)_address);
+            stackPanel.Children.Add(CreateLabel(kind == RestaurantOrderKind.AppDelivery ? Localization2.UiStrings.iIM() : Localization2.UiStrings.iIl()));
+            stackPanel.Children.Add(_name);
+            stackPanel.Children.Add(CreateLabel(kind == RestaurantOrderKind.AppDelivery ? Localization2.UiStrings.iIN() : Localization2.UiStrings.iIm(), 12.0));
+            stackPanel.Children.Add(_phone);
+            stackPanel.Children.Add(CreateLabel(kind == RestaurantOrderKind.AppDelivery ? Localization2.UiStrings.iIO() : Localization2.UiStrings.iIn(), 12.0));
+            stackPanel.Children.Add(_address);
             System.Windows.Controls.StackPanel stackPanel2 = new System.Windows.Controls.StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
@@ -216,9 +216,9 @@ namespace ItemCatalog.Views
             Button button2 = FormKit.ActionButton(Localization2.UiStrings.alC(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 100.0);
             button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
             button2.Click += OnOkClick;
-            stackPanel2.Children.Add((UIElement)button1);
-            stackPanel2.Children.Add((UIElement)button2);
-            stackPanel.Children.Add((UIElement)stackPanel2);
+            stackPanel2.Children.Add(button1);
+            stackPanel2.Children.Add(button2);
+            stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
         }
@@ -354,7 +354,7 @@ namespace ItemCatalog.Views
             {
                 Margin = new System.Windows.Thickness(20.0)
             };
-            stackPanel.Children.Add((UIElement)new System.Windows.Controls.TextBlock
+            stackPanel.Children.Add(new System.Windows.Controls.TextBlock
             {
                 Text = Localization2.UiStrings.iIR(),
                 FontSize = 12.5,
@@ -362,10 +362,10 @@ namespace ItemCatalog.Views
                 TextWrapping = System.Windows.TextWrapping.Wrap,
                 Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 12.0)
             });
-            stackPanel.Children.Add((UIElement)CreateLabel(Localization2.UiStrings.iIr()));
-            stackPanel.Children.Add((UIElement)_opening);
-            stackPanel.Children.Add((UIElement)CreateLabel(Localization2.UiStrings.iHh(), 12.0));
-            stackPanel.Children.Add((UIElement)_notes);
+            stackPanel.Children.Add(CreateLabel(Localization2.UiStrings.iIr()));
+            stackPanel.Children.Add(_opening);
+            stackPanel.Children.Add(CreateLabel(Localization2.UiStrings.iHh(), 12.0));
+            stackPanel.Children.Add(_notes);
             System.Windows.Controls.StackPanel stackPanel2 = new System.Windows.Controls.StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
@@ -377,9 +377,9 @@ namespace ItemCatalog.Views
             Button button2 = FormKit.ActionButton(Localization2.UiStrings.HgF(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 116.0);
             button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
             button2.Click += OnOpenClick;
-            stackPanel2.Children.Add((UIElement)button1);
-            stackPanel2.Children.Add((UIElement)button2);
-            stackPanel.Children.Add((UIElement)stackPanel2);
+            stackPanel2.Children.Add(button1);
+            stackPanel2.Children.Add(button2);
+            stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
         }
@@ -496,11 +496,11 @@ namespace ItemCatalog.Views
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal
             };
-            stackPanel1.Children.Add((UIElement)_rbPercent);
-            stackPanel1.Children.Add((UIElement)_rbAmount);
-            stackPanel.Children.Add((UIElement)stackPanel1);
+            stackPanel1.Children.Add(_rbPercent);
+            stackPanel1.Children.Add(_rbAmount);
+            stackPanel.Children.Add(stackPanel1);
             _value.Margin = new System.Windows.Thickness(0.0, 12.0, 0.0, 0.0);
-            stackPanel.Children.Add((UIElement)_value);
+            stackPanel.Children.Add(_value);
             System.Windows.Controls.StackPanel stackPanel2 = new System.Windows.Controls.StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
@@ -514,7 +514,7 @@ namespace ItemCatalog.Views
             {
                 Button button = FormKit.OutlineActionButton(Localization2.UiStrings.iIT(), 104.0, true);
                 button.Click += OnClearClick;
-                stackPanel2.Children.Add((UIElement)button);
+                stackPanel2.Children.Add(button);
             }
             Button button1 = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 84.0, false);
             // Cancel gets a leading gap only when Clear sits before it, so the first button in the
@@ -524,9 +524,9 @@ namespace ItemCatalog.Views
             Button button2 = FormKit.ActionButton(Localization2.UiStrings.EIS(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 96.0);
             button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
             button2.Click += OnApplyClick;
-            stackPanel2.Children.Add((UIElement)button1);
-            stackPanel2.Children.Add((UIElement)button2);
-            stackPanel.Children.Add((UIElement)stackPanel2);
+            stackPanel2.Children.Add(button1);
+            stackPanel2.Children.Add(button2);
+            stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
         }
@@ -599,14 +599,14 @@ namespace ItemCatalog.Views
             {
                 Margin = new System.Windows.Thickness(20.0)
             };
-            stackPanel.Children.Add((UIElement)new System.Windows.Controls.TextBlock
+            stackPanel.Children.Add(new System.Windows.Controls.TextBlock
             {
                 Text = Localization2.UiStrings.iIU(),
                 FontSize = 11.5,
                 Foreground = FormKit.MutedBrush(),
                 Margin = new System.Windows.Thickness(0.0, 0.0, 0.0, 6.0)
             });
-            stackPanel.Children.Add((UIElement)_note);
+            stackPanel.Children.Add(_note);
             System.Windows.Controls.StackPanel stackPanel2 = new System.Windows.Controls.StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
@@ -618,9 +618,9 @@ namespace ItemCatalog.Views
             Button button2 = FormKit.ActionButton(Localization2.UiStrings.HW(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 96.0);
             button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
             button2.Click += OnSaveClick;
-            stackPanel2.Children.Add((UIElement)button1);
-            stackPanel2.Children.Add((UIElement)button2);
-            stackPanel.Children.Add((UIElement)stackPanel2);
+            stackPanel2.Children.Add(button1);
+            stackPanel2.Children.Add(button2);
+            stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
             PreviewKeyDown += OnPreviewKeyDown;
