@@ -111,8 +111,8 @@ namespace ItemEditor
             /// <summary>
             /// Matches names case-insensitively. The comparison value is res.Item2.
             /// </summary>
-            internal bool MatchesUnitName(ItemEditorLookupItem aj) =>
-                string.Equals(aj.Name, res.Item2, StringComparison.OrdinalIgnoreCase);
+            internal bool MatchesUnitName(ItemEditorLookupItem candidate) =>
+                string.Equals(candidate.Name, res.Item2, StringComparison.OrdinalIgnoreCase);
         }
         #endregion
 
@@ -183,8 +183,8 @@ namespace ItemEditor
         {
             public (bool, string) res;
 
-            internal bool MatchesStoreName(ItemEditorLookupItem aj) =>
-                string.Equals(aj.Name, res.Item2, StringComparison.OrdinalIgnoreCase);
+            internal bool MatchesStoreName(ItemEditorLookupItem candidate) =>
+                string.Equals(candidate.Name, res.Item2, StringComparison.OrdinalIgnoreCase);
         }
         #endregion
 
@@ -245,8 +245,8 @@ namespace ItemEditor
             /// <summary>
             /// Rows marked Deleted are excluded even if their unit id matches the parent unit.
             /// </summary>
-            internal bool MatchesBundleParentUnit(ItemEditorUnitRow aj) =>
-                aj.RowState != ItemEditRowState.Deleted && aj.ItemUnitId == bundle.ParentItemUnitId;
+            internal bool MatchesBundleParentUnit(ItemEditorUnitRow candidate) =>
+                candidate.RowState != ItemEditRowState.Deleted && candidate.ItemUnitId == bundle.ParentItemUnitId;
         }
 
         private sealed class CompositionUnitFilter
@@ -256,8 +256,8 @@ namespace ItemEditor
             /// <summary>
             /// Rows marked Deleted are excluded even if their unit id matches the parent unit.
             /// </summary>
-            internal bool MatchesCompositionParentUnit(ItemEditorUnitRow aj) =>
-                aj.RowState != ItemEditRowState.Deleted && aj.ItemUnitId == comp.ParentItemUnitId;
+            internal bool MatchesCompositionParentUnit(ItemEditorUnitRow candidate) =>
+                candidate.RowState != ItemEditRowState.Deleted && candidate.ItemUnitId == comp.ParentItemUnitId;
         }
 
         private sealed class CompositionLineMapper
@@ -461,7 +461,7 @@ namespace ItemEditor
         {
             public int accountId;
 
-            internal bool MatchesAccountId(ItemEditorLookupItem aj) => aj.Id == accountId;
+            internal bool MatchesAccountId(ItemEditorLookupItem candidate) => candidate.Id == accountId;
         }
         #endregion
 
@@ -563,7 +563,7 @@ namespace ItemEditor
         {
             public ItemEditorUnitRow row;
 
-            internal bool MatchesRowUnit(ItemEditorStoreRow aj) => aj.ItemUnitId == row.ItemUnitId;
+            internal bool MatchesRowUnit(ItemEditorStoreRow candidate) => candidate.ItemUnitId == row.ItemUnitId;
         }
 
         private sealed class UnitLookupFilter
@@ -575,22 +575,22 @@ namespace ItemEditor
             /// The lookup list is indexed on every call, so Index must stay within _unitRowsLookup
             /// while the filter is used.
             /// </summary>
-            internal bool MatchesUnitLookupAtIndex(ItemEditorLookupItem aj) =>
-                aj.Id == Owner._unitRowsLookup[Index].Id;
+            internal bool MatchesUnitLookupAtIndex(ItemEditorLookupItem candidate) =>
+                candidate.Id == Owner._unitRowsLookup[Index].Id;
         }
 
         private sealed class UnitIdLookupFilter
         {
             public ItemEditorUnitRow UnitRow;
 
-            internal bool MatchesRowUnitId(ItemEditorLookupItem aj) => aj.Id == UnitRow.UnitId;
+            internal bool MatchesRowUnitId(ItemEditorLookupItem candidate) => candidate.Id == UnitRow.UnitId;
         }
 
         private sealed class LookupItemFilter
         {
             public ItemEditorLookupItem Item;
 
-            internal bool MatchesItemId(ItemEditorLookupItem aj) => aj.Id == Item.Id;
+            internal bool MatchesItemId(ItemEditorLookupItem candidate) => candidate.Id == Item.Id;
         }
 
         private sealed class LookupIdFilter
@@ -600,14 +600,14 @@ namespace ItemEditor
             /// <summary>
             /// Null entries never match.
             /// </summary>
-            internal bool MatchesLookupId(ItemEditorLookupItem aj) => aj != null && aj.Id == Id2;
+            internal bool MatchesLookupId(ItemEditorLookupItem candidate) => candidate != null && candidate.Id == Id2;
         }
 
         private sealed class UnitIdFilter
         {
             public int unitId;
 
-            internal bool MatchesUnitIdRow(ItemEditorUnitRow aj) => aj.UnitId == unitId;
+            internal bool MatchesUnitIdRow(ItemEditorUnitRow candidate) => candidate.UnitId == unitId;
         }
 
         private sealed partial class DefaultNameFilter
@@ -617,8 +617,8 @@ namespace ItemEditor
             /// <summary>
             /// Only the item's name is trimmed, so defaultName must already be trimmed to match.
             /// </summary>
-            internal bool MatchesDefaultName(ItemEditorLookupItem aj) =>
-                string.Equals((aj.Name ?? UiStrings.EmptyValueText()).Trim(), defaultName, StringComparison.OrdinalIgnoreCase);
+            internal bool MatchesDefaultName(ItemEditorLookupItem candidate) =>
+                string.Equals((candidate.Name ?? UiStrings.EmptyValueText()).Trim(), defaultName, StringComparison.OrdinalIgnoreCase);
         }
         #endregion
 

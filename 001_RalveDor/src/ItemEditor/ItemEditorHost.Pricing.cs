@@ -15,19 +15,20 @@ namespace ItemEditor
     internal sealed partial class ItemEditorControl : UserControl
     {
         /// <summary>
-        /// Recomputes the recipe's unit cost from its lines. aj syncs the purchase price only when
-        /// it differs by at least 0.0001; ak forces the write even when the values already match.
+        /// Recomputes the recipe's unit cost from its lines. syncPurchasePrice syncs the purchase
+        /// price only when it differs by at least 0.0001; force writes it even when the values
+        /// already match.
         /// </summary>
-        private void SyncRecipeCost(bool aj, bool ak = false)
+        private void SyncRecipeCost(bool syncPurchasePrice, bool force = false)
         {
             // The selected recipe wins. With no selection it falls back to the first active
             // recipe, so the summary still shows something.
-            ItemEditorCompositionVm aw = _compositionsGrid?.SelectedItem as ItemEditorCompositionVm ??
+            ItemEditorCompositionVm recipe = _compositionsGrid?.SelectedItem as ItemEditorCompositionVm ??
                 _compositionVms.FirstOrDefault(X => X.IsActive && X.Mode == ItemCompositionMode.Recipe);
 
             // An empty or missing recipe clears the summary and hides the sync button before
             // returning. Nothing is written to any unit row.
-            if (aw == null || aw.Lines.Count == 0)
+            if (recipe == null || recipe.Lines.Count == 0)
             {
                 if (_recipeCostSummaryText != null)
                     _recipeCostSummaryText.Text = "لا توجد مكونات مرجحة بالوحدة المرجعية.";
@@ -39,41 +40,41 @@ namespace ItemEditor
 
             // An output quantity of zero or less is treated as 1, so the division below never
             // divides by zero.
-            decimal am = aw.OutputQty <= 0m ? 1m : aw.OutputQty;
+            decimal outputQty = recipe.OutputQty <= 0m ? 1m : recipe.OutputQty;
 
-            decimal an = 0m;
+            decimal totalCost = 0m;
 
-            foreach (ItemEditorCompositionLineVm at in aw.Lines)
+            foreach (ItemEditorCompositionLineVm line in recipe.Lines)
             {
                 // Lines with no component, or with a zero or negative quantity or cost, add
                 // nothing. A half-filled line leaves the total unchanged.
-                if (at == null || at.ComponentItemUnitId <= 0 || at.Qty <= 0m || at.UnitCost <= 0m)
+                if (line == null || line.ComponentItemUnitId <= 0 || line.Qty <= 0m || line.UnitCost <= 0m)
                     continue;
 
                 // Waste inflates the quantity. Qty 2 with 10% waste gives 2 * 1.10 = 2.2. Zero or
                 // negative waste adds nothing.
-                decimal baseWith = at.Qty * (1m + (at.WastePct > 0m ? at.WastePct / 100m : 0m));
+                decimal baseWith = line.Qty * (1m + (line.WastePct > 0m ? line.WastePct / 100m : 0m));
 
-                an += baseWith * at.UnitCost;
+                totalCost += baseWith * line.UnitCost;
             }
 
             // Example: a total of 11 over an output of 3 gives 3.6666667. Seven decimals are kept,
             // and midpoints round away from zero.
-            decimal ao = Math.Round(an / am, 7, MidpointRounding.AwayFromZero);
+            decimal unitCost = Math.Round(totalCost / outputQty, 7, MidpointRounding.AwayFromZero);
 
             if (_recipeCostSummaryText != null)
-                _recipeCostSummaryText.Text = $"الكلفة للإخراج: {an} بالوحدة المرجعية لوحدة الوصفة الرئيسية ({MelroliaDecimalPrecision.FormatSmart(am)} وحدة). سعر الشراء المحسوب لكل وحدة مرجعية: {ao}";
+                _recipeCostSummaryText.Text = $"الكلفة للإخراج: {totalCost} بالوحدة المرجعية لوحدة الوصفة الرئيسية ({MelroliaDecimalPrecision.FormatSmart(outputQty)} وحدة). سعر الشراء المحسوب لكل وحدة مرجعية: {unitCost}";
 
             // Type value 2 is the one AddComposition maps to Recipe. Only then may the price be
             // synced.
-            int ap = _cmbType?.SelectedValue is int X0 ? X0 : 0;
+            int itemType = _cmbType?.SelectedValue is int X0 ? X0 : 0;
 
-            bool aq = ap == 2 && aw.Mode == ItemCompositionMode.Recipe && aw.IsActive;
+            bool isActiveRecipe = itemType == 2 && recipe.Mode == ItemCompositionMode.Recipe && recipe.IsActive;
 
             // The target is the unit the recipe is built for. If there is none, the single active
             // unit is used. With several active units and no match, nothing is synced.
-            ItemEditorUnitRow ar =
-                _unitRows.FirstOrDefault(X => X.ItemUnitId == aw.ParentItemUnitId) ??
+            ItemEditorUnitRow targetUnit =
+                _unitRows.FirstOrDefault(X => X.ItemUnitId == recipe.ParentItemUnitId) ??
                 (_unitRows.Count(X => X.RowState != ItemEditRowState.Deleted) == 1
                     ? _unitRows.First(X => X.RowState != ItemEditRowState.Deleted)
                     : null);
@@ -82,19 +83,19 @@ namespace ItemEditor
             {
                 // The button appears only for a gap of 0.01 or more. Smaller gaps down to 0.0001
                 // are still written by an automatic sync, just without offering the button.
-                bool av = aq && ar != null && ao > 0m && Math.Abs(ar.PurPrice - ao) >= 0.01m;
-                _btnSyncRecipeCostNow.Visibility = av ? Visibility.Visible : Visibility.Collapsed;
+                bool showSyncButton = isActiveRecipe && targetUnit != null && unitCost > 0m && Math.Abs(targetUnit.PurPrice - unitCost) >= 0.01m;
+                _btnSyncRecipeCostNow.Visibility = showSyncButton ? Visibility.Visible : Visibility.Collapsed;
             }
 
-            if ((aj || ak) && aq && ar != null && ao > 0m && (Math.Abs(ar.PurPrice - ao) >= 0.0001m || ak))
+            if ((syncPurchasePrice || force) && isActiveRecipe && targetUnit != null && unitCost > 0m && (Math.Abs(targetUnit.PurPrice - unitCost) >= 0.0001m || force))
             {
-                ar.PurPrice = ao;
-                ar.MarkTouched();
+                targetUnit.PurPrice = unitCost;
+                targetUnit.MarkTouched();
 
                 // Percentage-based prices derive from the purchase price, so they are reapplied
                 // after it changes.
                 if (HasPercentPricing)
-                    this.ApplyPercentPricing(ar);
+                    this.ApplyPercentPricing(targetUnit);
 
                 // Forces the units grid to redraw so the new purchase price shows.
                 _unitsGrid?.Items.Refresh();
@@ -106,36 +107,36 @@ namespace ItemEditor
         /// <summary>
         /// With no explicit mode, type 2 creates a recipe and every other type creates a bundle.
         /// </summary>
-        private void AddComposition(ItemCompositionMode? aj = null)
+        private void AddComposition(ItemCompositionMode? mode = null)
         {
-            int ak = _cmbType?.SelectedValue is int X0 ? X0 : 0;
+            int itemType = _cmbType?.SelectedValue is int X0 ? X0 : 0;
 
-            ItemCompositionMode am = aj ?? (ak == 2 ? ItemCompositionMode.Recipe : ItemCompositionMode.Bundle);
+            ItemCompositionMode compositionMode = mode ?? (itemType == 2 ? ItemCompositionMode.Recipe : ItemCompositionMode.Bundle);
 
             // The parent unit is the only active unit if there is exactly one, otherwise the
             // default unit. With neither it stays 0, meaning no parent unit.
-            int an = _unitRows.Count(X => X.RowState != ItemEditRowState.Deleted) == 1
+            int parentItemUnitId = _unitRows.Count(X => X.RowState != ItemEditRowState.Deleted) == 1
                 ? _unitRows.First(X => X.RowState != ItemEditRowState.Deleted).ItemUnitId
                 : (_unitRows.FirstOrDefault(X => X.IsDefault)?.ItemUnitId ?? 0);
 
-            string ao = (_txtName?.Text ?? string.Empty).Trim();
+            string itemName = (_txtName?.Text ?? string.Empty).Trim();
 
-            ItemEditorCompositionVm ap = new ItemEditorCompositionVm
+            ItemEditorCompositionVm composition = new ItemEditorCompositionVm
             {
-                Mode = am,
-                ParentItemUnitId = an,
-                Name = am == ItemCompositionMode.Bundle
-                    ? (ao.Length > 0 ? "حزمة " + ao : "حزمة جديدة")
-                    : (ao.Length > 0 ? "وصفة " + ao : "وصفة جديدة"),
+                Mode = compositionMode,
+                ParentItemUnitId = parentItemUnitId,
+                Name = compositionMode == ItemCompositionMode.Bundle
+                    ? (itemName.Length > 0 ? "حزمة " + itemName : "حزمة جديدة")
+                    : (itemName.Length > 0 ? "وصفة " + itemName : "وصفة جديدة"),
                 OutputQty = 1m,
                 IsActive = true
             };
 
             // Hooked before it joins the collection, so its changes are tracked from the first
             // edit.
-            this.HookCompositionVm(ap);
+            this.HookCompositionVm(composition);
 
-            _compositionVms.Add(ap);
+            _compositionVms.Add(composition);
 
             // Both views are refreshed because the new entry may belong to either list.
             _bundlesView?.Refresh();
@@ -146,121 +147,121 @@ namespace ItemEditor
 
             // Selecting the new entry comes before its summary refresh, because that summary
             // follows the grid selection.
-            if (am == ItemCompositionMode.Bundle)
+            if (compositionMode == ItemCompositionMode.Bundle)
             {
                 if (_bundlesGrid != null)
-                    _bundlesGrid.SelectedItem = ap;
+                    _bundlesGrid.SelectedItem = composition;
 
                 this.RefreshBundleCostSummary();
             }
             else
             {
                 if (_compositionsGrid != null)
-                    _compositionsGrid.SelectedItem = ap;
+                    _compositionsGrid.SelectedItem = composition;
 
                 this.SyncRecipeCost(false);
             }
         }
         private void AddBundleLine()
         {
-            ItemEditorCompositionVm aj =
+            ItemEditorCompositionVm bundle =
                 _bundlesGrid?.SelectedItem as ItemEditorCompositionVm;
 
             // With no bundle selected, one is created first. The selection is then read again. If
             // it is still empty, for example because the grid is not built, nothing is added.
-            if (aj == null)
+            if (bundle == null)
             {
                 this.AddComposition(ItemCompositionMode.Bundle);
 
-                aj = _bundlesGrid?.SelectedItem as ItemEditorCompositionVm;
+                bundle = _bundlesGrid?.SelectedItem as ItemEditorCompositionVm;
 
-                if (aj == null)
+                if (bundle == null)
                     return;
             }
 
             // SortOrder is 1-based and follows the current line count. Bundle lines start as one
             // free unit.
-            ItemEditorCompositionLineVm ak = new ItemEditorCompositionLineVm
+            ItemEditorCompositionLineVm line = new ItemEditorCompositionLineVm
             {
-                SortOrder = aj.Lines.Count + 1,
+                SortOrder = bundle.Lines.Count + 1,
                 Qty = 1,
                 IsFree = true
             };
 
-            this.HookCompositionLineVm(ak);
+            this.HookCompositionLineVm(line);
 
-            aj.Lines.Add(ak);
+            bundle.Lines.Add(line);
 
             this.MarkDirtyUnlessSuppressed();
 
             // The new line must be selected before the picker runs, since the picker reads the
             // selected line.
-            _bundleLinesGrid.SelectedItem = ak;
+            _bundleLinesGrid.SelectedItem = line;
 
             this.PickBundleLineComponent();
         }
         private void PickBundleLineComponent()
         {
-            ItemEditorCompositionVm aj =
+            ItemEditorCompositionVm bundle =
                 _bundlesGrid?.SelectedItem as ItemEditorCompositionVm;
 
-            ItemEditorCompositionLineVm ak =
+            ItemEditorCompositionLineVm line =
                 _bundleLinesGrid?.SelectedItem as ItemEditorCompositionLineVm;
 
-            if (aj == null || ak == null)
+            if (bundle == null || line == null)
             {
                 this.ShowIssue("اختر سطر الحزمة أولاً.");
                 return;
             }
 
-            ItemEditorLookupItem al = this.ShowItemPicker();
+            ItemEditorLookupItem picked = this.ShowItemPicker();
 
-            if (al == null)
+            if (picked == null)
                 return;
 
             // A bundle may not contain the unit it represents. The check only applies once a
             // parent unit is set (above 0).
-            if (aj.ParentItemUnitId > 0 && al.Id == aj.ParentItemUnitId)
+            if (bundle.ParentItemUnitId > 0 && picked.Id == bundle.ParentItemUnitId)
             {
                 this.ShowIssue("الحزمة لا يمكن أن تحتوي الوصفة نفسها الممثلة بهذه الوحدة.");
                 return;
             }
 
             // The picker returns an item-unit id, so the cost is looked up per unit, not per item.
-            ak.UnitCost = this.GetUnitCost(al.Id);
-            ak.ComponentDisplay = al.Name;
-            ak.ComponentItemUnitId = al.Id;
+            line.UnitCost = this.GetUnitCost(picked.Id);
+            line.ComponentDisplay = picked.Name;
+            line.ComponentItemUnitId = picked.Id;
 
             this.RefreshBundleCostSummary();
         }
 
         private void AddCompositionLine()
         {
-            ItemEditorCompositionVm aj =
+            ItemEditorCompositionVm recipe =
                 _compositionsGrid?.SelectedItem as ItemEditorCompositionVm;
 
-            if (aj == null)
+            if (recipe == null)
             {
                 this.AddComposition(ItemCompositionMode.Recipe);
 
-                aj = _compositionsGrid?.SelectedItem as ItemEditorCompositionVm;
+                recipe = _compositionsGrid?.SelectedItem as ItemEditorCompositionVm;
 
-                if (aj == null)
+                if (recipe == null)
                     return;
             }
 
-            ItemEditorCompositionLineVm ak = new ItemEditorCompositionLineVm
+            ItemEditorCompositionLineVm line = new ItemEditorCompositionLineVm
             {
-                SortOrder = aj.Lines.Count + 1
+                SortOrder = recipe.Lines.Count + 1
             };
 
-            this.HookCompositionLineVm(ak);
+            this.HookCompositionLineVm(line);
 
-            aj.Lines.Add(ak);
+            recipe.Lines.Add(line);
 
             this.MarkDirtyUnlessSuppressed();
 
-            _compositionLinesGrid.SelectedItem = ak;
+            _compositionLinesGrid.SelectedItem = line;
 
             this.PickCompositionLineComponent();
         }
@@ -270,19 +271,19 @@ namespace ItemEditor
         /// </summary>
         private void PickCompositionLineComponent()
         {
-            ItemEditorCompositionVm al = _compositionsGrid.SelectedItem as ItemEditorCompositionVm;
-            ItemEditorCompositionLineVm aj = _compositionLinesGrid.SelectedItem as ItemEditorCompositionLineVm;
+            ItemEditorCompositionVm recipe = _compositionsGrid.SelectedItem as ItemEditorCompositionVm;
+            ItemEditorCompositionLineVm line = _compositionLinesGrid.SelectedItem as ItemEditorCompositionLineVm;
 
-            if (al == null || aj == null) { this.ShowIssue("اختر سطر وصفة أولاً."); return; }
+            if (recipe == null || line == null) { this.ShowIssue("اختر سطر وصفة أولاً."); return; }
 
-            ItemEditorLookupItem ak = this.ShowItemPicker();
+            ItemEditorLookupItem picked = this.ShowItemPicker();
 
-            if (ak == null)
+            if (picked == null)
                 return;
 
-            aj.UnitCost = this.GetUnitCost(ak.Id);
-            aj.ComponentDisplay = ak.Name;
-            aj.ComponentItemUnitId = ak.Id;
+            line.UnitCost = this.GetUnitCost(picked.Id);
+            line.ComponentDisplay = picked.Name;
+            line.ComponentItemUnitId = picked.Id;
 
             // Purchase-price sync runs only while dirty-marking is not suppressed. The summary
             // still refreshes either way.
@@ -622,33 +623,33 @@ namespace ItemEditor
             // rights.
             _btnNew.IsEnabled = CurrentPermission != null && CurrentPermission.CanAdd;
             if (_colPurPrice != null) { _colPurPrice.Visibility = ((CurrentPermission != null && CurrentPermission.CanViewCost) ? Visibility.Visible : Visibility.Collapsed); }
-            bool aj = CurrentPermission != null && CurrentPermission.CanChangePrice;
-            foreach (DataGridTextColumn am in _unitsGrid.Columns.OfType<DataGridTextColumn>())
+            bool canChangePrice = CurrentPermission != null && CurrentPermission.CanChangePrice;
+            foreach (DataGridTextColumn column in _unitsGrid.Columns.OfType<DataGridTextColumn>())
             {
-                string an = ((am.Binding as Binding)?.Path?.Path ?? string.Empty);
+                string bindingPath = ((column.Binding as Binding)?.Path?.Path ?? string.Empty);
                 // Columns bound to paths starting with "Mult", plus PurPrice, need the
                 // price-change right. A read-only grid still overrides this through its own
                 // IsReadOnly.
-                if (an.StartsWith("Mult", StringComparison.Ordinal) || string.Equals(an, "PurPrice", StringComparison.Ordinal)) { am.IsReadOnly = !aj; }
+                if (bindingPath.StartsWith("Mult", StringComparison.Ordinal) || string.Equals(bindingPath, "PurPrice", StringComparison.Ordinal)) { column.IsReadOnly = !canChangePrice; }
             }
-            bool ak = CurrentPermission != null && (CurrentPermission.CanAdd || CurrentPermission.CanEdit);
-            _unitsGrid.IsReadOnly = !ak; _storesGrid.IsReadOnly = !ak;
-            if (_bundlesGrid != null) { _bundlesGrid.IsReadOnly = !ak; }
-            if (_bundleLinesGrid != null) { _bundleLinesGrid.IsReadOnly = !ak; }
-            if (_compositionsGrid != null) { _compositionsGrid.IsReadOnly = !ak; }
-            if (_compositionLinesGrid != null) { _compositionLinesGrid.IsReadOnly = !ak; }
-            if (_scaleGrid != null) { _scaleGrid.IsReadOnly = !ak; }
+            bool canAddOrEdit = CurrentPermission != null && (CurrentPermission.CanAdd || CurrentPermission.CanEdit);
+            _unitsGrid.IsReadOnly = !canAddOrEdit; _storesGrid.IsReadOnly = !canAddOrEdit;
+            if (_bundlesGrid != null) { _bundlesGrid.IsReadOnly = !canAddOrEdit; }
+            if (_bundleLinesGrid != null) { _bundleLinesGrid.IsReadOnly = !canAddOrEdit; }
+            if (_compositionsGrid != null) { _compositionsGrid.IsReadOnly = !canAddOrEdit; }
+            if (_compositionLinesGrid != null) { _compositionLinesGrid.IsReadOnly = !canAddOrEdit; }
+            if (_scaleGrid != null) { _scaleGrid.IsReadOnly = !canAddOrEdit; }
             if (_bundlesGrid != null)
             {
-                foreach (DataGridTextColumn aq in _bundlesGrid.Columns.OfType<DataGridTextColumn>())
+                foreach (DataGridTextColumn column in _bundlesGrid.Columns.OfType<DataGridTextColumn>())
                 {
                     // A bundle's output quantity needs both the price-change right and the
                     // add/edit right.
-                    if (string.Equals((aq.Binding as Binding)?.Path?.Path ?? string.Empty, "OutputQty", StringComparison.Ordinal)) { aq.IsReadOnly = (!aj || !ak); }
+                    if (string.Equals((column.Binding as Binding)?.Path?.Path ?? string.Empty, "OutputQty", StringComparison.Ordinal)) { column.IsReadOnly = (!canChangePrice || !canAddOrEdit); }
                 }
             }
-            if (_btnPercent != null) { _btnPercent.IsEnabled = (aj && ak); }
-            SetInputsEditable(aj, CurrentPermission != null && CurrentPermission.CanViewCost, ak);
+            if (_btnPercent != null) { _btnPercent.IsEnabled = (canChangePrice && canAddOrEdit); }
+            SetInputsEditable(canChangePrice, CurrentPermission != null && CurrentPermission.CanViewCost, canAddOrEdit);
             UpdateSaveEnabled();
         }
         private void UpdateSaveEnabled()

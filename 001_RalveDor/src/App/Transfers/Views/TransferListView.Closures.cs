@@ -2,33 +2,33 @@ namespace App.Transfers.Views
 {
     internal sealed partial class TransferListView : global::System.Windows.Controls.UserControl
     {
-        private void OnSelectionChanged(object aa, global::System.Windows.Controls.SelectionChangedEventArgs ab)
+        private void OnSelectionChanged(object sender, global::System.Windows.Controls.SelectionChangedEventArgs e)
         {
             UpdateButtons();
             ScheduleDetails(false);
         }
 
-        private void OnDetailsClicked(object aa, global::System.Windows.RoutedEventArgs ab)
+        private void OnDetailsClicked(object sender, global::System.Windows.RoutedEventArgs e)
         {
             SetDetailsVisible(false);
         }
 
-        private void OnRefreshClicked(object aa, global::System.Windows.RoutedEventArgs ab)
+        private void OnRefreshClicked(object sender, global::System.Windows.RoutedEventArgs e)
         {
             EditSelectedTransfer();
         }
 
-        private async void OnLoadRequested(object aa, global::System.Windows.RoutedEventArgs ab)
+        private async void OnLoadRequested(object sender, global::System.Windows.RoutedEventArgs e)
         {
             await RunOperationAsync(new global::System.Func<global::System.Threading.Tasks.Task>(RunBackgroundWorkAsync), Messages.MessageTexts.Cn());
         }
 
-        private async void OnPrintRequested(object aa, global::System.Windows.RoutedEventArgs ab)
+        private async void OnPrintRequested(object sender, global::System.Windows.RoutedEventArgs e)
         {
             await RunOperationAsync(new global::System.Func<global::System.Threading.Tasks.Task>(RefreshDataAsync), Messages.MessageTexts.CO());
         }
 
-        private void OnQuickSearchTextChanged(object aa, global::System.Windows.Controls.TextChangedEventArgs ab)
+        private void OnQuickSearchTextChanged(object sender, global::System.Windows.Controls.TextChangedEventArgs e)
         {
             // The placeholder is visible only while the box is empty.
             this._quickPlaceholder.Visibility = ((!string.IsNullOrEmpty(this._txtQuick.Text)) ? global::System.Windows.Visibility.Collapsed : global::System.Windows.Visibility.Visible);
@@ -80,43 +80,43 @@ namespace App.Transfers.Views
                 return TransferReportHelpers.LoadLookups();
             }
 
-            internal bool IsOpen(TransferListRow aa)
+            internal bool IsOpen(TransferListRow row)
             {
                 // A status of 0 counts as open and 1 as completed. Any other value matches neither
                 // filter.
-                return aa.Status == 0;
+                return row.Status == 0;
             }
 
-            internal bool IsCompleted(TransferListRow aa)
+            internal bool IsCompleted(TransferListRow row)
             {
-                return aa.Status == 1;
+                return row.Status == 1;
             }
 
-            internal decimal GetTotalQty(TransferListRow aa)
+            internal decimal GetTotalQty(TransferListRow row)
             {
-                return aa.TotalQty;
+                return row.TotalQty;
             }
 
-            internal decimal GetTotalCost(TransferListRow aa)
+            internal decimal GetTotalCost(TransferListRow row)
             {
-                return aa.TotalCost;
+                return row.TotalCost;
             }
 
-            internal decimal GetLineQty(TransferLine aa)
+            internal decimal GetLineQty(TransferLine line)
             {
-                return aa.Qty;
+                return line.Qty;
             }
 
-            internal decimal GetLineTotalCost(TransferLine aa)
+            internal decimal GetLineTotalCost(TransferLine line)
             {
-                return aa.LineTotalCost;
+                return line.LineTotalCost;
             }
 
-            internal string GetColumnTitle(global::System.Data.DataColumn aa)
+            internal string GetColumnTitle(global::System.Data.DataColumn column)
             {
                 // Column titles are escaped the same way as cell values, so header fields follow
                 // the same quoting rules.
-                return TransferListView.EscapeCsvField(aa.ColumnName);
+                return TransferListView.EscapeCsvField(column.ColumnName);
             }
         }
 
@@ -124,9 +124,9 @@ namespace App.Transfers.Views
         {
             public int active;
 
-            internal bool MatchesActiveId(StoreListItem aa)
+            internal bool MatchesActiveId(StoreListItem store)
             {
-                return aa.Id == this.active;
+                return store.Id == this.active;
             }
         }
 
@@ -134,9 +134,9 @@ namespace App.Transfers.Views
         {
             public int TargetId;
 
-            internal bool MatchesTargetId(StoreListItem aa)
+            internal bool MatchesTargetId(StoreListItem store)
             {
-                return aa.Id == this.TargetId;
+                return store.Id == this.TargetId;
             }
         }
 
@@ -168,9 +168,9 @@ namespace App.Transfers.Views
         {
             public global::System.Windows.Controls.DataGridColumn column;
 
-            internal bool MatchesSortColumn(global::System.ComponentModel.SortDescription aa)
+            internal bool MatchesSortColumn(global::System.ComponentModel.SortDescription sort)
             {
-                return aa.PropertyName == this.column.SortMemberPath;
+                return sort.PropertyName == this.column.SortMemberPath;
             }
         }
 
@@ -178,9 +178,9 @@ namespace App.Transfers.Views
         {
             public int keepId;
 
-            internal bool MatchesKeepId(TransferListRow aa)
+            internal bool MatchesKeepId(TransferListRow row)
             {
-                return aa.TransferID == this.keepId;
+                return row.TransferID == this.keepId;
             }
         }
 
@@ -276,11 +276,11 @@ namespace App.Transfers.Views
         {
             public global::System.Data.DataRow row;
 
-            internal string FormatCell(global::System.Data.DataColumn aa)
+            internal string FormatCell(global::System.Data.DataColumn column)
             {
                 // The value is formatted first and escaped last, so separators or quotes produced
                 // by formatting are escaped too.
-                return TransferListView.EscapeCsvField(TransferListView.FormatCellValue(this.row[aa]));
+                return TransferListView.EscapeCsvField(TransferListView.FormatCellValue(this.row[column]));
             }
         }
 
@@ -319,9 +319,9 @@ namespace App.Transfers.Views
         {
             public int active;
 
-            internal bool MatchesActiveKey(StoreListItem aa)
+            internal bool MatchesActiveKey(StoreListItem store)
             {
-                return aa.Id == this.active;
+                return store.Id == this.active;
             }
         }
 
@@ -333,7 +333,7 @@ namespace App.Transfers.Views
 
             public int key;
 
-            internal void OnChipClicked(object aa, global::System.Windows.RoutedEventArgs ab)
+            internal void OnChipClicked(object sender, global::System.Windows.RoutedEventArgs e)
             {
                 if (this.isType)
                 {
