@@ -31,7 +31,7 @@ namespace ItemCatalog.Views
 
         private StatementGrid _grid;
         private ComboBox _category;
-        /// <summary>أثناء استعادة الفلاتر لا تُطلب إعادة جلب لكل خيار (مراجعة #160).</summary>
+        /// <summary>أثناء استعادة الفلاتر لا تُطلب إعادة جلب لكل خيار.</summary>
         private bool _restoringEditors;
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace ItemCatalog.Views
 
         protected override UIElement BuildContent()
         {
-            // الترتيب مقفل (مراجعة #184) فلا يؤثر ترتيب عمود في الطباعة/التصدير.
+            // الترتيب مقفل فلا يؤثر ترتيب عمود في الطباعة/التصدير.
             _grid = new StatementGrid
             {
                 AllowSorting = false,
