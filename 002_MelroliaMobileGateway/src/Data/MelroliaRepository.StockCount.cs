@@ -33,7 +33,7 @@ public sealed partial class MelroliaRepository
                   AND (@sid IS NULL OR sc.StoreID = @sid)
                 ORDER BY sc.StartedAt DESC
                 """;
-            cmd.Parameters.AddWithValue("@sid", (object?)storeId);
+            cmd.Parameters.AddWithValue("@sid", storeId);
             await using var r = await cmd.ExecuteReaderAsync(ct);
             while (await r.ReadAsync(ct))
                 openSessions.Add(new StockCountSessionDto(
@@ -61,7 +61,7 @@ public sealed partial class MelroliaRepository
                 ORDER BY c.CountID DESC
                 LIMIT 20
                 """;
-            cmd2.Parameters.AddWithValue("@sid", (object?)storeId);
+            cmd2.Parameters.AddWithValue("@sid", storeId);
             await using var r = await cmd2.ExecuteReaderAsync(ct);
             // Convert.ToInt32 accepts other integer column types, and it throws on values beyond
             // the Int32 range.

@@ -116,8 +116,8 @@ LIMIT @take OFFSET @skip";
         var barcodeTerm = barcode?.Trim() ?? "";
         // A null storeId sums movements and reorder levels over all stores. StoreID is then
         // reported as 1 and StoreName falls back to the fixed label.
-        cmd.Parameters.AddWithValue("@sid", (object?)storeId);
-        cmd.Parameters.AddWithValue("@catId", (object?)categoryId);
+        cmd.Parameters.AddWithValue("@sid", storeId);
+        cmd.Parameters.AddWithValue("@catId", categoryId);
         cmd.Parameters.AddWithValue("@bc", barcodeTerm);
         cmd.Parameters.AddWithValue("@q", term);
         cmd.Parameters.AddWithValue("@like", $"%{term}%");
@@ -255,7 +255,7 @@ WHERE v.ItemUnitID = @iuid
 ORDER BY CASE WHEN @psid IS NOT NULL AND v.StoreID = @psid THEN 0 ELSE 1 END, v.StoreID
 LIMIT 1";
             cmd.Parameters.AddWithValue("@iuid", itemUnitId);
-            cmd.Parameters.AddWithValue("@psid", (object?)preferredStoreId);
+            cmd.Parameters.AddWithValue("@psid", preferredStoreId);
             await using var r = await cmd.ExecuteReaderAsync(ct);
             if (await r.ReadAsync(ct))
             {
@@ -321,7 +321,7 @@ LEFT JOIN units u ON u.UnitID = iu.UnitID
 WHERE iu.ItemID = @iid
 ORDER BY iu.IsDefault DESC, iu.UnitFactory ASC, iu.ItemUnitID ASC";
             cmd.Parameters.AddWithValue("@iid", baseItem.ItemId);
-            cmd.Parameters.AddWithValue("@psid", (object?)preferredStoreId);
+            cmd.Parameters.AddWithValue("@psid", preferredStoreId);
             await using var r = await cmd.ExecuteReaderAsync(ct);
             while (await r.ReadAsync(ct))
             {
