@@ -222,17 +222,17 @@ namespace RalveDor
             // a prefix of 8 characters gives 9.
             string sql = string.Format(Localization2.UiStrings.Lah(), prefix.Length + 1, periodFilter);
             List<MySqlParameter> parameters = new List<MySqlParameter> {
-                new MySqlParameter(Localization2.UiStrings.kzt(), (object)(prefix + Localization2.UiStrings.lh()))
+                new MySqlParameter(Localization2.UiStrings.kzt(), prefix + Localization2.UiStrings.lh())
             };
             // Which date parts are bound depends on the period kind. One kind binds year and
             // month, one binds year only, and one binds the whole date. Any other kind binds none
             // and relies on the fallback filter alone.
             if (period == Localization2.UiStrings.kzL() || period == Localization2.UiStrings.JXY())
-                parameters.Add(new MySqlParameter(Localization2.UiStrings.kAz(), (object)entryDate.Year));
+                parameters.Add(new MySqlParameter(Localization2.UiStrings.kAz(), entryDate.Year));
             if (period == Localization2.UiStrings.kzL())
-                parameters.Add(new MySqlParameter(Localization2.UiStrings.gdS(), (object)entryDate.Month));
+                parameters.Add(new MySqlParameter(Localization2.UiStrings.gdS(), entryDate.Month));
             if (period == Localization2.UiStrings.kzR())
-                parameters.Add(new MySqlParameter(Localization2.UiStrings.bct(), (object)entryDate.Date));
+                parameters.Add(new MySqlParameter(Localization2.UiStrings.bct(), entryDate.Date));
 
             object value = ExecuteScalarCommand(sql, parameters.ToArray(), tx);
             // No existing code for the prefix and period gives 1. Otherwise the highest number

@@ -30,7 +30,7 @@ namespace RalveDor
                     {
                         new MySqlParameter(Localization2.UiStrings.NL(), MySqlDbType.Int32)
                         {
-                            Value = (object)this.regHeadId
+                            Value = this.regHeadId
                         }
                     },
                     transaction);
@@ -50,10 +50,9 @@ namespace RalveDor
                                 MySqlDbType.Int32)
                             {
                                 Value =
-                                    (object)
                                     regHeadId
                             });
-                        mySqlDataAdapter.Fill((DataTable)dataTable);
+                        mySqlDataAdapter.Fill(dataTable);
                     }
                 }
 
@@ -68,7 +67,7 @@ namespace RalveDor
                 // With no cost centers at all, the validation service is never created or called.
                 if (intList.Count > 0)
                     new ProjectCostCenterValidationService(this.Owner.xClsDb)
-                        .EnsureCanPostToCostCenters((IEnumerable<int?>)intList);
+                        .EnsureCanPostToCostCenters(intList);
                 // From here on, Owner's fields are overwritten as each step succeeds. If a later
                 // check throws, these values stay set even though the transaction is rolled back.
                 this.Owner.RegHeadID = this.regHeadId;
@@ -83,7 +82,7 @@ namespace RalveDor
                         new MySqlParameter(Localization2.UiStrings.NL(), MySqlDbType.Int32)
                         {
                             Value =
-                                (object)this.regHeadId
+                                this.regHeadId
                         }
                     },
                     transaction);
@@ -121,13 +120,11 @@ namespace RalveDor
                         new MySqlParameter(Messages.MessageTexts.ayj(), MySqlDbType.VarString)
                         {
                             Value =
-                                (object)
                                 Localization2.UiStrings.OA()
                         },
                         new MySqlParameter(Localization2.UiStrings.kZu(), MySqlDbType.Int32)
                         {
                             Value =
-                                (object)
                                 this.regHeadId
                         }
                     };
@@ -183,11 +180,10 @@ namespace RalveDor
                                 MySqlDbType.Int32)
                             {
                                 Value =
-                                    (object)
                                     this
                                         .regHeadId
                             });
-                        mySqlDataAdapter.Fill((DataTable)dataTable);
+                        mySqlDataAdapter.Fill(dataTable);
                     }
                 }
 
@@ -225,14 +221,12 @@ namespace RalveDor
                     new MySqlParameter(Localization2.UiStrings.bZw(), MySqlDbType.VarString)
                     {
                         Value =
-                            (object)
                             Localization2.UiStrings
                                 .nz()
                     },
                     new MySqlParameter(Localization2.UiStrings.kZu(), MySqlDbType.Int32)
                     {
                         Value =
-                            (object)
                             this
                                 .regHeadId
                     }
@@ -350,7 +344,7 @@ namespace RalveDor
                 {
                     AccID = x.Item1,
                     Amount = x.Item2,
-                    CostCenterID = (int?)this.sanad?.CenterID,
+                    CostCenterID = this.sanad?.CenterID,
                 };
             }
         }
@@ -424,7 +418,7 @@ namespace RalveDor
                 {
                     AccID = x.Item1,
                     Amount = x.Item2,
-                    CostCenterID = (int?)this.sanad?.CenterID,
+                    CostCenterID = this.sanad?.CenterID,
                 };
             }
         }
@@ -557,7 +551,7 @@ namespace RalveDor
 
             object IEnumerator.Current
             {
-                [DebuggerHidden] get { return (object)this.current; }
+                [DebuggerHidden] get { return this.current; }
             }
 
             [DebuggerHidden]
@@ -580,7 +574,7 @@ namespace RalveDor
                     local.Owner = this.Owner;
                 }
 
-                return (IEnumerator<ValueTuple<int, decimal, decimal>>)local;
+                return local;
             }
 
             [DebuggerHidden]
@@ -718,7 +712,7 @@ namespace RalveDor
 
             object IEnumerator.Current
             {
-                [DebuggerHidden] get { return (object)this.current; }
+                [DebuggerHidden] get { return this.current; }
             }
 
             [DebuggerHidden]
@@ -738,7 +732,7 @@ namespace RalveDor
                     local.Owner = this.Owner;
                 }
 
-                return (IEnumerator<ValueTuple<int, decimal, decimal, int?>>)local;
+                return local;
             }
 
             [DebuggerHidden]
@@ -889,7 +883,7 @@ namespace RalveDor
 
             object IEnumerator.Current
             {
-                [DebuggerHidden] get { return (object)this.current; }
+                [DebuggerHidden] get { return this.current; }
             }
 
             [DebuggerHidden]
@@ -909,7 +903,7 @@ namespace RalveDor
                     local.Owner = this.Owner;
                 }
 
-                return (IEnumerator<ValueTuple<int, decimal, decimal, int, decimal, decimal>>)local;
+                return local;
             }
 
             [DebuggerHidden]
@@ -1040,7 +1034,7 @@ namespace RalveDor
 
             object IEnumerator.Current
             {
-                [DebuggerHidden] get { return (object)this.current; }
+                [DebuggerHidden] get { return this.current; }
             }
         }
     }

@@ -70,7 +70,7 @@ namespace RalveDor
             var resolvedCostCenters = Account.ResolveDefaultCostCentersForAccounts(
                 xClsDb,
                 accounts.Where(a => a.AccID.HasValue)
-                        .Select(a => (int)a.AccID!.Value),
+                        .Select(a => a.AccID!.Value),
                 transaction);
 
             if (resolvedCostCenters.Count > 0)

@@ -2339,7 +2339,7 @@ namespace RalveDor.Models
             // values become 1 copy.
             if (overrides != null && overrides.Copies.HasValue)
             {
-                settings.Copies = (short)Math.Max((short)1, overrides.Copies.Value);
+                settings.Copies = Math.Max((short)1, overrides.Copies.Value);
             }
             else if (config != null)
             {

@@ -219,7 +219,7 @@ namespace RalveDor.Models
                 foreach (XRControl c in band.Controls)
                     maxX = System.Math.Max(maxX, c.RightF);
                 foreach (SubBand sub in band.SubBands)
-                    maxX = System.Math.Max(maxX, GetMaxRightEdge((Band)sub));
+                    maxX = System.Math.Max(maxX, GetMaxRightEdge(sub));
                 return maxX;
             }
 

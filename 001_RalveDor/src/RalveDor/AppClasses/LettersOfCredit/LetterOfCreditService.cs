@@ -399,7 +399,6 @@ namespace RalveDor.AppClasses.LettersOfCredit
                                 MySqlDbType.VarChar)
                                 {
                                     Value =
-                                        (object)
                                             (header.Title?.Trim() ??
                                              string.Empty)
                                 });

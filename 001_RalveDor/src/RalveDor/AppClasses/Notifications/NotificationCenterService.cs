@@ -198,7 +198,7 @@ namespace RalveDor.AppClasses.Notifications
                         probe.RunsActiveClause(null, true) +
                         " WHERE COALESCE(a.IsActive,1)=1 AND COALESCE(a.IsDeleted,0)=0 AND COALESCE(a.IsDisposed,0)=0 AND NOT a.Status IN('Completed','Disposed','NotDepreciable') " +
                         "AND (a.AcquisitionDate IS NULL OR a.AcquisitionDate <= @AssetDepCutoff)",
-                        new[] { new MySqlParameter("@AssetDepCutoff", (object)cutoff) }));
+                        new[] { new MySqlParameter("@AssetDepCutoff", cutoff) }));
                 }
                 // A cheap prefilter: zero skips the depreciation engine entirely. A non-zero count
                 // is not final; the engine's per-asset filter decides what is due.
