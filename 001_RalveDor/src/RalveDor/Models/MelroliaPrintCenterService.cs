@@ -627,8 +627,7 @@ namespace RalveDor.Models
         public static string GetEffectiveShiftReconciliation80TemplateCode(string fallback = null)
         {
             string rawFallback = fallback ?? UiStrings.ahT();
-            string normalized = NormalizeShiftReconciliationTemplateCode(GetTemplateCode(UiStrings.BLG(), rawFallback), rawFallback);
-            return normalized;
+            return NormalizeShiftReconciliationTemplateCode(GetTemplateCode(UiStrings.BLG(), rawFallback), rawFallback);
         }
 
         public static void SetUnifiedInvoiceTemplateCode(string templateCode)

@@ -1046,8 +1046,7 @@ LIMIT 1" + (forUpdate ? " FOR UPDATE" : string.Empty),
                 "SELECT COALESCE(MAX(AmendmentNo), 0) FROM ount_contractamendments WHERE ContractID = @c",
                 new MySqlParameter("@c", MySqlDbType.Int32) { Value = contractId });
 
-            int next = (raw == null || raw == DBNull.Value ? 0 : Convert.ToInt32(raw, CultureInfo.InvariantCulture)) + 1;
-            return next;
+            return (raw == null || raw == DBNull.Value ? 0 : Convert.ToInt32(raw, CultureInfo.InvariantCulture)) + 1;
         }
 
         /// <summary>إدخال ملحق (مسودة عادة؛ الاعتماد يضبط Status/ApprovedAt لاحقاً عبر UPDATE).</summary>
