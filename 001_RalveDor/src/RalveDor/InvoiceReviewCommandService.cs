@@ -63,7 +63,7 @@ namespace RalveDor
                 };
             }
 
-            // BR-INV-SETTLE-01 – settled/partially-settled invoices may never be deleted.
+            // Settled/partially-settled invoices may never be deleted.
             DatabaseAccess pre = new DatabaseAccess();
             List<MySqlParameter> pPre = new List<MySqlParameter>();
             List<string> idParamNames = new List<string>();
@@ -272,7 +272,7 @@ namespace RalveDor
                 .Where(inv => inv.Remaining > 0)
                 .ToList();
 
-            // BR-INV-SETTLE-01 – a fully settled invoice (no remaining amount) is never
+            // A fully settled invoice (no remaining amount) is never
             // offered for tas'ded selection; fail closed when nothing settleable remains.
             if (invoices.Count == 0)
             {

@@ -17,7 +17,7 @@ namespace RalveDor
         // التحقق من الفترة المالية: تسجيل العملية يجب أن يتم ضمن fiscal year نشطة و ليست مغلقة
         // ---------------------------------------------------------------------
 
-        /// <summary>FYD-02: ensure the posting date is within an open (non-closed) FY and not locked.</summary>
+        /// <summary>Ensure the posting date is within an open (non-closed) FY and not locked.</summary>
         private void ValidateDateInFiscalYear(int fiscalYearId, DateTime postingDate, MySql.Data.MySqlClient.MySqlTransaction transaction)
         {
             if (fiscalYearId <= 0)
@@ -72,7 +72,7 @@ namespace RalveDor
             MelroliaPostingLockService.EnsureDateNotLocked(stamp, transaction);
         }
 
-        /// <summary>KP-03: protect existing vouchers whose stored date lies in a locked period.</summary>
+        /// <summary>Protect existing vouchers whose stored date lies in a locked period.</summary>
         private void CheckPostingLock(int regHeadId, MySql.Data.MySqlClient.MySqlTransaction transaction)
         {
             // A new entry has no stored date that could fall in a locked period.
@@ -97,7 +97,7 @@ namespace RalveDor
         // قاعدة التوازن: Σ(مدين) = Σ(دائن) لكل رأس قيد
         // ---------------------------------------------------------------------
 
-        /// <summary>DAA-02b: reject an unbalanced journal before it becomes a posted entry.</summary>
+        /// <summary>Reject an unbalanced journal before it becomes a posted entry.</summary>
         public static void EnsureJournalBalancedOrThrow(
             IEnumerable<(int AccountId, decimal Debit, decimal Credit)> lines,
             string sourcePath, int regHeadType, int fiscalYearId, int userId,
@@ -172,7 +172,7 @@ namespace RalveDor
         }
 
         /// <summary>
-        /// DAA-02 auto-balance. A rounding gap of at most 0.01 is taken off the largest line on the
+        /// Auto-balance. A rounding gap of at most 0.01 is taken off the largest line on the
         /// short side that can carry it. Lines with foreign amounts never receive it, and lines
         /// tagged with a currency only when no other line qualifies.
         /// </summary>

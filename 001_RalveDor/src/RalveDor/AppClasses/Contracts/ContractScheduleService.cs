@@ -129,7 +129,7 @@ namespace RalveDor.AppClasses.Contracts
                 });
             }
 
-            // BR-006a: تطبیق جمع با مبلغ ریالی دقیق
+            // تطبیق جمع با مبلغ ریالی دقیق
             decimal allocSum = 0m;
             // The rounded rows, fixed ones included, are compared with the exact total. Any
             // fixed-sum gap within Tolerance is corrected here as well.
@@ -563,7 +563,7 @@ namespace RalveDor.AppClasses.Contracts
             // Event rows always re-derive PlannedDate from the achievement. Other triggers keep an
             // existing planned date and get one only when it is empty.
             if (!row.PlannedDate.HasValue || row.TriggerType == ContractMilestoneTrigger.Event)
-                row.PlannedDate = achievedDate.Date.AddDays(row.DueAfterDays.GetValueOrDefault()); // دیرکرد محاسبه‌پذیر بماند (BR-010)
+                row.PlannedDate = achievedDate.Date.AddDays(row.DueAfterDays.GetValueOrDefault()); // دیرکرد محاسبه‌پذیر بماند
             _repo.UpdateMilestone(row);
 
             return row;
