@@ -410,8 +410,8 @@ namespace RalveDor
             List<RegReviewRowDto> rows = new List<RegReviewRowDto>(table.Rows.Count);
             foreach (DataRow row in table.Rows)
             {
-                decimal num = ReadDecimal(row, "TotalDebit");
-                decimal num2 = ReadDecimal(row, "TotalCredit");
+                decimal totalDebit = ReadDecimal(row, "TotalDebit");
+                decimal totalCredit = ReadDecimal(row, "TotalCredit");
                 string statusText = ReadString(row, "Status");
                 bool isClosed = ReadBool(row, "IsCheck");
                 bool fiscalClosed = ReadBool(row, "FeneralAccountsClosed");
@@ -430,13 +430,13 @@ namespace RalveDor
                     Notes = JournalNoteDisplay.Clean(ReadString(row, "RegHeadNote")),
                     IsClosed = isClosed,
                     FiscalYearClosed = fiscalClosed,
-                    TotalDebit = num,
-                    TotalCredit = num2,
+                    TotalDebit = totalDebit,
+                    TotalCredit = totalCredit,
                     TotalDebitFC = ReadDecimal(row, "TotalDebitFC"),
                     TotalCreditFC = ReadDecimal(row, "TotalCreditFC"),
                     CurrencyCode = ReadString(row, "CurrencyCode"),
                     DocumentRate = ReadDecimal(row, "ExchangeRate"),
-                    IsUnbalanced = (Math.Abs(num - num2) > BalanceEpsilon),
+                    IsUnbalanced = (Math.Abs(totalDebit - totalCredit) > BalanceEpsilon),
                     BlockReason = GetBlockReason(statusText, isClosed, fiscalClosed)
                 });
             }

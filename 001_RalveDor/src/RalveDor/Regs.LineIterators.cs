@@ -23,8 +23,8 @@ namespace RalveDor
                 this.Owner.ValidatePosting(this.regHeadId, transaction);
                 // Collects the header's cost center and every detail line's cost center into one
                 // list, so a single validation call covers the whole register.
-                List<int?> intList = new List<int?>();
-                object obj1 = this.Owner.ExecuteScalarCommand(
+                List<int?> costCenterIds = new List<int?>();
+                object headerCostCenter = this.Owner.ExecuteScalarCommand(
                     Messages.MessageTexts.ayH(),
                     new MySqlParameter[1]
                     {
@@ -36,8 +36,8 @@ namespace RalveDor
                     transaction);
                 // A null or DBNull header value adds nothing, so a header without a cost center
                 // adds no entry.
-                if (obj1 != null && obj1 != DBNull.Value)
-                    intList.Add(new int?(Convert.ToInt32(obj1)));
+                if (headerCostCenter != null && headerCostCenter != DBNull.Value)
+                    costCenterIds.Add(new int?(Convert.ToInt32(headerCostCenter)));
                 DataTable dataTable = new DataTable();
                 using (MySqlCommand selectCommand =
                        new MySqlCommand(Messages.MessageTexts.ayh(), connection, transaction))
@@ -61,13 +61,13 @@ namespace RalveDor
                 foreach (DataRow row in dataTable.Rows)
                 {
                     if (row[0] != DBNull.Value)
-                        intList.Add(new int?(Convert.ToInt32(row[0])));
+                        costCenterIds.Add(new int?(Convert.ToInt32(row[0])));
                 }
 
                 // With no cost centers at all, the validation service is never created or called.
-                if (intList.Count > 0)
+                if (costCenterIds.Count > 0)
                     new ProjectCostCenterValidationService(this.Owner.xClsDb)
-                        .EnsureCanPostToCostCenters(intList);
+                        .EnsureCanPostToCostCenters(costCenterIds);
                 // From here on, Owner's fields are overwritten as each step succeeds. If a later
                 // check throws, these values stay set even though the transaction is rolled back.
                 this.Owner.RegHeadID = this.regHeadId;
@@ -75,7 +75,7 @@ namespace RalveDor
                 // RegHeadType must be assigned before the opening check and the cash balance check
                 // below, because both take it from Owner.
                 this.Owner.RegHeadType = this.Owner.CountRegHeads(this.regHeadId, transaction);
-                object obj2 = this.Owner.ExecuteScalarCommand(
+                object rawHeadRef = this.Owner.ExecuteScalarCommand(
                     Messages.MessageTexts.ayI(),
                     new MySqlParameter[1]
                     {
@@ -88,14 +88,14 @@ namespace RalveDor
                     transaction);
                 // A missing reference becomes an empty string, because Convert.ToString returns
                 // empty for both null and DBNull.
-                string RegHeadRef = Convert.ToString(obj2) ?? string.Empty;
+                string RegHeadRef = Convert.ToString(rawHeadRef) ?? string.Empty;
                 IEnumerable<ValueTuple<int, decimal, decimal, int, decimal, decimal>>
-                    valueTuples1 = this.Owner.LoadDetailAmounts(this.regHeadId, transaction);
+                    detailAmounts = this.Owner.LoadDetailAmounts(this.regHeadId, transaction);
                 // Only opening-type registers get the account-acceptance check. The mapping
                 // delegate is created on first use and cached in DelegateCache for later calls.
                 if (MelroliaRegHeadKinds.IsOpening(this.Owner.RegHeadType))
                     this.Owner.EnsureAccountsAcceptPostings(
-                        valueTuples1.Select<
+                        detailAmounts.Select<
                             ValueTuple<int, decimal, decimal, int, decimal, decimal>,
                             ValueTuple<int, decimal, decimal, string>>(DelegateCache.LabeledTupleMapper ??
                                                                        (DelegateCache.LabeledTupleMapper =
@@ -114,7 +114,7 @@ namespace RalveDor
                 string CommandText = this.writeApprover
                     ? Messages.MessageTexts.ayJ()
                     : Messages.MessageTexts.ayi();
-                List<MySqlParameter> mySqlParameterList2 =
+                List<MySqlParameter> statusParameters =
                     new List<MySqlParameter>()
                     {
                         new MySqlParameter(Messages.MessageTexts.ayj(), MySqlDbType.VarString)
@@ -131,7 +131,7 @@ namespace RalveDor
                 // An approving user id of 0 or less is written as NULL rather than as the number,
                 // for example -1 becomes NULL while 12 stays 12.
                 if (this.writeApprover)
-                    mySqlParameterList2.Add(
+                    statusParameters.Add(
                         new MySqlParameter(
                             Localization2.UiStrings.JVa(),
                             MySqlDbType.Int32)
@@ -146,7 +146,7 @@ namespace RalveDor
                         });
                 // The status update runs only after every check above has passed, all inside the
                 // caller's transaction.
-                this.Owner.RunCommand(CommandText, mySqlParameterList2.ToArray<MySqlParameter>(), transaction);
+                this.Owner.RunCommand(CommandText, statusParameters.ToArray<MySqlParameter>(), transaction);
                 // The in-memory status is set only after the update succeeds, and to the same
                 // value the command wrote.
                 this.Owner.RegHeadStatus = Localization2.UiStrings.OA();
