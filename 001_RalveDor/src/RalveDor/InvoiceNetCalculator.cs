@@ -42,7 +42,7 @@ namespace RalveDor
         public static bool IsSalesLikeInvoiceType(int invoiceType)
         {
             // Sales-like includes sale return (3), but expense bearing below does not.
-            return MelroliaInvoiceKinds.IsSale(invoiceType) || invoiceType == 3;
+            return MelroliaInvoiceKinds.IsSale(invoiceType) || invoiceType == InvoiceTypePolicy.SaleReturn;
         }
 
         public static bool IsExpenseBearingSalesType(int invoiceType)

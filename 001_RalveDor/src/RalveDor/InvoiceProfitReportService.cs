@@ -17,13 +17,13 @@ namespace RalveDor
         public static bool SupportsProfit(int invoiceType)
         {
             // Only sale (1), sale return (3) and service sale (7) have profit lines.
-            return invoiceType == 1 || invoiceType == 3 || invoiceType == 7;
+            return invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.SaleReturn || invoiceType == InvoiceTypePolicy.ServiceSale;
         }
 
         public static bool ReversesProfit(int invoiceType)
         {
             // Only sale return negates profit, so returned lines reduce the total.
-            return invoiceType == 3;
+            return invoiceType == InvoiceTypePolicy.SaleReturn;
         }
 
         public static string DescribeUnsupported(int invoiceType)
