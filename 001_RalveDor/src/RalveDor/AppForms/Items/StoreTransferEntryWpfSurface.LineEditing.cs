@@ -49,8 +49,8 @@ namespace RalveDor.AppForms.Items
             StoreTransferEntryRules.UpdateLineTotal(existing);
             StoreTransferEntryRules.RecalculateResultQty(existing, this._kind);
             if (StoreTransferEntryRules.ClearSerials(existing))
-              this.ShowWarning(((string)Localization2.UiStrings.fUf()) + (string)existing.ItemName + ((string)Localization2.UiStrings.fUG()));
-            this.LogLineFieldChange(existing, (string)Localization2.UiStrings.QuantityAltField(), (object)oldQty, (object)existing.Qty);
+              this.ShowWarning(Localization2.UiStrings.fUf() + existing.ItemName + Localization2.UiStrings.fUG());
+            this.LogLineFieldChange(existing, Localization2.UiStrings.QuantityAltField(), oldQty, existing.Qty);
             return existing;
           }
           storeTransferEntryLine = new StoreTransferEntryLine();
@@ -114,7 +114,7 @@ namespace RalveDor.AppForms.Items
                 }
                 else if (mode == 5)
                 {
-                  errors.Add(((string)Localization2.UiStrings.ezO()) + (string)info.ItemName + ((string)Localization2.UiStrings.fUg()));
+                  errors.Add(Localization2.UiStrings.ezO() + info.ItemName + Localization2.UiStrings.fUg());
                 }
                 else
                 {
@@ -195,8 +195,8 @@ namespace RalveDor.AppForms.Items
           if (textBox == null || e.OriginalSource != textBox)
             return;
           dataContext = textBox.DataContext as StoreTransferEntryLine;
-          if (dataContext != null && this._grid.SelectedItem != (object) dataContext)
-            this._grid.SelectedItem = (object) dataContext;
+          if (dataContext != null && this._grid.SelectedItem != dataContext)
+            this._grid.SelectedItem = dataContext;
           tag = textBox.Tag as string;
           // Notes text is left as typed. Other editors are reloaded with the unformatted stored
           // value for editing.
@@ -204,7 +204,7 @@ namespace RalveDor.AppForms.Items
             return;
           if (tag == Localization2.UiStrings.ftp())
           {
-            textBox.SetCurrentValue(TextBox.TextProperty, dataContext.RequestedMeasure.HasValue ? (object) StoreTransferEntryWpfSurface.FormatMeasure(dataContext.RequestedMeasure.Value) : (object) string.Empty);
+            textBox.SetCurrentValue(TextBox.TextProperty, dataContext.RequestedMeasure.HasValue ? StoreTransferEntryWpfSurface.FormatMeasure(dataContext.RequestedMeasure.Value) : string.Empty);
             // SelectAll is deferred to Input priority so it runs after the input that gave focus
             // has been handled.
             textBox.Dispatcher.BeginInvoke((Delegate) new System.Action(textBox.SelectAll), DispatcherPriority.Input, new object[0]);
@@ -212,7 +212,7 @@ namespace RalveDor.AppForms.Items
           else
           {
             decimal num = tag == Localization2.UiStrings.QuantityAltField() ? dataContext.Qty : dataContext.Cost;
-            textBox.SetCurrentValue(TextBox.TextProperty, (object) StoreTransferEntryWpfSurface.FormatMeasure(num));
+            textBox.SetCurrentValue(TextBox.TextProperty, StoreTransferEntryWpfSurface.FormatMeasure(num));
             textBox.Dispatcher.BeginInvoke((Delegate) new System.Action(textBox.SelectAll), DispatcherPriority.Input, new object[0]);
           }
         }
@@ -228,8 +228,8 @@ namespace RalveDor.AppForms.Items
         private void OnEditorPreviewKeyDown(object sender, KeyEventArgs e)
         {
           TextBox textBox = sender as TextBox;
-          StoreTransferEntryLine line = (object) textBox == null ? (StoreTransferEntryLine) null : textBox.DataContext as StoreTransferEntryLine;
-          string field = (object) textBox == null ? (string) null : textBox.Tag as string;
+          StoreTransferEntryLine line = textBox == null ? null : textBox.DataContext as StoreTransferEntryLine;
+          string field = textBox == null ? null : textBox.Tag as string;
           if (line == null || field == null)
             return;
           ModifierKeys modifiers = Keyboard.Modifiers;
@@ -243,17 +243,17 @@ namespace RalveDor.AppForms.Items
             if (field == Localization2.UiStrings.ftp())
             {
               displayText = line.RequestedMeasure.HasValue ? StoreTransferEntryWpfSurface.FormatMeasure(line.RequestedMeasure.Value) : string.Empty;
-              rawText = line.RequestedMeasure.HasValue ? ((IFormattable) line.RequestedMeasure.Value).ToString(Localization2.UiStrings.ecA(), (IFormatProvider) CultureInfo.InvariantCulture) : string.Empty;
+              rawText = line.RequestedMeasure.HasValue ? line.RequestedMeasure.Value.ToString(Localization2.UiStrings.ecA(), CultureInfo.InvariantCulture) : string.Empty;
             }
             else
             {
               displayText = field == Localization2.UiStrings.HA() ? line.Notes : StoreTransferEntryWpfSurface.FormatMeasure(field == Localization2.UiStrings.QuantityAltField() ? line.Qty : line.Cost);
-              rawText = field == Localization2.UiStrings.HA() ? line.Notes : Convert.ToString(StoreTransferEntryWpfSurface.FormatColumnValue(field == Localization2.UiStrings.QuantityAltField() ? line.Qty : line.Cost, field), (IFormatProvider) CultureInfo.InvariantCulture);
+              rawText = field == Localization2.UiStrings.HA() ? line.Notes : Convert.ToString(StoreTransferEntryWpfSurface.FormatColumnValue(field == Localization2.UiStrings.QuantityAltField() ? line.Qty : line.Cost, field), CultureInfo.InvariantCulture);
             }
             string current = textBox.Text ?? string.Empty;
             if (!textBox.IsReadOnly && current != (displayText ?? string.Empty) && current != (rawText ?? string.Empty))
             {
-              textBox.SetCurrentValue(TextBox.TextProperty, (object) displayText);
+              textBox.SetCurrentValue(TextBox.TextProperty, displayText);
               textBox.SelectAll();
               e.Handled = true;
             }
@@ -308,8 +308,8 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private static string FormatColumnValue(decimal value, string field)
         {
-          string format = field == Localization2.UiStrings.IF() ? MelroliaMoneyPrint.BaseColumnFormat : (string) Localization2.UiStrings.bEG();
-          return ((IFormattable) value).ToString(format, (IFormatProvider) CultureInfo.InvariantCulture);
+          string format = field == Localization2.UiStrings.IF() ? MelroliaMoneyPrint.BaseColumnFormat : Localization2.UiStrings.bEG();
+          return value.ToString(format, CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -342,7 +342,7 @@ namespace RalveDor.AppForms.Items
             {
               string str = textBox.Text ?? string.Empty;
               if (!string.Equals(str, dataContext.Notes, StringComparison.Ordinal))
-                this.ApplyLineEdit(dataContext, field, (object) str);
+                this.ApplyLineEdit(dataContext, field, str);
               else
                 return;
             }
@@ -360,14 +360,14 @@ namespace RalveDor.AppForms.Items
                 decimal num = field == Localization2.UiStrings.QuantityAltField() ? dataContext.Qty : dataContext.Cost;
                 decimal bound = field == Localization2.UiStrings.QuantityAltField() ? new decimal(1000000) : new decimal(100000000);
                 string str1 = (textBox.Text ?? string.Empty).Trim();
-                string message = field == Localization2.UiStrings.QuantityAltField() ? (string) Localization2.UiStrings.fUh() : (string) Localization2.UiStrings.fUH();
+                string message = field == Localization2.UiStrings.QuantityAltField() ? Localization2.UiStrings.fUh() : Localization2.UiStrings.fUH();
                 decimal value;
                 if (str1.Length == 0 || !RalveDor.AppForms.WpfNative.FormKit.TryParseUserDecimal(str1, out value))
                   this.ShowWarning(message);
                 else if (value < 0M || value > bound)
                   this.ShowWarning(message);
                 else if (value != num)
-                  this.ApplyLineEdit(dataContext, field, (object) value);
+                  this.ApplyLineEdit(dataContext, field, value);
               }
               else
                 return;
@@ -405,7 +405,7 @@ namespace RalveDor.AppForms.Items
             string message;
             if (!MeasureExpression.TryEvaluate(text, out measure, out message) || measure <= 0M)
             {
-              this.ShowWarning(((string)Localization2.UiStrings.fUI()) + (string.IsNullOrWhiteSpace(message) ? (string) Localization2.UiStrings.El() : ((string)Localization2.UiStrings.KC()) + message));
+              this.ShowWarning(Localization2.UiStrings.fUI() + (string.IsNullOrWhiteSpace(message) ? Localization2.UiStrings.El() : Localization2.UiStrings.KC() + message));
               return;
             }
             // The line's own per-piece measure wins, and the measure info's value is the fallback.
@@ -414,13 +414,13 @@ namespace RalveDor.AppForms.Items
             decimal num = line.MeasurePerPiece > 0M ? line.MeasurePerPiece : line.MeasureInfo.MeasurePerPiece;
             if (num <= 0M || line.MeasureInfo.BaseFromPieces(MeasureCalculator.CeilPieces(measure / num)) > new decimal(1000000))
             {
-              this.ShowWarning((string) Localization2.UiStrings.fUi());
+              this.ShowWarning(Localization2.UiStrings.fUi());
             }
             else
             {
               if (line.RequestedMeasure.HasValue && !(line.RequestedMeasure.Value != measure))
                 return;
-              this.ApplyLineEdit(line, Localization2.UiStrings.ftp(), (object) measure);
+              this.ApplyLineEdit(line, Localization2.UiStrings.ftp(), measure);
             }
           }
         }
@@ -430,7 +430,7 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private static string FormatMeasure(decimal value)
         {
-          return value.ToString(Localization2.UiStrings.fUJ(), (IFormatProvider) CultureInfo.InvariantCulture);
+          return value.ToString(Localization2.UiStrings.fUJ(), CultureInfo.InvariantCulture);
         }
 
         private void ApplyLineEdit(StoreTransferEntryLine line, string field, object value)
@@ -458,8 +458,8 @@ namespace RalveDor.AppForms.Items
                 StoreTransferEntryRules.ClearSerials(line);
                 StoreTransferEntryRules.RecalculateResultQty(line, this._kind);
                 StoreTransferEntryRules.UpdateLineTotal(line);
-                field = (string)Localization2.UiStrings.QuantityAltField();
-                value = (object)line.Qty;
+                field = Localization2.UiStrings.QuantityAltField();
+                value = line.Qty;
             }
             else if (field == Localization2.UiStrings.IF())
             {
@@ -503,13 +503,13 @@ namespace RalveDor.AppForms.Items
             // updated from the new target unit.
             StoreTransferEntryRules.RecalculateResultQty(dataContext, this._kind);
             StoreTransferEntryRules.UpdateLineTotal(dataContext);
-            this.LogLineFieldChange(dataContext, Localization2.UiStrings.fUj(), (object) toUnitName, (object) dataContext.ToUnitName);
+            this.LogLineFieldChange(dataContext, Localization2.UiStrings.fUj(), toUnitName, dataContext.ToUnitName);
             this.NoteUserEdit();
             this.RefreshTotals();
           }
           catch (Exception ex)
           {
-            this.ReportError(ex, Localization2.UiStrings.fUK(), (string) Localization2.UiStrings.fUk(), (string) null);
+            this.ReportError(ex, Localization2.UiStrings.fUK(), Localization2.UiStrings.fUk(), null);
           }
         }
 
@@ -521,7 +521,7 @@ namespace RalveDor.AppForms.Items
           StoreTransferEntryLine dataContext = StoreTransferEntryWpfSurface.GetLineFromSender(sender);
           if (dataContext == null || dataContext.IsLocked)
             return;
-          this.AddItemFromSearchAsync((string) null, dataContext);
+          this.AddItemFromSearchAsync(null, dataContext);
         }
 
         private void OnLineEditClicked(object sender, RoutedEventArgs e)
@@ -558,7 +558,7 @@ namespace RalveDor.AppForms.Items
                 return;
             // The row that moved into the removed row's place is selected. When the last row was
             // removed, the new last row is selected.
-            this._grid.SelectedItem = (object)this._lines[Math.Min(index, this._lines.Count - 1)];
+            this._grid.SelectedItem = this._lines[Math.Min(index, this._lines.Count - 1)];
         }
 
         private void RenumberLines()
@@ -571,16 +571,16 @@ namespace RalveDor.AppForms.Items
         {
             if (line == null)
                 return;
-            this._grid.SelectedItem = (object)line;
-            this._grid.ScrollIntoView((object)line);
+            this._grid.SelectedItem = line;
+            this._grid.ScrollIntoView(line);
             // The row container may not exist until layout has run, so the search is deferred to
             // Loaded priority and scrolls again after UpdateLayout. If no container is generated,
             // focus simply stays where it was.
             this.Dispatcher.BeginInvoke((Delegate)new System.Action(() =>
             {
                 this._grid.UpdateLayout();
-                this._grid.ScrollIntoView((object)line);
-                DependencyObject container = this._grid.ItemContainerGenerator.ContainerFromItem((object)line);
+                this._grid.ScrollIntoView(line);
+                DependencyObject container = this._grid.ItemContainerGenerator.ContainerFromItem(line);
                 if (container == null)
                     return;
                 TextBox textBox = StoreTransferEntryWpfSurface.FindEditorByTag(container, field);
@@ -664,28 +664,28 @@ namespace RalveDor.AppForms.Items
             this.CommitFocusedEditor();
             if (!this._canPrint)
             {
-              this.ShowWarning((string) Localization2.UiStrings.fUN());
+              this.ShowWarning(Localization2.UiStrings.fUN());
               return;
             }
             if (this._lines.Count == 0)
             {
-              this.ShowWarning((string) Localization2.UiStrings.dCY());
+              this.ShowWarning(Localization2.UiStrings.dCY());
               return;
             }
             if (!System.Linq.Enumerable.Any<StoreTransferEntryLine>((System.Collections.Generic.IEnumerable<StoreTransferEntryLine>) this._lines, StoreTransferEntryWpfSurface.DelegateCache.ZeroQtyPredicate ?? (StoreTransferEntryWpfSurface.DelegateCache.ZeroQtyPredicate = new Func<StoreTransferEntryLine, bool>(StoreTransferEntryWpfSurface.DelegateCache.Instance3.HasUnit))))
             {
-              this.ShowWarning((string) Localization2.UiStrings.fUn());
+              this.ShowWarning(Localization2.UiStrings.fUn());
               return;
             }
             if (GetSelectedId(this._cmbSource) <= 0)
             {
-              this.ShowWarning((string) Localization2.UiStrings.fUO());
+              this.ShowWarning(Localization2.UiStrings.fUO());
               return;
             }
             // A destination store is required only for kind 0.
             if (this._kind == 0 && GetSelectedId(this._cmbDest) <= 0)
             {
-              this.ShowWarning((string) Localization2.UiStrings.fUo());
+              this.ShowWarning(Localization2.UiStrings.fUo());
               return;
             }
             DateTime date;
@@ -703,8 +703,8 @@ namespace RalveDor.AppForms.Items
           }
           catch (Exception ex)
           {
-            MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, (string) Localization2.UiStrings.fUP(), (string) Localization2.UiStrings.afU(), null, (string) Localization2.UiStrings.fUp(), null, null, null, MelroliaErrorSeverity.Error);
-            this.ShowWarning((string) Localization2.UiStrings.fUQ());
+            MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Localization2.UiStrings.fUP(), Localization2.UiStrings.afU(), null, Localization2.UiStrings.fUp(), null, null, null, MelroliaErrorSeverity.Error);
+            this.ShowWarning(Localization2.UiStrings.fUQ());
           }
         }
 
@@ -716,16 +716,16 @@ namespace RalveDor.AppForms.Items
           {
             if (!this._canPrint)
             {
-              this.ShowWarning((string) Localization2.UiStrings.fUN());
+              this.ShowWarning(Localization2.UiStrings.fUN());
               return;
             }
             if (MelroliaPrintChoiceDialog.AskDocumentSettings((System.Windows.Forms.IWin32Window) this._host, MelroliaPrintScope.StoreDocument) == null)
               return;
-            this.ShowSuccess((string) Localization2.UiStrings.fUq());
+            this.ShowSuccess(Localization2.UiStrings.fUq());
           }
           catch (Exception ex)
           {
-            this.ReportError(ex, Localization2.UiStrings.fUR(), (string) Localization2.UiStrings.fUr(), (string) null);
+            this.ReportError(ex, Localization2.UiStrings.fUR(), Localization2.UiStrings.fUr(), null);
           }
         }
 
@@ -735,9 +735,9 @@ namespace RalveDor.AppForms.Items
             // changes gets a separate name. Every other case uses the stored status.
             string statusName;
             if (!this._isEditMode)
-                statusName = (string)Localization2.UiStrings.fUS();
+                statusName = Localization2.UiStrings.fUS();
             else
-                statusName = this._status == 0 && this._tracker.IsDirty ? (string)Localization2.UiStrings.fUs() : StoreTransferEntryRules.StatusName(this._status);
+                statusName = this._status == 0 && this._tracker.IsDirty ? Localization2.UiStrings.fUs() : StoreTransferEntryRules.StatusName(this._status);
             StoreTransferPrintSnapshot printSnapshot = new StoreTransferPrintSnapshot();
             printSnapshot.Kind = this._kind;
             printSnapshot.TransferNo = this._isEditMode ? this._transferNo : string.Empty;
@@ -781,7 +781,7 @@ namespace RalveDor.AppForms.Items
         private string GetTransferIdText()
         {
             if (this._currentTransferId > 0)
-                return this._currentTransferId.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+                return this._currentTransferId.ToString(CultureInfo.InvariantCulture);
             return string.IsNullOrWhiteSpace(this._transferNo) ? Localization2.UiStrings.RP() : this._transferNo;
         }
 
@@ -795,7 +795,7 @@ namespace RalveDor.AppForms.Items
                 return this._transferNo;
             if (!this._isEditMode)
                 return Localization2.UiStrings.HZ();
-            return Localization2.UiStrings.fUT() + this._currentTransferId.ToString((IFormatProvider)CultureInfo.InvariantCulture);
+            return Localization2.UiStrings.fUT() + this._currentTransferId.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
