@@ -346,11 +346,11 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
-        /// Despite the name, this only offers warranty certificates. It runs for a saved sale
+        /// Offers only warranty certificates. It runs for a saved sale
         /// invoice with print permission, never for quotation-like or purchase-order-like
         /// documents, and only when a certificate exists.
         /// </summary>
-        private void PrintInvoice()
+        private void OfferWarrantyCertificates()
         {
             try
             {

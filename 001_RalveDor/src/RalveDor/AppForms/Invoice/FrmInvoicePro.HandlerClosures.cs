@@ -690,10 +690,10 @@ namespace RalveDor.AppForms.Invoice
             /// The share template code must be set before printing so the print call can pick it
             /// up.
             /// </summary>
-            internal bool ApplyShareTemplate(string templateName)
+            internal bool ExportPdfWithShareTemplate(string exportFilePath)
             {
                 this.owner._pendingPrintTemplateCode = this.shareTemplateCode;
-                return this.owner.PrintInvoiceDocument(templateName);
+                return this.owner.PrintInvoiceDocument(exportFilePath);
             }
         }
 

@@ -568,7 +568,7 @@ LIMIT 1",
 
             if (keyData == (Keys.P | Keys.Control))
             {
-                ClearLookupFilter();
+                PrintCurrentInvoice();
                 return true;
             }
 

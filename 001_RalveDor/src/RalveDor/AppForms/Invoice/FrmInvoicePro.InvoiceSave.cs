@@ -692,7 +692,7 @@ namespace RalveDor.AppForms.Invoice
             if (_printAfterSave)
             {
                 _printAfterSave = false;
-                ClearLookupFilter();
+                PrintCurrentInvoice();
             }
 
             // Sharing is requested if either the WPF checkbox or the WinForms checkbox is ticked.

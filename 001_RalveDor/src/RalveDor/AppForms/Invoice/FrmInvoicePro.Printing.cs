@@ -180,7 +180,7 @@ namespace RalveDor.AppForms.Invoice
                             PrintKitchenTickets(ib, LkpAccValue, invoicePhone, invoiceAddress, invoiceNote);
                         PrintAutoCopyReceipt(ib, totals, printPipeline.fhCode, receiptVoucherNo, LkpAccValue, invoicePhone, invoiceAddress, invoiceNote, sessionPrintOverrides);
                         PrintPrepOrder(ib, invDate, printPipeline.fhCode, LkpAccValue);
-                        PrintInvoice();
+                        OfferWarrantyCertificates();
                         return true;
                     }
                 }
@@ -206,7 +206,7 @@ namespace RalveDor.AppForms.Invoice
                         DaqiqInvoicePrintIdentityService.Apply(invoiceReport, restCtx);
 
                         // An export returns right after writing the PDF. No side prints and no
-                        // PrintInvoice call follow.
+                        // OfferWarrantyCertificates call follow.
                         if (exporting)
                         {
                             DaqiqPrintCenterService.PrepareReportForPdfExport(invoiceReport, invoiceProfileKey, false);
@@ -217,7 +217,7 @@ namespace RalveDor.AppForms.Invoice
                         if (sessionPrintOverrides != null && sessionPrintOverrides.ForcePreview == null)
                             sessionPrintOverrides.ForcePreview = DaqiqDocumentPrintSettings.ResolveEffectiveForcePreview(GetPrintScope(), null, invoiceProfileKey, !holdCtrlForcing, holdCtrlForcing);
                         // A false result returns at once and skips category receipts, kitchen
-                        // tickets, the auto copy, the prep order and PrintInvoice.
+                        // tickets, the auto copy, the prep order and OfferWarrantyCertificates.
                         if (!DaqiqPrintCenterService.PrintOrPreview(invoiceReport, invoiceProfileKey, sessionPrintOverrides))
                             return false;
                     }
@@ -232,7 +232,7 @@ namespace RalveDor.AppForms.Invoice
                     PrintAutoCopyReceipt(ib, totals, printPipeline.fhCode, receiptVoucherNo, LkpAccValue, invoicePhone, invoiceAddress, invoiceNote, sessionPrintOverrides);
 
                     PrintPrepOrder(ib, invDate, printPipeline.fhCode, LkpAccValue);
-                    PrintInvoice();
+                    OfferWarrantyCertificates();
                     return true;
                 }
 
@@ -260,7 +260,7 @@ namespace RalveDor.AppForms.Invoice
                     PrintAutoCopyReceipt(ib, totals, printPipeline.fhCode, receiptVoucherNo, LkpAccValue, invoicePhone, invoiceAddress, invoiceNote, sessionPrintOverrides);
 
                     PrintPrepOrder(ib, invDate, printPipeline.fhCode, LkpAccValue);
-                    PrintInvoice();
+                    OfferWarrantyCertificates();
                     return true;
                 }
 
@@ -312,7 +312,7 @@ namespace RalveDor.AppForms.Invoice
                 PrintAutoCopyReceipt(ib, totals, printPipeline.fhCode, receiptVoucherNo, LkpAccValue, invoicePhone, invoiceAddress, invoiceNote, sessionPrintOverrides);
 
                 PrintPrepOrder(ib, invDate, printPipeline.fhCode, LkpAccValue);
-                PrintInvoice();
+                OfferWarrantyCertificates();
                 return true;
             }
             catch (Exception ex)
@@ -518,7 +518,7 @@ namespace RalveDor.AppForms.Invoice
             catch (Exception ex)
             {
                 // A kitchen ticket failure is only logged, so the auto copy, prep order and
-                // PrintInvoice still run.
+                // OfferWarrantyCertificates still run.
                 DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Printing, Messages.MessageTexts.KitchenTicketsOperation(), Localization2.UiStrings.PrintingModule(), null, Messages.MessageTexts.KitchenTicketsFailed(), null, null, null, DaqiqErrorSeverity.Warning);
             }
         }
@@ -551,7 +551,7 @@ namespace RalveDor.AppForms.Invoice
                         Copies = 1,
                     };
                     // The result is ignored, so a failed copy doesn't stop the prep order or
-                    // PrintInvoice.
+                    // OfferWarrantyCertificates.
                     DaqiqPrintCenterService.PrintOrPreview(report, Localization2.UiStrings.AutoCopyReceiptProfileKey(), ticketOverrides);
                 }
             }

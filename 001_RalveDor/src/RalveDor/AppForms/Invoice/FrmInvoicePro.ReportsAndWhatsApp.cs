@@ -355,7 +355,7 @@ namespace RalveDor.AppForms.Invoice
                     [Localization2.UiStrings.CYU()] = calc.RemainingDocument.ToString(Localization2.UiStrings.hm(), CultureInfo.InvariantCulture),
                     [Localization2.UiStrings.ERT()] = string.IsNullOrWhiteSpace(calc.DocumentCurrencySymbol) ? (calc.DocumentCurrencyName ?? Localization2.UiStrings.aal()) : calc.DocumentCurrencySymbol
                 };
-                // ExportPdf is the applier's ApplyShareTemplate, which is why owner and
+                // ExportPdf is the applier's ExportPdfWithShareTemplate, which is why owner and
                 // shareTemplateCode are set on the applier before Share is called.
                 var shareRequest = new MelroliaDocumentShareRequest
                 {
@@ -369,7 +369,7 @@ namespace RalveDor.AppForms.Invoice
                         + Localization2.UiStrings.BBJ() + invoiceDateText + Localization2.UiStrings.El(),
                     FileBaseName = shareFileBaseName,
                     TemplateDisplayName = shareTemplateName,
-                    ExportPdf = templateApplier.ApplyShareTemplate
+                    ExportPdf = templateApplier.ExportPdfWithShareTemplate
                 };
                 var shareResult = MelroliaDocumentShareService.Share(this, shareRequest);
                 // A cancelled share returns quietly with no summary alert.
@@ -386,7 +386,7 @@ namespace RalveDor.AppForms.Invoice
                 MelroliaErrorHandling.ShowErrorAlert(ex, Messages.MessageTexts.Nk(), this, MelroliaErrorCategory.Printing, Messages.MessageTexts.NL());
             }
         }
-        private bool ClearLookupFilter() => PrintInvoiceDocument((string)null);
+        private bool PrintCurrentInvoice() => PrintInvoiceDocument((string)null);
         #endregion
 
     }

@@ -78,7 +78,7 @@ namespace RalveDor.AppForms.Invoice
             }
             else if (command == Localization2.UiStrings.BfK())
             {
-                ClearLookupFilter();
+                PrintCurrentInvoice();
             }
             else if (command == Localization2.UiStrings.BFi())
             {

@@ -545,7 +545,7 @@ namespace RalveDor.AppForms.Invoice
                 SyncHeaderFieldsToWpf();
             };
             _headerWpfSurface.MorePopupClosed += () => _headerWpfSurface.BtnMore.Content = "▼";
-            _headerWpfSurface.PrintInvoiceClicked += () => PrintInvoice();
+            _headerWpfSurface.PrintInvoiceClicked += () => OfferWarrantyCertificates();
             _headerWpfSurface.TypeClicked += OpenStandardInvoiceMode;
             _headerWpfSurface.PriceTierClicked += CyclePriceTierFromWpf;
             UpdatePriceTierButton();
