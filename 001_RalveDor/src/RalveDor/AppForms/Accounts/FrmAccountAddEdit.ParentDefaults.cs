@@ -400,7 +400,7 @@ namespace RalveDor.AppForms.Accounts
             int categoryId;
             if (!int.TryParse(editValue.ToString(), out categoryId))
                 return;
-            string type = (string)null;
+            string type = null;
             bool? isDebit = new bool?();
             if (categoryId == SUPPLIER_CAT_ID)
             {
@@ -418,7 +418,7 @@ namespace RalveDor.AppForms.Accounts
             // nature untouched.
             if (type == null)
                 return;
-            ((BaseEdit)this.CmbAccountType).EditValue = (object)type;
+            ((BaseEdit)this.CmbAccountType).EditValue = type;
             this.RdMaden.Checked = isDebit.GetValueOrDefault();
             // With isDebit false, RdMaden is unchecked and RdDaen checked. With true, the reverse.
             this.RdDaen.Checked = isDebit.HasValue && !isDebit.Value;

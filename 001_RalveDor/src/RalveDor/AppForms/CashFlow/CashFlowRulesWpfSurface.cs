@@ -1811,7 +1811,7 @@ namespace RalveDor.AppForms.CashFlow
     {
         // Null and whitespace-only input both become null.
         value = (value ?? string.Empty).Trim();
-        return value.Length == 0 ? (string)null : value;
+        return value.Length == 0 ? null : value;
     }
 
     /// <summary>ينفّذ الإجراء ويسجّل أي استثناء ويعرض رسالة ودية بدل تعطل الشاشة.</summary>

@@ -386,7 +386,7 @@ namespace RalveDor.AppForms.Invoice
                 MelroliaErrorHandling.ShowErrorAlert(ex, Messages.MessageTexts.Nk(), this, MelroliaErrorCategory.Printing, Messages.MessageTexts.NL());
             }
         }
-        private bool PrintCurrentInvoice() => PrintInvoiceDocument((string)null);
+        private bool PrintCurrentInvoice() => PrintInvoiceDocument(null);
         #endregion
 
     }

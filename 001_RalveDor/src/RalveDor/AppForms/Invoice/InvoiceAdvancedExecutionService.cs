@@ -476,7 +476,7 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         private void ConsumeInvoiceStock(RalveDor.Invoice inv, MySqlTransaction tx)
         {
-            if (inv?.Dt_Details == null || (object)tx == null)
+            if (inv?.Dt_Details == null || tx == null)
                 return;
 
             int invoiceType = inv.InvoiceType;

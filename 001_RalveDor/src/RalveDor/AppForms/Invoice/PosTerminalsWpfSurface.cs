@@ -561,7 +561,7 @@ namespace RalveDor.AppForms.Invoice
             catch (Win32Exception) { _installedPrinters.Clear(); }
             catch (InvalidOperationException) { _installedPrinters.Clear(); }
             catch (Exception) { _installedPrinters.Clear(); }
-            FillPrinterItems((string)null);
+            FillPrinterItems(null);
         }
 
         private void FillPrinterItems(string savedName)

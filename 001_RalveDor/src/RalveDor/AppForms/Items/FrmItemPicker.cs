@@ -874,7 +874,7 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            _surface.ShowNotice((string)null, false);
+            _surface.ShowNotice(null, false);
         }
 
         /// <summary>

@@ -84,7 +84,7 @@ namespace RalveDor.AppForms.Settings
             /// </summary>
             internal bool IsTagMatching(FrameworkElement element)
             {
-                return object.Equals(element.Tag, (object)UiStrings.IaA());
+                return object.Equals(element.Tag, UiStrings.IaA());
             }
 
             /// <summary>
