@@ -79,11 +79,11 @@ namespace RalveDor.AppForms.Invoice
         {
             // Typed text takes priority over the stored code. Both are trimmed, and the result is
             // never null.
-            string text = ((txtInvoiceNo != null) ? txtInvoiceNo.Text : null) ?? string.Empty;
-            string text2 = text.Trim();
-            if (!string.IsNullOrWhiteSpace(text2))
+            string typedText = ((txtInvoiceNo != null) ? txtInvoiceNo.Text : null) ?? string.Empty;
+            string typedCode = typedText.Trim();
+            if (!string.IsNullOrWhiteSpace(typedCode))
             {
-                return text2;
+                return typedCode;
             }
             return (this.xInvoice?.InvoiceCode ?? string.Empty).Trim();
         }

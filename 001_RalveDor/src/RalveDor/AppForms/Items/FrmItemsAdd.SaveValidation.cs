@@ -36,7 +36,7 @@ namespace RalveDor.AppForms.Items
             }
             // Barcodes are compared trimmed and case-insensitively, so "ab1" and "AB1" count as
             // duplicates.
-            HashSet<string> hashSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> barcodes = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // Rows are read from a snapshot list taken before the checks run.
             foreach (DataRow item in xItem.Dt_Units.Rows.Cast<DataRow>().ToList())
             {
@@ -46,24 +46,24 @@ namespace RalveDor.AppForms.Items
                     continue;
                 }
                 // A missing column reads as 0 or empty, so it is treated as not filled in.
-                int num = (item.Table.Columns.Contains(Localization2.UiStrings.boR()) ? ToIntOrDefault(item[Localization2.UiStrings.boR()], 0) : 0);
+                int unitId = (item.Table.Columns.Contains(Localization2.UiStrings.boR()) ? ToIntOrDefault(item[Localization2.UiStrings.boR()], 0) : 0);
                 string text = (item.Table.Columns.Contains(Localization2.UiStrings.ItemNameField()) ? (item[Localization2.UiStrings.ItemNameField()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() : Localization2.UiStrings.EmptyValueText());
-                string text2 = (item.Table.Columns.Contains(Localization2.UiStrings.MZ()) ? (item[Localization2.UiStrings.MZ()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() : Localization2.UiStrings.EmptyValueText());
+                string barcode = (item.Table.Columns.Contains(Localization2.UiStrings.MZ()) ? (item[Localization2.UiStrings.MZ()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim() : Localization2.UiStrings.EmptyValueText());
                 // A fully blank line, such as an untouched new line, is ignored rather than
                 // rejected.
-                if (num <= 0 && string.IsNullOrWhiteSpace(text) && string.IsNullOrWhiteSpace(text2))
+                if (unitId <= 0 && string.IsNullOrWhiteSpace(text) && string.IsNullOrWhiteSpace(barcode))
                 {
                     continue;
                 }
                 // The checks run in a fixed order: unit, then barcode present, then barcode
                 // unique. Only the first failure is reported.
-                if (num <= 0)
+                if (unitId <= 0)
                 {
                     xClsMain.ShowValidationAlert(Localization2.UiStrings.lZs());
                     FocusUnitCell(item, Localization2.UiStrings.boR());
                     return false;
                 }
-                if (string.IsNullOrWhiteSpace(text2))
+                if (string.IsNullOrWhiteSpace(barcode))
                 {
                     xClsMain.ShowValidationAlert(Localization2.UiStrings.lZT());
                     FocusUnitCell(item, Localization2.UiStrings.MZ());
@@ -71,9 +71,9 @@ namespace RalveDor.AppForms.Items
                 }
                 // Add returns false on the second occurrence, so focus goes to the later duplicate
                 // row.
-                if (!hashSet.Add(text2))
+                if (!barcodes.Add(barcode))
                 {
-                    xClsMain.ShowValidationAlert(Localization2.UiStrings.Lgo() + text2 + Localization2.UiStrings.lZt());
+                    xClsMain.ShowValidationAlert(Localization2.UiStrings.Lgo() + barcode + Localization2.UiStrings.lZt());
                     FocusUnitCell(item, Localization2.UiStrings.MZ());
                     return false;
                 }

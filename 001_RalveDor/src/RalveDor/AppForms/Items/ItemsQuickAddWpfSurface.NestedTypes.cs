@@ -538,28 +538,28 @@ namespace RalveDor.AppForms.Items
                 {
                     return;
                 }
-                List<string> list = new List<string>();
+                List<string> sheetNames = new List<string>();
                 foreach (DataTable table in ds.Tables)
                 {
-                    list.Add(table.TableName);
+                    sheetNames.Add(table.TableName);
                 }
-                bool flag = RecipeImportService.LooksLikeRecipeWorkbook(list);
-                bool flag2 = BundleImportService.LooksLikeBundleWorkbook(list);
+                bool isRecipeWorkbook = RecipeImportService.LooksLikeRecipeWorkbook(sheetNames);
+                bool isBundleWorkbook = BundleImportService.LooksLikeBundleWorkbook(sheetNames);
                 DataTable dataTable = ItemsQuickAddWpfSurface.FindTableByName(ds, Localization2.UiStrings.Fcl());
                 // Falls back to the first sheet only when there is no sheet with the expected name
                 // and the workbook is not a recipe or bundle workbook. Otherwise a recipe sheet
                 // could be read as item rows.
-                if (dataTable == null && !flag && !flag2)
+                if (dataTable == null && !isRecipeWorkbook && !isBundleWorkbook)
                 {
                     dataTable = ds.Tables[0];
                 }
-                bool flag3 = ItemsQuickAddWpfSurface.HasNamedRows(dataTable);
-                if (flag && !flag3)
+                bool hasItemRows = ItemsQuickAddWpfSurface.HasNamedRows(dataTable);
+                if (isRecipeWorkbook && !hasItemRows)
                 {
                     standaloneRecipeWorkbook = ds;
                     return;
                 }
-                if (flag2 && !flag3)
+                if (isBundleWorkbook && !hasItemRows)
                 {
                     standaloneBundleWorkbook = ds;
                     return;
@@ -568,18 +568,18 @@ namespace RalveDor.AppForms.Items
                 {
                     return;
                 }
-                if (flag)
+                if (isRecipeWorkbook)
                 {
                     companionRecipeWorkbook = ds;
                 }
-                if (flag2)
+                if (isBundleWorkbook)
                 {
                     companionBundleWorkbook = ds;
                 }
                 unhandledSectorCols = fileSource.surface.GetMatchingHeaderList(dataTable);
                 ItemCategory itemCategory = new ItemCategory();
                 Units units = new Units();
-                bool flag4 = false;
+                bool lookupsChanged = false;
                 foreach (DataRow row in dataTable.Rows)
                 {
                     // Rows whose third cell holds an example name are skipped entirely, so no
@@ -588,54 +588,54 @@ namespace RalveDor.AppForms.Items
                     {
                         continue;
                     }
-                    string text = BulkQuickItemSaveService.NormalizeSpaces(ItemsQuickAddWpfSurface.GetCellByAliases(row, new string[] { Localization2.UiStrings.aXP(), Localization2.UiStrings.dtJ(), Localization2.UiStrings.eIa(), Localization2.UiStrings.CDC(), Localization2.UiStrings.aXo(), Localization2.UiStrings.mf() }));
-                    if (text.Length > 0)
+                    string categoryName = BulkQuickItemSaveService.NormalizeSpaces(ItemsQuickAddWpfSurface.GetCellByAliases(row, new string[] { Localization2.UiStrings.aXP(), Localization2.UiStrings.dtJ(), Localization2.UiStrings.eIa(), Localization2.UiStrings.CDC(), Localization2.UiStrings.aXo(), Localization2.UiStrings.mf() }));
+                    if (categoryName.Length > 0)
                     {
-                        string categoryNorm = BulkQuickItemSaveService.NormalizeName(text);
+                        string categoryNorm = BulkQuickItemSaveService.NormalizeName(categoryName);
                         if (categoryNorm.Length > 0 && !defaults.CategoryByNorm.ContainsKey(categoryNorm))
                         {
                             // A nonzero result means the database was touched. Only a positive
                             // result counts as newly created. Any other nonzero result still maps
                             // the name, with Id 0 from Math.Max, so later rows with the same
                             // normalized name do not try the insert again.
-                            int num = itemCategory.AddQuickCategoryToDb(text);
-                            if (num != 0)
+                            int categoryId = itemCategory.AddQuickCategoryToDb(categoryName);
+                            if (categoryId != 0)
                             {
-                                flag4 = true;
-                                if (num > 0)
+                                lookupsChanged = true;
+                                if (categoryId > 0)
                                 {
                                     autoCreatedCats++;
                                 }
                                 defaults.CategoryByNorm[categoryNorm] = new AccountPickerOption
                                 {
-                                    Id = Math.Max(0, num),
-                                    Name = text
+                                    Id = Math.Max(0, categoryId),
+                                    Name = categoryName
                                 };
                             }
                         }
                     }
-                    string text2 = BulkQuickItemSaveService.NormalizeSpaces(ItemsQuickAddWpfSurface.GetCellByAliases(row, new string[] { Localization2.UiStrings.XJ(), Localization2.UiStrings.fjW(), Localization2.UiStrings.MeasureKeyPrefix(), Localization2.UiStrings.ItemNameField() }));
+                    string unitName = BulkQuickItemSaveService.NormalizeSpaces(ItemsQuickAddWpfSurface.GetCellByAliases(row, new string[] { Localization2.UiStrings.XJ(), Localization2.UiStrings.fjW(), Localization2.UiStrings.MeasureKeyPrefix(), Localization2.UiStrings.ItemNameField() }));
                     // A row with no unit text only skips the unit step. Its category was already
                     // handled above.
-                    if (text2.Length <= 0)
+                    if (unitName.Length <= 0)
                     {
                         continue;
                     }
-                    string unitNorm = BulkQuickItemSaveService.NormalizeName(text2);
+                    string unitNorm = BulkQuickItemSaveService.NormalizeName(unitName);
                     if (unitNorm.Length > 0 && !defaults.UnitByNorm.ContainsKey(unitNorm))
                     {
-                        int num2 = units.AddQuickUnitToDb(text2);
-                        if (num2 != 0)
+                        int unitId = units.AddQuickUnitToDb(unitName);
+                        if (unitId != 0)
                         {
-                            flag4 = true;
-                            if (num2 > 0)
+                            lookupsChanged = true;
+                            if (unitId > 0)
                             {
                                 autoCreatedUnits++;
                             }
                             defaults.UnitByNorm[unitNorm] = new AccountPickerOption
                             {
-                                Id = Math.Max(0, num2),
-                                Name = text2
+                                Id = Math.Max(0, unitId),
+                                Name = unitName
                             };
                         }
                     }
@@ -643,14 +643,14 @@ namespace RalveDor.AppForms.Items
                 // Runs once after the loop, not per row. The cache is marked dirty before it is
                 // reread so the new categories and units are included. The maps built row by row
                 // above are then replaced by ones built from the refreshed lists.
-                if (flag4)
+                if (lookupsChanged)
                 {
                     Classes.MelroliaCacheInvalidationService.MarkItemCategoriesDirty(Localization2.UiStrings.lwA());
                     Classes.MelroliaCacheInvalidationService.MarkUnitsDirty(Localization2.UiStrings.lwA());
                     DataTable itemCategories = Classes.DaqiqLookupCacheService.GetItemCategories(false);
-                    DataTable units2 = Classes.DaqiqLookupCacheService.GetUnits(false);
+                    DataTable unitsTable = Classes.DaqiqLookupCacheService.GetUnits(false);
                     refreshedCats = ItemsQuickAddWpfSurface.BuildPickerOptions(itemCategories, Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
-                    refreshedUnits = ItemsQuickAddWpfSurface.BuildPickerOptions(units2, Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
+                    refreshedUnits = ItemsQuickAddWpfSurface.BuildPickerOptions(unitsTable, Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
                     defaults.CategoryByNorm = ItemsQuickAddWpfSurface.AnalyzeBatchDuplicates(refreshedCats);
                     defaults.UnitByNorm = ItemsQuickAddWpfSurface.AnalyzeBatchDuplicates(refreshedUnits);
                     // The snapshot is reloaded and the barcode allocator rebuilt on it, so
