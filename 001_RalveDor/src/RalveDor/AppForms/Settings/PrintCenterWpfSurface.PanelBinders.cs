@@ -92,8 +92,7 @@ namespace RalveDor.AppForms.Settings
             /// </summary>
             internal KeyValuePair<string, string> ToKeyValuePair(PrintProfile profile)
             {
-                KeyValuePair<string, string> pair = new KeyValuePair<string, string>(profile.Key, profile.Caption);
-                return pair;
+                return new KeyValuePair<string, string>(profile.Key, profile.Caption);
             }
 
             internal void SetCopies(PrintConfig config, int value)
