@@ -690,7 +690,7 @@ namespace RalveDor.AppClasses.Restaurant
                 int invoiceId = Convert.ToInt32(dr["ID"]);
                 int invoiceType = Convert.ToInt32(dr["InvoiceType"]);
                 // InvoiceType 3 is treated as a return throughout.
-                bool isReturn = invoiceType == 3;
+                bool isReturn = invoiceType == InvoiceTypePolicy.SaleReturn;
                 int payType = Convert.ToInt32(dr["PayType"]);
                 DateTime invoiceDate = dr["InvoiceDate"] == DBNull.Value ? from.Date : Convert.ToDateTime(dr["InvoiceDate"]);
 

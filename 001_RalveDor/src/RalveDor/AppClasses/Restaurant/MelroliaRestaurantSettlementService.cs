@@ -110,7 +110,7 @@ namespace RalveDor.AppClasses.Restaurant
             string delivAddr = NormalizeDatabaseVarcharForStorage((order.DeliveryAddress ?? string.Empty).Trim(), 150);
 
             inv.FiscalYearID = fiscalYearId;
-            inv.InvoiceType = 1;
+            inv.InvoiceType = InvoiceTypePolicy.Sale;
             inv.InvoicePayType = 0;
             inv.InvoiceDate = now;
             inv.InvoiceCode = string.Empty;
@@ -563,7 +563,7 @@ namespace RalveDor.AppClasses.Restaurant
             string delivAddr = NormalizeDatabaseVarcharForStorage((order.DeliveryAddress ?? string.Empty).Trim(), 150);
 
             inv.FiscalYearID = fiscalYearId;
-            inv.InvoiceType = 1;
+            inv.InvoiceType = InvoiceTypePolicy.Sale;
             inv.InvoicePayType = 0;
             inv.InvoiceDate = now;
             inv.InvoiceCode = string.Empty;

@@ -38,7 +38,7 @@ namespace RalveDor.AppClasses.Restaurant
         /// <summary>
         /// Type 3 is treated as a return here and in the pending card query.
         /// </summary>
-        public bool IsReturn => InvoiceType == 3;
+        public bool IsReturn => InvoiceType == InvoiceTypePolicy.SaleReturn;
         /// <summary>
         /// Every invoice of one restaurant order gets the same key. The prefixes keep order 42
         /// ("ord-42") apart from invoice 42 ("inv-42"). Invariant culture keeps the digits free of
@@ -78,7 +78,7 @@ namespace RalveDor.AppClasses.Restaurant
         /// </summary>
         public string DocTypeDisplay => IsReturn
             ? "مرجوعی " + ChannelTitle
-            : (InvoiceType == 7 ? "خرده‌فروشی " : "فروش ") + ChannelTitle;
+            : (InvoiceType == InvoiceTypePolicy.ServiceSale ? "خرده‌فروشی " : "فروش ") + ChannelTitle;
         /// <summary>
         /// Hall orders with a table show the table. Otherwise the address is preferred, then the
         /// table, then a dash. The table prefix is not doubled when the text already starts with

@@ -94,7 +94,7 @@ namespace RalveDor.AppClasses.Warranty
 
                 // Type 3 is handled as a return, and sale types as a sale. Any other type gets no
                 // warranty rows, and on update its old rows are voided.
-                if (context.InvoiceType == 3)
+                if (context.InvoiceType == InvoiceTypePolicy.SaleReturn)
                 {
                     RegenerateForReturn(tx, context, physical, result);
                 }

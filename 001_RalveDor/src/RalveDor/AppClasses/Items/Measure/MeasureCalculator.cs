@@ -377,7 +377,7 @@ namespace RalveDor.AppClasses.Items.Measure
         public static bool IsReturnDocument(int invoiceType)
         {
             // Invoice types 2 and 3 are treated as returns and get only the structural check.
-            return invoiceType == 3 || invoiceType == 2;
+            return invoiceType == InvoiceTypePolicy.SaleReturn || invoiceType == InvoiceTypePolicy.PurchaseReturn;
         }
 
         /// <summary>For measure-based items, rejects a base quantity that is not a whole number of pieces.</summary>
@@ -397,7 +397,7 @@ namespace RalveDor.AppClasses.Items.Measure
         public static bool SaleRoundingApplies(int invoiceType)
         {
             // Only invoice types 1 and 7 round quantities up to the sale unit.
-            return invoiceType == 1 || invoiceType == 7;
+            return invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.ServiceSale;
         }
 
         public static decimal SteppedBaseQuantity(MeasureItemInfo item, decimal currentBaseQty, int steps,
