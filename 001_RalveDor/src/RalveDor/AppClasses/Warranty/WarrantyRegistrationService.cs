@@ -166,7 +166,7 @@ namespace RalveDor.AppClasses.Warranty
             {
                 InvalidateTermsSnapshots(tx, invoiceId, LoadCertificateTermIds(tx, invoiceId));
 
-                if (GetInvoiceType(tx, invoiceId) != 3)
+                if (GetInvoiceType(tx, invoiceId) != InvoiceTypePolicy.SaleReturn)
                 {
                     return;
                 }

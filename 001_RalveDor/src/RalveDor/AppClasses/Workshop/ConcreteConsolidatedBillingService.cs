@@ -233,7 +233,7 @@ namespace RalveDor.AppClasses.Workshop
                     inv.Dt_Details.Rows.Add(row);
 
                     inv.FiscalYearID = fiscalYearId;
-                    inv.InvoiceType = 1;
+                    inv.InvoiceType = InvoiceTypePolicy.Sale;
                     inv.InvoicePayType = 1;
                     inv.InvoiceDate = invoiceDate;
                     inv.InvoiceCode = string.Empty;

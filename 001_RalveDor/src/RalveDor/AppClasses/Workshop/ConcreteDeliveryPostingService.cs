@@ -687,7 +687,7 @@ namespace RalveDor.AppClasses.Workshop
             inv.Dt_Details.Rows.Add(row);
 
             inv.FiscalYearID = fiscalYearId;
-            inv.InvoiceType = 1;
+            inv.InvoiceType = InvoiceTypePolicy.Sale;
             inv.InvoicePayType = 1; // cash
             inv.InvoiceDate = docDate;
             inv.InvoiceCode = string.Empty;
@@ -741,7 +741,7 @@ namespace RalveDor.AppClasses.Workshop
             inv.Dt_Details.Rows.Add(row);
 
             inv.FiscalYearID = fiscalYearId;
-            inv.InvoiceType = 5;
+            inv.InvoiceType = InvoiceTypePolicy.StockIssue;
             inv.InvoicePayType = 1;
             inv.InvoiceDate = docDate;
             inv.InvoiceCode = string.Empty;
