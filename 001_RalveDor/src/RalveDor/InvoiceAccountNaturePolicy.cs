@@ -70,14 +70,14 @@ namespace RalveDor {
             // string.
             switch (invoiceType) {
                 // 0=Purchase, 2=PurchaseReturn, 6=Expense → Supplier
-                case 0:
-                case 2:
-                case 6:
+                case InvoiceTypePolicy.Purchase:
+                case InvoiceTypePolicy.PurchaseReturn:
+                case InvoiceTypePolicy.ConsumablePurchase:
                     return InvoiceAccountNature.Supplier;
                 // 1=Sale, 3=SaleReturn, 7=ServiceSale → Customer
-                case 1:
-                case 3:
-                case 7:
+                case InvoiceTypePolicy.Sale:
+                case InvoiceTypePolicy.SaleReturn:
+                case InvoiceTypePolicy.ServiceSale:
                     return InvoiceAccountNature.Customer;
                 default:
                     return InvoiceAccountNature.Unknown;
@@ -95,14 +95,14 @@ namespace RalveDor {
 
         public static string InvoiceTypeName(int invoiceType) {
             switch (invoiceType) {
-                case 0: return AppStrings.Invoices.InvoiceTypePurchase;
-                case 1: return AppStrings.Invoices.InvoiceTypeSale;
-                case 2: return AppStrings.Invoices.InvoiceTypePurchaseReturn;
-                case 3: return AppStrings.Invoices.InvoiceTypeSaleReturn;
-                case 4: return AppStrings.Invoices.InvoiceTypeOpening;
-                case 5: return AppStrings.Invoices.InvoiceTypeCidsab;
-                case 6: return AppStrings.Invoices.InvoiceTypeExpense;
-                case 7: return AppStrings.Invoices.InvoiceTypeServiceSale;
+                case InvoiceTypePolicy.Purchase: return AppStrings.Invoices.InvoiceTypePurchase;
+                case InvoiceTypePolicy.Sale: return AppStrings.Invoices.InvoiceTypeSale;
+                case InvoiceTypePolicy.PurchaseReturn: return AppStrings.Invoices.InvoiceTypePurchaseReturn;
+                case InvoiceTypePolicy.SaleReturn: return AppStrings.Invoices.InvoiceTypeSaleReturn;
+                case InvoiceTypePolicy.OpeningGoods: return AppStrings.Invoices.InvoiceTypeOpening;
+                case InvoiceTypePolicy.StockIssue: return AppStrings.Invoices.InvoiceTypeCidsab;
+                case InvoiceTypePolicy.ConsumablePurchase: return AppStrings.Invoices.InvoiceTypeExpense;
+                case InvoiceTypePolicy.ServiceSale: return AppStrings.Invoices.InvoiceTypeServiceSale;
                 default: return AppStrings.Invoices.InvoiceTypeUnknown;
             }
         }

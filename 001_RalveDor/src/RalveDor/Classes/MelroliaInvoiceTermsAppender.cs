@@ -120,7 +120,7 @@ namespace RalveDor.Classes
             // setting, others the Sale one; both default to SecondPage.
             string settingName = string.Equals(
                 (context.InvoiceTypeName ?? string.Empty).Trim(),
-                InvoiceAccountNaturePolicy.InvoiceTypeName(7),
+                InvoiceAccountNaturePolicy.InvoiceTypeName(InvoiceTypePolicy.ServiceSale),
                 StringComparison.Ordinal)
                 ? "Sales.InvoiceTerms.Position.Return"
                 : "Sales.InvoiceTerms.Position.Sale";

@@ -518,11 +518,11 @@ namespace RalveDor.Models
                 throw new InvalidOperationException("الفاتورة الأصلية" + $" {originLabel} هي مرتجع مرتبط بفاتورة أخرى. لا يتم قبول المرتجع من مرتجع.");
             // A return of type 3 must point at a sale. Any other return type must point at a
             // purchase.
-            bool originKindMatches = inv.InvoiceType == 3
+            bool originKindMatches = inv.InvoiceType == InvoiceTypePolicy.SaleReturn
                 ? MelroliaInvoiceKinds.IsSale(origin.InvoiceType)
                 : MelroliaInvoiceKinds.IsPurchase(origin.InvoiceType);
             if (!originKindMatches)
-                throw new InvalidOperationException(inv.InvoiceType == 3
+                throw new InvalidOperationException(inv.InvoiceType == InvoiceTypePolicy.SaleReturn
                     ? "المرتجع المرتبط يجب أن يشير إلى فاتورة مبيعات:" + $" {originLabel}" + "."
                     : "المرتجع المرتبط يجب أن يشير إلى فاتورة مشتريات:" + $" {originLabel}" + ".");
             // Origins with SaleMode 4 or 5 cannot be returned.
@@ -764,7 +764,7 @@ namespace RalveDor.Models
             }
 
             // The cash-refund cap applies only to returns of type 3.
-            if (requestedNet > 0m && inv.InvoiceType == 3)
+            if (requestedNet > 0m && inv.InvoiceType == InvoiceTypePolicy.SaleReturn)
             {
                 decimal cashRefundCapacity = CashRefundCapacity(origin.InvoiceID, transaction);
                 // The cash cap is applied only when the origin has a positive total of PayType 0

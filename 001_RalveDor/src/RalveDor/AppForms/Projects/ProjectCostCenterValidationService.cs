@@ -386,7 +386,7 @@ namespace RalveDor.AppForms.Projects
                 return;
 
             // Only invoices of type 5 are checked for WIP ownership.
-            if (invoice.InvoiceType != 5)
+            if (invoice.InvoiceType != InvoiceTypePolicy.StockIssue)
                 return;
 
             var centerId = NormalizeCenterId(invoice.CenterID);
