@@ -1215,7 +1215,7 @@ namespace RalveDor.AppForms.Invoice
         public decimal InitialTaxAmount { get; set; }
         public decimal InitialPaid { get; set; }
 
-        public int InvoiceType { get; set; } = 1;
+        public int InvoiceType { get; set; } = InvoiceTypePolicy.Sale;
         public string RequestedPrintTemplateCode { get; private set; } = string.Empty;
         public bool IsSaveAndPrintRequest { get; set; } = true;
         public bool CanChangeCashBox { get; set; } = true;
@@ -1480,7 +1480,7 @@ namespace RalveDor.AppForms.Invoice
         {
             // Invoice types 4 and 5 lock every amount editor and the shipping bearer, whatever the
             // Can* flags say.
-            var lockForReturn = InvoiceType == 4 || InvoiceType == 5;
+            var lockForReturn = InvoiceType == InvoiceTypePolicy.OpeningGoods || InvoiceType == InvoiceTypePolicy.StockIssue;
             SetAmountEditorReadOnly(spDiscount, !lockForReturn && CanEditDiscount);
             SetAmountEditorReadOnly(spExpenses, !lockForReturn && CanEditExpenses);
             SetAmountEditorReadOnly(spAdditions, !lockForReturn && CanEditAdditions && IsAdditionsApplicable());

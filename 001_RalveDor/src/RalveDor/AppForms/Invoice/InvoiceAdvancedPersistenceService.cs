@@ -450,7 +450,7 @@ namespace RalveDor.AppForms.Invoice
 
                     // Only invoice types 2 and 5 pass true, which is forwarded to the FEFO
                     // allocator as onlyExpiringBatches.
-                    var isSaleOrRefund = invoiceType == 2 || invoiceType == 5;
+                    var isSaleOrRefund = invoiceType == InvoiceTypePolicy.PurchaseReturn || invoiceType == InvoiceTypePolicy.StockIssue;
                     if (allocations.Count == 0)
                     {
                         // This runs both when no allocations were supplied and when outbound
@@ -496,7 +496,7 @@ namespace RalveDor.AppForms.Invoice
                         // For every other inbound type it only adds a warning.
                         if (isInbound && expiryDate.HasValue && expiryDate.Value.Date < effectiveDate.Date)
                         {
-                            if (invoiceType == 0 || invoiceType == 6)
+                            if (invoiceType == InvoiceTypePolicy.Purchase || invoiceType == InvoiceTypePolicy.ConsumablePurchase)
                                 throw new InvalidOperationException(string.Format(Localization2.UiStrings.HLj(), prodName, expiryDate.Value));
                             else
                                 _batchWarnings.Add(string.Format(Localization2.UiStrings.HLK(), prodName, expiryDate.Value));
@@ -539,7 +539,7 @@ namespace RalveDor.AppForms.Invoice
 
                             DateTime? referenceExpiry = GetBatchExpiryDateById(batchInventoryId, transaction);
                             bool isSale = MelroliaInvoiceKinds.IsSale(invoiceType);
-                            var mode = invoiceType == 5 ? Localization2.UiStrings.FCy() : (invoiceType == 2 ? Localization2.UiStrings.FCZ() : Localization2.UiStrings.MN());
+                            var mode = invoiceType == InvoiceTypePolicy.StockIssue ? Localization2.UiStrings.FCy() : (invoiceType == InvoiceTypePolicy.PurchaseReturn ? Localization2.UiStrings.FCZ() : Localization2.UiStrings.MN());
 
                             // Outbound stock can only come from a batch that has an expiry date. A
                             // batch without one throws, whatever the invoice type.

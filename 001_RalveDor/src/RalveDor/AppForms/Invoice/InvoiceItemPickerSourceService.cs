@@ -220,7 +220,7 @@ public sealed class InvoiceItemPickerSourceService
         var materialPriceTypes = PriceTypeClause(invoiceType, true);
         // For invoice types 1 and 3, bundles use the same price-type clause as unknown types.
         // Materials get PriceTypeClause with its extra material part.
-        var bundlePriceTypes = invoiceType == 1 || invoiceType == 3
+        var bundlePriceTypes = invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.SaleReturn
             ? Localization2.UiStrings.Czl()
             : PriceTypeClause(invoiceType, false);
         var materialPos = posSellAvailableOnly ? Localization2.UiStrings.HnD() + PosOnlyFilter(false) : string.Empty;
@@ -235,19 +235,19 @@ public sealed class InvoiceItemPickerSourceService
     {
         switch (invoiceType)
         {
-            case 0:
-            case 2:
+            case InvoiceTypePolicy.Purchase:
+            case InvoiceTypePolicy.PurchaseReturn:
                 return Localization2.UiStrings.Hng();
-            case 6:
+            case InvoiceTypePolicy.ConsumablePurchase:
                 return Localization2.UiStrings.HnH();
-            case 1:
-            case 3:
+            case InvoiceTypePolicy.Sale:
+            case InvoiceTypePolicy.SaleReturn:
                 // The extra part applies only to materials.
                 return Localization2.UiStrings.Hnh() + (forMaterials ? Localization2.UiStrings.HnI() : string.Empty);
-            case 7:
+            case InvoiceTypePolicy.ServiceSale:
                 return Localization2.UiStrings.Hni();
-            case 4:
-            case 5:
+            case InvoiceTypePolicy.OpeningGoods:
+            case InvoiceTypePolicy.StockIssue:
                 return Localization2.UiStrings.HnJ();
             default:
                 return Localization2.UiStrings.Czl();
@@ -651,7 +651,7 @@ public sealed class InvoiceItemPickerSourceService
         // requested and only for invoice types 1 and 3, whatever their price type.
         if (compF == CompositionTypeRecipe || compT == CompositionTypeRecipe)
         {
-            return includeRecipesInCatalog && (invoiceType == 1 || invoiceType == 3);
+            return includeRecipesInCatalog && (invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.SaleReturn);
         }
 
         // These indexers need the picker columns to exist, or DataRow throws ArgumentException.
@@ -683,18 +683,18 @@ public sealed class InvoiceItemPickerSourceService
         // Unknown invoice types keep every row.
         switch (invoiceType)
         {
-            case 0:
-            case 2:
+            case InvoiceTypePolicy.Purchase:
+            case InvoiceTypePolicy.PurchaseReturn:
                 return generalType || flagTrueOrMissing;
-            case 6:
+            case InvoiceTypePolicy.ConsumablePurchase:
                 return flagTrueOrMissing;
-            case 1:
-            case 3:
+            case InvoiceTypePolicy.Sale:
+            case InvoiceTypePolicy.SaleReturn:
                 return flagFalseOrMissing || generalType || recipeFlag || kitchenFlag;
-            case 7:
+            case InvoiceTypePolicy.ServiceSale:
                 return flagFalseOrMissing;
-            case 4:
-            case 5:
+            case InvoiceTypePolicy.OpeningGoods:
+            case InvoiceTypePolicy.StockIssue:
                 return generalType;
             default:
                 return true;

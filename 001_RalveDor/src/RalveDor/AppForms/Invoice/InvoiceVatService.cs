@@ -57,8 +57,8 @@ namespace RalveDor.AppForms.Invoice
         public static bool IsTaxableInvoiceType(int invoiceType)
         {
             // Only these invoice types are taxed. Every other type yields a non-applicable result.
-            return invoiceType == 0 || invoiceType == 1 || invoiceType == 2
-                || invoiceType == 3 || invoiceType == 6 || invoiceType == 7;
+            return invoiceType == InvoiceTypePolicy.Purchase || invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.PurchaseReturn
+                || invoiceType == InvoiceTypePolicy.SaleReturn || invoiceType == InvoiceTypePolicy.ConsumablePurchase || invoiceType == InvoiceTypePolicy.ServiceSale;
         }
 
         public static decimal GetDefaultRatePercent()

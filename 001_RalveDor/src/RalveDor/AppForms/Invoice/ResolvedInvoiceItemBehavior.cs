@@ -97,9 +97,9 @@ public sealed class ResolvedInvoiceItemBehavior
         // An explicit consumable service becomes a consumable purchase only on invoice types 0, 2
         // and 6. On any other type it falls through to Service.
         if (IsExplicitConsumableService &&
-            (invoiceType == 0 ||
-             invoiceType == 2 ||
-             invoiceType == 6))
+            (invoiceType == InvoiceTypePolicy.Purchase ||
+             invoiceType == InvoiceTypePolicy.PurchaseReturn ||
+             invoiceType == InvoiceTypePolicy.ConsumablePurchase))
             return InvoiceLineKind.ConsumablePurchase;
 
         if (IsService)
