@@ -1224,7 +1224,7 @@ namespace ItemCatalog.Views
             if (_aInstallments != null)
                 _aInstallments.IsEnabled = row.InstallmentCount > 0;
             if (_aLandedCost != null)
-                _aLandedCost.IsEnabled = row.Dto.InvoiceType == 0 && PR != null && PR.CanEdit;
+                _aLandedCost.IsEnabled = row.Dto.InvoiceType == InvoiceTypePolicy.Purchase && PR != null && PR.CanEdit;
             if (!string.IsNullOrWhiteSpace(row.OriginInvoiceCode))
                 AddDetailLine(UiStrings.OriginInvoiceCode(), row.OriginInvoiceCode);
             if (row.Dto.IsFiscalYearClosed)
@@ -1286,7 +1286,7 @@ namespace ItemCatalog.Views
         {
             InvoiceReviewRow row = SelectedRow;
             if (row == null || PR == null || !PR.CanEdit) return;
-            if (row.Dto.InvoiceType != 0)
+            if (row.Dto.InvoiceType != InvoiceTypePolicy.Purchase)
             {
                 _toast.Show(UiStrings.LandedCostPurchaseOnly(), false);
                 return;
