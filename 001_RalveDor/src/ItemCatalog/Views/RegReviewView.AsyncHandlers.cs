@@ -21,13 +21,13 @@ namespace ItemCatalog.Views
 
         // Filter events: the date pickers, the filter combos and the account lookup all reload through
         // RefreshDataAsync; the refresh and retry buttons do too, and the clear button resets the filters.
-        private async void OnSortSelectionChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnSortSelectionChanged)); }
-        private async void OnRowSelectionChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnRowSelectionChanged)); }
+        private async void OnFromDateChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnFromDateChanged)); }
+        private async void OnToDateChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnToDateChanged)); }
         private async void OnFilterChanged(object sender, EventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnFilterChanged)); }
         private async void ApplyFilterAsync() { await RunFilterActionAsync(RefreshDataAsync, nameof(ApplyFilterAsync)); }
-        private async void OnPrintClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnPrintClick)); }
-        private async void OnShareClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnShareClick)); }
-        private async void OnAttachmentsClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(ResetFiltersAsync, nameof(OnAttachmentsClick)); }
+        private async void OnRefreshButtonClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnRefreshButtonClick)); }
+        private async void OnRetryClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(RefreshDataAsync, nameof(OnRetryClick)); }
+        private async void OnClearFiltersClick(object sender, RoutedEventArgs e) { await RunFilterActionAsync(ResetFiltersAsync, nameof(OnClearFiltersClick)); }
 
         private async void OnSearchKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
@@ -83,7 +83,7 @@ namespace ItemCatalog.Views
         }
 
         // Paging buttons: first, previous and last page (next reloads through OnRefreshClick).
-        private async void OnWhatsAppClick(object sender, RoutedEventArgs e)
+        private async void OnFirstPageClick(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -93,7 +93,7 @@ namespace ItemCatalog.Views
             catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnWhatsAppClick", "inv_verify_mm"); }
         }
 
-        private async void OnDeleteClick(object sender, RoutedEventArgs e)
+        private async void OnPreviousPageClick(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -104,7 +104,7 @@ namespace ItemCatalog.Views
             catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnDeleteClick", "inv_verify_mm"); }
         }
 
-        private async void OnExportClick(object sender, RoutedEventArgs e)
+        private async void OnLastPageClick(object sender, RoutedEventArgs e)
         {
             try
             {

@@ -6,12 +6,12 @@ namespace ItemCatalog.Views;
 
  internal sealed partial class RegReviewView : System.Windows.Controls.UserControl
  {
-     private void OnReloadClicked(object? sender, RoutedEventArgs e)
+     private void OnCloseDetailsClicked(object? sender, RoutedEventArgs e)
      {
          ToggleDetailsVisibility();
      }
 
-     private void OnExportClicked(object? sender, RoutedEventArgs e)
+     private void OnOpenRegClicked(object? sender, RoutedEventArgs e)
      {
          OpenSelectedReg();
      }
@@ -21,7 +21,7 @@ namespace ItemCatalog.Views;
          PrintSelectedReg();
      }
 
-     private void OnDeleteClicked(object? sender, RoutedEventArgs e)
+     private void OnDetailsAttachmentsClicked(object? sender, RoutedEventArgs e)
      {
          OpenSelectedAttachments();
      }

@@ -124,18 +124,18 @@ namespace ItemCatalog.Views
             titleRow.Children.Add(new TextBlock { Text = "تفاصيل سند القيد", FontWeight = FontWeights.Bold, FontSize = 14, Foreground = FormKit.TextBrush(), VerticalAlignment = VerticalAlignment.Center });
             var closeBtn = FormKit.OutlineActionButton("إغلاق", 34, accent: false);
             closeBtn.ToolTip = "إغلاق التفاصيل";
-            closeBtn.Click += OnReloadClicked;
+            closeBtn.Click += OnCloseDetailsClicked;
             DockPanel.SetDock(closeBtn, Dock.Left);
             titleRow.Children.Add(closeBtn);
             card.Children.Add(titleRow);
 
             var actionsRow = new WrapPanel { Margin = new Thickness(0, 0, 0, 8) };
             var btnOpenReg = FormKit.OutlineActionButton("فتح", 90, accent: false);
-            btnOpenReg.Click += OnExportClicked;
+            btnOpenReg.Click += OnOpenRegClicked;
             var btnPrint = FormKit.OutlineActionButton("طباعة", 80, accent: false);
             btnPrint.Click += OnPrintClicked;
             var btnAttach = FormKit.OutlineActionButton("المرفقات", 85, accent: false);
-            btnAttach.Click += OnDeleteClicked;
+            btnAttach.Click += OnDetailsAttachmentsClicked;
             var btnExport = FormKit.OutlineActionButton("تصدير", 90, accent: false);
             btnExport.Click += OnViewRegHeadClicked;
             foreach (var b in new[] { btnOpenReg, btnPrint, btnAttach, btnExport })

@@ -68,10 +68,10 @@ namespace ItemCatalog.Views
             _btnPrev = CreatePagingButton(UiStrings.PreviousPageGlyph(), UiStrings.PreviousPageTooltip());
             _btnNext = CreatePagingButton(UiStrings.NextPageGlyph(), UiStrings.NextPageTooltip());
             _btnLast = CreatePagingButton(UiStrings.LastPageGlyph(), UiStrings.LastPageTooltip());
-            _btnFirst.Click += OnWhatsAppClick;
-            _btnPrev.Click += OnDeleteClick;
+            _btnFirst.Click += OnFirstPageClick;
+            _btnPrev.Click += OnPreviousPageClick;
             _btnNext.Click += OnRefreshClick;
-            _btnLast.Click += OnExportClick;
+            _btnLast.Click += OnLastPageClick;
             _pageInfo = new TextBlock { Foreground = FormKit.MutedBrush(), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 8, 0) };
             pager.Children.Add(_btnFirst);
             pager.Children.Add(_btnPrev);

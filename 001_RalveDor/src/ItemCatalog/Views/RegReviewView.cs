@@ -134,12 +134,12 @@ namespace ItemCatalog.Views
             // attached only after the pickers are seeded. Setting SelectedDate first keeps those
             // handlers from firing during construction.
             _viewModel.DateFrom = defaultRange.DefaultFrom; _viewModel.DateTo = defaultRange.DefaultTo;
-            _dpFrom.SelectedDateChanged += OnSortSelectionChanged;
-            toDatePicker.SelectedDateChanged += OnRowSelectionChanged;
+            _dpFrom.SelectedDateChanged += OnFromDateChanged;
+            toDatePicker.SelectedDateChanged += OnToDateChanged;
 
             _btnRefresh = new Button { Content = "تحديث", Width = 95, Height = 36, Background = new SolidColorBrush(Color.FromRgb(37, 99, 235)), Foreground = Brushes.White, FontWeight = FontWeights.Bold, FontSize = 13, Cursor = System.Windows.Input.Cursors.Hand, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 0, 2) };
             FormKit.ApplyButtonStyle(_btnRefresh, new SolidColorBrush(Color.FromRgb(37, 99, 235)), new SolidColorBrush(Color.FromRgb(29, 78, 216)), Brushes.White, 8);
-            _btnRefresh.Click += OnPrintClick;
+            _btnRefresh.Click += OnRefreshButtonClick;
             leftFilters.Children.Add(_btnRefresh);
             filterPanel.Children.Add(leftFilters);
 
@@ -174,7 +174,7 @@ namespace ItemCatalog.Views
 
             _errorText = new TextBlock { Foreground = FormKit.DangerBrush(), TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
             var retryButton = FormKit.OutlineActionButton("إعادة المحاولة", 110);
-            retryButton.Click += OnShareClick;
+            retryButton.Click += OnRetryClick;
             var errorInner = new DockPanel();
             DockPanel.SetDock(retryButton, Dock.Left);
             errorInner.Children.Add(retryButton);
@@ -305,7 +305,7 @@ namespace ItemCatalog.Views
             var clear = FormKit.OutlineActionButton("مسح الفلاتر", 110);
             clear.Height = 38; clear.VerticalAlignment = VerticalAlignment.Bottom; clear.Margin = new Thickness(10, 0, 0, 10);
             clear.ToolTip = "مسح الفلاتر ثم تطبيق تلقائي";
-            clear.Click += OnAttachmentsClick;
+            clear.Click += OnClearFiltersClick;
 
             filters.Children.Add(clear);
             return filters;
