@@ -48,7 +48,7 @@ namespace App.Transfers.Views
 
             try
             {
-                await ReloadAsync();
+                await ReloadFiscalRangeAsync();
 
                 RestartFilterDebounce();
             }
@@ -147,7 +147,7 @@ namespace App.Transfers.Views
 
             // Reloads once after every filter control has been reset, because their change events
             // were suppressed.
-            await ReloadAsync();
+            await ReloadFiscalRangeAsync();
 
             // Stops the timer again so the refresh below is the only one caused by the reset.
             _filterDebounce.Stop();

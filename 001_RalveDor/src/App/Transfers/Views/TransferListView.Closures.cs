@@ -8,24 +8,24 @@ namespace App.Transfers.Views
             ScheduleDetails(false);
         }
 
-        private void OnDetailsClicked(object sender, global::System.Windows.RoutedEventArgs e)
+        private void OnCloseDetailsClicked(object sender, global::System.Windows.RoutedEventArgs e)
         {
             SetDetailsVisible(false);
         }
 
-        private void OnRefreshClicked(object sender, global::System.Windows.RoutedEventArgs e)
+        private void OnDetailsOpenClicked(object sender, global::System.Windows.RoutedEventArgs e)
         {
             EditSelectedTransfer();
         }
 
-        private async void OnLoadRequested(object sender, global::System.Windows.RoutedEventArgs e)
+        private async void OnPrintClicked(object sender, global::System.Windows.RoutedEventArgs e)
         {
-            await RunOperationAsync(new global::System.Func<global::System.Threading.Tasks.Task>(RunBackgroundWorkAsync), Messages.MessageTexts.Cn());
+            await RunOperationAsync(new global::System.Func<global::System.Threading.Tasks.Task>(PrintSelectedTransferAsync), Messages.MessageTexts.Cn());
         }
 
-        private async void OnPrintRequested(object sender, global::System.Windows.RoutedEventArgs e)
+        private async void OnDetailsPdfClicked(object sender, global::System.Windows.RoutedEventArgs e)
         {
-            await RunOperationAsync(new global::System.Func<global::System.Threading.Tasks.Task>(RefreshDataAsync), Messages.MessageTexts.CO());
+            await RunOperationAsync(new global::System.Func<global::System.Threading.Tasks.Task>(ExportSelectedDocumentPdfAsync), Messages.MessageTexts.CO());
         }
 
         private void OnQuickSearchTextChanged(object sender, global::System.Windows.Controls.TextChangedEventArgs e)

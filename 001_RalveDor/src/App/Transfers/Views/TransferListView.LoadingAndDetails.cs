@@ -184,7 +184,7 @@ namespace App.Transfers.Views
             }
         }
 
-        private void OnFilterSelectionChanged2(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void OnFilterDateChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
         {
             if (_suppressFilterEvents) return;
             ClampDate(sender as System.Windows.Controls.DatePicker);
@@ -532,7 +532,7 @@ namespace App.Transfers.Views
                 PermissionPage.StoreTransfer, null, operation, null, details == null ? null : LN.Get(LK.LN_STORE_TR_OPERATION_FAILED), details, MelroliaErrorSeverity.Error);
         }
 
-        private void OnGridRowClick(object sender, MouseButtonEventArgs e)
+        private void OnGridRowDoubleClick(object sender, MouseButtonEventArgs e)
         {
             // Walk up from the clicked element to its DataGridRow. Content elements such as a Run
             // are not Visuals, and VisualTreeHelper.GetParent throws on them, so their parent
@@ -549,7 +549,7 @@ namespace App.Transfers.Views
             EditSelectedTransfer();
         }
 
-        private void OnGridKeyDownAsync(object sender, System.Windows.Input.KeyEventArgs e)
+        private void OnGridKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
         {
             if (e.Key == Key.Enter) { e.Handled = true; EditSelectedTransfer(); }
         }

@@ -302,7 +302,7 @@ namespace App.Transfers.Views
                 // If the lookups fail, the error has already been shown, and an empty set is used
                 // so the list can still load.
                 ApplyLookups(lookups ?? new LookupData());
-                await ReloadAsync();
+                await ReloadFiscalRangeAsync();
                 await RefreshAsync(false);
             }
             catch (Exception ex)

@@ -211,8 +211,8 @@ namespace App.Transfers.Views
             ConfigureColumns();
             ConfigureRowStyle();
             _grid.SelectionChanged += OnSelectionChanged;
-            _grid.MouseDoubleClick += OnGridRowClick;
-            _grid.PreviewKeyDown += OnGridKeyDownAsync;
+            _grid.MouseDoubleClick += OnGridRowDoubleClick;
+            _grid.PreviewKeyDown += OnGridKeyDown;
             centerHost.Children.Add(_grid);
 
             _emptyState = FormKit.EmptyState(
@@ -404,7 +404,7 @@ namespace App.Transfers.Views
             closeBtn.Margin = new Thickness(0);
             closeBtn.ToolTip = "إغلاق التفاصيل";
             // The close button docks right first, so it stays at the far edge of the header.
-            closeBtn.Click += OnDetailsClicked;
+            closeBtn.Click += OnCloseDetailsClicked;
             DockPanel.SetDock(closeBtn, Dock.Right);
             header.Children.Add(closeBtn);
             header.Children.Add(new TextBlock
@@ -421,11 +421,11 @@ namespace App.Transfers.Views
 
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
             _dOpen = FormKit.OutlineActionButton("فتح الاستلام", 80);
-            _dOpen.Click += OnRefreshClicked;
+            _dOpen.Click += OnDetailsOpenClicked;
             _dPrint = FormKit.OutlineActionButton("طباعة شهادة", 80);
-            _dPrint.Click += OnLoadRequested;
+            _dPrint.Click += OnPrintClicked;
             _dPdf = FormKit.OutlineActionButton("PDF", 70);
-            _dPdf.Click += OnPrintRequested;
+            _dPdf.Click += OnDetailsPdfClicked;
             foreach (Button b in new[] { _dOpen, _dPrint, _dPdf })
             {
                 b.Height = 32;
@@ -603,7 +603,7 @@ namespace App.Transfers.Views
             _btnDelete = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_DELETE), 0, false);
             _btnDelete.Click += async (s, e) => await DeleteSelectedAsync();
             _btnPrint = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_PRINT), 0);
-            _btnPrint.Click += OnLoadRequested;
+            _btnPrint.Click += OnPrintClicked;
             _btnPdf = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_PDF), 0);
             _btnPdf.Click += async (s, e) => await ExportStoreDocumentAsync();
             _btnPrintSettings = FormKit.OutlineActionButton(LN.Get(LK.LN_STORE_TR_TT_PRINT_SETTINGS), 0, false);
@@ -635,7 +635,7 @@ namespace App.Transfers.Views
             _cmbFiscal.SelectionChanged += OnFilterChangedAsync;
             foreach (ComboBox combo in new[] { _cmbSource, _cmbDest, _cmbCreator }) combo.SelectionChanged += OnFilterSelectionChanged;
             foreach (ComboBox combo in new[] { _cmbFiscal, _cmbSource, _cmbDest, _cmbCreator }) combo.PreviewKeyDown += OnComboKeyDown;
-            foreach (DatePicker picker in new[] { _dpFrom, _dpTo }) picker.SelectedDateChanged += OnFilterSelectionChanged2;
+            foreach (DatePicker picker in new[] { _dpFrom, _dpTo }) picker.SelectedDateChanged += OnFilterDateChanged;
             _btnSearch = FormKit.PrimaryButton(LN.Get(LK.LN_APP_LOADING));
             _btnSearch.Click += async (s, e) => await ReloadRowsAsync(true);
             _btnReset = FormKit.SecondaryButton(LN.Get(LK.LN_STORE_TR_FILTER_ALL));
@@ -682,13 +682,13 @@ namespace App.Transfers.Views
         }
 
         /// <summary>Reloads the fiscal date range of the chosen fiscal year into the date pickers.</summary>
-        private Task ReloadAsync()
+        private Task ReloadFiscalRangeAsync()
         {
             return LoadFiscalRangeAsync();
         }
 
         /// <summary>Prints the selected transfer's document.</summary>
-        private async Task RunBackgroundWorkAsync()
+        private async Task PrintSelectedTransferAsync()
         {
             PermissionRecord permission = GetCurrentPermission();
             if (permission == null || !permission.CanPrint) { ShowToast(LN.Get(LK.LN_STORE_TR_DENY_PRINT)); return; }
@@ -702,7 +702,7 @@ namespace App.Transfers.Views
         }
 
         /// <summary>Exports the selected transfer's document to PDF; the export keeps its own busy state.</summary>
-        private async Task RefreshDataAsync()
+        private async Task ExportSelectedDocumentPdfAsync()
         {
             SetWorking(false);
             await ExportStoreDocumentAsync();
