@@ -180,12 +180,12 @@ namespace ItemEditor
             ApplyRowFilter();
         }
 
-        private async void SaveAsync2()
+        private async void TransferCenterDraft()
         {
-            await ReloadAsync();
+            await TransferCenterDraftToGeneralAsync();
         }
 
-        private async void OnSaveClickAsync(object sender, RoutedEventArgs e)
+        private async void OnSyncActionClickAsync(object sender, RoutedEventArgs e)
         {
             await RepairOpeningAsync();
         }
@@ -208,12 +208,12 @@ namespace ItemEditor
             ScheduleTotalsRefresh();
         }
 
-        private void OnQuickSearchChanged(object sender, TextChangedEventArgs e)
+        private void OnReserveRateTextChanged(object sender, TextChangedEventArgs e)
         {
             ScheduleTotalsRefresh();
         }
 
-        private void OnRefreshClick(object sender, RoutedEventArgs e)
+        private void OnNoticeCloseClick(object sender, RoutedEventArgs e)
         {
             HideNotice();
         }

@@ -197,7 +197,7 @@ namespace ItemEditor
             _load.Height = 31;
             _load.Margin = new Thickness(0, 2, 10, 2);
             _load.ToolTip = L.T("تحميل الأرصدة المسجلة للسنة والتاريخ المختارين");
-            _load.Click += OnLoadedAsync;
+            _load.Click += OnLoadClickAsync;
 
             // خانة بحث سريع ذكية
             var searchGrid = new Grid { MinWidth = 250, Width = 295, Margin = new Thickness(0, 2, 10, 2), VerticalAlignment = VerticalAlignment.Center };
@@ -503,7 +503,7 @@ namespace ItemEditor
             _save = FormKit.OutlineActionButton(L.T("حفظ في النظام"), 0, dangerFrame: false);
             _save.MinWidth = 105;
             _save.ToolTip = L.T("حفظ أرصدة السنة المحددة والتاريخ في النظام وتحديث الميزانية فوراً");
-            _save.Click += OnExportClickAsync;
+            _save.Click += OnSaveClickAsync;
             _paste = FormKit.OutlineActionButton(L.T("لصق من Excel"), 0, dangerFrame: false);
             _paste.MinWidth = 110;
             _paste.ToolTip = L.T("لصق أرصدة نسخها من Excel");
@@ -511,12 +511,12 @@ namespace ItemEditor
             _clear = FormKit.OutlineActionButton(L.T("حذف الأرصدة وتصفير السنة"), 0, dangerFrame: true);
             _clear.MinWidth = 130;
             _clear.ToolTip = L.T("حذف جميع أرصدة السنة المحددة وتصفيرها لتجنب تعارض الأرصدة");
-            _clear.Click += OnBalanceClickAsync;
+            _clear.Click += OnClearClickAsync;
             _approve = FormKit.PrimaryButton(L.T("اعتماد فتح السنة وقفل الفترة"), 0);
             _approve.MinWidth = 220;
             // Shows the tooltip even while approve is disabled, so the user can still read it.
             ToolTipService.SetShowOnDisabled(_approve, true);
-            _approve.Click += OnImportClickAsync;
+            _approve.Click += OnApproveClickAsync;
             var btnStack = new StackPanel
             {
                 Orientation = Orientation.Horizontal,

@@ -115,7 +115,7 @@ namespace ItemEditor
         }
 
         /// <summary>Moves the balances stored on the session center to the general (company) level, then reloads.</summary>
-        private async Task ReloadAsync()
+        private async Task TransferCenterDraftToGeneralAsync()
         {
             if (_busy || _loadedYear == null || _centerId <= 0) return;
             int yearId = _loadedYear.Id;
@@ -158,28 +158,28 @@ namespace ItemEditor
             }
         }
 
-        private async void OnLoadedAsync(object sender, RoutedEventArgs e)
+        private async void OnLoadClickAsync(object sender, RoutedEventArgs e)
         {
             try { await ReloadSelectedYearAsync(); }
             catch (Exception ex) { MelroliaUiGuard.Report(ex, UiStrings.IkD(), UiStrings.aew(), UiStrings.IkD(), MelroliaErrorCategory.Accounting, MelroliaErrorSeverity.Error); }
         }
 
         // Save button: saves without approving.
-        private async void OnExportClickAsync(object sender, RoutedEventArgs e)
+        private async void OnSaveClickAsync(object sender, RoutedEventArgs e)
         {
             try { await ConfirmSaveAsync(false, false); }
             catch (Exception ex) { MelroliaUiGuard.Report(ex, Messages.MessageTexts.aES(), UiStrings.aew(), Messages.MessageTexts.aET(), MelroliaErrorCategory.Accounting, MelroliaErrorSeverity.Error); }
         }
 
         // Clear button: deletes the stored balances of the year.
-        private async void OnBalanceClickAsync(object sender, RoutedEventArgs e)
+        private async void OnClearClickAsync(object sender, RoutedEventArgs e)
         {
-            try { await PostAsync(); }
+            try { await ClearBalancesAsync(); }
             catch (Exception ex) { MelroliaUiGuard.Report(ex, Messages.MessageTexts.adh(), UiStrings.aew(), Messages.MessageTexts.adI(), MelroliaErrorCategory.Accounting, MelroliaErrorSeverity.Error); }
         }
 
         // Approve button: saves, approves and reloads.
-        private async void OnImportClickAsync(object sender, RoutedEventArgs e)
+        private async void OnApproveClickAsync(object sender, RoutedEventArgs e)
         {
             try { await ConfirmSaveAsync(true, true); }
             catch (Exception ex) { MelroliaUiGuard.Report(ex, Messages.MessageTexts.aEs(), UiStrings.aew(), Messages.MessageTexts.aET(), MelroliaErrorCategory.Accounting, MelroliaErrorSeverity.Error); }
@@ -195,8 +195,8 @@ namespace ItemEditor
         // Ctrl+S saves, F5 reloads the selected year.
         private void OnKeyDownAsync(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control) { e.Handled = true; OnExportClickAsync(sender, null); }
-            else if (e.Key == Key.F5) { e.Handled = true; OnLoadedAsync(sender, null); }
+            if (e.Key == Key.S && Keyboard.Modifiers == ModifierKeys.Control) { e.Handled = true; OnSaveClickAsync(sender, null); }
+            else if (e.Key == Key.F5) { e.Handled = true; OnLoadClickAsync(sender, null); }
         }
 
         private sealed class ActiveYearFilter

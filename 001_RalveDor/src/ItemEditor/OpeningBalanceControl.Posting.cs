@@ -87,7 +87,7 @@ namespace ItemEditor
             finally { SetBusy(false, null); }
         }
 
-        private async Task PostAsync()
+        private async Task ClearBalancesAsync()
         {
             // Stops a second run while a clear or reload is in progress.
             if (_busy) return;

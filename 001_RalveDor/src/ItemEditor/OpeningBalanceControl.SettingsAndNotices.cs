@@ -100,10 +100,10 @@ namespace ItemEditor
             };
             grid.Children.Add(_lblCompanyScope);
 
-            _btnTransferCenterDraft = BuildActionButton(Localization2.UiStrings.IKp(), Localization2.UiStrings.IKQ(), SaveAsync2);
+            _btnTransferCenterDraft = BuildActionButton(Localization2.UiStrings.IKp(), Localization2.UiStrings.IKQ(), TransferCenterDraft);
             _btnTransferCenterDraft.Height = 26;
             _btnTransferCenterDraft.Margin = new Thickness(8, 0, 0, 0);
-            // The transfer button starts hidden. When it is used, it runs SaveAsync2.
+            // The transfer button starts hidden. When it is used, it runs TransferCenterDraft.
             _btnTransferCenterDraft.Visibility = Visibility.Collapsed;
             Grid.SetColumn(_btnTransferCenterDraft, 1);
             grid.Children.Add(_btnTransferCenterDraft);
@@ -143,8 +143,8 @@ namespace ItemEditor
             _btnSyncAction.Height = 28;
             _btnSyncAction.FontSize = 11.3;
             _btnSyncAction.Margin = new Thickness(8, 0, 0, 0);
-            // The sync action button runs the same handler as saving.
-            _btnSyncAction.Click += OnSaveClickAsync;
+            // The sync action button repairs the opening entry or rebuilds it from the comparative year.
+            _btnSyncAction.Click += OnSyncActionClickAsync;
             Grid.SetColumn(_btnSyncAction, 1);
             syncGrid.Children.Add(_btnSyncAction);
 
@@ -226,7 +226,7 @@ namespace ItemEditor
                 Margin = new Thickness(0, 2, 14, 2)
             };
             MelroliaDirtyTracker.SetIgnore(_txtPreClosingReserveRate, true);
-            _txtPreClosingReserveRate.TextChanged += OnQuickSearchChanged;
+            _txtPreClosingReserveRate.TextChanged += OnReserveRateTextChanged;
 
             _lblLivePbt = BuildTitleBlock();
             _lblLiveTax = BuildTitleBlock();
@@ -347,7 +347,7 @@ namespace ItemEditor
                 VerticalAlignment = VerticalAlignment.Center,
                 ToolTip = Localization2.UiStrings.Ffn()
             };
-            btnClose.Click += OnRefreshClick;
+            btnClose.Click += OnNoticeCloseClick;
 
             var noticeContent = new Grid();
             noticeContent.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
