@@ -60,7 +60,7 @@ namespace ItemCatalog.Views
                 await CatalogService.ApplyStockFilterAsync(ItemCatalogStockFilter.All, null);
             }
 
-            internal async Task LoadCheckedItemsAsync()
+            internal async Task LoadActiveItemsAsync()
             {
                 // This uses the same All filter as LoadAllItemsAsync, with true in place of null
                 // as the second argument.
@@ -168,7 +168,7 @@ namespace ItemCatalog.Views
                 return button;
             }
 
-            internal void ToggleDetails()
+            internal void ShowOrRefreshDetails()
             {
                 // When the details are hidden this shows them. When they are already visible it
                 // refreshes them instead of hiding them.
@@ -181,7 +181,7 @@ namespace ItemCatalog.Views
                 View.RefreshDetailsAsync();
             }
 
-            internal async void ToggleDetailsAsync()
+            internal async void ReloadPage()
             {
                 await View.ReloadAsync();
             }

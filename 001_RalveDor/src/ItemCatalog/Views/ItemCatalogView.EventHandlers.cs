@@ -55,7 +55,7 @@ namespace ItemCatalog.Views
             }
         }
 
-        private void OnGridMouseDown(object sender, MouseButtonEventArgs e)
+        private void OnGridDoubleClick(object sender, MouseButtonEventArgs e)
         {
             EditSelectedItem();
         }
@@ -168,17 +168,17 @@ namespace ItemCatalog.Views
             return row.Dto.ItemUnitId == _selectedRow.Dto.ItemUnitId;
         }
 
-        private void OnPrintClick(object sender, RoutedEventArgs e)
+        private void OnDetailsClick(object sender, RoutedEventArgs e)
         {
             ToggleDetails();
         }
 
-        private void OnExportClick(object sender, RoutedEventArgs e)
+        private void OnEditClick(object sender, RoutedEventArgs e)
         {
             EditSelectedItem();
         }
 
-        private void OnClearFilterClick(object sender, RoutedEventArgs e)
+        private void OnMovementClick(object sender, RoutedEventArgs e)
         {
             OpenSelectedMovement();
         }

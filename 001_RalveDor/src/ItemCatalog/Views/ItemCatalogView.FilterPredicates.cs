@@ -196,13 +196,13 @@ namespace ItemCatalog.Views
             {
             }
 
-            internal async void PrintCheckedClick(object _, RoutedEventArgs __)
+            internal async void CardViewClick(object _, RoutedEventArgs __)
             {
-                // true limits the output to checked rows; the all-rows handler below passes false.
+                // true switches to the card view; the handler below passes false for the grid view.
                 await owner.ApplyViewModeAsync(true);
             }
 
-            internal async void PrintAllClick(object _, RoutedEventArgs __)
+            internal async void GridViewClick(object _, RoutedEventArgs __)
             {
                 await owner.ApplyViewModeAsync(false);
             }
@@ -218,12 +218,12 @@ namespace ItemCatalog.Views
                 printMenu.IsOpen = true;
             }
 
-            internal async void ExportMatchesClick(object _, RoutedEventArgs __)
+            internal async void PrintAllMatchesClick(object _, RoutedEventArgs __)
             {
                 await owner.PrintRangeAsync(DaqiqExportRange.AllMatches);
             }
 
-            internal async void ExportCheckedClick(object _, RoutedEventArgs __)
+            internal async void PrintCheckedClick(object _, RoutedEventArgs __)
             {
                 await owner.PrintRangeAsync(DaqiqExportRange.Checked);
             }
@@ -259,7 +259,7 @@ namespace ItemCatalog.Views
                 DaqiqScreenGuideWindow.ShowForKey(Localization2.UiStrings.aGM(), owner);
             }
 
-            internal void OpenDetailsClick(object _, RoutedEventArgs __)
+            internal void NewItemClick(object _, RoutedEventArgs __)
             {
                 owner.AddNewItem();
             }
@@ -269,22 +269,22 @@ namespace ItemCatalog.Views
                 await owner.InitializeAsync();
             }
 
-            internal void OpenStockClick(object _, RoutedEventArgs __)
+            internal void QuickAddClick(object _, RoutedEventArgs __)
             {
                 owner.OpenQuickAdd();
             }
 
-            internal void ShowPricingClick(object _, RoutedEventArgs __)
+            internal void EditClick(object _, RoutedEventArgs __)
             {
                 owner.EditSelectedItem();
             }
 
-            internal void ShowHistoryClick(object _, RoutedEventArgs __)
+            internal void ToggleDetailsClick(object _, RoutedEventArgs __)
             {
                 owner.ToggleDetails();
             }
 
-            internal void FilterBySelectionClick(object _, RoutedEventArgs __)
+            internal void MovementClick(object _, RoutedEventArgs __)
             {
                 owner.OpenSelectedMovement();
             }
@@ -294,7 +294,7 @@ namespace ItemCatalog.Views
                 await owner.ReloadAsync();
             }
 
-            internal void SetSelectionFilter(object _, RoutedEventArgs __)
+            internal void ToggleAllRowsCheckedClick(object _, RoutedEventArgs __)
             {
                 // If any row is unchecked, every row gets checked; only when all rows are already
                 // checked does this uncheck them. With no rows, Any is false, so SetAllRowsChecked

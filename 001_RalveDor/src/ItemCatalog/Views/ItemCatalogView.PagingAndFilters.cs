@@ -163,7 +163,7 @@ namespace ItemCatalog.Views
             var factory = new ActionButtonFactory { View = this, row = vm };
             var actions = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
             actions.Children.Add(factory.CreateActionButton("✏️ تعديل الصنف", EditSelectedItem, true));
-            actions.Children.Add(factory.CreateActionButton("تفاصيل الصنف", factory.ToggleDetails));
+            actions.Children.Add(factory.CreateActionButton("تفاصيل الصنف", factory.ShowOrRefreshDetails));
             if (HasInventory) actions.Children.Add(factory.CreateActionButton("حركة الصنف", OpenSelectedMovement));
             panel.Children.Add(actions);
             return panel;

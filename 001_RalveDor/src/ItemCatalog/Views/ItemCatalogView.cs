@@ -215,7 +215,7 @@ namespace ItemCatalog.Views
             _grid.MinRowHeight = 32;
             _grid.ColumnHeaderHeight = 32;
             BuildGridColumns();
-            _grid.MouseDoubleClick += OnGridMouseDown;
+            _grid.MouseDoubleClick += OnGridDoubleClick;
             _grid.SelectionChanged += OnGridSelectionChanged;
 
             // The grid, the cards scroller and the empty state share one cell of dataContainer and
