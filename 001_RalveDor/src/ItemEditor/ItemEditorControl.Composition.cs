@@ -344,8 +344,8 @@ namespace ItemEditor
                 _btnSyncRecipeCostNow = FormKit.OutlineActionButton("مزامنة التكلفة", 145);
                 _btnSyncRecipeCostNow.Height = 28;
                 _btnSyncRecipeCostNow.Margin = new Thickness(8, 0, 0, 0);
-                // The sync button runs the same handler as a save request.
-                _btnSyncRecipeCostNow.Click += OnSaveRequested;
+                // The sync button recalculates the recipe cost at once.
+                _btnSyncRecipeCostNow.Click += OnSyncRecipeCostClick;
                 DockPanel.SetDock(_btnSyncRecipeCostNow, Dock.Left);
                 recipeCostLine.Children.Add(_btnSyncRecipeCostNow);
 

@@ -49,11 +49,11 @@ namespace ItemEditor
             ApplyIdentityExtraExpanded(!_identityExtraExpanded);
             e.Handled = true;
         }
-        private void OnRefreshClick(object sender, RoutedEventArgs e)
+        private void OnPickImageClick(object sender, RoutedEventArgs e)
         {
             PickMediaFile();
         }
-        private void OnResetClick(object sender, RoutedEventArgs e)
+        private void OnClearImageClick(object sender, RoutedEventArgs e)
         {
             ClearMedia();
         }
@@ -195,7 +195,7 @@ namespace ItemEditor
                 SyncRecipeCost(!_suppressDirty, false);
             }
         }
-        private void OnSaveRequested(object sender, RoutedEventArgs e)
+        private void OnSyncRecipeCostClick(object sender, RoutedEventArgs e)
         {
             SyncRecipeCost(true, true);
         }

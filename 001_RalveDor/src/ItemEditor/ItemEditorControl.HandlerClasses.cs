@@ -45,17 +45,17 @@ namespace ItemEditor
             public DataGridComboBoxColumn unitCol;
             public DataGridCheckBoxColumn defCol;
 
-            internal void OnWriteClick(object sender, RoutedEventArgs e)
+            internal void OnAltBarcodesClick(object sender, RoutedEventArgs e)
             {
                 acum.EditAlternateBarcodes();
             }
 
-            internal void OnReloadClick(object sender, RoutedEventArgs e)
+            internal void OnGenerateBarcodeClick(object sender, RoutedEventArgs e)
             {
                 acum.GenerateUnitBarcode();
             }
 
-            internal void OnRefreshClick(object sender, RoutedEventArgs e)
+            internal void OnPricingPercentsClick(object sender, RoutedEventArgs e)
             {
                 acum.ChangePricingPercents();
             }

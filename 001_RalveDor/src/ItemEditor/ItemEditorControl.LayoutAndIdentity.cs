@@ -46,10 +46,10 @@ internal sealed partial class ItemEditorControl : UserControl
 
         _btnSave = FormKit.ActionButton(UiStrings.FIE(), FormKit.PrimaryBrush(), Brushes.White, 130);
         FormKit.Tooltip(_btnSave, UiStrings.Iyp());
-        _btnSave.Click += OnCancelClick;
+        _btnSave.Click += OnSaveClick;
         _btnNew = FormKit.OutlineActionButton(UiStrings.FfN(), 110, false);
         FormKit.Tooltip(_btnNew, UiStrings.IyQ());
-        _btnNew.Click += OnPrimaryActionClick;
+        _btnNew.Click += OnNewClick;
         var btnDelete = FormKit.OutlineActionButton(UiStrings.GFD(), 110, false);
         btnDelete.Click += OnCloseButtonClick;
 
@@ -461,13 +461,13 @@ internal sealed partial class ItemEditorControl : UserControl
         btnImage.Height = 24;
         btnImage.FontSize = 11;
         btnImage.Padding = new Thickness(4, 0, 4, 0);
-        btnImage.Click += OnRefreshClick;
+        btnImage.Click += OnPickImageClick;
         var btnDelImage = FormKit.OutlineActionButton(UiStrings.Eiv(), 24, true);
         btnDelImage.Height = 24;
         btnDelImage.FontSize = 11;
         btnDelImage.Padding = new Thickness(0);
         FormKit.Tooltip(btnDelImage, UiStrings.Iyz());
-        btnDelImage.Click += OnResetClick;
+        btnDelImage.Click += OnClearImageClick;
         imageButtons.Children.Add(btnImage);
         imageButtons.Children.Add(CreateSpacer(4));
         imageButtons.Children.Add(btnDelImage);

@@ -639,11 +639,11 @@ namespace ItemEditor
 
         private void OnLastPageClick(object sender, RoutedEventArgs e) => GoToPage(int.MaxValue);
 
-        private void OnUnitsGridMouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e) => EditSelectedItem();
+        private void OnItemsGridDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e) => EditSelectedItem();
 
-        private void OnCancelClick(object sender, RoutedEventArgs e) => Save();
+        private void OnSaveClick(object sender, RoutedEventArgs e) => Save();
 
-        private void OnPrimaryActionClick(object sender, RoutedEventArgs e) => StartNewItem();
+        private void OnNewClick(object sender, RoutedEventArgs e) => StartNewItem();
 
         private void OnCloseButtonClick(object sender, RoutedEventArgs e) => CloseRequested?.Invoke(this, EventArgs.Empty);
 

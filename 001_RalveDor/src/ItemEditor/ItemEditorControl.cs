@@ -410,8 +410,8 @@ namespace ItemEditor
             _itemsGrid.IsReadOnly = true;
             FormKit.AddRoleColumn(_itemsGrid, Localization2.UiStrings.ItemCodeField(), Localization2.UiStrings.aDq(),
                 MelroliaColumnRole.PrimaryText, 160);
-            // Double-clicking a row in the item list is routed to OnUnitsGridMouseDown.
-            _itemsGrid.MouseDoubleClick += OnUnitsGridMouseDown;
+            // Double-clicking a row in the item list is routed to OnItemsGridDoubleClick.
+            _itemsGrid.MouseDoubleClick += OnItemsGridDoubleClick;
             panel.Children.Add(_itemsGrid);
 
             return card;
