@@ -163,76 +163,76 @@ namespace RalveDor.AppForms.Contracts
         /// <summary>سطر العنوان: رقم/عنوان العقد وشارة الحالة.</summary>
         private void BuildHeader()
         {
-            var aj = new Grid { Margin = new Thickness(12, 8, 12, 0) };
-            aj.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            aj.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            var ak = new StackPanel();
+            var headerGrid = new Grid { Margin = new Thickness(12, 8, 12, 0) };
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var titleStack = new StackPanel();
             _lblHeading = new TextBlock { Text = "عقد جديد", FontSize = 19, FontWeight = FontWeights.Bold, Foreground = TextBrush() };
             _lblSub = new TextBlock { Text = string.Empty, FontSize = 12.4, Foreground = MutedBrush(), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) };
-            ak.Children.Add(_lblHeading);
-            ak.Children.Add(_lblSub);
-            Grid.SetColumn(ak, 0);
-            aj.Children.Add(ak);
+            titleStack.Children.Add(_lblHeading);
+            titleStack.Children.Add(_lblSub);
+            Grid.SetColumn(titleStack, 0);
+            headerGrid.Children.Add(titleStack);
             _lblBadge = new TextBlock { Text = string.Empty, FontWeight = FontWeights.Bold, Foreground = Brushes.White, FontSize = 13 };
             _badgeBox = new Border { CornerRadius = new CornerRadius(9), Padding = new Thickness(14, 6, 14, 6), Background = MutedBrush(), VerticalAlignment = VerticalAlignment.Center, Child = _lblBadge };
             Grid.SetColumn(_badgeBox, 1);
-            aj.Children.Add(_badgeBox);
-            Grid.SetRow(aj, 1);
-            Children.Add(aj);
+            headerGrid.Children.Add(_badgeBox);
+            Grid.SetRow(headerGrid, 1);
+            Children.Add(headerGrid);
         }
 
         /// <summary>درج الأزرار العلوية.</summary>
         private void BuildActionBar()
         {
-            var aj = new WrapPanel { Margin = new Thickness(12, 8, 12, 0) };
+            var actionBar = new WrapPanel { Margin = new Thickness(12, 8, 12, 0) };
             // Action buttons are excluded from change tracking. Clicking Save or Approve, or
             // updating the Save caption, must not itself mark the contract as changed.
-            MelroliaDirtyTracker.SetIgnore(aj, true); // أزرار حفظ/اعتماد ليست حقولاً.
-            AddActionButton(aj, ContractAction.Save, ContractCatalog.SaveCaption(), true);
-            AddActionButton(aj, ContractAction.Approve, ContractCatalog.ApproveCaption(), false);
-            AddActionButton(aj, ContractAction.StartExecution, ContractCatalog.StartExecutionCaption(), false);
-            AddActionButton(aj, ContractAction.Suspend, ContractCatalog.SuspendCaption(), false);
-            AddActionButton(aj, ContractAction.Resume, ContractCatalog.ResumeCaption(), false);
-            AddActionButton(aj, ContractAction.Deliver, ContractCatalog.DeliverCaption(), false);
-            AddActionButton(aj, ContractAction.FinalAccept, ContractCatalog.FinalAcceptCaption(), false);
-            AddActionButton(aj, ContractAction.Close, ContractCatalog.CloseCaption(), false);
-            AddActionButton(aj, ContractAction.Amend, ContractCatalog.AmendCaption(), false);
-            AddActionButton(aj, ContractAction.Renew, ContractCatalog.RenewCaption(), false);
-            AddActionButton(aj, ContractAction.Terminate, ContractCatalog.TerminateCaption(), false);
-            AddActionButton(aj, ContractAction.Cancel, ContractCatalog.CancelCaption(), false);
-            AddActionButton(aj, ContractAction.DeleteDraft, ContractCatalog.DeleteDraftCaption(), false);
+            MelroliaDirtyTracker.SetIgnore(actionBar, true); // أزرار حفظ/اعتماد ليست حقولاً.
+            AddActionButton(actionBar, ContractAction.Save, ContractCatalog.SaveCaption(), true);
+            AddActionButton(actionBar, ContractAction.Approve, ContractCatalog.ApproveCaption(), false);
+            AddActionButton(actionBar, ContractAction.StartExecution, ContractCatalog.StartExecutionCaption(), false);
+            AddActionButton(actionBar, ContractAction.Suspend, ContractCatalog.SuspendCaption(), false);
+            AddActionButton(actionBar, ContractAction.Resume, ContractCatalog.ResumeCaption(), false);
+            AddActionButton(actionBar, ContractAction.Deliver, ContractCatalog.DeliverCaption(), false);
+            AddActionButton(actionBar, ContractAction.FinalAccept, ContractCatalog.FinalAcceptCaption(), false);
+            AddActionButton(actionBar, ContractAction.Close, ContractCatalog.CloseCaption(), false);
+            AddActionButton(actionBar, ContractAction.Amend, ContractCatalog.AmendCaption(), false);
+            AddActionButton(actionBar, ContractAction.Renew, ContractCatalog.RenewCaption(), false);
+            AddActionButton(actionBar, ContractAction.Terminate, ContractCatalog.TerminateCaption(), false);
+            AddActionButton(actionBar, ContractAction.Cancel, ContractCatalog.CancelCaption(), false);
+            AddActionButton(actionBar, ContractAction.DeleteDraft, ContractCatalog.DeleteDraftCaption(), false);
             _btnBody = SecondaryButton(ContractCatalog.OpenBodyCaption(), 110);
             _btnBody.Margin = new Thickness(0, 0, 8, 6);
-            _btnBody.Click += (aw, ax) => OpenBodyEditor();
-            aj.Children.Add(_btnBody);
+            _btnBody.Click += (s, e) => OpenBodyEditor();
+            actionBar.Children.Add(_btnBody);
             _btnPrint = SecondaryButton(ContractCatalog.PrintCaption(), 95);
             _btnPrint.Margin = new Thickness(0, 0, 8, 6);
-            _btnPrint.Click += (aw, ax) => Print();
-            aj.Children.Add(_btnPrint);
+            _btnPrint.Click += (s, e) => Print();
+            actionBar.Children.Add(_btnPrint);
             _btnCloseWindow = SecondaryButton(ContractCatalog.CloseWindowCaption(), 125);
             _btnCloseWindow.Margin = new Thickness(0, 0, 8, 6);
             // With no subscriber, the close button does nothing.
-            _btnCloseWindow.Click += (aw, ax) => CloseRequested?.Invoke();
-            aj.Children.Add(_btnCloseWindow);
-            Grid.SetRow(aj, 2);
-            Children.Add(aj);
+            _btnCloseWindow.Click += (s, e) => CloseRequested?.Invoke();
+            actionBar.Children.Add(_btnCloseWindow);
+            Grid.SetRow(actionBar, 2);
+            Children.Add(actionBar);
         }
 
-        private void AddActionButton(Panel aj, ContractAction ak, string al, bool am)
+        private void AddActionButton(Panel panel, ContractAction action, string caption, bool isPrimary)
         {
-            // Only the button added with am = true gets the primary style; in BuildActionBar that
+            // Only the button added with isPrimary = true gets the primary style; in BuildActionBar that
             // is Save alone.
-            Button ao = am ? PrimaryButton(al, 0) : SecondaryButton(al, 0);
-            ao.MinWidth = 95;
-            ao.Margin = new Thickness(0, 0, 8, 6);
+            Button button = isPrimary ? PrimaryButton(caption, 0) : SecondaryButton(caption, 0);
+            button.MinWidth = 95;
+            button.Margin = new Thickness(0, 0, 8, 6);
             // Each button's handler runs the action it was created with.
-            ContractAction anc = ak;
-            ao.Click += (aw, ax) => ExecuteAction(anc);
+            ContractAction boundAction = action;
+            button.Click += (s, e) => ExecuteAction(boundAction);
             // The indexer overwrites, so a second button for the same action replaces the first in
             // the map. Both buttons stay in the panel, but only the later one is reachable through
             // _actionButtons.
-            _actionButtons[anc] = ao;
-            aj.Children.Add(ao);
+            _actionButtons[boundAction] = button;
+            panel.Children.Add(button);
         }
 
         private void BuildTabs()
