@@ -168,10 +168,10 @@ namespace ItemEditor
         }
 
         /// <summary>أحدث تاريخ من أي صف؛ الصفوف بلا تاريخ تُتجاهل</summary>
-        private static DateTime? GetLatestRowDate(DataTable aa)
+        private static DateTime? GetLatestRowDate(DataTable table)
         {
             DateTime? best = null;
-            foreach (DataRow r in aa.Rows)
+            foreach (DataRow r in table.Rows)
             {
                 object raw = r[UiStrings.AsOfDateColumn()];
                 if (raw == null || raw == DBNull.Value)
@@ -189,14 +189,14 @@ namespace ItemEditor
             return best;
         }
 
-        private static string MapAccountTypeLabel(string aa)
+        private static string MapAccountTypeLabel(string accountTypeKey)
         {
-            if (aa == UiStrings.AssetTypeKey()) return UiStrings.AssetLabel();
-            if (aa == UiStrings.LiabilityTypeKey()) return UiStrings.LiabilityLabel();
-            if (aa == UiStrings.EquityTypeKey()) return UiStrings.EquityLabel();
-            if (aa == UiStrings.RevenueTypeKey()) return UiStrings.RevenueLabel();
-            if (aa == UiStrings.ExpenseTypeKey()) return UiStrings.ExpenseLabel();
-            if (aa == UiStrings.OtherTypeKey()) return UiStrings.OtherLabel();
+            if (accountTypeKey == UiStrings.AssetTypeKey()) return UiStrings.AssetLabel();
+            if (accountTypeKey == UiStrings.LiabilityTypeKey()) return UiStrings.LiabilityLabel();
+            if (accountTypeKey == UiStrings.EquityTypeKey()) return UiStrings.EquityLabel();
+            if (accountTypeKey == UiStrings.RevenueTypeKey()) return UiStrings.RevenueLabel();
+            if (accountTypeKey == UiStrings.ExpenseTypeKey()) return UiStrings.ExpenseLabel();
+            if (accountTypeKey == UiStrings.OtherTypeKey()) return UiStrings.OtherLabel();
             // Any key not listed, including the unclassified key, gets the unclassified label.
             return UiStrings.UnclassifiedLabel();
         }
@@ -205,10 +205,10 @@ namespace ItemEditor
 
         #region Status / state
 
-        private void SetStatus(string aa, MessageSeverity ab)
+        private void SetStatus(string message, MessageSeverity severity)
         {
-            _statusText.Text = aa ?? string.Empty;
-            switch (ab)
+            _statusText.Text = message ?? string.Empty;
+            switch (severity)
             {
                 case MessageSeverity.Warning:
                     _statusCard.Background = WarnBack;
@@ -235,15 +235,15 @@ namespace ItemEditor
             {
                 return;
             }
-            string text = _state.StatusText ?? string.Empty;
+            string statusMessage = _state.StatusText ?? string.Empty;
             // An editable year that the user may not save is shown as a warning with the
             // missing-permission text added.
             bool missingPermission = !_state.IsReadOnly && !CanSave;
             if (missingPermission)
             {
-                text = text + newLine + UiStrings.MissingSavePermissionText();
+                statusMessage = statusMessage + newLine + UiStrings.MissingSavePermissionText();
             }
-            SetStatus(text, _state.IsReadOnly || missingPermission ? MessageSeverity.Warning : MessageSeverity.Info);
+            SetStatus(statusMessage, _state.IsReadOnly || missingPermission ? MessageSeverity.Warning : MessageSeverity.Info);
             if (_companyScopeBanner != null)
             {
                 bool sessionPreClosing = _centerId > 0 && (IsPreClosingMode || _state.IsSummaryPreClosingYear);
