@@ -176,10 +176,10 @@ namespace RalveDor.Classes
                             fiscalYearId: fiscalYearId,
                             costCenterId: null);
                     }
-                    catch (Exception ae)
+                    catch (Exception auditEx)
                     {
                         MelroliaErrorHandling.TryLogException(
-                            ae,
+                            auditEx,
                             MelroliaErrorCategory.Accounting,
                             "حسابداری > ثبت سند افتتاحیه",
                             null,

@@ -415,17 +415,17 @@ namespace RalveDor.Classes
             }
         }
 
-        private static void ApplyAppearanceFontIfAllowed(AppearanceObject ap, Font font)
+        private static void ApplyAppearanceFontIfAllowed(AppearanceObject appearance, Font font)
         {
-            if (ap == null || font == null || ap.Options == null)
+            if (appearance == null || font == null || appearance.Options == null)
                 return;
 
             // لا نغيّر خطاً ضُبط صراحةً لهذا المظهر.
-            if (ap.Options.UseFont)
+            if (appearance.Options.UseFont)
                 return;
 
-            ap.Font = font;
-            ap.Options.UseFont = true;
+            appearance.Font = font;
+            appearance.Options.UseFont = true;
         }
 
         /// <summary>Hidden scope label named by RptOpsSalesForecast.cs: returns its own name.</summary>
