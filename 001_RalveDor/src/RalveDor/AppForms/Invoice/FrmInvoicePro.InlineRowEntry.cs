@@ -57,22 +57,22 @@ namespace RalveDor.AppForms.Invoice
 					_headerWpfSurface.TxtItemBarcode.Text = txtItem?.Text ?? string.Empty;
 					if (_headerWpfSurface.WatermarkItemBarcode != null)
 						_headerWpfSurface.WatermarkItemBarcode.Visibility = (string.IsNullOrEmpty(_headerWpfSurface.TxtItemBarcode.Text) ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
-					bool flag = MeasureModuleGate.IsEnabled();
-					_headerWpfSurface.BtnMeasureCalculator.Visibility = ((!flag) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible);
-					bool flag2 = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
+					bool measureCalculatorEnabled = MeasureModuleGate.IsEnabled();
+					_headerWpfSurface.BtnMeasureCalculator.Visibility = ((!measureCalculatorEnabled) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible);
+					bool inventoryVisible = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
 					if (_headerWpfSurface.BtnPriceTier != null)
 					{
-						_headerWpfSurface.BtnPriceTier.Visibility = ((!flag2) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible);
+						_headerWpfSurface.BtnPriceTier.Visibility = ((!inventoryVisible) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible);
 					}
 					// The quick-add and inline-row buttons share one visibility rule.
-					bool flag3 = CanAddInvoiceLines();
+					bool canAddLines = CanAddInvoiceLines();
 					if (_headerWpfSurface.BtnQuickAddItem != null)
 					{
-						_headerWpfSurface.BtnQuickAddItem.Visibility = (flag3 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+						_headerWpfSurface.BtnQuickAddItem.Visibility = (canAddLines ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
 					}
 					if (_headerWpfSurface.BtnAddInlineRow != null)
 					{
-						_headerWpfSurface.BtnAddInlineRow.Visibility = (flag3 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
+						_headerWpfSurface.BtnAddInlineRow.Visibility = (canAddLines ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed);
 					}
 				}
 				if (_bottomWpfSurface != null)
@@ -86,9 +86,9 @@ namespace RalveDor.AppForms.Invoice
 						// With no permission record, sharing is allowed. Without print permission
 						// the box is disabled and unchecked whatever the saved preference. That
 						// preference is read only when _chkShareWhatsApp is absent.
-						bool flag4 = _permissionRecord == null || _permissionRecord.CanPrint;
-						_bottomWpfSurface.ChkShareWhatsApp.IsEnabled = flag4;
-						_bottomWpfSurface.ChkShareWhatsApp.IsChecked = flag4 && ((_chkShareWhatsApp != null) ? _chkShareWhatsApp.Checked : AppSettings2.Default.InvShareWhatsAppChecked);
+						bool canPrint = _permissionRecord == null || _permissionRecord.CanPrint;
+						_bottomWpfSurface.ChkShareWhatsApp.IsEnabled = canPrint;
+						_bottomWpfSurface.ChkShareWhatsApp.IsChecked = canPrint && ((_chkShareWhatsApp != null) ? _chkShareWhatsApp.Checked : AppSettings2.Default.InvShareWhatsAppChecked);
 					}
 					_bottomWpfSurface.ChkQuickCash.IsChecked = chkQuickCash?.Checked ?? false;
 				}
@@ -114,19 +114,19 @@ namespace RalveDor.AppForms.Invoice
 				CloseItemPicker();
 				// The WPF text wins even when empty; txtItem is read only when the WPF box is
 				// absent.
-				string text = _headerWpfSurface?.TxtItemBarcode?.Text;
-				if (text == null)
+				string rawInput = _headerWpfSurface?.TxtItemBarcode?.Text;
+				if (rawInput == null)
 				{
-					text = txtItem?.Text ?? string.Empty;
+					rawInput = txtItem?.Text ?? string.Empty;
 				}
-				string text2 = text.Trim();
+				string input = rawInput.Trim();
 				// Input is passed either as barcode or as name, never both. Blank input passes
 				// both empty.
-				bool flag = !string.IsNullOrWhiteSpace(text2) && IsBarcodeCandidate(text2);
-				string barcode = (flag ? text2 : string.Empty);
-				string itemName = (flag ? string.Empty : text2);
-				int num = ResolveDefaultStoreId();
-				FrmQuickAddItem.QuickItemResult quickItemResult = FrmQuickAddItem.OpenQuickAddWithContext(this, barcode, itemName, 0m, 0m, 0m, 1m, num, false, GetCurrentTypeId() == 7, false);
+				bool isBarcode = !string.IsNullOrWhiteSpace(input) && IsBarcodeCandidate(input);
+				string barcode = (isBarcode ? input : string.Empty);
+				string itemName = (isBarcode ? string.Empty : input);
+				int storeId = ResolveDefaultStoreId();
+				FrmQuickAddItem.QuickItemResult quickItemResult = FrmQuickAddItem.OpenQuickAddWithContext(this, barcode, itemName, 0m, 0m, 0m, 1m, storeId, false, GetCurrentTypeId() == 7, false);
 				// Nothing is added when the dialog returns null, reports not added, or has no
 				// positive ItemUnitID.
 				if (quickItemResult != null && quickItemResult.Added && quickItemResult.ItemUnitID > 0)
@@ -135,7 +135,7 @@ namespace RalveDor.AppForms.Invoice
 					// non-positive InvoiceQuantity becomes 1.
 					decimal price = (IsCashSaleMode(GetCurrentTypeId()) ? quickItemResult.PurPrice : quickItemResult.SalePrice1);
 					decimal quantity = ((quickItemResult.InvoiceQuantity > 0m) ? quickItemResult.InvoiceQuantity : 1m);
-					AddItemLine(num, quickItemResult.ItemUnitID, quickItemResult.Barcode, quickItemResult.ItemName, LookupBarcodeById(quickItemResult.UnitID), quantity, price, quickItemResult.PurPrice, quickItemResult.SalePrice1, quickItemResult.SalePrice2, quickItemResult.SalePrice3, quickItemResult.SalePrice4);
+					AddItemLine(storeId, quickItemResult.ItemUnitID, quickItemResult.Barcode, quickItemResult.ItemName, LookupBarcodeById(quickItemResult.UnitID), quantity, price, quickItemResult.PurPrice, quickItemResult.SalePrice1, quickItemResult.SalePrice2, quickItemResult.SalePrice3, quickItemResult.SalePrice4);
 					if (txtItem != null)
 					{
 						txtItem.Text = string.Empty;
@@ -171,19 +171,19 @@ namespace RalveDor.AppForms.Invoice
 				// Columns are registered before NewRow so the Contains checks below see them.
 				RegisterInvoiceColumns(dataTable);
 				PrepareTableColumns(dataTable);
-				int num = ResolveDefaultStoreId();
-				string text = _headerWpfSurface?.TxtItemBarcode?.Text;
-				if (text == null)
+				int storeId = ResolveDefaultStoreId();
+				string rawInput = _headerWpfSurface?.TxtItemBarcode?.Text;
+				if (rawInput == null)
 				{
-					text = txtItem?.Text ?? string.Empty;
+					rawInput = txtItem?.Text ?? string.Empty;
 				}
-				string text2 = text.Trim();
-				bool flag = !string.IsNullOrWhiteSpace(text2) && IsBarcodeCandidate(text2);
+				string input = rawInput.Trim();
+				bool isBarcode = !string.IsNullOrWhiteSpace(input) && IsBarcodeCandidate(input);
 				// The undo state is saved before the row is added.
 				SaveUndoState(MessageTexts.VC());
 				// _init is raised while the row is filled and restored to its previous value in
 				// finally. A caller's setting survives even if Rows.Add throws.
-				bool number = _init;
+				bool previousInit = _init;
 				_init = true;
 				DataRow dataRow;
 				try
@@ -191,7 +191,7 @@ namespace RalveDor.AppForms.Invoice
 					dataRow = dataTable.NewRow();
 					if (dataTable.Columns.Contains(UiStrings.hW()))
 					{
-						dataRow[UiStrings.hW()] = num;
+						dataRow[UiStrings.hW()] = storeId;
 					}
 					if (dataTable.Columns.Contains(UiStrings.bot()))
 					{
@@ -207,11 +207,11 @@ namespace RalveDor.AppForms.Invoice
 					{
 						// The trimmed input goes to MZ when it looks like a barcode and to
 						// ItemCodeField otherwise, never to both.
-						dataRow[UiStrings.MZ()] = (flag ? text2 : string.Empty);
+						dataRow[UiStrings.MZ()] = (isBarcode ? input : string.Empty);
 					}
 					if (dataTable.Columns.Contains(UiStrings.ItemCodeField()))
 					{
-						dataRow[UiStrings.ItemCodeField()] = (flag ? string.Empty : text2);
+						dataRow[UiStrings.ItemCodeField()] = (isBarcode ? string.Empty : input);
 					}
 					if (dataTable.Columns.Contains(UiStrings.ItemNameField()))
 					{
@@ -265,7 +265,7 @@ namespace RalveDor.AppForms.Invoice
 				}
 				finally
 				{
-					_init = number;
+					_init = previousInit;
 				}
 				gridView.RefreshData();
 				// A negative handle, as for a row hidden by a filter, skips focusing; the invoice
@@ -371,12 +371,12 @@ namespace RalveDor.AppForms.Invoice
 				// keep the grid's own Enter behaviour.
 				if (dataRow != null && SafeConvert.ToInt(dataRow[UiStrings.UnitIdField()]) <= 0)
 				{
-					string text = gridView.FocusedColumn?.FieldName ?? string.Empty;
+					string fieldName = gridView.FocusedColumn?.FieldName ?? string.Empty;
 					// The editor is closed and the row committed first so the typed text is in the
 					// DataRow before it is read.
 					gridView.CloseEditor();
 					gridView.UpdateCurrentRow();
-					if (text == UiStrings.MZ())
+					if (fieldName == UiStrings.MZ())
 					{
 						string query = (dataRow[UiStrings.MZ()]?.ToString() ?? string.Empty).Trim();
 						if (!string.IsNullOrWhiteSpace(query) && TryResolveRowItem(dataRow, gridView.FocusedRowHandle))
@@ -393,7 +393,7 @@ namespace RalveDor.AppForms.Invoice
 							gridView.ShowEditor();
 						}
 					}
-					else if (text == UiStrings.ItemCodeField())
+					else if (fieldName == UiStrings.ItemCodeField())
 					{
 						string query = (dataRow[UiStrings.ItemCodeField()]?.ToString() ?? string.Empty).Trim();
 						if (!string.IsNullOrWhiteSpace(query) && TryResolveRowItem(dataRow, gridView.FocusedRowHandle))
@@ -408,7 +408,7 @@ namespace RalveDor.AppForms.Invoice
 							gridView.ShowEditor();
 						}
 					}
-					else if (text == UiStrings.QuantityField())
+					else if (fieldName == UiStrings.QuantityField())
 					{
 						e.Handled = true;
 						RecalculateGridRow(gridView.FocusedRowHandle);
@@ -425,7 +425,7 @@ namespace RalveDor.AppForms.Invoice
 							EnsureRowItem(dataRow, gridView.FocusedRowHandle, true);
 						}
 					}
-					else if (text == UiStrings.PriceField() || text == UiStrings.IF() || text == UiStrings.ly())
+					else if (fieldName == UiStrings.PriceField() || fieldName == UiStrings.IF() || fieldName == UiStrings.ly())
 					{
 						e.Handled = true;
 						RecalculateGridRow(gridView.FocusedRowHandle);
@@ -448,52 +448,52 @@ namespace RalveDor.AppForms.Invoice
 			try
 			{
 				// A missing or non-positive store id in the row falls back to the default store.
-				int num = SafeConvert.ToInt(dr.Table.Columns.Contains(UiStrings.hW()) ? dr[UiStrings.hW()] : ((object)0));
-				if (num <= 0)
+				int storeId = SafeConvert.ToInt(dr.Table.Columns.Contains(UiStrings.hW()) ? dr[UiStrings.hW()] : ((object)0));
+				if (storeId <= 0)
 				{
-					num = ResolveDefaultStoreId();
+					storeId = ResolveDefaultStoreId();
 				}
-				string text = (dr.Table.Columns.Contains(UiStrings.MZ()) ? (dr[UiStrings.MZ()]?.ToString() ?? string.Empty).Trim() : string.Empty);
+				string barcode = (dr.Table.Columns.Contains(UiStrings.MZ()) ? (dr[UiStrings.MZ()]?.ToString() ?? string.Empty).Trim() : string.Empty);
 				string itemName = (dr.Table.Columns.Contains(UiStrings.ItemCodeField()) ? (dr[UiStrings.ItemCodeField()]?.ToString() ?? string.Empty).Trim() : string.Empty);
-				DataRow dataRow = null;
-				if (!string.IsNullOrWhiteSpace(text))
+				DataRow itemRow = null;
+				if (!string.IsNullOrWhiteSpace(barcode))
 				{
-					dataRow = FindItemRow(text, num);
+					itemRow = FindItemRow(barcode, storeId);
 				}
-				if (dataRow == null && !string.IsNullOrWhiteSpace(itemName))
+				if (itemRow == null && !string.IsNullOrWhiteSpace(itemName))
 				{
 					// Only the first page of five picker results is checked, and only an exact
 					// trimmed match on ctg is accepted. A partial name falls through to the
 					// database query.
-					DataTable dataTable = LoadPickerPage(itemName, num, 1, 5);
-					if (dataTable != null && dataTable.Rows.Count > 0)
+					DataTable pickerPage = LoadPickerPage(itemName, storeId, 1, 5);
+					if (pickerPage != null && pickerPage.Rows.Count > 0)
 					{
-						dataRow = dataTable.AsEnumerable().FirstOrDefault((DataRow r) => (r[UiStrings.ctg()]?.ToString() ?? string.Empty).Trim() == itemName);
+						itemRow = pickerPage.AsEnumerable().FirstOrDefault((DataRow r) => (r[UiStrings.ctg()]?.ToString() ?? string.Empty).Trim() == itemName);
 					}
 				}
-				if (dataRow == null && (!string.IsNullOrWhiteSpace(text) || !string.IsNullOrWhiteSpace(itemName)))
+				if (itemRow == null && (!string.IsNullOrWhiteSpace(barcode) || !string.IsNullOrWhiteSpace(itemName)))
 				{
-					DataTable dataTable2 = new DataTable();
+					DataTable lookupResult = new DataTable();
 					xInvoice.xClsDb.GetData(MessageTexts.VE(), new MySqlParameter[3]
 					{
-						new MySqlParameter(UiStrings.BzO(), num),
-						new MySqlParameter(UiStrings.fpL(), text ?? string.Empty),
+						new MySqlParameter(UiStrings.BzO(), storeId),
+						new MySqlParameter(UiStrings.fpL(), barcode ?? string.Empty),
 						new MySqlParameter(UiStrings.LhK(), itemName ?? string.Empty)
-					}, dataTable2);
-					if (dataTable2.Rows.Count > 0)
+					}, lookupResult);
+					if (lookupResult.Rows.Count > 0)
 					{
-						DataRow dataRow2 = dataTable2.Rows[0];
-						int num2 = SafeConvert.ToInt(dataRow2[UiStrings.aYc()]);
-						decimal num3 = SafeConvert.ToDecimal(dataRow2[UiStrings.fMV()]);
+						DataRow lookupRow = lookupResult.Rows[0];
+						int itemType = SafeConvert.ToInt(lookupRow[UiStrings.aYc()]);
+						decimal num3 = SafeConvert.ToDecimal(lookupRow[UiStrings.fMV()]);
 						// The database row is accepted only when aYc is 1, the invoice is in
 						// cash-sale mode, or fMV is positive.
-						if (num2 == 1 || IsCashSaleMode(GetCurrentTypeId()) || num3 > 0m)
+						if (itemType == 1 || IsCashSaleMode(GetCurrentTypeId()) || num3 > 0m)
 						{
-							dataRow = dataRow2;
+							itemRow = lookupRow;
 						}
 					}
 				}
-				if (dataRow == null)
+				if (itemRow == null)
 				{
 					return false;
 				}
@@ -505,17 +505,17 @@ namespace RalveDor.AppForms.Invoice
 				{
 					quantity = 1m;
 				}
-				decimal value = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
-				FrmItemPicker.PickedItem pickedItem = ToPickedItem(dataRow);
+				decimal typedPrice = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
+				FrmItemPicker.PickedItem pickedItem = ToPickedItem(itemRow);
 				ApplyPickedItem(dr, rowHandle, pickedItem, itemName);
 				bool init = _init;
 				_init = true;
 				try
 				{
 					dr[UiStrings.QuantityField()] = quantity;
-					if (value > 0m)
+					if (typedPrice > 0m)
 					{
-						dr[UiStrings.PriceField()] = value;
+						dr[UiStrings.PriceField()] = typedPrice;
 						if (dr.Table.Columns.Contains(MessageTexts.MN()))
 						{
 							dr[MessageTexts.MN()] = true;
@@ -620,38 +620,38 @@ namespace RalveDor.AppForms.Invoice
 			{
 				return true;
 			}
-			string text = (dr.Table.Columns.Contains(UiStrings.ItemCodeField()) ? (dr[UiStrings.ItemCodeField()]?.ToString() ?? string.Empty).Trim() : string.Empty);
-			string text2 = (dr.Table.Columns.Contains(UiStrings.MZ()) ? (dr[UiStrings.MZ()]?.ToString() ?? string.Empty).Trim() : string.Empty);
-			string text3 = (dr.Table.Columns.Contains(UiStrings.ItemNameField()) ? (dr[UiStrings.ItemNameField()]?.ToString() ?? string.Empty).Trim() : UiStrings.UnknownUnitText());
-			if (string.IsNullOrWhiteSpace(text3))
+			string itemName = (dr.Table.Columns.Contains(UiStrings.ItemCodeField()) ? (dr[UiStrings.ItemCodeField()]?.ToString() ?? string.Empty).Trim() : string.Empty);
+			string barcode = (dr.Table.Columns.Contains(UiStrings.MZ()) ? (dr[UiStrings.MZ()]?.ToString() ?? string.Empty).Trim() : string.Empty);
+			string unitName = (dr.Table.Columns.Contains(UiStrings.ItemNameField()) ? (dr[UiStrings.ItemNameField()]?.ToString() ?? string.Empty).Trim() : UiStrings.UnknownUnitText());
+			if (string.IsNullOrWhiteSpace(unitName))
 			{
-				text3 = UiStrings.UnknownUnitText();
+				unitName = UiStrings.UnknownUnitText();
 			}
-			decimal num = SafeConvert.ToDecimal(dr[UiStrings.QuantityField()]);
-			if (num <= 0m)
+			decimal quantity = SafeConvert.ToDecimal(dr[UiStrings.QuantityField()]);
+			if (quantity <= 0m)
 			{
-				num = 1m;
+				quantity = 1m;
 			}
-			decimal value = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
-			decimal value2 = SafeConvert.ToDecimal(dr[UiStrings.IF()]);
-			bool flag = dr.Table.Columns.Contains(UiStrings.ly()) && SafeConvert.ToBoolean(dr[UiStrings.ly()]);
-			int num2 = GetCurrentTypeId();
-			int num3 = SafeConvert.ToInt(dr.Table.Columns.Contains(UiStrings.hW()) ? dr[UiStrings.hW()] : ((object)0));
-			if (num3 <= 0)
+			decimal typedPrice = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
+			decimal costPrice = SafeConvert.ToDecimal(dr[UiStrings.IF()]);
+			bool isFree = dr.Table.Columns.Contains(UiStrings.ly()) && SafeConvert.ToBoolean(dr[UiStrings.ly()]);
+			int typeId = GetCurrentTypeId();
+			int storeId = SafeConvert.ToInt(dr.Table.Columns.Contains(UiStrings.hW()) ? dr[UiStrings.hW()] : ((object)0));
+			if (storeId <= 0)
 			{
-				num3 = ResolveDefaultStoreId();
+				storeId = ResolveDefaultStoreId();
 			}
-			bool isCashSale = IsCashSaleMode(num2);
-			bool isNonStock = num2 == 6 || num2 == 7 || IsNonStockItem(text, num2);
-			// flag2 is only true for non-stock lines on types 0, 2 and 6. A non-stock line on type
+			bool isCashSale = IsCashSaleMode(typeId);
+			bool isNonStock = typeId == 6 || typeId == 7 || IsNonStockItem(itemName, typeId);
+			// isExpenseService is only true for non-stock lines on types 0, 2 and 6. A non-stock line on type
 			// 7 takes the other non-stock branch.
-			bool flag2 = isNonStock && (num2 == 0 || num2 == 2 || num2 == 6);
+			bool isExpenseService = isNonStock && (typeId == 0 || typeId == 2 || typeId == 6);
 			// usePlaceholderPrices is never true for a non-stock line. Otherwise it needs either a
 			// special-charge name, or the ly flag with no positive price outside cash-sale mode.
-			bool usePlaceholderPrices = !isNonStock && (IsSpecialChargeName(text, flag) || (flag && value <= 0m && !isCashSale));
+			bool usePlaceholderPrices = !isNonStock && (IsSpecialChargeName(itemName, isFree) || (isFree && typedPrice <= 0m && !isCashSale));
 			// The ItemCodeField value is required to create an item. The warning and refocus
 			// happen only when insertIfNeeded is set; otherwise it fails quietly.
-			if (string.IsNullOrWhiteSpace(text))
+			if (string.IsNullOrWhiteSpace(itemName))
 			{
 				if (insertIfNeeded)
 				{
@@ -665,78 +665,78 @@ namespace RalveDor.AppForms.Invoice
 				}
 				return false;
 			}
-			decimal num4;
-			decimal num5;
-			decimal num6;
+			decimal purPrice;
+			decimal salePrice;
+			decimal openingQty;
 			if (isNonStock)
 			{
-				if (flag2)
+				if (isExpenseService)
 				{
-					num4 = ((value > 0m) ? value : ((value2 >= 0m) ? value2 : 0m));
-					num5 = 0m;
+					purPrice = ((typedPrice > 0m) ? typedPrice : ((costPrice >= 0m) ? costPrice : 0m));
+					salePrice = 0m;
 				}
 				else
 				{
-					num4 = ((value2 >= 0m) ? value2 : 0m);
-					num5 = ((value >= 0m) ? value : 0m);
+					purPrice = ((costPrice >= 0m) ? costPrice : 0m);
+					salePrice = ((typedPrice >= 0m) ? typedPrice : 0m);
 				}
-				num6 = 0m;
+				openingQty = 0m;
 			}
 			else if (isCashSale)
 			{
-				num4 = ((value > 0m) ? value : value2);
-				// In cash-sale mode num5 is num4 marked up by PercentSale1 percent and rounded to
+				purPrice = ((typedPrice > 0m) ? typedPrice : costPrice);
+				// In cash-sale mode salePrice is purPrice marked up by PercentSale1 percent and rounded to
 				// a whole number with the default banker's rounding. For example, 10 at 25% gives
-				// 12.5, stored as 12. A zero percent or zero num4 leaves num5 at 0.
-				num5 = (num4 > 0m && AppSettings2.Default.PercentSale1 > 0m) ? Math.Round(num4 * (1m + AppSettings2.Default.PercentSale1 / 100m), 0) : 0m;
-				num6 = 0m;
+				// 12.5, stored as 12. A zero percent or zero purPrice leaves salePrice at 0.
+				salePrice = (purPrice > 0m && AppSettings2.Default.PercentSale1 > 0m) ? Math.Round(purPrice * (1m + AppSettings2.Default.PercentSale1 / 100m), 0) : 0m;
+				openingQty = 0m;
 			}
 			else if (usePlaceholderPrices)
 			{
 				// Takes the IF value first, then the typed price, then a fixed 250 when neither is
 				// positive.
-				num4 = ((value2 > 0m) ? value2 : ((value > 0m) ? value : 250m));
-				num5 = 0m;
-				num6 = Math.Max(num, 1m);
+				purPrice = ((costPrice > 0m) ? costPrice : ((typedPrice > 0m) ? typedPrice : 250m));
+				salePrice = 0m;
+				openingQty = Math.Max(quantity, 1m);
 			}
 			else
 			{
-				num5 = ((value > 0m) ? value : 0m);
+				salePrice = ((typedPrice > 0m) ? typedPrice : 0m);
 				// A positive IF value that differs from the typed price is used without asking.
 				// Otherwise the user is prompted, and cancelling the prompt creates nothing.
-				if (value2 > 0m && value2 != num5)
+				if (costPrice > 0m && costPrice != salePrice)
 				{
-					num4 = value2;
-					num6 = Math.Max(num, 1m);
+					purPrice = costPrice;
+					openingQty = Math.Max(quantity, 1m);
 				}
 				else
 				{
-					if (!PromptSalePrice(text, num5, num, out var resolvedSalePrice, out var resolvedIsProduction))
+					if (!PromptSalePrice(itemName, salePrice, quantity, out var resolvedSalePrice, out var resolvedIsProduction))
 					{
 						return false;
 					}
-					// A production answer turns the line into a non-stock one with zero num4 and
-					// num6, overriding the branch already chosen.
+					// A production answer turns the line into a non-stock one with zero purPrice and
+					// openingQty, overriding the branch already chosen.
 					if (resolvedIsProduction)
 					{
 						isNonStock = true;
-						flag2 = false;
-						num4 = 0m;
-						num6 = 0m;
+						isExpenseService = false;
+						purPrice = 0m;
+						openingQty = 0m;
 					}
 					else
 					{
-						num4 = resolvedSalePrice;
-						num6 = ((num4 > 0m) ? Math.Max(num, 1m) : 0m);
+						purPrice = resolvedSalePrice;
+						openingQty = ((purPrice > 0m) ? Math.Max(quantity, 1m) : 0m);
 					}
 				}
 			}
-			FrmQuickAddItem.QuickItemResult quickItemResult = FrmQuickAddItem.CreateInlineItemDirect(this, text, text2, text3, num4, num5, num6, num, num3, usePlaceholderPrices, isNonStock, out var error, flag2);
+			FrmQuickAddItem.QuickItemResult quickItemResult = FrmQuickAddItem.CreateInlineItemDirect(this, itemName, barcode, unitName, purPrice, salePrice, openingQty, quantity, storeId, usePlaceholderPrices, isNonStock, out var error, isExpenseService);
 			if (quickItemResult != null && quickItemResult.Added && quickItemResult.ItemUnitID > 0)
 			{
 				// Cleared after a successful create so later lookups can see the new item.
 				ClearPickerCaches();
-				ApplyQuickItemToRow(dr, rowHandle, quickItemResult, num3, num2);
+				ApplyQuickItemToRow(dr, rowHandle, quickItemResult, storeId, typeId);
 				return true;
 			}
 			if (!string.IsNullOrWhiteSpace(error))
@@ -756,17 +756,17 @@ namespace RalveDor.AppForms.Invoice
 			_init = true;
 			try
 			{
-				decimal value = SafeConvert.ToDecimal(dr[UiStrings.QuantityField()]);
-				if (value <= 0m)
+				decimal quantity = SafeConvert.ToDecimal(dr[UiStrings.QuantityField()]);
+				if (quantity <= 0m)
 				{
 					// Uses the row quantity if positive, else the result's InvoiceQuantity if
 					// positive, else 1.
-					value = ((quickItemResult.InvoiceQuantity > 0m) ? quickItemResult.InvoiceQuantity : 1m);
+					quantity = ((quickItemResult.InvoiceQuantity > 0m) ? quickItemResult.InvoiceQuantity : 1m);
 				}
-				decimal value2 = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
-				bool flag = IsCashSaleMode(typeId);
+				decimal typedPrice = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
+				bool isCashSale = IsCashSaleMode(typeId);
 				// Packaging material is zero-priced only on types 1 and 7.
-				bool flag2 = typeId == 1 || typeId == 7;
+				bool zeroPricePackaging = typeId == 1 || typeId == 7;
 				if (dr.Table.Columns.Contains(UiStrings.hW()))
 				{
 					dr[UiStrings.hW()] = currentStoreId;
@@ -783,15 +783,15 @@ namespace RalveDor.AppForms.Invoice
 				dr[UiStrings.MZ()] = quickItemResult.Barcode ?? string.Empty;
 				dr[UiStrings.ItemCodeField()] = quickItemResult.ItemName ?? string.Empty;
 				dr[UiStrings.ItemNameField()] = LookupBarcodeById(quickItemResult.UnitID);
-				dr[UiStrings.QuantityField()] = value;
+				dr[UiStrings.QuantityField()] = quantity;
 				dr[UiStrings.aXz()] = quickItemResult.SalePrice1;
 				dr[UiStrings.axA()] = quickItemResult.SalePrice2;
 				dr[UiStrings.axa()] = quickItemResult.SalePrice3;
 				dr[UiStrings.axB()] = quickItemResult.SalePrice4;
 				// IF takes the converted purchase price, while kwW and mg keep the unconverted
 				// PurPrice.
-				decimal value3 = ConvertToBaseCurrency(quickItemResult.PurPrice);
-				dr[UiStrings.IF()] = value3;
+				decimal baseCostPrice = ConvertToBaseCurrency(quickItemResult.PurPrice);
+				dr[UiStrings.IF()] = baseCostPrice;
 				if (dr.Table.Columns.Contains(UiStrings.kwW()))
 				{
 					dr[UiStrings.kwW()] = quickItemResult.PurPrice;
@@ -800,7 +800,7 @@ namespace RalveDor.AppForms.Invoice
 				{
 					dr[MessageTexts.mg()] = quickItemResult.PurPrice;
 				}
-				if (quickItemResult.IsPackagingMaterial && flag2)
+				if (quickItemResult.IsPackagingMaterial && zeroPricePackaging)
 				{
 					dr[UiStrings.ly()] = true;
 					dr[UiStrings.PriceField()] = 0m;
@@ -815,8 +815,8 @@ namespace RalveDor.AppForms.Invoice
 				{
 					// A positive typed price is kept. Otherwise it uses the converted PurPrice in
 					// cash-sale mode, or the converted SalePrice1.
-					decimal value4 = ((value2 > 0m) ? value2 : ConvertToBaseCurrency(flag ? quickItemResult.PurPrice : quickItemResult.SalePrice1));
-					dr[UiStrings.PriceField()] = value4;
+					decimal price = ((typedPrice > 0m) ? typedPrice : ConvertToBaseCurrency(isCashSale ? quickItemResult.PurPrice : quickItemResult.SalePrice1));
+					dr[UiStrings.PriceField()] = price;
 					if (dr.Table.Columns.Contains(MessageTexts.MN()))
 					{
 						dr[MessageTexts.MN()] = true;
@@ -824,7 +824,7 @@ namespace RalveDor.AppForms.Invoice
 				}
 				// ma is quantity times converted cost, rounded to two places with banker's
 				// rounding. For example, 3 × 1.235 = 3.705 is stored as 3.70.
-				dr[UiStrings.ma()] = Math.Round(value * value3, 2);
+				dr[UiStrings.ma()] = Math.Round(quantity * baseCostPrice, 2);
 			}
 			finally
 			{
