@@ -195,17 +195,17 @@ namespace RalveDor
                 string Stage = Convert.ToString(dataTable.Rows[0][Localization2.UiStrings.bEl()]) ??
                                Localization2.UiStrings.EmptyValueText();
                 // DBNull in either flag column counts as false.
-                bool flag1 = dataTable.Rows[0][Localization2.UiStrings.gZ()] != DBNull.Value &&
+                bool isClosed = dataTable.Rows[0][Localization2.UiStrings.gZ()] != DBNull.Value &&
                              Convert.ToBoolean(dataTable.Rows[0][Localization2.UiStrings.gZ()]);
-                bool flag2 = dataTable.Rows[0][Localization2.UiStrings.bFg()] != DBNull.Value &&
+                bool isFiscalYearClosed = dataTable.Rows[0][Localization2.UiStrings.bFg()] != DBNull.Value &&
                              Convert.ToBoolean(dataTable.Rows[0][Localization2.UiStrings.bFg()]);
                 // This check comes first, so when both flags are set its message wins over the
                 // lock message.
-                if (flag2)
+                if (isFiscalYearClosed)
                     throw new InvalidOperationException(
                         Messages.MessageTexts
                             .ayK());
-                if (flag1 || Regs.IsHardLockedAccountingStatus(Stage))
+                if (isClosed || Regs.IsHardLockedAccountingStatus(Stage))
                     throw new InvalidOperationException(
                         Messages.MessageTexts
                             .ayk());

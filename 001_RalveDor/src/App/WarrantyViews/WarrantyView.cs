@@ -237,34 +237,34 @@ namespace App.WarrantyViews
 
                 string serial = FormKit.SafeStr(g, Localization2.UiStrings.cte(), Localization2.UiStrings.EmptyMarker());
                 DateTime? startDate = FormKit.SafeDate(g, Localization2.UiStrings.gX());
-                string text = Messages.MessageTexts.aIJ() + MelroliaFormats.FormatDate(DateTime.Today);
+                string dateFormatHint = Messages.MessageTexts.aIJ() + MelroliaFormats.FormatDate(DateTime.Today);
                 string title = Localization2.UiStrings.jxf();
-                string text2 = Messages.MessageTexts.aIj() + serial + Messages.MessageTexts.aIK() + text + Localization2.UiStrings.eP();
+                string prompt = Messages.MessageTexts.aIj() + serial + Messages.MessageTexts.aIK() + dateFormatHint + Localization2.UiStrings.eP();
                 // The prompt is prefilled with the row's existing start date, or today when the
                 // row has none.
                 DateTime defaultDate = startDate.HasValue ? startDate.GetValueOrDefault() : DateTime.Today;
-                string text3 = MelroliaDialogs.Ask(this, title, text2, MelroliaFormats.FormatDate(defaultDate), Localization2.UiStrings.eNp());
+                string answer = MelroliaDialogs.Ask(this, title, prompt, MelroliaFormats.FormatDate(defaultDate), Localization2.UiStrings.eNp());
 
                 // A null answer returns without touching the status line.
-                if (text3 == null)
+                if (answer == null)
                 {
                     return;
                 }
 
                 // Unparsable input is reported with the expected format text and does not call the
                 // service.
-                if (!MelroliaFormats.TryParseDate(text3, out DateTime dateTime))
+                if (!MelroliaFormats.TryParseDate(answer, out DateTime dateTime))
                 {
-                    this.SetStatus(Messages.MessageTexts.aIk() + text + Localization2.UiStrings.El(), true);
+                    this.SetStatus(Messages.MessageTexts.aIk() + dateFormatHint + Localization2.UiStrings.El(), true);
                     return;
                 }
 
-                bool flag = WarrantyRegistrationService.Activate(f, dateTime, AppSettings2.Default.CurrentUserID, out string message);
+                bool activated = WarrantyRegistrationService.Activate(f, dateTime, AppSettings2.Default.CurrentUserID, out string message);
                 // The service's own message is shown either way, flagged as an error when
                 // activation failed.
-                this.SetStatus(message, !flag);
+                this.SetStatus(message, !activated);
 
-                if (flag)
+                if (activated)
                 {
                     base.RunSearch();
                 }
@@ -290,9 +290,9 @@ namespace App.WarrantyViews
 
                 // Reads a different column from the one ActivateWarranty uses, as int with
                 // fallback 0. Non-positive values stop here.
-                int num = FormKit.SafeInt(g, Localization2.UiStrings.mG(), 0);
+                int invoiceId = FormKit.SafeInt(g, Localization2.UiStrings.mG(), 0);
 
-                if (num <= 0)
+                if (invoiceId <= 0)
                 {
                     this.SetStatus(Messages.MessageTexts.aIl(), true);
                     return;
@@ -315,7 +315,7 @@ namespace App.WarrantyViews
                     return;
                 }
 
-                WarrantyCertificateData g2 = InvoiceReports.GetWarrantyCertificate(num);
+                WarrantyCertificateData g2 = InvoiceReports.GetWarrantyCertificate(invoiceId);
 
                 if (g2 == null)
                 {
@@ -359,9 +359,9 @@ namespace App.WarrantyViews
                     return;
                 }
 
-                int num = FormKit.SafeInt(g, Localization2.UiStrings.mG(), 0);
+                int invoiceId = FormKit.SafeInt(g, Localization2.UiStrings.mG(), 0);
 
-                if (num <= 0)
+                if (invoiceId <= 0)
                 {
                     this.SetStatus(Messages.MessageTexts.aIl(), true);
                     return;
@@ -369,8 +369,8 @@ namespace App.WarrantyViews
 
                 // The serial feeds the suggested file name. When it is missing, the fallback is
                 // the same string CountUnitName returns.
-                string text = FormKit.SafeStr(g, Localization2.UiStrings.cte(), Localization2.UiStrings.jxF());
-                string filePath = ExportDialogs.ShowSaveFileDialog(ExportDialogs.GetOwnerWindow(this), MelroliaExportFormat.Pdf, Messages.MessageTexts.aIQ(), Localization2.UiStrings.ctE() + text + Localization2.UiStrings.BMH(), Messages.MessageTexts.aIq());
+                string serial = FormKit.SafeStr(g, Localization2.UiStrings.cte(), Localization2.UiStrings.jxF());
+                string filePath = ExportDialogs.ShowSaveFileDialog(ExportDialogs.GetOwnerWindow(this), MelroliaExportFormat.Pdf, Messages.MessageTexts.aIQ(), Localization2.UiStrings.ctE() + serial + Localization2.UiStrings.BMH(), Messages.MessageTexts.aIq());
 
                 // A null path means the save dialog produced no file, and the method returns with
                 // no status change.
@@ -381,7 +381,7 @@ namespace App.WarrantyViews
 
                 // A false result is reported as an error, and the success message with the path is
                 // skipped.
-                if (!InvoiceReports.ExportWarrantyPdf(num, filePath))
+                if (!InvoiceReports.ExportWarrantyPdf(invoiceId, filePath))
                 {
                     this.SetStatus(Messages.MessageTexts.aIR(), true);
                     return;

@@ -311,9 +311,9 @@ namespace ItemCatalog.Views
             {
                 // For all other errors the friendly text is built first and passed to the logger,
                 // so the log entry and the dialog carry the same message.
-                string str1 = MelroliaErrorHandling.ToUserFriendlyMessage(exception, fallbackMessage, MelroliaErrorCategory.Business);
-                string str2 = MelroliaErrorHandling.LogException(exception, MelroliaErrorCategory.Business, context, Localization2.UiStrings.aJp(), null, str1);
-                MelroliaDialogs.ErrorFromException(source, title, str1 + (string.IsNullOrWhiteSpace(str2) ? string.Empty : Environment.NewLine + Localization2.UiStrings.oU() + str2), Localization2.UiStrings.iIQ(), exception);
+                string friendlyMessage = MelroliaErrorHandling.ToUserFriendlyMessage(exception, fallbackMessage, MelroliaErrorCategory.Business);
+                string logReference = MelroliaErrorHandling.LogException(exception, MelroliaErrorCategory.Business, context, Localization2.UiStrings.aJp(), null, friendlyMessage);
+                MelroliaDialogs.ErrorFromException(source, title, friendlyMessage + (string.IsNullOrWhiteSpace(logReference) ? string.Empty : Environment.NewLine + Localization2.UiStrings.oU() + logReference), Localization2.UiStrings.iIQ(), exception);
             }
         }
     }
