@@ -267,11 +267,11 @@ namespace RalveDor.AppForms.Invoice
                     return false;
                 }
 
-                int num = GetCurrentTypeId();
-                string text = InvoiceVatService.BuildBasisSignature(lines, num, true);
+                int typeId = GetCurrentTypeId();
+                string basisSignature = InvoiceVatService.BuildBasisSignature(lines, typeId, true);
                 // When a positive header tax already exists and the lines feeding VAT give the
                 // same signature as the last seed, the amount is kept rather than recomputed.
-                if (_hdrTaxAmount > decimal.Zero && string.Equals(_vatSeedBasisSignature, text, StringComparison.Ordinal))
+                if (_hdrTaxAmount > decimal.Zero && string.Equals(_vatSeedBasisSignature, basisSignature, StringComparison.Ordinal))
                 {
                     return false;
                 }
@@ -279,9 +279,9 @@ namespace RalveDor.AppForms.Invoice
                 DateTime date = SafeConvert.ToDateTime(deDate.EditValue);
                 // SafeConvert yields DateTime.MinValue for a missing date. That case is passed on
                 // as null, not as a real date.
-                DateTime? date2 = (date != DateTime.MinValue) ? ((DateTime?)date) : null;
-                bool flag = IsPricesIncludeTaxApplicable(date2);
-                InvoiceVatService.VatComputation vatComputation = new InvoiceVatService().ComputeExpected(lines, num, _hdrDiscount, useDocumentAmounts: true, date2, flag);
+                DateTime? invoiceDate = (date != DateTime.MinValue) ? ((DateTime?)date) : null;
+                bool pricesIncludeTax = IsPricesIncludeTaxApplicable(invoiceDate);
+                InvoiceVatService.VatComputation vatComputation = new InvoiceVatService().ComputeExpected(lines, typeId, _hdrDiscount, useDocumentAmounts: true, invoiceDate, pricesIncludeTax);
                 if (vatComputation == null || !vatComputation.Applicable || vatComputation.ExpectedTax <= decimal.Zero)
                 {
                     return false;
@@ -289,14 +289,14 @@ namespace RalveDor.AppForms.Invoice
 
                 // The signature is stored only after a usable computation, so a failed or zero
                 // result is retried on the next call.
-                _vatSeedBasisSignature = text;
+                _vatSeedBasisSignature = basisSignature;
                 // With tax-inclusive prices the tax is already inside the line prices, so the
                 // header tax is zeroed. This reports a change only if the tax was nonzero before.
-                if (flag)
+                if (pricesIncludeTax)
                 {
-                    bool num2 = _hdrTaxAmount != decimal.Zero;
+                    bool taxWasNonZero = _hdrTaxAmount != decimal.Zero;
                     _hdrTaxAmount = decimal.Zero;
-                    return num2;
+                    return taxWasNonZero;
                 }
                 DateTime? dateTime;
                 // A saved invoice whose retroactive tax stamp is blocked keeps its current header
@@ -373,10 +373,10 @@ namespace RalveDor.AppForms.Invoice
                 return;
             }
 
-            List<FrmInvoicePro.PendingInspectorMasterPrice> list = _pendingInspectorMasterPrices.ToList();
+            List<FrmInvoicePro.PendingInspectorMasterPrice> pending = _pendingInspectorMasterPrices.ToList();
             _pendingInspectorMasterPrices.Clear();
-            List<string> list2 = new List<string>();
-            foreach (FrmInvoicePro.PendingInspectorMasterPrice item in list)
+            List<string> validationFailures = new List<string>();
+            foreach (FrmInvoicePro.PendingInspectorMasterPrice item in pending)
             {
                 DataRow row = item.Row;
                 // Skips entries whose row is gone, whose unit changed, or whose sale price differs
@@ -396,7 +396,7 @@ namespace RalveDor.AppForms.Invoice
                     // Validation failures are collected as "title + separator + message" and shown
                     // together in one warning after the loop. Other errors are reported and the
                     // loop goes on.
-                    list2.Add(GetTextCell(row, LangManager.GetLine("fly2Title"), LangManager.GetLine("xy32")) + LangManager.GetLine("xy32") + ex.Message);
+                    validationFailures.Add(GetTextCell(row, LangManager.GetLine("fly2Title"), LangManager.GetLine("xy32")) + LangManager.GetLine("xy32") + ex.Message);
                 }
                 catch (Exception exception)
                 {
@@ -404,9 +404,9 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            if (list2.Count > 0)
+            if (validationFailures.Count > 0)
             {
-                MelroliaDialogs.Warn(this, LangManager.GetLine("flyCommitInvoice"), LangManager.GetLine("flyCommitTitle") + Environment.NewLine + string.Join(Environment.NewLine, list2));
+                MelroliaDialogs.Warn(this, LangManager.GetLine("flyCommitInvoice"), LangManager.GetLine("flyCommitTitle") + Environment.NewLine + string.Join(Environment.NewLine, validationFailures));
             }
         }
 
@@ -416,18 +416,18 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         private int ResolveSaleTier(DataRow row)
         {
-            if (_inspectorSaleTiers.TryGetValue(row, out var value) && value.Item1 == SafeConvert.ToInt(row[LangManager.GetLine("ItemUnitId")]))
+            if (_inspectorSaleTiers.TryGetValue(row, out var pinned) && pinned.Item1 == SafeConvert.ToInt(row[LangManager.GetLine("ItemUnitId")]))
             {
-                return value.Item2;
+                return pinned.Item2;
             }
 
-            int num = GetPriceTier();
-            if (num < 1 || num > 4)
+            int tier = GetPriceTier();
+            if (tier < 1 || tier > 4)
             {
                 return GetEffectiveTier();
             }
 
-            return num;
+            return tier;
         }
 
         private bool HasPriceEditPermission()
@@ -455,7 +455,7 @@ namespace RalveDor.AppForms.Invoice
             SaveUndoState(LangManager.GetLine("fly21PriceModeChangeToMasterTierPrice"));
             // _init is raised while the price cells are written and restored in finally, even if a
             // write throws.
-            bool start = _init;
+            bool previousInit = _init;
             _init = true;
             try
             {
@@ -469,14 +469,14 @@ namespace RalveDor.AppForms.Invoice
             }
             finally
             {
-                _init = start;
+                _init = previousInit;
             }
 
             // The grid handle comes from the row's index in its table. Row totals must be
             // recalculated before the invoice total, then the form is marked dirty and the grid
             // refreshed.
-            int arg = gridView.GetRowHandle(row.Table.Rows.IndexOf(row));
-            RecalculateGridRow(arg);
+            int rowHandle = gridView.GetRowHandle(row.Table.Rows.IndexOf(row));
+            RecalculateGridRow(rowHandle);
             RecalculateInvoiceTotal();
             MarkDirty();
             gridView.RefreshData();
@@ -495,12 +495,12 @@ namespace RalveDor.AppForms.Invoice
 
             // The document price is converted to base currency at the current document rate. When
             // _baseCurrencyId is not set, the base currency id comes from _currencyUi.
-            decimal num = ConvertToBase(documentPrice, GetDocumentCurrencyId(), (_baseCurrencyId > 0) ? _baseCurrencyId : _currencyUi.GetBaseCurrencyId(), GetExchangeRateValue());
+            decimal basePrice = ConvertToBase(documentPrice, GetDocumentCurrencyId(), (_baseCurrencyId > 0) ? _baseCurrencyId : _currencyUi.GetBaseCurrencyId(), GetExchangeRateValue());
             BulkPriceResult bulkPriceResult = new BulkPriceUpdateService().Execute(new BulkPriceRequest
             {
                 Fields = new List<BulkPriceField> { (BulkPriceField)tier },
                 OnlyItemUnitIds = new List<int> { itemUnitId },
-                AbsoluteSalePrice = num,
+                AbsoluteSalePrice = basePrice,
                 ExpectedSalePrice = expectedPriceBc,
                 Scope = new BulkPriceScope
                 {
@@ -517,17 +517,17 @@ namespace RalveDor.AppForms.Invoice
 
             // The row's tier column is updated only after the service succeeded, and the tier is
             // pinned so ResolveSaleTier keeps returning it.
-            row[LangManager.GetLine("fly4A") + tier.ToString()] = num;
+            row[LangManager.GetLine("fly4A") + tier.ToString()] = basePrice;
             _inspectorSaleTiers[row] = Tuple.Create(itemUnitId, tier);
             // The audit insert runs after the price is saved. Its failure does not undo the
             // change.
             try
             {
-                string arg = GetTextCell(row, LangManager.GetLine("fly2Title"), LangManager.GetLine("xy32"));
-                string arg2 = GetTextCell(row, LangManager.GetLine("fly25Volume"), LangManager.GetLine("xy10"));
-                string arg3 = GetTierName(tier);
-                string arg4 = txtInvoiceNo?.Text ?? LangManager.GetLine("xy10");
-                new SystemRecord().Insert(LangManager.GetLine("flyAuditTheBaseUnitMasterTierPrice"), string.Format(LangManager.GetLine("flyAuditMasterTierPriceFormat"), arg3, arg, arg2, expectedPriceBc, num, arg4, global::App.AppSettings2.Default.CurrUserName), SystemRecord.RecordLevel.Type1, LangManager.GetLine("flyAuditSource"), LangManager.GetLine("flyAuditEntity"), itemUnitId.ToString(), null, null, null, default(DateTime?), null);
+                string itemTitle = GetTextCell(row, LangManager.GetLine("fly2Title"), LangManager.GetLine("xy32"));
+                string unitName = GetTextCell(row, LangManager.GetLine("fly25Volume"), LangManager.GetLine("xy10"));
+                string tierName = GetTierName(tier);
+                string invoiceNo = txtInvoiceNo?.Text ?? LangManager.GetLine("xy10");
+                new SystemRecord().Insert(LangManager.GetLine("flyAuditTheBaseUnitMasterTierPrice"), string.Format(LangManager.GetLine("flyAuditMasterTierPriceFormat"), tierName, itemTitle, unitName, expectedPriceBc, basePrice, invoiceNo, global::App.AppSettings2.Default.CurrUserName), SystemRecord.RecordLevel.Type1, LangManager.GetLine("flyAuditSource"), LangManager.GetLine("flyAuditEntity"), itemUnitId.ToString(), null, null, null, default(DateTime?), null);
             }
             catch (Exception)
             {
@@ -550,51 +550,51 @@ namespace RalveDor.AppForms.Invoice
                 }
 
                 int itemUnitId = ((!showInspectorUnitTierPrompt.row.Table.Columns.Contains(LangManager.GetLine("ItemUnitId"))) ? 0 : SafeConvert.ToInt(showInspectorUnitTierPrompt.row[LangManager.GetLine("ItemUnitId")]));
-                bool flag = showInspectorUnitTierPrompt.row.Table.Columns.Contains(LangManager.GetLine("SystemUsageType")) && SafeConvert.ToBoolean(showInspectorUnitTierPrompt.row[LangManager.GetLine("SystemUsageType")]);
-                if (itemUnitId <= 0 | flag)
+                bool isSystemUsage = showInspectorUnitTierPrompt.row.Table.Columns.Contains(LangManager.GetLine("SystemUsageType")) && SafeConvert.ToBoolean(showInspectorUnitTierPrompt.row[LangManager.GetLine("SystemUsageType")]);
+                if (itemUnitId <= 0 | isSystemUsage)
                 {
                     return true;
                 }
 
-                int num = GetCurrentTypeId();
-                if (IsCashSaleMode(num))
+                int typeId = GetCurrentTypeId();
+                if (IsCashSaleMode(typeId))
                 {
                     return true;
                 }
 
                 // Invoice types 1, 3 and 5 require price edit permission before the prompt is
                 // shown.
-                bool flag2;
-                switch (num)
+                bool needsPriceEditPermission;
+                switch (typeId)
                 {
                     default:
-                        flag2 = num == 5;
+                        needsPriceEditPermission = typeId == 5;
                         break;
                     case 1:
                     case 3:
-                        flag2 = true;
+                        needsPriceEditPermission = true;
                         break;
                 }
 
-                if (flag2 && !HasPriceEditPermission())
+                if (needsPriceEditPermission && !HasPriceEditPermission())
                 {
                     return false;
                 }
 
-                int num2 = ResolveSaleTier(showInspectorUnitTierPrompt.row);
-                decimal conv = GetDecimalValue2(showInspectorUnitTierPrompt.row, LangManager.GetLine("fly4A") + num2.ToString());
+                int tier = ResolveSaleTier(showInspectorUnitTierPrompt.row);
+                decimal conv = GetDecimalValue2(showInspectorUnitTierPrompt.row, LangManager.GetLine("fly4A") + tier.ToString());
                 // The second choice is offered only on adjustable rows, and only when the user has
                 // both edit and change-price rights on items.
-                bool flag3 = CanAdjustSalePrice(showInspectorUnitTierPrompt.row) && PermissionService.For(LangManager.GetLine("ItemsPermissionCode")).CanEdit && PermissionService.For(LangManager.GetLine("ItemsPermissionCode")).CanChangePrice;
+                bool canChangeMasterPrice = CanAdjustSalePrice(showInspectorUnitTierPrompt.row) && PermissionService.For(LangManager.GetLine("ItemsPermissionCode")).CanEdit && PermissionService.For(LangManager.GetLine("ItemsPermissionCode")).CanChangePrice;
                 // Hides the details flyout so it does not sit over the modal choice.
                 flyDetails?.HideImmediately();
-                int num3 = MelroliaDialogs.Choose(this, LangManager.GetLine("flyChangeMasterTierPrice_Title"), LangManager.GetLine("flyTheFFormatOfTheInspector") + GetTierName(num2) + LangManager.GetLine("flyOnStockFormatProductItem") + GetTextCell(showInspectorUnitTierPrompt.row, LangManager.GetLine("fly2Title"), LangManager.GetLine("xy32")) + LangManager.GetLine("fly9DoYouWantToChangeItPermanentlyToTheVolume"), flag3 ? new string[2]
+                int choice = MelroliaDialogs.Choose(this, LangManager.GetLine("flyChangeMasterTierPrice_Title"), LangManager.GetLine("flyTheFFormatOfTheInspector") + GetTierName(tier) + LangManager.GetLine("flyOnStockFormatProductItem") + GetTextCell(showInspectorUnitTierPrompt.row, LangManager.GetLine("fly2Title"), LangManager.GetLine("xy32")) + LangManager.GetLine("fly9DoYouWantToChangeItPermanentlyToTheVolume"), canChangeMasterPrice ? new string[2]
                 {
                     LangManager.GetLine("flyPermanentlyChangeMasterTierPrice"),
                     LangManager.GetLine("fly26BackToMainArticlePrice")
                 } : new string[1] { LangManager.GetLine("flyPermanentlyChangeMasterTierPrice") });
                 // A negative choice means the dialog was dismissed.
-                if (num3 < 0)
+                if (choice < 0)
                 {
                     return false;
                 }
@@ -604,17 +604,17 @@ namespace RalveDor.AppForms.Invoice
                 _pendingInspectorMasterPrices.RemoveAll(showInspectorUnitTierPrompt.MatchesRow);
                 // Index 1 queues the change with the sale price and tier price seen now.
                 // CommitPendingPriceChanges applies it later only if the row still has them.
-                if (num3 == 1)
+                if (choice == 1)
                 {
                     _pendingInspectorMasterPrices.Add(new FrmInvoicePro.PendingInspectorMasterPrice
                     {
                         Row = showInspectorUnitTierPrompt.row,
                         UnitId = itemUnitId,
-                        Tier = num2,
+                        Tier = tier,
                         DocumentPrice = SafeConvert.ToDecimal(showInspectorUnitTierPrompt.row[LangManager.GetLine("SalePrice")]),
                         ExpectedPriceBC = conv
                     });
-                    _inspectorSaleTiers[showInspectorUnitTierPrompt.row] = Tuple.Create(itemUnitId, num2);
+                    _inspectorSaleTiers[showInspectorUnitTierPrompt.row] = Tuple.Create(itemUnitId, tier);
                 }
 
                 return true;
@@ -626,7 +626,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
         
-        internal static FrmInvoicePro.InvoiceItemInfo LoadItemDetails(int itemId, int itemUnitId, int apiMode, string barcode, string typedBarcode = null)
+        internal static FrmInvoicePro.InvoiceItemInfo LoadItemDetails(int itemId, int itemUnitId, int storeId, string barcode, string typedBarcode = null)
         {
             FrmInvoicePro.InvoiceItemInfo info = new FrmInvoicePro.InvoiceItemInfo { ItemId = itemId };
             try
@@ -637,10 +637,10 @@ namespace RalveDor.AppForms.Invoice
                     // found, the info returns with an empty body.
                     if (itemId <= 0 && itemUnitId > 0)
                     {
-                        object obj = db.ExecuteScalar(LangManager.GetLine("Sql_Item_GetIdByItemUnit"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemUnitId"), itemUnitId) });
-                        if (obj != null && obj != DBNull.Value)
+                        object itemIdValue = db.ExecuteScalar(LangManager.GetLine("Sql_Item_GetIdByItemUnit"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemUnitId"), itemUnitId) });
+                        if (itemIdValue != null && itemIdValue != DBNull.Value)
                         {
-                            itemId = Convert.ToInt32(obj);
+                            itemId = Convert.ToInt32(itemIdValue);
                         }
 
                         info.ItemId = itemId;
@@ -651,20 +651,20 @@ namespace RalveDor.AppForms.Invoice
                         return info;
                     }
 
-                    DataTable dataTable = new DataTable();
-                    db.GetData(LangManager.GetLine("SqlTracksSerialCheck"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId), new MySqlParameter(LangManager.GetLine("@ItemUnitId"), itemUnitId) }, dataTable);
-                    bool flag = false;
-                    if (dataTable.Rows.Count > 0)
+                    DataTable itemFlagsTable = new DataTable();
+                    db.GetData(LangManager.GetLine("SqlTracksSerialCheck"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId), new MySqlParameter(LangManager.GetLine("@ItemUnitId"), itemUnitId) }, itemFlagsTable);
+                    bool isDrug = false;
+                    if (itemFlagsTable.Rows.Count > 0)
                     {
-                        DataRow dataRow = dataTable.Rows[0];
-                        info.ItemType = SafeConvert.ToInt(dataRow[LangManager.GetLine("fly28IsServiceField")]);
-                        info.TracksSerial = SafeConvert.ToBoolean(dataRow[LangManager.GetLine("fly29TracksSerialField")]);
-                        flag = SafeConvert.ToBoolean(dataRow[LangManager.GetLine("fly30IsDrugField")]);
-                        string text = Convert.ToString(dataRow[LangManager.GetLine("SystemKind")] ?? string.Empty);
-                        string text2 = Convert.ToString(dataRow[LangManager.GetLine("flyUnitName")] ?? string.Empty);
+                        DataRow itemFlagsRow = itemFlagsTable.Rows[0];
+                        info.ItemType = SafeConvert.ToInt(itemFlagsRow[LangManager.GetLine("fly28IsServiceField")]);
+                        info.TracksSerial = SafeConvert.ToBoolean(itemFlagsRow[LangManager.GetLine("fly29TracksSerialField")]);
+                        isDrug = SafeConvert.ToBoolean(itemFlagsRow[LangManager.GetLine("fly30IsDrugField")]);
+                        string systemKind = Convert.ToString(itemFlagsRow[LangManager.GetLine("SystemKind")] ?? string.Empty);
+                        string unitName = Convert.ToString(itemFlagsRow[LangManager.GetLine("flyUnitName")] ?? string.Empty);
                         // Packaging is detected by the package text inside the kind, or by a unit
                         // name equal to the package text.
-                        info.IsPackaging = text.IndexOf(LangManager.GetLine("fly31PACKAGE"), StringComparison.OrdinalIgnoreCase) >= 0 || string.Equals(text2.Trim(), LangManager.GetLine("flyPackage"), StringComparison.CurrentCultureIgnoreCase);
+                        info.IsPackaging = systemKind.IndexOf(LangManager.GetLine("fly31PACKAGE"), StringComparison.OrdinalIgnoreCase) >= 0 || string.Equals(unitName.Trim(), LangManager.GetLine("flyPackage"), StringComparison.CurrentCultureIgnoreCase);
                     }
 
                     // Badge priority is service, then packaging, then type 3, then type 5, then
@@ -691,124 +691,124 @@ namespace RalveDor.AppForms.Invoice
                         info.NatureBadgeText = LangManager.GetLine("fly31Goods");
                     }
 
-                    bool flag2 = MelroliaBusinessTypeService.IsSectorGroupVisible(LangManager.GetLine("ChkQatr"));
-                    bool flag3 = MelroliaBusinessTypeService.IsSelected(MelroliaBusinessType.Pharmacy) || MelroliaBusinessTypeService.IsSelected(MelroliaBusinessType.Comprehensive);
-                    bool num = MelroliaBusinessTypeService.IsExpiryBatchesVisible();
-                    bool flag4 = MelroliaBusinessTypeService.IsSectorGroupVisible(LangManager.GetLine("ChkMawadKala"));
-                    bool flag5 = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
+                    bool measureGroupVisible = MelroliaBusinessTypeService.IsSectorGroupVisible(LangManager.GetLine("ChkQatr"));
+                    bool isPharmacyOrComprehensive = MelroliaBusinessTypeService.IsSelected(MelroliaBusinessType.Pharmacy) || MelroliaBusinessTypeService.IsSelected(MelroliaBusinessType.Comprehensive);
+                    bool expiryBatchesVisible = MelroliaBusinessTypeService.IsExpiryBatchesVisible();
+                    bool serialGroupVisible = MelroliaBusinessTypeService.IsSectorGroupVisible(LangManager.GetLine("ChkMawadKala"));
+                    bool inventoryVisible = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
                     // Serial tracking is forced off when that sector group is hidden, whatever the
                     // item says.
-                    if (!flag4)
+                    if (!serialGroupVisible)
                     {
                         info.TracksSerial = false;
                     }
 
                     // Without the inventory section, every non-service item gets the generic item
                     // badge.
-                    if (!flag5 && !info.IsService)
+                    if (!inventoryVisible && !info.IsService)
                     {
                         info.NatureBadgeText = LangManager.GetLine("fly36Item");
                     }
 
-                    if (flag2)
+                    if (measureGroupVisible)
                     {
                         MeasureItemInfo measureItemInfo = MeasureItemService.GetByItem(itemId);
                         if (measureItemInfo != null && measureItemInfo.MeasurePerPiece > decimal.Zero)
                         {
                             info.IsAreaItem = true;
-                            string str = ((measureItemInfo.BaseUnit != null && !string.IsNullOrWhiteSpace(measureItemInfo.BaseUnit.UnitName)) ? measureItemInfo.BaseUnit.UnitName : LangManager.GetLine("flyCoin"));
-                            info.AreaBadgeText = string.Format(LangManager.GetLine("flyUnitPriceHintFormat"), measureItemInfo.MeasurePerPiece, str);
+                            string baseUnitName = ((measureItemInfo.BaseUnit != null && !string.IsNullOrWhiteSpace(measureItemInfo.BaseUnit.UnitName)) ? measureItemInfo.BaseUnit.UnitName : LangManager.GetLine("flyCoin"));
+                            info.AreaBadgeText = string.Format(LangManager.GetLine("flyUnitPriceHintFormat"), measureItemInfo.MeasurePerPiece, baseUnitName);
                         }
                     }
 
                     // A typed barcode marks the item as drug or expiry only for pharmacy or
                     // comprehensive businesses. No drug badge appears unless expiry batches are
                     // visible.
-                    bool flag6 = flag3 && !string.IsNullOrWhiteSpace(typedBarcode);
-                    if (num && (info.ItemType == 4 || flag || flag6))
+                    bool drugByTypedBarcode = isPharmacyOrComprehensive && !string.IsNullOrWhiteSpace(typedBarcode);
+                    if (expiryBatchesVisible && (info.ItemType == 4 || isDrug || drugByTypedBarcode))
                     {
                         info.IsDrugOrExpiry = true;
-                        info.DrugBadgeText = (flag6 ? LangManager.GetLine("fly37TheTypedBarcodeIsTheProductCode") : LangManager.GetLine("fly38ReceiptControlledDrugGroup"));
+                        info.DrugBadgeText = (drugByTypedBarcode ? LangManager.GetLine("fly37TheTypedBarcodeIsTheProductCode") : LangManager.GetLine("fly38ReceiptControlledDrugGroup"));
                     }
 
                     // Extra barcodes leave out blanks, the barcode already shown, and duplicates,
                     // all compared case-insensitively.
-                    string text3 = (barcode ?? string.Empty).Trim();
-                    DataTable dataTable2 = new DataTable();
-                    db.GetData(LangManager.GetLine("fly39SqlEanForDisplay"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId) }, dataTable2);
-                    foreach (DataRow dataRow2 in dataTable2.Rows)
+                    string shownBarcode = (barcode ?? string.Empty).Trim();
+                    DataTable barcodesTable = new DataTable();
+                    db.GetData(LangManager.GetLine("fly39SqlEanForDisplay"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId) }, barcodesTable);
+                    foreach (DataRow barcodeRow in barcodesTable.Rows)
                     {
-                        string text4 = Convert.ToString(dataRow2[LangManager.GetLine("Barcode")] ?? string.Empty).Trim();
-                        if (text4.Length > 0 && !string.Equals(text4, text3, StringComparison.OrdinalIgnoreCase) && !info.ExtraBarcodes.Contains(text4, StringComparer.OrdinalIgnoreCase))
+                        string extraBarcode = Convert.ToString(barcodeRow[LangManager.GetLine("Barcode")] ?? string.Empty).Trim();
+                        if (extraBarcode.Length > 0 && !string.Equals(extraBarcode, shownBarcode, StringComparison.OrdinalIgnoreCase) && !info.ExtraBarcodes.Contains(extraBarcode, StringComparer.OrdinalIgnoreCase))
                         {
-                            info.ExtraBarcodes.Add(text4);
+                            info.ExtraBarcodes.Add(extraBarcode);
                         }
                     }
 
-                    DataTable dataTable3 = new DataTable();
-                    db.GetData(LangManager.GetLine("flyItemCartToShowMeTheReimbursementUnits"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId) }, dataTable3);
-                    DataTable dataTable4 = new DataTable();
-                    db.GetData(LangManager.GetLine("flyStockBalanceUnitConversionQuery"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId), new MySqlParameter(LangManager.GetLine("@StoreId"), apiMode) }, dataTable4);
-                    decimal num2 = default(decimal);
+                    DataTable unitsTable = new DataTable();
+                    db.GetData(LangManager.GetLine("flyItemCartToShowMeTheReimbursementUnits"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId) }, unitsTable);
+                    DataTable balancesTable = new DataTable();
+                    db.GetData(LangManager.GetLine("flyStockBalanceUnitConversionQuery"), new MySqlParameter[] { new MySqlParameter(LangManager.GetLine("@ItemId"), itemId), new MySqlParameter(LangManager.GetLine("@StoreId"), storeId) }, balancesTable);
+                    decimal baseQtyInStore = default(decimal);
                     // Takes the base quantity from the first row for the requested store. It stays
                     // 0 when that store has no row.
-                    foreach (DataRow dataRow3 in dataTable4.Rows)
+                    foreach (DataRow balanceRow in balancesTable.Rows)
                     {
-                        if (SafeConvert.ToInt(dataRow3[LangManager.GetLine("@StoreId")]) == apiMode)
+                        if (SafeConvert.ToInt(balanceRow[LangManager.GetLine("@StoreId")]) == storeId)
                         {
-                            num2 = SafeConvert.ToDecimal(dataRow3[LangManager.GetLine("QuanForStockBalanceQuery")]);
+                            baseQtyInStore = SafeConvert.ToDecimal(balanceRow[LangManager.GetLine("QuanForStockBalanceQuery")]);
                             break;
                         }
                     }
 
-                    foreach (DataRow dataRow4 in dataTable3.Rows)
+                    foreach (DataRow unitRow in unitsTable.Rows)
                     {
                         // A factor of zero or less is treated as 1 to avoid dividing by zero.
-                        decimal num3 = SafeConvert.ToDecimal(dataRow4[LangManager.GetLine("flyCoefficientBeginning")]);
-                        if (num3 <= decimal.Zero)
+                        decimal unitFactor = SafeConvert.ToDecimal(unitRow[LangManager.GetLine("flyCoefficientBeginning")]);
+                        if (unitFactor <= decimal.Zero)
                         {
-                            num3 = decimal.One;
+                            unitFactor = decimal.One;
                         }
 
                         // Converts the base quantity to this unit, e.g. 24 base pieces with factor
                         // 12 gives 2.
-                        decimal availableInCurrentStore = num2 / num3;
+                        decimal availableInCurrentStore = baseQtyInStore / unitFactor;
                         info.Units.Add(new FrmInvoicePro.ItemUnit
                         {
-                            ItemUnitId = SafeConvert.ToInt(dataRow4[LangManager.GetLine("ItemUnitId")]),
-                            UnitName = Convert.ToString(dataRow4[LangManager.GetLine("fly25Volume")] ?? LangManager.GetLine("fly40Unit")).Trim(),
-                            UnitFactor = num3,
-                            Barcode = Convert.ToString(dataRow4[LangManager.GetLine("Barcode")] ?? string.Empty).Trim(),
+                            ItemUnitId = SafeConvert.ToInt(unitRow[LangManager.GetLine("ItemUnitId")]),
+                            UnitName = Convert.ToString(unitRow[LangManager.GetLine("fly25Volume")] ?? LangManager.GetLine("fly40Unit")).Trim(),
+                            UnitFactor = unitFactor,
+                            Barcode = Convert.ToString(unitRow[LangManager.GetLine("Barcode")] ?? string.Empty).Trim(),
                             AvailableInCurrentStore = availableInCurrentStore
                         });
                     }
 
-                    foreach (DataRow dataRow5 in dataTable4.Rows)
+                    foreach (DataRow storeRow in balancesTable.Rows)
                     {
-                        int num4 = SafeConvert.ToInt(dataRow5[LangManager.GetLine("@StoreId")]);
-                        string text5 = Convert.ToString(dataRow5[LangManager.GetLine("fly41CompanyNameField")] ?? (LangManager.GetLine("flyWarehouse") + num4.ToString())).Trim();
-                        decimal num5 = SafeConvert.ToDecimal(dataRow5[LangManager.GetLine("QuanForStockBalanceQuery")]);
-                        List<string> list = new List<string>();
+                        int rowStoreId = SafeConvert.ToInt(storeRow[LangManager.GetLine("@StoreId")]);
+                        string storeName = Convert.ToString(storeRow[LangManager.GetLine("fly41CompanyNameField")] ?? (LangManager.GetLine("flyWarehouse") + rowStoreId.ToString())).Trim();
+                        decimal baseQty = SafeConvert.ToDecimal(storeRow[LangManager.GetLine("QuanForStockBalanceQuery")]);
+                        List<string> unitQuantities = new List<string>();
                         foreach (FrmInvoicePro.ItemUnit unit in info.Units)
                         {
                             // Each store's base quantity is shown in every unit. For example, 30
                             // with factors 1 and 6 gives 30 and 5.
-                            decimal num6 = ((unit.UnitFactor > decimal.Zero) ? (num5 / unit.UnitFactor) : num5);
-                            list.Add(string.Format(LangManager.GetLine("fly42BasicNotationFormat"), num6, unit.UnitName));
+                            decimal qtyInUnit = ((unit.UnitFactor > decimal.Zero) ? (baseQty / unit.UnitFactor) : baseQty);
+                            unitQuantities.Add(string.Format(LangManager.GetLine("fly42BasicNotationFormat"), qtyInUnit, unit.UnitName));
                         }
 
                         info.StoreBalances.Add(new FrmInvoicePro.StoreBalance
                         {
-                            StoreId = num4,
-                            StoreName = text5,
-                            BaseQty = num5,
-                            FormattedByUnits = ((list.Count > 0) ? string.Join(LangManager.GetLine("fly43"), list) : num5.ToString(LangManager.GetLine("fly44f3")))
+                            StoreId = rowStoreId,
+                            StoreName = storeName,
+                            BaseQty = baseQty,
+                            FormattedByUnits = ((unitQuantities.Count > 0) ? string.Join(LangManager.GetLine("fly43"), unitQuantities) : baseQty.ToString(LangManager.GetLine("fly44f3")))
                         });
                     }
 
                     // Store balances are dropped when inventory is hidden, although the per-unit
                     // availability is kept.
-                    if (!flag5)
+                    if (!inventoryVisible)
                     {
                         info.StoreBalances.Clear();
                     }
