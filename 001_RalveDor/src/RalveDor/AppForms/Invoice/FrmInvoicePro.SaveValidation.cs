@@ -26,12 +26,12 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
         ((Control)lblAccPhone).Text = "الهاتف: " + (string.IsNullOrEmpty(dto.Phone) ? "—" : dto.Phone);
         // A null address shows the dash placeholder. Addresses longer than 25 characters become 22
         // characters plus "...", which is 25 in total, and exactly 25 is kept.
-        string text = dto.Address ?? "";
-        if (text.Length > 25)
+        string address = dto.Address ?? "";
+        if (address.Length > 25)
         {
-            text = text.Substring(0, 22) + "...";
+            address = address.Substring(0, 22) + "...";
         }
-        ((Control)lblAccAddress).Text = "العنوان: " + (string.IsNullOrEmpty(text) ? "—" : text);
+        ((Control)lblAccAddress).Text = "العنوان: " + (string.IsNullOrEmpty(address) ? "—" : address);
         // With no balance, the last-transaction and status labels show a notice instead, and the
         // rest of the method is skipped.
         if (dto.BalanceUnavailable)
@@ -44,55 +44,55 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
             return;
         }
         // A zero balance gets the same label as a positive one.
-        string text2 = ((!(dto.Balance >= 0m)) ? "مدين" : "دائن");
-        string text3 = "الرصيد: " + MelroliaMoneyPrint.FormatBase(Math.Abs(dto.Balance)) + " ج.م " + text2 + " ج.م";
-        ((Control)lblAccBalance).Text = text3;
+        string balanceSide = ((!(dto.Balance >= 0m)) ? "مدين" : "دائن");
+        string balanceText = "الرصيد: " + MelroliaMoneyPrint.FormatBase(Math.Abs(dto.Balance)) + " ج.م " + balanceSide + " ج.م";
+        ((Control)lblAccBalance).Text = balanceText;
         ((AppearanceObject)lblAccBalance.Appearance).ForeColor = ((dto.Balance < 0m) ? Color.Red : ((dto.Balance > 0m) ? Color.Green : Color.FromArgb(64, 64, 64)));
-        string text4 = (dto.LastTransactionDate.HasValue ? MelroliaFormats.FormatDateTime(dto.LastTransactionDate.Value) : "بلا حركات");
+        string lastTransText = (dto.LastTransactionDate.HasValue ? MelroliaFormats.FormatDateTime(dto.LastTransactionDate.Value) : "بلا حركات");
         if (dto.LastTransactionDate.HasValue)
         {
             if (!string.IsNullOrEmpty(dto.LastTransactionType))
             {
-                text4 = text4 + " - " + dto.LastTransactionType;
+                lastTransText = lastTransText + " - " + dto.LastTransactionType;
             }
             if (!string.IsNullOrEmpty(dto.LastTransactionNotes))
             {
-                string text5 = dto.LastTransactionNotes;
-                if (text5.Length > 40)
+                string notes = dto.LastTransactionNotes;
+                if (notes.Length > 40)
                 {
                     // Notes longer than 40 characters become 37 characters plus "...", which keeps
                     // the suffix at 40.
-                    text5 = text5.Substring(0, 37) + "...";
+                    notes = notes.Substring(0, 37) + "...";
                 }
-                text4 = text4 + " - " + text5;
+                lastTransText = lastTransText + " - " + notes;
             }
         }
-        ((Control)lblAccLastTrans).Text = "آخر حركة: " + text4;
-        string text6 = "نشط";
+        ((Control)lblAccLastTrans).Text = "آخر حركة: " + lastTransText;
+        string statusText = "نشط";
         Color color = Color.Green;
         // Order matters. The large-balance test must come before the plain positive test, and
         // exactly 1,000,000 falls into the plain positive branch.
         if (dto.Balance < 0m)
         {
-            text6 = "مدين (عليك) " + MelroliaMoneyPrint.FormatBase(Math.Abs(dto.Balance)) + " ج.م";
+            statusText = "مدين (عليك) " + MelroliaMoneyPrint.FormatBase(Math.Abs(dto.Balance)) + " ج.م";
             color = Color.Red;
         }
         else if (dto.Balance > 1000000m)
         {
-            text6 = "دائن مرتفع (له) " + MelroliaMoneyPrint.FormatBase(dto.Balance) + " ج.م";
+            statusText = "دائن مرتفع (له) " + MelroliaMoneyPrint.FormatBase(dto.Balance) + " ج.م";
             color = Color.Blue;
         }
         else if (dto.Balance > 0m)
         {
-            text6 = "دائن (له) " + MelroliaMoneyPrint.FormatBase(dto.Balance) + " ج.م";
+            statusText = "دائن (له) " + MelroliaMoneyPrint.FormatBase(dto.Balance) + " ج.م";
             color = Color.Green;
         }
         else
         {
-            text6 = "متوازن - لا توجد مستحقات";
+            statusText = "متوازن - لا توجد مستحقات";
             color = Color.FromArgb(120, 120, 120);
         }
-        ((Control)lblAccStatus).Text = "الحالة: " + text6;
+        ((Control)lblAccStatus).Text = "الحالة: " + statusText;
         ((AppearanceObject)lblAccStatus.Appearance).ForeColor = color;
     }
 

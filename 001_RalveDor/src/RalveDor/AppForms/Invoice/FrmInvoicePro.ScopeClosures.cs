@@ -468,10 +468,10 @@ namespace RalveDor.AppForms.Invoice
                 // A missing factor column counts as factor 1. A zero or negative factor becomes
                 // decimal.MaxValue, so in an ascending order such a row always ranks after every
                 // valid factor. Example: factors 12, 0 and 1 yield 12, MaxValue and 1.
-                decimal num = (hasFactor ? global::RalveDor.Invoice.SafeConvert.ToDecimal(row[global::Localization2.UiStrings.BYo()]) : decimal.One);
-                if (!(num <= decimal.Zero))
+                decimal factor = (hasFactor ? global::RalveDor.Invoice.SafeConvert.ToDecimal(row[global::Localization2.UiStrings.BYo()]) : decimal.One);
+                if (!(factor <= decimal.Zero))
                 {
-                    return num;
+                    return factor;
                 }
 
                 return decimal.MaxValue;
@@ -735,10 +735,10 @@ namespace RalveDor.AppForms.Invoice
                             // -140, which is raised to 10.
                             global::System.Windows.Point point = Form._headerWpfSurface.AccountLookup.PointToScreen(new global::System.Windows.Point(0, Form._headerWpfSurface.AccountLookup.ActualHeight));
                             global::System.Windows.Point point2 = Form._headerWpfSurface.AccountLookup.PointToScreen(new global::System.Windows.Point(Form._headerWpfSurface.AccountLookup.ActualWidth, Form._headerWpfSurface.AccountLookup.ActualHeight));
-                            int num = (int)global::System.Math.Max(point.X, point2.X);
+                            int rightEdge = (int)global::System.Math.Max(point.X, point2.X);
                             // Six pixels of gap below the lookup's bottom edge.
-                            int num2 = (int)global::System.Math.Max(point.Y, point2.Y) + 6;
-                            Form._proAccountFlyout.Location = new global::System.Drawing.Point(global::System.Math.Max(10, num - Form._proAccountFlyout.Width), num2);
+                            int top = (int)global::System.Math.Max(point.Y, point2.Y) + 6;
+                            Form._proAccountFlyout.Location = new global::System.Drawing.Point(global::System.Math.Max(10, rightEdge - Form._proAccountFlyout.Width), top);
                         }
                         catch
                         {
