@@ -517,8 +517,8 @@ namespace RalveDor.AppForms.Items
         {
             // The row list is copied once so that the unit-id list below lines up with it by
             // index.
-            var list = table.Rows.Cast<DataRow>().ToList();
-            foreach (var row in list)
+            var rows = table.Rows.Cast<DataRow>().ToList();
+            foreach (var row in rows)
             {
                 var name = (row[UiStrings.CodeColumn()] as string ?? string.Empty).Trim();
                 if (name.Length == 0) continue;
@@ -527,14 +527,14 @@ namespace RalveDor.AppForms.Items
                 seenUnitAliases.Add(name);
             }
 
-            var unitIds = list.Select(new EvaluationState { snap = snap }.ResolveCandidateUnitIdFromRow).ToList();
+            var unitIds = rows.Select(new EvaluationState { snap = snap }.ResolveCandidateUnitIdFromRow).ToList();
 
             // Details for all resolved units are loaded in one batch before the per-row fill.
             snap.EnsureDetails(unitIds.Where(id => id > 0));
 
-            for (var i = 0; i < list.Count; i++)
+            for (var i = 0; i < rows.Count; i++)
             {
-                var row = list[i];
+                var row = rows[i];
                 // A row that resolves to a unit is filled from that unit. Otherwise its sale
                 // prices come from its own cost and the four price tiers. Evaluation runs after
                 // this, so it sees the filled values.
