@@ -37,22 +37,22 @@ namespace RalveDor.AppReports.Accounts
         private DataTable CopyToStatementTable(DataTable source)
         {
             DataTable result = this.CreateStatementTable();
-            foreach (DataRow dataRow in source.Rows)
+            foreach (DataRow sourceRow in source.Rows)
             {
-                DataRow dataRow2 = result.NewRow();
+                DataRow targetRow = result.NewRow();
                 // Null or DBNull cells become empty text, zero or false, so the typed columns
                 // never receive DBNull.
-                dataRow2[Localization2.UiStrings.bpu()] = ToSafeString(dataRow[Localization2.UiStrings.bpu()]);
-                dataRow2[Localization2.UiStrings.DgJ()] = ToSafeString(dataRow[Localization2.UiStrings.DgJ()]);
-                dataRow2[Localization2.UiStrings.DGF()] = ToSafeString(dataRow[Localization2.UiStrings.DGF()]);
+                targetRow[Localization2.UiStrings.bpu()] = ToSafeString(sourceRow[Localization2.UiStrings.bpu()]);
+                targetRow[Localization2.UiStrings.DgJ()] = ToSafeString(sourceRow[Localization2.UiStrings.DgJ()]);
+                targetRow[Localization2.UiStrings.DGF()] = ToSafeString(sourceRow[Localization2.UiStrings.DGF()]);
                 // The amount column is reset to zero rather than copied. Values are filled in
                 // afterwards only for the rows that need them.
-                dataRow2[Localization2.UiStrings.Yh()] = 0m;
-                dataRow2[Localization2.UiStrings.bxt()] = ToSafeInt(dataRow[Localization2.UiStrings.bxt()]);
-                dataRow2[Localization2.UiStrings.DGN()] = ToSafeBool(dataRow[Localization2.UiStrings.DGN()]);
-                dataRow2[Localization2.UiStrings.DGn()] = ToSafeBool(dataRow[Localization2.UiStrings.DGn()]);
-                dataRow2[Localization2.UiStrings.DFk()] = ToSafeString(dataRow[Localization2.UiStrings.DFk()]);
-                result.Rows.Add(dataRow2);
+                targetRow[Localization2.UiStrings.Yh()] = 0m;
+                targetRow[Localization2.UiStrings.bxt()] = ToSafeInt(sourceRow[Localization2.UiStrings.bxt()]);
+                targetRow[Localization2.UiStrings.DGN()] = ToSafeBool(sourceRow[Localization2.UiStrings.DGN()]);
+                targetRow[Localization2.UiStrings.DGn()] = ToSafeBool(sourceRow[Localization2.UiStrings.DGn()]);
+                targetRow[Localization2.UiStrings.DFk()] = ToSafeString(sourceRow[Localization2.UiStrings.DFk()]);
+                result.Rows.Add(targetRow);
             }
             return result;
         }
@@ -70,16 +70,16 @@ namespace RalveDor.AppReports.Accounts
             }
             // The cash total is computed once, before the copy, and written into both cash rows
             // below. Both rows therefore always show the same rounded figure.
-            decimal num = SumCashRoots(dictionary);
+            decimal cashTotal = SumCashRoots(dictionary);
             // The copy resets every amount to zero, so only the two cash rows matched below carry
             // a value.
             DataTable dataTable = CopyToStatementTable(source);
             foreach (DataRow dataRow in dataTable.Rows)
             {
-                string text = ToSafeString(dataRow[Localization2.UiStrings.bpu()]);
-                if (text == Localization2.UiStrings.Crl() || text == Localization2.UiStrings.CrM())
+                string rowKey = ToSafeString(dataRow[Localization2.UiStrings.bpu()]);
+                if (rowKey == Localization2.UiStrings.Crl() || rowKey == Localization2.UiStrings.CrM())
                 {
-                    dataRow[Localization2.UiStrings.Yh()] = num;
+                    dataRow[Localization2.UiStrings.Yh()] = cashTotal;
                 }
             }
             // The date, cost center and marker are stored on the table itself so later consumers
@@ -107,19 +107,19 @@ namespace RalveDor.AppReports.Accounts
             // The first query only finds the balance date. The cost-center condition and its
             // parameter are both added only when costCenterId > 0, so the SQL placeholders and the
             // parameter list always match.
-            object obj = this.database.ExecuteScalar(Localization2.UiStrings.dIl() + headCondition + Localization2.UiStrings.axF(), BuildCashParameters(fiscalYearId, costCenterId));
+            object dateValue = this.database.ExecuteScalar(Localization2.UiStrings.dIl() + headCondition + Localization2.UiStrings.axF(), BuildCashParameters(fiscalYearId, costCenterId));
             // With no date, the method returns an empty dictionary and leaves balanceDate null.
             // ApplyCashTotals treats that as "no statement".
-            if (obj == null || obj == DBNull.Value)
+            if (dateValue == null || dateValue == DBNull.Value)
             {
                 return new Dictionary<string, decimal>(StringComparer.Ordinal);
             }
             // Only the date part is kept. The same truncated value is passed as the date parameter
             // of the balance query.
-            balanceDate = Convert.ToDateTime(obj).Date;
+            balanceDate = Convert.ToDateTime(dateValue).Date;
             string balanceCondition = costCenterId > 0 ? Localization2.UiStrings.axl() + CostCenterHierarchyService.Condition(Localization2.UiStrings.DEx(), costCenterId, Localization2.UiStrings.bDW()) + Localization2.UiStrings.FieldSeparator() : Localization2.UiStrings.EmptyValueText();
             string sql = Localization2.UiStrings.dMz() + balanceCondition + Localization2.UiStrings.dmA();
-            List<MySql.Data.MySqlClient.MySqlParameter> list = new List<MySql.Data.MySqlClient.MySqlParameter>
+            List<MySql.Data.MySqlClient.MySqlParameter> parameters = new List<MySql.Data.MySqlClient.MySqlParameter>
             {
                 new MySql.Data.MySqlClient.MySqlParameter(Localization2.UiStrings.azc(), MySql.Data.MySqlClient.MySqlDbType.Int32)
                 {
@@ -134,21 +134,21 @@ namespace RalveDor.AppReports.Accounts
             // text was added to the SQL.
             if (costCenterId > 0)
             {
-                list.Add(new MySql.Data.MySqlClient.MySqlParameter(Localization2.UiStrings.bDW(), MySql.Data.MySqlClient.MySqlDbType.Int32)
+                parameters.Add(new MySql.Data.MySqlClient.MySqlParameter(Localization2.UiStrings.bDW(), MySql.Data.MySqlClient.MySqlDbType.Int32)
                 {
                     Value = costCenterId
                 });
             }
             DataTable dataTable = new DataTable();
-            this.database.GetData(sql, list.ToArray(), dataTable);
+            this.database.GetData(sql, parameters.ToArray(), dataTable);
             // Ordinal keys, so codes that differ only in case stay separate entries.
             Dictionary<string, decimal> dictionary = new Dictionary<string, decimal>(StringComparer.Ordinal);
             foreach (DataRow dataRow in dataTable.Rows)
             {
-                string text = ToSafeString(dataRow[Localization2.UiStrings.z()]);
+                string accountCode = ToSafeString(dataRow[Localization2.UiStrings.z()]);
                 // Rows with a blank account code are skipped, so they never reach the cash-root
                 // sum.
-                if (!string.IsNullOrWhiteSpace(text))
+                if (!string.IsNullOrWhiteSpace(accountCode))
                 {
                     string accountType = ToSafeString(dataRow[Localization2.UiStrings.eZ()]);
                     int dmType = ToSafeInt(dataRow[Localization2.UiStrings.CPs()]);
@@ -157,7 +157,7 @@ namespace RalveDor.AppReports.Accounts
                     // -250 and -80 stays -80. Debit-normal balances keep their sign. Each code's
                     // value is rounded before storage, and a repeated code keeps the last row
                     // read.
-                    dictionary[text] = (IsDebitNormalAccount(accountType, dmType) ? RoundForStatement(d) : RoundForStatement((d <= 0m) ? d : (-d)));
+                    dictionary[accountCode] = (IsDebitNormalAccount(accountType, dmType) ? RoundForStatement(d) : RoundForStatement((d <= 0m) ? d : (-d)));
                 }
             }
             return dictionary;
@@ -165,7 +165,7 @@ namespace RalveDor.AppReports.Accounts
 
         private static MySql.Data.MySqlClient.MySqlParameter[] BuildCashParameters(int fiscalYearId, int costCenterId)
         {
-            List<MySql.Data.MySqlClient.MySqlParameter> list = new List<MySql.Data.MySqlClient.MySqlParameter>
+            List<MySql.Data.MySqlClient.MySqlParameter> parameters = new List<MySql.Data.MySqlClient.MySqlParameter>
             {
                 new MySql.Data.MySqlClient.MySqlParameter(Localization2.UiStrings.azc(), MySql.Data.MySqlClient.MySqlDbType.Int32)
                 {
@@ -174,12 +174,12 @@ namespace RalveDor.AppReports.Accounts
             };
             if (costCenterId > 0)
             {
-                list.Add(new MySql.Data.MySqlClient.MySqlParameter(Localization2.UiStrings.bDW(), MySql.Data.MySqlClient.MySqlDbType.Int32)
+                parameters.Add(new MySql.Data.MySqlClient.MySqlParameter(Localization2.UiStrings.bDW(), MySql.Data.MySqlClient.MySqlDbType.Int32)
                 {
                     Value = costCenterId
                 });
             }
-            return list.ToArray();
+            return parameters.ToArray();
         }
 
         /// <summary>
@@ -310,12 +310,12 @@ namespace RalveDor.AppReports.Accounts
                 return false;
             }
             string[] array = prefixes;
-            foreach (string text in array)
+            foreach (string prefix in array)
             {
                 // Blank prefixes are ignored; an empty prefix would otherwise match every code,
                 // since StartsWith("") is true. The comparison is ordinal, so "110" does not match
                 // "11O".
-                if (!string.IsNullOrWhiteSpace(text) && code.StartsWith(text, StringComparison.Ordinal))
+                if (!string.IsNullOrWhiteSpace(prefix) && code.StartsWith(prefix, StringComparison.Ordinal))
                 {
                     return true;
                 }

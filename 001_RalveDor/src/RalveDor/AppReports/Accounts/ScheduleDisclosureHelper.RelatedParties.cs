@@ -16,7 +16,7 @@ namespace RalveDor.AppReports.Accounts
         private List<LedgerAccount> LoadAccounts()
         {
             DataTable dataTable = database.GetData(UasStatementMap.Queries.RelatedPartyAccounts);
-            List<LedgerAccount> list = new List<LedgerAccount>();
+            List<LedgerAccount> accounts = new List<LedgerAccount>();
             foreach (DataRow dataRow in dataTable.Rows)
             {
                 string kind = RelatedPartyKinds.Normalize(Convert.ToString(dataRow[UasStatementMap.Queries.RelatedPartyKind], InvCulture));
@@ -24,7 +24,7 @@ namespace RalveDor.AppReports.Accounts
                 // kinds reach the note.
                 if (kind != null)
                 {
-                    list.Add(new LedgerAccount
+                    accounts.Add(new LedgerAccount
                     {
                         Id = Convert.ToInt32(dataRow[UasStatementMap.Queries.EndAccId], InvCulture),
                         Code = (Convert.ToString(dataRow[UasStatementMap.Queries.EndAccCode], InvCulture) ?? string.Empty),
@@ -34,7 +34,7 @@ namespace RalveDor.AppReports.Accounts
                     });
                 }
             }
-            return list;
+            return accounts;
         }
 
         /// <summary>
@@ -50,9 +50,9 @@ namespace RalveDor.AppReports.Accounts
             };
             // The cost centre filter is built against the parameter list, so it must run before
             // the list becomes the array passed to the query.
-            string text = BuildCostCenterFilter(costCenterId, parameters, UasStatementMap.Strings.DailyAlias);
+            string costCenterFilter = BuildCostCenterFilter(costCenterId, parameters, UasStatementMap.Strings.DailyAlias);
             DataTable dataTable = new DataTable();
-            database.GetData("\r\n                SELECT v.end_acc_id,\r\n                       COALESCE(SUM(v.debit_amount),0) - COALESCE(SUM(v.credit_amount),0) AS bal\r\n                FROM report.vw_transaction_general v\r\n                WHERE v.fy_id = @fy AND v.posted_date < @d" + text + PostedEntriesSqlFilter.Clause(UasStatementMap.Strings.DailyAlias) + "\r\n                GROUP BY v.end_acc_id;", parameters.ToArray(), dataTable);
+            database.GetData("\r\n                SELECT v.end_acc_id,\r\n                       COALESCE(SUM(v.debit_amount),0) - COALESCE(SUM(v.credit_amount),0) AS bal\r\n                FROM report.vw_transaction_general v\r\n                WHERE v.fy_id = @fy AND v.posted_date < @d" + costCenterFilter + PostedEntriesSqlFilter.Clause(UasStatementMap.Strings.DailyAlias) + "\r\n                GROUP BY v.end_acc_id;", parameters.ToArray(), dataTable);
             Dictionary<int, decimal> dictionary = new Dictionary<int, decimal>();
             foreach (DataRow dataRow in dataTable.Rows)
             {
@@ -76,21 +76,21 @@ namespace RalveDor.AppReports.Accounts
             {
                 return dictionary;
             }
-            List<MySqlParameter> list = new List<MySqlParameter>
+            List<MySqlParameter> parameters = new List<MySqlParameter>
             {
                 new MySqlParameter(UasStatementMap.Queries.FyId, MySqlDbType.Int32) { Value = fyId },
                 new MySqlParameter(UasStatementMap.Queries.AsOn, MySqlDbType.Date) { Value = asOn.Date }
             };
-            string arg = string.Empty;
+            string costCenterFilter = string.Empty;
             if (costCenterId > 0)
             {
-                arg = " AND " + CostCenterHierarchyService.Condition(UasStatementMap.Queries.CcId, costCenterId, "r_max") + " ";
+                costCenterFilter = " AND " + CostCenterHierarchyService.Condition(UasStatementMap.Queries.CcId, costCenterId, "r_max") + " ";
                 // The r_max parameter is added only when a cost centre is chosen, to match the
                 // condition text built just above it.
-                list.Add(new MySqlParameter("r_max", MySqlDbType.Int32) { Value = costCenterId });
+                parameters.Add(new MySqlParameter("r_max", MySqlDbType.Int32) { Value = costCenterId });
             }
             DataTable dataTable = new DataTable();
-            database.GetData($"SELECT r.acc_id, r.cal_south\r\n                  FROM report.accounts_running_balance r\r\n                  WHERE r.fy_id = @fy{arg} AND r.running_balance_date <= @asOn\r\n                  ORDER BY r.running_balance_date DESC, r.map_id DESC;", list.ToArray(), dataTable);
+            database.GetData($"SELECT r.acc_id, r.cal_south\r\n                  FROM report.accounts_running_balance r\r\n                  WHERE r.fy_id = @fy{costCenterFilter} AND r.running_balance_date <= @asOn\r\n                  ORDER BY r.running_balance_date DESC, r.map_id DESC;", parameters.ToArray(), dataTable);
             foreach (DataRow dataRow in dataTable.Rows)
             {
                 int key = Convert.ToInt32(dataRow[UasStatementMap.Queries.EndAccId], InvCulture);
@@ -185,7 +185,7 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         private DataTable BuildStatementTable(int fyId, int? prevFyId, DateTime asOn, DateTime? prevAsOn, int costCenterId, bool useManualPrevious)
         {
-            string[] array = new string[2]
+            string[] periodColumns = new string[2]
             {
                 UasStatementMap.Queries.CurrentPeriod,
                 UasStatementMap.Queries.PreviousPeriod
@@ -221,21 +221,21 @@ namespace RalveDor.AppReports.Accounts
             {
                 // Accounts with a zero balance in both years are dropped, and a kind with no
                 // remaining accounts gets no group row. Kinds are matched ignoring case.
-                List<LedgerAccount> list = (from a in accounts.Where((LedgerAccount a) => a.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase))
+                List<LedgerAccount> kindAccounts = (from a in accounts.Where((LedgerAccount a) => a.Kind.Equals(kind, StringComparison.OrdinalIgnoreCase))
                     where balanceOf(curBalances, a.Id) != 0m || balanceOf(prevBalances, a.Id) != 0m
                     select a).ToList();
-                if (list.Count == 0)
+                if (kindAccounts.Count == 0)
                 {
                     continue;
                 }
-                decimal kindCurrent = list.Sum((LedgerAccount a) => balanceOf(curBalances, a.Id));
-                decimal kindPrevious = list.Sum((LedgerAccount a) => balanceOf(prevBalances, a.Id));
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, RelatedPartyKinds.Label(kind), UasStatementMap.Disclosures.Group2, new[] { MakeValueEntry(array[0], kindCurrent), MakeValueEntry(array[1], previousOrNull(kindPrevious)) }));
-                foreach (LedgerAccount item in list)
+                decimal kindCurrent = kindAccounts.Sum((LedgerAccount a) => balanceOf(curBalances, a.Id));
+                decimal kindPrevious = kindAccounts.Sum((LedgerAccount a) => balanceOf(prevBalances, a.Id));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, RelatedPartyKinds.Label(kind), UasStatementMap.Disclosures.Group2, new[] { MakeValueEntry(periodColumns[0], kindCurrent), MakeValueEntry(periodColumns[1], previousOrNull(kindPrevious)) }));
+                foreach (LedgerAccount item in kindAccounts)
                 {
                     decimal accountCurrent = balanceOf(curBalances, item.Id);
                     decimal accountPrevious = balanceOf(prevBalances, item.Id);
-                    rows.Add(CreateMatrixRow(ref sort, item.Code, item.Name, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(array[0], accountCurrent), MakeValueEntry(array[1], previousOrNull(accountPrevious)) }));
+                    rows.Add(CreateMatrixRow(ref sort, item.Code, item.Name, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(periodColumns[0], accountCurrent), MakeValueEntry(periodColumns[1], previousOrNull(accountPrevious)) }));
                     accountRows++;
                     // Each account is split by its own sign. A debit balance adds to receivables
                     // and a zero or credit balance adds to payables, so the payable total is
@@ -274,9 +274,9 @@ namespace RalveDor.AppReports.Accounts
             }
             else
             {
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.RelatedGroupReceivable, UasStatementMap.Disclosures.Group2, new[] { MakeValueEntry(array[0], currentReceivable), MakeValueEntry(array[1], previousOrNull(previousReceivable)) }));
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.RelatedGroupPayable, UasStatementMap.Disclosures.Group2, new[] { MakeValueEntry(array[0], currentPayable), MakeValueEntry(array[1], previousOrNull(previousPayable)) }));
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.RelatedGroupNet, UasStatementMap.Disclosures.Group1, new[] { MakeValueEntry(array[0], currentReceivable + currentPayable), MakeValueEntry(array[1], previousOrNull(previousReceivable + previousPayable)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.RelatedGroupReceivable, UasStatementMap.Disclosures.Group2, new[] { MakeValueEntry(periodColumns[0], currentReceivable), MakeValueEntry(periodColumns[1], previousOrNull(previousReceivable)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.RelatedGroupPayable, UasStatementMap.Disclosures.Group2, new[] { MakeValueEntry(periodColumns[0], currentPayable), MakeValueEntry(periodColumns[1], previousOrNull(previousPayable)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.RelatedGroupNet, UasStatementMap.Disclosures.Group1, new[] { MakeValueEntry(periodColumns[0], currentReceivable + currentPayable), MakeValueEntry(periodColumns[1], previousOrNull(previousReceivable + previousPayable)) }));
             }
             // This set holds every loaded account with a positive id, including accounts hidden
             // for zero balances and accounts whose kind is outside RelatedPartyKinds.All. So
@@ -295,7 +295,7 @@ namespace RalveDor.AppReports.Accounts
             {
                 decimal flowCurrent = curFlows.Values.Sum(getValue);
                 decimal flowPrevious = (hasPrevFlows ? prevFlows.Values.Sum(getValue) : 0m);
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, description, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(array[0], flowCurrent), MakeValueEntry(array[1], prevFlowOnly(flowPrevious)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, description, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(periodColumns[0], flowCurrent), MakeValueEntry(periodColumns[1], prevFlowOnly(flowPrevious)) }));
                 flowRows++;
             };
             // Sales and purchases are shown net of returns. For example, sales of 1,000 with
@@ -332,18 +332,18 @@ namespace RalveDor.AppReports.Accounts
             // even if both amounts are zero.
             if (Math.Abs(ledgerCompensation) >= 0.005m || Math.Abs(previousLedgerCompensation) >= 0.005m || hasKeyCompAccounts)
             {
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.ProfessionalFeesLedger, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(array[0], ledgerCompensation), MakeValueEntry(array[1], prevFlowOnly(previousLedgerCompensation)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.ProfessionalFeesLedger, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(periodColumns[0], ledgerCompensation), MakeValueEntry(periodColumns[1], prevFlowOnly(previousLedgerCompensation)) }));
             }
             if (manualCompensation != 0m || previousManualCompensation != 0m)
             {
                 // The source suffix comes from the current year's statement only.
                 string sourceSuffix = (string.IsNullOrWhiteSpace(statement.KeyMgmtCompSource) ? string.Empty : (UasStatementMap.Disclosures.SourcePrefix + statement.KeyMgmtCompSource));
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.ProfessionalFeesStatement + sourceSuffix, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(array[0], manualCompensation), MakeValueEntry(array[1], prevFlowOnly(previousManualCompensation)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.ProfessionalFeesStatement + sourceSuffix, UasStatementMap.Disclosures.Group3, new[] { MakeValueEntry(periodColumns[0], manualCompensation), MakeValueEntry(periodColumns[1], prevFlowOnly(previousManualCompensation)) }));
             }
             // When none of these hold, a note row stands in for the whole section.
             if (hasKeyCompAccounts || manualCompensation != 0m || previousManualCompensation != 0m || Math.Abs(ledgerCompensation) >= 0.005m)
             {
-                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.ProfessionalFeesTotal, UasStatementMap.Disclosures.Group1, new[] { MakeValueEntry(array[0], ledgerCompensation + manualCompensation), MakeValueEntry(array[1], prevFlowOnly(previousLedgerCompensation + previousManualCompensation)) }));
+                rows.Add(CreateMatrixRow(ref sort, string.Empty, UasStatementMap.Disclosures.ProfessionalFeesTotal, UasStatementMap.Disclosures.Group1, new[] { MakeValueEntry(periodColumns[0], ledgerCompensation + manualCompensation), MakeValueEntry(periodColumns[1], prevFlowOnly(previousLedgerCompensation + previousManualCompensation)) }));
             }
             else
             {
@@ -354,7 +354,7 @@ namespace RalveDor.AppReports.Accounts
                     RowType = UasStatementMap.Disclosures.Group3
                 });
             }
-            DataTable dataTable = MatrixDisclosureDataTableFactory.ToDataTable(rows, array, UasStatementMap.Disclosures.MatrixDescriptionColumn);
+            DataTable dataTable = MatrixDisclosureDataTableFactory.ToDataTable(rows, periodColumns, UasStatementMap.Disclosures.MatrixDescriptionColumn);
             dataTable.ExtendedProperties[UasStatementMap.Disclosures.ScheduleCurrentAsOn] = FormatAsOfLabel(asOn);
             // The previous as-on label is set whenever a previous date is passed, even when the
             // previous column has no values.
