@@ -49,9 +49,9 @@ namespace RalveDor.Classes
             // table is set.
             if (state.Context2 == null || state.Context2.FiscalYearId <= 0)
             {
-                foreach (string[] item2 in FinancialMetricLabels())
+                foreach (string[] labels in FinancialMetricLabels())
                 {
-                    tab.Metrics.Add(DashboardMetric.NotApplicable(item2[0], item2[1], "لا توجد سنة مالية تغطّي الفترة المختارة"));
+                    tab.Metrics.Add(DashboardMetric.NotApplicable(labels[0], labels[1], "لا توجد سنة مالية تغطّي الفترة المختارة"));
                 }
                 tab.Notes.Add("لا توجد سنة مالية تغطّي الفترة المختارة");
                 return;
@@ -206,11 +206,11 @@ namespace RalveDor.Classes
             table.Columns.Add("ربح", typeof(bool));
             // A null Rows collection is treated as empty and null entries are skipped. Null text
             // becomes an empty string so cells hold text rather than DBNull.
-            foreach (DashboardFinancialRowDto item3 in state.Financial.Rows ?? new List<DashboardFinancialRowDto>())
+            foreach (DashboardFinancialRowDto row in state.Financial.Rows ?? new List<DashboardFinancialRowDto>())
             {
-                if (item3 != null)
+                if (row != null)
                 {
-                    table.Rows.Add(item3.ItemName ?? string.Empty, item3.Statement ?? string.Empty, item3.Amount, item3.SourceNote ?? string.Empty, item3.IsCostFigure, item3.IsProfitFigure);
+                    table.Rows.Add(row.ItemName ?? string.Empty, row.Statement ?? string.Empty, row.Amount, row.SourceNote ?? string.Empty, row.IsCostFigure, row.IsProfitFigure);
                 }
             }
             // The item column is not listed in Columns because it is the caption column named by
@@ -342,8 +342,8 @@ namespace RalveDor.Classes
             }
             // A null result is treated as an empty list. The metrics are still added and sum to
             // zero, alongside the note.
-            var list = items.Value ?? new List<ProjectRow>();
-            if (list.Count == 0)
+            var projects = items.Value ?? new List<ProjectRow>();
+            if (projects.Count == 0)
             {
                 tab.Notes.Add("لا توجد عقود أو مراكز في النطاق المختار.");
             }
@@ -351,51 +351,51 @@ namespace RalveDor.Classes
             {
                 tab.Notes.Add("المصروفات لا تخص مخزناً بعينه؛ فرسالة المخزن لا تقلل منها");
             }
-            tab.Metrics.Add(BuildDecimalMetric("عدد المراكز", "غماإ-2", list.Sum(DelegateCache.Instance.GetRevenue), "إجمالي الإيرادات التي أدخلت في مراكز التكلفة " + period, false));
-            tab.Metrics.Add(BuildDecimalMetric("العقود", "غماء-2", list.Sum(DelegateCache.Instance.GetExpenses2), "إجمالي المصروفات التي أدخلت في مراكز التكلفة " + period, false));
-            tab.Metrics.Add(BuildDecimalMetric("إجمالي المصروفات", "إإكةا", list.Sum(DelegateCache.Instance.GetWipBalance), "مدفوع من الصندوق حتى " + state.filter.DateTo.ToString("dd/MM/yyyy", Inv), false));
-            tab.Metrics.Add(BuildDecimalMetric("صافي الربح", "إقلاع-2", list.Sum(DelegateCache.Instance.GetNetProfit2), "الإيرادات ناقص المصروفات " + period, true));
+            tab.Metrics.Add(BuildDecimalMetric("عدد المراكز", "غماإ-2", projects.Sum(DelegateCache.Instance.GetRevenue), "إجمالي الإيرادات التي أدخلت في مراكز التكلفة " + period, false));
+            tab.Metrics.Add(BuildDecimalMetric("العقود", "غماء-2", projects.Sum(DelegateCache.Instance.GetExpenses2), "إجمالي المصروفات التي أدخلت في مراكز التكلفة " + period, false));
+            tab.Metrics.Add(BuildDecimalMetric("إجمالي المصروفات", "إإكةا", projects.Sum(DelegateCache.Instance.GetWipBalance), "مدفوع من الصندوق حتى " + state.filter.DateTo.ToString("dd/MM/yyyy", Inv), false));
+            tab.Metrics.Add(BuildDecimalMetric("صافي الربح", "إقلاع-2", projects.Sum(DelegateCache.Instance.GetNetProfit2), "الإيرادات ناقص المصروفات " + period, true));
             // The top and bottom eight are taken from the same list. With fewer than sixteen rows,
             // the same row can appear in both charts.
             tab.Charts.Add(CreateChartBlock("أفضل 8 بالربح", "رمز-ولk", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money,
-                list.OrderByDescending(DelegateCache.Instance.GetNetProfitAmount).Take(8).Select(DelegateCache.Instance.BuildCenterProfitPoint),
+                projects.OrderByDescending(DelegateCache.Instance.GetNetProfitAmount).Take(8).Select(DelegateCache.Instance.BuildCenterProfitPoint),
                 true, "الإيرادات والمصاريف في الفترة المختارة.", "لا توجد عقود أو مراكز لعرضها."));
             tab.Charts.Add(CreateChartBlock("أضعف 8 بالربح", "رمز-ولو", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money,
-                list.OrderBy(DelegateCache.Instance.GetNetProfitValue).Take(8).Select(DelegateCache.Instance.BuildCenterProfitChartPoint),
+                projects.OrderBy(DelegateCache.Instance.GetNetProfitValue).Take(8).Select(DelegateCache.Instance.BuildCenterProfitChartPoint),
                 true, "الإيرادات والمصاريف في الفترة المختارة.", "لا توجد عقود أو مراكز لعرضها."));
             // Only rows that pass the expense test are charted, so a list with no expenses leaves
             // the donut empty and shows its EmptyText.
             tab.Charts.Add(CreateChartBlock("توزيع المصروفات حسب المركز", "رمز-ووا", DashboardChartShape.Donut, DashboardNumberKind.Money,
-                list.Where(DelegateCache.Instance.HasExpenses).OrderByDescending(DelegateCache.Instance.GetExpenseAmount).Take(8).Select(DelegateCache.Instance.BuildCenterExpensePoint),
+                projects.Where(DelegateCache.Instance.HasExpenses).OrderByDescending(DelegateCache.Instance.GetExpenseAmount).Take(8).Select(DelegateCache.Instance.BuildCenterExpensePoint),
                 false, "القتل الحقيقي المرتبط بهذا المركز في الفترة المختارة.", "لا توجد مصروفات مرتبطة بمركز تكلفة في هذه الفترة."));
             tab.Charts.Add(CreateChartBlock("الرقم الاسترشادي", "رمز-ge", DashboardChartShape.HorizontalBars, DashboardNumberKind.Percent,
-                list.OrderByDescending(DelegateCache.Instance.GetCompletionPercent).Take(8).Select(DelegateCache.Instance.BuildCompletionPoint),
+                projects.OrderByDescending(DelegateCache.Instance.GetCompletionPercent).Take(8).Select(DelegateCache.Instance.BuildCompletionPoint),
                 false, "(صافي الربح ÷ قيمة العقد) — قيمة العقد الخاصة بالمركز إن حُدّدت وإلا إجمالي العقود إن وُجد", "لا توجد عقود أو مراكز لعرضها."));
             // Produces one point per distinct status value.
             tab.Charts.Add(CreateChartBlock("توزيع العقود حسب حالتها", "رمز-gص", DashboardChartShape.Donut, DashboardNumberKind.Count,
-                list.GroupBy(DelegateCache.Instance.GetProjectStatus).Select(DelegateCache.Instance.CountCentersPerStatus),
+                projects.GroupBy(DelegateCache.Instance.GetProjectStatus).Select(DelegateCache.Instance.CountCentersPerStatus),
                 false, "عدد العقود في كل حالة في الفترة المختارة.", "لا توجد عقود أو مراكز لعرضها."));
-            DataTable value = new DataTable();
-            value.Columns.Add("المركز", typeof(string));
-            value.Columns.Add("العقد", typeof(string));
-            value.Columns.Add("قيمة العقد", typeof(decimal));
-            value.Columns.Add("الحالة", typeof(string));
-            value.Columns.Add("نسبة الإنجاز", typeof(decimal));
-            value.Columns.Add("الإيرادات", typeof(decimal));
-            value.Columns.Add("المصروفات", typeof(decimal));
-            value.Columns.Add("تكلفة تحت التنفيذ", typeof(decimal));
-            value.Columns.Add("صافي الربح", typeof(decimal));
+            DataTable projectTable = new DataTable();
+            projectTable.Columns.Add("المركز", typeof(string));
+            projectTable.Columns.Add("العقد", typeof(string));
+            projectTable.Columns.Add("قيمة العقد", typeof(decimal));
+            projectTable.Columns.Add("الحالة", typeof(string));
+            projectTable.Columns.Add("نسبة الإنجاز", typeof(decimal));
+            projectTable.Columns.Add("الإيرادات", typeof(decimal));
+            projectTable.Columns.Add("المصروفات", typeof(decimal));
+            projectTable.Columns.Add("تكلفة تحت التنفيذ", typeof(decimal));
+            projectTable.Columns.Add("صافي الربح", typeof(decimal));
             // Every row in the list is added, unfiltered. Null text fields become empty strings.
-            foreach (ProjectRow item3 in list)
+            foreach (ProjectRow project in projects)
             {
-                value.Rows.Add(item3.CenterName ?? string.Empty, item3.ContractNo ?? string.Empty, item3.ContractValue, item3.ProjectStatus ?? string.Empty, item3.CompletionPercent, item3.Revenue, item3.Expenses, item3.WipBalance, item3.NetProfit);
+                projectTable.Rows.Add(project.CenterName ?? string.Empty, project.ContractNo ?? string.Empty, project.ContractValue, project.ProjectStatus ?? string.Empty, project.CompletionPercent, project.Revenue, project.Expenses, project.WipBalance, project.NetProfit);
             }
             tab.Table = new DashboardTableBlock
             {
                 Title = "تفصيل العقود والمراكز",
                 CaptionKey = "المركز",
                 CaptionHeader = "اسم المركز",
-                Rows = value,
+                Rows = projectTable,
                 Basis = "إن عدّدت القيم في بطاقة العقود ظهر مركزٌ مستقلٌّ لكل عقد، وإلا ظهرت مراكز التكلفة كما هي بنفس قيمها وهوامشها والإنجاز.",
                 EmptyText = "لا توجد عقود أو مراكز في النطاق المختار.",
                 Columns = new List<DashboardTableColumn>
@@ -424,7 +424,7 @@ namespace RalveDor.Classes
             ExpenseReportState state = new ExpenseReportState();
             state.Service = this;
             state.filter = filter;
-            string text = (request.IsStoreFiltered ? " — للمخزن المختار فقط." : string.Empty);
+            string storeSuffix = (request.IsStoreFiltered ? " — للمخزن المختار فقط." : string.Empty);
             DashboardChartBlock dashboardChartBlock = AddChartBlock(tab, "صافي حركة المخزون بالشهر", "رمز-د", DashboardChartShape.Columns, DashboardNumberKind.Money, state.LoadMainChart, token,
                 new[]
                 {
@@ -433,13 +433,13 @@ namespace RalveDor.Classes
                     new DashboardSeries("الصافي", DashboardSeriesField.Value, true)
                 });
             dashboardChartBlock.Wide = true;
-            dashboardChartBlock.Basis = "من الحسابات " + JoinedCashPrefixes() + " (" + request.GrainCaption + ") — صافي حركة = وارد − منصرف، ويُستبعد ما ليس وارداً ولا منصرفاً" + text;
+            dashboardChartBlock.Basis = "من الحسابات " + JoinedCashPrefixes() + " (" + request.GrainCaption + ") — صافي حركة = وارد − منصرف، ويُستبعد ما ليس وارداً ولا منصرفاً" + storeSuffix;
             dashboardChartBlock.EmptyText = "لا توجد حركات مخزنية في الفترة المختارة.";
             // No series are passed, so this block is built without named series.
             DashboardChartBlock dashboardChartBlock2 = AddChartBlock(tab, "صافي الحركة بحسب النوع", "رمز-الوةد", DashboardChartShape.Donut, DashboardNumberKind.Money, state.LoadSecondaryChart, token, Array.Empty<DashboardSeries>());
             dashboardChartBlock2.Basis = "الأرصدة الصافية على نفس نطاق المخزون والوقت المختار.";
             dashboardChartBlock2.EmptyText = "لا يوجد أقل من حركة بالنوع موجودة في البيانات";
-            tab.Table = AddTableBlock(tab, "تفصيل قيمة حركة المخزون", "بنية-5", "قيمة الحركة", "paymentWordsEtcetera", state.LoadRows, token, "البيانات للفترة المختارة" + text, "لا توجد حركات مخزنية في الفترة المختارة.",
+            tab.Table = AddTableBlock(tab, "تفصيل قيمة حركة المخزون", "بنية-5", "قيمة الحركة", "paymentWordsEtcetera", state.LoadRows, token, "البيانات للفترة المختارة" + storeSuffix, "لا توجد حركات مخزنية في الفترة المختارة.",
                 new[]
                 {
                     new DashboardTableColumn("الوارد", "الوارد", DashboardColumnKind.Money),
