@@ -452,10 +452,10 @@ namespace RalveDor
             [DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = this.state;
+                int currentState = this.state;
                 // Only states -3 and 1 hold a live row enumerator, so only those release it. Any
                 // other state just clears the field.
-                if (num == -3 || num == 1)
+                if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
                 this.rowEnumerator = (IEnumerator)null;
@@ -606,8 +606,8 @@ namespace RalveDor
             [DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = this.state;
-                if (num == -3 || num == 1)
+                int currentState = this.state;
+                if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
                 this.rowEnumerator = (IEnumerator)null;
@@ -768,8 +768,8 @@ namespace RalveDor
             [DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = this.state;
-                if (num == -3 || num == 1)
+                int currentState = this.state;
+                if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
                 this.rowEnumerator = (IEnumerator)null;
@@ -932,8 +932,8 @@ namespace RalveDor
             [DebuggerHidden]
             void IDisposable.Dispose()
             {
-                int num = this.state;
-                if (num == -3 || num == 1)
+                int currentState = this.state;
+                if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
                 this.rowEnumerator = (IEnumerator)null;
@@ -992,13 +992,13 @@ namespace RalveDor
                             credit = MelroliaDecimalPrecision.ToDecimalOrZero(row[Localization2.UiStrings.Ww()]);
                         else
                             credit = 0M;
-                        string str;
+                        string note;
                         if (!this.hasNoteColumn || row[Localization2.UiStrings.bFt()] == DBNull.Value)
-                            str = string.Empty;
+                            note = string.Empty;
                         else
-                            str = Convert.ToString(row[Localization2.UiStrings.bFt()]);
+                            note = Convert.ToString(row[Localization2.UiStrings.bFt()]);
 
-                        this.current = new ValueTuple<int, decimal, decimal, string>(accountId, debit, credit, str);
+                        this.current = new ValueTuple<int, decimal, decimal, string>(accountId, debit, credit, note);
                         this.state = 1;
                         finished = true;
                         return true;
