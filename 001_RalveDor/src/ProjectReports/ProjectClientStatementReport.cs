@@ -207,8 +207,8 @@ namespace ProjectReports
         protected override StatementPrintModel LoadData(ReportQuery query, CancellationToken cancellationToken)
         {
             StatementPrintModel documentResult = new StatementPrintModel();
-            int num = ProjectLookupFilter.ReadSelectedId(query);
-            ProjectClientStatement projectClientStatement = new ProjectInsightsDataService().LoadClientStatement(num, query.DateTo.Date);
+            int centerId = ProjectLookupFilter.ReadSelectedId(query);
+            ProjectClientStatement projectClientStatement = new ProjectInsightsDataService().LoadClientStatement(centerId, query.DateTo.Date);
             // Cancellation is only observed after the statement load returns, then once per row.
             cancellationToken.ThrowIfCancellationRequested();
             documentResult.Data = projectClientStatement;
@@ -219,8 +219,8 @@ namespace ProjectReports
                 return documentResult;
             }
             DataTable dataTable = CreatePrintTable();
-            List<decimal> list = new List<decimal>();
-            List<ReportValidationMessage> list2 = new List<ReportValidationMessage>();
+            List<decimal> amounts = new List<decimal>();
+            List<ReportValidationMessage> messages = new List<ReportValidationMessage>();
             foreach (ProjectClientStatementRow row in projectClientStatement.Rows)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -245,7 +245,7 @@ namespace ProjectReports
                 documentResult.Rows.Add(statementRow);
                 // Every non-null amount shown feeds ReportAmountFormat.ForValues, so one format is
                 // chosen for the whole grid.
-                AddValues(list, row.Gross, row.CumulativeGross, row.RetentionHeld, row.AdvanceRecovered, row.NetBilled, row.Collected, row.AdvanceReceived, row.RetentionReleased, row.Balance);
+                AddValues(amounts, row.Gross, row.CumulativeGross, row.RetentionHeld, row.AdvanceRecovered, row.NetBilled, row.Collected, row.AdvanceReceived, row.RetentionReleased, row.Balance);
                 // Values are positional and must follow the column order in CreatePrintTable. Seq
                 // 0 prints as blank (DBNull), and null amounts become DBNull so the typed decimal
                 // columns accept them.
@@ -289,12 +289,12 @@ namespace ProjectReports
                 // so the two can be told apart.
                 dataTable.Rows.Add(DBNull.Value, DBNull.Value, string.Empty, string.Empty, UiStrings.ItemCodeHeader(), projectClientStatement.CertificatesGross + projectClientStatement.InvoicesNet, DBNull.Value, projectClientStatement.RetentionHeld, projectClientStatement.AdvancesRecovered, projectClientStatement.NetBilled, projectClientStatement.Collected, projectClientStatement.AdvancesReceived, projectClientStatement.RetentionReleased, projectClientStatement.BalanceDue.HasValue ? ((object)projectClientStatement.BalanceDue.Value) : ((object)DBNull.Value), UiStrings.TotalField());
                 // Some totals are added too, since they can be wider than any single row.
-                AddValues(list, projectClientStatement.CertificatesGross, projectClientStatement.NetBilled, projectClientStatement.Collected, projectClientStatement.AdvancesReceived, projectClientStatement.BalanceDue);
+                AddValues(amounts, projectClientStatement.CertificatesGross, projectClientStatement.NetBilled, projectClientStatement.Collected, projectClientStatement.AdvancesReceived, projectClientStatement.BalanceDue);
             }
             // Added whenever the balance is unavailable, even if there are no rows.
             if (!projectClientStatement.BalanceDue.HasValue)
             {
-                list2.Add(new ReportValidationMessage(ReportValidationStatus.Warning, UiStrings.JdU(), UiStrings.Jdu() + projectClientStatement.BalanceUnavailableReason + UiStrings.El()));
+                messages.Add(new ReportValidationMessage(ReportValidationStatus.Warning, UiStrings.JdU(), UiStrings.Jdu() + projectClientStatement.BalanceUnavailableReason + UiStrings.El()));
             }
             foreach (string note in projectClientStatement.Notes)
             {
@@ -302,14 +302,14 @@ namespace ProjectReports
                 // the balance warning, so it is not listed twice. A null reason compares as empty.
                 if (!string.Equals(note, (projectClientStatement.BalanceUnavailableReason ?? string.Empty) + UiStrings.El(), StringComparison.Ordinal))
                 {
-                    list2.Add(new ReportValidationMessage(ReportValidationStatus.Warning, UiStrings.JdV(), note));
+                    messages.Add(new ReportValidationMessage(ReportValidationStatus.Warning, UiStrings.JdV(), note));
                 }
             }
             // Overall severity is the highest among the messages. With no messages the state is
             // Empty.
-            documentResult.Validation = ((list2.Count == 0) ? ReportValidationState.Empty : new ReportValidationState(list2.Max((ReportValidationMessage reportValidationMessage) => reportValidationMessage.Severity), list2, UiStrings.afq()));
+            documentResult.Validation = ((messages.Count == 0) ? ReportValidationState.Empty : new ReportValidationState(messages.Max((ReportValidationMessage reportValidationMessage) => reportValidationMessage.Severity), messages, UiStrings.afq()));
             documentResult.PrintTable = dataTable;
-            documentResult.Format = ReportAmountFormat.ForValues(list, null);
+            documentResult.Format = ReportAmountFormat.ForValues(amounts, null);
             return documentResult;
         }
 
@@ -318,11 +318,11 @@ namespace ProjectReports
         /// </summary>
         private static void AddValues(List<decimal> target, params decimal?[] values)
         {
-            foreach (decimal? num in values)
+            foreach (decimal? value in values)
             {
-                if (num.HasValue)
+                if (value.HasValue)
                 {
-                    target.Add(num.Value);
+                    target.Add(value.Value);
                 }
             }
         }
@@ -381,10 +381,10 @@ namespace ProjectReports
             // One permission probe with a placeholder entry id decides for every row. Journal
             // drills are stripped before ShowDrillColumn is computed, so the drill column hides
             // when nothing is left to open.
-            bool flag = CanDrill(new JournalEntryDrill(1, string.Empty));
+            bool canDrillJournal = CanDrill(new JournalEntryDrill(1, string.Empty));
             foreach (StatementRow item in result.Rows)
             {
-                if (item.Drill is JournalEntryDrill && !flag)
+                if (item.Drill is JournalEntryDrill && !canDrillJournal)
                 {
                     item.Drill = null;
                 }
@@ -395,14 +395,14 @@ namespace ProjectReports
             // Summaries are passed only alongside rows.
             _grid.SetRows(result.Rows, (result.Rows.Count > 0) ? result.Summaries : null);
             FillInfoCard(result.Data, query.DateTo.Date);
-            List<ReportChip> list = query.BuildChips(null).ToList();
+            List<ReportChip> chips = query.BuildChips(null).ToList();
             ProjectLedgerFigures figures = result.Data.Figures;
             if (figures != null)
             {
-                list.Add(new ReportChip(UiStrings.tH(), UiStrings.cxk(), string.IsNullOrWhiteSpace(figures.CustomerName) ? UiStrings.FR() : figures.CustomerName, ReportChipTone.Info));
-                list.Add(new ReportChip(UiStrings.egP(), UiStrings.eVE(), figures.CompletionPercent.ToString(UiStrings.Ku(), Inv) + UiStrings.lh(), ReportChipTone.Neutral));
+                chips.Add(new ReportChip(UiStrings.tH(), UiStrings.cxk(), string.IsNullOrWhiteSpace(figures.CustomerName) ? UiStrings.FR() : figures.CustomerName, ReportChipTone.Info));
+                chips.Add(new ReportChip(UiStrings.egP(), UiStrings.eVE(), figures.CompletionPercent.ToString(UiStrings.Ku(), Inv) + UiStrings.lh(), ReportChipTone.Neutral));
             }
-            SetChips(list);
+            SetChips(chips);
             // A missing validation state is treated as empty.
             base.Shell.SetValidation(result.Validation ?? ReportValidationState.Empty);
             SetDynamicTitle(UiStrings.JdW() + GetProjectCaption(query));
@@ -516,10 +516,10 @@ namespace ProjectReports
         private static string GetProjectCaption(ReportQuery query)
         {
             // Falls back to a generic caption when the query holds no project choice.
-            string text = query?.Choice(UiStrings.JCg(), string.Empty) ?? string.Empty;
-            if (!string.IsNullOrWhiteSpace(text))
+            string projectCaption = query?.Choice(UiStrings.JCg(), string.Empty) ?? string.Empty;
+            if (!string.IsNullOrWhiteSpace(projectCaption))
             {
-                return text;
+                return projectCaption;
             }
             return UiStrings.DkB();
         }

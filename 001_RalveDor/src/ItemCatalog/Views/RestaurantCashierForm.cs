@@ -115,13 +115,13 @@ namespace ItemCatalog.Views
                 // If loading fails, an error text replaces the tiles and the window still opens.
                 // With no tile to click, only Escape or closing the window ends it, and both leave
                 // DialogResult false.
-                string str = MelroliaErrorHandling.LogException(ex, MelroliaErrorCategory.Ui, Localization2.UiStrings.iIJ(), Localization2.UiStrings.iHw(), null, Localization2.UiStrings.iIj());
+                string logReference = MelroliaErrorHandling.LogException(ex, MelroliaErrorCategory.Ui, Localization2.UiStrings.iIJ(), Localization2.UiStrings.iHw(), null, Localization2.UiStrings.iIj());
                 string newValue = MelroliaErrorHandling.ToUserFriendlyMessage(ex, Localization2.UiStrings.iIK(), MelroliaErrorCategory.Ui);
                 wrap.Children.Add(new System.Windows.Controls.TextBlock
                 {
                     // The log result is appended on a new line only when it is non-blank.
                     // Otherwise only the friendly message is shown.
-                    Text = string.IsNullOrWhiteSpace(str) ? newValue : newValue + Environment.NewLine + Localization2.UiStrings.oU() + str,
+                    Text = string.IsNullOrWhiteSpace(logReference) ? newValue : newValue + Environment.NewLine + Localization2.UiStrings.oU() + logReference,
                     Foreground = FormKit.DangerBrush(),
                     TextWrapping = System.Windows.TextWrapping.Wrap
                 });
