@@ -107,10 +107,10 @@ namespace RalveDor.AppForms.Items
               }
               else
               {
-                string str = MeasureCalculator.UnconfirmedPackFactorError(info);
-                if (str != null)
+                string packFactorError = MeasureCalculator.UnconfirmedPackFactorError(info);
+                if (packFactorError != null)
                 {
-                  errors.Add(str);
+                  errors.Add(packFactorError);
                 }
                 else if (mode == 5)
                 {
@@ -167,10 +167,10 @@ namespace RalveDor.AppForms.Items
         {
           if (storeId <= 0 || pick.Balances == null)
             return 0M;
-          decimal num;
-          if (!pick.Balances.TryGetValue(itemUnitId, out num))
+          decimal balance;
+          if (!pick.Balances.TryGetValue(itemUnitId, out balance))
             return 0M;
-          return num;
+          return balance;
         }
 
         /// <summary>
@@ -178,10 +178,10 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private static decimal GetPackFactor(StoreTransferEntryWpfSurface.ItemPickResult pick, int itemUnitId)
         {
-          decimal num;
-          if (pick.Factors == null || !pick.Factors.TryGetValue(itemUnitId, out num))
+          decimal factor;
+          if (pick.Factors == null || !pick.Factors.TryGetValue(itemUnitId, out factor))
             return 1M;
-          return num;
+          return factor;
         }
 
         private void OnEditorGotFocus(object sender, KeyboardFocusChangedEventArgs e)
@@ -211,8 +211,8 @@ namespace RalveDor.AppForms.Items
           }
           else
           {
-            decimal num = tag == Localization2.UiStrings.QuantityAltField() ? dataContext.Qty : dataContext.Cost;
-            textBox.SetCurrentValue(TextBox.TextProperty, StoreTransferEntryWpfSurface.FormatMeasure(num));
+            decimal current = tag == Localization2.UiStrings.QuantityAltField() ? dataContext.Qty : dataContext.Cost;
+            textBox.SetCurrentValue(TextBox.TextProperty, StoreTransferEntryWpfSurface.FormatMeasure(current));
             textBox.Dispatcher.BeginInvoke((Delegate) new System.Action(textBox.SelectAll), DispatcherPriority.Input, new object[0]);
           }
         }
@@ -340,9 +340,9 @@ namespace RalveDor.AppForms.Items
               return;
             if (field == Localization2.UiStrings.HA())
             {
-              string str = textBox.Text ?? string.Empty;
-              if (!string.Equals(str, dataContext.Notes, StringComparison.Ordinal))
-                this.ApplyLineEdit(dataContext, field, str);
+              string notes = textBox.Text ?? string.Empty;
+              if (!string.Equals(notes, dataContext.Notes, StringComparison.Ordinal))
+                this.ApplyLineEdit(dataContext, field, notes);
               else
                 return;
             }
@@ -357,16 +357,16 @@ namespace RalveDor.AppForms.Items
               // still reset by the finally block.
               if (!(field == Localization2.UiStrings.IF()) || dataContext.IsCostEditable)
               {
-                decimal num = field == Localization2.UiStrings.QuantityAltField() ? dataContext.Qty : dataContext.Cost;
+                decimal current = field == Localization2.UiStrings.QuantityAltField() ? dataContext.Qty : dataContext.Cost;
                 decimal bound = field == Localization2.UiStrings.QuantityAltField() ? new decimal(1000000) : new decimal(100000000);
-                string str1 = (textBox.Text ?? string.Empty).Trim();
+                string typed = (textBox.Text ?? string.Empty).Trim();
                 string message = field == Localization2.UiStrings.QuantityAltField() ? Localization2.UiStrings.fUh() : Localization2.UiStrings.fUH();
                 decimal value;
-                if (str1.Length == 0 || !RalveDor.AppForms.WpfNative.FormKit.TryParseUserDecimal(str1, out value))
+                if (typed.Length == 0 || !RalveDor.AppForms.WpfNative.FormKit.TryParseUserDecimal(typed, out value))
                   this.ShowWarning(message);
                 else if (value < 0M || value > bound)
                   this.ShowWarning(message);
-                else if (value != num)
+                else if (value != current)
                   this.ApplyLineEdit(dataContext, field, value);
               }
               else
@@ -390,8 +390,8 @@ namespace RalveDor.AppForms.Items
         {
           if (!line.IsMeasureEditable)
             return;
-          string text = (input ?? string.Empty).Trim();
-          if (text.Length == 0)
+          string measureText = (input ?? string.Empty).Trim();
+          if (measureText.Length == 0)
           {
             if (!line.RequestedMeasure.HasValue)
               return;
@@ -403,7 +403,7 @@ namespace RalveDor.AppForms.Items
           {
             decimal measure;
             string message;
-            if (!MeasureExpression.TryEvaluate(text, out measure, out message) || measure <= 0M)
+            if (!MeasureExpression.TryEvaluate(measureText, out measure, out message) || measure <= 0M)
             {
               this.ShowWarning(Localization2.UiStrings.fUI() + (string.IsNullOrWhiteSpace(message) ? Localization2.UiStrings.El() : Localization2.UiStrings.KC() + message));
               return;
@@ -411,8 +411,8 @@ namespace RalveDor.AppForms.Items
             // The line's own per-piece measure wins, and the measure info's value is the fallback.
             // The resulting base quantity is held to the same 1,000,000 cap used for typed
             // quantities.
-            decimal num = line.MeasurePerPiece > 0M ? line.MeasurePerPiece : line.MeasureInfo.MeasurePerPiece;
-            if (num <= 0M || line.MeasureInfo.BaseFromPieces(MeasureCalculator.CeilPieces(measure / num)) > new decimal(1000000))
+            decimal perPiece = line.MeasurePerPiece > 0M ? line.MeasurePerPiece : line.MeasureInfo.MeasurePerPiece;
+            if (perPiece <= 0M || line.MeasureInfo.BaseFromPieces(MeasureCalculator.CeilPieces(measure / perPiece)) > new decimal(1000000))
             {
               this.ShowWarning(Localization2.UiStrings.fUi());
             }
@@ -435,10 +435,10 @@ namespace RalveDor.AppForms.Items
 
         private void ApplyLineEdit(StoreTransferEntryLine line, string field, object value)
         {
-            object obj;
+            object oldValue;
             if (field == Localization2.UiStrings.QuantityAltField())
             {
-                obj = line.Qty;
+                oldValue = line.Qty;
                 line.Qty = (decimal)value;
                 // Here the result of ClearSerials is ignored. Only the merge path in
                 // AddOrMergePickedItem warns the user.
@@ -452,7 +452,7 @@ namespace RalveDor.AppForms.Items
                 // A measure edit changes the quantity, so it is logged as a quantity change from
                 // the old Qty to the new Qty, not as the measure value. If ApplyRequestedMeasure
                 // refuses, nothing changes and nothing is logged.
-                obj = line.Qty;
+                oldValue = line.Qty;
                 if (!StoreTransferEntryRules.ApplyRequestedMeasure(line, (decimal)value))
                     return;
                 StoreTransferEntryRules.ClearSerials(line);
@@ -463,18 +463,18 @@ namespace RalveDor.AppForms.Items
             }
             else if (field == Localization2.UiStrings.IF())
             {
-                obj = line.Cost;
+                oldValue = line.Cost;
                 line.Cost = (decimal)value;
                 StoreTransferEntryRules.UpdateLineTotal(line);
             }
             else if (field == Localization2.UiStrings.HA())
             {
-                obj = line.Notes;
+                oldValue = line.Notes;
                 line.Notes = (string)value;
             }
             else
                 return;
-            this.LogLineFieldChange(line, field, obj, value);
+            this.LogLineFieldChange(line, field, oldValue, value);
             this.NoteUserEdit();
             this.RefreshTotals();
         }
