@@ -144,9 +144,9 @@ public enum MovementKind
             using (MySqlCommand mySqlCommand = new MySqlCommand(Localization2.UiStrings.kVN(), connection, transaction))
             {
                 mySqlCommand.Parameters.AddWithValue(Localization2.UiStrings.BCS(), storeId);
-                object obj = mySqlCommand.ExecuteScalar();
-                string text = ((obj == null || obj == DBNull.Value) ? string.Empty : Convert.ToString(obj).Trim());
-                return (text.Length == 0) ? Localization2.UiStrings.fTK() : (Localization2.UiStrings.CZq() + text + Localization2.UiStrings.EU());
+                object nameValue = mySqlCommand.ExecuteScalar();
+                string storeName = ((nameValue == null || nameValue == DBNull.Value) ? string.Empty : Convert.ToString(nameValue).Trim());
+                return (storeName.Length == 0) ? Localization2.UiStrings.fTK() : (Localization2.UiStrings.CZq() + storeName + Localization2.UiStrings.EU());
             }
         }
         catch (MySqlException ex)
