@@ -97,21 +97,21 @@ namespace App.WarrantyViews
         /// </summary>
         protected override string BuildBaseQuery(List<MySqlParameter> f)
         {
-            string g = this._filter;
+            string filterKey = this._filter;
 
-            if (g == Localization2.UiStrings.elU())
+            if (filterKey == Localization2.UiStrings.elU())
             {
                 return Messages.MessageTexts.aIB();
             }
-            else if (g == Localization2.UiStrings.elu())
+            else if (filterKey == Localization2.UiStrings.elu())
             {
                 return Messages.MessageTexts.aIb();
             }
-            else if (g == Messages.MessageTexts.aIA())
+            else if (filterKey == Messages.MessageTexts.aIA())
             {
                 return Messages.MessageTexts.aIC();
             }
-            else if (g == Messages.MessageTexts.aIa())
+            else if (filterKey == Messages.MessageTexts.aIa())
             {
                 return Messages.MessageTexts.aIc();
             }
@@ -146,17 +146,17 @@ namespace App.WarrantyViews
             yield return this.CreateChip(Messages.MessageTexts.aIa(), Localization2.UiStrings.cvR(), 85d);
             yield return this.CreateChip(Localization2.UiStrings.bov(), Localization2.UiStrings.cIl(), 65d);
 
-            Button f = FormKit.OutlineActionButton(Localization2.UiStrings.eNp(), 90d, false);
+            Button activateButton = FormKit.OutlineActionButton(Localization2.UiStrings.eNp(), 90d, false);
             // Enabled state and tooltip are both fixed from CanEdit at creation time.
-            f.IsEnabled = base.CanEdit;
-            FormKit.Tooltip(f, base.CanEdit ? Messages.MessageTexts.Bjy() : Messages.MessageTexts.BjY());
-            f.Click += new System.Windows.RoutedEventHandler(this.OnActivateClick);
-            yield return f;
+            activateButton.IsEnabled = base.CanEdit;
+            FormKit.Tooltip(activateButton, base.CanEdit ? Messages.MessageTexts.Bjy() : Messages.MessageTexts.BjY());
+            activateButton.Click += new System.Windows.RoutedEventHandler(this.OnActivateClick);
+            yield return activateButton;
 
             // Print and export are not gated by CanEdit.
-            Button g = FormKit.OutlineActionButton(Messages.MessageTexts.BjZ(), 120d, false);
-            g.Click += new System.Windows.RoutedEventHandler(this.OnPrintClick);
-            yield return g;
+            Button printButton = FormKit.OutlineActionButton(Messages.MessageTexts.BjZ(), 120d, false);
+            printButton.Click += new System.Windows.RoutedEventHandler(this.OnPrintClick);
+            yield return printButton;
 
             Button h = FormKit.OutlineActionButton(Messages.MessageTexts.Bjz(), 105d, false);
             FormKit.Tooltip(h, Messages.MessageTexts.BKA());
@@ -164,10 +164,10 @@ namespace App.WarrantyViews
             yield return h;
         }
 
-        private Button CreateChip(string f, string g, double h)
+        private Button CreateChip(string chipKey, string caption, double width)
         {
-            string key = f;
-            Button result = FormKit.OutlineActionButton(g, h, false);
+            string key = chipKey;
+            Button result = FormKit.OutlineActionButton(caption, width, false);
             result.Click += new System.Windows.RoutedEventHandler(delegate (object sender, System.Windows.RoutedEventArgs e)
             {
                 // Order matters: the filter is set before RunSearch so BuildBaseQuery reads the
@@ -217,9 +217,9 @@ namespace App.WarrantyViews
         {
             try
             {
-                DataRowView g = this.GetSelectedRow();
+                DataRowView row = this.GetSelectedRow();
 
-                if (g == null)
+                if (row == null)
                 {
                     this.SetStatus(Messages.MessageTexts.aII(), true);
                     return;
@@ -227,16 +227,16 @@ namespace App.WarrantyViews
 
                 // A missing or unreadable id falls back to 0, so the check below rejects it
                 // together with negative values.
-                long f = FormKit.SafeLong(g, Localization2.UiStrings.cGB(), 0L);
+                long registrationId = FormKit.SafeLong(row, Localization2.UiStrings.cGB(), 0L);
 
-                if (f <= 0L)
+                if (registrationId <= 0L)
                 {
                     this.SetStatus(Messages.MessageTexts.aIi(), true);
                     return;
                 }
 
-                string serial = FormKit.SafeStr(g, Localization2.UiStrings.cte(), Localization2.UiStrings.EmptyMarker());
-                DateTime? startDate = FormKit.SafeDate(g, Localization2.UiStrings.gX());
+                string serial = FormKit.SafeStr(row, Localization2.UiStrings.cte(), Localization2.UiStrings.EmptyMarker());
+                DateTime? startDate = FormKit.SafeDate(row, Localization2.UiStrings.gX());
                 string dateFormatHint = Messages.MessageTexts.aIJ() + MelroliaFormats.FormatDate(DateTime.Today);
                 string title = Localization2.UiStrings.jxf();
                 string prompt = Messages.MessageTexts.aIj() + serial + Messages.MessageTexts.aIK() + dateFormatHint + Localization2.UiStrings.eP();
@@ -259,7 +259,7 @@ namespace App.WarrantyViews
                     return;
                 }
 
-                bool activated = WarrantyRegistrationService.Activate(f, dateTime, AppSettings2.Default.CurrentUserID, out string message);
+                bool activated = WarrantyRegistrationService.Activate(registrationId, dateTime, AppSettings2.Default.CurrentUserID, out string message);
                 // The service's own message is shown either way, flagged as an error when
                 // activation failed.
                 this.SetStatus(message, !activated);
@@ -269,9 +269,9 @@ namespace App.WarrantyViews
                     base.RunSearch();
                 }
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
-                this.LogError(f, Messages.MessageTexts.aIL());
+                this.LogError(ex, Messages.MessageTexts.aIL());
                 this.SetStatus(Localization2.UiStrings.JND(), true);
             }
         }
@@ -280,9 +280,9 @@ namespace App.WarrantyViews
         {
             try
             {
-                DataRowView g = this.GetSelectedRow();
+                DataRowView row = this.GetSelectedRow();
 
-                if (g == null)
+                if (row == null)
                 {
                     this.SetStatus(Messages.MessageTexts.aII(), true);
                     return;
@@ -290,7 +290,7 @@ namespace App.WarrantyViews
 
                 // Reads a different column from the one ActivateWarranty uses, as int with
                 // fallback 0. Non-positive values stop here.
-                int invoiceId = FormKit.SafeInt(g, Localization2.UiStrings.mG(), 0);
+                int invoiceId = FormKit.SafeInt(row, Localization2.UiStrings.mG(), 0);
 
                 if (invoiceId <= 0)
                 {
@@ -298,7 +298,7 @@ namespace App.WarrantyViews
                     return;
                 }
 
-                MelroliaPrintChoiceResult f = MelroliaPrintChoiceDialog.Ask(ExportDialogs.GetOwnerWindow(this), MelroliaPrintTemplate.Official, Messages.MessageTexts.NS(), Localization2.UiStrings.KGo(), new MelroliaPrintChoiceText
+                MelroliaPrintChoiceResult printChoice = MelroliaPrintChoiceDialog.Ask(ExportDialogs.GetOwnerWindow(this), MelroliaPrintTemplate.Official, Messages.MessageTexts.NS(), Localization2.UiStrings.KGo(), new MelroliaPrintChoiceText
                 {
                     WindowTitle = Messages.MessageTexts.Nv(),
                     Heading = Messages.MessageTexts.NW(),
@@ -310,14 +310,14 @@ namespace App.WarrantyViews
                 });
 
                 // Cancelling the template choice returns before any certificate data is loaded.
-                if (f.IsCancelled)
+                if (printChoice.IsCancelled)
                 {
                     return;
                 }
 
-                WarrantyCertificateData g2 = InvoiceReports.GetWarrantyCertificate(invoiceId);
+                WarrantyCertificateData certificate = InvoiceReports.GetWarrantyCertificate(invoiceId);
 
-                if (g2 == null)
+                if (certificate == null)
                 {
                     this.SetStatus(Messages.MessageTexts.aIM(), true);
                     return;
@@ -325,24 +325,24 @@ namespace App.WarrantyViews
 
                 // Any template other than Analytical passes true. For example, Official gives true
                 // and Analytical gives false.
-                DevExpress.XtraReports.UI.XtraReport f2 = InvoiceReports.BuildWarrantyReport(g2, f.Template != MelroliaPrintTemplate.Analytical);
+                DevExpress.XtraReports.UI.XtraReport report = InvoiceReports.BuildWarrantyReport(certificate, printChoice.Template != MelroliaPrintTemplate.Analytical);
 
-                if (f2 == null)
+                if (report == null)
                 {
                     this.SetStatus(Messages.MessageTexts.aIm(), true);
                     return;
                 }
 
-                MelroliaPrintCenterService.PrintOrPreview(f2, Localization2.UiStrings.Ng());
+                MelroliaPrintCenterService.PrintOrPreview(report, Localization2.UiStrings.Ng());
                 // If the column is missing, the confirmation is built with an empty string in its
                 // place.
-                this.SetStatus(Messages.MessageTexts.aIN() + FormKit.SafeStr(g, Localization2.UiStrings.mi(), string.Empty) + Messages.MessageTexts.aIn(), false);
+                this.SetStatus(Messages.MessageTexts.aIN() + FormKit.SafeStr(row, Localization2.UiStrings.mi(), string.Empty) + Messages.MessageTexts.aIn(), false);
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
                 // Printing failures go to the categorized error log instead of LogError, then a
                 // generic status is shown.
-                MelroliaErrorHandling.TryLogException(f, MelroliaErrorCategory.Printing, Messages.MessageTexts.aIO(), Messages.MessageTexts.aIo(), null, Messages.MessageTexts.aIP(), null, null, null, MelroliaErrorSeverity.Error);
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Printing, Messages.MessageTexts.aIO(), Messages.MessageTexts.aIo(), null, Messages.MessageTexts.aIP(), null, null, null, MelroliaErrorSeverity.Error);
                 this.SetStatus(Messages.MessageTexts.aIp(), true);
             }
         }
@@ -351,15 +351,15 @@ namespace App.WarrantyViews
         {
             try
             {
-                DataRowView g = this.GetSelectedRow();
+                DataRowView row = this.GetSelectedRow();
 
-                if (g == null)
+                if (row == null)
                 {
                     this.SetStatus(Messages.MessageTexts.aII(), true);
                     return;
                 }
 
-                int invoiceId = FormKit.SafeInt(g, Localization2.UiStrings.mG(), 0);
+                int invoiceId = FormKit.SafeInt(row, Localization2.UiStrings.mG(), 0);
 
                 if (invoiceId <= 0)
                 {
@@ -369,7 +369,7 @@ namespace App.WarrantyViews
 
                 // The serial feeds the suggested file name. When it is missing, the fallback is
                 // the same string CountUnitName returns.
-                string serial = FormKit.SafeStr(g, Localization2.UiStrings.cte(), Localization2.UiStrings.jxF());
+                string serial = FormKit.SafeStr(row, Localization2.UiStrings.cte(), Localization2.UiStrings.jxF());
                 string filePath = ExportDialogs.ShowSaveFileDialog(ExportDialogs.GetOwnerWindow(this), MelroliaExportFormat.Pdf, Messages.MessageTexts.aIQ(), Localization2.UiStrings.ctE() + serial + Localization2.UiStrings.BMH(), Messages.MessageTexts.aIq());
 
                 // A null path means the save dialog produced no file, and the method returns with
@@ -389,24 +389,24 @@ namespace App.WarrantyViews
 
                 this.SetStatus(Messages.MessageTexts.aIr() + filePath, false);
             }
-            catch (Exception f)
+            catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(f, MelroliaErrorCategory.Printing, Messages.MessageTexts.aIS(), Messages.MessageTexts.aIo(), null, Messages.MessageTexts.aIs(), null, null, null, MelroliaErrorSeverity.Error);
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Printing, Messages.MessageTexts.aIS(), Messages.MessageTexts.aIo(), null, Messages.MessageTexts.aIs(), null, null, null, MelroliaErrorSeverity.Error);
                 this.SetStatus(Messages.MessageTexts.aIT(), true);
             }
         }
 
-        private void OnActivateClick(object f, System.Windows.RoutedEventArgs g)
+        private void OnActivateClick(object sender, System.Windows.RoutedEventArgs e)
         {
             this.ActivateWarranty();
         }
 
-        private void OnPrintClick(object f, System.Windows.RoutedEventArgs g)
+        private void OnPrintClick(object sender, System.Windows.RoutedEventArgs e)
         {
             this.PrintCertificate();
         }
 
-        private void OnExportClick(object f, System.Windows.RoutedEventArgs g)
+        private void OnExportClick(object sender, System.Windows.RoutedEventArgs e)
         {
             this.ExportCertificatePdf();
         }
