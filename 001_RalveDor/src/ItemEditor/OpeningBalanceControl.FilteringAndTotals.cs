@@ -538,16 +538,16 @@ namespace ItemEditor
                     }
                     // Only positive debit and credit values go into the totals. The signed values
                     // are still used for the profit, tax, retained and reserve buckets below.
-                    decimal ds0 = ToDecimalValue(r[UiStrings.DebitColumn()]);
-                    decimal cs0 = ToDecimalValue(r[UiStrings.CreditColumn()]);
-                    debitSum += Math.Max(0M, ds0);
-                    creditSum += Math.Max(0M, cs0);
-                    if (Math.Abs(ds0) > 0.000001M || Math.Abs(cs0) > 0.000001M)
+                    decimal debit = ToDecimalValue(r[UiStrings.DebitColumn()]);
+                    decimal credit = ToDecimalValue(r[UiStrings.CreditColumn()]);
+                    debitSum += Math.Max(0M, debit);
+                    creditSum += Math.Max(0M, credit);
+                    if (Math.Abs(debit) > 0.000001M || Math.Abs(credit) > 0.000001M)
                     {
                         affected++;
-                        int aid = SafeInt(r, UiStrings.IdColumn(), 0);
+                        int accountId = SafeInt(r, UiStrings.IdColumn(), 0);
                         string catKey = (string)r[UiStrings.CategoryColumn()];
-                        string anm = SafeStr(r, UiStrings.AccountNameColumn(), UiStrings.EmptyValueText());
+                        string accountName = SafeStr(r, UiStrings.AccountNameColumn(), UiStrings.EmptyValueText());
                         if (catKey == UiStrings.UnclassifiedTypeKey())
                         {
                             unclassified++;
@@ -558,35 +558,35 @@ namespace ItemEditor
                             // Tax accounts are chosen by id when any tax ids are loaded. Name
                             // prefixes are used only when that set is null or empty.
                             bool isTax = _taxExpenseAccIds != null && _taxExpenseAccIds.Count > 0
-                                ? _taxExpenseAccIds.Contains(aid)
-                                : anm.StartsWith(UiStrings.TaxAccountPrefix(), StringComparison.Ordinal)
-                                    || anm.StartsWith(UiStrings.TaxAccountAltPrefix(), StringComparison.Ordinal);
+                                ? _taxExpenseAccIds.Contains(accountId)
+                                : accountName.StartsWith(UiStrings.TaxAccountPrefix(), StringComparison.Ordinal)
+                                    || accountName.StartsWith(UiStrings.TaxAccountAltPrefix(), StringComparison.Ordinal);
                             if (isTax)
                             {
                                 // Tax is gathered as debit minus credit. Other result accounts are
                                 // gathered as credit minus debit, which makes a profit positive.
                                 // Accounts that are OCI-in-result stay out of both.
-                                taxExWage += ds0 - cs0;
+                                taxExWage += debit - credit;
                             }
-                            else if (!UasStatementMap.IncomeStatement.IsOciInResultAccount(anm))
+                            else if (!UasStatementMap.IncomeStatement.IsOciInResultAccount(accountName))
                             {
-                                taxExNone += cs0 - ds0;
+                                taxExNone += credit - debit;
                             }
                         }
                         else if (catKey == UiStrings.EquityTypeKey())
                         {
                             // The retained-earnings prefix is checked first, so an account that
                             // also matches the reserve test counts only as retained.
-                            if (anm.StartsWith(UiStrings.RetainedEarningsPrefix(), StringComparison.Ordinal))
+                            if (accountName.StartsWith(UiStrings.RetainedEarningsPrefix(), StringComparison.Ordinal))
                             {
-                                retained += cs0 - ds0;
+                                retained += credit - debit;
                             }
                             else if (_legalReserveAccId > 0
-                                ? aid == _legalReserveAccId
-                                : anm.StartsWith(UiStrings.LegalReservePrefix(), StringComparison.Ordinal)
-                                    || anm.StartsWith(UiStrings.LegalReserveAltPrefix(), StringComparison.Ordinal))
+                                ? accountId == _legalReserveAccId
+                                : accountName.StartsWith(UiStrings.LegalReservePrefix(), StringComparison.Ordinal)
+                                    || accountName.StartsWith(UiStrings.LegalReserveAltPrefix(), StringComparison.Ordinal))
                             {
-                                reserve += cs0 - ds0;
+                                reserve += credit - debit;
                             }
                         }
                     }

@@ -255,35 +255,35 @@ namespace ProjectReports
             // prints nothing.
             if (documentResult.Rows.Count > 0)
             {
-                StatementRow statementRow2 = new StatementRow(StatementRowKind.Grand, UiStrings.ItemCodeHeader(), 0)
+                StatementRow grandRow = new StatementRow(StatementRowKind.Grand, UiStrings.ItemCodeHeader(), 0)
                 {
                     Key = UiStrings.gXY()
                 };
                 // Gross total is CertificatesGross + InvoicesNet. Cumulative is left unset because
                 // a running figure has no meaningful sum, and balance goes on the separate net
                 // row.
-                statementRow2.Set(UiStrings.JdQ(), projectClientStatement.CertificatesGross + projectClientStatement.InvoicesNet).Set(UiStrings.BUF(), projectClientStatement.RetentionHeld)
+                grandRow.Set(UiStrings.JdQ(), projectClientStatement.CertificatesGross + projectClientStatement.InvoicesNet).Set(UiStrings.BUF(), projectClientStatement.RetentionHeld)
                     .Set(UiStrings.JdR(), projectClientStatement.AdvancesRecovered)
                     .Set(UiStrings.cJo(), projectClientStatement.NetBilled)
                     .Set(UiStrings.Jdr(), projectClientStatement.Collected)
                     .Set(UiStrings.JdS(), projectClientStatement.AdvancesReceived)
                     .Set(UiStrings.Jds(), projectClientStatement.RetentionReleased);
-                documentResult.Summaries.Add(statementRow2);
+                documentResult.Summaries.Add(grandRow);
                 // When BalanceDue is null, the net row shows the unavailable reason in the kind
                 // column instead of an amount, and its caption changes to match.
-                StatementRow statementRow3 = new StatementRow(StatementRowKind.Net, projectClientStatement.BalanceDue.HasValue ? UiStrings.cxJ() : UiStrings.JdT(), 0)
+                StatementRow netRow = new StatementRow(StatementRowKind.Net, projectClientStatement.BalanceDue.HasValue ? UiStrings.cxJ() : UiStrings.JdT(), 0)
                 {
                     Key = UiStrings.Jdt()
                 };
                 if (projectClientStatement.BalanceDue.HasValue)
                 {
-                    statementRow3.Set(UiStrings.ad(), projectClientStatement.BalanceDue.Value);
+                    netRow.Set(UiStrings.ad(), projectClientStatement.BalanceDue.Value);
                 }
                 else
                 {
-                    statementRow3.Set(UiStrings.dHb(), projectClientStatement.BalanceUnavailableReason);
+                    netRow.Set(UiStrings.dHb(), projectClientStatement.BalanceUnavailableReason);
                 }
-                documentResult.Summaries.Add(statementRow3);
+                documentResult.Summaries.Add(netRow);
                 // Totals row for the print table. Seq, date and cumulative are DBNull, code and
                 // kind are empty, and the last column carries a different marker than detail rows
                 // so the two can be told apart.

@@ -211,13 +211,13 @@ namespace ItemCatalog.Views
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new System.Windows.Thickness(0.0, 18.0, 0.0, 0.0)
             };
-            Button button1 = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 92.0, false);
-            button1.Click += OnCancelClick;
-            Button button2 = FormKit.ActionButton(Localization2.UiStrings.alC(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 100.0);
-            button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
-            button2.Click += OnOkClick;
-            stackPanel2.Children.Add(button1);
-            stackPanel2.Children.Add(button2);
+            Button cancelButton = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 92.0, false);
+            cancelButton.Click += OnCancelClick;
+            Button okButton = FormKit.ActionButton(Localization2.UiStrings.alC(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 100.0);
+            okButton.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
+            okButton.Click += OnOkClick;
+            stackPanel2.Children.Add(cancelButton);
+            stackPanel2.Children.Add(okButton);
             stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
@@ -372,13 +372,13 @@ namespace ItemCatalog.Views
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new System.Windows.Thickness(0.0, 18.0, 0.0, 0.0)
             };
-            Button button1 = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 92.0, false);
-            button1.Click += OnCancelClick;
-            Button button2 = FormKit.ActionButton(Localization2.UiStrings.HgF(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 116.0);
-            button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
-            button2.Click += OnOpenClick;
-            stackPanel2.Children.Add(button1);
-            stackPanel2.Children.Add(button2);
+            Button cancelButton = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 92.0, false);
+            cancelButton.Click += OnCancelClick;
+            Button openButton = FormKit.ActionButton(Localization2.UiStrings.HgF(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 116.0);
+            openButton.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
+            openButton.Click += OnOpenClick;
+            stackPanel2.Children.Add(cancelButton);
+            stackPanel2.Children.Add(openButton);
             stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
@@ -516,16 +516,16 @@ namespace ItemCatalog.Views
                 button.Click += OnClearClick;
                 stackPanel2.Children.Add(button);
             }
-            Button button1 = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 84.0, false);
+            Button cancelButton = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 84.0, false);
             // Cancel gets a leading gap only when Clear sits before it, so the first button in the
             // row always starts flush.
-            button1.Margin = new System.Windows.Thickness(currentKind != 0 ? 8.0 : 0.0, 0.0, 0.0, 0.0);
-            button1.Click += OnCancelClick;
-            Button button2 = FormKit.ActionButton(Localization2.UiStrings.EIS(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 96.0);
-            button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
-            button2.Click += OnApplyClick;
-            stackPanel2.Children.Add(button1);
-            stackPanel2.Children.Add(button2);
+            cancelButton.Margin = new System.Windows.Thickness(currentKind != 0 ? 8.0 : 0.0, 0.0, 0.0, 0.0);
+            cancelButton.Click += OnCancelClick;
+            Button applyButton = FormKit.ActionButton(Localization2.UiStrings.EIS(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 96.0);
+            applyButton.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
+            applyButton.Click += OnApplyClick;
+            stackPanel2.Children.Add(cancelButton);
+            stackPanel2.Children.Add(applyButton);
             stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;
@@ -613,13 +613,13 @@ namespace ItemCatalog.Views
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new System.Windows.Thickness(0.0, 16.0, 0.0, 0.0)
             };
-            Button button1 = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 92.0, false);
-            button1.Click += OnCancelClick;
-            Button button2 = FormKit.ActionButton(Localization2.UiStrings.HW(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 96.0);
-            button2.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
-            button2.Click += OnSaveClick;
-            stackPanel2.Children.Add(button1);
-            stackPanel2.Children.Add(button2);
+            Button cancelButton = FormKit.OutlineActionButton(Localization2.UiStrings.aI(), 92.0, false);
+            cancelButton.Click += OnCancelClick;
+            Button saveButton = FormKit.ActionButton(Localization2.UiStrings.HW(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 96.0);
+            saveButton.Margin = new System.Windows.Thickness(8.0, 0.0, 0.0, 0.0);
+            saveButton.Click += OnSaveClick;
+            stackPanel2.Children.Add(cancelButton);
+            stackPanel2.Children.Add(saveButton);
             stackPanel.Children.Add(stackPanel2);
             Content = stackPanel;
             Loaded += OnLoaded;

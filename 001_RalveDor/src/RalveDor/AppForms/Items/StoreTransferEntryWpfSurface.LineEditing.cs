@@ -605,9 +605,9 @@ namespace RalveDor.AppForms.Items
                 DependencyObject child = VisualTreeHelper.GetChild(parent, index);
                 if (child is TextBox textBox && string.Equals(textBox.Tag as string, tag, StringComparison.Ordinal))
                     return textBox;
-                TextBox textBox1 = StoreTransferEntryWpfSurface.FindEditorByTag(child, tag);
-                if (textBox1 != null)
-                    return textBox1;
+                TextBox nestedMatch = StoreTransferEntryWpfSurface.FindEditorByTag(child, tag);
+                if (nestedMatch != null)
+                    return nestedMatch;
             }
             return (TextBox)null;
         }
@@ -695,11 +695,11 @@ namespace RalveDor.AppForms.Items
               this.ShowWarning(error);
               return;
             }
-            MelroliaDocumentPrintSettingsModel settingsModel1 = MelroliaDocumentPrintSettings.Resolve(this._host, MelroliaPrintScope.StoreDocument, new bool?(printPreview), false);
+            MelroliaDocumentPrintSettingsModel printSettings = MelroliaDocumentPrintSettings.Resolve(this._host, MelroliaPrintScope.StoreDocument, new bool?(printPreview), false);
             // Null settings means the print dialog was cancelled.
-            if (settingsModel1 == null)
+            if (printSettings == null)
               return;
-            StoreTransferEntryPrintBuilder.PrintOrPreview(this.BuildPrintSnapshot(date), settingsModel1);
+            StoreTransferEntryPrintBuilder.PrintOrPreview(this.BuildPrintSnapshot(date), printSettings);
           }
           catch (Exception ex)
           {
