@@ -63,9 +63,9 @@ namespace RalveDor.AppForms.Invoice
                 BorderThickness = new Thickness(1.5),
                 Padding = new Thickness(18.0, 14.0, 18.0, 14.0)
             };
-            StackPanel panel3 = new StackPanel();
+            StackPanel content = new StackPanel();
 
-            panel3.Children.Add(new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = LangManager.GetLine("fly12ItemNameWeAreAboutToSell") + itemName,
                 FontSize = 15.0,
@@ -73,7 +73,7 @@ namespace RalveDor.AppForms.Invoice
                 Foreground = WpfNative.FormKit.TextBrush(),
                 Margin = new Thickness(0.0, 0.0, 0.0, 4.0)
             });
-            panel3.Children.Add(new TextBlock
+            content.Children.Add(new TextBlock
             {
                 Text = string.Format(LangManager.GetLine("fly3ThePriceForCustomersFormat"), dialogState.salePrice1),
                 FontSize = 11.5,
@@ -81,19 +81,19 @@ namespace RalveDor.AppForms.Invoice
                 Foreground = WpfNative.FormKit.PrimaryBrush(),
                 Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
             });
-            Grid panel4 = new Grid
+            Grid modeGrid = new Grid
             {
                 Margin = new Thickness(0.0, 0.0, 0.0, 10.0)
             };
 
-            panel4.ColumnDefinitions.Add(new ColumnDefinition());
-            panel4.ColumnDefinitions.Add(new ColumnDefinition
+            modeGrid.ColumnDefinitions.Add(new ColumnDefinition());
+            modeGrid.ColumnDefinitions.Add(new ColumnDefinition
             {
                 Width = new GridLength(8.0)
             });
-            panel4.ColumnDefinitions.Add(new ColumnDefinition());
+            modeGrid.ColumnDefinitions.Add(new ColumnDefinition());
 
-            RadioButton button3 = new RadioButton
+            RadioButton fixedCostRadio = new RadioButton
             {
                 Content = LangManager.GetLine("fly15TheActualPriceIPaid"),
                 IsChecked = true,
@@ -101,10 +101,10 @@ namespace RalveDor.AppForms.Invoice
                 FontWeight = FontWeights.SemiBold,
                 VerticalContentAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(button3, 0);
-            panel4.Children.Add(button3);
+            Grid.SetColumn(fixedCostRadio, 0);
+            modeGrid.Children.Add(fixedCostRadio);
 
-            RadioButton button4 = new RadioButton
+            RadioButton serviceCostRadio = new RadioButton
             {
                 Content = LangManager.GetLine("fly16IDontRememberIpaidForIt"),
                 IsChecked = false,
@@ -112,10 +112,10 @@ namespace RalveDor.AppForms.Invoice
                 FontWeight = FontWeights.SemiBold,
                 VerticalContentAlignment = VerticalAlignment.Center
             };
-            Grid.SetColumn(button4, 2);
-            panel4.Children.Add(button4);
+            Grid.SetColumn(serviceCostRadio, 2);
+            modeGrid.Children.Add(serviceCostRadio);
 
-            panel3.Children.Add(panel4);
+            content.Children.Add(modeGrid);
             dialogState.costPanel = new StackPanel
             {
                 Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
@@ -146,7 +146,7 @@ namespace RalveDor.AppForms.Invoice
             };
 
             dialogState.costPanel.Children.Add(dialogState.txtCost);
-            panel3.Children.Add(dialogState.costPanel);
+            content.Children.Add(dialogState.costPanel);
             dialogState.lblErr = new TextBlock
             {
                 Text = LangManager.GetLine("xy10"),
@@ -155,33 +155,33 @@ namespace RalveDor.AppForms.Invoice
                 Margin = new Thickness(0.0, 0.0, 0.0, 6.0)
             };
             
-            panel3.Children.Add(dialogState.lblErr); 
+            content.Children.Add(dialogState.lblErr); 
             // The radio handlers switch the cost panel between the fixed-cost and service modes.
             // They must be attached before ShowDialog, because nothing runs after the window
             // opens.
-            button3.Checked += new RoutedEventHandler(dialogState.ShowFixedCost);
-            button4.Checked += new RoutedEventHandler(dialogState.ShowServiceCost);
+            fixedCostRadio.Checked += new RoutedEventHandler(dialogState.ShowFixedCost);
+            serviceCostRadio.Checked += new RoutedEventHandler(dialogState.ShowServiceCost);
             dialogState.submit = new Action(dialogState.Confirm);
 
-            StackPanel panel2 = new StackPanel
+            StackPanel buttonRow = new StackPanel
             {
                 Orientation = System.Windows.Controls.Orientation.Horizontal,
                 HorizontalAlignment = HorizontalAlignment.Left
             };
-            Button button = WpfNative.FormKit.PrimaryButton(LangManager.GetLine("flyIConfirmTheActualPurchasePrice"), 150.0);
-            button.Height = 34.0;
-            button.Click += new RoutedEventHandler(dialogState.Submit);
-            Button button2 = WpfNative.FormKit.SecondaryButton(LangManager.GetLine("xy65"), 100.0);
-            button2.Height = 34.0;
-            button2.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
-            button2.Click += new RoutedEventHandler(dialogState.CloseDialog);
-            panel2.Children.Add(button);
-            panel2.Children.Add(button2);
+            Button confirmButton = WpfNative.FormKit.PrimaryButton(LangManager.GetLine("flyIConfirmTheActualPurchasePrice"), 150.0);
+            confirmButton.Height = 34.0;
+            confirmButton.Click += new RoutedEventHandler(dialogState.Submit);
+            Button closeButton = WpfNative.FormKit.SecondaryButton(LangManager.GetLine("xy65"), 100.0);
+            closeButton.Height = 34.0;
+            closeButton.Margin = new Thickness(8.0, 0.0, 0.0, 0.0);
+            closeButton.Click += new RoutedEventHandler(dialogState.CloseDialog);
+            buttonRow.Children.Add(confirmButton);
+            buttonRow.Children.Add(closeButton);
             
-            panel3.Children.Add(panel2);
+            content.Children.Add(buttonRow);
             dialogState.win.PreviewKeyDown += new KeyEventHandler(dialogState.HandleKeyDown);
             dialogState.win.Loaded += new RoutedEventHandler(dialogState.FocusCostInput);
-            border.Child = panel3;
+            border.Child = content;
             dialogState.win.Content = border;
             // Blocks until the window closes. Every result is read from dialogState after this
             // point.
