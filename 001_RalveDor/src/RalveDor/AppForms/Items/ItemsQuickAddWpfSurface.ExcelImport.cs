@@ -579,10 +579,10 @@ namespace RalveDor.AppForms.Items
 
         private void ImportRecipes(DataSet ds)
         {
-            var t1 = FindTableByName(ds, UiStrings.RecipesSheetName());
-            var t2 = FindTableByName(ds, UiStrings.RecipeLinesSheetName());
+            var recipesSheet = FindTableByName(ds, UiStrings.RecipesSheetName());
+            var recipeLinesSheet = FindTableByName(ds, UiStrings.RecipeLinesSheetName());
             // Both sheets are required, and nothing is saved if either is missing.
-            if (t1 == null || t2 == null)
+            if (recipesSheet == null || recipeLinesSheet == null)
             {
                 _lblStatus.Text = UiStrings.RecipeSheetsMissingStatus();
                 _toast.Show(UiStrings.RecipeSheetsMissingToast(), false);
@@ -593,7 +593,7 @@ namespace RalveDor.AppForms.Items
             {
                 var result = new RalveDor.AppClasses.Items.QuickImport.RecipeImportResult();
                 var db = new RalveDor.Classes.DatabaseAccess();
-                var drafts = RalveDor.AppClasses.Items.QuickImport.RecipeImportService.BuildDrafts(t1, t2, db, result);
+                var drafts = RalveDor.AppClasses.Items.QuickImport.RecipeImportService.BuildDrafts(recipesSheet, recipeLinesSheet, db, result);
                 // Stays false when no recipes already exist, so only a confirmed choice replaces
                 // recipes.
                 var replaceExisting = false;
