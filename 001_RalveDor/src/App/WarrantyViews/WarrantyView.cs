@@ -166,20 +166,19 @@ namespace App.WarrantyViews
 
         private Button CreateChip(string chipKey, string caption, double width)
         {
-            string key = chipKey;
             Button result = FormKit.OutlineActionButton(caption, width, false);
             result.Click += new System.Windows.RoutedEventHandler(delegate (object sender, System.Windows.RoutedEventArgs e)
             {
                 // Order matters: the filter is set before RunSearch so BuildBaseQuery reads the
                 // new key, and the styles update before the reload.
-                this._filter = key;
+                this._filter = chipKey;
                 this.UpdateChipStyles();
                 base.RunSearch();
             });
             // A duplicate key replaces the earlier button in the map. The old button stays on
             // screen with its handler but is no longer restyled, and the count no longer reaches
             // ChipCount.
-            this._chips[key] = result;
+            this._chips[chipKey] = result;
 
             if (this._chips.Count == ChipCount)
             {

@@ -755,7 +755,6 @@ namespace RalveDor.AppForms.Items
                 // Lines with no item unit are left off the printout.
                 if (line.ItemUnitID > 0)
                 {
-                    List<StoreTransferPrintLine> lines1 = printSnapshot.Lines;
                     StoreTransferPrintLine printLine = new StoreTransferPrintLine();
                     printLine.ItemName = line.ItemName;
                     printLine.UnitName = line.UnitName;
@@ -768,8 +767,7 @@ namespace RalveDor.AppForms.Items
                     printLine.FromUnitFactory = line.FromUnitFactory;
                     printLine.ToUnitFactory = line.ToUnitFactory;
                     printLine.ResultQty = line.ResultQty;
-                    List<StoreTransferPrintLine> lines2 = lines1;
-                    lines2.Add(printLine);
+                    printSnapshot.Lines.Add(printLine);
                 }
             }
             return printSnapshot;

@@ -309,8 +309,7 @@ namespace RalveDor.AppReports.Accounts
             {
                 return false;
             }
-            string[] array = prefixes;
-            foreach (string prefix in array)
+            foreach (string prefix in prefixes)
             {
                 // Blank prefixes are ignored; an empty prefix would otherwise match every code,
                 // since StartsWith("") is true. The comparison is ordinal, so "110" does not match
