@@ -145,7 +145,7 @@ namespace RalveDor.AppForms.Invoice
                 if (storeId <= 0) storeId = ResolveDefaultStoreId();
 
                 var picked = FrmItemPicker.PickItems(this,
-                    ReadIntSettingC,
+                    CountPickerItemsC,
                     LoadLookupTableWideC,
                     GetCurrentTypeId,
                     storeId,
@@ -267,7 +267,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// يربط محرر الوحدة لكل سطر في الشبكة للعرض وللتعديل.
         /// </summary>
-        private void WireGridEvents()
+        private void WireUnitEditorEvents()
         {
             if (gridView == null) return;
             // Removing each handler before adding it keeps repeated calls from attaching it twice.

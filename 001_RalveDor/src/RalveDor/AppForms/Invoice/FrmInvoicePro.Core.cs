@@ -605,7 +605,7 @@ namespace RalveDor.AppForms.Invoice
                 string currentInput = (txtItem.Text ?? Localization2.UiStrings.EmptyValueText()).Trim();
                 List<FrmItemPicker.PickedItem> results = FrmItemPicker.PickItems(
                     (Form)this,
-                    new Func<string, int, int>(ReadIntSettingB),
+                    new Func<string, int, int>(CountPickerItemsB),
                     new Func<string, int, int, int, DataTable>(LoadLookupTableWideB),
                     new Func<int>(GetCurrentTypeId),
                     storeId,

@@ -241,11 +241,11 @@ namespace RalveDor.AppForms.Invoice
                 Height = 32,
                 Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right
             };
-            _btnAttachments.Click += RunStartupAsync;
+            _btnAttachments.Click += OnAttachmentsClick;
             Controls.Add(_btnAttachments);
             _btnAttachments.BringToFront();
             PositionAttachmentButton();
-            Resize += OnAxRefreshRequested;
+            Resize += OnResizePositionAttachmentButton;
             RefreshAttachmentCount();
         }
 
@@ -258,7 +258,7 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>The attachments button: the invoice's attachments window, then the count on the button.</summary>
-        private void RunStartupAsync(object sender, EventArgs e)
+        private void OnAttachmentsClick(object sender, EventArgs e)
         {
             try
             {
@@ -268,24 +268,24 @@ namespace RalveDor.AppForms.Invoice
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, nameof(RunStartupAsync), ThisForm, null, null, null, null, null, MelroliaErrorSeverity.Warning);
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, nameof(OnAttachmentsClick), ThisForm, null, null, null, null, null, MelroliaErrorSeverity.Warning);
             }
         }
 
-        private void OpenInvoiceAttachment() => RunStartupAsync(this, EventArgs.Empty);
+        private void OpenInvoiceAttachment() => OnAttachmentsClick(this, EventArgs.Empty);
 
         /// <summary>The attachments hotkey (Ctrl+Shift+A) and the changes menu: the attachments window.</summary>
-        private System.Threading.Tasks.Task InitializeAttachmentsAsync()
+        private System.Threading.Tasks.Task OpenInvoiceAttachmentAsync()
         {
             OpenInvoiceAttachment();
             return System.Threading.Tasks.Task.CompletedTask;
         }
 
         /// <summary>The save button saves without printing, through the payment dialog.</summary>
-        private void RunAccountAsync(object sender, EventArgs e) => SaveAsync(false, true);
+        private void OnSaveInvoiceClick(object sender, EventArgs e) => SaveAsync(false, true);
 
         /// <summary>The WPF bottom bar's save (and its shortcut): saves through the payment dialog, printing when print-after-save is checked.</summary>
-        private System.Threading.Tasks.Task ExecuteWpfQuickAccountAsync()
+        private System.Threading.Tasks.Task SaveWithPrintOptionAsync()
         {
             SaveAsync(chkPrint != null && chkPrint.Checked, true);
             return System.Threading.Tasks.Task.CompletedTask;

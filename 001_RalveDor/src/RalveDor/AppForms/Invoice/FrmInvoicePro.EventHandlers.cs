@@ -96,27 +96,27 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void OnEntryBarLayoutChangedA(object sender, EventArgs e)
+        private void OnEntryPanelResize(object sender, EventArgs e)
         {
             AdjustEntryBarLayout();
         }
 
-        private void OnEntryBarLayoutChangedB(object sender, EventArgs e)
+        private void OnShownAdjustEntryBar(object sender, EventArgs e)
         {
             AdjustEntryBarLayout();
         }
 
-        private void OnEntryBarLayoutChangedC(object sender, EventArgs e)
+        private void OnExchangeRateVisibleChanged(object sender, EventArgs e)
         {
             AdjustEntryBarLayout();
         }
 
-        private void OnEntryBarLayoutChangedD(object sender, EventArgs e)
+        private void OnCurrencyVisibleChanged(object sender, EventArgs e)
         {
             AdjustEntryBarLayout();
         }
 
-        private void OnEntryBarLayoutChangedE(object sender, EventArgs e)
+        private void OnCurrencyLabelVisibleChanged(object sender, EventArgs e)
         {
             AdjustEntryBarLayout();
         }
@@ -150,12 +150,12 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void OnAxRefreshRequested(object sender, EventArgs e)
+        private void OnResizePositionAttachmentButton(object sender, EventArgs e)
         {
             PositionAttachmentButton();
         }
 
-        private void OnAyRefreshRequested(object sender, EventArgs e)
+        private void OnAttachmentCountRefreshRequested(object sender, EventArgs e)
         {
             RefreshAttachmentCount();
         }
@@ -227,7 +227,7 @@ namespace RalveDor.AppForms.Invoice
             _liveItemTimer.Dispose();
         }
 
-        private int ReadIntSettingA(string key, int defaultValue)
+        private int CountPickerItemsA(string key, int defaultValue)
         {
             return CountPickerItems(key, defaultValue);
         }
@@ -253,7 +253,7 @@ namespace RalveDor.AppForms.Invoice
             return SearchItemsByTokens(filter, storeId, limit);
         }
 
-        private void QueueItemRefresh(object sender, EventArgs e)
+        private void OnItemPickerDeactivate(object sender, EventArgs e)
         {
             // Closing is posted rather than done inline, so the picker is not closed from inside
             // its own event.
@@ -297,12 +297,12 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void OnInvoiceRefreshRequested(object sender, EventArgs e)
+        private void OnTypeChangedApplyTierTheme(object sender, EventArgs e)
         {
             ApplyTierTheme();
         }
 
-        private int ReadIntSettingB(string key, int defaultValue)
+        private int CountPickerItemsB(string key, int defaultValue)
         {
             return CountPickerItems(key, defaultValue);
         }
@@ -328,7 +328,7 @@ namespace RalveDor.AppForms.Invoice
             return SearchItemsByTokens(filter, storeId, limit);
         }
 
-        private void RefreshAccountFlyoutIfReady()
+        private void MarkDirtyUnlessLoading()
         {
             // Changes made while initializing or loading an invoice never mark it dirty.
             if (_init || _loadingInvoice)
@@ -338,52 +338,52 @@ namespace RalveDor.AppForms.Invoice
             MarkDirty();
         }
 
-        private void OnAccountFieldChangedA(object sender, EventArgs e)
+        private void OnDateEditValueChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedB(object sender, EventArgs e)
+        private void OnAccNameTextChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedC(object sender, EventArgs e)
+        private void OnAddressTextChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedD(object sender, EventArgs e)
+        private void OnPhoneTextChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedE(object sender, EventArgs e)
+        private void OnNoteTextChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedF(object sender, EventArgs e)
+        private void OnAccNameEditValueChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedG(object sender, EventArgs e)
+        private void OnAddressEditValueChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedH(object sender, EventArgs e)
+        private void OnPhoneEditValueChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnAccountFieldChangedI(object sender, EventArgs e)
+        private void OnCostCenterEditValueChanged(object sender, EventArgs e)
         {
-            RefreshAccountFlyoutIfReady();
+            MarkDirtyUnlessLoading();
         }
 
-        private void OnSaveCheckAndRefresh(object sender, EventArgs e)
+        private void OnNewInvoiceClick(object sender, EventArgs e)
         {
             // If the user declines, drafts and the current invoice are left untouched. Drafts are
             // removed only after confirmation and before the form is reset.
@@ -396,7 +396,7 @@ namespace RalveDor.AppForms.Invoice
             ResetInvoiceForNew();
         }
 
-        private void OnDetailsRefreshRequested(object sender, EventArgs e)
+        private void OnDeleteInvoiceClick(object sender, EventArgs e)
         {
             DeleteInvoiceAsync();
         }
@@ -435,7 +435,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void OnGridKeyDown2(object sender, KeyEventArgs e)
+        private void OnGridShortcutKeyDown(object sender, KeyEventArgs e)
         {
             // Only Return in the Qty column, with InvBackToItemAfterQty on, is taken here. Any
             // other Return falls through untouched.
@@ -493,7 +493,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void OnItemsChangedRefresh(object sender, EventArgs e)
+        private void OnRowCountChangedMarkDirty(object sender, EventArgs e)
         {
             if (!_init && !_loadingInvoice)
             {
@@ -528,7 +528,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private int ReadIntSettingC(string key, int defaultValue)
+        private int CountPickerItemsC(string key, int defaultValue)
         {
             return CountPickerItems(key, defaultValue);
         }
@@ -700,7 +700,7 @@ namespace RalveDor.AppForms.Invoice
             btnQuickReceipt.Visible = false;
         }
 
-        private int ReadIntSettingD(string key, int defaultValue)
+        private int CountPickerItemsD(string key, int defaultValue)
         {
             return CountPickerItems(key, defaultValue);
         }
@@ -737,7 +737,7 @@ namespace RalveDor.AppForms.Invoice
             RefreshPriceTierForAccount();
         }
 
-        private void OnAccountPickerChanged()
+        private void ApplyReadOnlyStateAfterLoad()
         {
             ApplyReadOnlyState();
         }
@@ -747,7 +747,7 @@ namespace RalveDor.AppForms.Invoice
             settings.InvQuickCashChecked = (chkQuickCash != null && chkQuickCash.Checked);
         }
 
-        private void OnQuickCashChanged(object sender, EventArgs e)
+        private void OnMeasureCalculatorClick(object sender, EventArgs e)
         {
             OpenMeasureCalculator();
         }
@@ -777,12 +777,12 @@ namespace RalveDor.AppForms.Invoice
         }
 
 
-        private void OnHeaderSizeChangedA(object sender, System.Windows.SizeChangedEventArgs e)
+        private void OnHeaderSizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
         {
             RecalculateHostHeights();
         }
 
-        private void OnHeaderSizeChangedB(object sender, System.Windows.SizeChangedEventArgs e)
+        private void OnBottomSizeChanged(object sender, System.Windows.SizeChangedEventArgs e)
         {
             RecalculateHostHeights();
         }
@@ -792,7 +792,7 @@ namespace RalveDor.AppForms.Invoice
             UpdateHybridWpfHostHeights(0d);
         }
 
-        private void OnLayoutRefreshA(object sender, EventArgs e)
+        private void OnDpiChangedAfterParentRefresh(object sender, EventArgs e)
         {
             QueueHostHeightUpdate();
         }
@@ -802,7 +802,7 @@ namespace RalveDor.AppForms.Invoice
             QueueHostHeightUpdate();
         }
 
-        private void OnLayoutRefreshB(object sender, EventArgs e)
+        private void OnLoadRefresh(object sender, EventArgs e)
         {
             QueueHostHeightUpdate();
         }
@@ -882,7 +882,7 @@ namespace RalveDor.AppForms.Invoice
 
         }
 
-        private void OnCashQuickRequested(object sender, EventArgs e)
+        private void OnQuickAddItemRequested(object sender, EventArgs e)
         {
             QuickAddItemFromInput();
         }

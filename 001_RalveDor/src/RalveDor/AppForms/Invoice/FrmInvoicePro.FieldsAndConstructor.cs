@@ -188,19 +188,19 @@ namespace RalveDor.AppForms.Invoice
             // The bar is recomputed whenever the panel resizes, the form first shows, or a
             // currency control appears or disappears, because each of these shifts the note's free
             // space.
-            pnlEntry.Resize += OnEntryBarLayoutChangedA;
-            Shown += OnEntryBarLayoutChangedB;
+            pnlEntry.Resize += OnEntryPanelResize;
+            Shown += OnShownAdjustEntryBar;
             if (SpnExchangeRate != null)
             {
-                SpnExchangeRate.VisibleChanged += OnEntryBarLayoutChangedC;
+                SpnExchangeRate.VisibleChanged += OnExchangeRateVisibleChanged;
             }
             if (LkpCurrency != null)
             {
-                LkpCurrency.VisibleChanged += OnEntryBarLayoutChangedD;
+                LkpCurrency.VisibleChanged += OnCurrencyVisibleChanged;
             }
             if (lblCurrency != null)
             {
-                lblCurrency.VisibleChanged += OnEntryBarLayoutChangedE;
+                lblCurrency.VisibleChanged += OnCurrencyLabelVisibleChanged;
             }
             // Called once directly so the bar is laid out even before any of those events fires.
             AdjustEntryBarLayout();

@@ -497,7 +497,7 @@ namespace RalveDor.AppForms.Invoice
 
             public int itemId;
 
-            internal void ShowFlyDetails(object sender, System.Windows.RoutedEventArgs e)
+            internal void HideFlyDetails(object sender, System.Windows.RoutedEventArgs e)
             {
                 this.owner.flyDetails?.HideSmooth();
             }

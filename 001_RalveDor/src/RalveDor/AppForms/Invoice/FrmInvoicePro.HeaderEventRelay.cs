@@ -805,7 +805,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 try
                 {
-                    owner.InitializeAttachmentsAsync();
+                    owner.OpenInvoiceAttachmentAsync();
                 }
                 catch (Exception ex)
                 {

@@ -318,7 +318,7 @@ namespace RalveDor.AppForms.Invoice
 			}
 		}
 
-		private void OnFocusedCellValidating(object sender, CancelEventArgs e)
+		private void OnInlineRowShowingEditor(object sender, CancelEventArgs e)
 		{
 			if (gridView == null || e == null)
 			{
@@ -349,7 +349,7 @@ namespace RalveDor.AppForms.Invoice
 			{
 				BeginGroup = true
 			});
-			e.Menu.Items.Add(new DXMenuItem(MessageTexts.Vd(), OnCashQuickRequested));
+			e.Menu.Items.Add(new DXMenuItem(MessageTexts.Vd(), OnQuickAddItemRequested));
 		}
 
 		private void OnGridKeyDown(object sender, KeyEventArgs e)

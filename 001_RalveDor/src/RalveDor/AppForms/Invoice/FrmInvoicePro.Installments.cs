@@ -22,7 +22,7 @@ namespace RalveDor.AppForms.Invoice
         /// Non-measure lines cannot edit QtyInMaterial or PackageQtyDisplay, and measure lines
         /// cannot change their unit. A missing focused row counts as non-measure.
         /// </summary>
-        private void OnMeasureCellValidating(object sender, CancelEventArgs e)
+        private void OnMeasureShowingEditor(object sender, CancelEventArgs e)
         {
             GridColumn col = gridView.FocusedColumn;
             if (col == null) return;
@@ -99,7 +99,7 @@ namespace RalveDor.AppForms.Invoice
             e.DisplayText = MeasureCalculator.FormatMeasure(number, kind);
         }
 
-        private void OnGridKeyDown3(object sender, System.Windows.Forms.KeyEventArgs e)
+        private void OnMaterialQtyEnterKeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
         {
             if (e.KeyCode != Keys.Return) return;
             if (gridView.FocusedColumn?.FieldName != InvoiceLineColumns.QtyInMaterial) return;

@@ -487,7 +487,7 @@ LIMIT 1",
         {
             if (keyData == (Keys.Shift | Keys.Control | Keys.A))
             {
-                InitializeAttachmentsAsync();
+                OpenInvoiceAttachmentAsync();
                 return true;
             }
 
@@ -562,7 +562,7 @@ LIMIT 1",
             }
             if (keyData == (Keys.N | Keys.Alt))
             {
-                ReloadInvoiceState();
+                StartNewInvoice();
                 return true;
             }
 
@@ -588,7 +588,7 @@ LIMIT 1",
                     return base.ProcessCmdKey(ref msg, keyData);
                 }
 
-                StartAsyncAction();
+                SaveFromWpf();
                 return true;
             }
 

@@ -242,7 +242,7 @@ namespace RalveDor.AppForms.Invoice
                 {
                     // BeginInvoke queues the call until this handler returns, so it runs after the
                     // finally block has cleared _init and _loadingInvoice.
-                    BeginInvoke(new Action(OnAccountPickerChanged));
+                    BeginInvoke(new Action(ApplyReadOnlyStateAfterLoad));
                 }
             }
             catch (Exception e35) { MelroliaErrorHandling.TryLogException(e35, MelroliaErrorCategory.Business, "فشل ضبط بيانات الفاتورة المحملة في الواجهة", FormID, null, "ضبط بيانات الفاتورة المحملة في الواجهة", null, null, null, MelroliaErrorSeverity.Error); ShowInfoMessage(Loc.Invoice_ParseFailed()); }

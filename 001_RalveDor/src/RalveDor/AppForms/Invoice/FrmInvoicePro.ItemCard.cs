@@ -279,7 +279,7 @@ namespace RalveDor.AppForms.Invoice
                 FontSize = 13.0,
                 ToolTip = MessageTexts.ClosePicturePopupTooltip()
             };
-            closeButton.Click += new System.Windows.RoutedEventHandler(card.ShowFlyDetails);
+            closeButton.Click += new System.Windows.RoutedEventHandler(card.HideFlyDetails);
             System.Windows.Controls.Grid.SetColumn(closeButton, 1);
             header.Children.Add(closeButton);
             card.body.Children.Add(header);

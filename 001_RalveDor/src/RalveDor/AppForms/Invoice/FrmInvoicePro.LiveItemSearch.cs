@@ -385,7 +385,7 @@ namespace RalveDor.AppForms.Invoice
         private void ShowItemPicker(string typed)
         {
             int storeId = ResolveDefaultStoreId();
-            FrmItemPicker picker = new FrmItemPicker(ReadIntSettingA, LoadLookupTableWide,
+            FrmItemPicker picker = new FrmItemPicker(CountPickerItemsA, LoadLookupTableWide,
                 GetCurrentTypeId, storeId, 50,
                 IsShowAllUnitsEnabled, SetShowAllUnits,
                 CanViewCostAmounts,
@@ -400,7 +400,7 @@ namespace RalveDor.AppForms.Invoice
             // The popup is stored before its events are wired and before Show, so handlers and
             // GetLiveItemPicker can already see it.
             _itemPickerPopup = picker;
-            picker.Deactivate += QueueItemRefresh;
+            picker.Deactivate += OnItemPickerDeactivate;
             picker.ItemsConfirmed += OnItemsPicked;
             picker.FormClosed += OnItemPickerClosed;
             picker.Show(this);
@@ -511,7 +511,7 @@ namespace RalveDor.AppForms.Invoice
             if (_typeThemeWired)
                 return;
             _typeThemeWired = true;
-            LkpType.EditValueChanged += OnInvoiceRefreshRequested;
+            LkpType.EditValueChanged += OnTypeChangedApplyTierTheme;
             ApplyTierTheme();
         }
 

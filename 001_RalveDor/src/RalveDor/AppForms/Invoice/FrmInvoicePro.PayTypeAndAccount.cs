@@ -489,7 +489,7 @@ namespace RalveDor.AppForms.Invoice
                     txtItem.SelectAll();
                     return;
                 }
-                List<FrmItemPicker.PickedItem> picked = FrmItemPicker.PickItems(this, ReadIntSettingD, LoadLookupTableWideD, GetCurrentTypeId, storeId, new Point?(GetPickerScreenLocation()), ph, 50, IsShowAllUnitsEnabledD, SetShowAllUnits, CanViewCostAmountsD, LoadLookupTableNarrowD, ComputeTier, GetTierLabel);
+                List<FrmItemPicker.PickedItem> picked = FrmItemPicker.PickItems(this, CountPickerItemsD, LoadLookupTableWideD, GetCurrentTypeId, storeId, new Point?(GetPickerScreenLocation()), ph, 50, IsShowAllUnitsEnabledD, SetShowAllUnits, CanViewCostAmountsD, LoadLookupTableNarrowD, ComputeTier, GetTierLabel);
                 AddPickedItems(picked, true);
                 ClearAndFocusItemInput();
                 txtItem.Focus();

@@ -485,7 +485,7 @@ namespace RalveDor.AppForms.Invoice
                 _btnMeasureCalculator.ToolTip = "يحوّل الطول/العرض إلى الكمية الأساسية في وحدة القياس.";
                 _btnMeasureCalculator.Appearance.Font = new System.Drawing.Font("Sulaf-R", 8.5F, System.Drawing.FontStyle.Bold);
                 _btnMeasureCalculator.Appearance.Options.UseFont = true;
-                _btnMeasureCalculator.Click += OnQuickCashChanged;
+                _btnMeasureCalculator.Click += OnMeasureCalculatorClick;
                 pnlEntry.Controls.Add(_btnMeasureCalculator);
                 AdjustEntryBarLayout();
             }
@@ -502,9 +502,9 @@ namespace RalveDor.AppForms.Invoice
                 return;
             _measureUiWired = true;
             gridView.CellValueChanged += OnMeasureCellValueChanged;
-            gridView.ShowingEditor += OnMeasureCellValidating;
+            gridView.ShowingEditor += OnMeasureShowingEditor;
             gridView.CustomColumnDisplayText += OnMeasureColumnDisplayText;
-            gridView.KeyDown += OnGridKeyDown3;
+            gridView.KeyDown += OnMaterialQtyEnterKeyDown;
         }
 
         /// <summary>

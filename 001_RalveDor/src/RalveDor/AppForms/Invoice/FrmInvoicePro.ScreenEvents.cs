@@ -362,19 +362,19 @@ namespace RalveDor.AppForms.Invoice
 
             WireButtonEvents();
             WireItemInputEvents();
-            WireGridEvents2();
+            WireGridEvents();
             BindAccountHandlers();
             EnableKeyPreview();
-            deDate.EditValueChanged += OnAccountFieldChangedA;
+            deDate.EditValueChanged += OnDateEditValueChanged;
             LkpStore.EditValueChanged += OnStoreChanged;
-            txtAccName.TextChanged += OnAccountFieldChangedB;
-            txtAddress.TextChanged += OnAccountFieldChangedC;
-            txtPhone.TextChanged += OnAccountFieldChangedD;
-            txtNote.TextChanged += OnAccountFieldChangedE;
-            txtAccName.EditValueChanged += OnAccountFieldChangedF;
-            txtAddress.EditValueChanged += OnAccountFieldChangedG;
-            txtPhone.EditValueChanged += OnAccountFieldChangedH;
-            LkpCostCenter.EditValueChanged += OnAccountFieldChangedI;
+            txtAccName.TextChanged += OnAccNameTextChanged;
+            txtAddress.TextChanged += OnAddressTextChanged;
+            txtPhone.TextChanged += OnPhoneTextChanged;
+            txtNote.TextChanged += OnNoteTextChanged;
+            txtAccName.EditValueChanged += OnAccNameEditValueChanged;
+            txtAddress.EditValueChanged += OnAddressEditValueChanged;
+            txtPhone.EditValueChanged += OnPhoneEditValueChanged;
+            LkpCostCenter.EditValueChanged += OnCostCenterEditValueChanged;
             LkpPayType.EditValueChanged += OnPayTypeChanged;
         }
 
@@ -595,9 +595,9 @@ namespace RalveDor.AppForms.Invoice
         // ========================================================================================
         private void WireButtonEvents()
         {
-            btnNew.Click += OnSaveCheckAndRefresh;
-            btnSave.Click += RunAccountAsync;
-            btnDelete.Click += OnDetailsRefreshRequested;
+            btnNew.Click += OnNewInvoiceClick;
+            btnSave.Click += OnSaveInvoiceClick;
+            btnDelete.Click += OnDeleteInvoiceClick;
         }
 
         private void WireItemInputEvents()
@@ -608,14 +608,14 @@ namespace RalveDor.AppForms.Invoice
             txtItem.PreviewKeyDown += (sender, e) => { e.IsInputKey = true; };
         }
 
-        private void WireGridEvents2()
+        private void WireGridEvents()
         {
-            gridView.KeyDown += OnGridKeyDown2;
+            gridView.KeyDown += OnGridShortcutKeyDown;
             gridView.CellValueChanging -= CaptureOldCellValue;
             gridView.CellValueChanging += CaptureOldCellValue;
             gridView.CellValueChanged -= this.HandleCellValueChanged;
             gridView.CellValueChanged += this.HandleCellValueChanged;
-            WireGridEvents();
+            WireUnitEditorEvents();
             gridView.CustomColumnDisplayText -= FormatColumnDisplayText;
             gridView.CustomColumnDisplayText += FormatColumnDisplayText;
             gridView.RowCellStyle -= ApplyRowCellStyle;
@@ -626,7 +626,7 @@ namespace RalveDor.AppForms.Invoice
             gridView.PopupMenuShowing += AddPickItemMenu;
             // These four subscriptions have no -= before them and depend on the one-time guard in
             // AttachEventHandlers.
-            gridView.RowCountChanged += this.OnItemsChangedRefresh;
+            gridView.RowCountChanged += this.OnRowCountChangedMarkDirty;
             gridView.FocusedRowChanged += this.OnFocusedRowChangedRefresh;
             gridView.RowCellClick += OnRowCellDoubleClick;
         }

@@ -169,7 +169,7 @@ namespace RalveDor.AppForms.Invoice
         {
             try
             {
-                await InitializeAttachmentsAsync();
+                await OpenInvoiceAttachmentAsync();
             }
             catch (Exception ex)
             {

@@ -44,7 +44,7 @@ namespace RalveDor.AppForms.Invoice
             }
             else if (command == Localization2.UiStrings.BFZ())
             {
-                StartAsyncAction();
+                SaveFromWpf();
             }
             else if (command == Localization2.UiStrings.BfA())
             {
@@ -124,9 +124,9 @@ namespace RalveDor.AppForms.Invoice
         /// Because this is async void, an exception that escaped would go to the UI context and
         /// could end the process. It is caught and logged here.
         /// </summary>
-        private async void StartAsyncAction()
+        private async void SaveFromWpf()
         {
-            try { await ExecuteWpfQuickAccountAsync(); }
+            try { await SaveWithPrintOptionAsync(); }
             catch (Exception ex) { MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Ui, Messages.MessageTexts.uw(), Localization2.UiStrings.aDr()); }
         }
 
@@ -135,7 +135,7 @@ namespace RalveDor.AppForms.Invoice
         /// defaults are picked from fresh lookup data. The WPF sync runs last to mirror the final
         /// state.
         /// </summary>
-        private void ReloadInvoiceState()
+        private void StartNewInvoice()
         {
             try
             {

@@ -100,13 +100,13 @@ namespace RalveDor.AppForms.Invoice
                 SyncHeaderFieldsToWpf();
 
                 if (_headerWpfSurface.RootStack != null)
-                    _headerWpfSurface.RootStack.SizeChanged += OnHeaderSizeChangedA;
+                    _headerWpfSurface.RootStack.SizeChanged += OnHeaderSizeChanged;
                 if (_bottomWpfSurface.RootStack != null)
-                    _bottomWpfSurface.RootStack.SizeChanged += OnHeaderSizeChangedB;
+                    _bottomWpfSurface.RootStack.SizeChanged += OnBottomSizeChanged;
                 SizeChanged += OnHybridHostHeightRefresh;
-                DpiChangedAfterParent += OnLayoutRefreshA;
+                DpiChangedAfterParent += OnDpiChangedAfterParentRefresh;
                 DpiChanged += OnDpiChangedRefresh;
-                Load += OnLayoutRefreshB;
+                Load += OnLoadRefresh;
                 // The handler is kept in a local so that the Disposed lambda removes the same
                 // delegate instance. SystemEvents is static and would otherwise keep this form
                 // alive and call into it after disposal.
@@ -546,8 +546,8 @@ namespace RalveDor.AppForms.Invoice
             };
             _headerWpfSurface.MorePopupClosed += () => _headerWpfSurface.BtnMore.Content = "▼";
             _headerWpfSurface.PrintInvoiceClicked += () => OfferWarrantyCertificates();
-            _headerWpfSurface.TypeClicked += OpenStandardInvoiceMode;
-            _headerWpfSurface.PriceTierClicked += CyclePriceTierFromWpf;
+            _headerWpfSurface.TypeClicked += ShowSaleModeMenuFromWpf;
+            _headerWpfSurface.PriceTierClicked += ShowPriceTierMenuFromWpf;
             UpdatePriceTierButton();
             if (LkpDefaultPriceType != null)
                 LkpDefaultPriceType.EditValueChanged += (_, __) => UpdatePriceTierButton();
@@ -568,8 +568,8 @@ namespace RalveDor.AppForms.Invoice
             {
                 // The grid handlers are removed before being added, so repeated wiring leaves
                 // exactly one subscription each.
-                gridView.ShowingEditor -= OnFocusedCellValidating;
-                gridView.ShowingEditor += OnFocusedCellValidating;
+                gridView.ShowingEditor -= OnInlineRowShowingEditor;
+                gridView.ShowingEditor += OnInlineRowShowingEditor;
                 gridView.KeyDown -= OnGridKeyDown;
                 gridView.KeyDown += OnGridKeyDown;
                 gridView.FocusedColumnChanged -= OnFocusedColumnChanged;
@@ -675,8 +675,8 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            _bottomWpfSurface.SaveClicked += StartAsyncAction;
-            _bottomWpfSurface.NewClicked += ReloadInvoiceState;
+            _bottomWpfSurface.SaveClicked += SaveFromWpf;
+            _bottomWpfSurface.NewClicked += StartNewInvoice;
             _bottomWpfSurface.DeleteClicked += () => OnDeleteClick(null, EventArgs.Empty);
             _bottomWpfSurface.InstallmentsClicked += () => OnInstallmentsClick(null, EventArgs.Empty);
             _bottomWpfSurface.HoldClicked += SuspendCurrentSale;

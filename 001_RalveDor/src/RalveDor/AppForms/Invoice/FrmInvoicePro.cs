@@ -903,9 +903,9 @@ namespace RalveDor.AppForms.Invoice
         private HeaderEventRelay HeaderRelay =>
             _headerRelay ?? (_headerRelay = new HeaderEventRelay { owner = this, more = _headerWpfSurface?.MoreFlyout });
 
-        private void OpenStandardInvoiceMode() => HeaderRelay.ShowSaleModeMenu();
+        private void ShowSaleModeMenuFromWpf() => HeaderRelay.ShowSaleModeMenu();
 
-        private void CyclePriceTierFromWpf() => HeaderRelay.ShowPriceTierMenu();
+        private void ShowPriceTierMenuFromWpf() => HeaderRelay.ShowPriceTierMenu();
 
         private void OnAccountSelectedFromWpf() => HeaderRelay.SyncAccountFromWpf(_headerWpfSurface, EventArgs.Empty);
 
