@@ -165,8 +165,8 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            // Hidden again on each call because ApplyChinaFocus, run from Load before this, may
-            // have made it visible.
+            // Hidden again on each call because ResetLatinPrintOption, run from Load before this,
+            // may have made it visible.
             if (layoutControlItem3 != null)
                 layoutControlItem3.Visibility = LayoutVisibility.Never;
             if (chkLatinPrint != null)
@@ -588,7 +588,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// Removing before adding leaves exactly one subscription, however often this runs.
         /// </summary>
-        private void DetachPopupValueChanged(string controlName)
+        private void AttachPercentSyncHandler(string controlName)
         {
             var control = GetNamedControl<SpinEdit>(controlName);
             if (control == null)
@@ -602,14 +602,14 @@ namespace RalveDor.AppForms.Invoice
         {
             ConfigurePercentField(nameof(spTaxPercintge), "نسبة الضريبة");
             ConfigurePercentField(nameof(spDiscountPercintge), "نسبة الخصم");
-            ResetTaxToIncrementalDefaults();
+            HideTaxPercentField();
         }
 
         /// <summary>
         /// Tax is entered only as an amount: the tax percent is zeroed, made read-only and hidden
         /// along with its layout item.
         /// </summary>
-        private void ResetTaxToIncrementalDefaults()
+        private void HideTaxPercentField()
         {
             var taxPercentControl = GetNamedControl<SpinEdit>(nameof(spTaxPercintge));
             if (taxPercentControl == null)
@@ -704,7 +704,7 @@ namespace RalveDor.AppForms.Invoice
         /// Any discount amount not written by the percent sync is a manual entry, so the percent
         /// stops driving the discount.
         /// </summary>
-        private void OnPopupValueChanged(object sender, EventArgs e)
+        private void OnDiscountAmountChanged(object sender, EventArgs e)
         {
             // Set while SyncDiscountAmountFromPercent writes the amount, so percent mode survives
             // its own update.
@@ -815,7 +815,7 @@ namespace RalveDor.AppForms.Invoice
 
             var amount = InvoiceHeaderDiscountPercent.AmountFromPercent(CalculateGrandTotal(), ToDecimal(percentControl.EditValue));
 
-            // Without this flag, OnPopupValueChanged would see the write as a manual edit and
+            // Without this flag, OnDiscountAmountChanged would see the write as a manual edit and
             // switch back to amount mode.
             _discountSyncInProgress = true;
             try
@@ -829,9 +829,9 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
-        /// Despite the name, this keeps tax in amount mode.
+        /// Sets tax entry to amount mode.
         /// </summary>
-        private void ResetTaxToPercentMode()
+        private void ResetTaxToAmountMode()
         {
             _taxEntryMode = EntryMode.Amount;
         }
@@ -1028,7 +1028,7 @@ namespace RalveDor.AppForms.Invoice
         /// The foreign-print checkbox is unchecked on every load, so a previous choice is never
         /// carried over.
         /// </summary>
-        private void ApplyChinaFocus()
+        private void ResetLatinPrintOption()
         {
             if (chkLatinPrint == null)
                 return;
@@ -1084,14 +1084,14 @@ namespace RalveDor.AppForms.Invoice
             // appends the invoice code twice.
             _titleBaseText = string.IsNullOrWhiteSpace(lblTitle?.Text) ? "اعتماد الفاتورة" : lblTitle.Text.Trim();
 
-            // Only the discount amount uses OnPopupValueChanged, because only it switches the
+            // Only the discount amount uses OnDiscountAmountChanged, because only it switches the
             // discount out of percent mode. The other amount inputs just recalculate.
-            spDiscount.EditValueChanged += OnPopupValueChanged;
+            spDiscount.EditValueChanged += OnDiscountAmountChanged;
             spExpenses.EditValueChanged += OnTotalsInputChanged;
             spAdditions.EditValueChanged += OnTotalsInputChanged;
-            DetachPopupValueChanged(nameof(spTaxAmount));
-            DetachPopupValueChanged(nameof(spTaxPercintge));
-            DetachPopupValueChanged(nameof(spDiscountPercintge));
+            AttachPercentSyncHandler(nameof(spTaxAmount));
+            AttachPercentSyncHandler(nameof(spTaxPercintge));
+            AttachPercentSyncHandler(nameof(spDiscountPercintge));
             ConfigurePercentFields();
             spPaid.EditValueChanged += OnTotalsInputChanged;
             cmbExpensesBearer.SelectedIndexChanged += OnTotalsInputChanged;
@@ -1246,9 +1246,9 @@ namespace RalveDor.AppForms.Invoice
                 BindExpensesBearerOptions();
                 // Applies the caller's edit permissions. ApplyCostEditPermissions in OnShown runs
                 // later and can tighten them for returns.
-                ApplySaleExitSecondControlMode();
+                ApplyAmountEditPermissions();
                 ApplyThemeCore();
-                ApplyChinaFocus();
+                ResetLatinPrintOption();
                 _isPopupLoaded = true;
             }
             finally
@@ -1492,7 +1492,7 @@ namespace RalveDor.AppForms.Invoice
             cmbExpensesBearer.Enabled = !cmbExpensesBearer.Properties.ReadOnly;
         }
 
-        private void ApplySaleExitSecondControlMode()
+        private void ApplyAmountEditPermissions()
         {
             SetAmountEditorReadOnly(spDiscount, CanEditDiscount);
             SetAmountEditorReadOnly(spExpenses, CanEditExpenses);
@@ -1655,7 +1655,7 @@ namespace RalveDor.AppForms.Invoice
             // the tax is read.
             if (_taxEntryMode == EntryMode.Percentage)
             {
-                ResetTaxToPercentMode();
+                ResetTaxToAmountMode();
             }
             decimal tax = PositiveMoney(GetDec(nameof(spTaxAmount)));
             decimal paid = PositiveMoney(ToDecimal(spPaid.EditValue));
