@@ -70,8 +70,8 @@ namespace RalveDor.AppForms.Invoice
             try
             {
                 BuildLayout();
-                LoLookups();
-                LoCatData();
+                LoadLookups();
+                LoadPaymentMethods();
                 NewRecord();
                 // The grid is excluded before Attach, and NewRecord has already filled the fields.
                 // Reset then takes these defaults as the clean baseline.
@@ -99,7 +99,7 @@ namespace RalveDor.AppForms.Invoice
             _warningBar = FormKit.InfoBar(_warningText);
             _warningBar.BorderBrush = FormKit.DangerBrush();
             _warningBar.Background = new SolidColorBrush(Color.FromRgb(254, 242, 242));
-            // The bar stays hidden until LoCatData counts at least one active method with a
+            // The bar stays hidden until LoadPaymentMethods counts at least one active method with a
             // missing account.
             _warningBar.Visibility = Visibility.Collapsed;
             _warningBar.Margin = new Thickness(0, 0, 0, 8);
@@ -367,7 +367,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void LoLookups()
+        private void LoadLookups()
         {
             // Settlement accounts must match the cash account prefixes and a debit normal balance.
             // Fee accounts use only their own balance filter.
@@ -386,7 +386,7 @@ namespace RalveDor.AppForms.Invoice
             _cboFeeAccount.ItemsSource = _dtExpenseAccounts.DefaultView;
         }
 
-        private void LoCatData()
+        private void LoadPaymentMethods()
         {
             _dtMethods = new DataTable();
             using (DatabaseAccess db = new DatabaseAccess())
@@ -554,7 +554,7 @@ namespace RalveDor.AppForms.Invoice
 
             // The grid is reloaded before listeners are notified, so the warning bar reflects the
             // saved values.
-            LoCatData();
+            LoadPaymentMethods();
             _onCriticalChanged();
             AppEvents.RaiseOperationalStateChanged();
             MessageBox.Show(RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_43, global::RalveDor.Resources.Strings.Brand, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -592,7 +592,7 @@ namespace RalveDor.AppForms.Invoice
                 db.RunSql(RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_46, new MySqlParameter[] { new MySqlParameter("@id", MySqlDbType.Int32) { Value = _editingId } });
             }
 
-            LoCatData();
+            LoadPaymentMethods();
             _onCriticalChanged();
             AppEvents.RaiseOperationalStateChanged();
         }
@@ -643,7 +643,7 @@ namespace RalveDor.AppForms.Invoice
         private void Ev_btnNew_Click(object sender, RoutedEventArgs e) => SafeUi(NewRecord, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_47);
         private void Ev_btnSave_Click(object sender, RoutedEventArgs e) => SafeUi(SaveRecord, RalveDor.Resources.Strings.MelroliaFormBase018);
         private void Ev_btnDelete_Click(object sender, RoutedEventArgs e) => SafeUi(DeleteRecord, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_48);
-        private void Ev_btnRefresh_Click(object sender, RoutedEventArgs e) => SafeUi(LoCatData, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_49);
+        private void Ev_btnRefresh_Click(object sender, RoutedEventArgs e) => SafeUi(LoadPaymentMethods, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_49);
         private void Ev_btnBrowseImage_Click(object sender, RoutedEventArgs e) => SafeUi(BrowseImage, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_50);
         private void Ev_btnDeleteImage_Click(object sender, RoutedEventArgs e) => SafeUi(DeleteImage, RalveDor.Resources.Strings.RalveDor_PaymentCardsWpf_Text_51);
     }
