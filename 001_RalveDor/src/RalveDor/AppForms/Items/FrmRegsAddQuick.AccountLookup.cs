@@ -274,7 +274,7 @@ namespace RalveDor.AppForms.Items
         }
 
         // الاستجابة لبدء تحرير الخلية
-        private void Gv_ShowingEditor(object sender, EventArgs e)
+        private void Gv_ShownEditor(object sender, EventArgs e)
         {
             var editor = AccountGrid.ActiveEditor as LookUpEdit;
             if (editor != null)

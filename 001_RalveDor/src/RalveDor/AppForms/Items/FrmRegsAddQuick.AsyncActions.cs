@@ -227,11 +227,11 @@ namespace RalveDor.AppForms.Items
         /// This is async void, so any exception escaping here would not reach a caller. It is
         /// reported here instead.
         /// </summary>
-        private async void HandleAsyncEvent(object sender, EventArgs e)
+        private async void OnAttachmentsClick(object sender, EventArgs e)
         {
             try
             {
-                await StartAsyncWork();
+                await OpenAttachmentsAsync();
             }
             catch (Exception ex)
             {
@@ -244,7 +244,7 @@ namespace RalveDor.AppForms.Items
         /// refused while the voucher is in a permanent status. The lack of delete rights is
         /// reported with its own message before the other checks run.
         /// </summary>
-        private async Task ConfirmAndPostAsync()
+        private async Task ConfirmAndDeleteAsync()
         {
             if (!Permissions.CanDelete)
             {
@@ -319,7 +319,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async Task ApproveAsync()
+        private async Task NavigateNewestAsync()
         {
             if (!EnsureAuthorizedAction(Messages.MessageTexts.BaG()))
                 return;
@@ -328,8 +328,8 @@ namespace RalveDor.AppForms.Items
             await LoadPageAsync(0, CancellationToken.None);
         }
 
-        // BtnNext (RunOAsync): the newer entry.
-        private Task ValidateAsync()
+        // BtnNext (OnNextRegClick): the newer entry.
+        private Task NavigateNextAsync()
         {
             return NavigateNewerAsync();
         }
@@ -362,7 +362,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async Task LoadPendingRegAsync()
+        private async Task NavigatePreviousAsync()
         {
             if (!EnsureAuthorizedAction(Messages.MessageTexts.Bah()))
                 return;
@@ -424,7 +424,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async Task RefreshNavigationAsync()
+        private async Task SaveOrUpdateRegAsync()
         {
             try
             {

@@ -22,29 +22,29 @@ namespace RalveDor.AppForms.Items
         /// These handlers are async void, so an exception from the awaited call is raised on the UI
         /// context.
         /// </summary>
-        private async void RunMAsync(object sender, EventArgs e)
+        private async void OnSaveDraftClick(object sender, EventArgs e)
         {
             await SaveCurrentRegAsync();
         }
 
-        private async void RunNAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnPrevRegClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await LoadPendingRegAsync();
+            await NavigatePreviousAsync();
         }
 
-        private async void RunOAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnNextRegClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await ValidateAsync();
+            await NavigateNextAsync();
         }
 
-        private async void RunUpperNAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnFirstRegClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
             await NavigateOlderAsync();
         }
 
-        private async void RunLowerOAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnLastRegClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await ApproveAsync();
+            await NavigateNewestAsync();
         }
 
         private void OnNewRegClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
@@ -52,37 +52,37 @@ namespace RalveDor.AppForms.Items
             InitNewReg();
         }
 
-        private async void RunAddAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnSaveClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
             await SaveRegsAsync(false, false);
         }
 
-        private async void RunAddQuickAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnUpdateClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
             await SaveRegsAsync(true, false);
         }
 
-        private async void RunMLowerAsync(object sender, EventArgs e)
+        private async void OnSaveOrUpdateClick(object sender, EventArgs e)
         {
-            await RefreshNavigationAsync();
+            await SaveOrUpdateRegAsync();
         }
 
-        private async void RunDAsync(object sender, EventArgs e)
+        private async void OnSaveAndPrintClick(object sender, EventArgs e)
         {
             await SaveAndPrintAsync();
         }
 
-        private void OnRefreshClick(object sender, EventArgs e)
+        private void OnPrintOnlyClick(object sender, EventArgs e)
         {
             this.PrintCurrentReg();
         }
 
-        private async void RunLAsync(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
+        private async void OnDeleteClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e)
         {
-            await ConfirmAndPostAsync();
+            await ConfirmAndDeleteAsync();
         }
 
-        private void HandleEditRequest(object sender, EventArgs e)
+        private void OnQuickModeSwitchToggled(object sender, EventArgs e)
         {
             OnQuickModeToggled();
         }
@@ -121,7 +121,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void OnCurrencyChangedRefresh(object sender, EventArgs e)
+        private void OnCreatedDateChanged(object sender, EventArgs e)
         {
             if (!_loadingCurrencyUi)
             {
@@ -129,7 +129,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void ResetExchangeRate(object sender, EventArgs e)
+        private void OnExchangeRateChanged(object sender, EventArgs e)
         {
             // Skipped while the currency controls are being filled, so loading a voucher keeps its
             // stored rate and source.

@@ -329,26 +329,26 @@ namespace RalveDor.AppForms.Items
         private void WireEvents()
         {
             // Navigation
-            BtnPrev.ItemClick += RunNAsync;
-            BtnNext.ItemClick += RunOAsync;
-            BtnFirst.ItemClick += RunUpperNAsync;
-            BtnLast.ItemClick += RunLowerOAsync;
+            BtnPrev.ItemClick += OnPrevRegClick;
+            BtnNext.ItemClick += OnNextRegClick;
+            BtnFirst.ItemClick += OnFirstRegClick;
+            BtnLast.ItemClick += OnLastRegClick;
 
-            BtnAttachments.Click += HandleAsyncEvent;
+            BtnAttachments.Click += OnAttachmentsClick;
 
             BtnNew.ItemClick += OnNewRegClick;
 
             // Actions
-            BtnSave.ItemClick += RunAddAsync;
-            BtnUpdate.ItemClick += RunAddQuickAsync;
-            BtnSaveBult.Click += RunMLowerAsync;
-            BtnSaveAndPrint.Click += RunDAsync;
+            BtnSave.ItemClick += OnSaveClick;
+            BtnUpdate.ItemClick += OnUpdateClick;
+            BtnSaveBult.Click += OnSaveOrUpdateClick;
+            BtnSaveAndPrint.Click += OnSaveAndPrintClick;
 
             AddSaveDraftButton();
-            BtnPrintOnly.Click += OnRefreshClick;
+            BtnPrintOnly.Click += OnPrintOnlyClick;
 
             // Misc
-            BtnDelete.ItemClick += RunLAsync;
+            BtnDelete.ItemClick += OnDeleteClick;
 
             BtnDelete.Visibility = BarItemVisibility.Never;
             BtnShowArbahItems.Visibility = BarItemVisibility.Never;
@@ -358,13 +358,13 @@ namespace RalveDor.AppForms.Items
             BtnToggleQuickMode.Properties.OnText = CurrentLang.longopsyscu_wdedrpctqnkr;
             BtnToggleQuickMode.Properties.OffText = CurrentLang.longopsyscu_q5jfhlpeseuz;
             BtnToggleQuickMode.IsOn = true;
-            BtnToggleQuickMode.Toggled += HandleEditRequest;
+            BtnToggleQuickMode.Toggled += OnQuickModeSwitchToggled;
 
             // Editor events
             LkpRegHeadType.EditValueChanged += OnRegHeadTypeChanged;
             dtCreatedDate.Properties.AllowNullInput = DevExpress.Utils.DefaultBoolean.True;
             AccountGrid.RowUpdated += OnRowObjectChanged;
-            AccountGrid.ShownEditor += Gv_ShowingEditor;
+            AccountGrid.ShownEditor += Gv_ShownEditor;
             AccountGrid.CustomColumnDisplayText += View_CustomColumnDisplayText;
         }
 

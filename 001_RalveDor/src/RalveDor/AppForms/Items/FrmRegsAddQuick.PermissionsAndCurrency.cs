@@ -47,7 +47,7 @@ namespace RalveDor.AppForms.Items
             };
         }
 
-        private async Task StartAsyncWork()
+        private async Task OpenAttachmentsAsync()
         {
             DocumentAttachmentContext context = BuildAttachmentContext();
             string result = await DocumentAttachmentDialogHelper.ShowAndGetResultAsync(context, _attachmentService);
@@ -67,7 +67,7 @@ namespace RalveDor.AppForms.Items
                 Focus();
                 BringToFront();
 
-                await RefreshNavigationAsync();
+                await SaveOrUpdateRegAsync();
 
                 await Task.Delay(150);
 
@@ -320,7 +320,7 @@ namespace RalveDor.AppForms.Items
                 // The handlers are attached on each call, so this must run only once per form
                 // instance.
                 _dtCurrencies = _currencyUi.GetCurrencies();                _baseCurrencyId = _currencyUi.GetBaseCurrencyId();                _currencyUi.BindCurrencyLookup(LkpCurrency, viewCurrency, _dtCurrencies);                LkpCurrency.EditValueChanged += OnCurrencyChanged;
-                dtCreatedDate.EditValueChanged += OnCurrencyChangedRefresh;                if (SpnExchangeRate != null) SpnExchangeRate.EditValueChanged += ResetExchangeRate;
+                dtCreatedDate.EditValueChanged += OnCreatedDateChanged;                if (SpnExchangeRate != null) SpnExchangeRate.EditValueChanged += OnExchangeRateChanged;
                 ApplyBaseCurrency();
             }
             finally { _loadingCurrencyUi = false; }

@@ -166,7 +166,7 @@ namespace RalveDor.AppForms.Items
                 Font = BtnSaveAndPrint.Font
             };
             BtnSaveAndPrint.Parent?.Controls.Add(BtnSaveDraft);
-            BtnSaveDraft.Click += RunMAsync;
+            BtnSaveDraft.Click += OnSaveDraftClick;
         }
 
         private void SetSaveDraftEnabled(bool canCreate, bool canEdit)

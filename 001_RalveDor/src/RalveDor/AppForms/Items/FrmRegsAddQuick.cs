@@ -354,7 +354,7 @@ namespace RalveDor.AppForms.Items
         {
             if (keyData == (Keys.A | Keys.Shift | Keys.Control))
             {
-                StartAsyncWork();
+                OpenAttachmentsAsync();
                 return true;
             }
 
@@ -367,7 +367,7 @@ namespace RalveDor.AppForms.Items
             if (keyData == (Keys.S | Keys.Shift | Keys.Control))
             {
                 // With the embedded surface shown, this key goes to normal processing instead of
-                // loading records here.
+                // saving a draft here.
                 if (_wpfSurface is not null)
                     return base.ProcessCmdKey(ref msg, keyData);
                 _ = SaveCurrentRegAsync();
@@ -376,15 +376,15 @@ namespace RalveDor.AppForms.Items
 
             if (keyData == Keys.F3)
             {
-                RefreshNavigationAsync();
+                SaveOrUpdateRegAsync();
                 return true;
             }
 
             if (keyData == Keys.F5)
             {
-                // Fire-and-forget. ExecuteAsync catches its own exceptions, and its initial yield
+                // Fire-and-forget. PrintLoadedRegAsync catches its own exceptions, and its initial yield
                 // lets key processing return before printing starts.
-                _ = ExecuteAsync();
+                _ = PrintLoadedRegAsync();
                 return true;
             }
 
@@ -431,7 +431,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async Task ExecuteAsync()
+        private async Task PrintLoadedRegAsync()
         {
             await Task.Yield();
             if (!EnsurePrintAllowed())
