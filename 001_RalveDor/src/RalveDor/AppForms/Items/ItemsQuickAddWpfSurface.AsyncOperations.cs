@@ -73,7 +73,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private async System.Threading.Tasks.Task HandleCategoryQueryAsync(string text)
+        private async System.Threading.Tasks.Task QuickAddCategoryAsync(string text)
         {
             var (ok, newCat) = RalveDor.AppForms.Partner.FrmItemCatQuickAdd.OpenQuickAdd(null, text);
             if (!ok || string.IsNullOrWhiteSpace(newCat)) return;
@@ -91,7 +91,7 @@ namespace RalveDor.AppForms.Items
             SelectOptionByName(_cboCategory, newCat);
         }
 
-        private async System.Threading.Tasks.Task HandleUnitQueryAsync(string text)
+        private async System.Threading.Tasks.Task QuickAddUnitAsync(string text)
         {
             var (ok, newUnit) = RalveDor.AppForms.Partner.FrmUnitQuickAdd.OpenQuickAdd(null, text);
             if (!ok || string.IsNullOrWhiteSpace(newUnit)) return;
@@ -105,7 +105,7 @@ namespace RalveDor.AppForms.Items
             SelectOptionByName(_cboUnit, newUnit);
         }
 
-        private async System.Threading.Tasks.Task HandleStoreQueryAsync(string text)
+        private async System.Threading.Tasks.Task QuickAddStoreAsync(string text)
         {
             // Unlike category and unit, nothing is stored here. Only the name returned by the
             // dialog is used to select the new store.

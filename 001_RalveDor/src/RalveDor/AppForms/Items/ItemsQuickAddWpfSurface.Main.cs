@@ -77,15 +77,15 @@ namespace RalveDor.AppForms.Items
                 combo.DisplayMemberPath = nameof(AccountPickerOption.Name);
             _cboProfile.DisplayMemberPath = nameof(AccountPickerOption.Name);
             _cboType.DisplayMemberPath = nameof(AccountPickerOption.Name);
-            _cboCategory.PreviewKeyDown += new ComboKeyHandler { combo = _cboCategory, quickAdd = HandleCategoryQueryAsync, operationName = Localization2.UiStrings.Bze(), owner = this }.OnComboKeyDown;
-            _cboUnit.PreviewKeyDown += new ComboKeyHandler { combo = _cboUnit, quickAdd = HandleUnitQueryAsync, operationName = Localization2.UiStrings.boR(), owner = this }.OnComboKeyDown;
-            _cboStore.PreviewKeyDown += new ComboKeyHandler { combo = _cboStore, quickAdd = HandleStoreQueryAsync, operationName = Localization2.UiStrings.hW(), owner = this }.OnComboKeyDown;
+            _cboCategory.PreviewKeyDown += new ComboKeyHandler { combo = _cboCategory, quickAdd = QuickAddCategoryAsync, operationName = Localization2.UiStrings.Bze(), owner = this }.OnComboKeyDown;
+            _cboUnit.PreviewKeyDown += new ComboKeyHandler { combo = _cboUnit, quickAdd = QuickAddUnitAsync, operationName = Localization2.UiStrings.boR(), owner = this }.OnComboKeyDown;
+            _cboStore.PreviewKeyDown += new ComboKeyHandler { combo = _cboStore, quickAdd = QuickAddStoreAsync, operationName = Localization2.UiStrings.hW(), owner = this }.OnComboKeyDown;
             _cboType.SelectionChanged += OnTypeSelectionChanged;
             _btnPercent.Click += OnRecalcPriceClick;
-            _chkAutoBarcode.Checked += OnRefreshClick;
-            _chkAutoBarcode.Unchecked += OnReloadClick;
+            _chkAutoBarcode.Checked += OnAutoBarcodeChecked;
+            _chkAutoBarcode.Unchecked += OnAutoBarcodeUnchecked;
 
-            _entryPanel = BuildEntryPanel2();
+            _entryPanel = BuildEntryPanel();
             var root = new DockPanel { Margin = new Thickness(12) };
             foreach (var top in new FrameworkElement[] { defaults, BuildToolbar(), _entryPanel })
             {

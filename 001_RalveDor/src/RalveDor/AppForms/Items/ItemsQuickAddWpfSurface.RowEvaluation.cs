@@ -29,18 +29,18 @@ namespace RalveDor.AppForms.Items
 
             _btnDelete = FormKit.OutlineActionButton(RalveDor.Tr.S("سڕینەوەی هەڵبژێردراوان", "Delete selected"), 140, true);
             _btnDelete.IsEnabled = _canAdd;
-            _btnDelete.Click += OnRowsRefreshClick;
+            _btnDelete.Click += OnDeleteSelectedClick;
             left.Children.Add(_btnDelete);
 
             _btnUpdateSelected = FormKit.OutlineActionButton(RalveDor.Tr.S("نوێکردنەوەی هەڵبژێردراوان", "Update selected"), 160, false);
             _btnUpdateSelected.IsEnabled = _canAdd && _canEdit;
-            _btnUpdateSelected.Click += OnStartBusyClick;
+            _btnUpdateSelected.Click += OnUpdateSelectedClick;
             FormKit.Tooltip(_btnUpdateSelected, RalveDor.Tr.S("دواتر بەبێ داخستنی فۆڕم هەڵبژێردراوەکان بگەڕێنەوە (نوێکردنەوە و پاشان بارکۆد بچاپکە)", "Keep selected rows next time without closing the form (update then print barcodes)"));
             left.Children.Add(_btnUpdateSelected);
 
             _btnSkipSelected = FormKit.OutlineActionButton(RalveDor.Tr.S("پشتگوێخستن", "Skip"), 120, false);
             _btnSkipSelected.IsEnabled = _canAdd && _canEdit;
-            _btnSkipSelected.Click += OnEndBusyClick;
+            _btnSkipSelected.Click += OnSkipSelectedClick;
             left.Children.Add(_btnSkipSelected);
 
             System.Windows.Controls.Grid.SetColumn(left, 0);

@@ -108,11 +108,11 @@ namespace RalveDor.AppForms.Items
             RefreshRows();
         }
 
-        private void OnRefreshClick(object sender, RoutedEventArgs e) { UpdateBarcodeWatermark(); RunGuarded(new System.Action(RefreshRows), Localization2.UiStrings.fLA()); }
-        private void OnReloadClick(object sender, RoutedEventArgs e) { UpdateBarcodeWatermark(); RunGuarded(new System.Action(RefreshRows), Localization2.UiStrings.fLA()); }
+        private void OnAutoBarcodeChecked(object sender, RoutedEventArgs e) { UpdateBarcodeWatermark(); RunGuarded(new System.Action(RefreshRows), Localization2.UiStrings.fLA()); }
+        private void OnAutoBarcodeUnchecked(object sender, RoutedEventArgs e) { UpdateBarcodeWatermark(); RunGuarded(new System.Action(RefreshRows), Localization2.UiStrings.fLA()); }
         private void OnRecalcPriceClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(EditPricePercents), Localization2.UiStrings.fLa()); }
 
-        private void OnFilterTextChanged(object sender, TextChangedEventArgs e) { RunGuarded(new System.Action(AutofillSalePrices), Localization2.UiStrings.fLB()); }
+        private void OnPurPriceTextChanged(object sender, TextChangedEventArgs e) { RunGuarded(new System.Action(AutofillSalePrices), Localization2.UiStrings.fLB()); }
 
         private void OnClearSalePrices(object sender, RoutedEventArgs e)
         {
@@ -130,7 +130,7 @@ namespace RalveDor.AppForms.Items
             finally { _suppressPriceAutofill = false; }
         }
 
-        private void OnPrimaryActionClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(AddNewItem), Localization2.UiStrings.fLb()); }
+        private void OnAddRowClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(AddNewItem), Localization2.UiStrings.fLb()); }
 
         private void OnEnterKeyDown(object sender, KeyEventArgs e)
         {
@@ -153,12 +153,12 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void OnInputTextChanged(object sender, TextChangedEventArgs e) { UpdateBarcodeWatermark(); }
-        private void OnTemplateClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ToggleEntryPanel), Localization2.UiStrings.fLc()); }
-        private void OnRecipeTemplateClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ChooseImportFile), Localization2.UiStrings.fLD()); }
-        private void OnBundleTemplateClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExportFullTemplate), Localization2.UiStrings.fLd()); }
-        private void OnAddRowClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExportRecipesTemplate), Localization2.UiStrings.fLE()); }
-        private void OnDeleteRowClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExportBundlesTemplate), Localization2.UiStrings.fLe()); }
+        private void OnBarcodeTextChanged(object sender, TextChangedEventArgs e) { UpdateBarcodeWatermark(); }
+        private void OnToggleEntryClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ToggleEntryPanel), Localization2.UiStrings.fLc()); }
+        private void OnImportClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ChooseImportFile), Localization2.UiStrings.fLD()); }
+        private void OnTemplateClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExportFullTemplate), Localization2.UiStrings.fLd()); }
+        private void OnRecipeTemplateClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExportRecipesTemplate), Localization2.UiStrings.fLE()); }
+        private void OnBundleTemplateClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExportBundlesTemplate), Localization2.UiStrings.fLe()); }
 
         // Contextual user guide.
         private void ShowScreenGuide()
@@ -169,11 +169,11 @@ namespace RalveDor.AppForms.Items
         private void OnItemSelectionChanged(object sender, SelectionChangedEventArgs e) { UpdateStatusLabel(); }
 
         private void OnSaveClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ConfirmAndSaveNewItems), Localization2.UiStrings.fLF()); }
-        private void OnRowsRefreshClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(DeleteSelectedRows), Localization2.UiStrings.fLf()); }
-        private void OnStartBusyClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(EnterBusyState), Localization2.UiStrings.fLG()); }
-        private void EnterBusyState() { SetSelectedRowsFlag(true); }
-        private void OnEndBusyClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(ExitBusyState), Localization2.UiStrings.fLg()); }
-        private void ExitBusyState() { SetSelectedRowsFlag(false); }
+        private void OnDeleteSelectedClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(DeleteSelectedRows), Localization2.UiStrings.fLf()); }
+        private void OnUpdateSelectedClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(EnableEditOnSelectedRows), Localization2.UiStrings.fLG()); }
+        private void EnableEditOnSelectedRows() { SetSelectedRowsFlag(true); }
+        private void OnSkipSelectedClick(object sender, RoutedEventArgs e) { RunGuarded(new System.Action(DisableEditOnSelectedRows), Localization2.UiStrings.fLg()); }
+        private void DisableEditOnSelectedRows() { SetSelectedRowsFlag(false); }
 
         // Profile selection → keep profile key in sync.
         private void OnProfileSelectionChanged(object sender, SelectionChangedEventArgs e)

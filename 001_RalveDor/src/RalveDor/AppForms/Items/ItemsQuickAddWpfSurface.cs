@@ -2,7 +2,7 @@ namespace RalveDor.AppForms.Items
 {
     public sealed partial class ItemsQuickAddWpfSurface : System.Windows.Controls.UserControl
     {
-        private System.Windows.Controls.Border BuildEntryPanel2()
+        private System.Windows.Controls.Border BuildEntryPanel()
         {
             var entryGrid = new System.Windows.Controls.Grid();
             // Six equal star columns and three auto-height rows. Row 0 holds name (columns 0-1),
@@ -27,9 +27,9 @@ namespace RalveDor.AppForms.Items
             var purPriceField = RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIr(), out _txtPurPrice);
             ApplyTextBoxDefaults(_txtPurPrice);
             // The cost field is always built, so _txtPurPrice exists, but it is placed in the grid
-            // and wired to OnFilterTextChanged only when cost is viewable. It is read-only unless
+            // and wired to OnPurPriceTextChanged only when cost is viewable. It is read-only unless
             // the user can both add and edit cost, and only then gets the read-only brush.
-            if (_canViewCost) { PlaceInGrid(entryGrid, purPriceField, 0, 5, 1); _txtPurPrice.IsReadOnly = !_canAdd || !CanEditCost; if (_txtPurPrice.IsReadOnly) _txtPurPrice.Background = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.ReadOnlyFieldBrush(); _txtPurPrice.TextChanged += OnFilterTextChanged; }
+            if (_canViewCost) { PlaceInGrid(entryGrid, purPriceField, 0, 5, 1); _txtPurPrice.IsReadOnly = !_canAdd || !CanEditCost; if (_txtPurPrice.IsReadOnly) _txtPurPrice.Background = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.ReadOnlyFieldBrush(); _txtPurPrice.TextChanged += OnPurPriceTextChanged; }
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIS(), out _txtSale1), 1, 0, 1);
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIs(), out _txtSale2), 1, 1, 1);
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIT(), out _txtSale3), 1, 2, 1);
@@ -63,7 +63,7 @@ namespace RalveDor.AppForms.Items
             _btnAddRow.IsEnabled = _canAdd;
             _btnAddRow.VerticalAlignment = System.Windows.VerticalAlignment.Bottom;
             _btnAddRow.Margin = new System.Windows.Thickness(4, 0, 4, 10);
-            _btnAddRow.Click += OnPrimaryActionClick;
+            _btnAddRow.Click += OnAddRowClick;
             // Also placed by hand to keep its own bottom margin.
             System.Windows.Controls.Grid.SetRow(_btnAddRow, 2);
             System.Windows.Controls.Grid.SetColumn(_btnAddRow, 4);
@@ -144,7 +144,7 @@ namespace RalveDor.AppForms.Items
             var overlayGrid = new System.Windows.Controls.Grid();
             overlayGrid.Children.Add(_txtBarcode);
             overlayGrid.Children.Add(_lblBarcodeWatermark);
-            _txtBarcode.TextChanged += OnInputTextChanged;
+            _txtBarcode.TextChanged += OnBarcodeTextChanged;
             fieldPanel.Children.Add(overlayGrid);
             return fieldPanel;
         }
@@ -170,28 +170,28 @@ namespace RalveDor.AppForms.Items
 
             var actionsPanel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             _btnToggleEntry = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.fIY(), 150, false);
-            _btnToggleEntry.Click += OnTemplateClick;
+            _btnToggleEntry.Click += OnToggleEntryClick;
             actionsPanel.Children.Add(_btnToggleEntry);
             _btnImport = RalveDor.AppForms.WpfNative.FormKit.GradientPrimaryButton(Localization2.UiStrings.fIy(), 160);
             _btnImport.IsEnabled = _canAdd;
-            _btnImport.Click += OnRecipeTemplateClick;
+            _btnImport.Click += OnImportClick;
             actionsPanel.Children.Add(_btnImport);
             _btnTemplate = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.fIZ(), 175, false);
-            _btnTemplate.Click += OnBundleTemplateClick;
+            _btnTemplate.Click += OnTemplateClick;
             actionsPanel.Children.Add(_btnTemplate);
 
             var recipesVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsRecipesOrManufacturingVisible();
             _btnRecipeTemplate = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.fIz(), 150, false);
             RalveDor.AppForms.WpfNative.FormKit.Tooltip(_btnRecipeTemplate, Localization2.UiStrings.fiA());
             _btnRecipeTemplate.Visibility = recipesVisible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-            _btnRecipeTemplate.Click += OnAddRowClick;
+            _btnRecipeTemplate.Click += OnRecipeTemplateClick;
             actionsPanel.Children.Add(_btnRecipeTemplate);
 
             var inventoryVisible = RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
             _btnBundleTemplate = RalveDor.AppForms.WpfNative.FormKit.OutlineActionButton(Localization2.UiStrings.fia(), 158, false);
             RalveDor.AppForms.WpfNative.FormKit.Tooltip(_btnBundleTemplate, Localization2.UiStrings.fiB());
             _btnBundleTemplate.Visibility = inventoryVisible ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-            _btnBundleTemplate.Click += OnDeleteRowClick;
+            _btnBundleTemplate.Click += OnBundleTemplateClick;
             actionsPanel.Children.Add(_btnBundleTemplate);
 
             var guideButton = RalveDor.AppForms.WpfNative.DaqiqScreenGuideWindow.CreateGuideButton(Localization2.UiStrings.EPt(), Localization2.UiStrings.fib(), ShowScreenGuide, 36);
