@@ -111,7 +111,7 @@ namespace RalveDor.AppForms.Items
         }
         void SaveInTransaction()
         {
-            xItem.xClsDb.InTransaction(ReloadCompositionData);
+            xItem.xClsDb.InTransaction(SaveAccountSettingsToDb);
         }
 
         void SaveAccountSettings2()

@@ -371,8 +371,8 @@ namespace RalveDor.AppForms.Items
                 GvUnit.CellValueChanged -= new CellValueChangedEventHandler(GvUnit_CellValueChanged);
                 GvUnit.CellValueChanged += new CellValueChangedEventHandler(GvUnit_CellValueChanged);
 
-                GvUnit.ShowingEditor -= new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
-                GvUnit.ShowingEditor += new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
+                GvUnit.ShowingEditor -= new System.ComponentModel.CancelEventHandler(Grid_ShowingEditor);
+                GvUnit.ShowingEditor += new System.ComponentModel.CancelEventHandler(Grid_ShowingEditor);
 
                 GvStore.ValidatingEditor -= new BaseContainerValidateEditorEventHandler(ValidateGridCell);
                 GvStore.ValidatingEditor += new BaseContainerValidateEditorEventHandler(ValidateGridCell);
@@ -382,8 +382,8 @@ namespace RalveDor.AppForms.Items
                 GvStore.InvalidRowException -= new InvalidRowExceptionEventHandler(Unit_InvalidRowException);
                 GvStore.InvalidRowException += new InvalidRowExceptionEventHandler(Unit_InvalidRowException);
 
-                GvStore.ShowingEditor -= new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
-                GvStore.ShowingEditor += new System.ComponentModel.CancelEventHandler(GvStore_ValidatingEditor);
+                GvStore.ShowingEditor -= new System.ComponentModel.CancelEventHandler(Grid_ShowingEditor);
+                GvStore.ShowingEditor += new System.ComponentModel.CancelEventHandler(Grid_ShowingEditor);
                 GvUnit.OptionsBehavior.EditorShowMode = EditorShowMode.Click; // كبسة واحدة مبدئياً
 
                 GvUnit.OptionsNavigation.AutoFocusNewRow = true;

@@ -141,7 +141,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void GvStore_ValidatingEditor(object sender, CancelEventArgs e)
+        private void Grid_ShowingEditor(object sender, CancelEventArgs e)
         {
             if (!(sender is GridView view)) return;
 
@@ -690,15 +690,15 @@ namespace RalveDor.AppForms.Items
             _searchPopup.DrawItem += DrawSearchPopupItem;
             _searchPopup.SelectedIndexChanged += OnSearchPopupSelectedIndexChanged;
             _searchPopup.KeyDown += OnItemSearchKeyDown;
-            _searchPopup.MouseClick += SearchPopupMouseDown;
+            _searchPopup.MouseClick += SearchPopupMouseClick;
 
             this.Controls.Add(_searchPopup);
             _searchPopup.BringToFront();
 
             TxtSearch.TextChanged += Search_TextChanged;
             TxtSearch.KeyDown += HandleSearchPopupKeyDown;
-            // Leaving the search box also starts the timer, so a pending search still runs.
-            TxtSearch.Leave += StartSearchTimer;
+            // Leaving the search box starts a timer that hides the popup unless it has focus.
+            TxtSearch.Leave += StartPopupHideTimer;
         }
 
         private void Search_TextChanged(object sender, EventArgs e)

@@ -160,7 +160,7 @@ namespace RalveDor.AppForms.Items
         /// <summary>
         /// Handles mouse click on search popup
         /// </summary>
-        private void SearchPopupMouseDown(object? sender, MouseEventArgs e)
+        private void SearchPopupMouseClick(object? sender, MouseEventArgs e)
         {
             // IndexFromPoint returns a negative value when the click is below the last item.
             int index = _searchPopup.IndexFromPoint(e.Location);
@@ -180,14 +180,14 @@ namespace RalveDor.AppForms.Items
         }
 
         /// <summary>
-        /// Starts a short timer before running the search
+        /// Starts a short timer that then hides the search popup
         /// </summary>
-        private void StartSearchTimer(object? sender, EventArgs e)
+        private void StartPopupHideTimer(object? sender, EventArgs e)
         {
             var searchTimer = new SearchDebounceTimer();
             searchTimer.Owner = this;
             searchTimer.timer = new System.Windows.Forms.Timer();
-            // Each text change starts a timer that fires after 200 ms.
+            // Each leave starts a timer that fires after 200 ms.
             searchTimer.timer.Interval = 200;
             searchTimer.timer.Tick += searchTimer.OnTimerTick;
             searchTimer.timer.Start();

@@ -235,8 +235,8 @@ namespace RalveDor.AppForms.Items
             GvUnit.CellValueChanged -= GvUnit_CellValueChanged;
             GvUnit.CellValueChanged += GvUnit_CellValueChanged;
 
-            GvUnit.ShowingEditor -= GvStore_ValidatingEditor;
-            GvUnit.ShowingEditor += GvStore_ValidatingEditor;
+            GvUnit.ShowingEditor -= Grid_ShowingEditor;
+            GvUnit.ShowingEditor += Grid_ShowingEditor;
 
             GvStore.ValidatingEditor -= ValidateGridCell;
             GvStore.ValidatingEditor += ValidateGridCell;
@@ -246,8 +246,8 @@ namespace RalveDor.AppForms.Items
             GvStore.InvalidRowException -= Unit_InvalidRowException;
             GvStore.InvalidRowException += Unit_InvalidRowException;
 
-            GvStore.ShowingEditor -= GvStore_ValidatingEditor;
-            GvStore.ShowingEditor += GvStore_ValidatingEditor;
+            GvStore.ShowingEditor -= Grid_ShowingEditor;
+            GvStore.ShowingEditor += Grid_ShowingEditor;
 
             GvStore.CellValueChanged -= GvStore_CellValueChanged;
             GvStore.CellValueChanged += GvStore_CellValueChanged;

@@ -576,15 +576,15 @@ namespace RalveDor.AppForms.Items
             notesPanel.Controls.Add(_memScaleNotes, 0, 1);
             AddLabeledPanelRow(panel, 8, notesPanel, MelroliaConstants.TxtNotesCaption);
 
-            _lkpScaleProfile.EditValueChanged += OnNameEdited;
-            _txtScalePlu.EditValueChanged += OnCodeEdited;
-            _txtScaleLabelName.EditValueChanged += OnCategoryEdited;
-            _chkScaleActive.CheckedChanged += OnBarcodeEdited;
-            _chkScaleAcceptLabel.CheckedChanged += OnUnitEdited;
-            _chkScaleAllowManualSale.CheckedChanged += OnStoreEdited;
-            _chkScalePreventMerge.CheckedChanged += OnRateEdited;
-            _lkpScalePriceSource.EditValueChanged += OnFlagEdited;
-            _memScaleNotes.EditValueChanged += OnNoteEdited;
+            _lkpScaleProfile.EditValueChanged += OnScaleProfileEdited;
+            _txtScalePlu.EditValueChanged += OnScalePluEdited;
+            _txtScaleLabelName.EditValueChanged += OnScaleLabelNameEdited;
+            _chkScaleActive.CheckedChanged += OnScaleActiveEdited;
+            _chkScaleAcceptLabel.CheckedChanged += OnScaleAcceptLabelEdited;
+            _chkScaleAllowManualSale.CheckedChanged += OnScaleAllowManualSaleEdited;
+            _chkScalePreventMerge.CheckedChanged += OnScalePreventMergeEdited;
+            _lkpScalePriceSource.EditValueChanged += OnScalePriceSourceEdited;
+            _memScaleNotes.EditValueChanged += OnScaleNotesEdited;
 
             // The default buttons are replaced by a single dropdown arrow.
             _lkpScalePriceSource.Properties.Buttons.Clear();

@@ -386,24 +386,24 @@ namespace RalveDor.AppForms.Items
         private bool IsEditableRow(DataRow row) => IsLiveRow(row);
         private bool IsActiveRow(DataRow row) => IsLiveRow(row);
         private bool IsVisibleRow(DataRow row) => IsLiveRow(row);
-        private void OnNameEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnCodeEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnCategoryEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnBarcodeEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnUnitEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnStoreEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnRateEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnFlagEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnNoteEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
-        private void OnBundleChanged(object sender, EventArgs e) => SaveAccountSettings();
-        private void OnRecipeChanged(object sender, EventArgs e) => SaveAccountSettings();
-        private void OnQuantityChanged(object sender, EventArgs e) => SaveAccountSettings();
-        private void OnLinesChanged(object sender, EventArgs e) => SaveAccountSettings();
-        private void RefreshBundleTotals() => SaveAccountSettings();
-        private void RefreshRecipeTotals() => SaveAccountSettings();
-        private void RefreshOutputTotals() => SaveAccountSettings();
-        private void LoadBundleLines() => ResetBundleOrRecipe(1, true);
-        private void LoadRecipeLines() => ResetBundleOrRecipe(2, true);
+        private void OnScaleProfileEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScalePluEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScaleLabelNameEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScaleActiveEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScaleAcceptLabelEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScaleAllowManualSaleEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScalePreventMergeEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScalePriceSourceEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnScaleNotesEdited(object sender, EventArgs e) => CaptureScaleSettingsFromUi();
+        private void OnCostCenterEditValueChanged(object sender, EventArgs e) => SaveAccountSettings();
+        private void OnAccountNotesEditValueChanged(object sender, EventArgs e) => SaveAccountSettings();
+        private void OnAccountActiveCheckedChanged(object sender, EventArgs e) => SaveAccountSettings();
+        private void OnClearAccountDataCheckedChanged(object sender, EventArgs e) => SaveAccountSettings();
+        private void SaveAfterRevenueAccountCleared() => SaveAccountSettings();
+        private void SaveAfterExpenseAccountCleared() => SaveAccountSettings();
+        private void SaveAfterCostCenterCleared() => SaveAccountSettings();
+        private void ResetBundle() => ResetBundleOrRecipe(1, true);
+        private void ResetRecipe() => ResetBundleOrRecipe(2, true);
         private void EnsureLinesColumn(string name, Type type, object defaultValue)
         {
             if (_advancedConfigData.CompositionLines.Columns.Contains(name))
@@ -503,7 +503,7 @@ namespace RalveDor.AppForms.Items
             return true;
         }
         private bool IsSelectableRow(DataRow row) => IsLiveRow(row);
-        private void ReloadCompositionData()
+        private void SaveAccountSettingsToDb()
         {
             SaveAccountSettings2();
         }

@@ -169,10 +169,10 @@ namespace RalveDor.AppForms.Items
 
             _lkpDefaultRevenueAcc.EditValueChanged += OnDefaultAccountChanged;
             _lkpDefaultExpenseAcc.EditValueChanged += OnAccountChanged;
-            _lkpDefaultCostCenter.EditValueChanged += OnBundleChanged;
-            _memAccountNotes.EditValueChanged += OnRecipeChanged;
-            _chkAccountActive.CheckedChanged += OnQuantityChanged;
-            _chkClearAccountData.CheckedChanged += OnLinesChanged;
+            _lkpDefaultCostCenter.EditValueChanged += OnCostCenterEditValueChanged;
+            _memAccountNotes.EditValueChanged += OnAccountNotesEditValueChanged;
+            _chkAccountActive.CheckedChanged += OnAccountActiveCheckedChanged;
+            _chkClearAccountData.CheckedChanged += OnClearAccountDataCheckedChanged;
         }
 
         /// <summary>
@@ -432,7 +432,7 @@ namespace RalveDor.AppForms.Items
 
         /// <summary>
         /// Each account lookup is bound twice. Its two actions run in subscription order, so
-        /// ResetAccountSettings runs before the matching totals refresh.
+        /// ResetAccountSettings runs before the matching settings save.
         /// </summary>
         private void WireLookupClearActions()
         {
@@ -440,11 +440,11 @@ namespace RalveDor.AppForms.Items
             BindLookupClear(_lkpDefaultExpenseAcc, ResetAccountSettings);
             BindLookupClear(_lkpDefaultCostCenter, ResetAccountSettings);
 
-            BindLookupClear(_lkpDefaultRevenueAcc, RefreshBundleTotals);
-            BindLookupClear(_lkpDefaultExpenseAcc, RefreshRecipeTotals);
-            BindLookupClear(_lkpDefaultCostCenter, RefreshOutputTotals);
-            BindLookupClear(_lkpBundleParentUnit, LoadBundleLines);
-            BindLookupClear(_lkpRecipeParentUnit, LoadRecipeLines);
+            BindLookupClear(_lkpDefaultRevenueAcc, SaveAfterRevenueAccountCleared);
+            BindLookupClear(_lkpDefaultExpenseAcc, SaveAfterExpenseAccountCleared);
+            BindLookupClear(_lkpDefaultCostCenter, SaveAfterCostCenterCleared);
+            BindLookupClear(_lkpBundleParentUnit, ResetBundle);
+            BindLookupClear(_lkpRecipeParentUnit, ResetRecipe);
         }
 
         /// <summary>
