@@ -54,9 +54,9 @@ namespace RalveDor.AppForms.Partner
             // form still opens without it, which is why every call below uses _surface?.
             InitWpf();
 
-            BtnSave.ItemClick += barButtonItem1_ItemClick;
-            BtnDelete.ItemClick += barButtonItem2_ItemClick;
-            BtnUpdate.ItemClick += BtnFakeSave_ItemClick;
+            BtnSave.ItemClick += SurfaceSave_ItemClick;
+            BtnDelete.ItemClick += SurfaceDelete_ItemClick;
+            BtnUpdate.ItemClick += SurfaceReload_ItemClick;
             BtnNew.ItemClick += BtnNew_ItemClick;
 
             // The form sees keys before the focused control does, so OnFormKeyDown can catch F2,
@@ -546,9 +546,9 @@ namespace RalveDor.AppForms.Partner
             }
         }
 
-        private void barButtonItem1_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.RefreshData();
-        private void barButtonItem2_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.NewRecord();
-        private void BtnFakeSave_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.DeleteRecord();
+        private void SurfaceSave_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.RefreshData();
+        private void SurfaceDelete_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.NewRecord();
+        private void SurfaceReload_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.DeleteRecord();
         private void BtnNew_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.SaveRecord();
 
         /// <summary>
