@@ -54,14 +54,14 @@ namespace RalveDor.AppForms.Partner
             this.Load -= FrmMain_Load;
             InitWpfSurface();
 
-            BtnSave.ItemClick += BtnFakeSave_ItemClick_1;
-            BtnDelete.ItemClick += BtnDeletee_ItemClick_1;
-            BtnUpdate.ItemClick += BtnEdit_ItemClick;
-            BtnNew.ItemClick += BtnNw_ItemClick_2;
+            BtnSave.ItemClick += SurfaceSave_ItemClick;
+            BtnDelete.ItemClick += SurfaceDelete_ItemClick;
+            BtnUpdate.ItemClick += SurfaceReload_ItemClick;
+            BtnNew.ItemClick += SurfaceNew_ItemClick;
 
             // Lets the form's KeyDown see keys before the focused control does.
             KeyPreview = true;
-            KeyDown += FrmDrive_KeyDown;
+            KeyDown += FrmStore_KeyDown;
 
             // Hides navigation, printing and menu items inherited from FrmTmp that this screen
             // does not use.
@@ -552,27 +552,27 @@ namespace RalveDor.AppForms.Partner
             }
         }
 
-        private void BtnFakeSave_ItemClick_1(object sender, ItemClickEventArgs e)
+        private void SurfaceSave_ItemClick(object sender, ItemClickEventArgs e)
         {
             _surface?.RefreshData();
         }
 
-        private void BtnDeletee_ItemClick_1(object sender, ItemClickEventArgs e)
+        private void SurfaceDelete_ItemClick(object sender, ItemClickEventArgs e)
         {
             _surface?.NewRecord();
         }
 
-        private void BtnEdit_ItemClick(object sender, ItemClickEventArgs e)
+        private void SurfaceReload_ItemClick(object sender, ItemClickEventArgs e)
         {
             _surface?.DeleteRecord();
         }
 
-        private void BtnNw_ItemClick_2(object sender, ItemClickEventArgs e)
+        private void SurfaceNew_ItemClick(object sender, ItemClickEventArgs e)
         {
             _surface?.SaveRecord();
         }
 
-        private void FrmDrive_KeyDown(object sender, KeyEventArgs e)
+        private void FrmStore_KeyDown(object sender, KeyEventArgs e)
         {
             // Only a plain Enter is handled; with a modifier held, the key passes through.
             if (e.KeyCode == Keys.Enter && !e.Control && !e.Alt && !e.Shift)
