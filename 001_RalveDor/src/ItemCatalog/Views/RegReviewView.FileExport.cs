@@ -25,11 +25,11 @@ namespace ItemCatalog.Views
         };
 
         /// <summary>F5 reloads the current page from anywhere in the screen.</summary>
-        private async void OnGridKeyDown(object sender, KeyEventArgs e)
+        private async void OnViewPreviewKeyDown(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.F5) return;
             e.Handled = true;
-            await RunFilterActionAsync(ReloadCurrentPageAsync, nameof(OnGridKeyDown));
+            await RunFilterActionAsync(ReloadCurrentPageAsync, nameof(OnViewPreviewKeyDown));
         }
 
         /// <summary>Writes the loaded page, or every match of the current filters, to the chosen file.</summary>

@@ -139,7 +139,7 @@ namespace ItemCatalog.Views
                 Owner.CloseRequested?.Invoke(Owner, EventArgs.Empty);
             }
 
-            internal void OnPrimaryAction(object sender, RoutedEventArgs e)
+            internal void NewReg(object sender, RoutedEventArgs e)
             {
                 Owner.NewReg();
             }
@@ -187,32 +187,32 @@ namespace ItemCatalog.Views
                 }
             }
 
-            internal void OnSecondaryAction(object sender, RoutedEventArgs e)
+            internal void OpenSelectedReg(object sender, RoutedEventArgs e)
             {
                 Owner.OpenSelectedReg();
             }
 
-            internal async void SaveAsync(object sender, RoutedEventArgs e)
+            internal async void MakePermanentAsync(object sender, RoutedEventArgs e)
             {
                 await Owner.MakePermanentAsync();
             }
 
-            internal void OnTertiaryAction(object sender, RoutedEventArgs e)
+            internal void PrintSelectedReg(object sender, RoutedEventArgs e)
             {
                 Owner.PrintSelectedReg();
             }
 
-            internal void OnQuaternaryAction(object sender, RoutedEventArgs e)
+            internal void ShareCheckedRegs(object sender, RoutedEventArgs e)
             {
                 Owner.ShareCheckedRegs();
             }
 
-            internal void OnQuinaryAction(object sender, RoutedEventArgs e)
+            internal void ToggleDetails(object sender, RoutedEventArgs e)
             {
                 Owner.ToggleDetailsVisibility();
             }
 
-            internal void OnSenaryAction(object sender, RoutedEventArgs e)
+            internal void OpenSelectedAttachments(object sender, RoutedEventArgs e)
             {
                 Owner.OpenSelectedAttachments();
             }

@@ -96,7 +96,7 @@ namespace ItemCatalog.Views
         {
             // PreviewKeyDown tunnels, so this handler sees keys before the grid or the filter text
             // boxes can handle them.
-            PreviewKeyDown += OnGridKeyDown;
+            PreviewKeyDown += OnViewPreviewKeyDown;
         }
 
         private void BuildLayout()
