@@ -294,7 +294,7 @@ namespace App.Transfers.Views
 
             public string transferNo;
 
-            internal void LogMovement()
+            internal void DeleteTransferAndLog()
             {
                 // The delete runs outside the try, so a failed delete propagates to the caller and
                 // nothing is logged.

@@ -111,7 +111,7 @@ namespace App.Transfers.Views
             try
             {
                 SetWorking(true, MessageTexts.Cs());
-                await Task.Run(() => context.LogMovement());
+                await Task.Run(() => context.DeleteTransferAndLog());
                 // The busy state is cleared before the refresh, so the refreshed list is not shown
                 // under the delete's busy message.
                 SetWorking(false, null);

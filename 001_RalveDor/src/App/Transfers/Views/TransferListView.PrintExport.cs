@@ -385,7 +385,7 @@ namespace App.Transfers.Views
         {
             RestartFilterDebounce();
         }
-        private void OnQuickTextChanged(object sender, TextChangedEventArgs e)
+        private void OnNumberTextChanged(object sender, TextChangedEventArgs e)
         {
             RestartFilterDebounce();
         }

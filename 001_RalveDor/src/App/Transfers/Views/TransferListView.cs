@@ -631,7 +631,7 @@ namespace App.Transfers.Views
             fields.Children.Add(FormKit.ComboField(LN.Get(LK.LN_STORE_TR_DET_CREATOR), out _cmbCreator));
             fields.Children.Add(FormKit.DateField(LN.Get(LK.LN_APP_DATE), out _dpFrom));
             fields.Children.Add(FormKit.DateField(LN.Get(LK.LN_APP_DATE), out _dpTo));
-            _txtNo.TextChanged += OnQuickTextChanged;
+            _txtNo.TextChanged += OnNumberTextChanged;
             _cmbFiscal.SelectionChanged += OnFilterChangedAsync;
             foreach (ComboBox combo in new[] { _cmbSource, _cmbDest, _cmbCreator }) combo.SelectionChanged += OnFilterSelectionChanged;
             foreach (ComboBox combo in new[] { _cmbFiscal, _cmbSource, _cmbDest, _cmbCreator }) combo.PreviewKeyDown += OnComboKeyDown;
