@@ -418,7 +418,7 @@ namespace ItemEditor
             return _storesCard;
         }
 
-        private void OnUnitComboKeyDown(object sender, KeyEventArgs e)
+        private void OnUnitComboKeyUp(object sender, KeyEventArgs e)
         {
             // Only Return triggers the quick-add path. All other keys reach the combo unchanged.
             if (e.Key != Key.Return)

@@ -220,8 +220,8 @@ namespace ItemEditor
             grid.Children.Add(element);
             return element;
         }
-        private void OnCancelClick2(object sender, RoutedEventArgs e) => PickMediaFile();
-        private void OnCloseClick(object sender, RoutedEventArgs e) => ClearMedia();
+        private void OnImportImageClick(object sender, RoutedEventArgs e) => PickMediaFile();
+        private void OnDeleteImageClick(object sender, RoutedEventArgs e) => ClearMedia();
 
         /// <summary>
         /// Rows with a zero or negative factor are never selectable. The default row is excluded by

@@ -93,8 +93,8 @@ namespace ItemEditor
                     // Removing before adding keeps the handler attached exactly once, even when
                     // the same editing element is prepared again. Removing a handler that is not
                     // attached does nothing.
-                    cb.KeyUp -= acum.OnUnitComboKeyDown;
-                    cb.KeyUp += acum.OnUnitComboKeyDown;
+                    cb.KeyUp -= acum.OnUnitComboKeyUp;
+                    cb.KeyUp += acum.OnUnitComboKeyUp;
                 }
             }
 
@@ -122,7 +122,7 @@ namespace ItemEditor
             public ItemEditorControl Owner;
             public DataGridComboBoxColumn storeCol;
 
-            internal void OnStoreSelectionChanged(object sender, RoutedEventArgs e)
+            internal void OnAddStoreRowClick(object sender, RoutedEventArgs e)
             {
                 Owner.AddStoreRow();
             }
@@ -753,12 +753,12 @@ namespace ItemEditor
                 return element;
             }
 
-            internal void OnSelectionA(object sender, SelectionChangedEventArgs e)
+            internal void OnKindSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 Owner.UpdateKindDependentFields();
             }
 
-            internal void OnSelectionB(object sender, SelectionChangedEventArgs e)
+            internal void OnPresetSelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 Owner.ApplyPresetToFields();
             }
@@ -830,12 +830,12 @@ namespace ItemEditor
                 if (!Owner._msBinding) Owner.UpdateMeasureSummary();
             }
 
-            internal void OnRoutedE(object sender, RoutedEventArgs e)
+            internal void OnApplyClick(object sender, RoutedEventArgs e)
             {
                 Owner.SaveUnitsAndPrices(true);
             }
 
-            internal void OnRoutedF(object sender, RoutedEventArgs e)
+            internal void OnConfirmPacksClick(object sender, RoutedEventArgs e)
             {
                 Owner.ConfirmLegacyPacks();
             }

@@ -400,7 +400,7 @@ internal sealed partial class ItemEditorControl : UserControl
         _chkPackagingMaterial.ToolTip = UiStrings.IyY();
         // Checked and Unchecked also fire when IsChecked is set from code, not only on a user
         // click, so both handlers run whenever the checkbox changes value.
-        _chkPackagingMaterial.Checked += ClearSalePricesAndNotes;
+        _chkPackagingMaterial.Checked += OnPackagingMaterialChecked;
         _chkPackagingMaterial.Unchecked += NormalizeUnitNotes;
         _packagingCheckHost = WrapCheckBox(_chkPackagingMaterial);
         // Host and checkbox are hidden together. The row's cell then stays empty, with no leftover
@@ -531,7 +531,7 @@ internal sealed partial class ItemEditorControl : UserControl
     /// A new row is selected only when the insert returns an id above zero. Any exception leaves
     /// the current selection as it was.
     /// </summary>
-    private void OnAddCategoryClicked(string name = null)
+    private void SelectOrAddCategory(string name = null)
     {
         try
         {
@@ -598,7 +598,7 @@ internal sealed partial class ItemEditorControl : UserControl
         // after the key or focus event that triggered it has finished.
         _catQuickAddBusy = true;
         _cmbCategory.IsDropDownOpen = false;
-        Dispatcher.BeginInvoke(new Action(() => { OnAddCategoryClicked(normalized); _catQuickAddBusy = false; }), System.Windows.Threading.DispatcherPriority.Background);
+        Dispatcher.BeginInvoke(new Action(() => { SelectOrAddCategory(normalized); _catQuickAddBusy = false; }), System.Windows.Threading.DispatcherPriority.Background);
     }
 }
 }

@@ -668,13 +668,13 @@ namespace ItemEditor
             return element;
         }
 
-        private void ClearSalePricesAndNotes(object sender, RoutedEventArgs e)
+        private void OnPackagingMaterialChecked(object sender, RoutedEventArgs e)
         {
             // Nothing happens while _suppressDirty is set, so changes made by code do not clear
             // prices.
             if (_suppressDirty) return;
 
-            OnAddCategoryClicked();
+            SelectOrAddCategory();
             if (_chkShowInPos != null)
                 _chkShowInPos.IsChecked = false;
 

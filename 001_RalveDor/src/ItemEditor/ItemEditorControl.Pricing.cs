@@ -597,9 +597,9 @@ namespace ItemEditor
 
             StackPanel buttons = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             Button btnImport = FormKit.OutlineActionButton("استيراد من الجهاز", 130);
-            btnImport.Click += this.OnCancelClick2;
+            btnImport.Click += this.OnImportImageClick;
             Button btnClear = FormKit.OutlineActionButton("حذف", 130, danger: true);
-            btnClear.Click += this.OnCloseClick;
+            btnClear.Click += this.OnDeleteImageClick;
             _imageHint = new TextBlock
             {
                 Foreground = FormKit.MutedBrush(),
