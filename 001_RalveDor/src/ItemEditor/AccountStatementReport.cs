@@ -105,7 +105,7 @@ namespace ItemEditor
             // The tooltip also shows while the button is disabled, so it can explain why.
             System.Windows.Controls.ToolTipService.SetShowOnDisabled(_whatsAppButton, true);
             _whatsAppButton.ToolTip = UiStrings.SendWhatsAppHint();
-            _whatsAppButton.Click += ShareBuilt;
+            _whatsAppButton.Click += OnWhatsAppClick;
             Grid.SetColumn(_whatsAppButton, 0);
             sendArea.Children.Add(_whatsAppButton);
             _status = new TextBlock
@@ -122,7 +122,7 @@ namespace ItemEditor
             sendArea.Children.Add(_status);
             bar.AddCustomField(UiStrings.FieldSeparator(), sendArea, 1.3, 125);
             // Puts the selected account's id, code and name into each query built from the bar.
-            bar.QueryBuilding += ConfigureSignature;
+            bar.QueryBuilding += AddAccountToQuery;
         }
 
         protected override string ValidateQuery(ReportQuery query)
@@ -684,12 +684,12 @@ namespace ItemEditor
             if (_account.SelectedAccountId > 0) Shell.LoadButton.Focus();
         }
 
-        private void ShareBuilt(object sender, RoutedEventArgs e)
+        private void OnWhatsAppClick(object sender, RoutedEventArgs e)
         {
             Share();
         }
 
-        private void ConfigureSignature(ReportQueryBuilder builder)
+        private void AddAccountToQuery(ReportQueryBuilder builder)
         {
             AccountStatementAccountDto selected = Account(_account.SelectedAccountId);
             builder.AccountId = _account.SelectedAccountId;
