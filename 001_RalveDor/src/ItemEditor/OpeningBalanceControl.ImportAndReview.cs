@@ -245,7 +245,7 @@ namespace ItemEditor
 
         // ═════════ مسح الأرصدة ═════════
 
-        private void PostOpeningBalances()
+        private void ZeroBalancesInMemory()
         {
             if (_busy) return;
             if (!IsEditableState) { ShowStatusWarning(); return; }

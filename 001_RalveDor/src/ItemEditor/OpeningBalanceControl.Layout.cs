@@ -357,7 +357,7 @@ namespace ItemEditor
             _btnPlugBalance.Click += delegate { BalanceSelectedRow(); };
             // Unlike the Excel and plug buttons, this comes from BuildActionButton and keeps that
             // helper's default font size.
-            _btnZeroInMemory = BuildActionButton(L.T("تصفير الحقول والإحصائيات"), L.T("تصفير كل الأرصدة في الجدول"), PostOpeningBalances);
+            _btnZeroInMemory = BuildActionButton(L.T("تصفير الحقول والإحصائيات"), L.T("تصفير كل الأرصدة في الجدول"), ZeroBalancesInMemory);
             _btnZeroInMemory.Height = 29;
             _btnZeroInMemory.Margin = new Thickness(0, 0, 6, 2);
 
