@@ -72,7 +72,7 @@ namespace ItemCatalog.Views
         /// Event handlers must return void, so an exception after the await goes to the dispatcher,
         /// not to a caller.
         /// </summary>
-        private async void OnStoreChangedAsync(object sender, SelectionChangedEventArgs e)
+        private async void OnFilterChangedAsync(object sender, SelectionChangedEventArgs e)
         {
             await LoadCatalogAsync();
         }

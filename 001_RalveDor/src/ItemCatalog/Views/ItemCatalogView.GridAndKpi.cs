@@ -49,7 +49,7 @@ namespace ItemCatalog.Views
                 combo.SelectedValuePath = "Key";
                 // All five combos share one handler, so any filter change goes through the same
                 // reload path.
-                combo.SelectionChanged += OnStoreChangedAsync;
+                combo.SelectionChanged += OnFilterChangedAsync;
             }
 
             panel.Children.Add(controls);
