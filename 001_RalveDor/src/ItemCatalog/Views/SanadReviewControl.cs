@@ -50,7 +50,7 @@ namespace ItemCatalog.Views
         };
 
         /// <summary>
-        /// The order and count (12) must match the list built by Excel_Row, column for column.
+        /// The order and count (12) must match the list built by BuildExportRow, column for column.
         /// </summary>
         private static readonly string[] ExportHeaders = { "#", "کد سند", "شماره کاغذ", "تاریخ", "نوع سند", "پیوند تسویه", "صندوق", "کاربر", "توضیحات", "مبلغ (ریال)", "مبلغ ارز", "ارز" };
         /// <summary>
@@ -1211,7 +1211,7 @@ namespace ItemCatalog.Views
         // Export
         // ---------------------------------------------------------------------
 
-        private static List<string> Excel_Row(SanadReviewRowDto dto, int exportRowNumber)
+        private static List<string> BuildExportRow(SanadReviewRowDto dto, int exportRowNumber)
         {
             // This builds one export line in ExportHeaders order. Amounts use the invariant
             // culture, so their text does not change with the machine's regional settings.
@@ -1297,7 +1297,7 @@ namespace ItemCatalog.Views
                     {
                         foreach (SanadReviewRowViewModel row in _vm.Rows)
                         {
-                            await writer.WriteRowAsync(Excel_Row(row.Dto, row.RowNumber), true);
+                            await writer.WriteRowAsync(BuildExportRow(row.Dto, row.RowNumber), true);
                             exportCount++;
                         }
                     }
@@ -1318,7 +1318,7 @@ namespace ItemCatalog.Views
                                 // Numbering continues across slices, so rows run from 1 to n over
                                 // the whole file.
                                 exportCount++;
-                                await writer.WriteRowAsync(Excel_Row(dto, exportCount), true);
+                                await writer.WriteRowAsync(BuildExportRow(dto, exportCount), true);
                             }
                             // Progress shows rows written so far against the server's TotalCount.
                             _statusText.Text = "در حال تولید خروجی... " + exportCount.ToString("N0") + " از " + paged.TotalCount.ToString("N0");
@@ -1401,7 +1401,7 @@ namespace ItemCatalog.Views
                     foreach (var dto in paged.Items)
                     {
                         exportCount++;
-                        await writer.WriteRowAsync(Excel_Row(dto, exportCount), true);
+                        await writer.WriteRowAsync(BuildExportRow(dto, exportCount), true);
                     }
 
                     await writer.FlushAsync();
