@@ -72,7 +72,7 @@ namespace ItemEditor
         // ─────────────────────────────────────────────────────────
         private static bool HasDefaultCostCenterColumn()
         {
-            return P0_10_ColumnExists(null, Localization2.UiStrings.BAc(), Localization2.UiStrings.BhT());
+            return ColumnExists(null, Localization2.UiStrings.BAc(), Localization2.UiStrings.BhT());
         }
 
         private static string DefaultCostCenterSelect()
@@ -82,7 +82,7 @@ namespace ItemEditor
 
         private static bool HasUasFamilyColumn()
         {
-            return P0_10_ColumnExists(null, Localization2.UiStrings.BAc(), Localization2.UiStrings.CPW());
+            return ColumnExists(null, Localization2.UiStrings.BAc(), Localization2.UiStrings.CPW());
         }
 
         private static string UasFamilySelect()
@@ -215,9 +215,9 @@ namespace ItemEditor
                         stats.ChildAccounts = ToInt(r[Localization2.UiStrings.ImP()]);
                     }
                 }
-                stats.RecentAccounts   = P0_10_GetRecentCount(conn);
-                stats.LastChangedAt    = P0_10_GetLastChanged(conn);
-                stats.LastChangedText  = P0_10_FormatRelative(stats.LastChangedAt);
+                stats.RecentAccounts   = GetRecentCount(conn);
+                stats.LastChangedAt    = GetLastChanged(conn);
+                stats.LastChangedText  = FormatRelative(stats.LastChangedAt);
             }
             return stats;
         }
@@ -226,7 +226,7 @@ namespace ItemEditor
         /// The extra statistics swallow their errors and fall back to 0 or null, so the strip still
         /// renders. An error in the main count query propagates.
         /// </summary>
-        private int P0_10_GetRecentCount(MySqlConnection conn)
+        private int GetRecentCount(MySqlConnection conn)
         {
             try
             {
@@ -237,13 +237,13 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                P0_10_Log(ex, Localization2.UiStrings.ImQ(), Localization2.UiStrings.Imq());
+                Log(ex, Localization2.UiStrings.ImQ(), Localization2.UiStrings.Imq());
                 return 0;
             }
         }
 
         /// <summary>Returns null when no usable value exists.</summary>
-        private System.Nullable<DateTime> P0_10_GetLastChanged(MySqlConnection conn)
+        private System.Nullable<DateTime> GetLastChanged(MySqlConnection conn)
         {
             try
             {
@@ -259,12 +259,12 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                P0_10_Log(ex, Localization2.UiStrings.Imr(), Localization2.UiStrings.ImS());
+                Log(ex, Localization2.UiStrings.Imr(), Localization2.UiStrings.ImS());
                 return null;
             }
         }
 
-        private static string P0_10_FormatRelative(System.Nullable<DateTime> when)
+        private static string FormatRelative(System.Nullable<DateTime> when)
         {
             if (!when.HasValue) return Localization2.UiStrings.Ims();
             // Invariant culture keeps the timestamp format independent of the user's locale.
@@ -272,7 +272,7 @@ namespace ItemEditor
         }
 
         // MelroliaSchemaProbeCache.ColumnExists owns the single per-process cache.
-        private static bool P0_10_ColumnExists(MySqlConnection conn, string tableName, string columnName)
+        private static bool ColumnExists(MySqlConnection conn, string tableName, string columnName)
         {
             using (DatabaseAccess probe = new DatabaseAccess())
             {
@@ -368,12 +368,12 @@ namespace ItemEditor
                 }
                 // Balances are filled only on the paged listing. Search and full listings keep the
                 // NetBalance that ReadRow leaves.
-                P0_10_MapNativeParentBalance(conn, outcome.Rows);
+                MapNativeParentBalance(conn, outcome.Rows);
             }
             return outcome;
         }
 
-        private static void P0_10_MapNativeParentBalance(
+        private static void MapNativeParentBalance(
             MySqlConnection conn,
             List<AccountsNativeRow> rows)
         {
@@ -419,7 +419,7 @@ namespace ItemEditor
             {
                 // A balance failure is logged and the page is still returned with the rows it
                 // already has.
-                P0_10_Log(ex, Localization2.UiStrings.Imy(), Localization2.UiStrings.ImZ());
+                Log(ex, Localization2.UiStrings.Imy(), Localization2.UiStrings.ImZ());
             }
         }
 
@@ -586,7 +586,7 @@ namespace ItemEditor
             {
                 conn.Open();
                 // The lock is released only when it was taken. Code generation runs either way.
-                bool locked = P0_10_BeginIq(conn);
+                bool locked = TryAcquireLock(conn);
                 try
                 {
                     return GenerateChildCodeTx(conn, null, parentId, isMainChild, digits);
@@ -594,7 +594,7 @@ namespace ItemEditor
                 finally
                 {
                     if (locked)
-                        P0_10_CommitIq(conn);
+                        ReleaseLock(conn);
                 }
             }
         }
@@ -625,7 +625,7 @@ namespace ItemEditor
                 // The save lock lives on its own connection so it stays held across the whole
                 // InTransaction call. A save that cannot take it fails up front with a user-facing
                 // error instead of running unlocked.
-                bool locked = P0_10_BeginIq(lockConn);
+                bool locked = TryAcquireLock(lockConn);
                 if (!locked)
                     throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(Localization2.UiStrings.INb()));
                 try
@@ -715,7 +715,7 @@ namespace ItemEditor
                     // throws. Release errors are only logged, so they never hide the original
                     // exception.
                     if (locked)
-                        P0_10_CommitIq(lockConn);
+                        ReleaseLock(lockConn);
                 }
             }
             // Cache marking and the audit entries run after the lock is released and only when the
@@ -725,13 +725,13 @@ namespace ItemEditor
             // No update audit is written for an insert; moves get their own Warning-level entry
             // below.
             if (!isNew)
-                P0_12_LogAudit(Localization2.UiStrings.INc(), Localization2.UiStrings.cGq(), saved, m.AccountCode + Localization2.UiStrings.PayTypeSeparator() + m.AccountName, SystemRecord.RecordLevel.Info);
+                LogAudit(Localization2.UiStrings.INc(), Localization2.UiStrings.cGq(), saved, m.AccountCode + Localization2.UiStrings.PayTypeSeparator() + m.AccountName, SystemRecord.RecordLevel.Info);
             if (movePlan != null)
-                P0_12_LogAudit(Localization2.UiStrings.IND(), Localization2.UiStrings.cGS(), saved, movePlan.BuildAuditDetails(), SystemRecord.RecordLevel.Warning);
+                LogAudit(Localization2.UiStrings.IND(), Localization2.UiStrings.cGS(), saved, movePlan.BuildAuditDetails(), SystemRecord.RecordLevel.Warning);
             if (relatedPartyChanged)
             {
                 string partyLabel = RelatedPartyKinds.Label(m.RelatedPartyType);
-                P0_12_LogAudit(Localization2.UiStrings.INd(), Localization2.UiStrings.INE(), saved,
+                LogAudit(Localization2.UiStrings.INd(), Localization2.UiStrings.INE(), saved,
                     m.AccountCode + Localization2.UiStrings.PayTypeSeparator() + m.AccountName
                     + Localization2.UiStrings.INe() + (partyLabel.Length == 0 ? Localization2.UiStrings.INF() : partyLabel),
                     SystemRecord.RecordLevel.Info);
@@ -748,7 +748,7 @@ namespace ItemEditor
             // post never rolls back the new account. Edits never post an opening balance here, and
             // a zero saved id skips it.
             if (isNew && saved > 0 && openingMagnitude > 0m)
-                P0_12_PostOpeningBalance(outcome, saved, m.AccountName, openingMagnitude, m.OpeningIsDebit);
+                PostOpeningBalance(outcome, saved, m.AccountName, openingMagnitude, m.OpeningIsDebit);
 
             return outcome;
         }
@@ -756,7 +756,7 @@ namespace ItemEditor
         /// <summary>Posts the opening-balance entry for a newly created account.
         /// Failures are non-fatal: the account is already saved; the outcome just
         /// reports that no opening was posted.</summary>
-        private void P0_12_PostOpeningBalance(AccountsNativeSaveOutcome outcome, int accountId, string accountName, decimal amount, bool debit)
+        private void PostOpeningBalance(AccountsNativeSaveOutcome outcome, int accountId, string accountName, decimal amount, bool debit)
         {
             try
             {
@@ -789,7 +789,7 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                P0_10_Log(ex, Localization2.UiStrings.INH(), Localization2.UiStrings.INh());
+                Log(ex, Localization2.UiStrings.INH(), Localization2.UiStrings.INh());
                 outcome.OpeningPosted  = false;
                 // Exceptions become a user-friendly message on the outcome instead of propagating,
                 // because the account is already committed.
@@ -800,7 +800,7 @@ namespace ItemEditor
         /// <summary>True when the account is referenced by other records.</summary>
         internal bool IsAccountInUse(MySqlConnection conn, MySqlTransaction tx, int accountId)
         {
-            return P0_12_BlockedByBlocklist(conn, tx, accountId)
+            return BlockedByBlocklist(conn, tx, accountId)
                 || ExecuteScalarInt(conn, tx, Localization2.UiStrings.INj(),
                        new MySqlParameter(Localization2.UiStrings.NL(), accountId)) > 0
                 || ExecuteScalarInt(conn, tx, Localization2.UiStrings.INK(),
@@ -853,7 +853,7 @@ namespace ItemEditor
                     throw new InvalidOperationException(Messages.MessageTexts.aGa());
                 }
 
-                if (P0_12_BlockedByBlocklist(conn, tx, accountId))
+                if (BlockedByBlocklist(conn, tx, accountId))
                     throw new InvalidOperationException(Messages.MessageTexts.aGB());
 
                 string usage = AccountHierarchyRules.DescribePostingUsage(conn, tx, accountId);
@@ -881,7 +881,7 @@ namespace ItemEditor
             });
 
             MelroliaCacheInvalidationService.MarkAccountsDirty(Localization2.UiStrings.INl());
-            P0_12_LogAudit(Localization2.UiStrings.INM(), Localization2.UiStrings.cGR(), accountId, accountName, SystemRecord.RecordLevel.Warning);
+            LogAudit(Localization2.UiStrings.INM(), Localization2.UiStrings.cGR(), accountId, accountName, SystemRecord.RecordLevel.Warning);
         }
 
         /// <summary>Account-name lookup used by the delete audit.</summary>
@@ -899,7 +899,7 @@ namespace ItemEditor
 
         /// <summary>Writes an audit entry via <c>ClsMain.LogAction</c>. Best-effort –
         /// a failed audit row must never reverse a successful save.</summary>
-        private static void P0_12_LogAudit(
+        private static void LogAudit(
             string subsystem,
             string action,
             int relatedRecordId,
@@ -933,7 +933,7 @@ namespace ItemEditor
             }
         }
 
-        private bool P0_12_BlockedByBlocklist(MySqlConnection conn, MySqlTransaction tx, int accountId)
+        private bool BlockedByBlocklist(MySqlConnection conn, MySqlTransaction tx, int accountId)
         {
             foreach (SqlLabel<string, string> probe in new[]
             {
@@ -1049,7 +1049,7 @@ namespace ItemEditor
                 // change to either is refused for accounts that any blocklist probe matches.
                 bool parentChanged = currentParent != Math.Max(0, m.ParentAccountID);
                 bool kindChanged = currentIsMain != m.IsMainAccount;
-                if ((parentChanged || kindChanged) && P0_12_BlockedByBlocklist(conn, tx, m.AccountID))
+                if ((parentChanged || kindChanged) && BlockedByBlocklist(conn, tx, m.AccountID))
                     throw new InvalidOperationException(Localization2.UiStrings.InA());
             }
 
@@ -1259,7 +1259,7 @@ namespace ItemEditor
             return AccountTreeMoveService.GenerateChildCode(conn, tx, parent, digits, null, isMainChild);
         }
 
-        private static void P0_10_Log(Exception ex, string operation, string detail)
+        private static void Log(Exception ex, string operation, string detail)
         {
             MelroliaErrorHandling.TryLogException(
                 ex, MelroliaErrorCategory.Database,
@@ -1278,7 +1278,7 @@ namespace ItemEditor
                 ParentAccountID   = ToNullableInt(r[Localization2.UiStrings.CPR()]),
                 ParentName        = ToStr(r[Localization2.UiStrings.CWV()]),
                 AccountType       = accType,
-                AccountTypeText   = P0_10_DescribeAccountType(accType),
+                AccountTypeText   = DescribeAccountType(accType),
                 AccountCatID     = ToInt(r[Localization2.UiStrings.CPv()]),
                 AccountCatName    = ToStr(r[Localization2.UiStrings.DAt()]),
                 DMType           = ToInt(r[Localization2.UiStrings.CPs()]),
@@ -1313,7 +1313,7 @@ namespace ItemEditor
             return string.Empty;
         }
 
-        private static string P0_10_DescribeAccountType(string accountType)
+        private static string DescribeAccountType(string accountType)
         {
             if (accountType == Localization2.UiStrings.aXV()) return Localization2.UiStrings.FU();
             if (accountType == Localization2.UiStrings.bat()) return Localization2.UiStrings.Fu();
@@ -1327,7 +1327,7 @@ namespace ItemEditor
         // ─────────────────────────────────────────────────────────
         // Save lock and one-shot helpers
         // ─────────────────────────────────────────────────────────
-        private static bool P0_10_BeginIq(MySqlConnection conn)
+        private static bool TryAcquireLock(MySqlConnection conn)
         {
             try
             {
@@ -1340,12 +1340,12 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                P0_10_Log(ex, Localization2.UiStrings.InS(), Localization2.UiStrings.Ins());
+                Log(ex, Localization2.UiStrings.InS(), Localization2.UiStrings.Ins());
                 return false;
             }
         }
 
-        private static void P0_10_CommitIq(MySqlConnection conn)
+        private static void ReleaseLock(MySqlConnection conn)
         {
             try
             {
@@ -1356,7 +1356,7 @@ namespace ItemEditor
             }
             catch (Exception ex)
             {
-                P0_10_Log(ex, Localization2.UiStrings.Int(), Localization2.UiStrings.InU());
+                Log(ex, Localization2.UiStrings.Int(), Localization2.UiStrings.InU());
             }
         }
 
