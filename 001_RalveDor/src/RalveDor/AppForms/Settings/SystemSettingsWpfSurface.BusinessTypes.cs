@@ -405,7 +405,7 @@ namespace RalveDor.AppForms.Settings
             apply.HorizontalAlignment = HorizontalAlignment.Left;
             apply.Margin = new Thickness(0, 10, 0, 0);
             apply.IsEnabled = _canEditPolicies && !allAuto;
-            apply.Click += OnRefreshClicked;
+            apply.Click += OnSaveExtraFamiliesClicked;
             card.Children.Add(apply);
             if (!_canEditPolicies)
             {

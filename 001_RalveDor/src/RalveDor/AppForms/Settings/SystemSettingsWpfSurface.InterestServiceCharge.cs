@@ -409,7 +409,7 @@ namespace RalveDor.AppForms.Settings
             StackPanel panel = new StackPanel();
             StackPanel togglePanel = new StackPanel();
             ToggleButton tableSalesToggle;
-            togglePanel.Children.Add(ControlFactory.CreateSettingRowWithToggle("Enable table sales", "Show table ordering screens for dine-in, takeaway and delivery.", MelroliaSettingsService.GetBool(MelroliaSettingsKeys.TableSalesEnabled, false), new Action<bool>(SetNavSectionVisible), out tableSalesToggle, AppearanceLayout.Company, _canEditPolicies, false, null));
+            togglePanel.Children.Add(ControlFactory.CreateSettingRowWithToggle("Enable table sales", "Show table ordering screens for dine-in, takeaway and delivery.", MelroliaSettingsService.GetBool(MelroliaSettingsKeys.TableSalesEnabled, false), new Action<bool>(SetTableSalesEnabled), out tableSalesToggle, AppearanceLayout.Company, _canEditPolicies, false, null));
             panel.Children.Add(ControlFactory.CreateResettableCard("Table Sales", "Ordering from tables inside the point of sale.", AppUiPalette.InfoDark, togglePanel, null, true));
 
             // The link to the advanced screen appears only when that screen is available.
@@ -544,7 +544,7 @@ namespace RalveDor.AppForms.Settings
         /// Checks permission first, then the feature-flag refusal, and only then writes. The saved
         /// value takes full effect only after an app restart.
         /// </summary>
-        private void SaveMainToggle(bool value)
+        private void SaveTableSalesEnabled(bool value)
         {
             try
             {
@@ -569,7 +569,7 @@ namespace RalveDor.AppForms.Settings
         /// <summary>
         /// Same sequence as the table sales toggle, applied to the delivery sales key.
         /// </summary>
-        private void SaveSecondaryToggle(bool value)
+        private void SaveDeliverySalesEnabled(bool value)
         {
             try
             {
@@ -595,7 +595,7 @@ namespace RalveDor.AppForms.Settings
         /// Unlike the other toggles, there is no feature-flag check and no confirmation message;
         /// the value is written silently.
         /// </summary>
-        private void SaveSilentToggle(bool value)
+        private void SaveSilentPrintEnabled(bool value)
         {
             try
             {

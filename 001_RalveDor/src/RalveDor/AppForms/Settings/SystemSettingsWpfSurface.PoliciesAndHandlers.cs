@@ -510,12 +510,12 @@ namespace RalveDor.AppForms.Settings
 
         private void SetSuspenseSectionVisible(bool value)
         {
-            SaveSecondaryToggle(value);
+            SaveDeliverySalesEnabled(value);
         }
 
         private void SetPolicySectionVisible(bool value)
         {
-            SaveSilentToggle(value);
+            SaveSilentPrintEnabled(value);
         }
 
         private void SetVatSectionVisible(bool value)
@@ -540,9 +540,9 @@ namespace RalveDor.AppForms.Settings
             return section.NavButton != null && section.NavButton == _activeNavButton;
         }
 
-        private void SetNavSectionVisible(bool value)
+        private void SetTableSalesEnabled(bool value)
         {
-            SaveMainToggle(value);
+            SaveTableSalesEnabled(value);
         }
 
         private void OpenAdvancedScreen()
@@ -610,7 +610,7 @@ namespace RalveDor.AppForms.Settings
             InvokeSafely(new Action(SendTestMessage), "إرسال رسالة تجريبية");
         }
 
-        private void OnCategoriesClicked(object sender, RoutedEventArgs e)
+        private void OnClearTokensClicked(object sender, RoutedEventArgs e)
         {
             InvokeSafely(new Action(ResetSettings), "A29_مقرات_is");
         }
@@ -695,7 +695,7 @@ namespace RalveDor.AppForms.Settings
             RefreshSelectedSection();
         }
 
-        private void OnRefreshClicked(object sender, RoutedEventArgs e)
+        private void OnSaveExtraFamiliesClicked(object sender, RoutedEventArgs e)
         {
             SaveExtraFamilies();
         }
@@ -731,7 +731,7 @@ namespace RalveDor.AppForms.Settings
             RunGuarded(new Action(RebuildCostLayers), "إعادة بناء طبقات التكلفة");
         }
 
-        private void OnOpenLedgerClicked(object sender, RoutedEventArgs e)
+        private void OnReconcileLayersClicked(object sender, RoutedEventArgs e)
         {
             RunGuarded(new Action(ShowReconciliation), "عرض المطابقة");
         }
@@ -741,7 +741,7 @@ namespace RalveDor.AppForms.Settings
             RunGuarded(new Action(ActivateCostingEngine), "تفعيل محرك التكلفة");
         }
 
-        private void OnOpenReportsClicked(object sender, RoutedEventArgs e)
+        private void OnDeactivateEngineClicked(object sender, RoutedEventArgs e)
         {
             RunGuarded(new Action(DeactivateCostingEngine), "إيقاف محرك التكلفة");
         }

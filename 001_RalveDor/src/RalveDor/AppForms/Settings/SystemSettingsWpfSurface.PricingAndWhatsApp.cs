@@ -366,7 +366,7 @@ namespace RalveDor.AppForms.Settings
 
             Button clear = FormKit.SecondaryButton(UiStrings.ClearTokens(), 140);
             clear.Margin = new Thickness(0, 0, 8, 6);
-            clear.Click += OnCategoriesClicked;
+            clear.Click += OnClearTokensClicked;
             actions.Children.Add(clear);
 
             // The bulk-send button is added only for users who may open the bulk-send screen.

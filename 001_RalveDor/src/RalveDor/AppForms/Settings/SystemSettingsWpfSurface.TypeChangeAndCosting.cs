@@ -462,7 +462,7 @@ namespace RalveDor.AppForms.Settings
             buttons.Children.Add(activateButton);
 
             Button reconcileButton = FormKit.ActionButton("فحص توازن الطبقات", FormKit.PrimaryBrush(), Brushes.White, 140);
-            reconcileButton.Click += OnOpenLedgerClicked;
+            reconcileButton.Click += OnReconcileLayersClicked;
             buttons.Children.Add(reconcileButton);
 
             Button rebuildButton = FormKit.ActionButton("بدء تشغيل المحرك", FormKit.SuccessBrush(), Brushes.White, 140);
@@ -470,7 +470,7 @@ namespace RalveDor.AppForms.Settings
             buttons.Children.Add(rebuildButton);
 
             Button deactivateButton = FormKit.ActionButton("تعطيل المحرك", FormKit.DangerBrush(), Brushes.White, 165);
-            deactivateButton.Click += OnOpenReportsClicked;
+            deactivateButton.Click += OnDeactivateEngineClicked;
             buttons.Children.Add(deactivateButton);
 
             body.Children.Add(buttons);
