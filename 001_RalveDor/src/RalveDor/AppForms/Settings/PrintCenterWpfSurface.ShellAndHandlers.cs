@@ -135,22 +135,22 @@ namespace RalveDor.AppForms.Settings
         /// re-applied toggle all use the same value.
         /// </summary>
         private void OnMasterPreviewToggled(object sender, RoutedEventArgs e) { bool targetPreview = _tglMasterPreview.IsChecked.GetValueOrDefault(); SaveWithToast(targetPreview ? "تم تفعيل المعاينة العامة." : "تم إيقاف المعاينة العامة.", () => { AppSettings2.Default.MasterShowPreview = targetPreview; PrintCenterSafeRunner.TrySaveSettings(nameof(PrintCenterWpfSurface), nameof(OnMasterPreviewToggled), "إعداد المعاينة العامة"); _tglMasterPreview.IsChecked = targetPreview; }); InitializeRows(); }
-        private void OnEnableEditing(object sender, RoutedEventArgs e) => LoadInstalledPrinters(true);
+        private void OnRefreshPrintersClicked(object sender, RoutedEventArgs e) => LoadInstalledPrinters(true);
         private void OnOpenPrintScreen(object sender, RoutedEventArgs e) => ShowScreen("CFInvoice");
         private void OnOpenSecondScreen(object sender, RoutedEventArgs e) => ShowScreen("CFInvoiceProcessing");
         private void OnFinancialTabClicked(object sender, RoutedEventArgs e) => SelectFinancialTemplateTab();
         private void OnRestaurantTabClicked(object sender, RoutedEventArgs e) => SelectRestaurantTab();
-        private void LoadArabicInvoiceTemplate() => PrintTemplate(InvoiceTemplateSettingsService.ReadArabic(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadArabic()), false);
-        private void LoadForeignInvoiceTemplate() => PrintTemplate(InvoiceTemplateSettingsService.ReadForeign(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadForeign()), false);
+        private void PreviewArabicInvoiceTemplate() => PrintTemplate(InvoiceTemplateSettingsService.ReadArabic(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadArabic()), false);
+        private void PreviewForeignInvoiceTemplate() => PrintTemplate(InvoiceTemplateSettingsService.ReadForeign(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadForeign()), false);
         /// <summary>
         /// The code is written both to the print-center setting and to the invoice template
         /// settings. The tab combo is then synced with events suppressed, so the sync does not
         /// trigger a second save.
         /// </summary>
         private void SetPosTemplate(string code) { DaqiqPrintCenterService.SetPosGeneralTemplateCode(code); InvoiceTemplateSettingsService.SavePosReceipt(code); if (_cboPosGeneralTab2 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboPosGeneralTab2, code)); }
-        private void ReloadPosTemplate() => PrintTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), false);
+        private void PreviewPosTemplate() => PrintTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), false);
         private void SetRestaurantTemplate(string code) { DaqiqPrintCenterService.SetDefaultRestaurantTemplateCode(code); if (_cboRestaurantTab3 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboRestaurantTab3, code)); }
-        private void ReloadRestaurantTemplate() => PrintTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), true);
+        private void PreviewRestaurantTemplate() => PrintTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), true);
         private void ReloadDeliveryTemplate() => PrintInvoicePreview(false, InvoiceSaleMode.Delivery, null);
         private void ApplyDeliveryPreset() => PrintTestPage("Delivery");
         private void ApplyDineInPreset() => PrintTestPage("DineIn");
@@ -182,7 +182,7 @@ namespace RalveDor.AppForms.Settings
                 PopulateCleanPrinterList(combo, catName);
             }
         }
-        private void OnMatrixSelectionChanged(object sender, SelectionChangedEventArgs e) => ReloadProfileEditors();
+        private void OnProfileSelectionChanged(object sender, SelectionChangedEventArgs e) => ReloadProfileEditors();
         private void OnPrinterSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // PopulatePrinterList and RunWithoutEvents set the selection while _loading is true,
@@ -197,8 +197,8 @@ namespace RalveDor.AppForms.Settings
         /// Copies are limited to the range 1 to 20.
         /// </summary>
         private void OnCopiesChanged(object sender, RoutedEventArgs e) { ValidateNumberInput(_txtCopies, 1, 20, "عدد النسخ", (cfg, value) => cfg.Copies = value, cfg => cfg.Copies); InitializeRows(); }
-        private void SetCustomerStubEnabled(bool on) { MutateActiveProfile("حفظ معاينة البروفايل", cfg => cfg.ShowPreview = on, true); InitializeRows(); }
-        private void SetKitchenTicketEnabled(bool on) => MutateActiveProfile("حفظ اتجاه البروفايل", cfg => cfg.Landscape = on, false);
+        private void SetProfilePreviewEnabled(bool on) { MutateActiveProfile("حفظ معاينة البروفايل", cfg => cfg.ShowPreview = on, true); InitializeRows(); }
+        private void SetProfileLandscape(bool on) => MutateActiveProfile("حفظ اتجاه البروفايل", cfg => cfg.Landscape = on, false);
         private void OnPrintTestClicked(object sender, RoutedEventArgs e) => PrintTestPage(GetActiveProfileKey());
         private void OnRefreshClicked(object sender, RoutedEventArgs e) => ResetActiveProfile();
         /// <summary>
@@ -471,16 +471,16 @@ namespace RalveDor.AppForms.Settings
             section.Children.Add(CreateHeaderRow());
             section.Children.Add(CreateTemplateRow(PrintCenterWpfMessages.PosTemplateLabel, MelroliaPrintTemplateCatalog.PosReceiptTemplates,
                 DaqiqPrintCenterService.GetPosGeneralTemplateCode, SetPosTemplate,
-                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), ReloadPosTemplate));
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), PreviewPosTemplate));
             section.Children.Add(CreateTemplateRow(Localization2.UiStrings.Ibe(), MelroliaPrintTemplateCatalog.RestaurantInvoiceTemplates,
                 DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode, SetRestaurantTemplate,
-                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), ReloadRestaurantTemplate));
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), PreviewRestaurantTemplate));
             section.Children.Add(CreateTemplateRow(nameof(InvoiceTemplateSettingsService.ReadArabic), MelroliaPrintTemplateCatalog.ArabicInvoiceTemplates,
                 InvoiceTemplateSettingsService.ReadArabic, InvoiceTemplateSettingsService.SaveArabic,
-                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadArabic()), LoadArabicInvoiceTemplate));
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadArabic()), PreviewArabicInvoiceTemplate));
             section.Children.Add(CreateTemplateRow(nameof(InvoiceTemplateSettingsService.ReadForeign), MelroliaPrintTemplateCatalog.ForeignInvoiceTemplates,
                 InvoiceTemplateSettingsService.ReadForeign, InvoiceTemplateSettingsService.SaveForeign,
-                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadForeign()), LoadForeignInvoiceTemplate));
+                () => DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(InvoiceTemplateSettingsService.ReadForeign()), PreviewForeignInvoiceTemplate));
             return section;
         }
 

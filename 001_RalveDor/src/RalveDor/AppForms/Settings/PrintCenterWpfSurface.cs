@@ -33,7 +33,7 @@ public sealed partial class PrintCenterWpfSurface : UserControl
         // The first profile is selected before the handler is attached, so the initial selection
         // does not fire it.
         _cboProfile.SelectedIndex = 0;
-        _cboProfile.SelectionChanged += OnMatrixSelectionChanged;
+        _cboProfile.SelectionChanged += OnProfileSelectionChanged;
         _profileEditors = new StackPanel();
         page.Children.Add(_profileEditors);
 
@@ -53,8 +53,8 @@ public sealed partial class PrintCenterWpfSurface : UserControl
         _lblPrinterNote.Margin = new Thickness(2, -4, 2, 6);
         _profileEditors.Children.Add(_lblPrinterNote);
 
-        _profileEditors.Children.Add(ControlFactory.CreateSettingRowWithToggle(PrintCenterWpfMessages.PreviewBeforePrintText, PrintCenterWpfMessages.PreviewBeforePrintHint, true, SetCustomerStubEnabled, out _tglProfilePreview, AppearanceLayout.Machine, _canEdit, true, null));
-        _profileEditors.Children.Add(ControlFactory.CreateSettingRowWithToggle(PrintCenterWpfMessages.LandscapeText, PrintCenterWpfMessages.LandscapeHint, false, SetKitchenTicketEnabled, out _tglProfileLandscape, AppearanceLayout.Machine, _canEdit, true, null));
+        _profileEditors.Children.Add(ControlFactory.CreateSettingRowWithToggle(PrintCenterWpfMessages.PreviewBeforePrintText, PrintCenterWpfMessages.PreviewBeforePrintHint, true, SetProfilePreviewEnabled, out _tglProfilePreview, AppearanceLayout.Machine, _canEdit, true, null));
+        _profileEditors.Children.Add(ControlFactory.CreateSettingRowWithToggle(PrintCenterWpfMessages.LandscapeText, PrintCenterWpfMessages.LandscapeHint, false, SetProfileLandscape, out _tglProfileLandscape, AppearanceLayout.Machine, _canEdit, true, null));
         _profileEditors.Children.Add(ControlFactory.CreateSectionHeading(PrintCenterWpfMessages.MarginsLabel));
         _profileEditors.Children.Add(FormRow(
             CreateMarginField(PrintCenterWpfMessages.MarginRightLabel, out _txtMarginRight, (cfg, value) => cfg.MarginRightMm = value, cfg => cfg.MarginRightMm),
@@ -65,7 +65,7 @@ public sealed partial class PrintCenterWpfSurface : UserControl
         var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0) };
         var refresh = SecondaryButton(PrintCenterWpfMessages.RefreshPrintersButton, 165);
         refresh.Margin = new Thickness(0, 0, 10, 0);
-        refresh.Click += OnEnableEditing;
+        refresh.Click += OnRefreshPrintersClicked;
         row.Children.Add(refresh);
         if (_canEdit)
         {
