@@ -71,10 +71,10 @@ public partial class FrmHomeWelcome : XtraForm
         // The timer starts only after the labels have been filled once, so the first tick already
         // has data to refresh. It ticks every 1000 ms.
         _timer.Interval = 1000;
-        _timer.Tick += OnRefreshRequested;
+        _timer.Tick += OnClockTimerTick;
         _timer.Start();
 
-        this.Disposed += OnFormClosed2;
+        this.Disposed += OnFormDisposed;
     }
     #endregion
 
@@ -139,14 +139,14 @@ public partial class FrmHomeWelcome : XtraForm
 
         // Each handler is removed before it is added, so calling WireQuickCards again never
         // attaches a duplicate.
-        pnlQuickCards.MouseWheel -= HandleMouseRefresh;
-        pnlQuickCards.MouseWheel += HandleMouseRefresh;
+        pnlQuickCards.MouseWheel -= HandleQuickCardsWheel;
+        pnlQuickCards.MouseWheel += HandleQuickCardsWheel;
 
         AttachWheelScrolling(this);
 
         // تحديث الهوية عند أول عرض (قد تكون الخدمة قد انتهت أثناء الإقلاع).
-        Shown -= OnShown2;
-        Shown += OnShown2;
+        Shown -= OnWelcomeShown;
+        Shown += OnWelcomeShown;
 
         // حفظ معلومات الشركة ينعش بيانات الترحيب.
         FrmComInFo.CompanyInfoSaved -= OnCompanyInfoSaved;
@@ -182,7 +182,7 @@ public partial class FrmHomeWelcome : XtraForm
         }
     }
 
-    private void OnShown2(object? sender, EventArgs e)
+    private void OnWelcomeShown(object? sender, EventArgs e)
     {
         RunResponsiveLayout();
         panelMain.Focus();

@@ -296,12 +296,12 @@ namespace RalveDor.AppForms.Home
 
         #endregion
 
-        private void HandleRefreshClicked(object sender, System.Windows.RoutedEventArgs e)
+        private void RestoreCursorOnLoaded(object sender, System.Windows.RoutedEventArgs e)
         {
             RestoreCursor();
         }
 
-        private void HandleMouseRefresh(object sender, System.Windows.Input.MouseEventArgs e)
+        private void RestoreCursorOnMouseMove(object sender, System.Windows.Input.MouseEventArgs e)
         {
             RestoreCursor();
         }
@@ -330,12 +330,12 @@ namespace RalveDor.AppForms.Home
             QuickActionRequested?.Invoke(Localization2.UiStrings.aNJ());
         }
 
-        private void OnPrimaryActionClicked(object sender, System.Windows.RoutedEventArgs e)
+        private void OnCustomizeQuickActionsClicked(object sender, System.Windows.RoutedEventArgs e)
         {
             PickQuickActions();
         }
 
-        private void OnSecondaryActionClicked(object sender, System.Windows.RoutedEventArgs e)
+        private void OnVirtualKeyboardClicked(object sender, System.Windows.RoutedEventArgs e)
         {
             ToggleVirtualKeyboard();
         }
@@ -351,7 +351,7 @@ namespace RalveDor.AppForms.Home
             }
         }
 
-        private void OnRefreshRequested(object sender, EventArgs e)
+        private void OnClockTimerTick(object sender, EventArgs e)
         {
             RefreshClock();
         }
@@ -361,7 +361,7 @@ namespace RalveDor.AppForms.Home
         /// type, so it is a static event. Without the unsubscribe it would keep a reference to this
         /// closed form.
         /// </summary>
-        private void OnFormClosed2(object sender, EventArgs e)
+        private void OnFormDisposed(object sender, EventArgs e)
         {
             _timer.Stop();
             _timer.Dispose();

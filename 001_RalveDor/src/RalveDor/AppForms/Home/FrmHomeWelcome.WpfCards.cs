@@ -557,7 +557,7 @@ namespace RalveDor.AppForms.Home
         /// The + binds tighter than ??, so the prefix is joined only to the resolved user name.
         /// That fallback is used only when lblCurrentUser or its Text is null.
         /// </summary>
-        private void RefreshCurrentUser2()
+        private void RefreshWpfCurrentUser()
         {
             if (!_wpfWelcomeReady)
                 return;
@@ -682,7 +682,7 @@ namespace RalveDor.AppForms.Home
             FormKit.Tooltip(
                 _wpfQuickCustomizeButton,
                 Localization2.UiStrings.GIC());
-            _wpfQuickCustomizeButton.Click += OnPrimaryActionClicked;
+            _wpfQuickCustomizeButton.Click += OnCustomizeQuickActionsClicked;
             toolButtons.Children.Add(_wpfQuickCustomizeButton);
 
             var toolbarOpenKeyboardButton = FormKit.OutlineActionButton(
@@ -698,7 +698,7 @@ namespace RalveDor.AppForms.Home
             FormKit.Tooltip(
                 toolbarOpenKeyboardButton,
                 Localization2.UiStrings.GIc());
-            toolbarOpenKeyboardButton.Click += OnSecondaryActionClicked;
+            toolbarOpenKeyboardButton.Click += OnVirtualKeyboardClicked;
             toolButtons.Children.Add(toolbarOpenKeyboardButton);
 
             System.Windows.Controls.Grid.SetColumn(toolButtons, 0);

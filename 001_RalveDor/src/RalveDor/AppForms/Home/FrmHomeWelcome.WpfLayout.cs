@@ -195,7 +195,7 @@ namespace RalveDor.AppForms.Home
         /// start index moves 0, 6, 12 on wheel-down and stays at 12, because 18 is not below 14.
         /// Wheel-up goes 12, 6, 0, and Math.Max keeps the index from going below zero.
         /// </summary>
-        private void HandleMouseRefresh(object sender, System.Windows.Forms.MouseEventArgs e)
+        private void HandleQuickCardsWheel(object sender, System.Windows.Forms.MouseEventArgs e)
         {
             bool handledQuickKeyPaging = false;
             if (this._currentQuickKeys != null && this._currentQuickKeys.Count > 6)
@@ -297,7 +297,7 @@ namespace RalveDor.AppForms.Home
                 // refresh calls below. The catch block clears it again.
                 _wpfWelcomeReady = true;
                 RefreshCompanyInfo();
-                RefreshCurrentUser2();
+                RefreshWpfCurrentUser();
                 RefreshGreetingAndClock();
                 RefreshQuickActions();
                 RestoreCursor();
@@ -371,8 +371,8 @@ namespace RalveDor.AppForms.Home
                 Cursor = Cursors.Arrow,
                 FontFamily = GetFontFamily()
             };
-            host.Loaded += HandleRefreshClicked;
-            host.PreviewMouseMove += HandleMouseRefresh;
+            host.Loaded += RestoreCursorOnLoaded;
+            host.PreviewMouseMove += RestoreCursorOnMouseMove;
             host.SizeChanged += HandleSizeChanged;
             this._wpfRootScroll = host;
 

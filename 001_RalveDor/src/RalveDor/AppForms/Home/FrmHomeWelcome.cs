@@ -320,7 +320,7 @@ namespace RalveDor.AppForms.Home
         {
             var displayName = ResolveCurrentUserName();
             lblCurrentUser.Text = MelroliaAppText.UserNameLabel + displayName;
-            RefreshCurrentUser2();
+            RefreshWpfCurrentUser();
         }
 
         /// <summary>
