@@ -97,7 +97,7 @@ namespace RalveDor.AppForms.Home
             }
         }
 
-        private void OnDeferredLoad(object? sender, EventArgs e)
+        private void OnSyncStatusUpdated(object? sender, EventArgs e)
         {
             // InvokeOnUiThread runs the label refresh directly on the UI thread and queues it from
             // any other thread. This handler is also attached to SyncStatusUpdated.
@@ -115,7 +115,7 @@ namespace RalveDor.AppForms.Home
             RalveDor.AppSettings.AppEvents.ConnectionChanged -= OnConnectionChanged;
             RalveDor.AppSettings.AppEvents.ContextChanged -= OnContextChanged;
             FrmComInFo.CompanyInfoSaved -= OnCompanyInfoSaved;
-            RalveDor.AppClasses.Sync.MelroliaSyncSettings.SyncStatusUpdated -= OnDeferredLoad;
+            RalveDor.AppClasses.Sync.MelroliaSyncSettings.SyncStatusUpdated -= OnSyncStatusUpdated;
             lookUpFiscalYear.EditValueChanged -= OnFiscalYearChanged;
             xtraTabbedMdiManager.PageAdded -= ConfigureMdiTabPage;
             accordionControl1.ElementClick -= OnElementClick;
@@ -615,7 +615,7 @@ namespace RalveDor.AppForms.Home
             InvokeOnUiThread(ReloadMenuState, GeneratedUiTextCatalog.ContextChangedContext);
         }
 
-        private void OnFormLoad2(object? sender, EventArgs e)
+        private void OnMainFormLoad(object? sender, EventArgs e)
         {
             // The connection supervisor is started before the other load steps, outside the try
             // block.

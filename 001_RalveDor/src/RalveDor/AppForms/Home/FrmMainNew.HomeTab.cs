@@ -326,8 +326,8 @@ public partial class FrmMainNew : XtraForm, IDaqiqMainWindow, IMainNavigationHos
         // Removing before adding keeps exactly one subscription per handler.
         _homeWelcomeTab.QuickActionRequested -= OnQuickActionRequested;
         _homeWelcomeTab.QuickActionRequested += OnQuickActionRequested;
-        _homeWelcomeTab.NotificationCenterRequested -= StartDeferredStartup;
-        _homeWelcomeTab.NotificationCenterRequested += StartDeferredStartup;
+        _homeWelcomeTab.NotificationCenterRequested -= OpenNotificationCenter;
+        _homeWelcomeTab.NotificationCenterRequested += OpenNotificationCenter;
         _homeWelcomeTab.FormClosed += ClearHomeWelcomeTab;
         _homeWelcomeTab.Show();
         _homeWelcomeTab.UpdateNotificationSummary(_notificationSnapshot);

@@ -34,7 +34,7 @@ namespace RalveDor.AppForms.Home
         /// Loads the notification snapshot for the home card, then refreshes the operational
         /// button. A run already in progress is not doubled; a run of failures is logged once.
         /// </summary>
-        private async Task RunInitialLoadAsync()
+        private async Task RefreshNotificationSnapshotAsync()
         {
             if (_notificationRefreshRunning || IsDisposed) return;
             _notificationRefreshRunning = true;
@@ -52,7 +52,7 @@ namespace RalveDor.AppForms.Home
                 if (!_notificationRefreshFailureReported)
                 {
                     _notificationRefreshFailureReported = true;
-                    DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, nameof(RunInitialLoadAsync), FormName);
+                    DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, nameof(RefreshNotificationSnapshotAsync), FormName);
                 }
             }
             finally
@@ -63,14 +63,14 @@ namespace RalveDor.AppForms.Home
         }
 
         /// <summary>The notification button: reload now, then show the notifications.</summary>
-        private async Task RunBackgroundRefreshAsync()
+        private async Task RefreshAndOpenNotificationCenterAsync()
         {
-            await RunInitialLoadAsync();
-            StartDeferredStartup();
+            await RefreshNotificationSnapshotAsync();
+            OpenNotificationCenter();
         }
 
         /// <summary>Opens the notification centre over this window (the home tab asks for it).</summary>
-        private void StartDeferredStartup()
+        private void OpenNotificationCenter()
         {
             try
             {
@@ -80,7 +80,7 @@ namespace RalveDor.AppForms.Home
             {
                 // The centre is a WPF window; where WPF cannot load, the failure is logged and
                 // the window stays as it is.
-                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, nameof(StartDeferredStartup), FormName);
+                DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Ui, nameof(OpenNotificationCenter), FormName);
             }
         }
 
@@ -89,7 +89,7 @@ namespace RalveDor.AppForms.Home
         {
             var window = new RalveDor.AppForms.Home.Notifications.NotificationCenterWindow(
                 _notificationSnapshot,
-                async () => { await RunInitialLoadAsync(); return _notificationSnapshot; },
+                async () => { await RefreshNotificationSnapshotAsync(); return _notificationSnapshot; },
                 (navName, title) =>
                 {
                     if (string.IsNullOrWhiteSpace(navName)) return;

@@ -151,7 +151,7 @@ namespace RalveDor.AppForms.Home
             this.Name = "FrmMainNew";
             this.WindowState = System.Windows.Forms.FormWindowState.Maximized;
             this.FormClosing += new System.Windows.Forms.FormClosingEventHandler(this.HandleMainFormClosing);
-            this.Load += new System.EventHandler(this.OnFormLoad2);
+            this.Load += new System.EventHandler(this.OnMainFormLoad);
 
             this.panelTop.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.lookUpFiscalYear.Properties)).EndInit();
@@ -220,7 +220,7 @@ namespace RalveDor.AppForms.Home
             }
         }
 
-        private void OnRefreshRequested(object sender, EventArgs e)
+        private void OnClockTimerTick(object sender, EventArgs e)
         {
             UpdateClock();
         }
@@ -308,14 +308,14 @@ namespace RalveDor.AppForms.Home
 
         private async void OnNotificationButtonClick(object sender, EventArgs e)
         {
-            await RunBackgroundRefreshAsync();
+            await RefreshAndOpenNotificationCenterAsync();
         }
 
         private async void OnNotificationTimerTick(object sender, EventArgs e)
         {
             // Timer ticks are skipped while the window is minimized.
             if (WindowState == FormWindowState.Minimized) return;
-            await RunInitialLoadAsync();
+            await RefreshNotificationSnapshotAsync();
         }
 
         private async void OnMainFormShown(object sender, EventArgs e)
@@ -326,7 +326,7 @@ namespace RalveDor.AppForms.Home
             RalveDor.AppSettings.AppEvents.OperationalStateChanged -= OnOperationalStateChanged;
             RalveDor.AppSettings.AppEvents.OperationalStateChanged += OnOperationalStateChanged;
             _notificationTimer.Start();
-            await RunInitialLoadAsync();
+            await RefreshNotificationSnapshotAsync();
         }
 
         private void OnMainFormClosed(object sender, FormClosedEventArgs e)

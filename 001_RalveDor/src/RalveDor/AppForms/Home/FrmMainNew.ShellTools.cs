@@ -875,8 +875,8 @@ namespace RalveDor.AppForms.Home
 
                     // Removing before adding keeps exactly one handler on the static event,
                     // however often this runs.
-                    MelroliaSyncSettings.SyncStatusUpdated -= OnDeferredLoad;
-                    MelroliaSyncSettings.SyncStatusUpdated += OnDeferredLoad;
+                    MelroliaSyncSettings.SyncStatusUpdated -= OnSyncStatusUpdated;
+                    MelroliaSyncSettings.SyncStatusUpdated += OnSyncStatusUpdated;
                 }
 
                 if (_lblSyncStatus != null)
@@ -902,7 +902,7 @@ namespace RalveDor.AppForms.Home
         {
             // Ticks once a second, and starts only when the clock label is visible.
             _clockTimer.Interval = 1000;
-            _clockTimer.Tick += OnRefreshRequested;
+            _clockTimer.Tick += OnClockTimerTick;
             if (lblClock != null && lblClock.Visible)
             {
                 _clockTimer.Start();

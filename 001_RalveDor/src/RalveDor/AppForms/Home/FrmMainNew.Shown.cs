@@ -9,7 +9,7 @@ namespace RalveDor.AppForms.Home
         /// </summary>
         private async void FrmMainNew_Shown(object sender, EventArgs e)
         {
-            await RunInitialLoadAsync();
+            await RefreshNotificationSnapshotAsync();
         }
     }
 }
