@@ -888,9 +888,9 @@ namespace RalveDor.AppForms.CashFlow
 
         PopulateEditorDropdowns();
 
-        _cboMatchMode.SelectionChanged += RuleEditor_SelectionChanged;
-        _cboDirection.SelectionChanged += RuleEditor_SelectionChanged2;
-        _cboTreatment.SelectionChanged += RuleEditor_SelectionChanged3;
+        _cboMatchMode.SelectionChanged += CboMatchMode_SelectionChanged;
+        _cboDirection.SelectionChanged += CboDirection_SelectionChanged;
+        _cboTreatment.SelectionChanged += CboTreatment_SelectionChanged;
         _txtAccountCode.TextChanged += RuleEditor_TextChanged;
 
         Border editorCard = FormKit.Card(new Thickness(12), 12, panel);
@@ -1920,17 +1920,17 @@ namespace RalveDor.AppForms.CashFlow
         WithErrorHandling(delegate { OnRuleBucketChanged(); }, UiStrings.CashFlowRulesWpfFormInlineCboBucketSelectionChanged(), UiStrings.BucketCaption());
     }
 
-    private void RuleEditor_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void CboMatchMode_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         WithErrorHandling(delegate { OnRuleEditorChanged(); }, UiStrings.RuleEditorChangedStage(), UiStrings.RuleEditorCaption());
     }
 
-    private void RuleEditor_SelectionChanged2(object sender, SelectionChangedEventArgs e)
+    private void CboDirection_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         WithErrorHandling(delegate { OnRuleEditorChanged(); }, UiStrings.RuleEditorChangedStage(), UiStrings.RuleEditorCaption());
     }
 
-    private void RuleEditor_SelectionChanged3(object sender, SelectionChangedEventArgs e)
+    private void CboTreatment_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         WithErrorHandling(delegate { OnRuleEditorChanged(); }, UiStrings.RuleEditorChangedStage(), UiStrings.RuleEditorCaption());
     }
