@@ -205,8 +205,8 @@ namespace RalveDor.AppForms.Accounts
 
                 // The handler is detached before it is attached, so repeated loads do not
                 // subscribe it twice.
-                LookUpParent.EditValueChanged -= OnAccountCodeRequested;
-                LookUpParent.EditValueChanged += OnAccountCodeRequested;
+                LookUpParent.EditValueChanged -= OnParentAccountChanged;
+                LookUpParent.EditValueChanged += OnParentAccountChanged;
                 EnableToolbarButtons();
                 // The form is view-only when requested, or when the user can neither add nor edit.
                 SetViewOnly(viewOnly || (!CurrentPermission.CanAdd && !CurrentPermission.CanEdit));
@@ -422,7 +422,7 @@ namespace RalveDor.AppForms.Accounts
                         // filling throws.
                         RdMain.CheckedChanged -= OnMainAccountChecked;
                         RdSub.CheckedChanged -= OnSubAccountChecked;
-                        LookUpParent.EditValueChanged -= OnAccountCodeRequested;
+                        LookUpParent.EditValueChanged -= OnParentAccountChanged;
                         CmbAccountCat.EditValueChanged -= OnAccountCategoryChanged;
 
                         _fillingForm = true;
@@ -516,7 +516,7 @@ namespace RalveDor.AppForms.Accounts
                         {
                             RdMain.CheckedChanged += OnMainAccountChecked;
                             RdSub.CheckedChanged += OnSubAccountChecked;
-                            LookUpParent.EditValueChanged += OnAccountCodeRequested;
+                            LookUpParent.EditValueChanged += OnParentAccountChanged;
                             CmbAccountCat.EditValueChanged += OnAccountCategoryChanged;
                             _fillingForm = false;
                         }

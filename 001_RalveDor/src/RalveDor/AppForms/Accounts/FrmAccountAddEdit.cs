@@ -548,7 +548,7 @@ namespace RalveDor.AppForms.Accounts
                 TxtAccountCode.Text = Localization2.UiStrings.EmptyValueText();
             }
         }
-        private void OnAccountCodeRequested(object x, EventArgs y)
+        private void OnParentAccountChanged(object x, EventArgs y)
         {
             if (IsEditorsReadOnly || _fillingForm)
                 return;
