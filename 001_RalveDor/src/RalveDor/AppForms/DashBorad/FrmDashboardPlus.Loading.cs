@@ -232,7 +232,7 @@ namespace RalveDor.AppForms.DashBorad
                 layout.RowStyles.Add(new RowStyle(SizeType.Absolute, rowHeights[i]));
         }
 
-        private async void OnLoadAsync(object sender, EventArgs e)
+        private async void OnRefreshClickedAsync(object sender, EventArgs e)
         {
             await InitializeAsync().ConfigureAwait(true);
         }

@@ -103,7 +103,7 @@ namespace RalveDor.AppForms.DashBorad
 
         private void BindEvents()
         {
-            btnRefresh.Click += OnLoadAsync;
+            btnRefresh.Click += OnRefreshClickedAsync;
             btnTheme.Click += ToggleDarkMode;
 
             tabMain.SelectedPageChanged += OnTabPageChangedAsync;
