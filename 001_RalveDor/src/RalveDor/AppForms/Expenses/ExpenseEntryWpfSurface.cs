@@ -694,7 +694,7 @@ namespace RalveDor.AppForms.Expenses
                 VerticalAlignment = VerticalAlignment.Center
             };
             var refreshToday = ApplyCompactSmall(FormKit.OutlineActionButton("چاپ سند", 85, false));
-            refreshToday.Click += OnToday;
+            refreshToday.Click += OnRefreshToday;
             var loadSelected = ApplyCompactSmall(FormKit.OutlineActionButton("چاپ دسته‌ای کارت‌ها", 150, false));
             loadSelected.Click += (s, e) => OnLoadSelectedExpense();
             var printSelected = ApplyCompactSmall(FormKit.OutlineActionButton("ارسال سند", 120, false));
@@ -2244,7 +2244,7 @@ namespace RalveDor.AppForms.Expenses
             OnDeleteCurrent();
         }
 
-        private void OnToday(object sender, RoutedEventArgs e)
+        private void OnRefreshToday(object sender, RoutedEventArgs e)
         {
             ReloadToday();
         }
