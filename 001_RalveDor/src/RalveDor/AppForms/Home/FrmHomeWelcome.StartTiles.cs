@@ -311,7 +311,7 @@ namespace RalveDor.AppForms.Home
             RefreshLayout();
         }
 
-        private void OnQuickActionClicked(object sender, System.Windows.RoutedEventArgs e)
+        private void OnEditCompanyClicked(object sender, System.Windows.RoutedEventArgs e)
         {
             QuickActionRequested?.Invoke(Localization2.UiStrings.aNJ());
         }
@@ -325,7 +325,7 @@ namespace RalveDor.AppForms.Home
             return CalculateColumnCount(width, maxColumns, (_wpfCompactDensity ? QuickTileMinWidthCompact : QuickTileMinWidth) + 8, 198);
         }
 
-        private void OnQuickActionMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void OnCompanySetupHintMouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             QuickActionRequested?.Invoke(Localization2.UiStrings.aNJ());
         }

@@ -116,7 +116,7 @@ namespace RalveDor.AppForms.Home
                 Focusable = false,
                 IsTabStop = false
             };
-            refreshButton.Click += OnQuickActionClicked;
+            refreshButton.Click += OnEditCompanyClicked;
             System.Windows.Controls.Grid.SetColumn(refreshButton, 0);
             header.Children.Add(refreshButton);
 
@@ -488,7 +488,7 @@ namespace RalveDor.AppForms.Home
             };
             // Reacts on mouse-up, so the hint behaves as a clickable link to the quick-action
             // handler.
-            badge.MouseLeftButtonUp += OnQuickActionMouseUp;
+            badge.MouseLeftButtonUp += OnCompanySetupHintMouseUp;
             return badge;
         }
 
