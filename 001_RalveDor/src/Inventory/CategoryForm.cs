@@ -106,7 +106,7 @@ namespace Inventory
         /// Clears the form back into add mode. It runs after each successful save or delete, so it
         /// needs the add right.
         /// </summary>
-        public override void SaveRecord()
+        public override void NewRecord()
         {
             if (!PR.CanAdd)
             {
@@ -133,7 +133,7 @@ namespace Inventory
         /// Reloads the category list in the background. Being async void, it must catch every
         /// exception itself or the exception would escape to the dispatcher.
         /// </summary>
-        public override async void DeleteRecord()
+        public override async void RefreshData()
         {
             // Stops a second background action from starting while one is still running.
             if (IsBusy) return;
@@ -165,7 +165,7 @@ namespace Inventory
             }
         }
 
-        public override async void RefreshData()
+        public override async void SaveRecord()
         {
             if (IsBusy) return;
             // The right that is needed depends on the mode: adding needs CanAdd and editing needs
@@ -210,10 +210,10 @@ namespace Inventory
                 }
                 _table = dt ?? new DataTable();
                 Bind();
-                // _isNew is read here before SaveRecord resets it, so the message matches whether
+                // _isNew is read here before NewRecord resets it, so the message matches whether
                 // this was an insert or an update.
                 Alerts.ShowAlert(_isNew ? Messages.MessageTexts.ho() : Messages.MessageTexts.hO());
-                SaveRecord();
+                NewRecord();
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex)) { ShowError(ex); }
             catch (Exception ex)
@@ -251,7 +251,7 @@ namespace Inventory
         /// Deletes the selected category. The confirmation prompt comes before the busy state is
         /// set, so cancelling changes nothing.
         /// </summary>
-        public override async void NewRecord()
+        public override async void DeleteRecord()
         {
             if (IsBusy) return;
             if (!PR.CanDelete)
@@ -298,7 +298,7 @@ namespace Inventory
                 _table = dt ?? new DataTable();
                 Bind();
                 Alerts.ShowAlert(Messages.MessageTexts.hV());
-                SaveRecord();
+                NewRecord();
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex)) { ShowError(ex); }
             catch (Exception ex)

@@ -73,9 +73,7 @@ namespace Inventory
             BtnDelete.IsEnabled = PR.CanDelete;
         }
 
-        // PageBase and FrmStore call these as on the units page: RefreshData saves, DeleteRecord
-        // reloads, SaveRecord starts a new store and NewRecord deletes.
-        public override void SaveRecord()
+        public override void NewRecord()
         {
             _isNew = true;
             _store.StoreID = 0;
@@ -84,7 +82,7 @@ namespace Inventory
             _txtName.Focus();
         }
 
-        public override void RefreshData()
+        public override void SaveRecord()
         {
             if (_isNew ? !PR.CanAdd : !PR.CanEdit) return;
             if (string.IsNullOrWhiteSpace(_txtName.Text))
@@ -103,21 +101,21 @@ namespace Inventory
                 return;
             }
             if (_isNew) _store.Insert(); else _store.Update();
-            DeleteRecord();
-            SaveRecord();
+            RefreshData();
+            NewRecord();
         }
 
-        public override void NewRecord()
+        public override void DeleteRecord()
         {
             if (!PR.CanDelete || _isNew || _store.StoreID <= 0) return;
             if (_store.Delete())
             {
-                DeleteRecord();
-                SaveRecord();
+                RefreshData();
+                NewRecord();
             }
         }
 
-        public override void DeleteRecord()
+        public override void RefreshData()
         {
             _store.Data_Get();
             _table = _store.Dt_Get ?? new DataTable();

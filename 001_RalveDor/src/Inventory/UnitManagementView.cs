@@ -139,7 +139,7 @@ namespace Inventory
         /// Puts the form into add mode: UnitID 0, empty name, _isNew true. Refused when the user
         /// may not add.
         /// </summary>
-        public override void SaveRecord()
+        public override void NewRecord()
         {
             if (!PR.CanAdd)
             {
@@ -156,7 +156,7 @@ namespace Inventory
         /// The IsBusy guard stops a second click from starting another save while one is still
         /// running.
         /// </summary>
-        public override async void RefreshData()
+        public override async void SaveRecord()
         {
             if (IsBusy) return;
             // Rights are checked against the current mode: adding needs CanAdd and editing needs
@@ -225,9 +225,9 @@ namespace Inventory
                 _table = _unit.Dt_Get ?? new DataTable();
                 BindGrid();
                 // The message is picked while _isNew still holds the saved mode, because
-                // SaveRecord on the next line sets it back to true.
+                // NewRecord on the next line sets it back to true.
                 Alerts.ShowAlert(_isNew ? "Unit_Save_Success" : "Unit_Update_Success");
-                SaveRecord();
+                NewRecord();
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex))
             {
@@ -251,7 +251,7 @@ namespace Inventory
         /// Reloads the unit list in the background, then shows the row count. The count uses
         /// invariant-culture digits.
         /// </summary>
-        public override async void DeleteRecord()
+        public override async void RefreshData()
         {
             if (IsBusy) return;
             try
@@ -280,7 +280,7 @@ namespace Inventory
             }
         }
 
-        public override async void NewRecord()
+        public override async void DeleteRecord()
         {
             if (IsBusy) return;
             // Rights are checked before selection and confirmation, so a user without delete
@@ -339,7 +339,7 @@ namespace Inventory
                 _table = _unit.Dt_Get ?? new DataTable();
                 BindGrid();
                 Alerts.ShowAlert("Unit_Delete_Success");
-                SaveRecord();
+                NewRecord();
             }
             catch (Exception ex) when (MelroliaErrorHandling.IsUserFacingValidation(ex))
             {

@@ -54,10 +54,10 @@ internal abstract class PageBase : UserControl
         Background = PageBg;
     }
 
-    public abstract void SaveRecord();
-    public abstract void RefreshData();
     public abstract void NewRecord();
+    public abstract void SaveRecord();
     public abstract void DeleteRecord();
+    public abstract void RefreshData();
     public abstract void LoadItems();
 
     protected void RaiseCloseRequested() => CloseRequested?.Invoke();
@@ -152,10 +152,10 @@ internal abstract class PageBase : UserControl
         BtnDelete = CreateActionButton("حذف", Brushes.White, Danger);
         BtnClose = CreateActionButton("إغلاق", Brushes.White, TextMain);
 
-        BtnSave.Click += (_, _) => RefreshData();
-        BtnRefresh.Click += (_, _) => DeleteRecord();
-        BtnNew.Click += (_, _) => SaveRecord();
-        BtnDelete.Click += (_, _) => NewRecord();
+        BtnSave.Click += (_, _) => SaveRecord();
+        BtnRefresh.Click += (_, _) => RefreshData();
+        BtnNew.Click += (_, _) => NewRecord();
+        BtnDelete.Click += (_, _) => DeleteRecord();
         BtnClose.Click += (_, _) => RaiseCloseRequested();
 
         buttons.Children.Add(BtnSave);

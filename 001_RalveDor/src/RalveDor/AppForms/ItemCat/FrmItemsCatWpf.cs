@@ -73,7 +73,7 @@ namespace RalveDor.AppForms.ItemCat
                 }
 
                 _surface?.LoadItems();
-                _surface?.DeleteRecord();
+                _surface?.RefreshData();
             }
             catch (Exception ex)
             {
@@ -88,7 +88,7 @@ namespace RalveDor.AppForms.ItemCat
             // Enter with Ctrl, Alt or Shift passes through untouched.
             if (e.KeyCode == Keys.Return && !e.Control && !e.Alt && !e.Shift)
             {
-                _surface?.RefreshData();
+                _surface?.SaveRecord();
                 e.Handled = true;
                 // Keeps the Enter from also reaching the focused control.
                 e.SuppressKeyPress = true;

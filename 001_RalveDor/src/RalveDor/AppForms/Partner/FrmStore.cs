@@ -118,7 +118,7 @@ namespace RalveDor.AppForms.Partner
                 return;
             }
             _surface?.LoadItems();
-            _surface?.DeleteRecord();
+            _surface?.RefreshData();
         }
 
         private void ApplyPermissions()
@@ -554,22 +554,22 @@ namespace RalveDor.AppForms.Partner
 
         private void SurfaceSave_ItemClick(object sender, ItemClickEventArgs e)
         {
-            _surface?.RefreshData();
+            _surface?.SaveRecord();
         }
 
         private void SurfaceDelete_ItemClick(object sender, ItemClickEventArgs e)
         {
-            _surface?.NewRecord();
+            _surface?.DeleteRecord();
         }
 
         private void SurfaceReload_ItemClick(object sender, ItemClickEventArgs e)
         {
-            _surface?.DeleteRecord();
+            _surface?.RefreshData();
         }
 
         private void SurfaceNew_ItemClick(object sender, ItemClickEventArgs e)
         {
-            _surface?.SaveRecord();
+            _surface?.NewRecord();
         }
 
         private void FrmStore_KeyDown(object sender, KeyEventArgs e)
@@ -577,7 +577,7 @@ namespace RalveDor.AppForms.Partner
             // Only a plain Enter is handled; with a modifier held, the key passes through.
             if (e.KeyCode == Keys.Enter && !e.Control && !e.Alt && !e.Shift)
             {
-                _surface?.RefreshData();
+                _surface?.SaveRecord();
                 // The key is marked handled and suppressed so the focused control does not also
                 // act on it.
                 e.Handled = true;

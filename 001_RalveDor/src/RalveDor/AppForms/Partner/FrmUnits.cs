@@ -133,7 +133,7 @@ namespace RalveDor.AppForms.Partner
             }
 
             _surface?.LoadItems();
-            _surface?.DeleteRecord();
+            _surface?.RefreshData();
         }
 
         /// <summary>
@@ -546,10 +546,10 @@ namespace RalveDor.AppForms.Partner
             }
         }
 
-        private void SurfaceSave_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.RefreshData();
-        private void SurfaceDelete_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.NewRecord();
-        private void SurfaceReload_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.DeleteRecord();
-        private void BtnNew_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.SaveRecord();
+        private void SurfaceSave_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.SaveRecord();
+        private void SurfaceDelete_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.DeleteRecord();
+        private void SurfaceReload_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.RefreshData();
+        private void BtnNew_ItemClick(object sender, DevExpress.XtraBars.ItemClickEventArgs e) => _surface?.NewRecord();
 
         /// <summary>
         /// Any modifier key makes the handler ignore the keystroke. Marking a key handled and
@@ -560,21 +560,21 @@ namespace RalveDor.AppForms.Partner
             if (e.Control || e.Alt || e.Shift) return;
             if (e.KeyCode == Keys.F3)
             {
-                _surface?.RefreshData();
+                _surface?.SaveRecord();
                 e.Handled = true;
                 e.SuppressKeyPress = true;
                 return;
             }
             if (e.KeyCode == Keys.F2)
             {
-                _surface?.SaveRecord();
+                _surface?.NewRecord();
                 e.Handled = true;
                 e.SuppressKeyPress = true;
                 return;
             }
             if (e.KeyCode == Keys.F5)
             {
-                _surface?.DeleteRecord();
+                _surface?.RefreshData();
                 e.Handled = true;
                 e.SuppressKeyPress = true;
                 return;
