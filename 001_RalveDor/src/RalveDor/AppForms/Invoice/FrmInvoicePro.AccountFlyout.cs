@@ -309,14 +309,14 @@ namespace RalveDor.AppForms.Invoice
             // with no preset category.
             switch (Convert.ToInt32(LkpType.EditValue ?? -1))
             {
-                case 0:
-                case 2:
-                case 4:
+                case InvoiceTypePolicy.Purchase:
+                case InvoiceTypePolicy.PurchaseReturn:
+                case InvoiceTypePolicy.OpeningGoods:
                     cat = 172;
                     catName = Localization2.UiStrings.GKD();
                     break;
-                case 1:
-                case 3:
+                case InvoiceTypePolicy.Sale:
+                case InvoiceTypePolicy.SaleReturn:
                     cat = 156;
                     catName = Localization2.UiStrings.eoN();
                     break;

@@ -49,7 +49,7 @@ namespace RalveDor.AppForms.Invoice
                 decimal unitCost = row.Table.Columns.Contains(ClsFactory.FNCostPrice) && row[ClsFactory.FNCostPrice] != DBNull.Value
                     ? Convert.ToDecimal(row[ClsFactory.FNCostPrice]) : 0m;
 
-                if (invoiceType == 3)
+                if (invoiceType == InvoiceTypePolicy.SaleReturn)
                 {
                     MelroliaSerialService.ReturnSoldSerials(
                         Tr,
@@ -63,7 +63,7 @@ namespace RalveDor.AppForms.Invoice
                         App.AppSettings2.Default.CurrentUserID,
                         xInvoice.CenterID);
                 }
-                else if (invoiceType == 2)
+                else if (invoiceType == InvoiceTypePolicy.PurchaseReturn)
                 {
                     MelroliaSerialService.ReturnToSupplierSerials(
                         Tr,
@@ -684,7 +684,7 @@ namespace RalveDor.AppForms.Invoice
 
         private static bool IsAdjustmentInvoiceType(int invoiceType)
         {
-            return invoiceType == 4 || invoiceType == 5;
+            return invoiceType == InvoiceTypePolicy.OpeningGoods || invoiceType == InvoiceTypePolicy.StockIssue;
         }
     }
 }

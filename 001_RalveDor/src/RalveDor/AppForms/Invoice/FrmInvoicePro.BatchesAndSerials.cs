@@ -133,7 +133,7 @@ namespace RalveDor.AppForms.Invoice
                     invoiceDate,
                     unitCost,
                     null,
-                    invoiceType == 2 || invoiceType == 5);
+                    invoiceType == InvoiceTypePolicy.PurchaseReturn || invoiceType == InvoiceTypePolicy.StockIssue);
 
                 // A partial allocation counts as failure, as does an empty one.
                 if (fefoResult.IsSufficient && fefoResult.Allocations.Count > 0)
@@ -237,7 +237,7 @@ namespace RalveDor.AppForms.Invoice
             // picker only if that fails. The remaining transfer or return kinds go straight to the
             // picker.
             bool autoAllocateOnly = !IsTransferOrReturnKind(invoiceType);
-            if (autoAllocateOnly || invoiceType == 2)
+            if (autoAllocateOnly || invoiceType == InvoiceTypePolicy.PurchaseReturn)
             {
                 if (TryAllocateFefo(row, behavior, lineNo, itemId, storeId, qty, null))
                     return;
@@ -248,7 +248,7 @@ namespace RalveDor.AppForms.Invoice
             // Type 3 opens the picker in purchase mode, with a batch table seeded from this
             // invoice's reference and id. Every other kind picks from the store's available
             // batches.
-            bool isPurchase = invoiceType == 3;
+            bool isPurchase = invoiceType == InvoiceTypePolicy.SaleReturn;
             InvoiceBatchPickerMode mode = isPurchase
                 ? InvoiceBatchPickerMode.PurchaseReceive
                 : InvoiceBatchPickerMode.SaleAllocate;
@@ -297,7 +297,7 @@ namespace RalveDor.AppForms.Invoice
                 xInvoice?.InvoiceDate ?? DateTime.Today,
                 unitCost,
                 null,
-                invType == 2 || invType == 5);
+                invType == InvoiceTypePolicy.PurchaseReturn || invType == InvoiceTypePolicy.StockIssue);
 
             if (!fefoResult.IsSufficient || fefoResult.Allocations.Count == 0)
                 return false;

@@ -520,7 +520,7 @@ namespace RalveDor.AppForms.Invoice
                     int inTypeForPolicy = GetCurrentTypeId();
                     // Only invoice types 1 and 7 get the below-cost check, and only on lines with
                     // a unit.
-                    bool isSalesPolicy = inTypeForPolicy == 1 || inTypeForPolicy == 7;
+                    bool isSalesPolicy = inTypeForPolicy == InvoiceTypePolicy.Sale || inTypeForPolicy == InvoiceTypePolicy.ServiceSale;
                     int effUnitForPolicy = row.Table.Columns.Contains("ItemUnitID") ? SafeConvert.ToInt(row["ItemUnitID"]) : 0;
                     if (isSalesPolicy && effUnitForPolicy > 0)
                     {

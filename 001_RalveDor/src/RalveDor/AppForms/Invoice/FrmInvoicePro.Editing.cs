@@ -174,12 +174,12 @@ namespace RalveDor.AppForms.Invoice
             // also used as SourceModule.
             switch (GetCurrentTypeId())
             {
-                case 0: return global::Localization2.UiStrings.fl();
-                case 1: return global::Localization2.UiStrings.fK();
-                case 2: return global::Localization2.UiStrings.fM();
-                case 3: return global::Localization2.UiStrings.fk();
-                case 4: return global::Localization2.UiStrings.fO();
-                case 5: return global::Localization2.UiStrings.elh();
+                case InvoiceTypePolicy.Purchase: return global::Localization2.UiStrings.fl();
+                case InvoiceTypePolicy.Sale: return global::Localization2.UiStrings.fK();
+                case InvoiceTypePolicy.PurchaseReturn: return global::Localization2.UiStrings.fM();
+                case InvoiceTypePolicy.SaleReturn: return global::Localization2.UiStrings.fk();
+                case InvoiceTypePolicy.OpeningGoods: return global::Localization2.UiStrings.fO();
+                case InvoiceTypePolicy.StockIssue: return global::Localization2.UiStrings.elh();
                 default: return global::Localization2.UiStrings.ff();
             }
         }

@@ -252,14 +252,14 @@ namespace RalveDor.AppForms.Invoice
         {
             switch (isSale)
             {
-                case 0: return Localization2.UiStrings.TaxInvoiceKeyword();
-                case 1: return Localization2.UiStrings.InvoiceType1Label();
-                case 2: return Localization2.UiStrings.InvoiceType2Label();
-                case 3: return Localization2.UiStrings.InvoiceType3Label();
-                case 4: return Localization2.UiStrings.InvoiceType4Label();
-                case 5: return Localization2.UiStrings.InvoiceType5Label();
-                case 6: return Localization2.UiStrings.InvoiceType6Label();
-                case 7: return Localization2.UiStrings.InvoiceType7Label();
+                case InvoiceTypePolicy.Purchase: return Localization2.UiStrings.TaxInvoiceKeyword();
+                case InvoiceTypePolicy.Sale: return Localization2.UiStrings.InvoiceType1Label();
+                case InvoiceTypePolicy.PurchaseReturn: return Localization2.UiStrings.InvoiceType2Label();
+                case InvoiceTypePolicy.SaleReturn: return Localization2.UiStrings.InvoiceType3Label();
+                case InvoiceTypePolicy.OpeningGoods: return Localization2.UiStrings.InvoiceType4Label();
+                case InvoiceTypePolicy.StockIssue: return Localization2.UiStrings.InvoiceType5Label();
+                case InvoiceTypePolicy.ConsumablePurchase: return Localization2.UiStrings.InvoiceType6Label();
+                case InvoiceTypePolicy.ServiceSale: return Localization2.UiStrings.InvoiceType7Label();
                 default: return Localization2.UiStrings.DefaultInvoiceTypeLabel();
             }
         }
@@ -566,12 +566,12 @@ namespace RalveDor.AppForms.Invoice
             int accId = SafeConvert.ToInt(accountLookup.EditValue);
             // Types 1 and 7 are checked against the cash customer, types 0 and 6 against the cash
             // supplier. A cash account id of 0 or less disables the check.
-            if ((pt == 1 || pt == 7) && CashCustomerAccountId > 0 && accId == CashCustomerAccountId)
+            if ((pt == InvoiceTypePolicy.Sale || pt == InvoiceTypePolicy.ServiceSale) && CashCustomerAccountId > 0 && accId == CashCustomerAccountId)
             {
                 ShowWarningMessage(Messages.MessageTexts.CashCustomerNotAllowed());
                 return false;
             }
-            if ((pt == 0 || pt == 6) && CashSupplierAccountId > 0 && accId == CashSupplierAccountId)
+            if ((pt == InvoiceTypePolicy.Purchase || pt == InvoiceTypePolicy.ConsumablePurchase) && CashSupplierAccountId > 0 && accId == CashSupplierAccountId)
             {
                 ShowWarningMessage(Messages.MessageTexts.CashSupplierNotAllowed());
                 return false;
@@ -591,10 +591,10 @@ namespace RalveDor.AppForms.Invoice
             int accId = SafeConvert.ToInt(accountLookup.EditValue);
             if (accId <= 0) return false;
 
-            if ((pt == 1 || pt == 7) && CashCustomerAccountId > 0 && accId == CashCustomerAccountId)
+            if ((pt == InvoiceTypePolicy.Sale || pt == InvoiceTypePolicy.ServiceSale) && CashCustomerAccountId > 0 && accId == CashCustomerAccountId)
                 return true;
 
-            if ((pt == 0 || pt == 6) && CashSupplierAccountId > 0 && accId == CashSupplierAccountId)
+            if ((pt == InvoiceTypePolicy.Purchase || pt == InvoiceTypePolicy.ConsumablePurchase) && CashSupplierAccountId > 0 && accId == CashSupplierAccountId)
                 return true;
 
             return false;
@@ -606,7 +606,7 @@ namespace RalveDor.AppForms.Invoice
 
             // Only types 0, 1, 6 and 7 with pay type 0, nothing fixed paid and a positive net go
             // on. Everything else passes with the ref values untouched.
-            if (!(pt == 0 || pt == 1 || pt == 6 || pt == 7) || payType != 0 || fixedPaid > 0 || net <= 0)
+            if (!(pt == InvoiceTypePolicy.Purchase || pt == InvoiceTypePolicy.Sale || pt == InvoiceTypePolicy.ConsumablePurchase || pt == InvoiceTypePolicy.ServiceSale) || payType != 0 || fixedPaid > 0 || net <= 0)
                 return true;
 
             // A null permission record does not block credit sales.
@@ -617,8 +617,8 @@ namespace RalveDor.AppForms.Invoice
             }
 
             int accId = SafeConvert.ToInt(accountLookup.EditValue);
-            bool isCashCust = (pt == 1 || pt == 7) && CashCustomerAccountId > 0 && accId == CashCustomerAccountId;
-            bool isCashSup = (pt == 0 || pt == 6) && CashSupplierAccountId > 0 && accId == CashSupplierAccountId;
+            bool isCashCust = (pt == InvoiceTypePolicy.Sale || pt == InvoiceTypePolicy.ServiceSale) && CashCustomerAccountId > 0 && accId == CashCustomerAccountId;
+            bool isCashSup = (pt == InvoiceTypePolicy.Purchase || pt == InvoiceTypePolicy.ConsumablePurchase) && CashSupplierAccountId > 0 && accId == CashSupplierAccountId;
 
             if (isCashCust || isCashSup)
             {
@@ -633,7 +633,7 @@ namespace RalveDor.AppForms.Invoice
             // The account lookup table is filled only when empty or missing.
             if (xAccount.Dt_Get_LkpAcc == null || xAccount.Dt_Get_LkpAcc.Rows.Count == 0)
                 xAccount.Dt_Get_LkpAcc = DaqiqLookupCacheService.GetInvoiceAccounts(false);
-            string accType = (pt == 0 || pt == 6) ? Messages.MessageTexts.SupplierAccountType() : Messages.MessageTexts.CustomerAccountType();
+            string accType = (pt == InvoiceTypePolicy.Purchase || pt == InvoiceTypePolicy.ConsumablePurchase) ? Messages.MessageTexts.SupplierAccountType() : Messages.MessageTexts.CustomerAccountType();
             // The current account is preselected when it is set, otherwise nothing is.
             var picked = FrmInvoiceAccountPickerPopup.Pick(this, xAccount.Dt_Get_LkpAcc, accType, Messages.MessageTexts.SelectAccountTitle(), SafeConvert.ToInt(accountLookup.EditValue) > 0 ? SafeConvert.ToInt(accountLookup.EditValue) : new int?(), pt);
             // A cancelled or invalid pick returns false and leaves the ref values unchanged.

@@ -264,7 +264,7 @@ namespace RalveDor.AppForms.Invoice
                     }
 
                     int typeId = owner.GetCurrentTypeId();
-                    if (typeId == 0)
+                    if (typeId == InvoiceTypePolicy.Purchase)
                     {
                         System.Windows.Controls.ContextMenu menu = new System.Windows.Controls.ContextMenu
                         {
@@ -299,7 +299,7 @@ namespace RalveDor.AppForms.Invoice
                         return;
                     }
 
-                    if (typeId == 1 || typeId == 7)
+                    if (typeId == InvoiceTypePolicy.Sale || typeId == InvoiceTypePolicy.ServiceSale)
                     {
                         InvoiceSaleMode previousMode = owner._orderContext?.SaleMode ?? InvoiceSaleMode.Normal;
                         // The dialog works on a copy. Cancelling or a null result leaves

@@ -292,7 +292,7 @@ namespace RalveDor.AppForms.Invoice
             _init = true;
             try
             {
-                int invoiceType = 1;
+                int invoiceType = InvoiceTypePolicy.Sale;
 
                 if (!string.IsNullOrWhiteSpace(InvType))
                 {
@@ -303,15 +303,15 @@ namespace RalveDor.AppForms.Invoice
                     else
                     {
                         string typeName = InvType;
-                        if (typeName == Localization2.UiStrings.TaxInvoiceKeyword()) invoiceType = 0;
-                        else if (typeName == Localization2.UiStrings.MN()) invoiceType = 1;
-                        else if (typeName == Localization2.UiStrings.fq()) invoiceType = 2;
-                        else if (typeName == Localization2.UiStrings.fQ()) invoiceType = 3;
-                        else if (typeName == Localization2.UiStrings.dYe()) invoiceType = 4;
-                        else if (typeName == Localization2.UiStrings.eB()) invoiceType = 5;
-                        else if (typeName == Localization2.UiStrings.MO()) invoiceType = 6;
-                        else if (typeName == Localization2.UiStrings.Mo()) invoiceType = 7;
-                        else invoiceType = 1;
+                        if (typeName == Localization2.UiStrings.TaxInvoiceKeyword()) invoiceType = InvoiceTypePolicy.Purchase;
+                        else if (typeName == Localization2.UiStrings.MN()) invoiceType = InvoiceTypePolicy.Sale;
+                        else if (typeName == Localization2.UiStrings.fq()) invoiceType = InvoiceTypePolicy.PurchaseReturn;
+                        else if (typeName == Localization2.UiStrings.fQ()) invoiceType = InvoiceTypePolicy.SaleReturn;
+                        else if (typeName == Localization2.UiStrings.dYe()) invoiceType = InvoiceTypePolicy.OpeningGoods;
+                        else if (typeName == Localization2.UiStrings.eB()) invoiceType = InvoiceTypePolicy.StockIssue;
+                        else if (typeName == Localization2.UiStrings.MO()) invoiceType = InvoiceTypePolicy.ConsumablePurchase;
+                        else if (typeName == Localization2.UiStrings.Mo()) invoiceType = InvoiceTypePolicy.ServiceSale;
+                        else invoiceType = InvoiceTypePolicy.Sale;
                     }
                 }
 

@@ -126,7 +126,7 @@ namespace RalveDor.AppForms.Invoice
 				string barcode = (isBarcode ? input : string.Empty);
 				string itemName = (isBarcode ? string.Empty : input);
 				int storeId = ResolveDefaultStoreId();
-				FrmQuickAddItem.QuickItemResult quickItemResult = FrmQuickAddItem.OpenQuickAddWithContext(this, barcode, itemName, 0m, 0m, 0m, 1m, storeId, false, GetCurrentTypeId() == 7, false);
+				FrmQuickAddItem.QuickItemResult quickItemResult = FrmQuickAddItem.OpenQuickAddWithContext(this, barcode, itemName, 0m, 0m, 0m, 1m, storeId, false, GetCurrentTypeId() == InvoiceTypePolicy.ServiceSale, false);
 				// Nothing is added when the dialog returns null, reports not added, or has no
 				// positive ItemUnitID.
 				if (quickItemResult != null && quickItemResult.Added && quickItemResult.ItemUnitID > 0)
@@ -546,7 +546,7 @@ namespace RalveDor.AppForms.Invoice
 		private static bool IsNonStockItem(string name, int typeId)
 		{
 			// Types 6 and 7 count as non-stock whatever the name, even an empty one.
-			if (typeId == 6 || typeId == 7)
+			if (typeId == InvoiceTypePolicy.ConsumablePurchase || typeId == InvoiceTypePolicy.ServiceSale)
 			{
 				return true;
 			}
@@ -642,10 +642,10 @@ namespace RalveDor.AppForms.Invoice
 				storeId = ResolveDefaultStoreId();
 			}
 			bool isCashSale = IsCashSaleMode(typeId);
-			bool isNonStock = typeId == 6 || typeId == 7 || IsNonStockItem(itemName, typeId);
+			bool isNonStock = typeId == InvoiceTypePolicy.ConsumablePurchase || typeId == InvoiceTypePolicy.ServiceSale || IsNonStockItem(itemName, typeId);
 			// isExpenseService is only true for non-stock lines on types 0, 2 and 6. A non-stock line on type
 			// 7 takes the other non-stock branch.
-			bool isExpenseService = isNonStock && (typeId == 0 || typeId == 2 || typeId == 6);
+			bool isExpenseService = isNonStock && (typeId == InvoiceTypePolicy.Purchase || typeId == InvoiceTypePolicy.PurchaseReturn || typeId == InvoiceTypePolicy.ConsumablePurchase);
 			// usePlaceholderPrices is never true for a non-stock line. Otherwise it needs either a
 			// special-charge name, or the ly flag with no positive price outside cash-sale mode.
 			bool usePlaceholderPrices = !isNonStock && (IsSpecialChargeName(itemName, isFree) || (isFree && typedPrice <= 0m && !isCashSale));
@@ -766,7 +766,7 @@ namespace RalveDor.AppForms.Invoice
 				decimal typedPrice = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
 				bool isCashSale = IsCashSaleMode(typeId);
 				// Packaging material is zero-priced only on types 1 and 7.
-				bool zeroPricePackaging = typeId == 1 || typeId == 7;
+				bool zeroPricePackaging = typeId == InvoiceTypePolicy.Sale || typeId == InvoiceTypePolicy.ServiceSale;
 				if (dr.Table.Columns.Contains(UiStrings.hW()))
 				{
 					dr[UiStrings.hW()] = currentStoreId;

@@ -302,7 +302,7 @@ namespace RalveDor.AppForms.Invoice
             if (editValue != null && editValue != DBNull.Value)
                 return GetCurrentTypeId();
             // With no lookup value and no loaded invoice, type 1 is assumed.
-            return xInvoice == null ? 1 : xInvoice.InvoiceType;
+            return xInvoice == null ? InvoiceTypePolicy.Sale : xInvoice.InvoiceType;
         }
 
         private void OnLookupTypeChanged(object sender, EventArgs e)
@@ -317,7 +317,7 @@ namespace RalveDor.AppForms.Invoice
             // Only invoice types 1 and 7 can carry installments. A stored plan keeps the checkbox
             // visible even when ShouldShowInstallments is false, so an existing plan stays
             // reachable.
-            bool typeAllowsInstallments = (invoiceType == 1 || invoiceType == 7);
+            bool typeAllowsInstallments = (invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.ServiceSale);
             bool visible = typeAllowsInstallments && (ShouldShowInstallments() || _installmentHadStoredPlan);
 
             // This assignment is not wrapped in _installmentsUiSuppress, so
@@ -469,7 +469,7 @@ namespace RalveDor.AppForms.Invoice
         {
             // Uses GetCurrentTypeId directly, not the loaded invoice's type.
             int invoiceType = GetCurrentTypeId();
-            bool canEditPlan = (invoiceType == 1 || invoiceType == 7);
+            bool canEditPlan = (invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.ServiceSale);
             if (!canEditPlan)
                 return;
 
@@ -561,7 +561,7 @@ namespace RalveDor.AppForms.Invoice
             xInvoice.InstallmentInterestBC = 0m;
             xInvoice.InstallmentPlanResolved = false;
             int invoiceType = GetCurrentTypeId();
-            bool canEditPlan = (invoiceType == 1 || invoiceType == 7);
+            bool canEditPlan = (invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.ServiceSale);
             if (!canEditPlan) return true;
             if (!ShouldShowInstallments() && !_installmentHadStoredPlan) return true;
 

@@ -447,13 +447,13 @@ LIMIT 1",
 
             // Type 5 hides sale price, discount and gift columns unless the matching stock-out
             // setting allows each one.
-            bool showSale = t != 5 || StockOut_AllowPrices;
+            bool showSale = t != InvoiceTypePolicy.StockIssue || StockOut_AllowPrices;
             SetColumnVisibility(C.UnitSalePrice, showSale);
 
-            bool showDisc = t != 5 || StockOut_AllowDiscount;
+            bool showDisc = t != InvoiceTypePolicy.StockIssue || StockOut_AllowDiscount;
             SetColumnVisibility(C.DiscountValue, showDisc);
 
-            bool showGift = t != 5 || StockOut_AllowGift;
+            bool showGift = t != InvoiceTypePolicy.StockIssue || StockOut_AllowGift;
             SetColumnVisibility(C.GiftQuantity, showGift);
 
             RefreshBatchVisibility();

@@ -547,7 +547,7 @@ namespace RalveDor.AppForms.Invoice
         private static bool IsTransferOrReturnKind(int invoiceTypeId)
         {
             // True only for invoice type ids 2 and 3.
-            return (invoiceTypeId == 2 || invoiceTypeId == 3);
+            return (invoiceTypeId == InvoiceTypePolicy.PurchaseReturn || invoiceTypeId == InvoiceTypePolicy.SaleReturn);
         }
 
         private static bool IsOutboundInvoice(int invoiceTypeId)

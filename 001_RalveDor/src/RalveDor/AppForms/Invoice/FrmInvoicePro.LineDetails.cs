@@ -73,7 +73,7 @@ namespace RalveDor.AppForms.Invoice
             // For types 0, 2 and 4, the unit value is replaced by the net total divided by
             // quantity. Example: total 30 for 3 units gives 10. This overwrites the converted
             // price set above.
-            if (typeId == 0 || typeId == 2 || typeId == 4)
+            if (typeId == InvoiceTypePolicy.Purchase || typeId == InvoiceTypePolicy.PurchaseReturn || typeId == InvoiceTypePolicy.OpeningGoods)
                 dr[Localization2.UiStrings.IF()] = DivideRounded(newQ, SafeConvert.ToDecimal(dr[Localization2.UiStrings.TotalField()]));
 
             // The extended value is computed after the unit value may have changed above, so the
@@ -139,7 +139,7 @@ namespace RalveDor.AppForms.Invoice
             int typeId = GetCurrentTypeId();
             // For types 0, 2 and 4, the unit value starts equal to the line price.
             // UpdateLineAmounts later turns it into total per unit.
-            if (typeId == 0 || typeId == 2 || typeId == 4)
+            if (typeId == InvoiceTypePolicy.Purchase || typeId == InvoiceTypePolicy.PurchaseReturn || typeId == InvoiceTypePolicy.OpeningGoods)
                 r[Localization2.UiStrings.IF()] = r[Localization2.UiStrings.PriceField()];
 
             r[Localization2.UiStrings.DiscountField()] = 0m;
@@ -168,9 +168,9 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         private static bool IsCashSaleMode(int da)
         {
-            if (da != 0 && da != 2 && da != 4 && da != 5)
+            if (da != InvoiceTypePolicy.Purchase && da != InvoiceTypePolicy.PurchaseReturn && da != InvoiceTypePolicy.OpeningGoods && da != InvoiceTypePolicy.StockIssue)
             {
-                return da == 6;
+                return da == InvoiceTypePolicy.ConsumablePurchase;
             }
             return true;
         }
@@ -292,7 +292,7 @@ namespace RalveDor.AppForms.Invoice
             drwEditRow[Localization2.UiStrings.TotalField()] = totalAmount;
 
             // Same unit-value rule as when adding a line; it must run after the total is final.
-            if (flow == 0 || flow == 2 || flow == 4)
+            if (flow == InvoiceTypePolicy.Purchase || flow == InvoiceTypePolicy.PurchaseReturn || flow == InvoiceTypePolicy.OpeningGoods)
                 drwEditRow[Localization2.UiStrings.IF()] = DivideRounded(q, totalAmount);
 
             decimal calculatedSNoTax = SafeConvert.ToDecimal(drwEditRow[Localization2.UiStrings.IF()]);

@@ -487,19 +487,19 @@ namespace RalveDor.AppForms.Invoice
         {
             switch (type)
             {
-                case 0:
+                case InvoiceTypePolicy.Purchase:
                     return new ColorPair(219, 234, 254, 30, 64, 175);
-                case 2:
+                case InvoiceTypePolicy.PurchaseReturn:
                     return new ColorPair(254, 243, 199, 180, 83, 9);
-                case 3:
+                case InvoiceTypePolicy.SaleReturn:
                     return new ColorPair(255, 228, 230, 190, 18, 60);
-                case 4:
+                case InvoiceTypePolicy.OpeningGoods:
                     return new ColorPair(237, 233, 254, 109, 40, 217);
-                case 5:
+                case InvoiceTypePolicy.StockIssue:
                     return new ColorPair(241, 245, 249, 51, 65, 85);
-                case 6:
+                case InvoiceTypePolicy.ConsumablePurchase:
                     return new ColorPair(207, 250, 254, 14, 116, 144);
-                case 7:
+                case InvoiceTypePolicy.ServiceSale:
                     return new ColorPair(204, 251, 241, 13, 148, 136);
                 // Type 1 and any unlisted type use this default pair.
                 default:

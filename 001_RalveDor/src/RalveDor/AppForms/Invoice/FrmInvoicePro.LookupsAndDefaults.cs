@@ -203,14 +203,14 @@ namespace RalveDor.AppForms.Invoice
             {
                 AccountModels.IdNamePair<int, string>[] types = new AccountModels.IdNamePair<int, string>[]
                 {
-                    new AccountModels.IdNamePair<int, string>(0, Localization2.UiStrings.TaxInvoiceKeyword()),
-                    new AccountModels.IdNamePair<int, string>(1, Localization2.UiStrings.InvoiceType1Name()),
-                    new AccountModels.IdNamePair<int, string>(2, Localization2.UiStrings.InvoiceType2Name()),
-                    new AccountModels.IdNamePair<int, string>(3, Localization2.UiStrings.InvoiceType3Name()),
-                    new AccountModels.IdNamePair<int, string>(4, Localization2.UiStrings.InvoiceType4Name()),
-                    new AccountModels.IdNamePair<int, string>(5, Localization2.UiStrings.InvoiceType5Name()),
-                    new AccountModels.IdNamePair<int, string>(6, Localization2.UiStrings.InvoiceType6Name()),
-                    new AccountModels.IdNamePair<int, string>(7, Localization2.UiStrings.InvoiceType7Name())
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.Purchase, Localization2.UiStrings.TaxInvoiceKeyword()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.Sale, Localization2.UiStrings.InvoiceType1Name()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.PurchaseReturn, Localization2.UiStrings.InvoiceType2Name()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.SaleReturn, Localization2.UiStrings.InvoiceType3Name()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.OpeningGoods, Localization2.UiStrings.InvoiceType4Name()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.StockIssue, Localization2.UiStrings.InvoiceType5Name()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.ConsumablePurchase, Localization2.UiStrings.InvoiceType6Name()),
+                    new AccountModels.IdNamePair<int, string>(InvoiceTypePolicy.ServiceSale, Localization2.UiStrings.InvoiceType7Name())
                 };
                 LkpType.Properties.DataSource = types;
                 LkpType.Properties.DisplayMember = Localization2.UiStrings.NameField();
@@ -229,7 +229,7 @@ namespace RalveDor.AppForms.Invoice
                 }
                 if (LkpType.EditValue == null)
                 {
-                    LkpType.EditValue = 1;
+                    LkpType.EditValue = InvoiceTypePolicy.Sale;
                 }
             }
             finally

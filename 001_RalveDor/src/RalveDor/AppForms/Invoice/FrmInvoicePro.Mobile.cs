@@ -42,8 +42,8 @@ namespace RalveDor.AppForms.Invoice
                 // Types 1, 3 and 5 price lines from the tier price; types 0, 2 and 4 price them
                 // from cost. Any other type id takes neither branch, keeps its stored price and
                 // only gets totals recomputed.
-                bool usesSalePrice = typeId == 1 || typeId == 3 || typeId == 5;
-                bool usesCostPrice = typeId == 0 || typeId == 2 || typeId == 4;
+                bool usesSalePrice = typeId == InvoiceTypePolicy.Sale || typeId == InvoiceTypePolicy.SaleReturn || typeId == InvoiceTypePolicy.StockIssue;
+                bool usesCostPrice = typeId == InvoiceTypePolicy.Purchase || typeId == InvoiceTypePolicy.PurchaseReturn || typeId == InvoiceTypePolicy.OpeningGoods;
 
                 foreach (DataRow row in Lines.Rows)
                 {
@@ -83,7 +83,7 @@ namespace RalveDor.AppForms.Invoice
                         // current price. Type 4 prefers a positive current cost over both. Price
                         // and cost end up equal for these types.
                         decimal unitCost = cost > decimal.Zero ? cost : SafeConvert.ToDecimal(row[Localization2.UiStrings.PriceField()]);
-                        if (typeId == 4)
+                        if (typeId == InvoiceTypePolicy.OpeningGoods)
                         {
                             decimal currentCost = SafeConvert.ToDecimal(row[Localization2.UiStrings.CurrentCostField()]);
                             if (currentCost > decimal.Zero)
@@ -124,7 +124,7 @@ namespace RalveDor.AppForms.Invoice
                     // Type 5 restrictions are applied after the total and total cost are written.
                     // Total cost is never cleared here, so a line with prices disallowed still
                     // carries its cost.
-                    if (typeId == 5)
+                    if (typeId == InvoiceTypePolicy.StockIssue)
                     {
                         if (!StockOut_AllowPrices)
                         {
@@ -159,7 +159,7 @@ namespace RalveDor.AppForms.Invoice
         {
             int typeId = GetCurrentTypeId();
             // Cost-priced types ignore the tier and always use the cost column.
-            if (typeId == 0 || typeId == 2 || typeId == 4)
+            if (typeId == InvoiceTypePolicy.Purchase || typeId == InvoiceTypePolicy.PurchaseReturn || typeId == InvoiceTypePolicy.OpeningGoods)
                 return SafeConvert.ToDecimal(row[Localization2.UiStrings.CostField()]);
 
             return GetPriceForTier(row, tier);

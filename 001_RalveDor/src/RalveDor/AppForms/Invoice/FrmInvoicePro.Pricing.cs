@@ -353,7 +353,7 @@ namespace RalveDor.AppForms.Invoice
         private bool CanAdjustSalePrice(DataRow row)
         {
             int invoiceTypeCode = GetCurrentTypeId();
-            return (invoiceTypeCode == 1 || invoiceTypeCode == 7) && GetIntCell(row, LangManager.GetLine("flyAssemblyId"), 0) <= 0;
+            return (invoiceTypeCode == InvoiceTypePolicy.Sale || invoiceTypeCode == InvoiceTypePolicy.ServiceSale) && GetIntCell(row, LangManager.GetLine("flyAssemblyId"), 0) <= 0;
         }
 
         private bool CanAdjustPriceFor(DataRow row)
@@ -568,10 +568,10 @@ namespace RalveDor.AppForms.Invoice
                 switch (typeId)
                 {
                     default:
-                        needsPriceEditPermission = typeId == 5;
+                        needsPriceEditPermission = typeId == InvoiceTypePolicy.StockIssue;
                         break;
-                    case 1:
-                    case 3:
+                    case InvoiceTypePolicy.Sale:
+                    case InvoiceTypePolicy.SaleReturn:
                         needsPriceEditPermission = true;
                         break;
                 }

@@ -47,9 +47,9 @@ namespace RalveDor.AppForms.Invoice
             int typ = GetCurrentTypeId();
             switch(typ)
             {
-                case 1:
-                case 3:
-                case 5:
+                case InvoiceTypePolicy.Sale:
+                case InvoiceTypePolicy.SaleReturn:
+                case InvoiceTypePolicy.StockIssue:
                     break;
                 default:
                     return true;

@@ -310,8 +310,8 @@ namespace RalveDor.AppForms.Invoice
                 {
                     switch (selectedTypeId)
                     {
-                        case 1:
-                        case 7:
+                        case InvoiceTypePolicy.Sale:
+                        case InvoiceTypePolicy.ServiceSale:
                             defaultSubject = Localization2.UiStrings.fK();
                             break;
                         default:

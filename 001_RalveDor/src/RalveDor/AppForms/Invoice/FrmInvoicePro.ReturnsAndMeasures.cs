@@ -302,7 +302,7 @@ namespace RalveDor.AppForms.Invoice
             int cmd = GetCurrentTypeId();
 
             // Forward sales do not need an original invoice
-            if (cmd != 2 && cmd != 3)
+            if (cmd != InvoiceTypePolicy.PurchaseReturn && cmd != InvoiceTypePolicy.SaleReturn)
                 return true;
 
             // Guard null / inconsistent invoice state

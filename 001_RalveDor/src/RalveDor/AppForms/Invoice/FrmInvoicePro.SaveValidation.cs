@@ -360,7 +360,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
 
         // Types 4 and 5 need no party account or pay type, and they are also exempt from the
         // negative-total check below.
-        if (_invType != 4 && _invType != 5)
+        if (_invType != InvoiceTypePolicy.OpeningGoods && _invType != InvoiceTypePolicy.StockIssue)
         {
             if (accountLookup.EditValue == null)
             {
@@ -407,7 +407,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
             return false;
         }
 
-        if (_invType != 4 && _invType != 5 && SafeConvert.ToDecimal(spTotalInvoice.EditValue) < 0)
+        if (_invType != InvoiceTypePolicy.OpeningGoods && _invType != InvoiceTypePolicy.StockIssue && SafeConvert.ToDecimal(spTotalInvoice.EditValue) < 0)
         {
             ShowWarningMessage("لا يمكن أن يكون إجمالي الفاتورة أقل من صفر");
             return false;
@@ -498,7 +498,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
             decimal itemCost = SafeConvert.ToDecimal(row["item_cost"]);
             decimal unitPrice = SafeConvert.ToDecimal(row["Unit_Price"]);
 
-            if (invoiceType == 4)
+            if (invoiceType == InvoiceTypePolicy.OpeningGoods)
             {
                 if (isService)
                 {
@@ -523,7 +523,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
                     return false;
                 }
             }
-            else if (invoiceType == 5)
+            else if (invoiceType == InvoiceTypePolicy.StockIssue)
             {
                 if (isService)
                 {
@@ -557,8 +557,8 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
         // Only types 1 and 3 are checked. Service rows are skipped, and the first refused
         // below-cost row stops validation, so permission is asked once per offending row up to
         // that point.
-        bool isSales = typeId == 1;
-        bool isSalesReturn = typeId == 3;
+        bool isSales = typeId == InvoiceTypePolicy.Sale;
+        bool isSalesReturn = typeId == InvoiceTypePolicy.SaleReturn;
         if (!isSales && !isSalesReturn)
         {
             return true;

@@ -116,9 +116,9 @@ namespace RalveDor.AppForms.Invoice
                 {
                     // Type ids 0, 2 and 4 are priced at cost. All other types use a sale price
                     // tier.
-                    case 0:
-                    case 2:
-                    case 4:
+                    case InvoiceTypePolicy.Purchase:
+                    case InvoiceTypePolicy.PurchaseReturn:
+                    case InvoiceTypePolicy.OpeningGoods:
                         return Convert.ToDecimal(pickedItem.Cost);
                     default:
                         {
@@ -389,14 +389,14 @@ namespace RalveDor.AppForms.Invoice
 
             // These ids must line up with the name-to-id switch in GetInvoiceTypeId. Id 5 is not
             // listed.
-            table.Rows.Add(0, Localization2.UiStrings.TaxInvoiceKeyword());
-            table.Rows.Add(1, Localization2.UiStrings.MN());
-            table.Rows.Add(2, Localization2.UiStrings.fq());
-            table.Rows.Add(3, Localization2.UiStrings.fQ());
-            table.Rows.Add(4, Localization2.UiStrings.dYe());
-            table.Rows.Add(6, Localization2.UiStrings.MO());
+            table.Rows.Add(InvoiceTypePolicy.Purchase, Localization2.UiStrings.TaxInvoiceKeyword());
+            table.Rows.Add(InvoiceTypePolicy.Sale, Localization2.UiStrings.MN());
+            table.Rows.Add(InvoiceTypePolicy.PurchaseReturn, Localization2.UiStrings.fq());
+            table.Rows.Add(InvoiceTypePolicy.SaleReturn, Localization2.UiStrings.fQ());
+            table.Rows.Add(InvoiceTypePolicy.OpeningGoods, Localization2.UiStrings.dYe());
+            table.Rows.Add(InvoiceTypePolicy.ConsumablePurchase, Localization2.UiStrings.MO());
 
-            table.Rows.Add(7, Localization2.UiStrings.Mo());
+            table.Rows.Add(InvoiceTypePolicy.ServiceSale, Localization2.UiStrings.Mo());
 
             return table;
         }
@@ -498,7 +498,7 @@ namespace RalveDor.AppForms.Invoice
 
         private int GetInvoiceTypeId()
         {
-            int? invTypeId = 1;
+            int? invTypeId = InvoiceTypePolicy.Sale;
             if (!string.IsNullOrEmpty(InvType))
             {
                 invTypeId = FindTierIdByName(InvType);
@@ -508,19 +508,19 @@ namespace RalveDor.AppForms.Invoice
                 {
                     invTypeId = InvType switch
                     {
-                        var t when t == Localization2.UiStrings.TaxInvoiceKeyword() => 0,
-                        var t when t == Localization2.UiStrings.MN() => 1,
-                        var t when t == Localization2.UiStrings.fq() => 2,
-                        var t when t == Localization2.UiStrings.fQ() => 3,
-                        var t when t == Localization2.UiStrings.dYe() => 4,
-                        var t when t == Localization2.UiStrings.MO() => 6,
-                        var t when t == Localization2.UiStrings.Mo() => 7,
-                        _ => 1,
+                        var t when t == Localization2.UiStrings.TaxInvoiceKeyword() => InvoiceTypePolicy.Purchase,
+                        var t when t == Localization2.UiStrings.MN() => InvoiceTypePolicy.Sale,
+                        var t when t == Localization2.UiStrings.fq() => InvoiceTypePolicy.PurchaseReturn,
+                        var t when t == Localization2.UiStrings.fQ() => InvoiceTypePolicy.SaleReturn,
+                        var t when t == Localization2.UiStrings.dYe() => InvoiceTypePolicy.OpeningGoods,
+                        var t when t == Localization2.UiStrings.MO() => InvoiceTypePolicy.ConsumablePurchase,
+                        var t when t == Localization2.UiStrings.Mo() => InvoiceTypePolicy.ServiceSale,
+                        _ => InvoiceTypePolicy.Sale,
                     };
                 }
             }
 
-            return invTypeId ?? 1;
+            return invTypeId ?? InvoiceTypePolicy.Sale;
         }
 
         private int GetValidPayTypeId()
@@ -640,7 +640,7 @@ namespace RalveDor.AppForms.Invoice
 
                 int ptype = GetCurrentTypeId();
                 // The highlight applies only to type ids 1, 3 and 5, and only to the price column.
-                if (ptype != 1 && ptype != 3 && ptype != 5) return;
+                if (ptype != InvoiceTypePolicy.Sale && ptype != InvoiceTypePolicy.SaleReturn && ptype != InvoiceTypePolicy.StockIssue) return;
 
                 DataRow r = gridView?.GetDataRow(e.RowHandle);
                 if (r == null || r.Table == null) return;

@@ -629,9 +629,9 @@ namespace RalveDor.AppForms.Invoice
             // Types 0, 2 and 6 are treated as purchase-like; GetCashAccountForType uses the same
             // list, so keep them in step.
             bool isPurchaseLike =
-                invoiceType == 0 ||
-                invoiceType == 2 ||
-                invoiceType == 6;
+                invoiceType == InvoiceTypePolicy.Purchase ||
+                invoiceType == InvoiceTypePolicy.PurchaseReturn ||
+                invoiceType == InvoiceTypePolicy.ConsumablePurchase;
 
             if (!isSalesLike && !isPurchaseLike)
             {
@@ -691,9 +691,9 @@ namespace RalveDor.AppForms.Invoice
                 return CashCustomerAccountId;
             }
 
-            if (invoiceType == 0 ||
-                invoiceType == 2 ||
-                invoiceType == 6)
+            if (invoiceType == InvoiceTypePolicy.Purchase ||
+                invoiceType == InvoiceTypePolicy.PurchaseReturn ||
+                invoiceType == InvoiceTypePolicy.ConsumablePurchase)
             {
                 return CashSupplierAccountId;
             }
@@ -960,7 +960,7 @@ namespace RalveDor.AppForms.Invoice
             int t = GetCurrentTypeId();
             // The return button shows only for types 2 and 3. The origin box additionally needs a
             // linked origin id.
-            bool shouldShow = t == 2 || t == 3;
+            bool shouldShow = t == InvoiceTypePolicy.PurchaseReturn || t == InvoiceTypePolicy.SaleReturn;
             btnReturnFromInvoice.Visible = shouldShow;
             txtOriginInvoice.Visible = shouldShow && xInvoice != null && xInvoice.OriginInvoiceID.GetValueOrDefault() > 0;
         }
@@ -1057,7 +1057,7 @@ namespace RalveDor.AppForms.Invoice
         void OnReturnFromInvoiceClick(object sender, EventArgs e)
         {
             int t = GetCurrentTypeId();
-            if (t != 2 && t != 3)
+            if (t != InvoiceTypePolicy.PurchaseReturn && t != InvoiceTypePolicy.SaleReturn)
             {
                 return;
             }

@@ -632,7 +632,7 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         private bool AllocateExpensesIfNeeded()
         {
-            if (System.Convert.ToInt32(LkpType.EditValue ?? 0) != 0)
+            if (System.Convert.ToInt32(LkpType.EditValue ?? 0) != InvoiceTypePolicy.Purchase)
             {
                 return true;
             }
@@ -865,7 +865,7 @@ namespace RalveDor.AppForms.Invoice
             object value = LkpType?.EditValue;
             if (value == null || value == DBNull.Value)
             {
-                return 1;
+                return InvoiceTypePolicy.Sale;
             }
 
             if (value is int intValue)
@@ -881,7 +881,7 @@ namespace RalveDor.AppForms.Invoice
             string text = Convert.ToString(value, CultureInfo.InvariantCulture);
             return !string.IsNullOrWhiteSpace(text) && int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed)
                 ? parsed
-                : 1;
+                : InvoiceTypePolicy.Sale;
         }
 
         private int ResolveDefaultStoreId()
@@ -1165,9 +1165,9 @@ LIMIT 1;";
             // picks.
             switch (invoiceTypeId)
             {
-                case 0:
-                case 2:
-                case 4:
+                case InvoiceTypePolicy.Purchase:
+                case InvoiceTypePolicy.PurchaseReturn:
+                case InvoiceTypePolicy.OpeningGoods:
                     break;
                 default:
                     if (!pendingCompositeOrSticker)

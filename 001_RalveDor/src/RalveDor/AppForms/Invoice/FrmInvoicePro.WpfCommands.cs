@@ -389,7 +389,7 @@ namespace RalveDor.AppForms.Invoice
                     // A service sale always restores as invoice type 7, whatever InvoiceType
                     // holds. The lookup is set only when the value differs, to avoid raising a
                     // needless change.
-                    int invoiceType = sale.IsServiceSale ? 7 : sale.InvoiceType;
+                    int invoiceType = sale.IsServiceSale ? InvoiceTypePolicy.ServiceSale : sale.InvoiceType;
                     if (invoiceType >= 0 && SafeConvert.ToInt(LkpType.EditValue) != invoiceType)
                     {
                         LkpType.EditValue = invoiceType;
@@ -616,9 +616,9 @@ namespace RalveDor.AppForms.Invoice
                 int invoiceTypeQuick = Convert.ToInt32(LkpType?.EditValue ?? -1);
                 switch (invoiceTypeQuick)
                 {
-                    case 0:
-                    case 2:
-                    case 4:
+                    case InvoiceTypePolicy.Purchase:
+                    case InvoiceTypePolicy.PurchaseReturn:
+                    case InvoiceTypePolicy.OpeningGoods:
                         groupIdForDialog = 172;
                         accountKindPosForDialog = Localization2.UiStrings.GKD();
                         break;

@@ -380,13 +380,13 @@ namespace RalveDor.AppForms.Invoice
                 // adjustment types showing only their type label, and otherwise the payment label
                 // followed by the type label.
                 if (saleMode == InvoiceSaleMode.Quotation &&
-                    (typeVal == 1 || typeVal == 7))
+                    (typeVal == InvoiceTypePolicy.Sale || typeVal == InvoiceTypePolicy.ServiceSale))
                 {
                     _headerWpfSurface.LblTitle.Text = Localization2.UiStrings.ModeQuotation();
                     return;
                 }
 
-                if (saleMode == InvoiceSaleMode.PurchaseOrder && typeVal == 0)
+                if (saleMode == InvoiceSaleMode.PurchaseOrder && typeVal == InvoiceTypePolicy.Purchase)
                 {
                     _headerWpfSurface.LblTitle.Text = Localization2.UiStrings.ModePurchaseOrder();
                     return;
@@ -428,15 +428,15 @@ namespace RalveDor.AppForms.Invoice
                 var typeVal = GetCurrentTypeId();
                 // The mode button appears only for types 1, 7 and 0. It stays visible but disabled
                 // when the fiscal year is closed.
-                var editable = typeVal == 1
-                    || typeVal == 7
-                    || typeVal == 0;
+                var editable = typeVal == InvoiceTypePolicy.Sale
+                    || typeVal == InvoiceTypePolicy.ServiceSale
+                    || typeVal == InvoiceTypePolicy.Purchase;
                 _headerWpfSurface.BtnType.Visibility = editable ? Visibility.Visible : Visibility.Collapsed;
                 _headerWpfSurface.BtnType.IsEnabled = !_isFiscalYearClosed;
                 var saleMode = _orderContext?.SaleMode ?? InvoiceSaleMode.Normal;
                 // For type 7 the restaurant label overrides whatever sale mode the order context
                 // holds.
-                var useRestaurantLabel = typeVal == 7;
+                var useRestaurantLabel = typeVal == InvoiceTypePolicy.ServiceSale;
                 string modeText;
                 if (useRestaurantLabel)
                     modeText = Localization2.UiStrings.Restaurant();

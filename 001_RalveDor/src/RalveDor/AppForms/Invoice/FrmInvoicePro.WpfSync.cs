@@ -650,7 +650,7 @@ namespace RalveDor.AppForms.Invoice
             int invoiceType = GetInvoiceType();
             // Installments appear only for types 1 and 7, and only when the business type allows
             // them or the invoice already has a stored plan.
-            bool showInst = (invoiceType == 1 || invoiceType == 7)
+            bool showInst = (invoiceType == InvoiceTypePolicy.Sale || invoiceType == InvoiceTypePolicy.ServiceSale)
                             && (MelroliaBusinessTypeService.IsInstallmentsVisible() || _installmentHadStoredPlan);
             bool insOn = showInst && (chkInstallments?.Checked ?? false);
             if (_bottomWpfSurface.ChkInstallments != null)

@@ -488,12 +488,12 @@ namespace RalveDor.AppForms.Invoice
                 int invoiceType = SafeConvert.ToInt(LkpType.EditValue);
                 switch (invoiceType)
                 {
-                    case 1:
-                    case 7:
+                    case InvoiceTypePolicy.Sale:
+                    case InvoiceTypePolicy.ServiceSale:
                     {
                         // Only invoice types 1 and 7 are toggled: 7 for a service sale and 1
                         // otherwise. Any other invoice type is left as it is.
-                        int targetType = isServiceSale ? 7 : 1;
+                        int targetType = isServiceSale ? InvoiceTypePolicy.ServiceSale : InvoiceTypePolicy.Sale;
                         if (invoiceType == targetType) return;
                         LkpType.EditValue = targetType;
                         return;
@@ -521,7 +521,7 @@ namespace RalveDor.AppForms.Invoice
                 invoiceType = xInvoice?.InvoiceType ?? 0;
             }
 
-            return SafeConvert.ToInt(invoiceType) == 7;
+            return SafeConvert.ToInt(invoiceType) == InvoiceTypePolicy.ServiceSale;
         }
 
         /// <summary>
@@ -690,7 +690,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 // Falls back to invoice type 1 when neither the control nor the loaded invoice
                 // gives a type.
-                typeValue = xInvoice?.InvoiceType ?? 1;
+                typeValue = xInvoice?.InvoiceType ?? InvoiceTypePolicy.Sale;
             }
 
             int invoiceType = SafeConvert.ToInt(typeValue);
