@@ -435,30 +435,30 @@ namespace RalveDor.Classes
         /// Service sales (7) count as sales, so filter on this set rather than on invoice_type 1
         /// alone.
         /// </summary>
-        public static readonly int[] SaleKinds = { 1, 7 };
-        public static readonly int[] SaleReturnKinds = { 3 };
+        public static readonly int[] SaleKinds = { Sale, ServiceSale };
+        public static readonly int[] SaleReturnKinds = { SaleReturn };
         /// <summary>
         /// The scope sets add the matching return kind, so a single filter covers both signs.
         /// </summary>
-        public static readonly int[] SaleScopeKinds = { 1, 3, 7 };
-        public static readonly int[] PurchaseKinds = { 0, 6 };
-        public static readonly int[] PurchaseReturnKinds = { 2 };
-        public static readonly int[] PurchaseScopeKinds = { 0, 2, 6 };
-        public static readonly int[] StockIssueKinds = { 5 };
-        public static readonly int[] ReturnKinds = { 2, 3 };
+        public static readonly int[] SaleScopeKinds = { Sale, SaleReturn, ServiceSale };
+        public static readonly int[] PurchaseKinds = { Purchase, ConsumablePurchase };
+        public static readonly int[] PurchaseReturnKinds = { PurchaseReturn };
+        public static readonly int[] PurchaseScopeKinds = { Purchase, PurchaseReturn, ConsumablePurchase };
+        public static readonly int[] StockIssueKinds = { StockIssue };
+        public static readonly int[] ReturnKinds = { PurchaseReturn, SaleReturn };
 
         /// <summary>
         /// Stock direction: sale returns (3) and opening stock (4) come in; purchase returns (2)
         /// and stock issues (5) go out.
         /// </summary>
-        public static readonly int[] InboundKinds = { 0, 3, 4, 6 };
-        public static readonly int[] OutboundKinds = { 1, 2, 5, 7 };
+        public static readonly int[] InboundKinds = { Purchase, SaleReturn, OpeningStock, ConsumablePurchase };
+        public static readonly int[] OutboundKinds = { Sale, PurchaseReturn, StockIssue, ServiceSale };
         /// <summary>
         /// Includes sale returns (3), which come in, because SignedOutflowQuantity subtracts them
         /// from the outflow.
         /// </summary>
-        public static readonly int[] OutflowQuantityScopeKinds = { 1, 3, 5, 7 };
-        public static readonly int[] AllKinds = { 0, 1, 2, 3, 4, 5, 6, 7 };
+        public static readonly int[] OutflowQuantityScopeKinds = { Sale, SaleReturn, StockIssue, ServiceSale };
+        public static readonly int[] AllKinds = { Purchase, Sale, PurchaseReturn, SaleReturn, OpeningStock, StockIssue, ConsumablePurchase, ServiceSale };
 
         public sealed class GiftSellingPricePair
         {
@@ -790,17 +790,17 @@ namespace RalveDor.Classes
 
         public static bool IsReturn(int invoiceType)
         {
-            return invoiceType == 2 || invoiceType == 3;
+            return invoiceType == PurchaseReturn || invoiceType == SaleReturn;
         }
 
         public static bool IsSale(int invoiceType)
         {
-            return invoiceType == 1 || invoiceType == 7;
+            return invoiceType == Sale || invoiceType == ServiceSale;
         }
 
         public static bool IsPurchase(int invoiceType)
         {
-            return invoiceType == 0 || invoiceType == 6;
+            return invoiceType == Purchase || invoiceType == ConsumablePurchase;
         }
 
         public static bool IsInbound(int invoiceType)
