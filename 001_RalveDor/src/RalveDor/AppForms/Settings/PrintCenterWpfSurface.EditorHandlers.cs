@@ -282,12 +282,12 @@ namespace RalveDor.AppForms.Settings
             public IReadOnlyList<string> activeDocs;
             public List<ToggleButton> switches;
 
-            internal void ShowStatusMessage()
+            internal void OpenLinkedScreen()
             {
                 owner.ShowScreen(Localization2.UiStrings.It());
             }
 
-            internal void BuildBindingSection()
+            internal void ResetBindingsToDefaults()
             {
                 // The defaults are saved first. The switches are then set to match under
                 // RunWithoutEvents, so that setting them does not start a per-document save.
@@ -449,15 +449,15 @@ namespace RalveDor.AppForms.Settings
             public PrintCenterWpfSurface owner;
             public List<KeyValuePair<ComboBox, string>> combos;
 
-            internal void RegisterChoiceHandlers()
+            internal void ApplyChoices()
             {
-                owner.SaveWithToast(Messages.MessageTexts.aag(), new Action(ReadStoredChoices));
+                owner.SaveWithToast(Messages.MessageTexts.aag(), new Action(WriteChangedChoices));
                 // After saving, the combos are set to their values without raising change events.
                 // This keeps OnChoiceChanged from saving them again.
                 owner.RunWithoutEvents(new Action(WriteChoicesToCombos));
             }
 
-            internal void ReadStoredChoices()
+            internal void WriteChangedChoices()
             {
                 foreach (KeyValuePair<ComboBox, string> pair in combos)
                 {

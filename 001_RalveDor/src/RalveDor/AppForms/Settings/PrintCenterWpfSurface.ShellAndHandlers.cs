@@ -151,12 +151,12 @@ namespace RalveDor.AppForms.Settings
         private void PreviewPosTemplate() => PrintTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), false);
         private void SetRestaurantTemplate(string code) { DaqiqPrintCenterService.SetDefaultRestaurantTemplateCode(code); if (_cboRestaurantTab3 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboRestaurantTab3, code)); }
         private void PreviewRestaurantTemplate() => PrintTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), true);
-        private void ReloadDeliveryTemplate() => PrintInvoicePreview(false, InvoiceSaleMode.Delivery, null);
-        private void ApplyDeliveryPreset() => PrintTestPage("Delivery");
-        private void ApplyDineInPreset() => PrintTestPage("DineIn");
-        private void ApplyTakeawayPreset() => PrintTestPage("Takeaway");
-        private void ApplyBillPreset() => PrintTestPage("Bill");
-        private void ApplyStubPreset() => PrintTestPage("Stub");
+        private void PreviewDeliveryInvoice() => PrintInvoicePreview(false, InvoiceSaleMode.Delivery, null);
+        private void PrintDeliveryTestPage() => PrintTestPage("Delivery");
+        private void PrintDineInTestPage() => PrintTestPage("DineIn");
+        private void PrintTakeawayTestPage() => PrintTestPage("Takeaway");
+        private void PrintBillTestPage() => PrintTestPage("Bill");
+        private void PrintStubTestPage() => PrintTestPage("Stub");
         /// <summary>
         /// Matrix rows are refreshed before the profile editors reload. The master preview toggle
         /// is then reset from the stored default.
@@ -200,7 +200,7 @@ namespace RalveDor.AppForms.Settings
         private void SetProfilePreviewEnabled(bool on) { MutateActiveProfile("حفظ معاينة البروفايل", cfg => cfg.ShowPreview = on, true); InitializeRows(); }
         private void SetProfileLandscape(bool on) => MutateActiveProfile("حفظ اتجاه البروفايل", cfg => cfg.Landscape = on, false);
         private void OnPrintTestClicked(object sender, RoutedEventArgs e) => PrintTestPage(GetActiveProfileKey());
-        private void OnRefreshClicked(object sender, RoutedEventArgs e) => ResetActiveProfile();
+        private void OnResetProfileClicked(object sender, RoutedEventArgs e) => ResetActiveProfile();
         /// <summary>
         /// Paper size falls back to the profile's DefaultSize when the saved ReportSize is blank.
         /// Orientation can only be edited for A4 or A5. The toggle shows checked only when the size
