@@ -449,13 +449,13 @@ namespace RalveDor.AppForms.Invoice
                     }
 
                     // Only invoice types 2 and 5 pass true, which is forwarded to the FEFO
-                    // allocator as onlyExpiringBatches.
-                    var isSaleOrRefund = invoiceType == InvoiceTypePolicy.PurchaseReturn || invoiceType == InvoiceTypePolicy.StockIssue;
+                    // allocator as includeExpired.
+                    var includeExpiredBatches = invoiceType == InvoiceTypePolicy.PurchaseReturn || invoiceType == InvoiceTypePolicy.StockIssue;
                     if (allocations.Count == 0)
                     {
                         // This runs both when no allocations were supplied and when outbound
                         // allocations were cleared because their sum did not match.
-                        allocations = ResolveOutboundAllocations(row, isInbound, itemUnitId, storeId, priceEx, effectiveDate, transaction, isSaleOrRefund);
+                        allocations = ResolveOutboundAllocations(row, isInbound, itemUnitId, storeId, priceEx, effectiveDate, transaction, includeExpiredBatches);
                     }
 
                     // A line that expects batch data must end up with at least one allocation.
@@ -871,7 +871,7 @@ namespace RalveDor.AppForms.Invoice
             decimal priceEx,
             DateTime effectiveDate,
             MySqlTransaction transaction,
-            bool requireExpiryFefo = false)
+            bool includeExpired = false)
         {
             var allocations = new List<InvoiceBatchAllocation>();
             if (row == null || itemUnitId <= 0 || storeId <= 0)
@@ -951,7 +951,7 @@ namespace RalveDor.AppForms.Invoice
 
             // FEFO picking throws when stock is not sufficient, so a list returned from here is
             // never short.
-            return ResolveOutboundAllocationsByFefo(itemUnitId, storeId, qty, effectiveDate, priceEx, transaction, requireExpiryFefo);
+            return ResolveOutboundAllocationsByFefo(itemUnitId, storeId, qty, effectiveDate, priceEx, transaction, includeExpired);
         }
 
         private bool DetailExpectsBatchMetadata(DataRow row)
@@ -1018,9 +1018,9 @@ namespace RalveDor.AppForms.Invoice
             DateTime effectiveDate,
             decimal priceEx,
             MySqlTransaction transaction,
-            bool onlyExpiringBatches = false)
+            bool includeExpired = false)
         {
-            var fefoResult = _fefoAllocator.AllocateSaleByFefo(itemUnitId, storeId, qty, effectiveDate, priceEx, transaction, onlyExpiringBatches);
+            var fefoResult = _fefoAllocator.AllocateSaleByFefo(itemUnitId, storeId, qty, effectiveDate, priceEx, transaction, includeExpired);
             foreach (var warning in fefoResult.Warnings)
             {
                 // Warnings from the allocator are added only once each, even when several lines
