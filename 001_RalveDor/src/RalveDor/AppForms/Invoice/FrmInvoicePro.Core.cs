@@ -708,7 +708,7 @@ namespace RalveDor.AppForms.Invoice
         /// The cost column is added before page costing only when there are rows. FillMissingCosts
         /// runs in every case.
         /// </summary>
-        private void ApplyCostsToTable(DataTable dt, int storeId, int tier)
+        private void ApplyCostsToTable(DataTable dt, int storeId, int costPolicy)
         {
             if (dt.Rows.Count > 0)
             {

@@ -227,9 +227,9 @@ namespace RalveDor.AppForms.Invoice
             _liveItemTimer.Dispose();
         }
 
-        private int CountPickerItemsA(string key, int defaultValue)
+        private int CountPickerItemsA(string key, int storeId)
         {
-            return CountPickerItems(key, defaultValue);
+            return CountPickerItems(key, storeId);
         }
 
         /// <summary>اختصار للتوافق مع استدعاءات موجودة</summary>
@@ -302,9 +302,9 @@ namespace RalveDor.AppForms.Invoice
             ApplyTierTheme();
         }
 
-        private int CountPickerItemsB(string key, int defaultValue)
+        private int CountPickerItemsB(string key, int storeId)
         {
-            return CountPickerItems(key, defaultValue);
+            return CountPickerItems(key, storeId);
         }
 
         /// <summary>اختصار للتوافق</summary>
@@ -528,9 +528,9 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private int CountPickerItemsC(string key, int defaultValue)
+        private int CountPickerItemsC(string key, int storeId)
         {
-            return CountPickerItems(key, defaultValue);
+            return CountPickerItems(key, storeId);
         }
 
         /// <summary>اختصار للتوافق</summary>
@@ -700,9 +700,9 @@ namespace RalveDor.AppForms.Invoice
             btnQuickReceipt.Visible = false;
         }
 
-        private int CountPickerItemsD(string key, int defaultValue)
+        private int CountPickerItemsD(string key, int storeId)
         {
-            return CountPickerItems(key, defaultValue);
+            return CountPickerItems(key, storeId);
         }
 
         /// <summary>اختصار للتوافق</summary>

@@ -604,15 +604,15 @@ namespace RalveDor.AppForms.Invoice
         /// Returns an empty string unless the business type is Pharmacy or Comprehensive, or when
         /// no item id can be found. Only the first profile row is used.
         /// </summary>
-        private string BuildMedicalProfileText(DataRow item, int storeId)
+        private string BuildMedicalProfileText(DataRow item, int itemUnitId)
         {
             if (!RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.DaqiqBusinessType.Pharmacy)
                 && !RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsSelected(RalveDor.AppClasses.SystemTools.DaqiqBusinessType.Comprehensive))
                 return string.Empty;
 
             int itemId = GetIntCell(item, Localization2.UiStrings.bot(), 0);
-            if (itemId <= 0 && storeId > 0)
-                itemId = LoadItemIdByItemUnitId(storeId);
+            if (itemId <= 0 && itemUnitId > 0)
+                itemId = LoadItemIdByItemUnitId(itemUnitId);
             if (itemId <= 0)
                 return string.Empty;
 

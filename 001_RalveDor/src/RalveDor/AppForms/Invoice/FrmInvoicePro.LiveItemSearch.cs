@@ -651,7 +651,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private DataRow FindItemRow(string inputTxt, int tier)
+        private DataRow FindItemRow(string inputTxt, int storeId)
         {
             if (string.IsNullOrWhiteSpace(inputTxt)) return null;
             inputTxt = inputTxt.Trim();
@@ -665,13 +665,13 @@ namespace RalveDor.AppForms.Invoice
                     new MySqlParameter[]
                     {
                         new MySqlParameter(Localization2.UiStrings.Kua(), MySqlDbType.VarChar) { Value = inputTxt },
-                        new MySqlParameter(Localization2.UiStrings.bRL(), MySqlDbType.Int32) { Value = tier },
+                        new MySqlParameter(Localization2.UiStrings.bRL(), MySqlDbType.Int32) { Value = storeId },
                         new MySqlParameter(Localization2.UiStrings.fVh(), MySqlDbType.Int32) { Value = costPolicy }
                     },
                     dt);
 
                 // Costs are applied to the whole result, but only the first row is used.
-                ApplyCostsToTable(dt, tier, costPolicy);
+                ApplyCostsToTable(dt, storeId, costPolicy);
                 return dt.Rows.Count > 0 ? dt.Rows[0] : null;
             }
             catch (Exception ex)
@@ -686,12 +686,12 @@ namespace RalveDor.AppForms.Invoice
         #endregion
 
         #region Live item-name search for grid cell & header
-        private string BuildPickerCacheKey(string prefix, int tier, string searchText, int pageIndex, int pageSize)
+        private string BuildPickerCacheKey(string prefix, int storeId, string searchText, int pageIndex, int pageSize)
         {
-            // The key holds tier, invoice type, the show-all-units flag, page, page size and
+            // The key holds storeId, invoice type, the show-all-units flag, page, page size and
             // trimmed search text, so changing any of these misses the cache. The search text goes
             // last.
-            return prefix + Localization2.UiStrings.kc() + tier.ToString(System.Globalization.CultureInfo.InvariantCulture) + Localization2.UiStrings.kc()
+            return prefix + Localization2.UiStrings.kc() + storeId.ToString(System.Globalization.CultureInfo.InvariantCulture) + Localization2.UiStrings.kc()
                 + GetCurrentTypeId().ToString(System.Globalization.CultureInfo.InvariantCulture) + Localization2.UiStrings.kc()
                 + (PickerShowAllUnits ? Localization2.UiStrings.bov() : Messages.MessageTexts.Pl()) + Localization2.UiStrings.kc()
                 + pageIndex.ToString(System.Globalization.CultureInfo.InvariantCulture) + Localization2.UiStrings.kc()
@@ -731,28 +731,28 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private int CountPickerItems(string srch, int tier)
+        private int CountPickerItems(string srch, int storeId)
         {
             // Counts are cached under their own prefix with page 0 and size 0, and they store a
             // null table.
-            string sCacheKey = BuildPickerCacheKey(Messages.MessageTexts.PM(), tier, srch, 0, 0);
+            string sCacheKey = BuildPickerCacheKey(Messages.MessageTexts.PM(), storeId, srch, 0, 0);
             DataTable cachedRows;
             int cachedTotal;
             if (TryGetCachedPickerPage(sCacheKey, out cachedRows, out cachedTotal))
                 return cachedTotal;
 
-            int total = _invoicePickerSource.CountSearch(tier, GetCurrentTypeId(), srch ?? string.Empty, PickerShowAllUnits, 2001, false);
+            int total = _invoicePickerSource.CountSearch(storeId, GetCurrentTypeId(), srch ?? string.Empty, PickerShowAllUnits, 2001, false);
             CachePickerPage(sCacheKey, null, total);
             return total;
         }
 
-        private DataTable SearchItemsByTokens(string text, int tier, int limit)
+        private DataTable SearchItemsByTokens(string text, int storeId, int limit)
         {
             string[] tokens = global::App.Transfers.Views.SearchText.SplitSearchTerms(text);
-            return _invoicePickerSource.SearchByTokens(tier, GetCurrentTypeId(), tokens, PickerShowAllUnits, limit, false);
+            return _invoicePickerSource.SearchByTokens(storeId, GetCurrentTypeId(), tokens, PickerShowAllUnits, limit, false);
         }
 
-        private DataTable LoadPickerPage(string srch, int tier, int page, int pageSize)
+        private DataTable LoadPickerPage(string srch, int storeId, int page, int pageSize)
         {
             try
             {
@@ -761,7 +761,7 @@ namespace RalveDor.AppForms.Invoice
                 if (pageSize <= 0)
                     pageSize = 50;
 
-                string sCacheKey = BuildPickerCacheKey(Localization2.UiStrings.cWb(), tier, srch, page, pageSize);
+                string sCacheKey = BuildPickerCacheKey(Localization2.UiStrings.cWb(), storeId, srch, page, pageSize);
                 DataTable cachedRows;
                 int cachedTotal;
                 // A hit without rows, such as a count entry, is ignored so a page is never served
@@ -770,7 +770,7 @@ namespace RalveDor.AppForms.Invoice
                     return cachedRows;
 
                 DataTable page1 = _invoicePickerSource.SearchPageRows(
-                    tier,
+                    storeId,
                     GetCurrentTypeId(),
                     srch ?? string.Empty,
                     PickerShowAllUnits,

@@ -626,7 +626,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
         
-        internal static FrmInvoicePro.InvoiceItemInfo LoadItemDetails(int itemId, int itemUnitId, int storeId, string barcode, string typedBarcode = null)
+        internal static FrmInvoicePro.InvoiceItemInfo LoadItemDetails(int itemId, int itemUnitId, int storeId, string barcode, string medicalProfile = null)
         {
             FrmInvoicePro.InvoiceItemInfo info = new FrmInvoicePro.InvoiceItemInfo { ItemId = itemId };
             try
@@ -721,14 +721,14 @@ namespace RalveDor.AppForms.Invoice
                         }
                     }
 
-                    // A typed barcode marks the item as drug or expiry only for pharmacy or
+                    // A medical profile marks the item as drug or expiry only for pharmacy or
                     // comprehensive businesses. No drug badge appears unless expiry batches are
                     // visible.
-                    bool drugByTypedBarcode = isPharmacyOrComprehensive && !string.IsNullOrWhiteSpace(typedBarcode);
-                    if (expiryBatchesVisible && (info.ItemType == 4 || isDrug || drugByTypedBarcode))
+                    bool drugByMedicalProfile = isPharmacyOrComprehensive && !string.IsNullOrWhiteSpace(medicalProfile);
+                    if (expiryBatchesVisible && (info.ItemType == 4 || isDrug || drugByMedicalProfile))
                     {
                         info.IsDrugOrExpiry = true;
-                        info.DrugBadgeText = (drugByTypedBarcode ? LangManager.GetLine("fly37TheTypedBarcodeIsTheProductCode") : LangManager.GetLine("fly38ReceiptControlledDrugGroup"));
+                        info.DrugBadgeText = (drugByMedicalProfile ? LangManager.GetLine("fly37TheTypedBarcodeIsTheProductCode") : LangManager.GetLine("fly38ReceiptControlledDrugGroup"));
                     }
 
                     // Extra barcodes leave out blanks, the barcode already shown, and duplicates,
