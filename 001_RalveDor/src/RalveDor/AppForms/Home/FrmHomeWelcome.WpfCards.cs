@@ -77,7 +77,7 @@ namespace RalveDor.AppForms.Home
                 FlowDirection = System.Windows.FlowDirection.RightToLeft
             };
 
-            // Left-to-right inside the right-to-left panel, so the refresh button in the Auto
+            // Left-to-right inside the right-to-left panel, so the edit-company button in the Auto
             // column sits at the left edge. The title fills the remaining star width.
             var header = new System.Windows.Controls.Grid
             {
@@ -92,7 +92,7 @@ namespace RalveDor.AppForms.Home
                 Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star)
             });
 
-            var refreshButton = new System.Windows.Controls.Button
+            var editCompanyButton = new System.Windows.Controls.Button
             {
                 Content = new System.Windows.Controls.TextBlock
                 {
@@ -116,9 +116,9 @@ namespace RalveDor.AppForms.Home
                 Focusable = false,
                 IsTabStop = false
             };
-            refreshButton.Click += OnEditCompanyClicked;
-            System.Windows.Controls.Grid.SetColumn(refreshButton, 0);
-            header.Children.Add(refreshButton);
+            editCompanyButton.Click += OnEditCompanyClicked;
+            System.Windows.Controls.Grid.SetColumn(editCompanyButton, 0);
+            header.Children.Add(editCompanyButton);
 
             var title = CreateInfoRow(Localization2.UiStrings.GGp(), Localization2.UiStrings.Iw());
             System.Windows.Controls.Grid.SetColumn(title, 1);
