@@ -28,7 +28,7 @@ namespace Inventory
         public CategoryForm()
         {
             BuildLayout();
-            LoadItems();
+            ApplyPermissions();
         }
 
         private void BuildLayout()
@@ -94,7 +94,7 @@ namespace Inventory
         /// block so the buttons match the user's rights again after each action, whether it
         /// succeeded or failed.
         /// </summary>
-        public override void LoadItems()
+        public override void ApplyPermissions()
         {
             BtnNew.IsEnabled = PR.CanAdd;
             BtnSave.IsEnabled = PR.CanAdd || PR.CanEdit;
@@ -161,7 +161,7 @@ namespace Inventory
             finally
             {
                 SetBusy(false, null);
-                LoadItems();
+                ApplyPermissions();
             }
         }
 
@@ -224,7 +224,7 @@ namespace Inventory
             finally
             {
                 SetBusy(false, null);
-                LoadItems();
+                ApplyPermissions();
             }
         }
 
@@ -309,7 +309,7 @@ namespace Inventory
             finally
             {
                 SetBusy(false, null);
-                LoadItems();
+                ApplyPermissions();
             }
         }
 

@@ -66,7 +66,7 @@ namespace Inventory
             BuildActionBar(RootGrid);
         }
 
-        public override void LoadItems()
+        public override void ApplyPermissions()
         {
             BtnNew.IsEnabled = PR.CanAdd;
             BtnSave.IsEnabled = PR.CanAdd || PR.CanEdit;
@@ -121,7 +121,7 @@ namespace Inventory
             _table = _store.Dt_Get ?? new DataTable();
             Grid.ItemsSource = _table.DefaultView;
             StatusText.Text = _table.Rows.Count.ToString(System.Globalization.CultureInfo.InvariantCulture);
-            LoadItems();
+            ApplyPermissions();
         }
 
         protected override void EditSelectedRow()

@@ -37,10 +37,10 @@ namespace Inventory
 
         public UnitManagementView()
         {
-            // BuildLayout must run first: LoadItems writes to _txtName, which stays null until the
+            // BuildLayout must run first: ApplyPermissions writes to _txtName, which stays null until the
             // layout creates it.
             BuildLayout();
-            LoadItems();
+            ApplyPermissions();
         }
 
         /// <summary>
@@ -127,7 +127,7 @@ namespace Inventory
         /// Applies the user's rights to the buttons and name box. Save stays enabled if the user
         /// may either add or edit. The box is read-only only when the user may do neither.
         /// </summary>
-        public override void LoadItems()
+        public override void ApplyPermissions()
         {
             BtnNew.IsEnabled = PR.CanAdd;
             BtnSave.IsEnabled = PR.CanAdd || PR.CanEdit;
@@ -243,7 +243,7 @@ namespace Inventory
                 // Runs on success and failure alike, so busy state and rights-based button state
                 // are always restored.
                 SetBusy(false, null);
-                LoadItems();
+                ApplyPermissions();
             }
         }
 
@@ -276,7 +276,7 @@ namespace Inventory
             finally
             {
                 SetBusy(false, null);
-                LoadItems();
+                ApplyPermissions();
             }
         }
 
@@ -353,7 +353,7 @@ namespace Inventory
             finally
             {
                 SetBusy(false, null);
-                LoadItems();
+                ApplyPermissions();
             }
         }
 

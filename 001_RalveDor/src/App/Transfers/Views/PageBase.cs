@@ -58,7 +58,7 @@ internal abstract class PageBase : UserControl
     public abstract void SaveRecord();
     public abstract void DeleteRecord();
     public abstract void RefreshData();
-    public abstract void LoadItems();
+    public abstract void ApplyPermissions();
 
     protected void RaiseCloseRequested() => CloseRequested?.Invoke();
 

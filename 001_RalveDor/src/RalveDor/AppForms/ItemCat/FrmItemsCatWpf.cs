@@ -72,7 +72,7 @@ namespace RalveDor.AppForms.ItemCat
                     return;
                 }
 
-                _surface?.LoadItems();
+                _surface?.ApplyPermissions();
                 _surface?.RefreshData();
             }
             catch (Exception ex)

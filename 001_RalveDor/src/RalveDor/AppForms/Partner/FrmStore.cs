@@ -50,7 +50,7 @@ namespace RalveDor.AppForms.Partner
             xClsMain = ClsMain.Instance;
 
             // The Load handler is detached, so the deferred grid load in FrmMain_Load never
-            // starts; the list comes from the embedded surface through LoadItems in OnShown.
+            // starts; the list comes from the embedded surface through RefreshData in OnShown.
             this.Load -= FrmMain_Load;
             InitWpfSurface();
 
@@ -117,7 +117,7 @@ namespace RalveDor.AppForms.Partner
                 Close();
                 return;
             }
-            _surface?.LoadItems();
+            _surface?.ApplyPermissions();
             _surface?.RefreshData();
         }
 

@@ -132,7 +132,7 @@ namespace RalveDor.AppForms.Partner
                 return;
             }
 
-            _surface?.LoadItems();
+            _surface?.ApplyPermissions();
             _surface?.RefreshData();
         }
 
