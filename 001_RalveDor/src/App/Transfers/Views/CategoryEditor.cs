@@ -61,10 +61,10 @@ namespace App.Transfers.Views
                 Foreground = FormKit.MutedBrush(), TextAlignment = TextAlignment.Left,
                 TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) });
             header.Children.Add(titles);
-            var back = FormKit.IconButton(Localization2.UiStrings.Jg(), Localization2.UiStrings.GMp(), 36);
-            back.FontWeight = FontWeights.Bold; back.VerticalAlignment = VerticalAlignment.Top;
-            back.Click += (_,__) => HelpRequested?.Invoke();
-            Grid.SetColumn(back, 1); header.Children.Add(back);
+            var helpButton = FormKit.IconButton(Localization2.UiStrings.Jg(), Localization2.UiStrings.GMp(), 36);
+            helpButton.FontWeight = FontWeights.Bold; helpButton.VerticalAlignment = VerticalAlignment.Top;
+            helpButton.Click += (_,__) => HelpRequested?.Invoke();
+            Grid.SetColumn(helpButton, 1); header.Children.Add(helpButton);
             Grid.SetColumnSpan(header, 2); root.Children.Add(header);
 
             var listCard = new DockPanel();
@@ -210,9 +210,9 @@ namespace App.Transfers.Views
         public string CategoryName { get => _name.Text ?? string.Empty; set => _name.Text = value ?? string.Empty; }
         public string CodeText     { get => _code.Text ?? string.Empty; set => _code.Text = value ?? string.Empty; }
         /// <summary>
-        /// The no-parent entry yields null, as does any selection that is not an r.
+        /// The no-parent entry yields null, as does any selection that is not a ParentOption.
         /// </summary>
-        public int? ParentId       => _parent.SelectedItem is r c ? c.Id : null;
+        public int? ParentId       => _parent.SelectedItem is ParentOption c ? c.Id : null;
         public DataRowView SelectedRow => _grid.SelectedItem as DataRowView;
 
         public void LoadTable(DataTable table, int selectedId)
@@ -264,7 +264,7 @@ namespace App.Transfers.Views
         {
             // The first entry is always the no-parent choice with a null Id. It is also the
             // fallback selection.
-            var candidates = new List<r> { new r { Id = null, Display = Localization2.UiStrings.eXP() } };
+            var candidates = new List<ParentOption> { new ParentOption { Id = null, Display = Localization2.UiStrings.eXP() } };
             if (table != null) foreach (DataRow row in table.Rows)
             {
                 // Deleted and detached rows are skipped, so their values are never read.
@@ -277,7 +277,7 @@ namespace App.Transfers.Views
                 string name = FormKit.SafeStr(row, Localization2.UiStrings.DAt(), Localization2.UiStrings.EmptyValueText()).Trim();
                 // When the code is blank, the name alone is shown. Otherwise the code, the
                 // separator and the name are joined.
-                candidates.Add(new r { Id = id, Display = display.Length == 0 ? name
+                candidates.Add(new ParentOption { Id = id, Display = display.Length == 0 ? name
                     : display + Localization2.UiStrings.PayTypeSeparator() + name });
             }
             _parent.ItemsSource = candidates;
@@ -519,7 +519,7 @@ namespace App.Transfers.Views
         /// and across threads.
         /// </summary>
         /// <summary>One entry of the parent list: the parent id (null for no parent) and its shown text.</summary>
-        private sealed class r
+        private sealed class ParentOption
         {
             public int? Id { get; set; }
             public string Display { get; set; }
