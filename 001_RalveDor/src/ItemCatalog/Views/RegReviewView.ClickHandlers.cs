@@ -26,7 +26,7 @@ namespace ItemCatalog.Views;
          OpenSelectedAttachments();
      }
 
-     private void OnViewRegHeadClicked(object? sender, RoutedEventArgs e)
+     private void OnCopyRegHeadCodeClicked(object? sender, RoutedEventArgs e)
      {
          CopyTextToClipboard(SelectedRow?.RegHeadCode, Localization2.UiStrings.FFM());
      }

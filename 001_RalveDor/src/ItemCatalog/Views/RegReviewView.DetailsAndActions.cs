@@ -137,7 +137,7 @@ namespace ItemCatalog.Views
             var btnAttach = FormKit.OutlineActionButton("المرفقات", 85, accent: false);
             btnAttach.Click += OnDetailsAttachmentsClicked;
             var btnExport = FormKit.OutlineActionButton("تصدير", 90, accent: false);
-            btnExport.Click += OnViewRegHeadClicked;
+            btnExport.Click += OnCopyRegHeadCodeClicked;
             foreach (var b in new[] { btnOpenReg, btnPrint, btnAttach, btnExport })
             {
                 b.Margin = new Thickness(0, 0, 6, 6);
