@@ -115,7 +115,7 @@ namespace ItemEditor
 
             Button btnAddBundleQuickItem = FormKit.OutlineActionButton("إضافة صنف سريع", 145);
             btnAddBundleQuickItem.Height = 31;
-            btnAddBundleQuickItem.Click += OnBundleLineRemoveClick;
+            btnAddBundleQuickItem.Click += OnBundleLineEditClick;
 
             Button btnRemoveBundleItem = FormKit.OutlineActionButton("حذف المحدد", 110, danger: true);
             btnRemoveBundleItem.Height = 31;

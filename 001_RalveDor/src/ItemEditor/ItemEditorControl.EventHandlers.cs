@@ -143,7 +143,7 @@ namespace ItemEditor
         {
             AddBundleLine();
         }
-        private void OnBundleLineRemoveClick(object sender, RoutedEventArgs e)
+        private void OnBundleLineEditClick(object sender, RoutedEventArgs e)
         {
             PickBundleLineComponent();
         }

@@ -50,8 +50,8 @@ internal sealed partial class ItemEditorControl : UserControl
         _btnNew = FormKit.OutlineActionButton(UiStrings.FfN(), 110, false);
         FormKit.Tooltip(_btnNew, UiStrings.IyQ());
         _btnNew.Click += OnNewClick;
-        var btnDelete = FormKit.OutlineActionButton(UiStrings.GFD(), 110, false);
-        btnDelete.Click += OnCloseButtonClick;
+        var btnClose = FormKit.OutlineActionButton(UiStrings.GFD(), 110, false);
+        btnClose.Click += OnCloseButtonClick;
 
         var guideButton = MelroliaScreenGuideWindow.CreateGuideButton(
             UiStrings.EPt(),
@@ -65,7 +65,7 @@ internal sealed partial class ItemEditorControl : UserControl
         actionRow.Children.Add(CreateSpacer(8));
         actionRow.Children.Add(guideButton);
         actionRow.Children.Add(CreateSpacer(8));
-        actionRow.Children.Add(btnDelete);
+        actionRow.Children.Add(btnClose);
         actionRow.Children.Add(CreateSpacer(10));
         actionRow.Children.Add(new TextBlock
         {
