@@ -22,7 +22,7 @@ namespace RalveDor.AppForms.Contracts
         // Layout + combo sources + reference-data loader
         // ==================================================================
 
-        private UIElement BuildLayout2()
+        private UIElement BuildMainTab()
         {
             // The whole form sits in one vertical scroller because the stacked cards can be taller
             // than the window.
@@ -398,7 +398,7 @@ namespace RalveDor.AppForms.Contracts
             }
         }
 
-        private void LoadContract2(int contractId)
+        private void OpenContract(int contractId)
         {
             try
             {

@@ -115,7 +115,7 @@ namespace RalveDor.AppForms.Contracts
             LoadParties();
             // Any id above zero opens an existing contract. Zero or a negative id starts from the
             // template id instead, whatever its value.
-            if (_initialContractId > 0) LoadContract2(_initialContractId); else LoadFromTemplate(_initialTemplateId);
+            if (_initialContractId > 0) OpenContract(_initialContractId); else LoadFromTemplate(_initialTemplateId);
             // بعد التحميل: تتبع التغييرات الجديدة فقط (تحميل/إعادة بناء القوالب لا يُحسب تغييراً).
             // لوحات الدفعات/الجداول ليست حقولاً منفصلة - تُراقَب تغييراتها أيضاً.
             _tracker = new MelroliaDirtyTracker("MelroliaHasChanges").Attach(this);
@@ -241,7 +241,7 @@ namespace RalveDor.AppForms.Contracts
             Grid.SetRow(_tabs, 3);
             Children.Add(_tabs);
             // Tabs appear in the order they are added here, which also fixes each tab's index.
-            _tabs.Items.Add(new TabItem { Header = ContractCatalog.TabMain(), Content = BuildLayout2(), FontFamily = UiFont() });
+            _tabs.Items.Add(new TabItem { Header = ContractCatalog.TabMain(), Content = BuildMainTab(), FontFamily = UiFont() });
             _tabs.Items.Add(new TabItem { Header = ContractCatalog.TabLines(), Content = BuildLinesPanel(), FontFamily = UiFont() });
             _tabs.Items.Add(new TabItem { Header = ContractCatalog.TabSchedule(), Content = BuildMilestonesView(), FontFamily = UiFont() });
             _tabs.Items.Add(new TabItem { Header = ContractCatalog.TabAmendments(), Content = BuildAmendmentsView(), FontFamily = UiFont() });
