@@ -804,7 +804,7 @@ namespace RalveDor.AppForms.Contracts
         {
             try
             {
-                string officialBlock = CanPrintOfficialText();
+                string officialBlock = GetOfficialPrintBlockReason();
                 var choice = MelroliaPrintChoiceDialog.Ask(this,
                     MelroliaPrintTemplate.Official,
                     "طباعة نص العقد",
@@ -897,7 +897,7 @@ namespace RalveDor.AppForms.Contracts
         /// Returns null when official printing is allowed, or the reason it is blocked. The print
         /// dialog uses this reason to disable the official choice.
         /// </summary>
-        private string CanPrintOfficialText()
+        private string GetOfficialPrintBlockReason()
         {
             // Template and clause texts have no official form, so the official choice is never
             // blocked for them.
