@@ -17,7 +17,7 @@ namespace RalveDor.AppForms.RegsSurface
 {
     public sealed partial class TreeSheetJournalWpfSurface : UserControl
     {
-        private DataGridTemplateColumn CreateNameColumn2()
+        private DataGridTemplateColumn CreateNotesColumn()
         {
             DataGridTemplateColumn col = new DataGridTemplateColumn
             {
@@ -44,7 +44,7 @@ namespace RalveDor.AppForms.RegsSurface
             tbx.SetValue(Control.BackgroundProperty, Brushes.Transparent);
             // Loaded fires each time the editing template is instantiated, which happens when the
             // cell enters edit mode.
-            tbx.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(OnTextBoxGotFocus));
+            tbx.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(OnNotesTextBoxLoaded));
             tbx.AddHandler(UIElement.PreviewKeyDownEvent, new KeyEventHandler(OnGridPreviewKeyDown));
             col.CellEditingTemplate = new DataTemplate { VisualTree = tbx };
             return col;
@@ -152,7 +152,7 @@ namespace RalveDor.AppForms.RegsSurface
             editor.SetValue(Control.BackgroundProperty, Brushes.Transparent);
             editor.SetValue(Control.FontSizeProperty, 11.4);
             editor.SetValue(Control.VerticalContentAlignmentProperty, VerticalAlignment.Center);
-            editor.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(OpenDropDownOnFocus));
+            editor.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(OpenDropDownOnLoaded));
             col.CellEditingTemplate = new DataTemplate { VisualTree = editor };
             return col;
         }

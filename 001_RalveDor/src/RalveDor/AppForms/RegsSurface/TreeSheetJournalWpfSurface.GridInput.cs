@@ -253,7 +253,7 @@ namespace RalveDor.AppForms.RegsSurface
             }
         }
 
-        private void OnTextBoxGotFocus(object sender, RoutedEventArgs e)
+        private void OnNotesTextBoxLoaded(object sender, RoutedEventArgs e)
         {
             if (sender is TextBox editor)
                 FocusAndSelectText(editor);

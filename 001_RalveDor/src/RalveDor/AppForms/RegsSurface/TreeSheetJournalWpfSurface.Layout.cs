@@ -214,7 +214,7 @@ namespace RalveDor.AppForms.RegsSurface {
             _colAfterBalance = CreateReadOnlyAmountColumn(UiStrings.FfP(), UiStrings.Ffp(), Color.FromRgb(15, 118, 110));
             _colAfterBalance.Visibility = Visibility.Collapsed;
             _grid.Columns.Add(_colAfterBalance);
-            _colNotes = CreateNameColumn2();
+            _colNotes = CreateNotesColumn();
             _grid.Columns.Add(_colNotes);
             _colCostCenter = CreateCostCenterColumn();
             _grid.Columns.Add(_colCostCenter);

@@ -399,7 +399,7 @@ namespace RalveDor.AppForms.RegsSurface
             HideNotice();
         }
 
-        private void OpenDropDownOnFocus(object sender, RoutedEventArgs e)
+        private void OpenDropDownOnLoaded(object sender, RoutedEventArgs e)
         {
             if (sender is ComboBox cb && !_isReadOnlyMode)
             {
