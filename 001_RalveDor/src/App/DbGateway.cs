@@ -61,7 +61,7 @@ namespace App
             return dt;
         }
 
-        public object ExecuteScalar4(string sql, MySqlParameter[] p = null)
+        public object ExecuteScalar(string sql, MySqlParameter[] p = null)
         {
             if (_conn == null) return _db.ExecuteScalar(sql, p);
             using (var cmd = new MySqlCommand(sql, _conn, _tx))
@@ -71,7 +71,7 @@ namespace App
             }
         }
 
-        public int ExecuteNonQuery3(string sql, MySqlParameter[] p = null)
+        public int ExecuteNonQuery(string sql, MySqlParameter[] p = null)
         {
             if (_conn == null) return _db.ExecuteNonQuery(sql, p);
             using (var cmd = new MySqlCommand(sql, _conn, _tx))

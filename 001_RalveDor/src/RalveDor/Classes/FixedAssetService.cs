@@ -369,7 +369,7 @@ namespace RalveDor.Classes
         {
             // This is an existence check: LIMIT 1 over active runs only. It goes through the
             // gateway so it sees the caller's transaction.
-            object v = d.ExecuteScalar4(
+            object v = d.ExecuteScalar(
                 "SELECT AssetEntryRunID FROM magd_fixed_asset_depreciation_run WHERE AssetID = @id" + RunsActiveClauseWhere() + " LIMIT 1",
                 new[] { new MySqlParameter("@id", MySqlDbType.Int32) { Value = assetId } });
             return v != null && v != DBNull.Value;
@@ -615,7 +615,7 @@ namespace RalveDor.Classes
                 return err;
             // The code is compared trimmed. A new card has AssetID ≤ 0, so it is checked against
             // every existing card.
-            object dup = d.ExecuteScalar4(
+            object dup = d.ExecuteScalar(
                 "SELECT AssetID FROM magd_fixed_asset_card WHERE AssetCode = @code AND AssetID <> @id LIMIT 1",
                 new[]
                 {
@@ -719,7 +719,7 @@ namespace RalveDor.Classes
                 {
                     new MySqlParameter(Localization2.UiStrings.bZz(), MySqlDbType.Date) { Value = (object)existing.DisposalDate ?? DBNull.Value }
                 }).ToArray();
-                int affected = d.ExecuteNonQuery3(Localization2.UiStrings.bzA() + extSet + Localization2.UiStrings.bza(), updateParams);
+                int affected = d.ExecuteNonQuery(Localization2.UiStrings.bzA() + extSet + Localization2.UiStrings.bza(), updateParams);
                 // A count other than 1 is accepted as long as the row still exists and its
                 // disposal date still matches the one read before the update.
                 if (affected != 1)
@@ -941,7 +941,7 @@ namespace RalveDor.Classes
                     return Localization2.UiStrings.bzT() + fullUncovered.ToString() + Localization2.UiStrings.bzt() + string.Join("، ", reasons) + ".";
                 }
             }
-            d.ExecuteNonQuery3("DELETE FROM magd_fixed_asset_card WHERE AssetID = @id;",
+            d.ExecuteNonQuery("DELETE FROM magd_fixed_asset_card WHERE AssetID = @id;",
                 new[] { new MySqlParameter("@id", MySqlDbType.Int32) { Value = assetId } });
             d.CreateAuditTrail().Log(
                 Localization2.UiStrings.blH(), Localization2.UiStrings.bKX(),
