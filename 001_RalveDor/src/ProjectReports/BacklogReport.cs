@@ -286,7 +286,7 @@ namespace ProjectReports
 
                 // DateTo is passed as both the start and the end date because the report is a
                 // single as-of snapshot, not a range.
-                return ProjectReportFactory.CreateReport3(
+                return ProjectReportFactory.CreateReport(
                     payload.PrintTable,
                     "مشاريع تستحق المتابعة",
                     ProjectLookupFilter.ReadSelectedName(query),

@@ -279,7 +279,7 @@ namespace ProjectReports
 
                 // Both date arguments are the as-of date, because the filter runs in AsOf mode
                 // rather than over a range.
-                return ProjectReportFactory.CreateReport3(payload.PrintTable,
+                return ProjectReportFactory.CreateReport(payload.PrintTable,
                     Localization2.UiStrings.aoi(),
                     ProjectLookupFilter.ReadSelectedName(q),
                     q.DateTo.Date, q.DateTo.Date,

@@ -453,7 +453,7 @@ namespace ProjectReports
 
                 // When only the current balance is requested, the printed period collapses to the
                 // single end date. For example, 1 Jan–31 Mar prints as 31 Mar–31 Mar.
-                return ProjectReportFactory.CreateReport3(data.PrintTable, UiStrings.afp(), scopeName,
+                return ProjectReportFactory.CreateReport(data.PrintTable, UiStrings.afp(), scopeName,
                     currentOnly ? query.DateTo.Date : query.DateFrom.Date,
                     query.DateTo.Date,
                     PrintColumns(), print, MessageTexts.amQ());

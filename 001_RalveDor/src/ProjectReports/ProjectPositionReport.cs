@@ -380,7 +380,7 @@ namespace ProjectReports
                     throw new InvalidOperationException(ReportToolUiStrings.UnsupportedOutputRequest);
                 }
 
-                return ProjectReportFactory.CreateReport3(
+                return ProjectReportFactory.CreateReport(
                     result.PrintTable,
                     ReportToolUiStrings.ProjectPositionTitle,
                     ProjectLookupFilter.ReadSelectedName(query),

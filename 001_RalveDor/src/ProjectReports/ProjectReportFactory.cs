@@ -20,7 +20,7 @@ namespace ProjectReports
             return template == DaqiqPrintTemplate.Official ? ProjectReportsPrintExportService.ProjectReportTemplate.Official : ProjectReportsPrintExportService.ProjectReportTemplate.Analytical;
         }
 
-        internal static XtraReport CreateReport3(DataTable table, string title, string subtitle, DateTime fromDate, DateTime toDate, IEnumerable<ProjectReportsPrintExportService.PrintColumn> columns, ReportPrintSettings appearance, string emptyMessage)
+        internal static XtraReport CreateReport(DataTable table, string title, string subtitle, DateTime fromDate, DateTime toDate, IEnumerable<ProjectReportsPrintExportService.PrintColumn> columns, ReportPrintSettings appearance, string emptyMessage)
         {
             // An empty or missing table throws instead of printing a blank report. A null
             // emptyMessage falls back to a generic text.

@@ -190,7 +190,7 @@ namespace ProjectReports
                     throw new System.InvalidOperationException(Messages.MessageTexts.amQ());
                 // DateTo is passed as both the start and the end date, because the report covers a
                 // single as-of date and not a range.
-                return ProjectReportFactory.CreateReport3(payload.PrintTable, Localization2.UiStrings.afi(), ProjectLookupFilter.ReadSelectedName(query), query.DateTo.Date, query.DateTo.Date, BuildPrintColumns(), settings, Messages.MessageTexts.amQ());
+                return ProjectReportFactory.CreateReport(payload.PrintTable, Localization2.UiStrings.afi(), ProjectLookupFilter.ReadSelectedName(query), query.DateTo.Date, query.DateTo.Date, BuildPrintColumns(), settings, Messages.MessageTexts.amQ());
             }
         }
     }

@@ -538,7 +538,7 @@ namespace ProjectReports
             }
 
             var sinceStart = query.Toggle(KeySinceStart, true);
-            return ProjectReportFactory.CreateReport3(result.PrintTable, UiStrings.SpendReportTitle(), ProjectLookupFilter.ReadSelectedName(query),
+            return ProjectReportFactory.CreateReport(result.PrintTable, UiStrings.SpendReportTitle(), ProjectLookupFilter.ReadSelectedName(query),
                 sinceStart ? query.DateTo.Date : query.DateFrom.Date, query.DateTo.Date, PrintColumns(), settings, MessageTexts.NoReportData());
         }
     }

@@ -261,7 +261,7 @@ namespace ProjectReports
                 if (payload == null || query == null) throw new InvalidOperationException(MessageTexts.NoDataToPrint());
 
                 var data = payload.PrintTable;
-                return ProjectReportFactory.CreateReport3(data, UiStrings.ProjectStatementTitle(),
+                return ProjectReportFactory.CreateReport(data, UiStrings.ProjectStatementTitle(),
                     ProjectLookupFilter.ReadSelectedName(query), query.DateFrom.Date, query.DateTo.Date,
                     PrintColumns(), settings, MessageTexts.NoDataToPrint());
             });

@@ -466,7 +466,7 @@ namespace ProjectReports
                         // The project name comes from the filter, and both range dates go to the
                         // report header.
                         return ProjectReportFactory
-                            .CreateReport3(
+                            .CreateReport(
                                 data.PrintTable,
                                 Localization2.UiStrings.aok(),
                                 ProjectLookupFilter

@@ -285,7 +285,7 @@ namespace ProjectReports
                         "لا يوجد تقرير مولّد لمطابقة الفلاتر الحالية.");
                 }
 
-                return ProjectReportFactory.CreateReport3(
+                return ProjectReportFactory.CreateReport(
                     snapshot.PrintTable, "تقرير مركز الكلفة حسب نوع البند",
                     ProjectLookupFilter.ReadSelectedName(query),
                     query.DateTo.Date, query.DateTo.Date,
