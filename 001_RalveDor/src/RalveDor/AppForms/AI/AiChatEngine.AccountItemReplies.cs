@@ -61,7 +61,7 @@ namespace RalveDor.AppForms.AI
 
                 suggestions = popularAccounts.Take(4).Select(x => x.ShortSuggestion).ToList();
                 if (suggestions.Count == 0)
-                    suggestions.AddRange(GetDefaultSuggestions2());
+                    suggestions.AddRange(GetFallbackSuggestions());
 
                 return new AiChatReply
                 {

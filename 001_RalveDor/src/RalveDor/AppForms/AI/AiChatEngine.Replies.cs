@@ -520,7 +520,7 @@ namespace RalveDor.AppForms.AI
             return merged;
         }
 
-        private static List<string> GetDefaultSuggestions2()
+        private static List<string> GetFallbackSuggestions()
         {
             return new List<string> { UiStrings.Fna(), UiStrings.FRh(), UiStrings.FPf(), UiStrings.FLF() };
         }

@@ -424,7 +424,7 @@ namespace RalveDor.AppForms.AI
                     subject,
                     Localization2.UiStrings.cHW(),
                     Localization2.UiStrings.FOb(),
-                    GetDefaultSuggestions2());
+                    GetFallbackSuggestions());
             }
 
             var sb = new StringBuilder();
