@@ -59,7 +59,7 @@ namespace RalveDor.AppForms.Partner
             BtnDelete.ItemClick += BtnDelete_ItemClick;
             // The Update button reloads the whole list. Editing starts from the grid's edit
             // button.
-            BtnUpdate.ItemClick += BtnEdit_ItemClick;
+            BtnUpdate.ItemClick += BtnUpdate_ItemClick;
             BtnNew.ItemClick += BtnNew_ItemClick;
             KeyPreview = true;
             KeyDown += FrmItemCat_KeyDown;
@@ -141,7 +141,7 @@ namespace RalveDor.AppForms.Partner
             }
         }
 
-        private void BtnEdit_ItemClick(object sender, ItemClickEventArgs e)
+        private void BtnUpdate_ItemClick(object sender, ItemClickEventArgs e)
         {
             if (!BgwLoad.IsBusy)
                 BgwLoad.RunWorkerAsync();
