@@ -27,7 +27,7 @@ public sealed partial class MelroliaRepository
 
     /// <summary>The packaging category id, found by name or created inside the transaction.</summary>
     private static Task<int> EnsurePackagingCategoryAsync(MySqlConnection c, MySqlTransaction tx, CancellationToken ct)
-        => new PackagingCategoryScope(c, tx, 1, ct).GetPackagingCategoryIdAsync();
+        => new PackagingCategoryScope(c, tx, 1, ct).EnsurePackagingCategoryIdAsync();
 
     /// <summary>
     /// The parent under which a quick customer (1321) or supplier (2321) account is created: its id,

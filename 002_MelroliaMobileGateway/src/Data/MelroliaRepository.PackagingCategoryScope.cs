@@ -6,7 +6,7 @@ public sealed partial class MelroliaRepository
 {
     private sealed partial class PackagingCategoryScope
     {
-        internal async Task<int> GetPackagingCategoryIdAsync()
+        internal async Task<int> EnsurePackagingCategoryIdAsync()
         {
             // Zero or below means not cached yet.
             if (packagingCatId > 0)
