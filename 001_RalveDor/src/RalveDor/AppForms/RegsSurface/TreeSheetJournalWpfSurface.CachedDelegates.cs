@@ -342,7 +342,7 @@ namespace RalveDor.AppForms.RegsSurface
             public TreeSheetJournalWpfSurface Owner;
             public TextBlock searchPlaceholder;
 
-            internal void HandleRefreshClick(object sender, RoutedEventArgs e)
+            internal void HandleRestoreDraftClick(object sender, RoutedEventArgs e)
             {
                 Owner.RestoreJournalDraft();
             }
@@ -351,23 +351,23 @@ namespace RalveDor.AppForms.RegsSurface
             /// The stored draft is cleared before the banner is hidden, so the banner can't be
             /// dismissed while the draft is still kept.
             /// </summary>
-            internal void HandleHeaderHidden(object sender, RoutedEventArgs e)
+            internal void HandleDismissDraftClick(object sender, RoutedEventArgs e)
             {
                 TreeSheetJournalWpfSurface.ClearJournalDraft();
                 Owner._bannerWip.Visibility = Visibility.Collapsed;
             }
 
-            internal void HandlePrimaryClick(object sender, RoutedEventArgs e)
+            internal void HandleInsertMainClick(object sender, RoutedEventArgs e)
             {
                 Owner.NavigateTo(UiStrings.anU());
             }
 
-            internal void HandleSecondaryClick(object sender, RoutedEventArgs e)
+            internal void HandleInsertSubClick(object sender, RoutedEventArgs e)
             {
                 Owner.NavigateTo(UiStrings.aqu());
             }
 
-            internal void HandleReset(object sender, RoutedEventArgs e)
+            internal void HandleAttachClick(object sender, RoutedEventArgs e)
             {
                 Owner.OpenAttachments();
             }
@@ -391,7 +391,7 @@ namespace RalveDor.AppForms.RegsSurface
             /// The guard skips selection changes raised while the screen fills its own controls, so
             /// they don't trigger a rate update.
             /// </summary>
-            internal void HandleInitSelectionChanged(object sender, SelectionChangedEventArgs e)
+            internal void HandleCurrencySelectionChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (!Owner._isInitializing)
                     Owner.UpdateExchangeRate(true);
@@ -411,7 +411,7 @@ namespace RalveDor.AppForms.RegsSurface
             /// The screen is marked dirty on any change after initialization, even when nothing is
             /// refreshed below.
             /// </summary>
-            internal void HandleCostCenterFilterChanged(object sender, SelectionChangedEventArgs e)
+            internal void HandleHeaderCostCenterChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (Owner._isInitializing)
                     return;
@@ -423,7 +423,7 @@ namespace RalveDor.AppForms.RegsSurface
                     Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleClearSelection(object sender, RoutedEventArgs e)
+            internal void HandleFillBlankNotesClick(object sender, RoutedEventArgs e)
             {
                 Owner.ApplyNotesToAffected();
             }
@@ -440,44 +440,44 @@ namespace RalveDor.AppForms.RegsSurface
                 searchPlaceholder.Visibility = string.IsNullOrEmpty(Owner._txtSearch.Text) ? Visibility.Visible : Visibility.Collapsed;
             }
 
-            internal void HandleFilterSelection(object sender, SelectionChangedEventArgs e)
+            internal void HandleNatureFilterChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (!Owner._isInitializing)
                     Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleFilterSelectionAlt(object sender, SelectionChangedEventArgs e)
+            internal void HandleCostCenterFilterChanged(object sender, SelectionChangedEventArgs e)
             {
                 if (!Owner._isInitializing)
                     Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleRefreshFilter(object sender, RoutedEventArgs e)
+            internal void HandleHideMainChecked(object sender, RoutedEventArgs e)
             {
                 Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleRefreshView(object sender, RoutedEventArgs e)
+            internal void HandleHideMainUnchecked(object sender, RoutedEventArgs e)
             {
                 Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleRefreshTotals(object sender, RoutedEventArgs e)
+            internal void HandleAffectedOnlyChecked(object sender, RoutedEventArgs e)
             {
                 Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleRefreshTree(object sender, RoutedEventArgs e)
+            internal void HandleAffectedOnlyUnchecked(object sender, RoutedEventArgs e)
             {
                 Owner.RefreshVisibleNodes();
             }
 
-            internal void HandleExpandAll(object sender, RoutedEventArgs e)
+            internal void HandleShowBalancesChecked(object sender, RoutedEventArgs e)
             {
                 Owner.SetBalanceColumnsVisible(true);
             }
 
-            internal void HandleCollapseAll(object sender, RoutedEventArgs e)
+            internal void HandleShowBalancesUnchecked(object sender, RoutedEventArgs e)
             {
                 Owner.SetBalanceColumnsVisible(false);
             }
@@ -494,22 +494,22 @@ namespace RalveDor.AppForms.RegsSurface
                     Owner.ReloadAccountTree(true, null);
             }
 
-            internal void HandleShowSummary(object sender, RoutedEventArgs e)
+            internal void HandleExportTemplateClick(object sender, RoutedEventArgs e)
             {
                 Owner.ExportToExcel();
             }
 
-            internal void HandleExportClick(object sender, RoutedEventArgs e)
+            internal void HandleImportTemplateClick(object sender, RoutedEventArgs e)
             {
                 Owner.ImportFromExcel();
             }
 
-            internal void HandlePrintClick(object sender, RoutedEventArgs e)
+            internal void HandlePasteExcelClick(object sender, RoutedEventArgs e)
             {
                 Owner.PasteFromClipboard();
             }
 
-            internal void HandleCloseClick(object sender, RoutedEventArgs e)
+            internal void HandlePlugBalanceClick(object sender, RoutedEventArgs e)
             {
                 Owner.AutoBalanceNode();
             }
@@ -528,18 +528,18 @@ namespace RalveDor.AppForms.RegsSurface
             /// Event handlers must return void. An exception not handled inside the awaited method
             /// surfaces on the dispatcher after the await.
             /// </summary>
-            internal async void HandleReloadAsync(object sender, RoutedEventArgs e)
+            internal async void HandleApproveReadOnlyDraftAsync(object sender, RoutedEventArgs e)
             {
                 await Owner.SaveWithOverrideAsync(false);
             }
 
             internal async void HandleSaveAsync(object sender, RoutedEventArgs e)
             {
-                // Save and post use the same call and differ only in the first argument.
+                // Save and save-and-print use the same call and differ only in the first argument.
                 await Owner.SaveRegAsync(false, false);
             }
 
-            internal async void HandlePostAsync(object sender, RoutedEventArgs e)
+            internal async void HandleSavePrintAsync(object sender, RoutedEventArgs e)
             {
                 await Owner.SaveRegAsync(true, false);
             }
@@ -549,12 +549,12 @@ namespace RalveDor.AppForms.RegsSurface
                 await Owner.ReloadAsync();
             }
 
-            internal void HandleRebuildClick(object sender, RoutedEventArgs e)
+            internal void HandlePrintOnlyClick(object sender, RoutedEventArgs e)
             {
                 Owner.PrintRegister();
             }
 
-            internal void HandleReloadClick(object sender, RoutedEventArgs e)
+            internal void HandleNewClick(object sender, RoutedEventArgs e)
             {
                 Owner.ConfirmResetIfDirty();
             }

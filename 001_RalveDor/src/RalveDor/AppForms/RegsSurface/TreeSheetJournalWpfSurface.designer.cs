@@ -91,12 +91,12 @@ public sealed partial class TreeSheetJournalWpfSurface
         wipGrid.Children.Add(this._lblWipText);
         Button btnWipAction = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FFg(), FormKit.PrimaryBrush(), Brushes.White, 0.0), 26.0);
         btnWipAction.Margin = new Thickness(8.0, 0.0, 5.0, 0.0);
-        btnWipAction.Click += handlers.HandleRefreshClick;
+        btnWipAction.Click += handlers.HandleRestoreDraftClick;
         Grid.SetColumn(btnWipAction, 1);
         wipGrid.Children.Add(btnWipAction);
         Button btnWipDismiss = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.FFH(), 0.0, false), 26.0);
         btnWipDismiss.Margin = new Thickness(0.0);
-        btnWipDismiss.Click += handlers.HandleHeaderHidden;
+        btnWipDismiss.Click += handlers.HandleDismissDraftClick;
         Grid.SetColumn(btnWipDismiss, 2);
         wipGrid.Children.Add(btnWipDismiss);
         this._bannerWip.Child = wipGrid;
@@ -158,14 +158,14 @@ public sealed partial class TreeSheetJournalWpfSurface
         };
         Button btnInsertMain = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.FFJ(), 0.0, false), 27.0);
         FormKit.Tooltip(btnInsertMain, Localization2.UiStrings.FFj());
-        btnInsertMain.Click += handlers.HandlePrimaryClick;
+        btnInsertMain.Click += handlers.HandleInsertMainClick;
         titleActions.Children.Add(btnInsertMain);
         Button btnInsertSub = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.FFK(), 0.0, false), 27.0);
         FormKit.Tooltip(btnInsertSub, Localization2.UiStrings.FFk());
-        btnInsertSub.Click += handlers.HandleSecondaryClick;
+        btnInsertSub.Click += handlers.HandleInsertSubClick;
         titleActions.Children.Add(btnInsertSub);
         this._btnAttach = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FFL(), FormKit.PrimaryBrush(), Brushes.White, 0.0), 27.0);
-        this._btnAttach.Click += handlers.HandleReset;
+        this._btnAttach.Click += handlers.HandleAttachClick;
         titleActions.Children.Add(this._btnAttach);
         Button btnKeyboard = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.EPu(), 0.0, false), 27.0);
         btnKeyboard.Margin = new Thickness(0.0);
@@ -228,7 +228,7 @@ public sealed partial class TreeSheetJournalWpfSurface
             Height = 30.0,
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        this._cboCurrency.SelectionChanged += handlers.HandleInitSelectionChanged;
+        this._cboCurrency.SelectionChanged += handlers.HandleCurrencySelectionChanged;
         AddFormField(fieldsGrid, 4, Localization2.UiStrings.ih(), this._cboCurrency, false);
         this._txtRate = CreateNoticeTextBox(false);
         this._txtRate.FlowDirection = FlowDirection.LeftToRight;
@@ -240,7 +240,7 @@ public sealed partial class TreeSheetJournalWpfSurface
             Height = 30.0,
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        this._cboHeaderCostCenter.SelectionChanged += handlers.HandleCostCenterFilterChanged;
+        this._cboHeaderCostCenter.SelectionChanged += handlers.HandleHeaderCostCenterChanged;
         bool sectorGroupVisible = MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr());
         AddFormField(fieldsGrid, 6, sectorGroupVisible ? Localization2.UiStrings.FFN() : Localization2.UiStrings.FFm(), this._cboHeaderCostCenter, true);
         headerStack.Children.Add(fieldsGrid);
@@ -277,7 +277,7 @@ public sealed partial class TreeSheetJournalWpfSurface
         this._btnFillBlankNotes = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.FFo(), 0.0, false), 28.0);
         this._btnFillBlankNotes.Margin = new Thickness(6.0, 0.0, 0.0, 0.0);
         FormKit.Tooltip(this._btnFillBlankNotes, Localization2.UiStrings.FFP());
-        this._btnFillBlankNotes.Click += handlers.HandleClearSelection;
+        this._btnFillBlankNotes.Click += handlers.HandleFillBlankNotesClick;
         Grid.SetColumn(this._btnFillBlankNotes, 2);
         notesGrid.Children.Add(this._btnFillBlankNotes);
         headerStack.Children.Add(notesGrid);
@@ -344,7 +344,7 @@ public sealed partial class TreeSheetJournalWpfSurface
         this._cboNatureFilter.Items.Add(new ComboBoxItem() { Content = Localization2.UiStrings.FFT(), Tag = TreeNatureFilter.Revenue });
         this._cboNatureFilter.Items.Add(new ComboBoxItem() { Content = Localization2.UiStrings.FFt(), Tag = TreeNatureFilter.Expense });
         this._cboNatureFilter.SelectedIndex = 0;
-        this._cboNatureFilter.SelectionChanged += handlers.HandleFilterSelection;
+        this._cboNatureFilter.SelectionChanged += handlers.HandleNatureFilterChanged;
         Grid.SetColumn(this._cboNatureFilter, 1);
         filterGrid.Children.Add(this._cboNatureFilter);
         this._cboFilterCostCenter = new ComboBox()
@@ -354,7 +354,7 @@ public sealed partial class TreeSheetJournalWpfSurface
             Margin = new Thickness(0.0, 0.0, 6.0, 0.0),
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        this._cboFilterCostCenter.SelectionChanged += handlers.HandleFilterSelectionAlt;
+        this._cboFilterCostCenter.SelectionChanged += handlers.HandleCostCenterFilterChanged;
         FormKit.Tooltip(this._cboFilterCostCenter, MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? Localization2.UiStrings.FFu() : Localization2.UiStrings.FFU());
         Grid.SetColumn(this._cboFilterCostCenter, 2);
         filterGrid.Children.Add(this._cboFilterCostCenter);
@@ -364,16 +364,16 @@ public sealed partial class TreeSheetJournalWpfSurface
             VerticalAlignment = VerticalAlignment.Center
         };
         this._chkHideMain = CreateCheckBox(Localization2.UiStrings.FFV(), Localization2.UiStrings.FFv());
-        this._chkHideMain.Checked += handlers.HandleRefreshFilter;
-        this._chkHideMain.Unchecked += handlers.HandleRefreshView;
+        this._chkHideMain.Checked += handlers.HandleHideMainChecked;
+        this._chkHideMain.Unchecked += handlers.HandleHideMainUnchecked;
         togglesPanel.Children.Add(this._chkHideMain);
         this._chkAffectedOnly = CreateCheckBox(Localization2.UiStrings.FFW(), Localization2.UiStrings.FFw());
-        this._chkAffectedOnly.Checked += handlers.HandleRefreshTotals;
-        this._chkAffectedOnly.Unchecked += handlers.HandleRefreshTree;
+        this._chkAffectedOnly.Checked += handlers.HandleAffectedOnlyChecked;
+        this._chkAffectedOnly.Unchecked += handlers.HandleAffectedOnlyUnchecked;
         togglesPanel.Children.Add(this._chkAffectedOnly);
         this._chkShowBalances = CreateCheckBox(Localization2.UiStrings.FFX(), Localization2.UiStrings.FFx());
-        this._chkShowBalances.Checked += handlers.HandleExpandAll;
-        this._chkShowBalances.Unchecked += handlers.HandleCollapseAll;
+        this._chkShowBalances.Checked += handlers.HandleShowBalancesChecked;
+        this._chkShowBalances.Unchecked += handlers.HandleShowBalancesUnchecked;
         togglesPanel.Children.Add(this._chkShowBalances);
         this._chkShowAllFamilies = CreateCheckBox(Localization2.UiStrings.FFY(), Localization2.UiStrings.FFy());
         this._chkShowAllFamilies.Margin = new Thickness(2.0, 0.0, 0.0, 0.0);
@@ -392,16 +392,16 @@ public sealed partial class TreeSheetJournalWpfSurface
         };
         this._btnExportTemplate = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FFZ(), new SolidColorBrush(Color.FromRgb(5, 150, 105)), Brushes.White, 0.0), 28.0);
         FormKit.Tooltip(this._btnExportTemplate, Localization2.UiStrings.FFz());
-        this._btnExportTemplate.Click += handlers.HandleShowSummary;
+        this._btnExportTemplate.Click += handlers.HandleExportTemplateClick;
         this._btnImportTemplate = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FfA(), new SolidColorBrush(Color.FromRgb(14, 116, 144)), Brushes.White, 0.0), 28.0);
         FormKit.Tooltip(this._btnImportTemplate, Localization2.UiStrings.Ffa());
-        this._btnImportTemplate.Click += handlers.HandleExportClick;
+        this._btnImportTemplate.Click += handlers.HandleImportTemplateClick;
         this._btnPasteExcel = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FfB(), FormKit.PrimaryBrush(), Brushes.White, 0.0), 28.0);
         FormKit.Tooltip(this._btnPasteExcel, Localization2.UiStrings.Ffb());
-        this._btnPasteExcel.Click += handlers.HandlePrintClick;
+        this._btnPasteExcel.Click += handlers.HandlePasteExcelClick;
         this._btnPlugBalance = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FfC(), new SolidColorBrush(Color.FromRgb(124, 58, 237)), Brushes.White, 0.0), 28.0);
         FormKit.Tooltip(this._btnPlugBalance, Localization2.UiStrings.Ffc());
-        this._btnPlugBalance.Click += handlers.HandleCloseClick;
+        this._btnPlugBalance.Click += handlers.HandlePlugBalanceClick;
         this._btnSplitCenter = CreateActionButton(Localization2.UiStrings.FfD(), MelroliaBusinessTypeService.IsSectorGroupVisible(Localization2.UiStrings.aMr()) ? Localization2.UiStrings.FfE() : Localization2.UiStrings.Ffd(), new Action(this.SplitSelectedNode));
         this._btnClearAmounts = CreateActionButton(Localization2.UiStrings.Ffe(), Localization2.UiStrings.FfF(), new Action(this.ClearNodes));
         Button btnExpandAll = CreateActionButton(Localization2.UiStrings.Fff(), Localization2.UiStrings.FfG(), new Action(handlers.ExpandAllNodes));
@@ -465,13 +465,13 @@ public sealed partial class TreeSheetJournalWpfSurface
         };
         this._btnApproveReadOnlyDraft = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.Ffk(), new SolidColorBrush(Color.FromRgb(22, 163, 74)), Brushes.White, 0.0), 32.0);
         this._btnApproveReadOnlyDraft.Visibility = Visibility.Collapsed;
-        this._btnApproveReadOnlyDraft.Click += handlers.HandleReloadAsync;
+        this._btnApproveReadOnlyDraft.Click += handlers.HandleApproveReadOnlyDraftAsync;
         footerActions.Children.Add(this._btnApproveReadOnlyDraft);
         this._btnSave = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FfL(), FormKit.PrimaryBrush(), Brushes.White, 0.0), 32.0);
         this._btnSave.Click += handlers.HandleSaveAsync;
         footerActions.Children.Add(this._btnSave);
         this._btnSavePrint = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.Ffl(), new SolidColorBrush(Color.FromRgb(22, 163, 74)), Brushes.White, 0.0), 32.0);
-        this._btnSavePrint.Click += handlers.HandlePostAsync;
+        this._btnSavePrint.Click += handlers.HandleSavePrintAsync;
         footerActions.Children.Add(this._btnSavePrint);
         this._btnSaveDraft = ApplyCompactButtonLayout(FormKit.ActionButton(Localization2.UiStrings.FfM(), new SolidColorBrush(Color.FromRgb(217, 119, 6)), Brushes.White, 0.0), 32.0);
         FormKit.Tooltip(this._btnSaveDraft, Localization2.UiStrings.Ffm());
@@ -479,11 +479,11 @@ public sealed partial class TreeSheetJournalWpfSurface
         footerActions.Children.Add(this._btnSaveDraft);
         this._btnPrintOnly = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.ajY(), 0.0, false), 32.0);
         this._btnPrintOnly.Visibility = Visibility.Collapsed;
-        this._btnPrintOnly.Click += handlers.HandleRebuildClick;
+        this._btnPrintOnly.Click += handlers.HandlePrintOnlyClick;
         footerActions.Children.Add(this._btnPrintOnly);
         this._btnNew = ApplyCompactButtonLayout(FormKit.OutlineActionButton(Localization2.UiStrings.FfN(), 0.0, false), 32.0);
         this._btnNew.Margin = new Thickness(0.0);
-        this._btnNew.Click += handlers.HandleReloadClick;
+        this._btnNew.Click += handlers.HandleNewClick;
         footerActions.Children.Add(this._btnNew);
         Grid.SetColumn(footerActions, 1);
         footerGrid.Children.Add(footerActions);
