@@ -718,7 +718,7 @@ namespace RalveDor.AppForms.RegsSurface
             /// The fields are set before DialogResult because setting DialogResult closes the
             /// dialog, and the caller reads these values once ShowDialog returns.
             /// </summary>
-            internal void HandleDialogOk(object sender, RoutedEventArgs e)
+            internal void OnSplitClicked(object sender, RoutedEventArgs e)
             {
                 chosenOption = 2;
                 DateTime? selected = dpSummary.SelectedDate;

@@ -21,7 +21,7 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
     {
         private sealed partial class DialogState
         {
-            internal void OnOkClicked(object sender, RoutedEventArgs e)
+            internal void OnKeepClicked(object sender, RoutedEventArgs e)
             {
                 chosenOption = 1;
                 DateTime? selected = dpSummary.SelectedDate;

@@ -179,13 +179,13 @@ AND tblVouchers.posAccountBalanceLimit IS NOT NULL;", new MySqlParameter[1]
             btnSplit.Height = 38;
             btnSplit.HorizontalAlignment = HorizontalAlignment.Stretch;
             btnSplit.Margin = new Thickness(0, 0, 0, 8);
-            btnSplit.Click += state.HandleDialogOk;
+            btnSplit.Click += state.OnSplitClicked;
             root.Children.Add(btnSplit);
             Button btnKeep = FormKit.OutlineActionButton(UiStrings.luk(), 0, false);
             btnKeep.Height = 36;
             btnKeep.HorizontalAlignment = HorizontalAlignment.Stretch;
             btnKeep.Margin = new Thickness(0, 0, 0, 8);
-            btnKeep.Click += state.OnOkClicked;
+            btnKeep.Click += state.OnKeepClicked;
             root.Children.Add(btnKeep);
             Button btnCancel = FormKit.OutlineActionButton(UiStrings.luL(), 0, true);
             btnCancel.Height = 34;
