@@ -493,7 +493,7 @@ namespace ItemEditor
             }
         }
 
-        private void OnStoreComboKeyDown(object sender, KeyEventArgs e)
+        private void OnStoreComboKeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key != Key.Return)
             {

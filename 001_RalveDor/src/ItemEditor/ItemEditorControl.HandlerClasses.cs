@@ -168,8 +168,8 @@ namespace ItemEditor
                 {
                     cb.IsEditable = true;
                     // Removing before adding keeps a single subscription per editing element.
-                    cb.KeyUp -= Owner.OnStoreComboKeyDown;
-                    cb.KeyUp += Owner.OnStoreComboKeyDown;
+                    cb.KeyUp -= Owner.OnStoreComboKeyUp;
+                    cb.KeyUp += Owner.OnStoreComboKeyUp;
                 }
             }
 
