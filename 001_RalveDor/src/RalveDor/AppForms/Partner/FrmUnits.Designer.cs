@@ -164,8 +164,8 @@ namespace RalveDor.AppForms.Partner
             // 
             // BgwSave
             // 
-            this.BgwSave.DoWork += new System.ComponentModel.DoWorkEventHandler(this.BgwNw_DoWork);
-            this.BgwSave.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.BgwNw_RunWorkerCompleted);
+            this.BgwSave.DoWork += new System.ComponentModel.DoWorkEventHandler(this.BgwSave_DoWork);
+            this.BgwSave.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.BgwSave_RunWorkerCompleted);
             // 
             // BgwEdit
             // 

@@ -362,7 +362,7 @@ namespace RalveDor.AppForms.Partner
         /// Codes: 0 saved, 1 no connection, 2 unexpected error, 3 duplicate name, 4 validation
         /// error whose message is carried in e.Result.
         /// </summary>
-        private void BgwNw_DoWork(object sender, DoWorkEventArgs e)
+        private void BgwSave_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
@@ -416,7 +416,7 @@ namespace RalveDor.AppForms.Partner
         /// The grid is rebound and the name box cleared only on success. On any failure the typed
         /// name stays in place for correction.
         /// </summary>
-        private void BgwNw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void BgwSave_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             switch (AppSettings2.Default.ErrType)
             {
