@@ -843,7 +843,7 @@ ORDER BY ShDate DESC;";
                 ShRef = xClsMain.GetRefCode();
                 // The insert statement's scalar result becomes ShID. Insert_Details, which runs
                 // after the finally block, writes that ShID into every detail row.
-                ShID = Convert.ToInt32(ExecuteScalar(xSqlStr, Get_Values_1(), transaction));
+                ShID = Convert.ToInt32(ExecuteScalar(xSqlStr, BuildSanadHeaderInsertParameters(), transaction));
             }
             finally
             {
@@ -892,7 +892,7 @@ ORDER BY ShDate DESC;";
             columns.Add("LastEditedAt");
 
             xSqlStr = CurrencyCompat.BuildUpdateSql("accsanad", columns, "ShID = @ShID");
-            RunSql(xSqlStr, Get_Values_2(), transaction);
+            RunSql(xSqlStr, BuildSanadHeaderUpdateParameters(), transaction);
             this.Delete_Details(transaction);
             Insert_Details(transaction);
         }
@@ -1488,7 +1488,7 @@ ORDER BY ShDate DESC;";
             return stationId.Length <= 40 ? stationId : stationId.Substring(0, 40);
         }
 
-        private MySqlParameter[] Get_Values_1()
+        private MySqlParameter[] BuildSanadHeaderInsertParameters()
         {
             PushAppliedExchangeRateToSession();
 
@@ -1522,7 +1522,7 @@ ORDER BY ShDate DESC;";
     };
         }
 
-        private MySqlParameter[] Get_Values_2()
+        private MySqlParameter[] BuildSanadHeaderUpdateParameters()
         {
             PushAppliedExchangeRateToSession();
 
