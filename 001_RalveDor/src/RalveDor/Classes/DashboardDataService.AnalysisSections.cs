@@ -352,9 +352,9 @@ namespace RalveDor.Classes
                 tab.Notes.Add("المصروفات لا تخص مخزناً بعينه؛ فرسالة المخزن لا تقلل منها");
             }
             tab.Metrics.Add(BuildDecimalMetric("عدد المراكز", "غماإ-2", projects.Sum(DelegateCache.Instance.GetRevenue), "إجمالي الإيرادات التي أدخلت في مراكز التكلفة " + period, false));
-            tab.Metrics.Add(BuildDecimalMetric("العقود", "غماء-2", projects.Sum(DelegateCache.Instance.GetExpenses2), "إجمالي المصروفات التي أدخلت في مراكز التكلفة " + period, false));
+            tab.Metrics.Add(BuildDecimalMetric("العقود", "غماء-2", projects.Sum(DelegateCache.Instance.GetExpenses), "إجمالي المصروفات التي أدخلت في مراكز التكلفة " + period, false));
             tab.Metrics.Add(BuildDecimalMetric("إجمالي المصروفات", "إإكةا", projects.Sum(DelegateCache.Instance.GetWipBalance), "مدفوع من الصندوق حتى " + state.filter.DateTo.ToString("dd/MM/yyyy", Inv), false));
-            tab.Metrics.Add(BuildDecimalMetric("صافي الربح", "إقلاع-2", projects.Sum(DelegateCache.Instance.GetNetProfit2), "الإيرادات ناقص المصروفات " + period, true));
+            tab.Metrics.Add(BuildDecimalMetric("صافي الربح", "إقلاع-2", projects.Sum(DelegateCache.Instance.GetNetProfit), "الإيرادات ناقص المصروفات " + period, true));
             // The top and bottom eight are taken from the same list. With fewer than sixteen rows,
             // the same row can appear in both charts.
             tab.Charts.Add(CreateChartBlock("أفضل 8 بالربح", "رمز-ولk", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money,

@@ -806,7 +806,7 @@ namespace RalveDor.Classes
                 return row.Revenue;
             }
 
-            internal decimal GetExpenses2(ProjectRow row)
+            internal decimal GetExpenses(ProjectRow row)
             {
                 return row.Expenses;
             }
@@ -816,7 +816,7 @@ namespace RalveDor.Classes
                 return row.WipBalance;
             }
 
-            internal decimal GetNetProfit2(ProjectRow row)
+            internal decimal GetNetProfit(ProjectRow row)
             {
                 return row.NetProfit;
             }

@@ -191,7 +191,7 @@ namespace RalveDor.AppClasses.AI
 
         private static List<DaqiqKnowledgeTopic> BuildTopics()
         {
-            List<DaqiqKnowledgeTopic> topics = BuildTopics2();
+            List<DaqiqKnowledgeTopic> topics = BuildAllTopics();
             topics.RemoveAll(t => t.Title == "حدود المعرفة");
             // The quantities topic is removed while the measure module is off, matching the
             // estimation screen filter in BuildScreens.

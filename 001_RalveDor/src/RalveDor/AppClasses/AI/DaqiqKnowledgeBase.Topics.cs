@@ -15,7 +15,7 @@ namespace RalveDor.AppClasses.AI
         /// therefore keeps the text it had when it was built, and only a new call reads the string
         /// table again.
         /// </summary>
-        private static List<DaqiqKnowledgeTopic> BuildTopics2()
+        private static List<DaqiqKnowledgeTopic> BuildAllTopics()
         {
             // The collection initializer adds the topics in the order they are written, and the
             // list keeps that order. Nothing here rejects a repeated Key, Title or phrase, and
