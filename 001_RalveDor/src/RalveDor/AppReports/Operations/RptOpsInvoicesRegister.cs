@@ -49,11 +49,11 @@ namespace RalveDor.AppReports.Operations
             InitializeComponent();
             MelroliaReportDateGuard.ApplyDefaultRange(TxtDateFrom, TxtDateTo);
             CreateGrid();
-            CreateLookUps();
-            CreateLookUps2();
+            CreateLookUpsType();
+            CreateLookUpsPayType();
         }
 
-        private void CreateLookUps()
+        private void CreateLookUpsType()
         {
             // IDs 0 to 7 are the values sent as the invoice type filter.
             LkpType.Properties.DataSource = new List<ClsStatic.ValueAndID>()
@@ -92,7 +92,7 @@ namespace RalveDor.AppReports.Operations
             }
         }
 
-        private void CreateLookUps2()
+        private void CreateLookUpsPayType()
         {
             // IDs 0 to 5 are the values sent as the pay type filter.
             LkpPayType.Properties.DataSource = new List<ClsStatic.ValueAndID>()
