@@ -1014,7 +1014,7 @@ namespace RalveDor.AppReports.Report
                 // numeric quantity formatted.
                 string qtyText = GetCell(row, UiStrings.dxr(), UiStrings.xc(), UiStrings.aEW());
                 if (string.IsNullOrWhiteSpace(qtyText))
-                    qtyText = FormatQtyV2(qty);
+                    qtyText = FormatQty(qty);
 
                 string itemText = itemName.Trim();
                 if (appearance.ShowLineNotes)
@@ -1402,7 +1402,7 @@ namespace RalveDor.AppReports.Report
             return value.ToString(UiStrings.ET(), CultureInfo.InvariantCulture);
         }
 
-        private static string FormatQtyV2(decimal value)
+        private static string FormatQty(decimal value)
         {
             return InvoicePrintableItemNormalizer.FormatSmartQty(value);
         }
