@@ -705,18 +705,18 @@ namespace RalveDor.AppReports.Accounts
                    kind == DisclosureReportKind.StatementApprovalSchedule;
         }
 
-        private DataTable BuildScheduleTable2(
+        private DataTable BuildSignOffScheduleTable(
             DisclosureDefinition definition, int currentFiscalYearId,
             int? previousFiscalYearId, DateTime currentAsOfDate,
-            DateTime? previousAsOfDate, int costCenterId, bool hideZeroRows)
+            DateTime? previousAsOfDate, int costCenterId, bool useManualPrevious)
         {
-            // Statement approval ignores the previous period, the cost center and hideZeroRows.
+            // Statement approval ignores the previous period, the cost center and useManualPrevious.
             // definition is dereferenced without a null check.
             if (definition.Kind == DisclosureReportKind.StatementApprovalSchedule)
                 return BuildDisclosureTable(currentFiscalYearId, currentAsOfDate);
             return BuildStatementTable(
                 currentFiscalYearId, previousFiscalYearId, currentAsOfDate,
-                previousAsOfDate, costCenterId, hideZeroRows);
+                previousAsOfDate, costCenterId, useManualPrevious);
         }
 
     }

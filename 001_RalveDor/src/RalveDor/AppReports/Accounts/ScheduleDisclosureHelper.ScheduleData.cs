@@ -693,7 +693,7 @@ namespace RalveDor.AppReports.Accounts
             // This call has one argument fewer, so it resolves to a different overload and does
             // not recurse.
             if (IsContractReportKind(definition.Kind)) return this.BuildScheduleTable(definition, currentFiscalYearId, previousFiscalYearId, currentAsOfDate, previousAsOfDate, costCenterId);
-            if (IsSignOffSchedule(definition.Kind)) return BuildScheduleTable2(definition, currentFiscalYearId, previousFiscalYearId, currentAsOfDate, previousAsOfDate, costCenterId, useManualPrevious);
+            if (IsSignOffSchedule(definition.Kind)) return BuildSignOffScheduleTable(definition, currentFiscalYearId, previousFiscalYearId, currentAsOfDate, previousAsOfDate, costCenterId, useManualPrevious);
             switch (definition.ScheduleNumber)
             {
                 // Schedules 21, 22, 24 and 29 ignore the previous year and date.
