@@ -640,7 +640,7 @@ namespace RalveDor.AppReports.Accounts
                 return !field.IsAggregate;
             }
 
-            internal bool IsAggregate2(AllocationField field)
+            internal bool IsAggregate(AllocationField field)
             {
                 return field.IsAggregate;
             }
@@ -835,12 +835,12 @@ namespace RalveDor.AppReports.Accounts
             /// <summary>
             /// This returns the pair's value, not its key.
             /// </summary>
-            internal decimal KeyOfPair(KeyValuePair<int, decimal> pair)
+            internal decimal ValueOfPair(KeyValuePair<int, decimal> pair)
             {
                 return pair.Value;
             }
 
-            internal bool IsProfitLoss2(LedgerAccount account)
+            internal bool IsProfitLoss(LedgerAccount account)
             {
                 return account.IsProfitLoss;
             }
@@ -1041,7 +1041,7 @@ namespace RalveDor.AppReports.Accounts
             {
             }
 
-            internal bool MatchesPrefixB(string prefix)
+            internal bool MatchesPrefix(string prefix)
             {
                 // This has the same ordinal prefix rule as LedgerKeyFilter, applied to
                 // AccountBalance entries.
