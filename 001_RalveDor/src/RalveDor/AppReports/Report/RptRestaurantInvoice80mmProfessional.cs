@@ -337,11 +337,11 @@ namespace RalveDor.AppReports.Report
             // Document-level amounts are looked up on the context first, then in the detail
             // table's ExtendedProperties, trying each name in order. They must be set before
             // ApplyReceiptSummary, which reads these fields.
-            _taxDocument = FirstPositive(() => GetDecimal(context, UiStrings.EbC(), UiStrings.nJ(), UiStrings.aAk(), UiStrings.Ebc(), UiStrings.EbD(), UiStrings.Ebd()),
+            _taxDocument = FirstNonZero(() => GetDecimal(context, UiStrings.EbC(), UiStrings.nJ(), UiStrings.aAk(), UiStrings.Ebc(), UiStrings.EbD(), UiStrings.Ebd()),
                 () => GetDecimal(details, UiStrings.EbC(), UiStrings.nJ(), UiStrings.aAk(), UiStrings.Ebc(), UiStrings.EbD(), UiStrings.Ebd()));
-            _expensesDocument = FirstPositive(() => GetDecimal(context, UiStrings.ZR(), UiStrings.nK(), UiStrings.nj(), UiStrings.EbE(), UiStrings.Ebe()),
+            _expensesDocument = FirstNonZero(() => GetDecimal(context, UiStrings.ZR(), UiStrings.nK(), UiStrings.nj(), UiStrings.EbE(), UiStrings.Ebe()),
                 () => GetDecimal(details, UiStrings.ZR(), UiStrings.nK(), UiStrings.nj(), UiStrings.EbE(), UiStrings.Ebe()));
-            _additionsDocument = FirstPositive(() => GetDecimal(context, UiStrings.EbF(), UiStrings.Ebf(), UiStrings.ni(), UiStrings.EbG(), UiStrings.Ebg(), UiStrings.EbH()),
+            _additionsDocument = FirstNonZero(() => GetDecimal(context, UiStrings.EbF(), UiStrings.Ebf(), UiStrings.ni(), UiStrings.EbG(), UiStrings.Ebg(), UiStrings.EbH()),
                 () => GetDecimal(details, UiStrings.EbF(), UiStrings.Ebf(), UiStrings.ni(), UiStrings.EbG(), UiStrings.Ebg(), UiStrings.EbH()));
 
             var appearance = MelroliaInvoicePrintAppearanceStore.Load() ?? MelroliaInvoicePrintAppearanceOptions.Defaults();
@@ -654,7 +654,7 @@ namespace RalveDor.AppReports.Report
         /// Returns the first getter result that is non-zero, which may be negative. When every
         /// getter gives null or zero, the result is 0.
         /// </summary>
-        private decimal FirstPositive(params Func<decimal?>[] valueGetters)
+        private decimal FirstNonZero(params Func<decimal?>[] valueGetters)
         {
             if (valueGetters == null)
                 return 0M;

@@ -203,24 +203,24 @@ namespace RalveDor.AppReports.Report
             // ExtendedProperties. The first non-zero value wins, so a negative value counts too.
             // The context names are looked up by reflection, so the context type does not have to
             // declare any of them.
-            _taxDocument = FirstPositive(
+            _taxDocument = FirstNonZero(
                 GetContextDecimal(context, "ContextTaxAmount", "TaxAmount", "VatAmount", "TotalTax", "Vat", "Tax"),
                 GetTableDecimal(details, "ContextTaxAmount", "TaxAmount", "VatAmount", "TotalTax", "Vat", "Tax"));
 
-            _expensesDocument = FirstPositive(
+            _expensesDocument = FirstNonZero(
                 GetContextDecimal(context, "ContextExpensesAmount", "ExpensesAmount", "ExpenseTotal", "TotalExpense", "Expense"),
                 GetTableDecimal(details, "ContextExpensesAmount", "ExpensesAmount", "ExpenseTotal", "TotalExpense", "Expense"));
 
-            _additionsDocument = FirstPositive(
+            _additionsDocument = FirstNonZero(
                 GetContextDecimal(context, "ContextAdditionsAmount", "AdditionsAmount", "ExtraAmount", "AdditionsTotal", "Additions", "Extra"),
                 GetTableDecimal(details, "ContextAdditionsAmount", "AdditionsAmount", "ExtraAmount", "AdditionsTotal", "Additions", "Extra"));
         }
 
         /// <summary>
-        /// Despite the name, this returns the first non-zero value, negative included. It returns 0
+        /// Returns the first non-zero value, negative included. It returns 0
         /// when every value is zero or the array is null.
         /// </summary>
-        private static decimal FirstPositive(params decimal[] values)
+        private static decimal FirstNonZero(params decimal[] values)
         {
             if (values != null)
             {
