@@ -451,9 +451,9 @@ namespace RalveDor.AppClasses.Sharing
             using (var merged = new PdfSharp.Pdf.PdfDocument())
             {
                 var skipped = new List<string>();
-                // Despite its name, this keeps the first error, which becomes the inner exception
+                // Keeps the first error, which becomes the inner exception
                 // and the logged one.
-                Exception lastError = null;
+                Exception firstError = null;
                 foreach (string path in sources)
                 {
                     try
@@ -470,7 +470,7 @@ namespace RalveDor.AppClasses.Sharing
                     {
                         // ملف تالف واحد لا يُسقط الدمج كاملاً (نجاح جزئي).
                         skipped.Add(Path.GetFileName(path));
-                        if (lastError == null) lastError = ex;
+                        if (firstError == null) firstError = ex;
                     }
                 }
 
@@ -478,12 +478,12 @@ namespace RalveDor.AppClasses.Sharing
                 // failure.
                 if (merged.PageCount == 0)
                 {
-                    throw new InvalidOperationException(Localization2.UiStrings.JQF(), lastError);
+                    throw new InvalidOperationException(Localization2.UiStrings.JQF(), firstError);
                 }
                 if (skipped.Count > 0)
                 {
                     RalveDor.Models.DaqiqErrorHandling.TryLogException(
-                        lastError,
+                        firstError,
                         RalveDor.Models.DaqiqErrorCategory.Reporting,
                         Localization2.UiStrings.JQf(),
                         null,
