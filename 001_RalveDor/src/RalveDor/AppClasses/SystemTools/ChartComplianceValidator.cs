@@ -106,10 +106,10 @@ namespace RalveDor.AppClasses.SystemTools
                 // Probed before LoadAccounts, whose SELECT depends on it.
                 report.HasFamilyColumn = DaqiqSchemaContract.HasChartFamilyColumn(db);
 
-                List<PostingAccountSettingsService.AccountSnapshot> leaves;
+                List<PostingAccountSettingsService.AccountSnapshot> accounts;
                 Dictionary<int, ChartAccountRow> rowsById;
-                LoadAccounts(db, report.HasFamilyColumn, out leaves, out rowsById);
-                report.AccountsCount = leaves.Count;
+                LoadAccounts(db, report.HasFamilyColumn, out accounts, out rowsById);
+                report.AccountsCount = accounts.Count;
 
                 Add(report, ChartComplianceSeverity.Info, ChartComplianceTexts.SVC032,
                     ChartComplianceTexts.SVC033 + report.StandardCaption +
@@ -121,8 +121,8 @@ namespace RalveDor.AppClasses.SystemTools
                 // Keyed by the requested role key, even when the role was resolved through a read
                 // alias. The value is the effective AccountID.
                 Dictionary<string, int> resolvedRoles = new Dictionary<string, int>(StringComparer.Ordinal);
-                CheckPostingRoles(db, report, leaves, resolvedRoles);
-                CheckInactiveEnums(report, leaves);
+                CheckPostingRoles(db, report, accounts, resolvedRoles);
+                CheckInactiveEnums(report, accounts);
                 CheckHeaderPostingAccounts(db, report);
                 CheckLeafHasOpenChildren(db, report);
 
@@ -171,20 +171,19 @@ namespace RalveDor.AppClasses.SystemTools
 
         /// <summary>
         /// When the family column is absent, an empty literal is selected under the same alias, so
-        /// the row reads below work on either schema. Despite its name, leaves receives every
-        /// account, headers included, with IsMainAccount set. A null table leaves both collections
-        /// empty. With a repeated AccountID, the last row wins in rowsById but both rows enter
-        /// leaves.
+        /// the row reads below work on either schema. accounts receives every account, headers
+        /// included, with IsMainAccount set. A null table leaves both collections empty. With a
+        /// repeated AccountID, the last row wins in rowsById but both rows enter accounts.
         /// </summary>
         private static void LoadAccounts(DatabaseAccess db, bool hasFamilyColumn,
-            out List<PostingAccountSettingsService.AccountSnapshot> leaves, out Dictionary<int, ChartAccountRow> rowsById)
+            out List<PostingAccountSettingsService.AccountSnapshot> accounts, out Dictionary<int, ChartAccountRow> rowsById)
         {
             DataTable dt = db.GetData(
                 "SELECT AccountID, ParentAccountID, Code, Name, AccountType, DMType, IsMain, " +
                 (hasFamilyColumn ? "ChartFamily" : "''") +
                 " AS ChartFamily FROM Accounts");
 
-            leaves = new List<PostingAccountSettingsService.AccountSnapshot>();
+            accounts = new List<PostingAccountSettingsService.AccountSnapshot>();
             rowsById = new Dictionary<int, ChartAccountRow>();
             if (dt == null)
                 return;
@@ -206,7 +205,7 @@ namespace RalveDor.AppClasses.SystemTools
                 };
 
                 rowsById[r.AccountID] = r;
-                leaves.Add(new PostingAccountSettingsService.AccountSnapshot
+                accounts.Add(new PostingAccountSettingsService.AccountSnapshot
                 {
                     AccountID = r.AccountID,
                     AccountCode = r.Code,
@@ -352,7 +351,7 @@ namespace RalveDor.AppClasses.SystemTools
         /// Resolve reads the same columns on any schema.
         /// </summary>
         private static void CheckPostingRoles(DatabaseAccess db, ChartComplianceReport report,
-            List<PostingAccountSettingsService.AccountSnapshot> leaves,
+            List<PostingAccountSettingsService.AccountSnapshot> accounts,
             Dictionary<string, int> resolvedRoles)
         {
             LookupTables lookup = new LookupTables
@@ -384,8 +383,8 @@ namespace RalveDor.AppClasses.SystemTools
 
             // ToDictionary throws if two accounts share an AccountID. That exception leaves
             // Validate, because this check is not wrapped in RunLayer.
-            lookup.AccountsById = leaves.ToDictionary(a => a.AccountID);
-            lookup.byCode = leaves
+            lookup.AccountsById = accounts.ToDictionary(a => a.AccountID);
+            lookup.byCode = accounts
                 .Where(a => a.AccountCode.Length > 0)
                 .GroupBy(a => a.AccountCode, StringComparer.Ordinal)
                 .ToDictionary(g => g.Key, g => g.ToList(), StringComparer.Ordinal);
@@ -496,10 +495,10 @@ namespace RalveDor.AppClasses.SystemTools
         /// counts as missing only when the family is not optional for the current standard.
         /// </summary>
         private static void CheckInactiveEnums(ChartComplianceReport report,
-            List<PostingAccountSettingsService.AccountSnapshot> leaves)
+            List<PostingAccountSettingsService.AccountSnapshot> accounts)
         {
             bool uas = report.Standard == ChartStandard.Uas2026;
-            string[] accountCodes = leaves.Select(a => a.AccountCode).Where(code => code.Length > 0).ToArray();
+            string[] accountCodes = accounts.Select(a => a.AccountCode).Where(code => code.Length > 0).ToArray();
 
             List<KeyValuePair<string, ChartFamily>> expectedFamilies =
                 UasChartMap.AllFamilies()
