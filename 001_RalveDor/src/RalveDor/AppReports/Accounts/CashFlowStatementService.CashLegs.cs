@@ -337,15 +337,14 @@ namespace RalveDor.AppReports.Accounts
             sg.isCash = isCash; sg.metas = metas;
             var legsDelta = new List<CashFlowLeg>();
             JournalLine h0 = lines[0];
-            // Despite the names, cashCredit holds the cash lines and cashDebit the non-cash lines.
-            var cashCredit = lines.Where(sg.IsCashAccount).ToList();
-            var cashDebit = lines.Where(sg.IsNonCashAccount).ToList();
-            if (cashCredit.Count == 0 || cashDebit.Count == 0) return legsDelta;
-            decimal debitSum = cashCredit.Sum(DelegateCache.Instance.GetJournalDebit), creditSum = cashCredit.Sum(DelegateCache.Instance.GetJournalCredit);
-            var unrelatedDebit = cashDebit.Where(sg.IsNotExcludedMeta).ToList();
+            var cashLines = lines.Where(sg.IsCashAccount).ToList();
+            var nonCashLines = lines.Where(sg.IsNonCashAccount).ToList();
+            if (cashLines.Count == 0 || nonCashLines.Count == 0) return legsDelta;
+            decimal debitSum = cashLines.Sum(DelegateCache.Instance.GetJournalDebit), creditSum = cashLines.Sum(DelegateCache.Instance.GetJournalCredit);
+            var nonExcludedNonCashLines = nonCashLines.Where(sg.IsNotExcludedMeta).ToList();
             // Non-excluded lines decide the netting rule; when all are excluded, every non-cash
             // line decides it.
-            var useTarget = unrelatedDebit.Count > 0 ? unrelatedDebit : cashDebit;
+            var useTarget = nonExcludedNonCashLines.Count > 0 ? nonExcludedNonCashLines : nonCashLines;
             decimal pDelta, nDelta;
             // When every target line is on one side, only the net cash movement is spread. When
             // sides are mixed, gross debits and credits are spread separately.
@@ -360,11 +359,11 @@ namespace RalveDor.AppReports.Accounts
             }
             if (pDelta > 0.0000001m)
             {
-                AddProportionalLegs(legsDelta, h0, cashDebit.Where(DelegateCache.Instance.IsNetCreditPositive).ToList(), pDelta, true, sg.metas);
+                AddProportionalLegs(legsDelta, h0, nonCashLines.Where(DelegateCache.Instance.IsNetCreditPositive).ToList(), pDelta, true, sg.metas);
             }
             if (nDelta > 0.0000001m)
             {
-                AddProportionalLegs(legsDelta, h0, cashDebit.Where(DelegateCache.Instance.IsNetDebitPositive).ToList(), nDelta, false, sg.metas);
+                AddProportionalLegs(legsDelta, h0, nonCashLines.Where(DelegateCache.Instance.IsNetDebitPositive).ToList(), nDelta, false, sg.metas);
             }
             // Only when cash moved both ways, legs whose counterparty is in sp are moved to the
             // EE() bucket, which ApplyLegToBucket totals as FxEffect. Legs with no account id are
