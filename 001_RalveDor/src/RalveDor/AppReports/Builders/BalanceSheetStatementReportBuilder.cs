@@ -702,8 +702,7 @@ namespace RalveDor.AppReports.Builders
                 Formatting = { BackColor = MelroliaAnalyticalReportStyle.TotalBack, Font = new Font(MelroliaFonts.FontFamily, 10f, FontStyle.Bold) }
             };
 
-            // Despite the variable name, this rule styles NET rows.
-            FormattingRule computedRule = new FormattingRule
+            FormattingRule netRule = new FormattingRule
             {
                 Condition = "[RowType] = 'NET'",
                 Formatting =
@@ -714,8 +713,7 @@ namespace RalveDor.AppReports.Builders
                 }
             };
 
-            // Despite the variable name, this rule styles COMPUTED rows.
-            FormattingRule negativeRule = new FormattingRule
+            FormattingRule computedRule = new FormattingRule
             {
                 Condition = "[RowType] = 'COMPUTED'",
                 Formatting =
@@ -729,14 +727,14 @@ namespace RalveDor.AppReports.Builders
             AddFormattingRule(colorizer.report, subtotalRule);
             AddFormattingRule(colorizer.report, totalRule);
             AddFormattingRule(colorizer.report, compactTotalRule);
+            AddFormattingRule(colorizer.report, netRule);
             AddFormattingRule(colorizer.report, computedRule);
-            AddFormattingRule(colorizer.report, negativeRule);
 
             table.FormattingRules.Add(subtotalRule);
             table.FormattingRules.Add(totalRule);
             table.FormattingRules.Add(compactTotalRule);
+            table.FormattingRules.Add(netRule);
             table.FormattingRules.Add(computedRule);
-            table.FormattingRules.Add(negativeRule);
 
             band.Controls.Add(table);
             return band;
