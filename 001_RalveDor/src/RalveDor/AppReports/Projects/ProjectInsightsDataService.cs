@@ -75,7 +75,7 @@ namespace RalveDor.AppReports.Projects
                 decimal totalCost = 0m, materialLedger = 0m, wipBasketTransfers = 0m;
                 var hoursRowCount = 0;
                 var hoursCoveredCount = 0;
-                decimal hoursPerDayTotal = 0m;
+                decimal workerDaysTotal = 0m;
 
                 decimal retentionPayableCredit = 0m, retentionPayableDebit = 0m;
                 decimal waitingCreditTotal = 0m;
@@ -134,11 +134,11 @@ namespace RalveDor.AppReports.Projects
                     if (kind == KindWages && signed > 0m)
                     {
                         hoursRowCount++;
-                        if (TryExtractWagesQuantity(row.LineNotes, out var hours))
+                        if (TryExtractWagesQuantity(row.LineNotes, out var workerDays))
                         {
                             hoursCoveredCount++;
-                            hoursPerDayTotal += hours;
-                            quantityText = FormatDecimalForQuantity(hours) + " عدد-يوم";
+                            workerDaysTotal += workerDays;
+                            quantityText = FormatDecimalForQuantity(workerDays) + " عدد-يوم";
                         }
                     }
 
@@ -229,11 +229,11 @@ namespace RalveDor.AppReports.Projects
                 }
                 else if (hoursCoveredCount == hoursRowCount)
                 {
-                    wagesBucket.QuantityText = FormatDecimalForQuantity(hoursPerDayTotal) + " عدد-يوم";
+                    wagesBucket.QuantityText = FormatDecimalForQuantity(workerDaysTotal) + " عدد-يوم";
                 }
                 else if (hoursCoveredCount > 0)
                 {
-                    wagesBucket.QuantityText = FormatDecimalForQuantity(hoursPerDayTotal) + " عدد-يوم";
+                    wagesBucket.QuantityText = FormatDecimalForQuantity(workerDaysTotal) + " عدد-يوم";
                     wagesBucket.QuantityUnavailableReason = (hoursRowCount - hoursCoveredCount).ToString(Inv) + " من " + hoursRowCount.ToString(Inv) + " حركة أجور لا تحتوي نصاً قابلاً للحساب.";
                 }
                 else
@@ -380,17 +380,17 @@ namespace RalveDor.AppReports.Projects
         /// Parsed with the invariant culture and NumberStyles.Number, so "1,200" reads as 1200. A
         /// product of zero or less returns false, and the line counts as uncovered.
         /// </summary>
-        private static bool TryExtractWagesQuantity(string notes, out decimal hoursPerDay)
+        private static bool TryExtractWagesQuantity(string notes, out decimal workerDays)
         {
-            hoursPerDay = 0m;
+            workerDays = 0m;
             if (string.IsNullOrWhiteSpace(notes)) return false;
             var m = WagesQuantityPattern.Match(notes);
             if (!m.Success) return false;
             if (!decimal.TryParse(m.Groups[1].Value, NumberStyles.Number, Inv, out var workers)) return false;
             if (!decimal.TryParse(m.Groups[2].Value, NumberStyles.Number, Inv, out var days)) return false;
-            // Despite the out parameter's name, this is workers times days, e.g. 4 × 6 = 24.
-            hoursPerDay = workers * days;
-            return hoursPerDay > 0m;
+            // This is workers times days, e.g. 4 × 6 = 24.
+            workerDays = workers * days;
+            return workerDays > 0m;
         }
 
         public List<ProjectItemConsumption> LoadItemConsumption(
