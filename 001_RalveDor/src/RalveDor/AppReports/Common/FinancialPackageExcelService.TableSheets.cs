@@ -20,7 +20,7 @@ namespace RalveDor.AppReports.Common
             XLWorkbook wb, string sheet, string entityTitle, string subtitle, string metadata,
             DataTable table, Dictionary<string, string> captions,
             IList<RalveDor.AppReports.Accounts.DisclosureSupplementaryBlock> blocks = null,
-            bool hideDetailColumns = false, bool skipEmptyRows = false, string titleLine = null)
+            bool hideDetailColumns = false, bool skipZeroAmountColumns = false, string titleLine = null)
         {
             // A null or empty table adds no sheet and returns false.
             if (table == null || table.Rows.Count == 0) return false;
@@ -49,10 +49,9 @@ namespace RalveDor.AppReports.Common
                 // A column counts as blank only if every live row is null, DBNull or whitespace
                 // text. A numeric 0 counts as a value.
                 if (!isLabel && !HasNonBlankValue(table, column)) continue;
-                // Despite its name, skipEmptyRows drops columns, not rows. It removes a decimal or
-                // floating column when every value is below 0.005 in magnitude. Integer and label
-                // columns are never removed by this check.
-                if (skipEmptyRows && !isLabel && IsNumericColumn(column) && !IsIntegerColumn(column) && !HasSignificantAmount(table, column)) continue;
+                // skipZeroAmountColumns removes a decimal or floating column when every value is below
+                // 0.005 in magnitude. Integer and label columns are never removed by this check.
+                if (skipZeroAmountColumns && !isLabel && IsNumericColumn(column) && !IsIntegerColumn(column) && !HasSignificantAmount(table, column)) continue;
                 string header = ResolveColumnCaption(column, captions);
                 // A column is kept only if its resolved caption contains at least one
                 // Arabic-script character. A column whose caption falls back to a Latin column
