@@ -66,7 +66,7 @@ namespace RalveDor
             sb.AppendLine("الوحدات:");
             foreach (var u in units)
             {
-                sb.Append("  - ").Append(U(u))
+                sb.Append("  - ").Append(DescribeUnit(u))
                   .Append(" | المعامل: ").Append(Fmt(u.UnitFactor))
                   .Append(" | سعر الشراء: ").Append(Fmt(u.PurPrice))
                   .Append(" | سعر بيع 1: ").Append(Fmt(u.SalePrice1));
@@ -93,7 +93,7 @@ namespace RalveDor
                     // a placeholder label and a price of 0, which gives a value of 0.
                     var unit = units.FirstOrDefault(u => u.ItemUnitId == sl.ItemUnitId);
                     decimal pp = unit != null ? unit.PurPrice : 0m;
-                    sb.Append("  - ").Append(unit != null ? U(unit) : "وحدة رقم " + sl.ItemUnitId + " (محذوفة)")
+                    sb.Append("  - ").Append(unit != null ? DescribeUnit(unit) : "وحدة رقم " + sl.ItemUnitId + " (محذوفة)")
                       .Append(" | المخزن: ").Append(lk.ResolveStoreName(sl.StoreId))
                       .Append(" | الكمية: ").Append(Fmt(sl.OpeningQty))
                       .Append(" × سعر الشراء: ").Append(Fmt(pp))
@@ -136,16 +136,16 @@ namespace RalveDor
             var hb = before.Header;
             var ha = after.Header;
 
-            Add(changes, "الاسم", N(hb.Name), N(ha.Name));
-            Add(changes, "الاسم اللاتيني", Nz(hb.LatinName), Nz(ha.LatinName));
-            Add(changes, "رمز النظام", Nz(hb.Code), Nz(ha.Code));
+            AddIfChanged(changes, "الاسم", N(hb.Name), N(ha.Name));
+            AddIfChanged(changes, "الاسم اللاتيني", Nz(hb.LatinName), Nz(ha.LatinName));
+            AddIfChanged(changes, "رمز النظام", Nz(hb.Code), Nz(ha.Code));
             if (hb.CategoryId != ha.CategoryId)
                 changes.Add("التصنيف: " + lk.ResolveCategoryName(hb.CategoryId) + " ← " + lk.ResolveCategoryName(ha.CategoryId));
             if (hb.ItemType != ha.ItemType)
                 changes.Add("نوع الصنف: " + ItemTypePolicy.GetDisplayName(hb.ItemType) + " ← " + ItemTypePolicy.GetDisplayName(ha.ItemType));
             if (hb.IsActive != ha.IsActive)
                 changes.Add("الحالة: " + (hb.IsActive ? "نشط" : "موقوف") + " ← " + (ha.IsActive ? "نشط" : "موقوف"));
-            Add(changes, "الضريبة", Vat(hb.VatExempt, hb.VatRatePercent), Vat(ha.VatExempt, ha.VatRatePercent));
+            AddIfChanged(changes, "الضريبة", Vat(hb.VatExempt, hb.VatRatePercent), Vat(ha.VatExempt, ha.VatRatePercent));
 
             // الوحدات: إضافة/تعديل/حذف.
             bool priceChanged = false;
@@ -153,7 +153,7 @@ namespace RalveDor
             foreach (var nu in after.Units.Where(u => u != null
                                                       && u.RowState == ItemEditRowState.Added && !u.IsCompletelyEmpty))
             {
-                unitLines.Add("  + " + U(nu) + " | المعامل: " + Fmt(nu.UnitFactor)
+                unitLines.Add("  + " + DescribeUnit(nu) + " | المعامل: " + Fmt(nu.UnitFactor)
                               + (nu.IsDefault ? " | أساسية" : string.Empty)
                               + " (جديدة)");
             }
@@ -163,7 +163,7 @@ namespace RalveDor
             {
                 // If the before snapshot lacks the unit, the deleted row's own data labels it.
                 var old = before.Units.FirstOrDefault(u => u.ItemUnitId == du.ItemUnitId) ?? du;
-                unitLines.Add("  - " + U(old) + " (محذوفة)");
+                unitLines.Add("  - " + DescribeUnit(old) + " (محذوفة)");
             }
             foreach (var au in after.Units.Where(u => u != null
                                                       && u.RowState == ItemEditRowState.Modified
@@ -175,12 +175,12 @@ namespace RalveDor
                 if (old == null)
                     continue;
                 var ch = new List<string>();
-                Add(ch, "الباركود الأساسي", N(old.PrimaryBarcode), N(au.PrimaryBarcode));
+                AddIfChanged(ch, "الباركود الأساسي", N(old.PrimaryBarcode), N(au.PrimaryBarcode));
                 if (old.UnitId != au.UnitId)
                     ch.Add("نوع الوحدة: " + Nz(old.UnitName) + " ← " + Nz(au.UnitName));
                 // A new factor of zero or less is compared as 1, but the old factor is compared as
                 // it is. Warranty months below zero are compared as 0 in the same way.
-                Add(ch, "المعامل", Fmt(old.UnitFactor), Fmt(au.UnitFactor <= 0 ? 1m : au.UnitFactor));
+                AddIfChanged(ch, "المعامل", Fmt(old.UnitFactor), Fmt(au.UnitFactor <= 0 ? 1m : au.UnitFactor));
                 if (old.IsDefault != au.IsDefault)
                     ch.Add("أساسية: " + Yn(old.IsDefault) + " ← " + Yn(au.IsDefault));
                 if (old.TracksSerial != au.TracksSerial)
@@ -210,7 +210,7 @@ namespace RalveDor
                     priceChanged = true;
 
                 if (ch.Count > 0)
-                    unitLines.Add("  ~ " + U(au) + ": " + string.Join("؛ ", ch));
+                    unitLines.Add("  ~ " + DescribeUnit(au) + ": " + string.Join("؛ ", ch));
             }
 
             // الأرصدة الافتتاحية: المفتاح = (وحدة، مخزن)، والحذف يصفّر الرصيد.
@@ -251,7 +251,7 @@ namespace RalveDor
                 // first. The before snapshot is only a fallback.
                 var unit = after.Units.FirstOrDefault(u => u.ItemUnitId == key.Item1)
                            ?? before.Units.FirstOrDefault(u => u.ItemUnitId == key.Item1);
-                storeLines.Add("  ~ " + (unit == null ? "وحدة رقم " + key.Item1 + " (محذوفة)" : U(unit))
+                storeLines.Add("  ~ " + (unit == null ? "وحدة رقم " + key.Item1 + " (محذوفة)" : DescribeUnit(unit))
                                + " | المخزن: " + lk.ResolveStoreName(key.Item2)
                                + " | الكمية: " + Fmt(oq) + " ← " + Fmt(nq)
                                + (nq > 0 && unit != null ? " (قيمة " + Fmt(unit.PurPrice) + " للوحدة)" : string.Empty));
@@ -334,7 +334,7 @@ namespace RalveDor
                 && u.RowState != ItemEditRowState.Deleted && !u.IsCompletelyEmpty);
         }
 
-        private static string U(ItemUnitDto u)
+        private static string DescribeUnit(ItemUnitDto u)
         {
             // When the unit name is blank, the unit type id is used as its name.
             string nm = string.IsNullOrWhiteSpace(u.UnitName) ? "وحدة رقم " + u.UnitId : u.UnitName.Trim();
@@ -408,7 +408,7 @@ namespace RalveDor
             return string.Join(" | ", parts);
         }
 
-        private static void Add(List<string> list, string label, string a, string b)
+        private static void AddIfChanged(List<string> list, string label, string a, string b)
         {
             // A null value and an empty value count as equal. Any other difference, including
             // letter case, is reported.
