@@ -660,7 +660,7 @@ namespace RalveDor.AppReports.Inventory
             }
         }
 
-        private void NumPad_Change_2(object sender, EventArgs e)
+        private void RptInventoryStockTransaction_Load(object sender, EventArgs e)
         {
             // This is the Load handler. It sets the date range, then schedules the lookup load so
             // it does not hold up the first paint.
@@ -1115,7 +1115,7 @@ namespace RalveDor.AppReports.Inventory
             RightToLeft = RightToLeft.Yes;
             StartPosition = FormStartPosition.CenterScreen;
             Text = UiStrings.aIb();
-            Load += NumPad_Change_2;
+            Load += RptInventoryStockTransaction_Load;
             ((ISupportInitialize)layoutControl1).EndInit();
             layoutControl1.ResumeLayout(false);
             ((ISupportInitialize)PnlTop).EndInit();
