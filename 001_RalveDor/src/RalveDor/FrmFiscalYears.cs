@@ -69,7 +69,7 @@ namespace RalveDor
         /// A new year needs CanAdd outright, with no supervisor fallback. Editing an existing year
         /// can be granted through the supervisor path by EnsureAllowed.
         /// </summary>
-        private bool EnsureAdd_E(bool isNew)
+        private bool EnsureCanAddOrEdit(bool isNew)
         {
             if (isNew)
             {
@@ -90,7 +90,7 @@ namespace RalveDor
         /// <summary>
         /// This check is shared by the preview, undo and finalize actions.
         /// </summary>
-        private bool EnsureCloseYear_E() =>
+        private bool EnsureCanCloseYear() =>
             PermissionUI.EnsureAllowed(
                 PR,
                 p => p.CanClosePeriod || p.CanApprove,
@@ -311,7 +311,7 @@ namespace RalveDor
         {
             try
             {
-                if (!EnsureCloseYear_E()) return;
+                if (!EnsureCanCloseYear()) return;
 
                 int fyId = GetSelectedYearId();
                 if (fyId <= 0) return;
@@ -428,7 +428,7 @@ namespace RalveDor
         {
             try
             {
-                if (!EnsureCloseYear_E()) return;
+                if (!EnsureCanCloseYear()) return;
 
                 var row = view?.GetFocusedDataRow();
                 if (row == null) return;
@@ -783,7 +783,7 @@ namespace RalveDor
         {
             // New mode asks for add permission and edit mode for edit permission. The closed check
             // right after applies only when a row is focused.
-            if (!EnsureAdd_E(isNewMode)) return;
+            if (!EnsureCanAddOrEdit(isNewMode)) return;
             DataRow selRow = view.GetFocusedDataRow();
             if (selRow != null && GetBool(selRow, "IsClosed"))
             {
@@ -939,7 +939,7 @@ namespace RalveDor
 
         private void BtnClosingPreview_Click(object sender, EventArgs e)
         {
-            if (!EnsureCloseYear_E()) return;
+            if (!EnsureCanCloseYear()) return;
             DataRow row = view.GetFocusedDataRow();
             if (row == null) return;
 
