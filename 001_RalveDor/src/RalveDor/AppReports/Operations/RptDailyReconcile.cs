@@ -772,7 +772,7 @@ namespace RalveDor.AppReports.Operations
             }
         }
 
-        private void Frm_Print_Multi_Analysis_Load(object sender, EventArgs e)
+        private void RptDailyReconcile_Load(object sender, EventArgs e)
         {
             CmbGranularity.Properties.Items.Clear();
             CmbGranularity.Properties.Items.AddRange(new object[] { MelroliaUiTexts.Text(0xD004), MelroliaUiTexts.Text(0xD001), MelroliaUiTexts.Text(0xD002), MelroliaUiTexts.Text(0xD003) });
@@ -1351,7 +1351,7 @@ namespace RalveDor.AppReports.Operations
             this.Name = "RptDailyReconcile";
             this.RightToLeft = RightToLeft.Yes;
             this.Text = MelroliaUiTexts.Text(0xD044);
-            this.Load += new EventHandler(this.Frm_Print_Multi_Analysis_Load);
+            this.Load += new EventHandler(this.RptDailyReconcile_Load);
             ((System.ComponentModel.ISupportInitialize)(this.layoutControl1)).EndInit();
             this.layoutControl1.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.ChkCashBoxMode.Properties)).EndInit();
