@@ -79,7 +79,7 @@ namespace RalveDor.AppReports.Accounts
 
         #region Events
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void RptCostCenterStatement_Load(object sender, EventArgs e)
         {
             LoadCostCenterLookup();
         }
@@ -1001,7 +1001,7 @@ namespace RalveDor.AppReports.Accounts
             this.RightToLeft = RightToLeft.Yes;
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "كشف حساب مركز التكلفة";
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.RptCostCenterStatement_Load);
             ((ISupportInitialize)(this.layoutControl1)).EndInit();
             this.layoutControl1.ResumeLayout(false);
             ((ISupportInitialize)(this.Gc)).EndInit();
