@@ -381,7 +381,7 @@ namespace RalveDor.AppReports.Operations
             this.BtnLoad.StyleController = this.layoutControl1;
             this.BtnLoad.TabIndex = 15;
             this.BtnLoad.Text = "فتح التقرير";
-            this.BtnLoad.Click += new System.EventHandler(this.btnReview_Click);
+            this.BtnLoad.Click += new System.EventHandler(this.BtnLoad_Click);
             // 
             // TxtSearch
             // 
@@ -1915,7 +1915,7 @@ namespace RalveDor.AppReports.Operations
         /// unhandled. LoadForecastAsync already handles its own try block; this catch covers
         /// everything before it, such as the date message and the overlay call.
         /// </summary>
-        private async void btnReview_Click(object sender, EventArgs e)
+        private async void BtnLoad_Click(object sender, EventArgs e)
         {
             try { await LoadForecastAsync(); }
             catch (Exception ex)
