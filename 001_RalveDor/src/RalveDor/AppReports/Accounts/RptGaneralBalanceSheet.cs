@@ -53,7 +53,7 @@ namespace RalveDor.AppReports.Accounts
             // دالة وضع عنصر العرض التي يمكن طباعته ضمن العنصر الحاوي 
             printableComponentContainer1.PrintableComponent = printable;
             // The width is recalculated after the printable content is assigned.
-            SetGridHeight();
+            FitContainerToPageWidth();
         }
         public void ConfigureForGridSimple(GridControl grid, string reportTitle, DateTime from, DateTime to ,string Note)
         {
@@ -122,11 +122,11 @@ namespace RalveDor.AppReports.Accounts
             // stands when the document is built.
             printableComponentContainer1.PrintableComponent = grid;
 
-            SetGridHeight();
+            FitContainerToPageWidth();
         }
 
 
-        private void Calculate_New_View_Width(DevExpress.XtraGrid.Views.Grid.GridView view, int percentag)
+        private void CenterHeadersAndAutoRowHeight(DevExpress.XtraGrid.Views.Grid.GridView view, int percentag)
             {
                 foreach (GridColumn col1 in view.Columns)
                 {
@@ -135,7 +135,7 @@ namespace RalveDor.AppReports.Accounts
 
                 view.OptionsView.RowAutoHeight = true;
         }
-        private void SetGridHeight()
+        private void FitContainerToPageWidth()
         {
             // Printable width is page width minus left and right margins; with the designer
             // margins 38 and 24, an 850-wide page gives 788.
