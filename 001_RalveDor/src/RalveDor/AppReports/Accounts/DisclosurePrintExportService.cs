@@ -1168,8 +1168,8 @@ namespace RalveDor.AppReports.Accounts
             // used here give less than 4.3 (8.5 gives 4.08, 8.2 gives 3.94), so the divisor is
             // 4.3. Example: width 150 holds about 34.9 characters, so an 80-character text needs 3
             // lines; official height is 23 + 2 × 13 = 49.
-            float usableWidth = Math.Max(8f, columnWidth / Math.Max(4.3f, fontSize * 0.48f));
-            int lines = (int)Math.Ceiling(text.Length / usableWidth);
+            float charsPerLine = Math.Max(8f, columnWidth / Math.Max(4.3f, fontSize * 0.48f));
+            int lines = (int)Math.Ceiling(text.Length / charsPerLine);
             // The estimate is clamped to one to three lines, so it never exceeds the line height
             // plus two extra lines.
             lines = Math.Max(1, Math.Min(lines, 3));
@@ -1601,8 +1601,8 @@ namespace RalveDor.AppReports.Accounts
             // compact text on a 747-wide page uses width 727 at font 8.3, giving 727 / 5.644 ≈
             // 128.8 characters per line. A 300-character text then takes 3 lines, and
             // AddSupplementaryText makes the row 3 × 12.6 + 10 = 47.8 high.
-            float usableWidth = Math.Max(6f, width / (fontSize * 0.68f));
-            int lines = (int)Math.Ceiling(text.Length / usableWidth);
+            float charsPerLine = Math.Max(6f, width / (fontSize * 0.68f));
+            int lines = (int)Math.Ceiling(text.Length / charsPerLine);
             // The result is clamped to 1–14 lines, so very long text is estimated at 14 lines at
             // most.
             return Math.Max(1, Math.Min(lines, 14));
