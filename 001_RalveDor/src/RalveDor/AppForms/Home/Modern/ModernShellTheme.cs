@@ -91,9 +91,9 @@ namespace RalveDor.AppForms.Home.Modern
 
         // Gradients
         public static readonly LinearGradientBrush TitleGradient =
-            A(NavyColor, NavyLightColor, 0.0);
+            FrozenGradient(NavyColor, NavyLightColor, 0.0);
         public static readonly LinearGradientBrush HeroGradient =
-            A(Color.FromRgb(0x0F, 0x17, 0x2A), Color.FromRgb(0x1E, 0x40, 0xAF), 0.0); // #0F172A -> #1E40AF
+            FrozenGradient(Color.FromRgb(0x0F, 0x17, 0x2A), Color.FromRgb(0x1E, 0x40, 0xAF), 0.0); // #0F172A -> #1E40AF
 
         // Shared soft drop shadow (cards)
         private static DropShadowEffect _cardShadow;
@@ -145,7 +145,7 @@ namespace RalveDor.AppForms.Home.Modern
         /// The angle is in degrees. At 0.0 the gradient runs horizontally, with from on the left
         /// and to on the right.
         /// </summary>
-        private static LinearGradientBrush A(Color from, Color to, double angle)
+        private static LinearGradientBrush FrozenGradient(Color from, Color to, double angle)
         {
             var g = new LinearGradientBrush(from, to, angle);
             g.Freeze();
