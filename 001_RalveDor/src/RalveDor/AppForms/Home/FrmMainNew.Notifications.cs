@@ -170,7 +170,7 @@ namespace RalveDor.AppForms.Home
             _duties?.Dispose();
         }
 
-        private void OnFormLoad3(object sender, EventArgs e)
+        private void OnConnectionSettingsRequested(object sender, EventArgs e)
         {
             InvokeOnUiThread(RunSyncOrDbSettings, "إعدادات الاتصال");
         }
