@@ -329,7 +329,7 @@ namespace RalveDor.AppForms.Home
 
                 AccordionControlElement existingGroup = accordionControl1.Elements
                     .OfType<AccordionControlElement>()
-                    .FirstOrDefault(IsNavElementNamedSecond);
+                    .FirstOrDefault(IsProjectsContractsGroup);
                 if (!contractsEnabled)
                 {
                     if (existingGroup != null)
@@ -393,7 +393,7 @@ namespace RalveDor.AppForms.Home
 
                 AccordionControlElement anchor = accordionControl1.Elements
                     .OfType<AccordionControlElement>()
-                    .FirstOrDefault(IsNavElementNamedThird);
+                    .FirstOrDefault(IsProjectsGroupAnchor);
                 // The group goes right after the anchor element, or at the end if there is no
                 // anchor. For example, an anchor at index 3 gives insert index 4.
                 int insertIndex = anchor != null

@@ -20,12 +20,12 @@ namespace RalveDor.AppForms.Home
         private bool _isRefreshingNotifications;
 
         /// <summary>The projects and contracts group, found so that it is built only once.</summary>
-        private static bool IsNavElementNamedSecond(AccordionControlElement element)
+        private static bool IsProjectsContractsGroup(AccordionControlElement element)
         {
             return element != null && string.Equals(element.Name, GeneratedUiTextCatalog.ProjectsContractsGroupName, StringComparison.Ordinal);
         }
 
-        private static bool IsNavElementNamedThird(AccordionControlElement element)
+        private static bool IsProjectsGroupAnchor(AccordionControlElement element)
         {
             return element != null && string.Equals(element.Name, ProjectsGroupAnchorName, StringComparison.Ordinal);
         }
