@@ -426,7 +426,7 @@ namespace RalveDor.AppForms.AI
 
             List<string> words = NormalizeText(text)
                 .Split(new[] { ' ', '؟', '?', '.', '،', ',', ':', '(', ')', '!' }, StringSplitOptions.RemoveEmptyEntries)
-                .Where(IsMeaningfulWordAlt)
+                .Where(IsAtLeastTwoCharsNonStop)
                 .ToList();
             if (words.Count == 0)
                 return matches;
@@ -576,7 +576,7 @@ namespace RalveDor.AppForms.AI
 
         private static bool IsLongEnoughNonStop(string word) => word != null && word.Length >= 3 && !KbStopWords.Contains(word);
 
-        private static bool IsMeaningfulWordAlt(string word) => word != null && word.Length >= 2 && !KbStopWords.Contains(word);
+        private static bool IsAtLeastTwoCharsNonStop(string word) => word != null && word.Length >= 2 && !KbStopWords.Contains(word);
 
         /// <summary>
         /// DefaultSuggestionsCount entries drawn at random from all suggestion banks; a draw equal
@@ -605,7 +605,7 @@ namespace RalveDor.AppForms.AI
     /// <summary>Role checks of the chat engine, on the signed-in user's role name.</summary>
     internal static class AppSecurityContext
     {
-        internal static bool DoRole(params string[] roleNames)
+        internal static bool HasAnyRole(params string[] roleNames)
         {
             string role = (Auth.CurrentUser?.RoleName ?? string.Empty).Trim();
             return role.Length > 0 && roleNames.Any(r => string.Equals(r, role, StringComparison.OrdinalIgnoreCase));

@@ -32,7 +32,7 @@ namespace RalveDor.AppForms.AI
         // =============================================================
         private static bool CanViewItemCost
         {
-            get { return AppSecurityContext.DoRole("Owner", "Admin"); }
+            get { return AppSecurityContext.HasAnyRole("Owner", "Admin"); }
         }
 
         /// <summary>
