@@ -118,7 +118,7 @@ namespace RalveDor.AppReports.Operations
             // index 2 there does not fire it.
             ConfigureForecastGridView();
             InitializeOptionLists();
-            Load += RptOpsSalesForecastDetails_Load;
+            Load += RptOpsSalesForecast_Load;
             // EditValueChanged fires per edit, so each keystroke reloads the item list from the
             // service.
             TxtSearch.EditValueChanged += (s, e) => LoadItemsLookup();
@@ -133,7 +133,7 @@ namespace RalveDor.AppReports.Operations
         /// EditValue. Assigning the default store fires LoadItemsLookup through EditValueChanged.
         /// The explicit call below covers the case where no default row exists.
         /// </summary>
-        private void RptOpsSalesForecastDetails_Load(object sender, EventArgs e)
+        private void RptOpsSalesForecast_Load(object sender, EventArgs e)
         {
             _stores.Data_Get_Lkp();
             _item.Data_Get_LkpCat();
