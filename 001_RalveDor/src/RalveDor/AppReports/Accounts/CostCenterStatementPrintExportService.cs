@@ -166,7 +166,7 @@ namespace RalveDor.AppReports.Accounts
                     ? Convert.ToString(sr["NotesText"]) : string.Empty;
 
                 // These three TransType values mark opening, profit-and-loss and closing summary
-                // rows. ConfigR tests the same literals, so a new summary type has to be added in
+                // rows. AddRowFormattingRules tests the same literals, so a new summary type has to be added in
                 // both places.
                 bool isClosingSummary = rawTransType == "OpeningBalance"
                                         || rawTransType == "ProfitLoss"
@@ -344,7 +344,7 @@ namespace RalveDor.AppReports.Accounts
             t.Rows.Add(r);
             // Cells are added in the array order and only then passed to ReverseTable, so the
             // whole row is handled at once. Cells added after this call would not be included.
-            TR(t);
+            ReverseTable(t);
             b.Controls.Add(t);
             return b;
         }
@@ -364,20 +364,20 @@ namespace RalveDor.AppReports.Accounts
                 Font = (DevExpress.Drawing.DXFont)new MelroliaBrandFont(global::App.AppSettings2.Default.C33_p, 8.8f), Padding = new DevExpress.XtraPrinting.PaddingInfo(4, 4, 2, 2)
             };
             DevExpress.XtraReports.UI.XRTableRow r = new DevExpress.XtraReports.UI.XRTableRow { HeightF = 26 };
-            r.Cells.Add(NC("DDate",     widths[0], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
-            r.Cells.Add(NC("VoucherNumber", widths[1], DevExpress.XtraPrinting.TextAlignment.MiddleCenter, true));
-            r.Cells.Add(NC("ReceiptID", widths[2], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
-            r.Cells.Add(NC("Details",   widths[3], DevExpress.XtraPrinting.TextAlignment.MiddleRight, true));
-            r.Cells.Add(NC("Credit",    widths[4], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("Debit",     widths[5], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("RunningCC",    widths[6], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("TotalSalaryCC",widths[7], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("ALLTOTALER",widths[8], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("IncomeQty", widths[9], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
+            r.Cells.Add(BuildBoundCell("DDate",     widths[0], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
+            r.Cells.Add(BuildBoundCell("VoucherNumber", widths[1], DevExpress.XtraPrinting.TextAlignment.MiddleCenter, true));
+            r.Cells.Add(BuildBoundCell("ReceiptID", widths[2], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
+            r.Cells.Add(BuildBoundCell("Details",   widths[3], DevExpress.XtraPrinting.TextAlignment.MiddleRight, true));
+            r.Cells.Add(BuildBoundCell("Credit",    widths[4], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("Debit",     widths[5], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("RunningCC",    widths[6], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("TotalSalaryCC",widths[7], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("ALLTOTALER",widths[8], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("IncomeQty", widths[9], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
             t.Rows.Add(r);
-            TR(t);
+            ReverseTable(t);
             b.Controls.Add(t);
-            ConfigR(report, t);
+            AddRowFormattingRules(report, t);
             return b;
         }
 
@@ -394,24 +394,24 @@ namespace RalveDor.AppReports.Accounts
                 Font = (DevExpress.Drawing.DXFont)new MelroliaBrandFont(global::App.AppSettings2.Default.C33_p, 9.2f), Padding = new DevExpress.XtraPrinting.PaddingInfo(2, 2, 1, 1)
             };
             DevExpress.XtraReports.UI.XRTableRow r = new DevExpress.XtraReports.UI.XRTableRow { HeightF = 28 };
-            r.Cells.Add(NC("DDate",     widths[0], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
-            r.Cells.Add(NC("VoucherNumber", widths[1], DevExpress.XtraPrinting.TextAlignment.MiddleCenter, true));
-            r.Cells.Add(NC("Details",   widths[2], DevExpress.XtraPrinting.TextAlignment.MiddleRight, true));
-            r.Cells.Add(NC("Credit",    widths[3], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("Debit",     widths[4], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("TotalSalaryCC",widths[5], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
-            r.Cells.Add(NC("ALLTOTALER",widths[6], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("DDate",     widths[0], DevExpress.XtraPrinting.TextAlignment.MiddleCenter));
+            r.Cells.Add(BuildBoundCell("VoucherNumber", widths[1], DevExpress.XtraPrinting.TextAlignment.MiddleCenter, true));
+            r.Cells.Add(BuildBoundCell("Details",   widths[2], DevExpress.XtraPrinting.TextAlignment.MiddleRight, true));
+            r.Cells.Add(BuildBoundCell("Credit",    widths[3], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("Debit",     widths[4], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("TotalSalaryCC",widths[5], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
+            r.Cells.Add(BuildBoundCell("ALLTOTALER",widths[6], DevExpress.XtraPrinting.TextAlignment.MiddleRight, false, true));
             t.Rows.Add(r);
-            TR(t);
+            ReverseTable(t);
             b.Controls.Add(t);
-            ConfigR(report, t);
+            AddRowFormattingRules(report, t);
             return b;
         }
 
         // ========================================
         // ✅ Formatting rules
         // ========================================
-        private void ConfigR(DevExpress.XtraReports.UI.XtraReport report, DevExpress.XtraReports.UI.XRTable table)
+        private void AddRowFormattingRules(DevExpress.XtraReports.UI.XtraReport report, DevExpress.XtraReports.UI.XRTable table)
         {
             // Every call builds new rule objects. AddReportRule's Contains check therefore only
             // prevents the same instance from being registered twice.
@@ -456,7 +456,7 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         private DevExpress.XtraReports.UI.PageFooterBand BuildFooterBand(float printableWidth) { return MelroliaReportFooter.Build(printableWidth, new MelroliaReportFooter.FooterOptions { IsOfficial = false }); }
 
-        private DevExpress.XtraReports.UI.XRTableCell NC(string field, float width, DevExpress.XtraPrinting.TextAlignment alignment, bool canGrow = false, bool amount = false)
+        private DevExpress.XtraReports.UI.XRTableCell BuildBoundCell(string field, float width, DevExpress.XtraPrinting.TextAlignment alignment, bool canGrow = false, bool amount = false)
         {
             DevExpress.XtraReports.UI.XRTableCell c = new DevExpress.XtraReports.UI.XRTableCell
             {
@@ -476,7 +476,7 @@ namespace RalveDor.AppReports.Accounts
             return c;
         }
 
-        private void TR(DevExpress.XtraReports.UI.XRTable table)
+        private void ReverseTable(DevExpress.XtraReports.UI.XRTable table)
         {
             ArabicReportLayoutHelper.ReverseTable(table);
         }
