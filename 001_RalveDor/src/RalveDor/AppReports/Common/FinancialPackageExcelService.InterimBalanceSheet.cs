@@ -732,12 +732,12 @@ namespace RalveDor.AppReports.Common
                         " | سبب غالب: ربح الفترة القادمة من قائمة الدخل (٤٣٠٥) غير مدمج في الخصوم، وقد يكون ناتجاً من قيود/فواتير تالفة في قاعدة البيانات تحتاج إصلاحاً في شريحة حر.";
                 }
 
-                MPT("الأرباح_دون_قيد_الإقفال_فعليّاً", profitCurrent, ref dt);
-                MPT("الأرباح_دون_قيد_الإقفال_السنة_السابقة_فعليّاً", profitPrevious, ref dt);
-                MPT("قيمة_الربح_للمعالجة_الداخلية", profitCurrent, ref dt);
-                MPT("قيمة_الربح_للمعالجة_الداخلية_السنة_السابقة", profitPrevious, ref dt);
-                MPT("الربح_او_الخسارة_داخل_الفترة_الحالية", profitCurrent, ref dt);
-                MPT("الربح_او_الخسارة_داخل_الفترة_السابقة", profitPrevious, ref dt);
+                AddToNumericExtendedProperty("الأرباح_دون_قيد_الإقفال_فعليّاً", profitCurrent, ref dt);
+                AddToNumericExtendedProperty("الأرباح_دون_قيد_الإقفال_السنة_السابقة_فعليّاً", profitPrevious, ref dt);
+                AddToNumericExtendedProperty("قيمة_الربح_للمعالجة_الداخلية", profitCurrent, ref dt);
+                AddToNumericExtendedProperty("قيمة_الربح_للمعالجة_الداخلية_السنة_السابقة", profitPrevious, ref dt);
+                AddToNumericExtendedProperty("الربح_او_الخسارة_داخل_الفترة_الحالية", profitCurrent, ref dt);
+                AddToNumericExtendedProperty("الربح_او_الخسارة_داخل_الفترة_السابقة", profitPrevious, ref dt);
                 new FinancialStatementValidationService().ApplyFinancialPositionValidation(dt);
                 return true;
             }
@@ -922,7 +922,7 @@ namespace RalveDor.AppReports.Common
         /// Adds only to keys that already hold a numeric value; missing or non-numeric keys are
         /// left as they are.
         /// </summary>
-        private static void MPT(string key, decimal addValue, ref DataTable dt)
+        private static void AddToNumericExtendedProperty(string key, decimal addValue, ref DataTable dt)
         {
             object cur = dt.ExtendedProperties.Contains(key) ? dt.ExtendedProperties[key] : null;
             if (!(cur is decimal || cur is double || cur is float || cur is int || cur is long))
