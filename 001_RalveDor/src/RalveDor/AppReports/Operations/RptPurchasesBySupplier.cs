@@ -32,8 +32,8 @@ namespace RalveDor.AppReports.Operations
 
             InitializeComponent();
             MelroliaReportDateGuard.ApplyDefaultRange(TxtDateFrom, TxtDateTo);
-            LKP();
-                        GRV_DETAIL();
+            SetupSupplierLookup();
+                        SetupDetailGrid();
             BtnLoad.Click += async (s, e) => await LoadDetail();
             BtnPrint.Click += BtnPrint_Click;
             BtnExport.Click += BtnExport_Click;
@@ -42,7 +42,7 @@ namespace RalveDor.AppReports.Operations
 
 
 
-        private void LKP()
+        private void SetupSupplierLookup()
         {
             xAccount.Data_Get_LkpAcc_Supplier();
             // Allowing null makes the supplier optional; no selection means no supplier filter.
@@ -77,7 +77,7 @@ namespace RalveDor.AppReports.Operations
             LkpAcc.KeyDown += LkpAcc_KeyDown;
         }
 
-        void GRV_DETAIL()
+        void SetupDetailGrid()
         {
             var view = Gc.MainView as GridView;
             // Falls back to a new GridView if the designer left no main view. Any other view type
