@@ -73,7 +73,7 @@ namespace RalveDor.AppReports.Common
             PopulateReconciliationTieOuts(model);
             PopulateAnomalousLeafAccounts(model);
             PopulateCompaniesLawFramework(model);
-            PopulateFinancialRatiosIfirm(model);
+            PopulateFinancialRatios(model);
             PopulateOverallSummary(model);
 
             return model;
@@ -825,7 +825,7 @@ namespace RalveDor.AppReports.Common
             });
         }
 
-        private static void PopulateFinancialRatiosIfirm(CpaAuditWorkingPaperModel model)
+        private static void PopulateFinancialRatios(CpaAuditWorkingPaperModel model)
         {
             // The ratio is skipped when current liabilities are zero. They are floored at zero, so
             // this test only ever catches zero. For example, 300,000 / 200,000 prints "1.50".
