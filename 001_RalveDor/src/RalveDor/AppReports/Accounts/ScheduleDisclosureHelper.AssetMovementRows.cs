@@ -46,10 +46,10 @@ namespace RalveDor.AppReports.Accounts
                 spec.RootAccumulatedCode,
                 spec.RootImpairmentCode
             });
-            Dictionary<string, ScheduleDisclosureHelper.AccountBalance2> balances = this.LoadTrialBalanceRows(balanceCodes, yearId, reportDate, branchId, BuildChartFamilyCondition(UasStatementMap.Disclosures.AssetRevaluationSurplus, 0), false);
+            Dictionary<string, ScheduleDisclosureHelper.TrialBalanceRow> balances = this.LoadTrialBalanceRows(balanceCodes, yearId, reportDate, branchId, BuildChartFamilyCondition(UasStatementMap.Disclosures.AssetRevaluationSurplus, 0), false);
             // This second load differs only in its chart-family condition. It feeds only the
             // held-for-sale figures below.
-            Dictionary<string, ScheduleDisclosureHelper.AccountBalance2> heldForSaleBalances = this.LoadTrialBalanceRows(balanceCodes, yearId, reportDate, branchId, BuildChartFamilyCondition(UasChartMap.FixedAssets.HeldForSale, 1), false);
+            Dictionary<string, ScheduleDisclosureHelper.TrialBalanceRow> heldForSaleBalances = this.LoadTrialBalanceRows(balanceCodes, yearId, reportDate, branchId, BuildChartFamilyCondition(UasChartMap.FixedAssets.HeldForSale, 1), false);
             Dictionary<string, decimal> openingCost = new Dictionary<string, decimal>();
             Dictionary<string, decimal> costAdditions = new Dictionary<string, decimal>();
             Dictionary<string, decimal> costDisposals = new Dictionary<string, decimal>();

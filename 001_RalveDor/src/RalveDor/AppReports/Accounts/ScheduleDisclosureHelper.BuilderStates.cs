@@ -15,7 +15,7 @@ namespace RalveDor.AppReports.Accounts
         /// opening + additions - uses - reversals = closing.
         /// </summary>
         private static (decimal opening, decimal added, decimal used, decimal reversed, decimal closing) SplitCreditMovement(
-            Dictionary<string, AccountBalance2> moves, IEnumerable<string> prefixes)
+            Dictionary<string, TrialBalanceRow> moves, IEnumerable<string> prefixes)
         {
             var sums = SumBalances(moves, prefixes, BalanceBasis.CreditNatural);
             return (sums.openRaw, sums.credit + sums.counterCredit, sums.debit, sums.counterDebit, sums.closeRaw);
@@ -30,7 +30,7 @@ namespace RalveDor.AppReports.Accounts
             public bool hideZeroRows;
             public DataTable dataTable;
             public int sort;
-            public Dictionary<string, AccountBalance2> moves;
+            public Dictionary<string, TrialBalanceRow> moves;
             public string[] covered;
             public decimal tOpen, tAdd, tUsed, totalReversals, tClose;
 
@@ -59,7 +59,7 @@ namespace RalveDor.AppReports.Accounts
             public bool hideZeroRows;
             public DataTable dt;
             public int sort;
-            public Dictionary<string, AccountBalance2> moves;
+            public Dictionary<string, TrialBalanceRow> moves;
             public string wizardCode;
             public decimal tOpen, tCharge, totalWriteOffs, totalReversals, tClose;
 
@@ -89,7 +89,7 @@ namespace RalveDor.AppReports.Accounts
             public bool hideZeroRows;
             public DataTable dataTable;
             public int sort;
-            public Dictionary<string, AccountBalance2> moves;
+            public Dictionary<string, TrialBalanceRow> moves;
             public string[] covered;
             public decimal tOpen, tPaid, tShare, tClose;
 

@@ -12,7 +12,7 @@ namespace RalveDor.AppReports.Accounts
     public sealed partial class ScheduleDisclosureHelper
     {
         private static (decimal openRaw, decimal debit, decimal credit, decimal counterDebit, decimal counterCredit, decimal closeRaw)
-            SumBalances(Dictionary<string, ScheduleDisclosureHelper.AccountBalance2> balances, IEnumerable<string> codes, BalanceBasis basis)
+            SumBalances(Dictionary<string, ScheduleDisclosureHelper.TrialBalanceRow> balances, IEnumerable<string> codes, BalanceBasis basis)
         {
             decimal openRaw = 0;
             decimal debit = 0;

@@ -923,7 +923,7 @@ namespace RalveDor.AppReports.Accounts
         /// </summary>
         private sealed class LedgerKeyFilter
         {
-            public KeyValuePair<string, AccountBalance2> PrefixEntry;
+            public KeyValuePair<string, TrialBalanceRow> PrefixEntry;
             public LedgerKeyFilter()
             {
             }

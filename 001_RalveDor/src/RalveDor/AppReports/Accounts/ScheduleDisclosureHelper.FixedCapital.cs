@@ -107,7 +107,7 @@ namespace RalveDor.AppReports.Accounts
                 .Where(DelegateCache.Instance.IsNotNullFamilyB)
                 .Concat(Disclosures.FixedCapitalInventoryChangeLines);
 
-            Dictionary<string, AccountBalance2> balances = LoadTrialBalanceRows(CollectChartPrefixes(families),
+            Dictionary<string, TrialBalanceRow> balances = LoadTrialBalanceRows(CollectChartPrefixes(families),
                 entityData, asOfDate, fiscalYear, BuildChartFamilyCondition(Disclosures.FixedCapitalCapexRoot, -1), false);
 
             decimal totalOpening = 0m;

@@ -633,7 +633,7 @@ ORDER BY r.ac_code;";
             return result;
         }
 
-        private Dictionary<string, AccountBalance2> LoadTrialBalanceRows(
+        private Dictionary<string, TrialBalanceRow> LoadTrialBalanceRows(
             IEnumerable<string> exactCodes,
             int fiscalYearId,
             DateTime asOfDate,
@@ -641,7 +641,7 @@ ORDER BY r.ac_code;";
             string balanceBucketSql,
             bool excludeClosingEntries)
         {
-            var result = new Dictionary<string, AccountBalance2>(StringComparer.Ordinal);
+            var result = new Dictionary<string, TrialBalanceRow>(StringComparer.Ordinal);
             var codes = CollectChartPrefixes(exactCodes);
             if (codes.Length == 0 || fiscalYearId <= 0)
                 return result;
@@ -691,7 +691,7 @@ ORDER BY r.ac_code;";
                 if (code.Length == 0)
                     continue;
 
-                result[code] = new AccountBalance2
+                result[code] = new TrialBalanceRow
                 {
                     Code = code,
                     Name = Convert.ToString(row["ac_name"]) ?? string.Empty,

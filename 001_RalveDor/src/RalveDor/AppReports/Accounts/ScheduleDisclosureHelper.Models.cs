@@ -448,7 +448,7 @@ namespace RalveDor.AppReports.Accounts
             public decimal Raw { get; set; }
         }
 
-        private sealed class AccountBalance2
+        private sealed class TrialBalanceRow
         {
             public string Code { get; set; }
 
