@@ -53,7 +53,7 @@ namespace RalveDor.AppReports.Accounts
         /// <summary>
         /// A printable column and its unique "PrintColN" name in the print table.
         /// </summary>
-        private sealed class PrintColumn2
+        private sealed class PrintColumn
         {
             public DisclosureColumnDefinition Definition { get; set; }
 
@@ -986,7 +986,7 @@ namespace RalveDor.AppReports.Accounts
             });
         }
 
-        private XRTable CreateCompactHeaderTable(float tableWidth, List<PrintColumn2> columns, string[] headers, float[] columnWidths, bool official, float headerHeight)
+        private XRTable CreateCompactHeaderTable(float tableWidth, List<PrintColumn> columns, string[] headers, float[] columnWidths, bool official, float headerHeight)
         {
             var table = new XRTable
             {
@@ -1032,7 +1032,7 @@ namespace RalveDor.AppReports.Accounts
         /// Row heights come from CalculateCompactRowHeights, so the drawn table matches what
         /// EstimateItemBlockHeight counted for it.
         /// </summary>
-        private XRTable CreateCompactRowsTable(float tableWidth, List<PrintColumn2> columns, float[] columnWidths, DataTable source, bool official, float rowHeight)
+        private XRTable CreateCompactRowsTable(float tableWidth, List<PrintColumn> columns, float[] columnWidths, DataTable source, bool official, float rowHeight)
         {
             float[] rowHeights = CalculateCompactRowHeights(columns, columnWidths, source, official, rowHeight);
             float totalHeight = rowHeights.Sum();
@@ -1106,7 +1106,7 @@ namespace RalveDor.AppReports.Accounts
             return table;
         }
 
-        private static float CalculateCompactRowsTableHeight(List<PrintColumn2> columns, float[] columnWidths, DataTable source, bool official, float rowHeight)
+        private static float CalculateCompactRowsTableHeight(List<PrintColumn> columns, float[] columnWidths, DataTable source, bool official, float rowHeight)
         {
             return CalculateCompactRowHeights(columns, columnWidths, source, official, rowHeight).Sum();
         }
@@ -1116,7 +1116,7 @@ namespace RalveDor.AppReports.Accounts
         /// assumed to fit on one line. An empty source gives one row of the base height, so the
         /// table is never zero-height.
         /// </summary>
-        private static float[] CalculateCompactRowHeights(List<PrintColumn2> columns, float[] columnWidths, DataTable source, bool official, float rowHeight)
+        private static float[] CalculateCompactRowHeights(List<PrintColumn> columns, float[] columnWidths, DataTable source, bool official, float rowHeight)
         {
             if (source == null || source.Rows.Count == 0)
             {
@@ -1608,7 +1608,7 @@ namespace RalveDor.AppReports.Accounts
             return Math.Max(1, Math.Min(lines, 14));
         }
 
-        private List<PrintColumn2> BuildPrintColumns(DisclosureDefinition definition, DataTable source, bool hideZeroColumns, bool officialTemplate = false, bool? hasComparison = null)
+        private List<PrintColumn> BuildPrintColumns(DisclosureDefinition definition, DataTable source, bool hideZeroColumns, bool officialTemplate = false, bool? hasComparison = null)
         {
             // A null hasComparison counts as having a comparison. PreviousPeriodStyle
             // "Unavailable" always removes the previous-year columns. IsFirstYear removes them
@@ -1674,7 +1674,7 @@ namespace RalveDor.AppReports.Accounts
                     return true;
                 })
                 .OrderBy(column => column.VisibleIndex)
-                .Select((column, index) => new PrintColumn2
+                .Select((column, index) => new PrintColumn
                 {
                     Definition = column,
                     PrintFieldName = string.Format("PrintCol{0}", index)
@@ -1695,24 +1695,24 @@ namespace RalveDor.AppReports.Accounts
                 return columns;
             }
 
-            return new List<PrintColumn2>
+            return new List<PrintColumn>
             {
-                new PrintColumn2
+                new PrintColumn
                 {
                     Definition = new DisclosureColumnDefinition { FieldName = "ActivityName", Caption = "النشاط", DataType = DisclosureColumnDataType.Text, Align = DisclosureColumnAlign.Center, VisibleIndex = 0, Width = 100 },
                     PrintFieldName = "PrintCol0"
                 },
-                new PrintColumn2
+                new PrintColumn
                 {
                     Definition = new DisclosureColumnDefinition { FieldName = "Region", Caption = "المنطقة", DataType = DisclosureColumnDataType.Text, Align = DisclosureColumnAlign.Near, VisibleIndex = 1, Width = 350 },
                     PrintFieldName = "PrintCol1"
                 },
-                new PrintColumn2
+                new PrintColumn
                 {
                     Definition = new DisclosureColumnDefinition { FieldName = "CurrentYearAmount", Caption = "القيمة الحالية", DataType = DisclosureColumnDataType.Amount, Align = DisclosureColumnAlign.Far, VisibleIndex = 2, Width = 140, FormatString = "N2" },
                     PrintFieldName = "PrintCol2"
                 },
-                new PrintColumn2
+                new PrintColumn
                 {
                     Definition = new DisclosureColumnDefinition { FieldName = "PreviousYearAmount", Caption = "القيمة السابقة", DataType = DisclosureColumnDataType.Amount, Align = DisclosureColumnAlign.Far, VisibleIndex = 3, Width = 140, FormatString = "N2" },
                     PrintFieldName = "PrintCol3"
@@ -1725,7 +1725,7 @@ namespace RalveDor.AppReports.Accounts
         /// and IsBold are copied for the row styling done at print time. A null source gives the
         /// columns with no rows.
         /// </summary>
-        private DataTable BuildPrintTable(DisclosureDefinition definition, DataTable source, List<PrintColumn2> columns, bool officialTemplate)
+        private DataTable BuildPrintTable(DisclosureDefinition definition, DataTable source, List<PrintColumn> columns, bool officialTemplate)
         {
             var printTable = new DataTable(officialTemplate ? "DisclosurePrintOfficial" : "DisclosurePrint");
             foreach (var mapping in columns)
@@ -1891,7 +1891,7 @@ namespace RalveDor.AppReports.Accounts
         /// Landscape is decided by ArabicReportLayoutHelper from the column count, the
         /// numeric-column count and the longest text in the source.
         /// </summary>
-        private static bool PrefersLandscape(List<PrintColumn2> columns, DataTable source = null)
+        private static bool PrefersLandscape(List<PrintColumn> columns, DataTable source = null)
         {
             if (columns == null)
             {
@@ -1997,7 +1997,7 @@ namespace RalveDor.AppReports.Accounts
             return dateValue.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
         }
 
-        private float[] CalculatePrintColumnWidths(List<PrintColumn2> columns, float pageWidth, bool officialTemplate, DataTable source = null)
+        private float[] CalculatePrintColumnWidths(List<PrintColumn> columns, float pageWidth, bool officialTemplate, DataTable source = null)
         {
             if (columns == null || columns.Count == 0)
             {
@@ -2058,7 +2058,7 @@ namespace RalveDor.AppReports.Accounts
             return EnforceWidthLimits(columns, weightedWidths, pageWidth);
         }
 
-        private static float[] EnforceWidthLimits(List<PrintColumn2> columns, float[] widths, float pageWidth)
+        private static float[] EnforceWidthLimits(List<PrintColumn> columns, float[] widths, float pageWidth)
         {
             if (columns == null || widths == null || columns.Count != widths.Length || widths.Length == 0)
             {
@@ -2190,7 +2190,7 @@ namespace RalveDor.AppReports.Accounts
         /// Weight rises in tiers with the longest value or caption, which is capped at 90
         /// characters.
         /// </summary>
-        private float GetContentColumnWeight(PrintColumn2 mapping, DataTable source, bool officialTemplate, int columnsCount)
+        private float GetContentColumnWeight(PrintColumn mapping, DataTable source, bool officialTemplate, int columnsCount)
         {
             int contentLength = GetColumnContentLength(mapping, source, 90);
             if (contentLength <= 10)
@@ -2215,7 +2215,7 @@ namespace RalveDor.AppReports.Accounts
             return Math.Min(columnsCount > 6 ? 1.9f : 2.25f, officialTemplate ? 2.15f : 1.95f);
         }
 
-        private float GetNumericColumnWeight(PrintColumn2 mapping, DataTable source, bool officialTemplate, int numericColumnsCount)
+        private float GetNumericColumnWeight(PrintColumn mapping, DataTable source, bool officialTemplate, int numericColumnsCount)
         {
             int contentLength = GetColumnContentLength(mapping, source, 24);
             float weight = officialTemplate ? 1.18f : 1.08f;
@@ -2245,7 +2245,7 @@ namespace RalveDor.AppReports.Accounts
             return Math.Min(weight, officialTemplate ? 1.75f : 1.6f);
         }
 
-        private float GetPercentageColumnWeight(PrintColumn2 mapping, DataTable source, bool officialTemplate)
+        private float GetPercentageColumnWeight(PrintColumn mapping, DataTable source, bool officialTemplate)
         {
             int contentLength = GetColumnContentLength(mapping, source, 16);
             float weight = officialTemplate ? 0.58f : 0.54f;
@@ -2262,7 +2262,7 @@ namespace RalveDor.AppReports.Accounts
             return Math.Min(weight, officialTemplate ? 0.82f : 0.76f);
         }
 
-        private int GetColumnContentLength(PrintColumn2 mapping, DataTable source, int maxLength)
+        private int GetColumnContentLength(PrintColumn mapping, DataTable source, int maxLength)
         {
             if (mapping?.Definition == null)
             {
@@ -2294,7 +2294,7 @@ namespace RalveDor.AppReports.Accounts
             return Math.Min(bestLength, maxLength);
         }
 
-        private string GetColumnCaption(PrintColumn2 mapping, DateTime currentAsOfDate, DateTime? previousAsOfDate, bool officialTemplate, bool isCurrentYearFirstYear, DataTable source)
+        private string GetColumnCaption(PrintColumn mapping, DateTime currentAsOfDate, DateTime? previousAsOfDate, bool officialTemplate, bool isCurrentYearFirstYear, DataTable source)
         {
             string field = mapping.Definition.FieldName ?? UiStrings.EmptyValueText();
             string caption = mapping.Definition.Caption ?? field;
@@ -2362,7 +2362,7 @@ namespace RalveDor.AppReports.Accounts
                 true);
         }
 
-        private PageHeaderBand BuildPageHeader(float pageWidth, List<PrintColumn2> columns, string[] headers, float[] columnWidths, bool official)
+        private PageHeaderBand BuildPageHeader(float pageWidth, List<PrintColumn> columns, string[] headers, float[] columnWidths, bool official)
         {
             var band = new PageHeaderBand
             {
@@ -2416,7 +2416,7 @@ namespace RalveDor.AppReports.Accounts
             return band;
         }
 
-        private DetailBand BuildDetailBand(XtraReport report, float pageWidth, List<PrintColumn2> columns, float[] columnWidths, bool official)
+        private DetailBand BuildDetailBand(XtraReport report, float pageWidth, List<PrintColumn> columns, float[] columnWidths, bool official)
         {
             var detail = new DetailBand { HeightF = official ? 28 : 28 };
             var detailTable = new XRTable

@@ -133,7 +133,7 @@ namespace RalveDor.AppReports.Common
         /// <summary>
         /// Pairs a definition with the prepared-table column that holds its formatted text.
         /// </summary>
-        private sealed class PrintColumn2
+        private sealed class PrintColumn
         {
             public GridColumnDefinition Definition { get; set; } = null!;
             public string PrintFieldName { get; set; } = null!;
@@ -581,13 +581,13 @@ namespace RalveDor.AppReports.Common
             }
         }
 
-        private List<PrintColumn2> BuildDisplayColumns(IEnumerable<GridColumnDefinition> f)
+        private List<PrintColumn> BuildDisplayColumns(IEnumerable<GridColumnDefinition> f)
         {
             // The index counts only the columns that pass the filter, so print field names are
             // numbered without gaps.
             var list = (f ?? Enumerable.Empty<GridColumnDefinition>())
                 .Where(p => p != null && p.Visible && !string.IsNullOrWhiteSpace(p.FieldName))
-                .Select((p, index) => new PrintColumn2
+                .Select((p, index) => new PrintColumn
                 {
                     Definition = p,
                     PrintFieldName = string.Format(Common.ErrorMessageService.Instance.GetMessage("PrintFieldNameFormat"), index)
@@ -599,14 +599,14 @@ namespace RalveDor.AppReports.Common
             if (list.Count > 0)
                 return list;
 
-            return new List<PrintColumn2>
+            return new List<PrintColumn>
             {
-                new PrintColumn2
+                new PrintColumn
                 {
                     Definition = new GridColumnDefinition { FieldName = Common.ErrorMessageService.Instance.GetMessage("SerialNoFieldName"), Caption = Localization2.UiStrings.NoHeader(), DataType = ColumnDataType.Integer, WidthWeight = 0.7F, Alignment = DevExpress.Utils.HorzAlignment.Center },
                     PrintFieldName = Common.ErrorMessageService.Instance.GetMessage("PrintFieldNameFallback")
                 },
-                new PrintColumn2
+                new PrintColumn
                 {
                     Definition = new GridColumnDefinition { FieldName = Common.ErrorMessageService.Instance.GetMessage("PayloadFieldName"), Caption = Common.ErrorMessageService.Instance.GetMessage("PayloadCaption"), DataType = ColumnDataType.Text, WidthWeight = 3F, Alignment = DevExpress.Utils.HorzAlignment.Near },
                     PrintFieldName = Common.ErrorMessageService.Instance.GetMessage("PayloadFieldName")
@@ -619,7 +619,7 @@ namespace RalveDor.AppReports.Common
         /// report and the CSV print these strings as they are. Three extra columns carry the row
         /// marker and the grand and total flags for the detail band's styling.
         /// </summary>
-        private DataTable BuildPreparedTable(DataTable f, List<PrintColumn2> g)
+        private DataTable BuildPreparedTable(DataTable f, List<PrintColumn> g)
         {
             var table = new DataTable(Common.ErrorMessageService.Instance.GetMessage("ReportExportDefaultTitle"));
             foreach (var column in g)
@@ -762,7 +762,7 @@ namespace RalveDor.AppReports.Common
         /// raised to 0.25. Example with g = 747 and weights 1, 2, 0: the weights become 1, 2, 1,
         /// total 4, giving widths 186.75, 373.5 and 186.75.
         /// </summary>
-        private float[] BuildColumnWidths(List<PrintColumn2> f, float g)
+        private float[] BuildColumnWidths(List<PrintColumn> f, float g)
         {
             if (f == null || f.Count == 0)
                 return Array.Empty<float>();
@@ -963,7 +963,7 @@ namespace RalveDor.AppReports.Common
         /// i selects the official style: a taller wrapped header with only a bottom border, instead
         /// of a filled header with full borders.
         /// </summary>
-        private PageHeaderBand BuildPageHeader(ReportContext f, List<PrintColumn2> g, float[] h, bool i)
+        private PageHeaderBand BuildPageHeader(ReportContext f, List<PrintColumn> g, float[] h, bool i)
         {
             var band = new PageHeaderBand
             {
@@ -1023,7 +1023,7 @@ namespace RalveDor.AppReports.Common
         /// f is the report, g the context, h the columns, i their widths, and j selects the
         /// official template.
         /// </summary>
-        private DetailBand BuildDetailBand(XtraReport f, ReportContext g, List<PrintColumn2> h, float[] i, bool j)
+        private DetailBand BuildDetailBand(XtraReport f, ReportContext g, List<PrintColumn> h, float[] i, bool j)
         {
             var band = new DetailBand
             {
