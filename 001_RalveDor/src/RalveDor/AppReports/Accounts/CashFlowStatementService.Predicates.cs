@@ -45,15 +45,15 @@ namespace RalveDor.AppReports.Accounts
             /// characters or fewer come back unchanged. A null code throws.
             /// </summary>
             internal string NormalizeAccountPrefix(string o) => o.StartsWith(Localization2.UiStrings.bkG(), StringComparison.Ordinal) ? Localization2.UiStrings.bkG() : o.StartsWith(Localization2.UiStrings.DeN(), StringComparison.Ordinal) ? Localization2.UiStrings.DeN() : o.Length <= 3 ? o : o.Substring(0, 3);
-            internal bool IsOpeningTotal(StatementLine o) => o.Key == Localization2.UiStrings.CrK();
+            internal bool IsOperatingTotalAlt(StatementLine o) => o.Key == Localization2.UiStrings.CrK();
             /// <summary>
-            /// This key differs from the one in IsOpeningTotal only in letter case. Because == is
+            /// This key differs from the one in IsOperatingTotalAlt only in letter case. Because == is
             /// ordinal and case-sensitive, the two select different lines.
             /// </summary>
-            internal bool IsSecondaryTotal(StatementLine o) => o.Key == Localization2.UiStrings.Crk();
-            internal bool IsTertiaryTotal(StatementLine o) => o.Key == Localization2.UiStrings.CrL();
-            internal bool IsQuaternaryTotal(StatementLine o) => o.Key == Localization2.UiStrings.dMc();
-            internal bool IsQuinaryTotal(StatementLine o) => o.Key == Localization2.UiStrings.dMN();
+            internal bool IsInvestingTotal(StatementLine o) => o.Key == Localization2.UiStrings.Crk();
+            internal bool IsFinancingTotal(StatementLine o) => o.Key == Localization2.UiStrings.CrL();
+            internal bool IsInvestingHeader(StatementLine o) => o.Key == Localization2.UiStrings.dMc();
+            internal bool IsFinancingHeader(StatementLine o) => o.Key == Localization2.UiStrings.dMN();
             internal string ReadRowText(System.Data.DataRow o) => ToSafeString(o[Localization2.UiStrings.bpu()]);
             internal System.Data.DataRow IdentityRow(System.Data.DataRow o) => o;
             internal string ReadRowTextAlt(System.Data.DataRow o) => ToSafeString(o[Localization2.UiStrings.bpu()]);

@@ -99,8 +99,8 @@ namespace RalveDor.AppReports.Accounts
             // distributed amounts.
             DistributeRoundingDifference(ir.invItems, RoundForStatement(g.Investing));
             decimal subTotalAmt = ir.invItems.Sum(x => x.Item2);
-            StatementLine hIRow = rows.FirstOrDefault(DelegateCache.Instance.IsOperatingTotal);
-            decimal totalOperating = hIRow != null ? hIRow.Amount : RoundForStatement(hasIndirect ? g.OperatingIndirect : g.OperatingDirect);
+            StatementLine operatingRow = rows.FirstOrDefault(DelegateCache.Instance.IsOperatingTotal);
+            decimal totalOperating = operatingRow != null ? operatingRow.Amount : RoundForStatement(hasIndirect ? g.OperatingIndirect : g.OperatingDirect);
 
             rows.Add(CreateHeaderRow(Localization2.UiStrings.dMc(), Localization2.UiStrings.dMD(), Localization2.UiStrings.EmptyValueText(), 150));
             rows.Add(CreateHeaderRow(Localization2.UiStrings.dMd(), Localization2.UiStrings.dlm(), Localization2.UiStrings.EmptyValueText(), 160));
@@ -199,10 +199,10 @@ namespace RalveDor.AppReports.Accounts
             string rootsLabel = BuildRootsLabel(input.CashRoots);
             // Section totals are read from the rows already built, so the net change matches the
             // printed totals. g is used only when a row is missing.
-            StatementLine operatingRow = rows.FirstOrDefault(DelegateCache.Instance.IsOpeningTotal);
+            StatementLine operatingRow = rows.FirstOrDefault(DelegateCache.Instance.IsOperatingTotalAlt);
             decimal operatingTotal = operatingRow != null ? operatingRow.Amount : RoundForStatement(isIndirect ? g.OperatingIndirect : g.OperatingDirect);
-            decimal investingTotal = rows.FirstOrDefault(DelegateCache.Instance.IsSecondaryTotal)?.Amount ?? RoundForStatement(g.Investing);
-            decimal financingTotal = rows.FirstOrDefault(DelegateCache.Instance.IsTertiaryTotal)?.Amount ?? RoundForStatement(g.Financing);
+            decimal investingTotal = rows.FirstOrDefault(DelegateCache.Instance.IsInvestingTotal)?.Amount ?? RoundForStatement(g.Investing);
+            decimal financingTotal = rows.FirstOrDefault(DelegateCache.Instance.IsFinancingTotal)?.Amount ?? RoundForStatement(g.Financing);
             decimal fxEffect = RoundForStatement(g.FxEffect);
             decimal openingCash = RoundForStatement(g.OpeningCash);
             decimal closingCash = RoundForStatement(g.ClosingCash);
@@ -244,8 +244,8 @@ namespace RalveDor.AppReports.Accounts
                     int startIndex = targetTotalKey == Localization2.UiStrings.CrK()
                         ? 0
                         : targetTotalKey == Localization2.UiStrings.Crk()
-                            ? rows.FindIndex(DelegateCache.Instance.IsQuaternaryTotal)
-                            : rows.FindIndex(DelegateCache.Instance.IsQuinaryTotal);
+                            ? rows.FindIndex(DelegateCache.Instance.IsInvestingHeader)
+                            : rows.FindIndex(DelegateCache.Instance.IsFinancingHeader);
                     int dominantIndex = -1;
                     decimal dominantAmount = 0m;
                     for (int index = Math.Max(0, startIndex); index < targetIndex; ++index)
