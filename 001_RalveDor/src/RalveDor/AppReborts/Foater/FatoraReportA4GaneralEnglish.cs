@@ -118,7 +118,7 @@ namespace RalveDor.AppReborts.Foater
             // An explicit fhExpenses wins. Otherwise the first of the four keys present on the
             // table is used, and 0 is used if none is present.
             decimal safeExpenses = fhExpenses ?? GetExtendedDecimal(invoiceItems, UiStrings.ExpensesKey(), UiStrings.Expenses(), UiStrings.ExpensesAltKey(), UiStrings.TotalExpensesKey());
-            // A missing bearer id becomes 0, which RetardebyLbl shows as the general expenses
+            // A missing bearer id becomes 0, which GetExpensesBearerText shows as the general expenses
             // caption.
             int safeBearerId = expensesBearerId ?? GetExtendedInt(invoiceItems, UiStrings.ExpensesBearerKey(), 0);
             string amountNetWords = AmountWords(NumberWord, fhNet, moneyCurr);
@@ -145,7 +145,7 @@ namespace RalveDor.AppReborts.Foater
                 NameReciptNo.Text = UiStrings.ReceiptNoLabel();
             }
 
-            PayType.Text = UiStrings.PaymentPrefix() + PhoneLbl(fhType, fhPayType, moneyCurr);
+            PayType.Text = UiStrings.PaymentPrefix() + GetInvoicePaymentTypeText(fhType, fhPayType, moneyCurr);
             AccName.Text = ContactFormatter.JoinContactParts(accLabel, accPhone, accaddrees);
 
             FhTotal.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhTotal, moneyCurr, moneySym);
@@ -155,18 +155,18 @@ namespace RalveDor.AppReborts.Foater
             FhAddition.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhEdafy, moneyCurr, moneySym);
             FhDaf.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhDaf, moneyCurr, moneySym);
             FhMotabaqy.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhMotabaqy, moneyCurr, moneySym);
-            xrTableCell19.Text = RetardebyLbl(safeBearerId);
+            xrTableCell19.Text = GetExpensesBearerText(safeBearerId);
             // A negative balance switches the caption. FhMotabaqy still prints the signed amount.
             xrTableCell20.Text = fhMotabaqy < 0 ? UiStrings.NegativeBalanceLabel() : UiStrings.BalanceLabel();
             txtAmountTotalWord.Text = amountNetWords;
             FhPrevBalance.Text = amountMotabaqyWords;
 
             FhSafy.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhNet, moneyCurr, moneySym);
-            txtAmountMotabaqyWord.Text = CurrencyWig(moneyCurr, baseCurr, exchangeRate);
+            txtAmountMotabaqyWord.Text = FormatCurrencyPair(moneyCurr, baseCurr, exchangeRate);
 
             xrTableCell7.Text = string.Empty;
 
-            PayType_.Text = PhonePayTypeLbl(fhType, fhPayType);
+            PayType_.Text = GetPayMethodText(fhType, fhPayType);
 
             SetText("FhSafy", ReportHelpers.FormatAmountWithLabelAndNote(fhNet, moneyCurr, moneySym));
             SetText(UiStrings.InvoiceAdditionsName(), ReportHelpers.FormatAmountWithLabelAndNote(fhEdafy, moneyCurr, moneySym));
@@ -225,7 +225,7 @@ namespace RalveDor.AppReborts.Foater
         /// A bearer of 1 gives the received label and 2 gives the spent label. Every other value, 0
         /// included, gives the plain expenses caption.
         /// </summary>
-        private static string RetardebyLbl(int bearer)
+        private static string GetExpensesBearerText(int bearer)
         {
             if(bearer == 1)
             {
@@ -313,15 +313,15 @@ namespace RalveDor.AppReborts.Foater
         /// Returns empty when either currency is blank or the two match ignoring case. The rate is
         /// appended only when it is above zero.
         /// </summary>
-        private static string CurrencyWig(string fromANote, string moneyCurr, decimal? exchangeRate)
+        private static string FormatCurrencyPair(string shownCurrency, string baseCurrency, decimal? exchangeRate)
         {
-            if(string.IsNullOrWhiteSpace(fromANote) || string.IsNullOrWhiteSpace(moneyCurr)
-                || string.Equals(fromANote, moneyCurr, StringComparison.OrdinalIgnoreCase))
+            if(string.IsNullOrWhiteSpace(shownCurrency) || string.IsNullOrWhiteSpace(baseCurrency)
+                || string.Equals(shownCurrency, baseCurrency, StringComparison.OrdinalIgnoreCase))
             {
                 return string.Empty;
             }
 
-            string line = UiStrings.ExchangeRatePrefix() + moneyCurr;
+            string line = UiStrings.ExchangeRatePrefix() + baseCurrency;
 
             if(exchangeRate.HasValue && exchangeRate.Value > 0m)
             {
@@ -359,54 +359,54 @@ namespace RalveDor.AppReborts.Foater
         /// Card detection takes precedence over the plain pay-type mapping. Each empty part is
         /// dropped along with its separator, so no dangling dash or separator is printed.
         /// </summary>
-        private static string PhoneLbl(string fromANote, string accPhone, string accaddrees)
+        private static string GetInvoicePaymentTypeText(string fhType, string fhPayType, string currency)
         {
-            string payKind = VisaLbl(fromANote, accPhone);
+            string payKind = GetCardPaymentLabel(fhType, fhPayType);
 
             if(string.IsNullOrWhiteSpace(payKind))
             {
-                payKind = GetPayType(fromANote);
+                payKind = GetPayType(fhType);
             }
 
-            string payVia = PayMethodIsVisa(fromANote, accPhone) ? string.Empty : GetPayType(accPhone);
-            string payAddress = ContactFormatter.ClassifyContactType(accaddrees);
+            string payVia = PayMethodIsVisa(fhType, fhPayType) ? string.Empty : GetPayType(fhPayType);
+            string currencyText = ContactFormatter.ClassifyContactType(currency);
 
             if(string.IsNullOrWhiteSpace(payKind) && string.IsNullOrWhiteSpace(payVia))
             {
-                return payAddress;
+                return currencyText;
             }
 
             if(string.IsNullOrWhiteSpace(payVia))
             {
-                return string.IsNullOrWhiteSpace(payAddress) ? payKind : payKind + UiStrings.DashSeparator() + payAddress;
+                return string.IsNullOrWhiteSpace(currencyText) ? payKind : payKind + UiStrings.DashSeparator() + currencyText;
             }
 
             if(string.IsNullOrWhiteSpace(payKind))
             {
-                return string.IsNullOrWhiteSpace(payAddress) ? payVia : payVia + UiStrings.DashSeparator() + payAddress;
+                return string.IsNullOrWhiteSpace(currencyText) ? payVia : payVia + UiStrings.DashSeparator() + currencyText;
             }
 
-            return string.IsNullOrWhiteSpace(payAddress) ? payKind + UiStrings.PayTypeSeparator() + payVia : payKind + UiStrings.PayTypeSeparator() + payVia + UiStrings.DashSeparator() + payAddress;
+            return string.IsNullOrWhiteSpace(currencyText) ? payKind + UiStrings.PayTypeSeparator() + payVia : payKind + UiStrings.PayTypeSeparator() + payVia + UiStrings.DashSeparator() + currencyText;
         }
 
-        private static string PhonePayTypeLbl(string fromANote, string accPhone)
+        private static string GetPayMethodText(string fhType, string fhPayType)
         {
-            if(PayMethodIsVisa(fromANote, accPhone))
+            if(PayMethodIsVisa(fhType, fhPayType))
             {
                 return string.Empty;
             }
 
-            string fromAddress = GetPayType(accPhone);
-            return string.IsNullOrWhiteSpace(fromAddress) ? string.Empty : UiStrings.PayTypePrefix() + fromAddress;
+            string payTypeText = GetPayType(fhPayType);
+            return string.IsNullOrWhiteSpace(payTypeText) ? string.Empty : UiStrings.PayTypePrefix() + payTypeText;
         }
 
         /// <summary>
         /// The two texts are joined and searched for each keyword as a substring, ignoring case, so
         /// a keyword anywhere in either value counts.
         /// </summary>
-        private static bool PayMethodIsVisa(string fromANote, string accPhone)
+        private static bool PayMethodIsVisa(string fhType, string fhPayType)
         {
-            string method = ((fromANote ?? string.Empty) + UiStrings.FieldSeparator() + (accPhone ?? string.Empty)).Trim();
+            string method = ((fhType ?? string.Empty) + UiStrings.FieldSeparator() + (fhPayType ?? string.Empty)).Trim();
 
             return method.IndexOf(UiStrings.VisaEn(), StringComparison.OrdinalIgnoreCase) >= 0
                 || method.IndexOf(UiStrings.VisaAr(), StringComparison.OrdinalIgnoreCase) >= 0
@@ -415,9 +415,9 @@ namespace RalveDor.AppReborts.Foater
                 || method.IndexOf(UiStrings.CreditCardAr(), StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private static string VisaLbl(string fromANote, string accPhone)
+        private static string GetCardPaymentLabel(string fhType, string fhPayType)
         {
-            string method = ((fromANote ?? string.Empty) + UiStrings.FieldSeparator() + (accPhone ?? string.Empty)).Trim();
+            string method = ((fhType ?? string.Empty) + UiStrings.FieldSeparator() + (fhPayType ?? string.Empty)).Trim();
 
             // Visa is tested before card, so text that contains both yields the visa label.
             if(method.IndexOf(UiStrings.VisaEn(), StringComparison.OrdinalIgnoreCase) >= 0
