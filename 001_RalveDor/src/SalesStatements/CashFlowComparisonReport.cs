@@ -239,8 +239,8 @@ namespace SalesStatements
             CashFlowReportSurface result = new CashFlowReportSurface { Method = method, HideZero = hideZero };
             DataTable table;
             List<decimal> amounts;
-            bool inOperating;
-            bool inNetCarriedOver;
+            bool inSection;
+            bool underSubHeader;
             ReportValidationState validationState;
             using (DatabaseAccess db = new DatabaseAccess())
             {
@@ -294,13 +294,12 @@ namespace SalesStatements
             result.Comparison = ResolveComparison(table);
 
             amounts = new List<decimal>();
-            inOperating = false;
-            inNetCarriedOver = false;
+            inSection = false;
+            underSubHeader = false;
             // Each row's kind and indent depend on state carried over from earlier rows, so table
-            // order matters. Any of the three section headers sets inOperating (despite its name,
-            // for every section). A non-section header inside a section sets inNetCarriedOver,
-            // which pushes the items after it to level 2. The next subtotal or section header
-            // clears it.
+            // order matters. Any of the three section headers sets inSection. A non-section
+            // header inside a section sets underSubHeader, which pushes the items after it to
+            // level 2. The next subtotal or section header clears it.
             foreach (DataRow row in table.Rows)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -343,14 +342,14 @@ namespace SalesStatements
                     {
                         kind = StatementRowKind.Section;
                         levelHint = 0;
-                        inOperating = true;
-                        inNetCarriedOver = false;
+                        inSection = true;
+                        underSubHeader = false;
                     }
                     else
                     {
                         kind = StatementRowKind.Header;
-                        levelHint = inOperating ? 1 : 0;
-                        inNetCarriedOver = inOperating;
+                        levelHint = inSection ? 1 : 0;
+                        underSubHeader = inSection;
                     }
                 }
                 else if (isSubtotal)
@@ -358,11 +357,11 @@ namespace SalesStatements
                     // InnerSubtotalKeys is a subset of NetKeys. Inside a section such a row is an
                     // indented Net that keeps the section open. Outside one it falls to the else
                     // branch and still becomes Net, but at level 0.
-                    if (InnerSubtotalKeys.Contains(code) && inOperating)
+                    if (InnerSubtotalKeys.Contains(code) && inSection)
                     {
                         kind = StatementRowKind.Net;
                         levelHint = 1;
-                        inNetCarriedOver = false;
+                        underSubHeader = false;
                     }
                     else
                     {
@@ -374,14 +373,14 @@ namespace SalesStatements
                             ? StatementRowKind.Grand
                             : (NetKeys.Contains(code) ? StatementRowKind.Net : StatementRowKind.Diagnostic);
                         levelHint = 0;
-                        inOperating = false;
-                        inNetCarriedOver = false;
+                        inSection = false;
+                        underSubHeader = false;
                     }
                 }
                 else
                 {
                     kind = StatementRowKind.Item;
-                    levelHint = inNetCarriedOver ? 2 : (inOperating ? 1 : 0);
+                    levelHint = underSubHeader ? 2 : (inSection ? 1 : 0);
                 }
                 statementRow = new StatementRow(kind, StringValue(row,
                         UiStrings.DfI(), UiStrings.DgJ()),
