@@ -330,7 +330,7 @@ namespace RalveDor.AppForms.Partner
             this.BtnNw.Id = 11;
             this.BtnNw.ImageOptions.SvgImage = ((DevExpress.Utils.Svg.SvgImage)(resources.GetObject("BtnNw.ImageOptions.SvgImage")));
             this.BtnNw.Name = "BtnNw";
-            this.BtnNw.ItemClick += new DevExpress.XtraBars.ItemClickEventHandler(this.BtnNw_ItemClick_1);
+            this.BtnNw.ItemClick += new DevExpress.XtraBars.ItemClickEventHandler(this.BtnNw_ItemClick);
             // 
             // BtnFakeSave
             // 
@@ -356,7 +356,7 @@ namespace RalveDor.AppForms.Partner
             this.MaximizeBox = false;
             this.Name = "FrmStore";
             this.Text = "المخازن";
-            this.Load += new System.EventHandler(this.FrmMain_Load);
+            this.Load += new System.EventHandler(this.FrmStore_Load);
             ((System.ComponentModel.ISupportInitialize)(this.PnlMain)).EndInit();
             this.PnlMain.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.Gc)).EndInit();

@@ -49,9 +49,9 @@ namespace RalveDor.AppForms.Partner
             xStore = new Stores();
             xClsMain = ClsMain.Instance;
 
-            // The Load handler is detached, so the deferred grid load in FrmMain_Load never
+            // The Load handler is detached, so the deferred grid load in FrmStore_Load never
             // starts; the list comes from the embedded surface through RefreshData in OnShown.
-            this.Load -= FrmMain_Load;
+            this.Load -= FrmStore_Load;
             InitWpfSurface();
 
             BtnSave.ItemClick += SurfaceSave_ItemClick;
@@ -87,7 +87,7 @@ namespace RalveDor.AppForms.Partner
                 PnlMain.Controls.Add(_wpfHost);
                 // Subscribed only after the host is in place; the handler null-checks both fields
                 // anyway.
-                FormClosed += FrmWpfSurface_FormClosed;
+                FormClosed += FrmStore_FormClosed;
             }
             catch (Exception ex)
             {
@@ -188,12 +188,12 @@ namespace RalveDor.AppForms.Partner
 
 
 
-        private void BtnNw_ItemClick(object sender, ItemClickEventArgs e)
+        private void ReloadStores_ItemClick(object sender, ItemClickEventArgs e)
         {
             BgwLoad.RunWorkerAsync();
         }
 
-        private void BtnNw_ItemClick_1(object sender, ItemClickEventArgs e)
+        private void BtnNw_ItemClick(object sender, ItemClickEventArgs e)
         {
             if (!PR.CanAdd) { xClsMain.ShowValidationAlert(MelroliaPermissionText.NoAddPermission); return; }
             // Add mode is set before the fields are cleared, so a save after this inserts rather
@@ -206,7 +206,7 @@ namespace RalveDor.AppForms.Partner
             TxtStoreKeeperName.Text = string.Empty;
             TxtStoreName.Focus();
         }
-        private void BtnDeletee_ItemClick(object sender, ItemClickEventArgs e)
+        private void DeleteStore_ItemClick(object sender, ItemClickEventArgs e)
         {
             if (!PR.CanDelete) { xClsMain.ShowValidationAlert(MelroliaPermissionText.NoDeletePermission); return; }
             // A negative row handle means no data row is focused, so nothing is deleted.
@@ -322,7 +322,7 @@ namespace RalveDor.AppForms.Partner
         }
 
 
-        private void FrmMain_Load(object sender, System.EventArgs e)
+        private void FrmStore_Load(object sender, System.EventArgs e)
         {
             // The first load is deferred by 500 ms after the form loads.
             MelroliaUiPerformanceHelper.RunDelayed(this, "base-form-deferred-initial-load", BeginInitialDataLoadSafe, delayMs: 500, slowThresholdMs: 700);
@@ -585,7 +585,7 @@ namespace RalveDor.AppForms.Partner
             }
         }
 
-        private void FrmWpfSurface_FormClosed(object sender, FormClosedEventArgs e)
+        private void FrmStore_FormClosed(object sender, FormClosedEventArgs e)
         {
             // The event is unhooked first, and the child is detached from the host before the host
             // is disposed.
