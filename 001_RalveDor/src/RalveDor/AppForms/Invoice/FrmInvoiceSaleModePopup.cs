@@ -613,7 +613,7 @@ namespace RalveDor.AppForms.Invoice
             Close();
         }
 
-        private void OnKeyPress(object sender, KeyEventArgs e)
+        private void FrmInvoiceSaleModePopup_KeyDown(object sender, KeyEventArgs e)
         {
             // KeyPreview sends Enter to the form first, so plain Enter approves even while a memo
             // has focus. Enter with any modifier key is left to the control.
@@ -1274,7 +1274,7 @@ namespace RalveDor.AppForms.Invoice
             RightToLeftLayout = true;
             StartPosition = FormStartPosition.CenterParent;
             Text = UiStrings.akm();
-            KeyDown += OnKeyPress;
+            KeyDown += FrmInvoiceSaleModePopup_KeyDown;
             ((System.ComponentModel.ISupportInitialize)pnlHeader).EndInit();
             pnlHeader.ResumeLayout(false);
             flpModes.ResumeLayout(false);
