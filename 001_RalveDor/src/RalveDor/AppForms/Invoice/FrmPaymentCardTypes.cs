@@ -80,7 +80,7 @@ namespace RalveDor.AppForms.Invoice
             Load += FrmPaymentCardTypes_Load;
             btnNew.Click += (s, e) => ExecuteNew();
             btnSave.Click += (s, e) => ExecuteSave();
-            btnDisable.Click += (s, e) => ExecuteDelete();
+            btnDisable.Click += (s, e) => ExecuteDisable();
             btnChooseImage.Click += (s, e) => ExecuteChooseImage();
             btnDeleteImage.Click += (s, e) => ExecuteDeleteImage();
             btnClose.Click += (s, e) => Close();
@@ -510,7 +510,7 @@ WHERE PaymentMethodId=@id;",
             }
         }
 
-        private void ExecuteDelete()
+        private void ExecuteDisable()
         {
             try
             {
