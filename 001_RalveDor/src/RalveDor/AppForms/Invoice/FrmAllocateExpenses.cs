@@ -407,7 +407,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// Stored amounts use 7 places, away from zero. For example, 1.23456785 becomes 1.2345679.
         /// </summary>
-        private static decimal R(decimal value)
+        private static decimal RoundStoredAmount(decimal value)
         {
             return Math.Round(value, 7, MidpointRounding.AwayFromZero);
         }
@@ -468,20 +468,20 @@ namespace RalveDor.AppForms.Invoice
             decimal lineCostBase = unitCostBase * qty;
             decimal lineCostDoc = unitCostDoc * qty;
 
-            if (r.Table.Columns.Contains(UiStrings.UnitCostField())) r[UiStrings.UnitCostField()] = R(unitCostDoc);
-            if (r.Table.Columns.Contains(UiStrings.LineCostField())) r[UiStrings.LineCostField()] = R(lineCostDoc);
-            if (r.Table.Columns.Contains(UiStrings.UnitCostInBaseField())) r[UiStrings.UnitCostInBaseField()] = R(unitCostBase);
-            if (r.Table.Columns.Contains(UiStrings.LineCostInBaseField())) r[UiStrings.LineCostInBaseField()] = R(lineCostBase);
+            if (r.Table.Columns.Contains(UiStrings.UnitCostField())) r[UiStrings.UnitCostField()] = RoundStoredAmount(unitCostDoc);
+            if (r.Table.Columns.Contains(UiStrings.LineCostField())) r[UiStrings.LineCostField()] = RoundStoredAmount(lineCostDoc);
+            if (r.Table.Columns.Contains(UiStrings.UnitCostInBaseField())) r[UiStrings.UnitCostInBaseField()] = RoundStoredAmount(unitCostBase);
+            if (r.Table.Columns.Contains(UiStrings.LineCostInBaseField())) r[UiStrings.LineCostInBaseField()] = RoundStoredAmount(lineCostBase);
             // For base documents the "in currency" columns hold the base values. Otherwise they
             // hold the document values.
-            if (r.Table.Columns.Contains(UiStrings.UnitCostInCurrencyField())) r[UiStrings.UnitCostInCurrencyField()] = c.IsBaseDocument ? R(unitCostBase) : R(unitCostDoc);
-            if (r.Table.Columns.Contains(UiStrings.LineCostInCurrencyField())) r[UiStrings.LineCostInCurrencyField()] = c.IsBaseDocument ? R(lineCostBase) : R(lineCostDoc);
+            if (r.Table.Columns.Contains(UiStrings.UnitCostInCurrencyField())) r[UiStrings.UnitCostInCurrencyField()] = c.IsBaseDocument ? RoundStoredAmount(unitCostBase) : RoundStoredAmount(unitCostDoc);
+            if (r.Table.Columns.Contains(UiStrings.LineCostInCurrencyField())) r[UiStrings.LineCostInCurrencyField()] = c.IsBaseDocument ? RoundStoredAmount(lineCostBase) : RoundStoredAmount(lineCostDoc);
 
             if (r.Table.Columns.Contains(UiStrings.CurrencyIdField())) r[UiStrings.CurrencyIdField()] = c.CurrencyID;
             if (r.Table.Columns.Contains(UiStrings.BaseCurrencyIdField())) r[UiStrings.BaseCurrencyIdField()] = c.BaseCurrencyID;
             // The stored rate becomes the effective multiplier used for the conversion, not
             // necessarily the value that was read.
-            if (r.Table.Columns.Contains(UiStrings.ExchangeRateField())) r[UiStrings.ExchangeRateField()] = R(GetExchangeRateMultiplier(c));
+            if (r.Table.Columns.Contains(UiStrings.ExchangeRateField())) r[UiStrings.ExchangeRateField()] = RoundStoredAmount(GetExchangeRateMultiplier(c));
         }
 
         // ───────────────── Working table helpers ─────────────────
@@ -601,8 +601,8 @@ namespace RalveDor.AppForms.Invoice
 
                 // Each row's share is expenses × basis ÷ total basis, rounded to 7 places in base
                 // currency. For example, 100 split over bases 2 and 3 gives 40 and 60.
-                decimal allocationAmountBase = R(distributableBase * basis / totalBasis);
-                decimal perUnitBase = qty > 0 ? R(allocationAmountBase / qty) : 0m;
+                decimal allocationAmountBase = RoundStoredAmount(distributableBase * basis / totalBasis);
+                decimal perUnitBase = qty > 0 ? RoundStoredAmount(allocationAmountBase / qty) : 0m;
 
                 // The last eligible row takes whatever is left after the earlier rows, so rounding
                 // drift lands on one line. For example, 100 over three rows with basis 1 and qty 1
@@ -610,9 +610,9 @@ namespace RalveDor.AppForms.Invoice
                 // the rounded per-unit value times qty.
                 if (i == eligible.Count - 1)
                 {
-                    decimal lastAlloc = R(distributableBase - distributedBase);
-                    perUnitBase = qty > 0 ? R(lastAlloc / qty) : 0m;
-                    allocationAmountBase = R(perUnitBase * qty);
+                    decimal lastAlloc = RoundStoredAmount(distributableBase - distributedBase);
+                    perUnitBase = qty > 0 ? RoundStoredAmount(lastAlloc / qty) : 0m;
+                    allocationAmountBase = RoundStoredAmount(perUnitBase * qty);
                 }
 
                 // The unit cost read here has already been reset to the original cost by
@@ -626,14 +626,14 @@ namespace RalveDor.AppForms.Invoice
                 decimal finalUnitDoc = ToDocumentAmount(finalUnitBase, rowCurrency);
                 decimal finalLineDoc = ToDocumentAmount(finalLineBase, rowCurrency);
 
-                r[UiStrings.AllocatedAmountField()] = R(allocationAmountDoc);
+                r[UiStrings.AllocatedAmountField()] = RoundStoredAmount(allocationAmountDoc);
                 r[UiStrings.AllocatedPerUnitField()] = Math.Round(perUnitDoc, dec, MidpointRounding.AwayFromZero);
-                r[UiStrings.FinalUnitCostField()] = R(finalUnitDoc);
-                r[UiStrings.FinalLineCostField()] = R(finalLineDoc);
-                r[UiStrings.AllocatedAmountInBaseField()] = R(allocationAmountBase);
-                r[UiStrings.AllocatedPerUnitInBaseField()] = R(perUnitBase);
-                r[UiStrings.FinalUnitCostInBaseField()] = R(finalUnitBase);
-                r[UiStrings.FinalLineCostInBaseField()] = R(finalLineBase);
+                r[UiStrings.FinalUnitCostField()] = RoundStoredAmount(finalUnitDoc);
+                r[UiStrings.FinalLineCostField()] = RoundStoredAmount(finalLineDoc);
+                r[UiStrings.AllocatedAmountInBaseField()] = RoundStoredAmount(allocationAmountBase);
+                r[UiStrings.AllocatedPerUnitInBaseField()] = RoundStoredAmount(perUnitBase);
+                r[UiStrings.FinalUnitCostInBaseField()] = RoundStoredAmount(finalUnitBase);
+                r[UiStrings.FinalLineCostInBaseField()] = RoundStoredAmount(finalLineBase);
 
                 distributedBase += allocationAmountBase;
             }
