@@ -219,7 +219,7 @@ namespace RalveDor.AppForms.Invoice
                     if (row == null || row.RowState == DataRowState.Deleted || row.RowState == DataRowState.Detached)
                         continue;
 
-                    var id = Row(row, "CashBoxId");
+                    var id = Int(row, "CashBoxId");
                     // Ids of zero or below are skipped so they cannot collide with the placeholder
                     // row.
                     if (id <= 0) continue;
@@ -352,12 +352,12 @@ namespace RalveDor.AppForms.Invoice
                 return;
 
             // PoID is the key SelectTerminalById matches on.
-            _currentPosId = Row(row, "PoID");
+            _currentPosId = Int(row, "PoID");
             txtDisplayName.EditValue = Str(row, "DisplayName");
             txtMachineName.EditValue = Str(row, "MachineName");
             txtWindowsUser.EditValue = Str(row, "WindowsUser");
             // A null or missing CashBoxID becomes 0, which selects the placeholder row.
-            lkpCashBox.EditValue = Row(row, "CashBoxID");
+            lkpCashBox.EditValue = Int(row, "CashBoxID");
             cmbPrinter.EditValue = Str(row, "PrinterName");
             // The editor holds formatted text, not a DateTime.
             txtLastSeen.EditValue = DT(row, "LastSeenDT");
@@ -525,7 +525,7 @@ namespace RalveDor.AppForms.Invoice
 
             for (int i = 0; i < _terminals.Rows.Count; i++)
             {
-                if (Row(_terminals.Rows[i], "PoID") == posId)
+                if (Int(_terminals.Rows[i], "PoID") == posId)
                 {
                     // i is a data source index. GetRowHandle turns it into the view's handle,
                     // which differs once the grid is sorted.
@@ -559,7 +559,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// A missing column gives 0, the same as an empty value.
         /// </summary>
-        private static int Row(DataRow row, string fieldName)
+        private static int Int(DataRow row, string fieldName)
         {
             if (row != null && row.Table.Columns.Contains(fieldName))
                 return ValueToInt(row[fieldName]);
