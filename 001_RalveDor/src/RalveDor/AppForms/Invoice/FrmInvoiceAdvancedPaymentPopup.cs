@@ -292,7 +292,7 @@ namespace RalveDor.AppForms.Invoice
         private MelroliaInvoicePaymentCurrencyContext _currency = new MelroliaInvoicePaymentCurrencyContext();
 
         /// <summary>
-        /// Starts as a fresh result and is replaced only by CloseWithPrint.
+        /// Starts as a fresh result and is replaced only by CloseWithAction.
         /// </summary>
         public MelroliaInvoicePaymentDialogResult Result { get; private set; } = new MelroliaInvoicePaymentDialogResult();
         #endregion
@@ -312,8 +312,8 @@ namespace RalveDor.AppForms.Invoice
 
             // The main button saves and prints only when the caller requested it. btnApprovePrint
             // always asks for print, but the layout keeps it hidden.
-            btnApprove.Click += (s, e) => CloseWithPrint(IsSaveAndPrintRequest ? MelroliaInvoicePaymentAction.SaveAndPrint : MelroliaInvoicePaymentAction.SaveOnly, GetSelectedAdvanceTemplateCode());
-            btnApprovePrint.Click += (s, e) => CloseWithPrint(MelroliaInvoicePaymentAction.SaveAndPrint, GetSelectedAdvanceTemplateCode());
+            btnApprove.Click += (s, e) => CloseWithAction(IsSaveAndPrintRequest ? MelroliaInvoicePaymentAction.SaveAndPrint : MelroliaInvoicePaymentAction.SaveOnly, GetSelectedAdvanceTemplateCode());
+            btnApprovePrint.Click += (s, e) => CloseWithAction(MelroliaInvoicePaymentAction.SaveAndPrint, GetSelectedAdvanceTemplateCode());
             btnCancel.Click += (s, e) => { DialogResult = DialogResult.Cancel; };
             btnManagePaymentCards.Click += (s, e) => OpenPaymentCardsManager();
 
@@ -333,7 +333,7 @@ namespace RalveDor.AppForms.Invoice
 
             if (saveToBalanceShortcut)
             {
-                CloseWithPrint(IsSaveAndPrintRequest ? MelroliaInvoicePaymentAction.SaveAndPrint : MelroliaInvoicePaymentAction.SaveOnly, GetSelectedAdvanceTemplateCode());
+                CloseWithAction(IsSaveAndPrintRequest ? MelroliaInvoicePaymentAction.SaveAndPrint : MelroliaInvoicePaymentAction.SaveOnly, GetSelectedAdvanceTemplateCode());
                 return true;
             }
 
@@ -344,11 +344,11 @@ namespace RalveDor.AppForms.Invoice
                 case Keys.F3:
                 case Keys.F6:
                 case Keys.Control | Keys.S:
-                    CloseWithPrint(MelroliaInvoicePaymentAction.SaveOnly);
+                    CloseWithAction(MelroliaInvoicePaymentAction.SaveOnly);
                     return true;
 
                 case Keys.F5:
-                    CloseWithPrint(MelroliaInvoicePaymentAction.SaveAndPrint, GetSelectedAdvanceTemplateCode());
+                    CloseWithAction(MelroliaInvoicePaymentAction.SaveAndPrint, GetSelectedAdvanceTemplateCode());
                     return true;
 
                 case Keys.Escape:
@@ -1040,7 +1040,7 @@ namespace RalveDor.AppForms.Invoice
             return total;
         }
 
-        private void CloseWithPrint(MelroliaInvoicePaymentAction action, string templateCode = null)
+        private void CloseWithAction(MelroliaInvoicePaymentAction action, string templateCode = null)
         {
             try
             {
