@@ -38,7 +38,7 @@ namespace RalveDor.AppForms.Invoice
                 // collection being enumerated.
                 var dataRows = table.Rows.Cast<DataRow>().Where(r =>
                     r != null && r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached).ToList();
-                var markedRows = dataRows.Where(IsFourdDrinkRow).ToList();
+                var markedRows = dataRows.Where(IsZeroValueMarkedRow).ToList();
                 // Rows are dropped only when some other row remains. With 3 live rows and 1
                 // marked, 2 remain; with 3 of 3 marked, nothing is removed, so the invoice never
                 // prints empty.
@@ -126,7 +126,7 @@ namespace RalveDor.AppForms.Invoice
 
                     // The suffix is added only when neither the label nor the title is already in
                     // the name, so repeated runs do not stack it.
-                    if (IsFourdDrinkRow(row) && !string.IsNullOrWhiteSpace(rawInvoiceItemName)
+                    if (IsZeroValueMarkedRow(row) && !string.IsNullOrWhiteSpace(rawInvoiceItemName)
                         && rawInvoiceItemName.IndexOf(UiStrings.ZeroValueLabelText(), StringComparison.OrdinalIgnoreCase) < 0
                         && rawInvoiceItemName.IndexOf(UiStrings.ZeroValueTitleText(), StringComparison.OrdinalIgnoreCase) < 0)
                     {
@@ -335,10 +335,10 @@ namespace RalveDor.AppForms.Invoice
                 }
 
                 string rawName = CleanTechnicalCompositionAffixes(sourcePickerText);
-                if (!IsTechnicalComposition2DisplayName(rawName)) return rawName;
+                if (!IsTechnicalCompositionDisplayName(rawName)) return rawName;
 
                 string pickerName = CleanTechnicalCompositionAffixes(pickerCaption);
-                if (!IsTechnicalComposition2DisplayName(pickerName)) return pickerName;
+                if (!IsTechnicalCompositionDisplayName(pickerName)) return pickerName;
 
                 return CleanTechnicalCompositionAffixes(FirstNonBlank(new[]
                 {
@@ -352,18 +352,18 @@ namespace RalveDor.AppForms.Invoice
                 // Composition 1: print the stored (manufactured) item name, then the
                 // picker caption, then the canonical item name.
                 string rawName = CleanTechnicalCompositionAffixes(sourcePickerText);
-                if (!IsTechnicalComposition2DisplayName(rawName)) return rawName;
+                if (!IsTechnicalCompositionDisplayName(rawName)) return rawName;
                 string captionName = CleanTechnicalCompositionAffixes(pickerCaption);
-                if (!IsTechnicalComposition2DisplayName(captionName)) return captionName;
+                if (!IsTechnicalCompositionDisplayName(captionName)) return captionName;
                 if (!string.IsNullOrWhiteSpace(parentCanonical)) return CleanTechnicalCompositionAffixes(parentCanonical);
                 return CleanTechnicalCompositionAffixes(FirstNonBlank(new[] { sourcePickerText, pickerCaption }));
             }
             else
             {
                 string rawName = CleanTechnicalCompositionAffixes(sourcePickerText);
-                if (!IsTechnicalComposition2DisplayName(rawName)) return rawName;
+                if (!IsTechnicalCompositionDisplayName(rawName)) return rawName;
                 string captionName = CleanTechnicalCompositionAffixes(pickerCaption);
-                if (!IsTechnicalComposition2DisplayName(captionName)) return captionName;
+                if (!IsTechnicalCompositionDisplayName(captionName)) return captionName;
                 return CleanTechnicalCompositionAffixes(FirstNonBlank(new[]
                 {
                     parentCanonical,
@@ -501,7 +501,7 @@ namespace RalveDor.AppForms.Invoice
             return value.ToString(UiStrings.DecimalNumberFormat(), CultureInfo.InvariantCulture);
         }
 
-        private static bool IsTechnicalComposition2DisplayName(string value)
+        private static bool IsTechnicalCompositionDisplayName(string value)
         {
             // Blank counts as technical, so callers move on to the next candidate. Other names
             // match only when the whole trimmed name equals a listed token, ignoring case.
@@ -645,7 +645,7 @@ namespace RalveDor.AppForms.Invoice
             return 0m;
         }
 
-        private static bool IsFourdDrinkRow(DataRow row)
+        private static bool IsZeroValueMarkedRow(DataRow row)
         {
             if (row?.Table == null || row.RowState == DataRowState.Deleted || row.RowState == DataRowState.Detached) return false;
             // Only rows whose price and total both resolve to zero can qualify.
