@@ -122,7 +122,7 @@ namespace RalveDor.AppForms.Invoice
 
                 var baseNet = GetNetBaseQuantity(kv.Key, currentBase, existingInvoiceBase, unitNames);
                 unitNames.TryGetValue(kv.Key.Item1, out var unitInfo);
-                var itemBaseQty = unitInfo == null ? 0m : GetBaseRiyalQty(unitInfo, kv.Key.Item2, tx);
+                var itemBaseQty = unitInfo == null ? 0m : GetLargerUnitsQtyInRequestedUnit(unitInfo, kv.Key.Item2, tx);
                 // This is the second chance. Whole larger units of the same item in this store,
                 // converted to the requested unit, are added to the net balance before a shortage
                 // is declared.
@@ -649,14 +649,14 @@ WHERE iu.`ItemUnitID` IN (" + string.Join(",", names) + ");", parms.ToArray(), d
             return needBase <= netBase + 0.0001m;
         }
 
-        private decimal GetBaseRiyalQty(ItemUnitDetails info, int storeId, MySqlTransaction tx)
+        private decimal GetLargerUnitsQtyInRequestedUnit(ItemUnitDetails info, int storeId, MySqlTransaction tx)
         {
             if (info == null || info.ItemID <= 0 || info.UnitFactory <= 0m || storeId <= 0)
                 return 0m;
 
             // Larger units qualify only when their factor is above the requested unit's factor and
             // DefaultPrice2 is positive. Their balance comes from a correlated subquery per unit.
-            const string availableBatchesSql = @"
+            const string largerUnitsSql = @"
 SELECT b.`ItemUnitID`, b.`UnitFactory`,
        (SELECT COALESCE(SUM(m2.`Qty`),0)
         FROM `itemmovement` m2
@@ -668,7 +668,7 @@ WHERE b.`ItemID` = @ItemID
   AND b.`DefaultPrice2` IS NOT NULL
   AND b.`DefaultPrice2` > 0;";
 
-            const string batchQtySql = @"
+            const string unitBalanceSql = @"
 SELECT COALESCE(SUM(`Qty`),0)
 FROM `itemmovement`
 WHERE `ItemUnitID` = @ItemUnitID
@@ -677,7 +677,7 @@ WHERE `ItemUnitID` = @ItemUnitID
             decimal total = 0m;
             if (tx != null)
             {
-                var availableBatches = new List<(int itemUnitId, decimal unitFactory)>();
+                var largerUnits = new List<(int itemUnitId, decimal unitFactory)>();
                 // Inside a transaction, the same lookup runs as one query for the units plus one
                 // balance query per unit, all on the transaction's connection.
                 using (var cmd = new MySqlCommand(@"
@@ -694,35 +694,35 @@ WHERE b.`ItemID` = @ItemID
                     {
                         while (reader.Read())
                         {
-                            availableBatches.Add((reader.GetInt32(0), reader.GetDecimal(1)));
+                            largerUnits.Add((reader.GetInt32(0), reader.GetDecimal(1)));
                         }
                     }
                 }
 
-                foreach (var batch in availableBatches)
+                foreach (var largerUnit in largerUnits)
                 {
-                    decimal batchQty;
-                    using (var cmd = new MySqlCommand(batchQtySql, tx.Connection, tx))
+                    decimal unitBalance;
+                    using (var cmd = new MySqlCommand(unitBalanceSql, tx.Connection, tx))
                     {
-                        cmd.Parameters.AddWithValue("@ItemUnitID", batch.itemUnitId);
+                        cmd.Parameters.AddWithValue("@ItemUnitID", largerUnit.itemUnitId);
                         cmd.Parameters.AddWithValue("@StoreID", storeId);
                         object scalar = cmd.ExecuteScalar();
-                        batchQty = scalar == null || scalar == DBNull.Value ? 0m : Convert.ToDecimal(scalar);
+                        unitBalance = scalar == null || scalar == DBNull.Value ? 0m : Convert.ToDecimal(scalar);
                     }
 
-                    if (batch.unitFactory <= 0m || batchQty <= 0m)
+                    if (largerUnit.unitFactory <= 0m || unitBalance <= 0m)
                         continue;
 
                     // Only whole larger units count. For example, 2.6 boxes on hand contribute 2
                     // boxes.
-                    decimal availableBatchQty = Math.Floor(batchQty);
-                    if (availableBatchQty <= 0m)
+                    decimal wholeUnits = Math.Floor(unitBalance);
+                    if (wholeUnits <= 0m)
                         continue;
 
                     // Converts the larger unit to the requested unit by the ratio of factors. For
                     // example, 2 boxes of factor 12 sold in pieces of factor 1 give 2 × 12 / 1 =
                     // 24 pieces.
-                    total += availableBatchQty * (batch.unitFactory / info.UnitFactory);
+                    total += wholeUnits * (largerUnit.unitFactory / info.UnitFactory);
                 }
 
                 return total;
@@ -736,21 +736,21 @@ WHERE b.`ItemID` = @ItemID
                 new MySqlParameter("@UnitFactory", info.UnitFactory)
             };
 
-            _db.GetData(availableBatchesSql, parms, dt);
+            _db.GetData(largerUnitsSql, parms, dt);
 
             decimal dbTotal = 0m;
             foreach (DataRow r in dt.Rows)
             {
                 decimal unitFactory = ToDecimal(r["UnitFactory"]);
-                decimal batchQty = ToDecimal(r["BatchQty"]);
-                if (unitFactory <= 0m || batchQty <= 0m)
+                decimal unitBalance = ToDecimal(r["BatchQty"]);
+                if (unitFactory <= 0m || unitBalance <= 0m)
                     continue;
 
-                decimal availableBatchQty = Math.Floor(batchQty);
-                if (availableBatchQty <= 0m)
+                decimal wholeUnits = Math.Floor(unitBalance);
+                if (wholeUnits <= 0m)
                     continue;
 
-                dbTotal += availableBatchQty * (unitFactory / info.UnitFactory);
+                dbTotal += wholeUnits * (unitFactory / info.UnitFactory);
             }
 
             return dbTotal;
