@@ -455,7 +455,7 @@ namespace RalveDor.AppForms.Invoice
                     {
                         // This runs both when no allocations were supplied and when outbound
                         // allocations were cleared because their sum did not match.
-                        allocations = ResolveOutboundAllocations(row, isInbound, itemUnitId, storeId, priceEx, effectiveDate, transaction, includeExpiredBatches);
+                        allocations = ResolveLineAllocations(row, isInbound, itemUnitId, storeId, priceEx, effectiveDate, transaction, includeExpiredBatches);
                     }
 
                     // A line that expects batch data must end up with at least one allocation.
@@ -859,11 +859,11 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
-        /// Despite the name, this also serves inbound lines, returning one allocation built from
+        /// Serves inbound and outbound lines; an inbound line gets one allocation built from
         /// the row. It returns an empty list when the row has no batch data, so plain stock lines
         /// produce no batch rows.
         /// </summary>
-        private List<InvoiceBatchAllocation> ResolveOutboundAllocations(
+        private List<InvoiceBatchAllocation> ResolveLineAllocations(
             DataRow row,
             bool isInbound,
             int itemUnitId,
@@ -1153,7 +1153,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 if (allocations.Count == 0)
                 {
-                    return ResolveOutboundAllocations(row, true, itemUnitId, storeId, priceEx, System.DateTime.Today, transaction);
+                    return ResolveLineAllocations(row, true, itemUnitId, storeId, priceEx, System.DateTime.Today, transaction);
                 }
 
                 // This sum adds raw allocation quantities, with no unit factor applied.
@@ -1183,7 +1183,7 @@ namespace RalveDor.AppForms.Invoice
                 if (allocations.Count > 0 && Math.Abs(sum - qty) <= 0.0001m)
                     return allocations;
 
-                return ResolveOutboundAllocations(row, false, itemUnitId, storeId, priceEx, System.DateTime.Today, transaction);
+                return ResolveLineAllocations(row, false, itemUnitId, storeId, priceEx, System.DateTime.Today, transaction);
             }
 
             return allocations;
