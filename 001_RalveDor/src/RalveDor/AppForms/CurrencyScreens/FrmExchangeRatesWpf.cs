@@ -50,7 +50,7 @@ namespace RalveDor.AppForms.CurrencyScreens
             };
             Controls.Add(_host);
 
-            FormClosed += OnFormClosedV2;
+            FormClosed += OnFormClosed;
         }
 
         protected override void OnShown(EventArgs e)
@@ -81,7 +81,7 @@ namespace RalveDor.AppForms.CurrencyScreens
             }
         }
 
-        private void OnFormClosedV2(object sender, System.Windows.Forms.FormClosedEventArgs e)
+        private void OnFormClosed(object sender, System.Windows.Forms.FormClosedEventArgs e)
         {
             if (_host != null)
             {
