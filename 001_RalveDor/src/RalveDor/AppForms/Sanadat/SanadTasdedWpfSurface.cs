@@ -421,7 +421,7 @@ namespace RalveDor.AppForms.Sanadat
             _suppressUiEvents = true;
             try { _cboCurrency.SelectedValue = preferred; }
             finally { _suppressUiEvents = false; }
-            UpdateRateVisibility();
+            RefreshRateAndTotals();
         }
 
         /// <summary>
@@ -454,8 +454,8 @@ namespace RalveDor.AppForms.Sanadat
 
         /// <summary>
         /// The previous currency and rate are captured before deferring, because
-        /// UpdateRateVisibility overwrites _lastSettlementCurrencyId and _lastSettlementRate. The
-        /// discount, advance and override conversions must run before UpdateRateVisibility. Its
+        /// RefreshRateAndTotals overwrites _lastSettlementCurrencyId and _lastSettlementRate. The
+        /// discount, advance and override conversions must run before RefreshRateAndTotals. Its
         /// RecalcTotals then works on the converted values.
         /// </summary>
         private void OnCurrencyChanged(object sender, SelectionChangedEventArgs e)
@@ -477,7 +477,7 @@ namespace RalveDor.AppForms.Sanadat
                 RecalcAdvanceForCurrencySwitch(previousCurrencyId, previousRate, newCurrencyId, newRate);
                 RecalcPayNowForCurrencySwitch(previousCurrencyId, previousRate, newCurrencyId, newRate);
 
-                UpdateRateVisibility();
+                RefreshRateAndTotals();
             }, frmSanadTasded.csOnCurrencyChanged)));
         }
 
@@ -783,7 +783,7 @@ namespace RalveDor.AppForms.Sanadat
         /// Only an empty or zero box is cleared. The last currency and rate are recorded after the
         /// box is set, and OnCurrencyChanged reads them as the previous values.
         /// </summary>
-        private void UpdateRateVisibility()
+        private void RefreshRateAndTotals()
         {
             int selectedCurrencyId = GetSelectedCurrencyId();
             decimal r = ResolveCurrentRate(_isEditMode && _preferLoadedSettlementRate);
@@ -1196,7 +1196,7 @@ namespace RalveDor.AppForms.Sanadat
             // the rate it was saved with. It is cleared straight after, so later date or currency
             // changes look up fresh rates.
             _preferLoadedSettlementRate = true;
-            UpdateRateVisibility();
+            RefreshRateAndTotals();
             _preferLoadedSettlementRate = false;
 
             DateTime docDate = _dpDate.SelectedDate ?? DaqiqFiscalYearContext.GetDefaultDocumentDate();
@@ -1863,7 +1863,7 @@ namespace RalveDor.AppForms.Sanadat
             }
         }
 
-        private void OnDateChanged(object sender, SelectionChangedEventArgs e) { RunUi(() => { _preferLoadedSettlementRate = false; UpdateRateVisibility(); }, frmSanadTasded.cs_OnDateChanged); }
+        private void OnDateChanged(object sender, SelectionChangedEventArgs e) { RunUi(() => { _preferLoadedSettlementRate = false; RefreshRateAndTotals(); }, frmSanadTasded.cs_OnDateChanged); }
         private void OnDiscountChanged(object sender, TextChangedEventArgs e) { RunUi(() => RecalcTotals(), frmSanadTasded.csOnDiscountChanged); }
         private void OnShellHeaderChanged(object sender, RoutedEventArgs e) { RunUi(() => RecalcTotals(), frmSanadTasded.cs_OnShellHeaderChanged); }
         private void OnAdvanceHeaderChanged(object sender, TextChangedEventArgs e) { RunUi(() => RecalcTotals(), frmSanadTasded.cs_OnAdvanceHeaderChanged); }
