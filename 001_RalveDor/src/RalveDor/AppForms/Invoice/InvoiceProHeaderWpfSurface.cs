@@ -921,16 +921,16 @@ namespace RalveDor.AppForms.Invoice
             };
             itemRow.Children.Add(TxtItemBarcode);
             itemRow.Children.Add(WatermarkItemBarcode);
-            var b1 = InvoiceProWpfThemeHelper.WrapWithRoundedBorder(itemRow, 7, 34);
-            b1.Background = new SolidColorBrush(Color.FromRgb(250, 250, 252));
+            var itemRowBorder = InvoiceProWpfThemeHelper.WrapWithRoundedBorder(itemRow, 7, 34);
+            itemRowBorder.Background = new SolidColorBrush(Color.FromRgb(250, 250, 252));
 
             var actionRow = new Grid();
             actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             actionRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            Grid.SetColumn(b1, 0);
-            actionRow.Children.Add(b1);
+            Grid.SetColumn(itemRowBorder, 0);
+            actionRow.Children.Add(itemRowBorder);
 
             // زر جديد: واجهة بحث واختيار الأصناف
             BtnPickItem = new Button
