@@ -114,7 +114,7 @@ namespace RalveDor.AppForms.Items
             xItem.xClsDb.InTransaction(SaveAccountSettingsToDb);
         }
 
-        void SaveAccountSettings2()
+        void ReplaceStoredAccountSettings()
         {
             // Saving replaces the settings: the existing rows are deleted first, so a missing live
             // row or an all-empty row leaves the item with no settings.

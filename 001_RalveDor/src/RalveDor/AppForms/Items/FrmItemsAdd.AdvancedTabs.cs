@@ -18,7 +18,7 @@ namespace RalveDor.AppForms.Items
     {
         private void ResetAccountSettings()
         {
-            // The flag stops OnAccountChanged from saving half-cleared editor values back into the
+            // The flag stops OnDefaultExpenseAccountChanged from saving half-cleared editor values back into the
             // settings row while each lookup is emptied.
             _advancedUiBinding = true;
             try
@@ -277,7 +277,7 @@ namespace RalveDor.AppForms.Items
             return true;
         }
 
-        private void OnAccountChanged(object sender, EventArgs e)
+        private void OnDefaultExpenseAccountChanged(object sender, EventArgs e)
         {
             // Ignored while code is filling the editors, so that programmatic resets are not saved
             // as user edits.
@@ -319,7 +319,7 @@ namespace RalveDor.AppForms.Items
         }
 
         /// <summary>
-        /// Unlike AddLabeledRow2, this uses a 9.5 pt label, leaves 8 px on the editor's right and
+        /// Unlike AddItemTabLabeledRow, this uses a 9.5 pt label, leaves 8 px on the editor's right and
         /// makes the editor right-to-left.
         /// </summary>
         private void AddLabeledPanelRow(TableLayoutPanel root, int row, Control control, string labelText)
@@ -429,12 +429,12 @@ namespace RalveDor.AppForms.Items
             split.Panel1.Controls.Add(form);
             split.Panel2.Controls.Add(grid);
 
-            AddLabeledRow2(form, 0, lkpParent, "Parent item");
-            AddLabeledRow2(form, 1, txtName, "Name");
-            AddLabeledRow2(form, 2, spnOutput, "Output quantity");
-            AddLabeledRow2(form, 3, chkActive, "Status");
-            AddLabeledRow2(form, 4, memNotes, "Notes");
-            AddLabeledRow2(form, 5, chkClear, "Clear line fields after save");
+            AddItemTabLabeledRow(form, 0, lkpParent, "Parent item");
+            AddItemTabLabeledRow(form, 1, txtName, "Name");
+            AddItemTabLabeledRow(form, 2, spnOutput, "Output quantity");
+            AddItemTabLabeledRow(form, 3, chkActive, "Status");
+            AddItemTabLabeledRow(form, 4, memNotes, "Notes");
+            AddItemTabLabeledRow(form, 5, chkClear, "Clear line fields after save");
 
             // Changing the parent loads that item's composition, then removes any row filter so
             // every line of the shared table is visible to the grid.
@@ -452,7 +452,7 @@ namespace RalveDor.AppForms.Items
             view.CellValueChanged += delegate(object sender2, CellValueChangedEventArgs e2) { HandleCompositionCellChanged(sender2, e2, isBundle ? 1 : 2); };
         }
 
-        private void AddLabeledRow2(TableLayoutPanel root, int row, Control control, string labelText)
+        private void AddItemTabLabeledRow(TableLayoutPanel root, int row, Control control, string labelText)
         {
             LabelControl label = new LabelControl
             {

@@ -360,7 +360,7 @@ namespace RalveDor.AppForms.Items
                 // السماح للمستخدم بإدخال قيم جديدة
                 LkpCatItem.Properties.TextEditStyle = DevExpress.XtraEditors.Controls.TextEditStyles.Standard;
 
-                using (MelroliaPerformanceScope perfSvc = MelroliaPerformanceScope.Begin("ItemsUnitPanelRefresh", 700)) BindUnitGridEvents2();
+                using (MelroliaPerformanceScope perfSvc = MelroliaPerformanceScope.Begin("ItemsUnitPanelRefresh", 700)) SetUpUnitAndStoreGrids();
                 // Load can run again through QueueDelayedRefresh, so every grid handler is removed
                 // before it is added to avoid firing twice.
                 GvUnit.ValidatingEditor -= new BaseContainerValidateEditorEventHandler(GvUnit_ValidatingEditor);

@@ -216,7 +216,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void BindUnitGridEvents2()
+        private void SetUpUnitAndStoreGrids()
         {
             ConfigureUnitGrid();
             ConfigureItemsGrid();

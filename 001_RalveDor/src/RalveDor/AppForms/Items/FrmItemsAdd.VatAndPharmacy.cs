@@ -505,7 +505,7 @@ namespace RalveDor.AppForms.Items
         private bool IsSelectableRow(DataRow row) => IsLiveRow(row);
         private void SaveAccountSettingsToDb()
         {
-            SaveAccountSettings2();
+            ReplaceStoredAccountSettings();
         }
         private bool IsMatchingRow(DataRow row) => IsLiveRow(row);
         private bool IsPendingRow(DataRow row) => IsLiveRow(row);

@@ -30,8 +30,8 @@ namespace RalveDor.AppForms.Items
             {
                 return;
             }
-            if (_lkpDefaultRevenueAcc != null) { _lkpDefaultRevenueAcc.EditValueChanged -= OnDefaultAccountChanged; _lkpDefaultRevenueAcc.EditValueChanged += OnDefaultAccountChanged; }
-            if (_lkpDefaultExpenseAcc != null) { _lkpDefaultExpenseAcc.EditValueChanged -= OnAccountChanged; _lkpDefaultExpenseAcc.EditValueChanged += OnAccountChanged; }
+            if (_lkpDefaultRevenueAcc != null) { _lkpDefaultRevenueAcc.EditValueChanged -= OnDefaultRevenueAccountChanged; _lkpDefaultRevenueAcc.EditValueChanged += OnDefaultRevenueAccountChanged; }
+            if (_lkpDefaultExpenseAcc != null) { _lkpDefaultExpenseAcc.EditValueChanged -= OnDefaultExpenseAccountChanged; _lkpDefaultExpenseAcc.EditValueChanged += OnDefaultExpenseAccountChanged; }
             if (_lkpDefaultCostCenter != null) { _lkpDefaultCostCenter.EditValueChanged -= OnCostCenterChanged; _lkpDefaultCostCenter.EditValueChanged += OnCostCenterChanged; }
             if (_memAccountNotes != null) { _memAccountNotes.EditValueChanged -= OnAccountNotesChanged; _memAccountNotes.EditValueChanged += OnAccountNotesChanged; }
             if (_chkAccountActive != null) { _chkAccountActive.CheckedChanged -= OnAccountActiveChanged; _chkAccountActive.CheckedChanged += OnAccountActiveChanged; }

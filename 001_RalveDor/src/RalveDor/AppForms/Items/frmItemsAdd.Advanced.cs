@@ -167,8 +167,8 @@ namespace RalveDor.AppForms.Items
             AddLabeledPanelRow(layout, 4, _chkAccountActive, Localization2.UiStrings.EmptyValueText());
             AddLabeledPanelRow(layout, 5, _chkClearAccountData, Localization2.UiStrings.lxM());
 
-            _lkpDefaultRevenueAcc.EditValueChanged += OnDefaultAccountChanged;
-            _lkpDefaultExpenseAcc.EditValueChanged += OnAccountChanged;
+            _lkpDefaultRevenueAcc.EditValueChanged += OnDefaultRevenueAccountChanged;
+            _lkpDefaultExpenseAcc.EditValueChanged += OnDefaultExpenseAccountChanged;
             _lkpDefaultCostCenter.EditValueChanged += OnCostCenterEditValueChanged;
             _memAccountNotes.EditValueChanged += OnAccountNotesEditValueChanged;
             _chkAccountActive.CheckedChanged += OnAccountActiveCheckedChanged;
@@ -237,7 +237,7 @@ namespace RalveDor.AppForms.Items
         /// Does nothing while _advancedUiBinding is set, so values set by code are not handled as
         /// user edits.
         /// </summary>
-        private void OnDefaultAccountChanged(object sender, EventArgs e)
+        private void OnDefaultRevenueAccountChanged(object sender, EventArgs e)
         {
             if (_advancedUiBinding)
                 return;
