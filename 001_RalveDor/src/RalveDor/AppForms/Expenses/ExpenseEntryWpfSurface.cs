@@ -1410,12 +1410,12 @@ namespace RalveDor.AppForms.Expenses
                 return;
             }
 
-            // The flag is cleared in finally, so an exception thrown out of SaveCoreAsync cannot
+            // The flag is cleared in finally, so an exception thrown out of SaveCore cannot
             // leave the form unable to save.
             _saving = true;
             try
             {
-                SaveCoreAsync(amount, cashBoxId, false, printAfter, shareAfter);
+                SaveCore(amount, cashBoxId, false, printAfter, shareAfter);
             }
             finally
             {
@@ -1424,13 +1424,13 @@ namespace RalveDor.AppForms.Expenses
         }
 
         /// <summary>
-        /// Despite the name, this runs synchronously on the UI thread and blocks on the service
+        /// Runs synchronously on the UI thread and blocks on the service
         /// task. It validates nothing itself, so SaveAndMaybePrint must have checked permissions,
         /// account, amount and cash box first. The tracker is reset only at the end of the success
         /// path. Every early return leaves unsaved changes marked dirty, and TrySave relies on
         /// that.
         /// </summary>
-        private void SaveCoreAsync(decimal amount, int cashBoxId, bool overrideAccepted, bool printAfter, bool shareAfter)
+        private void SaveCore(decimal amount, int cashBoxId, bool overrideAccepted, bool printAfter, bool shareAfter)
         {
             // Captured before saving. ResetForm and ClearLoadedState change _editingSanadId later,
             // but the messages, attachment linking and the final reset branch must all reflect the
@@ -1492,7 +1492,7 @@ namespace RalveDor.AppForms.Expenses
                 // Runs the whole save again with the override flag set. This pass cannot ask for
                 // the PIN a second time, because the override branch above stops as soon as
                 // approval is still required. So the recursion is at most one level deep.
-                SaveCoreAsync(amount, cashBoxId, true, printAfter, shareAfter);
+                SaveCore(amount, cashBoxId, true, printAfter, shareAfter);
                 return;
             }
 
