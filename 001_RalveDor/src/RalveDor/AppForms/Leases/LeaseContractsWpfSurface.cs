@@ -172,7 +172,7 @@ namespace RalveDor.AppForms.Leases
 
             var btnPrint = FormKit.ActionButton("طباعة", Brushes.White, FormKit.TextBrush(), 90);
             btnPrint.Margin = new Thickness(8, 0, 0, 0);
-            btnPrint.Click += (s, e) => PrintIfcReport();
+            btnPrint.Click += (s, e) => ShowIfrs16DisclosureReport();
             actionsStack.Children.Add(btnPrint);
 
             flowPanel.Children.Add(actionsStack);
@@ -335,7 +335,7 @@ namespace RalveDor.AppForms.Leases
             });
         }
 
-        private void PrintIfcReport()
+        private void ShowIfrs16DisclosureReport()
         {
             var win = new Window
             {
