@@ -317,7 +317,7 @@ namespace RalveDor.AppForms.LettersOfCredit
             }
         }
 
-        private void OpenSelectedShipment()
+        private void OpenSelectedLetterOfCredit()
         {
             // When no row is selected, a double-click does nothing. The handler fires for a
             // double-click anywhere on the grid, headers included, and opens whatever row is
@@ -420,7 +420,7 @@ namespace RalveDor.AppForms.LettersOfCredit
 
         private void Grid_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            OpenSelectedShipment();
+            OpenSelectedLetterOfCredit();
         }
     }
 }
