@@ -132,7 +132,7 @@ namespace RalveDor.AppForms.CashFlow
             // _dtReview.
             RegisterEvents();
             InitializeDefaults();
-            FormClosed += Ser_FormClosed;
+            FormClosed += FrmCashFlowReview_FormClosed;
         }
 
         private void InitializeDefaults()
@@ -152,11 +152,11 @@ namespace RalveDor.AppForms.CashFlow
             // KeyPreview lets the form see Ctrl+Q even while a grid or editor has focus.
             KeyPreview = true;
             _helpFlyout = new FormHelpFlyoutService(this);
-            KeyDown += Ser_KeyDown;
-            FormClosed += Ser_FormClosed_HelpFlyout;
+            KeyDown += FrmCashFlowReview_KeyDown;
+            FormClosed += FrmCashFlowReview_FormClosed_HelpFlyout;
         }
 
-        private void Ser_KeyDown(object sender, KeyEventArgs e)
+        private void FrmCashFlowReview_KeyDown(object sender, KeyEventArgs e)
         {
             if (!e.Control || e.KeyCode != Keys.Q)
             {
@@ -196,14 +196,14 @@ namespace RalveDor.AppForms.CashFlow
             };
         }
 
-        private void Ser_FormClosed_HelpFlyout(object sender, FormClosedEventArgs e)
+        private void FrmCashFlowReview_FormClosed_HelpFlyout(object sender, FormClosedEventArgs e)
         {
             _helpFlyout?.Dispose();
         }
 
         private void RegisterEvents()
         {
-            Shown += Ser_Shown;
+            Shown += FrmCashFlowReview_Shown;
             btnReload.Click += btnReload_Click;
             btnRebuildSelected.Click += btnRebuildSelected_Click;
             btnSetOperating.Click += btnSetOperating_Click;
@@ -356,7 +356,7 @@ namespace RalveDor.AppForms.CashFlow
             panelTopButtons.Controls.Add(btnPrint);
         }
 
-        private void Ser_FormClosed(object sender, FormClosedEventArgs e)
+        private void FrmCashFlowReview_FormClosed(object sender, FormClosedEventArgs e)
         {
             CloseLoadingOverlay();
         }
@@ -669,7 +669,7 @@ namespace RalveDor.AppForms.CashFlow
             return string.IsNullOrWhiteSpace(filter) ? clause : filter + UiStrings.axl() + clause;
         }
 
-        private async void Ser_Shown(object sender, EventArgs e)
+        private async void FrmCashFlowReview_Shown(object sender, EventArgs e)
         {
             // The first load and Reload also run EnsureSchema; date changes and post-action
             // reloads skip it.
