@@ -39,7 +39,7 @@ namespace RalveDor.AppForms.Items
                 });
                 // The selected ids are read before ItemsSource is replaced with new option
                 // objects, then restored by id below. Otherwise the user's picks would be lost.
-                int kC = GetSelectedId(_cboCategory), kU = GetSelectedId(_cboUnit), kS = GetSelectedId(_cboStore);
+                int keptCategoryId = GetSelectedId(_cboCategory), keptUnitId = GetSelectedId(_cboUnit), keptStoreId = GetSelectedId(_cboStore);
                 _categoryOptions = BuildPickerOptions(dtCats, Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
                 _unitOptions = BuildPickerOptions(dtUnits, Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
                 _storeOptions = BuildPickerOptions(dtStores, Localization2.UiStrings.hW(), Localization2.UiStrings.Xo());
@@ -49,11 +49,11 @@ namespace RalveDor.AppForms.Items
                 _colCategory.ItemsSource = _categoryOptions;
                 _colUnit.ItemsSource = _unitOptions;
                 _colStore.ItemsSource = _storeOptions;
-                if (kC > 0) SelectOptionById(_cboCategory, kC);
-                if (kU > 0) SelectOptionById(_cboUnit, kU);
+                if (keptCategoryId > 0) SelectOptionById(_cboCategory, keptCategoryId);
+                if (keptUnitId > 0) SelectOptionById(_cboUnit, keptUnitId);
                 // Only the store falls back to a default when nothing was chosen. Category and
                 // unit stay unselected.
-                if (kS > 0) SelectOptionById(_cboStore, kS); else ApplyDefaultStore(dtStores);
+                if (keptStoreId > 0) SelectOptionById(_cboStore, keptStoreId); else ApplyDefaultStore(dtStores);
                 ApplyCatalogSnapshot(snap);
                 UpdateBarcodeWatermark();
                 _lblStatus.Text = string.IsNullOrEmpty(snap.OpeningYearRefusal)
@@ -160,7 +160,7 @@ namespace RalveDor.AppForms.Items
                 QuickItemCatalogSnapshot refreshedSnap = null;
                 int autoCreatedCats = 0, autoCreatedUnits = 0, added = 0;
                 bool forceBarcode = _chkForceBarcode.IsChecked == true;
-#if QUICKADD_IMPORT_V3 // this form of the worker calls a BulkQuickItemSaveService API (ImportDefaultsGrid, FillEmptyBarcodesV3, AutoCreateMissingLookups, RefreshLookupNamesV3, ConvertToSaveInput) and import services that exist nowhere; the import runs through ImportContext2 (ItemsQuickAddWpfSurface.NestedTypes.cs)
+#if QUICKADD_IMPORT_V3 // this form of the worker calls a BulkQuickItemSaveService API (ImportDefaultsGrid, FillEmptyBarcodesV3, AutoCreateMissingLookups, RefreshLookupNamesV3, ConvertToSaveInput) and import services that exist nowhere; the import runs through WorkbookImportJob (ItemsQuickAddWpfSurface.NestedTypes.cs)
                 await System.Threading.Tasks.Task.Run(delegate
                 {
                     // A file that is only a recipe sheet, or only a bundle sheet, returns early
@@ -212,7 +212,7 @@ namespace RalveDor.AppForms.Items
                     added = BulkQuickItemSaveService.ConvertToSaveInput(temp, opt);
                 });
 #else
-                var ctx = new ImportContext2 { defaults = defaults, snap = snap, opt = opt, temp = temp, gridBarcodes = gridBarcodes, typedBarcodes = typedBarcodes,
+                var ctx = new WorkbookImportJob { defaults = defaults, snap = snap, opt = opt, temp = temp, gridBarcodes = gridBarcodes, typedBarcodes = typedBarcodes,
                     importedKeys = new HashSet<int>(), fileSource = new FileContext { filePath = filePath, surface = this } };
                 await System.Threading.Tasks.Task.Run(ctx.ImportWorkbook);
                 standaloneRecipeWorkbook = ctx.standaloneRecipeWorkbook; standaloneBundleWorkbook = ctx.standaloneBundleWorkbook;
@@ -224,11 +224,11 @@ namespace RalveDor.AppForms.Items
                 // all null.
                 if (refreshedCats != null && refreshedUnits != null && refreshedSnap != null)
                 {
-                    int kC = GetSelectedId(_cboCategory), kU = GetSelectedId(_cboUnit);
+                    int keptCategoryId = GetSelectedId(_cboCategory), keptUnitId = GetSelectedId(_cboUnit);
                     _categoryOptions = refreshedCats; _unitOptions = refreshedUnits; _cboCategory.ItemsSource = _categoryOptions; _cboUnit.ItemsSource = _unitOptions; _colCategory.ItemsSource = _categoryOptions; _colUnit.ItemsSource = _unitOptions;
                     // The previous choice is kept by id. With none, the first option is selected.
-                    if (kC > 0) SelectOptionById(_cboCategory, kC); else if (_categoryOptions.Count > 0) _cboCategory.SelectedIndex = 0;
-                    if (kU > 0) SelectOptionById(_cboUnit, kU); else if (_unitOptions.Count > 0) _cboUnit.SelectedIndex = 0;
+                    if (keptCategoryId > 0) SelectOptionById(_cboCategory, keptCategoryId); else if (_categoryOptions.Count > 0) _cboCategory.SelectedIndex = 0;
+                    if (keptUnitId > 0) SelectOptionById(_cboUnit, keptUnitId); else if (_unitOptions.Count > 0) _cboUnit.SelectedIndex = 0;
                     _snapshot = refreshedSnap;
                     _allocator = new BarcodeAllocator(refreshedSnap, null, HasGridBarcode);
                 }

@@ -5,7 +5,7 @@ namespace RalveDor.AppForms.Items
         // Names the callers use: each is its own name (the hidden text is not in the repo).
         public const string OpeningInvoiceNote = nameof(OpeningInvoiceNote);
         /// <summary>Column names of the import grid, named by the callers: each member returns its own name.</summary>
-        private static class F
+        private static class ImportColumns
         {
             public const string Barcode = nameof(Barcode);
             public const string BarcodeGenerated = nameof(BarcodeGenerated);

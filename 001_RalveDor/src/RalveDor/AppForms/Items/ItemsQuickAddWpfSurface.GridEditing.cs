@@ -35,11 +35,11 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            var name = row.Row[F.ItemName] as string ?? string.Empty;
-            var matches = row.Row[F.MatchedNames] as string ?? string.Empty;
-            var barcode = row.Row[F.ResolvedBarcode] as string ?? string.Empty;
+            var name = row.Row[ImportColumns.ItemName] as string ?? string.Empty;
+            var matches = row.Row[ImportColumns.MatchedNames] as string ?? string.Empty;
+            var barcode = row.Row[ImportColumns.ResolvedBarcode] as string ?? string.Empty;
             // Falls back to the item type name when the row has no matched names.
-            var status = "العنصر: " + name + " — " + (matches.Length > 0 ? matches : row.Row[F.ItemTypeName] as string);
+            var status = "العنصر: " + name + " — " + (matches.Length > 0 ? matches : row.Row[ImportColumns.ItemTypeName] as string);
             if (barcode.Length > 0)
             {
                 status += " — الباركود: " + barcode;
@@ -63,7 +63,7 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            if ((bool)row.Row[F.IsSaved])
+            if ((bool)row.Row[ImportColumns.IsSaved])
             {
                 // On saved rows, category, unit and item type are locked. Other columns stay
                 // editable.
@@ -163,8 +163,8 @@ namespace RalveDor.AppForms.Items
                         continue;
                     }
 
-                    SetCellIfChanged(row, F.SaveError, string.Empty);
-                    var issues = row[F.Issues] as string ?? string.Empty;
+                    SetCellIfChanged(row, ImportColumns.SaveError, string.Empty);
+                    var issues = row[ImportColumns.Issues] as string ?? string.Empty;
                     // Issue lines tied to each edited field are removed, so stale messages about
                     // that field do not survive re-evaluation.
                     foreach (var column in changedCols)
@@ -172,40 +172,40 @@ namespace RalveDor.AppForms.Items
                         issues = FilterLinesByField(issues, column);
                     }
 
-                    SetCellIfChanged(row, F.Issues, issues);
-                    if (changedCols.Contains(F.Barcode))
+                    SetCellIfChanged(row, ImportColumns.Issues, issues);
+                    if (changedCols.Contains(ImportColumns.Barcode))
                     {
                         // A barcode the user typed is no longer treated as generated.
-                        SetCellIfChanged(row, F.BarcodeGenerated, false);
+                        SetCellIfChanged(row, ImportColumns.BarcodeGenerated, false);
                     }
 
-                    if (changedCols.Contains(F.Category))
+                    if (changedCols.Contains(ImportColumns.Category))
                     {
                         // The id column must hold an int: a DBNull here throws. The same applies
                         // to Unit and Store.
-                        SetCellIfChanged(row, F.CategoryName, GetOptionNameById(_categoryOptions, (int)row[F.Category]));
+                        SetCellIfChanged(row, ImportColumns.CategoryName, GetOptionNameById(_categoryOptions, (int)row[ImportColumns.Category]));
                     }
 
-                    if (changedCols.Contains(F.Unit))
+                    if (changedCols.Contains(ImportColumns.Unit))
                     {
-                        SetCellIfChanged(row, F.UnitName, GetOptionNameById(_unitOptions, (int)row[F.Unit]));
+                        SetCellIfChanged(row, ImportColumns.UnitName, GetOptionNameById(_unitOptions, (int)row[ImportColumns.Unit]));
                     }
 
-                    if (changedCols.Contains(F.Store))
+                    if (changedCols.Contains(ImportColumns.Store))
                     {
-                        SetCellIfChanged(row, F.StoreName, GetOptionNameById(_storeOptions, (int)row[F.Store]));
+                        SetCellIfChanged(row, ImportColumns.StoreName, GetOptionNameById(_storeOptions, (int)row[ImportColumns.Store]));
                     }
 
-                    if (changedCols.Contains(F.ItemType))
+                    if (changedCols.Contains(ImportColumns.ItemType))
                     {
-                        SetCellIfChanged(row, F.ItemTypeLog, true);
+                        SetCellIfChanged(row, ImportColumns.ItemTypeLog, true);
                     }
 
                     // Saved rows keep their prices. Unsaved rows only get empty tiers filled (see
                     // ComputeRowSalePrices).
-                    if (changedCols.Contains(F.PurchasePrice) && !(bool)row[F.IsSaved])
+                    if (changedCols.Contains(ImportColumns.PurchasePrice) && !(bool)row[ImportColumns.IsSaved])
                     {
-                        AutofillRowSalePrices(row, (decimal)row[F.PurchasePrice]);
+                        AutofillRowSalePrices(row, (decimal)row[ImportColumns.PurchasePrice]);
                     }
                 }
             }
@@ -227,15 +227,15 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            if (_busy || !_canEdit || !(bool)row.Row[F.IsSaved])
+            if (_busy || !_canEdit || !(bool)row.Row[ImportColumns.IsSaved])
             {
                 // SetCurrentValue puts the box back to the stored flag without replacing its
                 // binding. Only saved rows can be toggled, and only with edit permission.
-                cb.SetCurrentValue(ToggleButton.IsCheckedProperty, (bool)row.Row[F.CanEdit]);
+                cb.SetCurrentValue(ToggleButton.IsCheckedProperty, (bool)row.Row[ImportColumns.CanEdit]);
                 return;
             }
 
-            row.Row[F.CanEdit] = cb.IsChecked == true;
+            row.Row[ImportColumns.CanEdit] = cb.IsChecked == true;
         }
 
         private void SetSelectedRowsFlag(bool value)
@@ -262,17 +262,17 @@ namespace RalveDor.AppForms.Items
             }
 
             // Only enabling edits on several rows asks for confirmation. Disabling never does.
-            if (value && rows.Count > 1 && !MelroliaDialogs.Confirm(this, "تفعيل التعديل", "تفعيل التعديل على " + rows.Count.ToString(F.D) + " صنفاً؟", "تفعيل التعديل", MessageCancel, false, false))
+            if (value && rows.Count > 1 && !MelroliaDialogs.Confirm(this, "تفعيل التعديل", "تفعيل التعديل على " + rows.Count.ToString(ImportColumns.D) + " صنفاً؟", "تفعيل التعديل", MessageCancel, false, false))
             {
                 return;
             }
 
             foreach (var row in rows)
             {
-                row[F.CanEdit] = value;
+                row[ImportColumns.CanEdit] = value;
             }
 
-            _toast.Show((value ? "تم تفعيل التعديل لـ " : "تم تعطيل التعديل لـ ") + rows.Count.ToString(F.D) + " صنفاً.", true);
+            _toast.Show((value ? "تم تفعيل التعديل لـ " : "تم تعطيل التعديل لـ ") + rows.Count.ToString(ImportColumns.D) + " صنفاً.", true);
         }
 
         private void OnDeleteKeyDown(object sender, KeyEventArgs e)
@@ -314,14 +314,14 @@ namespace RalveDor.AppForms.Items
             }
 
             // Deleting a single row is not confirmed. Larger selections need confirmation.
-            if (rows.Count > 1 && !MelroliaDialogs.Confirm(this, "حذف من المسودة المحلية", "حذف " + rows.Count.ToString(F.D) + " عنصراً من المسودة المحلية فقط (لن يُحفظ في |DatabaseName|.items قبل الحفظ).", "حذف من القائمة", MessageCancel, false, true))
+            if (rows.Count > 1 && !MelroliaDialogs.Confirm(this, "حذف من المسودة المحلية", "حذف " + rows.Count.ToString(ImportColumns.D) + " عنصراً من المسودة المحلية فقط (لن يُحفظ في |DatabaseName|.items قبل الحفظ).", "حذف من القائمة", MessageCancel, false, true))
             {
                 return;
             }
 
             // The name is read before removal, because a row removed from its table no longer has
             // data to read.
-            var firstName = rows[0][F.ItemName] as string ?? string.Empty;
+            var firstName = rows[0][ImportColumns.ItemName] as string ?? string.Empty;
             // Rows are taken out of the pending evaluation sets before removal, so a queued
             // evaluation never touches them.
             _suppressRowEvents = true;
@@ -343,7 +343,7 @@ namespace RalveDor.AppForms.Items
             UpdateSummary();
             _toast.Show(rows.Count == 1
                 ? "تم حذف عنصر إدخال محلي (" + firstName + ") من المسودة المحلية."
-                : "تم حذف " + rows.Count.ToString(F.D) + " عنصراً من المسودة المحلية.", true);
+                : "تم حذف " + rows.Count.ToString(ImportColumns.D) + " عنصراً من المسودة المحلية.", true);
         }
 
         private void AutofillSalePrices()
@@ -434,12 +434,12 @@ namespace RalveDor.AppForms.Items
                     // untouched.
                     foreach (var row in EnumerateRows())
                     {
-                        if ((bool)row[F.IsSaved])
+                        if ((bool)row[ImportColumns.IsSaved])
                         {
                             continue;
                         }
 
-                        var purchase = (decimal)row[F.PurchasePrice];
+                        var purchase = (decimal)row[ImportColumns.PurchasePrice];
                         if (purchase <= 0)
                         {
                             continue;
@@ -447,22 +447,22 @@ namespace RalveDor.AppForms.Items
 
                         if (MelroliaPricingService.TryComputeSale(purchase, _percentSale1, out var sale1))
                         {
-                            row[F.SalePrice1] = sale1;
+                            row[ImportColumns.SalePrice1] = sale1;
                         }
 
                         if (MelroliaPricingService.TryComputeSale(purchase, _percentSale2, out var sale2))
                         {
-                            row[F.SalePrice2] = sale2;
+                            row[ImportColumns.SalePrice2] = sale2;
                         }
 
                         if (MelroliaPricingService.TryComputeSale(purchase, _percentSale3, out var sale3))
                         {
-                            row[F.SalePrice3] = sale3;
+                            row[ImportColumns.SalePrice3] = sale3;
                         }
 
                         if (MelroliaPricingService.TryComputeSale(purchase, _percentSale4, out var sale4))
                         {
-                            row[F.SalePrice4] = sale4;
+                            row[ImportColumns.SalePrice4] = sale4;
                         }
 
                         // A row counts as updated even if no tier could be computed for it.
@@ -478,7 +478,7 @@ namespace RalveDor.AppForms.Items
                 ApplyRowEvaluations(changedRows);
                 // Refreshes the entry form's sale boxes with the new percentages.
                 AutofillSalePrices();
-                _toast.Show("تم تحديث أسعار " + updated.ToString(F.D) + " صنفاً بالنسب الجديدة.", true);
+                _toast.Show("تم تحديث أسعار " + updated.ToString(ImportColumns.D) + " صنفاً بالنسب الجديدة.", true);
             }
         }
 
@@ -486,8 +486,8 @@ namespace RalveDor.AppForms.Items
         {
             // Packaging materials never get sale prices filled in automatically.
             if (row != null && ResolvedInvoiceItemBehavior.CheckIsPackagingMaterial(
-                    row[F.CategoryName] as string,
-                    row[F.Notes] as string,
+                    row[ImportColumns.CategoryName] as string,
+                    row[ImportColumns.Notes] as string,
                     null))
             {
                 return;
@@ -514,24 +514,24 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            if ((decimal)row[F.SalePrice1] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale1, out var sale1))
+            if ((decimal)row[ImportColumns.SalePrice1] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale1, out var sale1))
             {
-                row[F.SalePrice1] = sale1;
+                row[ImportColumns.SalePrice1] = sale1;
             }
 
-            if ((decimal)row[F.SalePrice2] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale2, out var sale2))
+            if ((decimal)row[ImportColumns.SalePrice2] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale2, out var sale2))
             {
-                row[F.SalePrice2] = sale2;
+                row[ImportColumns.SalePrice2] = sale2;
             }
 
-            if ((decimal)row[F.SalePrice3] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale3, out var sale3))
+            if ((decimal)row[ImportColumns.SalePrice3] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale3, out var sale3))
             {
-                row[F.SalePrice3] = sale3;
+                row[ImportColumns.SalePrice3] = sale3;
             }
 
-            if ((decimal)row[F.SalePrice4] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale4, out var sale4))
+            if ((decimal)row[ImportColumns.SalePrice4] <= 0 && MelroliaPricingService.TryComputeSale(purchasePrice, percentSale4, out var sale4))
             {
-                row[F.SalePrice4] = sale4;
+                row[ImportColumns.SalePrice4] = sale4;
             }
         }
 
@@ -587,30 +587,30 @@ namespace RalveDor.AppForms.Items
             var row = _rowsDt.NewRow();
             // Post-increment: the row takes the current key, and the counter moves on for the next
             // row.
-            row[F.Key] = _nextRowKey++;
-            row[F.ItemCode] = DefaultNewItemCode;
-            row[F.ItemName] = name;
-            row[F.Barcode] = (_txtBarcode.Text ?? string.Empty).Trim();
-            row[F.BarcodeGenerated] = false;
-            row[F.ItemCodeInternal] = (_txtItemCode.Text ?? string.Empty).Trim();
-            row[F.Category] = GetSelectedId(_cboCategory);
-            row[F.CategoryName] = GetSelectedName(_cboCategory);
-            row[F.Unit] = GetSelectedId(_cboUnit);
-            row[F.UnitName] = GetSelectedName(_cboUnit);
-            row[F.Store] = GetSelectedId(_cboStore);
-            row[F.StoreName] = GetSelectedName(_cboStore);
-            row[F.ItemType] = GetSelectedId(_cboType);
-            row[F.ItemTypeLog] = false;
+            row[ImportColumns.Key] = _nextRowKey++;
+            row[ImportColumns.ItemCode] = DefaultNewItemCode;
+            row[ImportColumns.ItemName] = name;
+            row[ImportColumns.Barcode] = (_txtBarcode.Text ?? string.Empty).Trim();
+            row[ImportColumns.BarcodeGenerated] = false;
+            row[ImportColumns.ItemCodeInternal] = (_txtItemCode.Text ?? string.Empty).Trim();
+            row[ImportColumns.Category] = GetSelectedId(_cboCategory);
+            row[ImportColumns.CategoryName] = GetSelectedName(_cboCategory);
+            row[ImportColumns.Unit] = GetSelectedId(_cboUnit);
+            row[ImportColumns.UnitName] = GetSelectedName(_cboUnit);
+            row[ImportColumns.Store] = GetSelectedId(_cboStore);
+            row[ImportColumns.StoreName] = GetSelectedName(_cboStore);
+            row[ImportColumns.ItemType] = GetSelectedId(_cboType);
+            row[ImportColumns.ItemTypeLog] = false;
             // Without the needed permission the value is stored as 0 rather than the typed one.
-            row[F.PurchasePrice] = _canAdd && CanEditCost ? purchasePrice : 0m;
-            row[F.SalePrice1] = _canChangePrice ? sale1 : 0m;
-            row[F.SalePrice2] = _canChangePrice ? sale2 : 0m;
-            row[F.SalePrice3] = _canChangePrice ? sale3 : 0m;
-            row[F.SalePrice4] = _canChangePrice ? sale4 : 0m;
-            row[F.Qty] = qty;
-            row[F.Color] = (_txtColor.Text ?? string.Empty).Trim();
-            row[F.Size] = (_txtSize.Text ?? string.Empty).Trim();
-            row[F.Notes] = entryNotes;
+            row[ImportColumns.PurchasePrice] = _canAdd && CanEditCost ? purchasePrice : 0m;
+            row[ImportColumns.SalePrice1] = _canChangePrice ? sale1 : 0m;
+            row[ImportColumns.SalePrice2] = _canChangePrice ? sale2 : 0m;
+            row[ImportColumns.SalePrice3] = _canChangePrice ? sale3 : 0m;
+            row[ImportColumns.SalePrice4] = _canChangePrice ? sale4 : 0m;
+            row[ImportColumns.Qty] = qty;
+            row[ImportColumns.Color] = (_txtColor.Text ?? string.Empty).Trim();
+            row[ImportColumns.Size] = (_txtSize.Text ?? string.Empty).Trim();
+            row[ImportColumns.Notes] = entryNotes;
 
             // Added under suppression so it is not queued as an edit. It is evaluated directly
             // below instead.
@@ -634,7 +634,7 @@ namespace RalveDor.AppForms.Items
             ApplyRowEvaluations(new List<DataRow> { row });
             _grid.SelectedItem = null;
             ScrollRowIntoView(row);
-            var status = row[F.Status] as string;
+            var status = row[ImportColumns.Status] as string;
             if (status == TemplateValidator.IssueRowClean)
             {
                 _toast.Show("تم حفظ المسودة المحلية — " + name + " (مطابقة متعددة: " + GetNameBeforeSeparator(row) + " — اختر من عمود النموذج في |DatabaseName|.items قبل النقل)", false);
@@ -706,7 +706,7 @@ namespace RalveDor.AppForms.Items
 
         private static string GetNameBeforeSeparator(DataRow row)
         {
-            var text = row[F.MatchedNames] as string ?? string.Empty;
+            var text = row[ImportColumns.MatchedNames] as string ?? string.Empty;
             // Returns the text up to the first space. "Tea Box" gives "Tea". With no space, or a
             // leading space, the whole text is returned.
             var separatorIndex = text.IndexOf(" ", StringComparison.Ordinal);

@@ -109,7 +109,7 @@ namespace RalveDor.AppForms.Items
 
         public bool IsSavingOrImporting => _busy;
 
-        public int UnsavedRowCount => EnumerateRows().Count(r => !(r[F.IsSaved] is bool saved && saved));
+        public int UnsavedRowCount => EnumerateRows().Count(r => !(r[ImportColumns.IsSaved] is bool saved && saved));
 
         public bool HasUnsavedEntry =>
             new[] { _txtName, _txtBarcode, _txtItemCode, _txtQty, _txtPurPrice, _txtSale1, _txtSale2, _txtSale3, _txtSale4, _txtColor, _txtSize, _txtNotes }
@@ -128,7 +128,7 @@ namespace RalveDor.AppForms.Items
 
         private IEnumerable<DataRow> EnumerateRows() => new NonDeletedRowEnumerator(-2) { owner = this };
 
-        private bool RowHasBlockingError(DataRow row) => row[F.Status] as string == CellStatusHasErrors;
+        private bool RowHasBlockingError(DataRow row) => row[ImportColumns.Status] as string == CellStatusHasErrors;
 
         private void SyncTrackerState()
         {
@@ -158,14 +158,14 @@ namespace RalveDor.AppForms.Items
 
         private void CreateRowsTable()
         {
-            foreach (var name in new[] { F.Key, F.Category, F.Unit, F.Store, F.ItemType })
+            foreach (var name in new[] { ImportColumns.Key, ImportColumns.Category, ImportColumns.Unit, ImportColumns.Store, ImportColumns.ItemType })
                 _rowsDt.Columns.Add(name, typeof(int));
-            foreach (var name in new[] { F.Qty, F.PurchasePrice, F.SalePrice1, F.SalePrice2, F.SalePrice3, F.SalePrice4 })
+            foreach (var name in new[] { ImportColumns.Qty, ImportColumns.PurchasePrice, ImportColumns.SalePrice1, ImportColumns.SalePrice2, ImportColumns.SalePrice3, ImportColumns.SalePrice4 })
                 _rowsDt.Columns.Add(name, typeof(decimal));
-            foreach (var name in new[] { F.IsSaved, F.CanEdit, F.BarcodeGenerated })
+            foreach (var name in new[] { ImportColumns.IsSaved, ImportColumns.CanEdit, ImportColumns.BarcodeGenerated })
                 _rowsDt.Columns.Add(name, typeof(bool));
-            foreach (var name in new[] { F.Status, F.Issues, F.ItemName, F.Barcode, F.ResolvedBarcode, F.ItemCode, F.ItemCodeInternal, F.CategoryName,
-                F.UnitName, F.StoreName, F.ItemTypeName, F.ItemTypeLog, F.Color, F.Size, F.Notes, F.MatchedNames, F.SaveError })
+            foreach (var name in new[] { ImportColumns.Status, ImportColumns.Issues, ImportColumns.ItemName, ImportColumns.Barcode, ImportColumns.ResolvedBarcode, ImportColumns.ItemCode, ImportColumns.ItemCodeInternal, ImportColumns.CategoryName,
+                ImportColumns.UnitName, ImportColumns.StoreName, ImportColumns.ItemTypeName, ImportColumns.ItemTypeLog, ImportColumns.Color, ImportColumns.Size, ImportColumns.Notes, ImportColumns.MatchedNames, ImportColumns.SaveError })
                 _rowsDt.Columns.Add(name, typeof(string));
         }
 
@@ -181,7 +181,7 @@ namespace RalveDor.AppForms.Items
             public static string Ready => Of(CellStatusReady);
             public static string Warnings => Of(CellStatusWarnings);
             public static string Errors => Of(CellStatusHasErrors);
-            private static string Of(string status) => "[" + F.Status + "] = '" + status.Replace("'", "''") + "'";
+            private static string Of(string status) => "[" + ImportColumns.Status + "] = '" + status.Replace("'", "''") + "'";
         }
 
         // Texts of this surface, named by the callers; no text table was shipped, so each returns its name.

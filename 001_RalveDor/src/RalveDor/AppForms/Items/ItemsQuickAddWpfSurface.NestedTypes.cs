@@ -483,7 +483,7 @@ namespace RalveDor.AppForms.Items
         /// path was taken: standalone recipe, standalone bundle, or item rows with optional
         /// companions.
         /// </summary>
-        private sealed class ImportContext2
+        private sealed class WorkbookImportJob
         {
             public DataSet standaloneRecipeWorkbook;
 
