@@ -237,7 +237,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private sealed class BarcodeMatcher2
+        private sealed class LiveRowBarcodeMatcher
         {
             public string Barcode;
 
