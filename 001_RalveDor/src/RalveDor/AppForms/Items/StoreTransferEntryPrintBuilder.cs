@@ -161,7 +161,7 @@ namespace RalveDor.AppForms.Items
         /// <summary>
         /// Weight is relative. BuildColumns fills Width from the weights.
         /// </summary>
-        private sealed class PrintColumn2
+        private sealed class PrintColumn
         {
             public string Header;
             public string Expression;
@@ -171,32 +171,32 @@ namespace RalveDor.AppForms.Items
             public bool Numeric;
         }
 
-        private static List<PrintColumn2> BuildColumns(StoreTransferPrintSnapshot snapshot, float width)
+        private static List<PrintColumn> BuildColumns(StoreTransferPrintSnapshot snapshot, float width)
         {
             TextAlignment center = TextAlignment.MiddleCenter;
             TextAlignment right = TextAlignment.MiddleRight;
 
-            var columns = new List<PrintColumn2>();
+            var columns = new List<PrintColumn>();
             // Conversion kinds show the target factor, the result and the target unit. Other kinds
             // show only the source factor.
             if (StoreTransferEntryRules.IsConvertKind(snapshot.Kind))
             {
-                columns.Add(new PrintColumn2 { Header = "م", Expression = "[No]", Weight = 0.04f, Align = center, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "نوع القطع", Expression = "[NameAr]", Weight = 0.18f, Align = right });
-                columns.Add(new PrintColumn2 { Header = "وحدة المصدر", Expression = "[UnitName]", Weight = 0.08f, Align = center });
-                columns.Add(new PrintColumn2 { Header = "الكمية", Expression = "[QtyText]", Weight = 0.08f, Align = right, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "معامل الهدف", Expression = "[ToUnitFactory]", Weight = 0.08f, Align = right, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "النتيجة", Expression = "[ResultQtyText]", Weight = 0.12f, Align = right });
-                columns.Add(new PrintColumn2 { Header = "الوحدة", Expression = "[ToUnitName]", Weight = 0.08f, Align = right, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "الباركود", Expression = "[Barcode]", Weight = 0.1f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "م", Expression = "[No]", Weight = 0.04f, Align = center, Numeric = true });
+                columns.Add(new PrintColumn { Header = "نوع القطع", Expression = "[NameAr]", Weight = 0.18f, Align = right });
+                columns.Add(new PrintColumn { Header = "وحدة المصدر", Expression = "[UnitName]", Weight = 0.08f, Align = center });
+                columns.Add(new PrintColumn { Header = "الكمية", Expression = "[QtyText]", Weight = 0.08f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "معامل الهدف", Expression = "[ToUnitFactory]", Weight = 0.08f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "النتيجة", Expression = "[ResultQtyText]", Weight = 0.12f, Align = right });
+                columns.Add(new PrintColumn { Header = "الوحدة", Expression = "[ToUnitName]", Weight = 0.08f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "الباركود", Expression = "[Barcode]", Weight = 0.1f, Align = right, Numeric = true });
             }
             else
             {
-                columns.Add(new PrintColumn2 { Header = "م", Expression = "[No]", Weight = 0.05f, Align = center, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "نوع القطع", Expression = "[NameAr]", Weight = 0.25f, Align = right });
-                columns.Add(new PrintColumn2 { Header = "وحدة المصدر", Expression = "[UnitName]", Weight = 0.1f, Align = center });
-                columns.Add(new PrintColumn2 { Header = "معامل التحويل", Expression = "[FromUnitFactory]", Weight = 0.15f, Align = center, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "الكمية", Expression = "[QtyText]", Weight = 0.1f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "م", Expression = "[No]", Weight = 0.05f, Align = center, Numeric = true });
+                columns.Add(new PrintColumn { Header = "نوع القطع", Expression = "[NameAr]", Weight = 0.25f, Align = right });
+                columns.Add(new PrintColumn { Header = "وحدة المصدر", Expression = "[UnitName]", Weight = 0.1f, Align = center });
+                columns.Add(new PrintColumn { Header = "معامل التحويل", Expression = "[FromUnitFactory]", Weight = 0.15f, Align = center, Numeric = true });
+                columns.Add(new PrintColumn { Header = "الكمية", Expression = "[QtyText]", Weight = 0.1f, Align = right, Numeric = true });
             }
 
             // Cost columns are added only with CanViewCost. Without them the other columns widen
@@ -204,8 +204,8 @@ namespace RalveDor.AppForms.Items
             if (snapshot.CanViewCost)
             {
                 bool convert = StoreTransferEntryRules.IsConvertKind(snapshot.Kind);
-                columns.Add(new PrintColumn2 { Header = "سعر التكلفة", Expression = "[CostText]", Weight = convert ? 0.08f : 0.1f, Align = right, Numeric = true });
-                columns.Add(new PrintColumn2 { Header = "الإجمالي", Expression = "[TotalText]", Weight = convert ? 0.08f : 0.1f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "سعر التكلفة", Expression = "[CostText]", Weight = convert ? 0.08f : 0.1f, Align = right, Numeric = true });
+                columns.Add(new PrintColumn { Header = "الإجمالي", Expression = "[TotalText]", Weight = convert ? 0.08f : 0.1f, Align = right, Numeric = true });
             }
 
             // Weights need not sum to 1 because they are normalised to the content width. A
@@ -317,7 +317,7 @@ namespace RalveDor.AppForms.Items
             return band;
         }
 
-        private static PageHeaderBand BuildPageHeaderBand(List<PrintColumn2> columns, float width, StoreDocumentPrintLayout.Metrics m)
+        private static PageHeaderBand BuildPageHeaderBand(List<PrintColumn> columns, float width, StoreDocumentPrintLayout.Metrics m)
         {
             // A page header band prints on every page, so column titles repeat after each page
             // break.
@@ -350,7 +350,7 @@ namespace RalveDor.AppForms.Items
             return band;
         }
 
-        private static DetailBand BuildDetailBand(List<PrintColumn2> columns, float width, StoreDocumentPrintLayout.Metrics m)
+        private static DetailBand BuildDetailBand(List<PrintColumn> columns, float width, StoreDocumentPrintLayout.Metrics m)
         {
             var band = new DetailBand { HeightF = m.ScaleHeight(25), KeepTogether = true };
             var dataTable = new XRTable
