@@ -187,7 +187,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private sealed class SaveContext2
+        private sealed class ManualRegSaveContext
         {
             public FrmRegsAddQuick Owner;
             public bool isUpdate;

@@ -238,7 +238,7 @@ namespace RalveDor.AppForms.Items
                 {
                     // The save runs off the UI thread while the overlay blocks input.
                     await Task.Run(() =>
-                        new SaveContext2 { Owner = this, isUpdate = isUpdate }.SaveManual());
+                        new ManualRegSaveContext { Owner = this, isUpdate = isUpdate }.SaveManual());
                     // Set only after Save returns. The finally block uses it to decide whether to
                     // restore the previous status.
                     saved = true;
