@@ -254,7 +254,7 @@ namespace RalveDor.AppForms.RegsSurface
             ("__PC_TREE_SHEET_PREVIEW__", nameof(TreeJournalValues.PrdPreviewMarker)),
         };
 
-        private sealed class SaveResult2
+        private sealed class VoucherSaveResult
         {
             public bool Cancelled { get; set; }
             public bool HandledCompletely { get; set; }
@@ -262,7 +262,7 @@ namespace RalveDor.AppForms.RegsSurface
             public DateTime SummaryDate { get; set; }
         }
 
-        private async Task<SaveResult2> SaveVoucherAsync(List<TreeJournalNode> affectedNodes, List<TreeJournalNode> tempNodes, int fyId, DateTime currentSelectedDate, int selectedCurrId, decimal exchangeRate, bool foreignEntry, bool saveAsDraft, bool printAfterSave)
+        private async Task<VoucherSaveResult> SaveVoucherAsync(List<TreeJournalNode> affectedNodes, List<TreeJournalNode> tempNodes, int fyId, DateTime currentSelectedDate, int selectedCurrId, decimal exchangeRate, bool foreignEntry, bool saveAsDraft, bool printAfterSave)
         {
             HideNotice();
             try
@@ -297,7 +297,7 @@ namespace RalveDor.AppForms.RegsSurface
                         $@"⛔ لا يمكن ترحيل أكثر من أداة تسوية فترية في قيد واحد (الموجود حالياً: {periodMarkersInEntry.Count} معرفات).
 
 ﻿يرجى تصفية القيد من التسويات الداخلية المخالطة قبل المعالجة.".Replace("\r\r\n", "\r\n"));
-                    return new SaveResult2 { Cancelled = true, HandledCompletely = true, CommittedSplit = false };
+                    return new VoucherSaveResult { Cancelled = true, HandledCompletely = true, CommittedSplit = false };
                 }
                 bool hasPeriodicMarker = periodMarkersInEntry.Count > 0;
                 DateTime summaryDate = currentSelectedDate;
@@ -314,7 +314,7 @@ namespace RalveDor.AppForms.RegsSurface
                             ? "⛔ خطأ استثنائي في حفظ المحدد في سجل البحث."
                             : "⛔ خطأ استثنائي أثناء معالجة قيود التسويات الفترية وفصلها، لم يتم ترحيل أي قيد فعلي للحفظ.";
                         ShowError(errMsg);
-                        return new SaveResult2 { Cancelled = true, HandledCompletely = true, CommittedSplit = false };
+                        return new VoucherSaveResult { Cancelled = true, HandledCompletely = true, CommittedSplit = false };
                     }
 
                     if (string.Equals(tempNodes[0].tblSrc, "_ManualRegSearchDraft", StringComparison.OrdinalIgnoreCase))
@@ -323,7 +323,7 @@ namespace RalveDor.AppForms.RegsSurface
                         _allNodes = tempNodes.ToList();
                         RefreshVisibleNodes(); _tracker.MarkDirty();
                         ShowNotice("✓ تم حفظ القيد المحدد في سجل البحث بنجاح وتثبيته دون فصل تسوياته الداخلية.", MessageKind.Success);
-                        return new SaveResult2 { Cancelled = false, HandledCompletely = true, CommittedSplit = false };
+                        return new VoucherSaveResult { Cancelled = false, HandledCompletely = true, CommittedSplit = false };
                     }
 
                     bool hasRegular = sourceRows.Any(r =>
@@ -335,7 +335,7 @@ namespace RalveDor.AppForms.RegsSurface
                     {
                         HideNotice();
                         _xRegs.SaveManualReg(_isEditMode);
-                        return new SaveResult2
+                        return new VoucherSaveResult
                         {
                             Cancelled = false,
                             HandledCompletely = true,
@@ -343,7 +343,7 @@ namespace RalveDor.AppForms.RegsSurface
                             SummaryDate = summaryDate
                         };
                     }
-                    return new SaveResult2
+                    return new VoucherSaveResult
                     {
                         Cancelled = false,
                         HandledCompletely = false,
@@ -360,17 +360,17 @@ namespace RalveDor.AppForms.RegsSurface
                         _allNodes = tempNodes.ToList();
                         RefreshVisibleNodes(); _tracker.MarkDirty();
                         ShowNotice("✓ تم حفظ القيد المحدد في سجل البحث بنجاح وتثبيته دون فصل تسوياته الداخلية.", MessageKind.Success);
-                        return new SaveResult2 { Cancelled = false, HandledCompletely = true, CommittedSplit = false };
+                        return new VoucherSaveResult { Cancelled = false, HandledCompletely = true, CommittedSplit = false };
                     }
                     HideNotice();
                     _xRegs.SaveManualReg(_isEditMode);
-                    return new SaveResult2 { Cancelled = false, HandledCompletely = true, CommittedSplit = false, SummaryDate = summaryDate };
+                    return new VoucherSaveResult { Cancelled = false, HandledCompletely = true, CommittedSplit = false, SummaryDate = summaryDate };
                 }
             }
             catch (Exception ex)
             {
                 ShowError("⛔ صار خطأ في حفظ القيد: " + ex.Message);
-                return new SaveResult2 { Cancelled = true, HandledCompletely = true, CommittedSplit = false };
+                return new VoucherSaveResult { Cancelled = true, HandledCompletely = true, CommittedSplit = false };
             }
         }
         private void ApplyBalances(Dictionary<int, decimal> expectedMap)

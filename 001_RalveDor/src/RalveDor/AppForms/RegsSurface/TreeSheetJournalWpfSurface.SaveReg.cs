@@ -236,7 +236,7 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
                 List<TreeJournalNode> balanceRows = filled.Where(n => n.IsAutoBalance).ToList();
                 if (balanceRows.Count > 0)
                 {
-                    SaveResult2 saveResult = await SaveVoucherAsync(filled, balanceRows, fiscalYearId, selectedDate,
+                    VoucherSaveResult saveResult = await SaveVoucherAsync(filled, balanceRows, fiscalYearId, selectedDate,
                                           targetCurrencyId, exchangeRate, useTransactionCurrency, saveAsDraft,
                                           printAfterSave);
                     if (saveResult.HandledCompletely || saveResult.Cancelled)

@@ -23,14 +23,14 @@ namespace RalveDor.AppForms.RegsSurface
         /// Splits the fiscal period at a chosen date. It posts an opening-balance entry and a
         /// summary re-posting entry, or returns early with Cancelled set or nothing posted.
         /// </summary>
-        private async Task<SaveResult2> SaveVoucherAsync(List<TreeJournalNode> affectedNodes, List<TreeJournalNode> tempNodes, int fyId, DateTime currentSelectedDate, int selectedCurrId, decimal exchangeRate, bool saveAsDraft, bool foreignEntry, bool printAfterSave)
+        private async Task<VoucherSaveResult> SaveVoucherAsync(List<TreeJournalNode> affectedNodes, List<TreeJournalNode> tempNodes, int fyId, DateTime currentSelectedDate, int selectedCurrId, decimal exchangeRate, bool saveAsDraft, bool foreignEntry, bool printAfterSave)
         {
             DialogState state = new DialogState();
             state.fyId = fyId;
             state.selectedCurrId = selectedCurrId;
             state.Owner = this;
             state.exchangeRate = exchangeRate;
-            SaveResult2 result = new SaveResult2();
+            VoucherSaveResult result = new VoucherSaveResult();
             result.SummaryDate = currentSelectedDate;
             state.fyStart = currentSelectedDate.Date;
             // If the year row is missing, fyStart and fyEnd both stay at the
