@@ -2171,38 +2171,38 @@ namespace RalveDor.AppForms.Items
         private const int CostBatchPairs = 500;
 
         /// <summary>Fills the measure text and, when the costing engine is on, the display cost per unit and store.</summary>
-        private static DataTable ApplyStockAndCost(DataTable m, int n)
+        private static DataTable ApplyStockAndCost(DataTable table, int store)
         {
-            if (m == null || m.Rows.Count == 0) return m;
+            if (table == null || table.Rows.Count == 0) return table;
 
             // Measure text is filled before the column and engine checks, so it is present even
             // when cost cannot be applied. The table is changed in place and the same instance is
             // returned.
-            MeasureStockText.Apply(m, UiStrings.UnitIdField(), UiStrings.CurrQtyField(), UiStrings.MeasureBalanceField());
+            MeasureStockText.Apply(table, UiStrings.UnitIdField(), UiStrings.CurrQtyField(), UiStrings.MeasureBalanceField());
 
-            if (!m.Columns.Contains(UiStrings.UnitIdField()) || !m.Columns.Contains(UiStrings.CostField())) return m;
-            if (!ItemCostingEngine.IsEnabled()) return m;
+            if (!table.Columns.Contains(UiStrings.UnitIdField()) || !table.Columns.Contains(UiStrings.CostField())) return table;
+            if (!ItemCostingEngine.IsEnabled()) return table;
 
             List<(int UnitId, int StoreId)> runQ = new List<(int, int)>();
             HashSet<(int, int)> seenKeys = new HashSet<(int, int)>();
 
-            foreach (DataRow r in m.Rows)
+            foreach (DataRow r in table.Rows)
             {
-                var u = ReadId(r, UiStrings.UnitIdField());
-                if (u <= 0) continue;
+                var unitId = ReadId(r, UiStrings.UnitIdField());
+                if (unitId <= 0) continue;
 
                 // A positive store passed in overrides each row's own store. Otherwise the row's
                 // store is used, and a missing or non-positive one is keyed as 0.
-                var w = n > 0 ? n : ReadId(r, UiStrings.StoreIdField());
-                var w2 = (u, w > 0 ? w : 0);
+                var storeId = store > 0 ? store : ReadId(r, UiStrings.StoreIdField());
+                var unitStoreKey = (unitId, storeId > 0 ? storeId : 0);
                 // Pairs are deduplicated so each unit and store is priced once, however many rows
                 // share it.
-                if (seenKeys.Add(w2))
+                if (seenKeys.Add(unitStoreKey))
                 {
-                    runQ.Add(w2);
+                    runQ.Add(unitStoreKey);
                 }
             }
-            if (runQ.Count == 0) return m;
+            if (runQ.Count == 0) return table;
 
             var runDic = new Dictionary<(int UnitId, int StoreId), decimal>();
             for (int off = 0; off < runQ.Count; off += CostBatchPairs)
@@ -2220,14 +2220,14 @@ namespace RalveDor.AppForms.Items
                     }
                 }
             }
-            if (runDic.Count == 0) return m;
+            if (runDic.Count == 0) return table;
 
-            foreach (DataRow row in m.Rows)
+            foreach (DataRow row in table.Rows)
             {
                 var unitId = ReadId(row, UiStrings.UnitIdField());
                 if (unitId <= 0) continue;
 
-                var storeId = n > 0 ? n : ReadId(row, UiStrings.StoreIdField());
+                var storeId = store > 0 ? store : ReadId(row, UiStrings.StoreIdField());
                 if (runDic.TryGetValue((unitId, storeId > 0 ? storeId : 0), out var cost)
                     && cost > decimal.Zero)
                 {
@@ -2236,15 +2236,15 @@ namespace RalveDor.AppForms.Items
                     row[UiStrings.CostField()] = cost;
                 }
             }
-            return m;
+            return table;
         }
 
-        private static int ReadId(DataRow m, string n)
+        private static int ReadId(DataRow row, string column)
         {
             // Missing columns, DBNull and unconvertible values all read as 0, and rows reading 0
             // are skipped by the callers above.
-            if (m == null || !m.Table.Columns.Contains(n) || m[n] == DBNull.Value) return 0;
-            try { return Convert.ToInt32(m[n]); }
+            if (row == null || !row.Table.Columns.Contains(column) || row[column] == DBNull.Value) return 0;
+            try { return Convert.ToInt32(row[column]); }
             catch (FormatException) { return 0; }
             catch (InvalidCastException) { return 0; }
             catch (OverflowException) { return 0; }
