@@ -63,7 +63,7 @@ namespace RalveDor.AppForms.Items
         {
             _owner = owner;
             FlowDirection = System.Windows.FlowDirection.RightToLeft;
-            Background = (System.Windows.Media.Brush)FormKit.SoftBackgroundBrush();
+            Background = FormKit.SoftBackgroundBrush();
             System.Windows.Documents.TextElement.SetFontFamily(this, FormKit.UiFont());
             BuildUi();
         }
@@ -121,7 +121,7 @@ namespace RalveDor.AppForms.Items
             _lblLastRun = new TextBlock
             {
                 FontSize = 12.5,
-                Foreground = (System.Windows.Media.Brush)FormKit.MutedBrush(),
+                Foreground = FormKit.MutedBrush(),
                 Margin = new Thickness(16, 8, 16, 2),
                 TextWrapping = TextWrapping.Wrap
             };
@@ -178,7 +178,7 @@ namespace RalveDor.AppForms.Items
             {
                 Text = "فیلدها:",
                 FontSize = 12.5,
-                Foreground = (System.Windows.Media.Brush)FormKit.MutedBrush(),
+                Foreground = FormKit.MutedBrush(),
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(0, 0, 8, 0)
             });
@@ -246,7 +246,7 @@ namespace RalveDor.AppForms.Items
             _lblStatus = new TextBlock
             {
                 FontSize = 12.5,
-                Foreground = (System.Windows.Media.Brush)FormKit.MutedBrush(),
+                Foreground = FormKit.MutedBrush(),
                 VerticalAlignment = VerticalAlignment.Center,
                 TextWrapping = TextWrapping.Wrap
             };

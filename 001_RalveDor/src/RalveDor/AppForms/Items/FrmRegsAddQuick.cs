@@ -278,7 +278,7 @@ namespace RalveDor.AppForms.Items
             }
 
             if (!string.IsNullOrWhiteSpace(global::App.AppSettings2.Default.CurrName))
-                return global::App.CurrencyFormatter.ResolveCurrencyName(global::App.AppSettings2.Default.CurrName, null!, global::App.CurrencyFormatter.ResolveDefaultCurrencyName((string)null!));
+                return global::App.CurrencyFormatter.ResolveCurrencyName(global::App.AppSettings2.Default.CurrName, null!, global::App.CurrencyFormatter.ResolveDefaultCurrencyName(null!));
             return global::App.CurrencyFormatter.ResolveDefaultCurrencyName(null!);
         }
 

@@ -29,7 +29,7 @@ namespace RalveDor.AppForms.Items
             // The cost field is always built, so _txtPurPrice exists, but it is placed in the grid
             // and wired to OnPurPriceTextChanged only when cost is viewable. It is read-only unless
             // the user can both add and edit cost, and only then gets the read-only brush.
-            if (_canViewCost) { PlaceInGrid(entryGrid, purPriceField, 0, 5, 1); _txtPurPrice.IsReadOnly = !_canAdd || !CanEditCost; if (_txtPurPrice.IsReadOnly) _txtPurPrice.Background = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.ReadOnlyFieldBrush(); _txtPurPrice.TextChanged += OnPurPriceTextChanged; }
+            if (_canViewCost) { PlaceInGrid(entryGrid, purPriceField, 0, 5, 1); _txtPurPrice.IsReadOnly = !_canAdd || !CanEditCost; if (_txtPurPrice.IsReadOnly) _txtPurPrice.Background = RalveDor.AppForms.WpfNative.FormKit.ReadOnlyFieldBrush(); _txtPurPrice.TextChanged += OnPurPriceTextChanged; }
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIS(), out _txtSale1), 1, 0, 1);
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIs(), out _txtSale2), 1, 1, 1);
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.NumberField(Localization2.UiStrings.fIT(), out _txtSale3), 1, 2, 1);
@@ -40,7 +40,7 @@ namespace RalveDor.AppForms.Items
             {
                 ApplyTextBoxDefaults(saleBox);
                 saleBox.IsReadOnly = !_canAdd || !_canChangePrice;
-                if (saleBox.IsReadOnly) saleBox.Background = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.ReadOnlyFieldBrush();
+                if (saleBox.IsReadOnly) saleBox.Background = RalveDor.AppForms.WpfNative.FormKit.ReadOnlyFieldBrush();
             }
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.Field(Localization2.UiStrings.fIU(), out _txtColor), 1, 4, 1);
             ItemsQuickAddWpfSurface.PlaceInGrid(entryGrid, RalveDor.AppForms.WpfNative.FormKit.Field(Localization2.UiStrings.fIu(), out _txtSize), 1, 5, 1);
@@ -75,7 +75,7 @@ namespace RalveDor.AppForms.Items
             var hintText = new System.Windows.Controls.TextBlock
             {
                 Text = Localization2.UiStrings.fIw(),
-                Foreground = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.MutedBrush(),
+                Foreground = RalveDor.AppForms.WpfNative.FormKit.MutedBrush(),
                 FontSize = 12,
                 TextAlignment = System.Windows.TextAlignment.Left,
                 Margin = new System.Windows.Thickness(4, 0, 4, 6)
@@ -84,7 +84,7 @@ namespace RalveDor.AppForms.Items
             panelStack.Children.Add(entryGrid);
             panelStack.Children.Add(hintText);
             // The notice is appended only when the user cannot add.
-            if (!_canAdd) panelStack.Children.Add(new System.Windows.Controls.TextBlock { Text = Localization2.UiStrings.fIX(), Foreground = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.DangerBrush(), FontSize = 12.2, TextAlignment = System.Windows.TextAlignment.Left, Margin = new System.Windows.Thickness(4, 0, 4, 6) });
+            if (!_canAdd) panelStack.Children.Add(new System.Windows.Controls.TextBlock { Text = Localization2.UiStrings.fIX(), Foreground = RalveDor.AppForms.WpfNative.FormKit.DangerBrush(), FontSize = 12.2, TextAlignment = System.Windows.TextAlignment.Left, Margin = new System.Windows.Thickness(4, 0, 4, 6) });
             _entryPanel = RalveDor.AppForms.WpfNative.FormKit.Card(new System.Windows.Thickness(10, 8, 10, 0), 12, panelStack);
             _entryPanel.Margin = new System.Windows.Thickness(0, 0, 0, 8);
             // The panel starts collapsed. The caller gets the same Border that is stored in
@@ -134,7 +134,7 @@ namespace RalveDor.AppForms.Items
             _lblBarcodeWatermark = new System.Windows.Controls.TextBlock
             {
                 Text = Localization2.UiStrings.fIx(),
-                Foreground = (System.Windows.Media.Brush)RalveDor.AppForms.WpfNative.FormKit.MutedBrush(),
+                Foreground = RalveDor.AppForms.WpfNative.FormKit.MutedBrush(),
                 FontSize = 12.2,
                 Margin = new System.Windows.Thickness(12, 0, 12, 0),
                 VerticalAlignment = System.Windows.VerticalAlignment.Center,

@@ -19,12 +19,12 @@ namespace RalveDor.AppForms.Items
             var grid = new Grid { Margin = new Thickness(0, 8, 0, 8) };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            _searchHost = new Border { Height = 40, CornerRadius = new CornerRadius(10), Background = Brushes.White, BorderBrush = (Brush)FormKit.LineBrush(), BorderThickness = new Thickness(1) };
+            _searchHost = new Border { Height = 40, CornerRadius = new CornerRadius(10), Background = Brushes.White, BorderBrush = FormKit.LineBrush(), BorderThickness = new Thickness(1) };
             var search = new Grid();
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(38) });
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             search.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            search.Children.Add(CreateIconTextBlock(UiStrings.SearchGlyph(), 14, (Brush)FormKit.MutedBrush()));
+            search.Children.Add(CreateIconTextBlock(UiStrings.SearchGlyph(), 14, FormKit.MutedBrush()));
             _txtSearch = new TextBox
             {
                 BorderThickness = new Thickness(0), Background = Brushes.Transparent, FontSize = 13,
@@ -44,12 +44,12 @@ namespace RalveDor.AppForms.Items
             // on it still lands in the box.
             _searchPlaceholder = new TextBlock
             {
-                Text = UiStrings.SearchPlaceholderText(), Foreground = (Brush)FormKit.MutedBrush(), FontSize = 13,
+                Text = UiStrings.SearchPlaceholderText(), Foreground = FormKit.MutedBrush(), FontSize = 13,
                 IsHitTestVisible = false, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(2, 0, 0, 0)
             };
             Grid.SetColumn(_searchPlaceholder, 1);
             search.Children.Add(_searchPlaceholder);
-            var tag = new TextBlock { Text = UiStrings.SearchTagText(), Foreground = (Brush)FormKit.MutedBrush(), FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 12, 0) };
+            var tag = new TextBlock { Text = UiStrings.SearchTagText(), Foreground = FormKit.MutedBrush(), FontSize = 11.5, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 12, 0) };
             Grid.SetColumn(tag, 2);
             search.Children.Add(tag);
             _searchHost.Child = search;
@@ -104,7 +104,7 @@ namespace RalveDor.AppForms.Items
             _emptyState = new TextBlock
             {
                 Text = UiStrings.EmptyStateTitle() + Environment.NewLine + UiStrings.EmptyStateHint(),
-                Foreground = (Brush)FormKit.MutedBrush(), FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center,
+                Foreground = FormKit.MutedBrush(), FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center,
                 VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
                 Margin = new Thickness(24, 40, 24, 0), IsHitTestVisible = false
             };
@@ -120,7 +120,7 @@ namespace RalveDor.AppForms.Items
 
             var itemCell = new FrameworkElementFactory(typeof(DockPanel));
             itemCell.SetValue(DockPanel.LastChildFillProperty, true);
-            FrameworkElementFactory itemButton = CreateIconButtonFactory(UiStrings.ItemPickGlyph(), UiStrings.ItemPickToolTip(), (Brush)FormKit.PrimaryBrush(), OnLineButtonClicked);
+            FrameworkElementFactory itemButton = CreateIconButtonFactory(UiStrings.ItemPickGlyph(), UiStrings.ItemPickToolTip(), FormKit.PrimaryBrush(), OnLineButtonClicked);
             // A docked child must come before the filling child. The button is appended first so
             // the code text fills the remaining width.
             itemButton.SetValue(DockPanel.DockProperty, Dock.Right);
@@ -195,14 +195,14 @@ namespace RalveDor.AppForms.Items
 
             // MaxWidth 120 keeps the policy line within the 128-wide cost column. Longer text ends
             // in an ellipsis.
-            _costPolicyText = new TextBlock { FontSize = 10.5, Foreground = (Brush)FormKit.MutedBrush(), TextAlignment = TextAlignment.Left, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 120 };
+            _costPolicyText = new TextBlock { FontSize = 10.5, Foreground = FormKit.MutedBrush(), TextAlignment = TextAlignment.Left, TextTrimming = TextTrimming.CharacterEllipsis, MaxWidth = 120 };
             var costHeader = new StackPanel();
             costHeader.Children.Add(CreateLabelValuePanel(UiStrings.CostHeader(), UiStrings.EditableBadge()));
             costHeader.Children.Add(_costPolicyText);
             _colCost = AddTemplateColumn(costHeader, CreateTextBoxCellFactory(UiStrings.CostField(), UiStrings.CostField(), UiStrings.MoneyFormat(), UiStrings.CostEditableField()), 128);
             _colTotal = AddTextColumn(UiStrings.ItemCodeHeader(), UiStrings.TotalField(), 112, UiStrings.MoneyFormat());
             AddTemplateColumn(CreateLabelValuePanel(UiStrings.NotesHeader(), UiStrings.EditableBadge()), CreateTextBoxCellFactory(UiStrings.NotesField(), UiStrings.NotesField(), null, UiStrings.IsEditableField()), 1, true, 110);
-            AddTemplateColumn(string.Empty, CreateIconButtonFactory(UiStrings.DeleteGlyph(), UiStrings.DeleteToolTip(), (Brush)FormKit.DangerBrush(), OnRemoveLineClicked), 42);
+            AddTemplateColumn(string.Empty, CreateIconButtonFactory(UiStrings.DeleteGlyph(), UiStrings.DeleteToolTip(), FormKit.DangerBrush(), OnRemoveLineClicked), 42);
         }
 
         private UIElement BuildStatTiles()
@@ -214,7 +214,7 @@ namespace RalveDor.AppForms.Items
             _statQty = new TextBlock { Text = UiStrings.ZeroText() };
             _statCost = new TextBlock { Text = UiStrings.ZeroText() };
             _statOver = new TextBlock { Text = UiStrings.ZeroText() };
-            panel.Children.Add(CreateStatTile(UiStrings.LinesStatTitle(), _statLines, UiStrings.LinesGlyph(), BlueBack, (Brush)FormKit.PrimaryBrush()));
+            panel.Children.Add(CreateStatTile(UiStrings.LinesStatTitle(), _statLines, UiStrings.LinesGlyph(), BlueBack, FormKit.PrimaryBrush()));
             panel.Children.Add(CreateStatTile(UiStrings.QuantityStatTitle(), _statQty, UiStrings.QuantityGlyph(), SlateBack, SlateFore));
             _costTile = CreateStatTile(UiStrings.CostStatTitle(), _statCost, UiStrings.CostGlyph(), GreenBack, GreenFore);
             panel.Children.Add(_costTile);
@@ -232,12 +232,12 @@ namespace RalveDor.AppForms.Items
             DockPanel.SetDock(icon, Dock.Left);
             stack.Children.Add(icon);
             var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
-            text.Children.Add(new TextBlock { Text = title, FontSize = 11.5, Foreground = (Brush)FormKit.MutedBrush(), TextTrimming = TextTrimming.CharacterEllipsis });
+            text.Children.Add(new TextBlock { Text = title, FontSize = 11.5, Foreground = FormKit.MutedBrush(), TextTrimming = TextTrimming.CharacterEllipsis });
             // The caller holds this TextBlock and updates its Text later. Only its look is set
             // here.
             value.FontSize = 16;
             value.FontWeight = FontWeights.Bold;
-            value.Foreground = (Brush)FormKit.TextBrush();
+            value.Foreground = FormKit.TextBrush();
             value.TextTrimming = TextTrimming.CharacterEllipsis;
             text.Children.Add(value);
             stack.Children.Add(text);

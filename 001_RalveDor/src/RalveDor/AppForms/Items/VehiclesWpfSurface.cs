@@ -710,7 +710,7 @@ namespace RalveDor.AppForms.Items
             // lookup save as "not linked" rather than as id 0.
             var result = _service.SaveVehicle(_editingVehicleId, plate, name, type, capacity, make,
                 driverId > 0 ? driverId : (int?)null,
-                (int?)null,
+                null,
                 accountId > 0 ? accountId : (int?)null,
                 expenseAccountId > 0 ? expenseAccountId : (int?)null,
                 costCenterId > 0 ? costCenterId : (int?)null,
