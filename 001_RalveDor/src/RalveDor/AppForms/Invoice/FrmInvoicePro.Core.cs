@@ -697,7 +697,7 @@ namespace RalveDor.AppForms.Invoice
         {
             return new MySqlParameter[]
             {
-                new MySqlParameter(Localization2.UiStrings.fVg(), (object)(query ?? Localization2.UiStrings.EmptyValueText()).Trim()),
+                new MySqlParameter(Localization2.UiStrings.fVg(), (query ?? Localization2.UiStrings.EmptyValueText()).Trim()),
                 new MySqlParameter(Localization2.UiStrings.bRL(), storeID),
                 new MySqlParameter(Localization2.UiStrings.fVH(), page),
                 new MySqlParameter(Localization2.UiStrings.fVh(), pageSize)

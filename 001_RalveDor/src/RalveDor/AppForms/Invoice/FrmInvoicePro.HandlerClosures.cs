@@ -399,7 +399,7 @@ namespace RalveDor.AppForms.Invoice
                 // For a service, the message quotes the first sale price in the decimal format
                 // instead of asking for a cost.
                 this.lblErr.Text = Messages.MessageTexts.ServiceCostPrefix() + this.salePrice1.ToString(Localization2.UiStrings.DecimalFormat()) + Messages.MessageTexts.ServiceCostSuffix();
-                this.lblErr.Foreground = (System.Windows.Media.Brush)FormKit.PrimaryBrush();
+                this.lblErr.Foreground = FormKit.PrimaryBrush();
             }
 
             /// <summary>

@@ -832,7 +832,7 @@ LIMIT 1",
             {
                 var name = "@u" + i;
                 names.Add(name);
-                parameters.Add(new MySqlParameter(name, (object)ids[i]));
+                parameters.Add(new MySqlParameter(name, ids[i]));
             }
 
             var sql = "SELECT ItemUnitID, ItemID, UnitFactory FROM item_units WHERE ItemUnitID IN ("

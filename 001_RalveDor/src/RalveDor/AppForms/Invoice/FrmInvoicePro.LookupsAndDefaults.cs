@@ -556,7 +556,7 @@ namespace RalveDor.AppForms.Invoice
         {
             FocusAfterSaveState state = new FocusAfterSaveState();
             state.owner = this;
-            state.target = SafeConvert.ToInt((object)global::App.AppSettings2.Default.InvFocusAfterSaveTarget);
+            state.target = SafeConvert.ToInt(global::App.AppSettings2.Default.InvFocusAfterSaveTarget);
             InvokeOnUi(new System.Action(state.FocusTarget));
         }
         private void WireItemPickerTrigger()

@@ -146,7 +146,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
             DataTable dt = new DataTable();
             database.GetData(sql, new MySqlParameter[]
             {
-                new MySqlParameter("@AccID", (object)_currentAccountId)
+                new MySqlParameter("@AccID", _currentAccountId)
             }, dt);
 
             if (dt.Rows.Count > 0)

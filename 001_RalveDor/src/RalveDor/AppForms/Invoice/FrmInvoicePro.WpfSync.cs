@@ -346,7 +346,7 @@ namespace RalveDor.AppForms.Invoice
 
             try
             {
-                var items = BuildLookupItems((object)LkpStore?.Properties?.DataSource, AppConstantNames.ColAccID, AppConstantNames.ColStoreName);
+                var items = BuildLookupItems(LkpStore?.Properties?.DataSource, AppConstantNames.ColAccID, AppConstantNames.ColStoreName);
                 if (items.Count > 0)
                     _headerWpfSurface.CboStore.ItemsSource = items;
             }
@@ -363,7 +363,7 @@ namespace RalveDor.AppForms.Invoice
 
             try
             {
-                var items = BuildLookupItems((object)LkpPayType?.Properties?.DataSource, AppConstantNames.ColPayTypeID, AppConstantNames.ColPayTypeName);
+                var items = BuildLookupItems(LkpPayType?.Properties?.DataSource, AppConstantNames.ColPayTypeID, AppConstantNames.ColPayTypeName);
                 if (items.Count > 0)
                     _headerWpfSurface.CboPaymentType.ItemsSource = items;
             }
