@@ -96,7 +96,7 @@ namespace RalveDor.AppForms.WpfNative
             _canEdit = canEdit;
 
             FlowDirection = FlowDirection.RightToLeft;
-            Background = (Brush)FormKit.SoftBackgroundBrush();
+            Background = FormKit.SoftBackgroundBrush();
             TextElement.SetFontFamily(this, FormKit.UiFont());
 
             BuildUi();
@@ -378,7 +378,7 @@ namespace RalveDor.AppForms.WpfNative
                 Margin = new Thickness(14, 4, 14, 6)
             };
 
-            _valOverdue = MakeStatValue((Brush)FormKit.DangerBrush());
+            _valOverdue = MakeStatValue(FormKit.DangerBrush());
             _hintOverdue = MakeStatHint();
             stats.Children.Add(Row(FormKit.StatCard(UiStrings.ion(), _valOverdue, UiStrings.aSO(), FormKit.DangerBrush(), _hintOverdue)));
 
@@ -386,11 +386,11 @@ namespace RalveDor.AppForms.WpfNative
             _hintRemaining = MakeStatHint();
             stats.Children.Add(Row(FormKit.StatCard(UiStrings.ioO(), _valRemaining, UiStrings.icI(), new SolidColorBrush(Color.FromRgb(202, 138, 4)), _hintRemaining)));
 
-            _valUpcoming = MakeStatValue((Brush)FormKit.PrimaryBrush());
+            _valUpcoming = MakeStatValue(FormKit.PrimaryBrush());
             _hintUpcoming = MakeStatHint();
             stats.Children.Add(Row(FormKit.StatCard(UiStrings.ioo(), _valUpcoming, UiStrings.aNS(), FormKit.PrimaryBrush(), _hintUpcoming)));
 
-            _valCollected = MakeStatValue((Brush)FormKit.SuccessBrush());
+            _valCollected = MakeStatValue(FormKit.SuccessBrush());
             _hintCollected = MakeStatHint();
             stats.Children.Add(Row(FormKit.StatCard(UiStrings.ioP(), _valCollected, UiStrings.DWT(), FormKit.SuccessBrush(), _hintCollected)));
 
@@ -422,7 +422,7 @@ namespace RalveDor.AppForms.WpfNative
             {
                 FontFamily = FormKit.UiFont(),
                 FontSize = 12.5,
-                Foreground = (Brush)FormKit.MutedBrush(),
+                Foreground = FormKit.MutedBrush(),
                 Margin = new Thickness(16, 0, 16, 8)
             };
             Grid.SetRow(_lblStatus, 4);
@@ -449,7 +449,7 @@ namespace RalveDor.AppForms.WpfNative
         private static TextBlock MakeStatHint() => new TextBlock
         {
             FontSize = 11.5,
-            Foreground = (Brush)FormKit.MutedBrush(),
+            Foreground = FormKit.MutedBrush(),
             FontFamily = FormKit.UiFont()
         };
 
