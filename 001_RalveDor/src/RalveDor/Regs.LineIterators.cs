@@ -249,7 +249,7 @@ namespace RalveDor
             /// InsertHead receives no transaction here, so this call is not part of any caller's
             /// transaction.
             /// </summary>
-            internal void Execute() => this.Owner.InsertHead((MySqlTransaction)null, this.regenerateRef);
+            internal void Execute() => this.Owner.InsertHead(null, this.regenerateRef);
         }
 
         private sealed class BaseCurrencyFilter

@@ -98,7 +98,7 @@ namespace RalveDor.AppForms.RegsSurface
             TreeJournalNode node = _visibleNodes[rowIndex];
             if (beginEditUi)
             {
-                BeginEditCell(node, column ?? _colDebit, (string)null, false);
+                BeginEditCell(node, column ?? _colDebit, null, false);
                 return;
             }
 
