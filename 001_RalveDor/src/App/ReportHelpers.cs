@@ -622,7 +622,7 @@ namespace App
                 return invoiceTitleSetting.Trim();
             }
 
-            return CurrencyFormatter.PickFirstValue(null, fallbackTitle, CurrencyFormatter.ResolveDefaultCurrencyName((string)null));
+            return CurrencyFormatter.PickFirstValue(null, fallbackTitle, CurrencyFormatter.ResolveDefaultCurrencyName(null));
         }
 
         public static string ChooseDisplayText(string invoiceTitleSetting, string fallbackTitle, decimal? totalQuantity)

@@ -375,7 +375,7 @@ namespace RalveDor.AppReports.Accounts
         private List<DisclosureStandardRow> BuildOtherUseRows(int companyId, int? branchId, DateTime invariantStartDate, DateTime? currentEndDate, int parentAccountId, bool isTamkin)
         {
             // This schedule has no root family; only the line families are built.
-            return BuildSection((ChartFamily)null, UasStatementMap.Disclosures.OtherUseLines, UasStatementMap.Disclosures.OtherUseDisclosureCode,
+            return BuildSection(null, UasStatementMap.Disclosures.OtherUseLines, UasStatementMap.Disclosures.OtherUseDisclosureCode,
                 BalanceBasis.ProfitLoss,
                 companyId, branchId, invariantStartDate, currentEndDate, parentAccountId, isTamkin, null);
         }
