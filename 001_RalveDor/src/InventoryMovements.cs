@@ -216,7 +216,7 @@ public enum MovementKind
         // One reference code per call, so both legs of every line can be found together. A fresh
         // code is drawn only when the caller passes none.
         long refType = movementRef > 0 ? movementRef : ClsMain.Instance.GetRefCode();
-        int userId = (int)AppSettings2.Default.CurrentUserID;
+        int userId = AppSettings2.Default.CurrentUserID;
         int centerID = costCenterIdOverride.HasValue && costCenterIdOverride.Value > 0 ? costCenterIdOverride.Value : (int)AppSettings2.Default.CurrentCostCenterID;
         // A cost center of zero or less is written as NULL, not 0.
         object centerIDParam = centerID > 0 ? (object)centerID : DBNull.Value;

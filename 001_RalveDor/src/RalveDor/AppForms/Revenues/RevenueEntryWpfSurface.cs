@@ -591,7 +591,7 @@ namespace RalveDor.AppForms.Revenues
 
         private void LoadReferenceData()
         {
-            _accounts.Data_Get_LkpAcc_All_Sub((DateTime?)null, false, true);
+            _accounts.Data_Get_LkpAcc_All_Sub(null, false, true);
             _accounts.Data_Get_LkpAcc_CashBox(true);
             AddDisplayTextColumn(_accounts.Dt_Get_LkpAcc);
             AddDisplayTextColumn(_accounts.Dt_Get_LkpCashBox);
