@@ -60,7 +60,7 @@ namespace AiTopicModels
                 case StatusTone.Info: fg = InfoFg; bg = InfoBg; line = InfoLine; break;
                 default: fg = MutedFg; bg = MutedBg; line = MutedLine; break;
             }
-            var border = new Border
+            return new Border
             {
                 CornerRadius = new CornerRadius(9),
                 Padding = new Thickness(9, 3, 9, 3),
@@ -78,7 +78,6 @@ namespace AiTopicModels
                     VerticalAlignment = VerticalAlignment.Center
                 }
             };
-            return border;
         }
 
         public static Border CreateStatusBadge(string status)

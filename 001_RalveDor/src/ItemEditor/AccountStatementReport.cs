@@ -619,8 +619,7 @@ namespace ItemEditor
         {
             // Without Ctrl the Official template is used without asking.
             if (!controlHeld) return StandardGridPrintExportService.ReportTemplate.Official;
-            var result = MelroliaPrintChoiceDialog.AskTemplate(Owner, StandardGridPrintExportService.ReportTemplate.Official, UiStrings.ShareTemplateTitle(), UiStrings.ShareTemplateMessage());
-            return result;
+            return MelroliaPrintChoiceDialog.AskTemplate(Owner, StandardGridPrintExportService.ReportTemplate.Official, UiStrings.ShareTemplateTitle(), UiStrings.ShareTemplateMessage());
         }
 
         private static DataTable AccountsTable(IReadOnlyList<AccountStatementAccountDto> rows)

@@ -222,7 +222,7 @@ namespace ItemEditor
             {
                 result = await Task.Run(() =>
                 {
-                    var fn = OpeningBalanceJournalService
+                    return OpeningBalanceJournalService
                         .EnsurePreClosingAndCarryForwardRetainedEarnings(
                             yearId,
                             inputs,
@@ -230,7 +230,6 @@ namespace ItemEditor
                             preCtx.SourceEndDate,
                             opts,
                             userId);
-                    return fn;
                 });
             }
             catch (Exception ex) { commitError = ex; }

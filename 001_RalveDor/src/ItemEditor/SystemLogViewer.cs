@@ -404,7 +404,7 @@ namespace ItemEditor
             // space.
             AddFilterField(UiStrings.FieldSeparator(), _refresh, 0.01, 104);
 
-            Border host = new Border
+            return new Border
                           {
                               Background = ReportBrushes.Surface,
                               BorderBrush = ReportBrushes.Line,
@@ -414,7 +414,6 @@ namespace ItemEditor
                               SnapsToDevicePixels = true,
                               Child = _filterPanel
                           };
-            return host;
         }
 
         private UIElement DateRange()

@@ -276,7 +276,7 @@ namespace ProjectReports
 
             // One column list builds both the table and the layout, so the two always match.
             var columns = GetPrintColumns(result);
-            var reportDefinition = new StandardGridPrintExportService().CreateReport(
+            return new StandardGridPrintExportService().CreateReport(
                 ReportHelpers4.CreateReportContext(
                     Localization2.UiStrings.ahR(),
                     OutputTitle,
@@ -289,8 +289,6 @@ namespace ProjectReports
                 settings.Template == MelroliaPrintTemplate.Official
                     ? StandardGridPrintExportService.ReportTemplate.A4
                     : StandardGridPrintExportService.ReportTemplate.A5);
-
-            return reportDefinition;
         }
 
         private static IEnumerable<ReportColumnDefinition> GetGridColumns(PurchasesResult result)

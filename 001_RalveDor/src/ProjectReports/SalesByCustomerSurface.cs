@@ -237,7 +237,7 @@ namespace ProjectReports
 
             // One column list builds both the table and the layout, so the two always match.
             var columns = GetPrintColumns(result);
-            var reportDefinition = new StandardGridPrintExportService().CreateReport(
+            return new StandardGridPrintExportService().CreateReport(
                 ReportHelpers4.CreateReportContext(
                     Localization2.UiStrings.ahQ(),
                     OutputTitle,
@@ -250,8 +250,6 @@ namespace ProjectReports
                 settings.Template == MelroliaPrintTemplate.Official
                     ? StandardGridPrintExportService.ReportTemplate.A4
                     : StandardGridPrintExportService.ReportTemplate.A5);
-
-            return reportDefinition;
         }
 
         /// <summary>

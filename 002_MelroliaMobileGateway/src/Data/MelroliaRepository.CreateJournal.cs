@@ -221,7 +221,6 @@ VALUES
         decimal totalDebit = lines.Sum(x => x.Debit);
         await LogSystemRecordAsync(user.Id, $"تحرير قيد محاسبي [{regHeadCode}] ({statusText})", $"تم حفظ القيد المحاسبي ({regHeadCode}) بحالة ({statusText}) وإجمالي ({totalDebit:0.###}) عبر تطبيق الموبايل.", "MOBILE_JOURNAL_CREATE", "regs_h", regHeadId.ToString(System.Globalization.CultureInfo.InvariantCulture), "Info", user.DeviceName, null, ct);
 
-        var ctx = await GetJournalEntryDetailAsync(user, regHeadId, ct);
-        return ctx;
+        return await GetJournalEntryDetailAsync(user, regHeadId, ct);
     }
 }

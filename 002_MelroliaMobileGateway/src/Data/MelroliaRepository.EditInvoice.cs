@@ -705,7 +705,6 @@ public sealed partial class MelroliaRepository
         await LogSystemRecordAsync(user.Id, $"تعديل فاتورة [{invCode}]", $"تم تعديل وإعادة ترحيل الفاتورة ({invCode}) بصافي ({net:0.###}) عبر تطبيق الموبايل.", "MOBILE_INVOICE_EDIT", "invoices", invoiceId.ToString(CultureInfo.InvariantCulture), "Info", user.DeviceName, ct: ct);
 
         // This is read fresh after commit. It can be null, per the return type.
-        var detail = await GetInvoiceDetailAsync(invoiceId, ct);
-        return detail;
+        return await GetInvoiceDetailAsync(invoiceId, ct);
     }
 }

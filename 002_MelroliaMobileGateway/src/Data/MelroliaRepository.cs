@@ -311,8 +311,7 @@ VALUES
         if (userId <= 0) return (null, null);
         await using var c = Connection();
         await c.OpenAsync(ct);
-        var defaults = await ReadUserDefaultsInternalAsync(c, null, userId, ct);
-        return defaults;
+        return await ReadUserDefaultsInternalAsync(c, null, userId, ct);
     }
 
     /// <summary>

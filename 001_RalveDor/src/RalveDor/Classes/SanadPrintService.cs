@@ -711,7 +711,7 @@ SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Co
             var title = isReceipt ? "رسید" : isDisbursement ? "پرداخت" : isTransfer ? "حواله" : "سند حسابداری";
             // A zero balance or remaining gives empty text, and AddAmountBox skips rows whose text
             // is empty.
-            var model = new VoucherPrintData
+            return new VoucherPrintData
             {
                 IsReceipt = isTransfer,
                 ArabicTitle = title,
@@ -736,8 +736,6 @@ SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Co
                 SystemFooter = MelroliaCompanyIdentity.SystemFooter,
                 CurrencyNoteText = CurrencyFormatter.FormatCurrencyLabel(currency, CurrencyFormatter.ResolveDefaultCurrencyName(null), 1m, false)
             };
-
-            return model;
         }
 
         private static XtraReport CreateAnalyticalReport(VoucherPrintData model, SanadPaperSize paperSize)

@@ -213,7 +213,7 @@ namespace RalveDor.AppClasses.Contracts
         /// </summary>
         private static ContractHeader WithOverrides(ContractHeader src, ContractAmendmentDraft draft, decimal newValue)
         {
-            ContractHeader h = new ContractHeader
+            return new ContractHeader
             {
                 ContractID = src.ContractID,
                 ContractDate = src.ContractDate,
@@ -231,7 +231,6 @@ namespace RalveDor.AppClasses.Contracts
                 WarrantyMonths = src.WarrantyMonths,
                 WarrantyStartTrigger = src.WarrantyStartTrigger
             };
-            return h;
         }
 
         // ---------------- writes ----------------

@@ -401,7 +401,7 @@ WHERE ContractID = @id",
             // Missing or NULL columns map to defaults: 0 for ints and decimals, null for nullable
             // fields and strings, and the stated enum fallback. A NULL ContractDate reads as
             // today.
-            var h = new ContractHeader
+            return new ContractHeader
             {
                 ContractID = GetInt(row, "ContractID"),
                 ContractNo = GetString(row, "ContractNo"),
@@ -463,7 +463,6 @@ WHERE ContractID = @id",
                 UpdatedAt = GetDateTimeNullable(row, "UpdatedAt"),
                 RowVer = GetInt(row, "RowVer")
             };
-            return h;
         }
 
         // ====================================================================

@@ -192,7 +192,7 @@ namespace RalveDor.AppClasses.Contracts
             var header = _repo.GetHeader(contractId, false);
             // Null when the contract does not exist.
             if (header == null) return null;
-            var doc = new ContractDocument
+            return new ContractDocument
             {
                 Header = header,
                 Lines = _repo.GetLines(contractId, null, true),
@@ -203,7 +203,6 @@ namespace RalveDor.AppClasses.Contracts
                 Template = header.TemplateID.HasValue ? _repo.GetTemplate(header.TemplateID.Value) : null,
                 CustomFieldValues = ContractCustomFieldSpec.ParseValues(header.CustomFieldsJson)
             };
-            return doc;
         }
 
         public List<ContractRegisterRow> QueryRegister(ContractRegisterFilter? filter)

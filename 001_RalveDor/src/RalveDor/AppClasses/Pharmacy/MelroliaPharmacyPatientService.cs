@@ -131,7 +131,7 @@ namespace RalveDor.AppClasses.Pharmacy
         {
             // The insurance company name is read only when the result set has that column. Queries
             // without it map to an empty name instead of throwing.
-            var dto = new PharmacyPatientDto
+            return new PharmacyPatientDto
             {
                 PatientID = Convert.ToInt32(r[UiStrings.cFq()]),
                 PatientName = r[UiStrings.ifW()]?.ToString() ?? string.Empty,
@@ -151,7 +151,6 @@ namespace RalveDor.AppClasses.Pharmacy
                 PatientAccountID = r[UiStrings.JHY()] != DBNull.Value ? Convert.ToInt32(r[UiStrings.JHY()]) : (int?)null,
                 IsActive = Convert.ToInt32(r[UiStrings.tR()]) == 1,
             };
-            return dto;
         }
     }
 }

@@ -509,7 +509,7 @@ namespace RalveDor.AppClasses.Warranty
 
         private static ContractMergeContext BuildContext(WarrantyTermsInvoiceValues values)
         {
-            var context = new ContractMergeContext
+            return new ContractMergeContext
             {
                 BlankForEmpty = false,
                 CompanyName = values.CompanyName,
@@ -529,8 +529,6 @@ namespace RalveDor.AppClasses.Warranty
                 InvoiceDate = values.InvoiceDate.HasValue ? MelroliaFormats.FormatDate(values.InvoiceDate.Value) : string.Empty,
                 WarrantyPolicy = values.PolicyName
             };
-
-            return context;
         }
 
         private static void SetValue(ContractMergeContext context, string key, string value)
@@ -649,14 +647,13 @@ namespace RalveDor.AppClasses.Warranty
 
         private static WarrantyTermsDevice BuildDevice(WarrantyRegistrationRow row)
         {
-            var device = new WarrantyTermsDevice
+            return new WarrantyTermsDevice
             {
                 ItemName = Trim(row.ItemName, ContractTextService.MissingToken),
                 SerialText = string.IsNullOrWhiteSpace(row.SerialNo) ? ContractMergeFieldCatalog.SerialNotAssigned + row.Quantity.ToString("0.##", CultureInfo.InvariantCulture) : row.SerialNo.Trim(),
                 StartText = !row.StartDate.HasValue ? ContractTextService.MissingToken : MelroliaFormats.FormatDate(row.StartDate.Value),
                 EndText = !row.EndDate.HasValue ? ContractTextService.MissingToken : MelroliaFormats.FormatDate(row.EndDate.Value)
             };
-            return device;
         }
 
         private static string Trim(string value, string fallback)

@@ -273,7 +273,7 @@ namespace RalveDor.AppForms.Invoice
                 ? Convert.ToString(dr[column]) ?? DbKeys.EmptyString
                 : DbKeys.EmptyString;
 
-            FrmItemPicker.PickedItem pickedItem = new FrmItemPicker.PickedItem
+            return new FrmItemPicker.PickedItem
             {
                 StoreID = SafeConvert.ToInt(CellOr(ProjectDbNames.StoreID, 0)),
                 ItemUnitID = SafeConvert.ToInt(CellOr(ProjectDbNames.ItemUnitID, 0)),
@@ -297,8 +297,6 @@ namespace RalveDor.AppForms.Invoice
                 CompositionType = SafeConvert.ToInt(CellOr(ProjectDbNames.CompositionType, 0)),
                 PickerSelectionMode = SafeConvert.ToInt(CellOr(ProjectDbNames.ModeItem, 0))
             };
-
-            return pickedItem;
         }
 
         /// <summary>

@@ -432,7 +432,7 @@ namespace RalveDor.AppForms.Invoice
         // ── Helpers ────────────────────────────────────
         private static StackPanel MakeLabeledField(string label, FrameworkElement field)
         {
-            var panel = new StackPanel
+            return new StackPanel
             {
                 Children =
                 {
@@ -446,7 +446,6 @@ namespace RalveDor.AppForms.Invoice
                     field
                 }
             };
-            return panel;
         }
 
         private static Border MakeSep() => new Border

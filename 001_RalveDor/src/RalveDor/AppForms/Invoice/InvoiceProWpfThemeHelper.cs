@@ -240,7 +240,7 @@ namespace RalveDor.AppForms.Invoice
         {
             // Column widths and label order mirror CreateMultiColumnAccountItemTemplate, so both
             // must change together.
-            var grid = new Grid
+            return new Grid
             {
                 Background = new SolidColorBrush(Color.FromRgb(241, 245, 249)), // Slate 100
                 Margin = new Thickness(0, 0, 0, 4),
@@ -260,7 +260,6 @@ namespace RalveDor.AppForms.Invoice
                     CreateLabel(Localization2.UiStrings.aD(), 3, TextAlignment.Center)
                 }
             };
-            return grid;
         }
 
         /// <summary>

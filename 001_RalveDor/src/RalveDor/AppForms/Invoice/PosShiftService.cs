@@ -761,7 +761,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>جلب بيانات الشفت من صف البيانات في قاعدة البيانات</summary>
         private static PosShiftInfo DataRowToShift(DataRow row)
         {
-            var info = new PosShiftInfo
+            return new PosShiftInfo
             {
                 ShiftID = GetLong(row, "ShiftID"),
                 UserID = GetInt(row, "UserID"),
@@ -775,7 +775,6 @@ namespace RalveDor.AppForms.Invoice
                 CashDifference = GetDecimal(row, "CashDifference"),
                 Status = GetString(row, "Status")
             };
-            return info;
         }
 
         private static int GetPostingCashBoxId(DatabaseAccess db, long shiftId)

@@ -818,14 +818,13 @@ namespace RalveDor.AppForms.Items
             using (var stream = File.Open(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
             using (var reader = ExcelReaderFactory.CreateReader(stream, null))
             {
-                var result = reader.AsDataSet(new ExcelDataSetConfiguration
+                return reader.AsDataSet(new ExcelDataSetConfiguration
                 {
                     ConfigureDataTable = _ => new ExcelDataTableConfiguration
                     {
                         UseHeaderRow = true,
                     },
                 });
-                return result;
             }
         }
 

@@ -395,7 +395,7 @@ namespace RalveDor.AppForms.Leases
             // compounding, so both branches equal annualRate × freqMonths / 12. At 9% annual,
             // monthly gives 0.75 and quarterly gives 9 / 100 / 4 × 100 = 2.25. Both results stay
             // in percent units.
-            LeaseParameters p = new LeaseParameters
+            return new LeaseParameters
             {
                 LeaseTermMonths = term,
                 PaymentFrequencyMonths = freqMonths,
@@ -413,7 +413,6 @@ namespace RalveDor.AppForms.Leases
                 IsExempt = chkExempt.IsChecked == true,
                 ExemptionReason = chkExempt.IsChecked == true ? LangManager.GetStr("LblShortTermLease") : ""
             };
-            return p;
         }
 
         private sealed class LessorItem

@@ -287,7 +287,7 @@ namespace RalveDor.AppForms.Projects
             // RevenueMethod is normalized on read, so a stored NULL comes back as CostToCost and a
             // later save writes that code. ProjectStatus is returned as stored, without
             // NormalizeProjectStatus.
-            var data = new ProjectProfileData
+            return new ProjectProfileData
             {
                 CenterID = centerId,
                 ContractID = GetNullableInt(row, "ContractID"),
@@ -319,8 +319,6 @@ namespace RalveDor.AppForms.Projects
                 WarrantyMonths = hasPricingMode ? GetNullableInt(row, "WarrantyMonths") : null,
                 MaintenanceProvisionPercent = hasMaintenanceProvision ? GetNullableDecimal(row, "MaintenanceProvisionPercent") : null
             };
-
-            return data;
         }
 
         public System.Data.DataTable LoadProjectAccountLookup()

@@ -1562,7 +1562,7 @@ namespace RalveDor.AppForms.Revenues
             // rate is fixed at 1 and no rate id is sent. Code is null for a new voucher; the
             // service's result supplies it. An edited voucher keeps the entry source it was loaded
             // with, and only a new one is stamped with ThisForm.
-            MultiVoucherDraft draft = new MultiVoucherDraft
+            return new MultiVoucherDraft
             {
                 SanadId = _editingSanadId,
                 Code = isEdit ? _loadedCode : null,
@@ -1598,7 +1598,6 @@ namespace RalveDor.AppForms.Revenues
                     }
                 }
             };
-            return draft;
         }
 
         /// <summary>نص عرض الخزينة على المستند: عمود DisplayText (الكود ثم الاسم).</summary>

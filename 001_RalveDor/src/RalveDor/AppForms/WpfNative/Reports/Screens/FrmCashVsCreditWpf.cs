@@ -261,7 +261,7 @@ namespace SalesStatements
             // The same column list drives both the data table and the layout, so they cannot drift
             // apart.
             var columns = BuildPrintColumns(result);
-            var report = new StandardGridPrintExportService().CreateReport(
+            return new StandardGridPrintExportService().CreateReport(
                 ReportHelpers4.CreateReportContext(MelroliaReportTextDefinitions.CashVsCreditFilePrefix,
                     OutputTitle, BuildSubtitle(query), query, false, null),
                 ReportHelpers4.BuildStatementTable(result.Rows, columns),
@@ -269,7 +269,6 @@ namespace SalesStatements
                 settings.Template == MelroliaPrintTemplate.Official
                     ? StandardGridPrintExportService.ReportTemplate.Official
                     : StandardGridPrintExportService.ReportTemplate.Business);
-            return report;
         }
 
         /// <summary>
