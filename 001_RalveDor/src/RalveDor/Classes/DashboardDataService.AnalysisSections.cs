@@ -43,11 +43,11 @@ namespace RalveDor.Classes
                 return;
             }
 
-            state.Context2 = ctx.Value;
+            state.FiscalYear = ctx.Value;
             // A null context or a non-positive id means no fiscal year covers the period. That is
             // not a failure, so the metrics become NotApplicable rather than Unavailable, and no
             // table is set.
-            if (state.Context2 == null || state.Context2.FiscalYearId <= 0)
+            if (state.FiscalYear == null || state.FiscalYear.FiscalYearId <= 0)
             {
                 foreach (string[] labels in FinancialMetricLabels())
                 {
@@ -61,8 +61,8 @@ namespace RalveDor.Classes
             // read as of that day.
             state.Financial = new DashboardFinancialDto
             {
-                FiscalYearId = state.Context2.FiscalYearId,
-                FiscalYearName = state.Context2.FiscalYearName,
+                FiscalYearId = state.FiscalYear.FiscalYearId,
+                FiscalYearName = state.FiscalYear.FiscalYearName,
                 DateFrom = state.filter.DateFrom.Date,
                 DateTo = state.filter.DateTo.Date,
                 AsOfDate = state.filter.DateTo.Date
@@ -70,12 +70,12 @@ namespace RalveDor.Classes
 
             // The two parts run regardless of each other's result. A failure in one still lets the
             // other fill its three metrics.
-            var statements = RunPart<bool>(tab.Failures, "القوائم المالية", "بنية2", state.ApplyCashFlow, token);
-            var positionAttempt = RunPart<bool>(tab.Failures, "المركز المالي", "بنية-3", state.ApplyRatios, token);
+            var statements = RunPart<bool>(tab.Failures, "القوائم المالية", "بنية2", state.ApplyIncomeSnapshot, token);
+            var positionAttempt = RunPart<bool>(tab.Failures, "المركز المالي", "بنية-3", state.ApplyBalanceSheet, token);
 
             // Falls back to the numeric id when the fiscal year has no usable name.
-            string fiscalYearLabel = string.IsNullOrWhiteSpace(state.Context2.FiscalYearName)
-                ? state.Context2.FiscalYearId.ToString(Inv) : state.Context2.FiscalYearName;
+            string fiscalYearLabel = string.IsNullOrWhiteSpace(state.FiscalYear.FiscalYearName)
+                ? state.FiscalYear.FiscalYearId.ToString(Inv) : state.FiscalYear.FiscalYearName;
             tab.Notes.Add("يعرض التقرير الحركة الفعلية من الصفر " + caption + " لسنة " + fiscalYearLabel + "، فالأرقام ليست رصيداً افتتاحياً للسنة.");
 
             if (request.IsStoreFiltered) tab.Notes.Add("أرقام القوائم المالية تخص الشركة كلها ولا تتأثر باختيار المخزن.");
@@ -122,7 +122,7 @@ namespace RalveDor.Classes
             state.collections = false;
             if (statements.Ok && positionAttempt.Ok)
             {
-                var breakdown = RunPart<bool>(tab.Failures, "تفصيل القوائم", "تفصيل القوائم المالية", state.ApplyPositionAndIncome, token);
+                var breakdown = RunPart<bool>(tab.Failures, "تفصيل القوائم", "تفصيل القوائم المالية", state.ApplyChartsAndRows, token);
                 state.collections = breakdown.Ok;
                 if (state.Financial.Failures.Has(new[] { "إيجار متبقي في زيرو" })) tab.Notes.Add("تعذّر تفصيل القتل هذه الفترة.");
             }

@@ -195,17 +195,17 @@ namespace RalveDor.Classes
         {
             public DashboardDataService Service;
             public DashboardFilterDto filter;
-            public FiscalYearInfo Context2;
+            public FiscalYearInfo FiscalYear;
             public DashboardFinancialDto Financial;
             public bool collections;
             internal FiscalYearInfo CreateContext() { return Service.FindFiscalYear(filter); }
-            internal bool ApplyCashFlow() { Service.ApplyIncomeSnapshot(Financial, filter, Context2); return true; }
-            internal bool ApplyRatios() { Service.ApplyBalanceSheet(Financial, filter, Context2); return true; }
-            internal bool ApplyPositionAndIncome() { Service.ApplyChartsAndRows(Financial, filter, Context2); return true; }
+            internal bool ApplyIncomeSnapshot() { Service.ApplyIncomeSnapshot(Financial, filter, FiscalYear); return true; }
+            internal bool ApplyBalanceSheet() { Service.ApplyBalanceSheet(Financial, filter, FiscalYear); return true; }
+            internal bool ApplyChartsAndRows() { Service.ApplyChartsAndRows(Financial, filter, FiscalYear); return true; }
             internal List<DashboardChartPointDto> TrendOrCached()
             {
                 if (collections && Financial.Trend != null && Financial.Trend.Count > 0) return Financial.Trend;
-                return Service.BuildTrendPoints(filter, Context2, 12);
+                return Service.BuildTrendPoints(filter, FiscalYear, 12);
             }
         }
 
