@@ -36,7 +36,7 @@ namespace RalveDor.Classes
         /// </summary>
         public DashboardAnalysisSummary LoadAnalysisSummary(DashboardAnalysisRequest request, CancellationToken token)
         {
-            var context = new ComparisonContext2();
+            var context = new PeriodComparisonContext();
             context.Service = this;
             if (request == null)
             { throw new ArgumentNullException(Localization2.UiStrings.bSK()); }
@@ -62,8 +62,8 @@ namespace RalveDor.Classes
             // below must handle a failed part rather than assume a value.
             var sales = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bSL(), Localization2.UiStrings.agg(), context.CurrentTotal, token);
             var previousSales = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bSl(), Localization2.UiStrings.bSM(), context.PreviousTotal, token);
-            var cost = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bSm(), Localization2.UiStrings.bQD(), context.CurrentMargin, token);
-            var previousCost = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bSN(), Localization2.UiStrings.bSn(), context.PreviousMargin, token);
+            var cost = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bSm(), Localization2.UiStrings.bQD(), context.CurrentCostOfSales, token);
+            var previousCost = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bSN(), Localization2.UiStrings.bSn(), context.PreviousCostOfSales, token);
             summary.Sales = BuildMetric(Localization2.UiStrings.bSL(), Localization2.UiStrings.agg(), sales, previousSales, Localization2.UiStrings.bSO() + period + storeText);
             summary.SalesCost = BuildMetric(Localization2.UiStrings.bSm(), Localization2.UiStrings.bQD(), cost, previousCost, Localization2.UiStrings.bSo() + period + storeText);
             summary.SalesCost.IsCostFigure = true;

@@ -137,15 +137,15 @@ namespace RalveDor.Classes
         // NotSupportedException, which RunPart records, so its block shows as unavailable with a
         // trace code instead of made-up figures.
 
-        private sealed class ComparisonContext2
+        private sealed class PeriodComparisonContext
         {
             public DashboardDataService Service;
             public DashboardFilterDto filter;
             public DashboardFilterDto previous;
             internal decimal CurrentTotal() { return Service.GetNetSalesTotal(filter); }
             internal decimal PreviousTotal() { return Service.GetNetSalesTotal(previous); }
-            internal decimal CurrentMargin() { return Service.GetCostOfSalesTotal(filter); }
-            internal decimal PreviousMargin() { return Service.GetCostOfSalesTotal(previous); }
+            internal decimal CurrentCostOfSales() { return Service.GetCostOfSalesTotal(filter); }
+            internal decimal PreviousCostOfSales() { return Service.GetCostOfSalesTotal(previous); }
             internal decimal CurrentExpenses() { throw new NotSupportedException(nameof(CurrentExpenses)); }
             internal decimal PreviousExpenses() { throw new NotSupportedException(nameof(PreviousExpenses)); }
             internal FiscalYearInfo BuildFiscalContext() { return Service.FindFiscalYear(filter); }
