@@ -198,7 +198,7 @@ namespace RalveDor.Classes
             }
             else
             {
-                var fallback = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bse(), Localization2.UiStrings.bsF(), balance.NetProfitTotal, token);
+                var fallback = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bse(), Localization2.UiStrings.bsF(), balance.StockValuationTotal, token);
                 summary.Inventory = BuildMetricFromResult(Localization2.UiStrings.bSZ(), Localization2.UiStrings.bQU(), fallback, Localization2.UiStrings.bsf() + UasChartMap.Position.Inventory.Join(Localization2.UiStrings.Lu()) + Localization2.UiStrings.bsG() + asOfText);
             }
             summary.Inventory.IsCostFigure = true;
@@ -209,7 +209,7 @@ namespace RalveDor.Classes
             var scope = new InventoryLoadScope();
             scope.Service = this;
             scope.filter = filter;
-            var result = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bse(), Localization2.UiStrings.bsg(), scope.NetProfitValue, token);
+            var result = RunPart<decimal>(summary.Failures, Localization2.UiStrings.bse(), Localization2.UiStrings.bsg(), scope.StockValuationTotal, token);
             var metric = BuildMetricFromResult(Localization2.UiStrings.bSZ(), Localization2.UiStrings.bQU(), result, Localization2.UiStrings.bsH() + (request.StoreName ?? string.Empty).Trim() + Localization2.UiStrings.bsh() + scope.filter.DateTo.ToString(Localization2.UiStrings.gv(), Inv));
             metric.IsCostFigure = true;
             return metric;

@@ -162,14 +162,14 @@ namespace RalveDor.Classes
             internal decimal PayablesTotal() { throw new NotSupportedException(nameof(PayablesTotal)); }
             internal decimal InventoryTotal() { return Service.GetInventoryBalance(filter); }
             // Used when the ledger inventory is zero: the stock valuation at the period end.
-            internal decimal NetProfitTotal() { return Service.GetInventoryTotal(filter); }
+            internal decimal StockValuationTotal() { return Service.GetInventoryTotal(filter); }
         }
 
         private sealed class InventoryLoadScope
         {
             public DashboardDataService Service;
             public DashboardFilterDto filter;
-            internal decimal NetProfitValue() { return Service.GetInventoryTotal(filter); }
+            internal decimal StockValuationTotal() { return Service.GetInventoryTotal(filter); }
         }
 
         private sealed class ChartLoadScope
