@@ -16,23 +16,23 @@ namespace RalveDor.Classes
         /// Normalizes an alias to one trailing dot: " f " and "f." both give "f."; null or blank
         /// gives "", so columns stay unqualified.
         /// </summary>
-        private static string A(string f)
+        private static string AliasPrefix(string alias)
         {
-            if (!string.IsNullOrWhiteSpace(f))
-                return f.Trim().TrimEnd('.') + ".";
+            if (!string.IsNullOrWhiteSpace(alias))
+                return alias.Trim().TrimEnd('.') + ".";
             return string.Empty;
         }
 
         /// <summary>SQL fragment: affect available balance only when stock-affecting (e.g. <c>f.includes_in_store = 1</c>).</summary>
         public static string AffectsStockClause(string tableAlias = null)
         {
-            var p = A(tableAlias);
+            var p = AliasPrefix(tableAlias);
             return p + "includes_in_store = 1";
         }
 
         public static string SignedQty(string tableAlias = null)
         {
-            var p = A(tableAlias);
+            var p = AliasPrefix(tableAlias);
             // Rows whose in_out is neither InCode nor OutCode add 0, so an unknown direction never
             // changes the balance.
             return "CASE WHEN " + p + "in_out = " + InCode + " THEN " + p + "quantity" +
