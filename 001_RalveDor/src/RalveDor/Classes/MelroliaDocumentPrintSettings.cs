@@ -247,12 +247,12 @@ namespace RalveDor.Classes
         {
             // Copies are clamped to 1..20 again because the model can change after Load. Unset
             // settings give null, meaning no copies override.
-            var hasUserPrintPref0 = settings != null && settings.IsSet;
+            var hasUserPrintPref = settings != null && settings.IsSet;
             return new Models.DaqiqPrintOverrides
             {
                 ForcePreview = ResolveEffectiveForcePreview(scope, settings, resolvedProfileKey, isAfterSaveAutoPrint, userExplicitlyAskedDialog),
                 PreserveReportPaper = false,
-                Copies = hasUserPrintPref0 ? (short?)Math.Max(1, Math.Min(20, settings.Copies)) : null,
+                Copies = hasUserPrintPref ? (short?)Math.Max(1, Math.Min(20, settings.Copies)) : null,
                 DeviceReceiptPrinterName = string.IsNullOrWhiteSpace(deviceReceiptPrinterName) ? null : deviceReceiptPrinterName.Trim()
             };
         }
