@@ -374,8 +374,8 @@ namespace RalveDor.Classes
 
             // The classified payment kind is preferred, then the raw invoice type name, then the
             // receipt type name when both are blank.
-            string t0 = ReportHelpers.ClassifyPaymentKind(invoiceTypeName, payTypeName);
-            string type = !string.IsNullOrWhiteSpace(t0) ? t0 : invoiceTypeName;
+            string paymentKind = ReportHelpers.ClassifyPaymentKind(invoiceTypeName, payTypeName);
+            string type = !string.IsNullOrWhiteSpace(paymentKind) ? paymentKind : invoiceTypeName;
 
             if (string.IsNullOrWhiteSpace(type))
             {
