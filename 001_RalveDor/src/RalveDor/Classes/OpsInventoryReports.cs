@@ -907,8 +907,8 @@ namespace RalveDor.Classes
                 case Item.CostMethod.FIFO:
                 default:
                 {
-                    decimal f0 = FifoRemainingAverageCost(f);
-                    return f0 > 0 ? f0 : FifoOldestLayerCost(f);
+                    decimal fifoCost = FifoRemainingAverageCost(f);
+                    return fifoCost > 0 ? fifoCost : FifoOldestLayerCost(f);
                 }
             }
         }
