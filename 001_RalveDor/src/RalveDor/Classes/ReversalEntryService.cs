@@ -470,37 +470,37 @@ namespace RalveDor.Classes
                     // Cleared at the start of the delegate so the list holds only the accounts of
                     // this run's lines, which are reported after commit.
                     postedAccountIds.Clear();
-                    int lineNo2 = 1;
-                    foreach (System.Data.DataRow line2 in oldLines.Rows)
+                    int lineNo = 1;
+                    foreach (System.Data.DataRow line in oldLines.Rows)
                     {
-                        decimal debit2 = line2["Debit"] == DBNull.Value ? 0 : Convert.ToDecimal(line2["Debit"]);
-                        decimal credit2 = line2["Credit"] == DBNull.Value ? 0 : Convert.ToDecimal(line2["Credit"]);
-                        decimal debitFC2 = line2["DebitFC"] == DBNull.Value ? 0 : Convert.ToDecimal(line2["DebitFC"]);
-                        decimal creditFC2 = line2["CreditFC"] == DBNull.Value ? 0 : Convert.ToDecimal(line2["CreditFC"]);
-                        if (Math.Abs(debit2) < 0.000001m && Math.Abs(credit2) < 0.000001m && Math.Abs(debitFC2) < 0.0000005m && Math.Abs(creditFC2) < 0.0000005m)
+                        decimal debit = line["Debit"] == DBNull.Value ? 0 : Convert.ToDecimal(line["Debit"]);
+                        decimal credit = line["Credit"] == DBNull.Value ? 0 : Convert.ToDecimal(line["Credit"]);
+                        decimal debitFC = line["DebitFC"] == DBNull.Value ? 0 : Convert.ToDecimal(line["DebitFC"]);
+                        decimal creditFC = line["CreditFC"] == DBNull.Value ? 0 : Convert.ToDecimal(line["CreditFC"]);
+                        if (Math.Abs(debit) < 0.000001m && Math.Abs(credit) < 0.000001m && Math.Abs(debitFC) < 0.0000005m && Math.Abs(creditFC) < 0.0000005m)
                             continue;
 
-                        int cur2 = line2["CurrencyID"] == DBNull.Value ? 0 : Convert.ToInt32(line2["CurrencyID"]);
-                        int bcur2 = line2["BaseCurrencyID"] == DBNull.Value ? 0 : Convert.ToInt32(line2["BaseCurrencyID"]);
-                        decimal rate2 = line2["ExchangeRate"] == DBNull.Value ? 0 : Convert.ToDecimal(line2["ExchangeRate"]);
+                        int cur = line["CurrencyID"] == DBNull.Value ? 0 : Convert.ToInt32(line["CurrencyID"]);
+                        int bcur = line["BaseCurrencyID"] == DBNull.Value ? 0 : Convert.ToInt32(line["BaseCurrencyID"]);
+                        decimal rate = line["ExchangeRate"] == DBNull.Value ? 0 : Convert.ToDecimal(line["ExchangeRate"]);
                         // A null AccLinkNo maps to account 0 and is still posted and reported.
-                        int accountId = line2["AccLinkNo"] == DBNull.Value ? 0 : Convert.ToInt32(line2["AccLinkNo"]);
+                        int accountId = line["AccLinkNo"] == DBNull.Value ? 0 : Convert.ToInt32(line["AccLinkNo"]);
                         postedAccountIds.Add(accountId);
                         reversalLines.Add(new Regs.RegPostingLine
                         {
                             AccID = accountId,
-                            Debit = credit2,
-                            Credit = debit2,
-                            DebitFC = creditFC2,
-                            CreditFC = debitFC2,
-                            CurrencyID = cur2 > 0 ? (int?)cur2 : null,
-                            BaseCurrencyID = bcur2 > 0 ? (int?)bcur2 : null,
-                            ExchangeRate = rate2 > 0 ? (decimal?)rate2 : null,
-                            RegType = mirror ? Convert.ToString(line2["RegType"]) : AdjustmentLineRegType,
-                            Notes = Truncate("قيد معكوس لـ: " + Convert.ToString(line2["RegNote"]), RegNotesMaxLength),
+                            Debit = credit,
+                            Credit = debit,
+                            DebitFC = creditFC,
+                            CreditFC = debitFC,
+                            CurrencyID = cur > 0 ? (int?)cur : null,
+                            BaseCurrencyID = bcur > 0 ? (int?)bcur : null,
+                            ExchangeRate = rate > 0 ? (decimal?)rate : null,
+                            RegType = mirror ? Convert.ToString(line["RegType"]) : AdjustmentLineRegType,
+                            Notes = Truncate("قيد معكوس لـ: " + Convert.ToString(line["RegNote"]), RegNotesMaxLength),
                             NoPaper = originalCode,
-                            LineNo = lineNo2++,
-                            CostCenterID = CostCenterFromLine(line2)
+                            LineNo = lineNo++,
+                            CostCenterID = CostCenterFromLine(line)
                         });
                     }
                     // All lines can be skipped as zero-amount even when the original has rows, so
