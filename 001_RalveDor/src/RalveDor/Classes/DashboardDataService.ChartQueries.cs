@@ -195,7 +195,7 @@ namespace RalveDor.Classes
         {
             return QuerySaleRows(filter)
                 .AsEnumerable()
-                .Select(DelegateCache.Instance.BuildExpenseRow)
+                .Select(DelegateCache.Instance.BuildSaleAgingRow)
                 .ToList();
         }
 
@@ -219,7 +219,7 @@ namespace RalveDor.Classes
         {
             return QueryNonGiftLines(filter)
                 .AsEnumerable()
-                .Select(DelegateCache.Instance.BuildCashRow)
+                .Select(DelegateCache.Instance.BuildItemLineRow)
                 .ToList();
         }
 

@@ -1019,7 +1019,7 @@ namespace RalveDor.Classes
                     ToDecimal(row[Localization2.UiStrings.bUL()]) - ToDecimal(row[Localization2.UiStrings.aJW()]));
             }
 
-            internal object BuildExpenseRow(DataRow row)
+            internal object BuildSaleAgingRow(DataRow row)
             {
                 return new AccountModels.AgingRow<string, decimal, decimal, decimal, decimal, decimal>(
                     Convert.ToString(row[Localization2.UiStrings.aa()]),
@@ -1030,7 +1030,7 @@ namespace RalveDor.Classes
                     ToDecimal(row[Localization2.UiStrings.TotalField()]));
             }
 
-            internal object BuildCashRow(DataRow row)
+            internal object BuildItemLineRow(DataRow row)
             {
                 return new AccountModels.InventoryRow<string, decimal, decimal, decimal, decimal>(
                     Convert.ToString(row[Localization2.UiStrings.ItemCodeField()]),
