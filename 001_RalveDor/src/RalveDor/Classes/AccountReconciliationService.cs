@@ -77,9 +77,9 @@ ORDER BY a.recordCode, a.CustAccDesc", null, dt);
                 ReconciliationID = System.Convert.ToInt64(r["ReconciliationID"]),
                 AccountID = System.Convert.ToInt32(r["AccountHeadID"]),
                 CutoffDate = System.Convert.ToDateTime(r["CutoffDate"]).Date,
-                StatementBalance = D(r["StatementBalance"]),
-                LedgerBalance = D(r["LedgerBalance"]),
-                MatchedNet = D(r["MatchedNet"]),
+                StatementBalance = ToDecimal(r["StatementBalance"]),
+                LedgerBalance = ToDecimal(r["LedgerBalance"]),
+                MatchedNet = ToDecimal(r["MatchedNet"]),
                 Status = System.Convert.ToByte(r["Status"]),
                 ExternalRef = System.Convert.ToString(r["ExternalRef"]),
                 Notes = System.Convert.ToString(r["Notes"])
@@ -150,7 +150,7 @@ WHERE rd.WHEAD_ID=@a{1} AND r.MelroliaPeriodStatus={2} AND NOT EXISTS (SELECT 1 
             return System.Linq.Enumerable.ToList<AccountReconciliationService.LedgerLine>(System.Linq.Enumerable.Select(System.Data.DataTableExtensions.AsEnumerable(dt), r => new AccountReconciliationService.LedgerLine
             {
                 RegID = System.Convert.ToInt32(r["RegID"]), RegHeadID = System.Convert.ToInt32(r["RegHeadID"]), RegHeadCode = System.Convert.ToString(r["RegHeadCode"]) ?? string.Empty, CreatedDate = System.Convert.ToDateTime(r["Created_D"]),
-                RegType = System.Convert.ToString(r["RegType"]) ?? string.Empty, Notes = JournalNoteDisplay.Clean(System.Convert.ToString(r["Notes"])), Debit = D(r["Debit"]), Credit = D(r["Credit"]), IsMatched = r["IsMatched"] != System.DBNull.Value && System.Convert.ToInt64(r["IsMatched"]) == 1L
+                RegType = System.Convert.ToString(r["RegType"]) ?? string.Empty, Notes = JournalNoteDisplay.Clean(System.Convert.ToString(r["Notes"])), Debit = ToDecimal(r["Debit"]), Credit = ToDecimal(r["Credit"]), IsMatched = r["IsMatched"] != System.DBNull.Value && System.Convert.ToInt64(r["IsMatched"]) == 1L
             }));
         }
 
@@ -275,7 +275,7 @@ WHERE rd.WHEAD_ID=@a{1} AND r.MelroliaPeriodStatus={2} AND NOT EXISTS (SELECT 1 
                 if (System.Convert.ToByte(h["Status"]) != StatusDraft) { error = "تمت الموافقة على مطابقة الحساب من مستخدم آخر. أعد فتح الشاشة للاطلاع على الحالة الحالية."; return; }
                 int accountId = System.Convert.ToInt32(h["AccountHeadID"]);
                 System.DateTime cutoff = System.Convert.ToDateTime(h["CutoffDate"]).Date;
-                decimal statementBalance = D(h["StatementBalance"]);
+                decimal statementBalance = ToDecimal(h["StatementBalance"]);
                 AccountReconciliationService.ReconciliationInfo approved = this.GetLastApproved(accountId);
                 // The chain starts from the last approved statement balance, or 0 when there is
                 // none. Each approval must continue from the one before it.
@@ -307,11 +307,11 @@ WHERE rd.WHEAD_ID=@a{1} AND r.MelroliaPeriodStatus={2} AND NOT EXISTS (SELECT 1 
                 {
                     int regId = System.Convert.ToInt32(line["RegID"]);
                     if (line["WHEAD_ID"] == System.DBNull.Value) { invalidMatches.Add(string.Format("سطر التسجيل {0}: القيد لم يعد مطابقاً للتسجيل.", regId)); continue; }
-                    decimal debit = D(line["Debit"]);
-                    decimal credit = D(line["Credit"]);
+                    decimal debit = ToDecimal(line["Debit"]);
+                    decimal credit = ToDecimal(line["Credit"]);
                     // A line passes only when its own debit and credit each stay within 0.005 of
                     // the debit and credit totals of all detail lines under the same head.
-                    if (System.Math.Abs(debit - D(line["CurrentTDebit"])) > 0.005m || System.Math.Abs(credit - D(line["CurrentTCredit"])) > 0.005m) { invalidMatches.Add(string.Format("التسجيل {0}: القيد لم يعد مطابقاً للتسجيل.", regId)); continue; }
+                    if (System.Math.Abs(debit - ToDecimal(line["CurrentTDebit"])) > 0.005m || System.Math.Abs(credit - ToDecimal(line["CurrentTCredit"])) > 0.005m) { invalidMatches.Add(string.Format("التسجيل {0}: القيد لم يعد مطابقاً للتسجيل.", regId)); continue; }
                     // The draft's cutoff may have been moved earlier after lines were matched. Any
                     // line dated after the current cutoff is therefore refused.
                     if (line["Created_D"] != System.DBNull.Value && System.Convert.ToDateTime(line["Created_D"]).Date > cutoff) { invalidMatches.Add(string.Format("التسجيل {0}: التسجيل لا يقع داخل فترة المطابقة المحددة.", regId)); continue; }
@@ -405,7 +405,7 @@ WHERE rd.WHEAD_ID=@a{1} AND r.MelroliaPeriodStatus={2} AND NOT EXISTS (SELECT 1 
         }
 
 
-        private static decimal D(object value)
+        private static decimal ToDecimal(object value)
         {
             if (value == null || value == System.DBNull.Value) return 0m;
             decimal result;
