@@ -50,14 +50,14 @@ namespace RalveDor
             var sb = new StringBuilder();
             sb.Append("المصدر: ").Append(source).AppendLine();
             sb.Append("رقم الصنف: ").Append(itemId)
-              .Append(" | الاسم: ").Append(N(h.Name))
-              .Append(" | رمز النظام: ").Append(Nz(h.Code))
+              .Append(" | الاسم: ").Append(TrimOrEmpty(h.Name))
+              .Append(" | رمز النظام: ").Append(TrimOrNone(h.Code))
               .Append(" | نوع الصنف: ").Append(ItemTypePolicy.GetDisplayName(h.ItemType))
               .Append(" | التصنيف: ").Append(lk.ResolveCategoryName(h.CategoryId))
               .Append(" | الحالة: ").Append(h.IsActive ? "نشط" : "موقوف")
               .AppendLine();
             if (!string.IsNullOrWhiteSpace(h.LatinName))
-                sb.Append("الاسم اللاتيني: ").Append(N(h.LatinName)).AppendLine();
+                sb.Append("الاسم اللاتيني: ").Append(TrimOrEmpty(h.LatinName)).AppendLine();
             // The tax line is written only when the item does not use the company default.
             if (h.VatExempt || h.VatRatePercent.HasValue)
                 sb.Append("الضريبة: ").Append(Vat(h.VatExempt, h.VatRatePercent)).AppendLine();
@@ -136,9 +136,9 @@ namespace RalveDor
             var hb = before.Header;
             var ha = after.Header;
 
-            AddIfChanged(changes, "الاسم", N(hb.Name), N(ha.Name));
-            AddIfChanged(changes, "الاسم اللاتيني", Nz(hb.LatinName), Nz(ha.LatinName));
-            AddIfChanged(changes, "رمز النظام", Nz(hb.Code), Nz(ha.Code));
+            AddIfChanged(changes, "الاسم", TrimOrEmpty(hb.Name), TrimOrEmpty(ha.Name));
+            AddIfChanged(changes, "الاسم اللاتيني", TrimOrNone(hb.LatinName), TrimOrNone(ha.LatinName));
+            AddIfChanged(changes, "رمز النظام", TrimOrNone(hb.Code), TrimOrNone(ha.Code));
             if (hb.CategoryId != ha.CategoryId)
                 changes.Add("التصنيف: " + lk.ResolveCategoryName(hb.CategoryId) + " ← " + lk.ResolveCategoryName(ha.CategoryId));
             if (hb.ItemType != ha.ItemType)
@@ -175,9 +175,9 @@ namespace RalveDor
                 if (old == null)
                     continue;
                 var ch = new List<string>();
-                AddIfChanged(ch, "الباركود الأساسي", N(old.PrimaryBarcode), N(au.PrimaryBarcode));
+                AddIfChanged(ch, "الباركود الأساسي", TrimOrEmpty(old.PrimaryBarcode), TrimOrEmpty(au.PrimaryBarcode));
                 if (old.UnitId != au.UnitId)
-                    ch.Add("نوع الوحدة: " + Nz(old.UnitName) + " ← " + Nz(au.UnitName));
+                    ch.Add("نوع الوحدة: " + TrimOrNone(old.UnitName) + " ← " + TrimOrNone(au.UnitName));
                 // A new factor of zero or less is compared as 1, but the old factor is compared as
                 // it is. Warranty months below zero are compared as 0 in the same way.
                 AddIfChanged(ch, "المعامل", Fmt(old.UnitFactor), Fmt(au.UnitFactor <= 0 ? 1m : au.UnitFactor));
@@ -285,7 +285,7 @@ namespace RalveDor
 
             var sb = new StringBuilder();
             sb.Append("المصدر: ").Append(source).AppendLine();
-            sb.Append("رقم الصنف: ").Append(itemId).Append(" | الاسم: ").Append(N(ha.Name)).AppendLine();
+            sb.Append("رقم الصنف: ").Append(itemId).Append(" | الاسم: ").Append(TrimOrEmpty(ha.Name)).AppendLine();
 
             sb.AppendLine("بطاقة الصنف:");
             foreach (var c in changes) sb.AppendLine(c);
@@ -338,7 +338,7 @@ namespace RalveDor
         {
             // When the unit name is blank, the unit type id is used as its name.
             string nm = string.IsNullOrWhiteSpace(u.UnitName) ? "وحدة رقم " + u.UnitId : u.UnitName.Trim();
-            return "وحدة رقم " + u.ItemUnitId + " | الاسم: " + nm + " بباركود " + Nz(u.PrimaryBarcode);
+            return "وحدة رقم " + u.ItemUnitId + " | الاسم: " + nm + " بباركود " + TrimOrNone(u.PrimaryBarcode);
         }
 
         private static List<string> AltBarcodes(ItemUnitDto u)
@@ -427,8 +427,8 @@ namespace RalveDor
         }
 
         private static string Yn(bool v) { return v ? "نعم" : "لا"; }
-        private static string N(string v) { return (v ?? string.Empty).Trim(); }
-        private static string Nz(string v) { return string.IsNullOrWhiteSpace(v) ? "(بلا)" : v.Trim(); }
+        private static string TrimOrEmpty(string v) { return (v ?? string.Empty).Trim(); }
+        private static string TrimOrNone(string v) { return string.IsNullOrWhiteSpace(v) ? "(بلا)" : v.Trim(); }
 
         private static string Fmt(decimal v)
         {
@@ -457,25 +457,25 @@ namespace RalveDor
 
             public string ResolveCategoryName(int id)
             {
-                return Lookup1("SELECT name FROM item_categories WHERE category_id = @id LIMIT 1", id);
+                return LookupName("SELECT name FROM item_categories WHERE category_id = @id LIMIT 1", id);
             }
 
             public string ResolveStoreName(int id)
             {
-                return Lookup1("SELECT store_name FROM stores WHERE store_id = @id LIMIT 1", id);
+                return LookupName("SELECT store_name FROM stores WHERE store_id = @id LIMIT 1", id);
             }
 
             public string ResolveAccountName(int id)
             {
-                return Lookup1("SELECT account_name FROM acc_chart_of_accounts WHERE account_id = @id LIMIT 1", id);
+                return LookupName("SELECT account_name FROM acc_chart_of_accounts WHERE account_id = @id LIMIT 1", id);
             }
 
             public string ResolveCostCenterName(int id)
             {
-                return Lookup1("SELECT center_name FROM cost_centers WHERE cost_center_id = @id LIMIT 1", id);
+                return LookupName("SELECT center_name FROM cost_centers WHERE cost_center_id = @id LIMIT 1", id);
             }
 
-            private string Lookup1(string sql, int id)
+            private string LookupName(string sql, int id)
             {
                 // Ids of zero or less return the empty label without querying the database.
                 if (id <= 0)
