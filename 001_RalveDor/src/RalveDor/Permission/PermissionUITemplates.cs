@@ -44,12 +44,12 @@ namespace RalveDor.Permission
         /// Builds a group-to-level map with case-insensitive keys. When a group appears twice, the
         /// later pair wins. A null argument yields an empty map.
         /// </summary>
-        private static Dictionary<string, TemplateLevel> A(
+        private static Dictionary<string, TemplateLevel> GroupLevels(
             params ValueTuple<string, TemplateLevel>[] pairs)
         {
             Dictionary<string, TemplateLevel> f =
                 new Dictionary<string, TemplateLevel>(StringComparer.OrdinalIgnoreCase);
-            // Lets A() be called with no pairs, as the all-access template does.
+            // Lets GroupLevels() be called with no pairs, as the all-access template does.
             foreach (ValueTuple<string, TemplateLevel> i in pairs ?? Array.Empty<ValueTuple<string, TemplateLevel>>())
             {
                 f[i.Item1] = i.Item2;
@@ -69,7 +69,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.amF(),
                 Localization2.UiStrings.amf(),
-                A(),
+                GroupLevels(),
                 salesFlags: true,
                 costAndProfit: true,
                 dashboardData: true,
@@ -77,7 +77,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMs(),
                 Localization2.UiStrings.amG(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.aeC(), TemplateLevel.Full),
                     (Localization2.UiStrings.aek(), TemplateLevel.Full),
@@ -105,7 +105,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.amg(),
                 Localization2.UiStrings.amH(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.aeC(), TemplateLevel.Write),
                     (Localization2.UiStrings.aek(), TemplateLevel.Full),
@@ -132,7 +132,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.amh(),
                 Localization2.UiStrings.amI(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.aeC(), TemplateLevel.Read),
                     (Localization2.UiStrings.aek(), TemplateLevel.Read),
@@ -158,7 +158,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMz(),
                 Localization2.UiStrings.ami(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.aeC(), TemplateLevel.Read),
                     (Localization2.UiStrings.aek(), TemplateLevel.Full),
@@ -184,7 +184,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMw(),
                 Localization2.UiStrings.amJ(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.agg(), TemplateLevel.Write),
                     (Localization2.UiStrings.fh(), TemplateLevel.Write),
@@ -201,7 +201,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMW(),
                 Localization2.UiStrings.amj(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.kA(), TemplateLevel.Full),
                     (Localization2.UiStrings.aGL(), TemplateLevel.Write),
@@ -216,7 +216,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMT(),
                 Localization2.UiStrings.amK(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.afx(), TemplateLevel.Full),
                     (Localization2.UiStrings.kA(), TemplateLevel.Read),
@@ -230,7 +230,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMt(),
                 Localization2.UiStrings.amk(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.afx(), TemplateLevel.Write),
                     (Localization2.UiStrings.aIR(), TemplateLevel.Read)),
@@ -240,7 +240,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMU(),
                 Localization2.UiStrings.amL(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.afx(), TemplateLevel.Full),
                     (Localization2.UiStrings.kA(), TemplateLevel.Read),
@@ -253,7 +253,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMu(),
                 Localization2.UiStrings.aml(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.afx(), TemplateLevel.Full),
                     (Localization2.UiStrings.kA(), TemplateLevel.Write),
@@ -267,7 +267,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMV(),
                 Localization2.UiStrings.amM(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.aFN(), TemplateLevel.Full),
                     (Localization2.UiStrings.aek(), TemplateLevel.Read),
@@ -282,7 +282,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.aMv(),
                 Localization2.UiStrings.amm(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.agg(), TemplateLevel.Write),
                     (Localization2.UiStrings.fh(), TemplateLevel.Write),
@@ -298,7 +298,7 @@ namespace RalveDor.Permission
             new PermissionRoleTemplate(
                 Localization2.UiStrings.amN(),
                 Localization2.UiStrings.amn(),
-                A(
+                GroupLevels(
                     (Localization2.UiStrings.aeb(), TemplateLevel.Read),
                     (Localization2.UiStrings.aeC(), TemplateLevel.Read),
                     (Localization2.UiStrings.aek(), TemplateLevel.Read),
@@ -339,7 +339,7 @@ namespace RalveDor.Permission
                 Name = name;
                 Summary = summary;
                 // With null groups the role grants nothing unless Everything is set. The fallback
-                // keeps the same case-insensitive matching that A() uses.
+                // keeps the same case-insensitive matching that GroupLevels() uses.
                 Groups = groups ?? new Dictionary<string, TemplateLevel>(StringComparer.OrdinalIgnoreCase);
                 SalesFlags = salesFlags;
                 CostAndProfit = costAndProfit;
