@@ -20,7 +20,7 @@ public sealed partial class MelroliaRepository
         // even when the role grants it. The action is pasted in as a column name because
         // parameters cannot stand for identifiers, so callers must pass only the literal column
         // names used below.
-        async Task<bool> C(string form, string action)
+        async Task<bool> HasFlag(string form, string action)
         {
             await using var cmd = c.CreateCommand();
             cmd.CommandText = @"
@@ -35,85 +35,85 @@ SELECT COALESCE(
 
         // Each call runs its own query on the shared connection. The || operators short-circuit,
         // so once a flag is true the later lookups in the same expression never run.
-        var canDashboard = await C("FrmHomeWelcome", "CanView")
-            || await C("FrmHomeWelcome", "CanViewDashboardData");
-        var canAccounts = await C("RptKashefHesab", "CanView") || await C("FrmAccounts", "CanView");
+        var canDashboard = await HasFlag("FrmHomeWelcome", "CanView")
+            || await HasFlag("FrmHomeWelcome", "CanViewDashboardData");
+        var canAccounts = await HasFlag("RptKashefHesab", "CanView") || await HasFlag("FrmAccounts", "CanView");
         // Viewing the statement report alone is enough to print it.
-        var canPrintStmt = await C("RptKashefHesab", "CanPrint")
-            || await C("RptKashefHesab", "CanExport")
-            || await C("RptKashefHesab", "CanView");
-        var canInventory = await C("RptInventoryStockOnHand", "CanView") || await C("FrmItems", "CanView");
-        var canViewCost = await C("FrmInvoiceSal", "CanViewCost") || await C("FrmItems", "CanViewCost");
-        var canCountStock = await C("FrmStockCount", "CanView")
-            || await C("FrmStockCount", "CanAdd");
-        var canApproveCount = await C("FrmStockCount", "CanApprove")
-            || await C("FrmStockCount", "CanPost")
-            || await C("FrmStockCount", "CanEdit");
+        var canPrintStmt = await HasFlag("RptKashefHesab", "CanPrint")
+            || await HasFlag("RptKashefHesab", "CanExport")
+            || await HasFlag("RptKashefHesab", "CanView");
+        var canInventory = await HasFlag("RptInventoryStockOnHand", "CanView") || await HasFlag("FrmItems", "CanView");
+        var canViewCost = await HasFlag("FrmInvoiceSal", "CanViewCost") || await HasFlag("FrmItems", "CanViewCost");
+        var canCountStock = await HasFlag("FrmStockCount", "CanView")
+            || await HasFlag("FrmStockCount", "CanAdd");
+        var canApproveCount = await HasFlag("FrmStockCount", "CanApprove")
+            || await HasFlag("FrmStockCount", "CanPost")
+            || await HasFlag("FrmStockCount", "CanEdit");
         // Being able to add sales counts as being able to view them, and the same holds for
         // purchases, vouchers, expenses and revenues below.
-        var canViewSal = await C("FrmInvoiceSal", "CanView") || await C("FrmInvoicePos", "CanView")
-            || await C("FrmInvoiceSal", "CanAdd") || await C("FrmInvoicePos", "CanAdd");
-        var canAddSal = await C("FrmInvoiceSal", "CanAdd") || await C("FrmInvoicePos", "CanAdd");
-        var canEditSal = await C("FrmInvoiceSal", "CanEdit") || await C("FrmInvoicePos", "CanEdit");
-        var canViewPur = await C("FrmInvoicePur", "CanView") || await C("FrmInvoicePur", "CanAdd");
-        var canAddPur = await C("FrmInvoicePur", "CanAdd");
-        var canEditPur = await C("FrmInvoicePur", "CanEdit");
-        var canViewVoucher = await C("FrmSanadAddQuick", "CanView") || await C("FrmSanadH", "CanView")
-            || await C("FrmSanadAddQuick", "CanAdd") || await C("FrmSanadH", "CanAdd");
-        var canAddVoucher = await C("FrmSanadAddQuick", "CanAdd") || await C("FrmSanadH", "CanAdd");
-        var canEditVoucher = await C("FrmSanadAddQuick", "CanEdit") || await C("FrmSanadH", "CanEdit");
-        var canViewExpense = await C("FrmExpenseEntry", "CanView") || await C("FrmExpenseEntry", "CanAdd");
-        var canAddExpense = await C("FrmExpenseEntry", "CanAdd");
-        var canEditExpense = await C("FrmExpenseEntry", "CanEdit");
-        var canViewRevenue = await C("FrmRevenueEntry", "CanView") || await C("FrmRevenueEntry", "CanAdd");
-        var canAddRevenue = await C("FrmRevenueEntry", "CanAdd");
-        var canEditRevenue = await C("FrmRevenueEntry", "CanEdit");
-        var canManageParties = await C("FrmAccounts", "CanAdd") || await C("FrmAccounts", "CanEdit");
-        var canQuickItems = await C("FrmItems", "CanAdd") || await C("FrmItemsQuickAdd", "CanAdd");
-        var canEditItems = await C("FrmItems", "CanEdit") || await C("FrmItemsQuickAdd", "CanEdit");
-        var canDeleteItems = await C("FrmItems", "CanDelete") || await C("FrmItemsQuickAdd", "CanDelete");
-        var canViewJournals = await C("FrmRegs", "CanView") || await C("FrmRegsAddQuick", "CanView");
-        var canCreateJournal = await C("FrmRegsAddQuick", "CanAdd") || await C("FrmRegs", "CanAdd");
-        var canEditJournal = await C("FrmRegsAddQuick", "CanEdit") || await C("FrmRegs", "CanEdit");
-        var canDeleteJournal = await C("FrmRegsAddQuick", "CanDelete") || await C("FrmRegs", "CanDelete");
-        var canPostJournal = await C("FrmRegsAddQuick", "CanPost") || await C("FrmRegs", "CanPost")
-            || await C("FrmRegsAddQuick", "CanApprove") || await C("FrmRegs", "CanApprove");
-        var canSellCash = await C("FrmInvoiceSal", "CanSellCash") || await C("FrmInvoicePos", "CanSellCash");
-        var canSellCredit = await C("FrmInvoiceSal", "CanSellCredit") || await C("FrmInvoicePos", "CanSellCredit");
-        var canChangePrice = await C("FrmInvoiceSal", "CanChangePrice")
-            || await C("FrmInvoicePos", "CanChangePrice")
-            || await C("FrmItems", "CanEdit");
-        var canDiscount = await C("FrmInvoiceSal", "CanDiscountHeader")
-            || await C("FrmInvoiceSal", "CanDiscountLine");
-        var canSellNegative = await C("FrmInvoiceSal", "CanSellNegativeStock")
-            || await C("FrmInvoicePos", "CanSellNegativeStock");
+        var canViewSal = await HasFlag("FrmInvoiceSal", "CanView") || await HasFlag("FrmInvoicePos", "CanView")
+            || await HasFlag("FrmInvoiceSal", "CanAdd") || await HasFlag("FrmInvoicePos", "CanAdd");
+        var canAddSal = await HasFlag("FrmInvoiceSal", "CanAdd") || await HasFlag("FrmInvoicePos", "CanAdd");
+        var canEditSal = await HasFlag("FrmInvoiceSal", "CanEdit") || await HasFlag("FrmInvoicePos", "CanEdit");
+        var canViewPur = await HasFlag("FrmInvoicePur", "CanView") || await HasFlag("FrmInvoicePur", "CanAdd");
+        var canAddPur = await HasFlag("FrmInvoicePur", "CanAdd");
+        var canEditPur = await HasFlag("FrmInvoicePur", "CanEdit");
+        var canViewVoucher = await HasFlag("FrmSanadAddQuick", "CanView") || await HasFlag("FrmSanadH", "CanView")
+            || await HasFlag("FrmSanadAddQuick", "CanAdd") || await HasFlag("FrmSanadH", "CanAdd");
+        var canAddVoucher = await HasFlag("FrmSanadAddQuick", "CanAdd") || await HasFlag("FrmSanadH", "CanAdd");
+        var canEditVoucher = await HasFlag("FrmSanadAddQuick", "CanEdit") || await HasFlag("FrmSanadH", "CanEdit");
+        var canViewExpense = await HasFlag("FrmExpenseEntry", "CanView") || await HasFlag("FrmExpenseEntry", "CanAdd");
+        var canAddExpense = await HasFlag("FrmExpenseEntry", "CanAdd");
+        var canEditExpense = await HasFlag("FrmExpenseEntry", "CanEdit");
+        var canViewRevenue = await HasFlag("FrmRevenueEntry", "CanView") || await HasFlag("FrmRevenueEntry", "CanAdd");
+        var canAddRevenue = await HasFlag("FrmRevenueEntry", "CanAdd");
+        var canEditRevenue = await HasFlag("FrmRevenueEntry", "CanEdit");
+        var canManageParties = await HasFlag("FrmAccounts", "CanAdd") || await HasFlag("FrmAccounts", "CanEdit");
+        var canQuickItems = await HasFlag("FrmItems", "CanAdd") || await HasFlag("FrmItemsQuickAdd", "CanAdd");
+        var canEditItems = await HasFlag("FrmItems", "CanEdit") || await HasFlag("FrmItemsQuickAdd", "CanEdit");
+        var canDeleteItems = await HasFlag("FrmItems", "CanDelete") || await HasFlag("FrmItemsQuickAdd", "CanDelete");
+        var canViewJournals = await HasFlag("FrmRegs", "CanView") || await HasFlag("FrmRegsAddQuick", "CanView");
+        var canCreateJournal = await HasFlag("FrmRegsAddQuick", "CanAdd") || await HasFlag("FrmRegs", "CanAdd");
+        var canEditJournal = await HasFlag("FrmRegsAddQuick", "CanEdit") || await HasFlag("FrmRegs", "CanEdit");
+        var canDeleteJournal = await HasFlag("FrmRegsAddQuick", "CanDelete") || await HasFlag("FrmRegs", "CanDelete");
+        var canPostJournal = await HasFlag("FrmRegsAddQuick", "CanPost") || await HasFlag("FrmRegs", "CanPost")
+            || await HasFlag("FrmRegsAddQuick", "CanApprove") || await HasFlag("FrmRegs", "CanApprove");
+        var canSellCash = await HasFlag("FrmInvoiceSal", "CanSellCash") || await HasFlag("FrmInvoicePos", "CanSellCash");
+        var canSellCredit = await HasFlag("FrmInvoiceSal", "CanSellCredit") || await HasFlag("FrmInvoicePos", "CanSellCredit");
+        var canChangePrice = await HasFlag("FrmInvoiceSal", "CanChangePrice")
+            || await HasFlag("FrmInvoicePos", "CanChangePrice")
+            || await HasFlag("FrmItems", "CanEdit");
+        var canDiscount = await HasFlag("FrmInvoiceSal", "CanDiscountHeader")
+            || await HasFlag("FrmInvoiceSal", "CanDiscountLine");
+        var canSellNegative = await HasFlag("FrmInvoiceSal", "CanSellNegativeStock")
+            || await HasFlag("FrmInvoicePos", "CanSellNegativeStock");
         // Anyone who can see inventory may also change the store.
-        var canChangeStore = await C("FrmInvoiceSal", "CanChangeStore") || canInventory;
-        var canPrintInvoice = await C("FrmInvoiceSal", "CanPrint") || await C("FrmInvoicePur", "CanPrint");
+        var canChangeStore = await HasFlag("FrmInvoiceSal", "CanChangeStore") || canInventory;
+        var canPrintInvoice = await HasFlag("FrmInvoiceSal", "CanPrint") || await HasFlag("FrmInvoicePur", "CanPrint");
         // Viewing sales or purchases also grants invoice printing, and the voucher and journal
         // printing below follow the same rule.
         canPrintInvoice |= canViewSal || canViewPur;
-        var canPrintVoucher = await C("FrmSanadAddQuick", "CanPrint") || await C("FrmSanadH", "CanPrint");
+        var canPrintVoucher = await HasFlag("FrmSanadAddQuick", "CanPrint") || await HasFlag("FrmSanadH", "CanPrint");
         canPrintVoucher |= canViewVoucher || canViewExpense || canViewRevenue;
-        var canPrintJournal = await C("FrmRegs", "CanPrint") || await C("FrmRegsAddQuick", "CanPrint");
+        var canPrintJournal = await HasFlag("FrmRegs", "CanPrint") || await HasFlag("FrmRegsAddQuick", "CanPrint");
         canPrintJournal |= canViewJournals;
         // Derived only from flags already resolved, so it costs no extra query.
         var canViewReports = canDashboard || canAccounts || canInventory || canViewSal || canViewVoucher
             || canViewExpense || canViewRevenue;
-        var canChangeCashAccount = await C("FrmInvoiceSal", "CanChangeCashAccount")
-            || await C("FrmInvoicePos", "CanChangeCashAccount")
-            || await C("FrmSanadAddQuick", "CanChangeCashAccount")
-            || await C("FrmSanadH", "CanChangeCashAccount")
-            || await C("FrmExpenseEntry", "CanChangeCashAccount")
-            || await C("FrmRevenueEntry", "CanChangeCashAccount");
+        var canChangeCashAccount = await HasFlag("FrmInvoiceSal", "CanChangeCashAccount")
+            || await HasFlag("FrmInvoicePos", "CanChangeCashAccount")
+            || await HasFlag("FrmSanadAddQuick", "CanChangeCashAccount")
+            || await HasFlag("FrmSanadH", "CanChangeCashAccount")
+            || await HasFlag("FrmExpenseEntry", "CanChangeCashAccount")
+            || await HasFlag("FrmRevenueEntry", "CanChangeCashAccount");
 
         // Read on the same open connection, before the cost-center lookups.
         var userDefaults = await ReadUserDefaultsInternalAsync(c, null, user.Id, ct);
-        var hasCostCenterPermission = await C("FrmInvoicePro", "CanChangeCostCenter")
-            || await C("FrmInvoicePos", "CanChangeCostCenter")
-            || await C("FrmInvoiceSal", "CanChangeCostCenter")
-            || await C("FrmSanadAddQuick", "CanChangeCostCenter")
-            || await C("FrmRegsAddQuick", "CanChangeCostCenter");
+        var hasCostCenterPermission = await HasFlag("FrmInvoicePro", "CanChangeCostCenter")
+            || await HasFlag("FrmInvoicePos", "CanChangeCostCenter")
+            || await HasFlag("FrmInvoiceSal", "CanChangeCostCenter")
+            || await HasFlag("FrmSanadAddQuick", "CanChangeCostCenter")
+            || await HasFlag("FrmRegsAddQuick", "CanChangeCostCenter");
         // A user whose Item2 default is null, zero or negative may change the cost center even
         // without any explicit grant.
         var canChangeCostCenter = user.RoleId == 1 || hasCostCenterPermission
