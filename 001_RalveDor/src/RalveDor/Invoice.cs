@@ -1279,7 +1279,7 @@ namespace RalveDor
             return 0L;
         }
 
-        private long GetNextContinuousInvoiceSequence(
+        private long ReserveNextContinuousInvoiceSequence(
             MySqlTransaction transaction,
             int fiscalYearId,
             int invoiceType,
@@ -1559,7 +1559,7 @@ namespace RalveDor
                 // never handed out twice. After 100 taken candidates the save fails.
                 for (int attempt = 0; attempt < 100; attempt++)
                 {
-                    long candidateSequence = GetNextContinuousInvoiceSequence(
+                    long candidateSequence = ReserveNextContinuousInvoiceSequence(
                         transaction,
                         fiscalYearId,
                         InvoiceType,
