@@ -99,10 +99,10 @@ namespace RalveDor
         {
             switch (v)
             {
-                case 0: return Properties.Resources.Unpaid;
-                case 1: return Properties.Resources.Paid;
-                case 2: return Properties.Resources.Credit;
-                case 4: return Properties.Resources.PaidInForeignCurrency;
+                case PaidStatusUnpaid: return Properties.Resources.Unpaid;
+                case PaidStatusSettled: return Properties.Resources.Paid;
+                case PaidStatusPartial: return Properties.Resources.Credit;
+                case PaidStatusSettledFx: return Properties.Resources.PaidInForeignCurrency;
                 default: return Properties.Resources.Unknown + v.ToString() + Properties.Resources.NoForNumbering;
             }
         }
