@@ -628,11 +628,11 @@ namespace ItemEditor
                 _txtCode.Text = h.Code ?? MelroliaUiStrings.CpEmpty;
                 _cmbCategory.SelectedValue = h.CategoryId;
                 var businessGoods = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
-                var jealousItemType = businessGoods ? 0 : 1;
+                var jealousItemType = businessGoods ? ItemTypePolicy.Stock : ItemTypePolicy.Service;
                 AddComposition(_isNewItem ? new int?() : new int?(h.ItemType));
                 // A new item whose type is still 0, in a business without inventory, is shown as
                 // type 1 instead.
-                var typeForUi = _isNewItem && !businessGoods && h.ItemType == 0
+                var typeForUi = _isNewItem && !businessGoods && h.ItemType == ItemTypePolicy.Stock
                     ? jealousItemType
                     : h.ItemType;
                 _cmbType.SelectedValue = typeForUi;

@@ -69,7 +69,7 @@ namespace ItemEditor
             // synced.
             int itemType = _cmbType?.SelectedValue is int X0 ? X0 : 0;
 
-            bool isActiveRecipe = itemType == 2 && recipe.Mode == ItemCompositionMode.Recipe && recipe.IsActive;
+            bool isActiveRecipe = itemType == ItemTypePolicy.Recipe && recipe.Mode == ItemCompositionMode.Recipe && recipe.IsActive;
 
             // The target is the unit the recipe is built for. If there is none, the single active
             // unit is used. With several active units and no match, nothing is synced.
@@ -111,7 +111,7 @@ namespace ItemEditor
         {
             int itemType = _cmbType?.SelectedValue is int X0 ? X0 : 0;
 
-            ItemCompositionMode compositionMode = mode ?? (itemType == 2 ? ItemCompositionMode.Recipe : ItemCompositionMode.Bundle);
+            ItemCompositionMode compositionMode = mode ?? (itemType == ItemTypePolicy.Recipe ? ItemCompositionMode.Recipe : ItemCompositionMode.Bundle);
 
             // The parent unit is the only active unit if there is exactly one, otherwise the
             // default unit. With neither it stays 0, meaning no parent unit.

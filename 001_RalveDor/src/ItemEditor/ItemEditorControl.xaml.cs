@@ -21,7 +21,7 @@ namespace ItemEditor
 
             // With no type selected, this falls back to type 0 when the inventory business is on,
             // otherwise type 1.
-            var itemType = GetSelectedLookupId(_cmbType, allowSaleBusiness ? 0 : 1);
+            var itemType = GetSelectedLookupId(_cmbType, allowSaleBusiness ? ItemTypePolicy.Stock : ItemTypePolicy.Service);
             // The stores card needs both the inventory business and a stock-tracked type.
             var stockLine = allowSaleBusiness && ItemTypePolicy.IsStockTracked(itemType);
             _storesCard.Visibility = stockLine ? Visibility.Visible : Visibility.Collapsed;
@@ -56,7 +56,7 @@ namespace ItemEditor
             UpdateCardVisibility(itemType);
             if (_rawMatInvHint != null && showRawMatInv)
             {
-                var isProd = itemType == 3;
+                var isProd = itemType == ItemTypePolicy.RawMaterial;
                 _rawMatInvHint.Text = isProd
                     ? ItemEditorWizardText.RawMatInvHintProduction
                     : ItemEditorWizardText.RawMatInvHintPrefix + ItemTypePolicy.GetDisplayName(itemType) + ItemEditorWizardText.RawMatInvHintMidTypePolicy;
@@ -78,7 +78,7 @@ namespace ItemEditor
                 _setAccountsExpanded?.Invoke(true);
                 // Type 1 always gets the service subtitle, whatever values are filled in.
                 _setAccountsSubtitle?.Invoke(
-                    itemType == 1
+                    itemType == ItemTypePolicy.Service
                         ? ItemEditorWizardText.AccountsSubtitleService
                         : hasValues
                             ? ItemEditorWizardText.AccountsSubtitleHasValues
@@ -98,10 +98,10 @@ namespace ItemEditor
                 var hasCompositionRows = (_compositionVms?.Any(c => c.Lines.Count > 0)) == true;
                 var recipeProductType = ItemTypePolicy.IsRecipeProduct(itemType);
 
-                bool showBundles = bundleFlow || (allowSaleBusiness && itemType != 3);
+                bool showBundles = bundleFlow || (allowSaleBusiness && itemType != ItemTypePolicy.RawMaterial);
 
                 bool showRecipes = hasCompositionRows || recipeProductType
-                                   || (showRecipesOrManufacturingBusiness && itemType != 3 && itemType != 1);
+                                   || (showRecipesOrManufacturingBusiness && itemType != ItemTypePolicy.RawMaterial && itemType != ItemTypePolicy.Service);
                 if (_tabBundles != null)
                     _tabBundles.Visibility = showBundles ? Visibility.Visible : Visibility.Collapsed;
                 if (_tabRecipes != null)
@@ -114,7 +114,7 @@ namespace ItemEditor
                 if (_scaleCard != null)
                 {
                     // بطاقة الميزان تظهر لأصناف نوع «ميزان» أو عند وجود سطر ميزان حالي.
-                    var showScaleBlock = itemType == 5 || (_scaleRows != null && _scaleRows.Count > 0);
+                    var showScaleBlock = itemType == ItemTypePolicy.WeightedStock || (_scaleRows != null && _scaleRows.Count > 0);
                     // The card stays visible while any scale row exists, so links on other types
                     // can still be seen and removed.
                     _scaleCard.Visibility = showScaleBlock ? Visibility.Visible : Visibility.Collapsed;

@@ -847,7 +847,7 @@ LEFT JOIN (
                 decimal purchasePrice = GetDecimal(row, "PurchasePrice");
                 // For item type 2 with a specific unit, a positive cost from the costing engine
                 // replaces the stored purchase price. Any failure keeps the stored price.
-                if (GetInt(row, "ItemType") == 2 && itemUnitId > 0)
+                if (GetInt(row, "ItemType") == ItemTypePolicy.Recipe && itemUnitId > 0)
                 {
                     try
                     {

@@ -924,7 +924,7 @@ namespace RalveDor
 
                 // Derived recipe cost is synced only for an active kit when the header's ItemType
                 // is 2. An output quantity of 0 or below is treated as 1.
-                if (comp.Mode == ItemCompositionMode.Kit && comp.IsActive && aggregate.Header != null && aggregate.Header.ItemType == 2)
+                if (comp.Mode == ItemCompositionMode.Kit && comp.IsActive && aggregate.Header != null && aggregate.Header.ItemType == ItemTypePolicy.Recipe)
                 {
                     decimal cyc = comp.OutputQty <= 0 ? 1m : comp.OutputQty;
                     RecipeImportService.SyncDerivedRecipeCost(

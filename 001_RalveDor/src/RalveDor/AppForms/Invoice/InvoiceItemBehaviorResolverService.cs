@@ -129,8 +129,8 @@ namespace RalveDor.AppForms.Invoice
             // Kept nullable, so "not set" stays distinct from false in UseDirectExpenseOnPurchase.
             // Only IsConsumablePurchase collapses null to false.
             var directExpenseValue = GetNullableBool(row[Localization2.UiStrings.fMR()]);
-            fallback.IsService = fallback.ItemType == 1;
-            fallback.IsRawMaterial = fallback.ItemType == 3;
+            fallback.IsService = fallback.ItemType == ItemTypePolicy.Service;
+            fallback.IsRawMaterial = fallback.ItemType == ItemTypePolicy.RawMaterial;
             fallback.CategoryName = GetString(row[Localization2.UiStrings.mf()]);
             // Services are never packaging material, whatever their category or names.
             fallback.IsPackagingMaterial = !fallback.IsService &&
@@ -252,12 +252,12 @@ namespace RalveDor.AppForms.Invoice
                         HasRecipe = GetBool(row[Localization2.UiStrings.gYK()])
                     };
                     var directExp = GetNullableBool(row[Localization2.UiStrings.fMR()]);
-                    b.IsService = b.ItemType == 1;
-                    b.IsRawMaterial = b.ItemType == 3;
+                    b.IsService = b.ItemType == ItemTypePolicy.Service;
+                    b.IsRawMaterial = b.ItemType == ItemTypePolicy.RawMaterial;
                     b.CategoryName = GetString(row[Localization2.UiStrings.mf()]);
                     b.IsPackagingMaterial = !b.IsService &&
                         ResolvedInvoiceItemBehavior.CheckIsPackagingMaterial(b.CategoryName, GetString(row[Localization2.UiStrings.Hmq()]), b.ItemName);
-                    b.TracksExpiry = b.ItemType == 4 || (servicesToLoad.TryGetValue(b.ItemUnitID, out var te) && te);
+                    b.TracksExpiry = b.ItemType == ItemTypePolicy.ExpiryStock || (servicesToLoad.TryGetValue(b.ItemUnitID, out var te) && te);
                     // An item with no alert row, or with a stored value of 0 or less, gets 30
                     // days. For example, a stored 45 stays 45 and a stored 0 becomes 30.
                     int expiryDays = expiryDefaultByItem.TryGetValue(b.ItemID, out var ed) ? ed : 30;
@@ -641,7 +641,7 @@ namespace RalveDor.AppForms.Invoice
 
         private bool ResolveTracksExpiry(int itemUnitId, int itemType)
         {
-            if (itemType == 4) return true;
+            if (itemType == ItemTypePolicy.ExpiryStock) return true;
             // The first existing column gives the answer, even when it is false. Later columns are
             // never consulted. An item type of 4 always tracks expiry without a query.
             foreach (string column in new[] {

@@ -819,7 +819,7 @@ namespace RalveDor.AppForms.Invoice
             decimal? labeledWeight = GetDecimalByKind(match, ScaleLabelValueKind.Weight);
             decimal? labeledTotal = GetDecimalByKind(match, ScaleLabelValueKind.Total);
             decimal? labeledUnitPrice = GetDecimalByKind(match, ScaleLabelValueKind.UnitPrice);
-            bool isWeighedItemType = match.ItemType == 5;
+            bool isWeighedItemType = match.ItemType == ItemTypePolicy.WeightedStock;
 
             // Both values come from the label, so the unit price is derived from them. A weight of
             // 1.25 with a total of 15 gives a unit price of 12.

@@ -1443,7 +1443,7 @@ namespace RalveDor.AppForms.Items
             bool IsPkg = ResolvedInvoiceItemBehavior.CheckIsPackagingMaterial(null, i.Notes, i.Name);
             // Type codes are used as they stand: type 1 with an expense account code and no
             // revenue code, type 3, or a packaging item is kept out of POS.
-            bool IsExpSubtype = itemType == 1
+            bool IsExpSubtype = itemType == ItemTypePolicy.Service
                 && !string.IsNullOrWhiteSpace(i.ExpenseAccCode) && string.IsNullOrWhiteSpace(i.RevenueAccCode);
 
             Agg.Header.ItemId = 0;
@@ -1454,7 +1454,7 @@ namespace RalveDor.AppForms.Items
             Agg.Header.CategoryId = i.CategoryId;
             Agg.Header.ItemType = itemType;
             Agg.Header.IsActive = true;
-            Agg.Header.ShowInPos = itemType != 3 && !IsPkg && !IsExpSubtype;
+            Agg.Header.ShowInPos = itemType != ItemTypePolicy.RawMaterial && !IsPkg && !IsExpSubtype;
             Agg.Header.VatExempt = false;
             Agg.Header.VatRatePercent = null;
 

@@ -96,7 +96,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             {
                 // Item type 4 must carry a batch number or an expiry date. For other types a
                 // missing value is only a warning.
-                if (effectiveItemType == 4)
+                if (effectiveItemType == ItemTypePolicy.ExpiryStock)
                 {
                     errors.Add(Messages.MessageTexts.aSv() + itemName + Messages.MessageTexts.BKw() + Environment.NewLine + Messages.MessageTexts.BKX());
                 }

@@ -385,7 +385,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             ParseDecimal(ctx.SourceRow, UiStrings.OpeningMeasureField(), MessageTexts.OpeningMeasureHeader(), location, errors);
             ParseInt(ctx.SourceRow, UiStrings.OpeningCartonsField(), MessageTexts.OpeningCartonsHeader(), location, errors);
             // Only item types 0 and 3 may carry measure data.
-            if (ctx.EffectiveItemType != 0 && ctx.EffectiveItemType != 3)
+            if (ctx.EffectiveItemType != ItemTypePolicy.Stock && ctx.EffectiveItemType != ItemTypePolicy.RawMaterial)
             {
                 errors.Add(MessageTexts.ItemErrorPrefix() + ctx.ItemName + MessageTexts.ItemTypeNotMeasurableError());
             }

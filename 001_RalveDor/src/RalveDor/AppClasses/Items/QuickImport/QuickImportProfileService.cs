@@ -91,7 +91,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = GeneralKey,
                         Title = "عام",
                         Icon = "إدخال صنف جديد",
-                        DefaultItemType = 0,
+                        DefaultItemType = ItemTypePolicy.Stock,
                         ExtraColumns = Cols()
                     },
 
@@ -101,7 +101,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = RestaurantRecipesKey,
                         Title = "وصفات المطعم",
                         Icon = "وصفات الطعام",
-                        DefaultItemType = 2,
+                        DefaultItemType = ItemTypePolicy.Recipe,
                         ExtraColumns = Cols(),
                         ExtraHelpLines = new List<string>
                         {
@@ -118,7 +118,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = PharmacyKey,
                         Title = "أدوية الصيدلية",
                         Icon = "أدوية الصيدلية",
-                        DefaultItemType = 4,
+                        DefaultItemType = ItemTypePolicy.ExpiryStock,
                         Stages = new List<IQuickRowStage> { new BatchStage() },
                         ExtraColumns = Cols(BatchStage.Columns().ToArray()),
                         ExtraHelpLines = new List<string>
@@ -133,7 +133,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = DevicesKey,
                         Title = "أجهزة بتفاصيل",
                         Icon = "أجهزة بتفاصيل",
-                        DefaultItemType = 0,
+                        DefaultItemType = ItemTypePolicy.Stock,
                         Stages = new List<IQuickRowStage> { new SerialStage() },
                         ExtraColumns = Cols(SerialStage.Columns().ToArray()),
                         ExtraHelpLines = new List<string>
@@ -149,7 +149,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = MarketKey,
                         Title = "محلات السوبر ماركت",
                         Icon = "سوبر ماركت",
-                        DefaultItemType = 0,
+                        DefaultItemType = ItemTypePolicy.Stock,
                         Stages = new List<IQuickRowStage> { new ExtraBarcodesStage() },
                         ExtraColumns = Cols(ExtraBarcodesStage.Columns().ToArray()),
                         ExtraHelpLines = new List<string>
@@ -164,7 +164,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = WeightedKey,
                         Title = "منتجات موزونة",
                         Icon = "منتجات الموازين",
-                        DefaultItemType = 5,
+                        DefaultItemType = ItemTypePolicy.WeightedStock,
                         Stages = new List<IQuickRowStage> { new ScalePluStage(), new ExtraBarcodesStage() },
                         ExtraColumns = Cols(ScalePluStage.Columns().Concat(ExtraBarcodesStage.Columns()).ToArray()),
                         ExtraHelpLines = new List<string>
@@ -181,7 +181,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = ServicesKey,
                         Title = "حسابات الخدمات",
                         Icon = "حسابات الخدمات",
-                        DefaultItemType = 1,
+                        DefaultItemType = ItemTypePolicy.Service,
                         Stages = new List<IQuickRowStage> { new ServiceAccountsStage() },
                         ExtraColumns = Cols(ServiceAccountsStage.Columns().ToArray()),
                         ExtraHelpLines = new List<string>
@@ -205,7 +205,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                         Key = "Measures",
                         Title = "القياس والوحدات",
                         Icon = "دراسة المشاريع",
-                        DefaultItemType = 0,
+                        DefaultItemType = ItemTypePolicy.Stock,
                         Stages = new List<IQuickRowStage> { new MeasureImportStage() },
                         ExtraColumns = Cols(MeasureImportStage.Columns().ToArray()),
                         ExtraHelpLines = new List<string>

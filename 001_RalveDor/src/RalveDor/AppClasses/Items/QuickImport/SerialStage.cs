@@ -90,7 +90,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
             // 2 against 3.
             if (serials == null || serials.Count == 0) return;
             if (qty <= 0) { errors.Add(Messages.MessageTexts.aSv() + itemName + Messages.MessageTexts.Bke() + Environment.NewLine + Messages.MessageTexts.BkF()); return; }
-            if (effectiveItemType == 5) { errors.Add(Messages.MessageTexts.aSv() + itemName + Messages.MessageTexts.Bkf() + Environment.NewLine + Messages.MessageTexts.BkG()); return; }
+            if (effectiveItemType == ItemTypePolicy.WeightedStock) { errors.Add(Messages.MessageTexts.aSv() + itemName + Messages.MessageTexts.Bkf() + Environment.NewLine + Messages.MessageTexts.BkG()); return; }
             if (qty != Math.Floor(qty)) { errors.Add(Messages.MessageTexts.aSv() + itemName + Messages.MessageTexts.Bkg() + qty.ToString(Localization2.UiStrings.XS()) + Messages.MessageTexts.BkH()); return; }
             int qtyInt = (int)qty;
             if (serials.Count != qtyInt) { errors.Add(Messages.MessageTexts.aSv() + itemName + Messages.MessageTexts.Bkh() + serials.Count.ToString() + Messages.MessageTexts.BkI() + qtyInt.ToString() + Localization2.UiStrings.eP() + Environment.NewLine + Messages.MessageTexts.Bki()); return; }
