@@ -680,7 +680,7 @@ namespace RalveDor.AppForms.Projects
         {
             // Uses RegHeadType 4, the PaymentVoucherKind value, for cash and 3 for accrual.
             // LoadDraftForEdit relies on 4 to restore PaidInCash.
-            preview.RegHeadType = d.PaidInCash ? 4 : 3;
+            preview.RegHeadType = d.PaidInCash ? PaymentVoucherKind : 3;
 
             // Null rows and rows whose effective amount is zero or negative are dropped without a
             // warning.
@@ -816,7 +816,7 @@ namespace RalveDor.AppForms.Projects
         {
             // Cash uses RegHeadType 4 and supplier credit uses 3. LoadDraftForEdit reads
             // PaidInCash back from this value.
-            preview.RegHeadType = d.PaidInCash ? 4 : 3;
+            preview.RegHeadType = d.PaidInCash ? PaymentVoucherKind : 3;
 
             if (d.Amount <= 0m)
                 return "مبلغ المصروف يجب أن يكون موجبًا.";
@@ -979,7 +979,7 @@ namespace RalveDor.AppForms.Projects
             ProjectLedgerAccounts accounts, OperationPreview preview)
         {
             // RegHeadType 5 equals ReceiptVoucherKind, the same as for collections.
-            preview.RegHeadType = 5;
+            preview.RegHeadType = ReceiptVoucherKind;
 
             if (d.Amount <= 0m)
                 return "مبلغ الدفعة المقدمة يجب أن يكون موجبًا.";
@@ -1011,7 +1011,7 @@ namespace RalveDor.AppForms.Projects
         private string BuildCollectionPreview(CollectionDraft d, Context context,
             ProjectLedgerAccounts accounts, OperationPreview preview)
         {
-            preview.RegHeadType = 5;
+            preview.RegHeadType = ReceiptVoucherKind;
 
             if (d.Amount <= 0m)
                 return "مبلغ التحصيل يجب أن يكون موجبًا.";
@@ -1471,7 +1471,7 @@ namespace RalveDor.AppForms.Projects
                     };
                     // The preview builders set RegHeadType 4 only for cash payment, so it tells
                     // cash from accrual here.
-                    wages.PaidInCash = head.RegHeadType == 4;
+                    wages.PaidInCash = head.RegHeadType == PaymentVoucherKind;
                     // Every expense-type debit becomes one row with its posted amount. Workers,
                     // days and rate are not restored, so EffectiveAmount falls back to Amount. The
                     // first such account becomes the wages account.
@@ -1507,7 +1507,7 @@ namespace RalveDor.AppForms.Projects
                         Notes = originalNote,
                         ExpenseAccountID = debitLine != null ? debitLine.AccountID : 0,
                         Amount = debitLine != null ? debitLine.Debit : 0m,
-                        PaidInCash = head.RegHeadType == 4
+                        PaidInCash = head.RegHeadType == PaymentVoucherKind
                     };
                     if (creditLine != null)
                     {
