@@ -31,7 +31,7 @@ namespace RalveDor
         public const int PaidStatusOutstanding = 3;
         public const int PaidStatusSettledFx = 4;
 
-        public static int GetRegHeadType(int invoiceType, int fallback = 3)
+        public static int GetRegHeadType(int invoiceType, int fallback = DaqiqRegHeadKinds.Manual)
         {
             return DaqiqRegHeadKinds.ForInvoiceType(invoiceType, fallback);
         }
@@ -42,7 +42,7 @@ namespace RalveDor
         /// </summary>
         public static string BuildRegHeadTypeSqlCase(string column)
         {
-            return DaqiqRegHeadKinds.ForInvoiceTypeSql(column, 3);
+            return DaqiqRegHeadKinds.ForInvoiceTypeSql(column, DaqiqRegHeadKinds.Manual);
         }
 
         public static string GetTypeName(int v)

@@ -254,7 +254,7 @@ namespace SalesStatements
                 cancellationToken.ThrowIfCancellationRequested();
                 var previousAsOf = context.PreviousYear?.End;
 
-                var service = new BalanceSheetComparisonService(db, 7);
+                var service = new BalanceSheetComparisonService(db, DaqiqRegHeadKinds.Closing);
                 // With no previous year the service gets 0 as the previous fiscal year id. The
                 // last argument asks for detail rows only when the summary layout is off. A null
                 // result becomes an empty table, so every later rows check skips its step instead

@@ -115,8 +115,8 @@ namespace RalveDor.Classes
         public HomeDashboardDataService(DatabaseAccess db)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
-            _incomeService = new IncomeStatementComparisonService(_db, 7);
-            _balanceService = new BalanceSheetComparisonService(_db, 7);
+            _incomeService = new IncomeStatementComparisonService(_db, DaqiqRegHeadKinds.Closing);
+            _balanceService = new BalanceSheetComparisonService(_db, DaqiqRegHeadKinds.Closing);
         }
 
         /// <summary>

@@ -879,7 +879,7 @@ namespace RalveDor.AppForms.Projects
         {
             var regs = new Regs
             {
-                RegHeadType = 6, CreatedDate = asOf, FiscalYearID = fyId, UserID = userId, RegHeadStatus = "1",
+                RegHeadType = (int)RegistrationType.DailyRegistration, CreatedDate = asOf, FiscalYearID = fyId, UserID = userId, RegHeadStatus = "1",
                 CostCenterID = preview.CenterId,
                 SourceDocType = SourceDocType,
                 RegHeadNotes = "قيد تسوية إنجاز مشروع (" + preview.CenterName + ")"

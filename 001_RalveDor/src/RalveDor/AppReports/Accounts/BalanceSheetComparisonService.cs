@@ -31,7 +31,7 @@ namespace RalveDor.AppReports.Accounts
         /// closingRegHeadType is passed unchanged to the closing-entry and posted-entry queries. A
         /// null db fails here rather than at the first query.
         /// </summary>
-        public BalanceSheetComparisonService(DatabaseAccess db, int closingRegHeadType = 7)
+        public BalanceSheetComparisonService(DatabaseAccess db, int closingRegHeadType = DaqiqRegHeadKinds.Closing)
         { _db = db ?? throw new ArgumentNullException(nameof(db)); _closingRegHeadType = closingRegHeadType; }
         /// <summary>
         /// One presentation section, copied from the statement map. LineCodes are account-code

@@ -64,7 +64,7 @@ namespace RalveDor.AppReports.Accounts
         private static HashSet<string> BuildDirectBucketKeys()
             => new HashSet<string>(InvestingInKeys.Concat(InvestingOutKeys).Concat(FinancingInKeys).Concat(FinancingOutKeys).Concat(CashTailKeys), StringComparer.OrdinalIgnoreCase);
 
-        public CashFlowStatementService(ClsDb db, int closingRegHeadType = 7)
+        public CashFlowStatementService(ClsDb db, int closingRegHeadType = DaqiqRegHeadKinds.Closing)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
             _closingRegHeadType = closingRegHeadType;

@@ -58,7 +58,7 @@ namespace RalveDor.AppReports.Accounts
             {
                 // A load failure is recorded, not thrown. The affected schedules then fall back to
                 // raw account codes or are reported as not applicable.
-                financialPositionComparison = new BalanceSheetComparisonService(_db, 7).GetFinancialPositionTemplateComparison(
+                financialPositionComparison = new BalanceSheetComparisonService(_db, DaqiqRegHeadKinds.Closing).GetFinancialPositionTemplateComparison(
                     fiscalYearId,
                     0,
                     asOfDate.Date,
@@ -79,7 +79,7 @@ namespace RalveDor.AppReports.Accounts
 
             try
             {
-                incomeStatementComparison = new IncomeStatementComparisonService(_db, 7).GetIncomeStatementComparison(
+                incomeStatementComparison = new IncomeStatementComparisonService(_db, DaqiqRegHeadKinds.Closing).GetIncomeStatementComparison(
                     fiscalYearId,
                     null,
                     asOfDate.Date,

@@ -59,7 +59,7 @@ namespace RalveDor.AppReports.Accounts
             Condensed = Summary
         }
 
-        public EquityChangesComparisonService(DatabaseAccess db, int closingRegHeadType = 7)
+        public EquityChangesComparisonService(DatabaseAccess db, int closingRegHeadType = DaqiqRegHeadKinds.Closing)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
             _closingRegHeadType = closingRegHeadType;

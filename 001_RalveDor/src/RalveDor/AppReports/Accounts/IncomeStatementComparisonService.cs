@@ -22,7 +22,7 @@ namespace RalveDor.AppReports.Accounts
         /// closingRegHeadType is the head type that the ledger query excludes when provisional
         /// opening entries are not included.
         /// </summary>
-        public IncomeStatementComparisonService(DatabaseAccess db, int closingRegHeadType = 7)
+        public IncomeStatementComparisonService(DatabaseAccess db, int closingRegHeadType = DaqiqRegHeadKinds.Closing)
         {
             _db = db ?? throw new ArgumentNullException(nameof(db));
             _closingRegHeadType = closingRegHeadType;

@@ -589,7 +589,7 @@ namespace RalveDor.AppReports.Common
             {
                 // The statement is stored in collected before the sheet is written, so the
                 // collected set holds it even if writing fails.
-                DataTable table = new EquityChangesComparisonService(database, 7).GetEquityChangesStatementWithComparative(
+                DataTable table = new EquityChangesComparisonService(database, DaqiqRegHeadKinds.Closing).GetEquityChangesStatementWithComparative(
                     options.FiscalYearID, fyEnd, options.CostCenterID, true, EquityChangesComparisonService.EquityChangesLayoutMode.Detailed, true);
                 collected.EquityChanges = table;
                 bool written = WriteTableSheet(workbook, Localization2.UiStrings.EquityChangesSheetName(), companyName, Localization2.UiStrings.EquityChangesTitle(),
@@ -612,7 +612,7 @@ namespace RalveDor.AppReports.Common
 
             internal bool WriteCashFlowSheet()
             {
-                var service = new CashFlowStatementService(database, 7);
+                var service = new CashFlowStatementService(database, DaqiqRegHeadKinds.Closing);
                 DataTable table = service.GetCashFlowStatementComparison(options.FiscalYearID, null, fyStart, fyEnd,
                     options.CashFlowIndirect ? CashFlowStatementService.CashFlowMethod.Indirect : CashFlowStatementService.CashFlowMethod.Direct,
                     options.CostCenterID, true,
@@ -697,7 +697,7 @@ namespace RalveDor.AppReports.Common
 
             internal bool WriteBalanceSheetSheet()
             {
-                DataTable table = new BalanceSheetComparisonService(context.database, 7).GetFinancialPositionTemplateComparison(
+                DataTable table = new BalanceSheetComparisonService(context.database, DaqiqRegHeadKinds.Closing).GetFinancialPositionTemplateComparison(
                     context.options.FiscalYearID, 0, context.fyEnd, null, context.options.CostCenterID, true, context.postClosing, true,
                     BalanceSheetThirdColumnMode.Auto, !context.options.BalanceSheetSummaryLayout);
                 // The interim profit adjustment is applied before the table is stored in
@@ -727,7 +727,7 @@ namespace RalveDor.AppReports.Common
 
             internal bool WriteIncomeStatementSheet()
             {
-                DataTable table = new IncomeStatementComparisonService(context.database, 7).GetIncomeStatementComparison(
+                DataTable table = new IncomeStatementComparisonService(context.database, DaqiqRegHeadKinds.Closing).GetIncomeStatementComparison(
                     context.options.FiscalYearID, null, context.fyEnd, null, context.options.CostCenterID, true, !context.options.IncomeStatementSummaryLayout);
                 context.collected.IncomeStatement = table;
                 // Same precedence as the balance sheet: numbering map first, then active schedule
