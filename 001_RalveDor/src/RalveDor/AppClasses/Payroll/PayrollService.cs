@@ -1402,19 +1402,19 @@ namespace RalveDor.AppClasses.Payroll
                 // Unknown codes keep the draft label.
                 switch (status)
                 {
-                    case 0:
+                    case StatusDraft:
                         statusText = "مسودة";
                         break;
-                    case 1:
+                    case StatusReviewed:
                         statusText = "قيد المراجعة";
                         break;
-                    case 2:
+                    case StatusApproved:
                         statusText = "معتمد";
                         break;
-                    case 3:
+                    case StatusPosted:
                         statusText = "مرحَّل";
                         break;
-                    case 4:
+                    case StatusDisbursed:
                         statusText = "مصروف";
                         break;
                 }

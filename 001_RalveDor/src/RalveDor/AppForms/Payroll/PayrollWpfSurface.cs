@@ -164,11 +164,11 @@ namespace RalveDor.AppForms.Payroll
             foreach (var r in runs)
             {
                 _runs.Add(r);
-                if (latestPosted == null && r.Status >= 3)
+                if (latestPosted == null && r.Status >= PayrollService.StatusPosted)
                     latestPosted = r;
                 // Only runs whose Status lies in [3, 4) add to the accrued-payable figure. For
                 // example, two such runs with NetTotal 1,000 and 2,500 show as 3,500.00.
-                if (r.Status >= 3 && r.Status < 4)
+                if (r.Status >= PayrollService.StatusPosted && r.Status < PayrollService.StatusDisbursed)
                     postedAccruals += r.NetTotal;
             }
 
