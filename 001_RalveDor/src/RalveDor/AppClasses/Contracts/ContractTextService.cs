@@ -156,8 +156,8 @@ namespace RalveDor.AppClasses.Contracts
                 // These lists are filled only for an amendment. For a contract they keep whatever
                 // ContractMergeContext starts with.
                 ctx.ChangeLines = ChangeLinesOf(h.ContractID, amendment.AmendmentID);
-                ctx.OldSchedule = MilestonesOf(doc.Milestones, amendment.AmendmentID);
-                ctx.NewSchedule = MilestonesSupersededBy(doc.Milestones, amendment.AmendmentID);
+                ctx.OldSchedule = MilestonesSupersededBy(doc.Milestones, amendment.AmendmentID);
+                ctx.NewSchedule = MilestonesOf(doc.Milestones, amendment.AmendmentID);
             }
             return ctx;
         }
@@ -213,7 +213,7 @@ namespace RalveDor.AppClasses.Contracts
         /// Returns milestones whose SupersededByAmendmentID is this amendment, active or not.
         /// BuildContext uses them as the old schedule.
         /// </summary>
-        private static List<ContractMilestone> MilestonesOf(List<ContractMilestone> all,
+        private static List<ContractMilestone> MilestonesSupersededBy(List<ContractMilestone> all,
             int amendmentId)
         {
             List<ContractMilestone> list = new List<ContractMilestone>();
@@ -233,7 +233,7 @@ namespace RalveDor.AppClasses.Contracts
         /// Returns active milestones whose AmendmentID is this amendment. BuildContext uses them as
         /// the new schedule.
         /// </summary>
-        private static List<ContractMilestone> MilestonesSupersededBy(
+        private static List<ContractMilestone> MilestonesOf(
             List<ContractMilestone> all, int amendmentId)
         {
             List<ContractMilestone> list = new List<ContractMilestone>();
