@@ -291,7 +291,7 @@ namespace RalveDor.AppClasses.Contracts
                     int decimals = _repo.GetCurrencyDecimals(h.CurrencyID);
                     // The value must be rounded before RefreshValueBC, which derives the
                     // base-currency value from it.
-                    NormalizeHeater(h, doc.Lines, decimals);
+                    NormalizeHeaderValue(h, doc.Lines, decimals);
                     ContractProjectSyncService.RefreshValueBC(h, ContractProjectSyncService.VatRateFor(h));
 
                     if (isNew)
@@ -364,7 +364,7 @@ namespace RalveDor.AppClasses.Contracts
         /// two decimals, 10.125 becomes 10.13, where banker's rounding would give 10.12. Only a
         /// Draft has OriginalValue follow the new value.
         /// </summary>
-        private static void NormalizeHeater(ContractHeader header, IList<ContractLine>? lines, int decimals)
+        private static void NormalizeHeaderValue(ContractHeader header, IList<ContractLine>? lines, int decimals)
         {
             // التسعير بسعر الوحدة: القيمة = مجموع البنود. غير ذلك فالقيمة من المستخدم.
             if (header.PricingMode == ContractPricingMode.UnitPrice && lines != null && lines.Count > 0)
