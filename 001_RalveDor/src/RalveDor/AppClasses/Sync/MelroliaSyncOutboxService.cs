@@ -19,7 +19,7 @@ namespace RalveDor.AppClasses.Sync
         /// Checks only that a connection string is configured; the table itself is not queried
         /// here.
         /// </summary>
-        private static bool IsOutboxTablePresent()
+        private static bool IsDatabaseConfigured()
         {
             return !string.IsNullOrWhiteSpace(global::App.AppSettingsStore.Default.DbPath);
         }
@@ -50,7 +50,7 @@ namespace RalveDor.AppClasses.Sync
             _outboxUnavailableReported = false;
         }
 
-        private static MySql.Data.MySqlClient.MySqlConnection OpenConnection()
+        private static MySql.Data.MySqlClient.MySqlConnection CreateConnection()
         {
             string normalizedConnectionString = Classes.MelroliaDbConnectionTuner.Normalize(
                 global::App.AppSettingsStore.Default.DbPath ?? string.Empty);
@@ -63,7 +63,7 @@ namespace RalveDor.AppClasses.Sync
         /// </summary>
         public static bool EnsureOutboxSchema()
         {
-            if (!IsOutboxTablePresent())
+            if (!IsDatabaseConfigured())
             {
                 return false;
             }
@@ -103,7 +103,7 @@ namespace RalveDor.AppClasses.Sync
                     string query = "INSERT INTO sync_queue (SyncGuid, TargetDatabase, EntityType, PayloadJson, SyncStatus) " +
                                    "VALUES (@guid, @db, @type, @payload, 0)";
 
-                    using (var conn = OpenConnection())
+                    using (var conn = CreateConnection())
                     {
                         if (conn.State != System.Data.ConnectionState.Open) conn.Open();
                         using (var cmd = new MySql.Data.MySqlClient.MySqlCommand(query, conn))
@@ -146,11 +146,11 @@ namespace RalveDor.AppClasses.Sync
         /// </summary>
         public static bool MarkAsSynced(string syncGuid)
         {
-            if (!IsOutboxTablePresent()) return false;
+            if (!IsDatabaseConfigured()) return false;
             try
             {
                 string query = "UPDATE sync_queue SET SyncStatus = 2, LastAttemptAt = NOW() WHERE SyncGuid = @guid";
-                using (var conn = OpenConnection())
+                using (var conn = CreateConnection())
                 {
                     if (conn.State != System.Data.ConnectionState.Open) conn.Open();
                     using (var cmd = new MySql.Data.MySqlClient.MySqlCommand(query, conn))
@@ -184,11 +184,11 @@ namespace RalveDor.AppClasses.Sync
         public static bool TryGetPendingCount(out int count)
         {
             count = 0;
-            if (!IsOutboxTablePresent()) return false;
+            if (!IsDatabaseConfigured()) return false;
             try
             {
                 string query = "SELECT COUNT(1) FROM sync_queue WHERE SyncStatus <> 2";
-                using (var conn = OpenConnection())
+                using (var conn = CreateConnection())
                 {
                     if (conn.State != System.Data.ConnectionState.Open) conn.Open();
                     using (var cmd = new MySql.Data.MySqlClient.MySqlCommand(query, conn))
