@@ -465,11 +465,11 @@ namespace RalveDor.AppClasses.Workshop
                             // if the posting commits.
                             new AuditTrailService(conn, tx).Log(
                                 "ترحيل", "material_dispatch", dispatchId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                                "ترحيل تيكت خرسانة " + s.DispatchCode + " للأوردر " + s.OrderCode + "، " + s.CustomerName + " — حجم " + A(s.LoadedQty) +
+                                "ترحيل تيكت خرسانة " + s.DispatchCode + " للأوردر " + s.OrderCode + "، " + s.CustomerName + " — حجم " + FormatQuantity(s.LoadedQty) +
                                 " م³ — أمر إنتاج " + res.ProductionOrderCode +
-                                (res.InvoiceId > 0 ? "، فاتورة تيكت نقدية " + res.InvoiceCode + " بكمية " + A(netQty) + " م³ بسعر " + s.PricePerM3.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
+                                (res.InvoiceId > 0 ? "، فاتورة تيكت نقدية " + res.InvoiceCode + " بكمية " + FormatQuantity(netQty) + " م³ بسعر " + s.PricePerM3.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
                                                     : ", بدون فاتورة (التيكت لم يُسلَّم شيئاً)") +
-                                (res.ReturnIssueInvoiceId > 0 ? "، فاتورة هدر تركيبة " + res.ReturnIssueInvoiceCode + " بكمية " + A(wasteQty) + " م³"
+                                (res.ReturnIssueInvoiceId > 0 ? "، فاتورة هدر تركيبة " + res.ReturnIssueInvoiceCode + " بكمية " + FormatQuantity(wasteQty) + " م³"
                                     : "") + ".",
                                 userId, fiscalYearId, s.PlantCenterId > 0 ? (int?)s.PlantCenterId : null);
                         });
@@ -487,9 +487,9 @@ namespace RalveDor.AppClasses.Workshop
 
                 res.Success = true;
                 res.Message = "تم ترحيل التيكت " + s.DispatchCode + ": أمر إنتاج " + res.ProductionOrderCode +
-                    " (" + A(s.LoadedQty) + " م³)" +
-                    (res.InvoiceId > 0 ? "، فاتورة تيكت نقدية " + res.InvoiceCode + " (" + A(netQty) + " م³)" : string.Empty) +
-                    (res.ReturnIssueInvoiceId > 0 ? "، فاتورة هدر تركيبة " + res.ReturnIssueInvoiceCode + " (" + A(wasteQty) + " م³)" : string.Empty) +
+                    " (" + FormatQuantity(s.LoadedQty) + " م³)" +
+                    (res.InvoiceId > 0 ? "، فاتورة تيكت نقدية " + res.InvoiceCode + " (" + FormatQuantity(netQty) + " م³)" : string.Empty) +
+                    (res.ReturnIssueInvoiceId > 0 ? "، فاتورة هدر تركيبة " + res.ReturnIssueInvoiceCode + " (" + FormatQuantity(wasteQty) + " م³)" : string.Empty) +
                     ".";
             }
             catch (Exception ex)
@@ -751,7 +751,7 @@ namespace RalveDor.AppClasses.Workshop
             inv.CenterID = wasteCenterId;
             inv.AccName = "تسوية هدر الخرسانة";
             inv.Notes = "هدر تركيبة الخرسانة للتيكت " + s.DispatchCode + " للأوردر " + s.OrderCode +
-                " — كمية " + A(wasteQty) + " م³ من الكمية المرتجعة (نهاية تسلسل) مهدورة — تُخصم من المصنع، النقل والهالك غير مشمولين.";
+                " — كمية " + FormatQuantity(wasteQty) + " م³ من الكمية المرتجعة (نهاية تسلسل) مهدورة — تُخصم من المصنع، النقل والهالك غير مشمولين.";
             // The waste invoice moves quantity only; every money field is zero.
             inv.TotalAmount = 0m;
             inv.TotalDiscount = 0m;
@@ -983,6 +983,6 @@ WHERE d.dispatch_id = @d;";
         /// <summary>
         /// Formats to two decimals regardless of culture, for example 6.5 becomes "6.50".
         /// </summary>
-        static string A(decimal value) { return value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); }
+        static string FormatQuantity(decimal value) { return value.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture); }
     }
 }
