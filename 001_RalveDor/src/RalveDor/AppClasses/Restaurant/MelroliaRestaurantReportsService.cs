@@ -90,11 +90,11 @@ namespace RalveDor.AppClasses.Restaurant
         /// </summary>
         private static DatabaseAccess Db() => new DatabaseAccess();
 
-        private static MySqlParameter[] Dr(DateTime f, DateTime t) =>
+        private static MySqlParameter[] DateRangeParameters(DateTime from, DateTime to) =>
             new[]
             {
-                new MySqlParameter("@D1", f.Date),
-                new MySqlParameter("@D2", t.Date.AddDays(1))
+                new MySqlParameter("@D1", from.Date),
+                new MySqlParameter("@D2", to.Date.AddDays(1))
             };
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace RalveDor.AppClasses.Restaurant
             object o = Db().ExecuteScalar(
                 @"SELECT COUNT(*) FROM restaurant_orders ro
                   WHERE ro.InvoiceID > 0 AND DATE(ro.OrderDate) >= DATE(@D1) AND DATE(ro.OrderDate) < DATE(@D2) AND ro.Status = 4" + c + Localization2.UiStrings.CancelledOrdersSqlTail(),
-                Dr(from, to));
+                DateRangeParameters(from, to));
             if (o != null && o != DBNull.Value)
                 return Convert.ToInt32(o);
             return 0;
@@ -201,7 +201,7 @@ namespace RalveDor.AppClasses.Restaurant
                  AND DATE(i.InvoiceDate) >= DATE(@D1) AND DATE(i.InvoiceDate) < DATE(@D2)
                    AND " + MelroliaInvoiceKinds.NonGiftLine("it.ItemKind") + f + @"
                  GROUP BY it.ItemName ORDER BY " + SignedLineQtyExpr + Localization2.UiStrings.ItemReportOrderSeparator() + SignedLineSalesExpr + @" DESC",
-                Dr(from, to),
+                DateRangeParameters(from, to),
                 t);
             return t;
         }
@@ -220,7 +220,7 @@ namespace RalveDor.AppClasses.Restaurant
                  AND DATE(i.InvoiceDate) >= DATE(@D1) AND DATE(i.InvoiceDate) < DATE(@D2)
                    AND " + MelroliaInvoiceKinds.NonGiftLine("it.ItemKind") + f + @"
                  GROUP BY it.SourceRecipeID, it.ItemName ORDER BY " + SignedLineQtyExpr + Localization2.UiStrings.ItemReportOrderSeparator() + SignedLineSalesExpr + @" DESC",
-                Dr(from, to),
+                DateRangeParameters(from, to),
                 t);
             return t;
         }
@@ -618,7 +618,7 @@ namespace RalveDor.AppClasses.Restaurant
                   WHERE DATE(i.InvoiceDate) >= DATE(@D1) AND DATE(i.InvoiceDate) < DATE(@D2)
                   " + centerFilter + @"
                   ORDER BY i.InvoiceDate, i.ID",
-                Dr(from, to),
+                DateRangeParameters(from, to),
                 invoices);
 
             // With no invoices, the dataset has neither grains nor profiles.
