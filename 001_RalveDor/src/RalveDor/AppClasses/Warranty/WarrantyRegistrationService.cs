@@ -336,7 +336,7 @@ namespace RalveDor.AppClasses.Warranty
                 DateTime? laborEnd = (startDate.HasValue && plan.Policy.LaborMonths.HasValue)
                     ? (DateTime?)WarrantyPolicyService.AddWarrantyMonths(startDate.Value, plan.Policy.LaborMonths.Value) : null;
 
-                int termsId = ResolveTermsTemplateId(tx, plan.Policy.TermsTemplateID, context.UserID, termsCache);
+                int termsId = ResolveTermsSnapshotId(tx, plan.Policy.TermsTemplateID, context.UserID, termsCache);
 
                 List<MySqlParameter> ps = new List<MySqlParameter>
                 {
@@ -916,7 +916,7 @@ namespace RalveDor.AppClasses.Warranty
         /// there is none. The cache is per sync call, and a missing template is cached as 0 so it
         /// is not queried again.
         /// </summary>
-        private static int ResolveTermsTemplateId(MySqlTransaction tx, int? policyTermsTemplateId,
+        private static int ResolveTermsSnapshotId(MySqlTransaction tx, int? policyTermsTemplateId,
             int invoiceUserId, Dictionary<int, int> cache)
         {
             if (!policyTermsTemplateId.HasValue || policyTermsTemplateId.Value <= 0)
