@@ -101,13 +101,13 @@ namespace RalveDor.AppClasses.Items.QuickImport
             /// </summary>
             public decimal PerBase => MetreBase ? 1m : MeasurePerPiece;
 
-            public decimal ScaleToBase(decimal baseQty)
+            public decimal ScaleToBase(decimal pieces)
             {
                 // Takes a piece count, not a measure. On a metre base it returns the measure those
                 // pieces cover; on a named base the division cancels and the count comes back
                 // unchanged. With MeasurePerPiece 0.36, 10 pieces give 3.6 on a metre base and 10
                 // on a named base.
-                return Math.Round(baseQty * MeasurePerPiece / PerBase, 7, MidpointRounding.AwayFromZero);
+                return Math.Round(pieces * MeasurePerPiece / PerBase, 7, MidpointRounding.AwayFromZero);
             }
         }
 
