@@ -511,12 +511,12 @@ ORDER BY p.project_name;", null, dt);
             var dt = new DataTable();
             if (!MelroliaSchemaProbeCache.TableExists(this._db, "concrete_mix_design"))
                 return dt;
-            var activeFilter2 = "";
+            var activeFilter = "";
             _db.GetData(@"
 SELECT m.mix_design_id, m.mix_code, m.mix_name
 FROM concrete_mix_design AS m
 "
-            + activeFilter2 + @"
+            + activeFilter + @"
 ORDER BY m.mix_name;", null, dt);
             return dt;
         }
@@ -530,12 +530,12 @@ ORDER BY m.mix_name;", null, dt);
             var dt = new DataTable();
             if (!MelroliaSchemaProbeCache.TableExists(this._db, "pump_vehicle"))
                 return dt;
-            var activeFilter3 = "";
+            var activeFilter = "";
             _db.GetData(@"
 SELECT v.pump_vehicle_id, v.vehicle_code, v.vehicle_name
 FROM pump_vehicle AS v
 "
-            + activeFilter3 + @"
+            + activeFilter + @"
 ORDER BY v.vehicle_name;", null, dt);
             return dt;
         }
