@@ -923,8 +923,8 @@ namespace RalveDor.AppClasses.Payroll
                     JObject jData = string.IsNullOrWhiteSpace(paramJson) ? new JObject() : JObject.Parse(paramJson);
                     decimal totalNet = jData.Value<decimal?>("TotalNetPayable") ?? 0m;
 
-                    var prv3 = new PostingAccountSettingsService();
-                    int acctNetPayable = ResolveAccount(conn, tran, prv3, "pos2.payroll.net", 1733, "2311", "رواتب موظفين مستحقة الصرف", "Salary Payable");
+                    var prv = new PostingAccountSettingsService();
+                    int acctNetPayable = ResolveAccount(conn, tran, prv, "pos2.payroll.net", 1733, "2311", "رواتب موظفين مستحقة الصرف", "Salary Payable");
 
                     // Dated today, not at the period end, so today's fiscal year must be open.
                     int fiscalYearId = new FiscalYear().EnsureOpenYearForDate(DateTime.Now.Date);
@@ -1069,8 +1069,8 @@ namespace RalveDor.AppClasses.Payroll
                         return;
                     }
 
-                    var prv4 = new PostingAccountSettingsService();
-                    int acctSSPayable = ResolveAccount(conn, tran, prv4, "pos2.payroll.ss", 728, "2321", "تأمينات اجتماعية (حصة العامل والمنشأة) مستحقة", "Social Insurance Payable (GOSI)");
+                    var prv = new PostingAccountSettingsService();
+                    int acctSSPayable = ResolveAccount(conn, tran, prv, "pos2.payroll.ss", 728, "2321", "تأمينات اجتماعية (حصة العامل والمنشأة) مستحقة", "Social Insurance Payable (GOSI)");
 
                     int fiscalYearId = new FiscalYear().EnsureOpenYearForDate(DateTime.Now.Date);
                     var newHead = new Regs
@@ -1337,11 +1337,11 @@ namespace RalveDor.AppClasses.Payroll
 
                 _db.InTransaction((conn, tran) =>
                 {
-                    var prv2 = new PostingAccountSettingsService();
+                    var prv = new PostingAccountSettingsService();
                     // The vacation expense is debited and the provision credited with the same
                     // amount, without a cost center.
-                    int acctVacExpense = ResolveAccount(conn, tran, prv2, "pos2.payroll.vacexp", 1152, "521", "مصروف الإجازات السنوية", "Vacation Expense");
-                    int acctVacProvision = ResolveAccount(conn, tran, prv2, "pos2.payroll.vacprov", 1114, "2521", "مخصص رصيد الإجازات المستحقة", "Accrued Leave Provision");
+                    int acctVacExpense = ResolveAccount(conn, tran, prv, "pos2.payroll.vacexp", 1152, "521", "مصروف الإجازات السنوية", "Vacation Expense");
+                    int acctVacProvision = ResolveAccount(conn, tran, prv, "pos2.payroll.vacprov", 1114, "2521", "مخصص رصيد الإجازات المستحقة", "Accrued Leave Provision");
                     int fiscalYearId = new FiscalYear().EnsureOpenYearForDate(DateTime.Now.Date);
 
                     var newHead = new Regs
