@@ -135,10 +135,10 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
 
                 var input = new ReplenishmentMath.Input
                 {
-                    ConsumedQty = D(r["ConsumedQty"]), WindowDays = p.ConsumptionWindowDays, ActiveDays = activeWindow,
-                    OnHandQty = D(r["StockQty"]), OnOrderQty = D(r["OnOrderQty"]), ReservedQty = D(r["ReservedQty"]), DeductReserved = p.DeductReserved,
+                    ConsumedQty = ToDecimal(r["ConsumedQty"]), WindowDays = p.ConsumptionWindowDays, ActiveDays = activeWindow,
+                    OnHandQty = ToDecimal(r["StockQty"]), OnOrderQty = ToDecimal(r["OnOrderQty"]), ReservedQty = ToDecimal(r["ReservedQty"]), DeductReserved = p.DeductReserved,
                     LeadTimeDays = lt, SafetyDays = safety, CoverageDays = cov,
-                    MinOrderQty = D(r["MinOrderQty"]), OrderMultiple = D(r["OrderMultiple"]),
+                    MinOrderQty = ToDecimal(r["MinOrderQty"]), OrderMultiple = ToDecimal(r["OrderMultiple"]),
                     NextArrivalDate = r["NextArrivalDate"] != DBNull.Value ? Convert.ToDateTime(r["NextArrivalDate"]) : (DateTime?)null,
                     Today = today
                 };
@@ -268,7 +268,7 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
             return p.LeadTimeFor(shippingmode);
         }
 
-        private static decimal D(object o)
+        private static decimal ToDecimal(object o)
         {
             // NULL and DBNull both read as 0, so a SUM over no matching rows counts as a zero
             // quantity.
