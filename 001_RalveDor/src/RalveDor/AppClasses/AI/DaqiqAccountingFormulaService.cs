@@ -83,7 +83,7 @@ namespace RalveDor.AppClasses.AI
             return result;
         }
 
-        private static string F(decimal value)
+        private static string FormatNumber(decimal value)
         {
             // Invariant culture gives the same separators regardless of the user's regional
             // settings.
@@ -136,15 +136,15 @@ namespace RalveDor.AppClasses.AI
                     throw DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException("Scenario calculations require fixed_cost, variable_unit_cost and price; quantity and discount_percent are optional."));
                 var scenario = EvaluateScenario(fixedCost.Value, variableCost.Value, price.Value, quantity, discount);
                 output.AppendLine("Tenant-entered scenario read-only result:");
-                output.AppendLine("Unit contribution: " + F(scenario.ContributionPerUnit));
-                output.AppendLine("Break-even units: " + F(scenario.BreakEvenUnits));
-                output.AppendLine("Break-even revenue: " + F(scenario.BreakEvenSales));
+                output.AppendLine("Unit contribution: " + FormatNumber(scenario.ContributionPerUnit));
+                output.AppendLine("Break-even units: " + FormatNumber(scenario.BreakEvenUnits));
+                output.AppendLine("Break-even revenue: " + FormatNumber(scenario.BreakEvenSales));
                 // SafetyMarginPercent is always set together with Profit, so reading Value here
                 // cannot fail.
-                if (scenario.Profit.HasValue) output.AppendLine("Profit at scenario volume: " + F(scenario.Profit.Value) + "; safety margin: " + F(scenario.SafetyMarginPercent.Value) + "%.");
-                if (scenario.MaximumBreakEvenDiscountPercent.HasValue) output.AppendLine(scenario.MaximumBreakEvenDiscountPercent.Value < 0 ? "The scenario is already below break-even; a discount would increase the break-even gap." : "Maximum break-even neutral discount = " + F(scenario.MaximumBreakEvenDiscountPercent.Value) + "%.");
+                if (scenario.Profit.HasValue) output.AppendLine("Profit at scenario volume: " + FormatNumber(scenario.Profit.Value) + "; safety margin: " + FormatNumber(scenario.SafetyMarginPercent.Value) + "%.");
+                if (scenario.MaximumBreakEvenDiscountPercent.HasValue) output.AppendLine(scenario.MaximumBreakEvenDiscountPercent.Value < 0 ? "The scenario is already below break-even; a discount would increase the break-even gap." : "Maximum break-even neutral discount = " + FormatNumber(scenario.MaximumBreakEvenDiscountPercent.Value) + "%.");
                 // Example: 300 units × 1.33 rounds up to 400 units.
-                if (discount.HasValue) output.AppendLine(scenario.DiscountRecoveryVolumeFactor.HasValue ? "To maintain contribution, required volume factor = " + F(scenario.DiscountRecoveryVolumeFactor.Value) + (quantity.HasValue ? "; discounted break-even units = " + F(Math.Ceiling(quantity.Value * scenario.DiscountRecoveryVolumeFactor.Value)) : string.Empty) : "The discounted unit contribution is not positive; no neutral volume factor exists.");
+                if (discount.HasValue) output.AppendLine(scenario.DiscountRecoveryVolumeFactor.HasValue ? "To maintain contribution, required volume factor = " + FormatNumber(scenario.DiscountRecoveryVolumeFactor.Value) + (quantity.HasValue ? "; discounted break-even units = " + FormatNumber(Math.Ceiling(quantity.Value * scenario.DiscountRecoveryVolumeFactor.Value)) : string.Empty) : "The discounted unit contribution is not positive; no neutral volume factor exists.");
             }
             // The scenario output is built before this check, so users without permission still
             // receive it.
@@ -157,12 +157,12 @@ namespace RalveDor.AppClasses.AI
             if (!insights.Identity.IsAvailable || insights.Identity.FiscalYearId <= 0) throw new InvalidOperationException("An active tenant fiscal year is required for actual ledger analysis.");
             output.AppendLine("Actual ledger analysis for " + insights.Identity.BaseCurrencyName + " and " + insights.Identity.FiscalYearName + " from " + insights.Identity.PeriodFrom.ToString("yyyy-MM-dd") + " to " + insights.Identity.PeriodTo.ToString("yyyy-MM-dd") + ":");
             // Requiring sales above zero avoids a division by zero.
-            if (insights.Performance.IsAvailable && insights.Performance.Sales > 0) output.AppendLine("Net margin: " + F(insights.Performance.NetProfit / insights.Performance.Sales * 100m) + "%.");
+            if (insights.Performance.IsAvailable && insights.Performance.Sales > 0) output.AppendLine("Net margin: " + FormatNumber(insights.Performance.NetProfit / insights.Performance.Sales * 100m) + "%.");
             else output.AppendLine("Net margin is unavailable because actual sales are zero or unavailable.");
             if (insights.Liquidity.IsAvailable)
             {
-                output.AppendLine("Working capital = " + F(insights.Liquidity.CurrentAssets - insights.Liquidity.CurrentLiabilities));
-                output.AppendLine(insights.Liquidity.CurrentLiabilities > 0 ? "Current ratio = " + F(insights.Liquidity.CurrentAssets / insights.Liquidity.CurrentLiabilities) : "Current ratio is unavailable because current liabilities are zero.");
+                output.AppendLine("Working capital = " + FormatNumber(insights.Liquidity.CurrentAssets - insights.Liquidity.CurrentLiabilities));
+                output.AppendLine(insights.Liquidity.CurrentLiabilities > 0 ? "Current ratio = " + FormatNumber(insights.Liquidity.CurrentAssets / insights.Liquidity.CurrentLiabilities) : "Current ratio is unavailable because current liabilities are zero.");
             }
             else output.AppendLine("Current ratio is unavailable because the mapped current-asset and current-liability rule metrics are not configured for the active tenant.");
             output.AppendLine("No model-supplied sales or margin value is accepted as an actual answer.");
