@@ -116,8 +116,8 @@ namespace RalveDor.Classes
                 return ModeSamePage;
             }
 
-            // Sales invoices whose trimmed type name equals InvoiceTypeName(7) read the Return
-            // setting, others the Sale one; both default to SecondPage.
+            // Sales invoices whose trimmed type name equals InvoiceTypeName(InvoiceTypePolicy.ServiceSale)
+            // read the Return setting, others the Sale one; both default to SecondPage.
             string settingName = string.Equals(
                 (context.InvoiceTypeName ?? string.Empty).Trim(),
                 InvoiceAccountNaturePolicy.InvoiceTypeName(InvoiceTypePolicy.ServiceSale),

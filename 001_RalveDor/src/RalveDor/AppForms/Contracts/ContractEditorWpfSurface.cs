@@ -226,12 +226,11 @@ namespace RalveDor.AppForms.Contracts
             button.MinWidth = 95;
             button.Margin = new Thickness(0, 0, 8, 6);
             // Each button's handler runs the action it was created with.
-            ContractAction boundAction = action;
-            button.Click += (s, e) => ExecuteAction(boundAction);
+            button.Click += (s, e) => ExecuteAction(action);
             // The indexer overwrites, so a second button for the same action replaces the first in
             // the map. Both buttons stay in the panel, but only the later one is reachable through
             // _actionButtons.
-            _actionButtons[boundAction] = button;
+            _actionButtons[action] = button;
             panel.Children.Add(button);
         }
 

@@ -100,7 +100,7 @@ namespace RalveDor.AppForms.Home
         private void OnSyncStatusUpdated(object? sender, EventArgs e)
         {
             // InvokeOnUiThread runs the label refresh directly on the UI thread and queues it from
-            // any other thread. This handler is also attached to SyncStatusUpdated.
+            // any other thread.
             InvokeOnUiThread(RefreshSyncStatusLabel, GeneratedUiTextCatalog.SyncStatusRefreshContext);
         }
 

@@ -248,12 +248,12 @@ namespace RalveDor.AppForms.Invoice
             // Type 3 opens the picker in purchase mode, with a batch table seeded from this
             // invoice's reference and id. Every other kind picks from the store's available
             // batches.
-            bool isPurchase = invoiceType == InvoiceTypePolicy.SaleReturn;
-            InvoiceBatchPickerMode mode = isPurchase
+            bool usePurchaseReceiveMode = invoiceType == InvoiceTypePolicy.SaleReturn;
+            InvoiceBatchPickerMode mode = usePurchaseReceiveMode
                 ? InvoiceBatchPickerMode.PurchaseReceive
                 : InvoiceBatchPickerMode.SaleAllocate;
 
-            DataTable workingBatches = isPurchase
+            DataTable workingBatches = usePurchaseReceiveMode
                 ? _invoiceBehaviorResolver.CreatePurchaseBatchSeed(itemId, storeId, qty, currentCost, xInvoice.InvoiceRef, xInvoice.InvoiceID)
                 : _invoiceBehaviorResolver.LoadAvailableBatches(itemId, storeId, true);
 
@@ -265,7 +265,7 @@ namespace RalveDor.AppForms.Invoice
                     return;
 
                 _pendingBatchAllocationsByLineNo[lineNo] = picker.Result ?? new List<InvoiceBatchAllocation>();
-                ApplyBatchAllocations(row, _pendingBatchAllocationsByLineNo[lineNo], isPurchase);
+                ApplyBatchAllocations(row, _pendingBatchAllocationsByLineNo[lineNo], usePurchaseReceiveMode);
             }
         }
 

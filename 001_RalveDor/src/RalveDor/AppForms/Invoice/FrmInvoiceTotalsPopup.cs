@@ -1480,15 +1480,15 @@ namespace RalveDor.AppForms.Invoice
         {
             // Invoice types 4 and 5 lock every amount editor and the shipping bearer, whatever the
             // Can* flags say.
-            var lockForReturn = InvoiceType == InvoiceTypePolicy.OpeningGoods || InvoiceType == InvoiceTypePolicy.StockIssue;
-            SetAmountEditorReadOnly(spDiscount, !lockForReturn && CanEditDiscount);
-            SetAmountEditorReadOnly(spExpenses, !lockForReturn && CanEditExpenses);
-            SetAmountEditorReadOnly(spAdditions, !lockForReturn && CanEditAdditions && IsAdditionsApplicable());
-            SetAmountEditorReadOnly(spPaid, !lockForReturn && CanEditPaid);
-            SetNamedAmountEditorReadOnly(nameof(spDiscountPercintge), !lockForReturn && CanEditDiscount);
-            SetNamedAmountEditorReadOnly(nameof(spTaxAmount), !lockForReturn && CanEditTax);
-            SetNamedAmountEditorReadOnly(nameof(spTaxPercintge), !lockForReturn && CanEditTax);
-            cmbExpensesBearer.Properties.ReadOnly = lockForReturn || !IsSaleInvoice || !CanEditExpenses;
+            var lockForAdjustment = InvoiceType == InvoiceTypePolicy.OpeningGoods || InvoiceType == InvoiceTypePolicy.StockIssue;
+            SetAmountEditorReadOnly(spDiscount, !lockForAdjustment && CanEditDiscount);
+            SetAmountEditorReadOnly(spExpenses, !lockForAdjustment && CanEditExpenses);
+            SetAmountEditorReadOnly(spAdditions, !lockForAdjustment && CanEditAdditions && IsAdditionsApplicable());
+            SetAmountEditorReadOnly(spPaid, !lockForAdjustment && CanEditPaid);
+            SetNamedAmountEditorReadOnly(nameof(spDiscountPercintge), !lockForAdjustment && CanEditDiscount);
+            SetNamedAmountEditorReadOnly(nameof(spTaxAmount), !lockForAdjustment && CanEditTax);
+            SetNamedAmountEditorReadOnly(nameof(spTaxPercintge), !lockForAdjustment && CanEditTax);
+            cmbExpensesBearer.Properties.ReadOnly = lockForAdjustment || !IsSaleInvoice || !CanEditExpenses;
             cmbExpensesBearer.Enabled = !cmbExpensesBearer.Properties.ReadOnly;
         }
 

@@ -1441,8 +1441,8 @@ namespace RalveDor.AppForms.Items
         {
             ItemEditorAggregate Agg = new ItemEditorAggregate();
             bool IsPkg = ResolvedInvoiceItemBehavior.CheckIsPackagingMaterial(null, i.Notes, i.Name);
-            // Type codes are used as they stand: type 1 with an expense account code and no
-            // revenue code, type 3, or a packaging item is kept out of POS.
+            // A service item with an expense account code and no revenue code, a raw material,
+            // or a packaging item is kept out of POS.
             bool IsExpSubtype = itemType == ItemTypePolicy.Service
                 && !string.IsNullOrWhiteSpace(i.ExpenseAccCode) && string.IsNullOrWhiteSpace(i.RevenueAccCode);
 

@@ -18,8 +18,8 @@ namespace RalveDor.AppForms.Items
     {
         private void ResetAccountSettings()
         {
-            // The flag stops OnDefaultExpenseAccountChanged from saving half-cleared editor values back into the
-            // settings row while each lookup is emptied.
+            // The flag stops OnDefaultExpenseAccountChanged from saving half-cleared editor values
+            // back into the settings row while each lookup is emptied.
             _advancedUiBinding = true;
             try
             {

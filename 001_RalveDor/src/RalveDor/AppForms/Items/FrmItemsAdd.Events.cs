@@ -184,13 +184,13 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private void StartPopupHideTimer(object? sender, EventArgs e)
         {
-            var searchTimer = new SearchDebounceTimer();
-            searchTimer.Owner = this;
-            searchTimer.timer = new System.Windows.Forms.Timer();
+            var hideTimer = new PopupHideTimer();
+            hideTimer.Owner = this;
+            hideTimer.timer = new System.Windows.Forms.Timer();
             // Each leave starts a timer that fires after 200 ms.
-            searchTimer.timer.Interval = 200;
-            searchTimer.timer.Tick += searchTimer.OnTimerTick;
-            searchTimer.timer.Start();
+            hideTimer.timer.Interval = 200;
+            hideTimer.timer.Tick += hideTimer.OnTimerTick;
+            hideTimer.timer.Start();
         }
 
         #endregion

@@ -653,7 +653,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private sealed class SearchDebounceTimer
+        private sealed class PopupHideTimer
         {
             public FrmItemsAdd Owner;
             public System.Windows.Forms.Timer timer;

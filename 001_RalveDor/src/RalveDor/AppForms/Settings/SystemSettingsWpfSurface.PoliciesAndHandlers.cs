@@ -508,22 +508,22 @@ namespace RalveDor.AppForms.Settings
                 ("IDFL", "هوية الدخول البصرية", "تعديل العنوان والعلامة البصرية مع التعيينة الشفافية والشريط والاختصارات تعريف التعيينة بين العلاقة والواقع"));
         }
 
-        private void SetSuspenseSectionVisible(bool value)
+        private void SetDeliverySalesEnabled(bool value)
         {
             SaveDeliverySalesEnabled(value);
         }
 
-        private void SetPolicySectionVisible(bool value)
+        private void SetSilentPrintEnabled(bool value)
         {
             SaveSilentPrintEnabled(value);
         }
 
-        private void SetVatSectionVisible(bool value)
+        private void SetMultiInstanceDocsEnabled(bool value)
         {
             ToggleMultiInstanceDocs(value);
         }
 
-        private void SetBusinessSectionVisible(bool value)
+        private void SetPayrollPolicyFlag(bool value)
         {
             SavePayrollPolicyFlag(value);
         }

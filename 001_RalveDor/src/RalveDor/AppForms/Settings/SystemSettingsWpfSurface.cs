@@ -578,13 +578,13 @@ namespace RalveDor.AppForms.Settings
             toggles.Children.Add(ControlFactory.CreateSettingRowWithToggle(
                 UiStrings.hDk(), UiStrings.hDL(),
                 MelroliaSettingsService.GetBool(UiStrings.amX(), true),
-                SetSuspenseSectionVisible, out warehouseMode,
+                SetDeliverySalesEnabled, out warehouseMode,
                 AppearanceLayout.Company, _canEditPolicies, true, null));
             ToggleButton designatedNote;
             toggles.Children.Add(ControlFactory.CreateSettingRowWithToggle(
                 UiStrings.hDl(), UiStrings.hDM(),
                 MelroliaSettingsService.GetBool(UiStrings.chZ(), false),
-                SetPolicySectionVisible, out designatedNote,
+                SetSilentPrintEnabled, out designatedNote,
                 AppearanceLayout.Company, _canEditPolicies, false, null));
             stack.Children.Add(ControlFactory.CreateResettableCard(
                 UiStrings.aot(), UiStrings.hDm(), UiStrings.hDN(), toggles, null, true));
@@ -601,13 +601,13 @@ namespace RalveDor.AppForms.Settings
             toggles.Children.Add(ControlFactory.CreateSettingRowWithToggle(
                 UiStrings.hDn(), UiStrings.hDO(),
                 MelroliaMultiInstanceDocs.IsEnabled(),
-                SetVatSectionVisible, out mediaFiling,
+                SetMultiInstanceDocsEnabled, out mediaFiling,
                 AppearanceLayout.Company, _canEditPolicies, true, null));
             ToggleButton mediaPreview;
             toggles.Children.Add(ControlFactory.CreateSettingRowWithToggle(
                 UiStrings.hDo(), UiStrings.hDP(),
                 MelroliaSettingsService.GetBool(UiStrings.te(), false),
-                SetBusinessSectionVisible, out mediaPreview,
+                SetPayrollPolicyFlag, out mediaPreview,
                 AppearanceLayout.Company, _canEditPolicies, false, null));
             Border top = ControlFactory.CreateResettableCard(
                 UiStrings.GGp(), UiStrings.hDp(), UiStrings.hDQ(), toggles, null, true);

@@ -162,7 +162,7 @@ namespace RalveDor.AppReborts.Foater
             FhPrevBalance.Text = amountMotabaqyWords;
 
             FhSafy.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhNet, moneyCurr, moneySym);
-            txtAmountMotabaqyWord.Text = FormatCurrencyPair(moneyCurr, baseCurr, exchangeRate);
+            txtAmountMotabaqyWord.Text = GetCurrencyReferenceText(moneyCurr, baseCurr, exchangeRate);
 
             xrTableCell7.Text = string.Empty;
 
@@ -313,7 +313,7 @@ namespace RalveDor.AppReborts.Foater
         /// Returns empty when either currency is blank or the two match ignoring case. The rate is
         /// appended only when it is above zero.
         /// </summary>
-        private static string FormatCurrencyPair(string shownCurrency, string baseCurrency, decimal? exchangeRate)
+        private static string GetCurrencyReferenceText(string shownCurrency, string baseCurrency, decimal? exchangeRate)
         {
             if(string.IsNullOrWhiteSpace(shownCurrency) || string.IsNullOrWhiteSpace(baseCurrency)
                 || string.Equals(shownCurrency, baseCurrency, StringComparison.OrdinalIgnoreCase))

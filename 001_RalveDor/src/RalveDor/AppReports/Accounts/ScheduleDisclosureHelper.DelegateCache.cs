@@ -832,9 +832,6 @@ namespace RalveDor.AppReports.Accounts
                 return !account.IsProfitLoss;
             }
 
-            /// <summary>
-            /// This returns the pair's value, not its key.
-            /// </summary>
             internal decimal ValueOfPair(KeyValuePair<int, decimal> pair)
             {
                 return pair.Value;

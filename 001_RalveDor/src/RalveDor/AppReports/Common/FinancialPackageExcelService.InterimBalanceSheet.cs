@@ -221,7 +221,7 @@ namespace RalveDor.AppReports.Common
 
             try
             {
-                DataTable dtIs = new IncomeStatementComparisonService(new DatabaseAccess(), 7)
+                DataTable dtIs = new IncomeStatementComparisonService(new DatabaseAccess(), DaqiqRegHeadKinds.Closing)
                     .GetIncomeStatementComparison(
                         fiscalYearId,
                         null,

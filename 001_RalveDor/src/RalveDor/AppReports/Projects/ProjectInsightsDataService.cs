@@ -73,8 +73,8 @@ namespace RalveDor.AppReports.Projects
                 foreach (var key in buckets.Keys) documentBuckets[key] = new Dictionary<int, ProjectSpendDocument>();
 
                 decimal totalCost = 0m, materialLedger = 0m, wipBasketTransfers = 0m;
-                var hoursRowCount = 0;
-                var hoursCoveredCount = 0;
+                var wagesRowCount = 0;
+                var wagesCoveredCount = 0;
                 decimal workerDaysTotal = 0m;
 
                 decimal retentionPayableCredit = 0m, retentionPayableDebit = 0m;
@@ -133,10 +133,10 @@ namespace RalveDor.AppReports.Projects
                     // lower the covered ratio.
                     if (kind == KindWages && signed > 0m)
                     {
-                        hoursRowCount++;
+                        wagesRowCount++;
                         if (TryExtractWagesQuantity(row.LineNotes, out var workerDays))
                         {
-                            hoursCoveredCount++;
+                            wagesCoveredCount++;
                             workerDaysTotal += workerDays;
                             quantityText = FormatDecimalForQuantity(workerDays) + " عدد-يوم";
                         }
@@ -221,20 +221,20 @@ namespace RalveDor.AppReports.Projects
                 var wagesBucket = buckets[KindWages];
                 // Four cases: no wage lines; all lines parsed; some lines parsed, where the
                 // partial total is shown with the count of unparsed lines; none parsed.
-                if (hoursRowCount == 0)
+                if (wagesRowCount == 0)
                 {
                     wagesBucket.QuantityUnavailableReason = wagesBucket.Amount == 0m
                         ? "لا توجد حركات أجور في هذه القيود."
                         : "لا توجد حركة أجور لها عدد أيام وأجر فردي في نص الحركة.";
                 }
-                else if (hoursCoveredCount == hoursRowCount)
+                else if (wagesCoveredCount == wagesRowCount)
                 {
                     wagesBucket.QuantityText = FormatDecimalForQuantity(workerDaysTotal) + " عدد-يوم";
                 }
-                else if (hoursCoveredCount > 0)
+                else if (wagesCoveredCount > 0)
                 {
                     wagesBucket.QuantityText = FormatDecimalForQuantity(workerDaysTotal) + " عدد-يوم";
-                    wagesBucket.QuantityUnavailableReason = (hoursRowCount - hoursCoveredCount).ToString(Inv) + " من " + hoursRowCount.ToString(Inv) + " حركة أجور لا تحتوي نصاً قابلاً للحساب.";
+                    wagesBucket.QuantityUnavailableReason = (wagesRowCount - wagesCoveredCount).ToString(Inv) + " من " + wagesRowCount.ToString(Inv) + " حركة أجور لا تحتوي نصاً قابلاً للحساب.";
                 }
                 else
                 {
