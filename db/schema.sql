@@ -728,7 +728,7 @@ VALUES (1, 'مدير النظام', 100, 100, 100, 100, 100, 365, 0);
 INSERT IGNORE INTO accounting_app_state (state_id, active_fiscal_year_id) VALUES (1, 1);
 
 -- =====================================================================================
--- desktop: sales, purchases and invoices; inventory and items (issues 10 and 11).
+-- desktop: sales, purchases and invoices; inventory and items.
 -- Typed from the plain SQL of MelroliaSerialService (serial numbers of invoice lines,
 -- transfers, write-offs and stock counts) and LetterOfCreditService (letters of credit), on the
 -- gateway's tables above (itemsunit, stores, invoices).
@@ -1480,7 +1480,7 @@ CREATE TABLE IF NOT EXISTS `projectprofile` (
 
 -- =====================================================================================
 -- desktop: settings and system tools; users and permissions, AI assistant, sync and the
--- mobile link (issues 15 and 16). Users, roles, permissions and systemrecords are in the
+-- mobile link. Users, roles, permissions and systemrecords are in the
 -- desktop sign-in section above; backups keep their policy and history as JSON beside the
 -- program's settings file, so they need no table.
 -- =====================================================================================
@@ -1534,7 +1534,7 @@ CREATE TABLE IF NOT EXISTS `audit_trail` (
 -- desktop areas: each area's tables, columns and first rows, under its own heading.
 -- =====================================================================================
 
--- == Accounts and general ledger (issue 9) ==
+-- == Accounts and general ledger ==
 -- Cost centers (Models/CostCenter.cs): the center row, its business entity (name, code) and company.
 CREATE TABLE IF NOT EXISTS businesscompany (
   BusinessCompanyID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
@@ -1658,7 +1658,7 @@ CREATE TABLE IF NOT EXISTS accsanad (
 );
 
 
--- == Sales, purchases and invoices (issue 10) ==
+-- == Sales, purchases and invoices ==
 -- The origin invoice a sales or purchase return is linked to, as InvoiceReturnOriginService reads it
 -- inside the return's save.
 CREATE TABLE IF NOT EXISTS `invoice` (
@@ -1891,7 +1891,7 @@ CREATE TABLE IF NOT EXISTS `purchase_order_tracking` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
--- == Inventory and items (issue 11) ==
+-- == Inventory and items ==
 -- Serial numbers (MelroliaSerialService): available serials are listed oldest inbound first,
 -- a revived serial clears its warranty due date, one serial number per item unit (a repeat is
 -- refused with error 1062).
@@ -1906,7 +1906,7 @@ ALTER TABLE items
   ADD COLUMN IF NOT EXISTS Name VARCHAR(300) NULL,
   ADD COLUMN IF NOT EXISTS Is_Active TINYINT NOT NULL DEFAULT 1,
   ADD COLUMN IF NOT EXISTS Item_Type INT NULL;
--- item_units is created under issue 10's heading; the price update names its key Item_UnitID.
+-- item_units is created under the sales and invoices heading; the price update names its key Item_UnitID.
 ALTER TABLE item_units
   ADD COLUMN IF NOT EXISTS Item_UnitID INT AS (item_unit_id) VIRTUAL,
   ADD COLUMN IF NOT EXISTS ItemID INT NULL,
@@ -2019,7 +2019,7 @@ CREATE TABLE IF NOT EXISTS daqiq_system_settings (
   CostingPolicyCode VARCHAR(10) NULL
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
--- == Financial and operational reports (issue 12) ==
+-- == Financial and operational reports ==
 -- Cash vouchers report (OpsCashReports.GetVouchersRegister / GetVouchersDetails): vouchers, their lines,
 -- the document type names and the accounts the report joins by ResponsibilityId.
 CREATE TABLE IF NOT EXISTS paymentvouchers (
@@ -2092,7 +2092,7 @@ CREATE TABLE IF NOT EXISTS tblAccount (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
--- == Fixed assets, contracts, leases, projects and payroll (issue 13) ==
+-- == Fixed assets, contracts, leases, projects and payroll ==
 -- Leases (LeaseService): the lessor and cost centre names it joins.
 ALTER TABLE accounts ADD COLUMN IF NOT EXISTS `id` INT NULL, ADD COLUMN IF NOT EXISTS `code` VARCHAR(50) NULL,
   ADD COLUMN IF NOT EXISTS `name` VARCHAR(300) NULL, ADD COLUMN IF NOT EXISTS `type_id` INT NULL,
@@ -2135,7 +2135,7 @@ CREATE TABLE IF NOT EXISTS `ous_statements_code` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 -- Project operations (ProjectProfileService.IsProjectCenter, asked before each operation's preview).
--- costcenter is created under issue 9's heading; this reads its centertype too.
+-- costcenter is created under the accounts heading; this reads its centertype too.
 ALTER TABLE costcenter ADD COLUMN IF NOT EXISTS `centertype` VARCHAR(20) NULL;
 
 -- Payroll (PayrollService, PayrollSettingsService): workers, the payable account, who may save and
@@ -2211,7 +2211,7 @@ CREATE TABLE IF NOT EXISTS `pay_payroll_matur` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
 
 
--- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy (issue 14) ==
+-- == Restaurant and POS, factory, workshop, concrete, warranty and pharmacy ==
 -- Restaurant tables (MelroliaRestaurantTableService): the schema check wants all seven
 -- tblMelroliaRestaurant* tables and four or more of the discount/split columns on the orders.
 ALTER TABLE tblMelroliaRestaurantOrders
@@ -2505,7 +2505,7 @@ CREATE TABLE IF NOT EXISTS hrp_fiscal_staff (
   BasicSalary DECIMAL(18,4) NULL
 );
 
--- == Settings and system tools (issue 15) ==
+-- == Settings and system tools ==
 -- CompanyPortfolioService reads each company database's profile row as accompany (id 1): here the company row.
 CREATE OR REPLACE VIEW accompany AS
 SELECT CompanyID AS id, CompanyName, Activity, Address, Phone, Email, CurrName AS BaseCurrency, Logo
@@ -2528,7 +2528,7 @@ CREATE TABLE IF NOT EXISTS `_daqiq_schema_objects` (
 ALTER TABLE systemrecords ADD COLUMN IF NOT EXISTS ErrorSeverity VARCHAR(32) NULL;
 
 
--- == Users and permissions, AI assistant, sync and the mobile link (issue 16) ==
+-- == Users and permissions, AI assistant, sync and the mobile link ==
 -- Role (Classes/Role.cs, the roles screen's record) names the columns of roles, users and
 -- role_permissions role_id, role_name, is_system and inherits_role_id, while the rest of the
 -- program names them RoleID and RoleName: role_id follows RoleID, and role_name is kept equal to

@@ -63,7 +63,7 @@ namespace RalveDor.Tests
             }
         }
 
-        /// <summary>Job 3: the cost-center screen lists the company's centers with their Arabic type and parent, and numbers the next one.</summary>
+        /// <summary>The cost-center screen lists the company's centers with their Arabic type and parent, and numbers the next one.</summary>
         [Fact]
         public void CostCentersOfTheCompanyAreListedAndNumbered()
         {
@@ -107,7 +107,7 @@ namespace RalveDor.Tests
             }
         }
 
-        /// <summary>Job 3: the save checks refuse a parent that is the center itself, one of its descendants, a missing one or another company's, and a repeated name of the same type.</summary>
+        /// <summary>The save checks refuse a parent that is the center itself, one of its descendants, a missing one or another company's, and a repeated name of the same type.</summary>
         [Fact]
         public void CostCenterParentAndDuplicateChecksRefuseMistakes()
         {
@@ -160,7 +160,7 @@ namespace RalveDor.Tests
             }
         }
 
-        /// <summary>Job 1: a new account's name or code that is taken is a duplicate (the name compared as it is stored), and a root account gets a free code.</summary>
+        /// <summary>A new account's name or code that is taken is a duplicate (the name compared as it is stored), and a root account gets a free code.</summary>
         [Fact]
         public void ChartRefusesTakenNamesAndCodesAndNumbersARootAccount()
         {
@@ -215,7 +215,7 @@ namespace RalveDor.Tests
             }
         }
 
-        /// <summary>Job 5: an entry's lines load in order without the deleted one, with their totals; an unbalanced entry fails the balance check, and a used code is a duplicate.</summary>
+        /// <summary>An entry's lines load in order without the deleted one, with their totals; an unbalanced entry fails the balance check, and a used code is a duplicate.</summary>
         [Fact]
         public void JournalEntryLinesLoadWithTheirTotalsAndBalance()
         {
@@ -265,7 +265,7 @@ namespace RalveDor.Tests
             }
         }
 
-        /// <summary>Job 5: the tree journal template's summary row totals the debit and credit columns over all rows.</summary>
+        /// <summary>The tree journal template's summary row totals the debit and credit columns over all rows.</summary>
         [Fact]
         public void TreeJournalTemplateTotalsTheDebitAndCreditColumns()
         {
@@ -294,7 +294,7 @@ namespace RalveDor.Tests
             }
         }
 
-        /// <summary>Job 8: the quick voucher screen lists the vouchers newest first and opens one by id; a code in use is refused; the lines add up.</summary>
+        /// <summary>The quick voucher screen lists the vouchers newest first and opens one by id; a code in use is refused; the lines add up.</summary>
         [Fact]
         public void VouchersAreListedOpenedByIdAndCheckedForTakenCodes()
         {

@@ -36,7 +36,7 @@ namespace RalveDor.Tests
             return id;
         }
 
-        // ---- 6. Contracts register (FrmContractsWpfHost → ContractsRegisterWpfSurface → ContractService) ----
+        // ---- Contracts register (FrmContractsWpfHost → ContractsRegisterWpfSurface → ContractService) ----
 
         [Fact]
         public void ContractRegisterShowsEachContractsStateAndTheBacklog()
@@ -162,7 +162,7 @@ namespace RalveDor.Tests
             Assert.Equal(new DateTime(2045, 5, 11), RalveDor.AppForms.WpfNative.DaqiqFormats.ParseDate("11/5/45"));
         }
 
-        // ---- 9. Project operations (ProjectExpenseDialog, AdvanceReceiptDialog ... → ProjectOperationsService.Post) ----
+        // ---- Project operations (ProjectExpenseDialog, AdvanceReceiptDialog ... → ProjectOperationsService.Post) ----
 
         [Fact]
         public void ProjectOperationIsRefusedWithoutAProjectCentre()
@@ -181,7 +181,7 @@ namespace RalveDor.Tests
             Assert.Equal("مركز التكلفة المحدد ليس مشروعًا.", notProject.Message);
         }
 
-        // ---- 7. Lease contracts (FrmLeaseContracts → LeaseContractsWpfSurface → LeaseService) ----
+        // ---- Lease contracts (FrmLeaseContracts → LeaseContractsWpfSurface → LeaseService) ----
 
         [Fact]
         public void LeaseContractsAreSavedListedAndAnExemptOneApprovedWithItsSchedule()
@@ -249,7 +249,7 @@ namespace RalveDor.Tests
             Assert.Contains("العقد غير موجود", svc.ApproveLeaseContract(int.MaxValue, 1).Message);
         }
 
-        // ---- 12. Payroll (FrmPayroll → PayrollWpfSurface / NewPayrollRunDialog → PayrollService) ----
+        // ---- Payroll (FrmPayroll → PayrollWpfSurface / NewPayrollRunDialog → PayrollService) ----
 
         [Fact]
         public void PayrollRunIsSavedFromTheActiveWorkersAndApprovedBySomeoneElse()

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace RalveDor.Tests
 {
-    /// <summary>Inventory and items (issue 11): the services under the area's screens, on MariaDB.</summary>
+    /// <summary>Inventory and items: the services under the area's screens, on MariaDB.</summary>
     public class InventoryTests
     {
         private static readonly Random Rng = new Random();
@@ -33,7 +33,7 @@ namespace RalveDor.Tests
             }
         }
 
-        // ---- 4. Units of measure: measurements typed as arithmetic (AppClasses/Items/Measure) ----
+        // ---- Units of measure: measurements typed as arithmetic (AppClasses/Items/Measure) ----
 
         [Fact]
         public void Measure_ArithmeticWithArabicDigitsAndSigns_IsEvaluated()
@@ -55,7 +55,7 @@ namespace RalveDor.Tests
             Assert.False(string.IsNullOrEmpty(empty));
         }
 
-        // ---- 10. Serial numbers (FrmItemSerialsWpfHost -> MelroliaSerialService) ----
+        // ---- Serial numbers (FrmItemSerialsWpfHost -> MelroliaSerialService) ----
 
         [Fact]
         public void Serials_OpeningSerialsAreListedInTheirStore_ARepeatedSerialIsRefused()
@@ -82,7 +82,7 @@ namespace RalveDor.Tests
             Assert.Equal(2, MelroliaSerialService.CountAvailable(unit, store));
         }
 
-        // ---- 8. Stock transfer (FrmStoreTransfer: serials move with the transfer; convert lines) ----
+        // ---- Stock transfer (FrmStoreTransfer: serials move with the transfer; convert lines) ----
 
         [Fact]
         public void Transfer_SerialsMoveToTheDestinationStoreAndBack_WrongStoresAreRefused()
@@ -138,7 +138,7 @@ namespace RalveDor.Tests
             }
         }
 
-        // ---- 8. Stock transfer review (FrmStoreTransferReview -> TransferReportHelpers -> StoreTransfer) ----
+        // ---- Stock transfer review (FrmStoreTransferReview -> TransferReportHelpers -> StoreTransfer) ----
 
         [Fact]
         public void TransferReview_ListsTheSourceStoreTransfersNewestFirstWithTheirTypeAndStatus()
@@ -178,7 +178,7 @@ namespace RalveDor.Tests
             Assert.Equal(30m, one.TotalCost);
         }
 
-        // ---- 6. Price catalog: bulk price update (FrmBulkPriceUpdate -> BulkPriceUpdateService) ----
+        // ---- Price catalog: bulk price update (FrmBulkPriceUpdate -> BulkPriceUpdateService) ----
 
         [Fact]
         public void BulkPrice_PageListsTheCategoryItems_EmptyOrUnpermittedRequestsAreRefused()

@@ -9,9 +9,9 @@ using Xunit;
 namespace RalveDor.Tests
 {
     /// <summary>
-    /// Financial and operational reports. Only the cash vouchers report (job 10) runs its own plain
+    /// Financial and operational reports. Only the cash vouchers report runs its own plain
     /// SQL; the other report loaders go through KashfHisab, OpsInventoryReports and the statement
-    /// services, whose SQL is hidden, so they have no test here (see the issue).
+    /// services, whose SQL is hidden, so they have no test here.
     /// The cash vouchers screen (FrmCashVouchersWpfHost, CashVoucherReportSurface) loads through
     /// OpsCashReports, which these tests call as the surface does, on MariaDB.
     /// The filter-bar tests set the program's session settings (App.AppSettings2), which are
@@ -59,7 +59,7 @@ namespace RalveDor.Tests
         }
 
         /// <summary>
-        /// Job 10: the register lists one row per voucher of the period by date, with the document
+        /// The cash vouchers register lists one row per voucher of the period by date, with the document
         /// type, the account and the cash box named; a voucher dated the day after the period is
         /// left out, and the type, user and cash-box filters narrow the list.
         /// </summary>
@@ -93,7 +93,7 @@ namespace RalveDor.Tests
         }
 
         /// <summary>
-        /// Job 10, details view: one row per voucher line in line order, the line amount in base
+        /// The cash vouchers details view: one row per voucher line in line order, the line amount in base
         /// currency both unsigned and signed, and a voucher without lines still listed once.
         /// </summary>
         [Fact]
@@ -136,7 +136,7 @@ namespace RalveDor.Tests
         }
 
         /// <summary>
-        /// Job 13 (and every report screen's filter bar, ReportFilterBar): the fiscal years come
+        /// Every report screen's filter bar (ReportFilterBar): the fiscal years come
         /// newest first, deleted years and years without both dates left out, the session's year
         /// marked active and a closed one closed, and the default year picked; the account list
         /// keeps or drops main accounts.
@@ -191,7 +191,7 @@ namespace RalveDor.Tests
         }
 
         /// <summary>
-        /// Job 13, the filter bar's cost centers: only the session company's centers that are not
+        /// The filter bar's cost centers: only the session company's centers that are not
         /// deleted, parents before children, codes in natural order (2 before 10), each with its
         /// depth; a center whose parent is not in the list stands as a root; a chosen center
         /// expands to its subtree only when children are included.

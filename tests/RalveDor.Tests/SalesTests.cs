@@ -37,7 +37,7 @@ namespace RalveDor.Tests
             return (int)Scalar(sql + "; SELECT LAST_INSERT_ID();", ps);
         }
 
-        // ---- 1. Sales invoice: the totals the invoice screen and its print share ----
+        // ---- Sales invoice: the totals the invoice screen and its print share ----
 
         [Fact]
         public void SalesInvoice_NetPaidRemainingAndChange_FollowDiscountExpensesTaxAndWithholding()
@@ -89,7 +89,7 @@ namespace RalveDor.Tests
                 true, false, 0));
         }
 
-        // ---- 2. Purchase invoice and return ----
+        // ---- Purchase invoice and return ----
 
         [Fact]
         public void PurchaseInvoice_ExpensesStayOffTheSupplierAmount_AndAReturnTakesNoWithholding()
@@ -140,7 +140,7 @@ namespace RalveDor.Tests
             Assert.Contains("غير موجودة", Refusal(3, int.MaxValue, 5, day));
         }
 
-        // ---- 3. Damaged-goods write-off (stock issue, type 5) ----
+        // ---- Damaged-goods write-off (stock issue, type 5) ----
 
         [Fact]
         public void DamagedWriteOff_IsOutboundWithAnyAccount_AndTakesNoWithholding()
@@ -158,7 +158,7 @@ namespace RalveDor.Tests
             Assert.Single(InvoiceTotalsComputation.Validate(input, output, true, false, 0));
         }
 
-        // ---- 5. Installment sales ----
+        // ---- Installment sales ----
 
         private static RalveDor.Invoice CreditSale(int invoiceId, decimal remaining)
         {
@@ -266,7 +266,7 @@ namespace RalveDor.Tests
             Assert.Equal(new[] { 120m, 30m, 0m }, lines.Select(l => l.PaidBC));
         }
 
-        // ---- 6. Discount plans ----
+        // ---- Discount plans ----
 
         [Fact]
         public void DiscountPlan_CoversItsDatesStoresAndCategories()
@@ -290,7 +290,7 @@ namespace RalveDor.Tests
             Assert.True(plan.CoversStore(4));
         }
 
-        // ---- 8. Replenishment and import orders ----
+        // ---- Replenishment and import orders ----
 
         [Fact]
         public void ImportOrder_LinkedReceipt_FulfilsEachOrderLineUpToItsQuantity()
@@ -395,7 +395,7 @@ namespace RalveDor.Tests
             Assert.Equal(24m, ReplenishmentMath.ApplyOrderConstraints(7m, 12m, 20m));
         }
 
-        // ---- 10. WhatsApp campaigns: the offer message each recipient gets ----
+        // ---- WhatsApp campaigns: the offer message each recipient gets ----
 
         [Fact]
         public void WhatsAppCampaign_MessageNamesTheRecipient_UnderEitherPlaceholder()
@@ -408,7 +408,7 @@ namespace RalveDor.Tests
             Assert.Equal("سالم / سالم / {{مجهول}}", message);
         }
 
-        // ---- 9. Letters of credit ----
+        // ---- Letters of credit ----
 
         private static LetterOfCreditService.LetterOfCreditHeader Lc(int supplierId, DateTime issue)
         {
@@ -506,7 +506,7 @@ namespace RalveDor.Tests
             Assert.Equal(5m, result.Items[0].UnitLandedCost);
         }
 
-        // ---- 5. Installment interest amortization ----
+        // ---- Installment interest amortization ----
 
         [Fact]
         public void InstallmentInterest_SpreadOverMonths_LastSliceTakesTheRemainder()
@@ -580,7 +580,7 @@ namespace RalveDor.Tests
             Assert.Throws<InvalidOperationException>(() => InstallmentInterestAmortizationRules.BuildSchedule(0m, 0, DateTime.Today));
         }
 
-        // ---- 11. POS payments: split payments, the calculator, delivery calls ----
+        // ---- POS payments: split payments, the calculator, delivery calls ----
 
         [Fact]
         public void SplitPayments_OfOneMethodOnOneCashBox_AreSavedAsOneSplitWithTheWholeNet()
