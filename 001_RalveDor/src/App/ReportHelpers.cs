@@ -534,7 +534,7 @@ namespace App
 
                 if (row[columnName] == null || row[columnName] == DBNull.Value)
                 {
-                    return (decimal?)null;
+                    return null;
                 }
 
                 return ConvertToDecimal(row[columnName]);

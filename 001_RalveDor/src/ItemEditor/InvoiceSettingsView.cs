@@ -716,7 +716,7 @@ namespace ItemEditor
                 {
                     // If the user query fails, the error is logged and the list may stay empty.
                     // The current-user fallback below covers that case.
-                    DataTable users = db.GetData(UiStrings.UsersQuery(), (MySql.Data.MySqlClient.MySqlParameter[])null);
+                    DataTable users = db.GetData(UiStrings.UsersQuery(), null);
                     if (users != null)
                     {
                         foreach (DataRow row in users.Rows)

@@ -528,7 +528,7 @@ namespace ItemEditor
             var cellStyle = new Style(typeof(DataGridCell));
             // A null focus visual removes the dashed focus rectangle. The transparent 1.5 border
             // reserves space, so the colored border on focus does not shift the cell's layout.
-            cellStyle.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, (object)null));
+            cellStyle.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
             cellStyle.Setters.Add(new Setter(BorderThicknessProperty, new Thickness(1.5)));
             cellStyle.Setters.Add(new Setter(BorderBrushProperty, Brushes.Transparent));
             cellStyle.Setters.Add(new Setter(BackgroundProperty, Brushes.Transparent));

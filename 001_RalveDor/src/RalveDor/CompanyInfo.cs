@@ -79,7 +79,7 @@ namespace RalveDor
                          FROM company ";
 
             Dt_Get = new DataTable();
-            xClsDb.GetData(xSqlStr, (MySqlParameter[])null, Dt_Get);
+            xClsDb.GetData(xSqlStr, null, Dt_Get);
             RecordsCount = Dt_Get.Rows.Count;
 
             if (Dt_Get.Rows.Count > 0)
@@ -96,7 +96,7 @@ namespace RalveDor
         public void Data_Get_Current()
         {
             Dt_Get_Current = new DataTable();
-            xClsDb.GetData(FirstOrDefaultCompanySql, (MySqlParameter[])null, Dt_Get_Current);
+            xClsDb.GetData(FirstOrDefaultCompanySql, null, Dt_Get_Current);
             if (Dt_Get_Current.Rows.Count > 0)
             {
                 PopulateFromCompanyRow(Dt_Get_Current.Rows[0]);
@@ -116,7 +116,7 @@ namespace RalveDor
                          FROM company ";
 
             Dt_Get = new DataTable();
-            xClsDb.GetData(xSqlStr, (MySqlParameter[])null, Dt_Get);
+            xClsDb.GetData(xSqlStr, null, Dt_Get);
             RecordsCount = Dt_Get.Rows.Count;
 
             if (Dt_Get.Rows.Count > 0)

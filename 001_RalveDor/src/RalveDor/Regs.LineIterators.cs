@@ -458,7 +458,7 @@ namespace RalveDor
                 if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
-                this.rowEnumerator = (IEnumerator)null;
+                this.rowEnumerator = null;
                 this.state = -2;
             }
 
@@ -521,7 +521,7 @@ namespace RalveDor
                     }
 
                     this.ReleaseEnumerator();
-                    this.rowEnumerator = (IEnumerator)null;
+                    this.rowEnumerator = null;
                     finished = true;
                     return false;
                 }
@@ -610,7 +610,7 @@ namespace RalveDor
                 if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
-                this.rowEnumerator = (IEnumerator)null;
+                this.rowEnumerator = null;
                 this.state = -2;
             }
 
@@ -685,7 +685,7 @@ namespace RalveDor
                     }
 
                     this.ReleaseEnumerator();
-                    this.rowEnumerator = (IEnumerator)null;
+                    this.rowEnumerator = null;
                     finished = true;
                     return false;
                 }
@@ -772,7 +772,7 @@ namespace RalveDor
                 if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
-                this.rowEnumerator = (IEnumerator)null;
+                this.rowEnumerator = null;
                 this.state = -2;
             }
 
@@ -854,7 +854,7 @@ namespace RalveDor
                     }
 
                     this.ReleaseEnumerator();
-                    this.rowEnumerator = (IEnumerator)null;
+                    this.rowEnumerator = null;
                     finished = true;
                     return false;
                 }
@@ -936,7 +936,7 @@ namespace RalveDor
                 if (currentState == -3 || currentState == 1)
                     this.ReleaseEnumerator();
 
-                this.rowEnumerator = (IEnumerator)null;
+                this.rowEnumerator = null;
                 this.state = -2;
             }
 
@@ -1005,7 +1005,7 @@ namespace RalveDor
                     }
 
                     this.ReleaseEnumerator();
-                    this.rowEnumerator = (IEnumerator)null;
+                    this.rowEnumerator = null;
                     finished = true;
                     return false;
                 }

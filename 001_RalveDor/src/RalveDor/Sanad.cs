@@ -1508,7 +1508,7 @@ ORDER BY ShDate DESC;";
         new MySqlParameter("@ShNoPaper", MySqlDbType.VarChar) { Value = (object)ShNoPaper ?? DBNull.Value },
         new MySqlParameter("@FiscalYearID", MySqlDbType.Int32) { Value = FiscalYearID },
         new MySqlParameter("@UserID", MySqlDbType.Int32) { Value = UserID },
-        new MySqlParameter("@CenterID", MySqlDbType.Int32) { Value = (object)(CenterID > 0 ? CenterID : (object)DBNull.Value) },
+        new MySqlParameter("@CenterID", MySqlDbType.Int32) { Value = (CenterID > 0 ? CenterID : (object)DBNull.Value) },
         new MySqlParameter("@CurrencyID", MySqlDbType.Int32) { Value = CurrencyID },
         new MySqlParameter("@BaseCurrencyID", MySqlDbType.Int32) { Value = BaseCurrencyID },
         new MySqlParameter("@CreateExchangeRate", MySqlDbType.Decimal) { Value = ExchangeRate },
@@ -1536,7 +1536,7 @@ ORDER BY ShDate DESC;";
         new MySqlParameter("@ShNoPaper", MySqlDbType.VarChar) { Value = (object)ShNoPaper ?? DBNull.Value },
             new MySqlParameter("@FiscalYearID", MySqlDbType.Int32) { Value = FiscalYearID },
         new MySqlParameter("@UserID", MySqlDbType.Int32) { Value = UserID },
-        new MySqlParameter("@CenterID", MySqlDbType.Int32) { Value = (object)(CenterID > 0 ? CenterID : (object)DBNull.Value) },
+        new MySqlParameter("@CenterID", MySqlDbType.Int32) { Value = (CenterID > 0 ? CenterID : (object)DBNull.Value) },
 
         new MySqlParameter("@CurrencyID", MySqlDbType.Int32) { Value = CurrencyID },
         new MySqlParameter("@BaseCurrencyID", MySqlDbType.Int32) { Value = BaseCurrencyID },

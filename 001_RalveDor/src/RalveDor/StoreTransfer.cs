@@ -188,7 +188,7 @@ namespace RalveDor
         /// </summary>
         public string GenerateTransferNo()
         {
-            return GenerateTransferNo((MySqlTransaction)null);
+            return GenerateTransferNo(null);
         }
 
         /// <summary>

@@ -698,7 +698,7 @@ namespace SalesStatements
             try
             {
                 DatabaseAccess db = new DatabaseAccess();
-                DataTable table = db.GetData(UiStrings.AccountContactsSql(), (MySqlParameter[])null);
+                DataTable table = db.GetData(UiStrings.AccountContactsSql(), null);
                 if (table != null)
                 {
                     foreach (DataRow row in table.Rows)

@@ -769,7 +769,7 @@ namespace ItemCatalog.Views
             try
             {
                 DataTable dt = new DataTable();
-                _db.GetData(statement, (MySqlParameter[])null, dt);
+                _db.GetData(statement, null, dt);
                 foreach (DataRow r in dt.Rows)
                     items.Add(new ItemEditorLookupItem { Id = FormKit.SafeInt(r, UiStrings.IdMember(), 0), Name = FormKit.SafeStr(r, UiStrings.NameMember(), UiStrings.EmptyValueText()) });
             }

@@ -791,7 +791,7 @@ namespace ItemCatalog.Views
             try
             {
                 DataTable dt = new DataTable();
-                _db.GetData(sql, (MySql.Data.MySqlClient.MySqlParameter[])null, dt);
+                _db.GetData(sql, null, dt);
                 foreach (DataRow r in dt.Rows)
                     list.Add(new ItemEditorLookupItem { Id = W.SafeInt(r, ClsMain.Const_Text_Field_ID, 0), Name = W.SafeStr(r, ClsMain.Language, string.Empty) });
             }

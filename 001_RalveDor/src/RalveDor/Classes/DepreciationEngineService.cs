@@ -1022,7 +1022,7 @@ namespace RalveDor.Classes
             var dt = new DataTable();
             // Totals include only the rows kept by RunsActiveClause. A DBNull sum is read as 0.
             Db.GetData("SELECT AssetID,SUM(Amount) AS PostedTotal FROM depreciationruns WHERE 1=1" + _assets.RunsActiveClause(null, true) + " GROUP BY AssetID;",
-                (MySqlParameter[])null, dt);
+                null, dt);
             var totals = new Dictionary<int, decimal>();
             foreach (DataRow row in dt.Rows)
             {
@@ -1059,7 +1059,7 @@ namespace RalveDor.Classes
             // The ids are ints, so joining them into the IN list adds only numbers and commas to
             // the SQL text.
             Db.GetData("SELECT AccountID,AccountCode,AccountName FROM accounts WHERE AccountID IN (" + string.Join(",", ids) + ");",
-                (MySqlParameter[])null, dt);
+                null, dt);
             var names = new Dictionary<int, string>();
             foreach (DataRow row in dt.Rows)
             {

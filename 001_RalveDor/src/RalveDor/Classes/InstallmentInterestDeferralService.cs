@@ -435,7 +435,7 @@ namespace RalveDor.Classes
 
                 DataTable locks = db.GetData(
                     "SELECT start_date, end_date, lock_type AS reason FROM melrolia_posting_locks WHERE active = 1",
-                    (MySqlParameter[])null);
+                    null);
                 if (locks != null && locks.Rows.Count > 0)
                 {
                     List<string> blockedNotes = new List<string>();

@@ -858,7 +858,7 @@ namespace RalveDor.Classes
                 return null;
 
             string idList = string.Join(UiStrings.ld(), accountIds);
-            DataTable table = _db.GetData(UiStrings.bCH() + idList + UiStrings.bCh(), (MySqlParameter[])null);
+            DataTable table = _db.GetData(UiStrings.bCH() + idList + UiStrings.bCh(), null);
             var quickIds = new HashSet<int>();
             if (table != null)
             {
@@ -1316,7 +1316,7 @@ namespace RalveDor.Classes
             if (sourceTable.Rows.Count == 0)
             {
                 var earliestTable = new DataTable();
-                _db.GetData(UiStrings.bcU(), (MySqlParameter[])null, earliestTable);
+                _db.GetData(UiStrings.bcU(), null, earliestTable);
                 if (earliestTable.Rows.Count > 0)
                 {
                     DateTime earliestStart = Convert.ToDateTime(earliestTable.Rows[0][UiStrings.gX()]).Date;

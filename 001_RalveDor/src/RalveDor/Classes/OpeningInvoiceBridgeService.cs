@@ -53,7 +53,7 @@ namespace RalveDor.Classes
                     InvoiceDate = DateTime.Today,
                     StoreId = storeId,
                     CostCenterId = global::App.AppSettings2.Default.CurrentCostCenterID > 0 ? (int?)global::App.AppSettings2.Default.CurrentCostCenterID : null,
-                    AccId = (int?)null,
+                    AccId = null,
                     AccName = "",
                     Phone = "",
                     Address = "",

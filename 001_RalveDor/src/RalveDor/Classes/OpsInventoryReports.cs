@@ -128,7 +128,7 @@ namespace RalveDor.Classes
         private CurrencyInfo LoadBaseCurrency()
         {
             DataTable t = new DataTable();
-            DatabaseAccess.GetData(UiStrings.lDb(), (MySqlParameter[])null, t);
+            DatabaseAccess.GetData(UiStrings.lDb(), null, t);
             if (t.Rows.Count > 0)
             {
                 DataRow row = t.Rows[0];
@@ -1349,7 +1349,7 @@ namespace RalveDor.Classes
             }
 
             DataTable t = new DataTable();
-            DatabaseAccess.GetData(UiStrings.CBR() + string.Join(UiStrings.ld(), ids) + UiStrings.mc(), (MySqlParameter[])null, t);
+            DatabaseAccess.GetData(UiStrings.CBR() + string.Join(UiStrings.ld(), ids) + UiStrings.mc(), null, t);
             foreach (DataRow row in t.Rows)
             {
                 map[ReadInt(row, UiStrings.ey())] = Tuple.Create(Convert.ToString(row[UiStrings.z()]), Convert.ToString(row[UiStrings.aa()]));

@@ -234,7 +234,7 @@ SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Co
             // The log text uses the numeric id when no code is given. The print number written is
             // at least 1.
             var code = string.IsNullOrWhiteSpace(sanadCode) ? sanadId.ToString(CultureInfo.InvariantCulture) : sanadCode.Trim();
-            new AuditTrailService((DatabaseAccess)null).Log(
+            new AuditTrailService(null).Log(
                 MelroliaModuleNames.AccReports,
                 MelroliaAuditActions.Print,
                 sanadId.ToString(CultureInfo.InvariantCulture),

@@ -616,7 +616,7 @@ namespace RalveDor.Classes
                 FROM workshop_repair_orders ro
                 INNER JOIN accounts acc ON acc.AccountID = ro.CustomerAccountID
                 ORDER BY ro.RepairOrderID DESC",
-                (MySqlParameter[])null, tbl);
+                null, tbl);
             return tbl;
         }
 

@@ -639,7 +639,7 @@ namespace RalveDor.Models
         {
             var checks = new System.Collections.Generic.List<(string tableName, string columnName)>();
             DataTable profiles = new DataTable();
-            xClsDb.GetData(MelroliaCommandSql.CostCenterBusinessProfileParentCheckListSelect, (MySqlParameter[])null, profiles);
+            xClsDb.GetData(MelroliaCommandSql.CostCenterBusinessProfileParentCheckListSelect, null, profiles);
 
             foreach (DataRow row in profiles.Rows)
             {

@@ -315,7 +315,7 @@ namespace RalveDor.Models
                 // A failed audit write does not undo the binding. It is only logged as an error.
                 try
                 {
-                    AuditTrailService audit = new((DatabaseAccess)null);
+                    AuditTrailService audit = new(null);
                     audit.Log(
                         actionCode: "SettingsChanged",
                         entityName: "PostingAccountRuleRow",

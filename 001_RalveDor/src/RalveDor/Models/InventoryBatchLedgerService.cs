@@ -238,7 +238,7 @@ namespace RalveDor.Models
             Execute(transaction,
                 "INSERT INTO batches (itemunit_idfk, store_idfk, batch_no, production_date, expiry_date, qty_received, qty_on_hand, unit_cost, status_idfk, expiry_alert_days, origin_ref_type, origin_ref_id) " +
                 "VALUES (@unit, @store, @batchNo, @prodDate, @expiryDate, 0, 0, @cost, 1, @alertDays, @refType, @refId);",
-                new MySqlParameter("@unit", itemUnitId), new MySqlParameter("@store", storeId), string.IsNullOrEmpty(normalized) ? ToParam("@batchNo") : ToParam("@batchNo", (object)normalized), ToParam("@prodDate", productionDate), ToParam("@expiryDate", expiryDate), new MySqlParameter("@cost", unitCost), new MySqlParameter("@refType", refType), new MySqlParameter("@refId", refId), new MySqlParameter("@alertDays", expiryAlertDays > 0 ? expiryAlertDays : 30));
+                new MySqlParameter("@unit", itemUnitId), new MySqlParameter("@store", storeId), string.IsNullOrEmpty(normalized) ? ToParam("@batchNo") : ToParam("@batchNo", normalized), ToParam("@prodDate", productionDate), ToParam("@expiryDate", expiryDate), new MySqlParameter("@cost", unitCost), new MySqlParameter("@refType", refType), new MySqlParameter("@refId", refId), new MySqlParameter("@alertDays", expiryAlertDays > 0 ? expiryAlertDays : 30));
             // LAST_INSERT_ID is per connection, so run right after the INSERT on the same
             // connection it returns that row's id. A result of 0 or null throws below.
             object? created = ExecuteScalar(transaction, "SELECT LAST_INSERT_ID();");

@@ -72,7 +72,7 @@ namespace RalveDor.AppClasses.Attachments
                 ? UiStrings.TrackedActiveAttachmentsBlobSql()
                 : UiStrings.TrackedActiveAttachmentsLegacySql();
             System.Data.DataTable dt = new System.Data.DataTable();
-            _db.GetData(sql, (MySqlParameter[])null, dt);
+            _db.GetData(sql, null, dt);
             List<int> missingIds = new List<int>();
             Dictionary<string, bool> folders = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
             foreach (System.Data.DataRow row in dt.Rows)

@@ -186,7 +186,7 @@ namespace RalveDor.AppClasses.Replenishment
                 "WHERE a.acc_type='Suppliers' " +
                 "  AND a.is_group=0 AND IFNULL(a.is_disabled,0)=0" +
                 VisibilityFilter() +
-                " ORDER BY a.acc_name", (MySqlParameter[])null, dt);
+                " ORDER BY a.acc_name", null, dt);
             return dt;
         }
 
@@ -219,7 +219,7 @@ namespace RalveDor.AppClasses.Replenishment
                 "SELECT DISTINCT a.ID AS Value, a.acc_name AS Display " +
                 "FROM item_units iu JOIN accounts a ON a.ID=iu.SupplierID " +
                 "WHERE IFNULL(a.is_disabled,0)=0 " +
-                "ORDER BY a.acc_name", (MySqlParameter[])null, dt);
+                "ORDER BY a.acc_name", null, dt);
             return dt;
         }
 

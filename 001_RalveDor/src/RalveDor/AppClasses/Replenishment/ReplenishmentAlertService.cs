@@ -47,7 +47,7 @@ namespace RalveDor.AppClasses.Replenishment
                 Localization2.UiStrings.AlertCountsSqlHead() + 2.ToString() +
                 Localization2.UiStrings.AlertCountsSqlMiddle() + 1.ToString() +
                 Localization2.UiStrings.AlertCountsSqlTail(),
-                (MySqlParameter[])null, dt);
+                null, dt);
             // With no row, or with NULL counters, both stay 0, and the text becomes "No new
             // alerts".
             if (dt.Rows.Count > 0)

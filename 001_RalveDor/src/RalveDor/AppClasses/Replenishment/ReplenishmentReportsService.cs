@@ -27,7 +27,7 @@ namespace RalveDor.AppClasses.Replenishment
                 "       UserExceptions, PlanningExceptions, SyncDuration, Notes, SettingsJson " +
                 "FROM item_replenish_runs ORDER BY RunDate DESC LIMIT " +
                 (maxRows > 0 ? maxRows : 200).ToString() + " ",
-                (MySqlParameter[])null, dt);
+                null, dt);
             return dt;
         }
 
@@ -50,7 +50,7 @@ namespace RalveDor.AppClasses.Replenishment
                 Localization2.UiStrings.PlanningAccuracySqlPart7() + 1.ToString() +
                 Localization2.UiStrings.PlanningAccuracySqlPart8() +
                 (maxRuns > 0 ? maxRuns : 50).ToString() + " ",
-                (MySqlParameter[])null, dt);
+                null, dt);
             return dt;
         }
 
@@ -125,7 +125,7 @@ namespace RalveDor.AppClasses.Replenishment
                 "WHERE rs.RunDate >= DATE_SUB(CURDATE(), INTERVAL 9 MONTH) " +
                 (lateOnly ? "  AND rs.IsLate=1 " : "") +
                 "ORDER BY rs.RunDate DESC, rs.DaysLate DESC",
-                (MySqlParameter[])null, dt);
+                null, dt);
             return dt;
         }
     }

@@ -410,7 +410,7 @@ namespace RalveDor.AppClasses.Restaurant
                     MelroliaPrintCenterService.PrintOrPreview(
                         report,
                         PrintProfiles.StationFront,
-                        (bool?)null,
+                        null,
                         true);
                 }
             }
@@ -421,7 +421,7 @@ namespace RalveDor.AppClasses.Restaurant
                     MelroliaPrintCenterService.PrintOrPreview(
                         report,
                         PrintProfiles.StationFront,
-                        (bool?)null,
+                        null,
                         true);
                 }
             }

@@ -54,7 +54,7 @@ namespace RalveDor.AppClasses.UserAndLogin
                     using (var db = new DatabaseAccess())
                     {
                         foreach (DataRow r in db.GetData("select UserID,UserName,FullName from users_manger order by UserName",
-                            (MySqlParameter[])null).Rows)
+                            null).Rows)
                         {
                             var u = Convert.ToString(r["UserName"]);
                             if (!string.IsNullOrWhiteSpace(u) && dup.Add(u.Trim()))

@@ -201,7 +201,7 @@ namespace RalveDor.AppClasses.Workshop
                             cmd.Parameters.Add(new MySqlParameter(Messages.MessageTexts.aND(), MySqlDbType.Decimal) { Value = targetQtyM3 });
                             // Only a positive cost centre id is stored. Zero, negative or null
                             // become NULL.
-                            cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.cWO(), MySqlDbType.Int32) { Value = (object)(costCenterId.HasValue && costCenterId.Value > 0 ? costCenterId.Value : (object)DBNull.Value) });
+                            cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.cWO(), MySqlDbType.Int32) { Value = (costCenterId.HasValue && costCenterId.Value > 0 ? costCenterId.Value : (object)DBNull.Value) });
                             cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.bYH(), MySqlDbType.Byte) { Value = isActive ? 1 : 0 });
                             cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.BZf(), MySqlDbType.VarChar, 500) { Value = (object)notes ?? DBNull.Value });
                             // A non-positive user id is stored as NULL, which is the same rule
@@ -234,7 +234,7 @@ namespace RalveDor.AppClasses.Workshop
                             cmd.Parameters.Add(new MySqlParameter(Messages.MessageTexts.aNC(), MySqlDbType.VarChar, 50) { Value = (object)strengthClass ?? DBNull.Value });
                             cmd.Parameters.Add(new MySqlParameter(Messages.MessageTexts.aNc(), MySqlDbType.Decimal) { Value = standardSlumpCm });
                             cmd.Parameters.Add(new MySqlParameter(Messages.MessageTexts.aND(), MySqlDbType.Decimal) { Value = targetQtyM3 });
-                            cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.cWO(), MySqlDbType.Int32) { Value = (object)(costCenterId.HasValue && costCenterId.Value > 0 ? costCenterId.Value : (object)DBNull.Value) });
+                            cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.cWO(), MySqlDbType.Int32) { Value = (costCenterId.HasValue && costCenterId.Value > 0 ? costCenterId.Value : (object)DBNull.Value) });
                             cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.bYH(), MySqlDbType.Byte) { Value = isActive ? 1 : 0 });
                             cmd.Parameters.Add(new MySqlParameter(Localization2.UiStrings.BZf(), MySqlDbType.VarChar, 500) { Value = (object)notes ?? DBNull.Value });
                             cmd.ExecuteNonQuery();

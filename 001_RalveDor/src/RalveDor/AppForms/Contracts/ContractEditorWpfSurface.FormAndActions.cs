@@ -609,7 +609,7 @@ namespace RalveDor.AppForms.Contracts
             }
             if (textWarning != null)
             {
-                MelroliaDialogs.Error((object)_owner, "اعتماد العقد", "تم الاعتماد، لكن تعذّر تجميد نسخة وثيقة العقد."
+                MelroliaDialogs.Error(_owner, "اعتماد العقد", "تم الاعتماد، لكن تعذّر تجميد نسخة وثيقة العقد."
                     + Environment.NewLine + textWarning,
                     "يمكن إنشاؤها لاحقاً من شاشة نص العقد.", null);
             }
@@ -638,7 +638,7 @@ namespace RalveDor.AppForms.Contracts
         {
             // Operations need a saved contract. A null or empty question skips the confirmation.
             if (_doc == null || _doc.Header == null || _doc.Header.ContractID <= 0) return;
-            if (!string.IsNullOrEmpty(question) && !MelroliaDialogs.Confirm((object)_owner,
+            if (!string.IsNullOrEmpty(question) && !MelroliaDialogs.Confirm(_owner,
                 ContractStatusRules.ActionName(action), question,
                 ContractStatusRules.ActionName(action), Localization2.UiStrings.EUA(), false, false))
             {
@@ -664,7 +664,7 @@ namespace RalveDor.AppForms.Contracts
         {
             var suspend = new SuspendAction();
             suspend.Owner = this;
-            suspend.reason = MelroliaDialogs.Ask((object)_owner, "إيقاف العقد",
+            suspend.reason = MelroliaDialogs.Ask(_owner, "إيقاف العقد",
                 "سبب الإيقاف (لا ينقص الموارد المُخزّنة حتى لو توقف التنفيذ):",
                 string.Empty, "الإيقاف غير مسموح والسبب فارغ");
             // A null reason from Ask ends here without calling the service.

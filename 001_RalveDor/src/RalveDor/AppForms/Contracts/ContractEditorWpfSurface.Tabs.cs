@@ -526,14 +526,14 @@ namespace RalveDor.AppForms.Contracts
 
         private void TerminateContract()
         {
-            string reason = MelroliaDialogs.Ask((object)_owner, ContractStatusRules.ActionName(ContractAction.Terminate), ContractCatalog.Text("Reason"));
+            string reason = MelroliaDialogs.Ask(_owner, ContractStatusRules.ActionName(ContractAction.Terminate), ContractCatalog.Text("Reason"));
             if (reason == null) return;
             RunContractOperation(ContractAction.Terminate, () => Service.Terminate(ContractId, DateTime.Today, reason, GetCurrentUserId()), null);
         }
 
         private void CancelContract()
         {
-            string reason = MelroliaDialogs.Ask((object)_owner, ContractStatusRules.ActionName(ContractAction.Cancel), ContractCatalog.Text("Reason"));
+            string reason = MelroliaDialogs.Ask(_owner, ContractStatusRules.ActionName(ContractAction.Cancel), ContractCatalog.Text("Reason"));
             if (reason == null) return;
             RunContractOperation(ContractAction.Cancel, () => Service.Cancel(ContractId, reason, GetCurrentUserId()), null);
         }

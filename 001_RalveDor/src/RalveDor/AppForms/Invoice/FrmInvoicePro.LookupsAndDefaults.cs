@@ -547,7 +547,7 @@ namespace RalveDor.AppForms.Invoice
                 // When the setting is not positive, cost centre 1 is used, so this field never
                 // stays empty or zero.
                 LkpCostCenter.EditValue =
-                    (object)(global::App.AppSettings2.Default.CurrentCostCenterID > 0
+                    (global::App.AppSettings2.Default.CurrentCostCenterID > 0
                         ? global::App.AppSettings2.Default.CurrentCostCenterID
                         : 1);
             }

@@ -26,7 +26,7 @@ namespace RalveDor.AppForms.Invoice
             {
                 if (_currentPaymentSplits == null || _currentPaymentSplits.Count == 0)
                 {
-                    decimal paid = SafeConvert.ToDecimal((object)(this.xInvoice != null ? this.xInvoice.PaidAmount : _hdrPaid));
+                    decimal paid = SafeConvert.ToDecimal(this.xInvoice != null ? this.xInvoice.PaidAmount : _hdrPaid);
                     if (paid > 0m)
                     {
                         // The cash box is chosen in this order: the form's box, then the invoice's

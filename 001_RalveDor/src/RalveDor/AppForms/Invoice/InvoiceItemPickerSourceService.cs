@@ -111,7 +111,7 @@ public sealed class InvoiceItemPickerSourceService
         {
             new MySqlParameter(Localization2.UiStrings.axk(), search),
             new MySqlParameter(Localization2.UiStrings.GFN(), Localization2.UiStrings.lh() + search + Localization2.UiStrings.lh()),
-            new MySqlParameter(Localization2.UiStrings.HNx(), (object)(showAllUnits ? 1 : 0)),
+            new MySqlParameter(Localization2.UiStrings.HNx(), (showAllUnits ? 1 : 0)),
             new MySqlParameter(Localization2.UiStrings.cvC(), Math.Max(0, offset)),
             new MySqlParameter(Localization2.UiStrings.Fze(), Math.Max(1, take))
         }, raw);
@@ -134,7 +134,7 @@ public sealed class InvoiceItemPickerSourceService
         {
             new MySqlParameter(Localization2.UiStrings.axk(), search),
             new MySqlParameter(Localization2.UiStrings.GFN(), Localization2.UiStrings.lh() + search + Localization2.UiStrings.lh()),
-            new MySqlParameter(Localization2.UiStrings.HNx(), (object)(showAllUnits ? 1 : 0)),
+            new MySqlParameter(Localization2.UiStrings.HNx(), (showAllUnits ? 1 : 0)),
             new MySqlParameter(Localization2.UiStrings.cTl(), Math.Max(1, cap))
         });
         // A null or DBNull result counts as 0.
@@ -301,7 +301,7 @@ public sealed class InvoiceItemPickerSourceService
         if (bundleIds.Count > 0)
         {
             var t = new DataTable();
-            var bp = new List<MySqlParameter> { new(Localization2.UiStrings.BzO(), storeId), new(Localization2.UiStrings.HLQ(), (object)CompositionTypeBundle) };
+            var bp = new List<MySqlParameter> { new(Localization2.UiStrings.BzO(), storeId), new(Localization2.UiStrings.HLQ(), CompositionTypeBundle) };
             var inC = BuildSqlInClauseParameterNames(Localization2.UiStrings.cdl(), bundleIds, bp);
             // Only CompositionTypeBundle is bound here. Limit 0 fetches every requested id in one
             // unpaged query.

@@ -316,7 +316,7 @@ namespace RalveDor.AppForms.Invoice
                     if (posId <= 0)
                         return;
 
-                    db.RunSql(UiStrings.gWi(), new MySqlParameter(UiStrings.gWJ(), MySqlDbType.VarChar) { Value = (object)(!string.IsNullOrEmpty(resolvedPrinter) ? resolvedPrinter : (object)DBNull.Value) },
+                    db.RunSql(UiStrings.gWi(), new MySqlParameter(UiStrings.gWJ(), MySqlDbType.VarChar) { Value = (!string.IsNullOrEmpty(resolvedPrinter) ? resolvedPrinter : (object)DBNull.Value) },
                         new MySqlParameter(UiStrings.gVy(), MySqlDbType.Int32) { Value = posId });
                 }
 
@@ -403,11 +403,11 @@ namespace RalveDor.AppForms.Invoice
             using (var db = new DatabaseAccess())
             {
                 db.RunSql(UiStrings.gWm(),
-                    new MySqlParameter(UiStrings.CRh(), MySqlDbType.VarChar) { Value = (object)(!string.IsNullOrWhiteSpace(displayName) ? displayName.Trim() : (object)DBNull.Value) },
+                    new MySqlParameter(UiStrings.CRh(), MySqlDbType.VarChar) { Value = (!string.IsNullOrWhiteSpace(displayName) ? displayName.Trim() : (object)DBNull.Value) },
                     new MySqlParameter(UiStrings.gWB(), MySqlDbType.Int32) { Value = defaultCashBoxId > 0 ? (object)defaultCashBoxId : DBNull.Value },
-                    new MySqlParameter(UiStrings.gWN(), MySqlDbType.VarChar) { Value = (object)(!string.IsNullOrWhiteSpace(printerName) ? printerName.Trim() : (object)DBNull.Value) },
+                    new MySqlParameter(UiStrings.gWN(), MySqlDbType.VarChar) { Value = (!string.IsNullOrWhiteSpace(printerName) ? printerName.Trim() : (object)DBNull.Value) },
                     new MySqlParameter(UiStrings.fpl(), MySqlDbType.Int16) { Value = isActive ? 1 : 0 },
-                    new MySqlParameter(UiStrings.BZf(), MySqlDbType.VarChar) { Value = (object)(!string.IsNullOrWhiteSpace(notes) ? notes.Trim() : (object)DBNull.Value) },
+                    new MySqlParameter(UiStrings.BZf(), MySqlDbType.VarChar) { Value = (!string.IsNullOrWhiteSpace(notes) ? notes.Trim() : (object)DBNull.Value) },
                     new MySqlParameter(UiStrings.gVy(), MySqlDbType.Int32) { Value = posId });
             }
 
@@ -443,9 +443,9 @@ namespace RalveDor.AppForms.Invoice
                     new MySqlParameter(UiStrings.gWa(), MySqlDbType.VarChar) { Value = normalizedUser },
                     new MySqlParameter(UiStrings.CRh(), MySqlDbType.VarChar) { Value = string.IsNullOrWhiteSpace(displayName) ? normalizedMachine + UiStrings.qK() + normalizedUser : displayName.Trim() },
                     new MySqlParameter(UiStrings.gWB(), MySqlDbType.Int32) { Value = defaultCashBoxId > 0 ? (object)defaultCashBoxId : DBNull.Value },
-                    new MySqlParameter(UiStrings.gWN(), MySqlDbType.VarChar) { Value = (object)(!string.IsNullOrWhiteSpace(printerName) ? printerName.Trim() : (object)DBNull.Value) },
+                    new MySqlParameter(UiStrings.gWN(), MySqlDbType.VarChar) { Value = (!string.IsNullOrWhiteSpace(printerName) ? printerName.Trim() : (object)DBNull.Value) },
                     new MySqlParameter(UiStrings.fpl(), MySqlDbType.Int16) { Value = isActive ? 1 : 0 },
-                    new MySqlParameter(UiStrings.BZf(), MySqlDbType.VarChar) { Value = (object)(!string.IsNullOrWhiteSpace(notes) ? notes.Trim() : (object)DBNull.Value) });
+                    new MySqlParameter(UiStrings.BZf(), MySqlDbType.VarChar) { Value = (!string.IsNullOrWhiteSpace(notes) ? notes.Trim() : (object)DBNull.Value) });
                 // The inserted ID comes back as a long and is narrowed to int for callers.
                 if (posId <= 0)
                     throw new InvalidOperationException(UiStrings.gWQ());

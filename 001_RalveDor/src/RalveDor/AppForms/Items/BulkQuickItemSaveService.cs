@@ -1323,7 +1323,7 @@ namespace RalveDor.AppForms.Items
             if (Ev.HasChanges)
             {
                 // Validation runs only when something would change.
-                Validate((IItemEditorDbChecks)Snap, BuildAggregateFromExisting(Snap, M, Cur, Ev, In), Ev);
+                Validate(Snap, BuildAggregateFromExisting(Snap, M, Cur, Ev, In), Ev);
             }
         }
 
@@ -1398,7 +1398,7 @@ namespace RalveDor.AppForms.Items
 
             int EffectiveType = EffectiveItemType(In, opt);
             ItemEditorAggregate Agg = BuildCreateAggregate(In, EffectiveType, RevenueId, ExpenseId);
-            Validate((IItemEditorDbChecks)Snap, Agg, Ev);
+            Validate(Snap, Agg, Ev);
             // Opening-stock checks apply only to stock-tracked item types; other types get no
             // quantity errors here.
             if (In.Qty > 0 && ItemTypePolicy.IsStockTracked(EffectiveType))

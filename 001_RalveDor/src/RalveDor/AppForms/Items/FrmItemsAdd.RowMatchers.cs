@@ -802,7 +802,7 @@ namespace RalveDor.AppForms.Items
                         }
 
                         if (needsTransaction)
-                            form.xItem.AddTransaction(storeRow, (MySqlTransaction)null, replacementDate);
+                            form.xItem.AddTransaction(storeRow, null, replacementDate);
 
                         // Runs for every added or modified store row, whether or not a transaction
                         // was written.

@@ -25,7 +25,7 @@ namespace RalveDor.AppForms.Items
             }
             catch (Exception ex)
             {
-                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Localization2.UiStrings.lZr(), Localization2.UiStrings.aGN(), (string)null, Localization2.UiStrings.lZS(), (string)null, (string)null, (string)null, MelroliaErrorSeverity.Error);
+                MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Inventory, Localization2.UiStrings.lZr(), Localization2.UiStrings.aGN(), null, Localization2.UiStrings.lZS(), null, null, null, MelroliaErrorSeverity.Error);
                 xClsMain.ShowErrorAlert(Localization2.UiStrings.lZS());
                 return false;
             }

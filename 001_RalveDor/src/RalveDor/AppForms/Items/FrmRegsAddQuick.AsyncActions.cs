@@ -217,7 +217,7 @@ namespace RalveDor.AppForms.Items
                 if (!Owner.xRegs.xClsDb.CheckConn())
                     throw new Exception(Localization2.UiStrings.EdA());
 
-                Owner.xRegs.xClsDb.GetData(sql, (MySqlParameter[])null, table);
+                Owner.xRegs.xClsDb.GetData(sql, null, table);
                 List<int> ids = table.AsEnumerable().Select<DataRow, int>(LookupPredicates.Instance.GetIdField).ToList();
                 return (table, ids);
             }

@@ -31,7 +31,7 @@ namespace RalveDor.AppForms.Items
           StoreTransferEntryLine storeTransferEntryLine;
           matcher = new StoreTransferEntryWpfSurface.UnitMatcher();
           matcher.item = picked;
-          existing = System.Linq.Enumerable.FirstOrDefault<StoreTransferEntryLine>((System.Collections.Generic.IEnumerable<StoreTransferEntryLine>) this._lines, new System.Func<StoreTransferEntryLine, bool>(matcher.MatchesItemUnit));
+          existing = System.Linq.Enumerable.FirstOrDefault<StoreTransferEntryLine>(this._lines, new System.Func<StoreTransferEntryLine, bool>(matcher.MatchesItemUnit));
           if (existing != null)
           {
             decimal oldQty;
@@ -598,7 +598,7 @@ namespace RalveDor.AppForms.Items
         private static TextBox FindEditorByTag(DependencyObject parent, string tag)
         {
             if (parent == null)
-                return (TextBox)null;
+                return null;
             int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
             for (int index = 0; index < childrenCount; ++index)
             {
@@ -609,7 +609,7 @@ namespace RalveDor.AppForms.Items
                 if (nestedMatch != null)
                     return nestedMatch;
             }
-            return (TextBox)null;
+            return null;
         }
 
         /// <summary>
@@ -672,7 +672,7 @@ namespace RalveDor.AppForms.Items
               this.ShowWarning(Localization2.UiStrings.dCY());
               return;
             }
-            if (!System.Linq.Enumerable.Any<StoreTransferEntryLine>((System.Collections.Generic.IEnumerable<StoreTransferEntryLine>) this._lines, StoreTransferEntryWpfSurface.DelegateCache.ZeroQtyPredicate ?? (StoreTransferEntryWpfSurface.DelegateCache.ZeroQtyPredicate = new Func<StoreTransferEntryLine, bool>(StoreTransferEntryWpfSurface.DelegateCache.Instance3.HasUnit))))
+            if (!System.Linq.Enumerable.Any<StoreTransferEntryLine>(this._lines, StoreTransferEntryWpfSurface.DelegateCache.ZeroQtyPredicate ?? (StoreTransferEntryWpfSurface.DelegateCache.ZeroQtyPredicate = new Func<StoreTransferEntryLine, bool>(StoreTransferEntryWpfSurface.DelegateCache.Instance3.HasUnit))))
             {
               this.ShowWarning(Localization2.UiStrings.fUn());
               return;

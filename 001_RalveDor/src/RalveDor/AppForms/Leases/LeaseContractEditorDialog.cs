@@ -455,7 +455,7 @@ namespace RalveDor.AppForms.Leases
             // The query text and the column names come from LangManager string resources, and the
             // query runs without parameters. A null table yields an empty list. A DBNull in the Id
             // column makes Convert.ToInt32 throw, while a DBNull name becomes an empty string.
-            using (System.Data.DataTable dt = _db.GetData(sql, (MySqlParameter[])null))
+            using (System.Data.DataTable dt = _db.GetData(sql, null))
             {
                 if (dt != null)
                     foreach (System.Data.DataRow r in dt.Rows)
@@ -473,7 +473,7 @@ namespace RalveDor.AppForms.Leases
         {
             System.Collections.Generic.List<ClassItem> list = new System.Collections.Generic.List<ClassItem>();
             string sql = LangManager.GetStr("SqlLeaseClassesList");
-            using (System.Data.DataTable dt = _db.GetData(sql, (MySqlParameter[])null))
+            using (System.Data.DataTable dt = _db.GetData(sql, null))
             {
                 if (dt != null)
                     foreach (System.Data.DataRow r in dt.Rows)
@@ -490,7 +490,7 @@ namespace RalveDor.AppForms.Leases
         {
             System.Collections.Generic.List<CenterItem> list = new System.Collections.Generic.List<CenterItem>();
             string sql = LangManager.GetStr("SqlLeaseCostCentersList");
-            using (System.Data.DataTable dt = _db.GetData(sql, (MySqlParameter[])null))
+            using (System.Data.DataTable dt = _db.GetData(sql, null))
             {
                 if (dt != null)
                     foreach (System.Data.DataRow r in dt.Rows)

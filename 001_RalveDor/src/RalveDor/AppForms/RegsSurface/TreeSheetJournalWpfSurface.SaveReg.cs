@@ -147,7 +147,7 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
             MelroliaPostingLockService.EnsureDateNotLocked(selectedDate, null);
             if (_isEditMode && _originalCreatedDate.HasValue)
             {
-                MelroliaPostingLockService.EnsureExistingEntryNotLocked(_originalCreatedDate.Value, (MySqlTransaction)null);
+                MelroliaPostingLockService.EnsureExistingEntryNotLocked(_originalCreatedDate.Value, null);
             }
 
             int fiscalYearId = new FiscalYear().GetFiscalYearIdByDate(selectedDate);

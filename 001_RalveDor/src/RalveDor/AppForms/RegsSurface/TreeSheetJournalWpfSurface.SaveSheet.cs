@@ -50,13 +50,13 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
                 // Year-end postings skip the negative-cash check. A refusal here would abort the
                 // whole transaction.
                 closingRegs.BypassNegativeCashGuard = true;
-                closingRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 1, UiStrings.lUR() + fyName + UiStrings.lUr(), UiStrings.OA(), userId, fyId, hdrCc, fyStart.AddHours(8), openLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), (DateTime?)null, (string)null, (long?)null, (string)null, false, (string)null, (long?)null);
+                closingRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 1, UiStrings.lUR() + fyName + UiStrings.lUr(), UiStrings.OA(), userId, fyId, hdrCc, fyStart.AddHours(8), openLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, null, null);
                 openCode = closingRegs.RegHeadCode;
                 Regs openingRegs = new Regs();
                 openingRegs.BypassNegativeCashGuard = true;
                 // The second entry is dated at noon of the picked date. The first is dated at
                 // 08:00 of the fiscal year start.
-                sumHeadId = openingRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 6, UiStrings.lUS() + fyName + UiStrings.LTp(), UiStrings.OA(), userId, fyId, hdrCc, pickedDate.AddHours(12), summaryLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), (DateTime?)null, (string)null, (long?)null, (string)null, false, UiStrings.dLX(), (long?)null);
+                sumHeadId = openingRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 6, UiStrings.lUS() + fyName + UiStrings.LTp(), UiStrings.OA(), userId, fyId, hdrCc, pickedDate.AddHours(12), summaryLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, UiStrings.dLX(), null);
                 sumCode = openingRegs.RegHeadCode;
             }
         }

@@ -267,7 +267,7 @@ namespace RalveDor.AppForms.Settings
         protected override System.Windows.UIElement BuildSurface(bool canEdit)
         {
             // Add and delete rights are passed on their own. A missing record denies both.
-            _surface = new Invoice.PosTerminalsWpfSurface(canEdit, PR != null && PR.CanAdd, PR != null && PR.CanDelete, (Action)null);
+            _surface = new Invoice.PosTerminalsWpfSurface(canEdit, PR != null && PR.CanAdd, PR != null && PR.CanDelete, null);
             WpfNative.FormKit.WireCloseGuard(this, _surface.Tracker, null);
             return _surface;
         }

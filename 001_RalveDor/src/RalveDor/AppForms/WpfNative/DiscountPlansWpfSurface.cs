@@ -907,7 +907,7 @@ namespace RalveDor.AppForms.WpfNative
                     if (usageCount > 0)
                     {
                         // A plan with recorded sales only takes new notes.
-                        db.RunSql(UiStrings.UpdatePlanNotesQuery(), new[] { new MySqlParameter(UiStrings.NotesParam(), (object)(notes.Length > 0 ? notes : (object)DBNull.Value)), new MySqlParameter(UiStrings.IdParam(), _editingId) });
+                        db.RunSql(UiStrings.UpdatePlanNotesQuery(), new[] { new MySqlParameter(UiStrings.NotesParam(), (notes.Length > 0 ? notes : (object)DBNull.Value)), new MySqlParameter(UiStrings.IdParam(), _editingId) });
                         _toast.Show(UiStrings.NotesUpdatedMessage(), true);
                         _tracker.Reset();
                         LoadPlans();

@@ -470,23 +470,23 @@ namespace RalveDor.AppForms.WpfNative
             var status = Convert.ToString(rowView.Row[UiStrings.BZs()]);
             if (status == UiStrings.ByM())
             {
-                e.Row.Background = (Brush)new SolidColorBrush(Color.FromRgb(254, 242, 242));
+                e.Row.Background = new SolidColorBrush(Color.FromRgb(254, 242, 242));
             }
             else if (status == UiStrings.Bym())
             {
-                e.Row.Background = (Brush)new SolidColorBrush(Color.FromRgb(254, 249, 231));
+                e.Row.Background = new SolidColorBrush(Color.FromRgb(254, 249, 231));
             }
             else if (status == UiStrings.lv())
             {
-                e.Row.Background = (Brush)new SolidColorBrush(Color.FromRgb(239, 246, 255));
+                e.Row.Background = new SolidColorBrush(Color.FromRgb(239, 246, 255));
             }
             else if (status == UiStrings.ByL())
             {
-                e.Row.Background = (Brush)new SolidColorBrush(Color.FromRgb(240, 253, 244));
+                e.Row.Background = new SolidColorBrush(Color.FromRgb(240, 253, 244));
             }
             else if (status == UiStrings.CEz())
             {
-                e.Row.Background = (Brush)new SolidColorBrush(Color.FromRgb(241, 245, 249));
+                e.Row.Background = new SolidColorBrush(Color.FromRgb(241, 245, 249));
             }
             else
             {

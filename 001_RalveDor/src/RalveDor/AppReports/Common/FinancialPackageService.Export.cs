@@ -315,7 +315,7 @@ namespace RalveDor.AppReports.Common
                         // Tuple rule: a successful entry has Dt set and both Part and FailedEntry
                         // null. A skipped entry has only Part set. A failed entry has both Part
                         // and FailedEntry set. The printing loop below relies on this.
-                        discData.Add((d, dt, prevAsOf, null, (string)null));
+                        discData.Add((d, dt, prevAsOf, null, null));
                     }
                     catch (Exception ex)
                     {

@@ -843,7 +843,7 @@ namespace RalveDor.AppClasses.Accounts.Chart
             // pre-save set.
             InvalidateCache();
             var after = SafeEffectiveFamilies();
-            new RalveDor.Classes.AuditTrailService((DatabaseAccess)null).Log(
+            new RalveDor.Classes.AuditTrailService(null).Log(
                 "CHART_FAMILY_EXTRA_UPDATED", DaqiqConstants.Tables.Accounts, ColumnName,
                 "from=" + ToCsv(plan.Current) + ";to=" + ToCsv(plan.Requested) + ";effective_from=" + ToCsv(before) + ";effective_to=" + ToCsv(after),
                 userId, null, null);

@@ -86,7 +86,7 @@ namespace RalveDor.AppClasses.Items.QuickImport
                     cmd.Parameters.Add(new MySqlParameter("@plu", MySqlDbType.VarChar) { Value = pluToStore });
                     cmd.Parameters.Add(new MySqlParameter("@pluUserName", MySqlDbType.VarChar)
                     {
-                        Value = (object)(string.IsNullOrWhiteSpace(ctx.ItemName) ? (object)DBNull.Value : ctx.ItemName.Trim())
+                        Value = (string.IsNullOrWhiteSpace(ctx.ItemName) ? (object)DBNull.Value : ctx.ItemName.Trim())
                     });
                     cmd.ExecuteNonQuery();
                 }
@@ -255,11 +255,11 @@ namespace RalveDor.AppClasses.Items.QuickImport
                 cmd.Parameters.Add(new MySqlParameter("@iid", MySqlDbType.Int32) { Value = ctx.ItemId });
                 cmd.Parameters.Add(new MySqlParameter("@rev", MySqlDbType.Int32)
                 {
-                    Value = (object)(revenueId > 0 ? (object)revenueId : DBNull.Value)
+                    Value = (revenueId > 0 ? (object)revenueId : DBNull.Value)
                 });
                 cmd.Parameters.Add(new MySqlParameter("@exp", MySqlDbType.Int32)
                 {
-                    Value = (object)(expenseId > 0 ? (object)expenseId : DBNull.Value)
+                    Value = (expenseId > 0 ? (object)expenseId : DBNull.Value)
                 });
                 // Marks services rows created by this import.
                 cmd.Parameters.Add(new MySqlParameter("@rem", MySqlDbType.VarChar) { Value = "QuickItemImport" });

@@ -349,7 +349,7 @@ namespace RalveDor.AppForms.WpfNative.Reports
         /// </summary>
         public ReportPeriodChips(string groupName)
             : this(groupName, ReportPeriods.Chips,
-                   (Func<string, string>)null, ReportsStrings.PeriodGroup)
+                   null, ReportsStrings.PeriodGroup)
         {
         }
         public ReportPeriodChips(string groupName,
