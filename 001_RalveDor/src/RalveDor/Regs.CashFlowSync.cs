@@ -48,9 +48,7 @@ namespace RalveDor
                     new MySqlParameter("@RegHeadID",MySqlDbType.Int32){Value = RegHeadID }
 
                 };
-            MySqlParameter[] result = param;
-
-            return result;
+            return param;
         }
 
         /// <summary>
