@@ -1755,7 +1755,7 @@ namespace RalveDor.Classes
                     IsSummaryTrialBalanceClosing = true,
                     MarkYearClosed = true
                 };
-                closing = closingPreview.A(sourceFiscalYearId, sourceName, sourceStart, sourceEnd, runOptions, transaction);
+                closing = closingPreview.RunHeadlessClosing(sourceFiscalYearId, sourceName, sourceStart, sourceEnd, runOptions, transaction);
             }
             // The closing run must return a positive opening entry id.
             if (closing == null || closing.OpeningRegHeadID <= 0)

@@ -149,7 +149,7 @@ namespace RalveDor.AppReports.Accounts
         /// reserve is set aside from the profit after tax, the balance-sheet accounts open the next
         /// year (created when none is given) and the closed year is marked closed.
         /// </summary>
-        public ClosingHeadlessResult A(int fiscalYearId, string fiscalYearName, DateTime start, DateTime end,
+        public ClosingHeadlessResult RunHeadlessClosing(int fiscalYearId, string fiscalYearName, DateTime start, DateTime end,
             ClosingRunOptions options, MySqlTransaction transaction)
         {
             transaction = transaction ?? _transaction;
