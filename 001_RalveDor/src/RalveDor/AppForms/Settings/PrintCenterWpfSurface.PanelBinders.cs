@@ -414,7 +414,7 @@ namespace RalveDor.AppForms.Settings
             /// </summary>
             internal void ApplyDocumentBindings()
             {
-                PrintCenterWpfSurface.SaveWithToast(UiStrings.BLG(), abrl ?? (abrl = new Action<DaqiqDocumentPrintBinding>(ProfileCallbacks.ApplyTemplateAndProfile)));
+                PrintCenterWpfSurface.SaveWithToast(UiStrings.BLG(), ApplyTemplateAndProfileAction ?? (ApplyTemplateAndProfileAction = new Action<DaqiqDocumentPrintBinding>(ProfileCallbacks.ApplyTemplateAndProfile)));
             }
 
             /// <summary>
@@ -799,7 +799,7 @@ namespace RalveDor.AppForms.Settings
             /// </summary>
             internal void ReloadSplitSettings()
             {
-                Owner.SaveWithToast(MessageTexts.aAU(), DelegateCache.abrh ?? (DelegateCache.abrh = new Action(DelegateCache.ProfileCallbacks.SaveCustomerSplitSettings)));
+                Owner.SaveWithToast(MessageTexts.aAU(), DelegateCache.SaveCustomerSplitSettingsAction ?? (DelegateCache.SaveCustomerSplitSettingsAction = new Action(DelegateCache.ProfileCallbacks.SaveCustomerSplitSettings)));
                 Owner.RunWithoutEvents(RefreshAction ?? (RefreshAction = new Action(this.RefreshSplitControls)));
             }
 

@@ -576,8 +576,8 @@ namespace RalveDor.AppForms.Settings
         {
             internal static readonly DelegateCache ProfileCallbacks = new DelegateCache();
             internal static Action<App.AppSettings2> ApplySettingsAction;
-            internal static Action<DaqiqDocumentPrintBinding> abrl;
-            internal static Action abrh;
+            internal static Action<DaqiqDocumentPrintBinding> ApplyTemplateAndProfileAction;
+            internal static Action SaveCustomerSplitSettingsAction;
             internal static Action ReloadAction;
         }
 
