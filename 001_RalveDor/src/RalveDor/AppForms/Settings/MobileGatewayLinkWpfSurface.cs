@@ -1023,8 +1023,7 @@ namespace RalveDor.AppForms.Settings
             }
             catch { }
 
-            string host = url.Trim().Replace("http://", string.Empty).Replace("https://", string.Empty).Split('/')[0].Split(':')[0];
-            return host;
+            return url.Trim().Replace("http://", string.Empty).Replace("https://", string.Empty).Split('/')[0].Split(':')[0];
         }
 
         private async Task RefreshAsync(string preferredGatewayUrl = null, bool silent = false)
