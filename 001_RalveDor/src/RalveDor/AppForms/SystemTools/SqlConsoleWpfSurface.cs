@@ -761,8 +761,7 @@ namespace RalveDor.AppForms.SystemTools
             if (string.IsNullOrEmpty(sql)) return string.Empty;
             string noBlock = ReplaceOutsideLiterals(sql, @"/\*.*?\*/");
             string noLine = ReplaceOutsideLiterals(noBlock, @"(?<=^|\s)--[^\n]*");
-            string noHash = ReplaceOutsideLiterals(noLine, @"(?<=^|\s)#[^\n]*");
-            return noHash;
+            return ReplaceOutsideLiterals(noLine, @"(?<=^|\s)#[^\n]*");
         }
 
         // يستبدل ما يطابق النمط بمسافة مع إبقاء النصوص الحرفية والمعرّفات المقتبسة كما هي.
