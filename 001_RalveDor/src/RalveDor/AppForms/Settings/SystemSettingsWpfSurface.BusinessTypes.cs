@@ -14,7 +14,7 @@ namespace RalveDor.AppForms.Settings
 {
     public partial class SystemSettingsWpfSurface : UserControl
     {
-        private FrameworkElement BuildSettingsPanel() // لوحة «أنواع العمل والتوسع»
+        private FrameworkElement BuildBusinessTypesPanel() // لوحة «أنواع العمل والتوسع»
         {
             var content = new StackPanel { Tag = UiStrings.BusinessTypesSectionTag() };
             content.Children.Add(FormKit.SectionTitle(UiStrings.BusinessTypesTitle()));

@@ -335,7 +335,7 @@ namespace RalveDor.AppForms.Settings
             RefreshStatistics();
         }
 
-        private FrameworkElement BuildSettingsPanel2()
+        private FrameworkElement BuildCostingAndPoliciesPanel()
         {
             StackPanel stack = new StackPanel();
             bool inventoryVisible = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();

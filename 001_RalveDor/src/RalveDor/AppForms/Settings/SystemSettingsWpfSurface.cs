@@ -176,7 +176,7 @@ namespace RalveDor.AppForms.Settings
             _embeddedPrintCenter = null;
 
             AddSection(UiStrings.hCN(), UiStrings.hCn(),
-                new[] { UiStrings.aiI() }, BuildSettingsPanel, UiStrings.hCO(),
+                new[] { UiStrings.aiI() }, BuildBusinessTypesPanel, UiStrings.hCO(),
                 false, UiStrings.hCo(), false, null);
 
             // These flags are read only here. A change of business type is not reflected until
@@ -187,7 +187,7 @@ namespace RalveDor.AppForms.Settings
             // The text pieces passed here and in later sections are chosen by the same flags. They
             // change with the business type just as the section list does.
             AddSection(UiStrings.hCP(), UiStrings.aNx(),
-                new[] { UiStrings.aiI() }, BuildSettingsPanel2,
+                new[] { UiStrings.aiI() }, BuildCostingAndPoliciesPanel,
                 (hasTypedInventory ? UiStrings.hCp() : string.Empty) + UiStrings.hCQ(),
                 false, hasTypedInventory ? UiStrings.hCR() : UiStrings.hCq(), false, null);
 
