@@ -675,7 +675,7 @@ namespace RalveDor.AppForms.Settings
             public string code;
             public PrintCenterWpfSurface owner;
 
-            internal void SelectRestaurantTab2()
+            internal void SelectRestaurantTab()
             {
                 ControlFactory.SelectComboBoxValue(owner._cboRestaurantTab3, code);
             }

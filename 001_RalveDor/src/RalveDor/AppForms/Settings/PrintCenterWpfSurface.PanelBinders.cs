@@ -23,7 +23,7 @@ namespace RalveDor.AppForms.Settings
             /// ApplyTemplateAndProfile writes. Callers therefore never get an empty profile key.
             /// The template code below has no such fallback and may come back null or blank.
             /// </summary>
-            internal string GetProfileKey2()
+            internal string GetProfileKey()
             {
                 string profileKey = PrintCenterWpfSurface.LoadBinding(UiStrings.BLG()).ProfileKey;
                 if (!string.IsNullOrWhiteSpace(profileKey))
@@ -33,7 +33,7 @@ namespace RalveDor.AppForms.Settings
                 return UiStrings.Blu();
             }
 
-            internal string GetTemplateCode2()
+            internal string GetTemplateCode()
             {
                 return PrintCenterWpfSurface.LoadBinding(UiStrings.BMQ()).TemplateCode;
             }
@@ -418,7 +418,7 @@ namespace RalveDor.AppForms.Settings
             }
 
             /// <summary>
-            /// Writes the pair that GetProfileKey2 and the BLG binding read back. Changing either
+            /// Writes the pair that GetProfileKey and the BLG binding read back. Changing either
             /// value here changes what a reset binding resolves to.
             /// </summary>
             internal void ApplyTemplateAndProfile(DaqiqDocumentPrintBinding binding)
