@@ -981,7 +981,7 @@ namespace RalveDor.AppForms.Settings
             /// </summary>
             internal void ReloadRestaurantSettings()
             {
-                Owner.SaveWithToast(MessageTexts.aAy(), DelegateCache.ReloadAction ?? (DelegateCache.ReloadAction = new Action(DelegateCache.ProfileCallbacks.SaveRestaurantSettings)));
+                Owner.SaveWithToast(MessageTexts.aAy(), DelegateCache.SaveRestaurantSettingsAction ?? (DelegateCache.SaveRestaurantSettingsAction = new Action(DelegateCache.ProfileCallbacks.SaveRestaurantSettings)));
                 Owner.RunWithoutEvents(ReloadAction ?? (ReloadAction = new Action(this.RefreshRestaurantControls)));
                 Owner.InitializeRows();
             }

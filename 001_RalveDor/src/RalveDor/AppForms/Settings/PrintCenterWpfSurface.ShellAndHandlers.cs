@@ -578,7 +578,7 @@ namespace RalveDor.AppForms.Settings
             internal static Action<App.AppSettings2> ApplySettingsAction;
             internal static Action<DaqiqDocumentPrintBinding> ApplyTemplateAndProfileAction;
             internal static Action SaveCustomerSplitSettingsAction;
-            internal static Action ReloadAction;
+            internal static Action SaveRestaurantSettingsAction;
         }
 
         private static bool IsPosEnabled() => RalveDor.AppClasses.SystemTools.MelroliaBusinessTypeService.IsPosVisible();
