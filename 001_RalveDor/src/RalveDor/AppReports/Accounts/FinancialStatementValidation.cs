@@ -13,7 +13,7 @@ namespace RalveDor.AppReports.Accounts
 {
     public sealed class FinancialLedgerFacts
     {
-        public const int ClosingRegHeadType = 7;
+        public const int ClosingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         public int FiscalYearId;
         public DateTime AsOf;

@@ -35,7 +35,7 @@ namespace RalveDor.AppReports.Accounts
         private static bool _ledgerCashFailed;
 
         /// <summary>نوع قيود الإقفال السنوي في قيد اليومية.</summary>
-        private const int ClosingRegHeadType = 7;
+        private const int ClosingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         /// <summary>
         /// Upper bound on cached companion tables, shared by all instances.

@@ -20,7 +20,7 @@ namespace RalveDor.AppReports.Accounts
         public const string SourceTableName = "RootDisclosureComparison";
 
         private readonly DatabaseAccess _db = new DatabaseAccess();
-        private readonly int _closingRegHeadType = 7;
+        private readonly int _closingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         /// <summary>
         /// جدول إفصاح مقارن لفرع واحد: التفاصيل داخل الفرع + الإجمالي الكلي في النهاية.

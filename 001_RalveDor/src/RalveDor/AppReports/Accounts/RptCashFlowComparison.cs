@@ -53,7 +53,7 @@ namespace RalveDor.AppReports.Accounts
         private bool _isInitializing = true;
 
         private CashFlowStatementService.CashFlowMethod _method = CashFlowStatementService.CashFlowMethod.Direct;
-        private readonly int _closingRegHeadType = 7;
+        private readonly int _closingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         /// <summary>
         /// A new source is made for each load; OnFormClosing cancels the latest one.

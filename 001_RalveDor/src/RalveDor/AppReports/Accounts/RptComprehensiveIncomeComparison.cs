@@ -35,7 +35,7 @@ namespace RalveDor.AppReports.Accounts
     {
         private readonly FiscalYear _fiscalYear = new FiscalYear();
         private readonly IncomeStatementComparisonService _incomeService;
-        private readonly int _closingRegHeadType = 7;
+        private readonly int _closingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         private DateTime? _previousAsOfDate = null;
 

@@ -71,7 +71,7 @@ namespace RalveDor.AppReports.Accounts
         private EquityChangesComparisonService.EquityChangesLayoutMode _layoutMode =
             EquityChangesComparisonService.EquityChangesLayoutMode.Detailed;
 
-        private readonly int _closingRegHeadType = 7;
+        private readonly int _closingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         private IContainer components;
         private LayoutControl layoutControl1;

@@ -130,7 +130,7 @@ namespace RalveDor.AppReports.Accounts
                 {
                     ExcludeClosedEntries = false,
                     ExcludeClosingJournals = true,
-                    ClosingRegHeadType = 7,
+                    ClosingRegHeadType = DaqiqRegHeadKinds.Closing,
                     CurrentCostCenterID = _selectedCenterId
                 };
                 // ConfigureAwait(true) resumes on the UI thread. The grid, subtitle and message

@@ -17,7 +17,7 @@ namespace RalveDor.AppReports.Accounts
     public sealed partial class ScheduleDisclosureHelper
     {
         private readonly DatabaseAccess database = new DatabaseAccess();
-        private readonly int _closingRegHeadType = 7;
+        private readonly int _closingRegHeadType = DaqiqRegHeadKinds.Closing;
         /// <summary>
         /// Ordinal keys make lookups case-sensitive, so codes differing only in case are cached
         /// separately.

@@ -23,7 +23,7 @@ namespace RalveDor.AppForms.WpfNative.Reports.Screens
         private static readonly object Sync = new object();
         private static readonly TimeSpan CacheTtl = TimeSpan.FromMinutes(2);
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
-        private const int ClosingRegHeadType = 7;
+        private const int ClosingRegHeadType = DaqiqRegHeadKinds.Closing;
         /// <summary>
         /// Half a cent. Nets below this count as zero, so a net of 0.004 gives ZeroImpact, not
         /// Used.

@@ -53,7 +53,7 @@ namespace SalesStatements
     {
         internal const string LegacyKey = "RptComprehensiveIncomeComparison";
 
-        private const int ClosingRegHeadType = 7;
+        private const int ClosingRegHeadType = DaqiqRegHeadKinds.Closing;
 
         private static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
 

@@ -47,7 +47,7 @@ namespace ProjectReports
     {
         private const string KeyAccount = "invacc";
         private const string KeyAccountName = "invacc.name";
-        private const int ClosingRegHeadType = 7;
+        private const int ClosingRegHeadType = DaqiqRegHeadKinds.Closing;
         // The ledger's row markers for the opening and grand-total rows; hidden strings, each names itself.
         private const string OpeningPrefix = nameof(OpeningPrefix);
         private const string TotalPrefix = nameof(TotalPrefix);
