@@ -326,13 +326,13 @@ namespace RalveDor.AppReborts.Foater
                 : TypeFromName(invoiceTypeName);
             switch (resolvedType)
             {
-                case 0: return ModernInvoiceKind.Purchase;
-                case 2: return ModernInvoiceKind.PurchaseReturn;
-                case 3: return ModernInvoiceKind.SaleReturn;
-                case 4: return ModernInvoiceKind.OpeningStock;
-                case 5: return ModernInvoiceKind.StockIssue;
-                case 6: return ModernInvoiceKind.ConsumablePurchase;
-                case 7: return ModernInvoiceKind.ServiceSale;
+                case InvoiceTypePolicy.Purchase: return ModernInvoiceKind.Purchase;
+                case InvoiceTypePolicy.PurchaseReturn: return ModernInvoiceKind.PurchaseReturn;
+                case InvoiceTypePolicy.SaleReturn: return ModernInvoiceKind.SaleReturn;
+                case InvoiceTypePolicy.OpeningGoods: return ModernInvoiceKind.OpeningStock;
+                case InvoiceTypePolicy.StockIssue: return ModernInvoiceKind.StockIssue;
+                case InvoiceTypePolicy.ConsumablePurchase: return ModernInvoiceKind.ConsumablePurchase;
+                case InvoiceTypePolicy.ServiceSale: return ModernInvoiceKind.ServiceSale;
             }
 
             // Restaurant is returned only when the business shows restaurant sale modes. Otherwise
@@ -367,28 +367,28 @@ namespace RalveDor.AppReborts.Foater
             }
 
             if (name.IndexOf(UiStrings.fQ(), StringComparison.Ordinal) >= 0)
-                return 3;
+                return InvoiceTypePolicy.SaleReturn;
 
             if (name.IndexOf(UiStrings.fq(), StringComparison.Ordinal) >= 0)
-                return 2;
+                return InvoiceTypePolicy.PurchaseReturn;
 
             if (name.IndexOf(UiStrings.Mo(), StringComparison.Ordinal) >= 0)
-                return 7;
+                return InvoiceTypePolicy.ServiceSale;
 
             if (name.IndexOf(UiStrings.MO(), StringComparison.Ordinal) >= 0)
-                return 6;
+                return InvoiceTypePolicy.ConsumablePurchase;
 
             if (name.IndexOf(UiStrings.YT(), StringComparison.Ordinal) >= 0)
-                return 4;
+                return InvoiceTypePolicy.OpeningGoods;
 
             if (name.IndexOf(UiStrings.jX(), StringComparison.Ordinal) >= 0)
-                return 5;
+                return InvoiceTypePolicy.StockIssue;
 
             if (name.IndexOf(UiStrings.TaxInvoiceKeyword(), StringComparison.Ordinal) >= 0)
-                return 0;
+                return InvoiceTypePolicy.Purchase;
 
             if (name.IndexOf(UiStrings.MN(), StringComparison.Ordinal) >= 0)
-                return 1;
+                return InvoiceTypePolicy.Sale;
 
             // -1 means unrecognised, and ResolveKind then treats the invoice as sale or
             // restaurant.
