@@ -536,7 +536,7 @@ namespace RalveDor.AppReports.Projects
                     }
 
                     var gross = billed - billedReversal;
-                    var isInvoiceDocument = first.RegHeadType == 8 || first.RegHeadType == 9;
+                    var isInvoiceDocument = first.RegHeadType == DaqiqRegHeadKinds.SaleInvoice || first.RegHeadType == DaqiqRegHeadKinds.SaleReturnInvoice;
                     ProjectClientStatementRow item;
                     // Each document yields at most one row, and the branches are tried in this
                     // order: certificate billing, invoice, advance received, collection or
@@ -578,7 +578,7 @@ namespace RalveDor.AppReports.Projects
                         {
                             RegHeadId = first.RegHeadId, RegHeadCode = first.RegHeadCode, Date = first.Date,
                             Notes = JournalNoteDisplay.Clean(string.IsNullOrWhiteSpace(first.HeadNotes) ? first.LineNotes : first.HeadNotes), Seq = seq,
-                            Kind = first.RegHeadType == 9 ? "مرتجع مبيعات" : "فاتورة مبيعات",
+                            Kind = first.RegHeadType == DaqiqRegHeadKinds.SaleReturnInvoice ? "مرتجع مبيعات" : "فاتورة مبيعات",
                             Gross = invoiceNetBilled,
                             CumulativeGross = runningGross,
                             NetBilled = invoiceNetBilled
