@@ -124,7 +124,7 @@ namespace RalveDor.AppForms.Settings
         /// Rows are rebuilt only when no save or programmatic load is in progress, so a save does
         /// not trigger a rebuild of the rows it is writing.
         /// </summary>
-        private void SaveIfIdle()
+        private void RebuildRowsIfIdle()
         {
             if (_saving || _loading) return;
             InitializeRows();
