@@ -600,12 +600,12 @@ namespace RalveDor.AppForms.Settings
             return value.ToString(CultureInfo.InvariantCulture);
         }
 
-        private void OnTaxRatesClicked(object sender, RoutedEventArgs e)
+        private void OnSaveWhatsAppSettingsClicked(object sender, RoutedEventArgs e)
         {
             InvokeSafely(new Action(SaveSettings), "A29_مقرات_axb");
         }
 
-        private void OnPoliciesClicked(object sender, RoutedEventArgs e)
+        private void OnSendTestMessageClicked(object sender, RoutedEventArgs e)
         {
             InvokeSafely(new Action(SendTestMessage), "إرسال رسالة تجريبية");
         }

@@ -355,13 +355,13 @@ namespace RalveDor.AppForms.Settings
             WrapPanel actions = new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(4, 12, 4, 0) };
             Button testBtn = FormKit.ActionButton(UiStrings.SendTestMessageButton(), FormKit.SuccessBrush(), Brushes.White, 170);
             testBtn.Margin = new Thickness(0, 0, 8, 6);
-            testBtn.Click += OnTaxRatesClicked;
+            testBtn.Click += OnSaveWhatsAppSettingsClicked;
             actions.Children.Add(testBtn);
 
             Button saveWa = FormKit.ActionButton(UiStrings.WhatsappSettingsKeepChanges(), FormKit.PrimaryBrush(), Brushes.White, 150);
             saveWa.Margin = new Thickness(0, 0, 8, 6);
             saveWa.ToolTip = UiStrings.SaveWhatsAppTooltip();
-            saveWa.Click += OnPoliciesClicked;
+            saveWa.Click += OnSendTestMessageClicked;
             actions.Children.Add(saveWa);
 
             Button clear = FormKit.SecondaryButton(UiStrings.ClearTokens(), 140);
