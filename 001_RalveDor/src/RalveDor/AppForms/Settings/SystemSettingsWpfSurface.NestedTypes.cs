@@ -765,7 +765,7 @@ namespace RalveDor.AppForms.Settings
                 Owner.SaveIntSetting(Localization2.UiStrings.hen(), profileIds[index], Messages.MessageTexts.yJ() + Convert.ToString(cboDefaultProfile.SelectedItem));
             }
 
-            internal void OnRefreshClick(object sender, RoutedEventArgs e)
+            internal void OnShowInstallmentProfilesClick(object sender, RoutedEventArgs e)
             {
                 Owner.ShowInstallmentProfilesDialog();
             }
