@@ -726,7 +726,7 @@ namespace RalveDor.AppForms.Settings
             OpenScreenByKey("الموردين والدائنين");
         }
 
-        private void OnOpenRulesClicked(object sender, RoutedEventArgs e)
+        private void OnRebuildCostLayersClicked(object sender, RoutedEventArgs e)
         {
             RunGuarded(new Action(RebuildCostLayers), "إعادة بناء طبقات التكلفة");
         }
@@ -736,7 +736,7 @@ namespace RalveDor.AppForms.Settings
             RunGuarded(new Action(ShowReconciliation), "عرض المطابقة");
         }
 
-        private void OnOpenAuditClicked(object sender, RoutedEventArgs e)
+        private void OnActivateCostingEngineClicked(object sender, RoutedEventArgs e)
         {
             RunGuarded(new Action(ActivateCostingEngine), "تفعيل محرك التكلفة");
         }

@@ -458,7 +458,7 @@ namespace RalveDor.AppForms.Settings
             WrapPanel buttons = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
 
             Button activateButton = FormKit.ActionButton("تفعيل محرك الطبقات", FormKit.PrimaryBrush(), Brushes.White, 190);
-            activateButton.Click += OnOpenRulesClicked;
+            activateButton.Click += OnRebuildCostLayersClicked;
             buttons.Children.Add(activateButton);
 
             Button reconcileButton = FormKit.ActionButton("فحص توازن الطبقات", FormKit.PrimaryBrush(), Brushes.White, 140);
@@ -466,7 +466,7 @@ namespace RalveDor.AppForms.Settings
             buttons.Children.Add(reconcileButton);
 
             Button rebuildButton = FormKit.ActionButton("بدء تشغيل المحرك", FormKit.SuccessBrush(), Brushes.White, 140);
-            rebuildButton.Click += OnOpenAuditClicked;
+            rebuildButton.Click += OnActivateCostingEngineClicked;
             buttons.Children.Add(rebuildButton);
 
             Button deactivateButton = FormKit.ActionButton("تعطيل المحرك", FormKit.DangerBrush(), Brushes.White, 165);
