@@ -112,7 +112,7 @@ namespace RalveDor.AppForms.Settings
                     content.Children.Add(new TextBlock { Tag = UiStrings.BusinessTypesEditableTag(), Text = UiStrings.BusinessTypesEditableNote(), Foreground = FormKit.MutedBrush(), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8) });
                     var editButton = FormKit.SecondaryButton(UiStrings.EditBusinessTypesButton(), 200);
                     editButton.Tag = UiStrings.EditBusinessTypesButtonTag();
-                    editButton.Click += OnEnableBusinessTypesClicked;
+                    editButton.Click += OnExpandBusinessTypesEditingClicked;
                     content.Children.Add(editButton);
                 }
             }
@@ -242,7 +242,7 @@ namespace RalveDor.AppForms.Settings
 
                 var cancelBt = FormKit.SecondaryButton(UiStrings.CancelButton(), 150);
                 cancelBt.Tag = UiStrings.CancelBusinessTypesButtonTag();
-                cancelBt.Click += OnDisableBusinessTypesClicked;
+                cancelBt.Click += OnCollapseBusinessTypesEditingClicked;
                 actions.Children.Add(cancelBt);
                 content.Children.Add(actions);
             }

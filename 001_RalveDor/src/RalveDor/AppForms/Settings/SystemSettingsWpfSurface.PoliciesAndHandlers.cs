@@ -676,7 +676,7 @@ namespace RalveDor.AppForms.Settings
             UnlockDeveloperMode();
         }
 
-        private void OnEnableBusinessTypesClicked(object sender, RoutedEventArgs e)
+        private void OnExpandBusinessTypesEditingClicked(object sender, RoutedEventArgs e)
         {
             // Expanding needs both edit permission and an unlocked session; collapsing has no such
             // check.
@@ -689,7 +689,7 @@ namespace RalveDor.AppForms.Settings
             RefreshSelectedSection();
         }
 
-        private void OnDisableBusinessTypesClicked(object sender, RoutedEventArgs e)
+        private void OnCollapseBusinessTypesEditingClicked(object sender, RoutedEventArgs e)
         {
             _businessTypesEditingExpanded = false;
             RefreshSelectedSection();
