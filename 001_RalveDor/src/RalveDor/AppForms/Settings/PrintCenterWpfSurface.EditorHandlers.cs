@@ -542,7 +542,7 @@ namespace RalveDor.AppForms.Settings
                 owner.InitializeRows();
             }
 
-            internal void ReloadTemplateAndProfile()
+            internal void ResetTemplateAndProfile()
             {
                 owner.SaveWithToast(Messages.MessageTexts.aaI(), new Action(DelegateCache.ProfileCallbacks.ApplyDocumentBindings));
                 owner.RunWithoutEvents(new Action(RestoreComboSelections));

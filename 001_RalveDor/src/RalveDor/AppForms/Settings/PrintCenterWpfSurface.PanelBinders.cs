@@ -979,7 +979,7 @@ namespace RalveDor.AppForms.Settings
             /// Saves the reset values, redraws the controls without raising their save handlers,
             /// then rebuilds rows so they reflect the reset template.
             /// </summary>
-            internal void ReloadRestaurantSettings()
+            internal void ResetRestaurantSettings()
             {
                 Owner.SaveWithToast(MessageTexts.aAy(), DelegateCache.SaveRestaurantSettingsAction ?? (DelegateCache.SaveRestaurantSettingsAction = new Action(DelegateCache.ProfileCallbacks.SaveRestaurantSettings)));
                 Owner.RunWithoutEvents(ReloadAction ?? (ReloadAction = new Action(this.RefreshRestaurantControls)));

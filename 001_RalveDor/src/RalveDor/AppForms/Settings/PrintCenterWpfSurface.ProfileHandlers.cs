@@ -286,7 +286,7 @@ namespace RalveDor.AppForms.Settings
                 Surface.SelectRestaurantTab();
             }
 
-            internal void RefreshPosPanel()
+            internal void ResetPosSettings()
             {
                 Surface.SaveWithToast(Messages.MessageTexts.aas(), DelegateCache.ProfileCallbacks.SaveReceiptTemplates);
                 // The controls are reset inside RunWithoutEvents so their change handlers do not
