@@ -202,12 +202,12 @@ namespace RalveDor.AppForms.Settings
 
             public PrintCenterWpfSurface owner;
 
-            internal void ApplyPrinterSettings()
+            internal void PrintTestPage()
             {
                 SystemPrintSettingsWpfSurface.PrintTestPage(target, cfg.Copies, cfg.ShowPreview, cfg.MarginLeftMm, cfg.MarginRightMm, cfg.MarginTopMm, cfg.MarginBottomMm);
             }
 
-            internal void OnApplyCompleted(Task task)
+            internal void OnTestPageCompleted(Task task)
             {
                 // A failed test print is only reported. The success toast is shown only when the
                 // task did not fault.
