@@ -536,7 +536,7 @@ namespace RalveDor.AppForms.Settings
             /// the controls are refreshed. Reading before saving would show the old values. If Load
             /// returns null, the freshly built defaults are shown instead.
             /// </summary>
-            internal void LoadAppearance()
+            internal void ResetAppearanceToDefaults()
             {
                 DefaultAppearanceLoader loader = new DefaultAppearanceLoader();
                 loader.Owner = this;
@@ -797,7 +797,7 @@ namespace RalveDor.AppForms.Settings
             /// The reset is saved before the controls are redrawn, and the redraw runs under
             /// RunWithoutEvents so the toggle handlers do not save each value a second time.
             /// </summary>
-            internal void ReloadSplitSettings()
+            internal void ResetSplitSettings()
             {
                 Owner.SaveWithToast(MessageTexts.aAU(), DelegateCache.SaveCustomerSplitSettingsAction ?? (DelegateCache.SaveCustomerSplitSettingsAction = new Action(DelegateCache.ProfileCallbacks.SaveCustomerSplitSettings)));
                 Owner.RunWithoutEvents(RefreshAction ?? (RefreshAction = new Action(this.RefreshSplitControls)));
