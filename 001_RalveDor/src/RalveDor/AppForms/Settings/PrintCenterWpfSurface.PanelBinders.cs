@@ -783,12 +783,12 @@ namespace RalveDor.AppForms.Settings
             /// Take-away previews with false and delivery with true as the first argument; neither
             /// passes a third value.
             /// </summary>
-            internal void SetTakeAway(object sender, RoutedEventArgs e)
+            internal void PreviewTakeAway(object sender, RoutedEventArgs e)
             {
                 Owner.PrintInvoicePreview(false, InvoiceSaleMode.TakeAway, null);
             }
 
-            internal void SetDelivery(object sender, RoutedEventArgs e)
+            internal void PreviewDelivery(object sender, RoutedEventArgs e)
             {
                 Owner.PrintInvoicePreview(true, InvoiceSaleMode.Delivery, null);
             }
