@@ -604,9 +604,9 @@ namespace RalveDor.AppForms.Settings
             public ToggleButton chkWhats;
             public TextBox txtPhone;
 
-            internal void SaveTransportInsurance()
+            internal void SaveStockLevelSettings()
             {
-                Owner.SavePayrollSettings(txtConsumption.Text, txtSafety.Text, txtCoverage.Text, txtSea.Text, txtAir.Text, txtLand.Text, txtReserve.Text,
+                Owner.SaveStockLevelSettings(txtConsumption.Text, txtSafety.Text, txtCoverage.Text, txtSea.Text, txtAir.Text, txtLand.Text, txtReserve.Text,
                     chkDeduct.IsChecked.GetValueOrDefault(), chkInApp.IsChecked.GetValueOrDefault(), chkWhats.IsChecked.GetValueOrDefault(), txtPhone.Text);
             }
         }

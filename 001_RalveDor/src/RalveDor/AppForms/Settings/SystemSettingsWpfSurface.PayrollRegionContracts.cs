@@ -103,12 +103,12 @@ namespace RalveDor.AppForms.Settings
             phone.Margin = new Thickness(0, 10, 0, 0);
             txtPhone.Text = MelroliaSettingsService.GetString(UiStrings.hdl(), string.Empty);
             body.Children.Add(phone);
-            body.Children.Add(ControlFactory.CreateStickyActionBar(UiStrings.hdM(), UiStrings.hdm(), () => SavePayrollSettings(txtConsumption.Text, txtSafety.Text, txtCoverage.Text, txtSea.Text, txtAir.Text, txtLand.Text, txtReserve.Text, chkDeduct.IsChecked == true, chkInApp.IsChecked == true, chkWhats.IsChecked == true, txtPhone.Text), null, null, _canEditPolicies));
+            body.Children.Add(ControlFactory.CreateStickyActionBar(UiStrings.hdM(), UiStrings.hdm(), () => SaveStockLevelSettings(txtConsumption.Text, txtSafety.Text, txtCoverage.Text, txtSea.Text, txtAir.Text, txtLand.Text, txtReserve.Text, chkDeduct.IsChecked == true, chkInApp.IsChecked == true, chkWhats.IsChecked == true, txtPhone.Text), null, null, _canEditPolicies));
             root.Children.Add(FormKit.Card(new Thickness(14), 12, body));
             return root;
         }
 
-        private void SavePayrollSettings(string consumption, string safety, string coverage, string sea, string air, string land, string reserve, bool deduct, bool inApp, bool whats, string phone)
+        private void SaveStockLevelSettings(string consumption, string safety, string coverage, string sea, string air, string land, string reserve, bool deduct, bool inApp, bool whats, string phone)
         {
             try
             {
