@@ -19,7 +19,7 @@ namespace ItemEditor
     {
         #region Grid building
 
-        /// <summary>إضافة أعمدة العرض وبناء تسلسل الشجرة بمكدس صريح ثم تعبئة القيم — نظام D6</summary>
+        /// <summary>إضافة أعمدة العرض وبناء تسلسل الشجرة بمكدس صريح ثم تعبئة القيم</summary>
         /// <remarks>
         /// التمشي بمكدس صريح (لا استدعاءات عودية)، وكل صف يُزار مرة واحدة فقط،
         /// فلا تؤدي حلقة أبوية في المخطط إلى تكرار بلا نهاية.
@@ -366,7 +366,7 @@ namespace ItemEditor
 
         #region Filtering
 
-        /// <summary>بناء RowFilter من عناصر التصفية — نظام D6</summary>
+        /// <summary>بناء RowFilter من عناصر التصفية</summary>
         private void ApplyRowFilter()
         {
             if (_view == null || _category == null || _fCode == null)
@@ -396,7 +396,7 @@ namespace ItemEditor
             // the safe fallback below.
             string baseFilter = string.Join(UiStrings.FilterJoiner(), parts);
 
-            // نظام D6: بحث سريع بالكود أو الاسم (TextBox).
+            // بحث سريع بالكود أو الاسم (TextBox).
             if (_txtQuickSearch != null)
             {
                 _txtQuickSearch.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromRgb(203, 213, 225));
@@ -450,7 +450,7 @@ namespace ItemEditor
             UpdateRowCount();
         }
 
-        /// <summary>إضافة شرط مقارنة لرقم مُدخل في عمود مبلغ — نظام D6/D8</summary>
+        /// <summary>إضافة شرط مقارنة لرقم مُدخل في عمود مبلغ</summary>
         private static void AddAmountFilter(
             List<string> parts, System.Windows.Controls.TextBox box, string col)
         {
@@ -520,7 +520,7 @@ namespace ItemEditor
             Dispatcher.BeginInvoke(new Action(ApplyTotalsPending), System.Windows.Threading.DispatcherPriority.Background);
         }
 
-        /// <summary>حساب مدين/دائن/فارق كامل الصفوف (مفعّلة فقط) مع تحذير غير حاجز — نظام D6</summary>
+        /// <summary>حساب مدين/دائن/فارق كامل الصفوف (مفعّلة فقط) مع تحذير غير حاجز</summary>
         private void RecalculateTotals()
         {
             decimal debitSum = 0, creditSum = 0;
@@ -707,7 +707,7 @@ namespace ItemEditor
             return false;
         }
 
-        /// <summary>نقر فردي يحدد الخلية؛ نقر مزدوج يفتح تحرير خلية المبلغ — نظام D6/D7/D8</summary>
+        /// <summary>نقر فردي يحدد الخلية؛ نقر مزدوج يفتح تحرير خلية المبلغ</summary>
         private void OnGridMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (!(e.OriginalSource is DependencyObject source))
