@@ -442,7 +442,7 @@ namespace AiTopicModels
         /// </summary>
         public List<ChoiceOption> FindChoiceOptions(string text, int limit)
         {
-            var o2 = new List<ChoiceOption>();
+            var options = new List<ChoiceOption>();
             // The trimmed raw text and the normalized text are both bound, so the query can
             // compare against either form. The like and prefix patterns are built from the
             // normalized text only.
@@ -497,7 +497,7 @@ namespace AiTopicModels
                         if (!string.IsNullOrWhiteSpace(cat)) head.Append(Localization2.UiStrings.LB()).Append(cat);
                         // Options keep the query's row order. BuildItemSearchCard treats the first
                         // option as the best match.
-                        o2.Add(new ChoiceOption
+                        options.Add(new ChoiceOption
                         {
                             Id = ToInt(dr[Localization2.UiStrings.ey()]),
                             TitleLine = head.ToString(),
@@ -507,7 +507,7 @@ namespace AiTopicModels
                 }
             }
 
-            return o2;
+            return options;
         }
 
         /// <summary>
@@ -515,7 +515,7 @@ namespace AiTopicModels
         /// </summary>
         public List<ChoiceOption> LoadChoiceOptionsByAccount(int limit)
         {
-            var o2 = new List<ChoiceOption>();
+            var options = new List<ChoiceOption>();
             var sql = Localization2.UiStrings.fAG();
             using (var cmd = this._db.CreateCommand(sql))
             {
@@ -527,7 +527,7 @@ namespace AiTopicModels
                         var n = dr[Localization2.UiStrings.aa()] == DBNull.Value ? string.Empty : Convert.ToString(dr[Localization2.UiStrings.aa()]);
                         var code = dr[Localization2.UiStrings.z()] == DBNull.Value ? string.Empty : Convert.ToString(dr[Localization2.UiStrings.z()]);
                         var type = dr[Localization2.UiStrings.DAt()] == DBNull.Value ? string.Empty : Convert.ToString(dr[Localization2.UiStrings.DAt()]);
-                        o2.Add(new ChoiceOption
+                        options.Add(new ChoiceOption
                         {
                             Id = ToInt(dr[Localization2.UiStrings.ey()]),
                             TitleLine = code + Localization2.UiStrings.PayTypeSeparator() + n
@@ -540,7 +540,7 @@ namespace AiTopicModels
                 }
             }
 
-            return o2;
+            return options;
         }
 
         /// <summary>بطاقة حساب واحد (اسم/كود/هاتف/رصيد وطبيعة).</summary>
@@ -744,7 +744,7 @@ namespace AiTopicModels
         /// <summary>خيارات الأصناف المطابقة للنص.</summary>
         public List<RalveDor.AppForms.AI.ChoiceOption> FindItemOptions(string text, int limit)
         {
-            var o2 = new List<RalveDor.AppForms.AI.ChoiceOption>();
+            var options = new List<RalveDor.AppForms.AI.ChoiceOption>();
             string raw = (text ?? string.Empty).Trim();
             // Unlike FindChoiceOptions, this search uses the trimmed text as typed, without letter
             // folding or token splitting.
@@ -773,7 +773,7 @@ namespace AiTopicModels
                         if (!string.IsNullOrWhiteSpace(unit)) head.Append(Localization2.UiStrings.LB()).Append(unit);
                         if (!string.IsNullOrWhiteSpace(sub)) head.Append(Localization2.UiStrings.LB()).Append(sub);
                         if (!string.IsNullOrWhiteSpace(cust)) head.Append(Localization2.UiStrings.LB()).Append(cust);
-                        o2.Add(new RalveDor.AppForms.AI.ChoiceOption
+                        options.Add(new RalveDor.AppForms.AI.ChoiceOption
                         {
                             Id = ToInt(dr[Localization2.UiStrings.UnitIdField()]),
                             TitleLine = head.ToString(),
@@ -783,7 +783,7 @@ namespace AiTopicModels
                 }
             }
 
-            return o2;
+            return options;
         }
 
         /// <summary>بطاقة صنف واحد (كود/اسم/وحدة قياس/رصيد/أسعار).</summary>
