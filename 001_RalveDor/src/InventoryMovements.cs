@@ -108,17 +108,17 @@ public enum MovementKind
             // conversion.
             if (dataRow[Localization2.UiStrings.UnitIdField()] != DBNull.Value && Convert.ToInt32(dataRow[Localization2.UiStrings.UnitIdField()]) == itemUnitId)
             {
-                string text = lines.Columns.Contains(Localization2.UiStrings.ItemCodeField())
+                string itemCode = lines.Columns.Contains(Localization2.UiStrings.ItemCodeField())
                     ? Convert.ToString(dataRow[Localization2.UiStrings.ItemCodeField()] == DBNull.Value ? string.Empty : dataRow[Localization2.UiStrings.ItemCodeField()]).Trim()
                     : string.Empty;
-                string text2 = lines.Columns.Contains(Localization2.UiStrings.ItemNameField())
+                string itemName = lines.Columns.Contains(Localization2.UiStrings.ItemNameField())
                     ? Convert.ToString(dataRow[Localization2.UiStrings.ItemNameField()] == DBNull.Value ? string.Empty : dataRow[Localization2.UiStrings.ItemNameField()]).Trim()
                     : string.Empty;
                 // A name alone is never shown. Without a code the result is empty, and the break
                 // stops at the first matching row even then.
-                if (text.Length > 0)
+                if (itemCode.Length > 0)
                 {
-                    return ((text2.Length > 0) ? (text + Localization2.UiStrings.qK() + text2) : text);
+                    return ((itemName.Length > 0) ? (itemCode + Localization2.UiStrings.qK() + itemName) : itemCode);
                 }
 
                 break;
