@@ -237,9 +237,9 @@ namespace ItemCatalog.Views
             {
                 // Excel and PDF checked items share one rule: enabled only while at least one unit
                 // is checked.
-                bool flag = owner.viewModel.CheckedUnitToItemId.Count > 0;
-                miExcelChecked.IsEnabled = flag;
-                miPdfChecked.IsEnabled = flag;
+                bool anyUnitChecked = owner.viewModel.CheckedUnitToItemId.Count > 0;
+                miExcelChecked.IsEnabled = anyUnitChecked;
+                miPdfChecked.IsEnabled = anyUnitChecked;
                 exportMenu.PlacementTarget = owner._btnExport;
                 exportMenu.IsOpen = true;
             }
