@@ -221,7 +221,7 @@ namespace ItemCatalog.Views
                                               StringComparison.OrdinalIgnoreCase);
 
             KashfHisab kashfHisabBl = new KashfHisab();
-            DataSet l = kashfHisabBl.GetGeneralLedgerReportData(
+            DataSet ledgerData = kashfHisabBl.GetGeneralLedgerReportData(
                 query.DateFrom,
                 query.DateTo,
                 query.AccountId > 0 ? query.AccountId : (int?)null,
@@ -237,15 +237,15 @@ namespace ItemCatalog.Views
             // Checked once the blocking query returns, before any rows are built.
             cancellationToken.ThrowIfCancellationRequested();
 
-            LedgerReportSurface result = new LedgerReportSurface { Data = l };
+            LedgerReportSurface result = new LedgerReportSurface { Data = ledgerData };
             // A missing table or zero rows returns a result with no rows, which HasData reports as
             // no data.
-            DataTable t = l != null && l.Tables.Contains("kashf_hisab") ? l.Tables["kashf_hisab"] : null;
-            if (t == null || t.Rows.Count == 0)
+            DataTable ledgerTable = ledgerData != null && ledgerData.Tables.Contains("kashf_hisab") ? ledgerData.Tables["kashf_hisab"] : null;
+            if (ledgerTable == null || ledgerTable.Rows.Count == 0)
             {
                 return result;
             }
-            ReportFormatHelper.NormalizeRegTypeColumn(t, "Narration");
+            ReportFormatHelper.NormalizeRegTypeColumn(ledgerTable, "Narration");
 
             List<decimal> movementValues = new List<decimal>();
             StatementRow currentSection = null;
@@ -257,7 +257,7 @@ namespace ItemCatalog.Views
             int sequence = 0;
             decimal grandDebit = 0m, grandCredit = 0m;
 
-            foreach (DataRow row in t.Rows)
+            foreach (DataRow row in ledgerTable.Rows)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 int id = Int(row, "ID");
