@@ -31,33 +31,33 @@ namespace App.Permissions
             }
         }
 
-        protected override string BuildBaseQuery(List<MySqlParameter> f)
+        protected override string BuildBaseQuery(List<MySqlParameter> parameters)
         {
             return string.Empty;
         }
 
-        protected override void ConfigureGrid(DataGrid f)
+        protected override void ConfigureGrid(DataGrid grid)
         {
-            FormKit.AddColumn(f, Messages.MessageTexts.ahS(), Localization2.UiStrings.awp(), 170d, null, false, false, false);
-            FormKit.AddRoleColumn(f, Localization2.UiStrings.Xl(), Localization2.UiStrings.aDq(), MelroliaColumnRole.PrimaryText, 200d, null, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahs(), Localization2.UiStrings.bUC(), 100d, null, false, false, false);
-            FormKit.AddColumn(f, Localization2.UiStrings.XN(), Localization2.UiStrings.XK(), 120d, null, false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahT(), Localization2.UiStrings.aXC(), 100d, Localization2.UiStrings.hm(), true, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aht(), Localization2.UiStrings.Za(), 120d, null, false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahU(), Localization2.UiStrings.yr(), 120d, null, false, false, false);
-            FormKit.AddRoleColumn(f, Messages.MessageTexts.ahu(), Localization2.UiStrings.yS(), MelroliaColumnRole.PrimaryText, 170d, null, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahV(), Localization2.UiStrings.jbA(), 115d, Localization2.UiStrings.gv(), false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahv(), Messages.MessageTexts.ahW(), 110d, null, false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahS(), Localization2.UiStrings.awp(), 170d, null, false, false, false);
+            FormKit.AddRoleColumn(grid, Localization2.UiStrings.Xl(), Localization2.UiStrings.aDq(), MelroliaColumnRole.PrimaryText, 200d, null, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahs(), Localization2.UiStrings.bUC(), 100d, null, false, false, false);
+            FormKit.AddColumn(grid, Localization2.UiStrings.XN(), Localization2.UiStrings.XK(), 120d, null, false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahT(), Localization2.UiStrings.aXC(), 100d, Localization2.UiStrings.hm(), true, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aht(), Localization2.UiStrings.Za(), 120d, null, false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahU(), Localization2.UiStrings.yr(), 120d, null, false, false, false);
+            FormKit.AddRoleColumn(grid, Messages.MessageTexts.ahu(), Localization2.UiStrings.yS(), MelroliaColumnRole.PrimaryText, 170d, null, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahV(), Localization2.UiStrings.jbA(), 115d, Localization2.UiStrings.gv(), false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahv(), Messages.MessageTexts.ahW(), 110d, null, false, false, false);
         }
 
         protected override IEnumerable<Button> CreateExtraButtons()
         {
-            Button f = FormKit.OutlineActionButton(Messages.MessageTexts.Bjw(), 130d, false);
+            Button balanceButton = FormKit.OutlineActionButton(Messages.MessageTexts.Bjw(), 130d, false);
             // Enabled state is read from CanEdit once, when the button is created, so a later
             // change to CanEdit does not re-enable or disable it.
-            f.IsEnabled = base.CanEdit;
-            f.Click += new System.Windows.RoutedEventHandler(this.OnBalanceClick);
-            yield return f;
+            balanceButton.IsEnabled = base.CanEdit;
+            balanceButton.Click += new System.Windows.RoutedEventHandler(this.OnBalanceClick);
+            yield return balanceButton;
         }
 
         private void BalanceSerials()
