@@ -95,7 +95,7 @@ namespace App.WarrantyViews
         /// Maps the active chip key to its query text. A key matching none of the four branches
         /// returns an empty string, and the parameter list is never filled here.
         /// </summary>
-        protected override string BuildBaseQuery(List<MySqlParameter> f)
+        protected override string BuildBaseQuery(List<MySqlParameter> parameters)
         {
             string filterKey = this._filter;
 
@@ -119,20 +119,20 @@ namespace App.WarrantyViews
             return string.Empty;
         }
 
-        protected override void ConfigureGrid(DataGrid f)
+        protected override void ConfigureGrid(DataGrid grid)
         {
-            FormKit.AddColumn(f, Messages.MessageTexts.aID(), Localization2.UiStrings.lHR(), 130d, null, false, false, false);
-            FormKit.AddRoleColumn(f, Localization2.UiStrings.Xl(), Localization2.UiStrings.aDq(), MelroliaColumnRole.PrimaryText, 190d, null, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahS(), Localization2.UiStrings.awp(), 150d, null, false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aId(), Localization2.UiStrings.Xj(), 70d, Localization2.UiStrings.hm(), true, false, false);
-            FormKit.AddRoleColumn(f, Messages.MessageTexts.ahu(), Localization2.UiStrings.yS(), MelroliaColumnRole.PrimaryText, 170d, null, false);
-            FormKit.AddColumn(f, Localization2.UiStrings.ioQ(), Localization2.UiStrings.aXp(), 110d, null, false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aIE(), Messages.MessageTexts.aIe(), 105d, Localization2.UiStrings.gv(), false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aIF(), Messages.MessageTexts.aIf(), 60d, null, true, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aIG(), Localization2.UiStrings.ctD(), 105d, Localization2.UiStrings.gv(), false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aIg(), Localization2.UiStrings.ctd(), 105d, Localization2.UiStrings.gv(), false, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.aIH(), Messages.MessageTexts.aIh(), 100d, null, true, false, false);
-            FormKit.AddColumn(f, Messages.MessageTexts.ahv(), Localization2.UiStrings.bUC(), 115d, null, false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aID(), Localization2.UiStrings.lHR(), 130d, null, false, false, false);
+            FormKit.AddRoleColumn(grid, Localization2.UiStrings.Xl(), Localization2.UiStrings.aDq(), MelroliaColumnRole.PrimaryText, 190d, null, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahS(), Localization2.UiStrings.awp(), 150d, null, false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aId(), Localization2.UiStrings.Xj(), 70d, Localization2.UiStrings.hm(), true, false, false);
+            FormKit.AddRoleColumn(grid, Messages.MessageTexts.ahu(), Localization2.UiStrings.yS(), MelroliaColumnRole.PrimaryText, 170d, null, false);
+            FormKit.AddColumn(grid, Localization2.UiStrings.ioQ(), Localization2.UiStrings.aXp(), 110d, null, false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aIE(), Messages.MessageTexts.aIe(), 105d, Localization2.UiStrings.gv(), false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aIF(), Messages.MessageTexts.aIf(), 60d, null, true, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aIG(), Localization2.UiStrings.ctD(), 105d, Localization2.UiStrings.gv(), false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aIg(), Localization2.UiStrings.ctd(), 105d, Localization2.UiStrings.gv(), false, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.aIH(), Messages.MessageTexts.aIh(), 100d, null, true, false, false);
+            FormKit.AddColumn(grid, Messages.MessageTexts.ahv(), Localization2.UiStrings.bUC(), 115d, null, false, false, false);
         }
 
         protected override IEnumerable<Button> CreateExtraButtons()
@@ -158,10 +158,10 @@ namespace App.WarrantyViews
             printButton.Click += new System.Windows.RoutedEventHandler(this.OnPrintClick);
             yield return printButton;
 
-            Button h = FormKit.OutlineActionButton(Messages.MessageTexts.Bjz(), 105d, false);
-            FormKit.Tooltip(h, Messages.MessageTexts.BKA());
-            h.Click += new System.Windows.RoutedEventHandler(this.OnExportClick);
-            yield return h;
+            Button exportButton = FormKit.OutlineActionButton(Messages.MessageTexts.Bjz(), 105d, false);
+            FormKit.Tooltip(exportButton, Messages.MessageTexts.BKA());
+            exportButton.Click += new System.Windows.RoutedEventHandler(this.OnExportClick);
+            yield return exportButton;
         }
 
         private Button CreateChip(string chipKey, string caption, double width)
