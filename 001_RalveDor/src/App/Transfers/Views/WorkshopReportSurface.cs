@@ -153,11 +153,11 @@ namespace App.Transfers.Views
 
             wrap.Children.Add(BuildStatCards());
 
-            DockPanel h1 = new DockPanel();
-            TextBlock t1 = FormKit.SectionTitle("أداء السعايا");
-            DockPanel.SetDock(t1, Dock.Left);
-            h1.Children.Add(t1);
-            h1.Children.Add(new TextBlock
+            DockPanel workersHeader = new DockPanel();
+            TextBlock workersTitle = FormKit.SectionTitle("أداء السعايا");
+            DockPanel.SetDock(workersTitle, Dock.Left);
+            workersHeader.Children.Add(workersTitle);
+            workersHeader.Children.Add(new TextBlock
             {
                 Text = "انقر سعاية لعرض طلبات عمله في الطلبيات المنجزة",
                 Foreground = FormKit.MutedBrush(),
@@ -167,8 +167,8 @@ namespace App.Transfers.Views
                 TextAlignment = System.Windows.TextAlignment.Left,
                 TextWrapping = System.Windows.TextWrapping.Wrap,
             });
-            Grid.SetRow(h1, 1);
-            wrap.Children.Add(h1);
+            Grid.SetRow(workersHeader, 1);
+            wrap.Children.Add(workersHeader);
 
             _workersGrid = FormKit.MakeGrid();
             FormKit.AddColumn(_workersGrid, WorkshopReportService.WorkerCodeField,    "رقم", 90);
