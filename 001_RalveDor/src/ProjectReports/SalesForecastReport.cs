@@ -645,8 +645,8 @@ namespace ProjectReports
         /// </summary>
         private static int ParsePositive(string text, int fallback)
         {
-            int num;
-            return (!int.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Integer, SalesForecastReport.Inv, out num) || num <= 0 ? fallback : num);
+            int parsed;
+            return (!int.TryParse((text ?? string.Empty).Trim(), System.Globalization.NumberStyles.Integer, SalesForecastReport.Inv, out parsed) || parsed <= 0 ? fallback : parsed);
         }
 
         /// <summary>
