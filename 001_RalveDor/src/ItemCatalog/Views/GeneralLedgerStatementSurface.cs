@@ -229,7 +229,7 @@ namespace ItemCatalog.Views
                 categoryId > 0 ? categoryId : (int?)null,
                 query.Toggle(KeyHideZero, true),
                 KashfHisab.IncludesClosingEntries(afterClosing ? KashfHisab.TrialBalanceMode.AfterClosing : KashfHisab.TrialBalanceMode.TransactionsOnly),
-                7,
+                DaqiqRegHeadKinds.Closing,
                 query.FiscalYearId > 0 ? query.FiscalYearId : (int?)null,
                 query.CostCenterId,
                 false);
