@@ -69,8 +69,7 @@ namespace AiTopicModels
             {
                 return false;
             }
-            string[] array = prefixes;
-            foreach (string value in array)
+            foreach (string value in prefixes)
             {
                 // Prefixes match ordinally and case-sensitively, unlike the case-insensitive Known
                 // lookup.
