@@ -524,14 +524,14 @@ namespace ItemEditor
             };
             // All four footer buttons get the same height of 36 and a gap of 8, in the order save,
             // paste, clear, approve.
-            Button[] array = new Button[4]
+            Button[] footerButtons = new Button[4]
             {
                 _save,
                 _paste,
                 _clear,
                 _approve
             };
-            foreach (var btn in array)
+            foreach (var btn in footerButtons)
             {
                 btn.Height = 36;
                 btn.Margin = new Thickness(0, 0, 8, 0);
