@@ -595,12 +595,12 @@ namespace ItemEditor
 
         private sealed class LookupIdFilter
         {
-            public int Id2;
+            public int Id;
 
             /// <summary>
             /// Null entries never match.
             /// </summary>
-            internal bool MatchesLookupId(ItemEditorLookupItem candidate) => candidate != null && candidate.Id == Id2;
+            internal bool MatchesLookupId(ItemEditorLookupItem candidate) => candidate != null && candidate.Id == Id;
         }
 
         private sealed class UnitIdFilter
