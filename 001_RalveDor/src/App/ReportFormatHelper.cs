@@ -132,11 +132,11 @@ namespace App
         /// Codes 0 to 7 map to fixed names. Any other value tries the raw value's text first, then
         /// the caller's fallback. Null converts to empty text, so the fallback is used.
         /// </summary>
-        public static string GetInvoiceTypeName(object operationTypeValue, string fallback = null)
+        public static string GetInvoiceTypeName(object invoiceTypeValue, string fallback = null)
         {
-            if (TryGetInt(operationTypeValue, out int operationTypeCode))
+            if (TryGetInt(invoiceTypeValue, out int invoiceTypeCode))
             {
-                switch (operationTypeCode)
+                switch (invoiceTypeCode)
                 {
                     case 0: return UiStrings.TaxInvoiceKeyword();
                     case 1: return UiStrings.MN();
@@ -149,15 +149,15 @@ namespace App
                 }
             }
 
-            string fallbackValue = FirstNonEmpty(Convert.ToString(operationTypeValue), fallback);
+            string fallbackValue = FirstNonEmpty(Convert.ToString(invoiceTypeValue), fallback);
             return IsDisplayableName(fallbackValue) ? fallbackValue : UiStrings.DsJ();
         }
 
-        public static string GetPayTypeName(object registerTypeValue, string fallback = null)
+        public static string GetPayTypeName(object payTypeValue, string fallback = null)
         {
-            if (TryGetInt(registerTypeValue, out int registerTypeCode))
+            if (TryGetInt(payTypeValue, out int payTypeCode))
             {
-                switch (registerTypeCode)
+                switch (payTypeCode)
                 {
                     case 0: return UiStrings.xA();
                     case 1: return UiStrings.lv();
@@ -168,32 +168,32 @@ namespace App
                 }
             }
 
-            string fallbackValue = FirstNonEmpty(Convert.ToString(registerTypeValue), fallback);
+            string fallbackValue = FirstNonEmpty(Convert.ToString(payTypeValue), fallback);
             return IsDisplayableName(fallbackValue) ? fallbackValue : UiStrings.Zt();
         }
 
-        public static string GetShTypeName(object invoicePayTypeValue, string fallback = null)
+        public static string GetShTypeName(object shTypeValue, string fallback = null)
         {
-            if (TryGetInt(invoicePayTypeValue, out int invoicePayTypeCode))
+            if (TryGetInt(shTypeValue, out int shTypeCode))
             {
-                switch (invoicePayTypeCode)
+                switch (shTypeCode)
                 {
                     case 1: return UiStrings.OO();
                     case 2: return UiStrings.EX();
                 }
             }
 
-            string fallbackValue = FirstNonEmpty(Convert.ToString(invoicePayTypeValue), fallback);
+            string fallbackValue = FirstNonEmpty(Convert.ToString(shTypeValue), fallback);
             return IsDisplayableName(fallbackValue) ? fallbackValue : UiStrings.avI();
         }
 
-        public static string GetRegHeadTypeName(object invoiceTypeValue, string fallback = null)
+        public static string GetRegHeadTypeName(object regHeadTypeValue, string fallback = null)
         {
-            if (TryGetInt(invoiceTypeValue, out int invoiceTypeCode))
+            if (TryGetInt(regHeadTypeValue, out int regHeadTypeCode))
             {
                 // Codes 12 to 19 are listed only to send them to the fallback path. Codes 21 and
                 // 70 share a name.
-                switch (invoiceTypeCode)
+                switch (regHeadTypeCode)
                 {
                     case 1: return UiStrings.EV();
                     case 2: return UiStrings.Ev();
@@ -227,7 +227,7 @@ namespace App
                 }
             }
 
-            string fallbackValue = FirstNonEmpty(Convert.ToString(invoiceTypeValue), fallback);
+            string fallbackValue = FirstNonEmpty(Convert.ToString(regHeadTypeValue), fallback);
             return IsDisplayableName(fallbackValue) ? fallbackValue : UiStrings.DsK();
         }
 
