@@ -51,8 +51,8 @@ namespace App
                 string partyDetail = ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.ac(), Localization2.UiStrings.mk(), Localization2.UiStrings.mL() });
                 string partyContact = ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.iW(), Localization2.UiStrings.ml(), Localization2.UiStrings.mM() });
                 string noteText = ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.HA(), Localization2.UiStrings.mm(), Localization2.UiStrings.mN() });
-                string primaryText = ReportHelpers.FormatObjectText(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mn(), Localization2.UiStrings.mO(), Localization2.UiStrings.mo() }), Localization2.UiStrings.EmptyValueText());
-                string secondaryText = ReportHelpers.FormatObjectTextFallback(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mP(), Localization2.UiStrings.mp(), Localization2.UiStrings.mQ(), Localization2.UiStrings.mq() }), Localization2.UiStrings.EmptyValueText());
+                string primaryText = ReportHelpers.FormatInvoiceTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mn(), Localization2.UiStrings.mO(), Localization2.UiStrings.mo() }), Localization2.UiStrings.EmptyValueText());
+                string secondaryText = ReportHelpers.FormatPayTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mP(), Localization2.UiStrings.mp(), Localization2.UiStrings.mQ(), Localization2.UiStrings.mq() }), Localization2.UiStrings.EmptyValueText());
                 // Falls back to the symbol when the document currency has no name.
                 string currencyName = string.IsNullOrWhiteSpace(totals.DocumentCurrencyName) ? totals.DocumentCurrencySymbol : totals.DocumentCurrencyName;
                 string currencyLabel = ReportHelpers.ResolvePartyName(currencyName, totals.DocumentCurrencySymbol);

@@ -441,12 +441,12 @@ namespace App
             string customerAddress = PickFirstNonEmpty(
                 ReportHelpers.GetRowText(inv, new[] { UiStrings.AddressField(), UiStrings.CustomerAddressField(), UiStrings.Address1Field() }),
                 ReportHelpers.GetRowText(inv, new[] { UiStrings.CustomerAddressAltField() }));
-            string invoiceTypeName = ReportHelpers.FormatRowAmountText(inv, new[]
+            string invoiceTypeName = ReportHelpers.FormatRowInvoiceTypeName(inv, new[]
             {
                 UiStrings.InvoiceTypeNameField(),
                 UiStrings.InvoiceTypeField()
             });
-            string payTypeName = ReportHelpers.FormatRowAmountAlt(inv, new[]
+            string payTypeName = ReportHelpers.FormatRowPayTypeName(inv, new[]
             {
                 UiStrings.PayTypeNameField(),
                 UiStrings.PayTypeIdField(),

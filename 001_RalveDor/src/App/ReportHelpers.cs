@@ -648,24 +648,24 @@ namespace App
             return title;
         }
 
-        public static string FormatObjectText(object value, string fallback = "")
+        public static string FormatInvoiceTypeName(object value, string fallback = "")
         {
             return ReportFormatHelper.GetInvoiceTypeName(value, fallback);
         }
 
-        public static string FormatObjectTextFallback(object value, string fallback = "")
+        public static string FormatPayTypeName(object value, string fallback = "")
         {
             return ReportFormatHelper.GetPayTypeName(value, fallback);
         }
 
-        public static string FormatRowAmountText(DataRow row, params string[] columnNames)
+        public static string FormatRowInvoiceTypeName(DataRow row, params string[] columnNames)
         {
-            return FormatObjectText(GetRowText(row, columnNames), UiStrings.EmptyValueText());
+            return FormatInvoiceTypeName(GetRowText(row, columnNames), UiStrings.EmptyValueText());
         }
 
-        public static string FormatRowAmountAlt(DataRow row, params string[] columnNames)
+        public static string FormatRowPayTypeName(DataRow row, params string[] columnNames)
         {
-            return FormatObjectTextFallback(GetRowText(row, columnNames), UiStrings.EmptyValueText());
+            return FormatPayTypeName(GetRowText(row, columnNames), UiStrings.EmptyValueText());
         }
 
         public static string TrimOrDefault(string value, string fallback = "")

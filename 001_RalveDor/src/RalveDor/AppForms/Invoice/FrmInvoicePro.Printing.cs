@@ -57,8 +57,8 @@ namespace RalveDor.AppForms.Invoice
                 string invoiceAddress = ResolveCustomerAddress((txtAddress.Text ?? Localization2.UiStrings.EmptyValueText()).Trim());
                 LkpAccValue = ResolveCustomerName(LkpAccValue);
                 string invoiceNote = (txtNote.Text ?? Localization2.UiStrings.EmptyValueText()).Trim();
-                string InvoiceTypeValue = ReportHelpers.FormatObjectText(LkpType.EditValue, LkpType.Text);
-                string PayTypeValue = ReportHelpers.FormatObjectTextFallback(_payTypeId, GetPayTypeLabel());
+                string InvoiceTypeValue = ReportHelpers.FormatInvoiceTypeName(LkpType.EditValue, LkpType.Text);
+                string PayTypeValue = ReportHelpers.FormatPayTypeName(_payTypeId, GetPayTypeLabel());
                 // The overridden labels are also passed to the template kind resolution below, so
                 // they take part in choosing the layout.
                 if (_orderContext?.IsQuotationLike ?? false)

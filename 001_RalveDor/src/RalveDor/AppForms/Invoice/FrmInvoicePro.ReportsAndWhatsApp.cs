@@ -220,8 +220,8 @@ namespace RalveDor.AppForms.Invoice
                 report = professional;
             }
 
-            string invoicePrintTypeName = ReportHelpers.FormatObjectText(LkpType.EditValue, LkpType.Text);
-            string invoicePrintPayTypeName = ReportHelpers.FormatObjectTextFallback(_payTypeId, GetPayTypeLabel());
+            string invoicePrintTypeName = ReportHelpers.FormatInvoiceTypeName(LkpType.EditValue, LkpType.Text);
+            string invoicePrintPayTypeName = ReportHelpers.FormatPayTypeName(_payTypeId, GetPayTypeLabel());
             // An unset date reaches the export name as null, while the print context above shows
             // the current time instead.
             return MelroliaInvoicePrintTemplateService.ApplyExportDisplayName(report, invoicePrintTypeName, invoicePrintPayTypeName, invoiceNo, resolvedCustomerName, invoiceDate == DateTime.MinValue ? (DateTime?)null : invoiceDate);
@@ -250,8 +250,8 @@ namespace RalveDor.AppForms.Invoice
                 string pendingTemplateCode = NormalizeInvoiceTemplateCode(_pendingPrintTemplateCode);
                 templateApplier.shareTemplateCode = InvoiceReports.ResolveTemplateForSettings(pendingTemplateCode, printSettings, false, out _);
 
-                string payTypeNameForKind = ReportHelpers.FormatObjectTextFallback(_payTypeId, GetPayTypeLabel());
-                string invoiceTypeCodeForKind = ReportHelpers.FormatObjectText(LkpType.EditValue, LkpType.Text);
+                string payTypeNameForKind = ReportHelpers.FormatPayTypeName(_payTypeId, GetPayTypeLabel());
+                string invoiceTypeCodeForKind = ReportHelpers.FormatInvoiceTypeName(LkpType.EditValue, LkpType.Text);
                 // The kind is resolved from the type id, the sale mode (Normal when there is no
                 // order context) and the pay type. The display name is taken from the combined
                 // code, not from the raw share template code.
@@ -291,7 +291,7 @@ namespace RalveDor.AppForms.Invoice
                     ? Localization2.UiStrings.lU()
                     : _orderContext?.IsPurchaseOrderLike == true
                         ? Localization2.UiStrings.lu()
-                        : ReportHelpers.FormatObjectText(LkpType.EditValue, LkpType.Text);
+                        : ReportHelpers.FormatInvoiceTypeName(LkpType.EditValue, LkpType.Text);
                 int selectedTypeId = 0;
                 // selectedTypeId stays 0 for a null, DBNull or non-numeric value, and 0 takes the
                 // default subject below.

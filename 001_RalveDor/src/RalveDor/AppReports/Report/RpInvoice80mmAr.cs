@@ -890,7 +890,7 @@ namespace RalveDor.AppReports.Report
             var rowPay = GetFirstRowString(details, UiStrings.PaymentMethodKey(), UiStrings.PayTypeNameKey(),
                 UiStrings.PaymentSummaryName(), UiStrings.PayMethodKey(), UiStrings.PayTypeKey());
             var rawPayment = FirstNonEmpty(basePay, extendedPay, rowPay, UiStrings.NotSpecifiedText());
-            var payment = ReportHelpers.FormatObjectTextFallback(rawPayment, rawPayment);
+            var payment = ReportHelpers.FormatPayTypeName(rawPayment, rawPayment);
             var saleModeLine = ResolveSaleModeLine(context, details, UiStrings.DefaultLanguageCode());
 
             return CombinePaymentAndSaleMode(payment, saleModeLine);
@@ -1017,7 +1017,7 @@ namespace RalveDor.AppReports.Report
                 GetContextString(context, titleKeys),
                 GetExtendedString(details, titleKeys),
                 GetFirstRowString(details, titleKeys));
-            var title = NormalizeInvoiceTitle(ReportHelpers.FormatObjectText(rawTitle, rawTitle));
+            var title = NormalizeInvoiceTitle(ReportHelpers.FormatInvoiceTypeName(rawTitle, rawTitle));
             if (!string.IsNullOrWhiteSpace(title))
             {
                 return title;

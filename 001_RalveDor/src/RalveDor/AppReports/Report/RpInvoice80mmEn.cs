@@ -665,7 +665,7 @@ namespace RalveDor.AppReports.Report
                 FirstNonEmptyFromColumns(details, "PayTypeName", "PayTypeNameAr", "PaymentSummary", "PaymentMethod", "payTypeName"),
                 Invoice80Labels.PaymentCashEn);
 
-            string paymentText = global::App.ReportHelpers.FormatObjectTextFallback(method, method);
+            string paymentText = global::App.ReportHelpers.FormatPayTypeName(method, method);
             string safePayment = PrettifyPayment(FirstNonEmpty(paymentText, method, Invoice80Labels.PaymentCashEn));
 
             string modePrefix = BuildPrintTypePrefix(context, details, Invoice80Labels.ReportLanguageEnglish);
@@ -822,7 +822,7 @@ namespace RalveDor.AppReports.Report
                 FirstNonEmptyFromTableProperties(details, titleKeys),
                 FirstNonEmptyFromColumns(details, titleKeys));
 
-            string normalizedTitle = NormalizeTitle(global::App.ReportHelpers.FormatObjectText(explicitTitle, explicitTitle));
+            string normalizedTitle = NormalizeTitle(global::App.ReportHelpers.FormatInvoiceTypeName(explicitTitle, explicitTitle));
             if (!string.IsNullOrWhiteSpace(normalizedTitle))
             {
                 return normalizedTitle;

@@ -621,7 +621,7 @@ namespace RalveDor.AppReports.Report
                 GetSharedDataSetValue(details, "PayMethod", "PaymentMethod", "SelectedCashName", "CashName", "PayCashName"),
                 "غير محدد");
 
-            string safeName = global::App.ReportHelpers.FormatObjectTextFallback(payment, payment);
+            string safeName = global::App.ReportHelpers.FormatPayTypeName(payment, payment);
             string combinedPayment = ToPaymentLabel(FirstNonEmpty(safeName, payment, "غير محدد"));
 
             string saleModeAndTable = ResolveInvoiceSaleModeAndTableSummary(context, details, "TR");
@@ -765,7 +765,7 @@ namespace RalveDor.AppReports.Report
                 GetMetadataValue(details, "ReportLanguage", "ReportLanguageForComments", "ReportLang", "PrintLanguage", "PrintLang", "InvoiceLanguage", "InvoiceLang", "Lang", "Language"),
                 GetSharedDataSetValue(details, "ReportLanguage", "ReportLanguageForComments", "ReportLang", "PrintLanguage", "PrintLang", "InvoiceLanguage", "InvoiceLang", "Lang", "Language"));
 
-            string title = NormalizeInvoiceTitle(global::App.ReportHelpers.FormatObjectText(titleSource, titleSource));
+            string title = NormalizeInvoiceTitle(global::App.ReportHelpers.FormatInvoiceTypeName(titleSource, titleSource));
             if (!string.IsNullOrWhiteSpace(title))
             {
                 return title;
