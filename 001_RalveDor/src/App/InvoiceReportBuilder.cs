@@ -51,8 +51,8 @@ namespace App
                 string partyDetail = ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.ac(), Localization2.UiStrings.mk(), Localization2.UiStrings.mL() });
                 string partyContact = ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.iW(), Localization2.UiStrings.ml(), Localization2.UiStrings.mM() });
                 string noteText = ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.HA(), Localization2.UiStrings.mm(), Localization2.UiStrings.mN() });
-                string primaryText = ReportHelpers.FormatInvoiceTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mn(), Localization2.UiStrings.mO(), Localization2.UiStrings.mo() }), Localization2.UiStrings.EmptyValueText());
-                string secondaryText = ReportHelpers.FormatPayTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mP(), Localization2.UiStrings.mp(), Localization2.UiStrings.mQ(), Localization2.UiStrings.mq() }), Localization2.UiStrings.EmptyValueText());
+                string invoiceTypeName = ReportHelpers.FormatInvoiceTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mn(), Localization2.UiStrings.mO(), Localization2.UiStrings.mo() }), Localization2.UiStrings.EmptyValueText());
+                string payTypeName = ReportHelpers.FormatPayTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mP(), Localization2.UiStrings.mp(), Localization2.UiStrings.mQ(), Localization2.UiStrings.mq() }), Localization2.UiStrings.EmptyValueText());
                 // Falls back to the symbol when the document currency has no name.
                 string currencyName = string.IsNullOrWhiteSpace(totals.DocumentCurrencyName) ? totals.DocumentCurrencySymbol : totals.DocumentCurrencyName;
                 string currencyLabel = ReportHelpers.ResolvePartyName(currencyName, totals.DocumentCurrencySymbol);
@@ -70,9 +70,9 @@ namespace App
                 // A missing date column or a null date prints the current time instead.
                 row[Localization2.UiStrings.mr()] = header.Table.Columns.Contains(Localization2.UiStrings.mr()) && header[Localization2.UiStrings.mr()] != System.DBNull.Value ? System.Convert.ToDateTime(header[Localization2.UiStrings.mr()]) : System.DateTime.Now;
                 row[Localization2.UiStrings.mJ()] = invoiceNumber;
-                row[Localization2.UiStrings.mS()] = primaryText;
-                row[Localization2.UiStrings.ms()] = secondaryText;
-                row[Localization2.UiStrings.mT()] = ReportHelpers.ComposePartyDescription(primaryText, secondaryText, currencyName);
+                row[Localization2.UiStrings.mS()] = invoiceTypeName;
+                row[Localization2.UiStrings.ms()] = payTypeName;
+                row[Localization2.UiStrings.mT()] = ReportHelpers.ComposePartyDescription(invoiceTypeName, payTypeName, currencyName);
                 row[Localization2.UiStrings.mN()] = noteText;
                 row[Localization2.UiStrings.mj()] = partyName;
                 // Stays empty when the party name is blank, so the suffix never appears on its
