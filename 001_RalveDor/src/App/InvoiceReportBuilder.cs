@@ -55,7 +55,7 @@ namespace App
                 string payTypeName = ReportHelpers.FormatPayTypeName(ReportHelpers.GetRowText(header, new string[] { Localization2.UiStrings.mP(), Localization2.UiStrings.mp(), Localization2.UiStrings.mQ(), Localization2.UiStrings.mq() }), Localization2.UiStrings.EmptyValueText());
                 // Falls back to the symbol when the document currency has no name.
                 string currencyName = string.IsNullOrWhiteSpace(totals.DocumentCurrencyName) ? totals.DocumentCurrencySymbol : totals.DocumentCurrencyName;
-                string currencyLabel = ReportHelpers.ResolvePartyName(currencyName, totals.DocumentCurrencySymbol);
+                string currencyLabel = ReportHelpers.ResolveCurrencySymbol(currencyName, totals.DocumentCurrencySymbol);
                 // If the resolved label is blank, the symbol is used, so amounts still carry a
                 // currency mark where one exists.
                 if (string.IsNullOrWhiteSpace(currencyLabel))

@@ -112,10 +112,10 @@ namespace App
         public static string FormatAmountWithLabelAndNote(object value, string currencyCode, string exchangeRate)
         {
             string amount = FormatAmountWithCurrency(value, currencyCode);
-            // ResolvePartyName gets currencyCode as its first argument and exchangeRate as its
+            // ResolveCurrencySymbol gets currencyCode as its first argument and exchangeRate as its
             // second. The exchange-rate text is therefore what comes back whenever it differs from
             // the currency code and passes the name check.
-            string rate = ResolvePartyName(currencyCode, exchangeRate);
+            string rate = ResolveCurrencySymbol(currencyCode, exchangeRate);
             return string.IsNullOrWhiteSpace(rate) ? amount : amount + UiStrings.FieldSeparator() + rate;
         }
 
@@ -125,7 +125,7 @@ namespace App
         /// argument is returned, then a recognised code from the second. Text for which
         /// LooksLikeArabicCurrencyName is true is never returned verbatim.
         /// </summary>
-        public static string ResolvePartyName(string fallback, string currencyCode)
+        public static string ResolveCurrencySymbol(string fallback, string currencyCode)
         {
             string original = (currencyCode ?? string.Empty).Trim();
             string fallbackCurrency = (fallback ?? string.Empty).Trim();

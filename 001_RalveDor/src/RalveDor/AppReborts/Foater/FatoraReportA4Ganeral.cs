@@ -222,7 +222,7 @@ namespace RalveDor.AppReborts.Foater
 
             string localCurrencyName = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
             string baseCurrencySymbol = ReportHelpers.TrimOrFallback(baseCurrencyName);
-            string displaySymbol = ReportHelpers.ResolvePartyName(localCurrencyName, documentCurrencySymbol);
+            string displaySymbol = ReportHelpers.ResolveCurrencySymbol(localCurrencyName, documentCurrencySymbol);
             string zabn = ReportHelpers.TrimOrDefault(accName, ZabonName);
 
             // An explicit fhExpenses argument, even 0, takes precedence. Only null falls back to

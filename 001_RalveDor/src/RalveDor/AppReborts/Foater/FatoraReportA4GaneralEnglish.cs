@@ -112,7 +112,7 @@ namespace RalveDor.AppReborts.Foater
             DataSource = invoiceItems;
             string moneyCurr = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
             string baseCurr = ReportHelpers.TrimOrFallback(baseCurrencyName);
-            string moneySym = ReportHelpers.ResolvePartyName(moneyCurr, documentCurrencySymbol);
+            string moneySym = ReportHelpers.ResolveCurrencySymbol(moneyCurr, documentCurrencySymbol);
             string accLabel = ReportHelpers.TrimOrDefault(accName, ZabonName);
 
             // An explicit fhExpenses wins. Otherwise the first of the four keys present on the

@@ -124,7 +124,7 @@ namespace RalveDor.AppReborts.Foater
             _docCurrency = ReportHelpers.ChooseDisplayText(_context.CurrencyName, null, null);
             // The symbol must be known before the items are transformed, because it is appended to
             // prices and totals.
-            _currencySymbol = ReportHelpers.ResolvePartyName(_docCurrency, _context.CurrencySymbol);
+            _currencySymbol = ReportHelpers.ResolveCurrencySymbol(_docCurrency, _context.CurrencySymbol);
             DataSource = TransformItemsTable(items, _currencySymbol);
             // The models are filled before BuildLayout, which copies their texts into new
             // controls. BuildTotalsModel must follow BuildHeaderModel because it appends the

@@ -166,7 +166,7 @@ namespace RalveDor.AppReborts.Foater
             var _currencyName = string.IsNullOrWhiteSpace(CurrName)
                 ? ReportHelpers.TrimOrFallback(baseCurrencyName)
                 : CurrName.Trim();
-            var _currencySymbol = ReportHelpers.ResolvePartyName(_currencyName, documentCurrencySymbol);
+            var _currencySymbol = ReportHelpers.ResolveCurrencySymbol(_currencyName, documentCurrencySymbol);
             // An explicit fhExpenses always wins, even 0. Otherwise the first of the three keys
             // present in the table's extended properties is used, and 0 if none is present.
             decimal _expenses = fhExpenses ?? ReadExtendedPropertyDecimal(

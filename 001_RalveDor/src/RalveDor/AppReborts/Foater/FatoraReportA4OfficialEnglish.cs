@@ -148,7 +148,7 @@ namespace RalveDor.AppReborts.Foater
             string docCurrencyDisplay = string.IsNullOrWhiteSpace(CurrName)
                 ? ReportHelpers.TrimOrFallback(baseCurrencyName)
                 : CurrName.Trim();
-            string docSymbol = ReportHelpers.ResolvePartyName(docCurrencyDisplay, documentCurrencySymbol);
+            string docSymbol = ReportHelpers.ResolveCurrencySymbol(docCurrencyDisplay, documentCurrencySymbol);
 
             // An explicit fhExpenses wins. Otherwise the table's ExtendedProperties are searched
             // by these keys in order, and the result is 0 when none is present.

@@ -169,7 +169,7 @@ namespace RalveDor.AppReborts.Foater
 
             string documentCurrency = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
             string baseCurr = ReportHelpers.TrimOrFallback(baseCurrencyName);
-            string invCurSym = ReportHelpers.ResolvePartyName(documentCurrency, documentCurrencySymbol);
+            string invCurSym = ReportHelpers.ResolveCurrencySymbol(documentCurrency, documentCurrencySymbol);
             string partyDisplay = ReportHelpers.TrimOrDefault(accName, ZabonName);
             string printedAmountWords = ResolveWords(NumberWord, fhNet, documentCurrency);
 

@@ -167,7 +167,7 @@ namespace RalveDor.AppReborts.Foater
 
             string shownCurrency = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
             string baseCurrency = ReportHelpers.TrimOrFallback(baseCurrencyName);
-            string moneySuffix = ReportHelpers.ResolvePartyName(shownCurrency, documentCurrencySymbol);
+            string moneySuffix = ReportHelpers.ResolveCurrencySymbol(shownCurrency, documentCurrencySymbol);
             string accountName = ReportHelpers.TrimOrDefault(accName, ZabonName);
             // The word total is built before the amounts. Its fallback uses the same currency and
             // suffix as the footer figures.

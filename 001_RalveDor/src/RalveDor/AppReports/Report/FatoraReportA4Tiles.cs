@@ -50,7 +50,7 @@ namespace RalveDor.AppReports.Report
                 context = new InvoicePrintContext();
             var appearance = context.AppearanceOptions ?? MelroliaInvoicePrintAppearanceStore.Load();
             string currency = ReportHelpers.ChooseDisplayText(context.CurrencyName, null, null);
-            string currencySymbol = ReportHelpers.ResolvePartyName(currency, context.CurrencySymbol);
+            string currencySymbol = ReportHelpers.ResolveCurrencySymbol(currency, context.CurrencySymbol);
             // Records the width the layout is built for. RefreshLayoutWidth compares against this
             // value, so it must be set before the bands are built.
             _layoutWidth = PageWidth - Margins.Left - Margins.Right;
