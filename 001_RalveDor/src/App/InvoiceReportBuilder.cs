@@ -72,7 +72,7 @@ namespace App
                 row[Localization2.UiStrings.mJ()] = invoiceNumber;
                 row[Localization2.UiStrings.mS()] = invoiceTypeName;
                 row[Localization2.UiStrings.ms()] = payTypeName;
-                row[Localization2.UiStrings.mT()] = ReportHelpers.ComposePartyDescription(invoiceTypeName, payTypeName, currencyName);
+                row[Localization2.UiStrings.mT()] = ReportHelpers.ComposePaymentDescription(invoiceTypeName, payTypeName, currencyName);
                 row[Localization2.UiStrings.mN()] = noteText;
                 row[Localization2.UiStrings.mj()] = partyName;
                 // Stays empty when the party name is blank, so the suffix never appears on its

@@ -153,7 +153,7 @@ namespace App
             return LooksLikeArabicCurrencyName(original) ? string.Empty : original;
         }
 
-        public static string ComposePartyDescription(string paymentMethod, string currencyCode, string note)
+        public static string ComposePaymentDescription(string paymentMethod, string currencyCode, string note)
         {
             string kind = ClassifyPaymentKind(paymentMethod, currencyCode);
             if (string.IsNullOrWhiteSpace(kind))

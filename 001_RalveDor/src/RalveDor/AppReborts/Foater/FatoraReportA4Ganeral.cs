@@ -252,7 +252,7 @@ namespace RalveDor.AppReborts.Foater
                 NameReciptNo.Text = AppSettings2.Default.GetText("invoices.receipt_no");
             }
 
-            PayType.Text = AppSettings2.Default.GetText("invoices.payment_method_prefix") + ReportHelpers.ComposePartyDescription(fhType, fhPayType, localCurrencyName);
+            PayType.Text = AppSettings2.Default.GetText("invoices.payment_method_prefix") + ReportHelpers.ComposePaymentDescription(fhType, fhPayType, localCurrencyName);
             AccName.Text = ReportHelpers.JoinLabeledParts(zabn, accPhone,accaddrees);
             FhTotal.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhTotal, localCurrencyName, displaySymbol);
             FhDis.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhDis, localCurrencyName, displaySymbol);

@@ -179,7 +179,7 @@ namespace RalveDor.AppReborts.Foater
                 Localization2.UiStrings.nk(),
                 0);
 
-            LblInvoiceType.Text = ReportHelpers.ComposePartyDescription(fhType, fhPayType, _currencyName);
+            LblInvoiceType.Text = ReportHelpers.ComposePaymentDescription(fhType, fhPayType, _currencyName);
             LblHeaderDate.Text     = Localization2.UiStrings.aBq()  + fhDate.ToString(Localization2.UiStrings.gv());
             LblHeaderTime.Text     = Localization2.UiStrings.aBR()  + MelroliaFormats.FormatTime(fhDate);
             LblHeaderUser.Text     = Localization2.UiStrings.aBr()  + (AppSettings2.Default.CurrUserFullName ?? string.Empty);

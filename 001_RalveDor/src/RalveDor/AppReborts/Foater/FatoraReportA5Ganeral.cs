@@ -191,7 +191,7 @@ namespace RalveDor.AppReborts.Foater
                 ReciptNo.Text = reciptNo.Trim();
                 NameReciptNo.Text = @"رقم الفاتورة :";
             }
-            PayType.Text = "طريقة الدفع : " + ReportHelpers.ComposePartyDescription(fhType, fhPayType, documentCurrency);
+            PayType.Text = "طريقة الدفع : " + ReportHelpers.ComposePaymentDescription(fhType, fhPayType, documentCurrency);
             AccName.Text = ReportHelpers.JoinLabeledParts(partyDisplay, accPhone, accaddrees);
 
             FhDaf.Text = ReportHelpers.FormatAmountWithLabelAndNote(fhDaf, documentCurrency, invCurSym);
