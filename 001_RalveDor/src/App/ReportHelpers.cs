@@ -290,7 +290,7 @@ namespace App
         /// Returns the bare voucher number without any prefix. The forced flag is discarded, so
         /// "unavailable" and "not found" both give an empty string.
         /// </summary>
-        public static string ResolveStoredCurrency(long invoiceId, string invoiceNo = null)
+        public static string ResolveStoredVoucherNumber(long invoiceId, string invoiceNo = null)
         {
             bool wasForced;
             return ResolveVoucherNumber(invoiceId, invoiceNo, out wasForced);
