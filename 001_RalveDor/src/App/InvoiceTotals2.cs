@@ -119,7 +119,7 @@ namespace App
             result.DocumentCurrencyName = CurrencyFormatter.LookupNameByIdOrFallback(result.CurrencyID,
                 ReportHelpers.GetRowText(row, new[] { Localization2.UiStrings.mu(), Localization2.UiStrings.iY() }),
                 ReportHelpers.GetRowText(row, new[] { Localization2.UiStrings.nG() }), result.BaseCurrencyName);
-            result.DocumentCurrencyName = ReportHelpers.ChooseDisplayText(result.DocumentCurrencyName, result.BaseCurrencyName, result.ExchangeRate);
+            result.DocumentCurrencyName = ReportHelpers.ChooseCurrencyName(result.DocumentCurrencyName, result.BaseCurrencyName, result.ExchangeRate);
             result.DocumentCurrencySymbol = CurrencyFormatter.LookupSymbolById(result.CurrencyID,
                 ReportHelpers.GetRowText(row, new[] { Localization2.UiStrings.mV(), Localization2.UiStrings.nf() }),
                 ReportHelpers.GetRowText(row, new[] { Localization2.UiStrings.nG() }), result.BaseCurrencySymbol);

@@ -605,41 +605,41 @@ namespace App
             return 0L;
         }
 
-        public static string TrimOrFallback(string invoiceTitleSetting)
+        public static string TrimOrFallback(string currencyName)
         {
-            if (!string.IsNullOrWhiteSpace(invoiceTitleSetting))
+            if (!string.IsNullOrWhiteSpace(currencyName))
             {
-                return invoiceTitleSetting.Trim();
+                return currencyName.Trim();
             }
 
-            return CurrencyFormatter.GetDefaultCurrencyName(invoiceTitleSetting);
+            return CurrencyFormatter.GetDefaultCurrencyName(currencyName);
         }
 
-        public static string TrimOrFallbackWithLabel(string invoiceTitleSetting, string fallbackTitle = null)
+        public static string TrimOrFallbackWithLabel(string currencyName, string fallbackCurrencyName = null)
         {
-            if (!string.IsNullOrWhiteSpace(invoiceTitleSetting))
+            if (!string.IsNullOrWhiteSpace(currencyName))
             {
-                return invoiceTitleSetting.Trim();
+                return currencyName.Trim();
             }
 
-            return CurrencyFormatter.PickFirstValue(null, fallbackTitle, CurrencyFormatter.ResolveDefaultCurrencyName(null));
+            return CurrencyFormatter.PickFirstValue(null, fallbackCurrencyName, CurrencyFormatter.ResolveDefaultCurrencyName(null));
         }
 
-        public static string ChooseDisplayText(string invoiceTitleSetting, string fallbackTitle, decimal? totalQuantity)
+        public static string ChooseCurrencyName(string currencyName, string fallbackCurrencyName, decimal? exchangeRate)
         {
-            string translatedTitle = CurrencyFormatter.GetDefaultCurrencyName(fallbackTitle);
-            if (!string.IsNullOrWhiteSpace(invoiceTitleSetting))
+            string defaultCurrencyName = CurrencyFormatter.GetDefaultCurrencyName(fallbackCurrencyName);
+            if (!string.IsNullOrWhiteSpace(currencyName))
             {
-                return invoiceTitleSetting.Trim();
+                return currencyName.Trim();
             }
 
-            return translatedTitle;
+            return defaultCurrencyName;
         }
 
-        public static string ChooseLabeledText(string preferredText, string fallbackTitle, string invoiceTitleSetting, decimal? totalQuantity)
+        public static string ChooseLabeledText(string preferredText, string fallbackCurrencyName, string currencyName, decimal? exchangeRate)
         {
-            string title = TrimOrFallbackWithLabel(invoiceTitleSetting, fallbackTitle);
-            string picked = CurrencyFormatter.PickFirstValue(preferredText, fallbackTitle, title);
+            string title = TrimOrFallbackWithLabel(currencyName, fallbackCurrencyName);
+            string picked = CurrencyFormatter.PickFirstValue(preferredText, fallbackCurrencyName, title);
             if (!string.IsNullOrWhiteSpace(picked))
             {
                 return picked.Trim();

@@ -395,7 +395,7 @@ namespace RalveDor.AppForms.Invoice
             totals.BaseCurrencyName = App.CurrencyFormatter.LookupNameByIdOrFallback(totals.BaseCurrencyID, GetCurrencyName(totals.BaseCurrencyID), null, App.ReportHelpers.TrimOrFallback(null));
             totals.BaseCurrencySymbol = App.CurrencyFormatter.LookupSymbolById(totals.BaseCurrencyID, null, null, App.CurrencyFormatter.ResolveDefaultCurrencyName(null));
             totals.DocumentCurrencyName = App.CurrencyFormatter.LookupNameByIdOrFallback(totals.CurrencyID, GetCurrencyName(totals.CurrencyID), null, totals.BaseCurrencyName);
-            totals.DocumentCurrencyName = App.ReportHelpers.ChooseDisplayText(totals.DocumentCurrencyName, totals.BaseCurrencyName, totals.ExchangeRate);
+            totals.DocumentCurrencyName = App.ReportHelpers.ChooseCurrencyName(totals.DocumentCurrencyName, totals.BaseCurrencyName, totals.ExchangeRate);
             totals.DocumentCurrencySymbol = App.CurrencyFormatter.LookupSymbolById(totals.CurrencyID, null, null, totals.BaseCurrencySymbol);
 
             totals.TotalDocument = SafeConvert.ToDecimal(spTotalInvoice.EditValue);

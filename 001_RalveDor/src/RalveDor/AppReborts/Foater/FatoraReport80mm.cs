@@ -132,7 +132,7 @@ namespace RalveDor.AppReborts.Foater
                     decimal discount = 0, decimal additionalAmount = 0, decimal taxAmount = 0, decimal quantityCount = 0, long reference = 0, string numberWord = "",
                     string baseCurrencyName = null, decimal? exchangeRate = null, decimal? netAmountBase = null, decimal? remainingAmountBase = null)
         {
-            var displayCurrency = ReportHelpers.ChooseDisplayText(CurrSmbl, baseCurrencyName, exchangeRate);
+            var displayCurrency = ReportHelpers.ChooseCurrencyName(CurrSmbl, baseCurrencyName, exchangeRate);
             var baseCurrency = ReportHelpers.TrimOrFallback(baseCurrencyName);
             // The remaining amount never goes negative. For example, net 100 and paid 120 print 0,
             // while net 100 and paid 40 print 60.

@@ -50,7 +50,7 @@ namespace RalveDor.AppReborts.Foater
         }
         public void LoadInvoiceData(DataTable invoiceItems, DateTime invoiceDate, string invoiceNumber, string customerName, string customerPhone, string note, string payType, string invoiceType,  string DefultMsgTarheeb="", string CurrSmbl = "", decimal totalAmount = 0m, decimal paidAmount = 0m, decimal netAmount = 0m, decimal discount = 0m, decimal additionalAmount = 0m, decimal taxAmount = 0m, decimal quantityCount = 0m, long reference = 0L, string numberWord = "", string baseCurrencyName = null, decimal? exchangeRate = null, decimal? netAmountBase = null, decimal? remainingAmountBase = null)
         {
-            string displayCurr = ReportHelpers.ChooseDisplayText(CurrSmbl, baseCurrencyName, exchangeRate);
+            string displayCurr = ReportHelpers.ChooseCurrencyName(CurrSmbl, baseCurrencyName, exchangeRate);
             string baseCurr = ReportHelpers.TrimOrFallback(baseCurrencyName);
             // Clamped at zero so overpayment never prints a negative balance: net 100, paid 120
             // gives 0, not -20.

@@ -220,7 +220,7 @@ namespace RalveDor.AppReborts.Foater
             // expressions resolve against this table.
             base.DataSource = invoiceItems;
 
-            string localCurrencyName = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
+            string localCurrencyName = ReportHelpers.ChooseCurrencyName(CurrName, baseCurrencyName, exchangeRate);
             string baseCurrencySymbol = ReportHelpers.TrimOrFallback(baseCurrencyName);
             string displaySymbol = ReportHelpers.ResolveCurrencySymbol(localCurrencyName, documentCurrencySymbol);
             string zabn = ReportHelpers.TrimOrDefault(accName, ZabonName);

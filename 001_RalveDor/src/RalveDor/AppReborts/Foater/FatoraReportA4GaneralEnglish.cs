@@ -110,7 +110,7 @@ namespace RalveDor.AppReborts.Foater
             // DataSource is set first. The expense lookups below read ExtendedProperties from this
             // same table, and DataBainding runs last against it.
             DataSource = invoiceItems;
-            string moneyCurr = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
+            string moneyCurr = ReportHelpers.ChooseCurrencyName(CurrName, baseCurrencyName, exchangeRate);
             string baseCurr = ReportHelpers.TrimOrFallback(baseCurrencyName);
             string moneySym = ReportHelpers.ResolveCurrencySymbol(moneyCurr, documentCurrencySymbol);
             string accLabel = ReportHelpers.TrimOrDefault(accName, ZabonName);

@@ -121,7 +121,7 @@ namespace RalveDor.AppReborts.Foater
             // depend on it.
             _kind = FatoraReportA4ModernTheme.ResolveKind(_context);
             _palette = FatoraReportA4ModernTheme.ResolvePalette(_kind);
-            _docCurrency = ReportHelpers.ChooseDisplayText(_context.CurrencyName, null, null);
+            _docCurrency = ReportHelpers.ChooseCurrencyName(_context.CurrencyName, null, null);
             // The symbol must be known before the items are transformed, because it is appended to
             // prices and totals.
             _currencySymbol = ReportHelpers.ResolveCurrencySymbol(_docCurrency, _context.CurrencySymbol);

@@ -167,7 +167,7 @@ namespace RalveDor.AppReborts.Foater
             // per DataTable row.
             DataSource = invoiceItems;
 
-            string documentCurrency = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
+            string documentCurrency = ReportHelpers.ChooseCurrencyName(CurrName, baseCurrencyName, exchangeRate);
             string baseCurr = ReportHelpers.TrimOrFallback(baseCurrencyName);
             string invCurSym = ReportHelpers.ResolveCurrencySymbol(documentCurrency, documentCurrencySymbol);
             string partyDisplay = ReportHelpers.TrimOrDefault(accName, ZabonName);

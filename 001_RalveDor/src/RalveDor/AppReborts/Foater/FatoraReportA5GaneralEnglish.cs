@@ -165,7 +165,7 @@ namespace RalveDor.AppReborts.Foater
             // expression reads its column from the current row.
             DataSource = invoiceItems;
 
-            string shownCurrency = ReportHelpers.ChooseDisplayText(CurrName, baseCurrencyName, exchangeRate);
+            string shownCurrency = ReportHelpers.ChooseCurrencyName(CurrName, baseCurrencyName, exchangeRate);
             string baseCurrency = ReportHelpers.TrimOrFallback(baseCurrencyName);
             string moneySuffix = ReportHelpers.ResolveCurrencySymbol(shownCurrency, documentCurrencySymbol);
             string accountName = ReportHelpers.TrimOrDefault(accName, ZabonName);

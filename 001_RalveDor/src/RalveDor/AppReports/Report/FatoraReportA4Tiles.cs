@@ -49,7 +49,7 @@ namespace RalveDor.AppReports.Report
             if (context == null)
                 context = new InvoicePrintContext();
             var appearance = context.AppearanceOptions ?? MelroliaInvoicePrintAppearanceStore.Load();
-            string currency = ReportHelpers.ChooseDisplayText(context.CurrencyName, null, null);
+            string currency = ReportHelpers.ChooseCurrencyName(context.CurrencyName, null, null);
             string currencySymbol = ReportHelpers.ResolveCurrencySymbol(currency, context.CurrencySymbol);
             // Records the width the layout is built for. RefreshLayoutWidth compares against this
             // value, so it must be set before the bands are built.
