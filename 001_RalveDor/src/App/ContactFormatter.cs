@@ -138,16 +138,16 @@ namespace App
             return string.Join(Localization2.UiStrings.PayTypeSeparator(), result);
         }
 
-        public static string ClassifyContactType(string status)
+        public static string TranslateCurrencyName(string currencyName)
         {
-            if (string.IsNullOrWhiteSpace(status))
+            if (string.IsNullOrWhiteSpace(currencyName))
             {
                 return string.Empty;
             }
 
-            string normalized = status.Trim();
+            string normalized = currencyName.Trim();
             // The rules are tried in order and the first match wins. Contains is ordinal and
-            // case-sensitive, while Equals ignores case. An unmatched status is returned trimmed.
+            // case-sensitive, while Equals ignores case. An unmatched currency name is returned trimmed.
             if (normalized.Contains(Localization2.UiStrings.aaL()) ||
                 normalized.Equals(Localization2.UiStrings.aal(), StringComparison.OrdinalIgnoreCase) ||
                 normalized.Equals(Localization2.UiStrings.aaM(), StringComparison.OrdinalIgnoreCase))

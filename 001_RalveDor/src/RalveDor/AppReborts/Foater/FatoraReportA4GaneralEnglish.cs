@@ -369,7 +369,7 @@ namespace RalveDor.AppReborts.Foater
             }
 
             string payVia = PayMethodIsVisa(fhType, fhPayType) ? string.Empty : GetPayType(fhPayType);
-            string currencyText = ContactFormatter.ClassifyContactType(currency);
+            string currencyText = ContactFormatter.TranslateCurrencyName(currency);
 
             if(string.IsNullOrWhiteSpace(payKind) && string.IsNullOrWhiteSpace(payVia))
             {

@@ -194,7 +194,7 @@ namespace RalveDor.AppReborts.Foater
                 NameReciptNo.Text = "Return Invoice";
             }
             {
-                PayType.Text = "Payment Type: " + GetInvoicePaymentTypeText(fhType, fhPayType, ContactFormatter.ClassifyContactType(shownCurrency));
+                PayType.Text = "Payment Type: " + GetInvoicePaymentTypeText(fhType, fhPayType, ContactFormatter.TranslateCurrencyName(shownCurrency));
                 AccName.Text = ContactFormatter.JoinContactParts(accountName, accPhone, accaddrees);
 
                 ///////////////تعبئة مبالغ الفاتورة
