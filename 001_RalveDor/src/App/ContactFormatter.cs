@@ -96,14 +96,14 @@ namespace App
             return Current;
         }
 
-        public static string FormatName(string sex)
+        public static string FormatName(string fullName)
         {
-            if (string.IsNullOrWhiteSpace(sex))
+            if (string.IsNullOrWhiteSpace(fullName))
             {
                 return Localization2.UiStrings.aaI();
             }
 
-            string normalized = sex.Trim();
+            string normalized = fullName.Trim();
             // Only an exact match on aai, ignoring case, is mapped. Any other value is returned
             // trimmed.
             if (normalized.Equals(Localization2.UiStrings.aai(), StringComparison.OrdinalIgnoreCase))
