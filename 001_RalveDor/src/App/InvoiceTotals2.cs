@@ -63,7 +63,7 @@ namespace App
         /// <summary>
         /// FromDataRow overwrites this with the row's value. The default only survives a null row.
         /// </summary>
-        public int InvoiceType { get; set; } = 1;
+        public int InvoiceType { get; set; } = InvoiceTypePolicy.Sale;
 
         /// <summary>
         /// Any one condition makes the invoice count as base currency: a missing currency ID (0 or
