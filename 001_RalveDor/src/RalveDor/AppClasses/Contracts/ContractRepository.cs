@@ -271,8 +271,8 @@ WHERE ContractID = @id AND RowVer = @ver";
                 new MySqlParameter("@handover", MySqlDbType.Date)   { Value = h.HandoverDate.HasValue ? (object)h.HandoverDate.Value.Date : DBNull.Value },
                 new MySqlParameter("@final", MySqlDbType.Date)      { Value = h.FinalAcceptanceDate.HasValue ? (object)h.FinalAcceptanceDate.Value.Date : DBNull.Value },
                 new MySqlParameter("@term", MySqlDbType.Date)       { Value = h.TerminatedAt.HasValue ? (object)h.TerminatedAt.Value.Date : DBNull.Value },
-                new MySqlParameter("@reason", MySqlDbType.VarChar)  { Value = Sv(h.TerminationReason) },
-                new MySqlParameter("@notes", MySqlDbType.VarChar)   { Value = Sv(h.Notes) },
+                new MySqlParameter("@reason", MySqlDbType.VarChar)  { Value = TextOrDbNull(h.TerminationReason) },
+                new MySqlParameter("@notes", MySqlDbType.VarChar)   { Value = TextOrDbNull(h.Notes) },
                 new MySqlParameter("@user", MySqlDbType.Int32)      { Value = userId > 0 ? (object)userId : DBNull.Value },
                 new MySqlParameter("@id", MySqlDbType.Int32)        { Value = h.ContractID },
                 new MySqlParameter("@ver", MySqlDbType.Int32)       { Value = h.RowVer });
@@ -344,29 +344,29 @@ WHERE ContractID = @id",
         {
             return new[]
             {
-                new MySqlParameter("@no", MySqlDbType.VarChar)            { Value = Sv(h.ContractNo) },
-                new MySqlParameter("@scope", MySqlDbType.VarChar)         { Value = Sv(h.NumberScope) },
+                new MySqlParameter("@no", MySqlDbType.VarChar)            { Value = TextOrDbNull(h.ContractNo) },
+                new MySqlParameter("@scope", MySqlDbType.VarChar)         { Value = TextOrDbNull(h.NumberScope) },
                 new MySqlParameter("@seq", MySqlDbType.Int32)             { Value = h.ContractSeq.HasValue ? (object)h.ContractSeq.Value : DBNull.Value },
-                new MySqlParameter("@ext", MySqlDbType.VarChar)           { Value = Sv(h.ExternalRef) },
+                new MySqlParameter("@ext", MySqlDbType.VarChar)           { Value = TextOrDbNull(h.ExternalRef) },
                 new MySqlParameter("@title", MySqlDbType.VarChar)         { Value = (h.Title ?? string.Empty).Trim() },
                 new MySqlParameter("@dir", MySqlDbType.Byte)              { Value = (byte)h.Direction },
                 new MySqlParameter("@act", MySqlDbType.VarChar)           { Value = ContractActivityCodes.Normalize(h.ActivityCode) },
                 new MySqlParameter("@rec", MySqlDbType.Byte)              { Value = (byte)h.RecognitionMode },
                 new MySqlParameter("@price", MySqlDbType.Byte)            { Value = (byte)h.PricingMode },
-                new MySqlParameter("@cp", MySqlDbType.Decimal)            { Value = D(h.CostPlusPercent) },
+                new MySqlParameter("@cp", MySqlDbType.Decimal)            { Value = DecimalOrDbNull(h.CostPlusPercent) },
                 new MySqlParameter("@acc", MySqlDbType.Int32)             { Value = h.PartyAccountID },
-                new MySqlParameter("@rep", MySqlDbType.VarChar)           { Value = Sv(h.PartyRepresentative) },
-                new MySqlParameter("@rept", MySqlDbType.VarChar)          { Value = Sv(h.PartyTitle) },
-                new MySqlParameter("@phone", MySqlDbType.VarChar)         { Value = Sv(h.PartyPhone) },
-                new MySqlParameter("@addr", MySqlDbType.VarChar)          { Value = Sv(h.PartyAddress) },
-                new MySqlParameter("@email", MySqlDbType.VarChar)         { Value = Sv(h.PartyEmail) },
-                new MySqlParameter("@orep", MySqlDbType.VarChar)          { Value = Sv(h.OurRepresentative) },
-                new MySqlParameter("@orept", MySqlDbType.VarChar)         { Value = Sv(h.OurTitle) },
+                new MySqlParameter("@rep", MySqlDbType.VarChar)           { Value = TextOrDbNull(h.PartyRepresentative) },
+                new MySqlParameter("@rept", MySqlDbType.VarChar)          { Value = TextOrDbNull(h.PartyTitle) },
+                new MySqlParameter("@phone", MySqlDbType.VarChar)         { Value = TextOrDbNull(h.PartyPhone) },
+                new MySqlParameter("@addr", MySqlDbType.VarChar)          { Value = TextOrDbNull(h.PartyAddress) },
+                new MySqlParameter("@email", MySqlDbType.VarChar)         { Value = TextOrDbNull(h.PartyEmail) },
+                new MySqlParameter("@orep", MySqlDbType.VarChar)          { Value = TextOrDbNull(h.OurRepresentative) },
+                new MySqlParameter("@orept", MySqlDbType.VarChar)         { Value = TextOrDbNull(h.OurTitle) },
                 new MySqlParameter("@center", MySqlDbType.Int32)          { Value = h.CenterID.HasValue && h.CenterID.Value > 0 ? (object)h.CenterID.Value : DBNull.Value },
                 new MySqlParameter("@parent", MySqlDbType.Int32)          { Value = h.ParentContractID.HasValue && h.ParentContractID.Value > 0 ? (object)h.ParentContractID.Value : DBNull.Value },
                 new MySqlParameter("@renew", MySqlDbType.Int32)           { Value = h.RenewedFromContractID.HasValue && h.RenewedFromContractID.Value > 0 ? (object)h.RenewedFromContractID.Value : DBNull.Value },
-                new MySqlParameter("@site", MySqlDbType.VarChar)          { Value = Sv(h.SiteName) },
-                new MySqlParameter("@siteaddr", MySqlDbType.VarChar)      { Value = Sv(h.SiteAddress) },
+                new MySqlParameter("@site", MySqlDbType.VarChar)          { Value = TextOrDbNull(h.SiteName) },
+                new MySqlParameter("@siteaddr", MySqlDbType.VarChar)      { Value = TextOrDbNull(h.SiteAddress) },
                 new MySqlParameter("@tpl", MySqlDbType.Int32)             { Value = h.TemplateID.HasValue && h.TemplateID.Value > 0 ? (object)h.TemplateID.Value : DBNull.Value },
                 new MySqlParameter("@cdate", MySqlDbType.Date)            { Value = h.ContractDate.Date },
                 new MySqlParameter("@sdate", MySqlDbType.Date)            { Value = h.SignedDate.HasValue ? (object)h.SignedDate.Value.Date : DBNull.Value },
@@ -380,18 +380,18 @@ WHERE ContractID = @id",
                 new MySqlParameter("@orig", MySqlDbType.Decimal)          { Value = h.OriginalValue },
                 new MySqlParameter("@cur2", MySqlDbType.Decimal)          { Value = h.CurrentValue },
                 new MySqlParameter("@curbc", MySqlDbType.Decimal)         { Value = h.CurrentValueBC },
-                new MySqlParameter("@advp", MySqlDbType.Decimal)          { Value = D(h.AdvancePercent) },
-                new MySqlParameter("@advr", MySqlDbType.Decimal)          { Value = D(h.AdvanceRecoveryPercent) },
-                new MySqlParameter("@retp", MySqlDbType.Decimal)          { Value = D(h.RetentionPercent) },
+                new MySqlParameter("@advp", MySqlDbType.Decimal)          { Value = DecimalOrDbNull(h.AdvancePercent) },
+                new MySqlParameter("@advr", MySqlDbType.Decimal)          { Value = DecimalOrDbNull(h.AdvanceRecoveryPercent) },
+                new MySqlParameter("@retp", MySqlDbType.Decimal)          { Value = DecimalOrDbNull(h.RetentionPercent) },
                 new MySqlParameter("@retr", MySqlDbType.Byte)             { Value = h.RetentionRelease.HasValue ? (object)(byte)h.RetentionRelease.Value : DBNull.Value },
-                new MySqlParameter("@penp", MySqlDbType.Decimal)          { Value = D(h.PenaltyPerDay) },
-                new MySqlParameter("@pencap", MySqlDbType.Decimal)        { Value = D(h.PenaltyCapPercent) },
+                new MySqlParameter("@penp", MySqlDbType.Decimal)          { Value = DecimalOrDbNull(h.PenaltyPerDay) },
+                new MySqlParameter("@pencap", MySqlDbType.Decimal)        { Value = DecimalOrDbNull(h.PenaltyCapPercent) },
                 new MySqlParameter("@wmonths", MySqlDbType.Int32)         { Value = h.WarrantyMonths.HasValue ? (object)h.WarrantyMonths.Value : DBNull.Value },
                 new MySqlParameter("@wtrig", MySqlDbType.Byte)            { Value = h.WarrantyStartTrigger.HasValue ? (object)(byte)h.WarrantyStartTrigger.Value : DBNull.Value },
-                new MySqlParameter("@maint", MySqlDbType.Decimal)         { Value = D(h.MaintenanceProvisionPercent) },
-                new MySqlParameter("@json", MySqlDbType.Text)             { Value = Sv(h.CustomFieldsJson) },
+                new MySqlParameter("@maint", MySqlDbType.Decimal)         { Value = DecimalOrDbNull(h.MaintenanceProvisionPercent) },
+                new MySqlParameter("@json", MySqlDbType.Text)             { Value = TextOrDbNull(h.CustomFieldsJson) },
                 new MySqlParameter("@status", MySqlDbType.Byte)           { Value = (byte)h.Status },
-                new MySqlParameter("@notes", MySqlDbType.VarChar)         { Value = Sv(h.Notes) },
+                new MySqlParameter("@notes", MySqlDbType.VarChar)         { Value = TextOrDbNull(h.Notes) },
                 new MySqlParameter("@user", MySqlDbType.Int32)            { Value = userId > 0 ? (object)userId : DBNull.Value },
             };
         }
@@ -581,12 +581,12 @@ VALUES
                     new MySqlParameter("@ch", MySqlDbType.Byte)        { Value = ln.ChangeType.HasValue ? (object)(byte)ln.ChangeType.Value : DBNull.Value },
                     new MySqlParameter("@unit", MySqlDbType.Int32)     { Value = ln.ItemUnitID.HasValue && ln.ItemUnitID.Value > 0 ? (object)ln.ItemUnitID.Value : DBNull.Value },
                     new MySqlParameter("@desc", MySqlDbType.VarChar)   { Value = (ln.Description ?? string.Empty).Trim() },
-                    new MySqlParameter("@unitname", MySqlDbType.VarChar) { Value = Sv(ln.UnitName) },
+                    new MySqlParameter("@unitname", MySqlDbType.VarChar) { Value = TextOrDbNull(ln.UnitName) },
                     new MySqlParameter("@qty", MySqlDbType.Decimal)    { Value = ln.Quantity },
                     new MySqlParameter("@up", MySqlDbType.Decimal)     { Value = ln.UnitPrice },
                     new MySqlParameter("@lt", MySqlDbType.Decimal)     { Value = ln.LineTotal },
                     new MySqlParameter("@wm", MySqlDbType.Int32)       { Value = ln.WarrantyMonths.HasValue ? (object)ln.WarrantyMonths.Value : DBNull.Value },
-                    new MySqlParameter("@notes", MySqlDbType.VarChar)  { Value = Sv(ln.Notes) });
+                    new MySqlParameter("@notes", MySqlDbType.VarChar)  { Value = TextOrDbNull(ln.Notes) });
             }
         }
 
@@ -790,7 +790,7 @@ WHERE MilestoneID = @id", mpsUpdate.ToArray());
                 new MySqlParameter("@trig", MySqlDbType.Byte)         { Value = (byte)m.TriggerType },
                 new MySqlParameter("@days", MySqlDbType.Int32)        { Value = m.DueAfterDays.HasValue ? (object)m.DueAfterDays.Value : DBNull.Value },
                 new MySqlParameter("@planned", MySqlDbType.Date)      { Value = m.PlannedDate.HasValue ? (object)m.PlannedDate.Value.Date : DBNull.Value },
-                new MySqlParameter("@pct", MySqlDbType.Decimal)       { Value = D(m.Percent) },
+                new MySqlParameter("@pct", MySqlDbType.Decimal)       { Value = DecimalOrDbNull(m.Percent) },
                 new MySqlParameter("@amt", MySqlDbType.Decimal)       { Value = m.Amount },
                 new MySqlParameter("@adv", MySqlDbType.Bit)           { Value = m.IsAdvance },
                 new MySqlParameter("@carried", MySqlDbType.Decimal)   { Value = m.CarriedIn },
@@ -1132,8 +1132,8 @@ WHERE AmendmentID = @id",
             {
                 new MySqlParameter("@c", MySqlDbType.Int32)            { Value = a.ContractID },
                 new MySqlParameter("@no", MySqlDbType.Int32)           { Value = a.AmendmentNo },
-                new MySqlParameter("@code", MySqlDbType.VarChar)       { Value = Sv(a.AmendmentCode) },
-                new MySqlParameter("@ext", MySqlDbType.VarChar)        { Value = Sv(a.ExternalRef) },
+                new MySqlParameter("@code", MySqlDbType.VarChar)       { Value = TextOrDbNull(a.AmendmentCode) },
+                new MySqlParameter("@ext", MySqlDbType.VarChar)        { Value = TextOrDbNull(a.ExternalRef) },
                 new MySqlParameter("@adate", MySqlDbType.Date)         { Value = a.AmendmentDate.Date },
                 new MySqlParameter("@eff", MySqlDbType.Date)           { Value = a.EffectiveDate.HasValue ? (object)a.EffectiveDate.Value.Date : DBNull.Value },
                 new MySqlParameter("@kind", MySqlDbType.Int32)         { Value = (int)a.KindFlags },
@@ -1142,10 +1142,10 @@ WHERE AmendmentID = @id",
                 new MySqlParameter("@vb", MySqlDbType.Decimal)         { Value = a.ValueBefore },
                 new MySqlParameter("@vc", MySqlDbType.Decimal)         { Value = a.ValueChange },
                 new MySqlParameter("@va", MySqlDbType.Decimal)         { Value = a.ValueAfter },
-                new MySqlParameter("@estcost", MySqlDbType.Decimal)    { Value = D(a.EstimatedCostChange) },
+                new MySqlParameter("@estcost", MySqlDbType.Decimal)    { Value = DecimalOrDbNull(a.EstimatedCostChange) },
                 new MySqlParameter("@endb", MySqlDbType.Date)          { Value = a.EndDateBefore.HasValue ? (object)a.EndDateBefore.Value.Date : DBNull.Value },
                 new MySqlParameter("@enda", MySqlDbType.Date)          { Value = a.EndDateAfter.HasValue ? (object)a.EndDateAfter.Value.Date : DBNull.Value },
-                new MySqlParameter("@reason", MySqlDbType.VarChar)     { Value = Sv(a.Reason) },
+                new MySqlParameter("@reason", MySqlDbType.VarChar)     { Value = TextOrDbNull(a.Reason) },
                 new MySqlParameter("@status", MySqlDbType.Byte)        { Value = (byte)a.Status },
                 new MySqlParameter("@user", MySqlDbType.Int32)         { Value = a.CreatedBy.HasValue && a.CreatedBy.Value > 0 ? (object)a.CreatedBy.Value : DBNull.Value },
             };
@@ -1288,10 +1288,10 @@ VALUES
                 new MySqlParameter("@fmt", MySqlDbType.VarChar)   { Value = string.IsNullOrWhiteSpace(t.Format) ? "Markdown" : t.Format.Trim() },
                 new MySqlParameter("@body", MySqlDbType.Text)     { Value = t.Body ?? string.Empty },
                 new MySqlParameter("@rend", MySqlDbType.Text)     { Value = (object)t.RenderedBody ?? DBNull.Value },
-                new MySqlParameter("@hash", MySqlDbType.VarChar)  { Value = Sv(t.BodyHash) },
+                new MySqlParameter("@hash", MySqlDbType.VarChar)  { Value = TextOrDbNull(t.BodyHash) },
                 new MySqlParameter("@cur", MySqlDbType.Bit)       { Value = t.IsCurrent },
                 new MySqlParameter("@user", MySqlDbType.Int32)    { Value = t.CreatedBy.HasValue && t.CreatedBy.Value > 0 ? (object)t.CreatedBy.Value : DBNull.Value },
-                new MySqlParameter("@note", MySqlDbType.VarChar)  { Value = Sv(t.Note) }
+                new MySqlParameter("@note", MySqlDbType.VarChar)  { Value = TextOrDbNull(t.Note) }
             };
 
             long newId = _db.ExecuteInsertGetId(sql, mps.ToArray());
@@ -1313,7 +1313,7 @@ UPDATE ount_contracttexts SET
     BodyHash = @hash
 WHERE TextID = @id",
                 new MySqlParameter("@rend", MySqlDbType.Text) { Value = (object)renderedBody ?? DBNull.Value },
-                new MySqlParameter("@hash", MySqlDbType.VarChar) { Value = Sv(bodyHash) },
+                new MySqlParameter("@hash", MySqlDbType.VarChar) { Value = TextOrDbNull(bodyHash) },
                 new MySqlParameter("@id", MySqlDbType.Int32) { Value = textId });
         }
 
@@ -1879,14 +1879,14 @@ FROM acc_head a WHERE a.ID = @id LIMIT 1",
         // ====================================================================
         // Helpers
         // ====================================================================
-        private static object Sv(string v)
+        private static object TextOrDbNull(string v)
         {
             // Blank or whitespace-only strings are stored as NULL; other strings are stored
             // trimmed.
             return string.IsNullOrWhiteSpace(v) ? (object)DBNull.Value : v.Trim();
         }
 
-        private static object D(decimal? v)
+        private static object DecimalOrDbNull(decimal? v)
         {
             // A null nullable decimal is stored as NULL rather than 0.
             return v.HasValue ? (object)v.Value : DBNull.Value;
