@@ -412,7 +412,7 @@ namespace App.Transfers.Views
         {
             // UpdateButtons can run before the toolbar exists, for example from SetLoading during
             // construction, so it returns until the buttons are built.
-            if (_btnNew == null || _btnPrintList == null || _dOpen == null) return;
+            if (_btnNew == null || _btnPrintList == null || _btnDetailsOpen == null) return;
             PermissionRecord perms = GetCurrentPermission();
             bool canView = perms != null && perms.CanView;
             bool canPrint = perms != null && perms.CanPrint;
@@ -433,15 +433,15 @@ namespace App.Transfers.Views
             string openTip = !canView ? LN.Get(LK.LN_STORE_TR_DENY_VIEW)
                 : hasRow ? LN.Get(LK.LN_STORE_TR_TT_OPEN)
                 : LN.Get(LK.LN_STORE_TR_SELECT_FIRST);
-            _btnOpen.Content = openHeader; _dOpen.Content = openHeader;
+            _btnOpen.Content = openHeader; _btnDetailsOpen.Content = openHeader;
             SetButtonState(_btnOpen, notBusy && canView && hasRow, openTip);
-            SetButtonState(_dOpen, notBusy && canView && hasRow, openTip);
+            SetButtonState(_btnDetailsOpen, notBusy && canView && hasRow, openTip);
 
             string printTip = !canPrint ? LN.Get(LK.LN_STORE_TR_DENY_PRINT)
                 : hasRow ? LN.Get(LK.LN_STORE_TR_TT_PRINT)
                 : LN.Get(LK.LN_STORE_TR_SELECT_FIRST);
             SetButtonState(_btnPrint, notBusy && canPrint && hasRow, printTip);
-            SetButtonState(_dPrint, notBusy && canPrint && hasRow, printTip);
+            SetButtonState(_btnDetailsPrint, notBusy && canPrint && hasRow, printTip);
             SetButtonState(_btnPrintSettings, notBusy && canPrint,
                 canPrint ? LN.Get(LK.LN_STORE_TR_TT_PRINT_SETTINGS) : LN.Get(LK.LN_STORE_TR_DENY_PRINT));
 
@@ -449,7 +449,7 @@ namespace App.Transfers.Views
                 : hasRow ? LN.Get(LK.LN_STORE_TR_TT_PDF)
                 : LN.Get(LK.LN_STORE_TR_SELECT_FIRST);
             SetButtonState(_btnPdf, notBusy && canPdf && hasRow, pdfTip);
-            SetButtonState(_dPdf, notBusy && canPdf && hasRow, pdfTip);
+            SetButtonState(_btnDetailsPdf, notBusy && canPdf && hasRow, pdfTip);
 
             // List-level print and export need a finished load and at least one visible row.
             bool listReady = notBusy && !_loading && rowsPresent;

@@ -420,13 +420,13 @@ namespace App.Transfers.Views
             root.Children.Add(header);
 
             StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            _dOpen = FormKit.OutlineActionButton("فتح الاستلام", 80);
-            _dOpen.Click += OnDetailsOpenClicked;
-            _dPrint = FormKit.OutlineActionButton("طباعة شهادة", 80);
-            _dPrint.Click += OnPrintClicked;
-            _dPdf = FormKit.OutlineActionButton("PDF", 70);
-            _dPdf.Click += OnDetailsPdfClicked;
-            foreach (Button b in new[] { _dOpen, _dPrint, _dPdf })
+            _btnDetailsOpen = FormKit.OutlineActionButton("فتح الاستلام", 80);
+            _btnDetailsOpen.Click += OnDetailsOpenClicked;
+            _btnDetailsPrint = FormKit.OutlineActionButton("طباعة شهادة", 80);
+            _btnDetailsPrint.Click += OnPrintClicked;
+            _btnDetailsPdf = FormKit.OutlineActionButton("PDF", 70);
+            _btnDetailsPdf.Click += OnDetailsPdfClicked;
+            foreach (Button b in new[] { _btnDetailsOpen, _btnDetailsPrint, _btnDetailsPdf })
             {
                 b.Height = 32;
                 b.Margin = new Thickness(0, 0, 6, 0);
@@ -546,7 +546,7 @@ namespace App.Transfers.Views
         private TextBlock _statCount, _statDrafts, _statPosted, _statQty, _statCost;
         private Button _btnNew, _btnOpen, _btnDelete, _btnPrint, _btnPdf, _btnPrintSettings, _btnDetails, _btnSearch, _btnReset;
         private Button _btnPrintList, _btnPdfList, _btnExcel;
-        private Button _dOpen, _dPrint, _dPdf;
+        private Button _btnDetailsOpen, _btnDetailsPrint, _btnDetailsPdf;
 
         public TransferListView(Form owner, Func<string, string, bool> confirm)
         {
