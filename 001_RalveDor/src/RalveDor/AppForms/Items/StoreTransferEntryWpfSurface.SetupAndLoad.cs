@@ -97,7 +97,7 @@ namespace RalveDor.AppForms.Items
         {
             // Deferred to Input priority so focus is applied after the current key or layout work
             // finishes.
-            Dispatcher.BeginInvoke(new Action(FocusSearch2), DispatcherPriority.Input);
+            Dispatcher.BeginInvoke(new Action(FocusSearchNow), DispatcherPriority.Input);
         }
 
         public void ShowMessage(string message, bool success)

@@ -543,7 +543,7 @@ namespace RalveDor.AppForms.Items
         /// Disabled boxes cannot take focus, so they are skipped. Keyboard.Focus is called as well
         /// as Focus so that keyboard focus moves and not only logical focus.
         /// </summary>
-        private void FocusSearch2()
+        private void FocusSearchNow()
         {
             if (_txtSearch != null && _txtSearch.IsEnabled)
             {
