@@ -160,7 +160,7 @@ namespace RalveDor.AppForms.Invoice
             RefreshAttachmentCount();
         }
 
-        private void InitializeInvoiceForm2()
+        private void SetUpNewInvoiceScreen()
         {
             // _init stays raised through the whole setup, so change handlers do not mark the new
             // invoice dirty. ResetAccountSection runs only after _init is cleared.

@@ -434,7 +434,7 @@ namespace RalveDor.AppForms.Invoice
         }
         private void ScheduleDeferredTotalsRefresh()
         {
-            InvokeOnUi(new System.Action(InitializeInvoiceForm2));
+            InvokeOnUi(new System.Action(SetUpNewInvoiceScreen));
         }
         private void ResetHeaderTotals()
         {
