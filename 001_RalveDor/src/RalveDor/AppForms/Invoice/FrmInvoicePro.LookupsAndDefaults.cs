@@ -385,7 +385,7 @@ namespace RalveDor.AppForms.Invoice
             ClearOriginInvoice();
             ResetInstallments();
             txtInvoiceNo.Text = Localization2.UiStrings.NewInvoiceNumberText();
-            ScheduleDeferredTotalsRefresh();
+            SetUpNewInvoiceScreenOnUi();
             // This runs after every field and schedule above has been reset.
             MarkClean();
         }
@@ -432,7 +432,7 @@ namespace RalveDor.AppForms.Invoice
                 return null;
             }
         }
-        private void ScheduleDeferredTotalsRefresh()
+        private void SetUpNewInvoiceScreenOnUi()
         {
             InvokeOnUi(new System.Action(SetUpNewInvoiceScreen));
         }
