@@ -569,9 +569,9 @@ namespace RalveDor.AppForms.Invoice
         }
         private void OnItemTextDoubleClick(object sender, System.EventArgs e)
         {
-            OpenItemPicker2(true);
+            OpenItemPickerPopup(true);
         }
-        private void OpenItemPicker2(bool addRowAfterSelect)
+        private void OpenItemPickerPopup(bool addRowAfterSelect)
         {
             ItemPickerHost pickerHost = new ItemPickerHost();
             pickerHost.owner = this;
