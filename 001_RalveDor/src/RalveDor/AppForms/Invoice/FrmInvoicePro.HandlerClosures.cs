@@ -1124,7 +1124,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private sealed class ItemPickerHost2
+        private sealed class ItemPickerPopupState
         {
             public FrmItemPicker frm;
 

@@ -578,7 +578,7 @@ namespace RalveDor.AppForms.Invoice
             pickerHost.addRowAfterSelect = addRowAfterSelect;
             try
             {
-                ItemPickerHost2 pickerState = new ItemPickerHost2();
+                ItemPickerPopupState pickerState = new ItemPickerPopupState();
                 pickerState.host = pickerHost;
                 // Only one picker exists at a time. An open one is focused and keeps the host it
                 // was created with, so this call's addRowAfterSelect has no effect on it.
