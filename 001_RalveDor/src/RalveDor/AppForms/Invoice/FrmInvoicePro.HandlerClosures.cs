@@ -1068,7 +1068,7 @@ namespace RalveDor.AppForms.Invoice
 
             public bool addRowAfterSelect;
 
-            internal int LookupItemId(string filter, int storeId)
+            internal int CountItems(string filter, int storeId)
             {
                 return this.owner.CountPickerItems(filter, storeId);
             }

@@ -590,7 +590,7 @@ namespace RalveDor.AppForms.Invoice
                 int storeId = ResolveDefaultStoreId();
                 _ = (txtItem.Text ?? Localization2.UiStrings.EmptyValueText()).Trim();
                 pickerState.frm = new FrmItemPicker(
-                    new System.Func<string, int, int>(pickerState.host.LookupItemId),
+                    new System.Func<string, int, int>(pickerState.host.CountItems),
                     new System.Func<string, int, int, int, DataTable>(pickerState.host.LoadItems),
                     new System.Func<int>(GetCurrentTypeId),
                     storeId,
