@@ -1094,7 +1094,7 @@ namespace RalveDor.AppForms.Invoice
             /// <summary>
             /// The close is posted rather than run inside the picker's own event.
             /// </summary>
-            internal void ReloadPickerItems(object sender, EventArgs e)
+            internal void PostCloseItemPicker(object sender, EventArgs e)
             {
                 this.owner.BeginInvoke(new Action(this.owner.CloseItemPicker));
             }

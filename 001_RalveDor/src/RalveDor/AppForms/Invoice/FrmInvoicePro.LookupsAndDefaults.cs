@@ -610,7 +610,7 @@ namespace RalveDor.AppForms.Invoice
                 pickerState.frm.StartPosition = FormStartPosition.Manual;
                 pickerState.frm.ShowInTaskbar = false;
                 pickerState.frm.Load += new System.EventHandler(pickerState.PositionPicker);
-                pickerState.frm.Deactivate += new System.EventHandler(pickerState.host.ReloadPickerItems);
+                pickerState.frm.Deactivate += new System.EventHandler(pickerState.host.PostCloseItemPicker);
                 pickerState.frm.ItemsConfirmed += new System.Action<List<FrmItemPicker.PickedItem>>(pickerState.host.ApplyPickedItems);
                 pickerState.frm.FormClosed += new FormClosedEventHandler(pickerState.host.ClearPickerOnClose);
                 // Show with an owner keeps the picker above this form without making it modal.
