@@ -833,7 +833,7 @@ namespace RalveDor.AppForms.Invoice
 
             public CancellationToken token;
 
-            internal void LoadLines()
+            internal void SaveDraft()
             {
                 this.owner.SaveDraft(this.token);
             }
