@@ -736,7 +736,7 @@ namespace RalveDor.AppForms.Invoice
 
             public string msg;
 
-            internal bool ConfirmSave()
+            internal bool AskYesNo()
             {
                 return MelroliaDialogs.Confirm(this.owner, this.title, this.msg, Localization2.UiStrings.YesText(), Localization2.UiStrings.NoText(), false, false);
             }

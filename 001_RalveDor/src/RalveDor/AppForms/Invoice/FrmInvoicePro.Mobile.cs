@@ -571,7 +571,7 @@ namespace RalveDor.AppForms.Invoice
             state.msg = message;
             // The dialog is shown on the UI thread and its result returned, so this can be called
             // from a worker thread.
-            return InvokeOnUiWithResult(new Func<bool>(state.ConfirmSave));
+            return InvokeOnUiWithResult(new Func<bool>(state.AskYesNo));
         }
 
         private bool ShowDiscardDialog(string title, string message, string discardText)
