@@ -633,7 +633,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private sealed class ErrorMessageAction
+        private sealed class AlertMessageAction
         {
             public FrmInvoicePro owner;
 
