@@ -657,7 +657,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private sealed class InfoMessageAction
+        private sealed class ErrorAlertAction
         {
             public FrmInvoicePro owner;
 
