@@ -719,7 +719,7 @@ namespace RalveDor.AppForms.Invoice
                 {
                 }
                 flyoutScope.StepRunner.RunTimedStep(new System.Action(EnsureShareWhatsAppCheckBox), Messages.MessageTexts.StepShareCheckBox(), false);
-                flyoutScope.initFlyoutsThenTheme = new System.Action(flyoutScope.StepRunner.RefreshFormTheme);
+                flyoutScope.initFlyoutsThenTheme = new System.Action(flyoutScope.StepRunner.BuildFlyoutsAndApplyTheme);
                 flyoutScope.ScheduleFlyoutInit();
                 MelroliaUiPerformanceHelper.RunDelayed(this, Messages.MessageTexts.DelayedLoadKey(), new System.Action(LoadInvoiceAsync), 500, 700);
             }

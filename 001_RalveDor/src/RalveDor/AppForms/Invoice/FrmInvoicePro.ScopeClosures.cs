@@ -49,7 +49,7 @@ namespace RalveDor.AppForms.Invoice
                 Form._undoManager = new SimpleUndoManager();
             }
 
-            internal void RefreshFormTheme()
+            internal void BuildFlyoutsAndApplyTheme()
             {
                 try
                 {
