@@ -153,7 +153,7 @@ namespace RalveDor.AppForms.Invoice
 
             public global::System.Exception loadEx;
 
-            internal void ReloadForm()
+            internal void BindLookupSources()
             {
                 Form.BindLookupSources();
             }
