@@ -395,7 +395,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void SyncAccountFromWpf(object sender, EventArgs e)
+            internal void UpdatePriceTierButton(object sender, EventArgs e)
             {
                 owner.UpdatePriceTierButton();
             }

@@ -907,7 +907,7 @@ namespace RalveDor.AppForms.Invoice
 
         private void ShowPriceTierMenuFromWpf() => HeaderRelay.ShowPriceTierMenu();
 
-        private void OnAccountSelectedFromWpf() => HeaderRelay.SyncAccountFromWpf(_headerWpfSurface, EventArgs.Empty);
+        private void OnAccountSelectedFromWpf() => HeaderRelay.UpdatePriceTierButton(_headerWpfSurface, EventArgs.Empty);
 
         private void OnAccountNameTextChanged() => HeaderRelay.SyncAccountNameFromWpf(_headerWpfSurface, null);
 
