@@ -691,7 +691,7 @@ namespace RalveDor.AppForms.Invoice
                 return owner._headerWpfSurface.TxtItemBarcode.Text = owner.txtItem.Text;
             }
 
-            internal void ProcessKeyCode(int step)
+            internal void AdjustSelectedRows(int step)
             {
                 owner.AdjustSelectedRows(Keys.None, step);
             }

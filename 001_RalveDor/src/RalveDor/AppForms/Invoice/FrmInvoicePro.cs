@@ -921,7 +921,7 @@ namespace RalveDor.AppForms.Invoice
 
         private void OpenSuspendedSalesFromWpf() => HeaderRelay.PickSuspendedSale();
 
-        private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.ProcessKeyCode(step);
+        private void BeginQuantityShortcutFromWpf(int step) => HeaderRelay.AdjustSelectedRows(step);
 
         /// <summary>The pay type chosen in the legacy lookup becomes the invoice's pay type and is shown on the header.</summary>
         private void ApplyPayTypeSelection(int payTypeId)
