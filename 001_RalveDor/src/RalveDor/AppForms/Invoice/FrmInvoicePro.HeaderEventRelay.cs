@@ -222,7 +222,7 @@ namespace RalveDor.AppForms.Invoice
             /// </summary>
             public Func<string> barcodeTextGetter;
 
-            internal void RecalculateTotals()
+            internal void RunSmartShiftAction()
             {
                 owner.RunSmartShiftAction();
             }
