@@ -227,7 +227,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.RunSmartShiftAction();
             }
 
-            internal void RecalculateTotalsOnChange()
+            internal void RunSmartShiftActionOnChange()
             {
                 owner.RunSmartShiftAction();
             }
