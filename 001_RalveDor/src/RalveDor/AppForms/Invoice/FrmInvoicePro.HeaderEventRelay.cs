@@ -232,7 +232,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.RunSmartShiftAction();
             }
 
-            internal void RefreshGridView()
+            internal void RefreshMoreFlyoutState()
             {
                 owner.RefreshMoreFlyoutState();
             }
