@@ -237,7 +237,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.RefreshMoreFlyoutState();
             }
 
-            internal void SubmitInvoice()
+            internal void SyncExchangeRateToWpf()
             {
                 owner.SyncExchangeRateToWpf();
             }
