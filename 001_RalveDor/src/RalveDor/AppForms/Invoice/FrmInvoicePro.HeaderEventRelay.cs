@@ -242,7 +242,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.SyncExchangeRateToWpf();
             }
 
-            internal void PrintInvoiceForced()
+            internal void SaveAndPrint()
             {
                 // The Control key is read at click time, so holding it only affects this one save.
                 owner._printForceAsk = MelroliaDocumentPrintSettings.IsControlHeld();
