@@ -451,7 +451,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void ApplyAccountFilter(string text)
+            internal void QuickAddAccount(string text)
             {
                 owner.QuickAddAccount(text);
             }
