@@ -456,7 +456,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.QuickAddAccount(text);
             }
 
-            internal void ClearAccountFilter()
+            internal void QuickAddAccountWithoutName()
             {
                 owner.QuickAddAccount(string.Empty);
             }
