@@ -496,7 +496,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void ReloadLookups()
+            internal void OpenItemPicker()
             {
                 owner.OpenItemPicker(true);
             }
