@@ -501,7 +501,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.OpenItemPicker(true);
             }
 
-            internal void ResetForm()
+            internal void QuickAddItemFromInput()
             {
                 owner.QuickAddItemFromInput();
             }
