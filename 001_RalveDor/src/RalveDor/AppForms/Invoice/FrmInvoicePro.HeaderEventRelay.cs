@@ -734,7 +734,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void RefreshItemSearch()
+            internal void OpenMeasureCalculator()
             {
                 try
                 {
