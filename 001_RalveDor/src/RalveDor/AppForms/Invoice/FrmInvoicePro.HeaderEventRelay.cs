@@ -765,7 +765,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void CloseItemPickerAndReset()
+            internal void CloseItemPickerAndAccountFlyout()
             {
                 owner.CloseItemPicker();
                 owner.CloseAccountFlyout();
