@@ -789,7 +789,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void RaiseRefreshEvent()
+            internal void ShowProfitReport()
             {
                 try
                 {
