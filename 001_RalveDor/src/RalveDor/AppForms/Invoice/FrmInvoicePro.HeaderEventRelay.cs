@@ -801,7 +801,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void ApplyInvoiceChanges()
+            internal void OpenInvoiceAttachment()
             {
                 try
                 {
