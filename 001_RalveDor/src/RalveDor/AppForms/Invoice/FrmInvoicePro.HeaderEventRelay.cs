@@ -901,7 +901,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void SubmitFromButton(object sender, System.Windows.RoutedEventArgs e)
+            internal void SyncExchangeRateToWpfOnClick(object sender, System.Windows.RoutedEventArgs e)
             {
                 owner.SyncExchangeRateToWpf();
             }
