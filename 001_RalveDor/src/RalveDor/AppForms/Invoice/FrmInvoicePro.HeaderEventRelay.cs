@@ -906,7 +906,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.SyncExchangeRateToWpf();
             }
 
-            internal void SubmitOnReturnKey(object sender, System.Windows.Input.KeyEventArgs e)
+            internal void SyncExchangeRateToWpfOnReturnKey(object sender, System.Windows.Input.KeyEventArgs e)
             {
                 if (e.Key == System.Windows.Input.Key.Return)
                 {
