@@ -961,7 +961,7 @@ namespace RalveDor.AppForms.Invoice
                 InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.PendingActionCache2 ?? (DelegateCache.PendingActionCache2 = new Action<AppSettings2>(DelegateCache.Instance.ClearPrintChecked)));
             }
 
-            internal void ShowOrLoadInvoice()
+            internal void DeleteRowsOrInvoice()
             {
                 // When the invoice has never been saved and has rows, this removes the selected
                 // rows and does not save.
