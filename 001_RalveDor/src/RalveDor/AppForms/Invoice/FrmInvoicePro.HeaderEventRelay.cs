@@ -974,7 +974,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.DeleteInvoiceAsync();
             }
 
-            internal void RaiseInvoiceSaved()
+            internal void OpenInstallmentSchedule()
             {
                 owner.OnInstallmentScheduleClick(owner, EventArgs.Empty);
             }
