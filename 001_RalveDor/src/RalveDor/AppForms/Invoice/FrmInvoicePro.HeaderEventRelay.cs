@@ -1024,7 +1024,7 @@ namespace RalveDor.AppForms.Invoice
                 }
             }
 
-            internal void ApplyCheckedState(object sender, System.Windows.RoutedEventArgs e)
+            internal void OnShareWhatsAppChecked(object sender, System.Windows.RoutedEventArgs e)
             {
                 if (owner._syncingToWpf)
                 {
