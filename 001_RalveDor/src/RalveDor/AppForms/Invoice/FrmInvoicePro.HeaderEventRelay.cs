@@ -1034,7 +1034,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.SetShareWhatsAppChecked(true);
             }
 
-            internal void ApplyUncheckedState(object sender, System.Windows.RoutedEventArgs e)
+            internal void OnShareWhatsAppUnchecked(object sender, System.Windows.RoutedEventArgs e)
             {
                 if (owner._syncingToWpf)
                 {
