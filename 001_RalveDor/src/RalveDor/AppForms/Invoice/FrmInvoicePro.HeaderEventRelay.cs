@@ -1054,7 +1054,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.chkQuickCash.Checked = false;
             }
 
-            internal void ApplyTextFilter(string command)
+            internal void DispatchCommand(string command)
             {
                 owner.DispatchCommand(command);
             }
