@@ -1069,7 +1069,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.RefreshTotalsSummary();
             }
 
-            internal void RefreshInvoiceHeader(object sender, EventArgs e)
+            internal void SyncAccountLookupToWpf(object sender, EventArgs e)
             {
                 if (owner._syncingFromWpf)
                 {
