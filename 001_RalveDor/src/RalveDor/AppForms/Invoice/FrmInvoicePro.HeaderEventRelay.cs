@@ -1079,7 +1079,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.SyncAccountLookupToWpf();
             }
 
-            internal void RefreshInvoiceDetails(object sender, EventArgs e)
+            internal void SyncStoreLookupToWpf(object sender, EventArgs e)
             {
                 if (owner._syncingFromWpf)
                 {
