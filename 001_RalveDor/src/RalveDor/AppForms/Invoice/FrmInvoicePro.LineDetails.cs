@@ -59,7 +59,7 @@ namespace RalveDor.AppForms.Invoice
             dr[Localization2.UiStrings.axA()] = pRetail;
             dr[Localization2.UiStrings.axa()] = pAgent;
             dr[Localization2.UiStrings.axB()] = pOwner;
-            dr[Localization2.UiStrings.PriceField()] = CalculateLineTax(dr);
+            dr[Localization2.UiStrings.PriceField()] = GetLineSalePrice(dr);
 
             decimal _tax = SafeConvert.ToDecimal(dr[Localization2.UiStrings.DiscountField()]);
             bool _isFree = SafeConvert.ToBoolean(dr[Localization2.UiStrings.ly()]);
@@ -194,7 +194,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// Returns the row's sale price as is; nothing is computed here.
         /// </summary>
-        private decimal CalculateLineTax(DataRow da)
+        private decimal GetLineSalePrice(DataRow da)
         {
             return GetRowSalePrice(da);
         }

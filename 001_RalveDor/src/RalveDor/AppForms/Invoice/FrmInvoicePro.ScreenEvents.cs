@@ -59,9 +59,9 @@ namespace RalveDor.AppForms.Invoice
             dr[Localization2.UiStrings.axA()] = discount;
             dr[Localization2.UiStrings.axa()] = unitsPerParentUnit;
             dr[Localization2.UiStrings.axB()] = sortIndex;
-            // CalculateLineTax gets the row only after quantity, prices, discount, units and sort
+            // GetLineSalePrice gets the row only after quantity, prices, discount, units and sort
             // index are set, so moving this line above them would hand it a partly filled row.
-            dr[Localization2.UiStrings.PriceField()] = CalculateLineTax(dr);
+            dr[Localization2.UiStrings.PriceField()] = GetLineSalePrice(dr);
             dr[Localization2.UiStrings.DiscountField()] = 0m;
             dr[Localization2.UiStrings.ly()] = false;
             dr[Localization2.UiStrings.kwW()] = lastPrice;
