@@ -164,7 +164,7 @@ namespace RalveDor.AppForms.Invoice
             return outTbl;
         }
 
-        private int ComputeTierCount()
+        private int ResolveSaleModeWithoutDefault()
         {
             return ResolveSaleMode(false);
         }

@@ -372,7 +372,7 @@ namespace RalveDor.AppForms.Invoice
             if (_priceTierOverriddenByUser)
                 return GetEffectiveTier();
 
-            int lineWisePriceLevel = ComputeTierCount();
+            int lineWisePriceLevel = ResolveSaleModeWithoutDefault();
             if (lineWisePriceLevel >= 1 && lineWisePriceLevel <= 4)
                 return NormalizeTier(lineWisePriceLevel);
 
