@@ -172,7 +172,7 @@ namespace RalveDor.AppForms.Invoice
                 _itemUnitsTable = null;
                 _itemBatchesTable = null;
                 _itemBarcodesTable = null;
-                cv();
+                RefreshGridData();
                 RefreshLookups(true, "الأصناف");
             }
             catch (Exception ex)

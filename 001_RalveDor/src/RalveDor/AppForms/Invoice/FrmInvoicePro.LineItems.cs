@@ -31,6 +31,6 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>The line grid re-reads its rows once the item lookups were replaced.</summary>
-        private void cv() => gridView?.RefreshData();
+        private void RefreshGridData() => gridView?.RefreshData();
     }
 }
