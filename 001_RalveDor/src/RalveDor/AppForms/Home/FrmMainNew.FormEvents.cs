@@ -612,7 +612,7 @@ namespace RalveDor.AppForms.Home
 
         private void OnContextChanged()
         {
-            InvokeOnUiThread(ReloadMenuState, GeneratedUiTextCatalog.ContextChangedContext);
+            InvokeOnUiThread(RefreshHeaderLabelsOnContextChange, GeneratedUiTextCatalog.ContextChangedContext);
         }
 
         private void OnMainFormLoad(object? sender, EventArgs e)

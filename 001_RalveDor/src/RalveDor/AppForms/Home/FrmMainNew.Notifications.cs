@@ -263,7 +263,7 @@ namespace RalveDor.AppForms.Home
             }
         }
 
-        private void ReloadMenuState()
+        private void RefreshHeaderLabelsOnContextChange()
         {
             RefreshHeaderLabels();
         }
