@@ -29,7 +29,7 @@ namespace RalveDor.AppForms.Items
             public static Func<DataRow, bool> IsFlaggedSelector;
             public static Func<DataRow, bool> IsNotDeletedSelector;
             public static Func<DataRow, bool> IsLiveRowSelector;
-            public static Func<DataRow, int> BxtValueSelector;
+            public static Func<DataRow, int> LinkedItemIdSelector;
             public static Func<DataRow, int> BbxValueSelector;
             public static Func<IGrouping<int, DataRow>, bool> DuplicateKeyGroupSelector;
             public static Func<DataRow, int> UnitIdValueSelector;
@@ -38,7 +38,7 @@ namespace RalveDor.AppForms.Items
             public static Func<int, bool> PositiveSelector;
             public static Func<DataRow, int> CompositionTypeSelector;
             public static Func<DataRow, int> ParentUnitIdSelector;
-            public static Func<DataRow, int> BxtValueSelectorAlt;
+            public static Func<DataRow, int> LinkedItemIdSelectorAlt;
             public static Func<DataRow, int> BbxValueSelectorAlt;
             public static Func<DataRow, bool> IsFlaggedSelectorAlt;
             public static Func<ActiveRowPlu<DataRow, string, bool>, bool> ActiveNamedSelector;
@@ -83,7 +83,7 @@ namespace RalveDor.AppForms.Items
                 return row.RowState != DataRowState.Deleted;
             }
 
-            internal int ReadBxtValue(DataRow row)
+            internal int ReadLinkedItemId(DataRow row)
             {
                 return ToIntOrDefault(row[UiStrings.LinkedItemIdField()], 0);
             }
@@ -132,7 +132,7 @@ namespace RalveDor.AppForms.Items
                 return ToIntOrDefault(row[UiStrings.ParentItemUnitIdField()], 0);
             }
 
-            internal int ReadBxtValueAlt(DataRow row)
+            internal int ReadLinkedItemIdAlt(DataRow row)
             {
                 return ToIntOrDefault(row[UiStrings.LinkedItemIdField()], 0);
             }
