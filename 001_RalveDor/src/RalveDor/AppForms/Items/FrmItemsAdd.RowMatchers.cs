@@ -30,7 +30,7 @@ namespace RalveDor.AppForms.Items
             public static Func<DataRow, bool> IsNotDeletedSelector;
             public static Func<DataRow, bool> IsLiveRowSelector;
             public static Func<DataRow, int> LinkedItemIdSelector;
-            public static Func<DataRow, int> BbxValueSelector;
+            public static Func<DataRow, int> ChildItemUnitIdSelector;
             public static Func<IGrouping<int, DataRow>, bool> DuplicateKeyGroupSelector;
             public static Func<DataRow, int> UnitIdValueSelector;
             public static Func<int, bool> NonZeroSelector;
@@ -39,7 +39,7 @@ namespace RalveDor.AppForms.Items
             public static Func<DataRow, int> CompositionTypeSelector;
             public static Func<DataRow, int> ParentUnitIdSelector;
             public static Func<DataRow, int> LinkedItemIdSelectorAlt;
-            public static Func<DataRow, int> BbxValueSelectorAlt;
+            public static Func<DataRow, int> ChildItemUnitIdSelectorAlt;
             public static Func<DataRow, bool> IsFlaggedSelectorAlt;
             public static Func<ActiveRowPlu<DataRow, string, bool>, bool> ActiveNamedSelector;
             public static Func<ActiveRowPlu<DataRow, string, bool>, string> PluNameSelector;
@@ -88,7 +88,7 @@ namespace RalveDor.AppForms.Items
                 return ToIntOrDefault(row[UiStrings.LinkedItemIdField()], 0);
             }
 
-            internal int ReadBbxValue(DataRow row)
+            internal int ReadChildItemUnitId(DataRow row)
             {
                 return ToIntOrDefault(row[UiStrings.ChildItemUnitIdField()], 0);
             }
@@ -137,7 +137,7 @@ namespace RalveDor.AppForms.Items
                 return ToIntOrDefault(row[UiStrings.LinkedItemIdField()], 0);
             }
 
-            internal int ReadBbxValueAlt(DataRow row)
+            internal int ReadChildItemUnitIdAlt(DataRow row)
             {
                 return ToIntOrDefault(row[UiStrings.ChildItemUnitIdField()], 0);
             }
