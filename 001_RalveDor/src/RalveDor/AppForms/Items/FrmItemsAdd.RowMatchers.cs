@@ -24,7 +24,7 @@ namespace RalveDor.AppForms.Items
         /// time. Many members are identical pairs; changing one does not change its twin.
         /// </summary>
         [Serializable]
-        private sealed class AccountSettingCache
+        private sealed class RowPredicateCache
         {
             public static Func<DataRow, bool> IsFlaggedSelector;
             public static Func<DataRow, bool> IsNotDeletedSelector;
@@ -62,7 +62,7 @@ namespace RalveDor.AppForms.Items
             public static Func<DataRow, bool> EmptyBarcodeSelector;
             public static Func<DataRow, bool> HasQuantityOrPriceSelector;
 
-            public static readonly AccountSettingCache Shared = new AccountSettingCache();
+            public static readonly RowPredicateCache Shared = new RowPredicateCache();
 
             /// <summary>
             /// A unit flag value of exactly 1 counts as flagged. Any other value, or the default 0,
