@@ -94,11 +94,11 @@ namespace RalveDor.AppForms.Home
 
         private sealed class QuickActionKeyHolder
         {
-            public string Key2;
+            public string Key;
 
             internal bool MatchesKey(FrmHomeTab.QuickActionDef action)
             {
-                return action.Key.Equals(Key2, StringComparison.OrdinalIgnoreCase);
+                return action.Key.Equals(Key, StringComparison.OrdinalIgnoreCase);
             }
         }
 
