@@ -243,8 +243,8 @@ namespace RalveDor.AppForms.Items
                 // The host decides where the picker goes; unanchored, the form is opened centred on its parent.
                 if (startLocation.HasValue)
                 {
-                    Rectangle owner2 = owner != null && !owner.IsDisposed ? owner.Bounds : Rectangle.Empty;
-                    dlg.PlaceBelowAnchor(startLocation.Value, owner2);
+                    Rectangle ownerBounds = owner != null && !owner.IsDisposed ? owner.Bounds : Rectangle.Empty;
+                    dlg.PlaceBelowAnchor(startLocation.Value, ownerBounds);
                 }
                 else
                 {
