@@ -109,16 +109,16 @@ namespace RalveDor.AppForms.Items
                 return;
             }
 
-            using (FrmItemUnitBarcodes f2 = new FrmItemUnitBarcodes())
+            using (FrmItemUnitBarcodes barcodesForm = new FrmItemUnitBarcodes())
             {
-                f2.ItemUnitID = uid;
-                f2.ItemID = xItem.ItemID;
-                f2.ItemName = TxtItemName.Text;
+                barcodesForm.ItemUnitID = uid;
+                barcodesForm.ItemID = xItem.ItemID;
+                barcodesForm.ItemName = TxtItemName.Text;
                 // ?. only guards a null reference. A DBNull cell becomes an empty string through
                 // ToString.
-                f2.UnitName = rowv[UiStrings.ItemNameField()]?.ToString() ?? UiStrings.EmptyValueText();
-                f2.MainBarcode = rowv[UiStrings.MainBarcodeField()]?.ToString() ?? UiStrings.EmptyValueText();
-                f2.ShowDialog(this);
+                barcodesForm.UnitName = rowv[UiStrings.ItemNameField()]?.ToString() ?? UiStrings.EmptyValueText();
+                barcodesForm.MainBarcode = rowv[UiStrings.MainBarcodeField()]?.ToString() ?? UiStrings.EmptyValueText();
+                barcodesForm.ShowDialog(this);
             }
 
             // Runs after the modal dialog closes, whatever its result, so the grid reflects any
