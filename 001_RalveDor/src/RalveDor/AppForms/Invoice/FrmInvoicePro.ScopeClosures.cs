@@ -733,11 +733,11 @@ namespace RalveDor.AppForms.Invoice
                             // whichever way the lookup flows. Example: right edge at screen X 700
                             // and flyout width 540 give left 160. A right edge at X 400 gives
                             // -140, which is raised to 10.
-                            global::System.Windows.Point point = Form._headerWpfSurface.AccountLookup.PointToScreen(new global::System.Windows.Point(0, Form._headerWpfSurface.AccountLookup.ActualHeight));
-                            global::System.Windows.Point point2 = Form._headerWpfSurface.AccountLookup.PointToScreen(new global::System.Windows.Point(Form._headerWpfSurface.AccountLookup.ActualWidth, Form._headerWpfSurface.AccountLookup.ActualHeight));
-                            int rightEdge = (int)global::System.Math.Max(point.X, point2.X);
+                            global::System.Windows.Point bottomLeft = Form._headerWpfSurface.AccountLookup.PointToScreen(new global::System.Windows.Point(0, Form._headerWpfSurface.AccountLookup.ActualHeight));
+                            global::System.Windows.Point bottomRight = Form._headerWpfSurface.AccountLookup.PointToScreen(new global::System.Windows.Point(Form._headerWpfSurface.AccountLookup.ActualWidth, Form._headerWpfSurface.AccountLookup.ActualHeight));
+                            int rightEdge = (int)global::System.Math.Max(bottomLeft.X, bottomRight.X);
                             // Six pixels of gap below the lookup's bottom edge.
-                            int top = (int)global::System.Math.Max(point.Y, point2.Y) + 6;
+                            int top = (int)global::System.Math.Max(bottomLeft.Y, bottomRight.Y) + 6;
                             Form._proAccountFlyout.Location = new global::System.Drawing.Point(global::System.Math.Max(10, rightEdge - Form._proAccountFlyout.Width), top);
                         }
                         catch
