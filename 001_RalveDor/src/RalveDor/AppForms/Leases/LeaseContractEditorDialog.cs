@@ -349,8 +349,8 @@ namespace RalveDor.AppForms.Leases
             };
             StackPanel s = new StackPanel();
             TextBlock lbl = new TextBlock { Text = label, FontSize = 11, Foreground = FormKit.MutedBrush() };
-            TextBlock val2 = new TextBlock { Text = val, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = fg, Margin = new Thickness(0, 2, 0, 0) };
-            s.Children.Add(lbl); s.Children.Add(val2);
+            TextBlock valueText = new TextBlock { Text = val, FontSize = 13, FontWeight = FontWeights.Bold, Foreground = fg, Margin = new Thickness(0, 2, 0, 0) };
+            s.Children.Add(lbl); s.Children.Add(valueText);
             card.Child = s;
             return card;
         }
