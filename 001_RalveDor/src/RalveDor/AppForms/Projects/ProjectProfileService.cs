@@ -703,7 +703,7 @@ namespace RalveDor.AppForms.Projects
                 && MelroliaSchemaProbeCache.ColumnExists(_db, "stuproject", "MaintenanceProvisionPercent");
             if (hasPricingMode)
             {
-                UpsertProfileSchemaV435(centerId, wipAccountId, normalizedStatus, storesContractLink, data, hasMaintenanceProvision);
+                UpsertPricingModeProfileRow(centerId, wipAccountId, normalizedStatus, storesContractLink, data, hasMaintenanceProvision);
                 return;
             }
 
@@ -721,7 +721,7 @@ namespace RalveDor.AppForms.Projects
         /// LoadProjectProfile to keep existing values. ContractID is not in the column list, so a
         /// stored contract link is never changed here.
         /// </summary>
-        private void UpsertProfileSchemaV435(
+        private void UpsertPricingModeProfileRow(
             int centerId,
             int wipAccountId,
             string projectStatus,
