@@ -19,7 +19,7 @@ namespace RalveDor.AppForms.Items
     {
         private sealed partial class AddClickHandlers
         {
-            internal void StartAdd(object ba, EventArgs bb)
+            internal void StartAdd(object sender, EventArgs e)
             {
                 // Mode code passed on: 1 for a bundle, 2 for a recipe. The same mapping is used
                 // below.
@@ -29,7 +29,7 @@ namespace RalveDor.AppForms.Items
             /// <summary>
             /// Skipped while values are being set in code, so that binding does not open a dialog.
             /// </summary>
-            internal void ConfirmClear(object ba, EventArgs bb)
+            internal void ConfirmClear(object sender, EventArgs e)
             {
                 if (Owner._advancedUiBinding)
                 {
@@ -52,14 +52,14 @@ namespace RalveDor.AppForms.Items
                 Owner.ResetBundleOrRecipe(isBundle ? 1 : 2, clearSelection: true);
             }
 
-            internal void OnInitNewRow(object ba, InitNewRowEventArgs bb)
+            internal void OnInitNewRow(object sender, InitNewRowEventArgs e)
             {
-                Owner.HandleNewCompositionRow(ba, bb, isBundle ? 1 : 2);
+                Owner.HandleNewCompositionRow(sender, e, isBundle ? 1 : 2);
             }
 
-            internal void OnCellValueChanged(object ba, CellValueChangedEventArgs bb)
+            internal void OnCellValueChanged(object sender, CellValueChangedEventArgs e)
             {
-                Owner.HandleCompositionCellChanged(ba, bb, isBundle ? 1 : 2);
+                Owner.HandleCompositionCellChanged(sender, e, isBundle ? 1 : 2);
             }
         }
 
@@ -71,7 +71,7 @@ namespace RalveDor.AppForms.Items
 
             public GridControl grid;
 
-            internal void OnButtonPressed(object ba, ButtonPressedEventArgs bb)
+            internal void OnButtonPressed(object sender, ButtonPressedEventArgs e)
             {
                 Owner.DeleteFocusedRow(view, grid, false);
             }
@@ -81,11 +81,11 @@ namespace RalveDor.AppForms.Items
         {
             public int itemUnitId;
 
-            internal bool Matches(DataRow ba)
+            internal bool Matches(DataRow row)
             {
                 // Reads the unit id under UnitIdField. The matchers further down read UnitIdKey
                 // instead.
-                return FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdField()], 0) == itemUnitId;
+                return FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdField()], 0) == itemUnitId;
             }
         }
 
@@ -101,9 +101,9 @@ namespace RalveDor.AppForms.Items
             /// block restores the flag even if clearing throws. clearAction runs only after the
             /// flag is back to false.
             /// </summary>
-            internal void ClearLookUp(GridLookUpEdit ba)
+            internal void ClearLookUp(GridLookUpEdit lookup)
             {
-                if (ba == null)
+                if (lookup == null)
                 {
                     return;
                 }
@@ -112,9 +112,9 @@ namespace RalveDor.AppForms.Items
                 {
                     // Closes the popup first so it cannot push a selection back into EditValue
                     // after the clear.
-                    ba.ClosePopup();
-                    ba.EditValue = null;
-                    ba.Text = string.Empty;
+                    lookup.ClosePopup();
+                    lookup.EditValue = null;
+                    lookup.Text = string.Empty;
                 }
                 finally
                 {
@@ -127,9 +127,9 @@ namespace RalveDor.AppForms.Items
             /// Backspace or Delete empties the whole lookup in one press, but only when it has a
             /// value or visible text.
             /// </summary>
-            internal void OnKeyDown(object ba, KeyEventArgs bb)
+            internal void OnKeyDown(object sender, KeyEventArgs e)
             {
-                if (bb.KeyCode != Keys.Back && bb.KeyCode != Keys.Delete)
+                if (e.KeyCode != Keys.Back && e.KeyCode != Keys.Delete)
                 {
                     return;
                 }
@@ -138,7 +138,7 @@ namespace RalveDor.AppForms.Items
                 {
                     return;
                 }
-                GridLookUpEdit gue = ba as GridLookUpEdit;
+                GridLookUpEdit gue = sender as GridLookUpEdit;
                 if (gue == null)
                 {
                     return;
@@ -154,21 +154,21 @@ namespace RalveDor.AppForms.Items
                 this.ClearLookUp(gue);
                 // Marks the key handled so the editor does not also apply it to the text that was
                 // just cleared.
-                bb.Handled = true;
-                bb.SuppressKeyPress = true;
+                e.Handled = true;
+                e.SuppressKeyPress = true;
             }
 
             /// <summary>
             /// When focus leaves with neither a value nor text, the lookup still goes through
             /// ClearLookUp, so clearAction runs for an emptied box.
             /// </summary>
-            internal void OnEditorLeave(object ba, EventArgs bb)
+            internal void OnEditorLeave(object sender, EventArgs e)
             {
                 if (Owner._advancedUiBinding)
                 {
                     return;
                 }
-                GridLookUpEdit gue = ba as GridLookUpEdit;
+                GridLookUpEdit gue = sender as GridLookUpEdit;
                 if (gue == null)
                 {
                     return;
@@ -181,13 +181,13 @@ namespace RalveDor.AppForms.Items
                 }
             }
 
-            internal void OnPopupClosed(object ba, ClosedEventArgs bb)
+            internal void OnPopupClosed(object sender, ClosedEventArgs e)
             {
                 if (Owner._advancedUiBinding)
                 {
                     return;
                 }
-                GridLookUpEdit gue = ba as GridLookUpEdit;
+                GridLookUpEdit gue = sender as GridLookUpEdit;
                 if (gue == null)
                 {
                     return;
@@ -205,9 +205,9 @@ namespace RalveDor.AppForms.Items
         {
             public int unitId;
 
-            internal bool Matches(DataRow ba)
+            internal bool Matches(DataRow row)
             {
-                return FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
+                return FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
             }
         }
 
@@ -220,20 +220,20 @@ namespace RalveDor.AppForms.Items
             /// <summary>
             /// Deleted rows never match. Their current values cannot be read.
             /// </summary>
-            internal bool MatchesBarcode(DataRow ba)
+            internal bool MatchesBarcode(DataRow row)
             {
-                if (ba.RowState != DataRowState.Deleted)
+                if (row.RowState != DataRowState.Deleted)
                 {
                     // Only the row side is trimmed, and the compare ignores case, so the barcode
                     // should already be trimmed. A null cell is compared as EmptyValueText.
-                    return string.Equals((ba[Localization2.UiStrings.BarcodeField()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim(), barcode, StringComparison.OrdinalIgnoreCase);
+                    return string.Equals((row[Localization2.UiStrings.BarcodeField()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim(), barcode, StringComparison.OrdinalIgnoreCase);
                 }
                 return false;
             }
 
-            internal bool MatchesLiveUnit(DataRow ba)
+            internal bool MatchesLiveUnit(DataRow row)
             {
-                return ba.RowState != DataRowState.Deleted && FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
+                return row.RowState != DataRowState.Deleted && FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
             }
         }
 
@@ -241,11 +241,11 @@ namespace RalveDor.AppForms.Items
         {
             public string Barcode;
 
-            internal bool MatchesBarcode(DataRow ba)
+            internal bool MatchesBarcode(DataRow row)
             {
-                if (ba.RowState != DataRowState.Deleted)
+                if (row.RowState != DataRowState.Deleted)
                 {
-                    return string.Equals((ba[Localization2.UiStrings.BarcodeField()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim(), this.Barcode, StringComparison.OrdinalIgnoreCase);
+                    return string.Equals((row[Localization2.UiStrings.BarcodeField()]?.ToString() ?? Localization2.UiStrings.EmptyValueText()).Trim(), this.Barcode, StringComparison.OrdinalIgnoreCase);
                 }
                 return false;
             }
@@ -258,11 +258,11 @@ namespace RalveDor.AppForms.Items
             /// <summary>
             /// Skips deleted rows for the same reason as the barcode matchers.
             /// </summary>
-            internal bool Matches(DataRow ba)
+            internal bool Matches(DataRow row)
             {
-                if (ba.RowState != DataRowState.Deleted)
+                if (row.RowState != DataRowState.Deleted)
                 {
-                    return FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdField()], 0) == itemUnitId;
+                    return FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdField()], 0) == itemUnitId;
                 }
                 return false;
             }
@@ -272,11 +272,11 @@ namespace RalveDor.AppForms.Items
         {
             public int unitId;
 
-            internal bool Matches(DataRow ba)
+            internal bool Matches(DataRow row)
             {
-                if (ba.RowState != DataRowState.Deleted)
+                if (row.RowState != DataRowState.Deleted)
                 {
-                    return FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
+                    return FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
                 }
                 return false;
             }
@@ -286,11 +286,11 @@ namespace RalveDor.AppForms.Items
         {
             public int itemUnitId;
 
-            internal bool Matches(DataRow ba)
+            internal bool Matches(DataRow row)
             {
-                if (ba.RowState != DataRowState.Deleted)
+                if (row.RowState != DataRowState.Deleted)
                 {
-                    return FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdField()], 0) == itemUnitId;
+                    return FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdField()], 0) == itemUnitId;
                 }
                 return false;
             }
@@ -300,11 +300,11 @@ namespace RalveDor.AppForms.Items
         {
             public int unitId;
 
-            internal bool Matches(DataRow ba)
+            internal bool Matches(DataRow row)
             {
-                if (ba.RowState != DataRowState.Deleted)
+                if (row.RowState != DataRowState.Deleted)
                 {
-                    return FrmItemsAdd.ToIntOrDefault(ba[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
+                    return FrmItemsAdd.ToIntOrDefault(row[Localization2.UiStrings.UnitIdKey()], 0) == unitId;
                 }
                 return false;
             }
