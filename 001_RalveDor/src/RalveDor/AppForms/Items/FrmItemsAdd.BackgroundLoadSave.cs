@@ -225,7 +225,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void QueueDelayedRefresh(object ba, EventArgs bb)
+        private void QueueDelayedRefresh(object sender, EventArgs e)
         {
             MelroliaUiPerformanceHelper.RunDelayed(this, "AfterChecksReload", new Action(StartLoad), 500, 700);
         }
