@@ -83,7 +83,6 @@ namespace RalveDor.AppForms.Items
             }
 
             if (!ValidateHeader()) { return; }
-            //#### Step 1 ############### 
             AccountGrid.PostEditor();
             AccountGrid.UpdateCurrentRow();
             DateTime saveDate = GetCreatedDateOrNow();
@@ -128,7 +127,6 @@ namespace RalveDor.AppForms.Items
                 // xRegs are replaced.
                 if (UseQuickMode)
                 {
-                    //#### Step 2 ############### 
                     if (Dt_Quick == null || Dt_Quick.Rows.Count == 0)
                     {
                         xClsMain.ShowValidationAlert("لا يوجد بيانات صالحة في الشاشة السريعة للحفظ.");
