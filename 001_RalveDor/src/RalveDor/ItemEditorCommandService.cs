@@ -281,7 +281,7 @@ namespace RalveDor
                 units.AcceptChanges();
                 foreach (DataRow row in units.Rows.Cast<DataRow>().ToList())
                 {
-                    int id = IDMethods(row, UiStrings.UnitIdField());
+                    int id = ReadId(row, UiStrings.UnitIdField());
                     var unit = aggregate.Units.FirstOrDefault(u => u.ItemUnitId == id && u.RowState != ItemEditRowState.Added);
                     if (unit != null)
                     {
@@ -348,8 +348,8 @@ namespace RalveDor
                 stores.AcceptChanges();
                 foreach (DataRow row in stores.Rows.Cast<DataRow>().ToList())
                 {
-                    int unitId = IDMethods(row, UiStrings.UnitIdField());
-                    int storeId = IDMethods(row, UiStrings.StoreIdField());
+                    int unitId = ReadId(row, UiStrings.UnitIdField());
+                    int storeId = ReadId(row, UiStrings.StoreIdField());
                     var level = aggregate.StoreLevels.FirstOrDefault(l => l.ItemUnitId == unitId && l.StoreId == storeId && l.RowState != ItemEditRowState.Added);
                     if (level != null)
                     {
@@ -410,7 +410,7 @@ namespace RalveDor
 
             foreach (DataRow row in _item.Dt_Units.Rows)
             {
-                int oldId = IDMethods(row, UiStrings.UnitIdField());
+                int oldId = ReadId(row, UiStrings.UnitIdField());
                 row[UiStrings.ItemIdField()] = _item.ItemID;
                 int newId = _item.AddUnit(row);
                 row[UiStrings.UnitIdField()] = newId;
@@ -424,7 +424,7 @@ namespace RalveDor
                 {
                     foreach (DataRow store in _item.Dt_Stores.Rows)
                     {
-                        if (store.RowState != DataRowState.Deleted && IDMethods(store, UiStrings.UnitIdField()) == oldId)
+                        if (store.RowState != DataRowState.Deleted && ReadId(store, UiStrings.UnitIdField()) == oldId)
                             store[UiStrings.UnitIdField()] = newId;
                     }
                 }
@@ -433,7 +433,7 @@ namespace RalveDor
             foreach (DataRow row in _item.Dt_Stores.Rows)
             {
                 if (row.RowState == DataRowState.Deleted) continue;
-                int unitId = IDMethods(row, UiStrings.UnitIdField());
+                int unitId = ReadId(row, UiStrings.UnitIdField());
                 if (unitId <= 0)
                 {
                     throw new InvalidOperationException(UiStrings.InvalidUnitForStoreRow());
@@ -479,19 +479,19 @@ namespace RalveDor
                             UiStrings.DuplicateBarcodePrefix() + probeBarcode
                             + UiStrings.DuplicateBarcodeSuffix());
                     }
-                    int oldId = IDMethods(row, UiStrings.UnitIdField());
+                    int oldId = ReadId(row, UiStrings.UnitIdField());
                     int newId = _item.AddUnit(row);
                     row[UiStrings.UnitIdField()] = newId;
                     MapTempUnitId(aggregate, result, oldId, newId);
                     foreach (DataRow store in _item.Dt_Stores.Rows)
                     {
-                        if (store.RowState != DataRowState.Deleted && IDMethods(store, UiStrings.UnitIdField()) == oldId)
+                        if (store.RowState != DataRowState.Deleted && ReadId(store, UiStrings.UnitIdField()) == oldId)
                             store[UiStrings.UnitIdField()] = newId;
                     }
                 }
                 else
                 {
-                    int unitId = IDMethods(row, UiStrings.UnitIdField());
+                    int unitId = ReadId(row, UiStrings.UnitIdField());
                     // For an existing unit, its own id is passed so the unit's current barcode is
                     // not reported as a duplicate of itself.
                     if (!string.IsNullOrWhiteSpace(probeBarcode) && _item.IsBarcodeDuplicateForUpdate(probeBarcode, unitId))
@@ -531,8 +531,8 @@ namespace RalveDor
                 // opening transaction it comes from.
                 if (!wasAdded && qualifiesAsChanged)
                 {
-                    int unitId = IDMethods(row, UiStrings.UnitIdField());
-                    int storeId = IDMethods(row, UiStrings.StoreIdField());
+                    int unitId = ReadId(row, UiStrings.UnitIdField());
+                    int storeId = ReadId(row, UiStrings.StoreIdField());
                     priorOpeningDate = _item.ResolveOpeningReplacementDate(unitId, storeId);
                     if (priorOpeningDate.HasValue)
                     {
@@ -547,7 +547,7 @@ namespace RalveDor
                 // Only their min, max and reorder levels are upserted.
                 if (qualifiesAsChanged)
                 {
-                    ResolveUnitRef(IDMethods(row, UiStrings.UnitIdField()));
+                    ResolveUnitRef(ReadId(row, UiStrings.UnitIdField()));
                     _item.AddTransaction(row, null, priorOpeningDate);
                 }
                 _item.UpsertStoreLevel(row);
@@ -577,8 +577,8 @@ namespace RalveDor
         /// </summary>
         private static bool RowOpeningMaterialChanged(ItemEditorAggregate aggregate, DataRow row)
         {
-            int unitId = IDMethods(row, UiStrings.UnitIdField());
-            int storeId = IDMethods(row, UiStrings.StoreIdField());
+            int unitId = ReadId(row, UiStrings.UnitIdField());
+            int storeId = ReadId(row, UiStrings.StoreIdField());
             var level = aggregate.StoreLevels.FirstOrDefault(l =>
                 l.ItemUnitId == unitId && l.StoreId == storeId
                 && l.RowState != ItemEditRowState.Deleted);
@@ -1191,7 +1191,7 @@ namespace RalveDor
         /// <summary>
         /// A null or DBNull id reads as 0, which the callers treat as no id.
         /// </summary>
-        private static int IDMethods(DataRow row, string columnName)
+        private static int ReadId(DataRow row, string columnName)
         {
             if (row[columnName] == DBNull.Value || row[columnName] == null)
             {
