@@ -130,11 +130,11 @@ namespace RalveDor.AppReports.Warranty
                 // A missing kind counts as text. Any kind other than "H" or "D" shows the text
                 // label and hides the table.
                 string rowKind = Convert.ToString(report.GetCurrentColumnValue(KindColumn) ?? KindText);
-                bool text = !string.Equals(rowKind, KindDeviceHead, StringComparison.Ordinal)
-                            && !string.Equals(rowKind, KindDevice, StringComparison.Ordinal);
+                bool isTextRow = !string.Equals(rowKind, KindDeviceHead, StringComparison.Ordinal)
+                                 && !string.Equals(rowKind, KindDevice, StringComparison.Ordinal);
                 bool isHead = string.Equals(rowKind, KindDeviceHead, StringComparison.Ordinal);
-                bodyLabel.Visible = text;
-                deviceTable.Visible = !text;
+                bodyLabel.Visible = isTextRow;
+                deviceTable.Visible = !isTextRow;
                 // Font and back colour are set on every row, in both directions, because the same
                 // cells print for every row. Setting them only for the header row would leave
                 // later device rows bold and shaded. The two fonts are created once above and
