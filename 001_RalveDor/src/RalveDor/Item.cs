@@ -2778,23 +2778,23 @@ WHERE ItemID=@ItemID";
                                  .ToDictionary(g => g.Key,
                                                g => g.OrderBy(x => x.Date).ThenBy(x => x.TransID).ToList());
 
-            DataTable dt2 = new DataTable();
-            xClsDb.GetData(UiStrings.Liv(), null, dt2);
-            if (!dt2.Columns.Contains(UiStrings.IF()))
-                dt2.Columns.Add(UiStrings.IF(), typeof(decimal));
+            DataTable itemsTable = new DataTable();
+            xClsDb.GetData(UiStrings.Liv(), null, itemsTable);
+            if (!itemsTable.Columns.Contains(UiStrings.IF()))
+                itemsTable.Columns.Add(UiStrings.IF(), typeof(decimal));
 
             // When a store is in focus, every item unit gets a row for that store: missing rows
             // are cloned from the view row and re-anchored to the chosen store.
             if (storeIdForFill.HasValue && storeIdForFill.Value > 0)
             {
                 int fillStoreId = storeIdForFill.Value;
-                // A snapshot of the rows is taken because adding rows to dt2.Rows while
+                // A snapshot of the rows is taken because adding rows to itemsTable.Rows while
                 // enumerating it would throw.
-                var existingRows = dt2.Rows.Cast<DataRow>().ToList();
+                var existingRows = itemsTable.Rows.Cast<DataRow>().ToList();
                 // Keys are long pairs, filled from the view's store and unit columns; rows with a
                 // null store or unit are not counted as present.
                 var existingStoreItemKeys = new HashSet<ValueTuple<long, long>>();
-                foreach (DataRow existingRow in dt2.Rows)
+                foreach (DataRow existingRow in itemsTable.Rows)
                 {
                     object rStore = existingRow[UiStrings.hW()];
                     object rUnit = existingRow[UiStrings.UnitIdField()];
@@ -2805,22 +2805,22 @@ WHERE ItemID=@ItemID";
                 bool HasStoreItemKey(int storeId, int itemUnitId) =>
                     existingStoreItemKeys.Contains(new ValueTuple<long, long>(storeId, itemUnitId));
 
-                foreach (DataRow r2 in existingRows)
+                foreach (DataRow viewRow in existingRows)
                 {
-                    var unit = GetIntSafe(r2, UiStrings.UnitIdField());
+                    var unit = GetIntSafe(viewRow, UiStrings.UnitIdField());
                     if (!HasStoreItemKey(fillStoreId, unit))
                     {
                         // Manufacture the missing store row from the view row.
-                        var newRow = dt2.NewRow();
-                        foreach (DataColumn col in dt2.Columns)
-                            newRow[col.ColumnName] = r2[col.ColumnName];
+                        var newRow = itemsTable.NewRow();
+                        foreach (DataColumn col in itemsTable.Columns)
+                            newRow[col.ColumnName] = viewRow[col.ColumnName];
                         newRow[UiStrings.hW()] = fillStoreId;
                         // A cloned row keeps the view values of its source row but takes the
                         // chosen store, a cleared UiStrings.Xo() value and a cost of 0 until the
                         // cost pass below.
                         newRow[UiStrings.Xo()] = DBNull.Value;
                         newRow[UiStrings.IF()] = 0m;
-                        dt2.Rows.Add(newRow);
+                        itemsTable.Rows.Add(newRow);
 
                         object rItemUnitId = newRow[UiStrings.UnitIdField()];
                         if (rItemUnitId != DBNull.Value)
@@ -2829,10 +2829,10 @@ WHERE ItemID=@ItemID";
                 }
                 // AcceptChanges marks the cloned rows Unchanged, so they are not reported as added
                 // rows.
-                dt2.AcceptChanges();
+                itemsTable.AcceptChanges();
             }
 
-            foreach (DataRow row in dt2.Rows)
+            foreach (DataRow row in itemsTable.Rows)
             {
                 var unit = GetIntSafe(row, UiStrings.UnitIdField());
                 var sten = GetIntSafe(row, UiStrings.hW());
@@ -2891,8 +2891,8 @@ WHERE ItemID=@ItemID";
                 row[UiStrings.IF()] = cost;
             }
 
-                TryApplyCostingEngine(dt2, storeIdForFill);
-                Dt_AllItems = dt2;
+                TryApplyCostingEngine(itemsTable, storeIdForFill);
+                Dt_AllItems = itemsTable;
             }
             catch (Exception)
             {
