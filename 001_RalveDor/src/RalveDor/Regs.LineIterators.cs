@@ -316,16 +316,16 @@ namespace RalveDor
             /// fallback column under the same rules; otherwise 0. For example, a DBNull preferred
             /// value with a fallback of 12.50 returns 12.50.
             /// </summary>
-            internal decimal ReadAmount(DataRow row2)
+            internal decimal ReadAmount(DataRow row)
             {
                 if (!string.IsNullOrWhiteSpace(this.preferredBaseColumn) &&
-                    row2.Table.Columns.Contains(this.preferredBaseColumn) &&
-                    row2[this.preferredBaseColumn] != DBNull.Value)
-                    return MelroliaDecimalPrecision.ToDecimalOrZero(row2[this.preferredBaseColumn]);
+                    row.Table.Columns.Contains(this.preferredBaseColumn) &&
+                    row[this.preferredBaseColumn] != DBNull.Value)
+                    return MelroliaDecimalPrecision.ToDecimalOrZero(row[this.preferredBaseColumn]);
                 return !string.IsNullOrWhiteSpace(this.fallbackColumn) &&
-                       row2.Table.Columns.Contains(this.fallbackColumn) &&
-                       row2[this.fallbackColumn] != DBNull.Value
-                    ? MelroliaDecimalPrecision.ToDecimalOrZero(row2[this.fallbackColumn])
+                       row.Table.Columns.Contains(this.fallbackColumn) &&
+                       row[this.fallbackColumn] != DBNull.Value
+                    ? MelroliaDecimalPrecision.ToDecimalOrZero(row[this.fallbackColumn])
                     : 0M;
             }
         }
