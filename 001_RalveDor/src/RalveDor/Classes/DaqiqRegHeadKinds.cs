@@ -58,14 +58,14 @@ namespace RalveDor.Classes
         /// <summary>نوع الفاتورة في قاعدة البيانات → نوع رأس القيد.</summary>
         public static readonly int[,] InvoiceToRegHead =
         {
-            { 0, PurchaseInvoice },
-            { 1, SaleInvoice },
-            { 2, PurchaseReturnInvoice },
-            { 3, SaleReturnInvoice },
-            { 4, OpeningGoods },
-            { 5, StockIssue },
-            { 6, PurchaseInvoice },
-            { 7, SaleInvoice }
+            { InvoiceTypePolicy.Purchase, PurchaseInvoice },
+            { InvoiceTypePolicy.Sale, SaleInvoice },
+            { InvoiceTypePolicy.PurchaseReturn, PurchaseReturnInvoice },
+            { InvoiceTypePolicy.SaleReturn, SaleReturnInvoice },
+            { InvoiceTypePolicy.OpeningGoods, OpeningGoods },
+            { InvoiceTypePolicy.StockIssue, StockIssue },
+            { InvoiceTypePolicy.ConsumablePurchase, PurchaseInvoice },
+            { InvoiceTypePolicy.ServiceSale, SaleInvoice }
         };
 
         /// <summary>
