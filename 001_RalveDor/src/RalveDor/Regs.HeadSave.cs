@@ -259,8 +259,8 @@ namespace RalveDor
             string prefix;
             if (IsDateStampedType(RegHeadType))
             {
-                string typeCode = RegHeadType == 71 ? Localization2.UiStrings.kzg()
-                    : RegHeadType == 72 ? Localization2.UiStrings.kzH()
+                string typeCode = RegHeadType == DaqiqRegHeadKinds.TransferWriteOff ? Localization2.UiStrings.kzg()
+                    : RegHeadType == DaqiqRegHeadKinds.TransferAdjustPlus ? Localization2.UiStrings.kzH()
                     : Localization2.UiStrings.kzh();
                 prefix = typeCode + entryDate.ToString(Localization2.UiStrings.kzi()) + Localization2.UiStrings.EmptyMarker();
             }

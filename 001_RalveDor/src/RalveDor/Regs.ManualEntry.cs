@@ -420,7 +420,7 @@ namespace RalveDor
         private void CheckOpeningBalanceEntry(int regHeadId, MySql.Data.MySqlClient.MySqlConnection connection, MySql.Data.MySqlClient.MySqlTransaction transaction)
         {
             // The single-opening-entry rule applies only to head type 1.
-            if (RegHeadType != 1)
+            if (RegHeadType != DaqiqRegHeadKinds.OpeningAccounts)
                 return;
 
             // Notes containing this marker skip the opening-entry check; the same marker also

@@ -24,7 +24,7 @@ namespace RalveDor
             int fiscalYearId, int regHeadType, MySqlTransaction transaction)
         {
             // Opening entries and type 7 are never checked.
-            if (MelroliaRegHeadKinds.IsOpening(regHeadType) || regHeadType == 7)
+            if (MelroliaRegHeadKinds.IsOpening(regHeadType) || regHeadType == MelroliaRegHeadKinds.Closing)
                 return;
 
             var bypass = BypassNegativeCashGuard;

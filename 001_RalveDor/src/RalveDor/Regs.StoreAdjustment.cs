@@ -91,13 +91,13 @@ namespace RalveDor
             switch (kind)
             {
                 case InventoryMovements.MovementKind.WriteOff:
-                    regType = 71; regTypeName = "???"; kindCaption = "?????"; settingsRegType = "StoreWriteOff"; lineDesc = "????? ???";
+                    regType = DaqiqRegHeadKinds.TransferWriteOff; regTypeName = "???"; kindCaption = "?????"; settingsRegType = "StoreWriteOff"; lineDesc = "????? ???";
                     break;
                 case InventoryMovements.MovementKind.AdjustPlus:
-                    regType = 72; regTypeName = "??? ?????"; kindCaption = "??? ?????"; settingsRegType = "StoreAdjustPlus"; lineDesc = "??? ?? ?????";
+                    regType = DaqiqRegHeadKinds.TransferAdjustPlus; regTypeName = "??? ?????"; kindCaption = "??? ?????"; settingsRegType = "StoreAdjustPlus"; lineDesc = "??? ?? ?????";
                     break;
                 case InventoryMovements.MovementKind.AdjustMinus:
-                    regType = 73; regTypeName = "??? ?????"; kindCaption = "??? ?????"; settingsRegType = "StoreAdjustMinus"; lineDesc = "??? ?? ?????";
+                    regType = DaqiqRegHeadKinds.TransferAdjustMinus; regTypeName = "??? ?????"; kindCaption = "??? ?????"; settingsRegType = "StoreAdjustMinus"; lineDesc = "??? ?? ?????";
                     break;
                 default:
                     // Any other movement kind posts nothing.

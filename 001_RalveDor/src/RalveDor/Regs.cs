@@ -575,7 +575,7 @@ WHERE h.reg_deleted_date IS NULL
 
         private bool IsDateStampedType(int regHeadType)
         {
-            return regHeadType == 71 || regHeadType == 72 || regHeadType == 73;
+            return regHeadType == DaqiqRegHeadKinds.TransferWriteOff || regHeadType == DaqiqRegHeadKinds.TransferAdjustPlus || regHeadType == DaqiqRegHeadKinds.TransferAdjustMinus;
         }
 
         private string BuildTypeDateCode(DateTime referenceTime)
