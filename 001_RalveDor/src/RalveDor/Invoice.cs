@@ -1403,14 +1403,14 @@ namespace RalveDor
         {
             switch (InvoiceType)
             {
-                case 0: return "خرید";
-                case 1: return "فروش";
-                case 2: return "مرجوع خرید";
-                case 3: return "مرجوع فروش";
-                case 4: return "افتتاحیه";
-                case 5: return "خروج موجودی";
-                case 6: return "خرید مصرفی";
-                case 7: return "فروش خدمات";
+                case InvoiceTypePolicy.Purchase: return "خرید";
+                case InvoiceTypePolicy.Sale: return "فروش";
+                case InvoiceTypePolicy.PurchaseReturn: return "مرجوع خرید";
+                case InvoiceTypePolicy.SaleReturn: return "مرجوع فروش";
+                case InvoiceTypePolicy.OpeningGoods: return "افتتاحیه";
+                case InvoiceTypePolicy.StockIssue: return "خروج موجودی";
+                case InvoiceTypePolicy.ConsumablePurchase: return "خرید مصرفی";
+                case InvoiceTypePolicy.ServiceSale: return "فروش خدمات";
                 default: return "سایر";
             }
         }
