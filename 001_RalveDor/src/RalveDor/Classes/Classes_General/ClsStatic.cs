@@ -260,14 +260,14 @@ namespace RalveDor.Classes.Classes_General
                 // ArgumentOutOfRangeException, so callers reading stored types must handle it.
                 switch (invoiceType)
                 {
-                    case 0: return (IN, Purchase);
-                    case 1: return (OUT, Sale);
-                    case 2: return (OUT, PurchaseReturn);
-                    case 3: return (IN, SaleReturn);
-                    case 4: return (IN, OpeningInventory);
-                    case 5: return (OUT, InventoryWithdrawal);
-                    case 6: return (IN, Purchase);
-                    case 7: return (OUT, Sale);
+                    case InvoiceTypePolicy.Purchase: return (IN, Purchase);
+                    case InvoiceTypePolicy.Sale: return (OUT, Sale);
+                    case InvoiceTypePolicy.PurchaseReturn: return (OUT, PurchaseReturn);
+                    case InvoiceTypePolicy.SaleReturn: return (IN, SaleReturn);
+                    case InvoiceTypePolicy.OpeningGoods: return (IN, OpeningInventory);
+                    case InvoiceTypePolicy.StockIssue: return (OUT, InventoryWithdrawal);
+                    case InvoiceTypePolicy.ConsumablePurchase: return (IN, Purchase);
+                    case InvoiceTypePolicy.ServiceSale: return (OUT, Sale);
                     default: throw new ArgumentOutOfRangeException(nameof(invoiceType));
                 }
             }
