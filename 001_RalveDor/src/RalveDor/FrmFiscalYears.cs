@@ -38,7 +38,7 @@ namespace RalveDor
 
             // The grid and view must exist before WireEvents hooks them. SetupCloseYearButton must
             // run before LoadGridData so ApplyPermissions can reach the added buttons.
-            SetupGridLayout_LRT();
+            SetupGridLayout();
             WireEvents();
             SetupCloseYearButton();
             LoadGridData();
@@ -215,7 +215,7 @@ namespace RalveDor
             // Grid navigation stays enabled — only the form fields move with it.
             if (view != null)
             {
-                // Removing before adding keeps a single subscription, since SetupGridLayout_LRT
+                // Removing before adding keeps a single subscription, since SetupGridLayout
                 // wires the same handlers first.
                 view.FocusedRowChanged -= View_FocusedRowChanged;
                 view.FocusedRowChanged += View_FocusedRowChanged;
@@ -653,7 +653,7 @@ namespace RalveDor
             dt.EditValue = null;
         }
 
-        private void SetupGridLayout_LRT()
+        private void SetupGridLayout()
         {
             // Both a designer-built grid and a missing one are handled. Either way view ends up
             // bound to grid.MainView.
