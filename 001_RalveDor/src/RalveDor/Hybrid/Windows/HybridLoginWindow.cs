@@ -1013,7 +1013,7 @@ namespace RalveDor.Hybrid.Windows
         {
             _offline = false;
             _offlinePanel.Visibility = Visibility.Collapsed;
-            ApplyConnectionState(ConnectionState2.Connecting);
+            ApplyConnectionState(DatabaseConnectionState.Connecting);
             SetBusy(true, "جاري الاتصال بقاعدة البيانات");
             try
             {
@@ -1041,7 +1041,7 @@ namespace RalveDor.Hybrid.Windows
                 _users.Clear();
                 _users.AddRange(probe.Users);
                 _hideUserList = probe.HideUserList;
-                ApplyConnectionState(ConnectionState2.Connected);
+                ApplyConnectionState(DatabaseConnectionState.Connected);
                 RenderUsers();
             }
             catch (Exception ex)
@@ -1142,7 +1142,7 @@ namespace RalveDor.Hybrid.Windows
             ApplyAvatar(null);
             _nameText.Text = MelroliaStartupStage.ProductName();
             _roleText.Text = string.Empty;
-            ApplyConnectionState(ConnectionState2.Offline);
+            ApplyConnectionState(DatabaseConnectionState.Offline);
         }
 
         /// <summary>
@@ -1234,7 +1234,7 @@ namespace RalveDor.Hybrid.Windows
         /// <summary>
         /// يضبط وصف الجهاز بحالة الاتصال الحالية فوق شريط الهوية (نقطة اللون ونصها).
         /// </summary>
-        private void ApplyConnectionState(ConnectionState2 state)
+        private void ApplyConnectionState(DatabaseConnectionState state)
         {
             string serverName;
             string port;
@@ -1244,7 +1244,7 @@ namespace RalveDor.Hybrid.Windows
 
             switch (state)
             {
-                case ConnectionState2.Connected:
+                case DatabaseConnectionState.Connected:
                     _connDot.Fill = DotOk;
                     _connText.Text = database.Length > 0
                         ? "الاتصال على: " + RalveDor.AppForms.Settings.DbCompanyNameService.ResolveDisplayName(database)
@@ -1254,7 +1254,7 @@ namespace RalveDor.Hybrid.Windows
                         _connText.ToolTip = "خادم قاعدة بيانات النظام: " + database;
                     }
                     break;
-                case ConnectionState2.Offline:
+                case DatabaseConnectionState.Offline:
                     _connDot.Fill = DotBad;
                     _connText.Text = "تعذر الاتصال بقاعدة البيانات";
                     break;
@@ -2320,7 +2320,7 @@ namespace RalveDor.Hybrid.Windows
             public List<HybridUserDto> Users = new List<HybridUserDto>();
         }
 
-        private enum ConnectionState2 { Connecting, Connected, Offline }
+        private enum DatabaseConnectionState { Connecting, Connected, Offline }
 
         #endregion
     }
