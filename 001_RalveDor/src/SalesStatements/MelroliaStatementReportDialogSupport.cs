@@ -13,7 +13,7 @@ namespace SalesStatements
     /// <summary>
     /// State carrier for a rendered statement presentation.
     /// </summary>
-    internal sealed class StatementReport2
+    internal sealed class RootDisclosureStatement
     {
         public string StatementName = string.Empty;
         public string RootDisplay = string.Empty;

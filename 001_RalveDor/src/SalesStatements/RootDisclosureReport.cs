@@ -23,7 +23,7 @@ namespace SalesStatements
     /// كشف جذور الحسابات: يعرض فروع جذر الحساب المختار حتى المستوى المحدد برصيد الفترة
     /// المختارة، مع عمود مقارنة بالفترة السابقة أو بتاريخ مقارنة يدوي.
     /// </summary>
-    internal sealed class RootDisclosureReport : ReportSurfaceBase<StatementReport2>
+    internal sealed class RootDisclosureReport : ReportSurfaceBase<RootDisclosureStatement>
     {
         internal const string LegacyKey = "FrmRootDisclosuresComparison";
         internal const string ScreenTitle = "كشف جذور الحسابات";
@@ -144,7 +144,7 @@ namespace SalesStatements
         {
             get
             {
-                StatementReport2 current = LoadedResult;
+                RootDisclosureStatement current = LoadedResult;
                 // Falls back to the base title until a result with a title is loaded.
                 return current == null || string.IsNullOrWhiteSpace(current.Title) ? ReportTitle : current.Title;
             }
@@ -268,7 +268,7 @@ namespace SalesStatements
             RefreshRootMaximumLevel(SelectedRootCode);
         }
 
-        protected override StatementReport2 LoadData(ReportQuery query, CancellationToken cancellationToken)
+        protected override RootDisclosureStatement LoadData(ReportQuery query, CancellationToken cancellationToken)
         {
             int rootCode;
             int.TryParse(query.Choice(KeyRoot, "0"), NumberStyles.Integer, Inv, out rootCode);
@@ -286,7 +286,7 @@ namespace SalesStatements
             // With no root caption, the root code is used in titles.
             if (!query.ChoiceCaptions.TryGetValue(KeyRoot, out rootCaption) || string.IsNullOrWhiteSpace(rootCaption)) rootCaption = rootKey;
 
-            StatementReport2 data = new StatementReport2
+            RootDisclosureStatement data = new RootDisclosureStatement
             {
                 IsIncomeStatement = income,
                 StatementName = income ? "قائمة الدخل" : "قائمة المركز المالي",
@@ -472,9 +472,9 @@ namespace SalesStatements
             return data;
         }
 
-        protected override bool HasData(StatementReport2 result) { return result != null && result.Rows.Count > 0; }
+        protected override bool HasData(RootDisclosureStatement result) { return result != null && result.Rows.Count > 0; }
 
-        protected override void ApplyResult(ReportQuery query, StatementReport2 result)
+        protected override void ApplyResult(ReportQuery query, RootDisclosureStatement result)
         {
             _grid.AmountFormat = result.Format; _grid.SetColumns(result.Columns); _grid.SetRows(result.Rows, result.Total != null ? new[] { result.Total } : null);
             SetChips(query.BuildChips(result.Comparison, true));
@@ -490,7 +490,7 @@ namespace SalesStatements
             return new DelegateReportPrintBuilder(
                 (request, settings) =>
                 {
-                    StatementReport2 model = request.Payload as StatementReport2;
+                    RootDisclosureStatement model = request.Payload as RootDisclosureStatement;
                     // Printing works only from a loaded result, whose PrintTable was built in
                     // LoadData.
                     if (model == null || model.PrintTable == null) throw new InvalidOperationException("لا توجد بيانات محفوظة للطباعة.");
