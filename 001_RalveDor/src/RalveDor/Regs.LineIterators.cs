@@ -386,24 +386,23 @@ namespace RalveDor
             internal Regs.RegPostingLine CreatePostingLine(
                 Regs.SanadPostingAccountLine l, decimal debit, decimal credit, int? costCenterId)
             {
-                Regs.RegPostingLine regPostingLine1 = new Regs.RegPostingLine();
-                regPostingLine1.AccID = l.AccID;
-                regPostingLine1.Debit = debit;
-                regPostingLine1.Credit = credit;
-                regPostingLine1.RegType = this.regTypeText;
-                regPostingLine1.Notes = this.sanad.ShNotes;
-                regPostingLine1.NoPaper = this.noPaper;
-                Regs.RegPostingLine regPostingLine2 = regPostingLine1;
+                Regs.RegPostingLine postingLine = new Regs.RegPostingLine();
+                postingLine.AccID = l.AccID;
+                postingLine.Debit = debit;
+                postingLine.Credit = credit;
+                postingLine.RegType = this.regTypeText;
+                postingLine.Notes = this.sanad.ShNotes;
+                postingLine.NoPaper = this.noPaper;
                 // Post-increment: with lineNo at 5, this line gets 5 and the next call gets 6, so
                 // numbers follow call order with no gaps.
                 int lineNo = this.lineNo;
                 this.lineNo = lineNo + 1;
-                regPostingLine2.LineNo = lineNo;
-                regPostingLine2.CostCenterID = costCenterId;
+                postingLine.LineNo = lineNo;
+                postingLine.CostCenterID = costCenterId;
                 // Foreign-currency handling runs after every other field is filled, so it sees the
                 // final account, amounts and cost center.
-                Regs.ApplyForeignCurrency(this.sanad, l, regPostingLine2);
-                return regPostingLine2;
+                Regs.ApplyForeignCurrency(this.sanad, l, postingLine);
+                return postingLine;
             }
         }
 
