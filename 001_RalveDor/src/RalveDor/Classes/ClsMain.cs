@@ -1075,12 +1075,12 @@ namespace RalveDor.Classes
         {
             try
             {
-                RptGaneralBalanceSheet Rpt = new RptGaneralBalanceSheet();
-                string Title = title;
+                RptGaneralBalanceSheet report = new RptGaneralBalanceSheet();
+                string reportTitle = title;
                 // A title containing this word is replaced by a fixed heading.
                 if (title.Contains("الدائن"))
                 {
-                    Title = "بيان التدفقات النقدية";
+                    reportTitle = "بيان التدفقات النقدية";
 
                 }
 
@@ -1107,8 +1107,8 @@ namespace RalveDor.Classes
                         }
                     }
 
-                    Rpt.ConfigureForGridSimple(gc, Title + "-" + subTitle, fromDate, toDate, CurrencyFormatter.PrefixedName(null));
-                    ShowReportWithProfile(Rpt, myMigrationCheck.ProfileKeys.Accounts_Adaa);
+                    report.ConfigureForGridSimple(gc, reportTitle + "-" + subTitle, fromDate, toDate, CurrencyFormatter.PrefixedName(null));
+                    ShowReportWithProfile(report, myMigrationCheck.ProfileKeys.Accounts_Adaa);
                 }
             }
             catch (Exception ex)
