@@ -322,11 +322,11 @@ namespace RalveDor.Classes
                 snapshot.CurrentAssets = GetPositionCategoryValue(positionTable, 13);
                 decimal currentLiabilities = GetPositionCategoryValue(positionTable, 21);
                 decimal nonCurrentLiabilities = GetPositionCategoryValue(positionTable, 23);
-                decimal key25719005 = GetPositionCategoryValue(positionTable, 24);
-                decimal key25719006 = GetPositionCategoryValue(positionTable, 25);
+                decimal category24Liabilities = GetPositionCategoryValue(positionTable, 24);
+                decimal category25Liabilities = GetPositionCategoryValue(positionTable, 25);
                 // Liabilities are the sum of categories 21, 23, 24 and 25. A category that is not
                 // found adds 0.
-                snapshot.Liabilities = currentLiabilities + nonCurrentLiabilities + key25719005 + key25719006;
+                snapshot.Liabilities = currentLiabilities + nonCurrentLiabilities + category24Liabilities + category25Liabilities;
                 snapshot.Equity = GetPositionEquityValue(positionTable);
 
                 snapshot.TotalAssets = GetPositionValue(positionTable, 1);
