@@ -425,20 +425,20 @@ namespace RalveDor.Classes
             state.Service = this;
             state.filter = filter;
             string storeSuffix = (request.IsStoreFiltered ? " — للمخزن المختار فقط." : string.Empty);
-            DashboardChartBlock dashboardChartBlock = AddChartBlock(tab, "صافي حركة المخزون بالشهر", "رمز-د", DashboardChartShape.Columns, DashboardNumberKind.Money, state.LoadMainChart, token,
+            DashboardChartBlock firstChart = AddChartBlock(tab, "صافي حركة المخزون بالشهر", "رمز-د", DashboardChartShape.Columns, DashboardNumberKind.Money, state.LoadMainChart, token,
                 new[]
                 {
                     new DashboardSeries("الكمية", DashboardSeriesField.Value2, false),
                     new DashboardSeries("حركات", DashboardSeriesField.Value3, false),
                     new DashboardSeries("الصافي", DashboardSeriesField.Value, true)
                 });
-            dashboardChartBlock.Wide = true;
-            dashboardChartBlock.Basis = "من الحسابات " + JoinedCashPrefixes() + " (" + request.GrainCaption + ") — صافي حركة = وارد − منصرف، ويُستبعد ما ليس وارداً ولا منصرفاً" + storeSuffix;
-            dashboardChartBlock.EmptyText = "لا توجد حركات مخزنية في الفترة المختارة.";
+            firstChart.Wide = true;
+            firstChart.Basis = "من الحسابات " + JoinedCashPrefixes() + " (" + request.GrainCaption + ") — صافي حركة = وارد − منصرف، ويُستبعد ما ليس وارداً ولا منصرفاً" + storeSuffix;
+            firstChart.EmptyText = "لا توجد حركات مخزنية في الفترة المختارة.";
             // No series are passed, so this block is built without named series.
-            DashboardChartBlock dashboardChartBlock2 = AddChartBlock(tab, "صافي الحركة بحسب النوع", "رمز-الوةد", DashboardChartShape.Donut, DashboardNumberKind.Money, state.LoadSecondaryChart, token, Array.Empty<DashboardSeries>());
-            dashboardChartBlock2.Basis = "الأرصدة الصافية على نفس نطاق المخزون والوقت المختار.";
-            dashboardChartBlock2.EmptyText = "لا يوجد أقل من حركة بالنوع موجودة في البيانات";
+            DashboardChartBlock secondChart = AddChartBlock(tab, "صافي الحركة بحسب النوع", "رمز-الوةد", DashboardChartShape.Donut, DashboardNumberKind.Money, state.LoadSecondaryChart, token, Array.Empty<DashboardSeries>());
+            secondChart.Basis = "الأرصدة الصافية على نفس نطاق المخزون والوقت المختار.";
+            secondChart.EmptyText = "لا يوجد أقل من حركة بالنوع موجودة في البيانات";
             tab.Table = AddTableBlock(tab, "تفصيل قيمة حركة المخزون", "بنية-5", "قيمة الحركة", "paymentWordsEtcetera", state.LoadRows, token, "البيانات للفترة المختارة" + storeSuffix, "لا توجد حركات مخزنية في الفترة المختارة.",
                 new[]
                 {
@@ -456,13 +456,13 @@ namespace RalveDor.Classes
             state.Service = this;
             state.filter = filter;
             string basis = "الأرصدة الفعلية القائمة في " + state.filter.DateTo.ToString("dd/MM/yyyy", Inv) + "، وفرق الجرد مقارنة بحركة البضاعة.";
-            DashboardChartBlock dashboardChartBlock = AddChartBlock(tab, "أعلى الخزن قيمةً بالرصيد", "بنية-Å", DashboardChartShape.Columns, DashboardNumberKind.Money, state.LoadCostCenterChart, token,
+            DashboardChartBlock firstChart = AddChartBlock(tab, "أعلى الخزن قيمةً بالرصيد", "بنية-Å", DashboardChartShape.Columns, DashboardNumberKind.Money, state.LoadCostCenterChart, token,
                 new[] { new DashboardSeries("قيمة المخزون", DashboardSeriesField.Value, false) });
-            dashboardChartBlock.Basis = basis;
-            dashboardChartBlock.EmptyText = "لا توجد خزن مسجّلة.";
-            DashboardChartBlock dashboardChartBlock2 = AddChartBlock(tab, "فروق الجرد حسب المخزن", "بعة إس", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadStatusChart, token, Array.Empty<DashboardSeries>());
-            dashboardChartBlock2.Basis = basis;
-            dashboardChartBlock2.EmptyText = "لا توجد خزن مسجّلة.";
+            firstChart.Basis = basis;
+            firstChart.EmptyText = "لا توجد خزن مسجّلة.";
+            DashboardChartBlock secondChart = AddChartBlock(tab, "فروق الجرد حسب المخزن", "بعة إس", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadStatusChart, token, Array.Empty<DashboardSeries>());
+            secondChart.Basis = basis;
+            secondChart.EmptyText = "لا توجد خزن مسجّلة.";
             tab.Table = AddTableBlock(tab, "حالة الجرد لكل مخزن", "رمز-ةوش", "مخزن", "Store", state.LoadProjectTable, token, basis, "لا توجد خزن مسجّلة.",
                 new[]
                 {
@@ -483,12 +483,12 @@ namespace RalveDor.Classes
             OutstandingState state = new OutstandingState();
             state.Service = this;
             state.filter = filter;
-            DashboardChartBlock dashboardChartBlock = AddChartBlock(tab, "أعلى الخزن رصيداً", "بنية-ر1", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadRevenueChart, token, Array.Empty<DashboardSeries>());
-            dashboardChartBlock.Basis = "أرصدة الخزن على نطاق الفترة المختارة.";
-            dashboardChartBlock.EmptyText = "لا توجد أرصدة لعرضها.";
-            DashboardChartBlock dashboardChartBlock2 = AddChartBlock(tab, "أدنى الخزن رصيداً", "بنية-ر2", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadExpenseChart, token, Array.Empty<DashboardSeries>());
-            dashboardChartBlock2.Basis = "أرصدة الخزن على نطاق الفترة المختارة.";
-            dashboardChartBlock2.EmptyText = "لا توجد خزن مسجّلة.";
+            DashboardChartBlock firstChart = AddChartBlock(tab, "أعلى الخزن رصيداً", "بنية-ر1", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadRevenueChart, token, Array.Empty<DashboardSeries>());
+            firstChart.Basis = "أرصدة الخزن على نطاق الفترة المختارة.";
+            firstChart.EmptyText = "لا توجد أرصدة لعرضها.";
+            DashboardChartBlock secondChart = AddChartBlock(tab, "أدنى الخزن رصيداً", "بنية-ر2", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadExpenseChart, token, Array.Empty<DashboardSeries>());
+            secondChart.Basis = "أرصدة الخزن على نطاق الفترة المختارة.";
+            secondChart.EmptyText = "لا توجد خزن مسجّلة.";
             tab.Table = AddTableBlock(tab, "أرصدة الخزن", "بنية-ر3", "مخزن", "Store", state.LoadRevenueTable, token, "أرصدة كل مخزن في الفترة المختارة.", "لا توجد أرصدة لعرضها.",
                 new[]
                 {
@@ -510,12 +510,12 @@ namespace RalveDor.Classes
             AgingState state = new AgingState();
             state.Service = this;
             state.filter = filter;
-            DashboardChartBlock dashboardChartBlock = AddChartBlock(tab, "أعلى المخزون من الفروقات", "بنية-بإى", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadCashChart, token, Array.Empty<DashboardSeries>());
-            dashboardChartBlock.Basis = "الفروقات القائمة في نهاية الفترة المختارة.";
-            dashboardChartBlock.EmptyText = "لا يوجد مخزون مسجّل.";
-            DashboardChartBlock dashboardChartBlock2 = AddChartBlock(tab, "أعلى الخزن قيمةً", "بنية-بورد", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadTrendChart, token, Array.Empty<DashboardSeries>());
-            dashboardChartBlock2.Basis = "قيم الخزن في نهاية الفترة المختارة.";
-            dashboardChartBlock2.EmptyText = "لا توجد خزن مسجّلة.";
+            DashboardChartBlock firstChart = AddChartBlock(tab, "أعلى المخزون من الفروقات", "بنية-بإى", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadCashChart, token, Array.Empty<DashboardSeries>());
+            firstChart.Basis = "الفروقات القائمة في نهاية الفترة المختارة.";
+            firstChart.EmptyText = "لا يوجد مخزون مسجّل.";
+            DashboardChartBlock secondChart = AddChartBlock(tab, "أعلى الخزن قيمةً", "بنية-بورد", DashboardChartShape.HorizontalBars, DashboardNumberKind.Money, state.LoadTrendChart, token, Array.Empty<DashboardSeries>());
+            secondChart.Basis = "قيم الخزن في نهاية الفترة المختارة.";
+            secondChart.EmptyText = "لا توجد خزن مسجّلة.";
             tab.Table = AddTableBlock(tab, "أعلى الخزن وأعلى المخزون قيمةً", "بنية-أمريك", "مخزن", "المخزن", state.LoadStatementTable, token, "الأرصدة والفروقات لكل مخزن في نهاية الفترة المختارة.", "لا يوجد مخزون مسجّل.",
                 new[]
                 {
