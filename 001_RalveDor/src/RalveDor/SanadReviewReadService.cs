@@ -239,13 +239,13 @@ namespace RalveDor
             var filter = BuildFilterSql(query, pList);
             // Totals run before the page query because the matching count is needed to clamp the
             // page index.
-            var totals0 = RunTotals(cls, filter, pList);
+            var totals = RunTotals(cls, filter, pList);
 
             cancellationToken.ThrowIfCancellationRequested();
 
             // Integer division truncates toward zero, so a count of 0 gives maxIdx 0. Example: 25
             // rows with ps 10 gives maxIdx 2, so PageIndex 5 is clamped to 2 with offset 20.
-            int maxIdx = Math.Max(0, (totals0.MatchingCount - 1) / ps);
+            int maxIdx = Math.Max(0, (totals.MatchingCount - 1) / ps);
             int pi = Math.Max(0, Math.Min(query.PageIndex, maxIdx));
 
             string sortCol;
@@ -304,7 +304,7 @@ namespace RalveDor
             return new PagedResult<SanadReviewRowDto>
             {
                 Items = list,
-                TotalCount = totals0.MatchingCount,
+                TotalCount = totals.MatchingCount,
                 PageIndex = pi,
                 PageSize = ps
             };
