@@ -113,16 +113,16 @@ namespace SalesStatements
             {
                 return ComparisonSpec.NoComparison;
             }
-            string as1 = query.Choice(Localization2.UiStrings.iZI(), null);
-            DateTime cu;
+            string asOfText = query.Choice(Localization2.UiStrings.iZI(), null);
+            DateTime asOfDate;
             // A missing or unparsable date falls through to the statement helpers.
-            if (!string.IsNullOrEmpty(as1) && DateTime.TryParseExact(as1, Localization2.UiStrings.hy(), Inv, System.Globalization.DateTimeStyles.None, out cu))
+            if (!string.IsNullOrEmpty(asOfText) && DateTime.TryParseExact(asOfText, Localization2.UiStrings.hy(), Inv, System.Globalization.DateTimeStyles.None, out asOfDate))
             {
                 int? priorId;
                 // Only fiscal-year mode carries a prior id. Other modes still pair the current
                 // as-of date, with its time dropped, with a null year.
                 priorId = query.ComparisonMode == ReportComparisonMode.FiscalYear ? query.ComparisonFiscalYearId : null;
-                return new ComparisonSpec(priorId, new DateTime?(cu.Date), IncomeStatementHelpers.FindFiscalYearById(years, priorId), false);
+                return new ComparisonSpec(priorId, new DateTime?(asOfDate.Date), IncomeStatementHelpers.FindFiscalYearById(years, priorId), false);
             }
             return IncomeStatementHelpers.ResolveComparison(query, years, db);
         }
