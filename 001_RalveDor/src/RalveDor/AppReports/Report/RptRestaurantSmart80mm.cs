@@ -334,7 +334,7 @@ namespace RalveDor.AppReports.Report
             bool hasTaxAmt;
             bool hasExpAmt;
             bool hasAddAmt;
-            string totalText1;
+            string totalLine;
             string currency = FirstNonEmpty(context.InvoiceCurrencySymbol, context.InvoiceCurrencyName);
 
             if (context.IsCategoryWindowStub)
@@ -483,8 +483,8 @@ namespace RalveDor.AppReports.Report
             if (isDelivery || IsRestaurantInternalSlip)
             {
                 AddHeaderSpacerRow(totalsTable, 3f);
-                totalText1 = BuildCalcTotalLine(context, invTotal, paidTx, remainingTx, currency, isDelivery);
-                AddTableRow(totalsTable, totalText1, 10.5f, true, TextAlignment.MiddleCenter, 28f, FillSoft, null, DevExpress.XtraPrinting.BorderSide.All, 1.8f);
+                totalLine = BuildCalcTotalLine(context, invTotal, paidTx, remainingTx, currency, isDelivery);
+                AddTableRow(totalsTable, totalLine, 10.5f, true, TextAlignment.MiddleCenter, 28f, FillSoft, null, DevExpress.XtraPrinting.BorderSide.All, 1.8f);
             }
 
             if (!IsRestaurantInternalSlip && appearance.ShowPreviousBalance && showPreviousBalance)
@@ -991,11 +991,11 @@ namespace RalveDor.AppReports.Report
                 return table;
             }
 
-            foreach (DataRow src1 in src.Rows)
+            foreach (DataRow sourceRow in src.Rows)
             {
                 // Deleted and detached rows are skipped. Reading fields of a deleted row would
                 // throw.
-                if (src1.RowState == DataRowState.Deleted || src1.RowState == DataRowState.Detached)
+                if (sourceRow.RowState == DataRowState.Deleted || sourceRow.RowState == DataRowState.Detached)
                 {
                     continue;
                 }
@@ -1003,13 +1003,13 @@ namespace RalveDor.AppReports.Report
                 // is tried first. The piece caption below is the fallback when every candidate is
                 // blank.
                 var unitText = appearance.ShowUnit
-                    ? ReadRowString(src1, @"SalesUnitName", @"StockUnitName", @"StockUnitNameAr", @"StockUnitNameAR", @"UnitName", @"UnitNameAr", @"UnitNameAR")
-                    : ReadRowString(src1, @"StockUnitName", @"StockUnitNameAr", @"StockUnitNameAR", @"UnitNameAr", @"SalesUnitName", @"UnitNameAR");
+                    ? ReadRowString(sourceRow, @"SalesUnitName", @"StockUnitName", @"StockUnitNameAr", @"StockUnitNameAR", @"UnitName", @"UnitNameAr", @"UnitNameAR")
+                    : ReadRowString(sourceRow, @"StockUnitName", @"StockUnitNameAr", @"StockUnitNameAR", @"UnitNameAr", @"SalesUnitName", @"UnitNameAR");
                 if (string.IsNullOrWhiteSpace(unitText))
                 {
                     unitText = UiStrings.PiecePrintCaption();
                 }
-                var gName = ReadRowString(src1, @"CategoryName", @"CategoryTitle");
+                var gName = ReadRowString(sourceRow, @"CategoryName", @"CategoryTitle");
                 // The category is appended to the unit text only when ShowUnit is on and the unit
                 // text does not already contain it. The unknown-unit, no-category and
                 // general-category placeholders are never appended.
@@ -1024,10 +1024,10 @@ namespace RalveDor.AppReports.Report
                 // ReadRowDecimal skips zero values, so a zero in an earlier candidate column falls
                 // through to the next candidate. A real zero quantity or price reads as 0 only
                 // when every candidate is zero or absent.
-                var quantity = ReadRowDecimal(src1, UiStrings.QuantityField(), UiStrings.QuantityAltField(), UiStrings.QuantityBaseField(), UiStrings.QuantityUnitField(), UiStrings.QuantityDisplayField());
-                var unitPrice = ReadRowDecimal(src1, UiStrings.PriceField(), UiStrings.PriceAltField(), UiStrings.UnitPriceField(), UiStrings.SalePriceField(), UiStrings.ItemPriceField());
-                var lineTotal = ReadRowDecimal(src1, UiStrings.TotalField(), UiStrings.TotalAltField(), UiStrings.LineTotalField(), UiStrings.NetTotalField(), UiStrings.AmountField(), UiStrings.ItemTotalField());
-                var lineDiscount = ReadRowDecimal(src1, UiStrings.DiscountField(), UiStrings.LineDiscountField(), UiStrings.DiscountAltField(), UiStrings.TaxField());
+                var quantity = ReadRowDecimal(sourceRow, UiStrings.QuantityField(), UiStrings.QuantityAltField(), UiStrings.QuantityBaseField(), UiStrings.QuantityUnitField(), UiStrings.QuantityDisplayField());
+                var unitPrice = ReadRowDecimal(sourceRow, UiStrings.PriceField(), UiStrings.PriceAltField(), UiStrings.UnitPriceField(), UiStrings.SalePriceField(), UiStrings.ItemPriceField());
+                var lineTotal = ReadRowDecimal(sourceRow, UiStrings.TotalField(), UiStrings.TotalAltField(), UiStrings.LineTotalField(), UiStrings.NetTotalField(), UiStrings.AmountField(), UiStrings.ItemTotalField());
+                var lineDiscount = ReadRowDecimal(sourceRow, UiStrings.DiscountField(), UiStrings.LineDiscountField(), UiStrings.DiscountAltField(), UiStrings.TaxField());
 
                 // The unit price is derived only when it is missing and both other values exist.
                 // For example, a line total of 30 over quantity 4 gives 7.5. The quantity check
@@ -1043,14 +1043,14 @@ namespace RalveDor.AppReports.Report
                     lineTotal = Math.Max(0m, quantity * unitPrice - lineDiscount);
                 }
 
-                var qtyStr = ReadRowString(src1, @"QuantityText", @"Quantity", UiStrings.QuantityDisplayField())
+                var qtyStr = ReadRowString(sourceRow, @"QuantityText", @"Quantity", UiStrings.QuantityDisplayField())
                              ?? string.Empty;
                 if (string.IsNullOrWhiteSpace(qtyStr))
                 {
                     qtyStr = AppForms.Invoice.InvoicePrintableItemNormalizer.FormatSmartQty(quantity);
                 }
                 var noteMini = appearance.ShowLineNotes
-                    ? ReadRowString(src1, @"ItemNote", @"LineNote", @"RecipeNote")
+                    ? ReadRowString(sourceRow, @"ItemNote", @"LineNote", @"RecipeNote")
                     : string.Empty;
                 var itemLines = new List<string> { (unitText ?? string.Empty).Trim() };
                 if (!string.IsNullOrWhiteSpace(noteMini))
