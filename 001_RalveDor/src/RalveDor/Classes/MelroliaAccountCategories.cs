@@ -193,9 +193,9 @@ namespace RalveDor.Classes
         /// </summary>
         public static string LedgerOpeningCondition(string @alias)
         {
-            string alias2 = AliasPrefix(@alias);
+            string aliasPrefix = AliasPrefix(@alias);
             StringBuilder sb = new StringBuilder();
-            sb.Append('(').Append(alias2).Append("REGHEADTYPE AND ").Append(alias2).Append("regHeadType IN (");
+            sb.Append('(').Append(aliasPrefix).Append("REGHEADTYPE AND ").Append(aliasPrefix).Append("regHeadType IN (");
             for (int i = 0; i < LedgerOpeningKinds.Length; i++)
             {
                 if (i > 0)
@@ -215,14 +215,14 @@ namespace RalveDor.Classes
         /// </summary>
         public static string ClosingEntryCondition(string @alias, string closingTypeParam)
         {
-            string alias2 = AliasPrefix(@alias);
+            string aliasPrefix = AliasPrefix(@alias);
             // A blank parameter falls back to the literal 7. Otherwise the trimmed text, typically
             // a parameter name, is placed in the SQL as is.
             string closingType = string.IsNullOrWhiteSpace(closingTypeParam)
                 ? 7.ToString(CultureInfo.InvariantCulture)
                 : closingTypeParam.Trim();
 
-            return "(" + alias2 + "REGHEADTYPE AND " + alias2 + "regHeadType = " + closingType + ")";
+            return "(" + aliasPrefix + "REGHEADTYPE AND " + aliasPrefix + "regHeadType = " + closingType + ")";
         }
 
         /// <summary>
@@ -234,12 +234,12 @@ namespace RalveDor.Classes
             string closingIncludedExpression,
             string closingTypeParam)
         {
-            string alias2 = AliasPrefix(@alias);
+            string aliasPrefix = AliasPrefix(@alias);
             // Blank arguments become the literal FALSE. With excludeClosedParam blank the first
             // term reads "FALSE = FALSE", which is true, so every entry passes.
             string excludeClosed = string.IsNullOrWhiteSpace(excludeClosedParam) ? "FALSE" : excludeClosedParam.Trim();
             string closingIncluded = string.IsNullOrWhiteSpace(closingIncludedExpression) ? "FALSE" : closingIncludedExpression.Trim();
-            return "(" + excludeClosed + " = FALSE OR " + alias2 + "regHeadType <> " + closingIncluded + " OR NOT "
+            return "(" + excludeClosed + " = FALSE OR " + aliasPrefix + "regHeadType <> " + closingIncluded + " OR NOT "
                 + ClosingEntryCondition(@alias, closingTypeParam) + ")";
         }
 
