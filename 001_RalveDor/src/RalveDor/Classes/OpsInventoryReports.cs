@@ -494,7 +494,7 @@ namespace RalveDor.Classes
         /// </summary>
         public System.Data.DataTable GetItemKardex_ByTransactions(DateTime dateFrom, DateTime dateTo, int itemUnitId, int? storeId = null)
         {
-            System.Data.DataTable r = new System.Data.DataTable(UiStrings.ldE());
+            System.Data.DataTable kardex = new System.Data.DataTable(UiStrings.ldE());
             List<MySqlParameter> ps = new List<MySqlParameter>
         {
             new MySqlParameter(UiStrings.Lye(), MySqlDbType.DateTime){Value = dateFrom.Date},
@@ -503,50 +503,50 @@ namespace RalveDor.Classes
             new MySqlParameter(UiStrings.BzO(), MySqlDbType.Int32){Value = storeId.HasValue ? (object)storeId.Value : DBNull.Value},
         };
             string sql = UiStrings.lde();
-            DatabaseAccess.GetData(sql, ps.ToArray(), r);
+            DatabaseAccess.GetData(sql, ps.ToArray(), kardex);
 
             // ضمان الأعمدة المطلوبة
-            if (!r.Columns.Contains(UiStrings.cuT())) r.Columns.Add(UiStrings.cuT(), typeof(decimal));
-            if (!r.Columns.Contains(UiStrings.ma())) r.Columns.Add(UiStrings.ma(), typeof(decimal));
-            if (!r.Columns.Contains(UiStrings.cuZ())) r.Columns.Add(UiStrings.cuZ(), typeof(decimal));
-            if (!r.Columns.Contains(UiStrings.cVJ())) r.Columns.Add(UiStrings.cVJ(), typeof(decimal));
+            if (!kardex.Columns.Contains(UiStrings.cuT())) kardex.Columns.Add(UiStrings.cuT(), typeof(decimal));
+            if (!kardex.Columns.Contains(UiStrings.ma())) kardex.Columns.Add(UiStrings.ma(), typeof(decimal));
+            if (!kardex.Columns.Contains(UiStrings.cuZ())) kardex.Columns.Add(UiStrings.cuZ(), typeof(decimal));
+            if (!kardex.Columns.Contains(UiStrings.cVJ())) kardex.Columns.Add(UiStrings.cVJ(), typeof(decimal));
 
             // Running quantity and value start from the balances before dateFrom read below, so
             // the first row continues from the opening balance rather than from zero.
             decimal runningRegistered = 0m;
             decimal runningSequential = 0m;
 
-            System.Data.DataTable opt = new System.Data.DataTable();
+            System.Data.DataTable opening = new System.Data.DataTable();
             DatabaseAccess.GetData(UiStrings.ldF(), new[] {
             new MySqlParameter(UiStrings.Lye(), MySqlDbType.DateTime) { Value = dateFrom.Date },
             new MySqlParameter(UiStrings.ByB(), MySqlDbType.Int32) { Value = itemUnitId },
             new MySqlParameter(UiStrings.BzO(), MySqlDbType.Int32) { Value = storeId.HasValue ? (object)storeId.Value : DBNull.Value }
-        }, opt);
-            if (opt.Rows.Count > 0)
+        }, opening);
+            if (opening.Rows.Count > 0)
             {
-                runningRegistered = opt.Rows[0][UiStrings.ldf()] == DBNull.Value ? 0m : Convert.ToDecimal(opt.Rows[0][UiStrings.ldf()]);
-                runningSequential = opt.Rows[0][UiStrings.ldG()] == DBNull.Value ? 0m : Convert.ToDecimal(opt.Rows[0][UiStrings.ldG()]);
+                runningRegistered = opening.Rows[0][UiStrings.ldf()] == DBNull.Value ? 0m : Convert.ToDecimal(opening.Rows[0][UiStrings.ldf()]);
+                runningSequential = opening.Rows[0][UiStrings.ldG()] == DBNull.Value ? 0m : Convert.ToDecimal(opening.Rows[0][UiStrings.ldG()]);
             }
 
-            foreach (System.Data.DataRow r2 in r.Rows)
+            foreach (System.Data.DataRow row in kardex.Rows)
             {
-                decimal inQ = r2[UiStrings.cuS()] == DBNull.Value ? 0m : Convert.ToDecimal(r2[UiStrings.cuS()]);
-                decimal outQ = r2[UiStrings.cus()] == DBNull.Value ? 0m : Convert.ToDecimal(r2[UiStrings.cus()]);
-                decimal inValue = r2[UiStrings.cuu()] == DBNull.Value ? 0m : Convert.ToDecimal(r2[UiStrings.cuu()]);
-                decimal outValue = r2[UiStrings.cuv()] == DBNull.Value ? 0m : Convert.ToDecimal(r2[UiStrings.cuv()]);
+                decimal inQ = row[UiStrings.cuS()] == DBNull.Value ? 0m : Convert.ToDecimal(row[UiStrings.cuS()]);
+                decimal outQ = row[UiStrings.cus()] == DBNull.Value ? 0m : Convert.ToDecimal(row[UiStrings.cus()]);
+                decimal inValue = row[UiStrings.cuu()] == DBNull.Value ? 0m : Convert.ToDecimal(row[UiStrings.cuu()]);
+                decimal outValue = row[UiStrings.cuv()] == DBNull.Value ? 0m : Convert.ToDecimal(row[UiStrings.cuv()]);
 
                 // Running totals follow the query's row order. An opening 10 followed by a row
                 // with 5 in and 3 out leaves 12.
                 runningRegistered += (inQ - outQ);
                 runningSequential += (inValue - outValue);
 
-                r2[UiStrings.cuT()] = runningRegistered;
+                row[UiStrings.cuT()] = runningRegistered;
                 // cVJ and ma both receive the row's own net value, not a running one.
-                r2[UiStrings.cVJ()] = (inValue - outValue);
-                r2[UiStrings.ma()] = (inValue - outValue);
-                r2[UiStrings.cuZ()] = runningSequential;
+                row[UiStrings.cVJ()] = (inValue - outValue);
+                row[UiStrings.ma()] = (inValue - outValue);
+                row[UiStrings.cuZ()] = runningSequential;
             }
-            return r;
+            return kardex;
         }
 
         /// <summary>
