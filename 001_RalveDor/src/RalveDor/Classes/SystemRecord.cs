@@ -484,20 +484,20 @@ namespace RalveDor.Classes
         /// يعيد عدد الصفوف المتأثرة.</summary>
         private int SetLevelBatch(IEnumerable<long> refs, string levelExpr, string guard)
         {
-            var refs2 = refs == null
+            var distinctRefs = refs == null
                 ? new List<long>()
                 : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Distinct(refs));
             // Null or empty input returns 0 without opening a transaction.
-            if (refs2.Count == 0) return 0;
+            if (distinctRefs.Count == 0) return 0;
             int affected = 0;
             xClsDb.ExecuteInTransaction(() =>
             {
                 // Refs are sent in IN lists of at most StatusBatchSize. For example, 1200 refs run
                 // as batches of 500, 500 and 200, all inside one transaction. Parameter names
                 // @Ref0.. restart in every batch.
-                for (int offset = 0; offset < refs2.Count; offset += StatusBatchSize)
+                for (int offset = 0; offset < distinctRefs.Count; offset += StatusBatchSize)
                 {
-                    int count = System.Math.Min(StatusBatchSize, refs2.Count - offset);
+                    int count = System.Math.Min(StatusBatchSize, distinctRefs.Count - offset);
                     string[] names = new string[count];
                     var parameters = new MySqlParameter[count];
                     for (int i = 0; i < count; i++)
@@ -505,7 +505,7 @@ namespace RalveDor.Classes
                         names[i] = "@Ref" + i.ToString(CultureInfo.InvariantCulture);
                         parameters[i] = new MySqlParameter(names[i], MySqlDbType.Int64)
                         {
-                            Value = refs2[offset + i]
+                            Value = distinctRefs[offset + i]
                         };
                     }
                     // The guard is evaluated by the database for each row. Rows whose level no
