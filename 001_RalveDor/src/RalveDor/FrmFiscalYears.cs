@@ -698,10 +698,10 @@ namespace RalveDor
             // Prevent opening the in-cell editor on a closed row
             view.ShowingEditor += (s, e) =>
             {
-                var gView2 = s as DevExpress.XtraGrid.Views.Grid.GridView;
-                if (gView2.FocusedRowHandle < 0) return;
+                var gridView = s as DevExpress.XtraGrid.Views.Grid.GridView;
+                if (gridView.FocusedRowHandle < 0) return;
                 bool closed = Convert.ToBoolean(
-                    gView2.GetFocusedRowCellValue("IsClosed") ?? false);
+                    gridView.GetFocusedRowCellValue("IsClosed") ?? false);
                 if (closed) e.Cancel = true;
             };
 
