@@ -203,8 +203,8 @@ namespace RalveDor.Models
 
             // The distinct item unit ids are integers joined into the query text. Each id appears
             // once however many rows share it.
-            string units2 = string.Join(UiStrings.ld(), v.Rows.Select(r => r.ItemUnitId).Distinct());
-            DataTable balances = query(UiStrings.bAd() + units2 + UiStrings.bAE() + (forPosting ? UiStrings.bAa() : string.Empty) + UiStrings.axF(),
+            string unitIdList = string.Join(UiStrings.ld(), v.Rows.Select(r => r.ItemUnitId).Distinct());
+            DataTable balances = query(UiStrings.bAd() + unitIdList + UiStrings.bAE() + (forPosting ? UiStrings.bAa() : string.Empty) + UiStrings.axF(),
                 new[] { new MySqlParameter(UiStrings.Bzx(), MySqlDbType.Int32) { Value = invoiceId } });
 
             PostingAccountSettingsService acctService = new PostingAccountSettingsService();
