@@ -27,14 +27,14 @@ public sealed partial class MelroliaRepository
             var tx = await c.BeginTransactionAsync(ct);
             try
             {
-                await using var alter1 = new MySqlCommand(
+                await using var addAccessColumn = new MySqlCommand(
                     "ALTER TABLE systemusers ADD COLUMN HasMobileAccess TINYINT DEFAULT 0",
                     c, tx);
-                await alter1.ExecuteNonQueryAsync(ct);
-                await using var alter2 = new MySqlCommand(
+                await addAccessColumn.ExecuteNonQueryAsync(ct);
+                await using var addDeviceColumn = new MySqlCommand(
                     "ALTER TABLE systemusers ADD COLUMN MobileDeviceId VARCHAR(64) NULL",
                     c, tx);
-                await alter2.ExecuteNonQueryAsync(ct);
+                await addDeviceColumn.ExecuteNonQueryAsync(ct);
                 await tx.CommitAsync(ct);
             }
             catch
@@ -111,21 +111,21 @@ public sealed partial class MelroliaRepository
         var company = await GetCompanySummaryAsync(ct);
 
         // Login still succeeds if these updates fail. A null device ID clears the stored one.
-        await using var cmd2 = c.CreateCommand();
-        cmd2.CommandText = "UPDATE systemusers SET MobileDeviceId = @d, LastLoginDate = NOW() WHERE SystemAccountID = @id";
-        cmd2.Parameters.AddWithValue("@d", (object?)deviceId ?? DBNull.Value);
-        cmd2.Parameters.AddWithValue("@id", user.UserId);
-        try { await cmd2.ExecuteNonQueryAsync(ct); } catch { }
+        await using var deviceCommand = c.CreateCommand();
+        deviceCommand.CommandText = "UPDATE systemusers SET MobileDeviceId = @d, LastLoginDate = NOW() WHERE SystemAccountID = @id";
+        deviceCommand.Parameters.AddWithValue("@d", (object?)deviceId ?? DBNull.Value);
+        deviceCommand.Parameters.AddWithValue("@id", user.UserId);
+        try { await deviceCommand.ExecuteNonQueryAsync(ct); } catch { }
 
         // The resolved branch is written back so the next login starts from it.
-        await using var cmd3 = c.CreateCommand();
-        cmd3.CommandText = "UPDATE systemusers SET CenterID = @bid WHERE SystemAccountID = @id";
-        cmd3.Parameters.AddWithValue("@bid", branchId);
-        cmd3.Parameters.AddWithValue("@id", user.UserId);
-        try { await cmd3.ExecuteNonQueryAsync(ct); } catch { }
+        await using var branchCommand = c.CreateCommand();
+        branchCommand.CommandText = "UPDATE systemusers SET CenterID = @bid WHERE SystemAccountID = @id";
+        branchCommand.Parameters.AddWithValue("@bid", branchId);
+        branchCommand.Parameters.AddWithValue("@id", user.UserId);
+        try { await branchCommand.ExecuteNonQueryAsync(ct); } catch { }
 
         // Rebuilt to carry the resolved branch and the user or company defaults.
-        var user2 = new SessionUser(
+        var sessionUser = new SessionUser(
             user.UserId,
             user.UserFullName,
             user.JobTitle,
@@ -152,6 +152,6 @@ public sealed partial class MelroliaRepository
             deviceName ?? deviceId ?? "Android",
             correlationId: deviceId,
             ct: ct);
-        return (user2, branchName, company, permissions);
+        return (sessionUser, branchName, company, permissions);
     }
 }
