@@ -138,8 +138,8 @@ SELECT COALESCE(
             }
         }
 
-        var sub2 = subAccountsList.FirstOrDefault(a => a.AccountCode.StartsWith(prefixFallback, StringComparison.OrdinalIgnoreCase));
-        return sub2.AccountId > 0 ? (sub2.AccountId, sub2.AccountCode, sub2.AccountName) : (null, null, null);
+        var fallbackSub = subAccountsList.FirstOrDefault(a => a.AccountCode.StartsWith(prefixFallback, StringComparison.OrdinalIgnoreCase));
+        return fallbackSub.AccountId > 0 ? (fallbackSub.AccountId, fallbackSub.AccountCode, fallbackSub.AccountName) : (null, null, null);
     }
 
     private static VoucherCategoryPresetDto BuildVoucherCategoryPreset(
