@@ -42,7 +42,7 @@ public sealed partial class MelroliaRepository
             // 1. Fetch current item info
             int itemId, currentCatId, currentUnitId;
             string currentCode, currentName;
-            decimal currentPurPrice, currentS1, currentS2, currentS3, currentS4;
+            decimal currentPurPrice, currentSalePrice1, currentSalePrice2, currentSalePrice3, currentSalePrice4;
             string? currentBarcode;
             bool currentIsActive;
 
@@ -79,10 +79,10 @@ FOR UPDATE", c, tx))
                 currentPurPrice = r.GetDecimal(4);
                 currentName = r.GetString(5);
                 currentBarcode = r.IsDBNull(6) ? null : r.GetString(6);
-                currentS1 = r.GetDecimal(7);
-                currentS2 = r.GetDecimal(8);
-                currentS3 = r.GetDecimal(9);
-                currentS4 = r.GetDecimal(10);
+                currentSalePrice1 = r.GetDecimal(7);
+                currentSalePrice2 = r.GetDecimal(8);
+                currentSalePrice3 = r.GetDecimal(9);
+                currentSalePrice4 = r.GetDecimal(10);
                 currentIsActive = ToBool(r.GetValue(11));
             }
 
@@ -97,10 +97,10 @@ FOR UPDATE", c, tx))
                 ? RoundToMoney(Math.Max(0m, request.PurPrice))
                 : currentPurPrice;
 
-            var s1 = RoundToMoney(Math.Max(0m, request.SalePrice1));
-            var s2 = RoundToMoney(Math.Max(0m, request.SalePrice2));
-            var s3 = RoundToMoney(Math.Max(0m, request.SalePrice3));
-            var s4 = RoundToMoney(Math.Max(0m, request.SalePrice4));
+            var salePrice1 = RoundToMoney(Math.Max(0m, request.SalePrice1));
+            var salePrice2 = RoundToMoney(Math.Max(0m, request.SalePrice2));
+            var salePrice3 = RoundToMoney(Math.Max(0m, request.SalePrice3));
+            var salePrice4 = RoundToMoney(Math.Max(0m, request.SalePrice4));
             // Reorder level keeps three decimals, rounded away from zero: 2.0005 becomes 2.001.
             var reorder = Math.Round(Math.Max(0m, request.ReorderLevel), 3, MidpointRounding.AwayFromZero);
 
@@ -115,10 +115,10 @@ FOR UPDATE", c, tx))
 
             // Both sides are compared after rounding, and differences of 0.001 or less are
             // ignored.
-            bool isPriceChanged = Math.Abs(s1 - currentS1) > 0.001m ||
-                                  Math.Abs(s2 - currentS2) > 0.001m ||
-                                  Math.Abs(s3 - currentS3) > 0.001m ||
-                                  Math.Abs(s4 - currentS4) > 0.001m;
+            bool isPriceChanged = Math.Abs(salePrice1 - currentSalePrice1) > 0.001m ||
+                                  Math.Abs(salePrice2 - currentSalePrice2) > 0.001m ||
+                                  Math.Abs(salePrice3 - currentSalePrice3) > 0.001m ||
+                                  Math.Abs(salePrice4 - currentSalePrice4) > 0.001m;
 
             // When this check passes without CanEditItems, the name, code, category, unit, barcode
             // and active flag all equal their stored values. The later itemsunit update therefore
@@ -141,9 +141,9 @@ FOR UPDATE", c, tx))
             {
                 // A current price of zero gives no base for a percentage, so any new price is
                 // accepted.
-                if (currentS1 > 0m)
+                if (currentSalePrice1 > 0m)
                 {
-                    var requestedPctChange = Math.Abs(s1 - currentS1) * 100m / currentS1;
+                    var requestedPctChange = Math.Abs(salePrice1 - currentSalePrice1) * 100m / currentSalePrice1;
                     // The 0.001 margin lets a change that lands exactly on the cap pass despite
                     // decimal rounding.
                     if (requestedPctChange > perms.MaxPriceChangePct + 0.001m)
@@ -189,7 +189,7 @@ ORDER BY CategoryID LIMIT 1", c, tx);
                         finalCatId = Convert.ToInt32(dt);
                     }
                     // العبوات لا تُباع؛ تصفير أسعار البيع لضمان عدم ظهورها في المبيعات.
-                    s1 = s2 = s3 = s4 = 0m;
+                    salePrice1 = salePrice2 = salePrice3 = salePrice4 = 0m;
                 }
 
                 await using (var findCmd = new MySqlCommand(@"
@@ -239,10 +239,10 @@ WHERE ItemUnitID = @iuid", c, tx))
                 findCmd.Parameters.AddWithValue("@uid", finalUnitId);
                 findCmd.Parameters.AddWithValue("@bc", (object?)cleanBarcode ?? DBNull.Value);
                 findCmd.Parameters.AddWithValue("@pur", finalPurPrice);
-                findCmd.Parameters.AddWithValue("@s1", s1);
-                findCmd.Parameters.AddWithValue("@s2", s2);
-                findCmd.Parameters.AddWithValue("@s3", s3);
-                findCmd.Parameters.AddWithValue("@s4", s4);
+                findCmd.Parameters.AddWithValue("@s1", salePrice1);
+                findCmd.Parameters.AddWithValue("@s2", salePrice2);
+                findCmd.Parameters.AddWithValue("@s3", salePrice3);
+                findCmd.Parameters.AddWithValue("@s4", salePrice4);
                 findCmd.Parameters.AddWithValue("@isPkg", request.IsPackagingMaterial ? 1 : 0);
                 findCmd.Parameters.AddWithValue("@iuid", itemUnitId);
                 await findCmd.ExecuteNonQueryAsync(ct);
@@ -255,14 +255,14 @@ WHERE ItemUnitID = @iuid", c, tx))
             var priceChangesLog = new List<string>();
             if (Math.Abs(finalPurPrice - currentPurPrice) > 0.001m)
                 priceChangesLog.Add($"سعر الشراء: {currentPurPrice:0.###} -> {finalPurPrice:0.###}");
-            if (Math.Abs(s1 - currentS1) > 0.001m)
-                priceChangesLog.Add($"سعر البيع (مفرد): {currentS1:0.###} -> {s1:0.###}");
-            if (Math.Abs(s2 - currentS2) > 0.001m)
-                priceChangesLog.Add($"سعر الجملة: {currentS2:0.###} -> {s2:0.###}");
-            if (Math.Abs(s3 - currentS3) > 0.001m)
-                priceChangesLog.Add($"سعر خاص: {currentS3:0.###} -> {s3:0.###}");
-            if (Math.Abs(s4 - currentS4) > 0.001m)
-                priceChangesLog.Add($"سعر وكيل: {currentS4:0.###} -> {s4:0.###}");
+            if (Math.Abs(salePrice1 - currentSalePrice1) > 0.001m)
+                priceChangesLog.Add($"سعر البيع (مفرد): {currentSalePrice1:0.###} -> {salePrice1:0.###}");
+            if (Math.Abs(salePrice2 - currentSalePrice2) > 0.001m)
+                priceChangesLog.Add($"سعر الجملة: {currentSalePrice2:0.###} -> {salePrice2:0.###}");
+            if (Math.Abs(salePrice3 - currentSalePrice3) > 0.001m)
+                priceChangesLog.Add($"سعر خاص: {currentSalePrice3:0.###} -> {salePrice3:0.###}");
+            if (Math.Abs(salePrice4 - currentSalePrice4) > 0.001m)
+                priceChangesLog.Add($"سعر وكيل: {currentSalePrice4:0.###} -> {salePrice4:0.###}");
 
             // A price entry is logged only when at least one price moved by more than 0.001. The
             // general update entry is always logged.
@@ -299,7 +299,7 @@ WHERE ItemUnitID = @iuid", c, tx))
         try
         {
             string itemCode, itemName;
-            decimal currentPurPrice, currentS1;
+            decimal currentPurPrice, currentSalePrice1;
 
             await using (var findCmd = new MySqlCommand(@"
 SELECT IFNULL(i.ItemCode, ''),
@@ -320,13 +320,13 @@ FOR UPDATE", c, tx))
                 itemCode = r.GetString(0);
                 itemName = r.GetString(1);
                 currentPurPrice = r.GetDecimal(2);
-                currentS1 = r.GetDecimal(3);
+                currentSalePrice1 = r.GetDecimal(3);
             }
 
-            var s1 = RoundToMoney(Math.Max(0m, request.SalePrice1));
-            var s2 = RoundToMoney(Math.Max(0m, request.SalePrice2));
-            var s3 = RoundToMoney(Math.Max(0m, request.SalePrice3));
-            var s4 = RoundToMoney(Math.Max(0m, request.SalePrice4));
+            var salePrice1 = RoundToMoney(Math.Max(0m, request.SalePrice1));
+            var salePrice2 = RoundToMoney(Math.Max(0m, request.SalePrice2));
+            var salePrice3 = RoundToMoney(Math.Max(0m, request.SalePrice3));
+            var salePrice4 = RoundToMoney(Math.Max(0m, request.SalePrice4));
             // A cost price is applied only when the request carries one and the user can view cost
             // and edit items.
             var finalPurPrice = (request.PurPrice.HasValue && perms.CanViewCostPrice && perms.CanEditItems)
@@ -337,9 +337,9 @@ FOR UPDATE", c, tx))
             // SalePrice1 is a 0% change and always passes.
             if (user.RoleId != 1 && !perms.CanEditItems && perms.MaxPriceChangePct < 100m)
             {
-                if (currentS1 > 0m)
+                if (currentSalePrice1 > 0m)
                 {
-                    var requestedPctChange = Math.Abs(s1 - currentS1) * 100m / currentS1;
+                    var requestedPctChange = Math.Abs(salePrice1 - currentSalePrice1) * 100m / currentSalePrice1;
                     if (requestedPctChange > perms.MaxPriceChangePct + 0.001m)
                     {
                         throw new InvalidOperationException(
@@ -357,10 +357,10 @@ SET SalePrice1 = @s1,
     PurPrice = @pur
 WHERE ItemUnitID = @iuid", c, tx))
             {
-                findCmd.Parameters.AddWithValue("@s1", s1);
-                findCmd.Parameters.AddWithValue("@s2", s2);
-                findCmd.Parameters.AddWithValue("@s3", s3);
-                findCmd.Parameters.AddWithValue("@s4", s4);
+                findCmd.Parameters.AddWithValue("@s1", salePrice1);
+                findCmd.Parameters.AddWithValue("@s2", salePrice2);
+                findCmd.Parameters.AddWithValue("@s3", salePrice3);
+                findCmd.Parameters.AddWithValue("@s4", salePrice4);
                 findCmd.Parameters.AddWithValue("@pur", finalPurPrice);
                 findCmd.Parameters.AddWithValue("@iuid", itemUnitId);
                 await findCmd.ExecuteNonQueryAsync(ct);
@@ -370,7 +370,7 @@ WHERE ItemUnitID = @iuid", c, tx))
 
             // The message records only the retail and wholesale prices, although all four prices
             // and the cost price were written.
-            await LogSystemRecordAsync(user.Id, $"تعديل أسعار وحدة صنف [{itemName}]", $"المستخدم ({user.UserName}) حدّث أسعار الوحدة #{itemUnitId} للصنف ({itemCode} - {itemName}) إلى مفرد: {s1:0.###} | جملة: {s2:0.###}.", "MOBILE_ITEM_PRICE_UPDATE", "itemsunit", itemUnitId.ToString(CultureInfo.InvariantCulture), "Info", user.DeviceName, null, ct);
+            await LogSystemRecordAsync(user.Id, $"تعديل أسعار وحدة صنف [{itemName}]", $"المستخدم ({user.UserName}) حدّث أسعار الوحدة #{itemUnitId} للصنف ({itemCode} - {itemName}) إلى مفرد: {salePrice1:0.###} | جملة: {salePrice2:0.###}.", "MOBILE_ITEM_PRICE_UPDATE", "itemsunit", itemUnitId.ToString(CultureInfo.InvariantCulture), "Info", user.DeviceName, null, ct);
 
             return await ItemDetailsAsync(itemUnitId, ct, null, perms.CanViewCostPrice);
         }
