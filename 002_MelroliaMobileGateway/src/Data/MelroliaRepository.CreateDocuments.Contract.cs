@@ -585,15 +585,15 @@ ORDER BY b.SbID
             {
                 var shType = r.GetInt32(2);
                 var primaryAccName = r.GetString(10);
-                var src0 = r.IsDBNull(16) ? null : r.GetString(16);
-                var acCode0 = r.IsDBNull(17) ? null : r.GetString(17);
-                var cat = MatchVoucherCategory(src0, acCode0!, primaryAccName);
+                var entrySource = r.IsDBNull(16) ? null : r.GetString(16);
+                var accountCode = r.IsDBNull(17) ? null : r.GetString(17);
+                var cat = MatchVoucherCategory(entrySource, accountCode!, primaryAccName);
                 detail = new VoucherDetailDto
                 {
                     VoucherId = r.GetInt32(0),
                     VoucherCode = r.GetString(1),
                     VoucherType = shType,
-                    VoucherTypeLabel = ResolveVoucherTypeLabel(shType, src0),
+                    VoucherTypeLabel = ResolveVoucherTypeLabel(shType, entrySource),
                     VoucherDate = r.GetDateTime(3),
                     Notes = r.IsDBNull(4) ? null : r.GetString(4),
                     Description = r.IsDBNull(5) ? null : r.GetString(5),
@@ -609,7 +609,7 @@ ORDER BY b.SbID
                     TotalAmount = r.GetDecimal(15),
                     CategoryCode = cat.Code,
                     CategoryName = cat.Name,
-                    EntrySource = src0,
+                    EntrySource = entrySource,
                     RegHeadRef = r.IsDBNull(18) ? null : r.GetString(18),
                     RegHeadId = r.IsDBNull(19) ? null : r.GetInt32(19),
                     Lines = [],
@@ -811,9 +811,9 @@ LIMIT 1
                 {
                     continue;
                 }
-                var l2 = lr.GetInt32(0);
-                var l3 = lr.GetString(1);
-                lines.Add((l2, l3, line.Amount));
+                var accountId = lr.GetInt32(0);
+                var accountName = lr.GetString(1);
+                lines.Add((accountId, accountName, line.Amount));
             }
             if (lines.Count == 0)
             {
@@ -896,7 +896,7 @@ VALUES
 
             // The journal amount is the sum of the lines actually inserted. It can be smaller than
             // the total above when request lines were skipped.
-            var total2 = lines.Sum(x => x.Amount);
+            var postedTotal = lines.Sum(x => x.Amount);
             var cashAccount = cashBoxId;
 
             var srcKind = (request.EntrySource ?? "").Trim();
@@ -919,7 +919,7 @@ VALUES
                 : useRevenueJE ? "FrmRevenueEntry"
                 : "FrmSanadEntry";
 
-            // The callback moves total2 onto the cash box side. For a payment (type 1) it adds to
+            // The callback moves postedTotal onto the cash box side. For a payment (type 1) it adds to
             // D1 and sets Acc2 to the cash box; otherwise it adds to U1 and sets Acc1. An expense
             // entry then puts the primary account into Acc1, and a revenue entry puts it into
             // Acc2.
@@ -936,7 +936,7 @@ VALUES
                     EntrySource: entrySrc,
                     CreatedBy: user.Id,
                     CashBoxId: cashBoxId,
-                    Total: total2,
+                    Total: postedTotal,
                     Paid: 0,
                     Remining: 0,
                     CustomerAccountId: primaryAccId,
@@ -949,12 +949,12 @@ VALUES
                 {
                     if (vType == 1)
                     {
-                        D1 += total2;
+                        D1 += postedTotal;
                         Acc2 = cashAccount;
                     }
                     else
                     {
-                        U1 += total2;
+                        U1 += postedTotal;
                         Acc1 = cashAccount;
                     }
 
