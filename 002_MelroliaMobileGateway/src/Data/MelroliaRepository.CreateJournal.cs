@@ -74,7 +74,7 @@ SELECT RegHeadID FROM regs_h WHERE SyncGuid = @guid LIMIT 1 FOR UPDATE",
         await EnsureNoManualInventoryAccountAsync(conn, tx, lines.Select(x => x.AccountId), ct);
 
         string ym = entryDate.ToString("yyMM", System.Globalization.CultureInfo.InvariantCulture);
-        string code12 = $"DJ-{ym}-";
+        string codePrefix = $"DJ-{ym}-";
         // The lock is per month prefix, so entries dated in different months never wait on each
         // other.
         string lockKey = $"MELROLIA_REG_DJ_{ym}";
@@ -111,15 +111,15 @@ FOR UPDATE",
             {
                 // SUBSTRING is 1-based. With the 8-character prefix "DJ-yyMM-", it starts at
                 // position 9, the first digit.
-                maxCmd.Parameters.AddWithValue("@len", code12.Length + 1);
-                maxCmd.Parameters.AddWithValue("@pat", code12 + "%");
+                maxCmd.Parameters.AddWithValue("@len", codePrefix.Length + 1);
+                maxCmd.Parameters.AddWithValue("@pat", codePrefix + "%");
                 var maxObj = await maxCmd.ExecuteScalarAsync(ct);
                 nextNum = Convert.ToInt32(maxObj ?? 1);
             }
 
             // D4 pads to four digits, so 7 becomes "0007". Numbers above 9999 simply grow to five
             // digits.
-            regHeadCode = code12 + nextNum.ToString("D4");
+            regHeadCode = codePrefix + nextNum.ToString("D4");
             // Move forward past any code that is already taken, testing at most 200 candidates.
             for (int attempt = 0; attempt < 200; attempt++)
             {
@@ -127,7 +127,7 @@ FOR UPDATE",
                 existingCheck.Parameters.AddWithValue("@c", regHeadCode);
                 if (Convert.ToInt64(await existingCheck.ExecuteScalarAsync(ct) ?? 0L) == 0L) break;
                 nextNum++;
-                regHeadCode = $"{code12}{nextNum:D4}";
+                regHeadCode = $"{codePrefix}{nextNum:D4}";
             }
 
             noteText = string.IsNullOrWhiteSpace(request.Notes) ? $"سند قيد يومية [{regHeadCode}]" : request.Notes!.Trim();
