@@ -15,7 +15,7 @@ public sealed partial class MelroliaRepository
         CancellationToken ct)
     {
         // نوع المخزون (الشراء والبيع والمرتجع) يخضع لعدّاد واحد شامل لكل المستخدمين
-        string typePrefix2 = invoiceType switch
+        string codePrefix = invoiceType switch
         {
             0 => "PUR",   // شراء
             1 => "SAL",   // بيع
@@ -66,10 +66,10 @@ WHERE FiscalYearID = @fy AND InvoiceType = @itype", c, tx))
             {
                 // Only codes with exactly this prefix and year count. Other codes add 0, so only
                 // InvoiceSeqNo counts for them.
-                b.Parameters.AddWithValue("@rx", $"^{typePrefix2}{yy}_[0-9]+$");
+                b.Parameters.AddWithValue("@rx", $"^{codePrefix}{yy}_[0-9]+$");
                 // SUBSTRING is 1-based, so the digits start after prefix, year and underscore. For
                 // "SAL25_42" this is 3 + 2 + 2 = 7, which yields "42".
-                b.Parameters.AddWithValue("@plen", typePrefix2.Length + yy.Length + 2);
+                b.Parameters.AddWithValue("@plen", codePrefix.Length + yy.Length + 2);
                 b.Parameters.AddWithValue("@fy", fiscalYearId);
                 b.Parameters.AddWithValue("@itype", invoiceType);
                 var v = await b.ExecuteScalarAsync(ct);
@@ -107,7 +107,7 @@ FOR UPDATE", c, tx))
             // SELF-HEAL: protect against a stale sequence counter
             var nextSeq = Math.Max(lastNo, seedBase) + 1;
             // With LastNo 40 and seedBase 42, the next number is 43 and the code is "SAL25_43".
-            var code = $"{typePrefix2}{yy}_{nextSeq}";
+            var code = $"{codePrefix}{yy}_{nextSeq}";
 
             // Skips codes already used by this type in any fiscal year, which the seed query does
             // not look at.
@@ -120,7 +120,7 @@ FOR UPDATE", c, tx))
                 if (collided)
                 {
                     nextSeq++;
-                    code = $"{typePrefix2}{yy}_{nextSeq}";
+                    code = $"{codePrefix}{yy}_{nextSeq}";
                     continue;
                 }
                 break;
