@@ -152,9 +152,9 @@ public sealed partial class MelroliaRepository
             await using var sr = await stCmd.ExecuteReaderAsync(ct);
             while (await sr.ReadAsync(ct))
             {
-                var sid2 = sr.GetInt32(0);
+                var rowStoreId = sr.GetInt32(0);
                 var sName = sr.GetString(1);
-                if (cleanStoreId.HasValue && sid2 == cleanStoreId.Value)
+                if (cleanStoreId.HasValue && rowStoreId == cleanStoreId.Value)
                     selectedStoreName = sName;
 
                 var directQty = sr.GetDecimal(3);
@@ -164,7 +164,7 @@ public sealed partial class MelroliaRepository
                 var storeTotal = baseQty / selectedFactor;
 
                 storeBalances.Add(new ItemStoreBalanceSummaryDto(
-                    sid2, sName, ToBool(sr.GetValue(2)), directQty, storeTotal));
+                    rowStoreId, sName, ToBool(sr.GetValue(2)), directQty, storeTotal));
             }
         }
 
