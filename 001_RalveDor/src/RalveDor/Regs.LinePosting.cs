@@ -24,7 +24,7 @@ public partial class Regs : ClsStatic
             // a transaction other than the ambient one.
             var effectiveTransaction = transaction ?? xClsDb.CurrentAmbientTransaction;
 
-            // A7-002/A7-008 boundary: every accounting write must be able to participate in exactly one active
+            // Every accounting write must be able to participate in exactly one active
             // transaction, either the caller's explicit transaction or an ambient one. Do not silently fall back
             // to an autocommit POST path because partial header/line writes are not rollback safe.
             if (effectiveTransaction == null)
