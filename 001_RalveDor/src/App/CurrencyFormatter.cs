@@ -735,7 +735,7 @@ namespace App
             return FormatCurrencyLabel(explicitCandidate, candidate, valueReference, appendValueSuffix);
         }
 
-        public static string FormatMoney(decimal value, string currencyCode)
+        public static string FormatAmountInWords(decimal value, string currencyCode)
         {
             MoneyPrintFormat fmt = MoneyPrintFormat.ForValue(currencyCode, value);
             bool isNegative;

@@ -437,7 +437,7 @@ namespace App
 
         private static string FormatLabeledAmount(string label, decimal amount, string currencyName)
         {
-            string text = CurrencyFormatter.FormatMoney(amount, currencyName);
+            string text = CurrencyFormatter.FormatAmountInWords(amount, currencyName);
             // Returns an empty string when the money text is blank, so the label never prints
             // without an amount.
             return string.IsNullOrWhiteSpace(text) ? string.Empty : label + Localization2.UiStrings.nT() + text;

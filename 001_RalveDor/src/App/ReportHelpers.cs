@@ -243,7 +243,7 @@ namespace App
         /// </summary>
         public static string AppendCurrencyAmount(string paymentMethod, decimal amount, string currencyCode)
         {
-            string text = CurrencyFormatter.FormatMoney(amount, currencyCode);
+            string text = CurrencyFormatter.FormatAmountInWords(amount, currencyCode);
             if (!string.IsNullOrWhiteSpace(text))
             {
                 return paymentMethod + UiStrings.nT() + text;

@@ -1572,7 +1572,7 @@ SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Co
                     ReadColumnString(row, "details_notes")
                     ?? ReadColumnString(row, "Notes")
                     ?? string.Empty);
-                var amountText = CurrencyFormatter.FormatMoney(amount, caption);
+                var amountText = CurrencyFormatter.FormatAmountInWords(amount, caption);
                 // The amount-in-words text is cut to 55 characters plus "...", so it is at most 58
                 // characters long.
                 if (amountText.Length > 55) amountText = amountText.Substring(0, 55) + "...";
@@ -1713,7 +1713,7 @@ SELECT Sanad_ID FROM acc_sanad_head WHERE TRIM(Sanad_Code) = TRIM(?) OR Sanad_Co
 
         private static string NumberToPersianWords(decimal amount, string currName)
         {
-            return CurrencyFormatter.FormatMoney(amount, currName);
+            return CurrencyFormatter.FormatAmountInWords(amount, currName);
         }
 
         private static string ResolveRowCurrencyLabel(DataRow row, string currName = null)

@@ -170,7 +170,7 @@ namespace RalveDor.AppClasses.Contracts {
         public string Words(decimal value) {
             // A null display currency is passed on as an empty string.
             try { 
-                return CurrencyFormatter.FormatMoney(value, CurrencyDisplay ?? string.Empty); }
+                return CurrencyFormatter.FormatAmountInWords(value, CurrencyDisplay ?? string.Empty); }
             catch (Exception) { 
                 return string.Empty; }
         }

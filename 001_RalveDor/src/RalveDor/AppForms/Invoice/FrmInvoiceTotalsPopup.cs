@@ -1022,7 +1022,7 @@ namespace RalveDor.AppForms.Invoice
         private string FormatDocAmt(decimal v) => string.Format(CultureInfo.InvariantCulture, CurrencyAmountFormat, v, _docCurrencyCode).Trim();
         private string FormatBaseAmt(decimal v) => string.Format(CultureInfo.InvariantCulture, CurrencyAmountFormat, v, _baseCurrencyCode).Trim();
 
-        private static string Words(decimal amt, string symbol) => CurrencyFormatter.FormatMoney(amt, symbol);
+        private static string Words(decimal amt, string symbol) => CurrencyFormatter.FormatAmountInWords(amt, symbol);
 
         /// <summary>
         /// The foreign-print checkbox is unchecked on every load, so a previous choice is never

@@ -188,7 +188,7 @@ namespace RalveDor.AppReborts.Foater
 
             // The amount in words appears only when the totals raised a credit alert and the due
             // amount is at least 0.005 in size. The sign is dropped.
-            _wordsText = hasCreditAlert && HasAmount(due) ? "المبلغ كتابة: " + CurrencyFormatter.FormatMoney(Math.Abs(due), _docCurrency) : string.Empty;
+            _wordsText = hasCreditAlert && HasAmount(due) ? "المبلغ كتابة: " + CurrencyFormatter.FormatAmountInWords(Math.Abs(due), _docCurrency) : string.Empty;
 
             List<string> meta = new List<string>();
             string payment = ResolvePayment(sums);

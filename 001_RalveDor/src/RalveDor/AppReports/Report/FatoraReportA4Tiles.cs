@@ -508,7 +508,7 @@ namespace RalveDor.AppReports.Report
             string amtWords = !string.IsNullOrWhiteSpace(ctx.AmountInWordsArabic)
                 ? ctx.AmountInWordsArabic
                 : (showRemaining && Math.Abs(remaining) >= 0.005m
-                    ? CurrencyFormatter.FormatMoney(Math.Abs(remaining), currency)
+                    ? CurrencyFormatter.FormatAmountInWords(Math.Abs(remaining), currency)
                     : string.Empty);
 
             if (!string.IsNullOrWhiteSpace(amtWords))
