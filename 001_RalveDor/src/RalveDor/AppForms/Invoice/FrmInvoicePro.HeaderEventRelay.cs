@@ -18,7 +18,7 @@ namespace RalveDor.AppForms.Invoice
         {
             internal static readonly DelegateCache Instance = new DelegateCache();
 
-            internal static Action<AppSettings2> PendingActionCache1, PendingActionCache2, PendingActionCache3, PendingActionCache4;
+            internal static Action<AppSettings2> SetPrintCheckedAction, ClearPrintCheckedAction, ApplyPrintCheckedAction, ApplyPrintUncheckedAction;
 
             /// <summary>
             /// Fed only a non-null record; the flag is returned as stored, with no fallback to the
@@ -947,7 +947,7 @@ namespace RalveDor.AppForms.Invoice
                 }
 
                 owner.chkPrint.Checked = true;
-                InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.PendingActionCache1 ?? (DelegateCache.PendingActionCache1 = new Action<AppSettings2>(DelegateCache.Instance.SetPrintChecked)));
+                InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.SetPrintCheckedAction ?? (DelegateCache.SetPrintCheckedAction = new Action<AppSettings2>(DelegateCache.Instance.SetPrintChecked)));
             }
 
             internal void OnPrintUnchecked(object sender, System.Windows.RoutedEventArgs e)
@@ -958,7 +958,7 @@ namespace RalveDor.AppForms.Invoice
                 }
 
                 owner.chkPrint.Checked = false;
-                InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.PendingActionCache2 ?? (DelegateCache.PendingActionCache2 = new Action<AppSettings2>(DelegateCache.Instance.ClearPrintChecked)));
+                InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.ClearPrintCheckedAction ?? (DelegateCache.ClearPrintCheckedAction = new Action<AppSettings2>(DelegateCache.Instance.ClearPrintChecked)));
             }
 
             internal void DeleteRowsOrInvoice()
@@ -1011,7 +1011,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.chkPrint.Checked = true;
                 if (!owner._syncingToWpf)
                 {
-                    InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.PendingActionCache3 ?? (DelegateCache.PendingActionCache3 = new Action<AppSettings2>(DelegateCache.Instance.ApplyPrintChecked)));
+                    InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.ApplyPrintCheckedAction ?? (DelegateCache.ApplyPrintCheckedAction = new Action<AppSettings2>(DelegateCache.Instance.ApplyPrintChecked)));
                 }
             }
 
@@ -1020,7 +1020,7 @@ namespace RalveDor.AppForms.Invoice
                 owner.chkPrint.Checked = false;
                 if (!owner._syncingToWpf)
                 {
-                    InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.PendingActionCache4 ?? (DelegateCache.PendingActionCache4 = new Action<AppSettings2>(DelegateCache.Instance.ApplyPrintUnchecked)));
+                    InvoiceUserPreferenceService.RunWithBaseline(DelegateCache.ApplyPrintUncheckedAction ?? (DelegateCache.ApplyPrintUncheckedAction = new Action<AppSettings2>(DelegateCache.Instance.ApplyPrintUnchecked)));
                 }
             }
 
