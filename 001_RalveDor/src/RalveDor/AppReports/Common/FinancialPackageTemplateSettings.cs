@@ -137,11 +137,11 @@ namespace RalveDor.AppReports.Common
             {
                 try
                 {
-                    string dbFlags = DaqiqSettingsService.GetString(SettingStateKey, null);
-                    string dbCoin = DaqiqSettingsService.GetString(SettingStateKey2, null);
+                    string dbFlags = DaqiqSettingsService.GetString(SettingStateFlagsKey, null);
+                    string dbCoin = DaqiqSettingsService.GetString(SettingStateCoverTextKey, null);
                     string dbCoverExtra = DaqiqSettingsService.GetString(SettingStateCoverExtraKey, null);
-                    string dbIntro = DaqiqSettingsService.GetString(SettingStateKey3, null);
-                    string dbSignList = DaqiqSettingsService.GetString(SettingStateKey4, null);
+                    string dbIntro = DaqiqSettingsService.GetString(SettingStateSignIntroKey, null);
+                    string dbSignList = DaqiqSettingsService.GetString(SettingStateSignListKey, null);
                     string dbSignListExtra = DaqiqSettingsService.GetString(SettingStateSignListExtraKey, null);
                     string dbAuthInitials = DaqiqSettingsService.GetString(SettingStateAuthInitialsKey, null);
                     string dbAuthorized = DaqiqSettingsService.GetString(SettingStateAuthorizationKey, null);
@@ -306,11 +306,11 @@ namespace RalveDor.AppReports.Common
             string authorized = settings.ApplySignaturesToIndividualStatements
                 ? SignatureAuthorizationText
                 : SignatureAuthorizationNone;
-            DaqiqSettingsService.Set(SettingStateKey, flags, userId, SettingType);
-            DaqiqSettingsService.Set(SettingStateKey2, coverText, userId, SettingType);
+            DaqiqSettingsService.Set(SettingStateFlagsKey, flags, userId, SettingType);
+            DaqiqSettingsService.Set(SettingStateCoverTextKey, coverText, userId, SettingType);
             DaqiqSettingsService.Set(SettingStateCoverExtraKey, coverExtra, userId, SettingType);
-            DaqiqSettingsService.Set(SettingStateKey3, signIntro, userId, SettingType);
-            DaqiqSettingsService.Set(SettingStateKey4, signList, userId, SettingType);
+            DaqiqSettingsService.Set(SettingStateSignIntroKey, signIntro, userId, SettingType);
+            DaqiqSettingsService.Set(SettingStateSignListKey, signList, userId, SettingType);
             DaqiqSettingsService.Set(SettingStateSignListExtraKey, signListExtra, userId, SettingType);
             DaqiqSettingsService.Set(SettingStateAuthInitialsKey, initials, userId, SettingType);
             DaqiqSettingsService.Set(SettingStateAuthorizationKey, authorized, userId, SettingType);
@@ -870,11 +870,11 @@ namespace RalveDor.AppReports.Common
         private const string SignatureAuthorizationText = "القوائم المالية معتمدة من قبل";
         private const string SignatureAuthorizationNone = "";
         private const string SignatureAuthorizationLegacy = SignatureAuthorizationText;
-        private const string SettingStateKey = "FinancialPackageTemplateFlags";
-        private const string SettingStateKey2 = "FinancialPackageTemplateCoin";
+        private const string SettingStateFlagsKey = "FinancialPackageTemplateFlags";
+        private const string SettingStateCoverTextKey = "FinancialPackageTemplateCoin";
         private const string SettingStateCoverExtraKey = "FinancialPackageTemplateCoverExtra";
-        private const string SettingStateKey3 = "FinancialPackageTemplateExtraCoin";
-        private const string SettingStateKey4 = "FinancialPackageCoin_SignatureList";
+        private const string SettingStateSignIntroKey = "FinancialPackageTemplateExtraCoin";
+        private const string SettingStateSignListKey = "FinancialPackageCoin_SignatureList";
         private const string SettingStateSignListExtraKey = "FinancialPackageSignatureListExtra";
         private const string SettingStateAuthInitialsKey = "FinancialPackageSignatureAuthorizationInitials";
         private const string SettingStateAuthorizationKey = "FinancialPackageSignatureAuthorization";
