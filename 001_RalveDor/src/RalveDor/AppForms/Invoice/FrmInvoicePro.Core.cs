@@ -341,10 +341,10 @@ namespace RalveDor.AppForms.Invoice
                     FrmQuickAddItem.QuickItemResult result = FrmQuickAddItem.OpenQuickAdd(this, b, Localization2.UiStrings.EmptyValueText());
                     if (result.Added)
                     {
-                        // Matches GetRowSalePrice: cash sale mode prices the line at purchase
+                        // Matches GetRowSalePrice: purchase-priced types price the line at purchase
                         // price, other modes at the first sale tier. The dialog's quantity is used
                         // only when positive, otherwise 1.
-                        decimal invoicePrice = IsCashSaleMode(GetCurrentTypeId()) ? result.PurPrice : result.SalePrice1;
+                        decimal invoicePrice = IsPurchasePricedType(GetCurrentTypeId()) ? result.PurPrice : result.SalePrice1;
                         decimal quantity = result.InvoiceQuantity > 0m ? result.InvoiceQuantity : 1m;
                         AddItemLine(mainID, result.ItemUnitID, result.Barcode, result.ItemName, LookupBarcodeById(result.UnitID), quantity, invoicePrice, result.PurPrice, result.SalePrice1, result.SalePrice2, result.SalePrice3, result.SalePrice4);
                         txtItem.Text = Localization2.UiStrings.EmptyValueText();
@@ -560,7 +560,7 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>
-        /// In cash sale mode the purchase price comes from the first of two optional columns that
+        /// For purchase-priced types the purchase price comes from the first of two optional columns that
         /// is present and not DBNull, otherwise from the cost column. A stored zero is used as is
         /// here, unlike the tier path, which skips non-positive values. Other modes use the saved
         /// tier when it is 1 to 4, otherwise the effective tier.
@@ -569,7 +569,7 @@ namespace RalveDor.AppForms.Invoice
         {
             try
             {
-                if (IsCashSaleMode(GetCurrentTypeId()))
+                if (IsPurchasePricedType(GetCurrentTypeId()))
                 {
                     decimal purchasePriceFromRow = ((r.Table.Columns.Contains(Localization2.UiStrings.kwW()) && r[Localization2.UiStrings.kwW()] != DBNull.Value)
                         ? SafeConvert.ToDecimal(r[Localization2.UiStrings.kwW()])

@@ -131,9 +131,9 @@ namespace RalveDor.AppForms.Invoice
 				// positive ItemUnitID.
 				if (quickItemResult != null && quickItemResult.Added && quickItemResult.ItemUnitID > 0)
 				{
-					// Cash-sale mode prices the line at PurPrice, other modes at SalePrice1. A
+					// Purchase-priced types price the line at PurPrice, other modes at SalePrice1. A
 					// non-positive InvoiceQuantity becomes 1.
-					decimal price = (IsCashSaleMode(GetCurrentTypeId()) ? quickItemResult.PurPrice : quickItemResult.SalePrice1);
+					decimal price = (IsPurchasePricedType(GetCurrentTypeId()) ? quickItemResult.PurPrice : quickItemResult.SalePrice1);
 					decimal quantity = ((quickItemResult.InvoiceQuantity > 0m) ? quickItemResult.InvoiceQuantity : 1m);
 					AddItemLine(storeId, quickItemResult.ItemUnitID, quickItemResult.Barcode, quickItemResult.ItemName, LookupBarcodeById(quickItemResult.UnitID), quantity, price, quickItemResult.PurPrice, quickItemResult.SalePrice1, quickItemResult.SalePrice2, quickItemResult.SalePrice3, quickItemResult.SalePrice4);
 					if (txtItem != null)
@@ -485,9 +485,9 @@ namespace RalveDor.AppForms.Invoice
 						DataRow lookupRow = lookupResult.Rows[0];
 						int itemType = SafeConvert.ToInt(lookupRow[UiStrings.aYc()]);
 						decimal num3 = SafeConvert.ToDecimal(lookupRow[UiStrings.fMV()]);
-						// The database row is accepted only when aYc is 1, the invoice is in
-						// cash-sale mode, or fMV is positive.
-						if (itemType == 1 || IsCashSaleMode(GetCurrentTypeId()) || num3 > 0m)
+						// The database row is accepted only when aYc is 1, the invoice type is
+						// purchase-priced, or fMV is positive.
+						if (itemType == 1 || IsPurchasePricedType(GetCurrentTypeId()) || num3 > 0m)
 						{
 							itemRow = lookupRow;
 						}
@@ -641,14 +641,14 @@ namespace RalveDor.AppForms.Invoice
 			{
 				storeId = ResolveDefaultStoreId();
 			}
-			bool isCashSale = IsCashSaleMode(typeId);
+			bool isPurchasePriced = IsPurchasePricedType(typeId);
 			bool isNonStock = typeId == InvoiceTypePolicy.ConsumablePurchase || typeId == InvoiceTypePolicy.ServiceSale || IsNonStockItem(itemName, typeId);
 			// isExpenseService is only true for non-stock lines on types 0, 2 and 6. A non-stock line on type
 			// 7 takes the other non-stock branch.
 			bool isExpenseService = isNonStock && (typeId == InvoiceTypePolicy.Purchase || typeId == InvoiceTypePolicy.PurchaseReturn || typeId == InvoiceTypePolicy.ConsumablePurchase);
 			// usePlaceholderPrices is never true for a non-stock line. Otherwise it needs either a
-			// special-charge name, or the ly flag with no positive price outside cash-sale mode.
-			bool usePlaceholderPrices = !isNonStock && (IsSpecialChargeName(itemName, isFree) || (isFree && typedPrice <= 0m && !isCashSale));
+			// special-charge name, or the ly flag with no positive price outside purchase-priced types.
+			bool usePlaceholderPrices = !isNonStock && (IsSpecialChargeName(itemName, isFree) || (isFree && typedPrice <= 0m && !isPurchasePriced));
 			// The ItemCodeField value is required to create an item. The warning and refocus
 			// happen only when insertIfNeeded is set; otherwise it fails quietly.
 			if (string.IsNullOrWhiteSpace(itemName))
@@ -682,10 +682,10 @@ namespace RalveDor.AppForms.Invoice
 				}
 				openingQty = 0m;
 			}
-			else if (isCashSale)
+			else if (isPurchasePriced)
 			{
 				purPrice = ((typedPrice > 0m) ? typedPrice : costPrice);
-				// In cash-sale mode salePrice is purPrice marked up by PercentSale1 percent and rounded to
+				// For purchase-priced types salePrice is purPrice marked up by PercentSale1 percent and rounded to
 				// a whole number with the default banker's rounding. For example, 10 at 25% gives
 				// 12.5, stored as 12. A zero percent or zero purPrice leaves salePrice at 0.
 				salePrice = (purPrice > 0m && AppSettings2.Default.PercentSale1 > 0m) ? Math.Round(purPrice * (1m + AppSettings2.Default.PercentSale1 / 100m), 0) : 0m;
@@ -764,7 +764,7 @@ namespace RalveDor.AppForms.Invoice
 					quantity = ((quickItemResult.InvoiceQuantity > 0m) ? quickItemResult.InvoiceQuantity : 1m);
 				}
 				decimal typedPrice = SafeConvert.ToDecimal(dr[UiStrings.PriceField()]);
-				bool isCashSale = IsCashSaleMode(typeId);
+				bool isPurchasePriced = IsPurchasePricedType(typeId);
 				// Packaging material is zero-priced only on types 1 and 7.
 				bool zeroPricePackaging = typeId == InvoiceTypePolicy.Sale || typeId == InvoiceTypePolicy.ServiceSale;
 				if (dr.Table.Columns.Contains(UiStrings.hW()))
@@ -813,9 +813,9 @@ namespace RalveDor.AppForms.Invoice
 				}
 				else
 				{
-					// A positive typed price is kept. Otherwise it uses the converted PurPrice in
-					// cash-sale mode, or the converted SalePrice1.
-					decimal price = ((typedPrice > 0m) ? typedPrice : ConvertToBaseCurrency(isCashSale ? quickItemResult.PurPrice : quickItemResult.SalePrice1));
+					// A positive typed price is kept. Otherwise it uses the converted PurPrice for a
+					// purchase-priced type, or the converted SalePrice1.
+					decimal price = ((typedPrice > 0m) ? typedPrice : ConvertToBaseCurrency(isPurchasePriced ? quickItemResult.PurPrice : quickItemResult.SalePrice1));
 					dr[UiStrings.PriceField()] = price;
 					if (dr.Table.Columns.Contains(MessageTexts.MN()))
 					{

@@ -276,7 +276,7 @@ namespace RalveDor.AppForms.Invoice
 
             // On non-cash invoices a packaging item is zero-priced and switched to unit
             // quantities. Lines where the checked column already reads true keep their values.
-            if (resolvedBehavior.IsPackagingMaterial && !IsCashSaleMode(invoiceTypeId))
+            if (resolvedBehavior.IsPackagingMaterial && !IsPurchasePricedType(invoiceTypeId))
             {
                 var isPackagingLine = itemRow.Table.Columns.Contains(Acc_PurchaseInvoicesDetailsFields.ItemId)
                     && SafeConvert.ToBoolean(itemRow[Acc_PurchaseInvoicesDetailsFields.ItemId]);

@@ -109,18 +109,18 @@ namespace RalveDor.AppForms.Invoice
 
             // Negative prices are stored as 0.
             decimal safePrice = price < 0 ? 0m : price;
-            bool isCashSale = IsCashSaleMode(GetCurrentTypeId());
-            // Price order: a positive salePrice wins. Otherwise cash-sale types take the entered
+            bool isPurchasePriced = IsPurchasePricedType(GetCurrentTypeId());
+            // Price order: a positive salePrice wins. Otherwise purchase-priced types take the entered
             // price. Other types take the tier price: 2 retail, 3 agent, 4 owner, anything else
             // cost. Example: tier 3 with pAgent 0 and pCost 5 falls back to 5 below.
             decimal lineCostPrice = salePrice > 0m
                 ? salePrice
-                : (isCashSale
+                : (isPurchasePriced
                     ? safePrice
                     : (_currentTier == 2 ? pRetail : (_currentTier == 3 ? pAgent : (_currentTier == 4 ? pOwner : pCost))));
-            // Outside cash sales, a missing tier price falls back to cost, and then to the entered
+            // Outside purchase-priced types, a missing tier price falls back to cost, and then to the entered
             // price. The line price is therefore zero only when every source is zero.
-            if (!isCashSale && lineCostPrice <= 0m)
+            if (!isPurchasePriced && lineCostPrice <= 0m)
                 lineCostPrice = pCost;
             if (lineCostPrice <= 0m)
                 lineCostPrice = safePrice;
@@ -166,11 +166,11 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// True for types 0, 2, 4, 5 and 6, and false for every other type.
         /// </summary>
-        private static bool IsCashSaleMode(int da)
+        private static bool IsPurchasePricedType(int typeId)
         {
-            if (da != InvoiceTypePolicy.Purchase && da != InvoiceTypePolicy.PurchaseReturn && da != InvoiceTypePolicy.OpeningGoods && da != InvoiceTypePolicy.StockIssue)
+            if (typeId != InvoiceTypePolicy.Purchase && typeId != InvoiceTypePolicy.PurchaseReturn && typeId != InvoiceTypePolicy.OpeningGoods && typeId != InvoiceTypePolicy.StockIssue)
             {
-                return da == InvoiceTypePolicy.ConsumablePurchase;
+                return typeId == InvoiceTypePolicy.ConsumablePurchase;
             }
             return true;
         }

@@ -569,9 +569,9 @@ namespace RalveDor.AppForms.Invoice
         }
         private int ComputeTier()
         {
-            // The result is 0 in cash-sale mode and otherwise always 1 to 4. The stored tier comes
+            // The result is 0 for purchase-priced types and otherwise always 1 to 4. The stored tier comes
             // first, then the effective tier, then 1.
-            if (IsCashSaleMode(GetCurrentTypeId()))
+            if (IsPurchasePricedType(GetCurrentTypeId()))
                 return 0;
             int tier = GetPriceTier();
             if (tier < 1 || tier > 4)

@@ -271,9 +271,9 @@ namespace RalveDor.AppForms.Invoice
             xInvoice.StoreID = selectedStoreId;
             xInvoice.AccID = (isCash ? null : ToNullableId(accountLookup.EditValue));
             xInvoice.InvoicePayType = (isCash ? 2 : _payTypeId);
-            // A stored tier is used only when it lies in 1..4, otherwise GetPriceTier decides. In
-            // cash-sale mode the tier is null.
-            xInvoice.PriceTier = (IsCashSaleMode(invoiceTypeId) ? null : new int?((_currentTier >= 1 && _currentTier <= 4) ? _currentTier : GetPriceTier()));
+            // A stored tier is used only when it lies in 1..4, otherwise GetPriceTier decides. For
+            // purchase-priced types the tier is null.
+            xInvoice.PriceTier = (IsPurchasePricedType(invoiceTypeId) ? null : new int?((_currentTier >= 1 && _currentTier <= 4) ? _currentTier : GetPriceTier()));
             xInvoice.CashBoxID = (isCash ? null : ToNullableId(_cashBoxId > 0 ? _cashBoxId : AppSettings2.Default.AccCashBoxID));
             xInvoice.InvoiceDate = SafeConvert.ToDateTime(deDate.EditValue);
             xInvoice.CenterID = DaqiqCostCenterScope.Enforce(SafeConvert.ToInt(LkpCostCenter.EditValue ?? 0), UiStrings.SourceName());
@@ -519,9 +519,9 @@ namespace RalveDor.AppForms.Invoice
             {
                 return false;
             }
-            // In cash-sale mode the line uses the purchase price, otherwise sale price 1. A
+            // For purchase-priced types the line uses the purchase price, otherwise sale price 1. A
             // quantity of zero or less from the dialog becomes 1.
-            decimal requestedPrice = IsCashSaleMode(GetCurrentTypeId()) ? quickItem.PurPrice : quickItem.SalePrice1;
+            decimal requestedPrice = IsPurchasePricedType(GetCurrentTypeId()) ? quickItem.PurPrice : quickItem.SalePrice1;
             decimal requestedQty = ((quickItem.InvoiceQuantity > 0m) ? quickItem.InvoiceQuantity : 1m);
             AddItemLine(storeId, quickItem.ItemUnitID, quickItem.Barcode, quickItem.ItemName, LookupBarcodeById(quickItem.UnitID), requestedQty, requestedPrice, quickItem.PurPrice, quickItem.SalePrice1, quickItem.SalePrice2, quickItem.SalePrice3, quickItem.SalePrice4);
             ClearAndFocusItemInput();

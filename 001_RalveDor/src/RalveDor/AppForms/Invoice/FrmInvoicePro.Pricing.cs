@@ -358,8 +358,8 @@ namespace RalveDor.AppForms.Invoice
 
         private bool CanAdjustPriceFor(DataRow row)
         {
-            // Price edits are refused in cash-sale mode and on assembly rows.
-            return !IsCashSaleMode(GetCurrentTypeId()) && GetIntCell(row, LangManager.GetLine("flyAssemblyId"), 0) <= 0;
+            // Price edits are refused for purchase-priced types and on assembly rows.
+            return !IsPurchasePricedType(GetCurrentTypeId()) && GetIntCell(row, LangManager.GetLine("flyAssemblyId"), 0) <= 0;
         }
 
         /// <summary>
@@ -536,7 +536,7 @@ namespace RalveDor.AppForms.Invoice
 
         /// <summary>
         /// Returns true to let the caller go on and false to stop it. Rows without a unit,
-        /// system-usage rows and cash-sale mode pass without a prompt.
+        /// system-usage rows and purchase-priced types pass without a prompt.
         /// </summary>
         private bool PromptTierChange(DataRow row)
         {
@@ -557,7 +557,7 @@ namespace RalveDor.AppForms.Invoice
                 }
 
                 int typeId = GetCurrentTypeId();
-                if (IsCashSaleMode(typeId))
+                if (IsPurchasePricedType(typeId))
                 {
                     return true;
                 }
