@@ -61,31 +61,31 @@ namespace RalveDor.AppForms.Invoice
         /// it is null, empty, or lacks either required column. Otherwise the output has the same
         /// schema and keeps the source row order, and the input table is not modified.
         /// </summary>
-        private static DataTable DeduplicatePickerRows(DataTable da, string db)
+        private static DataTable DeduplicatePickerRows(DataTable source, string query)
         {
-            if (da == null || da.Rows.Count == 0)
+            if (source == null || source.Rows.Count == 0)
             {
-                return da;
+                return source;
             }
 
-            if (!da.Columns.Contains(Localization2.UiStrings.bot()) || !da.Columns.Contains(Localization2.UiStrings.UnitIdField()))
+            if (!source.Columns.Contains(Localization2.UiStrings.bot()) || !source.Columns.Contains(Localization2.UiStrings.UnitIdField()))
             {
-                return da;
+                return source;
             }
 
-            string exact = (db ?? string.Empty).Trim();
-            bool hasComposition = da.Columns.Contains(Localization2.UiStrings.cet());
-            bool hasMode = da.Columns.Contains(Localization2.UiStrings.fMQ());
-            bool hasFactor = da.Columns.Contains(Localization2.UiStrings.BYo());
-            bool hasDefault = da.Columns.Contains(Localization2.UiStrings.ByJ());
-            bool hasBarcode = da.Columns.Contains(Localization2.UiStrings.MZ());
-            bool hasCode = da.Columns.Contains(Localization2.UiStrings.My());
-            bool hasUnitID = da.Columns.Contains(Localization2.UiStrings.hW());
+            string exact = (query ?? string.Empty).Trim();
+            bool hasComposition = source.Columns.Contains(Localization2.UiStrings.cet());
+            bool hasMode = source.Columns.Contains(Localization2.UiStrings.fMQ());
+            bool hasFactor = source.Columns.Contains(Localization2.UiStrings.BYo());
+            bool hasDefault = source.Columns.Contains(Localization2.UiStrings.ByJ());
+            bool hasBarcode = source.Columns.Contains(Localization2.UiStrings.MZ());
+            bool hasCode = source.Columns.Contains(Localization2.UiStrings.My());
+            bool hasUnitID = source.Columns.Contains(Localization2.UiStrings.hW());
 
             HashSet<DataRow> picked = new HashSet<DataRow>();
             Dictionary<string, List<DataRow>> groups = new Dictionary<string, List<DataRow>>(StringComparer.Ordinal);
 
-            foreach (DataRow r in da.Rows)
+            foreach (DataRow r in source.Rows)
             {
                 // Reading fields of a deleted DataRow throws, so deleted rows are skipped before
                 // any column access.
@@ -152,8 +152,8 @@ namespace RalveDor.AppForms.Invoice
 
             // Clone copies only the schema. Walking the original rows, rather than the groups,
             // keeps the source order in the output.
-            DataTable outTbl = da.Clone();
-            foreach (DataRow r in da.Rows)
+            DataTable outTbl = source.Clone();
+            foreach (DataRow r in source.Rows)
             {
                 if (picked.Contains(r))
                 {

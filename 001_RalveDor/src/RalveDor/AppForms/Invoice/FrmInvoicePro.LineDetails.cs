@@ -182,21 +182,21 @@ namespace RalveDor.AppForms.Invoice
         /// away from zero. It returns 0 when either value is zero or negative, so an empty or free
         /// line gets a zero unit value instead of a division error.
         /// </summary>
-        private static decimal DivideRounded(decimal da, decimal db)
+        private static decimal DivideRounded(decimal divisor, decimal dividend)
         {
-            if (da <= 0 || db <= 0)
+            if (divisor <= 0 || dividend <= 0)
             {
                 return 0;
             }
-            return Math.Round(db / da, 7, MidpointRounding.AwayFromZero);
+            return Math.Round(dividend / divisor, 7, MidpointRounding.AwayFromZero);
         }
 
         /// <summary>
         /// Returns the row's sale price as is; nothing is computed here.
         /// </summary>
-        private decimal GetLineSalePrice(DataRow da)
+        private decimal GetLineSalePrice(DataRow row)
         {
-            return GetRowSalePrice(da);
+            return GetRowSalePrice(row);
         }
 
         /// <summary>
@@ -204,9 +204,9 @@ namespace RalveDor.AppForms.Invoice
         /// discounts, caps the percent by policy, keeps the total from going negative, and then
         /// refreshes the derived and currency columns.
         /// </summary>
-        private void RecalculateGridRow(int da)
+        private void RecalculateGridRow(int rowHandle)
         {
-            DataRow drwEditRow = gridView.GetDataRow(da);
+            DataRow drwEditRow = gridView.GetDataRow(rowHandle);
             if (drwEditRow == null) return;
 
             int flow = GetCurrentTypeId();
@@ -465,7 +465,7 @@ namespace RalveDor.AppForms.Invoice
 
             RebuildDetailsFlyout();
         }
-        private void OnDetailsMouseWheel(object da, MouseEventArgs db)
+        private void OnDetailsMouseWheel(object sender, MouseEventArgs e)
         {
             try
             {
@@ -476,7 +476,7 @@ namespace RalveDor.AppForms.Invoice
                 // the visible range would leave empty space below the content.
                 int _maxScroll = Math.Max(_minScroll, flyDetailsBody.VerticalScroll.Maximum - flyDetailsBody.VerticalScroll.LargeChange + 1);
                 // A positive Delta means wheel up, so the position decreases by Delta pixels.
-                int _targetScroll = flyDetailsBody.VerticalScroll.Value - db.Delta;
+                int _targetScroll = flyDetailsBody.VerticalScroll.Value - e.Delta;
                 _targetScroll = Math.Max(_minScroll, Math.Min(_targetScroll, _maxScroll));
                 flyDetailsBody.VerticalScroll.Value = _targetScroll;
                 flyDetailsBody.PerformLayout();
