@@ -373,39 +373,39 @@ namespace RalveDor.AppForms.Items
                 MelroliaPerformanceScope.LogException("ItemsAdd.ApplyPerformanceProfiles", ex);
             }
         }
-        private void CaptureAdvancedGridrows(int ba)
+        private void CaptureAdvancedGridrows(int compositionType)
         {
             // This guard stops editor change events from writing back into the composition rows
             // while the editors are being filled from those same rows.
             if (_advancedUiBinding) return;
             EnsureAdvancedConfigData();
-            // ba selects the section: 1 means bundle, and any other value means recipe. With the
+            // compositionType selects the section: 1 means bundle, and any other value means recipe. With the
             // clear box ticked, the header is reset and the editor values are not captured at all.
-            var deletedGrid = ba == 1 ? _chkClearBundleData : _chkClearRecipeData;
+            var deletedGrid = compositionType == 1 ? _chkClearBundleData : _chkClearRecipeData;
             if (deletedGrid != null && deletedGrid.Checked)
             {
-                ResetBundleOrRecipe(ba, true);
+                ResetBundleOrRecipe(compositionType, true);
                 return;
             }
-            var parentUnitEditor = ba == 1 ? _lkpBundleParentUnit : _lkpRecipeParentUnit;
-            var nameEditor = ba == 1 ? _txtBundleName : _txtRecipeName;
-            var qtyEditor = ba == 1 ? _spnBundleOutputQty : _spnRecipeOutputQty;
-            var activeEditor = ba == 1 ? _chkBundleActive : _chkRecipeActive;
-            var notesEditor = ba == 1 ? _memBundleNotes : _memRecipeNotes;
+            var parentUnitEditor = compositionType == 1 ? _lkpBundleParentUnit : _lkpRecipeParentUnit;
+            var nameEditor = compositionType == 1 ? _txtBundleName : _txtRecipeName;
+            var qtyEditor = compositionType == 1 ? _spnBundleOutputQty : _spnRecipeOutputQty;
+            var activeEditor = compositionType == 1 ? _chkBundleActive : _chkRecipeActive;
+            var notesEditor = compositionType == 1 ? _memBundleNotes : _memRecipeNotes;
             var parentUnitId = GetLookupId(parentUnitEditor);
             // With no parent unit selected there is no key to store a row under, so edits are
             // dropped until a unit is chosen.
             if (parentUnitId == 0) return;
-            var row = GetOrAddComposition(ba, parentUnitId);
+            var row = GetOrAddComposition(compositionType, parentUnitId);
             // A name made only of whitespace is stored as an empty string. Any other name is
             // stored exactly as typed, without trimming.
             var compositionName = string.IsNullOrWhiteSpace(Convert.ToString(nameEditor.EditValue)) ? string.Empty : Convert.ToString(nameEditor.EditValue);
             row["CompositionName"] = compositionName;
             // These three display columns are filled only while they are empty, so the first value
             // stays. Renaming the composition later does not change ParentItemName.
-            row["ParentItemName"] = string.IsNullOrWhiteSpace(ToStringOrEmpty(row["ParentItemName"])) ? ResolveAdvancedCompositionDisplayName(parentUnitId, ba, compositionName) : ToStringOrEmpty(row["ParentItemName"]);
-            row["ParentCategoryName"] = string.IsNullOrWhiteSpace(ToStringOrEmpty(row["ParentCategoryName"])) ? ResolveAdvancedCompositionCategoryName(parentUnitId, ba) : ToStringOrEmpty(row["ParentCategoryName"]);
-            row["PriceSourceName"] = string.IsNullOrWhiteSpace(ToStringOrEmpty(row["PriceSourceName"])) ? BuildAdvancedCompositionDisplayName(parentUnitId, ba) : ToStringOrEmpty(row["PriceSourceName"]);
+            row["ParentItemName"] = string.IsNullOrWhiteSpace(ToStringOrEmpty(row["ParentItemName"])) ? ResolveAdvancedCompositionDisplayName(parentUnitId, compositionType, compositionName) : ToStringOrEmpty(row["ParentItemName"]);
+            row["ParentCategoryName"] = string.IsNullOrWhiteSpace(ToStringOrEmpty(row["ParentCategoryName"])) ? ResolveAdvancedCompositionCategoryName(parentUnitId, compositionType) : ToStringOrEmpty(row["ParentCategoryName"]);
+            row["PriceSourceName"] = string.IsNullOrWhiteSpace(ToStringOrEmpty(row["PriceSourceName"])) ? BuildAdvancedCompositionDisplayName(parentUnitId, compositionType) : ToStringOrEmpty(row["PriceSourceName"]);
             // A blank, unparsable, zero or negative quantity is stored as 1. For example, 0
             // becomes 1 and -2 becomes 1, while 2.5 stays 2.5.
             row["OutputQty"] = ParseDecimalOrDefault(qtyEditor.EditValue, 1m) <= 0m ? 1m : ParseDecimalOrDefault(qtyEditor.EditValue, 1m);
@@ -499,20 +499,19 @@ namespace RalveDor.AppForms.Items
             };
         }
         /// <summary>
-        /// Here ba is the config container, not the bundle-or-recipe selector used by
-        /// CaptureAdvancedGridrows. The method fills in whichever of its tables are null, then
-        /// ensures the account table has its row.
+        /// Fills in whichever tables of configData are null, then ensures the account table has
+        /// its row.
         /// </summary>
-        private void BindAdvancedConfigData(AdvancedConfigData ba)
+        private void BindAdvancedConfigData(AdvancedConfigData configData)
         {
-            if (ba.AccountSettings == null) ba.AccountSettings = BuildAdvancedAccountsTable();
-            if (ba.Compositions == null) ba.Compositions = BuildAdvancedCompositionsTable();
-            if (ba.CompositionLines == null) ba.CompositionLines = CreateCompositionLineTable();
+            if (configData.AccountSettings == null) configData.AccountSettings = BuildAdvancedAccountsTable();
+            if (configData.Compositions == null) configData.Compositions = BuildAdvancedCompositionsTable();
+            if (configData.CompositionLines == null) configData.CompositionLines = CreateCompositionLineTable();
             // Exactly one account settings row is expected. It is seeded with 0 ids and false
             // flags, and 0 is the same value CaptureAdvancedGridrows treats as no selection.
-            if (ba.AccountSettings.Rows.Count == 0)
+            if (configData.AccountSettings.Rows.Count == 0)
             {
-                var row = ba.AccountSettings.NewRow();
+                var row = configData.AccountSettings.NewRow();
                 row["DefaultRevenueAccId"] = 0;
                 row["DefaultExpenseAccId"] = 0;
                 row["DefaultCostCenterId"] = 0;
@@ -520,10 +519,10 @@ namespace RalveDor.AppForms.Items
                 row["Notes"] = string.Empty;
                 row["IsActive"] = false;
                 row["ClearAccountData"] = false;
-                ba.AccountSettings.Rows.Add(row);
+                configData.AccountSettings.Rows.Add(row);
                 // AcceptChanges marks the seed row as Unchanged. Change tracking therefore does
                 // not report it as an insert until a value is actually edited.
-                ba.AccountSettings.AcceptChanges();
+                configData.AccountSettings.AcceptChanges();
             }
         }
         /// <summary>
@@ -548,7 +547,7 @@ namespace RalveDor.AppForms.Items
         }
         /// <summary>
         /// One row holds one bundle or recipe header. CompositionType uses 1 for bundle, matching
-        /// the ba selector, and OutputQty is kept above zero by CaptureAdvancedGridrows.
+        /// the compositionType selector of CaptureAdvancedGridrows, and OutputQty is kept above zero by that method.
         /// </summary>
         private DataTable BuildAdvancedCompositionsTable()
         {
