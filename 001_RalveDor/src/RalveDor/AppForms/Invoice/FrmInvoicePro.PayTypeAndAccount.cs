@@ -472,16 +472,16 @@ namespace RalveDor.AppForms.Invoice
             }
             return true;
         }
-        private void AddItemByCode(string ph)
+        private void AddItemByCode(string searchText)
         {
             try
             {
                 int storeId = ResolveDefaultStoreId();
                 // When no item matches, the quick-add offer is made. If it is declined or fails,
                 // the text stays selected so it can be retyped.
-                if (CountPickerItems(ph, storeId) == 0)
+                if (CountPickerItems(searchText, storeId) == 0)
                 {
-                    if (QuickAddNewItem(ph, storeId))
+                    if (QuickAddNewItem(searchText, storeId))
                     {
                         return;
                     }
@@ -489,7 +489,7 @@ namespace RalveDor.AppForms.Invoice
                     txtItem.SelectAll();
                     return;
                 }
-                List<FrmItemPicker.PickedItem> picked = FrmItemPicker.PickItems(this, CountPickerItemsD, LoadLookupTableWideD, GetCurrentTypeId, storeId, new Point?(GetPickerScreenLocation()), ph, 50, IsShowAllUnitsEnabledD, SetShowAllUnits, CanViewCostAmountsD, LoadLookupTableNarrowD, ComputeTier, GetTierLabel);
+                List<FrmItemPicker.PickedItem> picked = FrmItemPicker.PickItems(this, CountPickerItemsD, LoadLookupTableWideD, GetCurrentTypeId, storeId, new Point?(GetPickerScreenLocation()), searchText, 50, IsShowAllUnitsEnabledD, SetShowAllUnits, CanViewCostAmountsD, LoadLookupTableNarrowD, ComputeTier, GetTierLabel);
                 AddPickedItems(picked, true);
                 ClearAndFocusItemInput();
                 txtItem.Focus();
