@@ -349,7 +349,7 @@ namespace RalveDor.Models
                 || string.Equals(templateCode, UiStrings.adp(), StringComparison.OrdinalIgnoreCase);
         }
 
-        private static string EffectiveArabicWhenRequested(string requested, bool foreignCandidate)
+        private static string EffectiveTemplateWhenRequested(string requested, bool foreignCandidate)
         {
             // A blank request becomes the plain page template for its language, whatever the
             // visibility settings are.
@@ -403,7 +403,7 @@ namespace RalveDor.Models
             // cannot come back in through the fallback.
             fallback = string.IsNullOrWhiteSpace(fallback)
                 ? desiredArabicFallback
-                : EffectiveArabicWhenRequested(fallback, foreignCandidate: false);
+                : EffectiveTemplateWhenRequested(fallback, foreignCandidate: false);
 
             string raw = GetTemplateCode(UiStrings.BLc(), fallback);
             string mapped = NormalizeAnyInvoiceTemplateCode(raw, fallback);
@@ -414,7 +414,7 @@ namespace RalveDor.Models
                 : NormalizeAnyInvoiceTemplateCode(fallback, desiredArabicFallback);
             // Visibility is checked once more on the final pick, because the stored template may
             // name a template that is now hidden.
-            return EffectiveArabicWhenRequested(preferred, foreignCandidate: false);
+            return EffectiveTemplateWhenRequested(preferred, foreignCandidate: false);
         }
 
         public static string GetEffectiveForeignInvoiceTemplateCode(string fallback = null)
@@ -429,7 +429,7 @@ namespace RalveDor.Models
             fallback = string.IsNullOrWhiteSpace(fallback)
                 ? MelroliaInvoicePrintTemplateService.ResolveForeign80TemplateCode()
                 : fallback;
-            fallback = EffectiveArabicWhenRequested(fallback, foreignCandidate: true);
+            fallback = EffectiveTemplateWhenRequested(fallback, foreignCandidate: true);
 
             string raw = GetTemplateCode(UiStrings.BLD(), fallback);
             string mapped = NormalizeAnyInvoiceTemplateCode(raw, fallback);
@@ -438,7 +438,7 @@ namespace RalveDor.Models
             string preferred = IsForeignInvoiceTemplateCode(mapped)
                 ? mapped
                 : NormalizeAnyInvoiceTemplateCode(fallback, desiredForeignFallback);
-            return EffectiveArabicWhenRequested(preferred, foreignCandidate: true);
+            return EffectiveTemplateWhenRequested(preferred, foreignCandidate: true);
         }
 
         public static string ResolveReportSizeFromTemplate(string templateCode)
