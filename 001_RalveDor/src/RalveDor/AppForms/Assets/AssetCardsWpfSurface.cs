@@ -1337,7 +1337,7 @@ namespace RalveDor.AppForms.Assets
             _btnDispose.Visibility = Visibility.Visible;
             // For a card on a capital-work account, the state text is replaced and capitalization
             // is offered. Disposal stays visible.
-            if (IsMiningTransferHead(card.AssetAccountCode))
+            if (IsCapitalWorkInProgressAccount(card.AssetAccountCode))
             {
                 _btnCapitalize.Visibility = Visibility.Visible;
                 _lblState.Text = "الأصل على حساب أعمال رأسمالية (" + card.AssetAccountCode + "). حوّله إلى حساب الأصل المفعَّل من «رسملة المصروفات» قبل بدء الإهلاك.";
@@ -1347,7 +1347,7 @@ namespace RalveDor.AppForms.Assets
         /// <summary>
         /// يتعرف على أن حساب الأصل حساب أعمال رأسمالية قيد التنفيذ.
         /// </summary>
-        private static bool IsMiningTransferHead(string assetAccountCode)
+        private static bool IsCapitalWorkInProgressAccount(string assetAccountCode)
         {
             if (string.IsNullOrWhiteSpace(assetAccountCode))
                 return false;
@@ -1873,7 +1873,7 @@ namespace RalveDor.AppForms.Assets
                     _toast.Show(warning, false);
 
                 string trimmed = code.Trim();
-                bool inBuild = IsMiningTransferHead(trimmed);
+                bool inBuild = IsCapitalWorkInProgressAccount(trimmed);
                 // Choosing a capital-work account turns depreciation off and stops here. The
                 // Unchecked handler then clears the depreciation fields, and no counter accounts
                 // are suggested.
@@ -1882,7 +1882,7 @@ namespace RalveDor.AppForms.Assets
                     _chkDepreciable.IsChecked = false;
                     return;
                 }
-                if (!inBuild && _currentCard != null && IsMiningTransferHead(_currentCard.AssetAccountCode))
+                if (!inBuild && _currentCard != null && IsCapitalWorkInProgressAccount(_currentCard.AssetAccountCode))
                 {
                     if (!(_chkDepreciable.IsChecked ?? false) && !FixedAssetService.IsAssetAccountCode(trimmed))
                     {
