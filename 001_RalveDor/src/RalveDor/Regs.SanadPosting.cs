@@ -511,7 +511,7 @@ namespace RalveDor
         public void DeleteEntryByRefAndType(long regHeadRef, int regHeadType, MySqlTransaction transaction)
         {
             // Every header found for the source is checked before its lines are deleted.
-            foreach (int oldHid in Application(regHeadRef, regHeadType, transaction))
+            foreach (int oldHid in FindEntryIdsByRefAndType(regHeadRef, regHeadType, transaction))
             {
                 DeleteEntryIfUnreferenced(oldHid, transaction);
                 _cashFlowSync.SyncAfterDelete(oldHid, transaction);
@@ -522,7 +522,7 @@ namespace RalveDor
         /// <summary>
         /// معرّفات رؤوس التسجيل المرتبطة بمصدر واحد (مرجع السند + نوع المصدر FinType).
         /// </summary>
-        private List<int> Application(long regHeadRef, int regHeadType, MySqlTransaction transaction)
+        private List<int> FindEntryIdsByRefAndType(long regHeadRef, int regHeadType, MySqlTransaction transaction)
         {
             MySqlParameter[] parameters = new[]
             {
