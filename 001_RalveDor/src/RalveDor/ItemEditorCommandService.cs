@@ -777,7 +777,7 @@ namespace RalveDor
         /// non-positive parents, and lines without a component or with a quantity of 0 or less add
         /// no edge.
         /// </summary>
-        private static Dictionary<int, List<int>> DbstAncestorMapOf(ItemEditorAggregate aggregate, int upsertingParentItemUnitId)
+        private static Dictionary<int, List<int>> OtherCompositionEdges(ItemEditorAggregate aggregate, int upsertingParentItemUnitId)
         {
             var edges = new Dictionary<int, List<int>>();
 
@@ -861,7 +861,7 @@ namespace RalveDor
                     Db,
                     comp.ParentItemUnitId,
                     lines.Select(l => l.ComponentItemUnitId),
-                    DbstAncestorMapOf(aggregate, comp.ParentItemUnitId));
+                    OtherCompositionEdges(aggregate, comp.ParentItemUnitId));
 
                 bool hasBundleSalePriceCol = MelroliaSchemaContract.HasBundleSalePriceColumn(Db);
 
@@ -875,13 +875,13 @@ namespace RalveDor
                     ? UiStrings.InsertCompositionWithPriceSql()
                     : UiStrings.InsertCompositionSql();
                 string tmplCaption = string.IsNullOrWhiteSpace(comp.PickerCaption)
-                    ? pickerCaption(aggregate, parent, compName)
+                    ? DefaultPickerCaption(aggregate, parent, compName)
                     : comp.PickerCaption.Trim();
                 string compVarCode = string.IsNullOrWhiteSpace(comp.SaleVariantCode)
-                    ? saleVariantCode(aggregate, comp.ParentItemUnitId, (int)comp.Mode)
+                    ? DefaultSaleVariantCode(aggregate, comp.ParentItemUnitId, (int)comp.Mode)
                     : comp.SaleVariantCode.Trim();
                 string compVarBarcode = string.IsNullOrWhiteSpace(comp.SaleVariantBarcode)
-                    ? saleVariantBarcode(parent, comp.ParentItemUnitId, (int)comp.Mode)
+                    ? DefaultSaleVariantBarcode(parent, comp.ParentItemUnitId, (int)comp.Mode)
                     : comp.SaleVariantBarcode.Trim();
 
                 var compParms = new List<MySqlParameter>
@@ -948,7 +948,7 @@ namespace RalveDor
         /// joined with the parent unit name is used instead, or the item name alone, and the
         /// composition name only when no item name exists.
         /// </summary>
-        private static string pickerCaption(ItemEditorAggregate aggregate, ItemUnitDto parent, string compName)
+        private static string DefaultPickerCaption(ItemEditorAggregate aggregate, ItemUnitDto parent, string compName)
         {
             if (!string.IsNullOrWhiteSpace(compName) && compName != UiStrings.Bundle() && compName != UiStrings.Kit())
             {
@@ -974,7 +974,7 @@ namespace RalveDor
         /// A blank item code falls back to the prefix plus the parent unit id. The suffix differs
         /// for bundles and kits, so each mode gets its own code.
         /// </summary>
-        private string saleVariantCode(ItemEditorAggregate aggregate, int unitId, int mode)
+        private string DefaultSaleVariantCode(ItemEditorAggregate aggregate, int unitId, int mode)
         {
             string code = (aggregate.Header.Code ?? string.Empty).Trim();
             if (code.Length == 0)
@@ -989,7 +989,7 @@ namespace RalveDor
         /// A unit without a primary barcode gets the prefix plus its unit id, and the suffix
         /// differs by mode.
         /// </summary>
-        private static string saleVariantBarcode(ItemUnitDto inUnit, int unitId, int mode)
+        private static string DefaultSaleVariantBarcode(ItemUnitDto inUnit, int unitId, int mode)
         {
             string barcodeText = (inUnit == null ? string.Empty : inUnit.PrimaryBarcode ?? string.Empty).Trim();
             if (barcodeText.Length == 0)
