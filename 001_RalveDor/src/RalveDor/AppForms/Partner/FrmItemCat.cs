@@ -71,7 +71,7 @@ namespace RalveDor.AppForms.Partner
         /// </summary>
         private PermissionRecord PR => _pr ?? PermissionService.For(ThisForm);
 
-        private static void Sec(BaseEdit f, bool on)
+        private static void SetEditorEnabled(BaseEdit f, bool on)
         {
             // A null editor is ignored.
             if (f == null) return;
@@ -80,7 +80,7 @@ namespace RalveDor.AppForms.Partner
             f.TabStop = on;
         }
 
-        private void ApplySec()
+        private void ApplyPermissions()
         {
             // Without view rights the form warns and closes. No button states are set.
             if (!PR.CanView)
@@ -96,7 +96,7 @@ namespace RalveDor.AppForms.Partner
             BtnDelete.Enabled = PR.CanDelete;
             // The name box is usable only when the user can add or edit.
             bool editing = PR.CanAdd || PR.CanEdit;
-            Sec(TxtCategoryName, editing);
+            SetEditorEnabled(TxtCategoryName, editing);
             // The edit-button column is found by field name. Without edit rights it is hidden and
             // can't be clicked.
             if (Gc.MainView is GridView cg && cg.Columns.ColumnByFieldName(MessageTexts.hJ()) is GridColumn c)
@@ -109,10 +109,10 @@ namespace RalveDor.AppForms.Partner
         protected override void OnShown(EventArgs e)
         {
             base.OnShown(e);
-            // Permissions are fetched here rather than in the constructor, so ApplySec can close
+            // Permissions are fetched here rather than in the constructor, so ApplyPermissions can close
             // the form. Only a shown form can be closed this way after warning the user.
             _pr = PermissionService.For(ThisForm);
-            ApplySec();
+            ApplyPermissions();
         }
 
         private void BtnSave_ItemClick(object sender, ItemClickEventArgs e)
@@ -307,7 +307,7 @@ namespace RalveDor.AppForms.Partner
                     // to add mode.
                     AppSettings2.Default.IsNew = true;
                     MelroliaUiPerformanceHelper.SetGridDataSourceFast(Gc, Gv, xCategory.Dt_Get, MessageTexts.hm());
-                    ApplySec();
+                    ApplyPermissions();
                     break;
                 case 1:
                     xClsMain.ShowErrorAlert(UiStrings.EdA());
