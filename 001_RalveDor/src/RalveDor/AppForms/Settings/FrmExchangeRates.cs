@@ -92,7 +92,7 @@ namespace RalveDor.AppForms.Settings
             // The designer filled the combo with plain caption strings. This replaces them with
             // RateTypeOption objects, so it must run after InitializeComponent.
             InitializeRateTypeEditor();
-            ShowArribTransactions();
+            ConfigureGridColumns();
 
             BtnSave.ItemClick += BtnSave_ItemClick;
             BtnDelete.ItemClick += BtnDelete_ItemClick;
@@ -187,7 +187,7 @@ namespace RalveDor.AppForms.Settings
 
             if (Gv != null)
             {
-                // Only the edit-button column is left editable by ShowArribTransactions, so this
+                // Only the edit-button column is left editable by ConfigureGridColumns, so this
                 // flag only decides whether that button responds.
                 Gv.OptionsBehavior.Editable = PR.CanAdd || PR.CanEdit;
             }
@@ -611,7 +611,7 @@ namespace RalveDor.AppForms.Settings
 
         #region Form grid
 
-        private void ShowArribTransactions()
+        private void ConfigureGridColumns()
         {
             GridView gridView = Gc.MainView as GridView;
             if (gridView == null)
