@@ -72,7 +72,7 @@ namespace RalveDor.AppReports.Operations
         private DevExpress.XtraLayout.LayoutControlItem layoutControlItem10;
 
         /// <summary>
-        /// The default date range is applied before the initial grid layout is built. populateGrid
+        /// The default date range is applied before the initial grid layout is built. BuildGridColumns
         /// later replaces that layout after each load.
         /// </summary>
         public RptDailyReconcile()
@@ -276,7 +276,7 @@ namespace RalveDor.AppReports.Operations
             }
 
             // Removing before adding keeps exactly one subscription, even though both
-            // CreateGridColumn and every populateGrid call this.
+            // CreateGridColumn and every BuildGridColumns call this.
             gv.CustomUnboundColumnData -= GridView_CustomUnboundColumnDataHandler;
             gv.CustomUnboundColumnData += GridView_CustomUnboundColumnDataHandler;
         }
@@ -407,9 +407,9 @@ namespace RalveDor.AppReports.Operations
             }
         }
         
-        // ================================================================= populateGrid
+        // ================================================================= BuildGridColumns
 
-        private void populateGrid(bool isAllCashboxes = false)
+        private void BuildGridColumns(bool isAllCashboxes = false)
         {
             var gridView = Gc.MainView as GridView;
             if (gridView == null)
@@ -619,12 +619,12 @@ namespace RalveDor.AppReports.Operations
                         g);
                 }, ct).ConfigureAwait(true);
 
-                // DataSource must be set before populateGrid, because populateGrid reads
+                // DataSource must be set before BuildGridColumns, because BuildGridColumns reads
                 // Gc.DataSource to decide whether the code and cashbox-name columns exist.
                 Gc.DataSource = result;
                 _loadedCenterName = _selectedCenterId > 0 ? MelroliaUiTexts.Text(0xD02E) + LkpCostCenters.Text : string.Empty;
                 _loadedGranularityText = GetGranularityDisplayText();
-                populateGrid(_isAllCashboxesMode);
+                BuildGridColumns(_isAllCashboxesMode);
 
                 // An empty result is still bound, so the grid is cleared and the user is told
                 // there is no data.
