@@ -438,8 +438,8 @@ namespace RalveDor.AppReports.Operations
 
             if (hasCode)
             {
-                var gridCol3 = gridView.Columns.AddVisible("Code_En", "الرمز");
-                gridCol3.Width = 95;
+                var codeCol = gridView.Columns.AddVisible("Code_En", "الرمز");
+                codeCol.Width = 95;
             }
 
             if (hasCashboxName)
