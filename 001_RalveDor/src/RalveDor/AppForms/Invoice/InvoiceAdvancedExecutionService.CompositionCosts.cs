@@ -159,7 +159,7 @@ namespace RalveDor.AppForms.Invoice
                         // A component without its own inventory account falls back to the account
                         // from ResolveVatAccount.
                         int usageAccId = TrackMatchedCostAccount(usage.InventoryAccountID > 0 ? usage.InventoryAccountID : ResolveVatAccount());
-                        AccumulatePaymentTotals(
+                        AccumulateStockCost(
                             usageAccId,
                             DaqiqDecimalPrecision.ToDecimalOrZero(usage.Quantity * usage.UnitCost),
                             debitAccId,
@@ -172,7 +172,7 @@ namespace RalveDor.AppForms.Invoice
                     continue;
                 }
 
-                AccumulatePaymentTotals(
+                AccumulateStockCost(
                     ResolveLineAccount(kind, behavior),
                     ReadDecimalColumn(row, UiStrings.CostFcField(), UiStrings.CostField()),
                     debitAccId,
@@ -801,7 +801,7 @@ namespace RalveDor.AppForms.Invoice
         }
 
         /// <summary>Adds one cost to the debit account and to the stock account it comes out of.</summary>
-        private static void AccumulatePaymentTotals(int stockAccId, decimal amount, int debitAccId, int centerId, bool ownAccountSource, ref AccountingPostingBuffer buffer)
+        private static void AccumulateStockCost(int stockAccId, decimal amount, int debitAccId, int centerId, bool ownAccountSource, ref AccountingPostingBuffer buffer)
         {
             if (amount == 0m) return;
             var debitKey = (debitAccId, centerId, ownAccountSource);
