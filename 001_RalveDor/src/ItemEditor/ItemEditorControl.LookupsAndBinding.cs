@@ -628,25 +628,25 @@ namespace ItemEditor
                 _txtCode.Text = h.Code ?? MelroliaUiStrings.CpEmpty;
                 _cmbCategory.SelectedValue = h.CategoryId;
                 var businessGoods = MelroliaBusinessTypeService.IsInventoryAndWarehousesVisible();
-                var jealousItemType = businessGoods ? ItemTypePolicy.Stock : ItemTypePolicy.Service;
+                var defaultItemType = businessGoods ? ItemTypePolicy.Stock : ItemTypePolicy.Service;
                 AddComposition(_isNewItem ? new int?() : new int?(h.ItemType));
                 // A new item whose type is still 0, in a business without inventory, is shown as
                 // type 1 instead.
                 var typeForUi = _isNewItem && !businessGoods && h.ItemType == ItemTypePolicy.Stock
-                    ? jealousItemType
+                    ? defaultItemType
                     : h.ItemType;
                 _cmbType.SelectedValue = typeForUi;
                 // If the value matches no item, the business default is selected. SelectLookupId
                 // then gets a second attempt with the same fallback.
                 if (_cmbType.SelectedValue == null)
                 {
-                    _cmbType.SelectedValue = jealousItemType;
+                    _cmbType.SelectedValue = defaultItemType;
                 }
 
                 SelectLookupId(_cmbType, typeForUi);
                 if (_cmbType.SelectedItem == null)
                 {
-                    SelectLookupId(_cmbType, jealousItemType);
+                    SelectLookupId(_cmbType, defaultItemType);
                 }
                 _chkActive.IsChecked = h.IsActive;
                 if (_chkShowInPos != null)
