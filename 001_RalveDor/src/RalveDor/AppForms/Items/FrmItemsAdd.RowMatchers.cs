@@ -515,7 +515,7 @@ namespace RalveDor.AppForms.Items
                             decimal mulVal = 0m;
                             if (mul != null && mul != DBNull.Value)
                             {
-                                if (mul is decimal) { var mulman = (decimal)mul; mulVal = mulman; }
+                                if (mul is decimal) { mulVal = (decimal)mul; }
                                 else if (!decimal.TryParse(mul.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out mulVal))
                                     mulVal = 0m;
                             }
