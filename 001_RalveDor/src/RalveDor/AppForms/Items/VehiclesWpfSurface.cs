@@ -453,8 +453,8 @@ namespace RalveDor.AppForms.Items
                 _cmbCostCenter.SelectedIndex = 0;
 
                 var project = new ProjectOperationsService();
-                var liquid = project.LoadExpenseAccounts("AssetOrLiability");
-                _accAsset.SetSource(liquid);
+                var assetOrLiabilityAccounts = project.LoadExpenseAccounts("AssetOrLiability");
+                _accAsset.SetSource(assetOrLiabilityAccounts);
 
                 var expenses = project.LoadExpenseAccounts("ExpenseOwn");
                 _accExpense.SetSource(expenses);
