@@ -165,7 +165,7 @@ namespace RalveDor.AppReports.Accounts
         /// Reads inputs on the UI thread, runs the build on a worker thread, then binds the result
         /// back on the UI thread.
         /// </summary>
-        private async Task HienThiAsync()
+        private async Task LoadReportAsync()
         {
             // Kept in fields because BuildContext uses them for the print and PDF header.
             dFrom = TxtDateFrom.DateTime.Date;
@@ -239,7 +239,7 @@ namespace RalveDor.AppReports.Accounts
             }
         }
 
-        private async void BtnLoad_Click(object sender, EventArgs e) => await HienThiAsync();
+        private async void BtnLoad_Click(object sender, EventArgs e) => await LoadReportAsync();
 
         private void BtnPrint_Click(object sender, EventArgs e)
         {
