@@ -23,7 +23,7 @@ namespace RalveDor.AppReports.Common
         private sealed class TextChunkEnumerator : IEnumerable<string>, IEnumerable, IEnumerator<string>, IDisposable, IEnumerator
         {
             private int state;
-            private string current2;
+            private string currentChunk;
             private int initialThreadId;
             private string text;
             public string sourceText;
@@ -83,7 +83,7 @@ namespace RalveDor.AppReports.Common
                         this.breakIndex = this.maxChars;
                     }
 
-                    this.current2 = this.remainingText.Substring(0, this.breakIndex).Trim();
+                    this.currentChunk = this.remainingText.Substring(0, this.breakIndex).Trim();
                     this.state = 1;
                     return true;
                 }
@@ -94,7 +94,7 @@ namespace RalveDor.AppReports.Common
                 }
 
                 // The rest fits in one chunk, and state 2 ends the sequence on the next call.
-                this.current2 = this.remainingText;
+                this.currentChunk = this.remainingText;
                 this.state = 2;
                 return true;
             }
@@ -104,7 +104,7 @@ namespace RalveDor.AppReports.Common
                 [DebuggerHidden]
                 get
                 {
-                    return this.current2;
+                    return this.currentChunk;
                 }
             }
 
@@ -120,7 +120,7 @@ namespace RalveDor.AppReports.Common
                 [DebuggerHidden]
                 get
                 {
-                    return this.current2;
+                    return this.currentChunk;
                 }
             }
 
