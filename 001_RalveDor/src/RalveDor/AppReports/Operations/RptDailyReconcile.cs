@@ -397,9 +397,9 @@ namespace RalveDor.AppReports.Operations
             var cellVal = gv.GetRowCellValue(e.RowHandle, MelroliaUiTexts.Text(0xD00B));
             // An empty value is left unstyled, and so is a value that cannot be read as decimal.
             if (cellVal == null || cellVal == DBNull.Value) return;
-            if (!MelroliaCashReconcileService.TryReadDecimal(cellVal, out decimal mutabiqCash)) return;
+            if (!MelroliaCashReconcileService.TryReadDecimal(cellVal, out decimal reconciliationAmount)) return;
 
-            if (MelroliaCashReconcileService.IsOutOfBalance(mutabiqCash))
+            if (MelroliaCashReconcileService.IsOutOfBalance(reconciliationAmount))
             {
                 e.Appearance.BackColor = System.Drawing.Color.MistyRose;
                 e.Appearance.Font = new System.Drawing.Font(e.Appearance.Font, System.Drawing.FontStyle.Bold);
@@ -863,7 +863,7 @@ namespace RalveDor.AppReports.Operations
             // The layout is chosen from the printable table's shape, not from the grid. It is
             // either three amount columns or five balance columns, and the field names must match
             // what BuildPrintableTable produces.
-            bool hasActSarf = IsJournalDataset(dt);
+            bool isJournalDataset = IsJournalDataset(dt);
             bool hasCode = dt != null && dt.Columns.Contains("Code_En");
             bool hasCashbox = dt != null && dt.Columns.Contains("Account_Name");
 
@@ -884,7 +884,7 @@ namespace RalveDor.AppReports.Operations
 
             columns.Add(new StandardGridPrintExportService.GridColumnDefinition { FieldName = MelroliaUiTexts.Text(0xD007), Caption = MelroliaUiTexts.Text(0xD008), DataType = StandardGridPrintExportService.ColumnDataType.Text, WidthWeight = 0.95f, Alignment = DevExpress.Utils.HorzAlignment.Center });
 
-            if (hasActSarf)
+            if (isJournalDataset)
             {
                 columns.Add(new StandardGridPrintExportService.GridColumnDefinition { FieldName = MelroliaUiTexts.Text(0xD009), Caption = MelroliaUiTexts.Money, DataType = StandardGridPrintExportService.ColumnDataType.Amount, WidthWeight = 1.0f, Alignment = DevExpress.Utils.HorzAlignment.Far, FormatString = MelroliaUiTexts.FormatString(0xD02F) });
                 columns.Add(new StandardGridPrintExportService.GridColumnDefinition { FieldName = MelroliaUiTexts.Text(0xD00A), Caption = MelroliaUiTexts.Input, DataType = StandardGridPrintExportService.ColumnDataType.Amount, WidthWeight = 1.0f, Alignment = DevExpress.Utils.HorzAlignment.Far, FormatString = MelroliaUiTexts.FormatString(0xD02F) });
