@@ -316,7 +316,7 @@ namespace RalveDor.AppForms.Settings
 
             internal bool MatchesActiveDocument(MelroliaDocumentPrintBinding binding)
             {
-                var matcher = new DocumentKeyMatcher { binding2 = binding };
+                var matcher = new DocumentKeyMatcher { binding = binding };
                 return activeDocs.Any(matcher.MatchesDocumentKey);
             }
 
@@ -410,11 +410,11 @@ namespace RalveDor.AppForms.Settings
 
         private sealed class DocumentKeyMatcher
         {
-            public MelroliaDocumentPrintBinding binding2;
+            public MelroliaDocumentPrintBinding binding;
 
             internal bool MatchesDocumentKey(string documentKey)
             {
-                return PrintCenterWpfSurface.IsSameText(documentKey, binding2.DocumentKey);
+                return PrintCenterWpfSurface.IsSameText(documentKey, binding.DocumentKey);
             }
         }
 
