@@ -745,7 +745,7 @@ namespace RalveDor.AppReports.Common
         private sealed class DisclosureSection
         {
             public DisclosureDefinition definition;
-            public DataTable table2;
+            public DataTable table;
             public ExportContext context;
 
             internal bool WriteDisclosureSheet()
@@ -782,8 +782,8 @@ namespace RalveDor.AppReports.Common
                     : context.template != null
                         ? context.template.ShouldShowDisclosureNotes(context.options.OfficialTemplate)
                         : !context.options.OfficialTemplate;
-                return WriteTableSheet(context.workbook, sheetName, context.companyName, definition.DisplayName, context.period, table2, captions,
-                    DisclosureSupplementaryBlocks.For(table2, showNotes), context.options.OfficialTemplate, context.options.HideZeroDisclosureColumns, context.customHeaderLine);
+                return WriteTableSheet(context.workbook, sheetName, context.companyName, definition.DisplayName, context.period, table, captions,
+                    DisclosureSupplementaryBlocks.For(table, showNotes), context.options.OfficialTemplate, context.options.HideZeroDisclosureColumns, context.customHeaderLine);
             }
         }
     }

@@ -110,7 +110,7 @@ namespace RalveDor.AppReports.Common
             var section = new DisclosureSection
             {
                 definition = definition,
-                table2 = dt,
+                table = dt,
                 context = NewContext(wb, null, options, template, fyStart, fyEnd, options.TrialBalancePostClosing, null, companyName)
             };
             return section.WriteDisclosureSheet();
