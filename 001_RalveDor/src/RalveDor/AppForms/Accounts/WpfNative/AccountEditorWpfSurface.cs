@@ -672,7 +672,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             // defaults.
             if (parentId <= 0)
             {
-                ApplyParentWarning();
+                UpdateSummaryStrip();
                 return;
             }
             AccountsNativeParentDefaults defaults;
@@ -744,7 +744,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             }
             try
             {
-                ApplyParentWarning();
+                UpdateSummaryStrip();
                 ApplyPartyVisibility();
                 ApplyAdvancedVisibility();
             }
@@ -828,7 +828,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
                 }
                 // The opening policy comes first so later refreshes see the correct lock.
                 ApplyOpeningPolicy();
-                ApplyParentWarning();
+                UpdateSummaryStrip();
                 ApplyPartyVisibility();
                 ApplyAdvancedVisibility();
                 ApplyRelatedVisibility();
@@ -979,7 +979,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             }
         }
 
-        private void ApplyParentWarning()
+        private void UpdateSummaryStrip()
         {
             // Summaries show the empty marker only for a new account with no parent. Existing
             // accounts always show their values.
@@ -1295,7 +1295,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
                 FontSize = 12,
                 TextAlignment = TextAlignment.Center
             });
-            // The value starts as the empty marker until ApplyParentWarning fills it.
+            // The value starts as the empty marker until UpdateSummaryStrip fills it.
             TextBlock value = new TextBlock
             {
                 Text = Localization2.UiStrings.EmptyMarker(),
@@ -1760,7 +1760,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
                 // new position.
                 _editor.UasFamily = plan.NewUasFamily;
                 // The summaries are refreshed with the previewed category and family.
-                ApplyParentWarning();
+                UpdateSummaryStrip();
                 // The descendant count decides the single or plural wording.
                 int descendants = plan.DescendantCount;
                 // The status line reads old code, separator, new code, and a count of descendants
@@ -1827,7 +1827,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             _editor.AccountCatID = _originalAccountCatID;
             _editor.UasFamily = _originalUasFamily;
             // The summaries and visibility follow the restored values.
-            ApplyParentWarning();
+            UpdateSummaryStrip();
             ApplyPartyVisibility();
             ApplyAdvancedVisibility();
         }
@@ -1886,7 +1886,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
                 _editor.AccountCode = code;
                 // The code box shows the generated code at once.
                 SetText(_txtCode, code);
-                ApplyParentWarning();
+                UpdateSummaryStrip();
             }
             catch (InvalidOperationException exception)
             {
@@ -1947,7 +1947,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             // combo's items.
             MelroliaCostCenterScope.ApplyToWpfCombo<AccountsNativeLookupOption>(_cmbDefaultCostCenter, o => o.Id, Localization2.UiStrings.ael());
             FillCombo(_cmbCurrencyPolicy, PolicyOptions(), includeEmpty: false);
-            // Categories come from the lookups; ApplyParentWarning uses the same list to show the
+            // Categories come from the lookups; UpdateSummaryStrip uses the same list to show the
             // category name.
             FillCombo(_cmbAccountCategory, _lookups.Categories, includeEmpty: false);
             // Type options are fixed and do not come from the database.
@@ -2247,7 +2247,7 @@ namespace RalveDor.AppForms.Accounts.WpfNative
             }
             // The family summary is refreshed because the family's visibility in the settings just
             // changed.
-            ApplyParentWarning();
+            UpdateSummaryStrip();
             // The flag is set before the recursive save so that the nested call can tell it is the
             // retry. A second activation requirement then ends the chain instead of asking again.
             _familyActivationRetried = true;
