@@ -581,11 +581,11 @@ namespace RalveDor.AppReports.Common
             }
         }
 
-        private List<PrintColumn> BuildDisplayColumns(IEnumerable<GridColumnDefinition> f)
+        private List<PrintColumn> BuildDisplayColumns(IEnumerable<GridColumnDefinition> definitions)
         {
             // The index counts only the columns that pass the filter, so print field names are
             // numbered without gaps.
-            var list = (f ?? Enumerable.Empty<GridColumnDefinition>())
+            var list = (definitions ?? Enumerable.Empty<GridColumnDefinition>())
                 .Where(p => p != null && p.Visible && !string.IsNullOrWhiteSpace(p.FieldName))
                 .Select((p, index) => new PrintColumn
                 {
@@ -619,31 +619,31 @@ namespace RalveDor.AppReports.Common
         /// report and the CSV print these strings as they are. Three extra columns carry the row
         /// marker and the grand and total flags for the detail band's styling.
         /// </summary>
-        private DataTable BuildPreparedTable(DataTable f, List<PrintColumn> g)
+        private DataTable BuildPreparedTable(DataTable sourceTable, List<PrintColumn> columns)
         {
             var table = new DataTable(Common.ErrorMessageService.Instance.GetMessage("ReportExportDefaultTitle"));
-            foreach (var column in g)
+            foreach (var column in columns)
                 table.Columns.Add(column.PrintFieldName, typeof(string));
 
             table.Columns.Add(Common.ErrorMessageService.Instance.GetMessage("GroupKeyFieldName"), typeof(string));
             table.Columns.Add(Common.ErrorMessageService.Instance.GetMessage("IsGrandFieldName"), typeof(bool));
             table.Columns.Add(Common.ErrorMessageService.Instance.GetMessage("IsTotalFieldName"), typeof(bool));
 
-            if (f == null)
+            if (sourceTable == null)
                 return table;
 
-            for (int i = 0; i < f.Rows.Count; i++)
+            for (int i = 0; i < sourceTable.Rows.Count; i++)
             {
-                var source = f.Rows[i];
+                var source = sourceTable.Rows[i];
                 var row = table.NewRow();
-                foreach (var column in g)
-                    row[column.PrintFieldName] = FormatCellValue(f, source, i, column.Definition);
+                foreach (var column in columns)
+                    row[column.PrintFieldName] = FormatCellValue(sourceTable, source, i, column.Definition);
 
-                string marker = GetMarker(f, source);
+                string marker = GetMarker(sourceTable, source);
                 // A row counts as grand for both the grand and the total marker. Subtotal rows and
                 // rows with the group flag set are totals but not grand.
                 bool isGrand = marker == Common.ErrorMessageService.Instance.GetMessage("MarkerTotal") || marker == Common.ErrorMessageService.Instance.GetMessage("MarkerGrand");
-                bool isTotal = isGrand || marker == Common.ErrorMessageService.Instance.GetMessage("MarkerSubtotal") || GetFlag(f, source, Common.ErrorMessageService.Instance.GetMessage("GroupFlagColumn"));
+                bool isTotal = isGrand || marker == Common.ErrorMessageService.Instance.GetMessage("MarkerSubtotal") || GetFlag(sourceTable, source, Common.ErrorMessageService.Instance.GetMessage("GroupFlagColumn"));
 
                 row[Common.ErrorMessageService.Instance.GetMessage("GroupKeyFieldName")] = marker;
                 row[Common.ErrorMessageService.Instance.GetMessage("IsGrandFieldName")] = isGrand;
@@ -654,12 +654,12 @@ namespace RalveDor.AppReports.Common
             return table;
         }
 
-        private string GetMarker(DataTable f, DataRow g)
+        private string GetMarker(DataTable table, DataRow row)
         {
             // The second record type column is read only when the first is missing, null or blank.
-            string marker = GetString(f, g, Common.ErrorMessageService.Instance.GetMessage("RecordTypeColumn"));
+            string marker = GetString(table, row, Common.ErrorMessageService.Instance.GetMessage("RecordTypeColumn"));
             if (string.IsNullOrWhiteSpace(marker))
-                marker = GetString(f, g, Common.ErrorMessageService.Instance.GetMessage("InvRecordTypeColumn"));
+                marker = GetString(table, row, Common.ErrorMessageService.Instance.GetMessage("InvRecordTypeColumn"));
 
             // Trimmed and upper-cased with the invariant culture before the substring checks.
             marker = (marker ?? string.Empty).Trim().ToUpperInvariant();
@@ -675,37 +675,37 @@ namespace RalveDor.AppReports.Common
             return Common.ErrorMessageService.Instance.GetMessage("MarkerDetail");
         }
 
-        private string FormatCellValue(DataTable f, DataRow g, int h, GridColumnDefinition i)
+        private string FormatCellValue(DataTable table, DataRow row, int rowIndex, GridColumnDefinition definition)
         {
-            if (i == null || string.IsNullOrWhiteSpace(i.FieldName))
+            if (definition == null || string.IsNullOrWhiteSpace(definition.FieldName))
                 return string.Empty;
 
             // Row position plus one, so the first source row prints 1. Total and subtotal rows are
             // numbered too.
-            if (i.FieldName == Common.ErrorMessageService.Instance.GetMessage("SerialNoFieldName"))
-                return (h + 1).ToString();
+            if (definition.FieldName == Common.ErrorMessageService.Instance.GetMessage("SerialNoFieldName"))
+                return (rowIndex + 1).ToString();
 
             // A definition whose field is not in the source prints blank rather than throwing.
-            if (!f.Columns.Contains(i.FieldName))
+            if (!table.Columns.Contains(definition.FieldName))
                 return string.Empty;
 
-            object value = g[i.FieldName];
+            object value = row[definition.FieldName];
             if (value == DBNull.Value || value == null)
                 return string.Empty;
 
-            switch (i.DataType)
+            switch (definition.DataType)
             {
                 case ColumnDataType.Date:
                     // Values that do not parse as dates print blank.
                     return DateTime.TryParse(Convert.ToString(value), out DateTime date) ? date.ToString(RalveDor.Classes.CommonInputFormats.DateInputFormat, CultureInfo.InvariantCulture) : string.Empty;
                 case ColumnDataType.Amount:
-                    return FormatNumeric(value, string.IsNullOrWhiteSpace(i.FormatString) ? DocumentPrintMoneyFormat(_activeContext) : i.FormatString, i.ZeroAsDash, false);
+                    return FormatNumeric(value, string.IsNullOrWhiteSpace(definition.FormatString) ? DocumentPrintMoneyFormat(_activeContext) : definition.FormatString, definition.ZeroAsDash, false);
                 case ColumnDataType.Number:
-                    return FormatNumeric(value, i.FormatString ?? Common.ErrorMessageService.Instance.GetMessage("NumberTwoDecimalsFormat"), i.ZeroAsDash, false);
+                    return FormatNumeric(value, definition.FormatString ?? Common.ErrorMessageService.Instance.GetMessage("NumberTwoDecimalsFormat"), definition.ZeroAsDash, false);
                 case ColumnDataType.Integer:
-                    return FormatNumeric(value, i.FormatString ?? Common.ErrorMessageService.Instance.GetMessage("NumberIntegerFormat"), i.ZeroAsDash, false);
+                    return FormatNumeric(value, definition.FormatString ?? Common.ErrorMessageService.Instance.GetMessage("NumberIntegerFormat"), definition.ZeroAsDash, false);
                 case ColumnDataType.Percentage:
-                    return FormatPercentage(value, i);
+                    return FormatPercentage(value, definition);
                 default:
                     return Convert.ToString(value) ?? string.Empty;
             }
@@ -724,29 +724,29 @@ namespace RalveDor.AppReports.Common
             if (col.ZeroAsDash && number == 0)
                 return Localization2.UiStrings.EmptyMarker();
 
-            string f = string.IsNullOrWhiteSpace(col.FormatString) ? Common.ErrorMessageService.Instance.GetMessage("NumberTwoDecimalsFormat") : col.FormatString;
+            string format = string.IsNullOrWhiteSpace(col.FormatString) ? Common.ErrorMessageService.Instance.GetMessage("NumberTwoDecimalsFormat") : col.FormatString;
             if (number < 0)
-                return Common.ErrorMessageService.Instance.GetMessage("NegativeStart") + Math.Abs(number).ToString(f) + Common.ErrorMessageService.Instance.GetMessage("NegativePercentSuffix");
+                return Common.ErrorMessageService.Instance.GetMessage("NegativeStart") + Math.Abs(number).ToString(format) + Common.ErrorMessageService.Instance.GetMessage("NegativePercentSuffix");
 
-            return number.ToString(f) + Common.ErrorMessageService.Instance.GetMessage("PercentSuffix");
+            return number.ToString(format) + Common.ErrorMessageService.Instance.GetMessage("PercentSuffix");
         }
 
         /// <summary>
-        /// f is the value, g the format, h turns zero into the empty marker and i appends the
-        /// percent suffix. Values that do not parse print as an empty string.
+        /// zeroAsDash turns zero into the empty marker and appendPercent appends the percent
+        /// suffix. Values that do not parse print as an empty string.
         /// </summary>
-        private string FormatNumeric(object f, string g, bool h, bool i)
+        private string FormatNumeric(object value, string formatString, bool zeroAsDash, bool appendPercent)
         {
-            if (!decimal.TryParse(Convert.ToString(f), out decimal number))
+            if (!decimal.TryParse(Convert.ToString(value), out decimal number))
                 return string.Empty;
 
             // The zero test is on the unrounded value: 0.001 with format N2 prints 0.00, not the
             // empty marker.
-            if (h && number == 0)
+            if (zeroAsDash && number == 0)
                 return Localization2.UiStrings.EmptyMarker();
 
-            string format = string.IsNullOrWhiteSpace(g) ? Common.ErrorMessageService.Instance.GetMessage("NumberTwoDecimalsFormat") : g;
-            string suffix = i ? Common.ErrorMessageService.Instance.GetMessage("PercentSuffix") : string.Empty;
+            string format = string.IsNullOrWhiteSpace(formatString) ? Common.ErrorMessageService.Instance.GetMessage("NumberTwoDecimalsFormat") : formatString;
+            string suffix = appendPercent ? Common.ErrorMessageService.Instance.GetMessage("PercentSuffix") : string.Empty;
             var culture = CultureInfo.InvariantCulture;
             // Negatives print as their absolute value between NegativeStart and
             // ReportNegativeSuffix. For example, −1234.5 with N2 becomes NegativeStart +
@@ -757,22 +757,22 @@ namespace RalveDor.AppReports.Common
         }
 
         /// <summary>
-        /// Splits the content width g across columns in proportion to their weights, and the widths
-        /// always add up to g. Weights of zero or less count as 1, and anything below 0.25 is
-        /// raised to 0.25. Example with g = 747 and weights 1, 2, 0: the weights become 1, 2, 1,
+        /// Splits contentWidth across columns in proportion to their weights, and the widths
+        /// always add up to contentWidth. Weights of zero or less count as 1, and anything below 0.25 is
+        /// raised to 0.25. Example with contentWidth = 747 and weights 1, 2, 0: the weights become 1, 2, 1,
         /// total 4, giving widths 186.75, 373.5 and 186.75.
         /// </summary>
-        private float[] BuildColumnWidths(List<PrintColumn> f, float g)
+        private float[] BuildColumnWidths(List<PrintColumn> columns, float contentWidth)
         {
-            if (f == null || f.Count == 0)
+            if (columns == null || columns.Count == 0)
                 return Array.Empty<float>();
-            float totalWeight = f.Sum(p => Math.Max(0.25F, p.Definition.WidthWeight <= 0F ? 1F : p.Definition.WidthWeight));
+            float totalWeight = columns.Sum(p => Math.Max(0.25F, p.Definition.WidthWeight <= 0F ? 1F : p.Definition.WidthWeight));
             if (totalWeight <= 0F)
-                totalWeight = f.Count;
-            return f.Select(p => g * (Math.Max(0.25F, p.Definition.WidthWeight <= 0F ? 1F : p.Definition.WidthWeight) / totalWeight)).ToArray();
+                totalWeight = columns.Count;
+            return columns.Select(p => contentWidth * (Math.Max(0.25F, p.Definition.WidthWeight <= 0F ? 1F : p.Definition.WidthWeight) / totalWeight)).ToArray();
         }
 
-        private ReportHeaderBand BuildOfficialHeaderBand(ReportContext f, float g)
+        private ReportHeaderBand BuildOfficialHeaderBand(ReportContext context, float contentWidth)
         {
             var band = new ReportHeaderBand
             {
@@ -781,25 +781,25 @@ namespace RalveDor.AppReports.Common
             };
 
             // A null context shows the logo whenever the identity helper returns one.
-            var logo = (f?.ShowCompanyLogo ?? true) ? RalveDor.Classes.MelroliaCompanyIdentity.Logo() : null;
+            var logo = (context?.ShowCompanyLogo ?? true) ? RalveDor.Classes.MelroliaCompanyIdentity.Logo() : null;
             if (logo != null)
             {
                 band.Controls.Add(new XRPictureBox
                 {
-                    LocationF = new PointF(Math.Max(0F, g - 92F), 3F),
+                    LocationF = new PointF(Math.Max(0F, contentWidth - 92F), 3F),
                     SizeF = new SizeF(92F, 54F),
                     Sizing = ImageSizeMode.ZoomImage,
                     Image = logo
                 });
             }
 
-            if (f?.ShowCompanyIdentity ?? true)
+            if (context?.ShowCompanyIdentity ?? true)
             {
-                // With a logo, the identity block leaves 100 on each side and is centred; for g =
-                // 747 it is 547 wide at x = 100. It never gets narrower than 180.
+                // With a logo, the identity block leaves 100 on each side and is centred; for
+                // contentWidth = 747 it is 547 wide at x = 100. It never gets narrower than 180.
                 float reservedSide = logo != null ? 100F : 0F;
-                float identityWidth = Math.Max(180F, g - reservedSide * 2F);
-                float identityX = Math.Max(0F, (g - identityWidth) / 2F);
+                float identityWidth = Math.Max(180F, contentWidth - reservedSide * 2F);
+                float identityX = Math.Max(0F, (contentWidth - identityWidth) / 2F);
                 // Name, address and phone stack from y = 2 in steps of 20, 17 and 17, ending by y
                 // = 56, above the title at y = 60.
                 float y = 2F;
@@ -810,12 +810,12 @@ namespace RalveDor.AppReports.Common
                     Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 10.5F, System.Drawing.FontStyle.Bold),
                     RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                     TextAlignment = TextAlignment.MiddleCenter,
-                    Text = CompanyDisplayName(f),
+                    Text = CompanyDisplayName(context),
                     ForeColor = Color.FromArgb(44, 62, 80)
                 });
                 y += 20F;
 
-                var address = CompanyDisplayAddress(f);
+                var address = CompanyDisplayAddress(context);
                 if (!string.IsNullOrWhiteSpace(address))
                 {
                     band.Controls.Add(new XRLabel
@@ -831,7 +831,7 @@ namespace RalveDor.AppReports.Common
                     y += 17F;
                 }
 
-                var phone = CompanyDisplayPhone(f);
+                var phone = CompanyDisplayPhone(context);
                 if (!string.IsNullOrWhiteSpace(phone))
                 {
                         band.Controls.Add(new XRLabel
@@ -850,33 +850,33 @@ namespace RalveDor.AppReports.Common
             band.Controls.Add(new XRLabel
             {
                 LocationF = new PointF(0, 60),
-                SizeF = new SizeF(g, 28),
+                SizeF = new SizeF(contentWidth, 28),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 14.0F, System.Drawing.FontStyle.Bold),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = string.IsNullOrWhiteSpace(f?.Title) ? Common.ErrorMessageService.Instance.GetMessage("ReportExportDefaultTitle") : f.Title,
+                Text = string.IsNullOrWhiteSpace(context?.Title) ? Common.ErrorMessageService.Instance.GetMessage("ReportExportDefaultTitle") : context.Title,
                 ForeColor = Color.FromArgb(44, 62, 80)
             });
 
             band.Controls.Add(new XRLabel
             {
                 LocationF = new PointF(0, 90),
-                SizeF = new SizeF(g, 20),
+                SizeF = new SizeF(contentWidth, 20),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 9.6F, System.Drawing.FontStyle.Regular),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = string.IsNullOrWhiteSpace(f?.SubTitle) ? BuildDateRangeText(f) : f!.SubTitle,
+                Text = string.IsNullOrWhiteSpace(context?.SubTitle) ? BuildDateRangeText(context) : context!.SubTitle,
                 ForeColor = Color.FromArgb(75, 85, 95)
             });
 
-            var currencyLine = DocumentCurrencyNote(f);
+            var currencyLine = DocumentCurrencyNote(context);
 
             // The currency label is hidden rather than left out, so the rule below keeps its fixed
             // position.
             band.Controls.Add(new XRLabel
             {
                 LocationF = new PointF(0, 112),
-                SizeF = new SizeF(g, 18),
+                SizeF = new SizeF(contentWidth, 18),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 8.8F, System.Drawing.FontStyle.Italic),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
@@ -885,11 +885,11 @@ namespace RalveDor.AppReports.Common
                 Visible = !string.IsNullOrWhiteSpace(currencyLine)
             });
 
-            band.Controls.Add(new XRLine { LocationF = new PointF(0, 136), SizeF = new SizeF(g, 2), LineWidth = 2F, ForeColor = Color.FromArgb(44, 62, 80) });
+            band.Controls.Add(new XRLine { LocationF = new PointF(0, 136), SizeF = new SizeF(contentWidth, 2), LineWidth = 2F, ForeColor = Color.FromArgb(44, 62, 80) });
             return band;
         }
 
-        private ReportHeaderBand BuildHeaderBand(ReportContext f, float g)
+        private ReportHeaderBand BuildHeaderBand(ReportContext context, float contentWidth)
         {
             var band = new ReportHeaderBand
             {
@@ -899,56 +899,56 @@ namespace RalveDor.AppReports.Common
 
             band.Controls.Add(new XRLine
             {
-                BoundsF = new RectangleF(0, 4, g, 1.6F),
+                BoundsF = new RectangleF(0, 4, contentWidth, 1.6F),
                 ForeColor = Color.FromArgb(40, 40, 40),
                 LineWidth = 2F
             });
 
             band.Controls.Add(new XRLabel
             {
-                BoundsF = new RectangleF(0, 12, g, 20),
+                BoundsF = new RectangleF(0, 12, contentWidth, 20),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 10.2F, System.Drawing.FontStyle.Bold),
                 ForeColor = Color.FromArgb(40, 40, 40),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = CompanyDisplayName(f)
+                Text = CompanyDisplayName(context)
             });
 
             band.Controls.Add(new XRLabel
             {
-                BoundsF = new RectangleF(0, 36, g, 28),
+                BoundsF = new RectangleF(0, 36, contentWidth, 28),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 15.8F, System.Drawing.FontStyle.Bold),
                 ForeColor = Color.Black,
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = f?.Title ?? Common.ErrorMessageService.Instance.GetMessage("ReportExportDefaultTitle")
+                Text = context?.Title ?? Common.ErrorMessageService.Instance.GetMessage("ReportExportDefaultTitle")
             });
 
             band.Controls.Add(new XRLabel
             {
-                BoundsF = new RectangleF(0, 66, g, 18),
+                BoundsF = new RectangleF(0, 66, contentWidth, 18),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 9.3F, System.Drawing.FontStyle.Regular),
                 ForeColor = Color.FromArgb(55, 55, 55),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = BuildDateRangeText(f)
+                Text = BuildDateRangeText(context)
             });
 
             band.Controls.Add(new XRLabel
             {
-                BoundsF = new RectangleF(0, 86, g, 16),
+                BoundsF = new RectangleF(0, 86, contentWidth, 16),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 8.4F, System.Drawing.FontStyle.Regular),
                 ForeColor = Color.FromArgb(75, 75, 75),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = BuildTemplateText(f, false)
+                Text = BuildTemplateText(context, false)
             });
 
 
-            var currencyLine = DocumentCurrencyNote(f);
+            var currencyLine = DocumentCurrencyNote(context);
             band.Controls.Add(new XRLabel
             {
-                BoundsF = new RectangleF(0, 102, g, 16),
+                BoundsF = new RectangleF(0, 102, contentWidth, 16),
                 Font = new Font(Localization2.UiStrings.DefaultFontFamily(), 8.2F, System.Drawing.FontStyle.Regular),
                 ForeColor = Color.FromArgb(85, 85, 85),
                 RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
@@ -960,25 +960,25 @@ namespace RalveDor.AppReports.Common
         }
 
         /// <summary>
-        /// i selects the official style: a taller wrapped header with only a bottom border, instead
+        /// isOfficial selects the official style: a taller wrapped header with only a bottom border, instead
         /// of a filled header with full borders.
         /// </summary>
-        private PageHeaderBand BuildPageHeader(ReportContext f, List<PrintColumn> g, float[] h, bool i)
+        private PageHeaderBand BuildPageHeader(ReportContext context, List<PrintColumn> columns, float[] widths, bool isOfficial)
         {
             var band = new PageHeaderBand
             {
-                HeightF = i ? 62 : 36
+                HeightF = isOfficial ? 62 : 36
             };
 
             var table = new XRTable
             {
-                BoundsF = new RectangleF(0, 0, h.Sum(), i ? 58 : 32),
-                Font = new Font(Localization2.UiStrings.DefaultFontFamily(), i ? 9F : 10F, System.Drawing.FontStyle.Bold),
-                Padding = i ? new PaddingInfo(2, 2, 2, 2) : new PaddingInfo(6, 6, 2, 2),
+                BoundsF = new RectangleF(0, 0, widths.Sum(), isOfficial ? 58 : 32),
+                Font = new Font(Localization2.UiStrings.DefaultFontFamily(), isOfficial ? 9F : 10F, System.Drawing.FontStyle.Bold),
+                Padding = isOfficial ? new PaddingInfo(2, 2, 2, 2) : new PaddingInfo(6, 6, 2, 2),
                 TextAlignment = TextAlignment.MiddleCenter
             };
 
-            if (i)
+            if (isOfficial)
             {
                 table.Borders = DevExpress.XtraPrinting.BorderSide.Bottom;
                 table.BorderWidth = 1F;
@@ -995,50 +995,49 @@ namespace RalveDor.AppReports.Common
 
             var row = new XRTableRow
             {
-                HeightF = i ? 58 : 32
+                HeightF = isOfficial ? 58 : 32
             };
 
-            for (int j = 0; j < g.Count; j++)
+            for (int j = 0; j < columns.Count; j++)
             {
                 row.Cells.Add(new XRTableCell
                 {
-                    WidthF = h[j],
-                    Text = g[j].Definition.Caption ?? g[j].Definition.FieldName,
+                    WidthF = widths[j],
+                    Text = columns[j].Definition.Caption ?? columns[j].Definition.FieldName,
                     RightToLeft = DevExpress.XtraReports.UI.RightToLeft.Yes,
                     TextAlignment = TextAlignment.MiddleCenter,
                     Multiline = true,
                     WordWrap = true,
-                    Font = new Font(Localization2.UiStrings.DefaultFontFamily(), i ? 9F : 10F, System.Drawing.FontStyle.Bold),
-                    Padding = i ? new PaddingInfo(2, 2, 2, 2) : new PaddingInfo(6, 6, 2, 2)
+                    Font = new Font(Localization2.UiStrings.DefaultFontFamily(), isOfficial ? 9F : 10F, System.Drawing.FontStyle.Bold),
+                    Padding = isOfficial ? new PaddingInfo(2, 2, 2, 2) : new PaddingInfo(6, 6, 2, 2)
                 });
             }
 
             table.Rows.Add(row);
-            ForceRightToLeftColumnOrder(table, f?.ForceRightToLeftColumnOrder ?? true);
+            ForceRightToLeftColumnOrder(table, context?.ForceRightToLeftColumnOrder ?? true);
             band.Controls.Add(table);
             return band;
         }
 
         /// <summary>
-        /// f is the report, g the context, h the columns, i their widths, and j selects the
-        /// official template.
+        /// isOfficial selects the official template.
         /// </summary>
-        private DetailBand BuildDetailBand(XtraReport f, ReportContext g, List<PrintColumn> h, float[] i, bool j)
+        private DetailBand BuildDetailBand(XtraReport report, ReportContext context, List<PrintColumn> columns, float[] widths, bool isOfficial)
         {
             var band = new DetailBand
             {
-                HeightF = j ? 28 : 32,
+                HeightF = isOfficial ? 28 : 32,
                 KeepTogether = true
             };
 
             var table = new XRTable
             {
-                BoundsF = new RectangleF(0, 0, i.Sum(), j ? 28 : 32),
-                Font = new Font(Localization2.UiStrings.DefaultFontFamily(), j ? 8.8F : 9F, System.Drawing.FontStyle.Regular)
+                BoundsF = new RectangleF(0, 0, widths.Sum(), isOfficial ? 28 : 32),
+                Font = new Font(Localization2.UiStrings.DefaultFontFamily(), isOfficial ? 8.8F : 9F, System.Drawing.FontStyle.Regular)
             };
             // The official style draws only bottom rules between rows; the analytical style also
             // draws side borders and padding.
-            if (j)
+            if (isOfficial)
             {
                 table.Borders = DevExpress.XtraPrinting.BorderSide.Bottom;
                 table.BorderWidth = 0.7F;
@@ -1054,34 +1053,34 @@ namespace RalveDor.AppReports.Common
 
             var row = new XRTableRow
             {
-                HeightF = j ? 28 : 32
+                HeightF = isOfficial ? 28 : 32
             };
 
-            for (int k = 0; k < h.Count; k++)
+            for (int k = 0; k < columns.Count; k++)
             {
-                var definition = h[k].Definition;
+                var definition = columns[k].Definition;
                 // Only free-text columns wrap and print right to left. Numbers, dates, percentages
                 // and the serial column stay on one line and left to right, so signs, separators
                 // and dash markers keep their order.
                 bool allowWrap = definition.DataType == ColumnDataType.Text && !string.Equals(definition.FieldName, Common.ErrorMessageService.Instance.GetMessage("SerialNoFieldName"), StringComparison.OrdinalIgnoreCase);
                 var cell = new XRTableCell
                 {
-                    WidthF = i[k],
-                    Padding = j ? new PaddingInfo(4, 4, 2, 2) : new PaddingInfo(6, 6, 3, 3),
+                    WidthF = widths[k],
+                    Padding = isOfficial ? new PaddingInfo(4, 4, 2, 2) : new PaddingInfo(6, 6, 3, 3),
                     Multiline = allowWrap,
                     WordWrap = allowWrap,
                     CanGrow = true,
                     RightToLeft = allowWrap ? DevExpress.XtraReports.UI.RightToLeft.Yes : DevExpress.XtraReports.UI.RightToLeft.No,
-                    TextAlignment = MapAlignment(definition.Alignment, j)
+                    TextAlignment = MapAlignment(definition.Alignment, isOfficial)
                 };
 
                 // Cells read the prepared table by PrintFieldName, never by the source field name.
-                cell.ExpressionBindings.Add(new ExpressionBinding(Localization2.UiStrings.BindingEventName(), Localization2.UiStrings.BindingPropertyName(), Common.ErrorMessageService.Instance.GetMessage("BeforePrintExpressionPrefix") + h[k].PrintFieldName + Common.ErrorMessageService.Instance.GetMessage("BeforePrintExpressionSuffix")));
+                cell.ExpressionBindings.Add(new ExpressionBinding(Localization2.UiStrings.BindingEventName(), Localization2.UiStrings.BindingPropertyName(), Common.ErrorMessageService.Instance.GetMessage("BeforePrintExpressionPrefix") + columns[k].PrintFieldName + Common.ErrorMessageService.Instance.GetMessage("BeforePrintExpressionSuffix")));
                 row.Cells.Add(cell);
             }
 
             table.Rows.Add(row);
-            ForceRightToLeftColumnOrder(table, g?.ForceRightToLeftColumnOrder ?? true);
+            ForceRightToLeftColumnOrder(table, context?.ForceRightToLeftColumnOrder ?? true);
             band.Controls.Add(table);
 
             // Fonts are built once per band and reused by every BeforePrint call instead of being
@@ -1098,7 +1097,7 @@ namespace RalveDor.AppReports.Common
             // previous row's style into the next row.
             band.BeforePrint += (object sender, System.ComponentModel.CancelEventArgs e) =>
             {
-                var rowViewForStyle = f.GetCurrentRow() as DataRowView;
+                var rowViewForStyle = report.GetCurrentRow() as DataRowView;
                 // With no current row, the row is styled as a detail row. The marker read here is
                 // the normalised value GetMarker wrote into the prepared table, so it is one of
                 // the four marker keys.
@@ -1106,7 +1105,7 @@ namespace RalveDor.AppReports.Common
                 // True for grand, total and subtotal markers, and also for detail rows whose group
                 // flag column is set. Those flagged detail rows only get the bold detail font.
                 bool totalContext = rowViewForStyle != null && rowViewForStyle[Common.ErrorMessageService.Instance.GetMessage("IsTotalFieldName")] != System.DBNull.Value && Convert.ToBoolean(rowViewForStyle[Common.ErrorMessageService.Instance.GetMessage("IsTotalFieldName")]);
-                if (j)
+                if (isOfficial)
                 {
                     if (marker == Common.ErrorMessageService.Instance.GetMessage("MarkerGrand"))
                     {
@@ -1159,25 +1158,25 @@ namespace RalveDor.AppReports.Common
             return band;
         }
 
-        private PageFooterBand BuildFooterBand(ReportContext f, float g)
+        private PageFooterBand BuildFooterBand(ReportContext context, float contentWidth)
         {
             return MelroliaReportFooter.Build(
-                g,
+                contentWidth,
                 new MelroliaReportFooter.FooterOptions
                 {
                     IsOfficial = false,
-                    CurrencyLine = ResolveFooterNote(f)
+                    CurrencyLine = ResolveFooterNote(context)
                 });
         }
 
-        private PageFooterBand BuildOfficialFooterBand(ReportContext f, float g)
+        private PageFooterBand BuildOfficialFooterBand(ReportContext context, float contentWidth)
         {
             return MelroliaReportFooter.Build(
-                g,
+                contentWidth,
                 new MelroliaReportFooter.FooterOptions
                 {
                     IsOfficial = true,
-                    CurrencyLine = ResolveFooterNote(f)
+                    CurrencyLine = ResolveFooterNote(context)
                 });
         }
 
@@ -1211,11 +1210,11 @@ namespace RalveDor.AppReports.Common
             }
         }
 
-        private DevExpress.XtraPrinting.TextAlignment MapAlignment(DevExpress.Utils.HorzAlignment f, bool g)
+        private DevExpress.XtraPrinting.TextAlignment MapAlignment(DevExpress.Utils.HorzAlignment alignment, bool isOfficial)
         {
-            // Near and Default map to MiddleRight like Far; only Center differs. g does not change
-            // the result.
-            switch (f)
+            // Near and Default map to MiddleRight like Far; only Center differs. isOfficial does not
+            // change the result.
+            switch (alignment)
             {
                 case DevExpress.Utils.HorzAlignment.Center:
                     return DevExpress.XtraPrinting.TextAlignment.MiddleCenter;
@@ -1230,73 +1229,73 @@ namespace RalveDor.AppReports.Common
         /// Both dates give a range, and a single date gets its own to-only or from-only prefix. No
         /// dates give an empty string.
         /// </summary>
-        private string BuildDateRangeText(ReportContext f)
+        private string BuildDateRangeText(ReportContext context)
         {
-            if (f == null)
+            if (context == null)
                 return string.Empty;
 
-            if (f.DateFrom.HasValue && f.DateTo.HasValue)
-                return Common.ErrorMessageService.Instance.GetMessage("PeriodStart") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateFrom.Value) + Common.ErrorMessageService.Instance.GetMessage("PeriodToken") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateTo.Value);
+            if (context.DateFrom.HasValue && context.DateTo.HasValue)
+                return Common.ErrorMessageService.Instance.GetMessage("PeriodStart") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(context.DateFrom.Value) + Common.ErrorMessageService.Instance.GetMessage("PeriodToken") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(context.DateTo.Value);
 
-            if (f.DateTo.HasValue)
-                return Common.ErrorMessageService.Instance.GetMessage("PeriodToOnly") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateTo.Value);
+            if (context.DateTo.HasValue)
+                return Common.ErrorMessageService.Instance.GetMessage("PeriodToOnly") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(context.DateTo.Value);
 
-            if (f.DateFrom.HasValue)
-                return Common.ErrorMessageService.Instance.GetMessage("PeriodFromOnly") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(f.DateFrom.Value);
+            if (context.DateFrom.HasValue)
+                return Common.ErrorMessageService.Instance.GetMessage("PeriodFromOnly") + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(context.DateFrom.Value);
 
             return string.Empty;
         }
 
         /// <summary>
         /// The subtitle comes first when present, then the official sign text or the
-        /// printed-from-system text chosen by g. Blank parts are dropped before joining.
+        /// printed-from-system text chosen by isOfficial. Blank parts are dropped before joining.
         /// </summary>
-        private string BuildTemplateText(ReportContext f, bool g)
+        private string BuildTemplateText(ReportContext context, bool isOfficial)
         {
             var parts = new List<string>();
-            if (!string.IsNullOrWhiteSpace(f?.SubTitle))
-                parts.Add(f!.SubTitle!);
+            if (!string.IsNullOrWhiteSpace(context?.SubTitle))
+                parts.Add(context!.SubTitle!);
 
-            parts.Add(g ? Common.ErrorMessageService.Instance.GetMessage("OfficialSignText") : Common.ErrorMessageService.Instance.GetMessage("PrintedFromSystemText"));
+            parts.Add(isOfficial ? Common.ErrorMessageService.Instance.GetMessage("OfficialSignText") : Common.ErrorMessageService.Instance.GetMessage("PrintedFromSystemText"));
             return string.Join(Common.ErrorMessageService.Instance.GetMessage("PartSeparator"), parts.Where(p => !string.IsNullOrWhiteSpace(p)));
         }
 
-        private string DocumentPrintMoneyFormat(ReportContext f)
+        private string DocumentPrintMoneyFormat(ReportContext context)
         {
             // The document currency picks the money format, and the base currency is used only
             // when that is blank.
-            string currency = f?.DocumentCurrencyName;
+            string currency = context?.DocumentCurrencyName;
             if (string.IsNullOrWhiteSpace(currency))
-                currency = f?.BaseCurrencyName;
+                currency = context?.BaseCurrencyName;
             return RalveDor.Classes.MoneyPrintFormat.For(currency).DisplayFormatString;
         }
 
-        private string DocumentCurrencyNote(ReportContext f)
+        private string DocumentCurrencyNote(ReportContext context)
         {
             // Only an explicit false hides the note; a null context still gets the formatted
             // currency label.
-            if (f != null && !f.ShowCurrencyNote)
+            if (context != null && !context.ShowCurrencyNote)
                 return string.Empty;
             // An explicit CurrencyNote replaces the formatted label.
-            if (!string.IsNullOrWhiteSpace(f?.CurrencyNote))
-                return f.CurrencyNote;
-            return global::App.CurrencyFormatter.FormatCurrencyLabel(f?.DocumentCurrencyName, f?.BaseCurrencyName, f?.ExchangeRate, true);
+            if (!string.IsNullOrWhiteSpace(context?.CurrencyNote))
+                return context.CurrencyNote;
+            return global::App.CurrencyFormatter.FormatCurrencyLabel(context?.DocumentCurrencyName, context?.BaseCurrencyName, context?.ExchangeRate, true);
         }
 
         /// <summary>
-        /// Footer text precedence: an explicit FooterNote, then the currency note, then g, then the
-        /// prefixed base currency name.
+        /// Footer text precedence: an explicit FooterNote, then the currency note, then fallbackNote, then
+        /// the prefixed base currency name.
         /// </summary>
-        private string ResolveFooterNote(ReportContext f, string g = null)
+        private string ResolveFooterNote(ReportContext context, string fallbackNote = null)
         {
-            if (!string.IsNullOrWhiteSpace(f?.FooterNote))
-                return f.FooterNote;
-            var currencyLine = DocumentCurrencyNote(f);
+            if (!string.IsNullOrWhiteSpace(context?.FooterNote))
+                return context.FooterNote;
+            var currencyLine = DocumentCurrencyNote(context);
             if (!string.IsNullOrWhiteSpace(currencyLine))
                 return currencyLine;
-            if (!string.IsNullOrWhiteSpace(g))
-                return g;
-            return global::App.CurrencyFormatter.PrefixedName(f?.BaseCurrencyName);
+            if (!string.IsNullOrWhiteSpace(fallbackNote))
+                return fallbackNote;
+            return global::App.CurrencyFormatter.PrefixedName(context?.BaseCurrencyName);
         }
 
         /// <summary>
@@ -1327,23 +1326,23 @@ namespace RalveDor.AppReports.Common
         /// <summary>
         /// A missing column or DBNull gives an empty string, so callers need no null checks.
         /// </summary>
-        private static string GetString(DataTable f, DataRow g, string h)
+        private static string GetString(DataTable table, DataRow row, string columnName)
         {
-            if (f == null || g == null || !f.Columns.Contains(h) || g[h] == DBNull.Value)
+            if (table == null || row == null || !table.Columns.Contains(columnName) || row[columnName] == DBNull.Value)
                 return string.Empty;
-            return Convert.ToString(g[h]) ?? string.Empty;
+            return Convert.ToString(row[columnName]) ?? string.Empty;
         }
 
         /// <summary>
         /// Accepts a bool, "true" or "false" in any case, or an integer where nonzero means true.
         /// Missing columns, DBNull, blanks and other text such as "yes" give false.
         /// </summary>
-        private static bool GetFlag(DataTable f, DataRow g, string h)
+        private static bool GetFlag(DataTable table, DataRow row, string columnName)
         {
-            if (f == null || g == null || !f.Columns.Contains(h) || g[h] == DBNull.Value)
+            if (table == null || row == null || !table.Columns.Contains(columnName) || row[columnName] == DBNull.Value)
                 return false;
 
-            object value = g[h];
+            object value = row[columnName];
             if (value is bool b)
                 return b;
 
