@@ -105,20 +105,20 @@ namespace RalveDor.AppReports.Accounts
             );
         }
 
-        private void ConfigDate(DateEdit f)
+        private void ConfigDate(DateEdit dateEdit)
         {
-            if (f == null) return;
-            f.Properties.CalendarView = DevExpress.XtraEditors.Repository.CalendarView.Classic;
-            f.Properties.VistaDisplayMode = DevExpress.Utils.DefaultBoolean.True;
-            f.Properties.Mask.MaskType = MaskType.DateTime;
-            f.Properties.Mask.EditMask = Classes.ClsMain.EditMask;
+            if (dateEdit == null) return;
+            dateEdit.Properties.CalendarView = DevExpress.XtraEditors.Repository.CalendarView.Classic;
+            dateEdit.Properties.VistaDisplayMode = DevExpress.Utils.DefaultBoolean.True;
+            dateEdit.Properties.Mask.MaskType = MaskType.DateTime;
+            dateEdit.Properties.Mask.EditMask = Classes.ClsMain.EditMask;
             // The same mask serves for editing and display, so typed and shown dates use one
             // format.
-            f.Properties.Mask.UseMaskAsDisplayFormat = true;
-            f.Properties.DisplayFormat.FormatType = FormatType.DateTime;
-            f.Properties.DisplayFormat.FormatString = Classes.ClsMain.EditMask;
-            f.Properties.EditFormat.FormatType = FormatType.DateTime;
-            f.Properties.EditFormat.FormatString = Classes.ClsMain.EditMask;
+            dateEdit.Properties.Mask.UseMaskAsDisplayFormat = true;
+            dateEdit.Properties.DisplayFormat.FormatType = FormatType.DateTime;
+            dateEdit.Properties.DisplayFormat.FormatString = Classes.ClsMain.EditMask;
+            dateEdit.Properties.EditFormat.FormatType = FormatType.DateTime;
+            dateEdit.Properties.EditFormat.FormatString = Classes.ClsMain.EditMask;
         }
 
         private void Form_Load(object sender, EventArgs e)
@@ -157,25 +157,25 @@ namespace RalveDor.AppReports.Accounts
                     _selectedCenterId = _cid;
             };
         }
-        private void SetupLookup(GridLookUpEdit f, DataTable g, string h, string i)
+        private void SetupLookup(GridLookUpEdit lookup, DataTable source, string displayMember, string valueMember)
         {
-            f.Properties.DataSource = g;
-            f.Properties.DisplayMember = h;
-            f.Properties.ValueMember = i;
-            f.Properties.PopulateViewColumns();
-            var view = f.Properties.View;
+            lookup.Properties.DataSource = source;
+            lookup.Properties.DisplayMember = displayMember;
+            lookup.Properties.ValueMember = valueMember;
+            lookup.Properties.PopulateViewColumns();
+            var view = lookup.Properties.View;
             if (view != null)
             {
                 // The key column is hidden only when it differs from the display column; if both
                 // were the same field, hiding it would leave nothing to show.
-                if (h != i && view.Columns[i] != null) view.Columns[i].Visible = false;
+                if (displayMember != valueMember && view.Columns[valueMember] != null) view.Columns[valueMember].Visible = false;
                 view.OptionsView.ShowColumnHeaders = false;
                 view.OptionsView.ShowIndicator = false;
                 view.OptionsView.ShowFooter = false;
             }
             // Selection is cleared after rebinding, so callers must set EditValue afterwards, as
             // Form_Load does with 0.
-            f.EditValue = null;
+            lookup.EditValue = null;
         }
         private void ConfigureGrid()
         {
