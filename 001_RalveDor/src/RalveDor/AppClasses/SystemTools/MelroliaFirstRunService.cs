@@ -691,7 +691,7 @@ namespace RalveDor.AppClasses.SystemTools
     /// <summary>
     /// السنة المالية: إما سلسلة سنوات تاريخية (وضع مكتب المحاسبة) أو سنة واحدة تُحدَّث أو تُنشأ.
     /// </summary>
-    private static void HandleFiscalYear(MySqlConnection f, MySqlTransaction g, MelroliaFirstRunModel model)
+    private static void HandleFiscalYear(MySqlConnection db, MySqlTransaction trans, MelroliaFirstRunModel model)
         {
             // Uses ActivityKinds when non-empty, else the single ActivityKind, else null.
             IEnumerable<string> selectedKinds = (model.ActivityKinds == null || model.ActivityKinds.Count <= 0)
@@ -717,7 +717,7 @@ namespace RalveDor.AppClasses.SystemTools
                     bool hasExtColumnsSeries = MelroliaSchemaContract.HasFiscalYearExtendedMetadataColumns(new DatabaseAccess());
 
                     object seedYearObj;
-                    using (MySqlCommand cmdSeedYear = new MySqlCommand(Localization2.UiStrings.hBV(), f, g))
+                    using (MySqlCommand cmdSeedYear = new MySqlCommand(Localization2.UiStrings.hBV(), db, trans))
                         seedYearObj = cmdSeedYear.ExecuteScalar();
 
                     // An existing year with no documents is rewritten to cover the first series
@@ -726,7 +726,7 @@ namespace RalveDor.AppClasses.SystemTools
                     if (seedYearObj != null && seedYearObj != DBNull.Value)
                     {
                         int seedYear = Convert.ToInt32(seedYearObj);
-                        if (FiscalYearBaseCurrencyService.CountFiscalYearDocuments(f, g, seedYear) == 0)
+                        if (FiscalYearBaseCurrencyService.CountFiscalYearDocuments(db, trans, seedYear) == 0)
                         {
                             DateTime seedStart = new DateTime(from, 1, 1);
                             DateTime seedEnd = new DateTime(from, 12, 31);
@@ -734,7 +734,7 @@ namespace RalveDor.AppClasses.SystemTools
                             using (MySqlCommand cmd = new MySqlCommand(
                                 hasExtColumnsSeries
                                     ? Localization2.UiStrings.kuS()
-                                    : Localization2.UiStrings.kur(), f, g))
+                                    : Localization2.UiStrings.kur(), db, trans))
                             {
                                 cmd.Parameters.AddWithValue(Localization2.UiStrings.bDG(), seedName);
                                 cmd.Parameters.AddWithValue(Localization2.UiStrings.bAu(), seedStart);
@@ -755,7 +755,7 @@ namespace RalveDor.AppClasses.SystemTools
                         DateTime end = new DateTime(year, 12, 31);
                         object conflict;
                         using (MySqlCommand cmd = new MySqlCommand(
-                            Localization2.UiStrings.hBW(), f, g))
+                            Localization2.UiStrings.hBW(), db, trans))
                         {
                             cmd.Parameters.AddWithValue(Localization2.UiStrings.bAu(), start);
                             cmd.Parameters.AddWithValue(Localization2.UiStrings.bDa(), end);
@@ -768,7 +768,7 @@ namespace RalveDor.AppClasses.SystemTools
                             using (MySqlCommand cmd = new MySqlCommand(
                                 hasExtColumnsSeries
                                     ? Localization2.UiStrings.kuU()
-                                    : Localization2.UiStrings.kut(), f, g))
+                                    : Localization2.UiStrings.kut(), db, trans))
                             {
                                 cmd.Parameters.AddWithValue(Localization2.UiStrings.bDG(), Localization2.UiStrings.bcV() + year.ToString(System.Globalization.CultureInfo.InvariantCulture));
                                 cmd.Parameters.AddWithValue(Localization2.UiStrings.bAu(), start);
@@ -794,7 +794,7 @@ namespace RalveDor.AppClasses.SystemTools
                 throw new InvalidOperationException(Localization2.UiStrings.Kzy());
 
             object seedYearExisting;
-            using (MySqlCommand cmdSeed = new MySqlCommand(Localization2.UiStrings.hBV(), f, g))
+            using (MySqlCommand cmdSeed = new MySqlCommand(Localization2.UiStrings.hBV(), db, trans))
                 seedYearExisting = cmdSeed.ExecuteScalar();
 
             int existingYearId = (seedYearExisting != null && seedYearExisting != DBNull.Value) ? Convert.ToInt32(seedYearExisting) : 0;
@@ -807,7 +807,7 @@ namespace RalveDor.AppClasses.SystemTools
             // user.
             string govERR = MelroliaFiscalYearPolicyService.ValidateFiscalYearGovernance(
                 null, existingYearId, checkStart, checkEnd, checkExtended,
-                checkExtendedStart, selectedKinds, false, f, g);
+                checkExtendedStart, selectedKinds, false, db, trans);
             if (!string.IsNullOrWhiteSpace(govERR))
                 throw MelroliaErrorHandling.MarkUserFacing(new InvalidOperationException(govERR));
 
@@ -828,7 +828,7 @@ namespace RalveDor.AppClasses.SystemTools
                 DateTime? curStart = null;
                 DateTime? curEnd = null;
                 string curName = string.Empty;
-                using (MySqlCommand cmdYear = new MySqlCommand(Localization2.UiStrings.kuu(), f, g))
+                using (MySqlCommand cmdYear = new MySqlCommand(Localization2.UiStrings.kuu(), db, trans))
                 {
                     cmdYear.Parameters.AddWithValue(Localization2.UiStrings.NL(), seedYear2);
                     using (MySqlDataReader r = cmdYear.ExecuteReader())
@@ -849,14 +849,14 @@ namespace RalveDor.AppClasses.SystemTools
                 // Unchanged dates always reach the full update, even when the year has documents.
                 if (datesChanged)
                 {
-                    int hist = FiscalYearBaseCurrencyService.CountFiscalYearDocuments(f, g, seedYear2);
+                    int hist = FiscalYearBaseCurrencyService.CountFiscalYearDocuments(db, trans, seedYear2);
                     // With documents the bounds stay, only the name is updated, and the method
                     // returns before the fiscal-year cache is invalidated.
                     if (hist > 0)
                     {
                         // توجد حركات في السنة الحالية: يُغيَّر الاسم فقط وتبقى الحدود مع تنبيه.
                         model.AppliedNotices.Add(Localization2.UiStrings.kuV() + curName + Localization2.UiStrings.dGW() + (curStart.HasValue ? curStart.Value.ToString(Localization2.UiStrings.hy(), System.Globalization.CultureInfo.InvariantCulture) : Localization2.UiStrings.EmptyMarker()) + Localization2.UiStrings.gry() + (curEnd.HasValue ? curEnd.Value.ToString(Localization2.UiStrings.hy(), System.Globalization.CultureInfo.InvariantCulture) : Localization2.UiStrings.EmptyMarker()) + Localization2.UiStrings.kuv() + hist.ToString(System.Globalization.CultureInfo.InvariantCulture) + Localization2.UiStrings.kuW());
-                        using (MySqlCommand cmdOpen = new MySqlCommand(Localization2.UiStrings.kuw(), f, g))
+                        using (MySqlCommand cmdOpen = new MySqlCommand(Localization2.UiStrings.kuw(), db, trans))
                         {
                             cmdOpen.Parameters.AddWithValue(Localization2.UiStrings.bDG(), model.FiscalYearName ?? string.Empty);
                             cmdOpen.Parameters.AddWithValue(Localization2.UiStrings.NL(), seedYear2);
@@ -870,7 +870,7 @@ namespace RalveDor.AppClasses.SystemTools
                 // which fills a default name.
                 using (MySqlCommand cmd = new MySqlCommand(hasExtColumns
                         ? Localization2.UiStrings.kux()
-                        : Localization2.UiStrings.kuX(), f, g))
+                        : Localization2.UiStrings.kuX(), db, trans))
                 {
                     cmd.Parameters.AddWithValue(Localization2.UiStrings.bDG(), model.FiscalYearName ?? string.Empty);
                     cmd.Parameters.AddWithValue(Localization2.UiStrings.bAu(), model.FiscalYearStart.Value.Date);
@@ -892,7 +892,7 @@ namespace RalveDor.AppClasses.SystemTools
             {
                 using (MySqlCommand cmd = new MySqlCommand(hasExtColumns
                         ? Localization2.UiStrings.kuy()
-                        : Localization2.UiStrings.kuY(), f, g))
+                        : Localization2.UiStrings.kuY(), db, trans))
                 {
                     // A blank name becomes the fixed prefix plus the start year, e.g. a start in
                     // 2025 gives the prefix followed by 2025.
