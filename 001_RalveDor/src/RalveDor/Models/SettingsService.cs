@@ -498,11 +498,11 @@ namespace RalveDor.Models
                     DaqiqErrorHandling.TryLogException(ex, DaqiqErrorCategory.Printing, Messages.MessageTexts.azY(), null, Messages.MessageTexts.azv(), Messages.MessageTexts.azy(), Messages.MessageTexts.azZ(), null, null, DaqiqErrorSeverity.Error);
                 }
 
-                private static void SaveProfiles(ProfilesDocument f)
+                private static void SaveProfiles(ProfilesDocument document)
                 {
                     // A null document is saved as an empty one. Both events fire only after the
                     // write, and serialization or store failures are not caught here.
-                    var snap = JsonSerializer.Serialize(f ?? new ProfilesDocument());
+                    var snap = JsonSerializer.Serialize(document ?? new ProfilesDocument());
                     UserDocumentPrintPreferenceStore.SetMachineScoped(PrintProfiles.RepositoryKey, snap);
                     RalveDor.AppSettings.AppEvents.RaisePrintSettingsChanged();
                     RalveDor.AppSettings.AppEvents.RaiseSettingsChanged(RepositoryKey);
