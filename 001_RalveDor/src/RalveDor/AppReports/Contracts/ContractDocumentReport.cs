@@ -70,10 +70,10 @@ namespace RalveDor.AppReports.Contracts
             return r;
         }
 
-        private void Populate(ContractDocument f, string rtfBody, bool official,
+        private void Populate(ContractDocument document, string rtfBody, bool official,
             string verificationFooter = null, string watermark = null)
         {
-            ContractHeader h = f.Header;
+            ContractHeader h = document.Header;
 
             // ---- Page header — masthead: logo, company name and contact line,
             // with an accent line underneath.
@@ -105,7 +105,7 @@ namespace RalveDor.AppReports.Contracts
                 Font = new DXFont(UiStrings.DefaultFontFamily(), 9.5f),
                 ForeColor = Color.DimGray,
                 TextAlignment = TextAlignment.MiddleCenter,
-                Text = "الجهة الممثَّلة: " + TrimOrFallback(f.Header.PartyRepresentative, "—") + "  |  قيمة العقد: " + ContractDisplay.Money(h.CurrentValue) + "  |  من " + ContractDisplay.Date(h.StartDate) + " إلى " + ContractDisplay.Date(h.EndDate)
+                Text = "الجهة الممثَّلة: " + TrimOrFallback(document.Header.PartyRepresentative, "—") + "  |  قيمة العقد: " + ContractDisplay.Money(h.CurrentValue) + "  |  من " + ContractDisplay.Date(h.StartDate) + " إلى " + ContractDisplay.Date(h.EndDate)
             });
             report.Controls.Add(new XRLine
             {
@@ -152,10 +152,10 @@ namespace RalveDor.AppReports.Contracts
             // ---- Report footer — signature block, then on the Draft print the annex
             // tables, which open on a page of their own.
             var rf = new ReportFooterBand { HeightF = 130, CanShrink = true };
-            BuildSignatureBlock(rf, f);
+            BuildSignatureBlock(rf, document);
             // Annex tables go only on the Draft print; the Official print ends after the signature
             // block.
-            if (!official) AppendAnnexes(rf, f);
+            if (!official) AppendAnnexes(rf, document);
             Bands.Add(rf);
 
             // ---- Page footer — page number, contract number with the optional
@@ -256,9 +256,9 @@ namespace RalveDor.AppReports.Contracts
 
         // Signature block: our side and the other party side by side, each with its
         // representative and title, followed by the print date and the printing user.
-        private static void BuildSignatureBlock(Band rf, ContractDocument f)
+        private static void BuildSignatureBlock(Band rf, ContractDocument document)
         {
-            ContractHeader h = f.Header;
+            ContractHeader h = document.Header;
             // On a sale contract our side carries the configured company name.
             string ourName = h.Direction == ContractDirection.Sale
                 ? TrimOrFallback(AppSettings2.Default?.ComName, "شركة النخبة للأنظمة")
@@ -325,7 +325,7 @@ namespace RalveDor.AppReports.Contracts
         }
 
         // ----- Annex tables: Milestones (المراحل) and Amendments (التعديلات) ------
-        private void AppendAnnexes(ReportFooterBand rf, ContractDocument f)
+        private void AppendAnnexes(ReportFooterBand rf, ContractDocument document)
         {
             // The signature block occupies y 0..130; the annex tables open on a fresh
             // page.
@@ -354,7 +354,7 @@ namespace RalveDor.AppReports.Contracts
             float[] msw = { 0.5f, 3.2f, 1.2f, 1.4f, 1.2f, 1.4f, 1.4f, 1.1f };
             var msRows = new List<string[]>();
             decimal sumAmt = 0m, sumBill = 0m;
-            foreach (var m in f.Milestones)
+            foreach (var m in document.Milestones)
             {
                 // Inactive milestones are left out of both the rows and the totals, so the totals
                 // match the printed rows.
@@ -380,13 +380,13 @@ namespace RalveDor.AppReports.Contracts
             y += 18f;
 
             // Annex 2 — Amendments (التعديلات) — only when any exist.
-            if (f.Amendments.Count > 0)
+            if (document.Amendments.Count > 0)
             {
                 string[] am = { "المعرّف", "النوع", "التاريخ", "نوع التعديل", "قبل",
                                 "الفرق", "بعد", "الحالة" };
                 float[] amw = { 0.5f, 1.6f, 1.2f, 2.4f, 1.4f, 1.4f, 1.4f, 1.0f };
                 var amRows = new List<string[]>();
-                foreach (var a in f.Amendments)
+                foreach (var a in document.Amendments)
                     amRows.Add(new[] {
                         a.AmendmentNo.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         a.AmendmentCode ?? "—",
