@@ -71,13 +71,13 @@ namespace RalveDor.AppForms.Partner
         /// </summary>
         private PermissionRecord PR => _pr ?? PermissionService.For(ThisForm);
 
-        private static void SetEditorEnabled(BaseEdit f, bool on)
+        private static void SetEditorEnabled(BaseEdit editor, bool on)
         {
             // A null editor is ignored.
-            if (f == null) return;
-            f.Properties.ReadOnly = !on;
-            f.Enabled = on;
-            f.TabStop = on;
+            if (editor == null) return;
+            editor.Properties.ReadOnly = !on;
+            editor.Enabled = on;
+            editor.TabStop = on;
         }
 
         private void ApplyPermissions()
