@@ -219,15 +219,15 @@ namespace RalveDor.AppForms.Invoice
 
             // Decimals are clamped to 0–6, so "n4" is used for a spinner value of 4.
             int decimals = Math.Max(0, Math.Min(6, (int)_spnDecimals.Value));
-            string val = UiStrings.AmountFormat();
-            string DecimalFormat = "n" + decimals;
-            string tot = UiStrings.CostFormat();
+            string amountFormat = UiStrings.AmountFormat();
+            string decimalFormat = "n" + decimals;
+            string costFormat = UiStrings.CostFormat();
 
             Dec(new[]
             {
                 UiStrings.QuantityField(), UiStrings.PriceField(), UiStrings.DiscountField(), UiStrings.UnitCostField(),
                 UiStrings.LineCostField(), UiStrings.AllocationBasisField(), UiStrings.AllocatedAmountField(), UiStrings.FinalLineCostField()
-            }, val, true);
+            }, amountFormat, true);
 
             Dec(new[]
             {
@@ -235,15 +235,15 @@ namespace RalveDor.AppForms.Invoice
                 UiStrings.UnitCostInBaseField(), UiStrings.LineCostInBaseField(), UiStrings.ExpensePerUnitInBaseField(),
                 UiStrings.AllocatedAmountInBaseField(), UiStrings.AllocatedPerUnitInBaseField(),
                 UiStrings.FinalUnitCostInBaseField(), UiStrings.FinalLineCostInBaseField()
-            }, tot, false);
+            }, costFormat, false);
 
-            Sum(UiStrings.QuantityField(), val);
-            Sum(UiStrings.LineCostField(), val);
-            Sum(UiStrings.AllocatedAmountField(), val);
-            Sum(UiStrings.FinalLineCostField(), val);
-            Sum(UiStrings.LineCostInBaseField(), tot);
-            Sum(UiStrings.AllocatedAmountInBaseField(), tot);
-            Sum(UiStrings.FinalLineCostInBaseField(), tot);
+            Sum(UiStrings.QuantityField(), amountFormat);
+            Sum(UiStrings.LineCostField(), amountFormat);
+            Sum(UiStrings.AllocatedAmountField(), amountFormat);
+            Sum(UiStrings.FinalLineCostField(), amountFormat);
+            Sum(UiStrings.LineCostInBaseField(), costFormat);
+            Sum(UiStrings.AllocatedAmountInBaseField(), costFormat);
+            Sum(UiStrings.FinalLineCostInBaseField(), costFormat);
 
             Hide(UiStrings.CurrencyIdField());
             Hide(UiStrings.BaseCurrencyIdField());
@@ -286,7 +286,7 @@ namespace RalveDor.AppForms.Invoice
                     col.DisplayFormat.FormatType = FormatType.Numeric;
                     // Allocated per unit is the only column formatted with the user's decimals. It
                     // is also the only value rounded to them in RecalculatePreview.
-                    col.DisplayFormat.FormatString = field == UiStrings.AllocatedPerUnitField() ? DecimalFormat : format;
+                    col.DisplayFormat.FormatString = field == UiStrings.AllocatedPerUnitField() ? decimalFormat : format;
                     col.AppearanceCell.TextOptions.HAlignment = HorzAlignment.Far;
                     // Per-unit and base columns drop any footer sum. The Sum calls further down
                     // then add totals back only for the chosen base line columns.
