@@ -509,23 +509,23 @@ public sealed partial class MelroliaRepository
                          @ttype, 0, b'1', b'1', b'0',
                          @invId, @detId, @optype, @ref, @invId, @dt, @notes, @uid)
                         """;
-                    await using (var cmd2 = new MySqlCommand(insTrx, conn, tx))
+                    await using (var movementCmd = new MySqlCommand(insTrx, conn, tx))
                     {
-                        cmd2.Parameters.AddWithValue("@iuid", pl.ItemUnitId);
-                        cmd2.Parameters.AddWithValue("@sid", pl.StoreId);
-                        cmd2.Parameters.AddWithValue("@qty", pl.Quantity);
-                        cmd2.Parameters.AddWithValue("@cost", pl.UnitCost);
-                        cmd2.Parameters.AddWithValue("@curr", fyCtx.BaseCurrencyId);
-                        cmd2.Parameters.AddWithValue("@tcost", pl.TotalCost);
-                        cmd2.Parameters.AddWithValue("@ttype", invoiceType == 1 ? 0 : 1);
-                        cmd2.Parameters.AddWithValue("@optype", invoiceType == 1 ? 3 : 2);
-                        cmd2.Parameters.AddWithValue("@invId", invoiceId);
-                        cmd2.Parameters.AddWithValue("@detId", invoiceDetailId);
-                        cmd2.Parameters.AddWithValue("@ref", invRef);
-                        cmd2.Parameters.AddWithValue("@dt", invDate);
-                        cmd2.Parameters.AddWithValue("@notes", invoiceType == 1 ? "تعديل فاتورة مبيعات [" + invCode + "]" : "تعديل فاتورة مشتريات [" + invCode + "]");
-                        cmd2.Parameters.AddWithValue("@uid", user.Id);
-                        await cmd2.ExecuteNonQueryAsync(ct);
+                        movementCmd.Parameters.AddWithValue("@iuid", pl.ItemUnitId);
+                        movementCmd.Parameters.AddWithValue("@sid", pl.StoreId);
+                        movementCmd.Parameters.AddWithValue("@qty", pl.Quantity);
+                        movementCmd.Parameters.AddWithValue("@cost", pl.UnitCost);
+                        movementCmd.Parameters.AddWithValue("@curr", fyCtx.BaseCurrencyId);
+                        movementCmd.Parameters.AddWithValue("@tcost", pl.TotalCost);
+                        movementCmd.Parameters.AddWithValue("@ttype", invoiceType == 1 ? 0 : 1);
+                        movementCmd.Parameters.AddWithValue("@optype", invoiceType == 1 ? 3 : 2);
+                        movementCmd.Parameters.AddWithValue("@invId", invoiceId);
+                        movementCmd.Parameters.AddWithValue("@detId", invoiceDetailId);
+                        movementCmd.Parameters.AddWithValue("@ref", invRef);
+                        movementCmd.Parameters.AddWithValue("@dt", invDate);
+                        movementCmd.Parameters.AddWithValue("@notes", invoiceType == 1 ? "تعديل فاتورة مبيعات [" + invCode + "]" : "تعديل فاتورة مشتريات [" + invCode + "]");
+                        movementCmd.Parameters.AddWithValue("@uid", user.Id);
+                        await movementCmd.ExecuteNonQueryAsync(ct);
                     }
 
                     // Consumption runs per line after the detail insert, so it can be tied to the
@@ -545,15 +545,15 @@ public sealed partial class MelroliaRepository
                             VALUES
                             (@iuid, @sid, @dt, @qty, @qty, @cost, 'PurchaseInvoice', @invId, NOW())
                             """;
-                        await using (var cmd3 = new MySqlCommand(insLayer, conn, tx))
+                        await using (var layerCmd = new MySqlCommand(insLayer, conn, tx))
                         {
-                            cmd3.Parameters.AddWithValue("@iuid", pl.ItemUnitId);
-                            cmd3.Parameters.AddWithValue("@sid", pl.StoreId);
-                            cmd3.Parameters.AddWithValue("@dt", invDate);
-                            cmd3.Parameters.AddWithValue("@qty", pl.Quantity);
-                            cmd3.Parameters.AddWithValue("@cost", pl.UnitCost);
-                            cmd3.Parameters.AddWithValue("@invId", invoiceId);
-                            await cmd3.ExecuteNonQueryAsync(ct);
+                            layerCmd.Parameters.AddWithValue("@iuid", pl.ItemUnitId);
+                            layerCmd.Parameters.AddWithValue("@sid", pl.StoreId);
+                            layerCmd.Parameters.AddWithValue("@dt", invDate);
+                            layerCmd.Parameters.AddWithValue("@qty", pl.Quantity);
+                            layerCmd.Parameters.AddWithValue("@cost", pl.UnitCost);
+                            layerCmd.Parameters.AddWithValue("@invId", invoiceId);
+                            await layerCmd.ExecuteNonQueryAsync(ct);
                         }
                     }
                 }
