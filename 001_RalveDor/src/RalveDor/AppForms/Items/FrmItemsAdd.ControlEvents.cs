@@ -285,7 +285,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void BtnPrevious_ItemClick(object sender, EventArgs e)
+        private void BtnLast_ItemClick(object sender, EventArgs e)
         {
             // Jumps to the last index in itemIds.
             if (itemIds.Count > 0)
@@ -304,7 +304,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void BtnLast_ItemClick(object sender, EventArgs e)
+        private void BtnPrevious_ItemClick(object sender, EventArgs e)
         {
             // Moves one index back and stops at index 0.
             if (currentItemIndex > 0 && itemIds.Count > 0)
