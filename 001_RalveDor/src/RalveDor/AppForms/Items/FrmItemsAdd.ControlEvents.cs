@@ -323,7 +323,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private void BtnNew_ItemClick(object sender, EventArgs e)
+        private void SaveOrUpdateItem_ItemClick(object sender, EventArgs e)
         {
             if (!ValidateCompositions()) return;
 
