@@ -80,12 +80,12 @@ namespace RalveDor.AppForms.Contracts
         {
             // Pricing index 1 means the value comes from the lines. The value box is then disabled
             // whatever the rights, and the total is recomputed from the lines.
-            bool fixedCount = _cboPricing.SelectedIndex == 1;
+            bool unitPricing = _cboPricing.SelectedIndex == 1;
             bool editable = _doc != null && _doc.Header != null
                             && ContractStatusRules.IsEditable(_doc.Header.Status);
-            // & binds tighter than &&, so this reads (!fixedCount & editable) && rights.
-            SetControlEnabled(_txtValue, !fixedCount & editable && Permissions != null && (Permissions.CanAdd || Permissions.CanEdit));
-            if (fixedCount) RefreshValueFromLines();
+            // & binds tighter than &&, so this reads (!unitPricing & editable) && rights.
+            SetControlEnabled(_txtValue, !unitPricing & editable && Permissions != null && (Permissions.CanAdd || Permissions.CanEdit));
+            if (unitPricing) RefreshValueFromLines();
         }
         #endregion
 
