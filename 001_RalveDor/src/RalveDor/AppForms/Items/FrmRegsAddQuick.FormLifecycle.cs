@@ -577,9 +577,9 @@ namespace RalveDor.AppForms.Items
         /// </summary>
         private void UpdateCommandStates()
         {
-            bool hasSavedRegistrar = IsHeaderSaved();
+            bool savedHeaderLocked = IsSavedHeaderLocked();
             bool navigationAvailable = CanNavigateWithSupervisor;
-            bool canCreateNew = !IsEditMode && Permissions.CanAdd && !hasSavedRegistrar;
+            bool canCreateNew = !IsEditMode && Permissions.CanAdd && !savedHeaderLocked;
             bool canEditCurrentSaved = IsEditMode && CanEditWithSupervisor && IsNoBlockReason();
             bool editingContext = IsEditMode ? canEditCurrentSaved : canCreateNew;
             // Delete needs both delete and post rights, an editable saved register, and a status
@@ -762,10 +762,10 @@ namespace RalveDor.AppForms.Items
         }
 
         /// <summary>
-        /// A header counts as saved only when it has a positive id and IsLocked also holds. A
-        /// positive id alone is not enough.
+        /// True only when the header has a positive id and IsLocked also holds. A positive id
+        /// alone is not enough.
         /// </summary>
-        private bool IsHeaderSaved()
+        private bool IsSavedHeaderLocked()
         {
             if (GetCurrentRegHeadId() <= 0) return false;
             return IsLocked();

@@ -25,9 +25,9 @@ namespace RalveDor.AppForms.Items
         private DocumentAttachmentContext BuildAttachmentContext()
         {
             int docId = GetCurrentRegHeadId();
-            // Once the header counts as saved, attachments become read-only regardless of the
+            // Once the saved header is locked, attachments become read-only regardless of the
             // user's permissions.
-            bool locked = IsHeaderSaved();
+            bool locked = IsSavedHeaderLocked();
 
             return new DocumentAttachmentContext
             {
