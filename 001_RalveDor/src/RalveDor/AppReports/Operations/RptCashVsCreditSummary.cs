@@ -190,7 +190,7 @@ namespace RalveDor.AppReports.Operations
             // Null for the all-types row or a cleared editor.
             int? invType = LkpInvType.EditValue as int?;
 
-            SetUiLoading(false);
+            SetUiEnabled(false);
             // The overlay needs a window handle. Without one the load runs with no overlay and
             // _overlay stays null.
             if (Gc != null && Gc.IsHandleCreated)
@@ -231,11 +231,11 @@ namespace RalveDor.AppReports.Operations
             {
                 if (_overlay != null) SplashScreenManager.CloseOverlayForm(_overlay);
                 _overlay = null;
-                SetUiLoading(true);
+                SetUiEnabled(true);
             }
         }
 
-        private void SetUiLoading(bool ready)
+        private void SetUiEnabled(bool ready)
         {
             BtnLoad.Enabled = ready;
             BtnPrint.Enabled = ready;
