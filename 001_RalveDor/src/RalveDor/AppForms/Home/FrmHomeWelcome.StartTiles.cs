@@ -256,14 +256,14 @@ namespace RalveDor.AppForms.Home
             }
 
             // Only the toolbar step gets this extra "show" button. It leads to the confirm dialog
-            // in OnResetSettingsClicked, not to navigation.
+            // in OnConfirmOpeningBalancesClicked, not to navigation.
             if (string.Equals(step.DismissKey, RalveDor.Classes.StartTileCatalog.DismissToolbarKey, StringComparison.OrdinalIgnoreCase))
             {
                 var toolbarAction = CreateOutlineButton("نمایش", QuickTileMinWidthCompact);
                 toolbarAction.VerticalAlignment = System.Windows.VerticalAlignment.Center;
                 toolbarAction.Margin = new System.Windows.Thickness(6, 0, 0, 0);
                 FormKit.Tooltip(toolbarAction, "اجرای دکمه پخش صوت، مبدل، تغییر چیدمان‌ها و تابع در نوار بالای برنامه؛ همان فرمان‌ها را تنها یکبار پس از ورود با جادوگر شروع اجرا کنید");
-                toolbarAction.Click += OnResetSettingsClicked;
+                toolbarAction.Click += OnConfirmOpeningBalancesClicked;
                 System.Windows.Controls.Grid.SetColumn(toolbarAction, 3);
                 grid.Children.Add(toolbarAction);
             }
@@ -454,7 +454,7 @@ namespace RalveDor.AppForms.Home
         /// The setting is written only on Yes, and the start area is then rebuilt. No still leaves
         /// everything unchanged.
         /// </summary>
-        private void OnResetSettingsClicked(object sender, System.Windows.RoutedEventArgs e)
+        private void OnConfirmOpeningBalancesClicked(object sender, System.Windows.RoutedEventArgs e)
         {
             if (MessageBox.Show(Localization2.UiStrings.Gji(), Localization2.UiStrings.GjJ(), MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
             {
