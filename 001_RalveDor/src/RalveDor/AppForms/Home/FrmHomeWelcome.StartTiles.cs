@@ -368,7 +368,7 @@ namespace RalveDor.AppForms.Home
             FrmComInFo.CompanyInfoSaved -= OnCompanyInfoSaved;
         }
 
-        private void OnSettingsClicked(object sender, System.Windows.RoutedEventArgs e)
+        private void OnRefreshStartClicked(object sender, System.Windows.RoutedEventArgs e)
         {
             RefreshStart();
         }
