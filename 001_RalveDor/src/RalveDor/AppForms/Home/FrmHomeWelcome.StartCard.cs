@@ -421,7 +421,7 @@ namespace RalveDor.AppForms.Home
             var pending = measured.Where(step => !step.Done && !IsStepDismissed(step)).ToList();
             // Counts the measured steps that are dismissed and not done, so a finished setup
             // leaves none and the card can collapse.
-            int hiddenSteps = measured.Count(IsStepMeasuredIncomplete);
+            int hiddenSteps = measured.Count(IsHiddenPendingStep);
 
             if (pending.Count > 0)
             {

@@ -437,7 +437,7 @@ namespace RalveDor.AppForms.Home
         /// <summary>
         /// Done is not consulted here. Any step that is not dismissed counts, finished or not.
         /// </summary>
-        private bool IsStepIncomplete(StepInfo step)
+        private bool IsStepShown(StepInfo step)
         {
             return !IsStepDismissed(step);
         }
@@ -445,7 +445,7 @@ namespace RalveDor.AppForms.Home
         /// <summary>
         /// This is true only for a step that is measured, not done, and also dismissed.
         /// </summary>
-        private bool IsStepMeasuredIncomplete(StepInfo step)
+        private bool IsHiddenPendingStep(StepInfo step)
         {
             return step.Measured && !step.Done && IsStepDismissed(step);
         }
