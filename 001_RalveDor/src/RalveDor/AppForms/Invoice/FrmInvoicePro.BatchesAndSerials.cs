@@ -232,11 +232,10 @@ namespace RalveDor.AppForms.Invoice
                 return;
             }
 
-            // Only kinds that are not transfers or returns are allocated by FEFO alone, and they
-            // never reach the picker, even when FEFO fails. Type 2 tries FEFO first and opens the
-            // picker only if that fails. The remaining transfer or return kinds go straight to the
-            // picker.
-            bool autoAllocateOnly = !IsTransferOrReturnKind(invoiceType);
+            // Only kinds that are not returns are allocated by FEFO alone, and they never reach
+            // the picker, even when FEFO fails. Type 2 tries FEFO first and opens the picker only
+            // if that fails. The remaining return kind goes straight to the picker.
+            bool autoAllocateOnly = !IsReturnKind(invoiceType);
             if (autoAllocateOnly || invoiceType == InvoiceTypePolicy.PurchaseReturn)
             {
                 if (TryAllocateFefo(row, behavior, lineNo, itemId, storeId, qty, null))

@@ -544,7 +544,7 @@ namespace RalveDor.AppForms.Invoice
             return RalveDor.Classes.DaqiqInvoiceKinds.IsInbound(invoiceTypeId);
         }
 
-        private static bool IsTransferOrReturnKind(int invoiceTypeId)
+        private static bool IsReturnKind(int invoiceTypeId)
         {
             // True only for invoice type ids 2 and 3.
             return (invoiceTypeId == InvoiceTypePolicy.PurchaseReturn || invoiceTypeId == InvoiceTypePolicy.SaleReturn);
