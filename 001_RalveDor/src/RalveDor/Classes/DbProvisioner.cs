@@ -694,7 +694,7 @@ namespace RalveDor.Classes
                 {
                     string trimmed = raw.Trim();
 
-                    if (buffer.Length == 0 && IsUnsafeStatementStart(trimmed))
+                    if (buffer.Length == 0 && IsBlankOrCommentLine(trimmed))
                         continue;
 
                     string newDelim;
@@ -749,7 +749,7 @@ namespace RalveDor.Classes
             return true;
         }
 
-        private static bool IsUnsafeStatementStart(string trimmedLine)
+        private static bool IsBlankOrCommentLine(string trimmedLine)
         {
             if (string.IsNullOrWhiteSpace(trimmedLine)) return true;
 
@@ -770,7 +770,7 @@ namespace RalveDor.Classes
                 while ((l = r.ReadLine()) != null)
                 {
                     var t = l.Trim();
-                    if (!IsUnsafeStatementStart(t))
+                    if (!IsBlankOrCommentLine(t))
                         return false;
                 }
                 return true;
