@@ -704,7 +704,7 @@ namespace RalveDor.Classes
                     if (TryParseDelimiterLine(trimmed, out newDelim))
                     {
                         // قبل تغيير الفاصل يجب ألا يبقى في الـ buffer أمر غير منفذ
-                        if (!FlushBufferIfSqlExecutable(buffer))
+                        if (!HoldsOnlyBlankOrCommentLines(buffer))
                             throw new InvalidOperationException("فشل تجهيز قاعدة البيانات بسبب أمر SQL ناقص أو غير قابل للتنفيذ: " + trimmed);
 
                         buffer.Clear();
@@ -760,7 +760,7 @@ namespace RalveDor.Classes
             return false;
         }
 
-        private static bool FlushBufferIfSqlExecutable(StringBuilder buffer)
+        private static bool HoldsOnlyBlankOrCommentLines(StringBuilder buffer)
         {
             if (buffer == null || buffer.Length == 0) return true;
 
