@@ -1080,7 +1080,7 @@ namespace RalveDor.AppForms.Invoice
                 spTaxAmount?.Properties,
                 spPaid?.Properties);
 
-            // The base title is captured before any decoration, so UpdateCurrencyTitle never
+            // The base title is captured before any decoration, so UpdateTitleWithInvoiceCode never
             // appends the invoice code twice.
             _titleBaseText = string.IsNullOrWhiteSpace(lblTitle?.Text) ? "اعتماد الفاتورة" : lblTitle.Text.Trim();
 
@@ -1265,7 +1265,7 @@ namespace RalveDor.AppForms.Invoice
             try
             {
                 UpdateCurrencyHint();
-                UpdateCurrencyTitle();
+                UpdateTitleWithInvoiceCode();
                 // ✅ تعيين قيمة العميل من CustomerName
                 lblCustomerValue.Text = string.IsNullOrWhiteSpace(CustomerName) ? CustomerUnknown : CustomerName.Trim();
                 UpdatePayTypeLabel();
@@ -1340,7 +1340,7 @@ namespace RalveDor.AppForms.Invoice
             }
         }
 
-        private void UpdateCurrencyTitle()
+        private void UpdateTitleWithInvoiceCode()
         {
             var invoiceCode = (InvoiceCode ?? string.Empty).Trim();
             var decoratedTitle = string.IsNullOrWhiteSpace(_titleBaseText) ? "اعتماد الفاتورة" : _titleBaseText;
