@@ -1815,7 +1815,7 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// The theme is detected from the owner only when IsDarkMode was not set explicitly.
         /// </summary>
-        private void ApplyTheme()
+        private void ResolveDarkMode()
         {
             if (!_themeExplicit)
             {
@@ -1828,7 +1828,7 @@ namespace RalveDor.AppForms.Invoice
         /// </summary>
         public void RefreshTheme()
         {
-            ApplyTheme();
+            ResolveDarkMode();
             ApplyThemeCore();
         }
 
@@ -1843,7 +1843,7 @@ namespace RalveDor.AppForms.Invoice
 
             try
             {
-                ApplyTheme();
+                ResolveDarkMode();
                 MelroliaInvoiceThemeService.ApplyFormTheme(this, _isDarkMode);
                 MelroliaInvoiceThemeService.ApplyRecursiveTheme(this, _isDarkMode);
 
