@@ -1399,7 +1399,7 @@ namespace RalveDor.Permission
                 chars.Add(current);
             }
 
-            return ReverseKnownWords(new string(chars.ToArray()).Trim());
+            return TranslateKnownWords(new string(chars.ToArray()).Trim());
         }
 
         /// <summary>
@@ -1409,7 +1409,7 @@ namespace RalveDor.Permission
         /// matters for the Localization2 value. The English word order is kept, so "Sales Report"
         /// becomes "المبيعات تقرير".
         /// </summary>
-        private static string ReverseKnownWords(string title)
+        private static string TranslateKnownWords(string title)
         {
             if (string.IsNullOrWhiteSpace(title))
             {
