@@ -217,7 +217,7 @@ namespace RalveDor.AppForms.Invoice
                 row["SalePrice4"] = SafeConvert.ToDecimal(first.SalePrice4);
                 // LandCostCost holds the cost converted to base currency and feeds the below-cost
                 // check. CostPriceSnapshot keeps the picker's cost as it came.
-                row["LandCostCost"] = ConvertToBaseCurrency(appliedCost);
+                row["LandCostCost"] = ConvertFromBaseCurrency(appliedCost);
                 if (row.Table.Columns.Contains("CostPriceSnapshot"))
                     row["CostPriceSnapshot"] = appliedCost;
                 // The manual-price flag is cleared so the price below comes from the newly chosen

@@ -657,7 +657,7 @@ namespace RalveDor.AppForms.Invoice
 
             decimal expectedCostOrPrice = invoiceLine.Table.Columns.Contains(ProjectDbNames.ExpectedCostOrPrice) ? SafeConvert.ToDecimal(invoiceLine[ProjectDbNames.ExpectedCostOrPrice]) : 0m;
             if (expectedCostOrPrice > 0)
-                return ConvertToBaseCurrency(expectedCostOrPrice);
+                return ConvertFromBaseCurrency(expectedCostOrPrice);
 
             return GetLevelPrice(invoiceLine);
         }

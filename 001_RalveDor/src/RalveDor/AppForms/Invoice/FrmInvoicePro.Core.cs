@@ -515,7 +515,7 @@ namespace RalveDor.AppForms.Invoice
         /// Fallback chain: the requested tier's column, then tier 1, then each optional column in
         /// turn if present, moving on only while the value is still zero or negative. An unknown
         /// tier reads tier 1. Example: tier 3 is 0 and tier 1 is 12.50, giving 12.50. The final
-        /// value goes through ConvertToBaseCurrency even if it is still zero or negative.
+        /// value goes through ConvertFromBaseCurrency even if it is still zero or negative.
         /// </summary>
         private decimal GetPriceForTier(DataRow r, int tier)
         {
@@ -556,7 +556,7 @@ namespace RalveDor.AppForms.Invoice
                 val = SafeConvert.ToDecimal(r[Localization2.UiStrings.aEy()]);
             }
 
-            return ConvertToBaseCurrency(val);
+            return ConvertFromBaseCurrency(val);
         }
 
         /// <summary>
@@ -576,7 +576,7 @@ namespace RalveDor.AppForms.Invoice
                         : ((r.Table.Columns.Contains(Localization2.UiStrings.aEy()) && r[Localization2.UiStrings.aEy()] != DBNull.Value)
                             ? SafeConvert.ToDecimal(r[Localization2.UiStrings.aEy()])
                             : SafeConvert.ToDecimal(r[Localization2.UiStrings.IF()])));
-                    return ConvertToBaseCurrency(purchasePriceFromRow);
+                    return ConvertFromBaseCurrency(purchasePriceFromRow);
                 }
 
                 int t = GetPriceTier();

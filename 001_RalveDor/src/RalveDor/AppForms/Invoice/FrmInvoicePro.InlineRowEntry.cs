@@ -790,7 +790,7 @@ namespace RalveDor.AppForms.Invoice
 				dr[UiStrings.axB()] = quickItemResult.SalePrice4;
 				// IF takes the converted purchase price, while kwW and mg keep the unconverted
 				// PurPrice.
-				decimal baseCostPrice = ConvertToBaseCurrency(quickItemResult.PurPrice);
+				decimal baseCostPrice = ConvertFromBaseCurrency(quickItemResult.PurPrice);
 				dr[UiStrings.IF()] = baseCostPrice;
 				if (dr.Table.Columns.Contains(UiStrings.kwW()))
 				{
@@ -815,7 +815,7 @@ namespace RalveDor.AppForms.Invoice
 				{
 					// A positive typed price is kept. Otherwise it uses the converted PurPrice for a
 					// purchase-priced type, or the converted SalePrice1.
-					decimal price = ((typedPrice > 0m) ? typedPrice : ConvertToBaseCurrency(isPurchasePriced ? quickItemResult.PurPrice : quickItemResult.SalePrice1));
+					decimal price = ((typedPrice > 0m) ? typedPrice : ConvertFromBaseCurrency(isPurchasePriced ? quickItemResult.PurPrice : quickItemResult.SalePrice1));
 					dr[UiStrings.PriceField()] = price;
 					if (dr.Table.Columns.Contains(MessageTexts.MN()))
 					{

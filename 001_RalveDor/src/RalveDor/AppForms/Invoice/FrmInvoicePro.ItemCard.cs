@@ -313,7 +313,7 @@ namespace RalveDor.AppForms.Invoice
                 tierHandler.tier = i + 1;
                 System.Windows.Controls.StackPanel tierPanel = new System.Windows.Controls.StackPanel();
                 // Tier prices are shown after conversion to the base currency.
-                tierPanel.Children.Add(CreateTextBlock(FormatDecimalAmount(ConvertToBaseCurrency(GetDecimalValue2(tierHandler.cell.row, UiStrings.PricePrefixField() + tierHandler.tier.ToString()))), 15.0, true));
+                tierPanel.Children.Add(CreateTextBlock(FormatDecimalAmount(ConvertFromBaseCurrency(GetDecimalValue2(tierHandler.cell.row, UiStrings.PricePrefixField() + tierHandler.tier.ToString()))), 15.0, true));
                 tierPanel.Children.Add(CreateTextBlock(tierNames[i], 10.5, false));
                 System.Windows.Controls.Border tierBorder = new System.Windows.Controls.Border
                 {

@@ -52,7 +52,7 @@ namespace RalveDor.AppForms.Invoice
             // path for a repeated item.
             decimal newQ = SafeConvert.ToDecimal(dr[Localization2.UiStrings.QuantityField()]) + qty;
             dr[Localization2.UiStrings.QuantityField()] = newQ;
-            dr[Localization2.UiStrings.IF()] = ConvertToBaseCurrency(price);
+            dr[Localization2.UiStrings.IF()] = ConvertFromBaseCurrency(price);
             if (dr.Table.Columns.Contains(Localization2.UiStrings.kwW()))
                 dr[Localization2.UiStrings.kwW()] = price;
             dr[Localization2.UiStrings.aXz()] = pCost;
@@ -133,8 +133,8 @@ namespace RalveDor.AppForms.Invoice
             r[Messages.MessageTexts.mg()] = safePrice;
             r[Messages.MessageTexts.MN()] = false;
             r[Localization2.UiStrings.KQN()] = false;
-            r[Localization2.UiStrings.IF()] = ConvertToBaseCurrency(safePrice);
-            r[Localization2.UiStrings.PriceField()] = ConvertToBaseCurrency(lineCostPrice);
+            r[Localization2.UiStrings.IF()] = ConvertFromBaseCurrency(safePrice);
+            r[Localization2.UiStrings.PriceField()] = ConvertFromBaseCurrency(lineCostPrice);
 
             int typeId = GetCurrentTypeId();
             // For types 0, 2 and 4, the unit value starts equal to the line price.

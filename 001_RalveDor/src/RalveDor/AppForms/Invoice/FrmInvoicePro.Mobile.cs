@@ -309,7 +309,7 @@ namespace RalveDor.AppForms.Invoice
             return amount;
         }
 
-        private decimal ConvertToBaseCurrency(decimal amount)
+        private decimal ConvertFromBaseCurrency(decimal amount)
         {
             int currencyId = GetDocumentCurrencyId();
             // Uses the cached base currency id when it is positive, otherwise asks _currencyUi.

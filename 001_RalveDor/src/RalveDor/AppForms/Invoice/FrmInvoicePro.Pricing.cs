@@ -462,7 +462,7 @@ namespace RalveDor.AppForms.Invoice
                 // The tier price column name is the fly4A text followed by the tier number, e.g.
                 // tier 2 reads column fly4A + "2".
                 decimal conv = GetDecimalValue2(row, LangManager.GetLine("fly4A") + tier.ToString());
-                row[LangManager.GetLine("SalePrice")] = ConvertToBaseCurrency(conv);
+                row[LangManager.GetLine("SalePrice")] = ConvertFromBaseCurrency(conv);
                 row[LangManager.GetLine("fly23PriceBcL")] = conv;
                 row[LangManager.GetLine("fly24ManualPriceC")] = false;
                 _inspectorSaleTiers[row] = Tuple.Create(itemUnitId, tier);

@@ -89,9 +89,9 @@ namespace RalveDor.AppForms.Invoice
                     if (Lines.Columns.Contains(Invoice_DB.colStoreID) && line.StoreID > 0)
                         dr[Invoice_DB.colStoreID] = line.StoreID;
                     dr[Invoice_DB.colQty] = line.ReturnQty;
-                    dr[Invoice_DB.colItemPrice] = ConvertToBaseCurrency(line.UnitPriceBC);
+                    dr[Invoice_DB.colItemPrice] = ConvertFromBaseCurrency(line.UnitPriceBC);
                     if (Lines.Columns.Contains(Invoice_DB.colExtAfterLineDisc))
-                        dr[Invoice_DB.colExtAfterLineDisc] = Math.Round(line.ReturnQty * ConvertToBaseCurrency(line.UnitPriceBC), 3, MidpointRounding.AwayFromZero);
+                        dr[Invoice_DB.colExtAfterLineDisc] = Math.Round(line.ReturnQty * ConvertFromBaseCurrency(line.UnitPriceBC), 3, MidpointRounding.AwayFromZero);
                     // The line discount starts at zero and non-manual. The original's header
                     // discount arrives through ApplyHeaderShares.
                     if (Lines.Columns.Contains(Invoice_DB.colLineDiscPercent))
@@ -100,7 +100,7 @@ namespace RalveDor.AppForms.Invoice
                         dr[Invoice_DB.colIsManualLineDisc] = false;
                     // colCostPrice holds the converted cost, while the BC cost columns keep the
                     // raw BC value.
-                    dr[Invoice_DB.colCostPrice] = ConvertToBaseCurrency(line.CostBC);
+                    dr[Invoice_DB.colCostPrice] = ConvertFromBaseCurrency(line.CostBC);
                     if (Lines.Columns.Contains(Invoice_DB.colCostPriceBC))
                         dr[Invoice_DB.colCostPriceBC] = line.CostBC;
                     if (Lines.Columns.Contains(Invoice_DB.colAvgCostBC))
@@ -142,9 +142,9 @@ namespace RalveDor.AppForms.Invoice
                 return;
 
             // The percent is cleared; only the amount share taken from the original is kept.
-            _hdrDiscount = ConvertToBaseCurrency(picked.HeaderDiscountShareBC);
+            _hdrDiscount = ConvertFromBaseCurrency(picked.HeaderDiscountShareBC);
             _hdrDiscountPercent = default;
-            _hdrTaxAmount = ConvertToBaseCurrency(picked.TaxShareBC);
+            _hdrTaxAmount = ConvertFromBaseCurrency(picked.TaxShareBC);
         }
 
         private string BuildOriginSummary(WpfNative.ReturnOriginPickResult picked)

@@ -131,7 +131,7 @@ namespace RalveDor.AppForms.Invoice
                 // ItemCost gets the cost converted to base currency, while WeightedCostAtSave and
                 // Cost keep the value exactly as it came from the lookup.
                 decimal weightedCost = SafeConvert.ToDecimal(selectedUnit[Constantdb.cl_ItemCost]);
-                row[Constantdb.cl_ItemCost] = ConvertToBaseCurrency(weightedCost);
+                row[Constantdb.cl_ItemCost] = ConvertFromBaseCurrency(weightedCost);
                 if (row.Table.Columns.Contains(Constantdb.cf_WeightedCostAtSave))
                 {
                     row[Constantdb.cf_WeightedCostAtSave] = weightedCost;
