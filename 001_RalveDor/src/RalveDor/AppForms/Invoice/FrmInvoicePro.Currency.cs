@@ -653,7 +653,7 @@ namespace RalveDor.AppForms.Invoice
         private System.Data.DataTable Lines
             => gridControl?.DataSource as System.Data.DataTable;
 
-        private void ShowErrorMessage(string msg)
+        private void ShowPlainMessage(string msg)
             => InvokeOnUi(() => MessageBox.Show(msg, MessageTexts.mH(), MessageBoxButtons.OK));
 
         private void ShowWarningMessage(string msg)

@@ -985,7 +985,7 @@ namespace RalveDor.AppForms.Invoice
                 // A silent restore shows only the restored-lines alert, not the hint.
                 if (!this.silentRestore)
                 {
-                    form.ShowErrorMessage(Messages.MessageTexts.DraftRestoredHint());
+                    form.ShowPlainMessage(Messages.MessageTexts.DraftRestoredHint());
                 }
             }
         }
@@ -998,7 +998,7 @@ namespace RalveDor.AppForms.Invoice
 
             internal void ShowTierMessage()
             {
-                this.owner.ShowErrorMessage(Messages.MessageTexts.TierAppliedPrefix() + this.owner.GetTierName(this.tier) + Messages.MessageTexts.TierAppliedSuffix());
+                this.owner.ShowPlainMessage(Messages.MessageTexts.TierAppliedPrefix() + this.owner.GetTierName(this.tier) + Messages.MessageTexts.TierAppliedSuffix());
             }
         }
 

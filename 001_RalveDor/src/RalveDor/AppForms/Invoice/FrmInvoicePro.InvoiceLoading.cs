@@ -261,7 +261,7 @@ namespace RalveDor.AppForms.Invoice
             }
             catch { }
 
-            ShowErrorMessage(Loc.Invoice_Loaded());
+            ShowPlainMessage(Loc.Invoice_Loaded());
         }
         #endregion
 
@@ -391,7 +391,7 @@ namespace RalveDor.AppForms.Invoice
                 // refreshed and the count removed is reported.
                 xInvoice.Dt_Details.AcceptChanges();
                 gridView.RefreshData();
-                ShowErrorMessage(string.Format(Loc.Invoice_DuplicatesMergedFormat(), toRemove.Count));
+                ShowPlainMessage(string.Format(Loc.Invoice_DuplicatesMergedFormat(), toRemove.Count));
             }
         }
         #endregion

@@ -188,7 +188,7 @@ namespace RalveDor.AppForms.Invoice
         {
             if (e.Cancelled)
             {
-                ShowErrorMessage(Messages.MessageTexts.Sa());
+                ShowPlainMessage(Messages.MessageTexts.Sa());
                 return;
             }
 
@@ -257,7 +257,7 @@ namespace RalveDor.AppForms.Invoice
                     // If the saved code is null, the number typed on the form is shown instead.
                     string savedCode = xInvoice.InvoiceCode
                         ?? txtInvoiceNo.Text.Trim();
-                    ShowErrorMessage(
+                    ShowPlainMessage(
                         Messages.MessageTexts.Sd() +
                         savedCode +
                         GetPrintSuffix());
@@ -266,7 +266,7 @@ namespace RalveDor.AppForms.Invoice
 
                 case 5: // تعديل ناجح
                     string updatedCode = txtInvoiceNo.Text.Trim();
-                    ShowErrorMessage(
+                    ShowPlainMessage(
                         Messages.MessageTexts.SE() +
                         updatedCode +
                         GetPrintSuffix());
@@ -683,7 +683,7 @@ namespace RalveDor.AppForms.Invoice
                     null,
                     MelroliaErrorSeverity.Error);
                 // لا توقف الحفظ — التنبيه فقط
-                ShowErrorMessage(Messages.MessageTexts.sg());
+                ShowPlainMessage(Messages.MessageTexts.sg());
             }
 
             // The template code is snapshotted before the print-after-save handling. If the

@@ -133,7 +133,7 @@ namespace RalveDor.AppForms.Invoice
             RecalculateInvoiceTotal();
             MarkDirty();
             RefreshOriginInvoiceText();
-            ShowErrorMessage(BuildOriginSummary(picked));
+            ShowPlainMessage(BuildOriginSummary(picked));
         }
 
         private void ApplyHeaderShares(WpfNative.ReturnOriginPickResult picked)

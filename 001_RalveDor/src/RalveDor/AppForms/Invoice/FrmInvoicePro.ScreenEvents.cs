@@ -164,11 +164,11 @@ namespace RalveDor.AppForms.Invoice
                     gridView.RefreshData();
                     RecalculateInvoiceTotal();
                     MarkDirty();
-                    ShowErrorMessage(Messages.MessageTexts.pI());
+                    ShowPlainMessage(Messages.MessageTexts.pI());
                     return;
                 }
 
-                ShowErrorMessage(Messages.MessageTexts.pi());
+                ShowPlainMessage(Messages.MessageTexts.pi());
             }
             catch (Exception)
             {

@@ -308,7 +308,7 @@ namespace RalveDor.AppForms.Invoice
                         _currentInvoiceProShiftId = frmShift.OpenedShiftId;
                         InvalidateHybridShiftCache();
                         RefreshHybridShiftStatus(true);
-                        ShowErrorMessage($"{DaqiqUiTextService.Invoice("تم فتح وردية الفاتورة بنجاح — رقم الوردية:")}{frmShift.OpenedShiftId}{DaqiqUiTextService.Invoice(".")}");
+                        ShowPlainMessage($"{DaqiqUiTextService.Invoice("تم فتح وردية الفاتورة بنجاح — رقم الوردية:")}{frmShift.OpenedShiftId}{DaqiqUiTextService.Invoice(".")}");
                     }
                     else
                     {
@@ -393,7 +393,7 @@ namespace RalveDor.AppForms.Invoice
                             _currentInvoiceProShiftId = frmShift.OpenedShiftId;
                             InvalidateHybridShiftCache();
                             RefreshHybridShiftStatus(true);
-                            ShowErrorMessage($"{DaqiqUiTextService.Invoice("تم فتح وردية الفاتورة بنجاح — رقم الوردية:")}{frmShift.OpenedShiftId}{DaqiqUiTextService.Invoice("، يمكن إدخال الفواتير الآن.")}");
+                            ShowPlainMessage($"{DaqiqUiTextService.Invoice("تم فتح وردية الفاتورة بنجاح — رقم الوردية:")}{frmShift.OpenedShiftId}{DaqiqUiTextService.Invoice("، يمكن إدخال الفواتير الآن.")}");
                         }
                         else
                         {

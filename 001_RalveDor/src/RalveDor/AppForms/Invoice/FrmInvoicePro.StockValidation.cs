@@ -218,7 +218,7 @@ namespace RalveDor.AppForms.Invoice
                 await Task.Run(new Action(context.DeleteInvoiceRecord));
 
                 LogInvoiceAction(UiStrings.DeleteActionName(), string.Format(MessageTexts.InvoiceDeletedLogFormat(), context.invId, context.invRef));
-                ShowErrorMessage(MessageTexts.InvoiceDeletedMessage());
+                ShowPlainMessage(MessageTexts.InvoiceDeletedMessage());
                 DeleteAllDrafts();
                 ResetInvoiceForNew();
                 UpdateDeleteButtonState();

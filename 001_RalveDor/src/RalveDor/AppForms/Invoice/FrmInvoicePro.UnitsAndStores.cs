@@ -470,11 +470,11 @@ namespace RalveDor.AppForms.Invoice
                     gridView.RefreshData();
                     RecalculateInvoiceTotal();
                     MarkDirty();
-                    ShowErrorMessage("تم التراجع عن آخر تغيير");
+                    ShowPlainMessage("تم التراجع عن آخر تغيير");
                 }
                 else
                 {
-                    ShowErrorMessage("لا توجد تغييرات للتراجع عنها");
+                    ShowPlainMessage("لا توجد تغييرات للتراجع عنها");
                 }
             }
             catch (Exception)
