@@ -496,7 +496,7 @@ namespace RalveDor.Models
                 {
                     throw new InvalidOperationException(
                         string.Format("Discount-plan mismatch on sent row {0}: incoming ({1})",
-                            ComputeLotSentDetailcode(r, i), sentPcent) +
+                            LineCodeForMessage(r, i), sentPcent) +
                         string.Format(" vs recomputed ({0})", expPcent) +
                         ". Save aborted; review the discount plans and reopen the invoice.");
                 }
@@ -518,7 +518,7 @@ namespace RalveDor.Models
                     {
                         throw new InvalidOperationException(
                             string.Format("A% / grid-discount mismatch on sent row {0}: net discount ({1})",
-                                ComputeLotSentDetailcode(r, i), gridDiscount) +
+                                LineCodeForMessage(r, i), gridDiscount) +
                             string.Format(" differs from balanceBefore * plan/100 ({0}). Save aborted; recalculate and retry.",
                                 balanceBefore));
                     }
@@ -573,7 +573,7 @@ namespace RalveDor.Models
 
         /// <summary>Code identifying a line in messages: its own code when
         /// populated, otherwise "N" plus its 1-based position.</summary>
-        private static string ComputeLotSentDetailcode(DataRow r, int rowIndex)
+        private static string LineCodeForMessage(DataRow r, int rowIndex)
         {
             // Columns are tried in this order and the first non-blank value wins. Otherwise the
             // code is "N" plus the 1-based position, e.g. N3 for rowIndex 2.
