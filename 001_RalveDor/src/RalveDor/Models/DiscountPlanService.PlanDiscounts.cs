@@ -440,7 +440,7 @@ namespace RalveDor.Models
                     "DiscountPlanService.VerifyAndLogInTransaction: invoice and transaction are required.");
             if (inv.Dt_Details == null) return;
 
-            var priced = inv.Dt_Details.Rows.Cast<DataRow>().Where(IsPricedRow).ToList();
+            var priced = inv.Dt_Details.Rows.Cast<DataRow>().Where(IsLiveRow).ToList();
             // A line counts as carrying a plan when it has a plan id or a plan discount above
             // 0.01. Such lines abort the Save below when plans cannot apply, instead of being
             // dropped.
@@ -566,7 +566,7 @@ namespace RalveDor.Models
                 new MySqlParameter("@InvoiceID", invoiceId));
         }
 
-        private static bool IsPricedRow(DataRow r)
+        private static bool IsLiveRow(DataRow r)
         {
             return r.RowState != DataRowState.Deleted && r.RowState != DataRowState.Detached;
         }
