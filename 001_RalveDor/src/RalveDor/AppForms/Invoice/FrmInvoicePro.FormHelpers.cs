@@ -375,7 +375,7 @@ namespace RalveDor.AppForms.Invoice
             e.Handled = true;
         }
 
-        private void ScheduleRowRefresh(DataRow row)
+        private void FocusRowOnUi(DataRow row)
         {
             InvokeOnUi(() =>
             {

@@ -471,7 +471,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
                 {
                     if (!EnsureRowItem(row, i, true))
                     {
-                        ScheduleRowRefresh(row);
+                        FocusRowOnUi(row);
                         return false;
                     }
                     itemId = SafeConvert.ToInt(row["Item_ID"]);
@@ -481,14 +481,14 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
             decimal quantity = SafeConvert.ToDecimal(row[Localization2.UiStrings.QuantityField()]);
             if (itemId == 0)
             {
-                ScheduleRowRefresh(row);
+                FocusRowOnUi(row);
                 // Line numbers are positions in Lines.Rows plus one, and deleted rows are counted.
                 ShowWarningMessage(string.Format("لا يوجد معرف صنف صالح في السطر {0}", i + 1));
                 return false;
             }
             if (quantity <= 0m)
             {
-                ScheduleRowRefresh(row);
+                FocusRowOnUi(row);
                 ShowWarningMessage(string.Format("الكمية غير صالحة في السطر {0}", i + 1));
                 return false;
             }
