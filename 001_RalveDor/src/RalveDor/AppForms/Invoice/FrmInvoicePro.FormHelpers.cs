@@ -583,7 +583,7 @@ namespace RalveDor.AppForms.Invoice
         /// True only when the selected account is the cash customer or cash supplier that matches
         /// the type. Adjustment types and a missing account give false.
         /// </summary>
-        private bool HasValidAccountForType()
+        private bool IsCashPartyAccount()
         {
             int pt = GetCurrentTypeId();
             if (IsAdjustmentInvoiceType(pt)) return false;

@@ -674,7 +674,7 @@ public partial class FrmInvoicePro : XtraForm, IDisposable, IMelroliaGridLayoutO
                 InvoiceCode = GetInvoiceCode(),
                 InvoiceType = GetCurrentTypeId(),
                 IsSaleInvoice = isSaleInvoice,
-                IsCashParty = HasValidAccountForType(),
+                IsCashParty = IsCashPartyAccount(),
                 IsEditMode = isEdit,
                 CurrentInvoiceId = _currentInvoiceId,
                 InitialPayTypeId = initialPayTypeId,
