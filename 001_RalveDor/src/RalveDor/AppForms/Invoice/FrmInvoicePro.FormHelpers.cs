@@ -248,9 +248,9 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// The argument is an invoice type id from 0 to 7. Any other value gets the default label.
         /// </summary>
-        private static string GetTypeLabel(int isSale)
+        private static string GetTypeLabel(int invoiceTypeId)
         {
-            switch (isSale)
+            switch (invoiceTypeId)
             {
                 case InvoiceTypePolicy.Purchase: return Localization2.UiStrings.TaxInvoiceKeyword();
                 case InvoiceTypePolicy.Sale: return Localization2.UiStrings.InvoiceType1Label();
