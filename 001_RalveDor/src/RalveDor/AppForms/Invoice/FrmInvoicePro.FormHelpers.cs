@@ -554,11 +554,11 @@ namespace RalveDor.AppForms.Invoice
         /// <summary>
         /// Only types 1 and 2 require an account check.
         /// </summary>
-        private bool IsAccountRequiredType(int isSale) => isSale == 1 || isSale == 2;
+        private bool IsAccountRequiredType(int payTypeId) => payTypeId == 1 || payTypeId == 2;
 
-        private bool ValidateCashAccount(int isSale)
+        private bool ValidateCashAccount(int payTypeId)
         {
-            if (!IsAccountRequiredType(isSale)) return true;
+            if (!IsAccountRequiredType(payTypeId)) return true;
             
             int pt = GetCurrentTypeId();
             if (IsAdjustmentInvoiceType(pt)) return true;
