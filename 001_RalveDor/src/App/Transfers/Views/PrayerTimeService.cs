@@ -43,7 +43,7 @@ namespace App.Transfers.Views
         /// Answers by probing connectivity, not the machine's position. Each call may make up to
         /// four HTTP requests.
         /// </summary>
-        public bool HasLocation()
+        public bool HasConnectivity()
         {
             string unusedError;
             return TryCheckConnectivity(out unusedError);
