@@ -55,13 +55,13 @@ namespace App.Transfers.Views
         /// </summary>
         public string GetStatusText()
         {
-            string unusedError;
-            if (TryCheckConnectivity(out unusedError))
+            string probeText;
+            if (TryCheckConnectivity(out probeText))
             {
-                return UiStrings.StatusOnlinePrefix() + unusedError;
+                return UiStrings.StatusOnlinePrefix() + probeText;
             }
 
-            return UiStrings.StatusOfflinePrefix() + unusedError;
+            return UiStrings.StatusOfflinePrefix() + probeText;
         }
 
         /// <summary>
