@@ -1826,12 +1826,12 @@ namespace RalveDor.AppForms.Home
                 DateTime? fyStartDate = GetFiscalYearStartDate(activeFiscalYearId);
 
                 // If the active year has no start date, the range starts today.
-                DateTime fromDate = fyStartDate?.Date ?? DateTime.Now.Date;
-                DateTime? toDate = comparisonFiscalYearId.HasValue ? GetFiscalYearStartDate(comparisonFiscalYearId.Value)?.Date : null;
+                DateTime currentAsOfDate = fyStartDate?.Date ?? DateTime.Now.Date;
+                DateTime? previousAsOfDate = comparisonFiscalYearId.HasValue ? GetFiscalYearStartDate(comparisonFiscalYearId.Value)?.Date : null;
                 // Both dates are clamped so neither lies after today. Example: a start date seven
                 // days ahead becomes today.
-                if (fromDate > DateTime.Now.Date) fromDate = DateTime.Now.Date;
-                if (toDate.HasValue && toDate.Value > DateTime.Now.Date) toDate = DateTime.Now.Date;
+                if (currentAsOfDate > DateTime.Now.Date) currentAsOfDate = DateTime.Now.Date;
+                if (previousAsOfDate.HasValue && previousAsOfDate.Value > DateTime.Now.Date) previousAsOfDate = DateTime.Now.Date;
 
                 // Aging and root-comparison kinds open through the disclosure launcher. Every
                 // other kind opens as a schedule drill-down, where the last argument is passed as
@@ -1844,8 +1844,8 @@ namespace RalveDor.AppForms.Home
                         definition,
                         activeFiscalYearId,
                         comparisonFiscalYearId,
-                        fromDate,
-                        toDate,
+                        currentAsOfDate,
+                        previousAsOfDate,
                         false,
                         owner);
                 }
@@ -1857,8 +1857,8 @@ namespace RalveDor.AppForms.Home
                             definition.DisplayName,
                             activeFiscalYearId,
                             comparisonFiscalYearId,
-                            fromDate,
-                            toDate,
+                            currentAsOfDate,
+                            previousAsOfDate,
                             false,
                             0),
                         owner);
