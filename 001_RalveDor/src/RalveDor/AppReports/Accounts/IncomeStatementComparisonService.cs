@@ -660,7 +660,7 @@ WHERE l.fisc_year_id = @fiscalYearId AND l.account_no LIKE '23.%' AND l.regdate 
         /// Only the amount is read. Each row takes its layout from ReportLine, so the other fields
         /// here are placeholders.
         /// </summary>
-        private static LineAmount ZeroAmount(decimal amount)
+        private static LineAmount AmountOnly(decimal amount)
         {
             return new LineAmount(amount, "", "", 0, false, false, "Normal");
         }
@@ -788,53 +788,53 @@ WHERE l.fisc_year_id = @fiscalYearId AND l.account_no LIKE '23.%' AND l.regdate 
             Dictionary<string, LineAmount> values = new Dictionary<string, LineAmount>();
             if (comprehensiveMode)
             {
-                values["RevenueCore"] = ZeroAmount(rounded.RevenueCore41To44);
-                values["SelfConstructedAssets"] = ZeroAmount(rounded.SelfConstructed45);
-                values["TransferToInventory"] = ZeroAmount(rounded.TransferToStores46);
-                values["ActivityRevenue"] = ZeroAmount(rounded.TotalActivityRevenue);
-                values["ReversalOfDamageProvision"] = ZeroAmount(0m);
-                values["Salaries"] = ZeroAmount(rounded.Salaries31);
-                values["GoodsSupplies"] = ZeroAmount(rounded.Supplies32);
-                values["ServiceSupplies"] = ZeroAmount(rounded.Services33);
-                values["Contracts"] = ZeroAmount(rounded.Contracts34);
-                values["Depreciation"] = ZeroAmount(rounded.Depreciation37);
-                values["ProductionFees"] = ZeroAmount(rounded.ProductionFees3842);
+                values["RevenueCore"] = AmountOnly(rounded.RevenueCore41To44);
+                values["SelfConstructedAssets"] = AmountOnly(rounded.SelfConstructed45);
+                values["TransferToInventory"] = AmountOnly(rounded.TransferToStores46);
+                values["ActivityRevenue"] = AmountOnly(rounded.TotalActivityRevenue);
+                values["ReversalOfDamageProvision"] = AmountOnly(0m);
+                values["Salaries"] = AmountOnly(rounded.Salaries31);
+                values["GoodsSupplies"] = AmountOnly(rounded.Supplies32);
+                values["ServiceSupplies"] = AmountOnly(rounded.Services33);
+                values["Contracts"] = AmountOnly(rounded.Contracts34);
+                values["Depreciation"] = AmountOnly(rounded.Depreciation37);
+                values["ProductionFees"] = AmountOnly(rounded.ProductionFees3842);
                 // Unclassified expense has no row of its own and is shown inside purchases.
                 // TotalExpensesByNature includes it as well, so the expense rows still sum to
                 // their total.
-                values["PurchasesAndDiscounts"] = ZeroAmount(rounded.Purchases35 + rounded.UnclassifiedExpense);
-                values["ProductionExpensesByNature"] = ZeroAmount(rounded.TotalExpensesByNature);
-                values["DirectCogs"] = ZeroAmount(rounded.DirectCogs36);
+                values["PurchasesAndDiscounts"] = AmountOnly(rounded.Purchases35 + rounded.UnclassifiedExpense);
+                values["ProductionExpensesByNature"] = AmountOnly(rounded.TotalExpensesByNature);
+                values["DirectCogs"] = AmountOnly(rounded.DirectCogs36);
                 // Scrap is stored positive and subtracted in CostOfActivity. It is shown negated
                 // so that ProductionExpensesByNature plus DirectCogs plus this row add up to
                 // CostOfActivity.
-                values["ScrapSales"] = ZeroAmount(-rounded.ScrapSales417);
-                values["CostOfActivity"] = ZeroAmount(rounded.CostOfActivity);
-                values["GrossProfit"] = ZeroAmount(rounded.GrossProfit);
-                values["OperatingResult"] = ZeroAmount(rounded.GrossProfit);
-                values["OtherRevenue"] = ZeroAmount(rounded.TotalOtherRevenue);
-                values["TransferAndOtherExpenses"] = ZeroAmount(rounded.TransferAndOtherExpense38_39);
-                values["FinanceCosts"] = ZeroAmount(rounded.FinanceCosts337);
-                values["ProfitBeforeTax"] = ZeroAmount(rounded.ProfitBeforeTax);
-                values["IncomeTaxCurrent"] = ZeroAmount(rounded.IncomeTaxCurrent);
-                values["IncomeTaxDeferred"] = ZeroAmount(rounded.IncomeTaxDeferred);
-                values["IncomeTax"] = ZeroAmount(rounded.IncomeTax);
-                values["ProfitAfterTax"] = ZeroAmount(rounded.ProfitAfterTax);
-                values["OciHeader"] = ZeroAmount(0m);
-                values["OciNotReclassifiedHeader"] = ZeroAmount(0m);
-                values["OCI2641"] = ZeroAmount(rounded.OCI2641);
-                values["OCI26431"] = ZeroAmount(rounded.OCI26431);
-                values["OCI2645"] = ZeroAmount(rounded.OCI2645);
-                values["OCI3185"] = ZeroAmount(rounded.OCI3185);
-                values["TotalOciNotReclassified"] = ZeroAmount(rounded.TotalOciNotReclassified);
-                values["OciMayBeReclassifiedHeader"] = ZeroAmount(0m);
-                values["OCI2642"] = ZeroAmount(rounded.OCI2642);
-                values["OCI2643"] = ZeroAmount(rounded.OCI2643);
-                values["OCI2644"] = ZeroAmount(rounded.OCI2644);
-                values["OCIOther"] = ZeroAmount(rounded.OCIOther);
-                values["TotalOciMayBeReclassified"] = ZeroAmount(rounded.TotalOciMayBeReclassified);
-                values["TotalOCI"] = ZeroAmount(rounded.TotalOCI);
-                values["TotalComprehensiveIncome"] = ZeroAmount(rounded.TotalComprehensiveIncome);
+                values["ScrapSales"] = AmountOnly(-rounded.ScrapSales417);
+                values["CostOfActivity"] = AmountOnly(rounded.CostOfActivity);
+                values["GrossProfit"] = AmountOnly(rounded.GrossProfit);
+                values["OperatingResult"] = AmountOnly(rounded.GrossProfit);
+                values["OtherRevenue"] = AmountOnly(rounded.TotalOtherRevenue);
+                values["TransferAndOtherExpenses"] = AmountOnly(rounded.TransferAndOtherExpense38_39);
+                values["FinanceCosts"] = AmountOnly(rounded.FinanceCosts337);
+                values["ProfitBeforeTax"] = AmountOnly(rounded.ProfitBeforeTax);
+                values["IncomeTaxCurrent"] = AmountOnly(rounded.IncomeTaxCurrent);
+                values["IncomeTaxDeferred"] = AmountOnly(rounded.IncomeTaxDeferred);
+                values["IncomeTax"] = AmountOnly(rounded.IncomeTax);
+                values["ProfitAfterTax"] = AmountOnly(rounded.ProfitAfterTax);
+                values["OciHeader"] = AmountOnly(0m);
+                values["OciNotReclassifiedHeader"] = AmountOnly(0m);
+                values["OCI2641"] = AmountOnly(rounded.OCI2641);
+                values["OCI26431"] = AmountOnly(rounded.OCI26431);
+                values["OCI2645"] = AmountOnly(rounded.OCI2645);
+                values["OCI3185"] = AmountOnly(rounded.OCI3185);
+                values["TotalOciNotReclassified"] = AmountOnly(rounded.TotalOciNotReclassified);
+                values["OciMayBeReclassifiedHeader"] = AmountOnly(0m);
+                values["OCI2642"] = AmountOnly(rounded.OCI2642);
+                values["OCI2643"] = AmountOnly(rounded.OCI2643);
+                values["OCI2644"] = AmountOnly(rounded.OCI2644);
+                values["OCIOther"] = AmountOnly(rounded.OCIOther);
+                values["TotalOciMayBeReclassified"] = AmountOnly(rounded.TotalOciMayBeReclassified);
+                values["TotalOCI"] = AmountOnly(rounded.TotalOCI);
+                values["TotalComprehensiveIncome"] = AmountOnly(rounded.TotalComprehensiveIncome);
             }
             else
             {
@@ -845,17 +845,17 @@ WHERE l.fisc_year_id = @fiscalYearId AND l.account_no LIKE '23.%' AND l.regdate 
                 decimal materialsAndProduction = rounded.CostOfActivity - rounded.ProductionFees3842;
                 // In the condensed layout the RevenueCore key carries total activity revenue,
                 // including self-constructed work and transfers to stores.
-                values["RevenueCore"] = ZeroAmount(rounded.TotalActivityRevenue);
-                values["DirectCogs"] = ZeroAmount(materialsAndProduction);
-                values["GrossProfit"] = ZeroAmount(rounded.TotalActivityRevenue - materialsAndProduction);
-                values["OtherRevenue"] = ZeroAmount(rounded.TotalOtherRevenue);
-                values["TransferAndOtherExpenses"] = ZeroAmount(rounded.TransferAndOtherExpense38_39 + rounded.ProductionFees3842);
-                values["FinanceCosts"] = ZeroAmount(rounded.FinanceCosts337);
-                values["ProfitBeforeTax"] = ZeroAmount(rounded.ProfitBeforeTax);
-                values["IncomeTax"] = ZeroAmount(rounded.IncomeTax);
-                values["ProfitAfterTax"] = ZeroAmount(rounded.ProfitAfterTax);
-                values["TotalOCI"] = ZeroAmount(rounded.TotalOCI);
-                values["TotalComprehensiveIncome"] = ZeroAmount(rounded.TotalComprehensiveIncome);
+                values["RevenueCore"] = AmountOnly(rounded.TotalActivityRevenue);
+                values["DirectCogs"] = AmountOnly(materialsAndProduction);
+                values["GrossProfit"] = AmountOnly(rounded.TotalActivityRevenue - materialsAndProduction);
+                values["OtherRevenue"] = AmountOnly(rounded.TotalOtherRevenue);
+                values["TransferAndOtherExpenses"] = AmountOnly(rounded.TransferAndOtherExpense38_39 + rounded.ProductionFees3842);
+                values["FinanceCosts"] = AmountOnly(rounded.FinanceCosts337);
+                values["ProfitBeforeTax"] = AmountOnly(rounded.ProfitBeforeTax);
+                values["IncomeTax"] = AmountOnly(rounded.IncomeTax);
+                values["ProfitAfterTax"] = AmountOnly(rounded.ProfitAfterTax);
+                values["TotalOCI"] = AmountOnly(rounded.TotalOCI);
+                values["TotalComprehensiveIncome"] = AmountOnly(rounded.TotalComprehensiveIncome);
             }
             return values;
         }
