@@ -438,7 +438,7 @@ namespace RalveDor.AppForms.Items
             string signedMaker = LocalizationService.NotSpecified;
             string signedApprover = LocalizationService.NotSpecified;
             // Signatories are read only for a saved voucher (RegHeadID > 0). For an unsaved one
-            // the maker comes from App() and the approver stays NotSpecified.
+            // the maker comes from CurrentUserFullName() and the approver stays NotSpecified.
             if (xRegs != null && xRegs.RegHeadID > 0)
             {
                 var signatories = Regs.ReadJournalSignatories(xRegs.RegHeadID);
@@ -454,7 +454,7 @@ namespace RalveDor.AppForms.Items
             }
             else
             {
-                signedMaker = App();
+                signedMaker = CurrentUserFullName();
             }
 
             // صف الأسماء أسفل التوقيعات

@@ -254,7 +254,7 @@ namespace RalveDor.AppForms.Items
             base.OnFormClosed(e);
         }
 
-        private string App()
+        private string CurrentUserFullName()
         {
             // The current user's full name, or a fallback text when it is blank.
             if (!string.IsNullOrWhiteSpace(global::App.AppSettings2.Default.CurrUserFullName))
