@@ -321,7 +321,7 @@ public sealed class InvoiceItemPickerSourceService
             {
                 // Each source row goes through its own one-row table, so CopyRows applies its
                 // column conversions.
-                CopyRows(result, NewBundlePricedRow(source));
+                CopyRows(result, ToSingleRowTable(source));
             }
         }
 
@@ -329,7 +329,7 @@ public sealed class InvoiceItemPickerSourceService
         return FilterPickerRowsByType(result, invoiceType, false, posOnly);
     }
 
-    private static DataTable NewBundlePricedRow(DataRow dr)
+    private static DataTable ToSingleRowTable(DataRow dr)
     {
         // Clone copies only the schema; ImportRow then copies the values and row state.
         var t = dr.Table.Clone();
