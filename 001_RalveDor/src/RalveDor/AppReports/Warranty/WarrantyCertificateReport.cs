@@ -244,7 +244,7 @@ namespace RalveDor.AppReports.Warranty
             {
                 // Without per-line pages there is one header and one QR code, so only the first
                 // line is encoded. A null first line gives an empty code.
-                barcode.Text = Text(data.Lines.Count > 0 ? data.Lines[0] : null);
+                barcode.Text = QrToken(data.Lines.Count > 0 ? data.Lines[0] : null);
             }
             band.Controls.Add(barcode);
 
@@ -475,7 +475,7 @@ namespace RalveDor.AppReports.Warranty
                 row[UiStrings.FieldState()] = StateText(r);
                 // This ninth column has no matching ColumnSpec, so the grid never shows it. It
                 // holds the same token the single-certificate QR code gets from the first line.
-                row[UiStrings.FieldProvider()] = Text(r);
+                row[UiStrings.FieldProvider()] = QrToken(r);
 
                 dt.Rows.Add(row);
             }
@@ -483,7 +483,7 @@ namespace RalveDor.AppReports.Warranty
             return dt;
         }
 
-        private static string Text(WarrantyRegistrationRow r)
+        private static string QrToken(WarrantyRegistrationRow r)
         {
             if (r == null)
             {
