@@ -547,16 +547,16 @@ namespace RalveDor.AppReports.Warranty
         }
 
         /// <summary>
-        /// Returns the trimmed text, or skipField when the text is null or whitespace.
+        /// Returns the trimmed text, or fallback when the text is null or whitespace.
         /// </summary>
-        private static string Text(string t, string skipField)
+        private static string Text(string t, string fallback)
         {
             if (!string.IsNullOrWhiteSpace(t))
             {
                 return t.Trim();
             }
 
-            return skipField;
+            return fallback;
         }
 
         /// <summary>
