@@ -117,7 +117,7 @@ namespace RalveDor.Classes
             // and a live parent with IsDetailable NULL or 0 fails the second.
             if (model.ParentAccountID.HasValue && model.ParentAccountID.Value > 0)
             {
-                if (!ParentExistsCaseInsensitive(model.ParentAccountID.Value))
+                if (!ParentExists(model.ParentAccountID.Value))
                 {
                     return AccountSaveValidationResult.Fail(MelroliaMessages.AccountTreeInvalidParent, AccountFormFocusField.ParentAccount);
                 }
@@ -416,7 +416,7 @@ SELECT
             return kind;
         }
 
-        private bool ParentExistsCaseInsensitive(int parentId)
+        private bool ParentExists(int parentId)
         {
             object value = xClsDb.ExecuteScalar(
                 "SELECT COUNT(*) FROM regaccounts WHERE COALESCE(IsDelete,0)=0 AND ID=@AccountID",
