@@ -548,7 +548,7 @@ namespace RalveDor.AppForms.Invoice
             return D.NoCodeText();
         }
 
-        private string GetStoreName2(int storeId)
+        private string GetStoreNameFromLiveRows(int storeId)
         {
             DataTable stores = LkpStore?.Properties?.DataSource as DataTable;
             if (stores == null || storeId <= 0)
