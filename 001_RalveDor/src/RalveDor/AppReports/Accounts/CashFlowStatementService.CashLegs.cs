@@ -24,11 +24,11 @@ namespace RalveDor.AppReports.Accounts
             s.ctx = m;
             JournalLine t = lines[0];
             var driverDebit = lines.Where(s.IsOperatingCategory).Sum(DelegateCache.Instance.GetDebitExcess);
-            var driverCredit = lines.Where(s.IsCapitalGainOrTransfer).Sum(DelegateCache.Instance.GetCreditExcess);
+            var driverCredit = lines.Where(s.IsNonCashRevenueExceptGainsAndTransfers).Sum(DelegateCache.Instance.GetCreditExcess);
             // Clamped at zero so a surplus of driverDebit never creates a negative pool. This uses
             // driverDebit before the loop reduces it.
             var shortCap = Math.Max(0m,
-                lines.Where(s.IsCapitalLossOrTransfer).Sum(DelegateCache.Instance.GetDebitExcessAmount)
+                lines.Where(s.IsNonCashExpenseExceptLossesTaxesAndTransfers).Sum(DelegateCache.Instance.GetDebitExcessAmount)
                 - driverDebit);
             var longCap = lines.Where(s.IsTaxPaidEntry).Sum(DelegateCache.Instance.GetDebitExcessValue);
 

@@ -119,12 +119,12 @@ namespace RalveDor.AppReports.Accounts
             /// transfer-revenue codes. A null account code is matched as empty, and codes are
             /// trimmed before matching.
             /// </summary>
-            internal bool IsCapitalGainOrTransfer(JournalLine o) => !isCash(o.AccountCode) && string.Equals(o.AccountType, Localization2.UiStrings.BVp(), StringComparison.OrdinalIgnoreCase) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.CapitalGains.Matches((o.AccountCode ?? string.Empty).Trim()) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.ClassifierTransferRevenue.Matches((o.AccountCode ?? string.Empty).Trim());
+            internal bool IsNonCashRevenueExceptGainsAndTransfers(JournalLine o) => !isCash(o.AccountCode) && string.Equals(o.AccountType, Localization2.UiStrings.BVp(), StringComparison.OrdinalIgnoreCase) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.CapitalGains.Matches((o.AccountCode ?? string.Empty).Trim()) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.ClassifierTransferRevenue.Matches((o.AccountCode ?? string.Empty).Trim());
             /// <summary>
             /// Taxes-paid codes are left out here. IsTaxPaidEntry accepts exactly those lines of
             /// the same type, so the two predicates never both match.
             /// </summary>
-            internal bool IsCapitalLossOrTransfer(JournalLine o) => !isCash(o.AccountCode) && string.Equals(o.AccountType, Localization2.UiStrings.baU(), StringComparison.OrdinalIgnoreCase) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.CapitalLosses.Matches((o.AccountCode ?? string.Empty).Trim()) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.TaxesPaid.Matches((o.AccountCode ?? string.Empty).Trim()) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.ClassifierTransferExpenses.Matches((o.AccountCode ?? string.Empty).Trim());
+            internal bool IsNonCashExpenseExceptLossesTaxesAndTransfers(JournalLine o) => !isCash(o.AccountCode) && string.Equals(o.AccountType, Localization2.UiStrings.baU(), StringComparison.OrdinalIgnoreCase) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.CapitalLosses.Matches((o.AccountCode ?? string.Empty).Trim()) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.TaxesPaid.Matches((o.AccountCode ?? string.Empty).Trim()) && !RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.ClassifierTransferExpenses.Matches((o.AccountCode ?? string.Empty).Trim());
             internal bool IsTaxPaidEntry(JournalLine o) => !isCash(o.AccountCode) && string.Equals(o.AccountType, Localization2.UiStrings.baU(), StringComparison.OrdinalIgnoreCase) && RalveDor.AppClasses.Accounts.Chart.UasChartMap.CashFlow.TaxesPaid.Matches((o.AccountCode ?? string.Empty).Trim());
         }
 
