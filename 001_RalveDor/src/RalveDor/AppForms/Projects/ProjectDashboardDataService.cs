@@ -256,8 +256,8 @@ namespace RalveDor.AppForms.Projects
                 {
                     RegHeadID = regHeadId,
                     Date = source["RegDate"] == DBNull.Value ? (DateTime?)null : Convert.ToDateTime(source["RegDate"], CultureInfo.InvariantCulture),
-                    Document = Combine(Text(source["RegNo"]), Text(source["ReceiptNo"])),
-                    Description = Combine(Text(source["RegTxt"]), Text(source["ReceiptNo"])),
+                    Document = FirstNonBlank(Text(source["RegNo"]), Text(source["ReceiptNo"])),
+                    Description = FirstNonBlank(Text(source["RegTxt"]), Text(source["ReceiptNo"])),
                 };
 
                 if (kind == "إنشاء")
@@ -288,7 +288,7 @@ namespace RalveDor.AppForms.Projects
                     // Corrections never count toward the project result, and their amount comes
                     // from the signed cost column.
                     row.AffectsResult = false;
-                    row.Effect = Combine(Text(source["EntryNature"]), "تصحيح");
+                    row.Effect = FirstNonBlank(Text(source["EntryNature"]), "تصحيح");
                     row.Amount = costAmount;
                 }
 
@@ -303,7 +303,7 @@ namespace RalveDor.AppForms.Projects
                 .ToList();
         }
 
-        private static string Combine(string first, string second)
+        private static string FirstNonBlank(string first, string second)
         {
             // Never returns null.
             return !string.IsNullOrWhiteSpace(first) ? first : (second ?? string.Empty);
