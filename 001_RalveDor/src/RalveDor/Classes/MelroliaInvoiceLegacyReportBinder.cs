@@ -154,7 +154,7 @@ namespace RalveDor.Classes
                 totals.Discount,
                 context.ExtraAmount,
                 context.TaxAmount,
-                CalculateAdditionalDiscount(details),
+                SumLineQuantities(details),
                 invoiceCode,
                 wordsEn,
                 null,
@@ -190,7 +190,7 @@ namespace RalveDor.Classes
                 totals.Discount,
                 context.ExtraAmount,
                 context.TaxAmount,
-                CalculateAdditionalDiscount(details),
+                SumLineQuantities(details),
                 invoiceCode,
                 wordsEn,
                 null,
@@ -233,7 +233,7 @@ namespace RalveDor.Classes
         /// DBNull and parses as invariant. Example: xF is DBNull and quantity is 3, so the row adds
         /// 3. Null or empty tables give 0.
         /// </summary>
-        private static decimal CalculateAdditionalDiscount(DataTable details)
+        private static decimal SumLineQuantities(DataTable details)
         {
             if (details == null || details.Rows.Count == 0) return decimal.Zero;
             string[] columns =
@@ -300,7 +300,7 @@ namespace RalveDor.Classes
                 customerName, context.CustomerPhone ?? string.Empty, context.CustomerAddress ?? string.Empty,
                 notes, paymentMethod, posType, total, context.PaidAmount, remaining, net,
                 discount, context.ExtraAmount, context.TaxAmount, invoiceCode, currencyName,
-                context.CustomerName ?? string.Empty, CalculateAdditionalDiscount(details), wordsAr,
+                context.CustomerName ?? string.Empty, SumLineQuantities(details), wordsAr,
                 null,
                 null,
                 null,
