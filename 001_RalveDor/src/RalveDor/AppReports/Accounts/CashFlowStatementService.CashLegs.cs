@@ -300,26 +300,26 @@ namespace RalveDor.AppReports.Accounts
             foreach (var ln in lines) {
                 if (isCash(ln.AccountCode)) continue;
                 liveMetas.TryGetValue((int)ln.RegId, out CashFlowMetaResult pres);
-                var tt = new BucketAssignment { Bucket = pres?.Bucket, Excluded = pres != null && (pres.IsNonCash || pres.ExcludeFromCashFlow), Origin = MetaOrigin.LiveRule };
+                var liveAssignment = new BucketAssignment { Bucket = pres?.Bucket, Excluded = pres != null && (pres.IsNonCash || pres.ExcludeFromCashFlow), Origin = MetaOrigin.LiveRule };
                 decimal net = Math.Abs(ln.Debit - ln.Credit);
                 // With no stored classification the live rule result is used, even when no rule
                 // matched.
-                if (!ln.HasMeta) { rep.RegisterMissingLines++; metas[ln.RegId] = tt; }
+                if (!ln.HasMeta) { rep.RegisterMissingLines++; metas[ln.RegId] = liveAssignment; }
                 else {
-                    var sv = new BucketAssignment { Bucket = ln.CashFlowBucket, Excluded = ln.IsNonCash || ln.ExcludeFromCashFlow, Manual = (ln.AutoRuleCode ?? string.Empty).StartsWith(UiStrings.fV(), StringComparison.OrdinalIgnoreCase) };
+                    var storedAssignment = new BucketAssignment { Bucket = ln.CashFlowBucket, Excluded = ln.IsNonCash || ln.ExcludeFromCashFlow, Manual = (ln.AutoRuleCode ?? string.Empty).StartsWith(UiStrings.fV(), StringComparison.OrdinalIgnoreCase) };
                     // Stored lines whose AutoRuleCode starts with fV() count as manual and are
                     // kept over the live rule.
-                    if (sv.Manual) { sv.Origin = MetaOrigin.ManualOverride; rep.ManualHonoredLines++; rep.ManualHonoredAmount += net; metas[ln.RegId] = sv; }
-                    else if (pres == null) { sv.Origin = MetaOrigin.StoredWithoutLive; rep.RegisterUnresolvedLines++; metas[ln.RegId] = sv; }
+                    if (storedAssignment.Manual) { storedAssignment.Origin = MetaOrigin.ManualOverride; rep.ManualHonoredLines++; rep.ManualHonoredAmount += net; metas[ln.RegId] = storedAssignment; }
+                    else if (pres == null) { storedAssignment.Origin = MetaOrigin.StoredWithoutLive; rep.RegisterUnresolvedLines++; metas[ln.RegId] = storedAssignment; }
                     else {
                         // A stored line is stale when its exclusion flag differs from the live
                         // one, or when it is not excluded and its resolved bucket differs. Buckets
                         // are compared after ResolveBucket, so raw keys that resolve the same way
                         // are not stale. The live result is used either way.
-                        bool f = sv.Excluded == tt.Excluded;
-                        bool f2 = sv.Excluded || string.Equals(ResolveBucket(sv.Bucket, ln.AccountCode, ln.Credit > ln.Debit), ResolveBucket(tt.Bucket, ln.AccountCode, ln.Credit > ln.Debit), StringComparison.OrdinalIgnoreCase);
-                        if (!f || !f2) { rep.RegisterStaleLines++; rep.RegisterStaleAmount += net; rep.AddStaleAmount(ln.AccountCode, ln.AccountName, net); }
-                        metas[ln.RegId] = tt;
+                        bool exclusionMatches = storedAssignment.Excluded == liveAssignment.Excluded;
+                        bool bucketMatches = storedAssignment.Excluded || string.Equals(ResolveBucket(storedAssignment.Bucket, ln.AccountCode, ln.Credit > ln.Debit), ResolveBucket(liveAssignment.Bucket, ln.AccountCode, ln.Credit > ln.Debit), StringComparison.OrdinalIgnoreCase);
+                        if (!exclusionMatches || !bucketMatches) { rep.RegisterStaleLines++; rep.RegisterStaleAmount += net; rep.AddStaleAmount(ln.AccountCode, ln.AccountName, net); }
+                        metas[ln.RegId] = liveAssignment;
                     }
                 }
             }
