@@ -83,10 +83,10 @@ namespace RalveDor.AppReports.Assets
         {
             get
             {
-                var f = new List<decimal>();
+                var totals = new List<decimal>();
                 for (int i = 0; i < Months.Count; i++)
-                    f.Add(Rows.Sum(r => i < r.MonthlyAmounts.Count ? r.MonthlyAmounts[i] : 0m));
-                return f;
+                    totals.Add(Rows.Sum(r => i < r.MonthlyAmounts.Count ? r.MonthlyAmounts[i] : 0m));
+                return totals;
             }
         }
         /// <summary>تقسیم‌بندی بر حساب هزینه / Split by expense GL account</summary>
@@ -322,17 +322,17 @@ namespace RalveDor.AppReports.Assets
         /// <summary>انباشتهٔ ثبت‌شده از Runها / Accumulated from posted runs</summary>
         private Dictionary<int, decimal> LoadAccumulatedNow()
         {
-            var f = new Dictionary<int, decimal>();
+            var accumulatedByAsset = new Dictionary<int, decimal>();
             var t = new DataTable();
             _db.GetData("SELECT TRIM(AssetID) AS AssetID, SUM(Amount) AS Amt FROM " + _assets.RunsActiveClause(FixedAssetService.T_RUN_LINES, true) + " GROUP BY AssetID", null, t);
             // A SUM that comes back as NULL is treated as zero accumulated.
-            foreach (DataRow r in t.Rows) f[Convert.ToInt32(r["AssetID"])] = r["Amt"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Amt"]);
-            return f;
+            foreach (DataRow r in t.Rows) accumulatedByAsset[Convert.ToInt32(r["AssetID"])] = r["Amt"] == DBNull.Value ? 0m : Convert.ToDecimal(r["Amt"]);
+            return accumulatedByAsset;
         }
 
         private Dictionary<int, DateTime> LastRunMonths()
         {
-            var f = new Dictionary<int, DateTime>();
+            var lastRunMonthByAsset = new Dictionary<int, DateTime>();
             var t = new DataTable();
             _db.GetData("SELECT TRIM(AssetID) AS AssetID, MAX(TRIM(Year) * 100 + TRIM(Month)) AS Ym FROM " + _assets.RunsActiveClause(FixedAssetService.T_RUN_LINES, true) + " GROUP BY AssetID", null, t);
             foreach (DataRow r in t.Rows)
@@ -343,9 +343,9 @@ namespace RalveDor.AppReports.Assets
                 int ym = Convert.ToInt32(r["Ym"]);
                 // Ym packs year * 100 + month. For example, 202403 splits into year 2024 (202403 /
                 // 100) and month 3 (202403 % 100).
-                f[Convert.ToInt32(r["AssetID"])] = new DateTime(ym / 100, ym % 100, 1);
+                lastRunMonthByAsset[Convert.ToInt32(r["AssetID"])] = new DateTime(ym / 100, ym % 100, 1);
             }
-            return f;
+            return lastRunMonthByAsset;
         }
 
         /// <summary>مشخصات مرجع برای تقسیم‌بندی محاسبه: مرکز هزینه و حساب هزینه / Reference info for grouping: cost center and expense account</summary>
@@ -360,16 +360,16 @@ namespace RalveDor.AppReports.Assets
         /// <summary>مرکز هزینه و حساب هزینهٔ هر دارایی / Cost center and expense account per asset</summary>
         private Dictionary<int, AssetPostingInfo> RunMeta()
         {
-            var f = new Dictionary<int, AssetPostingInfo>();
+            var postingInfoByAsset = new Dictionary<int, AssetPostingInfo>();
             var t = new DataTable();
             _db.GetData("SELECT TRIM(a.AssetID) AS AssetID, TRIM(IFNULL(a.CostCenter,'')) AS CostCenter, TRIM(IFNULL(a.ExpenseAccount,'')) AS ExpenseAccount FROM " + FixedAssetService.T_ASSET + " a", null, t);
             foreach (DataRow r in t.Rows)
-                f[Convert.ToInt32(r["AssetID"])] = new AssetPostingInfo
+                postingInfoByAsset[Convert.ToInt32(r["AssetID"])] = new AssetPostingInfo
                 {
                     CostCenterName = Convert.ToString(r["CostCenter"]) ?? string.Empty,
                     ExpenseAccountCode = Convert.ToString(r["ExpenseAccount"]) ?? string.Empty
                 };
-            return f;
+            return postingInfoByAsset;
         }
 
         /// <summary>
