@@ -185,7 +185,7 @@ namespace RalveDor.AppReports.Assets
 
             var accumNow = LoadAccumulatedNow();       // نمایش: انباشته در زمان اجرا
             var lastRuns = LastRunMonths();
-            var meta = RunMeta();
+            var meta = LoadAssetPostingInfo();
             // When no system floor is derived from the fiscal years, the query month itself acts
             // as the floor.
             DateTime floor = FixedAssetService.SystemFloorMonth(_assets.LoadFiscalYears()) ?? from;
@@ -358,7 +358,7 @@ namespace RalveDor.AppReports.Assets
         }
 
         /// <summary>مرکز هزینه و حساب هزینهٔ هر دارایی / Cost center and expense account per asset</summary>
-        private Dictionary<int, AssetPostingInfo> RunMeta()
+        private Dictionary<int, AssetPostingInfo> LoadAssetPostingInfo()
         {
             var postingInfoByAsset = new Dictionary<int, AssetPostingInfo>();
             var t = new DataTable();
