@@ -407,7 +407,7 @@ public partial class Regs : ClsStatic
         /// Sums one value per non-deleted row. The preferred column is used, falling back to the
         /// other column when the preferred value is 0. A null or empty table gives 0.
         /// </summary>
-        private static decimal LoadCurrencySettings(DataTable dt, string preferredBaseColumn, string fallbackColumn)
+        private static decimal SumWithFallbackColumn(DataTable dt, string preferredBaseColumn, string fallbackColumn)
         {
             if (dt == null || dt.Rows.Count == 0)
             {
