@@ -75,7 +75,7 @@ namespace RalveDor.AppForms.Items
             }
         }
 
-        private sealed class AccountNameHolder
+        private sealed class AccountIdRowFilter
         {
             public int accountId;
 
