@@ -17,7 +17,7 @@ namespace RalveDor.AppForms.Settings
 {
     public partial class SystemSettingsWpfSurface : UserControl
     {
-        private void SaveFlagSetting(bool enable)
+        private void SaveInvoiceQueuedPostingEnabled(bool enable)
         {
             try
             {
