@@ -31,7 +31,7 @@ namespace RalveDor.AppReports.Builders
             }
         }
 
-        private static string ResolveFiscalYearEndName(DateTime date)
+        private static string ResolveFiscalYearNameForDate(DateTime date)
         {
             using (var db = new DatabaseAccess())
             {
@@ -270,7 +270,7 @@ namespace RalveDor.AppReports.Builders
                 DateTime? compDate = global::App.DataValueReader.GetExtendedDate(t, Localization2.UiStrings.DGu());
                 if (compDate.HasValue)
                 {
-                    var compYearName = ResolveFiscalYearEndName(compDate.Value);
+                    var compYearName = ResolveFiscalYearNameForDate(compDate.Value);
                     comparativeLabel = Ar.Text.yO + DaqiqFormats.FormatDate(compDate.Value) + (string.IsNullOrWhiteSpace(compYearName) ? "" : Ar.Text.momo + compYearName);
                 }
                 scope = Ar.Text.aTk + DaqiqFormats.FormatDate(fyStart) + Ar.Text.من + DaqiqFormats.FormatDate(date) + Ar.Text.momo + fyName + comparativeLabel + Ar.Text.YY + ResolveCostCenterName(costCenterId);
