@@ -269,7 +269,7 @@ namespace RalveDor.AppForms.Home.Modern
             }
         }
 
-        private sealed class WindowIdFilter
+        private sealed class FiscalYearIdFilter
         {
             public int id;
 
