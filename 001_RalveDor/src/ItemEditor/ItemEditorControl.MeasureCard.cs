@@ -275,7 +275,7 @@ namespace ItemEditor
             _aggregate.Measure = spec;
         }
 
-        private void UpdateCardVisibility(int perm)
+        private void UpdateCardVisibility(int itemType)
         {
             if (_measureCard == null) return;
             var hub = false;
@@ -283,7 +283,7 @@ namespace ItemEditor
             // only the fallback below can show the card.
             try
             {
-                hub = RalveDor.AppClasses.Items.Measure.MeasureModuleGate.IsEnabled() && (perm == 0 || perm == 3);
+                hub = RalveDor.AppClasses.Items.Measure.MeasureModuleGate.IsEnabled() && (itemType == 0 || itemType == 3);
             }
             catch (System.Exception ex)
             {
@@ -294,7 +294,7 @@ namespace ItemEditor
             if (!hub)
             {
                 // مادة مفعّلة القياس تبقى بطاقتها ظاهرة ولو كانت الوحدة معطّلة.
-                if (_aggregate?.Measure != null && _aggregate.Measure.Enabled && (perm == 0 || perm == 3))
+                if (_aggregate?.Measure != null && _aggregate.Measure.Enabled && (itemType == 0 || itemType == 3))
                     hub = true;
             }
             _measureCard.Visibility = hub ? Visibility.Visible : Visibility.Collapsed;
