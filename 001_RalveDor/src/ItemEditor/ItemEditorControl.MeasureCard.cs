@@ -283,7 +283,7 @@ namespace ItemEditor
             // only the fallback below can show the card.
             try
             {
-                hub = RalveDor.AppClasses.Items.Measure.MeasureModuleGate.IsEnabled() && (itemType == 0 || itemType == 3);
+                hub = RalveDor.AppClasses.Items.Measure.MeasureModuleGate.IsEnabled() && (itemType == ItemTypePolicy.Stock || itemType == ItemTypePolicy.RawMaterial);
             }
             catch (System.Exception ex)
             {
@@ -294,7 +294,7 @@ namespace ItemEditor
             if (!hub)
             {
                 // مادة مفعّلة القياس تبقى بطاقتها ظاهرة ولو كانت الوحدة معطّلة.
-                if (_aggregate?.Measure != null && _aggregate.Measure.Enabled && (itemType == 0 || itemType == 3))
+                if (_aggregate?.Measure != null && _aggregate.Measure.Enabled && (itemType == ItemTypePolicy.Stock || itemType == ItemTypePolicy.RawMaterial))
                     hub = true;
             }
             _measureCard.Visibility = hub ? Visibility.Visible : Visibility.Collapsed;
