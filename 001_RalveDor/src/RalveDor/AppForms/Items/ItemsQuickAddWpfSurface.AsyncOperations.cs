@@ -135,7 +135,7 @@ namespace RalveDor.AppForms.Items
                     UnitId = GetSelectedId(_cboUnit), UnitName = GetSelectedName(_cboUnit),
                     StoreId = GetSelectedId(_cboStore), StoreName = GetSelectedName(_cboStore),
                     DefaultItemType = GetSelectedId(_cboType),
-                    CategoryByNorm = AnalyzeBatchDuplicates(_categoryOptions), UnitByNorm = AnalyzeBatchDuplicates(_unitOptions),
+                    CategoryByNorm = MapOptionsByNormalizedName(_categoryOptions), UnitByNorm = MapOptionsByNormalizedName(_unitOptions),
                     SourceLabel = Localization2.UiStrings.lwj() + System.IO.Path.GetFileName(filePath),
                     FirstRowKey = _nextRowKey,
                     CanChangePrice = _canChangePrice,

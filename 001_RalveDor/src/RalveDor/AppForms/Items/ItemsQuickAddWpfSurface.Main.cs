@@ -145,7 +145,7 @@ namespace RalveDor.AppForms.Items
         }
 
         /// <summary>Options by normalized name; the first option of a name wins.</summary>
-        private static Dictionary<string, AccountPickerOption> AnalyzeBatchDuplicates(List<AccountPickerOption> options)
+        private static Dictionary<string, AccountPickerOption> MapOptionsByNormalizedName(List<AccountPickerOption> options)
         {
             var map = new Dictionary<string, AccountPickerOption>();
             foreach (var option in options ?? new List<AccountPickerOption>())

@@ -651,8 +651,8 @@ namespace RalveDor.AppForms.Items
                     DataTable unitsTable = Classes.DaqiqLookupCacheService.GetUnits(false);
                     refreshedCats = ItemsQuickAddWpfSurface.BuildPickerOptions(itemCategories, Localization2.UiStrings.Bze(), Localization2.UiStrings.mf());
                     refreshedUnits = ItemsQuickAddWpfSurface.BuildPickerOptions(unitsTable, Localization2.UiStrings.boR(), Localization2.UiStrings.ItemNameField());
-                    defaults.CategoryByNorm = ItemsQuickAddWpfSurface.AnalyzeBatchDuplicates(refreshedCats);
-                    defaults.UnitByNorm = ItemsQuickAddWpfSurface.AnalyzeBatchDuplicates(refreshedUnits);
+                    defaults.CategoryByNorm = ItemsQuickAddWpfSurface.MapOptionsByNormalizedName(refreshedCats);
+                    defaults.UnitByNorm = ItemsQuickAddWpfSurface.MapOptionsByNormalizedName(refreshedUnits);
                     // The snapshot is reloaded and the barcode allocator rebuilt on it, so
                     // barcodes allocated from here on take the refreshed catalog into account.
                     // Without a change the snapshot and allocator passed in stay as they are.
