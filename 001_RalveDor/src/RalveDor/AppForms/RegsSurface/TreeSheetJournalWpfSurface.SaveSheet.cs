@@ -46,18 +46,18 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
             }
             internal void PostPostings(MySqlConnection connection, MySqlTransaction transaction)
             {
-                Regs closingRegs = new Regs();
+                Regs openingBalanceRegs = new Regs();
                 // Year-end postings skip the negative-cash check. A refusal here would abort the
                 // whole transaction.
-                closingRegs.BypassNegativeCashGuard = true;
-                closingRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 1, UiStrings.lUR() + fyName + UiStrings.lUr(), UiStrings.OA(), userId, fyId, hdrCc, fyStart.AddHours(8), openLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, null, null);
-                openCode = closingRegs.RegHeadCode;
-                Regs openingRegs = new Regs();
-                openingRegs.BypassNegativeCashGuard = true;
+                openingBalanceRegs.BypassNegativeCashGuard = true;
+                openingBalanceRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 1, UiStrings.lUR() + fyName + UiStrings.lUr(), UiStrings.OA(), userId, fyId, hdrCc, fyStart.AddHours(8), openLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, null, null);
+                openCode = openingBalanceRegs.RegHeadCode;
+                Regs summaryRegs = new Regs();
+                summaryRegs.BypassNegativeCashGuard = true;
                 // The second entry is dated at noon of the picked date. The first is dated at
                 // 08:00 of the fiscal year start.
-                sumHeadId = openingRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 6, UiStrings.lUS() + fyName + UiStrings.LTp(), UiStrings.OA(), userId, fyId, hdrCc, pickedDate.AddHours(12), summaryLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, UiStrings.dLX(), null);
-                sumCode = openingRegs.RegHeadCode;
+                sumHeadId = summaryRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 6, UiStrings.lUS() + fyName + UiStrings.LTp(), UiStrings.OA(), userId, fyId, hdrCc, pickedDate.AddHours(12), summaryLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, UiStrings.dLX(), null);
+                sumCode = summaryRegs.RegHeadCode;
             }
         }
         private sealed class AccountFilter
