@@ -50,7 +50,7 @@ public sealed partial class TreeSheetJournalWpfSurface : UserControl
                 // Year-end postings skip the negative-cash check. A refusal here would abort the
                 // whole transaction.
                 openingBalanceRegs.BypassNegativeCashGuard = true;
-                openingBalanceRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), 1, UiStrings.lUR() + fyName + UiStrings.lUr(), UiStrings.OA(), userId, fyId, hdrCc, fyStart.AddHours(8), openLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, null, null);
+                openingBalanceRegs.PostFromLines(RalveDor.Classes.ClsMain.Instance.GetRefCode(), DaqiqRegHeadKinds.OpeningAccounts, UiStrings.lUR() + fyName + UiStrings.lUr(), UiStrings.OA(), userId, fyId, hdrCc, fyStart.AddHours(8), openLines, false, transaction, new int?(selectedCurrId), new int?(Owner._baseCurrencyId), new decimal?(exchangeRate), null, null, null, null, false, null, null);
                 openCode = openingBalanceRegs.RegHeadCode;
                 Regs summaryRegs = new Regs();
                 summaryRegs.BypassNegativeCashGuard = true;
