@@ -320,7 +320,7 @@ namespace RalveDor.AppForms.Items
             if (_surface == null) return;
             _surface.SetCommandStates(PR.CanAdd, canSave, canSave, canSync, canSync, canSync, canView, canView, canClear);
             SetProfileEditLock(!canSave);
-            _surface.SetItemsReadOnly(canSave);
+            _surface.SetItemsEditable(canSave);
         }
 
         private void SetProfileEditLock(bool locked)

@@ -120,7 +120,7 @@ namespace RalveDor.AppForms.Items
         public void SetProfileItems(IEnumerable items) => Bind(_profile, items);
         public void SetItemsTable(DataTable table) => _items.ItemsSource = table?.DefaultView;
         public void SetJobsTable(DataTable table) => _jobs.ItemsSource = table?.DefaultView;
-        public void SetItemsReadOnly(bool canEdit) => _items.IsReadOnly = !canEdit;
+        public void SetItemsEditable(bool canEdit) => _items.IsReadOnly = !canEdit;
         public void SetBarcodeVisual(string text) => _barcode.Text = text;
         public string GetFieldText(ScaleProfileField field) => _fields.TryGetValue(field, out TextBox box) ? box.Text : null;
         public void SetFieldText(ScaleProfileField field, string value) { if (_fields.TryGetValue(field, out TextBox box)) box.Text = value; }
