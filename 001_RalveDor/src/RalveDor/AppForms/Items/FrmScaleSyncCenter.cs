@@ -325,7 +325,7 @@ namespace RalveDor.AppForms.Items
 
         private void SetProfileEditLock(bool locked)
         {
-            _surface?.SetEditable(locked);
+            _surface?.SetProfileFieldsLocked(locked);
         }
 
         /// <summary>

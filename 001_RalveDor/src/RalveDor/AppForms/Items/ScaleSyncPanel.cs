@@ -138,7 +138,7 @@ namespace RalveDor.AppForms.Items
         public void FocusProfile() => _profile.Focus();
 
         /// <summary>Locks or unlocks the profile fields (the center locks them without the save right).</summary>
-        public void SetEditable(bool locked)
+        public void SetProfileFieldsLocked(bool locked)
         {
             foreach (TextBox box in _fields.Values) box.IsReadOnly = locked;
             foreach (Control c in new Control[] { _connection, _primaryKind, _secondaryKind, _isDefault, _isActive }) c.IsEnabled = !locked;
