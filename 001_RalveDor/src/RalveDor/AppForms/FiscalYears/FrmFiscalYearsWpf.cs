@@ -39,7 +39,7 @@ namespace RalveDor.AppForms.FiscalYears
         /// <summary>
         /// Closing a period is allowed with either the close-period right or the approve right.
         /// </summary>
-        private bool IsFiscalYearRowLocked(PermissionRecord f) => f.CanClosePeriod || f.CanApprove;
+        private bool CanClosePeriodOrApprove(PermissionRecord f) => f.CanClosePeriod || f.CanApprove;
 
         /// <summary>
         /// New rows need only the add right and have no supervisor path. Edits to existing rows go
@@ -55,7 +55,7 @@ namespace RalveDor.AppForms.FiscalYears
             }
             return PermissionUI.EnsureAllowed(PR, r => r.CanEdit, r => r.RequireSupervisorEdit, Localization2.UiStrings.SN30(), Localization2.UiStrings.ModAdd(), this);
         }
-        private bool IsFiscalYearClosePeriodAllowed() => PermissionUI.EnsureAllowed(PR, r => IsFiscalYearRowLocked(r), r => r.RequireSupervisorEdit, Localization2.UiStrings.SN32(), Localization2.UiStrings.SN36(), this);
+        private bool IsFiscalYearClosePeriodAllowed() => PermissionUI.EnsureAllowed(PR, r => CanClosePeriodOrApprove(r), r => r.RequireSupervisorEdit, Localization2.UiStrings.SN32(), Localization2.UiStrings.SN36(), this);
         private bool IsFiscalYearRevertClosePeriodAllowed() => PermissionUI.EnsureAllowed(PR, r => r.CanUnpost, r => r.RequireSupervisorEdit, Localization2.UiStrings.SN31(), Localization2.UiStrings.SN35(), this);
 
         private void Build()
