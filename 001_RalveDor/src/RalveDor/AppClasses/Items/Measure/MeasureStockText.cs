@@ -66,7 +66,7 @@ namespace RalveDor.AppClasses.Items.Measure
         /// Snapshot of balances that are fractional or still carry legacy openings.
         /// These balances are reported, not converted.
         /// </summary>
-        public static DataTable InspectSuspectBalances(DateTime beforeRelease4108)
+        public static DataTable InspectSuspectBalances(DateTime cutoffDate)
         {
             var table = new DataTable();
             table.Columns.Add(MelroliaBaseText.ColItemName, typeof(string));
@@ -96,7 +96,7 @@ namespace RalveDor.AppClasses.Items.Measure
                 using (var db = new DatabaseAccess())
                     db.GetData(
                         MelroliaOpeningSqlC.ToOpenMeasureUnits,
-                        new[] { new MySqlParameter(MelroliaStandardParam.ItemId, itemId), new MySqlParameter(MelroliaMeasureParam.Before, beforeRelease4108) },
+                        new[] { new MySqlParameter(MelroliaStandardParam.ItemId, itemId), new MySqlParameter(MelroliaMeasureParam.Before, cutoffDate) },
                         openings);
                 // Openings before the cutoff count only when the base unit is itself the measure
                 // unit.
