@@ -677,7 +677,7 @@ namespace RalveDor.AppForms.Settings
 
             internal void SelectRestaurantTab()
             {
-                ControlFactory.SelectComboBoxValue(owner._cboRestaurantTab3, code);
+                ControlFactory.SelectComboBoxValue(owner._cboRestaurantTemplate, code);
             }
         }
 

@@ -331,25 +331,25 @@ namespace RalveDor.AppForms.Settings
         private UIElement BuildRestaurantPrintPanel()
         {
             var stack = new StackPanel();
-            stack.Children.Add(FormKit.ComboField(UiStrings.Ibe(), out _cboRestaurantTab3));
-            _cboRestaurantTab3.MinWidth = 200;
-            _cboRestaurantTab3.DisplayMemberPath = string.Empty;
-            _cboRestaurantTab3.SelectedValuePath = string.Empty;
+            stack.Children.Add(FormKit.ComboField(UiStrings.Ibe(), out _cboRestaurantTemplate));
+            _cboRestaurantTemplate.MinWidth = 200;
+            _cboRestaurantTemplate.DisplayMemberPath = string.Empty;
+            _cboRestaurantTemplate.SelectedValuePath = string.Empty;
             foreach (MelroliaPrintTemplateOption option in MelroliaPrintTemplateCatalog.RestaurantInvoiceTemplates)
             {
-                _cboRestaurantTab3.Items.Add(ControlFactory.CreateComboBoxItem(option.Text, option.Value));
+                _cboRestaurantTemplate.Items.Add(ControlFactory.CreateComboBoxItem(option.Text, option.Value));
             }
             // This entry is appended after the catalog templates, so it always appears last in the
             // list.
-            _cboRestaurantTab3.Items.Add(ControlFactory.CreateComboBoxItem(UiStrings.IAs(), UiStrings.BLp()));
-            ControlFactory.SelectComboBoxValue(_cboRestaurantTab3,
+            _cboRestaurantTemplate.Items.Add(ControlFactory.CreateComboBoxItem(UiStrings.IAs(), UiStrings.BLp()));
+            ControlFactory.SelectComboBoxValue(_cboRestaurantTemplate,
                 MelroliaPrintCenterService.GetRawRestaurantTemplateChoice());
-            _cboRestaurantTab3.IsEnabled = _canEdit;
+            _cboRestaurantTemplate.IsEnabled = _canEdit;
             // The handler is attached after the initial selection, so building the panel saves
             // nothing.
-            _cboRestaurantTab3.SelectionChanged += (s, e) =>
+            _cboRestaurantTemplate.SelectionChanged += (s, e) =>
             {
-                string c = ControlFactory.GetComboBoxValue(_cboRestaurantTab3);
+                string c = ControlFactory.GetComboBoxValue(_cboRestaurantTemplate);
                 // The guard skips a null selection and the value already stored, so the
                 // SelectComboBoxValue call in the reset does not save again.
                 if (c == null || IsSameText(c, MelroliaPrintCenterService.GetRawRestaurantTemplateChoice())) return;
@@ -466,7 +466,7 @@ namespace RalveDor.AppForms.Settings
             return ControlFactory.CreateResettableCard(UiStrings.aqc(),
                 UiStrings.Ibp(), UiStrings.IbQ(), stack, () =>
                 {
-                    ControlFactory.SelectComboBoxValue(_cboRestaurantTab3,
+                    ControlFactory.SelectComboBoxValue(_cboRestaurantTemplate,
                         MelroliaPrintCenterService.GetRawRestaurantTemplateChoice());
                     setNormalBehaviorSeg?.Invoke(MelroliaPrintCenterService.GetRestaurantNormalModeBehavior());
                     ControlFactory.SelectComboBoxValue(cboAutoCopy, MelroliaPrintCenterService.GetRestaurantAutoCopyMode());

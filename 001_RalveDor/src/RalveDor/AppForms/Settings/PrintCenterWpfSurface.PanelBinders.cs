@@ -902,7 +902,7 @@ namespace RalveDor.AppForms.Settings
                 {
                     return;
                 }
-                saver.code = global::ItemEditor.ControlFactory.GetComboBoxValue(Owner._cboRestaurantTab3);
+                saver.code = global::ItemEditor.ControlFactory.GetComboBoxValue(Owner._cboRestaurantTemplate);
                 Owner.SaveWithToast(UiStrings.BLq(), new Action(saver.SaveDefaultTemplate));
                 Owner.InitializeRows();
             }
@@ -988,7 +988,7 @@ namespace RalveDor.AppForms.Settings
 
             internal void RefreshRestaurantControls()
             {
-                global::ItemEditor.ControlFactory.SelectComboBoxValue(Owner._cboRestaurantTab3, UiStrings.BkU());
+                global::ItemEditor.ControlFactory.SelectComboBoxValue(Owner._cboRestaurantTemplate, UiStrings.BkU());
                 setNormalBehaviorSeg?.Invoke(UiStrings.BLr());
                 global::ItemEditor.ControlFactory.SelectComboBoxValue(cboAutoCopy, UiStrings.BLt());
                 setSendModeSeg?.Invoke(UiStrings.RP());

@@ -149,7 +149,7 @@ namespace RalveDor.AppForms.Settings
         /// </summary>
         private void SetPosTemplate(string code) { DaqiqPrintCenterService.SetPosGeneralTemplateCode(code); InvoiceTemplateSettingsService.SavePosReceipt(code); if (_cboPosGeneralTab2 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboPosGeneralTab2, code)); }
         private void PreviewPosTemplate() => PrintTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetPosGeneralTemplateCode()), false);
-        private void SetRestaurantTemplate(string code) { DaqiqPrintCenterService.SetDefaultRestaurantTemplateCode(code); if (_cboRestaurantTab3 != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboRestaurantTab3, code)); }
+        private void SetRestaurantTemplate(string code) { DaqiqPrintCenterService.SetDefaultRestaurantTemplateCode(code); if (_cboRestaurantTemplate != null) RunWithoutEvents(() => ControlFactory.SelectComboBoxValue(_cboRestaurantTemplate, code)); }
         private void PreviewRestaurantTemplate() => PrintTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode(), DaqiqPrintCenterService.ResolveInvoiceProfileKeyFromTemplate(DaqiqPrintCenterService.GetDefaultRestaurantTemplateCode()), true);
         private void PreviewDeliveryInvoice() => PrintInvoicePreview(false, InvoiceSaleMode.Delivery, null);
         private void PrintDeliveryTestPage() => PrintTestPage("Delivery");
@@ -357,7 +357,7 @@ namespace RalveDor.AppForms.Settings
         private ComboBox _cboProfile;
         private ComboBox _cboPrinter;
         private ComboBox _cboPosGeneralTab2;
-        private ComboBox _cboRestaurantTab3;
+        private ComboBox _cboRestaurantTemplate;
         private ComboBox _cboMainKitchenPrinter;
         private StackPanel _profileEditors;
         private TextBlock _lblPaper;
