@@ -815,7 +815,7 @@ LIMIT 1",
             }
         }
 
-        private Dictionary<int, ItemUnitConversion> LoadAmountsByPair(IEnumerable<int> itemUnitIds)
+        private Dictionary<int, ItemUnitConversion> LoadUnitConversions(IEnumerable<int> itemUnitIds)
         {
             // Ids of zero or below and duplicates are dropped. An empty list returns an empty map
             // without a query.

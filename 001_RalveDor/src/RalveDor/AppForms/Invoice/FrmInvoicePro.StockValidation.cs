@@ -266,7 +266,7 @@ namespace RalveDor.AppForms.Invoice
                     .Where(id => id > 0));
                 // Unit conversions cover saved units too, so saved quantities can be converted to
                 // base units.
-                Dictionary<int, ItemUnitConversion> conversions = Form.LoadAmountsByPair(itemUnitIds);
+                Dictionary<int, ItemUnitConversion> conversions = Form.LoadUnitConversions(itemUnitIds);
 
                 var requested = new Dictionary<(int, int), decimal>();
                 var requestedByItem = new Dictionary<(int, int), decimal>();
