@@ -32,7 +32,7 @@ namespace RalveDor.AppForms.Accounts
             ToolTipController.DefaultController.HideHint();
         }
 
-        private void OnSaveClick(object x, EventArgs y) { this.ApplyLayoutTexts(); }
+        private void ApplyLayoutTextsOnShown(object x, EventArgs y) { this.ApplyLayoutTexts(); }
         private void HandleHelpKey(object x, KeyEventArgs y)
         {
             if (y.KeyCode == Keys.F1) { this.ShowInfoDialog(); y.Handled = true; }

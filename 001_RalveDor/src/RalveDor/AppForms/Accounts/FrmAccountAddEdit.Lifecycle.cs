@@ -177,7 +177,7 @@ public partial class FrmAccountAddEdit : FrmTmp
         KeyPreview = true;
         KeyDown += HandleFormKeyDown;
 
-        Shown += OnSaveClick;
+        Shown += ApplyLayoutTextsOnShown;
     }
 
     #region Event Handlers
