@@ -60,10 +60,10 @@ namespace RalveDor.AppForms.Accounts
             public DevExpress.XtraGrid.Views.Grid.GridView gridView;
             public System.Windows.Forms.ContextMenuStrip contextMenu;
 
-            internal void OnNewRowClicked(object x, EventArgs y) { owner.ExportAccountsToPdf(); }
-            internal void OnDeleteClicked(object x, EventArgs y) { owner.ExportGridToFile(); }
-            internal void OnMoveUpClicked(object x, EventArgs y) { owner.ExportGridToSpreadsheet(); }
-            internal void OnMoveDownClicked(object x, EventArgs y) { owner.PrintAccounts(); }
+            internal void OnExportPdfClicked(object x, EventArgs y) { owner.ExportAccountsToPdf(); }
+            internal void OnExportToFileClicked(object x, EventArgs y) { owner.ExportGridToFile(); }
+            internal void OnExportSpreadsheetClicked(object x, EventArgs y) { owner.ExportGridToSpreadsheet(); }
+            internal void OnPrintClicked(object x, EventArgs y) { owner.PrintAccounts(); }
 
             internal void OnGridRightClick(object x, System.Windows.Forms.MouseEventArgs y)
             {
