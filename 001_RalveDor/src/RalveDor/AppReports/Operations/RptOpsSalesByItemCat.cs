@@ -69,7 +69,7 @@ namespace RalveDor.AppReports.Operations
             int? userId = LkpUser.EditValue as int?;
             // Passing false disables the filters and buttons for the duration of the load, and the
             // finally block passes true to re-enable them.
-            SetBusy(false);
+            SetUiEnabled(false);
             _overlay = SplashScreenManager.ShowOverlayForm(Gc);
             try
             {
@@ -108,18 +108,18 @@ namespace RalveDor.AppReports.Operations
             {
                 if (_overlay != null) SplashScreenManager.CloseOverlayForm(_overlay);
                 _overlay = null;
-                SetBusy(true);
+                SetUiEnabled(true);
             }
         }
-        private void SetBusy(bool f)
+        private void SetUiEnabled(bool enabled)
         {
-            BtnLoad.Enabled = f;
-            BtnPrint.Enabled = f;
-            LkpStore.Enabled = f;
-            LkpUser.Enabled = f;
-            LkpCategory.Enabled = f;
-            TxtDateFrom.Enabled = f;
-            TxtDateTo.Enabled = f;
+            BtnLoad.Enabled = enabled;
+            BtnPrint.Enabled = enabled;
+            LkpStore.Enabled = enabled;
+            LkpUser.Enabled = enabled;
+            LkpCategory.Enabled = enabled;
+            TxtDateFrom.Enabled = enabled;
+            TxtDateTo.Enabled = enabled;
         }
 
         /// <summary>
