@@ -59,7 +59,7 @@ namespace App.Transfers.Views
         {
             public static readonly DelegateCache Instance = new DelegateCache();
 
-            public static global::System.Func<LookupData> CachedBatchFactory;
+            public static global::System.Func<LookupData> CachedLookupsFactory;
 
             public static global::System.Func<TransferListRow, bool> CachedOpenFilter;
 
@@ -75,7 +75,7 @@ namespace App.Transfers.Views
 
             public static global::System.Func<global::System.Data.DataColumn, string> CachedColumnTitle;
 
-            internal LookupData LoadDefaultBatch()
+            internal LookupData LoadLookups()
             {
                 return TransferReportHelpers.LoadLookups();
             }

@@ -288,7 +288,7 @@ namespace App.Transfers.Views
                 LookupData lookups = null;
                 try
                 {
-                    lookups = await Task.Run(() => DelegateCache.Instance.LoadDefaultBatch());
+                    lookups = await Task.Run(() => DelegateCache.Instance.LoadLookups());
                 }
                 catch (Exception ex)
                 {
