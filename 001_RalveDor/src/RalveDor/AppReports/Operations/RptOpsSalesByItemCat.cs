@@ -209,7 +209,7 @@ namespace RalveDor.AppReports.Operations
             view.Columns[UiStrings.QtyField()].Summary.Clear(); view.Columns[UiStrings.QtyField()].Summary.Add(new GridColumnSummaryItem(SummaryItemType.Sum, UiStrings.QtyField(), UiStrings.QtySummaryFormat()));
             SetColumnSummary(UiStrings.SalesAmountField(), UiStrings.AmountSummaryFormat()); SetColumnSummary(UiStrings.CostField(), UiStrings.AmountSummaryFormat()); SetColumnSummary(UiStrings.ProfitField(), UiStrings.AmountSummaryFormat());
             // This must run after the columns are added, because it looks them up by field name.
-            ApplySystemModeVisibility(view);
+            ApplyCostAndProfitPermissions(view);
             // Unsubscribing first keeps the handler attached only once if ConfigureGrid runs
             // again.
             view.RowStyle -= OnRowStyle;
@@ -239,7 +239,7 @@ namespace RalveDor.AppReports.Operations
             }
         }
 
-        private static void ApplySystemModeVisibility(GridView f)
+        private static void ApplyCostAndProfitPermissions(GridView view)
         {
             bool showCost = false;
             bool showProfit = false;
@@ -261,22 +261,22 @@ namespace RalveDor.AppReports.Operations
                     severity: MelroliaErrorSeverity.Error);
             }
 
-            HideColumn(f.Columns[UiStrings.CostField()], showCost);
+            HideColumn(view.Columns[UiStrings.CostField()], showCost);
             // Profit needs both permissions, so profit stays hidden when profit is allowed but
             // cost is not. If the permission check throws, both flags stay false and both columns
             // are hidden.
-            HideColumn(f.Columns[UiStrings.ProfitField()], showCost && showProfit);
+            HideColumn(view.Columns[UiStrings.ProfitField()], showCost && showProfit);
         }
 
-        private static void HideColumn(GridColumn f, bool g)
+        private static void HideColumn(GridColumn column, bool allowed)
         {
             // This only hides columns, and a true flag leaves the column as configured. Removing
             // it from the customization form stops users from showing it again.
-            if (f == null) return;
-            if (!g)
+            if (column == null) return;
+            if (!allowed)
             {
-                f.Visible = false;
-                f.OptionsColumn.ShowInCustomizationForm = false;
+                column.Visible = false;
+                column.OptionsColumn.ShowInCustomizationForm = false;
             }
         }
 
