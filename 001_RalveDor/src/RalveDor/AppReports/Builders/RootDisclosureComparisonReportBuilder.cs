@@ -74,48 +74,48 @@ namespace RalveDor.AppReports.Builders
             return report;
         }
 
-        private static DataTable BuildPrintRows(DataTable f)
+        private static DataTable BuildPrintRows(DataTable source)
         {
-            var t = new DataTable(UiStrings.PrintTableName());
-            t.Columns.Add(UiStrings.CodeColumn(), typeof(string)); t.Columns.Add(UiStrings.NameColumn(), typeof(string)); t.Columns.Add(UiStrings.CurrentColumn(), typeof(string)); t.Columns.Add(UiStrings.PreviousColumn(), typeof(string)); t.Columns.Add(UiStrings.DifferenceColumn(), typeof(string)); t.Columns.Add(UiStrings.PercentColumn(), typeof(string)); t.Columns.Add(UiStrings.TotalFlagColumn(), typeof(bool));
+            var table = new DataTable(UiStrings.PrintTableName());
+            table.Columns.Add(UiStrings.CodeColumn(), typeof(string)); table.Columns.Add(UiStrings.NameColumn(), typeof(string)); table.Columns.Add(UiStrings.CurrentColumn(), typeof(string)); table.Columns.Add(UiStrings.PreviousColumn(), typeof(string)); table.Columns.Add(UiStrings.DifferenceColumn(), typeof(string)); table.Columns.Add(UiStrings.PercentColumn(), typeof(string)); table.Columns.Add(UiStrings.TotalFlagColumn(), typeof(bool));
             // A null source still returns the full schema with no rows, so the detail bindings
             // resolve and the report prints empty.
-            if (f == null) return t;
-            foreach (DataRow row in f.Rows)
+            if (source == null) return table;
+            foreach (DataRow row in source.Rows)
             {
-                DataRow n = t.NewRow();
-                n[UiStrings.CodeColumn()] = f.Columns.Contains(UiStrings.CodeColumn()) && row[UiStrings.CodeColumn()] != DBNull.Value ? row[UiStrings.CodeColumn()].ToString() : UiStrings.EmptyValueText();
+                DataRow printRow = table.NewRow();
+                printRow[UiStrings.CodeColumn()] = source.Columns.Contains(UiStrings.CodeColumn()) && row[UiStrings.CodeColumn()] != DBNull.Value ? row[UiStrings.CodeColumn()].ToString() : UiStrings.EmptyValueText();
                 // The name falls back to the alternate name column, then to the empty text, when a
                 // column is absent or null.
-                n[UiStrings.NameColumn()] = f.Columns.Contains(UiStrings.NameColumn()) && row[UiStrings.NameColumn()] != DBNull.Value ? row[UiStrings.NameColumn()].ToString() : f.Columns.Contains(UiStrings.AlternateNameColumn()) && row[UiStrings.AlternateNameColumn()] != DBNull.Value ? row[UiStrings.AlternateNameColumn()].ToString() : UiStrings.EmptyValueText();
-                n[UiStrings.CurrentColumn()] = Amount(f, row, UiStrings.SourceCurrentColumn());
-                n[UiStrings.PreviousColumn()] = Amount(f, row, UiStrings.SourcePreviousColumn());
-                n[UiStrings.DifferenceColumn()] = Amount(f, row, UiStrings.SourceDifferenceColumn());
-                n[UiStrings.PercentColumn()] = Percent(f, row, UiStrings.SourcePercentColumn());
+                printRow[UiStrings.NameColumn()] = source.Columns.Contains(UiStrings.NameColumn()) && row[UiStrings.NameColumn()] != DBNull.Value ? row[UiStrings.NameColumn()].ToString() : source.Columns.Contains(UiStrings.AlternateNameColumn()) && row[UiStrings.AlternateNameColumn()] != DBNull.Value ? row[UiStrings.AlternateNameColumn()].ToString() : UiStrings.EmptyValueText();
+                printRow[UiStrings.CurrentColumn()] = Amount(source, row, UiStrings.SourceCurrentColumn());
+                printRow[UiStrings.PreviousColumn()] = Amount(source, row, UiStrings.SourcePreviousColumn());
+                printRow[UiStrings.DifferenceColumn()] = Amount(source, row, UiStrings.SourceDifferenceColumn());
+                printRow[UiStrings.PercentColumn()] = Percent(source, row, UiStrings.SourcePercentColumn());
                 // A missing or null flag counts as an ordinary row. A value that cannot convert to
                 // bool throws.
-                n[UiStrings.TotalFlagColumn()] = f.Columns.Contains(UiStrings.TotalFlagColumn()) && row[UiStrings.TotalFlagColumn()] != DBNull.Value ? Convert.ToBoolean(row[UiStrings.TotalFlagColumn()]) : false;
-                t.Rows.Add(n);
+                printRow[UiStrings.TotalFlagColumn()] = source.Columns.Contains(UiStrings.TotalFlagColumn()) && row[UiStrings.TotalFlagColumn()] != DBNull.Value ? Convert.ToBoolean(row[UiStrings.TotalFlagColumn()]) : false;
+                table.Rows.Add(printRow);
             }
-            return t;
+            return table;
         }
 
-        private static string Amount(DataTable f, DataRow r, string c)
+        private static string Amount(DataTable source, DataRow row, string column)
         {
-            if (!f.Columns.Contains(c) || r[c] == DBNull.Value) return UiStrings.EmptyMarker();
+            if (!source.Columns.Contains(column) || row[column] == DBNull.Value) return UiStrings.EmptyMarker();
             // Convert.ToDecimal throws when the value cannot be read as a number, so source
             // columns must hold numeric values.
-            decimal v = Convert.ToDecimal(r[c]);
+            decimal amount = Convert.ToDecimal(row[column]);
             // A zero amount prints the same marker as a missing column or a null value, so a zero
             // balance cannot be told apart from no data.
-            return v == 0 ? UiStrings.EmptyMarker() : string.Format(UiStrings.AmountFormat(), v);
+            return amount == 0 ? UiStrings.EmptyMarker() : string.Format(UiStrings.AmountFormat(), amount);
         }
 
-        private static string Percent(DataTable f, DataRow r, string c)
+        private static string Percent(DataTable source, DataRow row, string column)
         {
-            if (!f.Columns.Contains(c) || r[c] == DBNull.Value) return UiStrings.EmptyMarker();
-            decimal v = Convert.ToDecimal(r[c]);
-            return v == 0 ? UiStrings.EmptyMarker() : string.Format(UiStrings.AmountFormat(), v) + UiStrings.PercentSuffix();
+            if (!source.Columns.Contains(column) || row[column] == DBNull.Value) return UiStrings.EmptyMarker();
+            decimal percent = Convert.ToDecimal(row[column]);
+            return percent == 0 ? UiStrings.EmptyMarker() : string.Format(UiStrings.AmountFormat(), percent) + UiStrings.PercentSuffix();
         }
 
         private static ReportHeaderBand BuildHeader(float w, RootDisclosureComparisonPrintRequest request)
@@ -188,11 +188,11 @@ namespace RalveDor.AppReports.Builders
 
             // The rule must be both registered in the report's rule sheet and attached to the
             // table, and it styles the whole row.
-            var f = new FormattingRule { Condition = UiStrings.TotalRowCondition() };
-            f.Formatting.BackColor = MelroliaAnalyticalReportStyle.TotalBack;
-            f.Formatting.Font = new Font(UiStrings.DefaultFontFamily(), 9, FontStyle.Bold);
-            report.FormattingRuleSheet.Add(f);
-            t.FormattingRules.Add(f);
+            var totalRule = new FormattingRule { Condition = UiStrings.TotalRowCondition() };
+            totalRule.Formatting.BackColor = MelroliaAnalyticalReportStyle.TotalBack;
+            totalRule.Formatting.Font = new Font(UiStrings.DefaultFontFamily(), 9, FontStyle.Bold);
+            report.FormattingRuleSheet.Add(totalRule);
+            t.FormattingRules.Add(totalRule);
             return d;
         }
 
