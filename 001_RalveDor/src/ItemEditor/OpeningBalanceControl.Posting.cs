@@ -19,13 +19,13 @@ namespace ItemEditor
 {
     internal sealed partial class OpeningBalanceControl : UserControl
     {
-        // The date warning's Yes: carry on into the next fiscal year (ContinueAsync).
-        private Task<bool> ValidateAsync()
+        // The date warning's Yes: carry on into the next fiscal year (CreateNextFiscalYearAsync).
+        private Task<bool> ContinueIntoNextFiscalYearAsync()
         {
-            return ContinueAsync();
+            return CreateNextFiscalYearAsync();
         }
 
-        private async Task<bool> ContinueAsync()
+        private async Task<bool> CreateNextFiscalYearAsync()
         {
             if (_loadedYear == null)
                 return false;

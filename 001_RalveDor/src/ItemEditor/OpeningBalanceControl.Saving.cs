@@ -171,7 +171,7 @@ namespace ItemEditor
                     if (warningDecision == MelroliaDialogResult.Cancel) return false;
                     if (warningDecision == MelroliaDialogResult.Yes)
                     {
-                        if (!await ValidateAsync()) return false;
+                        if (!await ContinueIntoNextFiscalYearAsync()) return false;
                     }
                     else
                     {
