@@ -77,7 +77,7 @@ namespace RalveDor.AppReports.Accounts
             };
 
         /// <summary>The presentation column a movement row belongs to.</summary>
-        private enum MovementKind2 { Oci, Profit, Dividends, Reserve, Capital, Transfer, LossWriteOff, Policy, Minority, Other }
+        private enum EquityMovementKind { Oci, Profit, Dividends, Reserve, Capital, Transfer, LossWriteOff, Policy, Minority, Other }
 
         /// <summary>Sum of the dividends of all components, when figures are available.</summary>
         public decimal? DividendsTotal
@@ -160,79 +160,79 @@ namespace RalveDor.AppReports.Accounts
         /// Classifies a movement row into the presentation column its change
         /// kind belongs to: first by its category, then by its order code,
         /// then by the description keywords. An unrecognised movement is
-        /// still counted as <see cref="MovementKind2.Other"/>.
+        /// still counted as <see cref="EquityMovementKind.Other"/>.
         /// </summary>
-        private static MovementKind2 KindOf(string category, int? order, string text)
+        private static EquityMovementKind KindOf(string category, int? order, string text)
         {
             // A null category becomes empty. Trimming and upper-casing make the category match
             // regardless of case and surrounding spaces.
             string normalised = (category ?? string.Empty).Trim().ToUpperInvariant();
             if (normalised == Localization2.UiStrings.dBd() || normalised == Localization2.UiStrings.baS()
                 || normalised == Localization2.UiStrings.daS())
-                return MovementKind2.Oci;
-            if (normalised == Localization2.UiStrings.dBe()) return MovementKind2.Profit;
-            if (normalised == Localization2.UiStrings.CkJ()) return MovementKind2.Dividends;
-            if (normalised == Localization2.UiStrings.dBf()) return MovementKind2.Reserve;
-            if (normalised == Localization2.UiStrings.dBg()) return MovementKind2.Capital;
-            if (normalised == Localization2.UiStrings.dBE()) return MovementKind2.Transfer;
-            if (normalised == Localization2.UiStrings.dBH()) return MovementKind2.LossWriteOff;
-            if (normalised == Localization2.UiStrings.dBF()) return MovementKind2.Policy;
-            if (normalised == Localization2.UiStrings.dBG()) return MovementKind2.Minority;
+                return EquityMovementKind.Oci;
+            if (normalised == Localization2.UiStrings.dBe()) return EquityMovementKind.Profit;
+            if (normalised == Localization2.UiStrings.CkJ()) return EquityMovementKind.Dividends;
+            if (normalised == Localization2.UiStrings.dBf()) return EquityMovementKind.Reserve;
+            if (normalised == Localization2.UiStrings.dBg()) return EquityMovementKind.Capital;
+            if (normalised == Localization2.UiStrings.dBE()) return EquityMovementKind.Transfer;
+            if (normalised == Localization2.UiStrings.dBH()) return EquityMovementKind.LossWriteOff;
+            if (normalised == Localization2.UiStrings.dBF()) return EquityMovementKind.Policy;
+            if (normalised == Localization2.UiStrings.dBG()) return EquityMovementKind.Minority;
 
             // A missing order becomes -1, which matches no case and drops through to the keywords.
             switch (order.GetValueOrDefault(-1))
             {
                 case 20:
                 case 25:
-                    return MovementKind2.Oci;
+                    return EquityMovementKind.Oci;
                 case 30:
-                    return MovementKind2.Profit;
+                    return EquityMovementKind.Profit;
                 case 40:
-                    return MovementKind2.Dividends;
+                    return EquityMovementKind.Dividends;
                 case 50:
-                    return MovementKind2.Reserve;
+                    return EquityMovementKind.Reserve;
                 case 60:
-                    return MovementKind2.Capital;
+                    return EquityMovementKind.Capital;
                 case 65:
-                    return MovementKind2.Transfer;
+                    return EquityMovementKind.Transfer;
                 case 70:
-                    return MovementKind2.LossWriteOff;
+                    return EquityMovementKind.LossWriteOff;
                 case 80:
-                    return MovementKind2.Policy;
+                    return EquityMovementKind.Policy;
                 case 90:
-                    return MovementKind2.Minority;
+                    return EquityMovementKind.Minority;
             }
             // No recognised category or order: fall back to the description keywords.
             string t = text ?? string.Empty;
             // Checks run in this order and the first hit wins. A description holding both a profit
             // and an OCI keyword counts as Profit. Contains is ordinal, so keyword case matters.
-            if (t.Contains(Localization2.UiStrings.DlJ())) return MovementKind2.Profit;
-            if (t.Contains(Localization2.UiStrings.arO()) || t.Contains(Localization2.UiStrings.aNX())) return MovementKind2.Oci;
-            if (t.Contains(Localization2.UiStrings.dBh())) return MovementKind2.Dividends;
-            if (t.Contains(Localization2.UiStrings.dBI())) return MovementKind2.Reserve;
-            if (t.Contains(Localization2.UiStrings.dBi())) return MovementKind2.Transfer;
-            if (t.Contains(Localization2.UiStrings.dBJ())) return MovementKind2.LossWriteOff;
-            if (t.Contains(Localization2.UiStrings.dBj())) return MovementKind2.Policy;
-            if (t.Contains(Localization2.UiStrings.DgY())) return MovementKind2.Minority;
-            if (t.Contains(Localization2.UiStrings.Dzp())) return MovementKind2.Capital;
-            return MovementKind2.Other;
+            if (t.Contains(Localization2.UiStrings.DlJ())) return EquityMovementKind.Profit;
+            if (t.Contains(Localization2.UiStrings.arO()) || t.Contains(Localization2.UiStrings.aNX())) return EquityMovementKind.Oci;
+            if (t.Contains(Localization2.UiStrings.dBh())) return EquityMovementKind.Dividends;
+            if (t.Contains(Localization2.UiStrings.dBI())) return EquityMovementKind.Reserve;
+            if (t.Contains(Localization2.UiStrings.dBi())) return EquityMovementKind.Transfer;
+            if (t.Contains(Localization2.UiStrings.dBJ())) return EquityMovementKind.LossWriteOff;
+            if (t.Contains(Localization2.UiStrings.dBj())) return EquityMovementKind.Policy;
+            if (t.Contains(Localization2.UiStrings.DgY())) return EquityMovementKind.Minority;
+            if (t.Contains(Localization2.UiStrings.Dzp())) return EquityMovementKind.Capital;
+            return EquityMovementKind.Other;
         }
 
         /// <summary>Adds a signed amount into the column the kind belongs to.</summary>
-        private static void AddKind(EquityComponentFigures component, MovementKind2 kind, decimal value)
+        private static void AddKind(EquityComponentFigures component, EquityMovementKind kind, decimal value)
         {
             // Other and any unlisted kind land in OtherMovement, so no amount is dropped.
             switch (kind)
             {
-                case MovementKind2.Oci: component.Oci += value; break;
-                case MovementKind2.Profit: component.Profit += value; break;
-                case MovementKind2.Dividends: component.Dividends += value; break;
-                case MovementKind2.Reserve: component.Reserve += value; break;
-                case MovementKind2.Capital: component.Capital += value; break;
-                case MovementKind2.Transfer: component.Transfer += value; break;
-                case MovementKind2.LossWriteOff: component.LossWriteOff += value; break;
-                case MovementKind2.Policy: component.Policy += value; break;
-                case MovementKind2.Minority: component.Minority += value; break;
+                case EquityMovementKind.Oci: component.Oci += value; break;
+                case EquityMovementKind.Profit: component.Profit += value; break;
+                case EquityMovementKind.Dividends: component.Dividends += value; break;
+                case EquityMovementKind.Reserve: component.Reserve += value; break;
+                case EquityMovementKind.Capital: component.Capital += value; break;
+                case EquityMovementKind.Transfer: component.Transfer += value; break;
+                case EquityMovementKind.LossWriteOff: component.LossWriteOff += value; break;
+                case EquityMovementKind.Policy: component.Policy += value; break;
+                case EquityMovementKind.Minority: component.Minority += value; break;
                 default: component.OtherMovement += value; break;
             }
         }
@@ -257,7 +257,7 @@ namespace RalveDor.AppReports.Accounts
 
                 // Only rows of the cGS category or with an empty category are classified. Any
                 // other category outside opening, adjustment and closing goes to OtherMovement.
-                MovementKind2 kind = MovementKind2.Other;
+                EquityMovementKind kind = EquityMovementKind.Other;
                 if (category == Localization2.UiStrings.cGS() || category.Length == 0)
                 {
                     kind = KindOf(DataValueReader.GetRowString(row, Localization2.UiStrings.daQ()),
@@ -298,9 +298,9 @@ namespace RalveDor.AppReports.Accounts
                 }
                 else if (category != Localization2.UiStrings.dBk())
                 {
-                    if (kind == MovementKind2.Profit)
+                    if (kind == EquityMovementKind.Profit)
                         profitSum += amount;
-                    else if (kind == MovementKind2.Oci)
+                    else if (kind == EquityMovementKind.Oci)
                         ociSum += amount;
                 }
             }
