@@ -29,12 +29,12 @@ public sealed partial class MelroliaRepository
         var yy = invoiceDate.ToString("yy", CultureInfo.InvariantCulture);
         try
         {
-            await using var y = new MySqlCommand(
+            await using var fiscalYearCmd = new MySqlCommand(
                 "SELECT DATE_FORMAT(StartDate, '%y') FROM fiscal_years WHERE FiscalYearID = @fy LIMIT 1",
                 c, tx);
-            y.Parameters.AddWithValue("@fy", fiscalYearId);
-            var ys = Convert.ToString(await y.ExecuteScalarAsync(ct))?.Trim();
-            if (!string.IsNullOrWhiteSpace(ys) && ys.Length == 2) yy = ys;
+            fiscalYearCmd.Parameters.AddWithValue("@fy", fiscalYearId);
+            var startYear = Convert.ToString(await fiscalYearCmd.ExecuteScalarAsync(ct))?.Trim();
+            if (!string.IsNullOrWhiteSpace(startYear) && startYear.Length == 2) yy = startYear;
         }
         catch { }
 
@@ -45,10 +45,10 @@ public sealed partial class MelroliaRepository
         {
             // GET_LOCK waits up to 15 seconds and returns 1 only when the lock is taken. lockHeld
             // is set only after that, so finally never releases a lock this call did not get.
-            await using var l = new MySqlCommand("SELECT GET_LOCK(@lk, 15)", c, tx);
-            l.Parameters.AddWithValue("@lk", lockKey);
-            var r = Convert.ToInt32(await l.ExecuteScalarAsync(ct) ?? 0);
-            if (r != 1) throw new InvalidOperationException("تعذر حجز قفل ترقيم الفاتورة. أعد المحاولة.");
+            await using var lockCmd = new MySqlCommand("SELECT GET_LOCK(@lk, 15)", c, tx);
+            lockCmd.Parameters.AddWithValue("@lk", lockKey);
+            var lockResult = Convert.ToInt32(await lockCmd.ExecuteScalarAsync(ct) ?? 0);
+            if (lockResult != 1) throw new InvalidOperationException("تعذر حجز قفل ترقيم الفاتورة. أعد المحاولة.");
             lockHeld = true;
 
             // ======================================================================================
@@ -56,7 +56,7 @@ public sealed partial class MelroliaRepository
             // نأخذ الأعلى منهما (GREATEST)
             // ======================================================================================
             long seedBase = 0;
-            await using (var b = new MySqlCommand(@"
+            await using (var seedCmd = new MySqlCommand(@"
 SELECT COALESCE(MAX(GREATEST(
     IFNULL(InvoiceSeqNo, 0),
     CASE WHEN InvoiceCode REGEXP @rx THEN CAST(SUBSTRING(InvoiceCode, @plen) AS UNSIGNED) ELSE 0 END
@@ -66,41 +66,41 @@ WHERE FiscalYearID = @fy AND InvoiceType = @itype", c, tx))
             {
                 // Only codes with exactly this prefix and year count. Other codes add 0, so only
                 // InvoiceSeqNo counts for them.
-                b.Parameters.AddWithValue("@rx", $"^{codePrefix}{yy}_[0-9]+$");
+                seedCmd.Parameters.AddWithValue("@rx", $"^{codePrefix}{yy}_[0-9]+$");
                 // SUBSTRING is 1-based, so the digits start after prefix, year and underscore. For
                 // "SAL25_42" this is 3 + 2 + 2 = 7, which yields "42".
-                b.Parameters.AddWithValue("@plen", codePrefix.Length + yy.Length + 2);
-                b.Parameters.AddWithValue("@fy", fiscalYearId);
-                b.Parameters.AddWithValue("@itype", invoiceType);
-                var v = await b.ExecuteScalarAsync(ct);
+                seedCmd.Parameters.AddWithValue("@plen", codePrefix.Length + yy.Length + 2);
+                seedCmd.Parameters.AddWithValue("@fy", fiscalYearId);
+                seedCmd.Parameters.AddWithValue("@itype", invoiceType);
+                var v = await seedCmd.ExecuteScalarAsync(ct);
                 seedBase = Convert.ToInt64(v ?? 0L);
             }
 
             // SEED: seed counter table if row doesn't exist (INSERT IGNORE).
-            await using (var i = new MySqlCommand(@"
+            await using (var insertCmd = new MySqlCommand(@"
 INSERT IGNORE INTO invoice_number_sequences (FiscalYearID, InvoiceType, ScopeKind, UserID, PosID, YearCode, LastNo, CreatedAt, UpdatedAt)
 VALUES (@fy, @itype, 'GLOBAL', 0, 0, @yy, @seed, NOW(), NOW())", c, tx))
             {
                 // INSERT IGNORE leaves an existing counter row untouched, so its LastNo may be
                 // below seedBase.
-                i.Parameters.AddWithValue("@fy", fiscalYearId);
-                i.Parameters.AddWithValue("@itype", invoiceType);
-                i.Parameters.AddWithValue("@yy", yy);
-                i.Parameters.AddWithValue("@seed", seedBase);
-                await i.ExecuteNonQueryAsync(ct);
+                insertCmd.Parameters.AddWithValue("@fy", fiscalYearId);
+                insertCmd.Parameters.AddWithValue("@itype", invoiceType);
+                insertCmd.Parameters.AddWithValue("@yy", yy);
+                insertCmd.Parameters.AddWithValue("@seed", seedBase);
+                await insertCmd.ExecuteNonQueryAsync(ct);
             }
 
             long lastNo = 0;
-            await using (var s = new MySqlCommand(@"
+            await using (var lastNoCmd = new MySqlCommand(@"
 SELECT LastNo FROM invoice_number_sequences
 WHERE FiscalYearID = @fy AND InvoiceType = @itype AND ScopeKind = 'GLOBAL' AND UserID = 0 AND PosID = 0 AND YearCode = @yy
 LIMIT 1
 FOR UPDATE", c, tx))
             {
-                s.Parameters.AddWithValue("@fy", fiscalYearId);
-                s.Parameters.AddWithValue("@itype", invoiceType);
-                s.Parameters.AddWithValue("@yy", yy);
-                var v = await s.ExecuteScalarAsync(ct);
+                lastNoCmd.Parameters.AddWithValue("@fy", fiscalYearId);
+                lastNoCmd.Parameters.AddWithValue("@itype", invoiceType);
+                lastNoCmd.Parameters.AddWithValue("@yy", yy);
+                var v = await lastNoCmd.ExecuteScalarAsync(ct);
                 if (v != null && v != DBNull.Value) lastNo = Convert.ToInt64(v);
             }
 
@@ -127,16 +127,16 @@ FOR UPDATE", c, tx))
             }
 
             // GREATEST keeps the counter from ever moving backwards.
-            await using (var u = new MySqlCommand(@"
+            await using (var updateCmd = new MySqlCommand(@"
 UPDATE invoice_number_sequences
 SET LastNo = GREATEST(LastNo, @next), UpdatedAt = NOW()
 WHERE FiscalYearID = @fy AND InvoiceType = @itype AND ScopeKind = 'GLOBAL' AND UserID = 0 AND PosID = 0 AND YearCode = @yy", c, tx))
             {
-                u.Parameters.AddWithValue("@fy", fiscalYearId);
-                u.Parameters.AddWithValue("@itype", invoiceType);
-                u.Parameters.AddWithValue("@yy", yy);
-                u.Parameters.AddWithValue("@next", nextSeq);
-                await u.ExecuteNonQueryAsync(ct);
+                updateCmd.Parameters.AddWithValue("@fy", fiscalYearId);
+                updateCmd.Parameters.AddWithValue("@itype", invoiceType);
+                updateCmd.Parameters.AddWithValue("@yy", yy);
+                updateCmd.Parameters.AddWithValue("@next", nextSeq);
+                await updateCmd.ExecuteNonQueryAsync(ct);
             }
 
             return (code, nextSeq);
@@ -147,12 +147,12 @@ WHERE FiscalYearID = @fy AND InvoiceType = @itype AND ScopeKind = 'GLOBAL' AND U
             {
                 try
                 {
-                    await using var rl = new MySqlCommand("SELECT RELEASE_LOCK(@lk)", c, tx);
-                    rl.Parameters.AddWithValue("@lk", lockKey);
+                    await using var releaseCmd = new MySqlCommand("SELECT RELEASE_LOCK(@lk)", c, tx);
+                    releaseCmd.Parameters.AddWithValue("@lk", lockKey);
                     // CancellationToken.None lets a cancelled request still release the lock,
                     // which belongs to the connection's session. Errors here are swallowed so they
                     // don't replace the result or the original exception.
-                    await rl.ExecuteScalarAsync(CancellationToken.None);
+                    await releaseCmd.ExecuteScalarAsync(CancellationToken.None);
                 }
                 catch { }
             }
