@@ -68,7 +68,7 @@ namespace RalveDor.AppClasses.Invoice
         /// Sends the bytes to the spooler as one RAW document. Null or empty bytes count as success
         /// without opening the printer. The unmanaged copy is freed in finally whatever happens.
         /// </summary>
-        private static bool RawPrinterHelper(string szPrinterName, byte[] bytes, out string error)
+        private static bool SendRawBytesToPrinter(string szPrinterName, byte[] bytes, out string error)
         {
             error = null;
             if (bytes == null || bytes.Length == 0) return true;
@@ -200,7 +200,7 @@ namespace RalveDor.AppClasses.Invoice
                 return false;
             }
 
-            return RawPrinterHelper(printerName, bytes, out error);
+            return SendRawBytesToPrinter(printerName, bytes, out error);
         }
 
         /// <summary>
