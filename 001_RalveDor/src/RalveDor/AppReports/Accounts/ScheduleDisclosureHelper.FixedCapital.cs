@@ -96,9 +96,9 @@ namespace RalveDor.AppReports.Accounts
                 Localization2.UiStrings.ddc()
             };
             // DisclosureRowState is a value type, since its fields are set straight after default.
-            // It is therefore passed by ref to keep SortCounter and Rows2 changes.
+            // It is therefore passed by ref to keep SortCounter and Rows changes.
             DisclosureRowState state = default(DisclosureRowState);
-            state.Rows2 = new List<MatrixDisclosureRow>();
+            state.Rows = new List<MatrixDisclosureRow>();
             state.SortCounter = 0;
 
             // One load covers both the formation lines and the inventory change lines.
@@ -133,7 +133,7 @@ namespace RalveDor.AppReports.Accounts
                 // and sort position remain.
                 if (!hasCompleted && !hasCapex)
                 {
-                    state.Rows2.Add(row);
+                    state.Rows.Add(row);
                     continue;
                 }
 
@@ -158,7 +158,7 @@ namespace RalveDor.AppReports.Accounts
                 // Without capex the movement cell is null rather than zero, so it shows blank.
                 row.Values[Localization2.UiStrings.BtL()] = hasCapex ? RoundAmount(capexMovement) : (decimal?)null;
                 row.Values[Localization2.UiStrings.ddc()] = RoundAmount(closing);
-                state.Rows2.Add(row);
+                state.Rows.Add(row);
 
                 // Totals add unrounded amounts, so the rounded rows may not add up exactly to the
                 // rounded subtotal.
@@ -167,7 +167,7 @@ namespace RalveDor.AppReports.Accounts
                 totalClosing += closing;
             }
 
-            state.Rows2.Add(new MatrixDisclosureRow
+            state.Rows.Add(new MatrixDisclosureRow
             {
                 Description = Localization2.UiStrings.dGF(),
                 SortOrder = ++state.SortCounter,
@@ -198,10 +198,10 @@ namespace RalveDor.AppReports.Accounts
                     RowType = Localization2.UiStrings.DSv()
                 };
                 row.Values[Localization2.UiStrings.ddc()] = RoundAmount(change);
-                state.Rows2.Add(row);
+                state.Rows.Add(row);
             }
 
-            state.Rows2.Add(new MatrixDisclosureRow
+            state.Rows.Add(new MatrixDisclosureRow
             {
                 Description = Localization2.UiStrings.dGG(),
                 SortOrder = ++state.SortCounter,
@@ -216,7 +216,7 @@ namespace RalveDor.AppReports.Accounts
             // Only the closing column includes the inventory change. For example, formation
             // closing 1000 plus inventory 50 gives 1050, while opening and movement repeat the
             // formation subtotal.
-            state.Rows2.Add(new MatrixDisclosureRow
+            state.Rows.Add(new MatrixDisclosureRow
             {
                 GuideNo = string.Empty,
                 Description = Localization2.UiStrings.bfi(),
@@ -235,7 +235,7 @@ namespace RalveDor.AppReports.Accounts
 
             // Rows go into the table in the order they were added, which matches the ascending
             // SortOrder.
-            DataTable table = MatrixDisclosureDataTableFactory.ToDataTable(state.Rows2, columns, Localization2.UiStrings.ddB());
+            DataTable table = MatrixDisclosureDataTableFactory.ToDataTable(state.Rows, columns, Localization2.UiStrings.ddB());
             table.ExtendedProperties[Localization2.UiStrings.mm()] = Localization2.UiStrings.dGg();
             return table;
         }

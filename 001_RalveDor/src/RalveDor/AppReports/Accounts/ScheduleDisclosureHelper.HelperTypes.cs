@@ -196,7 +196,7 @@ namespace RalveDor.AppReports.Accounts
 
         private struct DisclosureRowState
         {
-            public List<MatrixDisclosureRow> Rows2;
+            public List<MatrixDisclosureRow> Rows;
             public int SortCounter;
         }
     }

@@ -334,7 +334,7 @@ namespace RalveDor.AppReports.Accounts
 
         private static void AddHeadingRow(string description, ref DisclosureRowState state)
         {
-            List<MatrixDisclosureRow> rows = state.Rows2;
+            List<MatrixDisclosureRow> rows = state.Rows;
             // The sort order is advanced before use and written back to the state, so the next row
             // added through the same state follows this heading.
             int sortOrder = state.SortCounter + 1;
