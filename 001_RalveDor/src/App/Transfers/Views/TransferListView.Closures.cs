@@ -216,7 +216,7 @@ namespace App.Transfers.Views
 
             public bool showCost;
 
-            public bool IncludeDetails;
+            public bool isA5;
 
             public bool preservePaper;
 
@@ -238,9 +238,9 @@ namespace App.Transfers.Views
 
             internal void ExportPdf()
             {
-                // The report is disposed as soon as the PDF is written. The cost and detail flags
+                // The report is disposed as soon as the PDF is written. The cost and A5 flags
                 // come from the print options, not from the document.
-                using (global::DevExpress.XtraReports.UI.XtraReport report = TransferReportBuilder.BuildTransferReport(this.document.Header, this.document.Lines, this.Options.showCost, this.Options.IncludeDetails))
+                using (global::DevExpress.XtraReports.UI.XtraReport report = TransferReportBuilder.BuildTransferReport(this.document.Header, this.document.Lines, this.Options.showCost, this.Options.isA5))
                 {
                     global::RalveDor.Models.MelroliaPrintCenterService.ExportReportToPdf(report, Localization2.UiStrings.BlL(), this.path, this.Options.preservePaper);
                 }

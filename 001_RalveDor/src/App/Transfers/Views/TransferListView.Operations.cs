@@ -223,7 +223,7 @@ namespace App.Transfers.Views
 
             options.showCost = permission.CanViewCost;
             MelroliaDocumentPrintSettingsModel settings = MelroliaDocumentPrintSettings.Load(MelroliaPrintScope.StoreDocument);
-            options.IncludeDetails = StoreDocumentPrintLayout.UseA5(settings);
+            options.isA5 = StoreDocumentPrintLayout.UseA5(settings);
             // Paper settings are preserved only when saved settings exist and are marked as set.
             options.preservePaper = settings != null && settings.IsSet;
 
