@@ -62,9 +62,9 @@ namespace RalveDor
         {
             switch (invoiceType)
             {
-                case 0:
-                case 6:
-                case 1:
+                case InvoiceTypePolicy.Purchase:
+                case InvoiceTypePolicy.ConsumablePurchase:
+                case InvoiceTypePolicy.Sale:
                 // Purchase return (2) and sale return (3) are not eligible.
                 case ServiceSale:
                 {
