@@ -169,7 +169,7 @@ namespace RalveDor.Models
             // The surplus goes to the active (status 1) batch that expires first, with undated
             // batches last and ties broken by production date and then id. No batch is created
             // here, so 0 means there is none and the call fails.
-            int batchId = EnsureAdjustmentBatch(transaction, itemUnitId, storeId);
+            int batchId = FindFirstActiveBatch(transaction, itemUnitId, storeId);
             if (batchId <= 0)
             {
                 throw new InvalidOperationException(
@@ -248,7 +248,7 @@ namespace RalveDor.Models
         }
 
         /// <summary>أول دفعة فعالة في المستودع للصنف، أو 0 إذا لم توجد دفعة فعالة.</summary>
-        private static int EnsureAdjustmentBatch(MySqlTransaction transaction, int itemUnitId, int storeId)
+        private static int FindFirstActiveBatch(MySqlTransaction transaction, int itemUnitId, int storeId)
         {
             object? existing = ExecuteScalar(transaction,
                 "SELECT b.batch_id FROM batches b WHERE b.itemunit_idfk = @unit AND b.store_idfk = @store AND b.status_idfk = 1 ORDER BY b.expiry_date IS NULL, b.expiry_date, b.production_date, b.batch_id LIMIT 1;",
