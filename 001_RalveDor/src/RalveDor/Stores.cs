@@ -41,7 +41,7 @@ namespace RalveDor
         /// <summary>Caption of the store column in the item unit grid (text not in the repo: returns its name).</summary>
         public string FilterName => nameof(FilterName);
         /// <summary>Display column of Dt_Get_Lkp (the store name).</summary>
-        public string GetPropertyValue() => nameof(StoreName);
+        public string GetNameFieldName() => nameof(StoreName);
 
 
         public void Data_Get()

@@ -55,7 +55,7 @@ namespace RalveDor.AppForms.Items
             {
                 DataSource = xStores.Dt_Get_Lkp,
                 // نعرض الاسم (FilterName)، والـ ValueMember هو StoreID المراد تخزينه
-                DisplayMember = xStores.GetPropertyValue(),    // FilterName
+                DisplayMember = xStores.GetNameFieldName(),    // FilterName
                 ValueMember = cStoreID.MasterName,               // StoreID
                 NullText = Language.i8(6599),
                 BestFitMode = BestFitMode.BestFitResizePopup,
@@ -66,10 +66,10 @@ namespace RalveDor.AppForms.Items
             rplStoreImg.PopulateColumns();
             foreach (LookUpColumnInfo rplInfo in rplStoreImg.Columns)
             {
-                if (rplInfo.FieldName != xStores.GetPropertyValue()) rplInfo.Visible = false;
+                if (rplInfo.FieldName != xStores.GetNameFieldName()) rplInfo.Visible = false;
             }
-            if (rplStoreImg.Columns[xStores.GetPropertyValue()] != null)
-                rplStoreImg.Columns[xStores.GetPropertyValue()].Caption = xStores.FilterName;
+            if (rplStoreImg.Columns[xStores.GetNameFieldName()] != null)
+                rplStoreImg.Columns[xStores.GetNameFieldName()].Caption = xStores.FilterName;
             colUnitImg.ColumnEdit = rplStoreImg;
 
             // ---- عمود اسم الوحدة: يعرض الكيان الرئيسي في الاختيار (Name) ----
