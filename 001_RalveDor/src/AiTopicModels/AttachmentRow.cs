@@ -29,7 +29,7 @@ namespace AiTopicModels
         public int AttachmentID { get { return Attachment.AttachmentID; } }
         public string Name { get { return UiKit.GetAttachmentName(Attachment); } }
         public string Category { get { return Attachment.FileCategory ?? string.Empty; } }
-        public string Source { get { return UiKit.GetExtensionIcon(Attachment.SourceType); } }
+        public string Source { get { return UiKit.GetSourceLabel(Attachment.SourceType); } }
         public string Extension { get { return (Attachment.FileExt ?? string.Empty).Trim(); } }
         public long SizeBytes { get { return Attachment.FileSizeBytes; } }
         public string SizeText { get { return UiKit.FormatByteSize(Attachment.FileSizeBytes); } }
