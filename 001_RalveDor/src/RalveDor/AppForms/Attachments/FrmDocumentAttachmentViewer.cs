@@ -204,7 +204,7 @@ namespace RalveDor.AppForms.Attachments
             DocumentAttachment attachment = _attachment;
             _surface.SetMetadata(
                 global::AiTopicModels.UiKit.GetAttachmentName(attachment),
-                global::AiTopicModels.UiKit.GetIconFromExtensionOrMime(
+                global::AiTopicModels.UiKit.GetFileTypeLabel(
                     attachment.FileExt, attachment.MimeType),
                 global::AiTopicModels.UiKit.FormatByteSize(
                     attachment.FileSizeBytes),
