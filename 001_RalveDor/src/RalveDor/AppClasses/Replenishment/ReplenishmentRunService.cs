@@ -113,7 +113,7 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
                 int productId = Convert.ToInt32(r["ProductID"]);
                 // A NULL value is taken as mode 1, which ReadLeadTime and LeadTimeFor treat as
                 // sea.
-                int shipMode = r["LeadTimeDays"] != DBNull.Value ? Convert.ToInt32(r["LeadTimeDays"]) : 1; // sea default
+                int shipMode = r["LeadTimeDays"] != DBNull.Value ? Convert.ToInt32(r["LeadTimeDays"]) : MelroliaReplenishment.ShipmentModeSea; // sea default
                 int lt = ReadLeadTime(r, shipMode, p);
                 // Per-item safety and coverage days override the defaults. The run header stores
                 // only the defaults, and each suggestion row stores the safety days used.
@@ -248,8 +248,8 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
             /// </summary>
             public int LeadTimeFor(int shipmentMode)
             {
-                if (shipmentMode == 2) return DefaultLeadTimeAirDays;
-                if (shipmentMode == 3) return DefaultLeadTimeLandDays;
+                if (shipmentMode == MelroliaReplenishment.ShipmentModeAir) return DefaultLeadTimeAirDays;
+                if (shipmentMode == MelroliaReplenishment.ShipmentModeLand) return DefaultLeadTimeLandDays;
                 return DefaultLeadTimeSeaDays;
             }
         }
@@ -259,8 +259,8 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
         {
             // Mode 2 reads the air column and mode 3 the land column. Any other mode, including
             // NULL mapped to 1, reads the sea column.
-            string col = shippingmode == 2 ? MelroliaReplenishment.Columns.LeadTimeAirDays
-                       : shippingmode == 3 ? MelroliaReplenishment.Columns.LeadTimeLandDays
+            string col = shippingmode == MelroliaReplenishment.ShipmentModeAir ? MelroliaReplenishment.Columns.LeadTimeAirDays
+                       : shippingmode == MelroliaReplenishment.ShipmentModeLand ? MelroliaReplenishment.Columns.LeadTimeLandDays
                        : MelroliaReplenishment.Columns.LeadTimeSeaDays;
             // Only NULL falls back to the default, so a per-item 0 is used as a zero-day lead
             // time. The Contains check lets a facts table without the column use the default too.
