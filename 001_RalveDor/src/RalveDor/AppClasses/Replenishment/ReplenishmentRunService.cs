@@ -146,8 +146,8 @@ GROUP BY P.fld_ProductID, GD.fld_SuggestedLeadTimeDays, GD.fld_SuggestedLeadTime
                 // Items with no suggested quantity, no urgency and nothing on order are left out.
                 // An item with open orders is kept even when nothing is suggested, so suggestion
                 // count and scanned count differ.
-                if (output.SuggestedQty <= 0m && output.Urgency == 0 && input.OnOrderQty <= 0m) continue;
-                if (output.Urgency == 2) urgentCount++;
+                if (output.SuggestedQty <= 0m && output.Urgency == MelroliaReplenishment.UrgencyCovered && input.OnOrderQty <= 0m) continue;
+                if (output.Urgency == MelroliaReplenishment.UrgencyStockoutBeforeArrival) urgentCount++;
                 ReplenishmentClassificationService.ItemClass cls = null;
                 if (classes != null) classes.TryGetValue(productId, out cls);
 
