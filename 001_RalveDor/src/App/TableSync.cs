@@ -274,14 +274,14 @@ namespace App
         }
 
         /// <summary>
-        /// Makes the table in masterDb, the receiving side, hold exactly the rows of sourceRows.
+        /// Makes the table in targetDb, the receiving side, hold exactly the rows of sourceRows.
         /// Returns false only when an empty source is refused.
         /// </summary>
-        private static bool MirrorTable(DatabaseAccess masterDb, string table, string[] pk, System.Data.DataTable sourceRows)
+        private static bool MirrorTable(DatabaseAccess targetDb, string table, string[] pk, System.Data.DataTable sourceRows)
         {
             if (sourceRows.Rows.Count == 0)
             {
-                var cnt = Convert.ToInt64(masterDb.ExecuteScalar("SELECT COUNT(*) FROM " + QuoteIdentifier(table) + StampFilter(table), null) ?? 0L);
+                var cnt = Convert.ToInt64(targetDb.ExecuteScalar("SELECT COUNT(*) FROM " + QuoteIdentifier(table) + StampFilter(table), null) ?? 0L);
                 if (cnt > 0)
                 {
                     // An empty source must not wipe these tables. The refusal is logged once, and
@@ -293,7 +293,7 @@ namespace App
                         return false;
                     }
 
-                    masterDb.InTransaction((conn, tx) =>
+                    targetDb.InTransaction((conn, tx) =>
                     {
                         // Foreign key checks are off so parent rows can be removed while child
                         // rows still point at them. The finally block turns them back on because
@@ -320,7 +320,7 @@ namespace App
             // Only columns present on both sides are written. Every key column must be among them,
             // because deletes and upserts match on the key.
             HybridPushEngine.ClearFailed("MasterData.GuardSync." + table);
-            var mCols = DaqiqSchemaProbeCache.GetTableColumns(masterDb, table);
+            var mCols = DaqiqSchemaProbeCache.GetTableColumns(targetDb, table);
             var cols = new List<string>();
             foreach (DataColumn col in sourceRows.Columns)
             {
@@ -339,7 +339,7 @@ namespace App
             foreach (DataRow r in sourceRows.Rows)
                 sourceKeys.Add(RowKey(r, pk));
 
-            masterDb.InTransaction((conn, tx) =>
+            targetDb.InTransaction((conn, tx) =>
             {
                 var sel = "SELECT " + string.Join(",", pk.Select(QuoteIdentifier)) + " FROM " + QuoteIdentifier(table) + StampFilter(table);
                 var ex = new DataTable();
