@@ -160,29 +160,29 @@ namespace App
             if (!DaqiqSchemaProbeCache.TableExists(master, table) || !DaqiqSchemaProbeCache.TableExists(slave, table))
                 return false;
 
-            var sHash = ComputeFingerprint(master, table);
-            slaveWins.TryGetValue(table, out var sStamp);
+            var masterHash = ComputeFingerprint(master, table);
+            slaveWins.TryGetValue(table, out var appliedStamp);
             // "∅" comes back only when the fingerprint query returns no row. With no earlier non-∅
             // stamp there is nothing to push.
-            if (string.Equals(sHash, "∅", StringComparison.Ordinal))
+            if (string.Equals(masterHash, "∅", StringComparison.Ordinal))
             {
-                if (string.IsNullOrEmpty(sStamp) || string.Equals(sStamp, "∅", StringComparison.Ordinal))
+                if (string.IsNullOrEmpty(appliedStamp) || string.Equals(appliedStamp, "∅", StringComparison.Ordinal))
                     return false;
             }
-            var mStamp = sStamp;
+            var slaveHash = appliedStamp;
             // The slave fingerprint matches the stamp only if the slave has the same columns and
             // rows the master had at the last mirror. A mismatch means the slave changed since
             // then.
-            if (MobileWritableMasterTables.Contains(table) && !string.IsNullOrEmpty(sStamp))
+            if (MobileWritableMasterTables.Contains(table) && !string.IsNullOrEmpty(appliedStamp))
             {
-                mStamp = ComputeFingerprint(slave, table);
+                slaveHash = ComputeFingerprint(slave, table);
                 // Rows the slave added are copied up first and the master is re-hashed, so the
                 // mirror below carries them back down instead of deleting them.
-                if (!string.Equals(mStamp, sStamp, StringComparison.Ordinal) && InsertNewRows(master, slave, table, pk))
-                    sHash = ComputeFingerprint(master, table);
+                if (!string.Equals(slaveHash, appliedStamp, StringComparison.Ordinal) && InsertNewRows(master, slave, table, pk))
+                    masterHash = ComputeFingerprint(master, table);
             }
             // Skip only when the master is unchanged and the slave is also unchanged.
-            if (string.Equals(sHash, sStamp, StringComparison.Ordinal) && string.Equals(mStamp, sStamp, StringComparison.Ordinal))
+            if (string.Equals(masterHash, appliedStamp, StringComparison.Ordinal) && string.Equals(slaveHash, appliedStamp, StringComparison.Ordinal))
                 return false;
 
             var all = new DataTable();
@@ -192,7 +192,7 @@ namespace App
 
             // The stamp is written only after a successful mirror, so a failed mirror is retried
             // next cycle.
-            WriteStamp(slave, table, AppliedStampStation, sHash);
+            WriteStamp(slave, table, AppliedStampStation, masterHash);
             return true;
         }
 
