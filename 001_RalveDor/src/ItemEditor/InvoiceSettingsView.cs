@@ -173,7 +173,7 @@ namespace ItemEditor
             {
                 // Cost settings are loaded before the tabs are built, so the printing card reads
                 // an up-to-date CurrentPolicy.
-                AppCostSettings.LoadFromDefaults();
+                AppCostSettings.LoadEffectivePolicy();
                 // _columns is one instance reused across reloads, and a WPF element can have only
                 // one parent. It must be detached from the previous posting tab's stack before
                 // BuildPostingTab adds it to a new one, or the add throws.

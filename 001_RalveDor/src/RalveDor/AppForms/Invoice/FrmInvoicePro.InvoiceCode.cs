@@ -730,7 +730,7 @@ LIMIT 1",
             // Session preferences and cost defaults are refreshed before the invoice state
             // reloads, so the reload sees the new values.
             InvoiceUserPreferenceService.ApplyToSession();
-            AppCostSettings.LoadFromDefaults();
+            AppCostSettings.LoadEffectivePolicy();
             LoadInvoiceState();
         }
         #endregion Settings

@@ -20,12 +20,12 @@ namespace RalveDor.AppForms.Settings
                 var epoch = DaqiqDatabaseContext.Epoch;
                 bool stale;
                 // Only an epoch recorded by a load or change counts; while it is still -1 nothing
-                // reloads, so reads return FifoPerStore until LoadFromDefaults runs or a change
+                // reloads, so reads return FifoPerStore until LoadEffectivePolicy runs or a change
                 // arrives.
                 lock (PolicySync) { stale = _policyEpoch >= 0 && _policyEpoch != epoch; }
                 // The reload runs outside the lock, so two readers that see the same stale epoch
                 // may both load.
-                if (stale) LoadFromDefaults();
+                if (stale) LoadEffectivePolicy();
 
                 lock (PolicySync) { return _currentPolicy; }
             }
@@ -58,7 +58,7 @@ namespace RalveDor.AppForms.Settings
                 ? "AVG — المتوسط المرجح"
                 : "FIFO — الوارد أولاً (طبقات لكل متجر)";
 
-        public static void LoadFromDefaults()
+        public static void LoadEffectivePolicy()
         {
             // The epoch is taken before the policy is read, so if the database changes mid-read
             // the stored epoch is older and the next read reloads again.

@@ -112,7 +112,7 @@ namespace RalveDor.AppForms.Settings
                         // Cached cost settings are reloaded before the state text is rebuilt from
                         // a fresh GetState, so the screen reflects the stored policy rather than
                         // the combo choice.
-                        AppCostSettings.LoadFromDefaults();
+                        AppCostSettings.LoadEffectivePolicy();
                         UpdatePolicyStateText(CostPolicyService.GetState());
                         RefreshStatistics();
                         _txtReason.Text = string.Empty;
@@ -132,7 +132,7 @@ namespace RalveDor.AppForms.Settings
                     MessageBox.Show(changeResult.Message, "سياسة التكلفة", MessageBoxButton.OK, changeResult.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
                     if (changeResult.Success)
                     {
-                        AppCostSettings.LoadFromDefaults();
+                        AppCostSettings.LoadEffectivePolicy();
                         UpdatePolicyStateText(CostPolicyService.GetState());
                         RefreshStatistics();
                         _txtReason.Text = string.Empty;
