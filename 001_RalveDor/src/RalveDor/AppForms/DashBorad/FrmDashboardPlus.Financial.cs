@@ -364,7 +364,7 @@ namespace RalveDor.AppForms.DashBorad
         /// This builds a chart card with a centred title and an empty Fill-docked host panel below
         /// it, which is handed back through host.
         /// </summary>
-        private PanelControl CreateChartCard(string prefix, string title, out LabelControl title2, out Panel host)
+        private PanelControl CreateChartCard(string prefix, string title, out LabelControl titleLabel, out Panel host)
         {
             PanelControl card = new PanelControl { Name = prefix, BorderStyle = DevExpress.XtraEditors.Controls.BorderStyles.NoBorder, BackColor = Color.White };
             card.Appearance.BackColor = Color.White;
@@ -373,12 +373,12 @@ namespace RalveDor.AppForms.DashBorad
             card.Margin = new Padding(7);
             card.Padding = new Padding(14, 12, 14, 14);
 
-            title2 = new LabelControl { Name = "lbl" + prefix + "Title", Appearance = { Font = new Font("Cairo", 10F, FontStyle.Bold), Options = { UseFont = true } }, AutoSizeMode = LabelAutoSizeMode.Vertical, Dock = DockStyle.Top, Height = 34, Text = title };
-            title2.Appearance.TextOptions.HAlignment = DevExpress.Utils.HorzAlignment.Center;
-            title2.Appearance.Options.UseTextOptions = true;
+            titleLabel = new LabelControl { Name = "lbl" + prefix + "Title", Appearance = { Font = new Font("Cairo", 10F, FontStyle.Bold), Options = { UseFont = true } }, AutoSizeMode = LabelAutoSizeMode.Vertical, Dock = DockStyle.Top, Height = 34, Text = title };
+            titleLabel.Appearance.TextOptions.HAlignment = DevExpress.Utils.HorzAlignment.Center;
+            titleLabel.Appearance.Options.UseTextOptions = true;
             host = new Panel { Name = "host" + prefix, Dock = DockStyle.Fill, Margin = new Padding(0) };
             card.Controls.Add(host);
-            card.Controls.Add(title2);
+            card.Controls.Add(titleLabel);
             return card;
         }
 
