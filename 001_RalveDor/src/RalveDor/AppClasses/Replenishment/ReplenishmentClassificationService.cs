@@ -165,7 +165,7 @@ namespace RalveDor.AppClasses.Replenishment
             var cumul = 0m;
             // windowDays/30 rounded down, so 365 gives 12. Calendar-month grouping can return one
             // bucket more than this, and Variation takes the larger count so none is dropped.
-            var buckets = Math.Max(1, windowDays / 30);
+            var bucketCount = Math.Max(1, windowDays / 30);
             foreach (var kv in sorted)
             {
                 // When the total is 0, prev and share are both 1, so every item is graded C.
@@ -185,10 +185,10 @@ namespace RalveDor.AppClasses.Replenishment
                 ic.Abc = (prev < AbcThresholdA) ? "A"
                        : (prev < AbcThresholdB) ? "B"
                        : "C";
-                var buckets2 = bucketsByItem.TryGetValue(kv.Key, out var b) ? b : null;
+                var itemBuckets = bucketsByItem.TryGetValue(kv.Key, out var b) ? b : null;
                 // Counts the months that had any stock rows in the window.
-                ic.ActiveMonths = buckets2 == null ? 0 : buckets2.Count;
-                ic.Variation = Variation(buckets2, buckets);
+                ic.ActiveMonths = itemBuckets == null ? 0 : itemBuckets.Count;
+                ic.Variation = Variation(itemBuckets, bucketCount);
                 ic.Xyz = (ic.Variation <= XyzThresholdX) ? "X"
                        : (ic.Variation <= XyzThresholdY) ? "Y"
                        : "Z";
