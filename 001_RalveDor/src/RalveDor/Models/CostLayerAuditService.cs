@@ -44,12 +44,12 @@ namespace RalveDor.Models
         {
             // This builds a format such as "N2", so amounts show PostingDecimals decimal places
             // with group separators.
-            string f2 = "N" + PostingDecimals;
+            string amountFormat = "N" + PostingDecimals;
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("مطابقة طبقات التكلفة مع النظام القانوني");
-            sb.AppendLine("قيمة الطبقات (كميات متبقية × تكلفة الوحدة): " + LayersValue.ToString(f2));
-            sb.AppendLine("رصيد كتاب الحركة / دفتر الأستاذ (حسابات المخازن): " + LedgerValue.ToString(f2));
-            sb.AppendLine("الفرق قبل تقريب الترحيل: " + RoundedDifference.ToString(f2));
+            sb.AppendLine("قيمة الطبقات (كميات متبقية × تكلفة الوحدة): " + LayersValue.ToString(amountFormat));
+            sb.AppendLine("رصيد كتاب الحركة / دفتر الأستاذ (حسابات المخازن): " + LedgerValue.ToString(amountFormat));
+            sb.AppendLine("الفرق قبل تقريب الترحيل: " + RoundedDifference.ToString(amountFormat));
             if (RoundingResidual != 0m)
                 sb.AppendLine("بواقي التقريب الكسرية (عند ترحيل الخزينة ودفتر الأستاذ إلى الدينار): " + RoundingResidual.ToString("0.############"));
             sb.AppendLine("عدد طبقات التكلفة: " + LayerCount + "، حسابات المخازن المسجلة: " + InventoryAccountsCount);
