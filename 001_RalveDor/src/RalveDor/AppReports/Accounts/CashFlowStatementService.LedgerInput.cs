@@ -85,13 +85,13 @@ namespace RalveDor.AppReports.Accounts
                     new MySqlParameter(Localization2.UiStrings.bgz(), MySqlDbType.Date) { Value = asOf.Date }
                 };
 
-                var roots2 = new List<string>();
+                var rootClauses = new List<string>();
                 // Each root gets its own numbered parameter so any number of roots can be bound.
                 // The fixed suffix is appended to the value, not to the SQL text.
                 for (int i = 0; i < usableRoots.Length; i++)
                 {
                     string n = Localization2.UiStrings.DYC() + i.ToString();
-                    roots2.Add(Localization2.UiStrings.dkw() + n);
+                    rootClauses.Add(Localization2.UiStrings.dkw() + n);
                     prms.Add(new MySqlParameter(n, MySqlDbType.VarChar) { Value = usableRoots[i] + Localization2.UiStrings.lh() });
                 }
 
@@ -104,7 +104,7 @@ namespace RalveDor.AppReports.Accounts
                     prms.Add(new MySqlParameter(Localization2.UiStrings.BiI(), MySqlDbType.Int32) { Value = costCenterId });
                 }
 
-                string lq = Localization2.UiStrings.dkX() + string.Join(Localization2.UiStrings.MQ(), roots2) + Localization2.UiStrings.dCS()
+                string lq = Localization2.UiStrings.dkX() + string.Join(Localization2.UiStrings.MQ(), rootClauses) + Localization2.UiStrings.dCS()
                 + midClause + Localization2.UiStrings.dkx();
 
                 DataTable tbl = new DataTable();
