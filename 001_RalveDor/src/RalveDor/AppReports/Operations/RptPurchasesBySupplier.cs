@@ -59,19 +59,19 @@ namespace RalveDor.AppReports.Operations
             // Must follow DataSource and ValueMember, or the column loop below finds no columns.
             // Each column is null-checked because the lookup table may not contain it.
             LkpAcc.Properties.PopulateViewColumns();
-            var v1 = LkpAcc.Properties.View as DevExpress.XtraGrid.Views.Grid.GridView;
-            if (v1 != null)
+            var lookupView = LkpAcc.Properties.View as DevExpress.XtraGrid.Views.Grid.GridView;
+            if (lookupView != null)
             {
-                if (v1.Columns["AccID"] != null) v1.Columns["AccID"].Visible = false;
-                if (v1.Columns["AccCode"] != null) v1.Columns["AccCode"].Caption = "رقم الحساب";
-                if (v1.Columns["AccName"] != null) v1.Columns["AccName"].Caption = "اسم الحساب";
-                if (v1.Columns["IsDefault"] != null) v1.Columns["IsDefault"].Caption = "افتراضي";
-                if (v1.Columns["Ename"] != null) v1.Columns["Ename"].Caption = Localization2.UiStrings.aXP();
-                if (v1.Columns["ParentAccID"] != null) v1.Columns["ParentAccID"].Visible = false;
-                if (v1.Columns["AccType"] != null) v1.Columns["AccType"].Visible = false;
-                if (v1.Columns["IsLeaf"] != null) v1.Columns["IsLeaf"].Visible = false;
-                if (v1.Columns["IsActive"] != null) v1.Columns["IsActive"].Visible = false;
-                if (v1.Columns["LastEditDateTime"] != null) v1.Columns["LastEditDateTime"].Visible = false;
+                if (lookupView.Columns["AccID"] != null) lookupView.Columns["AccID"].Visible = false;
+                if (lookupView.Columns["AccCode"] != null) lookupView.Columns["AccCode"].Caption = "رقم الحساب";
+                if (lookupView.Columns["AccName"] != null) lookupView.Columns["AccName"].Caption = "اسم الحساب";
+                if (lookupView.Columns["IsDefault"] != null) lookupView.Columns["IsDefault"].Caption = "افتراضي";
+                if (lookupView.Columns["Ename"] != null) lookupView.Columns["Ename"].Caption = Localization2.UiStrings.aXP();
+                if (lookupView.Columns["ParentAccID"] != null) lookupView.Columns["ParentAccID"].Visible = false;
+                if (lookupView.Columns["AccType"] != null) lookupView.Columns["AccType"].Visible = false;
+                if (lookupView.Columns["IsLeaf"] != null) lookupView.Columns["IsLeaf"].Visible = false;
+                if (lookupView.Columns["IsActive"] != null) lookupView.Columns["IsActive"].Visible = false;
+                if (lookupView.Columns["LastEditDateTime"] != null) lookupView.Columns["LastEditDateTime"].Visible = false;
             }
             LkpAcc.Properties.TextEditStyle = TextEditStyles.Standard;
             LkpAcc.KeyDown += LkpAcc_KeyDown;
@@ -216,12 +216,12 @@ namespace RalveDor.AppReports.Operations
                 var ct = _cts.Token;
 
                 // Time of day is dropped, so the range check and the query work in whole days.
-                DateTime d1 = TxtDateFrom.DateTime.Date;
-                DateTime d2 = TxtDateTo.DateTime.Date;
+                DateTime fromDate = TxtDateFrom.DateTime.Date;
+                DateTime toDate = TxtDateTo.DateTime.Date;
 
                 // Returns before the controls are disabled or the overlay is shown; the finally
                 // block still runs and just re-enables the controls.
-                if (d2 < d1)
+                if (toDate < fromDate)
                 {
                     MessageBox.Show("⚠️ تاريخ احداهما أكبر من الاخر", "تنبيه",
                         MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -244,7 +244,7 @@ namespace RalveDor.AppReports.Operations
                 DataTable dt = await Task.Run(() =>
                 {
                     ct.ThrowIfCancellationRequested();
-                    return repo.GetPurchasesBySupplier(d1, d2, supplierID);
+                    return repo.GetPurchasesBySupplier(fromDate, toDate, supplierID);
                 }, ct);
 
                 var view = (GridView)Gc.MainView;
