@@ -54,8 +54,7 @@ namespace RalveDor.Classes
                 return "السنة المالية «" + name + "» مقفلة نهائياً بالفعل ولا يمكن التراجع عن إقفالها.";
             if (Convert.ToInt32(dtYear.Rows[0]["IsClosed"]) != 1)
                 return "السنة المالية «" + name + "» غير مقفلة حتى يتم تأكيدها نهائياً.";
-            // 7 is the same value as ClosingRegHeadType.
-            if (GetPublishedEntries(fiscalYearId, 7, null).Count == 0)
+            if (GetPublishedEntries(fiscalYearId, ClosingRegHeadType, null).Count == 0)
                 return "السنة المالية «" + name + "» لا تحتوي على قيد إقفال منشور. لا يمكن تأكيدها نهائياً.";
 
             // A null note is stored as an empty string.
