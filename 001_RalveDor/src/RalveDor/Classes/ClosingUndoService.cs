@@ -422,7 +422,7 @@ UPDATE fiscal_year SET IsClosed = 0 WHERE FiscalYearID = @FiscalYearID AND IFNUL
         /// Failures are logged as warnings and never thrown, because this runs after the undo has
         /// already committed.
         /// </summary>
-        private string GetUserNameOrId(int userId)
+        private string GetUserNameOrDash(int userId)
         {
             try
             {
@@ -457,7 +457,7 @@ UPDATE fiscal_year SET IsClosed = 0 WHERE FiscalYearID = @FiscalYearID AND IFNUL
             {
                 new SystemRecord().Insert("undo_closing",
                     "تراجع عن إقفال السنة المالية: " + fiscalYearName + Environment.NewLine +
-                    "المستخدم: " + GetUserNameOrId(userId) + Environment.NewLine +
+                    "المستخدم: " + GetUserNameOrDash(userId) + Environment.NewLine +
                     "السبب: " + reason + Environment.NewLine +
                     "قيود الإعكاس المنشورة:" + Environment.NewLine + string.Join(Environment.NewLine, reversalCodes) + Environment.NewLine +
                     "ملاحظة: تم الحفاظ على سجل العمليات اللاعكسي والعمليات المنشورة السالفة ولا تُحذف منها.",
