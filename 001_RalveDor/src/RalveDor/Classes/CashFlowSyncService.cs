@@ -161,12 +161,12 @@ namespace RalveDor.Classes
                 case 4:
                 case 5:
                     return CashFlowSourceModuleConstants.CashTreasury;
-                case 8:
-                case 9:
-                case 10:
-                case 11:
-                case 20:
-                case 70:
+                case DaqiqRegHeadKinds.SaleInvoice:
+                case DaqiqRegHeadKinds.SaleReturnInvoice:
+                case DaqiqRegHeadKinds.PurchaseInvoice:
+                case DaqiqRegHeadKinds.PurchaseReturnInvoice:
+                case DaqiqRegHeadKinds.OpeningGoods:
+                case DaqiqRegHeadKinds.StockIssue:
                     return CashFlowSourceModuleConstants.SalesPurchase;
                 default:
                     return CashFlowSourceModuleConstants.GlJournalEntry;
