@@ -182,13 +182,13 @@ namespace RalveDor
             {
                 // Types 71, 72 and 73 get their own type codes. Every other date-stamped type
                 // shares one default code.
-                case 71:
+                case DaqiqRegHeadKinds.TransferWriteOff:
                     typeCode = Localization2.UiStrings.kzg();
                     break;
-                case 72:
+                case DaqiqRegHeadKinds.TransferAdjustPlus:
                     typeCode = Localization2.UiStrings.kzH();
                     break;
-                case 73:
+                case DaqiqRegHeadKinds.TransferAdjustMinus:
                     typeCode = Localization2.UiStrings.kzh();
                     break;
                 default:
