@@ -33,7 +33,7 @@ namespace App.WarrantyViews
         /// </summary>
         private readonly Dictionary<string, Button> _chips = new Dictionary<string, Button>(StringComparer.Ordinal);
 
-        public WarrantyView(bool f) : base(f) { }
+        public WarrantyView(bool canEdit) : base(canEdit) { }
 
         protected override string HeaderTitle
         {
