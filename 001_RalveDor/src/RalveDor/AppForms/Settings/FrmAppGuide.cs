@@ -118,10 +118,10 @@ namespace RalveDor.AppForms.Settings
         /// يبحث في NavGroup و NavItem بالـName عن عنصر القائمة المطابق لمفتاح الشرح؛
         /// عناصر الإجراء (Action) لا تُفتح كشاشة.
         /// </summary>
-        private static NavTarget ResolveScreenTarget(string t)
+        private static NavTarget ResolveScreenTarget(string topicKey)
         {
             // A blank key, or a key with no map entry, has no screen.
-            if (string.IsNullOrWhiteSpace(t) || !TopicNavNames.TryGetValue(t, out var nav)) return null;
+            if (string.IsNullOrWhiteSpace(topicKey) || !TopicNavNames.TryGetValue(topicKey, out var nav)) return null;
             try
             {
                 foreach (var ng in MelroliaNavCatalog.GetGroups() ?? new List<NavGroup>())
@@ -149,9 +149,9 @@ namespace RalveDor.AppForms.Settings
             return null;
         }
 
-        private static bool IsGuideTopicScreenDrillable(string t)
+        private static bool IsGuideTopicScreenDrillable(string topicKey)
         {
-            var target = ResolveScreenTarget(t);
+            var target = ResolveScreenTarget(topicKey);
             // A topic is drillable only if it maps to a non-Action nav item and DrillDownService
             // allows opening it for the current user.
             return target != null && DrillDownService.CanOpen(new NavScreenDrill(target.NavName, target.PermissionKey, target.Title));
