@@ -118,9 +118,9 @@ namespace RalveDor.AppReports.Accounts
             string manualOpeningTypes = string.Join(",", RalveDor.Classes.DaqiqRegHeadKinds.OpeningKinds.Select(f => f.ToString(CultureInfo.InvariantCulture)));
             string openingHead = "RegHeadType IN (" + manualOpeningTypes + ")";
 
-            string batchKinds = 75.ToString(CultureInfo.InvariantCulture) + "," + 76.ToString(CultureInfo.InvariantCulture);
+            string batchKinds = RalveDor.Classes.DaqiqRegHeadKinds.OpeningItemStock.ToString(CultureInfo.InvariantCulture) + "," + RalveDor.Classes.DaqiqRegHeadKinds.OpeningItemBatch.ToString(CultureInfo.InvariantCulture);
             string batchHead = "RegHeadType IN (" + batchKinds + ")";
-            string itemOpeningHead = "RegHeadType = " + 20.ToString(CultureInfo.InvariantCulture);
+            string itemOpeningHead = "RegHeadType = " + RalveDor.Classes.DaqiqRegHeadKinds.OpeningGoods.ToString(CultureInfo.InvariantCulture);
             // Replace prefixes every "RegNum" in the text. Any other "RegNum" added to this
             // subquery would also become "E.RegNum".
             string headCond = "RegNum IN (SELECT DISTINCT RegID FROM registry WHERE RegType = 1 AND RegDate < @AsOf AND FromBoxID IN (SELECT BoxID FROM boxes WHERE ACC_StatementPrint IN (4, 5, 6)))".Replace("RegNum", "E.RegNum");
