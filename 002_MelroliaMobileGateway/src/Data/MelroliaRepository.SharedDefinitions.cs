@@ -163,7 +163,7 @@ public sealed partial class MelroliaRepository
         // Time of day is dropped, so yesterday at 23:59 is still one day, and future dates fall
         // into the "today" branch.
         int days = (DateTime.Today - dt.Date).Days;
-        string relative = days switch
+        return days switch
         {
             <= 0 => "اليوم",
             1 => "أمس",
@@ -171,6 +171,5 @@ public sealed partial class MelroliaRepository
             <= 10 => $"قبل {days} أيام",
             _ => $"قبل {days} يوماً",
         };
-        return relative;
     }
 }
