@@ -164,7 +164,7 @@ namespace RalveDor
                 var idIndex = 0;
                 // Non-positive and duplicate ids are dropped. Parameter names are numbered @ShId0,
                 // @ShId1... in the order the ids appear.
-                foreach (var id in query.ShIds.Where(function => function > 0).Distinct())
+                foreach (var id in query.ShIds.Where(shId => shId > 0).Distinct())
                 {
                     var name = "@ShId" + idIndex++;
                     idNames.Add(name);
@@ -378,7 +378,7 @@ namespace RalveDor
 
                 dto.LinesCount = lines.Count;
                 // Sums the loaded lines' Amount, so it is 0 when the voucher has no lines.
-                dto.AmountTotal = lines.Sum(function => function.Amount);
+                dto.AmountTotal = lines.Sum(line => line.Amount);
                 return dto;
             }, cancellationToken);
         }
