@@ -394,7 +394,7 @@ namespace App
             {
                 var dr = rows.Rows[from + i];
                 sql.Append(i > 0 ? "," : "");
-                sql.Append("(" + string.Join(",", cols.Select(c0 => "@p" + i.ToString(CultureInfo.InvariantCulture) + "_" + c0)) + ")");
+                sql.Append("(" + string.Join(",", cols.Select(col => "@p" + i.ToString(CultureInfo.InvariantCulture) + "_" + col)) + ")");
                 foreach (var c in cols)
                     allParams.Add(new MySqlParameter("@p" + i.ToString(CultureInfo.InvariantCulture) + "_" + c, dr[c] ?? DBNull.Value));
             }
