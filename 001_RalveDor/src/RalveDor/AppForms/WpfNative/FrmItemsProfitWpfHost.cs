@@ -127,11 +127,11 @@ namespace ItemCatalog.Views
         {
             _owner = owner;
             _title = owner == null ? "گزارش سود کالاها" : owner.Text;
-            bool view; bool profit;
-            DaqiqReportCostGuard.ReadScreenPermission(ReportPermissionCatalog.ItemsProfit, ReportPermissionCatalog.ItemsProfit, out view, out profit);
+            bool canViewCost; bool canViewProfit;
+            DaqiqReportCostGuard.ReadScreenPermission(ReportPermissionCatalog.ItemsProfit, ReportPermissionCatalog.ItemsProfit, out canViewCost, out canViewProfit);
             // Profit can be shown only when cost can also be shown, regardless of the profit flag
             // alone.
-            _showCost = view; _showProfit = view && profit;
+            _showCost = canViewCost; _showProfit = canViewCost && canViewProfit;
             PermissionRecord permission = PermissionService.For(ReportPermissionCatalog.ItemsProfit);
             _canPrint = permission != null && permission.CanPrint;
             FlowDirection = System.Windows.FlowDirection.RightToLeft;
