@@ -61,10 +61,10 @@ namespace ItemEditor
         {
             if (!_suppressDirty && _chkShowInPos != null)
             {
-                int tid = GetSelectedLookupId(_cmbType, 0);
+                int itemType = GetSelectedLookupId(_cmbType, 0);
                 // Type id 3 always clears Show in POS. Other types tick it only on a new item that
                 // isn't marked as packaging material, so existing items keep their setting.
-                if (tid == 3)
+                if (itemType == ItemTypePolicy.RawMaterial)
                 {
                     _chkShowInPos.IsChecked = false;
                 }
