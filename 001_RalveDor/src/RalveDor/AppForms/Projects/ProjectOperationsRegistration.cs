@@ -12,19 +12,19 @@ namespace RalveDor.AppForms.Projects
         /// </summary>
         public static void Register()
         {
-            ProjectNavigationHooks.OpenProgressBilling = (f, id) => ShowDialog(new Operations.ProgressBillingDialog(id), f);
-            ProjectNavigationHooks.OpenProgressBillingPrefilled = (f, id, exe, adv) =>
-                ShowDialog(new Operations.ProgressBillingDialog(id, exe, adv), f);
-            ProjectNavigationHooks.OpenWages = (f, id) => ShowDialog(new Operations.WagesDialog(id), f);
-            ProjectNavigationHooks.OpenExpense = (f, id) => ShowDialog(new Operations.ProjectExpenseDialog(id), f);
-            ProjectNavigationHooks.OpenSubcontractorBill = (f, id) => ShowDialog(new Operations.SubcontractorBillDialog(id), f);
-            ProjectNavigationHooks.OpenAdvanceReceipt = (f, id) => ShowDialog(new Operations.AdvanceReceiptDialog(id), f);
-            ProjectNavigationHooks.OpenCollection = (f, id) => ShowDialog(new Operations.ProjectCollectionDialog(id), f);
-            ProjectNavigationHooks.OpenProgressUpdate = (f, id) => ShowDialog(new Operations.ProgressUpdateDialog(id), f);
-            ProjectNavigationHooks.OpenMaterialReturn = (f, id) => ShowDialog(new Operations.MaterialReturnDialog(id), f);
+            ProjectNavigationHooks.OpenProgressBilling = (owner, id) => ShowDialog(new Operations.ProgressBillingDialog(id), owner);
+            ProjectNavigationHooks.OpenProgressBillingPrefilled = (owner, id, exe, adv) =>
+                ShowDialog(new Operations.ProgressBillingDialog(id, exe, adv), owner);
+            ProjectNavigationHooks.OpenWages = (owner, id) => ShowDialog(new Operations.WagesDialog(id), owner);
+            ProjectNavigationHooks.OpenExpense = (owner, id) => ShowDialog(new Operations.ProjectExpenseDialog(id), owner);
+            ProjectNavigationHooks.OpenSubcontractorBill = (owner, id) => ShowDialog(new Operations.SubcontractorBillDialog(id), owner);
+            ProjectNavigationHooks.OpenAdvanceReceipt = (owner, id) => ShowDialog(new Operations.AdvanceReceiptDialog(id), owner);
+            ProjectNavigationHooks.OpenCollection = (owner, id) => ShowDialog(new Operations.ProjectCollectionDialog(id), owner);
+            ProjectNavigationHooks.OpenProgressUpdate = (owner, id) => ShowDialog(new Operations.ProgressUpdateDialog(id), owner);
+            ProjectNavigationHooks.OpenMaterialReturn = (owner, id) => ShowDialog(new Operations.MaterialReturnDialog(id), owner);
 
-            ProjectNavigationHooks.OpenProjectFile = (f, id) => FrmProjectFileWpfHost.OpenForProject(id, f);
-            ProjectNavigationHooks.OpenNewProjectFromContract = (f, pre) => FrmProjectFileWpfHost.OpenNewProjectDialog(f, pre);
+            ProjectNavigationHooks.OpenProjectFile = (owner, id) => FrmProjectFileWpfHost.OpenForProject(id, owner);
+            ProjectNavigationHooks.OpenNewProjectFromContract = (owner, pre) => FrmProjectFileWpfHost.OpenNewProjectDialog(owner, pre);
 
             // The dashboard is opened with no owner window.
             ProjectFileWpfSurface.OpenProjectDashboard = id => FrmProjectDashboardWpfHost.Open(null, id);
@@ -34,27 +34,27 @@ namespace RalveDor.AppForms.Projects
 
         public static bool IsRegistered => _registered;
 
-        private static void ShowDialog(System.Windows.Forms.Form f, IWin32Window owner, bool modal = true)
+        private static void ShowDialog(System.Windows.Forms.Form form, IWin32Window owner, bool modal = true)
         {
             // A null form is ignored and nothing is shown.
-            if (f == null) { return; }
+            if (form == null) { return; }
             if (!modal)
             {
-                AiTopicModels.StatusVisuals.ShowScreen(f, owner, null);
+                AiTopicModels.StatusVisuals.ShowScreen(form, owner, null);
                 return;
             }
             // Forms shown with ShowDialog are only hidden when closed, not disposed, so this using
             // block releases the dialog once it returns.
-            using (f)
+            using (form)
             {
                 if (owner != null)
                 {
-                    f.ShowDialog(owner);
+                    form.ShowDialog(owner);
                 }
                 else
                 {
                     // With no owner given, WinForms uses the currently active window as the owner.
-                    f.ShowDialog();
+                    form.ShowDialog();
                 }
             }
         }
