@@ -35,18 +35,18 @@ namespace RalveDor.AppClasses.Items.Measure
                 sb.Append(ch >= '٠' && ch <= '٩' ? (char)('0' + (ch - '٠')) :
                          (ch >= '۰' && ch <= '۹' ? (char)('0' + (ch - '۰')) : ch));
             }
-            string k = sb.ToString();
+            string key = sb.ToString();
             // Area is checked first, then length, then a bare metre. The first match wins, so a
             // key present in two lists takes the earlier kind.
-            if (k == UiStrings.AreaUnitName1() || k == UiStrings.AreaUnitName2() || k == UiStrings.AreaUnitName3()
-                || k == UiStrings.LatinAreaName() || k == UiStrings.AreaUnitName4() || k == UiStrings.AreaUnitName5()
-                || k == UiStrings.AreaUnitName6()) return MeasureUnitNameKind.Area;
-            if (k == UiStrings.LengthUnitName1() || k == UiStrings.LengthUnitName2() || k == UiStrings.LengthUnitName3()
-                || k == UiStrings.LengthUnitName4() || k == UiStrings.LengthUnitName5() || k == UiStrings.LengthUnitName6()) return MeasureUnitNameKind.Length;
+            if (key == UiStrings.AreaUnitName1() || key == UiStrings.AreaUnitName2() || key == UiStrings.AreaUnitName3()
+                || key == UiStrings.LatinAreaName() || key == UiStrings.AreaUnitName4() || key == UiStrings.AreaUnitName5()
+                || key == UiStrings.AreaUnitName6()) return MeasureUnitNameKind.Area;
+            if (key == UiStrings.LengthUnitName1() || key == UiStrings.LengthUnitName2() || key == UiStrings.LengthUnitName3()
+                || key == UiStrings.LengthUnitName4() || key == UiStrings.LengthUnitName5() || key == UiStrings.LengthUnitName6()) return MeasureUnitNameKind.Length;
             // A bare metre key cannot tell area from length, so the caller has to decide which is
             // meant.
-            if (k == "م" || k == "m" || k == UiStrings.MetreUnitName1() || k == UiStrings.MetreUnitName2()
-                || k == UiStrings.MetreUnitName3()) return MeasureUnitNameKind.AmbiguousMetre;
+            if (key == "م" || key == "m" || key == UiStrings.MetreUnitName1() || key == UiStrings.MetreUnitName2()
+                || key == UiStrings.MetreUnitName3()) return MeasureUnitNameKind.AmbiguousMetre;
             return MeasureUnitNameKind.None;
         }
     }
