@@ -44,18 +44,18 @@ namespace RalveDor.AppClasses.Accounts.Chart
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
-                        var p = line.Split(',');
+                        var fields = line.Split(',');
                         // Rows with fewer than seven fields or a blank key are dropped. A later
                         // row with the same key replaces the earlier one.
-                        if (p.Length < 7 || string.IsNullOrWhiteSpace(p[0])) continue;
+                        if (fields.Length < 7 || string.IsNullOrWhiteSpace(fields[0])) continue;
                         // An empty or non-numeric account id becomes null instead of rejecting the
                         // row. Only an exact "1" sets the two flags below.
-                        int id; int? maybeId = int.TryParse(p[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out id) ? id : (int?)null;
-                        result[p[0].Trim()] = new UasPostingRole2026
+                        int id; int? maybeId = int.TryParse(fields[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out id) ? id : (int?)null;
+                        result[fields[0].Trim()] = new UasPostingRole2026
                         {
-                            RuleKey = p[0].Trim(), ModuleCode = p[1].Trim(), AccountId = maybeId,
-                            AccountCode = p[3].Trim(), ExpectedAccountType = p[4].Trim(),
-                            IsRequired = p[5].Trim() == "1", IsEnabled = p[6].Trim() == "1"
+                            RuleKey = fields[0].Trim(), ModuleCode = fields[1].Trim(), AccountId = maybeId,
+                            AccountCode = fields[3].Trim(), ExpectedAccountType = fields[4].Trim(),
+                            IsRequired = fields[5].Trim() == "1", IsEnabled = fields[6].Trim() == "1"
                         };
                     }
                 }
