@@ -13,7 +13,7 @@ namespace RalveDor.AppForms.WpfNative
     {
         public static event Action<Form, bool> Changed;
 
-        public static bool IsDirty(Form form) => form != null && _marks.TryGetValue(form, out var f) && f.Dirty;
+        public static bool IsDirty(Form form) => form != null && _marks.TryGetValue(form, out var state) && state.Dirty;
 
         /// <summary>Overload for WPF screens: the hosting form is recovered from the visual.</summary>
         public static void Set(Visual surface, bool dirty) => Set(MelroliaUserInputSentinel.KeyOf(surface) as Form, dirty);
@@ -25,10 +25,10 @@ namespace RalveDor.AppForms.WpfNative
                 return;
 
             // New state starts clean, so clearing a form never seen before raises no event.
-            var f = _marks.GetOrCreateValue(form);
-            if (f.Dirty == dirty)
+            var state = _marks.GetOrCreateValue(form);
+            if (state.Dirty == dirty)
                 return;
-            f.Dirty = dirty;
+            state.Dirty = dirty;
             Changed?.Invoke(form, dirty);
         }
 
@@ -38,7 +38,7 @@ namespace RalveDor.AppForms.WpfNative
             if (form == null || tracker == null)
                 return;
             // The handler captures the form, so the tracker's event keeps a reference to it.
-            tracker.DirtyChanged += f => Set(form, f);
+            tracker.DirtyChanged += dirty => Set(form, dirty);
             Set(form, tracker.IsDirty);
         }
 
