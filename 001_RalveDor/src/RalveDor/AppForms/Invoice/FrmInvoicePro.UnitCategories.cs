@@ -8,38 +8,38 @@ namespace RalveDor.AppForms.Invoice
 {
     public partial class FrmInvoicePro : DevExpress.XtraEditors.XtraForm, IMelroliaGridLayoutOwner
     {
-        private Dictionary<int, int> LoadItemUnitCategories(DataTable da)
+        private Dictionary<int, int> LoadItemUnitCategories(DataTable lines)
         {
-            List<int> db = new List<int>();
-            foreach (DataRow dd in da.Rows)
+            List<int> uncachedUnitIds = new List<int>();
+            foreach (DataRow row in lines.Rows)
             {
                 // Reading fields of a deleted row throws.
-                if (dd.RowState != DataRowState.Deleted && dd.RowState != DataRowState.Detached)
+                if (row.RowState != DataRowState.Deleted && row.RowState != DataRowState.Detached)
                 {
-                    int de = SafeConvert.ToInt(dd[Localization2.UiStrings.UnitIdField()]);
-                    if (de > 0 && !_itemUnitCategoryCache.ContainsKey(de) && !db.Contains(de))
+                    int itemUnitId = SafeConvert.ToInt(row[Localization2.UiStrings.UnitIdField()]);
+                    if (itemUnitId > 0 && !_itemUnitCategoryCache.ContainsKey(itemUnitId) && !uncachedUnitIds.Contains(itemUnitId))
                     {
-                        db.Add(de);
+                        uncachedUnitIds.Add(itemUnitId);
                     }
                 }
             }
 
-            if (db.Count > 0)
+            if (uncachedUnitIds.Count > 0)
             {
                 try
                 {
-                    foreach (KeyValuePair<int, int> dh in _discountPlanSvc.ResolveItemUnitCategories(database, null, db))
+                    foreach (KeyValuePair<int, int> resolved in _discountPlanSvc.ResolveItemUnitCategories(database, null, uncachedUnitIds))
                     {
-                        _itemUnitCategoryCache[dh.Key] = dh.Value;
+                        _itemUnitCategoryCache[resolved.Key] = resolved.Value;
                     }
 
-                    foreach (int dj in db)
+                    foreach (int itemUnitId in uncachedUnitIds)
                     {
-                        if (!_itemUnitCategoryCache.ContainsKey(dj))
+                        if (!_itemUnitCategoryCache.ContainsKey(itemUnitId))
                         {
                             // Units the service returned no category for are cached as 0, so they
                             // are not queried again.
-                            _itemUnitCategoryCache[dj] = 0;
+                            _itemUnitCategoryCache[itemUnitId] = 0;
                         }
                     }
 
@@ -47,12 +47,12 @@ namespace RalveDor.AppForms.Invoice
                     // again.
                     _itemCategoriesLoadWarned = false;
                 }
-                catch (Exception dk)
+                catch (Exception ex)
                 {
                     if (!_itemCategoriesLoadWarned)
                     {
                         _itemCategoriesLoadWarned = true;
-                        MelroliaErrorHandling.TryLogException(dk, MelroliaErrorCategory.Business, Messages.MessageTexts.Uj(), Localization2.UiStrings.aDr(), sourceService: null, userMessage: Messages.MessageTexts.UK(), suggestedFix: null, entityName: null, entityRef: null, severity: MelroliaErrorSeverity.Error);
+                        MelroliaErrorHandling.TryLogException(ex, MelroliaErrorCategory.Business, Messages.MessageTexts.Uj(), Localization2.UiStrings.aDr(), sourceService: null, userMessage: Messages.MessageTexts.UK(), suggestedFix: null, entityName: null, entityRef: null, severity: MelroliaErrorSeverity.Error);
                         xClsMain.ShowErrorAlert(Messages.MessageTexts.Uk());
                     }
 
