@@ -42,11 +42,11 @@ namespace ProjectReports
             // Returns null when nothing better than the original exception can be said, so callers
             // must handle null.
             if (ex == null || RalveDor.Models.DaqiqErrorHandling.IsUserFacingValidation(ex)) return null;
-            string fallback = RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex,
+            string friendly = RalveDor.Models.DaqiqErrorHandling.ToUserFriendlyMessage(ex,
                 Localization2.UiStrings.bOe(), RalveDor.Models.DaqiqErrorCategory.Business);
-            if (fallback == Localization2.UiStrings.bOe() || string.IsNullOrWhiteSpace(fallback)) return null;
+            if (friendly == Localization2.UiStrings.bOe() || string.IsNullOrWhiteSpace(friendly)) return null;
             return RalveDor.Models.DaqiqErrorHandling.MarkUserFacing(new InvalidOperationException(
-                module + Localization2.UiStrings.KC() + fallback, ex));
+                module + Localization2.UiStrings.KC() + friendly, ex));
         }
     }
 }
