@@ -11,11 +11,11 @@ namespace DrillHandlers
 
         public bool IsAllowed(RalveDor.AppForms.WpfNative.Reports.DrillTarget target, out string reason)
         {
-            PermissionRecord orc = PermissionService.For(target.PermissionKey);
+            PermissionRecord permission = PermissionService.For(target.PermissionKey);
             // Needs the view right plus the navigate right, as decided by HasDirectOrSupervisor
             // with CanNavigate and RequireSupervisorNavigate.
-            bool ok = orc != null && orc.CanView
-                      && RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(orc, r => r.CanNavigate, r => r.RequireSupervisorNavigate);
+            bool ok = permission != null && permission.CanView
+                      && RalveDor.Permission.PermissionUI.HasDirectOrSupervisor(permission, r => r.CanNavigate, r => r.RequireSupervisorNavigate);
             reason = ok ? null : "لا تملك صلاحية استعراض قيد اليومية";
             return ok;
         }

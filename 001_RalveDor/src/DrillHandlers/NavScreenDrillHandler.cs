@@ -18,9 +18,9 @@ namespace DrillHandlers
                 return true;
             }
 
-            RalveDor.Permission.PermissionRecord orc =
+            RalveDor.Permission.PermissionRecord permission =
                 RalveDor.Permission.PermissionService.For(target.PermissionKey);
-            bool ok = orc != null && orc.CanView;
+            bool ok = permission != null && permission.CanView;
             reason = ok ? null : "لا تملك صلاحية فتح " + target.Title;
             return ok;
         }
