@@ -19,13 +19,12 @@ namespace RalveDor.AppForms.Assets
 
         protected override UIElement BuildSurface(bool canEdit)
         {
-            // With PR null, both access flags are false. Confirm returns true only on Yes; f
-            // becomes the dialog caption and m its text.
+            // With PR null, both access flags are false. Confirm returns true only on Yes.
             _surface = new AssetImpairmentWpfSurface(AppSettings2.Default.CurrentUserID,
                 PR != null && PR.CanAdd,
                 PR != null && PR.CanVoid,
-                supervisor: f => FrmSupervisorPin.Require(f, this),
-                confirm: (f, m) => MessageBox.Show(this, m, f,
+                supervisor: reason => FrmSupervisorPin.Require(reason, this),
+                confirm: (title, message) => MessageBox.Show(this, message, title,
                     System.Windows.Forms.MessageBoxButtons.YesNo,
                     System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes);
             return _surface;
