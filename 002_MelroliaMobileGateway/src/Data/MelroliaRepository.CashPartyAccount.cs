@@ -39,13 +39,13 @@ FROM accounts
 WHERE AccountCode = @code
   AND IFNULL(IsMainAccount, b'0') = b'0'
 LIMIT 1";
-        await using (var cmd0 = new MySqlCommand(sqlCode, c, tx))
+        await using (var cmdCode = new MySqlCommand(sqlCode, c, tx))
         {
-            cmd0.Parameters.AddWithValue("@code", code);
-            await using (var r0 = await cmd0.ExecuteReaderAsync(ct))
+            cmdCode.Parameters.AddWithValue("@code", code);
+            await using (var rc = await cmdCode.ExecuteReaderAsync(ct))
             {
-                if (await r0.ReadAsync(ct))
-                    return (r0.GetInt32(0), r0.GetString(1).Trim());
+                if (await rc.ReadAsync(ct))
+                    return (rc.GetInt32(0), rc.GetString(1).Trim());
             }
         }
 
