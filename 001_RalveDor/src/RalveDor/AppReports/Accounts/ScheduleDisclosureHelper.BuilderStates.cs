@@ -141,7 +141,7 @@ namespace RalveDor.AppReports.Accounts
             /// One account's aging line. The opening balance still outstanding is not dated, so it is
             /// placed in the bucket its age at the cutoff (daysFromPriorYearEnd) falls in.
             /// </summary>
-            public AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> BuildAgingRow(DataRow row)
+            public AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> BuildAgingRow(DataRow row)
             {
                 decimal underOne = Amount(row, fUnderOne);
                 decimal oneToThree = Amount(row, fOneToThree);
@@ -152,7 +152,7 @@ namespace RalveDor.AppReports.Accounts
                 else if (daysFromPriorYearEnd <= threeYearDays) oneToThree += opening;
                 else if (daysFromPriorYearEnd <= beforeCutoffDays) overThree += opening;
                 else beforeCutoff += opening;
-                return new AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>(
+                return new AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>(
                     Convert.ToString(row[Localization2.UiStrings.z()]) ?? string.Empty,
                     Convert.ToString(row[Localization2.UiStrings.aa()]) ?? string.Empty,
                     Amount(row, Localization2.UiStrings.dfN()),
@@ -176,7 +176,7 @@ namespace RalveDor.AppReports.Accounts
             public AgingBuilder owner;
             public KeyTitle<string, string> group;
 
-            public bool MatchesGroup(AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
+            public bool MatchesGroup(AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
             {
                 string code = row.Code ?? string.Empty;
                 string best = owner.activeLines

@@ -103,10 +103,10 @@ namespace RalveDor.AppReports.Accounts
             public static Func<DisclosureStandardRow, decimal> CurrentAmountSelector;
             public static Func<DisclosureStandardRow, bool> IsRowTypeEPredicate;
             public static Func<DisclosureStandardRow, decimal> PreviousAmountSelector;
-            public static Func<AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>, bool> NonZeroAmountsPredicate;
+            public static Func<AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>, bool> NonZeroAmountsPredicate;
             public static Func<ChartFamily, IEnumerable<KeyTitle<string, string>>> PrefixPairsSelector;
-            public static Func<AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>, string> CodeSelector;
-            public static Func<AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>, decimal> NetSelector;
+            public static Func<AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>, string> CodeSelector;
+            public static Func<AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal>, decimal> NetSelector;
             public static Func<FixedCapitalRow, IEnumerable<ChartFamily>> FixedCapitalFamiliesSelector;
             public static Func<ChartFamily, bool> IsNotNullFamilyPredicateB;
             public static Func<string, bool> IsNotEmptyPredicate;
@@ -586,7 +586,7 @@ namespace RalveDor.AppReports.Accounts
                 return row.PreviousAmount;
             }
 
-            internal bool HasNonZeroAmounts(AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
+            internal bool HasNonZeroAmounts(AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
             {
                 // A row is kept if any of its seven amounts is non-zero. A row that is zero in
                 // every column, including NotAged and Unapplied, returns false and can be dropped.
@@ -608,12 +608,12 @@ namespace RalveDor.AppReports.Accounts
                 return selector.family.Prefixes.Select(selector.MakeGroupKey);
             }
 
-            internal string CodeOf(AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
+            internal string CodeOf(AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
             {
                 return row.Code;
             }
 
-            internal decimal NetOf(AgingRow2<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
+            internal decimal NetOf(AccountAgingRow<string, string, decimal, decimal, decimal, decimal, decimal, decimal, decimal> row)
             {
                 return row.Net;
             }

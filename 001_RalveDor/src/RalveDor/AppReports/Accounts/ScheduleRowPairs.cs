@@ -14,9 +14,9 @@ namespace RalveDor.AppReports.Accounts
     }
 
     /// <summary>One account's aging line: code, name, net balance and its age buckets.</summary>
-    internal sealed class AgingRow2<TCode, TName, TNet, TBeforeCutoff, TUnderOne, TOneToThree, TOverThree, TUnapplied, TNotAged>
+    internal sealed class AccountAgingRow<TCode, TName, TNet, TBeforeCutoff, TUnderOne, TOneToThree, TOverThree, TUnapplied, TNotAged>
     {
-        public AgingRow2(TCode code, TName name, TNet net, TBeforeCutoff beforeCutoff, TUnderOne underOne, TOneToThree oneToThree, TOverThree overThree, TUnapplied unapplied, TNotAged notAged)
+        public AccountAgingRow(TCode code, TName name, TNet net, TBeforeCutoff beforeCutoff, TUnderOne underOne, TOneToThree oneToThree, TOverThree overThree, TUnapplied unapplied, TNotAged notAged)
         {
             Code = code;
             Name = name;
