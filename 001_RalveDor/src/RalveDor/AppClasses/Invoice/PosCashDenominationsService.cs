@@ -59,8 +59,8 @@ namespace RalveDor.AppClasses.Invoice
             // 25000 becomes 25.
             if (amount >= 1000 && (amount % 1000) == 0 && (currencyCode == null || currencyCode.ToUpperInvariant() == StrMessages.Get("ReceiptCurrencyIqd")))
             {
-                decimal hundreds = amount / 1000m;
-                return string.Format(StrMessages.Get("PosCashDenominationHundredsFormat"), hundreds);
+                decimal thousands = amount / 1000m;
+                return string.Format(StrMessages.Get("PosCashDenominationHundredsFormat"), thousands);
             }
             return amount.ToString(StrMessages.Get("DecimalCurrencyFormat"));
         }
