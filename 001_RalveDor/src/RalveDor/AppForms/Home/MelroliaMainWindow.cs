@@ -46,10 +46,10 @@ namespace RalveDor.AppForms.Home
             }
             catch (Exception ex)
             {
-                string e = MelroliaErrorHandling.LogException(
+                string errorToken = MelroliaErrorHandling.LogException(
                     ex, MelroliaErrorCategory.Ui, source + Localization2.UiStrings.GfL(), null,
                     Localization2.UiStrings.Gfl(), Localization2.UiStrings.GfM(), null, null, null, MelroliaErrorSeverity.Error);
-                MelroliaErrorHandling.PresentToUser(ClsMain.Instance, Localization2.UiStrings.Gfm(), e, MelroliaErrorSeverity.Error, true);
+                MelroliaErrorHandling.PresentToUser(ClsMain.Instance, Localization2.UiStrings.Gfm(), errorToken, MelroliaErrorSeverity.Error, true);
             }
             return new FrmMainNew();
         }
