@@ -24,12 +24,12 @@ namespace RalveDor.AppForms.Items
 
         private void BuildUi()
         {
-            var q = RalveDor.Permission.PermissionService.For(this.Name);
+            var permission = RalveDor.Permission.PermissionService.For(this.Name);
             // With no permission entry, add, edit and delete all stay disabled.
-            var canA = q != null && q.CanAdd;
-            var canE = q != null && q.CanEdit;
-            var canD = q != null && q.CanDelete;
-            _surface = new ConcreteLabTestsWpfSurface(global::App.AppSettings2.Default.CurrentUserID, canA, canE, canD);
+            var canAdd = permission != null && permission.CanAdd;
+            var canEdit = permission != null && permission.CanEdit;
+            var canDelete = permission != null && permission.CanDelete;
+            _surface = new ConcreteLabTestsWpfSurface(global::App.AppSettings2.Default.CurrentUserID, canAdd, canEdit, canDelete);
             _surface.CloseRequested += delegate { Close(); };
             _host = new System.Windows.Forms.Integration.ElementHost
             {
