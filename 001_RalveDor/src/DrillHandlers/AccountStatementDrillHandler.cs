@@ -16,31 +16,31 @@ namespace DrillHandlers
         public bool IsAllowed(RalveDor.AppForms.WpfNative.Reports.DrillTarget target, out string reason)
         {
             // A missing permission record denies access, the same as CanView being false.
-            PermissionRecord orc = PermissionService.For(target.PermissionKey);
-            bool ok = orc != null && orc.CanView;
+            PermissionRecord permission = PermissionService.For(target.PermissionKey);
+            bool ok = permission != null && permission.CanView;
             reason = ok ? null : "لا تملك صلاحية كشف الحساب";
             return ok;
         }
 
         public Form Open(DrillTarget target, IWin32Window owner, RalveDor.AppForms.WpfNative.Reports.IDrillTabHost host)
         {
-            RalveDor.AppForms.WpfNative.Reports.AccountStatementDrill d = (RalveDor.AppForms.WpfNative.Reports.AccountStatementDrill)target;
+            RalveDor.AppForms.WpfNative.Reports.AccountStatementDrill drill = (RalveDor.AppForms.WpfNative.Reports.AccountStatementDrill)target;
             // A non-positive account id is rejected before any form is created.
             // DrillDownService.Open catches this, logs it and shows an error.
-            if (d.AccountId <= 0)
+            if (drill.AccountId <= 0)
                 throw new InvalidOperationException("الحساب المطلوب غير صالح.");
 
             var form = new FrmAccountStatementWpfHost
             {
-                InitialAccountId = d.AccountId,
-                InitialAccountCode = d.AccountCode,
-                InitialAccountName = d.AccountName,
-                InitialDateFrom = d.DateFrom,
-                InitialDateTo = d.DateTo,
-                InitialCostCenterId = d.CostCenterId,
-                InitialIncludeChildCenters = d.IncludeChildren
+                InitialAccountId = drill.AccountId,
+                InitialAccountCode = drill.AccountCode,
+                InitialAccountName = drill.AccountName,
+                InitialDateFrom = drill.DateFrom,
+                InitialDateTo = drill.DateTo,
+                InitialCostCenterId = drill.CostCenterId,
+                InitialIncludeChildCenters = drill.IncludeChildren
             };
-            host.Show(form, d.Title, owner);
+            host.Show(form, drill.Title, owner);
             return form;
         }
 
