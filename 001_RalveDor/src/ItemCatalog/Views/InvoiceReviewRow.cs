@@ -9,42 +9,42 @@ namespace ItemCatalog.Views
     /// </summary>
     internal sealed class InvoiceReviewRow : INotifyPropertyChanged
     {
-        private readonly InvoiceReviewRowDto _d;
+        private readonly InvoiceReviewRowDto _dto;
         private bool _isTasded;
         /// <summary>
         /// The row number is supplied by the caller, not taken from the DTO.
         /// </summary>
-        public InvoiceReviewRow(InvoiceReviewRowDto d, int r) { _d = d; RowNumber = r; }
-        public InvoiceReviewRowDto Dto => _d;
+        public InvoiceReviewRow(InvoiceReviewRowDto dto, int rowNumber) { _dto = dto; RowNumber = rowNumber; }
+        public InvoiceReviewRowDto Dto => _dto;
         public int RowNumber { get; }
-        public string InvoiceCode     => _d.InvoiceCode;
-        public string InvoiceDateText => RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(_d.InvoiceDate, "");
-        public string InvoiceTypeName  => _d.InvoiceTypeName;
-        public string PayTypeName      => _d.PayTypeName;
+        public string InvoiceCode     => _dto.InvoiceCode;
+        public string InvoiceDateText => RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(_dto.InvoiceDate, "");
+        public string InvoiceTypeName  => _dto.InvoiceTypeName;
+        public string PayTypeName      => _dto.PayTypeName;
         /// <summary>
         /// The installment count is shown only when positive. For example, 12 gives the pay type
         /// name followed by "  [12 قسط]". N0 adds the current culture's group separators.
         /// </summary>
         public string PayTypeDisplay =>
-            _d.InstallmentCount > 0
-                ? _d.PayTypeName + "  [" + _d.InstallmentCount.ToString("N0") + " قسط]"
-                : _d.PayTypeName;
-        public int    InstallmentCount => _d.InstallmentCount;
-        public string AccountName      => _d.AccountName;
-        public string CashBoxName      => _d.CashBoxName;
-        public string UserName         => _d.UserName;
-        public string ReceiptNo        => _d.ReceiptNo;
-        public string RegHeadCode      => _d.RegHeadCode;
-        public string OriginInvoiceCode=> _d.OriginInvoiceCode;
-        public decimal TotalAmount     => _d.TotalAmount;
-        public decimal PaidAmount      => _d.PaidAmount;
-        public decimal RemainingAmount => _d.RemainingAmount;
-        public string PaidStatusName   => _d.PaidStatusName;
-        public string CurrencyCode     => _d.CurrencyCode;
+            _dto.InstallmentCount > 0
+                ? _dto.PayTypeName + "  [" + _dto.InstallmentCount.ToString("N0") + " قسط]"
+                : _dto.PayTypeName;
+        public int    InstallmentCount => _dto.InstallmentCount;
+        public string AccountName      => _dto.AccountName;
+        public string CashBoxName      => _dto.CashBoxName;
+        public string UserName         => _dto.UserName;
+        public string ReceiptNo        => _dto.ReceiptNo;
+        public string RegHeadCode      => _dto.RegHeadCode;
+        public string OriginInvoiceCode=> _dto.OriginInvoiceCode;
+        public decimal TotalAmount     => _dto.TotalAmount;
+        public decimal PaidAmount      => _dto.PaidAmount;
+        public decimal RemainingAmount => _dto.RemainingAmount;
+        public string PaidStatusName   => _dto.PaidStatusName;
+        public string CurrencyCode     => _dto.CurrencyCode;
         /// <summary>
         /// An open fiscal year shows an empty cell.
         /// </summary>
-        public string FiscalYearText   => _d.IsFiscalYearClosed ? "مقفلة" : "";
+        public string FiscalYearText   => _dto.IsFiscalYearClosed ? "مقفلة" : "";
         public bool   CanTasded        => true;
         public bool   IsTasded
         {
