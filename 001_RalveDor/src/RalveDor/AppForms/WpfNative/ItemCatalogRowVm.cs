@@ -11,7 +11,7 @@ namespace RalveDor.AppForms.WpfNative
     /// </summary>
     public sealed class ItemCatalogRowVm : INotifyPropertyChanged
     {
-        private readonly ItemCatalogRowDto _d;
+        private readonly ItemCatalogRowDto _dto;
         private bool _isSelected;
         private bool _isMoreExpanded;
 
@@ -19,9 +19,9 @@ namespace RalveDor.AppForms.WpfNative
         /// globalRowNumber is the 1-based position across all pages, not within the current page.
         /// isSelected sets the initial check state without raising an event.
         /// </summary>
-        public ItemCatalogRowVm(ItemCatalogRowDto d, int globalRowNumber, bool isSelected = false)
+        public ItemCatalogRowVm(ItemCatalogRowDto dto, int globalRowNumber, bool isSelected = false)
         {
-            _d = d;
+            _dto = dto;
             RowNumber = globalRowNumber;
             _isSelected = isSelected;
         }
@@ -32,7 +32,7 @@ namespace RalveDor.AppForms.WpfNative
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
         }
 
-        public ItemCatalogRowDto Dto { get { return _d; } }
+        public ItemCatalogRowDto Dto { get { return _dto; } }
         public int RowNumber { get; }
         public bool IsSelected
         {
@@ -48,33 +48,33 @@ namespace RalveDor.AppForms.WpfNative
             set { if (_isMoreExpanded == value) return; _isMoreExpanded = value; Raise(nameof(IsMoreExpanded)); }
         }
 
-        public string Barcode { get { return _d.Barcode; } }
-        public string ItemCode { get { return _d.ItemCode; } }
-        public string ItemName { get { return _d.ItemName; } }
-        public string UnitName { get { return _d.UnitName; } }
+        public string Barcode { get { return _dto.Barcode; } }
+        public string ItemCode { get { return _dto.ItemCode; } }
+        public string ItemName { get { return _dto.ItemName; } }
+        public string UnitName { get { return _dto.UnitName; } }
         /// <summary>
         /// A blank or whitespace-only category shows a fixed label, so the column is never empty.
         /// </summary>
-        public string CategoryName { get { return string.IsNullOrWhiteSpace(_d.CategoryName) ? "بدون اسم" : _d.CategoryName; } }
-        public string ItemTypeName { get { return _d.ItemTypeName; } }
-        public string StoreName { get { return _d.StoreName; } }
-        public decimal CurrentQuantity { get { return _d.CurrentQuantity; } }
-        public decimal MinQuantity { get { return _d.MinQuantity; } }
-        public decimal ReorderQuantity { get { return _d.ReorderQuantity; } }
-        public string MeasureText { get { return _d.MeasureText; } }
-        public string Color { get { return _d.Color; } }
-        public string Size { get { return _d.Size; } }
-        public string Notes { get { return _d.Notes; } }
-        public decimal PurchasePrice { get { return _d.PurchasePrice; } }
-        public decimal SalePrice1 { get { return _d.SalePrice1; } }
-        public decimal SalePrice2 { get { return _d.SalePrice2; } }
-        public decimal SalePrice3 { get { return _d.SalePrice3; } }
-        public decimal SalePrice4 { get { return _d.SalePrice4; } }
-        public decimal DisplayCost { get { return _d.DisplayCost; } }
-        public decimal TotalCost { get { return _d.TotalCost; } }
+        public string CategoryName { get { return string.IsNullOrWhiteSpace(_dto.CategoryName) ? "بدون اسم" : _dto.CategoryName; } }
+        public string ItemTypeName { get { return _dto.ItemTypeName; } }
+        public string StoreName { get { return _dto.StoreName; } }
+        public decimal CurrentQuantity { get { return _dto.CurrentQuantity; } }
+        public decimal MinQuantity { get { return _dto.MinQuantity; } }
+        public decimal ReorderQuantity { get { return _dto.ReorderQuantity; } }
+        public string MeasureText { get { return _dto.MeasureText; } }
+        public string Color { get { return _dto.Color; } }
+        public string Size { get { return _dto.Size; } }
+        public string Notes { get { return _dto.Notes; } }
+        public decimal PurchasePrice { get { return _dto.PurchasePrice; } }
+        public decimal SalePrice1 { get { return _dto.SalePrice1; } }
+        public decimal SalePrice2 { get { return _dto.SalePrice2; } }
+        public decimal SalePrice3 { get { return _dto.SalePrice3; } }
+        public decimal SalePrice4 { get { return _dto.SalePrice4; } }
+        public decimal DisplayCost { get { return _dto.DisplayCost; } }
+        public decimal TotalCost { get { return _dto.TotalCost; } }
         /// <summary>
         /// Maps the flag to one of two fixed labels for display.
         /// </summary>
-        public string ActiveText { get { return _d.IsActive ? "نشط" : "معطل"; } }
+        public string ActiveText { get { return _dto.IsActive ? "نشط" : "معطل"; } }
     }
 }
