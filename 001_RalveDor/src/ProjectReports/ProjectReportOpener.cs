@@ -12,7 +12,7 @@ namespace ProjectReports
     /// </summary>
     internal static class ProjectReportOpener
     {
-        internal static void ShowOrOpen<THost>(IWin32Window resolveHost, string navKey, string reportKey, int projectId) where THost : Form, IProjectScopedReportHost
+        internal static void ShowOrOpen<THost>(IWin32Window owner, string navKey, string reportKey, int projectId) where THost : Form, IProjectScopedReportHost
         {
             THost open = null;
             // The first open, undisposed instance of THost is reused, so only one window per host
@@ -57,7 +57,7 @@ namespace ProjectReports
                     PendingCostCenterStore.Store(reportKey, projectId);
                 }
 
-                StatusVisuals.OpenNavigationTarget(resolveHost, navKey);
+                StatusVisuals.OpenNavigationTarget(owner, navKey);
             }
         }
     }
