@@ -32,8 +32,8 @@ namespace ItemCatalog.Views
             System.Windows.Documents.TextElement.SetFontFamily(this, FormKit.UiFont());
             var root = new System.Windows.Controls.StackPanel { Margin = new System.Windows.Thickness(20) };
             root.Children.Add(Caption(UiStrings.iHH())); root.Children.Add(_guests);
-            var nl = Caption(UiStrings.iHh()); nl.Margin = new System.Windows.Thickness(0, 12, 0, 4);
-            root.Children.Add(nl); root.Children.Add(_notes);
+            var notesCaption = Caption(UiStrings.iHh()); notesCaption.Margin = new System.Windows.Thickness(0, 12, 0, 4);
+            root.Children.Add(notesCaption); root.Children.Add(_notes);
             var btnPanel = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new System.Windows.Thickness(0, 18, 0, 0) };
             var cancel = FormKit.OutlineActionButton(UiStrings.aI(), 92, false); cancel.Click += (s, e) => { DialogResult = false; Close(); };
             var save = FormKit.ActionButton(UiStrings.EUz(), FormKit.PrimaryBrush(), System.Windows.Media.Brushes.White, 100);
