@@ -31,7 +31,7 @@ namespace ItemCatalog.Views;
          CopyTextToClipboard(SelectedRow?.RegHeadCode, Localization2.UiStrings.FFM());
      }
 
-     private void AddDetailRow(string labelUtf8, string? value)
+     private void AddDetailRow(string label, string? value)
      {
          // Null, empty or whitespace-only values add no row, so only fields with content appear.
          if (string.IsNullOrWhiteSpace(value))
@@ -41,7 +41,7 @@ namespace ItemCatalog.Views;
          // The fixed label width of 100 lines the values up in one column across rows.
          row.Children.Add(new System.Windows.Controls.TextBlock
          {
-             Text = labelUtf8,
+             Text = label,
              Foreground = FormKit.MutedBrush(),
              Width = 100,
              FontSize = 12,
