@@ -5,15 +5,15 @@ namespace App
     internal static class CashCrossCheckHelper
     {
         /// <summary>
-        /// Returns null when there is no database, the account id is not positive, or the lookup
+        /// Returns null when there is no database, the fiscal year id is not positive, or the lookup
         /// throws; a throw is logged as a warning.
         /// </summary>
-        public static decimal? GetLedgerCashSafe(RalveDor.Classes.DatabaseAccess db, int accountId, DateTime asOfDate, int mode)
+        public static decimal? GetLedgerCashSafe(RalveDor.Classes.DatabaseAccess db, int fiscalYearId, DateTime asOfDate, int costCenterId)
         {
-            if (db == null || accountId <= 0) return null;
+            if (db == null || fiscalYearId <= 0) return null;
             try
             {
-                return new RalveDor.AppReports.Accounts.FinancialStatementsCrossCheckService(db).GetLedgerCashAsPrinted(accountId, asOfDate, mode);
+                return new RalveDor.AppReports.Accounts.FinancialStatementsCrossCheckService(db).GetLedgerCashAsPrinted(fiscalYearId, asOfDate, costCenterId);
             }
             catch (Exception ex)
             {
