@@ -13,16 +13,16 @@ namespace RalveDor.Models
         public TStore StoreId { get; }
     }
 
-    /// <summary>Grouping key (unit U, store S) of the stock layers a landed cost is spread over.</summary>
+    /// <summary>Grouping key (unit, store) of the stock layers a landed cost is spread over.</summary>
     public readonly struct StockLayerKey<TUnit, TStore>
     {
-        public StockLayerKey(TUnit u, TStore s)
+        public StockLayerKey(TUnit unitId, TStore storeId)
         {
-            U = u;
-            S = s;
+            UnitId = unitId;
+            StoreId = storeId;
         }
 
-        public TUnit U { get; }
-        public TStore S { get; }
+        public TUnit UnitId { get; }
+        public TStore StoreId { get; }
     }
 }

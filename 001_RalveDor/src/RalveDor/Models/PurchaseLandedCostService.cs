@@ -561,8 +561,8 @@ namespace RalveDor.Models
                             string invoiceFilter = policy == DaqiqCostPolicyCode.DAQIQ ? UiStrings.LsJ() + invoiceId.ToString() : string.Empty;
                             DataTable layers = Query(con, tx, UiStrings.Lsj() + invoiceFilter + UiStrings.BzX(), new[]
                             {
-                                new MySqlParameter(UiStrings.ID(), MySqlDbType.Int32) { Value = g.Key.U },
-                                new MySqlParameter(UiStrings.bAu(), MySqlDbType.Int32) { Value = g.Key.S }
+                                new MySqlParameter(UiStrings.ID(), MySqlDbType.Int32) { Value = g.Key.UnitId },
+                                new MySqlParameter(UiStrings.bAu(), MySqlDbType.Int32) { Value = g.Key.StoreId }
                             });
                             decimal inventoryPart = 0m;
                             if (unitDelta > 0)
@@ -585,7 +585,7 @@ namespace RalveDor.Models
                             }
                             inventoryPart = Math.Round(inventoryPart, 7, MidpointRounding.AwayFromZero);
 
-                            (int invAcc1, int cogsAcc1) = CostLayerRebuildService.ResolveItemAccounts(acctService, behaviorResolver, g.Key.U);
+                            (int invAcc1, int cogsAcc1) = CostLayerRebuildService.ResolveItemAccounts(acctService, behaviorResolver, g.Key.UnitId);
                             Add(invAcc, invAcc1, inventoryPart);
                             // Cost of sales takes whatever of the share was not found in stock
                             // now, so both parts together always reverse the full share.
@@ -606,7 +606,7 @@ namespace RalveDor.Models
                                 }
                                 if (unitDelta != 0)
                                 {
-                                    foreach (KeyValuePair<long, decimal> e in ConsumedPieces(con, tx, invoiceId, g.Key.U, g.Key.S, unitDelta, out _))
+                                    foreach (KeyValuePair<long, decimal> e in ConsumedPieces(con, tx, invoiceId, g.Key.UnitId, g.Key.StoreId, unitDelta, out _))
                                     {
                                         TakeOut(con, tx, e.Key, -e.Value);
                                     }
