@@ -46,11 +46,11 @@ public sealed partial class MelroliaRepository
 
         // History: last 20 stock counts from melrolia_stock_counts
         var history = new List<StockCountHistoryItemDto>();
-        await using (var cmd2 = conn.CreateCommand())
+        await using (var historyCmd = conn.CreateCommand())
         {
             // The newest counts are taken by CountID, not CountDate. The subquery gives 0 lines
             // for a count with no lines.
-            cmd2.CommandText = """
+            historyCmd.CommandText = """
                 SELECT c.CountID, c.CountCode, c.StoreID, IFNULL(s.StoreName, ''), c.CountDate, c.Status,
                        IFNULL(c.PlusCost, 0), IFNULL(c.MinusCost, 0),
                        (SELECT COUNT(*) FROM melrolia_stock_count_lines l WHERE l.CountID = c.CountID) AS LinesCount,
@@ -61,8 +61,8 @@ public sealed partial class MelroliaRepository
                 ORDER BY c.CountID DESC
                 LIMIT 20
                 """;
-            cmd2.Parameters.AddWithValue("@sid", storeId);
-            await using var r = await cmd2.ExecuteReaderAsync(ct);
+            historyCmd.Parameters.AddWithValue("@sid", storeId);
+            await using var r = await historyCmd.ExecuteReaderAsync(ct);
             // Convert.ToInt32 accepts other integer column types, and it throws on values beyond
             // the Int32 range.
             while (await r.ReadAsync(ct))
