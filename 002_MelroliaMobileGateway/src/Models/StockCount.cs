@@ -3,10 +3,10 @@ namespace Melrolia.MobileGateway.Models;
 // ── Stock count / cycle count session ────────────────────────────────────────
 //
 // Mobile flow: open session → scan/add lines → close session.
-// Session headers are stored in the `min_pre` table.
+// Session headers are stored in the `melrolia_stock_count_sessions` table.
 
 /// <summary>
-/// One stock-count session header row from <c>min_pre</c>. Mobile uses
+/// One stock-count session header row from <c>melrolia_stock_count_sessions</c>. Mobile uses
 /// <paramref name="SessionId"/> as the handle for the lines + close + cancel
 /// endpoints.
 /// </summary>
