@@ -20,10 +20,10 @@ namespace App.Disclosures
 
         public bool IsAllowed(DrillTarget target, out string reason)
         {
-            PermissionRecord window = PermissionService.For(target.PermissionKey);
+            PermissionRecord permission = PermissionService.For(target.PermissionKey);
             // A missing permission record counts as not allowed. The reason is null only when
             // viewing is allowed.
-            bool allowed = window != null && window.CanView;
+            bool allowed = permission != null && permission.CanView;
             reason = allowed ? null : Messages.MessageTexts.aMu();
             return allowed;
         }
