@@ -8,15 +8,15 @@ namespace RalveDor
         public const int Payment = 1;
         public const int Receipt = 2;
 
-        public static string GetTypeName(int v)
+        public static string GetTypeName(int sanadType)
         {
-            switch (v)
+            switch (sanadType)
             {
                 case Payment: return @"پرداخت";
                 case Receipt: return @"دریافت";
                 // Unknown codes keep the number in the label. The SQL CASE below shows only the
                 // generic word for them.
-                default: return @"جز: " + v + @" متفرقه";
+                default: return @"جز: " + sanadType + @" متفرقه";
             }
         }
 
