@@ -35,7 +35,7 @@ namespace RalveDor.AppReports.Report
 
         // قیمت
         /// <summary>
-        /// فرمت پولی SAK - از Classes.DaqiqMoneyPrint.BaseColumnFormat استفاده می‌شود
+        /// فرمت پولی - از Classes.DaqiqMoneyPrint.BaseColumnFormat استفاده می‌شود
         /// </summary>
         public string PriceFormat = Classes.DaqiqMoneyPrint.BaseColumnFormat;
         public string CurrencyPrefix = "﷼"; // پیشوند ریال سعودی
