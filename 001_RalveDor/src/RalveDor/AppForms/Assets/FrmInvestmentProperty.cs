@@ -34,8 +34,8 @@ namespace RalveDor.AppForms.Assets
         /// </summary>
         private void BuildSurface()
         {
-            // Built with defaults, so it opens a new DatabaseAccess and uses user id 1.
-            _surface = new InvestmentPropertyWpfSurface();
+            // Opens its own DatabaseAccess and runs as the signed-in user.
+            _surface = new InvestmentPropertyWpfSurface(currentUserId: global::App.AppSettings2.Default.CurrentUserID);
 
             _host = new ElementHost
             {
