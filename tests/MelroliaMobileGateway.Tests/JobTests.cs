@@ -322,4 +322,18 @@ public class AssistantTests
         Assert.Equal("account_lookup", account.GetProperty("intentKind").GetString());
         Assert.Equal("زبون نقدي", account.GetProperty("resolvedAccountName").GetString());
     }
+
+    [Fact]
+    public async Task Chat_about_the_context_account_needs_an_account_permission()
+    {
+        var name = Gateway.Unique("clerk");
+        Gateway.Scalar("INSERT IGNORE INTO roles (RoleID, RoleName) VALUES (2, 'كاشير')");
+        Gateway.Scalar("INSERT INTO users (UserName, FullName, PasswordHash, RoleID, IsActive) VALUES (@n, @n, '', 2, 1)", ("@n", name));
+        var clerkId = Convert.ToInt32(Gateway.Scalar("SELECT UserID FROM users WHERE UserName = @n", ("@n", name)));
+        var ai = Gateway.With(new AiAssistantController(Gateway.Repository()), new SessionUser(clerkId, name, name, 2));
+
+        var question = "شكد علي " + Gateway.Unique("x");
+        var answer = Gateway.Ok(await ai.Chat(new MobileAiChatRequest(Message: question, ContextAccountId: 5, Prompt: question), CancellationToken.None));
+        Assert.Equal("permission_denied", answer.GetProperty("intentKind").GetString());
+    }
 }

@@ -213,6 +213,9 @@ public sealed partial class MelroliaRepository
                 // Reached when the named candidate matched nothing or its answer was null. An
                 // explicit account question then answers for the remembered account instead of
                 // reporting the name as missing.
+                if (!perms.CanViewAccounts && !perms.CanViewDashboard && !perms.CanViewSalesInvoices)
+                    return BuildPermissionDeniedAiResponse("عرض كشف وحركات الحساب", now);
+
                 var smartResp = await BuildSmartAccountConversationalResponseAsync(activeAccountId.Value, ctxParse.Intent, curr, now, ct, null);
                 if (smartResp is not null)
                 {
