@@ -209,6 +209,16 @@ public sealed partial class MelroliaRepository
                     var account = await FindBestMatchingAccountAsync(intent.EntityName, intent.RoleHint, ct);
                     if (account != null)
                     {
+                        if ((account.CategoryLabel?.Contains("زبون") == true || account.CategoryLabel?.Contains("عميل") == true) && !perms.CanViewReceivables)
+                        {
+                            return new MobileAiChatResponse($"⛔ عذراً، صلاحياتك الحالية لا تسمح لك بالاطلاع على الذمم المدينة أو حسابات الزبائن.\nيرجى مراجعة مدير النظام لتفعيل صلاحية «الذمم المدينة» لك.");
+                        }
+
+                        if ((account.CategoryLabel?.Contains("مورد") == true || account.Code.StartsWith("232")) && !perms.CanViewPayables)
+                        {
+                            return new MobileAiChatResponse($"⛔ عذراً، صلاحياتك الحالية لا تسمح لك بالاطلاع على ذمم الموردين (الدائنون).\nيرجى مراجعة مدير النظام لتفعيل صلاحية «ذمم الموردين» لك.");
+                        }
+
                         if (isDebtorQuestion)
                         {
                             if (account.Balance <= 0)
