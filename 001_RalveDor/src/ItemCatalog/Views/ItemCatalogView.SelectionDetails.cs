@@ -433,7 +433,7 @@ namespace ItemCatalog.Views
 
             AddDetailHeader("الوحدة");
             AddDetailRow("الاسم", dto.UnitName + (dto.IsDefaultUnit ? "(افتراضي)" : ""));
-            AddDetailRow("معامل التحويل", dto.UnitFactor.ToString("0.######").TrimEnd('0').TrimEnd('.'));
+            AddDetailRow("معامل التحويل", dto.UnitFactor.ToString("0.######"));
             AddDetailRow("الباركود", dto.Barcode);
 
             if (isExpiryVisible && dto.TrackExpiry)
@@ -492,7 +492,7 @@ namespace ItemCatalog.Views
                 AddDetailHeader("الوحدات البديلة (" + dto.Units.Count.ToString() + "):");
                 foreach (var u in dto.Units)
                 {
-                    AddDetailRow(u.UnitName + (u.IsDefault ? "(افتراضي)" : ""), "معامل: " + u.UnitFactor.ToString("0.######").TrimEnd('0').TrimEnd('.') + (string.IsNullOrWhiteSpace(u.Barcode) ? "" : "، باركود: " + u.Barcode));
+                    AddDetailRow(u.UnitName + (u.IsDefault ? "(افتراضي)" : ""), "معامل: " + u.UnitFactor.ToString("0.######") + (string.IsNullOrWhiteSpace(u.Barcode) ? "" : "، باركود: " + u.Barcode));
                 }
             }
 
