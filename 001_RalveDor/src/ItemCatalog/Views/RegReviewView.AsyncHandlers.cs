@@ -82,7 +82,7 @@ namespace ItemCatalog.Views
             await _viewModel.RefreshAsync();
         }
 
-        // Paging buttons: first, previous and last page (next reloads through OnRefreshClick).
+        // Paging buttons: first, previous, next (OnRefreshClick) and last page.
         private async void OnFirstPageClick(object sender, RoutedEventArgs e)
         {
             try
@@ -118,6 +118,8 @@ namespace ItemCatalog.Views
         {
             try
             {
+                if (_viewModel.PageIndex < _viewModel.PageCount - 1)
+                    _viewModel.PageIndex++;
                 await ReloadCurrentPageAsync();
             }
             catch (Exception ex) { MelroliaUiGuard.Report(ex, "OnRefreshClick", "inv_verify_mm"); }
