@@ -108,6 +108,7 @@ namespace ItemCatalog.Views
             outer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             outer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
+            var handlers = new ExportToolbarHandlers { Owner = this };
             var left = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
             _btnDelete = FormKit.OutlineActionButton(UiStrings.DeleteButtonText(), 80, true);
             _btnDelete.Height = 36;
@@ -116,7 +117,7 @@ namespace ItemCatalog.Views
             var btnDeleteSub = FormKit.OutlineActionButton(UiStrings.DeleteSideButtonText(), 80, false);
             btnDeleteSub.Height = 36;
             btnDeleteSub.ToolTip = UiStrings.DeleteSideButtonTooltip();
-            btnDeleteSub.Click += (_, __) => RestorePreferences();
+            btnDeleteSub.Click += handlers.RaiseCloseRequested;
             left.Children.Add(_btnDelete);
             left.Children.Add(CreateSpacer(8));
             left.Children.Add(btnDeleteSub);
@@ -140,11 +141,11 @@ namespace ItemCatalog.Views
                 new SolidColorBrush(Color.FromRgb(37, 99, 235)),
                 new SolidColorBrush(Color.FromRgb(29, 78, 216)),
                 Brushes.White, 8);
-            _btnNew.Click += (_, __) => SavePreferences();
+            _btnNew.Click += handlers.NewReg;
             var btnCreateSub = FormKit.OutlineActionButton(UiStrings.NewSideButtonText(), 115, false);
             btnCreateSub.Height = 36;
             btnCreateSub.ToolTip = UiStrings.NewSideButtonTooltip();
-            btnCreateSub.Click += (_, __) => SavePreferences();
+            btnCreateSub.Click += handlers.OpenSelectedRegister;
             createGroup.Children.Add(_btnNew);
             createGroup.Children.Add(CreateSpacer(8));
             createGroup.Children.Add(btnCreateSub);
@@ -156,11 +157,11 @@ namespace ItemCatalog.Views
             _btnOpen = FormKit.OutlineActionButton(UiStrings.OpenButtonText(), 95, false);
             _btnOpen.Height = 36;
             _btnOpen.ToolTip = UiStrings.OpenButtonTooltip();
-            _btnOpen.Click += (_, __) => SavePreferences();
+            _btnOpen.Click += handlers.OpenSelectedReg;
             _btnMakePermanent = FormKit.OutlineActionButton(UiStrings.MakePermanentButtonText(), 115, false);
             _btnMakePermanent.Height = 36;
             _btnMakePermanent.ToolTip = UiStrings.MakePermanentButtonTooltip();
-            _btnMakePermanent.Click += (_, __) => _ = ReloadCurrentPageAsync();
+            _btnMakePermanent.Click += handlers.MakePermanentAsync;
             _btnPrint = FormKit.OutlineActionButton(UiStrings.PrintButtonText(), 80, false);
             _btnPrint.Height = 36;
             _btnPrint.ToolTip = UiStrings.PrintButtonTooltip();
@@ -168,26 +169,26 @@ namespace ItemCatalog.Views
             _btnWhatsApp = FormKit.OutlineActionButton(UiStrings.WhatsAppButtonText(), 80, false);
             _btnWhatsApp.Height = 36;
             _btnWhatsApp.ToolTip = UiStrings.WhatsAppButtonTooltip();
-            _btnWhatsApp.Click += (_, __) => LoadPermissions();
+            _btnWhatsApp.Click += handlers.ShareCheckedRegs;
             _btnDetails = FormKit.OutlineActionButton(UiStrings.DetailsButtonText(), 80, false);
             _btnDetails.Height = 36;
             _btnDetails.ToolTip = UiStrings.DetailsButtonTooltip();
-            _btnDetails.Click += (_, __) => ReloadLookups();
+            _btnDetails.Click += handlers.ToggleDetails;
             _btnAttachments = FormKit.OutlineActionButton(UiStrings.AttachmentsButtonText(), 85, false);
             _btnAttachments.Height = 36;
             _btnAttachments.ToolTip = UiStrings.AttachmentsButtonTooltip();
-            _btnAttachments.Click += (_, __) => HookPreviewKeys();
+            _btnAttachments.Click += handlers.OpenSelectedAttachments;
             _btnExport = FormKit.OutlineActionButton(UiStrings.ExportButtonText(), 85, false);
             _btnExport.Height = 36;
 
             // قائمة منسدلة لتصدير البيانات
             var exportMenu = new ContextMenu { FlowDirection = System.Windows.FlowDirection.RightToLeft };
             var itemPrint = new MenuItem { Header = UiStrings.ExportCurrentPageText() };
-            itemPrint.Click += (_, __) => PrintSelectedReg();
+            itemPrint.Click += handlers.ExportCurrentPageAsync;
             var itemSelected = new MenuItem { Header = UiStrings.ExportAllMatchesText() };
-            itemSelected.Click += (_, __) => HookPreviewKeys();
+            itemSelected.Click += handlers.ExportAllMatchesAsync;
             var itemExcel = new MenuItem { Header = UiStrings.ExportCheckedText() };
-            itemExcel.Click += (_, __) => _ = ReloadCurrentPageAsync();
+            itemExcel.Click += handlers.ExportCheckedAsync;
             exportMenu.Items.Add(itemPrint);
             exportMenu.Items.Add(itemSelected);
             exportMenu.Items.Add(itemExcel);
