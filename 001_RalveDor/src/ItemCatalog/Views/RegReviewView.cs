@@ -289,7 +289,7 @@ namespace ItemCatalog.Views
             // DispatcherTimer ticks on the UI thread, so the tick handler can touch controls
             // directly. The 300 ms interval is counted from each Start.
             _textDebounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
-            _textDebounce.Tick += OnLoaded;
+            _textDebounce.Tick += (s, e) => { _textDebounce.Stop(); OnFilterChanged(s, e); };
             _txtCode.TextChanged += OnSearchTextChanged;
             _txtCode.PreviewKeyDown += OnSearchKeyDown;
 
