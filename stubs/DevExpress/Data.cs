@@ -21,6 +21,14 @@ namespace DevExpress.Data
     }
     public delegate void CustomSummaryEventHandler(object sender, CustomSummaryEventArgs e);
 
+    // The view's data controller: reads a row of the data source by its list-source index.
+    public class BaseGridController
+    {
+        readonly Func<IList> list;
+        internal BaseGridController(Func<IList> list) { this.list = list; }
+        public object GetListSourceRow(int listSourceRow) { var rows = list(); return rows != null && listSourceRow >= 0 && listSourceRow < rows.Count ? rows[listSourceRow] : null; }
+    }
+
     // Reads rows and field values of any list-like data source (DataTable, DataView, IList, BindingSource).
     internal static class ListData
     {

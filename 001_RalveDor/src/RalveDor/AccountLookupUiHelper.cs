@@ -325,7 +325,7 @@ namespace RalveDor
 
             // Only DataTable-backed rows can be matched. Other list sources fall through to
             // default filtering.
-            if (!(view.GetRow(e.ListSourceRow) is DataRowView dataRowView))
+            if (!(view.DataController.GetListSourceRow(e.ListSourceRow) is DataRowView dataRowView))
             {
                 return;
             }
