@@ -165,9 +165,9 @@ namespace RalveDor.AppForms.Home
         private static GraphicsPath CreateRoundedPath(Rectangle bounds, int radius)
         {
             var path = new GraphicsPath();
-            // Radius is clamped to between 0 and the smaller side. For example, with 99x49 bounds
-            // and radius 18, the diameter is 36.
-            int normalizedRadius = Math.Max(0, Math.Min(radius, Math.Min(bounds.Width, bounds.Height)));
+            // Radius is clamped to between 0 and half the smaller side. For example, with 99x49
+            // bounds and radius 18, the diameter is 36.
+            int normalizedRadius = Math.Max(0, Math.Min(radius, Math.Min(bounds.Width, bounds.Height) / 2));
             int diameter = normalizedRadius * 2;
 
             if (normalizedRadius <= 0)
