@@ -105,8 +105,8 @@ namespace RalveDor.AppForms.Home
                 return;
             }
 
-            control.Dock = DockStyle.Fill;
             control.Anchor = AnchorStyles.None;
+            control.Dock = DockStyle.Fill;
         }
 
         /// <summary>
