@@ -445,7 +445,7 @@ namespace RalveDor.AppClasses.AI
                 new[] { Localization2.UiStrings.KJd(), Localization2.UiStrings.KJE(), Localization2.UiStrings.KJe(), Localization2.UiStrings.KJF() },
                 new[] { Localization2.UiStrings.aTM(), Localization2.UiStrings.KJf(), Localization2.UiStrings.KJG(), Localization2.UiStrings.KJg() }),
 
-            [Localization2.UiStrings.aiB()] = CreateDetail(Localization2.UiStrings.KJH(),
+            [Localization2.UiStrings.Uw()] = CreateDetail(Localization2.UiStrings.KJH(),
                 new[] { Localization2.UiStrings.KJh(), Localization2.UiStrings.KJI(), Localization2.UiStrings.KJi(), Localization2.UiStrings.KJJ(), Localization2.UiStrings.KJj() },
                 new[] { Localization2.UiStrings.KJK(), Localization2.UiStrings.KAY(), Localization2.UiStrings.eGu(), Localization2.UiStrings.jRq() }),
 
