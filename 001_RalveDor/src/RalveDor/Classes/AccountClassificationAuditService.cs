@@ -204,12 +204,12 @@ ORDER BY A.AccountCode, A.AccountName";
         }
 
         /// <summary>
-        /// شمار و فهرست حساب‌های دارای فعالیت در سال انتخاب‌شده.
+        /// شمار و فهرست حساب‌های بدون نوع معتبر دارای فعالیت در سال انتخاب‌شده.
         /// </summary>
         public (int count, string sample) CountUnclassifiedWithActivity(int fiscalYearId)
         {
             // DISTINCT counts an account with many lines once. Every live non-main account with
-            // live lines in the year is listed, whatever its type.
+            // live lines in the year is read; those of a known type are dropped below.
             const string sql = @"
 SELECT DISTINCT A.ID, A.AccountCode, A.AccountName, A.AccountType
 FROM regaccounts A
@@ -224,7 +224,15 @@ ORDER BY A.AccountCode, A.AccountName";
 
             var dt = new DataTable();
             _db.GetData(sql, new[] { new MySqlParameter("@FiscalYearID", MySqlDbType.Int32) { Value = fiscalYearId } }, dt);
-            // No activity gives a count of 0 and the empty-value text.
+            foreach (DataRow row in dt.Select())
+            {
+                if (IsKnownTypeText(Convert.ToString(row["AccountType"])))
+                {
+                    dt.Rows.Remove(row);
+                }
+            }
+
+            // No unclassified account with activity gives a count of 0 and the empty-value text.
             if (dt.Rows.Count == 0)
             {
                 return (0, Localization2.UiStrings.EmptyValueText());
