@@ -185,23 +185,39 @@ namespace RalveDor.AppForms.Items
                 }
                 else if (!_closeConfirmed && _surface.IsDirty)
                 {
-                    var answer = MelroliaDialogs.Confirm(this,
+                    var answer = MelroliaDialogs.ConfirmYesNoCancel(this,
                         "إغلاق السند",
                         "توجد تغييرات غير محفوظة في سند الانتقال." + Environment.NewLine +
                         "اختر (نعم) للحفظ ثم الإغلاق، أو (لا) للإغلاق دون حفظ.",
                         "نعم، أحفظ ثم أُغلق",
-                        "لا، أغلق دون حفظ",
-                        false,
-                        true);
-                    // A false answer keeps the form open. A true answer sets the flag so later
-                    // closing passes skip the prompt.
-                    if (!answer)
-                        e.Cancel = true;
-                    else
+                        "لا، أغلق دون حفظ");
+                    // No sets the flag so later closing passes skip the prompt. Cancel keeps the
+                    // form open, and so does Yes until SaveThenClose has saved and closes it.
+                    if (answer == MelroliaDialogResult.No)
                         _closeConfirmed = true;
+                    else
+                    {
+                        e.Cancel = true;
+                        if (answer == MelroliaDialogResult.Yes)
+                            SaveThenClose();
+                    }
                 }
             }
             base.OnFormClosing(e);
+        }
+
+        private async void SaveThenClose()
+        {
+            try
+            {
+                // A failed or refused save leaves the form open with the surface's own message.
+                if (_surface != null && await _surface.SaveDocumentAsync())
+                {
+                    _closeConfirmed = true;
+                    RequestClose();
+                }
+            }
+            catch (Exception ex) { MelroliaUiGuard.Report(ex, Messages.MessageTexts.bZ(), Localization2.UiStrings.afU(), null, MelroliaErrorCategory.Ui, MelroliaErrorSeverity.Error); }
         }
 
         internal void RequestClose()
