@@ -242,12 +242,14 @@ namespace RalveDor.AppForms.WpfNative
                 _currentPatient.Phone = (_txtPatientPhone.Text ?? Localization2.UiStrings.EmptyValueText()).Trim();
                 _currentPatient.NationalID = (_txtNationalID.Text ?? Localization2.UiStrings.EmptyValueText()).Trim();
                 _currentPatient.InsuranceCardNo = (_txtInsuranceCardNo.Text ?? Localization2.UiStrings.EmptyValueText()).Trim();
-                // If the text does not parse under the current culture, including when it is
-                // empty, cp stays 0 and 0 is saved with no message.
-                decimal.TryParse(_txtCoveragePercent.Text, out decimal cp);
+                // Empty text saves 0. Other text that does not parse under the current culture
+                // stops the save, and the catch below shows the warning.
+                if (!decimal.TryParse(_txtCoveragePercent.Text, out decimal cp) && !string.IsNullOrWhiteSpace(_txtCoveragePercent.Text))
+                    throw new FormatException(RalveDor.Classes.MelroliaAmountFormat.InvalidNumberMessage);
                 _currentPatient.InsuranceCoveragePercent = cp;
-                // Same rule as the coverage percent: unparsable or empty text saves a limit of 0.
-                decimal.TryParse(_txtMaxLimit.Text, out decimal ml);
+                // Same rule as the coverage percent: empty text saves a limit of 0.
+                if (!decimal.TryParse(_txtMaxLimit.Text, out decimal ml) && !string.IsNullOrWhiteSpace(_txtMaxLimit.Text))
+                    throw new FormatException(RalveDor.Classes.MelroliaAmountFormat.InvalidNumberMessage);
                 _currentPatient.InsuranceMaxLimit = ml;
                 // Unlike the fields above, these two are stored as typed, without the null
                 // fallback or trimming.
@@ -346,7 +348,7 @@ namespace RalveDor.AppForms.WpfNative
                 _txtNationalID.Text = p.NationalID;
                 _txtInsuranceCardNo.Text = p.InsuranceCardNo;
                 // The format from HTR() must give text that decimal.TryParse in SavePatient can
-                // read back, or saving the record unchanged would store 0.
+                // read back, or saving the record unchanged would stop with a warning.
                 _txtCoveragePercent.Text = p.InsuranceCoveragePercent.ToString(Localization2.UiStrings.HTR());
                 _txtMaxLimit.Text = p.InsuranceMaxLimit.ToString(Localization2.UiStrings.HTR());
                 _txtChronicDiseases.Text = p.ChronicDiseases;
