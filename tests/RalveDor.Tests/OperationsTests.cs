@@ -397,6 +397,11 @@ namespace RalveDor.Tests
             // With no line marked, an order under warranty is covered whole.
             Assert.Equal(0m, service.GetRepairOrder(covered.RepairOrderID).CustomerDueAmount);
             Assert.Equal(30m, service.GetRepairOrder(covered.RepairOrderID).WarrantyCoveredAmount);
+            // Saving a loaded order writes its header in place; the totals follow the warranty flag.
+            var edited = service.UpdateRepairOrder(covered.RepairOrderID, 5, "Pump " + tag, "SN2-" + tag, DateTime.Today, false);
+            Assert.True(edited.Success, edited.Message);
+            Assert.Equal("SN2-" + tag, service.GetRepairOrder(covered.RepairOrderID).SerialNo);
+            Assert.Equal(30m, service.GetRepairOrder(covered.RepairOrderID).CustomerDueAmount);
 
             Assert.True(service.MarkReady(paid.RepairOrderID, 1, out msg));
             Assert.Equal("Ready", service.GetRepairOrder(paid.RepairOrderID).Status);

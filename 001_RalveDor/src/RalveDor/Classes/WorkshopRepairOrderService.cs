@@ -91,6 +91,67 @@ namespace RalveDor.Classes
             }
         }
 
+        // ────────────── 1ب. تعديل رأس أمر تصليح محفوظ ──────────────
+        /// <summary>
+        /// Writes the header fields of an order that already exists, with the same checks and
+        /// NULL rules as CreateRepairOrder. The code and the lines stay; the totals are rebuilt
+        /// because IsUnderWarranty feeds them.
+        /// </summary>
+        public RepairOrderResult UpdateRepairOrder(
+            long repairOrderId, int customerAccountId, string itemDescription,
+            string serialNo, DateTime orderDate,
+            bool isUnderWarranty, string warrantyPolicy = null,
+            int storeId = 1, int assignedWorkerId = 0,
+            string notes = null)
+        {
+            var result = new RepairOrderResult { RepairOrderID = repairOrderId };
+
+            if (customerAccountId <= 0)
+            {
+                result.Message = "يـجب تحديد حساب العميل";
+                return result;
+            }
+            if (string.IsNullOrWhiteSpace(itemDescription))
+            {
+                result.Message = "يـجب إدخال وصف المعدة/القالب";
+                return result;
+            }
+
+            try
+            {
+                _db.RunSql(@"UPDATE workshop_repair_orders SET
+                    CustomerAccountID = @custAcc, ItemDescription = @item, SerialNo = @serial,
+                    OrderDate = @date, IsUnderWarranty = @isWarranty, WarrantyPolicy = @policy,
+                    StoreID = @store, AssignedWorkerID = @worker, Notes = @notes
+                    WHERE RepairOrderID = @id",
+                    new MySqlParameter("@custAcc", MySqlDbType.Int32) { Value = customerAccountId },
+                    new MySqlParameter("@item", MySqlDbType.VarChar, 500) { Value = itemDescription.Trim() },
+                    new MySqlParameter("@serial", MySqlDbType.VarChar, 200) { Value = (object)serialNo ?? DBNull.Value },
+                    new MySqlParameter("@date", MySqlDbType.Date) { Value = orderDate.Date },
+                    new MySqlParameter("@isWarranty", MySqlDbType.Int32) { Value = isUnderWarranty ? 1 : 0 },
+                    new MySqlParameter("@policy", MySqlDbType.VarChar, 500) { Value = (object)warrantyPolicy ?? DBNull.Value },
+                    new MySqlParameter("@store", MySqlDbType.Int32) { Value = storeId > 0 ? storeId : 1 },
+                    new MySqlParameter("@worker", MySqlDbType.Int32) { Value = assignedWorkerId > 0 ? (object)assignedWorkerId : DBNull.Value },
+                    new MySqlParameter("@notes", MySqlDbType.VarChar, 500) { Value = (object)notes ?? DBNull.Value },
+                    new MySqlParameter("@id", MySqlDbType.Int64) { Value = repairOrderId }
+                );
+                RecalculateTotals(repairOrderId);
+
+                result.OrderCode = Convert.ToString(_db.ExecuteScalar(
+                    "SELECT OrderCode FROM workshop_repair_orders WHERE RepairOrderID = @id",
+                    new MySqlParameter("@id", MySqlDbType.Int64) { Value = repairOrderId }));
+                result.Success = true;
+                result.Message = "تـم تسجيل أمر التصليح: " + result.OrderCode;
+                return result;
+            }
+            catch (Exception ex)
+            {
+                result.Message = MelroliaErrorHandling.LogFaultForResult(
+                    ex, MelroliaErrorCategory.Business, "Repair Order – Update", MelroliaFaultMessages.SaveFailedTitle, "حدث خطأ أثناء التسجيل", MelroliaErrorSeverity.Error);
+                return result;
+            }
+        }
+
         // ────────────── 2. إضافة قطعة تصليح ──────────────
         public bool AddPartLine(long repairOrderId, int itemUnitId,
             decimal qty, decimal salePrice, bool isWarrantyCovered,

@@ -634,11 +634,16 @@ namespace RalveDor.AppForms.WpfNative
             int assigned = _cbAssignedWorker.SelectedValue != null ? Convert.ToInt32(_cbAssignedWorker.SelectedValue) : 0;
             string notes = _txtNotes.Text.Trim();
 
-            WorkshopRepairOrderService.RepairOrderResult result = _repairService.CreateRepairOrder(
-                customerAccountId, desc, sn, date, warranty, warPolicy, storeId, assigned, notes, WpfCurrentUserId());
+            // An order already saved or loaded from the list is updated in place; only a new one
+            // is created.
+            WorkshopRepairOrderService.RepairOrderResult result = _currentOrderId > 0
+                ? _repairService.UpdateRepairOrder(
+                    _currentOrderId, customerAccountId, desc, sn, date, warranty, warPolicy, storeId, assigned, notes)
+                : _repairService.CreateRepairOrder(
+                    customerAccountId, desc, sn, date, warranty, warPolicy, storeId, assigned, notes, WpfCurrentUserId());
 
-            // On success the list is refreshed before the order is reloaded, so the new order
-            // appears in the list. Its code, totals and grids then show what the service stored.
+            // On success the list is refreshed before the order is reloaded, so the new or edited
+            // order appears in the list. Its code, totals and grids then show what the service stored.
             if (result.Success)
             {
                 MessageBox.Show(result.Message, "نجاح", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
