@@ -280,5 +280,19 @@ namespace RalveDor.Tests
             string summary = StoreTransferEntryRules.BuildHeaderSummary(StoreTransferEntryRules.KindTransfer, "7", "7", "A", "B", 1, 5m, 2, null);
             Assert.EndsWith(" | الحالة " + StoreTransferEntryRules.StatusName(2), summary);
         }
+
+        // ---- Item card (FrmItemsAdd): the item-type lookup ----
+
+        [Fact]
+        public void ItemCard_EachItemTypeHasItsOwnLabelInTheTypeLookup()
+        {
+            TestDb.Apply();
+            using (var form = new FrmItemsAdd())
+            {
+                var lookup = (DevExpress.XtraEditors.GridLookUpEdit)typeof(FrmItemsAdd).GetField("LkpType", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(form);
+                var types = (List<RalveDor.Classes.Classes_General.ClsStatic.ValueAndID>)lookup.Properties.DataSource;
+                Assert.Equal(6, types.Select(t => t.Name).Distinct().Count());
+            }
+        }
     }
 }

@@ -211,8 +211,8 @@ namespace RalveDor.AppForms.Items
             {
                 new ClsStatic.ValueAndID { ID = 0, Name = Language.i8(5596) },
                 new ClsStatic.ValueAndID { ID = 1, Name = Language.i8(5554) },
-                new ClsStatic.ValueAndID { ID = 2, Name = Language.i8(5596) },
-                new ClsStatic.ValueAndID { ID = 3, Name = Language.i8(5554) },
+                new ClsStatic.ValueAndID { ID = 2, Name = ItemTypePolicy.GetDisplayName(ItemTypePolicy.Recipe) },
+                new ClsStatic.ValueAndID { ID = 3, Name = ItemTypePolicy.GetDisplayName(ItemTypePolicy.RawMaterial) },
                 new ClsStatic.ValueAndID { ID = 4, Name = Language.i8(4823) },
                 new ClsStatic.ValueAndID { ID = 5, Name = Language.i8(4801) }
             };
