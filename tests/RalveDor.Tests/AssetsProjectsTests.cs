@@ -6,6 +6,7 @@ using RalveDor.AppClasses.Assets;
 using RalveDor.AppClasses.Contracts;
 using RalveDor.AppClasses.Leases;
 using RalveDor.AppClasses.Payroll;
+using RalveDor.AppReports.Contracts;
 using RalveDor.Classes;
 using Xunit;
 
@@ -110,6 +111,20 @@ namespace RalveDor.Tests
             var now = svc.Repository.GetHeader(h.ContractID, false);
             Assert.Equal(12_000m, now.CurrentValue);
             Assert.Equal(new DateTime(2027, 3, 31), now.EndDate);
+        }
+
+        // A printed contract (ContractPrintService → ContractDocumentReport) names the other party, the
+        // account name ContractService.Load puts on the document, in its signature block.
+        [Fact]
+        public void PrintedContractNamesTheOtherParty()
+        {
+            TestDb.Apply();
+            var doc = new ContractDocument { Header = new ContractHeader { Title = "Print", ContractDate = new DateTime(2026, 1, 1) }, PartyName = "Party X" };
+            var report = ContractDocumentReport.Build(doc, null, false);
+            var texts = new List<string>();
+            void Collect(DevExpress.XtraReports.UI.XRControl c) { texts.Add(c.Text); foreach (var child in c.Controls) Collect(child); }
+            foreach (var band in report.Bands) Collect(band);
+            Assert.Contains("الطرف الآخر: Party X", texts);
         }
 
         // Rescheduling starts from the active plan's shares: a fixed 200 and two 50% rows of the

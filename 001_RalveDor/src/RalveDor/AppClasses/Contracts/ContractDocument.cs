@@ -10,6 +10,9 @@ namespace RalveDor.AppClasses.Contracts
     {
         public ContractHeader Header { get; set; } = new ContractHeader();
 
+        /// <summary>The party account's name, or null when there is none.</summary>
+        public string PartyName { get; set; }
+
         /// <summary>The current scope lines.</summary>
         public List<ContractLine> Lines { get; set; } = new List<ContractLine>();
 

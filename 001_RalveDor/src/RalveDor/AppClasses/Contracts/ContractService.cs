@@ -195,6 +195,7 @@ namespace RalveDor.AppClasses.Contracts
             return new ContractDocument
             {
                 Header = header,
+                PartyName = _repo.GetAccountName(header.PartyAccountID),
                 Lines = _repo.GetLines(contractId, null, true),
                 Milestones = _repo.GetMilestones(contractId, true, true),
                 Amendments = _repo.GetAmendments(contractId, false),

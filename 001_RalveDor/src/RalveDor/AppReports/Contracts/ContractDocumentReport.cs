@@ -283,7 +283,7 @@ namespace RalveDor.AppReports.Contracts
             // at 108.
             rf.Controls.Add(PartyBox(0, 34, half, "المتعاقد: " + ourName,
                 "الممثَّل بموجب الإثبات: " + ourRep, "الصفة: " + ourPos));
-            rf.Controls.Add(PartyBox(half + 20, 34, half, "الطرف الآخر: —",
+            rf.Controls.Add(PartyBox(half + 20, 34, half, "الطرف الآخر: " + TrimOrFallback(document.PartyName, "—"),
                 "الممثَّل بموجب الإثبات: " + partyRep, "الصفة: " + partyPos));
             rf.Controls.Add(new XRLabel
             {
