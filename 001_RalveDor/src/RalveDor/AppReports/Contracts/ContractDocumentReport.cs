@@ -259,10 +259,8 @@ namespace RalveDor.AppReports.Contracts
         private static void BuildSignatureBlock(Band rf, ContractDocument document)
         {
             ContractHeader h = document.Header;
-            // On a sale contract our side carries the configured company name.
-            string ourName = h.Direction == ContractDirection.Sale
-                ? TrimOrFallback(AppSettings2.Default?.ComName, "شركة النخبة للأنظمة")
-                : "شركة النخبة للأنظمة";
+            // Our side carries the configured company name, on a sale or a purchase contract.
+            string ourName = TrimOrFallback(AppSettings2.Default?.ComName, "شركة النخبة للأنظمة");
             string ourRep = TrimOrFallback(h.OurRepresentative, "الممثل العام");
             string ourPos = TrimOrFallback(h.OurTitle, "الممثل العام");
             string partyRep = TrimOrFallback(h.PartyRepresentative, "الممثل العام");
