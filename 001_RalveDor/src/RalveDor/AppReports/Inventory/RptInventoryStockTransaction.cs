@@ -312,10 +312,13 @@ namespace RalveDor.AppReports.Inventory
         {
             try
             {
-                // Lookups must be bound first so the itemId set next matches a row in LkpItem.
+                // Lookups must be bound first so the item's row can be found in LkpItem. Its
+                // ValueMember is the unit row id, so the item's first unit row is selected.
                 await LoadLookupsAsync(showErrors: true);
 
-                LkpItem.EditValue = itemId;
+                DataRow[] unitRows = xItem.Dt_Get_LkpItem.Select(nameof(Item.Col.Item_Id) + " = " + itemId);
+                LkpItem.EditValue = unitRows.Length > 0 ? unitRows[0][UiStrings.UnitIdField()] : null;
+                int itemUnitId = LkpItem.EditValue as int? ?? 0;
 
                 var repo = new OpsInventoryReports();
 
@@ -323,7 +326,7 @@ namespace RalveDor.AppReports.Inventory
 
                 // The store is read before the query, so an empty store is passed as null.
                 DateTime? firstMovement = await Task.Run(() =>
-                    repo.GetFirstTransactionDateForItem(itemId, storeId));
+                    repo.GetFirstTransactionDateForItem(itemUnitId, storeId));
 
                 MelroliaReportDateGuard.FiscalDateRange range =
                     MelroliaReportDateGuard.ApplyDefaultRange(TxtDateFrom, TxtDateTo);
