@@ -13,15 +13,17 @@ namespace RalveDor.AppReports.Projects
     {
         /// <summary>
         /// Returns the id, code and name of centers with NeedProject=1, ordered by code and then
-        /// name.
+        /// name. With includeAllRow, a row of id 0 with a blank code stands for all projects.
         /// </summary>
         public DataTable LoadProjectsLookup(bool includeAllRow)
         {
             using (var db = new DatabaseAccess())
             {
                 var lookup = db.GetData(
-                    @"SELECT CenterID, CenterCode, CenterName FROM centers WHERE NeedProject=1 ORDER BY CenterCode, CenterName",
-                    new[] { new MySqlParameter("?IncludeAllRow", includeAllRow ? 1 : 0) });
+                    @"SELECT 0 AS CenterID, '' AS CenterCode, ?AllProjects AS CenterName FROM DUAL WHERE ?IncludeAllRow = 1
+UNION ALL SELECT CenterID, CenterCode, CenterName FROM centers WHERE NeedProject=1 ORDER BY CenterCode, CenterName",
+                    new[] { new MySqlParameter("?IncludeAllRow", includeAllRow ? 1 : 0),
+                        new MySqlParameter("?AllProjects", RalveDor.AppForms.WpfNative.Reports.ReportOptions.AllProjects) });
                 return MapProjectStatuses(lookup);
             }
         }
