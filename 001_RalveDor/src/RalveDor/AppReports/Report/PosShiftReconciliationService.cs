@@ -416,6 +416,9 @@ namespace RalveDor.AppReports.Report
                     @"
 SELECT
     COALESCE(RecognizedPaymentMethod, '') AS PaymentMethod,
+    CashBoxId,
+    (RecognizedPaymentMethod = 'cash') AS IsCash,
+    COALESCE(SUM(LineNetTotal), 0) AS Amount,
     COUNT(DISTINCT CASE
                WHEN RecognizedPaymentMethod = 'cash' THEN InvoiceID
                ELSE NULL
@@ -474,7 +477,7 @@ WHERE me.Status = 'posted' AND me.IsDeleted = 0
   AND (@ShiftID <> 0 OR @MainCashBoxId = 0 OR inv.MainCashBox_ID_FK = @MainCashBoxId)
   AND (@ShiftID <> 0 OR @MainCashBoxId = 0 OR me.CashBox_ID_FK = @MainCashBoxId)
 ) x
-GROUP BY RecognizedPaymentMethod;
+GROUP BY RecognizedPaymentMethod, CashBoxId;
 ",
                     new MySqlParameter[]
                     {
