@@ -93,9 +93,9 @@ namespace RalveDor.Classes
 
         // ────────────── 1ب. تعديل رأس أمر تصليح محفوظ ──────────────
         /// <summary>
-        /// Writes the header fields of an order that already exists, with the same checks and
-        /// NULL rules as CreateRepairOrder. The code and the lines stay; the totals are rebuilt
-        /// because IsUnderWarranty feeds them.
+        /// Writes the header fields of an order that already exists, with the NULL rules of
+        /// CreateRepairOrder; the caller has checked the customer and the description. The code
+        /// and the lines stay; the totals are rebuilt because IsUnderWarranty feeds them.
         /// </summary>
         public RepairOrderResult UpdateRepairOrder(
             long repairOrderId, int customerAccountId, string itemDescription,
@@ -105,17 +105,6 @@ namespace RalveDor.Classes
             string notes = null)
         {
             var result = new RepairOrderResult { RepairOrderID = repairOrderId };
-
-            if (customerAccountId <= 0)
-            {
-                result.Message = "يـجب تحديد حساب العميل";
-                return result;
-            }
-            if (string.IsNullOrWhiteSpace(itemDescription))
-            {
-                result.Message = "يـجب إدخال وصف المعدة/القالب";
-                return result;
-            }
 
             try
             {
