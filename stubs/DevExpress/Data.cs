@@ -24,9 +24,9 @@ namespace DevExpress.Data
     // The view's data controller: reads a row of the data source by its list-source index.
     public class BaseGridController
     {
-        readonly Func<IList> list;
-        internal BaseGridController(Func<IList> list) { this.list = list; }
-        public object GetListSourceRow(int listSourceRow) { var rows = list(); return rows != null && listSourceRow >= 0 && listSourceRow < rows.Count ? rows[listSourceRow] : null; }
+        readonly IList rows;
+        internal BaseGridController(IList rows) { this.rows = rows; }
+        public object GetListSourceRow(int listSourceRow) { return rows != null && listSourceRow >= 0 && listSourceRow < rows.Count ? rows[listSourceRow] : null; }
     }
 
     // Reads rows and field values of any list-like data source (DataTable, DataView, IList, BindingSource).

@@ -256,7 +256,7 @@ namespace DevExpress.XtraGrid.Views.Base
         public bool Editable => OptionsBehavior.Editable && !OptionsBehavior.ReadOnly;
 
         internal IList Rows => DevExpress.Data.ListData.GetList(DataSource);
-        public DevExpress.Data.BaseGridController DataController => new DevExpress.Data.BaseGridController(() => Rows);
+        public DevExpress.Data.BaseGridController DataController => new DevExpress.Data.BaseGridController(Rows);
         public int DataRowCount => Rows?.Count ?? 0;
         public int RowCount => DataRowCount;
 
