@@ -559,6 +559,17 @@ WHERE AttachmentID = @attachmentId",
                 return 0;
 
             return ExecuteNonQuery(@"
+UPDATE document_attachment_blobs b
+INNER JOIN document_attachments a ON a.AttachmentID = b.AttachmentID
+SET b.SourceDocID = @docId
+WHERE a.SourceModule = @module
+  AND a.SourceDocType = @docType
+  AND a.PendingToken = @pendingToken",
+                new MySqlParameter("@docId", MySqlDbType.Int32) { Value = docId },
+                new MySqlParameter("@module", MySqlDbType.VarChar) { Value = module ?? string.Empty },
+                new MySqlParameter("@docType", MySqlDbType.VarChar) { Value = docType ?? string.Empty },
+                new MySqlParameter("@pendingToken", MySqlDbType.VarChar) { Value = pendingToken ?? string.Empty }) +
+              ExecuteNonQuery(@"
 UPDATE document_attachments
 SET SourceDocID = @docId,
     PendingToken = NULL,
@@ -569,17 +580,6 @@ SET SourceDocID = @docId,
 WHERE SourceModule = @module
   AND SourceDocType = @docType
   AND PendingToken = @pendingToken",
-                new MySqlParameter("@docId", MySqlDbType.Int32) { Value = docId },
-                new MySqlParameter("@module", MySqlDbType.VarChar) { Value = module ?? string.Empty },
-                new MySqlParameter("@docType", MySqlDbType.VarChar) { Value = docType ?? string.Empty },
-                new MySqlParameter("@pendingToken", MySqlDbType.VarChar) { Value = pendingToken ?? string.Empty }) +
-              ExecuteNonQuery(@"
-UPDATE document_attachment_blobs b
-INNER JOIN document_attachments a ON a.AttachmentID = b.AttachmentID
-SET b.SourceDocID = @docId
-WHERE a.SourceModule = @module
-  AND a.SourceDocType = @docType
-  AND a.PendingToken = @pendingToken",
                 new MySqlParameter("@docId", MySqlDbType.Int32) { Value = docId },
                 new MySqlParameter("@module", MySqlDbType.VarChar) { Value = module ?? string.Empty },
                 new MySqlParameter("@docType", MySqlDbType.VarChar) { Value = docType ?? string.Empty },
