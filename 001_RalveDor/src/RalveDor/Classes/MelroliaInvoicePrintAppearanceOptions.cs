@@ -52,7 +52,7 @@ namespace RalveDor.Classes
         public string BarcodeMode { get; set; } = "Code128";
         public string BarcodeSource { get; set; } = "Code";
         public string ForeignLanguage { get; set; } = "English";
-        public string ArabicA4Template { get; set; } = "FatoraReport80mm";
+        public string ArabicA4Template { get; set; } = "FatoraReportA4Ganeral";
         public string ArabicA5Template { get; set; } = "FatoraReportA5";
         public string Arabic80Template { get; set; } = "FatoraReport80mm";
         public string EnglishA4Template { get; set; } = "FatoraReportEngA4";
