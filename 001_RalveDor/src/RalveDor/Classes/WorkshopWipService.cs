@@ -64,7 +64,7 @@ namespace RalveDor.Classes
                 decimal overheadCost = Math.Round(hourlyOverhead * Math.Max(0m, overheadRatePerHour), 3, MidpointRounding.AwayFromZero);
 
                 const string orderCostSql =
-                    "SELECT COALESCE(OrderTotalCost,0) AS OrderTotalCost, COALESCE(OrderQty,1) AS Qty FROM pmp_ordermaster WHERE OrderID = @id";
+                    "SELECT COALESCE(OrderTotalCost,0) - COALESCE(ExtraCostTotal,0) AS OrderTotalCost, COALESCE(OrderQty,1) AS Qty FROM pmp_ordermaster WHERE OrderID = @id";
                 var ord = _db.ExecuteScalar(
                     orderCostSql,
                     new MySqlParameter("@id", MySqlDbType.Int64) { Value = orderId });
@@ -82,7 +82,8 @@ namespace RalveDor.Classes
                 }
 
                 decimal laborAndOverhead = totalLaborCost + overheadCost;
-                // The new total is the stored OrderTotalCost plus this call's labour and overhead.
+                // The new total is the stored OrderTotalCost, less the labour and overhead an earlier
+                // call added, plus this call's cumulative labour and overhead.
                 decimal newTotal = prevTotal + laborAndOverhead;
                 // Unit cost is kept to 5 places. For example, 1000 over a quantity of 3 gives
                 // 333.33333. A quantity of zero or less gives 0 rather than dividing.
