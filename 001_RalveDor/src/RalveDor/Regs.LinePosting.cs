@@ -307,20 +307,20 @@ public partial class Regs : ClsStatic
         {
             return new List<string>
             {
-                "EXIT",
-                "EXITFC",
-                "PLUS",
-                "PLUSFC",
-                "saveEXIT",
-                "saveEXITFC",
-                "savePLUS",
-                "savePLUSFC",
-                "EXITyer",
-                "PLUSyer",
-                "savedEXITyer",
-                "savedPLUSyer",
-                "PostedRegM",
-                "POSTEDRegMFC"
+                "RegHeadID",
+                "RegAccID",
+                "RegNotes",
+                "RegNoPaper",
+                "RegM",
+                "RegD",
+                "CurrencyID",
+                "BaseCurrencyID",
+                "ExchangeRate",
+                "RegMFC",
+                "RegDFC",
+                "RegType",
+                "RegNo",
+                "CostCenterID"
             };
         }
 
