@@ -233,7 +233,7 @@ namespace RalveDor
         {
             var ds = new DataTable();
             using (var cmd = new MySqlCommand(
-                "SELECT RegNo, RegAccID, CostCenterID, RegType, RegTime, ItemRef, Debit, Credit, DebitFC, CreditFC, DebitLCY, CreditLCY, CurrencyID, BaseCurrencyID, ExchangeRate, RateDate, RawDebit, RawCredit, RawCurrencyID, RateType Rate_Type, RSID , Notes, LinesIDd FROM reg_details WHERE RegHeadID=@hID;", cnn, xtr))
+                "SELECT RegNo, RegAccID, CostCenterID, RegType, RegTime, ItemRef, Debit, Credit, DebitFC, CreditFC, DebitLCY, CreditLCY, CurrencyID, BaseCurrencyID, ExchangeRate, RateDate, RawDebit, RawCredit, RawCurrencyID, RateType Rate_Type, RSID , Notes, LinesIDd, Status_, IsCancelled, IsReversal FROM reg_details WHERE RegHeadID=@hID;", cnn, xtr))
             using (var da = new MySqlDataAdapter(cmd))
             {
                 cmd.Parameters.Add("@hID", MySqlDbType.Int32).Value = RegHeadID;
