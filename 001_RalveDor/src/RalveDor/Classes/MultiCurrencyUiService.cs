@@ -151,36 +151,37 @@ namespace RalveDor.Classes
         // الوظيفة: هذه الدالة تعيد قيمة تدل على ما إذا كان HasAccountingMovements.
         public bool HasAccountingMovements()
         {
-            // Any exception while counting is logged, and the method then answers false, the same
-            // answer as for an empty database.
+            // An exception while counting one table is logged and that table is skipped, so the
+            // later tables are still checked. With no positive count the method answers false, the
+            // same answer as for an empty database.
             if (!DatabaseAccess.IsDatabaseApplied) return false;
-            try
+            string[] safetables = new[]
             {
-                string[] safetables = new[]
-                {
-                     UiStrings.SalesInvoiceTable(),
-                     UiStrings.PurchaseInvoiceTable(),
-                     UiStrings.TransferTable(),
-                     UiStrings.PaymentsTable(),
-                     UiStrings.CashCollectionTable(),
-                     UiStrings.JournalVoucherTable()
-                 };
-                foreach (string tbl in safetables)
+                 UiStrings.SalesInvoiceTable(),
+                 UiStrings.PurchaseInvoiceTable(),
+                 UiStrings.TransferTable(),
+                 UiStrings.PaymentsTable(),
+                 UiStrings.CashCollectionTable(),
+                 UiStrings.JournalVoucherTable()
+             };
+            foreach (string tbl in safetables)
+            {
+                try
                 {
                     // Tables are checked in list order, and the loop stops at the first one with a
                     // positive count. The table name is concatenated into the SQL, and only names
                     // from the fixed list above reach it.
                     if (SafeToInt(_db.ExecuteScalar(UiStrings.MovementCountQueryStart() + tbl + UiStrings.MovementCountQueryEnd()), 0) > 0) return true;
                 }
-            }
-            catch (Exception ex)
-            {
-                MelroliaErrorHandling.TryLogException(
-                    ex,
-                    MelroliaErrorCategory.Currency,
-                    UiStrings.MovementProbeSource(),
-                    sourceService: UiStrings.CurrencyProbeOperation(),
-                    userMessage: UiStrings.MovementProbeFailedMessage());
+                catch (Exception ex)
+                {
+                    MelroliaErrorHandling.TryLogException(
+                        ex,
+                        MelroliaErrorCategory.Currency,
+                        UiStrings.MovementProbeSource(),
+                        sourceService: UiStrings.CurrencyProbeOperation(),
+                        userMessage: UiStrings.MovementProbeFailedMessage());
+                }
             }
             return false;
         }
