@@ -324,6 +324,16 @@ public class AssistantTests
     }
 
     [Fact]
+    public async Task Chat_price_question_starting_with_how_much_is_not_read_as_an_account()
+    {
+        var (_, _, user) = await Gateway.SignInAsync();
+        var ai = Gateway.With(new AiAssistantController(Gateway.Repository()), user);
+        var question = "شكد سعر " + Gateway.Unique("سكر");
+        var answer = Gateway.Ok(await ai.Chat(new MobileAiChatRequest(Message: question, Prompt: question), CancellationToken.None));
+        Assert.NotEqual("account_not_found", answer.GetProperty("intentKind").GetString());
+    }
+
+    [Fact]
     public async Task Chat_about_the_context_account_needs_an_account_permission()
     {
         var name = Gateway.Unique("clerk");

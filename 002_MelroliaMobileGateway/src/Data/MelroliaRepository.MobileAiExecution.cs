@@ -107,6 +107,8 @@ public sealed partial class MelroliaRepository
         {
             if (TryMatchPrefixAtWordBoundary(q, pref, 14, out var startIndex))
             {
+                // An item prefix reaching past this one ("شكد" in "شكد سعر ...") leaves the question to the item prefixes below.
+                if (itemPrefixes.Any(p => TryMatchPrefixAtWordBoundary(q, p, 12, out var itemTail) && itemTail > startIndex)) continue;
                 var rawCandidate = ExtractTailAfterNormalizedPrefix(rawQuery, q, startIndex);
                 var (cleanName, roleTag) = CleanPartyNameAndRole(rawCandidate);
                 if (cleanName.Length >= 2 && !IsPronounOrQuestionPhrase(cleanName))
