@@ -34,6 +34,7 @@ namespace RalveDor.AppClasses.Expenses
             // form's setting.
             int lockedCenter = MelroliaCostCenterScope.GetLockedCenterId(ExpenseCategoryCatalog.EntrySource);
             string subtreePaymentVoucherClause = string.Empty;
+            string sourceCenterClause = string.Empty;
             // @day is typed Date and compared with DATE(s.Date), so the time of day on a voucher
             // has no effect.
             var parameters = new List<MySqlParameter>
@@ -60,6 +61,9 @@ namespace RalveDor.AppClasses.Expenses
                     parameters.Add(new MySqlParameter(pn, MySqlDbType.Int32) { Value = subtreeCenters[i] });
                 }
                 string centerInList = string.Join(",", centerParamNames);
+                // The source-tagged vouchers are kept only when one of their 04/05 journal lines
+                // sits in the subtree.
+                sourceCenterClause = " AND EXISTS(SELECT 1 FROM t_acc_journalentries je_cc_src WHERE je_cc_src.SanadId = s.IdT_Sanadmst AND je_cc_src.IdM_CostCenter IN (" + centerInList + ") AND (je_cc_src.AccountCode LIKE '05%' OR je_cc_src.AccountCode LIKE '04%'))";
                 // With a locked center, receipt vouchers that carry a cost-center marker are also
                 // included when any of their 04/05 journal lines sits in the subtree. This arm is
                 // parenthesised and carries its own date condition.
@@ -99,7 +103,7 @@ namespace RalveDor.AppClasses.Expenses
                 "LEFT JOIN t_acc_journalentries first_debit_je ON first_debit_je.SanadId = s.IdT_Sanadmst AND first_debit_je.CaseType = 1 AND COALESCE(first_debit_je.IsDeleted, 0) = 0 AND (first_debit_je.AccountCode LIKE '05%' OR first_debit_je.AccountCode LIKE '04%') " +
                 "LEFT JOIN t_acc_cashbox cb ON cb.SubAccountAccountCode = je_cash.AccountCode OR (je_cash.SubAccountId IS NOT NULL AND cb.SubAccountId = je_cash.SubAccountId) " +
                 "WHERE COALESCE(s.IsDeleted, 0) = 0 " +
-                "AND (((INSTR(s.Remark, '[Source=') > 0 AND s.Remark LIKE CONCAT('%[Source=', @src, ']%')) AND DATE(s.Date) = @day)" +
+                "AND (((INSTR(s.Remark, '[Source=') > 0 AND s.Remark LIKE CONCAT('%[Source=', @src, ']%')) AND DATE(s.Date) = @day" + sourceCenterClause + ")" +
                 filter + ") " +
                 "AND (je.AccountCode LIKE '04%' OR je.AccountCode LIKE '05%' OR jee.AccountCode LIKE '04%' OR jee.AccountCode LIKE '05%') " +
                 "GROUP BY s.IdT_Sanadmst, s.Code, s.Date, s.TotalDebit, s.TotalCredit, je.AccountCode, je.AccountName, jee.AccountCode, jee.AccountName, first_debit_je.AccountCode, first_debit_je.AccountName, cb.SubAccountName, cb.AccountCode, jee.NoteDetails, jee.Notes, s.Remark, je.DebitAmount, je.CaseType " +
