@@ -165,7 +165,7 @@ namespace RalveDor.AppForms.Items
         private void LoadAdditionalBarcodes()
         {
             foreach (DataRow row in _db.GetData(
-                "SELECT DISTINCT ItemUnitRef FROM StoreMovement WHERE ItemUnitRef IS NOT NULL AND ItemUnitRef > 0;", null).Rows)
+                "SELECT DISTINCT iu.ItemUnitId, iu.Barcode FROM StoreMovement sm JOIN ItemUnit iu ON iu.ItemUnitId = sm.ItemUnitRef WHERE sm.ItemUnitRef IS NOT NULL AND sm.ItemUnitRef > 0;", null).Rows)
             {
                 AddBarcode(ToText(row["Barcode"]), ToInt(row["ItemUnitId"]));
             }
@@ -356,9 +356,9 @@ namespace RalveDor.AppForms.Items
                 }
 
                 DataTable table = _db.GetData(
-                    "SELECT ItemUnitRef, UnitFactor, PurPrice, Sale1, Sale2, Sale3, Sale4, " +
+                    "SELECT ItemUnitId, ItemUnitRef, UnitFactor, PurPrice, Sale1, Sale2, Sale3, Sale4, " +
                     "CASE WHEN EXISTS (SELECT 1 FROM StoreMovement sm WHERE sm.ItemUnitRef = it.ItemUnitId LIMIT 1) THEN 1 ELSE 0 END AS HasAnyMovement " +
-                    "FROM ItemUnit it WHERE ItemUnitRef IN (" + string.Join(",", names) + ");", parameters);
+                    "FROM ItemUnit it WHERE ItemUnitId IN (" + string.Join(",", names) + ");", parameters);
 
                 lock (_sync)
                 {
