@@ -187,6 +187,8 @@ namespace RalveDor.AppReports.Inventory
                 // Convert.ToInt32 rounds a decimal to the nearest even integer, so 60.5 becomes 60
                 // and 61.5 becomes 62.
                 var minDays = Convert.ToInt32(SpnMinDays.Value);
+                // The count editor limits the two ranked modes; zero or less keeps every row.
+                var topN = Convert.ToInt32(SpnTopN.Value);
 
                 dt = await Task.Run(() =>
                 {
@@ -200,11 +202,11 @@ namespace RalveDor.AppReports.Inventory
                     }
                     if (mode == Localization2.UiStrings.bue())
                     {
-                        return repo.GetTopSellingItems(d1, d2, storeId, categoryId, itemUnitId);
+                        return TakeTop(repo.GetTopSellingItems(d1, d2, storeId, categoryId, itemUnitId), topN);
                     }
                     if (mode == Localization2.UiStrings.cUi())
                     {
-                        return repo.GetMostProfitableItems(d1, d2, storeId, categoryId, itemUnitId);
+                        return TakeTop(repo.GetMostProfitableItems(d1, d2, storeId, categoryId, itemUnitId), topN);
                     }
                     if (mode == Localization2.UiStrings.cUJ())
                     {
@@ -235,6 +237,16 @@ namespace RalveDor.AppReports.Inventory
                 _overlay = null;
                 SetBusy(true);
             }
+        }
+
+        /// <summary>
+        /// Keeps the first <paramref name="count"/> rows of a ranked result; zero or less keeps them all.
+        /// </summary>
+        private static DataTable TakeTop(DataTable dt, int count)
+        {
+            while (count > 0 && dt != null && dt.Rows.Count > count)
+                dt.Rows.RemoveAt(dt.Rows.Count - 1);
+            return dt;
         }
         #endregion
 
