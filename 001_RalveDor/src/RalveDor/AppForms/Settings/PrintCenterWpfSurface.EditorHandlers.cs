@@ -21,9 +21,9 @@ namespace RalveDor.AppForms.Settings
         {
             /// <summary>
             /// Rebuilds every station row from the station service, replacing all rows currently
-            /// shown.
+            /// shown. Returns false, after reporting the error, when the stations cannot be loaded.
             /// </summary>
-            internal void RebuildRows()
+            internal bool RebuildRows()
             {
                 rowsHost.Children.Clear();
                 editorRows.Clear();
@@ -36,9 +36,10 @@ namespace RalveDor.AppForms.Settings
                 {
                     stations = MelroliaKitchenStationService.GetAllCategoriesWithStations();
                 }
-                catch
+                catch (Exception ex)
                 {
-                    stations = new List<KitchenStationInfo>();
+                    MelroliaUiGuard.Report(ex, nameof(PrintCenterWpfSurface), nameof(RebuildRows), null, MelroliaErrorCategory.Printing, MelroliaErrorSeverity.Error);
+                    return false;
                 }
 
                 if (stations.Count == 0)
@@ -55,7 +56,7 @@ namespace RalveDor.AppForms.Settings
                     });
                     // No rows are registered. Saving at this point would pass an empty list to
                     // SaveStations.
-                    return;
+                    return true;
                 }
 
                 int fallbackOrder = 1;
@@ -172,12 +173,13 @@ namespace RalveDor.AppForms.Settings
                     rowBorder.Child = rowGrid;
                     rowsHost.Children.Add(rowBorder);
                 }
+                return true;
             }
 
             internal void RefreshRowsClicked(object sender, RoutedEventArgs e)
             {
-                RebuildRows();
-                Owner._toast.Show(Messages.MessageTexts.aaD(), true);
+                if (RebuildRows())
+                    Owner._toast.Show(Messages.MessageTexts.aaD(), true);
             }
 
             /// <summary>
