@@ -417,5 +417,24 @@ namespace RalveDor.Tests
             Assert.False(UasChart2026Catalog.IsAnalyticSuffix("11305", "1130"));
             Assert.False(UasChart2026Catalog.IsAnalyticSuffix(null, "1130"));
         }
+
+        /// <summary>
+        /// An account lookup set up with the balance column (AccountLookupUiHelper, as the account
+        /// pickers call it) still shows that column when its popup opens.
+        /// </summary>
+        [Fact]
+        public void AccountLookupKeepsItsBalanceColumnWhenThePopupOpens()
+        {
+            var accounts = new DataTable();
+            foreach (var name in new[] { Localization2.UiStrings.z(), Localization2.UiStrings.aa(), Localization2.UiStrings.ab(), Localization2.UiStrings.ac(), Localization2.UiStrings.ad() })
+                accounts.Columns.Add(name);
+            using (var editor = new DevExpress.XtraEditors.GridLookUpEdit())
+            {
+                editor.Properties.DataSource = accounts;
+                AccountLookupUiHelper.ApplyCompactAccountLookup(editor, true);
+                editor.ShowPopup();
+                Assert.True(editor.Properties.View.Columns[Localization2.UiStrings.ad()].Visible);
+            }
+        }
     }
 }

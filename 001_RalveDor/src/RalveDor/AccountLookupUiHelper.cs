@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.ComponentModel;
 using System.Drawing;
+using System.Runtime.CompilerServices;
 using DevExpress.Utils;
 using DevExpress.XtraEditors;
 using DevExpress.XtraEditors.Controls;
@@ -24,6 +25,12 @@ namespace RalveDor
         private const string NormDisplayColumn = "__MelroliaNormDisplayText";
 
         /// <summary>
+        /// The balance flag each editor was set up with, so the popup handlers reapply the same layout.
+        /// </summary>
+        private static readonly ConditionalWeakTable<RepositoryItemGridLookUpEdit, StrongBox<bool>> BalanceFlags =
+            new ConditionalWeakTable<RepositoryItemGridLookUpEdit, StrongBox<bool>>();
+
+        /// <summary>
         /// Sets up a standalone GridLookUpEdit popup. A null editor, or an editor with no popup
         /// view, is left unchanged apart from the settings applied before that check.
         /// </summary>
@@ -41,6 +48,7 @@ namespace RalveDor
             // Popup widths leave room for the fixed columns: 110+260+90+110 = 570 fits in 620, and
             // adding the 110-wide extra column gives 680, which fits in 730.
             editor.Properties.PopupFormSize = new Size(showBalance ? 730 : 620, 360);
+            BalanceFlags.GetOrCreateValue(editor.Properties).Value = showBalance;
 
             // Removing the handler before adding it keeps one subscription when the helper runs
             // more than once on the same editor.
@@ -85,6 +93,7 @@ namespace RalveDor
             editor.TextEditStyle = TextEditStyles.Standard;
             editor.ImmediatePopup = true;
             editor.PopupFormSize = new Size(showBalance ? 730 : 620, 360);
+            BalanceFlags.GetOrCreateValue(editor).Value = showBalance;
 
             editor.QueryPopUp -= ApplyRepositoryPopupHost;
             editor.QueryPopUp += ApplyRepositoryPopupHost;
@@ -114,13 +123,13 @@ namespace RalveDor
         }
 
         /// <summary>
-        /// Runs on every popup and reapplies the layout without the balance flag.
+        /// Runs on every popup and reapplies the layout with the balance flag the editor was set up with.
         /// </summary>
         private static void ApplyPopupEditorHost(object sender, CancelEventArgs e)
         {
             if (sender is GridLookUpEdit editor)
             {
-                ApplyViewLayout(editor.Properties.View);
+                ApplyViewLayout(editor.Properties.View, BalanceFlags.GetOrCreateValue(editor.Properties).Value);
             }
         }
 
@@ -128,7 +137,7 @@ namespace RalveDor
         {
             if (sender is RepositoryItemGridLookUpEdit editor)
             {
-                ApplyViewLayout(editor.View);
+                ApplyViewLayout(editor.View, BalanceFlags.GetOrCreateValue(editor).Value);
             }
         }
 
