@@ -99,6 +99,12 @@ namespace RalveDor.AppForms.Home
             }
         }
 
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            ApplyRoundedRegion();
+        }
+
         protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
@@ -144,8 +150,8 @@ namespace RalveDor.AppForms.Home
 
         private void ApplyRoundedRegion()
         {
-            // Skipped until a handle exists and the size is positive. The region is applied on the
-            // next resize or radius change.
+            // Skipped until a handle exists and the size is positive. The region is applied when
+            // the handle is created, or on the next resize or radius change.
             if (!IsHandleCreated || Width <= 0 || Height <= 0)
                 return;
 
