@@ -279,5 +279,23 @@ namespace RalveDor.Tests
             Assert.Equal(roles, settings.Signatures.OrderBy(s => s.SortOrder).Select(s => s.Role));
             Assert.Equal("Name 1", settings.Signatures.OrderBy(s => s.SortOrder).First().Name);
         }
+
+        /// <summary>
+        /// The financial package's Excel headers for the construction-in-progress columns: with the
+        /// start and end dates set, the start, end and changes columns each get a caption of their own.
+        /// </summary>
+        [Fact]
+        public void ConstructionColumnsOfTheFinancialPackageGetTheirOwnCaptions()
+        {
+            var table = new DataTable();
+            foreach (var column in new[] { "UndConstructionStart", "UndConstructionEnd", "UndConstructionChanges" })
+                table.Columns.Add(column, typeof(decimal));
+            table.ExtendedProperties["DateStartUndConstruction"] = new DateTime(2030, 1, 1);
+            table.ExtendedProperties["DateEndUndConstruction"] = new DateTime(2030, 12, 30);
+            var resolve = typeof(RalveDor.AppReports.Common.FinancialPackageExcelService).GetMethod("ResolveDateColumnLabel", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+            var captions = table.Columns.Cast<DataColumn>().Select(c => (string)resolve.Invoke(null, new object[] { c })).ToList();
+            Assert.Equal(3, captions.Distinct().Count());
+        }
     }
 }

@@ -464,12 +464,12 @@ namespace RalveDor.AppReports.Common
             if (column.ColumnName.Equals("UndConstructionEnd", StringComparison.OrdinalIgnoreCase) && column.Table.ExtendedProperties.ContainsKey("DateEndUndConstruction"))
             {
                 value = column.Table.ExtendedProperties["DateEndUndConstruction"];
-                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
+                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در پایان دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
             }
             if (column.ColumnName.Equals("UndConstructionChanges", StringComparison.OrdinalIgnoreCase) && column.Table.ExtendedProperties.ContainsKey("DateEndUndConstruction"))
             {
                 value = column.Table.ExtendedProperties["DateEndUndConstruction"];
-                if (value is DateTime) { DateTime date = (DateTime)value; return "مبلغ در شروع دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
+                if (value is DateTime) { DateTime date = (DateTime)value; return "تغییرات طی دوره (" + RalveDor.AppForms.WpfNative.DaqiqFormats.FormatDate(date.Date); }
             }
             string key = column.ColumnName.Equals("amount", StringComparison.OrdinalIgnoreCase) ? "DateEnd"
                 : (column.ColumnName.Equals("AmountBC", StringComparison.OrdinalIgnoreCase) ? "DateEndBC" : null);
