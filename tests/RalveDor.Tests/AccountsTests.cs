@@ -436,5 +436,27 @@ namespace RalveDor.Tests
                 Assert.True(editor.Properties.View.Columns[Localization2.UiStrings.ad()].Visible);
             }
         }
+
+        /// <summary>
+        /// The first search in an account lookup adds its search columns to the source table and
+        /// leaves the table's unsaved edits, deletions and new rows pending for a later save.
+        /// </summary>
+        [Fact]
+        public void AccountLookupSearchKeepsUnsavedRowsPending()
+        {
+            var accounts = new DataTable();
+            accounts.Columns.Add(Localization2.UiStrings.z());
+            accounts.Columns.Add(Localization2.UiStrings.aa());
+            foreach (var code in new[] { "1", "2", "3" })
+                accounts.Rows.Add(code, "صندوق " + code);
+            accounts.AcceptChanges();
+            accounts.Rows[0][1] = "بنك";
+            accounts.Rows[1].Delete();
+            accounts.Rows.Add("4", "مصرف");
+
+            typeof(AccountLookupUiHelper).GetMethod("EnsureNormalizedColumns", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { accounts });
+
+            Assert.Equal(new[] { DataRowState.Modified, DataRowState.Deleted, DataRowState.Unchanged, DataRowState.Added }, accounts.Rows.Cast<DataRow>().Select(r => r.RowState).ToArray());
+        }
     }
 }

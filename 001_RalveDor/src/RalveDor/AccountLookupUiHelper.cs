@@ -220,16 +220,26 @@ namespace RalveDor
 
             foreach (DataRow row in sourceTable.Rows)
             {
+                // Deleted rows have no current values to fold; they stay pending for the save.
+                if (row.RowState == DataRowState.Deleted)
+                {
+                    continue;
+                }
+
+                bool unchanged = row.RowState == DataRowState.Unchanged;
                 row[normName] = NormalizeArabic(row[Localization2.UiStrings.aa()]?.ToString() ?? Localization2.UiStrings.EmptyValueText());
                 if (normDisplay != null)
                 {
                     row[normDisplay] = NormalizeArabic(row[Localization2.UiStrings.aF()]?.ToString() ?? Localization2.UiStrings.EmptyValueText());
                 }
-            }
 
-            // AcceptChanges stops the filled helper values from leaving rows in the Modified
-            // state. It also commits any edits already pending on the table.
-            sourceTable.AcceptChanges();
+                // Only a row that had no pending changes is accepted again, so the filled helper
+                // values leave it Unchanged while added and edited rows stay pending for the save.
+                if (unchanged)
+                {
+                    row.AcceptChanges();
+                }
+            }
         }
 
         /// <summary>
