@@ -89,28 +89,7 @@ namespace RalveDor.Classes
                 // 333.33333. A quantity of zero or less gives 0 rather than dividing.
                 decimal newUnit = currentQty > 0m ? Math.Round(newTotal / currentQty, 5, MidpointRounding.AwayFromZero) : 0m;
 
-                // The order row is written before any posting and outside the transaction. If the
-                // posting below throws, this update stays and the method returns false.
-                _db.RunSql(
-                    @"UPDATE pmp_ordermaster
-                      SET LaborOverheadRate = @lr,
-                          LaborHours        = @lh,
-                          LaborCost         = @lc,
-                          OverheadCost      = @oc,
-                          ExtraCostTotal    = @ct,
-                          OrderTotalCost    = @total,
-                          OrderUnitCost     = @unitCost
-                      WHERE OrderID = @id",
-                    new MySqlParameter("@lr", MySqlDbType.Decimal) { Value = overheadRatePerHour },
-                    new MySqlParameter("@lh", MySqlDbType.Decimal) { Value = hourlyOverhead },
-                    new MySqlParameter("@lc", MySqlDbType.Decimal) { Value = totalLaborCost },
-                    new MySqlParameter("@oc", MySqlDbType.Decimal) { Value = overheadCost },
-                    new MySqlParameter("@ct", MySqlDbType.Decimal) { Value = laborAndOverhead },
-                    new MySqlParameter("@total", MySqlDbType.Decimal) { Value = newTotal },
-                    new MySqlParameter("@unitCost", MySqlDbType.Decimal) { Value = newUnit },
-                    new MySqlParameter("@id", MySqlDbType.Int64) { Value = orderId });
-
-                // Nothing is posted when labour and overhead are both zero. The order row above is
+                // Nothing is posted when labour and overhead are both zero. The order row below is
                 // still updated.
                 if (laborAndOverhead > 0m)
                 {
@@ -187,6 +166,27 @@ namespace RalveDor.Classes
                         });
                     }
                 }
+
+                // The order row is written only after the posting above has gone through, so a
+                // posting that throws leaves the order as it was and the method returns false.
+                _db.RunSql(
+                    @"UPDATE pmp_ordermaster
+                      SET LaborOverheadRate = @lr,
+                          LaborHours        = @lh,
+                          LaborCost         = @lc,
+                          OverheadCost      = @oc,
+                          ExtraCostTotal    = @ct,
+                          OrderTotalCost    = @total,
+                          OrderUnitCost     = @unitCost
+                      WHERE OrderID = @id",
+                    new MySqlParameter("@lr", MySqlDbType.Decimal) { Value = overheadRatePerHour },
+                    new MySqlParameter("@lh", MySqlDbType.Decimal) { Value = hourlyOverhead },
+                    new MySqlParameter("@lc", MySqlDbType.Decimal) { Value = totalLaborCost },
+                    new MySqlParameter("@oc", MySqlDbType.Decimal) { Value = overheadCost },
+                    new MySqlParameter("@ct", MySqlDbType.Decimal) { Value = laborAndOverhead },
+                    new MySqlParameter("@total", MySqlDbType.Decimal) { Value = newTotal },
+                    new MySqlParameter("@unitCost", MySqlDbType.Decimal) { Value = newUnit },
+                    new MySqlParameter("@id", MySqlDbType.Int64) { Value = orderId });
 
                 return true;
             }
