@@ -450,12 +450,13 @@ public class FrmItemsQuickAdd : DevExpress.XtraEditors.XtraForm
                             }
                         }
 
-                        // When at least one row was saved, Clear removes every row, saved or not,
-                        // and AcceptChanges leaves no pending changes. When nothing was saved,
-                        // every row stays for correction.
+                        // When at least one row was saved, the saved rows are removed, last index
+                        // first so the earlier indices still hold, and AcceptChanges leaves no
+                        // pending changes. Skipped rows stay for correction.
                         if (result.Saved > 0)
                         {
-                            xItem.Dt_Get.Clear();
+                            foreach (var u in result.Updates.Where(x => x.RowIndex >= 0 && x.RowIndex < xItem.Dt_Get.Rows.Count).OrderByDescending(x => x.RowIndex))
+                                xItem.Dt_Get.Rows[u.RowIndex].Delete();
                             xItem.Dt_Get.AcceptChanges();
                         }
                     }
