@@ -46,7 +46,7 @@ namespace RalveDor.AppForms.Items
             SaveContext ctx,
             Action<SaveProgressInfo> reportProgress = null)
         {
-            FrmItemsQuickAdd.SaveResult ESR = new FrmItemsQuickAdd.SaveResult { Status = "حفظ جماعي سريع — دفعة واحدة" };
+            FrmItemsQuickAdd.SaveResult ESR = new FrmItemsQuickAdd.SaveResult { Status = "ok" };
             BatchSaveResult BSR = Save(xItem, source, ctx, reportProgress);
             if (!BSR.Completed)
             {
