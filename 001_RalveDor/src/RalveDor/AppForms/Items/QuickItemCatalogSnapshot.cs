@@ -153,9 +153,9 @@ namespace RalveDor.AppForms.Items
                 _unitsById[unit.ItemUnitId] = unit;
 
                 ItemInfo item;
-                // The first unit row read for an item becomes its default, whatever its IsDefault
-                // flag says, so this depends on the row order the query returns.
-                if (_items.TryGetValue(unit.ItemId, out item) && item.DefaultItemUnitId <= 0)
+                // A unit flagged IsDefault becomes the item's default. The first unit row read
+                // stands in only until a flagged one is read, for items with no flagged unit.
+                if (_items.TryGetValue(unit.ItemId, out item) && (item.DefaultItemUnitId <= 0 || unit.IsDefault))
                     item.DefaultItemUnitId = unit.ItemUnitId;
 
                 AddBarcode(unit.Barcode, unit.ItemUnitId);
