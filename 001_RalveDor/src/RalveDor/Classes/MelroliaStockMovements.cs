@@ -115,7 +115,7 @@ namespace RalveDor.Classes
                    " ON results.StockID =  st.StoreID" +
                    " AND results.ItemID =  st.ItemID" +
                    " WHERE I.StockControl = 1" +
-                   " AND (st.StoreID, st.ItemID, COALESCE(st.LocationID, 0), '1900-01-01') " +
+                   " AND (st.StoreID, st.ItemID) " +
                    "MEMBER OF (CONCAT('[', @itemResults, ']'))" +
                    ") AS GridRowQuantity";
         }
