@@ -140,7 +140,7 @@ namespace RalveDor.Classes
                     int id = idSelector(item);
                     if (id <= 0) continue;
                     // Keeps only the locked center and its descendants. If none remain,
-                    // ItemsSource is left as it was.
+                    // the empty list is bound and the combo is disabled.
                     if (id != lock_id && !IsDescendantOf(lock_id, id)) continue;
                     filtered.Add(item);
                     if (id == lock_id)
@@ -158,6 +158,8 @@ namespace RalveDor.Classes
                     else
                         combo.SelectedIndex = 0;
                 }
+                else
+                    combo.ItemsSource = filtered;
             }
 
             // Enabled only when more than one choice remains.
