@@ -634,7 +634,7 @@ LIMIT 1";
             }
 
             // The default may be given by id, by code, or both. For non-POS modules a code is
-            // looked up through GetMainAccountCode, which matches only accounts flagged as parent.
+            // looked up through GetMainAccountCode, which takes the lowest-id non-parent account.
             if (defaultAccountID > 0 || !string.IsNullOrWhiteSpace(defaultAccountCode))
             {
                 int resolvedDefaultId = ResolveQuickAccountId(resolution.ModuleCode, defaultAccountID, defaultAccountCode);
@@ -1085,8 +1085,8 @@ LIMIT 1",
         }
 
         /// <summary>
-        /// Returns the id of a parent-flagged account with this code, or 0 for a blank code or no
-        /// match. The deleted flag is not checked.
+        /// Returns the lowest id of a non-parent account with this code, as the snapshot resolver
+        /// takes, or 0 for a blank code or no match. The deleted flag is not checked.
         /// </summary>
         private int GetMainAccountCode(string accountCode)
         {
@@ -1097,7 +1097,8 @@ LIMIT 1",
 SELECT ACC_ID
 FROM GL_ACCOUNTS
 WHERE ACC_NO = @ACC_NO
-  AND COALESCE(IS_PARENT_ACCOUNT, 0) = 1
+  AND COALESCE(IS_PARENT_ACCOUNT, 0) = 0
+ORDER BY ACC_ID
 LIMIT 1",
                 new MySqlParameter[] { new MySqlParameter("@ACC_NO", accountCode.Trim()) });
 
@@ -1160,8 +1161,8 @@ LIMIT 1",
         }
 
         /// <summary>
-        /// The fallback code is tried first and matches only a parent-flagged account. The fallback
-        /// id is used only if it is not a parent. Example: a code with no parent match and id 15
+        /// The fallback code is tried first and matches only a non-parent account. The fallback
+        /// id is used only if it is not a parent. Example: a code with no non-parent match and id 15
         /// that is not a parent gives 15. Neither matching gives 0.
         /// </summary>
         private int ResolveFallbackAccountId(string fallbackAccountCode, int fallbackAccountId)
