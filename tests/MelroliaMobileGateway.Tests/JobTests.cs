@@ -334,6 +334,16 @@ public class AssistantTests
     }
 
     [Fact]
+    public async Task Chat_asking_for_his_mobile_number_answers_with_the_account_contact_info()
+    {
+        var (_, _, user) = await Gateway.SignInAsync();
+        var ai = Gateway.With(new AiAssistantController(Gateway.Repository()), user);
+        var question = "شنو رقم موبايله؟";
+        var answer = Gateway.Ok(await ai.Chat(new MobileAiChatRequest(Message: question, ContextAccountId: 5, Prompt: question), CancellationToken.None));
+        Assert.Equal("account_contact_info", answer.GetProperty("intentKind").GetString());
+    }
+
+    [Fact]
     public async Task Chat_about_the_context_account_needs_an_account_permission()
     {
         var name = Gateway.Unique("clerk");

@@ -69,7 +69,7 @@ public sealed partial class MelroliaRepository
             q.Contains("التزامات الموردين") || q.Contains("تقييم المخزون") || q.Contains("الوضع المالي") ||
             q.Contains("القوائم الماليه") || q.Contains("قائمه الدخل") || q.Contains("المركز المالي") || q.Contains("الميزانيه") ||
             q.Contains("ارباح") || q.Contains("اكثر الزبائن") || q.Contains("افضل الزبائن") || q.Contains("تثبيت") ||
-            q.Contains("موبايل") || q.Contains("ايفون") || q.Contains("ايباد") || q.Contains("ربط التطبيق") ||
+            (q.Contains("موبايل") && !q.Contains("موبايله")) || q.Contains("ايفون") || q.Contains("ايباد") || q.Contains("ربط التطبيق") ||
             q.Contains("ربط تطبيق") || q.Contains("اقتران"))
         {
             return new ConversationalParseResult("none", requestIntent, string.Empty, null, false, false);
