@@ -113,6 +113,17 @@ namespace RalveDor.Tests
             Assert.Equal(new DateTime(2027, 3, 31), now.EndDate);
         }
 
+        // Billing a milestone (ContractScheduleService.RecordBilling) first asks whether the invoice exists.
+        [Fact]
+        public void ContractBillingFindsAnInvoiceByItsInvoiceId()
+        {
+            TestDb.Apply();
+            string tag = NewTag();
+            Sql("INSERT INTO invoices (InvoiceID, InvoiceCode) SELECT GREATEST(COALESCE(MAX(a.ID), 0), (SELECT COALESCE(MAX(InvoiceID), 0) FROM invoices)) + 1, @c FROM acc_head a", ("@c", tag));
+            int invoiceId = Convert.ToInt32(Sql("SELECT InvoiceID FROM invoices WHERE InvoiceCode = @c", ("@c", tag)));
+            Assert.True(new ContractService(new DatabaseAccess()).Repository.InvoiceExists(invoiceId));
+        }
+
         // A printed contract (ContractPrintService → ContractDocumentReport) names the other party, the
         // account name ContractService.Load puts on the document, in its signature block.
         [Fact]

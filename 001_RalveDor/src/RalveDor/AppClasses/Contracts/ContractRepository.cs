@@ -1823,7 +1823,7 @@ FROM acc_head a WHERE a.ID = @id LIMIT 1",
         {
             if (invoiceId <= 0) return false;
             object val = _db.ExecuteScalar(
-                "SELECT 1 FROM acc_head WHERE ID = @id LIMIT 1",
+                "SELECT 1 FROM invoices WHERE InvoiceID = @id LIMIT 1",
                 new MySqlParameter("@id", MySqlDbType.Int32) { Value = invoiceId });
             return val != null && val != DBNull.Value;
         }
