@@ -297,5 +297,22 @@ namespace RalveDor.Tests
             var captions = table.Columns.Cast<DataColumn>().Select(c => (string)resolve.Invoke(null, new object[] { c })).ToList();
             Assert.Equal(3, captions.Distinct().Count());
         }
+
+        /// <summary>The smart 80mm receipt prints each line under the item's name.</summary>
+        [Fact]
+        public void SmartReceiptLinePrintsTheItemName()
+        {
+            TestDb.Apply();
+            var details = new DataTable();
+            details.Columns.Add(Localization2.UiStrings.ItemCodeField(), typeof(string));
+            details.Columns.Add(Localization2.UiStrings.QuantityField(), typeof(decimal));
+            details.Columns.Add(Localization2.UiStrings.PriceField(), typeof(decimal));
+            details.Rows.Add("Falafel plate", 2m, 7.5m);
+            using (var report = new RalveDor.AppReports.Report.RptRestaurantSmart80mm(false))
+            {
+                report.BindData(details, new RalveDor.AppForms.Invoice.RestInvoicePrintContext());
+                Assert.StartsWith("Falafel plate", (string)((DataTable)report.DataSource).Rows[0]["TotalValueFormatted"]);
+            }
+        }
     }
 }

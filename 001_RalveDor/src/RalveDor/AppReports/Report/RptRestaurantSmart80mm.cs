@@ -999,18 +999,19 @@ namespace RalveDor.AppReports.Report
                 {
                     continue;
                 }
-                // The candidate column order depends on ShowUnit. With it on, the sales unit name
-                // is tried first. The piece caption below is the fallback when every candidate is
-                // blank.
+                // The item name is read from the same columns as the professional 80mm receipt.
+                // With ShowUnit on, the xf() column is tried first; otherwise it is tried only
+                // after the item code. The piece caption below is the fallback when every
+                // candidate is blank.
                 var unitText = appearance.ShowUnit
-                    ? ReadRowString(sourceRow, @"SalesUnitName", @"StockUnitName", @"StockUnitNameAr", @"StockUnitNameAR", @"UnitName", @"UnitNameAr", @"UnitNameAR")
-                    : ReadRowString(sourceRow, @"StockUnitName", @"StockUnitNameAr", @"StockUnitNameAR", @"UnitNameAr", @"SalesUnitName", @"UnitNameAR");
+                    ? ReadRowString(sourceRow, UiStrings.xf(), UiStrings.dxo(), UiStrings.dxP(), UiStrings.Bzp(), UiStrings.me(), UiStrings.ItemCodeField(), UiStrings.MZ())
+                    : ReadRowString(sourceRow, UiStrings.dxo(), UiStrings.dxP(), UiStrings.Bzp(), UiStrings.ItemCodeField(), UiStrings.xf(), UiStrings.MZ());
                 if (string.IsNullOrWhiteSpace(unitText))
                 {
                     unitText = UiStrings.PiecePrintCaption();
                 }
                 var gName = ReadRowString(sourceRow, @"CategoryName", @"CategoryTitle");
-                // The category is appended to the unit text only when ShowUnit is on and the unit
+                // The category is appended to the name text only when ShowUnit is on and the name
                 // text does not already contain it. The unknown-unit, no-category and
                 // general-category placeholders are never appended.
                 if (appearance.ShowUnit && !string.IsNullOrWhiteSpace(gName) && unitText.IndexOf(gName, StringComparison.OrdinalIgnoreCase) < 0
