@@ -501,7 +501,7 @@ namespace RalveDor.AppClasses.Restaurant
                         InvoiceDate = order.CreatedAt > DateTime.MinValue ? order.CreatedAt : DateTime.Now,
                         CashierName = global::App.AppSettings2.Default?.CurrUserFullName ?? string.Empty,
                         CompanyName = GetPrintCompanyNameForReceipt(),
-                        CompanyPhone = TryGetFrontDeskWifiPasswordFromSetting() ?? string.Empty,
+                        CompanyPhone = MelroliaCompanyIdentity.Phone ?? string.Empty,
                         CompanyAddress = MelroliaCompanyIdentity.Address ?? string.Empty,
                         SaleMode = saleMode,
                         TableNo = order.TableName ?? string.Empty,
@@ -582,7 +582,7 @@ namespace RalveDor.AppClasses.Restaurant
                     InvoiceDate = order.CreatedAt > DateTime.MinValue ? order.CreatedAt : DateTime.Now,
                     CashierName = global::App.AppSettings2.Default?.CurrUserFullName ?? string.Empty,
                     CompanyName = GetPrintCompanyNameForReceipt(),
-                    CompanyPhone = TryGetFrontDeskWifiPasswordFromSetting() ?? string.Empty,
+                    CompanyPhone = MelroliaCompanyIdentity.Phone ?? string.Empty,
                     CompanyAddress = MelroliaCompanyIdentity.Address ?? string.Empty,
                     SaleMode = saleMode,
                     TableNo = order.TableName ?? string.Empty,
@@ -699,9 +699,9 @@ namespace RalveDor.AppClasses.Restaurant
             y = AddLineWithAmount(detail, contentWidth, y, "مبلغ نهایی پرداخت توسط مصرف کننده: ", Math.Max(0m, total - discount).ToString("N0"), 15f, true);
             if (appearance.ShowContactInfo)
             {
-                string receiptWifi = TryGetFrontDeskWifiPasswordFromSetting();
-                if (!string.IsNullOrWhiteSpace(receiptWifi))
-                    y = AddText(detail, contentWidth, y, "تلفن: " + receiptWifi, 10f, false, TextAlignment.MiddleCenter);
+                string receiptPhone = MelroliaCompanyIdentity.Phone;
+                if (!string.IsNullOrWhiteSpace(receiptPhone))
+                    y = AddText(detail, contentWidth, y, "تلفن: " + receiptPhone, 10f, false, TextAlignment.MiddleCenter);
             }
             y = AddDivider(detail, contentWidth, y);
             AddText(detail, contentWidth, y, "انتباه: رسید و تراکنش و پارچه های ضدعفونی مجزا می باشد", 11f, true, TextAlignment.MiddleCenter);
