@@ -620,7 +620,7 @@ namespace RalveDor.AppReports.Accounts
             // The legend's {VP:P0} shows each slice's share of the total: values 2, 1 and 1 show
             // as 50%, 25% and 25%.
             AddChartPoint(series, "نسبة السيولة السريعة", Math.Abs(GetKpiNumber(source, "نسبة السيولة السريعة")), BrandMuted);
-            AddChartPoint(series, "نسبة النقدية", Math.Abs(GetKpiNumber(source, "رصيد النقدية نهاية الفترة")), BrandPrimary6);
+            AddChartPoint(series, "نسبة النقدية", Math.Abs(GetKpiNumber(source, "نسبة النقدية")), BrandPrimary6);
             AddChartPoint(series, "نسبة المخزون", Math.Abs(GetKpiNumber(source, "نسبة المخزون")), BrandMint);
 
             if (series.Points.Count == 0)
